@@ -1,0 +1,19 @@
+namespace Telsaren.DebugProtocol;
+
+/// <summary>
+/// Implicit values from 0 follow declaration order; add new members only at the end.
+/// </summary>
+public enum PauseReason
+{
+    Breakpoint,
+
+    Step,
+
+    UserPause,
+
+    Exception,
+
+    RunToCursor,
+
+    Watchpoint,
+}

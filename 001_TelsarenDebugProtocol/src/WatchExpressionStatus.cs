@@ -1,0 +1,12 @@
+namespace Telsaren.DebugProtocol;
+
+/// <summary>
+/// Implicit values from 0 follow declaration order; add new members only at the end.
+/// </summary>
+public enum WatchExpressionStatus
+{
+    Success,
+    Unavailable,
+    Unsafe,
+    Error,
+}

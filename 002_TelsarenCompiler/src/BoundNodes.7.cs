@@ -1,0 +1,41 @@
+using System.Collections.Immutable;
+
+namespace Telsaren.Compiler;
+
+public enum BoundCallKind
+{
+    Generated,
+    GeneratedInstance,
+    GeneratedShared,
+    GeneratedSuper,
+    NativeGlobal,
+    NativeInstance,
+    NativeShared,
+    Runtime,
+    BuiltinConstructor,
+    SourceCallable,
+    SourceMember,
+    SourceSuper
+}
+
+public enum BoundMethodKind
+{
+    Global,
+    Instance,
+    Shared,
+    Constructor,
+    Destructor,
+    Closure
+}
+
+/// <summary>
+/// How a bound value is held or passed: plain value, borrowed, owned, or transferred to another
+/// owner.
+/// </summary>
+public enum BoundOwnership
+{
+    Value,
+    Borrowed,
+    Owned,
+    Transfer
+}

@@ -1,0 +1,4 @@
+using Telsaren.Runtime.Abstractions;
+using System.Collections.Immutable;
+
+namespace Telsaren.Compiler;

@@ -1,0 +1,4 @@
+using Telsaren.Runtime.Abstractions;
+using System.Collections.Concurrent;
+
+namespace Telsaren.Compiler;

@@ -1,0 +1,3 @@
+using System.Collections.Frozen;
+
+namespace Telsaren.Compiler;

@@ -1,0 +1,6 @@
+namespace Telsaren.Compiler;
+
+public readonly struct VoidReturn
+{
+    public static readonly VoidReturn Instance = new();
+}

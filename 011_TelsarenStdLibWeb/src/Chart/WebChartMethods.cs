@@ -1,0 +1,69 @@
+using Telsaren.VM;
+using Telsaren.Compiler;
+
+namespace Telsaren.StdLib.Web.Chart;
+
+internal static class WebChartMethods
+{
+    /// <summary>
+    /// Each declared arity excludes the receiver; args[0] is the Chart instance.
+    /// </summary>
+    public static void Register(Telsaren.VM.VM vm, WebRuntimeSession session)
+    {
+        vm.RegisterNativeMethod("Chart", "AddSeries", 2, (_, args) =>
+        {
+            Data(session, args[0]).AddSeries(args[1].AsString, args[2].AsList.Select(value => value.AsNumber).ToArray());
+            return Value.MakeNone();
+        });
+        vm.RegisterNativeMethod("Chart", "RemoveSeries", 1, (_, args) =>
+        {
+            Data(session, args[0]).RemoveSeries(args[1].AsString);
+            return Value.MakeNone();
+        });
+        vm.RegisterNativeMethod("Chart", "ClearSeries", 0, (_, args) =>
+        {
+            Data(session, args[0]).ClearSeries();
+            return Value.MakeNone();
+        });
+        vm.RegisterNativeMethod("Chart", "SetLabels", 1, (_, args) =>
+        {
+            Data(session, args[0]).SetLabels(args[1].AsList.Select(value => value.AsString).ToArray());
+            return Value.MakeNone();
+        });
+        vm.RegisterNativeMethod("Chart", "SetSeriesColour", 2, (_, args) =>
+        {
+            // The script colour integer is converted to a web colour string before it is stored.
+            Data(session, args[0]).SetSeriesColour(args[1].AsString, ToWebColour(args[2].AsInteger));
+            return Value.MakeNone();
+        });
+        vm.RegisterNativeMethod("Chart", "Refresh", 0, (_, args) =>
+        {
+            Data(session, args[0]).Refresh();
+            return Value.MakeNone();
+        });
+    }
+
+    /// <summary>
+    /// Throws InvalidArgument unless the instance state is a Chart with data.
+    /// </summary>
+    private static WebChartData Data(WebRuntimeSession session, TelsarenInstance instance)
+    {
+        var state = session.GetOrCreateState(instance);
+        return state.IsChart && state.ChartData is not null
+            ? state.ChartData
+            : throw new RuntimeError("Chart has not been initialised.", SourceLocation.None, ErrorCategory.InvalidArgument);
+    }
+
+    /// <summary>
+    /// Reads the low 32 bits as ARGB and emits #RRGGBBAA; 0x80FF0000 becomes #FF000080.
+    /// </summary>
+    private static string ToWebColour(long colour)
+    {
+        var rgba = unchecked((uint)colour);
+        var red = (rgba >> 16) & 0xFF;
+        var green = (rgba >> 8) & 0xFF;
+        var blue = rgba & 0xFF;
+        var alpha = (rgba >> 24) & 0xFF;
+        return $"#{red:X2}{green:X2}{blue:X2}{alpha:X2}";
+    }
+}

@@ -1,0 +1,91 @@
+using Telsaren.Compiler;
+using Telsaren.VM;
+
+namespace Telsaren.StdLib.Web.PDFViewer;
+
+public static class WebPdfErrorMessages
+{
+    public const string DefaultInvalidDocument =
+        "The document is not a valid PDF or its first page could not be prepared.";
+    public const string DefaultPasswordRequired =
+        "The document is encrypted and requires a password.";
+    public const string DefaultUnsupported = "The document has no supported page presentation.";
+    public const string DefaultLoadFailed = "The document could not be transferred or displayed.";
+    public const string DefaultTooLarge = "The document exceeds the size or page limits.";
+    public const string DeadlineExceeded = "The document did not finish loading in time.";
+    private static readonly Dictionary<int, string> Defaults = new()
+    {
+        [1] = DefaultInvalidDocument, [2] = DefaultPasswordRequired,
+        [3] = "The PDF resource is missing, unreadable, or not deployed.", [4] = DefaultTooLarge,
+        [5] = DefaultLoadFailed, [6] = DefaultUnsupported
+    };
+
+    /// <summary>
+    /// Strips control characters and truncates to 512 characters. For a known code, a message
+    /// shorter than the default text is replaced by that default.
+    /// </summary>
+    public static string Sanitise(int errorCode, string? message)
+    {
+        var cleaned = new string((message ?? "").Where(character => !char.IsControl(character)).ToArray());
+        if (cleaned.Length > WebPdfViewerProtocol.MaximumErrorMessageLength)
+            cleaned = cleaned[..WebPdfViewerProtocol.MaximumErrorMessageLength];
+        if (Defaults.TryGetValue(errorCode, out var canonical) && cleaned.Length < canonical.Length)
+            return canonical;
+        // An empty message with an unknown code becomes the load-failed text.
+        return cleaned.Length == 0 ? Defaults.GetValueOrDefault(errorCode, DefaultLoadFailed) : cleaned;
+    }
+}
+
+public static class WebPdfViewerMethods
+{
+    public static void Register(VM.VM vm, WebRuntimeSession session)
+    {
+        RegisterZoomAndResource(vm, session);
+        RegisterPageNavigation(vm, session);
+
+        vm.RegisterNativeMethod("PDFViewer", "Clear", 0,
+            (receiver, _) => { WebPdfViewerBridge.Clear(vm, session, receiver.AsInstance, "clear"); return Value.NothingValue; });
+        // Loads start without being awaited. They are given the current event's cancellation
+        // token.
+        vm.RegisterNativeMethod("PDFViewer", "Load", 1, (receiver, arguments) =>
+        { _ = WebPdfViewerBridge.Load(vm, session, receiver.AsInstance, arguments[0],
+            vm.CurrentEventCancellationToken); return Value.NothingValue; });
+        vm.RegisterNativeMethod("PDFViewer", "Load", 2, (receiver, arguments) =>
+        { _ = WebPdfViewerBridge.Load(vm, session, receiver.AsInstance, arguments[0],
+            vm.CurrentEventCancellationToken, WebPdfMime.TryCanonical(arguments[1].AsString())); return Value.NothingValue; });
+        vm.RegisterNativeMethod("PDFViewer", "LoadResource", 1, (receiver, arguments) =>
+        { _ = WebPdfViewerBridge.LoadResource(vm, session, receiver.AsInstance, arguments[0],
+            vm.CurrentEventCancellationToken); return Value.NothingValue; });
+    }
+
+    private static void RegisterZoomAndResource(VM.VM vm, WebRuntimeSession session)
+    {
+        vm.RegisterNativePropertySetter("PDFViewer", "Zoom", (receiver, value) =>
+        { WebPdfViewerBridge.SetZoom(vm, session, receiver.AsInstance, RequireZoom(value)); return Value.NothingValue; });
+        vm.RegisterNativePropertySetter("PDFViewer", "ZoomMode", (receiver, value) =>
+        { WebPdfViewerBridge.SetZoomMode(vm, session, receiver.AsInstance, value.AsInteger); return Value.NothingValue; });
+        // Setting ResourceName starts a load.
+        vm.RegisterNativePropertySetter("PDFViewer", "ResourceName", (receiver, value) =>
+        { _ = WebPdfViewerBridge.LoadResource(vm, session, receiver.AsInstance, value, vm.CurrentEventCancellationToken); return Value.NothingValue; });
+    }
+
+    private static void RegisterPageNavigation(VM.VM vm, WebRuntimeSession session)
+    {
+        vm.RegisterNativePropertySetter("PDFViewer", "PageIndex", (receiver, value) =>
+        { WebPdfViewerBridge.SetPageIndex(vm, session, receiver.AsInstance, value.AsInteger); return Value.NothingValue; });
+    }
+
+    /// <summary>
+    /// Zoom outside 0.1 to 8, NaN or infinity throws instead of being clamped.
+    /// </summary>
+    private static double RequireZoom(Value value)
+    {
+        if (!value.IsDouble || !double.IsFinite(value.AsDouble))
+            throw new RuntimeError("PDFViewer.Zoom requires a finite Double.", SourceLocation.None, ErrorCategory.TypeError);
+        if (value.AsDouble is < WebPdfViewerProtocol.MinimumZoom or > WebPdfViewerProtocol.MaximumZoom)
+            throw new RuntimeError($"PDFViewer.Zoom must be between {WebPdfViewerProtocol.MinimumZoom} and {WebPdfViewerProtocol.MaximumZoom}.",
+                SourceLocation.None, ErrorCategory.TypeError);
+
+        return value.AsDouble;
+    }
+}

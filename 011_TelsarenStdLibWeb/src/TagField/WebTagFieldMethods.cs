@@ -1,0 +1,284 @@
+using Telsaren.StdLib.Web.Controls;
+using Telsaren.VM;
+
+namespace Telsaren.StdLib.Web.TagField;
+
+internal static class WebTagFieldMethods
+{
+    /// <summary>
+    /// Registers the TagField natives. Each handler first calls RequireData, so state and data
+    /// exist before any property is read.
+    /// </summary>
+    public static void Register(VM.VM vm, WebRuntimeSession session)
+    {
+        vm.RegisterNativeMethod("TagField", "Constructor", 0, (receiver, _) =>
+        {
+            RequireData(vm, session, receiver.AsInstance);
+            return Value.NothingValue;
+        });
+        vm.RegisterNativeProperty("TagField", "Text", (receiver, _) =>
+        {
+            var state = session.GetOrCreateState(receiver.AsInstance);
+            return Value.Str(string.Join(", ", state.GetProperty("Tags").StringListValue));
+        });
+        vm.RegisterNativePropertySetter("TagField", "Text", (receiver, value) =>
+        {
+            var instance = receiver.AsInstance;
+            var state = session.GetOrCreateState(instance);
+            var data = RequireData(vm, session, instance);
+            // Setting Text replaces every tag. TagAdded fires once per accepted tag, and parsing
+            // stops at the first rejection other than -2.
+            data.RemoveAll();
+            foreach (var text in ParseTagTexts(value.AsString()))
+            {
+                var result = TryAddTag(vm, session, state, data, text);
+                // -2 (duplicate, limit or vetoed) skips one text; -1 ends the loop. ParseTagTexts
+                // already drops empty and over-long texts.
+                if (result < 0 && result != -2) break;
+                vm.InvokeEventForHost(receiver, "TagField", "TagAdded",
+                    [Value.Int(result), Value.Str(data.TextAt(result)), data.DataAt(result)]);
+            }
+            // Updates the state without enqueuing a collection patch.
+            state.SetProperty("Tags", WebPropertyValue.StringList(data.Texts, false));
+            state.SetProperty("TagCount", WebPropertyValue.Integer(data.Count));
+            return Value.NothingValue;
+        });
+        vm.RegisterNativeProperty("TagField", "TagCount", (receiver, _) =>
+        {
+            RequireData(vm, session, receiver.AsInstance);
+            return Value.Int(session.GetOrCreateState(receiver.AsInstance)
+                .GetProperty("TagCount").IntegerValue);
+        });
+
+        vm.RegisterNativeMethod("TagField", "AddTag", 1, (receiver, arguments) =>
+        {
+            var instance = receiver.AsInstance;
+            var state = session.GetOrCreateState(instance);
+            var data = RequireData(vm, session, instance);
+            var result = TryAddTag(vm, session, state, data, arguments[0].AsString());
+            // -1 means empty or over-long text and gives Nothing; -2 is handed back to the script.
+            if (result == -1) return Value.NothingValue;
+            if (result == -2) return Value.Int(-2);
+
+            SyncRenderState(session, instance, state, data, resetEditor: false);
+            vm.InvokeEventForHost(receiver, "TagField", "TagAdded",
+                [Value.Int(result), Value.Str(data.TextAt(result)), data.DataAt(result)]);
+            return Value.Int(result);
+        });
+        vm.RegisterNativeMethod("TagField", "AddTag", 2, (receiver, arguments) =>
+        {
+            var instance = receiver.AsInstance;
+            var state = session.GetOrCreateState(instance);
+            var data = RequireData(vm, session, instance);
+            var result = TryAddTag(vm, session, state, data, arguments[0].AsString());
+            // With data, every rejection gives Nothing. The data is set before the event so
+            // handlers see it.
+            if (result == -1 || result == -2) return Value.NothingValue;
+            data.SetTagData(result, arguments[1]);
+
+            SyncRenderState(session, instance, state, data, resetEditor: false);
+            vm.InvokeEventForHost(receiver, "TagField", "TagAdded",
+                [Value.Int(result), Value.Str(data.TextAt(result)), data.DataAt(result)]);
+            return Value.Int(result);
+        });
+        vm.RegisterNativeMethod("TagField", "TagText", 1, (receiver, arguments) =>
+        {
+            RequireData(vm, session, receiver.AsInstance);
+            // checked makes an index beyond the int range throw rather than wrap.
+            var index = checked((int)arguments[0].IntegerValue);
+            // Bounds come from the mirrored TagCount property, not from the data list.
+            var value = index is >= 0 && index < session.GetOrCreateState(receiver.AsInstance)
+                .GetProperty("TagCount").IntegerValue
+                ? RequireData(vm, session, receiver.AsInstance).TextAt(index)
+                : "";
+            return Value.Str(value);
+        });
+        vm.RegisterNativeMethod("TagField", "SetTagText", 2, (receiver, arguments) =>
+        {
+            RequireData(vm, session, receiver.AsInstance);
+            var index = checked((int)arguments[0].IntegerValue);
+            if (index < 0 || index >=
+                session.GetOrCreateState(receiver.AsInstance).GetProperty("TagCount").IntegerValue)
+                return Value.NothingValue;
+            var data = RequireData(vm, session, receiver.AsInstance);
+            data.SetTagText(index, arguments[1].AsString());
+            var state = session.GetOrCreateState(receiver.AsInstance);
+            // Only Tags is updated here. TagCount is unchanged and no patch is enqueued.
+            state.SetProperty("Tags", WebPropertyValue.StringList(data.Texts, false));
+            return Value.NothingValue;
+        });
+        vm.RegisterNativeMethod("TagField", "TagData", 1, (receiver, arguments) =>
+        {
+            RequireData(vm, session, receiver.AsInstance);
+            var state = session.GetOrCreateState(receiver.AsInstance);
+            var index = checked((int)arguments[0].IntegerValue);
+            return index >= 0 && index < state.GetProperty("TagCount").IntegerValue
+                ? RequireData(vm, session, receiver.AsInstance).DataAt(index)
+                : Value.NothingValue;
+        });
+        vm.RegisterNativeMethod("TagField", "SetTagData", 2, (receiver, arguments) =>
+        {
+            RequireData(vm, session, receiver.AsInstance);
+            var state = session.GetOrCreateState(receiver.AsInstance);
+            var index = checked((int)arguments[0].IntegerValue);
+            if (index >= 0 && index < state.GetProperty("TagCount").IntegerValue)
+                RequireData(vm, session, receiver.AsInstance).SetTagData(index, arguments[1]);
+            return Value.NothingValue;
+        });
+        vm.RegisterNativeMethod("TagField", "IndexOf", 1, (receiver, arguments) =>
+        {
+            RequireData(vm, session, receiver.AsInstance);
+            var state = session.GetOrCreateState(receiver.AsInstance);
+            // A non-string argument is looked up as tag data, and the result is then bounded by
+            // the suggestion count.
+            if (arguments[0].IsString) // (String text) — case-insensitive.
+                return Value.Int(RequireData(vm, session, receiver.AsInstance)
+                    .IndexOf(arguments[0].AsString(), caseSensitive: false));
+            var suggestions = RequireData(vm, session, receiver.AsInstance).SuggestionTexts();
+            var index = RequireData(vm, session, receiver.AsInstance).IndexOfTagData(arguments[0]);
+            return Value.Int(index is >= 0 && index < suggestions.Count ? index : -1);
+        });
+        vm.RegisterNativeMethod("TagField", "IndexOf", 2, (receiver, arguments) =>
+        {
+            RequireData(vm, session, receiver.AsInstance);
+            // The bool is an ignore-case flag, so it is inverted into caseSensitive.
+            var ignoreCase = arguments[1].IsBool && arguments[1].AsBool; // Missing/Nothing defaults false.
+            return Value.Int(RequireData(vm, session, receiver.AsInstance)
+                .IndexOf(arguments[0].AsString(), !ignoreCase));
+        });
+        vm.RegisterNativeMethod("TagField", "IndexOfTagData", 1, (receiver, arguments) =>
+        {
+            RequireData(vm, session, receiver.AsInstance);
+            var texts = session.GetOrCreateState(receiver.AsInstance).GetProperty("Tags").StringListValue;
+            var index = RequireData(vm, session, receiver.AsInstance).IndexOfTagData(arguments[0]);
+            return Value.Int(index is >= 0 && index < texts.Count ? index : -1);
+        });
+        vm.RegisterNativeMethod("TagField", "RemoveTag", 1, (receiver, arguments) =>
+        {
+            RequireData(vm, session, receiver.AsInstance);
+            var state = session.GetOrCreateState(receiver.AsInstance);
+            var index = checked((int)arguments[0].IntegerValue);
+            if (index < 0 || index >= state.GetProperty("TagCount").IntegerValue)
+                return Value.NothingValue;
+
+            var data = RequireData(vm, session, receiver.AsInstance);
+            var text = data.TextAt(index);
+            data.Remove(index);
+
+            SyncRenderState(session, receiver.AsInstance, state, data, resetEditor: false);
+            vm.InvokeEventForHost(receiver, "TagField", "TagRemoved", [Value.Int(index), Value.Str(text)]);
+            return Value.NothingValue;
+        });
+        vm.RegisterNativeMethod("TagField", "RemoveAllTags", 0, (receiver, _) =>
+        {
+            RequireData(vm, session, receiver.AsInstance);
+            var state = session.GetOrCreateState(receiver.AsInstance);
+            // With no tags, no TagsCleared event fires.
+            if (state.GetProperty("TagCount").IntegerValue == 0) return Value.NothingValue;
+
+            var data = RequireData(vm, session, receiver.AsInstance);
+            data.RemoveAll();
+
+            SyncRenderState(session, receiver.AsInstance, state, data, resetEditor: false);
+            vm.InvokeEventForHost(receiver, "TagField", "TagsCleared", []);
+            return Value.NothingValue;
+        });
+        vm.RegisterNativeMethod("TagField", "AddSuggestion", 1, (receiver, arguments) =>
+        {
+            RequireData(vm, session, receiver.AsInstance);
+            RequireData(vm, session, receiver.AsInstance)
+                .AddSuggestion(arguments[0].AsString());
+            var state = session.GetOrCreateState(receiver.AsInstance);
+            state.SetProperty("Suggestions", WebPropertyValue.StringList(
+                RequireData(vm, session, receiver.AsInstance).SuggestionTexts(), false));
+            return Value.NothingValue;
+        });
+        vm.RegisterNativeMethod("TagField", "RemoveAllSuggestions", 0, (receiver, _) =>
+        {
+            RequireData(vm, session, receiver.AsInstance);
+            RequireData(vm, session, receiver.AsInstance).RemoveAllSuggestions();
+            var state = session.GetOrCreateState(receiver.AsInstance);
+            state.SetProperty("Suggestions", WebPropertyValue.StringList(
+                Array.Empty<string>(), false));
+            return Value.NothingValue;
+        });
+    }
+
+    /// <summary>
+    /// Creates the data lazily once per instance and registers a finalizer that releases every held
+    /// value.
+    /// </summary>
+    internal static WebTagFieldData RequireData(VM.VM vm, WebRuntimeSession session, TelsarenInstance instance)
+    {
+        var state = session.GetOrCreateState(instance);
+        if (state.TagFieldData is not null) return state.TagFieldData;
+        if (!state.IsTagField) state.Initialise("TagField");
+
+        var data = new WebTagFieldData(vm.RetainValueForNativeStorage, vm.ReleaseValueFromNativeStorage);
+        state.TagFieldData = data;
+        vm.RegisterNativeFinalizer(instance, (_, _) => data.Dispose());
+        return data;
+    }
+
+    /// <summary>
+    /// Returns the new index, -1 for empty or over-long text, or -2 for a duplicate, a full field
+    /// or a veto.
+    /// </summary>
+    private static int TryAddTag(VM.VM vm, WebRuntimeSession session,
+        WebControlState state, WebTagFieldData data, string text)
+    {
+        var trimmed = text.Trim();
+        if (trimmed.Length == 0 || trimmed.Length > 1024) return -1;
+        // Duplicates are compared case-insensitively on the trimmed text.
+        if (!state.GetProperty("AllowDuplicates").BooleanValue &&
+            data.IndexOf(trimmed, caseSensitive: false) >= 0)
+            return -2;
+        var maximumTags = state.GetProperty("MaximumTags").IntegerValue;
+        // MaximumTags of 0 or less means no limit.
+        if (maximumTags > 0 && data.Count >= maximumTags) return -2;
+
+        var parsing = EventRuntimeNames.EventField("TagField", "TagParsing");
+        // TagParsing fires only when a handler is attached. Only an explicit False rejects the
+        // tag; any other result accepts it.
+        if (state.Instance.TryGetField(parsing, out var handler) && handler.IsArray && handler.AsArray.Count > 0)
+        {
+            var decision = vm.InvokeEventForHost(Value.Obj(state.Instance), "TagField", "TagParsing",
+                [Value.Str(trimmed)]);
+            if (decision.IsBool && !decision.AsBool) return -2;
+        }
+
+        return data.Add(trimmed);
+    }
+
+    private static void SyncRenderState(
+        WebRuntimeSession session,
+        TelsarenInstance instance,
+        WebControlState state,
+        WebTagFieldData data,
+        bool resetEditor)
+    {
+        state.SetProperty("Tags", WebPropertyValue.StringList(data.Texts, false));
+        state.SetProperty("TagCount", WebPropertyValue.Integer(data.Count));
+        if (resetEditor)
+        {
+            state.SetProperty("EditorText", WebPropertyValue.String(""));
+            session.EnqueuePropertyPatchForActiveControl(instance, "EditorText",
+                state.GetProperty("EditorText"));
+        }
+        // Tags are always sent as a whole-collection replacement.
+        session.EnqueueCollectionPatchForActiveControl(instance,
+            WebPatchOperationKind.ReplaceCollection, "Tags", state.GetProperty("Tags"));
+    }
+
+    private static string[] ParseTagTexts(string value)
+    {
+        var texts = new List<string>();
+        foreach (var token in value.Split(','))
+        {
+            var trimmed = token.Trim();
+            if (trimmed.Length > 0 && trimmed.Length <= 1024) texts.Add(trimmed);
+        }
+
+        return texts.ToArray();
+    }
+}

@@ -1,0 +1,13 @@
+using Avalonia.Controls;
+using SkiaViewportControl = Devolutions.AvaloniaControls.SkiaViewport;
+
+namespace Telsaren.StdLib.Desktop;
+
+/// <summary>
+/// Tells which side of the splitter a managed control sits on.
+/// </summary>
+internal enum SplitterManagedSide
+{
+    Before,
+    After
+}

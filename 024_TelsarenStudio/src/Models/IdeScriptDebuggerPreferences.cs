@@ -1,0 +1,21 @@
+using System.Collections.Generic;
+
+namespace Telsaren.Studio.Models;
+
+/// <summary>
+/// All three collections start empty rather than null, so callers can add breakpoints, watches and
+/// watchpoints without null checks.
+/// </summary>
+public sealed class IdeScriptDebuggerPreferences
+{
+    public Dictionary<int, string> Breakpoints { get; set; } = new();
+    public bool BreakOnException { get; set; }
+    public List<IdeScriptWatchPreferences> Watches { get; set; } = new();
+    public List<IdeScriptWatchpointPreferences> Watchpoints { get; set; } = new();
+}
+
+public sealed class IdeScriptWatchPreferences
+{
+    public string Expression { get; set; } = "";
+    public string Id { get; set; } = "";
+}

@@ -1,0 +1,10 @@
+namespace Telsaren.Studio.Services;
+
+/// <summary>
+/// Skip is a separate choice from Later.
+/// </summary>
+public enum UpdateDialogResult
+{
+    Later,
+    Skip
+}

@@ -1,0 +1,735 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using CommunityToolkit.Mvvm.Input;
+using Telsaren.Studio.Models;
+using Telsaren.Studio.Models.MobileDesigner;
+using Telsaren.Studio.Services;
+using Telsaren.Studio.Services.Automation;
+using Telsaren.Studio.Services.Compilation;
+using Telsaren.Studio.Services.MobileDesigner;
+using Telsaren.Studio.Services.SolutionChanges;
+
+namespace Telsaren.Studio.ViewModels;
+
+public partial class MainWindowViewModel
+{
+    private static readonly TimeSpan EditorCompilerDebounce = TimeSpan.FromMilliseconds(150);
+
+    private static readonly string[] ImageAssetReferenceAttributeNames =
+    {
+        "imageAsset",
+        "backdropImageAsset",
+        "assetName",
+        "backdropAssetName",
+        "iconAsset"
+    };
+
+    private static readonly HashSet<string> SupportedImageExtensions = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ".png", ".jpg", ".jpeg", ".bmp", ".gif", ".tif", ".tiff", ".webp", ".svg"
+    };
+
+    private static readonly MobileTargetOption[] PreviewTargetChoices =
+    {
+        new MobileTargetOption(MobileExecutionTarget.Preview, "Mobile Preview"),
+        new MobileTargetOption(MobileExecutionTarget.IosSimulator, "iOS Simulator"),
+        new MobileTargetOption(MobileExecutionTarget.IosDevice, "iOS Device")
+    };
+
+    [RelayCommand]
+    private void ClearOutput()
+    {
+        Output.Clear();
+    }
+    [RelayCommand(CanExecute = nameof(CanUndo))]
+    private void Undo()
+    {
+        // Code tabs share a single editor undo manager; designer tabs keep their own history.
+        if (SelectedTab is { CanEdit: true } codeTab)
+        {
+            _editorUndoManager.Undo();
+            return;
+        }
+
+        if (SelectedTab is MobileDesignerTabViewModel mobileTab)
+        {
+            mobileTab.Undo();
+            // Outline shortcut state is refreshed only on the designer path.
+            RefreshMobileOutlineShortcutState();
+        }
+    }
+
+    [RelayCommand(CanExecute = nameof(CanRedo))]
+    private void Redo()
+    {
+        if (SelectedTab is { CanEdit: true } codeTab)
+        {
+            _editorUndoManager.Redo();
+            return;
+        }
+
+        if (SelectedTab is MobileDesignerTabViewModel mobileTab)
+        {
+            mobileTab.Redo();
+            RefreshMobileOutlineShortcutState();
+        }
+    }
+
+    [RelayCommand]
+    private void NavigateBack()
+    {
+        if (_backStack.Count == 0)
+            return;
+
+        // The target is popped before the current position is pushed onto the forward stack, so
+        // Forward can return here. An empty back stack does nothing.
+        var entry = _backStack.Pop();
+        _forwardStack.Push(CreateNavigationEntry());
+        RefreshNavigationState();
+
+        // The flag is raised only for the duration of the jump to the history entry.
+        _isNavigatingHistory = true;
+        NavigateToHistoryEntry(entry);
+        _isNavigatingHistory = false;
+    }
+
+    [RelayCommand]
+    private void NavigateForward()
+    {
+        if (_forwardStack.Count == 0)
+            return;
+
+        var entry = _forwardStack.Pop();
+        // Mirrors NavigateBack: the current position goes onto the back stack before jumping.
+        _backStack.Push(CreateNavigationEntry());
+        RefreshNavigationState();
+
+        _isNavigatingHistory = true;
+        NavigateToHistoryEntry(entry);
+        _isNavigatingHistory = false;
+    }
+
+    [RelayCommand]
+    private void SetSearchContent(string? value)
+    {
+        // Ignored while a search is running. Enum.TryParse is case-sensitive here and also accepts
+        // numeric strings such as "1".
+        if (Enum.TryParse<SolutionSearchContent>(value, out var content) && !IsSearching)
+            SearchContent = content;
+    }
+
+    [RelayCommand]
+    private void SetSearchScope(string? value)
+    {
+        if (Enum.TryParse<SolutionSearchScope>(value, out var scope) && !IsSearching)
+            SearchScope = scope;
+    }
+
+    [RelayCommand]
+    private void ExecuteSearch()
+    {
+        // Empty text clears results and word navigation and stops without raising IsSearching.
+        if (string.IsNullOrEmpty(SearchText))
+        {
+            SearchResults.Clear();
+            StatusMessage = Ui("StatusEnterSearchText", "Enter text to search");
+            SearchWordNavEntries = Array.Empty<SearchWordNavEntry>();
+            SearchWordNavSelectedIndex = null;
+            return;
+        }
+
+        // Text, case and scope are read once so the scope branches below all work from one set of
+        // settings.
+        var text = SearchText;
+        var matchCase = SearchMatchCase;
+        var scope = SearchScope;
+        IsSearching = true;
+        if (scope == SolutionSearchScope.CurrentFile && TryGetCurrentArtifactSearchRoot(out var root, out _) && !string.IsNullOrEmpty(root))
+        {
+            // Trailing slashes are removed so "a/b/" and "a/b" name the same root.
+            ExecuteArtifactRootSearch(root.TrimEnd('/'));
+            return;
+        }
+
+        if (scope == SolutionSearchScope.CurrentFile)
+        {
+            // The previewed artifact takes precedence over the open one.
+            var artifact = _currentPreviewArtifact ?? CurrentOpenArtifact;
+            ExecuteArtifactContentSearch(artifact, text, matchCase);
+            return;
+        }
+
+        StatusMessage = Ui("StatusSearching", "Searching...");
+        var results = SearchResults;
+        results.Clear();
+        _searchReplaceRanges.Clear();
+        _foundFileIds.Clear();
+        SearchWordNavEntries = Array.Empty<SearchWordNavEntry>();
+        SearchWordNavSelectedIndex = null;
+
+        var parser = new SourceFileParser();
+        // Ordinal comparisons match exact characters with no culture rules; ignoring case still
+        // compares ordinally.
+        var comparison = matchCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
+        // Many hits in one file add its id once; the set is copied into _foundFileIds after every
+        // file is searched.
+        var matchedSourceIds = new HashSet<string>(StringComparer.Ordinal);
+
+        var project = ApplicationProject;
+        // CurrentMember searches only when the selected tab is an ItemTabViewModel, otherwise it
+        // ends with zero matches. CurrentProject with no application project falls through to the
+        // whole solution.
+        if (scope == SolutionSearchScope.CurrentMember)
+        {
+            if (SelectedTab is ItemTabViewModel memberTab)
+                SearchCurrentMember(memberTab);
+        }
+        else if (scope == SolutionSearchScope.CurrentProject && project is not null)
+        {
+            foreach (var source in GetSourceFiles(project))
+                SearchSourceFile(source, project);
+        }
+        else if (CurrentSolution is not null)
+        {
+            foreach (var proj in CurrentSolution.Projects)
+            {
+                foreach (var source in GetSourceFiles(proj))
+                    SearchSourceFile(source, proj);
+            }
+        }
+
+        foreach (var sourceId in matchedSourceIds)
+            _foundFileIds.Add(sourceId);
+
+        IsSearching = false;
+        StatusMessage = Ui("StatusSearchReplaceCount", "{0} match(es). Use Replace All to write changes to disk.", results.Count);
+
+        bool IncludesCode() =>
+            SearchContent is SolutionSearchContent.Code or SolutionSearchContent.CodeAndNotes;
+
+        bool IncludesNotes() =>
+            SearchContent is SolutionSearchContent.Notes or SolutionSearchContent.CodeAndNotes;
+
+        void SearchSourceCode(SourceFile file, TelsarenProject ownerProject)
+        {
+            var code = file.Code;
+            if (string.IsNullOrEmpty(code))
+                return;
+
+            var navigationKey = GetSourceNavigationKey(file);
+            var sourceId = file.Id;
+            var documentVersion = file.DocumentVersion;
+            // Lines are split on '\n' only, so a '\r' before it stays in the line text and is
+            // still counted; that keeps lineOffset equal to the real character offset in the file.
+            var lines = code.Split('\n');
+            var parsed = parser.Parse(code);
+            var hiddenHandlers = GetHiddenHandlerMemberNames(file, ownerProject);
+            var declarations = BuildSearchDeclarations(code, parsed, hiddenHandlers);
+            var lineOffset = 0;
+            for (var lineIndex = 0; lineIndex < lines.Length; lineIndex++)
+            {
+                var lineText = lines[lineIndex];
+                var lineNumber = lineIndex + 1;
+                var start = 0;
+                while (start < lineText.Length)
+                {
+                    var index = lineText.IndexOf(SearchText, start, comparison);
+                    if (index < 0)
+                        break;
+
+                    // A line listed in declarations is searched only inside its declaration span.
+                    // A null entry hides every match on that line.
+                    if (declarations.TryGetValue(lineNumber, out var declaration) &&
+                        (declaration is null || !declaration.Includes(lineOffset + index, SearchText.Length)))
+                    {
+                        // Moving one past the match rather than past its end allows overlapping
+                        // hits: "aa" in "aaa" reports columns 1 and 2.
+                        start = index + 1;
+                        continue;
+                    }
+
+                    var memberName = "";
+                    int? editorLine = lineNumber;
+                    int? sourceLine = null;
+                    var isDescription = false;
+                    MemberInfo? descriptionMember = null;
+                    if (parsed is not null)
+                    {
+                        foreach (var member in parsed.Members)
+                        {
+                            if (lineNumber >= member.OpenerLine && lineNumber <= member.CloserLine)
+                            {
+                                memberName = member.Name;
+                                editorLine = GetMemberEditorLine(member, lineNumber);
+                                break;
+                            }
+                        }
+
+                        if (string.IsNullOrEmpty(memberName))
+                        {
+                            // A line outside every member body may still belong to a member's
+                            // description. Those hits have no editor line and point back to the
+                            // member's opener line instead.
+                            descriptionMember = FindDescriptionMember(parsed, lineNumber);
+                            if (descriptionMember is not null)
+                            {
+                                // Hits in the description of a fixed event handler are dropped,
+                                // like hidden handlers elsewhere in the search.
+                                if (IsFixedEventHandler(descriptionMember, hiddenHandlers))
+                                {
+                                    start = index + 1;
+                                    continue;
+                                }
+
+                                memberName = descriptionMember.Name;
+                                editorLine = null;
+                                sourceLine = descriptionMember.OpenerLine;
+                                isDescription = true;
+                            }
+                        }
+                    }
+
+                    // A declaration match overrides any member or description found above,
+                    // including the line it navigates to.
+                    if (declaration is not null)
+                    {
+                        memberName = declaration.Member?.Name ?? "";
+                        editorLine = null;
+                        sourceLine = declaration.SourceLine;
+                    }
+
+                    var context = declaration?.ContextLine ??
+                                  (isDescription ? GetSearchResultDescriptionLine(lineText) : lineText.Trim());
+                    // Long context is cut to 120 characters plus "...", so a 150-character line
+                    // shows as 123.
+                    if (context.Length > 120)
+                        context = context.Substring(0, 120) + "...";
+
+                    var resultMember = declaration?.Member ?? descriptionMember;
+                    SearchResults.Add(new SearchResultEntry(
+                        file.Name,
+                        navigationKey,
+                        lineNumber,
+                        editorLine,
+                        memberName,
+                        context,
+                        index + 1,
+                        SearchText.Length,
+                        sourceLine,
+                        !isDescription && declaration is null,
+                        resultMember is not null && UsesCollapsibleMetadataPanel(resultMember),
+                        sourceId,
+                        documentVersion,
+                        lineOffset + index,
+                        SearchText,
+                        SearchMatchCase,
+                        SearchContent,
+                        SearchScope,
+                        (NoteInfo?)null));
+                    matchedSourceIds.Add(sourceId);
+                    start = index + 1;
+                }
+
+                // The +1 accounts for the '\n' removed by Split. For "ab\ncd", the second line
+                // starts at offset 3.
+                lineOffset += lineText.Length + 1;
+            }
+        }
+
+        void SearchCurrentMember(ItemTabViewModel tab)
+        {
+            var member = tab.CurrentMemberInfo;
+            var editorText = tab.EditorText;
+            if (member is null || string.IsNullOrEmpty(editorText))
+                return;
+
+            var sourceFile = tab.SourceFile;
+            var navigationKey = GetSourceNavigationKey(sourceFile);
+            var documentVersion = sourceFile.DocumentVersion;
+            var lines = editorText.Split('\n');
+            var lineOffset = 0;
+            for (var lineIndex = 0; lineIndex < lines.Length; lineIndex++)
+            {
+                var lineText = lines[lineIndex];
+                var start = 0;
+                while (start < lineText.Length)
+                {
+                    var index = lineText.IndexOf(SearchText, start, comparison);
+                    if (index < 0)
+                        break;
+
+                    // The member tab shows only part of the file, so the match offset is mapped
+                    // back into the full source before line and column are taken from
+                    // sourceFile.Code.
+                    var sourceOffset = tab.GetSourceOffset(lineOffset + index);
+                    var (line, column) = AutomationTextCoordinates.GetLineAndColumn(sourceFile.Code, sourceOffset);
+                    var context = lineText.Trim();
+                    if (context.Length > 120)
+                        context = context.Substring(0, 120) + "...";
+
+                    SearchResults.Add(new SearchResultEntry(
+                        sourceFile.Name,
+                        navigationKey,
+                        line,
+                        lineIndex + 1,
+                        member.Name,
+                        context,
+                        column + 1,
+                        SearchText.Length,
+                        null,
+                        true,
+                        false,
+                        sourceFile.Id,
+                        documentVersion,
+                        sourceOffset,
+                        SearchText,
+                        SearchMatchCase,
+                        SearchContent,
+                        SearchScope,
+                        (NoteInfo?)null));
+                    matchedSourceIds.Add(sourceFile.Id);
+                    start = index + 1;
+                }
+
+                lineOffset += lineText.Length + 1;
+            }
+        }
+
+        void SearchNote(SourceFile file, NoteInfo note)
+        {
+            var noteContent = note.Content;
+            if (string.IsNullOrEmpty(noteContent))
+                return;
+
+            var navigationKey = GetSourceNavigationKey(file);
+            var lines = noteContent.Split('\n');
+            var lineOffset = 0;
+            for (var lineIndex = 0; lineIndex < lines.Length; lineIndex++)
+            {
+                var lineText = lines[lineIndex];
+                var start = 0;
+                while (start < lineText.Length)
+                {
+                    var index = lineText.IndexOf(SearchText, start, comparison);
+                    if (index < 0)
+                        break;
+
+                    var context = lineText.Trim();
+                    if (context.Length > 120)
+                        context = context.Substring(0, 120) + "...";
+
+                    SearchResults.Add(new SearchResultEntry(
+                        file.Name,
+                        navigationKey,
+                        lineIndex + 1,
+                        lineIndex + 1,
+                        "Note: " + note.Name,
+                        context,
+                        index + 1,
+                        SearchText.Length,
+                        null,
+                        false,
+                        false,
+                        file.Id,
+                        note.DocumentVersion,
+                        lineOffset + index,
+                        SearchText,
+                        SearchMatchCase,
+                        SearchContent,
+                        SearchScope,
+                        note));
+                    matchedSourceIds.Add(file.Id);
+                    start = index + 1;
+                }
+
+                lineOffset += lineText.Length + 1;
+            }
+        }
+
+        void SearchSourceFile(SourceFile file, TelsarenProject ownerProject)
+        {
+            // Code is searched before notes, so within one file code hits are listed ahead of note
+            // hits.
+            if (IncludesCode())
+                SearchSourceCode(file, ownerProject);
+
+            if (!IncludesNotes())
+                return;
+
+            foreach (var note in file.Notes)
+                SearchNote(file, note);
+        }
+    }
+
+    [RelayCommand]
+    private void SearchReplaceAll()
+    {
+        _ = ReplaceAllAsync();
+    }
+
+    [RelayCommand(CanExecute = nameof(CanReplaceSelected))]
+    private void ReplaceSelected()
+    {
+        _ = ReplaceSelectedAsync();
+    }
+
+    [RelayCommand]
+    private void NavigateToSearchResult(SearchResultEntry? entry)
+    {
+        if (entry == null)
+            return;
+
+        // Results are restored only after the result was opened.
+        if (!OpenSearchResult(entry))
+            return;
+
+        _ = RestoreSearchResultsAfterFileLoadedAsync();
+    }
+
+    [RelayCommand]
+    private async Task CopySelectedErrorAsync()
+    {
+        if (SelectedError == null)
+            return;
+
+        var clipboardContent = FormatErrorForClipboard(SelectedError);
+        var notFoundMessage = Ui("StatusCouldNotCopyError", "Could not copy selected error.");
+
+        try
+        {
+            var copied = await CopyTextToClipboardAsync(clipboardContent);
+            StatusMessage = copied ? Ui("StatusCopiedSelectedError", "Copied selected error.") : notFoundMessage;
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = Ui("StatusCouldNotCopyErrorBody", "Could not copy selected error: {0}", ex.Message);
+        }
+    }
+
+    [RelayCommand]
+    private async Task CopyAllErrorsAsync()
+    {
+        if (Errors.Count == 0)
+        {
+            StatusMessage = Ui("StatusNoErrorsToCopy", "No errors to copy.");
+            return;
+        }
+
+        var clipboardContent = string.Join(
+            Environment.NewLine + Environment.NewLine,
+            Errors.Select(FormatErrorForClipboard));
+        var notFoundMessage = Ui("StatusCouldNotCopyAllErrors", "Could not copy all errors.");
+
+        try
+        {
+            var copied = await CopyTextToClipboardAsync(clipboardContent);
+            StatusMessage = copied ? Ui("StatusCopiedAllErrors", "Copied {0} error(s).", Errors.Count) : notFoundMessage;
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = Ui("StatusCouldNotCopyAllErrors", "Could not copy all errors: {0}", ex.Message);
+        }
+    }
+
+    [RelayCommand(CanExecute = nameof(CanGenerateMissingInterfaceMembers))]
+    private async Task GenerateMissingInterfaceMembers()
+    {
+        // Checked again inside the method because the command can run without its CanExecute
+        // having been re-evaluated.
+        if (!CanGenerateMissingInterfaceMembers || SelectedTab is not { } codeTab)
+        {
+            StatusMessage = Ui("StatusMissingInterfaceActionUnavailable", "Hover over an interface member error (CS0535) first.");
+            return;
+        }
+
+        var sourceFile = codeTab.SourceFile;
+        var currentCode = codeTab.EditorText;
+        // Generation runs on the thread pool so the UI thread stays responsive. A null result
+        // means no fix was produced and nothing is changed.
+        var generated = await Task.Run(() => CSharpSyntaxCodeFixProvider.GenerateMissingInterfaceMembers(currentCode, _getCompilerAssemblies, sourceFile.UsesDesktopRuntime));
+        if (generated is null)
+        {
+            StatusMessage = Ui("StatusCouldNotGenerateInterfaceMembers", "Could not generate missing interface members.");
+            return;
+        }
+
+        // Error navigation stays suppressed while the document is replaced and rechecked; the
+        // finally block lowers the flag even if a step throws.
+        _suppressErrorNavigation = true;
+        try
+        {
+            // Not awaited; the source file, layout and save below use the generated code directly.
+            _ = ReplaceCodeMirrorDocumentAsync(generated.FixedCode);
+
+            sourceFile.Code = generated.FixedCode;
+            codeTab.UpdateLineAttachmentsFromSource();
+            AddLayoutComponentTab(sourceFile);
+            _needsMembersRefresh = true;
+            // Any pending outline request is cleared before a new one is made for the first added
+            // member.
+            _outlineOpenMemberRequestedSourceId = null;
+            _outlineOpenMemberRequestedLine = null;
+            _outlineOpenMemberRequestedFirstLineCode = null;
+
+            var file = ApplicationProject!.GetRelativePath(sourceFile.Name);
+            SaveFile(file, generated.FixedCode);
+
+            LiveCheckStatus = Ui("StatusUpdating", "Updating...");
+            _liveCheckService.QueueCheck(generated.FixedCode);
+            UpdateUsageHighlights();
+
+            if (generated.AddedMembers.Count > 0)
+            {
+                codeTab.RequestOutlineOpenForMember(generated.AddedMembers[0].Name, LogErrorAttachClass.instance);
+                RequestRefreshMembers();
+            }
+
+            // The prefix stays only when no signatures were added; otherwise it is replaced by the
+            // full list.
+            StatusMessage = Ui("StatusGeneratedInterfaceMembersPrefix", "Generated missing interface members:");
+            var names = generated.AddedMembers.Select(member => member.CSharpSignature).ToList();
+            if (names.Count > 0)
+                StatusMessage = Ui("StatusGeneratedInterfaceMembersThroughOpeningBrace", "Generated missing interface members through an opening brace: {0}", string.Join(", ", names));
+        }
+        finally
+        {
+            _suppressErrorNavigation = false;
+        }
+    }
+
+    [RelayCommand(CanExecute = nameof(CanAddMobilePage))]
+    private void AddMobilePage()
+    {
+        if (!CanAddMobilePage)
+            return;
+
+        // A fresh page name is allocated and then opened by name. The prefix is shown if no window
+        // reference with that name is found.
+        var name = AllocateMobilePageName("Page");
+        NavigateToProjectReferenceByName(
+            name,
+            ProjectReferenceType.Window,
+            Ui("StatusProjectReferenceNotFoundPrefix", "Project reference not found:"));
+    }
+
+    [RelayCommand(CanExecute = nameof(CanSelectMobileTarget))]
+    private void SelectMobileExecutionTarget(MobileExecutionTarget target)
+    {
+        SelectedMobileExecutionTarget = target;
+    }
+
+    [RelayCommand(CanExecute = nameof(CanResetMobilePreviewData))]
+    private async Task ResetMobilePreviewDataAsync()
+    {
+        // With no preview manager the mobile commands complete at once and do nothing.
+        await (_mobilePreviewManager?.ResetMobilePreviewDataAsync() ?? Task.CompletedTask);
+    }
+
+    [RelayCommand(CanExecute = nameof(HasMobileApplication))]
+    private async Task OpenMobileSetupAsync()
+    {
+        OpenPropertyInspector();
+        await (_mobilePreviewManager?.RefreshMobilePreviewSetupAsync() ?? Task.CompletedTask);
+    }
+
+    [RelayCommand(CanExecute = nameof(CanSelectMobileTarget))]
+    private async Task SelectMobileHostXcodeAsync(string? path)
+    {
+        // The manager's result is discarded; true stands in when there is no manager.
+        _ = await (_mobilePreviewManager?.SelectMobileHostXcodeAsync(path) ?? Task.FromResult(true));
+    }
+
+    [RelayCommand(CanExecute = nameof(CanSelectMobileTarget))]
+    private async Task ClearMobileHostXcodeChoiceAsync()
+    {
+        await (_mobilePreviewManager?.ClearMobileHostXcodeChoiceAsync() ?? Task.CompletedTask);
+    }
+
+    [RelayCommand(CanExecute = nameof(CanSelectMobileTarget))]
+    private async Task SelectMobileHostDotnetAsync(string? path)
+    {
+        _ = await (_mobilePreviewManager?.SelectMobileHostDotnetAsync(path) ?? Task.FromResult(true));
+    }
+
+    [RelayCommand(CanExecute = nameof(CanSelectMobileTarget))]
+    private async Task ClearMobileHostDotnetChoiceAsync()
+    {
+        await (_mobilePreviewManager?.ClearMobileHostDotnetChoiceAsync() ?? Task.CompletedTask);
+    }
+
+    [RelayCommand(CanExecute = nameof(CanRunMobileSetupAction))]
+    private async Task InstallMobileSimulatorRuntimeAsync()
+    {
+        await (_mobilePreviewManager?.InstallMobileSimulatorRuntimeAsync() ?? Task.CompletedTask);
+    }
+
+    [RelayCommand(CanExecute = nameof(CanRunMobileSetupAction))]
+    private async Task CreateMobileSimulatorAsync(string? deviceTypeIdentifier)
+    {
+        await (_mobilePreviewManager?.CreateMobileSimulatorAsync(deviceTypeIdentifier) ?? Task.CompletedTask);
+    }
+
+    [RelayCommand(CanExecute = nameof(MobileSetupActionRunning))]
+    private void CancelMobileSetupAction()
+    {
+        _mobilePreviewManager?.CancelCurrentMobileSetupAction();
+    }
+
+    [RelayCommand(CanExecute = nameof(CanSelectMobileTarget))]
+    private void SelectMobileSimulator(string? identifier)
+    {
+        _mobilePreviewManager?.SelectMobileSimulator(identifier);
+    }
+
+    [RelayCommand(CanExecute = nameof(CanManageMobileToolchains))]
+    private async Task ManageMobileIosSupportAsync(string? action)
+    {
+        await (_mobilePreviewManager?.ManageMobileIosSupportAsync(action) ?? Task.CompletedTask);
+    }
+
+    [RelayCommand(CanExecute = nameof(CanSelectMobileTarget))]
+    private void SelectMobileDevice(string? identifier)
+    {
+        _mobilePreviewManager?.SelectMobileDevice(identifier);
+    }
+
+    [RelayCommand(CanExecute = nameof(CanAddCurrentScriptToSolution))]
+    private async Task AddCurrentScriptToSolution()
+    {
+        // Rechecked for the same reason as other guarded commands; the selected artifact must also
+        // be present.
+        if (!CanAddCurrentScriptToSolution || SelectedArtifact is not { } artifact)
+            return;
+
+        await AddScriptArtifactToSolutionAsync(artifact);
+    }
+
+    [RelayCommand(CanExecute = nameof(CanAddSolutionIdeScript))]
+    private void NewSolutionIdeScript()
+    {
+        if (!CanAddSolutionIdeScript)
+            return;
+
+        var artifact = new OsaArtifact(
+            "script",
+            ".osa",
+            BootstrapFiles.SolutionScript,
+            "Solution Script",
+            OsaArtifact.scriptLanguageC);
+        // Default content is set before opening so the editor shows it on first display.
+        artifact.Data = GetDefaultArtifactContent(artifact);
+        OpenArtifact(artifact);
+    }
+
+    private sealed partial class ApplicationThemeGesture : IDisposable
+    {
+        private Action? _finish;
+
+        public ApplicationThemeGesture(Action finish)
+        {
+            _finish = finish;
+        }
+    }
+}

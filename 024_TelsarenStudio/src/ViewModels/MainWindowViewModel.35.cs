@@ -1,0 +1,1304 @@
+using System.Collections.Specialized;
+using System.Diagnostics;
+using System.IO.Compression;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using Avalonia;
+using Avalonia.Input;
+using Avalonia.Media;
+using AvaloniaEdit.Document;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Telsaren.Compiler;
+using Telsaren.Compiler.Ast;
+using Telsaren.Compiler.Diagnostics;
+using Telsaren.DebugProtocol;
+using Telsaren.Runtime;
+using Telsaren.Runtime.Packaging;
+using Telsaren.Runtime.Packaging.Internal;
+using Telsaren.Studio.Interfaces;
+using Telsaren.Studio.Models;
+using Telsaren.Studio.Services;
+using Telsaren.Studio.Services.Chat;
+using Telsaren.Studio.Services.Licensing;
+using Telsaren.Studio.Services.MobileHost;
+using Telsaren.Studio.Services.MobilePublishing;
+using Telsaren.Studio.Services.IdeScripts;
+using Telsaren.Studio.Services.SourceControl;
+using Telsaren.Studio.Theming;
+using Telsaren.Studio.ViewModels;
+using Telsaren.Studio.Views;
+using Avalonia.Threading;
+using AvaloniaEdit;
+using TelsarenDebugger = Telsaren.Studio.Services.Debugger;
+using TelsarenProfiler = Telsaren.Studio.Services.Profiler;
+using CompilerAssignment = Telsaren.Compiler.Ast.AssignmentStatement;
+using CompilerMemberReference = Telsaren.Compiler.Ast.MemberReference;
+namespace Telsaren.Studio.ViewModels;
+
+public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsyncDisposable
+{
+	internal Func<TelsarenProject, Task>? RequestImportApplicationTheme;
+
+	private string _applicationThemeGesture = "";
+
+	internal Func<
+		ApplicationThemeCreationRequest,
+		Task<ApplicationThemeCreationOptions>
+	>? RequestNewApplicationThemeDialog;
+
+	private bool _isCreatingApplicationTheme;
+
+	private const string DocumentationUrl = "https://docs.example";
+	private const string FeedbackForumUrl = "https://forum.example";
+	private const string BuildDistributionWarningPhase = "Build Warning";
+	private const string BuildDistributionWarningMessage =
+		"Build outputs are for local testing only; use Publish for release-oriented distribution.";
+
+	private const int MaxSavedProjectWorkspaceStates = 50;
+	private const int EditorCompilationPreparationDebounceMs = 150;
+	private const int EditorGitRefreshDebounceMs = 650;
+	private const string NavigatorWorkspaceTabKey = "$navigator";
+
+	private readonly RunService _runService;
+	private readonly ILicenseService _licenseService;
+	private readonly StudioUpdateSession _updateSession;
+	private readonly ISolutionDiskStateTracker _solutionDiskStateTracker;
+	private readonly IGitRepositoryService _gitRepositoryService;
+	private readonly IGitRepositoryWatcher _gitRepositoryWatcher;
+	private readonly IGitChangeTracker _gitChangeTracker;
+	private readonly IGitBranchSwitchCoordinator _gitBranchSwitchCoordinator;
+	private const int RecoveryCheckpointIntervalMs = 30_000;
+	private Preferences _preferences;
+	private bool _crashRecoveryEnabled;
+	private bool _hasRecoveryActivity;
+	private Timer? _recoveryTimer;
+	private CancellationTokenSource? _cts;
+	private CancellationTokenSource? _testRunCancellation;
+	private RemoteDebugSession? _testDebugSession;
+	private IInteractiveDebuggerLease? _testDebuggerLease;
+	private Task? _testDebugConnectionTask;
+	private int _testDebugRunSessionId;
+	private Action<DebugPauseSnapshot>? _testPausedHandler;
+	private Action? _testResumedHandler;
+	private Action<int, List<LocalVariableEntry>>? _testLocalsHandler;
+	private readonly BackgroundCompilationService _backgroundCompiler;
+	private readonly bool _ideScriptsEnabled;
+	private readonly IIdeScriptExecutionService _ideScriptExecutionService;
+	private readonly IIdeScriptPersonalFolderService _ideScriptPersonalFolderService;
+	private CancellationTokenSource? _ideScriptRunCancellation;
+	private Task<IdeScriptExecutionResult>? _ideScriptRunTask;
+	private TaskCompletionSource? _ideScriptRunCompleted;
+	private IdeScriptTabViewModel? _runningIdeScript;
+	private string? _runningIdeScriptDisplayName;
+	private List<WatchExpressionSpec>? _applicationWatchesBeforeIdeScriptDebug;
+	private List<WatchpointSpec>? _applicationWatchpointsBeforeIdeScriptDebug;
+	private bool _applicationBreakOnExceptionBeforeIdeScriptDebug;
+	private bool _suppressIdeScriptDebuggerStatePersistence;
+	private IdeScriptTabViewModel? _presentedIdeScriptDebuggerTab;
+	[ObservableProperty, NotifyPropertyChangedFor(nameof(ChatPanelMenuHeader)), NotifyPropertyChangedFor(nameof(ChatPanelLocationMenuHeader))]
+	private bool _isChatPanelOpen;
+	[ObservableProperty, NotifyPropertyChangedFor(nameof(ChatPanelLocationMenuHeader))]
+	private bool _isChatPanelDetached;
+	private long _backgroundCompilationGeneration;
+	private CancellationTokenSource? _testDiscoveryCancellation;
+	private readonly DispatcherTimer _editorCompilationPreparationTimer;
+	private CancellationTokenSource? _editorCompilationPreparationCancellation;
+	private bool _editorSourceMetadataRefreshPending;
+	private readonly DispatcherTimer _editorGitRefreshTimer;
+	private IDebugSession? _debugSession;
+	private readonly IInteractiveDebuggerCoordinator _interactiveDebuggerCoordinator;
+	private IdeScriptTabViewModel? _activeIdeScriptDebugTab;
+	private TypeCheckResult? _latestApplicationTypeCheckResult;
+	private TypeCheckResult? _latestCanvasTypeCheckResult;
+	private TypeCheckResult? _latestTestTypeCheckResult;
+	private IBuiltInApiCatalog? _latestApplicationBuiltInApiCatalog;
+	private CompilationSources _latestCanvasCompilationSources;
+	private CompilationSources _latestTestCompilationSources;
+	private TelsarenProject? _languageServiceProject;
+	private SolutionPluginState? _languageServicePluginState;
+	private readonly Action<Preferences> _preferencesChangedHandler;
+	private bool _isProfiling;
+	private bool _hasPresentedInitialDebugPause;
+	private CancellationTokenSource? _solutionDiskStateCts;
+	private Task? _solutionDiskBaselineTask;
+	private long _solutionDiskGeneration;
+	private CancellationTokenSource? _gitRepositoryStateCts;
+	private Task? _gitRepositoryStateTask;
+	private long _gitRepositoryGeneration;
+	private CancellationTokenSource? _gitChangeStateCts;
+	private Task? _gitChangeStateTask;
+	private long _gitChangeStateGeneration;
+	private CancellationTokenSource? _gitCommitCts;
+	private CancellationTokenSource? _gitBranchSwitchCts;
+	private bool _disposed;
+	private volatile List<(string, string)>? _latestSources;
+	private volatile Dictionary<string, string>? _latestRawSources;
+	private volatile Dictionary<string, List<NestedSourceSegment>>? _latestNestedSegments;
+	private IReadOnlyDictionary<string, string>? _canonicalTypeNames;
+	private IReadOnlyDictionary<string, string>? _canonicalMemberNames;
+	private int _nextRunSessionId;
+	private int _activeRunSessionId;
+
+	[ObservableProperty, NotifyPropertyChangedFor(nameof(AiAssistantWindowTitle))]
+	private TelsarenSolution? _currentSolution;
+	[ObservableProperty] private object? _activeTab;
+	[ObservableProperty] private TelsarenProject? _activeProject;
+	[ObservableProperty] private TelsarenProject? _applicationProject;
+	[ObservableProperty] private NavigatorNodeViewModel? _selectedNavigatorNode;
+	private bool _isRestoringProjectWorkspaceState;
+	private bool _isRestoringProjectSelections;
+
+	public Func<IdeScriptTabViewModel, Task<bool>>? RequestCloseIdeScriptTab;
+
+	[ObservableProperty] private DebuggerTabViewModel? _debuggerTab;
+
+	public Func<Task<IReadOnlyList<string>?>>? RequestImportImageAssetsDialog;
+	public Func<Task<IReadOnlyList<string>?>>? RequestReplaceImageAssetVariantsDialog;
+	public Func<Task<IReadOnlyList<string>?>>? RequestImportProjectResourcesDialog;
+	public Func<Task<IReadOnlyList<string>?>>? RequestImportProjectResourceFoldersDialog;
+	public Func<ImageAssetRemovalConfirmation, Task<bool>>? RequestConfirmRemoveImageAssetsDialog;
+	public Func<
+		AvailableUpdate,
+		LicenseState,
+		Task<UpdateDialogResult>
+	>? RequestUpdateAvailableDialog;
+	internal Func<GitCommitDialogRequest, Task<GitCommitDialogSelection?>>? RequestCommitChangesDialog;
+	internal Func<GitBranchDialogRequest, Task<GitBranchDialogSelection?>>? RequestSwitchGitBranchDialog;
+	internal Func<GitRepositorySetupDialogRequest, Task<GitRepositorySetupDialogSelection?>>? RequestGitRepositorySetupDialog;
+	internal Func<Task<bool>>? RequestSaveSolutionForGitSetup;
+	internal Func<GitCreateBranchDialogRequest, Task<GitCreateBranchDialogSelection?>>? RequestCreateGitBranchDialog;
+
+	public Func<
+		string,
+		InspectorBehaviourDesignerDefaults,
+		IReadOnlyList<ResolvedInspectorProperty>,
+		IReadOnlyList<InspectorBehaviourProperty>,
+		Task<InspectorBehaviourEditResult?>
+	>? RequestInspectorBehaviourDialog;
+	public Action? RequestOpenDocumentationWindow;
+	internal Func<string, Task>? RequestRejectedSourcePasteDialog;
+
+	[ObservableProperty, NotifyPropertyChangedFor(nameof(DiagnosticsSummaryText)), NotifyPropertyChangedFor(nameof(ErrorFilterText))] private int _errorCount;
+	[ObservableProperty, NotifyPropertyChangedFor(nameof(DiagnosticsSummaryText)), NotifyPropertyChangedFor(nameof(WarningFilterText))] private int _warningCount;
+	[ObservableProperty, NotifyPropertyChangedFor(nameof(DiagnosticsSummaryText)), NotifyPropertyChangedFor(nameof(InfoFilterText))] private int _infoCount;
+	[ObservableProperty, NotifyPropertyChangedFor(nameof(IsRunBusy)), NotifyPropertyChangedFor(nameof(CanStopDebugging)), NotifyPropertyChangedFor(nameof(IsRunToolbarStopState)), NotifyPropertyChangedFor(nameof(RunToolbarLabel)), NotifyPropertyChangedFor(nameof(RunToolbarIcon)), NotifyPropertyChangedFor(nameof(RunToolbarToolTip)), NotifyPropertyChangedFor(nameof(RunToolbarCommand)), NotifyPropertyChangedFor(nameof(CanUseRunToolbar)), NotifyPropertyChangedFor(nameof(HasActiveDebugSession)), NotifyPropertyChangedFor(nameof(IsDebuggerToolbarVisible)), NotifyPropertyChangedFor(nameof(IsProfileToolbarVisible)), NotifyPropertyChangedFor(nameof(IsPublishToolbarVisible)), NotifyPropertyChangedFor(nameof(IsBuildToolbarButtonVisible))] private bool _isRunning;
+	[ObservableProperty, NotifyPropertyChangedFor(nameof(IsRunBusy)), NotifyPropertyChangedFor(nameof(CanStopDebugging)), NotifyPropertyChangedFor(nameof(IsRunToolbarStopState)), NotifyPropertyChangedFor(nameof(RunToolbarLabel)), NotifyPropertyChangedFor(nameof(RunToolbarIcon)), NotifyPropertyChangedFor(nameof(RunToolbarToolTip)), NotifyPropertyChangedFor(nameof(RunToolbarCommand)), NotifyPropertyChangedFor(nameof(CanUseRunToolbar))] private bool _isPreparingRun;
+	[ObservableProperty] private bool _isBuilding;
+	[ObservableProperty, NotifyPropertyChangedFor(nameof(CanRunTests)), NotifyPropertyChangedFor(nameof(CanRunSolutionTests)), NotifyPropertyChangedFor(nameof(CanStopTests))] private bool _isTesting;
+	[ObservableProperty, NotifyPropertyChangedFor(nameof(CanSave)), NotifyPropertyChangedFor(nameof(CanReloadExternallyChangedSolution))] private bool _isSavingSolution;
+	[ObservableProperty, NotifyPropertyChangedFor(nameof(CanReloadExternallyChangedSolution))] private bool _isReloadingSolution;
+	[ObservableProperty, NotifyPropertyChangedFor(nameof(CanSave)), NotifyPropertyChangedFor(nameof(CanReloadExternallyChangedSolution))] private bool _hasExternalSolutionChanges;
+	[ObservableProperty] private bool _isExternalChangeNotificationVisible;
+	[ObservableProperty] private bool _isRefreshingGitStatus;
+	[ObservableProperty] private bool _isCommittingGitChanges;
+	[ObservableProperty] private bool _isSwitchingGitBranch;
+	[ObservableProperty] private bool _isGitBranchRecoveryRequired;
+	[ObservableProperty] private long _gitChangeGeneration;
+	[ObservableProperty, NotifyCanExecuteChangedFor(nameof(CancelBuildCommand))] private bool _isBuildProgressVisible;
+	[ObservableProperty, NotifyPropertyChangedFor(nameof(BuildProgressText)), NotifyCanExecuteChangedFor(nameof(CancelBuildCommand))] private bool _isBuildCancellationRequested;
+	private CancellationTokenSource? _buildCts;
+	[ObservableProperty, NotifyPropertyChangedFor(nameof(DebugResumePauseMenuHeader)), NotifyPropertyChangedFor(nameof(DebugSessionStatusText))] private bool _isPaused;
+	[ObservableProperty, NotifyPropertyChangedFor(nameof(DebugCodeHeaderText))] private bool _isDebugSnapshotStale;
+	[ObservableProperty] private bool _canStep;
+	[ObservableProperty, NotifyPropertyChangedFor(nameof(CanToggleBreakpoint)), NotifyPropertyChangedFor(nameof(CursorLineHasBreakpoint)), NotifyPropertyChangedFor(nameof(BreakpointToggleHeader))] private int? _currentPausedLine;
+	[ObservableProperty, NotifyPropertyChangedFor(nameof(CanToggleBreakpoint)), NotifyPropertyChangedFor(nameof(CursorLineHasBreakpoint)), NotifyPropertyChangedFor(nameof(BreakpointToggleHeader))] private string? _currentPausedFile;
+	[ObservableProperty] private bool _breakOnException;
+
+	[ObservableProperty] private int _cursorColumn;
+
+	[ObservableProperty, NotifyPropertyChangedFor(nameof(IsUpdateAvailable)), NotifyPropertyChangedFor(nameof(UpdateAvailableText))] private AvailableUpdate? _availableUpdate;
+	[ObservableProperty] private bool _isCheckingForUpdates;
+
+	[ObservableProperty, NotifyPropertyChangedFor(nameof(CanToggleBreakpoint)), NotifyPropertyChangedFor(nameof(CursorLineHasBreakpoint)), NotifyPropertyChangedFor(nameof(BreakpointToggleHeader))] private int? _debugHighlightLine;
+
+	[ObservableProperty, NotifyPropertyChangedFor(nameof(CanToggleBreakpoint)), NotifyPropertyChangedFor(nameof(CursorLineHasBreakpoint)), NotifyPropertyChangedFor(nameof(BreakpointToggleHeader))] private string? _debugCodeFileName;
+
+	[ObservableProperty, NotifyPropertyChangedFor(nameof(CanToggleBreakpoint)), NotifyPropertyChangedFor(nameof(CursorLineHasBreakpoint)), NotifyPropertyChangedFor(nameof(BreakpointToggleHeader))] private string? _debugCodeSourceKey;
+	[ObservableProperty] private int _selectedCallStackIndex;
+
+	[ObservableProperty, NotifyPropertyChangedFor(nameof(IsOutputPanelVisible)), NotifyPropertyChangedFor(nameof(IsErrorsPanelVisible)), NotifyPropertyChangedFor(nameof(IsDebuggerPanelVisible)), NotifyPropertyChangedFor(nameof(IsBreakpointsPanelVisible)), NotifyPropertyChangedFor(nameof(IsSearchPanelVisible)), NotifyPropertyChangedFor(nameof(IsSymbolInfoPanelVisible)), NotifyPropertyChangedFor(nameof(IsPragmasPanelVisible)), NotifyPropertyChangedFor(nameof(IsProfilerPanelVisible)), NotifyPropertyChangedFor(nameof(IsTestsPanelVisible))]
+	private int _selectedBottomPanelIndex;
+
+	[ObservableProperty, NotifyPropertyChangedFor(nameof(HasSelectedProfileSession)), NotifyPropertyChangedFor(nameof(HasProfileCompletionWarning)), NotifyPropertyChangedFor(nameof(ProfileCompletionWarningText))]
+	private ProfileSessionViewModel? _selectedProfileSession;
+
+	[ObservableProperty, NotifyPropertyChangedFor(nameof(HasSymbolInfoContent))] private HoverInfoContent? _symbolInfoContent;
+
+	[ObservableProperty] private PragmaEntry? _selectedPragmaEntry;
+	private bool _updatingPragmaTypeFilters;
+	private PragmaSortColumn? _pragmaSortColumn;
+
+	private bool _restoreCollapsedBottomPanelAfterRun;
+
+	[ObservableProperty] private CompilationError? _selectedAnalysisError;
+	private bool _hasAnalysisErrors;
+	private bool _hasVisibleAnalysisDiagnostics;
+	[ObservableProperty, NotifyPropertyChangedFor(nameof(DiagnosticsScopeFilterText)), NotifyPropertyChangedFor(nameof(DiagnosticsScopeFilterSymbol))] private bool _showCurrentItemDiagnostics;
+	[ObservableProperty, NotifyPropertyChangedFor(nameof(DiagnosticsSummaryText))] private bool _showLikelyFollowOnDiagnostics;
+	private int _likelyFollowOnDiagnosticCount;
+
+	[ObservableProperty]
+	private BreakpointListEntry? _selectedBreakpointEntry;
+
+	[ObservableProperty] private int _errorLinesVersion;
+	[ObservableProperty] private int _breakpointLinesVersion;
+	[ObservableProperty] private int _testGlyphsVersion;
+	[ObservableProperty] private bool _searchMatchCase;
+	[ObservableProperty, NotifyPropertyChangedFor(nameof(SearchContentLabel)), NotifyPropertyChangedFor(nameof(SearchContentAccessibleName)), NotifyPropertyChangedFor(nameof(IsSearchContentCodeSelected)), NotifyPropertyChangedFor(nameof(IsSearchContentNotesSelected)), NotifyPropertyChangedFor(nameof(IsSearchContentCodeAndNotesSelected))] private SolutionSearchContent _searchContent = SolutionSearchContent.Code;
+	[ObservableProperty, NotifyPropertyChangedFor(nameof(IsSearchReplaceVisible))] private bool _isSearchReplaceMode;
+	[ObservableProperty] private bool _hasSearchResults;
+	[ObservableProperty] private DebugTargetSnapshot? _selectedDebugTarget;
+	[ObservableProperty, NotifyPropertyChangedFor(nameof(IsDebuggerVariablesViewVisible)), NotifyPropertyChangedFor(nameof(IsDebuggerWatchesViewVisible)), NotifyPropertyChangedFor(nameof(IsDebuggerWatchpointsViewVisible))] private DebuggerInspectorView _debuggerInspectorView = DebuggerInspectorView.Variables;
+	private readonly NotifyCollectionChangedEventHandler _runTargetsChangedHandler;
+	private string? _activeWebAppLaunchUrl;
+	private bool _breakpointsDirty;
+	private int _watchEvaluationGeneration;
+	private int _pauseGeneration;
+	private bool _structureDirty;
+	private bool _suppressRunTargetRefresh;
+	private bool _suppressRunTargetSave;
+	private bool _isDeferringBoundListRebuilds;
+	private bool _isPreparingSolutionOpening;
+	private DebugPauseSnapshot? _lastPauseSnapshot;
+	private bool _isGeneratingInterfaceMembers;
+	private Dictionary<TelsarenProject, MobileNavigationDocument>? _mobileNavigationBeforeImageRename;
+	private Dictionary<SourceFile, string>? _mobileLayoutsBeforeImageRename;
+	private TelsarenProject? _mobileImageRenameOwner;
+	private string? _mobileImageRenameStartPath;
+	private string? _mobileImageRenameLastPath;
+	internal Func<TelsarenProject, string, bool, Task<MobileExportSelection?>>? RequestMobileExportDialog;
+	internal Func<TelsarenProject, MobileExportSelection, MobileNativeExportResult, Task>? RequestMobileExportResultsDialog;
+	internal Func<MobileReadinessReport, Task>? RequestOpenMobileExportSetup;
+	private CancellationTokenSource? _mobileReadinessCancellation;
+	private long _mobileReadinessGeneration;
+	private bool _isResettingMobilePreviewData;
+	private MobileReadinessKey? _mobileResetKey;
+	public Func<MobilePreviewResetConfirmation, Task<bool>>? RequestResetMobilePreviewDataConfirmation;
+	internal Func<MobilePublicationResult, Task>? RequestMobilePublicationResultsDialog;
+	internal Func<TelsarenProject, string, MobileOperationFailure?, Task<bool>>? RequestMobileOperationFailureDialog;
+	internal Func<MobileReviewResult, Task>? RequestMobileReviewResultsDialog;
+	private long _mobileHostGeneration;
+	private CancellationTokenSource? _mobileSetupActionCancellation;
+	private bool _applyingNavigatorTransfer;
+
+	public Func<TelsarenProject, Task<bool>>? RequestConfirmDeleteProjectDialog;
+	public Func<Func<string, (bool isValid, string? errorMessage)>, Task>? RequestMultipleFieldsDialog;
+	public Func<
+		AddProjectDialogRequest,
+		Task<AddProjectDialogResult>
+	>? RequestAddProjectDialog;
+
+	public Func<
+		TelsarenProject,
+		string,
+		Task<PublishDialogResult>
+	>? RequestPublishDialog;
+
+	public Func<TelsarenProject, IReadOnlyList<PublishResult>, Task>? RequestPublishResultsDialog;
+
+	public Func<DurationMigrationPreview, Task<bool>>? RequestDurationMigrationDialog;
+
+	public Func<CompilationError, Task<DiagnosticFix?>>? RequestDurationFixDialog;
+
+	public Func<string, Task>? RequestOpenSolutionErrorDialog;
+
+	public Func<LicenseState, Task>? RequestLicenseRequiredDialog;
+
+	public Func<CancellationToken, Task<string?>>? RequestInputLine;
+
+	public Func<IReadOnlyList<PluginVersionSwitchOption>, Task<PluginVersionSwitchOption?>>? RequestPluginVersionSwitch;
+
+	public Func<
+		string,
+		string,
+		IReadOnlyList<PluginVersionSwitchOption>,
+		Task
+	>? RequestPluginNotice;
+
+	public Func<PluginVersionSwitchConfirmation, Task<bool>>? RequestPluginVersionSwitchConfirmation;
+
+	private PluginLibraryInventory? _pluginTypeHintInventory;
+	private Task? _pluginTypeHintInventoryLoad;
+
+	private bool _isRenamingSymbol;
+	private bool _isAutomaticRename;
+	private CancellationTokenSource? _semanticRenameLifetime;
+	private Func<RenameWorkspaceCandidate?, Func<string, CancellationToken, Task<RenameWorkspaceResult>>, Task<RenameWorkspaceCandidate?>>? _requestSemanticRenameDialog;
+	public Func<string, Func<string, string>, Task>? RequestAddCurrentScriptToSolution;
+
+	[RelayCommand]
+	private async Task NewApplicationTheme() => await CreateNextApplicationThemeAsync();
+
+
+	[RelayCommand]
+	private async Task ImportApplicationTheme()
+	{
+		// The project selected for image assets takes priority over the active project.
+		var project = SelectedImageAssetProject ?? _activeProject;
+
+		if (project is not null)
+		{
+			if (RequestImportApplicationTheme is null)
+				throw new InvalidOperationException(
+					"Application theme import UI is unavailable."
+				);
+
+			await RequestImportApplicationTheme(project);
+		}
+	}
+
+	/// <summary>
+	/// This method does not run again while a creation is in progress. The gesture chosen last is
+	/// reused when the caller supplies none.
+	/// </summary>
+	private async Task CreateNextApplicationThemeAsync(
+		string initialName = "",
+		string? initialGesture = null
+	)
+	{
+		var project = SelectedImageAssetProject ?? _activeProject;
+
+		if (
+			project is null
+			|| _isCreatingApplicationTheme
+			|| RequestNewApplicationThemeDialog is null
+		)
+			return;
+
+		_isCreatingApplicationTheme = true;
+		try
+		{
+			var request = new ApplicationThemeCreationRequest(
+				project,
+				initialName,
+				string.IsNullOrWhiteSpace(initialGesture)
+					? _applicationThemeGesture
+					: initialGesture
+			);
+			var options = await RequestNewApplicationThemeDialog(request);
+			_applicationThemeGesture = options.TransitionGesture;
+			var result = _applicationThemeService.Create(project, options);
+
+			// Selection-restore mode is switched on while the mobile appearance changes, so the
+			// selection handlers do not treat the change as a user edit.
+			if (project == MobiliseProject)
+			{
+				_isRestoringProjectSelections = true;
+				try
+				{
+					ApplyMobileCurrentAppearance(result.Theme, null);
+				}
+				finally
+				{
+					_isRestoringProjectSelections = false;
+				}
+			}
+		}
+		finally
+		{
+			_isCreatingApplicationTheme = false;
+		}
+	}
+
+	public bool IsChatPanelAvailable => _chatPanel is not null;
+
+	public string ChatPanelMenuHeader => IsChatPanelOpen ? "Close Chat Panel" : "Open Chat Panel";
+	public string ChatPanelLocationMenuHeader => IsChatPanelDetached ? "Dock Chat Panel in Telsaren Studio" : "Open Chat Panel in Separate Window";
+
+	[RelayCommand]
+	private void ToggleChatPanel()
+	{
+		if (_chatPanel is null)
+			return;
+
+		IsChatPanelOpen = !IsChatPanelOpen;
+	}
+
+	[RelayCommand]
+	private void OpenChatPanelInSeparateWindow()
+	{
+		_chatPanel?.OpenSeparateWindow();
+	}
+
+	[RelayCommand]
+	private void DockChatPanelInStudio()
+	{
+		_chatPanel?.DockInStudio();
+	}
+
+	[RelayCommand]
+	private void ToggleChatPanelLocation()
+	{
+		if (_chatPanel is null)
+			return;
+
+		if (IsChatPanelDetached)
+			DockChatPanelInStudio();
+		else
+			OpenChatPanelInSeparateWindow();
+	}
+
+	[RelayCommand]
+	private void ToggleLeftSidebar()
+	{
+		if (_shell is not null)
+			_shell.IsLeftPanelOpen = !_shell.IsLeftPanelOpen;
+	}
+
+	[RelayCommand]
+	private void ToggleBottomPanel()
+	{
+		if (_shell is not null)
+			_shell.IsBottomPanelOpen = !_shell.IsBottomPanelOpen;
+	}
+
+	[RelayCommand]
+	private async Task ShowCommandPalette()
+	{
+		await CommandPaletteViewModel.ShowAsync();
+	}
+
+	[RelayCommand] private void OpenFeedback() => _platformServices.OpenUrl(FeedbackForumUrl);
+
+	[RelayCommand]
+	private void OpenDocumentation()
+	{
+		RequestOpenDocumentationWindow?.Invoke();
+	}
+
+	[RelayCommand] private void OpenOnlineDocumentation() => _platformServices.OpenUrl(DocumentationUrl);
+
+	[RelayCommand] private async Task CheckForUpdates() => await CheckForUpdatesAsync(userInitiated: true);
+
+	[RelayCommand] private async Task ShowAvailableUpdate() => await OpenUpdateDialogAsync();
+
+	[RelayCommand]
+	private void ClearPragmaFilters()
+	{
+		// The flag stops each filter setter from rebuilding the rows; they are rebuilt once after
+		// all the filters are reset.
+		_updatingPragmaTypeFilters = true;
+		try
+		{
+			PragmaTypeFiltersAll = true;
+			PragmaTypeFiltersSys = true;
+			PragmaTypeFiltersDUrl = true;
+			PragmaTypeFiltersDData = true;
+			PragmaTypeFiltersNUrl = true;
+			PragmaTypeFiltersNData = true;
+			PragmaTypeFiltersNImage = true;
+			PragmaTypeFiltersHttpsPins = true;
+			PragmaTypeFiltersAssoc = true;
+			PragmaTypeFiltersPermission = true;
+			PragmaTypeFiltersPlugins = true;
+			PragmaTypeFiltersSearchText = "";
+		}
+		finally
+		{
+			_updatingPragmaTypeFilters = false;
+		}
+
+		BuildPragmaRows();
+	}
+
+	[RelayCommand]
+	private void SortPragmas(string? sortColumn)
+	{
+		if (!Enum.TryParse<PragmaSortColumn>(sortColumn, true, out var nextSort))
+			return;
+
+		// Choosing the same column a second time clears the sort.
+		_pragmaSortColumn = _pragmaSortColumn == nextSort ? null : nextSort;
+		BuildPragmaRows();
+	}
+
+	[RelayCommand]
+	private void RefreshRunTargets()
+	{
+		if (!_suppressRunTargetRefresh)
+			RefreshRunTargetsCore();
+	}
+
+	[RelayCommand]
+	private async Task RefreshGitStatus()
+	{
+		var solution = CurrentSolution;
+		if (solution is null || string.IsNullOrWhiteSpace(solution.SolutionPath))
+			return;
+
+		// Cancelling the previous refresh first means at most one recalculation runs against the
+		// tracker, and each call gets a fresh generation number.
+		_gitChangeStateCts?.Cancel();
+		_gitChangeStateCts?.Dispose();
+
+		var cts = new CancellationTokenSource();
+		// The generation is taken before the await so the finally block can tell whether another
+		// refresh started in the meantime.
+		var generation = Interlocked.Increment(ref _gitChangeStateGeneration);
+
+		Interlocked.Exchange(ref _gitChangeStateCts, cts);
+
+		IsRefreshingGitStatus = true;
+
+		try
+		{
+			await _gitChangeTracker.RecalculateAsync(
+				solution.SolutionPath,
+				solution.SaveFingerprint,
+				solution.TrackGitChanges,
+				cts.Token
+			);
+		}
+		catch (GitStatusException exception)
+		{
+			_runService.AddOutput($"[Git] {exception.Message}");
+		}
+		finally
+		{
+			// Only the most recent refresh may clear the busy flag and publish tracker state; an
+			// older call that finishes late would otherwise overwrite the state of the refresh
+			// that superseded it.
+			if (generation == _gitChangeStateGeneration)
+			{
+				IsRefreshingGitStatus = false;
+				GitChangeGeneration = _gitChangeTracker.Generation;
+				HasGitRepository = _gitChangeTracker.HasRepository;
+				UpdateGitRecoveryMessage();
+			}
+			// Clear the shared field only if it still holds this call's source, so a newer
+			// refresh's token is never dropped; the local source is disposed either way.
+			if (ReferenceEquals(_gitChangeStateCts, cts))
+				Interlocked.CompareExchange(ref _gitChangeStateCts, null, cts);
+			cts.Dispose();
+		}
+	}
+
+	[RelayCommand]
+	private async Task SetUpGitRepository()
+	{
+		var solution = CurrentSolution;
+		// Setup is offered only when no branches are known, which means no repository is present
+		// yet.
+		if (_availableGitBranches.Count > 0)
+			return;
+		if (solution is null
+			|| string.IsNullOrWhiteSpace(solution.SolutionPath)
+			|| IsReloadingSolution
+			|| IsCommittingGitChanges
+			|| IsSwitchingGitBranch)
+			return;
+		// If the solution already tracks Git, has pending changes or has a repository, its Git
+		// settings are not changed here; a reload is required first.
+		if (GitRepositoryRootIsUnsafe
+			|| solution.TrackGitChanges
+			|| _gitChangeTracker.Changes.Entries.Count > 0
+			|| HasGitRepository)
+		{
+			UpdateGitRecoveryMessage("Reload the Telsaren Studio solution before changing Git settings.");
+			return;
+		}
+		if (RequestGitRepositorySetupDialog is null)
+		{
+			GitBranchRecoveryMessage = "Git setup dialog is unavailable.";
+			return;
+		}
+		GitRepositorySetupDialogSelection? selection =
+			await RequestGitRepositorySetupDialog(
+				new GitRepositorySetupDialogRequest(
+					solution.Name,
+					$"The folder for {solution.Name}"
+				)
+			);
+		if (selection is null)
+			return;
+		if (RequestSaveSolutionForGitSetup is null)
+		{
+			GitBranchRecoveryMessage = "Git setup save request is unavailable.";
+			return;
+		}
+		// Saving is requested only if the same solution is still open after the dialog. A failed
+		// save, a switched solution or a save still in progress stops the setup before anything is
+		// written to disk.
+		if (ReferenceEquals(CurrentSolution, solution))
+		{
+			bool saved = await RequestSaveSolutionForGitSetup();
+			if (!saved || !ReferenceEquals(CurrentSolution, solution)
+				|| SaveSolutionCommand.IsRunning)
+			{
+				UpdateGitRecoveryMessage();
+				return;
+			}
+		}
+		// The repository folder is placed under the solution's own name inside the .telsaren-studio
+		// folder.
+		GitRepositorySetupResult result = GitRepositorySetupService.Setup(
+			solution.SolutionPath,
+			new GitRepositorySetupSelection(
+				$".telsaren-studio/{solution.Name}",
+				selection.ScriptsFolderPath
+			)
+		);
+		if (!result.IsSuccess)
+		{
+			GitBranchRecoveryMessage = result.Message;
+			return;
+		}
+		// After setup every open-at-commit and debug-session reference is cleared so that the
+		// solution opens at its branch. Each project opens at its branch only when its default
+		// menu mode is Branch.
+		solution.GitRepositoryRoot = ".";
+		solution.AddInFolderPath = NormalizeRelativeFolderPath(
+			result.AddInFolderPath
+		);
+		solution.TrackGitChanges = true;
+		solution.OpenSolutionAtGitCommit = false;
+		solution.OpenSolutionAtGitBranch = true;
+		solution.GitCommitReference = null;
+		solution.GitBranchReference = null;
+		solution.OpenDebugSessionAtGitCommit = false;
+		solution.OpenDebugSessionAtGitBranch = false;
+		solution.DebugSessionGitCommitReference = null;
+		solution.DebugSessionGitBranchReference = null;
+		foreach (TelsarenProject project in solution.Projects)
+		{
+			project.OpenSolutionAtGitCommit = false;
+			project.OpenSolutionAtGitBranch =
+				project.GitBranchCommitMenuDefaultMode == GitBranchCommitMenuMode.Branch;
+			project.GitCommitReference = null;
+			project.GitBranchReference = null;
+			project.OpenDebugSessionAtGitCommit = false;
+			project.OpenDebugSessionAtGitBranch = false;
+			project.DebugSessionGitCommitReference = null;
+			project.DebugSessionGitBranchReference = null;
+		}
+		SetActiveProject(ActiveProject ?? solution.Projects.FirstOrDefault());
+		SaveSolutionCommand.NotifyCanExecuteChanged();
+		// The refresh picks up the new repository, which updates the tracker's repository state.
+		await RefreshGitStatus();
+	}
+
+	[RelayCommand]
+	private async Task CreateGitBranch()
+	{
+		var solution = CurrentSolution;
+		if (solution is null
+			|| string.IsNullOrWhiteSpace(solution.SolutionPath)
+			|| IsCreatingGitBranch
+			|| IsRefreshingGitStatus
+			|| IsSwitchingGitBranch
+			|| IsCommittingGitChanges
+			|| IsGitBranchRecoveryRequired
+			|| IsReloadingSolution)
+			return;
+		if (!GitRepositoryService.CapturePlatformRepositoryFact(
+			solution.SolutionPath,
+			out GitPlatformRepositoryFact platformFact
+		))
+		{
+			GitBranchRecoveryMessage =
+				"Telsaren Studio could not capture the Git repository.";
+			return;
+		}
+		if (!AreGitSelectionsValid(solution))
+		{
+			UpdateGitRecoveryMessage();
+			return;
+		}
+		if (RequestCreateGitBranchDialog is null)
+		{
+			GitBranchRecoveryMessage =
+				"Create Branch dialog is unavailable.";
+			return;
+		}
+		GitCreateBranchDialogSelection? selection =
+			await RequestCreateGitBranchDialog(
+				new GitCreateBranchDialogRequest(
+					solution.Name,
+					ActiveProject?.Name ?? "",
+					$"The folder for {solution.Name}",
+					referenceStartPoint: solution.SelectedGitCommitReference
+				)
+			);
+		if (selection is null
+			|| string.IsNullOrWhiteSpace(selection.BranchName)
+		)
+			return;
+		if (!GitRepositoryService.IsValidLocalBranchName(selection.BranchName))
+		{
+			GitBranchRecoveryMessage = "Enter a valid branch name.";
+			// The dialog is shown again with the rejected name filled in, but it is not awaited,
+			// so its result is discarded and this call returns straight away.
+			RequestCreateGitBranchDialog(
+				new GitCreateBranchDialogRequest(
+					solution.Name,
+					ActiveProject?.Name ?? "",
+					$"The folder for {solution.Name}",
+					selection.BranchName
+				)
+			);
+			return;
+		}
+		// Starting a new branch operation cancels any switch or create that is still running.
+		_gitBranchSwitchCts?.Cancel();
+		_gitBranchSwitchCts?.Dispose();
+		var cts = new CancellationTokenSource();
+		// The save fingerprint stands in for a generation number here, so any save made during the
+		// operation makes the result stale.
+		var generation = CurrentSolutionSaveFingerprint;
+		_gitBranchSwitchCts = cts;
+		IsCreatingGitBranch = true;
+		GitBranchRecoveryMessage = null;
+		try
+		{
+			await _gitBranchSwitchCoordinator.CreateAndSwitchBranchAsync(
+				solution.SolutionPath,
+				platformFact.SolutionRelativePath,
+				generation,
+				selection.BranchName,
+				null,
+				selection.StartingReference,
+				cts.Token
+			);
+			// The solution, the switch token and the save fingerprint are all checked again after
+			// the await, because the user may have reloaded, saved or started another branch
+			// operation while the branch was being created; branch settings are written only when
+			// none of these changed.
+			if (ReferenceEquals(CurrentSolution, solution)
+				&& ReferenceEquals(_gitBranchSwitchCts, cts)
+				&& CurrentSolutionSaveFingerprint == generation)
+			{
+				solution.ActiveGitBranch = selection.BranchName;
+				solution.OpenSolutionAtGitBranch = true;
+				solution.GitBranchReference = selection.BranchName;
+				solution.OpenSolutionAtGitCommit = false;
+				solution.GitCommitReference = null;
+				solution.OpenDebugSessionAtGitBranch = false;
+				solution.OpenDebugSessionAtGitCommit = false;
+				solution.DebugSessionGitBranchReference = null;
+				solution.DebugSessionGitCommitReference = null;
+				HasReviewedStaleGitBranchState = false;
+				HasReviewedStaleGitBranchSelections = false;
+				SaveSolutionCommand.NotifyCanExecuteChanged();
+			}
+			await RefreshGitStatus();
+		}
+		catch (DirtyWorktreeException)
+		{
+			GitBranchRecoveryMessage =
+				"Commit or discard your changes before creating a branch.";
+		}
+		catch (OperationCanceledException)
+		{
+		}
+		catch (Exception exception)
+		{
+			GitBranchRecoveryMessage =
+				string.IsNullOrWhiteSpace(exception.Message)
+					? "Could not create the Git branch."
+					: exception.Message;
+		}
+		finally
+		{
+			// Clear the field only if no newer operation has replaced it, then dispose this call's
+			// source.
+			if (ReferenceEquals(_gitBranchSwitchCts, cts))
+				_gitBranchSwitchCts = null;
+			IsCreatingGitBranch = false;
+			cts.Dispose();
+			UpdateGitRecoveryMessage();
+		}
+	}
+
+	[RelayCommand]
+	private async Task SwitchGitBranch()
+	{
+		var solution = CurrentSolution;
+		if (solution is null
+			|| string.IsNullOrWhiteSpace(solution.SolutionPath)
+			|| IsCreatingGitBranch
+			|| IsRefreshingGitStatus
+			|| IsSwitchingGitBranch
+			|| IsCommittingGitChanges
+			|| IsGitBranchRecoveryRequired
+			|| IsReloadingSolution)
+			return;
+		if (!GitRepositoryService.CapturePlatformRepositoryFact(
+			solution.SolutionPath,
+			out GitPlatformRepositoryFact platformFact
+		))
+		{
+			GitBranchRecoveryMessage =
+				"Telsaren Studio could not capture the Git repository.";
+			return;
+		}
+
+		if (!AreGitSelectionsValid(solution))
+		{
+			UpdateGitRecoveryMessage();
+			return;
+		}
+		IReadOnlyList<GitBranchOption> branches =
+			(await _gitRepositoryService.BranchesAsync(solution.SolutionPath))
+			.DistinctBy(branch => branch.Name)
+			.OrderByDescending(branch => branch.IsActive)
+			.ThenBy(branch => branch.Name,
+				StringComparer.Ordinal)
+			.ToArray();
+		// Listing branches awaits, so the solution may have been replaced or saved meanwhile; a
+		// mismatch with the captured repository fingerprint abandons the switch silently.
+		if (CurrentSolution != solution
+			|| CurrentSolutionSaveFingerprint != platformFact.SolutionFingerprint)
+			return;
+
+		if (RequestSwitchGitBranchDialog is null)
+		{
+			GitBranchRecoveryMessage = "Switch Branch dialog is unavailable.";
+			return;
+		}
+
+		GitBranchDialogSelection? selection = await RequestSwitchGitBranchDialog(
+			new GitBranchDialogRequest(
+				branches,
+				ActiveProject?.Name,
+				ActiveProject?.GitBranchCommitMenuDefaultMode ==
+					GitBranchCommitMenuMode.Commit,
+				ActiveProject?.GitCommitReference
+			)
+		);
+		if (selection is null)
+			return;
+		// Unless the user asked to keep the reference as the default, the menu mode is left unset.
+		GitBranchCommitMenuMode selectedMode =
+			selection.UseReferenceAsDefault
+				? selection.AllowedMode
+				: GitBranchCommitMenuMode.Unset;
+		// A pending starting point is recorded only when the chosen reference names a listed
+		// branch and is also a valid local branch name.
+		if (GitRepositoryService.FindBranch(
+				branches,
+				selection.StartingReference
+			) is not null
+			&& GitRepositoryService.IsValidLocalBranchName(
+				selection.StartingReference
+			))
+		{
+			PreparePendingGitStartingPoint(
+				ImportedProject,
+				solution,
+				selectedMode,
+				selection.StartingReference
+			);
+		}
+		// Starting a new branch operation cancels any switch or create that is still running.
+		_gitBranchSwitchCts?.Cancel();
+		_gitBranchSwitchCts?.Dispose();
+
+		var cts = new CancellationTokenSource();
+		var generation = CurrentSolutionSaveFingerprint;
+
+		_gitBranchSwitchCts = cts;
+		IsSwitchingGitBranch = true;
+		GitBranchRecoveryMessage = null;
+		try
+		{
+			await _gitBranchSwitchCoordinator.SwitchToBranchForActiveMenuAsync(
+				solution.SolutionPath,
+				platformFact.SolutionRelativePath,
+				generation,
+				selection.StartingReference,
+				ActiveProject,
+				cts.Token,
+				selectedMode
+			);
+			// Same staleness check as branch creation: branch or commit settings are written only
+			// if this switch is still current and the solution has not been saved or replaced
+			// since it started.
+			if (ReferenceEquals(CurrentSolution, solution)
+				&& ReferenceEquals(_gitBranchSwitchCts, cts)
+				&& CurrentSolutionSaveFingerprint == generation)
+			{
+				solution.ActiveGitBranch = selection.StartingReference;
+				if (selectedMode == GitBranchCommitMenuMode.Commit)
+				{
+					solution.OpenSolutionAtGitCommit = true;
+					solution.GitCommitReference = selection.StartingReference;
+					solution.OpenSolutionAtGitBranch = false;
+					solution.GitBranchReference = null;
+					solution.OpenDebugSessionAtGitCommit = false;
+					solution.OpenDebugSessionAtGitBranch = false;
+					solution.DebugSessionGitBranchReference = null;
+					solution.DebugSessionGitCommitReference = null;
+				}
+				else
+				{
+					solution.OpenSolutionAtGitBranch = true;
+					solution.GitBranchReference = selection.StartingReference;
+					solution.OpenSolutionAtGitCommit = false;
+					solution.GitCommitReference = null;
+					solution.OpenDebugSessionAtGitBranch = false;
+					solution.OpenDebugSessionAtGitCommit = false;
+					solution.DebugSessionGitBranchReference = null;
+					solution.DebugSessionGitCommitReference = null;
+				}
+				HasReviewedStaleGitBranchState = false;
+				HasReviewedStaleGitBranchSelections = false;
+				SaveSolutionCommand.NotifyCanExecuteChanged();
+			}
+			await RefreshGitStatus();
+		}
+		catch (DirtyWorktreeException)
+		{
+			GitBranchRecoveryMessage =
+				"Commit or discard your changes before switching branches.";
+		}
+		catch (OperationCanceledException)
+		{
+		}
+		catch (Exception exception)
+		{
+			GitBranchRecoveryMessage =
+				string.IsNullOrWhiteSpace(exception.Message)
+					? "Could not switch Git branch."
+					: exception.Message;
+		}
+		finally
+		{
+			// Clear the field only if no newer operation has replaced it, then dispose this call's
+			// source.
+			if (ReferenceEquals(_gitBranchSwitchCts, cts))
+				_gitBranchSwitchCts = null;
+			IsSwitchingGitBranch = false;
+			cts.Dispose();
+			UpdateGitRecoveryMessage();
+		}
+	}
+
+	[RelayCommand]
+	private async Task CommitGitChanges()
+	{
+		var solution = CurrentSolution;
+		if (solution is null || string.IsNullOrWhiteSpace(solution.SolutionPath))
+			return;
+		if (!GitRepositoryService.CapturePlatformRepositoryFact(
+			solution.SolutionPath,
+			out GitPlatformRepositoryFact platformFact
+		))
+		{
+			GitBranchRecoveryMessage =
+				"Telsaren Studio could not capture the Git repository.";
+			return;
+		}
+
+		// A detached HEAD is reported to the dialog only when the detached entry is also the
+		// active one.
+		bool isDetachedHead = _availableGitBranches
+			.Any(branch => branch.IsDetachedHead && branch.IsActive);
+		var files = _gitChangeTracker.Changes.Entries
+			.Select(entry => new GitCommitDialogFile(
+				entry.RepositoryRelativePath,
+				entry.DisplayStatus,
+				entry.ConflictKind
+			))
+			.ToArray();
+		// Nothing is shown when there are no changed files or no dialog.
+		if (RequestCommitChangesDialog is null
+			|| files.Length == 0)
+			return;
+
+		GitCommitDialogSelection? selection = await RequestCommitChangesDialog(
+			new GitCommitDialogRequest(files, isDetachedHead)
+		);
+		if (selection is null || selection.SelectedPaths.Count == 0)
+			return;
+		// The solution may have been replaced while the dialog was open; in that case the commit
+		// is dropped.
+		if (CurrentSolution != solution)
+			return;
+
+		// Starting a new commit cancels the one still in progress.
+		_gitCommitCts?.Cancel();
+		_gitCommitCts?.Dispose();
+		var cts = new CancellationTokenSource();
+		_gitCommitCts = cts;
+		IsCommittingGitChanges = true;
+		try
+		{
+			await _gitChangeTracker.CommitAsync(
+				solution.SolutionPath,
+				new GitCommitRequest(
+					selection.Summary,
+					selection.Description,
+					selection.SelectedPaths,
+					solution.Name,
+					true
+				),
+				cts.Token
+			);
+			// A successful commit switches the open-at preference back to the branch, but only if
+			// the same solution is still open.
+			if (CurrentSolution == solution)
+			{
+				OpenSolutionAtGitCommit = false;
+				OpenSolutionAtGitBranch = true;
+			}
+		}
+		catch (OperationCanceledException)
+		{
+		}
+		catch (PlatformRepositoryChangedException exception)
+		{
+			GitBranchRecoveryMessage = exception.Message;
+		}
+		finally
+		{
+			// Clear the field only if no newer commit has replaced it, then dispose this call's
+			// source.
+			if (ReferenceEquals(_gitCommitCts, cts))
+				_gitCommitCts = null;
+			IsCommittingGitChanges = false;
+			cts.Dispose();
+		}
+	}
+
+	[RelayCommand]
+	private void DismissExternalChangeNotification()
+	{
+		IsExternalChangeNotificationVisible = false;
+	}
+
+	[RelayCommand]
+	private async Task ReloadExternallyChangedSolution()
+	{
+		if (!CanReloadExternallyChangedSolution)
+			return;
+
+		// Both values are non-null here, because a reload is possible only when an open solution
+		// has a path.
+		var path = CurrentSolution!.SolutionPath!;
+
+		try
+		{
+			await OpenSolutionPath(path, reloadCurrentSolution: true);
+		}
+		catch (IOException error)
+		{
+			// OpenSolutionPath can throw partway through, leaving its busy flags set, so they are
+			// reset here to allow another attempt.
+			IsReloadingSolution = false;
+			IsSavingSolution = false;
+			IsExternalChangeNotificationVisible = false;
+			_runService.AddOutput($"Could not reload the changed solution: {error.Message}");
+		}
+		catch (UnauthorizedAccessException error)
+		{
+			IsReloadingSolution = false;
+			IsSavingSolution = false;
+			IsExternalChangeNotificationVisible = false;
+			_runService.AddOutput($"Could not reload the changed solution: {error.Message}");
+		}
+	}
+
+	[RelayCommand]
+	private async Task DiscardAndReloadExternallyChangedSolution()
+	{
+		if (!CanReloadExternallyChangedSolution)
+			return;
+
+		var path = CurrentSolution!.SolutionPath!;
+		try
+		{
+			await OpenSolutionPath(
+				path,
+				reloadCurrentSolution: true,
+				reloadUnsavedOpenFilesFromDisk: true
+			);
+		}
+		catch (IOException error)
+		{
+			// OpenSolutionPath can throw partway through, leaving its busy flags set, so they are
+			// reset here to allow another attempt.
+			IsReloadingSolution = false;
+			IsSavingSolution = false;
+			IsExternalChangeNotificationVisible = false;
+			_runService.AddOutput($"Could not discard and reload the solution: {error.Message}");
+		}
+		catch (UnauthorizedAccessException error)
+		{
+			IsReloadingSolution = false;
+			IsSavingSolution = false;
+			IsExternalChangeNotificationVisible = false;
+			_runService.AddOutput($"Could not discard and reload the solution: {error.Message}");
+		}
+	}
+
+	/// <summary>
+	/// This runs off the UI thread, because of ConfigureAwait(false), and only switches to the UI
+	/// thread to change bound state. Cancellation or disposal during shutdown ends it quietly.
+	/// </summary>
+	private async Task ListenForExternalSolutionChanges(
+		TelsarenSolution solution,
+		string solutionPath,
+		string solutionFingerprint,
+		CancellationToken token
+	)
+	{
+		try
+		{
+			DiskChangeDecision decision = await _solutionDiskStateTracker
+				.EvaluateAsync(solutionPath, solutionFingerprint, token)
+				.ConfigureAwait(false);
+
+			// A decision is dropped when it is Ignore, or when the solution has been saved since
+			// the fingerprint was taken, because a save by Studio itself must not be reported as
+			// an outside change.
+			if (
+				decision == DiskChangeDecision.Ignore
+				|| !Telsaren.Studio.Common.Fingerprints.AreEqual(solutionFingerprint, solution.SaveFingerprint)
+			)
+				return;
+
+			var solutionFileName = Path.GetFileName(solutionPath);
+			await Dispatcher.UIThread.InvokeAsync(() =>
+			{
+				// A deleted solution file hides the reload prompt, since there is nothing to
+				// reload from, and keeps the in-memory solution open.
+				if (decision == DiskChangeDecision.MissingOnDisk)
+				{
+					IsExternalChangeNotificationVisible = false;
+					NotifyCommandStateChanged();
+					_runService.AddOutput(
+						$"{solutionFileName} was deleted or moved outside Telsaren Studio, but the current solution remains open. Choose a new solution location from Save As when you are ready."
+					);
+					return;
+				}
+
+				IsExternalChangeNotificationVisible = true;
+				NotifyCommandStateChanged();
+				_runService.AddOutput(
+					$"{solutionFileName} changed outside Telsaren Studio. Reload changed solution is available; the current solution remains open."
+				);
+			});
+		}
+		catch (OperationCanceledException) { }
+		catch (ObjectDisposedException) { }
+	}
+
+	partial void OnIsExternalChangeNotificationVisibleChanged(bool value)
+	{
+		NotifyCommandStateChanged();
+	}
+
+	partial void OnIsRunningChanged(bool value)
+	{
+		NotifyCommandStateChanged();
+		// Starting a run or build discards the compilation and check caches, so the run works from
+		// fresh results.
+		if (value)
+			ClearCompilationAndCheckCaches();
+	}
+
+	partial void OnIsPreparingRunChanged(bool value) => NotifyCommandStateChanged();
+
+	partial void OnIsBuildingChanged(bool value)
+	{
+		BuildCommand.NotifyCanExecuteChanged();
+		// Starting a run or build discards the compilation and check caches, so the run works from
+		// fresh results.
+		if (value)
+			ClearCompilationAndCheckCaches();
+	}
+
+	partial void OnIsTestingChanged(bool value) { NotifyCommandStateChanged(); OnPropertyChanged(nameof(TestsPanelSummaryText)); }
+
+	partial void OnIsSavingSolutionChanged(bool value) { NotifyCommandStateChanged(); }
+
+	partial void OnIsReloadingSolutionChanged(bool value) { NotifyCommandStateChanged(); }
+
+	partial void OnHasExternalSolutionChangesChanged(bool value) { NotifyCommandStateChanged(); }
+
+	partial void OnIsRefreshingGitStatusChanged(bool value)
+	{
+		CommitGitChangesCommand.NotifyCanExecuteChanged();
+	}
+
+	partial void OnIsCommittingGitChangesChanged(bool value)
+	{
+		CommitGitChangesCommand.NotifyCanExecuteChanged();
+		SwitchGitBranchCommand.NotifyCanExecuteChanged();
+		CreateGitBranchCommand.NotifyCanExecuteChanged();
+		SetUpGitRepositoryCommand.NotifyCanExecuteChanged();
+	}
+
+	partial void OnIsSwitchingGitBranchChanged(bool value)
+	{
+		SwitchGitBranchCommand.NotifyCanExecuteChanged();
+		CommitGitChangesCommand.NotifyCanExecuteChanged();
+		CreateGitBranchCommand.NotifyCanExecuteChanged();
+		SetUpGitRepositoryCommand.NotifyCanExecuteChanged();
+	}
+
+	partial void OnIsGitBranchRecoveryRequiredChanged(bool value)
+	{
+		SwitchGitBranchCommand.NotifyCanExecuteChanged();
+		CommitGitChangesCommand.NotifyCanExecuteChanged();
+		CreateGitBranchCommand.NotifyCanExecuteChanged();
+		SetUpGitRepositoryCommand.NotifyCanExecuteChanged();
+	}
+
+	partial void OnIsCreatingGitBranchChanged(bool value)
+	{
+		SwitchGitBranchCommand.NotifyCanExecuteChanged();
+		CommitGitChangesCommand.NotifyCanExecuteChanged();
+		CreateGitBranchCommand.NotifyCanExecuteChanged();
+		SetUpGitRepositoryCommand.NotifyCanExecuteChanged();
+		OnPropertyChanged(nameof(GitBranchCommandChoiceLabel));
+	}
+
+	partial void OnIsBuildProgressVisibleChanged(bool value)
+	{
+		if (value)
+			OnPropertyChanged(nameof(BuildProgressText));
+	}
+
+	private void PreparePendingGitOpenMenuValidation(
+		TelsarenProject? project,
+		GitBranchCommitMenuMode mode,
+		string committishExpression
+	)
+	{
+		GitPendingOpenMenuValidation validation = new()
+		{
+			Mode = GitRepositoryService.OpenMenuLaunchModeFromDeclaration(mode),
+			CommittishExpression = committishExpression,
+			IsImportedProject = project is not null,
+		};
+		// A null project means the solution itself owns the validation; CurrentSolution must then
+		// be open.
+		if (project is null)
+			CurrentSolution!.PendingGitOpenMenuValidation = validation;
+		else
+			project.PendingGitOpenMenuValidation = validation;
+	}
+
+	/// <summary>
+	/// An existing pending validation is reused, the project's first and then the solution's, and
+	/// updated in place. It is always stored on the solution, even when it came from the project.
+	/// </summary>
+	private void PreparePendingGitStartingPoint(
+		TelsarenProject? project,
+		TelsarenSolution solution,
+		GitBranchCommitMenuMode mode,
+		string committishExpression
+	)
+	{
+		GitPendingOpenMenuValidation validation =
+			project?.PendingGitOpenMenuValidation
+				?? solution.PendingGitOpenMenuValidation
+				?? new GitPendingOpenMenuValidation();
+		validation.Mode = GitRepositoryService.OpenMenuLaunchModeFromDeclaration(mode);
+		validation.CommittishExpression = committishExpression;
+		validation.IsImportedProject = project is not null;
+		solution.PendingGitOpenMenuValidation = validation;
+	}
+}

@@ -1,0 +1,20 @@
+using Avalonia.Data.Converters;
+using Avalonia.Media;
+
+namespace Telsaren.Studio.ViewModels;
+
+/// <summary>
+/// Shared <see cref="IValueConverter"/> instances used by the panel
+/// XAML templates. View code can reference them via
+/// <c>{x:Static vm:MemberNodeKindConverters.ToBold}</c>.
+/// </summary>
+public static class MemberNodeKindConverters
+{
+    /// <summary>
+    /// Maps <see cref="MemberNodeKind"/> → bold for Source roots, regular
+    /// for everything else: only the root row is bolded on the class outline tab.
+    /// </summary>
+    public static readonly IValueConverter ToBold =
+        new FuncValueConverter<MemberNodeKind, FontWeight>(kind =>
+            kind == MemberNodeKind.Source ? FontWeight.Bold : FontWeight.Normal);
+}

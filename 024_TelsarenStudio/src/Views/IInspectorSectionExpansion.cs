@@ -1,0 +1,7 @@
+namespace Telsaren.Studio.Views;
+
+internal interface IInspectorSectionExpansion
+{
+    bool HasCollapsedSections { get; }
+    void ExpandAllSections();
+}

@@ -1,0 +1,916 @@
+using System.Collections;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
+using Avalonia.Threading;
+using Telsaren.AppThemes;
+using Telsaren.Studio.Models;
+using Telsaren.Studio.Services;
+using Telsaren.Studio.Services.AI;
+using Telsaren.Studio.Services.Licensing;
+using Telsaren.Studio.Services.ExternalAgents;
+using System.ComponentModel;
+
+namespace Telsaren.Studio.Views;
+
+public partial class SettingsWindow : Window
+{
+    private string? _editedAiConnectionId;
+    private bool _savingAiPreferences;
+    private int _aiDiscoveryGeneration;
+    private Preferences _preferences;
+    /// <summary>
+    /// The field is always updated, but the combo selection changes only when the same instance is
+    /// found in ItemsSource. An equal but distinct object leaves the current selection untouched.
+    /// </summary>
+    private void SetSelectedWebBrowser(InstalledWebBrowser? browser)
+    {
+        _selectedWebBrowser = browser;
+
+        if (WebBrowserCombo.ItemsSource is not IEnumerable source)
+            return;
+
+        foreach (var item in source)
+        {
+            // Reference equality is used on purpose. Two browser entries with equal data but
+            // different instances do not match.
+            if (!AreReferenceEqual(_selectedWebBrowser, GetWebBrowserComboValue(item)))
+                continue;
+
+            WebBrowserCombo.SelectedItem = item;
+            return;
+        }
+    }
+
+    private static bool AreReferenceEqual(
+        object? first,
+        object? second)
+    {
+        return ReferenceEquals(first, second);
+    }
+    private readonly ILicenseService _licenseService;
+    private readonly ILicenseManagementService _licenseManagementService;
+    private readonly bool _ownsLicenseManagementService;
+    private readonly StudioUpdateSession _updateSession;
+    private readonly ExternalAgentPairingStore _externalAgentPairingStore;
+    private readonly IWebBrowserDiscoveryService _webBrowserDiscoveryService;
+    private readonly Func<Window, Task<string>>? _checkForUpdatesAsync;
+    private readonly Action<Telsaren.Studio.Models.Preferences> _preferencesChangedHandler;
+    private bool _suppressSave;
+    private CancellationTokenSource? _validateCts;
+    private readonly Func<Telsaren.Studio.Models.AiSettings, IModelListProvider> _modelListerFactory;
+    private LicenseState? _lastLicenseState;
+    private bool _isCheckingForUpdates;
+    private bool _refreshingExternalAgentClients;
+    private string? _oneTimeExternalAgentConfiguration;
+    private ExternalAgentPairing? _oneTimeExternalAgentPairing;
+    private DocumentationWindow? _externalAgentDocumentationWindow;
+    private readonly ExternalAgentClientConfigurationGenerator _externalAgentConfigurationGenerator;
+    private InstalledWebBrowser? _selectedWebBrowser;
+
+    private const string ChooseOtherWebBrowserIdentifier = "choose-other";
+    private const double ColourNameMinWidth = 210d;
+    private const double ColourNameMaxWidth = 240d;
+    private const double ColourNameWidthRatio = 0.4;
+
+    private static Action<object>? _cachedCallback;
+
+    // ── Parameterless ctor for XAML ──────────────────────────────────────────
+    public SettingsWindow()
+        : this(
+            new Preferences(), AppearanceThemes.All, AppearanceThemes.DefaultTheme,
+            new LicenseService(
+                new LicenseFileService(LicenseFilePaths.ForUser())))
+    {
+    }
+
+    public SettingsWindow(Preferences prefs, IReadOnlyList<AppTheme> themes, string activeThemeId, ILicenseService licenseService, ILicenseManagementService? licenseManagementService = null, Func<Telsaren.Studio.Models.AiSettings, IModelListProvider>? modelListerFactory = null, StudioUpdateSession? updateSession = null, Func<Window, Task<string>>? checkForUpdatesAsync = null, ExternalAgentPairingStore? externalAgentPairingStore = null, IWebBrowserDiscoveryService? webBrowserDiscoveryService = null)
+    {
+        _licenseService = licenseService;
+        // True when this window builds its own management service. OnLicenseManagementStateChanged
+        // records state only in that case.
+        _ownsLicenseManagementService = licenseManagementService is null;
+        // Non-null only when the caller passed one object as both the licence service and the
+        // management service, and it also provides reference workspace paths. When no management
+        // service is passed, this is null.
+        var ownerReferenceWorkspaceProvider = licenseManagementService is null
+            || ReferenceEquals(licenseService, licenseManagementService)
+            ? licenseManagementService as ILicenseReferenceWorkspacePathProvider
+            : null;
+        // An injected service is used as given. Otherwise the owner-bound factory is preferred,
+        // and the fallback builds a self-contained service over the per-user licence file.
+        _licenseManagementService = licenseManagementService
+            ?? (LicenseManagementService.CanCreateForOwner
+                ? LicenseManagementService.CreateForOwner(licenseService.CurrentState, ownerReferenceWorkspaceProvider)
+                : new LicenseManagementService(
+                    new HttpLicenseActivationClient(),
+                    new LicenseDiagnosticsService(
+                        new LicenseFileService(LicenseFilePaths.ForUser())),
+                    new LicenseFileService(LicenseFilePaths.ForUser())));
+        _updateSession = updateSession ?? StudioUpdateSession.Create(prefs);
+        _checkForUpdatesAsync = checkForUpdatesAsync;
+        _externalAgentPairingStore = externalAgentPairingStore ?? new ExternalAgentPairingStore();
+        _webBrowserDiscoveryService = webBrowserDiscoveryService ?? new WebBrowserDiscoveryService();
+        _preferences = prefs ?? throw new ArgumentNullException(nameof(prefs));
+        _modelListerFactory = modelListerFactory ?? (settings => new OllamaModelLister(settings));
+        _externalAgentConfigurationGenerator = new ExternalAgentClientConfigurationGenerator();
+        InitializeComponent();
+        _licenseManagementService.StateChanged += OnLicenseManagementStateChanged;
+        // The handler ignores Changed events raised for any other Preferences instance. The sync
+        // is posted to the UI thread because the event may be raised elsewhere, and the control
+        // updates inside SyncFromPreferences must run on the dispatcher.
+        _preferencesChangedHandler = changed =>
+        {
+            if (ReferenceEquals(changed, _preferences))
+                Dispatcher.UIThread.Post(() => SyncFromPreferences(changed));
+        };
+        // The handler is kept in a field so the same delegate instance is available to unsubscribe
+        // later.
+        _preferences.Changed += _preferencesChangedHandler;
+
+        // The items are copied into a new list first, so the populate call receives a snapshot
+        // rather than the live Items collection.
+        PopulateSystemFontFamily([.. FontFamilyCombo.Items.OfType<object>()]);
+        PopulateSystemFontFamily([.. ConsoleFontFamilyCombo.Items.OfType<object>()]);
+        // Combos and colour rows are built before SyncFromPreferences, so the sync has items to
+        // select and rows to fill.
+        BuildThemeCombo(themes, activeThemeId);
+        BuildThemeVariantCombo();
+        PopulateWebBrowserCombo();
+        BuildColourRows();
+        SyncFromPreferences(prefs);
+
+        // A blank stored category falls back to General. Any other value is normalised, so older
+        // or differently cased names still resolve.
+        var selectedCategory = string.IsNullOrWhiteSpace(_preferences.SelectedSettingsCategory)
+            ? SettingsSearch.GeneralCategory
+            : SettingsSearch.NormalizeCategory(_preferences.SelectedSettingsCategory);
+        SearchBox.Text = _preferences.SettingsSearchText;
+        // The category is applied before the search filter. The search may then move the selection
+        // if the restored query hides the restored category.
+        ApplyCategoryFilter(selectedCategory);
+        ApplySearchFilter();
+    }
+
+    private void PopulateWebBrowserCombo()
+    {
+        try
+        {
+            // If discovery throws, the list is left empty rather than failing window construction.
+            // Browser resolution below still runs.
+            WebBrowserCombo.ItemsSource = _webBrowserDiscoveryService.GetInstalledBrowsers();
+        }
+        catch
+        {
+            WebBrowserCombo.ItemsSource = Array.Empty<InstalledWebBrowser>();
+        }
+
+        SetSelectedWebBrowser(WebBrowserStartup.ResolvePreferredBrowser(_preferences, _webBrowserDiscoveryService));
+        // With no resolved browser, the status text falls back to the default-browser message.
+        WebBrowserStatusText.Text = _selectedWebBrowser?.InstallationPath ?? "Telsaren will use the default browser.";
+
+        try
+        {
+            // A null operating system name is treated as empty, so it counts as supporting
+            // detection. Trimming and lower-casing make the comparisons below case-insensitive.
+            var currentOperatingSystem = (PlatformConditionRuntime.CurrentOperatingSystem ?? string.Empty)
+                .Trim()
+                .ToLowerInvariant();
+            var supportsBrowserDetection = currentOperatingSystem != "web" && currentOperatingSystem != "ios";
+            WebBrowserCombo.IsEnabled = supportsBrowserDetection;
+            WebBrowserCombo.ToolTip = supportsBrowserDetection
+                ? "Open the discovered web browsers detected on this computer."
+                : "Choosing a browser executable is not supported on web or mobile platforms.";
+        }
+        catch
+        {
+            // If the platform lookup throws, the combo is disabled, as it is on platforms without
+            // detection.
+            WebBrowserCombo.IsEnabled = false;
+            WebBrowserCombo.ToolTip = "Choosing a browser executable is not supported on web or mobile platforms.";
+        }
+    }
+
+    /// <summary>
+    /// A plain InstalledWebBrowser is its own value. A ListBoxItem contributes its Tag only while
+    /// it is selected and the Tag is non-null. Anything else yields null, and null never matches a
+    /// non-null selection.
+    /// </summary>
+    private static object? GetWebBrowserComboValue(object? item)
+    {
+        return item switch
+        {
+            InstalledWebBrowser => item,
+            ListBoxItem { IsSelected: true, Tag: { } tag } => tag,
+            _ => null
+        };
+    }
+
+    // ── Category routing ────────────────────────────────────────────────────
+    private void AnalyserWarningCheck_Changed(object? sender, RoutedEventArgs e)
+    {
+        Preferences.AnalyserWarningSettings = new AnalyserWarningSettings(
+            ComputedPropertySelfAssignmentWarningCheck.IsChecked == true,
+            ShadowedVariableWarningCheck.IsChecked == true,
+            EmptyBlockWarningCheck.IsChecked == true,
+            UnnecessaryCastWarningCheck.IsChecked == true,
+            RedundantInterfaceImplementationWarningCheck.IsChecked == true,
+            UnreachableCodeWarningCheck.IsChecked == true,
+            SelfAssignmentWarningCheck.IsChecked == true,
+            ExceptionSubclassNameWarningCheck.IsChecked == true,
+            MethodCanBeSubWarningCheck.IsChecked == true,
+            EmptyComputedPropertyAccessorWarningCheck.IsChecked == true,
+            IntegerDivisionTruncationWarningCheck.IsChecked == true,
+            AsyncCallNotAwaitedWarningCheck.IsChecked == true,
+            AsyncWithoutAwaitWarningCheck.IsChecked == true,
+            ConditionAlwaysTrueWarningCheck.IsChecked == true,
+            DeprecatedApiWarningCheck.IsChecked == true,
+            UnusedParameterWarningCheck.IsChecked == true,
+            UnusedVariableWarningCheck.IsChecked == true,
+            UnusedFieldWarningCheck.IsChecked == true,
+            UnusedConstantWarningCheck.IsChecked == true,
+            UnusedPrivateMethodWarningCheck.IsChecked == true,
+            ConditionAlwaysTrueWarningCheck.IsChecked == true,
+            MethodComplexityWarningCheck.IsChecked == true,
+            MissingMethodEventDescriptionWarningCheck.IsChecked == true,
+            MissingPropertyConstantDescriptionWarningCheck.IsChecked == true);
+    }
+
+    private void Category_Changed(object? sender, SelectionChangedEventArgs e)
+    {
+        if (CategoryList.SelectedItem is not ListBoxItem { Tag: string category })
+        {
+            return;
+        }
+
+        ApplyCategoryFilter(category);
+    }
+
+    /// <summary>
+    /// This stores the category in preferences before updating the UI, so the choice is restored
+    /// the next time the window opens. Exactly one list item and one panel end up selected or
+    /// visible. A category that matches none of the constants hides every panel.
+    /// </summary>
+    private void ApplyCategoryFilter(string category)
+    {
+        _preferences.SelectedSettingsCategory = category;
+
+        CategoryAiAssistant.IsSelected = category == SettingsSearch.AiAssistantCategory;
+        CategoryAnalyser.IsSelected = category == SettingsSearch.AnalyserCategory;
+        CategoryAppearance.IsSelected = category == SettingsSearch.AppearanceCategory;
+        CategoryDesigner.IsSelected = category == SettingsSearch.DesignerCategory;
+        CategoryEditor.IsSelected = category == SettingsSearch.EditorCategory;
+        CategoryExternalAgents.IsSelected = category == SettingsSearch.ExternalAgentsCategory;
+        CategoryGeneral.IsSelected = category == SettingsSearch.GeneralCategory;
+        CategoryGit.IsSelected = category == SettingsSearch.GitCategory;
+        CategoryLicense.IsSelected = category == SettingsSearch.LicenseCategory;
+        CategoryPrivacy.IsSelected = category == SettingsSearch.PrivacyCategory;
+        CategoryRemoteTargets.IsSelected = category == SettingsSearch.RemoteTargetsCategory;
+        CategoryWeb.IsSelected = category == SettingsSearch.WebCategory;
+
+        AiAssistantPanel.IsVisible = category == SettingsSearch.AiAssistantCategory;
+        AnalyserPanel.IsVisible = category == SettingsSearch.AnalyserCategory;
+        AppearancePanel.IsVisible = category == SettingsSearch.AppearanceCategory;
+        DesignerPanel.IsVisible = category == SettingsSearch.DesignerCategory;
+        EditorPanel.IsVisible = category == SettingsSearch.EditorCategory;
+        ExternalAgentsPanel.IsVisible = category == SettingsSearch.ExternalAgentsCategory;
+        GeneralPanel.IsVisible = category == SettingsSearch.GeneralCategory;
+        GitPanel.IsVisible = category == SettingsSearch.GitCategory;
+        LicensePanel.IsVisible = category == SettingsSearch.LicenseCategory;
+        PrivacyPanel.IsVisible = category == SettingsSearch.PrivacyCategory;
+        RemoteTargetsPanel.IsVisible = category == SettingsSearch.RemoteTargetsCategory;
+        WebPanel.IsVisible = category == SettingsSearch.WebCategory;
+
+        // Scroll to the top so a newly shown panel does not keep the previous panel's offset.
+        SettingsContentScrollViewer.ScrollToHome();
+
+        // These panels rebuild their content each time they are shown, not once at construction.
+        if (category == SettingsSearch.RemoteTargetsCategory)
+            RebuildRemoteTargetsList();
+        else if (category == SettingsSearch.ExternalAgentsCategory)
+            RefreshExternalAgentSettings();
+        else if (category == SettingsSearch.LicenseCategory)
+            RefreshLicenseSettings();
+    }
+
+    private void SetCategoryItemVisible(ListBoxItem item, bool visible)
+    {
+        // The item is disabled as well as hidden, so a filtered-out category cannot be reached by
+        // keyboard navigation.
+        item.IsVisible = visible;
+        item.IsEnabled = visible;
+    }
+
+    private void ApplySearchFilter()
+    {
+        // The trimmed query is what gets saved. A null text box saves an empty string.
+        var query = SearchBox.Text?.Trim() ?? string.Empty;
+        _preferences.SettingsSearchText = query;
+
+        var visibleCategories = SettingsSearch.GetVisibleCategories(query);
+        var hasQuery = !string.IsNullOrWhiteSpace(query);
+
+        SetCategoryItemVisible(CategoryAiAssistant, visibleCategories.Contains(SettingsSearch.AiAssistantCategory));
+        SetCategoryItemVisible(CategoryAnalyser, visibleCategories.Contains(SettingsSearch.AnalyserCategory));
+        SetCategoryItemVisible(CategoryAppearance, visibleCategories.Contains(SettingsSearch.AppearanceCategory));
+        SetCategoryItemVisible(CategoryDesigner, visibleCategories.Contains(SettingsSearch.DesignerCategory));
+        SetCategoryItemVisible(CategoryEditor, visibleCategories.Contains(SettingsSearch.EditorCategory));
+        SetCategoryItemVisible(CategoryExternalAgents, visibleCategories.Contains(SettingsSearch.ExternalAgentsCategory));
+        SetCategoryItemVisible(CategoryGeneral, visibleCategories.Contains(SettingsSearch.GeneralCategory));
+        SetCategoryItemVisible(CategoryGit, visibleCategories.Contains(SettingsSearch.GitCategory));
+        SetCategoryItemVisible(CategoryLicense, visibleCategories.Contains(SettingsSearch.LicenseCategory));
+        SetCategoryItemVisible(CategoryPrivacy, visibleCategories.Contains(SettingsSearch.PrivacyCategory));
+        SetCategoryItemVisible(CategoryRemoteTargets, visibleCategories.Contains(SettingsSearch.RemoteTargetsCategory));
+        SetCategoryItemVisible(CategoryWeb, visibleCategories.Contains(SettingsSearch.WebCategory));
+
+        if (visibleCategories.Count > 0)
+        {
+            // The selected list item is preferred over the stored category. If nothing is
+            // selected, the stored category is used, then General.
+            var currentCategory = CategoryList.SelectedItem is ListBoxItem { Tag: string tag }
+                ? SettingsSearch.NormalizeCategory(tag)
+                : _preferences.SelectedSettingsCategory ?? SettingsSearch.GeneralCategory;
+
+            // The category is moved only while a query is active and hides the current one. With
+            // an empty query, the current category stays even if it was hidden.
+            var targetCategory = hasQuery && !visibleCategories.Contains(currentCategory)
+                ? SettingsSearch.GetPreferredCategory(visibleCategories)
+                : currentCategory;
+
+            // When the target item is already selected, setting SelectedItem would not raise
+            // SelectionChanged, so the filter is applied directly. Otherwise selecting the item
+            // raises Category_Changed, which applies it.
+            if (AreReferenceEqual(CategoryList.SelectedItem, GetSelectedCategoryItem(targetCategory)))
+            {
+                ApplyCategoryFilter(targetCategory);
+            }
+            else
+            {
+                SelectCategoryItem(targetCategory);
+            }
+        }
+
+        // The category list is hidden only when a non-blank query matches no category.
+        CategoryList.IsVisible = !hasQuery || visibleCategories.Count > 0;
+    }
+
+    private void SelectCategoryItem(string category)
+    {
+        var item = GetSelectedCategoryItem(category);
+        CategoryList.SelectedItem = item;
+    }
+
+    /// <summary>
+    /// Unknown category names map to the General item, matching the General fallback used
+    /// elsewhere.
+    /// </summary>
+    private ListBoxItem? GetSelectedCategoryItem(string category) => category switch
+    {
+        SettingsSearch.AiAssistantCategory => CategoryAiAssistant,
+        SettingsSearch.AnalyserCategory => CategoryAnalyser,
+        SettingsSearch.AppearanceCategory => CategoryAppearance,
+        SettingsSearch.DesignerCategory => CategoryDesigner,
+        SettingsSearch.EditorCategory => CategoryEditor,
+        SettingsSearch.ExternalAgentsCategory => CategoryExternalAgents,
+        SettingsSearch.GeneralCategory => CategoryGeneral,
+        SettingsSearch.GitCategory => CategoryGit,
+        SettingsSearch.LicenseCategory => CategoryLicense,
+        SettingsSearch.PrivacyCategory => CategoryPrivacy,
+        SettingsSearch.RemoteTargetsCategory => CategoryRemoteTargets,
+        SettingsSearch.WebCategory => CategoryWeb,
+        _ => CategoryGeneral
+    };
+
+    // ── General handlers ────────────────────────────────────────────────────
+    private void ShowDebuggerControlsInPanelCheck_Changed(object? sender, RoutedEventArgs e)
+    {
+        Preferences.ShowDebuggerControlsInPanel = ShowDebuggerControlsInPanelCheck.IsChecked == true;
+    }
+
+    private void DefaultSolutionFileFormatCombo_Changed(object? sender, SelectionChangedEventArgs e)
+    {
+        // Index 1 means Data. Every other index, including -1 for no selection, saves Binary.
+        if (DefaultSolutionFileFormatCombo.SelectedIndex == 1)
+            Preferences.DefaultSolutionFileFormat = DefaultSolutionFileFormat.Data;
+        else
+            Preferences.DefaultSolutionFileFormat = DefaultSolutionFileFormat.Binary;
+    }
+
+    private async void ChooseNewSolutionDirectory_Clicked(object? sender, RoutedEventArgs e)
+    {
+        var initial = await this.StorageProvider.TryGetFolderFromPathAsync(Preferences.NewSolutionDirectory);
+        var folders = await this.StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
+        {
+            AllowMultiple = false,
+            Title = "Choose the default locations for new solutions",
+            SuggestedStartLocation = initial
+        });
+        if (folders.Count > 0)
+        {
+            NewSolutionDirectoryBox.Text = folders[0].Path.LocalPath;
+            Preferences.NewSolutionDirectory = folders[0].Path.LocalPath;
+        }
+    }
+
+    private void ResetNewSolutionDirectory_Clicked(object? sender, RoutedEventArgs e)
+    {
+        var defaultPath = TelsarenUserData.DefaultSolutionsPath;
+        NewSolutionDirectoryBox.Text = defaultPath;
+        Preferences.NewSolutionDirectory = defaultPath;
+    }
+
+    private async void ChooseExamplesCopyDirectory_Clicked(object? sender, RoutedEventArgs e)
+    {
+        var initial = await this.StorageProvider.TryGetFolderFromPathAsync(Preferences.ExamplesCopyDirectory);
+        var folders = await this.StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
+        {
+            AllowMultiple = false,
+            Title = "Choose a location for copied examples",
+            SuggestedStartLocation = initial
+        });
+        if (folders.Count > 0)
+        {
+            ExamplesCopyDirectoryBox.Text = folders[0].Path.LocalPath;
+            Preferences.ExamplesCopyDirectory = folders[0].Path.LocalPath;
+        }
+    }
+
+    private void ResetExamplesCopyDirectory_Clicked(object? sender, RoutedEventArgs e)
+    {
+        var defaultPath = TelsarenUserData.DefaultExamplesPath;
+        ExamplesCopyDirectoryBox.Text = defaultPath;
+        Preferences.ExamplesCopyDirectory = defaultPath;
+    }
+
+    private async void CheckForUpdatesNow_Clicked(object? sender, RoutedEventArgs e)
+    {
+        // This guard stops a second check from starting while one is already running, for example
+        // after a double click.
+        if (_isCheckingForUpdates)
+            return;
+
+        IServiceProvider? serviceProvider = null;
+        if (Application.Current?.ApplicationLifetime is IControlledApplicationLifetime appLifetime)
+        {
+            // The handler is removed and then added again, so repeated clicks register it only
+            // once.
+            appLifetime.ExitRequested -= HandleApplicationExitRequested;
+            appLifetime.ExitRequested += HandleApplicationExitRequested;
+            serviceProvider = EditorServiceProviderRegistry.Current;
+            // Under a controlled lifetime, the check needs the editor service provider. Without
+            // one, the method returns before any state changes, so the button stays enabled.
+            if (serviceProvider is null)
+            {
+                UpdateCheckStatusText.Text = "Update check is not available right now.";
+                return;
+            }
+        }
+
+        // The busy flag is set before the first await. The exit handler and the re-entry guard
+        // both read it.
+        _isCheckingForUpdates = true;
+        UpdateCheckStatusText.IsVisible = true;
+        UpdateCheckStatusText.Text = "Checking for updates…";
+        CheckForUpdatesNowButton.IsEnabled = false;
+
+        // Preferences are saved before the check so the update check reads the current settings.
+        await _preferences.SaveAsync();
+
+        try
+        {
+            // An injected delegate takes precedence. Otherwise the built-in check runs on a
+            // thread-pool thread.
+            var resultMessage = _checkForUpdatesAsync is not null
+                ? await _checkForUpdatesAsync(this)
+                : await Task.Run(() => CheckForUpdatesWindow.RunCheckAsync(serviceProvider!));
+            // The outcome dialog and the completion text appear only when a service provider was
+            // obtained.
+            if (serviceProvider is not null)
+            {
+                await Dispatcher.UIThread.InvokeAsync(async () =>
+                {
+                    await CheckForUpdatesWindow.ShowOutcomeAsync(resultMessage, this, serviceProvider);
+                    UpdateCheckStatusText.Text = "Update check complete.";
+                });
+            }
+        }
+        catch (TaskCanceledException)
+        {
+            // The early return still runs the finally block, so the busy flag and the button are
+            // always reset.
+            UpdateCheckStatusText.Text = "Update check canceled.";
+            return;
+        }
+        catch (Exception ex)
+        {
+            UpdateCheckStatusText.Text = "Could not finish the update check.";
+            DebugLogWindow.LogWarning($"Failed to run an update check: {ex.Message}");
+        }
+        finally
+        {
+            _isCheckingForUpdates = false;
+            CheckForUpdatesNowButton.IsEnabled = true;
+        }
+    }
+
+    private void HandleApplicationExitRequested(object? sender, ControlledApplicationLifetimeExitRequestedEventArgs e)
+    {
+        // Application exit is blocked while a check is in progress. Once the flag clears, exit is
+        // allowed again.
+        if (_isCheckingForUpdates)
+        {
+            e.Cancel = true;
+        }
+    }
+
+    private void ShowOperatingSystemMessagesCheck_Changed(object? sender, RoutedEventArgs e)
+    {
+        Preferences.ShowOperatingSystemMessages = ShowOperatingSystemMessagesCheck.IsChecked == true;
+    }
+
+    private void FontFamilyCombo_Changed(object? sender, SelectionChangedEventArgs e)
+    {
+        // A non-blank Tag is used as the family name directly. Otherwise the displayed text is
+        // resolved to its first available family, and a blank result leaves the preference
+        // unchanged.
+        if (FontFamilyCombo.SelectedItem is ComboBoxItem { Tag: string family } && !string.IsNullOrWhiteSpace(family))
+        {
+            Preferences.SourceCodeFontFamily = family;
+            return;
+        }
+
+        var selectedText = GetDropDownText(FontFamilyCombo.SelectedItem);
+        var first = ClassicEditorFormatting.FirstAvailableFontFamily(selectedText);
+        if (!string.IsNullOrWhiteSpace(first))
+            Preferences.SourceCodeFontFamily = first;
+    }
+
+    private void ResetSourceFonts_Clicked(object? sender, RoutedEventArgs e)
+    {
+        Preferences.SourceCodeFontFamily = Preferences.ClassicFontFamilyDefault;
+        Preferences.SourceCodeFontSize = Preferences.ClassicFontSizeDefault;
+    }
+
+    private void FontSizeUpDown_Changed(object? sender, Avalonia.Controls.NumericUpDownValueChangedEventArgs e)
+    {
+        // A cleared box falls back to the default size. Any value is clamped before it is stored.
+        Preferences.SourceCodeFontSize = ClassicEditorFormatting.ClampFontSize(
+            Convert.ToDouble(e.NewValue ?? Preferences.ClassicFontSizeDefault));
+    }
+
+    private void ConsoleFontFamilyCombo_Changed(object? sender, SelectionChangedEventArgs e)
+    {
+        if (ConsoleFontFamilyCombo.SelectedItem is ComboBoxItem { Tag: string family } && !string.IsNullOrWhiteSpace(family))
+        {
+            Preferences.ConsoleFontFamily = family;
+            return;
+        }
+
+        var selectedText = GetDropDownText(ConsoleFontFamilyCombo.SelectedItem);
+        var first = ClassicEditorFormatting.FirstAvailableFontFamily(selectedText);
+        if (!string.IsNullOrWhiteSpace(first))
+            Preferences.ConsoleFontFamily = first;
+    }
+
+    private void ResetConsoleFonts_Clicked(object? sender, RoutedEventArgs e)
+    {
+        Preferences.ConsoleFontFamily = Preferences.ClassicFontFamilyDefault;
+        Preferences.ConsoleFontSize = Preferences.ClassicFontSizeDefault;
+    }
+
+    private void ConsoleFontSizeUpDown_Changed(object? sender, Avalonia.Controls.NumericUpDownValueChangedEventArgs e)
+    {
+        Preferences.ConsoleFontSize = ClassicEditorFormatting.ClampFontSize(
+            Convert.ToDouble(e.NewValue ?? Preferences.ClassicFontSizeDefault));
+    }
+
+    private void KeywordCasingCombo_Changed(object? sender, SelectionChangedEventArgs e)
+    {
+        if (KeywordCasingCombo.SelectedItem is ComboBoxItem { Tag: string tag }
+            && Telsaren.Studio.Models.KeywordCasingExtensions.TryParse(tag, out var casing))
+        {
+            Preferences.KeywordCasing = casing;
+        }
+    }
+
+    private void AutomaticRefactoringCheck_Changed(object? sender, RoutedEventArgs e)
+    {
+        Preferences.AutomaticRefactoring = AutomaticRefactoringCheck.IsChecked == true;
+    }
+
+    private void AutoFormatCheck_Changed(object? sender, RoutedEventArgs e)
+    {
+        Preferences.AutoFormat = AutoFormatCheck.IsChecked == true;
+    }
+
+    private void ExpandMethodMetadataCheck_Changed(object? sender, RoutedEventArgs e)
+    {
+        Preferences.ExpandMethodMetadata = ExpandMethodMetadataCheck.IsChecked == true;
+    }
+
+    private void BoldImplementedMemberNamesCheck_Changed(object? sender, RoutedEventArgs e)
+    {
+        Preferences.BoldImplementedMemberNames = BoldImplementedMemberNamesCheck.IsChecked == true;
+    }
+
+    private void ShowGutterTooltipsCheck_Changed(object? sender, RoutedEventArgs e)
+    {
+        Preferences.ShowGutterTooltips = ShowGutterTooltipsCheck.IsChecked == true;
+    }
+
+    private void ShowHoverInfoCheck_Changed(object? sender, RoutedEventArgs e)
+    {
+        Preferences.ShowHoverInfo = ShowHoverInfoCheck.IsChecked == true;
+    }
+
+    private void ShowHoverDescriptionsCheck_Changed(object? sender, RoutedEventArgs e)
+    {
+        Preferences.ShowHoverDescriptions = ShowHoverDescriptionsCheck.IsChecked == true;
+    }
+
+    private void ShowParameterHintDescriptionsCheck_Changed(object? sender, RoutedEventArgs e)
+    {
+        Preferences.ShowParameterHintDescriptions = ShowParameterHintDescriptionsCheck.IsChecked == true;
+    }
+
+    private void LiveErrorCheckingCheck_Changed(object? sender, RoutedEventArgs e)
+    {
+        Preferences.LiveErrorChecking = LiveErrorCheckingCheck.IsChecked == true;
+    }
+
+    private void AutocompleteInCommentsCheck_Changed(object? sender, RoutedEventArgs e)
+    {
+        Preferences.AutocompleteInComments = AutocompleteInCommentsCheck.IsChecked == true;
+    }
+
+    private void AutoInsertMethodCompletionParenthesesCheck_Changed(object? sender, RoutedEventArgs e)
+    {
+        Preferences.AutoInsertMethodCompletionParentheses = AutoInsertMethodCompletionParenthesesCheck.IsChecked == true;
+    }
+
+    private void ShowLineNumbersCheck_Changed(object? sender, RoutedEventArgs e)
+    {
+        Preferences.ShowLineNumbers = ShowLineNumbersCheck.IsChecked == true;
+    }
+
+    private void ShowInvisibleCharactersCheck_Changed(object? sender, RoutedEventArgs e)
+    {
+        Preferences.ShowInvisibleCharacters = ShowInvisibleCharactersCheck.IsChecked == true;
+    }
+
+    private void HighlightCurrentLineCheck_Changed(object? sender, RoutedEventArgs e)
+    {
+        Preferences.HighlightCurrentLine = HighlightCurrentLineCheck.IsChecked == true;
+    }
+
+    private void HighlightMatchingParenthesesCheck_Changed(object? sender, RoutedEventArgs e)
+    {
+        Preferences.HighlightMatchingParentheses = HighlightMatchingParenthesesCheck.IsChecked == true;
+    }
+
+    private void ClickableLinksCheck_Changed(object? sender, RoutedEventArgs e)
+    {
+        Preferences.ClickableLinks = ClickableLinksCheck.IsChecked == true;
+    }
+
+    private void ShowWrapGuideCheck_Changed(object? sender, RoutedEventArgs e)
+    {
+        Preferences.ShowWrapGuide = ShowWrapGuideCheck.IsChecked == true;
+    }
+
+    private void WrapGuideColumnUpDown_Changed(object? sender, Avalonia.Controls.NumericUpDownValueChangedEventArgs e)
+    {
+        // Clearing the box stores column 80. The decimal value is truncated to an int.
+        Preferences.WrapGuideColumn = (int?)e.NewValue ?? 80;
+    }
+
+    private void EnableCodeFoldingCheck_Changed(object? sender, RoutedEventArgs e)
+    {
+        Preferences.EnableCodeFolding = EnableCodeFoldingCheck.IsChecked == true;
+    }
+
+    private void ShowDesignerControlTooltipsCheck_Changed(object? sender, RoutedEventArgs e)
+    {
+        Preferences.ShowDesignerControlTooltips = ShowDesignerControlTooltipsCheck.IsChecked == true;
+    }
+
+    private void SnapLinesEnabledCheck_Changed(object? sender, RoutedEventArgs e)
+    {
+        Preferences.SnapLinesEnabled = SnapLinesEnabledCheck.IsChecked == true;
+    }
+
+    private void ShowStartupSplashCheck_Changed(object? sender, RoutedEventArgs e)
+    {
+        Preferences.ShowStartupSplash = ShowStartupSplashCheck.IsChecked == true;
+    }
+
+    private void RevealBuildCheck_Changed(object? sender, RoutedEventArgs e)
+    {
+        Preferences.RevealBuildInFinder = RevealBuildCheck.IsChecked == true;
+    }
+
+    private void RestoreProjectWorkspaceCheck_Changed(object? sender, RoutedEventArgs e)
+    {
+        Preferences.RestoreProjectWorkspaceOnReopen = RestoreProjectWorkspaceCheck.IsChecked == true;
+    }
+
+    private void ShowGitIndicatorsInSolutionNavigatorCheck_Changed(object? sender, RoutedEventArgs e)
+    {
+        Preferences.ShowGitIndicatorsInSolutionNavigator = ShowGitIndicatorsInSolutionNavigatorCheck.IsChecked == true;
+    }
+
+    private void ShowGitIndicatorsInEditorGuttersCheck_Changed(object? sender, RoutedEventArgs e)
+    {
+        Preferences.ShowGitIndicatorsInEditorGutters = ShowGitIndicatorsInEditorGuttersCheck.IsChecked == true;
+    }
+
+    private void SendAnonymousUsageAnalyticsCheck_Changed(object? sender, RoutedEventArgs e)
+    {
+        Preferences.SendAnonymousUsageAnalytics = SendAnonymousUsageAnalyticsCheck.IsChecked == true;
+    }
+
+    private void CheckForUpdatesAutomaticallyCheck_Changed(object? sender, RoutedEventArgs e)
+    {
+        Preferences.CheckForUpdatesAutomatically = CheckForUpdatesAutomaticallyCheck.IsChecked == true;
+    }
+
+    private void LicenseBuyButton_Click(object? sender, RoutedEventArgs e)
+    {
+        ExternalUrlOpener.Open(LicenseEndpoints.StoreUri);
+    }
+
+    private async void LicenseActivateButton_Click(object? sender, RoutedEventArgs e)
+    {
+        var result = await _licenseManagementService.ActivateAsync(LicenseKeyBox.Text);
+        if (result.Succeeded)
+        {
+            LicenseKeyBox.Text = "";
+            PresentLicenseResult(result);
+            return;
+        }
+
+        // On failure, the next step depends on any pending deactivation. A blocked deactivation
+        // directs the user to the account menu, and other failures are shown as they are.
+        switch (result.State.Activation.PendingDeactivation)
+        {
+            case ActivationDeactivationState.Blocked:
+                await PresentLicenseErrorAsync(result.Message, "Account menu");
+                break;
+
+            case ActivationDeactivationState.Pending:
+            {
+                var choice = await new LicenseConfirmDialog(
+                        "Finish deactivating this computer first?",
+                        "Telsaren already closed this computer's activation, but could not confirm that deactivation with the licensing server. Confirm the pending deactivation before activating again.",
+                        "",
+                        "Activate Instead",
+                        "Keep Open Activation")
+                    .ShowWithChoice(this, LicenseConfirmDialog.Window);
+                // The secondary choice first confirms the pending deactivation. Activation is
+                // retried with the same key only if that confirmation succeeds.
+                if (choice == LicenseConfirmDialog.Secondary)
+                {
+                    var confirmed = await _licenseManagementService.DeactivateAsync();
+                    if (!confirmed.Succeeded)
+                    {
+                        PresentLicenseResult(confirmed);
+                        break;
+                    }
+
+                    // The key box is read again here, so any text still in it is used for the
+                    // retry.
+                    var activated = await _licenseManagementService.ActivateAsync(LicenseKeyBox.Text);
+                    if (activated.Succeeded)
+                        LicenseKeyBox.Text = "";
+
+                    PresentLicenseResult(activated);
+                }
+                break;
+            }
+
+            default:
+                PresentLicenseResult(result);
+                break;
+        }
+    }
+
+    private async void LicenseValidateButton_Click(object? sender, RoutedEventArgs e)
+    {
+        var result = await _licenseManagementService.ValidateAsync();
+        if (!result.Succeeded)
+        {
+            await PresentLicenseErrorAsync(result.Message);
+            return;
+        }
+
+        PresentLicenseResult(result);
+    }
+
+    private async void LicenseDeactivateButton_Click(object? sender, RoutedEventArgs e)
+    {
+        var confirmed = await new LicenseConfirmDialog(
+                "Close this computer's activation?",
+                "Telsaren first verifies the activation with the licensing server before closing it. You can activate again after this computer is closed.",
+                "",
+                "Close This Computer's Activation",
+                "Keep Activation Open")
+            .ShowWithChoice(this, LicenseConfirmDialog.Window);
+        // Only the primary choice continues. Dismissing the dialog or choosing to keep the
+        // activation does nothing.
+        if (confirmed != LicenseConfirmDialog.Primary)
+            return;
+
+        var result = await _licenseManagementService.DeactivateAsync();
+        PresentLicenseResult(result);
+    }
+
+    private async void LicenseForgetButton_Click(object? sender, RoutedEventArgs e)
+    {
+        var confirmed = await new LicenseConfirmDialog(
+                "Remove this license from this computer?",
+                "Telsaren stopped validating this computer. Your license key may still be saved on the account; use Manage Online to close an activation if you no longer use this computer.",
+                "",
+                "Remove From This Computer",
+                "Keep License")
+            .ShowWithChoice(this, LicenseConfirmDialog.Window);
+        if (confirmed != LicenseConfirmDialog.Primary)
+            return;
+
+        var result = await _licenseManagementService.RemoveLocalLicenseAsync();
+        PresentLicenseResult(result);
+    }
+
+    private void LicenseManageActivationsButton_Click(object? sender, RoutedEventArgs e)
+    {
+        ExternalUrlOpener.Open(LicenseEndpoints.LicenseManagementUri);
+        // Refresh is called right after the browser is asked to open the page, without waiting for
+        // the user to finish there.
+        _licenseManagementService.Refresh();
+    }
+
+    private async void LicenseRepairButton_Click(object? sender, RoutedEventArgs e)
+    {
+        var result = await _licenseManagementService.RepairStorageAsync();
+        if (result.Succeeded)
+        {
+            LicenseKeyBox.Text = "";
+            PresentLicenseResult(result);
+            return;
+        }
+
+        // A failed repair shows the error dialog and then also updates the panel with the result.
+        await PresentLicenseErrorAsync(result.Message);
+        PresentLicenseResult(result);
+    }
+
+    private async void LicenseExportDiagnosticsButton_Click(object? sender, RoutedEventArgs e)
+    {
+        var result = await _licenseManagementService.ExportDiagnosticsAsync(this);
+        // The destination path is kept whenever the file was written, including when the file
+        // could not be revealed.
+        if (result.Status is LicenseDiagnosticsExportStatus.Saved or LicenseDiagnosticsExportStatus.RevealUnavailable)
+            LicensePanel.Tag = result.DestinationPath;
+
+        PresentLicenseResult(result);
+    }
+
+    private void OnLicenseManagementStateChanged(object? sender, LicenseState state)
+    {
+        // State is recorded only for a service this window owns. It is written directly on the UI
+        // thread and posted there from any other thread.
+        if (_ownsLicenseManagementService && Dispatcher.UIThread.CheckAccess())
+            _lastLicenseState = state;
+        else if (_ownsLicenseManagementService)
+            Dispatcher.UIThread.Post(() => _lastLicenseState = state);
+    }
+
+    private void SaveButton_Click(object? sender, RoutedEventArgs e)
+    {
+        // An AI connection edit that cannot be persisted keeps the window open and skips saving.
+        if (!PersistAiConnectionEdit())
+        {
+            return;
+        }
+
+        // The save is not awaited. The window closes while it completes.
+        _ = _preferences.SaveAsync();
+        Close();
+    }
+
+    private void CancelButton_Click(object? sender, RoutedEventArgs e)
+    {
+        Close();
+    }
+
+    private void SettingsWindow_Closing(object? sender, WindowClosingEventArgs e)
+    {
+        // Closing by any route checks the pending AI connection edit, and cancels the close when
+        // it cannot be persisted.
+        if (!PersistAiConnectionEdit())
+        {
+            e.Cancel = true;
+        }
+    }
+}

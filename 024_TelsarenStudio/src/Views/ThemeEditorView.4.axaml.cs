@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace Telsaren.Studio.Views;
+
+public partial class ThemeEditorView : UserControl
+{
+}

@@ -1,0 +1,68 @@
+using System.Linq;
+using System.Text;
+using Telsaren.Development;
+using Telsaren.Mobile.Layout;
+using Telsaren.Studio.Services;
+
+namespace Telsaren.Studio.Models;
+
+public partial class TelsarenSolution
+{
+    /// <summary>
+    /// Builds the projection for the project's mobile navigation tree. Each page node gets a
+    /// factory function named after its Id, and each icon that is not a symbol is resolved to an
+    /// image asset path.
+    /// </summary>
+    public MobileNavigationProjection BuildMobileNavigationProjection(
+        TelsarenProject project,
+        IReadOnlyDictionary<SourceFile, MobileLayoutDocument> documents)
+    {
+        // Keys are compared by reference, so two source objects that are equal in value still get
+        // their own entries.
+        Dictionary<SourceFile, string> sourceKeys = new(ReferenceEqualityComparer.Instance);
+        foreach ((SourceFile source, MobileLayoutDocument _) in documents)
+        {
+            sourceKeys.Add(source, TelsarenIdentifiers.Fold(source.RefName ?? source.Name));
+        }
+        StringBuilder factories = new();
+        MobileNavigationProjection Project(MobileNavigationNode node)
+        {
+            string? factoryName = null;
+            if (node.Kind == MobileNavigationNodeKind.Page)
+            {
+                // Single throws if no document, or more than one, has this node's SourceId.
+                // Guid.Parse throws on a malformed Id.
+                SourceFile source = documents.Keys.Single(source =>
+                    Guid.Parse(source.Id) == node.SourceId);
+                // The "N" format writes the Guid as 32 hex digits with no hyphens, so the factory
+                // name has no separators.
+                factoryName = $"Create_{node.Id:N}";
+                string typeName = sourceKeys[source];
+                factories.AppendLine(
+                    $"Function {factoryName}() As MobilePage");
+                factories.AppendLine(
+                    $"Return New {typeName}()");
+                factories.AppendLine("End Function");
+            }
+            // Empty icons and symbol names pass through unchanged. Any other icon becomes the
+            // logical path of the effective image asset.
+            string? physicalIcon = string.IsNullOrEmpty(node.Icon)
+                || MobileNavigationIcons.IsSymbol(node.Icon)
+                    ? node.Icon
+                    : SolutionAssetResolver
+                        .FindEffectiveImageAsset(this, project, node.Icon!)
+                        .LogicalPath;
+            return new MobileNavigationProjection(
+                node.Id,
+                node.Kind,
+                node.Header,
+                physicalIcon,
+                node.SourceId,
+                factoryName,
+                node.InitialTabId,
+                node.Children.Select(Project).ToArray());
+        }
+        // Throws when the project has no MobileNavigation document.
+        return Project(project.Metadata.MobileNavigation!.Root);
+    }
+}

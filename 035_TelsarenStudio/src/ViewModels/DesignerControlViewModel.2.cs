@@ -1,0 +1,127 @@
+using System.Diagnostics.CodeAnalysis;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Telsaren.Studio.Services;
+
+namespace Telsaren.Studio.ViewModels;
+
+public partial class DesignerControlViewModel : ObservableObject
+{
+    /// <summary>
+    /// The source generator turns each field into a public property named without the underscore,
+    /// such as TabIndex, so renaming a field renames what views bind to. The setter notifies only
+    /// when the new value differs under EqualityComparer&lt;T&gt;.Default, so assigning the same
+    /// value raises nothing. The class must stay partial for the generated members to compile into
+    /// it.
+    /// </summary>
+    [ObservableProperty]
+    private int _tabIndex;
+
+    [ObservableProperty]
+    private bool _tabStop;
+
+    [ObservableProperty]
+    private bool _acceptTabs;
+
+    [ObservableProperty]
+    private string _placeholderText;
+
+    [ObservableProperty]
+    private bool _readOnly;
+
+    [ObservableProperty]
+    private bool _tagsHaveCloseButton;
+
+    [ObservableProperty]
+    private bool _parseOnComma;
+
+    [ObservableProperty]
+    private bool _allowDuplicates;
+
+    [ObservableProperty]
+    private int _maximumTags;
+
+    [ObservableProperty]
+    private int _suggestionMinimumLength;
+
+    [ObservableProperty]
+    private int _selectionBackground;
+
+    [ObservableProperty]
+    private int _selectionText;
+
+    [ObservableProperty]
+    private bool _hasExplicitSelectionBackground;
+
+    [ObservableProperty]
+    private bool _hasExplicitSelectionText;
+
+    [ObservableProperty]
+    private int _tagBackgroundColour;
+
+    [ObservableProperty]
+    private bool _hasExplicitTagBackgroundColour;
+
+    [ObservableProperty]
+    private int _tagTextColour;
+
+    [ObservableProperty]
+    private bool _hasExplicitTagTextColour;
+
+    [ObservableProperty]
+    private bool _checked;
+
+    [ObservableProperty]
+    private string _groupName;
+
+    [ObservableProperty]
+    private double _opacity;
+
+    [ObservableProperty]
+    private string _toolTip;
+
+    [ObservableProperty]
+    private string _tag;
+
+    [ObservableProperty]
+    private string _mouseCursor;
+
+    [ObservableProperty]
+    private double _fontSize;
+
+    [ObservableProperty]
+    private bool _bold;
+
+    [ObservableProperty]
+    private bool _italic;
+
+    [ObservableProperty]
+    private string _fontName;
+
+    [ObservableProperty]
+    private bool _lockLeft;
+
+    [ObservableProperty]
+    private bool _lockTop;
+
+    [ObservableProperty]
+    private bool _lockRight;
+
+    [ObservableProperty]
+    private bool _lockBottom;
+
+    [ObservableProperty]
+    private bool _isLocked;
+
+    [ObservableProperty]
+    private bool _isMouseDragLocked;
+
+    [ObservableProperty]
+    private string _scope;
+
+    [ObservableProperty]
+    private string _textAlign;
+
+    [ObservableProperty]
+    private string _symbol;
+}
