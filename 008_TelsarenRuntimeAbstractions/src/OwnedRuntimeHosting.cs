@@ -272,7 +272,7 @@ public enum TelsarenColourSpace
 
 public enum TelsarenAlphaMode
 {
-    None,
+    Opaque,
     Straight,
     Premultiplied,
 }

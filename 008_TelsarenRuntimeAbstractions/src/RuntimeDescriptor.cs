@@ -25,12 +25,12 @@ public sealed record RuntimeDescriptor
     /// <summary>
     /// Plugin package identifier.
     /// </summary>
-    public PackageId PackageId { get; init; } = null!;
+    public PackageId PackageId { get; init; }
 
     /// <summary>
     /// Plugin package version.
     /// </summary>
-    public SemanticVersion Version { get; init; } = null!;
+    public SemanticVersion Version { get; init; }
 
     /// <summary>
     /// SDK compatibility version.
