@@ -25,4 +25,13 @@ namespace Telsaren.DebugProtocol
         public string? LaunchUrl { get; init; }
     }
 
+    /// <summary>
+    /// One file deployed with an app, at its path relative to the deployment root.
+    /// </summary>
+    public sealed class DeployResource
+    {
+        public string RelativePath { get; set; } = "";
+        public byte[] Data { get; set; } = [];
+        public bool IsExecutable { get; set; }
+    }
 }

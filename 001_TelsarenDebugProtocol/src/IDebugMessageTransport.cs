@@ -13,9 +13,9 @@ public interface IDebugMessageTransport : IDisposable
     bool IsConnected { get; }
 
     /// <summary>
-    /// Reads one complete debug protocol message.
+    /// Reads one complete debug protocol message; null once the peer has closed.
     /// </summary>
-    DebugMessage ReadMessage();
+    DebugMessage? ReadMessage();
 
     /// <summary>
     /// Writes one complete debug protocol message.

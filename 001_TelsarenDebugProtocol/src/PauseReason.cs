@@ -9,7 +9,7 @@ public enum PauseReason
 
     Step,
 
-    UserPause,
+    Pause,
 
     Exception,
 
