@@ -1,5 +1,4 @@
 using Telsaren.Studio.Automation.Models;
-using Telsaren.Studio.Kernel.ScriptHost;
 using System.Text.Json.Serialization;
 
 namespace Telsaren.Studio.Automation.Operations;

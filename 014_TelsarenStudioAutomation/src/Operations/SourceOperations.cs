@@ -1,18 +1,7 @@
 using Telsaren.Studio.Automation.Models;
-using Telsaren.Studio.Kernel.ScriptHost;
 using System.Text.Json.Serialization;
 
 namespace Telsaren.Studio.Automation.Operations;
-
-/// <summary>
-/// Takes the same shape as DocumentRenameParameters, but sources are resolved through their own
-/// operation IDs.
-/// </summary>
-public sealed record SourceRenameParameters(
-    [property: JsonPropertyName("documentId")] string DocumentId,
-    [property: JsonPropertyName("name")] string Name,
-    [property: JsonPropertyName("expectedSolutionRevision")]
-    long ExpectedSolutionRevision);
 
 public sealed record SourceRenameResult(
     [property: JsonPropertyName("document")]

@@ -21,4 +21,6 @@ public enum StudioScriptApiMemberKind
     Method,
     Constructor,
     EnumValue,
+    Event,
+    SharedProperty,
 }
