@@ -10,7 +10,8 @@ public enum RemoteServerStatus
     Listening,
     Connected,
     Debugging,
-    Profiling
+    Profiling,
+    ConnectedDebugging
 }
 
 /// <summary>Subprocess arguments that keep arbitrary deployment paths data-shaped.</summary>
