@@ -1,4 +1,3 @@
-using Telsaren.Compiler.Api;
 using System.Collections.Immutable;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.InteropServices;

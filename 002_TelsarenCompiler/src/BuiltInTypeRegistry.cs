@@ -1,8 +1,3 @@
-using Telsaren.Compiler.Ast;
-using Telsaren.Compiler.Generation;
-using Telsaren.Compiler.Transforms.Runtime;
-using Telsaren.Compiler.Transforms.Semantic;
-using Telsaren.Compiler.Transforms.Translation;
 using System;
 using System.Collections.Generic;
 using System.Text.Json;

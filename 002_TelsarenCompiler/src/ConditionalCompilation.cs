@@ -1,4 +1,3 @@
-using Telsaren.Compiler.Syntax;
 
 namespace Telsaren.Compiler;
 

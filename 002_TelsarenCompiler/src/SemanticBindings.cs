@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using Telsaren.Compiler.Ast;
 
 namespace Telsaren.Compiler;
 
@@ -24,6 +23,3 @@ public sealed record RenameSymbol(SourceSymbolIdentity Identity, Token Name, int
     public string? ContainingTypeName { get; init; }
     public string ValueTypeName { get; init; } = "";
 }
-
-public sealed record SemanticIdentifierBinding(
-    SourceSpan Span, SourceSymbolIdentity Declaration, string Contract);

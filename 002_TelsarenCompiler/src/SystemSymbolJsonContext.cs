@@ -4,7 +4,7 @@ namespace Telsaren.Compiler
     /// Source generated JsonSerializerContext.
     /// </summary>
     [global::System.Text.Json.Serialization.JsonSourceGenerationOptionsAttribute(PropertyNameCaseInsensitive = true)]
-    [global::System.Text.Json.Serialization.JsonSerializableAttribute(typeof(global::SystemSymbolRegistry.Manifest), TypeInfoPropertyName = "Manifest")]
+    [global::System.Text.Json.Serialization.JsonSerializableAttribute(typeof(global::Telsaren.Compiler.SystemSymbolRegistry.Manifest), TypeInfoPropertyName = "Manifest")]
     internal partial class SystemSymbolJsonContext : global::System.Text.Json.Serialization.JsonSerializerContext
     {
     }

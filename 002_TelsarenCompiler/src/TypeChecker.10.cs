@@ -1,5 +1,3 @@
-using Telsaren.Compiler.Builtins;
-using Telsaren.Compiler.Frontend.Debugging;
 using System.Collections.Immutable;
 using System.Reflection;
 

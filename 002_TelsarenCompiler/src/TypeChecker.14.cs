@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Telsaren.Compiler.BuiltInApis;
 using Telsaren.Runtime.Abstractions;
 
 namespace Telsaren.Compiler;

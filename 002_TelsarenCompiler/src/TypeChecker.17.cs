@@ -1,4 +1,3 @@
-using Telsaren.Compiler.SemanticTokens;
 
 namespace Telsaren.Compiler;
 

@@ -1,5 +1,3 @@
-using Telsaren.Compiler.Lowering;
-using Telsaren.Compiler.Passes;
 using Telsaren.Runtime.Abstractions;
 
 namespace Telsaren.Compiler;

@@ -1,8 +1,5 @@
 using System.Collections;
 using System.Diagnostics.CodeAnalysis;
-using Telsaren.Lang;
-using Telsaren.Lang.Ast;
-using Telsaren.Lang.Compiler;
 using Telsaren.Runtime;
 
 namespace Telsaren.Compiler;

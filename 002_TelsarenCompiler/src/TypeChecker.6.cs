@@ -6,7 +6,6 @@ using System.Numerics;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Runtime.InteropServices;
-using Telsaren.Compiler.Diagnostics;
 using Telsaren.Runtime;
 
 namespace Telsaren.Compiler
