@@ -299,7 +299,7 @@ public partial class VM : IDebugInspection, IDebugExecution
             // drained. That leaves them for the running program.
             var activeBytecode = _fp > 0;
 
-            while (task.State == TaskState.Pending && !_stopRequested)
+            while (task.State == TaskState.Running && !_stopRequested)
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 // While the debugger is idle-paused, keep looping without draining or waiting.
@@ -309,7 +309,7 @@ public partial class VM : IDebugInspection, IDebugExecution
                 // its continuation on `_completedContinuations`. Release the
                 // host as soon as that task is terminal; do not require the
                 // invoked event alone to finish before draining continuations.
-                if (task.State != TaskState.Pending || _stopRequested) break;
+                if (task.State != TaskState.Running || _stopRequested) break;
                 // Block until woken or for at most 20 ms, then poll the task state again.
                 // Cancellation interrupts the wait.
                 _asyncWakeSignal.Wait(TimeSpan.FromMilliseconds(20), cancellationToken);

@@ -339,11 +339,6 @@ public partial class VM : IDebugInspection, IDebugExecution
         }
     }
 
-    private sealed class WebPageOpeningScope
-    {
-        public bool Active = true;
-    }
-
     private sealed class HostedWebEventInvocation
     {
         private readonly VM _vm;

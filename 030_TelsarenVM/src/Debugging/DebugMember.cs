@@ -1,5 +1,14 @@
 namespace Telsaren.VM.Debugging;
 
+/// <summary>Where a debugger member's value comes from.</summary>
+public enum DebugMemberKind
+{
+    Field,
+    ComputedProperty,
+    NativeProperty,
+    ControlGroup,
+}
+
 /// <summary>
 /// A renderable member of an object or class.
 /// </summary>
