@@ -67,6 +67,7 @@ public enum HostedWebExecutionState
     Waiting,
     Finished,
     Faulted,
+    Halted,
     Stopped,
 }
 
@@ -138,8 +139,11 @@ public interface IProfileSink
     void ExceptionHandlerEntered(TelsarenFunction function, TelsarenFibre fibre, int frameDepth);
 }
 
-/// <summary>One profiling session: it collects the events of a run and reports them as JSON.</summary>
-public interface IProfileSession : IProfileSink
+/// <summary>
+/// One profiling session: it collects the events of a run, from the VM or from a compiled
+/// execution, and reports them as JSON.
+/// </summary>
+public interface IProfileSession : IProfileSink, IExecutionProfileSink
 {
     string CompleteJson(ProfileCompletionKind completion);
 }

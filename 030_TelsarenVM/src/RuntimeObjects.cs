@@ -69,6 +69,7 @@ public class TelsarenInstance : TelsarenObject
     }
 
     public override TelsarenClass Class => _class;
+    public string ClassName => _class.Name;
     public int FieldCount => _fieldCount;
 
     /// <summary>The runtime error an exception instance was made from, when the VM made it.</summary>
