@@ -131,22 +131,6 @@ public static partial class StdLibMetadata {
         r.RegisterProperty("System.Platforms", "macOS", TypeSymbol.SystemPlatforms, true, true, description: "macOS operating system.");
         r.RegisterProperty("System.Platforms", "Linux", TypeSymbol.SystemPlatforms, true, true, description: "Linux operating system.");
     }
-    private static void RegisterSystemArchitectureMembers(BuiltInTypeRegistry r) {
-        r.RegisterProperty("System", "ProcessArchitecture", TypeSymbol.SystemArchitectures, true, true,
-            description: "The architecture of the running application process, or Unknown if unavailable.");
-        r.RegisterProperty("System", "OSArchitecture", TypeSymbol.SystemArchitectures, true, true,
-            description: "The best-effort operating system architecture, or Unknown if unavailable. May differ from ProcessArchitecture under emulation.");
-        // Single throws unless exactly one built-in enum definition has the SystemArchitectures
-        // type. Architecture values come from that enum's members, so adding an enum member
-        // declares its property here with no edit.
-        foreach (var member in BuiltInEnumRegistry.All.Single(definition => definition.Type == TypeSymbol.SystemArchitectures).Members) {
-            // Registering on TypeSymbol.SystemArchitectures.Name keeps the owner name tied to the
-            // type symbol. The check for "Unknown" is case-sensitive, and any other name gets the
-            // generic description.
-            r.RegisterProperty(TypeSymbol.SystemArchitectures.Name, member.Name, TypeSymbol.SystemArchitectures, true, true,
-                description: member.Name == "Unknown" ? "The architecture could not be determined." : $"The {member.Name} architecture.");
-        }
-    }
 
     /// <summary>
     /// Registers Application identity, version, locale and appearance members, plus its two events.

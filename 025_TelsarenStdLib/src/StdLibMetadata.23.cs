@@ -7,34 +7,6 @@ namespace Telsaren.StdLib;
 /// </summary>
 public static partial class StdLibMetadata
 {
-    // ---------------------------------------------------------------
-    // EndOfLine members
-    // ---------------------------------------------------------------
-
-    private static void RegisterEndOfLineMembers(BuiltInTypeRegistry r)
-    {
-        // Every EndOfLine member is a shared, read-only String, so scripts read it on the type
-        // name and cannot assign it. CRLF repeats Windows, Unix repeats Linux, and macOS shares LF
-        // with both, so keep the help text of the aliases in step when one changes.
-        r.RegisterProperty("EndOfLine", "Windows", TypeSymbol.String, isBuiltInReadOnly: true,
-            isSharedOnly: true, description: "Windows line ending (CRLF, \\r\\n).");
-        r.RegisterProperty("EndOfLine", "CRLF", TypeSymbol.String, isBuiltInReadOnly: true,
-            isSharedOnly: true, description: "Carriage return plus line feed (\\r\\n). Alias for Windows.");
-        r.RegisterProperty("EndOfLine", "macOS", TypeSymbol.String, isBuiltInReadOnly: true,
-            isSharedOnly: true, description: "macOS line ending (LF, \\n).");
-        r.RegisterProperty("EndOfLine", "Linux", TypeSymbol.String, isBuiltInReadOnly: true,
-            isSharedOnly: true, description: "Linux line ending (LF, \\n).");
-        r.RegisterProperty("EndOfLine", "LF", TypeSymbol.String, isBuiltInReadOnly: true,
-            isSharedOnly: true, description: "Line feed (\\n).");
-        r.RegisterProperty("EndOfLine", "CR", TypeSymbol.String, isBuiltInReadOnly: true,
-            isSharedOnly: true, description: "Carriage return (\\r).");
-        r.RegisterProperty("EndOfLine", "Unix", TypeSymbol.String, isBuiltInReadOnly: true,
-            isSharedOnly: true, description: "Unix line ending (LF, \\n). Alias for Linux.");
-        // Native's help text names no fixed sequence because the value follows the operating
-        // system the script runs on.
-        r.RegisterProperty("EndOfLine", "Native", TypeSymbol.String, isBuiltInReadOnly: true,
-            isSharedOnly: true, description: "The line ending for the current operating system.");
-    }
 
     // ---------------------------------------------------------------
     // Zip members
@@ -248,18 +220,6 @@ public static partial class StdLibMetadata
             [],
             TypeSymbol.Void, isSharedOnly: false,
             description: "Finishes the archive and releases the destination file handle. Safe to call more than once.");
-    }
-
-
-    // ---------------------------------------------------------------
-    // ZipWriterOptions
-    // ---------------------------------------------------------------
-
-    private static void RegisterZipWriterOptionsMembers(BuiltInTypeRegistry r)
-    {
-        r.RegisterProperty("ZipWriterOptions", "Overwrite",
-            TypeSymbol.Boolean, false, false,
-            "When True, replaces an existing destination archive.");
     }
 
     // ---------------------------------------------------------------

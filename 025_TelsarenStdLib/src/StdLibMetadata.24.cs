@@ -94,19 +94,6 @@ public static partial class StdLibMetadata
         ], TypeSymbol.Boolean, isStatic: true,
             "Returns True if the file can be opened as a 7z archive using the specified options.");
     }
-    private static void RegisterSevenZipCreateOptionsMembers(BuiltInTypeRegistry r)
-    {
-        // These option properties omit isReadOnly, so scripts can set them, unlike the read-only
-        // SevenZipEntry properties.
-        r.RegisterProperty("SevenZipCreateOptions", "IncludeBaseFolder", TypeSymbol.Boolean,
-            documentation: "When True, includes the source folder itself as the top-level archive folder.");
-        r.RegisterProperty("SevenZipCreateOptions", "Overwrite", TypeSymbol.Boolean,
-            documentation: "When True, replaces an existing destination archive.");
-        r.RegisterProperty("SevenZipCreateOptions", "CompressionMethod", TypeSymbol.SevenZipCompressionMethod,
-            documentation: "The compression method used for archive entries.");
-        r.RegisterProperty("SevenZipCreateOptions", "CompressHeader", TypeSymbol.Boolean,
-            documentation: "When True, compresses the archive header.");
-    }
     private static void RegisterSevenZipWriterMembers(BuiltInTypeRegistry r)
     {
         // "Constructor" registers the way scripts construct a SevenZipWriter. Neither it nor the
@@ -192,19 +179,6 @@ public static partial class StdLibMetadata
         r.RegisterMethod("SevenZipWriter", "Close", [], TypeSymbol.Void,
             documentation: "Finishes the archive and releases the destination file handle. Safe to call more than once.");
     }
-    /// <summary>
-    /// These three properties match SevenZipCreateOptions by name and type, but each options type
-    /// registers its own. A change to one set does not reach the other.
-    /// </summary>
-    private static void RegisterSevenZipWriterOptionsMembers(BuiltInTypeRegistry r)
-    {
-        r.RegisterProperty("SevenZipWriterOptions", "Overwrite", TypeSymbol.Boolean,
-            documentation: "When True, replaces an existing destination archive.");
-        r.RegisterProperty("SevenZipWriterOptions", "CompressionMethod", TypeSymbol.SevenZipCompressionMethod,
-            documentation: "The compression method used for archive entries.");
-        r.RegisterProperty("SevenZipWriterOptions", "CompressHeader", TypeSymbol.Boolean,
-            documentation: "When True, compresses the archive header.");
-    }
     private static void RegisterSevenZipFolderOptionsMembers(BuiltInTypeRegistry r)
     {
         // The help text states that Nothing means no exclusions. Scripts may therefore leave this
@@ -227,29 +201,6 @@ public static partial class StdLibMetadata
     {
         r.RegisterProperty("SevenZipReadOptions", "Password", TypeSymbol.String,
             documentation: "The password used when reading encrypted 7z archives. Empty means no password.");
-    }
-    /// <summary>
-    /// Every entry property is registered read-only, because an entry describes what the archive
-    /// already holds.
-    /// </summary>
-    private static void RegisterSevenZipEntryMembers(BuiltInTypeRegistry r)
-    {
-        r.RegisterProperty("SevenZipEntry", "Path", TypeSymbol.String, isReadOnly: true,
-            documentation: "The entry path inside the archive, using forward slashes.");
-        r.RegisterProperty("SevenZipEntry", "Name", TypeSymbol.String, isReadOnly: true,
-            documentation: "The final file or folder name for the entry.");
-        r.RegisterProperty("SevenZipEntry", "IsFolder", TypeSymbol.Boolean, isReadOnly: true,
-            documentation: "True if the entry represents a folder.");
-        r.RegisterProperty("SevenZipEntry", "CompressedSize", TypeSymbol.Integer, isReadOnly: true,
-            documentation: "The compressed size of the entry in bytes when reported by the archive.");
-        r.RegisterProperty("SevenZipEntry", "UncompressedSize", TypeSymbol.Integer, isReadOnly: true,
-            documentation: "The uncompressed size of the entry in bytes.");
-        r.RegisterProperty("SevenZipEntry", "ModifiedAt", TypeSymbol.DateTime, isReadOnly: true,
-            documentation: "The last modification date and time stored for the entry, or DateTime.Empty.");
-        r.RegisterProperty("SevenZipEntry", "IsEncrypted", TypeSymbol.Boolean, isReadOnly: true,
-            documentation: "True if the entry is encrypted.");
-        r.RegisterProperty("SevenZipEntry", "IsSolid", TypeSymbol.Boolean, isReadOnly: true,
-            documentation: "True if the entry belongs to a solid compression block.");
     }
 
     private static void RegisterSevenZipCompressionMethodMembers(BuiltInTypeRegistry r)

@@ -6,31 +6,6 @@ namespace Telsaren.StdLib;
 public static partial class StdLibMetadata
 {
     /// <summary>
-    /// These members are named constants of the PDFZoomMode type itself, so each one is static,
-    /// read-only, and typed as its own enum. The same pattern is used for PDFViewerError,
-    /// ShapeType, FileUploadState and FileUploadError.
-    /// </summary>
-    static void RegisterPDFZoomModeMembers(BuiltInTypeRegistry r)
-    {
-        // Custom is the only mode whose description points back to the viewer's Zoom value. The
-        // two Fit modes work it out from the viewport.
-        r.RegisterProperty("PDFZoomMode", "Custom", TypeSymbol.PDFZoomMode, isStatic: true, isReadOnly: true, description: "Use the viewer's stored Zoom magnification.");
-        r.RegisterProperty("PDFZoomMode", "FitWidth", TypeSymbol.PDFZoomMode, isStatic: true, isReadOnly: true, description: "Fit the current page to the viewport width.");
-        r.RegisterProperty("PDFZoomMode", "FitPage", TypeSymbol.PDFZoomMode, isStatic: true, isReadOnly: true, description: "Fit the whole current page within the viewport.");
-    }
-    static void RegisterPDFViewerErrorMembers(BuiltInTypeRegistry r)
-    {
-        // None is the value meaning no error, so it is registered first, next to the named failure
-        // reasons.
-        r.RegisterProperty("PDFViewerError", "None", TypeSymbol.PDFViewerError, isStatic: true, isReadOnly: true, description: "No error is recorded for the current document attempt.");
-        r.RegisterProperty("PDFViewerError", "InvalidDocument", TypeSymbol.PDFViewerError, isStatic: true, isReadOnly: true, description: "The document is not a valid PDF or its first page could not be prepared.");
-        r.RegisterProperty("PDFViewerError", "PasswordRequired", TypeSymbol.PDFViewerError, isStatic: true, isReadOnly: true, description: "The document is encrypted and requires a password.");
-        r.RegisterProperty("PDFViewerError", "ResourceNotFound", TypeSymbol.PDFViewerError, isStatic: true, isReadOnly: true, description: "The declared PDF resource is missing, unreadable, or not deployed.");
-        r.RegisterProperty("PDFViewerError", "TooLarge", TypeSymbol.PDFViewerError, isStatic: true, isReadOnly: true, description: "The document exceeds the size or page limits.");
-        r.RegisterProperty("PDFViewerError", "LoadFailed", TypeSymbol.PDFViewerError, isStatic: true, isReadOnly: true, description: "The transfer or viewer infrastructure failed.");
-        r.RegisterProperty("PDFViewerError", "UnsupportedDocument", TypeSymbol.PDFViewerError, isStatic: true, isReadOnly: true, description: "The document has no supported static page presentation.");
-    }
-    /// <summary>
     /// The default values and clamping rules exist only in these description strings. The registry
     /// just shows them to script authors, so keep the text in step with how the control actually
     /// behaves.
@@ -51,12 +26,6 @@ public static partial class StdLibMetadata
             description: "The outline thickness in logical pixels. Zero hides the border; values below zero are treated as zero. Default is 1.");
         r.RegisterProperty("ShapeControl", "CornerRadius", TypeSymbol.Double, true, false,
             description: "The corner rounding for ShapeType.Rectangle. Values below zero are treated as zero. Default is 0.");
-    }
-    static void RegisterShapeTypeMembers(BuiltInTypeRegistry r)
-    {
-        r.RegisterProperty("ShapeType", "Rectangle", TypeSymbol.ShapeType, true, true, description: "A rectangle, optionally with rounded corners via CornerRadius.");
-        r.RegisterProperty("ShapeType", "Oval", TypeSymbol.ShapeType, true, true, description: "An oval inscribed in the control bounds; equal width and height produce a circle.");
-        r.RegisterProperty("ShapeType", "Triangle", TypeSymbol.ShapeType, true, true, description: "An upward-pointing triangle.");
     }
     static void RegisterWebTreeViewNodeMembers(BuiltInTypeRegistry r)
     {
@@ -124,16 +93,6 @@ public static partial class StdLibMetadata
         // Valid indexes are zero or more.
         r.RegisterMethod("TreeViewNode", "IndexOf", new List<ParameterDescriptor> { Param("child", TypeSymbol.TreeViewNode) },
             TypeSymbol.Integer, isStatic: false, description: "Returns the index of the given child node, or -1 if not found.");
-    }
-    static void RegisterDragDataMembers(BuiltInTypeRegistry r)
-    {
-        r.RegisterProperty("DragData", "HasFiles", TypeSymbol.Boolean, isStatic: true, isReadOnly: false, description: "Read-only. True if the drag data contains file paths.");
-        r.RegisterProperty("DragData", "Files", TypeSymbol.ArrayOf(TypeSymbol.String), isStatic: true, isReadOnly: false, description: "Read-only. Array of file paths from the drag data.");
-        r.RegisterProperty("DragData", "HasText", TypeSymbol.Boolean, isStatic: true, isReadOnly: false, description: "Read-only. True if the drag data contains text.");
-        r.RegisterProperty("DragData", "Text", TypeSymbol.String, isStatic: true, isReadOnly: false, description: "Read-only. Text content from the drag data.");
-        // AcceptDrop is the one member here that scripts are described as setting. It only counts
-        // in DragEnter and DragOver.
-        r.RegisterProperty("DragData", "AcceptDrop", TypeSymbol.Boolean, isStatic: true, isReadOnly: false, description: "Set to True in DragEnter/DragOver to accept the drop.");
     }
     static void RegisterFileUploadMembers(BuiltInTypeRegistry r)
     {

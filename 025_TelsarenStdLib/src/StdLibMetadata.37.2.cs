@@ -239,26 +239,6 @@ public static partial class StdLibMetadata
 
     #endregion
 
-    #region TaskStatus Enum Registration
-
-    /// <summary>
-    /// TaskStatus values are registered as static properties of type TaskStatus, which is the same
-    /// type Task.Status returns.
-    /// </summary>
-    private static void RegisterTaskStatusMembers(BuiltInTypeRegistry r)
-    {
-        r.RegisterProperty("TaskStatus", "Running", TypeSymbol.TaskStatus, isStatic: true,
-            description: "Task is running.");
-        r.RegisterProperty("TaskStatus", "Completed", TypeSymbol.TaskStatus, isStatic: true,
-            description: "Task completed successfully.");
-        r.RegisterProperty("TaskStatus", "Faulted", TypeSymbol.TaskStatus, isStatic: true,
-            description: "Task completed with an error.");
-        r.RegisterProperty("TaskStatus", "Cancelled", TypeSymbol.TaskStatus, isStatic: true,
-            description: "Task was cancelled.");
-    }
-
-    #endregion
-
     #region TaskCancelledException / AggregateException Registration
 
     private static void RegisterTaskCancelledExceptionMembers(BuiltInTypeRegistry r)

@@ -71,46 +71,6 @@ public static partial class StdLibMetadata
     }
 
     /// <summary>
-    /// These values behave like an enumeration. Each one is a static read-only property whose type
-    /// is DatabaseColumnType itself, so DatabaseColumnType.Integer compiles as a value of that
-    /// type.
-    /// </summary>
-    private static void RegisterDatabaseColumnTypeMembers(BuiltInTypeRegistry r)
-    {
-        r.RegisterProperty("DatabaseColumnType", "Unknown", TypeSymbol.DatabaseColumnType,
-            isStatic: true, isReadOnly: true,
-            description: "The provider could not classify the column type.");
-
-        r.RegisterProperty("DatabaseColumnType", "Boolean", TypeSymbol.DatabaseColumnType,
-            isStatic: true, isReadOnly: true,
-            description: "A true/false column.");
-
-        r.RegisterProperty("DatabaseColumnType", "Integer", TypeSymbol.DatabaseColumnType,
-            isStatic: true, isReadOnly: true,
-            description: "An integer numeric column.");
-
-        r.RegisterProperty("DatabaseColumnType", "Double", TypeSymbol.DatabaseColumnType,
-            isStatic: true, isReadOnly: true,
-            description: "A floating-point numeric column.");
-
-        r.RegisterProperty("DatabaseColumnType", "Decimal", TypeSymbol.DatabaseColumnType,
-            isStatic: true, isReadOnly: true,
-            description: "An exact decimal numeric column.");
-
-        r.RegisterProperty("DatabaseColumnType", "String", TypeSymbol.DatabaseColumnType,
-            isStatic: true, isReadOnly: true,
-            description: "A text column.");
-
-        r.RegisterProperty("DatabaseColumnType", "DateTime", TypeSymbol.DatabaseColumnType,
-            isStatic: true, isReadOnly: true,
-            description: "A date, time, or timestamp column.");
-
-        r.RegisterProperty("DatabaseColumnType", "Blob", TypeSymbol.DatabaseColumnType,
-            isStatic: true, isReadOnly: true,
-            description: "A binary large object column.");
-    }
-
-    /// <summary>
     /// Every DatabaseColumn property is read-only. Only the help text for the numeric, Boolean,
     /// blob and bytes properties states a NULL result; StringValue and DateTimeValue do not.
     /// </summary>
@@ -148,58 +108,6 @@ public static partial class StdLibMetadata
 
         r.RegisterProperty("DatabaseColumn", "IsNull", TypeSymbol.Boolean, isReadOnly: true,
             description: "True if the column value is NULL.");
-    }
-
-    private static void RegisterPreparedStatementMembers(BuiltInTypeRegistry r)
-    {
-        // The Bind overloads cover the same value types as the DatabaseRow Column overloads:
-        // String, Integer, Double, Decimal, Boolean, DateTime, MemoryBlock and Nothing. A value
-        // type added to one list is not accepted by the other unless it is registered there too.
-        r.RegisterMethod("PreparedStatement", "Bind",
-            [Param("index", TypeSymbol.Integer), Param("value", TypeSymbol.String)],
-            TypeSymbol.Void, false, "Binds a String value at the given parameter index.");
-
-        r.RegisterMethod("PreparedStatement", "Bind",
-            [Param("index", TypeSymbol.Integer), Param("value", TypeSymbol.Integer)],
-            TypeSymbol.Void, false, "Binds an Integer value at the given parameter index.");
-
-        r.RegisterMethod("PreparedStatement", "Bind",
-            [Param("index", TypeSymbol.Integer), Param("value", TypeSymbol.Double)],
-            TypeSymbol.Void, false, "Binds a Double value at the given parameter index.");
-
-        r.RegisterMethod("PreparedStatement", "Bind",
-            [Param("index", TypeSymbol.Integer), Param("value", TypeSymbol.Decimal)],
-            TypeSymbol.Void, false, "Binds an exact Decimal value at the given parameter index.");
-
-        r.RegisterMethod("PreparedStatement", "Bind",
-            [Param("index", TypeSymbol.Integer), Param("value", TypeSymbol.Boolean)],
-            TypeSymbol.Void, false, "Binds a Boolean value at the given parameter index.");
-
-        r.RegisterMethod("PreparedStatement", "Bind",
-            [Param("index", TypeSymbol.Integer), Param("value", TypeSymbol.DateTime)],
-            TypeSymbol.Void, false, "Binds a DateTime value at the given parameter index for date or timestamp columns.");
-
-        r.RegisterMethod("PreparedStatement", "Bind",
-            [Param("index", TypeSymbol.Integer), Param("value", TypeSymbol.MemoryBlock)],
-            TypeSymbol.Void, false, "Binds raw binary data at the given parameter index.");
-
-        // Bind with a Nothing value and BindNull both describe binding NULL at an index. Both
-        // spellings are registered, so changing one without the other makes the two disagree.
-        r.RegisterMethod("PreparedStatement", "Bind",
-            [Param("index", TypeSymbol.Integer), Param("value", TypeSymbol.Nothing)],
-            TypeSymbol.Void, false, "Binds NULL at the given parameter index.");
-
-        r.RegisterMethod("PreparedStatement", "BindNull",
-            [Param("index", TypeSymbol.Integer)],
-            TypeSymbol.Void, false, "Binds NULL at the given parameter index.");
-
-        r.RegisterMethod("PreparedStatement", "SelectSQL", [],
-            TypeSymbol.RecordSet, false, "Executes the prepared SELECT and returns a RecordSet.");
-
-        // Only ExecuteSQL's help text says that parameters are reset afterwards. SelectSQL's text
-        // says nothing about them.
-        r.RegisterMethod("PreparedStatement", "ExecuteSQL", [],
-            TypeSymbol.Void, false, "Executes the prepared non-query command and resets parameters.");
     }
 
     /// <summary>
@@ -252,13 +160,5 @@ public static partial class StdLibMetadata
             description: "The address is invalid.");
         r.RegisterProperty("SocketError", "WebSocketError", TypeSymbol.SocketError, isStatic: true, isReadOnly: true,
             description: "A WebSocket protocol error occurred.");
-    }
-
-    private static void RegisterSocketExceptionMembers(BuiltInTypeRegistry r)
-    {
-        // Code is registered as Integer, not as the SocketError type that the members below
-        // declare for themselves.
-        r.RegisterProperty("SocketException", "Code", TypeSymbol.Integer, isReadOnly: true,
-            description: "The SocketError code indicating the type of failure.");
     }
 }

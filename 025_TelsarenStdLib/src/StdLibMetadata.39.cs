@@ -26,62 +26,6 @@ public static partial class StdLibMetadata
         }
     }
 
-    private static void RegisterSerialStopBitsMembers(BuiltInTypeRegistry r)
-    {
-        foreach (var (name, doc) in new[]
-        {
-            ("One", "One stop bit."),
-            ("OnePointFive", "One and a half stop bits."),
-            ("Two", "Two stop bits."),
-        })
-        {
-            r.RegisterProperty("SerialStopBits", name, TypeSymbol.SerialStopBits, isStatic: true, isReadOnly: true, documentation: doc);
-        }
-    }
-
-    private static void RegisterSerialFlowControlMembers(BuiltInTypeRegistry r)
-    {
-        foreach (var (name, doc) in new[]
-        {
-            ("None", "No flow control."),
-            ("XOnXOff", "Software XON/XOFF flow control."),
-            ("RequestToSend", "Hardware RTS flow control."),
-            ("RequestToSendXOnXOff", "Hardware RTS plus software XON/XOFF flow control."),
-        })
-        {
-            r.RegisterProperty("SerialFlowControl", name, TypeSymbol.SerialFlowControl, isStatic: true, isReadOnly: true, documentation: doc);
-        }
-    }
-
-    private static void RegisterSerialLineStateMembers(BuiltInTypeRegistry r)
-    {
-        foreach (var (name, doc) in new[]
-        {
-            ("ClearToSend", "The Clear To Send line changed."),
-            ("DataSetReady", "The Data Set Ready line changed."),
-            ("DataCarrierDetect", "The Data Carrier Detect line changed."),
-            ("RingIndicator", "The Ring Indicator line changed."),
-            ("Break", "A break condition was detected."),
-        })
-        {
-            r.RegisterProperty("SerialLineState", name, TypeSymbol.SerialLineState, isStatic: true, isReadOnly: true, documentation: doc);
-        }
-    }
-
-    private static void RegisterSerialTransportMembers(BuiltInTypeRegistry r)
-    {
-        foreach (var (name, doc) in new[]
-        {
-            ("Unknown", "The serial transport could not be determined."),
-            ("BuiltIn", "A built-in or operating-system serial port."),
-            ("USB", "A USB or USB-serial device."),
-            ("Bluetooth", "A Bluetooth serial device."),
-        })
-        {
-            r.RegisterProperty("SerialTransport", name, TypeSymbol.SerialTransport, isStatic: true, isReadOnly: true, documentation: doc);
-        }
-    }
-
     private static void RegisterSerialExceptionMembers(BuiltInTypeRegistry r)
     {
         // Code is registered without isStatic: true, unlike the enum values, so it is read from a

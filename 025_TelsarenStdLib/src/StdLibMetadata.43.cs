@@ -6,15 +6,6 @@ using Telsaren.Compiler;
 namespace Telsaren.StdLib;
 public static partial class StdLibMetadata
 {
-    static void RegisterGenerateOverloads(BuiltInTypeRegistry r, string typeName, string methodName, TypeSymbol messagesType)
-    {
-        // The four overloads cover messages alone, with options, with token, and with both.
-        // Options always comes before token, so calls must pass them in that order.
-        r.RegisterMethod(typeName, methodName, [Param("messages", messagesType)], TypeSymbol.Task, doc: "Generates one streamed provider response and returns its canonical result.");
-        r.RegisterMethod(typeName, methodName, [Param("messages", messagesType), Param("options", TypeSymbol.LLMRequestOptions)], TypeSymbol.Task, doc: "Generates one streamed provider response and returns its canonical result.");
-        r.RegisterMethod(typeName, methodName, [Param("messages", messagesType), Param("token", TypeSymbol.CancellationToken)], TypeSymbol.Task, doc: "Generates one streamed provider response and returns its canonical result.");
-        r.RegisterMethod(typeName, methodName, [Param("messages", messagesType), Param("options", TypeSymbol.LLMRequestOptions), Param("token", TypeSymbol.CancellationToken)], TypeSymbol.Task, doc: "Generates one streamed provider response and returns its canonical result.");
-    }
 
     static void RegisterConversationAsyncOverloads(BuiltInTypeRegistry r, string methodName, TypeSymbol firstType, string firstName)
     {

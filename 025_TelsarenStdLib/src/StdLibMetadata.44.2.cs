@@ -4,26 +4,6 @@ namespace Telsaren.StdLib;
 
 public static partial class StdLibMetadata
 {
-    private static void RegisterDatabaseColumnMembers(BuiltInTypeRegistry r)
-    {
-        r.RegisterProperty("DatabaseColumn", "StringValue", TypeSymbol.String, isGet: true, isSet: false, summary: "The column value as a String.");
-        // The numeric, Boolean and binary accessors each state their NULL result in the summary:
-        // 0, 0.0, False or empty. Scripts that must tell NULL apart from a real zero or an empty
-        // value have to check IsNull first.
-        r.RegisterProperty("DatabaseColumn", "IntegerValue", TypeSymbol.Integer, isGet: true, isSet: false, summary: "The column value as an Integer (0 if NULL).");
-        r.RegisterProperty("DatabaseColumn", "DoubleValue", TypeSymbol.Double, isGet: true, isSet: false, summary: "The column value as a Double (0.0 if NULL).");
-        r.RegisterProperty("DatabaseColumn", "DecimalValue", TypeSymbol.Decimal, isGet: true, isSet: false, summary: "The column value as an exact Decimal (0 if NULL).");
-        r.RegisterProperty("DatabaseColumn", "BooleanValue", TypeSymbol.Boolean, isGet: true, isSet: false, summary: "The column value as a Boolean (False if NULL or zero).");
-        // The summary accepts both ISO-8601 text and Unix timestamps, so one accessor covers
-        // columns stored in either form.
-        r.RegisterProperty("DatabaseColumn", "DateTimeValue", TypeSymbol.DateTime, isGet: true, isSet: false, summary: "The column value parsed as a DateTime (ISO-8601 or Unix timestamp).");
-        // BlobValue returns hex text as a String. BytesValue below returns the same binary data as
-        // raw bytes in a MemoryBlock.
-        r.RegisterProperty("DatabaseColumn", "BlobValue", TypeSymbol.String, isGet: true, isSet: false, summary: "The column value as a hex-encoded string (empty if NULL).");
-        r.RegisterProperty("DatabaseColumn", "BytesValue", TypeSymbol.MemoryBlock, isGet: true, isSet: false, summary: "The raw binary column value as a MemoryBlock (empty if NULL).");
-        r.RegisterProperty("DatabaseColumn", "Name", TypeSymbol.String, isGet: true, isSet: false, summary: "The column name.");
-        r.RegisterProperty("DatabaseColumn", "IsNull", TypeSymbol.Boolean, isGet: true, isSet: false, summary: "True if the column value is NULL.");
-    }
 
     private static void RegisterPreparedStatementMembers(BuiltInTypeRegistry r)
     {
@@ -75,32 +55,6 @@ public static partial class StdLibMetadata
         // Only this summary says that parameters are reset, so bindings have to be applied again
         // before the next ExecuteSQL.
         r.RegisterMethod("PreparedStatement", "ExecuteSQL", [], TypeSymbol.Void, summary: "Executes the prepared non-query command and resets parameters.");
-    }
-
-    private static void RegisterDatabaseExceptionMembers(BuiltInTypeRegistry r)
-    {
-        // ErrorCode is the numeric form. ProviderCode below carries codes that are text, such as
-        // SQLSTATE, which do not fit in an Integer.
-        r.RegisterProperty("DatabaseException", "ErrorCode", TypeSymbol.Integer, isGet: true, isSet: false, summary: "The provider-specific database error code.");
-        r.RegisterProperty("DatabaseException", "IsConnectionFailure", TypeSymbol.Boolean, isGet: true, isSet: false, summary: "True when the operation failed because the database connection was unavailable or broken.");
-        r.RegisterProperty("DatabaseException", "ProviderCode", TypeSymbol.String, isGet: true, isSet: false, summary: "The provider-specific database error code as text, such as a PostgreSQL SQLSTATE.");
-        r.RegisterProperty("DatabaseException", "Query", TypeSymbol.String, isGet: true, isSet: false, summary: "The SQL query that caused the error.");
-    }
-
-    private static void RegisterSocketErrorMembers(BuiltInTypeRegistry r)
-    {
-        r.RegisterProperty("SocketError", "ConnectionFailed", TypeSymbol.SocketError, isGet: true, isSet: true, summary: "Could not establish a connection.");
-        r.RegisterProperty("SocketError", "ConnectionRefused", TypeSymbol.SocketError, isGet: true, isSet: true, summary: "The remote host actively refused the connection.");
-        r.RegisterProperty("SocketError", "ConnectionReset", TypeSymbol.SocketError, isGet: true, isSet: true, summary: "The connection was reset by the remote host.");
-        r.RegisterProperty("SocketError", "Timeout", TypeSymbol.SocketError, isGet: true, isSet: true, summary: "The operation timed out.");
-        r.RegisterProperty("SocketError", "DNSResolutionFailed", TypeSymbol.SocketError, isGet: true, isSet: true, summary: "DNS resolution failed for the specified host.");
-        r.RegisterProperty("SocketError", "SSLError", TypeSymbol.SocketError, isGet: true, isSet: true, summary: "A TLS/SSL error occurred during the handshake.");
-        r.RegisterProperty("SocketError", "AddressInUse", TypeSymbol.SocketError, isGet: true, isSet: true, summary: "The address is already in use.");
-        r.RegisterProperty("SocketError", "NotConnected", TypeSymbol.SocketError, isGet: true, isSet: true, summary: "The socket is not connected.");
-        r.RegisterProperty("SocketError", "AlreadyConnected", TypeSymbol.SocketError, isGet: true, isSet: true, summary: "The socket is already connected.");
-        r.RegisterProperty("SocketError", "SocketClosed", TypeSymbol.SocketError, isGet: true, isSet: true, summary: "The socket has been closed.");
-        r.RegisterProperty("SocketError", "InvalidAddress", TypeSymbol.SocketError, isGet: true, isSet: true, summary: "The address is invalid.");
-        r.RegisterProperty("SocketError", "WebSocketError", TypeSymbol.SocketError, isGet: true, isSet: true, summary: "A WebSocket protocol error occurred.");
     }
 
     private static void RegisterSocketExceptionMembers(BuiltInTypeRegistry r)

@@ -7,60 +7,6 @@ namespace Telsaren.StdLib;
 
 public static partial class StdLibMetadata
 {
-	private static void RegisterURLMembers(BuiltInTypeRegistry r) {
-		r.SetTypeBaseName("URL", "Object");
-		// Parse and TryParse pass True where the operations on an existing URL below pass False.
-		// Both accept only absolute text; Resolve covers relative references.
-		r.RegisterMethod("URL", "Parse", [Param("text", TypeSymbol.String)], TypeSymbol.URL, true, "Parses an absolute URL without accessing the network. Invalid text raises InvalidArgumentException.");
-		// TryParse reports failure through its return value and a by-reference result, so callers
-		// can avoid the exception that Parse raises.
-		r.RegisterMethod("URL", "TryParse", [Param("text", TypeSymbol.String), ByRefParam("result", TypeSymbol.URL)], TypeSymbol.Boolean, true, "Parses an absolute URL. Returns False and writes Nothing when parsing fails.");
-		r.RegisterMethod("URL", "Resolve", [Param("reference", TypeSymbol.String)], TypeSymbol.URL, false, "Resolves a relative or absolute reference against this URL, returning an immutable URL.");
-		r.RegisterMethod("URL", "TryResolve", [Param("reference", TypeSymbol.String), ByRefParam("result", TypeSymbol.URL)], TypeSymbol.Boolean, false, "Resolves a reference. Returns False and writes Nothing when resolution fails.");
-		// The ten textual parts take the same String type and flags, so one tuple list registers
-		// them and keeps each name paired with its own summary.
-		foreach (var (name, summary) in new[] {
-			("Href", "The complete standard-normalised URL, including encoded components."),
-			("Scheme", "The lowercase scheme without its trailing colon."),
-			("Host", "The serialised hostname and any non-default port."),
-			("HostName", "The serialised hostname, including IPv6 brackets, without a port."),
-			("Origin", "The serialised origin, or the text null for an opaque origin."),
-			("UserName", "The encoded username, or an empty String when absent."),
-			("Password", "The encoded password, or an empty String when absent."),
-			("Path", "The encoded URL path. This is not a filesystem path."),
-			("Query", "The encoded query without its leading question mark."),
-			("Fragment", "The encoded fragment without its leading number sign."),
-		}) r.RegisterProperty("URL", name, TypeSymbol.String, true, false, summary);
-		// Port is registered apart from the String parts because it is an Integer. The value -1
-		// marks absence, so an explicit port zero stays distinguishable.
-		r.RegisterProperty("URL", "Port", TypeSymbol.Integer, true, false, "The non-default port, or -1 when absent. Port zero is preserved.");
-		// Query yields an empty String both when it is absent and when it is present but empty.
-		// HasQuery and HasFragment are the only way to tell "a?" from "a".
-		r.RegisterProperty("URL", "HasQuery", TypeSymbol.Boolean, true, false, "True when a query is present, including an empty query.");
-		r.RegisterProperty("URL", "HasFragment", TypeSymbol.Boolean, true, false, "True when a fragment is present, including an empty fragment.");
-		r.RegisterMethod("URL", "ToString", [], TypeSymbol.String, false, "Returns Href.");
-		// Equals and GetHashCode are registered as a pair. The hash has to agree with ordinal
-		// comparison of the full serialised text, so URLs that differ only in path case or query
-		// order are distinct keys.
-		r.RegisterMethod("URL", "Equals", [Param("other", TypeSymbol.Object)], TypeSymbol.Boolean, false, "Compares complete serialised URLs ordinally, including path case, query order and fragment.");
-		r.RegisterMethod("URL", "GetHashCode", [], TypeSymbol.Integer, false, "Returns the hash used by URL equality, dictionaries and hash sets.");
-		r.RegisterMethod("URL", "HasQueryParameter", [Param("name", TypeSymbol.String)], TypeSymbol.Boolean, false, "Tests for an exactly matching decoded query name. Names are case-sensitive.");
-		r.RegisterMethod("URL", "QueryParameter", [Param("name", TypeSymbol.String)], TypeSymbol.String, false, "Returns the first decoded value, or an empty String when absent. Plus signs decode as spaces.");
-		r.RegisterMethod("URL", "QueryParameters", [Param("name", TypeSymbol.String)], TypeSymbol.ArrayOf(TypeSymbol.String), false, "Returns an independent array of all decoded values for the exact name, in query order.");
-		r.RegisterMethod("URL", "QueryParameterNames", [], TypeSymbol.ArrayOf(TypeSymbol.String), false, "Returns distinct decoded names in first-appearance order, with case preserved.");
-		// Both query edits share a signature, so one loop registers them. The summary is picked by
-		// comparing op to "WithQueryParameter", so any further name added to this array would
-		// receive the append summary.
-		foreach (var op in new[] { "WithQueryParameter", "WithAppendedQueryParameter" })
-			r.RegisterMethod("URL", op, [Param("name", TypeSymbol.String), Param("value", TypeSymbol.String)], TypeSymbol.URL, false, op == "WithQueryParameter" ? "Returns a URL with the first matching pair replaced and later matches removed. Inputs are decoded text." : "Returns a URL with an additional decoded name/value pair appended, preserving existing pairs.");
-		r.RegisterMethod("URL", "WithoutQueryParameter", [Param("name", TypeSymbol.String)], TypeSymbol.URL, false, "Returns a URL without any exactly matching query pairs. Query edits use form encoding.");
-		// The text goes in without its leading question mark. An empty argument leaves HasQuery
-		// True, whereas WithoutQuery also removes the delimiter.
-		r.RegisterMethod("URL", "WithEncodedQuery", [Param("query", TypeSymbol.String)], TypeSymbol.URL, false, "Replaces encoded query text without a delimiter. Empty text creates a present-empty query. Number signs and controls are rejected.");
-		r.RegisterMethod("URL", "WithoutQuery", [], TypeSymbol.URL, false, "Returns a URL without its query or delimiter.");
-		r.RegisterMethod("URL", "WithFragment", [Param("fragment", TypeSymbol.String)], TypeSymbol.URL, false, "Sets a fragment from decoded text. Literal percent signs are data; empty text creates an empty fragment.");
-		r.RegisterMethod("URL", "WithoutFragment", [], TypeSymbol.URL, false, "Returns a URL without its fragment or delimiter.");
-	}
 	private static void RegisterDesktopVideoPlayerMembers(BuiltInTypeRegistry r) {
 		r.SetTypeBaseName("VideoPlayer", "Control");
 		// The constructor is declared as a method named Constructor that returns VideoPlayer. Per

@@ -14,51 +14,6 @@ public static partial class StdLibMetadata
     /// the other factories below are lambdas passing null.
     /// </summary>
     private static readonly Lazy<BuiltInApiCatalog> MobileCatalogValue = new(CreateMobileCatalog);
-    private static readonly object _lock = new();
-    /// <summary>
-    /// ExecutionAndPublication lets only one thread run the factory, while concurrent readers block
-    /// until it finishes. Every caller then sees the same catalog instance. If the factory throws,
-    /// Lazy caches that exception and rethrows it on every later read of Value, so a failed build
-    /// is never retried for the life of the process.
-    /// </summary>
-    private static readonly Lazy<BuiltInApiCatalog> ApplicationCatalogValue =
-        new(() => CreateApplicationCatalog(null), LazyThreadSafetyMode.ExecutionAndPublication);
-    /// <summary>
-    /// The automation catalog has its own Lazy. Reading it never builds the application catalog or
-    /// any other target, and each target pays its build cost only when first used.
-    /// </summary>
-    private static readonly Lazy<BuiltInApiCatalog> AutomationCatalogValue =
-        new(() => CreateAutomationCatalog(null), LazyThreadSafetyMode.ExecutionAndPublication);
-    /// <summary>
-    /// The worker catalog is built with a null argument, the same as the other fixed targets. Its
-    /// instance is cached separately from the rest.
-    /// </summary>
-    private static readonly Lazy<BuiltInApiCatalog> WorkerCatalogValue =
-        new(() => CreateWorkerCatalog(null), LazyThreadSafetyMode.ExecutionAndPublication);
-    /// <summary>
-    /// This and LegacyWebDrawingCatalogValue call the same factory and differ only in the boolean:
-    /// false here, true for legacy web drawing. They are two independent instances, so building one
-    /// never builds or reuses the other.
-    /// </summary>
-    private static readonly Lazy<BuiltInApiCatalog> WebCatalogValue =
-        new(() => CreateWebCatalog(null, false), LazyThreadSafetyMode.ExecutionAndPublication);
-    /// <summary>
-    /// Passing true selects the legacy web drawing catalog. Keep this flag in step with the field
-    /// name, because swapping the two booleans would silently give each field the other's catalog.
-    /// </summary>
-    private static readonly Lazy<BuiltInApiCatalog> LegacyWebDrawingCatalogValue =
-        new(() => CreateWebCatalog(null, true), LazyThreadSafetyMode.ExecutionAndPublication);
-    /// <summary>
-    /// The web canvas client catalog comes from its own factory rather than CreateWebCatalog, so
-    /// neither web flag applies to it.
-    /// </summary>
-    private static readonly Lazy<BuiltInApiCatalog> WebCanvasClientCatalogValue =
-        new(() => CreateWebCanvasClientCatalog(null), LazyThreadSafetyMode.ExecutionAndPublication);
-    /// <summary>
-    /// The studio scripting catalog is built lazily and cached once, like the other targets.
-    /// </summary>
-    private static readonly Lazy<BuiltInApiCatalog> StudioScriptStdLibCatalogValue =
-        new(() => CreateStudioScriptCatalog(null), LazyThreadSafetyMode.ExecutionAndPublication);
 
     /// <summary>
     /// Each entry is one (TypeName, PropertyName) pair naming a property that scripts may set.

@@ -154,22 +154,4 @@ public static partial class StdLibMetadata
         // the same unit methods as any other numeric type registered through it.
         RegisterDurationUnitMethods(r, "Double");
     }
-
-    /// <summary>
-    /// Shared so that each numeric type passed as numericType gets the same five parameterless unit
-    /// methods, all returning Duration.
-    /// </summary>
-    private static void RegisterDurationUnitMethods(BuiltInTypeRegistry r, string numericType)
-    {
-        r.RegisterMethod(numericType, "Milliseconds", new(), TypeSymbol.Duration,
-            documentation: "Returns this many milliseconds as a Duration.");
-        r.RegisterMethod(numericType, "Seconds", new(), TypeSymbol.Duration,
-            documentation: "Returns this many seconds as a Duration.");
-        r.RegisterMethod(numericType, "Minutes", new(), TypeSymbol.Duration,
-            documentation: "Returns this many minutes as a Duration.");
-        r.RegisterMethod(numericType, "Hours", new(), TypeSymbol.Duration,
-            documentation: "Returns this many hours as a Duration.");
-        r.RegisterMethod(numericType, "Days", new(), TypeSymbol.Duration,
-            documentation: "Returns this many days as a Duration.");
-    }
 }
