@@ -214,7 +214,7 @@ internal static partial class TCPClientMethods
             var io = state.Io!;
             // Zero is a valid count and yields an empty result.
             var byteCount = ReadCountAllowZero(args[1], "TCPClient.read length");
-            return SocketOperation.StartMapped(
+            return SocketOperation.Start(
                 execution,
                 args[0],
                 Timeout.InfiniteTimeSpan,
@@ -233,7 +233,7 @@ internal static partial class TCPClientMethods
             EnsureConnected(state);
             var io = state.Io!;
             var byteCount = ReadCountAllowZero(args[1], "TCPClient.read length");
-            return SocketOperation.StartMapped(
+            return SocketOperation.Start(
                 execution,
                 args[0],
                 Timeout.InfiniteTimeSpan,
@@ -247,7 +247,7 @@ internal static partial class TCPClientMethods
             var state = GetState(args);
             EnsureConnected(state);
             var io = state.Io!;
-            return SocketOperation.StartMapped(
+            return SocketOperation.Start(
                 execution,
                 args[0],
                 Timeout.InfiniteTimeSpan,
@@ -262,7 +262,7 @@ internal static partial class TCPClientMethods
             EnsureConnected(state);
             var io = state.Io!;
             var delimiter = ConvertToString(args[1]);
-            return SocketOperation.StartMapped(
+            return SocketOperation.Start(
                 execution,
                 args[0],
                 Timeout.InfiniteTimeSpan,
@@ -276,7 +276,7 @@ internal static partial class TCPClientMethods
             var state = GetState(args);
             EnsureConnected(state);
             var io = state.Io!;
-            return SocketOperation.StartMapped(
+            return SocketOperation.Start(
                 execution,
                 args[0],
                 Timeout.InfiniteTimeSpan,

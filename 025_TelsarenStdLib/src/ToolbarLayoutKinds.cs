@@ -1,0 +1,41 @@
+namespace Telsaren.StdLib;
+
+/// <summary>What a toolbar slot holds, as the overflow layout sees it.</summary>
+public enum ToolbarLayoutItemKind
+{
+    Action,
+    Group,
+    Extended,
+    Separator,
+    Spacer,
+    FlexibleSpace,
+    FixedSpace
+}
+
+/// <summary>Whether an item may move into the overflow menu.</summary>
+public enum ToolbarLayoutOverflowPolicy
+{
+    Automatic,
+    Always,
+    Never
+}
+
+/// <summary>When the overflow button shows: when needed, always, or never.</summary>
+public enum ToolbarLayoutOverflowButtonMode
+{
+    Automatic,
+    Always,
+    Never
+}
+
+/// <summary>The script library profiles that StdLibMetadata and StdLibRegistry serve.</summary>
+public enum StdLibProfile
+{
+    Application,
+    Worker,
+    Web,
+    WebCanvasClient,
+    Mobile,
+    Automation,
+    StudioScript
+}
