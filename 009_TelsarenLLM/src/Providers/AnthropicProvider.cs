@@ -205,12 +205,12 @@ public sealed class AnthropicProvider : HttpProviderAdapter, ILlmProviderAdapter
 
                 case "error":
                     throw new LlmException(
-                        LlmErrorKind.Unknown,
+                        LlmErrorKind.Provider,
                         Redact(item["error"]?["message"]?.GetValue<string>()
                                ?? "The Anthropic stream failed."),
                         ProviderName,
                         Redact(item["error"]?["type"]?.GetValue<string>() ?? "stream_error"),
-                        requestId: responseId);
+                        RequestId: responseId);
             }
         }
 
@@ -220,11 +220,11 @@ public sealed class AnthropicProvider : HttpProviderAdapter, ILlmProviderAdapter
         if (!sawStop || string.IsNullOrWhiteSpace(providerStopReason))
         {
             throw new LlmException(
-                LlmErrorKind.ServiceError,
+                LlmErrorKind.Protocol,
                 "The Anthropic stream ended without both a message_stop event and a stop reason.",
                 ProviderName,
                 "incomplete_stream",
-                requestId: responseId);
+                RequestId: responseId);
         }
 
         var finishReason = MapFinishReason(providerStopReason, toolCalls.Count > 0);

@@ -15,13 +15,13 @@ public sealed class GeminiProvider : HttpProviderAdapter, ILlmProviderAdapter
   public string ProviderId => ProviderName;
 
   public LlmCapabilities Capabilities { get; } = new(
-      NonStreaming: LlmCapabilities.AdapterSupports(),
-      Streaming: LlmCapabilities.AdapterSupports(),
-      Tools: LlmCapabilities.AdapterSupports(),
-      StructuredOutput: LlmCapabilities.AdapterSupports(),
-      ReasoningConfiguration: LlmCapabilities.AdapterSupports(),
-      CacheControl: LlmCapabilities.AdapterSupports(),
-      ProviderContinuity: LlmCapabilities.AdapterSupports());
+      LlmCapabilities.AdapterSupports(),
+      LlmCapabilities.AdapterSupports(),
+      LlmCapabilities.AdapterSupports(),
+      LlmCapabilities.AdapterSupports(),
+      LlmCapabilities.AdapterSupports(),
+      LlmCapabilities.AdapterSupports(),
+      LlmCapabilities.AdapterSupports());
 
   public GeminiProvider(string apiKey, string baseUrl = "https://generativelanguage.googleapis.com/v1beta", HttpClient? httpClient = null)
       : base(httpClient ?? new HttpClient(), ProviderName, httpClient is null, apiKey)
@@ -178,7 +178,7 @@ public sealed class GeminiProvider : HttpProviderAdapter, ILlmProviderAdapter
     }
 
     var providerMetadata = new JsonObject { ["responseId"] = responseId };
-    var continuation = new LlmContinuationEnvelope(
+    var turnContinuation = new LlmContinuationEnvelope(
         ProviderName,
         request.Model,
         new JsonObject
@@ -195,7 +195,7 @@ public sealed class GeminiProvider : HttpProviderAdapter, ILlmProviderAdapter
       {
         Role = LlmRole.Assistant,
         ToolCalls = toolCalls,
-        Continuation = mappedFinish is LlmFinishReason.Stop or LlmFinishReason.ToolCalls ? continuation : null,
+        Continuation = mappedFinish is LlmFinishReason.Stop or LlmFinishReason.ToolCalls ? turnContinuation : null,
         ProviderMetadata = (JsonObject)providerMetadata.DeepClone(),
       },
       FinishReason = mappedFinish,

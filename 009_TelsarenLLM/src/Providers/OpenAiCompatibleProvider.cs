@@ -27,13 +27,13 @@ public sealed class OpenAiCompatibleProvider : HttpProviderAdapter, ILlmProvider
     private readonly ReasoningDialect _reasoningDialect;
 
     public LlmCapabilities Capabilities { get; } = new(
-        supportsTools: LlmCapabilities.AdapterSupports(),
-        supportsStructuredOutput: LlmCapabilities.AdapterSupports(),
-        supportsImages: LlmCapabilities.AdapterSupports(),
-        supportsStreaming: LlmCapabilities.AdapterSupports(),
-        supportsReasoningSummary: LlmCapabilities.AdapterSupports(),
-        supportsReasoningEffort: LlmCapabilities.AdapterSupports(),
-        supportsResponseIds: LlmCapabilities.AdapterSupports());
+        LlmCapabilities.AdapterSupports(),
+        LlmCapabilities.AdapterSupports(),
+        LlmCapabilities.AdapterSupports(),
+        LlmCapabilities.AdapterSupports(),
+        LlmCapabilities.AdapterSupports(),
+        LlmCapabilities.AdapterSupports(),
+        LlmCapabilities.AdapterSupports());
 
     public OpenAiCompatibleProvider(
         string baseUrl,
@@ -314,7 +314,7 @@ public sealed class OpenAiCompatibleProvider : HttpProviderAdapter, ILlmProvider
         }
         // With ProviderDefault no reasoning field is written and none is reserved, so provider
         // options may still set them.
-        if (options.ReasoningMode == LlmReasoningMode.ProviderDefault) return [];
+        if (options.ReasoningMode == LlmReasoningMode.Default) return [];
         switch (_reasoningDialect)
         {
             case ReasoningDialect.Zai:

@@ -12,13 +12,13 @@ public sealed class OpenAiProvider : HttpProviderAdapter, ILlmProviderAdapter
     private readonly Uri _endpoint;
 
     public LlmCapabilities Capabilities { get; } = new(
-        TextStreaming: LlmCapabilities.AdapterSupports(),
-        Reasoning: LlmCapabilities.AdapterSupports(),
-        Tools: LlmCapabilities.AdapterSupports(),
-        StructuredOutputs: LlmCapabilities.AdapterSupports(),
-        ImageInputs: LlmCapabilities.AdapterSupports(),
-        FileInputs: LlmCapabilities.AdapterSupports(),
-        ProviderOverlays: LlmCapabilities.AdapterSupports());
+        LlmCapabilities.AdapterSupports(),
+        LlmCapabilities.AdapterSupports(),
+        LlmCapabilities.AdapterSupports(),
+        LlmCapabilities.AdapterSupports(),
+        LlmCapabilities.AdapterSupports(),
+        LlmCapabilities.AdapterSupports(),
+        LlmCapabilities.AdapterSupports());
 
     /// <summary>
     /// The base is told whether it created the client, which happens only when none was passed in.
@@ -189,7 +189,7 @@ public sealed class OpenAiProvider : HttpProviderAdapter, ILlmProviderAdapter
                     if (eventType == "response.failed")
                     {
                         throw new LlmException(
-                            LlmErrorKind.Upstream,
+                            LlmErrorKind.Provider,
                             Redact(terminalResponse["error"]?["message"]?.GetValue<string>() ?? "The OpenAI response failed."),
                             ProviderName,
                             Redact(terminalResponse["error"]?["code"]?.GetValue<string>() ?? "response_failed"),
@@ -199,7 +199,7 @@ public sealed class OpenAiProvider : HttpProviderAdapter, ILlmProviderAdapter
                     break;
                 case "error":
                     throw new LlmException(
-                        LlmErrorKind.Upstream,
+                        LlmErrorKind.Provider,
                         Redact(payload["message"]?.GetValue<string>() ?? "The OpenAI stream failed."),
                         ProviderName,
                         Redact(payload["code"]?.GetValue<string>() ?? "stream_error"),
@@ -461,7 +461,7 @@ public sealed class OpenAiProvider : HttpProviderAdapter, ILlmProviderAdapter
             input,
             output,
             cachedInput,
-            CachedOutputTokens: null,
+            CacheWriteInputTokens: null,
             reasoning,
             usage["total_tokens"]?.GetValue<long?>()
                 ?? (input is null && output is null ? (long?)null : (input ?? 0) + (output ?? 0)));
