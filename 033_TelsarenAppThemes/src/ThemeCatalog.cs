@@ -1,6 +1,6 @@
 namespace Telsaren.AppThemes;
 
-public enum ThemeValueKind { Color, Number, Choice, Typeface }
+public enum ThemeValueKind { Colour, Number, Choice, FontFamily, FontWeight }
 
 /// <summary>
 /// Minimum and Maximum default to 0 and 100; Choices stays null unless given.
