@@ -64,7 +64,7 @@ internal sealed class LibVlcVideoBackend : IVideoPlayerBackend, IDisposable
             {
                 try { await command().ConfigureAwait(false); }
                 catch (OperationCanceledException) { }
-                catch (Exception) { Emit(VideoReportKind.Faulted); }
+                catch (Exception) { Emit(VideoReportKind.Failed); }
             }
         }
         finally { ReleaseMedia(); if (_engine is not null) { SharedVideoEngine.Release(); _engine = null; } _lifetime.Dispose(); }
@@ -105,7 +105,7 @@ internal sealed class LibVlcVideoBackend : IVideoPlayerBackend, IDisposable
                 linked.Token.ThrowIfCancellationRequested();
                 // Setting _generation first makes events from the previous media stale as soon as
                 // this command starts.
-                ReleaseMedia(); _generation = generation; _desired = _state = VideoPlaybackState.Opening; _position = 0; _duration = -1;
+                ReleaseMedia(); _generation = generation; _desired = _state = VideoPlaybackState.Loading; _position = 0; _duration = -1;
                 if (_engine is null)
                     try { _engine = SharedVideoEngine.Acquire(); }
                     catch (Exception ex) { throw new VideoBackendUnavailableException("The bundled native video runtime could not be initialised.", ex); }
@@ -145,28 +145,28 @@ internal sealed class LibVlcVideoBackend : IVideoPlayerBackend, IDisposable
                     // here keeps the state that was asked for.
                     if (_desired == VideoPlaybackState.Paused) { player.SetPause(true); return; }
                     if (_desired != VideoPlaybackState.Playing) return;
-                    _state = VideoPlaybackState.Playing; Emit(VideoReportKind.StateChanged);
+                    _state = VideoPlaybackState.Playing; Emit(VideoReportKind.State);
                 });
                 player.Paused += (_, _) => Event(generation, () =>
                 {
                     if (_desired != VideoPlaybackState.Paused) return;
-                    _state = VideoPlaybackState.Paused; ApplyConfiguration(); Emit(VideoReportKind.StateChanged);
+                    _state = VideoPlaybackState.Paused; ApplyConfiguration(); Emit(VideoReportKind.State);
                 });
                 player.Buffering += (_, e) => Event(generation, () =>
                 {
                     if (_desired != VideoPlaybackState.Playing) return;
-                    if (e.Cache >= 100 && _state == VideoPlaybackState.Buffering) { _state = VideoPlaybackState.Playing; Emit(VideoReportKind.StateChanged); }
-                    if (e.Cache < 100 && _state == VideoPlaybackState.Playing) { _state = VideoPlaybackState.Buffering; Emit(VideoReportKind.StateChanged); }
+                    if (e.Cache >= 100 && _state == VideoPlaybackState.Buffering) { _state = VideoPlaybackState.Playing; Emit(VideoReportKind.State); }
+                    if (e.Cache < 100 && _state == VideoPlaybackState.Playing) { _state = VideoPlaybackState.Buffering; Emit(VideoReportKind.State); }
                 });
                 player.EndReached += (_, _) => Event(generation, () =>
                 {
-                    if (_desired is VideoPlaybackState.Playing or VideoPlaybackState.Paused) { _state = VideoPlaybackState.Ended; Emit(VideoReportKind.Ended); }
+                    if (_desired is VideoPlaybackState.Playing or VideoPlaybackState.Paused) { _state = VideoPlaybackState.Ended; Emit(VideoReportKind.Completed); }
                 });
-                player.EncounteredError += (_, _) => Event(generation, () => { _state = VideoPlaybackState.Faulted; Emit(VideoReportKind.Faulted); });
+                player.EncounteredError += (_, _) => Event(generation, () => { _state = VideoPlaybackState.Error; Emit(VideoReportKind.Failed); });
                 ApplyHandle();
                 ApplyConfiguration();
                 _desired = _state = VideoPlaybackState.Ready;
-                Emit(VideoReportKind.Opened);
+                Emit(VideoReportKind.Loaded);
                 completion.TrySetResult();
             }
             catch (OperationCanceledException ex) { ReleaseMedia(); completion.TrySetCanceled(ex.CancellationToken); }
@@ -186,12 +186,12 @@ internal sealed class LibVlcVideoBackend : IVideoPlayerBackend, IDisposable
         if (_state == VideoPlaybackState.Playing) return;
         // An ended player must be stopped before Play will restart it.
         if (_state == VideoPlaybackState.Ended) _player.Stop();
-        if (!_player.Play()) { _state = VideoPlaybackState.Faulted; Emit(VideoReportKind.Faulted); }
+        if (!_player.Play()) { _state = VideoPlaybackState.Error; Emit(VideoReportKind.Failed); }
     });
     public void Pause() => Enqueue(() => { _pendingSurfacePlay = false; _desired = VideoPlaybackState.Paused; if (_player?.IsPlaying == true) _player.SetPause(true); });
-    public void Stop() => Enqueue(() => { if (_player is null) return; _pendingSurfacePlay = false; _desired = VideoPlaybackState.Stopped; _player.Stop(); _position = 0; _state = VideoPlaybackState.Stopped; Emit(VideoReportKind.StateChanged); });
+    public void Stop() => Enqueue(() => { if (_player is null) return; _pendingSurfacePlay = false; _desired = VideoPlaybackState.Stopped; _player.Stop(); _position = 0; _state = VideoPlaybackState.Stopped; Emit(VideoReportKind.State); });
     public void Seek(long milliseconds) => Enqueue(() => { if (_player is { IsSeekable: true }) _player.Time = milliseconds; });
-    public void Clear() => Enqueue(() => { ReleaseMedia(); _state = _desired = VideoPlaybackState.Idle; });
+    public void Clear() => Enqueue(() => { ReleaseMedia(); _state = _desired = VideoPlaybackState.Empty; });
 
     public void Configure(double volume, bool muted, int stretch)
     {
@@ -284,7 +284,7 @@ internal sealed class LibVlcVideoBackend : IVideoPlayerBackend, IDisposable
             // setting.
             if (_desired == VideoPlaybackState.Paused) _player.Mute = true;
             else ApplyConfiguration();
-            if (!_player.Play()) { _state = VideoPlaybackState.Faulted; Emit(VideoReportKind.Faulted); return; }
+            if (!_player.Play()) { _state = VideoPlaybackState.Error; Emit(VideoReportKind.Failed); return; }
             // The seek happens only when playback was already under way. A deferred first Play
             // starts from the beginning.
             if (renderingPrepared) _player.Time = _position;
@@ -305,7 +305,7 @@ internal sealed class LibVlcVideoBackend : IVideoPlayerBackend, IDisposable
     {
         // Polling is skipped until playback has been attempted. A faulted player reports nothing
         // further.
-        if (_player is null || _state is VideoPlaybackState.Idle or VideoPlaybackState.Opening or VideoPlaybackState.Ready or VideoPlaybackState.Faulted) return;
+        if (_player is null || _state is VideoPlaybackState.Empty or VideoPlaybackState.Loading or VideoPlaybackState.Ready or VideoPlaybackState.Error) return;
         Volatile.Write(ref _lastVideoOutputs, (int)_player.VoutCount);
         // A negative Time or Length means unknown, so the last good value is kept.
         var time = _player.Time; if (time >= 0) _position = time;
@@ -320,7 +320,7 @@ internal sealed class LibVlcVideoBackend : IVideoPlayerBackend, IDisposable
                 _hasVideo = true; _width = (int)video.Data.Video.Width; _height = (int)video.Data.Video.Height;
             }
         }
-        Emit(VideoReportKind.Snapshot);
+        Emit(VideoReportKind.Position);
     }
 
     private void Emit(VideoReportKind kind) =>
