@@ -44,7 +44,7 @@ public static class ProfileDisplayNames
     private static ProfileMethodResult FormatMethod(ProfileMethodResult method)
     {
         // Only script methods are renamed; other kinds keep their names.
-        if (method.Kind != ProfileMethodKind.ObjectoMethod)
+        if (method.Kind != ProfileMethodKind.Telsaren)
             return method;
         string name = Format(method.DisplayName);
         return string.Equals(name, method.DisplayName, StringComparison.Ordinal)
@@ -54,7 +54,7 @@ public static class ProfileDisplayNames
 
     private static ProfileCallNode FormatCallNode(ProfileCallNode node)
     {
-        string name = node.Kind == ProfileMethodKind.ObjectoMethod ? Format(node.DisplayName) : node.DisplayName;
+        string name = node.Kind == ProfileMethodKind.Telsaren ? Format(node.DisplayName) : node.DisplayName;
         var children = node.Children.Select(FormatCallNode).ToArray();
         // Unchanged nodes are returned as the same instance, so a reference comparison shows
         // whether any subtree was rewritten.

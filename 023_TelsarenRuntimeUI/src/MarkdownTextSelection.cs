@@ -126,8 +126,22 @@ internal static class MarkdownTextSelection
         // The pointer index is clamped to 0..Length to keep Position in range.
         position = new Position(
             hitBounds.TextBlock,
-            Math.Clamp(pointer.Index, 0, hitBounds.TextBlock.Text.Length));
+            Math.Clamp(IndexOf(hitBounds.TextBlock, pointer), 0, hitBounds.TextBlock.Text.Length));
         return true;
+    }
+
+    /// <summary>
+    /// The text index a pointer stands at, read through a momentary empty selection; the block's
+    /// own selection is put back afterwards.
+    /// </summary>
+    private static int IndexOf(CTextBlock textBlock, TextPointer pointer)
+    {
+        var previous = textBlock.Selection;
+        textBlock.Select(pointer, pointer);
+        var index = textBlock.Selection?.From ?? 0;
+        if (previous is null) textBlock.ClearSelection();
+        else textBlock.Select(previous.From, previous.To);
+        return index;
     }
 
     private static TextBlockBounds[] GetTextBlockBounds(Control document)

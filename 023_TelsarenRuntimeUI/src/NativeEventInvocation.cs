@@ -17,7 +17,7 @@ public static class NativeEventInvocation
         var previousSelf = vm.SaveAndSetEventSelf(bound.Receiver);
         try
         {
-            return vm.InvokeMethod(bound.Method, Value.Obj(source), arguments, mutableSelf: false);
+            return vm.InvokeMethod(bound.Method, Value.Obj(source), arguments);
         }
         finally
         {
