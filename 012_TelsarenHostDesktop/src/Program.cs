@@ -448,8 +448,10 @@ class Program
             notificationBackend = new MacNotificationBackend();
         else if (OperatingSystem.IsLinux())
             notificationBackend = new LinuxNotificationBackend(notificationIdentity);
+#if WINDOWS_TOAST_NOTIFICATIONS
         else if (OperatingSystem.IsWindowsVersionAtLeast(10, 0, 17763))
             notificationBackend = new WindowsNotificationBackend(notificationIdentity, fallbackBytecodeDirectory);
+#endif
         if (notificationBackend != null)
             DesktopNotificationRuntime.Configure(vm, notificationBackend);
 
