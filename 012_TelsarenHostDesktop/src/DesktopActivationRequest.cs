@@ -72,7 +72,7 @@ internal sealed class DesktopActivationRequest
             _ => null
         };
 
-    public void QueueInitialEvents(VM vm)
+    public void QueueInitialEvents(VM.VM vm)
     {
         // Queue and notify use the same order: new document, open documents, links, then reopen.
         if (RequestNewDocument)
@@ -85,7 +85,7 @@ internal sealed class DesktopActivationRequest
             vm.QueueInitialReopenRequested();
     }
 
-    public void DispatchRuntimeEvents(VM vm)
+    public void DispatchRuntimeEvents(VM.VM vm)
     {
         if (RequestNewDocument)
             vm.NotifyNewDocument();

@@ -1,3 +1,9 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Input;
+using Avalonia.Media;
+
 namespace Telsaren.StdLib.Desktop;
 public sealed class SegmentedButtonView : Border, IControlTypographyHost, IApplicationThemeConsumer {
     static internal readonly AttachedProperty<bool> KeyboardFocusVisibleProperty = AvaloniaProperty.RegisterAttached<SegmentedButtonView, ToggleButton, bool>("KeyboardFocusVisible", false);

@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using SkiaViewportControl = Devolutions.AvaloniaControls.SkiaViewport;
 
 namespace Telsaren.StdLib.Desktop;
 

@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
 using SkiaSharp;
-using SkiaViewportControl = Devolutions.AvaloniaControls.SkiaViewport;
 
 namespace Telsaren.StdLib.Desktop;
 

@@ -70,7 +70,7 @@ internal static class TextSelectionTheme
             editor.ClearValue(Avalonia.Controls.TextBox.SelectionForegroundBrushProperty);
     }
 
-    internal static void Register(VM vm, string className)
+    internal static void Register(VM.VM vm, string className)
     {
         foreach (var (name, background) in new[]
                  { ("SelectionBackground", true), ("SelectionText", false) })

@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using Avalonia.Svg.Skia;
 using Telsaren.VM;
 using SkiaSharp;
 using System.Runtime.CompilerServices;
