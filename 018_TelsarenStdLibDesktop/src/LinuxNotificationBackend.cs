@@ -195,7 +195,7 @@ internal sealed class LinuxNotificationBackend : IDesktopNotificationBackend, IA
                 // so later signals for it raise neither Clicked nor Retired.
                 route.Forget(replaces);
             }
-            return DesktopNotificationResult.Accepted;
+            return DesktopNotificationResult.Shown;
         }
         catch (DBusErrorReplyException error) when (IsDenied(error))
         {
