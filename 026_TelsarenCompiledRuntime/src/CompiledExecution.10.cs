@@ -13,7 +13,6 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IDebugExecut
     IExecutionNativeRegistry, IExecutionTimerRegistry, IArcLifetimeHost, IExecutionIntegerBinaryRegistry, IExecutionDoubleUnaryRegistry,
     IExecutionPluginRegistry, IExecutionBufferRegistry, IDisposable, IDebugInspection
 {
-    private sealed record SourceSite(TelsarenClass Receiver, string SourceName, ulong Version, VirtualTable Hierarchy, CompiledMethod Candidate, int Arity);
     /// <summary>
     /// Builds a cached dispatch site only for a plain, non-generic source method with exactly the
     /// given arity and no param array. Plugin natives are excluded. Any other case returns null.

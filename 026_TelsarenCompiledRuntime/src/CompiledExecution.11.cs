@@ -156,5 +156,4 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         public string DisplayString => "<native fn>";
     }
     private sealed record NativeSite(TelsarenType Type, string Name, int Arity, ulong Version, string Owner, NativeEntry Entry);
-    private sealed partial record PluginNativeSite(TelsarenClass Owner, string Name, int Arity, ulong Version, ulong ProgramIdentity, TelsarenClass[] MetadataHierarchy, string MetadataBinding, NativeEntry Entry);
 }

@@ -2,15 +2,6 @@ using System.Collections.Immutable;
 
 namespace Telsaren.CompiledRuntime;
 
-public sealed record CompiledImageComponent(string Name, int Length, string Sha256);
-
-public sealed record CompiledImageSource(
-    string NodeId,
-    string File,
-    int Line,
-    int Column,
-    string GeneratedDocument);
-
 public sealed record CompiledImageManifest(
     int Schema,
     string RuntimeAbi,
