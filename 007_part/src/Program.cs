@@ -251,7 +251,7 @@ class Program
         if (pluginManifestFilePath is not null)
         {
             PluginHostLoadResult pluginResult = default;
-            if (!PluginHostLoader.TryLoad(vm, pluginManifestFilePath, ref pluginResult, null))
+            if (!PluginHostLoader.TryLoad(vm, pluginManifestFilePath, out pluginResult, null))
             {
                 debugger?.NotifyTerminated(1, pluginResult.DiagnosticMessage);
                 profiler?.NotifyTerminated(1, pluginResult.DiagnosticMessage);

@@ -29,10 +29,10 @@ public static partial class CompiledCliHost
     public static CompiledImage ValidateDeployment(DeploymentEnvelope envelope)
     {
         var compiled = envelope.Compiled ?? throw new InvalidDataException("The compiled deployment image is missing.");
-        // Compiled deployments must be GUI apps carrying no bytecode, and must match this host's
+        // Compiled deployments must be command-line apps carrying no bytecode, and must match this host's
         // ABI string, image schema 2 and runtime identifier exactly.
         if (
-            envelope.AppType != DeployAppType.Gui ||
+            envelope.AppType != DeployAppType.CommandLine ||
             envelope.Bytecode.Length != 0 ||
             compiled.RuntimeAbi != "telsaren-compiled-c09-37" ||
             compiled.ImageSchema != 2 ||
@@ -45,7 +45,7 @@ public static partial class CompiledCliHost
         // Any mode other than Profile expects a release-instrumented image.
         var expectedInstrumentation = envelope.ExecutionMode == DeploymentExecutionMode.Profile
             ? CompiledInstrumentation.Profile
-            : CompiledInstrumentation.Release;
+            : CompiledInstrumentation.None;
         if (image.Manifest.Instrumentation != expectedInstrumentation)
         {
             throw new InvalidDataException("The compiled image instrumentation does not match the requested operation.");
@@ -84,6 +84,112 @@ public static partial class CompiledCliHost
 
         return result;
     }
+
+    /// <summary>
+    /// Runs on the owner thread: reads the image (embedded, or the file after --compiled-image),
+    /// registers the standard library, the plugins of the runtime manifest and the image into one
+    /// execution, then runs the application entry with the remaining arguments.
+    /// </summary>
+    private static int RunOnOwner(List<string> arguments, string runtimeVersion, Func<IProfileSession?>? profileFactory, Stream? embeddedImage, Stream? embeddedMetadata, string? resourceRoot)
+    {
+        byte[] imageBytes;
+        if (embeddedImage is not null) imageBytes = ReadEmbedded(embeddedImage, MaximumImageBytes);
+        else
+        {
+            int index = arguments.IndexOf("--compiled-image");
+            if (index + 1 >= arguments.Count)
+            {
+                Console.Error.WriteLine("Fatal: --compiled-image requires an image path.");
+                return 1;
+            }
+            string path = arguments[index + 1];
+            if (!File.Exists(path))
+            {
+                Console.Error.WriteLine($"Fatal: compiled image not found: {path}");
+                return 1;
+            }
+            imageBytes = File.ReadAllBytes(path);
+            arguments.RemoveAt(index + 1);
+            arguments.RemoveAt(index);
+        }
+        var image = CompiledImage.Read(imageBytes);
+        CompiledApplicationMetadata? metadata = null;
+        if (embeddedMetadata is not null)
+        {
+            metadata = JsonSerializer.Deserialize(ReadEmbedded(embeddedMetadata, 1024 * 1024), CompiledDeploymentJsonContext.Default.CompiledApplicationMetadata)
+                ?? throw new InvalidDataException("Application metadata is invalid.");
+            ValidateMetadata(metadata);
+        }
+
+        string? pluginManifestPath = null;
+        int pluginIndex = arguments.IndexOf("--plugin-runtime");
+        if (pluginIndex >= 0)
+        {
+            if (pluginIndex + 1 >= arguments.Count)
+            {
+                Console.Error.WriteLine("Fatal: --plugin-runtime requires a manifest path.");
+                return 1;
+            }
+            pluginManifestPath = arguments[pluginIndex + 1];
+            arguments.RemoveAt(pluginIndex + 1);
+            arguments.RemoveAt(pluginIndex);
+        }
+        else if (resourceRoot is not null && File.Exists(Path.Combine(resourceRoot, "app.runtime.json")))
+            pluginManifestPath = Path.Combine(resourceRoot, "app.runtime.json");
+
+        var loadContext = new System.Runtime.Loader.AssemblyLoadContext("Telsaren compiled application", isCollectible: true);
+        var execution = new CompiledExecution
+        {
+            OnOutput = Console.Write,
+            OnErrorOutput = Console.Error.Write,
+            OnInput = () => Console.ReadLine() ?? "",
+            TelsarenVersion = runtimeVersion,
+            ResourceRootDirectory = resourceRoot ?? AppContext.BaseDirectory
+        };
+        PluginExecutionRegistration? plugins = null;
+        try
+        {
+            if (metadata is not null)
+            {
+                execution.AppName = metadata.AppName;
+                execution.AppMajorVersion = metadata.MajorVersion;
+                execution.AppMinorVersion = metadata.MinorVersion;
+                execution.AppPatchVersion = metadata.PatchVersion;
+                execution.AppBundleIdentifier = metadata.BundleIdentifier;
+                execution.AppSupportedLocaleIdentifiers = metadata.SupportedLocales;
+            }
+            if (profileFactory?.Invoke() is { } profile) execution.ProfileSink = profile;
+            Telsaren.StdLib.SharedNativeGroups.Register(execution);
+            if (pluginManifestPath is not null)
+            {
+                var graph = PluginHostLoader.TryPrepare(pluginManifestPath, out var loadResult);
+                plugins = graph is null ? null : PluginHostLoader.TryRegister(execution, graph, out loadResult);
+                if (plugins is null)
+                {
+                    Console.Error.WriteLine($"Fatal: {loadResult.FatalMessage}");
+                    return 1;
+                }
+            }
+            image.RegisterInto(execution, loadContext);
+            try
+            {
+                return execution.ExecuteApplication(image.Manifest.EntryId, arguments);
+            }
+            catch (RuntimeError error)
+            {
+                Console.Error.WriteLine(execution.DescribeFailure(error).UserText);
+                return 1;
+            }
+        }
+        finally
+        {
+            plugins?.Dispose();
+            execution.Dispose();
+            loadContext.Unload();
+        }
+    }
+
+    private const int MaximumImageBytes = 256 * 1024 * 1024;
 
     private static byte[] ReadEmbedded(Stream stream, int limit)
     {
