@@ -42,6 +42,26 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IDebugExecut
     /// a token never cancels anything.
     /// </summary>
     private CancellationToken NativeCancellation(Value token) { if (token.IsNothing) return CancellationToken.None; return _cancellationTokens.TryGetValue(token.AsObject, out var state) ? state.Token : CancellationToken.None; }
+    private Value CreateInstance(TelsarenClass type) => CreateInstanceWithDefaults(type, false);
+    /// <summary>
+    /// The receiver of a native member must be an instance of the named class or of a subclass.
+    /// </summary>
+    private TelsarenInstance ExpectInstance(Value value, string typeName) =>
+        value.IsObject && value.AsObject is TelsarenInstance instance && IsSubclass(instance.Class, typeName)
+            ? instance
+            : throw Error("Expected an instance of " + typeName + ".", ErrorCategory.Type);
+    /// <summary>
+    /// A strict check leaves the class itself out; otherwise a class inherits from itself.
+    /// </summary>
+    private static bool ClassInherits(TelsarenClass type, string name, bool strict) =>
+        IsSubclass(strict ? type.Superclass! : type, name);
+    private Value TaskResultOwned(Value taskValue)
+    {
+        var task = taskValue.AsTask;
+        if (task.State == TaskState.Faulted) throw TaskError((CompiledTask)task);
+        if (task.State == TaskState.Cancelled) throw Error("The awaited task was cancelled.", ErrorCategory.TaskCancelled);
+        return CopyOwned(task.Result);
+    }
     private void RegisterSynchronisationMethods()
     {
         RegisterClass(new TelsarenClass("CancellationTokenSource"), true);
