@@ -1,0 +1,119 @@
+using System.Diagnostics;
+using System.Text;
+using Telsaren.Compiler;
+using Telsaren.StdLib;
+using Telsaren.VM;
+using Telsaren.VM.Serialisation;
+
+namespace Telsaren.Host.CLI.Tests;
+
+public sealed class HostCliTests : IDisposable
+{
+    private readonly string _directory = Directory.CreateTempSubdirectory("telsaren-cli-").FullName;
+
+    public void Dispose() => Directory.Delete(_directory, recursive: true);
+
+    [Fact]
+    public void BytecodeProgrammeReadsItsInputAndPrintsItsResult()
+    {
+        string bytecode = Path.Combine(_directory, "app.objoc");
+        File.WriteAllBytes(bytecode, CompileToBytecode("""
+            Var name As String = Input()
+            Print("Hello, " + name.Uppercase() + "!")
+            """));
+
+        var (exitCode, output, error) = RunHost("telsaren\n", "--bytecode", bytecode);
+
+        Assert.Equal("", error);
+        Assert.Equal(0, exitCode);
+        Assert.Equal("Hello, TELSAREN!", output.Trim());
+    }
+
+    [Fact]
+    public void MissingBytecodeFileEndsWithTheHostsMessage()
+    {
+        string missing = Path.Combine(_directory, "missing.objoc");
+
+        var (exitCode, output, error) = RunHost("", "--bytecode", missing);
+
+        Assert.Equal(1, exitCode);
+        Assert.Equal("", output);
+        Assert.Equal($"Fatal: bytecode file not found: {missing}", error.Trim());
+    }
+
+    [Fact]
+    public void PluginRuntimeWithoutManifestPathIsFatal()
+    {
+        string bytecode = Path.Combine(_directory, "app.objoc");
+        File.WriteAllBytes(bytecode, CompileToBytecode("Print(\"unreached\")"));
+
+        var (exitCode, output, error) = RunHost("", "--bytecode", bytecode, "--plugin-runtime");
+
+        Assert.Equal(1, exitCode);
+        Assert.Equal("", output);
+        Assert.Equal("Fatal: --plugin-runtime requires a manifest path.", error.Trim());
+    }
+
+    [Fact]
+    public void PluginDiagnosticsReportWhyAMissingManifestFailed()
+    {
+        string bytecode = Path.Combine(_directory, "app.objoc");
+        File.WriteAllBytes(bytecode, CompileToBytecode("Print(\"unreached\")"));
+        string manifest = Path.Combine(_directory, "app.runtime.json");
+
+        var (shortExit, shortOutput, shortError) = RunHost("", "--bytecode", bytecode, "--plugin-runtime", manifest);
+        var (detailExit, _, detailError) = RunHost("", "--bytecode", bytecode, "--plugin-runtime", manifest, "--plugin-diagnostics");
+
+        Assert.Equal(1, shortExit);
+        Assert.Equal("", shortOutput);
+        Assert.StartsWith("Fatal: Plugin runtime setup failed (", shortError);
+        Assert.Equal(1, detailExit);
+        Assert.StartsWith("Fatal: ", detailError);
+        Assert.NotEqual(shortError, detailError);
+    }
+
+    /// <summary>
+    /// Compiles a programme the way the VM does for source, then writes it as a .objoc file's bytes.
+    /// </summary>
+    private static byte[] CompileToBytecode(string source)
+    {
+        var vm = new VM.VM();
+        StdLibRegistry.Register(vm);
+        var lexer = new Lexer(source, "main.tls", sourceCompilationCatalog: vm.SourceCompilationCatalog);
+        var tokens = lexer.Tokenize();
+        Assert.False(lexer.HasErrors);
+        var parser = new Parser(tokens);
+        var statements = parser.Parse();
+        Assert.False(parser.HasErrors);
+        vm.SourceCompilationSetup?.Invoke();
+        var typeChecked = new TypeChecker(vm.SourceCompilationCatalog).Check(statements);
+        Assert.False(typeChecked.HasErrors);
+        var emitter = new BytecodeEmitter(typeChecked, CompilationInstrumentation.None, vm.SourceCompilationCatalog);
+        var function = emitter.Compile(statements);
+        Assert.False(emitter.HasErrors);
+        using var stream = new MemoryStream();
+        using (var writer = new BinaryWriter(stream, Encoding.UTF8, leaveOpen: true))
+            BytecodeSerializer.Serialize(writer, function, "InputApp", 1, 0, 0, false);
+        return stream.ToArray();
+    }
+
+    private static (int ExitCode, string Output, string Error) RunHost(string input, params string[] arguments)
+    {
+        var start = new ProcessStartInfo("dotnet")
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            UseShellExecute = false
+        };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Telsaren.Host.CLI.dll"));
+        foreach (string argument in arguments) start.ArgumentList.Add(argument);
+        using var process = Process.Start(start)!;
+        process.StandardInput.Write(input);
+        process.StandardInput.Close();
+        var output = process.StandardOutput.ReadToEndAsync();
+        var error = process.StandardError.ReadToEndAsync();
+        Assert.True(process.WaitForExit(60_000));
+        return (process.ExitCode, output.Result, error.Result);
+    }
+}
