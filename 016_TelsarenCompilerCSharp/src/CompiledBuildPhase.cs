@@ -17,3 +17,19 @@ public enum CompiledBuildPhase
     CacheWrite,
     Complete
 }
+
+/// <summary>
+/// Optimize selects optimised C#; the instrumentation is written into the image and its manifest.
+/// </summary>
+public sealed record CompiledBuildOptions(bool Optimize, CompiledRuntime.CompiledInstrumentation Instrumentation);
+
+/// <summary>One failure of a compiled build, reported at its Telsaren source.</summary>
+public sealed record CompiledBuildDiagnostic(string Code, string Message, SourceLocation Source);
+
+/// <summary>
+/// Either an image or the diagnostics that stopped the build, never both.
+/// </summary>
+public sealed record CompiledBuildResult(CompiledRuntime.CompiledImage? Image, ImmutableArray<CompiledBuildDiagnostic> Diagnostics)
+{
+    public bool Success => Image is not null && Diagnostics.IsEmpty;
+}
