@@ -3,17 +3,6 @@ using Telsaren.StdLib.Web.Deployment;
 
 namespace Telsaren.Host.Web;
 
-public enum WebRequestOutcomeKind
-{
-    Response,
-    Unhandled,
-    Saturated,
-    HandlerError,
-    DeadlineExceeded,
-    ClientDisconnected,
-    ShuttingDown,
-}
-
 public sealed record WebRequestOutcome(
     WebRequestOutcomeKind Kind,
     WebResponseData? Response)

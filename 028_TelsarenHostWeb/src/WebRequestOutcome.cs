@@ -2,6 +2,17 @@ using Telsaren.StdLib.Web;
 
 namespace Telsaren.Host.Web;
 
+public enum WebRequestOutcomeKind
+{
+    Response,
+    Unhandled,
+    Saturated,
+    HandlerError,
+    DeadlineExceeded,
+    ClientDisconnected,
+    ShuttingDown,
+}
+
 /// <summary>
 /// Describes the result of handling one Web request.
 /// </summary>

@@ -7,15 +7,15 @@ using System.Security.Cryptography;
 namespace Telsaren.StdLib.Web.MarkdownViewer;
 
 internal sealed class WebMarkdownViewerData(
-    Action publish,
-    Action<string, Value[]> fireEvent,
-    Func<string, bool, MarkdownDocument> parse,
-    Func<long, long, string, WebMarkdownDocument> project)
+    Action onModified,
+    Action<string, Value[]> onEvent,
+    Func<string, bool, MarkdownDocument> parseMarkdown,
+    Func<long, long, string, WebMarkdownDocument> buildDocument)
 {
-    private readonly Action _publish = publish;
-    private readonly Action<string, Value[]> _fireEvent = fireEvent;
-    private readonly Func<string, bool, MarkdownDocument> _parse = parse;
-    private readonly Func<long, long, string, WebMarkdownDocument> _project = project;
+    private readonly Action _publish = onModified;
+    private readonly Action<string, Value[]> _fireEvent = onEvent;
+    private readonly Func<string, bool, MarkdownDocument> _parse = parseMarkdown;
+    private readonly Func<long, long, string, WebMarkdownDocument> _project = buildDocument;
     private string _markdown = "";
     private MarkdownSectionSnapshot[]? _sections;
     private bool _allowRawHtml;

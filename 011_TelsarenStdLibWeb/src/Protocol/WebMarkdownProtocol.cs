@@ -6,8 +6,3 @@ namespace Telsaren.StdLib.Web.Protocol;
 public sealed record WebMarkdownStateRequest(long ActivationId, Guid ControlId, long Revision, bool Dark, int ScrollX, int ScrollY, long AppliedCommandId, bool HasSelection,int StartRun,int StartOffset,int EndRun,int EndOffset):WebClientMessage;
 public sealed record WebMarkdownRenderAcknowledgementRequest(long ActivationId, Guid ControlId, long Revision, bool Ok, string Error):WebClientMessage;
 public sealed record WebMarkdownCommandResultRequest(long ActivationId, Guid ControlId, long CommandId, long Revision, bool Ok, string Clipboard):WebClientMessage;
-/// <summary>
-/// IsValid matches only these exact lowercase strings; anything else, including different casing,
-/// is rejected.
-/// </summary>
-public static class WebMarkdownCommands { public const string SelectAll="selectAll", ClearSelection="clearSelection", Scroll="scroll", ScrollToTop="scrollToTop", Copy="copy"; public static bool IsValid(string operation)=>operation is SelectAll or ClearSelection or Scroll or ScrollToTop or Copy;}

@@ -21,7 +21,7 @@ public static class WebSessionRejectionReasons
     }
 }
 
-public abstract record WebClientMessage
+public abstract partial record WebClientMessage
 {
 }
 
