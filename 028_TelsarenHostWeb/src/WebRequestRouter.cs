@@ -8,7 +8,6 @@ using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.Primitives;
 using Telsaren.StdLib.Web;
-using Telsaren.StdLib.Web.BarcodeEngine;
 using Telsaren.StdLib.Web.Deployment;
 using Telsaren.StdLib.Web.PDFViewer;
 using Telsaren.StdLib.Web.Protocol;
