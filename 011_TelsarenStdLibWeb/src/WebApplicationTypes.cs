@@ -10,8 +10,6 @@ using System.Net.WebSockets;
 using System.Runtime.CompilerServices;
 using System.Text.Encodings.Web;
 using System.Text.Json;
-using Telsaren.WebCanvas.Native;
-using Telsaren.StdLib.OpenApi;
 using System.Threading;
 using System.Threading.Channels;
 using Telsaren.StdLib;

@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using Telsaren.VM;
-using Telsaren.StdLib.Web.Charts;
 using Telsaren.StdLib.Web.ComboBox;
 using Telsaren.StdLib.Web.Controls;
 using Telsaren.StdLib.Web.Deployment;

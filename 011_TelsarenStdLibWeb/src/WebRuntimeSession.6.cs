@@ -3,7 +3,6 @@ using System.Text.Json;
 using Telsaren.Compiler;
 using Telsaren.StdLib.Web.Controls;
 using Telsaren.StdLib.Web.Deployment;
-using Telsaren.StdLib.Web.Graphics;
 using Telsaren.StdLib.Web.NavigationBar;
 using Telsaren.StdLib.Web.Notifications;
 using Telsaren.StdLib.Web.PDFViewer;

@@ -1,4 +1,3 @@
-using Telsaren.StdLib.Web.Internal;
 
 namespace Telsaren.StdLib.Web.Protocol;
 

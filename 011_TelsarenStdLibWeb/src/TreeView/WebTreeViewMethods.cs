@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using Telsaren.StdLib.Web.Drawing;
 using Telsaren.StdLib.Web.Protocol;
 using Telsaren.Compiler;
 using Telsaren.VM;
