@@ -2,7 +2,7 @@ using System.Buffers.Binary;
 
 namespace Telsaren.StdLib.Web.Protocol;
 
-public abstract partial record WebClientMessage;
+public abstract record WebClientMessage;
 
 internal sealed record WebClientHello(
     WebCanvasProtocol.ProtocolVersion SupportedVersion,

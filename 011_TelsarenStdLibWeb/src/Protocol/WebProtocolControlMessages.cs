@@ -21,7 +21,7 @@ public static class WebSessionRejectionReasons
     }
 }
 
-public abstract partial record WebClientMessage
+public abstract record WebClientMessage
 {
 }
 
