@@ -76,4 +76,39 @@ public sealed class PackagingTests : IDisposable
 
         Assert.Equal("OBP6013", Assert.Single(exception.Diagnostics).Code);
     }
+
+    [Fact]
+    public void StagedPackageIsExtractedOnceAndSweptWhenNoLongerLeased()
+    {
+        var packed = PackagePacker.Pack(Input());
+        var cache = new PackageExtractionCache(Path.Combine(_directory, "cache"));
+        string stagedFile;
+        using (var transaction = PackageStaging.Begin(cache))
+        {
+            transaction.AddArchive(packed.Bytes);
+            using var import = transaction.Resolve(PackageId.Parse("com.example.charts"), SemanticVersion.Parse("1.0.0"));
+
+            var lease = import.LeaseFor("com.example.charts");
+            Assert.NotNull(lease);
+            stagedFile = Path.Combine(lease.DirectoryPath, "data", "notes.txt");
+            Assert.Equal("chart notes", File.ReadAllText(stagedFile));
+            Assert.Empty(cache.SweepUnleased());
+        }
+
+        Assert.NotEmpty(cache.SweepUnleased());
+        Assert.False(File.Exists(stagedFile));
+    }
+
+    [Fact]
+    public void ResolvingARootThatWasNotStagedIsRefused()
+    {
+        var cache = new PackageExtractionCache(Path.Combine(_directory, "cache"));
+        using var transaction = PackageStaging.Begin(cache);
+        transaction.AddArchive(PackagePacker.Pack(Input()).Bytes);
+
+        var exception = Assert.Throws<PluginContractException>(() =>
+            transaction.Resolve(PackageId.Parse("com.example.other"), SemanticVersion.Parse("1.0.0")));
+
+        Assert.StartsWith("OBP7", Assert.Single(exception.Diagnostics).Code);
+    }
 }
