@@ -48,3 +48,20 @@ public sealed record ExternalAgentGatewayRequest(
     [property: JsonPropertyName("deadlineUtc")] DateTimeOffset DeadlineUtc,
     [property: JsonPropertyName("parameters")] JsonElement Parameters,
     [property: JsonPropertyName("claimedCapabilities")] ImmutableArray<string> ClaimedCapabilities);
+
+/// <summary>
+/// Studio reply to a request. Success mirrors Status == "success"; on failure Code and Message say
+/// why and CorrelationId, when set, identifies the failure in the Studio's log.
+/// </summary>
+public sealed record ExternalAgentGatewayResponse(
+    [property: JsonPropertyName("type")] string Type,
+    [property: JsonPropertyName("requestId")] string RequestId,
+    [property: JsonPropertyName("instanceId")] string InstanceId,
+    [property: JsonPropertyName("success")] bool Success,
+    [property: JsonPropertyName("status")] string Status,
+    [property: JsonPropertyName("code")] string? Code,
+    [property: JsonPropertyName("message")] string? Message,
+    [property: JsonPropertyName("result")] JsonElement? Result,
+    [property: JsonPropertyName("currentSolutionRevision")] long? CurrentSolutionRevision,
+    [property: JsonPropertyName("currentDocumentVersion")] long? CurrentDocumentVersion,
+    [property: JsonPropertyName("correlationId")] string? CorrelationId);
