@@ -1,4 +1,5 @@
 using Telsaren.Studio.Automation.Models;
+using Telsaren.Studio.Kernel.ScriptHost;
 using System.Text.Json.Serialization;
 
 namespace Telsaren.Studio.Automation.Operations;
