@@ -24,7 +24,7 @@ public sealed record BoundRuntimeTypeCheck(
     BoundExpression Operand,
     string TargetType,
     BoundSourcePoint Point)
-    : BoundExpression(Telsaren.Runtime.BoolType.Instance, Point, BoundOwnership.Value)
+    : BoundExpression(BoundValueType.Boolean, Point, BoundOwnership.Value)
 {
     public bool IsRuntimeTypeParameter { get; init; }
 }

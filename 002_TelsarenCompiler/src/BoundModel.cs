@@ -29,6 +29,8 @@ public sealed record BoundValueType(string Name)
         public static readonly BoundValueType Reference = new("Ref");
         public static readonly BoundValueType Task = new("Task");
         public static readonly BoundValueType Void = new("Void");
+        public static readonly BoundValueType Unknown = new("Unknown");
+        public static readonly BoundValueType Class = new("Class");
 
         public bool IsClass { get; init; }
         public bool IsEnum { get; init; }
@@ -108,6 +110,7 @@ public sealed record BoundSymbol(
         BoundSourcePoint Source
     )
     {
+        public BoundValueType ValueType => Type;
         public bool IsGlobal { get; init; }
         public string? RuntimeGlobalName { get; init; } = null;
         public bool IsByRef { get; init; }
@@ -120,5 +123,12 @@ public abstract record BoundExpression(
         BoundOwnership Ownership
     )
     {
+        /// <summary>A node that states no ownership owns a reference result and holds any other as a plain value.</summary>
+        protected BoundExpression(BoundValueType type, BoundSourcePoint source)
+            : this(type, source, type.IsReference ? BoundOwnership.Owned : BoundOwnership.Value)
+        {
+        }
+
+        public BoundValueType ValueType => Type;
         public bool HasUncheckedType { get; init; }
     }

@@ -19,4 +19,4 @@ public sealed record BoundBinary(TokenType Operator, BoundExpression Left, Bound
 /// Logical and/or always yields a bool; the false argument marks its type, and the result is a
 /// plain value.
 /// </summary>
-public sealed record BoundLogical(TokenType Operator, BoundExpression Left, BoundExpression Right, BoundSourcePoint Point) : BoundExpression(new BoundValueType.Primitive(PrimitiveKind.Bool, false), Point, BoundOwnership.Value);
+public sealed record BoundLogical(TokenType Operator, BoundExpression Left, BoundExpression Right, BoundSourcePoint Point) : BoundExpression(BoundValueType.Boolean, Point, BoundOwnership.Value);

@@ -28,4 +28,4 @@ public sealed record BoundReferenceArgument(BoundExpression Target, BoundSourceP
 }
 
 public sealed record BoundGlobalCallableRead(string Name, BoundSourcePoint Point)
-    : BoundExpression(new BoundCallableType(ImmutableArray<BoundValueType>.Empty, new BoundDynamicType()), Point);
+    : BoundExpression(CallableSignature.MakeTypeToken(Name), Point);

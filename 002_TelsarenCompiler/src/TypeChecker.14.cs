@@ -196,7 +196,7 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
     {
         // Checked after the environment has been restored, so this reflects the enclosing scope.
         // Root-scope callables bind statically; anything nested binds as a closure.
-        var callableKind = _environment.IsRootScope ? CallableBindingKind.Static : CallableBindingKind.Closure;
+        var callableKind = _environment.IsRootScope ? CallableBindingKind.TopLevelFunction : CallableBindingKind.NestedClosure;
         _environment.DefineCallableName(name, callableKind);
         _environment.RecordValueDeclaration(name, new ResolvedValueDeclaration(declaration));
     }
