@@ -76,7 +76,7 @@ internal sealed class AnalysisSnapshotCopier
         ImplementedInterfaces = Dictionary(
             n.ImplementedInterfaces,
             entry => entry.Key,
-            entry => entry.Value.ToFrozenSet(StringComparer.OrdinalIgnoreCase),
+            entry => (IReadOnlySet<string>)entry.Value.ToFrozenSet(StringComparer.OrdinalIgnoreCase),
             StringComparer.OrdinalIgnoreCase),
         ClassProperties = Dictionary(n.ClassProperties, entry => entry.Key, entry => Dictionary(
             entry.Value,
@@ -119,17 +119,17 @@ internal sealed class AnalysisSnapshotCopier
         SharedPropertyNames = Dictionary(
             n.SharedPropertyNames,
             entry => entry.Key,
-            entry => entry.Value.ToFrozenSet(StringComparer.OrdinalIgnoreCase),
+            entry => (IReadOnlySet<string>)entry.Value.ToFrozenSet(StringComparer.OrdinalIgnoreCase),
             StringComparer.OrdinalIgnoreCase),
         ConstantNames = Dictionary(
             n.ConstantNames,
             entry => entry.Key,
-            entry => entry.Value.ToFrozenSet(StringComparer.OrdinalIgnoreCase),
+            entry => (IReadOnlySet<string>)entry.Value.ToFrozenSet(StringComparer.OrdinalIgnoreCase),
             StringComparer.OrdinalIgnoreCase),
         ReadonlyPropertyNames = Dictionary(
             n.ReadonlyPropertyNames,
             entry => entry.Key,
-            entry => entry.Value.ToFrozenSet(StringComparer.OrdinalIgnoreCase),
+            entry => (IReadOnlySet<string>)entry.Value.ToFrozenSet(StringComparer.OrdinalIgnoreCase),
             StringComparer.OrdinalIgnoreCase),
         ConstantValues = Dictionary(n.ConstantValues, entry => entry.Key, entry => Dictionary(
             entry.Value,
@@ -651,7 +651,7 @@ internal sealed class AnalysisSnapshotCopier
             SelectCaseStatement n => new SelectCaseStatement(
                 Node(n.TestExpression),
                 n.Cases.Select(item => (
-                    item.Matches.Select(Node).ToList(),
+                    item.Values.Select(Node).ToList(),
                     item.Body.Select(Node).ToList(),
                     item.Location)).ToList(),
                 n.ElseBranch == null ? null : n.ElseBranch.Select(Node).ToList(),

@@ -966,11 +966,11 @@ public sealed class BoundLowerer
             if (_input.Facts.ResolvedRuntimeMemberCalls.TryGetValue(node, out var member))
             {
                 var declaringModule = _classes.GetValueOrDefault(member.DeclaringType)?.IsModule == true;
-                var receiver = node.Callee is GetExpression memberCall ? Expression(memberCall.Object)
+                var memberReceiver = node.Callee is GetExpression memberCall ? Expression(memberCall.Object)
                     : member.IsShared || declaringModule ? new BoundClassValue(declaringModule ? member.DeclaringType : _currentClass ?? member.DeclaringType, point)
                     : Receiver(ContextReceiver(Type(_input.Facts.ClassRegistry[_currentClass!], node)), point);
                 return new BoundCall(member.TargetKind == ResolvedCallTargetKind.SuperMethod ? BoundCallKind.RuntimeSuperMember : BoundCallKind.RuntimeMember, member.Name,
-                    member.TargetKind == ResolvedCallTargetKind.SuperMethod ? _classes[_currentClass!].Parent : member.DeclaringType, receiver,
+                    member.TargetKind == ResolvedCallTargetKind.SuperMethod ? _classes[_currentClass!].Parent : member.DeclaringType, memberReceiver,
                     node.Arguments.Select(Expression).ToImmutableArray(), type, point) { GenericTypeArguments = ExplicitCallTypes(node) };
             }
             if (_input.Facts.ResolvedRuntimeNativeGlobals.TryGetValue(node, out var native) &&

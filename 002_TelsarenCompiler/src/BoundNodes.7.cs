@@ -15,7 +15,19 @@ public enum BoundCallKind
     BuiltinConstructor,
     SourceCallable,
     SourceMember,
-    SourceSuper
+    SourceSuper,
+    SourceClass,
+    SourceGlobal,
+    SourceInstance,
+    SourceSuperInstance,
+    RuntimeMember,
+    RuntimeSuperMember,
+    BuiltinCallable,
+    BuiltinMethod,
+    GlobalFunction,
+    Dynamic,
+    ForeignCallable,
+    DotnetExternal
 }
 
 public enum BoundMethodKind
@@ -25,7 +37,13 @@ public enum BoundMethodKind
     Shared,
     Constructor,
     Destructor,
-    Closure
+    Closure,
+    PropertyGetter,
+    Initialiser,
+    Method,
+    Entry = Global,
+    InstanceMethod = Instance,
+    SharedMethod = Shared
 }
 
 /// <summary>

@@ -639,7 +639,7 @@ internal sealed class ConditionalConstantCatalogue {
         // empty line afterwards.
         Lexer lexer = new(line + "\n", file, CompilationOptions.ReleaseBuild, true, null);
         return lexer.Tokenize()
-            .Where(token => token.Type is not (TokenType.NewLine or TokenType.EndOfFile or TokenType.Error))
+            .Where(token => token.Type is not (TokenType.Newline or TokenType.Eof or TokenType.Error))
             .ToList();
     }
 

@@ -52,7 +52,7 @@ public static class FixedWidthExpressionContext
                     // Integer.
                     left = literal(binary.Left, left, right); right = literal(binary.Right, right, left);
                     if (left == null || right == null) return null;
-                    if (binary.Operator.Type is TokenType.EqualEqual or TokenType.ExclamationEqual
+                    if (binary.Operator.Type is TokenType.Equal or TokenType.NotEqual
                         or TokenType.Greater or TokenType.GreaterEqual or TokenType.Less or TokenType.LessEqual
                         or TokenType.IsA) return "Boolean";
                     if (binary.Operator.Type is TokenType.Slash or TokenType.Caret) return "Double";

@@ -7,5 +7,7 @@ public enum MemberDescriptorKind
 {
     Method,
     Property,
-    Event
+    Event,
+    Constructor,
+    Field
 }

@@ -17,7 +17,15 @@ public enum DoLoopKind
     DoUntil,
     LoopWhile,
     LoopUntil,
-    Infinite
+    Infinite,
+    PreWhile = DoWhile,
+    PreTestWhile = DoWhile,
+    PreUntil = DoUntil,
+    PreTestUntil = DoUntil,
+    PostWhile = LoopWhile,
+    PostTestWhile = LoopWhile,
+    PostUntil = LoopUntil,
+    PostTestUntil = LoopUntil
 }
 
 /// <summary>
@@ -26,7 +34,11 @@ public enum DoLoopKind
 public enum ForEachStrategy
 {
     Iterator,
-    CountedArray
+    CountedArray,
+    RuntimeIterator = Iterator,
+    FacadeIndexedOrEnumerator = Iterator,
+    ArrayIndexed = CountedArray,
+    DirectArray = CountedArray
 }
 
 /// <summary>

@@ -284,7 +284,7 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
 
                 if (expr.Method is VariableExpression currentModuleTarget &&
                     _environment.CurrentClass == null &&
-                    LookupImplicitCurrentModuleMethodOverloads(currentModuleTarget.Name.Lexeme, currentModuleTarget.Location) is { } implicitCurrentModuleMethods)
+                    LookupImplicitCurrentModuleMethodOverloads(currentModuleTarget.Name.Lexeme, currentModuleTarget.Location, reportErrors: false) is { } implicitCurrentModuleMethods)
                 {
                     // Qualified with the declaring module, e.g. a method `Run` in module `Tools`
                     // binds as "Tools.Run".

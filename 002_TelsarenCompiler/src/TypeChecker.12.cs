@@ -46,13 +46,13 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
     /// Unlike LookupPropertyDescriptor, a member with the wrong sharedness does not end the search.
     /// The walk continues to the short name and then to parent types.
     /// </summary>
-    private PropertyLookupResult? LookupPropertyDescriptorForReceiver(TypeSymbol objectType, string propertyName, bool isShared)
+    private PropertyLookupResult? LookupPropertyDescriptorForReceiver(TypeSymbol objectType, string propertyName, bool isTypeAccess)
     {
         for (var current = objectType; current != null; current = current.Parent)
         {
             if (_classPropertyDescriptors.TryGetValue(current.Name, out var props) &&
                 props.TryGetValue(propertyName, out var p) &&
-                p.IsShared == isShared)
+                p.IsShared == isTypeAccess)
             {
                 return new PropertyLookupResult(current.Name, SpecializeClassMemberDescriptor(current, p));
             }
@@ -63,7 +63,7 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
                 var shortName = current.Name.Substring(lastDot + 1);
                 if (_classPropertyDescriptors.TryGetValue(shortName, out var sProps) &&
                     sProps.TryGetValue(propertyName, out var sp) &&
-                    sp.IsShared == isShared)
+                    sp.IsShared == isTypeAccess)
                 {
                     return new PropertyLookupResult(shortName, SpecializeClassMemberDescriptor(current, sp));
                 }
@@ -72,7 +72,7 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
 
         foreach (var constraintType in GetActiveGenericTypeParameterConstraintTypes(objectType))
         {
-            if (LookupPropertyDescriptorForReceiver(constraintType, propertyName, isShared) is { } constraintProperty)
+            if (LookupPropertyDescriptorForReceiver(constraintType, propertyName, isTypeAccess) is { } constraintProperty)
                 return constraintProperty;
         }
 
@@ -137,7 +137,7 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
     /// level whose overloads all have the wrong sharedness does not stop the walk: the short name
     /// and then the parent are still tried.
     /// </summary>
-    private MethodLookupResult? LookupMethodOverloadsForReceiver(TypeSymbol objectType, string methodName, bool isShared)
+    private MethodLookupResult? LookupMethodOverloadsForReceiver(TypeSymbol objectType, string methodName, bool isTypeAccess)
     {
         for (var current = objectType; current != null; current = current.Parent)
         {
@@ -145,7 +145,7 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
                 methods.TryGetValue(methodName, out var overloads))
             {
                 var filteredOverloads = overloads
-                    .Where(o => o.IsShared == isShared)
+                    .Where(o => o.IsShared == isTypeAccess)
                     .ToList();
                 if (filteredOverloads.Count > 0)
                     return new MethodLookupResult(
@@ -163,7 +163,7 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
                     shortMethods.TryGetValue(methodName, out var shortOverloads))
                 {
                     var filteredOverloads = shortOverloads
-                        .Where(o => o.IsShared == isShared)
+                        .Where(o => o.IsShared == isTypeAccess)
                         .ToList();
                     if (filteredOverloads.Count > 0)
                         return new MethodLookupResult(
@@ -178,7 +178,7 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
         var constraintOverloads = new List<MemberDescriptor>();
         foreach (var constraintType in GetActiveGenericTypeParameterConstraintTypes(objectType))
         {
-            if (LookupMethodOverloadsForReceiver(constraintType, methodName, isShared) is { } constraintMethod)
+            if (LookupMethodOverloadsForReceiver(constraintType, methodName, isTypeAccess) is { } constraintMethod)
                 constraintOverloads.AddRange(constraintMethod.Overloads);
         }
 

@@ -359,7 +359,7 @@ namespace Telsaren.Compiler
             // covers them. An Object receiver without an indexer is also accepted silently.
             if (objectType == TypeSymbol.Unknown) return false;
 
-            var lookup = LookupMethodOverloadsForReceiver(objectType, "Operator_Subscript", requireInstance: false);
+            var lookup = LookupMethodOverloadsForReceiver(objectType, "Operator_Subscript", isTypeAccess: false);
             if (lookup is null)
             {
                 if (objectType != TypeSymbol.Object)

@@ -179,7 +179,7 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
         EmitUnusedVariableWarnings();
         if (defineInOuterScope && !outerEnvironment.IsRootScope && !_resolvedCallableDeclarations.ContainsKey(stmt))
         {
-            var invokeDescriptor = BuildMethodDescriptor(stmt.Name.Lexeme, stmt.Parameters, returnType, stmt.IsShared, isArrayReturn: stmt.IsArrayReturn, isAsync: stmt.IsAsync, typeParameters: stmt.TypeParameters, returnTypeName: stmt.ReturnType?.Lexeme);
+            var invokeDescriptor = BuildMethodDescriptor(stmt.Name.Lexeme, stmt.Parameters, returnType, stmt.IsShared, isArrayReturn: stmt.IsArrayReturn, isAsync: stmt.IsAsync, typeParameters: stmt.TypeParameters, declaredReturnTypeName: stmt.ReturnType?.Lexeme);
             RecordCallableDeclaration(stmt, new ResolvedCallableDeclaration(null, BuildExactMethodName(invokeDescriptor), invokeDescriptor) { IsLocal = true });
         }
         RestoreGenericTypeParameters(typeParameters);

@@ -78,7 +78,7 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
                     var returnType = fn.ReturnType.HasValue ? ResolveDeclaredType(fn.ReturnType.Value, fn.IsArrayReturn) : TypeSymbol.Unknown;
                     var publicReturnType = fn.IsAsync ? GetCallerVisibleAsyncReturnType(returnType) : returnType;
                     _globalMethods[fn.Name.Lexeme] = publicReturnType;
-                    var descriptor = BuildMethodDescriptor(fn.Name.Lexeme, fn.Parameters, returnType, fn.IsShared, deprecation: fn.Deprecation, returnTypeName: fn.ReturnType?.Lexeme, typeParameters: fn.TypeParameters, isArrayReturn: fn.IsArrayReturn, isAsync: fn.IsAsync);
+                    var descriptor = BuildMethodDescriptor(fn.Name.Lexeme, fn.Parameters, returnType, fn.IsShared, deprecation: fn.Deprecation, declaredReturnTypeName: fn.ReturnType?.Lexeme, typeParameters: fn.TypeParameters, isArrayReturn: fn.IsArrayReturn, isAsync: fn.IsAsync);
                     AddGlobalSignature(fn.Name.Lexeme, descriptor);
                     RecordCallableDeclaration(fn, new ResolvedCallableDeclaration(null, BuildExactMethodName(descriptor), descriptor));
                 }
@@ -113,7 +113,7 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
         // The mobile check applies only when the catalog declares MobileApplication with its own
         // Activated member.
         if (_builtInApiCatalog.HasType("MobileApplication") &&
-            _builtInApiCatalog.GetMember("MobileApplication", "Activated", includeInherited: false) != null)
+            _builtInApiCatalog.GetMember("MobileApplication", "Activated") != null)
         {
             foreach (var declaration in statements.OfType<ClassDeclaration>().Where(declaration => declaration.Name.Lexeme.Equals("App", StringComparison.OrdinalIgnoreCase)))
             {
@@ -129,7 +129,7 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
     {
         // The worker check applies only when WorkerApplication itself declares Run as an event.
         // Otherwise there is nothing to enforce.
-        var worker = _builtInApiCatalog.GetMember(TypeSymbol.WorkerApplication.Name, "Run", includeInherited: false);
+        var worker = _builtInApiCatalog.GetMember(TypeSymbol.WorkerApplication.Name, "Run");
         if (worker is not { Kind: MemberDescriptorKind.Event })
             return;
 

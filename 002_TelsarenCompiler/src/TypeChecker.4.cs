@@ -388,7 +388,7 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
                 // A declared type wins. Otherwise the type is inferred from the initializer's
                 // literal form and may come out as Unknown.
                 var symbol = constant.TypeName.HasValue
-                    ? ResolveDeclaredType(constant.TypeName.Value, isArray: false)
+                    ? ResolveDeclaredType(constant.TypeName.Value, isArraySyntax: false)
                     : InferConstantType(constant.Initializer);
                 properties[constant.Name.Lexeme] = symbol;
                 propertyDescriptors[constant.Name.Lexeme] = BuildPropertyDescriptor(
@@ -398,8 +398,8 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
                     isShared: true,
                     isReadonly: true,
                     isComputed: false,
-                    getBodyIsEmpty: false,
-                    setBodyIsEmpty: false,
+                    isGetterEmpty: false,
+                    isSetterEmpty: false,
                     deprecation: constant.Deprecation);
                 _resolvedSharedDataDeclarations[constant] = new ResolvedSharedDataDeclaration(
                     typeName,
@@ -671,8 +671,8 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
                 isShared: true,
                 isReadonly: true,
                 isComputed: false,
-                getBodyIsEmpty: false,
-                setBodyIsEmpty: false,
+                isGetterEmpty: false,
+                isSetterEmpty: false,
                 deprecation: null);
             enumValues[memberName.Lexeme] = nextValue;
             nextValue++;

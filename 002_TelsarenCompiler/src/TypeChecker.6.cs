@@ -443,7 +443,7 @@ private TypeSymbol ResolveCallReturnType(CallExpression expr)
             }
         }
 
-        if (LookupImplicitCurrentModuleMethodOverloads(funcName, expr.Location, includeMethods: false, includeTypes: true) is { } implicitModuleMethodLookup)
+        if (LookupImplicitCurrentModuleMethodOverloads(funcName, expr.Location, reportErrors: true) is { } implicitModuleMethodLookup)
         {
             return CombineReturnTypes(implicitModuleMethodLookup.Overloads);
         }

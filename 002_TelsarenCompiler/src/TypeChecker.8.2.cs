@@ -198,10 +198,13 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
         return LookupBuiltInMember(type, memberName, isTypeAccess: true) != null;
     }
 
-    private TypeSymbol ResolveDeclaredType(Token typeNameToken, bool isArraySyntax = false)
+    private TypeSymbol ResolveDeclaredType(Token typeNameToken, bool isArraySyntax = false, bool reportErrors = true)
     {
         TypeSymbol type = ResolveType(typeNameToken);
-        if (type == TypeSymbol.Unknown)
+        if (!reportErrors)
+        {
+        }
+        else if (type == TypeSymbol.Unknown)
         {
             // Unknown names that are ambiguous nested enums are not reported here, which avoids a
             // duplicate error.

@@ -15,7 +15,7 @@ public partial class TypeChecker
         TypeSymbol leftType, TypeSymbol rightType, out TypeSymbol returnType)
     {
         returnType = TypeSymbol.Unknown;
-        var lookup = LookupMethodOverloadsForReceiver(receiverType, operatorName, includeInterfaceMembers: true);
+        var lookup = LookupMethodOverloadsForReceiver(receiverType, operatorName, isTypeAccess: false);
         if (lookup is null)
         {
             return false;
@@ -293,8 +293,7 @@ public partial class TypeChecker
         if (LookupImplicitCurrentModuleMethodOverloads(
                 name,
                 expr.Name.Location,
-                includeObjectExtensions: true,
-                includePrimaryConstructor: true) is { } moduleMethodLookup)
+                reportErrors: false) is { } moduleMethodLookup)
         {
             if (!_callCalleeContext.Contains(expr))
             {
