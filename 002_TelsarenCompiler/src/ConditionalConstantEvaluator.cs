@@ -66,7 +66,7 @@ internal static class ConditionalConstantExpression
             wrapper,
             file,
             CompilationOptions.ReleaseBuild,
-            selectLexerContext: true);
+            sourceIsPreprocessed: true);
         var tokens = lexer.Tokenize();
         // Only the first lexer error is reported, even when several were found.
         if (lexer.HasErrors)

@@ -15,7 +15,7 @@ public sealed record BoundNew(string ClassName, ImmutableArray<BoundExpression> 
     /// </summary>
     public string ConstructorName { get; init; } = "Constructor/";
     public bool IsNativeConstructor { get; init; }
-    public string? RuntimeConstructorBase { get; init; }
+    public string? RuntimeConstructorBase { get; set; }
 }
 public sealed record BoundFieldRead(BoundExpression Receiver, string Name, BoundValueType ValueType, BoundSourcePoint Point)
     : BoundExpression(ValueType, Point, BoundOwnership.Borrowed);

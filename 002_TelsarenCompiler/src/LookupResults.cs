@@ -44,10 +44,11 @@ public sealed record ResolvedEventInfo(string DeclaringTypeName, MemberDescripto
 public sealed record ResolvedModuleMemberInfo(string DeclaringModuleName, string MemberName, bool IsReadonly, TypeSymbol Type);
 
 /// <summary>
-/// A method configured by the host as the body of an <c>On</c> event handler: the owner type and
-/// method, and the event source type and event it handles.
+/// A method configured by the host as an event handler: the owner type and method (such as
+/// "Button1_Click"), the member that holds the event source ("Button1"), the event, and the
+/// event source's type.
 /// </summary>
-public sealed record EventHandlerSourceInfo(string OwnerTypeName, string MethodName, string EventSourceTypeName, string EventName);
+public sealed record EventHandlerSourceInfo(string OwnerTypeName, string MethodName, string EventSourceName, string EventName, string EventSourceTypeName);
 
 /// <summary>How control leaves a statement (list); flags combine across branches.</summary>
 [Flags]

@@ -434,8 +434,8 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
         _resolvedPropertyBindings[expr] = new ResolvedPropertyAccessInfo(
             expectedType.Name,
             nativeProperty.Name,
-            IsSharedAccess: true,
-            IsReadOnly: true,
+            IsShared: true,
+            IsBuiltIn: true,
             IsComputed: nativeProperty.IsComputed) {
             ConstantValue = nativeProperty.ConstantValue
         };

@@ -507,7 +507,7 @@ namespace Telsaren.Compiler
                     return ResolveInvalidOrOverloadedBinary(expr, leftType, rightType);
                 case TokenType.Backslash:
                     if (IsNumeric(leftType) && IsNumeric(rightType))
-                        return TypeSymbol.FromBuiltInName(IntegralTypes.Promote(leftType.Name, rightType.Name, clamp: true));
+                        return TypeSymbol.FromBuiltInName(IntegralTypes.Promote(leftType.Name, rightType.Name, integerDivision: true));
                     return ResolveInvalidOrOverloadedBinary(expr, leftType, rightType);
             }
 

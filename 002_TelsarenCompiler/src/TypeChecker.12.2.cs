@@ -264,8 +264,7 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
                         receiverType.Name,
                         expression.Name.Lexeme,
                         DurationMigrationMemberKind.Method,
-                        DurationMigrationAccess.Input,
-                        argumentCount: 0) ??
+                        DurationMigrationAccess.Input) ??
                     DurationMigrationCatalog.Find(
                         receiverType.Name,
                         expression.Name.Lexeme,
@@ -445,8 +444,7 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
         var valueChecked = false;
         var selfAssignment = IsPropertySelfAssignment(expr);
 
-        // Memoized so that every path, including error paths, type-checks the value once. Role
-        // targets pass a contextual expected type for values that come from an assignment.
+        // Memoized so that every path, including error paths, type-checks the value once.
         TypeSymbol CheckSetValue(TypeSymbol? expectedType)
         {
             if (valueChecked)
@@ -454,9 +452,7 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
                 return valueType;
             }
 
-            valueType = expectedType is RoleSymbol expectedRole && IsAssignedFromExpression(expr.Value)
-                ? CheckExpressionWith(expr.Value, expectedRole.ContainerCompatibilityType ?? expectedRole.BaseType)
-                : CheckExpression(expr.Value);
+            valueType = CheckExpression(expr.Value);
             valueChecked = true;
             return valueType;
         }

@@ -63,11 +63,11 @@ namespace Telsaren.Compiler
                 if (LookupMethodOverloads(constructedClassType, "Constructor") is { } constructorLookup)
                 {
                     IReadOnlyList<MemberDescriptor> constructorDescriptors = constructorLookup.Overloads;
-                    // Only constructors accessible from a private context are kept. If none
+                    // Only constructors accessible from the current context are kept. If none
                     // remain, the first declared overload's access level is used in the error
                     // message.
                     var accessibleConstructors = constructorDescriptors
-                        .Where(descriptor => IsAccessibleType(TypeSymbol.From(descriptor.Access, this), TypeSymbol.From(MemberAccess.Private, this))).ToList();
+                        .Where(descriptor => CanAccessMember(constructorLookup.DeclaringTypeName, descriptor.Access)).ToList();
                     if (accessibleConstructors.Count == 0)
                     {
                         Error(

@@ -383,8 +383,8 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
         CheckExceptionSubclassName(resolvedTypeName, declaredTypeName, superClass, stmt.Name.Location, stmt.Name.Lexeme.Length);
         CheckRedundantInterfaceImplementations(stmt, resolvedTypeName, superClass);
 
-        ValidateUniquePropertyNames("Class", resolvedTypeName, stmt.Members, allowSharedBackedByField: false);
-        ValidateNoPropertyMethodNameConflicts("Class", resolvedTypeName, stmt.Members, allowSharedBackedByField: false);
+        ValidateUniquePropertyNames("Class", resolvedTypeName, stmt.Members, includeVarDeclarations: true);
+        ValidateNoPropertyMethodNameConflicts("Class", resolvedTypeName, stmt.Members, includeVarDeclarations: true);
         // Private members and constants are recorded before any member body is checked, so uses
         // found while checking can mark them used before the warnings are emitted below.
         foreach (var member in stmt.Members)

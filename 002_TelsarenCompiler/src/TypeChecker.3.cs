@@ -395,7 +395,7 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
                     declaredReturnTypeName: null, deprecation: constructor.Deprecation);
                 AddSignature(methodSignatures, "Constructor", constructorDescriptor);
                 RecordCallableDeclaration(constructor, new ResolvedCallableDeclaration(
-                    typeName, BuildExactMethodName(constructorDescriptor, includeOwner: false), constructorDescriptor), true);
+                    typeName, BuildExactMethodName(constructorDescriptor, false), constructorDescriptor), true);
                 continue;
             }
 
@@ -427,7 +427,7 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
                     typeParameters: sub.TypeParameters, declaredReturnTypeName: null, deprecation: sub.Deprecation, isAsync: sub.IsAsync);
                 AddSignature(methodSignatures, methodName, subDescriptor);
                 RecordCallableDeclaration(member, new ResolvedCallableDeclaration(
-                    typeName, BuildExactMethodName(subDescriptor, includeOwner: false), subDescriptor), true);
+                    typeName, BuildExactMethodName(subDescriptor, false), subDescriptor), true);
                 // Track Extends methods for object extension
                 if (sub.Parameters.Count > 0 && sub.Parameters[0].IsExtends)
                     RegisterExtensionMethod(sub.Parameters[0], subDescriptor, typeName);
@@ -461,7 +461,7 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
                     func.TypeParameters, func.ReturnType?.Lexeme, func.Deprecation, func.IsAsync);
                 AddSignature(methodSignatures, methodName, funcDescriptor);
                 RecordCallableDeclaration(member, new ResolvedCallableDeclaration(
-                    typeName, BuildExactMethodName(funcDescriptor, includeOwner: false), funcDescriptor), true);
+                    typeName, BuildExactMethodName(funcDescriptor, false), funcDescriptor), true);
                 // Track Extends methods for object extension
                 if (func.Parameters.Count > 0 && func.Parameters[0].IsExtends)
                     RegisterExtensionMethod(func.Parameters[0], funcDescriptor, typeName);
@@ -525,7 +525,7 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
 
             handlers[handler.Name.Lexeme] = descriptor;
             RecordCallableDeclaration(handler, new ResolvedCallableDeclaration(
-                typeName, BuildExactMethodName(descriptor, includeOwner: false), descriptor), true);
+                typeName, BuildExactMethodName(descriptor, false), descriptor), true);
         }
 
         _classEventHandlers[typeName] = handlers;
@@ -696,7 +696,7 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
 
             Error(
                 $"{typeKind} '{typeName}' already declares a member named '{name}'. Property, constant, and Var names in the same type must be unique.",
-                new SourceLocation(location.Line, location.Column, 0),
+                location,
                 "TELSAREN3007"
             );
         }

@@ -116,7 +116,7 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
 
     private void Error(string message, SourceLocation location, string code = "TYP000")
     {
-        _errors.Add(new TypeCheckerError(message, new SourceSpan(location, location), code));
+        _errors.Add(new TypeCheckerError(message, new SourceSpan(location, location, -1, -1), code));
     }
 
     private void Error(

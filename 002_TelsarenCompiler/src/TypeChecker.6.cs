@@ -535,9 +535,8 @@ private bool TryResolveCastReturnType(
             argumentType,
             castTargetType,
             out ResolvedConversionInfo conversion,
-            reportRequired: true,
-            validateVisibility: true,
-            includeImplicit: true))
+            reportAmbiguous: true,
+            isExplicitCast: true))
         {
             // A cast that uses a user-defined conversion is recorded as a conversion, not in
             // _resolvedCasts, and is not checked as an enum cast.

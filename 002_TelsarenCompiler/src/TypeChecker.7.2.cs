@@ -137,17 +137,17 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
         }
     }
 
-    /// <summary>Records an active import scope region anchored at the given source span.</summary>
-    private ImportScopeRegion RecordScopeRegion(SourceSpan span, IReadOnlyList<string> imports)
+    /// <summary>Records an active import scope region anchored at the given source span; without a list, the imports in force.</summary>
+    private ImportScopeRegion RecordScopeRegion(SourceSpan span, IReadOnlyList<string>? imports = null)
     {
         var region = new ImportScopeRegion(
             Id: _scopeRegions.Count,
             ParentId: _currentScopeRegionId,
-            File: span.Start.File,
+            SourceFile: span.Start.File,
             Span: span,
-            ClassContext: [.. _classTypeContext],
-            ModuleContext: [.. _moduleContext],
-            Imports: imports);
+            ClassContexts: [.. _classTypeContext],
+            ModuleContexts: [.. _moduleContext],
+            Imports: imports ?? EnumerateActiveImports().OrderBy(import => import, StringComparer.OrdinalIgnoreCase).ToList());
         _scopeRegions.Add(region);
         return region;
     }

@@ -9,6 +9,12 @@ public partial class TypeChecker
     private static readonly string[] LanguageIntrinsicTypeNames =
         ["Boolean", "Integer", "Integer32", "UInteger32", "Double", "Number", "Decimal", "Currency", "String", "DateTime", "Duration", "Object"];
 
+    /// <summary>Puts the catalog that was current before a member back when the member's check ends.</summary>
+    private sealed class MemberCatalogScope(TypeChecker checker, IBuiltInApiCatalog previous) : IDisposable
+    {
+        public void Dispose() => checker._builtInApiCatalog = previous;
+    }
+
     private static bool IsNumeric(TypeSymbol type) => IntegralTypes.IsNumber(type.Name) || type.Name is "Decimal";
 
     private static bool IsDecimalPair(TypeSymbol left, TypeSymbol right)
@@ -34,23 +40,41 @@ public partial class TypeChecker
         => skipFirstParam && overload.Parameters.Count > 0 ? overload.Parameters.Skip(1).ToList() : overload.Parameters;
 
     /// <summary>The type an argument must have for a parameter: the element type for a ParamArray.</summary>
-    private static TypeSymbol EffectiveArgumentParameterType(ParameterDescriptor parameter)
-        => parameter.IsParamArray && parameter.Type.ArrayElementType is { } element ? element : parameter.Type;
+    private static TypeSymbol EffectiveArgumentParameterType(ParameterDescriptor parameter, TypeSymbol? receiverType = null, string? callableName = null)
+    {
+        var type = parameter.IsParamArray && parameter.Type.ArrayElementType is { } element ? element : parameter.Type;
+        return receiverType != null ? SubstituteContainerType(receiverType, type, callableName) ?? type : type;
+    }
 
     private static ComplexityContributor? ChooseLargestContributor(ComplexityContributor? current, ComplexityContributor? candidate)
         => candidate is null ? current : current is null || candidate.Score > current.Score ? candidate : current;
 
+    /// <summary>A trailing ParamArray parameter becomes a plain array parameter; other overloads are kept as they are.</summary>
     private static MemberDescriptor StripParamArrayOverload(MemberDescriptor overload)
-        => overload.Parameters.Count > 0 && overload.Parameters[^1].IsParamArray
-            ? new MemberDescriptor
-            {
-                Name = overload.Name, Kind = overload.Kind, Type = overload.Type, Access = overload.Access, IsShared = overload.IsShared,
-                Parameters = overload.Parameters.Take(overload.Parameters.Count - 1).ToList(), Deprecation = overload.Deprecation
-            }
-            : overload;
+    {
+        if (overload.Parameters.Count == 0 || !overload.Parameters[^1].IsParamArray)
+            return overload;
+        var last = overload.Parameters[^1];
+        var parameters = overload.Parameters.Take(overload.Parameters.Count - 1).Append(new ParameterDescriptor
+        {
+            Name = last.Name, Type = last.Type, DeclaredTypeName = last.DeclaredTypeName, IsOptional = last.IsOptional,
+            DefaultValue = last.DefaultValue, IsByRef = last.IsByRef, IsArray = true, IsAssigns = last.IsAssigns, IsExtends = last.IsExtends
+        }).ToList();
+        return new MemberDescriptor
+        {
+            Name = overload.Name, Kind = overload.Kind, Type = overload.Type, DeclaredReturnTypeName = overload.DeclaredReturnTypeName,
+            OverrideRuntimeName = overload.OverrideRuntimeName, OverrideDeclaringTypeName = overload.OverrideDeclaringTypeName,
+            Parameters = parameters, TypeParameters = overload.TypeParameters, TypeParameterConstraints = overload.TypeParameterConstraints,
+            Access = overload.Access, IsShared = overload.IsShared, IsAbstract = overload.IsAbstract, IsComputed = overload.IsComputed,
+            IsGetterEmpty = overload.IsGetterEmpty, IsSetterEmpty = overload.IsSetterEmpty, IsReadonly = overload.IsReadonly,
+            ConstantValue = overload.ConstantValue, AdditionalSetterInputType = overload.AdditionalSetterInputType,
+            IsArrayReturn = overload.IsArrayReturn, IsAsync = overload.IsAsync, AllowsAsyncOverride = overload.AllowsAsyncOverride,
+            Description = overload.Description, Deprecation = overload.Deprecation
+        };
+    }
 
     /// <summary>The runtime name of an overload: its name and its parameter types, e.g. "Add/Integer/String".</summary>
-    private static string BuildExactMethodName(MemberDescriptor overload, bool skipFirstParam)
+    private static string BuildExactMethodName(MemberDescriptor overload, bool skipFirstParam = false)
         => overload.Name + "/" + string.Join("/", GetEffectiveParameters(overload, skipFirstParam).Select(p => p.Type.ToString()));
 
     private bool CanAccessMember(string declaringTypeName, AccessModifier access)
@@ -68,8 +92,6 @@ public partial class TypeChecker
         return false;
     }
 
-    private static bool IsAccessibleType(AccessModifier access, AccessModifier required) => access <= required;
-
     private static string FormatInaccessibleMemberMessage(string memberName, AccessModifier access, string declaringTypeName)
         => $"'{declaringTypeName}.{memberName}' is {access.ToString().ToLowerInvariant()} and cannot be accessed here.";
 
@@ -80,10 +102,10 @@ public partial class TypeChecker
     private static bool ShouldSuppressMemberError(TypeSymbol type)
         => ReferenceEquals(type, TypeSymbol.Unknown) || ReferenceEquals(type, TypeSymbol.Object) || type.IsTypeParameter;
 
-    private void ReportMissingMember(Expression expression, TypeSymbol type, Token name)
+    private void ReportMissingMember(Expression expression, TypeSymbol type, Token name, bool isAssignment = false)
     {
         if (!ShouldSuppressMemberError(type))
-            Error(FormatMissingMemberMessage(type, name.Lexeme, false), name);
+            Error(isAssignment ? $"Type '{type}' has no member '{name.Lexeme}' to assign." : FormatMissingMemberMessage(type, name.Lexeme, false), name);
     }
 
     private void ReportPropertySelfAssignment(string name, SourceLocation location)
@@ -155,10 +177,10 @@ public partial class TypeChecker
     {
     }
 
-    private void CheckEmptyBlock(List<Statement>? body, SourceLocation location, string kind)
+    private void CheckEmptyBlock(List<Statement>? body, SourceLocation location, string kind, int length = 0)
     {
         if (body is { Count: 0 })
-            Warning($"{kind} block is empty.", location, WarningCategory.EmptyBlock, kind.Length);
+            Warning($"{kind} block is empty.", location, WarningCategory.EmptyBlock, length > 0 ? length : kind.Length);
     }
 
     private void CheckConditionAlwaysTrueOrFalse(Expression condition)
@@ -209,7 +231,22 @@ public partial class TypeChecker
     }
 
     private MemberDescriptor? LookupBuiltInMember(TypeSymbol type, string memberName, bool isTypeAccess = false, MemberDescriptorKind? kind = null)
-        => CollectBuiltInMembersForReceiver(type, memberName, isTypeAccess).FirstOrDefault(m => kind == null || m.Kind == kind);
+        => LookupBuiltInMember(type, memberName, isTypeAccess, kind, out _);
+
+    /// <summary>The first catalog member of that name (of the kind asked for, when one is), and the catalog type that declares it.</summary>
+    private MemberDescriptor? LookupBuiltInMember(TypeSymbol type, string memberName, bool isTypeAccess, MemberDescriptorKind? kind, out string? owner)
+    {
+        owner = null;
+        for (string? typeName = type.Name; typeName != null && _builtInApiCatalog.HasType(typeName); typeName = _builtInApiCatalog.GetTypeBaseName(typeName))
+        {
+            var members = _builtInApiCatalog.GetMemberOverloads(typeName, memberName).Where(m => !isTypeAccess || m.IsShared).ToList();
+            if (members.Count == 0)
+                continue;
+            owner = typeName;
+            return members.FirstOrDefault(m => m.Kind == kind) ?? members[0];
+        }
+        return null;
+    }
 
     /// <summary>The catalog members of that name on the type or its catalog bases, shared ones for a type access.</summary>
     private List<MemberDescriptor> CollectBuiltInMembersForReceiver(TypeSymbol type, string memberName, bool isTypeAccess)
@@ -278,7 +315,7 @@ public partial class TypeChecker
     private bool IsImportedModuleMethod(string name) => TryResolveImportedModuleMethod(name, out _, null);
 
     /// <summary>A method of a module named by an Import of the root scope.</summary>
-    private bool TryResolveImportedModuleMethod(string methodName, out MethodLookupResult lookup, SourceLocation? location)
+    private bool TryResolveImportedModuleMethod(string methodName, out MethodLookupResult lookup, SourceLocation? location = null)
     {
         foreach (var import in _rootImports)
         {

@@ -661,7 +661,7 @@ public partial class TypeChecker
             && LookupBuiltInMember(
                    currentClass,
                    name,
-                   staticOnly: false,
+                   isTypeAccess: false,
                    kind: MemberDescriptorKind.Property) is { Kind: MemberDescriptorKind.Property };
 
     private void RecordImplicitNativeProperty(Expression expr, Token name)
