@@ -126,7 +126,7 @@ public static class PluginApiCatalog
             ValidateNamespace(package, apiEnum.Name, pluginNamespaces, diagnostics);
             var values = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
             var members = new List<MemberDescriptor>();
-            var enumType = new TypeSymbol(apiEnum.Name, TypeSymbol.Object, isInterface: false);
+            var enumType = new TypeSymbol(apiEnum.Name, TypeSymbol.Object);
             foreach (var value in apiEnum.Values)
             {
                 values[value.Name] = value.Value;
@@ -437,7 +437,7 @@ public static class PluginApiCatalog
         // Plugin types are reference types within the plugin graph.
         if (graphTypeNames.ContainsKey(typeName))
         {
-            type = new TypeSymbol(typeName, TypeSymbol.Object, isInterface: false);
+            type = new TypeSymbol(typeName, TypeSymbol.Object);
             return true;
         }
 
@@ -450,7 +450,7 @@ public static class PluginApiCatalog
         // Other host-provided types are referenced as reference types.
         if (host.HasType(typeName))
         {
-            type = new TypeSymbol(typeName, TypeSymbol.Object, isInterface: false);
+            type = new TypeSymbol(typeName, TypeSymbol.Object);
             return true;
         }
 

@@ -214,7 +214,7 @@ namespace Telsaren.Compiler
                 {
                     var resolvedType = ResolveDeclaredType(prop.TypeName, prop.IsArray);
                     props[prop.Name.Lexeme] = resolvedType;
-                    propDescriptors[prop.Name.Lexeme] = BuildPropertyDescriptor(prop.Name.Lexeme, resolvedType, prop.Access, isShared: true, isReadOnly: prop.IsReadonly, isComputed: prop.IsComputed, hasDefaultGetter: IsAccessorBodyEmpty(prop.GetBody), hasDefaultSetter: IsAccessorBodyEmpty(prop.SetBody), prop.Deprecation, prop.TypeName.Lexeme);
+                    propDescriptors[prop.Name.Lexeme] = BuildPropertyDescriptor(prop.Name.Lexeme, resolvedType, prop.Access, isShared: true, isReadonly: prop.IsReadonly, isComputed: prop.IsComputed, isGetterEmpty: IsAccessorBodyEmpty(prop.GetBody), isSetterEmpty: IsAccessorBodyEmpty(prop.SetBody), prop.Deprecation, prop.TypeName.Lexeme);
                     RecordPropertyDeclaration(prop, qualifiedName, propDescriptors[prop.Name.Lexeme]);
                     sharedNames.Add(prop.Name.Lexeme);
                 }
@@ -227,7 +227,7 @@ namespace Telsaren.Compiler
                         ? ResolveDeclaredType(constDecl.TypeName.Value, false)
                         : InferConstantType(constDecl.Initializer);
                     props[constDecl.Name.Lexeme] = constType;
-                    propDescriptors[constDecl.Name.Lexeme] = BuildPropertyDescriptor(constDecl.Name.Lexeme, constType, constDecl.Access, isShared: true, isReadOnly: true, isComputed: false, hasDefaultGetter: false, hasDefaultSetter: false, constDecl.Deprecation);
+                    propDescriptors[constDecl.Name.Lexeme] = BuildPropertyDescriptor(constDecl.Name.Lexeme, constType, constDecl.Access, isShared: true, isReadonly: true, isComputed: false, isGetterEmpty: false, isSetterEmpty: false, constDecl.Deprecation);
                     _resolvedSharedDataDeclarations[constDecl] = new ResolvedSharedDataDeclaration(qualifiedName, propDescriptors[constDecl.Name.Lexeme]);
                     sharedNames.Add(constDecl.Name.Lexeme);
                     constNames.Add(constDecl.Name.Lexeme);
@@ -248,7 +248,7 @@ namespace Telsaren.Compiler
                             varType = ResolveDeclaredType(varDecl.TypeName.Value, varDecl.IsArray);
                     }
                     props[varDecl.Name.Lexeme] = varType;
-                    propDescriptors[varDecl.Name.Lexeme] = BuildPropertyDescriptor(varDecl.Name.Lexeme, varType, varDecl.Access, isShared: true, isReadOnly: false, isComputed: false, hasDefaultGetter: false, hasDefaultSetter: false, varDecl.Deprecation);
+                    propDescriptors[varDecl.Name.Lexeme] = BuildPropertyDescriptor(varDecl.Name.Lexeme, varType, varDecl.Access, isShared: true, isReadonly: false, isComputed: false, isGetterEmpty: false, isSetterEmpty: false, varDecl.Deprecation);
                     _resolvedSharedDataDeclarations[varDecl] = new ResolvedSharedDataDeclaration(qualifiedName, propDescriptors[varDecl.Name.Lexeme]);
                     sharedNames.Add(varDecl.Name.Lexeme);
                 }

@@ -29,8 +29,8 @@ public partial class TypeChecker
 
         if (!TryFindExactCompatibleOverload(
                 overloads,
-                includeObjectExtensions: false,
-                requiredArgumentTypes: [leftType, rightType],
+                false,
+                [leftType, rightType],
                 out var overload))
         {
             return false;
