@@ -93,7 +93,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         // In profile mode every call or invoke is preceded by an attribution opcode; only these
         // two opcodes get it, and the operands that follow are unaffected.
         if (_instrumentation == CompilationInstrumentation.Profile &&
-            op is OpCode.OP_CALL or OpCode.OP_INVOKE)
+            op is OpCode.Call or OpCode.Invoke)
         {
             CurrentChunk.WriteOpCode(OpCode.OP_PROFILE_ATTRIBUTE_CALL, loc);
         }
@@ -104,12 +104,12 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
     private void EmitProfileMethodEnter(SourceLocation loc)
     {
         if (_instrumentation == CompilationInstrumentation.Profile)
-            CurrentChunk.WriteOpCode(OpCode.OP_PROFILE_METHOD_ENTER, loc);
+            CurrentChunk.WriteOpCode(OpCode.ProfileMethodEnter, loc);
     }
 
     private void EmitProfileCallStart(CallExpression call)
     {
-        CurrentChunk.WriteOpCode(OpCode.OP_PROFILE_CALL_START, call.Location);
+        CurrentChunk.WriteOpCode(OpCode.ProfileCallStart, call.Location);
         EmitUInt16(MakeConstant(GetProfileCallDisplayName(call), call.Location), call.Location);
     }
 
@@ -140,22 +140,22 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         switch (op.Type)
         {
             case TokenType.Equal:
-                EmitOpCode(OpCode.OP_EQUAL, loc);
+                EmitOpCode(OpCode.Equal, loc);
                 break;
             case TokenType.InequalityLessGreater:
-                EmitOpCode(OpCode.OP_NOT_EQUAL, loc);
+                EmitOpCode(OpCode.NotEqual, loc);
                 break;
             case TokenType.LessEquals:
-                EmitOpCode(OpCode.OP_LESS_EQUAL, loc);
+                EmitOpCode(OpCode.LessEqual, loc);
                 break;
             case TokenType.GreaterEquals:
-                EmitOpCode(OpCode.OP_GREATER_EQUAL, loc);
+                EmitOpCode(OpCode.GreaterEqual, loc);
                 break;
             case TokenType.LessThan:
-                EmitOpCode(OpCode.OP_LESS, loc);
+                EmitOpCode(OpCode.Less, loc);
                 break;
             case TokenType.GreaterThan:
-                EmitOpCode(OpCode.OP_GREATER, loc);
+                EmitOpCode(OpCode.Greater, loc);
                 break;
             default:
                 Error($"Unsupported comparison operator '{op.Lexeme}' in Case Is.", loc);
@@ -180,19 +180,19 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         switch (slot)
         {
             case 0:
-                EmitOpCode(OpCode.OP_GET_LOCAL_0, loc);
+                EmitOpCode(OpCode.GetLocal0, loc);
                 break;
             case 1:
-                EmitOpCode(OpCode.OP_GET_LOCAL_1, loc);
+                EmitOpCode(OpCode.GetLocal1, loc);
                 break;
             case 2:
-                EmitOpCode(OpCode.OP_GET_LOCAL_2, loc);
+                EmitOpCode(OpCode.GetLocal2, loc);
                 break;
             case 3:
-                EmitOpCode(OpCode.OP_GET_LOCAL_3, loc);
+                EmitOpCode(OpCode.GetLocal3, loc);
                 break;
             default:
-                EmitOpCode(OpCode.OP_GET_LOCAL, loc);
+                EmitOpCode(OpCode.GetLocal, loc);
                 EmitSlot(slot, loc);
                 break;
         }
@@ -242,7 +242,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
 
     private void EmitConstant(object value, SourceLocation loc)
     {
-        EmitOpCode(OpCode.OP_CONSTANT, loc);
+        EmitOpCode(OpCode.Const, loc);
         EmitUInt16(MakeConstant(value, loc), loc);
     }
 
@@ -252,10 +252,10 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         switch (value)
         {
             case null:
-                EmitOpCode(OpCode.OP_NOTHING, loc);
+                EmitOpCode(OpCode.Nothing, loc);
                 return;
             case bool b:
-                EmitOpCode(b ? OpCode.OP_TRUE : OpCode.OP_FALSE, loc);
+                EmitOpCode(b ? OpCode.True : OpCode.False, loc);
                 return;
             default:
                 EmitConstant(value, loc);
@@ -549,7 +549,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
 
     private void EmitLoop(int loopStart, SourceLocation loc)
     {
-        EmitOpCode(OpCode.OP_LOOP, loc);
+        EmitOpCode(OpCode.Loop, loc);
         // The +2 counts the operand bytes not yet written, so the backward distance lands exactly
         // on loopStart. Example: loopStart 4, count 20 after the opcode, offset = 20 - 4 + 2 = 18.
         int offset = CurrentChunk.Count - loopStart + 2;
@@ -613,9 +613,9 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             }
             
             if (_locals[_localCount - 1].IsCaptured)
-                EmitOpCode(OpCode.OP_CLOSE_UPVALUE, loc);
+                EmitOpCode(OpCode.CloseUpvalue, loc);
             else
-                EmitOpCode(OpCode.OP_POP, loc);
+                EmitOpCode(OpCode.Pop, loc);
             _localCount--;
         }
     }
@@ -631,9 +631,9 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         }
 
         if (_locals[slot].IsCaptured)
-            EmitOpCode(OpCode.OP_CLOSE_UPVALUE, loc);
+            EmitOpCode(OpCode.CloseUpvalue, loc);
         else
-            EmitOpCode(OpCode.OP_POP, loc);
+            EmitOpCode(OpCode.Pop, loc);
         _localCount--;
     }
 
@@ -649,9 +649,9 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 break;
 
             if (_locals[i].IsCaptured)
-                EmitOpCode(OpCode.OP_CLOSE_UPVALUE, loc);
+                EmitOpCode(OpCode.CloseUpvalue, loc);
             else
-                EmitOpCode(OpCode.OP_POP, loc);
+                EmitOpCode(OpCode.Pop, loc);
         }
     }
 

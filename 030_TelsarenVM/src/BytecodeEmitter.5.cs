@@ -46,7 +46,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             resolvedBuiltInOverload.TargetKind == ResolvedCallTargetKind.Member &&
             resolvedBuiltInOverload.SelectedOverload is { IsShared: false })
         {
-            EmitOpCode(OpCode.SELF, expr.Location);
+            EmitOpCode(OpCode.Self, expr.Location);
             int constructibleArgumentCount = EmitCallArguments(expr.Arguments);
             EmitOpCode(OpCode.INVOKE_METHOD, expr.Location);
             EmitUInt16(MakeConstant(bareVariable.Name.Lexeme, expr.Location), expr.Location);
@@ -428,7 +428,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 EmitExpression(expr.Callee);
                 EmitRuntimeGenericTypeParameter(((VariableExpression)expr.Arguments[0]).Name.Lexeme,
                     ((VariableExpression)expr.Arguments[0]).Location);
-                EmitOpCode(OpCode.CALL, expr.Location);
+                EmitOpCode(OpCode.Call, expr.Location);
                 EmitArgCount(1, expr.Location);
             }
             else if (TryGetCastTargetName(expr, out var castTargetName))
@@ -474,7 +474,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                     }
                     else
                     {
-                        EmitOpCode(OpCode.CALL, expr.Location);
+                        EmitOpCode(OpCode.Call, expr.Location);
                         EmitArgCount(byRefArgumentCount, expr.Location);
                     }
                     EmitByRefWritebacksAndCollapse(expr.Arguments.Count, byRefTemps, expr.Location);
@@ -498,7 +498,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                     {
                         // CALL_TYPED is the plain-call counterpart of the lowered invoke opcodes,
                         // used only when lowered argument info was emitted.
-                        EmitOpCode(useLoweredCallInfo ? OpCode.CALL_TYPED : OpCode.CALL, expr.Location);
+                        EmitOpCode(useLoweredCallInfo ? OpCode.CALL_TYPED : OpCode.Call, expr.Location);
                         EmitArgCount(argCount, expr.Location);
                     }
                 }

@@ -80,11 +80,11 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 // The value is copied before storing so the variable does not share the slot still
                 // held on the stack.
                 EmitOpCode(OpCode.COPY_VALUE, location);
-                EmitOpCode(OpCode.SET_PROPERTY, location);
+                EmitOpCode(OpCode.SetProperty, location);
                 EmitUInt16(MakeConstant(propertyName!, location), location);
                 // Discards the value the store leaves behind, keeping the depths computed above
                 // valid for the next argument.
-                EmitOpCode(OpCode.POP, location);
+                EmitOpCode(OpCode.Pop, location);
             }
             else
             {
@@ -92,7 +92,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 EmitUInt16((ushort)result, location);
                 EmitOpCode(OpCode.COPY_VALUE, location);
                 EmitSetNamedVariable(root.Variable.Name.Lexeme, location);
-                EmitOpCode(OpCode.POP, location);
+                EmitOpCode(OpCode.Pop, location);
             }
         }
         // Collapses the arguments plus the receiver slot picked first, leaving the call's results
@@ -119,13 +119,13 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                     EmitOpCode(OpCode.INDEX_DICT_SET, expr.Location);
                     break;
                 default:
-                    EmitOpCode(OpCode.INDEX_SET, expr.Location);
+                    EmitOpCode(OpCode.IndexSet, expr.Location);
                     break;
             }
         }
         else
         {
-            EmitOpCode(OpCode.INDEX_SET_N, expr.Location);
+            EmitOpCode(OpCode.IndexSetN, expr.Location);
             EmitArgCount(expr.Indices.Count, expr.Location);
         }
     }
@@ -148,13 +148,13 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                     EmitOpCode(OpCode.INDEX_DICT_SET, expr.Location);
                     break;
                 default:
-                    EmitOpCode(OpCode.INDEX_SET, expr.Location);
+                    EmitOpCode(OpCode.IndexSet, expr.Location);
                     break;
             }
         }
         else
         {
-            EmitOpCode(OpCode.INDEX_SET_N, expr.Location);
+            EmitOpCode(OpCode.IndexSetN, expr.Location);
             EmitArgCount(expr.Indices.Count, expr.Location);
         }
     }
@@ -165,7 +165,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
     {
         EmitExpression(stmt.Expression);
         // The statement discards the expression's value so the stack stays balanced.
-        EmitOpCode(OpCode.POP, stmt.Location);
+        EmitOpCode(OpCode.Pop, stmt.Location);
         return VoidReturn.Instance;
     }
 
@@ -203,7 +203,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             if (indexHint != ContainerEmissionHint.Unknown)
                 _globalIndexHints[_currentModule.QualifiedName + "." + stmt.Name.Lexeme] = indexHint;
             EmitVarInitializerOrDefault(stmt);
-            EmitOpCode(OpCode.SET_GLOBAL, stmt.Location);
+            EmitOpCode(OpCode.SetGlobal, stmt.Location);
             EmitUInt16(MakeConstant(stmt.Name.Lexeme, stmt.Location), stmt.Location);
             // Note: SET_GLOBAL peeks and leaves value on stack, caller may need POP
             return VoidReturn.Instance;
@@ -259,7 +259,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
     private void EmitDefaultReturn(Token? returnType, SourceLocation loc, bool isArrayReturn = false)
     {
         EmitDefaultValueForType(returnType, loc, isArrayReturn);
-        EmitOpCode(_isAsyncMethod ? OpCode.ASYNC_RETURN : OpCode.RETURN, loc);
+        EmitOpCode(_isAsyncMethod ? OpCode.AsyncReturn : OpCode.Return, loc);
     }
     /// <summary>
     /// Arrays default to an empty list whatever the element type. A missing type, or an unknown one
@@ -275,7 +275,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         }
         if (typeName == null)
         {
-            EmitOpCode(OpCode.NOTHING, loc);
+            EmitOpCode(OpCode.Nothing, loc);
             return;
         }
         switch (typeName.Value.Lexeme.ToUpperInvariant())
@@ -299,7 +299,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 EmitConstant("", loc);
                 return;
             case "BOOLEAN":
-                EmitOpCode(OpCode.FALSE, loc);
+                EmitOpCode(OpCode.False, loc);
                 return;
             case "DATETIME":
                 EmitConstant(DateTime.MinValue, loc);
@@ -321,7 +321,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             EmitConstant(enumValue, loc);
             return;
         }
-        EmitOpCode(OpCode.NOTHING, loc);
+        EmitOpCode(OpCode.Nothing, loc);
     }
 
     /// <summary>
@@ -352,7 +352,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 EmitConstant("", loc);
                 break;
             case "BOOLEAN":
-                EmitOpCode(OpCode.FALSE, loc);
+                EmitOpCode(OpCode.False, loc);
                 break;
             case "DATETIME":
                 EmitConstant(DateTime.MinValue, loc);
@@ -367,7 +367,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 EmitConstant(new DurationConstant(0), loc);
                 break;
             default:
-                EmitOpCode(OpCode.NOTHING, loc);
+                EmitOpCode(OpCode.Nothing, loc);
                 break;
         }
     }
@@ -420,7 +420,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         EmitExpression(stmt.Initializer);
         // SET_GLOBAL leaves the value on the stack, which SET_SHARED and ADD_PROPERTY_WITH_INIT
         // then use.
-        EmitOpCode(OpCode.SET_GLOBAL, stmt.Location);
+        EmitOpCode(OpCode.SetGlobal, stmt.Location);
         EmitUInt16(MakeConstant(stmt.Name.Lexeme, stmt.Location), stmt.Location);
         // The canonical spelling is preferred, then the written lexeme; an untyped constant is
         // registered as Object.
@@ -440,22 +440,22 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         EmitExpression(stmt.Condition);
         // The else-if conditions start where the false jump lands, so each branch is tested only
         // after the previous one has failed.
-        int thenJump = EmitJump(OpCode.JUMP_IF_FALSE, stmt.Location);
+        int thenJump = EmitJump(OpCode.JumpIfFalse, stmt.Location);
 
         EmitStatementList(stmt.ThenBranch, stmt.Location);
 
         // Emitted even when there is no else or else-if, so the then-branch jumps past whatever
         // follows it.
-        int elseJump = EmitJump(OpCode.JUMP, stmt.Location);
+        int elseJump = EmitJump(OpCode.Jump, stmt.Location);
         PatchJump(thenJump);
 
         var elseIfJumps = new List<int>();
         foreach (var (cond, body) in stmt.ElseIfBranches)
         {
             EmitExpression(cond);
-            int ifJump = EmitJump(OpCode.JUMP_IF_FALSE, stmt.Location);
+            int ifJump = EmitJump(OpCode.JumpIfFalse, stmt.Location);
             EmitStatementList(body, stmt.Location);
-            elseIfJumps.Add(EmitJump(OpCode.JUMP, stmt.Location));
+            elseIfJumps.Add(EmitJump(OpCode.Jump, stmt.Location));
             PatchJump(ifJump);
         }
 
@@ -484,7 +484,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         _loops.Push(loop);
 
         EmitExpression(stmt.Condition);
-        int exitJump = EmitJump(OpCode.JUMP_IF_FALSE, stmt.Location);
+        int exitJump = EmitJump(OpCode.JumpIfFalse, stmt.Location);
 
         EmitStatementList(stmt.Body, stmt.Location);
 
@@ -510,7 +510,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             case DoLoopKind.PreWhile:
                 {
                     EmitExpression(stmt.Condition);
-                    int exitJump = EmitJump(OpCode.JUMP_IF_FALSE, stmt.Location);
+                    int exitJump = EmitJump(OpCode.JumpIfFalse, stmt.Location);
                     EmitStatementList(stmt.Body, stmt.Location);
                     EmitLoop(loopStart, stmt.Location);
                     PatchJump(exitJump);
@@ -520,7 +520,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             case DoLoopKind.PreUntil:
                 {
                     EmitExpression(stmt.Condition);
-                    int exitJump = EmitJump(OpCode.JUMP_IF_TRUE, stmt.Location);
+                    int exitJump = EmitJump(OpCode.JumpIfTrue, stmt.Location);
                     EmitStatementList(stmt.Body, stmt.Location);
                     EmitLoop(loopStart, stmt.Location);
                     PatchJump(exitJump);
@@ -531,7 +531,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 {
                     EmitStatementList(stmt.Body, stmt.Location);
                     EmitExpression(stmt.Condition);
-                    int exitJump = EmitJump(OpCode.JUMP_IF_FALSE, stmt.Location);
+                    int exitJump = EmitJump(OpCode.JumpIfFalse, stmt.Location);
                     EmitLoop(loopStart, stmt.Location);
                     PatchJump(exitJump);
                 }
@@ -541,7 +541,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 {
                     EmitStatementList(stmt.Body, stmt.Location);
                     EmitExpression(stmt.Condition);
-                    int exitJump = EmitJump(OpCode.JUMP_IF_TRUE, stmt.Location);
+                    int exitJump = EmitJump(OpCode.JumpIfTrue, stmt.Location);
                     EmitLoop(loopStart, stmt.Location);
                     PatchJump(exitJump);
                 }
@@ -609,7 +609,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         // can move past the end without overflowing the narrow counter.
         DeclareLocal("$next", stmt.Location, false);
         EmitGetLocal(counterSlot, stmt.Location);
-        EmitOpCode(OpCode.CAST, stmt.Location);
+        EmitOpCode(OpCode.Cast, stmt.Location);
         EmitUInt16(MakeConstant("Integer", stmt.Location), stmt.Location);
         var nextSlot = ResolveLocal("$next");
 
@@ -623,39 +623,39 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         // A zero step counts as upward, so with start <= end the loop never ends unless the body
         // exits.
         EmitConstant(0L, stmt.Location);
-        EmitOpCode(OpCode.GREATER_EQUAL, stmt.Location);
-        var downward = EmitJump(OpCode.JUMP_IF_FALSE, stmt.Location);
+        EmitOpCode(OpCode.GreaterEqual, stmt.Location);
+        var downward = EmitJump(OpCode.JumpIfFalse, stmt.Location);
         EmitGetLocal(nextSlot, stmt.Location);
         EmitGetLocal(endSlot, stmt.Location);
-        EmitOpCode(OpCode.LESS_EQUAL, stmt.Location);
-        var conditionDone = EmitJump(OpCode.JUMP, stmt.Location);
+        EmitOpCode(OpCode.LessEqual, stmt.Location);
+        var conditionDone = EmitJump(OpCode.Jump, stmt.Location);
         PatchJump(downward);
         EmitGetLocal(nextSlot, stmt.Location);
         EmitGetLocal(endSlot, stmt.Location);
-        EmitOpCode(OpCode.GREATER_EQUAL, stmt.Location);
+        EmitOpCode(OpCode.GreaterEqual, stmt.Location);
         PatchJump(conditionDone);
-        var exitJump = EmitJump(OpCode.JUMP_IF_FALSE, stmt.Location);
+        var exitJump = EmitJump(OpCode.JumpIfFalse, stmt.Location);
 
         // Bind the owner-width loop variable at body start.
         EmitGetLocal(nextSlot, stmt.Location);
-        EmitOpCode(OpCode.CAST, stmt.Location);
+        EmitOpCode(OpCode.Cast, stmt.Location);
         EmitUInt16(MakeConstant(width, stmt.Location), stmt.Location);
-        EmitOpCode(OpCode.SET_LOCAL, stmt.Location);
+        EmitOpCode(OpCode.SetLocal, stmt.Location);
         EmitSlot(counterSlot, stmt.Location);
-        EmitOpCode(OpCode.POP, stmt.Location);
+        EmitOpCode(OpCode.Pop, stmt.Location);
 
         EmitStatementList(stmt.Body, stmt.Location);
         // Continue lands here so the step is still applied.
         PatchContinueJumps(loop);
 
         EmitGetLocal(counterSlot, stmt.Location);
-        EmitOpCode(OpCode.CAST, stmt.Location);
+        EmitOpCode(OpCode.Cast, stmt.Location);
         EmitUInt16(MakeConstant("Integer", stmt.Location), stmt.Location);
         EmitGetLocal(stepSlot, stmt.Location);
-        EmitOpCode(OpCode.ADD, stmt.Location);
-        EmitOpCode(OpCode.SET_LOCAL, stmt.Location);
+        EmitOpCode(OpCode.Add, stmt.Location);
+        EmitOpCode(OpCode.SetLocal, stmt.Location);
         EmitSlot(nextSlot, stmt.Location);
-        EmitOpCode(OpCode.POP, stmt.Location);
+        EmitOpCode(OpCode.Pop, stmt.Location);
 
         EmitLoop(loopStart, stmt.Location);
 

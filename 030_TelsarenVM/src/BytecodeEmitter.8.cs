@@ -115,11 +115,11 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         // Check bounds: (end - varSlot) * step >= 0
         EmitGetLocal(endSlot, stmt.Location);
         EmitGetLocal(varSlot, stmt.Location);
-        EmitOpCode(OpCode.SUBTRACT, stmt.Location);
+        EmitOpCode(OpCode.Subtract, stmt.Location);
 
         // Scale by step so the test works in both directions
         EmitGetLocal(stepSlot, stmt.Location);
-        EmitOpCode(OpCode.MULTIPLY, stmt.Location);
+        EmitOpCode(OpCode.Multiply, stmt.Location);
         EmitConstant(0L, stmt.Location);
         EmitOpCode(OpCode.GreaterThanOrEqual, stmt.Location);
 
@@ -135,12 +135,12 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         // Increment: varSlot = varSlot + step
         EmitGetLocal(varSlot, stmt.Location);
         EmitGetLocal(stepSlot, stmt.Location);
-        EmitOpCode(OpCode.ADD, stmt.Location);
+        EmitOpCode(OpCode.Add, stmt.Location);
         // The store leaves the value on the stack, and the POP below discards it so the stack is
         // balanced before the back-edge.
         EmitOpCode(OpCode.STORE_LOCAL, stmt.Location);
         EmitSlot(varSlot, stmt.Location);
-        EmitOpCode(OpCode.POP, stmt.Location);
+        EmitOpCode(OpCode.Pop, stmt.Location);
 
         // Loop back
         EmitLoop(loopStart, stmt.Location);
@@ -178,7 +178,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         EmitExpression(stmt.Collection);
         // GetIterator is called with zero arguments, and its result becomes the $iterator local
         // declared just above.
-        EmitOpCode(OpCode.INVOKE, stmt.Location);
+        EmitOpCode(OpCode.Invoke, stmt.Location);
         EmitUInt16(MakeConstant("GetIterator", stmt.Location), stmt.Location);
         EmitByte(0, stmt.Location);
 
@@ -189,12 +189,12 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
 
         int itSlot = ResolveLocal("$iterator");
         EmitGetLocal(itSlot, stmt.Location);
-        EmitOpCode(OpCode.INVOKE, stmt.Location);
+        EmitOpCode(OpCode.Invoke, stmt.Location);
         EmitUInt16(MakeConstant("MoveNext", stmt.Location), stmt.Location);
         EmitByte(0, stmt.Location);
 
         // MoveNext returning false is negated so that JumpIfTrue leaves the loop.
-        EmitOpCode(OpCode.NOT, stmt.Location);
+        EmitOpCode(OpCode.Not, stmt.Location);
         int exitJump = EmitJump(OpCode.JumpIfTrue, stmt.Location);
 
         // The loop variable lives in an inner scope that closes each pass before the back-edge, so
@@ -241,7 +241,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         // $end is length - 1, so an empty array gives -1 and the first check fails at index 0
         // without running the body.
         EmitConstant(1L, stmt.Location);
-        EmitOpCode(OpCode.SUBTRACT, stmt.Location);
+        EmitOpCode(OpCode.Subtract, stmt.Location);
         int endSlot = ResolveLocal("$end");
 
         int loopStart = CurrentChunk.Count;
@@ -324,7 +324,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                         Error("Right-hand side of 'IsA' must be a type name.", ciType.Operand);
                         return VoidReturn.Instance;
                     }
-                    EmitOpCode(OpCode.ISA, ciType.Location);
+                    EmitOpCode(OpCode.IsA, ciType.Location);
                     EmitUInt16(MakeConstant(GetRuntimeTypeName(typeNameExpr), ciType.Location), ciType.Location);
                 }
                 else if (values[j] is CaseIsExpression cie)
@@ -348,14 +348,14 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 else
                 {
                     EmitExpression(values[j]);
-                    EmitOpCode(OpCode.EQUAL, stmt.Location);
+                    EmitOpCode(OpCode.Equal, stmt.Location);
                 }
                 // Jump to case body if true
                 trueJumps.Add(EmitJump(OpCode.JumpIfTrue, stmt.Location));
             }
 
             // No test matched, skip body
-            int skipBody = EmitJump(OpCode.JUMP, stmt.Location);
+            int skipBody = EmitJump(OpCode.Jump, stmt.Location);
 
             // Case match, jump to body
             foreach (var j in trueJumps)
@@ -367,7 +367,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             EmitStatementList(body, stmt.Location);
 
             // Jump to end
-            caseExitJumps.Add(EmitJump(OpCode.JUMP, stmt.Location));
+            caseExitJumps.Add(EmitJump(OpCode.Jump, stmt.Location));
 
             // Skip-body point (for false case)
             PatchJump(skipBody);
@@ -392,7 +392,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
     public VoidReturn VisitThrow(ThrowStatement stmt)
     {
         EmitExpression(stmt.Value);
-        EmitOpCode(OpCode.THROW, stmt.Location);
+        EmitOpCode(OpCode.Throw, stmt.Location);
         return VoidReturn.Instance;
     }
 
@@ -436,7 +436,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             }
             EndScope(stmt.Location);
         }
-        int tryExitJump = EmitJump(OpCode.JUMP, stmt.Location);
+        int tryExitJump = EmitJump(OpCode.Jump, stmt.Location);
 
 
         // If there are any exceptions, patch the handler offset to jump here.
@@ -461,7 +461,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
 
                 // If the exception type does not match, skip this clause.
                 EmitGetLocal(exceptionSlot, SourceLocation.None);
-                EmitOpCode(OpCode.ISA, SourceLocation.None);
+                EmitOpCode(OpCode.IsA, SourceLocation.None);
                 EmitUInt16(MakeConstant(typeName.Lexeme, stmt.Location), SourceLocation.None);
                 int skipClause = EmitJump(OpCode.JumpIfFalse, SourceLocation.None);
 
@@ -491,7 +491,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 }
                 EndScope(stmt.Location);
 
-                endCatchJumps.Add(EmitJump(OpCode.JUMP, stmt.Location));
+                endCatchJumps.Add(EmitJump(OpCode.Jump, stmt.Location));
 
                 // Skip this clause (point where exception does not match this clause).
                 PatchJump(skipClause);
@@ -515,7 +515,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             }
             EmitGetLocal(ResolveLocal("$exception"), SourceLocation.None);
             EndScope(SourceLocation.None);
-            EmitOpCode(OpCode.THROW, SourceLocation.None);
+            EmitOpCode(OpCode.Throw, SourceLocation.None);
 
             // Patch all 'Catch' clauses to jump here (point when 'Catch' completes).
             foreach (int offset in endCatchJumps)
@@ -541,7 +541,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             // Re-throw the pending exception.
             EmitGetLocal(ResolveLocal("$exception"), SourceLocation.None);
             EndScope(SourceLocation.None);
-            EmitOpCode(OpCode.THROW, SourceLocation.None);
+            EmitOpCode(OpCode.Throw, SourceLocation.None);
         }
         // With catch clauses, the finally offset points at the handler start.
         if (stmt.CatchClauses.Count > 0)
@@ -678,7 +678,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
 
         EmitTryRegionExitsForReturn(stmt.Location);
         // Finally blocks run before the return opcode, with the return value kept on top.
-        EmitOpCode(_isAsyncMethod ? OpCode.AsyncReturn : OpCode.RETURN, stmt.Location);
+        EmitOpCode(_isAsyncMethod ? OpCode.AsyncReturn : OpCode.Return, stmt.Location);
         return VoidReturn.Instance;
     }
 
@@ -700,7 +700,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         // Locals declared inside the loop are popped before jumping out, because the exit point
         // expects the loop's scope depth.
         EmitPopLocalsToDepth(loop.ScopeDepth, stmt.Location);
-        loop.ExitJumps.Add(EmitJump(OpCode.JUMP, stmt.Location));
+        loop.ExitJumps.Add(EmitJump(OpCode.Jump, stmt.Location));
         return VoidReturn.Instance;
     }
 
@@ -723,7 +723,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         EmitPopLocalsToDepth(loop.ScopeDepth, stmt.Location);
         if (loop.ContinueUsesForwardJump)
         {
-            loop.ContinueJumps.Add(EmitJump(OpCode.JUMP, stmt.Location));
+            loop.ContinueJumps.Add(EmitJump(OpCode.Jump, stmt.Location));
         }
         else
         {
@@ -762,7 +762,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         // The profile markers bracket only the AWAIT opcode, not the evaluation of the operand.
         if (_instrumentation == CompilationInstrumentation.Profile)
             CurrentChunk.WriteOpCode(OpCode.ProfileAwaitEnter, expr.Location);
-        EmitOpCode(OpCode.AWAIT, expr.Location);
+        EmitOpCode(OpCode.Await, expr.Location);
         if (_instrumentation == CompilationInstrumentation.Profile)
             CurrentChunk.WriteOpCode(OpCode.ProfileAwaitExit, expr.Location);
         return VoidReturn.Instance;

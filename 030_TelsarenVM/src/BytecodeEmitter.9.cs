@@ -19,38 +19,38 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         EmitOpCode(OpCode.TYPE, stmt.Location);
         EmitUInt16(MakeConstant(qualifiedEnumName, stmt.Location), stmt.Location);
         EmitByte((byte)Telsaren.Compiler.RuntimeTypeKind.Enum, stmt.Location);
-        EmitOpCode(OpCode.SET_GLOBAL, stmt.Location);
+        EmitOpCode(OpCode.SetGlobal, stmt.Location);
         EmitUInt16(MakeConstant(qualifiedEnumName, stmt.Location), stmt.Location);
 
         // Inside a module body the enum is also stored as a field on the module object under its
         // unqualified name.
         if (IsCurrentModuleBody())
         {
-            EmitOpCode(OpCode.GET_GLOBAL, stmt.Location);
+            EmitOpCode(OpCode.GetGlobal, stmt.Location);
             EmitUInt16(MakeConstant(_currentModule.QualifiedName, stmt.Location), stmt.Location);
-            EmitOpCode(OpCode.GET_GLOBAL, stmt.Location);
+            EmitOpCode(OpCode.GetGlobal, stmt.Location);
             EmitUInt16(MakeConstant(qualifiedEnumName, stmt.Location), stmt.Location);
             EmitOpCode(OpCode.SET_FIELD, stmt.Location);
             EmitUInt16(MakeConstant(enumName, stmt.Location), stmt.Location);
-            EmitOpCode(OpCode.POP, stmt.Location); // discard result of SET_FIELD
+            EmitOpCode(OpCode.Pop, stmt.Location); // discard result of SET_FIELD
         }
 
         // Inside a class that is not a module body, the enum becomes a field of the class instead;
         // the two cases never both apply.
         if (_currentClass != null && !IsCurrentModuleBody())
         {
-            EmitOpCode(OpCode.GET_GLOBAL, stmt.Location);
+            EmitOpCode(OpCode.GetGlobal, stmt.Location);
             EmitUInt16(MakeConstant(_currentClass.Name, stmt.Location), stmt.Location);
-            EmitOpCode(OpCode.GET_GLOBAL, stmt.Location);
+            EmitOpCode(OpCode.GetGlobal, stmt.Location);
             EmitUInt16(MakeConstant(qualifiedEnumName, stmt.Location), stmt.Location);
             EmitOpCode(OpCode.SET_FIELD, stmt.Location);
             EmitUInt16(MakeConstant(enumName, stmt.Location), stmt.Location);
-            EmitOpCode(OpCode.POP, stmt.Location); // discard result of SET_FIELD
+            EmitOpCode(OpCode.Pop, stmt.Location); // discard result of SET_FIELD
         }
 
         // The enum type stays on the stack while ENUM_VALUE runs for each member and is popped
         // once after the loop.
-        EmitOpCode(OpCode.GET_GLOBAL, stmt.Location);
+        EmitOpCode(OpCode.GetGlobal, stmt.Location);
         EmitUInt16(MakeConstant(qualifiedEnumName, stmt.Location), stmt.Location);
         long nextValue = 0;
         foreach (var (name, explicitValue) in stmt.Members)
@@ -81,7 +81,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             nextValue++;
         }
 
-        EmitOpCode(OpCode.POP, stmt.Location); // pop loaded enum type
+        EmitOpCode(OpCode.Pop, stmt.Location); // pop loaded enum type
 
         return VoidReturn.Instance;
     }
@@ -96,22 +96,22 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         EmitByte((byte)Telsaren.Compiler.RuntimeTypeKind.Interface, stmt.Location);
 
         // Register it as `interfaceName` in globals
-        EmitOpCode(OpCode.SET_GLOBAL, stmt.Location);
+        EmitOpCode(OpCode.SetGlobal, stmt.Location);
         EmitUInt16(MakeConstant(runtimeInterfaceName, stmt.Location), stmt.Location);
 
         if (_currentModule != null)
         {
-            EmitOpCode(OpCode.GET_GLOBAL, stmt.Location);
+            EmitOpCode(OpCode.GetGlobal, stmt.Location);
             EmitUInt16(MakeConstant(_currentModule.QualifiedName, stmt.Location), stmt.Location);
-            EmitOpCode(OpCode.GET_GLOBAL, stmt.Location);
+            EmitOpCode(OpCode.GetGlobal, stmt.Location);
             EmitUInt16(MakeConstant(runtimeInterfaceName, stmt.Location), stmt.Location);
             EmitOpCode(OpCode.SET_FIELD, stmt.Location);
             EmitUInt16(MakeConstant(interfaceName, stmt.Location), stmt.Location);
-            EmitOpCode(OpCode.POP, stmt.Location); // discard result of SET_FIELD
+            EmitOpCode(OpCode.Pop, stmt.Location); // discard result of SET_FIELD
         }
 
         // Register each method by name (prototypes only, no actual body)
-        EmitOpCode(OpCode.GET_GLOBAL, stmt.Location);
+        EmitOpCode(OpCode.GetGlobal, stmt.Location);
         EmitUInt16(MakeConstant(runtimeInterfaceName, stmt.Location), stmt.Location); // Load interface type for method declarations
         foreach (var method in stmt.Methods)
         {
@@ -133,7 +133,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             }
             else if (method is EventDeclaration eventDecl)
             {
-                EmitOpCode(OpCode.DECLARE_EVENT, stmt.Location);
+                EmitOpCode(OpCode.DeclareEvent, stmt.Location);
                 EmitUInt16(MakeConstant(eventDecl.Name.Lexeme, stmt.Location), stmt.Location);
             }
             else if (method is PropertyDeclaration propertyDecl)
@@ -152,7 +152,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 }
             }
         }
-        EmitOpCode(OpCode.POP, stmt.Location); // pop loaded interface type
+        EmitOpCode(OpCode.Pop, stmt.Location); // pop loaded interface type
 
         return VoidReturn.Instance;
     }
@@ -198,24 +198,24 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         EmitOpCode(OpCode.TYPE, stmt.Location);
         EmitUInt16(MakeConstant(qualifiedModuleName, stmt.Location), stmt.Location);
         EmitByte((byte)Telsaren.Compiler.RuntimeTypeKind.Module, stmt.Location);
-        EmitOpCode(OpCode.SET_GLOBAL, stmt.Location);
+        EmitOpCode(OpCode.SetGlobal, stmt.Location);
         EmitUInt16(MakeConstant(qualifiedModuleName, stmt.Location), stmt.Location);
 
         // A nested module is also stored as a field of its enclosing module under its short name.
         if (previousModule != null)
         {
-            EmitOpCode(OpCode.GET_GLOBAL, stmt.Location);
+            EmitOpCode(OpCode.GetGlobal, stmt.Location);
             EmitUInt16(MakeConstant(previousModule.QualifiedName, stmt.Location), stmt.Location);
-            EmitOpCode(OpCode.GET_GLOBAL, stmt.Location);
+            EmitOpCode(OpCode.GetGlobal, stmt.Location);
             EmitUInt16(MakeConstant(qualifiedModuleName, stmt.Location), stmt.Location);
             EmitOpCode(OpCode.SET_FIELD, stmt.Location);
             EmitUInt16(MakeConstant(moduleName, stmt.Location), stmt.Location);
-            EmitOpCode(OpCode.POP, stmt.Location); // discard result of SET_FIELD
+            EmitOpCode(OpCode.Pop, stmt.Location); // discard result of SET_FIELD
         }
 
         EmitOpCode(OpCode.DECLARE_MODULE, stmt.Location);
         EmitUInt16(MakeConstant(qualifiedModuleName, stmt.Location), stmt.Location);
-        EmitOpCode(OpCode.GET_GLOBAL, stmt.Location);
+        EmitOpCode(OpCode.GetGlobal, stmt.Location);
         EmitUInt16(MakeConstant(qualifiedModuleName, stmt.Location), stmt.Location);
 
         // The module type pushed by GET_GLOBAL is kept in a hidden local slot while its members
@@ -358,7 +358,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         if (type == FunctionType.Constructor)
         {
             childEmitter.EmitGetLocal(0, loc); // 'this' is always local 0
-            childEmitter.EmitOpCode(OpCode.RETURN, loc);
+            childEmitter.EmitOpCode(OpCode.Return, loc);
         }
         else
         {
@@ -370,7 +370,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         _errors.AddRange(childEmitter._errors);
         var childFunc = childEmitter._function;
         var c = MakeConstant(childFunc, loc);
-        EmitOpCode(OpCode.CLOSURE, loc);
+        EmitOpCode(OpCode.Closure, loc);
         EmitUInt16(c, loc);
         for (int i = 0; i < childFunc.UpvalueCount; i++)
         {
@@ -381,14 +381,14 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         }
 
         var methodDictName = methodDictKey;
-        EmitOpCode(isShared ? OpCode.DECLARE_SHARED_METHOD : OpCode.METHOD, loc);
+        EmitOpCode(isShared ? OpCode.DECLARE_SHARED_METHOD : OpCode.Method, loc);
         EmitUInt16(MakeConstant(methodDictName, loc), loc);
 
         // Shared module methods get a second closure over the same constant, stored as a global
         // named "Module.Name" so they can be called without going through the module object.
         if (_currentModule != null && isShared)
         {
-            EmitOpCode(OpCode.CLOSURE, loc);
+            EmitOpCode(OpCode.Closure, loc);
             EmitUInt16(c, loc);
             for (int i = 0; i < childFunc.UpvalueCount; i++)
             {
@@ -396,7 +396,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 EmitSlot(childEmitter._upvalues[i].Index, loc);
             }
             var moduleMethodName = $"{_currentModule.QualifiedName}.{name}";
-            EmitOpCode(OpCode.SET_GLOBAL, loc);
+            EmitOpCode(OpCode.SetGlobal, loc);
             EmitUInt16(MakeConstant(moduleMethodName, loc), loc);
         }
 
@@ -434,14 +434,14 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         }
 
         childEmitter.EmitExpression(expr.Body);
-        childEmitter.EmitOpCode(OpCode.RETURN, expr.Location);
+        childEmitter.EmitOpCode(OpCode.Return, expr.Location);
 
         _errors.AddRange(childEmitter._errors);
 
         var childFunc = childEmitter._function;
         var c = MakeConstant(childFunc, expr.Location);
 
-        EmitOpCode(OpCode.CLOSURE, expr.Location);
+        EmitOpCode(OpCode.Closure, expr.Location);
         EmitUInt16(c, expr.Location);
         for (int i = 0; i < childFunc.UpvalueCount; i++)
         {
@@ -538,17 +538,17 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
 
             // The comparison result is popped by the jump on both paths, so nothing extra is left
             // on the stack when the default is skipped.
-            int skipJump = EmitJump(OpCode.JUMP_IF_FALSE, loc);
+            int skipJump = EmitJump(OpCode.JumpIfFalse, loc);
 
             EmitExpression(p.DefaultValue);
             // By-ref parameters hold a reference cell, so the default must be wrapped to match
             // what a caller would have passed.
             if (p.IsByRef) EmitOpCode(OpCode.WRAP_REF, loc);
-            EmitOpCode(OpCode.SET_LOCAL, loc);
+            EmitOpCode(OpCode.SetLocal, loc);
             EmitSlot(slot, loc);
             // SET_LOCAL leaves the assigned value on the stack; it is discarded to keep the stack
             // balanced.
-            EmitOpCode(OpCode.POP, loc);
+            EmitOpCode(OpCode.Pop, loc);
 
             PatchJump(skipJump);
         }

@@ -292,7 +292,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
 
         // Falling off the end of a script returns nil, so the VM always finds a return.
         EmitOpCode(OpCode.OP_NIL, SourceLocation.None);
-        EmitOpCode(OpCode.OP_RETURN, SourceLocation.None);
+        EmitOpCode(OpCode.Return, SourceLocation.None);
         return _function;
     }
 
@@ -454,7 +454,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         // directly, with no trailing nil.
         _scratchExpression = true;
         EmitExpression(expression);
-        EmitOpCode(OpCode.OP_RETURN, SourceLocation.None);
+        EmitOpCode(OpCode.Return, SourceLocation.None);
         return _function;
     }
 
@@ -535,7 +535,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             return;
         }
 
-        EmitOpCode(OpCode.OP_GET_SELF, location);
+        EmitOpCode(OpCode.Self, location);
     }
 
     private bool ContainsInlineFunction(

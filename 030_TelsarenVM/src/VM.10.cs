@@ -536,17 +536,17 @@ public partial class VM : IDebugInspection, IDebugExecution
     {
         // Assignments, state hosts, heap allocation, scheduling, debugger
         // commands and exception provenance may mutate paused execution.
-        OpCode.OP_SET_LOCAL or OpCode.OP_SET_GLOBAL or OpCode.OP_DEFINE_GLOBAL or OpCode.OP_SET_UPVALUE or
-        OpCode.OP_SET_PROPERTY or OpCode.OP_SET_INDEX or
+        OpCode.SetLocal or OpCode.SetGlobal or OpCode.DefineGlobal or OpCode.SetUpvalue or
+        OpCode.SetProperty or OpCode.IndexSet or
         OpCode.OP_PUSH_CLOSURE or
         OpCode.OP_MAKE_ARRAY or OpCode.OP_MAKE_DICT or
         OpCode.OP_NEW_INSTANCE or OpCode.OP_COPY_INSTANCE or
-        OpCode.OP_ADD or OpCode.OP_SUBTRACT or OpCode.OP_MULTIPLY or
-        OpCode.OP_DIVIDE or OpCode.OP_MODULO or OpCode.OP_POW or
+        OpCode.Add or OpCode.Subtract or OpCode.Multiply or
+        OpCode.Divide or OpCode.Modulo or OpCode.OP_POW or
         OpCode.OP_BIT_AND or OpCode.OP_BIT_OR or OpCode.OP_BIT_XOR or
         OpCode.OP_LEFT_SHIFT or OpCode.OP_RIGHT_SHIFT or OpCode.OP_CONCAT or
-        OpCode.OP_NEGATE or OpCode.OP_NOT or OpCode.OP_AWAIT or OpCode.OP_BREAKPOINT or
-        OpCode.OP_THROW or OpCode.OP_CATCH_MATCH or OpCode.OP_REGISTER_EXCEPTION or
+        OpCode.Negate or OpCode.Not or OpCode.Await or OpCode.Breakpoint or
+        OpCode.Throw or OpCode.OP_CATCH_MATCH or OpCode.OP_REGISTER_EXCEPTION or
         OpCode.OP_SET_CLOSURE_DOCUMENTATION or
         OpCode.OP_THIS_MEMBER_ASSIGN or OpCode.OP_BROADCAST_THIS_MEMBER or
         OpCode.OP_BUILD_INTERPOLATED_STRING => true,

@@ -153,7 +153,7 @@ namespace Telsaren.VM
 
                         switch (op)
                         {
-                            case OpCode.OP_CONSTANT:
+                            case OpCode.Const:
                             {
                                 // Two-byte operands are big-endian. For example, bytes 0x01 0x02
                                 // give index 258.
@@ -172,16 +172,16 @@ namespace Telsaren.VM
                                     Push(ConstantToValue(constant));
                                 break;
                             }
-                            case OpCode.OP_NOTHING:
+                            case OpCode.Nothing:
                                 Push(Value.NothingValue);
                                 break;
-                            case OpCode.OP_TRUE:
+                            case OpCode.True:
                                 Push(Value.True);
                                 break;
-                            case OpCode.OP_FALSE:
+                            case OpCode.False:
                                 Push(Value.False);
                                 break;
-                            case OpCode.OP_POP:
+                            case OpCode.Pop:
                             {
                                 // Popping releases only reference values. The slot is then cleared
                                 // so the stack keeps no stale reference above _sp.
@@ -193,10 +193,10 @@ namespace Telsaren.VM
                                 _stack[_sp] = default;
                                 break;
                             }
-                            case OpCode.OP_DUP:
+                            case OpCode.Dup:
                                 Push(Peek());
                                 break;
-                            case OpCode.OP_DUPN:
+                            case OpCode.DupRange:
                             {
                                 byte n = code[frame.IP++];
                                 // A zero count is rejected because it would silently duplicate
@@ -217,7 +217,7 @@ namespace Telsaren.VM
                                     Push(_stack[start + i]);
                                 break;
                             }
-                            case OpCode.OP_DUP_LOCAL:
+                            case OpCode.DupAt:
                             {
                                 ushort slot = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -235,7 +235,7 @@ namespace Telsaren.VM
                                 Push(_stack[_sp - 1 - slot]);
                                 break;
                             }
-                            case OpCode.OP_COLLAPSE_TO_TOP:
+                            case OpCode.CollapseBelowTop:
                             {
                                 byte retained = code[frame.IP++];
                                 // The frame's base slot and the current top can never be
@@ -268,7 +268,7 @@ namespace Telsaren.VM
                                 _sp -= retained;
                                 break;
                             }
-                            case OpCode.OP_GET_LOCAL:
+                            case OpCode.GetLocal:
                             {
                                 ushort slot = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -286,7 +286,7 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_GET_LOCAL_0:
+                            case OpCode.GetLocal0:
                             {
                                 // Specialised forms for the first four locals have no operand
                                 // bytes. Slot 0 is the callee or receiver slot of the frame.
@@ -299,7 +299,7 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_GET_LOCAL_1:
+                            case OpCode.GetLocal1:
                             {
                                 var val = _stack[frame.BP + 1];
                                 _stack[_sp++] = val;
@@ -310,7 +310,7 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_GET_LOCAL_2:
+                            case OpCode.GetLocal2:
                             {
                                 var val = _stack[frame.BP + 2];
                                 _stack[_sp++] = val;
@@ -321,7 +321,7 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_GET_LOCAL_3:
+                            case OpCode.GetLocal3:
                             {
                                 var val = _stack[frame.BP + 3];
                                 _stack[_sp++] = val;
@@ -332,7 +332,7 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_SET_LOCAL:
+                            case OpCode.SetLocal:
                             {
                                 ushort slot = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -357,7 +357,7 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_GET_GLOBAL:
+                            case OpCode.GetGlobal:
                             {
                                 ushort idx = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -380,7 +380,7 @@ namespace Telsaren.VM
                                 Push(GetGlobalSlow(chunk, constants, idx, frame.IP));
                                 break;
                             }
-                            case OpCode.OP_SET_GLOBAL:
+                            case OpCode.SetGlobal:
                             {
                                 ushort idx = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -446,7 +446,7 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_DEFINE_GLOBAL:
+                            case OpCode.DefineGlobal:
                             {
                                 ushort idx = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -463,7 +463,7 @@ namespace Telsaren.VM
                                 SetGlobalSlot(name, value);
                                 break;
                             }
-                            case OpCode.OP_GET_UPVALUE:
+                            case OpCode.GetUpvalue:
                             {
                                 ushort slot = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -476,7 +476,7 @@ namespace Telsaren.VM
                                     : (upvalue.Storage ?? _stack)[upvalue.Location]);
                                 break;
                             }
-                            case OpCode.OP_SET_UPVALUE:
+                            case OpCode.SetUpvalue:
                             {
                                 ushort slot = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -499,7 +499,7 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_CLOSE_UPVALUE:
+                            case OpCode.CloseUpvalue:
                                 // Upvalues pointing at the top slot are closed before it is
                                 // popped, so closures keep the value after the slot is gone.
                                 CloseUpvalues(_sp - 1);
@@ -507,7 +507,7 @@ namespace Telsaren.VM
                                 break;
 
                             // --- Arithmetic: int and double fast paths inlined ---
-                            case OpCode.OP_ADD:
+                            case OpCode.Add:
                             {
                                 // a is the right operand (top) and b the left one. The result
                                 // overwrites b in place, so the fast paths push nothing.
@@ -574,7 +574,7 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_SUBTRACT:
+                            case OpCode.Subtract:
                             {
                                 ref Value a = ref _stack[_sp - 1];
                                 ref Value b = ref _stack[_sp - 2];
@@ -622,7 +622,7 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_MULTIPLY:
+                            case OpCode.Multiply:
                             {
                                 ref Value a = ref _stack[_sp - 1];
                                 ref Value b = ref _stack[_sp - 2];
@@ -668,7 +668,7 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_DIVIDE:
+                            case OpCode.Divide:
                             {
                                 ref Value a = ref _stack[_sp - 1];
                                 ref Value b = ref _stack[_sp - 2];
@@ -714,7 +714,7 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_INT_DIVIDE:
+                            case OpCode.IntDivide:
                             {
                                 // Integer division pops both operands up front, with no in-place
                                 // fast path.
@@ -735,7 +735,7 @@ namespace Telsaren.VM
                                     : Value.Int((long)left.AsNumber / divisor));
                                 break;
                             }
-                            case OpCode.OP_MODULO:
+                            case OpCode.Modulo:
                             {
                                 var right = Pop();
                                 var left = Pop();
@@ -765,7 +765,7 @@ namespace Telsaren.VM
                                     ThrowRuntimeError(chunk, frame.IP - 1, "Operands must be numbers for 'Mod'.", ErrorCategory.TypeMismatch);
                                 break;
                             }
-                            case OpCode.OP_POWER:
+                            case OpCode.Power:
                             {
                                 ref Value a = ref _stack[_sp - 1];
                                 ref Value b = ref _stack[_sp - 2];
@@ -800,7 +800,7 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_NEGATE:
+                            case OpCode.Negate:
                             {
                                 var val = Pop();
                                 // Int32 values keep their width when negated. Other integral
@@ -824,7 +824,7 @@ namespace Telsaren.VM
                             }
 
                             // --- Equality/Comparison: fast paths inlined ---
-                            case OpCode.OP_EQUAL:
+                            case OpCode.Equal:
                             {
                                 ref Value a = ref _stack[_sp - 1];
                                 ref Value b = ref _stack[_sp - 2];
@@ -862,7 +862,7 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_NOT_EQUAL:
+                            case OpCode.NotEqual:
                             {
                                 ref Value a = ref _stack[_sp - 1];
                                 ref Value b = ref _stack[_sp - 2];
@@ -890,7 +890,7 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_LESS:
+                            case OpCode.Less:
                             {
                                 ref Value a = ref _stack[_sp - 1];
                                 ref Value b = ref _stack[_sp - 2];
@@ -934,7 +934,7 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_GREATER:
+                            case OpCode.Greater:
                             {
                                 ref Value a = ref _stack[_sp - 1];
                                 ref Value b = ref _stack[_sp - 2];
@@ -976,7 +976,7 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_LESS_EQUAL:
+                            case OpCode.LessEqual:
                             {
                                 ref Value a = ref _stack[_sp - 1];
                                 ref Value b = ref _stack[_sp - 2];
@@ -1018,7 +1018,7 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_GREATER_EQUAL:
+                            case OpCode.GreaterEqual:
                             {
                                 ref Value a = ref _stack[_sp - 1];
                                 ref Value b = ref _stack[_sp - 2];
@@ -1060,7 +1060,7 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_NOT:
+                            case OpCode.Not:
                             {
                                 ref Value val = ref _stack[_sp - 1];
                                 // A Boolean is flipped in place. Any other value becomes True when
@@ -1076,7 +1076,7 @@ namespace Telsaren.VM
                             }
 
                             // --- Control flow: peek-based (no Pop+Push) ---
-                            case OpCode.OP_JUMP_IF_FALSE:
+                            case OpCode.JumpIfFalse:
                             {
                                 ushort offset = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -1089,7 +1089,7 @@ namespace Telsaren.VM
                                     Pop();
                                 break;
                             }
-                            case OpCode.OP_JUMP_IF_TRUE:
+                            case OpCode.JumpIfTrue:
                             {
                                 ushort offset = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -1099,7 +1099,7 @@ namespace Telsaren.VM
                                     Pop();
                                 break;
                             }
-                            case OpCode.OP_JUMP:
+                            case OpCode.Jump:
                             {
                                 ushort offset = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 // Offsets are measured from the byte after the two-byte operand,
@@ -1107,7 +1107,7 @@ namespace Telsaren.VM
                                 frame.IP += 2 + offset;
                                 break;
                             }
-                            case OpCode.OP_POP_JUMP_IF_FALSE:
+                            case OpCode.And:
                             {
                                 ushort offset = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -1121,7 +1121,7 @@ namespace Telsaren.VM
                                     frame.IP += offset;
                                 break;
                             }
-                            case OpCode.OP_POP_JUMP_IF_TRUE:
+                            case OpCode.Or:
                             {
                                 ushort offset = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -1133,7 +1133,7 @@ namespace Telsaren.VM
                                     frame.IP += offset;
                                 break;
                             }
-                            case OpCode.OP_LOOP:
+                            case OpCode.Loop:
                             {
                                 ushort offset = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -1143,7 +1143,7 @@ namespace Telsaren.VM
                                 frame.IP -= offset;
                                 break;
                             }
-                            case OpCode.OP_JUMP_IF_LT_LOCAL:
+                            case OpCode.ForIntCheckUp:
                             {
                                 ushort slotA = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 ushort slotB = (ushort)((code[frame.IP + 2] << 8) | code[frame.IP + 3]);
@@ -1157,7 +1157,7 @@ namespace Telsaren.VM
                                     frame.IP += offset;
                                 break;
                             }
-                            case OpCode.OP_INCREMENT_LOCAL:
+                            case OpCode.ForIntIncrementUp:
                             {
                                 ushort slot = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 ushort popBack = (ushort)((code[frame.IP + 2] << 8) | code[frame.IP + 3]);
@@ -1168,7 +1168,7 @@ namespace Telsaren.VM
                                 frame.IP -= popBack;
                                 break;
                             }
-                            case OpCode.OP_JUMP_IF_LT_LOCAL_CONST:
+                            case OpCode.ForIntCheckDown:
                             {
                                 ushort slot = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 ushort limitSlot = (ushort)((code[frame.IP + 2] << 8) | code[frame.IP + 3]);
@@ -1180,7 +1180,7 @@ namespace Telsaren.VM
                                     frame.IP += offset;
                                 break;
                             }
-                            case OpCode.OP_DECREMENT_LOCAL:
+                            case OpCode.ForIntDecrementDown:
                             {
                                 ushort slot = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 ushort popBack = (ushort)((code[frame.IP + 2] << 8) | code[frame.IP + 3]);
@@ -1189,8 +1189,8 @@ namespace Telsaren.VM
                                 frame.IP -= popBack;
                                 break;
                             }
-                            case OpCode.OP_ADD_LOCAL_TO_LOCAL:
-                            case OpCode.OP_SUB_LOCAL_FROM_LOCAL:
+                            case OpCode.ForFixedCheckUp:
+                            case OpCode.ForFixedCheckDown:
                             {
                                 int targetSlot = frame.BP + (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 ushort currentSlot = (ushort)((code[frame.IP + 2] << 8) | code[frame.IP + 3]);
@@ -1202,7 +1202,7 @@ namespace Telsaren.VM
                                 // The add form exits once current > limit, and the subtract form
                                 // once current < limit. Otherwise the target takes the current
                                 // value.
-                                if (op == OpCode.OP_ADD_LOCAL_TO_LOCAL ? currentValue > limitValue : currentValue < limitValue)
+                                if (op == OpCode.ForFixedCheckUp ? currentValue > limitValue : currentValue < limitValue)
                                 {
                                     frame.IP += exitOffset;
                                 }
@@ -1216,8 +1216,8 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_INCREMENT_LOCAL_BACK:
-                            case OpCode.OP_DECREMENT_LOCAL_BACK:
+                            case OpCode.ForFixedAdvanceUp:
+                            case OpCode.ForFixedAdvanceDown:
                             {
                                 ushort sourceSlot = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 ushort targetSlot = (ushort)((code[frame.IP + 2] << 8) | code[frame.IP + 3]);
@@ -1226,13 +1226,13 @@ namespace Telsaren.VM
                                 // The source is read at any integral width, but the result is
                                 // always stored as a 64-bit Int.
                                 _stack[frame.BP + targetSlot] = Value.Int(
-                                    _stack[frame.BP + sourceSlot].AsIntegral + (op == OpCode.OP_INCREMENT_LOCAL_BACK ? 1 : -1));
+                                    _stack[frame.BP + sourceSlot].AsIntegral + (op == OpCode.ForFixedAdvanceUp ? 1 : -1));
                                 frame.IP -= backOffset;
                                 break;
                             }
 
                             // --- Calls ---
-                            case OpCode.OP_CALL:
+                            case OpCode.Call:
                             {
                                 // The callee sits below its arguments. With argCount 2 the layout
                                 // is [callee, a0, a1], so the callee is at _sp - 3.
@@ -1265,7 +1265,7 @@ namespace Telsaren.VM
                                 constants = frame.Constants;
                                 break;
                             }
-                            case OpCode.OP_CALL_GENERIC:
+                            case OpCode.CallGeneric:
                             {
                                 byte argCount = code[frame.IP++];
                                 byte typeArgumentCount = code[frame.IP++];
@@ -1294,7 +1294,7 @@ namespace Telsaren.VM
                                 constants = frame.Constants;
                                 break;
                             }
-                            case OpCode.OP_CALL_EXACT:
+                            case OpCode.CallExact:
                             {
                                 byte argCount = code[frame.IP++];
                                 var callee = _stack[_sp - 1 - argCount];
@@ -1320,7 +1320,7 @@ namespace Telsaren.VM
                                 constants = frame.Constants;
                                 break;
                             }
-                            case OpCode.OP_CONSTRUCT_EXACT:
+                            case OpCode.NewExact:
                             {
                                 ushort ctorIdx = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -1343,7 +1343,7 @@ namespace Telsaren.VM
                                 constants = frame.Constants;
                                 break;
                             }
-                            case OpCode.OP_RETURN:
+                            case OpCode.Return:
                             {
                                 // The result is taken off the stack and its slot cleared before
                                 // the frame's stack range is released, so it is never released
@@ -1415,7 +1415,7 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_CLOSURE:
+                            case OpCode.Closure:
                             {
                                 ushort functionIdx = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -1459,7 +1459,7 @@ namespace Telsaren.VM
                             }
 
                             // --- Collections ---
-                            case OpCode.OP_ARRAY:
+                            case OpCode.Array:
                             {
                                 ushort count = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -1477,7 +1477,7 @@ namespace Telsaren.VM
                                 Push(Value.Array(array));
                                 break;
                             }
-                            case OpCode.OP_ARRAY_FILLED:
+                            case OpCode.ArrayFill:
                             {
                                 var countValue = _stack[_sp - 2];
                                 var fillValue = _stack[_sp - 1];
@@ -1497,7 +1497,7 @@ namespace Telsaren.VM
                                 Push(Value.Array(array));
                                 break;
                             }
-                            case OpCode.OP_ARRAY_TYPED:
+                            case OpCode.ArrayDefault:
                             {
                                 var countValue = _stack[_sp - 2];
                                 var elementType = _stack[_sp - 1];
@@ -1518,7 +1518,7 @@ namespace Telsaren.VM
                                 Push(Value.Array(array));
                                 break;
                             }
-                            case OpCode.OP_DICTIONARY:
+                            case OpCode.Dictionary:
                             {
                                 ushort count = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -1552,7 +1552,7 @@ namespace Telsaren.VM
                                 Push(Value.Dict(dict));
                                 break;
                             }
-                            case OpCode.OP_COUNT:
+                            case OpCode.Count:
                             {
                                 var collection = Pop();
                                 if (collection.IsArray)
@@ -1565,7 +1565,7 @@ namespace Telsaren.VM
                                     ThrowRuntimeError(chunk, frame.IP - 1, "Only arrays, dictionaries, and strings have a count.", ErrorCategory.IndexOutOfRange);
                                 break;
                             }
-                            case OpCode.OP_GET_ARRAY_ITEM:
+                            case OpCode.IndexGetN:
                             {
                                 var index = _stack[_sp - 1];
                                 var collection = _stack[_sp - 2];
@@ -1654,7 +1654,7 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_GET_ARRAY:
+                            case OpCode.IndexGetArray:
                             {
                                 var index = _stack[_sp - 1];
                                 var collection = _stack[_sp - 2];
@@ -1679,7 +1679,7 @@ namespace Telsaren.VM
                                 _sp--;
                                 break;
                             }
-                            case OpCode.OP_GET_DICT:
+                            case OpCode.IndexGetDictionary:
                             {
                                 var index = _stack[_sp - 1];
                                 var collection = _stack[_sp - 2];
@@ -1701,7 +1701,7 @@ namespace Telsaren.VM
                                 _sp--;
                                 break;
                             }
-                            case OpCode.OP_SET_ARRAY_ITEM:
+                            case OpCode.IndexSetN:
                             {
                                 var value = _stack[_sp - 1];
                                 var index = _stack[_sp - 2];
@@ -1773,7 +1773,7 @@ namespace Telsaren.VM
                                 _sp -= 2;
                                 break;
                             }
-                            case OpCode.OP_GET_INDEX:
+                            case OpCode.IndexGet:
                             {
                                 byte operandCount = code[frame.IP++];
                                 // Multi-index forms need at least one index.
@@ -1804,7 +1804,7 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_SET_INDEX:
+                            case OpCode.IndexSet:
                             {
                                 byte operandCount = code[frame.IP++];
                                 if (operandCount == 0)
@@ -1837,7 +1837,7 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_SET_ARRAY:
+                            case OpCode.IndexSetArray:
                             {
                                 var value = _stack[_sp - 1];
                                 var index = _stack[_sp - 2];
@@ -1866,7 +1866,7 @@ namespace Telsaren.VM
                                 _sp -= 2;
                                 break;
                             }
-                            case OpCode.OP_SET_DICT:
+                            case OpCode.IndexSetDictionary:
                             {
                                 var value = _stack[_sp - 1];
                                 var index = _stack[_sp - 2];
@@ -1892,7 +1892,7 @@ namespace Telsaren.VM
                             }
 
                             // --- Class/Object ---
-                            case OpCode.OP_CLASS:
+                            case OpCode.Class:
                             {
                                 ushort nameIdx = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -1915,7 +1915,7 @@ namespace Telsaren.VM
                                 Push(Value.Class(cls));
                                 break;
                             }
-                            case OpCode.OP_INHERIT:
+                            case OpCode.Inherit:
                             {
                                 var superVal = Peek(1);
                                 if (!superVal.IsClass)
@@ -1939,7 +1939,7 @@ namespace Telsaren.VM
                                 Pop(); // pop subclass (leave superclass on stack for later ops)
                                 break;
                             }
-                            case OpCode.OP_METHOD:
+                            case OpCode.Method:
                             {
                                 ushort nameIdx = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -1954,7 +1954,7 @@ namespace Telsaren.VM
                                 Pop(); // pop method closure, klass stays
                                 break;
                             }
-                            case OpCode.OP_ABSTRACT_METHOD:
+                            case OpCode.AbstractMethod:
                             {
                                 ushort nameIdx = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -1963,7 +1963,7 @@ namespace Telsaren.VM
                                 klass.AbstractMethods.Add(methodName);
                                 break;
                             }
-                            case OpCode.OP_METHOD_SHARED:
+                            case OpCode.SharedMethod:
                             {
                                 ushort nameIdx = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -1975,7 +1975,7 @@ namespace Telsaren.VM
                                 Pop(); // pop closure, class stays
                                 break;
                             }
-                            case OpCode.OP_FIELD_SHARED:
+                            case OpCode.DeclareSharedField:
                             {
                                 ushort nameIdx = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -1986,7 +1986,7 @@ namespace Telsaren.VM
                                 sharedClassVal.AsClass.SharedFields[fieldName] = Pop(); // pop value, leave class
                                 break;
                             }
-                            case OpCode.OP_IMPLEMENTS:
+                            case OpCode.Implement:
                             {
                                 var iface = Pop().AsClass;
                                 var cls = Peek(0).AsClass;
@@ -2004,7 +2004,7 @@ namespace Telsaren.VM
                                 cls.Interfaces.Add(iface);
                                 break;
                             }
-                            case OpCode.OP_FIELD_DECL:
+                            case OpCode.DeclareField:
                             {
                                 ushort nameIdx = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -2020,7 +2020,7 @@ namespace Telsaren.VM
                                 classVal.AsClass.AbstractMethods.RemoveWhere(name => name.StartsWith($"$set_{fieldName}/", StringComparison.OrdinalIgnoreCase));
                                 break;
                             }
-                            case OpCode.OP_TYPED_FIELD_DECL:
+                            case OpCode.FieldTypeMeta:
                             {
                                 ushort nameIdx = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -2033,7 +2033,7 @@ namespace Telsaren.VM
                                 classVal.AsClass.FieldTypeNames[fieldName] = typeName;
                                 break;
                             }
-                            case OpCode.OP_PROPERTY_DECL:
+                            case OpCode.PropertyMeta:
                             {
                                 ushort propertyIdx = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -2056,7 +2056,7 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_GET_PROPERTY_FIELD:
+                            case OpCode.GetFieldSlot:
                             {
                                 ushort slot = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -2082,7 +2082,7 @@ namespace Telsaren.VM
                                 _stack[_sp - 1] = value;
                                 break;
                             }
-                            case OpCode.OP_SET_PROPERTY_FIELD:
+                            case OpCode.SetFieldSlot:
                             {
                                 ushort slot = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -2110,7 +2110,7 @@ namespace Telsaren.VM
                                 _sp--;
                                 break;
                             }
-                            case OpCode.OP_GET_PROPERTY:
+                            case OpCode.GetProperty:
                             {
                                 int propertyIp = frame.IP;
                                 ushort nameIdx = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
@@ -2357,7 +2357,7 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_SET_PROPERTY:
+                            case OpCode.SetProperty:
                             {
                                 int propertyIp = frame.IP;
                                 ushort nameIdx = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
@@ -2529,12 +2529,12 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_INVOKE:
-                            case OpCode.OP_INVOKE_GENERIC:
-                            case OpCode.OP_INVOKE_NORETURN:
+                            case OpCode.Invoke:
+                            case OpCode.InvokeGeneric:
+                            case OpCode.InvokeExact:
                             {
                                 int invokeInstructionIp = frame.IP;
-                                bool isGeneric = op == OpCode.OP_INVOKE_GENERIC;
+                                bool isGeneric = op == OpCode.InvokeGeneric;
                                 // Operand layout: name index (2 bytes), argument count (1), and
                                 // for the generic form a type-argument count (1).
                                 frame.IP += isGeneric ? 4 : 3;
@@ -2542,7 +2542,7 @@ namespace Telsaren.VM
                                 TelsarenClass[]? genericTypeArguments = isGeneric
                                     ? ReadGenericTypeArgumentsFromStack(code[invokeInstructionIp + 3], chunk, frame.IP - 5)
                                     : null;
-                                bool noReturn = op == OpCode.OP_INVOKE_NORETURN;
+                                bool noReturn = op == OpCode.InvokeExact;
                                 // invokeIp is the opcode's address, used for error locations.
                                 // invokeInstructionIp is the first operand byte and keys the
                                 // caches.
@@ -3023,22 +3023,22 @@ namespace Telsaren.VM
                                     receiverCandidate.IsNothing ? ErrorCategory.NothingReference : ErrorCategory.General);
                                 break;
                             }
-                            case OpCode.OP_SUPER_INVOKE:
-                            case OpCode.OP_SUPER_INVOKE_GENERIC:
-                            case OpCode.OP_SUPER_INVOKE_NORETURN:
+                            case OpCode.SuperInvoke:
+                            case OpCode.SuperInvokeGeneric:
+                            case OpCode.SuperInvokeExact:
                             {
                                 int superInstructionIp = frame.IP;
                                 ushort nameIdx = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
                                 byte argCount = code[frame.IP++];
-                                bool isGeneric = op == OpCode.OP_SUPER_INVOKE_GENERIC;
+                                bool isGeneric = op == OpCode.SuperInvokeGeneric;
                                 TelsarenClass[]? genericTypeArguments = null;
                                 if (isGeneric)
                                 {
                                     byte typeArgumentCount = code[frame.IP++];
                                     genericTypeArguments = ReadGenericTypeArgumentsFromStack(typeArgumentCount, chunk, frame.IP - 5);
                                 }
-                                bool noReturn = op == OpCode.OP_SUPER_INVOKE_NORETURN;
+                                bool noReturn = op == OpCode.SuperInvokeExact;
                                 int superIp = isGeneric ? frame.IP - 5 : frame.IP - 4;
                                 // The superclass is the top of the stack, above the arguments, and
                                 // is popped before the call.
@@ -3113,7 +3113,7 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_GET_SUPER:
+                            case OpCode.GetSuper:
                             {
                                 ushort nameIdx = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -3140,7 +3140,7 @@ namespace Telsaren.VM
                                 _sp--;
                                 break;
                             }
-                            case OpCode.OP_IS_INSTANCE:
+                            case OpCode.IsA:
                             {
                                 ushort typeIdx = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -3154,7 +3154,7 @@ namespace Telsaren.VM
                                 Push(Value.Bool(RuntimeValueTypes.IsAssignable(val, typeName)));
                                 break;
                             }
-                            case OpCode.OP_CAST:
+                            case OpCode.Cast:
                             {
                                 ushort typeIdx = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -3250,14 +3250,14 @@ namespace Telsaren.VM
                                 break;
                             }
 
-                            case OpCode.OP_WIDEN:
+                            case OpCode.WidenIntegral:
                             {
                                 ushort typeIdx = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
                                 Push(IntegralValues.Widen(Pop(), (string)constants[typeIdx]));
                                 break;
                             }
-                            case OpCode.OP_WIDEN_METHOD_RESULT:
+                            case OpCode.AssertType:
                             {
                                 ushort typeIdx = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -3274,7 +3274,7 @@ namespace Telsaren.VM
                                     ThrowRuntimeError(chunk, frame.IP - 3, $"Value of runtime type '{GetValueTypeName(returned) ?? "Nothing"}' does not satisfy generic member type '{declaredType}'.", ErrorCategory.TypeMismatch);
                                 break;
                             }
-                            case OpCode.OP_TYPE_OF:
+                            case OpCode.GetGenericType:
                             {
                                 ushort nameIdx = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -3287,7 +3287,7 @@ namespace Telsaren.VM
                             }
 
                             // --- Exception Handling ---
-                            case OpCode.OP_TRY:
+                            case OpCode.Try:
                             {
                                 int tryInstructionStart = frame.IP;
                                 ushort catchOffset = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
@@ -3313,7 +3313,7 @@ namespace Telsaren.VM
                                 };
                                 break;
                             }
-                            case OpCode.OP_END_TRY:
+                            case OpCode.EndTry:
                             {
                                 // Leaving a try block pops its handler. A count already at zero is
                                 // left unchanged.
@@ -3321,7 +3321,7 @@ namespace Telsaren.VM
                                     _handlerCount--;
                                 break;
                             }
-                            case OpCode.OP_THROW:
+                            case OpCode.Throw:
                             {
                                 var exVal = Pop();
                                 var throwLocation = GetSourceLocation(chunk, frame.IP - 1);
@@ -3405,12 +3405,12 @@ namespace Telsaren.VM
                                 constants = frame.Constants;
                                 break;
                             }
-                            case OpCode.OP_GET_NUM_ARGS:
+                            case OpCode.GetArgCount:
                             {
                                 Push(Value.Int(frame.ArgCount));
                                 break;
                             }
-                            case OpCode.OP_USE_MODULE:
+                            case OpCode.Import:
                             {
                                 ushort modIdx = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -3418,7 +3418,7 @@ namespace Telsaren.VM
                                 _importedModules.Add(modName);
                                 break;
                             }
-                            case OpCode.OP_REGISTER_EXTENSION:
+                            case OpCode.RegisterExtension:
                             {
                                 ushort extensionNamespaceIndex = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 ushort moduleFileIndex = (ushort)((code[frame.IP + 2] << 8) | code[frame.IP + 3]);
@@ -3454,7 +3454,7 @@ namespace Telsaren.VM
                                     extensionOwners.Add((extensionOwner, moduleFile));
                                 break;
                             }
-                            case OpCode.OP_BOX:
+                            case OpCode.MakeRef:
                             {
                                 var val = Pop();
                                 // The box takes its own reference to the value.
@@ -3464,14 +3464,14 @@ namespace Telsaren.VM
                                 Push(Value.Ref(refObj));
                                 break;
                             }
-                            case OpCode.OP_UNBOX:
+                            case OpCode.Deref:
                             {
                                 var refVal = Pop();
                                 var r = refVal.AsRef;
                                 Push(r.Value);
                                 break;
                             }
-                            case OpCode.OP_SET_UNBOX:
+                            case OpCode.SetRef:
                             {
                                 var refVal = Pop();
                                 var r = refVal.AsRef;
@@ -3484,7 +3484,7 @@ namespace Telsaren.VM
                                 Push(val);
                                 break;
                             }
-                            case OpCode.OP_EVENT_DECL:
+                            case OpCode.DeclareEvent:
                             {
                                 ushort nameIdx = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -3493,7 +3493,7 @@ namespace Telsaren.VM
                                 classVal.AsClass.DeclareEvent(eventName);
                                 break;
                             }
-                            case OpCode.OP_EVENT_HANDLER_REGISTER:
+                            case OpCode.BindEventHandler:
                             {
                                 // Binds the named method as a handler of the named event
                                 // on the class being declared (left on the stack).
@@ -3507,7 +3507,7 @@ namespace Telsaren.VM
                                 classVal.AsClass.AddEventHandlerBinding(eventName, methodName);
                                 break;
                             }
-                            case OpCode.OP_ADD_HANDLER:
+                            case OpCode.AddHandler:
                             {
                                 // Stack: [..., eventHandlerTarget, handlerClosure]
                                 ushort nameIdx = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
@@ -3524,7 +3524,7 @@ namespace Telsaren.VM
                                 AddEventHandler(target.AsObject, eventName, handlerClosure);
                                 break;
                             }
-                            case OpCode.OP_REMOVE_HANDLER:
+                            case OpCode.RemoveHandler:
                             {
                                 ushort nameIdx = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -3540,7 +3540,7 @@ namespace Telsaren.VM
                                 RemoveEventHandler(target.AsObject, eventName, handlerClosure);
                                 break;
                             }
-                            case OpCode.OP_GET_SELF:
+                            case OpCode.Self:
                             {
                                 // Directly inside an event-self frame, Self comes from
                                 // _currentSelf rather than stack slot 0.
@@ -3555,7 +3555,7 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_SET_EVENT_SELF:
+                            case OpCode.PushEventContext:
                             {
                                 // Stack: [..., receiverInstance, boundMethodOrFunction]
                                 // Saves the current Self, makes the receiver (or the bound
@@ -3596,7 +3596,7 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_CLEAR_EVENT_SELF:
+                            case OpCode.PopEventContext:
                             {
                                 // Release the Self for this invocation and restore the previous one.
                                 ReleaseValue(_currentSelf);
@@ -3604,7 +3604,7 @@ namespace Telsaren.VM
                                 _eventSelfFp = _eventSelfFpStack.Pop();
                                 break;
                             }
-                            case OpCode.OP_METHOD_ENTRY:
+                            case OpCode.ProfileMethodEnter:
                             {
                                 var profiler = ProfileSink;
                                 if (profiler != null)
@@ -3620,12 +3620,12 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_METHOD_EXIT:
+                            case OpCode.ProfileMethodExit:
                             {
                                 ProfileSink?.MethodExited(frame.Closure.Function, _currentFibre);
                                 break;
                             }
-                            case OpCode.OP_CALL_ENTER:
+                            case OpCode.ProfileCallStart:
                             {
                                 ushort profileCallIndex = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -3641,28 +3641,28 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_CALL_EXIT:
+                            case OpCode.ProfileCallEnd:
                             {
                                 ProfileSink?.CallEnded(_currentFibre);
                                 break;
                             }
-                            case OpCode.OP_FIBRE_SUSPENDED:
+                            case OpCode.ProfileAwaitSuspend:
                             {
                                 ProfileSink?.FibreSuspended(_currentFibre);
                                 break;
                             }
-                            case OpCode.OP_FIBRE_RESUMED:
+                            case OpCode.ProfileAwaitResume:
                             {
                                 ProfileSink?.FibreResumed(_currentFibre);
                                 break;
                             }
-                            case OpCode.OP_FIBRE_ERROR_REENTERED:
+                            case OpCode.ProfileExceptionHandler:
                             {
                                 ProfileSink?.ExceptionHandlerEntered(frame.Closure.Function,
                                     _currentFibre, _fp);
                                 break;
                             }
-                            case OpCode.OP_BREAKPOINT:
+                            case OpCode.Breakpoint:
                             {
                                 var dbg = Debugger;
                                 if (dbg == null) break;
@@ -3687,7 +3687,7 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_AWAIT:
+                            case OpCode.Await:
                             {
                                 var taskVal = Pop();
                                 if (!taskVal.IsTask)
@@ -3747,7 +3747,7 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_ASYNC_RETURN:
+                            case OpCode.AsyncReturn:
                             {
                                 var result = Pop();
                                 int bp = frame.BP;
@@ -3821,8 +3821,8 @@ namespace Telsaren.VM
                             }
 
                             // --- Fused local arithmetic ---
-                            case OpCode.OP_LOCAL_ADD_LOCAL:
-                            case OpCode.OP_LOCAL_SUB_LOCAL:
+                            case OpCode.GetLocalLocalAdd:
+                            case OpCode.GetLocalLocalSubtract:
                             {
                                 ushort slotA = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -3834,7 +3834,7 @@ namespace Telsaren.VM
                                 frame.IP++;
                                 var a = _stack[frame.BP + slotA];
                                 var b = _stack[frame.BP + slotB];
-                                bool isAdd = op == OpCode.OP_LOCAL_ADD_LOCAL;
+                                bool isAdd = op == OpCode.GetLocalLocalAdd;
                                 if (a.IsInt && b.IsInt)
                                     _stack[_sp++] = Value.Int(isAdd ? a.AsInt + b.AsInt : a.AsInt - b.AsInt);
                                 else if (a.IsIntegral && b.IsIntegral)
@@ -3850,11 +3850,11 @@ namespace Telsaren.VM
                                     Push(a); Push(b);
                                     // Unusual operand types are pushed and handled by the general
                                     // opcode. frame.IP is already past the fused instruction.
-                                    if (isAdd) goto case OpCode.OP_ADD; else goto case OpCode.OP_SUBTRACT;
+                                    if (isAdd) goto case OpCode.Add; else goto case OpCode.Subtract;
                                 }
                                 break;
                             }
-                            case OpCode.OP_LOCAL_MUL_LOCAL:
+                            case OpCode.GetLocalLocalMultiply:
                             {
                                 ushort slotA = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -3869,11 +3869,11 @@ namespace Telsaren.VM
                                 else if (a.IsIntegral && b.IsIntegral)
                                     _stack[_sp++] = IntegralValues.Binary(TokenType.STAR, a, b);
                                 else if (a.IsNumber && b.IsNumber) _stack[_sp++] = Value.Dbl(a.AsNumber * b.AsNumber);
-                                else { Push(a); Push(b); goto case OpCode.OP_MULTIPLY; }
+                                else { Push(a); Push(b); goto case OpCode.Multiply; }
                                 break;
                             }
-                            case OpCode.OP_ADD_LOCAL_MUL_LOCAL:
-                            case OpCode.OP_SUB_LOCAL_MUL_LOCAL:
+                            case OpCode.GetLocalLocalMultiplyAdd:
+                            case OpCode.GetLocalLocalMultiplySubtract:
                             {
                                 // Top of stack op= (slotA * slotB).
                                 ushort slotA = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
@@ -3887,7 +3887,7 @@ namespace Telsaren.VM
                                 ref Value accumulator = ref _stack[_sp - 1];
                                 var a = _stack[frame.BP + slotA];
                                 var b = _stack[frame.BP + slotB];
-                                bool isAdd = op == OpCode.OP_ADD_LOCAL_MUL_LOCAL;
+                                bool isAdd = op == OpCode.GetLocalLocalMultiplyAdd;
                                 if (accumulator.IsInt && a.IsInt && b.IsInt)
                                 {
                                     long product = a.AsInt * b.AsInt;
@@ -3922,10 +3922,10 @@ namespace Telsaren.VM
                             }
 
                             // --- Global collection indexed by a local ---
-                            case OpCode.OP_GET_GLOBAL_INDEX_LOCAL_0:
-                            case OpCode.OP_GET_GLOBAL_INDEX_LOCAL_1:
-                            case OpCode.OP_GET_GLOBAL_INDEX_LOCAL_2:
-                            case OpCode.OP_GET_GLOBAL_INDEX_LOCAL_3:
+                            case OpCode.GetGlobalGetLocal0IndexGetArray:
+                            case OpCode.GetGlobalGetLocal1IndexGetArray:
+                            case OpCode.GetGlobalGetLocal2IndexGetArray:
+                            case OpCode.GetGlobalGetLocal3IndexGetArray:
                             {
                                 int instructionIp = frame.IP - 1;
                                 ushort globalIdx = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
@@ -3935,9 +3935,9 @@ namespace Telsaren.VM
                                 frame.IP += 2;
                                 int indexSlot = op switch
                                 {
-                                    OpCode.OP_GET_GLOBAL_INDEX_LOCAL_0 => 0,
-                                    OpCode.OP_GET_GLOBAL_INDEX_LOCAL_1 => 1,
-                                    OpCode.OP_GET_GLOBAL_INDEX_LOCAL_2 => 2,
+                                    OpCode.GetGlobalGetLocal0IndexGetArray => 0,
+                                    OpCode.GetGlobalGetLocal1IndexGetArray => 1,
+                                    OpCode.GetGlobalGetLocal2IndexGetArray => 2,
                                     _ => 3
                                 };
                                 Value collection;
@@ -3985,7 +3985,7 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_GET_GLOBAL_INDEX_LOCAL:
+                            case OpCode.GetGlobalGetLocalIndexGetArray:
                             {
                                 int instructionIp = frame.IP - 1;
                                 ushort globalIdx = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
@@ -4038,8 +4038,8 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_ARRAY_ADD_ASSIGN_INT:
-                            case OpCode.OP_ARRAY_SUB_ASSIGN_INT:
+                            case OpCode.UpdateGlobalArrayLocalMultiplyAdd:
+                            case OpCode.UpdateGlobalArrayLocalMultiplySubtract:
                             {
                                 // globalArray[index] op= (factorA * factorB)
                                 int instructionIp = frame.IP - 1;
@@ -4047,7 +4047,7 @@ namespace Telsaren.VM
                                 ushort indexSlot = (ushort)((code[instructionIp + 4] << 8) | code[instructionIp + 5]);
                                 ushort factorSlotA = (ushort)((code[instructionIp + 14] << 8) | code[instructionIp + 15]);
                                 ushort factorSlotB = (ushort)((code[instructionIp + 17] << 8) | code[instructionIp + 18]);
-                                bool isAdd = op == OpCode.OP_ARRAY_ADD_ASSIGN_INT;
+                                bool isAdd = op == OpCode.UpdateGlobalArrayLocalMultiplyAdd;
                                 // This fused form spans 22 bytes. Factor slots are read at fixed
                                 // offsets inside the embedded instructions.
                                 frame.IP = instructionIp + 22;
@@ -4126,7 +4126,7 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_ARRAY_ADD_SCALED_ASSIGN:
+                            case OpCode.UpdateGlobalArrayShortLocalIndexedMultiplyAdd:
                             {
                                 // targetArray[index] += scale * sourceArray[index]
                                 int instructionIp = frame.IP - 1;
@@ -4135,10 +4135,10 @@ namespace Telsaren.VM
                                 var scaleOp = (OpCode)code[instructionIp + 13];
                                 int scaleSlot = scaleOp switch
                                 {
-                                    OpCode.OP_GET_LOCAL_0 => 0,
-                                    OpCode.OP_GET_LOCAL_1 => 1,
-                                    OpCode.OP_GET_LOCAL_2 => 2,
-                                    OpCode.OP_GET_LOCAL_3 => 3,
+                                    OpCode.GetLocal0 => 0,
+                                    OpCode.GetLocal1 => 1,
+                                    OpCode.GetLocal2 => 2,
+                                    OpCode.GetLocal3 => 3,
                                     _ => -1
                                 };
                                 ushort sourceGlobal = (ushort)((code[instructionIp + 15] << 8) | code[instructionIp + 16]);
@@ -4225,7 +4225,7 @@ namespace Telsaren.VM
                             }
 
                             // --- Local with constant operand ---
-                            case OpCode.OP_GET_LOCAL_CONST:
+                            case OpCode.GetLocalConst:
                             {
                                 ushort slot = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -4253,10 +4253,10 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_GET_LOCAL_0_CONST:
-                            case OpCode.OP_GET_LOCAL_1_CONST:
+                            case OpCode.GetLocal0Const:
+                            case OpCode.GetLocal1Const:
                             {
-                                int slot = op == OpCode.OP_GET_LOCAL_0_CONST ? 0 : 1;
+                                int slot = op == OpCode.GetLocal0Const ? 0 : 1;
                                 frame.IP++;
                                 ushort constIdx = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                 frame.IP += 2;
@@ -4279,19 +4279,19 @@ namespace Telsaren.VM
                                 }
                                 break;
                             }
-                            case OpCode.OP_LESS_LOCAL_CONST:
-                            case OpCode.OP_LESS_LOCAL_0_CONST:
-                            case OpCode.OP_LESS_LOCAL_1_CONST:
+                            case OpCode.GetLocalConstLess:
+                            case OpCode.GetLocal0ConstLess:
+                            case OpCode.GetLocal1ConstLess:
                             {
                                 int slot;
-                                if (op == OpCode.OP_LESS_LOCAL_CONST)
+                                if (op == OpCode.GetLocalConstLess)
                                 {
                                     slot = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                     frame.IP += 2;
                                 }
                                 else
                                 {
-                                    slot = op == OpCode.OP_LESS_LOCAL_0_CONST ? 0 : 1;
+                                    slot = op == OpCode.GetLocal0ConstLess ? 0 : 1;
                                 }
                                 frame.IP++;
                                 ushort constIdx = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
@@ -4305,7 +4305,7 @@ namespace Telsaren.VM
                                     // When the next instruction is a pop-and-jump-if-false, the
                                     // comparison and the jump are fused, and no Boolean is pushed.
                                     // The offset is signed here.
-                                    if (code[frame.IP] == (byte)OpCode.OP_POP_JUMP_IF_FALSE)
+                                    if (code[frame.IP] == (byte)OpCode.And)
                                     {
                                         frame.IP++;
                                         short offset = (short)((code[frame.IP] << 8) | code[frame.IP + 1]);
@@ -4333,24 +4333,24 @@ namespace Telsaren.VM
                                         Push(constantValue);
                                         // Operands of other types are pushed and handled by the
                                         // general '<' code.
-                                        goto case OpCode.OP_LESS;
+                                        goto case OpCode.Less;
                                     }
                                 }
                                 break;
                             }
-                            case OpCode.OP_LOCAL_SUB_CONST:
-                            case OpCode.OP_LOCAL_0_SUB_CONST:
-                            case OpCode.OP_LOCAL_1_SUB_CONST:
+                            case OpCode.GetLocalConstSubtract:
+                            case OpCode.GetLocal0ConstSubtract:
+                            case OpCode.GetLocal1ConstSubtract:
                             {
                                 int slot;
-                                if (op == OpCode.OP_LOCAL_SUB_CONST)
+                                if (op == OpCode.GetLocalConstSubtract)
                                 {
                                     slot = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                     frame.IP += 2;
                                 }
                                 else
                                 {
-                                    slot = op == OpCode.OP_LOCAL_0_SUB_CONST ? 0 : 1;
+                                    slot = op == OpCode.GetLocal0ConstSubtract ? 0 : 1;
                                 }
                                 frame.IP++;
                                 ushort constIdx = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
@@ -4377,24 +4377,24 @@ namespace Telsaren.VM
                                     {
                                         Push(local);
                                         Push(constantValue);
-                                        goto case OpCode.OP_SUBTRACT;
+                                        goto case OpCode.Subtract;
                                     }
                                 }
                                 break;
                             }
-                            case OpCode.OP_LOCAL_POW_CONST:
-                            case OpCode.OP_LOCAL_0_POW_CONST:
-                            case OpCode.OP_LOCAL_1_POW_CONST:
+                            case OpCode.GetLocalConstPower:
+                            case OpCode.GetLocal0ConstPower:
+                            case OpCode.GetLocal1ConstPower:
                             {
                                 int slot;
-                                if (op == OpCode.OP_LOCAL_POW_CONST)
+                                if (op == OpCode.GetLocalConstPower)
                                 {
                                     slot = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
                                     frame.IP += 2;
                                 }
                                 else
                                 {
-                                    slot = op == OpCode.OP_LOCAL_0_POW_CONST ? 0 : 1;
+                                    slot = op == OpCode.GetLocal0ConstPower ? 0 : 1;
                                 }
                                 frame.IP++;
                                 ushort constIdx = (ushort)((code[frame.IP] << 8) | code[frame.IP + 1]);
@@ -4417,10 +4417,10 @@ namespace Telsaren.VM
                                     double baseValue = bv.AsNumber;
                                     _stack[_sp++] = Value.Dbl(cDD == 0.5 ? Math.Sqrt(baseValue) : Math.Pow(baseValue, cDD));
                                 }
-                                else { Push(bv); Push(ConstantToValue(cVal)); goto case OpCode.OP_POWER; }
+                                else { Push(bv); Push(ConstantToValue(cVal)); goto case OpCode.Power; }
                                 break;
                             }
-                            case OpCode.OP_GET_LOCAL_0_PROPERTY:
+                            case OpCode.GetLocal0GetProperty:
                             {
                                 // This skips the embedded GET_LOCAL_0 opcode. The property name
                                 // index follows it.
