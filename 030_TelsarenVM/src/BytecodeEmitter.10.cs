@@ -354,7 +354,7 @@ public partial class BytecodeEmitter
         {
             EmitOpCode(OpCode.GetGlobal, expr.Location);
             EmitUInt16(MakeConstant(expr.ResolvedSharedPropertyTypeName, expr.Location), expr.Location);
-            EmitOpCode(OpCode.GetMember, expr.Location);
+            EmitOpCode(OpCode.GetProperty, expr.Location);
             EmitUInt16(MakeConstant(expr.MemberName.Lexeme, expr.Location), expr.Location);
             return VoidReturn.Instance;
         }
@@ -376,7 +376,7 @@ public partial class BytecodeEmitter
                 // An error is reported and Null is emitted so the stack keeps its expected depth
                 // and emission can continue.
                 Error($"Ambiguous dot-shorthand '.{propertyName}' — found in both '{resolvedEnumName}' and '{enumName}'.", expr);
-                EmitOpCode(OpCode.Null, expr.Location);
+                EmitOpCode(OpCode.Nothing, expr.Location);
                 return VoidReturn.Instance;
             }
             resolvedEnumName = enumName;
@@ -390,7 +390,7 @@ public partial class BytecodeEmitter
         }
 
         Error("Dot-shorthand syntax requires a known type from context.", expr);
-        EmitOpCode(OpCode.Null, expr.Location);
+        EmitOpCode(OpCode.Nothing, expr.Location);
         return VoidReturn.Instance;
     }
 
@@ -419,7 +419,7 @@ public partial class BytecodeEmitter
         var runtimeHandlerName = OverrideRuntimeName(stmt) ?? $"{methodName}/{BuildTypeSignature(stmt.Parameters)}";
 
         // Wire the method into the event so RaiseEvent can find it
-        EmitOpCode(OpCode.RegisterHandler, stmt.Location);
+        EmitOpCode(OpCode.BindEventHandler, stmt.Location);
         EmitUInt16(MakeConstant(fieldName, stmt.Location), stmt.Location);
         EmitUInt16(MakeConstant(runtimeHandlerName, stmt.Location), stmt.Location);
 
@@ -434,7 +434,7 @@ public partial class BytecodeEmitter
             return VoidReturn.Instance;
         }
 
-        EmitOpCode(OpCode.InitEvent, stmt.Location);
+        EmitOpCode(OpCode.DeclareEvent, stmt.Location);
         EmitUInt16(MakeConstant(stmt.Name.Lexeme, stmt.Location), stmt.Location);
         return VoidReturn.Instance;
     }
@@ -476,7 +476,7 @@ public partial class BytecodeEmitter
 
         // Fetch the event handler list via the instance member path.
         EmitSelfValue(location);
-        EmitOpCode(OpCode.GetMember, location);
+        EmitOpCode(OpCode.GetProperty, location);
         EmitUInt16(MakeConstant(eventField, location), location);
 
         DeclareLocal("$handlers", location);
@@ -499,7 +499,7 @@ public partial class BytecodeEmitter
         // the jump exits at once and no call is emitted.
         EmitNamedVariable("$i", location);
         EmitNamedVariable("$count", location);
-        EmitOpCode(OpCode.GreaterThan, location);
+        EmitOpCode(OpCode.Greater, location);
 
         // Jump if false
         int exitJump = EmitJump(OpCode.JumpIfFalse, location);
@@ -509,9 +509,9 @@ public partial class BytecodeEmitter
         EmitNamedVariable("$handlers", location);
         EmitNamedVariable("$i", location);
 
-        EmitOpCode(OpCode.GetIndex, location);
+        EmitOpCode(OpCode.IndexGetN, location);
 
-        EmitOpCode(OpCode.GetHandlerMethod, location);
+        EmitOpCode(OpCode.PushEventContext, location);
 
         // method(args...)
         for (int i = 0; i < stmt.Arguments.Count; i++)
@@ -527,7 +527,7 @@ public partial class BytecodeEmitter
         EmitOpCode(OpCode.Pop, location);
 
         // i++
-        EmitOpCode(OpCode.EndHandlerCall, location);
+        EmitOpCode(OpCode.PopEventContext, location);
 
         EmitNamedVariable("$i", location);
         EmitConstant(1L, location);
@@ -788,7 +788,7 @@ public partial class BytecodeEmitter
             if (_currentClass != null)
             {
                 EmitSelfValue(expr.Location);
-                EmitOpCode(OpCode.GetMember, expr.Location);
+                EmitOpCode(OpCode.GetProperty, expr.Location);
                 EmitUInt16(MakeConstant(variable.Name.Lexeme, expr.Location), expr.Location);
             }
             // Module-level: emit as a plain variable.
@@ -801,7 +801,7 @@ public partial class BytecodeEmitter
         {
             // Evaluate the receiver object and extract the member as a closure
             EmitExpression(get.Object);
-            EmitOpCode(OpCode.GetMember, expr.Location);
+            EmitOpCode(OpCode.GetProperty, expr.Location);
             EmitUInt16(MakeConstant(get.Name.Lexeme, expr.Location), expr.Location);
         }
         else

@@ -90,14 +90,6 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
 
     private void EmitOpCode(OpCode op, SourceLocation loc)
     {
-        // In profile mode every call or invoke is preceded by an attribution opcode; only these
-        // two opcodes get it, and the operands that follow are unaffected.
-        if (_instrumentation == CompilationInstrumentation.Profile &&
-            op is OpCode.Call or OpCode.Invoke)
-        {
-            CurrentChunk.WriteOpCode(OpCode.OP_PROFILE_ATTRIBUTE_CALL, loc);
-        }
-
         CurrentChunk.WriteOpCode(op, loc);
     }
 

@@ -85,8 +85,8 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         bool mayMatchTypeParameter = _typeCheckResult.ExpressionTypes.GetValueOrDefault(expr) == TypeSymbol.Unknown
             && typeName is "Integer" or "Double" or "Decimal";
         EmitOpCode(mayMatchTypeParameter
-            ? OpCode.RuntimeTypeMismatchDynamic
-            : OpCode.RuntimeTypeMismatch,
+            ? OpCode.AssertType
+            : OpCode.AssertType,
             expr.Location);
         EmitUInt16(MakeConstant(typeName, expr.Location), expr.Location);
     }
@@ -115,7 +115,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
 
         // Stack order matters: the declaring type is pushed first as the receiver, then the
         // operand, so InvokeExact finds one argument above the receiver.
-        EmitOpCode(OpCode.ReadGlobal, expr.Location);
+        EmitOpCode(OpCode.GetGlobal, expr.Location);
         EmitUInt16(MakeConstant(conversion.DeclaringTypeName, expr.Location), expr.Location);
         // Bypasses the conversion lookup for the source so the same conversion is not applied to
         // its own operand again, which would recurse without end.
@@ -137,9 +137,9 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         // A cast to Integer is emitted as the dynamic type-check opcode rather than ImplicitCast;
         // both take the target type name as their operand.
         if (targetType == "Integer")
-            EmitOpCode(OpCode.RuntimeTypeMismatchDynamic, expr.Location);
+            EmitOpCode(OpCode.AssertType, expr.Location);
         else
-            EmitOpCode(OpCode.ImplicitCast, expr.Location);
+            EmitOpCode(OpCode.WidenIntegral, expr.Location);
         EmitUInt16(MakeConstant(targetType, expr.Location), expr.Location);
     }
 
@@ -187,7 +187,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 Error("Right-hand side of 'IsA' must be a type name.", expr.Right);
                 return VoidReturn.Instance;
             }
-            EmitOpCode(OpCode.CheckIsA, expr.Location);
+            EmitOpCode(OpCode.IsA, expr.Location);
             EmitUInt16(MakeConstant(GetRuntimeTypeName(targetVar), expr.Location), expr.Location);
             return VoidReturn.Instance;
         }
@@ -208,37 +208,37 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             case TokenType.Minus:
                 EmitOpCode(OpCode.Subtract, expr.Location);
                 break;
-            case TokenType.Asterisk:
+            case TokenType.Star:
                 EmitOpCode(OpCode.Multiply, expr.Location);
                 break;
             case TokenType.Slash:
                 EmitOpCode(OpCode.Divide, expr.Location);
                 break;
-            case TokenType.Percent:
+            case TokenType.Mod:
                 EmitOpCode(OpCode.Modulo, expr.Location);
                 break;
-            case TokenType.Ampersand:
-                EmitOpCode(OpCode.Concat, expr.Location);
+            case TokenType.Backslash:
+                EmitOpCode(OpCode.IntDivide, expr.Location);
                 break;
-            case TokenType.LeftShift:
-                EmitOpCode(OpCode.LeftShift, expr.Location);
+            case TokenType.Caret:
+                EmitOpCode(OpCode.Power, expr.Location);
                 break;
-            case TokenType.Equals:
+            case TokenType.Equal:
                 EmitOpCode(OpCode.Equal, expr.Location);
                 break;
-            case TokenType.BangEquals:
+            case TokenType.NotEqual:
                 EmitOpCode(OpCode.NotEqual, expr.Location);
                 break;
-            case TokenType.GreaterThan:
+            case TokenType.Greater:
                 EmitOpCode(OpCode.Greater, expr.Location);
                 break;
-            case TokenType.GreaterThanEquals:
+            case TokenType.GreaterEqual:
                 EmitOpCode(OpCode.GreaterEqual, expr.Location);
                 break;
-            case TokenType.LessThan:
+            case TokenType.Less:
                 EmitOpCode(OpCode.Less, expr.Location);
                 break;
-            case TokenType.LessThanEquals:
+            case TokenType.LessEqual:
                 EmitOpCode(OpCode.LessEqual, expr.Location);
                 break;
             default:
@@ -302,7 +302,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 EmitExpression(expr.Left);
                 // JumpIfElseFalse leaves the left value as the result when it is false and skips
                 // the right side; otherwise the right value becomes the result.
-                int jumpLoc = EmitJump(OpCode.JumpIfElseFalse, expr.Location);
+                int jumpLoc = EmitJump(OpCode.JumpIfFalse, expr.Location);
                 EmitExpression(expr.Right);
                 PatchJump(jumpLoc);
                 break;
@@ -312,7 +312,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 EmitExpression(expr.Left);
                 // Mirror of AndAlso: a true left value is kept as the result and the right side is
                 // skipped.
-                int jumpLoc = EmitJump(OpCode.JumpIfElseTrue, expr.Location);
+                int jumpLoc = EmitJump(OpCode.JumpIfTrue, expr.Location);
                 EmitExpression(expr.Right);
                 PatchJump(jumpLoc);
                 break;
@@ -405,7 +405,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
 
         if (_typeCheckResult?.ResolvedTypeNames.TryGetValue(expr, out string? namedTypeName) == true)
         {
-            EmitOpCode(OpCode.ReadGlobal, expr.Location);
+            EmitOpCode(OpCode.GetGlobal, expr.Location);
             EmitUInt16(MakeConstant(namedTypeName, expr.Location), expr.Location);
         }
         else if (_typeCheckResult?.ImplicitNativeProperties.Contains(expr) == true)
@@ -434,7 +434,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         if (_typeCheckResult == null || !_typeCheckResult.ResolvedModuleMembers.TryGetValue(expr, out var resolved))
             return false;
 
-        EmitOpCode(OpCode.ReadGlobal, location);
+        EmitOpCode(OpCode.GetGlobal, location);
         EmitUInt16(MakeConstant(resolved.DeclaringModuleName, location), location);
         EmitOpCode(OpCode.GetProperty, location);
         EmitUInt16(MakeConstant(resolved.MemberName, location), location);
@@ -608,7 +608,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             // A by-reference local holds a reference cell, so reading it needs a Dereference after
             // the slot is loaded.
             if (_byRefLocals.Contains(name))
-                EmitOpCode(OpCode.Dereference, loc);
+                EmitOpCode(OpCode.Deref, loc);
         }
         else if ((arg = ResolveUpvalue(name)) >= 0)
         {
@@ -617,7 +617,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         }
         else if (_debuggerExpressionGlobalNames.Contains(name))
         {
-            EmitOpCode(OpCode.ReadGlobal, loc);
+            EmitOpCode(OpCode.GetGlobal, loc);
             EmitUInt16(MakeConstant(name, loc), loc);
         }
         else if (IsRuntimeGenericTypeParameter(name))
@@ -642,27 +642,27 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         {
             // Shared members are read from the class object, looked up as a global by the current
             // class name, not from self.
-            EmitOpCode(OpCode.ReadGlobal, loc);
+            EmitOpCode(OpCode.GetGlobal, loc);
             EmitUInt16(MakeConstant(_currentClass.Name, loc), loc);
             EmitOpCode(OpCode.GetProperty, loc);
             EmitUInt16(MakeConstant(name, loc), loc);
         }
         else if (_globalValueNames.Contains(name))
         {
-            EmitOpCode(OpCode.ReadGlobal, loc);
+            EmitOpCode(OpCode.GetGlobal, loc);
             EmitUInt16(MakeConstant(name, loc), loc);
         }
         else if (TryGetTypeSymbol(name, out var type))
         {
             // A bare reference to a type name reads the type under the
             // name stored on its TypeSymbol.
-            EmitOpCode(OpCode.ReadGlobal, loc);
+            EmitOpCode(OpCode.GetGlobal, loc);
             EmitUInt16(MakeConstant(type.Name, loc), loc);
         }
         else
         {
             // Fall through to global scope.
-            EmitOpCode(OpCode.ReadGlobal, loc);
+            EmitOpCode(OpCode.GetGlobal, loc);
             EmitUInt16(MakeConstant(name, loc), loc);
         }
     }
@@ -799,11 +799,11 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 // Assignment through a reference pushes the cell after the value; AssignByRef
                 // writes through the cell, not the slot.
                 EmitGetLocal(arg, loc);
-                EmitOpCode(OpCode.AssignByRef, loc);
+                EmitOpCode(OpCode.SetRef, loc);
             }
             else
             {
-                EmitOpCode(OpCode.SetV1, loc);
+                EmitOpCode(OpCode.SetLocal, loc);
                 EmitSlot(arg, loc);
             }
         }
@@ -824,7 +824,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 Error($"Cannot assign to constant '{name}'.", loc);
                 return;
             }
-            EmitOpCode(OpCode.AssignGlobal, loc);
+            EmitOpCode(OpCode.SetGlobal, loc);
             EmitUInt16(MakeConstant(name, loc), loc);
         }
     }

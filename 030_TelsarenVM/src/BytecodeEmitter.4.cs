@@ -31,7 +31,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             }
             // The module is loaded before the value is evaluated, because SetProperty expects the
             // receiver below the value.
-            EmitOpCode(OpCode.LoadModule, expr.Location);
+            EmitOpCode(OpCode.GetGlobal, expr.Location);
             EmitUInt16(MakeConstant(moduleMember.DeclaringModuleName, expr.Location), expr.Location);
             EmitExpression(expr.Value);
             EmitOpCode(OpCode.SetProperty, expr.Location);
@@ -46,7 +46,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         }
         else if (IsImplicitSharedMember(name))
         {
-            EmitOpCode(OpCode.LoadModule, expr.Location);
+            EmitOpCode(OpCode.GetGlobal, expr.Location);
             // An implicit shared member is stored on the module named after the current class.
             EmitUInt16(MakeConstant(_currentClass.Name, expr.Location), expr.Location);
             EmitExpression(expr.Value);
@@ -164,7 +164,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         {
             if (resolvedMember is not null || IsImplicitSharedMember(name))
             {
-                EmitOpCode(OpCode.LoadModule, expression.Location);
+                EmitOpCode(OpCode.GetGlobal, expression.Location);
                 EmitUInt16(MakeConstant(resolvedMember?.DeclaringModuleName ?? _currentClass.Name,
                     expression.Location), expression.Location);
             }
@@ -226,7 +226,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 expression.Operator.Type == TokenType.PlusPlus || expression.Operator.Type == TokenType.MinusMinus ? 0 : target.Indices.Count + 1,
                 expression, () =>
                 {
-                    EmitOpCode(OpCode.GetIndex, expression.Location);
+                    EmitOpCode(OpCode.IndexGet, expression.Location);
                     EmitByte((byte)target.Indices.Count, expression.Location);
                 });
         });
@@ -279,7 +279,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         EmitCompoundOperation(expression, () =>
             EmitPreparedCompoundRead(argumentCount, expression, () =>
             {
-                EmitOpCode(OpCode.CallDynamic, expression.Location);
+                EmitOpCode(OpCode.Call, expression.Location);
                 // Operand 0 followed by the argument count calls the callee already prepared on
                 // the stack with those arguments.
                 EmitUInt16((ushort)0, expression.Location);

@@ -24,7 +24,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             TryGetCastTargetName(expr, out var directCastTargetName))
         {
             EmitExpression(expr.Arguments[0]);
-            EmitOpCode(OpCode.GLOBAL_API_CAST_CHECKED, expr.Location);
+            EmitOpCode(OpCode.Cast, expr.Location);
             EmitUInt16(MakeConstant(directCastTargetName, expr.Location), expr.Location);
             return VoidReturn.Instance;
         }
@@ -48,7 +48,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         {
             EmitOpCode(OpCode.Self, expr.Location);
             int constructibleArgumentCount = EmitCallArguments(expr.Arguments);
-            EmitOpCode(OpCode.INVOKE_METHOD, expr.Location);
+            EmitOpCode(OpCode.Invoke, expr.Location);
             EmitUInt16(MakeConstant(bareVariable.Name.Lexeme, expr.Location), expr.Location);
             EmitArgCount(constructibleArgumentCount, expr.Location);
             return VoidReturn.Instance;
@@ -83,14 +83,14 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 {
                     int runtimeGenericTypeArgumentCount =
                         EmitRuntimeGenericTypeArguments(runtimeGenericTypeArgumentSources, expr.Location);
-                    EmitOpCode(OpCode.INVOKE_METHOD_TYPED, expr.Location);
+                    EmitOpCode(OpCode.InvokeExact, expr.Location);
                     EmitUInt16(MakeConstant(runtimeMethodName, expr.Location), expr.Location);
                     EmitArgCount(byRefArgumentCount, expr.Location);
                     EmitArgCount(runtimeGenericTypeArgumentCount, expr.Location);
                 }
                 else
                 {
-                    EmitOpCode(OpCode.INVOKE_METHOD, expr.Location);
+                    EmitOpCode(OpCode.Invoke, expr.Location);
                     EmitUInt16(MakeConstant(runtimeMethodName, expr.Location), expr.Location);
                     EmitArgCount(byRefArgumentCount, expr.Location);
                 }
@@ -116,7 +116,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                     else if (synthesizedArrayResizeDefault.IsArray ||
                              _enumValues.ContainsKey(synthesizedArrayResizeDefault.Name))
                     {
-                        EmitOpCode(OpCode.LOADTYPE, expr.Location);
+                        EmitOpCode(OpCode.GetGlobal, expr.Location);
                         EmitUInt16(MakeConstant(synthesizedArrayResizeDefault.Name, expr.Location), expr.Location);
                         vmMethodName = "$ResizeDefault";
                     }
@@ -138,14 +138,14 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 {
                     int runtimeGenericTypeArgumentCount =
                         EmitRuntimeGenericTypeArguments(runtimeGenericTypeArgumentSources, expr.Location);
-                    EmitOpCode(OpCode.INVOKE_METHOD_TYPED, expr.Location);
+                    EmitOpCode(OpCode.InvokeExact, expr.Location);
                     EmitUInt16(MakeConstant(vmMethodName, expr.Location), expr.Location);
                     EmitArgCount(argCountForVM, expr.Location);
                     EmitArgCount(runtimeGenericTypeArgumentCount, expr.Location);
                 }
                 else
                 {
-                    EmitOpCode(useLoweredCallInfo ? OpCode.INVOKE_METHOD_LOWERED : OpCode.INVOKE_METHOD, expr.Location);
+                    EmitOpCode(useLoweredCallInfo ? OpCode.Invoke : OpCode.Invoke, expr.Location);
                     EmitUInt16(MakeConstant(vmMethodName, expr.Location), expr.Location);
                     EmitArgCount(argCountForVM, expr.Location);
                 }
@@ -185,14 +185,14 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                     {
                         int runtimeGenericTypeArgumentCount =
                             EmitRuntimeGenericTypeArguments(runtimeGenericTypeArgumentSources, expr.Location);
-                        EmitOpCode(OpCode.INVOKE_SUPER_TYPED, expr.Location);
+                        EmitOpCode(OpCode.SuperInvokeExact, expr.Location);
                         EmitUInt16(MakeConstant(runtimeMethodName, expr.Location), expr.Location);
                         EmitArgCount(byRefArgumentCount, expr.Location);
                         EmitArgCount(runtimeGenericTypeArgumentCount, expr.Location);
                     }
                     else
                     {
-                        EmitOpCode(OpCode.INVOKE_SUPER, expr.Location);
+                        EmitOpCode(OpCode.SuperInvoke, expr.Location);
                         EmitUInt16(MakeConstant(runtimeMethodName, expr.Location), expr.Location);
                         EmitArgCount(byRefArgumentCount, expr.Location);
                     }
@@ -209,14 +209,14 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                     {
                         int runtimeGenericTypeArgumentCount =
                             EmitRuntimeGenericTypeArguments(runtimeGenericTypeArgumentSources, expr.Location);
-                        EmitOpCode(OpCode.INVOKE_SUPER_TYPED, expr.Location);
+                        EmitOpCode(OpCode.SuperInvokeExact, expr.Location);
                         EmitUInt16(MakeConstant(runtimeMethodName, expr.Location), expr.Location);
                         EmitArgCount(argCountForVM, expr.Location);
                         EmitArgCount(runtimeGenericTypeArgumentCount, expr.Location);
                     }
                     else
                     {
-                        EmitOpCode(useLoweredCallInfo ? OpCode.INVOKE_SUPER_LOWERED : OpCode.INVOKE_SUPER, expr.Location);
+                        EmitOpCode(useLoweredCallInfo ? OpCode.SuperInvoke : OpCode.SuperInvoke, expr.Location);
                         EmitUInt16(MakeConstant(runtimeMethodName, expr.Location), expr.Location);
                         EmitArgCount(argCountForVM, expr.Location);
                     }
@@ -279,14 +279,14 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                         {
                             int runtimeGenericTypeArgumentCount =
                                 EmitRuntimeGenericTypeArguments(runtimeGenericTypeArgumentSources, expr.Location);
-                            EmitOpCode(OpCode.INVOKE_METHOD_TYPED, expr.Location);
+                            EmitOpCode(OpCode.InvokeExact, expr.Location);
                             EmitUInt16(MakeConstant(runtimeMethodName, expr.Location), expr.Location);
                             EmitArgCount(byRefArgumentCount, expr.Location);
                             EmitArgCount(runtimeGenericTypeArgumentCount, expr.Location);
                         }
                         else
                         {
-                            EmitOpCode(OpCode.INVOKE_METHOD, expr.Location);
+                            EmitOpCode(OpCode.Invoke, expr.Location);
                             EmitUInt16(MakeConstant(runtimeMethodName, expr.Location), expr.Location);
                             EmitArgCount(byRefArgumentCount, expr.Location);
                         }
@@ -304,14 +304,14 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                         {
                             int runtimeGenericTypeArgumentCount =
                                 EmitRuntimeGenericTypeArguments(runtimeGenericTypeArgumentSources, expr.Location);
-                            EmitOpCode(OpCode.INVOKE_METHOD_TYPED, expr.Location);
+                            EmitOpCode(OpCode.InvokeExact, expr.Location);
                             EmitUInt16(MakeConstant(runtimeMethodName, expr.Location), expr.Location);
                             EmitArgCount(argCount_, expr.Location);
                             EmitArgCount(runtimeGenericTypeArgumentCount, expr.Location);
                         }
                         else
                         {
-                            EmitOpCode(OpCode.INVOKE_METHOD, expr.Location);
+                            EmitOpCode(OpCode.Invoke, expr.Location);
                             EmitUInt16(MakeConstant(runtimeMethodName, expr.Location), expr.Location);
                             EmitArgCount(argCount_, expr.Location);
                         }
@@ -351,7 +351,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                         var byRefTemps = EmitByRefArgumentTemps(expr.Arguments, byRefParameterFlags);
                         // Implicit shared calls use the enclosing class's type as the receiver, in
                         // place of Me.
-                        EmitOpCode(OpCode.LOADTYPE, expr.Location);
+                        EmitOpCode(OpCode.GetGlobal, expr.Location);
                         EmitUInt16(MakeConstant(_currentClass.Name, expr.Location), expr.Location);
 
                         int byRefArgumentCount = EmitCallArguments(expr.Arguments, byRefTemps);
@@ -359,14 +359,14 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                         {
                             int runtimeGenericTypeArgumentCount =
                                 EmitRuntimeGenericTypeArguments(runtimeGenericTypeArgumentSources, expr.Location);
-                            EmitOpCode(OpCode.INVOKE_METHOD_TYPED, expr.Location);
+                            EmitOpCode(OpCode.InvokeExact, expr.Location);
                             EmitUInt16(MakeConstant(runtimeMethodName, expr.Location), expr.Location);
                             EmitArgCount(byRefArgumentCount, expr.Location);
                             EmitArgCount(runtimeGenericTypeArgumentCount, expr.Location);
                         }
                         else
                         {
-                            EmitOpCode(OpCode.INVOKE_METHOD, expr.Location);
+                            EmitOpCode(OpCode.Invoke, expr.Location);
                             EmitUInt16(MakeConstant(runtimeMethodName, expr.Location), expr.Location);
                             EmitArgCount(byRefArgumentCount, expr.Location);
                         }
@@ -375,7 +375,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                     else
                     {
                         // Compile as LOADTYPE ClassName, followed by arguments, then INVOKE_METHOD <Name> <argCount>
-                        EmitOpCode(OpCode.LOADTYPE, expr.Location);
+                        EmitOpCode(OpCode.GetGlobal, expr.Location);
                         EmitUInt16(MakeConstant(_currentClass.Name, expr.Location), expr.Location);
 
                         foreach (var arg in expr.Arguments)
@@ -384,14 +384,14 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                         {
                             int runtimeGenericTypeArgumentCount =
                                 EmitRuntimeGenericTypeArguments(runtimeGenericTypeArgumentSources, expr.Location);
-                            EmitOpCode(OpCode.INVOKE_METHOD_TYPED, expr.Location);
+                            EmitOpCode(OpCode.InvokeExact, expr.Location);
                             EmitUInt16(MakeConstant(runtimeMethodName, expr.Location), expr.Location);
                             EmitArgCount(argCount_, expr.Location);
                             EmitArgCount(runtimeGenericTypeArgumentCount, expr.Location);
                         }
                         else
                         {
-                            EmitOpCode(OpCode.INVOKE_METHOD, expr.Location);
+                            EmitOpCode(OpCode.Invoke, expr.Location);
                             EmitUInt16(MakeConstant(runtimeMethodName, expr.Location), expr.Location);
                             EmitArgCount(argCount_, expr.Location);
                         }
@@ -434,7 +434,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             else if (TryGetCastTargetName(expr, out var castTargetName))
             {
                 EmitExpression(expr.Arguments[0]);
-                EmitOpCode(OpCode.GLOBAL_API_CAST_CHECKED, expr.Location);
+                EmitOpCode(OpCode.Cast, expr.Location);
                 EmitUInt16(MakeConstant(castTargetName, expr.Location), expr.Location);
             }
             else if (TryEmitResolvedGlobalFunctionCall(expr))
@@ -468,7 +468,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                     {
                         int runtimeGenericTypeArgumentCount =
                             EmitRuntimeGenericTypeArguments(runtimeGenericTypeArgumentSources, expr.Location);
-                        EmitOpCode(OpCode.CALLGEN, expr.Location);
+                        EmitOpCode(OpCode.CallGeneric, expr.Location);
                         EmitArgCount(byRefArgumentCount, expr.Location);
                         EmitArgCount(runtimeGenericTypeArgumentCount, expr.Location);
                     }
@@ -490,7 +490,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                     {
                         int runtimeGenericTypeArgumentCount =
                             EmitRuntimeGenericTypeArguments(runtimeGenericTypeArgumentSources, expr.Location);
-                        EmitOpCode(OpCode.CALLGEN, expr.Location);
+                        EmitOpCode(OpCode.CallGeneric, expr.Location);
                         EmitArgCount(argCount, expr.Location);
                         EmitArgCount(runtimeGenericTypeArgumentCount, expr.Location);
                     }
@@ -498,7 +498,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                     {
                         // CALL_TYPED is the plain-call counterpart of the lowered invoke opcodes,
                         // used only when lowered argument info was emitted.
-                        EmitOpCode(useLoweredCallInfo ? OpCode.CALL_TYPED : OpCode.Call, expr.Location);
+                        EmitOpCode(useLoweredCallInfo ? OpCode.CallExact : OpCode.Call, expr.Location);
                         EmitArgCount(argCount, expr.Location);
                     }
                 }
@@ -516,7 +516,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
     {
         if (TryResolveTypeAccessExpression(getExpr.Object, out var receiverTypeName))
         {
-            EmitOpCode(OpCode.LOADTYPE, getExpr.Object.Location);
+            EmitOpCode(OpCode.GetGlobal, getExpr.Object.Location);
             EmitUInt16(MakeConstant(receiverTypeName, getExpr.Object.Location), getExpr.Object.Location);
         }
         else

@@ -58,7 +58,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         }
         else
         {
-            EmitOpCode(canLowerArguments ? OpCode.InvokeLowered : OpCode.Invoke, expr.Location);
+            EmitOpCode(canLowerArguments ? OpCode.Invoke : OpCode.Invoke, expr.Location);
             EmitUInt16(MakeConstant(methodName, expr.Location), expr.Location);
             EmitArgCount(argumentCount, expr.Location);
         }
@@ -117,7 +117,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         }
         else
         {
-            EmitOpCode(canLowerArguments ? OpCode.CallLowered : OpCode.Call, expr.Location);
+            EmitOpCode(canLowerArguments ? OpCode.Call : OpCode.Call, expr.Location);
             EmitArgCount(argumentCount, expr.Location);
         }
 
@@ -157,7 +157,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             if (byRefTemps.TryGetValue(i, out var temp))
             {
                 var distance = baseDistance + byRefTemps.Count - 1 - temp.Index;
-                EmitOpCode(OpCode.GetLocalRef, arguments[i].Location);
+                EmitOpCode(OpCode.DupAt, arguments[i].Location);
                 EmitUInt16((ushort)distance, arguments[i].Location);
             }
             else
@@ -268,7 +268,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 EmitNamedVariable(variable.Name.Lexeme, argument.Location);
             }
 
-            EmitOpCode(OpCode.DupOne, argument.Location);
+            EmitOpCode(OpCode.Dup, argument.Location);
             // temps.Count is read before insertion, so indexes run 0, 1, 2 with no gaps even when
             // errors skip arguments.
             temps[index] = new ByRefStackTemp(temps.Count, variable.Name.Lexeme, moduleMember);
@@ -294,7 +294,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             {
                 // The receiver was just pushed by TryEmitByRefPropertyReceiver, which moves the
                 // temp one slot further away.
-                EmitOpCode(OpCode.GetLocalRef, loc);
+                EmitOpCode(OpCode.DupAt, loc);
                 EmitUInt16((ushort)(distance + 1), loc);
                 EmitOpCode(OpCode.GetLocal, loc);
                 EmitOpCode(OpCode.SetProperty, loc);
@@ -303,7 +303,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             }
             else
             {
-                EmitOpCode(OpCode.GetLocalRef, loc);
+                EmitOpCode(OpCode.DupAt, loc);
                 EmitUInt16((ushort)distance, loc);
                 EmitOpCode(OpCode.GetLocal, loc);
                 EmitSetNamedVariable(temp.OriginalName, loc);
@@ -313,7 +313,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
 
         // Removes the by-ref temps that sit beneath the call result, leaving only the result. This
         // must run after every write-back has read its temp.
-        EmitOpCode(OpCode.PopBelowTop, loc);
+        EmitOpCode(OpCode.CollapseBelowTop, loc);
         EmitArgCount(byRefTemps.Count, loc);
     }
 
@@ -387,7 +387,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 EmitNamedVariable(variable.Name.Lexeme, argument.Location);
             }
 
-            EmitOpCode(OpCode.DupOne, argument.Location);
+            EmitOpCode(OpCode.Dup, argument.Location);
             var hiddenName = $"$byref_{index}_{variable.Name.Lexeme}";
             DeclareLocal(hiddenName, argument.Location, isConstant: false);
             temps[index] = new ByRefLocalTemp(ResolveLocal(hiddenName), variable.Name.Lexeme, moduleMember);
@@ -488,7 +488,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
 
     private void EmitRuntimeGenericTypeParameter(string name, SourceLocation loc)
     {
-        EmitOpCode(OpCode.GetGenericArgument, loc);
+        EmitOpCode(OpCode.GetGenericType, loc);
         EmitUInt16(MakeConstant(name, loc), loc);
     }
 
@@ -596,7 +596,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             }
             else
             {
-                EmitOpCode(OpCode.Nil, loc);
+                EmitOpCode(OpCode.Nothing, loc);
             }
         }
 
@@ -650,11 +650,11 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         switch (resolved.TargetKind)
         {
             case ResolvedMemberAccessTargetKind.Field:
-                EmitOpCode(OpCode.GetClassField, expr.Location);
+                EmitOpCode(OpCode.GetFieldSlot, expr.Location);
                 EmitSlot(resolved.FieldSlot, expr.Location);
                 return true;
             case ResolvedMemberAccessTargetKind.EnumMember:
-                EmitOpCode(OpCode.EnumMember, expr.Location);
+                EmitOpCode(OpCode.Count, expr.Location);
                 return true;
             default:
                 return false;
@@ -675,7 +675,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
 
         EmitExpression(expr.Object);
         EmitExpression(expr.Value);
-        EmitOpCode(OpCode.SetClassField, expr.Location);
+        EmitOpCode(OpCode.SetFieldSlot, expr.Location);
         EmitSlot(resolved.FieldSlot, expr.Location);
         return true;
     }
@@ -689,7 +689,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         foreach (var part in expr.Parts)
         {
             EmitExpression(part);
-            EmitOpCode(OpCode.Concat, expr.Location);
+            EmitOpCode(OpCode.Add, expr.Location);
         }
 
         return VoidReturn.Instance;

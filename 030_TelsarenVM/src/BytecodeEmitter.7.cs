@@ -15,7 +15,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             .ToArray();
         EmitVectorCallWithWriteback(arguments, references, location, () =>
         {
-            EmitOpCode(OpCode.INDEX_CALL, location);
+            EmitOpCode(OpCode.Invoke, location);
             // The same references array is encoded into the constant, so the runtime sees the same
             // ByRef mask that drives the writeback below.
             EmitUInt16(MakeConstant(IndexerInvocation.Encode(setter, info.RuntimeName, references), location), location);
@@ -50,7 +50,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         // Existing bridged callables already return changed ByRef values in order.
         // Reconstruct every argument, optionally apply the existing owner mutation,
         // then lazily rebuild writable ModuleName.Property roots from the request.
-        EmitOpCode(OpCode.PICK, location);
+        EmitOpCode(OpCode.DupAt, location);
         // Copies the value sitting just below the arguments (the receiver or callee), so the
         // original stays put for the writeback pass and the final collapse.
         EmitUInt16((ushort)arguments.Count, location);
@@ -58,7 +58,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         // arguments, PICK 3 repeatedly copies arg0, arg1, arg2 in turn.
         foreach (var argument in arguments)
         {
-            EmitOpCode(OpCode.PICK, argument.Location);
+            EmitOpCode(OpCode.DupAt, argument.Location);
             EmitUInt16((ushort)arguments.Count, argument.Location);
         }
         // After invoke the stack is expected to hold the original arguments followed by one result
@@ -75,11 +75,8 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             // EmitSetNamedVariable instead.
             if (TryEmitByRefPropertyReceiver(root.Variable.Name.Lexeme, root.ModuleMember, location, out var propertyName))
             {
-                EmitOpCode(OpCode.PICK, location);
+                EmitOpCode(OpCode.DupAt, location);
                 EmitUInt16((ushort)(result + 1), location); // root
-                // The value is copied before storing so the variable does not share the slot still
-                // held on the stack.
-                EmitOpCode(OpCode.COPY_VALUE, location);
                 EmitOpCode(OpCode.SetProperty, location);
                 EmitUInt16(MakeConstant(propertyName!, location), location);
                 // Discards the value the store leaves behind, keeping the depths computed above
@@ -88,9 +85,8 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             }
             else
             {
-                EmitOpCode(OpCode.PICK, location);
+                EmitOpCode(OpCode.DupAt, location);
                 EmitUInt16((ushort)result, location);
-                EmitOpCode(OpCode.COPY_VALUE, location);
                 EmitSetNamedVariable(root.Variable.Name.Lexeme, location);
                 EmitOpCode(OpCode.Pop, location);
             }
@@ -113,10 +109,10 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             switch (hint)
             {
                 case ContainerEmissionHint.List:
-                    EmitOpCode(OpCode.INDEX_LIST_SET, expr.Location);
+                    EmitOpCode(OpCode.IndexSetArray, expr.Location);
                     break;
                 case ContainerEmissionHint.Dictionary:
-                    EmitOpCode(OpCode.INDEX_DICT_SET, expr.Location);
+                    EmitOpCode(OpCode.IndexSetDictionary, expr.Location);
                     break;
                 default:
                     EmitOpCode(OpCode.IndexSet, expr.Location);
@@ -142,10 +138,10 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             switch (hint)
             {
                 case ContainerEmissionHint.List:
-                    EmitOpCode(OpCode.INDEX_LIST_SET, expr.Location);
+                    EmitOpCode(OpCode.IndexSetArray, expr.Location);
                     break;
                 case ContainerEmissionHint.Dictionary:
-                    EmitOpCode(OpCode.INDEX_DICT_SET, expr.Location);
+                    EmitOpCode(OpCode.IndexSetDictionary, expr.Location);
                     break;
                 default:
                     EmitOpCode(OpCode.IndexSet, expr.Location);
@@ -232,7 +228,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             // The name is recorded before SET_GLOBAL_VAR so later references know it is a
             // stack/dictionary global.
             _globalValueNames.Add(stmt.Name.Lexeme);
-            EmitOpCode(OpCode.SET_GLOBAL_VAR, stmt.Location);
+            EmitOpCode(OpCode.DefineGlobal, stmt.Location);
             EmitUInt16(MakeConstant(stmt.Name.Lexeme, stmt.Location), stmt.Location);
             return VoidReturn.Instance;
         }
@@ -269,7 +265,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
     {
         if (isArray || IsArrayTypeName(typeName))
         {
-            EmitOpCode(OpCode.NEW_LIST, loc);
+            EmitOpCode(OpCode.Array, loc);
             EmitUInt16(0, loc);
             return;
         }
@@ -409,7 +405,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             if (indexHint != ContainerEmissionHint.Unknown)
                 _globalIndexHints[stmt.Name.Lexeme] = indexHint;
             EmitExpression(stmt.Initializer);
-            EmitOpCode(OpCode.SET_GLOBAL_VAR, stmt.Location);
+            EmitOpCode(OpCode.DefineGlobal, stmt.Location);
             EmitUInt16(MakeConstant(stmt.Name.Lexeme, stmt.Location), stmt.Location);
             return VoidReturn.Instance;
         }
@@ -427,10 +423,10 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         var typeName = stmt.TypeName.HasValue
             ? TryGetCanonicalDeclaredTypeName(stmt.TypeName.Value) ?? stmt.TypeName.Value.Lexeme
             : "Object";
-        EmitOpCode(OpCode.SET_SHARED, stmt.Location);
+        EmitOpCode(OpCode.FieldTypeMeta, stmt.Location);
         EmitUInt16(MakeConstant(stmt.Name.Lexeme, stmt.Location), stmt.Location);
         EmitUInt16(MakeConstant(typeName, stmt.Location), stmt.Location);
-        EmitOpCode(OpCode.ADD_PROPERTY_WITH_INIT, stmt.Location);
+        EmitOpCode(OpCode.PropertyMeta, stmt.Location);
         EmitUInt16(MakeConstant(stmt.Name.Lexeme, stmt.Location), stmt.Location);
         EmitByte(1, stmt.Location); // 1 = PROP_SHAREDCONST
     }
@@ -678,13 +674,13 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         EmitExpression(stmt.End);
         // The end and the widened counter are converted once here; FOR_INIT and FOR_NEXT then
         // compare in 32-bit form without rereading the expression.
-        EmitOpCode(OpCode.CONV_I32, stmt.Location);
+        EmitOpCode(OpCode.WidenIntegral, stmt.Location);
         EmitUInt16(MakeConstant("Integer", stmt.Location), stmt.Location);
         var endSlot = ResolveLocal("$end");
 
         DeclareLocal("$next", stmt.Location, false);
         EmitGetLocal(counterSlot, stmt.Location);
-        EmitOpCode(OpCode.CONV_I32, stmt.Location);
+        EmitOpCode(OpCode.WidenIntegral, stmt.Location);
         EmitUInt16(MakeConstant("Integer", stmt.Location), stmt.Location);
         var nextSlot = ResolveLocal("$next");
 
@@ -694,7 +690,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         { ContinueUsesForwardJump = true };
         _loops.Push(loop);
 
-        EmitOpCode(stmt.IsDownTo ? OpCode.FOR_INIT_I32_DOWN : OpCode.FOR_INIT_I32_UP,
+        EmitOpCode(stmt.IsDownTo ? OpCode.ForFixedCheckDown : OpCode.ForFixedCheckUp,
             stmt.Location);
         EmitSlot(counterSlot, stmt.Location);
         EmitSlot(nextSlot, stmt.Location);
@@ -706,7 +702,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         EmitStatementList(stmt.Body, stmt.Location);
         PatchContinueJumps(loop);
 
-        EmitOpCode(stmt.IsDownTo ? OpCode.FOR_NEXT_I32_DOWN : OpCode.FOR_NEXT_I32_UP,
+        EmitOpCode(stmt.IsDownTo ? OpCode.ForFixedAdvanceDown : OpCode.ForFixedAdvanceUp,
             stmt.Location);
         EmitSlot(counterSlot, stmt.Location);
         EmitSlot(nextSlot, stmt.Location);

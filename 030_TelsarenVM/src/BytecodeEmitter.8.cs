@@ -22,8 +22,8 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         int endSlot = ResolveLocal("$end");
 
         // Check initial condition (skip loop if false)
-        OpCode checkOp = stmt.IsDownTo ? OpCode.ForLoopCheckDown : OpCode.ForLoopCheckUp;
-        OpCode incrementOp = stmt.IsDownTo ? OpCode.IncrementLocal : OpCode.IncrementLocalInt32;
+        OpCode checkOp = stmt.IsDownTo ? OpCode.ForIntCheckDown : OpCode.ForIntCheckUp;
+        OpCode incrementOp = stmt.IsDownTo ? OpCode.ForIntDecrementDown : OpCode.ForIntIncrementUp;
 
         // Mark loop start (at the condition check)
         int loopStart = CurrentChunk.Count;
@@ -121,7 +121,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         EmitGetLocal(stepSlot, stmt.Location);
         EmitOpCode(OpCode.Multiply, stmt.Location);
         EmitConstant(0L, stmt.Location);
-        EmitOpCode(OpCode.GreaterThanOrEqual, stmt.Location);
+        EmitOpCode(OpCode.GreaterEqual, stmt.Location);
 
         // Out of bounds -> exit
         int exitJump = EmitJump(OpCode.JumpIfFalse, stmt.Location);
@@ -138,7 +138,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         EmitOpCode(OpCode.Add, stmt.Location);
         // The store leaves the value on the stack, and the POP below discards it so the stack is
         // balanced before the back-edge.
-        EmitOpCode(OpCode.STORE_LOCAL, stmt.Location);
+        EmitOpCode(OpCode.SetLocal, stmt.Location);
         EmitSlot(varSlot, stmt.Location);
         EmitOpCode(OpCode.Pop, stmt.Location);
 
@@ -202,7 +202,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         BeginScope();
         DeclareLocal(stmt.Variable.Lexeme, stmt.Location);
         EmitGetLocal(itSlot, stmt.Location);
-        EmitOpCode(OpCode.GET_PROP, stmt.Location);
+        EmitOpCode(OpCode.GetProperty, stmt.Location);
         EmitUInt16(MakeConstant("Current", stmt.Location), stmt.Location);
         foreach (Statement s in stmt.Body)
         {
@@ -237,7 +237,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         int indexSlot = ResolveLocal("$index");
         DeclareLocal("$end", stmt.Location);
         EmitGetLocal(collectionSlot, stmt.Location);
-        EmitOpCode(OpCode.ARRAY_LENGTH, stmt.Location);
+        EmitOpCode(OpCode.Count, stmt.Location);
         // $end is length - 1, so an empty array gives -1 and the first check fails at index 0
         // without running the body.
         EmitConstant(1L, stmt.Location);
@@ -249,7 +249,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         loop.ContinueUsesForwardJump = true;
         _loops.Push(loop);
 
-        EmitOpCode(OpCode.ForLoopCheckUp, stmt.Location);
+        EmitOpCode(OpCode.ForIntCheckUp, stmt.Location);
         EmitSlot(indexSlot, stmt.Location);
         EmitSlot(endSlot, stmt.Location);
 
@@ -262,7 +262,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         DeclareLocal(stmt.Variable.Lexeme, stmt.Location);
         EmitGetLocal(collectionSlot, stmt.Location);
         EmitGetLocal(indexSlot, stmt.Location);
-        EmitOpCode(OpCode.ARRAY_GET_LOCAL_INDEX, stmt.Location);
+        EmitOpCode(OpCode.IndexGetArray, stmt.Location);
         foreach (Statement s in stmt.Body)
         {
             EmitStatement(s);
@@ -270,7 +270,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         EndScope(stmt.Location);
 
         PatchContinueJumps(loop);
-        EmitOpCode(OpCode.IncrementLocalInt32, stmt.Location);
+        EmitOpCode(OpCode.ForIntIncrementUp, stmt.Location);
         EmitSlot(indexSlot, stmt.Location);
 
         int loopJump = CurrentChunk.Count - loopStart + 2;
@@ -336,13 +336,13 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 {
                     // test >= lower AndAlso test <= upper (both endpoints inclusive).
                     EmitExpression(rng.LowerBound);
-                    EmitOpCode(OpCode.GreaterThanOrEqual, rng.Location);
+                    EmitOpCode(OpCode.GreaterEqual, rng.Location);
                     // If the lower test fails, its false stays on the stack as the result of the
                     // whole range, and the upper test is skipped.
-                    int skipUpper = EmitJump(OpCode.JumpIfFalseNoPop, rng.Location);
+                    int skipUpper = EmitJump(OpCode.JumpIfFalse, rng.Location);
                     EmitGetLocal(testSlot, stmt.Location);
                     EmitExpression(rng.UpperBound);
-                    EmitOpCode(OpCode.LessThanOrEqual, rng.Location);
+                    EmitOpCode(OpCode.LessEqual, rng.Location);
                     PatchJump(skipUpper);
                 }
                 else
@@ -399,7 +399,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
     public VoidReturn VisitTryCatch(TryCatchStatement stmt)
     {
         // Emit TryEnter with placeholder offsets for the handler and finally block.
-        EmitOpCode(OpCode.TryEnter, stmt.Location);
+        EmitOpCode(OpCode.Try, stmt.Location);
         int handlerOffsetPos = CurrentChunk.Count;
         EmitUInt16(0xffff, stmt.Location);
         int finallyOffsetPos = CurrentChunk.Count;
@@ -426,7 +426,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         _tryRegions.Pop();
 
         // Normal completion of the 'Try' leaves the handler and runs the finally block once.
-        EmitOpCode(OpCode.TryExit, stmt.Location);
+        EmitOpCode(OpCode.EndTry, stmt.Location);
         if (stmt.FinallyBody != null)
         {
             BeginScope();
@@ -446,7 +446,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
 
         // Adding the 'Catch' block to check the type of exception.
         if (_instrumentation == CompilationInstrumentation.Profile)
-            CurrentChunk.WriteOpCode(OpCode.ProfileEnterCatch, stmt.Location);
+            CurrentChunk.WriteOpCode(OpCode.ProfileExceptionHandler, stmt.Location);
         BeginScope();
         // The value present on the stack when the handler starts is bound to $exception.
         DeclareLocal("$exception", stmt.Location);
@@ -583,7 +583,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                     _tryRegions.Push(regions[j]);
 
                 if (region.HandlerActive)
-                    EmitOpCode(OpCode.TryExit, loc);
+                    EmitOpCode(OpCode.EndTry, loc);
 
                 BeginScope();
                 region.EmitFinallyForEarlyExit(loc);
@@ -627,7 +627,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                     _tryRegions.Push(regions[j]);
 
                 if (region.HandlerActive)
-                    EmitOpCode(OpCode.TryExit, loc);
+                    EmitOpCode(OpCode.EndTry, loc);
 
                 if (region.EmitFinallyForEarlyExit != null)
                 {
@@ -666,14 +666,14 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 return VoidReturn.Instance;
             }
 
-            EmitOpCode(OpCode.NIL, stmt.Location);
+            EmitOpCode(OpCode.Nothing, stmt.Location);
         }
         else
         {
             if (stmt.Value != null)
                 EmitExpression(stmt.Value);
             else
-                EmitOpCode(OpCode.NIL, stmt.Location);
+                EmitOpCode(OpCode.Nothing, stmt.Location);
         }
 
         EmitTryRegionExitsForReturn(stmt.Location);
@@ -746,7 +746,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
 
     public VoidReturn VisitBreak(BreakStatement stmt)
     {
-        EmitOpCode(OpCode.BREAK, stmt.Location);
+        EmitOpCode(OpCode.Breakpoint, stmt.Location);
         return VoidReturn.Instance;
     }
 
@@ -761,10 +761,10 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         EmitExpression(expr.Operand);
         // The profile markers bracket only the AWAIT opcode, not the evaluation of the operand.
         if (_instrumentation == CompilationInstrumentation.Profile)
-            CurrentChunk.WriteOpCode(OpCode.ProfileAwaitEnter, expr.Location);
+            CurrentChunk.WriteOpCode(OpCode.ProfileAwaitSuspend, expr.Location);
         EmitOpCode(OpCode.Await, expr.Location);
         if (_instrumentation == CompilationInstrumentation.Profile)
-            CurrentChunk.WriteOpCode(OpCode.ProfileAwaitExit, expr.Location);
+            CurrentChunk.WriteOpCode(OpCode.ProfileAwaitResume, expr.Location);
         return VoidReturn.Instance;
     }
 }

@@ -16,7 +16,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         // Member values are registered before any bytecode so references to them, including from
         // nested members, can be resolved while emitting.
         PreRegisterEnumValues(stmt, containerName);
-        EmitOpCode(OpCode.TYPE, stmt.Location);
+        EmitOpCode(OpCode.Class, stmt.Location);
         EmitUInt16(MakeConstant(qualifiedEnumName, stmt.Location), stmt.Location);
         EmitByte((byte)Telsaren.Compiler.RuntimeTypeKind.Enum, stmt.Location);
         EmitOpCode(OpCode.SetGlobal, stmt.Location);
@@ -30,7 +30,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             EmitUInt16(MakeConstant(_currentModule.QualifiedName, stmt.Location), stmt.Location);
             EmitOpCode(OpCode.GetGlobal, stmt.Location);
             EmitUInt16(MakeConstant(qualifiedEnumName, stmt.Location), stmt.Location);
-            EmitOpCode(OpCode.SET_FIELD, stmt.Location);
+            EmitOpCode(OpCode.SetProperty, stmt.Location);
             EmitUInt16(MakeConstant(enumName, stmt.Location), stmt.Location);
             EmitOpCode(OpCode.Pop, stmt.Location); // discard result of SET_FIELD
         }
@@ -43,7 +43,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             EmitUInt16(MakeConstant(_currentClass.Name, stmt.Location), stmt.Location);
             EmitOpCode(OpCode.GetGlobal, stmt.Location);
             EmitUInt16(MakeConstant(qualifiedEnumName, stmt.Location), stmt.Location);
-            EmitOpCode(OpCode.SET_FIELD, stmt.Location);
+            EmitOpCode(OpCode.SetProperty, stmt.Location);
             EmitUInt16(MakeConstant(enumName, stmt.Location), stmt.Location);
             EmitOpCode(OpCode.Pop, stmt.Location); // discard result of SET_FIELD
         }
@@ -76,7 +76,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             }
 
             EmitConstant(nextValue, name.Location);
-            EmitOpCode(OpCode.ENUM_VALUE, name.Location);
+            EmitOpCode(OpCode.DeclareSharedField, name.Location);
             EmitUInt16(MakeConstant(name.Lexeme, name.Location), name.Location);
             nextValue++;
         }
@@ -91,7 +91,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         var runtimeInterfaceName = QualifyTypeName(interfaceName, CurrentTypeContainerName);
         _knownTypes.Add(runtimeInterfaceName);
         // Create the interface type on the stack
-        EmitOpCode(OpCode.TYPE, stmt.Location);
+        EmitOpCode(OpCode.Class, stmt.Location);
         EmitUInt16(MakeConstant(runtimeInterfaceName, stmt.Location), stmt.Location);
         EmitByte((byte)Telsaren.Compiler.RuntimeTypeKind.Interface, stmt.Location);
 
@@ -105,7 +105,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             EmitUInt16(MakeConstant(_currentModule.QualifiedName, stmt.Location), stmt.Location);
             EmitOpCode(OpCode.GetGlobal, stmt.Location);
             EmitUInt16(MakeConstant(runtimeInterfaceName, stmt.Location), stmt.Location);
-            EmitOpCode(OpCode.SET_FIELD, stmt.Location);
+            EmitOpCode(OpCode.SetProperty, stmt.Location);
             EmitUInt16(MakeConstant(interfaceName, stmt.Location), stmt.Location);
             EmitOpCode(OpCode.Pop, stmt.Location); // discard result of SET_FIELD
         }
@@ -120,7 +120,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 var name = subDecl.Name.Lexeme + "/" + BuildTypeSignature(subDecl.Parameters);
 
                 // Add method signature to interface type (no bytecode needed for interface methods)
-                EmitOpCode(OpCode.DECLARE_METHOD, stmt.Location);
+                EmitOpCode(OpCode.AbstractMethod, stmt.Location);
                 EmitUInt16(MakeConstant(name, stmt.Location), stmt.Location);
             }
             else if (method is FunctionDeclaration funcDecl)
@@ -128,7 +128,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 var name = funcDecl.Name.Lexeme + "/" + BuildTypeSignature(funcDecl.Parameters);
 
                 // Add method signature to interface type (no bytecode needed for interface methods)
-                EmitOpCode(OpCode.DECLARE_METHOD, stmt.Location);
+                EmitOpCode(OpCode.AbstractMethod, stmt.Location);
                 EmitUInt16(MakeConstant(name, stmt.Location), stmt.Location);
             }
             else if (method is EventDeclaration eventDecl)
@@ -138,7 +138,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             }
             else if (method is PropertyDeclaration propertyDecl)
             {
-                EmitOpCode(OpCode.DECLARE_METHOD, propertyDecl.Location);
+                EmitOpCode(OpCode.AbstractMethod, propertyDecl.Location);
                 // A property getter takes no parameters, so its key ends in a bare "/".
                 EmitUInt16(MakeConstant("$get_" + propertyDecl.Name.Lexeme + "/", propertyDecl.Location), propertyDecl.Location);
                 if (!propertyDecl.IsReadonly)
@@ -147,7 +147,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                     // signature of a property setter declared elsewhere.
                     var setValueParam = new Parameter(new Token(Telsaren.Compiler.TokenType.Identifier, "value", null, propertyDecl.Location), propertyDecl.TypeName, null, false, false, false, false, propertyDecl.IsArray, false);
                     var setName = "$set_" + propertyDecl.Name.Lexeme + "/" + BuildTypeSignature([setValueParam]);
-                    EmitOpCode(OpCode.DECLARE_METHOD, propertyDecl.Location);
+                    EmitOpCode(OpCode.AbstractMethod, propertyDecl.Location);
                     EmitUInt16(MakeConstant(setName, propertyDecl.Location), propertyDecl.Location);
                 }
             }
@@ -195,7 +195,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             }
         }
 
-        EmitOpCode(OpCode.TYPE, stmt.Location);
+        EmitOpCode(OpCode.Class, stmt.Location);
         EmitUInt16(MakeConstant(qualifiedModuleName, stmt.Location), stmt.Location);
         EmitByte((byte)Telsaren.Compiler.RuntimeTypeKind.Module, stmt.Location);
         EmitOpCode(OpCode.SetGlobal, stmt.Location);
@@ -208,12 +208,12 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             EmitUInt16(MakeConstant(previousModule.QualifiedName, stmt.Location), stmt.Location);
             EmitOpCode(OpCode.GetGlobal, stmt.Location);
             EmitUInt16(MakeConstant(qualifiedModuleName, stmt.Location), stmt.Location);
-            EmitOpCode(OpCode.SET_FIELD, stmt.Location);
+            EmitOpCode(OpCode.SetProperty, stmt.Location);
             EmitUInt16(MakeConstant(moduleName, stmt.Location), stmt.Location);
             EmitOpCode(OpCode.Pop, stmt.Location); // discard result of SET_FIELD
         }
 
-        EmitOpCode(OpCode.DECLARE_MODULE, stmt.Location);
+        EmitOpCode(OpCode.DefineGlobal, stmt.Location);
         EmitUInt16(MakeConstant(qualifiedModuleName, stmt.Location), stmt.Location);
         EmitOpCode(OpCode.GetGlobal, stmt.Location);
         EmitUInt16(MakeConstant(qualifiedModuleName, stmt.Location), stmt.Location);
@@ -344,7 +344,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         // preamble and body so their locals come after it.
         if (!isShared && childEmitter.ContainsInlineFunction(body, parameters))
         {
-            childEmitter.EmitOpCode(OpCode.LEXICAL_SELF, loc);
+            childEmitter.EmitOpCode(OpCode.Self, loc);
             childEmitter.DeclareLocal(LexicalSelfSlot, loc);
             childEmitter._lexicalSelfName = LexicalSelfSlot;
         }
@@ -381,7 +381,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         }
 
         var methodDictName = methodDictKey;
-        EmitOpCode(isShared ? OpCode.DECLARE_SHARED_METHOD : OpCode.Method, loc);
+        EmitOpCode(isShared ? OpCode.SharedMethod : OpCode.Method, loc);
         EmitUInt16(MakeConstant(methodDictName, loc), loc);
 
         // Shared module methods get a second closure over the same constant, stored as a global
@@ -405,7 +405,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         if (parameters.Count > 0 && parameters[0].IsExtends && _currentModule != null)
         {
             var extendedTypeName = parameters[0].TypeName?.Lexeme ?? "Object";
-            EmitOpCode(OpCode.DECLARE_EXTENSION, loc);
+            EmitOpCode(OpCode.RegisterExtension, loc);
             EmitUInt16(MakeConstant(extendedTypeName, loc), loc);
             EmitUInt16(MakeConstant(methodDictName, loc), loc);
         }
@@ -532,9 +532,9 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             // the default runs for calls with 0, 1 or 2 arguments.
             int providedCount = i + 1;
 
-            EmitOpCode(OpCode.CALL_ARG_COUNT, loc);
+            EmitOpCode(OpCode.GetArgCount, loc);
             EmitConstant((long)providedCount, loc);
-            EmitOpCode(OpCode.GE, loc);
+            EmitOpCode(OpCode.GreaterEqual, loc);
 
             // The comparison result is popped by the jump on both paths, so nothing extra is left
             // on the stack when the default is skipped.
@@ -543,7 +543,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             EmitExpression(p.DefaultValue);
             // By-ref parameters hold a reference cell, so the default must be wrapped to match
             // what a caller would have passed.
-            if (p.IsByRef) EmitOpCode(OpCode.WRAP_REF, loc);
+            if (p.IsByRef) EmitOpCode(OpCode.MakeRef, loc);
             EmitOpCode(OpCode.SetLocal, loc);
             EmitSlot(slot, loc);
             // SET_LOCAL leaves the assigned value on the stack; it is discarded to keep the stack

@@ -266,10 +266,10 @@ public partial class BytecodeEmitter
             // The type checker's resolved name wins over the name as written.
             typeName = _typeCheckResult?.ResolvedTypeNames.GetValueOrDefault(expr);
             typeName ??= expr.FullClassName;
-            EmitOpCode(OpCode.DefineType, expr.Location);
+            EmitOpCode(OpCode.GetGlobal, expr.Location);
             EmitUInt16(MakeConstant(typeName, expr.Location), expr.Location);
             int preparedCount = EmitLoweredArguments(expr.Arguments, types, expr.Location);
-            EmitOpCode(OpCode.InvokeExactMethod, expr.Location);
+            EmitOpCode(OpCode.InvokeExact, expr.Location);
             EmitUInt16(MakeConstant(lowerable.ExactMethodName, expr.Location), expr.Location);
             EmitArgCount(preparedCount, expr.Location);
             return VoidReturn.Instance;
@@ -286,7 +286,7 @@ public partial class BytecodeEmitter
         string? constructorTypeName = _typeCheckResult?.ResolvedTypeNames.GetValueOrDefault(expr)
             ?? (TryGetTypeSymbol(expr.FullClassName, out var constructorType) ? constructorType.Name : expr.FullClassName);
 
-        EmitOpCode(OpCode.DefineType, expr.Location);
+        EmitOpCode(OpCode.GetGlobal, expr.Location);
         EmitUInt16(MakeConstant(constructorTypeName, expr.Location), expr.Location);
 
         if (byRefTemps != null)
@@ -307,7 +307,7 @@ public partial class BytecodeEmitter
 
         if (useExactConstructorDispatch)
         {
-            EmitOpCode(OpCode.InvokeExactMethod, expr.Location);
+            EmitOpCode(OpCode.InvokeExact, expr.Location);
             EmitUInt16(MakeConstant(resolved!.RuntimeName!, expr.Location), expr.Location);
             EmitArgCount(expr.Arguments.Count, expr.Location);
             if (byRefTemps != null)
@@ -330,7 +330,7 @@ public partial class BytecodeEmitter
         // An empty array with no arguments is a dedicated opcode that carries a slot operand of 0.
         if (expr.Arguments.Count == 0)
         {
-            EmitOpCode(OpCode.ArrayEmpty, expr.Location);
+            EmitOpCode(OpCode.Array, expr.Location);
             EmitSlot(0, expr.Location);
             return true;
         }
@@ -344,12 +344,12 @@ public partial class BytecodeEmitter
             EmitExpression(expr.Arguments[0]);
             if (TryEmitArrayElementStaticDefault(elementType, expr.Location))
             {
-                EmitOpCode(OpCode.DefaultArrayElement, expr.Location);
+                EmitOpCode(OpCode.ArrayFill, expr.Location);
             }
             else
             {
                 EmitArrayElementRuntimeType(elementType, expr.Location);
-                EmitOpCode(OpCode.DefaultArrayRuntimeElement, expr.Location);
+                EmitOpCode(OpCode.ArrayDefault, expr.Location);
             }
 
             return true;
@@ -360,7 +360,7 @@ public partial class BytecodeEmitter
         {
             EmitExpression(expr.Arguments[0]);
             EmitExpression(expr.Arguments[1]);
-            EmitOpCode(OpCode.DefaultArrayElement, expr.Location);
+            EmitOpCode(OpCode.ArrayFill, expr.Location);
             return true;
         }
 
@@ -392,7 +392,7 @@ public partial class BytecodeEmitter
         if (symbol != null)
             EmitDefaultValueForType(symbol, loc);
         else
-            EmitOpCode(OpCode.Nil, loc);
+            EmitOpCode(OpCode.Nothing, loc);
 
         return true;
     }
@@ -412,7 +412,7 @@ public partial class BytecodeEmitter
         else if (TypeSymbol.FromBuiltInName(canonicalTypeName) is { } builtIn)
             canonicalTypeName = builtIn.Name;
 
-        EmitOpCode(OpCode.DefineType, loc);
+        EmitOpCode(OpCode.GetGlobal, loc);
         EmitUInt16(MakeConstant(canonicalTypeName, loc), loc);
     }
 
@@ -423,7 +423,7 @@ public partial class BytecodeEmitter
 
         if (expr.Arguments.Count == 0)
         {
-            EmitOpCode(OpCode.DictionaryEmpty, expr.Location);
+            EmitOpCode(OpCode.Dictionary, expr.Location);
             EmitSlot(0, expr.Location);
             return true;
         }
@@ -432,10 +432,10 @@ public partial class BytecodeEmitter
         // above zero are not handled here.
         if (expr.Arguments.Count == 1)
         {
-            EmitOpCode(OpCode.DefineType, expr.Location);
+            EmitOpCode(OpCode.GetGlobal, expr.Location);
             EmitUInt16(MakeConstant("Dictionary", expr.Location), expr.Location);
             EmitCallArguments(expr.Arguments);
-            EmitOpCode(OpCode.InvokeMethod, expr.Location);
+            EmitOpCode(OpCode.Invoke, expr.Location);
             EmitUInt16(MakeConstant("Constructor", expr.Location), expr.Location);
             EmitArgCount(expr.Arguments.Count, expr.Location);
             return true;
@@ -449,10 +449,10 @@ public partial class BytecodeEmitter
         if (!string.Equals(expr.FullClassName, "DateTime", StringComparison.OrdinalIgnoreCase))
             return false;
 
-        EmitOpCode(OpCode.DefineType, expr.Location);
+        EmitOpCode(OpCode.GetGlobal, expr.Location);
         EmitUInt16(MakeConstant("DateTime", expr.Location), expr.Location);
         EmitCallArguments(expr.Arguments);
-        EmitOpCode(OpCode.InvokeMethod, expr.Location);
+        EmitOpCode(OpCode.Invoke, expr.Location);
         EmitUInt16(MakeConstant("FromComponents", expr.Location), expr.Location);
         EmitArgCount(expr.Arguments.Count, expr.Location);
         return true;
@@ -463,10 +463,10 @@ public partial class BytecodeEmitter
         if (!string.Equals(expr.FullClassName, "Currency", StringComparison.OrdinalIgnoreCase))
             return false;
 
-        EmitOpCode(OpCode.DefineType, expr.Location);
+        EmitOpCode(OpCode.GetGlobal, expr.Location);
         EmitUInt16(MakeConstant("Currency", expr.Location), expr.Location);
         EmitCallArguments(expr.Arguments);
-        EmitOpCode(OpCode.InvokeMethod, expr.Location);
+        EmitOpCode(OpCode.Invoke, expr.Location);
         EmitUInt16(MakeConstant("Constructor", expr.Location), expr.Location);
         EmitArgCount(expr.Arguments.Count, expr.Location);
         return true;
@@ -499,19 +499,19 @@ public partial class BytecodeEmitter
             switch (TryGetIndexReceiverHint(expr.Object))
             {
                 case ContainerEmissionHint.ArrayValue:
-                    EmitOpCode(OpCode.GetArrayIndex, expr.Location);
+                    EmitOpCode(OpCode.IndexGetArray, expr.Location);
                     break;
                 case ContainerEmissionHint.DictionaryValue:
-                    EmitOpCode(OpCode.GetDictionaryIndex, expr.Location);
+                    EmitOpCode(OpCode.IndexGetDictionary, expr.Location);
                     break;
                 default:
-                    EmitOpCode(OpCode.GetIndex, expr.Location);
+                    EmitOpCode(OpCode.IndexGetN, expr.Location);
                     break;
             }
         }
         else
         {
-            EmitOpCode(OpCode.GetMultiIndex, expr.Location);
+            EmitOpCode(OpCode.IndexGet, expr.Location);
             EmitArgCount(expr.Indices.Count, expr.Location);
         }
     }
@@ -561,7 +561,7 @@ public partial class BytecodeEmitter
             if (i < info.Descriptor.Parameters.Count && info.Descriptor.Parameters[i].IsByRef && arguments[i] is VariableExpression variable)
             {
                 EmitReferenceSnapshot(variable);
-                EmitOpCode(OpCode.CreateBoxRef, variable.Location);
+                EmitOpCode(OpCode.MakeRef, variable.Location);
             }
             else
             {
@@ -581,7 +581,7 @@ public partial class BytecodeEmitter
         bool[] references = info.Descriptor.Parameters.Select(parameter => parameter.IsByRef).ToArray();
         EmitBoxedPreparedVector(arguments, references, location, () =>
         {
-            EmitOpCode(OpCode.CallRuntimeRef, location);
+            EmitOpCode(OpCode.Invoke, location);
             // The encoded operand records the setter flag, the runtime name and one by-ref flag
             // per argument. Arguments past the descriptor's parameter list are flagged false.
             EmitUInt16(MakeConstant(
@@ -598,14 +598,14 @@ public partial class BytecodeEmitter
         SourceLocation location,
         Action invoke)
     {
-        EmitOpCode(OpCode.NewPreparedVector, location);
+        EmitOpCode(OpCode.Array, location);
         EmitUInt16((ushort)arguments.Count, location);
         for (int i = 0; i < arguments.Count; ++i)
         {
-            EmitOpCode(OpCode.NewPreparedVector, location);
+            EmitOpCode(OpCode.Array, location);
             EmitUInt16((ushort)arguments.Count, location);
             if (i < references.Count && references[i])
-                EmitOpCode(OpCode.CreateBoxRef, arguments[i].Location);
+                EmitOpCode(OpCode.MakeRef, arguments[i].Location);
         }
 
         EmitVectorCallWithWriteback(arguments, references, location, invoke);
@@ -622,7 +622,7 @@ public partial class BytecodeEmitter
             // With remaining equal to 2 * MaxArguments + 1, three collapses are emitted: two full
             // chunks and a final one of 1. With zero, nothing is emitted.
             int chunk = Math.Min(remaining, MaxArguments);
-            EmitOpCode(OpCode.CollapsePreparedVector, location);
+            EmitOpCode(OpCode.CollapseBelowTop, location);
             EmitArgCount(chunk, location);
             remaining -= chunk;
         }

@@ -20,14 +20,14 @@ public partial class BytecodeEmitter
         ushort csSlot = ResolveLocal("$cs");
 
         EmitGetLocal(csSlot, stmt.Location);
-        EmitOpCode(OpCode.InstanceMonitorAcquire, stmt.Location);
+        EmitOpCode(OpCode.Invoke, stmt.Location);
         EmitUInt16(MakeConstant("Enter", stmt.Location), stmt.Location);
         EmitByte(0, stmt.Location);
         // The acquire call leaves a result on the stack; it is discarded so the stack depth is
         // unchanged before the handler is pushed.
         EmitOpCode(OpCode.Pop, stmt.Location);
 
-        EmitOpCode(OpCode.PushExceptionHandler, stmt.Location);
+        EmitOpCode(OpCode.Try, stmt.Location);
         // The handler and finally operands are written as 0xFFFF placeholders and patched once the
         // rethrow block's position is known; both point at the same rethrow block.
         int handlerOffset = CurrentChunk.Count;
@@ -40,7 +40,7 @@ public partial class BytecodeEmitter
             emitCleanup: emitLocation =>
             {
                 EmitGetLocal(csSlot, emitLocation);
-                EmitOpCode(OpCode.InstanceMonitorRelease, emitLocation);
+                EmitOpCode(OpCode.Invoke, emitLocation);
                 EmitUInt16(MakeConstant("Exit", emitLocation), emitLocation);
                 EmitByte(0, emitLocation);
                 EmitOpCode(OpCode.Pop, emitLocation);
@@ -58,9 +58,9 @@ public partial class BytecodeEmitter
         _tryRegions.Pop();
         // The handler is removed before releasing, so an error raised by the release itself is not
         // caught here and released a second time.
-        EmitOpCode(OpCode.PopExceptionHandler, stmt.Location);
+        EmitOpCode(OpCode.EndTry, stmt.Location);
         EmitGetLocal(csSlot, stmt.Location);
-        EmitOpCode(OpCode.InstanceMonitorRelease, stmt.Location);
+        EmitOpCode(OpCode.Invoke, stmt.Location);
         EmitUInt16(MakeConstant("Exit", stmt.Location), stmt.Location);
         EmitByte(0, stmt.Location);
         EmitOpCode(OpCode.Pop, stmt.Location);
@@ -79,7 +79,7 @@ public partial class BytecodeEmitter
         // local binds it before the release call uses the stack.
         DeclareLocal("$exception", stmt.Location);
         EmitGetLocal(csSlot, SourceLocation.None);
-        EmitOpCode(OpCode.InstanceMonitorRelease, SourceLocation.None);
+        EmitOpCode(OpCode.Invoke, SourceLocation.None);
         EmitUInt16(MakeConstant("Exit", SourceLocation.None), SourceLocation.None);
         EmitByte(0, SourceLocation.None);
         EmitOpCode(OpCode.Pop, SourceLocation.None);
@@ -226,7 +226,7 @@ public partial class BytecodeEmitter
 
         // Emit closure instructions
         var fnConstant = MakeConstant(fn, loc);
-        EmitOpCode(OpCode.WrapCallable, loc);
+        EmitOpCode(OpCode.Closure, loc);
         EmitUInt16(fnConstant, loc);
         // Each captured variable emits a flag byte (1 for an enclosing local, 0 for an outer
         // upvalue) followed by its slot, in upvalue index order.
@@ -365,7 +365,7 @@ public partial class BytecodeEmitter
             EmitUInt16(MakeConstant(_currentModule.QualifiedName, stmt.Location), stmt.Location);
             EmitOpCode(OpCode.GetGlobal, stmt.Location);
             EmitUInt16(MakeConstant(qualifiedName, stmt.Location), stmt.Location);
-            EmitOpCode(OpCode.ClassSetStatic, stmt.Location);
+            EmitOpCode(OpCode.SetProperty, stmt.Location);
             EmitUInt16(MakeConstant(name, stmt.Location), stmt.Location);
             EmitOpCode(OpCode.Pop, stmt.Location);
         }
@@ -408,7 +408,7 @@ public partial class BytecodeEmitter
                     : iface.Lexeme;
                 EmitOpCode(OpCode.GetGlobal, stmt.Location);
                 EmitUInt16(MakeConstant(interfaceName, stmt.Location), stmt.Location);
-                EmitOpCode(OpCode.ClassImplements, stmt.Location);
+                EmitOpCode(OpCode.Implement, stmt.Location);
             }
         }
 
@@ -536,12 +536,12 @@ public partial class BytecodeEmitter
                 Error("Property default values must be literals, enum members, or named constants. Use the Constructor to initialize this property.", stmt.Initializer);
                 // Void is pushed after the error so the following set opcode still finds a value
                 // and the stack stays balanced.
-                EmitOpCode(OpCode.Void, stmt.Location);
+                EmitOpCode(OpCode.Nothing, stmt.Location);
             }
         }
         else if (stmt.IsArray || IsArrayTypeName(stmt.TypeName))
         {
-            EmitOpCode(OpCode.MakeArrayEmpty, stmt.Location);
+            EmitOpCode(OpCode.Array, stmt.Location);
             // An operand of zero elements creates an empty array.
             EmitUInt16(0, stmt.Location);
         }
@@ -552,11 +552,11 @@ public partial class BytecodeEmitter
 
         if (stmt.IsShared || (_currentModule != null && _currentClass?.Name == _currentModule.QualifiedName))
         {
-            EmitOpCode(OpCode.ClassSetConstant, stmt.Location);
+            EmitOpCode(OpCode.DeclareSharedField, stmt.Location);
         }
         else
         {
-            EmitOpCode(OpCode.ClassSetProperty, stmt.Location);
+            EmitOpCode(OpCode.DeclareField, stmt.Location);
         }
         EmitUInt16(MakeConstant(stmt.Name.Lexeme, stmt.Location), stmt.Location);
 
@@ -564,11 +564,11 @@ public partial class BytecodeEmitter
             ?? (stmt.IsArray
                 ? "Array(Of " + stmt.TypeName.Lexeme + ")"
                 : stmt.TypeName.Lexeme);
-        EmitOpCode(OpCode.ClassAddStaticMetadata, stmt.Location);
+        EmitOpCode(OpCode.FieldTypeMeta, stmt.Location);
         EmitUInt16(MakeConstant(stmt.Name.Lexeme, stmt.Location), stmt.Location);
         EmitUInt16(MakeConstant(metadataType, stmt.Location), stmt.Location);
 
-        EmitOpCode(OpCode.ClassSetMemberMetadata, stmt.Location);
+        EmitOpCode(OpCode.PropertyMeta, stmt.Location);
         EmitUInt16(MakeConstant(stmt.Name.Lexeme, stmt.Location), stmt.Location);
         // Bit 0 marks the member as readonly and bit 1 as hidden from the debugger; for example, a
         // readonly hidden member gives 3.

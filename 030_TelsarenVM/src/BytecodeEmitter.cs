@@ -291,7 +291,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         }
 
         // Falling off the end of a script returns nil, so the VM always finds a return.
-        EmitOpCode(OpCode.OP_NIL, SourceLocation.None);
+        EmitOpCode(OpCode.Nothing, SourceLocation.None);
         EmitOpCode(OpCode.Return, SourceLocation.None);
         return _function;
     }

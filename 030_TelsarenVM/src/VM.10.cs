@@ -538,18 +538,16 @@ public partial class VM : IDebugInspection, IDebugExecution
         // commands and exception provenance may mutate paused execution.
         OpCode.SetLocal or OpCode.SetGlobal or OpCode.DefineGlobal or OpCode.SetUpvalue or
         OpCode.SetProperty or OpCode.IndexSet or
-        OpCode.OP_PUSH_CLOSURE or
-        OpCode.OP_MAKE_ARRAY or OpCode.OP_MAKE_DICT or
-        OpCode.OP_NEW_INSTANCE or OpCode.OP_COPY_INSTANCE or
+        OpCode.SetFieldSlot or OpCode.IndexSetArray or OpCode.IndexSetDictionary or OpCode.IndexSetN or
+        OpCode.SetRef or OpCode.MakeRef or
+        OpCode.Closure or
+        OpCode.Array or OpCode.Dictionary or OpCode.ArrayFill or OpCode.ArrayDefault or
+        OpCode.NewExact or
         OpCode.Add or OpCode.Subtract or OpCode.Multiply or
-        OpCode.Divide or OpCode.Modulo or OpCode.OP_POW or
-        OpCode.OP_BIT_AND or OpCode.OP_BIT_OR or OpCode.OP_BIT_XOR or
-        OpCode.OP_LEFT_SHIFT or OpCode.OP_RIGHT_SHIFT or OpCode.OP_CONCAT or
+        OpCode.Divide or OpCode.IntDivide or OpCode.Modulo or OpCode.Power or
         OpCode.Negate or OpCode.Not or OpCode.Await or OpCode.Breakpoint or
-        OpCode.Throw or OpCode.OP_CATCH_MATCH or OpCode.OP_REGISTER_EXCEPTION or
-        OpCode.OP_SET_CLOSURE_DOCUMENTATION or
-        OpCode.OP_THIS_MEMBER_ASSIGN or OpCode.OP_BROADCAST_THIS_MEMBER or
-        OpCode.OP_BUILD_INTERPOLATED_STRING => true,
+        OpCode.Throw or OpCode.Try or
+        OpCode.BindEventHandler or OpCode.AddHandler or OpCode.RemoveHandler => true,
         _ => false,
     };
 

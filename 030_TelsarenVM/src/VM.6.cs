@@ -46,7 +46,7 @@ public partial class VM : IDebugInspection, IDebugExecution
             // SetField takes the receiver and the value from the stack and names the field through
             // a constant-pool index. The name "Message" is added to this chunk's pool before
             // Freeze, because no constants can be added once the chunk is frozen.
-            chunk.WriteOpCode(OpCode.SetField, loc);
+            chunk.WriteOpCode(OpCode.SetProperty, loc);
             chunk.WriteUInt16(chunk.AddConstant("Message"), loc);
             // SetField leaves the assigned value on the stack, so it is popped here to keep the
             // stack balanced before the receiver is pushed again.
@@ -307,7 +307,7 @@ public partial class VM : IDebugInspection, IDebugExecution
             // pop the value SetField leaves behind, then return the receiver.
             chunk.WriteOpCode(OpCode.GetLocal, loc); chunk.WriteUInt16(0, loc);
             chunk.WriteOpCode(OpCode.GetLocal, loc); chunk.WriteUInt16(1, loc);
-            chunk.WriteOpCode(OpCode.SetField, loc); chunk.WriteUInt16(chunk.AddConstant("$path"), loc);
+            chunk.WriteOpCode(OpCode.SetProperty, loc); chunk.WriteUInt16(chunk.AddConstant("$path"), loc);
             chunk.WriteOpCode(OpCode.Pop, loc);
             chunk.WriteOpCode(OpCode.GetLocal, loc); chunk.WriteUInt16(0, loc);
             chunk.WriteOpCode(OpCode.Return, loc);
