@@ -21,8 +21,8 @@ public static class Disassembler
         while (offset < function.Chunk.Count)
         {
             OpCode op = (OpCode)function.Chunk.ReadByte(offset);
-            if (op is OpCode.MethodProfileEnter or OpCode.MethodProfileExit or OpCode.FieldProfile or OpCode.BranchProfile or OpCode.LoopProfile or
-                OpCode.CallProfile or OpCode.ReturnProfile)
+            if (op is OpCode.ProfileMethodEnter or OpCode.ProfileMethodExit or OpCode.ProfileCallStart or OpCode.ProfileCallEnd or
+                OpCode.ProfileAwaitSuspend or OpCode.ProfileAwaitResume or OpCode.ProfileExceptionHandler)
                 return true;
 
             // The builder is discarded text; it is cleared each step only so it does not grow
@@ -86,80 +86,83 @@ public static class Disassembler
             OpCode.Try => TryInstruction(chunk, offset, sb),
             OpCode.Class => ClassInstruction(chunk, offset, sb),
             OpCode.PropertyMeta => PropertyMetaInstruction(chunk, offset, sb),
-            OpCode.Void or OpCode.True or OpCode.False or OpCode.Not or
+            OpCode.Nothing or OpCode.True or OpCode.False or OpCode.Not or
             OpCode.Negate or OpCode.Add or OpCode.Subtract or OpCode.Multiply or
             OpCode.Divide or OpCode.Equal or OpCode.Greater or OpCode.Less or
             OpCode.Dup or OpCode.Pop or OpCode.Return or OpCode.CloseUpvalue or
-            OpCode.GetIndex or OpCode.SetIndex or OpCode.Throw or OpCode.ReRaise or
-            OpCode.IsInstance or OpCode.NotEqual or OpCode.LessEqual or OpCode.GreaterEqual or
-            OpCode.GetIterator or OpCode.GetDispatcher or OpCode.IteratorNext or OpCode.EndTry or
-            OpCode.And or OpCode.Or or OpCode.PostIncrement or OpCode.PostDecrement or
-            OpCode.NativeDirect or OpCode.CallDelegate or OpCode.CallCached or
-            OpCode.Modulo or OpCode.Power or OpCode.BitwiseAnd or OpCode.BitwiseOr or
-            OpCode.BitwiseXor or OpCode.BitwiseNot or OpCode.ShiftLeft or OpCode.ShiftRight or OpCode.Print or
+            OpCode.IndexGetN or OpCode.IndexSetN or OpCode.Throw or
+            OpCode.IndexGetArray or OpCode.NotEqual or OpCode.LessEqual or OpCode.GreaterEqual or
+            OpCode.IndexGetDictionary or OpCode.IndexSetArray or OpCode.IndexSetDictionary or OpCode.EndTry or
+            OpCode.Count or OpCode.ArrayFill or OpCode.ArrayDefault or
+            OpCode.Inherit or OpCode.Implement or OpCode.GetArgCount or
+            OpCode.Modulo or OpCode.Power or OpCode.IntDivide or
+            OpCode.MakeRef or OpCode.Deref or OpCode.SetRef or
+            OpCode.Self or OpCode.PushEventContext or OpCode.PopEventContext or
+            OpCode.Breakpoint or OpCode.Await or OpCode.AsyncReturn or
             OpCode.GetLocal0 or OpCode.GetLocal1 or OpCode.GetLocal2 or OpCode.GetLocal3 or
-            OpCode.DeferRun or OpCode.MethodProfileEnter or OpCode.MethodProfileExit or OpCode.BranchProfile or
-            OpCode.LoopProfile or OpCode.CallProfile or OpCode.ReturnProfile =>
+            OpCode.ProfileMethodEnter or OpCode.ProfileMethodExit or OpCode.ProfileCallEnd or
+            OpCode.ProfileAwaitSuspend or OpCode.ProfileAwaitResume or OpCode.ProfileExceptionHandler =>
                 SimpleInstruction(opCode: op, offset: offset, sb: sb),
-            OpCode.Constant or OpCode.GetProperty or OpCode.SetProperty or
-            OpCode.GetSuper or OpCode.Is or OpCode.Trait or OpCode.TraitMeta or
-            OpCode.Require or OpCode.GetGlobal or OpCode.DefineGlobal or
-            OpCode.SetGlobal or OpCode.GetModule or OpCode.RequireAlias or OpCode.RethrowException or
-            OpCode.Method or OpCode.StaticMethod or OpCode.Getter or OpCode.Setter or
-            OpCode.Field or OpCode.StaticField or OpCode.Import or OpCode.FieldProfile =>
+            OpCode.Const or OpCode.GetProperty or OpCode.SetProperty or
+            OpCode.GetSuper or OpCode.IsA or OpCode.Cast or OpCode.WidenIntegral or
+            OpCode.AssertType or OpCode.GetGenericType or
+            OpCode.GetGlobal or OpCode.DefineGlobal or OpCode.SetGlobal or
+            OpCode.Method or OpCode.AbstractMethod or OpCode.SharedMethod or
+            OpCode.DeclareField or OpCode.DeclareSharedField or OpCode.Import or
+            OpCode.DeclareEvent or OpCode.AddHandler or OpCode.RemoveHandler or OpCode.ProfileCallStart =>
                 ConstantInstruction(opCode: op, chunk: chunk, offset: offset, sb: sb),
-            OpCode.GetLocal or OpCode.SetLocal or OpCode.For or
-            OpCode.GetGlobalSlot or OpCode.SetGlobalSlot or
-            OpCode.GetIndexAssign or OpCode.SetIndexAssign or OpCode.GetIndexDirect or OpCode.SetIndexDirect =>
+            OpCode.GetLocal or OpCode.SetLocal or
+            OpCode.GetUpvalue or OpCode.SetUpvalue or
+            OpCode.GetFieldSlot or OpCode.SetFieldSlot or
+            OpCode.Array or OpCode.Dictionary or OpCode.DupAt =>
                 SlotInstruction(opCode: op, chunk: chunk, offset: offset, sb: sb),
-            OpCode.DefineGlobalCache or OpCode.GetGlobalCached or OpCode.SetGlobalCached =>
+            OpCode.FieldTypeMeta or OpCode.BindEventHandler or OpCode.RegisterExtension =>
                 TwoConstantInstruction(opCode: op, chunk: chunk, offset: offset, sb: sb),
-            OpCode.Call or OpCode.Enum or OpCode.Inherit or OpCode.InvokeComputed or
-            OpCode.GetUpvalue or OpCode.SetUpvalue =>
+            OpCode.Call or OpCode.CallExact or OpCode.IndexGet or OpCode.IndexSet or
+            OpCode.DupRange or OpCode.CollapseBelowTop =>
                 ByteInstruction(opCode: op, chunk: chunk, offset: offset, sb: sb),
-            OpCode.ColonEnum =>
+            OpCode.CallGeneric =>
                 TwoByteInstruction(opCode: op, chunk: chunk, offset: offset, sb: sb),
-            OpCode.Jump or OpCode.JumpIfFalse or OpCode.JumpIfTrue or OpCode.Break or OpCode.Continue =>
+            OpCode.Jump or OpCode.JumpIfFalse or OpCode.JumpIfTrue or OpCode.And or OpCode.Or =>
                 JumpInstruction(opCode: op, chunk: chunk, offset: offset, sign: 1, sb: sb),
             OpCode.Loop =>
                 JumpInstruction(opCode: op, chunk: chunk, offset: offset, sign: -1, sb: sb),
-            OpCode.Invoke or OpCode.NativeMethodCache or OpCode.InvokeCached or OpCode.InvokeNamedCached or OpCode.InvokeNamed =>
+            OpCode.Invoke or OpCode.InvokeExact or OpCode.SuperInvoke or OpCode.NewExact =>
                 InvokeInstruction(opCode: op, chunk: chunk, offset: offset, sb: sb),
-            OpCode.InvokeGeneric or OpCode.InvokeGenericCached =>
+            OpCode.InvokeGeneric or OpCode.SuperInvokeGeneric or OpCode.SuperInvokeExact =>
                 InvokeGenericInstruction(opCode: op, chunk: chunk, offset: offset, sb: sb),
-            OpCode.Super =>
+            OpCode.GetLocalConst =>
                 SuperInstruction2(opCode: op, chunk: chunk, offset: offset, totalSize: 6, sb: sb),
-            OpCode.SuperNamed or OpCode.SuperComputed or OpCode.SuperCached =>
+            OpCode.GetLocalConstLess or OpCode.GetLocalConstSubtract or OpCode.GetLocalConstPower =>
                 SuperInstruction2(opCode: op, chunk: chunk, offset: offset, totalSize: 7, sb: sb),
-            OpCode.GetArray or OpCode.GetArrayBuilder =>
+            OpCode.GetLocal0Const or OpCode.GetLocal1Const =>
                 ShortSuperInstruction(opCode: op, chunk: chunk, offset: offset, totalSize: 4, sb: sb),
-            OpCode.InvokeArray or OpCode.SuperArray or OpCode.SuperArrayNamed or
-            OpCode.SuperArrayComputed or OpCode.InvokeNamedArray or OpCode.InvokeNamedKwArray =>
+            OpCode.GetLocal0ConstLess or OpCode.GetLocal1ConstLess or
+            OpCode.GetLocal0ConstSubtract or OpCode.GetLocal1ConstSubtract or
+            OpCode.GetLocal0ConstPower or OpCode.GetLocal1ConstPower =>
                 ShortSuperInstruction(opCode: op, chunk: chunk, offset: offset, totalSize: 5, sb: sb),
             OpCode.GetLocal0GetProperty =>
                 GetLocal0GetPropertyInstruction(chunk, offset, sb),
-            OpCode.GetLocalGetArray or OpCode.GetLocalGetIndex =>
+            OpCode.GetLocalLocalAdd or OpCode.GetLocalLocalSubtract or OpCode.GetLocalLocalMultiply =>
                 GetLocalLocalBinaryInstruction(chunk, offset, sb),
-            OpCode.GetLocalSetArray =>
-                GetLocalLocalBinaryInstruction(chunk, offset, sb, totalSize: 7),
-            OpCode.GetLocalInvokeArray or OpCode.GetLocalInvokeNamedArray =>
+            OpCode.GetLocalLocalMultiplyAdd or OpCode.GetLocalLocalMultiplySubtract =>
                 GetLocalLocalBinaryInstruction(chunk, offset, sb, totalSize: 8),
             OpCode.GetGlobalGetLocalIndexGetArray =>
                 GetGlobalGetLocalIndexGetArrayInstruction(chunk, offset, sb),
-            OpCode.GetGlobalGetLocalIndex0GetArray or OpCode.GetGlobalGetLocalIndex1GetArray or
-            OpCode.GetGlobalGetLocalIndex2GetArray or OpCode.GetGlobalGetLocalIndex3GetArray =>
+            OpCode.GetGlobalGetLocal0IndexGetArray or OpCode.GetGlobalGetLocal1IndexGetArray or
+            OpCode.GetGlobalGetLocal2IndexGetArray or OpCode.GetGlobalGetLocal3IndexGetArray =>
                 GetGlobalGetLocalShortIndexGetArrayInstruction(opCode: op, chunk: chunk, offset: offset, sb: sb),
-            OpCode.UpdateGlobalArrayLocalMultiplyAdd or OpCode.UpdateGlobalArrayLocalMultiplySub =>
+            OpCode.UpdateGlobalArrayLocalMultiplyAdd or OpCode.UpdateGlobalArrayLocalMultiplySubtract =>
                 UpdateGlobalArrayLocalMultiplyInstruction(opCode: op, chunk: chunk, offset: offset, sb: sb),
             OpCode.UpdateGlobalArrayShortLocalIndexedMultiplyAdd =>
                 UpdateGlobalArrayShortLocalIndexedMultiplyInstruction(chunk: chunk, offset: offset, sb: sb),
-            OpCode.ForShortCheck or OpCode.ForShortDecrementCheck =>
+            OpCode.ForIntCheckUp or OpCode.ForIntCheckDown =>
                 ForCheckInstruction(opCode: op, chunk: chunk, offset: offset, sb: sb),
-            OpCode.ForShortIncrement or OpCode.ForShortIncrementDecimal =>
+            OpCode.ForIntIncrementUp or OpCode.ForIntDecrementDown =>
                 ForIncrementInstruction(opCode: op, chunk: chunk, offset: offset, sb: sb),
-            OpCode.ForFixed or OpCode.ForFixedReverse =>
+            OpCode.ForFixedCheckUp or OpCode.ForFixedCheckDown =>
                 ForFixedInstruction(opCode: op, chunk: chunk, offset: offset, sb: sb, check: true),
-            OpCode.ForFixedStep or OpCode.ForFixedStepReverse =>
+            OpCode.ForFixedAdvanceUp or OpCode.ForFixedAdvanceDown =>
                 ForFixedInstruction(opCode: op, chunk: chunk, offset: offset, sb: sb, check: false),
             _ => UnknownInstruction(opCode: op, offset: offset, sb: sb)
         };
@@ -434,10 +437,10 @@ public static class Disassembler
         object globalName = global < chunk.Constants.Count ? chunk.Constants[global] : "???";
         int indexSlot = opCode switch
         {
-            OpCode.GetGlobalGetLocalIndex0GetArray => 0,
-            OpCode.GetGlobalGetLocalIndex1GetArray => 1,
-            OpCode.GetGlobalGetLocalIndex2GetArray => 2,
-            OpCode.GetGlobalGetLocalIndex3GetArray => 3,
+            OpCode.GetGlobalGetLocal0IndexGetArray => 0,
+            OpCode.GetGlobalGetLocal1IndexGetArray => 1,
+            OpCode.GetGlobalGetLocal2IndexGetArray => 2,
+            OpCode.GetGlobalGetLocal3IndexGetArray => 3,
             _ => -1
         };
         sb.AppendLine($"{opCode,-24} global {global,4} '{globalName}', slot {indexSlot,4}");

@@ -42,15 +42,9 @@ public class TelsarenFunction : TelsarenObject
     /// </summary>
     public void FreezeRecursive()
     {
-        // This guard stops repeated optimization when a child function is shared by several
-        // parents or reachable again through constants.
+        // This guard stops repeated freezing when a child function is shared by several parents
+        // or reachable again through constants.
         if (Chunk.IsFrozen) return; // already frozen
-
-        // Run mid-level optimizer on pre-freeze IL (before freeze destroys the variable arrays)
-        MidLevelOptimizer.Optimize(Chunk);
-        // The peephole pass runs after the mid-level pass. Both must finish before Freeze, which
-        // needs the pre-freeze IL they rewrite.
-        PeepholeOptimizer.Optimize(Chunk);
 
         Chunk.Freeze();
 
