@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using Telsaren.Compiler;
-using Telsaren.Compiler.Documentation;
 using Telsaren.Compiler.Emit;
 
 namespace Telsaren.VM;

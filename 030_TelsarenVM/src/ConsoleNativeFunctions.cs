@@ -22,9 +22,9 @@ public static class ConsoleNativeFunctions
             return Value.Str(execution.ReadInput());
         });
         // The number is truncated to an int and then to a 16-bit char, so 65.9 gives 'A'.
-        registry.DefineNative("Chr", 1, static (_, args) => Value.Char((char)(int)args[0].Number));
+        registry.DefineNative("Chr", 1, static (_, args) => Value.Str(((char)(int)args[0].AsNumber).ToString()));
         // Only the first UTF-16 unit is returned; an empty string fails on the index.
-        registry.DefineNative("Asc", 1, static (_, args) => Value.Int(args[0].Str[0]));
+        registry.DefineNative("Asc", 1, static (_, args) => Value.Int(args[0].AsString[0]));
     }
 
     private static string Join(ITelsarenExecution execution, ReadOnlySpan<Value> args)

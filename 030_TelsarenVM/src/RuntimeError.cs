@@ -43,6 +43,11 @@ namespace Telsaren.VM
         /// Every constructor passes the message through SanitiseInternalNames, so Message never
         /// shows generated names.
         /// </summary>
+        public RuntimeError(string message)
+            : this(message, SourceLocation.None)
+        {
+        }
+
         public RuntimeError(string message, SourceLocation location)
             : base(SanitiseInternalNames(message))
         {

@@ -6,9 +6,6 @@ using System.Security.Cryptography;
 using Telsaren.VM.Debugging;
 using Telsaren.Compiler;
 using Telsaren.DebugProtocol;
-using Telsaren.VM.Socket;
-using Telsaren.VM.Serial;
-using Telsaren.VM.Arc;
 using System.Buffers.Binary;
 
 namespace Telsaren.VM;

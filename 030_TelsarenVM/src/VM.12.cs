@@ -7,7 +7,6 @@ using System.Numerics;
 using System.Runtime.CompilerServices;
 using System.Text;
 using static System.Math;
-using static Telsaren.VM.Natives;
 using Telsaren.Compiler;
 
 [assembly: InternalsVisibleTo("Telsaren")]

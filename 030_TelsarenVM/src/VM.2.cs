@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using Telsaren.Compiler;
-using Telsaren.Compiler.Ast;
 using Telsaren.DebugProtocol;
 
 namespace Telsaren.VM;

@@ -2699,7 +2699,7 @@ namespace Telsaren.VM
                                     if (exactMethodLookup && cls.TryGetSharedMethod(invokeMethodName, out var classInvokeMethod))
                                     {
                                         UpdateInlineCache(chunk, invokeInstructionIp, cls, classInvokeMethod,
-                                            sharedReceiver: true, inlineable: true);
+                                            isSharedReceiver: true, exactBinding: true);
                                         CallClosure(classInvokeMethod!, argCount, chunk, invokeIp, noReturn, genericTypeArguments);
                                         frame = ref CurrentFrame;
                                         chunk = frame.Chunk;
@@ -2713,7 +2713,7 @@ namespace Telsaren.VM
                                         if (cls.TryGetSharedMethod(invokeMethodName + "/" + typeSigName, out var nativeMethodWithType))
                                         {
                                             UpdateInlineCache(chunk, invokeInstructionIp, cls, nativeMethodWithType,
-                                                sharedReceiver: true, inlineable: false);
+                                                isSharedReceiver: true, exactBinding: false);
                                             CallClosure(nativeMethodWithType!, argCount, chunk, invokeIp, noReturn, genericTypeArguments);
                                             frame = ref CurrentFrame;
                                             chunk = frame.Chunk;
@@ -2725,7 +2725,7 @@ namespace Telsaren.VM
                                     if (cls.TryGetSharedMethodByNameAndArgTypes(invokeMethodBaseName, GetArgTypeNameFunc(argCount), argCount, out var typedCls))
                                     {
                                         UpdateInlineCache(chunk, invokeInstructionIp, cls, typedCls,
-                                            sharedReceiver: true, inlineable: false);
+                                            isSharedReceiver: true, exactBinding: false);
                                         CallClosure(typedCls!, argCount, chunk, invokeIp, noReturn, genericTypeArguments);
                                         frame = ref CurrentFrame;
                                         chunk = frame.Chunk;
@@ -2736,7 +2736,7 @@ namespace Telsaren.VM
                                     if (cls.TryGetSharedMethodByArityRange(invokeMethodBaseName, argCount, out var clsArity))
                                     {
                                         UpdateInlineCache(chunk, invokeInstructionIp, cls, clsArity,
-                                            sharedReceiver: true, inlineable: false);
+                                            isSharedReceiver: true, exactBinding: false);
                                         CallClosure(clsArity!, argCount, chunk, invokeIp, noReturn, genericTypeArguments);
                                         frame = ref CurrentFrame;
                                         chunk = frame.Chunk;
@@ -2783,7 +2783,7 @@ namespace Telsaren.VM
                                     if (exactMethodLookup && obj.Class.TryGetMethod(invokeMethodName, out var exactMethod))
                                     {
                                         UpdateInlineCache(chunk, invokeInstructionIp, obj.Class, exactMethod,
-                                            sharedReceiver: false, inlineable: true);
+                                            isSharedReceiver: false, exactBinding: true);
                                         CallClosure(exactMethod!, argCount, chunk, invokeIp, noReturn, genericTypeArguments);
                                         frame = ref CurrentFrame;
                                         chunk = frame.Chunk;
@@ -2797,7 +2797,7 @@ namespace Telsaren.VM
                                         if (obj.Class.TryGetMethod(invokeMethodName + "/" + typeSigName, out var nativeMethodWithType))
                                         {
                                             UpdateInlineCache(chunk, invokeInstructionIp, obj.Class, nativeMethodWithType,
-                                                sharedReceiver: false, inlineable: false);
+                                                isSharedReceiver: false, exactBinding: false);
                                             CallClosure(nativeMethodWithType!, argCount, chunk, invokeIp, noReturn, genericTypeArguments);
                                             frame = ref CurrentFrame;
                                             chunk = frame.Chunk;
@@ -2809,7 +2809,7 @@ namespace Telsaren.VM
                                     if (obj.Class.TryGetMethodByNameAndArgTypes(invokeMethodBaseName, GetArgTypeNameFunc(argCount), argCount, out var typedMethod))
                                     {
                                         UpdateInlineCache(chunk, invokeInstructionIp, obj.Class, typedMethod,
-                                            sharedReceiver: false, inlineable: false);
+                                            isSharedReceiver: false, exactBinding: false);
                                         CallClosure(typedMethod!, argCount, chunk, invokeIp, noReturn, genericTypeArguments);
                                         frame = ref CurrentFrame;
                                         chunk = frame.Chunk;
@@ -2820,7 +2820,7 @@ namespace Telsaren.VM
                                     if (obj.Class.TryGetMethodByArityRange(invokeMethodBaseName, argCount, out var method))
                                     {
                                         UpdateInlineCache(chunk, invokeInstructionIp, obj.Class, method,
-                                            sharedReceiver: false, inlineable: false);
+                                            isSharedReceiver: false, exactBinding: false);
                                         CallClosure(method!, argCount, chunk, invokeIp, noReturn, genericTypeArguments);
                                         frame = ref CurrentFrame;
                                         chunk = frame.Chunk;
@@ -3070,7 +3070,7 @@ namespace Telsaren.VM
                                     if (exactMethodLookup && superclass.TryGetMethod(invokeMethodName, out var superMethod))
                                     {
                                         UpdateInlineCache(chunk, superInstructionIp, superclass, superMethod,
-                                            sharedReceiver: false, inlineable: true);
+                                            isSharedReceiver: false, exactBinding: true);
                                         CallClosure(superMethod!, argCount, chunk, superIp, noReturn, genericTypeArguments);
                                         frame = ref CurrentFrame;
                                         chunk = frame.Chunk;
@@ -3082,7 +3082,7 @@ namespace Telsaren.VM
                                         superclass.TryGetMethodByArityRange(invokeMethodBaseName, argCount, out superResolved))
                                     {
                                         UpdateInlineCache(chunk, superInstructionIp, superclass, superResolved,
-                                            sharedReceiver: false, inlineable: false);
+                                            isSharedReceiver: false, exactBinding: false);
                                         CallClosure(superResolved!, argCount, chunk, superIp, noReturn, genericTypeArguments);
                                         frame = ref CurrentFrame;
                                         chunk = frame.Chunk;

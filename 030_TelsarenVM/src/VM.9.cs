@@ -4,14 +4,11 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Telsaren.Compiler;
-using Telsaren.Compiler.VmShared;
 using Telsaren.DebugProtocol;
 using Telsaren.VM;
-using Telsaren.VM.Async;
 using Telsaren.VM.Debugging;
 using Telsaren.WorkerProtocol;
 using LambdaExpression = System.Linq.Expressions.LambdaExpression;
-using OpCode = Telsaren.Compiler.Emit.OpCode;
 
 namespace Telsaren.VM;
 
@@ -994,6 +991,10 @@ public partial class VM : IDebugInspection, IDebugExecution
     }
 
     private static bool IsExactMethodName(string name) => name.Contains('/');
+
+    /// <summary>The runtime type names of the arguments on the stack, comma-separated, as overload keys spell them.</summary>
+    private string BuildArgTypeSignature(int argCount)
+        => string.Join(",", Enumerable.Range(0, argCount).Select(GetArgTypeNameFunc(argCount)));
 
     private Func<int, string> GetArgTypeNameFunc(int argCount)
     {

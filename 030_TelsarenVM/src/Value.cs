@@ -193,6 +193,8 @@ public readonly struct Value : IEquatable<Value>
     public bool IsIterator => Type == TelsarenType.Iterator;
     public bool IsKeyValuePair => Type == TelsarenType.KeyValuePair;
     public bool IsTask => Type == TelsarenType.Task;
+    /// <summary>True when the value holds no heap object, so copying it needs no retain or release.</summary>
+    public bool IsValueType => _reference is not TelsarenObject;
     /// <summary>
     /// A Ref counts as callable only when its payload also implements IExecutionCallableValue.
     /// ToString and TypeName apply the same check, so such a Ref displays and reports itself as a

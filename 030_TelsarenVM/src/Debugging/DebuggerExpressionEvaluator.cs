@@ -1,4 +1,3 @@
-using Telsaren.Language;
 
 namespace Telsaren.VM.Debugging;
 
