@@ -123,6 +123,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         Constructor = 3,
         Destructor = 4,
         SharedMethod = 5,
+        ComputedPropertyGetter = 6,
     }
 
     /// <summary>

@@ -133,19 +133,19 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             case TokenType.Equal:
                 EmitOpCode(OpCode.Equal, loc);
                 break;
-            case TokenType.InequalityLessGreater:
+            case TokenType.NotEqual:
                 EmitOpCode(OpCode.NotEqual, loc);
                 break;
-            case TokenType.LessEquals:
+            case TokenType.LessEqual:
                 EmitOpCode(OpCode.LessEqual, loc);
                 break;
-            case TokenType.GreaterEquals:
+            case TokenType.GreaterEqual:
                 EmitOpCode(OpCode.GreaterEqual, loc);
                 break;
-            case TokenType.LessThan:
+            case TokenType.Less:
                 EmitOpCode(OpCode.Less, loc);
                 break;
-            case TokenType.GreaterThan:
+            case TokenType.Greater:
                 EmitOpCode(OpCode.Greater, loc);
                 break;
             default:
@@ -670,7 +670,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         int slot = _localCount;
         _locals[_localCount++] = new Local(name, _scopeDepth, isConst);
         // A reused slot must not keep the container hint of a previous local.
-        _localIndexHints[slot] = ContainerEmissionHint.None;
+        _localIndexHints[slot] = ContainerEmissionHint.Unknown;
 
         if (name.Length > 0 && name[0] != '$')
         {
@@ -743,7 +743,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 return hint;
         }
 
-        return _globalIndexHints.GetValueOrDefault(variable.Name.Lexeme, ContainerEmissionHint.None);
+        return _globalIndexHints.GetValueOrDefault(variable.Name.Lexeme, ContainerEmissionHint.Unknown);
     }
 
     private static ContainerEmissionHint InferIndexHintFromType(TypeSymbol type) => ContainerHintRules.Type(type);

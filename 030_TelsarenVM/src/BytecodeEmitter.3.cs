@@ -262,11 +262,11 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             bool leftTruthy = IsCompileTimeTruthy(leftConstant);
             switch (expr.Operator.Type)
             {
-                case TokenType.AndAlso:
+                case TokenType.And:
                     if (!leftTruthy) break;
                     EmitExpression(expr.Right);
                     return VoidReturn.Instance;
-                case TokenType.OrElse:
+                case TokenType.Or:
                     if (leftTruthy) break;
                     EmitExpression(expr.Right);
                     return VoidReturn.Instance;
@@ -297,7 +297,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
 
         switch (expr.Operator.Type)
         {
-            case TokenType.AndAlso:
+            case TokenType.And:
             {
                 EmitExpression(expr.Left);
                 // JumpIfElseFalse leaves the left value as the result when it is false and skips
@@ -307,7 +307,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 PatchJump(jumpLoc);
                 break;
             }
-            case TokenType.OrElse:
+            case TokenType.Or:
             {
                 EmitExpression(expr.Left);
                 // Mirror of AndAlso: a true left value is kept as the result and the right side is
@@ -535,11 +535,11 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         // Type-checker results, when present, decide the call target before the fallback to
         // declared method names.
         if (_typeCheckResult?.ResolvedOverloads.TryGetValue(call, out var resolvedOverloadInfo) == true)
-            return resolvedOverloadInfo.TargetKind == ResolvedCallTargetKind.InstanceMethod
+            return resolvedOverloadInfo.TargetKind == ResolvedCallTargetKind.Method
                 && !resolvedOverloadInfo.SelectedOverload.IsShared;
 
         if (_typeCheckResult?.ResolvedRuntimeMemberCalls.TryGetValue(call, out var resolvedRuntimeMember) == true)
-            return resolvedRuntimeMember.TargetKind == ResolvedCallTargetKind.InstanceMethod
+            return resolvedRuntimeMember.TargetKind == ResolvedCallTargetKind.Method
                 && !resolvedRuntimeMember.IsShared;
 
         return _currentClass.DeclaredMethodNames.Contains(name);

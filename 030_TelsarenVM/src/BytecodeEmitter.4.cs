@@ -223,7 +223,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         EmitCompoundOperation(expression, () =>
         {
             EmitPreparedCompoundRead(
-                expression.Operator.Type == TokenType.PlusPlus || expression.Operator.Type == TokenType.MinusMinus ? 0 : target.Indices.Count + 1,
+                target.Indices.Count + 1,
                 expression, () =>
                 {
                     EmitOpCode(OpCode.IndexGet, expression.Location);
@@ -298,11 +298,11 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
     {
         switch (op.Type)
         {
-            case TokenType.PlusEq: EmitOpCode(OpCode.Add, loc); break;
-            case TokenType.MinusEq: EmitOpCode(OpCode.Subtract, loc); break;
-            case TokenType.MulEq: EmitOpCode(OpCode.Multiply, loc); break;
-            case TokenType.DivEq: EmitOpCode(OpCode.Divide, loc); break;
-            case TokenType.ModEq: EmitOpCode(OpCode.Modulo, loc); break;
+            case TokenType.PlusEqual: EmitOpCode(OpCode.Add, loc); break;
+            case TokenType.MinusEqual: EmitOpCode(OpCode.Subtract, loc); break;
+            case TokenType.StarEqual: EmitOpCode(OpCode.Multiply, loc); break;
+            case TokenType.SlashEqual: EmitOpCode(OpCode.Divide, loc); break;
+            case TokenType.BackslashEqual: EmitOpCode(OpCode.IntDivide, loc); break;
             // Only the five arithmetic compound operators lower directly; any other operator is
             // reported here.
             default: Error($"Unknown compound assignment operator '{op.Lexeme}'.", loc); break;

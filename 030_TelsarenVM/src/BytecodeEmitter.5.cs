@@ -43,7 +43,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             _typeCheckResult?.ResolvedOverloads.TryGetValue(expr, out var resolvedBuiltInOverload) == true &&
             resolvedBuiltInOverload is not null &&
             resolvedBuiltInOverload.IsBuiltIn &&
-            resolvedBuiltInOverload.TargetKind == ResolvedCallTargetKind.Member &&
+            resolvedBuiltInOverload.TargetKind == ResolvedCallTargetKind.Method &&
             resolvedBuiltInOverload.SelectedOverload is { IsShared: false })
         {
             EmitOpCode(OpCode.Self, expr.Location);
@@ -235,11 +235,11 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 // Verify that an op overload exists with this arg count before compiling the call on Me
                 bool hasMatchingOverload = _typeCheckResult?.ResolvedOverloads.TryGetValue(expr, out var resolvedImplicitOverload) == true &&
                     resolvedImplicitOverload is not null &&
-                    resolvedImplicitOverload.TargetKind == ResolvedCallTargetKind.Member &&
+                    resolvedImplicitOverload.TargetKind == ResolvedCallTargetKind.Method &&
                     resolvedImplicitOverload.SelectedOverload is { IsShared: false } ||
                     _typeCheckResult?.ResolvedRuntimeMemberCalls.TryGetValue(expr, out var resolvedRuntimeMemberCall) == true &&
                     resolvedRuntimeMemberCall is not null &&
-                    resolvedRuntimeMemberCall.TargetKind == ResolvedCallTargetKind.Member &&
+                    resolvedRuntimeMemberCall.TargetKind == ResolvedCallTargetKind.Method &&
                     !resolvedRuntimeMemberCall.IsShared;
                 // This is the fallback when the type checker recorded no instance-member target. A
                 // call matches a declared overload if its argument count lies within that

@@ -19,9 +19,9 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         var resolved = _typeCheckResult.ResolvedOverloads.GetValueOrDefault(expr);
         var runtimeCall = _typeCheckResult.ResolvedRuntimeMemberCalls.GetValueOrDefault(expr);
         // Overload resolution takes precedence over the runtime member-call record.
-        var declaringModuleName = resolved?.TargetKind == ResolvedCallTargetKind.Member
+        var declaringModuleName = resolved?.TargetKind == ResolvedCallTargetKind.Method
             ? resolved.DeclaringTypeName
-            : runtimeCall?.TargetKind == ResolvedCallTargetKind.Member
+            : runtimeCall?.TargetKind == ResolvedCallTargetKind.Method
                 ? runtimeCall.DeclaringType
                 : null;
         if (declaringModuleName == null || !_typeCheckResult.ModuleNames.Contains(declaringModuleName))
@@ -209,7 +209,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                     return false;
                 break;
 
-            case ResolvedCallTargetKind.Member:
+            case ResolvedCallTargetKind.SuperMethod:
             case ResolvedCallTargetKind.Method:
                 if (staticResolved.DeclaringTypeName == null || string.IsNullOrEmpty(staticResolved.ExactMethodName))
                     return false;
@@ -529,7 +529,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                     return true;
                 }
                 break;
-            case ResolvedCallTargetKind.Member:
+            case ResolvedCallTargetKind.SuperMethod:
             case ResolvedCallTargetKind.Method:
                 if (resolved.DeclaringTypeName != null && !string.IsNullOrEmpty(resolved.ExactMethodName) &&
                     _memberCallableParameters.TryGetValue(MakeCallableKey(resolved.DeclaringTypeName, resolved.ExactMethodName), out var methodParams) && methodParams != null)
@@ -649,11 +649,11 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
 
         switch (resolved.TargetKind)
         {
-            case ResolvedMemberAccessTargetKind.Field:
+            case ResolvedMemberAccessTargetKind.FieldSlot:
                 EmitOpCode(OpCode.GetFieldSlot, expr.Location);
                 EmitSlot(resolved.FieldSlot, expr.Location);
                 return true;
-            case ResolvedMemberAccessTargetKind.EnumMember:
+            case ResolvedMemberAccessTargetKind.Count:
                 EmitOpCode(OpCode.Count, expr.Location);
                 return true;
             default:
@@ -668,7 +668,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             return false;
         }
 
-        if (resolved.TargetKind != ResolvedMemberAccessTargetKind.Field)
+        if (resolved.TargetKind != ResolvedMemberAccessTargetKind.FieldSlot)
         {
             return false;
         }

@@ -108,7 +108,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             var hint = TryGetIndexReceiverHint(expr.Object);
             switch (hint)
             {
-                case ContainerEmissionHint.List:
+                case ContainerEmissionHint.Array:
                     EmitOpCode(OpCode.IndexSetArray, expr.Location);
                     break;
                 case ContainerEmissionHint.Dictionary:
@@ -137,7 +137,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             var hint = TryGetIndexReceiverHint(expr.Object);
             switch (hint)
             {
-                case ContainerEmissionHint.List:
+                case ContainerEmissionHint.Array:
                     EmitOpCode(OpCode.IndexSetArray, expr.Location);
                     break;
                 case ContainerEmissionHint.Dictionary:
@@ -503,7 +503,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
 
         switch (stmt.Kind)
         {
-            case DoLoopKind.PreWhile:
+            case DoLoopKind.DoWhile:
                 {
                     EmitExpression(stmt.Condition);
                     int exitJump = EmitJump(OpCode.JumpIfFalse, stmt.Location);
@@ -513,7 +513,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 }
                 break;
 
-            case DoLoopKind.PreUntil:
+            case DoLoopKind.DoUntil:
                 {
                     EmitExpression(stmt.Condition);
                     int exitJump = EmitJump(OpCode.JumpIfTrue, stmt.Location);
@@ -523,7 +523,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 }
                 break;
 
-            case DoLoopKind.PostWhile:
+            case DoLoopKind.LoopWhile:
                 {
                     EmitStatementList(stmt.Body, stmt.Location);
                     EmitExpression(stmt.Condition);
@@ -533,7 +533,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 }
                 break;
 
-            case DoLoopKind.PostUntil:
+            case DoLoopKind.LoopUntil:
                 {
                     EmitStatementList(stmt.Body, stmt.Location);
                     EmitExpression(stmt.Condition);

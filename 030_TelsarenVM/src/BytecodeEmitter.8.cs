@@ -27,7 +27,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
 
         // Mark loop start (at the condition check)
         int loopStart = CurrentChunk.Count;
-        LoopContext loop = new(loopStart, _scopeDepth, LoopKind.ForTo);
+        LoopContext loop = new(loopStart, _scopeDepth, LoopKind.For);
         // Continue jumps are collected and patched just before the increment, so a Continue still
         // advances the loop variable instead of re-testing the same value forever.
         loop.ContinueUsesForwardJump = true; // continue jumps forward to the increment expression
@@ -104,7 +104,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
 
         // Loop start
         int loopStart = CurrentChunk.Count;
-        LoopContext loop = new(loopStart, _scopeDepth, LoopKind.ForTo);
+        LoopContext loop = new(loopStart, _scopeDepth, LoopKind.For);
         loop.ContinueUsesForwardJump = true; // continue jumps forward to the increment expression
         _loops.Push(loop);
 
@@ -183,7 +183,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         EmitByte(0, stmt.Location);
 
         int loopStart = CurrentChunk.Count;
-        LoopContext loop = new(loopStart, _scopeDepth, LoopKind.ForTo);
+        LoopContext loop = new(loopStart, _scopeDepth, LoopKind.For);
         loop.ContinueUsesForwardJump = true; // continue jumps forward to the loop back-edge
         _loops.Push(loop);
 
@@ -245,7 +245,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         int endSlot = ResolveLocal("$end");
 
         int loopStart = CurrentChunk.Count;
-        LoopContext loop = new(loopStart, _scopeDepth, LoopKind.ForTo);
+        LoopContext loop = new(loopStart, _scopeDepth, LoopKind.For);
         loop.ContinueUsesForwardJump = true;
         _loops.Push(loop);
 
@@ -738,7 +738,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
     /// </summary>
     private static bool LoopKeywordMatches(Token loopType, LoopKind kind) => loopType.Type switch
     {
-        TokenType.For => kind == LoopKind.ForTo,
+        TokenType.For => kind == LoopKind.For,
         TokenType.While => kind == LoopKind.While,
         TokenType.Do => kind == LoopKind.Do,
         _ => false,

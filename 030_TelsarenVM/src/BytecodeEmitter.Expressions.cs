@@ -119,7 +119,7 @@ public partial class BytecodeEmitter
 
         // Instance fields, computed properties and methods count as implicit members only inside
         // instance code, or where a lexical instance context exists.
-        bool inInstanceFunction = _functionType is FunctionType.Method or FunctionType.Constructor or FunctionType.Accessor;
+        bool inInstanceFunction = _functionType is FunctionType.Method or FunctionType.Constructor or FunctionType.ComputedPropertyGetter;
         if ((inInstanceFunction || HasLexicalInstanceContext) &&
             (_currentClass.DeclaredFields.Contains(name) ||
              _currentClass.ComputedProperties.Contains(name) ||
@@ -128,7 +128,7 @@ public partial class BytecodeEmitter
 
         // Shared members are visible in any class function, including shared methods. This is why
         // SharedMethod appears here but not in the instance check above.
-        bool inClassFunction = _functionType is FunctionType.Method or FunctionType.Constructor or FunctionType.Accessor or FunctionType.SharedMethod;
+        bool inClassFunction = _functionType is FunctionType.Method or FunctionType.Constructor or FunctionType.ComputedPropertyGetter or FunctionType.SharedMethod;
         if (inClassFunction || HasLexicalClassContext)
             return IsSharedMemberOnCurrentClassOrAncestor(name) || IsSharedMethodOnCurrentClassOrAncestor(name);
 
@@ -498,10 +498,10 @@ public partial class BytecodeEmitter
         {
             switch (TryGetIndexReceiverHint(expr.Object))
             {
-                case ContainerEmissionHint.ArrayValue:
+                case ContainerEmissionHint.Array:
                     EmitOpCode(OpCode.IndexGetArray, expr.Location);
                     break;
-                case ContainerEmissionHint.DictionaryValue:
+                case ContainerEmissionHint.Dictionary:
                     EmitOpCode(OpCode.IndexGetDictionary, expr.Location);
                     break;
                 default:

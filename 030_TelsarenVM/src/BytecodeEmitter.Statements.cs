@@ -470,7 +470,7 @@ public partial class BytecodeEmitter
             bool isShared = stmt.IsShared || (_currentModule != null && _currentClass?.Name == _currentModule.QualifiedName);
             // Computed accessors are compiled as shared methods when the property is shared;
             // otherwise both getter and setter use the Getter function type.
-            var getterType = isShared ? FunctionType.SharedMethod : FunctionType.Getter;
+            var getterType = isShared ? FunctionType.SharedMethod : FunctionType.ComputedPropertyGetter;
 
             if (stmt.GetBody is not null)
             {
@@ -486,7 +486,7 @@ public partial class BytecodeEmitter
                 // The setter receives a single parameter named "value" of the property's type,
                 // with the array flag carried over.
                 var valueParam = new Parameter(
-                    new Token(TokenType.Value, "value", null, stmt.Location),
+                    new Token(TokenType.Identifier, "value", null, stmt.Location),
                     stmt.TypeName, null, false, false, false, false, stmt.IsArray);
                 EmitMethod("$set_" + stmt.Name.Lexeme,
                     new List<Parameter> { valueParam },

@@ -170,7 +170,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
 
         // Slot zero always exists. It is named "Me" for receiver-bearing functions and left
         // unnamed otherwise, so no lookup can resolve to it.
-        var slotZeroName = type is FunctionType.Method or FunctionType.Initializer or FunctionType.SharedMethod
+        var slotZeroName = type is FunctionType.Method or FunctionType.Constructor or FunctionType.SharedMethod
             ? "Me"
             : "";
         _locals[0] = new Local(slotZeroName, 0, false);

@@ -113,8 +113,8 @@ public static class IntegralValues
             TokenType.Plus=>Value.Int(a+b),
             TokenType.Minus=>Value.Int(a-b),
             TokenType.Star=>Value.Int(a*b),
-            TokenType.Slash=>Value.Int(a/b),
-            TokenType.Percent=>Value.Int(a%b),
+            TokenType.Backslash=>Value.Int(a/b),
+            TokenType.Mod=>Value.Int(a%b),
             _=>throw new ArgumentException("Unsupported integral operator.",nameof(op)),
         };
     }
@@ -412,7 +412,7 @@ internal static class NativeIntegralArguments
         {
             if(!member.Name.Equals(name,StringComparison.OrdinalIgnoreCase)||
             member.IsShared!=shared)continue;
-            if(setter&&member.Kind==MemberDescriptorKind.Setter)
+            if(setter&&member.Kind==MemberDescriptorKind.Property)
             yield return new Signature([member.TypeName],[0]);
             else if(!setter&&member.Kind==MemberDescriptorKind.Method)
             yield return new Signature(

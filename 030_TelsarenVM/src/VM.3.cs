@@ -404,7 +404,7 @@ public partial class VM : IDebugInspection, IDebugExecution
 			// Parameter flags are packed into a byte per parameter: 1 for optional, 2 for param
 			// array, 4 for by-ref. A setter is treated as a single parameter of the property's
 			// type.
-			var signatures = vm.SourceCompilationCatalog.GetMemberOverloads(type, TelsarenClass.UnmangleMethodName(name)).Where(member => member.IsShared == shared && (setter ? member.Kind == MemberDescriptorKind.PropertySetter : member.Kind == MemberDescriptorKind.Method)).Select(member => setter ? new NativeIntegralArguments.Signature([member.Type.Name], [0]) : new NativeIntegralArguments.Signature(member.Parameters.Select(parameter => parameter.Type.Name).ToArray(), member.Parameters.Select(parameter => (byte)((parameter.IsOptional ? 1 : 0) | (parameter.IsParamArray ? 2 : 0) | (parameter.IsByRef ? 4 : 0))).ToArray()));
+			var signatures = vm.SourceCompilationCatalog.GetMemberOverloads(type, TelsarenClass.UnmangleMethodName(name)).Where(member => member.IsShared == shared && (setter ? member.Kind == MemberDescriptorKind.Property : member.Kind == MemberDescriptorKind.Method)).Select(member => setter ? new NativeIntegralArguments.Signature([member.Type.Name], [0]) : new NativeIntegralArguments.Signature(member.Parameters.Select(parameter => parameter.Type.Name).ToArray(), member.Parameters.Select(parameter => (byte)((parameter.IsOptional ? 1 : 0) | (parameter.IsParamArray ? 2 : 0) | (parameter.IsByRef ? 4 : 0))).ToArray()));
 			var widened = NativeIntegralArguments.Widen(args, firstParameter, signatures);
 			// If widening produced no new array, the original arguments are passed through
 			// unchanged.

@@ -523,7 +523,7 @@ namespace Telsaren.VM
                                 }
                                 else if (b.IsIntegral && a.IsIntegral)
                                 {
-                                    b = IntegralValues.Binary(TokenType.PLUS, b, a);
+                                    b = IntegralValues.Binary(TokenType.Plus, b, a);
                                     _stack[_sp - 1] = default;
                                     _sp--;
                                 }
@@ -588,7 +588,7 @@ namespace Telsaren.VM
                                 }
                                 else if (b.IsIntegral && a.IsIntegral)
                                 {
-                                    b = IntegralValues.Binary(TokenType.MINUS, b, a);
+                                    b = IntegralValues.Binary(TokenType.Minus, b, a);
                                     _stack[_sp - 1] = default;
                                     _sp--;
                                 }
@@ -634,7 +634,7 @@ namespace Telsaren.VM
                                 }
                                 else if (b.IsIntegral && a.IsIntegral)
                                 {
-                                    b = IntegralValues.Binary(TokenType.STAR, b, a);
+                                    b = IntegralValues.Binary(TokenType.Star, b, a);
                                     _stack[_sp - 1] = default;
                                     _sp--;
                                 }
@@ -731,7 +731,7 @@ namespace Telsaren.VM
                                 // IntegralValues. Any double operand truncates both sides to long
                                 // and yields an Int.
                                 Push(left.IsIntegral && right.IsIntegral
-                                    ? IntegralValues.Binary(TokenType.SLASH_SLASH, left, right)
+                                    ? IntegralValues.Binary(TokenType.Backslash, left, right)
                                     : Value.Int((long)left.AsNumber / divisor));
                                 break;
                             }
@@ -746,7 +746,7 @@ namespace Telsaren.VM
                                 {
                                     long rightInt = right.AsIntegral;
                                     if (rightInt == 0) ThrowRuntimeError(chunk, frame.IP - 1, "Division by zero.", ErrorCategory.DivisionByZero);
-                                    Push(IntegralValues.Binary(TokenType.KW_MOD, left, right));
+                                    Push(IntegralValues.Binary(TokenType.Mod, left, right));
                                 }
                                 else if (left.IsNumber && right.IsNumber)
                                 {
@@ -3839,7 +3839,7 @@ namespace Telsaren.VM
                                     _stack[_sp++] = Value.Int(isAdd ? a.AsInt + b.AsInt : a.AsInt - b.AsInt);
                                 else if (a.IsIntegral && b.IsIntegral)
                                     _stack[_sp++] = IntegralValues.Binary(
-                                        isAdd ? TokenType.PLUS : TokenType.MINUS, a, b);
+                                        isAdd ? TokenType.Plus : TokenType.Minus, a, b);
                                 else if (a.IsDouble && b.IsDouble)
                                     _stack[_sp++] = Value.Dbl(isAdd ? a.AsDouble + b.AsDouble : a.AsDouble - b.AsDouble);
                                 else if (a.IsNumber && b.IsNumber)
@@ -3867,7 +3867,7 @@ namespace Telsaren.VM
                                 if (a.IsInt && b.IsInt) _stack[_sp++] = Value.Int(a.AsInt * b.AsInt);
                                 else if (a.IsDouble && b.IsDouble) _stack[_sp++] = Value.Dbl(a.AsDouble * b.AsDouble);
                                 else if (a.IsIntegral && b.IsIntegral)
-                                    _stack[_sp++] = IntegralValues.Binary(TokenType.STAR, a, b);
+                                    _stack[_sp++] = IntegralValues.Binary(TokenType.Star, a, b);
                                 else if (a.IsNumber && b.IsNumber) _stack[_sp++] = Value.Dbl(a.AsNumber * b.AsNumber);
                                 else { Push(a); Push(b); goto case OpCode.Multiply; }
                                 break;
@@ -3895,9 +3895,9 @@ namespace Telsaren.VM
                                 }
                                 else if (accumulator.IsIntegral && a.IsIntegral && b.IsIntegral)
                                 {
-                                    Value product = IntegralValues.Binary(TokenType.STAR, a, b);
+                                    Value product = IntegralValues.Binary(TokenType.Star, a, b);
                                     accumulator = IntegralValues.Binary(
-                                        isAdd ? TokenType.PLUS : TokenType.MINUS, accumulator, product);
+                                        isAdd ? TokenType.Plus : TokenType.Minus, accumulator, product);
                                 }
                                 else if (accumulator.IsDouble && a.IsDouble && b.IsDouble)
                                 {
@@ -4099,9 +4099,9 @@ namespace Telsaren.VM
                                     }
                                     else if (oldValue.IsIntegral && factorA.IsIntegral && factorB.IsIntegral)
                                     {
-                                        Value product = IntegralValues.Binary(TokenType.STAR, factorA, factorB);
+                                        Value product = IntegralValues.Binary(TokenType.Star, factorA, factorB);
                                         result = IntegralValues.Binary(
-                                            isAdd ? TokenType.PLUS : TokenType.MINUS, oldValue, product);
+                                            isAdd ? TokenType.Plus : TokenType.Minus, oldValue, product);
                                     }
                                     else if (oldValue.IsNumber && factorA.IsNumber && factorB.IsNumber)
                                     {
@@ -4204,8 +4204,8 @@ namespace Telsaren.VM
                                     result = Value.Dbl(oldItem.AsDouble + scale.AsDouble * sourceItem.AsDouble);
                                 else if (oldItem.IsIntegral && scale.IsIntegral && sourceItem.IsIntegral)
                                 {
-                                    Value product = IntegralValues.Binary(TokenType.STAR, scale, sourceItem);
-                                    result = IntegralValues.Binary(TokenType.PLUS, oldItem, product);
+                                    Value product = IntegralValues.Binary(TokenType.Star, scale, sourceItem);
+                                    result = IntegralValues.Binary(TokenType.Plus, oldItem, product);
                                 }
                                 else if (oldItem.IsNumber && scale.IsNumber && sourceItem.IsNumber)
                                     result = Value.Dbl(oldItem.AsNumber + scale.AsNumber * sourceItem.AsNumber);
@@ -4370,7 +4370,7 @@ namespace Telsaren.VM
                                 {
                                     var constantValue = ConstantToValue(constant);
                                     if (local.IsIntegral && constantValue.IsIntegral)
-                                        _stack[_sp++] = IntegralValues.Binary(TokenType.MINUS, local, constantValue);
+                                        _stack[_sp++] = IntegralValues.Binary(TokenType.Minus, local, constantValue);
                                     else if (local.IsNumber && constantValue.IsNumber)
                                         _stack[_sp++] = Value.Dbl(local.AsNumber - constantValue.AsNumber);
                                     else

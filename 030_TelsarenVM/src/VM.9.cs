@@ -986,7 +986,7 @@ public partial class VM : IDebugInspection, IDebugExecution
             ref var entry = ref cache[callSiteIP];
             entry.ReceiverClass = receiverClass;
             entry.FieldSlot = fieldSlot;
-            entry.Kind = PropertyCacheKind.FieldSlot;
+            entry.Kind = PropertyCacheKind.Field;
         }
     }
 
