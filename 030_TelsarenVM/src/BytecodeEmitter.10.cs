@@ -410,8 +410,8 @@ public partial class BytecodeEmitter
         // it's not a legal user-callable name, so there's no conflict)
         var methodName = $"$handler_{stmt.Name.Lexeme}";
         EmitMethod(methodName, stmt.Parameters, stmt.Body, FunctionType.Method, stmt.Location,
-                   returnType: stmt.ReturnType, isCoroutine: isEntrypointRun,
-                   isArrayReturn: stmt.IsArrayReturn, dispatchName: OverrideRuntimeName(stmt));
+                   returnType: stmt.ReturnType, isAsync: isEntrypointRun,
+                   isArrayReturn: stmt.IsArrayReturn, runtimeName: OverrideRuntimeName(stmt));
 
         var fieldName = ResolveEventFieldName(stmt);
         // The runtime name joins the method name and parameter type signature unless an override

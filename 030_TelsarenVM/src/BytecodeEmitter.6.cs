@@ -389,7 +389,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
 
             EmitOpCode(OpCode.Dup, argument.Location);
             var hiddenName = $"$byref_{index}_{variable.Name.Lexeme}";
-            DeclareLocal(hiddenName, argument.Location, isConstant: false);
+            DeclareLocal(hiddenName, argument.Location, isConst: false);
             temps[index] = new ByRefLocalTemp(ResolveLocal(hiddenName), variable.Name.Lexeme, moduleMember);
         }
 

@@ -410,9 +410,9 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             ? loc => { foreach (var stmt2 in stmt.FinallyBody) EmitStatement(stmt2); }
             : null;
         _tryRegions.Push(new TryRegion(
-            EmitFinallyForEarlyExit: emitFinallyFn,
-            HandlerActive: true,
-            LoopCountAtEntry: _loops.Count));
+            emitFinallyForEarlyExit: emitFinallyFn,
+            handlerActive: true,
+            loopCountAtEntry: _loops.Count));
 
         // Emit 'Try' block.
         BeginScope();
@@ -471,9 +471,9 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 DeclareLocal(exceptionVar.Lexeme, stmt.Location);
                 EmitGetLocal(exceptionSlot, SourceLocation.None);
                 _tryRegions.Push(new TryRegion(
-                    EmitFinallyForEarlyExit: emitFinallyFn,
-                    HandlerActive: false,
-                    LoopCountAtEntry: _loops.Count));
+                    emitFinallyForEarlyExit: emitFinallyFn,
+                    handlerActive: false,
+                    loopCountAtEntry: _loops.Count));
                 foreach (var s in catchBody)
                 {
                     EmitStatement(s);

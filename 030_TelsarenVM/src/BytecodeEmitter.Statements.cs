@@ -37,7 +37,7 @@ public partial class BytecodeEmitter
         // Early exits from the body (return, exit, continue) run this cleanup so the monitor is
         // released on every path out of the lock, not only the normal fall-through.
         _tryRegions.Push(new TryRegion(
-            emitCleanup: emitLocation =>
+            emitFinallyForEarlyExit: emitLocation =>
             {
                 EmitGetLocal(csSlot, emitLocation);
                 EmitOpCode(OpCode.Invoke, emitLocation);
@@ -45,8 +45,8 @@ public partial class BytecodeEmitter
                 EmitByte(0, emitLocation);
                 EmitOpCode(OpCode.Pop, emitLocation);
             },
-            isLockRegion: true,
-            loopCount: _loops.Count));
+            handlerActive: true,
+            loopCountAtEntry: _loops.Count));
 
         BeginScope();
         foreach (var bodyStmt in stmt.Body)
@@ -127,9 +127,9 @@ public partial class BytecodeEmitter
             // keyword.
             bool isShared = stmt.IsShared || (_currentModule != null && _currentClass?.Name == _currentModule.QualifiedName);
             if (isShared)
-                EmitMethod(stmt.Name.Lexeme, stmt.Parameters, stmt.Body, FunctionType.SharedMethod, stmt.Location, isShared: true, runtimeMetadataName: OverrideRuntimeName(stmt), isAsync: stmt.IsAsync, typeParameters: stmt.TypeParameters);
+                EmitMethod(stmt.Name.Lexeme, stmt.Parameters, stmt.Body, FunctionType.SharedMethod, stmt.Location, isShared: true, runtimeName: OverrideRuntimeName(stmt), isAsync: stmt.IsAsync, typeParameters: stmt.TypeParameters);
             else
-                EmitMethod(stmt.Name.Lexeme, stmt.Parameters, stmt.Body, FunctionType.Method, stmt.Location, runtimeMetadataName: OverrideRuntimeName(stmt), isAsync: stmt.IsAsync, typeParameters: stmt.TypeParameters);
+                EmitMethod(stmt.Name.Lexeme, stmt.Parameters, stmt.Body, FunctionType.Method, stmt.Location, runtimeName: OverrideRuntimeName(stmt), isAsync: stmt.IsAsync, typeParameters: stmt.TypeParameters);
         }
         else
         {

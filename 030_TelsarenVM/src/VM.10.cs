@@ -264,7 +264,7 @@ public partial class VM : IDebugInspection, IDebugExecution
             RetainValue(result);
             try
             {
-                DrainSchedulerWork(drainImmediateMicrotasks: true);
+                DrainSchedulerWork();
                 return result;
             }
             finally

@@ -310,7 +310,7 @@ public partial class VM : IDebugInspection, IDebugExecution
     }
     public InterpretResult Interpret(string source, string file = "<source>")
     {
-        var lexer  = new Lexer(source, file, sourceCompilationCatalog: SourceCompilationCatalog);
+        var lexer  = new Lexer(source, file, builtInApiCatalog: SourceCompilationCatalog);
         var tokens = lexer.Tokenize();
         if (lexer.HasErrors)
         {
@@ -451,7 +451,7 @@ public partial class VM : IDebugInspection, IDebugExecution
     {
         // Fibres and callbacks started by the script body finish before App is looked up and
         // instantiated.
-        DrainSchedulerWork(drainFibres: true, drainCallbacks: true);
+        DrainSchedulerWork();
 
         // Find the user's App subclass in the globals.
         TelsarenClass? userApp = null;
@@ -503,7 +503,7 @@ public partial class VM : IDebugInspection, IDebugExecution
                     {
                         var instance = instVal.AsObject;
                         SetApplicationInstance(instance);
-                        FireApplicationEventHandlers(instance, "Run", [argsVal], waitForAsyncOps: true);
+                        FireApplicationEventHandlers(instance, "Run", [argsVal], captureIntegerResult: true, routeUnhandledExceptions: true);
                     }
                 }
             }
@@ -547,7 +547,7 @@ public partial class VM : IDebugInspection, IDebugExecution
                         var openingCompleted = false;
                         try
                         {
-                            FireApplicationEventHandlers(instance, "Opening", [argsVal], waitForAsyncOps: false);
+                            FireApplicationEventHandlers(instance, "Opening", [argsVal], captureIntegerResult: false, routeUnhandledExceptions: true);
                             openingCompleted = true;
                             DispatchInitialHostEvents(instance);
                         }
@@ -594,7 +594,7 @@ public partial class VM : IDebugInspection, IDebugExecution
         _desktopApplicationClosingFired = true;
         try
         {
-            FireApplicationEventHandlers(instance, "Closing", [], waitForAsyncOps: false);
+            FireApplicationEventHandlers(instance, "Closing", [], captureIntegerResult: false, routeUnhandledExceptions: true);
         }
         catch (QuitException qex)
         {
@@ -613,7 +613,7 @@ public partial class VM : IDebugInspection, IDebugExecution
             try
             {
                 FireInstanceEventHandlers(instance, "WebApplication", "Opening", [argsVal],
-                    waitForAsyncOps: false);
+                    captureIntegerResult: false, routeUnhandledExceptions: true);
                 ProcessPendingWebPageActivations();
                 WaitForWebExit();
             }
@@ -631,7 +631,7 @@ public partial class VM : IDebugInspection, IDebugExecution
                 try
                 {
                     FireInstanceEventHandlers(instance, "WebApplication", "Closing", [],
-                        waitForAsyncOps: false);
+                        captureIntegerResult: false, routeUnhandledExceptions: true);
                 }
                 catch (QuitException qex)
                 {
@@ -955,8 +955,8 @@ public partial class VM : IDebugInspection, IDebugExecution
     {
         try
         {
-            var completed = FireInstanceEventHandlers(page, "WebPage", eventName, [], waitForAsyncOps: false,
-                preferPrivate: false, webOpeningScope: openingScope);
+            var completed = FireInstanceEventHandlers(page, "WebPage", eventName, [], captureIntegerResult: false,
+                routeUnhandledExceptions: true, openingScope: openingScope);
             // Any page handler that does not complete ends the web application unless a stop is
             // already under way.
             if (!completed && !_stopRequested)
@@ -1040,7 +1040,7 @@ public partial class VM : IDebugInspection, IDebugExecution
         foreach (var a in args) RetainValue(a);
         try
         {
-            FireApplicationEventHandlers(instance, hostEvent.Name, args, waitForAsyncOps: false);
+            FireApplicationEventHandlers(instance, hostEvent.Name, args, captureIntegerResult: false, routeUnhandledExceptions: true);
         }
         finally
         {

@@ -392,14 +392,14 @@ public partial class VM : IDebugInspection, IDebugExecution
         {
             // Ready work is drained before the keep-alive conditions are checked, because running
             // it may open windows or start async operations.
-            DrainSchedulerWork(blockUntilNativeWorkIsDone: true);
+            DrainSchedulerWork();
             if (_stopRequested || _gracefulShutdownRequested)
                 break;
             if (KeepAliveAfterLastWindow ||
                 _openWindowCount > 0 ||
                 _retainedDesktopResources.Count > 0 ||
                 _pendingAsyncOps > 0 ||
-                HasImmediateSchedulerWork(allowTimers: true))
+                HasImmediateSchedulerWork())
             {
                 // Desktop lifetime waits must treat already-due one-shot timer
                 // dispatch as pending work. Treating that queued script work as
@@ -416,7 +416,7 @@ public partial class VM : IDebugInspection, IDebugExecution
         // After a graceful shutdown one last drain runs with timers disabled, so work that is
         // already queued completes but no more timers fire.
         if (!_stopRequested)
-            DrainSchedulerWork(blockUntilNativeWorkIsDone: true, allowTimers: false);
+            DrainSchedulerWork();
     }
 
     /// <summary>
@@ -431,7 +431,7 @@ public partial class VM : IDebugInspection, IDebugExecution
         // to keep script fibres running while the dialog is open.
         while (!modalTask.IsCompleted && !_stopRequested && !_gracefulShutdownRequested)
         {
-            DrainSchedulerWork(blockUntilNativeWorkIsDone: false);
+            DrainSchedulerWork(resumeActiveExecution: false);
             if (modalTask.IsCompleted || _stopRequested || _gracefulShutdownRequested)
                 break;
             if (CheckDebuggerIdle())
@@ -440,7 +440,7 @@ public partial class VM : IDebugInspection, IDebugExecution
         }
 
         if (!_stopRequested)
-            DrainSchedulerWork(blockUntilNativeWorkIsDone: false);
+            DrainSchedulerWork(resumeActiveExecution: false);
         // Calling GetResult rethrows the modal task's exception on this thread; if the wait ended
         // early through a stop, it is never called.
         if (modalTask.IsCompleted)
@@ -514,10 +514,10 @@ public partial class VM : IDebugInspection, IDebugExecution
     {
         while (!_stopRequested)
         {
-            DrainSchedulerWork(blockUntilNativeWorkIsDone: true);
+            DrainSchedulerWork();
             // This returns only when no async operations are counted and no immediate or due-timer
             // work is left.
-            if (_pendingAsyncOps <= 0 && !HasImmediateSchedulerWork(allowTimers: true))
+            if (_pendingAsyncOps <= 0 && !HasImmediateSchedulerWork())
                 return;
             if (CheckDebuggerIdle())
                 return;

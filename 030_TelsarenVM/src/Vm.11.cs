@@ -217,7 +217,7 @@ public partial class VM : IDebugInspection, IDebugExecution
                 }
                 else
                 {
-                    DrainSchedulerWork(exhaustTasks: true, processCallbacks: true);
+                    DrainSchedulerWork();
                     // The loop waits at most 20 ms between drains, so a keepRunning change is
                     // noticed even without a wake signal.
                     if (!_stopRequested && keepRunning())
@@ -466,7 +466,7 @@ public partial class VM : IDebugInspection, IDebugExecution
                     {
                         TelsarenBoundMethod bound = handler.AsBoundMethod;
                         Value bs = _vm.SaveAndSetEventSelf(bound.Receiver);
-                        try { result = _vm.InvokeMethod(bound.Method, _eventSource, _args, pushGuardFrame: false); }
+                        try { result = _vm.InvokeMethod(bound.Method, _eventSource, _args); }
                         finally { _vm.RestoreEventSelf(bs); }
                     }
                     else
