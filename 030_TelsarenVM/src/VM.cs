@@ -488,6 +488,18 @@ public partial class VM : IDebugInspection, IDebugExecution
         ProcessPendingHostedWebPageActivations();
     }
 
+    /// <summary>
+    /// A page whose Opening succeeded becomes the active page, as ActivateWebPageInternal makes it
+    /// outside a hosted isolate; a failed Opening leaves the current page active.
+    /// </summary>
+    private void ShowHostedWebPage(TelsarenInstance page, Value pageValue, bool shown)
+    {
+        if (!shown) return;
+        SetActiveWebPage(pageValue.AsObject);
+        try { WebPageActivating?.Invoke(page); } catch { }
+        FireWebControlOpenings(page);
+    }
+
     private void ProcessPendingHostedWebPageActivations()
     {
         if (_hostedWebEnded || _hostedWebLifecycleOperationPending ||
@@ -622,7 +634,7 @@ public partial class VM : IDebugInspection, IDebugExecution
                         if (HandleLifecycleError(openingError))
                             return;
                         // A page that closed itself during Opening cancels this navigation.
-                        if (!page.IsShown)
+                        if (!ReferenceEquals(_activeWebPage, page))
                         {
                             _hostedWebLifecycleOperationPending = false;
                             if (WebNavigationEnding) { ReleaseValue(pageValue); RequestWebApplicationShutdown(); NotifyHostedWebWorkAvailable(); return; }
@@ -652,22 +664,11 @@ public partial class VM : IDebugInspection, IDebugExecution
                             }
                             return;
                         }
-                        // Click-through applies only to a directly requested page, never to one
-                        // reached by redirect. The finally clause in CompleteOpened always pairs
-                        // the request with its completion.
-                        var clickThrough = !openingRedirect && page.IsClickThroughOnRequest;
-                        if (clickThrough) page.RequestClickThroughActivation();
-
                         void CompleteOpened()
                         {
                             _hostedWebLifecycleOperationPending = false;
-                            // The opening scope is cleared only when it belongs to this VM and
-                            // this page.
-                            if (_webPageOpeningScope?.Owner == (object)this &&
-                                ReferenceEquals(_webPageOpeningScope.Page, page.ClassName))
-                                _webPageOpeningScope = null; // event scope no longer needed
+                            _webPageOpeningScope = null; // event scope no longer needed
                             transitionCompleted = true;
-                            try
                             {
                                 // A stop or navigation end during Opened means the page is not
                                 // presented.
@@ -699,69 +700,6 @@ public partial class VM : IDebugInspection, IDebugExecution
                                     return;
                                 }
 
-                                // If Opened navigated, its redirect has already won.
-                                // Otherwise the transition's liveness reference ends.
-                                var surface = ApplicationWindowFor(page);
-                                var appearance = surface?.Appearance ?? default;
-                                try
-                                {
-                                    var presentationSpec = WebPagePresentation(page);
-                                    var rules = presentationSpec?.Rules ?? Array.Empty<WebLayoutColumnRule>();
-                                    // With no window surface, the width falls back to zero.
-                                    var resolvedWidth = ResolveWebPageColumnWidth(rules, surface?.Bounds.Width ?? 0);
-                                    var resolvedIdiom = presentationSpec?.Idiom ?? 0;
-                                    if (page.ApplicationWindow is { } applicationWindow)
-                                    {
-                                        // Once a window exists, the rules and the width are
-                                        // resolved again from that window's bounds and screen.
-                                        var bounds = ApplicationWindowBounds(applicationWindow, page);
-                                        var (screenIndex, screen) =
-                                            applicationWindow.ResolveScreen(bounds);
-                                        presentationSpec = NormaliseWebPageOperation(
-                                            applicationWindow, presentationSpec,
-                                            appearance, bounds, screenIndex,
-                                            screen.IsPrimary);
-                                        rules = presentationSpec?.Rules ?? Array.Empty<WebLayoutColumnRule>();
-                                        resolvedWidth = ResolveWebPageColumnWidth(rules, bounds.Width);
-                                        resolvedIdiom = presentationSpec?.Idiom ?? 0;
-
-                                        AttachPage(applicationWindow, page, pageValue, presentationSpec);
-                                        applicationWindow.ConfigureContentScaling(
-                                            page.HasMinimumLogicalWidth ? page.MinimumLogicalWidth : 0,
-                                            page.HasMaximumLogicalWidth ? page.MaximumLogicalWidth : 0,
-                                            page.HasMinimumLogicalHeight ? page.MinimumLogicalHeight : 0,
-                                            page.HasMaximumLogicalHeight ? page.MaximumLogicalHeight : 0,
-                                            page.WantsRootTransform
-                                                ? page.ApplicationScaleRoot
-                                                : new RootTransform(page.RootTranslateXPercent,
-                                                    page.RootTranslateYPercent,
-                                                    page.RootScaleX,
-                                                    page.RootScaleY),
-                                            page.ResponseMode, resolvedWidth, resolvedIdiom,
-                                            presentationSpec);
-                                        // An Opened handler may already have resized
-                                        // its window. Present the resulting bounds.
-                                        applicationWindow.EnsureVisible(null);
-                                    }
-                                }
-                                catch (Exception error)
-                                {
-                                    _hostedWebTransitionAbort = null;
-                                    _webPageTransitionInProgress = false;
-                                    ClearDeferredWebPageNavigation();
-                                    ReleaseValue(pageValue);
-                                    HandleHostedLifecycleError(error as RuntimeError ?? new RuntimeError(
-                                        $"The Web page could not become visible: {error.Message}",
-                                        SourceLocation.None,
-                                        ErrorCategory.TaskFailure));
-                                    // A page that cannot be presented stops the isolate. Hosts are
-                                    // sent a null activation, so they show no page.
-                                    _stopRequested = true;
-                                    try { WebPageDeactivating?.Invoke(page); } catch { }
-                                    try { WebPageActivated?.Invoke(null!); } catch { }
-                                    NotifyHostedWebWorkAvailable();
-                                    return;
-                                }
                                 // This is the normal end of the transition: the liveness reference
                                 // is dropped, deactivation and activation are announced, and the
                                 // next queued activation starts.
@@ -770,7 +708,6 @@ public partial class VM : IDebugInspection, IDebugExecution
                                 try { WebPageActivated?.Invoke(page); } catch { }
                                 ProcessPendingHostedWebPageActivations();
                             }
-                            finally { if (clickThrough) page.CompleteClickThroughActivation(); }
                         }
 
                         BeginInvokeEventForHostedWeb(
@@ -794,7 +731,7 @@ public partial class VM : IDebugInspection, IDebugExecution
                             {
                                 return;
                             }
-                            if (!page.IsShown)
+                            if (!ReferenceEquals(_activeWebPage, page))
                             {
                                 _hostedWebLifecycleOperationPending = false; ClearDeferredWebPageNavigation();
                                 transitionCompleted = true;
@@ -802,72 +739,9 @@ public partial class VM : IDebugInspection, IDebugExecution
                                 NotifyHostedWebWorkAvailable();
                                 return;
                             }
-                            // A page already selected in its tab host is treated as presented, so
-                            // opening completes without waiting for an activation.
-                            if (NearestMobileTabHost(page.Parent) is { } tabHost &&
-                                ReferenceEquals(
-                                    tabHost.GetType().InvokeMember(
-                                        "__TelsarenSelectedPage",
-                                        System.Reflection.BindingFlags.Instance |
-                                        System.Reflection.BindingFlags.Public |
-                                        System.Reflection.BindingFlags.NonPublic,
-                                        null, tabHost, null),
-                                    page))
-                            {
-                                _webPageTransitionInProgress = false;
-                                _hostedWebTransitionAbort = null;
-                                CompleteOpened();
-                                return;
-                            }
-
-                            // A page with no window, or one whose window does not await
-                            // activation, completes opening at once.
-                            if (!(page.ApplicationWindow?.ShouldAwaitInitialActivation ?? true))
-                            {
-                                _webPageTransitionInProgress = false;
-                                _hostedWebTransitionAbort = null;
-                                CompleteOpened();
-                                return;
-                            }
-
-                            // Any earlier activation presentation that does not belong to this
-                            // page is detached. Attribution scopes then tag work by whether it
-                            // relates to this page.
-                            var presentationScope = SeverUnrelatedOpeningChild(this);
-                            page.BeginInitialActivationPresentation(
-                                () =>
-                                {
-                                    using (new HostedWebPageAttributionScope(
-                                        presentationScope.IsRelatedPage))
-                                        CompleteOpened();
-                                },
-                                async requested =>
-                                {
-                                    using var activationScope = presentationScope;
-                                    var pageId = page.HostedWindow as TelsarenWindow;
-                                    try
-                                    {
-                                        if (pageId is not null)
-                                            TelsarenWindow.PrepareNestedActivation(
-                                                pageId,
-                                                async () =>
-                                                {
-                                                    using (new HostedWebPageAttributionScope(
-                                                        activationScope.IsRelatedPage))
-                                                        await requested().ConfigureAwait(true);
-                                                });
-                                        else
-                                            await requested().ConfigureAwait(true);
-                                    }
-                                    catch
-                                    {
-                                        // A failed activation resets the tab presentation state
-                                        // before rethrowing, so the page is not left
-                                        // half-presented.
-                                        page.ResetTabManagedPresentationState();
-                                        throw;
-                                    }
-                                });
+                            _webPageTransitionInProgress = false;
+                            _hostedWebTransitionAbort = null;
+                            CompleteOpened();
                         });
                     });
             }
