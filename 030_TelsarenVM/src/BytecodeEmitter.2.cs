@@ -506,6 +506,34 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         }
     }
 
+    /// <summary>
+    /// Folds 64-bit integer, double and string operands the way the interpreter computes them
+    /// (integers wrap, strings compare ignoring case); any other pair is left for run time.
+    /// </summary>
+    private static bool TryEvaluateBinaryConstant(object left, object right, TokenType op, out object value)
+    {
+        value = (left, right, op) switch
+        {
+            (long a, long b, TokenType.Plus) => unchecked(a + b),
+            (long a, long b, TokenType.Minus) => unchecked(a - b),
+            (long a, long b, TokenType.Star) => unchecked(a * b),
+            (long a, long b, TokenType.Equal) => a == b,
+            (long a, long b, TokenType.NotEqual) => a != b,
+            (long a, long b, TokenType.Less) => a < b,
+            (long a, long b, TokenType.Greater) => a > b,
+            (long a, long b, TokenType.LessEqual) => a <= b,
+            (long a, long b, TokenType.GreaterEqual) => a >= b,
+            (double a, double b, TokenType.Plus) => a + b,
+            (double a, double b, TokenType.Minus) => a - b,
+            (double a, double b, TokenType.Star) => a * b,
+            (string a, string b, TokenType.Plus) => a + b,
+            (string a, string b, TokenType.Equal) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase),
+            (string a, string b, TokenType.NotEqual) => !string.Equals(a, b, StringComparison.OrdinalIgnoreCase),
+            _ => null,
+        };
+        return value is not null;
+    }
+
     private bool TryFoldConstant(Expression expr)
     {
         if (!TryEvaluateConstant(expr, out var value))

@@ -185,7 +185,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         }
 
         // A local variable needs no receiver snapshot; the read simply loads the variable again.
-        EmitCompoundOperation(expression, () => EmitVariableExpression(target));
+        EmitCompoundOperation(expression, () => EmitNamedVariable(name, expression.Location));
         EmitSetNamedVariable(name, expression.Location);
     }
 
@@ -244,6 +244,14 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             EmitIndexSetFromPreparedTarget(target);
     }
 
+    /// <summary>Invokes the call's method by name on the receiver and arguments already on the stack.</summary>
+    private void EmitCheckedCallReceiver(CallExpression call, int argumentCount)
+    {
+        EmitOpCode(OpCode.Invoke, call.Location);
+        EmitUInt16(MakeConstant(call.Callee is GetExpression get ? get.Name.Lexeme : "", call.Location), call.Location);
+        EmitArgCount(argumentCount, call.Location);
+    }
+
     private void EmitAssignsCallCompoundAssignment(CallExpression target,
         GetExpression callee, CompoundAssignmentExpression expression)
     {
@@ -279,10 +287,10 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         EmitCompoundOperation(expression, () =>
             EmitPreparedCompoundRead(argumentCount, expression, () =>
             {
-                EmitOpCode(OpCode.Call, expression.Location);
-                // Operand 0 followed by the argument count calls the callee already prepared on
-                // the stack with those arguments.
-                EmitUInt16((ushort)0, expression.Location);
+                // The getter is invoked by name on the receiver already prepared on the stack with
+                // those arguments.
+                EmitOpCode(OpCode.Invoke, expression.Location);
+                EmitUInt16(MakeConstant(callee.Name.Lexeme, expression.Location), expression.Location);
                 EmitByte((byte)argumentCount, expression.Location);
             }));
         // By-reference setter arguments are passed through a boxed prepared vector.

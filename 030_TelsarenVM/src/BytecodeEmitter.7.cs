@@ -277,7 +277,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         switch (typeName.Value.Lexeme.ToUpperInvariant())
         {
             case "INTEGER32":
-                EmitConstant(new Integer32Constant(0), loc);
+                EmitConstant(new Integer32Constant(0, false), loc);
                 return;
             case "UINTEGER32":
                 EmitConstant(new Integer32Constant(0, true), loc);
@@ -329,7 +329,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         switch (type.Name.ToUpperInvariant())
         {
             case "INTEGER32":
-                EmitConstant(new Integer32Constant(0), loc);
+                EmitConstant(new Integer32Constant(0, false), loc);
                 break;
             case "UINTEGER32":
                 EmitConstant(new Integer32Constant(0, true), loc);

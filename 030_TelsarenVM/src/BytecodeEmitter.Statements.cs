@@ -17,7 +17,7 @@ public partial class BytecodeEmitter
         // The "$" prefix keeps this name out of reach of user identifiers, so a body variable
         // cannot shadow the lock object.
         DeclareLocal("$cs", stmt.Location);
-        ushort csSlot = ResolveLocal("$cs");
+        int csSlot = ResolveLocal("$cs");
 
         EmitGetLocal(csSlot, stmt.Location);
         EmitOpCode(OpCode.Invoke, stmt.Location);

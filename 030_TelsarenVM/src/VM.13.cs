@@ -310,6 +310,13 @@ Action<NativeCallbackQueue>closed
 internal static class NativeIntegralArguments
 {
     internal sealed record Signature(string[]Types,byte[]Flags);
+    /// <summary>Widening only ever changes fixed-width integers, so only they need an overload lookup.</summary>
+    internal static bool NeedsWidening(ReadOnlySpan<Value>arguments,int offset)
+    {
+        for(var i=offset;i<arguments.Length;i++)
+        if(arguments[i].IsFixedWidthInteger)return true;
+        return false;
+    }
     internal static Value[]?Widen(
     ReadOnlySpan<Value>arguments,
     int offset,

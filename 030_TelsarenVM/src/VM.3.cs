@@ -668,7 +668,7 @@ public partial class VM : IDebugInspection, IDebugExecution
 	public void RequestStop()
 	{
 		_stopRequested = true;
-		SignalAttention(DebugPauseSignal.StopRequest);
+		SignalAttention(AttentionStop);
 		NotifyHostedWebWorkAvailable();
 		_asyncWakeSignal.Release();
 	}
@@ -829,7 +829,7 @@ public partial class VM : IDebugInspection, IDebugExecution
 		_deferPendingHostEventsUntilDesktopStartupCompletes = false;
 		_gracefulShutdownRequested = false;
 		_stopRequested = false;
-		_attention = DebugPauseSignal.None;
+		_attention = 0;
 		// Reset clears the ended flag so synchronous callbacks can wait again in the next run.
 		lock (_synchronousCallbackWaitLock)
 		{

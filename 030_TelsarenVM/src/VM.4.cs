@@ -471,7 +471,7 @@ public partial class VM : IDebugInspection, IDebugExecution
 
         // Instantiating through CallFromNative runs the App constructors. If the result is not an
         // object, no lifecycle runs but Ok is still returned.
-        var instVal = CallFromNative(Value.Class(userApp));
+        var instVal = CallFromNative(Value.Class(userApp), []);
         var argsVal = CreateCommandLineArgsArray();
         RetainValue(argsVal);
 
@@ -851,7 +851,7 @@ public partial class VM : IDebugInspection, IDebugExecution
             throw new RuntimeError("Class '" + pageClassName + "' does not inherit WebPage, so it cannot be shown.",
                 SourceLocation.None, ErrorCategory.InvalidArgument);
         }
-        var page = CreateInstanceFromNative(pageClass);
+        var page = CreateInstanceFromNative(pageClass, []);
         if (!page.IsObject)
         {
             throw new RuntimeError("Web page class '" + pageClassName + "' could not be instantiated.",

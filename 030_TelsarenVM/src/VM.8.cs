@@ -2609,18 +2609,15 @@ namespace Telsaren.VM
                                 // are decoded rather than looked up.
                                 if (invokeMethodName.StartsWith("$index:", StringComparison.Ordinal))
                                 {
-                                    bool bracketForm = false;
-                                    string? operationType = null;
-                                    string? operationSuffix = null;
                                     if (!IndexerInvocation.TryDecode(invokeMethodName, argCount,
-                                            ref bracketForm, ref operationType,
-                                            ref operationSuffix))
+                                            out bool bracketForm, out string operationType,
+                                            out string operationSuffix))
                                     {
                                         ThrowRuntimeError(chunk, invokeIp,
                                             "Invalid checked indexer invocation.", ErrorCategory.InvalidArgument);
                                     }
 
-                                    if (InvokeCheckedIndexer(bracketForm, operationType!, operationSuffix,
+                                    if (InvokeCheckedIndexer(bracketForm, operationType, operationSuffix,
                                         argCount, chunk, invokeIp))
                                     {
                                         frame = ref CurrentFrame;

@@ -591,7 +591,7 @@ public partial class VM : IDebugInspection, IDebugExecution
                 {
                     if (!string.Equals(candidate.MethodName, exactName, StringComparison.OrdinalIgnoreCase))
                         continue;
-                    if (candidate.Class.TryGetSharedMethod(candidate.MethodName, out method))
+                    if (candidate.SourceClass.TryGetSharedMethod(candidate.MethodName, out method))
                         return true;
                 }
             }
@@ -602,7 +602,7 @@ public partial class VM : IDebugInspection, IDebugExecution
 
             foreach (var candidate in candidates)
             {
-                if (!candidate.Class.TryGetSharedMethod(candidate.MethodName, out TelsarenClosure directMethod))
+                if (!candidate.SourceClass.TryGetSharedMethod(candidate.MethodName, out TelsarenClosure directMethod))
                     continue;
 
                 var function = directMethod.Function;

@@ -140,7 +140,7 @@ public partial class VM : IDebugInspection, IDebugExecution
                 // Constructing the App class runs its constructor on this thread. A constructor
                 // fault arrives as a RuntimeError, which the catch clauses below turn into a fault
                 // result.
-                var appValue = CallFromNative(Value.Class(appClass));
+                var appValue = CallFromNative(Value.Class(appClass), []);
                 if (!appValue.IsObject)
                     return FaultHostedWeb(new RuntimeError(
                         "The hosted Web App instance could not be created.", SourceLocation.None));
