@@ -75,15 +75,16 @@ namespace Telsaren.StdLib
             {
                 var state = GetState(args, className);
                 state.ThrowIfAsyncOperationRunning();
-                var rowState = RequireRowState(args[1], className);
+                var tableName = Str(args[1], className);
+                var rowState = RequireRowState(args[2], className);
                 // An empty row is rejected before any SQL is built. Otherwise the generated
                 // statement would be "INSERT INTO t () VALUES ()".
-                ValidateRowForInsert(state.TableName, rowState);
+                ValidateRowForInsert(tableName, rowState);
                 var connection = GetConnectedConnection(state);
                 var sql = Wrap(
-                    () => BuildInsertStatement(connection, state.TableName,
+                    () => BuildInsertStatement(connection, tableName,
                         rowState.ColumnNames),
-                    state.TableName);
+                    tableName);
                 var parameters = rowState.OrderedValues();
                 Wrap(() =>
                 {
@@ -95,9 +96,9 @@ namespace Telsaren.StdLib
             vm.RegisterNativeMethod(className, "AddRowAsync", 2,          (v, args) =>
             {
                 var state  = GetState(args, className);
-                var rowState = RequireRowState(args[1], className);
-                ValidateRowForInsert(state.TableName, rowState);
-                var tableName = state.TableName;
+                var tableName = Str(args[1], className);
+                var rowState = RequireRowState(args[2], className);
+                ValidateRowForInsert(tableName, rowState);
                 // The column names and ordered values are copied now, so later changes to the row
                 // by the script cannot affect the insert that runs in the background.
                 var columnNames = rowState.ColumnNames.ToArray();

@@ -8,7 +8,7 @@ internal readonly record struct MarkdownSectionSnapshot(string Markdown, string?
 
 internal static class MarkdownSectionMethods
 {
-    internal static void Register(VM vm)
+    internal static void Register(VM.VM vm)
     {
         vm.RegisterBuiltInClass(new TelsarenClass("MarkdownSection"));
         vm.RegisterNativeMethod("MarkdownSection", "Constructor", 1,

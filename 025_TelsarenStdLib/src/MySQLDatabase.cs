@@ -578,3 +578,50 @@ internal static class MySQLDatabaseErrors
             or MySqlErrorCode.NewAbortingConnection
             or MySqlErrorCode.TooManyUserConnections;
 }
+
+/// <summary>
+/// Script-facing MySQLDatabase class (MySQL and MariaDB): a connection string, or host, port,
+/// database, user and password, over the shared Database members.
+/// </summary>
+internal static class MySQLDatabaseMethods
+{
+    private const string ClassName = "MySQLDatabase";
+    private static readonly IDatabaseProvider Provider = new MySQLDatabaseProvider();
+
+    public static void Register(VM.VM vm) => Register(new VM.VmNativeRegistry(vm));
+
+    internal static void Register(VM.IExecutionNativeRegistry vm)
+    {
+        vm.RegisterNativeMethod(ClassName, "Constructor", 1, (e, a) =>
+        {
+            var connectionString = DatabaseValues.GetString(a[1], "ConnectionString");
+            return DatabaseValues.Wrap(e, a, new DatabaseConnectionState(Provider, connectionString, Describe(connectionString)));
+        });
+        vm.RegisterNativeMethod(ClassName, "Constructor", 5, (e, a) =>
+        {
+            var connectionString = new MySqlConnectionStringBuilder
+            {
+                Server = DatabaseValues.GetString(a[1], "Host"),
+                Port = checked((uint)DatabaseValues.GetInteger(a[2], "Port")),
+                Database = DatabaseValues.GetString(a[3], "DatabaseName"),
+                UserID = DatabaseValues.GetString(a[4], "UserName"),
+                Password = DatabaseValues.GetString(a[5], "Password")
+            }.ConnectionString;
+            return DatabaseValues.Wrap(e, a, new DatabaseConnectionState(Provider, connectionString, Describe(connectionString)));
+        });
+        DatabaseConnectionMethods.Register(vm, ClassName);
+    }
+
+    private static string Describe(string connectionString)
+    {
+        try
+        {
+            var builder = new MySqlConnectionStringBuilder(connectionString);
+            return $"{(string.IsNullOrWhiteSpace(builder.Server) ? "localhost" : builder.Server)}:{builder.Port}/{builder.Database}";
+        }
+        catch (ArgumentException)
+        {
+            return "MySQL connection";
+        }
+    }
+}

@@ -14,29 +14,26 @@ internal static class SQLServerDatabaseMethods
 
     internal static void Register(IExecutionNativeRegistry vm)
     {
-        vm.RegisterNativeMethod(ClassName, "Constructor", 1, (_, a) =>
+        vm.RegisterNativeMethod(ClassName, "Constructor", 1, (e, a) =>
         {
-            var connectionString = DatabaseValues.GetString(a[0], "ConnectionString");
-            return DatabaseValues.Wrap(new DatabaseConnectionState(
+            var connectionString = DatabaseValues.GetString(a[1], "ConnectionString");
+            return DatabaseValues.Wrap(e, a, new DatabaseConnectionState(
                 Provider,
                 connectionString,
                 DescribeConnection(connectionString)));
         });
-        // Connections built from separate parts are limited to one parallel query; the raw
-        // connection-string form sets no limit.
-        vm.RegisterNativeMethod(ClassName, "Constructor", 5, (_, a) =>
+        vm.RegisterNativeMethod(ClassName, "Constructor", 5, (e, a) =>
         {
             var connectionString = BuildConnectionString(
-                DatabaseValues.GetString(a[0], "Host"),
-                DatabaseValues.GetInteger(a[1], "Port"),
-                DatabaseValues.GetString(a[2], "DatabaseName"),
-                DatabaseValues.GetString(a[3], "UserName"),
-                DatabaseValues.GetString(a[4], "Password"));
-            return DatabaseValues.Wrap(new DatabaseConnectionState(
+                DatabaseValues.GetString(a[1], "Host"),
+                DatabaseValues.GetInteger(a[2], "Port"),
+                DatabaseValues.GetString(a[3], "DatabaseName"),
+                DatabaseValues.GetString(a[4], "UserName"),
+                DatabaseValues.GetString(a[5], "Password"));
+            return DatabaseValues.Wrap(e, a, new DatabaseConnectionState(
                     Provider,
                     connectionString,
-                    DescribeConnection(connectionString)),
-                maximumParallelQueries: 1);
+                    DescribeConnection(connectionString)));
         });
         DatabaseConnectionMethods.Register(vm, ClassName);
     }

@@ -38,9 +38,9 @@ internal static class SQLiteDatabaseMethods
     private static void Register(IExecutionNativeRegistry vm, Func<string, DatabaseConnectionState> createState)
     {
         // The zero-argument constructor passes an empty path straight to the state factory.
-        vm.RegisterNativeMethod("SQLiteDatabase", "Constructor", 0, (_, _) => DatabaseValues.Wrap(createState("")));
-        vm.RegisterNativeMethod("SQLiteDatabase", "Constructor", 1, (_, a) =>
-            DatabaseValues.Wrap(createState(DatabaseValues.GetPath(a[0], "Path"))));
+        vm.RegisterNativeMethod("SQLiteDatabase", "Constructor", 0, (e, a) => DatabaseValues.Wrap(e, a, createState("")));
+        vm.RegisterNativeMethod("SQLiteDatabase", "Constructor", 1, (e, a) =>
+            DatabaseValues.Wrap(e, a, createState(DatabaseValues.GetPath(a[1], "Path"))));
         DatabaseConnectionMethods.Register(vm, "SQLiteDatabase");
     }
 }

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Telsaren;
-using Telsaren.AST;
 using Telsaren.Compiler;
 
 namespace Telsaren.StdLib;

@@ -1,5 +1,4 @@
 using Telsaren.Compiler;
-using Telsaren.StdLib.Network;
 
 namespace Telsaren.StdLib;
 
