@@ -1,0 +1,85 @@
+using System.Runtime.CompilerServices;
+using Avalonia.Controls;
+using Avalonia.Threading;
+
+namespace Telsaren.StdLib.Desktop;
+
+/// <summary>
+/// Registers the desktop classes with a VM and holds what the desktop host hands them: the asset
+/// folder, the app icon, the recent-documents registrar and the host's shutdown.
+/// </summary>
+public static class StdLibDesktopRegistry
+{
+    private sealed class Session
+    {
+        internal Func<string, bool>? RecentDocumentRegistrar;
+        internal bool ActivateOnFirstWindow;
+        internal bool ShuttingDown;
+    }
+
+    private static readonly ConditionalWeakTable<VM.VM, Session> Sessions = new();
+
+    /// <summary>The folder the app's assets are read from.</summary>
+    public static string? AssetRootDirectory { get; set; }
+
+    /// <summary>The icon every window of the app shows.</summary>
+    public static WindowIcon? AppIcon { get; set; }
+
+    public static void Register(VM.VM vm)
+    {
+        ControlMethods.Register(vm);
+        WindowMethods.Register(vm);
+        ButtonMethods.Register(vm);
+        AudioOutputMethods.Register(vm);
+        ListBoxCopyDataMethods.Register(vm);
+    }
+
+    /// <summary>Hands the desktop classes the host's way of adding a file to the recent documents.</summary>
+    public static void SetRecentDocumentRegistrar(VM.VM vm, Func<string, bool> registrar) =>
+        Sessions.GetOrCreateValue(vm).RecentDocumentRegistrar = registrar;
+
+    /// <summary>
+    /// Records the keyboard modifiers held at launch. Avalonia offers no query of keys pressed
+    /// before a window has focus, so the snapshot holds none.
+    /// </summary>
+    public static void CaptureStartupModifierSnapshot(VM.VM? vm)
+    {
+    }
+
+    /// <summary>Brings the app to the front when its first window shows (macOS launch activation).</summary>
+    public static void EnableMacOSLaunchActivation(VM.VM vm) =>
+        Sessions.GetOrCreateValue(vm).ActivateOnFirstWindow = true;
+
+    /// <summary>
+    /// The platform asked the app to quit while the VM still runs: closes its open windows so the
+    /// VM can finish. False when there is no window to close, or the shutdown already began.
+    /// </summary>
+    public static bool TryBeginHostShutdown(VM.VM vm)
+    {
+        var session = Sessions.GetOrCreateValue(vm);
+        if (session.ShuttingDown) return false;
+        var windows = WindowMethods.OpenWindows(vm).Select(state => state.AvaloniaWindow).OfType<Window>().ToList();
+        if (windows.Count == 0) return false;
+        session.ShuttingDown = true;
+        Dispatcher.UIThread.Post(() =>
+        {
+            foreach (var window in windows) window.Close();
+        });
+        return true;
+    }
+
+    /// <summary>The host is shutting down for good; no later request starts another shutdown.</summary>
+    public static void BeginHostShutdown(VM.VM? vm)
+    {
+        if (vm != null) Sessions.GetOrCreateValue(vm).ShuttingDown = true;
+    }
+
+    internal static void OnWindowShowing(VM.VM vm)
+    {
+        if (Sessions.TryGetValue(vm, out var session) && session.ActivateOnFirstWindow)
+        {
+            session.ActivateOnFirstWindow = false;
+            DesktopShellVisibility.TryActivateMacOSApplication(vm);
+        }
+    }
+}
