@@ -19,7 +19,7 @@ internal static class DesktopRuntimeErrorReporter
     {
         string? message = hostException is not null
             ? $"Fatal: {hostException.Message}"
-            : result == InterpretResult.RUNTIME_ERROR ? vm.LastError?.ToString() : null;
+            : result == InterpretResult.RuntimeError ? vm.LastError?.ToString() : null;
         if (message is null) return;
         error.WriteLine(message);
         if (!allowDialog) return;

@@ -565,7 +565,7 @@ class Program
             catch (Exception ex)
             {
                 hostException = ex;
-                result = InterpretResult.RUNTIME_ERROR;
+                result = InterpretResult.RuntimeError;
             }
 
             // The VM thread waits here until the report finishes. The error dialog is allowed only
@@ -580,20 +580,20 @@ class Program
                 DesktopRuntimeErrorDialog.ShowAsync).GetAwaiter().GetResult();
 
             // A diagnostic is passed only for a runtime error.
-            string? diagnosticMessage = result == InterpretResult.RUNTIME_ERROR ? vm.LastError?.DiagnosticMessage : null;
+            string? diagnosticMessage = result == InterpretResult.RuntimeError ? vm.LastError?.DiagnosticMessage : null;
             if (profileSession != null && remoteProfiler != null)
             {
                 // A runtime error counts as a failure even if a stop was requested.
-                var completionKind = result == InterpretResult.RUNTIME_ERROR
+                var completionKind = result == InterpretResult.RuntimeError
                     ? ProfileCompletionKind.Failure
                     : vm.IsStopRequested ? ProfileCompletionKind.Stopped : ProfileCompletionKind.Success;
                 remoteProfiler.NotifyCompleted(profileSession.CompleteJson(completionKind));
                 // The profile result is sent before the termination notice, and the transport is
                 // disposed last.
-                remoteProfiler.NotifyTerminated(result == InterpretResult.OK ? vm.ExitCode : 1, diagnosticMessage);
+                remoteProfiler.NotifyTerminated(result == InterpretResult.Ok ? vm.ExitCode : 1, diagnosticMessage);
                 remoteProfiler.Dispose();
             }
-            debugger?.NotifyTerminated(result == InterpretResult.OK ? vm.ExitCode : 1, diagnosticMessage);
+            debugger?.NotifyTerminated(result == InterpretResult.Ok ? vm.ExitCode : 1, diagnosticMessage);
             debugger?.Dispose();
             // The relay is released before notifications shut down. That shutdown wait is capped
             // at 2 seconds; a timeout is ignored and a faulted task is only traced.
@@ -606,7 +606,7 @@ class Program
             // Set only after the tool notifications and cleanup above have run.
             TelsarenDesktopApp.HasVmFinished = true;
             // Any result other than OK exits with 1; OK uses the program's own exit code.
-            var exitCode = result == InterpretResult.OK ? vm.ExitCode : 1;
+            var exitCode = result == InterpretResult.Ok ? vm.ExitCode : 1;
 
             // Give Avalonia's event loop a chance to drain posted layout/close
             // work before asking the lifetime to shut down.

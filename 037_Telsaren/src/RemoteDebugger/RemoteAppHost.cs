@@ -123,10 +123,10 @@ internal static class RemoteAppHost
             return 1;
         }
         var result = vm.Execute(new TelsarenClosure(function));
-        var failed = result == InterpretResult.RUNTIME_ERROR;
+        var failed = result == InterpretResult.RuntimeError;
         if (failed && vm.LastError != null && debugger == null)
             Console.Error.WriteLine(vm.LastError.ToString());
-        var exitCode = result == InterpretResult.OK ? vm.ExitCode : 1;
+        var exitCode = result == InterpretResult.Ok ? vm.ExitCode : 1;
         debugger?.NotifyTerminated(exitCode, failed ? vm.LastError?.DiagnosticMessage : null);
         debugger?.Dispose();
         return exitCode;
