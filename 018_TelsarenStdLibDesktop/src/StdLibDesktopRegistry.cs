@@ -30,6 +30,7 @@ public static class StdLibDesktopRegistry
         ControlMethods.Register(vm);
         WindowMethods.Register(vm);
         ButtonMethods.Register(vm);
+        PictureMethods.Register(vm);
         AudioOutputMethods.Register(vm);
         ListBoxCopyDataMethods.Register(vm);
     }
