@@ -389,7 +389,7 @@ class Program
         else
         {
             // The VM switches to the product profile only when no debugger is attached.
-            vm.ConfigureExecutionProfile(VMExecutionProfile.Product);
+            vm.ConfigureExecutionProfile(VMExecutionProfile.Release);
         }
 
         IProfileSession? profileSession = null;
@@ -461,7 +461,7 @@ class Program
         if (manifestPath != null)
         {
             PluginHostLoadResult pluginLoadResult = default;
-            if (!PluginHostLoader.TryLoad(vm, manifestPath, ref pluginLoadResult, new DesktopPluginPictureAdapter(vm)))
+            if (!PluginHostLoader.TryLoad(vm, manifestPath, out pluginLoadResult, new DesktopPluginPictureAdapter(vm)))
             {
                 // Attached tools are told of the termination with code 1 before the process exits.
                 // --plugin-diagnostics selects the detailed message for the console.
@@ -585,8 +585,8 @@ class Program
             {
                 // A runtime error counts as a failure even if a stop was requested.
                 var completionKind = result == InterpretResult.RuntimeError
-                    ? ProfileCompletionKind.Failure
-                    : vm.IsStopRequested ? ProfileCompletionKind.Stopped : ProfileCompletionKind.Success;
+                    ? ProfileCompletionKind.Exception
+                    : vm.IsStopRequested ? ProfileCompletionKind.Cancelled : ProfileCompletionKind.Completed;
                 remoteProfiler.NotifyCompleted(profileSession.CompleteJson(completionKind));
                 // The profile result is sent before the termination notice, and the transport is
                 // disposed last.

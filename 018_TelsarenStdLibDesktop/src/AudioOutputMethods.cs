@@ -71,10 +71,10 @@ internal static class AudioOutputMethods
                     CreateDevice(vm, buffer, rate, period), rate, format);
                 States.AddOrUpdate(instance, output);
                 lock (ActiveGate) ActiveStates.Add(output);
-                vm.OnInstanceFinalized = instance =>
+                vm.RegisterNativeFinalizer(instance, (_, finalized) =>
                 {
-                    if (States.TryGetValue(instance, out var state)) Close(state);
-                };
+                    if (States.TryGetValue(finalized, out var state)) Close(state);
+                });
                 return Value.NothingValue;
             });
         vm.RegisterNativeMethod("AudioOutput", "Close", 0, (_, a) => { Close(GetState(a[0])); return Value.NothingValue; });

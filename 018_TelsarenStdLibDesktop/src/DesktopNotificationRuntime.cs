@@ -102,7 +102,7 @@ internal sealed class DesktopNotificationRuntime
                     args[3].AsString));
             }
 
-            return Value.Nil;
+            return Value.NothingValue;
         });
 
         vm.RegisterNativeProperty("DesktopNotification", "Title",
@@ -119,7 +119,7 @@ internal sealed class DesktopNotificationRuntime
                 _content.AddOrUpdate(args[1].AsObject, current with { Message = args[2].AsString });
             }
 
-            return Value.Nil;
+            return Value.NothingValue;
         });
         vm.RegisterNativePropertySetter("DesktopNotification", "Tag", (_, args) =>
         {
@@ -129,7 +129,7 @@ internal sealed class DesktopNotificationRuntime
                 _content.AddOrUpdate(args[1].AsObject, current with { Tag = args[2].AsString });
             }
 
-            return Value.Nil;
+            return Value.NothingValue;
         });
 
         vm.RegisterNativeProperty("DesktopNotificationReceipt", "Identifier",

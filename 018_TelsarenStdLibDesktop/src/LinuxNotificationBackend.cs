@@ -403,7 +403,7 @@ internal sealed class LinuxNotificationBackend : IDesktopNotificationBackend, IA
         message.WriteMethodCallHeader(route.Owner, PortalPath, PortalRegistry, "Register", "sa{sv}");
         // A portal route is created only when DesktopEntryName is set, so it is non-null here.
         message.WriteString(_identity.DesktopEntryName!);
-        message.WriteDictionary([]);
+        message.WriteDictionary(Array.Empty<KeyValuePair<string, VariantValue>>());
         return message.CreateMessage();
     }
     private static MessageBuffer CreatePortalVersionMessage(Route route)
@@ -472,7 +472,7 @@ internal sealed class LinuxNotificationBackend : IDesktopNotificationBackend, IA
         message.WriteString(route.BodyMarkup ? SecurityElement.Escape(content.Message) : content.Message);
         // The "default" action with an empty label makes a click on the notification emit
         // ActionInvoked.
-        message.WriteArray(route.Actions ? ["default", ""] : []);
+        message.WriteArray(route.Actions ? new[] { "default", "" } : Array.Empty<string>());
         var hints = new Dictionary<string, VariantValue>();
         if (_identity.DesktopEntryName is { } desktopEntry)
             hints["desktop-entry"] = desktopEntry;

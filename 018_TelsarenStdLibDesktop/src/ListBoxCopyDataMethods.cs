@@ -21,34 +21,34 @@ internal static class ListBoxCopyDataMethods
 
         vm.RegisterNativeProperty("ListBoxCopyData", "Text", static (_, args) =>
         {
-            var instance = (TelsarenInstance)args[0].AsObj;
+            var instance = args[0].AsObject;
             // Instances without attached state read as empty text; the setters leave them
             // unchanged.
-            return Value.Str(instance.TryGetGtkState<ListBoxCopyDataState>(StateTable, out var state) ? state.Text : "");
+            return Value.Str(StateTable.TryGetValue(instance, out var state) ? state.Text : "");
         });
         vm.RegisterNativePropertySetter("ListBoxCopyData", "Text", static (_, args) =>
         {
-            var instance = (TelsarenInstance)args[0].AsObj;
-            if (instance.TryGetGtkState<ListBoxCopyDataState>(StateTable, out var state))
+            var instance = args[0].AsObject;
+            if (StateTable.TryGetValue(instance, out var state))
             {
-                state.Text = args[1].AsStr;
+                state.Text = args[1].AsString;
             }
-            return Value.Nil;
+            return Value.NothingValue;
         });
 
         vm.RegisterNativeProperty("ListBoxCopyData", "Cancel", static (_, args) =>
         {
-            var instance = (TelsarenInstance)args[0].AsObj;
-            return Value.Bool(instance.TryGetGtkState<ListBoxCopyDataState>(StateTable, out var state) && state.Cancel);
+            var instance = args[0].AsObject;
+            return Value.Bool(StateTable.TryGetValue(instance, out var state) && state.Cancel);
         });
         vm.RegisterNativePropertySetter("ListBoxCopyData", "Cancel", static (_, args) =>
         {
-            var instance = (TelsarenInstance)args[0].AsObj;
-            if (instance.TryGetGtkState<ListBoxCopyDataState>(StateTable, out var state))
+            var instance = args[0].AsObject;
+            if (StateTable.TryGetValue(instance, out var state))
             {
                 state.Cancel = args[1].AsBool;
             }
-            return Value.Nil;
+            return Value.NothingValue;
         });
     }
 

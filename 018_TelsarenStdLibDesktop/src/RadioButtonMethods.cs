@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using Telsaren.Compiler;
 using Telsaren.VM;
 using System;
 using System.Collections.Generic;
@@ -60,7 +61,7 @@ internal static class RadioButtonMethods {
                     control.DetachedFromVisualTree += detached = (_, _) => manager.RefreshTabStops();
                     return result;
                 });
-                return Value.Nil;
+                return Value.NothingValue;
             });
         vm.RegisterNativeProperty(
             "RadioButton",
@@ -122,7 +123,7 @@ internal static class RadioButtonMethods {
                 var state = State(args[0]);
                 var value = args[1].IsBool
                     ? args[1].AsBool
-                    : throw new PropertyAccessException("RadioButton.Checked requires Bool.");
+                    : throw new RuntimeError("RadioButton.Checked requires Bool.", SourceLocation.None, ErrorCategory.Type);
                 manager.Change(() => state.Button.IsChecked = value);
                 return args[1];
             });
