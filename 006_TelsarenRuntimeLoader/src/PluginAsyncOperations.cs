@@ -97,7 +97,7 @@ internal sealed class PluginAsyncOperations
                     "Plugin async operation " + context +
                     " was refused because its runtime has ended.",
                     SourceLocation.None,
-                    ErrorCategory.InvalidOperation);
+                    ErrorCategory.General);
             }
             if (_admitted >= MaxAdmittedOperations)
             {
@@ -107,7 +107,7 @@ internal sealed class PluginAsyncOperations
                     "admitted plugin operations; await or cancel in-flight " +
                     "work before starting more (diagnostic OBP9019).",
                     SourceLocation.None,
-                    ErrorCategory.InvalidOperation);
+                    ErrorCategory.General);
             }
         }
         // Serial ordering applies only when there is a receiver; receiverless calls always start
@@ -570,7 +570,7 @@ internal sealed class PluginAsyncOperations
                     "scheduler is saturated; retry when in-flight provider " +
                     "work settles (diagnostic OBP9021).",
                     SourceLocation.None,
-                    ErrorCategory.InvalidOperation);
+                    ErrorCategory.General);
             }
             return;
         }

@@ -55,7 +55,7 @@ internal sealed class PluginInvocation : IPluginInvocation
         if (i < 0 || i >= _nativeArgs.Length)
             throw new RuntimeError($"Plugin call {_memberContext} requested argument {declaredIndex} " +
                 $"but only {ArgumentCount} argument(s) were supplied.",
-                category: ErrorCategory.PluginError);
+                category: ErrorCategory.General);
         return _nativeArgs[i];
     }
 
@@ -144,7 +144,7 @@ internal sealed class PluginInvocation : IPluginInvocation
             throw new RuntimeError(
                 $"Plugin call {_memberContext} received a disposed plugin object of type " +
                 $"'{value.AsObject!.Class.Name}'; disposed objects reject further member calls " +
-                $"(diagnostic OBP9012).", category: ErrorCategory.PluginError);
+                $"(diagnostic OBP9012).", category: ErrorCategory.General);
         return wrapper;
     }
 
@@ -249,7 +249,7 @@ internal sealed class PluginInvocation : IPluginInvocation
             throw new RuntimeError(
                 $"Plugin call {_memberContext} argument {index} contains a disposed plugin object " +
                 $"of type '{element.AsObject!.Class.Name}' (diagnostic OBP9012).",
-                category: ErrorCategory.PluginError);
+                category: ErrorCategory.General);
         // A live wrapper of a different plugin type is reported as an element mismatch.
         return wrapper is T typed ? typed : throw ElementMismatch(index, typeof(T).Name, element);
     }
@@ -434,7 +434,7 @@ internal sealed class PluginInvocation : IPluginInvocation
 
     private RuntimeError UnsupportedListElement(Type type) =>
         new($"Plugin call {_memberContext} uses unsupported list element type '{type.FullName}'.",
-            category: ErrorCategory.PluginError);
+            category: ErrorCategory.General);
 
     public void SetInstanceResult(object? instance)
     {
@@ -462,7 +462,7 @@ internal sealed class PluginInvocation : IPluginInvocation
             !_nativeArgs[0].IsObject)
             throw new RuntimeError(
                 $"Plugin disposal member {_memberContext} requires a plugin object receiver.",
-                category: ErrorCategory.PluginError);
+                category: ErrorCategory.General);
         // The wrapper is resolved while the receiver borrow is still held. The borrow is released
         // only just before teardown.
         var wrapper = _state.ResolveWrapper(_nativeArgs[0], _memberContext);
@@ -562,11 +562,11 @@ internal sealed class PluginInvocation : IPluginInvocation
     private RuntimeError TypeMismatch(int index, string expectedTypeName, Value actual) =>
         new($"Plugin call {_memberContext} argument {index} must be {expectedTypeName} " +
             $"but a value of type '{VM.VM.GetValueTypeName(actual) ?? "Nothing"}' was supplied.",
-            category: ErrorCategory.TypeError);
+            category: ErrorCategory.TypeMismatch);
 
     private RuntimeError ElementMismatch(int index, string expectedTypeName, Value actual) =>
         new($"Plugin call {_memberContext} argument {index} contains an element that is " +
-            $"not {expectedTypeName}.", category: ErrorCategory.TypeError);
+            $"not {expectedTypeName}.", category: ErrorCategory.TypeMismatch);
 
     /// <summary>Materializes a VM list value; the marker type argument carries no
     /// value semantics.</summary>

@@ -171,11 +171,11 @@ internal sealed class PluginLoadState
             throw new VM.RuntimeError(
                 $"Plugin call {memberContext} received '{instance.Class.Name}', a plugin object created by " +
                 $"a different plugin runtime; plugin objects never cross VMs (diagnostic OBP9011).",
-                Compiler.SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidReference);
+                Compiler.SourceLocation.None, Telsaren.VM.ErrorCategory.General);
         throw new VM.RuntimeError(
             $"Plugin call {memberContext} received an object of type '{instance.Class.Name}' " +
             $"that this plugin runtime does not own.",
-            Compiler.SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidReference);
+            Compiler.SourceLocation.None, Telsaren.VM.ErrorCategory.General);
     }
 
     public bool IsDisposed(object wrapper) =>
@@ -203,7 +203,7 @@ internal sealed class PluginLoadState
             throw new VM.RuntimeError(
                 $"Plugin call {memberContext} returned an object of CLR type '{wrapper.GetType().FullName}', " +
                 $"which no package in this application exports; instance results must use exported wrapper types.",
-                Compiler.SourceLocation.None, Telsaren.VM.ErrorCategory.Assertion);
+                Compiler.SourceLocation.None, Telsaren.VM.ErrorCategory.General);
 
         PluginWrapperBinding? binding = null;
         if (Bindings.TryGetValue(wrapper, out var retained))
@@ -219,7 +219,7 @@ internal sealed class PluginLoadState
         if (Execution.FindRuntimeClass(telsarenTypeName) == null)
             throw new VM.RuntimeError(
                 $"Plugin call {memberContext} returned '{telsarenTypeName}', which is not registered as a class " +
-                $"in this runtime.", Compiler.SourceLocation.None, Telsaren.VM.ErrorCategory.Assertion);
+                $"in this runtime.", Compiler.SourceLocation.None, Telsaren.VM.ErrorCategory.General);
 
         var instance = Execution.CreateNativeInstance(telsarenTypeName).AsObject;
         if (receiver != null)

@@ -51,11 +51,11 @@ internal sealed class PluginObjectHandles(PluginLoadState state)
         if (handle.Token is not Lease lease || !lease.Active)
             throw new VM.RuntimeError(
                 $"Plugin call {context} returned a disposed TelsarenObject handle (diagnostic OBP9012).",
-                Compiler.SourceLocation.None, VM.ErrorCategory.InvalidReference);
+                Compiler.SourceLocation.None, VM.ErrorCategory.General);
         if (!ReferenceEquals(lease.Owner, this))
             throw new VM.RuntimeError(
                 $"Plugin call {context} returned an TelsarenObject handle from a different plugin runtime " +
-                $"(diagnostic OBP9011).", Compiler.SourceLocation.None, VM.ErrorCategory.InvalidReference);
+                $"(diagnostic OBP9011).", Compiler.SourceLocation.None, VM.ErrorCategory.General);
         return lease.Value;
     }
 

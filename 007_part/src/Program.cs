@@ -301,7 +301,7 @@ class Program
             }
         }
 
-        var interpretResult = vm.Execute(new TelsarenClosure(mainFunc), VMExecutionEntryPoint.Program);
+        var interpretResult = vm.Execute(new TelsarenClosure(mainFunc), VMExecutionEntryPoint.Application);
         if (interpretResult == InterpretResult.RuntimeError && vm.LastError != null)
             Console.Error.WriteLine(vm.LastError.ToString());
 
@@ -309,7 +309,7 @@ class Program
         if (profileSession is not null && profiler is not null)
         {
             var completionKind = interpretResult == InterpretResult.RuntimeError
-                ? ProfileCompletionKind.Error
+                ? ProfileCompletionKind.Exception
                 : vm.IsStopRequested
                     ? ProfileCompletionKind.Cancelled
                     : ProfileCompletionKind.Completed;

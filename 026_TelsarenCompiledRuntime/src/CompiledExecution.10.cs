@@ -49,7 +49,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IDebugExecut
     private TelsarenInstance ExpectInstance(Value value, string typeName) =>
         value.IsObject && value.AsObject is TelsarenInstance instance && IsSubclass(instance.Class, typeName)
             ? instance
-            : throw Error("Expected an instance of " + typeName + ".", ErrorCategory.Type);
+            : throw Error("Expected an instance of " + typeName + ".", ErrorCategory.TypeMismatch);
     /// <summary>
     /// A strict check leaves the class itself out; otherwise a class inherits from itself.
     /// </summary>
@@ -75,12 +75,12 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IDebugExecut
         { if (!arguments[0].IsIntegral || arguments[0].AsIntegral < -1 || arguments[0].AsIntegral > int.MaxValue) throw Error("Timeout must be -1 or a non-negative number of milliseconds.", ErrorCategory.InvalidArgument); var instance = CreateInstance(RequireClass("CancellationTokenSource")); _cancellationSources.Add((TelsarenInstance)instance.AsObject, arguments[0].AsIntegral < 0 ? new CancellationTokenSource() : new CancellationTokenSource(TimeSpan.FromMilliseconds(arguments[0].AsIntegral))); return instance; });
         // Cancel runs registered callbacks, which can throw an AggregateException. Only the first
         // inner message reaches the script, as a Host error.
-        RegisterNativeMethod("CancellationTokenSource", "Cancel", 0, (_, arguments) => { try { _cancellationSources[ExpectInstance(arguments[0], "CancellationTokenSource")].Cancel(); return default; } catch (AggregateException error) { throw Error(error.InnerExceptions[0].Message, ErrorCategory.Host); } });
+        RegisterNativeMethod("CancellationTokenSource", "Cancel", 0, (_, arguments) => { try { _cancellationSources[ExpectInstance(arguments[0], "CancellationTokenSource")].Cancel(); return default; } catch (AggregateException error) { throw Error(error.InnerExceptions[0].Message, ErrorCategory.General); } });
         RegisterNativeProperty("CancellationTokenSource", "IsCancellationRequested", (_, arguments) => Value.Bool(_cancellationSources[ExpectInstance(arguments[0], "CancellationTokenSource")].IsCancellationRequested));
-        RegisterNativeProperty("CancellationTokenSource", "Token", (_, arguments) => { var source = ExpectInstance(arguments[0], "CancellationTokenSource"); if (!_cancellationSources.TryGetValue(source, out var cancellation)) throw Error("CancellationTokenSource is not initialized.", ErrorCategory.Host); return CreateCancellationToken(cancellation.Token, arguments[0]); });
+        RegisterNativeProperty("CancellationTokenSource", "Token", (_, arguments) => { var source = ExpectInstance(arguments[0], "CancellationTokenSource"); if (!_cancellationSources.TryGetValue(source, out var cancellation)) throw Error("CancellationTokenSource is not initialized.", ErrorCategory.General); return CreateCancellationToken(cancellation.Token, arguments[0]); });
         RegisterNativeSharedProperty("CancellationToken", "None", (_, _) => CreateCancellationToken(CancellationToken.None, default));
         RegisterNativeProperty("CancellationToken", "IsCancellationRequested", (_, arguments) => Value.Bool(NativeCancellation(arguments[0]).IsCancellationRequested));
-        RegisterNativeMethod("CancellationToken", "ThrowIfCancellationRequested", 0, (_, arguments) => { if (NativeCancellation(arguments[0]).IsCancellationRequested) throw Error("The operation was cancelled.", ErrorCategory.OperationCanceled); return default; });
+        RegisterNativeMethod("CancellationToken", "ThrowIfCancellationRequested", 0, (_, arguments) => { if (NativeCancellation(arguments[0]).IsCancellationRequested) throw Error("The operation was cancelled.", ErrorCategory.TaskCancelled); return default; });
         // The source is removed from the table before it is disposed, so later lookups fail
         // instead of using a disposed source.
         RegisterNativeFinalizer("CancellationTokenSource", instance => { if (_cancellationSources.TryGetValue(instance, out var cancellation)) { _cancellationSources.Remove(instance); cancellation.Dispose(); } });
@@ -172,7 +172,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IDebugExecut
             // Only an instance whose class inherits from Error is accepted. The error keeps its
             // own copy, and the local reference is released once the faulted task exists.
             if (!arguments[0].IsObject || arguments[0].AsObject is not TelsarenInstance exception || ClassInherits(exception.Class, "Error", false) is false) throw Error("Task.FromException requires an Error instance.", ErrorCategory.InvalidArgument);
-            var error = new RuntimeError((TelsarenInstance)CopyOwned(arguments[0]).AsObject, ErrorCategory.OperationFailed);
+            var error = new RuntimeError((TelsarenInstance)CopyOwned(arguments[0]).AsObject, ErrorCategory.General);
             var task = MakeCompletedTask(default, error); ReleaseValue(error.ExceptionValue); return task;
         });
         RegisterNativeSharedMethod("Task", "FromCancellation", 1, (_, _) => MakeCancelledTask());
@@ -282,7 +282,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IDebugExecut
         {
             case "INTEGER32": case "UINTEGER32":
                 try { return IntegralValues.ConvertChecked(value, type.Equals("UInteger32", StringComparison.OrdinalIgnoreCase)); }
-                catch (OverflowException) { throw Error($"Value is out of range for {type}.", ErrorCategory.ValueOverflow); }
+                catch (OverflowException) { throw Error($"Value is out of range for {type}.", ErrorCategory.General); }
                 catch (InvalidCastException) { throw Error($"Cannot cast '{value.TypeName}' to '{type}'.", ErrorCategory.InvalidArgument); }
             // A Double is truncated toward zero, so 2.9 becomes 2 and -2.9 becomes -2. A Boolean
             // becomes 1 or 0.

@@ -17,7 +17,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
     {
         Check();
         if (!IndexerInvocation.TryDecode(invocation, arguments.Length, out bool setter, out string selector, out string modes))
-            throw Error("Invalid checked indexer invocation.", ErrorCategory.Argument);
+            throw Error("Invalid checked indexer invocation.", ErrorCategory.InvalidArgument);
         Value[] plain = new Value[arguments.Length];
         for (int index = 0; index < arguments.Length; index++)
         {
@@ -30,7 +30,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
                 // Callables and owned state are also TelsarenRef instances, so they are excluded
                 // explicitly and only plain references count as ByRef targets.
                 if (!argument.IsRef || argument.AsHeapObject is not TelsarenRef reference || reference is IExecutionCallableValue or CompiledOwnedState)
-                    throw Error("Checked ByRef index argument requires a Ref.", ErrorCategory.Type);
+                    throw Error("Checked ByRef index argument requires a Ref.", ErrorCategory.TypeMismatch);
                 argument = reference.Value;
             }
             plain[index] = argument;
@@ -85,14 +85,14 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         // A count other than 1 means several indices, which only user-defined indexers could
         // accept.
         if (count != 1)
-            throw Error(setter ? "Only user-defined indexable objects support multiple index assignment." : "Only user-defined indexable objects support multiple index arguments.", ErrorCategory.Type);
+            throw Error(setter ? "Only user-defined indexable objects support multiple index assignment." : "Only user-defined indexable objects support multiple index arguments.", ErrorCategory.TypeMismatch);
         // A Nothing receiver is reported as a null dereference, and any other unsupported receiver
         // as a type error.
         throw Error(receiver.IsNothing
             ? setter ? "Cannot assign an index on Nothing." : "Cannot index Nothing."
             : setter ? "Only arrays, dictionaries, and indexable objects support index assignment."
                 : "Only arrays, dictionaries, and indexable objects support indexing.",
-            receiver.IsNothing ? ErrorCategory.NullDeref : ErrorCategory.Type);
+            receiver.IsNothing ? ErrorCategory.NothingReference : ErrorCategory.TypeMismatch);
     }
     /// <returns>Newly owned Dictionary, tracked by this execution's ARC domain.</returns>
     public Value CreateDictionary(int capacity, bool caseSensitive)
@@ -112,7 +112,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         // first.
         if (!_classes.ContainsKey(elementType) && elementType is not ("Number" or "Double" or "String" or "Colour" or "Integer" or "Decimal" or "Boolean" or "Integer32" or "UInteger32"
             or "Dictionary" or "DateTime" or "Currency" or "Duration" or "Array" or "Task" or "Ref"))
-            throw Error($"Unknown array element type '{elementType}'.", ErrorCategory.Type);
+            throw Error($"Unknown array element type '{elementType}'.", ErrorCategory.TypeMismatch);
         return CreateSizedArrayOwned(count, () => RuntimeDefaultOwned(elementType));
     }
 
@@ -125,10 +125,10 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
     private Value CreateSizedArrayOwned(Value count, Func<Value> ownDefault)
     {
         Check();
-        if (!count.IsInt) throw Error("Array constructor count must be an Integer.", ErrorCategory.Type);
-        if (count.AsInt < 0) throw Error("Array constructor count must be greater than or equal to 0.", ErrorCategory.Argument);
+        if (!count.IsInt) throw Error("Array constructor count must be an Integer.", ErrorCategory.TypeMismatch);
+        if (count.AsInt < 0) throw Error("Array constructor count must be greater than or equal to 0.", ErrorCategory.InvalidArgument);
         // Checked before the int cast in the constructor below.
-        if (count.AsInt > int.MaxValue) throw Error("Array constructor count is too large.", ErrorCategory.Argument);
+        if (count.AsInt > int.MaxValue) throw Error("Array constructor count is too large.", ErrorCategory.InvalidArgument);
         TelsarenArray array = new((int)count.AsInt);
         _arc.Track(array);
         // The array is tracked, and this copy gives the caller its owned reference. If filling
@@ -224,7 +224,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         if (receiver.IsDictionary)
         {
             if (!receiver.AsDictionary!.TryGetValue(index, out Value value))
-                throw Error($"Key '{index}' not found in dictionary.", ErrorCategory.NotFound);
+                throw Error($"Key '{index}' not found in dictionary.", ErrorCategory.General);
             return CopyOwned(value);
         }
         if (receiver.IsObject)
@@ -237,7 +237,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
             if (method != null) return InvokeBody(method, receiver, arguments, null, false, false, null, false, true, false, false);
         }
         throw Error(receiver.IsNothing ? "Cannot index Nothing." : "Only arrays, dictionaries, and indexable objects support indexing.",
-            receiver.IsNothing ? ErrorCategory.NullDeref : ErrorCategory.Type);
+            receiver.IsNothing ? ErrorCategory.NothingReference : ErrorCategory.TypeMismatch);
     }
 
     /// <summary>Multiple-argument Indexer read; a single index takes the single-argument path.</summary>
@@ -247,11 +247,11 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         // One index delegates to the single-index path so arrays, dictionaries and native indexers
         // still apply.
         if (indices.Length == 1) return ReadIndexOwned(receiver, indices[0]);
-        if (indices.Length == 0) throw Error("Index expression requires at least one index.", ErrorCategory.Argument);
+        if (indices.Length == 0) throw Error("Index expression requires at least one index.", ErrorCategory.InvalidArgument);
         // Two or more indices are supported only by script-defined indexers.
         if (receiver.IsObject && FindSourceIndexer(((TelsarenObject)receiver.AsObject!).Class, indices, false) is CompiledMethod method)
             return InvokeBody(method, receiver, indices, null, false, false, null, false, true, false, false);
-        throw Error("Only user-defined indexable objects support multiple index arguments.", ErrorCategory.Type);
+        throw Error("Only user-defined indexable objects support multiple index arguments.", ErrorCategory.TypeMismatch);
     }
 
     /// <param name="borrowed">Target reference; array and dictionary setters store an owned copy.</param>
@@ -288,7 +288,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
             if (method != null) { ReleaseValue(InvokeBody(method, receiver, arguments, null, false, false, null, false, true, false, false)); return; }
         }
         throw Error(receiver.IsNothing ? "Cannot assign an index on Nothing." : "Only arrays, dictionaries, and indexable objects support index assignment.",
-            receiver.IsNothing ? ErrorCategory.NullDeref : ErrorCategory.Type);
+            receiver.IsNothing ? ErrorCategory.NothingReference : ErrorCategory.TypeMismatch);
     }
 
     /// <summary>Multiple-argument Indexer write; a single index takes the single-argument path.</summary>
@@ -297,14 +297,14 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         Check();
         // Same delegation as the read path; only script indexers accept multiple indices.
         if (indices.Length == 1) { SetIndex(receiver, indices[0], borrowed); return; }
-        if (indices.Length == 0) throw Error("Index assignment requires at least one index.", ErrorCategory.Argument);
+        if (indices.Length == 0) throw Error("Index assignment requires at least one index.", ErrorCategory.InvalidArgument);
         Value[] args = new Value[indices.Length + 1];
         indices.CopyTo(args, 0);
         // The stored value is passed as the last argument, after the indices.
         args[^1] = borrowed;
         if (receiver.IsObject && FindSourceIndexer(((TelsarenObject)receiver.AsObject!).Class, args, true) is CompiledMethod method)
         { ReleaseValue(InvokeBody(method, receiver, args, null, false, false, null, false, true, false, false)); return; }
-        throw Error("Only user-defined indexable objects support multiple index assignment.", ErrorCategory.Type);
+        throw Error("Only user-defined indexable objects support multiple index assignment.", ErrorCategory.TypeMismatch);
     }
 
     /// <remarks>Getters must declare a return type; setters must not.</remarks>
@@ -331,11 +331,11 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
 
     private int ArrayPosition(TelsarenArray array, Value index)
     {
-        if (!index.IsInt) throw Error("Array index must be an Integer.", ErrorCategory.Type);
+        if (!index.IsInt) throw Error("Array index must be an Integer.", ErrorCategory.TypeMismatch);
         int position = (int)index.AsInt;
         // The bounds check also rejects negative positions. For a 3-element array the message
         // shows 0..2; for an empty array it shows 0..-1.
-        if (!array.TryGetValue(position, out _)) throw Error($"Array index {position} out of bounds (0..{array.Count - 1}).", ErrorCategory.Bounds);
+        if (!array.TryGetValue(position, out _)) throw Error($"Array index {position} out of bounds (0..{array.Count - 1}).", ErrorCategory.IndexOutOfRange);
         return position;
     }
 

@@ -365,7 +365,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         // 0..CaptureCount-1, or no callable frame at all, is reported as a range error.
         if (callable == null || index < 0 || index >= callable.CaptureCount)
         {
-            throw Error("Capture index is not available.", ErrorCategory.ArgumentRange);
+            throw Error("Capture index is not available.", ErrorCategory.InvalidArgument);
         }
         return callable.Capture(index);
     }
@@ -429,7 +429,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
     {
         if (!_methods.TryGetValue(identity, out var method))
         {
-            throw Error("Unknown generated callable '" + identity + "'.", ErrorCategory.InvalidState);
+            throw Error("Unknown generated callable '" + identity + "'.", ErrorCategory.General);
         }
         // Inactive members are registered but not yet defined. They report the same messages a
         // source-level lookup would give.
@@ -438,14 +438,14 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
             if (method.DeclaringType == null)
             {
                 throw Error("Undefined variable '" + method.RuntimeName + "'.",
-                    ErrorCategory.Resolution);
+                    ErrorCategory.General);
             }
             // The runtime name may carry a suffix after '/'. Only the part before it is shown, so
             // "Add/2" is reported as "Add".
             string name = method.RuntimeName.Split('/')[0];
             throw Error(method.Kind == CompiledMethodKind.Shared
                 ? $"Class '{method.DeclaringType}' has no shared method '{name}'."
-                : "Undefined property '" + name + "'.", ErrorCategory.Message);
+                : "Undefined property '" + name + "'.", ErrorCategory.General);
         }
         return method;
     }
@@ -475,7 +475,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
                 int expectedTypeArguments = typeArguments?.Length ?? 0;
                 if (method.TypeParameters.Count != expectedTypeArguments)
                 {
-                    throw Error("Generic method type argument count is inconsistent.", ErrorCategory.InvalidState);
+                    throw Error("Generic method type argument count is inconsistent.", ErrorCategory.General);
                 }
             }
             if (typeArguments != null)
@@ -508,7 +508,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
                         : !method.HasParamArray
                             ? $"Expected {method.MinimumArity} to {method.ParameterTypes.Count} arguments but got {arguments.Length}."
                             : $"Expected at least {method.MinimumArity} arguments but got {arguments.Length}.";
-                throw Error(arityMessage, sourceCall ? ErrorCategory.Message : ErrorCategory.InvalidState);
+                throw Error(arityMessage, sourceCall ? ErrorCategory.General : ErrorCategory.General);
             }
             Value[]? contextualArguments = null;
             // Integral arguments are widened to the parameter type on a copy, so the caller's span
@@ -541,7 +541,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
             if (!plugin && (ActiveLogicalDepth() + _parkedDepth >= MaximumDepth
                 || !RuntimeHelpers.TryEnsureSufficientExecutionStack()))
             {
-                throw Error("Call depth exceeded.", ErrorCategory.InvalidState);
+                throw Error("Call depth exceeded.", ErrorCategory.General);
             }
             // Retaining happens only after validation, so a rejected call takes no references.
             if (!value)

@@ -40,7 +40,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         // For non-object values, a native on the value's own type is preferred over one registered
         // on "Object". Only exact arity is considered here, not -1.
         if (valueType != null && (HasNativeMethod(valueType, name, arguments.Length) || HasNativeMethod("Object", name, arguments.Length))) return InvokeNativeOwned(HasNativeMethod(valueType, name, arguments.Length) ? valueType : "Object", name, NativeMemberKind.InstanceMethod, receiver, arguments);
-        throw Error($"No matching method '{name}' on type '{valueType ?? "Unknown"}'.", VMErrorCategory.NameMissing);
+        throw Error($"No matching method '{name}' on type '{valueType ?? "Unknown"}'.", VMErrorCategory.General);
     }
     private bool HasNativeMethod(string type, string name, int arity) => _natives.ContainsKey(NativeKey(type, name, arity, NativeMemberKind.InstanceMethod));
     private CompiledMethod? FindMember(TelsarenClass type, string name, CompiledMethodKind kind, ReadOnlySpan<DiffValue> arguments)
@@ -132,7 +132,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         }
         // The receiver's class must be the exact class registered in this execution under that
         // name. This rejects instances from another execution that have the same class name.
-        if (!receiver.IsObject || !Assignable(receiver, method.DeclaringType!) || !_classes.TryGetValue(((TelsarenInstance)receiver.AsObject).Class.Name, out var declared) || declared != ((TelsarenInstance)receiver.AsObject).Class) throw Error("Callable requires an instance of " + method.DeclaringType + ".", receiver.IsNothing ? VMErrorCategory.NothingValue : VMErrorCategory.TypeMismatch);
+        if (!receiver.IsObject || !Assignable(receiver, method.DeclaringType!) || !_classes.TryGetValue(((TelsarenInstance)receiver.AsObject).Class.Name, out var declared) || declared != ((TelsarenInstance)receiver.AsObject).Class) throw Error("Callable requires an instance of " + method.DeclaringType + ".", receiver.IsNothing ? VMErrorCategory.NothingReference : VMErrorCategory.TypeMismatch);
     }
     public DiffValue ConstructOwned(TelsarenClass type, ReadOnlySpan<DiffValue> arguments) => Construct(type, arguments, false, "Constructor");
     public DiffValue ConstructTransferredOwned(TelsarenClass type, DiffValue[] arguments) => Construct(type, arguments, true, "Constructor");
@@ -149,7 +149,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
             // The type must be the exact class this execution registered.
             if ((!Telsaren.Compiler.CompiledNativeCatalogue.Contains(type.Name) && type.Name is not ("HashSet" or "CriticalSection" or "CancellationTokenSource" or "Semaphore")) || type != RequireClass(type.Name))
                 throw Error("Native construction requires this execution's registered native class.", VMErrorCategory.TypeMismatch);
-            if (type.IsAbstract || type.IsInterface || type.IsModule || type.IsEnum) throw Error("Type '" + type.Name + "' cannot be instantiated.", VMErrorCategory.VirtualMemberUnresolved);
+            if (type.IsAbstract || type.IsInterface || type.IsModule || type.IsEnum) throw Error("Type '" + type.Name + "' cannot be instantiated.", VMErrorCategory.General);
             var instance = CreateInstanceWithDefaultsOwned(type);
             try
             {
@@ -170,13 +170,13 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         Check();
         // A class object from another execution, or a stale class with the same name, is rejected.
         if (!_classes.TryGetValue(type.Name, out var canonical) || canonical != type) throw Error("Class does not belong to this execution.", VMErrorCategory.TypeMismatch);
-        if (_inactiveClasses.Contains(type.Name)) throw Error("Class '" + type.Name + "' has not been initialised.", VMErrorCategory.VirtualMemberUnresolved);
-        if (type.IsAbstract || type.IsInterface || type.IsModule || type.IsEnum) throw Error("Type '" + type.Name + "' cannot be instantiated.", VMErrorCategory.VirtualMemberUnresolved);
+        if (_inactiveClasses.Contains(type.Name)) throw Error("Class '" + type.Name + "' has not been initialised.", VMErrorCategory.General);
+        if (type.IsAbstract || type.IsInterface || type.IsModule || type.IsEnum) throw Error("Type '" + type.Name + "' cannot be instantiated.", VMErrorCategory.General);
         var constructor = runtimeConstructorBase is null ? sourceCall ? FindDynamicMethod(type, false, constructorName, arguments, method => method.Kind == CompiledMethodKind.Constructor) : FindMember(type, constructorName, CompiledMethodKind.Constructor, arguments) : FindBuiltinConstructor(runtimeConstructorBase, type, arguments);
         // With no matching constructor, construction still goes ahead when there are no arguments
         // and the type declares no active constructor. Then the instance keeps only its field
         // defaults.
-        if (constructor == null && (arguments.Length != 0 || _methods.Values.Any(m => !_inactiveMethods.Contains(m.Identity) && m.Kind == CompiledMethodKind.Constructor && string.Equals(m.DeclaringType, type.Name, StringComparison.OrdinalIgnoreCase)))) throw Error("No matching constructor on type '" + type.Name + "'.", VMErrorCategory.VirtualMemberUnresolved);
+        if (constructor == null && (arguments.Length != 0 || _methods.Values.Any(m => !_inactiveMethods.Contains(m.Identity) && m.Kind == CompiledMethodKind.Constructor && string.Equals(m.DeclaringType, type.Name, StringComparison.OrdinalIgnoreCase)))) throw Error("No matching constructor on type '" + type.Name + "'.", VMErrorCategory.General);
         var instance = CreateInstanceWithDefaultsOwned(type);
         try {
             // transferComplete is set before InvokeBody, because the body takes over transferred
@@ -215,7 +215,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
                 // nearest declaring class wins, so an override in a subclass is the one bound.
                 for (var current = type; current != null && handler == null; current = current.Superclass)
                     handler = _methods.Values.FirstOrDefault(c => !_inactiveMethods.Contains(c.Identity) && c.Kind == CompiledMethodKind.Instance && c.DeclaringType == current.Name && c.RuntimeName.Equals(binding.HandlerMethodName, StringComparison.OrdinalIgnoreCase));
-                if (handler == null) throw Error("Event handler method is unavailable.", VMErrorCategory.NameMissing);
+                if (handler == null) throw Error("Event handler method is unavailable.", VMErrorCategory.General);
                 var bound = BindOwned(handler.Identity, owner);
                 // The array keeps its own copy of the bound handler, and the temporary from
                 // BindOwned is released in every case.
@@ -244,7 +244,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
     public void SetField(DiffValue receiver, string name, DiffValue replacement)
     {
         Check();
-        if (receiver.IsNothing) throw Error("Cannot write a property because the receiver is Nothing.", VMErrorCategory.NothingValue);
+        if (receiver.IsNothing) throw Error("Cannot write a property because the receiver is Nothing.", VMErrorCategory.NothingReference);
         if (receiver.IsClass) { WriteMetadataProperty(receiver, name, replacement); return; }
         if (!receiver.IsObject) throw Error("A field requires an object receiver.", VMErrorCategory.TypeMismatch);
         int slot = ((TelsarenInstance)receiver.AsObject).Class.FieldSlots.GetValueOrDefault(name, -1);
@@ -257,8 +257,8 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         // A registered native property setter on the class chain takes priority over the slot.
         // That is why a setter can handle a name that has no field slot.
         if (_nativeSetterNames.Contains(name) && TryInvokeNativeFieldSetter(instance.Class, receiver, name, replacement)) return;
-        if (slot < 0) throw Error("Unknown field '" + name + "'.", VMErrorCategory.VirtualMemberUnresolved);
-        if (!readonlyChecked && instance.Class.ReadonlyPropertyNames?.Contains(name) == true) throw Error("Cannot assign to read-only property '" + name + "'.", VMErrorCategory.VirtualMemberUnresolved);
+        if (slot < 0) throw Error("Unknown field '" + name + "'.", VMErrorCategory.General);
+        if (!readonlyChecked && instance.Class.ReadonlyPropertyNames?.Contains(name) == true) throw Error("Cannot assign to read-only property '" + name + "'.", VMErrorCategory.General);
         // The replacement is retained before the old value is released. This keeps the value alive
         // when a field is assigned its own current value.
         var old = instance.GetFieldByIndex(slot);
@@ -331,14 +331,14 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
     public DiffValue InvokeNativeOwned(string? type, string name, NativeMemberKind kind, DiffValue receiver, ReadOnlySpan<DiffValue> arguments)
     {
         Check();
-        if (!_natives.TryGetValue(NativeKey(type, name, arguments.Length, kind), out var entry) && !_natives.TryGetValue(NativeKey(type, name, -1, kind), out entry)) throw Error($"No matching native member '{name}' on type '{type ?? "Global"}'.", VMErrorCategory.VirtualMemberUnresolved);
+        if (!_natives.TryGetValue(NativeKey(type, name, arguments.Length, kind), out var entry) && !_natives.TryGetValue(NativeKey(type, name, -1, kind), out entry)) throw Error($"No matching native member '{name}' on type '{type ?? "Global"}'.", VMErrorCategory.General);
         return InvokeNativeEntryOwned(type, kind, entry, receiver, arguments);
     }
     [MethodImpl(MethodImplOptions.AggressiveOptimization)]
     private DiffValue InvokeNativeEntryOwned(string? type, NativeMemberKind kind, NativeEntry entry, DiffValue receiver, ReadOnlySpan<DiffValue> arguments, bool inputsOwned = false, bool receiverValidated = false)
     {
         bool wantsReceiver = kind is NativeMemberKind.InstanceMethod or NativeMemberKind.InstanceProperty or NativeMemberKind.InstancePropertySetter;
-        if (wantsReceiver && !receiverValidated && (receiver.IsNothing || !Assignable(receiver, type!))) throw Error("Native member requires a " + type + " receiver.", receiver.IsNothing ? VMErrorCategory.NothingValue : VMErrorCategory.TypeMismatch);
+        if (wantsReceiver && !receiverValidated && (receiver.IsNothing || !Assignable(receiver, type!))) throw Error("Native member requires a " + type + " receiver.", receiver.IsNothing ? VMErrorCategory.NothingReference : VMErrorCategory.TypeMismatch);
         if (wantsReceiver && !receiverValidated && receiver.IsObject) PropertyClass(receiver);
         if (!wantsReceiver && !receiver.IsNothing) throw Error("A static native member cannot receive an instance.", VMErrorCategory.TypeMismatch);
         int expected = arguments.Length + (wantsReceiver ? 1 : 0);

@@ -158,7 +158,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         }
         catch (UnsafeDebugExpression error) { return DebuggerEvalResult.Unsafe(error.Message); }
         catch (Exception error) when (error is IExecutionControlSignal) { return DebuggerEvalResult.Fail("Execution was stopped during debugger evaluation."); }
-        catch (RuntimeError error) when (error.Category == ErrorCategory.VariableResolution && error.Message.StartsWith("Undefined variable", StringComparison.OrdinalIgnoreCase)) { return DebuggerEvalResult.Unavailable(error.Message); }
+        catch (RuntimeError error) when (error.Category == ErrorCategory.General && error.Message.StartsWith("Undefined variable", StringComparison.OrdinalIgnoreCase)) { return DebuggerEvalResult.Unavailable(error.Message); }
         catch (Exception error) when (error is not IExecutionControlSignal) { return DebuggerEvalResult.Fail(error is RuntimeError ? error.Message : DescribeFailure(error).UserText); }
         finally
         {
@@ -346,7 +346,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
     public TelsarenClass RequirePreparedClass(string name)
     {
         Check();
-        return _classes.TryGetValue(name, out var type) ? type : throw Error($"Unknown prepared class '{name}'.", ErrorCategory.MemberResolution);
+        return _classes.TryGetValue(name, out var type) ? type : throw Error($"Unknown prepared class '{name}'.", ErrorCategory.General);
     }
     public void RequireGeneratedTarget(string identity)
     {
@@ -399,6 +399,6 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
     public Value ReadClassReferenceOwned(string name)
     {
         Check();
-        return _globals.TryGetValue(name, out var value) ? CopyOwned(value) : throw Error($"Undefined variable '{name}'.", ErrorCategory.VariableResolution);
+        return _globals.TryGetValue(name, out var value) ? CopyOwned(value) : throw Error($"Undefined variable '{name}'.", ErrorCategory.General);
     }
 }

@@ -16,7 +16,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
     {
         Check();
         if (!callee.IsClass)
-            throw Error("Can only call functions and classes.", ErrorCategory.Generic);
+            throw Error("Can only call functions and classes.", ErrorCategory.General);
         return callee.AsClass;
     }
 
@@ -25,7 +25,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
     {
         Check();
         if (!_methods.TryGetValue(identity, out var method))
-            throw Error("Unknown prepared callable.", ErrorCategory.Resolution);
+            throw Error("Unknown prepared callable.", ErrorCategory.General);
         if (method.DeclaringType != null)
             RequireClass(method.DeclaringType);
         _inactiveMethods.Remove(identity);
@@ -175,7 +175,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
     public Value ReadDynamicPropertyOwned(Value receiver, string name)
     {
         Check();
-        if (receiver.IsNothing) throw Error($"Cannot access property '{name}' because the receiver is Nothing.", ErrorCategory.MethodNotFound);
+        if (receiver.IsNothing) throw Error($"Cannot access property '{name}' because the receiver is Nothing.", ErrorCategory.General);
         return ReadMetadataPropertyOwned(receiver, name);
     }
 
@@ -183,7 +183,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
     public void WriteDynamicProperty(Value receiver, string name, Value value)
     {
         Check();
-        if (receiver.IsNothing) throw Error($"Cannot set property '{name}' because the receiver is Nothing.", ErrorCategory.MethodNotFound);
+        if (receiver.IsNothing) throw Error($"Cannot set property '{name}' because the receiver is Nothing.", ErrorCategory.General);
         WriteMetadataProperty(receiver, name, value);
     }
 
@@ -199,7 +199,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         try
         {
             Check();
-            if (receiver.IsNothing) throw Error($"Cannot call method '{name}' because the receiver is Nothing.", ErrorCategory.MethodNotFound);
+            if (receiver.IsNothing) throw Error($"Cannot call method '{name}' because the receiver is Nothing.", ErrorCategory.General);
             var shared = receiver.IsClass;
             if (receiver.IsObject || shared)
             {
@@ -266,7 +266,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
             }
             // Receivers that matched nothing, including primitives with no native, end here and
             // are released in the finally block.
-            throw Error(receiver.IsObject ? $"Undefined property '{TelsarenClass.UnmangleMethodName(name)}'." : shared ? $"Class '{receiver.AsClass.Name}' has no shared method '{TelsarenClass.UnmangleMethodName(name)}'." : "Only instances have methods.", ErrorCategory.Generic);
+            throw Error(receiver.IsObject ? $"Undefined property '{TelsarenClass.UnmangleMethodName(name)}'." : shared ? $"Class '{receiver.AsClass.Name}' has no shared method '{TelsarenClass.UnmangleMethodName(name)}'." : "Only instances have methods.", ErrorCategory.General);
         }
         finally
         {
@@ -381,7 +381,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
     public void ChangeEventHandler(Value source, string eventOwner, string eventName, Value handler, bool remove)
     {
         Check();
-        if (!source.IsObject) throw Error(remove ? "RemoveHandler requires an instance." : "AddHandler requires an instance.", ErrorCategory.Generic);
+        if (!source.IsObject) throw Error(remove ? "RemoveHandler requires an instance." : "AddHandler requires an instance.", ErrorCategory.General);
         var field = EventRuntimeNames.EventField(eventOwner, eventName);
         var current = ReadFieldBorrowed(source, field).AsArray;
         var index = -1;
@@ -461,7 +461,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
             !RuntimeExceptionMetadata.RuntimeNames.Contains(baseName, StringComparer.OrdinalIgnoreCase) &&
             !CompiledNativeCatalogue.Contains(baseName) && !CompiledNativeCatalogue.IsWorkerException(baseName) &&
             !_pluginClasses.Contains(baseName))
-            throw Error("Unsupported built-in constructor base.", ErrorCategory.TypeError);
+            throw Error("Unsupported built-in constructor base.", ErrorCategory.TypeMismatch);
 
         var baseType = RequireClass(baseName);
         var matchesHierarchy = false;
@@ -470,7 +470,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         // The receiver's class must be the active registration under its name, not a stale one
         // replaced by a reload, and must derive from the base.
         if (!_classes.TryGetValue(receiverType.Name, out var active) || receiverType != active || !matchesHierarchy)
-            throw Error($"Callable requires an instance of {baseName}.", ErrorCategory.TypeError);
+            throw Error($"Callable requires an instance of {baseName}.", ErrorCategory.TypeMismatch);
 
         // A native constructor takes precedence over reflection, and its synthetic method accepts
         // each argument as Object.
@@ -488,9 +488,9 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         try
         {
             Check();
-            if (!receiver.IsObject) throw Error("A constructor requires an object receiver.", receiver.IsNothing ? ErrorCategory.MethodNotFound : ErrorCategory.TypeError);
+            if (!receiver.IsObject) throw Error("A constructor requires an object receiver.", receiver.IsNothing ? ErrorCategory.General : ErrorCategory.TypeMismatch);
             method = FindBuiltinConstructor(baseName, ((TelsarenObject)receiver.AsObject).Class, arguments ?? []) ??
-                throw Error("No matching constructor on type '" + baseName + "'.", ErrorCategory.Resolution);
+                throw Error("No matching constructor on type '" + baseName + "'.", ErrorCategory.General);
         }
         catch
         {
@@ -510,8 +510,8 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         Check();
         // An inactive class is reported as an undefined variable, the way an unloaded name appears
         // in source.
-        if (_inactiveClasses.Contains(name)) throw Error($"Undefined variable '{name}'.", ErrorCategory.MethodNotFound);
-        if (!_classes.TryGetValue(name, out var type)) throw Error($"Unknown class '{name}'.", ErrorCategory.Resolution);
+        if (_inactiveClasses.Contains(name)) throw Error($"Undefined variable '{name}'.", ErrorCategory.General);
+        if (!_classes.TryGetValue(name, out var type)) throw Error($"Unknown class '{name}'.", ErrorCategory.General);
         return type;
     }
 

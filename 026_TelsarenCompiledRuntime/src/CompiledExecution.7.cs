@@ -51,7 +51,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         Check();
         // A class may still be served when it is no longer registered under its name, provided it
         // is in the active set.
-        if (!_activeClassTypes.Contains(type) && !ReferenceEquals(type, RequireClass(type.Name))) throw Error("Class metadata belongs to another execution.", ErrorCategory.Internal);
+        if (!_activeClassTypes.Contains(type) && !ReferenceEquals(type, RequireClass(type.Name))) throw Error("Class metadata belongs to another execution.", ErrorCategory.General);
         // A cached table is reused only while the class's superclass chain still matches the chain
         // it was built from; a changed chain rebuilds it.
         if (_dispatchTables.TryGetValue((type, shared), out var cached) && SameHierarchy(cached.Hierarchy, type)) return cached;
@@ -94,12 +94,12 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
     /// Native metadata targets always run as shared methods with no receiver; compiled handles must
     /// still be the method registered under their identity.
     /// </summary>
-    public Value InvokeMetadataMethodOwned(ExecutionMethodMetadata metadata, Value receiver, ReadOnlySpan<Value> arguments) { Check(); if (!ReferenceEquals(metadata.Owner, this)) throw Error("Method metadata belongs to another execution.", ErrorCategory.Internal); if (metadata.Handle is NativeMetadataTarget nativeTarget) return InvokeNativeOwned(nativeTarget.Type, nativeTarget.Name, NativeMemberKind.SharedMethod, default, arguments); if (metadata.Handle is not CompiledMethod method || !ReferenceEquals(method, RequireMethod(method.Identity))) throw Error("Invalid method invocation handle.", ErrorCategory.Internal); return InvokeBody(method, receiver, arguments, null, false, false, null, false, false, false, true); }
+    public Value InvokeMetadataMethodOwned(ExecutionMethodMetadata metadata, Value receiver, ReadOnlySpan<Value> arguments) { Check(); if (!ReferenceEquals(metadata.Owner, this)) throw Error("Method metadata belongs to another execution.", ErrorCategory.General); if (metadata.Handle is NativeMetadataTarget nativeTarget) return InvokeNativeOwned(nativeTarget.Type, nativeTarget.Name, NativeMemberKind.SharedMethod, default, arguments); if (metadata.Handle is not CompiledMethod method || !ReferenceEquals(method, RequireMethod(method.Identity))) throw Error("Invalid method invocation handle.", ErrorCategory.General); return InvokeBody(method, receiver, arguments, null, false, false, null, false, false, false, true); }
     /// <summary>
     /// Methods registered by plugins keep their plain name; other natives are shown as name/arity,
     /// e.g. Parse with 2 parameters as "Parse/2".
     /// </summary>
-    public IReadOnlyList<ExecutionMethodMetadata> GetRuntimeNativeSharedMethods(TelsarenClass type) { Check(); if (!ReferenceEquals(type, RequireClass(type.Name))) throw Error("Class metadata belongs to another execution.", ErrorCategory.Internal); var result = new List<ExecutionMethodMetadata>(); foreach (var key in _natives.Keys) if (key.Kind == NativeMemberKind.SharedMethod && key.Type.Equals(type.Name, StringComparison.OrdinalIgnoreCase)) { var name = key.Name; var arity = key.Arity; var runtimeName = name + "/" + arity; var displayName = _pluginNativeMethods.Contains($"plugin:{CompiledMethodKind.Shared}:{type.Name}.{name}") ? name : runtimeName; result.Add(new(this, new NativeMetadataTarget(type.Name, name), displayName, arity, true, false, null, null, null, null, null, true)); } return result; }
+    public IReadOnlyList<ExecutionMethodMetadata> GetRuntimeNativeSharedMethods(TelsarenClass type) { Check(); if (!ReferenceEquals(type, RequireClass(type.Name))) throw Error("Class metadata belongs to another execution.", ErrorCategory.General); var result = new List<ExecutionMethodMetadata>(); foreach (var key in _natives.Keys) if (key.Kind == NativeMemberKind.SharedMethod && key.Type.Equals(type.Name, StringComparison.OrdinalIgnoreCase)) { var name = key.Name; var arity = key.Arity; var runtimeName = name + "/" + arity; var displayName = _pluginNativeMethods.Contains($"plugin:{CompiledMethodKind.Shared}:{type.Name}.{name}") ? name : runtimeName; result.Add(new(this, new NativeMetadataTarget(type.Name, name), displayName, arity, true, false, null, null, null, null, null, true)); } return result; }
     public Value ReadMetadataPropertyOwned(Value receiver, string name)
     {
         Check();
@@ -195,7 +195,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
     /// Shared assignments go to the instance's class-wide field; instance assignments require a
     /// declared field.
     /// </summary>
-    public void SetMetadataField(TelsarenInstance instance, string name, Value value, bool shared) { PropertyClass(Value.Obj(instance)); if (instance.Class.FieldTypeNames?.TryGetValue(name, out var declaredType) == true) value = IntegralValues.Widen(value, declaredType); if (shared) { ReplaceMetadataSharedField(instance.Class, name, value); return; } if (!instance.Class.HasDeclaredField(name)) throw Error("Unknown field '" + name + "'.", ErrorCategory.Property); var old = instance.GetField(name); instance.SetField(name, CopyOwned(value)); ReleaseValue(old); }
+    public void SetMetadataField(TelsarenInstance instance, string name, Value value, bool shared) { PropertyClass(Value.Obj(instance)); if (instance.Class.FieldTypeNames?.TryGetValue(name, out var declaredType) == true) value = IntegralValues.Widen(value, declaredType); if (shared) { ReplaceMetadataSharedField(instance.Class, name, value); return; } if (!instance.Class.HasDeclaredField(name)) throw Error("Unknown field '" + name + "'.", ErrorCategory.General); var old = instance.GetField(name); instance.SetField(name, CopyOwned(value)); ReleaseValue(old); }
     public ExecutionCallableSignature? GetCallableSignature(Value value) { Check(); if (!value.IsRef || value.AsHeapObject is not CompiledCallable callable || !ReferenceEquals(callable.Execution, this) || callable.IsFinalized) return null; var method = callable.Method; return new([.. method.ParameterTypes], method.MetadataReturnType, method.IsAsync, method.HasParamArray, method.ByRefParameters.Any(flag => flag), method.TypeParameters.Count > 0); }
     /// <summary>
     /// A name matches exactly or with any arity suffix, e.g. "Max" matches "Max/2", so overloads
@@ -205,7 +205,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
     /// <summary>
     /// Callables are cached per native entry and rebuilt once the cached one is finalized.
     /// </summary>
-    public Value ReadNativeCallableOwned(string type, string name, NativeMemberKind kind) { Check(); if (kind is not (NativeMemberKind.Constructor or NativeMemberKind.SharedMethod)) throw Error("A native callable reference requires a global or Shared member.", ErrorCategory.Property); var candidates = NativeCallableCandidates(type, name, kind); if (candidates.Length != 1) throw Error("Undefined property '" + name + "'."); var entry = candidates[0].Value; if (!_nativeCallables.TryGetValue(entry, out var callable) || callable.IsFinalized) { callable = new(this, candidates[0].Key.Arity, entry); _arc.Track(callable); _nativeCallables[entry] = callable; } return CopyOwned(Value.Ref(callable)); }
+    public Value ReadNativeCallableOwned(string type, string name, NativeMemberKind kind) { Check(); if (kind is not (NativeMemberKind.Constructor or NativeMemberKind.SharedMethod)) throw Error("A native callable reference requires a global or Shared member.", ErrorCategory.General); var candidates = NativeCallableCandidates(type, name, kind); if (candidates.Length != 1) throw Error("Undefined property '" + name + "'."); var entry = candidates[0].Value; if (!_nativeCallables.TryGetValue(entry, out var callable) || callable.IsFinalized) { callable = new(this, candidates[0].Key.Arity, entry); _arc.Track(callable); _nativeCallables[entry] = callable; } return CopyOwned(Value.Ref(callable)); }
     /// <summary>
     /// Check runs after the native body so a pending failure still releases the result.
     /// </summary>

@@ -10,11 +10,11 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
     private void RegisterPluginNative(string type, string name, string signature, int arity, CompiledMethodKind kind, ExecutionNativeFn body)
     {
         Check(); ArgumentNullException.ThrowIfNull(body);
-        if (!_pluginClasses.Contains(type)) throw Error("A plugin member requires its registered plugin class.", ErrorCategory.Validation);
+        if (!_pluginClasses.Contains(type)) throw Error("A plugin member requires its registered plugin class.", ErrorCategory.InvalidArgument);
         // An empty signature means zero parameter types. Otherwise each comma-separated part is
         // one type, and none may be blank.
         var types = signature.Length == 0 ? [] : signature.Split(',');
-        if (types.Length != arity || types.Any(string.IsNullOrWhiteSpace)) throw Error("Plugin native signature and arity disagree.", ErrorCategory.Validation);
+        if (types.Length != arity || types.Any(string.IsNullOrWhiteSpace)) throw Error("Plugin native signature and arity disagree.", ErrorCategory.InvalidArgument);
         var runtimeName = PluginCallIdentity.MethodDispatchName(name, signature);
         var nativeKind = kind == CompiledMethodKind.Shared ? NativeMemberKind.Shared : NativeMemberKind.InstanceMethod;
         // The native entry is added before the method that dispatches to it is registered.
@@ -43,7 +43,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
             if (!array.TryGetValue(offset, out value))
             {
                 SetCheckedSourcePoint(source);
-                throw Error($"Array index {offset} out of bounds (0..{array.Count - 1}).", ErrorCategory.Index);
+                throw Error($"Array index {offset} out of bounds (0..{array.Count - 1}).", ErrorCategory.IndexOutOfRange);
             }
             // A found element that is not a number or bool gives false, which sends the caller to
             // the general path. An out-of-range index throws instead.
@@ -171,7 +171,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         {
             SetCheckedSourcePoint(source);
             // A missing key throws instead of falling back to the general path.
-            throw Error($"Key '{index}' not found in dictionary.", ErrorCategory.Key);
+            throw Error($"Key '{index}' not found in dictionary.", ErrorCategory.KeyNotFound);
         }
         return value.IsNumber || value.IsBool;
     }
@@ -308,11 +308,11 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
     private TelsarenClass PropertyClass(Value receiver)
     {
         Check();
-        if (receiver.IsNothing) throw Error("Cannot access a property because the receiver is Nothing.", ErrorCategory.NullReference);
+        if (receiver.IsNothing) throw Error("Cannot access a property because the receiver is Nothing.", ErrorCategory.NothingReference);
         var type = receiver.IsClass ? receiver.AsClass : receiver.IsObject ? receiver.AsObject.Class : null;
         // Receivers whose class does not belong to this execution are rejected before any field or
         // accessor access.
-        if (type is null || !_activeClassTypes.Contains(type)) throw Error("Property receiver does not belong to this execution.", ErrorCategory.Runtime);
+        if (type is null || !_activeClassTypes.Contains(type)) throw Error("Property receiver does not belong to this execution.", ErrorCategory.General);
         return type;
     }
 
@@ -340,7 +340,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
             if (entry.Entry is not null)
                 return InvokeNativeEntryOwned(entry.Owner, NativeMemberKind.InstanceProperty, entry.Entry, receiver, property: true);
         }
-        throw Error(receiver.IsClass ? type.IsModule ? $"Module '{type.Name}' has no member '{name}'." : $"Class '{type.Name}' has no shared member '{name}'." : MissingInstancePropertyMessage(receiver, name), ErrorCategory.Access);
+        throw Error(receiver.IsClass ? type.IsModule ? $"Module '{type.Name}' has no member '{name}'." : $"Class '{type.Name}' has no shared member '{name}'." : MissingInstancePropertyMessage(receiver, name), ErrorCategory.General);
     }
 
     public void SetProperty(Value receiver, string name, string setterRuntimeName, Value borrowed)
@@ -352,7 +352,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
     private void SetPropertyCore(Value receiver, string name, string setterRuntimeName, Value borrowed, bool sourceCall)
     {
         var type = PropertyClass(receiver);
-        if (type.ReadonlyPropertyNames?.Contains(name) == true) throw Error($"Cannot assign to read-only property '{name}'.", ErrorCategory.Validation);
+        if (type.ReadonlyPropertyNames?.Contains(name) == true) throw Error($"Cannot assign to read-only property '{name}'.", ErrorCategory.InvalidArgument);
         // Ordinary instance fields shadow a setter accessor.
         if (receiver.IsObject && type.FieldSlots.TryGetValue(name, out var fieldSlot))
         {
@@ -383,7 +383,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         }
         var native = NativePropertySetterSite(type, name);
         if (native.Entry is not null) { ReleaseValue(InvokeNativeEntryOwned(native.Owner, NativeMemberKind.InstanceProperty, native.Entry, receiver, [borrowed], @async: false, property: true)); return; }
-        throw Error(MissingInstancePropertyMessage(receiver, name), ErrorCategory.Validation);
+        throw Error(MissingInstancePropertyMessage(receiver, name), ErrorCategory.InvalidArgument);
     }
     private string MissingInstancePropertyMessage(Value receiver, string name)
     {
@@ -444,7 +444,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         Check(); SetCheckedSourcePoint(callSource);
         // Parked depth counts toward the limit together with the active logical depth. The stack
         // probe stops native recursion before the managed stack would overflow.
-        if (ActiveLogicalDepth() + _parkedDepth >= MaximumDepth || !RuntimeHelpers.TryEnsureSufficientExecutionStack()) throw Error("Call depth exceeded.", ErrorCategory.Validation);
+        if (ActiveLogicalDepth() + _parkedDepth >= MaximumDepth || !RuntimeHelpers.TryEnsureSufficientExecutionStack()) throw Error("Call depth exceeded.", ErrorCategory.InvalidArgument);
         // Frames are reused from the spare stack when one is available, to avoid an allocation per
         // scalar call.
         var frame = _spareFrames.Count == 0 ? new Frame() : _spareFrames.Pop();

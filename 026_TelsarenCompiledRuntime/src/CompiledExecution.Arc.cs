@@ -72,8 +72,8 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IArcLifetime
             // non-string value or an empty string.
             var message = instance is not null && instance.TryGetField("Message", out var rawMessage) &&
                 rawMessage.IsString && rawMessage.AsString.Length > 0 ? rawMessage.AsString : "Exception";
-            error = CaptureError(new RuntimeError(message, CurrentLocation, ErrorCategory.RuntimeError,
-                instance?.Class.Name ?? RuntimeError.GetExceptionTypeName(ErrorCategory.RuntimeError)));
+            error = CaptureError(new RuntimeError(message, CurrentLocation, ErrorCategory.General,
+                instance?.Class.Name ?? RuntimeError.GetExceptionTypeName(ErrorCategory.General)));
             // Record provenance so that a later synthetic throw of the same object finds this
             // error.
             if (instance is not null) instance.ExceptionProvenance = error;
@@ -134,7 +134,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IArcLifetime
             // stack is probed too, so deep recursion raises a language error instead of crashing
             // the process.
             if (ActiveLogicalDepth() + _parkedDepth >= MaximumDepth || !RuntimeHelpers.TryEnsureSufficientExecutionStack())
-                throw Error("Call depth exceeded.", ErrorCategory.CallDepthExceeded);
+                throw Error("Call depth exceeded.", ErrorCategory.General);
             EnterFrame(method, receiver, null, null, null, sharedSource);
             entered = true;
             // When the method owns its receiver slot, releasing the receiver becomes the body's
@@ -151,7 +151,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IArcLifetime
         }
         catch (RuntimeError ex) { throw CaptureError(ex); }
         catch (InvalidCastException ex)
-        { throw CaptureError(new RuntimeError(ex.Message, CurrentLocation, ErrorCategory.InvalidCast)); }
+        { throw CaptureError(new RuntimeError(ex.Message, CurrentLocation, ErrorCategory.TypeMismatch)); }
         catch (Exception ex) when (ex is not IExecutionControlSignal) { CaptureBackendFailure(ex); throw; }
         finally
         {
@@ -220,7 +220,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IArcLifetime
             // frame is entered.
             Check();
             if (ActiveLogicalDepth() + _parkedDepth >= MaximumDepth || !RuntimeHelpers.TryEnsureSufficientExecutionStack())
-                throw Error("Call depth exceeded.", ErrorCategory.CallDepthExceeded);
+                throw Error("Call depth exceeded.", ErrorCategory.General);
             EnterFrame(method, receiver, callable, null, null, sharedSource);
             entered = true; retainedReceiver = method.OwnsReceiverSlot;
             // When the method owns its argument slots, the body releases the arguments, so they
@@ -232,7 +232,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IArcLifetime
         }
         catch (RuntimeError ex) { throw CaptureError(ex); }
         catch (InvalidCastException ex)
-        { throw CaptureError(new RuntimeError(ex.Message, CurrentLocation, ErrorCategory.InvalidCast)); }
+        { throw CaptureError(new RuntimeError(ex.Message, CurrentLocation, ErrorCategory.TypeMismatch)); }
         catch (Exception ex) when (ex is not IExecutionControlSignal) { CaptureBackendFailure(ex); throw; }
         finally
         {

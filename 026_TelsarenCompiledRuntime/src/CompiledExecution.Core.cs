@@ -36,7 +36,7 @@ public sealed partial class CompiledExecution
         /// Any state other than Pending counts as complete, including Faulted and Cancelled, which
         /// GetResult turns into errors.
         /// </summary>
-        public bool IsCompleted => _task.State != TaskState.Pending;
+        public bool IsCompleted => _task.State != TaskState.Running;
         public Value GetResult()
         {
             _execution.Check();
@@ -284,7 +284,7 @@ public sealed partial class CompiledExecution
     /// Only an exact zero is rejected here.
     /// </summary>
     private void CheckDivisor(double divisor)
-    { if (divisor == 0) throw Error("Division by zero.", ErrorCategory.DivideByZero); }
+    { if (divisor == 0) throw Error("Division by zero.", ErrorCategory.DivisionByZero); }
 
     internal sealed class Frame
     {

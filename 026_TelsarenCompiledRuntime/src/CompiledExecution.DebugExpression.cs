@@ -139,7 +139,7 @@ public sealed partial class CompiledExecution
                     if (!operand.IsTask) throw new InvalidOperationException("Await requires a Task value.");
                     // A pending task cannot be waited on from the paused debugger, so only
                     // completed tasks yield a result.
-                    if (operand.AsTask.State == TaskState.Pending) throw new InvalidOperationException("Cannot Await outside of an async method.");
+                    if (operand.AsTask.State == TaskState.Running) throw new InvalidOperationException("Cannot Await outside of an async method.");
                     if (operand.AsTask.State == TaskState.Cancelled) throw new InvalidOperationException("The awaited task was cancelled.");
                     if (operand.AsTask.State == TaskState.Faulted) throw fw.TaskError((CompiledTask)operand.AsTask);
                     return Borrow(operand.AsTask.Result);
@@ -256,7 +256,7 @@ public sealed partial class CompiledExecution
             if (!receiver.IsNothing && HasMember(receiver, name)) return Property(receiver, name);
             if (fw._globals.TryGetValue(name, out var global)) return Borrow(global);
             if (fw.NativeCallableCandidates(null, name, NativeMemberKind.Global).Length == 1) return Own(fw.ReadNativeCallableOwned(null, name, NativeMemberKind.Global));
-            throw fw.Error($"Undefined variable '{name}'.", ErrorCategory.Name);
+            throw fw.Error($"Undefined variable '{name}'.", ErrorCategory.General);
         }
         bool HasMember(Value receiver, string name)
         {

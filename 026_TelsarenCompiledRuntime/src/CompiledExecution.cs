@@ -69,7 +69,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         RegisterNativeSharedMethod("System", "Quit", 1,
             (_, args) => Quit((int)(args[0].AsInt is >= int.MinValue and <= int.MaxValue
                 ? args[0].AsInt
-                : throw Error("Quit exit code must fit Int32.", ErrorCategory.Type))));
+                : throw Error("Quit exit code must fit Int32.", ErrorCategory.TypeMismatch))));
     }
 
     private Value Quit(int exitCode)
@@ -85,7 +85,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
     {
         Check();
         if (_application.IsNothing)
-            throw Error("The application instance is not available.", ErrorCategory.Argument);
+            throw Error("The application instance is not available.", ErrorCategory.InvalidArgument);
         return CopyOwned(_application);
     }
 
@@ -180,7 +180,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
             _continuationReady.WaitOne(10);
         }
         Check();
-        if (task.State == TaskState.Failed) throw TaskError((CompiledTask)task);
+        if (task.State == TaskState.Faulted) throw TaskError((CompiledTask)task);
         // A task that was cancelled or left running by a stop yields Nothing, so the exit code
         // stays unchanged.
         if (task.State != TaskState.Completed) return Value.NothingValue;
@@ -461,9 +461,9 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
     public CompiledAwaiter AwaitOwned(Value task)
     {
         Check();
-        if (!task.IsTask) throw Error("Await requires a Task value.", ErrorCategory.Type);
+        if (!task.IsTask) throw Error("Await requires a Task value.", ErrorCategory.TypeMismatch);
         if (task.AsTask is not CompiledTask runtime || !ReferenceEquals(runtime.Execution, this))
-            throw Error("Can only await a Task belonging to this execution.", ErrorCategory.Invalid);
+            throw Error("Can only await a Task belonging to this execution.", ErrorCategory.General);
         // The innermost async invocation whose frame is the current top frame receives the
         // awaiter; any other await context is rejected.
         var invocation = _asyncInvocations.Values.LastOrDefault(
@@ -580,7 +580,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         RegisterNativeProperty("Task", "Result", (_, args) =>
         {
             var task = args[0].AsTask;
-            if (!task.IsCompleted) throw Error("Task has not finished.", ErrorCategory.Invalid);
+            if (!task.IsCompleted) throw Error("Task has not finished.", ErrorCategory.General);
             return TaskResultOwned(args[0]);
         });
     }
@@ -662,7 +662,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
     {
         Check();
         if (receiver.IsNothing)
-            throw Error($"Cannot access property '{name}' because the receiver is Nothing.", ErrorCategory.Argument);
+            throw Error($"Cannot access property '{name}' because the receiver is Nothing.", ErrorCategory.InvalidArgument);
         if (receiver.IsObject || receiver.IsClass)
         {
             TelsarenClass owner = PropertyClass(receiver);
@@ -688,7 +688,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
             if (overloaded.Length > 1)
                 throw Error(receiver.IsClass
                     ? $"Cannot get reference to overloaded shared method '{name}'."
-                    : $"Cannot get reference to overloaded method '{name}'.", ErrorCategory.Type);
+                    : $"Cannot get reference to overloaded method '{name}'.", ErrorCategory.TypeMismatch);
         }
         // Property syntax denotes generic property surfaces only. Native methods
         // are exposed through the value's static type, where name/argument lookup
@@ -710,7 +710,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         // Several shared overloads cannot become one value, so the error points the user to call
         // syntax.
         if (receiver.IsClass && NativeCallableCandidates(receiver.AsClass.Name, name, NativeMemberKind.SharedMethod).Length > 1)
-            throw Error($"'{name}' is a method on '{receiver.AsClass.Name}', not a property. Use '{receiver.AsClass.Name}.{name}()' instead.", ErrorCategory.Type);
+            throw Error($"'{name}' is a method on '{receiver.AsClass.Name}', not a property. Use '{receiver.AsClass.Name}.{name}()' instead.", ErrorCategory.TypeMismatch);
         if (!receiver.IsObject && !receiver.IsClass)
         {
             string? valueType = VM.VM.GetValueTypeName(receiver);
@@ -718,11 +718,11 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
             {
                 var suggestion = NativeCallableCandidates(valueType, name, NativeMemberKind.InstanceMethod).FirstOrDefault();
                 if (suggestion.Value is not null)
-                    throw Error($"'{valueType}' has no property '{name}'. Did you mean '{suggestion.Key.Name}()'?", ErrorCategory.Type);
-                throw Error("Only instances have properties.", ErrorCategory.Type);
+                    throw Error($"'{valueType}' has no property '{name}'. Did you mean '{suggestion.Key.Name}()'?", ErrorCategory.TypeMismatch);
+                throw Error("Only instances have properties.", ErrorCategory.TypeMismatch);
             }
         }
-        throw Error($"Undefined property '{name}'.", ErrorCategory.Type);
+        throw Error($"Undefined property '{name}'.", ErrorCategory.TypeMismatch);
     }
 
     public IExecutionNativeCallbacks CreateNativeCallbacks(Action? cleanup = null)

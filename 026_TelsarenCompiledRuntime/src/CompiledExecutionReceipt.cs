@@ -116,7 +116,7 @@ public sealed partial class CompiledExecution
             // Rejects a class object from another execution, even one with the same name.
             if (!ReferenceEquals(type, RequireClass(type.Name)))
             {
-                throw Error("Generic constructor type must belong to this execution.", ErrorCategory.Execution);
+                throw Error("Generic constructor type must belong to this execution.", ErrorCategory.General);
             }
             // Value types are built only by a native shared "Constructor" with matching arity.
             // This path returns before the abstract and module checks.
@@ -185,7 +185,7 @@ public sealed partial class CompiledExecution
         GlobalSlot slot = _globalSlots[index];
         if (!slot.Defined)
         {
-            throw Error("Global has not been initialised.", ErrorCategory.Undefined);
+            throw Error("Global has not been initialised.", ErrorCategory.General);
         }
         return CopyOwned(slot.Value);
     }
@@ -200,7 +200,7 @@ public sealed partial class CompiledExecution
         GlobalSlot slot = _globalSlots[index];
         if (!slot.Defined)
         {
-            throw Error("Global has not been initialised.", ErrorCategory.Undefined);
+            throw Error("Global has not been initialised.", ErrorCategory.General);
         }
         // The new value is copied before the old one is released, so assigning a global to itself
         // does not free the value in use.

@@ -141,7 +141,7 @@ public sealed partial class CompiledExecution
         Check();
         if (!ReferenceEquals(type, RequireClass(type.Name)))
         {
-            throw Error("Class does not belong to this execution.", ErrorCategory.Execution);
+            throw Error("Class does not belong to this execution.", ErrorCategory.General);
         }
         if (type.IsModule)
         {
