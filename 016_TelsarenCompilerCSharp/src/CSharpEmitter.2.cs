@@ -29,22 +29,46 @@ public sealed partial class CSharpEmitter
             {
                 case BoundBlock nested: Block(nested); break;
                 case BoundDeclare declaration:
-                    if (!TryPrimitiveInitializer(declaration)) Protected(declaration.Initializer, value => Line(Local(declaration.Symbol) + " = " + value + ";"));
+                    if (!TryPrimitiveInitializer(declaration)) Protected(declaration.Initializer, value =>
+                    {
+                        // A global is defined in the execution; a captured local is boxed once it
+                        // holds its first value.
+                        if (declaration.Symbol.IsGlobal) { Line($"e.DefineGlobal({Quote(declaration.Symbol.Id)}, {value});"); Line($"e.ReleaseOwned(ref {value});"); return; }
+                        Line(Local(declaration.Symbol) + " = e.TakeOwned(ref " + value + ");");
+                        if (_cells.Contains(declaration.Symbol.Id)) BoxSlot(Local(declaration.Symbol));
+                    });
                     if (!declaration.Symbol.IsGlobal) DebugLocal(declaration.Symbol);
                     break;
                 case BoundActivateClass activate: Point(activate.Source); Line("e.ActivateClass(" + Quote(activate.ClassName) + ");"); break;
                 case BoundActivateMethod activate: Point(activate.Source); Line("e.ActivateMethod(" + Quote(activate.MethodId) + ");"); break;
                 case BoundDeclareEvent declaration: Point(declaration.Source); Line($"e.DeclareEvent({Quote(declaration.ClassName)}, {Quote(declaration.EventName)});"); break;
                 case BoundBindEventHandler handler: Point(handler.Source); Line($"e.BindEventHandler({Quote(handler.ClassName)}, {Quote(handler.EventOwner)}, {Quote(handler.EventName)}, {Quote(handler.MethodId)});"); break;
-                case BoundEventSubscription subscription: Protected(subscription.Receiver, receiver => Line($"e.Subscribe({Location(subscription.Source.Location)}, {receiver}, {Quote(subscription.EventName)}, {Quote(subscription.MethodId)});")); break;
-                case BoundRaiseEvent raise: Protected(() => Line($"e.Raise({Location(raise.Source.Location)}, {Quote(raise.EventName)}, {raise.Arguments.Length});")); break;
-                case BoundDeclareShared shared: Protected(shared.Initializer, value => Line($"e.Static({Quote(shared.StorageKey)}) = {value};")); break;
+                case BoundEventSubscription subscription: Protected(() =>
+                {
+                    string receiver = Expression(subscription.Receiver), handler = Expression(subscription.Handler);
+                    Point(subscription.Source);
+                    Line($"e.ChangeEventHandler({receiver}, {Quote(subscription.EventOwner)}, {Quote(subscription.EventName)}, {handler}, {Bool(subscription.Remove)});");
+                    ReleaseInputs(receiver, handler);
+                }); break;
+                case BoundRaiseEvent raise: Protected(() =>
+                {
+                    string receiver = Expression(raise.Receiver);
+                    string[] arguments = raise.Arguments.Select(Expression).ToArray();
+                    Point(raise.Source);
+                    Line($"e.RaiseEvent({receiver}, {Quote(raise.EventOwner)}, {Quote(raise.EventName)}, (ReadOnlySpan<Value>)[{string.Join(", ", arguments)}]);");
+                    ReleaseInputs([receiver, .. arguments]);
+                }); break;
+                case BoundDeclareShared shared: Protected(shared.Initializer, value =>
+                {
+                    Line($"e.DeclareShared({Quote(shared.ClassName)}, {Quote(shared.Storage.Name)}, {value}, {Quote(shared.Storage.MetadataTypeName)}, {Bool(shared.Storage.IsReadonly)});");
+                    ReleaseInputs(value);
+                }); break;
                 case BoundActivateProperty property:
                 {
-                    var propertyMethod = property.Property;
-                    Action<string> update = value => DeferredOperation([], _ => Line($"e.PostconditionName(CompiledPropertySemantics.UpdateOwned(e, {Quote(propertyMethod.OperationKey)}, {Quote(propertyMethod.Name)}, {Quote(propertyMethod.AccessorName)}, {Quote(propertyMethod.Contracts)}, {value}, {Quote(propertyMethod.FieldName)}), {Quote(propertyMethod.Name)}, {Quote(propertyMethod.Postconditions)});"));
-                    if (property.Field is null) update("Value.NothingValue");
-                    else Protected(property.Field.Default, update);
+                    var declared = property.Property;
+                    Action<string> update = value => Line($"e.DeclareProperty({Quote(property.ClassName)}, {Quote(declared.Name)}, {Quote(declared.Type.Name)}, {Bool(declared.IsShared)}, {Bool(declared.IsComputed)}, {Bool(declared.IsReadonly)}, {value});");
+                    if (property.Field?.Default is null) update("Value.NothingValue");
+                    else Protected(property.Field.Default, value => { update(value); ReleaseInputs(value); });
                     break;
                 }
                 case BoundEvaluate evaluate:
@@ -54,16 +78,16 @@ public sealed partial class CSharpEmitter
                     // Release-mode shortcut: the call result goes straight into a plain local.
                     // Globals, by-ref symbols and captured cells take the general path, because
                     // their writes must go through storage helpers.
-                    if (_optimize && _instrumentation == CompiledInstrumentation.Release && assignment?.Symbol is { IsGlobal: false, IsByRef: false } variable && assignment.Value is BoundCall or BoundCallableCall && !_cells.Contains(assignment.Symbol.Id)) Protected(assignment.Value, value => Line(StorageWrite(variable, value) + ";"));
-                    else if (!TryPrimitiveStatement(target)) Protected(evaluate.Expression, static _ => { });
+                    if (_optimize && _instrumentation == CompiledInstrumentation.None && assignment?.Symbol is { IsGlobal: false, IsByRef: false } variable && assignment.Value is BoundCall or BoundCallableCall && !_cells.Contains(assignment.Symbol.Id)) Protected(assignment.Value, value => Line(StorageWrite(variable, value) + ";"));
+                    else if (!TryPrimitiveStatement(target)) Protected(evaluate.Expression, value => ReleaseInputs(value));
                     break;
                 }
-                case BoundBreakpoint breakpoint: Point(breakpoint.Source); if (_instrumentation == CompiledInstrumentation.Verification) Line("e.DebugBreakpoint(" + Location(breakpoint.Source.Location) + ");"); Line("e.SafePoint();"); break;
+                case BoundBreakpoint breakpoint: Point(breakpoint.Source); if (_instrumentation == CompiledInstrumentation.Debug) Line("e.DebugBreakpoint(" + Location(breakpoint.Source.Location) + ");"); Line("e.SafePoint();"); break;
                 case BoundReturn returned:
                     // A literal or plain read can be returned directly only at helper depth 0,
                     // outside async code and outside constructors. The other cases need the
                     // protected path and, inside a helper, a Return control-flow value.
-                    if (_helper == 0 && _optimize && _instrumentation == CompiledInstrumentation.Release && !_async && _currentMethodKind != BoundMethodKind.Constructor && returned.Value is BoundLiteral or BoundRead)
+                    if (_helper == 0 && _optimize && _instrumentation == CompiledInstrumentation.None && !_async && _currentMethodKind != BoundMethodKind.Constructor && returned.Value is BoundLiteral or BoundRead)
                     {
                         Point(returned.Source);
                         Line("return " + (returned.Value is BoundLiteral constant ? Literal(constant) : ReadStorage(((BoundRead)returned.Value).Symbol)) + ";");
@@ -101,7 +125,9 @@ public sealed partial class CSharpEmitter
                     Line(_loopOwners[jump.LoopId] == _helper ? "goto " + (jump.IsContinue ? labels.Continue : labels.Exit) + ";" : $"control{_helper} = CompiledControlFlow.Jump({Quote(jump.LoopId)}, {(jump.IsContinue ? "true" : "false")}, {jump.TransferOrigin}); return control{_helper};");
                     break;
                 }
-                case BoundThrow thrown: Protected(thrown.Value, value => Line(_helper == 0 ? "e.Raise(" + value + ", " + Location(thrown.Source.Location) + ");" : $"return new CompiledControlFlow {{ Kind = CompiledControlFlowKind.Throw, Result = {value}, Location = {Location(thrown.Source.Location)} }};")); break;
+                // A throw inside a try helper leaves the helper as an exception too, so Try's
+                // handlers see it the same way.
+                case BoundThrow thrown: Protected(thrown.Value, value => { Point(thrown.Source); Line("e.Throw(" + value + ");"); }); break;
                 case BoundTry guarded: Try(guarded); break;
                 default: throw new ArgumentException("Unknown validated bound statement.");
             }

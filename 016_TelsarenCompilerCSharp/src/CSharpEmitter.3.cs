@@ -92,7 +92,7 @@ public sealed partial class CSharpEmitter
             case BoundLogical logical:
               {
                 var left = Expression(logical.Left); var result = DeclareTemp();
-                if (logical.Operator == TokenType.XorKeyword)
+                if (logical.Operator == TokenType.Xor)
                 {
                     var right = Expression(logical.Right);
                     Point(expression.Source);
@@ -106,7 +106,7 @@ public sealed partial class CSharpEmitter
                 // For and, a falsy left side is the result; for or, a truthy one is. The right
                 // side is evaluated only in the else branch, so its temporaries are declared and
                 // released inside that branch.
-                Line($"if ({(logical.Operator == TokenType.AndKeyword ? "!" : "")}{left}.IsTruthy) {{ {result} = e.CopyOwned({left}); }} else {{");
+                Line($"if ({(logical.Operator == TokenType.And ? "!" : "")}{left}.IsTruthy) {{ {result} = e.CopyOwned({left}); }} else {{");
                 var right2 = Expression(logical.Right); Line($"{result} = e.CopyOwned({right2});");
                 ReleaseInputs(right2);
                 Line("}");

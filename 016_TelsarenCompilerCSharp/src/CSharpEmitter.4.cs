@@ -221,6 +221,9 @@ public sealed partial class CSharpEmitter
     }
     private void ScalarBody(BoundMethod method, Dictionary<string, string> names, bool recursive = false, BoundStatement? region = null, int operationSuffix = 0)
     {
+        var emission = new ScalarMemoEntryEmission(names, recursive, method, region, this, 0, new(StringComparer.Ordinal), operationSuffix);
+        void Statement(BoundStatement statement) => emission.Generate(statement);
+        string Expression(string value) => recursive ? value : "Value." + (method.ReturnType == BoundValueType.Integer ? "Int" : "Bool") + "(" + value + ")";
         // A region emits only its own statements, without the trailing default return.
         if (region != null) { Statement(region); return; }
         Statement(method.Body);

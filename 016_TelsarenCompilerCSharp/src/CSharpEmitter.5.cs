@@ -61,12 +61,12 @@ public sealed partial class CSharpEmitter
                     // A zero divisor fails the guard and goes to the fallback path, which reports
                     // the error.
                     return floatingGuard is null ? null! : Assign($"{l}.{Tag(left)} && {floatingGuard}", $"Value.Dbl({Number(l, left)} / {Number(r, right)})", "IsDouble");
-                case TokenType.IntegerDivide when integer:
+                case TokenType.Backslash when integer:
                     string? integerGuard = DivisorGuard(r, right);
                     // Integer division truncates toward zero, so -7 div 2 gives -3. A zero divisor
                     // is left to the fallback path.
                     return integerGuard is null ? null! : Assign($"{l}.IsInt && {integerGuard}", $"Value.Int({l}.AsInt / {r}.AsInt)", "IsInt");
-                case TokenType.KeywordMod when numeric:
+                case TokenType.Mod when numeric:
                     string? modGuard = DivisorGuard(r, right);
                     if (modGuard is null) return null!;
                     // The remainder takes the sign of the dividend, so -7 mod 3 gives -1. Only a
@@ -147,7 +147,7 @@ public sealed partial class CSharpEmitter
             // fallback writer. Bind only this already-verified attempt around both emitted alternatives.
             foreach ((BoundExpression Expression, string Value) binding in result.Bindings)
             {
-                owner._precomputedValues[binding.Expression] = binding.Value;
+                owner._boundValues[binding.Expression] = binding.Value;
             }
             try
             {
@@ -187,7 +187,7 @@ public sealed partial class CSharpEmitter
                 // reach code emitted afterwards.
                 foreach ((BoundExpression Expression, string Value) binding in result.Bindings)
                 {
-                    _ = owner._precomputedValues.Remove(binding.Expression);
+                    _ = owner._boundValues.Remove(binding.Expression);
                 }
             }
         }
@@ -266,10 +266,10 @@ public sealed partial class CSharpEmitter
             BoundRead read => Local(read.Symbol),
             BoundAssign assign => "(" + Local(assign.Symbol) + " = " + ScalarText(assign.Value) + ")",
             BoundDiscard discard => ScalarText(discard.Value),
-            BoundUnary unary => unary.Operator == TokenType.KeywordNot ? "(!" + ScalarText(unary.Operand) + ")" : "unchecked(-" + ScalarText(unary.Operand) + ")",
-            BoundBinary { Operator: TokenType.KeywordMod } binary => $"e.IntegerRemainder({ScalarText(binary.Left)}, {ScalarText(binary.Right)}, {Location(binary.Source.Location)})",
+            BoundUnary unary => unary.Operator == TokenType.Not ? "(!" + ScalarText(unary.Operand) + ")" : "unchecked(-" + ScalarText(unary.Operand) + ")",
+            BoundBinary { Operator: TokenType.Mod } binary => $"e.IntegerRemainder({ScalarText(binary.Left)}, {ScalarText(binary.Right)}, {Location(binary.Source.Location)})",
             BoundBinary binary => $"unchecked({ScalarText(binary.Left)} {CSharpEmitter.ScalarOperator(binary.Operator)} {ScalarText(binary.Right)})",
-            BoundLogical binary => $"({ScalarText(binary.Left)} {(binary.Operator == TokenType.KeywordAnd ? "&&" : binary.Operator == TokenType.KeywordOr ? "||" : "^")} {ScalarText(binary.Right)})",
+            BoundLogical binary => $"({ScalarText(binary.Left)} {(binary.Operator == TokenType.And ? "&&" : binary.Operator == TokenType.Or ? "||" : "^")} {ScalarText(binary.Right)})",
             BoundConditional conditional => $"({ScalarText(conditional.Condition)} ? {ScalarText(conditional.Then)} : {ScalarText(conditional.Else)})",
             BoundCall call when recursive => $"recursiveInvoke{owner._methodNames[method.Id]}(e, scalarSelf, {Location(call.Source.Location)}{string.Concat(call.Arguments.Select(argument => ", " + ScalarText(argument)))})",
             BoundCall call => $"e.ApplyIntegerBinary(scalar{call.Target.Split('/', StringSplitOptions.None)[0]}{(operationSuffix == 0 ? "" : operationSuffix.ToString(CultureInfo.InvariantCulture))}, {ScalarText(call.Receiver!)}, {ScalarText(call.Arguments[0])}, {Location(call.Source.Location)})",

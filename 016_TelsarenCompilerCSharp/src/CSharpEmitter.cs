@@ -209,8 +209,10 @@ public sealed partial class CSharpEmitter
                     string reference = Temp("e.CreateReferenceOwned(" + value + ")", initializer.Source);
                     Line(_cells.Contains(parameter.Id) ? $"e.SetByRefValueFromNative({Local(parameter)}, {reference});"
                         : $"e.ReplaceOwned(ref {Local(parameter)}, {reference});");
+                    ReleaseInputs(reference);
                 }
                 else Line(WriteStorage(parameter, value));
+                ReleaseInputs(value);
             });
             Line("}");
         }
