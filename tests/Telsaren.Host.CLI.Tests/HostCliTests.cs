@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using System.Text;
 using Telsaren.Compiler;
+using Telsaren.Compiler.CSharp;
+using Telsaren.CompiledRuntime;
 using Telsaren.StdLib;
 using Telsaren.VM;
 using Telsaren.VM.Serialisation;
@@ -72,29 +74,82 @@ public sealed class HostCliTests : IDisposable
         Assert.NotEqual(shortError, detailError);
     }
 
+    [Fact]
+    public void CompiledImagePrintsWhatTheVmPrints()
+    {
+        const string source = """
+            Var total As Integer = 0
+            For i As Integer = 1 To 4
+              total = total + i
+            Next
+            Var name As String = Input()
+            Print("Hello, " + name + "! " + total.ToString())
+            """;
+        string bytecode = Path.Combine(_directory, "app.objoc");
+        File.WriteAllBytes(bytecode, CompileToBytecode(source));
+        string image = Path.Combine(_directory, "app.objoci");
+        File.WriteAllBytes(image, CompileToImage(source).Serialize());
+
+        var underVm = RunHost("telsaren\n", "--bytecode", bytecode);
+        var compiled = RunHost("telsaren\n", "--compiled-image", image);
+
+        Assert.Equal("", underVm.Error);
+        Assert.Equal(0, underVm.ExitCode);
+        Assert.Equal("Hello, telsaren! 10", underVm.Output.Trim());
+        Assert.Equal(underVm, compiled);
+    }
+
+    /// <summary>
+    /// Builds a compiled image through the C# backend, against the assemblies this process runs on.
+    /// </summary>
+    private CompiledImage CompileToImage(string source)
+    {
+        var (statements, typeChecked) = Check(source);
+        var programme = CheckedProgramme.Capture(statements, typeChecked, CompilationOptions.ReleaseBuild, new Dictionary<string, string> { ["main.tls"] = source });
+        string references = Directory.CreateDirectory(Path.Combine(_directory, "CompilerReferences")).FullName;
+        foreach (string path in ((string)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")!).Split(Path.PathSeparator))
+            if (!File.Exists(Path.Combine(references, Path.GetFileName(path)))) File.CreateSymbolicLink(Path.Combine(references, Path.GetFileName(path)), path);
+        var compiler = new CSharpCompiler(CompilerAssets.Load(references), Path.Combine(_directory, "cache"), Path.Combine(_directory, "diagnostics"));
+        var result = compiler.Build(programme, new CompiledBuildOptions(true, CompiledInstrumentation.None));
+        Assert.True(result.Success, string.Join("\n", result.Diagnostics.Select(diagnostic => diagnostic.Message)));
+        return result.Image!;
+    }
+
     /// <summary>
     /// Compiles a programme the way the VM does for source, then writes it as a .objoc file's bytes.
     /// </summary>
     private static byte[] CompileToBytecode(string source)
     {
-        var vm = new VM.VM();
-        StdLibRegistry.Register(vm);
-        var lexer = new Lexer(source, "main.tls", sourceCompilationCatalog: vm.SourceCompilationCatalog);
-        var tokens = lexer.Tokenize();
-        Assert.False(lexer.HasErrors);
-        var parser = new Parser(tokens);
-        var statements = parser.Parse();
-        Assert.False(parser.HasErrors);
-        vm.SourceCompilationSetup?.Invoke();
-        var typeChecked = new TypeChecker(vm.SourceCompilationCatalog).Check(statements);
-        Assert.False(typeChecked.HasErrors);
-        var emitter = new BytecodeEmitter(typeChecked, CompilationInstrumentation.None, vm.SourceCompilationCatalog);
+        var (statements, typeChecked) = Check(source);
+        var emitter = new BytecodeEmitter(typeChecked, CompilationInstrumentation.None, Catalog());
         var function = emitter.Compile(statements);
         Assert.False(emitter.HasErrors);
         using var stream = new MemoryStream();
         using (var writer = new BinaryWriter(stream, Encoding.UTF8, leaveOpen: true))
             BytecodeSerializer.Serialize(writer, function, "InputApp", 1, 0, 0, false);
         return stream.ToArray();
+    }
+
+    private static IBuiltInApiCatalog Catalog()
+    {
+        var vm = new VM.VM();
+        StdLibRegistry.Register(vm);
+        vm.SourceCompilationSetup?.Invoke();
+        return vm.SourceCompilationCatalog;
+    }
+
+    private static (List<Statement> Statements, TypeCheckResult TypeChecked) Check(string source)
+    {
+        var catalog = Catalog();
+        var lexer = new Lexer(source, "main.tls", sourceCompilationCatalog: catalog);
+        var tokens = lexer.Tokenize();
+        Assert.False(lexer.HasErrors);
+        var parser = new Parser(tokens);
+        var statements = parser.Parse();
+        Assert.False(parser.HasErrors);
+        var typeChecked = new TypeChecker(catalog).Check(statements);
+        Assert.False(typeChecked.HasErrors);
+        return (statements, typeChecked);
     }
 
     private static (int ExitCode, string Output, string Error) RunHost(string input, params string[] arguments)
