@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using Telsaren.Compiler;
-using Telsaren.NativeMetadata;
 using Telsaren.VM;
 
 namespace Telsaren.CompiledRuntime;

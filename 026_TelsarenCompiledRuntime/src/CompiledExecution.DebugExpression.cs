@@ -4,7 +4,6 @@ using System.Linq;
 using Telsaren.Compiler;
 using Telsaren.VM;
 using Telsaren.VM.Debugging;
-using Telsaren.VM.Runtime;
 
 namespace Telsaren.CompiledRuntime;
 
