@@ -238,7 +238,7 @@ public sealed partial class CSharpEmitter
            && method.TypeParameters.Length == 0 && method.LexicalTypeParameters.Length == 0
            && ScalarType(method.ReturnType) && method.Parameters.All(ScalarSymbol)
            && method.ParameterDefaults.All(parameter => parameter == null);
-    private static bool ScalarType(BoundValueType type) => type is BoundValueType.Integer or BoundValueType.Boolean;
+    private static bool ScalarType(BoundValueType type) => type == BoundValueType.Integer || type == BoundValueType.Boolean;
     /// <summary>
     /// Globals and by-reference symbols are excluded because their storage lives outside the scalar
     /// locals.

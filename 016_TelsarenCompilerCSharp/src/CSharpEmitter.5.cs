@@ -14,14 +14,14 @@ public sealed partial class CSharpEmitter
     /// </summary>
     private sealed partial class PrimitiveWalk
     {
-        private static bool IsNumber(BoundValueType type) => type is BoundValueType.Integer or BoundValueType.Double;
+        private static bool IsNumber(BoundValueType type) => type == BoundValueType.Integer || type == BoundValueType.Double;
         private string Number(string operand, BoundValueType type) => type == BoundValueType.Integer ? $"(double){operand}.AsInt" : $"{operand}.AsDouble";
         private static string Tag(BoundValueType type) => type == BoundValueType.Integer ? "IsInt" : "IsDouble";
         private static string? DoubleUnaryTag(string name) => name switch { "Floor" or "Ceiling" or "Truncate" or "Abs" or "Sqrt" => "IsDouble", "ToInteger" => "IsInt", _ => null };
         private static string? DivisorGuard(string right, BoundValueType type) => type switch
         {
-            BoundValueType.Integer => $"{right}.IsInt && {right}.AsInt != 0L",
-            BoundValueType.Double => $"{right}.IsDouble && {right}.AsDouble != 0.0",
+            _ when type == BoundValueType.Integer => $"{right}.IsInt && {right}.AsInt != 0L",
+            _ when type == BoundValueType.Double => $"{right}.IsDouble && {right}.AsDouble != 0.0",
             _ => null,
         };
         private string Assign(string guard, string operation, string tag)
@@ -97,7 +97,7 @@ public sealed partial class CSharpEmitter
             if (node is BoundLiteral { Value: string } literal) return CSharpEmitter.Literal(literal);
             // A read that is statically String is still tested with IsString before it is used as
             // a key.
-            if (node is BoundRead { Type: BoundValueType.String }) { var result = Receiver(node); if (result is null) return null; Checks.Add($"{result}.IsString"); return result; }
+            if (node is BoundRead read && read.Type == BoundValueType.String) { var result = Receiver(node); if (result is null) return null; Checks.Add($"{result}.IsString"); return result; }
             return Operand(node);
         }
         private string StorageValue(BoundSymbol symbol) => er.StorageValue(symbol);

@@ -175,7 +175,8 @@ public sealed partial class CSharpEmitter
         string value => "Value.Str(" + Quote(value) + ")",
         double value => "Value.Dbl(BitConverter.Int64BitsToDouble(" + BitConverter.DoubleToInt64Bits(value).ToString(CultureInfo.InvariantCulture) + "L))",
         decimal value => "Value.Decimal(" + value.ToString(CultureInfo.InvariantCulture) + "m)",
-        long or int value => IntegralLiteral(Convert.ToInt64(value, CultureInfo.InvariantCulture), literal.Type),
+        long value => IntegralLiteral(value, literal.Type),
+        int value => IntegralLiteral(value, literal.Type),
         _ => throw new ArgumentException("Unsupported literal value.")
     };
 

@@ -13,7 +13,7 @@ public struct CompiledControlFlow
     public static CompiledControlFlow ReturnOwned(Value value, int transferOrigin = 0) =>
         new() { Kind = CompiledControlFlowKind.Return, Result = value, TransferOrigin = transferOrigin, _deferredSlots = [] };
     public static CompiledControlFlow Jump(string loop, bool next, int transferOrigin = 0) =>
-        new() { Kind = next ? CompiledControlFlowKind.Next : CompiledControlFlowKind.Break, LoopId = loop, TransferOrigin = transferOrigin, _deferredSlots = [] };
+        new() { Kind = next ? CompiledControlFlowKind.Continue : CompiledControlFlowKind.Exit, LoopId = loop, TransferOrigin = transferOrigin, _deferredSlots = [] };
     public void DeferOwned(CompiledExecution execution, ref Value slot)
     {
         // A default or Normal value has no deferred list, so deferring is refused.

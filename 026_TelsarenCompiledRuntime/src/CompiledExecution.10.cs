@@ -75,8 +75,8 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IDebugExecut
         { if (!arguments[0].IsIntegral || arguments[0].AsIntegral < -1 || arguments[0].AsIntegral > int.MaxValue) throw Error("Timeout must be -1 or a non-negative number of milliseconds.", ErrorCategory.InvalidArgument); var instance = CreateInstance(RequireClass("CancellationTokenSource")); _cancellationSources.Add((TelsarenInstance)instance.AsObject, arguments[0].AsIntegral < 0 ? new CancellationTokenSource() : new CancellationTokenSource(TimeSpan.FromMilliseconds(arguments[0].AsIntegral))); return instance; });
         // Cancel runs registered callbacks, which can throw an AggregateException. Only the first
         // inner message reaches the script, as a Host error.
-        RegisterNativeMethod("CancellationTokenSource", "Cancel", 0, (_, arguments) => { try { _cancellationSources[ExpectInstance(arguments[0], "CancellationTokenSource")].Cancel(); return default; } catch (AggregateException error) { throw Error(error.InnerExceptions[0].Message, ErrorCategory.General); } });
-        RegisterNativeProperty("CancellationTokenSource", "IsCancellationRequested", (_, arguments) => Value.Bool(_cancellationSources[ExpectInstance(arguments[0], "CancellationTokenSource")].IsCancellationRequested));
+        RegisterNativeMethod("CancellationTokenSource", "Cancel", 0, (_, arguments) => { try { RequireCancellationSource(ExpectInstance(arguments[0], "CancellationTokenSource")).Cancel(); return default; } catch (AggregateException error) { throw Error(error.InnerExceptions[0].Message, ErrorCategory.General); } });
+        RegisterNativeProperty("CancellationTokenSource", "IsCancellationRequested", (_, arguments) => Value.Bool(RequireCancellationSource(ExpectInstance(arguments[0], "CancellationTokenSource")).IsCancellationRequested));
         RegisterNativeProperty("CancellationTokenSource", "Token", (_, arguments) => { var source = ExpectInstance(arguments[0], "CancellationTokenSource"); if (!_cancellationSources.TryGetValue(source, out var cancellation)) throw Error("CancellationTokenSource is not initialized.", ErrorCategory.General); return CreateCancellationToken(cancellation.Token, arguments[0]); });
         RegisterNativeSharedProperty("CancellationToken", "None", (_, _) => CreateCancellationToken(CancellationToken.None, default));
         RegisterNativeProperty("CancellationToken", "IsCancellationRequested", (_, arguments) => Value.Bool(NativeCancellation(arguments[0]).IsCancellationRequested));
@@ -169,11 +169,12 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IDebugExecut
         RegisterNativeSharedMethod("Task", "WhenAny", 1, (_, arguments) => CombineTasks(arguments[0], true));
         RegisterNativeSharedMethod("Task", "FromException", 1, (_, arguments) =>
         {
-            // Only an instance whose class inherits from Error is accepted. The error keeps its
-            // own copy, and the local reference is released once the faulted task exists.
+            // Only an instance whose class inherits from Error is accepted. It is thrown and caught
+            // here, so the error keeps the instance as its root while the faulted task holds it.
             if (!arguments[0].IsObject || arguments[0].AsObject is not TelsarenInstance exception || ClassInherits(exception.Class, "Error", false) is false) throw Error("Task.FromException requires an Error instance.", ErrorCategory.InvalidArgument);
-            var error = new RuntimeError((TelsarenInstance)CopyOwned(arguments[0]).AsObject, ErrorCategory.General);
-            var task = MakeCompletedTask(default, error); ReleaseValue(error.ExceptionValue); return task;
+            RuntimeError error;
+            try { Throw(arguments[0]); return default; } catch (RuntimeError thrown) { error = thrown; }
+            Value task = CreateTaskOwned(); CompleteNative((CompiledTask)task.AsTask, default, error, false); ReleaseValue(task); return task;
         });
         RegisterNativeSharedMethod("Task", "FromCancellation", 1, (_, _) => MakeCancelledTask());
         RegisterNativeProperty("Task", "IsFaulted", static (_, arguments) => Value.Bool(arguments[0].AsTask.State == TaskState.Faulted));
@@ -309,12 +310,12 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IDebugExecut
     public Value UnaryOwned(TokenType op, Value value)
     {
         Check();
-        if (op == TokenType.NOT) return Value.Bool(!value.IsTruthy);
-        if (op != TokenType.MINUS) throw new ArgumentException("Unsupported generated unary operator.", nameof(op));
+        if (op == TokenType.Not) return Value.Bool(!value.IsTruthy);
+        if (op != TokenType.Minus) throw new ArgumentException("Unsupported generated unary operator.", nameof(op));
         if (value.IsInt32) return Value.Int32(-value.AsInt32); if (value.IsInt) return Value.Int(-value.AsInt); if (value.IsDouble) return Value.Dbl(-value.AsDouble);
         if (value.IsObject && TrySourceOperatorOwned(((TelsarenObject)value.AsObject).Class, "Operator_Negate", [value], out var source)) return source;
         var category = value.IsCurrency ? "Currency" : value.IsDecimal ? "Decimal" : value.IsDuration ? "Duration" : null;
-        if (category is not null) return InvokeNativeOwned(category!, "Operator_Negate", NativeMemberKind.Operator, default, [value]);
+        if (category is not null) return InvokeNativeOwned(category!, "Operator_Negate", NativeMemberKind.SharedMethod, default, [value]);
         throw Error("Operand must be a number for unary '-'.", ErrorCategory.InvalidArgument);
     }
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -331,28 +332,28 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IDebugExecut
         bool integral = left.IsIntegral && right.IsIntegral;
         // When both operands are integral, +, -, *, floor division and modulo stay integral. The
         // divisor is checked only for the two division forms.
-        if (integral && op is TokenType.PLUS or TokenType.MINUS or TokenType.STAR or TokenType.FLOOR_DIV or TokenType.MODULO) { if (op is TokenType.FLOOR_DIV or TokenType.MODULO) CheckDivisor(right.AsIntegral); return IntegralValues.Binary(op, left, right); }
+        if (integral && op is TokenType.Plus or TokenType.Minus or TokenType.Star or TokenType.Backslash or TokenType.Mod) { if (op is TokenType.Backslash or TokenType.Mod) CheckDivisor(right.AsIntegral); return IntegralValues.Binary(op, left, right); }
         switch (op)
         {
-            case TokenType.PLUS: return Value.Dbl(left.AsNumber + right.AsNumber);
-            case TokenType.MINUS: return Value.Dbl(left.AsNumber - right.AsNumber);
-            case TokenType.STAR: return Value.Dbl(left.AsNumber * right.AsNumber);
-            case TokenType.SLASH: CheckDivisor(right.AsNumber); return Value.Dbl(left.AsNumber / right.AsNumber);
+            case TokenType.Plus: return Value.Dbl(left.AsNumber + right.AsNumber);
+            case TokenType.Minus: return Value.Dbl(left.AsNumber - right.AsNumber);
+            case TokenType.Star: return Value.Dbl(left.AsNumber * right.AsNumber);
+            case TokenType.Slash: CheckDivisor(right.AsNumber); return Value.Dbl(left.AsNumber / right.AsNumber);
             // With a non-integral operand, both sides are truncated to long before dividing. For
             // example, 7.9 // 2.5 becomes 7 / 2, which gives 3. A divisor such as 0.5 truncates to
             // 0 and is rejected by the check.
-            case TokenType.FLOOR_DIV: { long d = (long)right.AsNumber; CheckDivisor(d); return Value.Int((long)left.AsNumber / d); }
-            case TokenType.MODULO: CheckDivisor(right.AsNumber); return Value.Dbl(left.AsNumber % right.AsNumber);
+            case TokenType.Backslash: { long d = (long)right.AsNumber; CheckDivisor(d); return Value.Int((long)left.AsNumber / d); }
+            case TokenType.Mod: CheckDivisor(right.AsNumber); return Value.Dbl(left.AsNumber % right.AsNumber);
             // An exponent of exactly 0.5 uses Math.Sqrt. Every other exponent uses Math.Pow.
-            case TokenType.CARET: return Value.Dbl(right.AsNumber == 0.5 ? Math.Sqrt(left.AsNumber) : Math.Pow(left.AsNumber, right.AsNumber));
-            case TokenType.EQ: return Value.Bool(left.Equals(right));
-            case TokenType.NEQ: return Value.Bool(!left.Equals(right));
+            case TokenType.Caret: return Value.Dbl(right.AsNumber == 0.5 ? Math.Sqrt(left.AsNumber) : Math.Pow(left.AsNumber, right.AsNumber));
+            case TokenType.Equal: return Value.Bool(left.Equals(right));
+            case TokenType.NotEqual: return Value.Bool(!left.Equals(right));
             // Integral pairs compare as long, so large values such as 2^53 + 1 against 2^53 are
             // not merged by converting to double.
-            case TokenType.LT: return Value.Bool(integral ? left.AsIntegral < right.AsIntegral : left.AsNumber < right.AsNumber);
-            case TokenType.LTE: return Value.Bool(integral ? left.AsIntegral <= right.AsIntegral : left.AsNumber <= right.AsNumber);
-            case TokenType.GT: return Value.Bool(integral ? left.AsIntegral > right.AsIntegral : left.AsNumber > right.AsNumber);
-            case TokenType.GTE: return Value.Bool(integral ? left.AsIntegral >= right.AsIntegral : left.AsNumber >= right.AsNumber);
+            case TokenType.Less: return Value.Bool(integral ? left.AsIntegral < right.AsIntegral : left.AsNumber < right.AsNumber);
+            case TokenType.LessEqual: return Value.Bool(integral ? left.AsIntegral <= right.AsIntegral : left.AsNumber <= right.AsNumber);
+            case TokenType.Greater: return Value.Bool(integral ? left.AsIntegral > right.AsIntegral : left.AsNumber > right.AsNumber);
+            case TokenType.GreaterEqual: return Value.Bool(integral ? left.AsIntegral >= right.AsIntegral : left.AsNumber >= right.AsNumber);
             default: return BinaryOtherOwned(op, left, right);
         }
     }

@@ -17,7 +17,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
                 SideEffects("This expression may execute user code.");
                 // The receiver is copied for the same reason: the call consumes its copy and the
                 // frame keeps its own.
-                return Own(fw.InvokeSourceSuperTransferredOwned(Superclass().Name, super.Method.Lexeme, fw.CopyOwned(fx!.Receiver), CopyArguments(args), TypeArguments(call)));
+                return Own(_execution.InvokeSourceSuperTransferredOwned(Superclass().Name, super.Method.Lexeme, _execution.CopyOwned(_frame!.Receiver), CopyArguments(args), TypeArguments(call)));
             }
             // A single-argument call to a built-in type name is a cast, matched without regard to
             // case, e.g. "integer(x)" or "Double(x)".
@@ -30,36 +30,36 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
                 {
                     SideEffects("This expression may execute user code.");
                 }
-                return Own(fw.CastOwned(value, constructorKeyword.Name.Lexeme));
+                return Own(_execution.CastOwned(value, constructorKeyword.Name.Lexeme));
             }
             if (call.Callee is GetExpression get)
             {
                 var receiver = Read(get.Object);
                 var args = call.Arguments.Select(Read).ToArray();
                 SideEffects("This expression may execute user code.");
-                return Own(fw.InvokeDynamicTransferredOwned(get.Name.Lexeme, fw.CopyOwned(receiver), CopyArguments(args), TypeArguments(call)));
+                return Own(_execution.InvokeDynamicTransferredOwned(get.Name.Lexeme, _execution.CopyOwned(receiver), CopyArguments(args), TypeArguments(call)));
             }
             if (call.Callee is VariableExpression name)
             {
                 // Bare names resolve against the current receiver first; in a frame with no
                 // receiver, the declaring class stands in, so static members are found.
-                var receiver = fx?.Receiver ?? default;
-                if (receiver.IsNothing && fx?.Method.DeclaringType is { } declaring)
-                    receiver = Value.Class(fw.RequireClass(declaring));
+                var receiver = _frame?.Receiver ?? default;
+                if (receiver.IsNothing && _frame?.Method.DeclaringType is { } declaring)
+                    receiver = Value.Class(_execution.RequireClass(declaring));
                 if (!receiver.IsNothing && HasMember(receiver, name.Name.Lexeme))
                 {
                     var args = call.Arguments.Select(Read).ToArray();
                     SideEffects("This expression may execute user code.");
-                    return Own(fw.InvokeDynamicTransferredOwned(name.Name.Lexeme, fw.CopyOwned(receiver), CopyArguments(args), TypeArguments(call)));
+                    return Own(_execution.InvokeDynamicTransferredOwned(name.Name.Lexeme, _execution.CopyOwned(receiver), CopyArguments(args), TypeArguments(call)));
                 }
                 // Global native functions come next, and only when one by that name exists.
-                if (fw.NativeCallableCandidates(null, name.Name.Lexeme, NativeMemberKind.Global).Length != 0)
+                if (_execution.NativeCallableCandidates(null, name.Name.Lexeme, NativeMemberKind.Global).Length != 0)
                 {
                     var args = call.Arguments.Select(Read).ToArray();
                     SideEffects("This expression may execute user code.");
                     // This path passes the argument values directly, with no extra retain, unlike
                     // the transferred calls.
-                    return Own(fw.InvokeNativeOwned(null, name.Name.Lexeme, NativeMemberKind.Global, default, args));
+                    return Own(_execution.InvokeNativeOwned(null, name.Name.Lexeme, NativeMemberKind.Global, default, args));
                 }
             }
             // Anything else is read as a value and called; arguments are read after the callee, so
@@ -67,14 +67,14 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
             var callee = Read(call.Callee);
             var arguments = call.Arguments.Select(Read).ToArray();
             SideEffects("This expression may execute user code.");
-            return Own(fw.InvokeSourceCallableTransferredOwned(fw.CopyOwned(callee), CopyArguments(arguments), TypeArguments(call), false));
+            return Own(_execution.InvokeSourceCallableTransferredOwned(_execution.CopyOwned(callee), CopyArguments(arguments), TypeArguments(call), false));
         }
 
         private Value[] CopyArguments(Value[] values)
         {
             // Each argument is retained once more because the transferred calls take ownership of
             // the array, while the originals stay tracked for Dispose.
-            fw.RetainAll(values);
+            _execution.RetainAll(values);
             return values;
         }
 
@@ -82,7 +82,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         /// Null when the call has no explicit type arguments, so the callee uses its defaults.
         /// </summary>
         private TelsarenClass[]? TypeArguments(CallExpression call)
-            => call.TypeArguments?.Select(token => fw.RequireClass(token.Lexeme)).ToArray();
+            => call.TypeArguments?.Select(token => _execution.RequireClass(token.Lexeme)).ToArray();
 
         private static string TypeName(Expression node)
         {
@@ -106,11 +106,11 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         {
             // Release roots in reverse order of creation, so values taken later are freed before
             // the values they came from.
-            for (var index = _roots.Count - 1; index >= 0; index--) fw.ReleaseValue(_roots[index]);
+            for (var index = _roots.Count - 1; index >= 0; index--) _execution.ReleaseValue(_roots[index]);
             _roots.Clear();
             // Lambdas compiled while evaluating are removed from the method table, so each
             // evaluation leaves no methods behind.
-            foreach (var mangled in _lambdaMethods) fw._methods.Remove(mangled);
+            foreach (var mangled in _lambdaMethods) _execution._methods.Remove(mangled);
             _lambdaMethods.Clear();
         }
     }
@@ -147,7 +147,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
     private sealed record DispatchTable(TelsarenClass[] Hierarchy, CompiledMethod[] Methods, Dictionary<string, CompiledMethod> Slots);
     private sealed record NativeMetadataTarget(string Type, string Name);
     private sealed record NativePropertySite(string Owner, NativeEntry Entry, ulong Version);
-    private sealed class NativeCallable(CompiledExecution execution, int arity, NativeEntry entry) : TelsarenRef, IExecutionCallableValue
+    private sealed class NativeCallable(CompiledExecution execution, int arity, NativeEntry entry) : TelsarenRef(Value.NothingValue), IExecutionCallableValue
     {
         internal CompiledExecution Execution { get; } = execution;
         internal int Arity { get; } = arity;

@@ -17,7 +17,7 @@ using OrderableValue = Telsaren.VM.Value;
 namespace Telsaren.CompiledRuntime;
 public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPluginRegistry, IExecutionNativeRegistry, IArcLifetimeHost, IExecutionTimerRegistry, IExecutionBufferRegistry, IDisposable, IDebugExecution, IDebugInspection, IExecutionIntegerBinaryRegistry, IExecutionDoubleUnaryRegistry
 {
-    public DiffValue InvokeMemberOwned(DiffValue receiver, string name, ReadOnlySpan<DiffValue> arguments)
+    public DiffValue InvokeMemberOwned(DiffValue receiver, string name, ReadOnlySpan<DiffValue> arguments = default)
     {
         Check();
         if (receiver.IsObject)
@@ -43,7 +43,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         throw Error($"No matching method '{name}' on type '{valueType ?? "Unknown"}'.", VMErrorCategory.General);
     }
     private bool HasNativeMethod(string type, string name, int arity) => _natives.ContainsKey(NativeKey(type, name, arity, NativeMemberKind.InstanceMethod));
-    private CompiledMethod? FindMember(TelsarenClass type, string name, CompiledMethodKind kind, ReadOnlySpan<DiffValue> arguments)
+    private CompiledMethod? FindMember(TelsarenClass type, string name, CompiledMethodKind kind, ReadOnlySpan<DiffValue> arguments = default)
     {
         for (var current = type; current != null; current = current.Superclass)
         {
@@ -134,7 +134,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         // name. This rejects instances from another execution that have the same class name.
         if (!receiver.IsObject || !Assignable(receiver, method.DeclaringType!) || !_classes.TryGetValue(((TelsarenInstance)receiver.AsObject).Class.Name, out var declared) || declared != ((TelsarenInstance)receiver.AsObject).Class) throw Error("Callable requires an instance of " + method.DeclaringType + ".", receiver.IsNothing ? VMErrorCategory.NothingReference : VMErrorCategory.TypeMismatch);
     }
-    public DiffValue ConstructOwned(TelsarenClass type, ReadOnlySpan<DiffValue> arguments) => Construct(type, arguments, false, "Constructor");
+    public DiffValue ConstructOwned(TelsarenClass type, ReadOnlySpan<DiffValue> arguments = default) => Construct(type, arguments, false, "Constructor");
     public DiffValue ConstructTransferredOwned(TelsarenClass type, DiffValue[] arguments) => Construct(type, arguments, true, "Constructor");
     public DiffValue ConstructSourceExactTransferredOwned(TelsarenClass type, string constructorName, DiffValue[] arguments) => Construct(type, arguments, true, constructorName, sourceCall: true);
     public DiffValue ConstructExactTransferredOwned(TelsarenClass type, string constructorName, DiffValue[] arguments) => Construct(type, arguments, true, constructorName);
@@ -328,14 +328,14 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
     /// With no input handler, empty text is returned.
     /// </summary>
     public string ReadInput() { Check(); return OnInput?.Invoke() ?? ""; }
-    public DiffValue InvokeNativeOwned(string? type, string name, NativeMemberKind kind, DiffValue receiver, ReadOnlySpan<DiffValue> arguments)
+    public DiffValue InvokeNativeOwned(string? type, string name, NativeMemberKind kind, DiffValue receiver, ReadOnlySpan<DiffValue> arguments = default)
     {
         Check();
         if (!_natives.TryGetValue(NativeKey(type, name, arguments.Length, kind), out var entry) && !_natives.TryGetValue(NativeKey(type, name, -1, kind), out entry)) throw Error($"No matching native member '{name}' on type '{type ?? "Global"}'.", VMErrorCategory.General);
         return InvokeNativeEntryOwned(type, kind, entry, receiver, arguments);
     }
     [MethodImpl(MethodImplOptions.AggressiveOptimization)]
-    private DiffValue InvokeNativeEntryOwned(string? type, NativeMemberKind kind, NativeEntry entry, DiffValue receiver, ReadOnlySpan<DiffValue> arguments, bool inputsOwned = false, bool receiverValidated = false)
+    private DiffValue InvokeNativeEntryOwned(string? type, NativeMemberKind kind, NativeEntry entry, DiffValue receiver, ReadOnlySpan<DiffValue> arguments = default, bool inputsOwned = false, bool receiverValidated = false)
     {
         bool wantsReceiver = kind is NativeMemberKind.InstanceMethod or NativeMemberKind.InstanceProperty or NativeMemberKind.InstancePropertySetter;
         if (wantsReceiver && !receiverValidated && (receiver.IsNothing || !Assignable(receiver, type!))) throw Error("Native member requires a " + type + " receiver.", receiver.IsNothing ? VMErrorCategory.NothingReference : VMErrorCategory.TypeMismatch);
@@ -353,7 +353,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         // Fixed-width integer arguments are widened to the parameter types declared in the
         // catalogue for this member. Widened values overwrite the slots before retaining, so the
         // retained values are the widened ones.
-        if (type is not null && Telsaren.VM.NativeIntegralArguments.NeedsWidening(values, wantsReceiver ? 1 : 0)) { var widened = Telsaren.VM.NativeIntegralArguments.Widen(values, wantsReceiver ? 1 : 0, Telsaren.VM.NativeIntegralArguments.FromMembers(MethodCatalog.GetMembers(type), entry.Name, !wantsReceiver, kind is NativeMemberKind.InstancePropertySetter or NativeMemberKind.StaticPropertySetter)); if (widened is not null) widened.CopyTo(values); }
+        if (type is not null && Telsaren.VM.NativeIntegralArguments.NeedsWidening(values, wantsReceiver ? 1 : 0)) { var widened = Telsaren.VM.NativeIntegralArguments.Widen(values, wantsReceiver ? 1 : 0, Telsaren.VM.NativeIntegralArguments.FromMembers(MethodCatalog.GetMembers(type), entry.Name, !wantsReceiver, kind is NativeMemberKind.InstancePropertySetter or NativeMemberKind.SharedPropertySetter)); if (widened is not null) widened.CopyTo(values); }
         int retained = 0;
         try
         {

@@ -29,7 +29,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         PropertyClass(Value.Obj(instance));
         _instanceFinalizers.GetOrCreateValue(instance).Add(finalizer);
     }
-    private RuntimeError Error(string message, ErrorCategory category) => new(message, CurrentLocation, category);
+    private RuntimeError Error(string message, ErrorCategory category = ErrorCategory.General) => new(message, CurrentLocation, category);
 
     private static RuntimeError AtLocation(RuntimeError error, SourceLocation location) =>
         new(error.Message, location, error.Category, error.ExceptionTypeName)

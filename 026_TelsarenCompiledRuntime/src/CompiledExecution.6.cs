@@ -40,7 +40,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
             {
                 // Restore the qualified form before the plain form.
                 if (method.DeclaringType != null || _methods.Values.Count(other => other.Kind == CompiledMethodKind.Global &&
-                    string.Equals(other.Name, method.Name, StringComparison.OrdinalIgnoreCase) && other.ParameterTypes.Count == method.ParameterTypes.Count) > 1)
+                    string.Equals(TelsarenClass.UnmangleMethodName(other.RuntimeName), TelsarenClass.UnmangleMethodName(method.RuntimeName), StringComparison.OrdinalIgnoreCase) && other.ParameterTypes.Count == method.ParameterTypes.Count) > 1)
                     DefineGlobal(prefix + method.RuntimeName, callable);
                 DefineGlobal(prefix + TelsarenClass.UnmangleMethodName(method.RuntimeName), callable);
             }

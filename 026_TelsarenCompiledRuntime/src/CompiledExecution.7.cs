@@ -37,7 +37,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         Check();
         MethodCatalog = RuntimeMetadataCatalog.Deserialize(json);
     }
-    public IReadOnlyList<ExecutionMethodMetadata> GetRuntimeMethods(TelsarenClass type, bool shared, bool declaredOnly)
+    public IReadOnlyList<ExecutionMethodMetadata> GetRuntimeMethods(TelsarenClass type, bool shared = false, bool declaredOnly = false)
     {
         return GetDispatchMethods(type, shared, declaredOnly).Where(method => !_pluginNativeMethods.Contains(method.Identity)).Select(method => new ExecutionMethodMetadata(this, method, method.RuntimeName, method.ParameterTypes.Count, shared, method.IsAsync, method.MetadataReturnType, method.MetadataParameterNames, method.MetadataParameterTypes, method.MetadataParameterFlags)).ToArray();
     }
@@ -67,7 +67,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
             {
                 var eligible = !_inactiveMethods.Contains(method.Identity) &&
                     string.Equals(method.DeclaringType, item.Name, StringComparison.OrdinalIgnoreCase) &&
-                    (shared ? method.Kind == CompiledMethodKind.Shared : method.Kind is CompiledMethodKind.Instance or CompiledMethodKind.GetProperty or CompiledMethodKind.SetProperty);
+                    (shared ? method.Kind == CompiledMethodKind.Shared : method.Kind == CompiledMethodKind.Instance);
                 if (eligible) slots[method.RuntimeName] = method;
             }
         var methods = slots.Values.ToArray();
@@ -117,7 +117,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
             if (dispatch.Slots.TryGetValue("$get_" + name + "/", out var getter)) return InvokeBody(getter, getter.Kind == CompiledMethodKind.Shared ? default : receiver, default, null, false, false, null, true, true);
             if (receiver.IsObject && type.SharedFields.TryGetValue(name, out shared)) return CopyOwned(shared);
             var site = ResolveNativePropertySite(type, receiver.IsClass, name);
-            if (site.Entry is not null) return InvokeNativeEntryOwned(site.Owner, receiver.IsClass ? NativeMemberKind.SharedProperty : NativeMemberKind.InstanceProperty, site.Entry, receiver.IsClass ? default : receiver, default, borrowed: false, receiverBorrowed: true);
+            if (site.Entry is not null) return InvokeNativeEntryOwned(site.Owner, receiver.IsClass ? NativeMemberKind.SharedProperty : NativeMemberKind.InstanceProperty, site.Entry, receiver.IsClass ? default : receiver, default);
         }
         else
         {
@@ -170,7 +170,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         if (receiver.IsObject)
         {
             var property = NativePropertySetterSite(type, name);
-            if (property.Entry is not null) { ReleaseValue(InvokeNativeEntryOwned(property.Owner, NativeMemberKind.InstancePropertySetter, property.Entry, receiver, [value], borrowed: false, receiverBorrowed: true)); return; }
+            if (property.Entry is not null) { ReleaseValue(InvokeNativeEntryOwned(property.Owner, NativeMemberKind.InstancePropertySetter, property.Entry, receiver, [value])); return; }
         }
         if (receiver.IsClass)
             for (var current = type; current is not null; current = current.Superclass)
@@ -205,7 +205,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
     /// <summary>
     /// Callables are cached per native entry and rebuilt once the cached one is finalized.
     /// </summary>
-    public Value ReadNativeCallableOwned(string type, string name, NativeMemberKind kind) { Check(); if (kind is not (NativeMemberKind.Constructor or NativeMemberKind.SharedMethod)) throw Error("A native callable reference requires a global or Shared member.", ErrorCategory.General); var candidates = NativeCallableCandidates(type, name, kind); if (candidates.Length != 1) throw Error("Undefined property '" + name + "'."); var entry = candidates[0].Value; if (!_nativeCallables.TryGetValue(entry, out var callable) || callable.IsFinalized) { callable = new(this, candidates[0].Key.Arity, entry); _arc.Track(callable); _nativeCallables[entry] = callable; } return CopyOwned(Value.Ref(callable)); }
+    public Value ReadNativeCallableOwned(string type, string name, NativeMemberKind kind) { Check(); if (kind is not (NativeMemberKind.Global or NativeMemberKind.SharedMethod)) throw Error("A native callable reference requires a global or Shared member.", ErrorCategory.General); var candidates = NativeCallableCandidates(type, name, kind); if (candidates.Length != 1) throw Error("Undefined property '" + name + "'."); var entry = candidates[0].Value; if (!_nativeCallables.TryGetValue(entry, out var callable) || callable.IsFinalized) { callable = new(this, candidates[0].Key.Arity, entry); _arc.Track(callable); _nativeCallables[entry] = callable; } return CopyOwned(Value.Ref(callable)); }
     /// <summary>
     /// Check runs after the native body so a pending failure still releases the result.
     /// </summary>
@@ -236,7 +236,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
                 // A cached site is reused only for the same receiver type, argument count,
                 // registry version and case-insensitive name.
                 if (cached is null || cached.Type != receiver.Type || cached.Arity != arguments.Length || cached.Version != _nativeVersion || !string.Equals(cached.Name, name, StringComparison.OrdinalIgnoreCase)) cached = _nativeSites[site] = ResolveNativeSite(receiver, name, arguments.Length);
-                if (cached is not null) return InvokeNativeEntryOwned(cached.Owner, NativeMemberKind.InstanceMethod, cached.Entry, receiver, arguments, borrowed: true, receiverBorrowed: true);
+                if (cached is not null) return InvokeNativeEntryOwned(cached.Owner, NativeMemberKind.InstanceMethod, cached.Entry, receiver, arguments);
             }
             if (receiver.IsObject && TryInvokeObjectNativeSiteOwned(site, name, receiver, arguments, out var result)) return result;
             // The dynamic path takes over the receiver and arguments, so the finally block must

@@ -16,7 +16,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         var types = signature.Length == 0 ? [] : signature.Split(',');
         if (types.Length != arity || types.Any(string.IsNullOrWhiteSpace)) throw Error("Plugin native signature and arity disagree.", ErrorCategory.InvalidArgument);
         var runtimeName = PluginCallIdentity.MethodDispatchName(name, signature);
-        var nativeKind = kind == CompiledMethodKind.Shared ? NativeMemberKind.Shared : NativeMemberKind.InstanceMethod;
+        var nativeKind = kind == CompiledMethodKind.Shared ? NativeMemberKind.SharedMethod : NativeMemberKind.InstanceMethod;
         // The native entry is added before the method that dispatches to it is registered.
         AddNative(type, runtimeName, arity, nativeKind, body);
         var method = new CompiledMethod(
@@ -338,7 +338,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         {
             var entry = ResolveNativePropertySite(type, false, name);
             if (entry.Entry is not null)
-                return InvokeNativeEntryOwned(entry.Owner, NativeMemberKind.InstanceProperty, entry.Entry, receiver, property: true);
+                return InvokeNativeEntryOwned(entry.Owner, NativeMemberKind.InstanceProperty, entry.Entry, receiver);
         }
         throw Error(receiver.IsClass ? type.IsModule ? $"Module '{type.Name}' has no member '{name}'." : $"Class '{type.Name}' has no shared member '{name}'." : MissingInstancePropertyMessage(receiver, name), ErrorCategory.General);
     }
@@ -356,7 +356,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         // Ordinary instance fields shadow a setter accessor.
         if (receiver.IsObject && type.FieldSlots.TryGetValue(name, out var fieldSlot))
         {
-            SetInstanceField(receiver, name, borrowed, fieldSlot, ownedArguments: true);
+            SetInstanceField(receiver, name, borrowed, fieldSlot);
             return;
         }
         SetAccessorProperty(type, receiver, name, setterRuntimeName, borrowed, sourceCall);
@@ -382,7 +382,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
             return;
         }
         var native = NativePropertySetterSite(type, name);
-        if (native.Entry is not null) { ReleaseValue(InvokeNativeEntryOwned(native.Owner, NativeMemberKind.InstanceProperty, native.Entry, receiver, [borrowed], @async: false, property: true)); return; }
+        if (native.Entry is not null) { ReleaseValue(InvokeNativeEntryOwned(native.Owner, NativeMemberKind.InstanceProperty, native.Entry, receiver, [borrowed])); return; }
         throw Error(MissingInstancePropertyMessage(receiver, name), ErrorCategory.InvalidArgument);
     }
     private string MissingInstancePropertyMessage(Value receiver, string name)
@@ -435,7 +435,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         // Async functions use the task-returning source contract, and a generic callable needs its
         // runtime type-argument vector. A weakly selected name may be a parameter, local, field or
         // property access, so exact recursive callable identity is required.
-        return method.Kind == CompiledMethodKind.Function && !method.IsAsync && !method.HasParamArray &&
+        return method.Kind == CompiledMethodKind.Global && !method.IsAsync && !method.HasParamArray &&
             method.TypeParameters.Count == 0 && method.LexicalTypeParameters.Count == 0;
     }
 

@@ -124,7 +124,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IArcLifetime
         _spareFrames.Push(frame);
     }
     private Value InvokeSourceZeroArgumentOwned(
-        CompiledMethod method, Value receiver, Value? sharedSource)
+        CompiledMethod method, Value receiver, Value? sharedSource = null)
     {
         var entered = false;
         var retainedReceiver = false;
@@ -209,7 +209,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IArcLifetime
     }
     private Value InvokeSourceExactOwned(
         CompiledMethod method, Value receiver, ReadOnlySpan<Value> arguments,
-        CompiledCallable? callable, Value? sharedSource = null)
+        CompiledCallable? callable = null, Value? sharedSource = null)
     {
         // The three flags tell the finally block what was set up and which values the body took
         // over.
@@ -245,31 +245,31 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IArcLifetime
     private void RegisterRuntimeTypeClasses()
     {
         foreach (var name in new[] { "Maths", "Encoding", "EndOfLine", "Key" })
-            RegisterClass(new TelsarenClass(name) { IsAbstract = true, IsModule = true }, classObject: true);
+            RegisterClass(new TelsarenClass(name) { IsAbstract = true, IsModule = true }, active: true);
         RegisterClass(new TelsarenClass("URL") { IsAbstract = true, IsImmutableNativeValue = true },
-            classObject: true);
-        RegisterClass(new TelsarenClass("Random"), classObject: true);
+            active: true);
+        RegisterClass(new TelsarenClass("Random"), active: true);
         var parserClass = new TelsarenClass("CommandLineParser");
         parserClass.AddDeclaredField("AppVersion", Value.Str(""));
-        RegisterClass(parserClass, classObject: true);
-        RegisterClass(new TelsarenClass("Compression") { IsAbstract = true, IsModule = true }, classObject: true);
+        RegisterClass(parserClass, active: true);
+        RegisterClass(new TelsarenClass("Compression") { IsAbstract = true, IsModule = true }, active: true);
         foreach (var name in new[] { "Locale", "TimeZone" })
         {
             var value = new TelsarenClass(name) { IsAbstract = true };
             value.AddDeclaredField("$identifier", Value.Str(""));
-            RegisterClass(value, classObject: true);
+            RegisterClass(value, active: true);
         }
         var vector = new TelsarenClass("Vector2");
         vector.AddDeclaredField("X", Value.Dbl(0)); vector.AddDeclaredField("Y", Value.Dbl(0));
-        RegisterClass(vector, classObject: true);
+        RegisterClass(vector, active: true);
         var matrix = new TelsarenClass("Matrix");
         foreach (var name in new[] { "M00", "M01", "M10", "M11" })
             matrix.AddDeclaredField(name, Value.Dbl(0));
-        RegisterClass(matrix, classObject: true);
+        RegisterClass(matrix, active: true);
         var memoryBlock = new TelsarenClass("MemoryBlock");
         memoryBlock.AddDeclaredField("LittleEndian", Value.Bool(true));
-        RegisterClass(memoryBlock, classObject: true);
-        RegisterClass(new TelsarenClass("PathGrid"), classObject: true);
+        RegisterClass(memoryBlock, active: true);
+        RegisterClass(new TelsarenClass("PathGrid"), active: true);
         {
             var shell = new TelsarenClass("Shell");
             // A long.MaxValue duration serves as the default timeout here, and also for the serial
@@ -278,7 +278,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IArcLifetime
             shell.AddDeclaredField("WorkingDirectory", Value.Str(""));
             foreach (var name in new[] { "DataAvailable", "ErrorAvailable", "Completed" })
                 shell.DeclareEvent(name);
-            RegisterClass(shell, classObject: true);
+            RegisterClass(shell, active: true);
         }
         {
             var tcpClient = new TelsarenClass("TCPClient");
@@ -286,14 +286,14 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IArcLifetime
             tcpClient.AddDeclaredField("ValidateCertificate", Value.Bool(true));
             tcpClient.AddDeclaredField("Timeout", Value.Duration(300_000_000));
             tcpClient.DeclareEvent("Closed");
-            RegisterClass(tcpClient, classObject: true);
+            RegisterClass(tcpClient, active: true);
         }
         {
             var tcpServer = new TelsarenClass("TCPServer");
             tcpServer.AddDeclaredField("Port", Value.Int(0));
             tcpServer.AddDeclaredField("MaxConnections", Value.Int(100));
             tcpServer.DeclareEvent("Error");
-            RegisterClass(tcpServer, classObject: true);
+            RegisterClass(tcpServer, active: true);
         }
         {
             var socketError = new TelsarenClass("SocketError") { IsAbstract = true, IsEnum = true };
@@ -302,23 +302,23 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IArcLifetime
             if (!BuiltInEnumRegistry.TryGetMembers("SocketError", out var members))
                 throw new InvalidOperationException("Missing native SocketError enum.");
             foreach (var member in members) socketError.AddDeclaredField(member.Name, Value.Int(member.Value));
-            RegisterClass(socketError, classObject: true);
+            RegisterClass(socketError, active: true);
         }
         {
             var udp = new TelsarenClass("UDPSocket");
             udp.AddDeclaredField("Port", Value.Int(0));
             udp.AddDeclaredField("BroadcastEnabled", Value.Bool(false));
             udp.AddDeclaredField("Timeout", Value.Duration(300_000_000));
-            RegisterClass(udp, classObject: true);
+            RegisterClass(udp, active: true);
         }
-        RegisterClass(new TelsarenClass("Datagram"), classObject: true);
-        RegisterClass(new TelsarenClass("SerialDevice") { IsAbstract = true }, classObject: true);
+        RegisterClass(new TelsarenClass("Datagram"), active: true);
+        RegisterClass(new TelsarenClass("SerialDevice") { IsAbstract = true }, active: true);
         {
             var transport = new TelsarenClass("SerialTransport") { IsAbstract = true, IsEnum = true };
             if (!BuiltInEnumRegistry.TryGetMembers("SerialTransport", out var members))
                 throw new InvalidOperationException("Missing native SerialTransport enum.");
             foreach (var member in members) transport.AddDeclaredField(member.Name, Value.Int(member.Value));
-            RegisterClass(transport, classObject: true);
+            RegisterClass(transport, active: true);
         }
         foreach (var enumName in new[]
         {
@@ -329,7 +329,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IArcLifetime
             if (!BuiltInEnumRegistry.TryGetMembers(enumName, out var members))
                 throw new InvalidOperationException($"Missing native {enumName} enum.");
             foreach (var member in members) value.AddDeclaredField(member.Name, Value.Int(member.Value));
-            RegisterClass(value, classObject: true);
+            RegisterClass(value, active: true);
         }
         {
             var serial = new TelsarenClass("SerialConnection");
@@ -343,25 +343,25 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IArcLifetime
                 serial.AddDeclaredField(name, Value.Duration(long.MaxValue));
             foreach (var name in new[] { "DataAvailable", "LineStateChanged", "Error", "Closed" })
                 serial.DeclareEvent(name);
-            RegisterClass(serial, classObject: true);
+            RegisterClass(serial, active: true);
         }
         {
             var webSocket = new TelsarenClass("WebSocket");
             webSocket.AddDeclaredField("ValidateCertificate", Value.Bool(true));
             webSocket.AddDeclaredField("Timeout", Value.Duration(300_000_000));
             webSocket.DeclareEvent("Closed");
-            RegisterClass(webSocket, classObject: true);
+            RegisterClass(webSocket, active: true);
         }
         foreach (var name in new[] { "JSONItem", "XMLNode", "HTMLDocument", "HTMLElement", "RegEx", "RegExMatch", "RegExGroup" })
-            RegisterClass(new TelsarenClass(name), classObject: true);
+            RegisterClass(new TelsarenClass(name), active: true);
         foreach (var name in new[] { "RegExOptions", "Crypto", "HashAlgorithm", "QRCode", "Barcode" })
-            RegisterClass(new TelsarenClass(name) { IsAbstract = true, IsModule = true }, classObject: true);
+            RegisterClass(new TelsarenClass(name) { IsAbstract = true, IsModule = true }, active: true);
         var fileItem = new TelsarenClass("FileSystemItem");
         fileItem.AddDeclaredField("$path", Value.Str(""));
-        RegisterClass(fileItem, classObject: true);
+        RegisterClass(fileItem, active: true);
         var timer = new TelsarenClass("Timer");
         timer.AddDeclaredField("Interval", Value.Duration(10_000_000)); timer.DeclareEvent("Tick");
-        RegisterClass(timer, classObject: true);
+        RegisterClass(timer, active: true);
         {
             var networkError = new TelsarenClass("NetworkError") { IsAbstract = true, IsEnum = true };
             var names = new[]
@@ -373,7 +373,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IArcLifetime
             // every name after it.
             for (var index = 0; index < names.Length; index++)
                 networkError.AddDeclaredField(names[index], Value.Int(index));
-            RegisterClass(networkError, classObject: true);
+            RegisterClass(networkError, active: true);
         }
         {
             var connection = new TelsarenClass("URLConnection");
@@ -385,10 +385,10 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IArcLifetime
             connection.AddDeclaredField("Timeout", Value.Duration(300_000_000));
             foreach (var name in new[] { "ContentReceived", "HeadersReceived", "ReceivingProgressed", "SendingProgressed", "Error" })
                 connection.DeclareEvent(name);
-            RegisterClass(connection, classObject: true);
+            RegisterClass(connection, active: true);
         }
         foreach (var name in new[] { "HTTPResponse", "HTTPResponseHeaders", "MultipartFormData" })
-            RegisterClass(new TelsarenClass(name), classObject: true);
+            RegisterClass(new TelsarenClass(name), active: true);
         // These run after URL, file and network types are registered and before Comparable and
         // Number, so any RequireClass calls inside them resolve only against classes registered
         // above.
@@ -396,7 +396,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IArcLifetime
         RegisterDatabaseLibraryClasses();
         {
             var comparable = new TelsarenClass("Comparable") { IsAbstract = true, IsInterface = true };
-            comparable.AbstractMethods.Add("CompareTo/Object"); RegisterClass(comparable, classObject: true);
+            comparable.AbstractMethods.Add("CompareTo/Object"); RegisterClass(comparable, active: true);
             // Number needs Object to be registered already; RequireClass fails otherwise.
             var number = new TelsarenClass("Number", RequireClass("Object")) { IsAbstract = true };
             RegisterClass(number, true);
@@ -417,25 +417,25 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IArcLifetime
                 if (value.IsValueTypeSentinel) value.Interfaces.Add(comparable);
                 if (name is "Integer32" or "UInteger32")
                 { value.LinkSuperclass(number); value.Interfaces.Add(comparable); }
-                RegisterClass(value, classObject: true);
+                RegisterClass(value, active: true);
             }
         }
     }
     private void RegisterLlmLibraryClasses()
     {
-        RegisterClass(new TelsarenClass("LLM") { IsAbstract = true, IsModule = true }, classObject: true);
+        RegisterClass(new TelsarenClass("LLM") { IsAbstract = true, IsModule = true }, active: true);
         foreach (var name in new[]
         {
             "LLMClient", "LLMContentPart", "LLMResponse", "LLMStreamEvent", "LLMToolCall",
             "LLMToolResult", "LLMUsage", "LLMCapabilities", "LLMCapability", "LLMTool"
-        }) RegisterClass(new TelsarenClass(name) { IsAbstract = true }, classObject: true);
-        RegisterClass(new TelsarenClass("LLMMessage"), classObject: true);
-        RegisterClass(new TelsarenClass("LLMToolDefinition"), classObject: true);
+        }) RegisterClass(new TelsarenClass(name) { IsAbstract = true }, active: true);
+        RegisterClass(new TelsarenClass("LLMMessage"), active: true);
+        RegisterClass(new TelsarenClass("LLMToolDefinition"), active: true);
         var conversation = new TelsarenClass("LLMConversation");
         conversation.DeclareEvent("Streamed");
         conversation.AddDeclaredField("$client", default);
         conversation.AddDeclaredField("$tools", default);
-        RegisterClass(conversation, classObject: true);
+        RegisterClass(conversation, active: true);
         var options = new TelsarenClass("LLMRequestOptions");
         options.AddDeclaredField("MaximumOutputTokens", Value.Int(8192));
         options.AddDeclaredField("MaximumToolRounds", Value.Int(8));
@@ -443,7 +443,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IArcLifetime
             options.AddDeclaredField(name, Value.Int(0));
         options.AddDeclaredField("ExposeReasoningSummary", Value.Bool(false));
         options.AddDeclaredField("ProviderOptions", default);
-        RegisterClass(options, classObject: true);
+        RegisterClass(options, active: true);
         var exception = new TelsarenClass("LLMException");
         // LLMException needs RuntimeException to be registered before this method runs.
         exception.InheritFrom(RequireClass("RuntimeException"));
@@ -453,7 +453,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IArcLifetime
         // RetryAfter starts at the default duration, unlike Kind and StatusCode, which start at
         // zero.
         exception.AddDeclaredField("RetryAfter", Value.DurationDefault);
-        RegisterClass(exception, classObject: true);
+        RegisterClass(exception, active: true);
         foreach (var name in new[]
         {
             "LLMMessageRole", "LLMContentKind", "LLMSupport", "LLMFinishReason",
@@ -464,7 +464,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IArcLifetime
             if (!BuiltInEnumRegistry.TryGetMembers(name, out var members))
                 throw new InvalidOperationException($"Missing native enum {name}.");
             foreach (var member in members) value.AddDeclaredField(member.Name, Value.Int(member.Value));
-            RegisterClass(value, classObject: true);
+            RegisterClass(value, active: true);
         }
     }
 }

@@ -214,8 +214,8 @@ public sealed partial class CompiledExecution
         CompiledFailureReport.Capture(error, CompiledRuntimeIdentity.Current(ImageManifest), location, frames);
     }
 
-    private CancellationTokenSource RequireCancellationSource(TelsarenInstance instance) => throw Error("CancellationTokenSource is not initialised.");
-    private CancellationTokenSource RequireTokenSource(TelsarenInstance instance) => throw Error("CancellationTokenSource is not initialised.");
+    private CancellationTokenSource RequireCancellationSource(TelsarenInstance instance) => _cancellationSources.TryGetValue(instance, out var source) ? source : throw Error("CancellationTokenSource is not initialised.");
+    private CancellationTokenSource RequireTokenSource(TelsarenInstance instance) => RequireCancellationSource(instance);
     private Value BinaryOtherOwned(TokenType op, Value left, Value right)
     {
         // String concatenation is checked before any user-defined operator. For example, "a" + obj
@@ -252,7 +252,7 @@ public sealed partial class CompiledExecution
             left.IsDecimal || right.IsDecimal ? "Decimal" :
             left.IsDuration || right.IsDuration ? "Duration" : null;
         if (nativeType is not null && operatorName is not null)
-            return InvokeNativeOwned(nativeType, operatorName, NativeMemberKind.Operator,
+            return InvokeNativeOwned(nativeType, operatorName, NativeMemberKind.SharedMethod,
                 default, [left, right]);
         // Equality and inequality that no earlier rule handled fall back to value equality. Every
         // other operator is a type mismatch.
@@ -266,8 +266,7 @@ public sealed partial class CompiledExecution
         // A source-declared operator is tried before a native shared method of the same name.
         if (FindDynamicMethod(type, true, name, arguments) is { } source)
         {
-            result = InvokeBody(source, default, arguments, null, frameMustEscape: false,
-                retainResult: false, retainSharedArguments: true);
+            result = InvokeBody(source, default, arguments, null);
             return true;
         }
         if (FindDynamicNative(type.Name, name, arguments.Length, true) is { } native)

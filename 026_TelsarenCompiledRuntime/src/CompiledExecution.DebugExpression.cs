@@ -29,30 +29,27 @@ public sealed partial class CompiledExecution
                 case NothingExpression: return Value.NothingValue;
                 case GroupingExpression grouping: return Read(grouping.Inner);
                 case VariableExpression variable: return Name(variable.Name.Lexeme);
-                case MeExpression: return Borrow(fx?.Me ?? default);
-                case SelfExpression: return Borrow(fx?.Receiver ?? fx?.Me ?? default);
+                case MeExpression: return Borrow(_frame?.Me ?? default);
+                case SelfExpression: return Borrow(_frame?.Receiver ?? _frame?.Me ?? default);
                 case UnaryExpression unary:
                 {
                     var operand = Read(unary.Operand);
                     // Logical not is left unguarded; every other unary operator may dispatch to an
                     // overload on an object or special numeric type.
-                    if (unary.Operator.Type != TokenType.BANG)
+                    if (unary.Operator.Type != TokenType.Not)
                         GuardOperator(operand, default);
-                    return Own(fw.UnaryOwned(unary.Operator.Type, operand));
+                    return Own(_execution.UnaryOwned(unary.Operator.Type, operand));
                 }
                 case BinaryExpression binary:
                 {
                     var left = Read(binary.Left);
-                    // The right side of IS_A is read as a type name, not evaluated, so it is
+                    // The right side of IsA is read as a type name, not evaluated, so it is
                     // handled before the right operand is read.
-                    if (binary.Operator.Type == TokenType.IS_A)
-                        return Value.Bool(fw.IsA(left, TypeName(binary.Right)));
+                    if (binary.Operator.Type == TokenType.IsA)
+                        return Value.Bool(_execution.IsA(left, TypeName(binary.Right)));
                     var right = Read(binary.Right);
-                    // Coalescing with a Nothing operand only picks a side and runs no operator
-                    // code, so it needs no guard.
-                    if (binary.Operator.Type != TokenType.QUESTION_QUESTION || (!left.IsNothing && !right.IsNothing))
-                        GuardOperator(left, right);
-                    return Own(fw.BinaryOwned(binary.Operator.Type, left, right));
+                    GuardOperator(left, right);
+                    return Own(_execution.BinaryOwned(binary.Operator.Type, left, right));
                 }
                 case LogicalExpression logical:
                 {
@@ -60,39 +57,39 @@ public sealed partial class CompiledExecution
                     // AND and OR short-circuit like the language: the right side is never read
                     // when the left already decides the result, and the left value itself is
                     // returned. XOR always reads both sides.
-                    if (logical.Operator.Type == TokenType.AND && !left.IsTruthy || logical.Operator.Type == TokenType.OR && left.IsTruthy)
+                    if (logical.Operator.Type == TokenType.And && !left.IsTruthy || logical.Operator.Type == TokenType.Or && left.IsTruthy)
                         return left;
                     var right = Read(logical.Right);
-                    return logical.Operator.Type == TokenType.XOR ? Value.Bool(left.IsTruthy ^ right.IsTruthy) : right;
+                    return logical.Operator.Type == TokenType.Xor ? Value.Bool(left.IsTruthy ^ right.IsTruthy) : right;
                 }
                 case ConditionalExpression conditional:
                     return Read(Read(conditional.Condition).IsTruthy ? conditional.ThenBranch : conditional.ElseBranch);
                 case GetExpression readProperty:
-                    return TryQualifiedName(readProperty, out var qualified) && fw._globals.TryGetValue(qualified, out var global)
+                    return TryQualifiedName(readProperty, out var qualified) && _execution._globals.TryGetValue(qualified, out var global)
                         ? Borrow(global)
                         : Property(Read(readProperty.Object), readProperty.Name.Lexeme);
                 case CallExpression call:
                     return Call(call);
                 case NewExpression construct:
                 {
-                    var className = Own(fw.ReadClassReferenceOwned(construct.FullClassName));
+                    var className = Own(_execution.ReadClassReferenceOwned(construct.FullClassName));
                     var arguments = construct.Arguments.Select(Read).ToArray();
                     SideEffects("This expression may execute user code.");
-                    return Own(fw.ConstructOwned(fw.ClassForConstruction(className), arguments));
+                    return Own(_execution.ConstructOwned(_execution.ClassForConstruction(className), arguments));
                 }
                 case ArrayLiteralExpression array:
                 {
                     var values = array.Elements.Select(Read).ToArray();
-                    return Own(fw.CreateArrayOwned(values));
+                    return Own(_execution.CreateArrayOwned(values));
                 }
                 case DictionaryLiteralExpression dictionary:
                 {
                     // The dictionary is owned before its entries are read, so it is still released
                     // if reading a key or value throws.
-                    var result = fw.CreateDictionary(dictionary.Entries.Count, false);
-                    Own(fw.CopyOwned(result));
+                    var result = _execution.CreateDictionary(dictionary.Entries.Count, false);
+                    Own(_execution.CopyOwned(result));
                     foreach (var (key, value) in dictionary.Entries)
-                        fw.SetIndex(result, Read(key), Read(value));
+                        _execution.SetIndex(result, Read(key), Read(value));
                     return result;
                 }
                 case IndexExpression index:
@@ -101,7 +98,7 @@ public sealed partial class CompiledExecution
                     // Only object targets can have user indexers; indexing other values reads
                     // without a warning.
                     if (target.IsObject) SideEffects("This indexer may execute user code.");
-                    return Own(fw.ReadIndexOwned(target, index.Indices.Select(Read).ToArray()));
+                    return Own(_execution.ReadIndexOwned(target, index.Indices.Select(Read).ToArray()));
                 }
                 case InterpolatedStringExpression interpolated:
                 {
@@ -109,7 +106,7 @@ public sealed partial class CompiledExecution
                     // Stringifying an object part may call its user conversion, so that case
                     // warns.
                     if (parts.Any(part => part.IsObject)) SideEffects("This expression may execute user code.");
-                    return Value.Str(string.Concat(parts.Select(fw.StringifyValue)));
+                    return Value.Str(string.Concat(parts.Select(_execution.StringifyValue)));
                 }
                 case AddressOfExpression address when address.Method is GetExpression method:
                     return MemberReference(Read(method.Object), method.Name.Lexeme);
@@ -123,9 +120,9 @@ public sealed partial class CompiledExecution
                     // The method declared by the current class itself is excluded, so Super
                     // resolves to an inherited definition only; zero or several matches are
                     // rejected.
-                    var matches = fw.GetDispatchMethods(owner, false, false).Where(method => method.Identity.Kind == CompiledMethodKind.Method && method.Identity.Name.Equals(superExpression.Name.Lexeme, StringComparison.OrdinalIgnoreCase) && method.DeclaringType != fx!.Method.DeclaringType).ToArray();
+                    var matches = _execution.GetDispatchMethods(owner, false, false).Where(method => method.Kind == CompiledMethodKind.Instance && TelsarenClass.UnmangleMethodName(method.RuntimeName).Equals(superExpression.Method.Lexeme, StringComparison.OrdinalIgnoreCase) && method.DeclaringType != _frame!.Method.DeclaringType).ToArray();
                     if (matches.Length != 1) throw new InvalidOperationException("An unambiguous inherited method is required.");
-                    return Own(fw.BindOwned(matches[0].Identity, fx!.Receiver, default));
+                    return Own(_execution.BindOwned(matches[0].Identity, _frame!.Receiver, default));
                 }
                 case InlineFunctionExpression lambda:
                     return Lambda(lambda);
@@ -140,7 +137,7 @@ public sealed partial class CompiledExecution
                     // completed tasks yield a result.
                     if (operand.AsTask.State == TaskState.Running) throw new InvalidOperationException("Cannot Await outside of an async method.");
                     if (operand.AsTask.State == TaskState.Cancelled) throw new InvalidOperationException("The awaited task was cancelled.");
-                    if (operand.AsTask.State == TaskState.Faulted) throw fw.TaskError((CompiledTask)operand.AsTask);
+                    if (operand.AsTask.State == TaskState.Faulted) throw _execution.TaskError((CompiledTask)operand.AsTask);
                     return Borrow(operand.AsTask.Result);
                 }
                 default:
@@ -150,8 +147,8 @@ public sealed partial class CompiledExecution
 
         TelsarenClass Superclass()
         {
-            var name = fx?.Method.DeclaringType ?? throw new InvalidOperationException("Super requires an inherited member context.");
-            return fw.RequireClass(name).Superclass ?? throw new InvalidOperationException("Super requires an inherited member context.");
+            var name = _frame?.Method.DeclaringType ?? throw new InvalidOperationException("Super requires an inherited member context.");
+            return _execution.RequireClass(name).Superclass ?? throw new InvalidOperationException("Super requires an inherited member context.");
         }
 
         Value Lambda(InlineFunctionExpression lambda)
@@ -165,7 +162,7 @@ public sealed partial class CompiledExecution
             // Only Me and Self locals are captured, and only when the body refers to the receiver;
             // they go first in the lambda's locals, ahead of the parameters.
             var captured = usesReceiver
-                ? fy.Where(local => local.Name is "Me" or "Self").ToArray()
+                ? _locals.Where(local => local.Name is "Me" or "Self").ToArray()
                 : Array.Empty<DebugLocal>();
             var budget = _budget;
             var method = new CompiledMethod(internalType, "<lambda>", null, CompiledMethodKind.Closure, Enumerable.Repeat("Object", names.Length), lambda.Location,
@@ -177,15 +174,15 @@ public sealed partial class CompiledExecution
                     captured.CopyTo(locals, 0);
                     for (var index = 0; index < names.Length; index++)
                         locals[captured.Length + index] = new DebugLocal(names[index], arguments[index], index);
-                    // A lambda run under Read mode gets a fresh budget, so it is not charged
+                    // A lambda run under the read-only policy gets a fresh budget, so it is not charged
                     // against this evaluation's budget; in any other mode it shares the captured
                     // budget of the enclosing expression.
-                    using var lambdaExpression = new DebugExpression(runtime, usesReceiver ? fx : null, locals, fz, runtime._debugEvaluation == DebugEvaluationMode.Read ? new DebugExpressionBudget() : budget);
+                    using var lambdaExpression = new DebugExpression(runtime, usesReceiver ? _frame : null, locals, _policy, ReadOnly ? new DebugExpressionBudget() : budget);
                     return runtime.CopyOwned(lambdaExpression.Read(lambda.Body));
                 });
-            fw.Register(method, register: true);
+            _execution.Register(method, active: true);
             _lambdaMethods.Add(internalType);
-            return Own(fw.BindOwned(internalType, default, captured.Select(local => local.Value).ToArray()));
+            return Own(_execution.BindOwned(internalType, default, captured.Select(local => local.Value).ToArray()));
         }
 
         bool UsesReceiver(Expression node, HashSet<string> parameters)
@@ -193,11 +190,11 @@ public sealed partial class CompiledExecution
             if (node is MeExpression or SelfExpression or SuperExpression) return true;
             if (node is VariableExpression variable)
             {
-                var receiver = fx?.Receiver ?? default;
+                var receiver = _frame?.Receiver ?? default;
                 if (receiver.IsNothing)
                 {
-                    var currentClass = fx?.Method.DeclaringType;
-                    if (currentClass is not null) receiver = Value.Class(fw.RequireClass(currentClass));
+                    var currentClass = _frame?.Method.DeclaringType;
+                    if (currentClass is not null) receiver = Value.Class(_execution.RequireClass(currentClass));
                 }
                 // A name that a lambda parameter shadows does not count as a receiver member, even
                 // when the receiver declares a member of that name.
@@ -240,22 +237,22 @@ public sealed partial class CompiledExecution
         {
             // LastOrDefault lets a later local with the same case-insensitive name win over an
             // earlier one.
-            var local = fy.LastOrDefault(local => local.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+            var local = _locals.LastOrDefault(local => local.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
             if (local.Name is not null) return Borrow(local.Value);
-            var receiver = fx?.Receiver ?? default;
+            var receiver = _frame?.Receiver ?? default;
             // With no receiver, as in a shared method, the declaring class stands in, so shared
             // members still resolve by bare name.
             if (receiver.IsNothing)
             {
-                var currentClass = fx?.Method.DeclaringType;
-                if (currentClass is not null) receiver = Value.Class(fw.RequireClass(currentClass));
+                var currentClass = _frame?.Method.DeclaringType;
+                if (currentClass is not null) receiver = Value.Class(_execution.RequireClass(currentClass));
             }
             // Lookup order is locals, then receiver members, then globals, then a single native
             // global; a native global is taken only when exactly one candidate matches.
             if (!receiver.IsNothing && HasMember(receiver, name)) return Property(receiver, name);
-            if (fw._globals.TryGetValue(name, out var global)) return Borrow(global);
-            if (fw.NativeCallableCandidates(null, name, NativeMemberKind.Global).Length == 1) return Own(fw.ReadNativeCallableOwned(null, name, NativeMemberKind.Global));
-            throw fw.Error($"Undefined variable '{name}'.", ErrorCategory.General);
+            if (_execution._globals.TryGetValue(name, out var global)) return Borrow(global);
+            if (_execution.NativeCallableCandidates(null, name, NativeMemberKind.Global).Length == 1) return Own(_execution.ReadNativeCallableOwned(null, name, NativeMemberKind.Global));
+            throw _execution.Error($"Undefined variable '{name}'.", ErrorCategory.General);
         }
         bool HasMember(Value receiver, string name)
         {
@@ -265,8 +262,8 @@ public sealed partial class CompiledExecution
             // property getter of that name, or a native property; inherited methods are not
             // counted here.
             return type.HasDeclaredField(name) || type.SharedFields.ContainsKey(name) ||
-                fw.GetDispatchMethods(type, isClassReceiver: receiver.IsClass, includeInherited: false).Any(method => TelsarenClass.UnmangleMethodName(method.RuntimeName).Equals(name, StringComparison.OrdinalIgnoreCase) || TelsarenClass.UnmangleMethodName(method.RuntimeName).Equals("$get_" + name, StringComparison.OrdinalIgnoreCase)) ||
-                fw.HasNativeProperty(type.Name, name, static_: receiver.IsClass);
+                _execution.GetDispatchMethods(type, shared: receiver.IsClass, declaredOnly: true).Any(method => TelsarenClass.UnmangleMethodName(method.RuntimeName).Equals(name, StringComparison.OrdinalIgnoreCase) || TelsarenClass.UnmangleMethodName(method.RuntimeName).Equals("$get_" + name, StringComparison.OrdinalIgnoreCase)) ||
+                _execution.HasNativeProperty(type.Name, name, shared: receiver.IsClass);
         }
         Value Property(Value receiver, string name)
         {
@@ -282,24 +279,24 @@ public sealed partial class CompiledExecution
                 if (type.SharedFields.TryGetValue(name, out var shared)) return Borrow(shared);
                 // A property getter is user code, so it warns before running; a plain method of
                 // that name yields a callable reference instead of being invoked.
-                if (fw.FindMember(type, "$get_" + name + "/", receiver.IsClass ? CompiledMethodKind.Shared : CompiledMethodKind.Instance) is not null)
+                if (_execution.FindMember(type, "$get_" + name + "/", receiver.IsClass ? CompiledMethodKind.Shared : CompiledMethodKind.Instance) is not null)
                 {
                     SideEffects("This expression may execute user code.");
-                    return Own(fw.ReadMetadataPropertyOwned(receiver, name));
+                    return Own(_execution.ReadMetadataPropertyOwned(receiver, name));
                 }
-                if (fw.GetRuntimeMethods(type, isClassReceiver: receiver.IsClass, includeInherited: false).Any(method => method.RuntimeName.StartsWith(name + "/", StringComparison.OrdinalIgnoreCase)))
+                if (_execution.GetRuntimeMethods(type, shared: receiver.IsClass, declaredOnly: true).Any(method => method.RuntimeName.StartsWith(name + "/", StringComparison.OrdinalIgnoreCase)))
                     return MemberReference(receiver, name);
             }
-            if (receiver.IsNothing) return Own(fw.ReadDynamicPropertyOwned(receiver, name));
+            if (receiver.IsNothing) return Own(_execution.ReadDynamicPropertyOwned(receiver, name));
             TelsarenClass? declaredNativeType = type;
             // The native property may be declared on a base class, so the search walks up the
             // superclass chain.
-            while (declaredNativeType is not null && !fw.HasNativeProperty(declaredNativeType.Name, name, static_: receiver.IsClass))
+            while (declaredNativeType is not null && !_execution.HasNativeProperty(declaredNativeType.Name, name, shared: receiver.IsClass))
                 declaredNativeType = declaredNativeType.Superclass;
             // Values with no class fall back to a native lookup by their runtime type name.
-            if (declaredNativeType is not null || type is null && fw.HasNativeProperty(receiver.TypeName, name, false)) SideEffects("This property may execute native code.");
-            return Own(fw.ReadMetadataPropertyOwned(receiver, name));
+            if (declaredNativeType is not null || type is null && _execution.HasNativeProperty(receiver.TypeName, name, false)) SideEffects("This property may execute native code.");
+            return Own(_execution.ReadMetadataPropertyOwned(receiver, name));
         }
-        Value MemberReference(Value receiver, string name) => Own(fw.ReadMemberCallableOwned(receiver, name));
+        Value MemberReference(Value receiver, string name) => Own(_execution.ReadMemberCallableOwned(receiver, name));
     }
 }

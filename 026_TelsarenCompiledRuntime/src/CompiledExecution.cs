@@ -211,7 +211,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
                 {
                     Value result = InvokeBody(
                         callable.Method, callable.Receiver, [args], callable, false, false, null, false, true, false, true,
-                        receiverOwner: _application);
+                        eventSource: _application);
                     try
                     {
                         Value value = AwaitEntryResultOwned(result, deadline);
@@ -258,7 +258,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
                     continue;
                 Value result = InvokeBody(
                     callable.Method, callable.Receiver, [exception], callable, false, false, null, false, true, false, true,
-                    receiverOwner: _application);
+                    eventSource: _application);
                 try { if (result.IsBool && result.AsBool) handled = true; }
                 finally { ReleaseValue(result); }
             }
@@ -673,7 +673,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
             if (metadata) return ReadMetadataPropertyOwned(receiver, name);
             CompiledMethod? getter = FindMember(
                 owner, "$get_" + name + "/",
-                receiver.IsClass ? CompiledMethodKind.SharedMethod : CompiledMethodKind.Instance);
+                receiver.IsClass ? CompiledMethodKind.Shared : CompiledMethodKind.Instance);
             if (getter is not null)
                 return InvokeBody(getter, receiver.IsClass ? default : receiver, [], null, false, false,
                     null, true, true, false, true);
@@ -753,7 +753,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         {
             return InvokeBody(
                 callable.Method, callable.Receiver, arguments, callable, false, false, null, false, true, false, true,
-                receiverOwner: source);
+                eventSource: source);
         }
         return ((ITelsarenExecution)this).InvokeOwned(handler, arguments);
     }

@@ -19,12 +19,12 @@ public sealed partial class CompiledExecution
         // instantiate them; they serve only as namespaces for shared members.
         foreach (string container in new[] { "SpecialFolder", "Zip", "SevenZip" })
         {
-            RegisterClass(new TelsarenClass(container) { IsAbstract = true, IsModule = true }, builtIn: true);
+            RegisterClass(new TelsarenClass(container) { IsAbstract = true, IsModule = true }, active: true);
         }
 
         TelsarenClass volume = new("Volume");
         volume.AddDeclaredField("$driveName", Value.Str(""));
-        RegisterClass(volume, builtIn: true);
+        RegisterClass(volume, active: true);
 
         // Enum member values are plain integers. The option classes below store a compression
         // choice as that integer, so Compression = 1 here means Optimal.
@@ -33,33 +33,33 @@ public sealed partial class CompiledExecution
         compression.AddDeclaredField("Optimal", Value.Int(1));
         compression.AddDeclaredField("SmallestSize", Value.Int(2));
         compression.AddDeclaredField("NoCompression", Value.Int(3));
-        RegisterClass(compression, builtIn: true);
+        RegisterClass(compression, active: true);
         TelsarenClass createOptions = new("ZipCreateOptions");
         createOptions.AddDeclaredField("IncludeBaseFolder", Value.Bool(false));
         createOptions.AddDeclaredField("Overwrite", Value.Bool(false));
         // Defaults to 1, which is ZipCompression.Optimal; it must stay in step with the enum
         // numbering above.
         createOptions.AddDeclaredField("Compression", Value.Int(1));
-        RegisterClass(createOptions, builtIn: true);
+        RegisterClass(createOptions, active: true);
 
         TelsarenClass writerOptions = new("ZipWriterOptions");
         writerOptions.AddDeclaredField("Overwrite", Value.Bool(false));
-        RegisterClass(writerOptions, builtIn: true);
+        RegisterClass(writerOptions, active: true);
 
         TelsarenClass entryOptions = new("ZipEntryOptions");
         entryOptions.AddDeclaredField("Compression", Value.Int(1));
-        RegisterClass(entryOptions, builtIn: true);
+        RegisterClass(entryOptions, active: true);
 
         TelsarenClass folderOptions = new("ZipFolderOptions");
         folderOptions.AddDeclaredField("Compression", Value.Int(1));
         // Starts as Nothing rather than an empty collection.
         folderOptions.AddDeclaredField("ExcludedPaths", Value.NothingValue);
-        RegisterClass(folderOptions, builtIn: true);
+        RegisterClass(folderOptions, active: true);
 
         TelsarenClass extractOptions = new("ZipExtractOptions");
         extractOptions.AddDeclaredField("Overwrite", Value.Bool(false));
         extractOptions.AddDeclaredField("CreateDestinationFolder", Value.Bool(true));
-        RegisterClass(extractOptions, builtIn: true);
+        RegisterClass(extractOptions, active: true);
 
         // Abstract, so scripts cannot construct entries directly. Fields prefixed with '$' are
         // declared in the class's own field list and carry an empty or zero value until set.
@@ -70,41 +70,41 @@ public sealed partial class CompiledExecution
         entry.AddDeclaredField("$compressedSize", Value.Int(0));
         entry.AddDeclaredField("$uncompressedSize", Value.Int(0));
         entry.AddDeclaredField("$modifiedAt", Value.DateTimeDefault);
-        RegisterClass(entry, builtIn: true);
-        RegisterClass(new TelsarenClass("ZipWriter"), builtIn: true);
+        RegisterClass(entry, active: true);
+        RegisterClass(new TelsarenClass("ZipWriter"), active: true);
 
         TelsarenClass sevenCompressionMethod = new("SevenZipCompressionMethod") { IsAbstract = true, IsEnum = true };
         sevenCompressionMethod.AddDeclaredField("LZMA", Value.Int(0));
         sevenCompressionMethod.AddDeclaredField("LZMA2", Value.Int(1));
-        RegisterClass(sevenCompressionMethod, builtIn: true);
+        RegisterClass(sevenCompressionMethod, active: true);
         TelsarenClass sevenCreateOptions = new("SevenZipCreateOptions");
         sevenCreateOptions.AddDeclaredField("IncludeBaseFolder", Value.Bool(false));
         sevenCreateOptions.AddDeclaredField("Overwrite", Value.Bool(false));
         // Defaults to 1, which is SevenZipCompressionMethod.LZMA2.
         sevenCreateOptions.AddDeclaredField("CompressionMethod", Value.Int(1));
         sevenCreateOptions.AddDeclaredField("CompressHeader", Value.Bool(true));
-        RegisterClass(sevenCreateOptions, builtIn: true);
+        RegisterClass(sevenCreateOptions, active: true);
 
         TelsarenClass sevenWriterOptions = new("SevenZipWriterOptions");
         sevenWriterOptions.AddDeclaredField("Overwrite", Value.Bool(false));
         sevenWriterOptions.AddDeclaredField("CompressionMethod", Value.Int(1));
         sevenWriterOptions.AddDeclaredField("CompressHeader", Value.Bool(true));
-        RegisterClass(sevenWriterOptions, builtIn: true);
+        RegisterClass(sevenWriterOptions, active: true);
 
         TelsarenClass sevenFolderOptions = new("SevenZipFolderOptions");
         sevenFolderOptions.AddDeclaredField("ExcludedPaths", Value.NothingValue);
-        RegisterClass(sevenFolderOptions, builtIn: true);
+        RegisterClass(sevenFolderOptions, active: true);
 
         TelsarenClass sevenExtractOptions = new("SevenZipExtractOptions");
         sevenExtractOptions.AddDeclaredField("Overwrite", Value.Bool(false));
         sevenExtractOptions.AddDeclaredField("CreateDestinationFolder", Value.Bool(true));
         // An empty string is the default password value.
         sevenExtractOptions.AddDeclaredField("Password", Value.Str(""));
-        RegisterClass(sevenExtractOptions, builtIn: true);
+        RegisterClass(sevenExtractOptions, active: true);
 
         TelsarenClass sevenReadOptions = new("SevenZipReadOptions");
         sevenReadOptions.AddDeclaredField("Password", Value.Str(""));
-        RegisterClass(sevenReadOptions, builtIn: true);
+        RegisterClass(sevenReadOptions, active: true);
 
         TelsarenClass sevenEntry = new("SevenZipEntry") { IsAbstract = true };
         sevenEntry.AddDeclaredField("$path", Value.Str(""));
@@ -115,18 +115,18 @@ public sealed partial class CompiledExecution
         sevenEntry.AddDeclaredField("$modifiedAt", Value.DateTimeDefault);
         sevenEntry.AddDeclaredField("$isEncrypted", Value.Bool(false));
         sevenEntry.AddDeclaredField("$isSolid", Value.Bool(false));
-        RegisterClass(sevenEntry, builtIn: true);
-        RegisterClass(new TelsarenClass("SevenZipWriter"), builtIn: true);
+        RegisterClass(sevenEntry, active: true);
+        RegisterClass(new TelsarenClass("SevenZipWriter"), active: true);
 
         TelsarenClass binaryStream = new("BinaryStream");
         // Defaults to true, so a new BinaryStream reads and writes little-endian until the field
         // is changed.
         binaryStream.AddDeclaredField("LittleEndian", Value.Bool(true));
-        RegisterClass(binaryStream, builtIn: true);
-        RegisterClass(new TelsarenClass("BZip2Reader"), builtIn: true);
+        RegisterClass(binaryStream, active: true);
+        RegisterClass(new TelsarenClass("BZip2Reader"), active: true);
         TelsarenClass textStream = new("TextStream");
         textStream.AddDeclaredField("Encoding", Value.Int(0));
-        RegisterClass(textStream, builtIn: true);
+        RegisterClass(textStream, active: true);
     }
 
     /// <summary>
@@ -155,7 +155,7 @@ public sealed partial class CompiledExecution
         database.AbstractMethods.Add("TableExists/String");
         database.AbstractMethods.Add("Tables/");
         database.AbstractMethods.Add("TableColumns/String");
-        RegisterClass(database, builtIn: true);
+        RegisterClass(database, active: true);
 
         TelsarenClass sqlite = new("SQLiteDatabase");
         sqlite.Interfaces.Add(database);
@@ -163,33 +163,33 @@ public sealed partial class CompiledExecution
         // 150_000_000 below is 15 seconds.
         sqlite.AddDeclaredField("Timeout", Value.Duration(50_000_000));
         sqlite.AddDeclaredField("WriteAheadLogging", Value.Bool(false));
-        RegisterClass(sqlite, builtIn: true);
+        RegisterClass(sqlite, active: true);
         TelsarenClass mysql = new("MySQLDatabase");
         mysql.Interfaces.Add(database);
         mysql.AddDeclaredField("Timeout", Value.Duration(150_000_000));
-        RegisterClass(mysql, builtIn: true);
+        RegisterClass(mysql, active: true);
         TelsarenClass postgres = new("PostgreSQLDatabase");
         postgres.Interfaces.Add(database);
         postgres.AddDeclaredField("Timeout", Value.Duration(150_000_000));
-        RegisterClass(postgres, builtIn: true);
+        RegisterClass(postgres, active: true);
         // Not added to Database's implementers; it only shares the Timeout field and raises the
         // two declared events.
         TelsarenClass listener = new("PostgreSQLNotificationListener");
         listener.AddDeclaredField("Timeout", Value.Duration(150_000_000));
         listener.DeclareEvent("NotificationReceived");
         listener.DeclareEvent("Error");
-        RegisterClass(listener, builtIn: true);
+        RegisterClass(listener, active: true);
         TelsarenClass sqlServer = new("SQLServerDatabase");
         sqlServer.Interfaces.Add(database);
         sqlServer.AddDeclaredField("Timeout", Value.Duration(150_000_000));
-        RegisterClass(sqlServer, builtIn: true);
+        RegisterClass(sqlServer, active: true);
         TelsarenClass odbc = new("ODBCDatabase");
         odbc.Interfaces.Add(database);
         odbc.AddDeclaredField("Timeout", Value.Duration(150_000_000));
-        RegisterClass(odbc, builtIn: true);
+        RegisterClass(odbc, active: true);
 
-        RegisterClass(new TelsarenClass("RecordSet"), builtIn: true);
-        RegisterClass(new TelsarenClass("DatabaseColumn"), builtIn: true);
+        RegisterClass(new TelsarenClass("RecordSet"), active: true);
+        RegisterClass(new TelsarenClass("DatabaseColumn"), active: true);
         // The numbering 0 to 7 is what script code compares against, so new members should be
         // appended rather than inserted.
         TelsarenClass columnType = new("DatabaseColumnType") { IsAbstract = true, IsEnum = true };
@@ -201,10 +201,10 @@ public sealed partial class CompiledExecution
         columnType.AddDeclaredField("String", Value.Int(5));
         columnType.AddDeclaredField("DateTime", Value.Int(6));
         columnType.AddDeclaredField("Blob", Value.Int(7));
-        RegisterClass(columnType, builtIn: true);
-        RegisterClass(new TelsarenClass("DatabaseRow"), builtIn: true);
+        RegisterClass(columnType, active: true);
+        RegisterClass(new TelsarenClass("DatabaseRow"), active: true);
         TelsarenClass prepared = new("PreparedStatement");
         prepared.AddDeclaredField("$connection", Value.NothingValue);
-        RegisterClass(prepared, builtIn: true);
+        RegisterClass(prepared, active: true);
     }
 }

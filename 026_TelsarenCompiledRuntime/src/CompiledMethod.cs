@@ -66,9 +66,9 @@ public sealed class CompiledMethod
 		ArgumentException.ThrowIfNullOrEmpty(identity);
 		ArgumentException.ThrowIfNullOrEmpty(runtimeName);
 		ArgumentNullException.ThrowIfNull(body);
-		// Only initializers and closures may omit the declaring type. Every other kind must name
+		// Only global methods and closures may omit the declaring type. Every other kind must name
 		// its owner.
-		if (kind is not CompiledMethodKind.Initializer and not CompiledMethodKind.Closure && string.IsNullOrEmpty(declaringType))
+		if (kind is not CompiledMethodKind.Global and not CompiledMethodKind.Closure && string.IsNullOrEmpty(declaringType))
 		{
 			throw new ArgumentException("A member requires its declaring type.");
 		}
