@@ -221,6 +221,9 @@ public sealed partial class CSharpEmitter
     }
     private void ScalarBody(BoundMethod method, Dictionary<string, string> names, bool recursive = false, BoundStatement? region = null, int operationSuffix = 0)
     {
+        var emission = new ScalarMemoEntryEmission(names, recursive, method, region, this, 0, new(StringComparer.Ordinal), operationSuffix);
+        void Statement(BoundStatement statement) => emission.Generate(statement);
+        string Expression(string value) => recursive ? value : "Value." + (method.ReturnType == BoundValueType.Integer ? "Int" : "Bool") + "(" + value + ")";
         // A region emits only its own statements, without the trailing default return.
         if (region != null) { Statement(region); return; }
         Statement(method.Body);
@@ -235,7 +238,7 @@ public sealed partial class CSharpEmitter
            && method.TypeParameters.Length == 0 && method.LexicalTypeParameters.Length == 0
            && ScalarType(method.ReturnType) && method.Parameters.All(ScalarSymbol)
            && method.ParameterDefaults.All(parameter => parameter == null);
-    private static bool ScalarType(BoundValueType type) => type is BoundValueType.Integer or BoundValueType.Boolean;
+    private static bool ScalarType(BoundValueType type) => type == BoundValueType.Integer || type == BoundValueType.Boolean;
     /// <summary>
     /// Globals and by-reference symbols are excluded because their storage lives outside the scalar
     /// locals.
