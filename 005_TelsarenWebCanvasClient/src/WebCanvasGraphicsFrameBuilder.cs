@@ -50,6 +50,7 @@ public sealed class WebCanvasGraphicsFrameBuilder
     {
         EnsureActive();
         if (_cellClipDepth != 0) throw new InvalidOperationException("A ListBox cell clip was left open.");
+        _writer.Flush();
         var textBytes = _texts.Select(Encoding.UTF8.GetBytes).ToArray();
         var length = HeaderLength + 2 + textBytes.Sum(bytes => 2 + bytes.Length) + (int)_commands.Length;
         var frame = new byte[length];
