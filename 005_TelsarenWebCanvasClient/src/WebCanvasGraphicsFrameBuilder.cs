@@ -212,6 +212,15 @@ public sealed class WebCanvasGraphicsFrameBuilder
         writer.Write((float)height);
     }
 
+    /// <summary>Draws the picture the client holds under <paramref name="handle"/> into the given rectangle.</summary>
+    public void Picture(int handle, double x, double y, double width, double height)
+    {
+        var writer = Op(WebCanvasGraphicsOpcode.DrawPicture);
+        writer.WriteHandle(handle, x, y);
+        writer.Write((float)width);
+        writer.Write((float)height);
+    }
+
     public void LinearGradient(double x, double y, double width, double height, uint startColour, uint endColour, double angle)
     {
         var writer = Floats(WebCanvasGraphicsOpcode.FillLinearGradient, x, y, width, height);

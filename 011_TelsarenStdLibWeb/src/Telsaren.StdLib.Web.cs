@@ -32,32 +32,6 @@ public sealed partial class WebRuntimeSession : IDisposable
         UnsupportedDocument,
     }
 
-    public async Task<WebDispatchResult> DispatchCanvasReadyAsync(
-        WebCanvasReadyRequest request,
-        CancellationToken cancellationToken)
-    {
-        cancellationToken.ThrowIfCancellationRequested();
-        // RunContinuationsAsynchronously keeps the awaiting caller's continuation off the
-        // interpreter thread; otherwise it would run inline inside the callback and block the VM
-        // queue.
-        var completion = new TaskCompletionSource<WebDispatchResult>(TaskCreationOptions.RunContinuationsAsynchronously);
-        _vm!.EnqueueCallback(_ =>
-        {
-            try
-            {
-                completion.TrySetResult(HandleCanvasReadyCore(request, cancellationToken));
-            }
-            catch (Exception ex)
-            {
-                completion.TrySetException(ex);
-            }
-        });
-        // Cancellation only abandons the wait. The queued callback still runs later, and its
-        // TrySetResult or TrySetException then does nothing because the task is already cancelled.
-        using var registration = cancellationToken.Register(() => completion.TrySetCanceled(cancellationToken));
-        return await completion.Task.ConfigureAwait(false);
-    }
-
     public async Task<WebListBoxWindow> LoadListBoxWindowAsync(
         WebListBoxWindowRequest request,
         CancellationToken cancellationToken)
@@ -78,27 +52,6 @@ public sealed partial class WebRuntimeSession : IDisposable
                 // controls.
                 if (request.ActivationId != scope.ActivationId) throw new WebProtocolException("Stale ListBox window request.");
                 completion.TrySetResult(HandleListBoxWindowRequestCore(request, scope, cancellationToken));
-            }
-            catch (Exception ex)
-            {
-                completion.TrySetException(ex);
-            }
-        });
-        using var registration = cancellationToken.Register(() => completion.TrySetCanceled(cancellationToken));
-        return await completion.Task.ConfigureAwait(false);
-    }
-
-    public async Task<WebDispatchResult> DispatchComboBoxChangeAsync(
-        WebComboBoxChangeRequest request,
-        CancellationToken cancellationToken)
-    {
-        cancellationToken.ThrowIfCancellationRequested();
-        var completion = new TaskCompletionSource<WebDispatchResult>(TaskCreationOptions.RunContinuationsAsynchronously);
-        _vm!.EnqueueCallback(_ =>
-        {
-            try
-            {
-                completion.TrySetResult(HandleComboBoxChangeCore(request, cancellationToken));
             }
             catch (Exception ex)
             {

@@ -1,5 +1,6 @@
 using Telsaren.StdLib;
 using Telsaren.StdLib.Web;
+using Telsaren.StdLib.Web.Deployment;
 using Telsaren.VM;
 
 namespace Telsaren.Host.Web;

@@ -123,7 +123,7 @@ internal sealed class WebMessageDialogMarkdown
     /// Markdig spans are inclusive, so End must be below source.Length. A span outside the source
     /// gives an empty run rather than throwing.
     /// </summary>
-    private static ReadOnlySpan<char> SourceText(string source, SourceSpan span) =>
+    private static ReadOnlySpan<char> SourceText(string source, Markdig.Syntax.SourceSpan span) =>
         span.Start >= 0 && span.End >= span.Start && span.End < source.Length
             ? source.AsSpan(span.Start, span.Length)
             : default;
