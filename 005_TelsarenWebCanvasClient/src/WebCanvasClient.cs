@@ -111,7 +111,7 @@ public sealed class WebCanvasClientIsolate : IDisposable
                 throw new RuntimeError(
                     $"Web page '{page.EntryPoint}' did not initialise Canvas '{control.Name}'.",
                     Telsaren.Compiler.SourceLocation.None,
-                    ErrorCategory.Execution);
+                    ErrorCategory.General);
             }
             context.Bind(control.Id, value.AsObject);
             // This check runs after Bind, so it compares the type the context derives from the
@@ -339,7 +339,7 @@ public sealed class WebCanvasClientIsolate : IDisposable
                 if (function?.IsAsync == true)
                 {
                     throw new RuntimeError($"Canvas {eventName} handler '{function.DisplayName}' cannot be Async.",
-                        function.Chunk.SourceMap.FirstOrDefault(), ErrorCategory.Execution);
+                        function.Chunk.SourceMap.FirstOrDefault(), ErrorCategory.General);
                 }
             }
         }

@@ -47,6 +47,12 @@ internal static partial class WebCanvasClientRuntime
         return new(graphics, state);
     }
 
+    /// <summary>The state of the Canvas (or client ListBox) a native member was called on.</summary>
+    private static WebCanvasClientControlState RequireCanvas(WebCanvasClientRuntimeContext context, Value[] call)
+        => call.Length > 0 && call[0].IsObject
+            ? context.Get(call[0].AsObject)
+            : throw Invalid("A Canvas member was called without a Canvas.");
+
     private static void RegisterEnum(VM vm, string name, IReadOnlyList<string> members)
     {
         TelsarenClass enumeration = new(name)
@@ -71,21 +77,25 @@ internal static partial class WebCanvasClientRuntime
 
     private static void RegisterCanvas(VM vm, WebCanvasClientRuntimeContext context)
     {
-        vm.RegisterNativeMethod("Canvas", "Constructor", 0, (_, _) => Value.NothingValue);
-        vm.RegisterNativeProperty("Control", "Name", (_, call) => Value.Str(RequireCanvas(call).Name));
+        vm.RegisterNativeMethod("Canvas", "Constructor", 0, (_, call) =>
+        {
+            context.Create(call[0].AsObject);
+            return Value.NothingValue;
+        });
+        vm.RegisterNativeProperty("Control", "Name", (_, call) => Value.Str(RequireCanvas(context, call).Name));
         vm.RegisterNativePropertySetter("Control", "Name", (_, call) =>
         {
-            RequireCanvas(call).Name = RequireString(call[1], "Name");
+            RequireCanvas(context, call).Name = RequireString(call[1], "Name");
             return call[1];
         });
         // Reports false when no list box snapshot is attached.
-        vm.RegisterNativeProperty("Control", "FocusVisible", (_, call) => Value.Bool(RequireCanvas(call).ListBoxSnapshot?.FocusVisible == true));
-        vm.RegisterNativeProperty("Canvas", "Width", (_, call) => Value.Dbl(RequireCanvas(call).Width));
-        vm.RegisterNativeProperty("Canvas", "Height", (_, call) => Value.Dbl(RequireCanvas(call).Height));
-        vm.RegisterNativeProperty("Canvas", "ScaleFactor", (_, call) => Value.Dbl(RequireCanvas(call).ScaleFactor));
+        vm.RegisterNativeProperty("Control", "FocusVisible", (_, call) => Value.Bool(RequireCanvas(context, call).ListBoxSnapshot?.FocusVisible == true));
+        vm.RegisterNativeProperty("Canvas", "Width", (_, call) => Value.Dbl(RequireCanvas(context, call).Width));
+        vm.RegisterNativeProperty("Canvas", "Height", (_, call) => Value.Dbl(RequireCanvas(context, call).Height));
+        vm.RegisterNativeProperty("Canvas", "ScaleFactor", (_, call) => Value.Dbl(RequireCanvas(context, call).ScaleFactor));
         vm.RegisterNativeMethod("Canvas", "Refresh", 0, (_, call) =>
         {
-            RequireCanvas(call).RequestRefresh();
+            RequireCanvas(context, call).RequestRefresh();
             return Value.NothingValue;
         });
         vm.RegisterNativeMethod("Canvas", "Refresh", 4, (unusedVm, call) =>
@@ -96,7 +106,7 @@ internal static partial class WebCanvasClientRuntime
             // x and y are validated but not used. The whole canvas is refreshed whatever the
             // rectangle, and only the size must be positive.
             if (width <= 0 || height <= 0) throw Invalid("Refresh width and height must be positive.");
-            RequireCanvas(call).RequestRefresh();
+            RequireCanvas(context, call).RequestRefresh();
             return Value.NothingValue;
         });
     }
@@ -338,5 +348,5 @@ internal static partial class WebCanvasClientRuntime
     /// Every validation failure is reported as a Type error with no source location.
     /// </summary>
     private static RuntimeError Invalid(string message)
-        => new(message, SourceLocation.None, ErrorCategory.Type);
+        => new(message, SourceLocation.None, ErrorCategory.TypeMismatch);
 }

@@ -45,7 +45,7 @@ public sealed class WebCanvasClientRuntimeContext
         // A name missing from the catalogue is a runtime contract error raised to the VM, not a
         // silent zero handle.
         if (!_assetHandles.TryGetValue(logicalName, out int handle))
-            throw new RuntimeError($"Canvas image asset '{logicalName}' is unavailable.", SourceLocation.None, ErrorCategory.RuntimeContract);
+            throw new RuntimeError($"Canvas image asset '{logicalName}' is unavailable.", SourceLocation.None, ErrorCategory.General);
         return handle;
     }
 
@@ -62,7 +62,7 @@ public sealed class WebCanvasClientRuntimeContext
     public WebCanvasClientControlState Get(TelsarenInstance instance)
     {
         if (!_byInstance.TryGetValue(instance, out var state))
-            throw new RuntimeError("The Canvas instance is not registered.", SourceLocation.None, ErrorCategory.RuntimeContract);
+            throw new RuntimeError("The Canvas instance is not registered.", SourceLocation.None, ErrorCategory.General);
         return state;
     }
 

@@ -19,6 +19,11 @@ internal static class WebListBoxClientRuntime
         }
 
         vm.RegisterBuiltInClass(listBox);
+        vm.RegisterNativeMethod("ListBox", "Constructor", 0, (_, args) =>
+        {
+            context.Create(args[0].AsObject);
+            return Value.NothingValue;
+        });
         // Abstract so scripts cannot construct it; instances come only from CellAtPoint, which
         // fills the "$"-prefixed fields read below.
         var hit = new TelsarenClass("ListBoxCellHit")
@@ -166,7 +171,7 @@ internal static class WebListBoxClientRuntime
         }
     }
 
-    private static RuntimeError Invalid(string message) => new(message, SourceLocation.None, ErrorCategory.Invalid);
+    private static RuntimeError Invalid(string message) => new(message, SourceLocation.None, ErrorCategory.InvalidArgument);
 
     internal static WebListBoxClientRow Row(WebListBoxClientSnapshot snapshot, long index)
     {

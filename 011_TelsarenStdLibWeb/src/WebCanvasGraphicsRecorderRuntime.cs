@@ -120,7 +120,7 @@ internal sealed class WebCanvasGraphicsRecorderRuntime
     private Recording Get(Value graphics)
         => graphics.IsObject && _recordings.TryGetValue(graphics.AsObject, out var recording) && recording.Frames.IsActive
             ? recording
-            : throw new RuntimeError("This Graphics object is no longer valid.", SourceLocation.None, ErrorCategory.InvalidOperation);
+            : throw new RuntimeError("This Graphics object is no longer valid.", SourceLocation.None, ErrorCategory.General);
 
     private void RegisterMembers()
     {

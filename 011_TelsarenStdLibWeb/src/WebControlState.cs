@@ -242,7 +242,7 @@ internal sealed class WebControlState
         // The check is against _tabs, so every index is invalid before InitialiseTabs. Valid
         // indexes are below 16, which keeps the mask shifts within a long.
         if (!TabsInitialised || index < 0 || index >= _tabs.Count)
-            throw new VM.RuntimeError($"Invalid tab index: {index}.", Telsaren.Compiler.SourceLocation.None, VM.ErrorCategory.OutOfRange);
+            throw new VM.RuntimeError($"Invalid tab index: {index}.", Telsaren.Compiler.SourceLocation.None, VM.ErrorCategory.IndexOutOfRange);
         return (int)index;
     }
     public string TabId(long index) => _tabs[RequireTabIndex(index)].Id;

@@ -59,11 +59,11 @@ public static partial class WebRequestRuntime
         if (result.IsNothing) return null;
         if (!result.IsObject || !IsResponseInstance(result.AsObject))
             throw new RuntimeError("A WebRequestHandler.RequestReceived event must return a WebResponse or Nothing.",
-                SourceLocation.None, ErrorCategory.Type);
+                SourceLocation.None, ErrorCategory.TypeMismatch);
         // A WebResponse-typed object with no table entry was not created through the shared
         // factories.
         if (!ResponseTable.TryGetValue(result.AsObject, out WebResponseState? state))
-            throw new RuntimeError("The WebResponse value has no response state.", SourceLocation.None, ErrorCategory.InternalError);
+            throw new RuntimeError("The WebResponse value has no response state.", SourceLocation.None, ErrorCategory.General);
         return state.Snapshot();
     }
 
@@ -122,7 +122,7 @@ public static partial class WebRequestRuntime
                 // an empty result.
                 if (name.Length == 0 || name.Length > 256 || !IsValidHeaderName(name))
                     throw new RuntimeError("WebRequest.Header requires a valid HTTP field name.", SourceLocation.None,
-                        ErrorCategory.Type);
+                        ErrorCategory.TypeMismatch);
                 return Value.Str(FirstValue(RequireRequest(args).Data.Headers, name, caseSensitive: false));
             });
         vm.RegisterNativeMethod("WebRequest", "Headers", 1,
@@ -171,7 +171,7 @@ public static partial class WebRequestRuntime
                 catch (System.Text.Json.JsonException exception)
                 {
                     throw new RuntimeError("WebRequest.Json() could not parse the request body as JSON: " +
-                        exception.Message, SourceLocation.None, ErrorCategory.InternalError);
+                        exception.Message, SourceLocation.None, ErrorCategory.General);
                 }
             });
     }
@@ -273,7 +273,7 @@ public static partial class WebRequestRuntime
     {
         if (!value.IsObject || !ResponseTable.TryGetValue(value.AsObject, out WebResponseState? state))
             throw new RuntimeError("The WebResponse value has no response state.", SourceLocation.None,
-                ErrorCategory.InternalError);
+                ErrorCategory.General);
         return state;
     }
 
@@ -282,11 +282,11 @@ public static partial class WebRequestRuntime
         // 16,777,216 bytes is 16 × 1024 × 1024, i.e. 16 MiB.
         if (content.Length > 16_777_216)
             throw new RuntimeError("A WebResponse body cannot exceed 16777216 bytes.",
-                SourceLocation.None, ErrorCategory.InternalError);
+                SourceLocation.None, ErrorCategory.General);
         // 204 and 304 responses have no body by definition. Empty() defaults to 204 for this
         // reason.
         if ((statusCode is 204 or 304) && content.Length > 0)
-            throw new RuntimeError($"HTTP status {statusCode} cannot carry a response body.", SourceLocation.None, ErrorCategory.InternalError);
+            throw new RuntimeError($"HTTP status {statusCode} cannot carry a response body.", SourceLocation.None, ErrorCategory.General);
         Value value = vm.CreateBuiltInInstanceForHost("WebResponse");
         ResponseTable.AddOrUpdate(value.AsObject, new WebResponseState(statusCode, contentType, content));
         return value;
@@ -307,7 +307,7 @@ public static partial class WebRequestRuntime
         if (statusCode is < 200 or > 599)
             throw new RuntimeError(
                 $"WebResponse.{factoryName} requires a status code between 200 and 599.",
-                SourceLocation.None, ErrorCategory.InternalError);
+                SourceLocation.None, ErrorCategory.General);
         return checked((int)statusCode);
     }
 
@@ -317,7 +317,7 @@ public static partial class WebRequestRuntime
         // Redirect.
         if (statusCode is not (301 or 302 or 303 or 307 or 308))
             throw new RuntimeError("WebResponse.Redirect requires status 301, 302, 303, 307, or 308.", SourceLocation.None,
-                ErrorCategory.InternalError);
+                ErrorCategory.General);
         return checked((int)statusCode);
     }
 
@@ -325,13 +325,13 @@ public static partial class WebRequestRuntime
     {
         if (contentType.Length == 0)
             throw new RuntimeError("WebResponse.Bytes requires a non-empty content type.", SourceLocation.None,
-                ErrorCategory.InternalError);
+                ErrorCategory.General);
         // Control characters are rejected before parsing, so CR or LF can never reach the header
         // block.
         if (contentType.Length > 8192 || contentType.Any(char.IsControl)
             || !MediaTypeHeaderValue.TryParse(contentType, out _))
             throw new RuntimeError("WebResponse.Bytes content type is invalid.", SourceLocation.None,
-                ErrorCategory.InternalError);
+                ErrorCategory.General);
         return contentType;
     }
 
@@ -342,21 +342,21 @@ public static partial class WebRequestRuntime
         if (location.Length == 0 || location.Length > 2048 || location.Contains('\\') || location.Any(char.IsControl)
             || !Uri.TryCreate(location, UriKind.RelativeOrAbsolute, out _))
             throw new RuntimeError("WebResponse.Redirect requires a bounded location without control characters.",
-                SourceLocation.None, ErrorCategory.InternalError);
+                SourceLocation.None, ErrorCategory.General);
     }
 
     private static (string Name, string Value) ValidateHeaderPair(string name, string value)
     {
         if (name.Length == 0 || name.Length > 256 || !IsValidHeaderName(name))
             throw new RuntimeError("The response header name is not a valid HTTP field name.", SourceLocation.None,
-                ErrorCategory.InternalError);
+                ErrorCategory.General);
         if (value.Length > 8192 || !IsValidHeaderValue(value))
             throw new RuntimeError("The response header value contains invalid characters or exceeds the permitted length.",
-                SourceLocation.None, ErrorCategory.InternalError);
+                SourceLocation.None, ErrorCategory.General);
         // Checked after the syntax checks, so a malformed name reports syntax first.
         if (ReservedResponseHeaders.Contains(name))
             throw new RuntimeError($"The '{name}' response header is owned by the host or requires a structured API.",
-                SourceLocation.None, ErrorCategory.InternalError);
+                SourceLocation.None, ErrorCategory.General);
         return (name, value);
     }
 
@@ -424,7 +424,7 @@ public static partial class WebRequestRuntime
                 // 31,536,000 seconds is 365 × 86,400, one non-leap year.
                 if (age is < 0 or > 31_536_000L)
                     throw new RuntimeError("WebCookieOptions.MaximumAge must be between 0 and 31,536,000 seconds.",
-                        SourceLocation.None, ErrorCategory.Type);
+                        SourceLocation.None, ErrorCategory.TypeMismatch);
                 RequireCookieOptionsState(args).MaximumAgeSeconds = age;
                 return Value.Nothing;
             });
@@ -454,7 +454,7 @@ public static partial class WebRequestRuntime
                 // properties expose them as Strict 0, Lax 1, None 2.
                 if (!Enum.IsDefined(typeof(WebCookieSameSiteKind), (int)kind))
                     throw new RuntimeError("WebCookieOptions.SameSite has an unknown policy.", SourceLocation.None,
-                        ErrorCategory.Type);
+                        ErrorCategory.TypeMismatch);
                 RequireCookieOptionsState(args).SameSite = (WebCookieSameSiteKind)kind;
                 return Value.Nothing;
             });
@@ -471,7 +471,7 @@ public static partial class WebRequestRuntime
     {
         if (!value.IsObject || !CookieOptionsTable.TryGetValue(value.AsObject, out WebCookieOptionsState? state))
             throw new RuntimeError("SetCookie and DeleteCookie require a WebCookieOptions value.", SourceLocation.None,
-                ErrorCategory.Type);
+                ErrorCategory.TypeMismatch);
         return state;
     }
 
@@ -482,7 +482,7 @@ public static partial class WebRequestRuntime
         if (value.Length > 8192 || value.Any(character => char.IsControl(character) || character == ';')
             || (disallowSlash && value.Contains('/')))
             throw new RuntimeError($"WebCookieOptions.{attributeName} is invalid.", SourceLocation.None,
-                ErrorCategory.InternalError);
+                ErrorCategory.General);
         return value;
     }
 
@@ -491,7 +491,7 @@ public static partial class WebRequestRuntime
     {
         // Names are limited to 128 characters and must be tokens.
         if (name.Length == 0 || name.Length > 128 || !IsValidCookieName(name))
-            throw new RuntimeError("The cookie name is not a valid token.", SourceLocation.None, ErrorCategory.InternalError);
+            throw new RuntimeError("The cookie name is not a valid token.", SourceLocation.None, ErrorCategory.General);
         string value = ValidateCookieValue(rawValue);
         // Without options the cookie uses the defaults: no domain, no expiry, Lax, and neither
         // Secure nor HttpOnly.
@@ -543,7 +543,7 @@ public static partial class WebRequestRuntime
         if (value.Length > 4096 || value.Any(static character =>
             char.IsControl(character) || character is ';' or ',' or '"' or '\\'))
             throw new RuntimeError("The cookie value contains invalid characters or exceeds the permitted length.",
-                SourceLocation.None, ErrorCategory.InternalError);
+                SourceLocation.None, ErrorCategory.General);
         return value;
     }
 
@@ -588,7 +588,7 @@ public static partial class WebRequestRuntime
         catch (DecoderFallbackException)
         {
             throw new RuntimeError($"WebRequest.{operation} could not decode the request body with the requested encoding.",
-                SourceLocation.None, ErrorCategory.InternalError);
+                SourceLocation.None, ErrorCategory.General);
         }
     }
 
@@ -596,7 +596,7 @@ public static partial class WebRequestRuntime
     {
         if (!value.IsInt)
             throw new RuntimeError($"WebRequest.{operation} requires a TextEncoding value.", SourceLocation.None,
-                ErrorCategory.Type);
+                ErrorCategory.TypeMismatch);
         try
         {
             // Works on a clone, because shared Encoding instances are read-only and setting
@@ -610,7 +610,7 @@ public static partial class WebRequestRuntime
         catch (RuntimeError)
         {
             throw new RuntimeError($"WebRequest.{operation} received an unknown encoding value.", SourceLocation.None,
-                ErrorCategory.InternalError);
+                ErrorCategory.General);
         }
     }
 
@@ -693,7 +693,7 @@ public static partial class WebRequestRuntime
         {
             if (_headers.Count > 128)
                 throw new RuntimeError("A WebResponse cannot carry more than 128 headers.",
-                    SourceLocation.None, ErrorCategory.InternalError);
+                    SourceLocation.None, ErrorCategory.General);
         }
     }
 

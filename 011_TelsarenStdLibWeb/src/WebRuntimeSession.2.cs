@@ -327,7 +327,7 @@ public sealed partial class WebRuntimeSession : IDisposable
                     throw new RuntimeError(
                         $"Unknown Canvas image asset '{logicalName}'.",
                         SourceLocation.None,
-                        ErrorCategory.InvalidOperation);
+                        ErrorCategory.General);
                 return handle;
             },
             ResolveCanvasPicture,
@@ -342,7 +342,7 @@ public sealed partial class WebRuntimeSession : IDisposable
         // is active. The SHA-256 hex lets the receiver check the bytes.
         if (_current is null)
             throw new RuntimeError("A download requires an active Web page.",
-                SourceLocation.None, ErrorCategory.InvalidOperation);
+                SourceLocation.None, ErrorCategory.General);
         PictureDownloadReady?.Invoke(new WebPictureDownloadMessage(
             _current.ActivationId, Guid.NewGuid().ToString("N", CultureInfo.InvariantCulture),
             fileName, mimeType,
@@ -427,7 +427,7 @@ public sealed partial class WebRuntimeSession : IDisposable
         // An empty name clears the backdrop without an asset lookup. A name of more than 256
         // characters is rejected here before it reaches the 256-limited property.
         if (logicalName.Length > 256 || (logicalName.Length > 0 && Deployment.FindImage(logicalName) is null))
-            throw new RuntimeError($"Picture asset '{logicalName}' is not declared.", SourceLocation.None, ErrorCategory.InvalidOperation);
+            throw new RuntimeError($"Picture asset '{logicalName}' is not declared.", SourceLocation.None, ErrorCategory.General);
         var state = GetOrCreateState(instance);
         state.SetProperty("BackdropAssetName", WebPropertyValue.String(logicalName, 256));
         // Setting an asset name removes any picture backdrop, so at most one of the two kinds is
@@ -460,7 +460,7 @@ public sealed partial class WebRuntimeSession : IDisposable
         if (!double.IsFinite(value) ||
             (name is "Width" or "Height" && value < 0))
             throw new RuntimeError($"Canvas.{name} requires a finite value{(name is "Width" or "Height" ? " greater than or equal to zero" : "")}.",
-                SourceLocation.None, ErrorCategory.InvalidOperation);
+                SourceLocation.None, ErrorCategory.General);
         var state = GetOrCreateState(instance);
         var descriptor = WebControlDescriptors.Property("Canvas", name)
             ?? throw new InvalidOperationException($"Canvas.{name} is not registered.");

@@ -68,14 +68,14 @@ public sealed partial class WebRuntimeSession : IDisposable
             throw new RuntimeError(
                 "Canvas.Refresh requires an active Canvas on the current page.",
                 SourceLocation.None,
-                ErrorCategory.FunctionalLimitation);
+                ErrorCategory.General);
         }
         if (!state.Type.Equals("Canvas", StringComparison.OrdinalIgnoreCase))
         {
             throw new RuntimeError(
                 "Canvas.Refresh requires an active Canvas on the current page.",
                 SourceLocation.None,
-                ErrorCategory.FunctionalLimitation);
+                ErrorCategory.General);
         }
 
         var canvas = state.CanvasData!;

@@ -81,7 +81,7 @@ public sealed partial class WebRuntimeSession : IDisposable
         {
             throw new RuntimeError(
                 "NavigationBar.Sticky requires a root-grid placement.",
-                SourceLocation.None, ErrorCategory.InvalidOperation);
+                SourceLocation.None, ErrorCategory.General);
         }
     }
 
@@ -92,7 +92,7 @@ public sealed partial class WebRuntimeSession : IDisposable
         {
             throw new RuntimeError(
                 $"NavigationBar '{control.Name}' supports Sticky only on the root grid.",
-                SourceLocation.None, ErrorCategory.InvalidOperation);
+                SourceLocation.None, ErrorCategory.General);
         }
 
         var navigation = WebNavigationBarMethods.Bar(state.Instance);
@@ -314,7 +314,7 @@ public sealed partial class WebRuntimeSession : IDisposable
         {
             throw new RuntimeError(
                 "PDFViewer.Load requires a MemoryBlock containing PDF data.",
-                SourceLocation.None, ErrorCategory.InvalidOperation);
+                SourceLocation.None, ErrorCategory.General);
         }
         var validatedName = ValidatePdfFileName(fileName);
         // A load rejected by the budget is still accepted first, so the new name and the failure
@@ -345,11 +345,11 @@ public sealed partial class WebRuntimeSession : IDisposable
         var pdf = PdfDataOf(state);
         if (!WebPdfResourceNames.IsValid(resourceName)) throw new RuntimeError(
             "PDFViewer resource names must be canonical project-relative paths.",
-            SourceLocation.None, ErrorCategory.InvalidOperation);
+            SourceLocation.None, ErrorCategory.General);
         var found = CanonicalDeployedResource(resourceName);
         if (found is not (var canonical, var originalName)) throw new RuntimeError(
             $"The PDF resource '{resourceName}' is not deployed with this application.",
-            SourceLocation.None, ErrorCategory.InvalidOperation);
+            SourceLocation.None, ErrorCategory.General);
 
         // Setting the same resource again does nothing unless a reload is requested. The
         // comparison ignores case, like the resource lookup does.
@@ -393,9 +393,9 @@ public sealed partial class WebRuntimeSession : IDisposable
         // wrapping.
         var pageCount = checked((int)state.GetProperty("PageCount").IntegerValue);
         if (pdf.Phase != WebPdfLoadPhase.Loaded || pageCount == 0)
-            throw new RuntimeError("PDFViewer.PageIndex requires a loaded document.", SourceLocation.None, ErrorCategory.InvalidOperation);
+            throw new RuntimeError("PDFViewer.PageIndex requires a loaded document.", SourceLocation.None, ErrorCategory.General);
         if (pageIndex < 0 || pageIndex >= pageCount)
-            throw new RuntimeError($"Invalid page index: {pageIndex}.", SourceLocation.None, ErrorCategory.InvalidOperation);
+            throw new RuntimeError($"Invalid page index: {pageIndex}.", SourceLocation.None, ErrorCategory.General);
         // Navigating to the current page raises no event and sends no patch.
         if (checked((int)state.GetProperty("PageIndex").IntegerValue) == pageIndex) return;
         state.SetProperty("PageIndex", WebPropertyValue.Integer(pageIndex));
@@ -430,7 +430,7 @@ public sealed partial class WebRuntimeSession : IDisposable
     {
         if (!WebPdfResourceNames.IsValidFileName(fileName))
             throw new RuntimeError("PDFViewer.Load requires a plain file name of at most 128 characters ending in .pdf.",
-                SourceLocation.None, ErrorCategory.InvalidOperation);
+                SourceLocation.None, ErrorCategory.General);
         return fileName;
     }
 

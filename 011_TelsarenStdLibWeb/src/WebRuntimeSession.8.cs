@@ -232,7 +232,7 @@ public sealed partial class WebRuntimeSession : IDisposable
             throw new Telsaren.VM.RuntimeError(
                 $"Container '{control.Name}' requires definition '{control.InstanceClass}', but its generated field contains '{instance.Class.Name}'.",
                 Telsaren.Compiler.SourceLocation.None,
-                Telsaren.VM.ErrorCategory.MissingExecutionData);
+                Telsaren.VM.ErrorCategory.General);
         }
 
         var activeState = GetOrCreateState(instance);

@@ -57,7 +57,7 @@ public sealed partial class WebRuntimeSession : IDisposable
     public WebAudioPlayersMessage CurrentAudioPlayers
         => Volatile.Read(ref _audioSnapshot);
     private static RuntimeError AudioError(string reason)
-        => new(reason, SourceLocation.None, ErrorCategory.Runtime);
+        => new(reason, SourceLocation.None, ErrorCategory.General);
     private AudioState Audio(Value receiver)
     {
         if (!receiver.IsObject ||
@@ -530,7 +530,7 @@ public sealed partial class WebRuntimeSession : IDisposable
             throw new RuntimeError(
                 "BarcodeScanResult is created only by BarcodeScanner.Scan.",
                 SourceLocation.None,
-                ErrorCategory.Runtime);
+                ErrorCategory.General);
         }
         return result;
     }
@@ -560,7 +560,7 @@ public sealed partial class WebRuntimeSession : IDisposable
             throw new RuntimeError(
                 "BarcodeScanner.Scan requires an active Web page.",
                 SourceLocation.None,
-                ErrorCategory.Runtime);
+                ErrorCategory.General);
         }
         var activationId = _current.ActivationId;
         var configuration = _barcodeScanners.GetOrCreateValue(scanner.AsObject);

@@ -104,7 +104,7 @@ public static class WebStdLib
             // string and fails the check.
             if (!args[0].IsObject || !Stage2CanvasGraphicsInterchange.TryParse(((TelsarenObject)args[0].AsObject).LookupField("$bytes")?.AsString ?? string.Empty, out var picture))
             {
-                throw new RuntimeError("Canvas.Refresh requires a recorded scalable graphics picture.", SourceLocation.None, ErrorCategory.Type);
+                throw new RuntimeError("Canvas.Refresh requires a recorded scalable graphics picture.", SourceLocation.None, ErrorCategory.TypeMismatch);
             }
 
             session.RequestRefresh(vm.CurrentCallException?.Instance, picture);
@@ -125,14 +125,14 @@ public static class WebStdLib
             {
                 if (!args[0].IsDouble || !double.IsFinite(args[0].AsDouble))
                 {
-                    throw new RuntimeError("Canvas." + name + " requires a finite Double.", SourceLocation.None, ErrorCategory.Type);
+                    throw new RuntimeError("Canvas." + name + " requires a finite Double.", SourceLocation.None, ErrorCategory.TypeMismatch);
                 }
 
                 double value = args[0].AsDouble;
                 // Left and Top may be negative. Width and Height may be zero but never negative.
                 if (name is "Width" or "Height" && value < 0)
                 {
-                    throw new RuntimeError("Canvas." + name + " cannot be negative.", SourceLocation.None, ErrorCategory.Type);
+                    throw new RuntimeError("Canvas." + name + " cannot be negative.", SourceLocation.None, ErrorCategory.TypeMismatch);
                 }
 
                 var instance = vm.CurrentCallException!.Instance;
@@ -163,7 +163,7 @@ public static class WebStdLib
         {
             if (!args[0].IsString || args[0].AsString.Length > WebRuntimeSession.MaximumControlTagLength)
             {
-                throw new RuntimeError("Control.Tag requires a String of at most 256 characters.", SourceLocation.None, ErrorCategory.Type);
+                throw new RuntimeError("Control.Tag requires a String of at most 256 characters.", SourceLocation.None, ErrorCategory.TypeMismatch);
             }
             var instance = vm.CurrentCallException!.Instance;
             // While $initialising is False, Tag assignments are ignored and the stored Tag stays
@@ -218,7 +218,7 @@ public static class WebStdLib
     {
         if (!value.IsDouble || !double.IsFinite(value.AsDouble))
         {
-            throw new RuntimeError("Canvas.Refresh " + name + " must be a finite Double.", SourceLocation.None, ErrorCategory.Value);
+            throw new RuntimeError("Canvas.Refresh " + name + " must be a finite Double.", SourceLocation.None, ErrorCategory.InvalidArgument);
         }
         return value.AsDouble;
     }
@@ -229,7 +229,7 @@ public static class WebStdLib
         // Zero is rejected as well as negative values.
         if (result <= 0)
         {
-            throw new RuntimeError("Canvas.Refresh " + name + " must be positive.", SourceLocation.None, ErrorCategory.Value);
+            throw new RuntimeError("Canvas.Refresh " + name + " must be positive.", SourceLocation.None, ErrorCategory.InvalidArgument);
         }
         return result;
     }
@@ -336,7 +336,7 @@ public static class WebStdLib
             // text-selection branch below can handle it.
             if (WebNumberFieldRules.IsUpperBounded(state.Type) && IsTextSelectionProperty(property.Name))
             {
-                throw new RuntimeError(state.Type + "." + property.Name + " is machine-owned. Use the number field's exact value properties.", SourceLocation.None, ErrorCategory.State);
+                throw new RuntimeError(state.Type + "." + property.Name + " is machine-owned. Use the number field's exact value properties.", SourceLocation.None, ErrorCategory.General);
             }
             // Of the bounded text controls only SearchField is not selectable, so only SearchField
             // reaches the error below.
@@ -344,7 +344,7 @@ public static class WebStdLib
             {
                 if (!IsSelectableTextControl(state.Type))
                 {
-                    throw new RuntimeError("SearchField." + property.Name + " is not available. Use TextField or TextArea for explicit text selection.", SourceLocation.None, ErrorCategory.State);
+                    throw new RuntimeError("SearchField." + property.Name + " is not available. Use TextField or TextArea for explicit text selection.", SourceLocation.None, ErrorCategory.General);
                 }
                 SetTextSelectionProperty(session, instance, state, property, value);
                 return VM.Value.NothingValue;
@@ -396,7 +396,7 @@ public static class WebStdLib
                 // and only a mask that parses is retained.
                 if (mask.Length is < 1 or > 64)
                 {
-                    throw new RuntimeError("TextField.InputMask must contain from 1 to 64 total template slots.", SourceLocation.None, ErrorCategory.Value);
+                    throw new RuntimeError("TextField.InputMask must contain from 1 to 64 total template slots.", SourceLocation.None, ErrorCategory.InvalidArgument);
                 }
                 try
                 {
@@ -405,7 +405,7 @@ public static class WebStdLib
                 }
                 catch (ArgumentException exception)
                 {
-                    throw new RuntimeError(exception.Message, SourceLocation.None, ErrorCategory.Value);
+                    throw new RuntimeError(exception.Message, SourceLocation.None, ErrorCategory.InvalidArgument);
                 }
             }
             // While an FSM is active, IsTransparent is applied as a backing appearance and not
@@ -468,7 +468,7 @@ public static class WebStdLib
             int index = checked((int)args[1].AsInt);
             if (index < 0 || index > rows.Count)
             {
-                throw new RuntimeError(typeName + ".AddRowAt index must be between 0 and RowCount.", SourceLocation.None, ErrorCategory.Bounds);
+                throw new RuntimeError(typeName + ".AddRowAt index must be between 0 and RowCount.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
             }
             // Inserting at index RowCount appends the row. The combined list is validated against
             // the Web limits before anything is stored.
@@ -497,7 +497,7 @@ public static class WebStdLib
             int index = checked((int)args[0].AsInt);
             if (index < 0 || index >= rows.Count)
             {
-                throw new RuntimeError(typeName + ".RemoveRow index is outside the retained rows.", SourceLocation.None, ErrorCategory.Bounds);
+                throw new RuntimeError(typeName + ".RemoveRow index is outside the retained rows.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
             }
             string previousSelection = state.GetProperty("SelectedRow").AsString;
             // Rows are validated before the selection is recomputed, so the removal rule sees the
@@ -541,7 +541,7 @@ public static class WebStdLib
             int index = checked((int)args[0].AsInt);
             if (index < 0 || index >= rows.Count)
             {
-                throw new RuntimeError(typeName + ".RowTextAt index is outside the retained rows.", SourceLocation.None, ErrorCategory.Bounds);
+                throw new RuntimeError(typeName + ".RowTextAt index is outside the retained rows.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
             }
             return VM.Value.Str(rows[index]);
         });
@@ -555,7 +555,7 @@ public static class WebStdLib
             int index = checked((int)args[0].AsInt);
             if (index < 0 || index >= state.GetProperty("Rows").StringListValue.Count)
             {
-                throw new RuntimeError("PopupMenu.RowEnabled index is outside the retained rows.", SourceLocation.None, ErrorCategory.Bounds);
+                throw new RuntimeError("PopupMenu.RowEnabled index is outside the retained rows.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
             }
             return VM.Value.Bool(PopupMenuEnabledSupport.IsRowEnabled(state.Tag, index));
         });
@@ -565,12 +565,12 @@ public static class WebStdLib
             int index = checked((int)args[0].AsInt);
             if (!args[1].IsBool)
             {
-                throw new RuntimeError("PopupMenu.SetRowEnabled requires a Boolean.", SourceLocation.None, ErrorCategory.Type);
+                throw new RuntimeError("PopupMenu.SetRowEnabled requires a Boolean.", SourceLocation.None, ErrorCategory.TypeMismatch);
             }
 
             if (index < 0 || index >= state.GetProperty("Rows").StringListValue.Count)
             {
-                throw new RuntimeError("PopupMenu.SetRowEnabled index is outside the retained rows.", SourceLocation.None, ErrorCategory.Bounds);
+                throw new RuntimeError("PopupMenu.SetRowEnabled index is outside the retained rows.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
             }
             bool enabled = args[1].AsBool;
             // When TrySetRow returns false, the method returns at once and nothing is stored or
@@ -639,7 +639,7 @@ public static class WebStdLib
             int index = checked((int)args[0].AsInt);
             if (index < 0 || index >= tabs.Tabs.Count)
             {
-                throw new RuntimeError("TabPanel.TabID index is outside the authored tabs.", SourceLocation.None, ErrorCategory.Bounds);
+                throw new RuntimeError("TabPanel.TabID index is outside the authored tabs.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
             }
             return VM.Value.Str(tabs.Tabs[index].Identifier);
         });
@@ -652,7 +652,7 @@ public static class WebStdLib
             int index = checked((int)args[0].AsInt);
             if (index < 0 || index >= tabs.Tabs.Count || !args[1].IsBool)
             {
-                throw new RuntimeError("TabPanel.SetTabVisible requires an existing 0-based tab index and a Boolean.", SourceLocation.None, ErrorCategory.Value);
+                throw new RuntimeError("TabPanel.SetTabVisible requires an existing 0-based tab index and a Boolean.", SourceLocation.None, ErrorCategory.InvalidArgument);
             }
             // Only the chosen tab's visibility flag changes. Captions are re-encoded as Base64 of
             // a JSON array so the visibility rules can rebuild the tab data.
@@ -675,7 +675,7 @@ public static class WebStdLib
             int index = checked((int)args[0].AsInt);
             if (index < 0 || index >= tabs.Tabs.Count)
             {
-                throw new RuntimeError("TabPanel.TabCaption index is outside the authored tabs.", SourceLocation.None, ErrorCategory.Bounds);
+                throw new RuntimeError("TabPanel.TabCaption index is outside the authored tabs.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
             }
             return VM.Value.Str(tabs.Tabs[index].Caption);
         });
@@ -695,7 +695,7 @@ public static class WebStdLib
             var tabs = WebTabPanelValueRules.Normalise(state.GetProperty("TabsJSON").StringValue);
             if (index < 0 || index >= tabs.Tabs.Count)
             {
-                throw new RuntimeError("TabPanel.Controls index is outside the authored tabs.", SourceLocation.None, ErrorCategory.Bounds);
+                throw new RuntimeError("TabPanel.Controls index is outside the authored tabs.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
             }
             // Children belong to a tab when their TabIndex property equals the requested index.
             return session.CreateControlCollection(vm, state.Children.Where(child => session.GetOrCreateState(child).GetProperty("TabIndex").IntegerValue == index));
@@ -730,7 +730,7 @@ public static class WebStdLib
                 var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, "GroupBox");
                 if (!args[0].IsBool)
                 {
-                    throw new RuntimeError("GroupBox.Has" + name + " requires a Boolean.", SourceLocation.None, ErrorCategory.Value);
+                    throw new RuntimeError("GroupBox.Has" + name + " requires a Boolean.", SourceLocation.None, ErrorCategory.InvalidArgument);
                 }
                 // The Has… setters write the matching …Override flag, for example HasBorderColour
                 // writes HasBorderColourOverride.
@@ -758,7 +758,7 @@ public static class WebStdLib
             var pages = WebPagePanelValueRules.Normalise(state.GetProperty("PagesJSON").StringValue);
             if (index < 0 || index >= pages.Count)
             {
-                throw new RuntimeError("PagePanel.Controls page index is outside the authored pages.", SourceLocation.None, ErrorCategory.Bounds);
+                throw new RuntimeError("PagePanel.Controls page index is outside the authored pages.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
             }
             // Children belong to a page when their PageIndex property equals the requested index.
             return session.CreateControlCollection(vm, state.Children.Where(child => session.GetOrCreateState(child).GetProperty("PageIndex").IntegerValue == index));
@@ -796,7 +796,7 @@ public static class WebStdLib
         }
         catch (ArgumentOutOfRangeException exception)
         {
-            throw new RuntimeError("Choice rows exceed the Web limit: " + exception.Message, SourceLocation.None, ErrorCategory.Value);
+            throw new RuntimeError("Choice rows exceed the Web limit: " + exception.Message, SourceLocation.None, ErrorCategory.InvalidArgument);
         }
     }
 
@@ -1196,18 +1196,18 @@ public static class WebStdLib
             }
             if (!property.IsValid(result))
             {
-                throw new RuntimeError($"{typeName}.{property.Name} is outside its permitted Web value range.", SourceLocation.None, ErrorCategory.Value);
+                throw new RuntimeError($"{typeName}.{property.Name} is outside its permitted Web value range.", SourceLocation.None, ErrorCategory.InvalidArgument);
             }
             return result;
         }
         catch (ArgumentOutOfRangeException)
         {
-            throw new RuntimeError($"{typeName}.{property.Name} exceeds its Web value limit.", SourceLocation.None, ErrorCategory.Value);
+            throw new RuntimeError($"{typeName}.{property.Name} exceeds its Web value limit.", SourceLocation.None, ErrorCategory.InvalidArgument);
         }
     }
 
     private static RuntimeError TypeMismatch(string typeName, WebControlPropertyDescriptor property) =>
-        new($"{typeName}.{property.Name} requires a {property.ValueKind} value.", SourceLocation.None, ErrorCategory.Type);
+        new($"{typeName}.{property.Name} requires a {property.ValueKind} value.", SourceLocation.None, ErrorCategory.TypeMismatch);
 
     /// <summary>Converts Nothing or a generated control projection to its exact server authority.</summary>
     private static TelsarenInstance? FromControlReferenceValue(VM.Value value, string typeName, WebControlPropertyDescriptor property)
@@ -1238,7 +1238,7 @@ public static class WebStdLib
     }
 
     private static RuntimeError InvalidReference(string typeName, WebControlPropertyDescriptor property, string reason) =>
-        new($"{typeName}.{property.Name} {reason}.", SourceLocation.None, ErrorCategory.Value);
+        new($"{typeName}.{property.Name} {reason}.", SourceLocation.None, ErrorCategory.InvalidArgument);
 
     /// <summary>Converts generated #RRGGBBAA to Telsaren's ALPHA-in-high-byte Colour.</summary>
     private static long WebColourToArgb(string value)

@@ -225,7 +225,7 @@ namespace Telsaren.Host.Web
             }
 
             // The null check in FallbackAsync guarantees the service is present here.
-            var outcome = await _requestService!.HandleAsync(requestData);
+            var outcome = await _requestService!.HandleAsync(requestData, context.RequestAborted);
             await WriteOutcomeAsync(context, outcome);
         }
 
@@ -285,7 +285,7 @@ namespace Telsaren.Host.Web
             // The handler always sees the method upper-cased.
             data = new WebRequestData(request.Method.ToUpperInvariant(), path, rawQueryString,
                 query, rawHeaders, cookies, content, request.ContentType ?? "",
-                context.Connection.RemoteIpAddress?.ToString() ?? "", request.IsHttps);
+                context.Connection.RemoteIpAddress?.ToString() ?? "", request.IsHttps, context.RequestAborted);
             return true;
         }
 
@@ -902,10 +902,10 @@ namespace Telsaren.Host.Web
                 return;
             }
             context.Response.StatusCode = StatusCodes.Status200OK;
-            context.Response.ContentType = resolved.Value.ContentType;
-            context.Response.ContentLength = resolved.Value.Content.Length;
+            context.Response.ContentType = resolved.Value.MimeType;
+            context.Response.ContentLength = resolved.Value.Bytes.Length;
             if (HttpMethods.IsHead(context.Request.Method)) return;
-            await context.Response.Body.WriteAsync(resolved.Value.Content, _hostCancellation);
+            await context.Response.Body.WriteAsync(resolved.Value.Bytes, _hostCancellation);
         }
 
         private async Task ServeAudioAsync(HttpContext context, string digest)

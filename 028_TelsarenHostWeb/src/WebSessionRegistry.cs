@@ -625,6 +625,8 @@ public enum WebSessionAdmissionFailure
     ExpiredCredentials,
     AlreadyConnected,
     HostStopping,
+    StartupFailed,
+    StartupTimeout,
 }
 
 /// <summary>

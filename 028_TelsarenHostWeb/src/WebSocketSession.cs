@@ -80,6 +80,11 @@ public sealed class WebSocketSession
         }
     }
 
+    /// <summary>Sends the browser the session's new reconnect ticket (after its identity changed).</summary>
+    public void NotifyReconnectTicketRotated(string reconnectTicket)
+        => _ = SendQuietlyAsync(WebProtocolSerializer.SerializeSessionCredentials(
+            new WebSessionCredentialsMessage(_identifier, reconnectTicket)));
+
     /// <summary>Tells the browser its session is ending, then closes the socket.</summary>
     public async Task NotifySessionEndingAsync(bool idleExpiry)
     {

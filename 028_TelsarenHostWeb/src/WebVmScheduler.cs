@@ -131,7 +131,7 @@ internal sealed class WebRequestServiceIsolate : IWebVmSchedulerIsolate, IAsyncD
         // disjoint and this isolate has no handler turn remaining to use them.
         // Already in-flight work is not retried because VM state may have
         // changed before the runaway.
-        foreach (var job in moved) _ = _service.Admit(job);
+        foreach (var job in moved) _service.Admit(job);
     }
 
     public bool TryAdmit(WebRequestJob job)

@@ -230,11 +230,11 @@ public sealed class WebMessageDialogRuntime : IDisposable
             configuration.AlternateActionButtonCaption))
       throw new RuntimeError(
           "MessageDialog.Show requires bounded plain-text values without control characters.",
-          SourceLocation.None, ErrorCategory.InvalidOperation);
+          SourceLocation.None, ErrorCategory.General);
     if (!this._session.HasActivePage)
       throw new RuntimeError(
           "MessageDialog.Show requires an active Web page.",
-          SourceLocation.None, ErrorCategory.InvalidOperation);
+          SourceLocation.None, ErrorCategory.General);
     // The dialog takes the configuration's current strings, so later property changes do not alter
     // a queued dialog.
     var dialog = new WebMessageDialogPendingDialog(
@@ -249,13 +249,13 @@ public sealed class WebMessageDialogRuntime : IDisposable
       if (this._disposed)
         throw new RuntimeError(
             "MessageDialog.Show requires an active session; the session is ending.",
-            SourceLocation.None, ErrorCategory.InvalidOperation);
+            SourceLocation.None, ErrorCategory.General);
       // At most 8 dialogs may wait per session; the ninth Show throws instead of dropping one.
       if (this._pending.Count >= 8)
         throw new RuntimeError(
             $"MessageDialog.Show cannot queue more than {8} dialogs in one session. " +
             "Complete or drop the pending dialogs first.",
-            SourceLocation.None, ErrorCategory.InvalidOperation);
+            SourceLocation.None, ErrorCategory.General);
       // Only a dialog entering an empty queue is shown at once; later ones are announced as
       // earlier ones complete.
       showNow = this._pending.Count == 0;
@@ -278,7 +278,7 @@ public sealed class WebMessageDialogRuntime : IDisposable
     {
       throw new RuntimeError(
           "MessageDialog.Show() requires at least one non-empty button caption.",
-          SourceLocation.None, ErrorCategory.InvalidOperation);
+          SourceLocation.None, ErrorCategory.General);
     }
   }
 
@@ -292,7 +292,7 @@ public sealed class WebMessageDialogRuntime : IDisposable
     {
       throw new RuntimeError(
           "The MessageDialog instance is not initialised.",
-          SourceLocation.None, ErrorCategory.InvalidOperation);
+          SourceLocation.None, ErrorCategory.General);
     }
     return configuration;
   }
@@ -321,11 +321,11 @@ public sealed class WebMessageDialogRuntime : IDisposable
     if (text.Length > maximumLength)
       throw new RuntimeError(
           $"{member} requires at most {maximumLength} characters.",
-          SourceLocation.None, ErrorCategory.InvalidOperation);
+          SourceLocation.None, ErrorCategory.General);
     if (WebProtocolSerializer.HasDisplayControlCharacters(text))
       throw new RuntimeError(
           $"{member} cannot contain control characters.",
-          SourceLocation.None, ErrorCategory.InvalidOperation);
+          SourceLocation.None, ErrorCategory.General);
     return text;
   }
 

@@ -347,11 +347,11 @@ public sealed partial class WebMessageDialogRuntime : IDisposable
             WebProtocolSerializer.HasDisplayControlCharacters(config.AlternateActionButtonCaption))
         {
             throw new RuntimeError("MessageDialog.Show requires bounded plain-text values without control characters.",
-                SourceLocation.None, ErrorCategory.WebSecurity);
+                SourceLocation.None, ErrorCategory.General);
         }
         if (!_session.HasActivePage)
         {
-            throw new RuntimeError("MessageDialog.Show requires an active Web page.", SourceLocation.None, ErrorCategory.WebSecurity);
+            throw new RuntimeError("MessageDialog.Show requires an active Web page.", SourceLocation.None, ErrorCategory.General);
         }
 
         WebMessageDialogPendingDialog dialog = new(
@@ -373,7 +373,7 @@ public sealed partial class WebMessageDialogRuntime : IDisposable
         {
             if (_disposed)
             {
-                throw new RuntimeError("MessageDialog.Show requires an active session; the session is ending.", SourceLocation.None, ErrorCategory.WebSecurity);
+                throw new RuntimeError("MessageDialog.Show requires an active session; the session is ending.", SourceLocation.None, ErrorCategory.General);
             }
             // At most 8 dialogs may be queued per session, counting the one on screen.
             if (_pending.Count >= 8)
@@ -381,7 +381,7 @@ public sealed partial class WebMessageDialogRuntime : IDisposable
                 throw new RuntimeError(
                     "MessageDialog.Show cannot queue more than 8 dialogs in one session. " +
                     "Complete or drop the pending dialogs first.",
-                    SourceLocation.None, ErrorCategory.WebSecurity);
+                    SourceLocation.None, ErrorCategory.General);
             }
             // Only a dialog that lands in an empty queue is announced now. Later ones are
             // announced by CompleteClientResult.
@@ -402,14 +402,14 @@ public sealed partial class WebMessageDialogRuntime : IDisposable
             string.IsNullOrEmpty(configuration.CancelButtonCaption) &&
             string.IsNullOrEmpty(configuration.AlternateActionButtonCaption))
         {
-            throw new RuntimeError("MessageDialog.Show() requires at least one non-empty button caption.", SourceLocation.None, ErrorCategory.WebSecurity);
+            throw new RuntimeError("MessageDialog.Show() requires at least one non-empty button caption.", SourceLocation.None, ErrorCategory.General);
         }
     }
 
     private WebMessageDialogConfiguration Configuration(Value receiver)
     {
         if (!receiver.IsObject || !_configurations.TryGetValue(receiver.AsObject, out WebMessageDialogConfiguration? configuration))
-            throw new RuntimeError("The MessageDialog instance is not initialised.", SourceLocation.None, ErrorCategory.WebSecurity);
+            throw new RuntimeError("The MessageDialog instance is not initialised.", SourceLocation.None, ErrorCategory.General);
         return configuration;
     }
 
@@ -430,12 +430,12 @@ public sealed partial class WebMessageDialogRuntime : IDisposable
     private static string RequireDisplayText(Value value, string member, int maximumLength, bool allowMarkdownWhitespace)
     {
         if (!value.IsString)
-            throw new RuntimeError($"{member} requires a String value.", SourceLocation.None, ErrorCategory.Type);
+            throw new RuntimeError($"{member} requires a String value.", SourceLocation.None, ErrorCategory.TypeMismatch);
         string text = value.AsString;
         if (text.Length > maximumLength)
-            throw new RuntimeError($"{member} requires at most {maximumLength} characters.", SourceLocation.None, ErrorCategory.WebSecurity);
+            throw new RuntimeError($"{member} requires at most {maximumLength} characters.", SourceLocation.None, ErrorCategory.General);
         if (WebProtocolSerializer.HasDisplayControlCharacters(text, allowMarkdownWhitespace))
-            throw new RuntimeError($"{member} cannot contain control characters.", SourceLocation.None, ErrorCategory.WebSecurity);
+            throw new RuntimeError($"{member} cannot contain control characters.", SourceLocation.None, ErrorCategory.General);
         return text;
     }
 

@@ -263,7 +263,7 @@ internal static class WebListBoxMethods
     }
 
     private static RuntimeError ToRuntimeError(Exception error)
-        => error as RuntimeError ?? new RuntimeError(error.Message, SourceLocation.None, error is ArgumentException or OverflowException ? ErrorCategory.Argument : ErrorCategory.Unknown, error is InvalidOperationException ? "InvalidOperationException" : null);
+        => error as RuntimeError ?? new RuntimeError(error.Message, SourceLocation.None, error is ArgumentException or OverflowException ? ErrorCategory.InvalidArgument : ErrorCategory.General, error is InvalidOperationException ? "InvalidOperationException" : null);
 
     private static int HandlerCount(Value receiver, string name)
         => receiver.AsObject.TryGetField(EventRuntimeNames.EventField("ListBox", name), out var container) && container.IsArray ? container.AsArray.Count : 0;

@@ -258,9 +258,9 @@ internal static class WebListBoxValues
     public static Value Guard(Func<Value> action)
     {
         try { return action(); }
-        catch (WebListBoxBatchBudgetException error) { throw new RuntimeError(error.Message, Telsaren.Compiler.SourceLocation.None, ErrorCategory.ListBox) { HostPayload = error }; }
-        catch (ArgumentException error) { throw new RuntimeError(error.Message, Telsaren.Compiler.SourceLocation.None, ErrorCategory.ListBox); }
-        catch (InvalidOperationException error) { throw new RuntimeError(error.Message, Telsaren.Compiler.SourceLocation.None, ErrorCategory.Runtime, "InvalidOperationException"); }
-        catch (OverflowException error) { throw new RuntimeError(error.Message, Telsaren.Compiler.SourceLocation.None, ErrorCategory.ListBox); }
+        catch (WebListBoxBatchBudgetException error) { throw new RuntimeError(error.Message, Telsaren.Compiler.SourceLocation.None, ErrorCategory.General) { HostPayload = error }; }
+        catch (ArgumentException error) { throw new RuntimeError(error.Message, Telsaren.Compiler.SourceLocation.None, ErrorCategory.General); }
+        catch (InvalidOperationException error) { throw new RuntimeError(error.Message, Telsaren.Compiler.SourceLocation.None, ErrorCategory.General, "InvalidOperationException"); }
+        catch (OverflowException error) { throw new RuntimeError(error.Message, Telsaren.Compiler.SourceLocation.None, ErrorCategory.General); }
     }
 }

@@ -491,6 +491,6 @@ internal static class WebMarkdownDocumentBuilder
             throw new Telsaren.VM.RuntimeError(
                 $"The Markdown document nests more than {128} levels deep.",
                 Telsaren.Compiler.SourceLocation.None,
-                Telsaren.VM.ErrorCategory.ResourceLimit);
+                Telsaren.VM.ErrorCategory.General);
     }
 }

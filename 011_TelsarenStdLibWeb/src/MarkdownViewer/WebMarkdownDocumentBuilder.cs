@@ -670,7 +670,7 @@ internal static class WebMarkdownDocumentBuilder
             throw new RuntimeError(
                 "The Markdown document nests more than 128 levels deep.",
                 SourceLocation.None,
-                ErrorCategory.DataFormat);
+                ErrorCategory.InvalidArgument);
         }
     }
 

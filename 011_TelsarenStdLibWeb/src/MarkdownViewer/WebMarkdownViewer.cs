@@ -159,7 +159,7 @@ internal sealed class WebMarkdownPayloadWriter : IDisposable
         _writer.Flush();
         byte[] bytes = _stream.ToArray();
         if (bytes.Length > 8 * 1024 * 1024)
-            throw new RuntimeError($"The encoded Markdown document exceeds {8} MiB.", SourceLocation.None, ErrorCategory.Resource);
+            throw new RuntimeError($"The encoded Markdown document exceeds {8} MiB.", SourceLocation.None, ErrorCategory.General);
         return bytes;
     }
 
@@ -243,6 +243,6 @@ internal sealed class WebMarkdownPayloadWriter : IDisposable
     {
         _nodeCount++;
         if (_nodeCount > 100_000)
-            throw new RuntimeError($"The Markdown document exceeds {100_000:N0} presentation nodes.", SourceLocation.None, ErrorCategory.Resource);
+            throw new RuntimeError($"The Markdown document exceeds {100_000:N0} presentation nodes.", SourceLocation.None, ErrorCategory.General);
     }
 }

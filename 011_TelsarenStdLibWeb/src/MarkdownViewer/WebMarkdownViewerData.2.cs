@@ -73,7 +73,7 @@ internal sealed class WebMarkdownViewerData
     public void SetMarkdown(string markdown)
     {
         if (markdown.Length > 1_048_576)
-            throw new RuntimeError($"MarkdownViewer.MarkdownText accepts at most {1_048_576:N0} characters.", SourceLocation.None, ErrorCategory.Resource);
+            throw new RuntimeError($"MarkdownViewer.MarkdownText accepts at most {1_048_576:N0} characters.", SourceLocation.None, ErrorCategory.General);
         _markdown = markdown;
         Reproject(renderIntent: true);
         _selectionStart = null; _selectionEnd = null; _desiredStart = null; _desiredEnd = null;

@@ -66,7 +66,7 @@ internal sealed class WebMarkdownViewerData(
             throw new RuntimeError(
                 $"MarkdownViewer.MarkdownText accepts at most {1048576:N0} characters.",
                 SourceLocation.None,
-                ErrorCategory.ArgumentValidation);
+                ErrorCategory.InvalidArgument);
         }
 
         SetContent(markdown, null);
@@ -90,7 +90,7 @@ internal sealed class WebMarkdownViewerData(
             throw new RuntimeError(
                 "MarkdownViewer sections exceed the section, display Markdown, or Copy text capacity.",
                 SourceLocation.None,
-                ErrorCategory.ArgumentValidation);
+                ErrorCategory.InvalidArgument);
         }
 
         SetContent(sections.JoinSource(), sections);

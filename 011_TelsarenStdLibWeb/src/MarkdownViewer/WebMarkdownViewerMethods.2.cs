@@ -64,7 +64,7 @@ internal static partial class WebMarkdownViewerMethods
         // The value is held as a long, so anything outside 0..int.MaxValue is rejected here rather
         // than clamped.
         if (result is < 0 or > int.MaxValue)
-            throw new RuntimeError($"MarkdownViewer.MaximumImageDownloadSize must be between 0 and {int.MaxValue}.", SourceLocation.None, ErrorCategory.ValueRange);
+            throw new RuntimeError($"MarkdownViewer.MaximumImageDownloadSize must be between 0 and {int.MaxValue}.", SourceLocation.None, ErrorCategory.InvalidArgument);
         return WebPropertyValue.Integer(result);
     }
     private static void RegisterStyle(VM.VM vm, WebRuntimeSession session)
@@ -273,7 +273,7 @@ internal static partial class WebMarkdownViewerMethods
             _ => throw TypeMismatch(name)
         };
         if (!descriptor.IsValid(result))
-            throw new RuntimeError("MarkdownViewer." + name + " is outside its permitted Web value range.", SourceLocation.None, ErrorCategory.ValueRange);
+            throw new RuntimeError("MarkdownViewer." + name + " is outside its permitted Web value range.", SourceLocation.None, ErrorCategory.InvalidArgument);
         return result;
     }
 

@@ -131,7 +131,7 @@ internal static partial class WebMarkdownViewerMethods
             throw new RuntimeError(
                 $"MarkdownViewer.MaximumImageDownloadSize must be between 0 and {int.MaxValue}.",
                 SourceLocation.None,
-                ErrorCategory.Value);
+                ErrorCategory.InvalidArgument);
         }
 
         return WebPropertyValue.Integer(bytes);
@@ -642,7 +642,7 @@ internal static partial class WebMarkdownViewerMethods
         return new RuntimeError(
             $"MarkdownViewer.{name} received a value of the wrong type.",
             SourceLocation.None,
-            ErrorCategory.Type);
+            ErrorCategory.TypeMismatch);
     }
 
     private static WebPropertyValue FromVm(Value value, WebControlState state, string name)
@@ -670,7 +670,7 @@ internal static partial class WebMarkdownViewerMethods
             throw new RuntimeError(
                 $"MarkdownViewer.{name} is outside its permitted Web value range.",
                 SourceLocation.None,
-                ErrorCategory.Value);
+                ErrorCategory.InvalidArgument);
         }
 
         return propertyValue;

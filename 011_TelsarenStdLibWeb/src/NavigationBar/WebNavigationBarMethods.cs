@@ -43,7 +43,7 @@ internal static class WebNavigationBarMethods
     }
 
     private static VM.RuntimeError Invalid(string text) =>
-        new(text, SourceLocation.None, ErrorCategory.Semantics);
+        new(text, SourceLocation.None, ErrorCategory.General);
     public static void Register(VM.VM vm, WebRuntimeSession session)
     {
         vm.TryGetGlobal("Object", out Value objectBase);

@@ -100,7 +100,7 @@ public sealed class WebInAppNotificationRuntime : IDisposable
             if (!duration.IsDuration)
             {
                 throw new RuntimeError("InAppNotification.Duration requires a Duration value.",
-                    SourceLocation.None, ErrorCategory.Type);
+                    SourceLocation.None, ErrorCategory.TypeMismatch);
             }
             ConfigurableRecord(args[0]).SetDuration(duration.AsDuration, _vm);
             return duration;
@@ -224,13 +224,13 @@ public sealed class WebInAppNotificationRuntime : IDisposable
         if (record.State != WebInAppNotificationState.Configurable)
         {
             throw new RuntimeError("InAppNotificationService.Show requires a notification that has not been shown; an InAppNotification is single-use.",
-                SourceLocation.None, ErrorCategory.Action);
+                SourceLocation.None, ErrorCategory.General);
         }
 
         if (_vm.WebSessionContext?.IsConnected != true)
         {
             throw new RuntimeError("InAppNotificationService.Show requires a connected browser; notifications are never replayed after a reconnect.",
-                SourceLocation.None, ErrorCategory.Action);
+                SourceLocation.None, ErrorCategory.General);
         }
 
         // Show re-checks Message and Title even though the setters already validated them, because
@@ -242,7 +242,7 @@ public sealed class WebInAppNotificationRuntime : IDisposable
             || WebProtocolSerializer.HasDisplayControlCharacters(record.Title))
         {
             throw new RuntimeError("InAppNotificationService.Show requires bounded message and title text without control characters.",
-                SourceLocation.None, ErrorCategory.Action);
+                SourceLocation.None, ErrorCategory.General);
         }
 
         string id;
@@ -252,7 +252,7 @@ public sealed class WebInAppNotificationRuntime : IDisposable
             if (_disposed)
             {
                 throw new RuntimeError("InAppNotificationService.Show requires a connected browser; the session is ending.",
-                    SourceLocation.None, ErrorCategory.Action);
+                    SourceLocation.None, ErrorCategory.General);
             }
             // The connection is checked again under the lock because the first check ran unlocked.
             // A ResetForDisconnect between the two checks would otherwise let a notification
@@ -260,12 +260,12 @@ public sealed class WebInAppNotificationRuntime : IDisposable
             if (_vm.WebSessionContext?.IsConnected != true)
             {
                 throw new RuntimeError("InAppNotificationService.Show requires a connected browser; notifications are never replayed after a reconnect.",
-                    SourceLocation.None, ErrorCategory.Action);
+                    SourceLocation.None, ErrorCategory.General);
             }
             if (_live.Count >= 32)
             {
                 throw new RuntimeError("InAppNotificationService.Show cannot queue more than 32 notifications in one session. " +
-                    "Dismiss existing notifications first.", SourceLocation.None, ErrorCategory.Action);
+                    "Dismiss existing notifications first.", SourceLocation.None, ErrorCategory.General);
             }
 
             // The "N" format gives 32 lower-case hex digits with no hyphens, and this is the
@@ -368,12 +368,12 @@ public sealed class WebInAppNotificationRuntime : IDisposable
         if (!value.IsObject || !IsNotificationClass(((TelsarenObject)value.AsObject!).Class))
         {
             throw new RuntimeError("InAppNotificationService.Show requires an InAppNotification value or a String message.",
-                SourceLocation.None, ErrorCategory.Type);
+                SourceLocation.None, ErrorCategory.TypeMismatch);
         }
         if (!_records.TryGetValue(value.AsObject!, out _))
         {
             throw new RuntimeError("The InAppNotification instance is not initialised.", SourceLocation.None,
-                ErrorCategory.Action);
+                ErrorCategory.General);
         }
         return value.AsObject!;
     }
@@ -383,7 +383,7 @@ public sealed class WebInAppNotificationRuntime : IDisposable
         if (!receiver.IsObject || !_records.TryGetValue(receiver.AsObject!, out var record))
         {
             throw new RuntimeError("The InAppNotification instance is not initialised.", SourceLocation.None,
-                ErrorCategory.Action);
+                ErrorCategory.General);
         }
         return record;
     }
@@ -394,7 +394,7 @@ public sealed class WebInAppNotificationRuntime : IDisposable
         if (record.State != WebInAppNotificationState.Configurable)
         {
             throw new RuntimeError("The InAppNotification configuration is frozen once the notification is shown.",
-                SourceLocation.None, ErrorCategory.Action);
+                SourceLocation.None, ErrorCategory.General);
         }
         return record;
     }
@@ -479,7 +479,7 @@ public sealed class WebInAppNotificationRuntime : IDisposable
     {
         if (!value.IsString)
         {
-            throw new RuntimeError($"{member} requires a String value.", SourceLocation.None, ErrorCategory.Type);
+            throw new RuntimeError($"{member} requires a String value.", SourceLocation.None, ErrorCategory.TypeMismatch);
         }
 
         string text = value.AsString;
@@ -488,13 +488,13 @@ public sealed class WebInAppNotificationRuntime : IDisposable
         if ((requiresNonEmpty && text.Trim().Length == 0) || text.Length > maximumLength)
         {
             string requirement = requiresNonEmpty ? $"1 to {maximumLength}" : $"at most {maximumLength} characters";
-            throw new RuntimeError($"{member} requires {requirement}.", SourceLocation.None, ErrorCategory.Action);
+            throw new RuntimeError($"{member} requires {requirement}.", SourceLocation.None, ErrorCategory.General);
         }
 
         if (WebProtocolSerializer.HasDisplayControlCharacters(text))
         {
             throw new RuntimeError($"{member} cannot contain control characters.",
-                SourceLocation.None, ErrorCategory.Action);
+                SourceLocation.None, ErrorCategory.General);
         }
 
         return text;
@@ -505,7 +505,7 @@ public sealed class WebInAppNotificationRuntime : IDisposable
         if (!value.IsBool)
         {
             throw new RuntimeError($"InAppNotification.{name} requires a Boolean value.",
-                SourceLocation.None, ErrorCategory.Type);
+                SourceLocation.None, ErrorCategory.TypeMismatch);
         }
         return value.AsBool;
     }
@@ -517,7 +517,7 @@ public sealed class WebInAppNotificationRuntime : IDisposable
         if (!value.IsInt || value.AsInt < 0 || value.AsInt >= exclusiveMaximum)
         {
             throw new RuntimeError($"InAppNotification.{name} is outside its permitted range.",
-                SourceLocation.None, ErrorCategory.Action);
+                SourceLocation.None, ErrorCategory.General);
         }
         return (int)value.AsInt;
     }

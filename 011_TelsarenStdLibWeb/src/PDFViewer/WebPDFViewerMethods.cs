@@ -81,10 +81,10 @@ public static class WebPdfViewerMethods
     private static double RequireZoom(Value value)
     {
         if (!value.IsDouble || !double.IsFinite(value.AsDouble))
-            throw new RuntimeError("PDFViewer.Zoom requires a finite Double.", SourceLocation.None, ErrorCategory.TypeError);
+            throw new RuntimeError("PDFViewer.Zoom requires a finite Double.", SourceLocation.None, ErrorCategory.TypeMismatch);
         if (value.AsDouble is < WebPdfViewerProtocol.MinimumZoom or > WebPdfViewerProtocol.MaximumZoom)
             throw new RuntimeError($"PDFViewer.Zoom must be between {WebPdfViewerProtocol.MinimumZoom} and {WebPdfViewerProtocol.MaximumZoom}.",
-                SourceLocation.None, ErrorCategory.TypeError);
+                SourceLocation.None, ErrorCategory.TypeMismatch);
 
         return value.AsDouble;
     }

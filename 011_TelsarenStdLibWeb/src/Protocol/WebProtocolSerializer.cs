@@ -870,6 +870,13 @@ public static class WebProtocolSerializer
     internal static bool IsUploadIdentifier(string value) =>
         value.Length == 32 && value.All(char.IsAsciiHexDigitLower);
 
+    /// <summary>An audio clip id: 32 lowercase hex characters, like upload ids.</summary>
+    public static bool IsAudioClipId(string? value) => value is not null && IsUploadIdentifier(value);
+
+    /// <summary>An audio clip capability: 43 URL-safe base64 characters (32 random bytes, unpadded).</summary>
+    public static bool IsAudioCapability(string? value) =>
+        value is { Length: 43 } && value.All(character => char.IsAsciiLetterOrDigit(character) || character is '-' or '_');
+
     public static string SerializeCanvasReadyAcknowledgement(WebCanvasReadyAcknowledgementMessage message) =>
         Serialize(writer =>
         {

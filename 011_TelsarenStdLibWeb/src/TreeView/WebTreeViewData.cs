@@ -631,6 +631,6 @@ internal sealed class WebTreeViewData
 
     private static RuntimeError Invalid(string message)
     {
-        return new RuntimeError(message, Telsaren.Compiler.SourceLocation.None, ErrorCategory.ObjectState);
+        return new RuntimeError(message, Telsaren.Compiler.SourceLocation.None, ErrorCategory.General);
     }
 }

@@ -240,7 +240,7 @@ internal static class WebTreeViewMethods
         // a node under itself or under one of its own descendants would make a loop that tree
         // walks such as Depth never leave.
         if (ReferenceEquals(child, parent) || WebTreeViewData.IsDescendantOf(parent, child))
-            throw new RuntimeError("A node cannot become its own descendant.", SourceLocation.None, ErrorCategory.InvalidOperation);
+            throw new RuntimeError("A node cannot become its own descendant.", SourceLocation.None, ErrorCategory.General);
         // The child is first unhooked from wherever it is, through its tree when it has one so
         // that tree's own bookkeeping and events stay right, so that a node is never listed under
         // two parents.
@@ -527,7 +527,7 @@ internal static class WebTreeViewMethods
     {
         // Only instances registered in NodeStates count as nodes, whatever their class.
         if (value.IsObject && NodeStates.TryGetValue(value.AsObject, out var state)) return state;
-        throw new RuntimeError("The value is not a TreeViewNode.", SourceLocation.None, ErrorCategory.Type);
+        throw new RuntimeError("The value is not a TreeViewNode.", SourceLocation.None, ErrorCategory.TypeMismatch);
     }
 
     private static WebTreeViewData? DataOf(WebTreeViewNodeState node) => node.Tree;
@@ -559,8 +559,8 @@ internal static class WebTreeViewMethods
     {
         try { return action(); }
         catch (RuntimeError) { throw; }
-        catch (ArgumentException ex) { throw new RuntimeError(ex.Message, SourceLocation.None, ErrorCategory.InvalidOperation); }
-        catch (InvalidOperationException ex) { throw new RuntimeError(ex.Message, SourceLocation.None, ErrorCategory.Generic, "InvalidOperationException"); }
-        catch (OverflowException ex) { throw new RuntimeError(ex.Message, SourceLocation.None, ErrorCategory.InvalidOperation); }
+        catch (ArgumentException ex) { throw new RuntimeError(ex.Message, SourceLocation.None, ErrorCategory.General); }
+        catch (InvalidOperationException ex) { throw new RuntimeError(ex.Message, SourceLocation.None, ErrorCategory.General, "InvalidOperationException"); }
+        catch (OverflowException ex) { throw new RuntimeError(ex.Message, SourceLocation.None, ErrorCategory.General); }
     }
 }
