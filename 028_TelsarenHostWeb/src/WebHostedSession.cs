@@ -95,7 +95,7 @@ public sealed class WebHostedSession : IWebVmSchedulerIsolate, IAsyncDisposable
             {
                 _launched = true;
                 var load = Vm.Execute(new TelsarenClosure(_image.CreateIsolateFunction()), VMExecutionEntryPoint.Script);
-                result = load == InterpretResult.Success
+                result = load == InterpretResult.Ok
                     ? Vm.StartHostedWebApplication()
                     : new HostedWebExecutionResult(HostedWebExecutionState.Faulted, Vm.LastError);
                 _started.TrySetResult(result);
@@ -105,7 +105,7 @@ public sealed class WebHostedSession : IWebVmSchedulerIsolate, IAsyncDisposable
                 result = Vm.PumpHostedWebApplication();
             }
             if (result.State is HostedWebExecutionState.Faulted or HostedWebExecutionState.Finished
-                or HostedWebExecutionState.Halted or HostedWebExecutionState.Stopped or HostedWebExecutionState.Terminated)
+                or HostedWebExecutionState.Halted or HostedWebExecutionState.Stopped)
             {
                 _started.TrySetResult(result);
                 _ended.TrySetResult(result);

@@ -205,7 +205,7 @@ internal sealed class WebRequestServiceIsolate : IWebVmSchedulerIsolate, IAsyncD
                 var result = _vm.Execute(
                     new Telsaren.VM.TelsarenClosure(_service._image.CreateIsolateFunction()),
                     Telsaren.VM.VMExecutionEntryPoint.Script);
-                if (result != Telsaren.VM.InterpretResult.Success)
+                if (result != Telsaren.VM.InterpretResult.Ok)
                 {
                     _service.ReportIsolateMessage(this, $"definition load returned {result}");
                     Fault(_vm.LastError);
