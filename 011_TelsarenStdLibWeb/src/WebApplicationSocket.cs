@@ -189,12 +189,12 @@ public static class WebApplicationSocketRuntime
         vm.RegisterNativeProperty(TypeName, "Identity",
             new NativeFn((_, args) =>
                 Value.Str((Connections.TryGetValue(args[0].ExpectInstance("Get"), out var socket)
-                    ? socket : Missing(args[0].AsInstance)).Identity)));
+                    ? socket : Missing(args[0].AsObject)).Identity)));
         vm.RegisterNativeProperty(TypeName, "CancellationToken",
             new NativeFn((_, args) =>
             {
                 if (!Connections.TryGetValue(args[0].ExpectInstance("Get"), out var socket))
-                    Missing(args[0].AsInstance);
+                    Missing(args[0].AsObject);
                 return vm.CreateBuiltInInstanceForHost(nameof(System.Threading.CancellationToken));
             }));
         vm.RegisterNativeMethod(TypeName, "ReceiveAsync", 0,
@@ -202,7 +202,7 @@ public static class WebApplicationSocketRuntime
             {
                 var receiver = args[0];
                 if (!Connections.TryGetValue(receiver.ExpectInstance("ReceiveAsync"), out var socket))
-                    Missing(receiver.AsInstance);
+                    Missing(receiver.AsObject);
                 return Complete(vm, receiver, async () =>
                     await socket.ReceiveAsync().ConfigureAwait(false));
             }));
@@ -211,7 +211,7 @@ public static class WebApplicationSocketRuntime
             {
                 var receiver = args[0];
                 if (!Connections.TryGetValue(receiver.ExpectInstance("SendAsync"), out var socket))
-                    Missing(receiver.AsInstance);
+                    Missing(receiver.AsObject);
                 var message = args[1].ExpectStr("SendAsync");
                 return Complete(vm, receiver, async () =>
                 {

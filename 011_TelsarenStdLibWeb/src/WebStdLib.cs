@@ -87,14 +87,14 @@ public static class WebStdLib
             }
         }
         session.InitialiseCanvasGraphicsRecorder();
-        vm.RegisterNativeMethod("Canvas", "Refresh", 0, (vm, _) =>
+        vm.RegisterNativeMethod("Canvas", "Refresh", 0, (vm, args) =>
         {
             WebRuntimeSession.ValidateCanvasRetainedStateForApiCall();
             // Both dimensions are validated as finite Doubles before a blank picture is built. A
             // missing field becomes Nothing and fails that check.
-            session.RequestRefresh(vm.CurrentCallException?.Instance, Stage2CanvasGraphicsInterchange.CreateBlankPicture(
-                RequireFiniteDouble(vm.CurrentCallException!.Instance.LookupField("$width") ?? VM.Value.NothingValue, "Width"),
-                RequireFiniteDouble(vm.CurrentCallException!.Instance.LookupField("$height") ?? VM.Value.NothingValue, "Height")));
+            session.RequestRefresh(args[0].AsObject, Stage2CanvasGraphicsInterchange.CreateBlankPicture(
+                RequireFiniteDouble(args[0].AsObject.LookupField("$width") ?? VM.Value.NothingValue, "Width"),
+                RequireFiniteDouble(args[0].AsObject.LookupField("$height") ?? VM.Value.NothingValue, "Height")));
             return VM.Value.NothingValue;
         });
         vm.RegisterNativeMethod("Canvas", "Refresh", 4, (vm, args) =>
@@ -102,40 +102,40 @@ public static class WebStdLib
             WebRuntimeSession.ValidateCanvasRetainedStateForApiCall();
             // A missing $bytes field, or a value that is not an object, is parsed as an empty
             // string and fails the check.
-            if (!args[0].IsObject || !Stage2CanvasGraphicsInterchange.TryParse(((TelsarenObject)args[0].AsObject).LookupField("$bytes")?.AsString ?? string.Empty, out var picture))
+            if (!args[1].IsObject || !Stage2CanvasGraphicsInterchange.TryParse(((TelsarenObject)args[1].AsObject).LookupField("$bytes")?.AsString ?? string.Empty, out var picture))
             {
                 throw new RuntimeError("Canvas.Refresh requires a recorded scalable graphics picture.", SourceLocation.None, ErrorCategory.TypeMismatch);
             }
 
-            session.RequestRefresh(vm.CurrentCallException?.Instance, picture);
+            session.RequestRefresh(args[0].AsObject, picture);
             return VM.Value.NothingValue;
         });
-        vm.RegisterNativeProperty("Canvas", "Backdrop", (vm, _) => vm.CurrentCallException!.Instance.LookupField("Backdrop") ?? AssetHandles.Nothing("Image"));
-        vm.RegisterNativePropertySetter("Canvas", "Backdrop", (vm, args) => AssetHandles.AssignBackdrop(vm.CurrentCallException!.Instance, args[0], session, true));
-        vm.RegisterNativePropertySetter("Canvas", "BackdropAssetName", (vm, args) => AssetHandles.AssignAssetName(vm.CurrentCallException!.Instance, args[0], DeclaredAssetKind.ImageSet));
+        vm.RegisterNativeProperty("Canvas", "Backdrop", (vm, args) => args[0].AsObject.LookupField("Backdrop") ?? AssetHandles.Nothing("Image"));
+        vm.RegisterNativePropertySetter("Canvas", "Backdrop", (vm, args) => AssetHandles.AssignBackdrop(args[0].AsObject, args[1], session, true));
+        vm.RegisterNativePropertySetter("Canvas", "BackdropAssetName", (vm, args) => AssetHandles.AssignAssetName(args[0].AsObject, args[1], DeclaredAssetKind.ImageSet));
         foreach (string name in new[] { "Width", "Height", "ScaleFactor" })
         {
             // The getter reads the backing field named after the property with a lower-case first
             // letter, for example "$scaleFactor". A missing field reads as 0.
-            vm.RegisterNativeProperty("Canvas", name, (vm, _) => vm.CurrentCallException!.Instance.LookupField("$" + char.ToLower(name[0]) + name[1..]) ?? VM.Value.Dbl(0));
+            vm.RegisterNativeProperty("Canvas", name, (vm, args) => args[0].AsObject.LookupField("$" + char.ToLower(name[0]) + name[1..]) ?? VM.Value.Dbl(0));
         }
         foreach (string name in new[] { "Left", "Top", "Width", "Height" })
         {
             vm.RegisterNativePropertySetter("Canvas", name, (vm, args) =>
             {
-                if (!args[0].IsDouble || !double.IsFinite(args[0].AsDouble))
+                if (!args[1].IsDouble || !double.IsFinite(args[1].AsDouble))
                 {
                     throw new RuntimeError("Canvas." + name + " requires a finite Double.", SourceLocation.None, ErrorCategory.TypeMismatch);
                 }
 
-                double value = args[0].AsDouble;
+                double value = args[1].AsDouble;
                 // Left and Top may be negative. Width and Height may be zero but never negative.
                 if (name is "Width" or "Height" && value < 0)
                 {
                     throw new RuntimeError("Canvas." + name + " cannot be negative.", SourceLocation.None, ErrorCategory.TypeMismatch);
                 }
 
-                var instance = vm.CurrentCallException!.Instance;
+                var instance = args[0].AsObject;
                 string fieldName = "$" + char.ToLower(name[0]) + name[1..];
                 // The old size is captured before the new field is written, so the lifecycle
                 // refresh can compare the old and new dimensions.
@@ -146,49 +146,49 @@ public static class WebStdLib
                 return VM.Value.NothingValue;
             });
         }
-        vm.RegisterNativeMethod("Canvas", "ToPicture", 0, (vm, _) =>
+        vm.RegisterNativeMethod("Canvas", "ToPicture", 0, (vm, args) =>
         {
-            var instance = vm.CurrentCallException!.Instance;
+            var instance = args[0].AsObject;
             double width = instance.LookupField("$width")?.AsDouble ?? 0;
             double height = instance.LookupField("$height")?.AsDouble ?? 0;
             return WebRuntimeSession.CreateCanvasPictureInstance(vm, Stage2CanvasGraphicsInterchange.CreateBlankPicture(width, height));
         });
-        vm.RegisterNativeMethod("Control", "SetFocus", 0, (vm, _) =>
+        vm.RegisterNativeMethod("Control", "SetFocus", 0, (vm, args) =>
         {
-            session.RequestFocus(vm.CurrentCallException?.Instance);
+            session.RequestFocus(args[0].AsObject);
             return VM.Value.NothingValue;
         });
-        vm.RegisterNativeProperty("Control", "Tag", (vm, _) => vm.CurrentCallException!.Instance.LookupField("Tag") ?? VM.Value.Str(""));
+        vm.RegisterNativeProperty("Control", "Tag", (vm, args) => args[0].AsObject.LookupField("Tag") ?? VM.Value.Str(""));
         vm.RegisterNativePropertySetter("Control", "Tag", (vm, args) =>
         {
-            if (!args[0].IsString || args[0].AsString.Length > WebRuntimeSession.MaximumControlTagLength)
+            if (!args[1].IsString || args[1].AsString.Length > WebRuntimeSession.MaximumControlTagLength)
             {
                 throw new RuntimeError("Control.Tag requires a String of at most 256 characters.", SourceLocation.None, ErrorCategory.TypeMismatch);
             }
-            var instance = vm.CurrentCallException!.Instance;
+            var instance = args[0].AsObject;
             // While $initialising is False, Tag assignments are ignored and the stored Tag stays
             // unchanged.
             if (instance.LookupField("$initialising") is { IsBool: true, AsBool: false })
             {
                 return VM.Value.NothingValue;
             }
-            instance.SetField("Tag", args[0]);
+            instance.SetField("Tag", args[1]);
             return VM.Value.NothingValue;
         });
-        vm.RegisterNativeProperty("Control", "Parent", (vm, _) => session.GetParent(vm.CurrentCallException?.Instance) is { } parent ? VM.Value.Obj(parent) : VM.Value.NothingValue);
-        vm.RegisterNativeMethod("Control", "Refresh", 0, (vm, _) =>
+        vm.RegisterNativeProperty("Control", "Parent", (vm, args) => session.GetParent(args[0].AsObject) is { } parent ? VM.Value.Obj(parent) : VM.Value.NothingValue);
+        vm.RegisterNativeMethod("Control", "Refresh", 0, (vm, args) =>
         {
-            session.RequestControlRefresh(vm.CurrentCallException?.Instance);
+            session.RequestControlRefresh(args[0].AsObject);
             return VM.Value.NothingValue;
         });
-        vm.RegisterNativeMethod("SearchField", "Clear", 0, (vm, _) =>
+        vm.RegisterNativeMethod("SearchField", "Clear", 0, (vm, args) =>
         {
-            session.RequestSearchFieldClear(vm.CurrentCallException?.Instance);
+            session.RequestSearchFieldClear(args[0].AsObject);
             return VM.Value.NothingValue;
         });
-        vm.RegisterNativeMethod("FileUploader", "Cancel", 0, (vm, _) =>
+        vm.RegisterNativeMethod("FileUploader", "Cancel", 0, (vm, args) =>
         {
-            session.CancelSelection(vm.CurrentCallException?.Instance);
+            session.CancelSelection(args[0].AsObject);
             return VM.Value.NothingValue;
         });
         RegisterChoiceControl(vm, session, "RadioButtonGroup");
@@ -279,9 +279,9 @@ public static class WebStdLib
     /// <summary>Registers validated server access to one authored presentation value.</summary>
     private static void RegisterProperty(VM.VM vm, WebRuntimeSession session, string declaringType, WebControlPropertyDescriptor property)
     {
-        vm.RegisterNativeProperty(declaringType, property.Name, (vm, _) =>
+        vm.RegisterNativeProperty(declaringType, property.Name, (vm, args) =>
         {
-            var state = session.GetOrCreateState(vm.CurrentCallException!.Instance);
+            var state = session.GetOrCreateState(args[0].AsObject);
             return ToVmValue(state.GetProperty(property.Name), property);
         });
         if (property.IsReadonly)
@@ -291,7 +291,7 @@ public static class WebStdLib
 
         vm.RegisterNativePropertySetter(declaringType, property.Name, (vm, args) =>
         {
-            var instance = vm.CurrentCallException!.Instance;
+            var instance = args[0].AsObject;
             var state = session.GetOrCreateState(instance);
             // A control whose state was created under another type is re-initialised as the
             // declaring type before the value is converted and checked.
@@ -299,7 +299,7 @@ public static class WebStdLib
             {
                 state.Initialise(declaringType);
             }
-            var value = FromVmValue(args[0], state.Type, property);
+            var value = FromVmValue(args[1], state.Type, property);
             // The when clause applies to every listed type, so only range-related property names
             // are routed to SetRangeProperty.
             string? rangeProperty = state.Type switch
@@ -451,28 +451,28 @@ public static class WebStdLib
     {
         vm.RegisterNativeMethod(typeName, "AddRow", 1, (vm, args) =>
         {
-            var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, typeName);
-            var values = ValidateChoiceRows(state.GetProperty("Rows").StringListValue.Append(args[0].AsString));
+            var state = RequireChoiceState(session, args[0].AsObject, typeName);
+            var values = ValidateChoiceRows(state.GetProperty("Rows").StringListValue.Append(args[1].AsString));
             state.SetProperty("Rows", WebPropertyValue.StringList(values, false));
             session.EnqueueChoiceStatePatches(state);
             // The new row is always last, so its index is the list count minus one.
             int index = values.Count - 1;
-            session.HandleEvent(vm.ControlExecutor, vm.CurrentCallException!.Instance, "ChoiceCollectionChanged", [VM.Value.Int(index)]);
+            session.HandleEvent(vm.ControlExecutor, args[0].AsObject, "ChoiceCollectionChanged", [VM.Value.Int(index)]);
             session.EnqueueExternalMutation(ResponseMutation.RowAdded(typeName, index));
             return VM.Value.Int(index);
         });
         vm.RegisterNativeMethod(typeName, "AddRowAt", 2, (vm, args) =>
         {
-            var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, typeName);
+            var state = RequireChoiceState(session, args[0].AsObject, typeName);
             var rows = state.GetProperty("Rows").StringListValue;
-            int index = checked((int)args[1].AsInt);
+            int index = checked((int)args[2].AsInt);
             if (index < 0 || index > rows.Count)
             {
                 throw new RuntimeError(typeName + ".AddRowAt index must be between 0 and RowCount.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
             }
             // Inserting at index RowCount appends the row. The combined list is validated against
             // the Web limits before anything is stored.
-            var values = ValidateChoiceRows(rows.Take(index).Append(args[0].AsString).Concat(rows.Skip(index)));
+            var values = ValidateChoiceRows(rows.Take(index).Append(args[1].AsString).Concat(rows.Skip(index)));
             // The previous selection is captured before the rows change, so the row-creation rule
             // can shift it relative to the new index.
             string previousSelection = state.GetProperty("SelectedRow").AsString;
@@ -480,21 +480,21 @@ public static class WebStdLib
             string selected = WebChoiceControlRules.RowCreated(previousSelection, index);
             state.SetProperty("SelectedRow", WebPropertyValue.String(selected));
             session.EnqueueChoiceStatePatches(state);
-            session.HandleEvent(vm.ControlExecutor, vm.CurrentCallException!.Instance, "ChoiceCollectionChanged", [VM.Value.Int(index)]);
+            session.HandleEvent(vm.ControlExecutor, args[0].AsObject, "ChoiceCollectionChanged", [VM.Value.Int(index)]);
             // ValueChanged is raised only when inserting a row actually changed the selected
             // value. ChoiceCollectionChanged is always raised first.
             if (!selected.Equals(previousSelection, StringComparison.Ordinal))
             {
-                session.HandleEvent(vm.ControlExecutor, vm.CurrentCallException.Instance, "ValueChanged", [VM.Value.Str(selected)]);
+                session.HandleEvent(vm.ControlExecutor, args[0].AsObject, "ValueChanged", [VM.Value.Str(selected)]);
             }
             session.EnqueueExternalMutation(ResponseMutation.RowAdded(typeName, index));
             return VM.Value.NothingValue;
         });
         vm.RegisterNativeMethod(typeName, "RemoveRow", 1, (vm, args) =>
         {
-            var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, typeName);
+            var state = RequireChoiceState(session, args[0].AsObject, typeName);
             var rows = state.GetProperty("Rows").StringListValue;
-            int index = checked((int)args[0].AsInt);
+            int index = checked((int)args[1].AsInt);
             if (index < 0 || index >= rows.Count)
             {
                 throw new RuntimeError(typeName + ".RemoveRow index is outside the retained rows.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
@@ -507,17 +507,17 @@ public static class WebStdLib
             string selected = WebChoiceControlRules.RowRemoved(previousSelection, index, values);
             state.SetProperty("SelectedRow", WebPropertyValue.String(selected));
             session.EnqueueChoiceStatePatches(state);
-            session.HandleEvent(vm.ControlExecutor, vm.CurrentCallException!.Instance, "ChoiceCollectionChanged", [VM.Value.Int(index)]);
+            session.HandleEvent(vm.ControlExecutor, args[0].AsObject, "ChoiceCollectionChanged", [VM.Value.Int(index)]);
             if (!selected.Equals(previousSelection, StringComparison.Ordinal))
             {
-                session.HandleEvent(vm.ControlExecutor, vm.CurrentCallException.Instance, "ValueChanged", [VM.Value.Str(selected)]);
+                session.HandleEvent(vm.ControlExecutor, args[0].AsObject, "ValueChanged", [VM.Value.Str(selected)]);
             }
             session.EnqueueExternalMutation(ResponseMutation.RowRemoved(typeName, index));
             return VM.Value.NothingValue;
         });
-        vm.RegisterNativeMethod(typeName, "RemoveAllRows", 0, (vm, _) =>
+        vm.RegisterNativeMethod(typeName, "RemoveAllRows", 0, (vm, args) =>
         {
-            var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, typeName);
+            var state = RequireChoiceState(session, args[0].AsObject, typeName);
             string previousSelection = state.GetProperty("SelectedRow").AsString;
             state.SetProperty("Rows", WebPropertyValue.StringList(Array.Empty<string>()));
             // After all rows are removed, PopupMenu falls back to its placeholder value and
@@ -526,19 +526,19 @@ public static class WebStdLib
             state.SetProperty("SelectedRow", WebPropertyValue.String(selection));
             session.EnqueueChoiceStatePatches(state);
             // Nothing is passed as the index because no single row is affected.
-            session.HandleEvent(vm.ControlExecutor, vm.CurrentCallException!.Instance, "ChoiceCollectionChanged", [VM.Value.NothingValue]);
+            session.HandleEvent(vm.ControlExecutor, args[0].AsObject, "ChoiceCollectionChanged", [VM.Value.NothingValue]);
             if (!selection.Equals(previousSelection, StringComparison.Ordinal))
             {
-                session.HandleEvent(vm.ControlExecutor, vm.CurrentCallException.Instance, "ValueChanged", [VM.Value.Str(selection)]);
+                session.HandleEvent(vm.ControlExecutor, args[0].AsObject, "ValueChanged", [VM.Value.Str(selection)]);
             }
             session.EnqueueExternalMutation(ResponseMutation.RowsRemoved(typeName));
             return VM.Value.NothingValue;
         });
         vm.RegisterNativeMethod(typeName, "RowTextAt", 1, (vm, args) =>
         {
-            var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, typeName);
+            var state = RequireChoiceState(session, args[0].AsObject, typeName);
             var rows = state.GetProperty("Rows").StringListValue;
-            int index = checked((int)args[0].AsInt);
+            int index = checked((int)args[1].AsInt);
             if (index < 0 || index >= rows.Count)
             {
                 throw new RuntimeError(typeName + ".RowTextAt index is outside the retained rows.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
@@ -551,8 +551,8 @@ public static class WebStdLib
     {
         vm.RegisterNativeMethod("PopupMenu", "RowEnabled", 1, (vm, args) =>
         {
-            var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, "PopupMenu");
-            int index = checked((int)args[0].AsInt);
+            var state = RequireChoiceState(session, args[0].AsObject, "PopupMenu");
+            int index = checked((int)args[1].AsInt);
             if (index < 0 || index >= state.GetProperty("Rows").StringListValue.Count)
             {
                 throw new RuntimeError("PopupMenu.RowEnabled index is outside the retained rows.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
@@ -561,9 +561,9 @@ public static class WebStdLib
         });
         vm.RegisterNativeMethod("PopupMenu", "SetRowEnabled", 2, (vm, args) =>
         {
-            var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, "PopupMenu");
-            int index = checked((int)args[0].AsInt);
-            if (!args[1].IsBool)
+            var state = RequireChoiceState(session, args[0].AsObject, "PopupMenu");
+            int index = checked((int)args[1].AsInt);
+            if (!args[2].IsBool)
             {
                 throw new RuntimeError("PopupMenu.SetRowEnabled requires a Boolean.", SourceLocation.None, ErrorCategory.TypeMismatch);
             }
@@ -572,7 +572,7 @@ public static class WebStdLib
             {
                 throw new RuntimeError("PopupMenu.SetRowEnabled index is outside the retained rows.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
             }
-            bool enabled = args[1].AsBool;
+            bool enabled = args[2].AsBool;
             // When TrySetRow returns false, the method returns at once and nothing is stored or
             // sent.
             if (!PopupMenuEnabledSupport.TrySetRow(state.Tag, index, enabled, out string updatedTag))
@@ -588,12 +588,12 @@ public static class WebStdLib
             if (!enabled && fallbackValue is not null)
             {
                 state.SetProperty("SelectedRow", WebPropertyValue.String(fallbackValue));
-                session.ApplyChoiceState(vm.CurrentCallException!.Instance, state, null);
+                session.ApplyChoiceState(args[0].AsObject, state, null);
                 session.EnqueueExternalMutation(ResponseMutation.SelectionChanged(state.Type, fallbackValue));
             }
             else
             {
-                session.ApplyChoiceState(vm.CurrentCallException!.Instance, state, null);
+                session.ApplyChoiceState(args[0].AsObject, state, null);
             }
             return VM.Value.NothingValue;
         });
@@ -603,23 +603,23 @@ public static class WebStdLib
     {
         vm.RegisterNativeMethod("TabPanel", "MoveTab", 2, (vm, args) =>
         {
-            var state = session.MoveTab(vm.CurrentCallException!.Instance, checked((int)args[0].AsInt), checked((int)args[1].AsInt));
+            var state = session.MoveTab(args[0].AsObject, checked((int)args[1].AsInt), checked((int)args[2].AsInt));
             return VM.Value.Int(state.GetProperty("SelectedIndex").IntegerValue);
         });
         vm.RegisterNativeMethod("TabPanel", "TabClosable", 1, (vm, args) =>
         {
-            var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, "TabPanel");
+            var state = RequireChoiceState(session, args[0].AsObject, "TabPanel");
             var tabs = WebTabPanelValueRules.Normalise(state.GetProperty("TabsJSON").StringValue);
-            int index = checked((int)args[0].AsInt);
+            int index = checked((int)args[1].AsInt);
             // An out-of-range index returns False instead of throwing.
             return VM.Value.Bool(index >= 0 && index < tabs.Tabs.Count && tabs.Tabs[index].Closable);
         });
         vm.RegisterNativeMethod("TabPanel", "SetTabClosable", 2, (vm, args) =>
         {
-            var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, "TabPanel");
-            int index = checked((int)args[0].AsInt);
+            var state = RequireChoiceState(session, args[0].AsObject, "TabPanel");
+            int index = checked((int)args[1].AsInt);
             // Any non-zero integer counts as closable.
-            bool closable = checked((int)args[1].AsInt) != 0;
+            bool closable = checked((int)args[2].AsInt) != 0;
             var tabs = WebTabPanelValueRules.WithClosable(state.GetProperty("TabsJSON").StringValue, index, closable);
             state.SetProperty("TabsJSON", WebPropertyValue.String(tabs, WebTabPanelValueRules.MaximumLength));
             session.EnqueueChoiceStatePatches(state);
@@ -627,16 +627,16 @@ public static class WebStdLib
         });
         vm.RegisterNativeMethod("TabPanel", "TabVisible", 1, (vm, args) =>
         {
-            var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, "TabPanel");
+            var state = RequireChoiceState(session, args[0].AsObject, "TabPanel");
             var tabs = WebTabPanelValueRules.Normalise(state.GetProperty("TabsJSON").StringValue);
-            int index = checked((int)args[0].AsInt);
+            int index = checked((int)args[1].AsInt);
             return VM.Value.Bool(index >= 0 && index < tabs.Tabs.Count && tabs.Tabs[index].IsVisible);
         });
         vm.RegisterNativeMethod("TabPanel", "TabID", 1, (vm, args) =>
         {
-            var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, "TabPanel");
+            var state = RequireChoiceState(session, args[0].AsObject, "TabPanel");
             var tabs = WebTabPanelValueRules.Normalise(state.GetProperty("TabsJSON").StringValue);
-            int index = checked((int)args[0].AsInt);
+            int index = checked((int)args[1].AsInt);
             if (index < 0 || index >= tabs.Tabs.Count)
             {
                 throw new RuntimeError("TabPanel.TabID index is outside the authored tabs.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
@@ -644,20 +644,20 @@ public static class WebStdLib
             return VM.Value.Str(tabs.Tabs[index].Identifier);
         });
         vm.RegisterNativeMethod("TabPanel", "TabIndexFromID", 1, (vm, args) =>
-            VM.Value.Int(WebTabPanelValueRules.TabIndexFromId(RequireChoiceState(session, vm.CurrentCallException!.Instance, "TabPanel").GetProperty("TabsJSON").StringValue, args[0].AsString)));
+            VM.Value.Int(WebTabPanelValueRules.TabIndexFromId(RequireChoiceState(session, args[0].AsObject, "TabPanel").GetProperty("TabsJSON").StringValue, args[1].AsString)));
         vm.RegisterNativeMethod("TabPanel", "TabVisible", 2, (vm, args) =>
         {
-            var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, "TabPanel");
+            var state = RequireChoiceState(session, args[0].AsObject, "TabPanel");
             var tabs = WebTabPanelValueRules.Normalise(state.GetProperty("TabsJSON").StringValue);
-            int index = checked((int)args[0].AsInt);
-            if (index < 0 || index >= tabs.Tabs.Count || !args[1].IsBool)
+            int index = checked((int)args[1].AsInt);
+            if (index < 0 || index >= tabs.Tabs.Count || !args[2].IsBool)
             {
                 throw new RuntimeError("TabPanel.SetTabVisible requires an existing 0-based tab index and a Boolean.", SourceLocation.None, ErrorCategory.InvalidArgument);
             }
             // Only the chosen tab's visibility flag changes. Captions are re-encoded as Base64 of
             // a JSON array so the visibility rules can rebuild the tab data.
             var visibleTabs = tabs.Tabs.Select(tab => tab.IsVisible).ToList();
-            visibleTabs[index] = args[1].AsBool;
+            visibleTabs[index] = args[2].AsBool;
             string captionsJson = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(System.Text.Json.JsonSerializer.Serialize(tabs.Tabs.Select(tab => tab.Caption))));
             var visibility = WebTabPanelValueRules.NormaliseVisibility(tabs.Count, captionsJson, tabs.SelectedIndex, visibleTabs);
             // SelectedIndex is stored from the visibility result, which may differ from the
@@ -665,14 +665,14 @@ public static class WebStdLib
             state.SetProperty("SelectedIndex", WebPropertyValue.Integer(visibility.SelectedIndex));
             state.SetProperty("TabsJSON", WebPropertyValue.String(visibility.TabsJson, WebTabPanelValueRules.MaximumLength));
             session.EnqueueChoiceStatePatches(state);
-            session.HandleEvent(vm.ControlExecutor, vm.CurrentCallException!.Instance, "ChoiceCollectionChanged", [VM.Value.NothingValue]);
+            session.HandleEvent(vm.ControlExecutor, args[0].AsObject, "ChoiceCollectionChanged", [VM.Value.NothingValue]);
             return VM.Value.NothingValue;
         });
         vm.RegisterNativeMethod("TabPanel", "TabCaption", 1, (vm, args) =>
         {
-            var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, "TabPanel");
+            var state = RequireChoiceState(session, args[0].AsObject, "TabPanel");
             var tabs = WebTabPanelValueRules.Normalise(state.GetProperty("TabsJSON").StringValue);
-            int index = checked((int)args[0].AsInt);
+            int index = checked((int)args[1].AsInt);
             if (index < 0 || index >= tabs.Tabs.Count)
             {
                 throw new RuntimeError("TabPanel.TabCaption index is outside the authored tabs.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
@@ -681,17 +681,17 @@ public static class WebStdLib
         });
         vm.RegisterNativeMethod("TabPanel", "SetTabCaption", 2, (vm, args) =>
         {
-            var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, "TabPanel");
-            int index = checked((int)args[0].AsInt);
-            var tabs = WebTabPanelValueRules.WithCaption(state.GetProperty("TabsJSON").StringValue, index, args[1].AsString);
+            var state = RequireChoiceState(session, args[0].AsObject, "TabPanel");
+            int index = checked((int)args[1].AsInt);
+            var tabs = WebTabPanelValueRules.WithCaption(state.GetProperty("TabsJSON").StringValue, index, args[2].AsString);
             state.SetProperty("TabsJSON", WebPropertyValue.String(tabs, WebTabPanelValueRules.MaximumLength));
             session.EnqueueChoiceStatePatches(state);
             return VM.Value.NothingValue;
         });
         vm.RegisterNativeMethod("TabPanel", "Controls", 1, (vm, args) =>
         {
-            var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, "TabPanel");
-            int index = checked((int)args[0].AsInt);
+            var state = RequireChoiceState(session, args[0].AsObject, "TabPanel");
+            int index = checked((int)args[1].AsInt);
             var tabs = WebTabPanelValueRules.Normalise(state.GetProperty("TabsJSON").StringValue);
             if (index < 0 || index >= tabs.Tabs.Count)
             {
@@ -704,14 +704,14 @@ public static class WebStdLib
 
     private static void RegisterChildInspection(VM.VM vm, WebRuntimeSession session, string type)
     {
-        vm.RegisterNativeMethod(type, "Controls", 0, (vm, _) =>
-            session.CreateControlCollection(vm, session.GetOrCreateState(vm.CurrentCallException!.Instance).Children));
+        vm.RegisterNativeMethod(type, "Controls", 0, (vm, args) =>
+            session.CreateControlCollection(vm, session.GetOrCreateState(args[0].AsObject).Children));
         vm.RegisterNativeMethod(type, "FindControl", 1, (vm, args) =>
-            ToControlResult(session.FindControlByName(session.GetOrCreateState(vm.CurrentCallException!.Instance), args[0].AsString)));
+            ToControlResult(session.FindControlByName(session.GetOrCreateState(args[0].AsObject), args[1].AsString)));
         vm.RegisterNativeMethod(type, "FindControlByTag", 1, (vm, args) =>
         {
-            var state = session.GetOrCreateState(vm.CurrentCallException!.Instance);
-            string tag = args[0].AsString;
+            var state = session.GetOrCreateState(args[0].AsObject);
+            string tag = args[1].AsString;
             return ToControlResult(session.FindControlByTag(state, tag));
         });
     }
@@ -727,21 +727,21 @@ public static class WebStdLib
             string name = colourProperties[index];
             vm.RegisterNativePropertySetter("GroupBox", "Has" + name, (vm, args) =>
             {
-                var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, "GroupBox");
-                if (!args[0].IsBool)
+                var state = RequireChoiceState(session, args[0].AsObject, "GroupBox");
+                if (!args[1].IsBool)
                 {
                     throw new RuntimeError("GroupBox.Has" + name + " requires a Boolean.", SourceLocation.None, ErrorCategory.InvalidArgument);
                 }
                 // The Has… setters write the matching …Override flag, for example HasBorderColour
                 // writes HasBorderColourOverride.
-                state.SetProperty(name == "BorderColour" ? "HasBorderColourOverride" : "HasCaptionColourOverride", WebPropertyValue.Boolean(args[0].AsBool));
+                state.SetProperty(name == "BorderColour" ? "HasBorderColourOverride" : "HasCaptionColourOverride", WebPropertyValue.Boolean(args[1].AsBool));
                 session.EnqueueChoiceStatePatches(state);
                 return VM.Value.NothingValue;
             });
         }
-        vm.RegisterNativeMethod("GroupBox", "ResetColourOverrides", 0, (vm, _) =>
+        vm.RegisterNativeMethod("GroupBox", "ResetColourOverrides", 0, (vm, args) =>
         {
-            var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, "GroupBox");
+            var state = RequireChoiceState(session, args[0].AsObject, "GroupBox");
             state.SetProperty("HasBorderColourOverride", WebPropertyValue.Boolean(false));
             state.SetProperty("HasCaptionColourOverride", WebPropertyValue.Boolean(false));
             session.EnqueueChoiceStatePatches(state);
@@ -753,8 +753,8 @@ public static class WebStdLib
     {
         vm.RegisterNativeMethod("PagePanel", "Controls", 1, (vm, args) =>
         {
-            var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, "PagePanel");
-            int index = checked((int)args[0].AsInt);
+            var state = RequireChoiceState(session, args[0].AsObject, "PagePanel");
+            int index = checked((int)args[1].AsInt);
             var pages = WebPagePanelValueRules.Normalise(state.GetProperty("PagesJSON").StringValue);
             if (index < 0 || index >= pages.Count)
             {
@@ -764,11 +764,11 @@ public static class WebStdLib
             return session.CreateControlCollection(vm, state.Children.Where(child => session.GetOrCreateState(child).GetProperty("PageIndex").IntegerValue == index));
         });
         vm.RegisterNativeMethod("PagePanel", "FindControl", 1, (vm, args) =>
-            ToControlResult(session.FindControlByName(RequireChoiceState(session, vm.CurrentCallException!.Instance, "PagePanel"), args[0].AsString)));
+            ToControlResult(session.FindControlByName(RequireChoiceState(session, args[0].AsObject, "PagePanel"), args[1].AsString)));
         vm.RegisterNativeMethod("PagePanel", "FindControlByTag", 1, (vm, args) =>
         {
-            var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, "PagePanel");
-            string tag = args[0].AsString;
+            var state = RequireChoiceState(session, args[0].AsObject, "PagePanel");
+            string tag = args[1].AsString;
             return ToControlResult(session.FindControlByTag(state, tag));
         });
     }
@@ -1128,9 +1128,9 @@ public static class WebStdLib
 
     /// <summary>Registers a server-owned design constructor.</summary>
     private static void RegisterConstructor(VM.VM vm, WebRuntimeSession session, string typeName) =>
-        vm.RegisterNativeMethod(typeName, "Constructor", 0, (_, _) =>
+        vm.RegisterNativeMethod(typeName, "Constructor", 0, (_, args) =>
         {
-            var instance = vm.CurrentCallException!.Instance;
+            var instance = args[0].AsObject;
             session.InitialiseControl(instance, typeName);
             var state = session.GetOrCreateState(instance);
             state.Vm = vm;

@@ -13,33 +13,33 @@ internal static class WebChartMethods
         vm.RegisterNativeMethod("Chart", "AddSeries", 2, (_, args) =>
         {
             Data(session, args[0]).AddSeries(args[1].AsString, args[2].AsList.Select(value => value.AsNumber).ToArray());
-            return Value.MakeNone();
+            return Value.NothingValue;
         });
         vm.RegisterNativeMethod("Chart", "RemoveSeries", 1, (_, args) =>
         {
             Data(session, args[0]).RemoveSeries(args[1].AsString);
-            return Value.MakeNone();
+            return Value.NothingValue;
         });
         vm.RegisterNativeMethod("Chart", "ClearSeries", 0, (_, args) =>
         {
             Data(session, args[0]).ClearSeries();
-            return Value.MakeNone();
+            return Value.NothingValue;
         });
         vm.RegisterNativeMethod("Chart", "SetLabels", 1, (_, args) =>
         {
             Data(session, args[0]).SetLabels(args[1].AsList.Select(value => value.AsString).ToArray());
-            return Value.MakeNone();
+            return Value.NothingValue;
         });
         vm.RegisterNativeMethod("Chart", "SetSeriesColour", 2, (_, args) =>
         {
             // The script colour integer is converted to a web colour string before it is stored.
-            Data(session, args[0]).SetSeriesColour(args[1].AsString, ToWebColour(args[2].AsInteger));
-            return Value.MakeNone();
+            Data(session, args[0]).SetSeriesColour(args[1].AsString, ToWebColour(args[2].AsInt));
+            return Value.NothingValue;
         });
         vm.RegisterNativeMethod("Chart", "Refresh", 0, (_, args) =>
         {
             Data(session, args[0]).Refresh();
-            return Value.MakeNone();
+            return Value.NothingValue;
         });
     }
 

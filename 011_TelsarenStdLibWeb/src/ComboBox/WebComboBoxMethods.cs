@@ -39,7 +39,7 @@ internal static class WebComboBoxMethods
             var instance = args[0].AsObject;
             var state = session.GetOrCreateState(instance);
             var data = GetData(vm, session, instance);
-            var index = args[1].AsInteger;
+            var index = args[1].AsInt;
             // An out-of-range index selects nothing by setting Text to empty.
             var hasItem = index >= 0 && index < data.Count;
             Mutate(session, instance, state, data, _ =>
@@ -69,7 +69,7 @@ internal static class WebComboBoxMethods
             var instance = args[0].AsObject;
             var state = session.GetOrCreateState(instance);
             var data = GetData(vm, session, instance);
-            var sorted = args[1].AsBoolean;
+            var sorted = args[1].AsBool;
             Mutate(session, instance, state, data, _ => data.SetSorted(sorted));
             return args[1];
         });
@@ -103,7 +103,7 @@ internal static class WebComboBoxMethods
             var instance = args[0].AsObject;
             var state = session.GetOrCreateState(instance);
             var data = GetData(vm, session, instance);
-            var index = args[1].AsInteger;
+            var index = args[1].AsInt;
             var text = args[2].AsString;
             Mutate(session, instance, state, data, _ => data.Insert(index, text));
             return args[2];
@@ -115,7 +115,7 @@ internal static class WebComboBoxMethods
             var instance = args[0].AsObject;
             var state = session.GetOrCreateState(instance);
             var data = GetData(vm, session, instance);
-            var index = args[1].AsInteger;
+            var index = args[1].AsInt;
             Mutate(session, instance, state, data, _ => data.Remove(index));
             return args[1];
         };
@@ -133,21 +133,21 @@ internal static class WebComboBoxMethods
         vm.RegisterNativeMethod("ComboBox", "RemoveAll", 0, removeAll);
 
         NativeFn rowText = (_, args) => Value.Str(
-            GetData(vm, session, args[0].AsObject).ItemAt(args[1].AsInteger));
+            GetData(vm, session, args[0].AsObject).ItemAt(args[1].AsInt));
         vm.RegisterNativeMethod("ComboBox", "RowTextAt", 1, rowText);
         vm.RegisterNativeMethod("ComboBox", "ItemAt", 1, rowText);
         NativeFn rowTag = (_, args) =>
         {
             // Validates args[1] although the tag read only uses it as an index.
             WebRuntimeSession.ValidateOpaqueValue(args[1]);
-            return GetData(vm, session, args[0].AsObject).ItemTag(args[1].AsInteger);
+            return GetData(vm, session, args[0].AsObject).ItemTag(args[1].AsInt);
         };
         vm.RegisterNativeMethod("ComboBox", "RowTag", 1, rowTag);
         vm.RegisterNativeMethod("ComboBox", "ItemTag", 1, rowTag);
         NativeFn setRowTag = (_, args) =>
         {
             WebRuntimeSession.ValidateOpaqueValue(args[2]);
-            GetData(vm, session, args[0].AsObject).SetItemTag(args[1].AsInteger, args[2]);
+            GetData(vm, session, args[0].AsObject).SetItemTag(args[1].AsInt, args[2]);
             return args[0];
         };
         vm.RegisterNativeMethod("ComboBox", "SetRowTag", 2, setRowTag);
@@ -155,7 +155,7 @@ internal static class WebComboBoxMethods
         vm.RegisterNativeMethod("ComboBox", "IndexOf", 1, (_, args) =>
             Value.Int(GetData(vm, session, args[0].AsObject).IndexOf(args[1].AsString, false)));
         vm.RegisterNativeMethod("ComboBox", "IndexOf", 2, (_, args) =>
-            Value.Int(GetData(vm, session, args[0].AsObject).IndexOf(args[1].AsString, args[2].AsBoolean)));
+            Value.Int(GetData(vm, session, args[0].AsObject).IndexOf(args[1].AsString, args[2].AsBool)));
         NativeFn indexOfTag = (_, args) =>
             Value.Int(GetData(vm, session, args[0].AsObject).IndexOfTag(args[1]));
         vm.RegisterNativeMethod("ComboBox", "IndexOfRowTag", 1, indexOfTag);

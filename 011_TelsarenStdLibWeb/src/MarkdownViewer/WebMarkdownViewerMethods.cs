@@ -48,9 +48,9 @@ internal static partial class WebMarkdownViewerMethods
             {
                 // args[0] is the instance being constructed; the constructor takes no script
                 // arguments.
-                WebControlState state = session.GetOrCreateState(args[0].AsInstance);
+                WebControlState state = session.GetOrCreateState(args[0].AsObject);
                 state.Initialise("MarkdownViewer");
-                return Value.Nil;
+                return Value.NothingValue;
             });
 
         RegisterContent(vm, session);
@@ -66,9 +66,9 @@ internal static partial class WebMarkdownViewerMethods
             "MarkdownText",
             (_, args) =>
             {
-                WebMarkdownViewerData data = GetData(vm, session, args[0].AsInstance);
+                WebMarkdownViewerData data = GetData(vm, session, args[0].AsObject);
                 data.SetMarkdown(RequireString(args[1], "MarkdownText"));
-                return Value.Nil;
+                return Value.NothingValue;
             });
 
         vm.RegisterNativePropertySetter(
@@ -76,9 +76,9 @@ internal static partial class WebMarkdownViewerMethods
             "AllowRawHTML",
             (_, args) =>
             {
-                WebMarkdownViewerData data = GetData(vm, session, args[0].AsInstance);
+                WebMarkdownViewerData data = GetData(vm, session, args[0].AsObject);
                 data.SetAllowRawHtml(RequireBool(args[1]));
-                return Value.Nil;
+                return Value.NothingValue;
             });
 
         RegisterStoreAndRestyle(vm, session, "BasePath");
@@ -96,7 +96,7 @@ internal static partial class WebMarkdownViewerMethods
             name,
             (_, args) =>
             {
-                WebControlState state = session.GetOrCreateState(args[0].AsInstance);
+                WebControlState state = session.GetOrCreateState(args[0].AsObject);
                 // FromVm type-checks and range-checks before coerce runs, so a coerce function
                 // only sees values the descriptor already accepts.
                 WebPropertyValue value = FromVm(args[1], state, name);
@@ -116,7 +116,7 @@ internal static partial class WebMarkdownViewerMethods
                     state.AddOperation("MarkdownViewer", "Restyle");
                 }
 
-                return Value.Nil;
+                return Value.NothingValue;
             });
     }
 
@@ -162,8 +162,8 @@ internal static partial class WebMarkdownViewerMethods
             "MarkdownStyleName",
             (_, args) =>
             {
-                WebControlState state = session.GetOrCreateState(args[0].AsInstance);
-                WebMarkdownViewerData data = GetData(vm, session, args[0].AsInstance);
+                WebControlState state = session.GetOrCreateState(args[0].AsObject);
+                WebMarkdownViewerData data = GetData(vm, session, args[0].AsObject);
                 WebPropertyValue value = FromVm(args[1], state, "MarkdownStyleName");
                 // A name counts as supported only if normalising it leaves it unchanged. An
                 // unsupported name is still stored and the restyle still queued; RenderFailed only
@@ -176,10 +176,10 @@ internal static partial class WebMarkdownViewerMethods
                 state.AddOperation("MarkdownViewer", "Restyle");
                 if (!valid)
                 {
-                    FireEvent(vm, session, args[0].AsInstance, "RenderFailed",
+                    FireEvent(vm, session, args[0].AsObject, "RenderFailed",
                         "MarkdownStyleName is not supported; native MarkdownCore defaults were used.");
                 }
-                return Value.Nil;
+                return Value.NothingValue;
             });
 
         // The foreach variable is a fresh variable on each pass, so every lambda captures its own
@@ -191,8 +191,8 @@ internal static partial class WebMarkdownViewerMethods
                 name,
                 (_, args) =>
                 {
-                    WebControlState state = session.GetOrCreateState(args[0].AsInstance);
-                    WebMarkdownViewerData data = GetData(vm, session, args[0].AsInstance);
+                    WebControlState state = session.GetOrCreateState(args[0].AsObject);
+                    WebMarkdownViewerData data = GetData(vm, session, args[0].AsObject);
                     WebPropertyValue value = FromVm(args[1], state, name);
                     state.SetProperty(name, value);
                     state.IncrementStyleRevision();
@@ -202,7 +202,7 @@ internal static partial class WebMarkdownViewerMethods
                     // SelectionColour change the style without setting that flag.
                     if (ThemeColourProperties.Contains(name))
                         data.MarkStyleModified();
-                    return Value.Nil;
+                    return Value.NothingValue;
                 });
             // Getters are registered here only for the palette colours. BackgroundColour and
             // SelectionColour get no getter in this loop.
@@ -215,9 +215,9 @@ internal static partial class WebMarkdownViewerMethods
                     {
                         // The getter returns the stored property, whether explicit or default, not
                         // the palette colour in effect.
-                        EnsureMarkdownViewer(vm, session, args[0].AsInstance);
+                        EnsureMarkdownViewer(vm, session, args[0].AsObject);
                         return FromPropertyValue(
-                            session.GetOrCreateState(args[0].AsInstance).GetProperty(name), session);
+                            session.GetOrCreateState(args[0].AsObject).GetProperty(name), session);
                     });
             }
         }
@@ -284,8 +284,8 @@ internal static partial class WebMarkdownViewerMethods
             "PlainText",
             (_, args) =>
             {
-                EnsureMarkdownViewer(vm, session, args[0].AsInstance);
-                return Value.String(CurrentPlainText(vm, session, args[0].AsInstance));
+                EnsureMarkdownViewer(vm, session, args[0].AsObject);
+                return Value.Str(CurrentPlainText(vm, session, args[0].AsObject));
             });
 
         vm.RegisterNativeProperty(
@@ -293,8 +293,8 @@ internal static partial class WebMarkdownViewerMethods
             "HTML",
             (_, args) =>
             {
-                EnsureMarkdownViewer(vm, session, args[0].AsInstance);
-                return Value.String(CurrentHtml(vm, session, args[0].AsInstance));
+                EnsureMarkdownViewer(vm, session, args[0].AsObject);
+                return Value.Str(CurrentHtml(vm, session, args[0].AsObject));
             });
 
         vm.RegisterNativeProperty(
@@ -302,8 +302,8 @@ internal static partial class WebMarkdownViewerMethods
             "HTMLDocument",
             (_, args) =>
             {
-                EnsureMarkdownViewer(vm, session, args[0].AsInstance);
-                return Value.String(CurrentHtmlDocument(vm, session, args[0].AsInstance));
+                EnsureMarkdownViewer(vm, session, args[0].AsObject);
+                return Value.Str(CurrentHtmlDocument(vm, session, args[0].AsObject));
             });
 
         vm.RegisterNativeProperty(
@@ -311,8 +311,8 @@ internal static partial class WebMarkdownViewerMethods
             "SelectedText",
             (_, args) =>
             {
-                EnsureMarkdownViewer(vm, session, args[0].AsInstance);
-                return Value.String(GetData(vm, session, args[0].AsInstance).SelectedText);
+                EnsureMarkdownViewer(vm, session, args[0].AsObject);
+                return Value.Str(GetData(vm, session, args[0].AsObject).SelectedText);
             });
 
         vm.RegisterNativeProperty(
@@ -320,8 +320,8 @@ internal static partial class WebMarkdownViewerMethods
             "ScrollX",
             (_, args) =>
             {
-                EnsureMarkdownViewer(vm, session, args[0].AsInstance);
-                return Value.Int(GetData(vm, session, args[0].AsInstance).ScrollX);
+                EnsureMarkdownViewer(vm, session, args[0].AsObject);
+                return Value.Int(GetData(vm, session, args[0].AsObject).ScrollX);
             });
 
         vm.RegisterNativeProperty(
@@ -329,8 +329,8 @@ internal static partial class WebMarkdownViewerMethods
             "ScrollY",
             (_, args) =>
             {
-                EnsureMarkdownViewer(vm, session, args[0].AsInstance);
-                return Value.Int(GetData(vm, session, args[0].AsInstance).ScrollY);
+                EnsureMarkdownViewer(vm, session, args[0].AsObject);
+                return Value.Int(GetData(vm, session, args[0].AsObject).ScrollY);
             });
 
         vm.RegisterNativePropertySetter(
@@ -338,11 +338,11 @@ internal static partial class WebMarkdownViewerMethods
             "ScrollX",
             (_, args) =>
             {
-                WebMarkdownViewerData data = GetData(vm, session, args[0].AsInstance);
+                WebMarkdownViewerData data = GetData(vm, session, args[0].AsObject);
                 // Setting one axis passes the current value of the other, so only that axis
                 // changes.
                 data.SetScroll(RequireInt(args[1], "ScrollX"), data.ScrollY);
-                return Value.Nil;
+                return Value.NothingValue;
             });
 
         vm.RegisterNativePropertySetter(
@@ -350,9 +350,9 @@ internal static partial class WebMarkdownViewerMethods
             "ScrollY",
             (_, args) =>
             {
-                WebMarkdownViewerData data = GetData(vm, session, args[0].AsInstance);
+                WebMarkdownViewerData data = GetData(vm, session, args[0].AsObject);
                 data.SetScroll(data.ScrollX, RequireInt(args[1], "ScrollY"));
-                return Value.Nil;
+                return Value.NothingValue;
             });
     }
 
@@ -457,9 +457,9 @@ internal static partial class WebMarkdownViewerMethods
                 IReadOnlyList<MarkdownSection> sections = MarkdownSectionMethods.RequireSections(
                     args[1], "MarkdownViewer.SetSections");
                 // Only Title and Markdown are carried into the viewer's snapshot array.
-                GetData(vm, session, args[0].AsInstance).SetSections(sections.Select(section =>
+                GetData(vm, session, args[0].AsObject).SetSections(sections.Select(section =>
                     new MarkdownSectionSnapshot(section.Title, section.Markdown)).ToArray());
-                return Value.Nil;
+                return Value.NothingValue;
             });
 
         vm.RegisterNativeMethod(
@@ -468,8 +468,8 @@ internal static partial class WebMarkdownViewerMethods
             0,
             (_, args) =>
             {
-                GetData(vm, session, args[0].AsInstance).Clear();
-                return Value.Nil;
+                GetData(vm, session, args[0].AsObject).Clear();
+                return Value.NothingValue;
             });
 
         vm.RegisterNativeMethod(
@@ -478,8 +478,8 @@ internal static partial class WebMarkdownViewerMethods
             0,
             (_, args) =>
             {
-                GetData(vm, session, args[0].AsInstance).Refresh();
-                return Value.Nil;
+                GetData(vm, session, args[0].AsObject).Refresh();
+                return Value.NothingValue;
             });
 
         vm.RegisterNativeMethod(
@@ -488,8 +488,8 @@ internal static partial class WebMarkdownViewerMethods
             0,
             (_, args) =>
             {
-                EnsureMarkdownViewer(vm, session, args[0].AsInstance);
-                return Value.String(CurrentPlainText(vm, session, args[0].AsInstance));
+                EnsureMarkdownViewer(vm, session, args[0].AsObject);
+                return Value.Str(CurrentPlainText(vm, session, args[0].AsObject));
             });
 
         vm.RegisterNativeMethod(
@@ -498,8 +498,8 @@ internal static partial class WebMarkdownViewerMethods
             0,
             (_, args) =>
             {
-                EnsureMarkdownViewer(vm, session, args[0].AsInstance);
-                return Value.String(CurrentHtml(vm, session, args[0].AsInstance));
+                EnsureMarkdownViewer(vm, session, args[0].AsObject);
+                return Value.Str(CurrentHtml(vm, session, args[0].AsObject));
             });
 
         vm.RegisterNativeMethod(
@@ -508,8 +508,8 @@ internal static partial class WebMarkdownViewerMethods
             0,
             (_, args) =>
             {
-                EnsureMarkdownViewer(vm, session, args[0].AsInstance);
-                return Value.String(CurrentHtmlDocument(vm, session, args[0].AsInstance));
+                EnsureMarkdownViewer(vm, session, args[0].AsObject);
+                return Value.Str(CurrentHtmlDocument(vm, session, args[0].AsObject));
             });
 
         vm.RegisterNativeMethod(
@@ -518,8 +518,8 @@ internal static partial class WebMarkdownViewerMethods
             0,
             (_, args) =>
             {
-                GetData(vm, session, args[0].AsInstance).ScrollToTop();
-                return Value.Nil;
+                GetData(vm, session, args[0].AsObject).ScrollToTop();
+                return Value.NothingValue;
             });
 
         vm.RegisterNativeMethod(
@@ -528,8 +528,8 @@ internal static partial class WebMarkdownViewerMethods
             0,
             (_, args) =>
             {
-                GetData(vm, session, args[0].AsInstance).SelectAll();
-                return Value.Nil;
+                GetData(vm, session, args[0].AsObject).SelectAll();
+                return Value.NothingValue;
             });
 
         vm.RegisterNativeMethod(
@@ -538,8 +538,8 @@ internal static partial class WebMarkdownViewerMethods
             0,
             (_, args) =>
             {
-                GetData(vm, session, args[0].AsInstance).ClearSelection();
-                return Value.Nil;
+                GetData(vm, session, args[0].AsObject).ClearSelection();
+                return Value.NothingValue;
             });
 
         vm.RegisterNativeMethod(
@@ -548,9 +548,9 @@ internal static partial class WebMarkdownViewerMethods
             0,
             (_, args) =>
             {
-                WebMarkdownViewerData data = GetData(vm, session, args[0].AsInstance);
+                WebMarkdownViewerData data = GetData(vm, session, args[0].AsObject);
                 data.CopySelectedText();
-                return Value.Nil;
+                return Value.NothingValue;
             });
 
         vm.RegisterNativeMethod(
@@ -559,16 +559,16 @@ internal static partial class WebMarkdownViewerMethods
             0,
             (_, args) =>
             {
-                WebControlState state = session.GetOrCreateState(args[0].AsInstance);
+                WebControlState state = session.GetOrCreateState(args[0].AsObject);
                 // Explicit flags are cleared before the restyle is queued, so the rebuilt style
                 // falls back to the palette. BackgroundColour and SelectionColour keep their
                 // values.
                 state.ClearExplicitProperties(ThemeColourProperties);
-                GetData(vm, session, args[0].AsInstance).ResetColourOverrides();
+                GetData(vm, session, args[0].AsObject).ResetColourOverrides();
                 state.IncrementStyleRevision();
                 state.IncrementRevision();
                 state.AddOperation("MarkdownViewer", "Restyle");
-                return Value.Nil;
+                return Value.NothingValue;
             });
     }
 

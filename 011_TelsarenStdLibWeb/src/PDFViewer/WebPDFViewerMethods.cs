@@ -44,35 +44,35 @@ public static class WebPdfViewerMethods
         RegisterPageNavigation(vm, session);
 
         vm.RegisterNativeMethod("PDFViewer", "Clear", 0,
-            (receiver, _) => { WebPdfViewerBridge.Clear(vm, session, receiver.AsInstance, "clear"); return Value.NothingValue; });
+            (_, call) => { WebPdfViewerBridge.Clear(vm, session, call[0].AsObject, "clear"); return Value.NothingValue; });
         // Loads start without being awaited. They are given the current event's cancellation
         // token.
-        vm.RegisterNativeMethod("PDFViewer", "Load", 1, (receiver, arguments) =>
-        { _ = WebPdfViewerBridge.Load(vm, session, receiver.AsInstance, arguments[0],
+        vm.RegisterNativeMethod("PDFViewer", "Load", 1, (_, call) =>
+        { _ = WebPdfViewerBridge.Load(vm, session, call[0].AsObject, call[1],
             vm.CurrentEventCancellationToken); return Value.NothingValue; });
-        vm.RegisterNativeMethod("PDFViewer", "Load", 2, (receiver, arguments) =>
-        { _ = WebPdfViewerBridge.Load(vm, session, receiver.AsInstance, arguments[0],
-            vm.CurrentEventCancellationToken, WebPdfMime.TryCanonical(arguments[1].AsString())); return Value.NothingValue; });
-        vm.RegisterNativeMethod("PDFViewer", "LoadResource", 1, (receiver, arguments) =>
-        { _ = WebPdfViewerBridge.LoadResource(vm, session, receiver.AsInstance, arguments[0],
+        vm.RegisterNativeMethod("PDFViewer", "Load", 2, (_, call) =>
+        { _ = WebPdfViewerBridge.Load(vm, session, call[0].AsObject, call[1],
+            vm.CurrentEventCancellationToken, WebPdfMime.TryCanonical(call[2].AsString())); return Value.NothingValue; });
+        vm.RegisterNativeMethod("PDFViewer", "LoadResource", 1, (_, call) =>
+        { _ = WebPdfViewerBridge.LoadResource(vm, session, call[0].AsObject, call[1],
             vm.CurrentEventCancellationToken); return Value.NothingValue; });
     }
 
     private static void RegisterZoomAndResource(VM.VM vm, WebRuntimeSession session)
     {
-        vm.RegisterNativePropertySetter("PDFViewer", "Zoom", (receiver, value) =>
-        { WebPdfViewerBridge.SetZoom(vm, session, receiver.AsInstance, RequireZoom(value)); return Value.NothingValue; });
-        vm.RegisterNativePropertySetter("PDFViewer", "ZoomMode", (receiver, value) =>
-        { WebPdfViewerBridge.SetZoomMode(vm, session, receiver.AsInstance, value.AsInteger); return Value.NothingValue; });
+        vm.RegisterNativePropertySetter("PDFViewer", "Zoom", (_, call) =>
+        { WebPdfViewerBridge.SetZoom(vm, session, call[0].AsObject, RequireZoom(call[1])); return Value.NothingValue; });
+        vm.RegisterNativePropertySetter("PDFViewer", "ZoomMode", (_, call) =>
+        { WebPdfViewerBridge.SetZoomMode(vm, session, call[0].AsObject, call[1].AsInt); return Value.NothingValue; });
         // Setting ResourceName starts a load.
-        vm.RegisterNativePropertySetter("PDFViewer", "ResourceName", (receiver, value) =>
-        { _ = WebPdfViewerBridge.LoadResource(vm, session, receiver.AsInstance, value, vm.CurrentEventCancellationToken); return Value.NothingValue; });
+        vm.RegisterNativePropertySetter("PDFViewer", "ResourceName", (_, call) =>
+        { _ = WebPdfViewerBridge.LoadResource(vm, session, call[0].AsObject, call[1], vm.CurrentEventCancellationToken); return Value.NothingValue; });
     }
 
     private static void RegisterPageNavigation(VM.VM vm, WebRuntimeSession session)
     {
-        vm.RegisterNativePropertySetter("PDFViewer", "PageIndex", (receiver, value) =>
-        { WebPdfViewerBridge.SetPageIndex(vm, session, receiver.AsInstance, value.AsInteger); return Value.NothingValue; });
+        vm.RegisterNativePropertySetter("PDFViewer", "PageIndex", (_, call) =>
+        { WebPdfViewerBridge.SetPageIndex(vm, session, call[0].AsObject, call[1].AsInt); return Value.NothingValue; });
     }
 
     /// <summary>

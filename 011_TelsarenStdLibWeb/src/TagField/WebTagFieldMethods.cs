@@ -11,31 +11,31 @@ internal static class WebTagFieldMethods
     /// </summary>
     public static void Register(VM.VM vm, WebRuntimeSession session)
     {
-        vm.RegisterNativeMethod("TagField", "Constructor", 0, (receiver, _) =>
+        vm.RegisterNativeMethod("TagField", "Constructor", 0, (_, call) =>
         {
-            RequireData(vm, session, receiver.AsInstance);
+            RequireData(vm, session, call[0].AsObject);
             return Value.NothingValue;
         });
-        vm.RegisterNativeProperty("TagField", "Text", (receiver, _) =>
+        vm.RegisterNativeProperty("TagField", "Text", (_, call) =>
         {
-            var state = session.GetOrCreateState(receiver.AsInstance);
+            var state = session.GetOrCreateState(call[0].AsObject);
             return Value.Str(string.Join(", ", state.GetProperty("Tags").StringListValue));
         });
-        vm.RegisterNativePropertySetter("TagField", "Text", (receiver, value) =>
+        vm.RegisterNativePropertySetter("TagField", "Text", (_, call) =>
         {
-            var instance = receiver.AsInstance;
+            var instance = call[0].AsObject;
             var state = session.GetOrCreateState(instance);
             var data = RequireData(vm, session, instance);
             // Setting Text replaces every tag. TagAdded fires once per accepted tag, and parsing
             // stops at the first rejection other than -2.
             data.RemoveAll();
-            foreach (var text in ParseTagTexts(value.AsString()))
+            foreach (var text in ParseTagTexts(call[1].AsString()))
             {
                 var result = TryAddTag(vm, session, state, data, text);
                 // -2 (duplicate, limit or vetoed) skips one text; -1 ends the loop. ParseTagTexts
                 // already drops empty and over-long texts.
                 if (result < 0 && result != -2) break;
-                vm.InvokeEventForHost(receiver, "TagField", "TagAdded",
+                vm.InvokeEventForHost(call[0], "TagField", "TagAdded",
                     [Value.Int(result), Value.Str(data.TextAt(result)), data.DataAt(result)]);
             }
             // Updates the state without enqueuing a collection patch.
@@ -43,161 +43,161 @@ internal static class WebTagFieldMethods
             state.SetProperty("TagCount", WebPropertyValue.Integer(data.Count));
             return Value.NothingValue;
         });
-        vm.RegisterNativeProperty("TagField", "TagCount", (receiver, _) =>
+        vm.RegisterNativeProperty("TagField", "TagCount", (_, call) =>
         {
-            RequireData(vm, session, receiver.AsInstance);
-            return Value.Int(session.GetOrCreateState(receiver.AsInstance)
+            RequireData(vm, session, call[0].AsObject);
+            return Value.Int(session.GetOrCreateState(call[0].AsObject)
                 .GetProperty("TagCount").IntegerValue);
         });
 
-        vm.RegisterNativeMethod("TagField", "AddTag", 1, (receiver, arguments) =>
+        vm.RegisterNativeMethod("TagField", "AddTag", 1, (_, call) =>
         {
-            var instance = receiver.AsInstance;
+            var instance = call[0].AsObject;
             var state = session.GetOrCreateState(instance);
             var data = RequireData(vm, session, instance);
-            var result = TryAddTag(vm, session, state, data, arguments[0].AsString());
+            var result = TryAddTag(vm, session, state, data, call[1].AsString());
             // -1 means empty or over-long text and gives Nothing; -2 is handed back to the script.
             if (result == -1) return Value.NothingValue;
             if (result == -2) return Value.Int(-2);
 
             SyncRenderState(session, instance, state, data, resetEditor: false);
-            vm.InvokeEventForHost(receiver, "TagField", "TagAdded",
+            vm.InvokeEventForHost(call[0], "TagField", "TagAdded",
                 [Value.Int(result), Value.Str(data.TextAt(result)), data.DataAt(result)]);
             return Value.Int(result);
         });
-        vm.RegisterNativeMethod("TagField", "AddTag", 2, (receiver, arguments) =>
+        vm.RegisterNativeMethod("TagField", "AddTag", 2, (_, call) =>
         {
-            var instance = receiver.AsInstance;
+            var instance = call[0].AsObject;
             var state = session.GetOrCreateState(instance);
             var data = RequireData(vm, session, instance);
-            var result = TryAddTag(vm, session, state, data, arguments[0].AsString());
+            var result = TryAddTag(vm, session, state, data, call[1].AsString());
             // With data, every rejection gives Nothing. The data is set before the event so
             // handlers see it.
             if (result == -1 || result == -2) return Value.NothingValue;
-            data.SetTagData(result, arguments[1]);
+            data.SetTagData(result, call[2]);
 
             SyncRenderState(session, instance, state, data, resetEditor: false);
-            vm.InvokeEventForHost(receiver, "TagField", "TagAdded",
+            vm.InvokeEventForHost(call[0], "TagField", "TagAdded",
                 [Value.Int(result), Value.Str(data.TextAt(result)), data.DataAt(result)]);
             return Value.Int(result);
         });
-        vm.RegisterNativeMethod("TagField", "TagText", 1, (receiver, arguments) =>
+        vm.RegisterNativeMethod("TagField", "TagText", 1, (_, call) =>
         {
-            RequireData(vm, session, receiver.AsInstance);
+            RequireData(vm, session, call[0].AsObject);
             // checked makes an index beyond the int range throw rather than wrap.
-            var index = checked((int)arguments[0].IntegerValue);
+            var index = checked((int)call[1].IntegerValue);
             // Bounds come from the mirrored TagCount property, not from the data list.
-            var value = index is >= 0 && index < session.GetOrCreateState(receiver.AsInstance)
+            var value = index is >= 0 && index < session.GetOrCreateState(call[0].AsObject)
                 .GetProperty("TagCount").IntegerValue
-                ? RequireData(vm, session, receiver.AsInstance).TextAt(index)
+                ? RequireData(vm, session, call[0].AsObject).TextAt(index)
                 : "";
             return Value.Str(value);
         });
-        vm.RegisterNativeMethod("TagField", "SetTagText", 2, (receiver, arguments) =>
+        vm.RegisterNativeMethod("TagField", "SetTagText", 2, (_, call) =>
         {
-            RequireData(vm, session, receiver.AsInstance);
-            var index = checked((int)arguments[0].IntegerValue);
+            RequireData(vm, session, call[0].AsObject);
+            var index = checked((int)call[1].IntegerValue);
             if (index < 0 || index >=
-                session.GetOrCreateState(receiver.AsInstance).GetProperty("TagCount").IntegerValue)
+                session.GetOrCreateState(call[0].AsObject).GetProperty("TagCount").IntegerValue)
                 return Value.NothingValue;
-            var data = RequireData(vm, session, receiver.AsInstance);
-            data.SetTagText(index, arguments[1].AsString());
-            var state = session.GetOrCreateState(receiver.AsInstance);
+            var data = RequireData(vm, session, call[0].AsObject);
+            data.SetTagText(index, call[2].AsString());
+            var state = session.GetOrCreateState(call[0].AsObject);
             // Only Tags is updated here. TagCount is unchanged and no patch is enqueued.
             state.SetProperty("Tags", WebPropertyValue.StringList(data.Texts, false));
             return Value.NothingValue;
         });
-        vm.RegisterNativeMethod("TagField", "TagData", 1, (receiver, arguments) =>
+        vm.RegisterNativeMethod("TagField", "TagData", 1, (_, call) =>
         {
-            RequireData(vm, session, receiver.AsInstance);
-            var state = session.GetOrCreateState(receiver.AsInstance);
-            var index = checked((int)arguments[0].IntegerValue);
+            RequireData(vm, session, call[0].AsObject);
+            var state = session.GetOrCreateState(call[0].AsObject);
+            var index = checked((int)call[1].IntegerValue);
             return index >= 0 && index < state.GetProperty("TagCount").IntegerValue
-                ? RequireData(vm, session, receiver.AsInstance).DataAt(index)
+                ? RequireData(vm, session, call[0].AsObject).DataAt(index)
                 : Value.NothingValue;
         });
-        vm.RegisterNativeMethod("TagField", "SetTagData", 2, (receiver, arguments) =>
+        vm.RegisterNativeMethod("TagField", "SetTagData", 2, (_, call) =>
         {
-            RequireData(vm, session, receiver.AsInstance);
-            var state = session.GetOrCreateState(receiver.AsInstance);
-            var index = checked((int)arguments[0].IntegerValue);
+            RequireData(vm, session, call[0].AsObject);
+            var state = session.GetOrCreateState(call[0].AsObject);
+            var index = checked((int)call[1].IntegerValue);
             if (index >= 0 && index < state.GetProperty("TagCount").IntegerValue)
-                RequireData(vm, session, receiver.AsInstance).SetTagData(index, arguments[1]);
+                RequireData(vm, session, call[0].AsObject).SetTagData(index, call[2]);
             return Value.NothingValue;
         });
-        vm.RegisterNativeMethod("TagField", "IndexOf", 1, (receiver, arguments) =>
+        vm.RegisterNativeMethod("TagField", "IndexOf", 1, (_, call) =>
         {
-            RequireData(vm, session, receiver.AsInstance);
-            var state = session.GetOrCreateState(receiver.AsInstance);
+            RequireData(vm, session, call[0].AsObject);
+            var state = session.GetOrCreateState(call[0].AsObject);
             // A non-string argument is looked up as tag data, and the result is then bounded by
             // the suggestion count.
-            if (arguments[0].IsString) // (String text) — case-insensitive.
-                return Value.Int(RequireData(vm, session, receiver.AsInstance)
-                    .IndexOf(arguments[0].AsString(), caseSensitive: false));
-            var suggestions = RequireData(vm, session, receiver.AsInstance).SuggestionTexts();
-            var index = RequireData(vm, session, receiver.AsInstance).IndexOfTagData(arguments[0]);
+            if (call[1].IsString) // (String text) — case-insensitive.
+                return Value.Int(RequireData(vm, session, call[0].AsObject)
+                    .IndexOf(call[1].AsString(), caseSensitive: false));
+            var suggestions = RequireData(vm, session, call[0].AsObject).SuggestionTexts();
+            var index = RequireData(vm, session, call[0].AsObject).IndexOfTagData(call[1]);
             return Value.Int(index is >= 0 && index < suggestions.Count ? index : -1);
         });
-        vm.RegisterNativeMethod("TagField", "IndexOf", 2, (receiver, arguments) =>
+        vm.RegisterNativeMethod("TagField", "IndexOf", 2, (_, call) =>
         {
-            RequireData(vm, session, receiver.AsInstance);
+            RequireData(vm, session, call[0].AsObject);
             // The bool is an ignore-case flag, so it is inverted into caseSensitive.
-            var ignoreCase = arguments[1].IsBool && arguments[1].AsBool; // Missing/Nothing defaults false.
-            return Value.Int(RequireData(vm, session, receiver.AsInstance)
-                .IndexOf(arguments[0].AsString(), !ignoreCase));
+            var ignoreCase = call[2].IsBool && call[2].AsBool; // Missing/Nothing defaults false.
+            return Value.Int(RequireData(vm, session, call[0].AsObject)
+                .IndexOf(call[1].AsString(), !ignoreCase));
         });
-        vm.RegisterNativeMethod("TagField", "IndexOfTagData", 1, (receiver, arguments) =>
+        vm.RegisterNativeMethod("TagField", "IndexOfTagData", 1, (_, call) =>
         {
-            RequireData(vm, session, receiver.AsInstance);
-            var texts = session.GetOrCreateState(receiver.AsInstance).GetProperty("Tags").StringListValue;
-            var index = RequireData(vm, session, receiver.AsInstance).IndexOfTagData(arguments[0]);
+            RequireData(vm, session, call[0].AsObject);
+            var texts = session.GetOrCreateState(call[0].AsObject).GetProperty("Tags").StringListValue;
+            var index = RequireData(vm, session, call[0].AsObject).IndexOfTagData(call[1]);
             return Value.Int(index is >= 0 && index < texts.Count ? index : -1);
         });
-        vm.RegisterNativeMethod("TagField", "RemoveTag", 1, (receiver, arguments) =>
+        vm.RegisterNativeMethod("TagField", "RemoveTag", 1, (_, call) =>
         {
-            RequireData(vm, session, receiver.AsInstance);
-            var state = session.GetOrCreateState(receiver.AsInstance);
-            var index = checked((int)arguments[0].IntegerValue);
+            RequireData(vm, session, call[0].AsObject);
+            var state = session.GetOrCreateState(call[0].AsObject);
+            var index = checked((int)call[1].IntegerValue);
             if (index < 0 || index >= state.GetProperty("TagCount").IntegerValue)
                 return Value.NothingValue;
 
-            var data = RequireData(vm, session, receiver.AsInstance);
+            var data = RequireData(vm, session, call[0].AsObject);
             var text = data.TextAt(index);
             data.Remove(index);
 
-            SyncRenderState(session, receiver.AsInstance, state, data, resetEditor: false);
-            vm.InvokeEventForHost(receiver, "TagField", "TagRemoved", [Value.Int(index), Value.Str(text)]);
+            SyncRenderState(session, call[0].AsObject, state, data, resetEditor: false);
+            vm.InvokeEventForHost(call[0], "TagField", "TagRemoved", [Value.Int(index), Value.Str(text)]);
             return Value.NothingValue;
         });
-        vm.RegisterNativeMethod("TagField", "RemoveAllTags", 0, (receiver, _) =>
+        vm.RegisterNativeMethod("TagField", "RemoveAllTags", 0, (_, call) =>
         {
-            RequireData(vm, session, receiver.AsInstance);
-            var state = session.GetOrCreateState(receiver.AsInstance);
+            RequireData(vm, session, call[0].AsObject);
+            var state = session.GetOrCreateState(call[0].AsObject);
             // With no tags, no TagsCleared event fires.
             if (state.GetProperty("TagCount").IntegerValue == 0) return Value.NothingValue;
 
-            var data = RequireData(vm, session, receiver.AsInstance);
+            var data = RequireData(vm, session, call[0].AsObject);
             data.RemoveAll();
 
-            SyncRenderState(session, receiver.AsInstance, state, data, resetEditor: false);
-            vm.InvokeEventForHost(receiver, "TagField", "TagsCleared", []);
+            SyncRenderState(session, call[0].AsObject, state, data, resetEditor: false);
+            vm.InvokeEventForHost(call[0], "TagField", "TagsCleared", []);
             return Value.NothingValue;
         });
-        vm.RegisterNativeMethod("TagField", "AddSuggestion", 1, (receiver, arguments) =>
+        vm.RegisterNativeMethod("TagField", "AddSuggestion", 1, (_, call) =>
         {
-            RequireData(vm, session, receiver.AsInstance);
-            RequireData(vm, session, receiver.AsInstance)
-                .AddSuggestion(arguments[0].AsString());
-            var state = session.GetOrCreateState(receiver.AsInstance);
+            RequireData(vm, session, call[0].AsObject);
+            RequireData(vm, session, call[0].AsObject)
+                .AddSuggestion(call[1].AsString());
+            var state = session.GetOrCreateState(call[0].AsObject);
             state.SetProperty("Suggestions", WebPropertyValue.StringList(
-                RequireData(vm, session, receiver.AsInstance).SuggestionTexts(), false));
+                RequireData(vm, session, call[0].AsObject).SuggestionTexts(), false));
             return Value.NothingValue;
         });
-        vm.RegisterNativeMethod("TagField", "RemoveAllSuggestions", 0, (receiver, _) =>
+        vm.RegisterNativeMethod("TagField", "RemoveAllSuggestions", 0, (_, call) =>
         {
-            RequireData(vm, session, receiver.AsInstance);
-            RequireData(vm, session, receiver.AsInstance).RemoveAllSuggestions();
-            var state = session.GetOrCreateState(receiver.AsInstance);
+            RequireData(vm, session, call[0].AsObject);
+            RequireData(vm, session, call[0].AsObject).RemoveAllSuggestions();
+            var state = session.GetOrCreateState(call[0].AsObject);
             state.SetProperty("Suggestions", WebPropertyValue.StringList(
                 Array.Empty<string>(), false));
             return Value.NothingValue;
