@@ -66,7 +66,7 @@ public sealed partial class WebRuntimeSession : IDisposable
     /// Runs compute on the interpreter thread and returns its result, exception or cancellation to
     /// the caller.
     /// </summary>
-    private async Task<T> RouteThroughVm<T>(
+    private async Task<T> RunOnVmThreadAsync<T>(
         Func<CancellationToken, T> compute,
         CancellationToken cancellationToken)
     {

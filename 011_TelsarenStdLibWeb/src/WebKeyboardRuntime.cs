@@ -29,13 +29,13 @@ internal sealed class WebKeyboardRuntime
         vm.RegisterNativeSharedMethod(
             "Keyboard", "IsKeyDown", 1,
             (_, args) => Value.Bool(
-                args[0].Kind == ValueKind.String &&
-                _keysDown.Contains(args[0].AsString())));
+                args[0].IsString &&
+                _keysDown.Contains(args[0].AsString)));
         vm.RegisterNativeSharedMethod(
             "Keyboard", "IsPhysicalKeyDown", 1,
             (_, args) => Value.Bool(
-                args[0].Kind == ValueKind.String &&
-                _physicalKeysDown.Contains(args[0].AsString())));
+                args[0].IsString &&
+                _physicalKeysDown.Contains(args[0].AsString)));
         vm.RegisterNativeSharedProperty(
             "Keyboard", "ShiftDown",
             (_, _) => Value.Bool(_shift));

@@ -225,7 +225,7 @@ public static partial class WebRequestRuntime
                 var header = ValidateHeaderPair(ToTelsarenString(args[1], "Response header name"),
                     ToTelsarenString(args[2], "Response header value"));
                 RequireResponse(args).SetHeader(header.Name, header.Value);
-                return Value.Nothing;
+                return Value.NothingValue;
             });
         vm.RegisterNativeMethod("WebResponse", "AddHeader", 2,
             static (_, args) =>
@@ -233,7 +233,7 @@ public static partial class WebRequestRuntime
                 var header = ValidateHeaderPair(ToTelsarenString(args[1], "Response header name"),
                     ToTelsarenString(args[2], "Response header value"));
                 RequireResponse(args).AddHeader(header.Name, header.Value);
-                return Value.Nothing;
+                return Value.NothingValue;
             });
         vm.RegisterNativeMethod("WebResponse", "SetCookie", 2,
             static (_, args) =>
@@ -241,7 +241,7 @@ public static partial class WebRequestRuntime
                 string name = ToTelsarenString(args[1], "A cookie name");
                 string value = ToTelsarenString(args[2], "A cookie value");
                 RequireResponse(args).AddCookie(CreateCookie(name, value, options: null, delete: false));
-                return Value.Nothing;
+                return Value.NothingValue;
             });
         vm.RegisterNativeMethod("WebResponse", "SetCookie", 3,
             static (_, args) =>
@@ -250,14 +250,14 @@ public static partial class WebRequestRuntime
                 string value = ToTelsarenString(args[2], "A cookie value");
                 WebCookieOptionsState options = RequireCookieOptions(args[3]);
                 RequireResponse(args).AddCookie(CreateCookie(name, value, options, delete: false));
-                return Value.Nothing;
+                return Value.NothingValue;
             });
         vm.RegisterNativeMethod("WebResponse", "DeleteCookie", 1,
             static (_, args) =>
             {
                 string name = ToTelsarenString(args[1], "A cookie name");
                 RequireResponse(args).AddCookie(CreateCookie(name, "", options: null, delete: true));
-                return Value.Nothing;
+                return Value.NothingValue;
             });
         vm.RegisterNativeMethod("WebResponse", "DeleteCookie", 2,
             static (_, args) =>
@@ -265,7 +265,7 @@ public static partial class WebRequestRuntime
                 string name = ToTelsarenString(args[1], "A cookie name");
                 WebCookieOptionsState options = RequireCookieOptions(args[2]);
                 RequireResponse(args).AddCookie(CreateCookie(name, "", options, delete: true));
-                return Value.Nothing;
+                return Value.NothingValue;
             });
     }
 
@@ -386,7 +386,7 @@ public static partial class WebRequestRuntime
                 // args[0] is the instance under construction. Every WebCookieOptions gets its own
                 // state here.
                 CookieOptionsTable.AddOrUpdate(args[0].AsObject, new WebCookieOptionsState());
-                return Value.Nothing;
+                return Value.NothingValue;
             });
 
         vm.RegisterNativeProperty("WebCookieOptions", "Domain",
@@ -395,8 +395,8 @@ public static partial class WebRequestRuntime
             static (_, args) =>
             {
                 RequireCookieOptionsState(args).Domain = ValidateCookieAttribute(
-                    ToTelsarenString(args[3], "A cookie domain"), "Domain", disallowSlash: true);
-                return Value.Nothing;
+                    ToTelsarenString(args[1], "A cookie domain"), "Domain", disallowSlash: true);
+                return Value.NothingValue;
             });
         vm.RegisterNativeProperty("WebCookieOptions", "Path",
             static (_, args) => Value.Str(RequireCookieOptionsState(args).Path));
@@ -404,59 +404,59 @@ public static partial class WebRequestRuntime
             static (_, args) =>
             {
                 RequireCookieOptionsState(args).Path = ValidateCookieAttribute(
-                    ToTelsarenString(args[3], "A cookie path"), "Path", disallowSlash: false);
-                return Value.Nothing;
+                    ToTelsarenString(args[1], "A cookie path"), "Path", disallowSlash: false);
+                return Value.NothingValue;
             });
         vm.RegisterNativeProperty("WebCookieOptions", "Expires",
             static (_, args) => Value.DateTime(RequireCookieOptionsState(args).Expires));
         vm.RegisterNativePropertySetter("WebCookieOptions", "Expires",
             static (_, args) =>
             {
-                RequireCookieOptionsState(args).Expires = RequireDateTime(args[3], "A cookie expiry");
-                return Value.Nothing;
+                RequireCookieOptionsState(args).Expires = RequireDateTime(args[1], "A cookie expiry");
+                return Value.NothingValue;
             });
         vm.RegisterNativeProperty("WebCookieOptions", "MaximumAge",
             static (_, args) => Value.Int(RequireCookieOptionsState(args).MaximumAgeSeconds));
         vm.RegisterNativePropertySetter("WebCookieOptions", "MaximumAge",
             static (_, args) =>
             {
-                long age = RequireInteger(args[3], "The cookie maximum age");
+                long age = RequireInteger(args[1], "The cookie maximum age");
                 // 31,536,000 seconds is 365 × 86,400, one non-leap year.
                 if (age is < 0 or > 31_536_000L)
                     throw new RuntimeError("WebCookieOptions.MaximumAge must be between 0 and 31,536,000 seconds.",
                         SourceLocation.None, ErrorCategory.TypeMismatch);
                 RequireCookieOptionsState(args).MaximumAgeSeconds = age;
-                return Value.Nothing;
+                return Value.NothingValue;
             });
         vm.RegisterNativeProperty("WebCookieOptions", "Secure",
             static (_, args) => Value.Bool(RequireCookieOptionsState(args).Secure));
         vm.RegisterNativePropertySetter("WebCookieOptions", "Secure",
             static (_, args) =>
             {
-                RequireCookieOptionsState(args).Secure = RequireBool(args[3], "WebCookieOptions.Secure");
-                return Value.Nothing;
+                RequireCookieOptionsState(args).Secure = RequireBool(args[1], "WebCookieOptions.Secure");
+                return Value.NothingValue;
             });
         vm.RegisterNativeProperty("WebCookieOptions", "HttpOnly",
             static (_, args) => Value.Bool(RequireCookieOptionsState(args).HttpOnly));
         vm.RegisterNativePropertySetter("WebCookieOptions", "HttpOnly",
             static (_, args) =>
             {
-                RequireCookieOptionsState(args).HttpOnly = RequireBool(args[3], "WebCookieOptions.HttpOnly");
-                return Value.Nothing;
+                RequireCookieOptionsState(args).HttpOnly = RequireBool(args[1], "WebCookieOptions.HttpOnly");
+                return Value.NothingValue;
             });
         vm.RegisterNativeProperty("WebCookieOptions", "SameSite",
             static (_, args) => Value.Int((int)RequireCookieOptionsState(args).SameSite));
         vm.RegisterNativePropertySetter("WebCookieOptions", "SameSite",
             static (_, args) =>
             {
-                long kind = RequireInteger(args[3], "A WebCookieSameSite value");
+                long kind = RequireInteger(args[1], "A WebCookieSameSite value");
                 // Only the three defined policies are accepted. The shared WebCookieSameSite
                 // properties expose them as Strict 0, Lax 1, None 2.
                 if (!Enum.IsDefined(typeof(WebCookieSameSiteKind), (int)kind))
                     throw new RuntimeError("WebCookieOptions.SameSite has an unknown policy.", SourceLocation.None,
                         ErrorCategory.TypeMismatch);
                 RequireCookieOptionsState(args).SameSite = (WebCookieSameSiteKind)kind;
-                return Value.Nothing;
+                return Value.NothingValue;
             });
 
         vm.RegisterNativeSharedProperty("WebCookieSameSite", "Strict",

@@ -11,23 +11,23 @@ public static partial class WebControlDescriptors
         new("SelectionMode", "selectionMode", WebControlValueKind.Enum, WebControlPropertyEditorKind.Enum,
             _ => WebPropertyValue.Enum("Single", ["Single", "Multiple"]), true, false, true, 0x0001_0000,
             ["Single", "Multiple"], "SelectionMode", null, null, null, null, false, false, false, false, false, false,
-            false, false, false, false, "TreeView", "SelectionMode", null),
+            false, false, false, false, false, "TreeView", "SelectionMode", null),
         new("RowHeight", "rowHeight", WebControlValueKind.Integer, WebControlPropertyEditorKind.Integer,
             _ => WebPropertyValue.Integer(0), true, false, true, 0x0001_0000, null, null, 0L, 512L, null, null,
-            false, false, false, false, false, false, false, false, false, false, "TreeView", "RowHeight",
+            false, false, false, false, false, false, false, false, false, false, false, "TreeView", "RowHeight",
             "0 = theme default"),
         new("AllowDragReorder", "allowDragReorder", WebControlValueKind.Boolean, WebControlPropertyEditorKind.Boolean,
             _ => WebPropertyValue.Boolean(false), true, false, true, 0x0001_0000, null, null, null, null, null, null,
-            false, false, false, false, false, false, false, false, false, false, "TreeView", "AllowDragReorder", null),
+            false, false, false, false, false, false, false, false, false, false, false, "TreeView", "AllowDragReorder", null),
         new("RootNodeCount", "rootNodeCount", WebControlValueKind.Integer, WebControlPropertyEditorKind.Integer,
             _ => WebPropertyValue.Integer(0), false, false, true, 0x0001_0000, null, null, null, null, null, null,
-            false, true, false, false, false, false, false, false, false, false, null, null, null),
+            false, true, false, false, false, false, false, false, false, false, false, null, null, null),
         new("SelectedNode", "selectedNode", WebControlValueKind.Object, WebControlPropertyEditorKind.Text,
             _ => WebPropertyValue.Object(), false, false, true, 0x0001_0000, null, null, null, null, null, null,
-            false, false, false, false, false, false, false, false, false, false, null, null, null),
+            false, false, false, false, false, false, false, false, false, false, false, null, null, null),
         new("SelectedNodes", "selectedNodes", WebControlValueKind.Object, WebControlPropertyEditorKind.Text,
             _ => WebPropertyValue.Object(), false, false, true, 0x0001_0000, null, null, null, null, null, null,
-            false, true, false, false, false, false, false, false, false, false, null, null, null)
+            false, true, false, false, false, false, false, false, false, false, false, null, null, null)
     ];
 
     private static IReadOnlyList<WebControlPropertyDescriptor> ListBoxProperties()
@@ -37,25 +37,25 @@ public static partial class WebControlDescriptors
         // that starts empty.
         properties.Add(new("Rows", "rows", WebControlValueKind.StringList, WebControlPropertyEditorKind.Collection,
             _ => WebPropertyValue.StringList([]), true, false, false, 0x0001_0000, null, null, null, null, null, null,
-            false, false, false, false, false, false, false, false, true, false, "Rows", "Rows", null));
+            false, false, false, false, false, false, false, false, true, false, false, "Rows", "Rows", null));
         properties.Add(new("SelectionMode", "selectionMode", WebControlValueKind.Enum, WebControlPropertyEditorKind.Enum,
             _ => WebPropertyValue.Enum("Single", ["Single", "Multiple"]), true, false, true, 0x0001_0000,
             ["Single", "Multiple"], "SelectionMode", null, null, null, null, false, false, false, false, false, false,
-            false, false, false, false, "Rows", "SelectionMode", null));
+            false, false, false, false, false, "Rows", "SelectionMode", null));
         properties.Add(new("ColumnWidths", "columnWidths", WebControlValueKind.String,
             WebControlPropertyEditorKind.Text,
             _ => WebPropertyValue.String(""), true, false, true, 0x0001_0000, null, null, null, null, null, null, false,
-            false, false, false, false, false, false, false, false, false, "Columns", "ColumnWidths", null));
+            false, false, false, false, false, false, false, false, false, false, "Columns", "ColumnWidths", null));
         // InitialColumns and ColumnTextAlignments are plain strings that start empty, grouped
         // under "Columns".
         properties.Add(new("InitialColumns", "initialColumns", WebControlValueKind.String,
             WebControlPropertyEditorKind.Text,
             _ => WebPropertyValue.String(""), true, false, false, 0x0001_0000, null, null, null, null, null, null, false,
-            false, false, false, false, false, false, false, false, false, "Columns", "Column Headers", null));
+            false, false, false, false, false, false, false, false, false, false, "Columns", "Column Headers", null));
         properties.Add(new("ColumnTextAlignments", "columnTextAlignments", WebControlValueKind.String,
             WebControlPropertyEditorKind.Text,
             _ => WebPropertyValue.String(""), true, false, false, 0x0001_0000, null, null, null, null, null, null, false,
-            false, false, false, false, false, false, false, false, false, "Columns", "Column Alignments", null));
+            false, false, false, false, false, false, false, false, false, false, "Columns", "Column Alignments", null));
 
         foreach (var (name, initial) in new[]
                  {
@@ -87,7 +87,7 @@ public static partial class WebControlDescriptors
             properties.Add(new(name, char.ToLowerInvariant(name[0]) + name[1..], WebControlValueKind.Integer,
                 WebControlPropertyEditorKind.Integer,
                 _ => WebPropertyValue.Integer(initial), designable, false, true, 0x0001_0000, null, null, minimum,
-                maximum, null, null, false, false, false, false, false, false, false, false, false, false,
+                maximum, null, null, false, false, false, false, false, false, false, false, false, false, false,
                 multiple ? "Columns" : "ListBox", name, null));
         }
 
@@ -105,7 +105,7 @@ public static partial class WebControlDescriptors
             properties.Add(new(name, char.ToLowerInvariant(name[0]) + name[1..], WebControlValueKind.Boolean,
                 WebControlPropertyEditorKind.Boolean,
                 _ => WebPropertyValue.Boolean(initial), true, true, true, 0x0001_0000, null, null, null, null, null,
-                null, false, false, false, false, false, false, false, false, false, false, "ListBox", name, null));
+                null, false, false, false, false, false, false, false, false, false, false, false, "ListBox", name, null));
         }
 
         foreach (var (name, kind) in new[]
@@ -136,15 +136,15 @@ public static partial class WebControlDescriptors
                 ? new(name, char.ToLowerInvariant(name[0]) + name[1..], kind, WebControlPropertyEditorKind.Enum,
                     _ => defaultValue, false, false, true, 0x0001_0000, ["None", "Ascending", "Descending"],
                     "SortDirection", null, null, null, null, false, true, false, false, false, false, false, false,
-                    false, false, null, null, null)
+                    false, false, false, null, null, null)
                 : new(name, char.ToLowerInvariant(name[0]) + name[1..], kind, WebControlPropertyEditorKind.Text,
                     _ => defaultValue, false, false, true, 0x0001_0000, null, null, null, null, null, null, false,
-                    true, false, false, false, false, false, false, false, false, null, null, null));
+                    true, false, false, false, false, false, false, false, false, false, null, null, null));
         }
 
         properties.Add(new("Selection", "selection", WebControlValueKind.Object, WebControlPropertyEditorKind.Text,
             _ => WebPropertyValue.Object(), false, false, true, 0x0001_0000, null, null, null, null, null, null, false,
-            true, false, false, false, false, false, false, false, false, null, null, null));
+            true, false, false, false, false, false, false, false, false, false, null, null, null));
         return properties;
     }
 

@@ -52,7 +52,7 @@ public static class WebPdfViewerMethods
             vm.CurrentEventCancellationToken); return Value.NothingValue; });
         vm.RegisterNativeMethod("PDFViewer", "Load", 2, (_, call) =>
         { _ = WebPdfViewerBridge.Load(vm, session, call[0].AsObject, call[1],
-            vm.CurrentEventCancellationToken, WebPdfMime.TryCanonical(call[2].AsString())); return Value.NothingValue; });
+            vm.CurrentEventCancellationToken, WebPdfMime.TryCanonical(call[2].AsString)); return Value.NothingValue; });
         vm.RegisterNativeMethod("PDFViewer", "LoadResource", 1, (_, call) =>
         { _ = WebPdfViewerBridge.LoadResource(vm, session, call[0].AsObject, call[1],
             vm.CurrentEventCancellationToken); return Value.NothingValue; });

@@ -29,7 +29,7 @@ internal static class WebTagFieldMethods
             // Setting Text replaces every tag. TagAdded fires once per accepted tag, and parsing
             // stops at the first rejection other than -2.
             data.RemoveAll();
-            foreach (var text in ParseTagTexts(call[1].AsString()))
+            foreach (var text in ParseTagTexts(call[1].AsString))
             {
                 var result = TryAddTag(vm, session, state, data, text);
                 // -2 (duplicate, limit or vetoed) skips one text; -1 ends the loop. ParseTagTexts
@@ -55,7 +55,7 @@ internal static class WebTagFieldMethods
             var instance = call[0].AsObject;
             var state = session.GetOrCreateState(instance);
             var data = RequireData(vm, session, instance);
-            var result = TryAddTag(vm, session, state, data, call[1].AsString());
+            var result = TryAddTag(vm, session, state, data, call[1].AsString);
             // -1 means empty or over-long text and gives Nothing; -2 is handed back to the script.
             if (result == -1) return Value.NothingValue;
             if (result == -2) return Value.Int(-2);
@@ -70,7 +70,7 @@ internal static class WebTagFieldMethods
             var instance = call[0].AsObject;
             var state = session.GetOrCreateState(instance);
             var data = RequireData(vm, session, instance);
-            var result = TryAddTag(vm, session, state, data, call[1].AsString());
+            var result = TryAddTag(vm, session, state, data, call[1].AsString);
             // With data, every rejection gives Nothing. The data is set before the event so
             // handlers see it.
             if (result == -1 || result == -2) return Value.NothingValue;
@@ -101,7 +101,7 @@ internal static class WebTagFieldMethods
                 session.GetOrCreateState(call[0].AsObject).GetProperty("TagCount").IntegerValue)
                 return Value.NothingValue;
             var data = RequireData(vm, session, call[0].AsObject);
-            data.SetTagText(index, call[2].AsString());
+            data.SetTagText(index, call[2].AsString);
             var state = session.GetOrCreateState(call[0].AsObject);
             // Only Tags is updated here. TagCount is unchanged and no patch is enqueued.
             state.SetProperty("Tags", WebPropertyValue.StringList(data.Texts, false));
@@ -133,7 +133,7 @@ internal static class WebTagFieldMethods
             // the suggestion count.
             if (call[1].IsString) // (String text) — case-insensitive.
                 return Value.Int(RequireData(vm, session, call[0].AsObject)
-                    .IndexOf(call[1].AsString(), caseSensitive: false));
+                    .IndexOf(call[1].AsString, caseSensitive: false));
             var suggestions = RequireData(vm, session, call[0].AsObject).SuggestionTexts();
             var index = RequireData(vm, session, call[0].AsObject).IndexOfTagData(call[1]);
             return Value.Int(index is >= 0 && index < suggestions.Count ? index : -1);
@@ -144,7 +144,7 @@ internal static class WebTagFieldMethods
             // The bool is an ignore-case flag, so it is inverted into caseSensitive.
             var ignoreCase = call[2].IsBool && call[2].AsBool; // Missing/Nothing defaults false.
             return Value.Int(RequireData(vm, session, call[0].AsObject)
-                .IndexOf(call[1].AsString(), !ignoreCase));
+                .IndexOf(call[1].AsString, !ignoreCase));
         });
         vm.RegisterNativeMethod("TagField", "IndexOfTagData", 1, (_, call) =>
         {
@@ -187,7 +187,7 @@ internal static class WebTagFieldMethods
         {
             RequireData(vm, session, call[0].AsObject);
             RequireData(vm, session, call[0].AsObject)
-                .AddSuggestion(call[1].AsString());
+                .AddSuggestion(call[1].AsString);
             var state = session.GetOrCreateState(call[0].AsObject);
             state.SetProperty("Suggestions", WebPropertyValue.StringList(
                 RequireData(vm, session, call[0].AsObject).SuggestionTexts(), false));
