@@ -73,7 +73,7 @@ internal sealed class WebControlState
             ChartData = new Telsaren.StdLib.Web.Chart.WebChartData();
         if (Type.Equals("Canvas", StringComparison.OrdinalIgnoreCase) && CanvasData is null)
             CanvasData = new WebCanvasState();
-        foreach (var property in WebControlDescriptors.Properties(Type, includeReadOnly: false))
+        foreach (var property in WebControlDescriptors.Properties(Type).Where(property => !property.IsReadonly))
         {
             var value = property.DefaultValue(Name);
             if (Type.Equals("DateTimePicker", StringComparison.OrdinalIgnoreCase) &&
@@ -494,7 +494,7 @@ internal sealed class WebControlState
     public IReadOnlyList<WebRenderProperty> SnapshotRenderProperties(
         Func<VM.TelsarenInstance, Guid?> resolveControlId)
     {
-        return WebControlDescriptors.Properties(Type, includeReadOnly: false)
+        return WebControlDescriptors.Properties(Type).Where(property => !property.IsReadonly)
             .Where(property => !property.UsesThemeColourWhenUnset ||
                 _explicitProperties.Contains(property.Name))
             .Select(property => new WebRenderProperty(property.Name, property.ValueKind == WebControlValueKind.ControlReference

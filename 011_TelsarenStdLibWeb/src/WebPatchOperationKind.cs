@@ -14,5 +14,6 @@ public enum WebPatchOperationKind
     InvalidateListBox,
     InvalidateComboBox,
     SelectComboBoxText,
-    NavigatePdf
+    NavigatePdf,
+    PlaceComboBoxSelection
 }

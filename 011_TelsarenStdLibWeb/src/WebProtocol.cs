@@ -27,10 +27,10 @@ public sealed record WebPatch(
         string property,
         WebPropertyValue? value = null,
         int? index = null)
-        => operation is WebPatchOperationKind.AddCollection
-            or WebPatchOperationKind.InsertCollection
-            or WebPatchOperationKind.RemoveCollection
-            or WebPatchOperationKind.ReplaceCollection
+        => operation is WebPatchOperationKind.ReplaceCollection
+            or WebPatchOperationKind.InsertCollectionItem
+            or WebPatchOperationKind.RemoveCollectionItem
+            or WebPatchOperationKind.ClearCollection
                 ? new(sequence, controlId, operation, property, value, index)
                 : throw new ArgumentOutOfRangeException(nameof(operation));
 
@@ -43,12 +43,12 @@ public sealed record WebPatch(
         Guid controlId,
         WebPatchOperationKind operation,
         int? index = null)
-        => operation is WebPatchOperationKind.TriggerCommand
-            or WebPatchOperationKind.FocusAfterLoad
-            or WebPatchOperationKind.RedrawBrowserDrawing
-            or WebPatchOperationKind.PresentMenu
-            or WebPatchOperationKind.BeginDrag
-            or WebPatchOperationKind.PresentFileBrowser
+        => operation is WebPatchOperationKind.FocusControl
+            or WebPatchOperationKind.InvalidateListBox
+            or WebPatchOperationKind.InvalidateComboBox
+            or WebPatchOperationKind.SelectComboBoxText
+            or WebPatchOperationKind.PlaceComboBoxSelection
+            or WebPatchOperationKind.NavigatePdf
             ? new(sequence, controlId, operation, "", null, index)
             : throw new ArgumentOutOfRangeException(nameof(operation));
 }
@@ -116,7 +116,10 @@ internal sealed partial class WebDragDataRuntime : IDisposable
         // The advisory preference is deliberately mutable; a browser drop receives
         // only whatever value Telsaren's accepted drop logic leaves here.
         vm.RegisterNativePropertySetter("DragData", "AcceptDrop", (_, args) =>
-            Get(args).AcceptDrop = args[1].Type == Telsaren.VM.ValueType.Bool && args[1].AsBool);
+        {
+            Get(args).AcceptDrop = args[1].IsBool && args[1].AsBool;
+            return args[1];
+        });
     }
 
     public Telsaren.VM.Value Create(string text, string encodedFiles, bool accepted = false)
@@ -182,6 +185,13 @@ internal sealed partial class WebDragDataRuntime : IDisposable
     }
 
     private sealed record BrowserFile(string Name, string Data);
+
+    /// <summary>The drag data a DragData native was called on (its receiver, args[0]).</summary>
+    private State Get(ReadOnlySpan<Telsaren.VM.Value> args)
+        => args.Length > 0 && args[0].IsObject && _states.TryGetValue(args[0].AsObject, out State? state)
+            ? state
+            : throw new Telsaren.VM.RuntimeError("This DragData no longer belongs to a browser drag.",
+                Telsaren.Compiler.SourceLocation.None, Telsaren.VM.ErrorCategory.General);
 
     public void Dispose()
     {

@@ -575,7 +575,7 @@ public sealed partial class WebRuntimeSession : IDisposable
         foreach (WebControlState owner in pageStates)
         {
             foreach (WebControlPropertyDescriptor descriptor in
-                     WebControlDescriptors.Properties(owner.Type, includeInternal: false, promotedOnly: true)
+                     WebControlDescriptors.Properties(owner.Type)
                          .Where(property => property.ValueKind == WebControlValueKind.ControlReference))
             {
                 TelsarenInstance? target = owner.GetControlReference(descriptor.Name);

@@ -422,7 +422,7 @@ public sealed partial class WebRuntimeSession : IDisposable
 
         // Any earlier failure has already moved the record out of Empty or Pending, so only a
         // verified and flushed upload is published and completed.
-        if (record.State is Uploads.WebFileUploadStateValue.Empty or Uploads.WebFileUploadStateValue.Pending) {
+        if (record.State is Uploads.WebFileUploadStateValue.Pending or Uploads.WebFileUploadStateValue.Uploading) {
           // A final progress event is posted first if the last bytes were never reported.
           if (record.BytesReceived != record.LastNotifiedBytes) {
             PostUploadEvent(record, "UploadProgressed");
@@ -448,7 +448,7 @@ public sealed partial class WebRuntimeSession : IDisposable
         }
         // Cancelling has no effect on an upload that has already finished, but the reply still
         // carries its terminal message.
-        if (record.State is Uploads.WebFileUploadStateValue.Empty or Uploads.WebFileUploadStateValue.Pending) {
+        if (record.State is Uploads.WebFileUploadStateValue.Pending or Uploads.WebFileUploadStateValue.Uploading) {
           CancelRecordLocked(record, Uploads.WebFileUploadErrorValue.None, "");
         }
         return new WebUploadCompleteOutcome(true, TerminalMessage(record));
@@ -462,7 +462,7 @@ public sealed partial class WebRuntimeSession : IDisposable
       return;
     }
     lock (_uploadSync) {
-      if (record.State is Uploads.WebFileUploadStateValue.Empty or Uploads.WebFileUploadStateValue.Pending) {
+      if (record.State is Uploads.WebFileUploadStateValue.Pending or Uploads.WebFileUploadStateValue.Uploading) {
         CancelRecordLocked(record, Uploads.WebFileUploadErrorValue.None, "");
       }
     }
@@ -484,7 +484,7 @@ public sealed partial class WebRuntimeSession : IDisposable
       // The matching records are copied to an array first, because cancelling changes record state
       // while the collection is being walked.
       foreach (Uploads.WebFileUploadRecord record in _uploadsById.Values.Where(record => ReferenceEquals(record.Uploader, uploader)).ToArray()) {
-        if (record.State is Uploads.WebFileUploadStateValue.Empty or Uploads.WebFileUploadStateValue.Pending) {
+        if (record.State is Uploads.WebFileUploadStateValue.Pending or Uploads.WebFileUploadStateValue.Uploading) {
           CancelRecordLocked(record, Uploads.WebFileUploadErrorValue.None, "");
         }
       }
@@ -496,7 +496,7 @@ public sealed partial class WebRuntimeSession : IDisposable
     Task<int> operation = RunOnVmThreadAsync(_ => {
       lock (_uploadSync) {
         foreach (Uploads.WebFileUploadRecord record in _uploadsById.Values
-          .Where(record => record.State is Uploads.WebFileUploadStateValue.Empty or Uploads.WebFileUploadStateValue.Pending).ToArray()) {
+          .Where(record => record.State is Uploads.WebFileUploadStateValue.Pending or Uploads.WebFileUploadStateValue.Uploading).ToArray()) {
           FailRecordLocked(record, Uploads.WebFileUploadErrorValue.Interrupted, "The connection was lost before the upload completed.");
         }
       }
@@ -511,7 +511,7 @@ public sealed partial class WebRuntimeSession : IDisposable
   /// <summary>Cancels the unfinished uploads of a page.</summary>
   private void CancelUploadsForActivation(long activationId) {
     lock (_uploadSync) {
-      foreach (Uploads.WebFileUploadRecord record in _uploadsById.Values.Where(record => record.ActivationId == activationId && record.State is Uploads.WebFileUploadStateValue.Empty or Uploads.WebFileUploadStateValue.Pending).ToArray()) {
+      foreach (Uploads.WebFileUploadRecord record in _uploadsById.Values.Where(record => record.ActivationId == activationId && record.State is Uploads.WebFileUploadStateValue.Pending or Uploads.WebFileUploadStateValue.Uploading).ToArray()) {
         CancelRecordLocked(record, Uploads.WebFileUploadErrorValue.None, "");
       }
     }
@@ -554,7 +554,7 @@ public sealed partial class WebRuntimeSession : IDisposable
     record.State = target;
     // Moving to Empty or Pending keeps the stream, hash and reserved storage, because the transfer
     // is still running.
-    if (target is Uploads.WebFileUploadStateValue.Empty or Uploads.WebFileUploadStateValue.Pending) return;
+    if (target is Uploads.WebFileUploadStateValue.Pending or Uploads.WebFileUploadStateValue.Uploading) return;
 
     try { record.Stream?.Dispose(); } catch (IOException) { }
     record.Stream = null;

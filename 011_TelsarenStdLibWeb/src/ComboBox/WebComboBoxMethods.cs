@@ -181,11 +181,11 @@ internal static class WebComboBoxMethods
             // text, so it spans 0 to that length; when no item matches, the length is 0.
             session.EnqueueCommandPatchForActiveControl(
                 instance,
-                WebPatchOperationKind.SelectTextBoxText,
+                WebPatchOperationKind.SelectComboBoxText,
                 0);
             session.EnqueueCommandPatchForActiveControl(
                 instance,
-                WebPatchOperationKind.PlaceTextBoxSelection,
+                WebPatchOperationKind.PlaceComboBoxSelection,
                 data.ItemAt(data.IndexOf(state.GetProperty("Text").StringValue, false)).Length);
             return args[0];
         });

@@ -219,9 +219,9 @@ public sealed class WebControlPropertyDescriptor
         if (value.Kind != ValueKind)
             return false;
 
-        // Empty text is refused only for String and Language kinds. Enum and Colour values are
+        // Empty text is refused only for the String kind. Enum and Colour values are
         // left to their own checks below.
-        if (ValueKind is WebControlValueKind.String or WebControlValueKind.Language && !AllowsEmptyValue && value.StringValue.Length == 0)
+        if (ValueKind is WebControlValueKind.String && !AllowsEmptyValue && value.StringValue.Length == 0)
             return false;
 
         // Only the length is checked here. "#1a2b3c" has 7 characters and passes, while a
@@ -229,7 +229,7 @@ public sealed class WebControlPropertyDescriptor
         if (ValueKind == WebControlValueKind.Colour && RequiresOpaqueColour && value.StringValue.Length != 7)
             return false;
 
-        // The length limit applies to String only, so Language values are not capped here.
+        // The length limit applies to String only.
         if (ValueKind == WebControlValueKind.String && value.StringValue.Length > MaximumStringLength)
             return false;
 

@@ -35,7 +35,7 @@ internal sealed partial class WebListBoxCopyDataRuntime
         {
             // Any assigned value is stored as its plain string form, so scripts may assign
             // non-string values.
-            Get(args).Text = args[1].ToPlainString();
+            Get(args).Text = args[1].ToString();
             return default;
         });
         vm.RegisterNativeProperty("ListBoxCopyData", "Cancel", (_, args) => Value.Bool(Get(args).Cancel));
@@ -50,6 +50,12 @@ internal sealed partial class WebListBoxCopyDataRuntime
     /// Returns the state alongside the script value so the host can read the script's edits and
     /// cancel flag after it runs.
     /// </summary>
+    /// <summary>The copy data a ListBoxCopyData native was called on (its receiver, args[0]).</summary>
+    private State Get(ReadOnlySpan<Value> args)
+        => args.Length > 0 && args[0].IsObject && _states.TryGetValue(args[0].AsObject, out State? state)
+            ? state
+            : throw new RuntimeError("This ListBoxCopyData is no longer valid.", Telsaren.Compiler.SourceLocation.None, ErrorCategory.General);
+
     public (Value Value, State State) Create(string initialText)
     {
         var state = new State { Text = initialText };
