@@ -81,7 +81,7 @@ public sealed partial class WebRuntimeSession
     private static Value ToHandlerValue(WebBrowserEventValue value) => value.Kind switch
     {
         WebControlValueKind.Boolean => Value.Bool(value.BooleanValue),
-        WebControlValueKind.Integer or WebControlValueKind.Enum when value.Kind == WebControlValueKind.Integer => Value.Int(value.IntegerValue),
+        WebControlValueKind.Integer => Value.Int(value.IntegerValue),
         WebControlValueKind.Double => Value.Dbl(value.DoubleValue),
         _ => Value.Str(value.StringValue),
     };

@@ -457,8 +457,7 @@ public static class WebStdLib
             session.EnqueueChoiceStatePatches(state);
             // The new row is always last, so its index is the list count minus one.
             int index = values.Count - 1;
-            session.HandleEvent(vm.ControlExecutor, args[0].AsObject, "ChoiceCollectionChanged", [VM.Value.Int(index)]);
-            session.EnqueueExternalMutation(ResponseMutation.RowAdded(typeName, index));
+            session.EnqueueControlEvent(args[0].AsObject, session.GetOrCreateState(args[0].AsObject).Type, "ChoiceCollectionChanged", [VM.Value.Int(index)]);
             return VM.Value.Int(index);
         });
         vm.RegisterNativeMethod(typeName, "AddRowAt", 2, (vm, args) =>
@@ -480,14 +479,13 @@ public static class WebStdLib
             string selected = WebChoiceControlRules.RowCreated(previousSelection, index);
             state.SetProperty("SelectedRow", WebPropertyValue.String(selected));
             session.EnqueueChoiceStatePatches(state);
-            session.HandleEvent(vm.ControlExecutor, args[0].AsObject, "ChoiceCollectionChanged", [VM.Value.Int(index)]);
+            session.EnqueueControlEvent(args[0].AsObject, session.GetOrCreateState(args[0].AsObject).Type, "ChoiceCollectionChanged", [VM.Value.Int(index)]);
             // ValueChanged is raised only when inserting a row actually changed the selected
             // value. ChoiceCollectionChanged is always raised first.
             if (!selected.Equals(previousSelection, StringComparison.Ordinal))
             {
-                session.HandleEvent(vm.ControlExecutor, args[0].AsObject, "ValueChanged", [VM.Value.Str(selected)]);
+                session.EnqueueControlEvent(args[0].AsObject, session.GetOrCreateState(args[0].AsObject).Type, "ValueChanged", [VM.Value.Str(selected)]);
             }
-            session.EnqueueExternalMutation(ResponseMutation.RowAdded(typeName, index));
             return VM.Value.NothingValue;
         });
         vm.RegisterNativeMethod(typeName, "RemoveRow", 1, (vm, args) =>
@@ -507,12 +505,11 @@ public static class WebStdLib
             string selected = WebChoiceControlRules.RowRemoved(previousSelection, index, values);
             state.SetProperty("SelectedRow", WebPropertyValue.String(selected));
             session.EnqueueChoiceStatePatches(state);
-            session.HandleEvent(vm.ControlExecutor, args[0].AsObject, "ChoiceCollectionChanged", [VM.Value.Int(index)]);
+            session.EnqueueControlEvent(args[0].AsObject, session.GetOrCreateState(args[0].AsObject).Type, "ChoiceCollectionChanged", [VM.Value.Int(index)]);
             if (!selected.Equals(previousSelection, StringComparison.Ordinal))
             {
-                session.HandleEvent(vm.ControlExecutor, args[0].AsObject, "ValueChanged", [VM.Value.Str(selected)]);
+                session.EnqueueControlEvent(args[0].AsObject, session.GetOrCreateState(args[0].AsObject).Type, "ValueChanged", [VM.Value.Str(selected)]);
             }
-            session.EnqueueExternalMutation(ResponseMutation.RowRemoved(typeName, index));
             return VM.Value.NothingValue;
         });
         vm.RegisterNativeMethod(typeName, "RemoveAllRows", 0, (vm, args) =>
@@ -526,12 +523,11 @@ public static class WebStdLib
             state.SetProperty("SelectedRow", WebPropertyValue.String(selection));
             session.EnqueueChoiceStatePatches(state);
             // Nothing is passed as the index because no single row is affected.
-            session.HandleEvent(vm.ControlExecutor, args[0].AsObject, "ChoiceCollectionChanged", [VM.Value.NothingValue]);
+            session.EnqueueControlEvent(args[0].AsObject, session.GetOrCreateState(args[0].AsObject).Type, "ChoiceCollectionChanged", [VM.Value.NothingValue]);
             if (!selection.Equals(previousSelection, StringComparison.Ordinal))
             {
-                session.HandleEvent(vm.ControlExecutor, args[0].AsObject, "ValueChanged", [VM.Value.Str(selection)]);
+                session.EnqueueControlEvent(args[0].AsObject, session.GetOrCreateState(args[0].AsObject).Type, "ValueChanged", [VM.Value.Str(selection)]);
             }
-            session.EnqueueExternalMutation(ResponseMutation.RowsRemoved(typeName));
             return VM.Value.NothingValue;
         });
         vm.RegisterNativeMethod(typeName, "RowTextAt", 1, (vm, args) =>
@@ -582,14 +578,12 @@ public static class WebStdLib
 
             state.Tag = updatedTag;
             state.SetProperty("Tag", WebPropertyValue.String(updatedTag));
-            // When a row is disabled and a fallback enabled row exists, the selection moves to it
-            // and the browser is told the selection changed.
+            // When a row is disabled and a fallback enabled row exists, the selection moves to it.
             string? fallbackValue = PopupMenuEnabledSupport.FallbackEnabledRowValue(state);
             if (!enabled && fallbackValue is not null)
             {
                 state.SetProperty("SelectedRow", WebPropertyValue.String(fallbackValue));
                 session.ApplyChoiceState(args[0].AsObject, state, null);
-                session.EnqueueExternalMutation(ResponseMutation.SelectionChanged(state.Type, fallbackValue));
             }
             else
             {
@@ -665,7 +659,7 @@ public static class WebStdLib
             state.SetProperty("SelectedIndex", WebPropertyValue.Integer(visibility.SelectedIndex));
             state.SetProperty("TabsJSON", WebPropertyValue.String(visibility.TabsJson, WebTabPanelValueRules.MaximumLength));
             session.EnqueueChoiceStatePatches(state);
-            session.HandleEvent(vm.ControlExecutor, args[0].AsObject, "ChoiceCollectionChanged", [VM.Value.NothingValue]);
+            session.EnqueueControlEvent(args[0].AsObject, session.GetOrCreateState(args[0].AsObject).Type, "ChoiceCollectionChanged", [VM.Value.NothingValue]);
             return VM.Value.NothingValue;
         });
         vm.RegisterNativeMethod("TabPanel", "TabCaption", 1, (vm, args) =>
