@@ -25,6 +25,17 @@ internal sealed class WebControlState
 
     public bool NativeFinalizerRegistered { get; set; }
 
+    /// <summary>The VM that constructed the control; its finaliser is registered there.</summary>
+    public VM.VM? Vm { get; set; }
+
+    /// <summary>Registers the control's finaliser once, with <see cref="Vm"/>.</summary>
+    public void RegisterFinalizer(VM.TelsarenInstance instance, Action<VM.VM, VM.TelsarenInstance> finalizer)
+    {
+        if (NativeFinalizerRegistered || Vm is null) return;
+        NativeFinalizerRegistered = true;
+        Vm.RegisterNativeFinalizer(instance, finalizer);
+    }
+
     public bool OpeningFired { get; set; }
 
     public string Type { get; private set; } = "";

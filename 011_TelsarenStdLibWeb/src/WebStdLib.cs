@@ -89,73 +89,49 @@ public static class WebStdLib
         session.InitialiseCanvasGraphicsRecorder();
         vm.RegisterNativeMethod("Canvas", "Refresh", 0, (vm, args) =>
         {
-            WebRuntimeSession.ValidateCanvasRetainedStateForApiCall();
-            // Both dimensions are validated as finite Doubles before a blank picture is built. A
-            // missing field becomes Nothing and fails that check.
-            session.RequestRefresh(args[0].AsObject, Stage2CanvasGraphicsInterchange.CreateBlankPicture(
-                RequireFiniteDouble(args[0].AsObject.LookupField("$width") ?? VM.Value.NothingValue, "Width"),
-                RequireFiniteDouble(args[0].AsObject.LookupField("$height") ?? VM.Value.NothingValue, "Height")));
+            session.EnqueueCanvasRefresh(args[0].AsObject);
             return VM.Value.NothingValue;
         });
         vm.RegisterNativeMethod("Canvas", "Refresh", 4, (vm, args) =>
         {
-            WebRuntimeSession.ValidateCanvasRetainedStateForApiCall();
-            // A missing $bytes field, or a value that is not an object, is parsed as an empty
-            // string and fails the check.
-            if (!args[1].IsObject || !Stage2CanvasGraphicsInterchange.TryParse(((TelsarenObject)args[1].AsObject).LookupField("$bytes")?.AsString ?? string.Empty, out var picture))
+            // The region is checked like the client Canvas's; the whole Canvas is repainted.
+            RequireFiniteDouble(args[1], "x");
+            RequireFiniteDouble(args[2], "y");
+            if (RequireFiniteDouble(args[3], "width") <= 0 || RequireFiniteDouble(args[4], "height") <= 0)
             {
-                throw new RuntimeError("Canvas.Refresh requires a recorded scalable graphics picture.", SourceLocation.None, ErrorCategory.TypeMismatch);
+                throw new RuntimeError("Canvas.Refresh width and height must be positive.", SourceLocation.None, ErrorCategory.InvalidArgument);
             }
-
-            session.RequestRefresh(args[0].AsObject, picture);
+            session.EnqueueCanvasRefresh(args[0].AsObject);
             return VM.Value.NothingValue;
         });
-        vm.RegisterNativeProperty("Canvas", "Backdrop", (vm, args) => args[0].AsObject.LookupField("Backdrop") ?? AssetHandles.Nothing("Image"));
-        vm.RegisterNativePropertySetter("Canvas", "Backdrop", (vm, args) => AssetHandles.AssignBackdrop(args[0].AsObject, args[1], session, true));
-        vm.RegisterNativePropertySetter("Canvas", "BackdropAssetName", (vm, args) => AssetHandles.AssignAssetName(args[0].AsObject, args[1], DeclaredAssetKind.ImageSet));
+        vm.RegisterNativeProperty("Canvas", "Backdrop", (vm, args) => session.GetCanvasBackdrop(args[0].AsObject));
+        vm.RegisterNativePropertySetter("Canvas", "Backdrop", (vm, args) =>
+        {
+            session.SetCanvasBackdrop(args[0].AsObject, args[1]);
+            return VM.Value.NothingValue;
+        });
+        vm.RegisterNativePropertySetter("Canvas", "BackdropAssetName", (vm, args) =>
+        {
+            session.SetCanvasBackdropAssetName(args[0].AsObject, args[1].IsString ? args[1].AsString
+                : throw new RuntimeError("Canvas.BackdropAssetName requires a String.", SourceLocation.None, ErrorCategory.TypeMismatch));
+            return VM.Value.NothingValue;
+        });
         foreach (string name in new[] { "Width", "Height", "ScaleFactor" })
         {
-            // The getter reads the backing field named after the property with a lower-case first
-            // letter, for example "$scaleFactor". A missing field reads as 0.
-            vm.RegisterNativeProperty("Canvas", name, (vm, args) => args[0].AsObject.LookupField("$" + char.ToLower(name[0]) + name[1..]) ?? VM.Value.Dbl(0));
+            vm.RegisterNativeProperty("Canvas", name, (vm, args) => VM.Value.Dbl(session.GetCanvasMetric(args[0].AsObject, name)));
         }
         foreach (string name in new[] { "Left", "Top", "Width", "Height" })
         {
             vm.RegisterNativePropertySetter("Canvas", name, (vm, args) =>
             {
-                if (!args[1].IsDouble || !double.IsFinite(args[1].AsDouble))
-                {
-                    throw new RuntimeError("Canvas." + name + " requires a finite Double.", SourceLocation.None, ErrorCategory.TypeMismatch);
-                }
-
-                double value = args[1].AsDouble;
-                // Left and Top may be negative. Width and Height may be zero but never negative.
-                if (name is "Width" or "Height" && value < 0)
-                {
-                    throw new RuntimeError("Canvas." + name + " cannot be negative.", SourceLocation.None, ErrorCategory.TypeMismatch);
-                }
-
-                var instance = args[0].AsObject;
-                string fieldName = "$" + char.ToLower(name[0]) + name[1..];
-                // The old size is captured before the new field is written, so the lifecycle
-                // refresh can compare the old and new dimensions.
-                double? oldWidth = name is "Width" or "Height" ? instance.LookupField("$width")?.AsDouble : null;
-                double? oldHeight = name is "Width" or "Height" ? instance.LookupField("$height")?.AsDouble : null;
-                instance.DefineField(fieldName, VM.Value.Dbl(value));
-                session.TryEnqueueCanvasLifecycleRefresh(instance, ref oldWidth, ref oldHeight);
+                session.SetCanvasLayoutOverride(args[0].AsObject, name, RequireFiniteDouble(args[1], name));
                 return VM.Value.NothingValue;
             });
         }
-        vm.RegisterNativeMethod("Canvas", "ToPicture", 0, (vm, args) =>
-        {
-            var instance = args[0].AsObject;
-            double width = instance.LookupField("$width")?.AsDouble ?? 0;
-            double height = instance.LookupField("$height")?.AsDouble ?? 0;
-            return WebRuntimeSession.CreateCanvasPictureInstance(vm, Stage2CanvasGraphicsInterchange.CreateBlankPicture(width, height));
-        });
+        vm.RegisterNativeMethod("Canvas", "ToPicture", 0, (vm, args) => session.CanvasToPicture(args[0].AsObject));
         vm.RegisterNativeMethod("Control", "SetFocus", 0, (vm, args) =>
         {
-            session.RequestFocus(args[0].AsObject);
+            session.RequestControlFocus(args[0].AsObject);
             return VM.Value.NothingValue;
         });
         vm.RegisterNativeProperty("Control", "Tag", (vm, args) => args[0].AsObject.LookupField("Tag") ?? VM.Value.Str(""));
@@ -188,7 +164,7 @@ public static class WebStdLib
         });
         vm.RegisterNativeMethod("FileUploader", "Cancel", 0, (vm, args) =>
         {
-            session.CancelSelection(args[0].AsObject);
+            session.CancelUploadsForControl(args[0].AsObject);
             return VM.Value.NothingValue;
         });
         RegisterChoiceControl(vm, session, "RadioButtonGroup");
@@ -391,7 +367,7 @@ public static class WebStdLib
             }
             if (state.Type == "TextField" && property.Name == "InputMask")
             {
-                string mask = value.IsString ? value.AsString : "";
+                string mask = value.Kind == WebControlValueKind.String ? value.StringValue : "";
                 // The length is checked before parsing. Parse errors are rethrown as value errors,
                 // and only a mask that parses is retained.
                 if (mask.Length is < 1 or > 64)
@@ -474,7 +450,7 @@ public static class WebStdLib
             var values = ValidateChoiceRows(rows.Take(index).Append(args[1].AsString).Concat(rows.Skip(index)));
             // The previous selection is captured before the rows change, so the row-creation rule
             // can shift it relative to the new index.
-            string previousSelection = state.GetProperty("SelectedRow").AsString;
+            string previousSelection = state.GetProperty("SelectedRow").StringValue;
             state.SetProperty("Rows", WebPropertyValue.StringList(values, false));
             string selected = WebChoiceControlRules.RowCreated(previousSelection, index);
             state.SetProperty("SelectedRow", WebPropertyValue.String(selected));
@@ -497,7 +473,7 @@ public static class WebStdLib
             {
                 throw new RuntimeError(typeName + ".RemoveRow index is outside the retained rows.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
             }
-            string previousSelection = state.GetProperty("SelectedRow").AsString;
+            string previousSelection = state.GetProperty("SelectedRow").StringValue;
             // Rows are validated before the selection is recomputed, so the removal rule sees the
             // final list.
             var values = ValidateChoiceRows(rows.Take(index).Concat(rows.Skip(index + 1)));
@@ -515,7 +491,7 @@ public static class WebStdLib
         vm.RegisterNativeMethod(typeName, "RemoveAllRows", 0, (vm, args) =>
         {
             var state = RequireChoiceState(session, args[0].AsObject, typeName);
-            string previousSelection = state.GetProperty("SelectedRow").AsString;
+            string previousSelection = state.GetProperty("SelectedRow").StringValue;
             state.SetProperty("Rows", WebPropertyValue.StringList(Array.Empty<string>()));
             // After all rows are removed, PopupMenu falls back to its placeholder value and
             // RadioButtonGroup to an empty string.
@@ -583,11 +559,11 @@ public static class WebStdLib
             if (!enabled && fallbackValue is not null)
             {
                 state.SetProperty("SelectedRow", WebPropertyValue.String(fallbackValue));
-                session.ApplyChoiceState(args[0].AsObject, state, null);
+                session.EnqueueChoiceStatePatches(state);
             }
             else
             {
-                session.ApplyChoiceState(args[0].AsObject, state, null);
+                session.EnqueueChoiceStatePatches(state);
             }
             return VM.Value.NothingValue;
         });
@@ -692,21 +668,21 @@ public static class WebStdLib
                 throw new RuntimeError("TabPanel.Controls index is outside the authored tabs.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
             }
             // Children belong to a tab when their TabIndex property equals the requested index.
-            return session.CreateControlCollection(vm, state.Children.Where(child => session.GetOrCreateState(child).GetProperty("TabIndex").IntegerValue == index));
+            return session.CreateControlsSnapshot(state.Children.Where(child => session.GetOrCreateState(child).GetProperty("TabIndex").IntegerValue == index).ToList());
         });
     }
 
     private static void RegisterChildInspection(VM.VM vm, WebRuntimeSession session, string type)
     {
         vm.RegisterNativeMethod(type, "Controls", 0, (vm, args) =>
-            session.CreateControlCollection(vm, session.GetOrCreateState(args[0].AsObject).Children));
+            session.CreateControlsSnapshot(session.GetOrCreateState(args[0].AsObject).Children.ToList()));
         vm.RegisterNativeMethod(type, "FindControl", 1, (vm, args) =>
-            ToControlResult(session.FindControlByName(session.GetOrCreateState(args[0].AsObject), args[1].AsString)));
+            ToControlResult(session.FindControl(args[0].AsObject, args[1].AsString)));
         vm.RegisterNativeMethod(type, "FindControlByTag", 1, (vm, args) =>
         {
             var state = session.GetOrCreateState(args[0].AsObject);
             string tag = args[1].AsString;
-            return ToControlResult(session.FindControlByTag(state, tag));
+            return ToControlResult(session.FindControlByTag(state.Instance!, args[1]));
         });
     }
 
@@ -755,15 +731,15 @@ public static class WebStdLib
                 throw new RuntimeError("PagePanel.Controls page index is outside the authored pages.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
             }
             // Children belong to a page when their PageIndex property equals the requested index.
-            return session.CreateControlCollection(vm, state.Children.Where(child => session.GetOrCreateState(child).GetProperty("PageIndex").IntegerValue == index));
+            return session.CreateControlsSnapshot(state.Children.Where(child => session.GetOrCreateState(child).GetProperty("PageIndex").IntegerValue == index).ToList());
         });
         vm.RegisterNativeMethod("PagePanel", "FindControl", 1, (vm, args) =>
-            ToControlResult(session.FindControlByName(RequireChoiceState(session, args[0].AsObject, "PagePanel"), args[1].AsString)));
+            ToControlResult(session.FindControl(RequireChoiceState(session, args[0].AsObject, "PagePanel").Instance!, args[1].AsString)));
         vm.RegisterNativeMethod("PagePanel", "FindControlByTag", 1, (vm, args) =>
         {
             var state = RequireChoiceState(session, args[0].AsObject, "PagePanel");
             string tag = args[1].AsString;
-            return ToControlResult(session.FindControlByTag(state, tag));
+            return ToControlResult(session.FindControlByTag(state.Instance!, args[1]));
         });
     }
 
