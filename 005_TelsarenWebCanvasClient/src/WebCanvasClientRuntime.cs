@@ -48,7 +48,7 @@ internal static partial class WebCanvasClientRuntime
     }
 
     /// <summary>The state of the Canvas (or client ListBox) a native member was called on.</summary>
-    private static WebCanvasClientControlState RequireCanvas(WebCanvasClientRuntimeContext context, Value[] call)
+    private static WebCanvasClientControlState RequireCanvas(WebCanvasClientRuntimeContext context, ReadOnlySpan<Value> call)
         => call.Length > 0 && call[0].IsObject
             ? context.Get(call[0].AsObject)
             : throw Invalid("A Canvas member was called without a Canvas.");
