@@ -29,8 +29,9 @@ public sealed record BoundValueType(string Name)
         public static readonly BoundValueType Reference = new("Ref");
         public static readonly BoundValueType Task = new("Task");
         public static readonly BoundValueType Void = new("Void");
-        public static readonly BoundValueType Unknown = new("Unknown");
-        public static readonly BoundValueType Class = new("Class");
+        /// <summary>Unknown lowers to Object, as does a class value (a reference to the class itself).</summary>
+        public static readonly BoundValueType Unknown = Object;
+        public static readonly BoundValueType Class = Object;
 
         public bool IsClass { get; init; }
         public bool IsEnum { get; init; }
