@@ -1,0 +1,240 @@
+namespace Telsaren.Compiler.Tests;
+
+/// <summary>
+/// Drives sources through the compiler as its hosts join it: Lexer, Parser and TypeChecker per
+/// programme, then CheckedProgramme and BoundLowerer for the emitters.
+/// </summary>
+public sealed class CompilerTests
+{
+    private static (List<Statement> Statements, TypeCheckResult Result) Check(params (string File, string Text)[] sources)
+    {
+        var statements = new List<Statement>();
+        foreach (var (file, text) in sources)
+        {
+            var lexer = new Lexer(text, file);
+            var tokens = lexer.Tokenize();
+            Assert.Empty(lexer.Errors);
+            var parser = new Parser(tokens);
+            statements.AddRange(parser.Parse());
+            Assert.Empty(parser.Errors);
+        }
+        var texts = sources.ToDictionary(s => s.File, s => s.Text);
+        return (statements, new TypeChecker(sourceTexts: texts).Check(statements));
+    }
+
+    private static IEnumerable<string> Messages(TypeCheckResult result) => result.Errors.Select(e => e.Message);
+
+    [Fact]
+    public void SourceWithErrorsComesBackWithLineColumnAndMessage()
+    {
+        const string source = """
+            Sub Main()
+              Var count As Integer = 1
+              Var label As String = count
+              Missing(count)
+            End Sub
+            """;
+
+        var (_, result) = Check(("main.tel", source));
+
+        Assert.True(result.HasErrors);
+        Assert.Collection(result.Errors,
+            mismatch =>
+            {
+                Assert.Equal("Cannot assign 'Integer' to variable of type 'String'.", mismatch.Message);
+                Assert.Equal(("main.tel", 3), (mismatch.Span.Start.File, mismatch.Span.Start.Line));
+            },
+            undefined =>
+            {
+                Assert.Equal("Undefined function 'Missing'.", undefined.Message);
+                Assert.Equal((4, 3), (undefined.Span.Start.Line, undefined.Span.Start.Column));
+            });
+    }
+
+    [Fact]
+    public void CorrectMultiFileProgrammeIsCheckedAndHandedToTheEmitter()
+    {
+        const string geometry = """
+            Module Geometry
+              Function Square(n As Integer) As Integer
+                Return n * n
+              End Function
+            End Module
+            """;
+        const string main = """
+            Sub Main()
+              Var total As Integer = 0
+              For i As Integer = 1 To 3
+                total = total + Geometry.Square(i)
+              Next
+            End Sub
+            """;
+
+        var (statements, result) = Check(("geometry.tel", geometry), ("main.tel", main));
+        Assert.False(result.HasErrors, string.Join("; ", Messages(result)));
+
+        var programme = CheckedProgramme.Capture(statements, result, CompilationOptions.DebugBuild,
+            new Dictionary<string, string> { ["geometry.tel"] = geometry, ["main.tel"] = main });
+        var lowered = BoundLowerer.Lower(programme, TestContext.Current.CancellationToken);
+
+        Assert.Empty(lowered.Diagnostics);
+        Assert.Equal(["geometry.tel", "main.tel"], programme.Sources.Select(s => s.File));
+        Assert.Contains(lowered.Programme!.Methods, method => method.DisplayName == "Square");
+        Assert.Contains(lowered.Programme.Methods, method => method.DisplayName == "Main");
+    }
+
+    [Fact]
+    public void OverloadIsChosenByArgumentTypeAndRecordedUnderItsRuntimeName()
+    {
+        const string source = """
+            Module M
+              Function Pick(a As Integer) As Integer
+                Return 1
+              End Function
+              Function Pick(a As String) As String
+                Return "s"
+              End Function
+              Sub Run()
+                Var text As String = Pick("x")
+                Var number As Integer = Pick(2)
+              End Sub
+            End Module
+            """;
+
+        var (_, result) = Check(("m.tel", source));
+
+        Assert.False(result.HasErrors, string.Join("; ", Messages(result)));
+        Assert.Equal(["Pick/Integer", "Pick/String"], result.ResolvedCalls.Values.Select(c => c.ExactMethodName).Order());
+    }
+
+    [Theory]
+    [InlineData("Twice(1, 2)", "'Twice' expects 1 argument, but 2 arguments were given.")]
+    [InlineData("Twice(\"x\")", "Argument 1 of 'Twice' must be 'Integer', but it is 'String'.")]
+    [InlineData("Both(1)", "No overload of 'Both' accepts (Integer).")]
+    public void ArgumentsThatFitNoOverloadAreReported(string call, string message)
+    {
+        var source = $$"""
+            Function Twice(n As Integer) As Integer
+              Return n * 2
+            End Function
+            Function Both(a As String) As String
+              Return a
+            End Function
+            Function Both(a As Boolean) As Boolean
+              Return a
+            End Function
+            Sub Main()
+              Var r As Object = {{call}}
+            End Sub
+            """;
+
+        var (_, result) = Check(("main.tel", source));
+
+        Assert.Contains(message, Messages(result));
+    }
+
+    [Fact]
+    public void ClassRulesReportOverrideShadowingAndMissingInterfaceMembers()
+    {
+        const string source = """
+            Interface IShape
+              Function Area() As Double
+            End Interface
+            Class Base
+              Sub Draw()
+              End Sub
+            End Class
+            Class Child Inherits Base
+              Sub Draw()
+              End Sub
+              Override Sub Paint()
+              End Sub
+            End Class
+            Class Box Implements IShape
+            End Class
+            Class Circle Implements IShape
+              Function Area() As Double
+                Return 3
+              End Function
+            End Class
+            """;
+
+        var (_, result) = Check(("shapes.tel", source));
+
+        Assert.Equal(
+            [
+                "Class 'Box' does not implement 'IShape.Area'.",
+                "Method 'Draw' hides 'Base.Draw'; mark it Override.",
+                "Method 'Paint' is marked Override, but no base class declares 'Paint'."
+            ],
+            Messages(result).Order());
+    }
+
+    [Fact]
+    public void RaiseEventResolvesTheClassEventAndRejectsAnUnknownOne()
+    {
+        const string source = """
+            Class Counter
+              Event Changed(value As Integer)
+              Sub Bump()
+                RaiseEvent Changed(1)
+                RaiseEvent Missing(2)
+              End Sub
+            End Class
+            """;
+
+        var (_, result) = Check(("counter.tel", source));
+
+        Assert.Equal(["Class 'Counter' has no event 'Missing'."], Messages(result));
+        var raised = Assert.Single(result.ResolvedRaiseEvents.Values);
+        Assert.Equal(("Counter", "Changed"), (raised.DeclaringTypeName, raised.Descriptor.Name));
+    }
+
+    [Fact]
+    public void InnerScopeVariableShadowingAnOuterOneIsWarned()
+    {
+        const string source = """
+            Sub Main()
+              Var x As Integer = 1
+              If x > 0 Then
+                Var x As Integer = 2
+              End If
+            End Sub
+            """;
+
+        var (_, result) = Check(("main.tel", source));
+
+        Assert.False(result.HasErrors);
+        Assert.Contains(result.Warnings, w => w.Message == "Variable 'x' shadows a variable in an enclosing scope.");
+    }
+
+    [Theory]
+    [InlineData("1.25D", true, "1.25")]
+    [InlineData("25e-1D", true, "2.5")]
+    [InlineData("79228162514264337593543950336D", false, null)]
+    public void DecimalLiteralsAreExactOrRefused(string literal, bool accepted, string? value)
+    {
+        var lexer = new Lexer($"Var d As Decimal = {literal}\n", "d.tel");
+        var tokens = lexer.Tokenize();
+
+        Assert.Equal(accepted, !lexer.HasErrors);
+        if (accepted)
+            Assert.Equal(decimal.Parse(value!, System.Globalization.CultureInfo.InvariantCulture),
+                tokens.Single(t => t.Type == TokenType.DecimalLiteral).Literal);
+    }
+
+    [Fact]
+    public void NestedSourceLinesMapBackToTheirChildFile()
+    {
+        var segments = new Dictionary<string, IReadOnlyList<CheckedSourceSegment>>
+        {
+            ["page.tel"] = [new CheckedSourceSegment("part.tel", StartLine: 10, LineCount: 5, InsertedLineCount: 5)]
+        };
+
+        var inside = CheckedSourceMapper.Map(segments, new SourceLocation("page.tel", 12, 4));
+        var after = CheckedSourceMapper.Map(segments, new SourceLocation("page.tel", 20, 1));
+
+        Assert.Equal(("part.tel", 3, 4), (inside.File, inside.Line, inside.Column));
+        Assert.Equal(("page.tel", 15), (after.File, after.Line));
+    }
+}
