@@ -168,13 +168,18 @@ public partial class TypeChecker
                 Warning($"{kind} '{name}' is never used.", location, category, name.Length);
     }
 
-    /// <summary>Unused locals and parameters are tracked by the environment; the checker reports none of its own.</summary>
+    /// <summary>Warns of each variable of the current scope that is declared but never read.</summary>
     private void EmitUnusedVariableWarnings()
     {
+        foreach (var (name, location, length) in _environment.TakeUnreadBindings(parameters: false))
+            Warning($"Variable '{name}' is declared but never used.", location, WarningCategory.UnusedVariable, length);
     }
 
+    /// <summary>Warns of each parameter of the current callable that is never read.</summary>
     private void EmitUnusedParameterWarnings()
     {
+        foreach (var (name, location, length) in _environment.TakeUnreadBindings(parameters: true))
+            Warning($"Parameter '{name}' is never used.", location, WarningCategory.UnusedParameter, length);
     }
 
     private void CheckEmptyBlock(List<Statement>? body, SourceLocation location, string kind, int length = 0)

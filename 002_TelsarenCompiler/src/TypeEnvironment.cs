@@ -163,6 +163,22 @@ public sealed class TypeEnvironment
             scope._bindings[name] = scope._bindings[name] with { IsRead = true };
     }
 
+    /// <summary>
+    /// The variables (or parameters) declared in this scope that were never read, each returned
+    /// once: a later call does not return them again.
+    /// </summary>
+    public IReadOnlyList<(string Name, SourceLocation Location, int Length)> TakeUnreadBindings(bool parameters)
+    {
+        var kind = parameters ? BindingKind.Parameter : BindingKind.Variable;
+        var unread = _bindings
+            .Where(pair => pair.Value is { IsRead: false, IsReported: false, Location: not null } binding && binding.Kind == kind)
+            .Select(pair => (pair.Key, pair.Value.Location!.Value, pair.Value.Length))
+            .ToList();
+        foreach (var (name, _, _) in unread)
+            _bindings[name] = _bindings[name] with { IsReported = true };
+        return unread;
+    }
+
     private Binding? Find(string name) => FindScope(name)?._bindings[name];
 
     private TypeEnvironment? FindScope(string name)
@@ -181,6 +197,7 @@ public sealed class TypeEnvironment
         public int Length { get; init; }
         public bool IsArray { get; init; }
         public bool IsRead { get; init; }
+        public bool IsReported { get; init; }
         public string? Container { get; init; }
         public CallableBindingKind? CallableKind { get; init; }
         public ResolvedValueDeclaration? Declaration { get; init; }
