@@ -36,7 +36,7 @@ namespace Telsaren.VM
         /// <summary>
         /// Mutable so the VM can attach the call stack and debugger state after construction.
         /// </summary>
-        internal IReadOnlyList<DebugFrame>? OriginCallStack { get; set; }
+        public IReadOnlyList<DebugFrame>? OriginCallStack { get; set; }
         internal bool WasReportedToDebugger { get; set; }
 
         /// <summary>

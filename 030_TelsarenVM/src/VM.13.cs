@@ -307,17 +307,17 @@ Action<NativeCallbackQueue>closed
         finally{_closed(this);}
     }
 }
-internal static class NativeIntegralArguments
+public static class NativeIntegralArguments
 {
-    internal sealed record Signature(string[]Types,byte[]Flags);
+    public sealed record Signature(string[]Types,byte[]Flags);
     /// <summary>Widening only ever changes fixed-width integers, so only they need an overload lookup.</summary>
-    internal static bool NeedsWidening(ReadOnlySpan<Value>arguments,int offset)
+    public static bool NeedsWidening(ReadOnlySpan<Value>arguments,int offset)
     {
         for(var i=offset;i<arguments.Length;i++)
         if(arguments[i].IsFixedWidthInteger)return true;
         return false;
     }
-    internal static Value[]?Widen(
+    public static Value[]?Widen(
     ReadOnlySpan<Value>arguments,
     int offset,
     IEnumerable<Signature>signatures
@@ -407,7 +407,7 @@ internal static class NativeIntegralArguments
         }
         return r;
     }
-    internal static IEnumerable<Signature>FromMembers(
+    public static IEnumerable<Signature>FromMembers(
     IEnumerable<RuntimeMetadataCatalog.Member>members,
     string name,
     bool shared,
