@@ -10,82 +10,6 @@ namespace Telsaren.Compiler
     {
         // --- Registry pass helpers ---
 
-        private void RegisterEnum(EnumDeclaration enumDecl, string? containingTypeName = null)
-        {
-            // The bare lexeme is kept apart from the qualified name because the short-name alias
-            // map and the deprecation lookup are keyed by the unqualified enum name.
-            var invariant = enumDecl.Name.Lexeme;
-            var enumName = QualifyTypeName(enumDecl.Name.Lexeme, containingTypeName);
-            _resolvedTypeDeclarations[enumDecl] = enumName;
-            // The resolved name is recorded before the duplicate check, so even a rejected
-            // duplicate declaration still maps to a name; only the registry entries below are
-            // skipped.
-            if (!TryRegisterDeclaredTypeName(enumName, enumDecl.Name))
-                return;
-
-            var enumType = new TypeSymbol(enumName, TypeSymbol.Object);
-            _classRegistry[enumName] = enumType;
-            // Only enums nested directly inside a class are candidates for a short-name alias.
-            // Enums inside modules or namespaces are reached through their qualified path instead.
-            if (containingTypeName != null &&
-                _classRegistry.ContainsKey(containingTypeName) &&
-                !_moduleNames.Contains(containingTypeName) &&
-                !IsNamespaceName(containingTypeName))
-            {
-                if (!_classNestedEnumNamesByShortName.TryGetValue(invariant, out var nestedNames))
-                {
-                    // The set ignores case so that two spellings of the same qualified name count
-                    // as one candidate, not as an ambiguity.
-                    nestedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                    _classNestedEnumNamesByShortName[invariant] = nestedNames;
-                }
-                nestedNames.Add(enumName);
-            }
-            // A class-nested enum registers its deprecation under the qualified name, because its
-            // short name may be shared by several classes. Other enums use the bare name.
-            RegisterTypeDeprecation(enumName, containingTypeName != null && _classRegistry.ContainsKey(containingTypeName) && !_moduleNames.Contains(containingTypeName) && !IsNamespaceName(containingTypeName) ? enumName : invariant, enumDecl.Deprecation);
-
-            var props = new Dictionary<string, TypeSymbol>(StringComparer.OrdinalIgnoreCase);
-            var propDescriptors = new Dictionary<string, MemberDescriptor>(StringComparer.OrdinalIgnoreCase);
-            var values = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
-            long autoIndex = 0;
-            // An explicit value resets the running counter, and members without one continue from
-            // it. For example, A, B = 10, C, D = -2, E gives 0, 10, 11, -2, -1.
-            foreach (var (name, valueExpr) in enumDecl.Members)
-            {
-                long val;
-                // Only an integer literal or a negated integer literal counts as an explicit
-                // value. Any other initializer expression falls through to the auto index.
-                if (valueExpr is LiteralExpression lit && lit.Value is long longVal)
-                {
-                    val = longVal;
-                    autoIndex = longVal;
-                }
-                else if (valueExpr is UnaryExpression unaryExpr && unaryExpr.Operator.Type == TokenType.Minus
-                         && unaryExpr.Operand is LiteralExpression unaryLit && unaryLit.Value is long longVal2)
-                {
-                    // Negative enum value like -51
-                    val = -longVal2;
-                    // The counter follows negative values too, so the next member is one above the
-                    // negative value rather than jumping back to the positive run.
-                    autoIndex = val;
-                }
-                else
-                {
-                    val = autoIndex;
-                }
-                // Each member is typed as the enum itself and described as a public, static,
-                // read-only property, which is how qualified member access resolves it.
-                props[name.Lexeme] = enumType;
-                propDescriptors[name.Lexeme] = BuildPropertyDescriptor(name.Lexeme, enumType, AccessModifier.Public, true, true, false);
-                values[name.Lexeme] = val;
-                autoIndex++;
-            }
-            _classProperties[enumName] = props;
-            _classPropertyDescriptors[enumName] = propDescriptors;
-            _enumValues[enumName] = values;
-        }
-
         /// <summary>
         /// This runs after every enum is registered. Running it earlier could alias a short name
         /// that a later class would reuse, leaving it ambiguous.
@@ -290,7 +214,7 @@ namespace Telsaren.Compiler
                 {
                     var resolvedType = ResolveDeclaredType(prop.TypeName, prop.IsArray);
                     props[prop.Name.Lexeme] = resolvedType;
-                    propDescriptors[prop.Name.Lexeme] = BuildPropertyDescriptor(prop.Name.Lexeme, resolvedType, prop.Access, isStatic: true, isReadOnly: prop.IsReadonly, isComputed: prop.IsComputed, hasDefaultGetter: IsAccessorBodyEmpty(prop.GetBody), hasDefaultSetter: IsAccessorBodyEmpty(prop.SetBody), prop.Deprecation, prop.TypeName.Lexeme);
+                    propDescriptors[prop.Name.Lexeme] = BuildPropertyDescriptor(prop.Name.Lexeme, resolvedType, prop.Access, isShared: true, isReadonly: prop.IsReadonly, isComputed: prop.IsComputed, isGetterEmpty: IsAccessorBodyEmpty(prop.GetBody), isSetterEmpty: IsAccessorBodyEmpty(prop.SetBody), prop.Deprecation, prop.TypeName.Lexeme);
                     RecordPropertyDeclaration(prop, qualifiedName, propDescriptors[prop.Name.Lexeme]);
                     sharedNames.Add(prop.Name.Lexeme);
                 }
@@ -303,7 +227,7 @@ namespace Telsaren.Compiler
                         ? ResolveDeclaredType(constDecl.TypeName.Value, false)
                         : InferConstantType(constDecl.Initializer);
                     props[constDecl.Name.Lexeme] = constType;
-                    propDescriptors[constDecl.Name.Lexeme] = BuildPropertyDescriptor(constDecl.Name.Lexeme, constType, constDecl.Access, isStatic: true, isReadOnly: true, isComputed: false, hasDefaultGetter: false, hasDefaultSetter: false, constDecl.Deprecation);
+                    propDescriptors[constDecl.Name.Lexeme] = BuildPropertyDescriptor(constDecl.Name.Lexeme, constType, constDecl.Access, isShared: true, isReadonly: true, isComputed: false, isGetterEmpty: false, isSetterEmpty: false, constDecl.Deprecation);
                     _resolvedSharedDataDeclarations[constDecl] = new ResolvedSharedDataDeclaration(qualifiedName, propDescriptors[constDecl.Name.Lexeme]);
                     sharedNames.Add(constDecl.Name.Lexeme);
                     constNames.Add(constDecl.Name.Lexeme);
@@ -324,7 +248,7 @@ namespace Telsaren.Compiler
                             varType = ResolveDeclaredType(varDecl.TypeName.Value, varDecl.IsArray);
                     }
                     props[varDecl.Name.Lexeme] = varType;
-                    propDescriptors[varDecl.Name.Lexeme] = BuildPropertyDescriptor(varDecl.Name.Lexeme, varType, varDecl.Access, isStatic: true, isReadOnly: false, isComputed: false, hasDefaultGetter: false, hasDefaultSetter: false, varDecl.Deprecation);
+                    propDescriptors[varDecl.Name.Lexeme] = BuildPropertyDescriptor(varDecl.Name.Lexeme, varType, varDecl.Access, isShared: true, isReadonly: false, isComputed: false, isGetterEmpty: false, isSetterEmpty: false, varDecl.Deprecation);
                     _resolvedSharedDataDeclarations[varDecl] = new ResolvedSharedDataDeclaration(qualifiedName, propDescriptors[varDecl.Name.Lexeme]);
                     sharedNames.Add(varDecl.Name.Lexeme);
                 }
@@ -583,7 +507,7 @@ namespace Telsaren.Compiler
                     return ResolveInvalidOrOverloadedBinary(expr, leftType, rightType);
                 case TokenType.Backslash:
                     if (IsNumeric(leftType) && IsNumeric(rightType))
-                        return TypeSymbol.FromBuiltInName(IntegralTypes.Promote(leftType.Name, rightType.Name, clamp: true));
+                        return TypeSymbol.FromBuiltInName(IntegralTypes.Promote(leftType.Name, rightType.Name, integerDivision: true));
                     return ResolveInvalidOrOverloadedBinary(expr, leftType, rightType);
             }
 

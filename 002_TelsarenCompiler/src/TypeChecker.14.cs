@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Telsaren.Compiler.BuiltInApis;
 using Telsaren.Runtime.Abstractions;
 
 namespace Telsaren.Compiler;
@@ -180,7 +179,7 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
         EmitUnusedVariableWarnings();
         if (defineInOuterScope && !outerEnvironment.IsRootScope && !_resolvedCallableDeclarations.ContainsKey(stmt))
         {
-            var invokeDescriptor = BuildMethodDescriptor(stmt.Name.Lexeme, stmt.Parameters, returnType, stmt.IsShared, isArrayReturn: stmt.IsArrayReturn, isAsync: stmt.IsAsync, typeParameters: stmt.TypeParameters, returnTypeName: stmt.ReturnType?.Lexeme);
+            var invokeDescriptor = BuildMethodDescriptor(stmt.Name.Lexeme, stmt.Parameters, returnType, stmt.IsShared, isArrayReturn: stmt.IsArrayReturn, isAsync: stmt.IsAsync, typeParameters: stmt.TypeParameters, declaredReturnTypeName: stmt.ReturnType?.Lexeme);
             RecordCallableDeclaration(stmt, new ResolvedCallableDeclaration(null, BuildExactMethodName(invokeDescriptor), invokeDescriptor) { IsLocal = true });
         }
         RestoreGenericTypeParameters(typeParameters);
@@ -197,7 +196,7 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
     {
         // Checked after the environment has been restored, so this reflects the enclosing scope.
         // Root-scope callables bind statically; anything nested binds as a closure.
-        var callableKind = _environment.IsRootScope ? CallableBindingKind.Static : CallableBindingKind.Closure;
+        var callableKind = _environment.IsRootScope ? CallableBindingKind.TopLevelFunction : CallableBindingKind.NestedClosure;
         _environment.DefineCallableName(name, callableKind);
         _environment.RecordValueDeclaration(name, new ResolvedValueDeclaration(declaration));
     }
@@ -384,8 +383,8 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
         CheckExceptionSubclassName(resolvedTypeName, declaredTypeName, superClass, stmt.Name.Location, stmt.Name.Lexeme.Length);
         CheckRedundantInterfaceImplementations(stmt, resolvedTypeName, superClass);
 
-        ValidateUniquePropertyNames("Class", resolvedTypeName, stmt.Members, allowSharedBackedByField: false);
-        ValidateNoPropertyMethodNameConflicts("Class", resolvedTypeName, stmt.Members, allowSharedBackedByField: false);
+        ValidateUniquePropertyNames("Class", resolvedTypeName, stmt.Members, includeVarDeclarations: true);
+        ValidateNoPropertyMethodNameConflicts("Class", resolvedTypeName, stmt.Members, includeVarDeclarations: true);
         // Private members and constants are recorded before any member body is checked, so uses
         // found while checking can mark them used before the warnings are emitted below.
         foreach (var member in stmt.Members)

@@ -251,7 +251,7 @@ class Program
         if (pluginManifestFilePath is not null)
         {
             PluginHostLoadResult pluginResult = default;
-            if (!PluginHostLoader.TryLoad(vm, pluginManifestFilePath, ref pluginResult, null))
+            if (!PluginHostLoader.TryLoad(vm, pluginManifestFilePath, out pluginResult, null))
             {
                 debugger?.NotifyTerminated(1, pluginResult.DiagnosticMessage);
                 profiler?.NotifyTerminated(1, pluginResult.DiagnosticMessage);
@@ -301,7 +301,7 @@ class Program
             }
         }
 
-        var interpretResult = vm.Execute(new TelsarenClosure(mainFunc), VMExecutionEntryPoint.Program);
+        var interpretResult = vm.Execute(new TelsarenClosure(mainFunc), VMExecutionEntryPoint.Application);
         if (interpretResult == InterpretResult.RuntimeError && vm.LastError != null)
             Console.Error.WriteLine(vm.LastError.ToString());
 
@@ -309,7 +309,7 @@ class Program
         if (profileSession is not null && profiler is not null)
         {
             var completionKind = interpretResult == InterpretResult.RuntimeError
-                ? ProfileCompletionKind.Error
+                ? ProfileCompletionKind.Exception
                 : vm.IsStopRequested
                     ? ProfileCompletionKind.Cancelled
                     : ProfileCompletionKind.Completed;

@@ -25,6 +25,17 @@ internal sealed class WebControlState
 
     public bool NativeFinalizerRegistered { get; set; }
 
+    /// <summary>The VM that constructed the control; its finaliser is registered there.</summary>
+    public VM.VM? Vm { get; set; }
+
+    /// <summary>Registers the control's finaliser once, with <see cref="Vm"/>.</summary>
+    public void RegisterFinalizer(VM.TelsarenInstance instance, Action<VM.VM, VM.TelsarenInstance> finalizer)
+    {
+        if (NativeFinalizerRegistered || Vm is null) return;
+        NativeFinalizerRegistered = true;
+        Vm.RegisterNativeFinalizer(instance, finalizer);
+    }
+
     public bool OpeningFired { get; set; }
 
     public string Type { get; private set; } = "";
@@ -73,7 +84,7 @@ internal sealed class WebControlState
             ChartData = new Telsaren.StdLib.Web.Chart.WebChartData();
         if (Type.Equals("Canvas", StringComparison.OrdinalIgnoreCase) && CanvasData is null)
             CanvasData = new WebCanvasState();
-        foreach (var property in WebControlDescriptors.Properties(Type, includeReadOnly: false))
+        foreach (var property in WebControlDescriptors.Properties(Type).Where(property => !property.IsReadonly))
         {
             var value = property.DefaultValue(Name);
             if (Type.Equals("DateTimePicker", StringComparison.OrdinalIgnoreCase) &&
@@ -242,7 +253,7 @@ internal sealed class WebControlState
         // The check is against _tabs, so every index is invalid before InitialiseTabs. Valid
         // indexes are below 16, which keeps the mask shifts within a long.
         if (!TabsInitialised || index < 0 || index >= _tabs.Count)
-            throw new VM.RuntimeError($"Invalid tab index: {index}.", Telsaren.Compiler.SourceLocation.None, VM.ErrorCategory.OutOfRange);
+            throw new VM.RuntimeError($"Invalid tab index: {index}.", Telsaren.Compiler.SourceLocation.None, VM.ErrorCategory.IndexOutOfRange);
         return (int)index;
     }
     public string TabId(long index) => _tabs[RequireTabIndex(index)].Id;
@@ -494,7 +505,7 @@ internal sealed class WebControlState
     public IReadOnlyList<WebRenderProperty> SnapshotRenderProperties(
         Func<VM.TelsarenInstance, Guid?> resolveControlId)
     {
-        return WebControlDescriptors.Properties(Type, includeReadOnly: false)
+        return WebControlDescriptors.Properties(Type).Where(property => !property.IsReadonly)
             .Where(property => !property.UsesThemeColourWhenUnset ||
                 _explicitProperties.Contains(property.Name))
             .Select(property => new WebRenderProperty(property.Name, property.ValueKind == WebControlValueKind.ControlReference

@@ -59,11 +59,11 @@ public static partial class WebRequestRuntime
         if (result.IsNothing) return null;
         if (!result.IsObject || !IsResponseInstance(result.AsObject))
             throw new RuntimeError("A WebRequestHandler.RequestReceived event must return a WebResponse or Nothing.",
-                SourceLocation.None, ErrorCategory.Type);
+                SourceLocation.None, ErrorCategory.TypeMismatch);
         // A WebResponse-typed object with no table entry was not created through the shared
         // factories.
         if (!ResponseTable.TryGetValue(result.AsObject, out WebResponseState? state))
-            throw new RuntimeError("The WebResponse value has no response state.", SourceLocation.None, ErrorCategory.InternalError);
+            throw new RuntimeError("The WebResponse value has no response state.", SourceLocation.None, ErrorCategory.General);
         return state.Snapshot();
     }
 
@@ -122,7 +122,7 @@ public static partial class WebRequestRuntime
                 // an empty result.
                 if (name.Length == 0 || name.Length > 256 || !IsValidHeaderName(name))
                     throw new RuntimeError("WebRequest.Header requires a valid HTTP field name.", SourceLocation.None,
-                        ErrorCategory.Type);
+                        ErrorCategory.TypeMismatch);
                 return Value.Str(FirstValue(RequireRequest(args).Data.Headers, name, caseSensitive: false));
             });
         vm.RegisterNativeMethod("WebRequest", "Headers", 1,
@@ -171,7 +171,7 @@ public static partial class WebRequestRuntime
                 catch (System.Text.Json.JsonException exception)
                 {
                     throw new RuntimeError("WebRequest.Json() could not parse the request body as JSON: " +
-                        exception.Message, SourceLocation.None, ErrorCategory.InternalError);
+                        exception.Message, SourceLocation.None, ErrorCategory.General);
                 }
             });
     }
@@ -225,7 +225,7 @@ public static partial class WebRequestRuntime
                 var header = ValidateHeaderPair(ToTelsarenString(args[1], "Response header name"),
                     ToTelsarenString(args[2], "Response header value"));
                 RequireResponse(args).SetHeader(header.Name, header.Value);
-                return Value.Nothing;
+                return Value.NothingValue;
             });
         vm.RegisterNativeMethod("WebResponse", "AddHeader", 2,
             static (_, args) =>
@@ -233,7 +233,7 @@ public static partial class WebRequestRuntime
                 var header = ValidateHeaderPair(ToTelsarenString(args[1], "Response header name"),
                     ToTelsarenString(args[2], "Response header value"));
                 RequireResponse(args).AddHeader(header.Name, header.Value);
-                return Value.Nothing;
+                return Value.NothingValue;
             });
         vm.RegisterNativeMethod("WebResponse", "SetCookie", 2,
             static (_, args) =>
@@ -241,7 +241,7 @@ public static partial class WebRequestRuntime
                 string name = ToTelsarenString(args[1], "A cookie name");
                 string value = ToTelsarenString(args[2], "A cookie value");
                 RequireResponse(args).AddCookie(CreateCookie(name, value, options: null, delete: false));
-                return Value.Nothing;
+                return Value.NothingValue;
             });
         vm.RegisterNativeMethod("WebResponse", "SetCookie", 3,
             static (_, args) =>
@@ -250,14 +250,14 @@ public static partial class WebRequestRuntime
                 string value = ToTelsarenString(args[2], "A cookie value");
                 WebCookieOptionsState options = RequireCookieOptions(args[3]);
                 RequireResponse(args).AddCookie(CreateCookie(name, value, options, delete: false));
-                return Value.Nothing;
+                return Value.NothingValue;
             });
         vm.RegisterNativeMethod("WebResponse", "DeleteCookie", 1,
             static (_, args) =>
             {
                 string name = ToTelsarenString(args[1], "A cookie name");
                 RequireResponse(args).AddCookie(CreateCookie(name, "", options: null, delete: true));
-                return Value.Nothing;
+                return Value.NothingValue;
             });
         vm.RegisterNativeMethod("WebResponse", "DeleteCookie", 2,
             static (_, args) =>
@@ -265,7 +265,7 @@ public static partial class WebRequestRuntime
                 string name = ToTelsarenString(args[1], "A cookie name");
                 WebCookieOptionsState options = RequireCookieOptions(args[2]);
                 RequireResponse(args).AddCookie(CreateCookie(name, "", options, delete: true));
-                return Value.Nothing;
+                return Value.NothingValue;
             });
     }
 
@@ -273,7 +273,7 @@ public static partial class WebRequestRuntime
     {
         if (!value.IsObject || !ResponseTable.TryGetValue(value.AsObject, out WebResponseState? state))
             throw new RuntimeError("The WebResponse value has no response state.", SourceLocation.None,
-                ErrorCategory.InternalError);
+                ErrorCategory.General);
         return state;
     }
 
@@ -282,11 +282,11 @@ public static partial class WebRequestRuntime
         // 16,777,216 bytes is 16 × 1024 × 1024, i.e. 16 MiB.
         if (content.Length > 16_777_216)
             throw new RuntimeError("A WebResponse body cannot exceed 16777216 bytes.",
-                SourceLocation.None, ErrorCategory.InternalError);
+                SourceLocation.None, ErrorCategory.General);
         // 204 and 304 responses have no body by definition. Empty() defaults to 204 for this
         // reason.
         if ((statusCode is 204 or 304) && content.Length > 0)
-            throw new RuntimeError($"HTTP status {statusCode} cannot carry a response body.", SourceLocation.None, ErrorCategory.InternalError);
+            throw new RuntimeError($"HTTP status {statusCode} cannot carry a response body.", SourceLocation.None, ErrorCategory.General);
         Value value = vm.CreateBuiltInInstanceForHost("WebResponse");
         ResponseTable.AddOrUpdate(value.AsObject, new WebResponseState(statusCode, contentType, content));
         return value;
@@ -307,7 +307,7 @@ public static partial class WebRequestRuntime
         if (statusCode is < 200 or > 599)
             throw new RuntimeError(
                 $"WebResponse.{factoryName} requires a status code between 200 and 599.",
-                SourceLocation.None, ErrorCategory.InternalError);
+                SourceLocation.None, ErrorCategory.General);
         return checked((int)statusCode);
     }
 
@@ -317,7 +317,7 @@ public static partial class WebRequestRuntime
         // Redirect.
         if (statusCode is not (301 or 302 or 303 or 307 or 308))
             throw new RuntimeError("WebResponse.Redirect requires status 301, 302, 303, 307, or 308.", SourceLocation.None,
-                ErrorCategory.InternalError);
+                ErrorCategory.General);
         return checked((int)statusCode);
     }
 
@@ -325,13 +325,13 @@ public static partial class WebRequestRuntime
     {
         if (contentType.Length == 0)
             throw new RuntimeError("WebResponse.Bytes requires a non-empty content type.", SourceLocation.None,
-                ErrorCategory.InternalError);
+                ErrorCategory.General);
         // Control characters are rejected before parsing, so CR or LF can never reach the header
         // block.
         if (contentType.Length > 8192 || contentType.Any(char.IsControl)
             || !MediaTypeHeaderValue.TryParse(contentType, out _))
             throw new RuntimeError("WebResponse.Bytes content type is invalid.", SourceLocation.None,
-                ErrorCategory.InternalError);
+                ErrorCategory.General);
         return contentType;
     }
 
@@ -342,21 +342,21 @@ public static partial class WebRequestRuntime
         if (location.Length == 0 || location.Length > 2048 || location.Contains('\\') || location.Any(char.IsControl)
             || !Uri.TryCreate(location, UriKind.RelativeOrAbsolute, out _))
             throw new RuntimeError("WebResponse.Redirect requires a bounded location without control characters.",
-                SourceLocation.None, ErrorCategory.InternalError);
+                SourceLocation.None, ErrorCategory.General);
     }
 
     private static (string Name, string Value) ValidateHeaderPair(string name, string value)
     {
         if (name.Length == 0 || name.Length > 256 || !IsValidHeaderName(name))
             throw new RuntimeError("The response header name is not a valid HTTP field name.", SourceLocation.None,
-                ErrorCategory.InternalError);
+                ErrorCategory.General);
         if (value.Length > 8192 || !IsValidHeaderValue(value))
             throw new RuntimeError("The response header value contains invalid characters or exceeds the permitted length.",
-                SourceLocation.None, ErrorCategory.InternalError);
+                SourceLocation.None, ErrorCategory.General);
         // Checked after the syntax checks, so a malformed name reports syntax first.
         if (ReservedResponseHeaders.Contains(name))
             throw new RuntimeError($"The '{name}' response header is owned by the host or requires a structured API.",
-                SourceLocation.None, ErrorCategory.InternalError);
+                SourceLocation.None, ErrorCategory.General);
         return (name, value);
     }
 
@@ -386,7 +386,7 @@ public static partial class WebRequestRuntime
                 // args[0] is the instance under construction. Every WebCookieOptions gets its own
                 // state here.
                 CookieOptionsTable.AddOrUpdate(args[0].AsObject, new WebCookieOptionsState());
-                return Value.Nothing;
+                return Value.NothingValue;
             });
 
         vm.RegisterNativeProperty("WebCookieOptions", "Domain",
@@ -395,8 +395,8 @@ public static partial class WebRequestRuntime
             static (_, args) =>
             {
                 RequireCookieOptionsState(args).Domain = ValidateCookieAttribute(
-                    ToTelsarenString(args[3], "A cookie domain"), "Domain", disallowSlash: true);
-                return Value.Nothing;
+                    ToTelsarenString(args[1], "A cookie domain"), "Domain", disallowSlash: true);
+                return Value.NothingValue;
             });
         vm.RegisterNativeProperty("WebCookieOptions", "Path",
             static (_, args) => Value.Str(RequireCookieOptionsState(args).Path));
@@ -404,59 +404,59 @@ public static partial class WebRequestRuntime
             static (_, args) =>
             {
                 RequireCookieOptionsState(args).Path = ValidateCookieAttribute(
-                    ToTelsarenString(args[3], "A cookie path"), "Path", disallowSlash: false);
-                return Value.Nothing;
+                    ToTelsarenString(args[1], "A cookie path"), "Path", disallowSlash: false);
+                return Value.NothingValue;
             });
         vm.RegisterNativeProperty("WebCookieOptions", "Expires",
             static (_, args) => Value.DateTime(RequireCookieOptionsState(args).Expires));
         vm.RegisterNativePropertySetter("WebCookieOptions", "Expires",
             static (_, args) =>
             {
-                RequireCookieOptionsState(args).Expires = RequireDateTime(args[3], "A cookie expiry");
-                return Value.Nothing;
+                RequireCookieOptionsState(args).Expires = RequireDateTime(args[1], "A cookie expiry");
+                return Value.NothingValue;
             });
         vm.RegisterNativeProperty("WebCookieOptions", "MaximumAge",
             static (_, args) => Value.Int(RequireCookieOptionsState(args).MaximumAgeSeconds));
         vm.RegisterNativePropertySetter("WebCookieOptions", "MaximumAge",
             static (_, args) =>
             {
-                long age = RequireInteger(args[3], "The cookie maximum age");
+                long age = RequireInteger(args[1], "The cookie maximum age");
                 // 31,536,000 seconds is 365 × 86,400, one non-leap year.
                 if (age is < 0 or > 31_536_000L)
                     throw new RuntimeError("WebCookieOptions.MaximumAge must be between 0 and 31,536,000 seconds.",
-                        SourceLocation.None, ErrorCategory.Type);
+                        SourceLocation.None, ErrorCategory.TypeMismatch);
                 RequireCookieOptionsState(args).MaximumAgeSeconds = age;
-                return Value.Nothing;
+                return Value.NothingValue;
             });
         vm.RegisterNativeProperty("WebCookieOptions", "Secure",
             static (_, args) => Value.Bool(RequireCookieOptionsState(args).Secure));
         vm.RegisterNativePropertySetter("WebCookieOptions", "Secure",
             static (_, args) =>
             {
-                RequireCookieOptionsState(args).Secure = RequireBool(args[3], "WebCookieOptions.Secure");
-                return Value.Nothing;
+                RequireCookieOptionsState(args).Secure = RequireBool(args[1], "WebCookieOptions.Secure");
+                return Value.NothingValue;
             });
         vm.RegisterNativeProperty("WebCookieOptions", "HttpOnly",
             static (_, args) => Value.Bool(RequireCookieOptionsState(args).HttpOnly));
         vm.RegisterNativePropertySetter("WebCookieOptions", "HttpOnly",
             static (_, args) =>
             {
-                RequireCookieOptionsState(args).HttpOnly = RequireBool(args[3], "WebCookieOptions.HttpOnly");
-                return Value.Nothing;
+                RequireCookieOptionsState(args).HttpOnly = RequireBool(args[1], "WebCookieOptions.HttpOnly");
+                return Value.NothingValue;
             });
         vm.RegisterNativeProperty("WebCookieOptions", "SameSite",
             static (_, args) => Value.Int((int)RequireCookieOptionsState(args).SameSite));
         vm.RegisterNativePropertySetter("WebCookieOptions", "SameSite",
             static (_, args) =>
             {
-                long kind = RequireInteger(args[3], "A WebCookieSameSite value");
+                long kind = RequireInteger(args[1], "A WebCookieSameSite value");
                 // Only the three defined policies are accepted. The shared WebCookieSameSite
                 // properties expose them as Strict 0, Lax 1, None 2.
                 if (!Enum.IsDefined(typeof(WebCookieSameSiteKind), (int)kind))
                     throw new RuntimeError("WebCookieOptions.SameSite has an unknown policy.", SourceLocation.None,
-                        ErrorCategory.Type);
+                        ErrorCategory.TypeMismatch);
                 RequireCookieOptionsState(args).SameSite = (WebCookieSameSiteKind)kind;
-                return Value.Nothing;
+                return Value.NothingValue;
             });
 
         vm.RegisterNativeSharedProperty("WebCookieSameSite", "Strict",
@@ -471,7 +471,7 @@ public static partial class WebRequestRuntime
     {
         if (!value.IsObject || !CookieOptionsTable.TryGetValue(value.AsObject, out WebCookieOptionsState? state))
             throw new RuntimeError("SetCookie and DeleteCookie require a WebCookieOptions value.", SourceLocation.None,
-                ErrorCategory.Type);
+                ErrorCategory.TypeMismatch);
         return state;
     }
 
@@ -482,7 +482,7 @@ public static partial class WebRequestRuntime
         if (value.Length > 8192 || value.Any(character => char.IsControl(character) || character == ';')
             || (disallowSlash && value.Contains('/')))
             throw new RuntimeError($"WebCookieOptions.{attributeName} is invalid.", SourceLocation.None,
-                ErrorCategory.InternalError);
+                ErrorCategory.General);
         return value;
     }
 
@@ -491,7 +491,7 @@ public static partial class WebRequestRuntime
     {
         // Names are limited to 128 characters and must be tokens.
         if (name.Length == 0 || name.Length > 128 || !IsValidCookieName(name))
-            throw new RuntimeError("The cookie name is not a valid token.", SourceLocation.None, ErrorCategory.InternalError);
+            throw new RuntimeError("The cookie name is not a valid token.", SourceLocation.None, ErrorCategory.General);
         string value = ValidateCookieValue(rawValue);
         // Without options the cookie uses the defaults: no domain, no expiry, Lax, and neither
         // Secure nor HttpOnly.
@@ -543,7 +543,7 @@ public static partial class WebRequestRuntime
         if (value.Length > 4096 || value.Any(static character =>
             char.IsControl(character) || character is ';' or ',' or '"' or '\\'))
             throw new RuntimeError("The cookie value contains invalid characters or exceeds the permitted length.",
-                SourceLocation.None, ErrorCategory.InternalError);
+                SourceLocation.None, ErrorCategory.General);
         return value;
     }
 
@@ -588,7 +588,7 @@ public static partial class WebRequestRuntime
         catch (DecoderFallbackException)
         {
             throw new RuntimeError($"WebRequest.{operation} could not decode the request body with the requested encoding.",
-                SourceLocation.None, ErrorCategory.InternalError);
+                SourceLocation.None, ErrorCategory.General);
         }
     }
 
@@ -596,7 +596,7 @@ public static partial class WebRequestRuntime
     {
         if (!value.IsInt)
             throw new RuntimeError($"WebRequest.{operation} requires a TextEncoding value.", SourceLocation.None,
-                ErrorCategory.Type);
+                ErrorCategory.TypeMismatch);
         try
         {
             // Works on a clone, because shared Encoding instances are read-only and setting
@@ -610,7 +610,7 @@ public static partial class WebRequestRuntime
         catch (RuntimeError)
         {
             throw new RuntimeError($"WebRequest.{operation} received an unknown encoding value.", SourceLocation.None,
-                ErrorCategory.InternalError);
+                ErrorCategory.General);
         }
     }
 
@@ -693,7 +693,7 @@ public static partial class WebRequestRuntime
         {
             if (_headers.Count > 128)
                 throw new RuntimeError("A WebResponse cannot carry more than 128 headers.",
-                    SourceLocation.None, ErrorCategory.InternalError);
+                    SourceLocation.None, ErrorCategory.General);
         }
     }
 

@@ -4,20 +4,12 @@ using Telsaren.Runtime.Loader;
 using Telsaren.VM;
 using Telsaren.StdLib.Web.Protocol;
 using Telsaren.StdLib.Web.Controls;
-using Telsaren.StdLib.Web.ColourPicker;
-using Telsaren.StdLib.Web.TextField;
 using Telsaren.StdLib.Web.ComboBox;
-using Telsaren.StdLib.Web.Stepper;
 using Telsaren.StdLib.Web.ListBox;
-using Telsaren.StdLib.Web.ProgressView;
-using Telsaren.StdLib.Web.Charts;
 using Telsaren.StdLib.Web.Notifications;
 using Telsaren.StdLib.Web.Dialogs;
 using Telsaren.StdLib.Web.Deployment;
-using Telsaren.StdLib.Web.StatusIcon;
 using Telsaren.StdLib.Web.TreeView;
-using Telsaren.StdLib.Web.Markdown;
-using Telsaren.StdLib.Web.Navigation;
 using Telsaren.StdLib.Web.Uploads;
 using Telsaren.StdLib.Web.PDFViewer;
 using Telsaren.WebCanvas.Client;
@@ -335,7 +327,7 @@ public sealed partial class WebRuntimeSession : IDisposable
                     throw new RuntimeError(
                         $"Unknown Canvas image asset '{logicalName}'.",
                         SourceLocation.None,
-                        ErrorCategory.InvalidOperation);
+                        ErrorCategory.General);
                 return handle;
             },
             ResolveCanvasPicture,
@@ -350,7 +342,7 @@ public sealed partial class WebRuntimeSession : IDisposable
         // is active. The SHA-256 hex lets the receiver check the bytes.
         if (_current is null)
             throw new RuntimeError("A download requires an active Web page.",
-                SourceLocation.None, ErrorCategory.InvalidOperation);
+                SourceLocation.None, ErrorCategory.General);
         PictureDownloadReady?.Invoke(new WebPictureDownloadMessage(
             _current.ActivationId, Guid.NewGuid().ToString("N", CultureInfo.InvariantCulture),
             fileName, mimeType,
@@ -435,7 +427,7 @@ public sealed partial class WebRuntimeSession : IDisposable
         // An empty name clears the backdrop without an asset lookup. A name of more than 256
         // characters is rejected here before it reaches the 256-limited property.
         if (logicalName.Length > 256 || (logicalName.Length > 0 && Deployment.FindImage(logicalName) is null))
-            throw new RuntimeError($"Picture asset '{logicalName}' is not declared.", SourceLocation.None, ErrorCategory.InvalidOperation);
+            throw new RuntimeError($"Picture asset '{logicalName}' is not declared.", SourceLocation.None, ErrorCategory.General);
         var state = GetOrCreateState(instance);
         state.SetProperty("BackdropAssetName", WebPropertyValue.String(logicalName, 256));
         // Setting an asset name removes any picture backdrop, so at most one of the two kinds is
@@ -468,7 +460,7 @@ public sealed partial class WebRuntimeSession : IDisposable
         if (!double.IsFinite(value) ||
             (name is "Width" or "Height" && value < 0))
             throw new RuntimeError($"Canvas.{name} requires a finite value{(name is "Width" or "Height" ? " greater than or equal to zero" : "")}.",
-                SourceLocation.None, ErrorCategory.InvalidOperation);
+                SourceLocation.None, ErrorCategory.General);
         var state = GetOrCreateState(instance);
         var descriptor = WebControlDescriptors.Property("Canvas", name)
             ?? throw new InvalidOperationException($"Canvas.{name} is not registered.");

@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using Telsaren.VM;
-using Telsaren.StdLib.Web.Charts;
 using Telsaren.StdLib.Web.ComboBox;
 using Telsaren.StdLib.Web.Controls;
 using Telsaren.StdLib.Web.Deployment;
@@ -576,7 +575,7 @@ public sealed partial class WebRuntimeSession : IDisposable
         foreach (WebControlState owner in pageStates)
         {
             foreach (WebControlPropertyDescriptor descriptor in
-                     WebControlDescriptors.Properties(owner.Type, includeInternal: false, promotedOnly: true)
+                     WebControlDescriptors.Properties(owner.Type)
                          .Where(property => property.ValueKind == WebControlValueKind.ControlReference))
             {
                 TelsarenInstance? target = owner.GetControlReference(descriptor.Name);

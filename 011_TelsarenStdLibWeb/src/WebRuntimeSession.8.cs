@@ -10,27 +10,14 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading;
-using Telsaren.Runtime;
 using Telsaren.Runtime.Abstractions;
 using Telsaren.Runtime.Loader;
-using Telsaren.StdLib.Web.ProjectControl;
 using Telsaren.StdLib.Web.Protocol;
 using Telsaren.StdLib.Web.Uploads;
-using Telsaren.StdLib.Web.Reporting;
-using Telsaren.StdLib.Web.Accelerometer;
-using Telsaren.StdLib.Web.Barometer;
-using Telsaren.StdLib.Web.Battery;
-using Telsaren.StdLib.Web.Drawing;
-using Telsaren.StdLib.Web.Geolocation;
-using Telsaren.StdLib.Web.Gyroscope;
-using Telsaren.StdLib.Web.Magnetometer;
-using Telsaren.StdLib.Web.Orientation;
 using System.Runtime.Versioning;
 using Telsaren.StdLib.Web.Deployment;
-using Telsaren.StdLib.Web.Clipboard;
 using Telsaren.StdLib.Web.ComboBox;
 using Telsaren.StdLib.Web.Controls;
-using Telsaren.StdLib.Web.Dialog;
 using Telsaren.StdLib.Web.ListBox;
 using Telsaren.VM;
 using Telsaren.Compiler;
@@ -245,7 +232,7 @@ public sealed partial class WebRuntimeSession : IDisposable
             throw new Telsaren.VM.RuntimeError(
                 $"Container '{control.Name}' requires definition '{control.InstanceClass}', but its generated field contains '{instance.Class.Name}'.",
                 Telsaren.Compiler.SourceLocation.None,
-                Telsaren.VM.ErrorCategory.MissingExecutionData);
+                Telsaren.VM.ErrorCategory.General);
         }
 
         var activeState = GetOrCreateState(instance);

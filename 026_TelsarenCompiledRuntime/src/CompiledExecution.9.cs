@@ -10,13 +10,13 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
     private void RegisterPluginNative(string type, string name, string signature, int arity, CompiledMethodKind kind, ExecutionNativeFn body)
     {
         Check(); ArgumentNullException.ThrowIfNull(body);
-        if (!_pluginClasses.Contains(type)) throw Error("A plugin member requires its registered plugin class.", ErrorCategory.Validation);
+        if (!_pluginClasses.Contains(type)) throw Error("A plugin member requires its registered plugin class.", ErrorCategory.InvalidArgument);
         // An empty signature means zero parameter types. Otherwise each comma-separated part is
         // one type, and none may be blank.
         var types = signature.Length == 0 ? [] : signature.Split(',');
-        if (types.Length != arity || types.Any(string.IsNullOrWhiteSpace)) throw Error("Plugin native signature and arity disagree.", ErrorCategory.Validation);
+        if (types.Length != arity || types.Any(string.IsNullOrWhiteSpace)) throw Error("Plugin native signature and arity disagree.", ErrorCategory.InvalidArgument);
         var runtimeName = PluginCallIdentity.MethodDispatchName(name, signature);
-        var nativeKind = kind == CompiledMethodKind.Shared ? NativeMemberKind.Shared : NativeMemberKind.InstanceMethod;
+        var nativeKind = kind == CompiledMethodKind.Shared ? NativeMemberKind.SharedMethod : NativeMemberKind.InstanceMethod;
         // The native entry is added before the method that dispatches to it is registered.
         AddNative(type, runtimeName, arity, nativeKind, body);
         var method = new CompiledMethod(
@@ -43,7 +43,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
             if (!array.TryGetValue(offset, out value))
             {
                 SetCheckedSourcePoint(source);
-                throw Error($"Array index {offset} out of bounds (0..{array.Count - 1}).", ErrorCategory.Index);
+                throw Error($"Array index {offset} out of bounds (0..{array.Count - 1}).", ErrorCategory.IndexOutOfRange);
             }
             // A found element that is not a number or bool gives false, which sends the caller to
             // the general path. An out-of-range index throws instead.
@@ -171,7 +171,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         {
             SetCheckedSourcePoint(source);
             // A missing key throws instead of falling back to the general path.
-            throw Error($"Key '{index}' not found in dictionary.", ErrorCategory.Key);
+            throw Error($"Key '{index}' not found in dictionary.", ErrorCategory.KeyNotFound);
         }
         return value.IsNumber || value.IsBool;
     }
@@ -308,11 +308,11 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
     private TelsarenClass PropertyClass(Value receiver)
     {
         Check();
-        if (receiver.IsNothing) throw Error("Cannot access a property because the receiver is Nothing.", ErrorCategory.NullReference);
+        if (receiver.IsNothing) throw Error("Cannot access a property because the receiver is Nothing.", ErrorCategory.NothingReference);
         var type = receiver.IsClass ? receiver.AsClass : receiver.IsObject ? receiver.AsObject.Class : null;
         // Receivers whose class does not belong to this execution are rejected before any field or
         // accessor access.
-        if (type is null || !_activeClassTypes.Contains(type)) throw Error("Property receiver does not belong to this execution.", ErrorCategory.Runtime);
+        if (type is null || !_activeClassTypes.Contains(type)) throw Error("Property receiver does not belong to this execution.", ErrorCategory.General);
         return type;
     }
 
@@ -338,9 +338,9 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         {
             var entry = ResolveNativePropertySite(type, false, name);
             if (entry.Entry is not null)
-                return InvokeNativeEntryOwned(entry.Owner, NativeMemberKind.InstanceProperty, entry.Entry, receiver, property: true);
+                return InvokeNativeEntryOwned(entry.Owner, NativeMemberKind.InstanceProperty, entry.Entry, receiver);
         }
-        throw Error(receiver.IsClass ? type.IsModule ? $"Module '{type.Name}' has no member '{name}'." : $"Class '{type.Name}' has no shared member '{name}'." : MissingInstancePropertyMessage(receiver, name), ErrorCategory.Access);
+        throw Error(receiver.IsClass ? type.IsModule ? $"Module '{type.Name}' has no member '{name}'." : $"Class '{type.Name}' has no shared member '{name}'." : MissingInstancePropertyMessage(receiver, name), ErrorCategory.General);
     }
 
     public void SetProperty(Value receiver, string name, string setterRuntimeName, Value borrowed)
@@ -352,11 +352,11 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
     private void SetPropertyCore(Value receiver, string name, string setterRuntimeName, Value borrowed, bool sourceCall)
     {
         var type = PropertyClass(receiver);
-        if (type.ReadonlyPropertyNames?.Contains(name) == true) throw Error($"Cannot assign to read-only property '{name}'.", ErrorCategory.Validation);
+        if (type.ReadonlyPropertyNames?.Contains(name) == true) throw Error($"Cannot assign to read-only property '{name}'.", ErrorCategory.InvalidArgument);
         // Ordinary instance fields shadow a setter accessor.
         if (receiver.IsObject && type.FieldSlots.TryGetValue(name, out var fieldSlot))
         {
-            SetInstanceField(receiver, name, borrowed, fieldSlot, ownedArguments: true);
+            SetInstanceField(receiver, name, borrowed, fieldSlot);
             return;
         }
         SetAccessorProperty(type, receiver, name, setterRuntimeName, borrowed, sourceCall);
@@ -382,8 +382,8 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
             return;
         }
         var native = NativePropertySetterSite(type, name);
-        if (native.Entry is not null) { ReleaseValue(InvokeNativeEntryOwned(native.Owner, NativeMemberKind.InstanceProperty, native.Entry, receiver, [borrowed], @async: false, property: true)); return; }
-        throw Error(MissingInstancePropertyMessage(receiver, name), ErrorCategory.Validation);
+        if (native.Entry is not null) { ReleaseValue(InvokeNativeEntryOwned(native.Owner, NativeMemberKind.InstanceProperty, native.Entry, receiver, [borrowed])); return; }
+        throw Error(MissingInstancePropertyMessage(receiver, name), ErrorCategory.InvalidArgument);
     }
     private string MissingInstancePropertyMessage(Value receiver, string name)
     {
@@ -435,7 +435,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         // Async functions use the task-returning source contract, and a generic callable needs its
         // runtime type-argument vector. A weakly selected name may be a parameter, local, field or
         // property access, so exact recursive callable identity is required.
-        return method.Kind == CompiledMethodKind.Function && !method.IsAsync && !method.HasParamArray &&
+        return method.Kind == CompiledMethodKind.Global && !method.IsAsync && !method.HasParamArray &&
             method.TypeParameters.Count == 0 && method.LexicalTypeParameters.Count == 0;
     }
 
@@ -444,7 +444,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         Check(); SetCheckedSourcePoint(callSource);
         // Parked depth counts toward the limit together with the active logical depth. The stack
         // probe stops native recursion before the managed stack would overflow.
-        if (ActiveLogicalDepth() + _parkedDepth >= MaximumDepth || !RuntimeHelpers.TryEnsureSufficientExecutionStack()) throw Error("Call depth exceeded.", ErrorCategory.Validation);
+        if (ActiveLogicalDepth() + _parkedDepth >= MaximumDepth || !RuntimeHelpers.TryEnsureSufficientExecutionStack()) throw Error("Call depth exceeded.", ErrorCategory.InvalidArgument);
         // Frames are reused from the spare stack when one is available, to avoid an allocation per
         // scalar call.
         var frame = _spareFrames.Count == 0 ? new Frame() : _spareFrames.Pop();

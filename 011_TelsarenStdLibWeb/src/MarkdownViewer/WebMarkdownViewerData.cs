@@ -7,15 +7,15 @@ using System.Security.Cryptography;
 namespace Telsaren.StdLib.Web.MarkdownViewer;
 
 internal sealed class WebMarkdownViewerData(
-    Action publish,
-    Action<string, Value[]> fireEvent,
-    Func<string, bool, MarkdownDocument> parse,
-    Func<long, long, string, WebMarkdownDocument> project)
+    Action onModified,
+    Action<string, Value[]> onEvent,
+    Func<string, bool, MarkdownDocument> parseMarkdown,
+    Func<long, long, string, WebMarkdownDocument> buildDocument)
 {
-    private readonly Action _publish = publish;
-    private readonly Action<string, Value[]> _fireEvent = fireEvent;
-    private readonly Func<string, bool, MarkdownDocument> _parse = parse;
-    private readonly Func<long, long, string, WebMarkdownDocument> _project = project;
+    private readonly Action _publish = onModified;
+    private readonly Action<string, Value[]> _fireEvent = onEvent;
+    private readonly Func<string, bool, MarkdownDocument> _parse = parseMarkdown;
+    private readonly Func<long, long, string, WebMarkdownDocument> _project = buildDocument;
     private string _markdown = "";
     private MarkdownSectionSnapshot[]? _sections;
     private bool _allowRawHtml;
@@ -66,7 +66,7 @@ internal sealed class WebMarkdownViewerData(
             throw new RuntimeError(
                 $"MarkdownViewer.MarkdownText accepts at most {1048576:N0} characters.",
                 SourceLocation.None,
-                ErrorCategory.ArgumentValidation);
+                ErrorCategory.InvalidArgument);
         }
 
         SetContent(markdown, null);
@@ -90,7 +90,7 @@ internal sealed class WebMarkdownViewerData(
             throw new RuntimeError(
                 "MarkdownViewer sections exceed the section, display Markdown, or Copy text capacity.",
                 SourceLocation.None,
-                ErrorCategory.ArgumentValidation);
+                ErrorCategory.InvalidArgument);
         }
 
         SetContent(sections.JoinSource(), sections);
