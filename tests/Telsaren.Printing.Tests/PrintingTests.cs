@@ -98,7 +98,7 @@ public sealed class PrinterSetupTests
     private sealed class EchoProvider : ILocalisationProvider
     {
         public string? Print { get; init; }
-        public string Localise(string key, string? localeIdentifier = null) =>
+        public string Localise(string key, string localeIdentifier, IReadOnlyDictionary<string, string>? values = null) =>
             key == PrintingDialogStrings.PrintTitleKey && Print is not null ? Print : key;
     }
 }
