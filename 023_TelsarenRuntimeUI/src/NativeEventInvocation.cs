@@ -4,7 +4,7 @@ namespace Telsaren.Runtime.UI;
 
 public static class NativeEventInvocation
 {
-    public static Value Invoke(VM vm, TelsarenInstance source, Value handler, Value[] arguments)
+    public static Value Invoke(VM.VM vm, TelsarenInstance source, Value handler, Value[] arguments)
     {
         if (!handler.IsBoundMethod)
         {
