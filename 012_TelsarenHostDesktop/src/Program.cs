@@ -641,7 +641,9 @@ class Program
     {
         return AppBuilder.Configure<TelsarenDesktopApp>()
             .UsePlatformDetect()
+#if TELSAREN_NATIVE_BATCH_RENDERING
             .UseTelsarenBatchRendering()
+#endif
             .With(new X11PlatformOptions
             {
                 OverlayPopups = true,

@@ -95,6 +95,34 @@ internal static class ControlMethods
     internal static void CallControlEventHandler(VM.VM vm, TelsarenInstance instance, Value handler, Value[] arguments) =>
         vm.NativeExecution.ReleaseValue(vm.NativeExecution.InvokeEventHandlerOwned(Value.Obj(instance), handler, arguments));
 
+    /// <summary>
+    /// Forwards the Avalonia control's pointer entering and leaving, and with focusEvents its
+    /// focus, to the Control events of the app's instance.
+    /// </summary>
+    internal static void WireBaseEvents(VM.VM vm, TelsarenInstance instance, ControlState state, bool focusEvents)
+    {
+        Dispatcher.UIThread.Invoke(() =>
+        {
+            var control = state.InnerControl ?? state.AvaloniaControl;
+            control.PointerEntered += (_, _) => QueueEvent(vm, instance, "MouseEnter");
+            control.PointerExited += (_, _) => QueueEvent(vm, instance, "MouseExit");
+            if (!focusEvents) return;
+            control.GotFocus += (_, _) => QueueEvent(vm, instance, "FocusReceived");
+            control.LostFocus += (_, _) => QueueEvent(vm, instance, "FocusLost");
+        });
+    }
+
+    /// <summary>Makes Tab move focus to the given part of the control, keeping its tab stop.</summary>
+    internal static void SetTabNavigationTarget(ControlState state, Control? target)
+    {
+        var tabStop = state.GetTabStop();
+        state.TabNavigationTarget = target;
+        state.OnTabStopChanged(tabStop);
+    }
+
+    /// <summary>The caption of a tab header built by TabHeaderChrome, or null for any other header.</summary>
+    internal static TextBlock? GetTabHeaderCaption(TabItem item) => (item.Header as TabHeaderChrome)?.Caption;
+
     /// <summary>Queues an event for the VM thread, the way input from the window reaches the app.</summary>
     internal static void QueueEvent(VM.VM vm, TelsarenInstance instance, string eventName, params Value[] arguments) =>
         vm.EnqueueCallback(v => FireEvent(v, instance, eventName, arguments));

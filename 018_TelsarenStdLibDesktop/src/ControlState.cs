@@ -35,13 +35,16 @@ internal class ControlState
     /// <summary>Raised when the control moves to another parent.</summary>
     public event Action? ParentChanged;
 
+    /// <summary>The control Tab moves focus to, when it is not the control itself.</summary>
+    public Control? TabNavigationTarget { get; set; }
+
     public bool HasFontSizeOverride { get; init; }
     public bool HasFontWeightOverride { get; init; }
     public bool HasFontStyleOverride { get; init; }
     public bool HasFontFamilyOverride { get; init; }
 
     /// <summary>Whether Tab stops at this control; controls with their own tab rules override it.</summary>
-    internal virtual bool GetTabStop() => (InnerControl ?? AvaloniaControl).IsTabStop;
+    internal virtual bool GetTabStop() => (TabNavigationTarget ?? InnerControl ?? AvaloniaControl).IsTabStop;
 
-    internal virtual void OnTabStopChanged(bool tabStop) => (InnerControl ?? AvaloniaControl).IsTabStop = tabStop;
+    internal virtual void OnTabStopChanged(bool tabStop) => (TabNavigationTarget ?? InnerControl ?? AvaloniaControl).IsTabStop = tabStop;
 }

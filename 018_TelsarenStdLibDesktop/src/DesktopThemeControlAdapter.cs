@@ -155,7 +155,7 @@ internal static class DesktopThemeControlAdapter
         ThemeControlState state = ThemeControlState.Default;
         if (!control.IsEnabled) state |= ThemeControlState.Disabled;
         // The pseudo-class checks let a forced class stand in for live input state.
-        if (control.IsPointerOver || control.Classes.Contains(":pointerover")) state |= ThemeControlState.PointerOver;
+        if (control.IsPointerOver || control.Classes.Contains(":pointerover")) state |= ThemeControlState.Hover;
         if (control.IsKeyboardFocusWithin || control.Classes.Contains(":focus-within")) state |= ThemeControlState.Focused;
         if (control is Button { IsPressed: true } || control.Classes.Contains(":pressed")) state |= ThemeControlState.Pressed;
         if (control is ListBoxItem { IsSelected: true } or TreeViewItem { IsSelected: true } or TabItem { IsSelected: true })

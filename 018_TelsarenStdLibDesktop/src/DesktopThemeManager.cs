@@ -276,7 +276,7 @@ public static class DesktopThemeManager
         {
             // An alpha byte below 255 in the top 8 bits marks a foundation colour as transparent.
             // For example, 0x80FFFFFF has alpha 0x80, which is 128.
-            if (ThemeCatalog.TryParseColour(value, ref argb) && argb >> 24 < 255)
+            if (ThemeCatalog.TryParseColour(value, out argb) && argb >> 24 < 255)
                 warnings.Add($"{token} is transparent; its appearance depends on the surface behind it.");
         }
 

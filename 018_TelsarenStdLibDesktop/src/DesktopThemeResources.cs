@@ -115,7 +115,7 @@ internal static class DesktopThemeResources {
         ThemeValueKind.Colour => new SolidColorBrush(value == "SystemAccent"
             ? systemAccent ?? DesktopSystemAccent.Read(Application.Current?.PlatformSettings)
             : Color.Parse(value)),
-        ThemeValueKind.Font => Font(value),
+        ThemeValueKind.FontFamily => Font(value),
         ThemeValueKind.FontWeight => (FontWeight)int.Parse(value, CultureInfo.InvariantCulture),
         ThemeValueKind.Number when descriptor.Id == "CornerRadius" =>
             new CornerRadius(double.Parse(value, CultureInfo.InvariantCulture)),
@@ -132,8 +132,8 @@ internal static class DesktopThemeResources {
     private static object? Normalise(ThemeValueKind kind, object value) => kind switch {
         ThemeValueKind.Colour when value is Color colour => new SolidColorBrush(colour),
         ThemeValueKind.Colour when value is ISolidColorBrush brush => brush,
-        ThemeValueKind.Font when value is FontFamily family => family,
-        ThemeValueKind.Font when value is string fonts => Font(fonts),
+        ThemeValueKind.FontFamily when value is FontFamily family => family,
+        ThemeValueKind.FontFamily when value is string fonts => Font(fonts),
         ThemeValueKind.FontWeight when value is FontWeight weight => weight,
         ThemeValueKind.Number when value is double or Thickness or CornerRadius => value,
         _ => null,

@@ -34,7 +34,7 @@ internal static class DesktopThemeStyles
                     // Scalar values are also stored as a double under key + ".Scalar", parsed with
                     // the invariant culture so that "1.5" reads the same in every locale. A
                     // literal that is not a number throws here.
-                    if (descriptor.Kind == ThemeValueKind.Scalar) dictionary[key + ".Scalar"] = double.Parse(literal, System.Globalization.CultureInfo.InvariantCulture);
+                    if (descriptor.Kind == ThemeValueKind.Number) dictionary[key + ".Scalar"] = double.Parse(literal, System.Globalization.CultureInfo.InvariantCulture);
                 }
         }
     }
@@ -157,14 +157,14 @@ internal static class DesktopThemeStyles
         // exists.
         if ((state & ThemeControlState.Disabled) == 0) selector = selector.Not(x => x.Class(":disabled"));
         // None adds no pseudo-class, so it matches every enabled control of the family.
-        if (state == ThemeControlState.None) return selector;
+        if (state == ThemeControlState.Default) return selector;
         if ((state & ThemeControlState.Hover) != 0) selector = selector.Class(":pointerover");
         if ((state & ThemeControlState.Pressed) != 0) selector = selector.Class(":pressed");
         if ((state & ThemeControlState.Focused) != 0) selector = selector.Class(":focus-within");
         if ((state & ThemeControlState.Disabled) != 0) selector = selector.Class(":disabled");
         if ((state & ThemeControlState.Selected) != 0) selector = selector.Class(":selected");
         if ((state & ThemeControlState.Checked) != 0) selector = selector.Class(":checked");
-        if ((state & ThemeControlState.WindowInactive) != 0) selector = selector.PropertyEquals(DesktopThemeProperties.IsWindowActiveProperty, false);
+        if ((state & ThemeControlState.Inactive) != 0) selector = selector.PropertyEquals(DesktopThemeProperties.IsWindowActiveProperty, false);
         return selector;
     }
     private static IEnumerable<PartTarget> Targets(Type type, string part, string property, string baseId)

@@ -123,7 +123,7 @@ internal static class RadioButtonMethods {
                 var state = State(args[0]);
                 var value = args[1].IsBool
                     ? args[1].AsBool
-                    : throw new RuntimeError("RadioButton.Checked requires Bool.", SourceLocation.None, ErrorCategory.Type);
+                    : throw new RuntimeError("RadioButton.Checked requires Bool.", SourceLocation.None, ErrorCategory.TypeMismatch);
                 manager.Change(() => state.Button.IsChecked = value);
                 return args[1];
             });

@@ -1,6 +1,11 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml.MarkupExtensions;
+using Avalonia.Styling;
+using Telsaren.Compiler;
 using Avalonia.Input;
 using Avalonia.Media;
 
@@ -176,13 +181,13 @@ public sealed class SegmentedButtonView : Border, IControlTypographyHost, IAppli
         if (nativeGeometry && theme.Definition.Variant(DesktopThemeManager.EffectiveVariant(this) == ThemeVariant.Dark).Foundations.ContainsKey("BorderThickness")
             && DesktopThemeManager.TryGetSemanticValue(this, "BorderThickness", out var borderValue))
             borderDefault = (Thickness)borderValue;
-        CornerRadius = DesktopThemeManager.PartValue(this, "Buttons", "Border", "CornerRadius", cornerDefault);
-        BorderThickness = DesktopThemeManager.PartValue(this, "Buttons", "Border", "BorderThickness", borderDefault);
+        CornerRadius = (CornerRadius)DesktopThemeManager.PartValue(this, "Buttons", "Border", "CornerRadius", cornerDefault)!;
+        BorderThickness = (Thickness)DesktopThemeManager.PartValue(this, "Buttons", "Border", "BorderThickness", borderDefault)!;
         foreach (var button in _panel.Children.OfType<ToggleButton>()) {
             // Clearing first removes the locally set radius of 14 so the part value, defaulting to
             // the view's own radius, is what applies.
             button.ClearValue(TemplatedControl.CornerRadiusProperty);
-            button.CornerRadius = DesktopThemeManager.PartValue(button, "Buttons", "Surface", "CornerRadius", CornerRadius);
+            button.CornerRadius = (CornerRadius)DesktopThemeManager.PartValue(button, "Buttons", "Surface", "CornerRadius", CornerRadius)!;
         }
     }
     /// <summary>

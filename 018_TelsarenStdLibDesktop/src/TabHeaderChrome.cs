@@ -15,6 +15,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
+using Path = Avalonia.Controls.Shapes.Path;
+
 namespace Telsaren.StdLib.Desktop;
 
 internal sealed class TabHeaderCloseButton : Button
