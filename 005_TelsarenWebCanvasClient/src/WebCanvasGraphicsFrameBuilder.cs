@@ -50,6 +50,7 @@ public sealed class WebCanvasGraphicsFrameBuilder
     {
         EnsureActive();
         if (_cellClipDepth != 0) throw new InvalidOperationException("A ListBox cell clip was left open.");
+        _writer.Flush();
         var textBytes = _texts.Select(Encoding.UTF8.GetBytes).ToArray();
         var length = HeaderLength + 2 + textBytes.Sum(bytes => 2 + bytes.Length) + (int)_commands.Length;
         var frame = new byte[length];
@@ -206,6 +207,15 @@ public sealed class WebCanvasGraphicsFrameBuilder
     public void Asset(int handle, double x, double y, double width, double height)
     {
         var writer = Op(WebCanvasGraphicsOpcode.DrawAssetInRectangle);
+        writer.WriteHandle(handle, x, y);
+        writer.Write((float)width);
+        writer.Write((float)height);
+    }
+
+    /// <summary>Draws the picture the client holds under <paramref name="handle"/> into the given rectangle.</summary>
+    public void Picture(int handle, double x, double y, double width, double height)
+    {
+        var writer = Op(WebCanvasGraphicsOpcode.DrawPicture);
         writer.WriteHandle(handle, x, y);
         writer.Write((float)width);
         writer.Write((float)height);

@@ -87,108 +87,84 @@ public static class WebStdLib
             }
         }
         session.InitialiseCanvasGraphicsRecorder();
-        vm.RegisterNativeMethod("Canvas", "Refresh", 0, (vm, _) =>
+        vm.RegisterNativeMethod("Canvas", "Refresh", 0, (vm, args) =>
         {
-            WebRuntimeSession.ValidateCanvasRetainedStateForApiCall();
-            // Both dimensions are validated as finite Doubles before a blank picture is built. A
-            // missing field becomes Nothing and fails that check.
-            session.RequestRefresh(vm.CurrentCallException?.Instance, Stage2CanvasGraphicsInterchange.CreateBlankPicture(
-                RequireFiniteDouble(vm.CurrentCallException!.Instance.LookupField("$width") ?? VM.Value.NothingValue, "Width"),
-                RequireFiniteDouble(vm.CurrentCallException!.Instance.LookupField("$height") ?? VM.Value.NothingValue, "Height")));
+            session.EnqueueCanvasRefresh(args[0].AsObject);
             return VM.Value.NothingValue;
         });
         vm.RegisterNativeMethod("Canvas", "Refresh", 4, (vm, args) =>
         {
-            WebRuntimeSession.ValidateCanvasRetainedStateForApiCall();
-            // A missing $bytes field, or a value that is not an object, is parsed as an empty
-            // string and fails the check.
-            if (!args[0].IsObject || !Stage2CanvasGraphicsInterchange.TryParse(((TelsarenObject)args[0].AsObject).LookupField("$bytes")?.AsString ?? string.Empty, out var picture))
+            // The region is checked like the client Canvas's; the whole Canvas is repainted.
+            RequireFiniteDouble(args[1], "x");
+            RequireFiniteDouble(args[2], "y");
+            if (RequireFiniteDouble(args[3], "width") <= 0 || RequireFiniteDouble(args[4], "height") <= 0)
             {
-                throw new RuntimeError("Canvas.Refresh requires a recorded scalable graphics picture.", SourceLocation.None, ErrorCategory.Type);
+                throw new RuntimeError("Canvas.Refresh width and height must be positive.", SourceLocation.None, ErrorCategory.InvalidArgument);
             }
-
-            session.RequestRefresh(vm.CurrentCallException?.Instance, picture);
+            session.EnqueueCanvasRefresh(args[0].AsObject);
             return VM.Value.NothingValue;
         });
-        vm.RegisterNativeProperty("Canvas", "Backdrop", (vm, _) => vm.CurrentCallException!.Instance.LookupField("Backdrop") ?? AssetHandles.Nothing("Image"));
-        vm.RegisterNativePropertySetter("Canvas", "Backdrop", (vm, args) => AssetHandles.AssignBackdrop(vm.CurrentCallException!.Instance, args[0], session, true));
-        vm.RegisterNativePropertySetter("Canvas", "BackdropAssetName", (vm, args) => AssetHandles.AssignAssetName(vm.CurrentCallException!.Instance, args[0], DeclaredAssetKind.ImageSet));
+        vm.RegisterNativeProperty("Canvas", "Backdrop", (vm, args) => session.GetCanvasBackdrop(args[0].AsObject));
+        vm.RegisterNativePropertySetter("Canvas", "Backdrop", (vm, args) =>
+        {
+            session.SetCanvasBackdrop(args[0].AsObject, args[1]);
+            return VM.Value.NothingValue;
+        });
+        vm.RegisterNativePropertySetter("Canvas", "BackdropAssetName", (vm, args) =>
+        {
+            session.SetCanvasBackdropAssetName(args[0].AsObject, args[1].IsString ? args[1].AsString
+                : throw new RuntimeError("Canvas.BackdropAssetName requires a String.", SourceLocation.None, ErrorCategory.TypeMismatch));
+            return VM.Value.NothingValue;
+        });
         foreach (string name in new[] { "Width", "Height", "ScaleFactor" })
         {
-            // The getter reads the backing field named after the property with a lower-case first
-            // letter, for example "$scaleFactor". A missing field reads as 0.
-            vm.RegisterNativeProperty("Canvas", name, (vm, _) => vm.CurrentCallException!.Instance.LookupField("$" + char.ToLower(name[0]) + name[1..]) ?? VM.Value.Dbl(0));
+            vm.RegisterNativeProperty("Canvas", name, (vm, args) => VM.Value.Dbl(session.GetCanvasMetric(args[0].AsObject, name)));
         }
         foreach (string name in new[] { "Left", "Top", "Width", "Height" })
         {
             vm.RegisterNativePropertySetter("Canvas", name, (vm, args) =>
             {
-                if (!args[0].IsDouble || !double.IsFinite(args[0].AsDouble))
-                {
-                    throw new RuntimeError("Canvas." + name + " requires a finite Double.", SourceLocation.None, ErrorCategory.Type);
-                }
-
-                double value = args[0].AsDouble;
-                // Left and Top may be negative. Width and Height may be zero but never negative.
-                if (name is "Width" or "Height" && value < 0)
-                {
-                    throw new RuntimeError("Canvas." + name + " cannot be negative.", SourceLocation.None, ErrorCategory.Type);
-                }
-
-                var instance = vm.CurrentCallException!.Instance;
-                string fieldName = "$" + char.ToLower(name[0]) + name[1..];
-                // The old size is captured before the new field is written, so the lifecycle
-                // refresh can compare the old and new dimensions.
-                double? oldWidth = name is "Width" or "Height" ? instance.LookupField("$width")?.AsDouble : null;
-                double? oldHeight = name is "Width" or "Height" ? instance.LookupField("$height")?.AsDouble : null;
-                instance.DefineField(fieldName, VM.Value.Dbl(value));
-                session.TryEnqueueCanvasLifecycleRefresh(instance, ref oldWidth, ref oldHeight);
+                session.SetCanvasLayoutOverride(args[0].AsObject, name, RequireFiniteDouble(args[1], name));
                 return VM.Value.NothingValue;
             });
         }
-        vm.RegisterNativeMethod("Canvas", "ToPicture", 0, (vm, _) =>
+        vm.RegisterNativeMethod("Canvas", "ToPicture", 0, (vm, args) => session.CanvasToPicture(args[0].AsObject));
+        vm.RegisterNativeMethod("Control", "SetFocus", 0, (vm, args) =>
         {
-            var instance = vm.CurrentCallException!.Instance;
-            double width = instance.LookupField("$width")?.AsDouble ?? 0;
-            double height = instance.LookupField("$height")?.AsDouble ?? 0;
-            return WebRuntimeSession.CreateCanvasPictureInstance(vm, Stage2CanvasGraphicsInterchange.CreateBlankPicture(width, height));
-        });
-        vm.RegisterNativeMethod("Control", "SetFocus", 0, (vm, _) =>
-        {
-            session.RequestFocus(vm.CurrentCallException?.Instance);
+            session.RequestControlFocus(args[0].AsObject);
             return VM.Value.NothingValue;
         });
-        vm.RegisterNativeProperty("Control", "Tag", (vm, _) => vm.CurrentCallException!.Instance.LookupField("Tag") ?? VM.Value.Str(""));
+        vm.RegisterNativeProperty("Control", "Tag", (vm, args) => args[0].AsObject.LookupField("Tag") ?? VM.Value.Str(""));
         vm.RegisterNativePropertySetter("Control", "Tag", (vm, args) =>
         {
-            if (!args[0].IsString || args[0].AsString.Length > WebRuntimeSession.MaximumControlTagLength)
+            if (!args[1].IsString || args[1].AsString.Length > WebRuntimeSession.MaximumControlTagLength)
             {
-                throw new RuntimeError("Control.Tag requires a String of at most 256 characters.", SourceLocation.None, ErrorCategory.Type);
+                throw new RuntimeError("Control.Tag requires a String of at most 256 characters.", SourceLocation.None, ErrorCategory.TypeMismatch);
             }
-            var instance = vm.CurrentCallException!.Instance;
+            var instance = args[0].AsObject;
             // While $initialising is False, Tag assignments are ignored and the stored Tag stays
             // unchanged.
             if (instance.LookupField("$initialising") is { IsBool: true, AsBool: false })
             {
                 return VM.Value.NothingValue;
             }
-            instance.SetField("Tag", args[0]);
+            instance.SetField("Tag", args[1]);
             return VM.Value.NothingValue;
         });
-        vm.RegisterNativeProperty("Control", "Parent", (vm, _) => session.GetParent(vm.CurrentCallException?.Instance) is { } parent ? VM.Value.Obj(parent) : VM.Value.NothingValue);
-        vm.RegisterNativeMethod("Control", "Refresh", 0, (vm, _) =>
+        vm.RegisterNativeProperty("Control", "Parent", (vm, args) => session.GetParent(args[0].AsObject) is { } parent ? VM.Value.Obj(parent) : VM.Value.NothingValue);
+        vm.RegisterNativeMethod("Control", "Refresh", 0, (vm, args) =>
         {
-            session.RequestControlRefresh(vm.CurrentCallException?.Instance);
+            session.RequestControlRefresh(args[0].AsObject);
             return VM.Value.NothingValue;
         });
-        vm.RegisterNativeMethod("SearchField", "Clear", 0, (vm, _) =>
+        vm.RegisterNativeMethod("SearchField", "Clear", 0, (vm, args) =>
         {
-            session.RequestSearchFieldClear(vm.CurrentCallException?.Instance);
+            session.RequestSearchFieldClear(args[0].AsObject);
             return VM.Value.NothingValue;
         });
-        vm.RegisterNativeMethod("FileUploader", "Cancel", 0, (vm, _) =>
+        vm.RegisterNativeMethod("FileUploader", "Cancel", 0, (vm, args) =>
         {
-            session.CancelSelection(vm.CurrentCallException?.Instance);
+            session.CancelUploadsForControl(args[0].AsObject);
             return VM.Value.NothingValue;
         });
         RegisterChoiceControl(vm, session, "RadioButtonGroup");
@@ -218,7 +194,7 @@ public static class WebStdLib
     {
         if (!value.IsDouble || !double.IsFinite(value.AsDouble))
         {
-            throw new RuntimeError("Canvas.Refresh " + name + " must be a finite Double.", SourceLocation.None, ErrorCategory.Value);
+            throw new RuntimeError("Canvas.Refresh " + name + " must be a finite Double.", SourceLocation.None, ErrorCategory.InvalidArgument);
         }
         return value.AsDouble;
     }
@@ -229,7 +205,7 @@ public static class WebStdLib
         // Zero is rejected as well as negative values.
         if (result <= 0)
         {
-            throw new RuntimeError("Canvas.Refresh " + name + " must be positive.", SourceLocation.None, ErrorCategory.Value);
+            throw new RuntimeError("Canvas.Refresh " + name + " must be positive.", SourceLocation.None, ErrorCategory.InvalidArgument);
         }
         return result;
     }
@@ -279,9 +255,9 @@ public static class WebStdLib
     /// <summary>Registers validated server access to one authored presentation value.</summary>
     private static void RegisterProperty(VM.VM vm, WebRuntimeSession session, string declaringType, WebControlPropertyDescriptor property)
     {
-        vm.RegisterNativeProperty(declaringType, property.Name, (vm, _) =>
+        vm.RegisterNativeProperty(declaringType, property.Name, (vm, args) =>
         {
-            var state = session.GetOrCreateState(vm.CurrentCallException!.Instance);
+            var state = session.GetOrCreateState(args[0].AsObject);
             return ToVmValue(state.GetProperty(property.Name), property);
         });
         if (property.IsReadonly)
@@ -291,7 +267,7 @@ public static class WebStdLib
 
         vm.RegisterNativePropertySetter(declaringType, property.Name, (vm, args) =>
         {
-            var instance = vm.CurrentCallException!.Instance;
+            var instance = args[0].AsObject;
             var state = session.GetOrCreateState(instance);
             // A control whose state was created under another type is re-initialised as the
             // declaring type before the value is converted and checked.
@@ -299,7 +275,7 @@ public static class WebStdLib
             {
                 state.Initialise(declaringType);
             }
-            var value = FromVmValue(args[0], state.Type, property);
+            var value = FromVmValue(args[1], state.Type, property);
             // The when clause applies to every listed type, so only range-related property names
             // are routed to SetRangeProperty.
             string? rangeProperty = state.Type switch
@@ -336,7 +312,7 @@ public static class WebStdLib
             // text-selection branch below can handle it.
             if (WebNumberFieldRules.IsUpperBounded(state.Type) && IsTextSelectionProperty(property.Name))
             {
-                throw new RuntimeError(state.Type + "." + property.Name + " is machine-owned. Use the number field's exact value properties.", SourceLocation.None, ErrorCategory.State);
+                throw new RuntimeError(state.Type + "." + property.Name + " is machine-owned. Use the number field's exact value properties.", SourceLocation.None, ErrorCategory.General);
             }
             // Of the bounded text controls only SearchField is not selectable, so only SearchField
             // reaches the error below.
@@ -344,7 +320,7 @@ public static class WebStdLib
             {
                 if (!IsSelectableTextControl(state.Type))
                 {
-                    throw new RuntimeError("SearchField." + property.Name + " is not available. Use TextField or TextArea for explicit text selection.", SourceLocation.None, ErrorCategory.State);
+                    throw new RuntimeError("SearchField." + property.Name + " is not available. Use TextField or TextArea for explicit text selection.", SourceLocation.None, ErrorCategory.General);
                 }
                 SetTextSelectionProperty(session, instance, state, property, value);
                 return VM.Value.NothingValue;
@@ -391,12 +367,12 @@ public static class WebStdLib
             }
             if (state.Type == "TextField" && property.Name == "InputMask")
             {
-                string mask = value.IsString ? value.AsString : "";
+                string mask = value.Kind == WebControlValueKind.String ? value.StringValue : "";
                 // The length is checked before parsing. Parse errors are rethrown as value errors,
                 // and only a mask that parses is retained.
                 if (mask.Length is < 1 or > 64)
                 {
-                    throw new RuntimeError("TextField.InputMask must contain from 1 to 64 total template slots.", SourceLocation.None, ErrorCategory.Value);
+                    throw new RuntimeError("TextField.InputMask must contain from 1 to 64 total template slots.", SourceLocation.None, ErrorCategory.InvalidArgument);
                 }
                 try
                 {
@@ -405,7 +381,7 @@ public static class WebStdLib
                 }
                 catch (ArgumentException exception)
                 {
-                    throw new RuntimeError(exception.Message, SourceLocation.None, ErrorCategory.Value);
+                    throw new RuntimeError(exception.Message, SourceLocation.None, ErrorCategory.InvalidArgument);
                 }
             }
             // While an FSM is active, IsTransparent is applied as a backing appearance and not
@@ -451,55 +427,53 @@ public static class WebStdLib
     {
         vm.RegisterNativeMethod(typeName, "AddRow", 1, (vm, args) =>
         {
-            var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, typeName);
-            var values = ValidateChoiceRows(state.GetProperty("Rows").StringListValue.Append(args[0].AsString));
+            var state = RequireChoiceState(session, args[0].AsObject, typeName);
+            var values = ValidateChoiceRows(state.GetProperty("Rows").StringListValue.Append(args[1].AsString));
             state.SetProperty("Rows", WebPropertyValue.StringList(values, false));
             session.EnqueueChoiceStatePatches(state);
             // The new row is always last, so its index is the list count minus one.
             int index = values.Count - 1;
-            session.HandleEvent(vm.ControlExecutor, vm.CurrentCallException!.Instance, "ChoiceCollectionChanged", [VM.Value.Int(index)]);
-            session.EnqueueExternalMutation(ResponseMutation.RowAdded(typeName, index));
+            session.EnqueueControlEvent(args[0].AsObject, session.GetOrCreateState(args[0].AsObject).Type, "ChoiceCollectionChanged", [VM.Value.Int(index)]);
             return VM.Value.Int(index);
         });
         vm.RegisterNativeMethod(typeName, "AddRowAt", 2, (vm, args) =>
         {
-            var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, typeName);
+            var state = RequireChoiceState(session, args[0].AsObject, typeName);
             var rows = state.GetProperty("Rows").StringListValue;
-            int index = checked((int)args[1].AsInt);
+            int index = checked((int)args[2].AsInt);
             if (index < 0 || index > rows.Count)
             {
-                throw new RuntimeError(typeName + ".AddRowAt index must be between 0 and RowCount.", SourceLocation.None, ErrorCategory.Bounds);
+                throw new RuntimeError(typeName + ".AddRowAt index must be between 0 and RowCount.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
             }
             // Inserting at index RowCount appends the row. The combined list is validated against
             // the Web limits before anything is stored.
-            var values = ValidateChoiceRows(rows.Take(index).Append(args[0].AsString).Concat(rows.Skip(index)));
+            var values = ValidateChoiceRows(rows.Take(index).Append(args[1].AsString).Concat(rows.Skip(index)));
             // The previous selection is captured before the rows change, so the row-creation rule
             // can shift it relative to the new index.
-            string previousSelection = state.GetProperty("SelectedRow").AsString;
+            string previousSelection = state.GetProperty("SelectedRow").StringValue;
             state.SetProperty("Rows", WebPropertyValue.StringList(values, false));
             string selected = WebChoiceControlRules.RowCreated(previousSelection, index);
             state.SetProperty("SelectedRow", WebPropertyValue.String(selected));
             session.EnqueueChoiceStatePatches(state);
-            session.HandleEvent(vm.ControlExecutor, vm.CurrentCallException!.Instance, "ChoiceCollectionChanged", [VM.Value.Int(index)]);
+            session.EnqueueControlEvent(args[0].AsObject, session.GetOrCreateState(args[0].AsObject).Type, "ChoiceCollectionChanged", [VM.Value.Int(index)]);
             // ValueChanged is raised only when inserting a row actually changed the selected
             // value. ChoiceCollectionChanged is always raised first.
             if (!selected.Equals(previousSelection, StringComparison.Ordinal))
             {
-                session.HandleEvent(vm.ControlExecutor, vm.CurrentCallException.Instance, "ValueChanged", [VM.Value.Str(selected)]);
+                session.EnqueueControlEvent(args[0].AsObject, session.GetOrCreateState(args[0].AsObject).Type, "ValueChanged", [VM.Value.Str(selected)]);
             }
-            session.EnqueueExternalMutation(ResponseMutation.RowAdded(typeName, index));
             return VM.Value.NothingValue;
         });
         vm.RegisterNativeMethod(typeName, "RemoveRow", 1, (vm, args) =>
         {
-            var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, typeName);
+            var state = RequireChoiceState(session, args[0].AsObject, typeName);
             var rows = state.GetProperty("Rows").StringListValue;
-            int index = checked((int)args[0].AsInt);
+            int index = checked((int)args[1].AsInt);
             if (index < 0 || index >= rows.Count)
             {
-                throw new RuntimeError(typeName + ".RemoveRow index is outside the retained rows.", SourceLocation.None, ErrorCategory.Bounds);
+                throw new RuntimeError(typeName + ".RemoveRow index is outside the retained rows.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
             }
-            string previousSelection = state.GetProperty("SelectedRow").AsString;
+            string previousSelection = state.GetProperty("SelectedRow").StringValue;
             // Rows are validated before the selection is recomputed, so the removal rule sees the
             // final list.
             var values = ValidateChoiceRows(rows.Take(index).Concat(rows.Skip(index + 1)));
@@ -507,18 +481,17 @@ public static class WebStdLib
             string selected = WebChoiceControlRules.RowRemoved(previousSelection, index, values);
             state.SetProperty("SelectedRow", WebPropertyValue.String(selected));
             session.EnqueueChoiceStatePatches(state);
-            session.HandleEvent(vm.ControlExecutor, vm.CurrentCallException!.Instance, "ChoiceCollectionChanged", [VM.Value.Int(index)]);
+            session.EnqueueControlEvent(args[0].AsObject, session.GetOrCreateState(args[0].AsObject).Type, "ChoiceCollectionChanged", [VM.Value.Int(index)]);
             if (!selected.Equals(previousSelection, StringComparison.Ordinal))
             {
-                session.HandleEvent(vm.ControlExecutor, vm.CurrentCallException.Instance, "ValueChanged", [VM.Value.Str(selected)]);
+                session.EnqueueControlEvent(args[0].AsObject, session.GetOrCreateState(args[0].AsObject).Type, "ValueChanged", [VM.Value.Str(selected)]);
             }
-            session.EnqueueExternalMutation(ResponseMutation.RowRemoved(typeName, index));
             return VM.Value.NothingValue;
         });
-        vm.RegisterNativeMethod(typeName, "RemoveAllRows", 0, (vm, _) =>
+        vm.RegisterNativeMethod(typeName, "RemoveAllRows", 0, (vm, args) =>
         {
-            var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, typeName);
-            string previousSelection = state.GetProperty("SelectedRow").AsString;
+            var state = RequireChoiceState(session, args[0].AsObject, typeName);
+            string previousSelection = state.GetProperty("SelectedRow").StringValue;
             state.SetProperty("Rows", WebPropertyValue.StringList(Array.Empty<string>()));
             // After all rows are removed, PopupMenu falls back to its placeholder value and
             // RadioButtonGroup to an empty string.
@@ -526,22 +499,21 @@ public static class WebStdLib
             state.SetProperty("SelectedRow", WebPropertyValue.String(selection));
             session.EnqueueChoiceStatePatches(state);
             // Nothing is passed as the index because no single row is affected.
-            session.HandleEvent(vm.ControlExecutor, vm.CurrentCallException!.Instance, "ChoiceCollectionChanged", [VM.Value.NothingValue]);
+            session.EnqueueControlEvent(args[0].AsObject, session.GetOrCreateState(args[0].AsObject).Type, "ChoiceCollectionChanged", [VM.Value.NothingValue]);
             if (!selection.Equals(previousSelection, StringComparison.Ordinal))
             {
-                session.HandleEvent(vm.ControlExecutor, vm.CurrentCallException.Instance, "ValueChanged", [VM.Value.Str(selection)]);
+                session.EnqueueControlEvent(args[0].AsObject, session.GetOrCreateState(args[0].AsObject).Type, "ValueChanged", [VM.Value.Str(selection)]);
             }
-            session.EnqueueExternalMutation(ResponseMutation.RowsRemoved(typeName));
             return VM.Value.NothingValue;
         });
         vm.RegisterNativeMethod(typeName, "RowTextAt", 1, (vm, args) =>
         {
-            var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, typeName);
+            var state = RequireChoiceState(session, args[0].AsObject, typeName);
             var rows = state.GetProperty("Rows").StringListValue;
-            int index = checked((int)args[0].AsInt);
+            int index = checked((int)args[1].AsInt);
             if (index < 0 || index >= rows.Count)
             {
-                throw new RuntimeError(typeName + ".RowTextAt index is outside the retained rows.", SourceLocation.None, ErrorCategory.Bounds);
+                throw new RuntimeError(typeName + ".RowTextAt index is outside the retained rows.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
             }
             return VM.Value.Str(rows[index]);
         });
@@ -551,28 +523,28 @@ public static class WebStdLib
     {
         vm.RegisterNativeMethod("PopupMenu", "RowEnabled", 1, (vm, args) =>
         {
-            var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, "PopupMenu");
-            int index = checked((int)args[0].AsInt);
+            var state = RequireChoiceState(session, args[0].AsObject, "PopupMenu");
+            int index = checked((int)args[1].AsInt);
             if (index < 0 || index >= state.GetProperty("Rows").StringListValue.Count)
             {
-                throw new RuntimeError("PopupMenu.RowEnabled index is outside the retained rows.", SourceLocation.None, ErrorCategory.Bounds);
+                throw new RuntimeError("PopupMenu.RowEnabled index is outside the retained rows.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
             }
             return VM.Value.Bool(PopupMenuEnabledSupport.IsRowEnabled(state.Tag, index));
         });
         vm.RegisterNativeMethod("PopupMenu", "SetRowEnabled", 2, (vm, args) =>
         {
-            var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, "PopupMenu");
-            int index = checked((int)args[0].AsInt);
-            if (!args[1].IsBool)
+            var state = RequireChoiceState(session, args[0].AsObject, "PopupMenu");
+            int index = checked((int)args[1].AsInt);
+            if (!args[2].IsBool)
             {
-                throw new RuntimeError("PopupMenu.SetRowEnabled requires a Boolean.", SourceLocation.None, ErrorCategory.Type);
+                throw new RuntimeError("PopupMenu.SetRowEnabled requires a Boolean.", SourceLocation.None, ErrorCategory.TypeMismatch);
             }
 
             if (index < 0 || index >= state.GetProperty("Rows").StringListValue.Count)
             {
-                throw new RuntimeError("PopupMenu.SetRowEnabled index is outside the retained rows.", SourceLocation.None, ErrorCategory.Bounds);
+                throw new RuntimeError("PopupMenu.SetRowEnabled index is outside the retained rows.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
             }
-            bool enabled = args[1].AsBool;
+            bool enabled = args[2].AsBool;
             // When TrySetRow returns false, the method returns at once and nothing is stored or
             // sent.
             if (!PopupMenuEnabledSupport.TrySetRow(state.Tag, index, enabled, out string updatedTag))
@@ -582,18 +554,16 @@ public static class WebStdLib
 
             state.Tag = updatedTag;
             state.SetProperty("Tag", WebPropertyValue.String(updatedTag));
-            // When a row is disabled and a fallback enabled row exists, the selection moves to it
-            // and the browser is told the selection changed.
+            // When a row is disabled and a fallback enabled row exists, the selection moves to it.
             string? fallbackValue = PopupMenuEnabledSupport.FallbackEnabledRowValue(state);
             if (!enabled && fallbackValue is not null)
             {
                 state.SetProperty("SelectedRow", WebPropertyValue.String(fallbackValue));
-                session.ApplyChoiceState(vm.CurrentCallException!.Instance, state, null);
-                session.EnqueueExternalMutation(ResponseMutation.SelectionChanged(state.Type, fallbackValue));
+                session.EnqueueChoiceStatePatches(state);
             }
             else
             {
-                session.ApplyChoiceState(vm.CurrentCallException!.Instance, state, null);
+                session.EnqueueChoiceStatePatches(state);
             }
             return VM.Value.NothingValue;
         });
@@ -603,23 +573,23 @@ public static class WebStdLib
     {
         vm.RegisterNativeMethod("TabPanel", "MoveTab", 2, (vm, args) =>
         {
-            var state = session.MoveTab(vm.CurrentCallException!.Instance, checked((int)args[0].AsInt), checked((int)args[1].AsInt));
+            var state = session.MoveTab(args[0].AsObject, checked((int)args[1].AsInt), checked((int)args[2].AsInt));
             return VM.Value.Int(state.GetProperty("SelectedIndex").IntegerValue);
         });
         vm.RegisterNativeMethod("TabPanel", "TabClosable", 1, (vm, args) =>
         {
-            var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, "TabPanel");
+            var state = RequireChoiceState(session, args[0].AsObject, "TabPanel");
             var tabs = WebTabPanelValueRules.Normalise(state.GetProperty("TabsJSON").StringValue);
-            int index = checked((int)args[0].AsInt);
+            int index = checked((int)args[1].AsInt);
             // An out-of-range index returns False instead of throwing.
             return VM.Value.Bool(index >= 0 && index < tabs.Tabs.Count && tabs.Tabs[index].Closable);
         });
         vm.RegisterNativeMethod("TabPanel", "SetTabClosable", 2, (vm, args) =>
         {
-            var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, "TabPanel");
-            int index = checked((int)args[0].AsInt);
+            var state = RequireChoiceState(session, args[0].AsObject, "TabPanel");
+            int index = checked((int)args[1].AsInt);
             // Any non-zero integer counts as closable.
-            bool closable = checked((int)args[1].AsInt) != 0;
+            bool closable = checked((int)args[2].AsInt) != 0;
             var tabs = WebTabPanelValueRules.WithClosable(state.GetProperty("TabsJSON").StringValue, index, closable);
             state.SetProperty("TabsJSON", WebPropertyValue.String(tabs, WebTabPanelValueRules.MaximumLength));
             session.EnqueueChoiceStatePatches(state);
@@ -627,37 +597,37 @@ public static class WebStdLib
         });
         vm.RegisterNativeMethod("TabPanel", "TabVisible", 1, (vm, args) =>
         {
-            var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, "TabPanel");
+            var state = RequireChoiceState(session, args[0].AsObject, "TabPanel");
             var tabs = WebTabPanelValueRules.Normalise(state.GetProperty("TabsJSON").StringValue);
-            int index = checked((int)args[0].AsInt);
+            int index = checked((int)args[1].AsInt);
             return VM.Value.Bool(index >= 0 && index < tabs.Tabs.Count && tabs.Tabs[index].IsVisible);
         });
         vm.RegisterNativeMethod("TabPanel", "TabID", 1, (vm, args) =>
         {
-            var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, "TabPanel");
+            var state = RequireChoiceState(session, args[0].AsObject, "TabPanel");
             var tabs = WebTabPanelValueRules.Normalise(state.GetProperty("TabsJSON").StringValue);
-            int index = checked((int)args[0].AsInt);
+            int index = checked((int)args[1].AsInt);
             if (index < 0 || index >= tabs.Tabs.Count)
             {
-                throw new RuntimeError("TabPanel.TabID index is outside the authored tabs.", SourceLocation.None, ErrorCategory.Bounds);
+                throw new RuntimeError("TabPanel.TabID index is outside the authored tabs.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
             }
             return VM.Value.Str(tabs.Tabs[index].Identifier);
         });
         vm.RegisterNativeMethod("TabPanel", "TabIndexFromID", 1, (vm, args) =>
-            VM.Value.Int(WebTabPanelValueRules.TabIndexFromId(RequireChoiceState(session, vm.CurrentCallException!.Instance, "TabPanel").GetProperty("TabsJSON").StringValue, args[0].AsString)));
+            VM.Value.Int(WebTabPanelValueRules.TabIndexFromId(RequireChoiceState(session, args[0].AsObject, "TabPanel").GetProperty("TabsJSON").StringValue, args[1].AsString)));
         vm.RegisterNativeMethod("TabPanel", "TabVisible", 2, (vm, args) =>
         {
-            var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, "TabPanel");
+            var state = RequireChoiceState(session, args[0].AsObject, "TabPanel");
             var tabs = WebTabPanelValueRules.Normalise(state.GetProperty("TabsJSON").StringValue);
-            int index = checked((int)args[0].AsInt);
-            if (index < 0 || index >= tabs.Tabs.Count || !args[1].IsBool)
+            int index = checked((int)args[1].AsInt);
+            if (index < 0 || index >= tabs.Tabs.Count || !args[2].IsBool)
             {
-                throw new RuntimeError("TabPanel.SetTabVisible requires an existing 0-based tab index and a Boolean.", SourceLocation.None, ErrorCategory.Value);
+                throw new RuntimeError("TabPanel.SetTabVisible requires an existing 0-based tab index and a Boolean.", SourceLocation.None, ErrorCategory.InvalidArgument);
             }
             // Only the chosen tab's visibility flag changes. Captions are re-encoded as Base64 of
             // a JSON array so the visibility rules can rebuild the tab data.
             var visibleTabs = tabs.Tabs.Select(tab => tab.IsVisible).ToList();
-            visibleTabs[index] = args[1].AsBool;
+            visibleTabs[index] = args[2].AsBool;
             string captionsJson = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(System.Text.Json.JsonSerializer.Serialize(tabs.Tabs.Select(tab => tab.Caption))));
             var visibility = WebTabPanelValueRules.NormaliseVisibility(tabs.Count, captionsJson, tabs.SelectedIndex, visibleTabs);
             // SelectedIndex is stored from the visibility result, which may differ from the
@@ -665,54 +635,54 @@ public static class WebStdLib
             state.SetProperty("SelectedIndex", WebPropertyValue.Integer(visibility.SelectedIndex));
             state.SetProperty("TabsJSON", WebPropertyValue.String(visibility.TabsJson, WebTabPanelValueRules.MaximumLength));
             session.EnqueueChoiceStatePatches(state);
-            session.HandleEvent(vm.ControlExecutor, vm.CurrentCallException!.Instance, "ChoiceCollectionChanged", [VM.Value.NothingValue]);
+            session.EnqueueControlEvent(args[0].AsObject, session.GetOrCreateState(args[0].AsObject).Type, "ChoiceCollectionChanged", [VM.Value.NothingValue]);
             return VM.Value.NothingValue;
         });
         vm.RegisterNativeMethod("TabPanel", "TabCaption", 1, (vm, args) =>
         {
-            var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, "TabPanel");
+            var state = RequireChoiceState(session, args[0].AsObject, "TabPanel");
             var tabs = WebTabPanelValueRules.Normalise(state.GetProperty("TabsJSON").StringValue);
-            int index = checked((int)args[0].AsInt);
+            int index = checked((int)args[1].AsInt);
             if (index < 0 || index >= tabs.Tabs.Count)
             {
-                throw new RuntimeError("TabPanel.TabCaption index is outside the authored tabs.", SourceLocation.None, ErrorCategory.Bounds);
+                throw new RuntimeError("TabPanel.TabCaption index is outside the authored tabs.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
             }
             return VM.Value.Str(tabs.Tabs[index].Caption);
         });
         vm.RegisterNativeMethod("TabPanel", "SetTabCaption", 2, (vm, args) =>
         {
-            var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, "TabPanel");
-            int index = checked((int)args[0].AsInt);
-            var tabs = WebTabPanelValueRules.WithCaption(state.GetProperty("TabsJSON").StringValue, index, args[1].AsString);
+            var state = RequireChoiceState(session, args[0].AsObject, "TabPanel");
+            int index = checked((int)args[1].AsInt);
+            var tabs = WebTabPanelValueRules.WithCaption(state.GetProperty("TabsJSON").StringValue, index, args[2].AsString);
             state.SetProperty("TabsJSON", WebPropertyValue.String(tabs, WebTabPanelValueRules.MaximumLength));
             session.EnqueueChoiceStatePatches(state);
             return VM.Value.NothingValue;
         });
         vm.RegisterNativeMethod("TabPanel", "Controls", 1, (vm, args) =>
         {
-            var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, "TabPanel");
-            int index = checked((int)args[0].AsInt);
+            var state = RequireChoiceState(session, args[0].AsObject, "TabPanel");
+            int index = checked((int)args[1].AsInt);
             var tabs = WebTabPanelValueRules.Normalise(state.GetProperty("TabsJSON").StringValue);
             if (index < 0 || index >= tabs.Tabs.Count)
             {
-                throw new RuntimeError("TabPanel.Controls index is outside the authored tabs.", SourceLocation.None, ErrorCategory.Bounds);
+                throw new RuntimeError("TabPanel.Controls index is outside the authored tabs.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
             }
             // Children belong to a tab when their TabIndex property equals the requested index.
-            return session.CreateControlCollection(vm, state.Children.Where(child => session.GetOrCreateState(child).GetProperty("TabIndex").IntegerValue == index));
+            return session.CreateControlsSnapshot(state.Children.Where(child => session.GetOrCreateState(child).GetProperty("TabIndex").IntegerValue == index).ToList());
         });
     }
 
     private static void RegisterChildInspection(VM.VM vm, WebRuntimeSession session, string type)
     {
-        vm.RegisterNativeMethod(type, "Controls", 0, (vm, _) =>
-            session.CreateControlCollection(vm, session.GetOrCreateState(vm.CurrentCallException!.Instance).Children));
+        vm.RegisterNativeMethod(type, "Controls", 0, (vm, args) =>
+            session.CreateControlsSnapshot(session.GetOrCreateState(args[0].AsObject).Children.ToList()));
         vm.RegisterNativeMethod(type, "FindControl", 1, (vm, args) =>
-            ToControlResult(session.FindControlByName(session.GetOrCreateState(vm.CurrentCallException!.Instance), args[0].AsString)));
+            ToControlResult(session.FindControl(args[0].AsObject, args[1].AsString)));
         vm.RegisterNativeMethod(type, "FindControlByTag", 1, (vm, args) =>
         {
-            var state = session.GetOrCreateState(vm.CurrentCallException!.Instance);
-            string tag = args[0].AsString;
-            return ToControlResult(session.FindControlByTag(state, tag));
+            var state = session.GetOrCreateState(args[0].AsObject);
+            string tag = args[1].AsString;
+            return ToControlResult(session.FindControlByTag(state.Instance!, args[1]));
         });
     }
 
@@ -727,21 +697,21 @@ public static class WebStdLib
             string name = colourProperties[index];
             vm.RegisterNativePropertySetter("GroupBox", "Has" + name, (vm, args) =>
             {
-                var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, "GroupBox");
-                if (!args[0].IsBool)
+                var state = RequireChoiceState(session, args[0].AsObject, "GroupBox");
+                if (!args[1].IsBool)
                 {
-                    throw new RuntimeError("GroupBox.Has" + name + " requires a Boolean.", SourceLocation.None, ErrorCategory.Value);
+                    throw new RuntimeError("GroupBox.Has" + name + " requires a Boolean.", SourceLocation.None, ErrorCategory.InvalidArgument);
                 }
                 // The Has… setters write the matching …Override flag, for example HasBorderColour
                 // writes HasBorderColourOverride.
-                state.SetProperty(name == "BorderColour" ? "HasBorderColourOverride" : "HasCaptionColourOverride", WebPropertyValue.Boolean(args[0].AsBool));
+                state.SetProperty(name == "BorderColour" ? "HasBorderColourOverride" : "HasCaptionColourOverride", WebPropertyValue.Boolean(args[1].AsBool));
                 session.EnqueueChoiceStatePatches(state);
                 return VM.Value.NothingValue;
             });
         }
-        vm.RegisterNativeMethod("GroupBox", "ResetColourOverrides", 0, (vm, _) =>
+        vm.RegisterNativeMethod("GroupBox", "ResetColourOverrides", 0, (vm, args) =>
         {
-            var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, "GroupBox");
+            var state = RequireChoiceState(session, args[0].AsObject, "GroupBox");
             state.SetProperty("HasBorderColourOverride", WebPropertyValue.Boolean(false));
             state.SetProperty("HasCaptionColourOverride", WebPropertyValue.Boolean(false));
             session.EnqueueChoiceStatePatches(state);
@@ -753,23 +723,23 @@ public static class WebStdLib
     {
         vm.RegisterNativeMethod("PagePanel", "Controls", 1, (vm, args) =>
         {
-            var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, "PagePanel");
-            int index = checked((int)args[0].AsInt);
+            var state = RequireChoiceState(session, args[0].AsObject, "PagePanel");
+            int index = checked((int)args[1].AsInt);
             var pages = WebPagePanelValueRules.Normalise(state.GetProperty("PagesJSON").StringValue);
             if (index < 0 || index >= pages.Count)
             {
-                throw new RuntimeError("PagePanel.Controls page index is outside the authored pages.", SourceLocation.None, ErrorCategory.Bounds);
+                throw new RuntimeError("PagePanel.Controls page index is outside the authored pages.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
             }
             // Children belong to a page when their PageIndex property equals the requested index.
-            return session.CreateControlCollection(vm, state.Children.Where(child => session.GetOrCreateState(child).GetProperty("PageIndex").IntegerValue == index));
+            return session.CreateControlsSnapshot(state.Children.Where(child => session.GetOrCreateState(child).GetProperty("PageIndex").IntegerValue == index).ToList());
         });
         vm.RegisterNativeMethod("PagePanel", "FindControl", 1, (vm, args) =>
-            ToControlResult(session.FindControlByName(RequireChoiceState(session, vm.CurrentCallException!.Instance, "PagePanel"), args[0].AsString)));
+            ToControlResult(session.FindControl(RequireChoiceState(session, args[0].AsObject, "PagePanel").Instance!, args[1].AsString)));
         vm.RegisterNativeMethod("PagePanel", "FindControlByTag", 1, (vm, args) =>
         {
-            var state = RequireChoiceState(session, vm.CurrentCallException!.Instance, "PagePanel");
-            string tag = args[0].AsString;
-            return ToControlResult(session.FindControlByTag(state, tag));
+            var state = RequireChoiceState(session, args[0].AsObject, "PagePanel");
+            string tag = args[1].AsString;
+            return ToControlResult(session.FindControlByTag(state.Instance!, args[1]));
         });
     }
 
@@ -796,7 +766,7 @@ public static class WebStdLib
         }
         catch (ArgumentOutOfRangeException exception)
         {
-            throw new RuntimeError("Choice rows exceed the Web limit: " + exception.Message, SourceLocation.None, ErrorCategory.Value);
+            throw new RuntimeError("Choice rows exceed the Web limit: " + exception.Message, SourceLocation.None, ErrorCategory.InvalidArgument);
         }
     }
 
@@ -1128,9 +1098,9 @@ public static class WebStdLib
 
     /// <summary>Registers a server-owned design constructor.</summary>
     private static void RegisterConstructor(VM.VM vm, WebRuntimeSession session, string typeName) =>
-        vm.RegisterNativeMethod(typeName, "Constructor", 0, (_, _) =>
+        vm.RegisterNativeMethod(typeName, "Constructor", 0, (_, args) =>
         {
-            var instance = vm.CurrentCallException!.Instance;
+            var instance = args[0].AsObject;
             session.InitialiseControl(instance, typeName);
             var state = session.GetOrCreateState(instance);
             state.Vm = vm;
@@ -1196,18 +1166,18 @@ public static class WebStdLib
             }
             if (!property.IsValid(result))
             {
-                throw new RuntimeError($"{typeName}.{property.Name} is outside its permitted Web value range.", SourceLocation.None, ErrorCategory.Value);
+                throw new RuntimeError($"{typeName}.{property.Name} is outside its permitted Web value range.", SourceLocation.None, ErrorCategory.InvalidArgument);
             }
             return result;
         }
         catch (ArgumentOutOfRangeException)
         {
-            throw new RuntimeError($"{typeName}.{property.Name} exceeds its Web value limit.", SourceLocation.None, ErrorCategory.Value);
+            throw new RuntimeError($"{typeName}.{property.Name} exceeds its Web value limit.", SourceLocation.None, ErrorCategory.InvalidArgument);
         }
     }
 
     private static RuntimeError TypeMismatch(string typeName, WebControlPropertyDescriptor property) =>
-        new($"{typeName}.{property.Name} requires a {property.ValueKind} value.", SourceLocation.None, ErrorCategory.Type);
+        new($"{typeName}.{property.Name} requires a {property.ValueKind} value.", SourceLocation.None, ErrorCategory.TypeMismatch);
 
     /// <summary>Converts Nothing or a generated control projection to its exact server authority.</summary>
     private static TelsarenInstance? FromControlReferenceValue(VM.Value value, string typeName, WebControlPropertyDescriptor property)
@@ -1238,7 +1208,7 @@ public static class WebStdLib
     }
 
     private static RuntimeError InvalidReference(string typeName, WebControlPropertyDescriptor property, string reason) =>
-        new($"{typeName}.{property.Name} {reason}.", SourceLocation.None, ErrorCategory.Value);
+        new($"{typeName}.{property.Name} {reason}.", SourceLocation.None, ErrorCategory.InvalidArgument);
 
     /// <summary>Converts generated #RRGGBBAA to Telsaren's ALPHA-in-high-byte Colour.</summary>
     private static long WebColourToArgb(string value)

@@ -131,7 +131,7 @@ internal sealed class WebRequestServiceIsolate : IWebVmSchedulerIsolate, IAsyncD
         // disjoint and this isolate has no handler turn remaining to use them.
         // Already in-flight work is not retried because VM state may have
         // changed before the runaway.
-        foreach (var job in moved) _ = _service.Admit(job);
+        foreach (var job in moved) _service.Admit(job);
     }
 
     public bool TryAdmit(WebRequestJob job)
@@ -205,7 +205,7 @@ internal sealed class WebRequestServiceIsolate : IWebVmSchedulerIsolate, IAsyncD
                 var result = _vm.Execute(
                     new Telsaren.VM.TelsarenClosure(_service._image.CreateIsolateFunction()),
                     Telsaren.VM.VMExecutionEntryPoint.Script);
-                if (result != Telsaren.VM.InterpretResult.Success)
+                if (result != Telsaren.VM.InterpretResult.Ok)
                 {
                     _service.ReportIsolateMessage(this, $"definition load returned {result}");
                     Fault(_vm.LastError);
