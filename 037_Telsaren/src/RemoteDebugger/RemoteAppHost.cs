@@ -6,6 +6,7 @@ using Telsaren.StdLib.Desktop;
 using Telsaren.VM;
 using Telsaren.VM.Debugging;
 using Telsaren.VM.Serialisation;
+using DebugConnection = Telsaren.VM.Debugging.RemoteDebugger;
 
 namespace Telsaren.RemoteDebugger;
 
@@ -53,7 +54,7 @@ internal static class RemoteAppHost
     }
 
     private static bool TryLoad(string[] args, out TelsarenFunction function, out string appName,
-        out string[] appArgs, out RemoteDebugger? debugger)
+        out string[] appArgs, out DebugConnection? debugger)
     {
         var rest = new List<string>(args);
         function = null!;
@@ -83,7 +84,7 @@ internal static class RemoteAppHost
             rest.RemoveRange(debugIndex, 2);
             try
             {
-                debugger = new RemoteDebugger(TcpClientTransport.FromConnectionInfo(connection));
+                debugger = new DebugConnection(TcpClientTransport.FromConnectionInfo(connection));
             }
             catch (Exception ex)
             {
@@ -95,7 +96,7 @@ internal static class RemoteAppHost
         return true;
     }
 
-    private static VM.VM CreateVm(string appName, string[] appArgs, RemoteDebugger? debugger)
+    private static VM.VM CreateVm(string appName, string[] appArgs, DebugConnection? debugger)
     {
         var vm = new VM.VM();
         if (debugger != null) vm.Debugger = debugger;
@@ -112,7 +113,7 @@ internal static class RemoteAppHost
         return vm;
     }
 
-    private static int Execute(VM.VM vm, TelsarenFunction function, RemoteDebugger? debugger)
+    private static int Execute(VM.VM vm, TelsarenFunction function, DebugConnection? debugger)
     {
         if (debugger != null && !debugger.WaitForInitialConfiguration(TimeSpan.FromSeconds(15)))
         {
