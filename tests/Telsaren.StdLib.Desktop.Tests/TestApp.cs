@@ -1,0 +1,15 @@
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.Themes.Fluent;
+
+[assembly: AvaloniaTestApplication(typeof(Telsaren.StdLib.Desktop.Tests.TestApp))]
+
+namespace Telsaren.StdLib.Desktop.Tests;
+
+public sealed class TestApp : Application
+{
+    public override void Initialize() => Styles.Add(new FluentTheme());
+
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<TestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+}
