@@ -235,7 +235,7 @@ internal sealed class PluginAssemblyLoader
                 closures[packageId],
                 privateAssemblies,
                 nativePaths,
-                new PluginAssemblyLoadContext(loader, isShared: false, owner: packageId));
+                new PluginAssemblyLoadContext(loader, shared: false, packageId: packageId));
         }
 
         /* The shared natives lazy resolution serves for a shared assembly that P/Invokes them:
@@ -285,7 +285,7 @@ internal sealed class PluginAssemblyLoader
         // The plans and the shared context are attached last; resolution reads both, so no context
         // may resolve until this point.
         loader._plans = plans;
-        loader._sharedContext = new PluginAssemblyLoadContext(loader, isShared: true, owner: null);
+        loader._sharedContext = new PluginAssemblyLoadContext(loader, shared: true);
 
         return loader;
     }
@@ -423,7 +423,7 @@ internal sealed class PluginAssemblyLoader
         var plan = _plans[packageId];
         // The package's own and closure natives are tried first, case-insensitively, before the
         // shared-owned set.
-        if (TryNativeLookup(plan.NativePaths.Select(n => (n.SimpleName, n.AbsolutePath)), unmanagedDllName, out path))
+        if (TryNativeLookup(plan.NativePaths, unmanagedDllName, out path))
         {
             return true;
         }

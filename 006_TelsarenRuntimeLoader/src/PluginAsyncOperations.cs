@@ -118,7 +118,7 @@ internal sealed class PluginAsyncOperations
             Settle = settle,
             Context = context,
             Serial = receiverWrapper is not null &&
-                     concurrency == TelsarenAsyncConcurrency.Serial,
+                     concurrency == TelsarenAsyncConcurrency.SerialPerInstance,
             ReceiverWrapper = receiverWrapper,
             ReceiverValue = receiverValue,
             HostScope = _state.CurrentHostScope
@@ -311,7 +311,7 @@ internal sealed class PluginAsyncOperations
             // Held for the provider work's duration and disposed when it completes or fails to
             // start.
             operation.NativeWrapperUse = _state.HoldWrapperForNativeWork(
-                operation.ReceiverWrapper, transferOwnership: false);
+                operation.ReceiverWrapper);
             var runner = new TelsarenAsyncRunner(action =>
                 ScheduleProviderAction(operation.Context, action));
             providerTask = operation.StartWork(runner)

@@ -33,7 +33,7 @@ internal sealed record PluginCallPolicy(
     public static readonly PluginCallPolicy Synchronous = new(
         IsAsync: false,
         SafeWhilePending: false,
-        Concurrency: TelsarenAsyncConcurrency.SingleFlight);
+        Concurrency: TelsarenAsyncConcurrency.SerialPerInstance);
 }
 
 /// <summary>

@@ -1,4 +1,5 @@
 using Telsaren.Runtime.Abstractions;
+using TelsarenObject = Telsaren.Runtime.Abstractions.TelsarenObject;
 using Telsaren.VM;
 
 namespace Telsaren.Runtime.Loader;
@@ -67,7 +68,7 @@ internal sealed class PluginEventDelivery
 
             // A merged repeat keeps its original queue position and delivers only the latest
             // arguments.
-            if (@event.Coalescing == TelsarenEventCoalescing.Coalescible
+            if (@event.Coalescing == TelsarenEventCoalescing.Latest
                 && _coalescibleIndex.TryGetValue(new PendingKey(wrapper, instance, @event.EventName), out var existing))
             {
                 existing.Value.Arguments = arguments;
@@ -76,7 +77,7 @@ internal sealed class PluginEventDelivery
 
             if (_pending.Count >= MaxQueuedNotifications)
             {
-                if (@event.Coalescing == TelsarenEventCoalescing.Coalescible)
+                if (@event.Coalescing == TelsarenEventCoalescing.Latest)
                 {
                     return;
                 }
@@ -99,7 +100,7 @@ internal sealed class PluginEventDelivery
                 Arguments = arguments,
                 HostScope = scope
             });
-            if (@event.Coalescing == TelsarenEventCoalescing.Coalescible)
+            if (@event.Coalescing == TelsarenEventCoalescing.Latest)
             {
                 _coalescibleIndex[node.Value.Key] = node;
             }
@@ -296,7 +297,7 @@ internal sealed class PluginEventDelivery
         // Any other type must be an exported extension type; anything else fails with OBP9018.
         if (_state.ExportedTypeNames.ContainsKey(argument.GetType()))
         {
-            return _state.WrapResult(argument, expectedType: null, context);
+            return _state.WrapResult(argument, receiver: null, context);
         }
         throw new RuntimeError(
             $"Plugin event {context} raised an argument of CLR type " +
@@ -364,7 +365,7 @@ internal sealed class PluginEventDelivery
         public required object?[] Arguments { get; set; }
         public required long HostScope { get; init; }
 
-        public bool Coalescible => Event.Coalescing == TelsarenEventCoalescing.Coalescible;
+        public bool Coalescible => Event.Coalescing == TelsarenEventCoalescing.Latest;
         public PendingKey Key => new(Wrapper, Instance, Event.EventName);
     }
 

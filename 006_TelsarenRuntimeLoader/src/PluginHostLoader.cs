@@ -627,10 +627,10 @@ public static class PluginHostLoader
                 var runtimeEnum = new TelsarenClass(en.QualifiedName)
                 {
                     IsAbstract = true,
+                    // Enums are plain `TelsarenClass` instances marked abstract and enum. Each
+                    // value becomes a declared field holding its integer.
+                    IsEnum = true,
                 };
-                // Enums are plain `TelsarenClass` instances marked abstract and enum. Each value
-                // becomes a declared field holding its integer.
-                runtimeEnum.IsEnum = true;
                 foreach (var value in en.Values)
                     runtimeEnum.AddDeclaredField(value.Name, Telsaren.VM.Value.Int(value.Value));
                 registry.RegisterPluginClass(runtimeEnum);
@@ -691,7 +691,7 @@ public static class PluginHostLoader
     {
         var context = MemberContext(plan, member);
         var policy = new PluginCallPolicy(
-            RejectPendingOutcomes: member.Kind is PluginMemberKind.Method or PluginMemberKind.AsyncMethod,
+            IsAsync: member.Kind is PluginMemberKind.AsyncMethod or PluginMemberKind.AsyncSharedMethod,
             member.SafeWhilePending,
             member.Concurrency);
 

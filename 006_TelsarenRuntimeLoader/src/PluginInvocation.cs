@@ -1,3 +1,4 @@
+using Telsaren.Compiler;
 using Telsaren.Runtime.Abstractions;
 using Telsaren.VM;
 using TelsarenObject = Telsaren.Runtime.Abstractions.TelsarenObject;
@@ -36,6 +37,42 @@ internal sealed class PluginInvocation : IPluginInvocation
         _policy = policy;
     }
 
+    /// <summary>
+    /// Runs one plugin member: the handler reads its arguments and sets its result through this
+    /// invocation. While it runs, the plugin call depth is raised and an instance receiver's
+    /// wrapper is held for native work, so it cannot be disposed under the call. A receiver with
+    /// serialized async work pending refuses a synchronous member that is not attested safe
+    /// while pending, and an async member must begin its operation.
+    /// </summary>
+    internal static Value Run(ReadOnlySpan<Value> nativeArgs, PluginCallLayout layout, string memberContext,
+        PluginLoadState state, TelsarenInstance? constructorReceiver, TelsarenMethodHandler handler, PluginCallPolicy policy)
+    {
+        var invocation = new PluginInvocation(nativeArgs, layout, memberContext, state, constructorReceiver, policy);
+        if (layout == PluginCallLayout.Instance && nativeArgs.Length > 0 && nativeArgs[0].IsObject &&
+            state.Wrappers.TryGetValue(nativeArgs[0].AsObject!, out var wrapper))
+        {
+            if (!policy.IsAsync && !policy.SafeWhilePending && state.Async.HasPendingSerialWork(nativeArgs[0].AsObject!))
+                throw new RuntimeError($"Plugin call {memberContext} cannot run while an asynchronous operation of its receiver is pending.",
+                    SourceLocation.None, ErrorCategory.General);
+            invocation._receiverUse = state.HoldWrapperForNativeWork(wrapper);
+        }
+        state.PluginCallDepth++;
+        try
+        {
+            handler(invocation);
+            if (policy.IsAsync && !invocation._asyncOperationBegan)
+                throw new RuntimeError($"Plugin async member {memberContext} returned without beginning its operation.",
+                    SourceLocation.None, ErrorCategory.General);
+            return invocation.Result;
+        }
+        finally
+        {
+            state.PluginCallDepth--;
+            invocation._receiverUse?.Dispose();
+            invocation._receiverUse = null;
+        }
+    }
+
     public Value Result { get; private set; } = Value.Nothing();
 
     /// <summary>The declared argument count (receiver excluded).</summary>
@@ -54,8 +91,7 @@ internal sealed class PluginInvocation : IPluginInvocation
         // receiver slot or underflow.
         if (i < 0 || i >= _nativeArgs.Length)
             throw new RuntimeError($"Plugin call {_memberContext} requested argument {declaredIndex} " +
-                $"but only {ArgumentCount} argument(s) were supplied.",
-                category: ErrorCategory.General);
+                $"but only {ArgumentCount} argument(s) were supplied.", SourceLocation.None, ErrorCategory.General);
         return _nativeArgs[i];
     }
 
@@ -144,7 +180,7 @@ internal sealed class PluginInvocation : IPluginInvocation
             throw new RuntimeError(
                 $"Plugin call {_memberContext} received a disposed plugin object of type " +
                 $"'{value.AsObject!.Class.Name}'; disposed objects reject further member calls " +
-                $"(diagnostic OBP9012).", category: ErrorCategory.General);
+                $"(diagnostic OBP9012).", SourceLocation.None, ErrorCategory.General);
         return wrapper;
     }
 
@@ -248,8 +284,7 @@ internal sealed class PluginInvocation : IPluginInvocation
         if (_state.IsDisposed(wrapper))
             throw new RuntimeError(
                 $"Plugin call {_memberContext} argument {index} contains a disposed plugin object " +
-                $"of type '{element.AsObject!.Class.Name}' (diagnostic OBP9012).",
-                category: ErrorCategory.General);
+                $"of type '{element.AsObject!.Class.Name}' (diagnostic OBP9012).", SourceLocation.None, ErrorCategory.General);
         // A live wrapper of a different plugin type is reported as an element mismatch.
         return wrapper is T typed ? typed : throw ElementMismatch(index, typeof(T).Name, element);
     }
@@ -344,7 +379,7 @@ internal sealed class PluginInvocation : IPluginInvocation
         Result = value == null ? Value.Nothing() : Value.Str(value);
 
     public void SetBufferResult(byte[]? value) =>
-        Result = BufferBridge().CreateBuffer(_state.Execution, value, copyBytes: true);
+        Result = BufferBridge().CreateBuffer(_state.Execution, value, copy: true);
 
     public void SetPictureResult(TelsarenPictureFrame? value)
     {
@@ -382,7 +417,7 @@ internal sealed class PluginInvocation : IPluginInvocation
         var bridge = BufferBridge();
         Result = PluginValueArrays.Create<byte[]?>(_state.Execution, value,
             buffer => buffer == null ? Value.Nothing()
-                : bridge.CreateBuffer(_state.Execution, buffer, copyBytes: true));
+                : bridge.CreateBuffer(_state.Execution, buffer, copy: true));
     }
 
     public void SetDateTimeArrayResult(DateTime[]? value) =>
@@ -433,8 +468,7 @@ internal sealed class PluginInvocation : IPluginInvocation
     }
 
     private RuntimeError UnsupportedListElement(Type type) =>
-        new($"Plugin call {_memberContext} uses unsupported list element type '{type.FullName}'.",
-            category: ErrorCategory.General);
+        new($"Plugin call {_memberContext} uses unsupported list element type '{type.FullName}'.", SourceLocation.None, ErrorCategory.General);
 
     public void SetInstanceResult(object? instance)
     {
@@ -461,8 +495,7 @@ internal sealed class PluginInvocation : IPluginInvocation
         if (_layout != PluginCallLayout.Instance || _nativeArgs.Length == 0 ||
             !_nativeArgs[0].IsObject)
             throw new RuntimeError(
-                $"Plugin disposal member {_memberContext} requires a plugin object receiver.",
-                category: ErrorCategory.General);
+                $"Plugin disposal member {_memberContext} requires a plugin object receiver.", SourceLocation.None, ErrorCategory.General);
         // The wrapper is resolved while the receiver borrow is still held. The borrow is released
         // only just before teardown.
         var wrapper = _state.ResolveWrapper(_nativeArgs[0], _memberContext);
@@ -561,12 +594,11 @@ internal sealed class PluginInvocation : IPluginInvocation
 
     private RuntimeError TypeMismatch(int index, string expectedTypeName, Value actual) =>
         new($"Plugin call {_memberContext} argument {index} must be {expectedTypeName} " +
-            $"but a value of type '{VM.VM.GetValueTypeName(actual) ?? "Nothing"}' was supplied.",
-            category: ErrorCategory.TypeMismatch);
+            $"but a value of type '{VM.VM.GetValueTypeName(actual) ?? "Nothing"}' was supplied.", SourceLocation.None, ErrorCategory.TypeMismatch);
 
     private RuntimeError ElementMismatch(int index, string expectedTypeName, Value actual) =>
         new($"Plugin call {_memberContext} argument {index} contains an element that is " +
-            $"not {expectedTypeName}.", category: ErrorCategory.TypeMismatch);
+            $"not {expectedTypeName}.", SourceLocation.None, ErrorCategory.TypeMismatch);
 
     /// <summary>Materializes a VM list value; the marker type argument carries no
     /// value semantics.</summary>

@@ -227,7 +227,7 @@ internal sealed class PluginLoadState
             var receiverValue = Telsaren.VM.Value.Obj(receiver);
             // The receiver is stored in a hidden metadata field, so the result instance holds a
             // reference to the object that produced it.
-            Execution.SetMetadataField(instance, OwnerFieldName, receiverValue);
+            Execution.SetMetadataField(instance, OwnerFieldName, receiverValue, false);
         }
 
         // Add the retaining wrapper before attaching identity. The instance

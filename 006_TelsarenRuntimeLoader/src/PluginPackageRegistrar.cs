@@ -159,7 +159,7 @@ internal sealed class PluginPackageRegistrar : IPackageRegistrar
         // Properties carry no parameter list. A getter has arity 0 and a setter arity 1 (the
         // assigned value). Getter and setter differ in kind, so they do not collide in the key
         // set.
-        AddMember(new PlannedMember(isShared ? PluginMemberKind.SharedGetter : PluginMemberKind.Getter, qualifiedTypeName, memberName, "", 0, handler));
+        AddMember(new PlannedMember(isShared ? PluginMemberKind.SharedPropertyGetter : PluginMemberKind.PropertyGetter, qualifiedTypeName, memberName, "", 0, handler));
     }
 
     public void RegisterPropertySetter(string qualifiedTypeName, string memberName, string signature,
@@ -167,7 +167,7 @@ internal sealed class PluginPackageRegistrar : IPackageRegistrar
     {
         if (!RequirePropertyName(qualifiedTypeName, memberName, signature)) return;
         if (!RequireExportedType(qualifiedTypeName) || !RequireHandler(handler, qualifiedTypeName, signature)) return;
-        AddMember(new PlannedMember(isShared ? PluginMemberKind.SharedSetter : PluginMemberKind.Setter, qualifiedTypeName, memberName, "", 1, handler));
+        AddMember(new PlannedMember(isShared ? PluginMemberKind.SharedPropertySetter : PluginMemberKind.PropertySetter, qualifiedTypeName, memberName, "", 1, handler));
     }
 
     public void RegisterEvent(string qualifiedTypeName, string memberName, string signature,

@@ -10,9 +10,9 @@ internal static class PluginValueArrays
     /// Each converted value is retained while the list grows so earlier items survive later
     /// conversions; the finally releases them after CreateArray or on failure.
     /// </summary>
-    internal static Value Create<T>(ITelsarenExecution execution, IEnumerable<T> source, Func<T, Value> convert)
+    internal static Value Create<T>(ITelsarenExecution execution, IEnumerable<T> source, Func<T, Value> convert, int capacity = 0)
     {
-        var created = new List<Value>();
+        var created = new List<Value>(capacity);
         try
         {
             foreach (T item in source)
