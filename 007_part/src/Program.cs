@@ -210,8 +210,8 @@ class Program
         }
         else
         {
-            // The OperatingSystem execution profile applies only when no debugger is attached.
-            vm.ConfigureExecutionProfile(VMExecutionProfile.OperatingSystem);
+            // The Release execution profile applies only when no debugger is attached.
+            vm.ConfigureExecutionProfile(VMExecutionProfile.Release);
         }
         if (profilePipe is not null)
         {
@@ -314,17 +314,17 @@ class Program
                     ? ProfileCompletionKind.Cancelled
                     : ProfileCompletionKind.Completed;
             profiler.NotifyCompleted(profileSession.CompleteJson(completionKind));
-            int profileExitCode = interpretResult == InterpretResult.Success ? vm.ExitCode : 1;
+            int profileExitCode = interpretResult == InterpretResult.Ok ? vm.ExitCode : 1;
             profiler.NotifyTerminated(profileExitCode, diagnostic);
             profiler.Dispose();
         }
 
         // The script's ExitCode is used only on Success. Every other result exits with 1.
-        int exitCode = interpretResult == InterpretResult.Success ? vm.ExitCode : 1;
+        int exitCode = interpretResult == InterpretResult.Ok ? vm.ExitCode : 1;
         debugger?.NotifyTerminated(exitCode, diagnostic);
         debugger?.Dispose();
 
-        Environment.Exit(interpretResult == InterpretResult.Success ? vm.ExitCode : 1);
+        Environment.Exit(interpretResult == InterpretResult.Ok ? vm.ExitCode : 1);
     }
 
     /// <summary>
