@@ -141,7 +141,7 @@ public sealed class HostCliTests : IDisposable
     private static (List<Statement> Statements, TypeCheckResult TypeChecked) Check(string source)
     {
         var catalog = Catalog();
-        var lexer = new Lexer(source, "main.tls", sourceCompilationCatalog: catalog);
+        var lexer = new Lexer(source, "main.tls", builtInApiCatalog: catalog);
         var tokens = lexer.Tokenize();
         Assert.False(lexer.HasErrors);
         var parser = new Parser(tokens);
