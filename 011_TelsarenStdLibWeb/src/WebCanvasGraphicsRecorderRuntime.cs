@@ -204,7 +204,7 @@ internal sealed class WebCanvasGraphicsRecorderRuntime
         => _vm.RegisterNativeMethod("Graphics", name, arity, (_, call) =>
         {
             var recording = Get(call[0]);
-            body(recording, call);
+            body(recording, call.ToArray());
             recording.RecordedCommands++;
             return Value.NothingValue;
         });
@@ -214,7 +214,7 @@ internal sealed class WebCanvasGraphicsRecorderRuntime
             : throw new RuntimeError("A Graphics argument must be a number.", SourceLocation.None, ErrorCategory.TypeMismatch);
 
     private static uint Colour(Value value)
-        => value.IsColour ? value.AsColour
+        => value.IsColour ? (uint)value.AsColour
             : throw new RuntimeError("A Graphics colour argument must be a Colour.", SourceLocation.None, ErrorCategory.TypeMismatch);
 
     private static double[] Numbers(Value value)

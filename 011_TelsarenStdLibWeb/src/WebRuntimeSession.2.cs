@@ -72,7 +72,7 @@ public sealed partial class WebRuntimeSession : IDisposable
         InitialiseBarcodeScanner();
         InitialiseAudioPlayers();
         _vm.RegisterNativeMethod("WebPage", nameof(WebPageMethods.DownloadBytes), 3,
-            (value, args, location) => WebPageMethods.DownloadBytes(_vm, this, value, args, location));
+            (vm, args) => WebPageMethods.DownloadBytes(vm, this, args));
     }
 
     public VM.VM Vm => _vm;
@@ -335,7 +335,7 @@ public sealed partial class WebRuntimeSession : IDisposable
         _canvasPictures.AttachGraphics(_canvasGraphics);
     }
 
-    private void PublishPictureDownload(string fileName, string mimeType,
+    internal void PublishPictureDownload(string fileName, string mimeType,
         byte[] data)
     {
         // Downloads are tagged with the current activation, so they cannot be sent while no page
@@ -382,7 +382,7 @@ public sealed partial class WebRuntimeSession : IDisposable
             (current.ActivationId, canvas.Id, connection.Generation,
                 resolved.BaseHandle!.Value, resolved.BaseSha256!));
         if (resolved.IsPatch && !baseAlreadyPublished && _canvasPictures!
-            .TryGetDynamicReference(resolved.Handle, out var full, includePublished: true))
+            .TryGetDynamicReference(resolved.Handle, out var full, forceFull: true))
             resolved = full;
         // Resources are stamped with the next frame revision, checked so that an overflow throws
         // instead of wrapping. This ties each resource to the frame being built rather than to the

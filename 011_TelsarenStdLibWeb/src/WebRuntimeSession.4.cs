@@ -119,7 +119,7 @@ public sealed partial class WebRuntimeSession : IDisposable
         }
 
         DropMessageDialogsForPresentationLoss();
-        CancelBarcodeScanForPresentationLoss(notifyCancelled: false);
+        CancelBarcodeScanForPresentationLoss();
         _audioActivatingPage = page;
         // Zero stands for "no activation" when nothing was active, so only markdown image tokens
         // of a real activation are released.
@@ -346,15 +346,10 @@ public sealed partial class WebRuntimeSession : IDisposable
             return result;
         }
 
+        var tree = new ActiveTreeState { initialiseTabStructure = initialiseTabStructure, result = result };
         foreach (WebDeploymentControl control in deployment.Controls)
         {
-            AddStatesFrom(
-                control,
-                container: page,
-                owner: page,
-                slot: null,
-                result: result,
-                initialiseTabStructure: initialiseTabStructure);
+            BuildActiveTree(control, page, page, null, ref tree);
         }
 
         PrepareRadioButtons(result);
@@ -442,7 +437,7 @@ public sealed partial class WebRuntimeSession : IDisposable
         }
 
         _lifecycleEnded = true;
-        CancelBarcodeScanForPresentationLoss(notifyCancelled: false);
+        CancelBarcodeScanForPresentationLoss();
         RetireAllAudioPlayers();
         DisposeUploads();
         _dialogs.DropAllPending();
@@ -537,7 +532,7 @@ public sealed partial class WebRuntimeSession : IDisposable
                 : new WebComboBoxView(
                     comboData.Generation,
                     comboData.Count,
-                    comboData.IndexOf(state.GetProperty("Text").StringValue, ignoreCase: false)),
+                    comboData.IndexOf(state.GetProperty("Text").StringValue, caseSensitive: true)),
             state.IsTreeView
                 ? WebTreeViewMethods.GetData(_vm, this, controlValue.AsObject).CreateSnapshot(control.Id)
                 : null,

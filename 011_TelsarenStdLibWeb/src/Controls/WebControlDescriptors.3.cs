@@ -35,7 +35,7 @@ public static partial class WebControlDescriptors
         var properties = new List<WebControlPropertyDescriptor>();
         // Rows is the only entry here with the collection editor, and its value is a string list
         // that starts empty.
-        properties.Add(new("Rows", "rows", WebControlValueKind.StringList, WebControlPropertyEditorKind.Collection,
+        properties.Add(new("Rows", "rows", WebControlValueKind.StringList, WebControlPropertyEditorKind.StringCollection,
             _ => WebPropertyValue.StringList([]), true, false, false, 0x0001_0000, null, null, null, null, null, null,
             false, false, false, false, false, false, false, false, true, false, false, "Rows", "Rows", null));
         properties.Add(new("SelectionMode", "selectionMode", WebControlValueKind.Enum, WebControlPropertyEditorKind.Enum,

@@ -69,7 +69,7 @@ internal sealed class WebFileUploadRuntime
             entry.TemporaryFile = file;
     }
 
-    private Entry Get(Value[] args)
+    private Entry Get(ReadOnlySpan<Value> args)
         => args.Length > 0 && args[0].IsObject && _entries.TryGetValue(args[0].AsObject, out var entry)
             ? entry
             : throw new RuntimeError("This FileUpload no longer belongs to an active upload.", SourceLocation.None);
