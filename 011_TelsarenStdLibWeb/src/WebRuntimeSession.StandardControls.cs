@@ -151,45 +151,7 @@ public sealed partial class WebRuntimeSession : IDisposable
     cancellationToken.ThrowIfCancellationRequested();
     TaskCompletionSource<WebTreeViewEventResult> completion =
       new(TaskCreationOptions.RunContinuationsAsynchronously);
-
-    _vm.EnqueueCallback(_ => {
-      WebTreeViewEventResult result;
-      lock (_stateLock) {
-        // Stale activations and unknown or non-tree controls are rejected before any processor
-        // runs. This check and the processing share _stateLock so the page cannot change in
-        // between.
-        if (_current is null || _current.ActivationId != request.ActivationId) {
-          result = WebTreeViewEventResult.Rejected;
-        } else if (!_current.ById.TryGetValue(request.ControlId, out WebControlState? state) || !state.IsTreeView) {
-          result = WebTreeViewEventResult.Rejected;
-        } else {
-          WebTreeViewControl control = WebTreeViewRequestProcessor.Control(state.Instance);
-          // The control is stamped with the current generation and activation before each action.
-          control.Generation = state.TreeViewData.Generation;
-          control.ActivationId = _current.ActivationId;
-          switch (request.Kind) {
-            case WebTreeViewEventKind.Expand:
-              result = WebTreeViewRequestProcessor.Expand(_vm, this, state, request);
-              break;
-            case WebTreeViewEventKind.Collapse:
-              result = WebTreeViewRequestProcessor.Collapse(_vm, this, state, request);
-              break;
-            case WebTreeViewEventKind.Select:
-              result = WebTreeViewRequestProcessor.Select(_vm, this, state, request);
-              break;
-            case WebTreeViewEventKind.Activate:
-              result = WebTreeViewRequestProcessor.Activate(_vm, this, state, request);
-              break;
-            default:
-              result = WebTreeViewEventResult.Rejected;
-              break;
-          }
-        }
-      }
-
-      completion.TrySetResult(result);
-    });
-
+    _vm.EnqueueCallback(new TreeViewCommandRuntime(this, request, completion, cancellationToken).Run);
     return await completion.Task.WaitAsync(cancellationToken).ConfigureAwait(false);
   }
 
