@@ -3,6 +3,9 @@ using System.Text;
 
 namespace Telsaren.WebCanvas.Client;
 
+/// <summary>One colour stop of a gradient: its offset from 0 to 1 and its ARGB colour.</summary>
+public readonly record struct WebCanvasGradientStop(float Offset, uint Colour);
+
 /// <summary>The header of a verified Canvas frame.</summary>
 public readonly record struct WebCanvasGraphicsFrameInfo(float Width, float Height, float ScaleFactor, int CommandCount);
 
@@ -188,7 +191,7 @@ public sealed class WebCanvasGraphicsFrameBuilder
     public void Polygon(WebCanvasGraphicsOpcode opcode, IReadOnlyList<double> points)
     {
         var writer = Op(opcode);
-        writer.Write(points.Count / 2);
+        writer.Write(checked((ushort)(points.Count / 2)));
         foreach (var value in points) writer.Write((float)value);
     }
 

@@ -122,7 +122,7 @@ internal sealed class WebCanvasSkiaRenderer(Func<int, SKBitmap?> resolvePicture)
             using var paint = CreatePaint();
             switch (opcode)
             {
-                case WebCanvasGraphicsOpcode.ClearCanvas:
+                case WebCanvasGraphicsOpcode.Clear:
                     // Save, reset and restore, so the clear fills the whole bitmap whatever
                     // transform or scale is active, and the matrix is then put back.
                     // SKBlendMode.Src replaces pixels, alpha included, rather than blending over
@@ -133,7 +133,7 @@ internal sealed class WebCanvasSkiaRenderer(Func<int, SKBitmap?> resolvePicture)
                         SKBlendMode.Src);
                     canvas.Restore();
                     break;
-                case WebCanvasGraphicsOpcode.SetColour:
+                case WebCanvasGraphicsOpcode.SetDrawingColour:
                     colour = ToColour(reader.ReadUInt32());
                     break;
                 case WebCanvasGraphicsOpcode.SetPenSize:
@@ -166,7 +166,7 @@ internal sealed class WebCanvasSkiaRenderer(Func<int, SKBitmap?> resolvePicture)
                 case WebCanvasGraphicsOpcode.SetTextAlignment:
                     textAlignment = reader.ReadByte();
                     break;
-                case WebCanvasGraphicsOpcode.SetVerticalAlignment:
+                case WebCanvasGraphicsOpcode.SetVerticalTextAlignment:
                     verticalAlignment = reader.ReadByte();
                     break;
                 case WebCanvasGraphicsOpcode.SetShadowColour:
@@ -176,14 +176,14 @@ internal sealed class WebCanvasSkiaRenderer(Func<int, SKBitmap?> resolvePicture)
                     shadowX = reader.ReadSingle();
                     shadowY = reader.ReadSingle();
                     break;
-                case WebCanvasGraphicsOpcode.SetShadowSoftness:
+                case WebCanvasGraphicsOpcode.SetShadowBlur:
                     shadowBlur = reader.ReadSingle();
                     break;
-                case WebCanvasGraphicsOpcode.SetDash:
+                case WebCanvasGraphicsOpcode.SetLineDash:
                     dash = new float[reader.ReadByte()];
                     for (var i = 0; i < dash.Length; i++) dash[i] = reader.ReadSingle();
                     break;
-                case WebCanvasGraphicsOpcode.SetDashOffset:
+                case WebCanvasGraphicsOpcode.SetLineDashOffset:
                     dashOffset = reader.ReadSingle();
                     break;
                 case WebCanvasGraphicsOpcode.SetUnderline:
@@ -192,17 +192,17 @@ internal sealed class WebCanvasSkiaRenderer(Func<int, SKBitmap?> resolvePicture)
                 case WebCanvasGraphicsOpcode.SetStrikethrough:
                     strike = reader.ReadByte() != 0;
                     break;
-                case WebCanvasGraphicsOpcode.SetTextSpacing:
+                case WebCanvasGraphicsOpcode.SetCharacterSpacing:
                     spacing = reader.ReadSingle();
                     break;
-                case WebCanvasGraphicsOpcode.PushState:
+                case WebCanvasGraphicsOpcode.SaveState:
                     // The drawing state is copied before the canvas save, and a PopState undoes
                     // both. A PopState with nothing pushed makes Stack.Pop throw
                     // InvalidOperationException.
                     stack.Push(ReadState());
                     canvas.Save();
                     break;
-                case WebCanvasGraphicsOpcode.PopState:
+                case WebCanvasGraphicsOpcode.RestoreState:
                     RestoreState(stack.Pop());
                     canvas.Restore();
                     break;
@@ -215,10 +215,10 @@ internal sealed class WebCanvasSkiaRenderer(Func<int, SKBitmap?> resolvePicture)
                 case WebCanvasGraphicsOpcode.Scale:
                     canvas.Scale(reader.ReadSingle(), reader.ReadSingle());
                     break;
-                case WebCanvasGraphicsOpcode.ClipRect:
+                case WebCanvasGraphicsOpcode.ClipRectangle:
                     canvas.ClipRect(ReadRect(), SKClipOperation.Intersect, false);
                     break;
-                case WebCanvasGraphicsOpcode.DrawRect:
+                case WebCanvasGraphicsOpcode.ClearRectangle:
                     // Clear blend mode erases the rectangle to transparent no matter what the
                     // current colour is.
                     paint.BlendMode = SKBlendMode.Clear;
@@ -230,30 +230,30 @@ internal sealed class WebCanvasSkiaRenderer(Func<int, SKBitmap?> resolvePicture)
                     canvas.DrawLine(reader.ReadSingle(), reader.ReadSingle(),
                         reader.ReadSingle(), reader.ReadSingle(), paint);
                     break;
-                case WebCanvasGraphicsOpcode.StrokeRect:
-                case WebCanvasGraphicsOpcode.FillRect:
-                    paint.Style = opcode == WebCanvasGraphicsOpcode.FillRect
+                case WebCanvasGraphicsOpcode.DrawRectangle:
+                case WebCanvasGraphicsOpcode.FillRectangle:
+                    paint.Style = opcode == WebCanvasGraphicsOpcode.FillRectangle
                         ? SKPaintStyle.Fill : SKPaintStyle.Stroke;
                     canvas.DrawRect(ReadRect(), paint);
                     break;
-                case WebCanvasGraphicsOpcode.PaintRect:
+                case WebCanvasGraphicsOpcode.DrawInsetRectangle:
                     paint.Style = SKPaintStyle.Stroke;
                     // "Paint" shapes are stroked inside their bounds. The rectangle is shrunk by
                     // half the pen width, so the outer edge of the stroke lines up with the given
                     // rectangle.
                     PaintRect(ReadRect(), paint, false, 0);
                     break;
-                case WebCanvasGraphicsOpcode.StrokeRoundRect:
-                case WebCanvasGraphicsOpcode.FillRoundRect:
+                case WebCanvasGraphicsOpcode.DrawRoundRectangle:
+                case WebCanvasGraphicsOpcode.FillRoundRectangle:
                 {
                     var r = ReadRect();
                     var radius = reader.ReadSingle();
-                    paint.Style = opcode == WebCanvasGraphicsOpcode.FillRoundRect
+                    paint.Style = opcode == WebCanvasGraphicsOpcode.FillRoundRectangle
                         ? SKPaintStyle.Fill : SKPaintStyle.Stroke;
                     canvas.DrawRoundRect(r, radius, radius, paint);
                     break;
                 }
-                case WebCanvasGraphicsOpcode.PaintRoundRect:
+                case WebCanvasGraphicsOpcode.DrawInsetRoundRectangle:
                 {
                     var r = ReadRect();
                     var radius = reader.ReadSingle();
@@ -261,17 +261,17 @@ internal sealed class WebCanvasSkiaRenderer(Func<int, SKBitmap?> resolvePicture)
                     PaintRect(r, paint, true, radius);
                     break;
                 }
-                case WebCanvasGraphicsOpcode.StrokeOval:
+                case WebCanvasGraphicsOpcode.DrawOval:
                 case WebCanvasGraphicsOpcode.FillOval:
                     paint.Style = opcode == WebCanvasGraphicsOpcode.FillOval
                         ? SKPaintStyle.Fill : SKPaintStyle.Stroke;
                     canvas.DrawOval(ReadRect(), paint);
                     break;
-                case WebCanvasGraphicsOpcode.PaintOval:
+                case WebCanvasGraphicsOpcode.DrawInsetOval:
                     paint.Style = SKPaintStyle.Stroke;
                     PaintOval(ReadRect(), paint);
                     break;
-                case WebCanvasGraphicsOpcode.StrokeCircle:
+                case WebCanvasGraphicsOpcode.DrawCircle:
                 case WebCanvasGraphicsOpcode.FillCircle:
                 {
                     var x = reader.ReadSingle();
@@ -282,7 +282,7 @@ internal sealed class WebCanvasSkiaRenderer(Func<int, SKBitmap?> resolvePicture)
                     canvas.DrawCircle(x, y, radius, paint);
                     break;
                 }
-                case WebCanvasGraphicsOpcode.PaintCircle:
+                case WebCanvasGraphicsOpcode.DrawInsetCircle:
                 {
                     var x = reader.ReadSingle();
                     var y = reader.ReadSingle();
@@ -294,8 +294,8 @@ internal sealed class WebCanvasSkiaRenderer(Func<int, SKBitmap?> resolvePicture)
                     if (radius > 0) canvas.DrawCircle(x, y, radius, paint);
                     break;
                 }
-                case WebCanvasGraphicsOpcode.StrokeArc:
-                case WebCanvasGraphicsOpcode.FillPieSlice:
+                case WebCanvasGraphicsOpcode.DrawArc:
+                case WebCanvasGraphicsOpcode.FillArc:
                 {
                     var x = reader.ReadSingle();
                     var y = reader.ReadSingle();
@@ -308,18 +308,18 @@ internal sealed class WebCanvasSkiaRenderer(Func<int, SKBitmap?> resolvePicture)
                     using var path = new SKPath();
                     // For a pie slice the path starts at the centre and is closed, which adds the
                     // two radii.
-                    if (opcode == WebCanvasGraphicsOpcode.FillPieSlice)
+                    if (opcode == WebCanvasGraphicsOpcode.FillArc)
                         path.MoveTo(x, y);
                     path.ArcTo(new SKRect(x - radius, y - radius, x + radius, y + radius),
                         RadiansToDegrees(start), RadiansToDegrees(sweep - start), false);
-                    if (opcode == WebCanvasGraphicsOpcode.FillPieSlice) path.Close();
-                    paint.Style = opcode == WebCanvasGraphicsOpcode.FillPieSlice
+                    if (opcode == WebCanvasGraphicsOpcode.FillArc) path.Close();
+                    paint.Style = opcode == WebCanvasGraphicsOpcode.FillArc
                         ? SKPaintStyle.Fill : SKPaintStyle.Stroke;
                     canvas.DrawPath(path, paint);
                     break;
                 }
-                case WebCanvasGraphicsOpcode.StrokeArcRect:
-                case WebCanvasGraphicsOpcode.FillArcRect:
+                case WebCanvasGraphicsOpcode.DrawEllipseArc:
+                case WebCanvasGraphicsOpcode.FillEllipseArc:
                 {
                     var r = ReadRect();
                     var start = reader.ReadSingle();
@@ -329,25 +329,25 @@ internal sealed class WebCanvasSkiaRenderer(Func<int, SKBitmap?> resolvePicture)
                     using var path = new SKPath();
                     // The arc's centre is the middle of the rectangle. With this arc form an
                     // ellipse is allowed.
-                    if (opcode == WebCanvasGraphicsOpcode.FillArcRect)
+                    if (opcode == WebCanvasGraphicsOpcode.FillEllipseArc)
                         path.MoveTo(r.MidX, r.MidY);
                     path.ArcTo(r, RadiansToDegrees(start), RadiansToDegrees(sweep), false);
-                    if (opcode == WebCanvasGraphicsOpcode.FillArcRect) path.Close();
-                    paint.Style = opcode == WebCanvasGraphicsOpcode.FillArcRect
+                    if (opcode == WebCanvasGraphicsOpcode.FillEllipseArc) path.Close();
+                    paint.Style = opcode == WebCanvasGraphicsOpcode.FillEllipseArc
                         ? SKPaintStyle.Fill : SKPaintStyle.Stroke;
                     canvas.DrawPath(path, paint);
                     break;
                 }
                 case WebCanvasGraphicsOpcode.FillPolygon:
-                case WebCanvasGraphicsOpcode.StrokePolygon:
+                case WebCanvasGraphicsOpcode.DrawPolygon:
                 {
                     using var polygon = ReadPolygon();
-                    paint.Style = opcode == WebCanvasGraphicsOpcode.StrokePolygon
+                    paint.Style = opcode == WebCanvasGraphicsOpcode.DrawPolygon
                         ? SKPaintStyle.Stroke : SKPaintStyle.Fill;
                     canvas.DrawPath(polygon, paint);
                     break;
                 }
-                case WebCanvasGraphicsOpcode.DefinePath:
+                case WebCanvasGraphicsOpcode.DrawPath:
                 case WebCanvasGraphicsOpcode.FillPath:
                 case WebCanvasGraphicsOpcode.ClipPath:
                 {
@@ -359,43 +359,43 @@ internal sealed class WebCanvasSkiaRenderer(Func<int, SKBitmap?> resolvePicture)
                     }
                     // DefinePath strokes the path, and FillPath fills it. ClipPath above only
                     // clips and draws nothing.
-                    paint.Style = opcode == WebCanvasGraphicsOpcode.DefinePath
+                    paint.Style = opcode == WebCanvasGraphicsOpcode.DrawPath
                         ? SKPaintStyle.Stroke : SKPaintStyle.Fill;
                     canvas.DrawPath(path, paint);
                     break;
                 }
-                case WebCanvasGraphicsOpcode.Text:
+                case WebCanvasGraphicsOpcode.DrawText:
                     DrawText(textTable[reader.ReadUInt16()], reader.ReadSingle(),
                         reader.ReadSingle(), 0, 0, paint);
                     break;
-                case WebCanvasGraphicsOpcode.TextWrapped:
+                case WebCanvasGraphicsOpcode.DrawTextWrapped:
                     DrawText(textTable[reader.ReadUInt16()], reader.ReadSingle(),
                         reader.ReadSingle(), reader.ReadSingle(), 0, paint);
                     break;
-                case WebCanvasGraphicsOpcode.TextBounded:
+                case WebCanvasGraphicsOpcode.DrawTextInRectangle:
                     DrawText(textTable[reader.ReadUInt16()], reader.ReadSingle(),
                         reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle(), paint);
                     break;
-                case WebCanvasGraphicsOpcode.LinearGradientRect:
+                case WebCanvasGraphicsOpcode.FillLinearGradient:
                     FillRectGradient(ReadRect(), [
                         new WebCanvasGradientStop(0, reader.ReadUInt32()),
                         new WebCanvasGradientStop(1, reader.ReadUInt32())
                     ], reader.ReadSingle() * 180 / Math.PI, paint);
                     break;
-                case WebCanvasGraphicsOpcode.LinearGradientOval:
+                case WebCanvasGraphicsOpcode.FillLinearGradientDegrees:
                     FillRectGradient(ReadRect(), [
                         new WebCanvasGradientStop(0, reader.ReadUInt32()),
                         new WebCanvasGradientStop(1, reader.ReadUInt32())
                     ], reader.ReadSingle(), paint);
                     break;
-                case WebCanvasGraphicsOpcode.CustomGradientRect:
+                case WebCanvasGraphicsOpcode.FillLinearGradientStops:
                 {
                     var r = ReadRect();
                     var angle = reader.ReadSingle();
                     FillRectGradient(r, ReadStops(), angle, paint);
                     break;
                 }
-                case WebCanvasGraphicsOpcode.RadialGradientRect:
+                case WebCanvasGraphicsOpcode.FillRadialGradient:
                 {
                     var x = reader.ReadSingle();
                     var y = reader.ReadSingle();
@@ -407,7 +407,7 @@ internal sealed class WebCanvasSkiaRenderer(Func<int, SKBitmap?> resolvePicture)
                         ], paint);
                     break;
                 }
-                case WebCanvasGraphicsOpcode.CustomRadialGradientRect:
+                case WebCanvasGraphicsOpcode.FillRadialGradientStops:
                 {
                     var x = reader.ReadSingle();
                     var y = reader.ReadSingle();
@@ -415,21 +415,18 @@ internal sealed class WebCanvasSkiaRenderer(Func<int, SKBitmap?> resolvePicture)
                     FillRadialGradient(x, y, radius, ReadStops(), paint);
                     break;
                 }
-                case WebCanvasGraphicsOpcode.DrawPicture:
+                case WebCanvasGraphicsOpcode.DrawAsset:
                     DrawPicture(reader.ReadUInt16(),
                         reader.ReadSingle(), reader.ReadSingle(), null, null);
                     break;
-                case WebCanvasGraphicsOpcode.DrawPictureScaled:
+                case WebCanvasGraphicsOpcode.DrawAssetInRectangle:
+                case WebCanvasGraphicsOpcode.DrawPicture:
                 {
                     var handle = reader.ReadUInt16();
                     var r = ReadRect();
                     DrawPicture(handle, r.Left, r.Top, r.Width, r.Height);
                     break;
                 }
-                case WebCanvasGraphicsOpcode.DrawPictureRect:
-                    DrawPictureRect(reader.ReadUInt16(), reader.ReadSingle(),
-                        reader.ReadSingle(), ReadRect(), ReadRect(), paint);
-                    break;
                 default:
                     // The cast back to byte shows the raw value that was read, even when it has no
                     // named opcode.
@@ -504,11 +501,11 @@ internal sealed class WebCanvasSkiaRenderer(Func<int, SKBitmap?> resolvePicture)
                             reader.ReadSingle(), reader.ReadSingle(),
                             reader.ReadSingle(), reader.ReadSingle());
                         break;
-                    case WebCanvasPathCommandKind.QuadTo:
+                    case WebCanvasPathCommandKind.QuadraticTo:
                         path.QuadTo(reader.ReadSingle(), reader.ReadSingle(),
                             reader.ReadSingle(), reader.ReadSingle());
                         break;
-                    case WebCanvasPathCommandKind.ArcTo:
+                    case WebCanvasPathCommandKind.Arc:
                     {
                         var cx = reader.ReadSingle();
                         var cy = reader.ReadSingle();
