@@ -24,7 +24,7 @@ public sealed partial class WebRuntimeSession : IDisposable
 
     internal (int Handles, long Bytes) CanvasResourceUsage => _canvasPictures?.ResourceUsage ?? (0, 0L);
 
-    internal void EnqueueControlEvent(TelsarenInstance instance, string typeName, string eventName, Value[]? arguments = null)
+    internal void EnqueueControlEvent(TelsarenInstance instance, string typeName, string eventName, params Value[]? arguments)
         => _vm.EnqueueCallback(v =>
         {
             var owner = WebControlDescriptors.EventOwner(typeName, eventName) ?? typeName;

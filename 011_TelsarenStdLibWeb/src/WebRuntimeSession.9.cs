@@ -138,7 +138,7 @@ public sealed partial class WebRuntimeSession : IDisposable
                         break;
                     case "editCheck":
                     case "editText": {
-                        var expected = _request.Operation == "editCheck" ? WebListBoxCellType.Check : WebListBoxCellType.Text;
+                        var expected = _request.Operation == "editCheck" ? WebListBoxCellType.CheckBox : WebListBoxCellType.Editable;
                         // Key compares the resident row against the row the browser saw; a
                         // non-resident row yields null and fails unless the request Key is also
                         // null.
@@ -148,7 +148,7 @@ public sealed partial class WebRuntimeSession : IDisposable
                             throw new InvalidOperationException("The edited cell is unavailable or has changed.");
                         if (data.IsVirtual) {
                             StartData(new WebListBoxDataChange(_request.Operation == "editText"
-                                ? WebListBoxDataChangeKind.SuperviseText : WebListBoxDataChangeKind.SuperviseCheck,
+                                ? WebListBoxDataChangeKind.SetText : WebListBoxDataChangeKind.SetChecked,
                                 _request.Row, _request.Column, -1, null, _request.Text, _request.Flag, false,
                                 default, WebListBoxCellType.Normal, null));
                             return;

@@ -465,8 +465,8 @@ internal sealed class WebListBoxData(Action<Value> retain, Action<Value> release
         SetSelectionCore(SelectionForKeys(selectedKeys));
         SortedColumn = -1;
         Changed();
-        DataChanged?.Invoke(new WebListBoxDataChange(WebListBoxDataChangeKind.Reorder, moved: moved,
-            index: beforeRow), Selection);
+        DataChanged?.Invoke(new WebListBoxDataChange(WebListBoxDataChangeKind.Reorder, BeforeRow: beforeRow,
+            RowSelection: moved), Selection);
     }
 
     public void UseVirtualRows(long count)
@@ -957,10 +957,10 @@ internal sealed class WebListBoxData(Action<Value> retain, Action<Value> release
                 Changed();
             }
             catch (Exception failure) { Finish(false, failure); return; }
-            // An inserted or replaced row is read back before DataChanged is raised. If that read
+            // An inserted row is read back before DataChanged is raised. If that read
             // fails, the notification is parked and then sent by DeliverPendingNotifications once
             // a later fetch loads that index.
-            if (change.Kind is WebListBoxDataChangeKind.ReplaceRow or WebListBoxDataChangeKind.InsertRow)
+            if (change.Kind is WebListBoxDataChangeKind.Insert)
             {
                 ReadCore(change.Index, 1, _generation.Token, (rows, readError) =>
                 {

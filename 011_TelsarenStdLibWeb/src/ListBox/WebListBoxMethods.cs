@@ -153,18 +153,18 @@ internal static class WebListBoxMethods
         data.DataLoadFailed = message => session.EnqueueControlEvent(instance, "ListBox", "DataLoadFailed", Value.Str(message));
         data.DataChanged = (change, selection) =>
         {
-            if (change.Kind is WebListBoxDataChangeKind.CellText or WebListBoxDataChangeKind.CellChecked)
+            if (change.Kind is WebListBoxDataChangeKind.SetText or WebListBoxDataChangeKind.SetChecked)
                 session.EnqueueControlEvent(instance, "ListBox", "CellEdited", Value.Int(change.Index), Value.Int(change.Column));
             // Only Reorder changes raise the reorder events. Cell text and cell checked changes
             // raise CellEdited above, and other kinds raise no event here.
             if (change.Kind != WebListBoxDataChangeKind.Reorder)
                 return;
-            session.EnqueueControlEvent(instance, "ListBox", "RowsReordered", WebListBoxValues.Selection(vm, change.Rows), Value.Int(change.BeforeRow));
+            session.EnqueueControlEvent(instance, "ListBox", "RowsReordered", WebListBoxValues.Selection(vm, change.RowSelection!), Value.Int(change.BeforeRow));
             // The index array is materialised only when a RowsDragReordered handler exists. This
             // avoids a large allocation, or the throw from MaterialiseSelection, when nobody
             // listens.
             if (HandlerCount(receiver, "RowsDragReordered") > 0)
-                session.EnqueueControlEvent(instance, "ListBox", "RowsDragReordered", WebListBoxValues.Integers(vm, MaterialiseSelection(change.Rows)), Value.Int(change.BeforeRow));
+                session.EnqueueControlEvent(instance, "ListBox", "RowsDragReordered", WebListBoxValues.Integers(vm, MaterialiseSelection(change.RowSelection!)), Value.Int(change.BeforeRow));
         };
         return data;
     }
