@@ -70,19 +70,14 @@ public sealed partial class WebRuntimeSession
                 && WebControlDescriptors.Property(state.Type, propertyName) is { } property)
                 stateUpdates.Add((property.Name, value.ToPropertyValue(property)));
             if (expected.PassToHandler && !expected.ValidationOnly)
-                arguments.Add(ToHandlerValue(value));
+            {
+                if (!TryToVmValue(value, out var argument)) return false;
+                arguments.Add(argument);
+            }
         }
         foreach (var (name, value) in stateUpdates) state.SetProperty(name, value);
         eventName = descriptor.Name;
         handlerArguments = [.. arguments];
         return true;
     }
-
-    private static Value ToHandlerValue(WebBrowserEventValue value) => value.Kind switch
-    {
-        WebControlValueKind.Boolean => Value.Bool(value.BooleanValue),
-        WebControlValueKind.Integer => Value.Int(value.IntegerValue),
-        WebControlValueKind.Double => Value.Dbl(value.DoubleValue),
-        _ => Value.Str(value.StringValue),
-    };
 }
