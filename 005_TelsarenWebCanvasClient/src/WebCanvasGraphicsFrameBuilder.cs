@@ -215,13 +215,20 @@ public sealed class WebCanvasGraphicsFrameBuilder
         writer.Write((float)height);
     }
 
-    /// <summary>Draws the picture the client holds under <paramref name="handle"/> into the given rectangle.</summary>
-    public void Picture(int handle, double x, double y, double width, double height)
+    /// <summary>
+    /// Draws the part (source rectangle, in the picture's logical size; all of it by default) of
+    /// the picture the client holds under <paramref name="handle"/> into the destination rectangle.
+    /// </summary>
+    public void Picture(int handle, double naturalWidth, double naturalHeight,
+        double x, double y, double width, double height,
+        double sourceX = 0, double sourceY = 0, double? sourceWidth = null, double? sourceHeight = null)
     {
         var writer = Op(WebCanvasGraphicsOpcode.DrawPicture);
-        writer.WriteHandle(handle, x, y);
-        writer.Write((float)width);
-        writer.Write((float)height);
+        writer.Write(checked((ushort)handle));
+        writer.Write((float)naturalWidth);
+        writer.Write((float)naturalHeight);
+        foreach (var value in new[] { x, y, width, height, sourceX, sourceY, sourceWidth ?? naturalWidth, sourceHeight ?? naturalHeight })
+            writer.Write((float)value);
     }
 
     public void LinearGradient(double x, double y, double width, double height, uint startColour, uint endColour, double angle)

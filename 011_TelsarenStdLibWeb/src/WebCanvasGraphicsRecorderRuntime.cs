@@ -100,6 +100,17 @@ internal sealed class WebCanvasGraphicsRecorderRuntime
         return frame;
     }
 
+    /// <summary>Draws a Canvas backdrop: the source part of the picture into the destination rectangle.</summary>
+    public void RecordPicture(Value graphics, WebCanvasPictureReference picture,
+        double left, double top, double width, double height,
+        double sourceLeft, double sourceTop, double sourceWidth, double sourceHeight)
+    {
+        var recording = Get(graphics);
+        recording.Frames.Picture(picture.Handle, picture.Width, picture.Height, left, top, width, height,
+            sourceLeft, sourceTop, sourceWidth, sourceHeight);
+        recording.RecordedCommands++;
+    }
+
     private Value Create(double width, double height, double scaleFactor, bool persistent)
     {
         var frames = new WebCanvasGraphicsFrameBuilder();
@@ -171,9 +182,13 @@ internal sealed class WebCanvasGraphicsRecorderRuntime
         Method("DrawPicture", 3, (r, a) =>
         {
             var picture = _resolvePicture(a[1].AsObject);
-            r.Frames.Picture(picture.Handle, Number(a[2]), Number(a[3]), picture.Width, picture.Height);
+            r.Frames.Picture(picture.Handle, picture.Width, picture.Height, Number(a[2]), Number(a[3]), picture.Width, picture.Height);
         });
-        Method("DrawPicture", 5, (r, a) => r.Frames.Picture(_resolvePicture(a[1].AsObject).Handle, Number(a[2]), Number(a[3]), Number(a[4]), Number(a[5])));
+        Method("DrawPicture", 5, (r, a) =>
+        {
+            var picture = _resolvePicture(a[1].AsObject);
+            r.Frames.Picture(picture.Handle, picture.Width, picture.Height, Number(a[2]), Number(a[3]), Number(a[4]), Number(a[5]));
+        });
         _vm.RegisterNativeMethod("Graphics", "TextWidth", 1, (_, call) => Value.Dbl(_text.TextWidth(call[1].AsString, Style(Get(call[0])))));
         _vm.RegisterNativeMethod("Graphics", "TextHeight", 2, (_, call) => Value.Dbl(_text.TextHeight(call[1].AsString, Style(Get(call[0])), Number(call[2]))));
     }
@@ -182,7 +197,7 @@ internal sealed class WebCanvasGraphicsRecorderRuntime
     {
         var drawing = _text.Render(text, Style(recording), recording.ScaleFactor, x, y, width, height);
         if (drawing.Picture is { } picture)
-            recording.Frames.Picture(picture.Handle, drawing.X, drawing.Y, drawing.Width, drawing.Height);
+            recording.Frames.Picture(picture.Handle, picture.Width, picture.Height, drawing.X, drawing.Y, drawing.Width, drawing.Height);
     }
 
     private static WebCanvasTextStyle Style(Recording recording) => new(

@@ -420,13 +420,16 @@ internal sealed class WebCanvasSkiaRenderer(Func<int, SKBitmap?> resolvePicture)
                         reader.ReadSingle(), reader.ReadSingle(), null, null);
                     break;
                 case WebCanvasGraphicsOpcode.DrawAssetInRectangle:
-                case WebCanvasGraphicsOpcode.DrawPicture:
                 {
                     var handle = reader.ReadUInt16();
                     var r = ReadRect();
                     DrawPicture(handle, r.Left, r.Top, r.Width, r.Height);
                     break;
                 }
+                case WebCanvasGraphicsOpcode.DrawPicture:
+                    DrawPictureRect(reader.ReadUInt16(), reader.ReadSingle(),
+                        reader.ReadSingle(), ReadRect(), ReadRect(), paint);
+                    break;
                 default:
                     // The cast back to byte shows the raw value that was read, even when it has no
                     // named opcode.

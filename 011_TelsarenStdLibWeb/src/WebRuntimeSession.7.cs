@@ -253,7 +253,7 @@ public sealed partial class WebRuntimeSession : IDisposable
         // runs. Execution ending first also releases them. The released flag makes the release run
         // once, whichever path gets there first, and it also unhooks ExecutionEnded so the handler
         // does not pile up across calls.
-        Action? releaseDuringCallback = null; void releaseCapturedTabCallbackRoots() { if (released) return; released = true; _vm.ExecutionEnded -= releaseDuringCallback; _vm.ReleaseValueForNativeStorage(Value.Obj(instance)); foreach (var argument in arguments) _vm.ReleaseValueForNativeStorage(argument); } releaseDuringCallback = () => releaseCapturedTabCallbackRoots(); _vm.ExecutionEnded += releaseDuringCallback;
+        Action? releaseDuringCallback = null; void releaseCapturedTabCallbackRoots() { if (released) return; released = true; _vm.ExecutionEnded -= releaseDuringCallback; _vm.ReleaseValueFromNativeStorage(Value.Obj(instance)); foreach (var argument in arguments) _vm.ReleaseValueFromNativeStorage(argument); } releaseDuringCallback = () => releaseCapturedTabCallbackRoots(); _vm.ExecutionEnded += releaseDuringCallback;
         _vm.EnqueueCallback(vm => { try { foreach (var callback in handlers) vm.CallValue(callback, new[] { Value.Obj(instance) }.Concat(arguments).ToArray()); } finally { releaseCapturedTabCallbackRoots(); } });
     }
 
