@@ -63,11 +63,11 @@ namespace Telsaren.Compiler
                 if (LookupMethodOverloads(constructedClassType, "Constructor") is { } constructorLookup)
                 {
                     IReadOnlyList<MemberDescriptor> constructorDescriptors = constructorLookup.Overloads;
-                    // Only constructors accessible from a private context are kept. If none
+                    // Only constructors accessible from the current context are kept. If none
                     // remain, the first declared overload's access level is used in the error
                     // message.
                     var accessibleConstructors = constructorDescriptors
-                        .Where(descriptor => IsAccessibleType(TypeSymbol.From(descriptor.Access, this), TypeSymbol.From(MemberAccess.Private, this))).ToList();
+                        .Where(descriptor => CanAccessMember(constructorLookup.DeclaringTypeName, descriptor.Access)).ToList();
                     if (accessibleConstructors.Count == 0)
                     {
                         Error(
@@ -359,7 +359,7 @@ namespace Telsaren.Compiler
             // covers them. An Object receiver without an indexer is also accepted silently.
             if (objectType == TypeSymbol.Unknown) return false;
 
-            var lookup = LookupMethodOverloadsForReceiver(objectType, "Operator_Subscript", requireInstance: false);
+            var lookup = LookupMethodOverloadsForReceiver(objectType, "Operator_Subscript", isTypeAccess: false);
             if (lookup is null)
             {
                 if (objectType != TypeSymbol.Object)

@@ -24,7 +24,7 @@ public sealed partial class WebRuntimeSession : IDisposable
 
     internal (int Handles, long Bytes) CanvasResourceUsage => _canvasPictures?.ResourceUsage ?? (0, 0L);
 
-    internal void EnqueueControlEvent(TelsarenInstance instance, string typeName, string eventName, Value[]? arguments = null)
+    internal void EnqueueControlEvent(TelsarenInstance instance, string typeName, string eventName, params Value[]? arguments)
         => _vm.EnqueueCallback(v =>
         {
             var owner = WebControlDescriptors.EventOwner(typeName, eventName) ?? typeName;
@@ -68,14 +68,14 @@ public sealed partial class WebRuntimeSession : IDisposable
             throw new RuntimeError(
                 "Canvas.Refresh requires an active Canvas on the current page.",
                 SourceLocation.None,
-                ErrorCategory.FunctionalLimitation);
+                ErrorCategory.General);
         }
         if (!state.Type.Equals("Canvas", StringComparison.OrdinalIgnoreCase))
         {
             throw new RuntimeError(
                 "Canvas.Refresh requires an active Canvas on the current page.",
                 SourceLocation.None,
-                ErrorCategory.FunctionalLimitation);
+                ErrorCategory.General);
         }
 
         var canvas = state.CanvasData!;

@@ -36,13 +36,18 @@ namespace Telsaren.VM
         /// <summary>
         /// Mutable so the VM can attach the call stack and debugger state after construction.
         /// </summary>
-        internal IReadOnlyList<DebugFrame>? OriginCallStack { get; set; }
+        public IReadOnlyList<DebugFrame>? OriginCallStack { get; set; }
         internal bool WasReportedToDebugger { get; set; }
 
         /// <summary>
         /// Every constructor passes the message through SanitiseInternalNames, so Message never
         /// shows generated names.
         /// </summary>
+        public RuntimeError(string message)
+            : this(message, SourceLocation.None)
+        {
+        }
+
         public RuntimeError(string message, SourceLocation location)
             : base(SanitiseInternalNames(message))
         {

@@ -1,4 +1,5 @@
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Telsaren.DebugProtocol;
 using Telsaren.StdLib;
@@ -6,6 +7,7 @@ using Telsaren.StdLib.Desktop;
 using Telsaren.VM;
 using Telsaren.VM.Debugging;
 using Telsaren.VM.Serialisation;
+using DebugConnection = Telsaren.VM.Debugging.RemoteDebugger;
 
 namespace Telsaren.RemoteDebugger;
 
@@ -53,7 +55,7 @@ internal static class RemoteAppHost
     }
 
     private static bool TryLoad(string[] args, out TelsarenFunction function, out string appName,
-        out string[] appArgs, out RemoteDebugger? debugger)
+        out string[] appArgs, out DebugConnection? debugger)
     {
         var rest = new List<string>(args);
         function = null!;
@@ -83,7 +85,7 @@ internal static class RemoteAppHost
             rest.RemoveRange(debugIndex, 2);
             try
             {
-                debugger = new RemoteDebugger(TcpClientTransport.FromConnectionInfo(connection));
+                debugger = new DebugConnection(TcpClientTransport.FromConnectionInfo(connection));
             }
             catch (Exception ex)
             {
@@ -95,7 +97,7 @@ internal static class RemoteAppHost
         return true;
     }
 
-    private static VM.VM CreateVm(string appName, string[] appArgs, RemoteDebugger? debugger)
+    private static VM.VM CreateVm(string appName, string[] appArgs, DebugConnection? debugger)
     {
         var vm = new VM.VM();
         if (debugger != null) vm.Debugger = debugger;
@@ -112,7 +114,7 @@ internal static class RemoteAppHost
         return vm;
     }
 
-    private static int Execute(VM.VM vm, TelsarenFunction function, RemoteDebugger? debugger)
+    private static int Execute(VM.VM vm, TelsarenFunction function, DebugConnection? debugger)
     {
         if (debugger != null && !debugger.WaitForInitialConfiguration(TimeSpan.FromSeconds(15)))
         {
@@ -123,10 +125,10 @@ internal static class RemoteAppHost
             return 1;
         }
         var result = vm.Execute(new TelsarenClosure(function));
-        var failed = result == InterpretResult.RUNTIME_ERROR;
+        var failed = result == InterpretResult.RuntimeError;
         if (failed && vm.LastError != null && debugger == null)
             Console.Error.WriteLine(vm.LastError.ToString());
-        var exitCode = result == InterpretResult.OK ? vm.ExitCode : 1;
+        var exitCode = result == InterpretResult.Ok ? vm.ExitCode : 1;
         debugger?.NotifyTerminated(exitCode, failed ? vm.LastError?.DiagnosticMessage : null);
         debugger?.Dispose();
         return exitCode;
