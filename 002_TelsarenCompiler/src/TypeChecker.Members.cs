@@ -125,7 +125,11 @@ public partial class TypeChecker
         _environment.IsInAsyncMethod = false;
         _environment.StartCallableAnalysis();
         if (valueType != null)
-            _environment.DefineWithLocation("Value", valueType, property.Name.Location, 0);
+        {
+            // The setter's Value is stored under the property declaration itself.
+            _environment.Define("Value", valueType);
+            _environment.RecordValueDeclaration("Value", new ResolvedValueDeclaration(property));
+        }
         _currentMethodHasValueReturn = false;
         CheckStatementList(body, property.Span);
         EmitUnusedVariableWarnings();

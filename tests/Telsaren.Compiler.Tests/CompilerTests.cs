@@ -84,6 +84,49 @@ public sealed class CompilerTests
     }
 
     [Fact]
+    public void ClassWithComputedPropertyAndEventIsLoweredWithItsAccessors()
+    {
+        const string source = """
+            Class Person
+              Private Property mNickname As String = ""
+              Property Nickname As String
+                Get
+                  Return mNickname
+                End Get
+                Set
+                  mNickname = Value
+                End Set
+              End Property
+              Event Renamed(oldName As String)
+              Sub Rename(newName As String)
+                Var old As String = Nickname
+                Nickname = newName
+                RaiseEvent Renamed(old)
+              End Sub
+            End Class
+            Module Start
+              Sub OnRenamed(oldName As String)
+              End Sub
+              Sub Run()
+                Var p As Person = New Person()
+                AddHandler p.Renamed, AddressOf OnRenamed
+                p.Rename("Bob")
+              End Sub
+            End Module
+            """;
+
+        var (statements, result) = Check(("person.tel", source));
+        Assert.False(result.HasErrors, string.Join("; ", Messages(result)));
+        Assert.Equal("Renamed", Assert.Single(result.ResolvedAddHandlers.Values).Descriptor.Name);
+
+        var lowered = BoundLowerer.Lower(CheckedProgramme.Capture(statements, result, CompilationOptions.DebugBuild,
+            new Dictionary<string, string> { ["person.tel"] = source }), TestContext.Current.CancellationToken);
+
+        Assert.Empty(lowered.Diagnostics);
+        Assert.Equal(2, lowered.Programme!.Methods.Count(method => method.DisplayName == "Nickname"));
+    }
+
+    [Fact]
     public void OverloadIsChosenByArgumentTypeAndRecordedUnderItsRuntimeName()
     {
         const string source = """
