@@ -1,9 +1,15 @@
 namespace Telsaren.Compiler;
 
-/// <summary>The kind of type a TYPE instruction declares at run time; the emitter writes it as one byte after the type's name.</summary>
+/// <summary>
+/// The flags of a type a TYPE instruction declares at run time; the emitter writes them as one
+/// byte after the type's name, and the VM reads them as the class's abstract, enum, interface and
+/// module flags.
+/// </summary>
+[Flags]
 public enum RuntimeTypeKind : byte
 {
-    Enum,
-    Interface,
-    Module
+    Abstract = 1,
+    Enum = 2,
+    Interface = 4,
+    Module = 8
 }

@@ -150,7 +150,9 @@ public partial class TypeChecker
             var parameters = GetEffectiveParameters(overload, skipFirstParam);
             if (!AcceptsArgumentCount(parameters, argTypes.Count) || !ArgumentsFit(parameters, argTypes, arguments, receiverType, callableName))
                 continue;
-            var cost = 0;
+            // An overload that takes the arguments as written beats one that expands a ParamArray
+            // or fills optional parameters.
+            var cost = argTypes.Count == parameters.Count && !(parameters.Count > 0 && parameters[^1].IsParamArray) ? 0 : 1;
             for (var i = 0; i < argTypes.Count; i++)
                 if (ParameterTypeAt(parameters, i, receiverType, callableName) is { } parameterType)
                     cost += GetImplicitConversionCost(argTypes[i], parameterType);
@@ -236,12 +238,13 @@ public partial class TypeChecker
         };
         var exactName = selected!.OverrideRuntimeName ?? BuildExactMethodName(selected, resolution.SkipFirstParam && isBuiltIn);
         RecordArgumentImplicitCasts(argTypes, expr.Arguments, selected, resolution.SkipFirstParam, builtInReceiverType, callableName);
+        // A source call is named by its exact overload; a built-in one by its runtime implementation.
         _resolvedCalls[expr] = new ResolvedCallInfo
         {
             TargetKind = targetKind,
-            ExactMethodName = exactName,
+            ExactMethodName = isBuiltIn ? "" : exactName,
             CallableName = callableName ?? selected.Name,
-            RuntimeCallableName = exactName,
+            RuntimeCallableName = isBuiltIn ? selected.Name : "",
             DeclaringTypeName = resolution.DeclaringTypeName,
             CanLowerArguments = true,
             GenericTypeArguments = specialization?.Substitutions.Values.ToList() ?? (IReadOnlyList<TypeSymbol>)Array.Empty<TypeSymbol>(),
@@ -311,7 +314,6 @@ public partial class TypeChecker
             TargetKind = ResolvedCallTargetKind.Constructor,
             ExactMethodName = exactName,
             CallableName = "Constructor",
-            RuntimeCallableName = exactName,
             DeclaringTypeName = declaringTypeName ?? className,
             CanLowerArguments = true
         };

@@ -73,9 +73,13 @@ public partial class TypeChecker
         };
     }
 
-    /// <summary>The runtime name of an overload: its name and its parameter types, e.g. "Add/Integer/String".</summary>
+    /// <summary>
+    /// The runtime name of an overload, the key the emitters declare it under: its name and its
+    /// parameter types as written, e.g. "Add/Integer,ParamArray String", or "Run/" with none.
+    /// </summary>
     private static string BuildExactMethodName(MemberDescriptor overload, bool skipFirstParam = false)
-        => overload.Name + "/" + string.Join("/", GetEffectiveParameters(overload, skipFirstParam).Select(p => p.Type.ToString()));
+        => overload.Name + "/" + string.Join(",", GetEffectiveParameters(overload, skipFirstParam)
+            .Select(p => (p.IsParamArray ? "ParamArray " : "") + (p.DeclaredTypeName ?? p.Type.ToString())));
 
     private bool CanAccessMember(string declaringTypeName, AccessModifier access)
     {

@@ -137,9 +137,13 @@ public sealed class CompilerTests
               Function Pick(a As String) As String
                 Return "s"
               End Function
+              Function Pick(a As Integer, ParamArray rest() As String) As Integer
+                Return 3
+              End Function
               Sub Run()
                 Var text As String = Pick("x")
                 Var number As Integer = Pick(2)
+                Var many As Integer = Pick(2, "y", "z")
               End Sub
             End Module
             """;
@@ -147,7 +151,8 @@ public sealed class CompilerTests
         var (_, result) = Check(("m.tel", source));
 
         Assert.False(result.HasErrors, string.Join("; ", Messages(result)));
-        Assert.Equal(["Pick/Integer", "Pick/String"], result.ResolvedCalls.Values.Select(c => c.ExactMethodName).Order());
+        Assert.Equal(["Pick/Integer", "Pick/Integer,ParamArray String", "Pick/String"],
+            result.ResolvedCalls.Values.Select(c => c.ExactMethodName).Order());
     }
 
     [Theory]
