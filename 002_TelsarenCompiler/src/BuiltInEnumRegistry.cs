@@ -13,15 +13,32 @@ public static class BuiltInEnumRegistry
 
     public static IReadOnlyList<Definition> All { get; } =
     [
-        new(TypeSymbol.SystemArchitectures,
-        [
-            new("Unknown", 0),
-            new("X86", 1),
-            new("X64", 2),
-            new("Arm", 3),
-            new("Arm64", 4)
-        ])
+        Enumerated(TypeSymbol.SystemArchitectures, "Unknown", "X86", "X64", "Arm", "Arm64"),
+        Enumerated(TypeSymbol.SocketError, "ConnectionFailed", "ConnectionRefused", "ConnectionReset", "Timeout", "DNSResolutionFailed",
+            "SSLError", "AddressInUse", "NotConnected", "AlreadyConnected", "SocketClosed", "InvalidAddress", "WebSocketError"),
+        Enumerated(TypeSymbol.SerialTransport, "Unknown", "BuiltIn", "USB", "Bluetooth"),
+        Enumerated(TypeSymbol.SerialError, "Unknown", "PortNotFound", "AccessDenied", "PortBusy", "AlreadyOpen", "NotOpen",
+            "InvalidConfiguration", "Busy", "Timeout", "Cancelled", "Disconnected", "ReadFailed", "WriteFailed", "BufferOverflow",
+            "Framing", "Parity", "Overrun", "BreakCondition", "BackendUnavailable"),
+        Enumerated(TypeSymbol.SerialParity, "None", "Odd", "Even", "Mark", "Space"),
+        Enumerated(TypeSymbol.SerialStopBits, "One", "OnePointFive", "Two"),
+        Enumerated(TypeSymbol.SerialFlowControl, "None", "XOnXOff", "RequestToSend", "RequestToSendXOnXOff"),
+        Enumerated(TypeSymbol.SerialLineState, "ClearToSend", "DataSetReady", "DataCarrierDetect", "RingIndicator", "Break"),
+        Enumerated(TypeSymbol.LLMMessageRole, "System", "User", "Assistant", "Tool"),
+        Enumerated(TypeSymbol.LLMContentKind, "Text", "ReasoningSummary", "Image", "File", "Unknown"),
+        Enumerated(TypeSymbol.LLMSupport, "Unknown", "Supported", "Unsupported"),
+        Enumerated(TypeSymbol.LLMFinishReason, "Stop", "ToolCalls", "Length", "ContentFiltered", "Safety", "InvalidToolCall", "Unknown"),
+        Enumerated(TypeSymbol.LLMReasoningMode, "Default", "Disabled", "Enabled"),
+        Enumerated(TypeSymbol.LLMReasoningEffort, "Default", "Low", "Medium", "High"),
+        Enumerated(TypeSymbol.LLMToolChoice, "Auto", "None", "Required"),
+        Enumerated(TypeSymbol.LLMErrorKind, "Provider", "Authentication", "RateLimit", "Timeout", "Cancelled", "Transport", "Protocol",
+            "InvalidRequest", "UnsupportedCapability", "Persistence"),
+        Enumerated(TypeSymbol.LLMStreamEventKind, "Text", "Reasoning", "ToolCall", "Usage", "Completed")
     ];
+
+    /// <summary>Members numbered from zero in the order given, as the runtimes' codes are.</summary>
+    private static Definition Enumerated(TypeSymbol type, params string[] names)
+        => new(type, names.Select((name, index) => new Member(name, index)).ToArray());
 
     public static bool TryGetMembers(string typeName, out IReadOnlyList<Member> members)
     {
