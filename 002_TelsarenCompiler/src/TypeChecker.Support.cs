@@ -194,7 +194,7 @@ public partial class TypeChecker
 
     private void CheckConditionAlwaysTrueOrFalse(Expression condition)
     {
-        if (condition is LiteralExpression { Value: bool value })
+        if (UnwrapGrouping(condition) is BooleanExpression { Value: var value })
             Warning($"Condition is always {(value ? "True" : "False")}.", condition.Location, WarningCategory.ConditionAlwaysTrue);
     }
 
@@ -364,7 +364,7 @@ public partial class TypeChecker
         return found;
     }
 
-    /// <summary>A module variable read by its bare name from inside a class of another module is refused.</summary>
+    /// <summary>Every bare name may be read here; module members are resolved by the lookups that follow.</summary>
     private bool ValidateLexicalModuleVariableAccess(Token name) => true;
 
     private bool IsPropertySelfAssignment(SetExpression expression)
