@@ -239,6 +239,11 @@ public partial class TypeChecker
         var exactName = selected!.OverrideRuntimeName ?? BuildExactMethodName(selected, resolution.SkipFirstParam && isBuiltIn);
         RecordArgumentImplicitCasts(argTypes, expr.Arguments, selected, resolution.SkipFirstParam, builtInReceiverType, callableName);
         // A source call is named by its exact overload; a built-in one by its runtime implementation.
+        // Its arguments are lowered (a ParamArray packed) only for a non-generic target without
+        // ByRef parameters.
+        var parameters = GetEffectiveParameters(selected, resolution.SkipFirstParam);
+        var canLowerArguments = parameters.Count > 0 && parameters[^1].IsParamArray && !parameters.Any(p => p.IsByRef)
+            && selected.TypeParameters.Count == 0 && specialization == null;
         _resolvedCalls[expr] = new ResolvedCallInfo
         {
             TargetKind = targetKind,
@@ -246,7 +251,7 @@ public partial class TypeChecker
             CallableName = callableName ?? selected.Name,
             RuntimeCallableName = isBuiltIn ? selected.Name : "",
             DeclaringTypeName = resolution.DeclaringTypeName,
-            CanLowerArguments = true,
+            CanLowerArguments = canLowerArguments,
             GenericTypeArguments = specialization?.Substitutions.Values.ToList() ?? (IReadOnlyList<TypeSymbol>)Array.Empty<TypeSymbol>(),
             GenericTypeArgumentTypeNames = specialization?.Substitutions.Values.Select(t => t.ToString()).ToList() ?? (IReadOnlyList<string>)Array.Empty<string>()
         };
@@ -315,7 +320,7 @@ public partial class TypeChecker
             ExactMethodName = exactName,
             CallableName = "Constructor",
             DeclaringTypeName = declaringTypeName ?? className,
-            CanLowerArguments = true
+            CanLowerArguments = selected!.Parameters.Count > 0 && selected.Parameters[^1].IsParamArray && !selected.Parameters.Any(p => p.IsByRef)
         };
         _resolvedConstructorOverloads[expr] = new ResolvedOverloadInfo
         {
