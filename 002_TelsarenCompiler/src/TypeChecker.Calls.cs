@@ -55,8 +55,11 @@ public partial class TypeChecker
                 var name = variable.Name.Lexeme;
                 if (_environment.IsNearestBindingInsideCurrentCallable(name))
                     return null;
+                // A global Function declared without a return type is untyped; its calls take the
+                // combined return type of its overloads.
                 if (_globalMethodSignatures.TryGetValue(name, out var globals) && globals.Count > 0)
-                    return new CallResolution(globals, false, false, CallResolutionSource.UserDefinedMethod, null);
+                    return new CallResolution(globals, false, false,
+                        globals.All(g => ReferenceEquals(g.Type, TypeSymbol.Unknown)) ? CallResolutionSource.UntypedGlobalMethod : CallResolutionSource.UserDefinedMethod, null);
                 if (_globalMethods.ContainsKey(name))
                     return null;
                 var currentClass = _environment.CurrentClass;
