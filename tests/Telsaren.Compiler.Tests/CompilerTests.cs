@@ -84,6 +84,25 @@ public sealed class CompilerTests
     }
 
     [Fact]
+    public void RenamingAModuleFunctionEditsItsDeclarationAndItsCallInAnotherFile()
+    {
+        const string geometry = "Module Geometry\n  Function Square(n As Integer) As Integer\n    Return n * n\n  End Function\nEnd Module\n";
+        const string main = "Sub Main()\n  Var four As Integer = Geometry.Square(2)\n  four = four + 1\nEnd Sub\n";
+        var (statements, result) = Check(("geometry.tel", geometry), ("main.tel", main));
+        var programme = CheckedProgramme.Capture(statements, result, CompilationOptions.DebugBuild,
+            new Dictionary<string, string> { ["geometry.tel"] = geometry, ["main.tel"] = main });
+
+        var index = SemanticReferenceIndex.Create(programme, TestContext.Current.CancellationToken);
+        var symbol = index.PrepareRename("geometry.tel", geometry.IndexOf("Square", StringComparison.Ordinal));
+        var edits = index.CreateEdits(symbol, "Sq", TestContext.Current.CancellationToken);
+
+        Assert.Equal(
+            [("geometry.tel", geometry.IndexOf("Square", StringComparison.Ordinal)), ("main.tel", main.IndexOf("Square", StringComparison.Ordinal))],
+            edits.Select(e => (e.File, e.StartOffset)).Order());
+        Assert.All(edits, e => Assert.Equal(("Square", "Sq"), (e.ExpectedText, e.ReplacementText)));
+    }
+
+    [Fact]
     public void ClassWithComputedPropertyAndEventIsLoweredWithItsAccessors()
     {
         const string source = """
