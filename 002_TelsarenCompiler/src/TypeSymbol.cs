@@ -76,6 +76,7 @@ public class TypeSymbol
     public static readonly TypeSymbol MobileApplication = new("MobileApplication", Application);
     public static readonly TypeSymbol MobileDocumentPicker = new("MobileDocumentPicker", Object);
     public static readonly TypeSymbol MobilePage = new("MobilePage", Object);
+    public static readonly TypeSymbol MobilePageTitleStyle = new("MobilePageTitleStyle", Object);
     public static readonly TypeSymbol MobileNavigation = new("MobileNavigation", Object);
     public static readonly TypeSymbol MobileTabs = new("MobileTabs", Object);
     public static readonly TypeSymbol MobileNavigationEventArgs = new("MobileNavigationEventArgs", Object);
@@ -97,6 +98,11 @@ public class TypeSymbol
     public static readonly TypeSymbol InAppNotification = new("InAppNotification", Object);
     public static readonly TypeSymbol InAppNotificationKind = new("InAppNotificationKind", Object);
     public static readonly TypeSymbol InAppNotificationPosition = new("InAppNotificationPosition", Object);
+    public static readonly TypeSymbol DesktopNotificationService = new("DesktopNotificationService", Object);
+    public static readonly TypeSymbol DesktopNotification = new("DesktopNotification", Object);
+    public static readonly TypeSymbol DesktopNotificationPermission = new("DesktopNotificationPermission", Object);
+    public static readonly TypeSymbol DesktopNotificationReceipt = new("DesktopNotificationReceipt", Object);
+    public static readonly TypeSymbol DesktopNotificationResult = new("DesktopNotificationResult", Object);
     public static readonly TypeSymbol TrayIcon = new("TrayIcon", Object);
     public static readonly TypeSymbol TrayIconAvailability = new("TrayIconAvailability", Object);
     public static readonly TypeSymbol Control = new("Control", Object);
@@ -157,10 +163,14 @@ public class TypeSymbol
     public static readonly TypeSymbol TagField = new("TagField", Control);
     public static readonly TypeSymbol AudioPlayer = new("AudioPlayer", Control);
     public static readonly TypeSymbol AudioOutput = new("AudioOutput", Object);
+    public static readonly TypeSymbol AudioCaptureFrame = new("AudioCaptureFrame", Object);
+    public static readonly TypeSymbol DuplexAudio = new("DuplexAudio", Object);
     public static readonly TypeSymbol AudioSampleFormat = new("AudioSampleFormat", Object);
     public static readonly TypeSymbol SpeechSynthesiser = new("SpeechSynthesiser", Object);
     public static readonly TypeSymbol ImageViewer = new("ImageViewer", Control);
     public static readonly TypeSymbol MarkdownViewer = new("MarkdownViewer", Control);
+    public static readonly TypeSymbol MarkdownSection = new("MarkdownSection", Object);
+    public static readonly TypeSymbol MarkdownCopyResult = new("MarkdownCopyResult", Object);
     public static readonly TypeSymbol HTMLViewer = new("HTMLViewer", Control);
     public static readonly TypeSymbol HTMLViewerDownload = new("HTMLViewerDownload", Object);
     public static readonly TypeSymbol HTMLViewerDownloadPolicy = new("HTMLViewerDownloadPolicy", Object);
@@ -179,6 +189,7 @@ public class TypeSymbol
     public static readonly TypeSymbol VideoPlayer = new("VideoPlayer", Control);
     public static readonly TypeSymbol VideoPlayerState = new("VideoPlayerState", Object);
     public static readonly TypeSymbol VideoPlayerError = new("VideoPlayerError", Object);
+    public static readonly TypeSymbol VideoPlayerControlStyle = new("VideoPlayerControlStyle", Object);
     public static readonly TypeSymbol PDFZoomMode = new("PDFZoomMode", Object);
     public static readonly TypeSymbol PDFViewerError = new("PDFViewerError", Object);
     public static readonly TypeSymbol BarcodeScanner = new("BarcodeScanner", Object);
@@ -196,6 +207,7 @@ public class TypeSymbol
     public static readonly TypeSymbol NavigationBarAction = new("NavigationBarAction", NavigationBarItem);
     public static readonly TypeSymbol NavigationBarSeparator = new("NavigationBarSeparator", NavigationBarItem);
     public static readonly TypeSymbol NavigationBarCollapseMode = new("NavigationBarCollapseMode", Object);
+    public static readonly TypeSymbol NavigationBarItemPlacement = new("NavigationBarItemPlacement", Object);
     public static readonly TypeSymbol TreeView = new("TreeView", Control);
     public static readonly TypeSymbol TreeViewNode = new("TreeViewNode", Object);
     public static readonly TypeSymbol Graphics = new("Graphics", Object);
@@ -309,6 +321,7 @@ public class TypeSymbol
     public static readonly TypeSymbol TCPServer = new("TCPServer", Object);
     public static readonly TypeSymbol UDPSocket = new("UDPSocket", Object);
     public static readonly TypeSymbol WebSocket = new("WebSocket", Object);
+    public static readonly TypeSymbol WebSocketConnection = new("WebSocketConnection", Object);
     public static readonly TypeSymbol Datagram = new("Datagram", Object);
     public static readonly TypeSymbol SocketError = new("SocketError", Object);
     public static readonly TypeSymbol SocketException = new("SocketException", RuntimeException);
@@ -863,6 +876,7 @@ public class TypeSymbol
         if (string.Equals(name, "MobileApplication", StringComparison.OrdinalIgnoreCase)) return MobileApplication;
         if (string.Equals(name, "MobileDocumentPicker", StringComparison.OrdinalIgnoreCase)) return MobileDocumentPicker;
         if (string.Equals(name, "MobilePage", StringComparison.OrdinalIgnoreCase)) return MobilePage;
+        if (string.Equals(name, "MobilePageTitleStyle", StringComparison.OrdinalIgnoreCase)) return MobilePageTitleStyle;
         if (string.Equals(name, "MobileNavigation", StringComparison.OrdinalIgnoreCase)) return MobileNavigation;
         if (string.Equals(name, "MobileTabs", StringComparison.OrdinalIgnoreCase)) return MobileTabs;
         if (string.Equals(name, "MobileNavigationEventArgs", StringComparison.OrdinalIgnoreCase)) return MobileNavigationEventArgs;
@@ -885,6 +899,11 @@ public class TypeSymbol
         if (string.Equals(name, "InAppNotification", StringComparison.OrdinalIgnoreCase)) return InAppNotification;
         if (string.Equals(name, "InAppNotificationKind", StringComparison.OrdinalIgnoreCase)) return InAppNotificationKind;
         if (string.Equals(name, "InAppNotificationPosition", StringComparison.OrdinalIgnoreCase)) return InAppNotificationPosition;
+        if (string.Equals(name, "DesktopNotificationService", StringComparison.OrdinalIgnoreCase)) return DesktopNotificationService;
+        if (string.Equals(name, "DesktopNotification", StringComparison.OrdinalIgnoreCase)) return DesktopNotification;
+        if (string.Equals(name, "DesktopNotificationPermission", StringComparison.OrdinalIgnoreCase)) return DesktopNotificationPermission;
+        if (string.Equals(name, "DesktopNotificationReceipt", StringComparison.OrdinalIgnoreCase)) return DesktopNotificationReceipt;
+        if (string.Equals(name, "DesktopNotificationResult", StringComparison.OrdinalIgnoreCase)) return DesktopNotificationResult;
         if (string.Equals(name, "TrayIcon", StringComparison.OrdinalIgnoreCase)) return TrayIcon;
         if (string.Equals(name, "TrayIconAvailability", StringComparison.OrdinalIgnoreCase)) return TrayIconAvailability;
         if (string.Equals(name, "Control", StringComparison.OrdinalIgnoreCase)) return Control;
@@ -942,10 +961,14 @@ public class TypeSymbol
         if (string.Equals(name, "TagField", StringComparison.OrdinalIgnoreCase)) return TagField;
         if (string.Equals(name, "AudioPlayer", StringComparison.OrdinalIgnoreCase)) return AudioPlayer;
         if (string.Equals(name, "AudioOutput", StringComparison.OrdinalIgnoreCase)) return AudioOutput;
+        if (string.Equals(name, "AudioCaptureFrame", StringComparison.OrdinalIgnoreCase)) return AudioCaptureFrame;
+        if (string.Equals(name, "DuplexAudio", StringComparison.OrdinalIgnoreCase)) return DuplexAudio;
         if (string.Equals(name, "AudioSampleFormat", StringComparison.OrdinalIgnoreCase)) return AudioSampleFormat;
         if (string.Equals(name, "SpeechSynthesiser", StringComparison.OrdinalIgnoreCase)) return SpeechSynthesiser;
         if (string.Equals(name, "ImageViewer", StringComparison.OrdinalIgnoreCase)) return ImageViewer;
         if (string.Equals(name, "MarkdownViewer", StringComparison.OrdinalIgnoreCase)) return MarkdownViewer;
+        if (string.Equals(name, "MarkdownSection", StringComparison.OrdinalIgnoreCase)) return MarkdownSection;
+        if (string.Equals(name, "MarkdownCopyResult", StringComparison.OrdinalIgnoreCase)) return MarkdownCopyResult;
         if (string.Equals(name, "HTMLViewer", StringComparison.OrdinalIgnoreCase)) return HTMLViewer;
         if (string.Equals(name, "HTMLViewerDownload", StringComparison.OrdinalIgnoreCase)) return HTMLViewerDownload;
         if (string.Equals(name, "HTMLViewerDownloadPolicy", StringComparison.OrdinalIgnoreCase)) return HTMLViewerDownloadPolicy;
@@ -963,6 +986,7 @@ public class TypeSymbol
         if (string.Equals(name, "VideoPlayer", StringComparison.OrdinalIgnoreCase)) return VideoPlayer;
         if (string.Equals(name, "VideoPlayerState", StringComparison.OrdinalIgnoreCase)) return VideoPlayerState;
         if (string.Equals(name, "VideoPlayerError", StringComparison.OrdinalIgnoreCase)) return VideoPlayerError;
+        if (string.Equals(name, "VideoPlayerControlStyle", StringComparison.OrdinalIgnoreCase)) return VideoPlayerControlStyle;
         if (string.Equals(name, "PDFViewer", StringComparison.OrdinalIgnoreCase)) return PDFViewer;
         if (string.Equals(name, "PDFZoomMode", StringComparison.OrdinalIgnoreCase)) return PDFZoomMode;
         if (string.Equals(name, "PDFViewerError", StringComparison.OrdinalIgnoreCase)) return PDFViewerError;
@@ -978,6 +1002,7 @@ public class TypeSymbol
         if (string.Equals(name, "NavigationBarAction", StringComparison.OrdinalIgnoreCase)) return NavigationBarAction;
         if (string.Equals(name, "NavigationBarSeparator", StringComparison.OrdinalIgnoreCase)) return NavigationBarSeparator;
         if (string.Equals(name, "NavigationBarCollapseMode", StringComparison.OrdinalIgnoreCase)) return NavigationBarCollapseMode;
+        if (string.Equals(name, "NavigationBarItemPlacement", StringComparison.OrdinalIgnoreCase)) return NavigationBarItemPlacement;
         if (string.Equals(name, "TreeView", StringComparison.OrdinalIgnoreCase)) return TreeView;
         if (string.Equals(name, "TreeViewNode", StringComparison.OrdinalIgnoreCase)) return TreeViewNode;
         if (string.Equals(name, "Graphics", StringComparison.OrdinalIgnoreCase)) return Graphics;
@@ -1170,6 +1195,7 @@ public class TypeSymbol
         if (string.Equals(name, "TCPServer", StringComparison.OrdinalIgnoreCase)) return TCPServer;
         if (string.Equals(name, "UDPSocket", StringComparison.OrdinalIgnoreCase)) return UDPSocket;
         if (string.Equals(name, "WebSocket", StringComparison.OrdinalIgnoreCase)) return WebSocket;
+        if (string.Equals(name, "WebSocketConnection", StringComparison.OrdinalIgnoreCase)) return WebSocketConnection;
         if (string.Equals(name, "Datagram", StringComparison.OrdinalIgnoreCase)) return Datagram;
         if (string.Equals(name, "SocketError", StringComparison.OrdinalIgnoreCase)) return SocketError;
         if (string.Equals(name, "SocketException", StringComparison.OrdinalIgnoreCase)) return SocketException;
