@@ -81,15 +81,18 @@ public partial class TypeChecker
         => overload.Name + "/" + string.Join(",", GetEffectiveParameters(overload, skipFirstParam)
             .Select(p => (p.IsParamArray ? "ParamArray " : "") + (p.DeclaredTypeName ?? p.Type.ToString())));
 
+    /// <summary>
+    /// Public members are reachable everywhere; Private ones from inside the declaring class or
+    /// module (nested types included); Protected ones also from the declaring type's subclasses.
+    /// </summary>
     private bool CanAccessMember(string declaringTypeName, AccessModifier access)
     {
         if (access == AccessModifier.Public)
             return true;
-        var current = _environment.CurrentClass;
-        if (current == null)
+        if (_classTypeContext.Concat(_moduleContext).Any(container => TypeNamesMatch(container, declaringTypeName)))
+            return true;
+        if (access == AccessModifier.Private || _environment.CurrentClass is not { } current)
             return false;
-        if (access == AccessModifier.Private)
-            return TypeNamesMatch(current.Name, declaringTypeName);
         for (var type = current; type != null; type = type.Parent)
             if (TypeNamesMatch(type.Name, declaringTypeName))
                 return true;

@@ -238,6 +238,48 @@ public sealed class CompilerTests
     }
 
     [Fact]
+    public void PrivateAndProtectedMembersAreReachableOnlyFromWhereTheyMayBeUsed()
+    {
+        const string source = """
+            Module M
+              Private Function Helper() As Integer
+                Return 1
+              End Function
+              Function Public1() As Integer
+                Return Helper()
+              End Function
+            End Module
+            Class Base
+              Protected Sub Hidden()
+              End Sub
+              Private Sub Secret()
+              End Sub
+            End Class
+            Class Child Inherits Base
+              Sub Run()
+                Hidden()
+                Secret()
+              End Sub
+            End Class
+            Sub Main()
+              Var x As Integer = M.Helper()
+              Var b As Base = New Base()
+              b.Hidden()
+            End Sub
+            """;
+
+        var (_, result) = Check(("access.tel", source));
+
+        Assert.Equal(
+            [
+                "'Base.Hidden' is protected and cannot be accessed here.",
+                "'Base.Secret' is private and cannot be accessed here.",
+                "'M.Helper' is private and cannot be accessed here."
+            ],
+            Messages(result).Order());
+    }
+
+    [Fact]
     public void RaiseEventResolvesTheClassEventAndRejectsAnUnknownOne()
     {
         const string source = """
