@@ -249,7 +249,7 @@ public partial class TypeChecker
     private MemberDescriptor? LookupBuiltInMember(TypeSymbol type, string memberName, bool isTypeAccess, MemberDescriptorKind? kind, out string? owner)
     {
         owner = null;
-        for (string? typeName = type.Name; typeName != null && _builtInApiCatalog.HasType(typeName); typeName = _builtInApiCatalog.GetTypeBaseName(typeName))
+        for (string? typeName = NearestBuiltInType(type)?.Name; typeName != null && _builtInApiCatalog.HasType(typeName); typeName = _builtInApiCatalog.GetTypeBaseName(typeName))
         {
             var members = _builtInApiCatalog.GetMemberOverloads(typeName, memberName).Where(m => !isTypeAccess || m.IsShared).ToList();
             if (members.Count == 0)
@@ -260,11 +260,14 @@ public partial class TypeChecker
         return null;
     }
 
-    /// <summary>The catalog members of that name on the type or its catalog bases, shared ones for a type access.</summary>
+    /// <summary>
+    /// The catalog members of that name on the nearest catalog type of the receiver (a source
+    /// class inherits from its built-in ancestor) or its catalog bases; shared ones for a type access.
+    /// </summary>
     private List<MemberDescriptor> CollectBuiltInMembersForReceiver(TypeSymbol type, string memberName, bool isTypeAccess)
     {
         var found = new List<MemberDescriptor>();
-        for (string? typeName = type.Name; typeName != null; typeName = _builtInApiCatalog.GetTypeBaseName(typeName))
+        for (string? typeName = NearestBuiltInType(type)?.Name; typeName != null; typeName = _builtInApiCatalog.GetTypeBaseName(typeName))
         {
             if (!_builtInApiCatalog.HasType(typeName))
                 break;

@@ -7,6 +7,9 @@ namespace Telsaren.Compiler.Tests;
 public sealed class CompilerTests
 {
     private static (List<Statement> Statements, TypeCheckResult Result) Check(params (string File, string Text)[] sources)
+        => Check(null, sources);
+
+    private static (List<Statement> Statements, TypeCheckResult Result) Check(IBuiltInApiCatalog? catalog, params (string File, string Text)[] sources)
     {
         var statements = new List<Statement>();
         foreach (var (file, text) in sources)
@@ -19,7 +22,7 @@ public sealed class CompilerTests
             Assert.Empty(parser.Errors);
         }
         var texts = sources.ToDictionary(s => s.File, s => s.Text);
-        return (statements, new TypeChecker(sourceTexts: texts).Check(statements));
+        return (statements, new TypeChecker(catalog, sourceTexts: texts).Check(statements));
     }
 
     private static IEnumerable<string> Messages(TypeCheckResult result) => result.Errors.Select(e => e.Message);
@@ -277,6 +280,30 @@ public sealed class CompilerTests
                 "'M.Helper' is private and cannot be accessed here."
             ],
             Messages(result).Order());
+    }
+
+    [Fact]
+    public void SourceClassReachesTheMembersOfItsBuiltInAncestor()
+    {
+        var catalog = new BuiltInTypeRegistry();
+        catalog.RegisterMethod("Window", "Show", [], TypeSymbol.Void);
+        const string source = """
+            Class Window1 Inherits Window
+              Sub Open()
+                Show()
+                Me.Show()
+              End Sub
+            End Class
+            Sub Main()
+              Var w As Window1 = New Window1()
+              w.Show()
+              w.Hide()
+            End Sub
+            """;
+
+        var (_, result) = Check(catalog, ("window1.tel", source));
+
+        Assert.Equal(["Type 'Window1' has no member 'Hide'."], Messages(result));
     }
 
     [Fact]
