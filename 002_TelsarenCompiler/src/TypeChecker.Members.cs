@@ -401,22 +401,14 @@ public partial class TypeChecker
                         && b.Parameters.Zip(overload.Parameters).All(p => p.Second.Type.IsAssignableTo(p.First.Type)));
                     if (baseMatch == null)
                         continue;
-                    overloads[i] = WithOverrideDispatch(overload, baseMatch.OverrideRuntimeName ?? BuildExactMethodName(baseMatch),
+                    var bound = CopyDescriptor(overload, overload.Parameters, baseMatch.OverrideRuntimeName ?? BuildExactMethodName(baseMatch),
                         baseMatch.OverrideDeclaringTypeName ?? baseMethods.DeclaringTypeName);
+                    overloads[i] = bound;
+                    // The declaration's recorded descriptor carries the dispatch name to the emitters.
+                    foreach (var (statement, declaration) in _resolvedCallableDeclarations.Where(pair => ReferenceEquals(pair.Value.Descriptor, overload)).ToList())
+                        _resolvedCallableDeclarations[statement] = declaration with { Descriptor = bound };
                 }
             }
         }
     }
-
-    private static MemberDescriptor WithOverrideDispatch(MemberDescriptor overload, string runtimeName, string declaringTypeName) => new()
-    {
-        Name = overload.Name, Kind = overload.Kind, Type = overload.Type, DeclaredReturnTypeName = overload.DeclaredReturnTypeName,
-        OverrideRuntimeName = runtimeName, OverrideDeclaringTypeName = declaringTypeName,
-        Parameters = overload.Parameters, TypeParameters = overload.TypeParameters, TypeParameterConstraints = overload.TypeParameterConstraints,
-        Access = overload.Access, IsShared = overload.IsShared, IsAbstract = overload.IsAbstract, IsComputed = overload.IsComputed,
-        IsGetterEmpty = overload.IsGetterEmpty, IsSetterEmpty = overload.IsSetterEmpty, IsReadonly = overload.IsReadonly,
-        ConstantValue = overload.ConstantValue, AdditionalSetterInputType = overload.AdditionalSetterInputType,
-        IsArrayReturn = overload.IsArrayReturn, IsAsync = overload.IsAsync, AllowsAsyncOverride = overload.AllowsAsyncOverride,
-        Description = overload.Description, Deprecation = overload.Deprecation
-    };
 }

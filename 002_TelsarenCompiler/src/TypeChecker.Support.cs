@@ -60,18 +60,22 @@ public partial class TypeChecker
             Name = last.Name, Type = last.Type, DeclaredTypeName = last.DeclaredTypeName, IsOptional = last.IsOptional,
             DefaultValue = last.DefaultValue, IsByRef = last.IsByRef, IsArray = true, IsAssigns = last.IsAssigns, IsExtends = last.IsExtends
         }).ToList();
-        return new MemberDescriptor
-        {
-            Name = overload.Name, Kind = overload.Kind, Type = overload.Type, DeclaredReturnTypeName = overload.DeclaredReturnTypeName,
-            OverrideRuntimeName = overload.OverrideRuntimeName, OverrideDeclaringTypeName = overload.OverrideDeclaringTypeName,
-            Parameters = parameters, TypeParameters = overload.TypeParameters, TypeParameterConstraints = overload.TypeParameterConstraints,
-            Access = overload.Access, IsShared = overload.IsShared, IsAbstract = overload.IsAbstract, IsComputed = overload.IsComputed,
-            IsGetterEmpty = overload.IsGetterEmpty, IsSetterEmpty = overload.IsSetterEmpty, IsReadonly = overload.IsReadonly,
-            ConstantValue = overload.ConstantValue, AdditionalSetterInputType = overload.AdditionalSetterInputType,
-            IsArrayReturn = overload.IsArrayReturn, IsAsync = overload.IsAsync, AllowsAsyncOverride = overload.AllowsAsyncOverride,
-            Description = overload.Description, Deprecation = overload.Deprecation
-        };
+        return CopyDescriptor(overload, parameters, overload.OverrideRuntimeName, overload.OverrideDeclaringTypeName);
     }
+
+    /// <summary>A copy of a descriptor with other parameters or override dispatch names; every other member is kept.</summary>
+    private static MemberDescriptor CopyDescriptor(MemberDescriptor overload, IReadOnlyList<ParameterDescriptor> parameters,
+        string? overrideRuntimeName, string? overrideDeclaringTypeName) => new()
+    {
+        Name = overload.Name, Kind = overload.Kind, Type = overload.Type, DeclaredReturnTypeName = overload.DeclaredReturnTypeName,
+        OverrideRuntimeName = overrideRuntimeName, OverrideDeclaringTypeName = overrideDeclaringTypeName,
+        Parameters = parameters, TypeParameters = overload.TypeParameters, TypeParameterConstraints = overload.TypeParameterConstraints,
+        Access = overload.Access, IsShared = overload.IsShared, IsAbstract = overload.IsAbstract, IsComputed = overload.IsComputed,
+        IsGetterEmpty = overload.IsGetterEmpty, IsSetterEmpty = overload.IsSetterEmpty, IsReadonly = overload.IsReadonly,
+        ConstantValue = overload.ConstantValue, AdditionalSetterInputType = overload.AdditionalSetterInputType,
+        IsArrayReturn = overload.IsArrayReturn, IsAsync = overload.IsAsync, AllowsAsyncOverride = overload.AllowsAsyncOverride,
+        Description = overload.Description, Deprecation = overload.Deprecation
+    };
 
     /// <summary>
     /// The runtime name of an overload, the key the emitters declare it under: its name and its

@@ -283,6 +283,28 @@ public sealed class CompilerTests
     }
 
     [Fact]
+    public void OverrideWithANarrowerParameterDispatchesUnderTheBaseMethodsName()
+    {
+        const string source = """
+            Class Base
+              Sub Accept(x As Object)
+              End Sub
+            End Class
+            Class Child Inherits Base
+              Override Sub Accept(x As String)
+              End Sub
+            End Class
+            """;
+
+        var (_, result) = Check(("dispatch.tel", source));
+
+        Assert.False(result.HasErrors, string.Join("; ", Messages(result)));
+        var child = Assert.Single(result.ResolvedCallableDeclarations.Values, d => d.DeclaringTypeName == "Child");
+        Assert.Equal(("Accept/String", "Accept/Object", "Base"),
+            (child.RuntimeName, child.Descriptor.OverrideRuntimeName, child.Descriptor.OverrideDeclaringTypeName));
+    }
+
+    [Fact]
     public void SourceClassReachesTheMembersOfItsBuiltInAncestor()
     {
         var catalog = new BuiltInTypeRegistry();
