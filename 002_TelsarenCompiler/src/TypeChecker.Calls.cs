@@ -55,8 +55,11 @@ public partial class TypeChecker
                 var name = variable.Name.Lexeme;
                 if (_environment.IsNearestBindingInsideCurrentCallable(name))
                     return null;
+                // A global Function declared without a return type is untyped; its calls take the
+                // combined return type of its overloads.
                 if (_globalMethodSignatures.TryGetValue(name, out var globals) && globals.Count > 0)
-                    return new CallResolution(globals, false, false, CallResolutionSource.UserDefinedMethod, null);
+                    return new CallResolution(globals, false, false,
+                        globals.All(g => ReferenceEquals(g.Type, TypeSymbol.Unknown)) ? CallResolutionSource.UntypedGlobalMethod : CallResolutionSource.UserDefinedMethod, null);
                 if (_globalMethods.ContainsKey(name))
                     return null;
                 var currentClass = _environment.CurrentClass;
@@ -150,7 +153,9 @@ public partial class TypeChecker
             var parameters = GetEffectiveParameters(overload, skipFirstParam);
             if (!AcceptsArgumentCount(parameters, argTypes.Count) || !ArgumentsFit(parameters, argTypes, arguments, receiverType, callableName))
                 continue;
-            var cost = 0;
+            // An overload that takes the arguments as written beats one that expands a ParamArray
+            // or fills optional parameters.
+            var cost = argTypes.Count == parameters.Count && !(parameters.Count > 0 && parameters[^1].IsParamArray) ? 0 : 1;
             for (var i = 0; i < argTypes.Count; i++)
                 if (ParameterTypeAt(parameters, i, receiverType, callableName) is { } parameterType)
                     cost += GetImplicitConversionCost(argTypes[i], parameterType);
@@ -236,14 +241,20 @@ public partial class TypeChecker
         };
         var exactName = selected!.OverrideRuntimeName ?? BuildExactMethodName(selected, resolution.SkipFirstParam && isBuiltIn);
         RecordArgumentImplicitCasts(argTypes, expr.Arguments, selected, resolution.SkipFirstParam, builtInReceiverType, callableName);
+        // A source call is named by its exact overload; a built-in one by its runtime implementation.
+        // Its arguments are lowered (a ParamArray packed) only for a non-generic target without
+        // ByRef parameters.
+        var parameters = GetEffectiveParameters(selected, resolution.SkipFirstParam);
+        var canLowerArguments = parameters.Count > 0 && parameters[^1].IsParamArray && !parameters.Any(p => p.IsByRef)
+            && selected.TypeParameters.Count == 0 && specialization == null;
         _resolvedCalls[expr] = new ResolvedCallInfo
         {
             TargetKind = targetKind,
-            ExactMethodName = exactName,
+            ExactMethodName = isBuiltIn ? "" : exactName,
             CallableName = callableName ?? selected.Name,
-            RuntimeCallableName = exactName,
+            RuntimeCallableName = isBuiltIn ? selected.Name : "",
             DeclaringTypeName = resolution.DeclaringTypeName,
-            CanLowerArguments = true,
+            CanLowerArguments = canLowerArguments,
             GenericTypeArguments = specialization?.Substitutions.Values.ToList() ?? (IReadOnlyList<TypeSymbol>)Array.Empty<TypeSymbol>(),
             GenericTypeArgumentTypeNames = specialization?.Substitutions.Values.Select(t => t.ToString()).ToList() ?? (IReadOnlyList<string>)Array.Empty<string>()
         };
@@ -311,9 +322,8 @@ public partial class TypeChecker
             TargetKind = ResolvedCallTargetKind.Constructor,
             ExactMethodName = exactName,
             CallableName = "Constructor",
-            RuntimeCallableName = exactName,
             DeclaringTypeName = declaringTypeName ?? className,
-            CanLowerArguments = true
+            CanLowerArguments = selected!.Parameters.Count > 0 && selected.Parameters[^1].IsParamArray && !selected.Parameters.Any(p => p.IsByRef)
         };
         _resolvedConstructorOverloads[expr] = new ResolvedOverloadInfo
         {

@@ -60,32 +60,43 @@ public partial class TypeChecker
             Name = last.Name, Type = last.Type, DeclaredTypeName = last.DeclaredTypeName, IsOptional = last.IsOptional,
             DefaultValue = last.DefaultValue, IsByRef = last.IsByRef, IsArray = true, IsAssigns = last.IsAssigns, IsExtends = last.IsExtends
         }).ToList();
-        return new MemberDescriptor
-        {
-            Name = overload.Name, Kind = overload.Kind, Type = overload.Type, DeclaredReturnTypeName = overload.DeclaredReturnTypeName,
-            OverrideRuntimeName = overload.OverrideRuntimeName, OverrideDeclaringTypeName = overload.OverrideDeclaringTypeName,
-            Parameters = parameters, TypeParameters = overload.TypeParameters, TypeParameterConstraints = overload.TypeParameterConstraints,
-            Access = overload.Access, IsShared = overload.IsShared, IsAbstract = overload.IsAbstract, IsComputed = overload.IsComputed,
-            IsGetterEmpty = overload.IsGetterEmpty, IsSetterEmpty = overload.IsSetterEmpty, IsReadonly = overload.IsReadonly,
-            ConstantValue = overload.ConstantValue, AdditionalSetterInputType = overload.AdditionalSetterInputType,
-            IsArrayReturn = overload.IsArrayReturn, IsAsync = overload.IsAsync, AllowsAsyncOverride = overload.AllowsAsyncOverride,
-            Description = overload.Description, Deprecation = overload.Deprecation
-        };
+        return CopyDescriptor(overload, parameters, overload.OverrideRuntimeName, overload.OverrideDeclaringTypeName);
     }
 
-    /// <summary>The runtime name of an overload: its name and its parameter types, e.g. "Add/Integer/String".</summary>
-    private static string BuildExactMethodName(MemberDescriptor overload, bool skipFirstParam = false)
-        => overload.Name + "/" + string.Join("/", GetEffectiveParameters(overload, skipFirstParam).Select(p => p.Type.ToString()));
+    /// <summary>A copy of a descriptor with other parameters or override dispatch names; every other member is kept.</summary>
+    private static MemberDescriptor CopyDescriptor(MemberDescriptor overload, IReadOnlyList<ParameterDescriptor> parameters,
+        string? overrideRuntimeName, string? overrideDeclaringTypeName) => new()
+    {
+        Name = overload.Name, Kind = overload.Kind, Type = overload.Type, DeclaredReturnTypeName = overload.DeclaredReturnTypeName,
+        OverrideRuntimeName = overrideRuntimeName, OverrideDeclaringTypeName = overrideDeclaringTypeName,
+        Parameters = parameters, TypeParameters = overload.TypeParameters, TypeParameterConstraints = overload.TypeParameterConstraints,
+        Access = overload.Access, IsShared = overload.IsShared, IsAbstract = overload.IsAbstract, IsComputed = overload.IsComputed,
+        IsGetterEmpty = overload.IsGetterEmpty, IsSetterEmpty = overload.IsSetterEmpty, IsReadonly = overload.IsReadonly,
+        ConstantValue = overload.ConstantValue, AdditionalSetterInputType = overload.AdditionalSetterInputType,
+        IsArrayReturn = overload.IsArrayReturn, IsAsync = overload.IsAsync, AllowsAsyncOverride = overload.AllowsAsyncOverride,
+        Description = overload.Description, Deprecation = overload.Deprecation
+    };
 
+    /// <summary>
+    /// The runtime name of an overload, the key the emitters declare it under: its name and its
+    /// parameter types as written, e.g. "Add/Integer,ParamArray String", or "Run/" with none.
+    /// </summary>
+    private static string BuildExactMethodName(MemberDescriptor overload, bool skipFirstParam = false)
+        => overload.Name + "/" + string.Join(",", GetEffectiveParameters(overload, skipFirstParam)
+            .Select(p => (p.IsParamArray ? "ParamArray " : "") + (p.DeclaredTypeName ?? p.Type.ToString())));
+
+    /// <summary>
+    /// Public members are reachable everywhere; Private ones from inside the declaring class or
+    /// module (nested types included); Protected ones also from the declaring type's subclasses.
+    /// </summary>
     private bool CanAccessMember(string declaringTypeName, AccessModifier access)
     {
         if (access == AccessModifier.Public)
             return true;
-        var current = _environment.CurrentClass;
-        if (current == null)
+        if (_classTypeContext.Concat(_moduleContext).Any(container => TypeNamesMatch(container, declaringTypeName)))
+            return true;
+        if (access == AccessModifier.Private || _environment.CurrentClass is not { } current)
             return false;
-        if (access == AccessModifier.Private)
-            return TypeNamesMatch(current.Name, declaringTypeName);
         for (var type = current; type != null; type = type.Parent)
             if (TypeNamesMatch(type.Name, declaringTypeName))
                 return true;
@@ -190,7 +201,7 @@ public partial class TypeChecker
 
     private void CheckConditionAlwaysTrueOrFalse(Expression condition)
     {
-        if (condition is LiteralExpression { Value: bool value })
+        if (UnwrapGrouping(condition) is BooleanExpression { Value: var value })
             Warning($"Condition is always {(value ? "True" : "False")}.", condition.Location, WarningCategory.ConditionAlwaysTrue);
     }
 
@@ -242,7 +253,7 @@ public partial class TypeChecker
     private MemberDescriptor? LookupBuiltInMember(TypeSymbol type, string memberName, bool isTypeAccess, MemberDescriptorKind? kind, out string? owner)
     {
         owner = null;
-        for (string? typeName = type.Name; typeName != null && _builtInApiCatalog.HasType(typeName); typeName = _builtInApiCatalog.GetTypeBaseName(typeName))
+        for (string? typeName = NearestBuiltInType(type)?.Name; typeName != null && _builtInApiCatalog.HasType(typeName); typeName = _builtInApiCatalog.GetTypeBaseName(typeName))
         {
             var members = _builtInApiCatalog.GetMemberOverloads(typeName, memberName).Where(m => !isTypeAccess || m.IsShared).ToList();
             if (members.Count == 0)
@@ -253,11 +264,14 @@ public partial class TypeChecker
         return null;
     }
 
-    /// <summary>The catalog members of that name on the type or its catalog bases, shared ones for a type access.</summary>
+    /// <summary>
+    /// The catalog members of that name on the nearest catalog type of the receiver (a source
+    /// class inherits from its built-in ancestor) or its catalog bases; shared ones for a type access.
+    /// </summary>
     private List<MemberDescriptor> CollectBuiltInMembersForReceiver(TypeSymbol type, string memberName, bool isTypeAccess)
     {
         var found = new List<MemberDescriptor>();
-        for (string? typeName = type.Name; typeName != null; typeName = _builtInApiCatalog.GetTypeBaseName(typeName))
+        for (string? typeName = NearestBuiltInType(type)?.Name; typeName != null; typeName = _builtInApiCatalog.GetTypeBaseName(typeName))
         {
             if (!_builtInApiCatalog.HasType(typeName))
                 break;
@@ -360,7 +374,7 @@ public partial class TypeChecker
         return found;
     }
 
-    /// <summary>A module variable read by its bare name from inside a class of another module is refused.</summary>
+    /// <summary>Every bare name may be read here; module members are resolved by the lookups that follow.</summary>
     private bool ValidateLexicalModuleVariableAccess(Token name) => true;
 
     private bool IsPropertySelfAssignment(SetExpression expression)
