@@ -120,7 +120,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         // Bypasses the conversion lookup for the source so the same conversion is not applied to
         // its own operand again, which would recurse without end.
         EmitExpressionWithoutUserDefinedConversion(source);
-        EmitOpCode(OpCode.InvokeExact, expr.Location);
+        EmitOpCode(OpCode.Invoke, expr.Location);
         EmitUInt16(MakeConstant(conversion.ExactMethodName, expr.Location), expr.Location);
         EmitArgCount(1, expr.Location);
         return true;

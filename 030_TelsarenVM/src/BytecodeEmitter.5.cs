@@ -83,7 +83,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 {
                     int runtimeGenericTypeArgumentCount =
                         EmitRuntimeGenericTypeArguments(runtimeGenericTypeArgumentSources, expr.Location);
-                    EmitOpCode(OpCode.InvokeExact, expr.Location);
+                    EmitOpCode(OpCode.InvokeGeneric, expr.Location);
                     EmitUInt16(MakeConstant(runtimeMethodName, expr.Location), expr.Location);
                     EmitArgCount(byRefArgumentCount, expr.Location);
                     EmitArgCount(runtimeGenericTypeArgumentCount, expr.Location);
@@ -138,7 +138,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 {
                     int runtimeGenericTypeArgumentCount =
                         EmitRuntimeGenericTypeArguments(runtimeGenericTypeArgumentSources, expr.Location);
-                    EmitOpCode(OpCode.InvokeExact, expr.Location);
+                    EmitOpCode(OpCode.InvokeGeneric, expr.Location);
                     EmitUInt16(MakeConstant(vmMethodName, expr.Location), expr.Location);
                     EmitArgCount(argCountForVM, expr.Location);
                     EmitArgCount(runtimeGenericTypeArgumentCount, expr.Location);
@@ -185,7 +185,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                     {
                         int runtimeGenericTypeArgumentCount =
                             EmitRuntimeGenericTypeArguments(runtimeGenericTypeArgumentSources, expr.Location);
-                        EmitOpCode(OpCode.SuperInvokeExact, expr.Location);
+                        EmitOpCode(OpCode.SuperInvokeGeneric, expr.Location);
                         EmitUInt16(MakeConstant(runtimeMethodName, expr.Location), expr.Location);
                         EmitArgCount(byRefArgumentCount, expr.Location);
                         EmitArgCount(runtimeGenericTypeArgumentCount, expr.Location);
@@ -209,7 +209,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                     {
                         int runtimeGenericTypeArgumentCount =
                             EmitRuntimeGenericTypeArguments(runtimeGenericTypeArgumentSources, expr.Location);
-                        EmitOpCode(OpCode.SuperInvokeExact, expr.Location);
+                        EmitOpCode(OpCode.SuperInvokeGeneric, expr.Location);
                         EmitUInt16(MakeConstant(runtimeMethodName, expr.Location), expr.Location);
                         EmitArgCount(argCountForVM, expr.Location);
                         EmitArgCount(runtimeGenericTypeArgumentCount, expr.Location);
@@ -279,7 +279,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                         {
                             int runtimeGenericTypeArgumentCount =
                                 EmitRuntimeGenericTypeArguments(runtimeGenericTypeArgumentSources, expr.Location);
-                            EmitOpCode(OpCode.InvokeExact, expr.Location);
+                            EmitOpCode(OpCode.InvokeGeneric, expr.Location);
                             EmitUInt16(MakeConstant(runtimeMethodName, expr.Location), expr.Location);
                             EmitArgCount(byRefArgumentCount, expr.Location);
                             EmitArgCount(runtimeGenericTypeArgumentCount, expr.Location);
@@ -304,7 +304,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                         {
                             int runtimeGenericTypeArgumentCount =
                                 EmitRuntimeGenericTypeArguments(runtimeGenericTypeArgumentSources, expr.Location);
-                            EmitOpCode(OpCode.InvokeExact, expr.Location);
+                            EmitOpCode(OpCode.InvokeGeneric, expr.Location);
                             EmitUInt16(MakeConstant(runtimeMethodName, expr.Location), expr.Location);
                             EmitArgCount(argCount_, expr.Location);
                             EmitArgCount(runtimeGenericTypeArgumentCount, expr.Location);
@@ -359,7 +359,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                         {
                             int runtimeGenericTypeArgumentCount =
                                 EmitRuntimeGenericTypeArguments(runtimeGenericTypeArgumentSources, expr.Location);
-                            EmitOpCode(OpCode.InvokeExact, expr.Location);
+                            EmitOpCode(OpCode.InvokeGeneric, expr.Location);
                             EmitUInt16(MakeConstant(runtimeMethodName, expr.Location), expr.Location);
                             EmitArgCount(byRefArgumentCount, expr.Location);
                             EmitArgCount(runtimeGenericTypeArgumentCount, expr.Location);
@@ -384,7 +384,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                         {
                             int runtimeGenericTypeArgumentCount =
                                 EmitRuntimeGenericTypeArguments(runtimeGenericTypeArgumentSources, expr.Location);
-                            EmitOpCode(OpCode.InvokeExact, expr.Location);
+                            EmitOpCode(OpCode.InvokeGeneric, expr.Location);
                             EmitUInt16(MakeConstant(runtimeMethodName, expr.Location), expr.Location);
                             EmitArgCount(argCount_, expr.Location);
                             EmitArgCount(runtimeGenericTypeArgumentCount, expr.Location);

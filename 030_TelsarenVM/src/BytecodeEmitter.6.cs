@@ -296,7 +296,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 // temp one slot further away.
                 EmitOpCode(OpCode.DupAt, loc);
                 EmitUInt16((ushort)(distance + 1), loc);
-                EmitOpCode(OpCode.GetLocal, loc);
+                EmitOpCode(OpCode.Deref, loc);
                 EmitOpCode(OpCode.SetProperty, loc);
                 EmitUInt16(MakeConstant(propertyName, loc), loc);
                 EmitOpCode(OpCode.Pop, loc);
@@ -305,7 +305,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             {
                 EmitOpCode(OpCode.DupAt, loc);
                 EmitUInt16((ushort)distance, loc);
-                EmitOpCode(OpCode.GetLocal, loc);
+                EmitOpCode(OpCode.Deref, loc);
                 EmitSetNamedVariable(temp.OriginalName, loc);
                 EmitOpCode(OpCode.Pop, loc);
             }
@@ -408,14 +408,14 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             if (TryEmitByRefPropertyReceiver(temp.OriginalName, temp.ModuleMember, loc, out var propertyName))
             {
                 EmitGetLocal(temp.Slot, loc);
-                EmitOpCode(OpCode.GetLocal, loc);
+                EmitOpCode(OpCode.Deref, loc);
                 EmitOpCode(OpCode.SetProperty, loc);
                 EmitUInt16(MakeConstant(propertyName, loc), loc);
             }
             else
             {
                 EmitGetLocal(temp.Slot, loc);
-                EmitOpCode(OpCode.GetLocal, loc);
+                EmitOpCode(OpCode.Deref, loc);
                 EmitSetNamedVariable(temp.OriginalName, loc);
             }
 

@@ -115,13 +115,13 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                     EmitOpCode(OpCode.IndexSetDictionary, expr.Location);
                     break;
                 default:
-                    EmitOpCode(OpCode.IndexSet, expr.Location);
+                    EmitOpCode(OpCode.IndexSetN, expr.Location);
                     break;
             }
         }
         else
         {
-            EmitOpCode(OpCode.IndexSetN, expr.Location);
+            EmitOpCode(OpCode.IndexSet, expr.Location);
             EmitArgCount(expr.Indices.Count, expr.Location);
         }
     }
@@ -144,13 +144,13 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                     EmitOpCode(OpCode.IndexSetDictionary, expr.Location);
                     break;
                 default:
-                    EmitOpCode(OpCode.IndexSet, expr.Location);
+                    EmitOpCode(OpCode.IndexSetN, expr.Location);
                     break;
             }
         }
         else
         {
-            EmitOpCode(OpCode.IndexSetN, expr.Location);
+            EmitOpCode(OpCode.IndexSet, expr.Location);
             EmitArgCount(expr.Indices.Count, expr.Location);
         }
     }

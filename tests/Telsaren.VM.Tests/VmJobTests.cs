@@ -25,6 +25,44 @@ public sealed class VmJobTests
         Assert.Equal("Total: 10", output.Trim());
     }
 
+    [Fact]
+    public void DivisionByZeroComesBackAsTheRuntimeErrorHostsReport()
+    {
+        var function = ReadBack(Compile("""
+            Var zero As Integer = 0
+            Print("before")
+            Print(10 \ zero)
+            Print("after")
+            """));
+
+        var (result, output, vm) = Run(function);
+
+        Assert.Equal(InterpretResult.RuntimeError, result);
+        Assert.Equal("before", output.Trim());
+        var error = Assert.IsType<RuntimeError>(vm.LastError);
+        Assert.Equal(ErrorCategory.DivisionByZero, error.Category);
+        Assert.Equal(3, error.Location.Line);
+        Assert.StartsWith("DivisionByZeroException: ", error.DiagnosticMessage);
+    }
+
+    [Fact]
+    public void UncaughtThrowStopsTheProgrammeWithItsMessage()
+    {
+        var (result, output, vm) = Run(ReadBack(Compile("""
+            Try
+              Print(1 \ 0)
+            Catch ex As DivisionByZeroException
+              Print("caught")
+            End Try
+            Throw New InvalidArgumentException("bad value")
+            """)));
+
+        Assert.Equal(InterpretResult.RuntimeError, result);
+        Assert.Equal("caught", output.Trim());
+        Assert.Contains("bad value", vm.LastError!.Message);
+        Assert.Equal(6, vm.LastError.Location.Line);
+    }
+
     internal static TelsarenFunction Compile(string source)
     {
         var catalog = new VM().SourceCompilationCatalog;
