@@ -63,6 +63,26 @@ public sealed class VmJobTests
         Assert.Equal(6, vm.LastError.Location.Line);
     }
 
+    [Fact]
+    public void BytecodeWithAnotherMagicOrAFutureFormatIsRefused()
+    {
+        using var stream = new MemoryStream();
+        using (var writer = new BinaryWriter(stream, Encoding.UTF8, leaveOpen: true))
+            BytecodeSerializer.Serialize(writer, Compile("Print(1)"), "VmTests", 1, 0, 0, includeDebugInfo: false);
+        var bytes = stream.ToArray();
+
+        var wrongMagic = (byte[])bytes.Clone();
+        wrongMagic[0] = (byte)'X';
+        var future = (byte[])bytes.Clone();
+        future[4] = 255;
+
+        Assert.Contains("bad magic", Assert.Throws<InvalidDataException>(() => Read(wrongMagic)).Message);
+        Assert.Contains("Unsupported .objoc format version", Assert.Throws<InvalidDataException>(() => Read(future)).Message);
+        Assert.Equal("VmTests", BytecodeSerializer.Deserialize(new BinaryReader(new MemoryStream(bytes))).AppName);
+
+        static void Read(byte[] data) => BytecodeSerializer.Deserialize(new BinaryReader(new MemoryStream(data)));
+    }
+
     internal static TelsarenFunction Compile(string source)
     {
         var catalog = new VM().SourceCompilationCatalog;
