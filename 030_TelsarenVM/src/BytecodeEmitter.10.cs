@@ -502,7 +502,7 @@ public partial class BytecodeEmitter
         EmitOpCode(OpCode.Greater, location);
 
         // Jump if false
-        int exitJump = EmitJump(OpCode.JumpIfFalse, location);
+        int exitJump = EmitJump(OpCode.And, location);
 
         // handlers[i](args...)
         EmitSelfValue(location);

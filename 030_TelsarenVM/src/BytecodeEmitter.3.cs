@@ -343,7 +343,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         EmitExpression(expr.Condition);
         // The jump targets are patched only after both branches are emitted, so branch bodies may
         // grow freely; the then-branch ends with a jump over the else code.
-        int elseJump = EmitJump(OpCode.JumpIfFalse, expr.Location);
+        int elseJump = EmitJump(OpCode.And, expr.Location);
         EmitExpression(expr.ThenBranch);
         int endJump = EmitJump(OpCode.Jump, expr.Location);
         PatchJump(elseJump);

@@ -436,7 +436,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         EmitExpression(stmt.Condition);
         // The else-if conditions start where the false jump lands, so each branch is tested only
         // after the previous one has failed.
-        int thenJump = EmitJump(OpCode.JumpIfFalse, stmt.Location);
+        int thenJump = EmitJump(OpCode.And, stmt.Location);
 
         EmitStatementList(stmt.ThenBranch, stmt.Location);
 
@@ -449,7 +449,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         foreach (var (cond, body) in stmt.ElseIfBranches)
         {
             EmitExpression(cond);
-            int ifJump = EmitJump(OpCode.JumpIfFalse, stmt.Location);
+            int ifJump = EmitJump(OpCode.And, stmt.Location);
             EmitStatementList(body, stmt.Location);
             elseIfJumps.Add(EmitJump(OpCode.Jump, stmt.Location));
             PatchJump(ifJump);
@@ -480,7 +480,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         _loops.Push(loop);
 
         EmitExpression(stmt.Condition);
-        int exitJump = EmitJump(OpCode.JumpIfFalse, stmt.Location);
+        int exitJump = EmitJump(OpCode.And, stmt.Location);
 
         EmitStatementList(stmt.Body, stmt.Location);
 
@@ -506,7 +506,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             case DoLoopKind.DoWhile:
                 {
                     EmitExpression(stmt.Condition);
-                    int exitJump = EmitJump(OpCode.JumpIfFalse, stmt.Location);
+                    int exitJump = EmitJump(OpCode.And, stmt.Location);
                     EmitStatementList(stmt.Body, stmt.Location);
                     EmitLoop(loopStart, stmt.Location);
                     PatchJump(exitJump);
@@ -516,7 +516,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             case DoLoopKind.DoUntil:
                 {
                     EmitExpression(stmt.Condition);
-                    int exitJump = EmitJump(OpCode.JumpIfTrue, stmt.Location);
+                    int exitJump = EmitJump(OpCode.Or, stmt.Location);
                     EmitStatementList(stmt.Body, stmt.Location);
                     EmitLoop(loopStart, stmt.Location);
                     PatchJump(exitJump);
@@ -527,7 +527,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 {
                     EmitStatementList(stmt.Body, stmt.Location);
                     EmitExpression(stmt.Condition);
-                    int exitJump = EmitJump(OpCode.JumpIfFalse, stmt.Location);
+                    int exitJump = EmitJump(OpCode.And, stmt.Location);
                     EmitLoop(loopStart, stmt.Location);
                     PatchJump(exitJump);
                 }
@@ -537,7 +537,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 {
                     EmitStatementList(stmt.Body, stmt.Location);
                     EmitExpression(stmt.Condition);
-                    int exitJump = EmitJump(OpCode.JumpIfTrue, stmt.Location);
+                    int exitJump = EmitJump(OpCode.Or, stmt.Location);
                     EmitLoop(loopStart, stmt.Location);
                     PatchJump(exitJump);
                 }
@@ -620,7 +620,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         // exits.
         EmitConstant(0L, stmt.Location);
         EmitOpCode(OpCode.GreaterEqual, stmt.Location);
-        var downward = EmitJump(OpCode.JumpIfFalse, stmt.Location);
+        var downward = EmitJump(OpCode.And, stmt.Location);
         EmitGetLocal(nextSlot, stmt.Location);
         EmitGetLocal(endSlot, stmt.Location);
         EmitOpCode(OpCode.LessEqual, stmt.Location);
@@ -630,7 +630,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         EmitGetLocal(endSlot, stmt.Location);
         EmitOpCode(OpCode.GreaterEqual, stmt.Location);
         PatchJump(conditionDone);
-        var exitJump = EmitJump(OpCode.JumpIfFalse, stmt.Location);
+        var exitJump = EmitJump(OpCode.And, stmt.Location);
 
         // Bind the owner-width loop variable at body start.
         EmitGetLocal(nextSlot, stmt.Location);

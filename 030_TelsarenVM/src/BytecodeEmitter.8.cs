@@ -124,7 +124,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         EmitOpCode(OpCode.GreaterEqual, stmt.Location);
 
         // Out of bounds -> exit
-        int exitJump = EmitJump(OpCode.JumpIfFalse, stmt.Location);
+        int exitJump = EmitJump(OpCode.And, stmt.Location);
 
         // Emit body
         EmitStatementList(stmt.Body, stmt.Location);
@@ -195,7 +195,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
 
         // MoveNext returning false is negated so that JumpIfTrue leaves the loop.
         EmitOpCode(OpCode.Not, stmt.Location);
-        int exitJump = EmitJump(OpCode.JumpIfTrue, stmt.Location);
+        int exitJump = EmitJump(OpCode.Or, stmt.Location);
 
         // The loop variable lives in an inner scope that closes each pass before the back-edge, so
         // the stack depth at loopStart is the same on every iteration.
@@ -351,7 +351,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                     EmitOpCode(OpCode.Equal, stmt.Location);
                 }
                 // Jump to case body if true
-                trueJumps.Add(EmitJump(OpCode.JumpIfTrue, stmt.Location));
+                trueJumps.Add(EmitJump(OpCode.Or, stmt.Location));
             }
 
             // No test matched, skip body
@@ -463,7 +463,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 EmitGetLocal(exceptionSlot, SourceLocation.None);
                 EmitOpCode(OpCode.IsA, SourceLocation.None);
                 EmitUInt16(MakeConstant(typeName.Lexeme, stmt.Location), SourceLocation.None);
-                int skipClause = EmitJump(OpCode.JumpIfFalse, SourceLocation.None);
+                int skipClause = EmitJump(OpCode.And, SourceLocation.None);
 
                 // Emit catch body.
                 BeginScope();

@@ -538,7 +538,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
 
             // The comparison result is popped by the jump on both paths, so nothing extra is left
             // on the stack when the default is skipped.
-            int skipJump = EmitJump(OpCode.JumpIfFalse, loc);
+            int skipJump = EmitJump(OpCode.And, loc);
 
             EmitExpression(p.DefaultValue);
             // By-ref parameters hold a reference cell, so the default must be wrapped to match
