@@ -534,7 +534,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
 
             EmitOpCode(OpCode.GetArgCount, loc);
             EmitConstant((long)providedCount, loc);
-            EmitOpCode(OpCode.GreaterEqual, loc);
+            EmitOpCode(OpCode.Less, loc);
 
             // The comparison result is popped by the jump on both paths, so nothing extra is left
             // on the stack when the default is skipped.
