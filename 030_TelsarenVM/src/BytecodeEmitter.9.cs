@@ -19,7 +19,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         EmitOpCode(OpCode.Class, stmt.Location);
         EmitUInt16(MakeConstant(qualifiedEnumName, stmt.Location), stmt.Location);
         EmitByte((byte)Telsaren.Compiler.RuntimeTypeKind.Enum, stmt.Location);
-        EmitOpCode(OpCode.SetGlobal, stmt.Location);
+        EmitOpCode(OpCode.DefineGlobal, stmt.Location);
         EmitUInt16(MakeConstant(qualifiedEnumName, stmt.Location), stmt.Location);
 
         // Inside a module body the enum is also stored as a field on the module object under its
@@ -96,7 +96,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         EmitByte((byte)Telsaren.Compiler.RuntimeTypeKind.Interface, stmt.Location);
 
         // Register it as `interfaceName` in globals
-        EmitOpCode(OpCode.SetGlobal, stmt.Location);
+        EmitOpCode(OpCode.DefineGlobal, stmt.Location);
         EmitUInt16(MakeConstant(runtimeInterfaceName, stmt.Location), stmt.Location);
 
         if (_currentModule != null)
@@ -198,7 +198,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         EmitOpCode(OpCode.Class, stmt.Location);
         EmitUInt16(MakeConstant(qualifiedModuleName, stmt.Location), stmt.Location);
         EmitByte((byte)Telsaren.Compiler.RuntimeTypeKind.Module, stmt.Location);
-        EmitOpCode(OpCode.SetGlobal, stmt.Location);
+        EmitOpCode(OpCode.DefineGlobal, stmt.Location);
         EmitUInt16(MakeConstant(qualifiedModuleName, stmt.Location), stmt.Location);
 
         // A nested module is also stored as a field of its enclosing module under its short name.
@@ -213,7 +213,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             EmitOpCode(OpCode.Pop, stmt.Location); // discard result of SET_FIELD
         }
 
-        EmitOpCode(OpCode.DefineGlobal, stmt.Location);
+        EmitOpCode(OpCode.Import, stmt.Location);
         EmitUInt16(MakeConstant(qualifiedModuleName, stmt.Location), stmt.Location);
         EmitOpCode(OpCode.GetGlobal, stmt.Location);
         EmitUInt16(MakeConstant(qualifiedModuleName, stmt.Location), stmt.Location);
@@ -396,7 +396,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 EmitSlot(childEmitter._upvalues[i].Index, loc);
             }
             var moduleMethodName = $"{_currentModule.QualifiedName}.{name}";
-            EmitOpCode(OpCode.SetGlobal, loc);
+            EmitOpCode(OpCode.DefineGlobal, loc);
             EmitUInt16(MakeConstant(moduleMethodName, loc), loc);
         }
 
