@@ -499,7 +499,7 @@ public partial class BytecodeEmitter
         // the jump exits at once and no call is emitted.
         EmitNamedVariable("$i", location);
         EmitNamedVariable("$count", location);
-        EmitOpCode(OpCode.Greater, location);
+        EmitOpCode(OpCode.Less, location);
 
         // Jump if false
         int exitJump = EmitJump(OpCode.And, location);
