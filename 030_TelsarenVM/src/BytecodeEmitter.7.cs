@@ -199,9 +199,9 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             if (indexHint != ContainerEmissionHint.Unknown)
                 _globalIndexHints[_currentModule.QualifiedName + "." + stmt.Name.Lexeme] = indexHint;
             EmitVarInitializerOrDefault(stmt);
-            EmitOpCode(OpCode.SetGlobal, stmt.Location);
+            // The value becomes a shared field of the module object held below it.
+            EmitOpCode(OpCode.DeclareSharedField, stmt.Location);
             EmitUInt16(MakeConstant(stmt.Name.Lexeme, stmt.Location), stmt.Location);
-            // Note: SET_GLOBAL peeks and leaves value on stack, caller may need POP
             return VoidReturn.Instance;
         }
         else if (_scopeDepth > 0)
@@ -414,9 +414,9 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
     private void EmitSharedConstantDeclaration(ConstDeclaration stmt)
     {
         EmitExpression(stmt.Initializer);
-        // SET_GLOBAL leaves the value on the stack, which SET_SHARED and ADD_PROPERTY_WITH_INIT
-        // then use.
-        EmitOpCode(OpCode.SetGlobal, stmt.Location);
+        // The value becomes a shared field of the type held below it; the type stays on the
+        // stack for the field's type and property metadata.
+        EmitOpCode(OpCode.DeclareSharedField, stmt.Location);
         EmitUInt16(MakeConstant(stmt.Name.Lexeme, stmt.Location), stmt.Location);
         // The canonical spelling is preferred, then the written lexeme; an untyped constant is
         // registered as Object.
