@@ -757,8 +757,12 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
     private ContainerEmissionHint GetVariableIndexHint(VariableExpression variable)
     {
         int slot = ResolveLocal(variable.Name.Lexeme);
+        // A parameter has no declaration hint; the type the checker gave the variable stands in.
         if (slot >= 0)
-            return _localIndexHints[slot];
+            return _localIndexHints[slot] == ContainerEmissionHint.Unknown &&
+                _typeCheckResult?.ExpressionTypes.TryGetValue(variable, out var localType) == true
+                ? InferIndexHintFromType(localType)
+                : _localIndexHints[slot];
         if (_typeCheckResult?.ResolvedModuleMembers.TryGetValue(variable, out var moduleMember) == true)
             return InferIndexHintFromType(moduleMember.Type);
 
