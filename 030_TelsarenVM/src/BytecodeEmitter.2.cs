@@ -89,6 +89,14 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
 
     private void EmitOpCode(OpCode op, SourceLocation loc)
     {
+        // In profile mode every return is preceded by the method-exit opcode, the counterpart of
+        // the method-enter opcode each body starts with.
+        if (_instrumentation == CompilationInstrumentation.Profile &&
+            op is OpCode.Return or OpCode.AsyncReturn)
+        {
+            CurrentChunk.WriteOpCode(OpCode.ProfileMethodExit, loc);
+        }
+
         CurrentChunk.WriteOpCode(op, loc);
     }
 
