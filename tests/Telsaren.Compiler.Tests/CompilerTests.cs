@@ -84,6 +84,25 @@ public sealed class CompilerTests
     }
 
     [Fact]
+    public void RenamingAModuleFunctionEditsItsDeclarationAndItsCallInAnotherFile()
+    {
+        const string geometry = "Module Geometry\n  Function Square(n As Integer) As Integer\n    Return n * n\n  End Function\nEnd Module\n";
+        const string main = "Sub Main()\n  Var four As Integer = Geometry.Square(2)\n  four = four + 1\nEnd Sub\n";
+        var (statements, result) = Check(("geometry.tel", geometry), ("main.tel", main));
+        var programme = CheckedProgramme.Capture(statements, result, CompilationOptions.DebugBuild,
+            new Dictionary<string, string> { ["geometry.tel"] = geometry, ["main.tel"] = main });
+
+        var index = SemanticReferenceIndex.Create(programme, TestContext.Current.CancellationToken);
+        var symbol = index.PrepareRename("geometry.tel", geometry.IndexOf("Square", StringComparison.Ordinal));
+        var edits = index.CreateEdits(symbol, "Sq", TestContext.Current.CancellationToken);
+
+        Assert.Equal(
+            [("geometry.tel", geometry.IndexOf("Square", StringComparison.Ordinal)), ("main.tel", main.IndexOf("Square", StringComparison.Ordinal))],
+            edits.Select(e => (e.File, e.StartOffset)).Order());
+        Assert.All(edits, e => Assert.Equal(("Square", "Sq"), (e.ExpectedText, e.ReplacementText)));
+    }
+
+    [Fact]
     public void ClassWithComputedPropertyAndEventIsLoweredWithItsAccessors()
     {
         const string source = """
@@ -214,6 +233,48 @@ public sealed class CompilerTests
                 "Class 'Box' does not implement 'IShape.Area'.",
                 "Method 'Draw' hides 'Base.Draw'; mark it Override.",
                 "Method 'Paint' is marked Override, but no base class declares 'Paint'."
+            ],
+            Messages(result).Order());
+    }
+
+    [Fact]
+    public void PrivateAndProtectedMembersAreReachableOnlyFromWhereTheyMayBeUsed()
+    {
+        const string source = """
+            Module M
+              Private Function Helper() As Integer
+                Return 1
+              End Function
+              Function Public1() As Integer
+                Return Helper()
+              End Function
+            End Module
+            Class Base
+              Protected Sub Hidden()
+              End Sub
+              Private Sub Secret()
+              End Sub
+            End Class
+            Class Child Inherits Base
+              Sub Run()
+                Hidden()
+                Secret()
+              End Sub
+            End Class
+            Sub Main()
+              Var x As Integer = M.Helper()
+              Var b As Base = New Base()
+              b.Hidden()
+            End Sub
+            """;
+
+        var (_, result) = Check(("access.tel", source));
+
+        Assert.Equal(
+            [
+                "'Base.Hidden' is protected and cannot be accessed here.",
+                "'Base.Secret' is private and cannot be accessed here.",
+                "'M.Helper' is private and cannot be accessed here."
             ],
             Messages(result).Order());
     }
