@@ -66,7 +66,7 @@ internal static class BZip2ReaderMethods
             {
                 // Missing entry means Close or the finalizer already ran.
                 if (!Readers.TryGetValue(args[0].AsObject, out var reader))
-                    throw new RuntimeError("BZip2Reader is closed.", SourceLocation.None, ErrorCategory.IoFailure);
+                    throw new RuntimeError("BZip2Reader is closed.", SourceLocation.None, ErrorCategory.IO);
 
                 byte[] bytes;
                 try
@@ -116,7 +116,7 @@ internal static class BZip2ReaderMethods
         return new RuntimeError(
             $"Could not {operation} bzip2 file '{path}': {message}",
             SourceLocation.None,
-            ErrorCategory.IoFailure);
+            ErrorCategory.IO);
     }
 
     /// <summary>

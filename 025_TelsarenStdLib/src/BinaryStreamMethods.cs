@@ -456,7 +456,7 @@ internal static partial class BinaryStreamMethods
             int read = ReadUpTo(state.Stream, bytes);
             if (exact && read != count)
             {
-                throw new RuntimeError("Unexpected end of stream.", SourceLocation.None, ErrorCategory.InvalidCast);
+                throw new RuntimeError("Unexpected end of stream.", SourceLocation.None, ErrorCategory.TypeMismatch);
             }
 
             byte[] result = read == count ? bytes : bytes[..read];
@@ -488,7 +488,7 @@ internal static partial class BinaryStreamMethods
         }
         catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
         {
-            throw new RuntimeError($"Failed to open file: {ex.Message}", SourceLocation.None, ErrorCategory.InvalidCast);
+            throw new RuntimeError($"Failed to open file: {ex.Message}", SourceLocation.None, ErrorCategory.TypeMismatch);
         }
 
         return Value.Obj(instance);
@@ -501,7 +501,7 @@ internal static partial class BinaryStreamMethods
     {
         if (state.IsClosed)
         {
-            throw new RuntimeError("BinaryStream is closed.", SourceLocation.None, ErrorCategory.InvalidCast);
+            throw new RuntimeError("BinaryStream is closed.", SourceLocation.None, ErrorCategory.TypeMismatch);
         }
     }
 
@@ -517,7 +517,7 @@ internal static partial class BinaryStreamMethods
         }
         catch (System.IO.IOException ex)
         {
-            throw new RuntimeError(ex.Message, SourceLocation.None, ErrorCategory.InvalidCast);
+            throw new RuntimeError(ex.Message, SourceLocation.None, ErrorCategory.TypeMismatch);
         }
 
         return Value.NothingValue;
@@ -530,7 +530,7 @@ internal static partial class BinaryStreamMethods
         // as other short reads.
         if (b == -1)
         {
-            throw new RuntimeError("Unexpected end of stream.", SourceLocation.None, ErrorCategory.InvalidCast);
+            throw new RuntimeError("Unexpected end of stream.", SourceLocation.None, ErrorCategory.TypeMismatch);
         }
         return (byte)b;
     }
@@ -539,7 +539,7 @@ internal static partial class BinaryStreamMethods
     {
         if (ReadUpTo(state.Stream, buffer) != buffer.Length)
         {
-            throw new RuntimeError("Unexpected end of stream.", SourceLocation.None, ErrorCategory.InvalidCast);
+            throw new RuntimeError("Unexpected end of stream.", SourceLocation.None, ErrorCategory.TypeMismatch);
         }
     }
 
@@ -581,7 +581,7 @@ internal static partial class BinaryStreamMethods
         }
         catch (Exception ex) when (ex is System.IO.IOException)
         {
-            throw new RuntimeError(ex.Message, SourceLocation.None, ErrorCategory.InvalidCast);
+            throw new RuntimeError(ex.Message, SourceLocation.None, ErrorCategory.TypeMismatch);
         }
     }
 
@@ -597,7 +597,7 @@ internal static partial class BinaryStreamMethods
         }
         catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
         {
-            throw new RuntimeError(ex.Message, SourceLocation.None, ErrorCategory.InvalidCast);
+            throw new RuntimeError(ex.Message, SourceLocation.None, ErrorCategory.TypeMismatch);
         }
     }
 
@@ -672,7 +672,7 @@ internal static partial class BinaryStreamMethods
                 operation.PostFailure(new RuntimeError(
                     ex.Message,
                     SourceLocation.None,
-                    ErrorCategory.InvalidCast));
+                    ErrorCategory.TypeMismatch));
             }
         }
 
@@ -722,7 +722,7 @@ internal static partial class BinaryStreamMethods
                 operation.PostFailure(new RuntimeError(
                     ex.Message,
                     SourceLocation.None,
-                    ErrorCategory.InvalidCast));
+                    ErrorCategory.TypeMismatch));
             }
         }
 

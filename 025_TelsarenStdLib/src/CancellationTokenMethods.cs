@@ -77,7 +77,7 @@ internal static partial class CancellationTokenMethods
             (vm, args) =>
             {
                 if (GetTokenSource(args).IsCancellationRequested)
-                    throw new RuntimeError("The operation was cancelled.", SourceLocation.None, ErrorCategory.Cancelled);
+                    throw new RuntimeError("The operation was cancelled.", SourceLocation.None, ErrorCategory.TaskCancelled);
                 return Value.NothingValue;
             });
 

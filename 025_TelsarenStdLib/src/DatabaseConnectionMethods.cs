@@ -420,7 +420,7 @@ namespace Telsaren.StdLib
                     "because no columns have been " +
                     "assigned to the DatabaseRow.",
                     SourceLocation.None,
-                    VM.ErrorCategory.ArgumentError);
+                    VM.ErrorCategory.InvalidArgument);
             }
         }
 
@@ -503,7 +503,7 @@ namespace Telsaren.StdLib
                         $"Parameter index {index} out of bounds " +
                         $"(0..{statement.ParameterCount - 1}).",
                         SourceLocation.None,
-                        VM.ErrorCategory.IndexOutOfBounds);
+                        VM.ErrorCategory.IndexOutOfRange);
                 }
 
                 statement.Bind(index, parameters[index]);

@@ -130,11 +130,13 @@ internal sealed class DatabaseProviderException : Exception
         string message,
         string? query = null,
         long errorCode = 0,
-        Exception? innerException = null,
+        Exception? exception = null,
         string? sqlState = null,
-        bool isConnectionFailure = false)
-        : base(message, innerException)
+        bool isConnectionFailure = false,
+        string? providerExceptionType = null)
+        : base(message, exception)
     {
+        ProviderExceptionType = providerExceptionType;
         Query = query;
         ErrorCode = errorCode;
         SqlState = sqlState;
@@ -145,6 +147,7 @@ internal sealed class DatabaseProviderException : Exception
     public long ErrorCode { get; }
     public string? SqlState { get; }
     public bool IsConnectionFailure { get; }
+    public string? ProviderExceptionType { get; }
 }
 
 internal static class DatabaseConnectionFailure

@@ -24,13 +24,13 @@ internal static class DatabaseValues
         => value.IsString
             ? value.AsString
             : throw new RuntimeError($"{parameterName} must be a String, not {value.TypeName}.",
-                SourceLocation.None, ErrorCategory.Type);
+                SourceLocation.None, ErrorCategory.TypeMismatch);
 
     public static long GetInteger(Value value, string parameterName)
         => value.IsIntegral
             ? value.AsIntegral
             : throw new RuntimeError($"{parameterName} must be an Integer, not {value.TypeName}.",
-                SourceLocation.None, ErrorCategory.Type);
+                SourceLocation.None, ErrorCategory.TypeMismatch);
 
     /// <summary>A database path: a String, or a FileSystemItem whose path is used.</summary>
     public static string GetPath(Value value, string parameterName)

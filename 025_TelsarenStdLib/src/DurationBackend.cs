@@ -184,7 +184,7 @@ internal static class DurationBackend
         throw new RuntimeError(
             member + " requires a Duration value.",
             SourceLocation.None,
-            ErrorCategory.TypeError);
+            ErrorCategory.TypeMismatch);
     }
 
     private static long RoundAwayFromZero(long ticks, long ticksPerUnit)
@@ -204,6 +204,6 @@ internal static class DurationBackend
         return new RuntimeError(
             member + " " + reason + ".",
             SourceLocation.None,
-            ErrorCategory.ArgumentError);
+            ErrorCategory.InvalidArgument);
     }
 }

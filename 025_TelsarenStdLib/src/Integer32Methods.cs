@@ -27,7 +27,7 @@ internal static class Integer32Methods
             // Every operand passes through this check, so a value of the other 32-bit type, or any
             // other type, raises a Type error.
             if (unsigned ? !value.IsUInt32 : !value.IsInt32)
-                throw new RuntimeError($"Expected {type}, got {value.TypeName}.", SourceLocation.None, ErrorCategory.Type);
+                throw new RuntimeError($"Expected {type}, got {value.TypeName}.", SourceLocation.None, ErrorCategory.TypeMismatch);
             return value.AsIntegral;
         }
         string format(Value value, string? format, System.Globalization.CultureInfo culture)
@@ -49,7 +49,7 @@ internal static class Integer32Methods
             // Parsing into a long first lets text such as 4294967296 parse and then fail the range
             // check. This gives the same error as malformed text.
             success = parsed && IntegralTypes.Fits(fastValue, type);
-            if (!success && !tryParse) throw new RuntimeError($"Cannot parse '{text}' as {type}.", SourceLocation.None, ErrorCategory.Argument);
+            if (!success && !tryParse) throw new RuntimeError($"Cannot parse '{text}' as {type}.", SourceLocation.None, ErrorCategory.InvalidArgument);
             // A failed TryParse returns zero, and its Success member carries the failure.
             return make(success ? fastValue : 0);
         }
@@ -87,13 +87,13 @@ internal static class Integer32Methods
         registry.RegisterNativeMethod(type, "Abs", 0, (_, args) => { long value = number(args[0]);
             // The absolute value of int.MinValue is 2147483648, which is one past int.MaxValue, so
             // it is rejected here instead of being passed to make.
-            if (!unsigned && value == int.MinValue) throw new RuntimeError($"{type}.Abs() result is out of range.", SourceLocation.None, ErrorCategory.Argument);
+            if (!unsigned && value == int.MinValue) throw new RuntimeError($"{type}.Abs() result is out of range.", SourceLocation.None, ErrorCategory.InvalidArgument);
             return make(Math.Abs(value));
         });
         registry.RegisterNativeMethod(type, "Clamp", 2, (_, args) => { long value = number(args[0]), min = number(args[1]), max = number(args[2]);
             // This check runs before Math.Clamp, so min greater than max surfaces as a script
             // argument error.
-            if (min > max) throw new RuntimeError($"{type}.Clamp() minimum exceeds maximum.", SourceLocation.None, ErrorCategory.Argument);
+            if (min > max) throw new RuntimeError($"{type}.Clamp() minimum exceeds maximum.", SourceLocation.None, ErrorCategory.InvalidArgument);
             return make(Math.Clamp(value, min, max));
         });
         // Both operands lie in 32-bit range, so their difference held in a long cannot overflow.

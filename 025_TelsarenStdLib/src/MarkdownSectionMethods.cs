@@ -95,7 +95,7 @@ internal static class MarkdownSectionMethods
     }
 
     private static RuntimeError InvalidArgument(string message) =>
-        new(message, SourceLocation.None, ErrorCategory.Type);
+        new(message, SourceLocation.None, ErrorCategory.TypeMismatch);
 
     /// <summary>
     /// Section state lives beside the script instance rather than in it; entries go when the

@@ -27,7 +27,7 @@ internal static class NumericRounding
             ? throw new RuntimeError(
                 $"Round() supports at most {MaxFractionalDecimalPlaces} fractional decimal places.",
                 SourceLocation.None,
-                ErrorCategory.Type)
+                ErrorCategory.TypeMismatch)
             : double.IsNaN(value) || double.IsInfinity(value)
                 ? value
                 : decimals >= 0
@@ -50,7 +50,7 @@ internal static class NumericRounding
             _ => throw new RuntimeError(
                 $"Invalid RoundingMode value '{mode.AsInt}'.",
                 SourceLocation.None,
-                ErrorCategory.Type)
+                ErrorCategory.TypeMismatch)
         };
 
     private static double[] CreatePowersOfTen()

@@ -130,8 +130,7 @@ internal static partial class PostgreSQLNotificationListenerMethods
             ? value
             : Value.Duration(150000000L);
         var timeoutSeconds = DurationBackend.ToWholeSeconds(
-            timeout, "PostgreSQLNotificationListener.Timeout",
-            allowZero: false, allowSubSecond: false);
+            timeout, "PostgreSQLNotificationListener.Timeout");
         if (timeoutSeconds == 0)
             throw DatabaseRuntimeErrors.Make(
                 "PostgreSQLNotificationListener connection timed out immediately because Timeout is Duration.Zero.",
@@ -548,10 +547,10 @@ internal static partial class PostgreSQLNotificationListenerMethods
         execution.RetainValue(exception);
         try
         {
-            execution.SetMetadataField(exception.AsObject, "Message", Value.Str(message), allowPrivate: false);
-            execution.SetMetadataField(exception.AsObject, "ErrorCode", Value.Int(0), allowPrivate: false);
-            execution.SetMetadataField(exception.AsObject, "ProviderCode", Value.Str(providerCode), allowPrivate: false);
-            execution.SetMetadataField(exception.AsObject, "Query", Value.Str(state.ErrorSource), allowPrivate: false);
+            execution.SetMetadataField(exception.AsObject, "Message", Value.Str(message), shared: false);
+            execution.SetMetadataField(exception.AsObject, "ErrorCode", Value.Int(0), shared: false);
+            execution.SetMetadataField(exception.AsObject, "ProviderCode", Value.Str(providerCode), shared: false);
+            execution.SetMetadataField(exception.AsObject, "Query", Value.Str(state.ErrorSource), shared: false);
             FireEvent(state, "Error", [exception]);
         }
         finally

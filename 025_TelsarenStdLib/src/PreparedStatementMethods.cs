@@ -75,7 +75,7 @@ internal static class PreparedStatementMethods
         var value = index.AsIntegral;
         if (value < 0 || value >= statement.ParameterCount)
             throw new RuntimeError($"Parameter index {value} out of bounds (0..{statement.ParameterCount - 1}).",
-                SourceLocation.None, ErrorCategory.IndexOutOfBounds);
+                SourceLocation.None, ErrorCategory.IndexOutOfRange);
         return (int)value;
     }
 }

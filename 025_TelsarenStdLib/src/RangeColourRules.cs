@@ -55,5 +55,5 @@ public sealed class RangeColourRules : IEquatable<RangeColourRules>
     public override bool Equals(object? other) => other is RangeColourRules rules && Equals(rules);
     public override int GetHashCode() => StringComparer.Ordinal.GetHashCode(Text);
     public static RangeColourRules Empty { get; } = new([]);
-    internal static VM.RuntimeError Invalid(string message) => new(message, Compiler.SourceLocation.None, VM.ErrorCategory.Validation);
+    internal static VM.RuntimeError Invalid(string message) => new(message, Compiler.SourceLocation.None, VM.ErrorCategory.InvalidArgument);
 }

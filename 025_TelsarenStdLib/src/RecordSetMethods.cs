@@ -102,7 +102,7 @@ internal static class RecordSetMethods
         var ordinal = index.AsIntegral;
         if (ordinal < 0 || ordinal >= count)
             throw new RuntimeError($"Column index {ordinal} out of bounds (0..{count - 1}).",
-                SourceLocation.None, ErrorCategory.IndexOutOfBounds);
+                SourceLocation.None, ErrorCategory.IndexOutOfRange);
         return (int)ordinal;
     }
 

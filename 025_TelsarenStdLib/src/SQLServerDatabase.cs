@@ -47,7 +47,7 @@ internal static class SQLServerDatabaseMethods
             throw new Telsaren.VM.RuntimeError(
                 "Port must be between 1 and 65535.",
                 Telsaren.Compiler.SourceLocation.None,
-                Telsaren.VM.ErrorCategory.ChildRuntime);
+                Telsaren.VM.ErrorCategory.General);
 
         // The builder escapes each value, so special characters in a name or password cannot add
         // extra connection keywords.

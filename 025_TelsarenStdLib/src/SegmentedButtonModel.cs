@@ -260,5 +260,5 @@ public sealed class SegmentedButtonModel
     }
 
     private static RuntimeError Error(string message) =>
-        new(message, SourceLocation.None, ErrorCategory.Telsaren);
+        new(message, SourceLocation.None, ErrorCategory.General);
 }

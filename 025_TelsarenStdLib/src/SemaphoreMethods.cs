@@ -18,7 +18,7 @@ internal static partial class SemaphoreMethods
             // required.
             if (args.Length != 2 || !args[1].IsInt)
                 throw new RuntimeError("Semaphore() requires one Int value.",
-                    Telsaren.Compiler.SourceLocation.None, ErrorCategory.Type);
+                    Telsaren.Compiler.SourceLocation.None, ErrorCategory.TypeMismatch);
 
             TelsarenInstance instance = args[0].AsObject;
             instance.AddComponent(new SemaphoreState(args[1].AsInt));

@@ -985,7 +985,7 @@ internal static class SevenZipMethods
         throw new RuntimeError(
             $"SevenZip requires {parameterName} to be a FileSystemItem.",
             SourceLocation.None,
-            ErrorCategory.Argument
+            ErrorCategory.InvalidArgument
         );
     }
 
@@ -1050,7 +1050,7 @@ internal static class SevenZipMethods
             throw new RuntimeError(
                 "SevenZipFolderOptions.ExcludedPaths must be an Array(Of String) or Nothing.",
                 SourceLocation.None,
-                ErrorCategory.Argument
+                ErrorCategory.InvalidArgument
             );
         }
 
@@ -1062,7 +1062,7 @@ internal static class SevenZipMethods
                 throw new RuntimeError(
                     "SevenZipFolderOptions.ExcludedPaths must contain only String values.",
                     SourceLocation.None,
-                    ErrorCategory.Argument
+                    ErrorCategory.InvalidArgument
                 );
             }
             values.Add(NormaliseArchivePathForWrite(item.AsString, "ExcludedPaths"));
@@ -1097,7 +1097,7 @@ internal static class SevenZipMethods
         throw new RuntimeError(
             $"SevenZip requires {parameterName} to be a {className}.",
             SourceLocation.None,
-            ErrorCategory.Argument
+            ErrorCategory.InvalidArgument
         );
     }
 
@@ -1108,7 +1108,7 @@ internal static class SevenZipMethods
             throw new RuntimeError(
                 $"{instance.Class.Name}.{fieldName} must be a Boolean.",
                 SourceLocation.None,
-                ErrorCategory.Argument
+                ErrorCategory.InvalidArgument
             );
         }
 
@@ -1122,7 +1122,7 @@ internal static class SevenZipMethods
             throw new RuntimeError(
                 $"{instance.Class.Name}.{fieldName} must be a String.",
                 SourceLocation.None,
-                ErrorCategory.Argument
+                ErrorCategory.InvalidArgument
             );
         }
 
@@ -1136,7 +1136,7 @@ internal static class SevenZipMethods
             throw new RuntimeError(
                 $"{instance.Class.Name}.{fieldName} must be a {expectedTypeName} value.",
                 SourceLocation.None,
-                ErrorCategory.Argument
+                ErrorCategory.InvalidArgument
             );
         }
 
@@ -1153,7 +1153,7 @@ internal static class SevenZipMethods
             _ => throw new RuntimeError(
                 $"Invalid SevenZipCompressionMethod value: {value}. Use SevenZipCompressionMethod.LZMA or LZMA2.",
                 SourceLocation.None,
-                ErrorCategory.ValueOutOfRange
+                ErrorCategory.InvalidArgument
             )
         };
     }
@@ -1261,7 +1261,7 @@ internal static class SevenZipMethods
             throw new RuntimeError(
                 $"{parameterName} must be a relative archive path: {archivePath}",
                 SourceLocation.None,
-                ErrorCategory.NotSupported
+                ErrorCategory.General
             );
         }
 
@@ -1282,7 +1282,7 @@ internal static class SevenZipMethods
             throw new RuntimeError(
                 $"{parameterName} must not be empty.",
                 SourceLocation.None,
-                ErrorCategory.NotSupported
+                ErrorCategory.General
             );
         }
 
@@ -1293,7 +1293,7 @@ internal static class SevenZipMethods
             throw new RuntimeError(
                 $"{parameterName} must not be drive-qualified: {archivePath}",
                 SourceLocation.None,
-                ErrorCategory.NotSupported
+                ErrorCategory.General
             );
         }
 
@@ -1302,7 +1302,7 @@ internal static class SevenZipMethods
             throw new RuntimeError(
                 $"{parameterName} must be a file entry path, not a folder path: {archivePath}",
                 SourceLocation.None,
-                ErrorCategory.NotSupported
+                ErrorCategory.General
             );
         }
 
@@ -1313,7 +1313,7 @@ internal static class SevenZipMethods
                 throw new RuntimeError(
                     $"{parameterName} contains an empty path segment: {archivePath}",
                     SourceLocation.None,
-                    ErrorCategory.NotSupported
+                    ErrorCategory.General
                 );
             }
 
@@ -1322,7 +1322,7 @@ internal static class SevenZipMethods
                 throw new RuntimeError(
                     $"{parameterName} contains an unsafe path segment: {archivePath}",
                     SourceLocation.None,
-                    ErrorCategory.NotSupported
+                    ErrorCategory.General
                 );
             }
         }
@@ -1390,7 +1390,7 @@ internal static class SevenZipMethods
             throw new RuntimeError(
                 "SevenZipWriter is closed.",
                 SourceLocation.None,
-                ErrorCategory.NotSupported
+                ErrorCategory.General
             );
         }
     }
@@ -1448,7 +1448,7 @@ internal static class SevenZipMethods
             throw new RuntimeError(
                 ex.Message,
                 SourceLocation.None,
-                ErrorCategory.NotSupported
+                ErrorCategory.General
             );
         }
     }

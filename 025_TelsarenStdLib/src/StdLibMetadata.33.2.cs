@@ -95,7 +95,7 @@ public static partial class StdLibMetadata {
             new List<ParameterDescriptor>(),
             TypeSymbol.String,
             returnsNewInstance: false,
-            "Returns the frame as Name (FileName:LineNumber).");
+            description: "Returns the frame as Name (FileName:LineNumber).");
     }
 
     private static void RegisterBZip2ReaderMembers(BuiltInTypeRegistry r) {

@@ -51,28 +51,28 @@ namespace Telsaren.StdLib
             r.RegisterMethod("TypeInfo", "ForName",
                 new List<ParameterDescriptor> { Param("name", TypeSymbol.String, false, false) },
                 TypeSymbol.TypeInfo, isShared: true, "Looks up a type by name and returns its TypeInfo.");
-            r.RegisterProperty("TypeInfo", "Name", TypeSymbol.String, isReadOnly: true, isShared: false, "The name of the type.");
-            r.RegisterProperty("TypeInfo", "FullName", TypeSymbol.String, isReadOnly: true, isShared: false, "The full name of the type.");
+            r.RegisterProperty("TypeInfo", "Name", TypeSymbol.String, isReadOnly: true, isShared: false, description: "The name of the type.");
+            r.RegisterProperty("TypeInfo", "FullName", TypeSymbol.String, isReadOnly: true, isShared: false, description: "The full name of the type.");
             // This may yield Nothing, so script code should check it before following the chain
             // upward.
-            r.RegisterProperty("TypeInfo", "Superclass", TypeSymbol.TypeInfo, isReadOnly: true, isShared: false, "The TypeInfo of the superclass, or Nothing.");
-            r.RegisterProperty("TypeInfo", "IsAbstract", TypeSymbol.Boolean, isReadOnly: true, isShared: false, "True if the type is abstract.");
-            r.RegisterProperty("TypeInfo", "IsEnum", TypeSymbol.Boolean, isReadOnly: true, isShared: false, "True if the type is an enum.");
-            r.RegisterProperty("TypeInfo", "IsInterface", TypeSymbol.Boolean, isReadOnly: true, isShared: false, "True if the type is an interface.");
-            r.RegisterProperty("TypeInfo", "IsModule", TypeSymbol.Boolean, isReadOnly: true, isShared: false, "True if the type is a module.");
-            r.RegisterProperty("TypeInfo", "IsPrimitive", TypeSymbol.Boolean, isReadOnly: true, isShared: false, "True if the type is a primitive value type.");
-            r.RegisterProperty("TypeInfo", "Methods", TypeSymbol.ArrayOf(TypeSymbol.MethodInfo), isReadOnly: true, isShared: false, "An array of all methods on this type.");
-            r.RegisterProperty("TypeInfo", "DeclaredMethods", TypeSymbol.ArrayOf(TypeSymbol.MethodInfo), isReadOnly: true, isShared: false, "An array of methods declared directly on this type.");
-            r.RegisterProperty("TypeInfo", "Properties", TypeSymbol.ArrayOf(TypeSymbol.PropertyInfo), isReadOnly: true, isShared: false, "An array of all properties on this type.");
-            r.RegisterProperty("TypeInfo", "DeclaredProperties", TypeSymbol.ArrayOf(TypeSymbol.PropertyInfo), isReadOnly: true, isShared: false, "An array of properties declared directly on this type.");
-            r.RegisterProperty("TypeInfo", "Fields", TypeSymbol.ArrayOf(TypeSymbol.FieldInfo), isReadOnly: true, isShared: false, "An array of all fields on this type.");
-            r.RegisterProperty("TypeInfo", "DeclaredFields", TypeSymbol.ArrayOf(TypeSymbol.FieldInfo), isReadOnly: true, isShared: false, "An array of fields declared directly on this type.");
+            r.RegisterProperty("TypeInfo", "Superclass", TypeSymbol.TypeInfo, isReadOnly: true, isShared: false, description: "The TypeInfo of the superclass, or Nothing.");
+            r.RegisterProperty("TypeInfo", "IsAbstract", TypeSymbol.Boolean, isReadOnly: true, isShared: false, description: "True if the type is abstract.");
+            r.RegisterProperty("TypeInfo", "IsEnum", TypeSymbol.Boolean, isReadOnly: true, isShared: false, description: "True if the type is an enum.");
+            r.RegisterProperty("TypeInfo", "IsInterface", TypeSymbol.Boolean, isReadOnly: true, isShared: false, description: "True if the type is an interface.");
+            r.RegisterProperty("TypeInfo", "IsModule", TypeSymbol.Boolean, isReadOnly: true, isShared: false, description: "True if the type is a module.");
+            r.RegisterProperty("TypeInfo", "IsPrimitive", TypeSymbol.Boolean, isReadOnly: true, isShared: false, description: "True if the type is a primitive value type.");
+            r.RegisterProperty("TypeInfo", "Methods", TypeSymbol.ArrayOf(TypeSymbol.MethodInfo), isReadOnly: true, isShared: false, description: "An array of all methods on this type.");
+            r.RegisterProperty("TypeInfo", "DeclaredMethods", TypeSymbol.ArrayOf(TypeSymbol.MethodInfo), isReadOnly: true, isShared: false, description: "An array of methods declared directly on this type.");
+            r.RegisterProperty("TypeInfo", "Properties", TypeSymbol.ArrayOf(TypeSymbol.PropertyInfo), isReadOnly: true, isShared: false, description: "An array of all properties on this type.");
+            r.RegisterProperty("TypeInfo", "DeclaredProperties", TypeSymbol.ArrayOf(TypeSymbol.PropertyInfo), isReadOnly: true, isShared: false, description: "An array of properties declared directly on this type.");
+            r.RegisterProperty("TypeInfo", "Fields", TypeSymbol.ArrayOf(TypeSymbol.FieldInfo), isReadOnly: true, isShared: false, description: "An array of all fields on this type.");
+            r.RegisterProperty("TypeInfo", "DeclaredFields", TypeSymbol.ArrayOf(TypeSymbol.FieldInfo), isReadOnly: true, isShared: false, description: "An array of fields declared directly on this type.");
             // Unlike the other member lists, events come back as plain name strings rather than
             // info objects.
-            r.RegisterProperty("TypeInfo", "Events", TypeSymbol.ArrayOf(TypeSymbol.String), isReadOnly: true, isShared: false, "An array of event names on this type.");
-            r.RegisterProperty("TypeInfo", "Interfaces", TypeSymbol.ArrayOf(TypeSymbol.TypeInfo), isReadOnly: true, isShared: false, "An array of all interfaces implemented by this type.");
-            r.RegisterProperty("TypeInfo", "DeclaredInterfaces", TypeSymbol.ArrayOf(TypeSymbol.TypeInfo), isReadOnly: true, isShared: false, "An array of interfaces declared directly on this type.");
-            r.RegisterProperty("TypeInfo", "Constructors", TypeSymbol.ArrayOf(TypeSymbol.MethodInfo), isReadOnly: true, isShared: false, "An array of constructors on this type.");
+            r.RegisterProperty("TypeInfo", "Events", TypeSymbol.ArrayOf(TypeSymbol.String), isReadOnly: true, isShared: false, description: "An array of event names on this type.");
+            r.RegisterProperty("TypeInfo", "Interfaces", TypeSymbol.ArrayOf(TypeSymbol.TypeInfo), isReadOnly: true, isShared: false, description: "An array of all interfaces implemented by this type.");
+            r.RegisterProperty("TypeInfo", "DeclaredInterfaces", TypeSymbol.ArrayOf(TypeSymbol.TypeInfo), isReadOnly: true, isShared: false, description: "An array of interfaces declared directly on this type.");
+            r.RegisterProperty("TypeInfo", "Constructors", TypeSymbol.ArrayOf(TypeSymbol.MethodInfo), isReadOnly: true, isShared: false, description: "An array of constructors on this type.");
             r.RegisterMethod("TypeInfo", "Method",
                 new List<ParameterDescriptor> { Param("name", TypeSymbol.String, false, false) },
                 TypeSymbol.MethodInfo, isShared: false, "Finds a method by name.");
@@ -101,14 +101,14 @@ namespace Telsaren.StdLib
                 TypeSymbol.Object, isShared: false, "Creates a new instance by calling the matching constructor.");
 
             // --- MethodInfo ---
-            r.RegisterProperty("MethodInfo", "Name", TypeSymbol.String, isReadOnly: true, isShared: false, "The name of the method.");
-            r.RegisterProperty("MethodInfo", "IsShared", TypeSymbol.Boolean, isReadOnly: true, isShared: false, "True if the method is shared (static).");
-            r.RegisterProperty("MethodInfo", "IsAbstract", TypeSymbol.Boolean, isReadOnly: true, isShared: false, "True if the method is abstract.");
-            r.RegisterProperty("MethodInfo", "IsAsync", TypeSymbol.Boolean, isReadOnly: true, isShared: false, "True if the method is async.");
+            r.RegisterProperty("MethodInfo", "Name", TypeSymbol.String, isReadOnly: true, isShared: false, description: "The name of the method.");
+            r.RegisterProperty("MethodInfo", "IsShared", TypeSymbol.Boolean, isReadOnly: true, isShared: false, description: "True if the method is shared (static).");
+            r.RegisterProperty("MethodInfo", "IsAbstract", TypeSymbol.Boolean, isReadOnly: true, isShared: false, description: "True if the method is abstract.");
+            r.RegisterProperty("MethodInfo", "IsAsync", TypeSymbol.Boolean, isReadOnly: true, isShared: false, description: "True if the method is async.");
             // This is Nothing for a Sub, so callers must not assume a TypeInfo comes back.
-            r.RegisterProperty("MethodInfo", "ReturnType", TypeSymbol.TypeInfo, isReadOnly: true, isShared: false, "The TypeInfo of the return type, or Nothing for Sub.");
-            r.RegisterProperty("MethodInfo", "DeclaringType", TypeSymbol.TypeInfo, isReadOnly: true, isShared: false, "The TypeInfo of the declaring type.");
-            r.RegisterProperty("MethodInfo", "Parameters", TypeSymbol.ArrayOf(TypeSymbol.ParameterInfo), isReadOnly: true, isShared: false, "An array of ParameterInfo objects.");
+            r.RegisterProperty("MethodInfo", "ReturnType", TypeSymbol.TypeInfo, isReadOnly: true, isShared: false, description: "The TypeInfo of the return type, or Nothing for Sub.");
+            r.RegisterProperty("MethodInfo", "DeclaringType", TypeSymbol.TypeInfo, isReadOnly: true, isShared: false, description: "The TypeInfo of the declaring type.");
+            r.RegisterProperty("MethodInfo", "Parameters", TypeSymbol.ArrayOf(TypeSymbol.ParameterInfo), isReadOnly: true, isShared: false, description: "An array of ParameterInfo objects.");
             // The target comes first and the param array last, because a param array has to be the
             // final parameter for the arguments after target to be gathered into it.
             r.RegisterMethod("MethodInfo", "Invoke",
@@ -116,12 +116,12 @@ namespace Telsaren.StdLib
                 TypeSymbol.Object, isShared: false, "Calls this method on the target with the given arguments.");
 
             // --- PropertyInfo ---
-            r.RegisterProperty("PropertyInfo", "Name", TypeSymbol.String, isReadOnly: true, isShared: false, "The name of the property.");
-            r.RegisterProperty("PropertyInfo", "PropertyType", TypeSymbol.TypeInfo, isReadOnly: true, isShared: false, "The TypeInfo of the property type.");
-            r.RegisterProperty("PropertyInfo", "CanRead", TypeSymbol.Boolean, isReadOnly: true, isShared: false, "True if the property has a getter.");
-            r.RegisterProperty("PropertyInfo", "CanWrite", TypeSymbol.Boolean, isReadOnly: true, isShared: false, "True if the property can be assigned.");
-            r.RegisterProperty("PropertyInfo", "IsShared", TypeSymbol.Boolean, isReadOnly: true, isShared: false, "True if the property is shared.");
-            r.RegisterProperty("PropertyInfo", "DeclaringType", TypeSymbol.TypeInfo, isReadOnly: true, isShared: false, "The TypeInfo of the declaring type.");
+            r.RegisterProperty("PropertyInfo", "Name", TypeSymbol.String, isReadOnly: true, isShared: false, description: "The name of the property.");
+            r.RegisterProperty("PropertyInfo", "PropertyType", TypeSymbol.TypeInfo, isReadOnly: true, isShared: false, description: "The TypeInfo of the property type.");
+            r.RegisterProperty("PropertyInfo", "CanRead", TypeSymbol.Boolean, isReadOnly: true, isShared: false, description: "True if the property has a getter.");
+            r.RegisterProperty("PropertyInfo", "CanWrite", TypeSymbol.Boolean, isReadOnly: true, isShared: false, description: "True if the property can be assigned.");
+            r.RegisterProperty("PropertyInfo", "IsShared", TypeSymbol.Boolean, isReadOnly: true, isShared: false, description: "True if the property is shared.");
+            r.RegisterProperty("PropertyInfo", "DeclaringType", TypeSymbol.TypeInfo, isReadOnly: true, isShared: false, description: "The TypeInfo of the declaring type.");
             r.RegisterMethod("PropertyInfo", "GetValue",
                 new List<ParameterDescriptor> { Param("target", TypeSymbol.Object, false, false) },
                 TypeSymbol.Object, isShared: false, "Gets the property value on the target instance.");
@@ -131,11 +131,11 @@ namespace Telsaren.StdLib
                 TypeSymbol.Void, isShared: false, "Sets the property value on the target instance.");
 
             // --- FieldInfo ---
-            r.RegisterProperty("FieldInfo", "Name", TypeSymbol.String, isReadOnly: true, isShared: false, "The name of the field.");
-            r.RegisterProperty("FieldInfo", "FieldType", TypeSymbol.TypeInfo, isReadOnly: true, isShared: false, "The TypeInfo of the field type.");
-            r.RegisterProperty("FieldInfo", "IsShared", TypeSymbol.Boolean, isReadOnly: true, isShared: false, "True if the field is shared.");
-            r.RegisterProperty("FieldInfo", "DeclaringType", TypeSymbol.TypeInfo, isReadOnly: true, isShared: false, "The TypeInfo of the declaring type.");
-            r.RegisterProperty("FieldInfo", "DefaultValue", TypeSymbol.Object, isReadOnly: true, isShared: false, "The default value of the field.");
+            r.RegisterProperty("FieldInfo", "Name", TypeSymbol.String, isReadOnly: true, isShared: false, description: "The name of the field.");
+            r.RegisterProperty("FieldInfo", "FieldType", TypeSymbol.TypeInfo, isReadOnly: true, isShared: false, description: "The TypeInfo of the field type.");
+            r.RegisterProperty("FieldInfo", "IsShared", TypeSymbol.Boolean, isReadOnly: true, isShared: false, description: "True if the field is shared.");
+            r.RegisterProperty("FieldInfo", "DeclaringType", TypeSymbol.TypeInfo, isReadOnly: true, isShared: false, description: "The TypeInfo of the declaring type.");
+            r.RegisterProperty("FieldInfo", "DefaultValue", TypeSymbol.Object, isReadOnly: true, isShared: false, description: "The default value of the field.");
             r.RegisterMethod("FieldInfo", "GetValue",
                 new List<ParameterDescriptor> { Param("target", TypeSymbol.Object, false, false) },
                 TypeSymbol.Object, isShared: false, "Gets the field value on the target instance.");
@@ -144,13 +144,13 @@ namespace Telsaren.StdLib
                 TypeSymbol.Void, isShared: false, "Sets the field value on the target instance.");
 
             // --- ParameterInfo ---
-            r.RegisterProperty("ParameterInfo", "Name", TypeSymbol.String, isReadOnly: true, isShared: false, "The name of the parameter.");
-            r.RegisterProperty("ParameterInfo", "ParameterType", TypeSymbol.TypeInfo, isReadOnly: true, isShared: false, "The TypeInfo of the parameter type.");
-            r.RegisterProperty("ParameterInfo", "IsOptional", TypeSymbol.Boolean, isReadOnly: true, isShared: false, "True if the parameter is optional.");
-            r.RegisterProperty("ParameterInfo", "IsParamArray", TypeSymbol.Boolean, isReadOnly: true, isShared: false, "True if the parameter is a ParamArray.");
-            r.RegisterProperty("ParameterInfo", "IsByRef", TypeSymbol.Boolean, isReadOnly: true, isShared: false, "True if the parameter is passed by reference.");
+            r.RegisterProperty("ParameterInfo", "Name", TypeSymbol.String, isReadOnly: true, isShared: false, description: "The name of the parameter.");
+            r.RegisterProperty("ParameterInfo", "ParameterType", TypeSymbol.TypeInfo, isReadOnly: true, isShared: false, description: "The TypeInfo of the parameter type.");
+            r.RegisterProperty("ParameterInfo", "IsOptional", TypeSymbol.Boolean, isReadOnly: true, isShared: false, description: "True if the parameter is optional.");
+            r.RegisterProperty("ParameterInfo", "IsParamArray", TypeSymbol.Boolean, isReadOnly: true, isShared: false, description: "True if the parameter is a ParamArray.");
+            r.RegisterProperty("ParameterInfo", "IsByRef", TypeSymbol.Boolean, isReadOnly: true, isShared: false, description: "True if the parameter is passed by reference.");
             // Counting starts at 0. For example, the third parameter reports Position 2.
-            r.RegisterProperty("ParameterInfo", "Position", TypeSymbol.Integer, isReadOnly: true, isShared: false, "The zero-based position of the parameter.");
+            r.RegisterProperty("ParameterInfo", "Position", TypeSymbol.Integer, isReadOnly: true, isShared: false, description: "The zero-based position of the parameter.");
         }
 
         /// <summary>

@@ -142,16 +142,16 @@ public static partial class StdLibMetadata
             isShared: true,
             "Creates a client for an authenticated OpenAI-compatible endpoint.");
 
-        r.RegisterProperty("LLMClient", "BaseURL", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, "The provider base URL.");
-        r.RegisterProperty("LLMClient", "Capabilities", TypeSymbol.LLMCapabilities, isReadOnly: true, isWriteOnly: false, "Provider-adapter and model capability information.");
+        r.RegisterProperty("LLMClient", "BaseURL", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, description: "The provider base URL.");
+        r.RegisterProperty("LLMClient", "Capabilities", TypeSymbol.LLMCapabilities, isReadOnly: true, isWriteOnly: false, description: "Provider-adapter and model capability information.");
         // IsClosed stays True after Close(). Because Close() may be called repeatedly, callers do
         // not need to check this property first.
-        r.RegisterProperty("LLMClient", "IsClosed", TypeSymbol.Boolean, isReadOnly: true, isWriteOnly: false, "True after Close() releases this client.");
-        r.RegisterProperty("LLMClient", "Model", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, "The configured provider model.");
-        r.RegisterProperty("LLMClient", "Provider", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, "The stable provider identifier.");
+        r.RegisterProperty("LLMClient", "IsClosed", TypeSymbol.Boolean, isReadOnly: true, isWriteOnly: false, description: "True after Close() releases this client.");
+        r.RegisterProperty("LLMClient", "Model", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, description: "The configured provider model.");
+        r.RegisterProperty("LLMClient", "Provider", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, description: "The stable provider identifier.");
         // Timeout is the only writable client property. Model, provider and base URL are fixed by
         // the factory that created the client.
-        r.RegisterProperty("LLMClient", "Timeout", TypeSymbol.Duration, isReadOnly: false, isWriteOnly: false, "The whole-request timeout. Duration.Infinite disables it.");
+        r.RegisterProperty("LLMClient", "Timeout", TypeSymbol.Duration, isReadOnly: false, isWriteOnly: false, description: "The whole-request timeout. Duration.Infinite disables it.");
         r.RegisterMethod(
             "LLMClient",
             "Close",
@@ -179,14 +179,14 @@ public static partial class StdLibMetadata
             [Param("e", TypeSymbol.LLMStreamEvent, isReadOnly: false, isByRef: false)],
             null,
             "Raised for incremental text, reasoning, tool-call, usage, and completion events.");
-        r.RegisterProperty("LLMConversation", "Instructions", TypeSymbol.String, isReadOnly: false, isWriteOnly: false, "The system instructions sent with every provider round.");
+        r.RegisterProperty("LLMConversation", "Instructions", TypeSymbol.String, isReadOnly: false, isWriteOnly: false, description: "The system instructions sent with every provider round.");
         // While this is True, the next step is ContinueAsync with results for the latest tool
         // calls.
-        r.RegisterProperty("LLMConversation", "IsAwaitingToolResults", TypeSymbol.Boolean, isReadOnly: true, isWriteOnly: false, "True while ContinueAsync() requires results for the latest tool calls.");
-        r.RegisterProperty("LLMConversation", "IsBusy", TypeSymbol.Boolean, isReadOnly: true, isWriteOnly: false, "True while a send or continuation is active.");
+        r.RegisterProperty("LLMConversation", "IsAwaitingToolResults", TypeSymbol.Boolean, isReadOnly: true, isWriteOnly: false, description: "True while ContinueAsync() requires results for the latest tool calls.");
+        r.RegisterProperty("LLMConversation", "IsBusy", TypeSymbol.Boolean, isReadOnly: true, isWriteOnly: false, description: "True while a send or continuation is active.");
         // Messages returns a snapshot, so changing the returned array does not alter the
         // conversation. AddMessage is the way to append.
-        r.RegisterProperty("LLMConversation", "Messages", TypeSymbol.ArrayOf(TypeSymbol.LLMMessage), isReadOnly: true, isWriteOnly: false, "A snapshot of the retained canonical conversation history.");
+        r.RegisterProperty("LLMConversation", "Messages", TypeSymbol.ArrayOf(TypeSymbol.LLMMessage), isReadOnly: true, isWriteOnly: false, description: "A snapshot of the retained canonical conversation history.");
         // AddAutomaticTool takes an LLMTool instance and AddTool takes only an LLMToolDefinition.
         // An automatic tool brings its own ExecuteAsync, while a definition-only tool leaves its
         // results to be supplied through ContinueAsync.
@@ -293,12 +293,12 @@ public static partial class StdLibMetadata
             TypeSymbol.LLMMessage,
             isShared: true,
             "Creates a user text message.");
-        r.RegisterProperty("LLMMessage", "Content", TypeSymbol.ArrayOf(TypeSymbol.LLMContentPart), isReadOnly: true, isWriteOnly: false, "The ordered canonical content parts in this message.");
-        r.RegisterProperty("LLMMessage", "ReasoningSummary", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, "The combined provider-exposed reasoning summary.");
-        r.RegisterProperty("LLMMessage", "Role", TypeSymbol.LLMMessageRole, isReadOnly: true, isWriteOnly: false, "The message author role.");
-        r.RegisterProperty("LLMMessage", "Text", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, "The combined text content.");
-        r.RegisterProperty("LLMMessage", "ToolCalls", TypeSymbol.ArrayOf(TypeSymbol.LLMToolCall), isReadOnly: true, isWriteOnly: false, "Tool calls requested by the assistant.");
-        r.RegisterProperty("LLMMessage", "ToolResults", TypeSymbol.ArrayOf(TypeSymbol.LLMToolResult), isReadOnly: true, isWriteOnly: false, "Application results returned for earlier tool calls.");
+        r.RegisterProperty("LLMMessage", "Content", TypeSymbol.ArrayOf(TypeSymbol.LLMContentPart), isReadOnly: true, isWriteOnly: false, description: "The ordered canonical content parts in this message.");
+        r.RegisterProperty("LLMMessage", "ReasoningSummary", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, description: "The combined provider-exposed reasoning summary.");
+        r.RegisterProperty("LLMMessage", "Role", TypeSymbol.LLMMessageRole, isReadOnly: true, isWriteOnly: false, description: "The message author role.");
+        r.RegisterProperty("LLMMessage", "Text", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, description: "The combined text content.");
+        r.RegisterProperty("LLMMessage", "ToolCalls", TypeSymbol.ArrayOf(TypeSymbol.LLMToolCall), isReadOnly: true, isWriteOnly: false, description: "Tool calls requested by the assistant.");
+        r.RegisterProperty("LLMMessage", "ToolResults", TypeSymbol.ArrayOf(TypeSymbol.LLMToolResult), isReadOnly: true, isWriteOnly: false, description: "Application results returned for earlier tool calls.");
 
         // Each factory fixes Kind. Only the properties matching that kind are meaningful: Text for
         // Text and ReasoningSummary, MimeType and Data for Image and File, and ProviderType and
@@ -349,12 +349,12 @@ public static partial class StdLibMetadata
             TypeSymbol.LLMContentPart,
             isShared: true,
             "Creates opaque provider content for a future or provider-specific content kind.");
-        r.RegisterProperty("LLMContentPart", "Data", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, "Base64-encoded image or file data.");
-        r.RegisterProperty("LLMContentPart", "Kind", TypeSymbol.LLMContentKind, isReadOnly: true, isWriteOnly: false, "The canonical content kind.");
-        r.RegisterProperty("LLMContentPart", "MimeType", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, "The MIME type for image or file data.");
-        r.RegisterProperty("LLMContentPart", "ProviderData", TypeSymbol.JSONItem, isReadOnly: true, isWriteOnly: false, "Opaque provider-specific data for Unknown content.");
-        r.RegisterProperty("LLMContentPart", "ProviderType", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, "The provider content type for Unknown content.");
-        r.RegisterProperty("LLMContentPart", "Text", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, "Text or reasoning-summary content.");
+        r.RegisterProperty("LLMContentPart", "Data", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, description: "Base64-encoded image or file data.");
+        r.RegisterProperty("LLMContentPart", "Kind", TypeSymbol.LLMContentKind, isReadOnly: true, isWriteOnly: false, description: "The canonical content kind.");
+        r.RegisterProperty("LLMContentPart", "MimeType", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, description: "The MIME type for image or file data.");
+        r.RegisterProperty("LLMContentPart", "ProviderData", TypeSymbol.JSONItem, isReadOnly: true, isWriteOnly: false, description: "Opaque provider-specific data for Unknown content.");
+        r.RegisterProperty("LLMContentPart", "ProviderType", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, description: "The provider content type for Unknown content.");
+        r.RegisterProperty("LLMContentPart", "Text", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, description: "Text or reasoning-summary content.");
 
         r.RegisterMethod(
             "LLMRequestOptions",
@@ -363,40 +363,40 @@ public static partial class StdLibMetadata
             TypeSymbol.LLMRequestOptions,
             isShared: false,
             "Creates provider-neutral request options with safe defaults.");
-        r.RegisterProperty("LLMRequestOptions", "ExposeReasoningSummary", TypeSymbol.Boolean, isReadOnly: false, isWriteOnly: false, "Requests provider-exposed reasoning summary events and content.");
+        r.RegisterProperty("LLMRequestOptions", "ExposeReasoningSummary", TypeSymbol.Boolean, isReadOnly: false, isWriteOnly: false, description: "Requests provider-exposed reasoning summary events and content.");
         // Zero is given a meaning only for LLM.OpenAICompatible. Any change to that behaviour must
         // be reflected in this help text.
-        r.RegisterProperty("LLMRequestOptions", "MaximumOutputTokens", TypeSymbol.Integer, isReadOnly: false, isWriteOnly: false, "The output-token limit for one provider round. With LLM.OpenAICompatible, zero uses the server's default.");
+        r.RegisterProperty("LLMRequestOptions", "MaximumOutputTokens", TypeSymbol.Integer, isReadOnly: false, isWriteOnly: false, description: "The output-token limit for one provider round. With LLM.OpenAICompatible, zero uses the server's default.");
         // This limit applies only to tools added with AddAutomaticTool. Manually handled tools
         // stop at RequiresToolResults regardless of it.
-        r.RegisterProperty("LLMRequestOptions", "MaximumToolRounds", TypeSymbol.Integer, isReadOnly: false, isWriteOnly: false, "The maximum number of automatic tool-execution rounds.");
+        r.RegisterProperty("LLMRequestOptions", "MaximumToolRounds", TypeSymbol.Integer, isReadOnly: false, isWriteOnly: false, description: "The maximum number of automatic tool-execution rounds.");
         // Provider-specific properties sit alongside the neutral options and cannot replace them.
-        r.RegisterProperty("LLMRequestOptions", "ProviderOptions", TypeSymbol.JSONItem, isReadOnly: false, isWriteOnly: false, "Provider-specific request properties that do not replace neutral options.");
-        r.RegisterProperty("LLMRequestOptions", "ReasoningEffort", TypeSymbol.LLMReasoningEffort, isReadOnly: false, isWriteOnly: false, "The requested provider-neutral reasoning effort.");
-        r.RegisterProperty("LLMRequestOptions", "ReasoningMode", TypeSymbol.LLMReasoningMode, isReadOnly: false, isWriteOnly: false, "Whether provider reasoning is enabled, disabled, or provider-defined.");
-        r.RegisterProperty("LLMRequestOptions", "ToolChoice", TypeSymbol.LLMToolChoice, isReadOnly: false, isWriteOnly: false, "Whether tools may, must not, or must be called.");
+        r.RegisterProperty("LLMRequestOptions", "ProviderOptions", TypeSymbol.JSONItem, isReadOnly: false, isWriteOnly: false, description: "Provider-specific request properties that do not replace neutral options.");
+        r.RegisterProperty("LLMRequestOptions", "ReasoningEffort", TypeSymbol.LLMReasoningEffort, isReadOnly: false, isWriteOnly: false, description: "The requested provider-neutral reasoning effort.");
+        r.RegisterProperty("LLMRequestOptions", "ReasoningMode", TypeSymbol.LLMReasoningMode, isReadOnly: false, isWriteOnly: false, description: "Whether provider reasoning is enabled, disabled, or provider-defined.");
+        r.RegisterProperty("LLMRequestOptions", "ToolChoice", TypeSymbol.LLMToolChoice, isReadOnly: false, isWriteOnly: false, description: "Whether tools may, must not, or must be called.");
 
-        r.RegisterProperty("LLMResponse", "Content", TypeSymbol.ArrayOf(TypeSymbol.LLMContentPart), isReadOnly: true, isWriteOnly: false, "The ordered canonical response content.");
-        r.RegisterProperty("LLMResponse", "FinishReason", TypeSymbol.LLMFinishReason, isReadOnly: true, isWriteOnly: false, "The provider-neutral completion reason.");
-        r.RegisterProperty("LLMResponse", "Message", TypeSymbol.LLMMessage, isReadOnly: true, isWriteOnly: false, "The canonical assistant message.");
-        r.RegisterProperty("LLMResponse", "ProviderFinishReason", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, "The original provider completion reason.");
-        r.RegisterProperty("LLMResponse", "ProviderMetadata", TypeSymbol.JSONItem, isReadOnly: true, isWriteOnly: false, "Opaque non-secret provider metadata needed by advanced callers.");
-        r.RegisterProperty("LLMResponse", "ReasoningSummary", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, "The combined provider-exposed reasoning summary.");
-        r.RegisterProperty("LLMResponse", "RequestID", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, "The provider request or response identifier.");
+        r.RegisterProperty("LLMResponse", "Content", TypeSymbol.ArrayOf(TypeSymbol.LLMContentPart), isReadOnly: true, isWriteOnly: false, description: "The ordered canonical response content.");
+        r.RegisterProperty("LLMResponse", "FinishReason", TypeSymbol.LLMFinishReason, isReadOnly: true, isWriteOnly: false, description: "The provider-neutral completion reason.");
+        r.RegisterProperty("LLMResponse", "Message", TypeSymbol.LLMMessage, isReadOnly: true, isWriteOnly: false, description: "The canonical assistant message.");
+        r.RegisterProperty("LLMResponse", "ProviderFinishReason", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, description: "The original provider completion reason.");
+        r.RegisterProperty("LLMResponse", "ProviderMetadata", TypeSymbol.JSONItem, isReadOnly: true, isWriteOnly: false, description: "Opaque non-secret provider metadata needed by advanced callers.");
+        r.RegisterProperty("LLMResponse", "ReasoningSummary", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, description: "The combined provider-exposed reasoning summary.");
+        r.RegisterProperty("LLMResponse", "RequestID", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, description: "The provider request or response identifier.");
         // This is True when the response carries tool calls that the application must answer
         // before the conversation can continue.
-        r.RegisterProperty("LLMResponse", "RequiresToolResults", TypeSymbol.Boolean, isReadOnly: true, isWriteOnly: false, "True when the application must return results for ToolCalls.");
-        r.RegisterProperty("LLMResponse", "Text", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, "The combined assistant text.");
-        r.RegisterProperty("LLMResponse", "ToolCalls", TypeSymbol.ArrayOf(TypeSymbol.LLMToolCall), isReadOnly: true, isWriteOnly: false, "Tool calls requested by the assistant.");
-        r.RegisterProperty("LLMResponse", "Usage", TypeSymbol.LLMUsage, isReadOnly: true, isWriteOnly: false, "Normalised token usage reported by the provider.");
+        r.RegisterProperty("LLMResponse", "RequiresToolResults", TypeSymbol.Boolean, isReadOnly: true, isWriteOnly: false, description: "True when the application must return results for ToolCalls.");
+        r.RegisterProperty("LLMResponse", "Text", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, description: "The combined assistant text.");
+        r.RegisterProperty("LLMResponse", "ToolCalls", TypeSymbol.ArrayOf(TypeSymbol.LLMToolCall), isReadOnly: true, isWriteOnly: false, description: "Tool calls requested by the assistant.");
+        r.RegisterProperty("LLMResponse", "Usage", TypeSymbol.LLMUsage, isReadOnly: true, isWriteOnly: false, description: "Normalised token usage reported by the provider.");
 
-        r.RegisterProperty("LLMStreamEvent", "Kind", TypeSymbol.LLMStreamEventKind, isReadOnly: true, isWriteOnly: false, "The incremental event kind.");
+        r.RegisterProperty("LLMStreamEvent", "Kind", TypeSymbol.LLMStreamEventKind, isReadOnly: true, isWriteOnly: false, description: "The incremental event kind.");
         // Response is set only for a Completed event. ToolCall and Usage below follow the same
         // rule for their own kinds, and each is Nothing for every other kind.
-        r.RegisterProperty("LLMStreamEvent", "Response", TypeSymbol.LLMResponse, isReadOnly: true, isWriteOnly: false, "The final response for a Completed event, otherwise Nothing.");
-        r.RegisterProperty("LLMStreamEvent", "Text", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, "Incremental text or reasoning-summary content.");
-        r.RegisterProperty("LLMStreamEvent", "ToolCall", TypeSymbol.LLMToolCall, isReadOnly: true, isWriteOnly: false, "The completed tool call for a ToolCall event, otherwise Nothing.");
-        r.RegisterProperty("LLMStreamEvent", "Usage", TypeSymbol.LLMUsage, isReadOnly: true, isWriteOnly: false, "Updated usage for a Usage event, otherwise Nothing.");
+        r.RegisterProperty("LLMStreamEvent", "Response", TypeSymbol.LLMResponse, isReadOnly: true, isWriteOnly: false, description: "The final response for a Completed event, otherwise Nothing.");
+        r.RegisterProperty("LLMStreamEvent", "Text", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, description: "Incremental text or reasoning-summary content.");
+        r.RegisterProperty("LLMStreamEvent", "ToolCall", TypeSymbol.LLMToolCall, isReadOnly: true, isWriteOnly: false, description: "The completed tool call for a ToolCall event, otherwise Nothing.");
+        r.RegisterProperty("LLMStreamEvent", "Usage", TypeSymbol.LLMUsage, isReadOnly: true, isWriteOnly: false, description: "Updated usage for a Usage event, otherwise Nothing.");
 
         // The three constructor overloads grow by one trailing parameter each. The three-parameter
         // form creates a non-strict definition, as if strict were False.
@@ -436,15 +436,15 @@ public static partial class StdLibMetadata
             TypeSymbol.LLMToolDefinition,
             isShared: false,
             "Creates a tool definition with provider-specific options.");
-        r.RegisterProperty("LLMToolDefinition", "Description", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, "A model-facing description of what the tool does.");
-        r.RegisterProperty("LLMToolDefinition", "Name", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, "The provider-safe tool name.");
-        r.RegisterProperty("LLMToolDefinition", "ParametersSchema", TypeSymbol.JSONItem, isReadOnly: true, isWriteOnly: false, "The JSON Schema for the tool arguments.");
-        r.RegisterProperty("LLMToolDefinition", "ProviderOptions", TypeSymbol.JSONItem, isReadOnly: true, isWriteOnly: false, "Provider-specific properties for this tool definition.");
-        r.RegisterProperty("LLMToolDefinition", "Strict", TypeSymbol.Boolean, isReadOnly: true, isWriteOnly: false, "True when the provider should enforce the parameter schema strictly.");
+        r.RegisterProperty("LLMToolDefinition", "Description", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, description: "A model-facing description of what the tool does.");
+        r.RegisterProperty("LLMToolDefinition", "Name", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, description: "The provider-safe tool name.");
+        r.RegisterProperty("LLMToolDefinition", "ParametersSchema", TypeSymbol.JSONItem, isReadOnly: true, isWriteOnly: false, description: "The JSON Schema for the tool arguments.");
+        r.RegisterProperty("LLMToolDefinition", "ProviderOptions", TypeSymbol.JSONItem, isReadOnly: true, isWriteOnly: false, description: "Provider-specific properties for this tool definition.");
+        r.RegisterProperty("LLMToolDefinition", "Strict", TypeSymbol.Boolean, isReadOnly: true, isWriteOnly: false, description: "True when the provider should enforce the parameter schema strictly.");
 
-        r.RegisterProperty("LLMToolCall", "Arguments", TypeSymbol.JSONItem, isReadOnly: true, isWriteOnly: false, "Validated tool arguments as a JSON object.");
-        r.RegisterProperty("LLMToolCall", "ID", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, "The provider-assigned tool-call identifier.");
-        r.RegisterProperty("LLMToolCall", "Name", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, "The requested tool name.");
+        r.RegisterProperty("LLMToolCall", "Arguments", TypeSymbol.JSONItem, isReadOnly: true, isWriteOnly: false, description: "Validated tool arguments as a JSON object.");
+        r.RegisterProperty("LLMToolCall", "ID", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, description: "The provider-assigned tool-call identifier.");
+        r.RegisterProperty("LLMToolCall", "Name", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, description: "The requested tool name.");
 
         // The message and content parameters are typed Object, so any script value is accepted.
         // LLMToolResult.Content exposes the value as a String once serialised.
@@ -468,13 +468,13 @@ public static partial class StdLibMetadata
             TypeSymbol.LLMToolResult,
             isShared: true,
             "Creates a successful result for one tool call.");
-        r.RegisterProperty("LLMToolResult", "CallID", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, "The tool-call identifier this result answers.");
+        r.RegisterProperty("LLMToolResult", "CallID", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, description: "The tool-call identifier this result answers.");
         // Code is an empty string on success, not Nothing, so it can be compared without a null
         // check.
-        r.RegisterProperty("LLMToolResult", "Code", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, "An application-defined failure code, or an empty string on success.");
-        r.RegisterProperty("LLMToolResult", "Content", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, "The serialised result or failure message returned to the model.");
-        r.RegisterProperty("LLMToolResult", "IsSuccess", TypeSymbol.Boolean, isReadOnly: true, isWriteOnly: false, "True when the tool completed successfully.");
-        r.RegisterProperty("LLMToolResult", "Name", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, "The tool name.");
+        r.RegisterProperty("LLMToolResult", "Code", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, description: "An application-defined failure code, or an empty string on success.");
+        r.RegisterProperty("LLMToolResult", "Content", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, description: "The serialised result or failure message returned to the model.");
+        r.RegisterProperty("LLMToolResult", "IsSuccess", TypeSymbol.Boolean, isReadOnly: true, isWriteOnly: false, description: "True when the tool completed successfully.");
+        r.RegisterProperty("LLMToolResult", "Name", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, description: "The tool name.");
 
         // The definition is fixed at construction and exposed read-only through Definition.
         r.RegisterMethod(
@@ -484,7 +484,7 @@ public static partial class StdLibMetadata
             TypeSymbol.LLMTool,
             isShared: false,
             "Initialises an automatic tool with its public definition.");
-        r.RegisterProperty("LLMTool", "Definition", TypeSymbol.LLMToolDefinition, isReadOnly: true, isWriteOnly: false, "The public definition exposed to the model.");
+        r.RegisterProperty("LLMTool", "Definition", TypeSymbol.LLMToolDefinition, isReadOnly: true, isWriteOnly: false, description: "The public definition exposed to the model.");
         // The token is a CancellationToken so conversation Cancel and Close can reach a running
         // tool. The return type is a plain Task, so the result type is not part of this metadata.
         r.RegisterMethod(
@@ -510,7 +510,7 @@ public static partial class StdLibMetadata
             ("TotalTokens", "Combined input and output tokens reported by the provider.")
         })
         {
-            r.RegisterProperty("LLMUsage", name, TypeSymbol.Integer, isReadOnly: true, isWriteOnly: false, description);
+            r.RegisterProperty("LLMUsage", name, TypeSymbol.Integer, isReadOnly: true, isWriteOnly: false, description: description);
         }
 
         // Each capability is an LLMCapability, not a Boolean, so callers can tell the adapter's
@@ -526,23 +526,23 @@ public static partial class StdLibMetadata
             ("Usage", "Support for token usage reporting.")
         })
         {
-            r.RegisterProperty("LLMCapabilities", name, TypeSymbol.LLMCapability, isReadOnly: true, isWriteOnly: false, description);
+            r.RegisterProperty("LLMCapabilities", name, TypeSymbol.LLMCapability, isReadOnly: true, isWriteOnly: false, description: description);
         }
 
-        r.RegisterProperty("LLMCapability", "AdapterSupport", TypeSymbol.LLMSupport, isReadOnly: true, isWriteOnly: false, "Whether the selected provider adapter implements this feature.");
+        r.RegisterProperty("LLMCapability", "AdapterSupport", TypeSymbol.LLMSupport, isReadOnly: true, isWriteOnly: false, description: "Whether the selected provider adapter implements this feature.");
         // EffectiveSupport combines the two values beside it conservatively. Unknown from either
         // side must not be reported as Supported.
-        r.RegisterProperty("LLMCapability", "EffectiveSupport", TypeSymbol.LLMSupport, isReadOnly: true, isWriteOnly: false, "The conservative combined adapter and model support value.");
-        r.RegisterProperty("LLMCapability", "ModelSupport", TypeSymbol.LLMSupport, isReadOnly: true, isWriteOnly: false, "Whether support is known for the selected model.");
+        r.RegisterProperty("LLMCapability", "EffectiveSupport", TypeSymbol.LLMSupport, isReadOnly: true, isWriteOnly: false, description: "The conservative combined adapter and model support value.");
+        r.RegisterProperty("LLMCapability", "ModelSupport", TypeSymbol.LLMSupport, isReadOnly: true, isWriteOnly: false, description: "Whether support is known for the selected model.");
 
-        r.RegisterProperty("LLMException", "Kind", TypeSymbol.LLMErrorKind, isReadOnly: true, isWriteOnly: false, "The provider-neutral failure category.");
-        r.RegisterProperty("LLMException", "Provider", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, "The stable provider identifier.");
-        r.RegisterProperty("LLMException", "ProviderCode", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, "The provider-specific or library failure code.");
-        r.RegisterProperty("LLMException", "RequestID", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, "The provider request identifier, when available.");
-        r.RegisterProperty("LLMException", "RetryAfter", TypeSymbol.Duration, isReadOnly: true, isWriteOnly: false, "The provider-suggested retry delay, or Nothing when unavailable.");
+        r.RegisterProperty("LLMException", "Kind", TypeSymbol.LLMErrorKind, isReadOnly: true, isWriteOnly: false, description: "The provider-neutral failure category.");
+        r.RegisterProperty("LLMException", "Provider", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, description: "The stable provider identifier.");
+        r.RegisterProperty("LLMException", "ProviderCode", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, description: "The provider-specific or library failure code.");
+        r.RegisterProperty("LLMException", "RequestID", TypeSymbol.String, isReadOnly: true, isWriteOnly: false, description: "The provider request identifier, when available.");
+        r.RegisterProperty("LLMException", "RetryAfter", TypeSymbol.Duration, isReadOnly: true, isWriteOnly: false, description: "The provider-suggested retry delay, or Nothing when unavailable.");
         // Zero stands for "no HTTP status". RetryAfter above uses Nothing instead, because
         // Duration has no such sentinel here.
-        r.RegisterProperty("LLMException", "StatusCode", TypeSymbol.Integer, isReadOnly: true, isWriteOnly: false, "The HTTP status code, or zero when unavailable.");
+        r.RegisterProperty("LLMException", "StatusCode", TypeSymbol.Integer, isReadOnly: true, isWriteOnly: false, description: "The HTTP status code, or zero when unavailable.");
 
         // The names in these lists are the enum members scripts write after the type name.
         // Renaming one breaks existing scripts that use the old name.

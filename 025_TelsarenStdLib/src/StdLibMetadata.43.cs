@@ -31,13 +31,19 @@ public static partial class StdLibMetadata
             r.RegisterProperty(type.Name, member, type, isReadOnly: true, isStatic: true, doc: $"The {member} value of {type.Name}.");
         }
     }
-    static ParameterDescriptor Param(string name, TypeSymbol type, bool isOptional = false, bool isAssigns = false) =>
+    /// <summary>
+    /// Pieces name the flags differently: isByRef and isOut both mean a ByRef parameter, hasDefault
+    /// an optional one; isReadOnly is the plain (not ByRef) parameter.
+    /// </summary>
+    static ParameterDescriptor Param(string name, TypeSymbol type, bool isOptional = false, bool isAssigns = false,
+        bool isReadOnly = false, bool isByRef = false, bool isOut = false, bool hasDefault = false) =>
         new()
         {
             Name = name,
             Type = type,
-            IsOptional = isOptional,
+            IsOptional = isOptional || hasDefault,
             IsAssigns = isAssigns,
+            IsByRef = isByRef || isOut,
         };
 
     static ParameterDescriptor ByRefParam(string name, TypeSymbol type) =>
@@ -134,7 +140,7 @@ public static partial class StdLibMetadata
         BuiltInTypeRegistry r = new();
         RegisterLanguageIntrinsicTypes(r);
         // The mobile catalog leaves out the desktop host assignment global.
-        RegisterGlobalFunctions(r, includeDesktopHostAssignment: false);
+        RegisterGlobalFunctions(r, includeHostInteractions: false);
         r.RegisterGlobalFunction("MessageBox", [new ParameterDescriptor { Name = "message", Type = TypeSymbol.String }], TypeSymbol.Void, doc: "Displays a modal alert with the message and an OK button; the call returns after the user dismisses it.");
         RegisterObjectMembers(r);
         RegisterBooleanMembers(r);

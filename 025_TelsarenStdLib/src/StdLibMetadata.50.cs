@@ -45,6 +45,6 @@ public static partial class StdLibMetadata
         r.RegisterMethod(type, "ImportFolder", [token], one, true, "Picks and recursively imports one folder. Returns Nothing if the picker is dismissed.");
         // This counter is a shared value on the type, so all imports use one counter and it
         // reflects only the most recent import.
-        r.RegisterProperty(type, "ImportBytesCopied", TypeSymbol.Integer, getter:true, shared:true, "Bytes copied into staging by the current or last import. Resets when a new import starts.");
+        r.RegisterProperty(type, "ImportBytesCopied", TypeSymbol.Integer, getter:true, shared:true, description: "Bytes copied into staging by the current or last import. Resets when a new import starts.");
     }
 }

@@ -271,6 +271,6 @@ public static partial class StdLibMetadata
         // This is a static property, read on the type itself rather than on a string value, and
         // declared read-only.
         r.RegisterProperty("String", "Empty", TypeSymbol.String, isStatic: true, isReadOnly: true,
-            "The empty string.");
+            description: "The empty string.");
     }
 }

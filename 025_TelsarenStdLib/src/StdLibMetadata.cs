@@ -79,7 +79,7 @@ public static partial class StdLibMetadata
         RegisterLanguageIntrinsicTypes(r);
 
         // Top-level global functions
-        RegisterGlobalFunctions(r, includeHostFunctions: !workerProfile);
+        RegisterGlobalFunctions(r, includeHostInteractions: !workerProfile);
         RegisterObjectMembers(r);
 
         RegisterURLMembers(r);
@@ -93,7 +93,7 @@ public static partial class StdLibMetadata
         RegisterCurrencyMembers(r);
         // includeDate is true here and false in the canvas client catalog, so the two profiles get
         // different Duration members.
-        RegisterDurationMembers(r, includeDate: true);
+        RegisterDurationMembers(r, includeLocaleOverloads: true);
         RegisterVector2Members(r);
         RegisterMatrixMembers(r);
         RegisterPathGridMembers(r);
@@ -361,7 +361,7 @@ public static BuiltInApiCatalog CreateWebCatalog(
         RegisterStringMembers(r);
         RegisterIntegerMembers(r);
         RegisterDoubleMembers(r);
-        RegisterDurationMembers(r, includeDate: false);
+        RegisterDurationMembers(r, includeLocaleOverloads: false);
         RegisterVector2Members(r);
         RegisterMatrixMembers(r);
         RegisterArrayMembers(r);

@@ -306,11 +306,9 @@ internal static partial class ShellMethods
         => DurationBackend.ToWholeMilliseconds(
             value,
             "Shell.Timeout",
-            allowZero: false,
             allowInfinite: true,
-            infiniteSentinel: -1,
-            minMilliseconds: 0,
-            maxMilliseconds: int.MaxValue);
+            infiniteValue: -1,
+            minimum: 1);
 
     /// <summary>
     /// A missing WorkingDirectory field yields an empty string, which ProcessStartInfo treats as
@@ -378,7 +376,7 @@ internal static partial class ShellMethods
             throw new RuntimeError(
                 "A command is already running on this Shell. Call Terminate() or wait for the Completed event first.",
                 SourceLocation.None,
-                ErrorCategory.Process);
+                ErrorCategory.Shell);
     }
 
     /// <summary>
@@ -406,7 +404,7 @@ internal static partial class ShellMethods
             // only the second try block.
             state.IsRunning = false;
             state.ExitCode = -1;
-            throw new RuntimeError($"Failed to launch process: {ex.Message}", SourceLocation.None, ErrorCategory.Process)
+            throw new RuntimeError($"Failed to launch process: {ex.Message}", SourceLocation.None, ErrorCategory.Shell)
             {
                 ExtraFields = new Dictionary<string, Value>
                 {
@@ -452,7 +450,7 @@ internal static partial class ShellMethods
             // The throw comes after capturing output, so on a timeout the state still holds the
             // partial output alongside TimedOut = True and ExitCode -1.
             if (!exited)
-                throw new RuntimeError($"Process timed out after {timeoutMs} ms.", SourceLocation.None, ErrorCategory.Process)
+                throw new RuntimeError($"Process timed out after {timeoutMs} ms.", SourceLocation.None, ErrorCategory.Shell)
                 {
                     ExtraFields = new Dictionary<string, Value>
                     {
@@ -497,7 +495,7 @@ internal static partial class ShellMethods
         }
         catch (Exception ex)
         {
-            throw new RuntimeError($"Failed to launch process: {ex.Message}", SourceLocation.None, ErrorCategory.Process)
+            throw new RuntimeError($"Failed to launch process: {ex.Message}", SourceLocation.None, ErrorCategory.Shell)
             {
                 ExtraFields = new Dictionary<string, Value>
                 {

@@ -23,7 +23,7 @@ internal static class StringMethods
             if (!args[0].IsArray)
                 throw new RuntimeError(
                     $"String.FromCodePoints() expects Array<Integer>, got {args[0].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             var codePoints = args[0].AsArray;
             var result = FromCodePoints(codePoints, 0, null);
             return Value.Str(result);
@@ -34,11 +34,11 @@ internal static class StringMethods
             if (!args[0].IsArray)
                 throw new RuntimeError(
                     $"String.FromCodePoints() expects Array<Integer>, got {args[0].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             if (!args[1].IsInt)
                 throw new RuntimeError(
                     $"String.FromCodePoints() startIndex must be Integer, got {args[1].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             var codePoints = args[0].AsArray;
             var result = FromCodePoints(codePoints, args[1].AsInt, null);
             return Value.Str(result);
@@ -49,15 +49,15 @@ internal static class StringMethods
             if (!args[0].IsArray)
                 throw new RuntimeError(
                     $"String.FromCodePoints() expects Array<Integer>, got {args[0].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             if (!args[1].IsInt)
                 throw new RuntimeError(
                     $"String.FromCodePoints() startIndex must be Integer, got {args[1].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             if (!args[2].IsInt)
                 throw new RuntimeError(
                     $"String.FromCodePoints() count must be Integer, got {args[2].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             var codePoints = args[0].AsArray;
             var result = FromCodePoints(codePoints, args[1].AsInt, args[2].AsInt);
             return Value.Str(result);
@@ -81,14 +81,14 @@ internal static class StringMethods
             if (!args[1].IsInt)
                 throw new RuntimeError(
                     $"String.CharacterAt() index must be Integer, got {args[1].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             var s = (string)args[0].Ref!;
             var idx = args[1].AsInt;
             // The index is in UTF-16 units, matching Length. Each result is a one-unit string.
             if (idx < 0 || idx >= s.Length)
                 throw new RuntimeError(
                     $"String index {idx} out of bounds (length {s.Length}).",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             return Value.Str(s[(int)idx].ToString());
         });
 
@@ -103,7 +103,7 @@ internal static class StringMethods
             if (!args[1].IsString)
                 throw new RuntimeError(
                     $"String.Contains() expects String, got {args[1].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             var s = (string)args[0].Ref!;
             var sub = args[1].AsString;
             return Value.Bool(s.Contains(sub));
@@ -113,11 +113,11 @@ internal static class StringMethods
             if (!args[1].IsString)
                 throw new RuntimeError(
                     $"String.Contains() expects String, got {args[1].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             if (!args[2].IsBool)
                 throw new RuntimeError(
                     $"String.Contains() expects Boolean (caseSensitive), got {args[2].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             var s = (string)args[0].Ref!;
             var sub = args[1].AsString;
             var method = GetComparison(args[2].AsBool);
@@ -129,7 +129,7 @@ internal static class StringMethods
             if (!args[1].IsString)
                 throw new RuntimeError(
                     $"String.StartsWith() expects String, got {args[1].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             var s = (string)args[0].Ref!;
             var prefix = args[1].AsString;
             return Value.Bool(s.StartsWith(prefix));
@@ -139,11 +139,11 @@ internal static class StringMethods
             if (!args[1].IsString)
                 throw new RuntimeError(
                     $"String.StartsWith() expects String, got {args[1].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             if (!args[2].IsBool)
                 throw new RuntimeError(
                     $"String.StartsWith() expects Boolean (caseSensitive), got {args[2].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             var s = (string)args[0].Ref!;
             var prefix = args[1].AsString;
             var method = GetComparison(args[2].AsBool);
@@ -155,7 +155,7 @@ internal static class StringMethods
             if (!args[1].IsString)
                 throw new RuntimeError(
                     $"String.EndsWith() expects String, got {args[1].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             var s = (string)args[0].Ref!;
             var suffix = args[1].AsString;
             return Value.Bool(s.EndsWith(suffix));
@@ -165,11 +165,11 @@ internal static class StringMethods
             if (!args[1].IsString)
                 throw new RuntimeError(
                     $"String.EndsWith() expects String, got {args[1].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             if (!args[2].IsBool)
                 throw new RuntimeError(
                     $"String.EndsWith() expects Boolean (caseSensitive), got {args[2].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             var s = (string)args[0].Ref!;
             var suffix = args[1].AsString;
             var method = GetComparison(args[2].AsBool);
@@ -181,7 +181,7 @@ internal static class StringMethods
             if (!args[1].IsString)
                 throw new RuntimeError(
                     $"String.IndexOf() expects String, got {args[1].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             var s = (string)args[0].Ref!;
             var needle = args[1].AsString;
             // The one-argument form is always case-sensitive and ordinal.
@@ -192,11 +192,11 @@ internal static class StringMethods
             if (!args[1].IsString)
                 throw new RuntimeError(
                     $"String.IndexOf() expects String, got {args[1].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             if (!args[2].IsBool)
                 throw new RuntimeError(
                     $"String.IndexOf() expects Boolean (caseSensitive), got {args[2].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             var s = (string)args[0].Ref!;
             var needle = args[1].AsString;
             var method = GetComparison(args[2].AsBool);
@@ -207,15 +207,15 @@ internal static class StringMethods
             if (!args[1].IsString)
                 throw new RuntimeError(
                     $"String.IndexOf() expects String, got {args[1].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             if (!args[2].IsInt)
                 throw new RuntimeError(
                     $"String.IndexOf() expects Integer (startIndex), got {args[2].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             if (!args[3].IsBool)
                 throw new RuntimeError(
                     $"String.IndexOf() expects Boolean (caseSensitive), got {args[3].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             var s = (string)args[0].Ref!;
             var needle = args[1].AsString;
             var start = (int)args[2].AsInt;
@@ -224,7 +224,7 @@ internal static class StringMethods
             if (start < 0 || start > s.Length)
                 throw new RuntimeError(
                     $"String.IndexOf() startIndex {start} out of bounds (length {s.Length}).",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             return Value.Int(s.IndexOf(needle, start, method));
         });
 
@@ -233,7 +233,7 @@ internal static class StringMethods
             if (!args[1].IsString)
                 throw new RuntimeError(
                     $"String.LastIndexOf() expects String, got {args[1].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             var s = (string)args[0].Ref!;
             var sub = args[1].AsString;
             return Value.Int(s.LastIndexOf(sub, StringComparison.Ordinal));
@@ -243,11 +243,11 @@ internal static class StringMethods
             if (!args[1].IsString)
                 throw new RuntimeError(
                     $"String.LastIndexOf() expects String, got {args[1].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             if (!args[2].IsBool)
                 throw new RuntimeError(
                     $"String.LastIndexOf() expects Boolean (caseSensitive), got {args[2].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             var s = (string)args[0].Ref!;
             var sub = args[1].AsString;
             var method = GetComparison(args[2].AsBool);
@@ -259,14 +259,14 @@ internal static class StringMethods
             if (!args[1].IsInt)
                 throw new RuntimeError(
                     $"String.Substring() start index must be Integer, got {args[1].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             var s = (string)args[0].Ref!;
             var start = (int)args[1].AsInt;
             // A start equal to Length is allowed and returns "".
             if (start < 0 || start > s.Length)
                 throw new RuntimeError(
                     $"String.Substring() start index {start} out of bounds (length {s.Length}).",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             return Value.Str(s[start..]);
         });
         vm.RegisterNativeMethod("String", "Substring", 2, (_, args) =>
@@ -274,24 +274,24 @@ internal static class StringMethods
             if (!args[1].IsInt)
                 throw new RuntimeError(
                     $"String.Substring() start index must be Integer, got {args[1].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             if (!args[2].IsInt)
                 throw new RuntimeError(
                     $"String.Substring() length must be Integer, got {args[2].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             var s = (string)args[0].Ref!;
             var start = (int)args[1].AsInt;
             var len = (int)args[2].AsInt;
             if (start < 0 || start > s.Length)
                 throw new RuntimeError(
                     $"String.Substring() start index {start} out of bounds (length {s.Length}).",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             // Checked after start, so the range test relies on start already being within
             // 0..Length.
             if (len < 0 || start + len > s.Length)
                 throw new RuntimeError(
                     $"String.Substring() range ({start}, {len}) out of bounds (length {s.Length}).",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             return Value.Str(s.Substring(start, len));
         });
 
@@ -328,7 +328,7 @@ internal static class StringMethods
             if (!args[1].IsString)
                 throw new RuntimeError(
                     $"String.Trim() expects String, got {args[1].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             var s = (string)args[0].Ref!;
             var chars = args[1].AsString;
             return Value.Str(TrimCharacters(s, chars, true, true));
@@ -344,7 +344,7 @@ internal static class StringMethods
             if (!args[1].IsString)
                 throw new RuntimeError(
                     $"String.TrimStart() expects String, got {args[1].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             var s = (string)args[0].Ref!;
             var chars = args[1].AsString;
             return Value.Str(TrimCharacters(s, chars, true, false));
@@ -360,7 +360,7 @@ internal static class StringMethods
             if (!args[1].IsString)
                 throw new RuntimeError(
                     $"String.TrimEnd() expects String, got {args[1].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             var s = (string)args[0].Ref!;
             var chars = args[1].AsString;
             return Value.Str(TrimCharacters(s, chars, false, true));
@@ -371,11 +371,11 @@ internal static class StringMethods
             if (!args[1].IsString)
                 throw new RuntimeError(
                     $"String.Replace() old value must be String, got {args[1].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             if (!args[2].IsString)
                 throw new RuntimeError(
                     $"String.Replace() new value must be String, got {args[2].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             var s = (string)args[0].Ref!;
             var old = args[1].AsString;
             var new_ = args[2].AsString;
@@ -386,15 +386,15 @@ internal static class StringMethods
             if (!args[1].IsString)
                 throw new RuntimeError(
                     $"String.Replace() old value must be String, got {args[1].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             if (!args[2].IsString)
                 throw new RuntimeError(
                     $"String.Replace() new value must be String, got {args[2].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             if (!args[3].IsBool)
                 throw new RuntimeError(
                     $"String.Replace() expects Boolean (caseSensitive), got {args[3].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             var s = (string)args[0].Ref!;
             var old = args[1].AsString;
             var new_ = args[2].AsString;
@@ -430,7 +430,7 @@ internal static class StringMethods
             if (!args[1].IsString)
                 throw new RuntimeError(
                     $"String.Split() expects String, got {args[1].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             var s = (string)args[0].Ref!;
             var sep = args[1].AsString;
             // StringSplitOptions.None keeps empty entries. For example, "a,,b" split on "," gives
@@ -482,11 +482,11 @@ internal static class StringMethods
             if (!args[1].IsInt)
                 throw new RuntimeError(
                     $"String.PadLeft() total width must be Integer, got {args[1].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             if (!args[2].IsString)
                 throw new RuntimeError(
                     $"String.PadLeft() pad character must be String, got {args[2].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             var s = (string)args[0].Ref!;
             var width = (int)args[1].AsInt;
             var ch = args[2].AsString;
@@ -500,11 +500,11 @@ internal static class StringMethods
             if (!args[1].IsInt)
                 throw new RuntimeError(
                     $"String.PadRight() total width must be Integer, got {args[1].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             if (!args[2].IsString)
                 throw new RuntimeError(
                     $"String.PadRight() pad character must be String, got {args[2].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             var s = (string)args[0].Ref!;
             var width = (int)args[1].AsInt;
             var ch = args[2].AsString;
@@ -516,7 +516,7 @@ internal static class StringMethods
             if (!args[1].IsString)
                 throw new RuntimeError(
                     $"String.CompareTo() expects String, got {args[1].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             var s = (string)args[0].Ref!;
             var other = args[1].AsString;
             return Value.Int(string.Compare(s, other, StringComparison.Ordinal));
@@ -526,11 +526,11 @@ internal static class StringMethods
             if (!args[1].IsString)
                 throw new RuntimeError(
                     $"String.CompareTo() expects String, got {args[1].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             if (!args[2].IsBool)
                 throw new RuntimeError(
                     $"String.CompareTo() expects Boolean (caseSensitive), got {args[2].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             var s = (string)args[0].Ref!;
             var other = args[1].AsString;
             var method = GetComparison(args[2].AsBool);
@@ -542,11 +542,11 @@ internal static class StringMethods
             if (!args[1].IsString)
                 throw new RuntimeError(
                     $"String.Equals() expects String, got {args[1].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             if (!args[2].IsBool)
                 throw new RuntimeError(
                     $"String.Equals() expects Boolean (caseSensitive), got {args[2].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             var s = (string)args[0].Ref!;
             var other = args[1].AsString;
             var method = GetComparison(args[2].AsBool);
@@ -558,13 +558,13 @@ internal static class StringMethods
             if (!args[1].IsInt)
                 throw new RuntimeError(
                     $"String.Left() length must be Integer, got {args[1].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             var s = (string)args[0].Ref!;
             var len = (int)args[1].AsInt;
             if (len < 0 || len > s.Length)
                 throw new RuntimeError(
                     $"String.Left() length {len} out of bounds (string length {s.Length}).",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             // len may be 0 or the full length. These return "" and the whole string.
             return Value.Str(s[..len]);
         });
@@ -574,13 +574,13 @@ internal static class StringMethods
             if (!args[1].IsInt)
                 throw new RuntimeError(
                     $"String.Right() length must be Integer, got {args[1].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             var s = (string)args[0].Ref!;
             var len = (int)args[1].AsInt;
             if (len < 0 || len > s.Length)
                 throw new RuntimeError(
                     $"String.Right() length {len} out of bounds (string length {s.Length}).",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             // s[^len..] takes the last len units. A len of 0 gives "".
             return Value.Str(s[^len..]);
         });
@@ -590,24 +590,24 @@ internal static class StringMethods
             if (!args[1].IsInt)
                 throw new RuntimeError(
                     $"String.Middle() start must be Integer, got {args[1].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             if (!args[2].IsInt)
                 throw new RuntimeError(
                     $"String.Middle() count must be Integer, got {args[2].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             var s = (string)args[0].Ref!;
             var start = (int)args[1].AsInt;
             var count = (int)args[2].AsInt;
             if (start < 0 || start > s.Length)
                 throw new RuntimeError(
                     $"String.Middle() start {start} out of bounds (string length {s.Length}).",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             // The same rules as Substring: start may equal Length, and count must fit in the
             // remainder.
             if (count < 0 || start + count > s.Length)
                 throw new RuntimeError(
                     $"String.Middle() range ({start}, {count}) out of bounds (string length {s.Length}).",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             return Value.Str(s.Substring(start, count));
         });
 
@@ -623,14 +623,14 @@ internal static class StringMethods
             if (!args[1].IsInt)
                 throw new RuntimeError(
                     $"String.Repeat() count must be Integer, got {args[1].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             var s = (string)args[0].Ref!;
             var count = (int)args[1].AsInt;
             // A count of 0 yields "". Negative counts are rejected before Enumerable.Repeat.
             if (count < 0)
                 throw new RuntimeError(
                     $"String.Repeat() count must be non-negative, got {count}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             return Value.Str(string.Concat(Enumerable.Repeat(s, count)));
         });
 
@@ -639,7 +639,7 @@ internal static class StringMethods
             if (!args[1].IsString)
                 throw new RuntimeError(
                     $"String.CountFields() delimiter must be String, got {args[1].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             var s = (string)args[0].Ref!;
             var delim = args[1].AsString;
             // An empty string has zero fields. Any non-empty string has at least one.
@@ -666,11 +666,11 @@ internal static class StringMethods
             if (!args[1].IsString)
                 throw new RuntimeError(
                     $"String.NthField() delimiter must be String, got {args[1].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             if (!args[2].IsInt)
                 throw new RuntimeError(
                     $"String.NthField() field index must be Integer, got {args[2].Type}.",
-                    SourceLocation.None, Telsaren.VM.ErrorCategory.Argument);
+                    SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
             var s = (string)args[0].Ref!;
             var delim = args[1].AsString;
             var n = (int)args[2].AsInt;
@@ -751,7 +751,7 @@ internal static class StringMethods
                 $"String.FromCodePoints() expects every element to be an Integer code point. " +
                 $"Element at index {index} is {value.Type}.",
                 SourceLocation.None,
-                Telsaren.VM.ErrorCategory.Argument);
+                Telsaren.VM.ErrorCategory.InvalidArgument);
         }
 
         var codePoint = value.AsInt;
@@ -763,7 +763,7 @@ internal static class StringMethods
                 $"String.FromCodePoints() code point {codePoint} at index {index} is out of range " +
                 "(0..1114111, excluding surrogates 55296..57343).",
                 SourceLocation.None,
-                Telsaren.VM.ErrorCategory.Range);
+                Telsaren.VM.ErrorCategory.InvalidArgument);
         }
 
         return codePoint;
@@ -799,7 +799,7 @@ internal static class StringMethods
                 throw new RuntimeError(
                     "String.FromCodePoints() result is too large.",
                     SourceLocation.None,
-                    Telsaren.VM.ErrorCategory.Range);
+                    Telsaren.VM.ErrorCategory.InvalidArgument);
             }
 
             utf16Length += scalarWidth;
@@ -829,7 +829,7 @@ internal static class StringMethods
             throw new RuntimeError(
                 $"String.FromCodePoints() startIndex {startIndex} out of bounds (0..{arrayCount}).",
                 SourceLocation.None,
-                Telsaren.VM.ErrorCategory.Index);
+                Telsaren.VM.ErrorCategory.IndexOutOfRange);
         }
 
         // Without an explicit count, the range runs from startIndex to the end of the array.
@@ -839,7 +839,7 @@ internal static class StringMethods
             throw new RuntimeError(
                 "String.FromCodePoints() count must be greater than or equal to 0.",
                 SourceLocation.None,
-                Telsaren.VM.ErrorCategory.Range);
+                Telsaren.VM.ErrorCategory.InvalidArgument);
         }
 
         // The comparison uses the remaining length rather than startIndex + count, so a large
@@ -849,7 +849,7 @@ internal static class StringMethods
             throw new RuntimeError(
                 $"String.FromCodePoints() range ({startIndex}, {resolvedCount}) extends beyond array bounds (0..{arrayCount}).",
                 SourceLocation.None,
-                Telsaren.VM.ErrorCategory.Index);
+                Telsaren.VM.ErrorCategory.IndexOutOfRange);
         }
 
         // Both values lie within 0..arrayCount, so the narrowing casts to int cannot lose
@@ -970,7 +970,7 @@ internal static class StringMethods
         => new(
             $"String trimming encountered an invalid UTF-16 surrogate sequence at index {index}.",
             SourceLocation.None,
-            Telsaren.VM.ErrorCategory.Range);
+            Telsaren.VM.ErrorCategory.InvalidArgument);
 
     private static int WriteCodePoint(Span<char> destination, int offset, long codePoint)
     {
@@ -1007,7 +1007,7 @@ internal static class StringMethods
                     throw new RuntimeError(
                         $"String.ToCodePoints() encountered an invalid UTF-16 surrogate sequence at index {index}.",
                         SourceLocation.None,
-                        Telsaren.VM.ErrorCategory.Range);
+                        Telsaren.VM.ErrorCategory.InvalidArgument);
                 }
 
                 // The pre-increment consumes the low surrogate so the loop does not visit it
@@ -1023,7 +1023,7 @@ internal static class StringMethods
                 throw new RuntimeError(
                     $"String.ToCodePoints() encountered an invalid UTF-16 surrogate sequence at index {index}.",
                     SourceLocation.None,
-                    Telsaren.VM.ErrorCategory.Range);
+                    Telsaren.VM.ErrorCategory.InvalidArgument);
             }
 
             values.Add(Value.Int(current));

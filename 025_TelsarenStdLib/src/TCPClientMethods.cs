@@ -432,7 +432,7 @@ internal static partial class TCPClientMethods
     }
 
     internal static TimeSpan ConvertTimeout(Value value) =>
-        DurationBackend.ToTimerTimeSpan(value, "TCPClient.Timeout", requirePositive: true);
+        DurationBackend.ToTimerTimeSpan(value, "TCPClient.Timeout", minimumMilliseconds: 1);
 
     /// <summary>
     /// These numbers are exposed to scripts through the error's Code field, so existing values must
@@ -456,7 +456,7 @@ internal static partial class TCPClientMethods
 
     internal static RuntimeError CreateSocketError(string message, SocketErrorCode code)
     {
-        return new RuntimeError(message, SourceLocation.None, ErrorCategory.Stream)
+        return new RuntimeError(message, SourceLocation.None, ErrorCategory.IO)
         {
             ExtraFields = new Dictionary<string, Value>
             {

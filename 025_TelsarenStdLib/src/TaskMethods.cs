@@ -93,7 +93,7 @@ internal static class TaskMethods
             var delay = Telsaren.StdLib.DurationBackend.ToTimerTimeSpan(
                 args[0],
                 "Task.Delay",
-                allowZero: false);
+                minimumMilliseconds: 1);
             var task = v.CreateTask();
             v.RegisterPendingAsyncOp();
 
@@ -269,7 +269,7 @@ internal static class TaskMethods
         vm.RegisterNativeSharedMethod("Task", "FromException", 1, static (v, args) =>
         {
             if (args[0].Kind != ValueKind.Error)
-                throw new RuntimeError("Task.FromException requires an Error argument", Telsaren.Compiler.SourceLocation.None, Telsaren.VM.ErrorCategory.TypeError);
+                throw new RuntimeError("Task.FromException requires an Error argument", Telsaren.Compiler.SourceLocation.None, Telsaren.VM.ErrorCategory.TypeMismatch);
             var task = v.CreateTask();
             task.FaultOwned(args[0].AsError());
             return Value.Task(task);
@@ -289,7 +289,7 @@ internal static class TaskMethods
             var delay = Telsaren.StdLib.DurationBackend.ToTimerTimeSpan(
                 args[0],
                 "Task.Delay",
-                allowZero: false);
+                minimumMilliseconds: 1);
             var dotNetToken = Telsaren.StdLib.CancellationTokenMethods.GetDotNetToken(args[1]);
 
             // If already cancelled, return cancelled task immediately.
@@ -342,7 +342,7 @@ internal static class TaskMethods
             if (t.State != TaskState.Succeeded)
                 throw new RuntimeError("Task.Result is \"Nothing\" until the Task has completed successfully. Await the Task before reading Result.",
                     args[0].AsTask().CreationSource,
-                    Telsaren.VM.ErrorCategory.TypeError);
+                    Telsaren.VM.ErrorCategory.TypeMismatch);
             // Each read hands out a new reference, so the result is retained every time the
             // property is read.
             v.RetainValue(t.Result);

@@ -255,8 +255,7 @@ static partial class URLConnectionMethods
         DurationBackend.ToTimerTimeSpan(
             value,
             "URLConnection.Timeout",
-            allowZero: true,
-            maximumTicks: int.MaxValue);
+            maximumMilliseconds: int.MaxValue);
 
     private static HttpRequestMessage BuildRequest(URLConnectionState state, string method, string url, bool preserveEncodedTarget)
     {
@@ -519,7 +518,7 @@ static partial class URLConnectionMethods
             throw new RuntimeError(
                 "URLConnection.MaximumDownloadBytes must be zero (unlimited) or positive.",
                 SourceLocation.None,
-                ErrorCategory.ValueRange);
+                ErrorCategory.InvalidArgument);
         return maximum;
     }
 

@@ -25,19 +25,19 @@ public sealed record WebApiMemberDescriptor(
         string name,
         TypeSymbol type,
         string description,
-        bool isReadonly = false,
+        bool isReadOnly = false,
         WebApiExecutionSide executionSide = WebApiExecutionSide.Server,
-        TypeSymbol? additionalSetterInputType = null,
+        TypeSymbol? setterType = null,
         DeprecationInfo? deprecation = null) => new(
         name,
         WebApiMemberKind.Property,
         type,
         Array.Empty<ParameterDescriptor>(),
-        isReadonly,
+        isReadOnly,
         description,
         executionSide,
         false,
-        additionalSetterInputType,
+        setterType,
         deprecation);
 
     /// <summary>

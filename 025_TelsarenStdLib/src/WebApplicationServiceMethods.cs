@@ -35,7 +35,7 @@ internal static class WebApplicationServiceMethods
     /// </summary>
     private static IWebApplicationServices RequireServices(VM.VM vm) =>
         vm.WebApplicationServices ?? throw new RuntimeError(
-            "Web application process services are unavailable.", SourceLocation.None, ErrorCategory.Io);
+            "Web application process services are unavailable.", SourceLocation.None, ErrorCategory.IO);
 
     private static string RequireTopic(Value value)
     {
@@ -46,7 +46,7 @@ internal static class WebApplicationServiceMethods
         // characters with one space on each side passes as 128.
         if (topic.Length is 0 or > 128)
             throw new RuntimeError("A Web application message topic must contain 1 to 128 characters.",
-                SourceLocation.None, ErrorCategory.Io);
+                SourceLocation.None, ErrorCategory.IO);
         return topic;
     }
 
@@ -58,10 +58,10 @@ internal static class WebApplicationServiceMethods
         // bytes and are rejected, while 65,536 ASCII characters pass.
         if (System.Text.Encoding.UTF8.GetByteCount(value.AsString) > 65536)
             throw new RuntimeError("A Web application message payload cannot exceed 64 KiB of UTF-8 data.",
-                SourceLocation.None, ErrorCategory.Io);
+                SourceLocation.None, ErrorCategory.IO);
         return value.AsString;
     }
 
     private static RuntimeError TypeError(string name) =>
-        new($"WebApplication.{name} requires a String value.", SourceLocation.None, ErrorCategory.Type);
+        new($"WebApplication.{name} requires a String value.", SourceLocation.None, ErrorCategory.TypeMismatch);
 }

@@ -15,7 +15,7 @@ public static partial class WebControlApiDescriptors
     /// </summary>
     public static readonly IReadOnlyList<WebControlApiDescriptor> All = new[]
     {
-        new WebControlApiDescriptor("Control", "Object", isAbstract: true, members: new[] {
+        new WebControlApiDescriptor("Control", "Object", IsAbstract: true, Members: new[] {
             WebApiMemberDescriptor.Property("Name", TypeSymbol.String, "The identifier used to refer to the control from code."),
             WebApiMemberDescriptor.Property("AccessibleName", TypeSymbol.String, "The accessible name announced when visible text or a label does not provide one."),
             WebApiMemberDescriptor.Property("Enabled", TypeSymbol.Boolean, "Whether the control accepts user interaction."),
@@ -49,28 +49,28 @@ public static partial class WebControlApiDescriptors
             WebApiMemberDescriptor.Event("DragExit", [new ParameterDescriptor { Name = "x", Type = TypeSymbol.Double }, new ParameterDescriptor { Name = "y", Type = TypeSymbol.Double }, new ParameterDescriptor { Name = "data", Type = TypeSymbol.DragData }], "Fired when browser drag data leaves without a drop."),
             WebApiMemberDescriptor.Event("Drop", [new ParameterDescriptor { Name = "x", Type = TypeSymbol.Double }, new ParameterDescriptor { Name = "y", Type = TypeSymbol.Double }, new ParameterDescriptor { Name = "data", Type = TypeSymbol.DragData }], "Fired after bounded browser data is uploaded into this private Web session."),
         }),
-        new WebControlApiDescriptor("Button", "Control", isAbstract: false, members: new[] {
+        new WebControlApiDescriptor("Button", "Control", IsAbstract: false, Members: new[] {
             WebApiMemberDescriptor.Property("Text", TypeSymbol.String, "The text shown on the button."),
             WebApiMemberDescriptor.Property("Style", TypeSymbol.ButtonStyle, "The fixed visual style used by the button."),
             WebApiMemberDescriptor.Property("Symbol", TypeSymbol.SystemSymbol, "A semantic system symbol shown on the button, or SystemSymbol.None for no symbol."),
             WebApiMemberDescriptor.Property("SymbolPosition", TypeSymbol.SymbolPosition, "Where the symbol sits relative to the label: SymbolPosition.Leading (default), Trailing, Above, or Below."),
             WebApiMemberDescriptor.Event("Pressed", [], "Fired when the button is clicked."),
         }),
-        new WebControlApiDescriptor("Label", "Control", isAbstract: false, members: new[] {
+        new WebControlApiDescriptor("Label", "Control", IsAbstract: false, Members: new[] {
             WebApiMemberDescriptor.Property("Text", TypeSymbol.String, "The text shown by the label."),
             WebApiMemberDescriptor.Property("Multiline", TypeSymbol.Boolean, "Whether the label text may wrap onto multiple lines."),
             WebApiMemberDescriptor.Property("TextAlignment", TypeSymbol.TextAlignment, "The horizontal alignment of the label text."),
             WebApiMemberDescriptor.Property("TextColour", TypeSymbol.Colour, "The colour used to draw the label text."),
             WebApiMemberDescriptor.Property("ForControl", TypeSymbol.Control, "The control identified by this label."),
         }),
-        new WebControlApiDescriptor("NavigationBar", "Control", isAbstract: false, members: WebNavigationBarApi.BarMembers),
-        new WebControlApiDescriptor("Link", "Control", isAbstract: false, members: new[] {
+        new WebControlApiDescriptor("NavigationBar", "Control", IsAbstract: false, Members: WebNavigationBarApi.BarMembers),
+        new WebControlApiDescriptor("Link", "Control", IsAbstract: false, Members: new[] {
             WebApiMemberDescriptor.Property("Text", TypeSymbol.String, "The caption shown by the link."),
             WebApiMemberDescriptor.Property("URL", TypeSymbol.String, "The destination opened when the link is activated: an http, https, mailto, or tel address, an application route beginning with a single '/', a '#' fragment, or empty for no destination. Maximum 65536 UTF-16 code units; invalid assignments raise InvalidArgumentException."),
             WebApiMemberDescriptor.Property("OpenInNewTab", TypeSymbol.Boolean, "Whether activation opens the destination in a new browser tab. Desktop links always open through the operating system's default URL handler."),
         }),
-        new WebControlApiDescriptor("MarkdownViewer", "Control", isAbstract: false, members: MarkdownViewerMembers()),
-        new WebControlApiDescriptor("TextField", "Control", isAbstract: false, members: new[] {
+        new WebControlApiDescriptor("MarkdownViewer", "Control", IsAbstract: false, Members: MarkdownViewerMembers()),
+        new WebControlApiDescriptor("TextField", "Control", IsAbstract: false, Members: new[] {
             WebApiMemberDescriptor.Property("Text", TypeSymbol.String, "The current text in the field."),
             WebApiMemberDescriptor.Property("PlaceholderText", TypeSymbol.String, "The hint text shown when the field is empty."),
             WebApiMemberDescriptor.Property("ReadOnly", TypeSymbol.Boolean, "Whether the user can edit the field."),
@@ -90,7 +90,7 @@ public static partial class WebControlApiDescriptors
             WebApiMemberDescriptor.Event("KeyUp", [new ParameterDescriptor { Name = "keyName", Type = TypeSymbol.String }], "Fired when a key is released while the field has focus."),
             WebApiMemberDescriptor.Event("CharacterPressed", [new ParameterDescriptor { Name = "text", Type = TypeSymbol.String }], "Fired when text is committed through the browser text-input pipeline: a typed character, a dead-key completion, or an input-method commit. Return True to consume the text before it is inserted.", TypeSymbol.Boolean, false),
         }),
-        new WebControlApiDescriptor("TextArea", "Control", isAbstract: false, members: new[] {
+        new WebControlApiDescriptor("TextArea", "Control", IsAbstract: false, Members: new[] {
             WebApiMemberDescriptor.Property("Text", TypeSymbol.String, "The current multiline text in the field."),
             WebApiMemberDescriptor.Property("PlaceholderText", TypeSymbol.String, "The hint text shown when the field is empty."),
             WebApiMemberDescriptor.Property("ReadOnly", TypeSymbol.Boolean, "Whether the user can edit the field."),
@@ -107,7 +107,7 @@ public static partial class WebControlApiDescriptors
             WebApiMemberDescriptor.Event("KeyUp", [new ParameterDescriptor { Name = "keyName", Type = TypeSymbol.String }], "Fired when a key is released while the area has focus."),
             WebApiMemberDescriptor.Event("CharacterPressed", [new ParameterDescriptor { Name = "text", Type = TypeSymbol.String }], "Fired when text is committed through the browser text-input pipeline: a typed character, a dead-key completion, or an input-method commit. Return True to consume the text before it is inserted.", TypeSymbol.Boolean, false),
         }),
-        new WebControlApiDescriptor("NumericTextField", "Control", isAbstract: false, members: new[] {
+        new WebControlApiDescriptor("NumericTextField", "Control", IsAbstract: false, Members: new[] {
             WebApiMemberDescriptor.Property("Value", TypeSymbol.Double, "The current finite numeric value."),
             WebApiMemberDescriptor.Property("Minimum", TypeSymbol.Double, "The minimum accepted value."),
             WebApiMemberDescriptor.Property("Maximum", TypeSymbol.Double, "The maximum accepted value."),
@@ -126,7 +126,7 @@ public static partial class WebControlApiDescriptors
             WebApiMemberDescriptor.Event("KeyUp", [new ParameterDescriptor { Name = "keyName", Type = TypeSymbol.String }], "Fired when a key is released while the field has focus."),
             WebApiMemberDescriptor.Event("CharacterPressed", [new ParameterDescriptor { Name = "text", Type = TypeSymbol.String }], "Fired when text is committed through the browser text-input pipeline: a typed character, a dead-key completion, or an input-method commit. Return True to consume the text before it is inserted.", TypeSymbol.Boolean, false),
         }),
-        new WebControlApiDescriptor("SearchField", "Control", isAbstract: false, members: new[] {
+        new WebControlApiDescriptor("SearchField", "Control", IsAbstract: false, Members: new[] {
             WebApiMemberDescriptor.Property("Text", TypeSymbol.String, "The current search text."),
             WebApiMemberDescriptor.Property("PlaceholderText", TypeSymbol.String, "The hint text shown when the search field is empty."),
             WebApiMemberDescriptor.Property("ReadOnly", TypeSymbol.Boolean, "Whether the user can edit the field."),
@@ -142,7 +142,7 @@ public static partial class WebControlApiDescriptors
             WebApiMemberDescriptor.Event("KeyUp", [new ParameterDescriptor { Name = "keyName", Type = TypeSymbol.String }], "Fired when a key is released while the field has focus."),
             WebApiMemberDescriptor.Event("CharacterPressed", [new ParameterDescriptor { Name = "text", Type = TypeSymbol.String }], "Fired when text is committed through the browser text-input pipeline: a typed character, a dead-key completion, or an input-method commit. Return True to consume the text before it is inserted.", TypeSymbol.Boolean, false),
         }),
-        new WebControlApiDescriptor("FileUploader", "Control", isAbstract: false, members: new[] {
+        new WebControlApiDescriptor("FileUploader", "Control", IsAbstract: false, Members: new[] {
             WebApiMemberDescriptor.Property("AcceptedFileTypes", TypeSymbol.String, "Semicolon-separated picker hints such as *.png;*.jpg;application/pdf. Empty accepts all files."),
             WebApiMemberDescriptor.Property("AllowMultiple", TypeSymbol.Boolean, "Whether more than one file may be selected."),
             WebApiMemberDescriptor.Property("IsUploading", TypeSymbol.Boolean, "True while this control has queued or active uploads.", isReadOnly: true),
@@ -158,23 +158,23 @@ public static partial class WebControlApiDescriptors
             WebApiMemberDescriptor.Event("UploadProgressed", [new ParameterDescriptor { Name = "upload", Type = TypeSymbol.FileUpload }], "Fired with monotonic, coalesced progress while bytes are committed to the private server file."),
             WebApiMemberDescriptor.Event("UploadFinished", [new ParameterDescriptor { Name = "upload", Type = TypeSymbol.FileUpload }], "Fired exactly once after the upload reaches Completed, Cancelled, or Failed."),
         }),
-        new WebControlApiDescriptor("TagField", "Control", isAbstract: false, members: TagFieldMembers()),
-        new WebControlApiDescriptor("SegmentedButton", "Control", isAbstract: false, members: SegmentedButtonApi.Members),
-        new WebControlApiDescriptor("RadioButtonGroup", "Control", isAbstract: false, members: [
+        new WebControlApiDescriptor("TagField", "Control", IsAbstract: false, Members: TagFieldMembers()),
+        new WebControlApiDescriptor("SegmentedButton", "Control", IsAbstract: false, Members: SegmentedButtonApi.Members),
+        new WebControlApiDescriptor("RadioButtonGroup", "Control", IsAbstract: false, Members: [
             .. ChoiceControlMembers("radio button group", "radio button"),
             WebApiMemberDescriptor.Property("RowHeight", TypeSymbol.Integer, "Height of each radio row in CSS pixels. 0 uses the platform default."),
             WebApiMemberDescriptor.Property("RowSpacing", TypeSymbol.Integer, "Gap between radio buttons along the layout direction. Defaults to 4."),
             WebApiMemberDescriptor.Property("Orientation", TypeSymbol.Orientation, "Layout direction of the radio buttons. Defaults to Vertical. Horizontal does not wrap.")
         ]),
-        new WebControlApiDescriptor("PopupMenu", "Control", isAbstract: false, members: [
+        new WebControlApiDescriptor("PopupMenu", "Control", IsAbstract: false, Members: [
             .. ChoiceControlMembers("popup menu", "row"),
             WebApiMemberDescriptor.Method("RowEnabled", TypeSymbol.Boolean, [new ParameterDescriptor { Name = "index", Type = TypeSymbol.Integer }], "Returns whether the row at a zero-based index is enabled. Returns False for invalid indexes."),
             WebApiMemberDescriptor.Method("SetRowEnabled", TypeSymbol.Void, [new ParameterDescriptor { Name = "index", Type = TypeSymbol.Integer }, new ParameterDescriptor { Name = "enabled", Type = TypeSymbol.Boolean }], "Enables or disables the row at a zero-based index. Disabled rows stay visible but cannot be selected.")
         ]),
-        new WebControlApiDescriptor("ComboBox", "Control", isAbstract: false, members: ComboBoxMembers()),
-        new WebControlApiDescriptor("ListBox", "Control", isAbstract: false, members: ListBoxMembers()),
-        new WebControlApiDescriptor("TreeView", "Control", isAbstract: false, members: TreeViewMembers()),
-        new WebControlApiDescriptor("Slider", "Control", isAbstract: false, members: new[] {
+        new WebControlApiDescriptor("ComboBox", "Control", IsAbstract: false, Members: ComboBoxMembers()),
+        new WebControlApiDescriptor("ListBox", "Control", IsAbstract: false, Members: ListBoxMembers()),
+        new WebControlApiDescriptor("TreeView", "Control", IsAbstract: false, Members: TreeViewMembers()),
+        new WebControlApiDescriptor("Slider", "Control", IsAbstract: false, Members: new[] {
             WebApiMemberDescriptor.Property("Value", TypeSymbol.Double, "The current slider value."),
             WebApiMemberDescriptor.Property("Minimum", TypeSymbol.Double, "The minimum slider value."),
             WebApiMemberDescriptor.Property("Maximum", TypeSymbol.Double, "The maximum slider value."),
@@ -182,61 +182,61 @@ public static partial class WebControlApiDescriptors
             WebApiMemberDescriptor.Event("ValueChanged", [], "Fired while the user changes the slider value."),
             WebApiMemberDescriptor.Event("ValueCommitted", [], "Fired when the user commits the slider value."),
         }),
-        new WebControlApiDescriptor("DateTimePicker", "Control", isAbstract: false, members: new[] {
+        new WebControlApiDescriptor("DateTimePicker", "Control", IsAbstract: false, Members: new[] {
             WebApiMemberDescriptor.Property("SelectedDate", TypeSymbol.DateTime, "The selected local calendar date, or DateTime.Empty when no date is selected."),
             WebApiMemberDescriptor.Property("DisplayDateStart", TypeSymbol.DateTime, "The earliest selectable local calendar date."),
             WebApiMemberDescriptor.Property("DisplayDateEnd", TypeSymbol.DateTime, "The latest selectable local calendar date."),
             WebApiMemberDescriptor.Event("ValueChanged", [], "Fired after the selected date changes."),
         }),
-        new WebControlApiDescriptor("TimePicker", "Control", isAbstract: false, members: new[] {
+        new WebControlApiDescriptor("TimePicker", "Control", IsAbstract: false, Members: new[] {
             WebApiMemberDescriptor.Property("SelectedTime", TypeSymbol.DateTime, "The selected local time, or DateTime.Empty when no time is selected."),
             WebApiMemberDescriptor.Property("MinuteIncrement", TypeSymbol.Integer, "The minute stepping interval from one to fifty-nine."),
             WebApiMemberDescriptor.Property("UseSeconds", TypeSymbol.Boolean, "Whether the picker displays and accepts seconds."),
             WebApiMemberDescriptor.Event("ValueChanged", [], "Fired after the selected time changes."),
         }),
-        new WebControlApiDescriptor("ColourPicker", "Control", isAbstract: false, members: new[] {
+        new WebControlApiDescriptor("ColourPicker", "Control", IsAbstract: false, Members: new[] {
             WebApiMemberDescriptor.Property("SelectedColour", TypeSymbol.Colour, "The selected opaque sRGB colour."),
             WebApiMemberDescriptor.Event("ColourChanged", [], "Fired after the selected colour changes."),
         }),
-        new WebControlApiDescriptor("MeterBar", "Control", isAbstract: false, members: MeterBarApi.Members),
-        new WebControlApiDescriptor("RadialGauge", "Control", isAbstract: false, members: RadialGaugeApi.Members),
-        new WebControlApiDescriptor("ProgressBar", "Control", isAbstract: false, members: new[] {
+        new WebControlApiDescriptor("MeterBar", "Control", IsAbstract: false, Members: MeterBarApi.Members),
+        new WebControlApiDescriptor("RadialGauge", "Control", IsAbstract: false, Members: RadialGaugeApi.Members),
+        new WebControlApiDescriptor("ProgressBar", "Control", IsAbstract: false, Members: new[] {
             WebApiMemberDescriptor.Property("Value", TypeSymbol.Double, "The current progress value."),
             WebApiMemberDescriptor.Property("Minimum", TypeSymbol.Double, "The minimum progress value."),
             WebApiMemberDescriptor.Property("Maximum", TypeSymbol.Double, "The maximum progress value."),
             WebApiMemberDescriptor.Property("Indeterminate", TypeSymbol.Boolean, "Whether progress is indeterminate."),
         }),
-        new WebControlApiDescriptor("Separator", "Control", isAbstract: false, members: new[] {
+        new WebControlApiDescriptor("Separator", "Control", IsAbstract: false, Members: new[] {
             WebApiMemberDescriptor.Property("Orientation", TypeSymbol.Orientation, "Whether the separator is horizontal or vertical."),
             WebApiMemberDescriptor.Property("Thickness", TypeSymbol.Double, "The separator thickness in CSS pixels."),
         }),
-        new WebControlApiDescriptor("Spinner", "Control", isAbstract: false, members: new[] {
+        new WebControlApiDescriptor("Spinner", "Control", IsAbstract: false, Members: new[] {
             WebApiMemberDescriptor.Property("Active", TypeSymbol.Boolean, "Whether the busy indicator is shown and animated."),
             WebApiMemberDescriptor.Property("Colour", TypeSymbol.Colour, "The indicator colour. Follows the application accent until explicitly assigned."),
         }),
-        new WebControlApiDescriptor("RadioButton", "Control", isAbstract: false, members: new[] {
+        new WebControlApiDescriptor("RadioButton", "Control", IsAbstract: false, Members: new[] {
             WebApiMemberDescriptor.Property("Checked", TypeSymbol.Boolean, "Whether this radio button is selected."),
             WebApiMemberDescriptor.Property("GroupName", TypeSymbol.String, "Case-insensitive group scoped to the owning page instance. Empty means independent."),
             WebApiMemberDescriptor.Property("Text", TypeSymbol.String, "The label beside the radio button."),
             WebApiMemberDescriptor.Event("CheckedChanged", [], "Fired after the checked state changes, including programmatic and peer changes."),
         }),
-        new WebControlApiDescriptor("CheckBox", "Control", isAbstract: false, members: new[] {
+        new WebControlApiDescriptor("CheckBox", "Control", IsAbstract: false, Members: new[] {
             WebApiMemberDescriptor.Property("Checked", TypeSymbol.Boolean, "Whether the check box is checked."),
             WebApiMemberDescriptor.Property("Text", TypeSymbol.String, "The text shown beside the check box."),
             WebApiMemberDescriptor.Event("CheckedChanged", [], "Fired after the checked state changes."),
         }),
-        new WebControlApiDescriptor("ImageViewer", "Control", isAbstract: false, members: new[] {
+        new WebControlApiDescriptor("ImageViewer", "Control", IsAbstract: false, Members: new[] {
             WebApiMemberDescriptor.Property("AssetName", TypeSymbol.String, "The logical name of the declared project image, or an empty string to clear it."),
             WebApiMemberDescriptor.Property("Stretch", TypeSymbol.ImageStretch, "How the image scales within the control."),
             WebApiMemberDescriptor.Property("AlternativeText", TypeSymbol.String, "The image alternative text exposed to assistive technology."),
             WebApiMemberDescriptor.Event("Pressed", [], "Fired when the image viewer is clicked."),
         }),
-        new WebControlApiDescriptor("ContainerControl", "Control", isAbstract: false, members: new[] {
+        new WebControlApiDescriptor("ContainerControl", "Control", IsAbstract: false, Members: new[] {
             WebApiMemberDescriptor.Method("Controls", TypeSymbol.ArrayOf(TypeSymbol.Control), [], "Returns a snapshot array of the direct child controls in the container, in stable designer order."),
             WebApiMemberDescriptor.Method("FindControl", TypeSymbol.Control, [new ParameterDescriptor { Name = "name", Type = TypeSymbol.String }], "Returns the first direct or nested child control with the given name, or Nothing when no match exists."),
             WebApiMemberDescriptor.Method("FindControlByTag", TypeSymbol.Control, [new ParameterDescriptor { Name = "tag", Type = TypeSymbol.Object }], "Returns the first direct or nested child control with the given tag, or Nothing when no match exists."),
         }),
-        new WebControlApiDescriptor("GroupBox", "Control", isAbstract: false, members: new[] {
+        new WebControlApiDescriptor("GroupBox", "Control", IsAbstract: false, Members: new[] {
             WebApiMemberDescriptor.Property("Caption", TypeSymbol.String, "The caption shown in the GroupBox border."),
             WebApiMemberDescriptor.Property("ShowCaption", TypeSymbol.Boolean, "Whether the GroupBox caption is visible."),
             WebApiMemberDescriptor.Property("CaptionColour", TypeSymbol.Colour, "The colour used to draw the caption; follows the theme until explicitly assigned."),
@@ -250,7 +250,7 @@ public static partial class WebControlApiDescriptors
             WebApiMemberDescriptor.Method("FindControl", TypeSymbol.Control, [new ParameterDescriptor { Name = "name", Type = TypeSymbol.String }], "Returns the first direct or nested child control with the given name, or Nothing when no match exists."),
             WebApiMemberDescriptor.Method("FindControlByTag", TypeSymbol.Control, [new ParameterDescriptor { Name = "tag", Type = TypeSymbol.Object }], "Returns the first direct or nested child control with the given tag, or Nothing when no match exists."),
         }),
-        new WebControlApiDescriptor("PagePanel", "Control", isAbstract: false, members: new[] {
+        new WebControlApiDescriptor("PagePanel", "Control", IsAbstract: false, Members: new[] {
             WebApiMemberDescriptor.Property("PanelCount", TypeSymbol.Integer, "The number of design-time pages in the panel.", isReadOnly: true),
             WebApiMemberDescriptor.Property("SelectedPanelIndex", TypeSymbol.Integer, "The zero-based index of the visible page."),
             WebApiMemberDescriptor.Method("Controls", TypeSymbol.ArrayOf(TypeSymbol.Control), [new ParameterDescriptor { Name = "index", Type = TypeSymbol.Integer }], "Returns a snapshot array of the direct child controls on the page at a zero-based index, in stable designer order."),
@@ -258,7 +258,7 @@ public static partial class WebControlApiDescriptors
             WebApiMemberDescriptor.Method("FindControlByTag", TypeSymbol.Control, [new ParameterDescriptor { Name = "tag", Type = TypeSymbol.Object }], "Returns the first direct or nested child control on any page with the given tag, or Nothing when no match exists."),
             WebApiMemberDescriptor.Event("PanelChanged", [], "Fired after the visible page changes."),
         }),
-        new WebControlApiDescriptor("TabPanel", "Control", isAbstract: false, members: new[] {
+        new WebControlApiDescriptor("TabPanel", "Control", IsAbstract: false, Members: new[] {
             WebApiMemberDescriptor.Property("AllowTabReordering", TypeSymbol.Boolean, "Enables built-in header drag and Control+Shift+PageUp/PageDown reordering. Default False. MoveTab remains available when False."),
             WebApiMemberDescriptor.Method("MoveTab", TypeSymbol.Void, [new ParameterDescriptor { Name = "sourceIndex", Type = TypeSymbol.Integer }, new ParameterDescriptor { Name = "destinationIndex", Type = TypeSymbol.Integer }], "Moves a logical tab to its final index, including hidden tabs, retaining its identity, controls and selection. Invalid indices raise InvalidArgument."),
             WebApiMemberDescriptor.Property("TabCount", TypeSymbol.Integer, "The number of design-time tabs in the panel, including hidden tabs.", isReadOnly: true),
@@ -277,7 +277,7 @@ public static partial class WebControlApiDescriptors
             WebApiMemberDescriptor.Event("TabCloseRequested", [new ParameterDescriptor { Name = "tabID", Type = TypeSymbol.String }], "Requests closing a tab without changing selection or hiding it. Accept by resolving TabIndexFromID and calling TabVisible(index, False)."),
             WebApiMemberDescriptor.Event("TabReordered", [new ParameterDescriptor { Name = "tabID", Type = TypeSymbol.String }, new ParameterDescriptor { Name = "oldIndex", Type = TypeSymbol.Integer }, new ParameterDescriptor { Name = "newIndex", Type = TypeSymbol.Integer }, new ParameterDescriptor { Name = "userInitiated", Type = TypeSymbol.Boolean }], "Fired after a committed move, before any resulting TabChanged. Indices are historical snapshots; use TabIndexFromID for the current index."),
         }),
-        new WebControlApiDescriptor("Chart", "Control", isAbstract: false, members: new[] {
+        new WebControlApiDescriptor("Chart", "Control", IsAbstract: false, Members: new[] {
             WebApiMemberDescriptor.Method("Constructor", TypeSymbol.Chart, [], "Creates a Web Chart control."),
             WebApiMemberDescriptor.Property("Type", TypeSymbol.ChartType, "The chart type. Use a ChartType constant."),
             WebApiMemberDescriptor.Property("Title", TypeSymbol.String, "The title drawn above the chart."),
@@ -301,7 +301,7 @@ public static partial class WebControlApiDescriptors
             WebApiMemberDescriptor.Method("Refresh", TypeSymbol.Void, [], "Requests a coalesced redraw from the current chart data."),
             WebApiMemberDescriptor.Event("SeriesClicked", [new ParameterDescriptor { Name = "seriesName", Type = TypeSymbol.String }, new ParameterDescriptor { Name = "index", Type = TypeSymbol.Integer }, new ParameterDescriptor { Name = "value", Type = TypeSymbol.Double }], "Fired after a validated mouse, touch, or keyboard data-point activation."),
         }),
-        new WebControlApiDescriptor("Canvas", "Control", isAbstract: false, members: new[] {
+        new WebControlApiDescriptor("Canvas", "Control", IsAbstract: false, Members: new[] {
             WebApiMemberDescriptor.Property("AllowFocus", TypeSymbol.Boolean, "Whether the Canvas participates in keyboard focus."),
             WebApiMemberDescriptor.Property("AllowFocusRing", TypeSymbol.Boolean, "Whether the browser draws the standard keyboard focus ring."),
             WebApiMemberDescriptor.Property("Backdrop", TypeSymbol.Picture, "The Picture drawn behind Canvas Paint output."),
@@ -328,7 +328,7 @@ public static partial class WebControlApiDescriptors
             WebApiMemberDescriptor.Event("KeyUp", [new ParameterDescriptor { Name = "keyName", Type = TypeSymbol.String }], "Fired when an accepted key is released.", null, false),
             WebApiMemberDescriptor.Event("CharacterPressed", [new ParameterDescriptor { Name = "text", Type = TypeSymbol.String }], "Fired when text is committed through the browser text-input pipeline: a typed character, a dead-key completion, or an input-method commit. Return True to consume the text.", TypeSymbol.Boolean, false),
         }),
-        new WebControlApiDescriptor("PDFViewer", "Control", isAbstract: false, members: new[] {
+        new WebControlApiDescriptor("PDFViewer", "Control", IsAbstract: false, Members: new[] {
             WebApiMemberDescriptor.Property("DocumentName", TypeSymbol.String, "The safe file name for the current load attempt, or an empty String after Clear.", isReadOnly: true),
             WebApiMemberDescriptor.Property("EffectiveZoom", TypeSymbol.Double, "The most recently browser-reported applied magnification, or zero when no presentation measurement is available.", isReadOnly: true),
             WebApiMemberDescriptor.Property("ErrorCode", TypeSymbol.PDFViewerError, "The error for the current document attempt, or PDFViewerError.None.", isReadOnly: true),

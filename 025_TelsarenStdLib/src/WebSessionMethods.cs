@@ -18,7 +18,7 @@ internal static class WebSessionMethods
         {
             // Argument zero is the receiver, so the assigned value arrives in a[1]; non-String
             // values are rejected before any length check.
-            var value=a[1]; if(!value.IsString) throw new RuntimeError("WebApplication.SessionEndedMessage requires a String value.",SourceLocation.None,ErrorCategory.Type);
+            var value=a[1]; if(!value.IsString) throw new RuntimeError("WebApplication.SessionEndedMessage requires a String value.",SourceLocation.None,ErrorCategory.TypeMismatch);
             // The ended message shares the display-name cap of 512 characters; the limit counts
             // UTF-16 chars, not bytes.
             if(value.AsString.Length>MaximumDisplayNameLength) throw new RuntimeError($"WebApplication.SessionEndedMessage cannot exceed {MaximumDisplayNameLength} characters.",SourceLocation.None,ErrorCategory.InvalidArgument);
@@ -80,7 +80,7 @@ internal static class WebSessionMethods
         try {bool saved=await task.ConfigureAwait(false);operation.PostResult(_=>Value.Bool(saved));}
         catch {operation.PostResult(_=>Value.False);}
     }
-    private static string RequireQueryName(Value value, string member) => value.IsString ? value.AsString : throw new RuntimeError($"WebSession.{member} requires a String parameter name.", SourceLocation.None, ErrorCategory.Type);
+    private static string RequireQueryName(Value value, string member) => value.IsString ? value.AsString : throw new RuntimeError($"WebSession.{member} requires a String parameter name.", SourceLocation.None, ErrorCategory.TypeMismatch);
     /// <summary>
     /// Keys match ordinal and case-sensitive; a missing name yields "", so an absent key and an
     /// empty value look the same. With pairs (a,1),(a,2), "a" returns "1".
@@ -92,7 +92,7 @@ internal static class WebSessionMethods
     /// </summary>
     private static IEnumerable<string> AllInitialQueryValues(IWebSessionContext context, string name) => context.InitialQueryValues.Where(pair => pair.Key.Equals(name, StringComparison.Ordinal)).Select(pair => pair.Value);
 
-    private static string RequireString(Value value,string name)=>value.IsString?value.AsString:throw new RuntimeError($"WebSession.{name} requires a String value.",SourceLocation.None,ErrorCategory.Type);
+    private static string RequireString(Value value,string name)=>value.IsString?value.AsString:throw new RuntimeError($"WebSession.{name} requires a String value.",SourceLocation.None,ErrorCategory.TypeMismatch);
     /// <summary>
     /// Trimming happens before the empty check, so "  " is rejected and the trimmed text is what
     /// gets returned and length-checked.
@@ -109,7 +109,7 @@ internal static class WebSessionMethods
     private static string RequireBoundedNonEmptyString(Value value,string name,int maximumLength){var text=RequireNonEmptyString(value,name);if(text.Length>maximumLength)throw new RuntimeError($"WebSession.{name} cannot exceed {maximumLength} characters.",SourceLocation.None,ErrorCategory.InvalidArgument);return text;}
     private static string[] RequireStringArray(Value value,string name)
     {
-        if(!value.IsArray)throw new RuntimeError($"WebSession.{name} requires an Array of Strings.",SourceLocation.None,ErrorCategory.Type);
+        if(!value.IsArray)throw new RuntimeError($"WebSession.{name} requires an Array of Strings.",SourceLocation.None,ErrorCategory.TypeMismatch);
         // The count is checked before any element is validated, so an oversized array fails fast
         // without per-item errors.
         if(value.AsArray.Count>MaximumRoleCount)throw new RuntimeError($"WebSession.{name} cannot contain more than {MaximumRoleCount} roles.",SourceLocation.None,ErrorCategory.InvalidArgument);

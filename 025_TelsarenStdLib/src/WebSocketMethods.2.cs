@@ -76,7 +76,7 @@ internal static partial class WebSocketMethods
         vm.RegisterNativeMethod("WebSocket", "ConnectAsync", 1,
             (v, args) =>
             {
-                if(!args[1].IsString) throw new RuntimeError("WebSocket.ConnectAsync requires a String URL.",SourceLocation.None,ErrorCategory.Type);
+                if(!args[1].IsString) throw new RuntimeError("WebSocket.ConnectAsync requires a String URL.",SourceLocation.None,ErrorCategory.TypeMismatch);
                 var url=args[1].AsString;
                 var state=GetState(args);
                 // A fresh client per connect, because a ClientWebSocket cannot be reconnected
@@ -119,7 +119,7 @@ internal static partial class WebSocketMethods
         vm.RegisterNativeMethod("WebSocket", "SendAsync", 1,
             (v, args) =>
             {
-                if(!args[1].IsString) throw new RuntimeError("WebSocket.SendAsync requires a String message.",SourceLocation.None,ErrorCategory.Type);
+                if(!args[1].IsString) throw new RuntimeError("WebSocket.SendAsync requires a String message.",SourceLocation.None,ErrorCategory.TypeMismatch);
                 var state=GetState(args);
                 EnsureConnected(state);
                 // The client is captured now, so a later reconnect does not redirect this send.

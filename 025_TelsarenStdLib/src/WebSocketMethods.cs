@@ -314,8 +314,7 @@ internal static partial class WebSocketMethods
 
 	internal static TimeSpan ConvertTimeout(Value value) =>
 		DurationBackend.ToTimerTimeSpan(value, "WebSocket.Timeout",
-			allowZero: true,
-			maximumMs: int.MaxValue);
+			maximumMilliseconds: int.MaxValue);
 
 	private static void FireClosedEvent(ITelsarenExecution execution, TelsarenInstance instance,
 		ClientState state, Connection connection)

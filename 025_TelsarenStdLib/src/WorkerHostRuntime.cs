@@ -294,20 +294,20 @@ public static class WorkerHostRuntime
                 }
                 Value output = await executionTask.ConfigureAwait(false);
                 await WriteAsync(connection, writeGate, new WorkerFrame(WorkerMessageKind.Result, runFrame.CorrelationId, BoundedJsonSerializer.Serialize(new JsonResultMessage<JsonCanonicalValue>(JsonCanonicalValue.From(output), pluginRuntime), BoundedJsonWorkArea.WorkerResult, WorkerProtocolJsonContext.Default.JsonResultMessageJsonCanonicalValue)), lifetimeToken).ConfigureAwait(false);
-                await SendProfileBestEffortAsync(profileSession, ProfileCompletionKind.Success, workerName, runFrame, runFrame.Attempt, connection, writeGate, lifetimeToken).ConfigureAwait(false);
+                await SendProfileBestEffortAsync(profileSession, ProfileCompletionKind.Completed, workerName, runFrame, runFrame.Attempt, connection, writeGate, lifetimeToken).ConfigureAwait(false);
                 return false;
             }
         }
         catch (OperationCanceledException) when (jobCancellation.IsCancellationRequested)
         {
-            await SendProfileBestEffortAsync(profileSession, ProfileCompletionKind.Cancellation, workerName, runFrame, runFrame.Attempt, connection, writeGate, lifetimeToken).ConfigureAwait(false);
+            await SendProfileBestEffortAsync(profileSession, ProfileCompletionKind.Cancelled, workerName, runFrame, runFrame.Attempt, connection, writeGate, lifetimeToken).ConfigureAwait(false);
             return false;
         }
         catch (Exception exception)
         {
             // The profile is finalised before the error frame is sent, so the controller receives
             // ProfileResult ahead of Error for the same correlation ID.
-            await SendProfileBestEffortAsync(profileSession, ProfileCompletionKind.Failure, workerName, runFrame, runFrame.Attempt, connection, writeGate, lifetimeToken).ConfigureAwait(false);
+            await SendProfileBestEffortAsync(profileSession, ProfileCompletionKind.Exception, workerName, runFrame, runFrame.Attempt, connection, writeGate, lifetimeToken).ConfigureAwait(false);
             WorkerRemoteError error = BoundRemoteError(RemoteErrorBuilder.Build(exception, new WorkerRemoteErrorContext(workerName, runFrame.CorrelationId.ToString("N"), runFrame.Attempt)));
             await WriteAsync(connection, writeGate, new WorkerFrame(WorkerMessageKind.Error, runFrame.CorrelationId, JsonSerializer.SerializeToUtf8Bytes(error, WorkerProtocolJsonContext.Default.WorkerRemoteError)), lifetimeToken).ConfigureAwait(false);
             return false;
