@@ -35,21 +35,21 @@ internal static class ColourMethods
                 // Hue is in degrees 0..360 and saturation/brightness are percentages 0..100,
                 // because RgbToHsv scales them by 100.
                 RgbToHsv((byte)((args[0].AsColour >> 16) & 255), (byte)((args[0].AsColour >> 8) & 255), (byte)(args[0].AsColour & 255), out var h, out _, out _);
-                return Value.Float(h);
+                return Value.Dbl(h);
             });
 
         vm.RegisterNativeProperty("Colour", "Saturation",
             (vm, args) =>
             {
                 RgbToHsv((byte)((args[0].AsColour >> 16) & 255), (byte)((args[0].AsColour >> 8) & 255), (byte)(args[0].AsColour & 255), out _, out var s, out _);
-                return Value.Float(s);
+                return Value.Dbl(s);
             });
 
         vm.RegisterNativeProperty("Colour", "Brightness",
             (vm, args) =>
             {
                 RgbToHsv((byte)((args[0].AsColour >> 16) & 255), (byte)((args[0].AsColour >> 8) & 255), (byte)(args[0].AsColour & 255), out _, out _, out var v);
-                return Value.Float(v);
+                return Value.Dbl(v);
             });
 
         vm.RegisterNativeProperty("Colour", "IsDark",

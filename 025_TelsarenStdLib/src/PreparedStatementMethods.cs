@@ -33,7 +33,8 @@ internal static class PreparedStatementMethods
         {
             var statement = Statement(args);
             var index = Index(statement, args[1]);
-            DatabaseRuntimeErrors.Wrap(() => { statement.Bind(index, DatabaseParameterValue.FromValue(args[2])); return 0; }, statement.Query);
+            var value = DatabaseParameterValue.FromValue(args[2]);
+            DatabaseRuntimeErrors.Wrap(() => { statement.Bind(index, value); return 0; }, statement.Query);
             return Value.NothingValue;
         });
         vm.RegisterNativeMethod("PreparedStatement", "BindNull", 1, (_, args) =>

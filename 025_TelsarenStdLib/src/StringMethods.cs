@@ -66,10 +66,10 @@ internal static class StringMethods
         // Length counts UTF-16 code units, not code points or bytes. A character outside the BMP
         // counts as 2.
         vm.RegisterNativeProperty("String", "Length",
-            (_, args) => Value.Int(((string)args[0].Ref!).Length));
+            (_, args) => Value.Int((args[0].AsString).Length));
         vm.RegisterNativeProperty("String", "ByteCount", (_, args) =>
         {
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             // ByteCount is the UTF-8 encoded size, so it can exceed Length. For example, "é" has
             // Length 1 and ByteCount 2.
             return Value.Int(NativeEncodingContract.UTF8.GetByteCount(s));
@@ -82,7 +82,7 @@ internal static class StringMethods
                 throw new RuntimeError(
                     $"String.CharacterAt() index must be Integer, got {args[1].Type}.",
                     SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             var idx = args[1].AsInt;
             // The index is in UTF-16 units, matching Length. Each result is a one-unit string.
             if (idx < 0 || idx >= s.Length)
@@ -94,7 +94,7 @@ internal static class StringMethods
 
         vm.RegisterNativeMethod("String", "ToCodePoints", 0, (_, args) =>
         {
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             return Value.ObjArr(ToCodePointValues(s));
         });
 
@@ -104,7 +104,7 @@ internal static class StringMethods
                 throw new RuntimeError(
                     $"String.Contains() expects String, got {args[1].Type}.",
                     SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             var sub = args[1].AsString;
             return Value.Bool(s.Contains(sub));
         });
@@ -118,7 +118,7 @@ internal static class StringMethods
                 throw new RuntimeError(
                     $"String.Contains() expects Boolean (caseSensitive), got {args[2].Type}.",
                     SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             var sub = args[1].AsString;
             var method = GetComparison(args[2].AsBool);
             return Value.Bool(s.IndexOf(sub, method) >= 0);
@@ -130,7 +130,7 @@ internal static class StringMethods
                 throw new RuntimeError(
                     $"String.StartsWith() expects String, got {args[1].Type}.",
                     SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             var prefix = args[1].AsString;
             return Value.Bool(s.StartsWith(prefix));
         });
@@ -144,7 +144,7 @@ internal static class StringMethods
                 throw new RuntimeError(
                     $"String.StartsWith() expects Boolean (caseSensitive), got {args[2].Type}.",
                     SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             var prefix = args[1].AsString;
             var method = GetComparison(args[2].AsBool);
             return Value.Bool(s.StartsWith(prefix, method));
@@ -156,7 +156,7 @@ internal static class StringMethods
                 throw new RuntimeError(
                     $"String.EndsWith() expects String, got {args[1].Type}.",
                     SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             var suffix = args[1].AsString;
             return Value.Bool(s.EndsWith(suffix));
         });
@@ -170,7 +170,7 @@ internal static class StringMethods
                 throw new RuntimeError(
                     $"String.EndsWith() expects Boolean (caseSensitive), got {args[2].Type}.",
                     SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             var suffix = args[1].AsString;
             var method = GetComparison(args[2].AsBool);
             return Value.Bool(s.EndsWith(suffix, method));
@@ -182,7 +182,7 @@ internal static class StringMethods
                 throw new RuntimeError(
                     $"String.IndexOf() expects String, got {args[1].Type}.",
                     SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             var needle = args[1].AsString;
             // The one-argument form is always case-sensitive and ordinal.
             return Value.Int(s.IndexOf(needle, StringComparison.Ordinal));
@@ -197,7 +197,7 @@ internal static class StringMethods
                 throw new RuntimeError(
                     $"String.IndexOf() expects Boolean (caseSensitive), got {args[2].Type}.",
                     SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             var needle = args[1].AsString;
             var method = GetComparison(args[2].AsBool);
             return Value.Int(s.IndexOf(needle, method));
@@ -216,7 +216,7 @@ internal static class StringMethods
                 throw new RuntimeError(
                     $"String.IndexOf() expects Boolean (caseSensitive), got {args[3].Type}.",
                     SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             var needle = args[1].AsString;
             var start = (int)args[2].AsInt;
             var method = GetComparison(args[3].AsBool);
@@ -234,7 +234,7 @@ internal static class StringMethods
                 throw new RuntimeError(
                     $"String.LastIndexOf() expects String, got {args[1].Type}.",
                     SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             var sub = args[1].AsString;
             return Value.Int(s.LastIndexOf(sub, StringComparison.Ordinal));
         });
@@ -248,7 +248,7 @@ internal static class StringMethods
                 throw new RuntimeError(
                     $"String.LastIndexOf() expects Boolean (caseSensitive), got {args[2].Type}.",
                     SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             var sub = args[1].AsString;
             var method = GetComparison(args[2].AsBool);
             return Value.Int(s.LastIndexOf(sub, method));
@@ -260,7 +260,7 @@ internal static class StringMethods
                 throw new RuntimeError(
                     $"String.Substring() start index must be Integer, got {args[1].Type}.",
                     SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             var start = (int)args[1].AsInt;
             // A start equal to Length is allowed and returns "".
             if (start < 0 || start > s.Length)
@@ -279,7 +279,7 @@ internal static class StringMethods
                 throw new RuntimeError(
                     $"String.Substring() length must be Integer, got {args[2].Type}.",
                     SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             var start = (int)args[1].AsInt;
             var len = (int)args[2].AsInt;
             if (start < 0 || start > s.Length)
@@ -297,29 +297,29 @@ internal static class StringMethods
 
         vm.RegisterNativeMethod("String", "Uppercase", 0, (_, args) =>
         {
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             return Value.Str(s.ToUpper());
         });
         vm.RegisterNativeMethod("String", "Lowercase", 0, (_, args) =>
         {
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             return Value.Str(s.ToLower());
         });
         vm.RegisterNativeMethod("String", "Intern", 0, (_, args) =>
         {
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             var interned = InternExact(s);
             return Value.Str(interned);
         });
         vm.RegisterNativeMethod("String", "IsInterned", 0, (_, args) =>
         {
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             return Value.Bool(IsExactInterned(s));
         });
 
         vm.RegisterNativeMethod("String", "Trim", 0, (_, args) =>
         {
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             // The default trim set is space, tab, line feed and carriage return only.
             return Value.Str(TrimCharacters(s, " \t\n\r", true, true));
         });
@@ -329,14 +329,14 @@ internal static class StringMethods
                 throw new RuntimeError(
                     $"String.Trim() expects String, got {args[1].Type}.",
                     SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             var chars = args[1].AsString;
             return Value.Str(TrimCharacters(s, chars, true, true));
         });
 
         vm.RegisterNativeMethod("String", "TrimStart", 0, (_, args) =>
         {
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             return Value.Str(TrimCharacters(s, " \t\n\r", true, false));
         });
         vm.RegisterNativeMethod("String", "TrimStart", 1, (_, args) =>
@@ -345,14 +345,14 @@ internal static class StringMethods
                 throw new RuntimeError(
                     $"String.TrimStart() expects String, got {args[1].Type}.",
                     SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             var chars = args[1].AsString;
             return Value.Str(TrimCharacters(s, chars, true, false));
         });
 
         vm.RegisterNativeMethod("String", "TrimEnd", 0, (_, args) =>
         {
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             return Value.Str(TrimCharacters(s, " \t\n\r", false, true));
         });
         vm.RegisterNativeMethod("String", "TrimEnd", 1, (_, args) =>
@@ -361,7 +361,7 @@ internal static class StringMethods
                 throw new RuntimeError(
                     $"String.TrimEnd() expects String, got {args[1].Type}.",
                     SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             var chars = args[1].AsString;
             return Value.Str(TrimCharacters(s, chars, false, true));
         });
@@ -376,7 +376,7 @@ internal static class StringMethods
                 throw new RuntimeError(
                     $"String.Replace() new value must be String, got {args[2].Type}.",
                     SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             var old = args[1].AsString;
             var new_ = args[2].AsString;
             return Value.Str(s.Replace(old, new_));
@@ -395,7 +395,7 @@ internal static class StringMethods
                 throw new RuntimeError(
                     $"String.Replace() expects Boolean (caseSensitive), got {args[3].Type}.",
                     SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             var old = args[1].AsString;
             var new_ = args[2].AsString;
             // An empty search string would match at every position and never move start forward.
@@ -431,7 +431,7 @@ internal static class StringMethods
                 throw new RuntimeError(
                     $"String.Split() expects String, got {args[1].Type}.",
                     SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             var sep = args[1].AsString;
             // StringSplitOptions.None keeps empty entries. For example, "a,,b" split on "," gives
             // three parts, the middle one "".
@@ -443,7 +443,7 @@ internal static class StringMethods
 
         vm.RegisterNativeMethod("String", "Capitalise", 0, (_, args) =>
         {
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             // The empty case is handled first because s[0] would throw.
             if (s.Length == 0) return Value.Str("");
             return Value.Str(char.ToUpper(s[0]) + s[1..]);
@@ -451,13 +451,13 @@ internal static class StringMethods
 
         vm.RegisterNativeMethod("String", "IsEmpty", 0, (_, args) =>
         {
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             return Value.Bool(s.Length == 0);
         });
 
         vm.RegisterNativeMethod("String", "IsWhitespace", 0, (_, args) =>
         {
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             // An empty string is not counted as whitespace here, unlike IsEmptyOrWhitespace, which
             // returns true for "".
             return Value.Bool(s.Length > 0 && s.All(char.IsWhiteSpace));
@@ -465,13 +465,13 @@ internal static class StringMethods
 
         vm.RegisterNativeMethod("String", "IsEmptyOrWhitespace", 0, (_, args) =>
         {
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             return Value.Bool(string.IsNullOrWhiteSpace(s));
         });
 
         vm.RegisterNativeMethod("String", "Reverse", 0, (_, args) =>
         {
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             var arr = s.ToCharArray();
             Array.Reverse(arr);
             return Value.Str(new string(arr));
@@ -487,7 +487,7 @@ internal static class StringMethods
                 throw new RuntimeError(
                     $"String.PadLeft() pad character must be String, got {args[2].Type}.",
                     SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             var width = (int)args[1].AsInt;
             var ch = args[2].AsString;
             // Only the first character of the pad string is used. An empty pad string falls back
@@ -505,7 +505,7 @@ internal static class StringMethods
                 throw new RuntimeError(
                     $"String.PadRight() pad character must be String, got {args[2].Type}.",
                     SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             var width = (int)args[1].AsInt;
             var ch = args[2].AsString;
             return Value.Str(s.PadRight(width, ch.Length > 0 ? ch[0] : ' '));
@@ -517,7 +517,7 @@ internal static class StringMethods
                 throw new RuntimeError(
                     $"String.CompareTo() expects String, got {args[1].Type}.",
                     SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             var other = args[1].AsString;
             return Value.Int(string.Compare(s, other, StringComparison.Ordinal));
         });
@@ -531,7 +531,7 @@ internal static class StringMethods
                 throw new RuntimeError(
                     $"String.CompareTo() expects Boolean (caseSensitive), got {args[2].Type}.",
                     SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             var other = args[1].AsString;
             var method = GetComparison(args[2].AsBool);
             return Value.Int(string.Compare(s, other, method));
@@ -547,7 +547,7 @@ internal static class StringMethods
                 throw new RuntimeError(
                     $"String.Equals() expects Boolean (caseSensitive), got {args[2].Type}.",
                     SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             var other = args[1].AsString;
             var method = GetComparison(args[2].AsBool);
             return Value.Bool(string.Equals(s, other, method));
@@ -559,7 +559,7 @@ internal static class StringMethods
                 throw new RuntimeError(
                     $"String.Left() length must be Integer, got {args[1].Type}.",
                     SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             var len = (int)args[1].AsInt;
             if (len < 0 || len > s.Length)
                 throw new RuntimeError(
@@ -575,7 +575,7 @@ internal static class StringMethods
                 throw new RuntimeError(
                     $"String.Right() length must be Integer, got {args[1].Type}.",
                     SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             var len = (int)args[1].AsInt;
             if (len < 0 || len > s.Length)
                 throw new RuntimeError(
@@ -595,7 +595,7 @@ internal static class StringMethods
                 throw new RuntimeError(
                     $"String.Middle() count must be Integer, got {args[2].Type}.",
                     SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             var start = (int)args[1].AsInt;
             var count = (int)args[2].AsInt;
             if (start < 0 || start > s.Length)
@@ -613,7 +613,7 @@ internal static class StringMethods
 
         vm.RegisterNativeMethod("String", "IsNumeric", 0, (_, args) =>
         {
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             return Value.Bool(s.Length > 0 &&
                               s.All(c => char.IsAsciiDigit(c) || c is '+' or '-' or '.' or 'e' or 'E'));
         });
@@ -624,7 +624,7 @@ internal static class StringMethods
                 throw new RuntimeError(
                     $"String.Repeat() count must be Integer, got {args[1].Type}.",
                     SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             var count = (int)args[1].AsInt;
             // A count of 0 yields "". Negative counts are rejected before Enumerable.Repeat.
             if (count < 0)
@@ -640,7 +640,7 @@ internal static class StringMethods
                 throw new RuntimeError(
                     $"String.CountFields() delimiter must be String, got {args[1].Type}.",
                     SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             var delim = args[1].AsString;
             // An empty string has zero fields. Any non-empty string has at least one.
             if (s.Length == 0) return Value.Int(0);
@@ -671,7 +671,7 @@ internal static class StringMethods
                 throw new RuntimeError(
                     $"String.NthField() field index must be Integer, got {args[2].Type}.",
                     SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             var delim = args[1].AsString;
             var n = (int)args[2].AsInt;
             // An empty source or empty delimiter yields "" for every index, before the loop can
@@ -704,7 +704,7 @@ internal static class StringMethods
 
         vm.RegisterNativeMethod("String", "GetIterator", 0, (vm2, args) =>
         {
-            var s = (string)args[0].Ref!;
+            var s = args[0].AsString;
             // Each GetIterator call creates its own enumerator. Separate loops over the same
             // string do not share position.
             var enumerator = StringCharEnumerator(s);

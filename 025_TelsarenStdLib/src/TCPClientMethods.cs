@@ -24,7 +24,7 @@ internal static partial class TCPClientMethods
         vm.RegisterNativeMethod("TCPClient", "Constructor", 0, (execution, args) =>
         {
             // No arguments for constructor
-            return Value.Null;
+            return Value.NothingValue;
         });
 
         // IsConnected property (getter)
@@ -291,7 +291,7 @@ internal static partial class TCPClientMethods
             CloseConnection(state);
             // The Closed event fires even when nothing was connected.
             FireClosedEvent(execution, args[0].AsObject);
-            return Value.Null;
+            return Value.NothingValue;
         });
     }
 

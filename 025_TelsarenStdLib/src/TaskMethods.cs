@@ -134,7 +134,7 @@ internal static class TaskMethods
                 // composite completes only when every item is a task.
                 if (tl.Kind != ValueKind.Task) continue;
 
-                var t = tl.AsTask();
+                var t = tl.AsTask;
 
                 var onComplete = new Action<TelsarenTask>(completedTask =>
                 {
@@ -193,7 +193,7 @@ internal static class TaskMethods
                 var tl = v.TaskItemValue(args[0], i);
                 if (tl.Kind != ValueKind.Task) continue;
 
-                var t = tl.AsTask();
+                var t = tl.AsTask;
 
                 var onComplete = new Action<TelsarenTask>(completedTask =>
                 {
@@ -201,7 +201,7 @@ internal static class TaskMethods
                     // faults or is cancelled.
                     if (System.Threading.Interlocked.CompareExchange(ref done, 1, 0) == 0)
                     {
-                        if (completedTask.State == TaskState.Succeeded)
+                        if (completedTask.State == TaskState.Completed)
                         {
                             // The winning result is retained again, because the composite task
                             // holds its own reference to it.
@@ -327,21 +327,21 @@ internal static class TaskMethods
 
         // ── Task properties ──
         vm.RegisterNativeProperty("Task", "IsCompleted", static (v, args) =>
-            Value.Boolean(args[0].AsTask().State is TaskState.Succeeded or TaskState.Faulted or TaskState.Cancelled));
+            Value.Bool(args[0].AsTask.State is TaskState.Completed or TaskState.Faulted or TaskState.Cancelled));
         vm.RegisterNativeProperty("Task", "IsCompletedSuccessfully", static (v, args) =>
-            Value.Boolean(args[0].AsTask().State == TaskState.Succeeded));
+            Value.Bool(args[0].AsTask.State == TaskState.Completed));
         vm.RegisterNativeProperty("Task", "IsCancelled", static (v, args) =>
-            Value.Boolean(args[0].AsTask().State == TaskState.Cancelled));
+            Value.Bool(args[0].AsTask.State == TaskState.Cancelled));
         vm.RegisterNativeProperty("Task", "IsFaulted", static (v, args) =>
-            Value.Boolean(args[0].AsTask().State == TaskState.Faulted));
+            Value.Bool(args[0].AsTask.State == TaskState.Faulted));
         vm.RegisterNativeProperty("Task", "Status", static (v, args) =>
-            v.AllocString(args[0].AsTask().State.ToString()));
+            v.AllocString(args[0].AsTask.State.ToString()));
         vm.RegisterNativeProperty("Task", "Result", static (v, args) =>
         {
-            var t = args[0].AsTask();
-            if (t.State != TaskState.Succeeded)
+            var t = args[0].AsTask;
+            if (t.State != TaskState.Completed)
                 throw new RuntimeError("Task.Result is \"Nothing\" until the Task has completed successfully. Await the Task before reading Result.",
-                    args[0].AsTask().CreationSource,
+                    args[0].AsTask.CreationSource,
                     Telsaren.VM.ErrorCategory.TypeMismatch);
             // Each read hands out a new reference, so the result is retained every time the
             // property is read.
@@ -350,7 +350,7 @@ internal static class TaskMethods
         });
         vm.RegisterNativeProperty("Task", "Exception", static (v, args) =>
         {
-            var t = args[0].AsTask();
+            var t = args[0].AsTask;
             // A task that has not faulted returns Nothing instead of throwing.
             if (t.State != TaskState.Faulted) return Value.NothingValue;
             v.RetainValue(Value.Error(t.Fault!));

@@ -109,7 +109,7 @@ internal static partial class UDPSocketMethods
                 timeout,
                 token =>
                 {
-                    return client.ReceiveAsync(token).AsTask();
+                    return client.ReceiveAsync(token).AsTask;
                 },
                 static (owner, result) => CreateDatagramInstance(owner, Encoding.UTF8.GetString(result.Buffer), result.RemoteEndPoint.Address.ToString(), result.RemoteEndPoint.Port));
         });
