@@ -23,7 +23,8 @@ internal static partial class TCPClientMethods
         // Constructor: TCPClient(. . .)
         vm.RegisterNativeMethod("TCPClient", "Constructor", 0, (execution, args) =>
         {
-            // No arguments for constructor
+            // No arguments; the connection state is attached here and filled by Connect.
+            StateTable.AddOrUpdate(args[0].AsObject, new TCPClientState(NativeResourceScope.For(execution)));
             return Value.NothingValue;
         });
 
@@ -102,7 +103,7 @@ internal static partial class TCPClientMethods
                     // dispose it mid-connect; every later step checks it is still the same client.
                     var connect = client.ConnectAsync(host, port, token);
                     await connect.ConfigureAwait(false);
-                    var stream = client.GetStream();
+                    System.IO.Stream stream = client.GetStream();
                     TCPConnectionIo connection;
                     if (useTls)
                     {
@@ -408,7 +409,7 @@ internal static partial class TCPClientMethods
 
     private static void FireClosedEvent(ITelsarenExecution execution, TelsarenInstance instance)
     {
-        ExecutionEvents.Raise(execution, Value.Obj(instance), "TCPClient", "Closed");
+        ExecutionEvents.Raise(execution, Value.Obj(instance), "TCPClient", "Closed", default);
     }
 
     private static bool GetBoolField(TelsarenInstance instance, string name)

@@ -4,6 +4,10 @@ namespace Telsaren.StdLib;
 
 public static partial class WebControlApiDescriptors
 {
+    /// <summary>The descriptor of a Web control type by name (any case), or null for an unknown type.</summary>
+    public static WebControlApiDescriptor? Find(string typeName)
+        => All.FirstOrDefault(descriptor => string.Equals(descriptor.Name, typeName, StringComparison.OrdinalIgnoreCase));
+
     /// <summary>
     /// The SelectionMode property is read as a SelectionMode value but assigned as a String through
     /// setterType. Its description says this lets scripts set it with the desktop strings Single
