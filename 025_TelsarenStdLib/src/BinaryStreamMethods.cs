@@ -20,9 +20,12 @@ internal static partial class BinaryStreamMethods
 
     internal static void Register(Telsaren.VM.IExecutionNativeRegistry vm)
     {
-        // Constructors do nothing here; the stream is attached later through Open or Attach.
-        vm.RegisterNativeMethod("BinaryStream", "Constructor", 1, static (_, _) => Value.NothingValue);
-        vm.RegisterNativeMethod("BinaryStream", "Constructor", 2, static (_, _) => Value.NothingValue);
+        // New BinaryStream(file) opens an existing file; New BinaryStream(file, True) creates or
+        // overwrites it. Both attach the stream through Open.
+        vm.RegisterNativeMethod("BinaryStream", "Constructor", 1, static (exec, args) =>
+            Open(exec, args[0].AsObject, FilePath(args[1]), System.IO.FileMode.Open));
+        vm.RegisterNativeMethod("BinaryStream", "Constructor", 2, static (exec, args) =>
+            Open(exec, args[0].AsObject, FilePath(args[1]), args[2].AsBool ? System.IO.FileMode.Create : System.IO.FileMode.Open));
 
         vm.RegisterNativeMethod("BinaryStream", "ReadBoolean", 0, static (_, args) =>
         {
@@ -620,7 +623,7 @@ internal static partial class BinaryStreamMethods
         // The cancel callback both cancels and disposes the token source, so the token must be
         // captured before this call and never read from the source afterwards.
         Telsaren.VM.IExecutionNativeOperation operation = execution.BeginNativeOperation(
-            Value.Obj(state.Instance),
+            args[..1],
             () =>
             {
                 stop.Cancel();
@@ -695,7 +698,7 @@ internal static partial class BinaryStreamMethods
         var stop = new System.Threading.CancellationTokenSource();
         System.Threading.CancellationToken token = stop.Token;
         Telsaren.VM.IExecutionNativeOperation operation = execution.BeginNativeOperation(
-            Value.Obj(state.Instance),
+            args[..1],
             () =>
             {
                 stop.Cancel();

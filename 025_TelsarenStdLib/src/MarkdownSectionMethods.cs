@@ -22,7 +22,7 @@ internal static class MarkdownSectionMethods
                 // AddOrUpdate means running the constructor again replaces the section and drops
                 // any copy text.
                 Sections.AddOrUpdate(args[0].AsObject, new Section(markdown));
-                return Value.Empty_;
+                return Value.NothingValue;
             });
 
         vm.RegisterNativeMethod("MarkdownSection", "AddCopyAction", 1,
@@ -39,7 +39,7 @@ internal static class MarkdownSectionMethods
                 // Replaces the whole snapshot value, so arrays already returned by Snapshot keep
                 // the old copy text.
                 section.Snapshot = section.Snapshot with { CopyText = copyText };
-                return Value.Empty_;
+                return Value.NothingValue;
             });
 
         vm.RegisterBuiltInClass(new TelsarenClass("MarkdownCopyResult") { IsAbstract = true, IsEnum = true });
