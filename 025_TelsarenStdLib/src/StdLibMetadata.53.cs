@@ -135,5 +135,16 @@ public static partial class StdLibMetadata
 		// Per its doc comment, quality runs from 0 through 100 and applies to JPEG output. The
 		// one-argument overload leaves the choice of PNG or JPEG to the file name handling.
 		r.RegisterMethod("Picture", "Download", [Param("fileName", TypeSymbol.String), Param("quality", TypeSymbol.Integer)], TypeSymbol.Void, isFunction: false, docComment: "Downloads this Picture through the current Web browser session with JPEG quality from 0 through 100.");
+
+		// Graphics properties are writable unless marked read-only; Sub and Fun are Graphics
+		// methods without and with a result, PathSub a GraphicsPath method.
+		void Prop(string name, TypeSymbol type, bool readOnly = false)
+			=> r.RegisterProperty(TypeSymbol.Graphics.Name, name, type, readOnly, false, "Canvas Graphics " + name + ".");
+		void Sub(string name, params (string Name, TypeSymbol Type)[] parameters)
+			=> Fun(name, TypeSymbol.Void, parameters);
+		void Fun(string name, TypeSymbol result, params (string Name, TypeSymbol Type)[] parameters)
+			=> r.RegisterMethod(TypeSymbol.Graphics.Name, name, parameters.Select(parameter => Param(parameter.Name, parameter.Type)).ToList(), result, false, "Canvas Graphics." + name + ".");
+		void PathSub(string name, params (string Name, TypeSymbol Type)[] parameters)
+			=> r.RegisterMethod(TypeSymbol.GraphicsPath.Name, name, parameters.Select(parameter => Param(parameter.Name, parameter.Type)).ToList(), TypeSymbol.Void, false, "GraphicsPath." + name + ".");
 	}
 }
