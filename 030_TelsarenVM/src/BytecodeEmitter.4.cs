@@ -31,7 +31,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             }
             // The module is loaded before the value is evaluated, because SetProperty expects the
             // receiver below the value.
-            EmitOpCode(OpCode.LoadModule, expr.Location);
+            EmitOpCode(OpCode.GetGlobal, expr.Location);
             EmitUInt16(MakeConstant(moduleMember.DeclaringModuleName, expr.Location), expr.Location);
             EmitExpression(expr.Value);
             EmitOpCode(OpCode.SetProperty, expr.Location);
@@ -46,7 +46,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         }
         else if (IsImplicitSharedMember(name))
         {
-            EmitOpCode(OpCode.LoadModule, expr.Location);
+            EmitOpCode(OpCode.GetGlobal, expr.Location);
             // An implicit shared member is stored on the module named after the current class.
             EmitUInt16(MakeConstant(_currentClass.Name, expr.Location), expr.Location);
             EmitExpression(expr.Value);
@@ -164,7 +164,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         {
             if (resolvedMember is not null || IsImplicitSharedMember(name))
             {
-                EmitOpCode(OpCode.LoadModule, expression.Location);
+                EmitOpCode(OpCode.GetGlobal, expression.Location);
                 EmitUInt16(MakeConstant(resolvedMember?.DeclaringModuleName ?? _currentClass.Name,
                     expression.Location), expression.Location);
             }
@@ -185,7 +185,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         }
 
         // A local variable needs no receiver snapshot; the read simply loads the variable again.
-        EmitCompoundOperation(expression, () => EmitVariableExpression(target));
+        EmitCompoundOperation(expression, () => EmitNamedVariable(name, expression.Location));
         EmitSetNamedVariable(name, expression.Location);
     }
 
@@ -223,10 +223,10 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         EmitCompoundOperation(expression, () =>
         {
             EmitPreparedCompoundRead(
-                expression.Operator.Type == TokenType.PlusPlus || expression.Operator.Type == TokenType.MinusMinus ? 0 : target.Indices.Count + 1,
+                target.Indices.Count + 1,
                 expression, () =>
                 {
-                    EmitOpCode(OpCode.GetIndex, expression.Location);
+                    EmitOpCode(OpCode.IndexGet, expression.Location);
                     EmitByte((byte)target.Indices.Count, expression.Location);
                 });
         });
@@ -242,6 +242,14 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         }
         else
             EmitIndexSetFromPreparedTarget(target);
+    }
+
+    /// <summary>Invokes the call's method by name on the receiver and arguments already on the stack.</summary>
+    private void EmitCheckedCallReceiver(CallExpression call, int argumentCount)
+    {
+        EmitOpCode(OpCode.Invoke, call.Location);
+        EmitUInt16(MakeConstant(call.Callee is GetExpression get ? get.Name.Lexeme : "", call.Location), call.Location);
+        EmitArgCount(argumentCount, call.Location);
     }
 
     private void EmitAssignsCallCompoundAssignment(CallExpression target,
@@ -279,10 +287,10 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         EmitCompoundOperation(expression, () =>
             EmitPreparedCompoundRead(argumentCount, expression, () =>
             {
-                EmitOpCode(OpCode.CallDynamic, expression.Location);
-                // Operand 0 followed by the argument count calls the callee already prepared on
-                // the stack with those arguments.
-                EmitUInt16((ushort)0, expression.Location);
+                // The getter is invoked by name on the receiver already prepared on the stack with
+                // those arguments.
+                EmitOpCode(OpCode.Invoke, expression.Location);
+                EmitUInt16(MakeConstant(callee.Name.Lexeme, expression.Location), expression.Location);
                 EmitByte((byte)argumentCount, expression.Location);
             }));
         // By-reference setter arguments are passed through a boxed prepared vector.
@@ -298,11 +306,11 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
     {
         switch (op.Type)
         {
-            case TokenType.PlusEq: EmitOpCode(OpCode.Add, loc); break;
-            case TokenType.MinusEq: EmitOpCode(OpCode.Subtract, loc); break;
-            case TokenType.MulEq: EmitOpCode(OpCode.Multiply, loc); break;
-            case TokenType.DivEq: EmitOpCode(OpCode.Divide, loc); break;
-            case TokenType.ModEq: EmitOpCode(OpCode.Modulo, loc); break;
+            case TokenType.PlusEqual: EmitOpCode(OpCode.Add, loc); break;
+            case TokenType.MinusEqual: EmitOpCode(OpCode.Subtract, loc); break;
+            case TokenType.StarEqual: EmitOpCode(OpCode.Multiply, loc); break;
+            case TokenType.SlashEqual: EmitOpCode(OpCode.Divide, loc); break;
+            case TokenType.BackslashEqual: EmitOpCode(OpCode.IntDivide, loc); break;
             // Only the five arithmetic compound operators lower directly; any other operator is
             // reported here.
             default: Error($"Unknown compound assignment operator '{op.Lexeme}'.", loc); break;

@@ -15,7 +15,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             .ToArray();
         EmitVectorCallWithWriteback(arguments, references, location, () =>
         {
-            EmitOpCode(OpCode.INDEX_CALL, location);
+            EmitOpCode(OpCode.Invoke, location);
             // The same references array is encoded into the constant, so the runtime sees the same
             // ByRef mask that drives the writeback below.
             EmitUInt16(MakeConstant(IndexerInvocation.Encode(setter, info.RuntimeName, references), location), location);
@@ -50,7 +50,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         // Existing bridged callables already return changed ByRef values in order.
         // Reconstruct every argument, optionally apply the existing owner mutation,
         // then lazily rebuild writable ModuleName.Property roots from the request.
-        EmitOpCode(OpCode.PICK, location);
+        EmitOpCode(OpCode.DupAt, location);
         // Copies the value sitting just below the arguments (the receiver or callee), so the
         // original stays put for the writeback pass and the final collapse.
         EmitUInt16((ushort)arguments.Count, location);
@@ -58,7 +58,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         // arguments, PICK 3 repeatedly copies arg0, arg1, arg2 in turn.
         foreach (var argument in arguments)
         {
-            EmitOpCode(OpCode.PICK, argument.Location);
+            EmitOpCode(OpCode.DupAt, argument.Location);
             EmitUInt16((ushort)arguments.Count, argument.Location);
         }
         // After invoke the stack is expected to hold the original arguments followed by one result
@@ -75,24 +75,20 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             // EmitSetNamedVariable instead.
             if (TryEmitByRefPropertyReceiver(root.Variable.Name.Lexeme, root.ModuleMember, location, out var propertyName))
             {
-                EmitOpCode(OpCode.PICK, location);
+                EmitOpCode(OpCode.DupAt, location);
                 EmitUInt16((ushort)(result + 1), location); // root
-                // The value is copied before storing so the variable does not share the slot still
-                // held on the stack.
-                EmitOpCode(OpCode.COPY_VALUE, location);
-                EmitOpCode(OpCode.SET_PROPERTY, location);
+                EmitOpCode(OpCode.SetProperty, location);
                 EmitUInt16(MakeConstant(propertyName!, location), location);
                 // Discards the value the store leaves behind, keeping the depths computed above
                 // valid for the next argument.
-                EmitOpCode(OpCode.POP, location);
+                EmitOpCode(OpCode.Pop, location);
             }
             else
             {
-                EmitOpCode(OpCode.PICK, location);
+                EmitOpCode(OpCode.DupAt, location);
                 EmitUInt16((ushort)result, location);
-                EmitOpCode(OpCode.COPY_VALUE, location);
                 EmitSetNamedVariable(root.Variable.Name.Lexeme, location);
-                EmitOpCode(OpCode.POP, location);
+                EmitOpCode(OpCode.Pop, location);
             }
         }
         // Collapses the arguments plus the receiver slot picked first, leaving the call's results
@@ -112,20 +108,20 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             var hint = TryGetIndexReceiverHint(expr.Object);
             switch (hint)
             {
-                case ContainerEmissionHint.List:
-                    EmitOpCode(OpCode.INDEX_LIST_SET, expr.Location);
+                case ContainerEmissionHint.Array:
+                    EmitOpCode(OpCode.IndexSetArray, expr.Location);
                     break;
                 case ContainerEmissionHint.Dictionary:
-                    EmitOpCode(OpCode.INDEX_DICT_SET, expr.Location);
+                    EmitOpCode(OpCode.IndexSetDictionary, expr.Location);
                     break;
                 default:
-                    EmitOpCode(OpCode.INDEX_SET, expr.Location);
+                    EmitOpCode(OpCode.IndexSet, expr.Location);
                     break;
             }
         }
         else
         {
-            EmitOpCode(OpCode.INDEX_SET_N, expr.Location);
+            EmitOpCode(OpCode.IndexSetN, expr.Location);
             EmitArgCount(expr.Indices.Count, expr.Location);
         }
     }
@@ -141,20 +137,20 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             var hint = TryGetIndexReceiverHint(expr.Object);
             switch (hint)
             {
-                case ContainerEmissionHint.List:
-                    EmitOpCode(OpCode.INDEX_LIST_SET, expr.Location);
+                case ContainerEmissionHint.Array:
+                    EmitOpCode(OpCode.IndexSetArray, expr.Location);
                     break;
                 case ContainerEmissionHint.Dictionary:
-                    EmitOpCode(OpCode.INDEX_DICT_SET, expr.Location);
+                    EmitOpCode(OpCode.IndexSetDictionary, expr.Location);
                     break;
                 default:
-                    EmitOpCode(OpCode.INDEX_SET, expr.Location);
+                    EmitOpCode(OpCode.IndexSet, expr.Location);
                     break;
             }
         }
         else
         {
-            EmitOpCode(OpCode.INDEX_SET_N, expr.Location);
+            EmitOpCode(OpCode.IndexSetN, expr.Location);
             EmitArgCount(expr.Indices.Count, expr.Location);
         }
     }
@@ -165,7 +161,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
     {
         EmitExpression(stmt.Expression);
         // The statement discards the expression's value so the stack stays balanced.
-        EmitOpCode(OpCode.POP, stmt.Location);
+        EmitOpCode(OpCode.Pop, stmt.Location);
         return VoidReturn.Instance;
     }
 
@@ -203,7 +199,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             if (indexHint != ContainerEmissionHint.Unknown)
                 _globalIndexHints[_currentModule.QualifiedName + "." + stmt.Name.Lexeme] = indexHint;
             EmitVarInitializerOrDefault(stmt);
-            EmitOpCode(OpCode.SET_GLOBAL, stmt.Location);
+            EmitOpCode(OpCode.SetGlobal, stmt.Location);
             EmitUInt16(MakeConstant(stmt.Name.Lexeme, stmt.Location), stmt.Location);
             // Note: SET_GLOBAL peeks and leaves value on stack, caller may need POP
             return VoidReturn.Instance;
@@ -232,7 +228,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             // The name is recorded before SET_GLOBAL_VAR so later references know it is a
             // stack/dictionary global.
             _globalValueNames.Add(stmt.Name.Lexeme);
-            EmitOpCode(OpCode.SET_GLOBAL_VAR, stmt.Location);
+            EmitOpCode(OpCode.DefineGlobal, stmt.Location);
             EmitUInt16(MakeConstant(stmt.Name.Lexeme, stmt.Location), stmt.Location);
             return VoidReturn.Instance;
         }
@@ -259,7 +255,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
     private void EmitDefaultReturn(Token? returnType, SourceLocation loc, bool isArrayReturn = false)
     {
         EmitDefaultValueForType(returnType, loc, isArrayReturn);
-        EmitOpCode(_isAsyncMethod ? OpCode.ASYNC_RETURN : OpCode.RETURN, loc);
+        EmitOpCode(_isAsyncMethod ? OpCode.AsyncReturn : OpCode.Return, loc);
     }
     /// <summary>
     /// Arrays default to an empty list whatever the element type. A missing type, or an unknown one
@@ -269,19 +265,19 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
     {
         if (isArray || IsArrayTypeName(typeName))
         {
-            EmitOpCode(OpCode.NEW_LIST, loc);
+            EmitOpCode(OpCode.Array, loc);
             EmitUInt16(0, loc);
             return;
         }
         if (typeName == null)
         {
-            EmitOpCode(OpCode.NOTHING, loc);
+            EmitOpCode(OpCode.Nothing, loc);
             return;
         }
         switch (typeName.Value.Lexeme.ToUpperInvariant())
         {
             case "INTEGER32":
-                EmitConstant(new Integer32Constant(0), loc);
+                EmitConstant(new Integer32Constant(0, false), loc);
                 return;
             case "UINTEGER32":
                 EmitConstant(new Integer32Constant(0, true), loc);
@@ -299,7 +295,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 EmitConstant("", loc);
                 return;
             case "BOOLEAN":
-                EmitOpCode(OpCode.FALSE, loc);
+                EmitOpCode(OpCode.False, loc);
                 return;
             case "DATETIME":
                 EmitConstant(DateTime.MinValue, loc);
@@ -321,7 +317,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             EmitConstant(enumValue, loc);
             return;
         }
-        EmitOpCode(OpCode.NOTHING, loc);
+        EmitOpCode(OpCode.Nothing, loc);
     }
 
     /// <summary>
@@ -333,7 +329,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         switch (type.Name.ToUpperInvariant())
         {
             case "INTEGER32":
-                EmitConstant(new Integer32Constant(0), loc);
+                EmitConstant(new Integer32Constant(0, false), loc);
                 break;
             case "UINTEGER32":
                 EmitConstant(new Integer32Constant(0, true), loc);
@@ -352,7 +348,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 EmitConstant("", loc);
                 break;
             case "BOOLEAN":
-                EmitOpCode(OpCode.FALSE, loc);
+                EmitOpCode(OpCode.False, loc);
                 break;
             case "DATETIME":
                 EmitConstant(DateTime.MinValue, loc);
@@ -367,7 +363,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 EmitConstant(new DurationConstant(0), loc);
                 break;
             default:
-                EmitOpCode(OpCode.NOTHING, loc);
+                EmitOpCode(OpCode.Nothing, loc);
                 break;
         }
     }
@@ -409,7 +405,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             if (indexHint != ContainerEmissionHint.Unknown)
                 _globalIndexHints[stmt.Name.Lexeme] = indexHint;
             EmitExpression(stmt.Initializer);
-            EmitOpCode(OpCode.SET_GLOBAL_VAR, stmt.Location);
+            EmitOpCode(OpCode.DefineGlobal, stmt.Location);
             EmitUInt16(MakeConstant(stmt.Name.Lexeme, stmt.Location), stmt.Location);
             return VoidReturn.Instance;
         }
@@ -420,17 +416,17 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         EmitExpression(stmt.Initializer);
         // SET_GLOBAL leaves the value on the stack, which SET_SHARED and ADD_PROPERTY_WITH_INIT
         // then use.
-        EmitOpCode(OpCode.SET_GLOBAL, stmt.Location);
+        EmitOpCode(OpCode.SetGlobal, stmt.Location);
         EmitUInt16(MakeConstant(stmt.Name.Lexeme, stmt.Location), stmt.Location);
         // The canonical spelling is preferred, then the written lexeme; an untyped constant is
         // registered as Object.
         var typeName = stmt.TypeName.HasValue
             ? TryGetCanonicalDeclaredTypeName(stmt.TypeName.Value) ?? stmt.TypeName.Value.Lexeme
             : "Object";
-        EmitOpCode(OpCode.SET_SHARED, stmt.Location);
+        EmitOpCode(OpCode.FieldTypeMeta, stmt.Location);
         EmitUInt16(MakeConstant(stmt.Name.Lexeme, stmt.Location), stmt.Location);
         EmitUInt16(MakeConstant(typeName, stmt.Location), stmt.Location);
-        EmitOpCode(OpCode.ADD_PROPERTY_WITH_INIT, stmt.Location);
+        EmitOpCode(OpCode.PropertyMeta, stmt.Location);
         EmitUInt16(MakeConstant(stmt.Name.Lexeme, stmt.Location), stmt.Location);
         EmitByte(1, stmt.Location); // 1 = PROP_SHAREDCONST
     }
@@ -440,22 +436,22 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         EmitExpression(stmt.Condition);
         // The else-if conditions start where the false jump lands, so each branch is tested only
         // after the previous one has failed.
-        int thenJump = EmitJump(OpCode.JUMP_IF_FALSE, stmt.Location);
+        int thenJump = EmitJump(OpCode.JumpIfFalse, stmt.Location);
 
         EmitStatementList(stmt.ThenBranch, stmt.Location);
 
         // Emitted even when there is no else or else-if, so the then-branch jumps past whatever
         // follows it.
-        int elseJump = EmitJump(OpCode.JUMP, stmt.Location);
+        int elseJump = EmitJump(OpCode.Jump, stmt.Location);
         PatchJump(thenJump);
 
         var elseIfJumps = new List<int>();
         foreach (var (cond, body) in stmt.ElseIfBranches)
         {
             EmitExpression(cond);
-            int ifJump = EmitJump(OpCode.JUMP_IF_FALSE, stmt.Location);
+            int ifJump = EmitJump(OpCode.JumpIfFalse, stmt.Location);
             EmitStatementList(body, stmt.Location);
-            elseIfJumps.Add(EmitJump(OpCode.JUMP, stmt.Location));
+            elseIfJumps.Add(EmitJump(OpCode.Jump, stmt.Location));
             PatchJump(ifJump);
         }
 
@@ -484,7 +480,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         _loops.Push(loop);
 
         EmitExpression(stmt.Condition);
-        int exitJump = EmitJump(OpCode.JUMP_IF_FALSE, stmt.Location);
+        int exitJump = EmitJump(OpCode.JumpIfFalse, stmt.Location);
 
         EmitStatementList(stmt.Body, stmt.Location);
 
@@ -507,41 +503,41 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
 
         switch (stmt.Kind)
         {
-            case DoLoopKind.PreWhile:
+            case DoLoopKind.DoWhile:
                 {
                     EmitExpression(stmt.Condition);
-                    int exitJump = EmitJump(OpCode.JUMP_IF_FALSE, stmt.Location);
+                    int exitJump = EmitJump(OpCode.JumpIfFalse, stmt.Location);
                     EmitStatementList(stmt.Body, stmt.Location);
                     EmitLoop(loopStart, stmt.Location);
                     PatchJump(exitJump);
                 }
                 break;
 
-            case DoLoopKind.PreUntil:
+            case DoLoopKind.DoUntil:
                 {
                     EmitExpression(stmt.Condition);
-                    int exitJump = EmitJump(OpCode.JUMP_IF_TRUE, stmt.Location);
+                    int exitJump = EmitJump(OpCode.JumpIfTrue, stmt.Location);
                     EmitStatementList(stmt.Body, stmt.Location);
                     EmitLoop(loopStart, stmt.Location);
                     PatchJump(exitJump);
                 }
                 break;
 
-            case DoLoopKind.PostWhile:
+            case DoLoopKind.LoopWhile:
                 {
                     EmitStatementList(stmt.Body, stmt.Location);
                     EmitExpression(stmt.Condition);
-                    int exitJump = EmitJump(OpCode.JUMP_IF_FALSE, stmt.Location);
+                    int exitJump = EmitJump(OpCode.JumpIfFalse, stmt.Location);
                     EmitLoop(loopStart, stmt.Location);
                     PatchJump(exitJump);
                 }
                 break;
 
-            case DoLoopKind.PostUntil:
+            case DoLoopKind.LoopUntil:
                 {
                     EmitStatementList(stmt.Body, stmt.Location);
                     EmitExpression(stmt.Condition);
-                    int exitJump = EmitJump(OpCode.JUMP_IF_TRUE, stmt.Location);
+                    int exitJump = EmitJump(OpCode.JumpIfTrue, stmt.Location);
                     EmitLoop(loopStart, stmt.Location);
                     PatchJump(exitJump);
                 }
@@ -609,7 +605,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         // can move past the end without overflowing the narrow counter.
         DeclareLocal("$next", stmt.Location, false);
         EmitGetLocal(counterSlot, stmt.Location);
-        EmitOpCode(OpCode.CAST, stmt.Location);
+        EmitOpCode(OpCode.Cast, stmt.Location);
         EmitUInt16(MakeConstant("Integer", stmt.Location), stmt.Location);
         var nextSlot = ResolveLocal("$next");
 
@@ -623,39 +619,39 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         // A zero step counts as upward, so with start <= end the loop never ends unless the body
         // exits.
         EmitConstant(0L, stmt.Location);
-        EmitOpCode(OpCode.GREATER_EQUAL, stmt.Location);
-        var downward = EmitJump(OpCode.JUMP_IF_FALSE, stmt.Location);
+        EmitOpCode(OpCode.GreaterEqual, stmt.Location);
+        var downward = EmitJump(OpCode.JumpIfFalse, stmt.Location);
         EmitGetLocal(nextSlot, stmt.Location);
         EmitGetLocal(endSlot, stmt.Location);
-        EmitOpCode(OpCode.LESS_EQUAL, stmt.Location);
-        var conditionDone = EmitJump(OpCode.JUMP, stmt.Location);
+        EmitOpCode(OpCode.LessEqual, stmt.Location);
+        var conditionDone = EmitJump(OpCode.Jump, stmt.Location);
         PatchJump(downward);
         EmitGetLocal(nextSlot, stmt.Location);
         EmitGetLocal(endSlot, stmt.Location);
-        EmitOpCode(OpCode.GREATER_EQUAL, stmt.Location);
+        EmitOpCode(OpCode.GreaterEqual, stmt.Location);
         PatchJump(conditionDone);
-        var exitJump = EmitJump(OpCode.JUMP_IF_FALSE, stmt.Location);
+        var exitJump = EmitJump(OpCode.JumpIfFalse, stmt.Location);
 
         // Bind the owner-width loop variable at body start.
         EmitGetLocal(nextSlot, stmt.Location);
-        EmitOpCode(OpCode.CAST, stmt.Location);
+        EmitOpCode(OpCode.Cast, stmt.Location);
         EmitUInt16(MakeConstant(width, stmt.Location), stmt.Location);
-        EmitOpCode(OpCode.SET_LOCAL, stmt.Location);
+        EmitOpCode(OpCode.SetLocal, stmt.Location);
         EmitSlot(counterSlot, stmt.Location);
-        EmitOpCode(OpCode.POP, stmt.Location);
+        EmitOpCode(OpCode.Pop, stmt.Location);
 
         EmitStatementList(stmt.Body, stmt.Location);
         // Continue lands here so the step is still applied.
         PatchContinueJumps(loop);
 
         EmitGetLocal(counterSlot, stmt.Location);
-        EmitOpCode(OpCode.CAST, stmt.Location);
+        EmitOpCode(OpCode.Cast, stmt.Location);
         EmitUInt16(MakeConstant("Integer", stmt.Location), stmt.Location);
         EmitGetLocal(stepSlot, stmt.Location);
-        EmitOpCode(OpCode.ADD, stmt.Location);
-        EmitOpCode(OpCode.SET_LOCAL, stmt.Location);
+        EmitOpCode(OpCode.Add, stmt.Location);
+        EmitOpCode(OpCode.SetLocal, stmt.Location);
         EmitSlot(nextSlot, stmt.Location);
-        EmitOpCode(OpCode.POP, stmt.Location);
+        EmitOpCode(OpCode.Pop, stmt.Location);
 
         EmitLoop(loopStart, stmt.Location);
 
@@ -678,13 +674,13 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         EmitExpression(stmt.End);
         // The end and the widened counter are converted once here; FOR_INIT and FOR_NEXT then
         // compare in 32-bit form without rereading the expression.
-        EmitOpCode(OpCode.CONV_I32, stmt.Location);
+        EmitOpCode(OpCode.WidenIntegral, stmt.Location);
         EmitUInt16(MakeConstant("Integer", stmt.Location), stmt.Location);
         var endSlot = ResolveLocal("$end");
 
         DeclareLocal("$next", stmt.Location, false);
         EmitGetLocal(counterSlot, stmt.Location);
-        EmitOpCode(OpCode.CONV_I32, stmt.Location);
+        EmitOpCode(OpCode.WidenIntegral, stmt.Location);
         EmitUInt16(MakeConstant("Integer", stmt.Location), stmt.Location);
         var nextSlot = ResolveLocal("$next");
 
@@ -694,7 +690,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         { ContinueUsesForwardJump = true };
         _loops.Push(loop);
 
-        EmitOpCode(stmt.IsDownTo ? OpCode.FOR_INIT_I32_DOWN : OpCode.FOR_INIT_I32_UP,
+        EmitOpCode(stmt.IsDownTo ? OpCode.ForFixedCheckDown : OpCode.ForFixedCheckUp,
             stmt.Location);
         EmitSlot(counterSlot, stmt.Location);
         EmitSlot(nextSlot, stmt.Location);
@@ -706,7 +702,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         EmitStatementList(stmt.Body, stmt.Location);
         PatchContinueJumps(loop);
 
-        EmitOpCode(stmt.IsDownTo ? OpCode.FOR_NEXT_I32_DOWN : OpCode.FOR_NEXT_I32_UP,
+        EmitOpCode(stmt.IsDownTo ? OpCode.ForFixedAdvanceDown : OpCode.ForFixedAdvanceUp,
             stmt.Location);
         EmitSlot(counterSlot, stmt.Location);
         EmitSlot(nextSlot, stmt.Location);

@@ -16,41 +16,41 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         // Member values are registered before any bytecode so references to them, including from
         // nested members, can be resolved while emitting.
         PreRegisterEnumValues(stmt, containerName);
-        EmitOpCode(OpCode.TYPE, stmt.Location);
+        EmitOpCode(OpCode.Class, stmt.Location);
         EmitUInt16(MakeConstant(qualifiedEnumName, stmt.Location), stmt.Location);
         EmitByte((byte)Telsaren.Compiler.RuntimeTypeKind.Enum, stmt.Location);
-        EmitOpCode(OpCode.SET_GLOBAL, stmt.Location);
+        EmitOpCode(OpCode.SetGlobal, stmt.Location);
         EmitUInt16(MakeConstant(qualifiedEnumName, stmt.Location), stmt.Location);
 
         // Inside a module body the enum is also stored as a field on the module object under its
         // unqualified name.
         if (IsCurrentModuleBody())
         {
-            EmitOpCode(OpCode.GET_GLOBAL, stmt.Location);
+            EmitOpCode(OpCode.GetGlobal, stmt.Location);
             EmitUInt16(MakeConstant(_currentModule.QualifiedName, stmt.Location), stmt.Location);
-            EmitOpCode(OpCode.GET_GLOBAL, stmt.Location);
+            EmitOpCode(OpCode.GetGlobal, stmt.Location);
             EmitUInt16(MakeConstant(qualifiedEnumName, stmt.Location), stmt.Location);
-            EmitOpCode(OpCode.SET_FIELD, stmt.Location);
+            EmitOpCode(OpCode.SetProperty, stmt.Location);
             EmitUInt16(MakeConstant(enumName, stmt.Location), stmt.Location);
-            EmitOpCode(OpCode.POP, stmt.Location); // discard result of SET_FIELD
+            EmitOpCode(OpCode.Pop, stmt.Location); // discard result of SET_FIELD
         }
 
         // Inside a class that is not a module body, the enum becomes a field of the class instead;
         // the two cases never both apply.
         if (_currentClass != null && !IsCurrentModuleBody())
         {
-            EmitOpCode(OpCode.GET_GLOBAL, stmt.Location);
+            EmitOpCode(OpCode.GetGlobal, stmt.Location);
             EmitUInt16(MakeConstant(_currentClass.Name, stmt.Location), stmt.Location);
-            EmitOpCode(OpCode.GET_GLOBAL, stmt.Location);
+            EmitOpCode(OpCode.GetGlobal, stmt.Location);
             EmitUInt16(MakeConstant(qualifiedEnumName, stmt.Location), stmt.Location);
-            EmitOpCode(OpCode.SET_FIELD, stmt.Location);
+            EmitOpCode(OpCode.SetProperty, stmt.Location);
             EmitUInt16(MakeConstant(enumName, stmt.Location), stmt.Location);
-            EmitOpCode(OpCode.POP, stmt.Location); // discard result of SET_FIELD
+            EmitOpCode(OpCode.Pop, stmt.Location); // discard result of SET_FIELD
         }
 
         // The enum type stays on the stack while ENUM_VALUE runs for each member and is popped
         // once after the loop.
-        EmitOpCode(OpCode.GET_GLOBAL, stmt.Location);
+        EmitOpCode(OpCode.GetGlobal, stmt.Location);
         EmitUInt16(MakeConstant(qualifiedEnumName, stmt.Location), stmt.Location);
         long nextValue = 0;
         foreach (var (name, explicitValue) in stmt.Members)
@@ -76,12 +76,12 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             }
 
             EmitConstant(nextValue, name.Location);
-            EmitOpCode(OpCode.ENUM_VALUE, name.Location);
+            EmitOpCode(OpCode.DeclareSharedField, name.Location);
             EmitUInt16(MakeConstant(name.Lexeme, name.Location), name.Location);
             nextValue++;
         }
 
-        EmitOpCode(OpCode.POP, stmt.Location); // pop loaded enum type
+        EmitOpCode(OpCode.Pop, stmt.Location); // pop loaded enum type
 
         return VoidReturn.Instance;
     }
@@ -91,27 +91,27 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         var runtimeInterfaceName = QualifyTypeName(interfaceName, CurrentTypeContainerName);
         _knownTypes.Add(runtimeInterfaceName);
         // Create the interface type on the stack
-        EmitOpCode(OpCode.TYPE, stmt.Location);
+        EmitOpCode(OpCode.Class, stmt.Location);
         EmitUInt16(MakeConstant(runtimeInterfaceName, stmt.Location), stmt.Location);
         EmitByte((byte)Telsaren.Compiler.RuntimeTypeKind.Interface, stmt.Location);
 
         // Register it as `interfaceName` in globals
-        EmitOpCode(OpCode.SET_GLOBAL, stmt.Location);
+        EmitOpCode(OpCode.SetGlobal, stmt.Location);
         EmitUInt16(MakeConstant(runtimeInterfaceName, stmt.Location), stmt.Location);
 
         if (_currentModule != null)
         {
-            EmitOpCode(OpCode.GET_GLOBAL, stmt.Location);
+            EmitOpCode(OpCode.GetGlobal, stmt.Location);
             EmitUInt16(MakeConstant(_currentModule.QualifiedName, stmt.Location), stmt.Location);
-            EmitOpCode(OpCode.GET_GLOBAL, stmt.Location);
+            EmitOpCode(OpCode.GetGlobal, stmt.Location);
             EmitUInt16(MakeConstant(runtimeInterfaceName, stmt.Location), stmt.Location);
-            EmitOpCode(OpCode.SET_FIELD, stmt.Location);
+            EmitOpCode(OpCode.SetProperty, stmt.Location);
             EmitUInt16(MakeConstant(interfaceName, stmt.Location), stmt.Location);
-            EmitOpCode(OpCode.POP, stmt.Location); // discard result of SET_FIELD
+            EmitOpCode(OpCode.Pop, stmt.Location); // discard result of SET_FIELD
         }
 
         // Register each method by name (prototypes only, no actual body)
-        EmitOpCode(OpCode.GET_GLOBAL, stmt.Location);
+        EmitOpCode(OpCode.GetGlobal, stmt.Location);
         EmitUInt16(MakeConstant(runtimeInterfaceName, stmt.Location), stmt.Location); // Load interface type for method declarations
         foreach (var method in stmt.Methods)
         {
@@ -120,7 +120,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 var name = subDecl.Name.Lexeme + "/" + BuildTypeSignature(subDecl.Parameters);
 
                 // Add method signature to interface type (no bytecode needed for interface methods)
-                EmitOpCode(OpCode.DECLARE_METHOD, stmt.Location);
+                EmitOpCode(OpCode.AbstractMethod, stmt.Location);
                 EmitUInt16(MakeConstant(name, stmt.Location), stmt.Location);
             }
             else if (method is FunctionDeclaration funcDecl)
@@ -128,17 +128,17 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 var name = funcDecl.Name.Lexeme + "/" + BuildTypeSignature(funcDecl.Parameters);
 
                 // Add method signature to interface type (no bytecode needed for interface methods)
-                EmitOpCode(OpCode.DECLARE_METHOD, stmt.Location);
+                EmitOpCode(OpCode.AbstractMethod, stmt.Location);
                 EmitUInt16(MakeConstant(name, stmt.Location), stmt.Location);
             }
             else if (method is EventDeclaration eventDecl)
             {
-                EmitOpCode(OpCode.DECLARE_EVENT, stmt.Location);
+                EmitOpCode(OpCode.DeclareEvent, stmt.Location);
                 EmitUInt16(MakeConstant(eventDecl.Name.Lexeme, stmt.Location), stmt.Location);
             }
             else if (method is PropertyDeclaration propertyDecl)
             {
-                EmitOpCode(OpCode.DECLARE_METHOD, propertyDecl.Location);
+                EmitOpCode(OpCode.AbstractMethod, propertyDecl.Location);
                 // A property getter takes no parameters, so its key ends in a bare "/".
                 EmitUInt16(MakeConstant("$get_" + propertyDecl.Name.Lexeme + "/", propertyDecl.Location), propertyDecl.Location);
                 if (!propertyDecl.IsReadonly)
@@ -147,12 +147,12 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                     // signature of a property setter declared elsewhere.
                     var setValueParam = new Parameter(new Token(Telsaren.Compiler.TokenType.Identifier, "value", null, propertyDecl.Location), propertyDecl.TypeName, null, false, false, false, false, propertyDecl.IsArray, false);
                     var setName = "$set_" + propertyDecl.Name.Lexeme + "/" + BuildTypeSignature([setValueParam]);
-                    EmitOpCode(OpCode.DECLARE_METHOD, propertyDecl.Location);
+                    EmitOpCode(OpCode.AbstractMethod, propertyDecl.Location);
                     EmitUInt16(MakeConstant(setName, propertyDecl.Location), propertyDecl.Location);
                 }
             }
         }
-        EmitOpCode(OpCode.POP, stmt.Location); // pop loaded interface type
+        EmitOpCode(OpCode.Pop, stmt.Location); // pop loaded interface type
 
         return VoidReturn.Instance;
     }
@@ -195,27 +195,27 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             }
         }
 
-        EmitOpCode(OpCode.TYPE, stmt.Location);
+        EmitOpCode(OpCode.Class, stmt.Location);
         EmitUInt16(MakeConstant(qualifiedModuleName, stmt.Location), stmt.Location);
         EmitByte((byte)Telsaren.Compiler.RuntimeTypeKind.Module, stmt.Location);
-        EmitOpCode(OpCode.SET_GLOBAL, stmt.Location);
+        EmitOpCode(OpCode.SetGlobal, stmt.Location);
         EmitUInt16(MakeConstant(qualifiedModuleName, stmt.Location), stmt.Location);
 
         // A nested module is also stored as a field of its enclosing module under its short name.
         if (previousModule != null)
         {
-            EmitOpCode(OpCode.GET_GLOBAL, stmt.Location);
+            EmitOpCode(OpCode.GetGlobal, stmt.Location);
             EmitUInt16(MakeConstant(previousModule.QualifiedName, stmt.Location), stmt.Location);
-            EmitOpCode(OpCode.GET_GLOBAL, stmt.Location);
+            EmitOpCode(OpCode.GetGlobal, stmt.Location);
             EmitUInt16(MakeConstant(qualifiedModuleName, stmt.Location), stmt.Location);
-            EmitOpCode(OpCode.SET_FIELD, stmt.Location);
+            EmitOpCode(OpCode.SetProperty, stmt.Location);
             EmitUInt16(MakeConstant(moduleName, stmt.Location), stmt.Location);
-            EmitOpCode(OpCode.POP, stmt.Location); // discard result of SET_FIELD
+            EmitOpCode(OpCode.Pop, stmt.Location); // discard result of SET_FIELD
         }
 
-        EmitOpCode(OpCode.DECLARE_MODULE, stmt.Location);
+        EmitOpCode(OpCode.DefineGlobal, stmt.Location);
         EmitUInt16(MakeConstant(qualifiedModuleName, stmt.Location), stmt.Location);
-        EmitOpCode(OpCode.GET_GLOBAL, stmt.Location);
+        EmitOpCode(OpCode.GetGlobal, stmt.Location);
         EmitUInt16(MakeConstant(qualifiedModuleName, stmt.Location), stmt.Location);
 
         // The module type pushed by GET_GLOBAL is kept in a hidden local slot while its members
@@ -344,7 +344,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         // preamble and body so their locals come after it.
         if (!isShared && childEmitter.ContainsInlineFunction(body, parameters))
         {
-            childEmitter.EmitOpCode(OpCode.LEXICAL_SELF, loc);
+            childEmitter.EmitOpCode(OpCode.Self, loc);
             childEmitter.DeclareLocal(LexicalSelfSlot, loc);
             childEmitter._lexicalSelfName = LexicalSelfSlot;
         }
@@ -358,7 +358,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         if (type == FunctionType.Constructor)
         {
             childEmitter.EmitGetLocal(0, loc); // 'this' is always local 0
-            childEmitter.EmitOpCode(OpCode.RETURN, loc);
+            childEmitter.EmitOpCode(OpCode.Return, loc);
         }
         else
         {
@@ -370,7 +370,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         _errors.AddRange(childEmitter._errors);
         var childFunc = childEmitter._function;
         var c = MakeConstant(childFunc, loc);
-        EmitOpCode(OpCode.CLOSURE, loc);
+        EmitOpCode(OpCode.Closure, loc);
         EmitUInt16(c, loc);
         for (int i = 0; i < childFunc.UpvalueCount; i++)
         {
@@ -381,14 +381,14 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         }
 
         var methodDictName = methodDictKey;
-        EmitOpCode(isShared ? OpCode.DECLARE_SHARED_METHOD : OpCode.METHOD, loc);
+        EmitOpCode(isShared ? OpCode.SharedMethod : OpCode.Method, loc);
         EmitUInt16(MakeConstant(methodDictName, loc), loc);
 
         // Shared module methods get a second closure over the same constant, stored as a global
         // named "Module.Name" so they can be called without going through the module object.
         if (_currentModule != null && isShared)
         {
-            EmitOpCode(OpCode.CLOSURE, loc);
+            EmitOpCode(OpCode.Closure, loc);
             EmitUInt16(c, loc);
             for (int i = 0; i < childFunc.UpvalueCount; i++)
             {
@@ -396,7 +396,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 EmitSlot(childEmitter._upvalues[i].Index, loc);
             }
             var moduleMethodName = $"{_currentModule.QualifiedName}.{name}";
-            EmitOpCode(OpCode.SET_GLOBAL, loc);
+            EmitOpCode(OpCode.SetGlobal, loc);
             EmitUInt16(MakeConstant(moduleMethodName, loc), loc);
         }
 
@@ -405,7 +405,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         if (parameters.Count > 0 && parameters[0].IsExtends && _currentModule != null)
         {
             var extendedTypeName = parameters[0].TypeName?.Lexeme ?? "Object";
-            EmitOpCode(OpCode.DECLARE_EXTENSION, loc);
+            EmitOpCode(OpCode.RegisterExtension, loc);
             EmitUInt16(MakeConstant(extendedTypeName, loc), loc);
             EmitUInt16(MakeConstant(methodDictName, loc), loc);
         }
@@ -434,14 +434,14 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         }
 
         childEmitter.EmitExpression(expr.Body);
-        childEmitter.EmitOpCode(OpCode.RETURN, expr.Location);
+        childEmitter.EmitOpCode(OpCode.Return, expr.Location);
 
         _errors.AddRange(childEmitter._errors);
 
         var childFunc = childEmitter._function;
         var c = MakeConstant(childFunc, expr.Location);
 
-        EmitOpCode(OpCode.CLOSURE, expr.Location);
+        EmitOpCode(OpCode.Closure, expr.Location);
         EmitUInt16(c, expr.Location);
         for (int i = 0; i < childFunc.UpvalueCount; i++)
         {
@@ -532,23 +532,23 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             // the default runs for calls with 0, 1 or 2 arguments.
             int providedCount = i + 1;
 
-            EmitOpCode(OpCode.CALL_ARG_COUNT, loc);
+            EmitOpCode(OpCode.GetArgCount, loc);
             EmitConstant((long)providedCount, loc);
-            EmitOpCode(OpCode.GE, loc);
+            EmitOpCode(OpCode.GreaterEqual, loc);
 
             // The comparison result is popped by the jump on both paths, so nothing extra is left
             // on the stack when the default is skipped.
-            int skipJump = EmitJump(OpCode.JUMP_IF_FALSE, loc);
+            int skipJump = EmitJump(OpCode.JumpIfFalse, loc);
 
             EmitExpression(p.DefaultValue);
             // By-ref parameters hold a reference cell, so the default must be wrapped to match
             // what a caller would have passed.
-            if (p.IsByRef) EmitOpCode(OpCode.WRAP_REF, loc);
-            EmitOpCode(OpCode.SET_LOCAL, loc);
+            if (p.IsByRef) EmitOpCode(OpCode.MakeRef, loc);
+            EmitOpCode(OpCode.SetLocal, loc);
             EmitSlot(slot, loc);
             // SET_LOCAL leaves the assigned value on the stack; it is discarded to keep the stack
             // balanced.
-            EmitOpCode(OpCode.POP, loc);
+            EmitOpCode(OpCode.Pop, loc);
 
             PatchJump(skipJump);
         }
