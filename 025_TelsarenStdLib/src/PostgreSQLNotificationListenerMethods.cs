@@ -38,7 +38,7 @@ internal static partial class PostgreSQLNotificationListenerMethods
                     throw NativeHelpers.Panic("PostgreSQLNotificationListener's constructor expects Str for the connection string " +
                                               $"but got {connection.TypeName(vm)}");
                 var state = CreateState(args[0], GetInstance(args), "PostgreSQLNotificationListener.Constructor",
-                    string.Concat(connection.AsStr(vm), NpgsqlConnectionOptions.Reject(args, 2)));
+                    string.Concat(connection.AsString(vm), NpgsqlConnectionOptions.Reject(args, 2)));
                 AssignField(state.Instance, "Database", NativeHelpers.Arg(args, 1));
                 AssignField(state.Instance, "Host", NativeHelpers.Arg(args, 2));
                 AssignField(state.Instance, "Port", NativeHelpers.Arg(args, 3));

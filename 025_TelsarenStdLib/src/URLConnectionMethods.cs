@@ -106,7 +106,7 @@ static partial class URLConnectionMethods
                 vm2,
                 instance,
                 state,
-                ((VM.VM)vm2).Memory.GetString(args[1].AsObj),
+                ((VM.VM)vm2).Memory.GetString(args[1].AsObject),
                 RequestAddress(args[2]),
                 args[2].AsObject is TelsarenInstance(Class: { Name: "HTTPRequest" }));
         });
@@ -129,7 +129,7 @@ static partial class URLConnectionMethods
                 owner,
                 instance,
                 state,
-                ((VM.VM)owner).Memory.GetString(args[1].AsObj),
+                ((VM.VM)owner).Memory.GetString(args[1].AsObject),
                 RequestAddress(args[2]),
                 args[2].AsObject is TelsarenInstance(Class: { Name: "HTTPRequest" }));
             return Value.NothingValue;
@@ -138,7 +138,7 @@ static partial class URLConnectionMethods
         vm.RegisterNativeMethod("URLConnection", "SetRequestContent", 2, static (vm2, args) =>
         {
             var state = GetState(args);
-            var mimeType = vm2.Memory.GetString(args[2].AsObj);
+            var mimeType = vm2.Memory.GetString(args[2].AsObject);
             state.RequestBodyContent = URLMethods.RequestBody(args[1]);
             state.RequestBodyBytes = null;
             state.RequestBodyMimeType = mimeType;
@@ -149,7 +149,7 @@ static partial class URLConnectionMethods
         vm.RegisterNativeMethod("URLConnection", "SetRequestContent", 1, static (vm2, args) =>
         {
             var state = GetState(args);
-            var strVal = vm2.Memory.GetString(args[1].AsObj);
+            var strVal = vm2.Memory.GetString(args[1].AsObject);
 
             state.RequestBodyContent = strVal;
             state.RequestBodyBytes = null;
@@ -171,7 +171,7 @@ static partial class URLConnectionMethods
         vm.RegisterNativeMethod("URLConnection", "RequestHeader", 1, static (vm2, args) =>
         {
             var state = GetState(args);
-            var name = vm2.Memory.GetString(args[1].AsObj);
+            var name = vm2.Memory.GetString(args[1].AsObject);
 
             if (state.RequestHeaders.Remove(name))
                 return Value.True;
@@ -181,8 +181,8 @@ static partial class URLConnectionMethods
         vm.RegisterNativeMethod("URLConnection", "RequestHeader", 2, static (vm2, args) =>
         {
             var state = GetState(args);
-            var name = vm2.Memory.GetString(args[1].AsObj);
-            var value = vm2.Memory.GetString(args[2].AsObj);
+            var name = vm2.Memory.GetString(args[1].AsObject);
+            var value = vm2.Memory.GetString(args[2].AsObject);
 
             state.RequestHeaders[name] = value;
             return Value.NothingValue;
@@ -203,7 +203,7 @@ static partial class URLConnectionMethods
                 vm2,
                 instance,
                 state,
-                vm2.Memory.GetString(args[1].AsObj),
+                vm2.Memory.GetString(args[1].AsObject),
                 RequestAddress(args[2]),
                 args[2].AsObject is TelsarenInstance(Class: { Name: "HTTPRequest" }));
             return Value.NothingValue;
@@ -220,7 +220,7 @@ static partial class URLConnectionMethods
                 vm2,
                 instance,
                 state,
-                vm2.Memory.GetString(sendArgs[0].AsObj),
+                vm2.Memory.GetString(sendArgs[0].AsObject),
                 RequestAddress(sendArgs[1]),
                 sendArgs[2].AsObject.ObjectTaskCancellationToken,
                 sendArgs[1].AsObject is TelsarenInstance(Class: { Name: "HTTPRequest" }));

@@ -244,7 +244,7 @@ public static class WorkerHostRuntime
         var progress = new Progress<byte[]>(payload => WriteAsync(connection, writeGate, new WorkerFrame(WorkerMessageKind.Progress, runFrame.CorrelationId, payload), lifetimeToken).AsTask.GetAwaiter().GetResult());
         try
         {
-            Value context = vm.CreateHostStruct("JobContext", new Value[] { Value.FromString(runFrame.CorrelationId.ToString("N")), Value.FromString(workerName), Value.FromNumber(runFrame.Attempt), new Value(progress), new Value(jobCancellation) });
+            Value context = vm.CreateHostStruct("JobContext", new Value[] { Value.Str(runFrame.CorrelationId.ToString("N")), Value.Str(workerName), Value.Dbl(runFrame.Attempt), new Value(progress), new Value(jobCancellation) });
             profileSession = profileFactory?.Create(new ProfileSessionInfo(
                 Environment.ProcessId,
                 runFrame.CorrelationId.ToString("N"),

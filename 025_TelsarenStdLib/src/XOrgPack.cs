@@ -58,17 +58,17 @@ internal static partial class RandomMethods
         vm.RegisterNativeMethod("Random", "Constructor", 0, delegate(ITelsarenExecution _, ReadOnlySpan<Value> args)
         {
             // A Nil field marks an unseeded instance, so the Seed property returns Nil for it.
-            args[0].AsInstance().InstanceFields[RandomKey] = Value.NothingValue;
+            args[0].AsObject.InstanceFields[RandomKey] = Value.NothingValue;
             return Value.NothingValue;
         });
         vm.RegisterNativeMethod("Random", "Constructor", 1, delegate(ITelsarenExecution _, ReadOnlySpan<Value> args) {
-            args[0].AsInstance().InstanceFields[RandomKey] = NumberInput.RequiredLong(args[1], "Seed");
+            args[0].AsObject.InstanceFields[RandomKey] = NumberInput.RequiredLong(args[1], "Seed");
             return Value.NothingValue;
         });
         vm.RegisterNativeMethod("Random", "NextInt", 2, delegate(ITelsarenExecution _, ReadOnlySpan<Value> args) { Value lowValue = NumberInput.Required(args[1], "Low"), highValue = NumberInput.Required(args[2], "High");
         // Mixing Int and Num bounds is rejected rather than silently choosing one arithmetic.
-        if (lowValue.IsLong != highValue.IsLong) throw NumberInput.TypeError("low and high must both be Int or both be Num.");
-        if (lowValue.IsLong) { long low = lowValue.AsLong(), high = highValue.AsLong(); if (low > high) throw new VM.RuntimeError("low must not be greater than high."); return Value.Integer(RandomIntegerGenerator.NextInclusive(GetRng(args)!, low, high)); }
+        if (lowValue.IsInt != highValue.IsInt) throw NumberInput.TypeError("low and high must both be Int or both be Num.");
+        if (lowValue.IsInt) { long low = lowValue.AsInt, high = highValue.AsInt; if (low > high) throw new VM.RuntimeError("low must not be greater than high."); return Value.Int(RandomIntegerGenerator.NextInclusive(GetRng(args)!, low, high)); }
         // The Num form yields values in [low, high); high is excluded, unlike the Int form.
         return Value.Bits(NumberOutput.Checked(GetRng(args)!.NextDouble() * (highValue.AsDouble - lowValue.AsDouble) + lowValue.AsDouble));
         });
@@ -87,7 +87,7 @@ internal static partial class RandomMethods
         vm.RegisterNativeProperty("Random", "Seed", delegate(ITelsarenExecution _, ReadOnlySpan<Value> args)
         {
             // Only an integer seed is reported; anything else reads as Nil.
-            return args[0].AsInstance().InstanceFields.TryGetValue(RandomKey, out var seed) && seed.IsLong ? seed : Value.NothingValue;
+            return args[0].AsObject.InstanceFields.TryGetValue(RandomKey, out var seed) && seed.IsInt ? seed : Value.NothingValue;
         });
     }
 }
