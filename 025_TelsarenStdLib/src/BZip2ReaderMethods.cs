@@ -24,10 +24,6 @@ internal static class BZip2ReaderMethods
             (exec, args) =>
             {
                 var fileName = args[1].AsString;
-                // Without the script class there is nothing to attach the reader to, so the
-                // constructor yields nothing rather than failing.
-                if (!exec.TryGetGlobal("BZip2Reader", out var readerClass) || !readerClass.IsClass)
-                    return Value.NothingValue;
 
                 Reader reader;
                 try
@@ -53,8 +49,8 @@ internal static class BZip2ReaderMethods
                     throw IoError("open", fileName, error);
                 }
 
-                var instance = new TelsarenInstance(readerClass.AsClass);
-                exec.Track(instance);
+                // The reader is attached to the instance under construction.
+                var instance = args[0].AsObject;
                 // The entry is registered before the finalizer so that Close(owner) can find and
                 // dispose the reader.
                 Readers.AddOrUpdate(instance, reader);
@@ -80,7 +76,7 @@ internal static class BZip2ReaderMethods
                     throw IoError("read", reader.Path, error);
                 }
                 // Each byte becomes a long element in 0..255.
-                return Value.IntList(new LongList(bytes.Select(static b => (long)b)));
+                return exec.CreateArray(bytes.Select(static b => Value.Int(b)).ToArray());
             });
         registry.RegisterNativeMethod("BZip2Reader", "Close", 0,
             (_, args) => { Close(args[0].AsObject); return Value.NothingValue; });

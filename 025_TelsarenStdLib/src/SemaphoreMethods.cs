@@ -21,7 +21,7 @@ internal static partial class SemaphoreMethods
                     Telsaren.Compiler.SourceLocation.None, ErrorCategory.TypeMismatch);
 
             TelsarenInstance instance = args[0].AsObject;
-            instance.AddComponent(new SemaphoreState(args[1].AsInt));
+            StateTable.AddOrUpdate(instance, new SemaphoreSlim((int)args[1].AsInt));
             return Value.NothingValue;
         });
 
@@ -37,4 +37,9 @@ internal static partial class SemaphoreMethods
         vm.RegisterNativeProperty("Semaphore", "CurrentCount",
             (_, args) => Value.Int(GetSemaphore(args).CurrentCount));
     }
+
+    private static SemaphoreSlim GetSemaphore(ReadOnlySpan<Value> args)
+        => StateTable.TryGetValue(args[0].AsObject, out var semaphore)
+            ? semaphore
+            : throw new RuntimeError("Semaphore has not been constructed.", Telsaren.Compiler.SourceLocation.None, ErrorCategory.NothingReference);
 }

@@ -384,7 +384,7 @@ internal static class SevenZipMethods
                 AddBytes(
                     GetWriterState((TelsarenInstance)args[0].AsObject),
                     args[1].AsString,
-                    args[2].AsBytes);
+                    MemoryBlockMethods.GetBytes(args[2]));
 
                 return Value.NothingValue;
             });
