@@ -109,7 +109,7 @@ public static class WorkerHostRuntime
             // applies backpressure to the connection instead of buffering without limit.
             incomingRunRequests = Channel.CreateBounded<WorkerFrame>(new BoundedChannelOptions(32) { SingleReader = true, SingleWriter = true, FullMode = BoundedChannelFullMode.Wait });
             if (bootstrap.DebugTargetId is not null)
-                debugTransport = new WorkerDebugMessageTransport(payload => WriteAsync(connection, writeGate, new WorkerFrame(WorkerMessageKind.DebugMessage, Guid.Empty, payload), lifetime.Token).AsTask().GetAwaiter().GetResult());
+                debugTransport = new WorkerDebugMessageTransport(payload => WriteAsync(connection, writeGate, new WorkerFrame(WorkerMessageKind.DebugMessage, Guid.Empty, payload), lifetime.Token).AsTask.GetAwaiter().GetResult());
             // The receive loop starts before bytecode loading so debug commands can be delivered
             // while the debugger waits for its initial configuration.
             receiveTask = ReceiveLoopAsync(connection, incomingRunRequests.Writer, debugTransport, lifetime.Token);
@@ -241,10 +241,10 @@ public static class WorkerHostRuntime
         // Progress reports are written synchronously under writeGate with the job's correlation
         // ID. The lifetime token, not the job token, is used so progress still flows while a job
         // is winding down after cancellation.
-        var progress = new Progress<byte[]>(payload => WriteAsync(connection, writeGate, new WorkerFrame(WorkerMessageKind.Progress, runFrame.CorrelationId, payload), lifetimeToken).AsTask().GetAwaiter().GetResult());
+        var progress = new Progress<byte[]>(payload => WriteAsync(connection, writeGate, new WorkerFrame(WorkerMessageKind.Progress, runFrame.CorrelationId, payload), lifetimeToken).AsTask.GetAwaiter().GetResult());
         try
         {
-            Value context = vm.CreateHostStruct("JobContext", new Value[] { Value.FromString(runFrame.CorrelationId.ToString("N")), Value.FromString(workerName), Value.FromNumber(runFrame.Attempt), new Value(progress), new Value(jobCancellation) });
+            Value context = vm.CreateHostStruct("JobContext", new Value[] { Value.Str(runFrame.CorrelationId.ToString("N")), Value.Str(workerName), Value.Dbl(runFrame.Attempt), new Value(progress), new Value(jobCancellation) });
             profileSession = profileFactory?.Create(new ProfileSessionInfo(
                 Environment.ProcessId,
                 runFrame.CorrelationId.ToString("N"),
@@ -259,7 +259,7 @@ public static class WorkerHostRuntime
                 // A fresh read is started on every iteration. The previous read has always
                 // completed by then, because the loop only continues after awaiting it, so no
                 // frame is lost to an abandoned read.
-                Task<WorkerFrame> receiveTask = incoming.ReadAsync(lifetimeToken).AsTask();
+                Task<WorkerFrame> receiveTask = incoming.ReadAsync(lifetimeToken).AsTask;
                 Task completed = await Task.WhenAny(executionTask, receiveTask).ConfigureAwait(false);
                 if (completed != executionTask)
                 {
@@ -294,20 +294,20 @@ public static class WorkerHostRuntime
                 }
                 Value output = await executionTask.ConfigureAwait(false);
                 await WriteAsync(connection, writeGate, new WorkerFrame(WorkerMessageKind.Result, runFrame.CorrelationId, BoundedJsonSerializer.Serialize(new JsonResultMessage<JsonCanonicalValue>(JsonCanonicalValue.From(output), pluginRuntime), BoundedJsonWorkArea.WorkerResult, WorkerProtocolJsonContext.Default.JsonResultMessageJsonCanonicalValue)), lifetimeToken).ConfigureAwait(false);
-                await SendProfileBestEffortAsync(profileSession, ProfileCompletionKind.Success, workerName, runFrame, runFrame.Attempt, connection, writeGate, lifetimeToken).ConfigureAwait(false);
+                await SendProfileBestEffortAsync(profileSession, ProfileCompletionKind.Completed, workerName, runFrame, runFrame.Attempt, connection, writeGate, lifetimeToken).ConfigureAwait(false);
                 return false;
             }
         }
         catch (OperationCanceledException) when (jobCancellation.IsCancellationRequested)
         {
-            await SendProfileBestEffortAsync(profileSession, ProfileCompletionKind.Cancellation, workerName, runFrame, runFrame.Attempt, connection, writeGate, lifetimeToken).ConfigureAwait(false);
+            await SendProfileBestEffortAsync(profileSession, ProfileCompletionKind.Cancelled, workerName, runFrame, runFrame.Attempt, connection, writeGate, lifetimeToken).ConfigureAwait(false);
             return false;
         }
         catch (Exception exception)
         {
             // The profile is finalised before the error frame is sent, so the controller receives
             // ProfileResult ahead of Error for the same correlation ID.
-            await SendProfileBestEffortAsync(profileSession, ProfileCompletionKind.Failure, workerName, runFrame, runFrame.Attempt, connection, writeGate, lifetimeToken).ConfigureAwait(false);
+            await SendProfileBestEffortAsync(profileSession, ProfileCompletionKind.Exception, workerName, runFrame, runFrame.Attempt, connection, writeGate, lifetimeToken).ConfigureAwait(false);
             WorkerRemoteError error = BoundRemoteError(RemoteErrorBuilder.Build(exception, new WorkerRemoteErrorContext(workerName, runFrame.CorrelationId.ToString("N"), runFrame.Attempt)));
             await WriteAsync(connection, writeGate, new WorkerFrame(WorkerMessageKind.Error, runFrame.CorrelationId, JsonSerializer.SerializeToUtf8Bytes(error, WorkerProtocolJsonContext.Default.WorkerRemoteError)), lifetimeToken).ConfigureAwait(false);
             return false;
@@ -494,7 +494,7 @@ public static class WorkerHostRuntime
         }
         public DebugMessage? ReadMessage()
         {
-            try { return _incoming.Reader.ReadAsync().AsTask().GetAwaiter().GetResult().Message; }
+            try { return _incoming.Reader.ReadAsync().AsTask.GetAwaiter().GetResult().Message; }
             catch (ChannelClosedException) { return null; }
         }
         public void AcknowledgeMessageDelivery(DebugMessage message)
