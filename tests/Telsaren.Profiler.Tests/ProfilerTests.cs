@@ -5,14 +5,17 @@ namespace Telsaren.Profiler.Tests;
 
 public sealed class ProfilerTests
 {
+    /// <summary>
+    /// A profiled run as the hosts make one: the programme compiled with profile instrumentation,
+    /// the session loaded from the profiler assembly and handed to the VM, the report exported.
+    /// </summary>
     [Fact]
     public void ProfileOfARunIsExportedAsJsonAndCsv()
     {
         var vm = new VM.VM();
         var session = ProfileSessionLoader.Load(typeof(ProfileCollector).Assembly.Location);
         vm.ProfileSink = session;
-
-        var result = vm.Interpret("""
+        var statements = new Parser(new Lexer("""
             Function Fib(n As Integer) As Integer
               If n < 2 Then
                 Return n
@@ -20,17 +23,21 @@ public sealed class ProfilerTests
               Return Fib(n - 1) + Fib(n - 2)
             End Function
             Var total As Integer = Fib(10)
-            """);
+            """, "main.tls").Tokenize()).Parse();
+        var typeChecked = new TypeChecker(vm.SourceCompilationCatalog).Check(statements);
+        var programme = new BytecodeEmitter(typeChecked, CompilationInstrumentation.Profile, vm.SourceCompilationCatalog).Compile(statements);
+
+        var result = vm.Execute(new TelsarenClosure(programme));
         var report = ProfileJson.Deserialize(session.CompleteJson(ProfileCompletionKind.Completed));
         var csv = ProfileExport.ToCsv(ProfileDisplayNames.FormatReport(report));
 
-        Assert.Equal(InterpretResult.Success, result);
+        Assert.True(result == InterpretResult.Ok, vm.LastError?.ToString());
         var fib = Assert.Single(report.Methods, method => method.DisplayName == "Fib");
         Assert.Equal(177, fib.CallCount);
-        var root = Assert.Single(report.CallTreeRoots.SelectMany(node => node.Children.Append(node)), node => node.DisplayName == "Fib");
-        Assert.Equal(176, root.RecursionCount);
-        Assert.Contains("\"Fib\",Telsaren,177,", csv);
-        Assert.Contains("\"Project startup\",Telsaren,1,", csv);
+        var startup = Assert.Single(report.CallTreeRoots);
+        Assert.Equal(176, Assert.Single(startup.Children).RecursionCount);
+        Assert.Contains("\"Fib\",\"Telsaren\",177,", csv);
+        Assert.Contains("\"Project startup\",\"Telsaren\",1,", csv);
     }
 }
 

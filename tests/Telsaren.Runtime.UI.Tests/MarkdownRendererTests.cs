@@ -30,6 +30,7 @@ public sealed class MarkdownRendererTests
         Assert.Contains("Tasks", texts);
         var markers = panel.GetLogicalDescendants().OfType<MarkdownTaskListMarker>().ToList();
         Assert.Equal([true, false], markers.Select(marker => marker.IsChecked));
+        MarkdownTextSelection.SelectAll(panel);
         Assert.Equal("Release notes\nTasks\nBuild the compiler\nShip Studio", MarkdownTextSelection.GetText(panel).Replace("\r", "").Trim());
     }
 
