@@ -16,27 +16,28 @@ public sealed class ProfilerTests
         var session = ProfileSessionLoader.Load(typeof(ProfileCollector).Assembly.Location);
         vm.ProfileSink = session;
         var statements = new Parser(new Lexer("""
-            Function Fib(n As Integer) As Integer
-              If n < 2 Then
-                Return n
-              End If
-              Return Fib(n - 1) + Fib(n - 2)
-            End Function
-            Var total As Integer = Fib(10)
+            Var total As Integer = 0
+            For i As Integer = 1 To 3
+              total = total + i
+              Print("Total:", total)
+            Next
             """, "main.tls").Tokenize()).Parse();
         var typeChecked = new TypeChecker(vm.SourceCompilationCatalog).Check(statements);
         var programme = new BytecodeEmitter(typeChecked, CompilationInstrumentation.Profile, vm.SourceCompilationCatalog).Compile(statements);
 
         var result = vm.Execute(new TelsarenClosure(programme));
-        var report = ProfileJson.Deserialize(session.CompleteJson(ProfileCompletionKind.Completed));
-        var csv = ProfileExport.ToCsv(ProfileDisplayNames.FormatReport(report));
+        var report = ProfileDisplayNames.FormatReport(ProfileJson.Deserialize(session.CompleteJson(ProfileCompletionKind.Completed)));
+        var csv = ProfileExport.ToCsv(report);
 
         Assert.True(result == InterpretResult.Ok, vm.LastError?.ToString());
-        var fib = Assert.Single(report.Methods, method => method.DisplayName == "Fib");
-        Assert.Equal(177, fib.CallCount);
+        var print = Assert.Single(report.Methods, method => method.DisplayName == "Print");
+        Assert.Equal(ProfileMethodKind.Native, print.Kind);
+        Assert.Equal(3, print.CallCount);
         var startup = Assert.Single(report.CallTreeRoots);
-        Assert.Equal(176, Assert.Single(startup.Children).RecursionCount);
-        Assert.Contains("\"Fib\",\"Telsaren\",177,", csv);
+        Assert.Equal("Project startup", startup.DisplayName);
+        Assert.Equal(3, Assert.Single(startup.Children).CallCount);
+        Assert.True(startup.TotalTime >= startup.Children[0].TotalTime);
+        Assert.Contains("\"Print\",\"Native\",3,", csv);
         Assert.Contains("\"Project startup\",\"Telsaren\",1,", csv);
     }
 }
