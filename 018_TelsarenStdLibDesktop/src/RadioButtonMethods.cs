@@ -61,6 +61,7 @@ internal static class RadioButtonMethods {
                     control.DetachedFromVisualTree += detached = (_, _) => manager.RefreshTabStops();
                     return result;
                 });
+                ControlMethods.Attach(instance, state);
                 return Value.NothingValue;
             });
         vm.RegisterNativeProperty(

@@ -30,9 +30,16 @@ public static class StdLibDesktopRegistry
         ControlMethods.Register(vm);
         WindowMethods.Register(vm);
         ButtonMethods.Register(vm);
+        RadioButtonMethods.Register(vm);
+        SegmentedButtonMethods.Register(vm);
         PictureMethods.Register(vm);
-        AudioOutputMethods.Register(vm);
+        ImageStretchMethods.Register(vm);
+        ImageAlignmentMethods.Register(vm);
+        ChartTypeMethods.Register(vm);
+        HTMLViewerDownloadPolicyMethods.Register(vm);
         ListBoxCopyDataMethods.Register(vm);
+        AudioOutputMethods.Register(vm);
+        DesktopNotificationRuntime.Register(vm);
     }
 
     /// <summary>Hands the desktop classes the host's way of adding a file to the recent documents.</summary>
