@@ -23,14 +23,18 @@ public sealed class HostDesktopTests : IDisposable
     {
         string bytecode = Path.Combine(_directory, "app.objoc");
         File.WriteAllBytes(bytecode, CompileToBytecode("""
-            Var window As Window = New Window()
-            window.Title = "Greeting"
-            Var button As Button = New Button()
-            button.Text = "OK"
-            window.AddControl(button)
-            window.Show()
-            Print(window.Title + " shows " + button.Text)
-            window.Close()
+            Class App Inherits DesktopApplication
+              Event Opening(args() As String)
+                Var window As Window = New Window()
+                window.Title = "Greeting"
+                Var button As Button = New Button()
+                button.Text = "OK"
+                window.AddControl(button)
+                window.Show()
+                Print(window.Title + " shows " + button.Text)
+                window.Close()
+              End Event
+            End Class
             """));
 
         var (exitCode, output, error) = Run("xvfb-run", "-a", "dotnet", HostPath, "--bytecode", bytecode);

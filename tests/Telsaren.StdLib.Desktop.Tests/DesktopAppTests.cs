@@ -32,8 +32,12 @@ public sealed class DesktopAppTests
           End Sub
         End Class
 
-        Var window As MainWindow = New MainWindow()
-        window.Show()
+        Class App Inherits DesktopApplication
+          Event Opening(args() As String)
+            Var window As MainWindow = New MainWindow()
+            window.Show()
+          End Event
+        End Class
         """;
 
     [AvaloniaFact]
