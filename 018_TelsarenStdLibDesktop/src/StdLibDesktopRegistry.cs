@@ -40,6 +40,9 @@ public static class StdLibDesktopRegistry
         ListBoxCopyDataMethods.Register(vm);
         AudioOutputMethods.Register(vm);
         DesktopNotificationRuntime.Register(vm);
+        // Quit closes the app's windows and waits for them; an ending lifecycle closes any left open.
+        vm.TryBeginDesktopApplicationShutdown = () => TryBeginHostShutdown(vm);
+        vm.DesktopApplicationLifecycleEnding = () => CloseWindows(vm);
     }
 
     /// <summary>Hands the desktop classes the host's way of adding a file to the recent documents.</summary>
@@ -66,13 +69,9 @@ public static class StdLibDesktopRegistry
     {
         var session = Sessions.GetOrCreateValue(vm);
         if (session.ShuttingDown) return false;
-        var windows = WindowMethods.OpenWindows(vm).Select(state => state.AvaloniaWindow).OfType<Window>().ToList();
-        if (windows.Count == 0) return false;
+        if (!WindowMethods.OpenWindows(vm).Any()) return false;
         session.ShuttingDown = true;
-        Dispatcher.UIThread.Post(() =>
-        {
-            foreach (var window in windows) window.Close();
-        });
+        CloseWindows(vm);
         return true;
     }
 
@@ -80,6 +79,16 @@ public static class StdLibDesktopRegistry
     public static void BeginHostShutdown(VM.VM? vm)
     {
         if (vm != null) Sessions.GetOrCreateValue(vm).ShuttingDown = true;
+    }
+
+    private static void CloseWindows(VM.VM vm)
+    {
+        var windows = WindowMethods.OpenWindows(vm).Select(state => state.AvaloniaWindow).OfType<Window>().ToList();
+        if (windows.Count == 0) return;
+        Dispatcher.UIThread.Post(() =>
+        {
+            foreach (var window in windows) window.Close();
+        });
     }
 
     internal static void OnWindowShowing(VM.VM vm)
