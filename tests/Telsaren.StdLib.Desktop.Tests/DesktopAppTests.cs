@@ -58,7 +58,7 @@ public sealed class DesktopAppTests
         var button = Assert.IsType<AvaloniaButton>(Assert.Single(WindowMethods.GetState(vm.GetOpenWindows()[0])!.Surface.Children));
         Assert.Equal("OK", button.Content);
 
-        PumpUntil(() => button.IsArrangeValid && button.Bounds.Width > 0 ? button : null);
+        window.UpdateLayout();
         var centre = button.TranslatePoint(new Point(button.Bounds.Width / 2, button.Bounds.Height / 2), window)!.Value;
         window.MouseDown(centre, MouseButton.Left);
         window.MouseUp(centre, MouseButton.Left);
