@@ -76,54 +76,61 @@ internal static class TextSelectionTheme
                  { ("SelectionBackground", true), ("SelectionText", false) })
         {
             vm.RegisterNativeProperty(className, name,
-                (vm2, args, _) => {
-                    var o = (Avalonia.Controls.Control)args[0].AsObj();
-                    var state = Ensure(o);
-                    // An explicit override wins; otherwise the editor's current brush or the
-                    // theme's semantic colour is reported.
-                    if ((background ? state.HasBackground : state.HasText))
-                        return Value.Colour(background ? state.Background : state.Text);
-                    var editor = Editor(o);
-                    var brush = background
-                        ? editor?.SelectionBrush as Avalonia.Media.ISolidColorBrush
-                        : editor?.SelectionForegroundBrush as Avalonia.Media.ISolidColorBrush;
-                    // Only solid brushes give a single colour; gradients and missing editors fall
-                    // back to the theme colour, with DodgerBlue or White as the default.
-                    var c = brush is not null ? DesktopThemeResources.EffectiveColour(brush) :
-                        DesktopThemeManager.SemanticColour(o, name,
-                            background ? Avalonia.Media.Colors.DodgerBlue : Avalonia.Media.Colors.White);
-                    return Value.Colour(c.ToUInt32());
+                (vm2, args) => {
+                    var o = ControlMethods.RequireState(args[0]).AvaloniaControl;
+                    return Avalonia.Threading.Dispatcher.UIThread.Invoke(() => {
+                        var state = Ensure(o);
+                        // An explicit override wins; otherwise the editor's current brush or the
+                        // theme's semantic colour is reported.
+                        if ((background ? state.HasBackground : state.HasText))
+                            return Value.Colour(background ? state.Background : state.Text);
+                        var editor = Editor(o);
+                        var brush = background
+                            ? editor?.SelectionBrush as Avalonia.Media.ISolidColorBrush
+                            : editor?.SelectionForegroundBrush as Avalonia.Media.ISolidColorBrush;
+                        // Only solid brushes give a single colour; gradients and missing editors fall
+                        // back to the theme colour, with DodgerBlue or White as the default.
+                        var c = brush is not null ? DesktopThemeResources.EffectiveColour(brush) :
+                            DesktopThemeManager.SemanticColour(o, name,
+                                background ? Avalonia.Media.Colors.DodgerBlue : Avalonia.Media.Colors.White);
+                        return Value.Colour(c.ToUInt32());
+                    });
                 });
             vm.RegisterNativePropertySetter(className, name,
-                (vm2, args, _) => {
-                    var o = (Avalonia.Controls.Control)args[0].AsObj();
-                    var colour = vm2.AsColourBits(vm2.ValueToColour(args[1]));
-                    var state = Ensure(o);
-                    if (background) { state.Background = colour; state.HasBackground = true; }
-                    else { state.Text = colour; state.HasText = true; }
-                    Refresh(o, state);
-                    return Value.Null;
+                (vm2, args) => {
+                    var o = ControlMethods.RequireState(args[0]).AvaloniaControl;
+                    var colour = (uint)args[1].AsColour;
+                    Avalonia.Threading.Dispatcher.UIThread.Invoke(() => {
+                        var state = Ensure(o);
+                        if (background) { state.Background = colour; state.HasBackground = true; }
+                        else { state.Text = colour; state.HasText = true; }
+                        Refresh(o, state);
+                    });
+                    return Value.NothingValue;
                 });
             vm.RegisterNativeProperty(className, "Has" + name,
-                (vm2, args, _) => {
-                    var o = (Avalonia.Controls.Control)args[0].AsObj();
+                (vm2, args) => {
+                    var o = ControlMethods.RequireState(args[0]).AvaloniaControl;
                     // TryGetValue, not Ensure, so asking whether an override exists never creates
                     // state or hooks events.
-                    return States.TryGetValue(o, out var state) &&
+                    return Avalonia.Threading.Dispatcher.UIThread.Invoke(() =>
+                        States.TryGetValue(o, out var state) &&
                         (background ? state.HasBackground : state.HasText)
-                        ? Value.True : Value.False;
+                        ? Value.True : Value.False);
                 });
             vm.RegisterNativePropertySetter(className, "Has" + name,
-                (vm2, args, _) => {
-                    var o = (Avalonia.Controls.Control)args[0].AsObj();
-                    var enabled = BoolCompatTheme.ToBool(vm2, args[1]);
-                    var state = Ensure(o);
-                    // Turning a flag back on reuses the last stored colour, which is zero if none
-                    // was ever set.
-                    if (background) state.HasBackground = enabled;
-                    else state.HasText = enabled;
-                    Refresh(o, state);
-                    return Value.Null;
+                (vm2, args) => {
+                    var o = ControlMethods.RequireState(args[0]).AvaloniaControl;
+                    var enabled = args[1].IsTruthy;
+                    Avalonia.Threading.Dispatcher.UIThread.Invoke(() => {
+                        var state = Ensure(o);
+                        // Turning a flag back on reuses the last stored colour, which is zero if none
+                        // was ever set.
+                        if (background) state.HasBackground = enabled;
+                        else state.HasText = enabled;
+                        Refresh(o, state);
+                    });
+                    return Value.NothingValue;
                 });
         }
     }
