@@ -53,7 +53,7 @@ public sealed class DesktopAppTests
         var vmThread = new Thread(() => result = vm.Execute(new TelsarenClosure(function))) { IsBackground = true };
         vmThread.Start();
 
-        var window = PumpUntil(() => WindowMethods.OpenWindows(vm).FirstOrDefault()?.AvaloniaWindow);
+        var window = PumpUntil(() => WindowMethods.OpenWindows(vm).FirstOrDefault()?.AvaloniaWindow is { IsVisible: true } shown ? shown : null);
         Assert.Equal("Greeting", window.Title);
         var button = Assert.IsType<AvaloniaButton>(Assert.Single(WindowMethods.GetState(vm.GetOpenWindows()[0])!.Surface.Children));
         Assert.Equal("OK", button.Content);
