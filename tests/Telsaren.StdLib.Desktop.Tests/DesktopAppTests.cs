@@ -14,29 +14,24 @@ namespace Telsaren.StdLib.Desktop.Tests;
 public sealed class DesktopAppTests
 {
     private const string WindowWithButton = """
-        Class MainWindow Inherits Window
+        Class App Inherits DesktopApplication
           Property OkButton As Button
+          Property MainWindow As Window
 
-          Constructor()
-            Super.Constructor()
-            Me.Title = "Greeting"
+          Event Opening(args() As String)
+            MainWindow = New Window()
+            MainWindow.Title = "Greeting"
             OkButton = New Button()
             OkButton.Text = "OK"
-            Me.AddControl(OkButton)
+            MainWindow.AddControl(OkButton)
             AddHandler OkButton.Pressed, AddressOf OkButton_Pressed
-          End Constructor
+            MainWindow.Show()
+          End Event
 
           Sub OkButton_Pressed()
             Print("pressed " + OkButton.Text)
-            Me.Close()
+            MainWindow.Close()
           End Sub
-        End Class
-
-        Class App Inherits DesktopApplication
-          Event Opening(args() As String)
-            Var window As MainWindow = New MainWindow()
-            window.Show()
-          End Event
         End Class
         """;
 
