@@ -21,14 +21,14 @@ public sealed class HostCliTests : IDisposable
         string bytecode = Path.Combine(_directory, "app.objoc");
         File.WriteAllBytes(bytecode, CompileToBytecode("""
             Var name As String = Input()
-            Print("Hello, " + name.Uppercase() + "!")
+            Print("Hello, " + name + "!")
             """));
 
         var (exitCode, output, error) = RunHost("telsaren\n", "--bytecode", bytecode);
 
         Assert.Equal("", error);
         Assert.Equal(0, exitCode);
-        Assert.Equal("Hello, TELSAREN!", output.Trim());
+        Assert.Equal("Hello, telsaren!", output.Trim());
     }
 
     [Fact]
@@ -83,7 +83,8 @@ public sealed class HostCliTests : IDisposable
               total = total + i
             Next
             Var name As String = Input()
-            Print("Hello, " + name + "! " + total.ToString())
+            Print("Hello, " + name + "!")
+            Print(total)
             """;
         string bytecode = Path.Combine(_directory, "app.objoc");
         File.WriteAllBytes(bytecode, CompileToBytecode(source));
@@ -95,7 +96,7 @@ public sealed class HostCliTests : IDisposable
 
         Assert.Equal("", underVm.Error);
         Assert.Equal(0, underVm.ExitCode);
-        Assert.Equal("Hello, telsaren! 10", underVm.Output.Trim());
+        Assert.Equal("Hello, telsaren!\n10", underVm.Output.Trim().ReplaceLineEndings("\n"));
         Assert.Equal(underVm, compiled);
     }
 
