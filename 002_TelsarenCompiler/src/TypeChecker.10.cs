@@ -284,7 +284,7 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
 
                 if (expr.Method is VariableExpression currentModuleTarget &&
                     _environment.CurrentClass == null &&
-                    LookupImplicitCurrentModuleMethodOverloads(currentModuleTarget.Name.Lexeme, currentModuleTarget.Location) is { } implicitCurrentModuleMethods)
+                    LookupImplicitCurrentModuleMethodOverloads(currentModuleTarget.Name.Lexeme, currentModuleTarget.Location, reportErrors: false) is { } implicitCurrentModuleMethods)
                 {
                     // Qualified with the declaring module, e.g. a method `Run` in module `Tools`
                     // binds as "Tools.Run".
@@ -434,8 +434,8 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
         _resolvedPropertyBindings[expr] = new ResolvedPropertyAccessInfo(
             expectedType.Name,
             nativeProperty.Name,
-            IsSharedAccess: true,
-            IsReadOnly: true,
+            IsShared: true,
+            IsBuiltIn: true,
             IsComputed: nativeProperty.IsComputed) {
             ConstantValue = nativeProperty.ConstantValue
         };

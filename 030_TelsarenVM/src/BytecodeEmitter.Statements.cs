@@ -17,17 +17,17 @@ public partial class BytecodeEmitter
         // The "$" prefix keeps this name out of reach of user identifiers, so a body variable
         // cannot shadow the lock object.
         DeclareLocal("$cs", stmt.Location);
-        ushort csSlot = ResolveLocal("$cs");
+        int csSlot = ResolveLocal("$cs");
 
         EmitGetLocal(csSlot, stmt.Location);
-        EmitOpCode(OpCode.InstanceMonitorAcquire, stmt.Location);
+        EmitOpCode(OpCode.Invoke, stmt.Location);
         EmitUInt16(MakeConstant("Enter", stmt.Location), stmt.Location);
         EmitByte(0, stmt.Location);
         // The acquire call leaves a result on the stack; it is discarded so the stack depth is
         // unchanged before the handler is pushed.
         EmitOpCode(OpCode.Pop, stmt.Location);
 
-        EmitOpCode(OpCode.PushExceptionHandler, stmt.Location);
+        EmitOpCode(OpCode.Try, stmt.Location);
         // The handler and finally operands are written as 0xFFFF placeholders and patched once the
         // rethrow block's position is known; both point at the same rethrow block.
         int handlerOffset = CurrentChunk.Count;
@@ -37,16 +37,16 @@ public partial class BytecodeEmitter
         // Early exits from the body (return, exit, continue) run this cleanup so the monitor is
         // released on every path out of the lock, not only the normal fall-through.
         _tryRegions.Push(new TryRegion(
-            emitCleanup: emitLocation =>
+            emitFinallyForEarlyExit: emitLocation =>
             {
                 EmitGetLocal(csSlot, emitLocation);
-                EmitOpCode(OpCode.InstanceMonitorRelease, emitLocation);
+                EmitOpCode(OpCode.Invoke, emitLocation);
                 EmitUInt16(MakeConstant("Exit", emitLocation), emitLocation);
                 EmitByte(0, emitLocation);
                 EmitOpCode(OpCode.Pop, emitLocation);
             },
-            isLockRegion: true,
-            loopCount: _loops.Count));
+            handlerActive: true,
+            loopCountAtEntry: _loops.Count));
 
         BeginScope();
         foreach (var bodyStmt in stmt.Body)
@@ -58,9 +58,9 @@ public partial class BytecodeEmitter
         _tryRegions.Pop();
         // The handler is removed before releasing, so an error raised by the release itself is not
         // caught here and released a second time.
-        EmitOpCode(OpCode.PopExceptionHandler, stmt.Location);
+        EmitOpCode(OpCode.EndTry, stmt.Location);
         EmitGetLocal(csSlot, stmt.Location);
-        EmitOpCode(OpCode.InstanceMonitorRelease, stmt.Location);
+        EmitOpCode(OpCode.Invoke, stmt.Location);
         EmitUInt16(MakeConstant("Exit", stmt.Location), stmt.Location);
         EmitByte(0, stmt.Location);
         EmitOpCode(OpCode.Pop, stmt.Location);
@@ -79,7 +79,7 @@ public partial class BytecodeEmitter
         // local binds it before the release call uses the stack.
         DeclareLocal("$exception", stmt.Location);
         EmitGetLocal(csSlot, SourceLocation.None);
-        EmitOpCode(OpCode.InstanceMonitorRelease, SourceLocation.None);
+        EmitOpCode(OpCode.Invoke, SourceLocation.None);
         EmitUInt16(MakeConstant("Exit", SourceLocation.None), SourceLocation.None);
         EmitByte(0, SourceLocation.None);
         EmitOpCode(OpCode.Pop, SourceLocation.None);
@@ -127,9 +127,9 @@ public partial class BytecodeEmitter
             // keyword.
             bool isShared = stmt.IsShared || (_currentModule != null && _currentClass?.Name == _currentModule.QualifiedName);
             if (isShared)
-                EmitMethod(stmt.Name.Lexeme, stmt.Parameters, stmt.Body, FunctionType.SharedMethod, stmt.Location, isShared: true, runtimeMetadataName: OverrideRuntimeName(stmt), isAsync: stmt.IsAsync, typeParameters: stmt.TypeParameters);
+                EmitMethod(stmt.Name.Lexeme, stmt.Parameters, stmt.Body, FunctionType.SharedMethod, stmt.Location, isShared: true, runtimeName: OverrideRuntimeName(stmt), isAsync: stmt.IsAsync, typeParameters: stmt.TypeParameters);
             else
-                EmitMethod(stmt.Name.Lexeme, stmt.Parameters, stmt.Body, FunctionType.Method, stmt.Location, runtimeMetadataName: OverrideRuntimeName(stmt), isAsync: stmt.IsAsync, typeParameters: stmt.TypeParameters);
+                EmitMethod(stmt.Name.Lexeme, stmt.Parameters, stmt.Body, FunctionType.Method, stmt.Location, runtimeName: OverrideRuntimeName(stmt), isAsync: stmt.IsAsync, typeParameters: stmt.TypeParameters);
         }
         else
         {
@@ -226,7 +226,7 @@ public partial class BytecodeEmitter
 
         // Emit closure instructions
         var fnConstant = MakeConstant(fn, loc);
-        EmitOpCode(OpCode.WrapCallable, loc);
+        EmitOpCode(OpCode.Closure, loc);
         EmitUInt16(fnConstant, loc);
         // Each captured variable emits a flag byte (1 for an enclosing local, 0 for an outer
         // upvalue) followed by its slot, in upvalue index order.
@@ -365,7 +365,7 @@ public partial class BytecodeEmitter
             EmitUInt16(MakeConstant(_currentModule.QualifiedName, stmt.Location), stmt.Location);
             EmitOpCode(OpCode.GetGlobal, stmt.Location);
             EmitUInt16(MakeConstant(qualifiedName, stmt.Location), stmt.Location);
-            EmitOpCode(OpCode.ClassSetStatic, stmt.Location);
+            EmitOpCode(OpCode.SetProperty, stmt.Location);
             EmitUInt16(MakeConstant(name, stmt.Location), stmt.Location);
             EmitOpCode(OpCode.Pop, stmt.Location);
         }
@@ -408,7 +408,7 @@ public partial class BytecodeEmitter
                     : iface.Lexeme;
                 EmitOpCode(OpCode.GetGlobal, stmt.Location);
                 EmitUInt16(MakeConstant(interfaceName, stmt.Location), stmt.Location);
-                EmitOpCode(OpCode.ClassImplements, stmt.Location);
+                EmitOpCode(OpCode.Implement, stmt.Location);
             }
         }
 
@@ -470,7 +470,7 @@ public partial class BytecodeEmitter
             bool isShared = stmt.IsShared || (_currentModule != null && _currentClass?.Name == _currentModule.QualifiedName);
             // Computed accessors are compiled as shared methods when the property is shared;
             // otherwise both getter and setter use the Getter function type.
-            var getterType = isShared ? FunctionType.SharedMethod : FunctionType.Getter;
+            var getterType = isShared ? FunctionType.SharedMethod : FunctionType.ComputedPropertyGetter;
 
             if (stmt.GetBody is not null)
             {
@@ -486,7 +486,7 @@ public partial class BytecodeEmitter
                 // The setter receives a single parameter named "value" of the property's type,
                 // with the array flag carried over.
                 var valueParam = new Parameter(
-                    new Token(TokenType.Value, "value", null, stmt.Location),
+                    new Token(TokenType.Identifier, "value", null, stmt.Location),
                     stmt.TypeName, null, false, false, false, false, stmt.IsArray);
                 EmitMethod("$set_" + stmt.Name.Lexeme,
                     new List<Parameter> { valueParam },
@@ -536,12 +536,12 @@ public partial class BytecodeEmitter
                 Error("Property default values must be literals, enum members, or named constants. Use the Constructor to initialize this property.", stmt.Initializer);
                 // Void is pushed after the error so the following set opcode still finds a value
                 // and the stack stays balanced.
-                EmitOpCode(OpCode.Void, stmt.Location);
+                EmitOpCode(OpCode.Nothing, stmt.Location);
             }
         }
         else if (stmt.IsArray || IsArrayTypeName(stmt.TypeName))
         {
-            EmitOpCode(OpCode.MakeArrayEmpty, stmt.Location);
+            EmitOpCode(OpCode.Array, stmt.Location);
             // An operand of zero elements creates an empty array.
             EmitUInt16(0, stmt.Location);
         }
@@ -552,11 +552,11 @@ public partial class BytecodeEmitter
 
         if (stmt.IsShared || (_currentModule != null && _currentClass?.Name == _currentModule.QualifiedName))
         {
-            EmitOpCode(OpCode.ClassSetConstant, stmt.Location);
+            EmitOpCode(OpCode.DeclareSharedField, stmt.Location);
         }
         else
         {
-            EmitOpCode(OpCode.ClassSetProperty, stmt.Location);
+            EmitOpCode(OpCode.DeclareField, stmt.Location);
         }
         EmitUInt16(MakeConstant(stmt.Name.Lexeme, stmt.Location), stmt.Location);
 
@@ -564,11 +564,11 @@ public partial class BytecodeEmitter
             ?? (stmt.IsArray
                 ? "Array(Of " + stmt.TypeName.Lexeme + ")"
                 : stmt.TypeName.Lexeme);
-        EmitOpCode(OpCode.ClassAddStaticMetadata, stmt.Location);
+        EmitOpCode(OpCode.FieldTypeMeta, stmt.Location);
         EmitUInt16(MakeConstant(stmt.Name.Lexeme, stmt.Location), stmt.Location);
         EmitUInt16(MakeConstant(metadataType, stmt.Location), stmt.Location);
 
-        EmitOpCode(OpCode.ClassSetMemberMetadata, stmt.Location);
+        EmitOpCode(OpCode.PropertyMeta, stmt.Location);
         EmitUInt16(MakeConstant(stmt.Name.Lexeme, stmt.Location), stmt.Location);
         // Bit 0 marks the member as readonly and bit 1 as hidden from the debugger; for example, a
         // readonly hidden member gives 3.
