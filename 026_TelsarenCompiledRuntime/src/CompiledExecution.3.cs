@@ -394,8 +394,8 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         }
     }
 
-    public Value InvokeGeneratedOwned(string identity, Value receiver,
-        ReadOnlySpan<Value> arguments, TelsarenClass[]? typeArguments = null)
+    public Value InvokeGeneratedOwned(string identity, Value receiver = default,
+        ReadOnlySpan<Value> arguments = default, TelsarenClass[]? typeArguments = null)
     {
         Check();
         return InvokeBody(RequireMethod(identity), receiver, arguments, null, false, false,
