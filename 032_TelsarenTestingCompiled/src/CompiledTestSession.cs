@@ -114,7 +114,7 @@ public sealed class CompiledTestSession : ITestExecutionSession
             report.Frames.Select(frame => new TestStackFrame(frame.Name, frame.Location.File, frame.Location.Line)).ToArray());
     }
 
-    private sealed class Services(CompiledExecution e) : TestingRuntimeServices
+    private sealed class Services(CompiledExecution e) : TestingRuntimeServices(e)
     {
         /// <summary>
         /// Releases the owned reference and returns the same handle, so callers get a borrowed
