@@ -11,7 +11,8 @@ namespace Telsaren.Compiler.CSharp;
 /// The emitter's shared writing rules: lines and source points, owned temporaries, storage of
 /// locals, cells and globals, by-reference arguments and literals.
 /// Every expression is evaluated inside Protected, which declares its temporaries up front and
-/// releases them when the statement fails; on the normal path each consumer releases its inputs.
+/// releases them when the statement fails; on the normal path each consumer releases its inputs,
+/// and the statement ends by draining the destructions those releases queued.
 /// </summary>
 public sealed partial class CSharpEmitter
 {
@@ -141,6 +142,8 @@ public sealed partial class CSharpEmitter
             int declarations = _code.Count;
             Line("try {");
             emit();
+            // Objects released by the statement are destroyed before the next statement runs.
+            Line("e.Drain();");
             Line("} catch {");
             foreach (string temporary in _ownedTemporaries) Line("e.ReleaseOwned(ref " + temporary + ");");
             Line("throw;");
