@@ -45,7 +45,7 @@ public sealed partial class WebRuntimeSession : IDisposable
                 // This check runs inside the callback because the active page can change between
                 // queuing and execution; reading it on the caller's thread could see a different
                 // page.
-                var scope = _activePageSession ?? throw new InvalidOperationException("ListBox windows require an active page.");
+                var scope = _current ?? throw new InvalidOperationException("ListBox windows require an active page.");
                 ArgumentNullException.ThrowIfNull(request);
                 // A request carrying an older activation id belongs to a page that has since been
                 // replaced, so it is rejected rather than answered from the current page's
@@ -124,12 +124,12 @@ internal sealed class WebCanvasConnectionState
 internal sealed class WebListBoxCommandHistory
 {
     /// <summary>
-    /// Each entry keeps the request payload alongside its result task, so a repeated command id can
-    /// be matched against what was first sent. Order records insertion order, for trimming oldest
+    /// Each entry keeps the request's fingerprint alongside its result task, so a repeated command
+    /// id can be matched against what was first sent. Order records insertion order, for trimming oldest
     /// first.
     /// </summary>
-    public Dictionary<Guid, (byte[] Payload,
-        Task<WebListBoxCommandResult> Result)> Entries { get; } = [];
+    public Dictionary<Guid, (byte[] Fingerprint,
+        Task<WebListBoxCommandResult> Completion)> Entries { get; } = [];
     public Queue<Guid> Order { get; } = [];
 }
 internal sealed class WebTreeViewCommandHistory

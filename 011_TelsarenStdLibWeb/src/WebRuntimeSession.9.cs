@@ -181,7 +181,7 @@ public sealed partial class WebRuntimeSession : IDisposable
                             !control.GetProperty("AllowColumnResize").BooleanValue ||
                             data.Column(_request.Column) is not { Visible: true })
                             throw new InvalidOperationException("The resized column is unavailable or has changed.");
-                        data.SetColumnPixelWidth(_request.Column, PixelWidth(data, control, _request.Column, _request.Width));
+                        data.SetColumnPixelWidth(_request.Column, ClampListBoxColumnResizeWidth(data, control, _request.Column, _request.Width));
                         break;
                     case "reorderColumn":
                         if (!data.HasAcknowledgedGeometry(_request.GeometryRevision) ||

@@ -707,6 +707,15 @@ public sealed partial class WebRuntimeSession : IDisposable
         }
     }
 
+    private Task<WebDispatchResult> DispatchHostedComboBoxChangeAsync(
+        WebComboBoxChangeRequest request,
+        CancellationToken cancellationToken)
+    {
+        var completion = new TaskCompletionSource<WebDispatchResult>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _vm.EnqueueCallback(new ComboBoxChangeRuntime(this, request, completion, cancellationToken).Run);
+        return completion.Task;
+    }
+
     public Task<WebDispatchResult> DispatchComboBoxChangeAsync(
         WebComboBoxChangeRequest request,
         CancellationToken cancellationToken)

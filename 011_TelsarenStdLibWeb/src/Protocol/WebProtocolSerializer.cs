@@ -194,13 +194,13 @@ public static class WebProtocolSerializer
     public static bool IsValidBarcodeResult(WebBarcodeScanResultRequest result)
     {
         // Enum.TryParse also accepts numeric text such as "1" and other casings. The ToString
-        // round trip limits status to the exact declared name, and Stopped and Superseded are
-        // never accepted from the browser.
-        if(!IsDialogIdentifier(result.ScanId)||result.ActivationId<1||result.Text.Length>MaximumBarcodeTextLength||result.CameraId.Length>MaximumCameraIdLength||result.CameraId.Any(character=>char.IsControl(character))||!Enum.TryParse<WebBarcodeScanStatus>(result.Status,out var status)||status.ToString()!=result.Status||!Enum.IsDefined(status)||status is WebBarcodeScanStatus.Stopped or WebBarcodeScanStatus.Superseded)return false;
+        // round trip limits status to the exact declared name, and NotConnected and Busy, which
+        // only the host reports, are never accepted from the browser.
+        if(!IsDialogIdentifier(result.ScanId)||result.ActivationId<1||result.Text.Length>MaximumBarcodeTextLength||result.CameraId.Length>MaximumCameraIdLength||result.CameraId.Any(character=>char.IsControl(character))||!Enum.TryParse<WebBarcodeScanStatus>(result.Status,out var status)||status.ToString()!=result.Status||!Enum.IsDefined(status)||status is WebBarcodeScanStatus.NotConnected or WebBarcodeScanStatus.Busy)return false;
         // The format gets the same round-trip check, so only exact declared names pass.
         if(!Enum.TryParse<WebBarcodeScanFormat>(result.Format,out var format)||format.ToString()!=result.Format||!Enum.IsDefined(format))return false;
-        // Any status other than Scanned must carry empty text and the Any format.
-        if(status!=WebBarcodeScanStatus.Scanned)return result.Text.Length==0&&format==WebBarcodeScanFormat.Any;
+        // Any status other than Success must carry empty text and the Any format.
+        if(status!=WebBarcodeScanStatus.Success)return result.Text.Length==0&&format==WebBarcodeScanFormat.Any;
         // A scanned result must name a concrete format and carry text.
         if(format==WebBarcodeScanFormat.Any||result.Text.Length==0)return false;
         // The three retail formats need a valid check digit. A 13-digit code beginning with '0' is
