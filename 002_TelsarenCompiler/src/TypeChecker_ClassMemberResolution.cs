@@ -15,7 +15,7 @@ public partial class TypeChecker
         TypeSymbol leftType, TypeSymbol rightType, out TypeSymbol returnType)
     {
         returnType = TypeSymbol.Unknown;
-        var lookup = LookupMethodOverloadsForReceiver(receiverType, operatorName, includeInterfaceMembers: true);
+        var lookup = LookupMethodOverloadsForReceiver(receiverType, operatorName, isTypeAccess: false);
         if (lookup is null)
         {
             return false;
@@ -29,8 +29,8 @@ public partial class TypeChecker
 
         if (!TryFindExactCompatibleOverload(
                 overloads,
-                includeObjectExtensions: false,
-                requiredArgumentTypes: [leftType, rightType],
+                false,
+                [leftType, rightType],
                 out var overload))
         {
             return false;
@@ -293,8 +293,7 @@ public partial class TypeChecker
         if (LookupImplicitCurrentModuleMethodOverloads(
                 name,
                 expr.Name.Location,
-                includeObjectExtensions: true,
-                includePrimaryConstructor: true) is { } moduleMethodLookup)
+                reportErrors: false) is { } moduleMethodLookup)
         {
             if (!_callCalleeContext.Contains(expr))
             {
@@ -662,7 +661,7 @@ public partial class TypeChecker
             && LookupBuiltInMember(
                    currentClass,
                    name,
-                   staticOnly: false,
+                   isTypeAccess: false,
                    kind: MemberDescriptorKind.Property) is { Kind: MemberDescriptorKind.Property };
 
     private void RecordImplicitNativeProperty(Expression expr, Token name)

@@ -97,7 +97,7 @@ internal sealed class PluginAsyncOperations
                     "Plugin async operation " + context +
                     " was refused because its runtime has ended.",
                     SourceLocation.None,
-                    ErrorCategory.InvalidOperation);
+                    ErrorCategory.General);
             }
             if (_admitted >= MaxAdmittedOperations)
             {
@@ -107,7 +107,7 @@ internal sealed class PluginAsyncOperations
                     "admitted plugin operations; await or cancel in-flight " +
                     "work before starting more (diagnostic OBP9019).",
                     SourceLocation.None,
-                    ErrorCategory.InvalidOperation);
+                    ErrorCategory.General);
             }
         }
         // Serial ordering applies only when there is a receiver; receiverless calls always start
@@ -118,7 +118,7 @@ internal sealed class PluginAsyncOperations
             Settle = settle,
             Context = context,
             Serial = receiverWrapper is not null &&
-                     concurrency == TelsarenAsyncConcurrency.Serial,
+                     concurrency == TelsarenAsyncConcurrency.SerialPerInstance,
             ReceiverWrapper = receiverWrapper,
             ReceiverValue = receiverValue,
             HostScope = _state.CurrentHostScope
@@ -311,7 +311,7 @@ internal sealed class PluginAsyncOperations
             // Held for the provider work's duration and disposed when it completes or fails to
             // start.
             operation.NativeWrapperUse = _state.HoldWrapperForNativeWork(
-                operation.ReceiverWrapper, transferOwnership: false);
+                operation.ReceiverWrapper);
             var runner = new TelsarenAsyncRunner(action =>
                 ScheduleProviderAction(operation.Context, action));
             providerTask = operation.StartWork(runner)
@@ -570,7 +570,7 @@ internal sealed class PluginAsyncOperations
                     "scheduler is saturated; retry when in-flight provider " +
                     "work settles (diagnostic OBP9021).",
                     SourceLocation.None,
-                    ErrorCategory.InvalidOperation);
+                    ErrorCategory.General);
             }
             return;
         }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using Telsaren.Compiler;
-using Telsaren.Compiler.Documentation;
 using Telsaren.Compiler.Emit;
 
 namespace Telsaren.VM;
@@ -90,26 +89,18 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
 
     private void EmitOpCode(OpCode op, SourceLocation loc)
     {
-        // In profile mode every call or invoke is preceded by an attribution opcode; only these
-        // two opcodes get it, and the operands that follow are unaffected.
-        if (_instrumentation == CompilationInstrumentation.Profile &&
-            op is OpCode.OP_CALL or OpCode.OP_INVOKE)
-        {
-            CurrentChunk.WriteOpCode(OpCode.OP_PROFILE_ATTRIBUTE_CALL, loc);
-        }
-
         CurrentChunk.WriteOpCode(op, loc);
     }
 
     private void EmitProfileMethodEnter(SourceLocation loc)
     {
         if (_instrumentation == CompilationInstrumentation.Profile)
-            CurrentChunk.WriteOpCode(OpCode.OP_PROFILE_METHOD_ENTER, loc);
+            CurrentChunk.WriteOpCode(OpCode.ProfileMethodEnter, loc);
     }
 
     private void EmitProfileCallStart(CallExpression call)
     {
-        CurrentChunk.WriteOpCode(OpCode.OP_PROFILE_CALL_START, call.Location);
+        CurrentChunk.WriteOpCode(OpCode.ProfileCallStart, call.Location);
         EmitUInt16(MakeConstant(GetProfileCallDisplayName(call), call.Location), call.Location);
     }
 
@@ -140,22 +131,22 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         switch (op.Type)
         {
             case TokenType.Equal:
-                EmitOpCode(OpCode.OP_EQUAL, loc);
+                EmitOpCode(OpCode.Equal, loc);
                 break;
-            case TokenType.InequalityLessGreater:
-                EmitOpCode(OpCode.OP_NOT_EQUAL, loc);
+            case TokenType.NotEqual:
+                EmitOpCode(OpCode.NotEqual, loc);
                 break;
-            case TokenType.LessEquals:
-                EmitOpCode(OpCode.OP_LESS_EQUAL, loc);
+            case TokenType.LessEqual:
+                EmitOpCode(OpCode.LessEqual, loc);
                 break;
-            case TokenType.GreaterEquals:
-                EmitOpCode(OpCode.OP_GREATER_EQUAL, loc);
+            case TokenType.GreaterEqual:
+                EmitOpCode(OpCode.GreaterEqual, loc);
                 break;
-            case TokenType.LessThan:
-                EmitOpCode(OpCode.OP_LESS, loc);
+            case TokenType.Less:
+                EmitOpCode(OpCode.Less, loc);
                 break;
-            case TokenType.GreaterThan:
-                EmitOpCode(OpCode.OP_GREATER, loc);
+            case TokenType.Greater:
+                EmitOpCode(OpCode.Greater, loc);
                 break;
             default:
                 Error($"Unsupported comparison operator '{op.Lexeme}' in Case Is.", loc);
@@ -180,19 +171,19 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         switch (slot)
         {
             case 0:
-                EmitOpCode(OpCode.OP_GET_LOCAL_0, loc);
+                EmitOpCode(OpCode.GetLocal0, loc);
                 break;
             case 1:
-                EmitOpCode(OpCode.OP_GET_LOCAL_1, loc);
+                EmitOpCode(OpCode.GetLocal1, loc);
                 break;
             case 2:
-                EmitOpCode(OpCode.OP_GET_LOCAL_2, loc);
+                EmitOpCode(OpCode.GetLocal2, loc);
                 break;
             case 3:
-                EmitOpCode(OpCode.OP_GET_LOCAL_3, loc);
+                EmitOpCode(OpCode.GetLocal3, loc);
                 break;
             default:
-                EmitOpCode(OpCode.OP_GET_LOCAL, loc);
+                EmitOpCode(OpCode.GetLocal, loc);
                 EmitSlot(slot, loc);
                 break;
         }
@@ -242,7 +233,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
 
     private void EmitConstant(object value, SourceLocation loc)
     {
-        EmitOpCode(OpCode.OP_CONSTANT, loc);
+        EmitOpCode(OpCode.Const, loc);
         EmitUInt16(MakeConstant(value, loc), loc);
     }
 
@@ -252,10 +243,10 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         switch (value)
         {
             case null:
-                EmitOpCode(OpCode.OP_NOTHING, loc);
+                EmitOpCode(OpCode.Nothing, loc);
                 return;
             case bool b:
-                EmitOpCode(b ? OpCode.OP_TRUE : OpCode.OP_FALSE, loc);
+                EmitOpCode(b ? OpCode.True : OpCode.False, loc);
                 return;
             default:
                 EmitConstant(value, loc);
@@ -515,6 +506,34 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         }
     }
 
+    /// <summary>
+    /// Folds 64-bit integer, double and string operands the way the interpreter computes them
+    /// (integers wrap, strings compare ignoring case); any other pair is left for run time.
+    /// </summary>
+    private static bool TryEvaluateBinaryConstant(object left, object right, TokenType op, out object value)
+    {
+        value = (left, right, op) switch
+        {
+            (long a, long b, TokenType.Plus) => unchecked(a + b),
+            (long a, long b, TokenType.Minus) => unchecked(a - b),
+            (long a, long b, TokenType.Star) => unchecked(a * b),
+            (long a, long b, TokenType.Equal) => a == b,
+            (long a, long b, TokenType.NotEqual) => a != b,
+            (long a, long b, TokenType.Less) => a < b,
+            (long a, long b, TokenType.Greater) => a > b,
+            (long a, long b, TokenType.LessEqual) => a <= b,
+            (long a, long b, TokenType.GreaterEqual) => a >= b,
+            (double a, double b, TokenType.Plus) => a + b,
+            (double a, double b, TokenType.Minus) => a - b,
+            (double a, double b, TokenType.Star) => a * b,
+            (string a, string b, TokenType.Plus) => a + b,
+            (string a, string b, TokenType.Equal) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase),
+            (string a, string b, TokenType.NotEqual) => !string.Equals(a, b, StringComparison.OrdinalIgnoreCase),
+            _ => null,
+        };
+        return value is not null;
+    }
+
     private bool TryFoldConstant(Expression expr)
     {
         if (!TryEvaluateConstant(expr, out var value))
@@ -549,7 +568,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
 
     private void EmitLoop(int loopStart, SourceLocation loc)
     {
-        EmitOpCode(OpCode.OP_LOOP, loc);
+        EmitOpCode(OpCode.Loop, loc);
         // The +2 counts the operand bytes not yet written, so the backward distance lands exactly
         // on loopStart. Example: loopStart 4, count 20 after the opcode, offset = 20 - 4 + 2 = 18.
         int offset = CurrentChunk.Count - loopStart + 2;
@@ -613,9 +632,9 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             }
             
             if (_locals[_localCount - 1].IsCaptured)
-                EmitOpCode(OpCode.OP_CLOSE_UPVALUE, loc);
+                EmitOpCode(OpCode.CloseUpvalue, loc);
             else
-                EmitOpCode(OpCode.OP_POP, loc);
+                EmitOpCode(OpCode.Pop, loc);
             _localCount--;
         }
     }
@@ -631,9 +650,9 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         }
 
         if (_locals[slot].IsCaptured)
-            EmitOpCode(OpCode.OP_CLOSE_UPVALUE, loc);
+            EmitOpCode(OpCode.CloseUpvalue, loc);
         else
-            EmitOpCode(OpCode.OP_POP, loc);
+            EmitOpCode(OpCode.Pop, loc);
         _localCount--;
     }
 
@@ -649,9 +668,9 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 break;
 
             if (_locals[i].IsCaptured)
-                EmitOpCode(OpCode.OP_CLOSE_UPVALUE, loc);
+                EmitOpCode(OpCode.CloseUpvalue, loc);
             else
-                EmitOpCode(OpCode.OP_POP, loc);
+                EmitOpCode(OpCode.Pop, loc);
         }
     }
 
@@ -679,7 +698,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         int slot = _localCount;
         _locals[_localCount++] = new Local(name, _scopeDepth, isConst);
         // A reused slot must not keep the container hint of a previous local.
-        _localIndexHints[slot] = ContainerEmissionHint.None;
+        _localIndexHints[slot] = ContainerEmissionHint.Unknown;
 
         if (name.Length > 0 && name[0] != '$')
         {
@@ -752,7 +771,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 return hint;
         }
 
-        return _globalIndexHints.GetValueOrDefault(variable.Name.Lexeme, ContainerEmissionHint.None);
+        return _globalIndexHints.GetValueOrDefault(variable.Name.Lexeme, ContainerEmissionHint.Unknown);
     }
 
     private static ContainerEmissionHint InferIndexHintFromType(TypeSymbol type) => ContainerHintRules.Type(type);

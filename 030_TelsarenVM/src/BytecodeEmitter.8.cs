@@ -22,12 +22,12 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         int endSlot = ResolveLocal("$end");
 
         // Check initial condition (skip loop if false)
-        OpCode checkOp = stmt.IsDownTo ? OpCode.ForLoopCheckDown : OpCode.ForLoopCheckUp;
-        OpCode incrementOp = stmt.IsDownTo ? OpCode.IncrementLocal : OpCode.IncrementLocalInt32;
+        OpCode checkOp = stmt.IsDownTo ? OpCode.ForIntCheckDown : OpCode.ForIntCheckUp;
+        OpCode incrementOp = stmt.IsDownTo ? OpCode.ForIntDecrementDown : OpCode.ForIntIncrementUp;
 
         // Mark loop start (at the condition check)
         int loopStart = CurrentChunk.Count;
-        LoopContext loop = new(loopStart, _scopeDepth, LoopKind.ForTo);
+        LoopContext loop = new(loopStart, _scopeDepth, LoopKind.For);
         // Continue jumps are collected and patched just before the increment, so a Continue still
         // advances the loop variable instead of re-testing the same value forever.
         loop.ContinueUsesForwardJump = true; // continue jumps forward to the increment expression
@@ -104,7 +104,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
 
         // Loop start
         int loopStart = CurrentChunk.Count;
-        LoopContext loop = new(loopStart, _scopeDepth, LoopKind.ForTo);
+        LoopContext loop = new(loopStart, _scopeDepth, LoopKind.For);
         loop.ContinueUsesForwardJump = true; // continue jumps forward to the increment expression
         _loops.Push(loop);
 
@@ -115,13 +115,13 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         // Check bounds: (end - varSlot) * step >= 0
         EmitGetLocal(endSlot, stmt.Location);
         EmitGetLocal(varSlot, stmt.Location);
-        EmitOpCode(OpCode.SUBTRACT, stmt.Location);
+        EmitOpCode(OpCode.Subtract, stmt.Location);
 
         // Scale by step so the test works in both directions
         EmitGetLocal(stepSlot, stmt.Location);
-        EmitOpCode(OpCode.MULTIPLY, stmt.Location);
+        EmitOpCode(OpCode.Multiply, stmt.Location);
         EmitConstant(0L, stmt.Location);
-        EmitOpCode(OpCode.GreaterThanOrEqual, stmt.Location);
+        EmitOpCode(OpCode.GreaterEqual, stmt.Location);
 
         // Out of bounds -> exit
         int exitJump = EmitJump(OpCode.JumpIfFalse, stmt.Location);
@@ -135,12 +135,12 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         // Increment: varSlot = varSlot + step
         EmitGetLocal(varSlot, stmt.Location);
         EmitGetLocal(stepSlot, stmt.Location);
-        EmitOpCode(OpCode.ADD, stmt.Location);
+        EmitOpCode(OpCode.Add, stmt.Location);
         // The store leaves the value on the stack, and the POP below discards it so the stack is
         // balanced before the back-edge.
-        EmitOpCode(OpCode.STORE_LOCAL, stmt.Location);
+        EmitOpCode(OpCode.SetLocal, stmt.Location);
         EmitSlot(varSlot, stmt.Location);
-        EmitOpCode(OpCode.POP, stmt.Location);
+        EmitOpCode(OpCode.Pop, stmt.Location);
 
         // Loop back
         EmitLoop(loopStart, stmt.Location);
@@ -178,23 +178,23 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         EmitExpression(stmt.Collection);
         // GetIterator is called with zero arguments, and its result becomes the $iterator local
         // declared just above.
-        EmitOpCode(OpCode.INVOKE, stmt.Location);
+        EmitOpCode(OpCode.Invoke, stmt.Location);
         EmitUInt16(MakeConstant("GetIterator", stmt.Location), stmt.Location);
         EmitByte(0, stmt.Location);
 
         int loopStart = CurrentChunk.Count;
-        LoopContext loop = new(loopStart, _scopeDepth, LoopKind.ForTo);
+        LoopContext loop = new(loopStart, _scopeDepth, LoopKind.For);
         loop.ContinueUsesForwardJump = true; // continue jumps forward to the loop back-edge
         _loops.Push(loop);
 
         int itSlot = ResolveLocal("$iterator");
         EmitGetLocal(itSlot, stmt.Location);
-        EmitOpCode(OpCode.INVOKE, stmt.Location);
+        EmitOpCode(OpCode.Invoke, stmt.Location);
         EmitUInt16(MakeConstant("MoveNext", stmt.Location), stmt.Location);
         EmitByte(0, stmt.Location);
 
         // MoveNext returning false is negated so that JumpIfTrue leaves the loop.
-        EmitOpCode(OpCode.NOT, stmt.Location);
+        EmitOpCode(OpCode.Not, stmt.Location);
         int exitJump = EmitJump(OpCode.JumpIfTrue, stmt.Location);
 
         // The loop variable lives in an inner scope that closes each pass before the back-edge, so
@@ -202,7 +202,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         BeginScope();
         DeclareLocal(stmt.Variable.Lexeme, stmt.Location);
         EmitGetLocal(itSlot, stmt.Location);
-        EmitOpCode(OpCode.GET_PROP, stmt.Location);
+        EmitOpCode(OpCode.GetProperty, stmt.Location);
         EmitUInt16(MakeConstant("Current", stmt.Location), stmt.Location);
         foreach (Statement s in stmt.Body)
         {
@@ -237,19 +237,19 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         int indexSlot = ResolveLocal("$index");
         DeclareLocal("$end", stmt.Location);
         EmitGetLocal(collectionSlot, stmt.Location);
-        EmitOpCode(OpCode.ARRAY_LENGTH, stmt.Location);
+        EmitOpCode(OpCode.Count, stmt.Location);
         // $end is length - 1, so an empty array gives -1 and the first check fails at index 0
         // without running the body.
         EmitConstant(1L, stmt.Location);
-        EmitOpCode(OpCode.SUBTRACT, stmt.Location);
+        EmitOpCode(OpCode.Subtract, stmt.Location);
         int endSlot = ResolveLocal("$end");
 
         int loopStart = CurrentChunk.Count;
-        LoopContext loop = new(loopStart, _scopeDepth, LoopKind.ForTo);
+        LoopContext loop = new(loopStart, _scopeDepth, LoopKind.For);
         loop.ContinueUsesForwardJump = true;
         _loops.Push(loop);
 
-        EmitOpCode(OpCode.ForLoopCheckUp, stmt.Location);
+        EmitOpCode(OpCode.ForIntCheckUp, stmt.Location);
         EmitSlot(indexSlot, stmt.Location);
         EmitSlot(endSlot, stmt.Location);
 
@@ -262,7 +262,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         DeclareLocal(stmt.Variable.Lexeme, stmt.Location);
         EmitGetLocal(collectionSlot, stmt.Location);
         EmitGetLocal(indexSlot, stmt.Location);
-        EmitOpCode(OpCode.ARRAY_GET_LOCAL_INDEX, stmt.Location);
+        EmitOpCode(OpCode.IndexGetArray, stmt.Location);
         foreach (Statement s in stmt.Body)
         {
             EmitStatement(s);
@@ -270,7 +270,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         EndScope(stmt.Location);
 
         PatchContinueJumps(loop);
-        EmitOpCode(OpCode.IncrementLocalInt32, stmt.Location);
+        EmitOpCode(OpCode.ForIntIncrementUp, stmt.Location);
         EmitSlot(indexSlot, stmt.Location);
 
         int loopJump = CurrentChunk.Count - loopStart + 2;
@@ -324,7 +324,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                         Error("Right-hand side of 'IsA' must be a type name.", ciType.Operand);
                         return VoidReturn.Instance;
                     }
-                    EmitOpCode(OpCode.ISA, ciType.Location);
+                    EmitOpCode(OpCode.IsA, ciType.Location);
                     EmitUInt16(MakeConstant(GetRuntimeTypeName(typeNameExpr), ciType.Location), ciType.Location);
                 }
                 else if (values[j] is CaseIsExpression cie)
@@ -336,26 +336,26 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 {
                     // test >= lower AndAlso test <= upper (both endpoints inclusive).
                     EmitExpression(rng.LowerBound);
-                    EmitOpCode(OpCode.GreaterThanOrEqual, rng.Location);
+                    EmitOpCode(OpCode.GreaterEqual, rng.Location);
                     // If the lower test fails, its false stays on the stack as the result of the
                     // whole range, and the upper test is skipped.
-                    int skipUpper = EmitJump(OpCode.JumpIfFalseNoPop, rng.Location);
+                    int skipUpper = EmitJump(OpCode.JumpIfFalse, rng.Location);
                     EmitGetLocal(testSlot, stmt.Location);
                     EmitExpression(rng.UpperBound);
-                    EmitOpCode(OpCode.LessThanOrEqual, rng.Location);
+                    EmitOpCode(OpCode.LessEqual, rng.Location);
                     PatchJump(skipUpper);
                 }
                 else
                 {
                     EmitExpression(values[j]);
-                    EmitOpCode(OpCode.EQUAL, stmt.Location);
+                    EmitOpCode(OpCode.Equal, stmt.Location);
                 }
                 // Jump to case body if true
                 trueJumps.Add(EmitJump(OpCode.JumpIfTrue, stmt.Location));
             }
 
             // No test matched, skip body
-            int skipBody = EmitJump(OpCode.JUMP, stmt.Location);
+            int skipBody = EmitJump(OpCode.Jump, stmt.Location);
 
             // Case match, jump to body
             foreach (var j in trueJumps)
@@ -367,7 +367,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             EmitStatementList(body, stmt.Location);
 
             // Jump to end
-            caseExitJumps.Add(EmitJump(OpCode.JUMP, stmt.Location));
+            caseExitJumps.Add(EmitJump(OpCode.Jump, stmt.Location));
 
             // Skip-body point (for false case)
             PatchJump(skipBody);
@@ -392,14 +392,14 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
     public VoidReturn VisitThrow(ThrowStatement stmt)
     {
         EmitExpression(stmt.Value);
-        EmitOpCode(OpCode.THROW, stmt.Location);
+        EmitOpCode(OpCode.Throw, stmt.Location);
         return VoidReturn.Instance;
     }
 
     public VoidReturn VisitTryCatch(TryCatchStatement stmt)
     {
         // Emit TryEnter with placeholder offsets for the handler and finally block.
-        EmitOpCode(OpCode.TryEnter, stmt.Location);
+        EmitOpCode(OpCode.Try, stmt.Location);
         int handlerOffsetPos = CurrentChunk.Count;
         EmitUInt16(0xffff, stmt.Location);
         int finallyOffsetPos = CurrentChunk.Count;
@@ -410,9 +410,9 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             ? loc => { foreach (var stmt2 in stmt.FinallyBody) EmitStatement(stmt2); }
             : null;
         _tryRegions.Push(new TryRegion(
-            EmitFinallyForEarlyExit: emitFinallyFn,
-            HandlerActive: true,
-            LoopCountAtEntry: _loops.Count));
+            emitFinallyForEarlyExit: emitFinallyFn,
+            handlerActive: true,
+            loopCountAtEntry: _loops.Count));
 
         // Emit 'Try' block.
         BeginScope();
@@ -426,7 +426,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         _tryRegions.Pop();
 
         // Normal completion of the 'Try' leaves the handler and runs the finally block once.
-        EmitOpCode(OpCode.TryExit, stmt.Location);
+        EmitOpCode(OpCode.EndTry, stmt.Location);
         if (stmt.FinallyBody != null)
         {
             BeginScope();
@@ -436,7 +436,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             }
             EndScope(stmt.Location);
         }
-        int tryExitJump = EmitJump(OpCode.JUMP, stmt.Location);
+        int tryExitJump = EmitJump(OpCode.Jump, stmt.Location);
 
 
         // If there are any exceptions, patch the handler offset to jump here.
@@ -446,7 +446,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
 
         // Adding the 'Catch' block to check the type of exception.
         if (_instrumentation == CompilationInstrumentation.Profile)
-            CurrentChunk.WriteOpCode(OpCode.ProfileEnterCatch, stmt.Location);
+            CurrentChunk.WriteOpCode(OpCode.ProfileExceptionHandler, stmt.Location);
         BeginScope();
         // The value present on the stack when the handler starts is bound to $exception.
         DeclareLocal("$exception", stmt.Location);
@@ -461,7 +461,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
 
                 // If the exception type does not match, skip this clause.
                 EmitGetLocal(exceptionSlot, SourceLocation.None);
-                EmitOpCode(OpCode.ISA, SourceLocation.None);
+                EmitOpCode(OpCode.IsA, SourceLocation.None);
                 EmitUInt16(MakeConstant(typeName.Lexeme, stmt.Location), SourceLocation.None);
                 int skipClause = EmitJump(OpCode.JumpIfFalse, SourceLocation.None);
 
@@ -471,9 +471,9 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 DeclareLocal(exceptionVar.Lexeme, stmt.Location);
                 EmitGetLocal(exceptionSlot, SourceLocation.None);
                 _tryRegions.Push(new TryRegion(
-                    EmitFinallyForEarlyExit: emitFinallyFn,
-                    HandlerActive: false,
-                    LoopCountAtEntry: _loops.Count));
+                    emitFinallyForEarlyExit: emitFinallyFn,
+                    handlerActive: false,
+                    loopCountAtEntry: _loops.Count));
                 foreach (var s in catchBody)
                 {
                     EmitStatement(s);
@@ -491,7 +491,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 }
                 EndScope(stmt.Location);
 
-                endCatchJumps.Add(EmitJump(OpCode.JUMP, stmt.Location));
+                endCatchJumps.Add(EmitJump(OpCode.Jump, stmt.Location));
 
                 // Skip this clause (point where exception does not match this clause).
                 PatchJump(skipClause);
@@ -515,7 +515,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             }
             EmitGetLocal(ResolveLocal("$exception"), SourceLocation.None);
             EndScope(SourceLocation.None);
-            EmitOpCode(OpCode.THROW, SourceLocation.None);
+            EmitOpCode(OpCode.Throw, SourceLocation.None);
 
             // Patch all 'Catch' clauses to jump here (point when 'Catch' completes).
             foreach (int offset in endCatchJumps)
@@ -541,7 +541,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             // Re-throw the pending exception.
             EmitGetLocal(ResolveLocal("$exception"), SourceLocation.None);
             EndScope(SourceLocation.None);
-            EmitOpCode(OpCode.THROW, SourceLocation.None);
+            EmitOpCode(OpCode.Throw, SourceLocation.None);
         }
         // With catch clauses, the finally offset points at the handler start.
         if (stmt.CatchClauses.Count > 0)
@@ -583,7 +583,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                     _tryRegions.Push(regions[j]);
 
                 if (region.HandlerActive)
-                    EmitOpCode(OpCode.TryExit, loc);
+                    EmitOpCode(OpCode.EndTry, loc);
 
                 BeginScope();
                 region.EmitFinallyForEarlyExit(loc);
@@ -627,7 +627,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                     _tryRegions.Push(regions[j]);
 
                 if (region.HandlerActive)
-                    EmitOpCode(OpCode.TryExit, loc);
+                    EmitOpCode(OpCode.EndTry, loc);
 
                 if (region.EmitFinallyForEarlyExit != null)
                 {
@@ -666,19 +666,19 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 return VoidReturn.Instance;
             }
 
-            EmitOpCode(OpCode.NIL, stmt.Location);
+            EmitOpCode(OpCode.Nothing, stmt.Location);
         }
         else
         {
             if (stmt.Value != null)
                 EmitExpression(stmt.Value);
             else
-                EmitOpCode(OpCode.NIL, stmt.Location);
+                EmitOpCode(OpCode.Nothing, stmt.Location);
         }
 
         EmitTryRegionExitsForReturn(stmt.Location);
         // Finally blocks run before the return opcode, with the return value kept on top.
-        EmitOpCode(_isAsyncMethod ? OpCode.AsyncReturn : OpCode.RETURN, stmt.Location);
+        EmitOpCode(_isAsyncMethod ? OpCode.AsyncReturn : OpCode.Return, stmt.Location);
         return VoidReturn.Instance;
     }
 
@@ -700,7 +700,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         // Locals declared inside the loop are popped before jumping out, because the exit point
         // expects the loop's scope depth.
         EmitPopLocalsToDepth(loop.ScopeDepth, stmt.Location);
-        loop.ExitJumps.Add(EmitJump(OpCode.JUMP, stmt.Location));
+        loop.ExitJumps.Add(EmitJump(OpCode.Jump, stmt.Location));
         return VoidReturn.Instance;
     }
 
@@ -723,7 +723,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         EmitPopLocalsToDepth(loop.ScopeDepth, stmt.Location);
         if (loop.ContinueUsesForwardJump)
         {
-            loop.ContinueJumps.Add(EmitJump(OpCode.JUMP, stmt.Location));
+            loop.ContinueJumps.Add(EmitJump(OpCode.Jump, stmt.Location));
         }
         else
         {
@@ -738,7 +738,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
     /// </summary>
     private static bool LoopKeywordMatches(Token loopType, LoopKind kind) => loopType.Type switch
     {
-        TokenType.For => kind == LoopKind.ForTo,
+        TokenType.For => kind == LoopKind.For,
         TokenType.While => kind == LoopKind.While,
         TokenType.Do => kind == LoopKind.Do,
         _ => false,
@@ -746,7 +746,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
 
     public VoidReturn VisitBreak(BreakStatement stmt)
     {
-        EmitOpCode(OpCode.BREAK, stmt.Location);
+        EmitOpCode(OpCode.Breakpoint, stmt.Location);
         return VoidReturn.Instance;
     }
 
@@ -761,10 +761,10 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         EmitExpression(expr.Operand);
         // The profile markers bracket only the AWAIT opcode, not the evaluation of the operand.
         if (_instrumentation == CompilationInstrumentation.Profile)
-            CurrentChunk.WriteOpCode(OpCode.ProfileAwaitEnter, expr.Location);
-        EmitOpCode(OpCode.AWAIT, expr.Location);
+            CurrentChunk.WriteOpCode(OpCode.ProfileAwaitSuspend, expr.Location);
+        EmitOpCode(OpCode.Await, expr.Location);
         if (_instrumentation == CompilationInstrumentation.Profile)
-            CurrentChunk.WriteOpCode(OpCode.ProfileAwaitExit, expr.Location);
+            CurrentChunk.WriteOpCode(OpCode.ProfileAwaitResume, expr.Location);
         return VoidReturn.Instance;
     }
 }

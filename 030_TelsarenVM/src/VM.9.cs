@@ -4,14 +4,11 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Telsaren.Compiler;
-using Telsaren.Compiler.VmShared;
 using Telsaren.DebugProtocol;
 using Telsaren.VM;
-using Telsaren.VM.Async;
 using Telsaren.VM.Debugging;
 using Telsaren.WorkerProtocol;
 using LambdaExpression = System.Linq.Expressions.LambdaExpression;
-using OpCode = Telsaren.Compiler.Emit.OpCode;
 
 namespace Telsaren.VM;
 
@@ -594,7 +591,7 @@ public partial class VM : IDebugInspection, IDebugExecution
                 {
                     if (!string.Equals(candidate.MethodName, exactName, StringComparison.OrdinalIgnoreCase))
                         continue;
-                    if (candidate.Class.TryGetSharedMethod(candidate.MethodName, out method))
+                    if (candidate.SourceClass.TryGetSharedMethod(candidate.MethodName, out method))
                         return true;
                 }
             }
@@ -605,7 +602,7 @@ public partial class VM : IDebugInspection, IDebugExecution
 
             foreach (var candidate in candidates)
             {
-                if (!candidate.Class.TryGetSharedMethod(candidate.MethodName, out TelsarenClosure directMethod))
+                if (!candidate.SourceClass.TryGetSharedMethod(candidate.MethodName, out TelsarenClosure directMethod))
                     continue;
 
                 var function = directMethod.Function;
@@ -989,11 +986,15 @@ public partial class VM : IDebugInspection, IDebugExecution
             ref var entry = ref cache[callSiteIP];
             entry.ReceiverClass = receiverClass;
             entry.FieldSlot = fieldSlot;
-            entry.Kind = PropertyCacheKind.FieldSlot;
+            entry.Kind = PropertyCacheKind.Field;
         }
     }
 
     private static bool IsExactMethodName(string name) => name.Contains('/');
+
+    /// <summary>The runtime type names of the arguments on the stack, comma-separated, as overload keys spell them.</summary>
+    private string BuildArgTypeSignature(int argCount)
+        => string.Join(",", Enumerable.Range(0, argCount).Select(GetArgTypeNameFunc(argCount)));
 
     private Func<int, string> GetArgTypeNameFunc(int argCount)
     {
