@@ -571,104 +571,67 @@ public static class WebStdLib
 
     private static void RegisterTabPanel(VM.VM vm, WebRuntimeSession session)
     {
+        // Tabs are the TabPanel state's own: captions, stable ids, hidden and non-closable masks.
+        WebControlState Tabs(VM.Value receiver) => RequireChoiceState(session, receiver.AsObject, "TabPanel");
+        void Publish(WebControlState state)
+        {
+            foreach (var name in new[] { "TabCaptions", "HiddenTabMask", "NonClosableTabMask", "SelectedTabIndex", "TabRevision" })
+                session.EnqueuePropertyPatchForActiveControl(state.Instance!, name, state.GetProperty(name));
+        }
         vm.RegisterNativeMethod("TabPanel", "MoveTab", 2, (vm, args) =>
         {
-            var state = session.MoveTab(args[0].AsObject, checked((int)args[1].AsInt), checked((int)args[2].AsInt));
-            return VM.Value.Int(state.GetProperty("SelectedIndex").IntegerValue);
+            var state = Tabs(args[0]);
+            session.MoveTab(state, args[1].AsInt, args[2].AsInt, userInitiated: false);
+            return VM.Value.Int(state.GetProperty("SelectedTabIndex").IntegerValue);
         });
-        vm.RegisterNativeMethod("TabPanel", "TabClosable", 1, (vm, args) =>
-        {
-            var state = RequireChoiceState(session, args[0].AsObject, "TabPanel");
-            var tabs = WebTabPanelValueRules.Normalise(state.GetProperty("TabsJSON").StringValue);
-            int index = checked((int)args[1].AsInt);
-            // An out-of-range index returns False instead of throwing.
-            return VM.Value.Bool(index >= 0 && index < tabs.Tabs.Count && tabs.Tabs[index].Closable);
-        });
+        vm.RegisterNativeMethod("TabPanel", "TabClosable", 1, (vm, args) => VM.Value.Bool(Tabs(args[0]).TabClosable(args[1].AsInt)));
         vm.RegisterNativeMethod("TabPanel", "SetTabClosable", 2, (vm, args) =>
         {
-            var state = RequireChoiceState(session, args[0].AsObject, "TabPanel");
-            int index = checked((int)args[1].AsInt);
-            // Any non-zero integer counts as closable.
-            bool closable = checked((int)args[2].AsInt) != 0;
-            var tabs = WebTabPanelValueRules.WithClosable(state.GetProperty("TabsJSON").StringValue, index, closable);
-            state.SetProperty("TabsJSON", WebPropertyValue.String(tabs, WebTabPanelValueRules.MaximumLength));
-            session.EnqueueChoiceStatePatches(state);
+            var state = Tabs(args[0]);
+            if (state.SetTabClosable(args[1].AsInt, args[2].IsTruthy))
+            {
+                state.AdvanceTabRevision();
+                Publish(state);
+            }
             return VM.Value.NothingValue;
         });
-        vm.RegisterNativeMethod("TabPanel", "TabVisible", 1, (vm, args) =>
-        {
-            var state = RequireChoiceState(session, args[0].AsObject, "TabPanel");
-            var tabs = WebTabPanelValueRules.Normalise(state.GetProperty("TabsJSON").StringValue);
-            int index = checked((int)args[1].AsInt);
-            return VM.Value.Bool(index >= 0 && index < tabs.Tabs.Count && tabs.Tabs[index].IsVisible);
-        });
-        vm.RegisterNativeMethod("TabPanel", "TabID", 1, (vm, args) =>
-        {
-            var state = RequireChoiceState(session, args[0].AsObject, "TabPanel");
-            var tabs = WebTabPanelValueRules.Normalise(state.GetProperty("TabsJSON").StringValue);
-            int index = checked((int)args[1].AsInt);
-            if (index < 0 || index >= tabs.Tabs.Count)
-            {
-                throw new RuntimeError("TabPanel.TabID index is outside the authored tabs.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
-            }
-            return VM.Value.Str(tabs.Tabs[index].Identifier);
-        });
-        vm.RegisterNativeMethod("TabPanel", "TabIndexFromID", 1, (vm, args) =>
-            VM.Value.Int(WebTabPanelValueRules.TabIndexFromId(RequireChoiceState(session, args[0].AsObject, "TabPanel").GetProperty("TabsJSON").StringValue, args[1].AsString)));
+        vm.RegisterNativeMethod("TabPanel", "TabVisible", 1, (vm, args) => VM.Value.Bool(Tabs(args[0]).TabVisible(args[1].AsInt)));
+        vm.RegisterNativeMethod("TabPanel", "TabID", 1, (vm, args) => VM.Value.Str(Tabs(args[0]).TabId(args[1].AsInt)));
+        vm.RegisterNativeMethod("TabPanel", "TabIndexFromID", 1, (vm, args) => VM.Value.Int(Tabs(args[0]).TabIndexFromId(args[1].AsString)));
         vm.RegisterNativeMethod("TabPanel", "TabVisible", 2, (vm, args) =>
         {
-            var state = RequireChoiceState(session, args[0].AsObject, "TabPanel");
-            var tabs = WebTabPanelValueRules.Normalise(state.GetProperty("TabsJSON").StringValue);
-            int index = checked((int)args[1].AsInt);
-            if (index < 0 || index >= tabs.Tabs.Count || !args[2].IsBool)
+            var state = Tabs(args[0]);
+            if (!args[2].IsBool)
             {
                 throw new RuntimeError("TabPanel.SetTabVisible requires an existing 0-based tab index and a Boolean.", SourceLocation.None, ErrorCategory.InvalidArgument);
             }
-            // Only the chosen tab's visibility flag changes. Captions are re-encoded as Base64 of
-            // a JSON array so the visibility rules can rebuild the tab data.
-            var visibleTabs = tabs.Tabs.Select(tab => tab.IsVisible).ToList();
-            visibleTabs[index] = args[2].AsBool;
-            string captionsJson = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(System.Text.Json.JsonSerializer.Serialize(tabs.Tabs.Select(tab => tab.Caption))));
-            var visibility = WebTabPanelValueRules.NormaliseVisibility(tabs.Count, captionsJson, tabs.SelectedIndex, visibleTabs);
-            // SelectedIndex is stored from the visibility result, which may differ from the
-            // previous selection.
-            state.SetProperty("SelectedIndex", WebPropertyValue.Integer(visibility.SelectedIndex));
-            state.SetProperty("TabsJSON", WebPropertyValue.String(visibility.TabsJson, WebTabPanelValueRules.MaximumLength));
-            session.EnqueueChoiceStatePatches(state);
-            session.EnqueueControlEvent(args[0].AsObject, session.GetOrCreateState(args[0].AsObject).Type, "ChoiceCollectionChanged", [VM.Value.NothingValue]);
+            if (state.TabVisible(args[1].AsInt, args[2].AsBool))
+            {
+                Publish(state);
+                session.EnqueueControlEvent(args[0].AsObject, "TabPanel", "ChoiceCollectionChanged", VM.Value.NothingValue);
+            }
             return VM.Value.NothingValue;
         });
         vm.RegisterNativeMethod("TabPanel", "TabCaption", 1, (vm, args) =>
         {
-            var state = RequireChoiceState(session, args[0].AsObject, "TabPanel");
-            var tabs = WebTabPanelValueRules.Normalise(state.GetProperty("TabsJSON").StringValue);
-            int index = checked((int)args[1].AsInt);
-            if (index < 0 || index >= tabs.Tabs.Count)
-            {
-                throw new RuntimeError("TabPanel.TabCaption index is outside the authored tabs.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
-            }
-            return VM.Value.Str(tabs.Tabs[index].Caption);
+            var state = Tabs(args[0]);
+            state.RequireTabIndex(args[1].AsInt);
+            return VM.Value.Str(state.TabCaption(args[1].AsInt));
         });
         vm.RegisterNativeMethod("TabPanel", "SetTabCaption", 2, (vm, args) =>
         {
-            var state = RequireChoiceState(session, args[0].AsObject, "TabPanel");
-            int index = checked((int)args[1].AsInt);
-            var tabs = WebTabPanelValueRules.WithCaption(state.GetProperty("TabsJSON").StringValue, index, args[2].AsString);
-            state.SetProperty("TabsJSON", WebPropertyValue.String(tabs, WebTabPanelValueRules.MaximumLength));
-            session.EnqueueChoiceStatePatches(state);
+            var state = Tabs(args[0]);
+            if (state.SetTabCaption(args[1].AsInt, args[2].AsString))
+            {
+                state.AdvanceTabRevision();
+                Publish(state);
+            }
             return VM.Value.NothingValue;
         });
         vm.RegisterNativeMethod("TabPanel", "Controls", 1, (vm, args) =>
         {
-            var state = RequireChoiceState(session, args[0].AsObject, "TabPanel");
-            int index = checked((int)args[1].AsInt);
-            var tabs = WebTabPanelValueRules.Normalise(state.GetProperty("TabsJSON").StringValue);
-            if (index < 0 || index >= tabs.Tabs.Count)
-            {
-                throw new RuntimeError("TabPanel.Controls index is outside the authored tabs.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
-            }
-            // Children belong to a tab when their TabIndex property equals the requested index.
-            return session.CreateControlsSnapshot(state.Children.Where(child => session.GetOrCreateState(child).GetProperty("TabIndex").IntegerValue == index).ToList());
+            var state = Tabs(args[0]);
+            return session.CreateControlsSnapshot(state.SlotChildren(state.RequireTabIndex(args[1].AsInt)).ToList());
         });
     }
 
