@@ -8,8 +8,8 @@ public sealed partial class WebRuntimeSession
     /// <summary>The longest String a control's Tag holds.</summary>
     internal const int MaximumControlTagLength = 256;
 
-    /// <summary>Properties that make up a choice control's state (its rows, selection and tabs).</summary>
-    private static readonly string[] ChoiceStateProperties = ["Rows", "SelectedRow", "SelectedIndex", "Value", "TabsJSON", "Tag"];
+    /// <summary>Properties that make up a choice control's state (its rows, selection and enabled rows).</summary>
+    private static readonly string[] ChoiceStateProperties = ["Rows", "RowCount", "SelectedRowIndex", "SelectedRowText", "RowEnabled"];
 
     /// <summary>Sets a new control up as a control of <paramref name="typeName"/>, with its declared defaults.</summary>
     internal void InitialiseControl(TelsarenInstance instance, string typeName)

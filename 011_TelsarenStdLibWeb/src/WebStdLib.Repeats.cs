@@ -178,4 +178,146 @@ public static partial class WebStdLibRepeats
             return session.CreateControlsSnapshot(state.Children.Where(child => session.GetOrCreateState(child).GetProperty("TabIndex").IntegerValue == index).ToList());
         });
     }
+
+    // Another version's choice-row natives over a SelectedRow text and choice rules, and its
+    // PagePanel children over PagesJSON.
+    private static void RegisterChoiceRows(VM.VM vm, WebRuntimeSession session, string typeName)
+    {
+        vm.RegisterNativeMethod(typeName, "AddRowAt", 2, (vm, args) =>
+        {
+            var state = RequireChoiceState(session, args[0].AsObject, typeName);
+            var rows = state.GetProperty("Rows").StringListValue;
+            int index = checked((int)args[2].AsInt);
+            if (index < 0 || index > rows.Count)
+            {
+                throw new RuntimeError(typeName + ".AddRowAt index must be between 0 and RowCount.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
+            }
+            // Inserting at index RowCount appends the row. The combined list is validated against
+            // the Web limits before anything is stored.
+            var values = ValidateChoiceRows(rows.Take(index).Append(args[1].AsString).Concat(rows.Skip(index)));
+            // The previous selection is captured before the rows change, so the row-creation rule
+            // can shift it relative to the new index.
+            string previousSelection = state.GetProperty("SelectedRow").StringValue;
+            state.SetProperty("Rows", WebPropertyValue.StringList(values, false));
+            string selected = WebChoiceControlRules.RowCreated(previousSelection, index);
+            state.SetProperty("SelectedRow", WebPropertyValue.String(selected));
+            session.EnqueueChoiceStatePatches(state);
+            session.EnqueueControlEvent(args[0].AsObject, session.GetOrCreateState(args[0].AsObject).Type, "ChoiceCollectionChanged", [VM.Value.Int(index)]);
+            // ValueChanged is raised only when inserting a row actually changed the selected
+            // value. ChoiceCollectionChanged is always raised first.
+            if (!selected.Equals(previousSelection, StringComparison.Ordinal))
+            {
+                session.EnqueueControlEvent(args[0].AsObject, session.GetOrCreateState(args[0].AsObject).Type, "ValueChanged", [VM.Value.Str(selected)]);
+            }
+            return VM.Value.NothingValue;
+        });
+        vm.RegisterNativeMethod(typeName, "RemoveRow", 1, (vm, args) =>
+        {
+            var state = RequireChoiceState(session, args[0].AsObject, typeName);
+            var rows = state.GetProperty("Rows").StringListValue;
+            int index = checked((int)args[1].AsInt);
+            if (index < 0 || index >= rows.Count)
+            {
+                throw new RuntimeError(typeName + ".RemoveRow index is outside the retained rows.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
+            }
+            string previousSelection = state.GetProperty("SelectedRow").StringValue;
+            // Rows are validated before the selection is recomputed, so the removal rule sees the
+            // final list.
+            var values = ValidateChoiceRows(rows.Take(index).Concat(rows.Skip(index + 1)));
+            state.SetProperty("Rows", WebPropertyValue.StringList(values, false));
+            string selected = WebChoiceControlRules.RowRemoved(previousSelection, index, values);
+            state.SetProperty("SelectedRow", WebPropertyValue.String(selected));
+            session.EnqueueChoiceStatePatches(state);
+            session.EnqueueControlEvent(args[0].AsObject, session.GetOrCreateState(args[0].AsObject).Type, "ChoiceCollectionChanged", [VM.Value.Int(index)]);
+            if (!selected.Equals(previousSelection, StringComparison.Ordinal))
+            {
+                session.EnqueueControlEvent(args[0].AsObject, session.GetOrCreateState(args[0].AsObject).Type, "ValueChanged", [VM.Value.Str(selected)]);
+            }
+            return VM.Value.NothingValue;
+        });
+        vm.RegisterNativeMethod(typeName, "RemoveAllRows", 0, (vm, args) =>
+        {
+            var state = RequireChoiceState(session, args[0].AsObject, typeName);
+            string previousSelection = state.GetProperty("SelectedRow").StringValue;
+            state.SetProperty("Rows", WebPropertyValue.StringList(Array.Empty<string>()));
+            // After all rows are removed, PopupMenu falls back to its placeholder value and
+            // RadioButtonGroup to an empty string.
+            string selection = WebChoiceControlRules.EmptyValue(typeName == "PopupMenu" ? WebChoiceControlRules.PlaceholderValue : "");
+            state.SetProperty("SelectedRow", WebPropertyValue.String(selection));
+            session.EnqueueChoiceStatePatches(state);
+            // Nothing is passed as the index because no single row is affected.
+            session.EnqueueControlEvent(args[0].AsObject, session.GetOrCreateState(args[0].AsObject).Type, "ChoiceCollectionChanged", [VM.Value.NothingValue]);
+            if (!selection.Equals(previousSelection, StringComparison.Ordinal))
+            {
+                session.EnqueueControlEvent(args[0].AsObject, session.GetOrCreateState(args[0].AsObject).Type, "ValueChanged", [VM.Value.Str(selection)]);
+            }
+            return VM.Value.NothingValue;
+        });
+    }
+
+    private static void RegisterPopupMenuRowEnabled(VM.VM vm, WebRuntimeSession session)
+    {
+        vm.RegisterNativeMethod("PopupMenu", "RowEnabled", 1, (vm, args) =>
+        {
+            var state = RequireChoiceState(session, args[0].AsObject, "PopupMenu");
+            int index = checked((int)args[1].AsInt);
+            if (index < 0 || index >= state.GetProperty("Rows").StringListValue.Count)
+            {
+                throw new RuntimeError("PopupMenu.RowEnabled index is outside the retained rows.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
+            }
+            return VM.Value.Bool(PopupMenuEnabledSupport.IsRowEnabled(state.Tag, index));
+        });
+        vm.RegisterNativeMethod("PopupMenu", "SetRowEnabled", 2, (vm, args) =>
+        {
+            var state = RequireChoiceState(session, args[0].AsObject, "PopupMenu");
+            int index = checked((int)args[1].AsInt);
+            if (!args[2].IsBool)
+            {
+                throw new RuntimeError("PopupMenu.SetRowEnabled requires a Boolean.", SourceLocation.None, ErrorCategory.TypeMismatch);
+            }
+
+            if (index < 0 || index >= state.GetProperty("Rows").StringListValue.Count)
+            {
+                throw new RuntimeError("PopupMenu.SetRowEnabled index is outside the retained rows.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
+            }
+            bool enabled = args[2].AsBool;
+            // When TrySetRow returns false, the method returns at once and nothing is stored or
+            // sent.
+            if (!PopupMenuEnabledSupport.TrySetRow(state.Tag, index, enabled, out string updatedTag))
+            {
+                return VM.Value.NothingValue;
+            }
+
+            state.Tag = updatedTag;
+            state.SetProperty("Tag", WebPropertyValue.String(updatedTag));
+            // When a row is disabled and a fallback enabled row exists, the selection moves to it.
+            string? fallbackValue = PopupMenuEnabledSupport.FallbackEnabledRowValue(state);
+            if (!enabled && fallbackValue is not null)
+            {
+                state.SetProperty("SelectedRow", WebPropertyValue.String(fallbackValue));
+                session.EnqueueChoiceStatePatches(state);
+            }
+            else
+            {
+                session.EnqueueChoiceStatePatches(state);
+            }
+            return VM.Value.NothingValue;
+        });
+    }
+
+    private static void RegisterPagePanelChildren(VM.VM vm, WebRuntimeSession session)
+    {
+        vm.RegisterNativeMethod("PagePanel", "Controls", 1, (vm, args) =>
+        {
+            var state = RequireChoiceState(session, args[0].AsObject, "PagePanel");
+            int index = checked((int)args[1].AsInt);
+            var pages = WebPagePanelValueRules.Normalise(state.GetProperty("PagesJSON").StringValue);
+            if (index < 0 || index >= pages.Count)
+            {
+                throw new RuntimeError("PagePanel.Controls page index is outside the authored pages.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
+            }
+            // Children belong to a page when their PageIndex property equals the requested index.
+            return session.CreateControlsSnapshot(state.Children.Where(child => session.GetOrCreateState(child).GetProperty("PageIndex").IntegerValue == index).ToList());
+        });
+    }
 }

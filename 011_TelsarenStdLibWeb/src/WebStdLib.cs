@@ -440,28 +440,17 @@ public static class WebStdLib
         {
             var state = RequireChoiceState(session, args[0].AsObject, typeName);
             var rows = state.GetProperty("Rows").StringListValue;
-            int index = checked((int)args[2].AsInt);
+            int index = checked((int)args[1].AsInt);
             if (index < 0 || index > rows.Count)
             {
                 throw new RuntimeError(typeName + ".AddRowAt index must be between 0 and RowCount.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
             }
-            // Inserting at index RowCount appends the row. The combined list is validated against
-            // the Web limits before anything is stored.
+            // Inserting at index RowCount appends the row. The selection stays on its row.
             var values = ValidateChoiceRows(rows.Take(index).Append(args[1].AsString).Concat(rows.Skip(index)));
-            // The previous selection is captured before the rows change, so the row-creation rule
-            // can shift it relative to the new index.
-            string previousSelection = state.GetProperty("SelectedRow").StringValue;
-            state.SetProperty("Rows", WebPropertyValue.StringList(values, false));
-            string selected = WebChoiceControlRules.RowCreated(previousSelection, index);
-            state.SetProperty("SelectedRow", WebPropertyValue.String(selected));
+            long selected = state.GetProperty("SelectedRowIndex").IntegerValue;
+            state.UpdateChoiceState(values, selected >= index ? selected + 1 : selected);
             session.EnqueueChoiceStatePatches(state);
-            session.EnqueueControlEvent(args[0].AsObject, session.GetOrCreateState(args[0].AsObject).Type, "ChoiceCollectionChanged", [VM.Value.Int(index)]);
-            // ValueChanged is raised only when inserting a row actually changed the selected
-            // value. ChoiceCollectionChanged is always raised first.
-            if (!selected.Equals(previousSelection, StringComparison.Ordinal))
-            {
-                session.EnqueueControlEvent(args[0].AsObject, session.GetOrCreateState(args[0].AsObject).Type, "ValueChanged", [VM.Value.Str(selected)]);
-            }
+            session.EnqueueControlEvent(args[0].AsObject, typeName, "ChoiceCollectionChanged", VM.Value.Int(index));
             return VM.Value.NothingValue;
         });
         vm.RegisterNativeMethod(typeName, "RemoveRow", 1, (vm, args) =>
@@ -473,36 +462,31 @@ public static class WebStdLib
             {
                 throw new RuntimeError(typeName + ".RemoveRow index is outside the retained rows.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
             }
-            string previousSelection = state.GetProperty("SelectedRow").StringValue;
-            // Rows are validated before the selection is recomputed, so the removal rule sees the
-            // final list.
+            string previousSelection = state.GetProperty("SelectedRowText").StringValue;
             var values = ValidateChoiceRows(rows.Take(index).Concat(rows.Skip(index + 1)));
-            state.SetProperty("Rows", WebPropertyValue.StringList(values, false));
-            string selected = WebChoiceControlRules.RowRemoved(previousSelection, index, values);
-            state.SetProperty("SelectedRow", WebPropertyValue.String(selected));
+            // A removed selected row leaves no selection; a selection after it moves up with its row.
+            long selected = state.GetProperty("SelectedRowIndex").IntegerValue;
+            state.UpdateChoiceState(values, selected == index ? -1 : selected > index ? selected - 1 : selected);
             session.EnqueueChoiceStatePatches(state);
-            session.EnqueueControlEvent(args[0].AsObject, session.GetOrCreateState(args[0].AsObject).Type, "ChoiceCollectionChanged", [VM.Value.Int(index)]);
-            if (!selected.Equals(previousSelection, StringComparison.Ordinal))
+            session.EnqueueControlEvent(args[0].AsObject, typeName, "ChoiceCollectionChanged", VM.Value.Int(index));
+            string selectedText = state.GetProperty("SelectedRowText").StringValue;
+            if (!selectedText.Equals(previousSelection, StringComparison.Ordinal))
             {
-                session.EnqueueControlEvent(args[0].AsObject, session.GetOrCreateState(args[0].AsObject).Type, "ValueChanged", [VM.Value.Str(selected)]);
+                session.EnqueueControlEvent(args[0].AsObject, typeName, "ValueChanged", VM.Value.Str(selectedText));
             }
             return VM.Value.NothingValue;
         });
         vm.RegisterNativeMethod(typeName, "RemoveAllRows", 0, (vm, args) =>
         {
             var state = RequireChoiceState(session, args[0].AsObject, typeName);
-            string previousSelection = state.GetProperty("SelectedRow").StringValue;
-            state.SetProperty("Rows", WebPropertyValue.StringList(Array.Empty<string>()));
-            // After all rows are removed, PopupMenu falls back to its placeholder value and
-            // RadioButtonGroup to an empty string.
-            string selection = WebChoiceControlRules.EmptyValue(typeName == "PopupMenu" ? WebChoiceControlRules.PlaceholderValue : "");
-            state.SetProperty("SelectedRow", WebPropertyValue.String(selection));
+            string previousSelection = state.GetProperty("SelectedRowText").StringValue;
+            state.UpdateChoiceState(Array.Empty<string>(), -1);
             session.EnqueueChoiceStatePatches(state);
             // Nothing is passed as the index because no single row is affected.
-            session.EnqueueControlEvent(args[0].AsObject, session.GetOrCreateState(args[0].AsObject).Type, "ChoiceCollectionChanged", [VM.Value.NothingValue]);
-            if (!selection.Equals(previousSelection, StringComparison.Ordinal))
+            session.EnqueueControlEvent(args[0].AsObject, typeName, "ChoiceCollectionChanged", VM.Value.NothingValue);
+            if (previousSelection.Length != 0)
             {
-                session.EnqueueControlEvent(args[0].AsObject, session.GetOrCreateState(args[0].AsObject).Type, "ValueChanged", [VM.Value.Str(selection)]);
+                session.EnqueueControlEvent(args[0].AsObject, typeName, "ValueChanged", VM.Value.Str(""));
             }
             return VM.Value.NothingValue;
         });
@@ -525,11 +509,11 @@ public static class WebStdLib
         {
             var state = RequireChoiceState(session, args[0].AsObject, "PopupMenu");
             int index = checked((int)args[1].AsInt);
-            if (index < 0 || index >= state.GetProperty("Rows").StringListValue.Count)
+            if (index < 0 || index >= state.ChoiceRows.Count)
             {
                 throw new RuntimeError("PopupMenu.RowEnabled index is outside the retained rows.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
             }
-            return VM.Value.Bool(PopupMenuEnabledSupport.IsRowEnabled(state.Tag, index));
+            return VM.Value.Bool(index >= state.ChoiceRowEnabled.Count || state.ChoiceRowEnabled[index]);
         });
         vm.RegisterNativeMethod("PopupMenu", "SetRowEnabled", 2, (vm, args) =>
         {
@@ -539,32 +523,25 @@ public static class WebStdLib
             {
                 throw new RuntimeError("PopupMenu.SetRowEnabled requires a Boolean.", SourceLocation.None, ErrorCategory.TypeMismatch);
             }
-
-            if (index < 0 || index >= state.GetProperty("Rows").StringListValue.Count)
+            var rows = state.ChoiceRows;
+            if (index < 0 || index >= rows.Count)
             {
                 throw new RuntimeError("PopupMenu.SetRowEnabled index is outside the retained rows.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
             }
-            bool enabled = args[2].AsBool;
-            // When TrySetRow returns false, the method returns at once and nothing is stored or
-            // sent.
-            if (!PopupMenuEnabledSupport.TrySetRow(state.Tag, index, enabled, out string updatedTag))
+            var enabled = rows.Select((_, row) => row >= state.ChoiceRowEnabled.Count || state.ChoiceRowEnabled[row]).ToArray();
+            if (enabled[index] == args[2].AsBool)
             {
                 return VM.Value.NothingValue;
             }
-
-            state.Tag = updatedTag;
-            state.SetProperty("Tag", WebPropertyValue.String(updatedTag));
-            // When a row is disabled and a fallback enabled row exists, the selection moves to it.
-            string? fallbackValue = PopupMenuEnabledSupport.FallbackEnabledRowValue(state);
-            if (!enabled && fallbackValue is not null)
+            enabled[index] = args[2].AsBool;
+            // When the selected row is disabled, the selection moves to the first enabled row.
+            long selected = state.GetProperty("SelectedRowIndex").IntegerValue;
+            if (selected == index && !enabled[index])
             {
-                state.SetProperty("SelectedRow", WebPropertyValue.String(fallbackValue));
-                session.EnqueueChoiceStatePatches(state);
+                selected = Array.IndexOf(enabled, true);
             }
-            else
-            {
-                session.EnqueueChoiceStatePatches(state);
-            }
+            state.UpdateChoiceState(rows, selected, enabled);
+            session.EnqueueChoiceStatePatches(state);
             return VM.Value.NothingValue;
         });
     }
@@ -688,13 +665,11 @@ public static class WebStdLib
         {
             var state = RequireChoiceState(session, args[0].AsObject, "PagePanel");
             int index = checked((int)args[1].AsInt);
-            var pages = WebPagePanelValueRules.Normalise(state.GetProperty("PagesJSON").StringValue);
-            if (index < 0 || index >= pages.Count)
+            if (index < 0 || index >= state.PageCount)
             {
                 throw new RuntimeError("PagePanel.Controls page index is outside the authored pages.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
             }
-            // Children belong to a page when their PageIndex property equals the requested index.
-            return session.CreateControlsSnapshot(state.Children.Where(child => session.GetOrCreateState(child).GetProperty("PageIndex").IntegerValue == index).ToList());
+            return session.CreateControlsSnapshot(state.SlotChildren(index).ToList());
         });
         vm.RegisterNativeMethod("PagePanel", "FindControl", 1, (vm, args) =>
             ToControlResult(session.FindControl(RequireChoiceState(session, args[0].AsObject, "PagePanel").Instance!, args[1].AsString)));
