@@ -308,9 +308,9 @@ public static class WebStdLib
                 SetNumericProperty(session, instance, state, property, value);
                 return VM.Value.NothingValue;
             }
-            // Text selection on upper-bounded number fields is rejected before the general
-            // text-selection branch below can handle it.
-            if (WebNumberFieldRules.IsUpperBounded(state.Type) && IsTextSelectionProperty(property.Name))
+            // Text selection on number fields is rejected before the general text-selection branch
+            // below can handle it.
+            if (state.Type == "NumericTextField" && IsTextSelectionProperty(property.Name))
             {
                 throw new RuntimeError(state.Type + "." + property.Name + " is machine-owned. Use the number field's exact value properties.", SourceLocation.None, ErrorCategory.General);
             }
@@ -390,12 +390,6 @@ public static class WebStdLib
             if (!retainDirectAppearance && session.HasActiveFsm(state))
             {
                 WebRuntimeSession.RecordActiveAppearanceMutation("active FSM control", state.Type, property.Name);
-            }
-            // When Synchronise returns true for a TextArea Text assignment, the assignment ends
-            // here and the value is not stored by the general path below.
-            if (state.Type == "TextArea" && property.Name == "Text" && WebTextAreaTextFieldSynchronisation.Synchronise(state, session.HasActiveFsm(state)))
-            {
-                return VM.Value.NothingValue;
             }
             state.SetProperty(property.Name, value);
             if (state.Type == "TextArea" && property.Name is "Text" or "ReadOnly" or "WordWrap")
