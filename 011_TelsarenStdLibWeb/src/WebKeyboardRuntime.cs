@@ -23,7 +23,7 @@ internal sealed class WebKeyboardRuntime
     private string _physicalKey = "";
     public void Register(VM.VM vm)
     {
-        KeyboardInterop.RegisterKeyConstants(vm);
+        KeyMethods.Register(vm);
         vm.RegisterBuiltInClass(
             new TelsarenClass("Keyboard") { IsAbstract = true, IsModule = true });
         vm.RegisterNativeSharedMethod(

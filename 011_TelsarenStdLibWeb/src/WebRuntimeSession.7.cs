@@ -254,7 +254,7 @@ public sealed partial class WebRuntimeSession : IDisposable
         // once, whichever path gets there first, and it also unhooks ExecutionEnded so the handler
         // does not pile up across calls.
         Action? releaseDuringCallback = null; void releaseCapturedTabCallbackRoots() { if (released) return; released = true; _vm.ExecutionEnded -= releaseDuringCallback; _vm.ReleaseValueFromNativeStorage(Value.Obj(instance)); foreach (var argument in arguments) _vm.ReleaseValueFromNativeStorage(argument); } releaseDuringCallback = () => releaseCapturedTabCallbackRoots(); _vm.ExecutionEnded += releaseDuringCallback;
-        _vm.EnqueueCallback(vm => { try { foreach (var callback in handlers) vm.CallValue(callback, new[] { Value.Obj(instance) }.Concat(arguments).ToArray()); } finally { releaseCapturedTabCallbackRoots(); } });
+        _vm.EnqueueCallback(vm => { try { foreach (var callback in handlers) vm.CallFromNative(callback, new[] { Value.Obj(instance) }.Concat(arguments).ToArray()); } finally { releaseCapturedTabCallbackRoots(); } });
     }
 
     private static bool TabInputEligible(WebPageSession current, WebControlState state)

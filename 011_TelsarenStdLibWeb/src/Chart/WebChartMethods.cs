@@ -12,33 +12,33 @@ internal static class WebChartMethods
     {
         vm.RegisterNativeMethod("Chart", "AddSeries", 2, (_, args) =>
         {
-            Data(session, args[0]).AddSeries(args[1].AsString, args[2].AsList.Select(value => value.AsNumber).ToArray());
+            Data(session, args[0].AsObject).AddSeries(args[1].AsString, args[2].AsArray.Select(value => value.AsNumber).ToArray());
             return Value.NothingValue;
         });
         vm.RegisterNativeMethod("Chart", "RemoveSeries", 1, (_, args) =>
         {
-            Data(session, args[0]).RemoveSeries(args[1].AsString);
+            Data(session, args[0].AsObject).RemoveSeries(args[1].AsString);
             return Value.NothingValue;
         });
         vm.RegisterNativeMethod("Chart", "ClearSeries", 0, (_, args) =>
         {
-            Data(session, args[0]).ClearSeries();
+            Data(session, args[0].AsObject).ClearSeries();
             return Value.NothingValue;
         });
         vm.RegisterNativeMethod("Chart", "SetLabels", 1, (_, args) =>
         {
-            Data(session, args[0]).SetLabels(args[1].AsList.Select(value => value.AsString).ToArray());
+            Data(session, args[0].AsObject).SetLabels(args[1].AsArray.Select(value => value.AsString).ToArray());
             return Value.NothingValue;
         });
         vm.RegisterNativeMethod("Chart", "SetSeriesColour", 2, (_, args) =>
         {
             // The script colour integer is converted to a web colour string before it is stored.
-            Data(session, args[0]).SetSeriesColour(args[1].AsString, ToWebColour(args[2].AsInt));
+            Data(session, args[0].AsObject).SetSeriesColour(args[1].AsString, ToWebColour(args[2].AsInt));
             return Value.NothingValue;
         });
         vm.RegisterNativeMethod("Chart", "Refresh", 0, (_, args) =>
         {
-            Data(session, args[0]).Refresh();
+            Data(session, args[0].AsObject).Refresh();
             return Value.NothingValue;
         });
     }

@@ -47,7 +47,7 @@ internal static class WebTagFieldMethods
         {
             RequireData(vm, session, call[0].AsObject);
             return Value.Int(session.GetOrCreateState(call[0].AsObject)
-                .GetProperty("TagCount").IntegerValue);
+                .GetProperty("TagCount").AsInt);
         });
 
         vm.RegisterNativeMethod("TagField", "AddTag", 1, (_, call) =>
@@ -85,7 +85,7 @@ internal static class WebTagFieldMethods
         {
             RequireData(vm, session, call[0].AsObject);
             // checked makes an index beyond the int range throw rather than wrap.
-            var index = checked((int)call[1].IntegerValue);
+            var index = checked((int)call[1].AsInt);
             // Bounds come from the mirrored TagCount property, not from the data list.
             var value = index is >= 0 && index < session.GetOrCreateState(call[0].AsObject)
                 .GetProperty("TagCount").IntegerValue
@@ -96,9 +96,9 @@ internal static class WebTagFieldMethods
         vm.RegisterNativeMethod("TagField", "SetTagText", 2, (_, call) =>
         {
             RequireData(vm, session, call[0].AsObject);
-            var index = checked((int)call[1].IntegerValue);
+            var index = checked((int)call[1].AsInt);
             if (index < 0 || index >=
-                session.GetOrCreateState(call[0].AsObject).GetProperty("TagCount").IntegerValue)
+                session.GetOrCreateState(call[0].AsObject).GetProperty("TagCount").AsInt)
                 return Value.NothingValue;
             var data = RequireData(vm, session, call[0].AsObject);
             data.SetTagText(index, call[2].AsString);
@@ -111,7 +111,7 @@ internal static class WebTagFieldMethods
         {
             RequireData(vm, session, call[0].AsObject);
             var state = session.GetOrCreateState(call[0].AsObject);
-            var index = checked((int)call[1].IntegerValue);
+            var index = checked((int)call[1].AsInt);
             return index >= 0 && index < state.GetProperty("TagCount").IntegerValue
                 ? RequireData(vm, session, call[0].AsObject).DataAt(index)
                 : Value.NothingValue;
@@ -120,8 +120,8 @@ internal static class WebTagFieldMethods
         {
             RequireData(vm, session, call[0].AsObject);
             var state = session.GetOrCreateState(call[0].AsObject);
-            var index = checked((int)call[1].IntegerValue);
-            if (index >= 0 && index < state.GetProperty("TagCount").IntegerValue)
+            var index = checked((int)call[1].AsInt);
+            if (index >= 0 && index < state.GetProperty("TagCount").AsInt)
                 RequireData(vm, session, call[0].AsObject).SetTagData(index, call[2]);
             return Value.NothingValue;
         });
@@ -157,8 +157,8 @@ internal static class WebTagFieldMethods
         {
             RequireData(vm, session, call[0].AsObject);
             var state = session.GetOrCreateState(call[0].AsObject);
-            var index = checked((int)call[1].IntegerValue);
-            if (index < 0 || index >= state.GetProperty("TagCount").IntegerValue)
+            var index = checked((int)call[1].AsInt);
+            if (index < 0 || index >= state.GetProperty("TagCount").AsInt)
                 return Value.NothingValue;
 
             var data = RequireData(vm, session, call[0].AsObject);
