@@ -81,4 +81,14 @@ public sealed partial class WebRuntimeSession
         var length = (int)Math.Clamp(state.GetProperty("SelectionLength").IntegerValue, 0, text.Length - start);
         state.SetProperty("SelectedText", WebPropertyValue.String(text.Substring(start, length)));
     }
+
+    /// <summary>
+    /// A value a control keeps on the script's behalf (a row's tag): plain data or an object, never
+    /// code or a runtime handle.
+    /// </summary>
+    internal static void ValidateOpaqueValue(Value value)
+    {
+        if (value.IsCallable || value.IsIterator || value.IsTask || value.IsRef)
+            throw new RuntimeError("A control tag must be a plain value or an object.", Telsaren.Compiler.SourceLocation.None, ErrorCategory.TypeMismatch);
+    }
 }

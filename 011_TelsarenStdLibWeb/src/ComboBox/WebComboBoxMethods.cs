@@ -92,8 +92,8 @@ internal static class WebComboBoxMethods
             var data = GetData(vm, session, instance);
             // The list is converted before Mutate, so a conversion failure leaves items and
             // generation untouched.
-            var rows = WebPropertyValue.StringList(args[1], true);
-            Mutate(session, instance, state, data, _ => data.AddRange(rows));
+            var rows = WebPropertyValue.StringList(args[1].AsArray.Select(row => row.AsString), true);
+            Mutate(session, instance, state, data, _ => data.AddRange(rows.StringListValue));
             return args[1];
         };
         vm.RegisterNativeMethod("ComboBox", "AddRows", 1, addRows);
@@ -173,10 +173,8 @@ internal static class WebComboBoxMethods
             var instance = args[0].AsObject;
             var state = session.GetOrCreateState(instance);
             // Read-only combo boxes ignore SelectAll without sending any patch.
-            if (state.ReadOnly) return args[0];
+            if (state.GetProperty("ReadOnly").BooleanValue) return args[0];
             var data = GetData(vm, session, instance);
-            if (!session.IsActiveControl(instance))
-                session.SetActiveControl(instance);
             // The selection is started at 0 and then placed at the length of the matched item's
             // text, so it spans 0 to that length; when no item matches, the length is 0.
             session.EnqueueCommandPatchForActiveControl(

@@ -427,6 +427,20 @@ public sealed partial class WebMessageDialogRuntime : IDisposable
         });
     }
 
+    private Value ConstructDialog(VM.VM vm, ReadOnlySpan<Value> args)
+    {
+        _configurations.AddOrUpdate(args[0].AsObject, new WebMessageDialogConfiguration());
+        return Value.NothingValue;
+    }
+
+    private Value SetIcon(VM.VM vm, ReadOnlySpan<Value> args)
+    {
+        if (!args[1].IsIntegral || args[1].AsIntegral is < 0 || args[1].AsIntegral >= IconNames.Length)
+            throw new RuntimeError("MessageDialog.Icon requires a MessageDialogIcon value.", SourceLocation.None, ErrorCategory.TypeMismatch);
+        Configuration(args[0]).Icon = (int)args[1].AsIntegral;
+        return Value.NothingValue;
+    }
+
     private static string RequireDisplayText(Value value, string member, int maximumLength, bool allowMarkdownWhitespace)
     {
         if (!value.IsString)

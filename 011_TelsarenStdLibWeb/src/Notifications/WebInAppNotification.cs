@@ -221,7 +221,7 @@ public sealed class WebInAppNotificationRuntime : IDisposable
     private VM.Value Show(VM.TelsarenInstance notification)
     {
         WebInAppNotificationRecord record = Record(VM.Value.Obj(notification));
-        if (record.State != WebInAppNotificationState.Configurable)
+        if (record.State != WebInAppNotificationState.Configuring)
         {
             throw new RuntimeError("InAppNotificationService.Show requires a notification that has not been shown; an InAppNotification is single-use.",
                 SourceLocation.None, ErrorCategory.General);
@@ -391,7 +391,7 @@ public sealed class WebInAppNotificationRuntime : IDisposable
     private WebInAppNotificationRecord ConfigurableRecord(VM.Value receiver)
     {
         WebInAppNotificationRecord record = Record(receiver);
-        if (record.State != WebInAppNotificationState.Configurable)
+        if (record.State != WebInAppNotificationState.Configuring)
         {
             throw new RuntimeError("The InAppNotification configuration is frozen once the notification is shown.",
                 SourceLocation.None, ErrorCategory.General);

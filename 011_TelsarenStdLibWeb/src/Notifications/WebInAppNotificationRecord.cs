@@ -38,6 +38,24 @@ public sealed class WebInAppNotificationRecord
     /// Any name other than the exact ordinal "Title" reads Message, including "title" in lower
     /// case.
     /// </summary>
+    /// <summary>
+    /// Sets how long the notification shows: a Duration from 1 ms to 10 minutes, or the largest
+    /// Duration for one that stays until dismissed.
+    /// </summary>
+    public void SetDuration(long ticks, Telsaren.VM.VM vm)
+    {
+        if (ticks == long.MaxValue)
+        {
+            IsInfiniteDuration = true;
+            return;
+        }
+        if (ticks < WebInAppNotificationLimits.MinimumFiniteDuration.Ticks || ticks > WebInAppNotificationLimits.MaximumFiniteDuration.Ticks)
+            throw new Telsaren.VM.RuntimeError("InAppNotification.Duration must be between 1 millisecond and 10 minutes.",
+                Telsaren.Compiler.SourceLocation.None, Telsaren.VM.ErrorCategory.InvalidArgument);
+        IsInfiniteDuration = false;
+        DurationTicks = ticks;
+    }
+
     public string GetText(string name) => name.Equals("Title", StringComparison.Ordinal)
         ? Title
         : Message;

@@ -302,6 +302,21 @@ public sealed partial class WebNotificationRuntime : IDisposable {
         return record;
     }
 
+    /// <summary>BrowserNotification(title): a notification with a fresh identifier.</summary>
+    private Value ConstructNotification(VM.VM vm, ReadOnlySpan<Value> args) {
+        _records.AddOrUpdate(args[0].AsObject, new WebNotificationRecord {
+            Identifier = Guid.NewGuid().ToString("N"),
+            Title = RequireDisplayText(args[1], "Title", true, 256, "BrowserNotification.Title"),
+        });
+        return Value.NothingValue;
+    }
+
+    private Value SetSilent(VM.VM vm, ReadOnlySpan<Value> args) {
+        if (!args[1].IsBool) throw new RuntimeError("BrowserNotification.Silent requires a Boolean value.", Compiler.SourceLocation.None, ErrorCategory.InvalidArgument);
+        Record(args[0]).Silent = args[1].AsBool;
+        return args[1];
+    }
+
     private string RequireDisplayText(Value value, string name, bool requiresNonEmpty, int maximumLength, string member) {
         if (!value.IsString) throw new RuntimeError($"{member} requires a String value.", Compiler.SourceLocation.None, ErrorCategory.InvalidArgument);
         var text = value.AsString;

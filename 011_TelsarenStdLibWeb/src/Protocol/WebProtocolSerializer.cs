@@ -653,6 +653,12 @@ public static class WebProtocolSerializer
         });
     }
 
+    /// <summary>As below; Markdown text may also hold tabs and line breaks.</summary>
+    internal static bool HasDisplayControlCharacters(string value, bool allowMarkdownWhitespace)
+        => allowMarkdownWhitespace
+            ? value.Any(character => (character < 0x20 && character is not '\t' and not '\n' and not '\r') || character == 0x7F)
+            : HasDisplayControlCharacters(value);
+
     internal static bool HasDisplayControlCharacters(string value)
     {
         foreach (var character in value)
