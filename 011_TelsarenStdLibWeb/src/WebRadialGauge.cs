@@ -17,7 +17,6 @@ internal static class WebRadialGauge
             s.StartAngle,
             s.SweepAngle,
             s.Thickness,
-            s.RoundedEnds,
             s.ShowValue,
             s.DisplayValue,
             s.Caption,

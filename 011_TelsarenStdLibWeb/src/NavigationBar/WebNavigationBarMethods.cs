@@ -23,7 +23,7 @@ internal static class WebNavigationBarMethods
     /// run.
     /// </summary>
     internal static WebNavigationNode Bar(TelsarenInstance instance) =>
-        States.GetValue(instance, owner => new WebNavigationNode(owner, isBar: true, false, false));
+        States.GetValue(instance, owner => new WebNavigationNode(owner, bar: true, false, false));
 
     internal static void InitialiseBar(VM.VM vm, TelsarenInstance instance)
     {
@@ -138,13 +138,11 @@ internal static class WebNavigationBarMethods
             // Assigning the current page again does nothing. Any other value is parsed before any
             // field is written, so a parse failure leaves the item unchanged.
             if (item.WebPage == args[1].AsString) return args[1];
-            WebPageDestination destination = WebPageDestinations.Parse(args[1].AsString);
-            args[1].TryGetObject<WebPageAsset>(out WebPageAsset? asset);
-            // When the value is a page asset, the stored path comes from the asset. Otherwise it
-            // comes from the parsed user text.
-            Store(vm, item.Instance, "$webPagePath", Value.Str(asset is null ? destination.UserText : asset.DestinationPath));
-            Store(vm, item.Instance, "$webPagePageObject", asset is null ? Value.NothingValue : args[1]);
-            item.WebPage = destination.UserText;
+            // The web page is named by its text; the stored path is that name.
+            string destination = args[1].AsString.Trim();
+            Store(vm, item.Instance, "$webPagePath", Value.Str(destination));
+            Store(vm, item.Instance, "$webPagePageObject", Value.NothingValue);
+            item.WebPage = destination;
             return args[1];
         });
         Mutation("AccessibleName", node => Value.Str(node.Content.AccessibleName), (item, value) => item with { AccessibleName = value.AsString });
@@ -260,12 +258,18 @@ internal static class WebNavigationBarMethods
             Store(vm, Bar(args[0].AsObject).Instance, "$navigationSticky", args[1]);
             return args[1];
         });
+        // The bar's colours follow the theme until one is assigned; resetting returns both to it.
         foreach (string name in new[] { "BackgroundColour", "TextColour" })
             vm.RegisterNativeProperty("NavigationBar", "Has" + name, (vm, args)
-                => Value.Bool(vm.TryGetGlobal("ColourOverrides", out _)));
+                => Value.Bool(session.GetOrCreateState(args[0].AsObject).HasExplicitProperty(name)));
         vm.RegisterNativeMethod("NavigationBar", "ResetColourOverrides", 0, (vm, args) =>
         {
-            if (vm.TryGetGlobal("ColourOverrides", out Value table)) vm.RemoveFromTable(table, args[0]);
+            var state = session.GetOrCreateState(args[0].AsObject);
+            foreach (string name in new[] { "BackgroundColour", "TextColour" })
+            {
+                state.ResetPropertyToDefault(name);
+                session.EnqueuePropertyPatchForActiveControl(args[0].AsObject, name, state.GetProperty(name));
+            }
             return Value.NothingValue;
         });
     }
@@ -299,9 +303,8 @@ internal static class WebNavigationBarMethods
         {
             // The target is cloned from the proposed content and children rather than its current
             // state, so the whole tree is validated as it would be after the change.
-            WebNavigationBarItemSnapshot copy = (ReferenceEquals(node, target) ? content : node.Content) with { };
-            copy.Children = (ReferenceEquals(node, target) ? children : node.Children).Select(Clone).ToArray();
-            return copy;
+            WebNavigationBarItemSnapshot copy = ReferenceEquals(node, target) ? content : node.Content;
+            return copy with { Children = (ReferenceEquals(node, target) ? children : node.Children).Select(Clone).ToArray() };
         }
 
         // Copy the list first, so a caller that passes target.Children keeps a stable list while
