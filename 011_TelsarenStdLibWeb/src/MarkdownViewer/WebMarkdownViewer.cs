@@ -201,6 +201,23 @@ internal sealed class WebMarkdownPayloadWriter : IDisposable
     public void WriteFootnoteStart(int order, string labelText) { _writer.WriteStartObject(); _writer.WriteNumber("o", order); _writer.WriteNumber("r", AddRun(labelText)); _writer.WriteStartArray("b"); CountNode(); }
     public void WriteFootnoteEnd() { _writer.WriteEndArray(); _writer.WriteEndObject(); }
 
+    /// <summary>A raw HTML block: its projected elements follow until <see cref="WriteHtmlChildrenEnd"/>.</summary>
+    public void WriteHtmlBlockStart() { _writer.WriteStartObject(); _writer.WriteString("k", "html"); _writer.WriteStartArray("c"); CountNode(); }
+    /// <summary>One projected HTML element; alignment, width (a percentage) and spans only when they apply.</summary>
+    public void WriteHtmlElementStart(string kind, string? alignment, double? width, int columnSpan, int rowSpan)
+    {
+        _writer.WriteStartObject(); _writer.WriteString("k", "he"); _writer.WriteString("t", kind);
+        if (alignment is not null) _writer.WriteString("al", alignment);
+        if (width is not null) _writer.WriteNumber("w", width.Value);
+        if (columnSpan > 1) _writer.WriteNumber("sp", columnSpan);
+        if (rowSpan > 1) _writer.WriteNumber("rs", rowSpan);
+        _writer.WriteStartArray("c"); CountNode();
+    }
+    public void WriteHtmlChildrenEnd() { _writer.WriteEndArray(); _writer.WriteEndObject(); }
+    public void WriteHtmlText(string text, int group) { _writer.WriteStartObject(); _writer.WriteString("k", "ht"); _writer.WriteNumber("r", AddRun(text, group)); _writer.WriteEndObject(); CountNode(); }
+    /// <summary>A section of a sectioned document; a section with copy text offers a copy action.</summary>
+    public void WriteSectionStart(string? copyText) { _writer.WriteStartObject(); _writer.WriteString("k", "sec"); if (copyText is not null) _writer.WriteBoolean("copy", true); _writer.WriteStartArray("b"); CountNode(); }
+    public void WriteSectionEnd() { _writer.WriteEndArray(); _writer.WriteEndObject(); }
     public void WriteFallback(string text) { _writer.WriteStartObject(); _writer.WriteString("k", "fb"); _writer.WriteNumber("r", AddRun(text)); _writer.WriteEndObject(); CountNode(); }
     public void WriteFallbackIfNotEmpty(string text) { if (text.Length > 0) WriteFallback(text); }
     public void WriteInlineText(string text, int group) { _writer.WriteStartObject(); _writer.WriteString("k", "t"); _writer.WriteNumber("r", AddRun(text, group)); _writer.WriteEndObject(); CountNode(); }
