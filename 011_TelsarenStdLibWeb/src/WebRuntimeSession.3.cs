@@ -212,12 +212,10 @@ public sealed partial class WebRuntimeSession : IDisposable
         CancellationToken cancellationToken)
     {
         // Continuations run asynchronously, so whoever awaits the result does not continue inline
-        // on the VM thread inside the hosted slot.
+        // on the VM thread inside the callback.
         var completion = new TaskCompletionSource<WebDispatchResult>(
             TaskCreationOptions.RunContinuationsAsynchronously);
-        _vm.EnqueueHostedCallbackSlot(new HostedWebSlot(
-            "canvas-ready:" + request.ControlId,
-            _ => BeginHostedCanvasReadyOnVmThread(request, cancellationToken, completion)));
+        _vm.EnqueueCallback(_ => BeginHostedCanvasReadyOnVmThread(request, cancellationToken, completion));
         return completion.Task;
     }
 

@@ -47,7 +47,7 @@ internal static class WebTagFieldMethods
         {
             RequireData(vm, session, call[0].AsObject);
             return Value.Int(session.GetOrCreateState(call[0].AsObject)
-                .GetProperty("TagCount").AsInt);
+                .GetProperty("TagCount").IntegerValue);
         });
 
         vm.RegisterNativeMethod("TagField", "AddTag", 1, (_, call) =>
@@ -98,7 +98,7 @@ internal static class WebTagFieldMethods
             RequireData(vm, session, call[0].AsObject);
             var index = checked((int)call[1].AsInt);
             if (index < 0 || index >=
-                session.GetOrCreateState(call[0].AsObject).GetProperty("TagCount").AsInt)
+                session.GetOrCreateState(call[0].AsObject).GetProperty("TagCount").IntegerValue)
                 return Value.NothingValue;
             var data = RequireData(vm, session, call[0].AsObject);
             data.SetTagText(index, call[2].AsString);
@@ -121,7 +121,7 @@ internal static class WebTagFieldMethods
             RequireData(vm, session, call[0].AsObject);
             var state = session.GetOrCreateState(call[0].AsObject);
             var index = checked((int)call[1].AsInt);
-            if (index >= 0 && index < state.GetProperty("TagCount").AsInt)
+            if (index >= 0 && index < state.GetProperty("TagCount").IntegerValue)
                 RequireData(vm, session, call[0].AsObject).SetTagData(index, call[2]);
             return Value.NothingValue;
         });
@@ -158,7 +158,7 @@ internal static class WebTagFieldMethods
             RequireData(vm, session, call[0].AsObject);
             var state = session.GetOrCreateState(call[0].AsObject);
             var index = checked((int)call[1].AsInt);
-            if (index < 0 || index >= state.GetProperty("TagCount").AsInt)
+            if (index < 0 || index >= state.GetProperty("TagCount").IntegerValue)
                 return Value.NothingValue;
 
             var data = RequireData(vm, session, call[0].AsObject);
