@@ -404,6 +404,17 @@ public sealed partial class WebRuntimeSession : IDisposable
         EnqueueControlEvent(instance, "PDFViewer", "PageChanged");
     }
 
+    /// <summary>A script's zoom or zoom mode for a PDFViewer; the other keeps its value.</summary>
+    internal void PdfSetZoom(TelsarenInstance instance, double? zoom, int? zoomMode)
+    {
+        var state = GetOrCreateState(instance);
+        PdfDataOf(state);
+        if (zoomMode is { } mode && !WebPdfViewerProtocol.ZoomModeNames.Select((_, index) => index).Contains(mode))
+            throw new RuntimeError("PDFViewer.ZoomMode requires a PDFZoomMode value.", SourceLocation.None, ErrorCategory.InvalidArgument);
+        PdfZoomApplied(state, zoom ?? state.GetProperty("Zoom").DoubleValue,
+            zoomMode ?? checked((int)state.GetProperty("ZoomMode").IntegerValue));
+    }
+
     private void PdfZoomApplied(WebControlState state, double zoom, int zoomMode)
     {
         // The change is measured before the properties are overwritten. Double Equals treats NaN

@@ -44,35 +44,36 @@ public static class WebPdfViewerMethods
         RegisterPageNavigation(vm, session);
 
         vm.RegisterNativeMethod("PDFViewer", "Clear", 0,
-            (_, call) => { WebPdfViewerBridge.Clear(vm, session, call[0].AsObject, "clear"); return Value.NothingValue; });
-        // Loads start without being awaited. They are given the current event's cancellation
-        // token.
+            (_, call) => { session.PdfClear(call[0].AsObject); return Value.NothingValue; });
+        // Loads start on the session and finish when the browser reports the document.
         vm.RegisterNativeMethod("PDFViewer", "Load", 1, (_, call) =>
-        { _ = WebPdfViewerBridge.Load(vm, session, call[0].AsObject, call[1],
-            vm.CurrentEventCancellationToken); return Value.NothingValue; });
+        { session.PdfLoadBytes(call[0].AsObject, call[1], ""); return Value.NothingValue; });
         vm.RegisterNativeMethod("PDFViewer", "Load", 2, (_, call) =>
-        { _ = WebPdfViewerBridge.Load(vm, session, call[0].AsObject, call[1],
-            vm.CurrentEventCancellationToken, WebPdfMime.TryCanonical(call[2].AsString)); return Value.NothingValue; });
+        {
+            if (!call[2].IsString || !call[2].AsString.Trim().Equals("application/pdf", StringComparison.OrdinalIgnoreCase))
+                throw new RuntimeError("PDFViewer.Load accepts only application/pdf content.", SourceLocation.None, ErrorCategory.InvalidArgument);
+            session.PdfLoadBytes(call[0].AsObject, call[1], "");
+            return Value.NothingValue;
+        });
         vm.RegisterNativeMethod("PDFViewer", "LoadResource", 1, (_, call) =>
-        { _ = WebPdfViewerBridge.LoadResource(vm, session, call[0].AsObject, call[1],
-            vm.CurrentEventCancellationToken); return Value.NothingValue; });
+        { session.PdfLoadResource(call[0].AsObject, call[1].AsString, explicitReload: true); return Value.NothingValue; });
     }
 
     private static void RegisterZoomAndResource(VM.VM vm, WebRuntimeSession session)
     {
         vm.RegisterNativePropertySetter("PDFViewer", "Zoom", (_, call) =>
-        { WebPdfViewerBridge.SetZoom(vm, session, call[0].AsObject, RequireZoom(call[1])); return Value.NothingValue; });
+        { session.PdfSetZoom(call[0].AsObject, RequireZoom(call[1]), null); return Value.NothingValue; });
         vm.RegisterNativePropertySetter("PDFViewer", "ZoomMode", (_, call) =>
-        { WebPdfViewerBridge.SetZoomMode(vm, session, call[0].AsObject, call[1].AsInt); return Value.NothingValue; });
+        { session.PdfSetZoom(call[0].AsObject, null, checked((int)call[1].AsInt)); return Value.NothingValue; });
         // Setting ResourceName starts a load.
         vm.RegisterNativePropertySetter("PDFViewer", "ResourceName", (_, call) =>
-        { _ = WebPdfViewerBridge.LoadResource(vm, session, call[0].AsObject, call[1], vm.CurrentEventCancellationToken); return Value.NothingValue; });
+        { session.PdfLoadResource(call[0].AsObject, call[1].AsString, explicitReload: false); return Value.NothingValue; });
     }
 
     private static void RegisterPageNavigation(VM.VM vm, WebRuntimeSession session)
     {
         vm.RegisterNativePropertySetter("PDFViewer", "PageIndex", (_, call) =>
-        { WebPdfViewerBridge.SetPageIndex(vm, session, call[0].AsObject, call[1].AsInt); return Value.NothingValue; });
+        { session.PdfNavigate(call[0].AsObject, checked((int)call[1].AsInt)); return Value.NothingValue; });
     }
 
     /// <summary>
