@@ -3,6 +3,7 @@ using SkiaSharp;
 using Telsaren.Compiler;
 using Telsaren.Runtime.Abstractions;
 using Telsaren.Runtime.Loader;
+using Telsaren.Runtime.UI;
 using Telsaren.StdLib.Web.Deployment;
 using Telsaren.VM;
 using Telsaren.WebCanvas.Client;
