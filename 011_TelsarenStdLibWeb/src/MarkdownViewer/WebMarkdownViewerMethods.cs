@@ -67,7 +67,7 @@ internal static partial class WebMarkdownViewerMethods
             (_, args) =>
             {
                 WebMarkdownViewerData data = GetData(vm, session, args[0].AsObject);
-                data.SetMarkdown(RequireString(args[1], "MarkdownText"));
+                data.SetMarkdown(args[1].IsString ? args[1].AsString : throw TypeMismatch("MarkdownText"));
                 return Value.NothingValue;
             });
 
@@ -77,7 +77,7 @@ internal static partial class WebMarkdownViewerMethods
             (_, args) =>
             {
                 WebMarkdownViewerData data = GetData(vm, session, args[0].AsObject);
-                data.SetAllowRawHtml(RequireBool(args[1]));
+                data.ReprojectFromOptions(args[1].IsBool ? args[1].AsBool : throw TypeMismatch("AllowRawHTML"));
                 return Value.NothingValue;
             });
 
@@ -104,17 +104,8 @@ internal static partial class WebMarkdownViewerMethods
                     value = coerce(value);
 
                 state.SetProperty(name, value);
-                state.IncrementStyleRevision();
-                // Properties whose descriptor is marked Layout invalidate layout. The others bump
-                // the content revision and queue a Restyle. The style revision is bumped in both
-                // cases.
-                if (WebControlDescriptors.FindProperty("MarkdownViewer", name).Layout)
-                    state.InvalidateLayout();
-                else
-                {
-                    state.IncrementRevision();
-                    state.AddOperation("MarkdownViewer", "Restyle");
-                }
+                // The document is restyled with the new value.
+                GetData(vm, session, args[0].AsObject).StyleChanged();
 
                 return Value.NothingValue;
             });
@@ -165,19 +156,15 @@ internal static partial class WebMarkdownViewerMethods
                 WebControlState state = session.GetOrCreateState(args[0].AsObject);
                 WebMarkdownViewerData data = GetData(vm, session, args[0].AsObject);
                 WebPropertyValue value = FromVm(args[1], state, "MarkdownStyleName");
-                // A name counts as supported only if normalising it leaves it unchanged. An
-                // unsupported name is still stored and the restyle still queued; RenderFailed only
-                // reports that defaults were used.
-                bool valid = MarkdownViewerDefaults.Normalise(value.StringValue) == value.StringValue;
+                // MarkdownCore has no named styles: any name is stored and the restyle still
+                // queued, and RenderFailed reports that the defaults were used.
+                bool valid = value.StringValue.Length == 0;
                 state.SetProperty("MarkdownStyleName", value);
-                data.SetMarkdownStyleName(value.StringValue);
-                state.IncrementStyleRevision();
-                state.IncrementRevision();
-                state.AddOperation("MarkdownViewer", "Restyle");
+                data.StyleChanged();
                 if (!valid)
                 {
-                    FireEvent(vm, session, args[0].AsObject, "RenderFailed",
-                        "MarkdownStyleName is not supported; native MarkdownCore defaults were used.");
+                    session.EnqueueControlEvent(args[0].AsObject, "MarkdownViewer", "RenderFailed",
+                        Value.Str("MarkdownStyleName is not supported; native MarkdownCore defaults were used."));
                 }
                 return Value.NothingValue;
             });
@@ -195,13 +182,7 @@ internal static partial class WebMarkdownViewerMethods
                     WebMarkdownViewerData data = GetData(vm, session, args[0].AsObject);
                     WebPropertyValue value = FromVm(args[1], state, name);
                     state.SetProperty(name, value);
-                    state.IncrementStyleRevision();
-                    state.IncrementRevision();
-                    state.AddOperation("MarkdownViewer", "Restyle");
-                    // Only palette colours mark the style as modified. BackgroundColour and
-                    // SelectionColour change the style without setting that flag.
-                    if (ThemeColourProperties.Contains(name))
-                        data.MarkStyleModified();
+                    data.StyleChanged();
                     return Value.NothingValue;
                 });
             // Getters are registered here only for the palette colours. BackgroundColour and
@@ -215,9 +196,9 @@ internal static partial class WebMarkdownViewerMethods
                     {
                         // The getter returns the stored property, whether explicit or default, not
                         // the palette colour in effect.
-                        EnsureMarkdownViewer(vm, session, args[0].AsObject);
-                        return FromPropertyValue(
-                            session.GetOrCreateState(args[0].AsObject).GetProperty(name), session);
+                        GetData(vm, session, args[0].AsObject);
+                        return Value.Colour(WebColourToArgb(
+                            session.GetOrCreateState(args[0].AsObject).GetProperty(name).StringValue));
                     });
             }
         }
@@ -284,7 +265,7 @@ internal static partial class WebMarkdownViewerMethods
             "PlainText",
             (_, args) =>
             {
-                EnsureMarkdownViewer(vm, session, args[0].AsObject);
+                GetData(vm, session, args[0].AsObject);
                 return Value.Str(CurrentPlainText(vm, session, args[0].AsObject));
             });
 
@@ -293,7 +274,7 @@ internal static partial class WebMarkdownViewerMethods
             "HTML",
             (_, args) =>
             {
-                EnsureMarkdownViewer(vm, session, args[0].AsObject);
+                GetData(vm, session, args[0].AsObject);
                 return Value.Str(CurrentHtml(vm, session, args[0].AsObject));
             });
 
@@ -302,7 +283,7 @@ internal static partial class WebMarkdownViewerMethods
             "HTMLDocument",
             (_, args) =>
             {
-                EnsureMarkdownViewer(vm, session, args[0].AsObject);
+                GetData(vm, session, args[0].AsObject);
                 return Value.Str(CurrentHtmlDocument(vm, session, args[0].AsObject));
             });
 
@@ -311,8 +292,8 @@ internal static partial class WebMarkdownViewerMethods
             "SelectedText",
             (_, args) =>
             {
-                EnsureMarkdownViewer(vm, session, args[0].AsObject);
-                return Value.Str(GetData(vm, session, args[0].AsObject).SelectedText);
+                GetData(vm, session, args[0].AsObject);
+                return Value.Str(GetData(vm, session, args[0].AsObject).CanonicalSelectionText());
             });
 
         vm.RegisterNativeProperty(
@@ -320,7 +301,7 @@ internal static partial class WebMarkdownViewerMethods
             "ScrollX",
             (_, args) =>
             {
-                EnsureMarkdownViewer(vm, session, args[0].AsObject);
+                GetData(vm, session, args[0].AsObject);
                 return Value.Int(GetData(vm, session, args[0].AsObject).ScrollX);
             });
 
@@ -329,7 +310,7 @@ internal static partial class WebMarkdownViewerMethods
             "ScrollY",
             (_, args) =>
             {
-                EnsureMarkdownViewer(vm, session, args[0].AsObject);
+                GetData(vm, session, args[0].AsObject);
                 return Value.Int(GetData(vm, session, args[0].AsObject).ScrollY);
             });
 
@@ -341,7 +322,7 @@ internal static partial class WebMarkdownViewerMethods
                 WebMarkdownViewerData data = GetData(vm, session, args[0].AsObject);
                 // Setting one axis passes the current value of the other, so only that axis
                 // changes.
-                data.SetScroll(RequireInt(args[1], "ScrollX"), data.ScrollY);
+                data.ScrollTo((int)RequireInt(args[1], "ScrollX"), data.ScrollY);
                 return Value.NothingValue;
             });
 
@@ -351,7 +332,7 @@ internal static partial class WebMarkdownViewerMethods
             (_, args) =>
             {
                 WebMarkdownViewerData data = GetData(vm, session, args[0].AsObject);
-                data.SetScroll(data.ScrollX, RequireInt(args[1], "ScrollY"));
+                data.ScrollTo(data.ScrollX, (int)RequireInt(args[1], "ScrollY"));
                 return Value.NothingValue;
             });
     }
@@ -454,11 +435,8 @@ internal static partial class WebMarkdownViewerMethods
             1,
             (_, args) =>
             {
-                IReadOnlyList<MarkdownSection> sections = MarkdownSectionMethods.RequireSections(
-                    args[1], "MarkdownViewer.SetSections");
-                // Only Title and Markdown are carried into the viewer's snapshot array.
-                GetData(vm, session, args[0].AsObject).SetSections(sections.Select(section =>
-                    new MarkdownSectionSnapshot(section.Title, section.Markdown)).ToArray());
+                // Each section's Markdown and copy text are carried into the viewer's snapshot array.
+                GetData(vm, session, args[0].AsObject).SetSections(MarkdownSectionMethods.Snapshot(args[1]));
                 return Value.NothingValue;
             });
 
@@ -468,7 +446,7 @@ internal static partial class WebMarkdownViewerMethods
             0,
             (_, args) =>
             {
-                GetData(vm, session, args[0].AsObject).Clear();
+                GetData(vm, session, args[0].AsObject).SetMarkdown("");
                 return Value.NothingValue;
             });
 
@@ -478,7 +456,7 @@ internal static partial class WebMarkdownViewerMethods
             0,
             (_, args) =>
             {
-                GetData(vm, session, args[0].AsObject).Refresh();
+                GetData(vm, session, args[0].AsObject).RefreshMarkdown();
                 return Value.NothingValue;
             });
 
@@ -488,7 +466,7 @@ internal static partial class WebMarkdownViewerMethods
             0,
             (_, args) =>
             {
-                EnsureMarkdownViewer(vm, session, args[0].AsObject);
+                GetData(vm, session, args[0].AsObject);
                 return Value.Str(CurrentPlainText(vm, session, args[0].AsObject));
             });
 
@@ -498,7 +476,7 @@ internal static partial class WebMarkdownViewerMethods
             0,
             (_, args) =>
             {
-                EnsureMarkdownViewer(vm, session, args[0].AsObject);
+                GetData(vm, session, args[0].AsObject);
                 return Value.Str(CurrentHtml(vm, session, args[0].AsObject));
             });
 
@@ -508,7 +486,7 @@ internal static partial class WebMarkdownViewerMethods
             0,
             (_, args) =>
             {
-                EnsureMarkdownViewer(vm, session, args[0].AsObject);
+                GetData(vm, session, args[0].AsObject);
                 return Value.Str(CurrentHtmlDocument(vm, session, args[0].AsObject));
             });
 
@@ -560,14 +538,12 @@ internal static partial class WebMarkdownViewerMethods
             (_, args) =>
             {
                 WebControlState state = session.GetOrCreateState(args[0].AsObject);
-                // Explicit flags are cleared before the restyle is queued, so the rebuilt style
+                // The palette colours return to the theme before the restyle, so the rebuilt style
                 // falls back to the palette. BackgroundColour and SelectionColour keep their
                 // values.
-                state.ClearExplicitProperties(ThemeColourProperties);
-                GetData(vm, session, args[0].AsObject).ResetColourOverrides();
-                state.IncrementStyleRevision();
-                state.IncrementRevision();
-                state.AddOperation("MarkdownViewer", "Restyle");
+                foreach (string name in ThemeColourProperties)
+                    state.ResetPropertyToDefault(name);
+                GetData(vm, session, args[0].AsObject).StyleChanged();
                 return Value.NothingValue;
             });
     }
