@@ -47,8 +47,8 @@ public static partial class WebControlDescriptors
                 .Where(member => member.Kind == WebApiMemberKind.Event)
                 .Select(member => new WebControlEventDescriptor(
                     member.Name,
-                    member.Parameters.Select(parameter => new WebControlEventValueDescriptor(
-                        parameter.Name, ValueKind(parameter.Type), null, PassToHandler: true)).ToArray(),
+                    StateValues(api.Name, member.Name).Concat(member.Parameters.Select(parameter => new WebControlEventValueDescriptor(
+                        parameter.Name, ValueKind(parameter.Type), null, PassToHandler: true))).ToArray(),
                     member.AllowsAsyncHandler,
                     member.ExecutionSide != WebApiExecutionSide.Client))
                 .ToArray();
@@ -86,6 +86,23 @@ public static partial class WebControlDescriptors
         }
         return descriptors;
     }
+
+    /// <summary>
+    /// The browser's own state an event carries before its handler's arguments: the text of a
+    /// field when it changes or is committed, a check box's state, a slider's value. They update
+    /// the control's property and are not passed to the handler.
+    /// </summary>
+    private static IEnumerable<WebControlEventValueDescriptor> StateValues(string typeName, string eventName)
+        => (typeName, eventName) switch
+        {
+            ("TextField" or "TextArea", "TextChanged" or "TextCommitted")
+                => [new WebControlEventValueDescriptor("Text", WebControlValueKind.String, "Text")],
+            ("CheckBox", "CheckedChanged")
+                => [new WebControlEventValueDescriptor("Checked", WebControlValueKind.Boolean, "Checked")],
+            ("Slider", "ValueChanged" or "ValueCommitted")
+                => [new WebControlEventValueDescriptor("Value", WebControlValueKind.Double, "Value")],
+            _ => [],
+        };
 
     /// <summary>The default size in grid cells (of twelve columns) a new control takes.</summary>
     private static (int Columns, int Rows) Size(string typeName) => typeName switch
