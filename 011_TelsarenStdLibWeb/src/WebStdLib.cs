@@ -308,9 +308,9 @@ public static class WebStdLib
                 SetNumericProperty(session, instance, state, property, value);
                 return VM.Value.NothingValue;
             }
-            // Text selection on upper-bounded number fields is rejected before the general
-            // text-selection branch below can handle it.
-            if (WebNumberFieldRules.IsUpperBounded(state.Type) && IsTextSelectionProperty(property.Name))
+            // Text selection on number fields is rejected before the general text-selection branch
+            // below can handle it.
+            if (state.Type == "NumericTextField" && IsTextSelectionProperty(property.Name))
             {
                 throw new RuntimeError(state.Type + "." + property.Name + " is machine-owned. Use the number field's exact value properties.", SourceLocation.None, ErrorCategory.General);
             }
@@ -391,12 +391,6 @@ public static class WebStdLib
             {
                 WebRuntimeSession.RecordActiveAppearanceMutation("active FSM control", state.Type, property.Name);
             }
-            // When Synchronise returns true for a TextArea Text assignment, the assignment ends
-            // here and the value is not stored by the general path below.
-            if (state.Type == "TextArea" && property.Name == "Text" && WebTextAreaTextFieldSynchronisation.Synchronise(state, session.HasActiveFsm(state)))
-            {
-                return VM.Value.NothingValue;
-            }
             state.SetProperty(property.Name, value);
             if (state.Type == "TextArea" && property.Name is "Text" or "ReadOnly" or "WordWrap")
             {
@@ -440,28 +434,17 @@ public static class WebStdLib
         {
             var state = RequireChoiceState(session, args[0].AsObject, typeName);
             var rows = state.GetProperty("Rows").StringListValue;
-            int index = checked((int)args[2].AsInt);
+            int index = checked((int)args[1].AsInt);
             if (index < 0 || index > rows.Count)
             {
                 throw new RuntimeError(typeName + ".AddRowAt index must be between 0 and RowCount.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
             }
-            // Inserting at index RowCount appends the row. The combined list is validated against
-            // the Web limits before anything is stored.
+            // Inserting at index RowCount appends the row. The selection stays on its row.
             var values = ValidateChoiceRows(rows.Take(index).Append(args[1].AsString).Concat(rows.Skip(index)));
-            // The previous selection is captured before the rows change, so the row-creation rule
-            // can shift it relative to the new index.
-            string previousSelection = state.GetProperty("SelectedRow").StringValue;
-            state.SetProperty("Rows", WebPropertyValue.StringList(values, false));
-            string selected = WebChoiceControlRules.RowCreated(previousSelection, index);
-            state.SetProperty("SelectedRow", WebPropertyValue.String(selected));
+            long selected = state.GetProperty("SelectedRowIndex").IntegerValue;
+            state.UpdateChoiceState(values, selected >= index ? selected + 1 : selected);
             session.EnqueueChoiceStatePatches(state);
-            session.EnqueueControlEvent(args[0].AsObject, session.GetOrCreateState(args[0].AsObject).Type, "ChoiceCollectionChanged", [VM.Value.Int(index)]);
-            // ValueChanged is raised only when inserting a row actually changed the selected
-            // value. ChoiceCollectionChanged is always raised first.
-            if (!selected.Equals(previousSelection, StringComparison.Ordinal))
-            {
-                session.EnqueueControlEvent(args[0].AsObject, session.GetOrCreateState(args[0].AsObject).Type, "ValueChanged", [VM.Value.Str(selected)]);
-            }
+            session.EnqueueControlEvent(args[0].AsObject, typeName, "ChoiceCollectionChanged", VM.Value.Int(index));
             return VM.Value.NothingValue;
         });
         vm.RegisterNativeMethod(typeName, "RemoveRow", 1, (vm, args) =>
@@ -473,36 +456,31 @@ public static class WebStdLib
             {
                 throw new RuntimeError(typeName + ".RemoveRow index is outside the retained rows.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
             }
-            string previousSelection = state.GetProperty("SelectedRow").StringValue;
-            // Rows are validated before the selection is recomputed, so the removal rule sees the
-            // final list.
+            string previousSelection = state.GetProperty("SelectedRowText").StringValue;
             var values = ValidateChoiceRows(rows.Take(index).Concat(rows.Skip(index + 1)));
-            state.SetProperty("Rows", WebPropertyValue.StringList(values, false));
-            string selected = WebChoiceControlRules.RowRemoved(previousSelection, index, values);
-            state.SetProperty("SelectedRow", WebPropertyValue.String(selected));
+            // A removed selected row leaves no selection; a selection after it moves up with its row.
+            long selected = state.GetProperty("SelectedRowIndex").IntegerValue;
+            state.UpdateChoiceState(values, selected == index ? -1 : selected > index ? selected - 1 : selected);
             session.EnqueueChoiceStatePatches(state);
-            session.EnqueueControlEvent(args[0].AsObject, session.GetOrCreateState(args[0].AsObject).Type, "ChoiceCollectionChanged", [VM.Value.Int(index)]);
-            if (!selected.Equals(previousSelection, StringComparison.Ordinal))
+            session.EnqueueControlEvent(args[0].AsObject, typeName, "ChoiceCollectionChanged", VM.Value.Int(index));
+            string selectedText = state.GetProperty("SelectedRowText").StringValue;
+            if (!selectedText.Equals(previousSelection, StringComparison.Ordinal))
             {
-                session.EnqueueControlEvent(args[0].AsObject, session.GetOrCreateState(args[0].AsObject).Type, "ValueChanged", [VM.Value.Str(selected)]);
+                session.EnqueueControlEvent(args[0].AsObject, typeName, "ValueChanged", VM.Value.Str(selectedText));
             }
             return VM.Value.NothingValue;
         });
         vm.RegisterNativeMethod(typeName, "RemoveAllRows", 0, (vm, args) =>
         {
             var state = RequireChoiceState(session, args[0].AsObject, typeName);
-            string previousSelection = state.GetProperty("SelectedRow").StringValue;
-            state.SetProperty("Rows", WebPropertyValue.StringList(Array.Empty<string>()));
-            // After all rows are removed, PopupMenu falls back to its placeholder value and
-            // RadioButtonGroup to an empty string.
-            string selection = WebChoiceControlRules.EmptyValue(typeName == "PopupMenu" ? WebChoiceControlRules.PlaceholderValue : "");
-            state.SetProperty("SelectedRow", WebPropertyValue.String(selection));
+            string previousSelection = state.GetProperty("SelectedRowText").StringValue;
+            state.UpdateChoiceState(Array.Empty<string>(), -1);
             session.EnqueueChoiceStatePatches(state);
             // Nothing is passed as the index because no single row is affected.
-            session.EnqueueControlEvent(args[0].AsObject, session.GetOrCreateState(args[0].AsObject).Type, "ChoiceCollectionChanged", [VM.Value.NothingValue]);
-            if (!selection.Equals(previousSelection, StringComparison.Ordinal))
+            session.EnqueueControlEvent(args[0].AsObject, typeName, "ChoiceCollectionChanged", VM.Value.NothingValue);
+            if (previousSelection.Length != 0)
             {
-                session.EnqueueControlEvent(args[0].AsObject, session.GetOrCreateState(args[0].AsObject).Type, "ValueChanged", [VM.Value.Str(selection)]);
+                session.EnqueueControlEvent(args[0].AsObject, typeName, "ValueChanged", VM.Value.Str(""));
             }
             return VM.Value.NothingValue;
         });
@@ -525,11 +503,11 @@ public static class WebStdLib
         {
             var state = RequireChoiceState(session, args[0].AsObject, "PopupMenu");
             int index = checked((int)args[1].AsInt);
-            if (index < 0 || index >= state.GetProperty("Rows").StringListValue.Count)
+            if (index < 0 || index >= state.ChoiceRows.Count)
             {
                 throw new RuntimeError("PopupMenu.RowEnabled index is outside the retained rows.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
             }
-            return VM.Value.Bool(PopupMenuEnabledSupport.IsRowEnabled(state.Tag, index));
+            return VM.Value.Bool(index >= state.ChoiceRowEnabled.Count || state.ChoiceRowEnabled[index]);
         });
         vm.RegisterNativeMethod("PopupMenu", "SetRowEnabled", 2, (vm, args) =>
         {
@@ -539,136 +517,92 @@ public static class WebStdLib
             {
                 throw new RuntimeError("PopupMenu.SetRowEnabled requires a Boolean.", SourceLocation.None, ErrorCategory.TypeMismatch);
             }
-
-            if (index < 0 || index >= state.GetProperty("Rows").StringListValue.Count)
+            var rows = state.ChoiceRows;
+            if (index < 0 || index >= rows.Count)
             {
                 throw new RuntimeError("PopupMenu.SetRowEnabled index is outside the retained rows.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
             }
-            bool enabled = args[2].AsBool;
-            // When TrySetRow returns false, the method returns at once and nothing is stored or
-            // sent.
-            if (!PopupMenuEnabledSupport.TrySetRow(state.Tag, index, enabled, out string updatedTag))
+            var enabled = rows.Select((_, row) => row >= state.ChoiceRowEnabled.Count || state.ChoiceRowEnabled[row]).ToArray();
+            if (enabled[index] == args[2].AsBool)
             {
                 return VM.Value.NothingValue;
             }
-
-            state.Tag = updatedTag;
-            state.SetProperty("Tag", WebPropertyValue.String(updatedTag));
-            // When a row is disabled and a fallback enabled row exists, the selection moves to it.
-            string? fallbackValue = PopupMenuEnabledSupport.FallbackEnabledRowValue(state);
-            if (!enabled && fallbackValue is not null)
+            enabled[index] = args[2].AsBool;
+            // When the selected row is disabled, the selection moves to the first enabled row.
+            long selected = state.GetProperty("SelectedRowIndex").IntegerValue;
+            if (selected == index && !enabled[index])
             {
-                state.SetProperty("SelectedRow", WebPropertyValue.String(fallbackValue));
-                session.EnqueueChoiceStatePatches(state);
+                selected = Array.IndexOf(enabled, true);
             }
-            else
-            {
-                session.EnqueueChoiceStatePatches(state);
-            }
+            state.UpdateChoiceState(rows, selected, enabled);
+            session.EnqueueChoiceStatePatches(state);
             return VM.Value.NothingValue;
         });
     }
 
     private static void RegisterTabPanel(VM.VM vm, WebRuntimeSession session)
     {
+        // Tabs are the TabPanel state's own: captions, stable ids, hidden and non-closable masks.
+        WebControlState Tabs(VM.Value receiver) => RequireChoiceState(session, receiver.AsObject, "TabPanel");
+        void Publish(WebControlState state)
+        {
+            foreach (var name in new[] { "TabCaptions", "HiddenTabMask", "NonClosableTabMask", "SelectedTabIndex", "TabRevision" })
+                session.EnqueuePropertyPatchForActiveControl(state.Instance!, name, state.GetProperty(name));
+        }
         vm.RegisterNativeMethod("TabPanel", "MoveTab", 2, (vm, args) =>
         {
-            var state = session.MoveTab(args[0].AsObject, checked((int)args[1].AsInt), checked((int)args[2].AsInt));
-            return VM.Value.Int(state.GetProperty("SelectedIndex").IntegerValue);
+            var state = Tabs(args[0]);
+            session.MoveTab(state, args[1].AsInt, args[2].AsInt, userInitiated: false);
+            return VM.Value.Int(state.GetProperty("SelectedTabIndex").IntegerValue);
         });
-        vm.RegisterNativeMethod("TabPanel", "TabClosable", 1, (vm, args) =>
-        {
-            var state = RequireChoiceState(session, args[0].AsObject, "TabPanel");
-            var tabs = WebTabPanelValueRules.Normalise(state.GetProperty("TabsJSON").StringValue);
-            int index = checked((int)args[1].AsInt);
-            // An out-of-range index returns False instead of throwing.
-            return VM.Value.Bool(index >= 0 && index < tabs.Tabs.Count && tabs.Tabs[index].Closable);
-        });
+        vm.RegisterNativeMethod("TabPanel", "TabClosable", 1, (vm, args) => VM.Value.Bool(Tabs(args[0]).TabClosable(args[1].AsInt)));
         vm.RegisterNativeMethod("TabPanel", "SetTabClosable", 2, (vm, args) =>
         {
-            var state = RequireChoiceState(session, args[0].AsObject, "TabPanel");
-            int index = checked((int)args[1].AsInt);
-            // Any non-zero integer counts as closable.
-            bool closable = checked((int)args[2].AsInt) != 0;
-            var tabs = WebTabPanelValueRules.WithClosable(state.GetProperty("TabsJSON").StringValue, index, closable);
-            state.SetProperty("TabsJSON", WebPropertyValue.String(tabs, WebTabPanelValueRules.MaximumLength));
-            session.EnqueueChoiceStatePatches(state);
+            var state = Tabs(args[0]);
+            if (state.SetTabClosable(args[1].AsInt, args[2].IsTruthy))
+            {
+                state.AdvanceTabRevision();
+                Publish(state);
+            }
             return VM.Value.NothingValue;
         });
-        vm.RegisterNativeMethod("TabPanel", "TabVisible", 1, (vm, args) =>
-        {
-            var state = RequireChoiceState(session, args[0].AsObject, "TabPanel");
-            var tabs = WebTabPanelValueRules.Normalise(state.GetProperty("TabsJSON").StringValue);
-            int index = checked((int)args[1].AsInt);
-            return VM.Value.Bool(index >= 0 && index < tabs.Tabs.Count && tabs.Tabs[index].IsVisible);
-        });
-        vm.RegisterNativeMethod("TabPanel", "TabID", 1, (vm, args) =>
-        {
-            var state = RequireChoiceState(session, args[0].AsObject, "TabPanel");
-            var tabs = WebTabPanelValueRules.Normalise(state.GetProperty("TabsJSON").StringValue);
-            int index = checked((int)args[1].AsInt);
-            if (index < 0 || index >= tabs.Tabs.Count)
-            {
-                throw new RuntimeError("TabPanel.TabID index is outside the authored tabs.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
-            }
-            return VM.Value.Str(tabs.Tabs[index].Identifier);
-        });
-        vm.RegisterNativeMethod("TabPanel", "TabIndexFromID", 1, (vm, args) =>
-            VM.Value.Int(WebTabPanelValueRules.TabIndexFromId(RequireChoiceState(session, args[0].AsObject, "TabPanel").GetProperty("TabsJSON").StringValue, args[1].AsString)));
+        vm.RegisterNativeMethod("TabPanel", "TabVisible", 1, (vm, args) => VM.Value.Bool(Tabs(args[0]).TabVisible(args[1].AsInt)));
+        vm.RegisterNativeMethod("TabPanel", "TabID", 1, (vm, args) => VM.Value.Str(Tabs(args[0]).TabId(args[1].AsInt)));
+        vm.RegisterNativeMethod("TabPanel", "TabIndexFromID", 1, (vm, args) => VM.Value.Int(Tabs(args[0]).TabIndexFromId(args[1].AsString)));
         vm.RegisterNativeMethod("TabPanel", "TabVisible", 2, (vm, args) =>
         {
-            var state = RequireChoiceState(session, args[0].AsObject, "TabPanel");
-            var tabs = WebTabPanelValueRules.Normalise(state.GetProperty("TabsJSON").StringValue);
-            int index = checked((int)args[1].AsInt);
-            if (index < 0 || index >= tabs.Tabs.Count || !args[2].IsBool)
+            var state = Tabs(args[0]);
+            if (!args[2].IsBool)
             {
                 throw new RuntimeError("TabPanel.SetTabVisible requires an existing 0-based tab index and a Boolean.", SourceLocation.None, ErrorCategory.InvalidArgument);
             }
-            // Only the chosen tab's visibility flag changes. Captions are re-encoded as Base64 of
-            // a JSON array so the visibility rules can rebuild the tab data.
-            var visibleTabs = tabs.Tabs.Select(tab => tab.IsVisible).ToList();
-            visibleTabs[index] = args[2].AsBool;
-            string captionsJson = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(System.Text.Json.JsonSerializer.Serialize(tabs.Tabs.Select(tab => tab.Caption))));
-            var visibility = WebTabPanelValueRules.NormaliseVisibility(tabs.Count, captionsJson, tabs.SelectedIndex, visibleTabs);
-            // SelectedIndex is stored from the visibility result, which may differ from the
-            // previous selection.
-            state.SetProperty("SelectedIndex", WebPropertyValue.Integer(visibility.SelectedIndex));
-            state.SetProperty("TabsJSON", WebPropertyValue.String(visibility.TabsJson, WebTabPanelValueRules.MaximumLength));
-            session.EnqueueChoiceStatePatches(state);
-            session.EnqueueControlEvent(args[0].AsObject, session.GetOrCreateState(args[0].AsObject).Type, "ChoiceCollectionChanged", [VM.Value.NothingValue]);
+            if (state.TabVisible(args[1].AsInt, args[2].AsBool))
+            {
+                Publish(state);
+                session.EnqueueControlEvent(args[0].AsObject, "TabPanel", "ChoiceCollectionChanged", VM.Value.NothingValue);
+            }
             return VM.Value.NothingValue;
         });
         vm.RegisterNativeMethod("TabPanel", "TabCaption", 1, (vm, args) =>
         {
-            var state = RequireChoiceState(session, args[0].AsObject, "TabPanel");
-            var tabs = WebTabPanelValueRules.Normalise(state.GetProperty("TabsJSON").StringValue);
-            int index = checked((int)args[1].AsInt);
-            if (index < 0 || index >= tabs.Tabs.Count)
-            {
-                throw new RuntimeError("TabPanel.TabCaption index is outside the authored tabs.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
-            }
-            return VM.Value.Str(tabs.Tabs[index].Caption);
+            var state = Tabs(args[0]);
+            state.RequireTabIndex(args[1].AsInt);
+            return VM.Value.Str(state.TabCaption(args[1].AsInt));
         });
         vm.RegisterNativeMethod("TabPanel", "SetTabCaption", 2, (vm, args) =>
         {
-            var state = RequireChoiceState(session, args[0].AsObject, "TabPanel");
-            int index = checked((int)args[1].AsInt);
-            var tabs = WebTabPanelValueRules.WithCaption(state.GetProperty("TabsJSON").StringValue, index, args[2].AsString);
-            state.SetProperty("TabsJSON", WebPropertyValue.String(tabs, WebTabPanelValueRules.MaximumLength));
-            session.EnqueueChoiceStatePatches(state);
+            var state = Tabs(args[0]);
+            if (state.SetTabCaption(args[1].AsInt, args[2].AsString))
+            {
+                state.AdvanceTabRevision();
+                Publish(state);
+            }
             return VM.Value.NothingValue;
         });
         vm.RegisterNativeMethod("TabPanel", "Controls", 1, (vm, args) =>
         {
-            var state = RequireChoiceState(session, args[0].AsObject, "TabPanel");
-            int index = checked((int)args[1].AsInt);
-            var tabs = WebTabPanelValueRules.Normalise(state.GetProperty("TabsJSON").StringValue);
-            if (index < 0 || index >= tabs.Tabs.Count)
-            {
-                throw new RuntimeError("TabPanel.Controls index is outside the authored tabs.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
-            }
-            // Children belong to a tab when their TabIndex property equals the requested index.
-            return session.CreateControlsSnapshot(state.Children.Where(child => session.GetOrCreateState(child).GetProperty("TabIndex").IntegerValue == index).ToList());
+            var state = Tabs(args[0]);
+            return session.CreateControlsSnapshot(state.SlotChildren(state.RequireTabIndex(args[1].AsInt)).ToList());
         });
     }
 
@@ -725,13 +659,11 @@ public static class WebStdLib
         {
             var state = RequireChoiceState(session, args[0].AsObject, "PagePanel");
             int index = checked((int)args[1].AsInt);
-            var pages = WebPagePanelValueRules.Normalise(state.GetProperty("PagesJSON").StringValue);
-            if (index < 0 || index >= pages.Count)
+            if (index < 0 || index >= state.PageCount)
             {
                 throw new RuntimeError("PagePanel.Controls page index is outside the authored pages.", SourceLocation.None, ErrorCategory.IndexOutOfRange);
             }
-            // Children belong to a page when their PageIndex property equals the requested index.
-            return session.CreateControlsSnapshot(state.Children.Where(child => session.GetOrCreateState(child).GetProperty("PageIndex").IntegerValue == index).ToList());
+            return session.CreateControlsSnapshot(state.SlotChildren(index).ToList());
         });
         vm.RegisterNativeMethod("PagePanel", "FindControl", 1, (vm, args) =>
             ToControlResult(session.FindControl(RequireChoiceState(session, args[0].AsObject, "PagePanel").Instance!, args[1].AsString)));
