@@ -27,11 +27,11 @@ internal static class HashSetMethods
 
     internal static void Register(IExecutionNativeRegistry registry)
     {
-        registry.RegisterNativeMethod("HashSet", "Constructor", 0, static (execution, _) => Create(execution, 0, false));
+        registry.RegisterNativeMethod("HashSet", "Constructor", 0, static (execution, args) => Create(execution, args[0], 0, false));
         registry.RegisterNativeMethod("HashSet", "Constructor", 1, static (execution, args) => args[1].IsBool
-            ? Create(execution, 0, args[1].AsBool)
-            : Create(execution, Capacity(args[1]), false));
-        registry.RegisterNativeMethod("HashSet", "Constructor", 2, static (execution, args) => Create(execution, Capacity(args[1]), args[2].AsBool));
+            ? Create(execution, args[0], 0, args[1].AsBool)
+            : Create(execution, args[0], Capacity(args[1]), false));
+        registry.RegisterNativeMethod("HashSet", "Constructor", 2, static (execution, args) => Create(execution, args[0], Capacity(args[1]), args[2].AsBool));
         registry.RegisterNativeProperty("HashSet", "Count", static (_, args) => Value.Int(Items(args[0]).Count));
         registry.RegisterNativeProperty("HashSet", "Capacity", static (_, args) => Value.Int(Items(args[0]).EnsureCapacity(0)));
         registry.RegisterNativeProperty("HashSet", "Values", static (execution, args) => execution.CreateArray(Items(args[0]).ToArray()));
@@ -71,9 +71,10 @@ internal static class HashSetMethods
             execution.CreateIterator(((IEnumerable<Value>)Items(args[0]).ToArray()).GetEnumerator(), args[0]));
     }
 
-    private static Value Create(ITelsarenExecution execution, int capacity, bool caseSensitive)
+    /// <summary>Gives the instance being constructed (or, without one, a new instance) its empty item set.</summary>
+    private static Value Create(ITelsarenExecution execution, Value receiver, int capacity, bool caseSensitive)
     {
-        var value = execution.CreateNativeInstance("HashSet");
+        var value = receiver.IsObject ? receiver : execution.CreateNativeInstance("HashSet");
         var instance = value.AsObject;
         Sets.AddOrUpdate(instance, new HashSet<Value>(capacity, HashableValueComparer.ForHashSet(caseSensitive)));
         execution.RegisterNativeFinalizer(instance, static (owner, target) =>
