@@ -146,7 +146,7 @@ internal static class Vector2Methods
 
     private static Value Set(Value target, (double X, double Y) v) => Set(target, v.X, v.Y);
 
-    private static Value Set(Value target, double x, double y)
+    internal static Value Set(Value target, double x, double y)
     {
         target.AsObject.SetField("X", Value.Dbl(x));
         target.AsObject.SetField("Y", Value.Dbl(y));
