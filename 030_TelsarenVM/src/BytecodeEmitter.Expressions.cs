@@ -269,7 +269,7 @@ public partial class BytecodeEmitter
             EmitOpCode(OpCode.GetGlobal, expr.Location);
             EmitUInt16(MakeConstant(typeName, expr.Location), expr.Location);
             int preparedCount = EmitLoweredArguments(expr.Arguments, types, expr.Location);
-            EmitOpCode(OpCode.Invoke, expr.Location);
+            EmitOpCode(OpCode.NewExact, expr.Location);
             EmitUInt16(MakeConstant(lowerable.ExactMethodName, expr.Location), expr.Location);
             EmitArgCount(preparedCount, expr.Location);
             return VoidReturn.Instance;
@@ -307,7 +307,7 @@ public partial class BytecodeEmitter
 
         if (useExactConstructorDispatch)
         {
-            EmitOpCode(OpCode.Invoke, expr.Location);
+            EmitOpCode(OpCode.NewExact, expr.Location);
             EmitUInt16(MakeConstant(resolved!.RuntimeName!, expr.Location), expr.Location);
             EmitArgCount(expr.Arguments.Count, expr.Location);
             if (byRefTemps != null)
