@@ -14,26 +14,25 @@ namespace Telsaren.StdLib.Desktop.Tests;
 public sealed class DesktopAppTests
 {
     private const string WindowWithButton = """
-        Class MainWindow Inherits Window
+        Class App Inherits DesktopApplication
           Property OkButton As Button
+          Property MainWindow As Window
 
-          Constructor()
-            Super.Constructor()
-            Me.Title = "Greeting"
+          Event Opening(args() As String)
+            MainWindow = New Window()
+            MainWindow.Title = "Greeting"
             OkButton = New Button()
             OkButton.Text = "OK"
-            Me.AddControl(OkButton)
+            MainWindow.AddControl(OkButton)
             AddHandler OkButton.Pressed, AddressOf OkButton_Pressed
-          End Constructor
+            MainWindow.Show()
+          End Event
 
           Sub OkButton_Pressed()
             Print("pressed " + OkButton.Text)
-            Me.Close()
+            MainWindow.Close()
           End Sub
         End Class
-
-        Var window As MainWindow = New MainWindow()
-        window.Show()
         """;
 
     [AvaloniaFact]
@@ -49,12 +48,12 @@ public sealed class DesktopAppTests
         var vmThread = new Thread(() => result = vm.Execute(new TelsarenClosure(function))) { IsBackground = true };
         vmThread.Start();
 
-        var window = PumpUntil(() => WindowMethods.OpenWindows(vm).FirstOrDefault()?.AvaloniaWindow);
+        var window = PumpUntil(() => WindowMethods.OpenWindows(vm).FirstOrDefault()?.AvaloniaWindow is { IsVisible: true } shown ? shown : null);
         Assert.Equal("Greeting", window.Title);
         var button = Assert.IsType<AvaloniaButton>(Assert.Single(WindowMethods.GetState(vm.GetOpenWindows()[0])!.Surface.Children));
         Assert.Equal("OK", button.Content);
 
-        PumpUntil(() => button.IsArrangeValid && button.Bounds.Width > 0 ? button : null);
+        window.UpdateLayout();
         var centre = button.TranslatePoint(new Point(button.Bounds.Width / 2, button.Bounds.Height / 2), window)!.Value;
         window.MouseDown(centre, MouseButton.Left);
         window.MouseUp(centre, MouseButton.Left);
