@@ -46,6 +46,37 @@ public sealed class DebuggerTests
         Assert.Equal("10", output.Trim());
     }
 
+    [Fact]
+    public void WatchpointPausesWhenItsExpressionReachesTheExpectedValue()
+    {
+        var function = VmJobTests.ReadBack(VmJobTests.Compile("""
+            Var total As Integer = 0
+            For i As Integer = 1 To 4
+              total = total + i
+            Next
+            Print(total)
+            """));
+        using var link = new MessageLink();
+        using var debugger = new RemoteDebugger(link.Target);
+        link.Send(new SetBreakpointsCommand());
+        link.Send(new SetWatchpointsCommand
+        {
+            Watchpoints = [new WatchpointSpec { Id = "six", Name = "total is six", Expression = "total", ExpectedExpression = "6" }],
+        });
+        Assert.True(debugger.WaitForInitialConfiguration(TimeSpan.FromSeconds(10)));
+
+        var run = Task.Run(() => VmJobTests.Run(function, debugger));
+        var paused = link.Receive<PausedEvent>();
+        link.Send(new ContinueCommand());
+        var (result, output, _) = run.Wait(TimeSpan.FromSeconds(30)) ? run.Result : throw new TimeoutException();
+
+        Assert.Equal(PauseReason.Watchpoint, paused.Reason);
+        Assert.Equal("six", paused.WatchpointHit!.Id);
+        Assert.Equal("6", paused.WatchpointHit.ActualValue);
+        Assert.Equal(InterpretResult.Ok, result);
+        Assert.Equal("10", output.Trim());
+    }
+
     /// <summary>Two in-memory queues standing for the debugger's connection to its controller.</summary>
     private sealed class MessageLink : IDisposable
     {
