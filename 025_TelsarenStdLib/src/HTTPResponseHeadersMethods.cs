@@ -44,3 +44,15 @@ internal static partial class HTTPResponseHeadersMethods
         return instance;
     }
 }
+
+internal static partial class HTTPResponseHeadersMethods
+{
+    private static HTTPResponseHeaderState GetState(ReadOnlySpan<Value> args)
+        => States.TryGetValue(args[0].AsObject, out var state)
+            ? state
+            : throw new RuntimeError("HTTPResponseHeaders was not given by a request.", Telsaren.Compiler.SourceLocation.None, ErrorCategory.Network);
+
+    /// <summary>The value of one header (any case), or the empty string.</summary>
+    private static Value RequestResponseHeaderNative(ITelsarenExecution execution, ReadOnlySpan<Value> args)
+        => Value.Str(GetState(args).Headers.GetValueOrDefault(args[1].AsString, ""));
+}
