@@ -34,8 +34,16 @@ internal static class TextStreamMethods
         registry.RegisterNativeMethod("TextStream", "PeekCodePoint", 0, (_, args) => Value.Int(ReadCodePoint(State(args).Reader, consume: false)));
         registry.RegisterNativeMethod("TextStream", "ReadCharacter", 0, (_, args) => CodePointText(ReadCodePoint(State(args).Reader, consume: true)));
         registry.RegisterNativeMethod("TextStream", "PeekCharacter", 0, (_, args) => CodePointText(ReadCodePoint(State(args).Reader, consume: false)));
-        registry.RegisterNativeMethod("TextStream", "ReadLine", 0, (_, args) => Value.Str(Io(() => State(args).Reader.ReadLine() ?? "")));
-        registry.RegisterNativeMethod("TextStream", "ReadAll", 0, (_, args) => Value.Str(Io(() => State(args).Reader.ReadToEnd())));
+        registry.RegisterNativeMethod("TextStream", "ReadLine", 0, (_, args) =>
+        {
+            var reader = State(args).Reader;
+            return Value.Str(Io(() => reader.ReadLine() ?? ""));
+        });
+        registry.RegisterNativeMethod("TextStream", "ReadAll", 0, (_, args) =>
+        {
+            var reader = State(args).Reader;
+            return Value.Str(Io(reader.ReadToEnd));
+        });
         registry.RegisterNativeMethod("TextStream", "Write", 1, (_, args) => Write(State(args), args[1].AsString));
         registry.RegisterNativeMethod("TextStream", "WriteLine", 1, (_, args) => Write(State(args), args[1].AsString + Environment.NewLine));
         registry.RegisterNativeMethod("TextStream", "WriteCharacter", 1, (_, args) => Write(State(args), args[1].AsString));
