@@ -7,6 +7,9 @@ namespace Telsaren.Compiler.Tests;
 public sealed class CompilerTests
 {
     private static (List<Statement> Statements, TypeCheckResult Result) Check(params (string File, string Text)[] sources)
+        => Check(null, sources);
+
+    private static (List<Statement> Statements, TypeCheckResult Result) Check(IBuiltInApiCatalog? catalog, params (string File, string Text)[] sources)
     {
         var statements = new List<Statement>();
         foreach (var (file, text) in sources)
@@ -19,7 +22,7 @@ public sealed class CompilerTests
             Assert.Empty(parser.Errors);
         }
         var texts = sources.ToDictionary(s => s.File, s => s.Text);
-        return (statements, new TypeChecker(sourceTexts: texts).Check(statements));
+        return (statements, new TypeChecker(catalog, sourceTexts: texts).Check(statements));
     }
 
     private static IEnumerable<string> Messages(TypeCheckResult result) => result.Errors.Select(e => e.Message);
@@ -84,6 +87,68 @@ public sealed class CompilerTests
     }
 
     [Fact]
+    public void RenamingAModuleFunctionEditsItsDeclarationAndItsCallInAnotherFile()
+    {
+        const string geometry = "Module Geometry\n  Function Square(n As Integer) As Integer\n    Return n * n\n  End Function\nEnd Module\n";
+        const string main = "Sub Main()\n  Var four As Integer = Geometry.Square(2)\n  four = four + 1\nEnd Sub\n";
+        var (statements, result) = Check(("geometry.tel", geometry), ("main.tel", main));
+        var programme = CheckedProgramme.Capture(statements, result, CompilationOptions.DebugBuild,
+            new Dictionary<string, string> { ["geometry.tel"] = geometry, ["main.tel"] = main });
+
+        var index = SemanticReferenceIndex.Create(programme, TestContext.Current.CancellationToken);
+        var symbol = index.PrepareRename("geometry.tel", geometry.IndexOf("Square", StringComparison.Ordinal));
+        var edits = index.CreateEdits(symbol, "Sq", TestContext.Current.CancellationToken);
+
+        Assert.Equal(
+            [("geometry.tel", geometry.IndexOf("Square", StringComparison.Ordinal)), ("main.tel", main.IndexOf("Square", StringComparison.Ordinal))],
+            edits.Select(e => (e.File, e.StartOffset)).Order());
+        Assert.All(edits, e => Assert.Equal(("Square", "Sq"), (e.ExpectedText, e.ReplacementText)));
+    }
+
+    [Fact]
+    public void ClassWithComputedPropertyAndEventIsLoweredWithItsAccessors()
+    {
+        const string source = """
+            Class Person
+              Private Property mNickname As String = ""
+              Property Nickname As String
+                Get
+                  Return mNickname
+                End Get
+                Set
+                  mNickname = Value
+                End Set
+              End Property
+              Event Renamed(oldName As String)
+              Sub Rename(newName As String)
+                Var old As String = Nickname
+                Nickname = newName
+                RaiseEvent Renamed(old)
+              End Sub
+            End Class
+            Module Start
+              Sub OnRenamed(oldName As String)
+              End Sub
+              Sub Run()
+                Var p As Person = New Person()
+                AddHandler p.Renamed, AddressOf OnRenamed
+                p.Rename("Bob")
+              End Sub
+            End Module
+            """;
+
+        var (statements, result) = Check(("person.tel", source));
+        Assert.False(result.HasErrors, string.Join("; ", Messages(result)));
+        Assert.Equal("Renamed", Assert.Single(result.ResolvedAddHandlers.Values).Descriptor.Name);
+
+        var lowered = BoundLowerer.Lower(CheckedProgramme.Capture(statements, result, CompilationOptions.DebugBuild,
+            new Dictionary<string, string> { ["person.tel"] = source }), TestContext.Current.CancellationToken);
+
+        Assert.Empty(lowered.Diagnostics);
+        Assert.Equal(2, lowered.Programme!.Methods.Count(method => method.DisplayName == "Nickname"));
+    }
+
+    [Fact]
     public void OverloadIsChosenByArgumentTypeAndRecordedUnderItsRuntimeName()
     {
         const string source = """
@@ -94,9 +159,13 @@ public sealed class CompilerTests
               Function Pick(a As String) As String
                 Return "s"
               End Function
+              Function Pick(a As Integer, ParamArray rest() As String) As Integer
+                Return 3
+              End Function
               Sub Run()
                 Var text As String = Pick("x")
                 Var number As Integer = Pick(2)
+                Var many As Integer = Pick(2, "y", "z")
               End Sub
             End Module
             """;
@@ -104,7 +173,8 @@ public sealed class CompilerTests
         var (_, result) = Check(("m.tel", source));
 
         Assert.False(result.HasErrors, string.Join("; ", Messages(result)));
-        Assert.Equal(["Pick/Integer", "Pick/String"], result.ResolvedCalls.Values.Select(c => c.ExactMethodName).Order());
+        Assert.Equal(["Pick/Integer", "Pick/Integer,ParamArray String", "Pick/String"],
+            result.ResolvedCalls.Values.Select(c => c.ExactMethodName).Order());
     }
 
     [Theory]
@@ -168,6 +238,94 @@ public sealed class CompilerTests
                 "Method 'Paint' is marked Override, but no base class declares 'Paint'."
             ],
             Messages(result).Order());
+    }
+
+    [Fact]
+    public void PrivateAndProtectedMembersAreReachableOnlyFromWhereTheyMayBeUsed()
+    {
+        const string source = """
+            Module M
+              Private Function Helper() As Integer
+                Return 1
+              End Function
+              Function Public1() As Integer
+                Return Helper()
+              End Function
+            End Module
+            Class Base
+              Protected Sub Hidden()
+              End Sub
+              Private Sub Secret()
+              End Sub
+            End Class
+            Class Child Inherits Base
+              Sub Run()
+                Hidden()
+                Secret()
+              End Sub
+            End Class
+            Sub Main()
+              Var x As Integer = M.Helper()
+              Var b As Base = New Base()
+              b.Hidden()
+            End Sub
+            """;
+
+        var (_, result) = Check(("access.tel", source));
+
+        Assert.Equal(
+            [
+                "'Base.Hidden' is protected and cannot be accessed here.",
+                "'Base.Secret' is private and cannot be accessed here.",
+                "'M.Helper' is private and cannot be accessed here."
+            ],
+            Messages(result).Order());
+    }
+
+    [Fact]
+    public void OverrideWithANarrowerParameterDispatchesUnderTheBaseMethodsName()
+    {
+        const string source = """
+            Class Base
+              Sub Accept(x As Object)
+              End Sub
+            End Class
+            Class Child Inherits Base
+              Override Sub Accept(x As String)
+              End Sub
+            End Class
+            """;
+
+        var (_, result) = Check(("dispatch.tel", source));
+
+        Assert.False(result.HasErrors, string.Join("; ", Messages(result)));
+        var child = Assert.Single(result.ResolvedCallableDeclarations.Values, d => d.DeclaringTypeName == "Child");
+        Assert.Equal(("Accept/String", "Accept/Object", "Base"),
+            (child.RuntimeName, child.Descriptor.OverrideRuntimeName, child.Descriptor.OverrideDeclaringTypeName));
+    }
+
+    [Fact]
+    public void SourceClassReachesTheMembersOfItsBuiltInAncestor()
+    {
+        var catalog = new BuiltInTypeRegistry();
+        catalog.RegisterMethod("Window", "Show", [], TypeSymbol.Void);
+        const string source = """
+            Class Window1 Inherits Window
+              Sub Open()
+                Show()
+                Me.Show()
+              End Sub
+            End Class
+            Sub Main()
+              Var w As Window1 = New Window1()
+              w.Show()
+              w.Hide()
+            End Sub
+            """;
+
+        var (_, result) = Check(catalog, ("window1.tel", source));
+
+        Assert.Equal(["Type 'Window1' has no member 'Hide'."], Messages(result));
     }
 
     [Fact]
