@@ -120,7 +120,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         // Bypasses the conversion lookup for the source so the same conversion is not applied to
         // its own operand again, which would recurse without end.
         EmitExpressionWithoutUserDefinedConversion(source);
-        EmitOpCode(OpCode.InvokeExact, expr.Location);
+        EmitOpCode(OpCode.Invoke, expr.Location);
         EmitUInt16(MakeConstant(conversion.ExactMethodName, expr.Location), expr.Location);
         EmitArgCount(1, expr.Location);
         return true;
@@ -343,7 +343,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         EmitExpression(expr.Condition);
         // The jump targets are patched only after both branches are emitted, so branch bodies may
         // grow freely; the then-branch ends with a jump over the else code.
-        int elseJump = EmitJump(OpCode.JumpIfFalse, expr.Location);
+        int elseJump = EmitJump(OpCode.And, expr.Location);
         EmitExpression(expr.ThenBranch);
         int endJump = EmitJump(OpCode.Jump, expr.Location);
         PatchJump(elseJump);

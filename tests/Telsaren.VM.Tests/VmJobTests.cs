@@ -25,6 +25,64 @@ public sealed class VmJobTests
         Assert.Equal("Total: 10", output.Trim());
     }
 
+    [Fact]
+    public void DivisionByZeroComesBackAsTheRuntimeErrorHostsReport()
+    {
+        var function = ReadBack(Compile("""
+            Var zero As Integer = 0
+            Print("before")
+            Print(10 \ zero)
+            Print("after")
+            """));
+
+        var (result, output, vm) = Run(function);
+
+        Assert.Equal(InterpretResult.RuntimeError, result);
+        Assert.Equal("before", output.Trim());
+        var error = Assert.IsType<RuntimeError>(vm.LastError);
+        Assert.Equal(ErrorCategory.DivisionByZero, error.Category);
+        Assert.Equal(3, error.Location.Line);
+        Assert.StartsWith("DivisionByZeroException: ", error.DiagnosticMessage);
+    }
+
+    [Fact]
+    public void UncaughtThrowStopsTheProgrammeWithItsMessage()
+    {
+        var (result, output, vm) = Run(ReadBack(Compile("""
+            Try
+              Print(1 \ 0)
+            Catch ex As DivisionByZeroException
+              Print("caught")
+            End Try
+            Throw New InvalidArgumentException("bad value")
+            """)));
+
+        Assert.Equal(InterpretResult.RuntimeError, result);
+        Assert.Equal("caught", output.Trim());
+        Assert.Contains("bad value", vm.LastError!.Message);
+        Assert.Equal(6, vm.LastError.Location.Line);
+    }
+
+    [Fact]
+    public void BytecodeWithAnotherMagicOrAFutureFormatIsRefused()
+    {
+        using var stream = new MemoryStream();
+        using (var writer = new BinaryWriter(stream, Encoding.UTF8, leaveOpen: true))
+            BytecodeSerializer.Serialize(writer, Compile("Print(1)"), "VmTests", 1, 0, 0, includeDebugInfo: false);
+        var bytes = stream.ToArray();
+
+        var wrongMagic = (byte[])bytes.Clone();
+        wrongMagic[0] = (byte)'X';
+        var future = (byte[])bytes.Clone();
+        future[4] = 255;
+
+        Assert.Contains("bad magic", Assert.Throws<InvalidDataException>(() => Read(wrongMagic)).Message);
+        Assert.Contains("Unsupported .objoc format version", Assert.Throws<InvalidDataException>(() => Read(future)).Message);
+        Assert.Equal("VmTests", BytecodeSerializer.Deserialize(new BinaryReader(new MemoryStream(bytes))).AppName);
+
+        static void Read(byte[] data) => BytecodeSerializer.Deserialize(new BinaryReader(new MemoryStream(data)));
+    }
+
     internal static TelsarenFunction Compile(string source)
     {
         var catalog = new VM().SourceCompilationCatalog;
