@@ -453,7 +453,7 @@ internal static class PdfViewerMethods
             "ResourceNotFound", "TooLarge", "LoadFailed", "UnsupportedDocument");
         vm.RegisterNativeMethod("PDFViewer", "Constructor", 0, static (v, args) =>
         {
-            var instance = args[0].AsObject;
+            var instance = args[0].AsInstance;
             var state = new PdfViewerState(v, instance);
             state.Callbacks = v.HostCapabilities.ExecutionCallbacks;
             // States holds the state weakly, so it lives as long as the script instance.
@@ -461,7 +461,7 @@ internal static class PdfViewerMethods
             ControlMethods.BuildNativeView(v, instance, "PDFViewer", () => CreateView(state));
             if (ControlMethods.TryGetCapture(v, out var capture))
                 capture.Add((_, _) => { ((IDisposable)state.Callbacks).Dispose(); });
-            return Value.NothingValue;
+            return Value.Nil;
         });
         Property(vm, "ResourceName", static s => Value.Str(s.ResourceName), static (s, v) => s.LoadResource(v.AsString, false));
         Property(vm, "ShowToolbar", static s => Value.Bool(s.ShowToolbar), static (s, v) =>
@@ -481,15 +481,15 @@ internal static class PdfViewerMethods
         Property(vm, "IsLoading", static s => Value.Bool(s.IsLoading));
         Property(vm, "PageCount", static s => Value.Int(s.PageCount));
         vm.RegisterNativeMethod("PDFViewer", "Clear", 0, static (vm, args) =>
-        { GetState(args[0].AsObject).Clear(); return Value.NothingValue; });
+        { GetState(args[0].AsInstance).Clear(); return Value.Nil; });
         vm.RegisterNativeMethod("PDFViewer", "Load", 1, static (vm, args) =>
-        { GetState(args[0].AsObject).Load(args[1], "document.pdf"); return Value.NothingValue; });
+        { GetState(args[0].AsInstance).Load(args[1], "document.pdf"); return Value.Nil; });
         vm.RegisterNativeMethod("PDFViewer", "Load", 2, static (vm, args) =>
-        { GetState(args[0].AsObject).Load(args[1], args[2].AsString); return Value.NothingValue; });
+        { GetState(args[0].AsInstance).Load(args[1], args[2].AsString); return Value.Nil; });
         vm.RegisterNativeMethod("PDFViewer", "LoadResource", 1, static (vm, args) =>
-        { GetState(args[0].AsObject).LoadResource(args[1].AsString, true); return Value.NothingValue; });
+        { GetState(args[0].AsInstance).LoadResource(args[1].AsString, true); return Value.Nil; });
         vm.RegisterNativeMethod("PDFViewer", "LoadFile", 1, static (vm, args) =>
-        { GetState(args[0].AsObject).LoadFile(args[1].AsString); return Value.NothingValue; });
+        { GetState(args[0].AsInstance).LoadFile(args[1].AsString); return Value.Nil; });
     }
 
     private static void RegisterEnum(Telsaren.VM.VM vm, string name, params string[] members)
@@ -506,10 +506,10 @@ internal static class PdfViewerMethods
 
     private static void Property(Telsaren.VM.VM vm, string name, Func<PdfViewerState, Value> get, Action<PdfViewerState, Value>? set = null)
     {
-        vm.RegisterNativeProperty("PDFViewer", name, (_, args) => get(GetState(args[0].AsObject)));
+        vm.RegisterNativeProperty("PDFViewer", name, (_, args) => get(GetState(args[0].AsInstance)));
         if (set != null)
             vm.RegisterNativePropertySetter("PDFViewer", name, (_, args) =>
-            { set(GetState(args[0].AsObject), args[1]); return Value.NothingValue; });
+            { set(GetState(args[0].AsInstance), args[1]); return Value.Nil; });
     }
 
     private static void CreateView(PdfViewerState state)

@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Input;
 using Avalonia.Threading;
+using Telsaren.Runtime.Avalonia;
 using Telsaren.VM;
 
 namespace Telsaren.StdLib.Desktop;

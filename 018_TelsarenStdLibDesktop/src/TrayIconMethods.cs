@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Svg.Skia;
 using Telsaren.VM;
 using SkiaSharp;
 using System.Runtime.CompilerServices;

@@ -521,14 +521,14 @@ internal static partial class VideoPlayerMethods
         RegisterEnum<VideoPlaybackError>(vm, "VideoPlayerError");
         vm.RegisterNativeMethod("VideoPlayer", "Constructor", 0, (instanceValue, _) =>
         {
-            ControlMethods.ValidateConstructionSite(vm, instanceValue.AsObject);
-            var state = States.GetValue(instanceValue.AsObject, instance => new VideoPlayerState(vm, instance));
+            ControlMethods.ValidateConstructionSite(vm, instanceValue.AsInstance);
+            var state = States.GetValue(instanceValue.AsInstance, instance => new VideoPlayerState(vm, instance));
             state.Callbacks = vm.NativeCallbacks;
             state.CreateView();
             // The native callbacks are disposed when the script instance is destroyed, so nothing
             // more is posted for it.
-            instanceValue.AsObject.OnDestroyed += (_, _) => ((IDisposable)state.Callbacks!).Dispose();
-            return VM.Value.NothingValue;
+            instanceValue.AsInstance.OnDestroyed += (_, _) => ((IDisposable)state.Callbacks!).Dispose();
+            return VM.Value.Nil;
         });
         Property(vm, "ResourceName", state => VM.Value.Str(state.ResourceName),
             (state, value) => state.LoadResource(value.AsString));
@@ -602,19 +602,19 @@ internal static partial class VideoPlayerMethods
     private static void Method(VM.VM vm, string name, int arity, VideoMethod action)
         => vm.RegisterNativeMethod("VideoPlayer", name, arity, (instance, arguments) =>
         {
-            action(GetState(instance.AsObject), arguments.Span); return VM.Value.NothingValue;
+            action(GetState(instance.AsInstance), arguments.Span); return VM.Value.Nil;
         });
 
     private static void Property(VM.VM vm, string name, Func<VideoPlayerState, VM.Value> get,
         Action<VideoPlayerState, VM.Value>? set = null)
     {
-        vm.RegisterNativeProperty("VideoPlayer", name, (instance, _) => get(GetState(instance.AsObject)));
+        vm.RegisterNativeProperty("VideoPlayer", name, (instance, _) => get(GetState(instance.AsInstance)));
         if (set != null) vm.RegisterNativePropertySetter("VideoPlayer", name,
             (instance, arguments) =>
             {
                 // Setters check the caller's construction site; getters do not.
-                ControlMethods.ValidateCallerConstructionSite(vm, instance.AsObject, "VideoPlayer");
-                set(GetState(instance.AsObject), arguments.Span[0]); return VM.Value.NothingValue;
+                ControlMethods.ValidateCallerConstructionSite(vm, instance.AsInstance, "VideoPlayer");
+                set(GetState(instance.AsInstance), arguments.Span[0]); return VM.Value.Nil;
             });
     }
 
