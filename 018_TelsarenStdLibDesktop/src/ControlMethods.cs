@@ -45,7 +45,7 @@ internal static class ControlMethods
     internal static void Attach(TelsarenInstance instance, ControlState state)
     {
         StateTable.AddOrUpdate(instance, state);
-        Dispatcher.UIThread.Invoke(() => SurfaceTable.AddOrUpdate(state.AvaloniaControl, state));
+        SurfaceTable.AddOrUpdate(state.AvaloniaControl, state);
     }
 
     internal static ControlState? GetState(TelsarenInstance instance) =>
