@@ -1,5 +1,8 @@
 using System.Runtime.CompilerServices;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Media;
 using Avalonia.Threading;
 using Telsaren.Compiler;
 using Telsaren.VM;
@@ -122,6 +125,42 @@ internal static class ControlMethods
 
     /// <summary>The caption of a tab header built by TabHeaderChrome, or null for any other header.</summary>
     internal static TextBlock? GetTabHeaderCaption(TabItem item) => (item.Header as TabHeaderChrome)?.Caption;
+
+    /// <summary>
+    /// Gives a themed control its family's typography (font family, size and weight) from the app
+    /// theme, leaving alone what the control overrides itself.
+    /// </summary>
+    internal static void ApplyInheritedTypography(ControlState state, string family)
+    {
+        var control = state.InnerControl ?? state.AvaloniaControl;
+        if (DesktopThemeManager.GetTheme(control) is null) return;
+        var target = control is Border { Child: Control child } ? child : control;
+        if (!state.HasFontFamilyOverride &&
+            DesktopThemeControlAdapter.TypographyValue(control, family, "FontFamily") is FontFamily fontFamily)
+            SetTypography(target, TemplatedControl.FontFamilyProperty, TextBlock.FontFamilyProperty, fontFamily);
+        if (!state.HasFontSizeOverride &&
+            DesktopThemeControlAdapter.TypographyValue(control, family, "FontSize") is double fontSize)
+            SetTypography(target, TemplatedControl.FontSizeProperty, TextBlock.FontSizeProperty, fontSize);
+        if (!state.HasFontWeightOverride &&
+            DesktopThemeControlAdapter.TypographyValue(control, family, "FontWeight") is FontWeight fontWeight)
+            SetTypography(target, TemplatedControl.FontWeightProperty, TextBlock.FontWeightProperty, fontWeight);
+    }
+
+    /// <summary>Lets a control take any width and height, below the theme's minimum sizes.</summary>
+    internal static void AllowExplicitSize(Control control)
+    {
+        control.MinWidth = 0;
+        control.MinHeight = 0;
+    }
+
+    /// <summary>Lets a tab header's glyphs paint past its bounds, as italic and overhanging text needs.</summary>
+    internal static void AllowTabHeaderInkOverhang(TextBlock label) => label.ClipToBounds = false;
+
+    private static void SetTypography<T>(Control target, StyledProperty<T> templatedProperty, StyledProperty<T> textProperty, T value)
+    {
+        if (target is TemplatedControl) target.SetValue(templatedProperty, value);
+        else if (target is TextBlock) target.SetValue(textProperty, value);
+    }
 
     /// <summary>Queues an event for the VM thread, the way input from the window reaches the app.</summary>
     internal static void QueueEvent(VM.VM vm, TelsarenInstance instance, string eventName, params Value[] arguments) =>

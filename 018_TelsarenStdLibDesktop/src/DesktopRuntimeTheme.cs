@@ -4,6 +4,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
+using Avalonia.Themes.Fluent;
 using Telsaren.VM;
 
 namespace Telsaren.StdLib.Desktop;
@@ -68,6 +69,47 @@ internal static class DesktopRuntimeTheme
                 ? theme as ControlTheme
                 : null,
         };
+
+    /// <summary>Lets a data grid's RowHeight and ColumnHeaderHeight set its bands below the theme's minimum heights.</summary>
+    internal static void ApplyDataGridBandHeightStyles(DataGrid grid)
+    {
+        grid.Styles.Add(new Style(x => x.OfType<DataGridRow>()) { Setters = { new Setter(Layoutable.MinHeightProperty, 0d) } });
+        grid.Styles.Add(new Style(x => x.OfType<DataGridColumnHeader>()) { Setters = { new Setter(Layoutable.MinHeightProperty, 0d) } });
+    }
+
+    /// <summary>The background a button has without a colour of its own, in the light or dark variant.</summary>
+    internal static Color GetDefaultButtonBackgroundColour(ThemeVariant variant) =>
+        (s_defaultTheme ??= new FluentTheme()).GetThemeColour(variant, ThemeColourRole.ControlBackground);
+
+    /// <summary>
+    /// The colours a button with an explicit background shows at rest, under the pointer and pressed,
+    /// and the text colour that stays readable on it; the contrast colour is used once the
+    /// background is mostly opaque.
+    /// </summary>
+    internal static ButtonBackgroundStates DeriveButtonBackgroundStateColours(Color background)
+    {
+        var luminance = (0.2126 * background.R + 0.7152 * background.G + 0.0722 * background.B) / 255;
+        var dark = luminance < 0.5;
+        return new ButtonBackgroundStates(
+            background,
+            Shade(background, dark ? 0.12 : -0.08),
+            Shade(background, dark ? 0.2 : -0.16),
+            dark ? Colors.White : Colors.Black,
+            background.A >= 128);
+    }
+
+    internal sealed record ButtonBackgroundStates(
+        Color Rest, Color PointerOver, Color Pressed, Color Foreground, bool UseContrastForeground);
+
+    private static FluentTheme? s_defaultTheme;
+
+    /// <summary>Moves a colour towards white (positive amount) or black (negative).</summary>
+    private static Color Shade(Color colour, double amount)
+    {
+        byte Channel(byte value) => (byte)Math.Clamp(
+            Math.Round(amount >= 0 ? value + (255 - value) * amount : value * (1 + amount)), 0, 255);
+        return Color.FromArgb(colour.A, Channel(colour.R), Channel(colour.G), Channel(colour.B));
+    }
 
     /// <summary>Drops the button's own background resources so an app theme's colours show.</summary>
     internal static void RemoveDefaultButtonResources(Button button)
