@@ -92,6 +92,17 @@ public sealed class RemoteDebuggerTests
         Assert.Contains("Usage:", error.Result);
     }
 
+    [Fact]
+    public void DeployedAppsRunUnderTheHostTheirTypeNeeds()
+    {
+        var desktop = EmbeddedHostResolver.Resolve(DeployAppType.Desktop, "/tmp/app.objoc", compiled: false);
+        var commandLine = EmbeddedHostResolver.Resolve(DeployAppType.CommandLine, "/tmp/app.objoc", compiled: false);
+
+        Assert.Contains("--host-desktop --bytecode \"/tmp/app.objoc\"", desktop!.Arguments);
+        Assert.Contains("--host-cli --bytecode \"/tmp/app.objoc\"", commandLine!.Arguments);
+        Assert.Null(EmbeddedHostResolver.Resolve(DeployAppType.Web, "/tmp/app.objoci", compiled: true));
+    }
+
     private static async Task<int> ReadReadyPortAsync(Process debugger)
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(90));
