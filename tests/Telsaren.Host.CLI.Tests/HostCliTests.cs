@@ -100,18 +100,34 @@ public sealed class HostCliTests : IDisposable
         Assert.Equal(underVm, compiled);
     }
 
+    [Fact]
+    public void ImagesOfOneProgrammeKeepTheirOwnInstrumentation()
+    {
+        const string source = "Print(\"traced\")";
+
+        var release = CompileToImage(source);
+        var debug = CompileToImage(source, CompiledInstrumentation.Debug);
+
+        Assert.Equal(CompiledInstrumentation.None, release.Manifest.Instrumentation);
+        Assert.Equal(CompiledInstrumentation.Debug, debug.Manifest.Instrumentation);
+        Assert.NotEqual(release.Manifest.InputIdentity, debug.Manifest.InputIdentity);
+        Assert.Throws<InvalidDataException>(debug.ValidateForPackaging);
+    }
+
     /// <summary>
     /// Builds a compiled image through the C# backend, against the assemblies this process runs on.
+    /// The cache folder is shared by every build of one test.
     /// </summary>
-    private CompiledImage CompileToImage(string source)
+    private CompiledImage CompileToImage(string source, CompiledInstrumentation instrumentation = CompiledInstrumentation.None)
     {
         var (statements, typeChecked) = Check(source);
         var programme = CheckedProgramme.Capture(statements, typeChecked, CompilationOptions.ReleaseBuild, new Dictionary<string, string> { ["main.tls"] = source });
         string references = Directory.CreateDirectory(Path.Combine(_directory, "CompilerReferences")).FullName;
         foreach (string path in ((string)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")!).Split(Path.PathSeparator))
-            if (!File.Exists(Path.Combine(references, Path.GetFileName(path)))) File.CreateSymbolicLink(Path.Combine(references, Path.GetFileName(path)), path);
+            if (!File.Exists(Path.Combine(references, Path.GetFileName(path))) && !Directory.Exists(Path.Combine(references, Path.GetFileName(path))))
+                File.CreateSymbolicLink(Path.Combine(references, Path.GetFileName(path)), path);
         var compiler = new CSharpCompiler(CompilerAssets.Load(references), Path.Combine(_directory, "cache"), Path.Combine(_directory, "diagnostics"));
-        var result = compiler.Build(programme, new CompiledBuildOptions(true, CompiledInstrumentation.None));
+        var result = compiler.Build(programme, new CompiledBuildOptions(true, instrumentation));
         Assert.True(result.Success, string.Join("\n", result.Diagnostics.Select(diagnostic => diagnostic.Message)));
         return result.Image!;
     }
