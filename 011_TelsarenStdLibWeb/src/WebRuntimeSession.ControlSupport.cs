@@ -8,8 +8,8 @@ public sealed partial class WebRuntimeSession
     /// <summary>The longest String a control's Tag holds.</summary>
     internal const int MaximumControlTagLength = 256;
 
-    /// <summary>Properties that make up a choice control's state (its rows, selection and tabs).</summary>
-    private static readonly string[] ChoiceStateProperties = ["Rows", "SelectedRow", "SelectedIndex", "Value", "TabsJSON", "Tag"];
+    /// <summary>Properties that make up a choice control's state (its rows, selection and enabled rows).</summary>
+    private static readonly string[] ChoiceStateProperties = ["Rows", "RowCount", "SelectedRowIndex", "SelectedRowText", "RowEnabled"];
 
     /// <summary>Sets a new control up as a control of <paramref name="typeName"/>, with its declared defaults.</summary>
     internal void InitialiseControl(TelsarenInstance instance, string typeName)
@@ -80,5 +80,15 @@ public sealed partial class WebRuntimeSession
         var start = (int)Math.Clamp(state.GetProperty("SelectionStart").IntegerValue, 0, text.Length);
         var length = (int)Math.Clamp(state.GetProperty("SelectionLength").IntegerValue, 0, text.Length - start);
         state.SetProperty("SelectedText", WebPropertyValue.String(text.Substring(start, length)));
+    }
+
+    /// <summary>
+    /// A value a control keeps on the script's behalf (a row's tag): plain data or an object, never
+    /// code or a runtime handle.
+    /// </summary>
+    internal static void ValidateOpaqueValue(Value value)
+    {
+        if (value.IsCallable || value.IsIterator || value.IsTask || value.IsRef)
+            throw new RuntimeError("A control tag must be a plain value or an object.", Telsaren.Compiler.SourceLocation.None, ErrorCategory.TypeMismatch);
     }
 }

@@ -20,9 +20,12 @@ internal static partial class BinaryStreamMethods
 
     internal static void Register(Telsaren.VM.IExecutionNativeRegistry vm)
     {
-        // Constructors do nothing here; the stream is attached later through Open or Attach.
-        vm.RegisterNativeMethod("BinaryStream", "Constructor", 1, static (_, _) => Value.NothingValue);
-        vm.RegisterNativeMethod("BinaryStream", "Constructor", 2, static (_, _) => Value.NothingValue);
+        // New BinaryStream(file) opens an existing file; New BinaryStream(file, True) creates or
+        // overwrites it. Both attach the stream through Open.
+        vm.RegisterNativeMethod("BinaryStream", "Constructor", 1, static (exec, args) =>
+            Open(exec, args[0].AsObject, FilePath(args[1]), System.IO.FileMode.Open));
+        vm.RegisterNativeMethod("BinaryStream", "Constructor", 2, static (exec, args) =>
+            Open(exec, args[0].AsObject, FilePath(args[1]), args[2].AsBool ? System.IO.FileMode.Create : System.IO.FileMode.Open));
 
         vm.RegisterNativeMethod("BinaryStream", "ReadBoolean", 0, static (_, args) =>
         {
@@ -456,7 +459,7 @@ internal static partial class BinaryStreamMethods
             int read = ReadUpTo(state.Stream, bytes);
             if (exact && read != count)
             {
-                throw new RuntimeError("Unexpected end of stream.", SourceLocation.None, ErrorCategory.InvalidCast);
+                throw new RuntimeError("Unexpected end of stream.", SourceLocation.None, ErrorCategory.TypeMismatch);
             }
 
             byte[] result = read == count ? bytes : bytes[..read];
@@ -488,7 +491,7 @@ internal static partial class BinaryStreamMethods
         }
         catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
         {
-            throw new RuntimeError($"Failed to open file: {ex.Message}", SourceLocation.None, ErrorCategory.InvalidCast);
+            throw new RuntimeError($"Failed to open file: {ex.Message}", SourceLocation.None, ErrorCategory.TypeMismatch);
         }
 
         return Value.Obj(instance);
@@ -501,7 +504,7 @@ internal static partial class BinaryStreamMethods
     {
         if (state.IsClosed)
         {
-            throw new RuntimeError("BinaryStream is closed.", SourceLocation.None, ErrorCategory.InvalidCast);
+            throw new RuntimeError("BinaryStream is closed.", SourceLocation.None, ErrorCategory.TypeMismatch);
         }
     }
 
@@ -517,7 +520,7 @@ internal static partial class BinaryStreamMethods
         }
         catch (System.IO.IOException ex)
         {
-            throw new RuntimeError(ex.Message, SourceLocation.None, ErrorCategory.InvalidCast);
+            throw new RuntimeError(ex.Message, SourceLocation.None, ErrorCategory.TypeMismatch);
         }
 
         return Value.NothingValue;
@@ -530,7 +533,7 @@ internal static partial class BinaryStreamMethods
         // as other short reads.
         if (b == -1)
         {
-            throw new RuntimeError("Unexpected end of stream.", SourceLocation.None, ErrorCategory.InvalidCast);
+            throw new RuntimeError("Unexpected end of stream.", SourceLocation.None, ErrorCategory.TypeMismatch);
         }
         return (byte)b;
     }
@@ -539,7 +542,7 @@ internal static partial class BinaryStreamMethods
     {
         if (ReadUpTo(state.Stream, buffer) != buffer.Length)
         {
-            throw new RuntimeError("Unexpected end of stream.", SourceLocation.None, ErrorCategory.InvalidCast);
+            throw new RuntimeError("Unexpected end of stream.", SourceLocation.None, ErrorCategory.TypeMismatch);
         }
     }
 
@@ -581,7 +584,7 @@ internal static partial class BinaryStreamMethods
         }
         catch (Exception ex) when (ex is System.IO.IOException)
         {
-            throw new RuntimeError(ex.Message, SourceLocation.None, ErrorCategory.InvalidCast);
+            throw new RuntimeError(ex.Message, SourceLocation.None, ErrorCategory.TypeMismatch);
         }
     }
 
@@ -597,7 +600,7 @@ internal static partial class BinaryStreamMethods
         }
         catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
         {
-            throw new RuntimeError(ex.Message, SourceLocation.None, ErrorCategory.InvalidCast);
+            throw new RuntimeError(ex.Message, SourceLocation.None, ErrorCategory.TypeMismatch);
         }
     }
 
@@ -620,7 +623,7 @@ internal static partial class BinaryStreamMethods
         // The cancel callback both cancels and disposes the token source, so the token must be
         // captured before this call and never read from the source afterwards.
         Telsaren.VM.IExecutionNativeOperation operation = execution.BeginNativeOperation(
-            Value.Obj(state.Instance),
+            args[..1],
             () =>
             {
                 stop.Cancel();
@@ -672,7 +675,7 @@ internal static partial class BinaryStreamMethods
                 operation.PostFailure(new RuntimeError(
                     ex.Message,
                     SourceLocation.None,
-                    ErrorCategory.InvalidCast));
+                    ErrorCategory.TypeMismatch));
             }
         }
 
@@ -695,7 +698,7 @@ internal static partial class BinaryStreamMethods
         var stop = new System.Threading.CancellationTokenSource();
         System.Threading.CancellationToken token = stop.Token;
         Telsaren.VM.IExecutionNativeOperation operation = execution.BeginNativeOperation(
-            Value.Obj(state.Instance),
+            args[..1],
             () =>
             {
                 stop.Cancel();
@@ -722,7 +725,7 @@ internal static partial class BinaryStreamMethods
                 operation.PostFailure(new RuntimeError(
                     ex.Message,
                     SourceLocation.None,
-                    ErrorCategory.InvalidCast));
+                    ErrorCategory.TypeMismatch));
             }
         }
 

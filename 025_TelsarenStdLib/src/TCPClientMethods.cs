@@ -23,8 +23,9 @@ internal static partial class TCPClientMethods
         // Constructor: TCPClient(. . .)
         vm.RegisterNativeMethod("TCPClient", "Constructor", 0, (execution, args) =>
         {
-            // No arguments for constructor
-            return Value.Null;
+            // No arguments; the connection state is attached here and filled by Connect.
+            StateTable.AddOrUpdate(args[0].AsObject, new TCPClientState(NativeResourceScope.For(execution)));
+            return Value.NothingValue;
         });
 
         // IsConnected property (getter)
@@ -102,7 +103,7 @@ internal static partial class TCPClientMethods
                     // dispose it mid-connect; every later step checks it is still the same client.
                     var connect = client.ConnectAsync(host, port, token);
                     await connect.ConfigureAwait(false);
-                    var stream = client.GetStream();
+                    System.IO.Stream stream = client.GetStream();
                     TCPConnectionIo connection;
                     if (useTls)
                     {
@@ -291,7 +292,7 @@ internal static partial class TCPClientMethods
             CloseConnection(state);
             // The Closed event fires even when nothing was connected.
             FireClosedEvent(execution, args[0].AsObject);
-            return Value.Null;
+            return Value.NothingValue;
         });
     }
 
@@ -408,7 +409,7 @@ internal static partial class TCPClientMethods
 
     private static void FireClosedEvent(ITelsarenExecution execution, TelsarenInstance instance)
     {
-        ExecutionEvents.Raise(execution, Value.Obj(instance), "TCPClient", "Closed");
+        ExecutionEvents.Raise(execution, Value.Obj(instance), "TCPClient", "Closed", default);
     }
 
     private static bool GetBoolField(TelsarenInstance instance, string name)
@@ -432,7 +433,7 @@ internal static partial class TCPClientMethods
     }
 
     internal static TimeSpan ConvertTimeout(Value value) =>
-        DurationBackend.ToTimerTimeSpan(value, "TCPClient.Timeout", requirePositive: true);
+        DurationBackend.ToTimerTimeSpan(value, "TCPClient.Timeout", minimumMilliseconds: 1);
 
     /// <summary>
     /// These numbers are exposed to scripts through the error's Code field, so existing values must
@@ -456,7 +457,7 @@ internal static partial class TCPClientMethods
 
     internal static RuntimeError CreateSocketError(string message, SocketErrorCode code)
     {
-        return new RuntimeError(message, SourceLocation.None, ErrorCategory.Stream)
+        return new RuntimeError(message, SourceLocation.None, ErrorCategory.IO)
         {
             ExtraFields = new Dictionary<string, Value>
             {
