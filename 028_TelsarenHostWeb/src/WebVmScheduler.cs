@@ -53,9 +53,8 @@ internal sealed class WebRequestServiceIsolate : IWebVmSchedulerIsolate, IAsyncD
             BlockingOperationScheduler = service._blockingOperations,
         };
         service._image.ApplyMetadata(_vm);
-        StdLibRegistry.Register(
-            _vm,
-            StdLibProfile.AsynchronousWebService);
+        // A request-service isolate registers the Web profile (stdlib's answer, requests.md).
+        StdLibRegistry.Register(_vm, StdLibProfile.Web);
         WebRequestRuntime.Register(_vm);
         WebApplicationSocketRuntime.Register(_vm);
         if (service._pluginGraph is { } plugins)
@@ -69,7 +68,8 @@ internal sealed class WebRequestServiceIsolate : IWebVmSchedulerIsolate, IAsyncD
                     Telsaren.Compiler.SourceLocation.None));
         }
         _vm.HostedWebWorkAvailable = () => SignalReady();
-        _vm.HostedWebTurnYieldRequested = TurnYieldRequested;
+        // The VM has no turn-yield hook (HostedWebTurnYieldRequested); the isolate yields between
+        // dispatched requests (TurnYieldRequested in RunSchedulerTurn).
         if (service._debugController is not null)
         {
             _debugTargetId = DebugTargetIds.WebRequest(epoch);
@@ -510,7 +510,6 @@ internal sealed class WebRequestServiceIsolate : IWebVmSchedulerIsolate, IAsyncD
             try
             {
                 _vm.HostedWebWorkAvailable = null;
-                _vm.HostedWebTurnYieldRequested = null;
                 if (_debugTargetId is not null)
                     _service._debugController?.WorkerDebugRouter.UnregisterTarget(_debugTargetId);
                 _debugger?.Dispose();
