@@ -20,34 +20,26 @@ internal static partial class CancellationTokenMethods
     {
         // Lets native code turn a script token into a .NET token, and a .NET token back into a
         // script token.
-        vm.NativeExecution.ConfigureCancellationProvider(GetDotNetToken);
-        vm.NativeExecution.ConfigureCancellationFactory(token => CreateInstance(vm, token));
+        ((VmExecutionAdapter)vm.NativeExecution).ConfigureCancellationProvider(GetDotNetToken);
+        ((VmExecutionAdapter)vm.NativeExecution).ConfigureCancellationFactory(token => CreateInstance(vm, token));
 
         vm.RegisterNativeMethod("CancellationTokenSource", "Constructor", 0,
             (vm, args) =>
             {
-                if (!vm.TryGetGlobal("CancellationTokenSource", out var ctsClass) || !ctsClass.IsClass)
-                    return Value.NothingValue;
-
-                var instance = new TelsarenInstance(ctsClass.AsClass);
-                vm._arc.Track(instance);
-                CtsTable.AddOrUpdate(instance, new CancellationTokenSource());
-                return Value.Obj(instance);
+                // The source is attached to the instance under construction.
+                CtsTable.AddOrUpdate(args[0].AsObject, new CancellationTokenSource());
+                return Value.NothingValue;
             });
 
         vm.RegisterNativeMethod("CancellationTokenSource", "Constructor", 1,
             (vm, args) =>
             {
-                if (!vm.TryGetGlobal("CancellationTokenSource", out var ctsClass) || !ctsClass.IsClass)
-                    return Value.NothingValue;
-
-                var instance = new TelsarenInstance(ctsClass.AsClass);
-                vm._arc.Track(instance);
+                var instance = args[0].AsObject;
                 // Linked source: cancelling the parent token passed as the argument cancels this
                 // source too, and cancelling this one does not affect the parent.
                 var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(GetDotNetToken(args[1]));
                 CtsTable.AddOrUpdate(instance, linkedCts);
-                return Value.Obj(instance);
+                return Value.NothingValue;
             });
 
         vm.RegisterNativeMethod("CancellationTokenSource", "Cancel", 0,
@@ -65,7 +57,7 @@ internal static partial class CancellationTokenMethods
                 if (!vm.TryGetGlobal("CancellationToken", out var tokenClass) || !tokenClass.IsClass)
                     throw new RuntimeError("CancellationToken class not found.", SourceLocation.None);
                 var inst = new TelsarenInstance(tokenClass.AsClass);
-                vm._arc.Track(inst);
+                vm.TrackInstance(inst);
                 TokenSourceTable.AddOrUpdate(inst, cts);
                 return Value.Obj(inst);
             });
@@ -87,7 +79,7 @@ internal static partial class CancellationTokenMethods
                 if (!vm.TryGetGlobal("CancellationToken", out var tokenClass) || !tokenClass.IsClass)
                     throw new RuntimeError("CancellationToken class not found.", SourceLocation.None);
                 var inst = new TelsarenInstance(tokenClass.AsClass);
-                vm._arc.Track(inst);
+                vm.TrackInstance(inst);
                 // A fresh source that nothing cancels, so this token never reports cancellation.
                 TokenSourceTable.AddOrUpdate(inst, new CancellationTokenSource());
                 return Value.Obj(inst);
@@ -110,7 +102,7 @@ internal static partial class CancellationTokenMethods
             throw new RuntimeError("CancellationToken class not found.", SourceLocation.None);
 
         var instance = new TelsarenInstance(tokenClass.AsClass);
-        vm._arc.Track(instance);
+        vm.TrackInstance(instance);
         // Linking wraps the external token so it can be stored as a source; the finalizer below
         // disposes this link when the script instance is collected.
         var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(token);
@@ -122,4 +114,14 @@ internal static partial class CancellationTokenMethods
         });
         return Value.Obj(instance);
     }
+
+    private static CancellationTokenSource GetCts(ReadOnlySpan<Value> args)
+        => CtsTable.TryGetValue(args[0].AsObject, out var cts)
+            ? cts
+            : throw new RuntimeError("CancellationTokenSource has not been constructed.", SourceLocation.None, ErrorCategory.NothingReference);
+
+    private static CancellationTokenSource GetTokenSource(ReadOnlySpan<Value> args)
+        => TokenSourceTable.TryGetValue(args[0].AsObject, out var cts)
+            ? cts
+            : throw new RuntimeError("CancellationToken was not given by a CancellationTokenSource.", SourceLocation.None, ErrorCategory.NothingReference);
 }

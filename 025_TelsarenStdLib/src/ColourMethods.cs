@@ -152,7 +152,7 @@ internal static class ColourMethods
                     throw new RuntimeError("Random colour palette cannot be empty.",
                         SourceLocation.None, ErrorCategory.InvalidArgument);
                 int index = Rng.Next(palette.Count);
-                vm.RequireIntElement(palette[index], palette.Location, "Colour.Random",
+                vm.RequireIntElement(palette[index], "Colour.Random",
                     $"palette[{index}]", out long packed);
                 return Value.Colour(packed);
             });
