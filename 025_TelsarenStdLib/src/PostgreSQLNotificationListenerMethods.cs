@@ -23,29 +23,27 @@ internal static partial class PostgreSQLNotificationListenerMethods
 
     internal static void Register(IExecutionNativeRegistry vm)
     {
-        vm.RegisterNativeMethod(ClassName, "Constructor", 1,
-            (_, args) =>
-            {
-                CreateState(args[0], GetInstance(args), "PostgreSQLNotificationListener.Constructor");
-                return Value.NothingValue;
-            });
+        vm.RegisterNativeMethod(ClassName, "Constructor", 1, (execution, args) =>
+        {
+            var connectionString = DatabaseValues.GetString(args[1], "ConnectionString");
+            CreateState(execution, GetInstance(args), connectionString);
+            return Value.NothingValue;
+        });
 
-        vm.RegisterNativeMethod(ClassName, "Constructor", 5,
-            (_, args) =>
+        // The parts are put together by the connection-string builder, so each is escaped.
+        vm.RegisterNativeMethod(ClassName, "Constructor", 5, (execution, args) =>
+        {
+            var connectionString = new Npgsql.NpgsqlConnectionStringBuilder
             {
-                var connection = NativeHelpers.Arg(args, 1);
-                if (connection.Tag != ValueTag.Str)
-                    throw NativeHelpers.Panic("PostgreSQLNotificationListener's constructor expects Str for the connection string " +
-                                              $"but got {connection.TypeName(vm)}");
-                var state = CreateState(args[0], GetInstance(args), "PostgreSQLNotificationListener.Constructor",
-                    string.Concat(connection.AsString(vm), NpgsqlConnectionOptions.Reject(args, 2)));
-                AssignField(state.Instance, "Database", NativeHelpers.Arg(args, 1));
-                AssignField(state.Instance, "Host", NativeHelpers.Arg(args, 2));
-                AssignField(state.Instance, "Port", NativeHelpers.Arg(args, 3));
-                AssignField(state.Instance, "Username", NativeHelpers.Arg(args, 4));
-                AssignField(state.Instance, "Password", NativeHelpers.Arg(args, 5));
-                return Value.NothingValue;
-            });
+                Host = DatabaseValues.GetString(args[1], "Host"),
+                Port = checked((int)DatabaseValues.GetInteger(args[2], "Port")),
+                Database = DatabaseValues.GetString(args[3], "DatabaseName"),
+                Username = DatabaseValues.GetString(args[4], "UserName"),
+                Password = DatabaseValues.GetString(args[5], "Password")
+            }.ConnectionString;
+            CreateState(execution, GetInstance(args), connectionString);
+            return Value.NothingValue;
+        });
 
         vm.RegisterNativeMethod(ClassName, "Start", 0, (_, args) =>
         {
@@ -60,8 +58,7 @@ internal static partial class PostgreSQLNotificationListenerMethods
         vm.RegisterNativeMethod(ClassName, "Listen", 1, (_, args) =>
         {
             var state = GetState(args);
-            var channel = ValidateChannel(NativeHelpers.ArgType<string>(args, 1,
-                "PostgreSQLNotificationListener.Listen", "Channel"));
+            var channel = ValidateChannel(DatabaseValues.GetString(args[1], "Channel"));
             state.Subscriptions.Add(channel);
             EnqueueOperation(state, new ListenerOperation(true, channel));
             return Value.NothingValue;
@@ -69,8 +66,7 @@ internal static partial class PostgreSQLNotificationListenerMethods
         vm.RegisterNativeMethod(ClassName, "Unlisten", 1, (_, args) =>
         {
             var state = GetState(args);
-            var channel = ValidateChannel(NativeHelpers.ArgType<string>(args, 1,
-                "PostgreSQLNotificationListener.Unlisten", "Channel"));
+            var channel = ValidateChannel(DatabaseValues.GetString(args[1], "Channel"));
             state.Subscriptions.Remove(channel);
             EnqueueOperation(state, new ListenerOperation(false, channel));
             return Value.NothingValue;
@@ -605,5 +601,31 @@ internal static partial class PostgreSQLNotificationListenerMethods
         }
         public void Close() => _connection.Close();
         public void Dispose() => _connection.Dispose();
+    }
+
+    private static TelsarenInstance GetInstance(ReadOnlySpan<Value> args) => args[0].AsObject;
+
+    private static NotificationListenerState GetState(ReadOnlySpan<Value> args)
+        => StateTable.TryGetValue(args[0].AsObject, out var state)
+            ? state
+            : throw DatabaseRuntimeErrors.Make("PostgreSQLNotificationListener has not been constructed.");
+
+    /// <summary>Attaches a new listener state; errors name the host and database, not the password.</summary>
+    private static void CreateState(ITelsarenExecution execution, TelsarenInstance instance, string connectionString)
+    {
+        string errorSource;
+        try
+        {
+            var builder = new Npgsql.NpgsqlConnectionStringBuilder(connectionString);
+            errorSource = $"{(string.IsNullOrWhiteSpace(builder.Host) ? "localhost" : builder.Host)}:{builder.Port}/{builder.Database}";
+        }
+        catch (ArgumentException)
+        {
+            errorSource = "PostgreSQL connection";
+        }
+
+        var state = new NotificationListenerState(execution, instance, connectionString, errorSource);
+        StateTable.AddOrUpdate(instance, state);
+        RegisterFinaliser(instance, state);
     }
 }
