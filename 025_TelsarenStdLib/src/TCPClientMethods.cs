@@ -86,7 +86,7 @@ internal static partial class TCPClientMethods
 
             var instance = GetTargetInstance(args[0], "TCPClient");
             var useTls = GetBoolField(instance, "UseTLS");
-            var validateCert = GetBoolField(instance, "ValidateCert");
+            var validateCert = GetBoolField(instance, "ValidateCertificate");
             var timeout = GetTimeout(instance);
 
             if (state.Client != null)
