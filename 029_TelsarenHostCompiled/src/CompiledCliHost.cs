@@ -144,7 +144,8 @@ public static partial class CompiledCliHost
             OnErrorOutput = Console.Error.Write,
             OnInput = () => Console.ReadLine() ?? "",
             TelsarenVersion = runtimeVersion,
-            ResourceRootDirectory = resourceRoot ?? AppContext.BaseDirectory
+            ResourceRootDirectory = resourceRoot ?? AppContext.BaseDirectory,
+            LocalisationProvider = Telsaren.StdLib.LocalisationResourceProvider.FromDirectory(resourceRoot ?? AppContext.BaseDirectory)
         };
         PluginExecutionRegistration? plugins = null;
         try
