@@ -32,10 +32,11 @@ internal static class CurrencyMethods
         registry.RegisterNativeMethod(type, "ToDouble", 0, static (_, args) => Value.Dbl((double)ToAmount(args[0])));
         registry.RegisterNativeMethod(type, "Abs", 0, static (_, args) => FromAmount(Math.Abs(ToAmount(args[0]))));
         registry.RegisterNativeMethod(type, "Round", 0, static (_, args) => FromAmount(Math.Round(ToAmount(args[0]), 0, MidpointRounding.ToEven)));
-        // Round(decimalPlaces) and Round(mode) both take one Integer-valued argument at run time;
-        // registered by arity, the one-argument form rounds to decimal places.
+        // Round(mode) is keyed by its signature, as Double's is, apart from Round(decimalPlaces).
         registry.RegisterNativeMethod(type, "Round", 1, static (_, args) =>
             FromAmount(Math.Round(ToAmount(args[0]), Places(args[1]), MidpointRounding.ToEven)));
+        registry.RegisterNativeMethod(type, "Round/RoundingMode", 1, static (_, args) =>
+            FromAmount(Math.Round(ToAmount(args[0]), 0, NumericRounding.ToMidpointRounding(args[1]))));
         registry.RegisterNativeMethod(type, "Round", 2, static (_, args) =>
             FromAmount(Math.Round(ToAmount(args[0]), Places(args[1]), NumericRounding.ToMidpointRounding(args[2]))));
         registry.RegisterNativeMethod(type, "Multiply", 1, static (_, args) =>
