@@ -193,18 +193,18 @@ public partial class TypeChecker
         return true;
     }
 
-    /// <summary>The type the i-th argument must have; a ParamArray takes every argument from its position on.</summary>
+    /// <summary>
+    /// The type the i-th argument must have, as declared; a ParamArray takes every argument from
+    /// its position on. A built-in container's Object parameters stay Object.
+    /// </summary>
     private static TypeSymbol? ParameterTypeAt(IReadOnlyList<ParameterDescriptor> parameters, int index, TypeSymbol? receiverType, string? callableName)
     {
         if (index < parameters.Count && !(parameters[index].IsParamArray && index == parameters.Count - 1))
-            return EffectiveParameterType(parameters[index], receiverType, callableName);
+            return parameters[index].Type;
         return parameters.Count > 0 && parameters[^1].IsParamArray
-            ? EffectiveArgumentParameterType(parameters[^1], receiverType, callableName)
+            ? EffectiveArgumentParameterType(parameters[^1])
             : null;
     }
-
-    private static TypeSymbol EffectiveParameterType(ParameterDescriptor parameter, TypeSymbol? receiverType, string? callableName)
-        => receiverType != null ? SubstituteContainerType(receiverType, parameter.Type, callableName) ?? parameter.Type : parameter.Type;
 
     private void RecordArgumentImplicitCasts(
         IReadOnlyList<TypeSymbol> argTypes,

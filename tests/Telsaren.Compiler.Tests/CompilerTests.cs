@@ -329,6 +329,24 @@ public sealed class CompilerTests
     }
 
     [Fact]
+    public void ObjectParametersOfABuiltInContainerAcceptAnyArgument()
+    {
+        var catalog = new BuiltInTypeRegistry();
+        catalog.RegisterMethod("Dictionary", "HasKey", [new ParameterDescriptor { Name = "key", Type = TypeSymbol.Object }], TypeSymbol.Boolean);
+        const string source = """
+            Sub Main()
+              Var d As Dictionary(Of String, Integer) = New Dictionary(Of String, Integer)()
+              Var found As Boolean = d.HasKey("one")
+              found = Not found
+            End Sub
+            """;
+
+        var (_, result) = Check(catalog, ("main.tel", source));
+
+        Assert.Empty(Messages(result));
+    }
+
+    [Fact]
     public void RaiseEventResolvesTheClassEventAndRejectsAnUnknownOne()
     {
         const string source = """
