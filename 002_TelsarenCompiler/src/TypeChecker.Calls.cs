@@ -200,7 +200,7 @@ public partial class TypeChecker
     private static TypeSymbol? ParameterTypeAt(IReadOnlyList<ParameterDescriptor> parameters, int index, TypeSymbol? receiverType, string? callableName)
     {
         if (index < parameters.Count && !(parameters[index].IsParamArray && index == parameters.Count - 1))
-            return parameters[index].Type;
+            return EffectiveArgumentParameterType(parameters[index]);
         return parameters.Count > 0 && parameters[^1].IsParamArray
             ? EffectiveArgumentParameterType(parameters[^1])
             : null;

@@ -39,10 +39,16 @@ public partial class TypeChecker
     private static IReadOnlyList<ParameterDescriptor> GetEffectiveParameters(MemberDescriptor overload, bool skipFirstParam)
         => skipFirstParam && overload.Parameters.Count > 0 ? overload.Parameters.Skip(1).ToList() : overload.Parameters;
 
-    /// <summary>The type an argument must have for a parameter: the element type for a ParamArray.</summary>
+    /// <summary>
+    /// The type an argument must have for a parameter: the element type for a ParamArray, and an
+    /// array of the type for an array parameter the catalog declares by its element type
+    /// (Type String with IsArray, as "args() As String").
+    /// </summary>
     private static TypeSymbol EffectiveArgumentParameterType(ParameterDescriptor parameter, TypeSymbol? receiverType = null, string? callableName = null)
     {
-        var type = parameter.IsParamArray && parameter.Type.ArrayElementType is { } element ? element : parameter.Type;
+        var type = parameter.IsParamArray ? parameter.Type.ArrayElementType ?? parameter.Type
+            : parameter.IsArray && !parameter.Type.IsArray ? TypeSymbol.ArrayOf(parameter.Type)
+            : parameter.Type;
         return receiverType != null ? SubstituteContainerType(receiverType, type, callableName) ?? type : type;
     }
 
@@ -297,7 +303,8 @@ public partial class TypeChecker
         {
             if (_classEvents.TryGetValue(current.Name, out var events) && events.TryGetValue(eventName, out var descriptor))
                 return new EventLookupResult(current.Name, descriptor);
-            if (_builtInApiCatalog.GetEvents(current).FirstOrDefault(e => string.Equals(e.Name, eventName, StringComparison.OrdinalIgnoreCase)) is { } builtIn)
+            // A catalog event is named under the catalog type that declares it.
+            if (_builtInApiCatalog.GetMemberOverloads(current.Name, eventName).FirstOrDefault(e => e.Kind == MemberDescriptorKind.Event) is { } builtIn)
                 return new EventLookupResult(current.Name, builtIn);
         }
         return null;

@@ -329,6 +329,26 @@ public sealed class CompilerTests
     }
 
     [Fact]
+    public void CommandLineAppHandlesTheRunEventTheCatalogDeclaresWithAnArrayParameter()
+    {
+        var catalog = new BuiltInTypeRegistry();
+        catalog.RegisterEvent("CommandLineApplication", "Run",
+            [new ParameterDescriptor { Name = "args", Type = TypeSymbol.String, IsArray = true }], TypeSymbol.Integer);
+        const string source = """
+            Class App Inherits CommandLineApplication
+              Event Run(args() As String) As Integer
+                Return args.Count
+              End Event
+            End Class
+            """;
+
+        var (_, result) = Check(catalog, ("app.tel", source));
+
+        Assert.DoesNotContain(result.Errors, e => e.Message.Contains("event handler", StringComparison.Ordinal) || e.Message.Contains("no event", StringComparison.Ordinal));
+        Assert.Equal("CommandLineApplication", Assert.Single(result.ResolvedEventHandlers.Values).DeclaringTypeName);
+    }
+
+    [Fact]
     public void ObjectParametersOfABuiltInContainerAcceptAnyArgument()
     {
         var catalog = new BuiltInTypeRegistry();
