@@ -347,12 +347,13 @@ public partial class TypeChecker
         }
     }
 
-    /// <summary>A method that has the name of a base class method must say Override.</summary>
+    /// <summary>A method that has the name of a method of a source base class must say Override.</summary>
     private void ValidateNoShadowingWithoutOverride(ClassDeclaration stmt)
     {
         foreach (var (name, token, isOverride) in DeclaredMethods(stmt))
         {
-            if (!isOverride && !name.Equals("Constructor", StringComparison.OrdinalIgnoreCase) && FindBaseMethod(stmt, name) is { } baseMethod)
+            if (!isOverride && !name.Equals("Constructor", StringComparison.OrdinalIgnoreCase)
+                && FindBaseMethod(stmt, name, includeCatalog: false) is { } baseMethod)
                 Error($"Method '{name}' hides '{baseMethod.DeclaringTypeName}.{name}'; mark it Override.", token);
         }
     }
@@ -368,12 +369,14 @@ public partial class TypeChecker
         }
     }
 
-    private MethodLookupResult? FindBaseMethod(ClassDeclaration stmt, string methodName)
+    private MethodLookupResult? FindBaseMethod(ClassDeclaration stmt, string methodName, bool includeCatalog = true)
     {
         if (!_classTypeNames.TryGetValue(stmt, out var className) || !_classRegistry.TryGetValue(className, out var classType) || classType.Parent is not { } parent)
             return null;
         if (LookupMethodOverloads(parent, methodName) is { Overloads.Count: > 0 } declared)
             return declared;
+        if (!includeCatalog)
+            return null;
         var builtIn = CollectBuiltInMembersForReceiver(parent, methodName, false).Where(m => m.Kind == MemberDescriptorKind.Method).ToList();
         return builtIn.Count > 0 ? new MethodLookupResult(NearestBuiltInType(parent)?.Name ?? parent.Name, builtIn) : null;
     }
