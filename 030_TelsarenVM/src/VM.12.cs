@@ -11,6 +11,7 @@ using Telsaren.Compiler;
 
 [assembly: InternalsVisibleTo("Telsaren")]
 [assembly: InternalsVisibleTo("Telsaren.Tests")]
+[assembly: InternalsVisibleTo("Telsaren.CompiledRuntime")]
 
 namespace Telsaren.VM;
 
