@@ -114,7 +114,8 @@ internal static class TaskMethods
         // ── Task.WhenAll ──
         vm.RegisterNativeSharedMethod("Task", "WhenAll", 1, static (v, args) =>
         {
-            var taskCount = v.TaskCount(args[0]);
+            var tasks = args[0].AsArray;
+            var taskCount = tasks.Count;
             var compositeTask = v.CreateTask();
 
             // An empty collection completes at once with Nothing.
@@ -129,10 +130,10 @@ internal static class TaskMethods
 
             for (var i = 0; i < taskCount; i++)
             {
-                var tl = v.TaskItemValue(args[0], i);
+                var tl = tasks[i];
                 // Items that are not tasks are skipped, but remaining still counts them, so the
                 // composite completes only when every item is a task.
-                if (tl.Kind != ValueKind.Task) continue;
+                if (!tl.IsTask) continue;
 
                 var t = tl.AsTask;
 
@@ -160,13 +161,13 @@ internal static class TaskMethods
 
                 // A task that has already finished is handled at once, because a continuation
                 // added now might never fire.
-                if (t.State != TaskState.Pending)
+                if (t.IsCompleted)
                 {
                     onComplete(t);
                 }
                 else
                 {
-                    t.AddContinuation(onComplete);
+                    t.OnCompleted(onComplete);
                 }
             }
 
@@ -176,7 +177,8 @@ internal static class TaskMethods
         // ── Task.WhenAny ──
         vm.RegisterNativeSharedMethod("Task", "WhenAny", 1, static (v, args) =>
         {
-            var taskCount = v.TaskCount(args[0]);
+            var tasks = args[0].AsArray;
+            var taskCount = tasks.Count;
             var compositeTask = v.CreateTask();
 
             // An empty collection completes with Nothing rather than staying pending forever.
@@ -190,8 +192,8 @@ internal static class TaskMethods
 
             for (var i = 0; i < taskCount; i++)
             {
-                var tl = v.TaskItemValue(args[0], i);
-                if (tl.Kind != ValueKind.Task) continue;
+                var tl = tasks[i];
+                if (!tl.IsTask) continue;
 
                 var t = tl.AsTask;
 
@@ -219,7 +221,7 @@ internal static class TaskMethods
                     }
                 });
 
-                if (t.State != TaskState.Pending)
+                if (t.IsCompleted)
                 {
                     onComplete(t);
                     // Once a finished task decides the result, the loop stops and no continuations
@@ -227,7 +229,7 @@ internal static class TaskMethods
                     break;
                 }
 
-                t.AddContinuation(onComplete);
+                t.OnCompleted(onComplete);
             }
 
             return Value.Task(compositeTask);
@@ -268,10 +270,17 @@ internal static class TaskMethods
         // ── Task.FromException ──
         vm.RegisterNativeSharedMethod("Task", "FromException", 1, static (v, args) =>
         {
-            if (args[0].Kind != ValueKind.Error)
+            if (!args[0].IsObject)
                 throw new RuntimeError("Task.FromException requires an Error argument", Telsaren.Compiler.SourceLocation.None, Telsaren.VM.ErrorCategory.TypeMismatch);
             var task = v.CreateTask();
-            task.FaultOwned(args[0].AsError());
+            // The task owns a reference to the exception, and fails with the error the exception
+            // was made from, or one named after its class and message.
+            var exception = args[0].AsObject;
+            v.RetainValue(args[0]);
+            task.OwnedFailureException = args[0];
+            task.Fault(exception.ExceptionProvenance ?? new RuntimeError(
+                exception.TryGetField("Message", out var message) && message.IsString && message.AsString.Length > 0 ? message.AsString : "Exception",
+                Telsaren.Compiler.SourceLocation.None, Telsaren.VM.ErrorCategory.General, exception.ClassName));
             return Value.Task(task);
         });
 
@@ -335,13 +344,13 @@ internal static class TaskMethods
         vm.RegisterNativeProperty("Task", "IsFaulted", static (v, args) =>
             Value.Bool(args[0].AsTask.State == TaskState.Faulted));
         vm.RegisterNativeProperty("Task", "Status", static (v, args) =>
-            v.AllocString(args[0].AsTask.State.ToString()));
+            Value.Str(args[0].AsTask.State.ToString()));
         vm.RegisterNativeProperty("Task", "Result", static (v, args) =>
         {
             var t = args[0].AsTask;
             if (t.State != TaskState.Completed)
                 throw new RuntimeError("Task.Result is \"Nothing\" until the Task has completed successfully. Await the Task before reading Result.",
-                    args[0].AsTask.CreationSource,
+                    Telsaren.Compiler.SourceLocation.None,
                     Telsaren.VM.ErrorCategory.TypeMismatch);
             // Each read hands out a new reference, so the result is retained every time the
             // property is read.
@@ -353,8 +362,8 @@ internal static class TaskMethods
             var t = args[0].AsTask;
             // A task that has not faulted returns Nothing instead of throwing.
             if (t.State != TaskState.Faulted) return Value.NothingValue;
-            v.RetainValue(Value.Error(t.Fault!));
-            return Value.Error(t.Fault!);
+            v.RetainValue(t.ExceptionValue);
+            return t.ExceptionValue;
         });
     }
 }

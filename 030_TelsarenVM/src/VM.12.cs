@@ -12,6 +12,7 @@ using Telsaren.Compiler;
 [assembly: InternalsVisibleTo("Telsaren")]
 [assembly: InternalsVisibleTo("Telsaren.Tests")]
 [assembly: InternalsVisibleTo("Telsaren.CompiledRuntime")]
+[assembly: InternalsVisibleTo("Telsaren.StdLib")]
 
 namespace Telsaren.VM;
 
