@@ -160,7 +160,8 @@ internal static partial class ShellMethods
         {
             // The one-argument overloads read the command string at args[1], because args[0] is
             // the Shell instance itself.
-            var (state, command) = GetStateAndStringArg(args, 1);
+            var state = GetState(args);
+            var command = args[1].AsString;
             var timeoutMs = GetTimeout((TelsarenInstance)args[0].AsObject);
             var wd = GetWorkingDirectory((TelsarenInstance)args[0].AsObject);
             var startInfo = BuildShellStartInfo(command, wd);
@@ -173,11 +174,11 @@ internal static partial class ShellMethods
         {
             // The two-argument overloads check that args[2] is an Array object before any process
             // is built, so a wrong type fails without launching anything.
-            if (args[2].Kind != ValueKind.Object || args[2].AsObject is not TelsarenArray argsArray)
+            if (!args[2].IsArray || args[2].AsArray is not TelsarenArray argsArray)
                 throw new RuntimeError("Shell.Execute expects Array(Of String) as the second argument.", SourceLocation.None);
             var instance = (TelsarenInstance)args[0].AsObject;
             // Only the state is taken from this call; the command is read directly from args[1].
-            var state = GetStateAndStringArg(args, 3).state;
+            var state = GetState(args);
             var command = args[1].AsString;
             var timeoutMs = GetTimeout(instance);
             var wd = GetWorkingDirectory(instance);
@@ -190,7 +191,7 @@ internal static partial class ShellMethods
         vm.RegisterNativeMethod("Shell", "Start", 1, (execution, args) =>
         {
             var instance = (TelsarenInstance)args[0].AsObject;
-            var state = GetStateAndStringArg(args, 1).state;
+            var state = GetState(args);
             var command = args[1].AsString;
             var timeoutMs = GetTimeout(instance);
             var wd = GetWorkingDirectory(instance);
@@ -202,10 +203,10 @@ internal static partial class ShellMethods
         // (command As String, args As Array(Of String)) — streaming run program directly
         vm.RegisterNativeMethod("Shell", "Start", 2, (execution, args) =>
         {
-            if (args[2].Kind != ValueKind.Object || args[2].AsObject is not TelsarenArray argsArray)
+            if (!args[2].IsArray || args[2].AsArray is not TelsarenArray argsArray)
                 throw new RuntimeError("Shell.Start expects Array(Of String) as the second argument.", SourceLocation.None);
             var instance = (TelsarenInstance)args[0].AsObject;
-            var state = GetStateAndStringArg(args, 3).state;
+            var state = GetState(args);
             var command = args[1].AsString;
             var timeoutMs = GetTimeout(instance);
             var wd = GetWorkingDirectory(instance);
@@ -237,7 +238,7 @@ internal static partial class ShellMethods
         {
             // Unlike the instance methods, a shared method has no instance in args[0], so the
             // array is at args[1].
-            if (args[1].Kind != ValueKind.Object || args[1].AsObject is not TelsarenArray argsArray)
+            if (!args[1].IsArray || args[1].AsArray is not TelsarenArray argsArray)
                 throw new RuntimeError("Shell.Launch expects Array(Of String) as the second argument.", SourceLocation.None);
             var command = args[0].AsString;
             var argItems = new List<string>();
@@ -285,6 +286,10 @@ internal static partial class ShellMethods
     // state entry is removed automatically when the instance is collected
     // and this table never keeps a Shell alive through its state entry.
     private static readonly ConditionalWeakTable<TelsarenInstance, ShellState> StateTable = new();
+
+    /// <summary>The state of the Shell instance a method is called on (args[0]).</summary>
+    private static ShellState GetState(ReadOnlySpan<Value> args) =>
+        StateTable.GetValue(args[0].AsObject, _ => new ShellState());
 
     /// <summary>
     /// Returns -1 when no Timeout field is set. Both RunProcess and ShellRun.Begin treat -1 as wait
