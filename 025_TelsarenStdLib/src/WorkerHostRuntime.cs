@@ -109,7 +109,7 @@ public static class WorkerHostRuntime
             // applies backpressure to the connection instead of buffering without limit.
             incomingRunRequests = Channel.CreateBounded<WorkerFrame>(new BoundedChannelOptions(32) { SingleReader = true, SingleWriter = true, FullMode = BoundedChannelFullMode.Wait });
             if (bootstrap.DebugTargetId is not null)
-                debugTransport = new WorkerDebugMessageTransport(payload => WriteAsync(connection, writeGate, new WorkerFrame(WorkerMessageKind.DebugMessage, Guid.Empty, payload), lifetime.Token).AsTask.GetAwaiter().GetResult());
+                debugTransport = new WorkerDebugMessageTransport(payload => WriteAsync(connection, writeGate, new WorkerFrame(WorkerMessageKind.DebugMessage, Guid.Empty, payload), lifetime.Token).AsTask().GetAwaiter().GetResult());
             // The receive loop starts before bytecode loading so debug commands can be delivered
             // while the debugger waits for its initial configuration.
             receiveTask = ReceiveLoopAsync(connection, incomingRunRequests.Writer, debugTransport, lifetime.Token);
@@ -235,22 +235,18 @@ public static class WorkerHostRuntime
 
     private static async Task<bool> RunJobAsync(Telsaren.VM.VM vm, Value app, string workerName, IProfileSessionFactory? profileFactory, RemoteDebugger? debugger, IHostInvocationRuntime? pluginRuntime, Stream connection, SemaphoreSlim writeGate, ChannelReader<WorkerFrame> incoming, WorkerFrame runFrame, CancellationToken lifetimeToken)
     {
-        IDisposable? profileScope = null;
         IProfileSession? profileSession = null;
         using var jobCancellation = CancellationTokenSource.CreateLinkedTokenSource(lifetimeToken);
         // Progress reports are written synchronously under writeGate with the job's correlation
         // ID. The lifetime token, not the job token, is used so progress still flows while a job
         // is winding down after cancellation.
-        var progress = new Progress<byte[]>(payload => WriteAsync(connection, writeGate, new WorkerFrame(WorkerMessageKind.Progress, runFrame.CorrelationId, payload), lifetimeToken).AsTask.GetAwaiter().GetResult());
+        var progress = new Progress<byte[]>(payload => WriteAsync(connection, writeGate, new WorkerFrame(WorkerMessageKind.Progress, runFrame.CorrelationId, payload), lifetimeToken).AsTask().GetAwaiter().GetResult());
         try
         {
             Value context = vm.CreateHostStruct("JobContext", new Value[] { Value.Str(runFrame.CorrelationId.ToString("N")), Value.Str(workerName), Value.Dbl(runFrame.Attempt), new Value(progress), new Value(jobCancellation) });
-            profileSession = profileFactory?.Create(new ProfileSessionInfo(
-                Environment.ProcessId,
-                runFrame.CorrelationId.ToString("N"),
-                Path.Combine(Path.GetTempPath(), $"TelsarenWorkerProfile-{Environment.ProcessId}-{runFrame.CorrelationId:N}-{runFrame.Attempt}{profileFactory.OutputExtension}"),
-                workerName));
-            profileScope = vm.BeginProfileSession(profileSession);
+            // Each job gets its own session; the VM reports to it until the job ends.
+            profileSession = profileFactory?.Create();
+            vm.ProfileSink = profileSession;
             // The run event executes on a pool thread so this loop can keep serving heartbeats,
             // cancel and shutdown frames while the job runs.
             Task<Value> executionTask = Task.Run(() => vm.InvokeEventForHost(app, "WorkerApplication", "Run", new[] { context }, jobCancellation.Token));
@@ -259,7 +255,7 @@ public static class WorkerHostRuntime
                 // A fresh read is started on every iteration. The previous read has always
                 // completed by then, because the loop only continues after awaiting it, so no
                 // frame is lost to an abandoned read.
-                Task<WorkerFrame> receiveTask = incoming.ReadAsync(lifetimeToken).AsTask;
+                Task<WorkerFrame> receiveTask = incoming.ReadAsync(lifetimeToken).AsTask();
                 Task completed = await Task.WhenAny(executionTask, receiveTask).ConfigureAwait(false);
                 if (completed != executionTask)
                 {
@@ -314,7 +310,7 @@ public static class WorkerHostRuntime
         }
         finally
         {
-            profileScope?.Dispose();
+            vm.ProfileSink = null;
         }
     }
 
@@ -494,7 +490,7 @@ public static class WorkerHostRuntime
         }
         public DebugMessage? ReadMessage()
         {
-            try { return _incoming.Reader.ReadAsync().AsTask.GetAwaiter().GetResult().Message; }
+            try { return _incoming.Reader.ReadAsync().AsTask().GetAwaiter().GetResult().Message; }
             catch (ChannelClosedException) { return null; }
         }
         public void AcknowledgeMessageDelivery(DebugMessage message)
