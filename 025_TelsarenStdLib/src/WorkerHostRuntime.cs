@@ -243,7 +243,7 @@ public static class WorkerHostRuntime
         var progress = new Progress<byte[]>(payload => WriteAsync(connection, writeGate, new WorkerFrame(WorkerMessageKind.Progress, runFrame.CorrelationId, payload), lifetimeToken).AsTask().GetAwaiter().GetResult());
         try
         {
-            Value context = vm.CreateHostStruct("JobContext", new Value[] { Value.Str(runFrame.CorrelationId.ToString("N")), Value.Str(workerName), Value.Dbl(runFrame.Attempt), new Value(progress), new Value(jobCancellation) });
+            Value context = WorkerMethods.CreateJobContext(vm, new WorkerMethods.JobContext(runFrame.CorrelationId.ToString("N"), runFrame.Payload, runFrame.Attempt, progress, jobCancellation));
             // Each job gets its own session; the VM reports to it until the job ends.
             profileSession = profileFactory?.Create();
             vm.ProfileSink = profileSession;
@@ -289,7 +289,7 @@ public static class WorkerHostRuntime
                     continue;
                 }
                 Value output = await executionTask.ConfigureAwait(false);
-                await WriteAsync(connection, writeGate, new WorkerFrame(WorkerMessageKind.Result, runFrame.CorrelationId, BoundedJsonSerializer.Serialize(new JsonResultMessage<JsonCanonicalValue>(JsonCanonicalValue.From(output), pluginRuntime), BoundedJsonWorkArea.WorkerResult, WorkerProtocolJsonContext.Default.JsonResultMessageJsonCanonicalValue)), lifetimeToken).ConfigureAwait(false);
+                await WriteAsync(connection, writeGate, new WorkerFrame(WorkerMessageKind.Result, runFrame.CorrelationId, WorkerMethods.MessageBytes(output)), lifetimeToken).ConfigureAwait(false);
                 await SendProfileBestEffortAsync(profileSession, ProfileCompletionKind.Completed, workerName, runFrame, runFrame.Attempt, connection, writeGate, lifetimeToken).ConfigureAwait(false);
                 return false;
             }
