@@ -11,6 +11,8 @@ using Telsaren.Compiler;
 
 [assembly: InternalsVisibleTo("Telsaren")]
 [assembly: InternalsVisibleTo("Telsaren.Tests")]
+[assembly: InternalsVisibleTo("Telsaren.CompiledRuntime")]
+[assembly: InternalsVisibleTo("Telsaren.StdLib")]
 
 namespace Telsaren.VM;
 
