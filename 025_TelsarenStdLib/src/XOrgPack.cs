@@ -58,26 +58,28 @@ internal static partial class RandomMethods
         vm.RegisterNativeMethod("Random", "Constructor", 0, delegate(ITelsarenExecution _, ReadOnlySpan<Value> args)
         {
             // A Nil field marks an unseeded instance, so the Seed property returns Nil for it.
-            args[0].AsObject.InstanceFields[RandomKey] = Value.NothingValue;
+            args[0].AsObject.SetField(RandomKey, Value.NothingValue);
+            RngTable.Remove(args[0].AsObject);
             return Value.NothingValue;
         });
         vm.RegisterNativeMethod("Random", "Constructor", 1, delegate(ITelsarenExecution _, ReadOnlySpan<Value> args) {
-            args[0].AsObject.InstanceFields[RandomKey] = NumberInput.RequiredLong(args[1], "Seed");
+            args[0].AsObject.SetField(RandomKey, Value.Int(NumberInput.RequiredLong(args[1], "Seed")));
+            RngTable.Remove(args[0].AsObject);
             return Value.NothingValue;
         });
         vm.RegisterNativeMethod("Random", "NextInt", 2, delegate(ITelsarenExecution _, ReadOnlySpan<Value> args) { Value lowValue = NumberInput.Required(args[1], "Low"), highValue = NumberInput.Required(args[2], "High");
         // Mixing Int and Num bounds is rejected rather than silently choosing one arithmetic.
         if (lowValue.IsInt != highValue.IsInt) throw NumberInput.TypeError("low and high must both be Int or both be Num.");
-        if (lowValue.IsInt) { long low = lowValue.AsInt, high = highValue.AsInt; if (low > high) throw new VM.RuntimeError("low must not be greater than high."); return Value.Int(RandomIntegerGenerator.NextInclusive(GetRng(args)!, low, high)); }
+        if (lowValue.IsInt) { long low = lowValue.AsInt, high = highValue.AsInt; if (low > high) throw NumberInput.TypeError("low must not be greater than high."); return Value.Int(RandomIntegerGenerator.NextInclusive(GetRng(args)!, low, high)); }
         // The Num form yields values in [low, high); high is excluded, unlike the Int form.
-        return Value.Bits(NumberOutput.Checked(GetRng(args)!.NextDouble() * (highValue.AsDouble - lowValue.AsDouble) + lowValue.AsDouble));
+        return Value.Dbl(NumberOutput.Checked(GetRng(args)!.NextDouble() * (highValue.AsDouble - lowValue.AsDouble) + lowValue.AsDouble));
         });
         vm.RegisterNativeMethod("Random", "NextDouble", 0, delegate(ITelsarenExecution _, ReadOnlySpan<Value> args)
         {
             return Value.Dbl(GetRng(args)!.NextDouble());
         });
         vm.RegisterNativeMethod("Random", "NextDouble", 2, delegate(ITelsarenExecution _, ReadOnlySpan<Value> args) { Value lowVal = NumberInput.Required(args[1], "Low"), highVal = NumberInput.Required(args[2], "High");
-        return Value.Bits(NumberOutput.Checked(lowVal.AsDouble + GetRng(args)!.NextDouble() * (highVal.AsDouble - lowVal.AsDouble)));
+        return Value.Dbl(NumberOutput.Checked(lowVal.AsDouble + GetRng(args)!.NextDouble() * (highVal.AsDouble - lowVal.AsDouble)));
         });
         vm.RegisterNativeMethod("Random", "NextBoolean", 0, delegate(ITelsarenExecution _, ReadOnlySpan<Value> args)
         {
@@ -87,7 +89,35 @@ internal static partial class RandomMethods
         vm.RegisterNativeProperty("Random", "Seed", delegate(ITelsarenExecution _, ReadOnlySpan<Value> args)
         {
             // Only an integer seed is reported; anything else reads as Nil.
-            return args[0].AsObject.InstanceFields.TryGetValue(RandomKey, out var seed) && seed.IsInt ? seed : Value.NothingValue;
+            return args[0].AsObject.TryGetField(RandomKey, out var seed) && seed.IsInt ? seed : Value.NothingValue;
         });
     }
+
+    /// <summary>The "$seed" field the VM declares; Nothing means unseeded.</summary>
+    private const string RandomKey = "$seed";
+
+    /// <summary>One generator per instance, seeded from "$seed" when it holds an Integer.</summary>
+    private static Random GetRng(ReadOnlySpan<Value> args)
+        => RngTable.GetValue(args[0].AsObject, instance =>
+            instance.TryGetField(RandomKey, out var seed) && seed.IsInt ? new Random(unchecked((int)seed.AsInt)) : new Random());
+}
+
+/// <summary>Numeric argument checks for the Random natives.</summary>
+internal static class NumberInput
+{
+    public static Value Required(Value value, string name)
+        => value.IsIntegral || value.IsDouble ? value : throw TypeError($"{name} must be a number, not {value.TypeName}.");
+
+    public static long RequiredLong(Value value, string name)
+        => value.IsIntegral ? value.AsIntegral : throw TypeError($"{name} must be an Integer, not {value.TypeName}.");
+
+    public static RuntimeError TypeError(string message)
+        => new(message, Telsaren.Compiler.SourceLocation.None, ErrorCategory.TypeMismatch);
+}
+
+/// <summary>A computed Double must be finite.</summary>
+internal static class NumberOutput
+{
+    public static double Checked(double value)
+        => double.IsFinite(value) ? value : throw new RuntimeError("The result is not a finite number.", Telsaren.Compiler.SourceLocation.None, ErrorCategory.InvalidArgument);
 }
