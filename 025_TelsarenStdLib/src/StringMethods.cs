@@ -72,7 +72,7 @@ internal static class StringMethods
             var s = args[0].AsString;
             // ByteCount is the UTF-8 encoded size, so it can exceed Length. For example, "é" has
             // Length 1 and ByteCount 2.
-            return Value.Int(NativeEncodingContract.UTF8.GetByteCount(s));
+            return Value.Int(System.Text.Encoding.UTF8.GetByteCount(s));
         });
         vm.RegisterNativeSharedProperty("String", "Empty", (_, _) =>
             Value.Str(""));
@@ -92,10 +92,10 @@ internal static class StringMethods
             return Value.Str(s[(int)idx].ToString());
         });
 
-        vm.RegisterNativeMethod("String", "ToCodePoints", 0, (_, args) =>
+        vm.RegisterNativeMethod("String", "ToCodePoints", 0, (execution, args) =>
         {
             var s = args[0].AsString;
-            return Value.ObjArr(ToCodePointValues(s));
+            return execution.CreateArray(ToCodePointValues(s));
         });
 
         vm.RegisterNativeMethod("String", "Contains", 1, (_, args) =>
@@ -422,10 +422,10 @@ internal static class StringMethods
             // Keeps the tail after the last match. When the string ends in a match, nothing more
             // is added.
             if (start < s.Length) result_arr.Add(Value.Str(s[start..]));
-            return Value.Str(string.Concat(result_arr.RawToArray()));
+            return Value.Str(string.Concat(result_arr.Select(part => part.AsString)));
         });
 
-        vm.RegisterNativeMethod("String", "Split", 1, (_, args) =>
+        vm.RegisterNativeMethod("String", "Split", 1, (execution, args) =>
         {
             if (!args[1].IsString)
                 throw new RuntimeError(
@@ -438,7 +438,7 @@ internal static class StringMethods
             var parts = s.Split([sep], StringSplitOptions.None);
             var values = new Value[parts.Length];
             for (int i = 0; i < parts.Length; i++) values[i] = Value.Str(parts[i]);
-            return Value.ObjArr(values);
+            return execution.CreateArray(values);
         });
 
         vm.RegisterNativeMethod("String", "Capitalise", 0, (_, args) =>
@@ -707,18 +707,7 @@ internal static class StringMethods
             var s = args[0].AsString;
             // Each GetIterator call creates its own enumerator. Separate loops over the same
             // string do not share position.
-            var enumerator = StringCharEnumerator(s);
-            return Value.Dict(new TelsarenDictionary
-            {
-                ["__next__"] = Value.Native((_, _) =>
-                {
-                    // The sentinel value signals the end of iteration to the caller instead of
-                    // returning a string.
-                    if (!enumerator.MoveNext()) return Value.Sentinel();
-                    return enumerator.Current;
-                }),
-                ["__current__"] = Value.Native((_, _) => enumerator.Current),
-            });
+            return vm2.CreateIterator(StringCharEnumerator(s), args[0]);
         });
     }
 
