@@ -160,7 +160,7 @@ internal static class TaskMethods
 
                 // A task that has already finished is handled at once, because a continuation
                 // added now might never fire.
-                if (t.State != TaskState.Pending)
+                if (t.State != TaskState.Running)
                 {
                     onComplete(t);
                 }
@@ -219,7 +219,7 @@ internal static class TaskMethods
                     }
                 });
 
-                if (t.State != TaskState.Pending)
+                if (t.State != TaskState.Running)
                 {
                     onComplete(t);
                     // Once a finished task decides the result, the loop stops and no continuations

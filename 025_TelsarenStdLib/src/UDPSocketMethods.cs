@@ -33,16 +33,16 @@ internal static partial class UDPSocketMethods
 
     internal static void Register(IExecutionNativeRegistry vm)
     {
-        vm.RegisterNativeMethod("UDPSocket", "Constructor", 0, (execution, _) =>
+        vm.RegisterNativeMethod("UDPSocket", "Constructor", 0, (execution, args) =>
         {
-            var value = execution.CreateNativeInstance("UDPSocket");
-            Attach(value.AsObject, new UDPSocketState(execution.CurrentNativeScope));
-            return value;
+            Attach(args[0].AsObject, new UDPSocketState(NativeResourceScope.For(execution)));
+            return Value.NothingValue;
         });
-        vm.RegisterNativeMethod("UDPSocket", "Constructor", 1, (_, args) =>
+        vm.RegisterNativeMethod("UDPSocket", "Constructor", 1, (execution, args) =>
         {
             // The one-argument constructor binds right away to the IPv6 wildcard address. Port 0
             // lets the operating system pick a port.
+            Attach(args[0].AsObject, new UDPSocketState(NativeResourceScope.For(execution)));
             var state = GetState(args);
             var port = GetIntArgument(args, 1, "port");
             var bindAddress = IPAddress.IPv6Any;
@@ -93,7 +93,8 @@ internal static partial class UDPSocketMethods
             var deadline = GetTimeout(args[0].AsObject);
             // The client is captured before waiting, so a Close during the wait disposes that same
             // client and the pending operation fails instead of using a replacement.
-            return caller.WaitOperationAsync("UDPSocket", deadline, async token =>
+            var owner = args[0];
+            return SocketOperation.Start(caller, owner, deadline, async token =>
             {
                 await client.SendAsync(bytes.AsMemory(), address, port, token).ConfigureAwait(false);
             });
@@ -104,12 +105,13 @@ internal static partial class UDPSocketMethods
             EnsureClient(state);
             var timeout = GetTimeout(args[0].AsObject);
             var client = state.Client!;
-            return caller.WaitOperationAsync(
-                "UDPSocket",
+            return SocketOperation.Start(
+                caller,
+                args[0],
                 timeout,
                 token =>
                 {
-                    return client.ReceiveAsync(token).AsTask;
+                    return client.ReceiveAsync(token).AsTask();
                 },
                 static (owner, result) => CreateDatagramInstance(owner, Encoding.UTF8.GetString(result.Buffer), result.RemoteEndPoint.Address.ToString(), result.RemoteEndPoint.Port));
         });
@@ -200,4 +202,19 @@ internal static partial class UDPSocketMethods
         instance.SetField("$port", Value.Int(port));
         return value;
     }
+
+    private static UDPSocketState GetState(ReadOnlySpan<Value> args)
+        => StateTable.TryGetValue(args[0].AsObject, out var state)
+            ? state
+            : throw TCPClientMethods.CreateSocketError("UDPSocket has not been constructed.", TCPClientMethods.SocketErrorCode.SocketClosed);
+
+    private static int GetIntArgument(ReadOnlySpan<Value> args, int index, string name)
+        => args[index].IsIntegral
+            ? (int)Math.Clamp(args[index].AsIntegral, int.MinValue, int.MaxValue)
+            : throw new RuntimeError($"UDPSocket {name} must be an Integer.", Telsaren.Compiler.SourceLocation.None, ErrorCategory.TypeMismatch);
+
+    private static string GetStrArgument(ReadOnlySpan<Value> args, int index, string name)
+        => args[index].IsString
+            ? args[index].AsString
+            : throw new RuntimeError($"UDPSocket {name} must be a String.", Telsaren.Compiler.SourceLocation.None, ErrorCategory.TypeMismatch);
 }

@@ -127,7 +127,7 @@ internal static partial class WebSocketMethods
                 var bytes=Encoding.UTF8.GetBytes(args[1].AsString);
                 // No timeout is passed here, unlike connect.
                 return state.Scope.BeginOperation(token =>
-                    client.SendAsync(bytes.AsMemory(),WebSocketMessageType.Text,true,token).AsTask,
+                    client.SendAsync(bytes.AsMemory(),WebSocketMessageType.Text,true,token).AsTask(),
                     null,"WebSocket send");
             });
 

@@ -92,7 +92,7 @@ internal static partial class WebSocketMethods
 			string message = args[1].AsStrView().ToString();
 			return execution.StartOwned(
 				token => connection.QueueWrite(token, ct => connection.Client.SendAsync(
-					System.Text.Encoding.UTF8.GetBytes(message).AsMemory(), WebSocketMessageType.Text, true, ct).AsTask),
+					System.Text.Encoding.UTF8.GetBytes(message).AsMemory(), WebSocketMessageType.Text, true, ct).AsTask()),
 				error => MapError(connection, error));
 		});
 

@@ -109,7 +109,7 @@ public static class WorkerHostRuntime
             // applies backpressure to the connection instead of buffering without limit.
             incomingRunRequests = Channel.CreateBounded<WorkerFrame>(new BoundedChannelOptions(32) { SingleReader = true, SingleWriter = true, FullMode = BoundedChannelFullMode.Wait });
             if (bootstrap.DebugTargetId is not null)
-                debugTransport = new WorkerDebugMessageTransport(payload => WriteAsync(connection, writeGate, new WorkerFrame(WorkerMessageKind.DebugMessage, Guid.Empty, payload), lifetime.Token).AsTask.GetAwaiter().GetResult());
+                debugTransport = new WorkerDebugMessageTransport(payload => WriteAsync(connection, writeGate, new WorkerFrame(WorkerMessageKind.DebugMessage, Guid.Empty, payload), lifetime.Token).AsTask().GetAwaiter().GetResult());
             // The receive loop starts before bytecode loading so debug commands can be delivered
             // while the debugger waits for its initial configuration.
             receiveTask = ReceiveLoopAsync(connection, incomingRunRequests.Writer, debugTransport, lifetime.Token);
@@ -241,7 +241,7 @@ public static class WorkerHostRuntime
         // Progress reports are written synchronously under writeGate with the job's correlation
         // ID. The lifetime token, not the job token, is used so progress still flows while a job
         // is winding down after cancellation.
-        var progress = new Progress<byte[]>(payload => WriteAsync(connection, writeGate, new WorkerFrame(WorkerMessageKind.Progress, runFrame.CorrelationId, payload), lifetimeToken).AsTask.GetAwaiter().GetResult());
+        var progress = new Progress<byte[]>(payload => WriteAsync(connection, writeGate, new WorkerFrame(WorkerMessageKind.Progress, runFrame.CorrelationId, payload), lifetimeToken).AsTask().GetAwaiter().GetResult());
         try
         {
             Value context = vm.CreateHostStruct("JobContext", new Value[] { Value.Str(runFrame.CorrelationId.ToString("N")), Value.Str(workerName), Value.Dbl(runFrame.Attempt), new Value(progress), new Value(jobCancellation) });
@@ -259,7 +259,7 @@ public static class WorkerHostRuntime
                 // A fresh read is started on every iteration. The previous read has always
                 // completed by then, because the loop only continues after awaiting it, so no
                 // frame is lost to an abandoned read.
-                Task<WorkerFrame> receiveTask = incoming.ReadAsync(lifetimeToken).AsTask;
+                Task<WorkerFrame> receiveTask = incoming.ReadAsync(lifetimeToken).AsTask();
                 Task completed = await Task.WhenAny(executionTask, receiveTask).ConfigureAwait(false);
                 if (completed != executionTask)
                 {
@@ -494,7 +494,7 @@ public static class WorkerHostRuntime
         }
         public DebugMessage? ReadMessage()
         {
-            try { return _incoming.Reader.ReadAsync().AsTask.GetAwaiter().GetResult().Message; }
+            try { return _incoming.Reader.ReadAsync().AsTask().GetAwaiter().GetResult().Message; }
             catch (ChannelClosedException) { return null; }
         }
         public void AcknowledgeMessageDelivery(DebugMessage message)
