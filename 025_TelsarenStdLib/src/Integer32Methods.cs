@@ -45,7 +45,7 @@ internal static class Integer32Methods
                       | System.Globalization.NumberStyles.AllowLeadingSign
                       | System.Globalization.NumberStyles.AllowThousands,
                       culture, out fastValue)
-                : VM.VM.TryParseIntegerFast(text, out fastValue) || long.TryParse(text, out fastValue);
+                : long.TryParse(text, System.Globalization.NumberStyles.AllowLeadingSign, System.Globalization.CultureInfo.InvariantCulture, out fastValue);
             // Parsing into a long first lets text such as 4294967296 parse and then fail the range
             // check. This gives the same error as malformed text.
             success = parsed && IntegralTypes.Fits(fastValue, type);
@@ -59,12 +59,20 @@ internal static class Integer32Methods
         registry.RegisterNativeSharedMethod(type, "FromBits", 1, (_, args) => make(number(args[0])));
         // The invariant overloads trim the text themselves. The locale overloads rely on the
         // leading and trailing whitespace styles instead.
-        registry.RegisterNativeSharedMethod(type, "Parse", 1, (_, args) => parse(args[0].AsString.Trim(), System.Globalization.CultureInfo.InvariantCulture, false, false, out _));
-        registry.RegisterNativeSharedMethod(type, "Parse", 2, (_, args) => parse(args[0].AsString, FormattingSupport.RequireCulture(args[1], "locale"), true, false, out _));
-        registry.RegisterNativeSharedMethod(type, "TryParse", 2, (_, args) => parse(args[0].AsString.Trim(), System.Globalization.CultureInfo.InvariantCulture, false, true, out var success) with
-        { Members = new() { ["Success"] = Value.Bool(success) } });
-        registry.RegisterNativeSharedMethod(type, "TryParse", 3, (_, args) => parse(args[0].AsString, FormattingSupport.RequireCulture(args[1], "locale"), true, true, out var success) with
-        { Members = new() { ["Success"] = Value.Bool(success) } });
+        registry.RegisterNativeSharedMethod(type, "Parse", 1, (execution, args) => parse(args[0].AsString.Trim(), System.Globalization.CultureInfo.InvariantCulture, false, false, out _));
+        registry.RegisterNativeSharedMethod(type, "Parse", 2, (execution, args) => parse(args[0].AsString, FormattingSupport.RequireCulture(args[1], "locale"), true, false, out _));
+        // TryParse writes the parsed value (zero on failure) through its ByRef argument and returns
+        // whether the text parsed.
+        registry.RegisterNativeSharedMethod(type, "TryParse", 2, (execution, args) =>
+        {
+            execution.SetByRefValueFromNative(args[1], parse(args[0].AsString.Trim(), System.Globalization.CultureInfo.InvariantCulture, false, true, out var success));
+            return Value.Bool(success);
+        });
+        registry.RegisterNativeSharedMethod(type, "TryParse", 3, (execution, args) =>
+        {
+            execution.SetByRefValueFromNative(args[2], parse(args[0].AsString, FormattingSupport.RequireCulture(args[1], "locale"), true, true, out var success));
+            return Value.Bool(success);
+        });
         registry.RegisterNativeMethod(type, "ToInteger", 0, (_, args) => Value.Int(number(args[0])));
         registry.RegisterNativeMethod(type, "ToDouble", 0, (_, args) => Value.Dbl(number(args[0])));
         // The uint cast makes negative signed values print as their 32-bit pattern, so -1 gives
