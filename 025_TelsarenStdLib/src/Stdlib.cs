@@ -173,7 +173,7 @@ internal static partial class ShellMethods
         {
             // The two-argument overloads check that args[2] is an Array object before any process
             // is built, so a wrong type fails without launching anything.
-            if (args[2].Kind != ValueKind.Object || args[2].AsObject is not TelsarenArray argsArray)
+            if (!args[2].IsArray || args[2].AsArray is not TelsarenArray argsArray)
                 throw new RuntimeError("Shell.Execute expects Array(Of String) as the second argument.", SourceLocation.None);
             var instance = (TelsarenInstance)args[0].AsObject;
             // Only the state is taken from this call; the command is read directly from args[1].
@@ -202,7 +202,7 @@ internal static partial class ShellMethods
         // (command As String, args As Array(Of String)) — streaming run program directly
         vm.RegisterNativeMethod("Shell", "Start", 2, (execution, args) =>
         {
-            if (args[2].Kind != ValueKind.Object || args[2].AsObject is not TelsarenArray argsArray)
+            if (!args[2].IsArray || args[2].AsArray is not TelsarenArray argsArray)
                 throw new RuntimeError("Shell.Start expects Array(Of String) as the second argument.", SourceLocation.None);
             var instance = (TelsarenInstance)args[0].AsObject;
             var state = GetStateAndStringArg(args, 3).state;
@@ -237,7 +237,7 @@ internal static partial class ShellMethods
         {
             // Unlike the instance methods, a shared method has no instance in args[0], so the
             // array is at args[1].
-            if (args[1].Kind != ValueKind.Object || args[1].AsObject is not TelsarenArray argsArray)
+            if (!args[1].IsArray || args[1].AsArray is not TelsarenArray argsArray)
                 throw new RuntimeError("Shell.Launch expects Array(Of String) as the second argument.", SourceLocation.None);
             var command = args[0].AsString;
             var argItems = new List<string>();
