@@ -1,0 +1,16 @@
+using Telsaren.VM;
+
+namespace Telsaren.StdLib;
+
+/// <summary>
+/// Runtime support for Compression. StdLibMetadata declares no Compression members (its RegisterCompressionMembers
+/// exists nowhere) and no script or host calls one, so there are none to register.
+/// </summary>
+internal static class CompressionMethods
+{
+    public static void Register(VM.VM vm) => Register(new VmNativeRegistry(vm));
+
+    internal static void Register(IExecutionNativeRegistry registry)
+    {
+    }
+}
