@@ -40,7 +40,9 @@ internal static class StdLibMetadataRegistration
         TypeSymbol? extensionTargetType = null,
         List<GenericTypeParameter>? typeParameters = null,
         string? declaredReturnTypeName = null,
-        bool allowsAsyncOverride = false)
+        bool allowsAsyncOverride = false,
+        List<GenericTypeParameter>? genericTypeParameters = null,
+        string? typeSignature = null)
         => registry.RegisterMethod(
             typeName,
             methodName,
@@ -48,8 +50,8 @@ internal static class StdLibMetadataRegistration
             returnType ?? ret ?? TypeSymbol.Void,
             isShared ?? isStatic ?? isSharedOnly ?? shared ?? classScope ?? false,
             description ?? doc ?? Doc ?? documentation ?? summary ?? docSummary ?? notes ?? comment ?? docComment,
-            declaredReturnTypeName,
-            typeParameters,
+            declaredReturnTypeName ?? typeSignature,
+            typeParameters ?? genericTypeParameters,
             deprecation ?? deprecationInfo,
             allowsAsyncOverride);
 

@@ -10,6 +10,12 @@ public static class WebNavigationBarApi
     /// The order and spelling must match the NavigationBarCollapseMode values; Automatic is the
     /// default CollapseMode.
     /// </summary>
+    /// <summary>
+    /// The NavigationBarItemPlacement values: Automatic (the default) and Trailing, the value the
+    /// Studio writes for an item placed at the end of the bar.
+    /// </summary>
+    public static readonly string[] ItemPlacements = { "Automatic", "Trailing" };
+
     public static readonly string[] CollapseModes =
     {
         "Automatic", "Compact", "CompactAndMedium", "Always", "Never"
