@@ -1,0 +1,16 @@
+using Telsaren.VM;
+
+namespace Telsaren.StdLib;
+
+/// <summary>
+/// Runtime support for Maths. StdLibMetadata declares no Maths members (its RegisterMathsMembers
+/// exists nowhere) and no script or host calls one, so there are none to register.
+/// </summary>
+internal static class MathsMethods
+{
+    public static void Register(VM.VM vm) => Register(new VmNativeRegistry(vm));
+
+    internal static void Register(IExecutionNativeRegistry registry)
+    {
+    }
+}

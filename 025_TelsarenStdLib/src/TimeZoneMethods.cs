@@ -1,0 +1,16 @@
+using Telsaren.VM;
+
+namespace Telsaren.StdLib;
+
+/// <summary>
+/// Runtime support for TimeZone. StdLibMetadata declares no TimeZone members (its RegisterTimeZoneMembers
+/// exists nowhere) and no script or host calls one, so there are none to register.
+/// </summary>
+internal static class TimeZoneMethods
+{
+    public static void Register(VM.VM vm) => Register(new VmNativeRegistry(vm));
+
+    internal static void Register(IExecutionNativeRegistry registry)
+    {
+    }
+}
