@@ -16,11 +16,13 @@ public sealed class ProfilerTests
         var session = ProfileSessionLoader.Load(typeof(ProfileCollector).Assembly.Location);
         vm.ProfileSink = session;
         var statements = new Parser(new Lexer("""
-            Var total As Integer = 0
-            For i As Integer = 1 To 3
-              total = total + i
-              Print("Total:", total)
-            Next
+            Function Fib(n As Integer) As Integer
+              If n < 2 Then
+                Return n
+              End If
+              Return Fib(n - 1) + Fib(n - 2)
+            End Function
+            Print("Fib:", Fib(10))
             """, "main.tls").Tokenize()).Parse();
         var typeChecked = new TypeChecker(vm.SourceCompilationCatalog).Check(statements);
         var programme = new BytecodeEmitter(typeChecked, CompilationInstrumentation.Profile, vm.SourceCompilationCatalog).Compile(statements);
@@ -30,14 +32,15 @@ public sealed class ProfilerTests
         var csv = ProfileExport.ToCsv(report);
 
         Assert.True(result == InterpretResult.Ok, vm.LastError?.ToString());
-        var print = Assert.Single(report.Methods, method => method.DisplayName == "Print");
-        Assert.Equal(ProfileMethodKind.Native, print.Kind);
-        Assert.Equal(3, print.CallCount);
+        Assert.Equal(177, Assert.Single(report.Methods, method => method.DisplayName == "Fib").CallCount);
+        Assert.Equal(ProfileMethodKind.Native, Assert.Single(report.Methods, method => method.DisplayName == "Print").Kind);
         var startup = Assert.Single(report.CallTreeRoots);
         Assert.Equal("Project startup", startup.DisplayName);
-        Assert.Equal(3, Assert.Single(startup.Children).CallCount);
-        Assert.True(startup.TotalTime >= startup.Children[0].TotalTime);
-        Assert.Contains("\"Print\",\"Native\",3,", csv);
+        var fib = Assert.Single(startup.Children, node => node.DisplayName == "Fib");
+        Assert.Equal(176, fib.RecursionCount);
+        Assert.Empty(fib.Children);
+        Assert.Contains("\"Fib\",\"Telsaren\",177,", csv);
+        Assert.Contains("\"Print\",\"Native\",1,", csv);
         Assert.Contains("\"Project startup\",\"Telsaren\",1,", csv);
     }
 }
