@@ -41,12 +41,6 @@ public static class ThemeCompiler
         return definition;
     }
 
-    public static byte[] SerializeManifest(AppThemeDeploymentManifest manifest)
-    {
-        ValidateStorage(manifest.Themes, manifest.Assignments);
-        return JsonSerializer.SerializeToUtf8Bytes(manifest, Options);
-    }
-
     public static AppThemeDeploymentManifest DeserializeManifest(byte[] bytes)
     {
         var manifest = Read<AppThemeDeploymentManifest>(bytes, "theme deployment manifest");

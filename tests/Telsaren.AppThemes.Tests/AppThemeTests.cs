@@ -1,4 +1,6 @@
 using System.Collections.Immutable;
+using System.Text.Json;
+using System.Text.Json.Serialization;
 using Avalonia.Headless.XUnit;
 using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Media;
@@ -49,7 +51,8 @@ public sealed class AppThemeTests
             Assignments = new DesktopThemeAssignments { DefaultThemeId = theme.Id }
         };
 
-        var read = ThemeCompiler.DeserializeManifest(ThemeCompiler.SerializeManifest(manifest));
+        var json = JsonSerializer.SerializeToUtf8Bytes(manifest, new JsonSerializerOptions { Converters = { new JsonStringEnumConverter() } });
+        var read = ThemeCompiler.DeserializeManifest(json);
         var compiled = ThemeCompiler.Resolve(read, AppThemePlatform.Linux)!;
 
         Assert.Equal(ThemeCompiler.Serialize(theme), ThemeCompiler.Serialize(read.Themes[0]));
