@@ -164,7 +164,7 @@
 
   function connect() {
     const scheme = location.protocol === "https:" ? "wss:" : "ws:";
-    socket = new WebSocket(scheme + "//" + location.host + "/ws");
+    socket = new WebSocket(scheme + "//" + location.host + "/ws?v=" + ProtocolVersion);
     socket.addEventListener("open", () => {
       const hello = { message: "connect", protocolVersion: ProtocolVersion, queryString: location.search.replace(/^\?/, "") };
       if (credentials) Object.assign(hello, credentials);

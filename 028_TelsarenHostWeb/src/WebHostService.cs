@@ -67,6 +67,20 @@ public sealed class WebHostService(WebHostOptions options)
         builder.WebHost.UseUrls(options.Urls);
         builder.WebHost.ConfigureKestrel(kestrel => kestrel.Limits.MaxRequestBodySize = options.MaximumHandlerBodyBytes);
         await using var app = builder.Build();
+        // Logging providers are cleared, so a request that fails with an unhandled exception is
+        // reported here, on the host's private error stream, before it propagates.
+        app.Use(async (context, next) =>
+        {
+            try
+            {
+                await next(context).ConfigureAwait(false);
+            }
+            catch (Exception exception) when (exception is not OperationCanceledException)
+            {
+                Console.Error.WriteLine($"Request {context.Request.Path} failed: {exception}");
+                throw;
+            }
+        });
         app.UseWebSockets();
         var router = new WebRequestRouter(
             serviceOnly ? null! : new WebClientAssetProvider(),
