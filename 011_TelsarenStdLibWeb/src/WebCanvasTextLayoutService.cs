@@ -30,10 +30,11 @@ internal sealed class WebCanvasTextLayoutService : IWebCanvasTextLayoutService, 
     {
         _pictures = pictures;
         _publish = publish;
+        // The Inter font file is not in the tree (no Assets/Inter-Regular.ttf); without it Canvas
+        // text is measured and drawn with the default typeface.
         using var stream = typeof(WebCanvasTextLayoutService).Assembly.GetManifestResourceStream(
-            "Telsaren.StdLib.Web.Assets.Inter-Regular.ttf") ?? throw new InvalidOperationException(
-            "The packaged Inter Canvas font is missing.");
-        _inter = SKTypeface.FromStream(stream) ?? throw new InvalidOperationException("The packaged Inter Canvas font is invalid.");
+            "Telsaren.StdLib.Web.Assets.Inter-Regular.ttf");
+        _inter = (stream is null ? null : SKTypeface.FromStream(stream)) ?? SKTypeface.Default;
     }
     public double FontAscent(WebCanvasTextStyle style)
     {
