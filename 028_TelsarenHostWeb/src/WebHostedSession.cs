@@ -47,6 +47,9 @@ public sealed class WebHostedSession : IWebVmSchedulerIsolate, IAsyncDisposable
         WebStdLib.Register(Vm, Runtime);
         Runtime.AttachToVm();
         Vm.WebSessionContext = new WebSessionContext(identifier, requestEnd, queryString);
+        // The deployment's default page opens once the App's startup has run.
+        if (!string.IsNullOrWhiteSpace(deployment.DefaultPage))
+            Vm.QueueInitialWebPageActivation(deployment.DefaultPage);
         Vm.HostedWebWorkAvailable = () => Signal();
     }
 
