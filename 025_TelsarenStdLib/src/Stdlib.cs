@@ -287,10 +287,6 @@ internal static partial class ShellMethods
     // and this table never keeps a Shell alive through its state entry.
     private static readonly ConditionalWeakTable<TelsarenInstance, ShellState> StateTable = new();
 
-    /// <summary>The state of the Shell instance a method is called on (args[0]).</summary>
-    private static ShellState GetState(ReadOnlySpan<Value> args) =>
-        StateTable.GetValue(args[0].AsObject, _ => new ShellState());
-
     /// <summary>
     /// Returns -1 when no Timeout field is set. Both RunProcess and ShellRun.Begin treat -1 as wait
     /// forever.
