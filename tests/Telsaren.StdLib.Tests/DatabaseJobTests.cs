@@ -69,4 +69,47 @@ public sealed class DatabaseJobTests
         Assert.Equal(("SELECT '?', \"?\" -- ?\n, @p0", 1), DatabaseSql.RewritePlaceholders("SELECT '?', \"?\" -- ?\n, ?"));
         Assert.Equal(2, DatabaseSql.CountPlaceholders("INSERT INTO t VALUES (?, /* ? */ ?)"));
     }
+
+    /// <summary>The provider layer under the script classes: bound values, snapshot, table lookups.</summary>
+    [Theory]
+    [InlineData("SQLite", ":memory:")]
+    [InlineData("PostgreSQL", "Host=localhost;Username=telsaren;Password=telsaren;Database=telsaren")]
+    [InlineData("MySQL", "Server=127.0.0.1;User ID=telsaren;Password=telsaren;Database=telsaren")]
+    [InlineData("ODBC", "Driver=SQLite3;Database={temp}")]
+    public void ProviderRoundTripWithBoundValues(string providerName, string path)
+    {
+        IDatabaseProvider provider = providerName switch
+        {
+            "SQLite" => new SQLiteDatabaseProvider(),
+            "PostgreSQL" => new PostgreSQLDatabaseProvider(),
+            "MySQL" => new MySQLDatabaseProvider(),
+            _ => new ODBCDatabaseProvider()
+        };
+        var file = Path.Combine(Path.GetTempPath(), $"telsaren-provider-{Guid.NewGuid():N}.db");
+        using var connection = provider.CreateConnection(path.Replace("{temp}", file));
+        try
+        {
+            connection.Open(new DatabaseConnectionOptions(5000, 10, false));
+            connection.Execute("DROP TABLE IF EXISTS provider_check");
+            connection.Execute("CREATE TABLE provider_check (id INTEGER, name VARCHAR(20))");
+            using (var insert = connection.Prepare("INSERT INTO provider_check (id, name) VALUES (?, ?)"))
+            {
+                insert.Bind(0, new DatabaseParameterValue(DatabaseParameterKind.Integer, 7L));
+                insert.Bind(1, new DatabaseParameterValue(DatabaseParameterKind.String, "it's \"quoted\""));
+                insert.Execute();
+            }
+
+            var rows = DatabaseResultSetSnapshot.FromProvider(connection.Select("SELECT id, name FROM provider_check"));
+            Assert.Equal(1, rows.RowCount);
+            Assert.Equal(7L, Convert.ToInt64(rows.GetColumn(0, 0).RawValue));
+            Assert.Equal("it's \"quoted\"", rows.GetColumn(0, 1).RawValue);
+            Assert.True(connection.TableExists("provider_check"));
+            connection.Execute("DROP TABLE provider_check");
+        }
+        finally
+        {
+            connection.Close();
+            File.Delete(file);
+        }
+    }
 }
