@@ -3,16 +3,6 @@ using Telsaren.VM;
 
 namespace Telsaren.StdLib;
 
-internal static partial class ShellMethods
-{
-    /// <summary>The state of a Shell instance, made on its first use.</summary>
-    private static ShellState GetState(ReadOnlySpan<Value> args) => StateTable.GetValue(args[0].AsObject, _ => new ShellState());
-
-    /// <summary>The instance's state and the String argument at index ("" past the arguments given).</summary>
-    private static (ShellState state, string command) GetStateAndStringArg(ReadOnlySpan<Value> args, int index)
-        => (GetState(args), index < args.Length && args[index].IsString ? args[index].AsString : "");
-}
-
 /// <summary>
 /// Start information for Shell.Launch: the program is started and left to run on its own, so
 /// nothing is redirected.
