@@ -24,7 +24,17 @@ public sealed class DatabaseJobTests
 
     [Fact]
     public void SQLiteRoundTrip()
-        => Assert.Equal("7 seven", StdLibProgramme.Output(RoundTrip("SQLiteDatabase(\":memory:\")", "job_sqlite")));
+    {
+        var file = Path.Combine(Path.GetTempPath(), $"telsaren-sqlite-{Guid.NewGuid():N}.db");
+        try
+        {
+            Assert.Equal("7 seven", StdLibProgramme.Output(RoundTrip($"SQLiteDatabase(New FileSystemItem(\"{file}\"))", "job_sqlite")));
+        }
+        finally
+        {
+            File.Delete(file);
+        }
+    }
 
     [Fact]
     public void PostgreSQLRoundTrip()
@@ -55,7 +65,7 @@ public sealed class DatabaseJobTests
     public void BoundValuesMustMatchThePlaceholders()
     {
         var (result, _, vm) = StdLibProgramme.Run("""
-            Var db As New SQLiteDatabase(":memory:")
+            Var db As New SQLiteDatabase()
             db.Connect()
             db.ExecuteSQL("SELECT ?, ?", 1)
             """);

@@ -71,11 +71,14 @@ public sealed class FileAndNetworkJobTests : IDisposable
             await stream.WriteAsync(reply);
         });
         Assert.Equal("echo:ping", StdLibProgramme.Output($"""
-            Var client As New TCPClient()
-            Await client.ConnectAsync("127.0.0.1", {port})
-            Await client.WriteLineAsync("ping")
-            Print(Await client.ReadLineAsync())
-            client.Close()
+            Async Sub Exchange()
+              Var client As New TCPClient()
+              Await client.ConnectAsync("127.0.0.1", {port})
+              Await client.WriteLineAsync("ping")
+              Print(Await client.ReadLineAsync())
+              client.Close()
+            End Sub
+            Exchange()
             """));
         server.Wait(TimeSpan.FromSeconds(10));
     }
