@@ -62,6 +62,35 @@ public sealed class DatabaseJobTests
     }
 
     [Fact]
+    public void AddRowAndPreparedStatementReadBack()
+        => Assert.Equal("2 two", StdLibProgramme.Output("""
+            Var db As New SQLiteDatabase()
+            db.Connect()
+            db.ExecuteSQL("CREATE TABLE t (id INTEGER, name TEXT)")
+            Var row As New DatabaseRow()
+            row.Column("id", 2)
+            row.Column("name", "two")
+            db.AddRow("t", row)
+            Var statement As PreparedStatement = db.Prepare("SELECT id, name FROM t WHERE id = ?")
+            statement.Bind(0, 2)
+            Var rs As RecordSet = statement.SelectSQL()
+            Print(rs.ColumnAt(0).IntegerValue, rs.Column("name").StringValue)
+            """));
+
+    [Fact]
+    public void BindingOutsideThePlaceholdersIsAnIndexError()
+    {
+        var (result, _, vm) = StdLibProgramme.Run("""
+            Var db As New SQLiteDatabase()
+            db.Connect()
+            Var statement As PreparedStatement = db.Prepare("SELECT ?")
+            statement.Bind(1, 5)
+            """);
+        Assert.NotEqual(Telsaren.VM.InterpretResult.Ok, result);
+        Assert.Contains("Parameter index 1 out of bounds (0..0)", vm.LastError?.Message);
+    }
+
+    [Fact]
     public void BoundValuesMustMatchThePlaceholders()
     {
         var (result, _, vm) = StdLibProgramme.Run("""
