@@ -77,6 +77,21 @@ public sealed class DatabaseJobTests
             Print(rs.ColumnAt(0).IntegerValue, rs.Column("name").StringValue)
             """));
 
+    /// <summary>The Async forms run on the connection's operation queue and resume the script.</summary>
+    [Fact]
+    public void AsyncCallsRunInOrderOnTheOperationQueue()
+        => Assert.Equal("3", StdLibProgramme.Output("""
+            Async Sub Go()
+              Var db As New SQLiteDatabase()
+              Await db.ConnectAsync()
+              Await db.ExecuteSQLAsync("CREATE TABLE t (id INTEGER)")
+              Await db.ExecuteSQLAsync("INSERT INTO t VALUES (?)", 3)
+              Var rs As RecordSet = Await db.SelectSQLAsync("SELECT id FROM t")
+              Print(rs.Column("id").IntegerValue)
+            End Sub
+            Go()
+            """));
+
     [Fact]
     public void BindingOutsideThePlaceholdersIsAnIndexError()
     {
