@@ -14,6 +14,7 @@ public sealed class WebHostedSession : IWebVmSchedulerIsolate, IAsyncDisposable
 {
     private readonly WebApplicationImage _image;
     private readonly WebVmScheduler _scheduler;
+    private readonly string? _defaultPage;
     private readonly TaskCompletionSource<HostedWebExecutionResult> _started = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private readonly TaskCompletionSource<HostedWebExecutionResult> _ended = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private readonly object _turnGate = new();
@@ -35,6 +36,7 @@ public sealed class WebHostedSession : IWebVmSchedulerIsolate, IAsyncDisposable
     {
         _image = image;
         _scheduler = scheduler;
+        _defaultPage = deployment.DefaultPage;
         Vm = new VM.VM
         {
             CommandLineArgs = [],
@@ -47,9 +49,6 @@ public sealed class WebHostedSession : IWebVmSchedulerIsolate, IAsyncDisposable
         WebStdLib.Register(Vm, Runtime);
         Runtime.AttachToVm();
         Vm.WebSessionContext = new WebSessionContext(identifier, requestEnd, queryString);
-        // The deployment's default page opens once the App's startup has run.
-        if (!string.IsNullOrWhiteSpace(deployment.DefaultPage))
-            Vm.QueueInitialWebPageActivation(deployment.DefaultPage);
         Vm.HostedWebWorkAvailable = () => Signal();
     }
 
@@ -98,6 +97,10 @@ public sealed class WebHostedSession : IWebVmSchedulerIsolate, IAsyncDisposable
             {
                 _launched = true;
                 var load = Vm.Execute(new TelsarenClosure(_image.CreateIsolateFunction()), VMExecutionEntryPoint.Script);
+                // The deployment's default page opens once the App's startup has run (queued after
+                // the load, which resets the VM's page queue).
+                if (load == InterpretResult.Ok && !string.IsNullOrWhiteSpace(_defaultPage))
+                    Vm.QueueInitialWebPageActivation(_defaultPage);
                 result = load == InterpretResult.Ok
                     ? Vm.StartHostedWebApplication()
                     : new HostedWebExecutionResult(HostedWebExecutionState.Faulted, Vm.LastError);
