@@ -172,7 +172,8 @@ public static partial class WebControlDescriptors
         WebControlValueKind.Boolean => WebPropertyValue.Boolean(name is "Enabled" or "Visible" or "TabStop"),
         WebControlValueKind.Integer => WebPropertyValue.Integer(0),
         WebControlValueKind.Double => WebPropertyValue.Double(name == "Opacity" ? 1 : 0),
-        WebControlValueKind.Colour => WebPropertyValue.Colour(""),
+        // Fully transparent stands for "no colour set" (the theme's own colour).
+        WebControlValueKind.Colour => WebPropertyValue.Colour("#00000000"),
         WebControlValueKind.Date => WebPropertyValue.Date(""),
         WebControlValueKind.ControlReference => WebPropertyValue.NoControlReference(),
         WebControlValueKind.Enum when enumMembers is { Count: > 0 } => WebPropertyValue.Enum(
