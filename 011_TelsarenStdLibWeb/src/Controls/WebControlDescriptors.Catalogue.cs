@@ -127,7 +127,8 @@ public static partial class WebControlDescriptors
             EditorKind(kind, member.Type.Name),
             _ => DefaultValue(member.Name, kind, enumMembers),
             isLayoutProperty: !member.IsReadonly && kind != WebControlValueKind.Object,
-            isRenderProperty: member.ExecutionSide != WebApiExecutionSide.Server || kind != WebControlValueKind.Object,
+            // Object-valued properties (Tag, Parent…) stay on the server; the browser gets typed values only.
+            isRenderProperty: kind != WebControlValueKind.Object,
             allowedEnumValues: enumMembers,
             enumTypeName: enumMembers is null ? null : member.Type.Name,
             isReadonly: member.IsReadonly);
