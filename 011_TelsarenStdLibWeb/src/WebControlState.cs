@@ -505,7 +505,9 @@ internal sealed class WebControlState
     public IReadOnlyList<WebRenderProperty> SnapshotRenderProperties(
         Func<VM.TelsarenInstance, Guid?> resolveControlId)
     {
+        // Object-valued properties (Tag, pictures…) have no browser form and stay on the server.
         return WebControlDescriptors.Properties(Type).Where(property => !property.IsReadonly)
+            .Where(property => property.ValueKind != WebControlValueKind.Object)
             .Where(property => !property.UsesThemeColourWhenUnset ||
                 _explicitProperties.Contains(property.Name))
             .Select(property => new WebRenderProperty(property.Name, property.ValueKind == WebControlValueKind.ControlReference
