@@ -23,6 +23,9 @@ public sealed class WebSocketSession
     private readonly string _reconnectTicket;
     private readonly Action _touch;
     private readonly SemaphoreSlim _sendGate = new(1, 1);
+    private readonly object _patchGate = new();
+    private long _patchActivation;
+    private long _lastPatchSequence;
     private readonly CancellationTokenSource _closing = new();
     private readonly TaskCompletionSource _completion = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
@@ -138,8 +141,8 @@ public sealed class WebSocketSession
         var result = await _runtime.DispatchBrowserEventAsync(browserEvent, token).ConfigureAwait(false);
         if (result.Replacement is { } replacement)
             await SendAsync(SerializePage(replacement)).ConfigureAwait(false);
-        if (result.Patches is { Operations.Count: > 0 } patches)
-            await SendAsync(SerializePatches(patches)).ConfigureAwait(false);
+        if (result.Patches is { Operations.Count: > 0 } patches && Unsent(patches) is { } unsent)
+            await SendAsync(SerializePatches(unsent)).ConfigureAwait(false);
         if (result.Error is { } error)
             await SendAsync(WebProtocolSerializer.SerializeRuntimeError(
                 new WebRuntimeErrorMessage(error.SafeMessage, error.Category))).ConfigureAwait(false);
@@ -150,7 +153,27 @@ public sealed class WebSocketSession
 
     private void OnPatchesDrained(WebPatchBatch batch)
     {
-        if (batch.Operations.Count > 0) _ = SendQuietlyAsync(SerializePatches(batch));
+        if (Unsent(batch) is { } unsent) _ = SendQuietlyAsync(SerializePatches(unsent));
+    }
+
+    /// <summary>
+    /// The operations of a batch not sent yet: a dispatch's patches are also drained through
+    /// PatchesDrained, so each (activation, sequence) goes to the browser once.
+    /// </summary>
+    private WebPatchBatch? Unsent(WebPatchBatch batch)
+    {
+        lock (_patchGate)
+        {
+            if (batch.ActivationId != _patchActivation)
+            {
+                _patchActivation = batch.ActivationId;
+                _lastPatchSequence = 0;
+            }
+            var fresh = batch.Operations.Where(operation => operation.Sequence > _lastPatchSequence).ToList();
+            if (fresh.Count == 0) return null;
+            _lastPatchSequence = fresh.Max(operation => operation.Sequence);
+            return batch with { Operations = fresh };
+        }
     }
 
     private void OnPageActivated(WebRenderDocument document) => _ = SendQuietlyAsync(SerializePage(document));
