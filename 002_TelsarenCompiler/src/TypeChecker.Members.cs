@@ -125,7 +125,11 @@ public partial class TypeChecker
         _environment.IsInAsyncMethod = false;
         _environment.StartCallableAnalysis();
         if (valueType != null)
-            _environment.DefineWithLocation("Value", valueType, property.Name.Location, 0);
+        {
+            // The setter's Value is stored under the property declaration itself.
+            _environment.Define("Value", valueType);
+            _environment.RecordValueDeclaration("Value", new ResolvedValueDeclaration(property));
+        }
         _currentMethodHasValueReturn = false;
         CheckStatementList(body, property.Span);
         EmitUnusedVariableWarnings();
@@ -343,12 +347,13 @@ public partial class TypeChecker
         }
     }
 
-    /// <summary>A method that has the name of a base class method must say Override.</summary>
+    /// <summary>A method that has the name of a method of a source base class must say Override.</summary>
     private void ValidateNoShadowingWithoutOverride(ClassDeclaration stmt)
     {
         foreach (var (name, token, isOverride) in DeclaredMethods(stmt))
         {
-            if (!isOverride && !name.Equals("Constructor", StringComparison.OrdinalIgnoreCase) && FindBaseMethod(stmt, name) is { } baseMethod)
+            if (!isOverride && !name.Equals("Constructor", StringComparison.OrdinalIgnoreCase)
+                && FindBaseMethod(stmt, name, includeCatalog: false) is { } baseMethod)
                 Error($"Method '{name}' hides '{baseMethod.DeclaringTypeName}.{name}'; mark it Override.", token);
         }
     }
@@ -364,12 +369,14 @@ public partial class TypeChecker
         }
     }
 
-    private MethodLookupResult? FindBaseMethod(ClassDeclaration stmt, string methodName)
+    private MethodLookupResult? FindBaseMethod(ClassDeclaration stmt, string methodName, bool includeCatalog = true)
     {
         if (!_classTypeNames.TryGetValue(stmt, out var className) || !_classRegistry.TryGetValue(className, out var classType) || classType.Parent is not { } parent)
             return null;
         if (LookupMethodOverloads(parent, methodName) is { Overloads.Count: > 0 } declared)
             return declared;
+        if (!includeCatalog)
+            return null;
         var builtIn = CollectBuiltInMembersForReceiver(parent, methodName, false).Where(m => m.Kind == MemberDescriptorKind.Method).ToList();
         return builtIn.Count > 0 ? new MethodLookupResult(NearestBuiltInType(parent)?.Name ?? parent.Name, builtIn) : null;
     }
@@ -397,22 +404,14 @@ public partial class TypeChecker
                         && b.Parameters.Zip(overload.Parameters).All(p => p.Second.Type.IsAssignableTo(p.First.Type)));
                     if (baseMatch == null)
                         continue;
-                    overloads[i] = WithOverrideDispatch(overload, baseMatch.OverrideRuntimeName ?? BuildExactMethodName(baseMatch),
+                    var bound = CopyDescriptor(overload, overload.Parameters, baseMatch.OverrideRuntimeName ?? BuildExactMethodName(baseMatch),
                         baseMatch.OverrideDeclaringTypeName ?? baseMethods.DeclaringTypeName);
+                    overloads[i] = bound;
+                    // The declaration's recorded descriptor carries the dispatch name to the emitters.
+                    foreach (var (statement, declaration) in _resolvedCallableDeclarations.Where(pair => ReferenceEquals(pair.Value.Descriptor, overload)).ToList())
+                        _resolvedCallableDeclarations[statement] = declaration with { Descriptor = bound };
                 }
             }
         }
     }
-
-    private static MemberDescriptor WithOverrideDispatch(MemberDescriptor overload, string runtimeName, string declaringTypeName) => new()
-    {
-        Name = overload.Name, Kind = overload.Kind, Type = overload.Type, DeclaredReturnTypeName = overload.DeclaredReturnTypeName,
-        OverrideRuntimeName = runtimeName, OverrideDeclaringTypeName = declaringTypeName,
-        Parameters = overload.Parameters, TypeParameters = overload.TypeParameters, TypeParameterConstraints = overload.TypeParameterConstraints,
-        Access = overload.Access, IsShared = overload.IsShared, IsAbstract = overload.IsAbstract, IsComputed = overload.IsComputed,
-        IsGetterEmpty = overload.IsGetterEmpty, IsSetterEmpty = overload.IsSetterEmpty, IsReadonly = overload.IsReadonly,
-        ConstantValue = overload.ConstantValue, AdditionalSetterInputType = overload.AdditionalSetterInputType,
-        IsArrayReturn = overload.IsArrayReturn, IsAsync = overload.IsAsync, AllowsAsyncOverride = overload.AllowsAsyncOverride,
-        Description = overload.Description, Deprecation = overload.Deprecation
-    };
 }

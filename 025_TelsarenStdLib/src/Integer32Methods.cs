@@ -27,7 +27,7 @@ internal static class Integer32Methods
             // Every operand passes through this check, so a value of the other 32-bit type, or any
             // other type, raises a Type error.
             if (unsigned ? !value.IsUInt32 : !value.IsInt32)
-                throw new RuntimeError($"Expected {type}, got {value.TypeName}.", SourceLocation.None, ErrorCategory.Type);
+                throw new RuntimeError($"Expected {type}, got {value.TypeName}.", SourceLocation.None, ErrorCategory.TypeMismatch);
             return value.AsIntegral;
         }
         string format(Value value, string? format, System.Globalization.CultureInfo culture)
@@ -45,11 +45,11 @@ internal static class Integer32Methods
                       | System.Globalization.NumberStyles.AllowLeadingSign
                       | System.Globalization.NumberStyles.AllowThousands,
                       culture, out fastValue)
-                : VM.VM.TryParseIntegerFast(text, out fastValue) || long.TryParse(text, out fastValue);
+                : long.TryParse(text, System.Globalization.NumberStyles.AllowLeadingSign, System.Globalization.CultureInfo.InvariantCulture, out fastValue);
             // Parsing into a long first lets text such as 4294967296 parse and then fail the range
             // check. This gives the same error as malformed text.
             success = parsed && IntegralTypes.Fits(fastValue, type);
-            if (!success && !tryParse) throw new RuntimeError($"Cannot parse '{text}' as {type}.", SourceLocation.None, ErrorCategory.Argument);
+            if (!success && !tryParse) throw new RuntimeError($"Cannot parse '{text}' as {type}.", SourceLocation.None, ErrorCategory.InvalidArgument);
             // A failed TryParse returns zero, and its Success member carries the failure.
             return make(success ? fastValue : 0);
         }
@@ -59,12 +59,20 @@ internal static class Integer32Methods
         registry.RegisterNativeSharedMethod(type, "FromBits", 1, (_, args) => make(number(args[0])));
         // The invariant overloads trim the text themselves. The locale overloads rely on the
         // leading and trailing whitespace styles instead.
-        registry.RegisterNativeSharedMethod(type, "Parse", 1, (_, args) => parse(args[0].AsString.Trim(), System.Globalization.CultureInfo.InvariantCulture, false, false, out _));
-        registry.RegisterNativeSharedMethod(type, "Parse", 2, (_, args) => parse(args[0].AsString, FormattingSupport.RequireCulture(args[1], "locale"), true, false, out _));
-        registry.RegisterNativeSharedMethod(type, "TryParse", 2, (_, args) => parse(args[0].AsString.Trim(), System.Globalization.CultureInfo.InvariantCulture, false, true, out var success) with
-        { Members = new() { ["Success"] = Value.Bool(success) } });
-        registry.RegisterNativeSharedMethod(type, "TryParse", 3, (_, args) => parse(args[0].AsString, FormattingSupport.RequireCulture(args[1], "locale"), true, true, out var success) with
-        { Members = new() { ["Success"] = Value.Bool(success) } });
+        registry.RegisterNativeSharedMethod(type, "Parse", 1, (execution, args) => parse(args[0].AsString.Trim(), System.Globalization.CultureInfo.InvariantCulture, false, false, out _));
+        registry.RegisterNativeSharedMethod(type, "Parse", 2, (execution, args) => parse(args[0].AsString, FormattingSupport.RequireCulture(args[1], "locale"), true, false, out _));
+        // TryParse writes the parsed value (zero on failure) through its ByRef argument and returns
+        // whether the text parsed.
+        registry.RegisterNativeSharedMethod(type, "TryParse", 2, (execution, args) =>
+        {
+            execution.SetByRefValueFromNative(args[1], parse(args[0].AsString.Trim(), System.Globalization.CultureInfo.InvariantCulture, false, true, out var success));
+            return Value.Bool(success);
+        });
+        registry.RegisterNativeSharedMethod(type, "TryParse", 3, (execution, args) =>
+        {
+            execution.SetByRefValueFromNative(args[2], parse(args[0].AsString, FormattingSupport.RequireCulture(args[1], "locale"), true, true, out var success));
+            return Value.Bool(success);
+        });
         registry.RegisterNativeMethod(type, "ToInteger", 0, (_, args) => Value.Int(number(args[0])));
         registry.RegisterNativeMethod(type, "ToDouble", 0, (_, args) => Value.Dbl(number(args[0])));
         // The uint cast makes negative signed values print as their 32-bit pattern, so -1 gives
@@ -87,13 +95,13 @@ internal static class Integer32Methods
         registry.RegisterNativeMethod(type, "Abs", 0, (_, args) => { long value = number(args[0]);
             // The absolute value of int.MinValue is 2147483648, which is one past int.MaxValue, so
             // it is rejected here instead of being passed to make.
-            if (!unsigned && value == int.MinValue) throw new RuntimeError($"{type}.Abs() result is out of range.", SourceLocation.None, ErrorCategory.Argument);
+            if (!unsigned && value == int.MinValue) throw new RuntimeError($"{type}.Abs() result is out of range.", SourceLocation.None, ErrorCategory.InvalidArgument);
             return make(Math.Abs(value));
         });
         registry.RegisterNativeMethod(type, "Clamp", 2, (_, args) => { long value = number(args[0]), min = number(args[1]), max = number(args[2]);
             // This check runs before Math.Clamp, so min greater than max surfaces as a script
             // argument error.
-            if (min > max) throw new RuntimeError($"{type}.Clamp() minimum exceeds maximum.", SourceLocation.None, ErrorCategory.Argument);
+            if (min > max) throw new RuntimeError($"{type}.Clamp() minimum exceeds maximum.", SourceLocation.None, ErrorCategory.InvalidArgument);
             return make(Math.Clamp(value, min, max));
         });
         // Both operands lie in 32-bit range, so their difference held in a long cannot overflow.

@@ -235,7 +235,6 @@ public static class WorkerHostRuntime
 
     private static async Task<bool> RunJobAsync(Telsaren.VM.VM vm, Value app, string workerName, IProfileSessionFactory? profileFactory, RemoteDebugger? debugger, IHostInvocationRuntime? pluginRuntime, Stream connection, SemaphoreSlim writeGate, ChannelReader<WorkerFrame> incoming, WorkerFrame runFrame, CancellationToken lifetimeToken)
     {
-        IDisposable? profileScope = null;
         IProfileSession? profileSession = null;
         using var jobCancellation = CancellationTokenSource.CreateLinkedTokenSource(lifetimeToken);
         // Progress reports are written synchronously under writeGate with the job's correlation
@@ -244,13 +243,10 @@ public static class WorkerHostRuntime
         var progress = new Progress<byte[]>(payload => WriteAsync(connection, writeGate, new WorkerFrame(WorkerMessageKind.Progress, runFrame.CorrelationId, payload), lifetimeToken).AsTask().GetAwaiter().GetResult());
         try
         {
-            Value context = vm.CreateHostStruct("JobContext", new Value[] { Value.FromString(runFrame.CorrelationId.ToString("N")), Value.FromString(workerName), Value.FromNumber(runFrame.Attempt), new Value(progress), new Value(jobCancellation) });
-            profileSession = profileFactory?.Create(new ProfileSessionInfo(
-                Environment.ProcessId,
-                runFrame.CorrelationId.ToString("N"),
-                Path.Combine(Path.GetTempPath(), $"TelsarenWorkerProfile-{Environment.ProcessId}-{runFrame.CorrelationId:N}-{runFrame.Attempt}{profileFactory.OutputExtension}"),
-                workerName));
-            profileScope = vm.BeginProfileSession(profileSession);
+            Value context = WorkerMethods.CreateJobContext(vm, new WorkerMethods.JobContext(runFrame.CorrelationId.ToString("N"), runFrame.Payload, runFrame.Attempt, progress, jobCancellation));
+            // Each job gets its own session; the VM reports to it until the job ends.
+            profileSession = profileFactory?.Create();
+            vm.ProfileSink = profileSession;
             // The run event executes on a pool thread so this loop can keep serving heartbeats,
             // cancel and shutdown frames while the job runs.
             Task<Value> executionTask = Task.Run(() => vm.InvokeEventForHost(app, "WorkerApplication", "Run", new[] { context }, jobCancellation.Token));
@@ -293,28 +289,28 @@ public static class WorkerHostRuntime
                     continue;
                 }
                 Value output = await executionTask.ConfigureAwait(false);
-                await WriteAsync(connection, writeGate, new WorkerFrame(WorkerMessageKind.Result, runFrame.CorrelationId, BoundedJsonSerializer.Serialize(new JsonResultMessage<JsonCanonicalValue>(JsonCanonicalValue.From(output), pluginRuntime), BoundedJsonWorkArea.WorkerResult, WorkerProtocolJsonContext.Default.JsonResultMessageJsonCanonicalValue)), lifetimeToken).ConfigureAwait(false);
-                await SendProfileBestEffortAsync(profileSession, ProfileCompletionKind.Success, workerName, runFrame, runFrame.Attempt, connection, writeGate, lifetimeToken).ConfigureAwait(false);
+                await WriteAsync(connection, writeGate, new WorkerFrame(WorkerMessageKind.Result, runFrame.CorrelationId, WorkerMethods.MessageBytes(output)), lifetimeToken).ConfigureAwait(false);
+                await SendProfileBestEffortAsync(profileSession, ProfileCompletionKind.Completed, workerName, runFrame, runFrame.Attempt, connection, writeGate, lifetimeToken).ConfigureAwait(false);
                 return false;
             }
         }
         catch (OperationCanceledException) when (jobCancellation.IsCancellationRequested)
         {
-            await SendProfileBestEffortAsync(profileSession, ProfileCompletionKind.Cancellation, workerName, runFrame, runFrame.Attempt, connection, writeGate, lifetimeToken).ConfigureAwait(false);
+            await SendProfileBestEffortAsync(profileSession, ProfileCompletionKind.Cancelled, workerName, runFrame, runFrame.Attempt, connection, writeGate, lifetimeToken).ConfigureAwait(false);
             return false;
         }
         catch (Exception exception)
         {
             // The profile is finalised before the error frame is sent, so the controller receives
             // ProfileResult ahead of Error for the same correlation ID.
-            await SendProfileBestEffortAsync(profileSession, ProfileCompletionKind.Failure, workerName, runFrame, runFrame.Attempt, connection, writeGate, lifetimeToken).ConfigureAwait(false);
+            await SendProfileBestEffortAsync(profileSession, ProfileCompletionKind.Exception, workerName, runFrame, runFrame.Attempt, connection, writeGate, lifetimeToken).ConfigureAwait(false);
             WorkerRemoteError error = BoundRemoteError(RemoteErrorBuilder.Build(exception, new WorkerRemoteErrorContext(workerName, runFrame.CorrelationId.ToString("N"), runFrame.Attempt)));
             await WriteAsync(connection, writeGate, new WorkerFrame(WorkerMessageKind.Error, runFrame.CorrelationId, JsonSerializer.SerializeToUtf8Bytes(error, WorkerProtocolJsonContext.Default.WorkerRemoteError)), lifetimeToken).ConfigureAwait(false);
             return false;
         }
         finally
         {
-            profileScope?.Dispose();
+            vm.ProfileSink = null;
         }
     }
 

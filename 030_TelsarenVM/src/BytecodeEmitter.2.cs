@@ -89,6 +89,14 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
 
     private void EmitOpCode(OpCode op, SourceLocation loc)
     {
+        // In profile mode every return is preceded by the method-exit opcode, the counterpart of
+        // the method-enter opcode each body starts with.
+        if (_instrumentation == CompilationInstrumentation.Profile &&
+            op is OpCode.Return or OpCode.AsyncReturn)
+        {
+            CurrentChunk.WriteOpCode(OpCode.ProfileMethodExit, loc);
+        }
+
         CurrentChunk.WriteOpCode(op, loc);
     }
 
@@ -757,8 +765,12 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
     private ContainerEmissionHint GetVariableIndexHint(VariableExpression variable)
     {
         int slot = ResolveLocal(variable.Name.Lexeme);
+        // A parameter has no declaration hint; the type the checker gave the variable stands in.
         if (slot >= 0)
-            return _localIndexHints[slot];
+            return _localIndexHints[slot] == ContainerEmissionHint.Unknown &&
+                _typeCheckResult?.ExpressionTypes.TryGetValue(variable, out var localType) == true
+                ? InferIndexHintFromType(localType)
+                : _localIndexHints[slot];
         if (_typeCheckResult?.ResolvedModuleMembers.TryGetValue(variable, out var moduleMember) == true)
             return InferIndexHintFromType(moduleMember.Type);
 

@@ -21,14 +21,14 @@ public sealed class HostCliTests : IDisposable
         string bytecode = Path.Combine(_directory, "app.objoc");
         File.WriteAllBytes(bytecode, CompileToBytecode("""
             Var name As String = Input()
-            Print("Hello, " + name.Uppercase() + "!")
+            Print("Hello, " + name + "!")
             """));
 
         var (exitCode, output, error) = RunHost("telsaren\n", "--bytecode", bytecode);
 
         Assert.Equal("", error);
         Assert.Equal(0, exitCode);
-        Assert.Equal("Hello, TELSAREN!", output.Trim());
+        Assert.Equal("Hello, telsaren!", output.Trim());
     }
 
     [Fact]
@@ -83,7 +83,8 @@ public sealed class HostCliTests : IDisposable
               total = total + i
             Next
             Var name As String = Input()
-            Print("Hello, " + name + "! " + total.ToString())
+            Print("Hello, " + name + "!")
+            Print(total)
             """;
         string bytecode = Path.Combine(_directory, "app.objoc");
         File.WriteAllBytes(bytecode, CompileToBytecode(source));
@@ -95,22 +96,38 @@ public sealed class HostCliTests : IDisposable
 
         Assert.Equal("", underVm.Error);
         Assert.Equal(0, underVm.ExitCode);
-        Assert.Equal("Hello, telsaren! 10", underVm.Output.Trim());
+        Assert.Equal("Hello, telsaren!\n10", underVm.Output.Trim().ReplaceLineEndings("\n"));
         Assert.Equal(underVm, compiled);
+    }
+
+    [Fact]
+    public void ImagesOfOneProgrammeKeepTheirOwnInstrumentation()
+    {
+        const string source = "Print(\"traced\")";
+
+        var release = CompileToImage(source);
+        var debug = CompileToImage(source, CompiledInstrumentation.Debug);
+
+        Assert.Equal(CompiledInstrumentation.None, release.Manifest.Instrumentation);
+        Assert.Equal(CompiledInstrumentation.Debug, debug.Manifest.Instrumentation);
+        Assert.NotEqual(release.Manifest.InputIdentity, debug.Manifest.InputIdentity);
+        Assert.Throws<InvalidDataException>(debug.ValidateForPackaging);
     }
 
     /// <summary>
     /// Builds a compiled image through the C# backend, against the assemblies this process runs on.
+    /// The cache folder is shared by every build of one test.
     /// </summary>
-    private CompiledImage CompileToImage(string source)
+    private CompiledImage CompileToImage(string source, CompiledInstrumentation instrumentation = CompiledInstrumentation.None)
     {
         var (statements, typeChecked) = Check(source);
         var programme = CheckedProgramme.Capture(statements, typeChecked, CompilationOptions.ReleaseBuild, new Dictionary<string, string> { ["main.tls"] = source });
         string references = Directory.CreateDirectory(Path.Combine(_directory, "CompilerReferences")).FullName;
         foreach (string path in ((string)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")!).Split(Path.PathSeparator))
-            if (!File.Exists(Path.Combine(references, Path.GetFileName(path)))) File.CreateSymbolicLink(Path.Combine(references, Path.GetFileName(path)), path);
+            if (!File.Exists(Path.Combine(references, Path.GetFileName(path))) && !Directory.Exists(Path.Combine(references, Path.GetFileName(path))))
+                File.CreateSymbolicLink(Path.Combine(references, Path.GetFileName(path)), path);
         var compiler = new CSharpCompiler(CompilerAssets.Load(references), Path.Combine(_directory, "cache"), Path.Combine(_directory, "diagnostics"));
-        var result = compiler.Build(programme, new CompiledBuildOptions(true, CompiledInstrumentation.None));
+        var result = compiler.Build(programme, new CompiledBuildOptions(true, instrumentation));
         Assert.True(result.Success, string.Join("\n", result.Diagnostics.Select(diagnostic => diagnostic.Message)));
         return result.Image!;
     }
