@@ -127,7 +127,8 @@ public static partial class WebControlDescriptors
             EditorKind(kind, member.Type.Name),
             _ => DefaultValue(member.Name, kind, enumMembers),
             isLayoutProperty: !member.IsReadonly && kind != WebControlValueKind.Object,
-            isRenderProperty: member.ExecutionSide != WebApiExecutionSide.Server || kind != WebControlValueKind.Object,
+            // Object-valued properties (Tag, Parent…) stay on the server; the browser gets typed values only.
+            isRenderProperty: kind != WebControlValueKind.Object,
             allowedEnumValues: enumMembers,
             enumTypeName: enumMembers is null ? null : member.Type.Name,
             isReadonly: member.IsReadonly);
@@ -172,7 +173,8 @@ public static partial class WebControlDescriptors
         WebControlValueKind.Boolean => WebPropertyValue.Boolean(name is "Enabled" or "Visible" or "TabStop"),
         WebControlValueKind.Integer => WebPropertyValue.Integer(0),
         WebControlValueKind.Double => WebPropertyValue.Double(name == "Opacity" ? 1 : 0),
-        WebControlValueKind.Colour => WebPropertyValue.Colour(""),
+        // Fully transparent stands for "no colour set" (the theme's own colour).
+        WebControlValueKind.Colour => WebPropertyValue.Colour("#00000000"),
         WebControlValueKind.Date => WebPropertyValue.Date(""),
         WebControlValueKind.ControlReference => WebPropertyValue.NoControlReference(),
         WebControlValueKind.Enum when enumMembers is { Count: > 0 } => WebPropertyValue.Enum(
