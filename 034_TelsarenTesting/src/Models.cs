@@ -27,13 +27,13 @@ public enum TestResultStatus
 
 public enum TestSourceScope
 {
-    Application,
+    Production,
     Test,
 }
 
 public enum TestProjectKind
 {
-    CommandLine,
+    Console,
     Desktop,
     Web,
     Worker,

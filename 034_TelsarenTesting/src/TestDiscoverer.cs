@@ -108,15 +108,15 @@ public static class TestDiscoverer
                     canonicalSignature);
                 var fullyQualifiedName = entry.CanonicalName + "." + method.Name.Lexeme;
                 tests.Add(new TestDescriptor(
-                    Id: id,
-                    ExternalId: fullyQualifiedName,
+                    StableId: id,
+                    FullyQualifiedName: fullyQualifiedName,
                     DisplayName: fullyQualifiedName,
                     SolutionId: context.SolutionId,
                     ProjectId: context.ProjectId,
                     SourceId: source.SourceId,
                     SourceKey: source.SourceKey,
-                    DisplayPath: source.DisplayPath,
-                    BuildScope: source.BuildScope,
+                    SourcePath: source.DisplayPath,
+                    SourceScope: source.BuildScope,
                     Line: method.Name.Location.Line,
                     Column: method.Name.Location.Column,
                     ClassLine: entry.Declaration.Name.Location.Line,
@@ -124,7 +124,7 @@ public static class TestDiscoverer
                     DeclaringClassCanonicalName: entry.CanonicalName,
                     MethodName: method.Name.Lexeme,
                     CanonicalMethodSignature: canonicalSignature,
-                    AdapterFileFragment: method.Name.Lexeme + "/",
+                    CallableIdentity: method.Name.Lexeme + "/",
                     IsAsync: method.IsAsync,
                     SetUp: setUp,
                     TearDown: tearDown));

@@ -21,9 +21,9 @@ public static class TestingApiDefinition
         // SetUp and TearDown are virtual so test classes can override them; the constructor is
         // not.
         registry.RegisterMethod(
-            TestCaseType, "SetUp", [], TypeSymbol.Void, isVirtual: true);
+            TestCaseType, "SetUp", [], TypeSymbol.Void, allowsAsyncOverride: true);
         registry.RegisterMethod(
-            TestCaseType, "TearDown", [], TypeSymbol.Void, isVirtual: true);
+            TestCaseType, "TearDown", [], TypeSymbol.Void, allowsAsyncOverride: true);
 
         registry.EnsureType(AssertType);
         // Every assertion ends with an optional message parameter, so it must stay last after any
@@ -50,16 +50,16 @@ public static class TestingApiDefinition
 
         registry.EnsureType(TestType);
         registry.RegisterProperty(
-            TestType, "Name", TypeSymbol.String, hasGetter: true, hasSetter: true);
+            TestType, "Name", TypeSymbol.String, isReadonly: false, isShared: true);
         registry.RegisterProperty(
             TestType, "TempFolder", TypeSymbol.FileSystemItem,
-            hasGetter: true, hasSetter: true);
+            isReadonly: false, isShared: true);
         registry.RegisterMethod(
             TestType, "Log", [Param("value", TypeSymbol.Object)], TypeSymbol.Void,
-            isExported: true);
+            isShared: true);
         registry.RegisterMethod(
             TestType, "Skip", [Param("reason", TypeSymbol.String)], TypeSymbol.Void,
-            isExported: true);
+            isShared: true);
 
     }
 
@@ -75,7 +75,7 @@ public static class TestingApiDefinition
     {
         registry.RegisterMethod(
             AssertType, name, parameters, returnType ?? TypeSymbol.Void,
-            isExported: true, declaredReturnTypeName: declaredReturnTypeName);
+            isShared: true, declaredReturnTypeName: declaredReturnTypeName);
     }
 
     private static ParameterDescriptor Param(string name, TypeSymbol type)

@@ -58,12 +58,12 @@ public static class TestingRuntimeRegistry
             Fail(v, "Fail", message, null, null, null));
         RegisterOptionalMessage(vm, "True", 1, static (v, args, message) =>
             {
-                if (!args[0].Truthy) Fail(v, "True", message, Value.True, args[0], "Expected truthy value.");
+                if (!args[0].IsTruthy) Fail(v, "True", message, Value.True, args[0], "Expected truthy value.");
                 return Value.NothingValue;
             });
         RegisterOptionalMessage(vm, "False", 1, static (v, args, message) =>
             {
-                if (args[0].Truthy) Fail(v, "False", message, Value.False, args[0], "Expected falsey value.");
+                if (args[0].IsTruthy) Fail(v, "False", message, Value.False, args[0], "Expected falsey value.");
                 return Value.NothingValue;
             });
         RegisterOptionalMessage(vm, "Equal", 2, static (v, args, message) =>
@@ -127,15 +127,15 @@ public static class TestingRuntimeRegistry
             {
                 // Integers and floats are both accepted and compared as floats; the tolerance sign
                 // is ignored, so 1.0, 1.05, -0.1 passes.
-                var expected = args[0].Type is TelsarenType.Integer or TelsarenType.Float;
-                var actual = args[1].Type is TelsarenType.Integer or TelsarenType.Float;
-                var tolerance = args[2].Type is TelsarenType.Integer or TelsarenType.Float;
+                var expected = args[0].Type is TelsarenType.Integer or TelsarenType.Double;
+                var actual = args[1].Type is TelsarenType.Integer or TelsarenType.Double;
+                var tolerance = args[2].Type is TelsarenType.Integer or TelsarenType.Double;
                 if (expected && actual && tolerance &&
-                    System.Math.Abs(args[0].AsFloat - args[1].AsFloat) <= System.Math.Abs(args[2].AsFloat))
+                    System.Math.Abs(args[0].AsNumber - args[1].AsNumber) <= System.Math.Abs(args[2].AsNumber))
                     return Value.NothingValue;
                 Fail(v, "AlmostEqual", message, args[0], args[1],
                     expected && actual && tolerance
-                        ? $"Expected {args[0].AsFloat} and {args[1].AsFloat} to differ by at most {System.Math.Abs(args[2].AsFloat)}."
+                        ? $"Expected {args[0].AsNumber} and {args[1].AsNumber} to differ by at most {System.Math.Abs(args[2].AsNumber)}."
                         : "AlmostEqual requires numeric values and a numeric tolerance.");
                 return Value.NothingValue;
             });
@@ -219,7 +219,7 @@ public static class TestingRuntimeRegistry
             difference, SourceLocation.None);
         throw new RuntimeError(
             string.IsNullOrWhiteSpace(userMessage) ? difference ?? "Assert." + kind + " failed." : userMessage + ": " + (difference ?? "Assert." + kind + " failed."),
-            SourceLocation.None, ErrorCategory.UserException, AssertionSignalType)
+            SourceLocation.None, ErrorCategory.General, AssertionSignalType)
         {
             HostPayload = new AssertionFailureSignal(failure)
         };
@@ -260,7 +260,7 @@ public static class TestingRuntimeRegistry
     {
         // Anything other than a TypeInfo object is rejected before the callable is invoked.
         if (!value.IsObject || !((TelsarenObject)value.AsObject).Class.Name.Equals("TypeInfo", StringComparison.OrdinalIgnoreCase))
-            throw new RuntimeError("Assert.Throws expectedType must be a TypeInfo.", SourceLocation.None, ErrorCategory.Internal);
+            throw new RuntimeError("Assert.Throws expectedType must be a TypeInfo.", SourceLocation.None, ErrorCategory.General);
         var name = vm.ReadPropertyForHost(value, "Name");
         // A TypeInfo whose Name is not a string falls back to RuntimeException, which matches any
         // runtime exception type assignable to it.
@@ -329,7 +329,7 @@ public abstract class TestingRuntimeServices
     /// </summary>
     internal static TestingRuntimeServices ForVm(VM.VM vm) => new VmServices(vm);
 
-    private sealed class VmServices(VM.VM vm) : TestingRuntimeServices(vm)
+    private sealed class VmServices(VM.VM vm) : TestingRuntimeServices(new VmNativeRegistry(vm))
     {
         public override bool SemanticEquals(Value left, Value right) => vm.SemanticEquals(left, right);
         public override Value InvokeCallableFromNativePreservingCaller(Value callable, Value[] arguments, bool awaitCompletion) =>
