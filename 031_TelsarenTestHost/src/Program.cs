@@ -5,6 +5,7 @@ using System.Text.Json;
 using Avalonia;
 using Avalonia.Headless;
 using Telsaren.CompiledRuntime;
+using Telsaren.DebugProtocol;
 using Telsaren.Runtime.Loader;
 using Telsaren.StdLib.Desktop;
 using Telsaren.Testing;
@@ -80,29 +81,29 @@ internal static class Program
             // The snapshot is checked before the manifest or any code is loaded from it.
             ValidateSnapshot(bootstrap);
             TestManifest manifest = await TestManifestSerializer.ReadAsync(bootstrap.ManifestPath);
-            List<TestDescriptor> selected = SelectTests(manifest, bootstrap.SelectedTests);
+            List<TestDescriptor> selected = SelectTests(manifest, bootstrap.SelectedTestIds);
 
             CompiledImage? compiledImage = null;
-            if (bootstrap.Engine.Equals("compiled", StringComparison.OrdinalIgnoreCase))
+            if (bootstrap.CompiledImage is not null)
             {
                 if (bootstrap.CompiledImage is null)
                 {
                     throw new InvalidDataException("The compiled snapshot metadata is missing.");
                 }
-                compiledImage = await CompiledImageLoader
-                    .LoadFileAsync(bootstrap.CompiledImage.Path, MinimalRuntimeAbi.ProtocolHash);
+                compiledImage = CompiledImage.Read(await File.ReadAllBytesAsync(bootstrap.CompiledImage.Path));
             }
 
             using CompiledTestOwner? compiledOwner = compiledImage is null ? null : new CompiledTestOwner();
-            RemoteDebugger? debugger = bootstrap.DebugPort is { } debugPort
-                ? new RemoteDebugger(debugPort, Path.GetDirectoryName(bootstrap.BytecodePath)!)
+            RemoteDebugger? debugger = bootstrap.Debugger is { } debug
+                ? new RemoteDebugger(new NamedPipeClientTransport(debug.Endpoint))
                 : null;
 
-            PluginHostGraph? pluginGraph = bootstrap.Plugins.Count == 0
+            // The snapshot's resources carry the plug-in manifest the way a published app does.
+            string pluginManifestPath = Path.Combine(bootstrap.ResourceRoot, "app.runtime.json");
+            PluginHostGraph? pluginGraph = !File.Exists(pluginManifestPath)
                 ? null
-                : PluginHostLoader.LoadOrThrow(
-                    bootstrap.Plugins,
-                    NativeAbi.HostTarget);
+                : PluginHostLoader.TryPrepare(pluginManifestPath, out PluginHostLoadResult prepareFailure)
+                    ?? throw new InvalidDataException(prepareFailure.FatalMessage);
 
             TelsarenFunction function = AssemblyLoader.LoadAssembly(bootstrap.BytecodePath);
             long sequence = 0;
@@ -214,10 +215,10 @@ internal static class Program
                     TestResult transmittedResult = result with { Output = Array.Empty<TestOutputChunk>() };
                     await SendAsync("testFinished", new TestFinishedPayload(
                         JsonSerializer.SerializeToElement(transmittedResult, TestProtocolJson.Options)));
-                    // Ignored counts as a failure for fail-fast and is also tallied under errors
+                    // A timed-out test counts as a failure for fail-fast and is also tallied under errors
                     // below.
                     if (bootstrap.FailFast &&
-                        result.Status is TestResultStatus.Failed or TestResultStatus.Error or TestResultStatus.Ignored)
+                        result.Status is TestResultStatus.Failed or TestResultStatus.Error or TestResultStatus.TimedOut)
                     {
                         break;
                     }
@@ -230,7 +231,7 @@ internal static class Program
             // Tests never started because of cancellation or fail-fast are absent from results and
             // from every count.
             int failed = results.Count(result => result.Status == TestResultStatus.Failed);
-            int errors = results.Count(result => result.Status is TestResultStatus.Error or TestResultStatus.Ignored);
+            int errors = results.Count(result => result.Status is TestResultStatus.Error or TestResultStatus.TimedOut);
             int skipped = results.Count(result => result.Status == TestResultStatus.Skipped);
             int cancelled = results.Count(result => result.Status == TestResultStatus.Cancelled);
             await SendAsync("finished", new TestRunFinishedPayload(passed, failed, errors, skipped, cancelled));
@@ -264,7 +265,7 @@ internal static class Program
         else
         {
             // The production profile is applied only when no debugger is attached.
-            vm.ConfigureExecutionProfile(VMExecutionProfile.Production);
+            vm.ConfigureExecutionProfile(VMExecutionProfile.Release);
         }
         vm.AppName = bootstrap.Application.Name;
         vm.AppMajorVersion = bootstrap.Application.MajorVersion;
