@@ -285,7 +285,8 @@ internal sealed class ExtensionHostClient
         return new RuntimeError(
             string.IsNullOrWhiteSpace(message) ? "Studio could not complete the requested operation." : message,
             SourceLocation.None,
-            ExceptionTypeName: exceptionType)
+            ErrorCategory.General,
+            exceptionType)
         {
             ExtraFields = extraFields,
         };

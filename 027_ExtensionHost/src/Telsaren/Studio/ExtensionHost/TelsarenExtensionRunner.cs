@@ -32,7 +32,7 @@ internal static class TelsarenExtensionRunner
         try
         {
             vm = new VM.VM();
-            StdLibRegistry.Register(vm, StdLibProfile.ProductWithServices);
+            StdLibRegistry.Register(vm, StdLibProfile.StudioScript);
             vm.SourceCompilationCatalog = TelsarenStudioScriptApiCatalog.Create();
             TelsarenStudioScriptRuntime.Register(vm, client);
             // Cancellation asks the VM to stop rather than aborting the thread. The registration
@@ -110,7 +110,7 @@ internal static class TelsarenExtensionRunner
             // message is sent only for runtime errors.
             debugger?.NotifyTerminated(
                 exitCode: result == InterpretResult.Ok ? vm.ExitCode : 1,
-                failureMessage: result == InterpretResult.RuntimeError ? vm.LastError?.DiagnosticMessage : null);
+                error: result == InterpretResult.RuntimeError ? vm.LastError?.DiagnosticMessage : null);
             return executionResult;
         }
         catch (Exception)

@@ -121,7 +121,7 @@ internal static class TelsarenStudioScriptApiCatalog
                     returnType,
                     member.IsShared,
                     description: member.Description,
-                    returnTypeName: member.ReturnTypeName);
+                    declaredReturnTypeName: member.ReturnTypeName);
             }
         }
     }
