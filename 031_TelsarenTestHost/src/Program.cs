@@ -25,7 +25,7 @@ internal static class Program
     {
         if (args is ["--version"])
         {
-            Console.WriteLine($"Telsaren Studio Test Host protocol {TestProtocolJson.ProtocolVersion}");
+            Console.WriteLine($"Telsaren Studio Test Host protocol {TestProtocolVersions.Protocol}");
             return 0;
         }
         if (args.Length != 0)
@@ -234,7 +234,8 @@ internal static class Program
             int errors = results.Count(result => result.Status is TestResultStatus.Error or TestResultStatus.TimedOut);
             int skipped = results.Count(result => result.Status == TestResultStatus.Skipped);
             int cancelled = results.Count(result => result.Status == TestResultStatus.Cancelled);
-            await SendAsync("finished", new TestRunFinishedPayload(passed, failed, errors, skipped, cancelled));
+            await SendAsync("finished", new TestRunFinishedPayload(passed, failed, errors, skipped, cancelled,
+                (long)results.Sum(result => result.Duration.TotalMilliseconds)));
 
             // Do not wait here for a client stream reader to observe EOF. The
             // parent owns process exit and will terminate this process at its
@@ -307,7 +308,7 @@ internal static class Program
         string expectedKind)
     {
         if (frame is null ||
-            frame.ProtocolVersion != TestProtocolJson.ProtocolVersion ||
+            frame.ProtocolVersion != TestProtocolVersions.Protocol ||
             !frame.InvocationId.Equals(bootstrap.InvocationId, StringComparison.Ordinal) ||
             !frame.MessageKind.Equals(expectedKind, StringComparison.Ordinal))
         {
@@ -370,7 +371,7 @@ internal static class Program
                     return;
                 }
                 // Frames that do not match are ignored and reading continues.
-                if (frame.ProtocolVersion == TestProtocolJson.ProtocolVersion &&
+                if (frame.ProtocolVersion == TestProtocolVersions.Protocol &&
                     frame.InvocationId == bootstrap.InvocationId &&
                     frame.MessageKind == "cancel")
                 {
@@ -440,7 +441,7 @@ internal static class Program
         TestHostBootstrap bootstrap = JsonSerializer.Deserialize<TestHostBootstrap>(line, TestProtocolJson.Options)
             ?? throw new InvalidDataException("Test Host bootstrap data is invalid.");
         // The nonce must be present even though it is not otherwise read here.
-        if (bootstrap.ProtocolVersion != TestProtocolJson.ProtocolVersion ||
+        if (bootstrap.ProtocolVersion != TestProtocolVersions.Protocol ||
             bootstrap.TestingApiVersion != 1 ||
             string.IsNullOrWhiteSpace(bootstrap.InvocationId) ||
             string.IsNullOrWhiteSpace(bootstrap.Nonce) ||
