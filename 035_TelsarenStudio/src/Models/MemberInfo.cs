@@ -1,18 +1,6 @@
 namespace Telsaren.Studio.Models;
 
 /// <summary>
-/// Identifies the kind of member.
-/// </summary>
-public enum MemberKind
-{
-    Constant,
-    Property,
-    Function,
-    Enum,
-    ComputedProperty
-}
-
-/// <summary>
 /// Base class for parsed Object members.
 /// Each member is the full text from its opener to its closer.
 /// </summary>

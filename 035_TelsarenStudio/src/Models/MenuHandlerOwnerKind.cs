@@ -7,4 +7,5 @@ public enum MenuHandlerOwnerKind
 {
     Window = 0,
     App = 1,
+    ClassMethod = 2,
 }

@@ -31,18 +31,6 @@ internal enum MobileSetupItemState
     Blocked
 }
 
-/// <summary>One area's row: identity, verdict, what Studio found, what it needs, and the chosen remedy.</summary>
-internal sealed record MobileSetupChecklistItem(
-    MobileSetupArea Area,
-    MobileSetupItemState State,
-    string Heading,
-    string Status,
-    string? Detail,
-    string? DetectedText,
-    string? RequiredText,
-    IReadOnlyList<string> DiagnosticCodes,
-    string? RemedyText);
-
 /// <summary>Transforms one report into UI-ready checklist rows, including the operator's remembered
 /// journey: a remembered action may park an area that needs action at In progress, Needs Recheck or
 /// Could not complete.</summary>
@@ -314,9 +302,9 @@ internal static class MobileSetupChecklist
             or MobileSetupItemState.Unknown or MobileSetupItemState.NeedsRecheck or MobileSetupItemState.Blocked;
 
         return new MobileSetupChecklistItem(
-            Area: area, State: state, Heading: heading, Status: StatusTextOf(state),
-            Detail: evidenceDetail, DetectedText: DetectedSummary(report, area), RequiredText: RequiredSummary(report, area), DiagnosticCodes: codes,
-            RemedyText: showsRemedy ? FirstRemedy(report, codes) : null);
+            Area: area, State: state, Title: heading, StatusText: StatusTextOf(state),
+            Detail: evidenceDetail, Detected: DetectedSummary(report, area), Required: RequiredSummary(report, area), DiagnosticCodes: codes,
+            NextAction: showsRemedy ? FirstRemedy(report, codes) : null);
     }
 
     /// <summary>Host operating-system ids rendered for operators.</summary>

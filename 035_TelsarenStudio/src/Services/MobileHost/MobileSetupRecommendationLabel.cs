@@ -10,4 +10,8 @@ internal enum MobileSetupRecommendationLabel
     SetupRequired = 2,
     Withdrawn = 3,
     UpgradeRequired = 4,
+    None = 5,
+    AvailableWithSetup = 6,
+    Unsupported = 7,
+    UpdateRequired = 8,
 }

@@ -2,16 +2,6 @@ namespace Telsaren.Studio.Services.MobileHost;
 
 using Telsaren.Studio.Models.MobileDesigner;
 
-/// <summary>Whether a combination carries a recommendation label.</summary>
-internal enum MobileSetupRecommendationLabel
-{
-    /// <summary>
-    /// The default value, so an unset label means no recommendation.
-    /// </summary>
-    None,
-    Recommended
-}
-
 /// <summary>The compatibility view model for one qualified combination.</summary>
 internal sealed record MobileSetupRecommendationEntry(
     MobileCompatibilityCombination Combination,
