@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Text;
-using Telsaren.Development;
 using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Services;
 

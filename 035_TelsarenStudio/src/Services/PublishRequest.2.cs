@@ -1,11 +1,6 @@
 using System;
 using System.IO;
-using Telsaren.Host.Songbird;
-using Telsaren.Host.Sockets;
 using Telsaren.Runtime.Abstractions;
-using Telsaren.Studio.Workbench;
-using Telsaren.UI;
-using Telsaren.UI.CSharp;
 
 namespace Telsaren.Studio.Services;
 

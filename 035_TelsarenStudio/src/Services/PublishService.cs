@@ -14,8 +14,6 @@ using System.Threading.Tasks;
 using Microsoft.NET.HostModel.AppHost;
 using Microsoft.NET.HostModel.Bundle;
 using Telsaren.Compiler;
-using Telsaren.Compiler.Serialisation;
-using Telsaren.Compiler.Validation;
 using Telsaren.DebugProtocol;
 using Telsaren.StdLib.Web.Deployment;
 using Telsaren.Studio.Models;

@@ -1,15 +1,10 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Telsaren.Runtime.Abstractions.Assets;
 using Telsaren.WebCanvas.Client;
 using Telsaren.Printing;
 using Telsaren.StdLib;
 using SkiaSharp;
-using Telsaren.Compiler.Ast;
-using Telsaren.Compiler.Lexer;
-using Telsaren.Compiler.Parser;
 using Telsaren.VM;
-using Telsaren.VM.Renderer;
 using System.Collections.Immutable;
 using System.IO.Compression;
 using System.Net.Http;

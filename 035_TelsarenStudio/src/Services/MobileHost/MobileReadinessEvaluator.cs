@@ -2,7 +2,6 @@ namespace Telsaren.Studio.Services.MobileHost;
 
 using System.Threading;
 using System.Threading.Tasks;
-using Telsaren.Studio.Infrastructure;
 using Telsaren.Studio.Models.MobileDesigner;
 
 /// <summary>
