@@ -3,6 +3,12 @@ using Telsaren.VM;
 
 namespace Telsaren.StdLib;
 
+internal static partial class ShellMethods
+{
+    /// <summary>The state of the Shell instance a method is called on (args[0]), made on first use.</summary>
+    private static ShellState GetState(ReadOnlySpan<Value> args) => StateTable.GetValue(args[0].AsObject, _ => new ShellState());
+}
+
 /// <summary>
 /// Start information for Shell.Launch: the program is started and left to run on its own, so
 /// nothing is redirected.
