@@ -35,22 +35,23 @@ public static partial class MeterBarNatives
 
         // Add throws if the instance already has state, so running the constructor twice on one
         // instance fails.
-        vm.RegisterNativeMethod("MeterBar", "Constructor", 0, (instance, _) => { var s = new State(); States.Add(instance, s); initialise(instance, s.Snapshot); return VMValue.Nil; });
+        vm.RegisterNativeMethod("MeterBar", "Constructor", 0, (_, args) => { var instance = args[0].AsObject; var s = new State(); States.Add(instance, s); initialise(instance, s.Snapshot); return Value.NothingValue; });
         foreach (var member in MeterBarApi.Members.Where(m => m.Kind == WebApiMemberKind.Property))
         {
             // Copied into a local so each closure captures its own member name.
             var name = member.Name;
-            vm.RegisterNativeProperty("MeterBar", name, (instance, _) => GetProperty(name, GetSnapshot(instance)));
+            vm.RegisterNativeProperty("MeterBar", name, (_, args) => GetProperty(name, GetSnapshot(args[0].AsObject)));
             // Readonly properties get no setter, so script writes to them are not routed here.
-            if (!member.IsReadonly) vm.RegisterNativePropertySetter("MeterBar", name, (instance, value) => {
-                Commit(instance, SetProperty(name, GetSnapshot(instance), value, values => SetPropertyList(name, instance, values, defaultColour))); return VMValue.Nil; });
+            if (!member.IsReadonly) vm.RegisterNativePropertySetter("MeterBar", name, (_, args) => {
+                var instance = args[0].AsObject;
+                Commit(instance, SetProperty(name, GetSnapshot(instance), args[1])); return Value.NothingValue; });
         }
         foreach (var method in MeterBarApi.Members.Where(m => m.Kind == WebApiMemberKind.Method && m.Name != "Constructor"))
         {
             var name = method.Name;
             // Registered only so scripts resolve these names with the right arity; every call
             // throws.
-            vm.RegisterNativeMethod("MeterBar", name, method.Parameters.Count, (_, args) => throw new WebApiRuntimeException("MeterBar." + name + " is not emitted by the browser backend."));
+            vm.RegisterNativeMethod("MeterBar", name, method.Parameters.Count, (_, args) => throw new RuntimeError("MeterBar." + name + " is not emitted by the browser backend.", Telsaren.Compiler.SourceLocation.None));
         }
     }
 }

@@ -21,7 +21,7 @@ public static class SegmentedButtonNatives
     public static void Register(Telsaren.VM.VM vm,System.Action<TelsarenInstance,SegmentedButtonModel> initialise,System.Action<TelsarenInstance,SegmentedButtonModel,bool> changed,System.Func<Value,bool> isPicture,string className="SegmentedButton"){
         // The change callback is bound before initialise runs, so notifications raised during
         // setup already reach the instance.
-        vm.RegisterNativeMethod(className,"Constructor",0,(v,a)=>{var i=a[0].AsObject;var m=GetModel(i);m.Changed=s=>changed(i,m,s);v.BeginNativeMutation(i);try{initialise(i,m);}finally{v.EndNativeMutation();}return Value.NothingValue;});
+        vm.RegisterNativeMethod(className,"Constructor",0,(v,a)=>{var i=a[0].AsObject;var m=GetModel(i);m.Changed=s=>changed(i,m,s);initialise(i,m);return Value.NothingValue;});
         Prop("SegmentCount",m=>Value.Int(m.Rows.Count));Prop("SelectionMode",m=>Value.Int(m.Multiple?1:0),(m,v)=>m.SetMultiple(v.AsInt));Prop("AllowEmptySelection",m=>Value.Bool(m.AllowEmptySelection),(m,v)=>m.SetAllowEmpty(v.AsBool));Prop("EqualSegmentWidths",m=>Value.Bool(m.EqualSegmentWidths),(m,v)=>m.SetEqualWidths(v.AsBool));Prop("SelectedSegmentIndex",m=>Value.Int(m.SingleIndex),(m,v)=>m.SelectSingle(v.AsInt));Prop("SelectedSegmentText",m=>Value.Str(m.SingleIndex<0?"":m.Rows[m.SingleIndex].Text));Prop("SelectedSegmentIndexes",m=>vm.CreateArray(m.SelectedIndexes.Select(i=>Value.Int(i)).ToList()));
         // SetSegmentIcon validates the index before the type check, so a bad index fails first. If
         // setting the icon does not change the revision (the same icon again), Changed(false) is
@@ -30,7 +30,7 @@ public static class SegmentedButtonNatives
 
         // Each name may map to several member aliases, and each alias gets the same getter and
         // optional setter.
-        void Prop(string name,System.Func<SegmentedButtonModel,Value> get,System.Action<SegmentedButtonModel,Value>? set=null){foreach(string member in SegmentedButtonApi.NamesFor(name)){vm.RegisterNativeProperty(className,member,(v,a)=>{var i=a[0].AsObject;var m=GetModel(i);v.BeginNativeMutation(i);try{return get(m);}finally{v.EndNativeMutation();}});if(set!=null)vm.RegisterNativePropertySetter(className,member,(v,a)=>{var i=a[0].AsObject;var m=GetModel(i);v.BeginNativeMutation(i);try{set(m,a[1]);return Value.NothingValue;}finally{v.EndNativeMutation();}});}}
+        void Prop(string name,System.Func<SegmentedButtonModel,Value> get,System.Action<SegmentedButtonModel,Value>? set=null){foreach(string member in SegmentedButtonApi.NamesFor(name)){vm.RegisterNativeProperty(className,member,(v,a)=>{var i=a[0].AsObject;var m=GetModel(i);return get(m);});if(set!=null)vm.RegisterNativePropertySetter(className,member,(v,a)=>{var i=a[0].AsObject;var m=GetModel(i);set(m,a[1]);return Value.NothingValue;});}}
         void Method(string name,int arity,System.Func<TelsarenInstance,SegmentedButtonModel,Value[],Value> call){foreach(string member in SegmentedButtonApi.NamesFor(name))vm.RegisterNativeMethod(className,member,arity,(v,a)=>{var i=a[0].AsObject;return call(i,GetModel(i),a.ToArray());});}
         // Tags are keyed by row Id before the edit and re-laid by Id afterwards, so they follow
         // their segments through insert, remove and move. New rows get Nothing. For example, tags
