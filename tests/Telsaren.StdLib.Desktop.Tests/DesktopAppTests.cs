@@ -14,24 +14,29 @@ namespace Telsaren.StdLib.Desktop.Tests;
 public sealed class DesktopAppTests
 {
     private const string WindowWithButton = """
-        Class App Inherits DesktopApplication
+        Class MainWindow Inherits Window
           Property OkButton As Button
-          Property MainWindow As Window
 
-          Event Opening(args() As String)
-            MainWindow = New Window()
-            MainWindow.Title = "Greeting"
+          Constructor()
+            Super.Constructor()
+            Me.Title = "Greeting"
             OkButton = New Button()
             OkButton.Text = "OK"
-            MainWindow.AddControl(OkButton)
+            Me.AddControl(OkButton)
             AddHandler OkButton.Pressed, AddressOf OkButton_Pressed
-            MainWindow.Show()
-          End Event
+          End Constructor
 
           Sub OkButton_Pressed()
             Print("pressed " + OkButton.Text)
-            MainWindow.Close()
+            Self.Close()
           End Sub
+        End Class
+
+        Class App Inherits DesktopApplication
+          Event Opening(args() As String)
+            Var window As MainWindow = New MainWindow()
+            window.Show()
+          End Event
         End Class
         """;
 
@@ -59,7 +64,7 @@ public sealed class DesktopAppTests
         window.MouseUp(centre, MouseButton.Left);
 
         PumpUntil(() => vmThread.Join(0) ? window : null);
-        Assert.Equal(InterpretResult.Ok, result);
+        Assert.True(result == InterpretResult.Ok, vm.LastError?.ToString());
         Assert.Equal("pressed OK", output.ToString().Trim());
     }
 
