@@ -249,11 +249,11 @@ internal static class Program
         {
             // Stops the parent monitor before awaiting it; the control monitor ends when its frame
             // read completes.
-            executionCancellation.Dispose();
             parentCancellation.Cancel();
             await parentMonitor;
             parentCancellation.Dispose();
             await cancellationMonitor;
+            executionCancellation.Dispose();
         }
     }
 
