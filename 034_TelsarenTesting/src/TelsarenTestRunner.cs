@@ -85,7 +85,7 @@ public static class TelsarenTestRunner
                 if (outcome.Status == TestResultStatus.Passed)
                     outcome = Classify(session, error, cancellationToken);
                 else
-                    secondary = Classify(session, error, cancellationToken).Exception;
+                    secondary = Describe(session, error);
             }
         }
         catch (Exception error)
@@ -135,15 +135,24 @@ public static class TelsarenTestRunner
                 case SkipTestSignal skip:
                     return new Outcome(TestResultStatus.Skipped, SkipReason: skip.Reason);
             }
+        }
+        return new Outcome(TestResultStatus.Error, Exception: Describe(session, error));
+    }
+
+    /// <summary>A script exception with its script call stack; any other failure as the session reports it.</summary>
+    private static TestExceptionInfo Describe(ITestExecutionSession? session, Exception error)
+    {
+        if (error is RuntimeError runtimeError)
+        {
             var frames = session?.GetCallStackForHost(runtimeError) ?? [];
-            return new Outcome(TestResultStatus.Error, Exception: new TestExceptionInfo(
+            return new TestExceptionInfo(
                 runtimeError.ExceptionTypeName,
                 runtimeError.Message,
                 runtimeError.Location,
-                frames.Select(frame => new TestStackFrame(frame.Name, frame.Location.File, frame.Location.Line)).ToArray()));
+                frames.Select(frame => new TestStackFrame(frame.Name, frame.Location.File, frame.Location.Line)).ToArray());
         }
-        return new Outcome(TestResultStatus.Error, Exception: session?.DescribeHostFailure(error)
-            ?? new TestExceptionInfo(error.GetType().Name, error.Message, SourceLocation.None, []));
+        return session?.DescribeHostFailure(error)
+            ?? new TestExceptionInfo(error.GetType().Name, error.Message, SourceLocation.None, []);
     }
 
     /// <summary>An interpreted test session: a fresh VM with the standard library and the testing API.</summary>
