@@ -265,7 +265,7 @@ internal static class Program
         }
         else
         {
-            // The production profile is applied only when no debugger is attached.
+            // The release profile is applied only when no debugger is attached.
             vm.ConfigureExecutionProfile(VMExecutionProfile.Release);
         }
         vm.AppName = bootstrap.Application.Name;
