@@ -249,11 +249,11 @@ internal static class Program
         {
             // Stops the parent monitor before awaiting it; the control monitor ends when its frame
             // read completes.
-            executionCancellation.Dispose();
             parentCancellation.Cancel();
             await parentMonitor;
             parentCancellation.Dispose();
             await cancellationMonitor;
+            executionCancellation.Dispose();
         }
     }
 
@@ -265,7 +265,7 @@ internal static class Program
         }
         else
         {
-            // The production profile is applied only when no debugger is attached.
+            // The release profile is applied only when no debugger is attached.
             vm.ConfigureExecutionProfile(VMExecutionProfile.Release);
         }
         vm.AppName = bootstrap.Application.Name;
