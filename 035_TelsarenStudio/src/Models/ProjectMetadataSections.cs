@@ -190,6 +190,22 @@ public sealed class WindowsSigningMetadata
     public string TimestampUrl { get; set; } = "";
     public string PackagePublisher { get; set; } = "";
 
+    /// <summary>Azure Artifact Signing's own timestamp server, used while TimestampUrl is blank.</summary>
+    public const string DefaultTimestampUrl = "http://timestamp.acs.microsoft.com";
+
+    /// <summary>Endpoint, account and certificate profile are all set, so a package can be signed.</summary>
+    public bool HasAzureArtifactSigningConfiguration() =>
+        !string.IsNullOrWhiteSpace(AzureEndpoint) && !string.IsNullOrWhiteSpace(AzureAccountName)
+        && !string.IsNullOrWhiteSpace(AzureCertificateProfileName);
+
+    /// <summary>Any Azure signing field is set.</summary>
+    public bool HasPartialAzureArtifactSigningConfiguration() =>
+        !string.IsNullOrWhiteSpace(AzureEndpoint) || !string.IsNullOrWhiteSpace(AzureAccountName)
+        || !string.IsNullOrWhiteSpace(AzureCertificateProfileName) || !string.IsNullOrWhiteSpace(AzureCorrelationId);
+
+    public string ResolveTimestampUrl() =>
+        string.IsNullOrWhiteSpace(TimestampUrl) ? DefaultTimestampUrl : TimestampUrl.Trim();
+
     public bool IsEmpty() => ContentEquals(new WindowsSigningMetadata());
 
     public WindowsSigningMetadata DeepClone() => (WindowsSigningMetadata)MemberwiseClone();
