@@ -25,11 +25,9 @@ public sealed class PluginLibraryService
     private sealed class SemanticVersionPrecedence : IComparer<SemanticVersion>
     {
         public static SemanticVersionPrecedence Instance { get; } = new();
-        public int Compare(SemanticVersion? left, SemanticVersion? right)
+        public int Compare(SemanticVersion left, SemanticVersion right)
         {
-            // Callers must not pass null; the null-forgiving operators turn a null into a
-            // NullReferenceException.
-            int ordinary = left!.Major.CompareTo(right!.Major); if (ordinary != 0) return ordinary;
+            int ordinary = left.Major.CompareTo(right.Major); if (ordinary != 0) return ordinary;
             ordinary = left.Minor.CompareTo(right.Minor); if (ordinary != 0) return ordinary;
             ordinary = left.Patch.CompareTo(right.Patch); if (ordinary != 0) return ordinary;
             // A release outranks any prerelease of the same major.minor.patch, for example 1.2.0 >

@@ -87,7 +87,7 @@ public sealed record PublishRequest(
     IReadOnlyList<EventHandlerSourceInfo>? EventHandlerSources = null,
     IBuiltInApiCatalog? BuiltInApiCatalog = null,
     IReadOnlyList<CompilationError>? PreflightErrors = null,
-    CompilationTargetKind Target = CompilationTargetKind.MacConsole,
+    CompilationTargetKind Target = CompilationTargetKind.CommandLine,
     WebDeploymentInput? WebDeploymentInput = null,
     byte[]? WebCanvasClientImage = null,
     WebPublishSettings? WebPublishing = null,

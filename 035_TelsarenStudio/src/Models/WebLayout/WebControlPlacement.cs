@@ -13,7 +13,7 @@ public readonly record struct WebControlPlacement(
     /// <summary>Horizontal span measured in grid columns.</summary>
     int ColumnSpan,
     /// <summary>Vertical span measured in fixed-height grid rows.</summary>
-    int RowSpan = DefaultRowSpan,
+    int RowSpan = WebControlPlacement.DefaultRowSpan,
     /// <summary>Whether the control is fixed-height or scrollable at this breakpoint.</summary>
     WebHeightMode HeightMode = WebHeightMode.FixedHeight)
 {
