@@ -1247,7 +1247,7 @@ public static class SolutionReader
             metadata.ControlLibrary = new VisualDesignerLibraryMetadata {
                 ViewMode = Enum.TryParse<ControlLibraryViewMode>(
                     controlLibraryElement.Element("ViewMode")?.Value, ignoreCase: true, out var viewMode)
-                    ? viewMode : ControlLibraryViewMode.Flat,
+                    ? viewMode : ControlLibraryViewMode.Alphabetical,
                 IncludeUiControlSubclasses = !bool.TryParse(controlLibraryElement.Element("IncludeUiControlSubclasses")?.Value, out var includeNormal) || includeNormal,
                 IncludeOptInClasses = bool.TryParse(controlLibraryElement.Element("IncludeOptInClasses")?.Value, out var includeOptIn) && includeOptIn
             };

@@ -35,7 +35,7 @@ public sealed class DesktopBehaviorMetadata
 
 public sealed class VisualDesignerLibraryMetadata
 {
-    public ControlLibraryViewMode ViewMode { get; set; } = ControlLibraryViewMode.Flat;
+    public ControlLibraryViewMode ViewMode { get; set; } = ControlLibraryViewMode.Alphabetical;
     public bool IncludeUiControlSubclasses { get; set; } = true;
     public bool IncludeOptInClasses { get; set; }
 
