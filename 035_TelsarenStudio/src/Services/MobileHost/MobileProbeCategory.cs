@@ -9,4 +9,5 @@ internal enum MobileProbeCategory
     ToolInventory = 1,
     DeviceDetail = 2,
     SigningInventory = 3,
+    Local = 4,
 }
