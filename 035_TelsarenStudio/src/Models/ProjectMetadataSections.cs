@@ -35,7 +35,7 @@ public sealed class DesktopBehaviorMetadata
 
 public sealed class VisualDesignerLibraryMetadata
 {
-    public ControlLibraryViewMode ViewMode { get; set; } = ControlLibraryViewMode.Flat;
+    public ControlLibraryViewMode ViewMode { get; set; } = ControlLibraryViewMode.Alphabetical;
     public bool IncludeUiControlSubclasses { get; set; } = true;
     public bool IncludeOptInClasses { get; set; }
 
@@ -189,6 +189,22 @@ public sealed class WindowsSigningMetadata
     public string AzureCorrelationId { get; set; } = "";
     public string TimestampUrl { get; set; } = "";
     public string PackagePublisher { get; set; } = "";
+
+    /// <summary>Azure Artifact Signing's own timestamp server, used while TimestampUrl is blank.</summary>
+    public const string DefaultTimestampUrl = "http://timestamp.acs.microsoft.com";
+
+    /// <summary>Endpoint, account and certificate profile are all set, so a package can be signed.</summary>
+    public bool HasAzureArtifactSigningConfiguration() =>
+        !string.IsNullOrWhiteSpace(AzureEndpoint) && !string.IsNullOrWhiteSpace(AzureAccountName)
+        && !string.IsNullOrWhiteSpace(AzureCertificateProfileName);
+
+    /// <summary>Any Azure signing field is set.</summary>
+    public bool HasPartialAzureArtifactSigningConfiguration() =>
+        !string.IsNullOrWhiteSpace(AzureEndpoint) || !string.IsNullOrWhiteSpace(AzureAccountName)
+        || !string.IsNullOrWhiteSpace(AzureCertificateProfileName) || !string.IsNullOrWhiteSpace(AzureCorrelationId);
+
+    public string ResolveTimestampUrl() =>
+        string.IsNullOrWhiteSpace(TimestampUrl) ? DefaultTimestampUrl : TimestampUrl.Trim();
 
     public bool IsEmpty() => ContentEquals(new WindowsSigningMetadata());
 
