@@ -257,5 +257,7 @@ internal static class URLMethods
     /// <summary>
     /// This accepts either a plain string address or a URL value.
     /// </summary>
+    internal static string RequestBody(Value value) => Text(value);
+
     internal static string RequestAddress(Value value) => value.IsString ? value.AsString : State(value).Href;
 }

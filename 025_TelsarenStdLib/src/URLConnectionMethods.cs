@@ -80,8 +80,9 @@ static partial class URLConnectionMethods
 
     internal static void Register(IExecutionNativeRegistry vm)
     {
-        vm.RegisterNativeMethod("URLConnection", "Constructor", 0, static (_, _) =>
+        vm.RegisterNativeMethod("URLConnection", "Constructor", 0, static (execution, args) =>
         {
+            StateTable.AddOrUpdate(args[0].AsObject, new URLConnectionState(NativeResourceScope.For(execution)));
             return Value.NothingValue;
         });
 
@@ -106,9 +107,9 @@ static partial class URLConnectionMethods
                 vm2,
                 instance,
                 state,
-                ((VM.VM)vm2).Memory.GetString(args[1].AsObject),
+                args[1].AsString,
                 RequestAddress(args[2]),
-                args[2].AsObject is TelsarenInstance(Class: { Name: "HTTPRequest" }));
+                args[2].AsObject is { Class.Name: "HTTPRequest" });
         });
 
         vm.RegisterNativeMethod("URLConnection", "Send", 2, static (owner, args) =>
@@ -129,16 +130,16 @@ static partial class URLConnectionMethods
                 owner,
                 instance,
                 state,
-                ((VM.VM)owner).Memory.GetString(args[1].AsObject),
+                args[1].AsString,
                 RequestAddress(args[2]),
-                args[2].AsObject is TelsarenInstance(Class: { Name: "HTTPRequest" }));
+                args[2].AsObject is { Class.Name: "HTTPRequest" });
             return Value.NothingValue;
         });
 
         vm.RegisterNativeMethod("URLConnection", "SetRequestContent", 2, static (vm2, args) =>
         {
             var state = GetState(args);
-            var mimeType = vm2.Memory.GetString(args[2].AsObject);
+            var mimeType = args[2].AsString;
             state.RequestBodyContent = URLMethods.RequestBody(args[1]);
             state.RequestBodyBytes = null;
             state.RequestBodyMimeType = mimeType;
@@ -149,7 +150,7 @@ static partial class URLConnectionMethods
         vm.RegisterNativeMethod("URLConnection", "SetRequestContent", 1, static (vm2, args) =>
         {
             var state = GetState(args);
-            var strVal = vm2.Memory.GetString(args[1].AsObject);
+            var strVal = args[1].AsString;
 
             state.RequestBodyContent = strVal;
             state.RequestBodyBytes = null;
@@ -171,7 +172,7 @@ static partial class URLConnectionMethods
         vm.RegisterNativeMethod("URLConnection", "RequestHeader", 1, static (vm2, args) =>
         {
             var state = GetState(args);
-            var name = vm2.Memory.GetString(args[1].AsObject);
+            var name = args[1].AsString;
 
             if (state.RequestHeaders.Remove(name))
                 return Value.True;
@@ -181,8 +182,8 @@ static partial class URLConnectionMethods
         vm.RegisterNativeMethod("URLConnection", "RequestHeader", 2, static (vm2, args) =>
         {
             var state = GetState(args);
-            var name = vm2.Memory.GetString(args[1].AsObject);
-            var value = vm2.Memory.GetString(args[2].AsObject);
+            var name = args[1].AsString;
+            var value = args[2].AsString;
 
             state.RequestHeaders[name] = value;
             return Value.NothingValue;
@@ -203,9 +204,9 @@ static partial class URLConnectionMethods
                 vm2,
                 instance,
                 state,
-                vm2.Memory.GetString(args[1].AsObject),
+                args[1].AsString,
                 RequestAddress(args[2]),
-                args[2].AsObject is TelsarenInstance(Class: { Name: "HTTPRequest" }));
+                args[2].AsObject is { Class.Name: "HTTPRequest" });
             return Value.NothingValue;
         });
 
@@ -220,10 +221,10 @@ static partial class URLConnectionMethods
                 vm2,
                 instance,
                 state,
-                vm2.Memory.GetString(sendArgs[0].AsObject),
+                sendArgs[0].AsString,
                 RequestAddress(sendArgs[1]),
-                sendArgs[2].AsObject.ObjectTaskCancellationToken,
-                sendArgs[1].AsObject is TelsarenInstance(Class: { Name: "HTTPRequest" }));
+                vm2.GetCancellationToken(sendArgs[2]),
+                sendArgs[1].AsObject is { Class.Name: "HTTPRequest" });
         });
 
         vm.RegisterNativeMethod("URLConnection", "Disconnect", 0, static (_, args) =>
@@ -234,6 +235,11 @@ static partial class URLConnectionMethods
     }
 
     private static string RequestAddress(Value value) => URLMethods.RequestAddress(value);
+
+    private static URLConnectionState GetState(ReadOnlySpan<Value> args)
+        => StateTable.TryGetValue(args[0].AsObject, out var state)
+            ? state
+            : throw new RuntimeError("URLConnection has not been constructed.", Telsaren.Compiler.SourceLocation.None, ErrorCategory.Network);
 
     private static bool GetBoolField(TelsarenInstance instance, string name)
         => instance.TryGetField(name, out var v) && v.AsBool;
@@ -490,7 +496,7 @@ static partial class URLConnectionMethods
         Action<RuntimeError> onFailure)
     {
         var decision = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-        scope.PostCallback(owner =>
+        if (!scope.PostCallback(owner =>
         {
             // A callback that starts after the HTTP side has given up does nothing. The awaiting
             // task has already failed with a cancellation.
@@ -503,7 +509,7 @@ static partial class URLConnectionMethods
                 if (deadline.IsCancellationRequested) owner.DiscardError(error);
                 else onFailure(error);
             }
-        }, () => decision.TrySetCanceled());
+        })) decision.TrySetCanceled();
         // The returned task completes by the deadline even if the owner never runs the callback.
         // The cancel action posted alongside it covers the case where the scope drops the
         // callback.
