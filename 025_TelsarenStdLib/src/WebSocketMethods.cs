@@ -32,8 +32,8 @@ internal static partial class WebSocketMethods
 		registry.RegisterNativeMethod("WebSocket", "SetRequestHeader", 2, (_, args) =>
 		{
 			var state = State(args);
-			string name = args[1].AsStrView().ToString();
-			string value = args[2].AsStrView().ToString();
+			string name = args[1].AsString;
+			string value = args[2].AsString;
 			ValidateRequestHeader(name, value);
 			EnsureDisconnected(state);
 			state.Headers[name] = value;
@@ -44,7 +44,7 @@ internal static partial class WebSocketMethods
 		{
 			var state = State(args);
 			EnsureDisconnected(state);
-			string url = args[1].AsStrView().ToString();
+			string url = args[1].AsString;
 			var connection = new Connection();
 			try
 			{
@@ -61,12 +61,12 @@ internal static partial class WebSocketMethods
 				connection.Client.Dispose();
 				throw ProtocolError("Invalid WebSocket request header.");
 			}
-			if (execution.Options.AllowUntrustedCertificates)
+			if (args[0].AsObject.TryGetField("ValidateCertificate", out var validate) && validate.IsBool && !validate.AsBool)
 				connection.Client.Options.RemoteCertificateValidationCallback = (_, _, _, _) => true;
 			// This is stored before connecting, so Abort can cancel a handshake in progress and
 			// EnsureDisconnected rejects a second connect.
 			state.Connection = connection;
-			return execution.StartOwned(async token =>
+			return SocketOperation.Start(execution, args[0], GetTimeout(args[0].AsObject), async token =>
 			{
 				try
 				{
@@ -81,16 +81,15 @@ internal static partial class WebSocketMethods
 				}
 			},
 				error => TCPClientMethods.CreateSocketError(
-					$"WebSocket connection failed: {error.Message}", MapWebSocketError(error)),
-				() => Abort(state));
+					$"WebSocket connection failed: {error.Message}", MapWebSocketError(error)));
 		});
 
 		registry.RegisterNativeMethod("WebSocket", "SendAsync", 1, (execution, args) =>
 		{
 			var state = State(args);
 			var connection = Connected(state);
-			string message = args[1].AsStrView().ToString();
-			return execution.StartOwned(
+			string message = args[1].AsString;
+			return SocketOperation.Start(execution, args[0], GetTimeout(args[0].AsObject),
 				token => connection.QueueWrite(token, ct => connection.Client.SendAsync(
 					System.Text.Encoding.UTF8.GetBytes(message).AsMemory(), WebSocketMessageType.Text, true, ct).AsTask()),
 				error => MapError(connection, error));
@@ -98,34 +97,34 @@ internal static partial class WebSocketMethods
 
 		registry.RegisterNativeMethod("WebSocket", "ReceiveAsync", 0, (execution, args) =>
 		{
-			var instance = args[0].AsTelsaren();
+			var instance = args[0].AsObject;
 			var state = State(args);
 			var connection = Connected(state);
-			return execution.StartOwned(connection.ReceiveAsync,
-				error => MapError(connection, error),
+			return SocketOperation.Start(execution, args[0], GetTimeout(instance), connection.ReceiveAsync,
 				(_, result) => Value.Str(result.Message),
-				result => result.Closed,
-				(owner, _) => FireClosedEvent(owner, instance, state, connection));
+				error => MapError(connection, error),
+				onDelivered: (owner, _) => FireClosedEvent(owner, instance, state, connection),
+				hasEvent: result => result.Closed);
 		});
 
 		registry.RegisterNativeMethod("WebSocket", "CloseAsync", 0, (execution, args) =>
 		{
-			var instance = args[0].AsTelsaren();
+			var instance = args[0].AsObject;
 			var state = State(args);
 			var connection = Connected(state);
 			// Closing is marked before the close is queued, so Connected rejects any further send,
 			// receive or close.
 			connection.BeginClose();
-			return execution.StartOwned(async token =>
+			return SocketOperation.Start(execution, args[0], GetTimeout(instance), async token =>
 			{
 				await connection.QueueWrite(token,
 					ct => connection.Client.CloseAsync(WebSocketCloseStatus.NormalClosure, "Closing", ct),
 					true).ConfigureAwait(false);
 				return true;
 			},
-				error => MapError(connection, error),
 				(_, _) => default,
-				(owner, _) => FireClosedEvent(owner, instance, state, connection));
+				error => MapError(connection, error),
+				onDelivered: (owner, _) => FireClosedEvent(owner, instance, state, connection));
 		});
 
 		registry.RegisterNativeMethod("WebSocket", "Abort", 0, (execution, args) =>
@@ -284,6 +283,9 @@ internal static partial class WebSocketMethods
 				TCPClientMethods.SocketErrorCode.AlreadyConnected);
 		}
 	}
+
+	private static ClientState State(ReadOnlySpan<Value> args) =>
+		StateTable.GetValue(args[0].AsObject, static _ => new ClientState());
 
 	private static Connection Connected(ClientState state)
 	{
