@@ -6,15 +6,14 @@ internal static class WebPageMethods
 {
     public static void Register(VM.VM vm)
     {
-        // The native hooks cast Self to WebPage, so they assume they run only on WebPage
-        // instances.
-        vm.RegisterNativeProperty("WebPage", "Title", _ => new TelsarenString(((WebPage)vm.Self!).Title));
-        vm.RegisterNativePropertySetter("WebPage", "Title", args =>
+        // The title is kept on the page instance; Show makes the page the active one.
+        vm.RegisterNativeProperty("WebPage", "Title", (_, args) => args[0].AsObject.TryGetField("$title", out var title) ? title : Value.Str(""));
+        vm.RegisterNativePropertySetter("WebPage", "Title", (_, args) =>
         {
-            ((WebPage)vm.Self!).Title = ((TelsarenString)args[0]).Value;
-            // The setter returns null because an assignment gives back no value.
-            return null;
+            args[0].AsObject.SetField("$title", Value.Str(args[1].AsString));
+            // The setter returns Nothing because an assignment gives back no value.
+            return Value.NothingValue;
         });
-        vm.RegisterNativeMethod("WebPage", "Show", 0, _ => ((WebPage)vm.Self!).Show());
+        vm.RegisterNativeMethod("WebPage", "Show", 0, (v, args) => { v.ShowWebPage(args[0].AsObject); return Value.NothingValue; });
     }
 }

@@ -32,10 +32,16 @@ internal static class WebSessionMethods
         vm.RegisterNativeProperty("WebSession", "DisplayName", (v,_) => Value.Str(RequireContext(v).DisplayName));
         vm.RegisterNativeProperty("WebSession", "Roles", (v,_) => v.CreateArray(RequireContext(v).Roles.Select(Value.Str).ToList()));
         vm.RegisterNativeProperty("WebSession", "RememberedUserIdentifier", (v,_) => Value.Str(RequireRememberedContext(v).RememberedUserIdentifier));
-        // Arity 2 counts the receiver, so the single script argument is a[1]; an account version
-        // is trimmed and held to the user-identifier cap of 256.
+        // a[1] is the lifetime and a[2] the account version, which is trimmed and held to the
+        // user-identifier cap of 256. The script awaits the save as a Task of Boolean.
         vm.RegisterNativeMethod("WebSession","RememberLogin",2,(v,a) =>
-            Value.Bool(RequireRememberedContext(v).RememberLogin(RequireBoundedNonEmptyString(a[1],"accountVersion",MaximumUserIdentifierLength))));
+        {
+            var saving=RequireRememberedContext(v).RememberLogin(DurationBackend.ToTimeSpan(a[1],"WebSession.RememberLogin"),
+                RequireBoundedNonEmptyString(a[2],"accountVersion",MaximumUserIdentifierLength));
+            var operation=v.NativeExecution.BeginNativeOperation();
+            _=CompleteRememberLoginAsync(saving,operation);
+            return operation.BorrowedTask;
+        });
         vm.RegisterNativeMethod("WebSession","RestoreRememberedLogin",3,(v,a) =>
             Value.Bool(RequireRememberedContext(v).RestoreRememberedLogin(
                 RequireBoundedNonEmptyString(a[1],"accountVersion",MaximumUserIdentifierLength),
