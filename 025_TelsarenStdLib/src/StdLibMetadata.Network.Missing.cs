@@ -51,3 +51,16 @@ public static partial class StdLibMetadata
         r.RegisterProperty("NetworkException", "URL", TypeSymbol.String, true, false, "The URL of the failed request.");
     }
 }
+
+public static partial class StdLibMetadata
+{
+    // The Web control enums, named as 011 WebStdLib registers their values.
+    private static void RegisterButtonStyleMembers(BuiltInTypeRegistry r) =>
+        RegisterEnumValues(r, "ButtonStyle", TypeSymbol.ButtonStyle, "Primary", "Secondary", "Destructive");
+
+    private static void RegisterSelectionModeMembers(BuiltInTypeRegistry r) =>
+        RegisterEnumValues(r, "SelectionMode", TypeSymbol.SelectionMode, "Single", "Multiple");
+
+    private static void RegisterImageStretchMembers(BuiltInTypeRegistry r) =>
+        RegisterEnumValues(r, "ImageStretch", TypeSymbol.ImageStretch, "None", "Fill", "Uniform", "UniformToFill");
+}
