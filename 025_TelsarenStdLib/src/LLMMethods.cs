@@ -23,6 +23,8 @@ internal static class LLMMethods
 
     private static readonly ConditionalWeakTable<TelsarenInstance, ClientState> Clients = new();
     private static readonly ConditionalWeakTable<TelsarenInstance, LlmMessage> Messages = new();
+    private static readonly ConditionalWeakTable<TelsarenInstance, LlmResponse> Responses = new();
+    private static readonly ConditionalWeakTable<TelsarenInstance, StrongBox<LlmRequestOptions>> Options = new();
 
     private const string OpenAiUrl = "https://api.openai.com/v1";
     private const string AnthropicUrl = "https://api.anthropic.com";
@@ -35,6 +37,9 @@ internal static class LLMMethods
         RegisterFactories(registry);
         RegisterClient(registry);
         RegisterMessage(registry);
+        RegisterGenerate(registry);
+        RegisterResponse(registry);
+        RegisterRequestOptions(registry);
     }
 
     private static void RegisterFactories(IExecutionNativeRegistry registry)
@@ -85,6 +90,105 @@ internal static class LLMMethods
         registry.RegisterNativeProperty("LLMMessage", "ReasoningSummary", (_, args) => Value.Str(Message(args).ReasoningSummary ?? ""));
     }
 
+    /// <summary>
+    /// GenerateAsync streams one turn through the client and completes its Task with an
+    /// LLMResponse. The two-argument form takes either request options or a cancellation token.
+    /// </summary>
+    private static void RegisterGenerate(IExecutionNativeRegistry registry)
+    {
+        registry.RegisterNativeMethod("LLMClient", "GenerateAsync", 1, (execution, args) =>
+            Generate(execution, args[0], args[1], new LlmRequestOptions(), CancellationToken.None));
+        registry.RegisterNativeMethod("LLMClient", "GenerateAsync", 2, (execution, args) =>
+            args[2].IsObject && Options.TryGetValue(args[2].AsObject, out var options)
+                ? Generate(execution, args[0], args[1], options.Value!, CancellationToken.None)
+                : Generate(execution, args[0], args[1], new LlmRequestOptions(), execution.GetCancellationToken(args[2])));
+        registry.RegisterNativeMethod("LLMClient", "GenerateAsync", 3, (execution, args) =>
+            Generate(execution, args[0], args[1], RequestOptions(args[2]), execution.GetCancellationToken(args[3])));
+    }
+
+    private static Value Generate(ITelsarenExecution execution, Value client, Value messages, LlmRequestOptions options, CancellationToken token)
+    {
+        var state = client.IsObject && Clients.TryGetValue(client.AsObject, out var found)
+            ? found
+            : throw new RuntimeError("Expected an LLMClient.", SourceLocation.None, ErrorCategory.TypeMismatch);
+        if (state.IsClosed)
+            throw new RuntimeError("The LLMClient is closed.", SourceLocation.None, ErrorCategory.InvalidArgument);
+        if (!messages.IsArray || messages.AsArray is not TelsarenArray array)
+            throw new RuntimeError("GenerateAsync expects Array(Of LLMMessage).", SourceLocation.None, ErrorCategory.TypeMismatch);
+        var list = array.Select(item => item.IsObject && Messages.TryGetValue(item.AsObject, out var message)
+            ? message
+            : throw new RuntimeError("GenerateAsync expects Array(Of LLMMessage).", SourceLocation.None, ErrorCategory.TypeMismatch)).ToList();
+        options.Validate(state.Client.Provider);
+        return SocketOperation.Start(execution, client, Timeout.InfiniteTimeSpan,
+            async operation =>
+            {
+                using var linked = CancellationTokenSource.CreateLinkedTokenSource(operation, token);
+                return await state.Client.GenerateWithToolsAsync(list, [], options, _ => ValueTask.CompletedTask, linked.Token).ConfigureAwait(false);
+            },
+            Response);
+    }
+
+    private static void RegisterResponse(IExecutionNativeRegistry registry)
+    {
+        registry.RegisterNativeProperty("LLMResponse", "Text", (_, args) => Value.Str(ResponseOf(args).Message.Text));
+        registry.RegisterNativeProperty("LLMResponse", "FinishReason", (_, args) => Value.Int((int)ResponseOf(args).FinishReason));
+        registry.RegisterNativeProperty("LLMResponse", "ProviderFinishReason", (_, args) => Value.Str(ResponseOf(args).ProviderFinishReason));
+        registry.RegisterNativeProperty("LLMResponse", "ReasoningSummary", (_, args) => Value.Str(ResponseOf(args).Message.ReasoningSummary ?? ""));
+        registry.RegisterNativeProperty("LLMResponse", "RequestID", (_, args) => Value.Str(ResponseOf(args).RequestId ?? ""));
+        registry.RegisterNativeProperty("LLMResponse", "RequiresToolResults", (_, args) => Value.Bool(ResponseOf(args).Message.ToolCalls.Count > 0));
+        registry.RegisterNativeProperty("LLMResponse", "Message", (execution, args) => MessageValue(execution, ResponseOf(args).Message));
+    }
+
+    /// <summary>The options that map one to one onto the library's request options.</summary>
+    private static void RegisterRequestOptions(IExecutionNativeRegistry registry)
+    {
+        registry.RegisterNativeMethod("LLMRequestOptions", "Constructor", 0, (_, args) =>
+        {
+            Options.AddOrUpdate(args[0].AsObject, new StrongBox<LlmRequestOptions>(new LlmRequestOptions()));
+            return Value.NothingValue;
+        });
+        registry.RegisterNativeProperty("LLMRequestOptions", "MaximumOutputTokens", (_, args) => Value.Int(RequestOptions(args[0]).MaximumOutputTokens));
+        registry.RegisterNativePropertySetter("LLMRequestOptions", "MaximumOutputTokens", (_, args) =>
+        {
+            var box = OptionsBox(args[0]);
+            box.Value = box.Value! with { MaximumOutputTokens = checked((int)args[1].AsIntegral) };
+            return Value.NothingValue;
+        });
+        registry.RegisterNativeProperty("LLMRequestOptions", "ExposeReasoningSummary", (_, args) => Value.Bool(RequestOptions(args[0]).ExposeReasoningSummary));
+        registry.RegisterNativePropertySetter("LLMRequestOptions", "ExposeReasoningSummary", (_, args) =>
+        {
+            var box = OptionsBox(args[0]);
+            box.Value = box.Value! with { ExposeReasoningSummary = args[1].AsBool };
+            return Value.NothingValue;
+        });
+    }
+
+    private static Value Response(ITelsarenExecution execution, LlmResponse response)
+    {
+        var instance = execution.CreateNativeInstance("LLMResponse");
+        Responses.AddOrUpdate(instance.AsObject, response);
+        return instance;
+    }
+
+    private static Value MessageValue(ITelsarenExecution execution, LlmMessage message)
+    {
+        var instance = execution.CreateNativeInstance("LLMMessage");
+        Messages.AddOrUpdate(instance.AsObject, message);
+        return instance;
+    }
+
+    private static LlmResponse ResponseOf(ReadOnlySpan<Value> args)
+        => args[0].IsObject && Responses.TryGetValue(args[0].AsObject, out var response)
+            ? response
+            : throw new RuntimeError("Expected an LLMResponse.", SourceLocation.None, ErrorCategory.TypeMismatch);
+
+    private static StrongBox<LlmRequestOptions> OptionsBox(Value value)
+        => value.IsObject && Options.TryGetValue(value.AsObject, out var box)
+            ? box
+            : throw new RuntimeError("Expected an LLMRequestOptions.", SourceLocation.None, ErrorCategory.TypeMismatch);
+
+    private static LlmRequestOptions RequestOptions(Value value) => OptionsBox(value).Value!;
+
     private static Value Client(ITelsarenExecution execution, string providerName, string baseUrl, LlmClient client)
     {
         var instance = execution.CreateNativeInstance("LLMClient");
@@ -93,11 +197,7 @@ internal static class LLMMethods
     }
 
     private static Value TextMessage(ITelsarenExecution execution, LlmRole role, Value text)
-    {
-        var instance = execution.CreateNativeInstance("LLMMessage");
-        Messages.AddOrUpdate(instance.AsObject, new LlmMessage { Role = role, Content = [LlmContentPart.FromText(Text(text))] });
-        return instance;
-    }
+        => MessageValue(execution, new LlmMessage { Role = role, Content = [LlmContentPart.FromText(Text(text))] });
 
     private static long Role(LlmRole role) => role switch
     {
