@@ -8,8 +8,8 @@ namespace Telsaren.StdLib;
 /// <summary>
 /// Runtime support for the LLM types StdLibMetadata declares, handed on to the Telsaren.LLM
 /// library: the LLM factories create an LLMClient over that library's LlmClient, and LLMMessage
-/// instances hold its LlmMessage. The LLMMessageRole values are numbered System 0, User 1,
-/// Assistant 2, Tool 3, as the metadata declares them.
+/// instances hold its LlmMessage. The LLM enumerations number their values in the order the
+/// metadata declares them, which is the library's order, so they convert by casting.
 /// </summary>
 internal static class LLMMethods
 {
@@ -24,6 +24,9 @@ internal static class LLMMethods
     private static readonly ConditionalWeakTable<TelsarenInstance, ClientState> Clients = new();
     private static readonly ConditionalWeakTable<TelsarenInstance, LlmMessage> Messages = new();
     private static readonly ConditionalWeakTable<TelsarenInstance, LlmResponse> Responses = new();
+    private static readonly ConditionalWeakTable<TelsarenInstance, LlmContentPart> Parts = new();
+    private static readonly ConditionalWeakTable<TelsarenInstance, LlmToolCall> Calls = new();
+    private static readonly ConditionalWeakTable<TelsarenInstance, LlmToolResult> Results = new();
     private static readonly ConditionalWeakTable<TelsarenInstance, StrongBox<LlmRequestOptions>> Options = new();
 
     private const string OpenAiUrl = "https://api.openai.com/v1";
@@ -40,6 +43,8 @@ internal static class LLMMethods
         RegisterGenerate(registry);
         RegisterResponse(registry);
         RegisterRequestOptions(registry);
+        RegisterContent(registry);
+        RegisterTools(registry);
     }
 
     private static void RegisterFactories(IExecutionNativeRegistry registry)
@@ -85,7 +90,17 @@ internal static class LLMMethods
         registry.RegisterNativeSharedMethod("LLMMessage", "System", 1, (execution, args) => TextMessage(execution, LlmRole.System, args[0]));
         registry.RegisterNativeSharedMethod("LLMMessage", "User", 1, (execution, args) => TextMessage(execution, LlmRole.User, args[0]));
         registry.RegisterNativeSharedMethod("LLMMessage", "Assistant", 1, (execution, args) => TextMessage(execution, LlmRole.Assistant, args[0]));
-        registry.RegisterNativeProperty("LLMMessage", "Role", (_, args) => Value.Int(Role(Message(args).Role)));
+        registry.RegisterNativeMethod("LLMMessage", "Constructor", 2, (_, args) =>
+        {
+            Messages.AddOrUpdate(args[0].AsObject, new LlmMessage { Role = (LlmRole)args[1].AsIntegral, Content = Items(args[2], Parts, "LLMContentPart") });
+            return Value.NothingValue;
+        });
+        registry.RegisterNativeSharedMethod("LLMMessage", "Tool", 1, (execution, args) =>
+            MessageValue(execution, new LlmMessage { Role = LlmRole.Tool, ToolResults = Items(args[0], Results, "LLMToolResult") }));
+        registry.RegisterNativeProperty("LLMMessage", "Role", (_, args) => Value.Int((int)Message(args).Role));
+        registry.RegisterNativeProperty("LLMMessage", "Content", (execution, args) => Array(execution, Message(args).Content, Parts, "LLMContentPart"));
+        registry.RegisterNativeProperty("LLMMessage", "ToolCalls", (execution, args) => Array(execution, Message(args).ToolCalls, Calls, "LLMToolCall"));
+        registry.RegisterNativeProperty("LLMMessage", "ToolResults", (execution, args) => Array(execution, Message(args).ToolResults, Results, "LLMToolResult"));
         registry.RegisterNativeProperty("LLMMessage", "Text", (_, args) => Value.Str(Message(args).Text));
         registry.RegisterNativeProperty("LLMMessage", "ReasoningSummary", (_, args) => Value.Str(Message(args).ReasoningSummary ?? ""));
     }
@@ -136,6 +151,8 @@ internal static class LLMMethods
         registry.RegisterNativeProperty("LLMResponse", "ReasoningSummary", (_, args) => Value.Str(ResponseOf(args).Message.ReasoningSummary ?? ""));
         registry.RegisterNativeProperty("LLMResponse", "RequestID", (_, args) => Value.Str(ResponseOf(args).RequestId ?? ""));
         registry.RegisterNativeProperty("LLMResponse", "RequiresToolResults", (_, args) => Value.Bool(ResponseOf(args).Message.ToolCalls.Count > 0));
+        registry.RegisterNativeProperty("LLMResponse", "Content", (execution, args) => Array(execution, ResponseOf(args).Message.Content, Parts, "LLMContentPart"));
+        registry.RegisterNativeProperty("LLMResponse", "ToolCalls", (execution, args) => Array(execution, ResponseOf(args).Message.ToolCalls, Calls, "LLMToolCall"));
         registry.RegisterNativeProperty("LLMResponse", "Message", (execution, args) => MessageValue(execution, ResponseOf(args).Message));
     }
 
@@ -159,6 +176,27 @@ internal static class LLMMethods
         {
             var box = OptionsBox(args[0]);
             box.Value = box.Value! with { ExposeReasoningSummary = args[1].AsBool };
+            return Value.NothingValue;
+        });
+        registry.RegisterNativeProperty("LLMRequestOptions", "ReasoningMode", (_, args) => Value.Int((int)RequestOptions(args[0]).ReasoningMode));
+        registry.RegisterNativePropertySetter("LLMRequestOptions", "ReasoningMode", (_, args) =>
+        {
+            var box = OptionsBox(args[0]);
+            box.Value = box.Value! with { ReasoningMode = (LlmReasoningMode)args[1].AsIntegral };
+            return Value.NothingValue;
+        });
+        registry.RegisterNativeProperty("LLMRequestOptions", "ReasoningEffort", (_, args) => Value.Int((int)RequestOptions(args[0]).ReasoningEffort));
+        registry.RegisterNativePropertySetter("LLMRequestOptions", "ReasoningEffort", (_, args) =>
+        {
+            var box = OptionsBox(args[0]);
+            box.Value = box.Value! with { ReasoningEffort = (LlmReasoningEffort)args[1].AsIntegral };
+            return Value.NothingValue;
+        });
+        registry.RegisterNativeProperty("LLMRequestOptions", "ToolChoice", (_, args) => Value.Int((int)RequestOptions(args[0]).ToolChoice));
+        registry.RegisterNativePropertySetter("LLMRequestOptions", "ToolChoice", (_, args) =>
+        {
+            var box = OptionsBox(args[0]);
+            box.Value = box.Value! with { ToolChoice = (LlmToolChoice)args[1].AsIntegral };
             return Value.NothingValue;
         });
     }
@@ -199,13 +237,72 @@ internal static class LLMMethods
     private static Value TextMessage(ITelsarenExecution execution, LlmRole role, Value text)
         => MessageValue(execution, new LlmMessage { Role = role, Content = [LlmContentPart.FromText(Text(text))] });
 
-    private static long Role(LlmRole role) => role switch
+    /// <summary>The library's items of an Array(Of typeName), each attached to its instance.</summary>
+    private static List<T> Items<T>(Value value, ConditionalWeakTable<TelsarenInstance, T> table, string typeName) where T : class
     {
-        LlmRole.System => 0,
-        LlmRole.User => 1,
-        LlmRole.Assistant => 2,
-        _ => 3,
-    };
+        if (!value.IsArray || value.AsArray is not TelsarenArray array)
+            throw new RuntimeError($"Expected Array(Of {typeName}).", SourceLocation.None, ErrorCategory.TypeMismatch);
+        return array.Select(item => item.IsObject && table.TryGetValue(item.AsObject, out var found)
+            ? found
+            : throw new RuntimeError($"Expected Array(Of {typeName}).", SourceLocation.None, ErrorCategory.TypeMismatch)).ToList();
+    }
+
+    private static Value Array<T>(ITelsarenExecution execution, IEnumerable<T> items, ConditionalWeakTable<TelsarenInstance, T> table, string typeName) where T : class
+        => execution.CreateArray(items.Select(item => Attach(execution, typeName, table, item)).ToArray());
+
+    private static Value Attach<T>(ITelsarenExecution execution, string typeName, ConditionalWeakTable<TelsarenInstance, T> table, T item) where T : class
+    {
+        var instance = execution.CreateNativeInstance(typeName);
+        table.AddOrUpdate(instance.AsObject, item);
+        return instance;
+    }
+
+    private static T Get<T>(Value value, ConditionalWeakTable<TelsarenInstance, T> table, string typeName) where T : class
+        => value.IsObject && table.TryGetValue(value.AsObject, out var found)
+            ? found
+            : throw new RuntimeError($"Expected an {typeName}.", SourceLocation.None, ErrorCategory.TypeMismatch);
+
+    private static void RegisterContent(IExecutionNativeRegistry registry)
+    {
+        registry.RegisterNativeSharedMethod("LLMContentPart", "Text", 1, (execution, args) =>
+            Attach(execution, "LLMContentPart", Parts, LlmContentPart.FromText(Text(args[0]))));
+        registry.RegisterNativeSharedMethod("LLMContentPart", "ReasoningSummary", 1, (execution, args) =>
+            Attach(execution, "LLMContentPart", Parts, LlmContentPart.FromReasoningSummary(Text(args[0]))));
+        registry.RegisterNativeSharedMethod("LLMContentPart", "Image", 2, (execution, args) =>
+            Attach(execution, "LLMContentPart", Parts, new LlmContentPart { Kind = LlmContentKind.Image, MimeType = Text(args[0]), Data = Text(args[1]) }));
+        registry.RegisterNativeSharedMethod("LLMContentPart", "File", 2, (execution, args) =>
+            Attach(execution, "LLMContentPart", Parts, new LlmContentPart { Kind = LlmContentKind.File, MimeType = Text(args[0]), Data = Text(args[1]) }));
+        registry.RegisterNativeProperty("LLMContentPart", "Kind", (_, args) => Value.Int((int)Get(args[0], Parts, "LLMContentPart").Kind));
+        registry.RegisterNativeProperty("LLMContentPart", "Text", (_, args) => Value.Str(Get(args[0], Parts, "LLMContentPart").Text));
+        registry.RegisterNativeProperty("LLMContentPart", "MimeType", (_, args) => Value.Str(Get(args[0], Parts, "LLMContentPart").MimeType ?? ""));
+        registry.RegisterNativeProperty("LLMContentPart", "Data", (_, args) => Value.Str(Get(args[0], Parts, "LLMContentPart").Data ?? ""));
+    }
+
+    /// <summary>A tool result's content is the value's text, as the script would print it.</summary>
+    private static void RegisterTools(IExecutionNativeRegistry registry)
+    {
+        registry.RegisterNativeProperty("LLMToolCall", "ID", (_, args) => Value.Str(Get(args[0], Calls, "LLMToolCall").Id));
+        registry.RegisterNativeProperty("LLMToolCall", "Name", (_, args) => Value.Str(Get(args[0], Calls, "LLMToolCall").Name));
+        registry.RegisterNativeSharedMethod("LLMToolResult", "Succeeded", 2, (execution, args) => ToolResult(execution, args[0], args[1], true));
+        registry.RegisterNativeSharedMethod("LLMToolResult", "Failed", 2, (execution, args) => ToolResult(execution, args[0], args[1], false));
+        registry.RegisterNativeProperty("LLMToolResult", "CallID", (_, args) => Value.Str(Get(args[0], Results, "LLMToolResult").CallId));
+        registry.RegisterNativeProperty("LLMToolResult", "Name", (_, args) => Value.Str(Get(args[0], Results, "LLMToolResult").Name));
+        registry.RegisterNativeProperty("LLMToolResult", "IsSuccess", (_, args) => Value.Bool(Get(args[0], Results, "LLMToolResult").IsSuccess));
+        registry.RegisterNativeProperty("LLMToolResult", "Content", (_, args) => Value.Str(Get(args[0], Results, "LLMToolResult").Content));
+        registry.RegisterNativeProperty("LLMToolResult", "Code", (_, args) => Value.Str(Get(args[0], Results, "LLMToolResult").Code ?? ""));
+    }
+
+    private static Value ToolResult(ITelsarenExecution execution, Value call, Value content, bool success)
+    {
+        var toolCall = Get(call, Calls, "LLMToolCall");
+        return Attach(execution, "LLMToolResult", Results, new LlmToolResult
+        {
+            CallId = toolCall.Id,
+            Name = toolCall.Name,
+            IsSuccess = success,
+            Content = content.IsString ? content.AsString : execution.StringifyValue(content),
+        });
+    }
 
     private static string Text(Value value)
         => value.IsString ? value.AsString : throw new RuntimeError("Expected a String.", SourceLocation.None, ErrorCategory.TypeMismatch);
