@@ -27,6 +27,7 @@ internal static class LLMMethods
     private static readonly ConditionalWeakTable<TelsarenInstance, LlmContentPart> Parts = new();
     private static readonly ConditionalWeakTable<TelsarenInstance, LlmToolCall> Calls = new();
     private static readonly ConditionalWeakTable<TelsarenInstance, LlmToolResult> Results = new();
+    private static readonly ConditionalWeakTable<TelsarenInstance, LlmUsage> Usages = new();
     private static readonly ConditionalWeakTable<TelsarenInstance, StrongBox<LlmRequestOptions>> Options = new();
 
     private const string OpenAiUrl = "https://api.openai.com/v1";
@@ -153,6 +154,18 @@ internal static class LLMMethods
         registry.RegisterNativeProperty("LLMResponse", "RequiresToolResults", (_, args) => Value.Bool(ResponseOf(args).Message.ToolCalls.Count > 0));
         registry.RegisterNativeProperty("LLMResponse", "Content", (execution, args) => Array(execution, ResponseOf(args).Message.Content, Parts, "LLMContentPart"));
         registry.RegisterNativeProperty("LLMResponse", "ToolCalls", (execution, args) => Array(execution, ResponseOf(args).Message.ToolCalls, Calls, "LLMToolCall"));
+        registry.RegisterNativeProperty("LLMResponse", "Usage", (execution, args) => Attach(execution, "LLMUsage", Usages, ResponseOf(args).Usage));
+        // A count the provider did not report reads as zero.
+        foreach (var (name, count) in new (string, Func<LlmUsage, long?>)[]
+        {
+            ("CacheWriteInputTokens", usage => usage.CacheWriteInputTokens),
+            ("CachedInputTokens", usage => usage.CachedInputTokens),
+            ("InputTokens", usage => usage.InputTokens),
+            ("OutputTokens", usage => usage.OutputTokens),
+            ("ReasoningTokens", usage => usage.ReasoningTokens),
+            ("TotalTokens", usage => usage.TotalTokens),
+        })
+            registry.RegisterNativeProperty("LLMUsage", name, (_, args) => Value.Int(count(Get(args[0], Usages, "LLMUsage")) ?? 0));
         registry.RegisterNativeProperty("LLMResponse", "Message", (execution, args) => MessageValue(execution, ResponseOf(args).Message));
     }
 
