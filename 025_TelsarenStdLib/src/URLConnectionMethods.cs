@@ -109,7 +109,7 @@ static partial class URLConnectionMethods
                 state,
                 args[1].AsString,
                 RequestAddress(args[2]),
-                args[2].AsObject is { Class.Name: "HTTPRequest" });
+                IsHTTPRequest(args[2]));
         });
 
         vm.RegisterNativeMethod("URLConnection", "Send", 2, static (owner, args) =>
@@ -132,7 +132,7 @@ static partial class URLConnectionMethods
                 state,
                 args[1].AsString,
                 RequestAddress(args[2]),
-                args[2].AsObject is { Class.Name: "HTTPRequest" });
+                IsHTTPRequest(args[2]));
             return Value.NothingValue;
         });
 
@@ -206,7 +206,7 @@ static partial class URLConnectionMethods
                 state,
                 args[1].AsString,
                 RequestAddress(args[2]),
-                args[2].AsObject is { Class.Name: "HTTPRequest" });
+                IsHTTPRequest(args[2]));
             return Value.NothingValue;
         });
 
@@ -224,7 +224,7 @@ static partial class URLConnectionMethods
                 sendArgs[0].AsString,
                 RequestAddress(sendArgs[1]),
                 vm2.GetCancellationToken(sendArgs[2]),
-                sendArgs[1].AsObject is { Class.Name: "HTTPRequest" });
+                IsHTTPRequest(sendArgs[1]));
         });
 
         vm.RegisterNativeMethod("URLConnection", "Disconnect", 0, static (_, args) =>
@@ -235,6 +235,8 @@ static partial class URLConnectionMethods
     }
 
     private static string RequestAddress(Value value) => URLMethods.RequestAddress(value);
+
+    private static bool IsHTTPRequest(Value value) => value.IsObject && value.AsObject.Class.Name == "HTTPRequest";
 
     private static URLConnectionState GetState(ReadOnlySpan<Value> args)
         => StateTable.TryGetValue(args[0].AsObject, out var state)
