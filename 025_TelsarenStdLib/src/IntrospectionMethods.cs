@@ -80,6 +80,11 @@ internal static class IntrospectionMethods
 
     internal static void RegisterTypeInfoIdentity(IExecutionNativeRegistry registry)
     {
+        // The descriptors are instances of these classes, which the execution looks up by name.
+        if (registry is IExecutionPluginRegistry plugins)
+            foreach (var name in new[] { "TypeInfo", "MethodInfo", "ParameterInfo", "PropertyInfo", "FieldInfo" })
+                if (!plugins.IsGlobalDefined(name))
+                    plugins.RegisterPluginClass(new TelsarenClass(name) { IsAbstract = true });
         registry.RegisterNativeSharedMethod("TypeInfo", "ForName", 1, (execution, args) =>
         {
             var name = Text(args[0], "TypeInfo.ForName");

@@ -28,7 +28,6 @@ internal static class LLMMethods
     private static readonly ConditionalWeakTable<TelsarenInstance, LlmToolCall> Calls = new();
     private static readonly ConditionalWeakTable<TelsarenInstance, LlmToolResult> Results = new();
     private static readonly ConditionalWeakTable<TelsarenInstance, LlmUsage> Usages = new();
-    private static readonly ConditionalWeakTable<TelsarenInstance, StrongBox<LlmRequestOptions>> Options = new();
 
     private const string OpenAiUrl = "https://api.openai.com/v1";
     private const string AnthropicUrl = "https://api.anthropic.com";
@@ -43,7 +42,6 @@ internal static class LLMMethods
         RegisterMessage(registry);
         RegisterGenerate(registry);
         RegisterResponse(registry);
-        RegisterRequestOptions(registry);
         RegisterContent(registry);
         RegisterTools(registry);
     }
@@ -115,8 +113,8 @@ internal static class LLMMethods
         registry.RegisterNativeMethod("LLMClient", "GenerateAsync", 1, (execution, args) =>
             Generate(execution, args[0], args[1], new LlmRequestOptions(), CancellationToken.None));
         registry.RegisterNativeMethod("LLMClient", "GenerateAsync", 2, (execution, args) =>
-            args[2].IsObject && Options.TryGetValue(args[2].AsObject, out var options)
-                ? Generate(execution, args[0], args[1], options.Value!, CancellationToken.None)
+            IsRequestOptions(args[2])
+                ? Generate(execution, args[0], args[1], RequestOptions(args[2]), CancellationToken.None)
                 : Generate(execution, args[0], args[1], new LlmRequestOptions(), execution.GetCancellationToken(args[2])));
         registry.RegisterNativeMethod("LLMClient", "GenerateAsync", 3, (execution, args) =>
             Generate(execution, args[0], args[1], RequestOptions(args[2]), execution.GetCancellationToken(args[3])));
@@ -169,51 +167,6 @@ internal static class LLMMethods
         registry.RegisterNativeProperty("LLMResponse", "Message", (execution, args) => MessageValue(execution, ResponseOf(args).Message));
     }
 
-    /// <summary>The options that map one to one onto the library's request options.</summary>
-    private static void RegisterRequestOptions(IExecutionNativeRegistry registry)
-    {
-        registry.RegisterNativeMethod("LLMRequestOptions", "Constructor", 0, (_, args) =>
-        {
-            Options.AddOrUpdate(args[0].AsObject, new StrongBox<LlmRequestOptions>(new LlmRequestOptions()));
-            return Value.NothingValue;
-        });
-        registry.RegisterNativeProperty("LLMRequestOptions", "MaximumOutputTokens", (_, args) => Value.Int(RequestOptions(args[0]).MaximumOutputTokens));
-        registry.RegisterNativePropertySetter("LLMRequestOptions", "MaximumOutputTokens", (_, args) =>
-        {
-            var box = OptionsBox(args[0]);
-            box.Value = box.Value! with { MaximumOutputTokens = checked((int)args[1].AsIntegral) };
-            return Value.NothingValue;
-        });
-        registry.RegisterNativeProperty("LLMRequestOptions", "ExposeReasoningSummary", (_, args) => Value.Bool(RequestOptions(args[0]).ExposeReasoningSummary));
-        registry.RegisterNativePropertySetter("LLMRequestOptions", "ExposeReasoningSummary", (_, args) =>
-        {
-            var box = OptionsBox(args[0]);
-            box.Value = box.Value! with { ExposeReasoningSummary = args[1].AsBool };
-            return Value.NothingValue;
-        });
-        registry.RegisterNativeProperty("LLMRequestOptions", "ReasoningMode", (_, args) => Value.Int((int)RequestOptions(args[0]).ReasoningMode));
-        registry.RegisterNativePropertySetter("LLMRequestOptions", "ReasoningMode", (_, args) =>
-        {
-            var box = OptionsBox(args[0]);
-            box.Value = box.Value! with { ReasoningMode = (LlmReasoningMode)args[1].AsIntegral };
-            return Value.NothingValue;
-        });
-        registry.RegisterNativeProperty("LLMRequestOptions", "ReasoningEffort", (_, args) => Value.Int((int)RequestOptions(args[0]).ReasoningEffort));
-        registry.RegisterNativePropertySetter("LLMRequestOptions", "ReasoningEffort", (_, args) =>
-        {
-            var box = OptionsBox(args[0]);
-            box.Value = box.Value! with { ReasoningEffort = (LlmReasoningEffort)args[1].AsIntegral };
-            return Value.NothingValue;
-        });
-        registry.RegisterNativeProperty("LLMRequestOptions", "ToolChoice", (_, args) => Value.Int((int)RequestOptions(args[0]).ToolChoice));
-        registry.RegisterNativePropertySetter("LLMRequestOptions", "ToolChoice", (_, args) =>
-        {
-            var box = OptionsBox(args[0]);
-            box.Value = box.Value! with { ToolChoice = (LlmToolChoice)args[1].AsIntegral };
-            return Value.NothingValue;
-        });
-    }
-
     private static Value Response(ITelsarenExecution execution, LlmResponse response)
     {
         var instance = execution.CreateNativeInstance("LLMResponse");
@@ -233,12 +186,27 @@ internal static class LLMMethods
             ? response
             : throw new RuntimeError("Expected an LLMResponse.", SourceLocation.None, ErrorCategory.TypeMismatch);
 
-    private static StrongBox<LlmRequestOptions> OptionsBox(Value value)
-        => value.IsObject && Options.TryGetValue(value.AsObject, out var box)
-            ? box
-            : throw new RuntimeError("Expected an LLMRequestOptions.", SourceLocation.None, ErrorCategory.TypeMismatch);
+    private static bool IsRequestOptions(Value value)
+        => value.IsObject && value.AsObject.Class?.Name == "LLMRequestOptions";
 
-    private static LlmRequestOptions RequestOptions(Value value) => OptionsBox(value).Value!;
+    /// <summary>
+    /// An LLMRequestOptions is a VM class whose properties are fields; those that the library
+    /// models are read into its request options, the enumerations by their shared numbering.
+    /// </summary>
+    private static LlmRequestOptions RequestOptions(Value value)
+    {
+        if (!IsRequestOptions(value))
+            throw new RuntimeError("Expected an LLMRequestOptions.", SourceLocation.None, ErrorCategory.TypeMismatch);
+        var fields = value.AsObject;
+        return new LlmRequestOptions
+        {
+            MaximumOutputTokens = checked((int)fields.GetField("MaximumOutputTokens").AsIntegral),
+            ReasoningMode = (LlmReasoningMode)fields.GetField("ReasoningMode").AsIntegral,
+            ReasoningEffort = (LlmReasoningEffort)fields.GetField("ReasoningEffort").AsIntegral,
+            ExposeReasoningSummary = fields.GetField("ExposeReasoningSummary").AsBool,
+            ToolChoice = (LlmToolChoice)fields.GetField("ToolChoice").AsIntegral,
+        };
+    }
 
     private static Value Client(ITelsarenExecution execution, string providerName, string baseUrl, LlmClient client)
     {
