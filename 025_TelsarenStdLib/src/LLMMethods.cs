@@ -19,6 +19,8 @@ internal static class LLMMethods
         public string ProviderName { get; } = providerName;
         public string BaseUrl { get; } = baseUrl;
         public bool IsClosed { get; set; }
+        /// <summary>The whole-request timeout as the script set it; Duration.Infinite until then.</summary>
+        public Value Timeout { get; set; } = Value.Duration(DurationMath.InfiniteTicks);
     }
 
     private static readonly ConditionalWeakTable<TelsarenInstance, ClientState> Clients = new();
@@ -72,6 +74,14 @@ internal static class LLMMethods
         registry.RegisterNativeProperty("LLMClient", "IsClosed", (_, args) => Value.Bool(State(args).IsClosed));
         registry.RegisterNativeProperty("LLMClient", "Model", (_, args) => Value.Str(State(args).Client.Model));
         registry.RegisterNativeProperty("LLMClient", "Provider", (_, args) => Value.Str(State(args).ProviderName));
+        registry.RegisterNativeProperty("LLMClient", "Timeout", (_, args) => State(args).Timeout);
+        registry.RegisterNativePropertySetter("LLMClient", "Timeout", (_, args) =>
+        {
+            // The value is checked as it is set, so a wrong one fails here and not at the request.
+            DurationBackend.ToTimerTimeSpan(args[1], "LLMClient.Timeout", allowInfinite: true, minimumMilliseconds: 1);
+            State(args).Timeout = args[1];
+            return Value.NothingValue;
+        });
         registry.RegisterNativeMethod("LLMClient", "Close", 0, (_, args) =>
         {
             var state = State(args);
@@ -133,7 +143,8 @@ internal static class LLMMethods
             ? message
             : throw new RuntimeError("GenerateAsync expects Array(Of LLMMessage).", SourceLocation.None, ErrorCategory.TypeMismatch)).ToList();
         options.Validate(state.Client.Provider);
-        return SocketOperation.Start(execution, client, Timeout.InfiniteTimeSpan,
+        var timeout = DurationBackend.ToTimerTimeSpan(state.Timeout, "LLMClient.Timeout", allowInfinite: true, minimumMilliseconds: 1);
+        return SocketOperation.Start(execution, client, timeout,
             async operation =>
             {
                 using var linked = CancellationTokenSource.CreateLinkedTokenSource(operation, token);
