@@ -279,7 +279,7 @@ public sealed partial class WebMessageDialogRuntime : IDisposable
         {
             // The value is cleared before release, so a second call does not release it twice.
             dialog.RetainedValue = null;
-            _vm.ReleaseValue(retained);
+            _vm.ReleaseValueFromNativeStorage(retained);
         }
     }
 
