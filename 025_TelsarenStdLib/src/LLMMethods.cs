@@ -150,8 +150,27 @@ internal static class LLMMethods
                 using var linked = CancellationTokenSource.CreateLinkedTokenSource(operation, token);
                 return await state.Client.GenerateWithToolsAsync(list, [], options, _ => ValueTask.CompletedTask, linked.Token).ConfigureAwait(false);
             },
-            Response);
+            Response,
+            LlmError);
     }
+
+    /// <summary>
+    /// A library failure is raised as an LLMException carrying its fields; LLMErrorKind numbers its
+    /// values in the library's order.
+    /// </summary>
+    private static RuntimeError LlmError(Exception error) => error is LlmException llm
+        ? new RuntimeError(llm.Message, SourceLocation.None, ErrorCategory.General, "LLMException")
+        {
+            ExtraFields = new Dictionary<string, Value>
+            {
+                ["Kind"] = Value.Int((int)llm.Kind),
+                ["Provider"] = Value.Str(llm.Provider),
+                ["ProviderCode"] = Value.Str(llm.ProviderCode ?? ""),
+                ["StatusCode"] = Value.Int(llm.StatusCode ?? 0),
+                ["RequestID"] = Value.Str(llm.RequestId ?? ""),
+            },
+        }
+        : error as RuntimeError ?? new RuntimeError(error.Message, SourceLocation.None, ErrorCategory.General);
 
     private static void RegisterResponse(IExecutionNativeRegistry registry)
     {
