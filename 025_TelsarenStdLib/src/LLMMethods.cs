@@ -30,6 +30,8 @@ internal static class LLMMethods
     private static readonly ConditionalWeakTable<TelsarenInstance, LlmToolCall> Calls = new();
     private static readonly ConditionalWeakTable<TelsarenInstance, LlmToolResult> Results = new();
     private static readonly ConditionalWeakTable<TelsarenInstance, LlmUsage> Usages = new();
+    private static readonly ConditionalWeakTable<TelsarenInstance, LlmCapabilities> CapabilitySets = new();
+    private static readonly ConditionalWeakTable<TelsarenInstance, LlmCapability> Capabilities = new();
 
     private const string OpenAiUrl = "https://api.openai.com/v1";
     private const string AnthropicUrl = "https://api.anthropic.com";
@@ -74,6 +76,23 @@ internal static class LLMMethods
         registry.RegisterNativeProperty("LLMClient", "IsClosed", (_, args) => Value.Bool(State(args).IsClosed));
         registry.RegisterNativeProperty("LLMClient", "Model", (_, args) => Value.Str(State(args).Client.Model));
         registry.RegisterNativeProperty("LLMClient", "Provider", (_, args) => Value.Str(State(args).ProviderName));
+        registry.RegisterNativeProperty("LLMClient", "Capabilities", (execution, args) =>
+            Attach(execution, "LLMCapabilities", CapabilitySets, State(args).Client.Capabilities));
+        // The capabilities the library's adapters report; LLMSupport numbers its values in the
+        // library's order.
+        foreach (var (name, capability) in new (string, Func<LlmCapabilities, LlmCapability>)[]
+        {
+            ("Continuation", set => set.Continuation),
+            ("ParallelToolCalling", set => set.ParallelToolCalling),
+            ("ReasoningSummary", set => set.ReasoningSummary),
+            ("Streaming", set => set.Streaming),
+            ("ToolCalling", set => set.ToolCalling),
+            ("Usage", set => set.Usage),
+        })
+            registry.RegisterNativeProperty("LLMCapabilities", name, (execution, args) =>
+                Attach(execution, "LLMCapability", Capabilities, capability(Get(args[0], CapabilitySets, "LLMCapabilities"))));
+        registry.RegisterNativeProperty("LLMCapability", "AdapterSupport", (_, args) =>
+            Value.Int((int)Get(args[0], Capabilities, "LLMCapability").AdapterSupport));
         registry.RegisterNativeProperty("LLMClient", "Timeout", (_, args) => State(args).Timeout);
         registry.RegisterNativePropertySetter("LLMClient", "Timeout", (_, args) =>
         {
