@@ -3,8 +3,8 @@ using Telsaren.VM;
 namespace Telsaren.StdLib;
 
 /// <summary>
-/// Runtime support for Maths. StdLibMetadata declares no Maths members (its RegisterMathsMembers
-/// exists nowhere) and no script or host calls one, so there are none to register.
+/// Runtime support for Maths. StdLibMetadata declares no Maths members and no script or host calls
+/// one, so there are none to register.
 /// </summary>
 internal static class MathsMethods
 {
