@@ -3,8 +3,7 @@ using Telsaren.VM;
 namespace Telsaren.StdLib;
 
 /// <summary>
-/// Runtime support for Compression. StdLibMetadata declares no Compression members (its RegisterCompressionMembers
-/// exists nowhere) and no script or host calls one, so there are none to register.
+/// Runtime support for Compression. StdLibMetadata declares no Compression members and no script or host calls one, so there are none to register.
 /// </summary>
 internal static class CompressionMethods
 {

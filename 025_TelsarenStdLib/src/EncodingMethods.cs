@@ -3,8 +3,7 @@ using Telsaren.VM;
 namespace Telsaren.StdLib;
 
 /// <summary>
-/// Runtime support for Encoding. StdLibMetadata declares no Encoding members (its RegisterEncodingMembers
-/// exists nowhere) and no script or host calls one, so there are none to register.
+/// Runtime support for Encoding. StdLibMetadata declares no Encoding members and no script or host calls one, so there are none to register.
 /// </summary>
 internal static class EncodingMethods
 {

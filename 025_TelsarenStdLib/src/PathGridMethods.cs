@@ -3,8 +3,7 @@ using Telsaren.VM;
 namespace Telsaren.StdLib;
 
 /// <summary>
-/// Runtime support for PathGrid. StdLibMetadata declares no PathGrid members (its
-/// RegisterPathGridMembers exists nowhere), so there are none to register.
+/// Runtime support for PathGrid. StdLibMetadata declares no PathGrid members, so there are none to register.
 /// </summary>
 internal static class PathGridMethods
 {

@@ -3,8 +3,7 @@ using Telsaren.VM;
 namespace Telsaren.StdLib;
 
 /// <summary>
-/// Runtime support for RegEx. StdLibMetadata declares no RegEx members (its RegisterRegExMembers
-/// exists nowhere) and no script or host calls one, so there are none to register.
+/// Runtime support for RegEx. StdLibMetadata declares no RegEx members and no script or host calls one, so there are none to register.
 /// </summary>
 internal static class RegExMethods
 {

@@ -3,8 +3,7 @@ using Telsaren.VM;
 namespace Telsaren.StdLib;
 
 /// <summary>
-/// Runtime support for TimeZone. StdLibMetadata declares no TimeZone members (its RegisterTimeZoneMembers
-/// exists nowhere) and no script or host calls one, so there are none to register.
+/// Runtime support for TimeZone. StdLibMetadata declares no TimeZone members and no script or host calls one, so there are none to register.
 /// </summary>
 internal static class TimeZoneMethods
 {

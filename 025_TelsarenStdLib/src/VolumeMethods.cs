@@ -3,8 +3,7 @@ using Telsaren.VM;
 namespace Telsaren.StdLib;
 
 /// <summary>
-/// Runtime support for Volume. StdLibMetadata declares no Volume members (its
-/// RegisterVolumeMembers exists nowhere), so there are none to register.
+/// Runtime support for Volume. StdLibMetadata declares no Volume members, so there are none to register.
 /// </summary>
 internal static class VolumeMethods
 {
