@@ -5,7 +5,10 @@ namespace Telsaren.StdLib.Web.Controls;
 public static partial class WebControlDescriptors
 {
     /// <summary>Members of the enumerations that control properties take (the ones WebStdLib registers).</summary>
-    private static readonly Dictionary<string, string[]> EnumMembers = new(StringComparer.Ordinal)
+    // Built on first use: the catalogue (WebControlDescriptors.4.cs) is made by an initializer that
+    // runs before this file's.
+    private static Dictionary<string, string[]>? enumMembers;
+    private static Dictionary<string, string[]> EnumMembers => enumMembers ??= new(StringComparer.Ordinal)
     {
         ["ButtonStyle"] = ["Primary", "Secondary", "Destructive"],
         ["TextAlignment"] = ["Left", "Centre", "Right"],
