@@ -955,4 +955,11 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         return _mobileHostReports.GetValueOrDefault(target)
             ?? MobileHostReadiness.Current(context);
     }
+
+    internal IReadOnlyList<MobileExportDiagnostic> MobilePublishingProjectDiagnostics()
+    {
+        if (CurrentSolution is { } solution && ApplicationProject is { Type: ProjectType.Mobile } project)
+            return MobileExportSettingsValidator.Validate(solution, project, true);
+        return [new MobileExportDiagnostic("mob.export.project.invalid", "Select a Mobile application project before publishing.")];
+    }
 }
