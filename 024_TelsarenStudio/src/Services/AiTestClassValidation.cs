@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Telsaren.Studio.Models;
-using Telsaren.Studio.Services.Compilation;
 using Telsaren.Testing;
 
 namespace Telsaren.Studio.Services;

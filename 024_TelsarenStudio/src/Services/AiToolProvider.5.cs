@@ -1,4 +1,3 @@
-using Telsaren.Compiler.Core.SemanticAnalysis;
 using Telsaren.Studio.Automation.Models;
 using Telsaren.Studio.Automation.Operations;
 using Telsaren.Studio.Models;

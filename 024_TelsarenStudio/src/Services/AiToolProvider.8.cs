@@ -1,17 +1,9 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using Markdown.Avalonia;
-using Telsaren.Automation;
 using Telsaren.Runtime.Packaging;
-using Telsaren.StdLib.Tools;
 using Telsaren.Studio.Automation.Models;
-using Telsaren.Studio.Automation.Sources;
-using Telsaren.Studio.Composition;
-using Telsaren.Studio.Protocol;
-using Telsaren.Studio.Core;
-using Telsaren.Studio.Runtime;
 using Telsaren.Studio.Services.AI;
-using Telsaren.Studio.Services.AI.Tools;
 using Telsaren.Studio.Services.AI.Orchestration;
 using Telsaren.Studio.ViewModels;
 using AutomationDevice = Telsaren.Studio.Automation.Models.AutomationDevice;

@@ -9,7 +9,6 @@ using Telsaren.Studio.ViewModels;
 using Telsaren.Testing;
 using Telsaren.TestProtocol;
 using static Telsaren.Studio.Services.AiToolProvider;
-using Telsaren.Studio.Services.Compilation;
 
 namespace Telsaren.Studio.Services;
 

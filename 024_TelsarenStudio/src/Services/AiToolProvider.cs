@@ -4,12 +4,6 @@ using System.Text.Json;
 using System.Reflection;
 using SmartReader;
 using Telsaren.Studio.Services.AI;
-using Telsaren.Studio.Services.Documentation;
-using Telsaren.Studio.Services.Editor.LanguageProfiles;
-using Telsaren.Studio.Services.Editor.Semantics;
-using Telsaren.Studio.Services.Editors;
-using Telsaren.Studio.Automation.Execution;
-using Telsaren.Studio.Compilation;
 using Telsaren.Studio.ViewModels;
 
 namespace Telsaren.Studio.Services;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using Telsaren.Studio.Models;
 using Telsaren.Compiler;
-using Telsaren.Compiler.CodeGen;
 using Telsaren.Testing;
 using Telsaren.VM;
 

@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Telsaren.Compiler;
-using Telsaren.Parser;
-using Telsaren.Parser.Ast;
 using Telsaren.Studio.Models;
-using Telsaren.StdLib.Core;
 
 namespace Telsaren.Studio.Services;
 

@@ -1,4 +1,3 @@
-using Telsaren.Studio.Compilation;
 using Telsaren.Compiler;
 
 namespace Telsaren.Studio.Services;

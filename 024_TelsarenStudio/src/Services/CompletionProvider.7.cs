@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Avalonia.Media.Imaging;
 using Telsaren.Compiler;
-using Telsaren.Studio.Compilation;
 
 namespace Telsaren.Studio.Services;
 

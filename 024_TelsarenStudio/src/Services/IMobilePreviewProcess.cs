@@ -1,8 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Telsaren.Studio.Compilation;
-using Telsaren.StdLib.Mobile;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;

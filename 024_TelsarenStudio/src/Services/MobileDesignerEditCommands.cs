@@ -1,5 +1,4 @@
 using Avalonia.Input;
-using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Models.MobileDesigner;
 using Telsaren.Studio.ViewModels;
 

@@ -12,8 +12,6 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.VisualTree;
 using Telsaren.Compiler;
-using Telsaren.Mobile.Layout;
-using Telsaren.StdLib.Mobile;
 using Telsaren.Studio.Models;
 
 namespace Telsaren.Studio.Services;

@@ -1,10 +1,8 @@
-using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Models;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Styling;
-using Telsaren.StdLib.Mobile;
 
 namespace Telsaren.Studio.Services;
 

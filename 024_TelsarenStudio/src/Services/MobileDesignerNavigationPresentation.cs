@@ -2,8 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media.Imaging;
-using Telsaren.Mobile.Layout;
-using Telsaren.StdLib.Mobile;
 using Telsaren.Studio.Models;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Models.MobileDesigner;
 
 namespace Telsaren.Studio.Services;

@@ -1,9 +1,4 @@
-using Telsaren.Compiler.Assets;
-using Telsaren.Mobile.Layout;
-using Telsaren.Mobile.Layout.Mutation;
 using Telsaren.Runtime.Abstractions;
-using Telsaren.Studio.Compilation;
-using Telsaren.Studio.Models.Configuration;
 using Telsaren.Studio.Models.MobileDesigner;
 using Avalonia.Threading;
 using System;

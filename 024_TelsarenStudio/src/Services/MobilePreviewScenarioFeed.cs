@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Threading.Tasks;
-using Telsaren.Mobile.Layout;
 
 namespace Telsaren.Studio.Services;
 

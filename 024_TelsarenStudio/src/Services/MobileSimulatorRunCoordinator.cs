@@ -3,7 +3,6 @@ using System.ComponentModel;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Models.MobileDesigner;
 using Telsaren.Studio.Services.MobileHost;
-using Telsaren.Studio.Services.MobileHost.Probing;
 using Telsaren.Studio.ViewModels;
 using Telsaren.VM;
 

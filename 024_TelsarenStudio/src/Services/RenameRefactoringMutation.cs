@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using Avalonia.Collections;
 using Telsaren.Compiler;
-using Telsaren.Compiler.Diagnostics;
-using Telsaren.Studio.Compilation;
 using Telsaren.Studio.Models;
 
 namespace Telsaren.Studio.Services;

@@ -3,7 +3,6 @@ using System.IO.Compression;
 using System.Runtime.InteropServices;
 using Telsaren.CompiledRuntime;
 using Telsaren.DebugProtocol;
-using Telsaren.Packaging;
 using Telsaren.Profiler;
 using Telsaren.Studio.Models;
 using Telsaren.StdLib.Web;

@@ -4,13 +4,11 @@ using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading.Channels;
-using TelsarenCompilerIL;
 using Telsaren.Compiler;
 using Telsaren.DebugProtocol;
 using Telsaren.CompiledRuntime;
 using Telsaren.Profiler;
 using Telsaren.VM;
-using Telsaren.Studio.Compilation;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services.Licensing;
 

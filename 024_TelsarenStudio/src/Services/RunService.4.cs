@@ -9,9 +9,6 @@ using Telsaren;
 using Telsaren.CompiledRuntime;
 using Telsaren.DebugProtocol;
 using Telsaren.Studio.Models;
-using Telsaren.Studio.Plugins;
-using Telsaren.Studio.Resources;
-using Telsaren.Studio.Services.Plugins;
 using Telsaren.VM;
 
 namespace Telsaren.Studio.Services;

@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using Telsaren.Studio.Semantics;
 
 namespace Telsaren.Studio.Services;
 

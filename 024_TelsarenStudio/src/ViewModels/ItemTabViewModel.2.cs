@@ -1,9 +1,7 @@
 using Telsaren.Studio.Models;
 using System;
-using Telsaren.Compiler.Resolution;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Avalonia.Threading;
-using Telsaren.LanguageServices;
 using System.Linq;
 using System.Collections.Generic;
 using Telsaren.Compiler;

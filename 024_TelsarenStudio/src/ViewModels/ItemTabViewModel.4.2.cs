@@ -6,7 +6,6 @@ using Avalonia.Media;
 using AvaloniaEdit.Document;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Telsaren.Studio.Compilation;
 
 namespace Telsaren.Studio.ViewModels;
 

@@ -12,13 +12,8 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Telsaren.Compiler;
-using Telsaren.Runtime.Packaging.Assets;
 using Telsaren.Studio.Models;
-using Telsaren.Studio.Compilation;
-using Telsaren.Studio.Assets;
 using Telsaren.Studio.Editor;
-using Telsaren.Studio.Intellisense;
-using Telsaren.Studio.Preview;
 using Telsaren.Studio.Services;
 using Avalonia.Controls.Primitives;
 

@@ -12,7 +12,6 @@ using Telsaren.Studio.Editor;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.Views;
-using Telsaren.Studio.Compilation;
 
 namespace Telsaren.Studio.ViewModels;
 

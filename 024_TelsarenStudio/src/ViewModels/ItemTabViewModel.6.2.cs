@@ -4,17 +4,12 @@ using AvaloniaEdit.Editing;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Telsaren.Compiler;
-using Telsaren.Compiler.Ast;
 using Telsaren.DebugProtocol;
 using Telsaren.Studio.Automation;
-using Telsaren.Studio.Debugging;
 using Telsaren.Studio.Editor;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
-using Telsaren.Studio.Syntax;
-using Telsaren.Studio.ViewModels.AppBuilder;
 using Telsaren.Studio.Views;
-using Telsaren.StdLib.Mobile;
 using Telsaren.TestProtocol;
 
 namespace Telsaren.Studio.ViewModels;

@@ -1,8 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using CommunityToolkit.Mvvm.ComponentModel;
-using Telsaren.Parsing.Ast;
-using Telsaren.Studio.Core;
 
 namespace Telsaren.Studio.ViewModels;
 

@@ -13,9 +13,6 @@ using CommunityToolkit.Mvvm.Input;
 
 using Telsaren.DebugProtocol;
 using Telsaren.Studio.Automation;
-using Telsaren.Studio.Automation.Avalonia;
-using Telsaren.Studio.Compilation;
-using Telsaren.Studio.Core;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.Views;

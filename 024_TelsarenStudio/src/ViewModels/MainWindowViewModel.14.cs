@@ -10,7 +10,6 @@ using CommunityToolkit.Mvvm.Input;
 using Telsaren.DebugProtocol;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
-using Telsaren.Studio.Services.IDE;
 using Telsaren.Studio.Services.Licensing;
 using Telsaren.Studio.Views;
 

@@ -11,7 +11,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
-using Telsaren.Mobile.Layout;
 
 namespace Telsaren.Studio.ViewModels;
 

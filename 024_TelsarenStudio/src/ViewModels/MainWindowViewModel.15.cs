@@ -9,17 +9,10 @@ using System.Xml.Linq;
 using Avalonia.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Telsaren.Studio.Models;
-using Telsaren.Studio.Parsing;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.Services.Licensing;
 using Telsaren.Studio.Services.MobileHost;
 using Telsaren.Compiler;
-using Telsaren.Compiler.Bind;
-using Telsaren.Compiler.Diagnostics;
-using Telsaren.Compiler.Helpers;
-using Telsaren.Compiler.Resolve;
-using Telsaren.Compiler.Syntax.Nodes;
-using Telsaren.Mobile.Layout;
 
 namespace Telsaren.Studio.ViewModels;
 

@@ -19,18 +19,13 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Telsaren.DebugProtocol;
 using Telsaren.Runtime.Packaging;
-using Telsaren.Studio.Assistance;
 using Telsaren.Studio.Automation;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Models.MobileDesigner;
 using Telsaren.Studio.Services;
-using Telsaren.Studio.Services.Intelligence;
 using Telsaren.Studio.Services.Licensing;
 using Telsaren.Studio.Services.MobileHost;
 using Telsaren.Studio.Services.MobilePublishing;
-using Telsaren.Studio.Services.Diagnostics;
-using Telsaren.Studio.Services.ApplicationRuntime;
-using Telsaren.Studio.ViewModels.ControlProperties;
 using Telsaren.WorkerProtocol;
 
 namespace Telsaren.Studio.ViewModels;

@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Telsaren.Runtime.Packaging;
 using Telsaren.Runtime.Abstractions;
-using Telsaren.Studio.Core.LLM;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.Automation;

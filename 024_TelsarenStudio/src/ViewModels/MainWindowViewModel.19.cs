@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.Input;
 using Telsaren.Compiler;
 using Telsaren.Runtime.Abstractions;
 using Telsaren.Runtime.Packaging;
-using Telsaren.Studio.Compilation;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
 using System;

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Telsaren.Studio.Models;
-using Telsaren.Studio.Runtime;
 using AvaloniaEdit.Document;
 using AvaloniaEdit.Editing;
 using System;
@@ -18,15 +17,12 @@ using Telsaren.AppThemes;
 using Markdown.Avalonia.Caching;
 using Telsaren.Studio.ViewModels;
 using Telsaren.Studio.Services.Licensing;
-using Telsaren.Studio.Compilation;
 using Telsaren.StdLib;
-using Telsaren.Compiler.Transport;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.Services.Automation;
 using Telsaren.Studio.Services.ExternalAgents;
 using Telsaren.Studio.Services.SourceControl;
 using Telsaren.Testing;
-using Telsaren.Studio.Runtime.Resources;
 
 namespace Telsaren.Studio.ViewModels;
 

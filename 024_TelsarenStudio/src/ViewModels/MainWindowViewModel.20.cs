@@ -20,26 +20,11 @@ using CommunityToolkit.Mvvm.Input;
 using Telsaren.Compiler;
 using Telsaren.Runtime.Abstractions;
 using Telsaren.Runtime.Packaging;
-using Telsaren.Compiler.Binding;
 using Telsaren.Studio.Automation;
 using Telsaren.StdLib;
-using Telsaren.StdLib.Runtime;
 using Telsaren.StdLib.Web;
-using Telsaren.Studio.Compilation;
 using Telsaren.Studio.Services;
-using Telsaren.Studio.ViewModels.Code;
-using Telsaren.Studio.ViewModels.Debugging;
-using Telsaren.Studio.ViewModels.Designer;
-using Telsaren.Studio.ViewModels.Editor;
-using Telsaren.Studio.ViewModels.Mobile;
-using Telsaren.Studio.ViewModels.Panels;
-using Telsaren.Studio.ViewModels.Profiler;
-using Telsaren.Studio.ViewModels.Project;
-using Telsaren.Studio.ViewModels.Developer;
-using Telsaren.Studio.ViewModels.Reports;
 using Telsaren.Studio.Views;
-using Telsaren.Syntax;
-using Telsaren.Studio.ViewModels.Tests;
 using Telsaren.VM;
 
 #endregion

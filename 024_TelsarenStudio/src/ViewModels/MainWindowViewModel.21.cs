@@ -7,9 +7,6 @@ using Telsaren.Studio.Models;
 using Telsaren.Studio.Models.MobileDesigner;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.Services.Automation;
-using Telsaren.Studio.Services.Compilation;
-using Telsaren.Studio.Services.MobileDesigner;
-using Telsaren.Studio.Services.SolutionChanges;
 
 namespace Telsaren.Studio.ViewModels;
 

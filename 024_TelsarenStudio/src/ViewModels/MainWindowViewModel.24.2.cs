@@ -11,11 +11,9 @@ using CommunityToolkit.Mvvm.Input;
 using Telsaren.Runtime;
 using Telsaren.Studio;
 using Telsaren.Studio.Automation;
-using Telsaren.Studio.Compilation;
 using Telsaren.Testing;
 using Telsaren.StdLib.Desktop;
 using Telsaren.StdLib.Web;
-using static Telsaren.StdLib.NativeFunctions;
 
 namespace Telsaren.Studio.ViewModels;
 

@@ -1,7 +1,6 @@
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Telsaren.Studio.Compilation;
 using Telsaren.Studio.IO;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;

@@ -12,13 +12,10 @@ using CommunityToolkit.Mvvm.Input;
 using Telsaren.Compiler;
 using Telsaren.Runtime;
 using Telsaren.Runtime.Abstractions;
-using Telsaren.Runtime.VM;
 using Telsaren.Studio.Models;
-using Telsaren.Studio.Editing;
 using Telsaren.Studio.IO;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.Services.SourceControl;
-using Telsaren.Studio.Views.Dialogs;
 
 namespace Telsaren.Studio.ViewModels
 {

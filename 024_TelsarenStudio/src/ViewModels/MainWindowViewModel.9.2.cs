@@ -4,9 +4,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.Services.Automation;
-using Telsaren.Studio.Tools;
 using Telsaren.DebugProtocol;
-using Telsaren.Mobile.Layout;
 using Telsaren.WorkerProtocol;
 
 namespace Telsaren.Studio.ViewModels;

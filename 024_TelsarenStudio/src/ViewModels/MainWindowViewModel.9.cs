@@ -13,17 +13,9 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Telsaren.Compiler;
 using Telsaren.Studio.Automation;
-using Telsaren.Studio.Compilation;
-using Telsaren.Studio.Coordination;
-using Telsaren.Studio.Extensions;
-using Telsaren.Studio.Localisation;
 using Telsaren.Studio.Models;
-using Telsaren.Studio.Models.Mobile;
 using Telsaren.Studio.Models.WebLayout;
 using Telsaren.Studio.Services;
-using Telsaren.Studio.Testing;
-using Telsaren.Studio.View;
-using Telsaren.Studio.WebLayout;
 
 namespace Telsaren.Studio.ViewModels;
 

@@ -12,9 +12,7 @@ using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.ViewModels;
 using Telsaren.Studio.Services.Licensing;
-using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Services.MobileHost;
-using Telsaren.Studio.Services.Editor;
 using Avalonia.Media;
 
 namespace Telsaren.Studio.ViewModels;

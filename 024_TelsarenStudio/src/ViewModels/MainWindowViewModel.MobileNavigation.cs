@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CommunityToolkit.Mvvm.Input;
-using Telsaren.Mobile.Layout;
 using Telsaren.StdLib;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Telsaren.Compiler;
 using Telsaren.Runtime.Abstractions;
 using Telsaren.Runtime.Packaging;
-using Telsaren.Studio.Components.TextEditor;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
 

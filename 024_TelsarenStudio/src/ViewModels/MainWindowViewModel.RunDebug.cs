@@ -18,7 +18,6 @@ using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.Services.Licensing;
 using Telsaren.Studio.Services.MobileHost;
-using Telsaren.Studio.Services.Agents;
 using MobileManifest = Telsaren.Mobile.Layout.MobileCompilationManifest;
 using MobileReadinessReport = Telsaren.Studio.Services.MobileReadinessReport;
 using MobileReadinessState = Telsaren.Studio.Services.MobileHost.MobileReadinessState;

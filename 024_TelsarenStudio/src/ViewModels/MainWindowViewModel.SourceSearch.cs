@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Telsaren.Compiler;
 using Avalonia.Threading;
-using Telsaren.Studio.Components.TextEditor;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
 using ColorDocument.Avalonia;

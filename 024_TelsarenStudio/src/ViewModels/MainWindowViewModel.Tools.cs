@@ -3,7 +3,6 @@ using System.Text.Json;
 using Avalonia.Media;
 using Telsaren.Compiler;
 using Telsaren.DebugProtocol;
-using Telsaren.Studio.Helpers;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
 using Telsaren.Testing;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Services;
 
 namespace Telsaren.Studio.ViewModels;

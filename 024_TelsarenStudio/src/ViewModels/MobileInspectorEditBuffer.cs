@@ -1,5 +1,4 @@
 using System.Globalization;
-using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
 

@@ -1,5 +1,4 @@
 using System;
-using Telsaren.Mobile.Layout;
 
 namespace Telsaren.Studio.ViewModels;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
-using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Models.MobileDesigner;
 
 namespace Telsaren.Studio.ViewModels;

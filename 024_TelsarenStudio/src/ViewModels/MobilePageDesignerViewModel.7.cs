@@ -4,14 +4,10 @@ using Avalonia;
 using Avalonia.Data;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
-using Telsaren.AST;
-using Telsaren.Studio.Compilation;
-using Telsaren.Mobile.Layout;
 using Telsaren.Runtime.Abstractions;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Models.MobileDesigner;
 using Telsaren.Studio.Services;
-using Telsaren.Studio.Services.Projects;
 using Telsaren.Studio.Views;
 
 namespace Telsaren.Studio.ViewModels;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Telsaren.Studio.Services;
-using Telsaren.Mobile.Layout;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Telsaren.Studio.ViewModels;

@@ -1,5 +1,4 @@
 using Telsaren.Studio.Services;
-using Telsaren.Mobile.Layout;
 
 namespace Telsaren.Studio.ViewModels;
 

@@ -1,5 +1,4 @@
 using Avalonia.Threading;
-using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Models.MobileDesigner;
 using Telsaren.Studio.Services;

@@ -1,5 +1,4 @@
 using Telsaren.Compiler;
-using Telsaren.Studio.Compilation;
 using Telsaren.Studio.Models;
 
 namespace Telsaren.Studio.Services.Automation;

@@ -3,8 +3,6 @@ using Telsaren.Compiler;
 using Telsaren.Studio.Automation.Operations;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services.Automation;
-using Telsaren.Studio.Services.Debugging;
-using Telsaren.Studio.Services.Debugging.Controllers;
 using Telsaren.Testing;
 
 namespace Telsaren.Studio.Services.IdeScripts;

@@ -1,9 +1,7 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Telsaren.Studio.Security;
 using Avalonia.Threading;
-using Telsaren.Studio.Diagnostics;
 using Telsaren.Studio.IO;
 using Telsaren.Studio.Models;
 

@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using System.Text.Json;
 using Telsaren.Studio.Models;
-using Telsaren.Studio.Services.AI.ToolArguments;
 
 namespace Telsaren.Studio.Services.AI.Orchestration;
 

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using Telsaren.Studio.Services.AI.Providers;
-using Telsaren.Studio.Services.AI.Providers.Contracts;
-using Telsaren.Studio.Services.AI.Providers.Tokens;
 using System;
 using System.IO;
 using System.Linq;

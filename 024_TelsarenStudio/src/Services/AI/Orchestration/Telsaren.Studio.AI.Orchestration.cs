@@ -1,10 +1,4 @@
 using System.Text;
-using Telsaren.Studio.Services.AI.Core;
-using Telsaren.Studio.Services.AI.OpenAI;
-using Telsaren.Studio.Services.AI.Repair;
-using Telsaren.Studio.Services.AI.Response;
-using Telsaren.Studio.Services.AI.Runtime;
-using Telsaren.Studio.Services.AI.Tools;
 
 namespace Telsaren.Studio.Services.AI.Orchestration;
 

@@ -1,6 +1,5 @@
 using Anthropic;
 using Anthropic.Models.Models;
-using Telsaren.Studio.Core.AI;
 
 namespace Telsaren.Studio.Services.AI.Providers;
 

@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Google.GenAI;
 using Google.GenAI.Types;
-using Telsaren.Studio.Services.AI.Tools;
 
 namespace Telsaren.Studio.Services.AI.Providers;
 
