@@ -17,13 +17,6 @@ namespace Telsaren.Studio.ViewModels;
 
 public partial class ItemTabViewModel : ObservableObject
 {
-    sealed partial record ToolbarHandlerDescriptor(
-        string ToolbarName,
-        string TargetName,
-        string DisplayName,
-        string EventName,
-        string MethodName);
-
     sealed record MemberControlDescriptor(
         string Name,
         string ControlType,

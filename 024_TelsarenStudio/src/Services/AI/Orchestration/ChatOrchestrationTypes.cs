@@ -63,9 +63,3 @@ internal enum ChatTokenCountSource
     WorkingContextEstimate,
     ProviderTokenizer
 }
-
-internal enum StreamContentKind
-{
-    Text,
-    Thinking
-}
