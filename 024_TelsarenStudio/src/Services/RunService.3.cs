@@ -19,15 +19,6 @@ namespace Telsaren.Studio.Services;
 /// </summary>
 internal sealed partial class RunService
 {
-    internal delegate bool MacBundledHostRunBundlePreparer(
-        BundledHost bundledHost,
-        BuildSettings buildSettings,
-        ProjectMetadata metadata,
-        byte[]? appIconData,
-        out string? bundlePath,
-        out string? bundledExecutablePath,
-        out string? errorMessage);
-
     /// <summary>
     /// Runs the project build on a remote debug agent.
     /// Serializes bytecode, ships it to the remote agent over TCP,

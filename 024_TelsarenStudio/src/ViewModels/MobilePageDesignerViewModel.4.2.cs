@@ -431,29 +431,5 @@ public sealed partial class MobilePageDesignerViewModel : ObservableObject
 			return id;
 		}
 	}
-
-	private Guid CopyLeaf(MobileLayoutDocument proposed, MobileLayoutControl source, List<(string SourceName, string NewName, string ControlType, string HandlerSource)> handlerCopies, Func<MobileLayoutControl, string> handlerCode)
-	{
-		Guid newId = Guid.NewGuid();
-		// The name stem is the last segment of ClassName. For example, "X.Y.Button" gives "Button"
-		// before it is made unique.
-		string newName = GenerateUniqueName(proposed, source.ClassName.Split('.').Last());
-		proposed.Controls.Add(newId, new MobileLayoutControl
-		{
-			Id = newId,
-			Name = newName,
-			Type = source.Type,
-			InstanceClass = source.InstanceClass,
-			Scope = source.Scope,
-			Sizing = source.Sizing,
-			IsDesignerLocked = source.IsDesignerLocked,
-			ExpanderSizing = source.ExpanderSizing,
-			InitialProperties = new Dictionary<string, string>(source.InitialProperties, StringComparer.Ordinal)
-		});
-		// Both the old and new names are recorded, so the copied handler code can be attached
-		// under the new control's name.
-		handlerCopies.Add((source.Name, newName, source.Type.ToString(), handlerCode(source)));
-		return newId;
-	}
 }
 }
