@@ -21,7 +21,7 @@ public partial class ItemTabViewModel : ObservableObject
     {
         internal void SynchroniseDocument(TextDocument document, (string Old, string New) baseline)
         {
-            var entry = vcp.CaptureCachedMemberDocuments(vcp._parsedSource?.Members ?? new List<MemberInfo>())
+            var entry = _tab.CaptureCachedMemberDocuments(_tab._parsedSource?.Members ?? new List<MemberInfo>())
                 .SingleOrDefault(entry => ReferenceEquals(entry.Document, document));
             if (entry is null) throw new InvalidOperationException("The member document is no longer part of this source.");
             var member = entry.Member;
@@ -37,7 +37,7 @@ public partial class ItemTabViewModel : ObservableObject
             {
                 member.Body = document.Text;
             }
-            var source = vcp.SourceFile.Code;
+            var source = _tab.SourceFile.Code;
             if (!TryGetLineStartOffset(source, bodyStart, out var start) || !TryGetLineStartOffset(source, bodyEnd, out var end))
                 throw new InvalidOperationException("The member body no longer maps to authored source.");
 
@@ -47,12 +47,12 @@ public partial class ItemTabViewModel : ObservableObject
                 : document.Text.Length == 0 ? ""
                 : document.Text + (source.Contains("\r\n", StringComparison.Ordinal) ? "\r\n" : "\n");
             // The range ends at the start of the closer line, so the closer itself is kept.
-            vcp.ApplyUpdatedSourceCode(source[..start] + body + source[end..], null);
+            _tab.ApplyUpdatedSourceCode(source[..start] + body + source[end..], null);
         }
 
         internal void ApplyDocuments(bool firstApplication, bool undo)
         {
-            foreach (var d in vcq.Where(d => d.Before != d.After))
+            foreach (var d in _documents.Where(d => d.Before != d.After))
             {
                 // After the first application, the edits are replayed through the document's undo
                 // stack rather than applied again.
@@ -79,31 +79,31 @@ public partial class ItemTabViewModel : ObservableObject
 
         internal void Refresh(bool undo)
         {
-            foreach (var (member, oldName, newName) in vcr)
+            foreach (var (member, oldName, newName) in _memberRenames)
             {
                 // Reparsed members are matched by opener line and kind. A member with no match is
                 // skipped.
-                var source = vcp._parsedSource?.Members.SingleOrDefault(m => m.OpenerLine == member.OpenerLine && m.Kind == member.Kind);
+                var source = _tab._parsedSource?.Members.SingleOrDefault(m => m.OpenerLine == member.OpenerLine && m.Kind == member.Kind);
                 if (source == null) continue;
                 var name = undo ? oldName : newName;
                 // This must run before Name changes, because the current name is passed as the old
                 // one.
-                vcp._documentCache.Rename(source, source.Name, name);
+                _tab._documentCache.Rename(source, source.Name, name);
                 source.Name = name;
             }
             // The selection is kept as indices because the reload rebuilds the controls. Indices
             // past the new count are dropped.
-            var selected = vcp.SelectedDesignerControls
-                .Select(c => vcp.DesignerControls.IndexOf(c)).Where(i => i >= 0).ToArray();
-            if (vcp.IsDesignerLayoutFile)
+            var selected = _tab.SelectedDesignerControls
+                .Select(c => _tab.DesignerControls.IndexOf(c)).Where(i => i >= 0).ToArray();
+            if (_tab.IsDesignerLayoutFile)
             {
-                vcp.LoadDesignerLayout();
-                vcp.SetSelection(selected.Where(i => i < vcp.DesignerControls.Count).Select(i => vcp.DesignerControls[i]).ToArray());
+                _tab.LoadDesignerLayout();
+                _tab.SetSelection(selected.Where(i => i < _tab.DesignerControls.Count).Select(i => _tab.DesignerControls[i]).ToArray());
             }
-            vcp._webDesigner?.Load();
-            vcp._mobileDesigner?.Load();
-            vcp.ReloadFromSourceFile();
-            foreach (var change in vcq)
+            _tab._webDesigner?.Load();
+            _tab._mobileDesigner?.Load();
+            _tab.ReloadFromSourceFile();
+            foreach (var change in _documents)
             {
                 if (change.ViewState is { } state)
                 {
@@ -122,11 +122,11 @@ public partial class ItemTabViewModel : ObservableObject
                         CaretOffset = Map(state.CaretOffset),
                         CollapsedFoldingStartOffsets = state.CollapsedFoldingStartOffsets.Select(Map).ToArray()
                     };
-                    vcp._documentCache.TrySaveViewState(change.Document, restored);
+                    _tab._documentCache.TrySaveViewState(change.Document, restored);
                 }
             }
-            vcp.NotifyTabHeaderChanged();
-            vcp._suppressEditorSync = vcp._suppressSourceChanged = true;
+            _tab.NotifyTabHeaderChanged();
+            _tab._suppressEditorSync = _tab._suppressSourceChanged = true;
         }
     }
 }
