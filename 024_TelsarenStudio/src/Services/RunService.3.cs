@@ -6,10 +6,8 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Telsaren.Compiler;
-using Telsaren.Compiler.Diagnostics;
 using Telsaren.DebugProtocol;
 using Telsaren.Studio.Automation;
-using Telsaren.Studio.Compilation;
 using Telsaren.Studio.Models;
 using Telsaren.Testing;
 using Telsaren.VM;
@@ -21,15 +19,6 @@ namespace Telsaren.Studio.Services;
 /// </summary>
 internal sealed partial class RunService
 {
-    internal delegate bool MacBundledHostRunBundlePreparer(
-        BundledHost bundledHost,
-        BuildSettings buildSettings,
-        ProjectMetadata metadata,
-        byte[]? appIconData,
-        out string? bundlePath,
-        out string? bundledExecutablePath,
-        out string? errorMessage);
-
     /// <summary>
     /// Runs the project build on a remote debug agent.
     /// Serializes bytecode, ships it to the remote agent over TCP,

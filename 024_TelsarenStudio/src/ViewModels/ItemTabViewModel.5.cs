@@ -12,19 +12,11 @@ using Telsaren.Studio.Editor;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.Views;
-using Telsaren.Studio.Compilation;
 
 namespace Telsaren.Studio.ViewModels;
 
 public partial class ItemTabViewModel : ObservableObject
 {
-    sealed partial record ToolbarHandlerDescriptor(
-        string ToolbarName,
-        string TargetName,
-        string DisplayName,
-        string EventName,
-        string MethodName);
-
     sealed record MemberControlDescriptor(
         string Name,
         string ControlType,

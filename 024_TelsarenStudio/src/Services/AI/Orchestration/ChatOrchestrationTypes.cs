@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using System.Text.Json;
 using Telsaren.Studio.Models;
-using Telsaren.Studio.Services.AI.ToolArguments;
 
 namespace Telsaren.Studio.Services.AI.Orchestration;
 
@@ -63,10 +62,4 @@ internal enum ChatTokenCountSource
     ConservativeEstimate,
     WorkingContextEstimate,
     ProviderTokenizer
-}
-
-internal enum StreamContentKind
-{
-    Text,
-    Thinking
 }
