@@ -1,4 +1,3 @@
-using Telsaren.Mobile.Layout;
 
 namespace Telsaren.Studio.Models;
 

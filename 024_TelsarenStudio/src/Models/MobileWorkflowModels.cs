@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
-using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Services.MobileHost;
 using Telsaren.Studio.Services.MobilePublishing;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Text.Json.Serialization;
-using Telsaren.Studio.Core.Services;
 
 namespace Telsaren.Studio.Models;
 

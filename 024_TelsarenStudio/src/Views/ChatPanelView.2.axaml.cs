@@ -13,12 +13,8 @@ using Avalonia.Platform;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Telsaren.Studio.Controls;
-using Telsaren.Studio.Core.Models;
-using Telsaren.Studio.Core.Services;
-using Telsaren.Studio.Serialization;
 using Telsaren.Studio.ViewModels;
 using Telsaren.StdLib.Desktop;
-using Telsaren.StdLib.Desktop.Utilities;
 
 namespace Telsaren.Studio.Views;
 

@@ -3,9 +3,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Telsaren.Studio.Services;
-using Telsaren.Studio.Sessions;
 using Telsaren.Studio.ViewModels;
-using Telsaren.Studio.Views.Designers;
 
 namespace Telsaren.Studio.Views;
 

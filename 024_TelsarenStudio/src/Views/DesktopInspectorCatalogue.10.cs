@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using Avalonia.Controls;
 using Avalonia.Media;
-using Telsaren.StdLib.Services.Persistence;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services.Inspectors;
 using Telsaren.Studio.ViewModels;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Telsaren.Studio.ViewModels;
-using Telsaren.Studio.ViewModels.Inspector;
 using Telsaren.StdLib.Desktop;
 using Telsaren.Runtime.Packaging;
 

@@ -7,14 +7,10 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
-using Telsaren.Studio.Localization;
-using Telsaren.Studio.Media;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.Services.Inspectors;
-using Telsaren.Studio.Services.Platform;
 using Telsaren.Studio.ViewModels;
-using Telsaren.Studio.Views.Inspectors;
 
 namespace Telsaren.Studio.Views;
 
@@ -23,7 +19,7 @@ namespace Telsaren.Studio.Views;
 /// This class owns no parsing or command behaviour: widgets still post through
 /// <see cref="ControlInspectorView"/> and <see cref="ObjectPropertyDescriptor"/>.
 /// </summary>
-internal sealed class DesktopInspectorCatalogue
+internal sealed partial class DesktopInspectorCatalogue
 {
     public static DesktopInspectorEntry[] Build(
         string type,

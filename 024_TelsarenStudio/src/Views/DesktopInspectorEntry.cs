@@ -5,7 +5,6 @@ using Avalonia.Media.Immutable;
 using Telsaren.Studio.Controls;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services.Inspectors;
-using Telsaren.Studio.Services.UI;
 using Telsaren.Studio.ViewModels;
 
 namespace Telsaren.Studio.Views;

@@ -9,7 +9,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Telsaren.AppThemes;
-using Telsaren.Studio.Services.Interfaces;
 using Telsaren.Studio.ViewModels;
 using Telsaren.StdLib.Desktop;
 

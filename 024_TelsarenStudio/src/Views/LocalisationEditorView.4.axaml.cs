@@ -7,7 +7,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Telsaren.Studio.Services.CodeCompletion;
 using Telsaren.Studio.ViewModels;
 
 namespace Telsaren.Studio.Views;

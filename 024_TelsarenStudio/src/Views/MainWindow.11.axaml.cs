@@ -8,8 +8,6 @@ using Avalonia.Media;
 using Telsaren.DebugProtocol;
 using Telsaren.Studio.ViewModels;
 using Telsaren.Studio.Services;
-using Telsaren.Studio.Services.Agents;
-using Telsaren.Studio.Services.Agents.Builtins;
 using Telsaren.Studio.Services.IdeScripts;
 using System;
 using System.ComponentModel;

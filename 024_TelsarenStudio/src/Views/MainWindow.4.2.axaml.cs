@@ -3,8 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using Telsaren.Studio.Dialogs;
-using Telsaren.Studio.Dialogs.Mobile;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.Services.Licensing;

@@ -6,7 +6,6 @@ using Avalonia.Platform.Storage;
 using Telsaren.Studio.Controls;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.ViewModels;
-using Telsaren.LanguageServices;
 using AvaloniaEditCompletionWindow = AvaloniaEdit.CodeCompletion.CompletionWindow;
 using System;
 using System.Linq;

@@ -13,7 +13,6 @@ using Avalonia.VisualTree;
 using Telsaren.Studio.Controls;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
-using Telsaren.Studio.Theming;
 using Telsaren.Studio.ViewModels;
 using System;
 using System.Collections.Generic;

@@ -12,7 +12,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using AvaloniaEdit.Folding;
 using AvaloniaEdit.Highlighting;
-using Telsaren.Studio.Assets;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.ViewModels;
 

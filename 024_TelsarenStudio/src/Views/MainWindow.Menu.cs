@@ -3,8 +3,6 @@ using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Layout;
-using Telsaren.Avalonia.Controls;
-using Telsaren.Compiler.Ast.Syntax;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.ViewModels;
 

@@ -14,18 +14,11 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using AvaloniaEdit.CodeCompletion;
 using Telsaren.AppThemes;
-using Telsaren.Mobile.Layout;
-using Telsaren.Runtime.Testing;
-using Telsaren.Studio.Automation.Handlers;
-using Telsaren.Studio.Core.Models;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.Services.Printing;
-using Telsaren.Studio.Services.Remote;
 using Telsaren.Studio.ViewModels;
 using Telsaren.Studio.Views;
-using Telsaren.Studio.Views.Controls;
-using Telsaren.StdLib.Mobile;
 using Telsaren.StdLib.Web;
 
 namespace Telsaren.Studio.Views {

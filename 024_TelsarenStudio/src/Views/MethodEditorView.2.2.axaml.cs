@@ -11,7 +11,6 @@ using AvaloniaEdit.Editing;
 using AvaloniaEdit.Highlighting.Xshd;
 using AvaloniaEdit.Rendering;
 using ColorTextBlock.Avalonia;
-using Telsaren.Studio.Compilation;
 
 namespace Telsaren.Studio.Views;
 

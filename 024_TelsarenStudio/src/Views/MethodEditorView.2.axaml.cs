@@ -7,7 +7,6 @@ using Avalonia.Threading;
 using AvaloniaEdit;
 using AvaloniaEdit.Document;
 using AvaloniaEdit.Rendering;
-using Telsaren.Studio.Core.Helpers;
 using Telsaren.Studio.ViewModels;
 using ModuleInfo = Telsaren.Studio.ViewModels.ModuleInfo;
 using TypeInfo = Telsaren.Studio.ViewModels.TypeInfo;

@@ -15,10 +15,7 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.Input;
 using Telsaren.Studio.Controls;
-using Telsaren.Studio.Core.Analysis;
-using Telsaren.Studio.Core.Models;
 using Telsaren.Studio.ViewModels;
-using Telsaren.Studio.ViewModels.Runtime;
 using Avalonia.Threading;
 
 namespace Telsaren.Studio.Views;

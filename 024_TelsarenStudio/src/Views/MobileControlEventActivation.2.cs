@@ -1,7 +1,6 @@
 using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.ViewModels;
 

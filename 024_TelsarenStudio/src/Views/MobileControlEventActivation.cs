@@ -1,4 +1,3 @@
-using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.ViewModels;
 using Avalonia.Controls;

@@ -1,6 +1,5 @@
 using System.Linq;
 using Telsaren.Compiler;
-using Telsaren.Mobile.Layout;
 using Telsaren.StdLib;
 using Telsaren.Studio.ViewModels;
 

@@ -1,5 +1,4 @@
 using Telsaren.Compiler;
-using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Services;
 using Telsaren.StdLib;
 

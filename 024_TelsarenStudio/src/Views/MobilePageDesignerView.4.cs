@@ -7,8 +7,6 @@ using Avalonia.Media.Immutable;
 using Avalonia.Shapes;
 using Avalonia.Styling;
 using Telsaren.Compiler;
-using Telsaren.Mobile.Layout;
-using Telsaren.StdLib.Mobile;
 using Telsaren.Studio.Controls;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Models.MobileDesigner;

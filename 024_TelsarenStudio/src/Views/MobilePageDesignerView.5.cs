@@ -16,12 +16,9 @@ using AvaloniaEdit.Document;
 using AvaloniaEdit.Highlighting;
 using AvaloniaEdit.Highlighting.Xshd;
 using Markdown.Avalonia;
-using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Controls;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Models.MobileDesigner;
-using Telsaren.Studio.Services.MobileDesigner;
-using Telsaren.Studio.Services.Themes;
 using Telsaren.Studio.ViewModels;
 using static Telsaren.Studio.ViewModels.MobilePageDesignerViewModel;
 

@@ -11,9 +11,7 @@ using Cupertino.Themes;
 using Telsaren.Studio.Controls;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Models.MobileDesigner;
-using Telsaren.StdLib.Mobile;
 using Telsaren.Studio.ViewModels;
-using Telsaren.Mobile.Layout;
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls.Shapes;
@@ -24,7 +22,7 @@ using Rectangle = Avalonia.Controls.Shapes.Rectangle;
 
 namespace Telsaren.Studio.Views;
 
-public sealed class MobilePageDesignerView : UserControl
+public sealed partial class MobilePageDesignerView : UserControl
 {
     /// <summary>
     /// The payload is a control type name, optionally followed by '|' and extra text. Both drag

@@ -11,8 +11,6 @@ using NavigatorTreeNodeViewModel = Telsaren.Studio.ViewModels.NavigatorTreeNodeV
 using NavigatorTreeNodeKind = Telsaren.Studio.ViewModels.NavigatorTreeNodeKind;
 using NavigatorNodeDragContext = Telsaren.Studio.ViewModels.NavigatorDragContext;
 using ProjectFileKind = Telsaren.Compiler.Build.ProjectFileKind;
-using Telsaren.Compiler.Build;
-using Telsaren.Studio.Core.Build;
 using Telsaren.Studio.ViewModels;
 using OptionClassificationValue = Telsaren.Runtime.Packaging.OptionClassification;
 using PackageRoot = Telsaren.Runtime.Abstractions.PackageRoot;

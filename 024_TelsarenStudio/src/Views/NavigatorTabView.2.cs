@@ -8,7 +8,6 @@ using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.Threading;
 using Telsaren.Runtime.Abstractions;
-using Telsaren.Studio.Compilation;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Controls;
 using Telsaren.Studio.Services;

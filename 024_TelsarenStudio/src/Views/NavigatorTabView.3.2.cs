@@ -4,7 +4,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media.Imaging;
-using Telsaren.Studio.Compilation;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.ViewModels;

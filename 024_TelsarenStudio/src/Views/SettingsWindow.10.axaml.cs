@@ -11,12 +11,8 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
-using Telsaren.Studio.Services.AiProviders;
 using Telsaren.Studio.Services.ExternalAgents;
 using Telsaren.Studio.Services.Licensing;
-using Telsaren.Studio.Services.Network;
-using Telsaren.Studio.VM;
-using Telsaren.Themes;
 
 namespace Telsaren.Studio.Views;
 

@@ -14,8 +14,6 @@ using AvaloniaEdit.Highlighting.Xshd;
 using AvaloniaEdit.Indentation;
 using AvaloniaEdit.Rendering;
 using Markdown.Avalonia;
-using Telsaren.Compiler.Lanes;
-using Telsaren.Compiler.Lexing;
 using Telsaren.Studio.ViewModels;
 using Telsaren.Studio.Controls;
 using SettingsView = Telsaren.Studio.Views.SettingsView;

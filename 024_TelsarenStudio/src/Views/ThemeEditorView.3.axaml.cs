@@ -11,7 +11,6 @@ using Avalonia.Media;
 using Avalonia.VisualTree;
 using Telsaren.AppThemes;
 using Telsaren.StdLib.Desktop;
-using Telsaren.Studio.Themes;
 using Telsaren.Studio.ViewModels;
 
 namespace Telsaren.Studio.Views;

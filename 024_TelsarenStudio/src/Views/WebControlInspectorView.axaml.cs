@@ -15,7 +15,6 @@ using Telsaren.Studio.Models;
 using Telsaren.Studio.Models.WebLayout;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.ViewModels;
-using Telsaren.Studio.Widget;
 using Telsaren.StdLib.Web.Controls;
 using SkiaSharp;
 

@@ -10,7 +10,6 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Telsaren.Compiler;
-using Telsaren.Compiler.Ast;
 using Telsaren.Runtime;
 using Telsaren.StdLib;
 using Telsaren.Studio.ViewModels;
@@ -18,7 +17,6 @@ using Telsaren.VM;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using WebLayout = Telsaren.Studio.Models.WebLayout;
-using Telsaren.Studio.Resources;
 
 namespace Telsaren.Studio.Views;
 

@@ -12,7 +12,6 @@ using Avalonia.Media;
 using Avalonia.Controls.Shapes;
 using Avalonia.Threading;
 using Telsaren.StdLib.Web.Controls;
-using Telsaren.Studio.Models.AppThemes;
 using Telsaren.Studio.Models.WebLayout;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.ViewModels;

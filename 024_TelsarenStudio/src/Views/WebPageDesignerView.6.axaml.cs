@@ -16,8 +16,6 @@ using Avalonia.Layout;
 using Avalonia.Rendering;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using Telsaren.Parser;
-using Telsaren.StdLib.Mobile;
 using Telsaren.StdLib.Web.Controls;
 using Telsaren.Studio.ViewModels;
 using Telsaren.Studio.Models.WebLayout;

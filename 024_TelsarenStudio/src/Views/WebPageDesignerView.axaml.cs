@@ -16,7 +16,6 @@ using Telsaren.Studio.ViewModels;
 using Telsaren.StdLib.Web;
 using Rectangle = Avalonia.Controls.Shapes.Rectangle;
 using StackPanel = Avalonia.Controls.StackPanel;
-using Telsaren.Studio.ViewModels.VisualBuilder;
 
 namespace Telsaren.Studio.Views;
 

@@ -14,7 +14,6 @@ using Avalonia.Media;
 using Avalonia.Media.Transformation;
 using Avalonia.Styling;
 using Avalonia.Threading;
-using Telsaren.Plugin;
 using Telsaren.StdLib.Desktop;
 using Telsaren.StdLib.Web;
 using Telsaren.StdLib.Web.Controls;

@@ -9,10 +9,7 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.Input;
-using Telsaren.Studio.Designer;
-using Telsaren.Studio.Compilation;
 using Telsaren.Studio.Models;
-using Telsaren.Studio.Utilities;
 using Telsaren.Studio.ViewModels;
 
 namespace Telsaren.Studio.Views;

@@ -10,10 +10,7 @@ using Avalonia.Styling;
 using Avalonia.Threading;
 using Telsaren.Studio.ViewModels;
 using Telsaren.Studio.Models;
-using Telsaren.Studio.Templates.Designer;
 using Telsaren.Studio.Services;
-using Telsaren.Compiler.Ast;
-using Telsaren.Compiler.Lexing;
 using System.Text.Json;
 
 namespace Telsaren.Studio.Views;

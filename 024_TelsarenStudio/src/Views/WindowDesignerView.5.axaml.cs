@@ -1,6 +1,5 @@
 using Avalonia;
 using Avalonia.Controls;
-using Telsaren.Studio.Projects;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.ViewModels;
 using System.Collections.Generic;

@@ -22,7 +22,6 @@ using Telsaren.Studio.Services;
 using Telsaren.Studio.ViewModels;
 using Telsaren.StdLib;
 using Telsaren.StdLib.Desktop;
-using Telsaren.TestRuntime;
 using SmartReader;
 using System.Collections.Concurrent;
 using ColorTextBlock.Avalonia;
