@@ -71,9 +71,6 @@ internal sealed partial class DesktopInspectorCatalogue
                                 == InspectorPresentation.InspectorOrigin.OwnBehaviour);
         return [.. framework, .. own];
     }
-
-    private readonly ControlInspectorView _view;
-    private DesignerControlViewModel? _subscribedVm;
     private INotifyPropertyChanged? _subscribedNotifier;
 
     internal DesktopInspectorCatalogue(ControlInspectorView view)

@@ -127,16 +127,6 @@ internal sealed partial class DesktopInspectorCatalogue
             }
         }
 
-        internal void SetHasBorder(bool v)
-        {
-            var old = c.HasBorder;
-            c.HasBorder = v;
-            if (old != v)
-            {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.HasBorder = old, () => c.HasBorder = v);
-            }
-        }
-
         internal void SetHasHeaders(bool v)
         {
             var old = c.HasHeaders;

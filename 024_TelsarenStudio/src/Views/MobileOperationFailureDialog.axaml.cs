@@ -1,24 +1,11 @@
-using System.CodeDom.Compiler;
-using System.Diagnostics.CodeAnalysis;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Telsaren.Studio.Models;
 
 namespace Telsaren.Studio.Views;
 
-public class MobileOperationFailureDialog : Window
+public partial class MobileOperationFailureDialog : Window
 {
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.2.0")]
-    internal Button SetupButton;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.2.0")]
-    internal Button CloseButton;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.2.0")]
-    internal TextBlock HeadingText;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.2.0")]
-    internal SelectableTextBlock ReasonText;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.2.0")]
-    internal SelectableTextBlock CodeText;
-
     internal bool OpenSetup { get; private set; }
 
     public MobileOperationFailureDialog()
@@ -40,21 +27,5 @@ public class MobileOperationFailureDialog : Window
         this.FindControl<SelectableTextBlock>("ReasonText")!.Text = failure.Message;
         this.FindControl<SelectableTextBlock>("CodeText")!.Text = failure.Code;
         this.FindControl<Button>("SetupButton")!.IsVisible = failure.CanOpenSetup;
-    }
-
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.2.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
-        var nameScope = this.FindNameScope();
-        SetupButton = nameScope?.Find<global::Avalonia.Controls.Button>("SetupButton");
-        CloseButton = nameScope?.Find<global::Avalonia.Controls.Button>("CloseButton");
-        HeadingText = nameScope?.Find<global::Avalonia.Controls.TextBlock>("HeadingText");
-        ReasonText = nameScope?.Find<global::Avalonia.Controls.SelectableTextBlock>("ReasonText");
-        CodeText = nameScope?.Find<global::Avalonia.Controls.SelectableTextBlock>("CodeText");
     }
 }

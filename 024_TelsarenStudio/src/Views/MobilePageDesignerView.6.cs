@@ -23,98 +23,6 @@ namespace Telsaren.Studio.Views;
 
 public sealed partial class MobilePageDesignerView : UserControl
 {
-    private void DrawResizeBadge()
-    {
-        var badge = new AvalonBorder
-        {
-            Name = "MobileResizeBadge",
-            IsHitTestVisible = false,
-            Padding = new Avalonia.Thickness(5, 1),
-            CornerRadius = new Avalonia.CornerRadius(3)
-        };
-        // Bound to the resource rather than read once, so the badge follows resource changes.
-        badge.Bind(AvalonBorder.BackgroundProperty,
-            badge.GetResourceObservable("DesignerSelectionBorder"));
-        var label = new TextBlock { Text = _resizeBadge, FontSize = 10 };
-        label.Bind(TextBlock.ForegroundProperty,
-            label.GetResourceObservable("DesignerBackgroundBrush"));
-        badge.Child = label;
-        Canvas.SetLeft(badge, _resizeBadgeAnchor.X + 10);
-        // The badge sits 10 right of and 24 above the anchor, but never above the surface top:
-        // anchor Y = 10 gives top 0.
-        Canvas.SetTop(badge, Math.Max(0, _resizeBadgeAnchor.Y - 24));
-        _editorSurface.Children.Add(badge);
-    }
-
-    private void AddResizeHandles(Canvas surface, MobileLayoutDocument document,
-        MobileLayoutRect bounds, Guid id, MobileLayoutControlType type)
-    {
-        var selected = _viewModel.Session.SelectedControlIds;
-        // Handles are all-or-nothing for the whole selection. None are drawn while an inspector
-        // edit is pending, or when any selected id is a row, a column, an expander, locked in the
-        // designer, or not a control at all.
-        if (_viewModel.HasPendingInspectorEdit
-            || selected.Any(selectedId => document.Rows.ContainsKey(selectedId)
-                || document.Columns.ContainsKey(selectedId))
-            || selected.Any(selectedId => document.Controls.TryGetValue(selectedId, out var control)
-                && control.IsExpander)
-            || selected.Any(selectedId => !document.Controls.TryGetValue(selectedId, out var control)
-                || control.IsDesignerLocked))
-        {
-            return;
-        }
-        double centerY = bounds.Y + (bounds.Height / 2);
-        // The wording switches to plural for multi-selection because the width handles resize
-        // every selected control.
-        string subject = selected.Count > 1 ? "selected controls" : "control";
-        AddResizeHandle(surface, id, MobileResizeEdge.Left, bounds.X, centerY,
-            $"Drag to resize {subject} width — sets the preferred width");
-        AddResizeHandle(surface, id, MobileResizeEdge.Right, bounds.Right, centerY,
-            $"Drag to resize {subject} width — sets the preferred width");
-
-        // Height resizing is one-control business: the Canvas height (changing the control) and
-        // the Image maximum height (never stretching the image).
-        bool resizableHeight = selected.Count == 1
-            && type is MobileLayoutControlType.Canvas or MobileLayoutControlType.Image;
-        if (resizableHeight)
-        {
-            AddResizeHandle(surface, id, MobileResizeEdge.Bottom,
-                bounds.X + (bounds.Width / 2), bounds.Bottom,
-                type == MobileLayoutControlType.Canvas
-                    ? "Drag to resize the canvas height — sets the preferred height"
-                    : "Drag to resize the image height — sets the maximum image height");
-        }
-    }
-
-    private void AddResizeHandle(Canvas surface, Guid id, MobileResizeEdge edge,
-        double x, double y, string toolTip)
-    {
-        // Must stay half of the 8 × 8 handle size so the handle is centred on (x, y).
-        const double radius = 4;
-        var handle = new AvalonBorder
-        {
-            Name = $"Mobile{edge}ResizeHandle",
-            Tag = new MobileResizeHandleTag(id, edge),
-            Width = 8,
-            Height = 8,
-            CornerRadius = new Avalonia.CornerRadius(2),
-            Cursor = new Cursor(edge == MobileResizeEdge.Bottom
-                ? StandardCursorType.SizeNorthSouth : StandardCursorType.SizeWestEast)
-        };
-        handle.Bind(AvalonBorder.BackgroundProperty,
-            handle.GetResourceObservable("DesignerSelectionHandle"));
-        ToolTip.SetTip(handle, toolTip);
-        handle.PointerPressed += OnResizeHandlePointerPressed;
-        Canvas.SetLeft(handle, x - radius);
-        Canvas.SetTop(handle, y - radius);
-        surface.Children.Add(handle);
-    }
-
-    /// <summary>
-    /// An in-process format, so only drags started inside this process carry it.
-    /// </summary>
-    private static readonly DataFormat<string> ControlTypeDragFormat =
-        DataFormat.CreateInProcessFormat<string>("dev.telsaren.designer.controltype");
 
     private void OnEditorPressed(object? sender, PointerPressedEventArgs eventArgs) => Focus();
 
@@ -394,11 +302,5 @@ public sealed partial class MobilePageDesignerView : UserControl
         }
         return node.Children.Count > 0 ? FirstPageSource(node.Children[0]) : null;
     }
-
-    /// <summary>
-    /// A record, so two tags with the same id and edge compare equal.
-    /// </summary>
-    internal sealed record MobileResizeHandleTag(Guid ControlId,
-        MobileResizeEdge Edge);
 
 }

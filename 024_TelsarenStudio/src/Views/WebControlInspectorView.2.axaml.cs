@@ -360,5 +360,4 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
     }
 
     private sealed record SlotDragTarget(Guid ControlId, int SlotIndex);
-    private sealed partial record ControlReferenceOption(Guid? Id, string Label);
 }

@@ -42,8 +42,6 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
     private const double SlotDragThreshold = 4;
     private const long SlotDragHoldMs = 120;
     private const string NumericExpressionValidationMessage = "Invalid. Enter a number or arithmetic expression within the allowed range";
-
-    private StackPanel RowsTarget => _sectionRows ?? PropertyPanel;
     internal StackPanel PropertyPanelView => _panel!;
 
     /// <summary>

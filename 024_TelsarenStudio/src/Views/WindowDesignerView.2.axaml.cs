@@ -244,11 +244,4 @@ public partial class WindowDesignerView : UserControl, IDesignerMenuHost
         NameScope.SetNameScope(this, nameScope);
         nameScope.Complete();
     }
-
-    private static void BindResource(Control control, AvaloniaProperty property, string resourceKey)
-    {
-        // Bound to the resource observable rather than read once, so the brush follows resource
-        // changes such as a theme variant switch.
-        control.Bind(property, control.GetResourceObservable(resourceKey));
-    }
 }
