@@ -250,7 +250,8 @@ public partial class TypeChecker
         _resolvedCalls[expr] = new ResolvedCallInfo
         {
             TargetKind = targetKind,
-            ExactMethodName = isBuiltIn ? "" : exactName,
+            // A plug-in's members are registered under their exact dispatch name (PluginCallIdentity).
+            ExactMethodName = isBuiltIn && _builtInApiCatalog.PluginSurface?.IsPluginType(resolution.DeclaringTypeName ?? "") != true ? "" : exactName,
             CallableName = callableName ?? selected.Name,
             RuntimeCallableName = isBuiltIn ? selected.Name : "",
             DeclaringTypeName = resolution.DeclaringTypeName,

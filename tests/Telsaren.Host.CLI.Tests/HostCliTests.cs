@@ -1,8 +1,15 @@
 using System.Diagnostics;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text.Json;
+using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp;
 using System.Text;
 using Telsaren.Compiler;
 using Telsaren.Compiler.CSharp;
 using Telsaren.CompiledRuntime;
+using Telsaren.Runtime.Abstractions;
+using Telsaren.Runtime.Loader;
 using Telsaren.StdLib;
 using Telsaren.VM;
 using Telsaren.VM.Serialisation;
@@ -75,6 +82,26 @@ public sealed class HostCliTests : IDisposable
     }
 
     [Fact]
+    public void AProgrammeCallsIntoThePluginItsManifestNames()
+    {
+        var api = ApiMetadata.FromJson("""
+            {"schema":"telsaren-api/1.0","packageId":"sample.greeter","version":"1.0.0","namespace":"Sample",
+             "types":[{"name":"Sample.Greeter","members":[{"name":"Hello","kind":"method","parameters":[],"returnTypeName":"String","isShared":true,"hosts":["commandLine"]}]}],
+             "enums":[]}
+            """);
+        var binding = PluginApiCatalog.Compose(Catalog(), PluginHosts.CommandLine, [api]);
+        Assert.True(binding.Success, string.Join("; ", binding.Diagnostics));
+        string bytecode = Path.Combine(_directory, "app.objoc");
+        File.WriteAllBytes(bytecode, CompileToBytecode("Print(Sample.Greeter.Hello())", binding.Catalog));
+
+        var (exitCode, output, error) = RunHost("", "--bytecode", bytecode, "--plugin-runtime", StagePlugin(api), "--plugin-diagnostics");
+
+        Assert.Equal("", error);
+        Assert.Equal(0, exitCode);
+        Assert.Equal("Hello from the plugin", output.Trim());
+    }
+
+    [Fact]
     public void CompiledImagePrintsWhatTheVmPrints()
     {
         const string source = """
@@ -121,7 +148,7 @@ public sealed class HostCliTests : IDisposable
     private CompiledImage CompileToImage(string source, CompiledInstrumentation instrumentation = CompiledInstrumentation.None)
     {
         var (statements, typeChecked) = Check(source);
-        var programme = CheckedProgramme.Capture(statements, typeChecked, CompilationOptions.ReleaseBuild, new Dictionary<string, string> { ["main.tls"] = source });
+        var programme = CheckedProgramme.Capture(statements, typeChecked, Telsaren.Compiler.CompilationOptions.ReleaseBuild, new Dictionary<string, string> { ["main.tls"] = source });
         string references = Directory.CreateDirectory(Path.Combine(_directory, "CompilerReferences")).FullName;
         foreach (string path in ((string)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")!).Split(Path.PathSeparator))
             if (!File.Exists(Path.Combine(references, Path.GetFileName(path))) && !Directory.Exists(Path.Combine(references, Path.GetFileName(path))))
@@ -135,10 +162,10 @@ public sealed class HostCliTests : IDisposable
     /// <summary>
     /// Compiles a programme the way the VM does for source, then writes it as a .objoc file's bytes.
     /// </summary>
-    private static byte[] CompileToBytecode(string source)
+    private static byte[] CompileToBytecode(string source, IBuiltInApiCatalog? catalog = null)
     {
-        var (statements, typeChecked) = Check(source);
-        var emitter = new BytecodeEmitter(typeChecked, CompilationInstrumentation.None, Catalog());
+        var (statements, typeChecked) = Check(source, catalog);
+        var emitter = new BytecodeEmitter(typeChecked, CompilationInstrumentation.None, catalog ?? Catalog());
         var function = emitter.Compile(statements);
         Assert.False(emitter.HasErrors);
         using var stream = new MemoryStream();
@@ -155,9 +182,9 @@ public sealed class HostCliTests : IDisposable
         return vm.SourceCompilationCatalog;
     }
 
-    private static (List<Statement> Statements, TypeCheckResult TypeChecked) Check(string source)
+    private static (List<Statement> Statements, TypeCheckResult TypeChecked) Check(string source, IBuiltInApiCatalog? catalog = null)
     {
-        var catalog = Catalog();
+        catalog ??= Catalog();
         var lexer = new Lexer(source, "main.tls", builtInApiCatalog: catalog);
         var tokens = lexer.Tokenize();
         Assert.False(lexer.HasErrors);
@@ -165,8 +192,48 @@ public sealed class HostCliTests : IDisposable
         var statements = parser.Parse();
         Assert.False(parser.HasErrors);
         var typeChecked = new TypeChecker(catalog).Check(statements);
-        Assert.False(typeChecked.HasErrors);
+        Assert.False(typeChecked.HasErrors, string.Join("\n", typeChecked.Errors));
         return (statements, typeChecked);
+    }
+
+    /// <summary>
+    /// Compiles a plug-in that exports what <paramref name="api"/> declares, stages it under Plugins/ and
+    /// writes the app.runtime.json that names it, as a published app carries them.
+    /// </summary>
+    private string StagePlugin(ApiMetadata api)
+    {
+        const string source = """
+            using Telsaren.Runtime.Abstractions;
+            [assembly: TelsarenPlugin(Namespace = "Sample")]
+            namespace Sample
+            {
+                public static class Entry
+                {
+                    public static void Register(IPackageRegistrar registrar)
+                    {
+                        registrar.ExportType("Sample.Greeter", "Greets.", null);
+                        registrar.RegisterSharedMethod("Sample.Greeter", "Hello", "Hello", invocation => invocation.SetStringResult("Hello from the plugin"));
+                    }
+                }
+            }
+            """;
+        string directory = Directory.CreateDirectory(Path.Combine(_directory, "Plugins", "sample.greeter", "1.0.0")).FullName;
+        var references = ((string)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")!).Split(Path.PathSeparator)
+            .Select(path => MetadataReference.CreateFromFile(path));
+        string assembly = Path.Combine(directory, "Sample.Greeter.dll");
+        var emitted = CSharpCompilation.Create("Sample.Greeter", [CSharpSyntaxTree.ParseText(source)], references,
+            new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary)).Emit(assembly);
+        Assert.True(emitted.Success, string.Join("\n", emitted.Diagnostics));
+        string manifest = Path.Combine(_directory, PluginStagedPaths.ManifestFileName);
+        File.WriteAllText(manifest, JsonSerializer.Serialize(new
+        {
+            schema = "telsaren-app-runtime/1.0",
+            sdkVersion = "1.1.0",
+            rid = RuntimeInformation.RuntimeIdentifier,
+            packages = new[] { new { packageId = "sample.greeter", version = "1.0.0", apiSha256 = api.ComputeApiSha256(), entryAssembly = "Sample.Greeter.dll", entryType = "Sample.Entry", dependencies = Array.Empty<string>() } },
+            assets = new[] { new { packageId = "sample.greeter", stagedPath = PluginStagedPaths.Asset("sample.greeter", "1.0.0", "Sample.Greeter.dll"), sha256 = Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(assembly))), role = StagedAssetRoles.Managed } }
+        }));
+        return manifest;
     }
 
     private static (int ExitCode, string Output, string Error) RunHost(string input, params string[] arguments)
