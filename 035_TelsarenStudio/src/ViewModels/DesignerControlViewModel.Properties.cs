@@ -1,0 +1,349 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace Telsaren.Studio.ViewModels;
+
+/// <summary>
+/// The designer properties of a control on a window, container or application canvas: identity,
+/// placement and the per-type settings the inspector edits and the layout file stores. The other
+/// pieces of this class hold the type-specific groups and the change hooks.
+/// </summary>
+public partial class DesignerControlViewModel
+{
+    [ObservableProperty] private DesignerItemKind _itemKind;
+    [ObservableProperty] private bool _allowColumnReorder;
+    [ObservableProperty] private bool _allowColumnResize;
+    [ObservableProperty] private bool _allowDragReorder;
+    [ObservableProperty] private bool _allowEmptySelection;
+    [ObservableProperty] private bool _allowFocus;
+    [ObservableProperty] private bool _allowFocusRing;
+    [ObservableProperty] private bool _allowRawHTML;
+    [ObservableProperty] private bool _allowTabReordering;
+    [ObservableProperty] private bool _autoComplete;
+    [ObservableProperty] private int _backColour;
+    [ObservableProperty] private string _backdropImageAsset = "";
+    [ObservableProperty] private string _backdropStretch = "";
+    [ObservableProperty] private int _backgroundColour;
+    [ObservableProperty] private string _baseControlType = "";
+    [ObservableProperty] private string _basePath = "";
+    [ObservableProperty] private int _borderColour;
+    [ObservableProperty] private int _borderThickness;
+    [ObservableProperty] private bool _borderVisible;
+    [ObservableProperty] private int? _buttonCornerRadius;
+    [ObservableProperty] private string _calendarDisplayDate = "";
+    [ObservableProperty] private string _calendarDisplayDateEnd = "";
+    [ObservableProperty] private string _calendarDisplayDateStart = "";
+    [ObservableProperty] private int _calendarFirstDayOfWeek;
+    [ObservableProperty] private bool _calendarIsTodayHighlighted;
+    [ObservableProperty] private bool _calendarShowTimeIndicator;
+    [ObservableProperty] private bool _calendarShowWeekends;
+    [ObservableProperty] private int _calendarTimeSlotMinutes;
+    [ObservableProperty] private string _calendarViewMode = "";
+    [ObservableProperty] private int _calendarWorkDayEndHour;
+    [ObservableProperty] private int _calendarWorkDayStartHour;
+    [ObservableProperty] private int _captionColour;
+    [ObservableProperty] private string _characterCase = "";
+    [ObservableProperty] private double _chartLabelAngle;
+    [ObservableProperty] private string _chartLegendFontName = "";
+    [ObservableProperty] private double _chartLegendFontSize;
+    [ObservableProperty] private string _chartSubtitle = "";
+    [ObservableProperty] private string _chartTitle = "";
+    [ObservableProperty] private string _chartTitleFontName = "";
+    [ObservableProperty] private double _chartTitleFontSize;
+    [ObservableProperty] private string _chartType = "";
+    [ObservableProperty] private bool _clipContents;
+    [ObservableProperty] private string _codeFontName = "";
+    [ObservableProperty] private string _colour = "";
+    [ObservableProperty] private string _colourPickerPalette = "";
+    [ObservableProperty] private string _colourPickerSelectedView = "";
+    [ObservableProperty] private int _columnCount;
+    [ObservableProperty] private bool _columnSortable;
+    [ObservableProperty] private bool _columnSortCycleToNone;
+    [ObservableProperty] private string _columnTextAlignments = "";
+    [ObservableProperty] private string _columnWidths = "";
+    [ObservableProperty] private double _contentHeight;
+    [ObservableProperty] private double _contentWidth;
+    [ObservableProperty] private string _controlType = "";
+    [ObservableProperty] private string _dateTimePickerLocaleIdentifier = "";
+    [ObservableProperty] private int _decimalPlaces;
+    [ObservableProperty] private string _displayDateEnd = "";
+    [ObservableProperty] private string _displayDateStart = "";
+    [ObservableProperty] private double _dragIncrement;
+    [ObservableProperty] private bool _editOnDoubleClick;
+    [ObservableProperty] private bool _ellipsis;
+    [ObservableProperty] private bool _equalSegmentWidths;
+    [ObservableProperty] private int _fillColour;
+    [ObservableProperty] private double _frameRate;
+    [ObservableProperty] private int _frozenColumnCount;
+    [ObservableProperty] private string _gaugeCaption = "";
+    [ObservableProperty] private int? _gaugeFillColour;
+    [ObservableProperty] private bool _gaugeRoundedEnds;
+    [ObservableProperty] private bool _gaugeShowValue;
+    [ObservableProperty] private double _gaugeStartAngle;
+    [ObservableProperty] private double _gaugeSweepAngle;
+    [ObservableProperty] private int? _gaugeTextColour;
+    [ObservableProperty] private double _gaugeThickness;
+    [ObservableProperty] private string _gaugeThresholds = "";
+    [ObservableProperty] private int? _gaugeTrackColour;
+    [ObservableProperty] private string _gaugeValueText = "";
+    [ObservableProperty] private int _gridColumn;
+    [ObservableProperty] private int _gridColumnSpan;
+    [ObservableProperty] private bool _gridLinesVisible;
+    [ObservableProperty] private int _gridRow;
+    [ObservableProperty] private int _gridRowSpan;
+    [ObservableProperty] private bool _hasBackgroundColour;
+    [ObservableProperty] private bool _hasBorder;
+    [ObservableProperty] private bool _hasClearButton;
+    [ObservableProperty] private bool _hasExplicitCaptionColour;
+    [ObservableProperty] private bool _hasExplicitShapeBorderColour;
+    [ObservableProperty] private bool _hasExplicitSpinnerColour;
+    [ObservableProperty] private bool _hasExplicitTextColour;
+    [ObservableProperty] private bool _hasHeaders;
+    [ObservableProperty] private bool _hasHorizontalScrollbar;
+    [ObservableProperty] private bool _hasPasswordRevealButton;
+    [ObservableProperty] private bool _hasTextColour;
+    [ObservableProperty] private bool _hasUpDownButtons;
+    [ObservableProperty] private bool _hasVerticalScrollbar;
+    [ObservableProperty] private bool _hasVerticalTextAlignmentOverride;
+    [ObservableProperty] private double _headerHeight;
+    [ObservableProperty] private double _height;
+    [ObservableProperty] private string _hidePasswordLabel = "";
+    [ObservableProperty] private bool _hideUnneededScrollbars;
+    [ObservableProperty] private bool _highlightCurrentCell;
+    [ObservableProperty] private int _hour;
+    [ObservableProperty] private bool _hoverHighlight;
+    [ObservableProperty] private string _imageAlignment = "";
+    [ObservableProperty] private string _imageAsset = "";
+    [ObservableProperty] private double _increment;
+    [ObservableProperty] private bool _indeterminate;
+    [ObservableProperty] private string _initialColumns = "";
+    [ObservableProperty] private int _initialPanelCount;
+    [ObservableProperty] private string _initialRows = "";
+    [ObservableProperty] private string _initialTabs = "";
+    [ObservableProperty] private string _inputMask = "";
+    [ObservableProperty] private bool _isCancel;
+    [ObservableProperty] private bool _isDefault;
+    [ObservableProperty] private bool _isSelected;
+    [ObservableProperty] private string _markdownText = "";
+    [ObservableProperty] private double _maximum;
+    [ObservableProperty] private int _maximumCharactersAllowed;
+    [ObservableProperty] private int _maximumImageDownloadSize;
+    [ObservableProperty] private string _meterLabelPosition = "";
+    [ObservableProperty] private bool _meterSegmented;
+    [ObservableProperty] private string _meterSegments = "";
+    [ObservableProperty] private string _meterThresholds = "";
+    [ObservableProperty] private double _minimum;
+    [ObservableProperty] private double _minimumAfterArea;
+    [ObservableProperty] private double _minimumBeforeArea;
+    [ObservableProperty] private int _minute;
+    [ObservableProperty] private int _minuteIncrement;
+    [ObservableProperty] private bool _multiline;
+    [ObservableProperty] private string _name = "";
+    [ObservableProperty] private string _orientation = "";
+    [ObservableProperty] private int _panelGridColumnCount;
+    [ObservableProperty] private int _panelGridRowCount;
+    [ObservableProperty] private string _panelTabSelectorText = "";
+    [ObservableProperty] private string _parentControlName = "";
+    [ObservableProperty] private int _parentTabIndex;
+    [ObservableProperty] private bool _password;
+    [ObservableProperty] private string _pdfResourceName = "";
+    [ObservableProperty] private bool _pdfShowDownloadButton;
+    [ObservableProperty] private bool _pdfShowToolbar;
+    [ObservableProperty] private double _pdfZoom;
+    [ObservableProperty] private string _pdfZoomMode = "";
+    [ObservableProperty] private bool _preserveScrollPosition;
+    [ObservableProperty] private bool _preserveSelectionOnEmptyClick;
+    [ObservableProperty] private bool _pressed;
+    [ObservableProperty] private double _rowHeight;
+    [ObservableProperty] private double _rowSpacing;
+    [ObservableProperty] private int _second;
+    [ObservableProperty] private int _selectedColour;
+    [ObservableProperty] private string _selectedDate = "";
+    [ObservableProperty] private int _selectedPanelIndex;
+    [ObservableProperty] private int _selectedPanelTabIndex;
+    [ObservableProperty] private int _selectedRowIndex;
+    [ObservableProperty] private int _selectedTabIndex;
+    [ObservableProperty] private bool _selectionEnabled;
+    [ObservableProperty] private string _selectionMode = "";
+    [ObservableProperty] private int _shapeBorderColour;
+    [ObservableProperty] private double _shapeBorderThickness;
+    [ObservableProperty] private double _shapeCornerRadius;
+    [ObservableProperty] private int _shapeFillColour;
+    [ObservableProperty] private string _shapeType = "";
+    [ObservableProperty] private bool _showAlpha;
+    [ObservableProperty] private bool _showCloseButtons;
+    [ObservableProperty] private bool _showGrid;
+    [ObservableProperty] private bool _showLegend;
+    [ObservableProperty] private string _showPasswordLabel = "";
+    [ObservableProperty] private bool _showTooltips;
+    [ObservableProperty] private bool _showValues;
+    [ObservableProperty] private bool _sliderVerticalGrip;
+    [ObservableProperty] private bool _snapToTicks;
+    [ObservableProperty] private bool _sorted;
+    [ObservableProperty] private int _spacing;
+    [ObservableProperty] private int _span;
+    [ObservableProperty] private bool _spinnerActive;
+    [ObservableProperty] private int _spinnerColour;
+    [ObservableProperty] private bool _startsAutomatically;
+    [ObservableProperty] private string _stretch = "";
+    [ObservableProperty] private string _stretchDirection = "";
+    [ObservableProperty] private double _strokeThickness;
+    [ObservableProperty] private double _tabFontSize;
+    [ObservableProperty] private string _tabOverflowMode = "";
+    [ObservableProperty] private string _text = "";
+    [ObservableProperty] private string _textAlignment = "";
+    [ObservableProperty] private int _textColour;
+    [ObservableProperty] private double _thickness;
+    [ObservableProperty] private double _tickFrequency;
+    [ObservableProperty] private string _tickPlacement = "";
+    [ObservableProperty] private bool _timePickerInitialTimeSet;
+    [ObservableProperty] private double _timerInterval;
+    [ObservableProperty] private bool _underline;
+    [ObservableProperty] private string _url = "";
+    [ObservableProperty] private bool _use24HourClock;
+    [ObservableProperty] private bool _useGroupingSeparators;
+    [ObservableProperty] private bool _useSeconds;
+    [ObservableProperty] private double _value;
+    [ObservableProperty] private string _verticalTextAlignment = "";
+    [ObservableProperty] private bool _videoAutoPlay;
+    [ObservableProperty] private string _videoControlStyle = "";
+    [ObservableProperty] private bool _videoLoop;
+    [ObservableProperty] private bool _videoMuted;
+    [ObservableProperty] private string _videoResourceName = "";
+    [ObservableProperty] private bool _videoShowControls;
+    [ObservableProperty] private string _videoStretch = "";
+    [ObservableProperty] private double _videoVolume;
+    [ObservableProperty] private string _watermark = "";
+    [ObservableProperty] private double _width;
+    [ObservableProperty] private bool _wrapText;
+    [ObservableProperty] private double _x;
+    [ObservableProperty] private double _y;
+
+    /// <summary>The built-in base type; project controls name theirs in ControlType.</summary>
+    public string Type => BaseControlType;
+
+    public bool IsNonVisual => IsNonVisualControlType(BaseControlType);
+    public bool IsVisual => !IsNonVisual;
+    public bool IsComponent => IsNonVisual;
+    public bool IsHostedChild => !string.IsNullOrEmpty(ParentControlName);
+    public bool HasParentControl => IsHostedChild;
+
+    public List<string> PanelTabTitles { get; } = [];
+    public List<string> PanelTabSelectorChoices { get; } = [];
+    public List<string> TabSelectorChoices { get; } = [];
+    public Dictionary<string, string> CustomPropertyValues { get; } = new(StringComparer.OrdinalIgnoreCase);
+
+    public const string TextAlignLeft = "Left";
+    public const string TextAlignCentre = "Centre";
+    public const string TextAlignRight = "Right";
+
+    /// <summary>Grid spacing, in pixels, of the graphic layout shown on every designer canvas.</summary>
+    public static double GraphicLayoutGridSpacing { get; set; } = 8;
+
+    /// <summary>The Desktop control types the Studio builds in, matched without regard to case.</summary>
+    public static HashSet<string> BuiltInControlTypes { get; } = new(
+    [
+        "AudioPlayer", "Button", "Calendar", "Canvas", "Chart", "CheckBox", "ColourPicker",
+        "ComboBox", "DateTimePicker", "GameCanvas", "GroupBox", "HTMLViewer",
+        "ImageViewer", "Label", "Link", "ListBox", "MarkdownViewer", "MeterBar",
+        "NumericTextField", "PagePanel", "PDFViewer", "PopupMenu", "ProgressBar",
+        "RadialGauge", "RadioButton", "RadioButtonGroup", "ScrollBox", "SearchField",
+        "SegmentedButton", "Separator", "ShapeControl", "Slider", "Spinner", "Splitter",
+        "TabPanel", "TagField", "TextArea", "TextField", "TimePicker", "Timer",
+        "ToggleButton", "TreeView", "VideoPlayer"
+    ], StringComparer.OrdinalIgnoreCase);
+
+    public static string[] ShapeTypeNames { get; } = ["Ellipse", "Line", "Rectangle"];
+    public static string[] ColourPickerViewNames { get; } = ["Spectrum", "Palette", "Components"];
+    public static string[] ColourPickerPaletteNames { get; } = ["Standard", "Material", "Flat"];
+    private static readonly string[] CalendarViewModeNames = ["Month", "Week", "Day"];
+    private static readonly string[] DownloadPolicyNames = ["Ask", "DownloadsFolder", "Block"];
+    private static readonly string[] MouseCursorNames =
+        ["Arrow", "IBeam", "Hand", "Crosshair", "SizeNS", "SizeWE", "SizeAll", "Wait", "No", "None"];
+    private static readonly string[] TickPlacementNames = ["None", "TopLeft", "BottomRight", "Outside"];
+    private static readonly string[] PdfZoomModeNames = ["FitWidth", "FitPage", "Percent"];
+    private static readonly string[] VideoStretchNames = ["Uniform", "Fill", "UniformToFill", "None"];
+    private static readonly string[] VideoControlStyleNames = ["Overlay", "Below", "None"];
+
+    /// <summary>The built-in type's own spelling, or null when the name is no built-in type.</summary>
+    public static string? CanonicaliseBuiltInControlType(string? name) =>
+        name is null ? null : BuiltInControlTypes.FirstOrDefault(type => string.Equals(type, name, StringComparison.OrdinalIgnoreCase));
+
+    public static bool IsNonVisualControlType(string? type) =>
+        string.Equals(type, "Timer", StringComparison.OrdinalIgnoreCase)
+        || string.Equals(type, "AudioPlayer", StringComparison.OrdinalIgnoreCase);
+
+    public static bool IsPanelContainerType(string? type) =>
+        string.Equals(type, "TabPanel", StringComparison.OrdinalIgnoreCase)
+        || string.Equals(type, "PagePanel", StringComparison.OrdinalIgnoreCase);
+
+    public static bool IsPanelChildHostType(string? type) => IsPanelContainerType(type);
+
+    /// <summary>Types whose controls hold other controls on the canvas.</summary>
+    public static bool IsChildHostType(string? type) =>
+        IsPanelContainerType(type)
+        || string.Equals(type, "GroupBox", StringComparison.OrdinalIgnoreCase)
+        || string.Equals(type, "ScrollBox", StringComparison.OrdinalIgnoreCase)
+        || string.Equals(type, "Splitter", StringComparison.OrdinalIgnoreCase)
+        || string.Equals(type, "RadioButtonGroup", StringComparison.OrdinalIgnoreCase)
+        || string.Equals(type, "ContainerControl", StringComparison.OrdinalIgnoreCase);
+
+    public static string NormaliseOrientation(string? value, string fallback) =>
+        Normalise(value, ["Horizontal", "Vertical"], fallback);
+    public static string NormaliseShapeType(string? value) => Normalise(value, ShapeTypeNames, "Rectangle");
+    public static string NormaliseColourPickerView(string? value) => Normalise(value, ColourPickerViewNames, "Spectrum");
+    public static string NormaliseColourPickerPalette(string? value) => Normalise(value, ColourPickerPaletteNames, "Standard");
+    public static string NormaliseCalendarViewMode(string? value) => Normalise(value, CalendarViewModeNames, "Month");
+    public static string NormaliseHTMLViewerDownloadPolicy(string? value) => Normalise(value, DownloadPolicyNames, "Ask");
+    public static string NormaliseMouseCursor(string? value) => Normalise(value, MouseCursorNames, "Arrow");
+    public static string NormaliseTickPlacement(string? value) => Normalise(value, TickPlacementNames, "None");
+    public static string NormalisePdfZoomMode(string? value) => Normalise(value, PdfZoomModeNames, "FitWidth");
+    public static string NormaliseVideoStretch(string? value) => Normalise(value, VideoStretchNames, "Uniform");
+    public static string NormaliseVideoControlStyle(string? value) => Normalise(value, VideoControlStyleNames, "Overlay");
+    public static double NormaliseVideoVolume(double value) => double.IsNaN(value) ? 1 : Math.Clamp(value, 0, 1);
+    public static double NormaliseButtonIconSize(double value) => double.IsNaN(value) || value <= 0 ? 16 : value;
+
+    /// <summary>The listed name that matches without regard to case, else the fallback.</summary>
+    private static string Normalise(string? value, IReadOnlyList<string> names, string fallback) =>
+        names.FirstOrDefault(name => string.Equals(name, value?.Trim(), StringComparison.OrdinalIgnoreCase)) ?? fallback;
+
+    // Properties the user set in the designer, as opposed to type defaults: only these are written
+    // to the layout and follow a theme change no further.
+    private readonly HashSet<string> _explicitDesignerProperties = new(StringComparer.Ordinal);
+    private int _designerPropertyTrackingSuspended;
+
+    public bool HasExplicitDesignerProperty(string propertyName) => _explicitDesignerProperties.Contains(propertyName);
+    public bool IsPropertySet(string propertyName) => HasExplicitDesignerProperty(propertyName);
+
+    public void MarkExplicitDesignerProperty(string propertyName)
+    {
+        if (_designerPropertyTrackingSuspended == 0) _explicitDesignerProperties.Add(propertyName);
+    }
+
+    public void ClearExplicitDesignerProperty(string propertyName) => _explicitDesignerProperties.Remove(propertyName);
+
+    /// <summary>Runs an update (loading, applying type defaults) that marks no property explicit.</summary>
+    public void RunWithoutDesignerPropertyTracking(Action action)
+    {
+        _designerPropertyTrackingSuspended++;
+        try { action(); }
+        finally { _designerPropertyTrackingSuspended--; }
+    }
+
+    /// <summary>The value range of a slider, gauge or numeric field, kept together for undo.</summary>
+    public readonly record struct RangeState(double Minimum, double Maximum, double Value);
+
+    public RangeState GetRangeState() => new(Minimum, Maximum, Value);
+
+    public void SetRangeState(RangeState state)
+    {
+        Minimum = state.Minimum;
+        Maximum = state.Maximum;
+        Value = state.Value;
+    }
+
+    /// <summary>Sets the value within the current range.</summary>
+    public void CommitValue(double value) => Value = Math.Clamp(value, Math.Min(Minimum, Maximum), Math.Max(Minimum, Maximum));
+}
