@@ -71,6 +71,9 @@ internal sealed partial class DesktopInspectorCatalogue
                                 == InspectorPresentation.InspectorOrigin.OwnBehaviour);
         return [.. framework, .. own];
     }
+
+    private readonly ControlInspectorView _view;
+    private DesignerControlViewModel? _subscribedVm;
     private INotifyPropertyChanged? _subscribedNotifier;
 
     internal DesktopInspectorCatalogue(ControlInspectorView view)

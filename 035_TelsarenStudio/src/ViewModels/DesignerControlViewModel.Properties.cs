@@ -13,6 +13,8 @@ namespace Telsaren.Studio.ViewModels;
 public partial class DesignerControlViewModel
 {
     [ObservableProperty] private DesignerItemKind _itemKind;
+    [ObservableProperty] private bool _showsPreview;
+    [ObservableProperty] private string _segments = "";
     [ObservableProperty] private bool _allowColumnReorder;
     [ObservableProperty] private bool _allowColumnResize;
     [ObservableProperty] private bool _allowDragReorder;
@@ -224,9 +226,10 @@ public partial class DesignerControlViewModel
     /// <summary>The built-in base type; project controls name theirs in ControlType.</summary>
     public string Type => BaseControlType;
 
-    public bool IsNonVisual => IsNonVisualControlType(BaseControlType);
+    public bool IsComponent => ItemKind == DesignerItemKind.Component;
+    public bool IsNonVisual => IsComponent || IsNonVisualControlType(BaseControlType);
     public bool IsVisual => !IsNonVisual;
-    public bool IsComponent => IsNonVisual;
+    public bool CanBeAddedToWindow => !IsComponent;
     public bool IsHostedChild => !string.IsNullOrEmpty(ParentControlName);
     public bool HasParentControl => IsHostedChild;
 
@@ -346,4 +349,86 @@ public partial class DesignerControlViewModel
 
     /// <summary>Sets the value within the current range.</summary>
     public void CommitValue(double value) => Value = Math.Clamp(value, Math.Min(Minimum, Maximum), Math.Max(Minimum, Maximum));
+
+    /// <summary>The control's place in the designer's document: its parent's path, then its name.</summary>
+    public string DesignerSourcePath => IsHostedChild ? ParentControlName + "/" + Name : Name;
+
+    /// <summary>Theme defaults for the type's text: no family and no weight default (NaN).</summary>
+    public double DefaultFontSize => 14;
+    public float DefaultFontWeight => float.NaN;
+    public string DefaultFontName => "";
+
+    public bool SupportsTypographyProperties => SupportsTextProperty(BaseControlType) || SupportsMarkdownTextProperty(BaseControlType);
+    public bool SupportsUnderline => SupportsTextProperty(BaseControlType);
+    public bool SupportsTextColour => SupportsTextColourOverrideForType(BaseControlType);
+    public bool SupportsButtonDialogRoles => string.Equals(BaseControlType, "Button", StringComparison.OrdinalIgnoreCase);
+    public bool SupportsSelectionColours => IsAnyOf(BaseControlType, "TextField", "TextArea", "SearchField", "NumericTextField", "ComboBox", "TagField", "ListBox", "TreeView");
+
+    /// <summary>Raised after a theme or typography reset so bindings to the font properties refresh.</summary>
+    public void NotifyTypographyPropertiesChanged()
+    {
+        OnPropertyChanged(nameof(FontSize));
+        OnPropertyChanged(nameof(FontName));
+        OnPropertyChanged(nameof(Bold));
+        OnPropertyChanged(nameof(Italic));
+        OnPropertyChanged(nameof(TabFontSize));
+    }
+
+    /// <summary>The smallest size a resize on the canvas may give the control.</summary>
+    public (double Width, double Height) GetMinimumDesignerSize() =>
+        IsAnyOf(BaseControlType, "Separator") ? (1, 1) : (8, 8);
+
+    public static string? ValidateButtonIconSize(double value) =>
+        double.IsNaN(value) || value <= 0 ? "Enter a size greater than 0." : null;
+
+    public static bool SupportsTextProperty(string? type) =>
+        IsAnyOf(type, "Button", "ToggleButton", "CheckBox", "RadioButton", "Label", "Link", "TextField", "TextArea",
+            "SearchField", "NumericTextField", "ComboBox", "GroupBox", "TagField", "SegmentedButton", "ListBox", "TreeView",
+            "RadioButtonGroup", "DateTimePicker", "TimePicker", "Calendar", "TabPanel", "PopupMenu");
+
+    public static bool SupportsMarkdownTextProperty(string? type) => IsAnyOf(type, "MarkdownViewer");
+
+    public static bool SupportsTextAlignmentForType(string? type) =>
+        IsAnyOf(type, "Button", "ToggleButton", "Label", "Link", "TextField", "TextArea", "SearchField", "NumericTextField");
+
+    public static bool SupportsVerticalTextAlignmentForType(string? type) =>
+        IsAnyOf(type, "Button", "ToggleButton", "Label", "Link");
+
+    public static string DefaultVerticalTextAlignmentForType(string? type) =>
+        IsAnyOf(type, "Button", "ToggleButton") ? "Centre" : "Top";
+
+    public static bool SupportsTextColourOverrideForType(string? type) => SupportsTextProperty(type) || SupportsMarkdownTextProperty(type);
+
+    public static bool SupportsBackgroundColourOverrideForType(string? type) => !IsNonVisualControlType(type) && !IsAnyOf(type, "Separator");
+
+    /// <summary>Colours (ARGB) a new control of the type starts with; 0 leaves the theme's colour.</summary>
+    public static int DefaultTextColourForType(string? type) =>
+        IsAnyOf(type, "Link") ? -16746284 : IsAnyOf(type, "MarkdownViewer") ? -15656921 : 0;
+    public static int DefaultBackgroundColourForType(string? type) => 0;
+    public static int DefaultBorderColourForType(string? type) => IsAnyOf(type, "MarkdownViewer") ? -3025445 : 0;
+
+    /// <summary>Controls the user can reach with Tab: visual controls that take focus.</summary>
+    public static bool IsTabOrderEligibleControl(DesignerControlViewModel control) =>
+        control.IsVisual && !IsAnyOf(control.BaseControlType, "Label", "Separator", "ShapeControl", "ProgressBar", "Spinner", "ImageViewer", "MeterBar", "RadialGauge");
+
+    /// <summary>A scroll box's content that still has the viewport's size follows the viewport when it is resized.</summary>
+    private static bool IsScrollBoxViewportContentSize(string? type, double contentSize, double viewportSize) =>
+        IsAnyOf(type, "ScrollBox") && contentSize == Math.Max(0, viewportSize);
+
+    private enum RangePropertyChange { Value, Minimum, Maximum }
+
+    /// <summary>Keeps Minimum ≤ Value ≤ Maximum: the bound that moved pushes the other, and Value is clamped.</summary>
+    private void CoerceRangeAfterPropertyChange(RangePropertyChange change)
+    {
+        if (Minimum > Maximum)
+        {
+            if (change == RangePropertyChange.Maximum) Minimum = Maximum;
+            else Maximum = Minimum;
+        }
+        if (Value < Minimum) Value = Minimum;
+        else if (Value > Maximum) Value = Maximum;
+    }
+
+    private static bool IsAnyOf(string? type, params string[] types) =>
+        types.Any(candidate => string.Equals(candidate, type, StringComparison.OrdinalIgnoreCase));
 }
