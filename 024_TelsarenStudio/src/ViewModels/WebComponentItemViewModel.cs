@@ -17,6 +17,8 @@ public sealed partial class WebComponentItemViewModel : ObservableObject
     public Guid Id => Model.Id;
     public string Name => Model.Name;
     public string Type => Model.Type;
+    public long IntervalMilliseconds => Model.IntervalMilliseconds;
+    public bool StartsAutomatically => Model.StartsAutomatically;
 
     [ObservableProperty]
     public partial bool IsSelected { get; set; }

@@ -20,21 +20,25 @@ public sealed partial class WebDesignerHierarchyNodeViewModel : ObservableObject
         Guid? navigationItemId = null)
     {
         DisplayName = displayName;
-        Kind = kind;
+        NodeKind = kind;
         Control = control;
         SlotId = slotId;
-        SurfaceOwner = surfaceOwner;
+        OwnerControl = surfaceOwner;
         Component = component;
         NavigationItemId = navigationItemId;
     }
 
     public string DisplayName { get; }
-    public WebDesignerHierarchyNodeKind Kind { get; }
+    public WebDesignerHierarchyNodeKind NodeKind { get; }
     public WebDesignerItemViewModel? Control { get; }
     public Guid? SlotId { get; }
-    public WebDesignerItemViewModel? SurfaceOwner { get; }
+    /// <summary>The control that owns this slot or navigation item.</summary>
+    public WebDesignerItemViewModel? OwnerControl { get; }
     public WebComponentItemViewModel? Component { get; }
     public Guid? NavigationItemId { get; }
+
+    /// <summary>The page and the slots of containers are surfaces that controls are placed on.</summary>
+    public bool IsSurface => NodeKind is WebDesignerHierarchyNodeKind.Page or WebDesignerHierarchyNodeKind.Slot;
 
     public ObservableCollection<WebDesignerHierarchyNodeViewModel> Children { get; } = [];
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Telsaren.Studio.Models.WebLayout;
 using Telsaren.StdLib.Web;
+using Telsaren.StdLib.Web.Controls;
 
 namespace Telsaren.Studio.ViewModels;
 
@@ -29,8 +30,23 @@ public sealed partial class WebDesignerItemViewModel : ObservableObject
     [ObservableProperty]
     public partial bool IsSelected { get; set; }
 
+    public bool IsLocked => Model.IsLocked;
+    public bool IsMouseDragLocked => Model.IsMouseDragLocked;
+
+    /// <summary>The control type's catalogue entry; an unknown type reads as a Label.</summary>
+    public WebControlDescriptor Descriptor =>
+        WebControlDescriptors.Find(Model.Type) ?? WebControlDescriptors.Find(WebControlContracts.Label)!;
+
+    /// <summary>The properties the inspector offers for the control's type, base types first.</summary>
+    public IReadOnlyList<WebControlPropertyDescriptor> EditableProperties => WebControlDescriptors.Properties(Model.Type);
+
     public WebBreakpoint Breakpoint => _breakpoint;
     public WebControlPlacement Placement => Model.GetPlacement(_breakpoint);
+    public int Row => Placement.Row;
+    public int Column => Placement.Column;
+    public int ColumnSpan => Placement.ColumnSpan;
+    public int RowSpan => Placement.RowSpan;
+    public WebHeightMode HeightMode => Placement.HeightMode;
 
     public bool Visible => Model.GetBoolean("Visible");
     public bool Enabled => Model.GetBoolean("Enabled");
@@ -41,6 +57,17 @@ public sealed partial class WebDesignerItemViewModel : ObservableObject
     public double GetDouble(string propertyName) => Model.GetDouble(propertyName);
     public Guid GetControlReference(string propertyName) => Model.GetControlReference(propertyName);
     public IReadOnlyList<string> GetStringList(string propertyName) => Model.GetStringList(propertyName);
+    public WebLayoutPropertyValue GetProperty(string propertyName) => Model.GetProperty(propertyName);
+
+    public void SetInteger(string propertyName, long value) => ApplyProperty(propertyName, WebPropertyValue.Integer(value));
+    public void SetStringList(string propertyName, IEnumerable<string> values) =>
+        ApplyProperty(propertyName, WebPropertyValue.StringList(values));
+
+    private void ApplyProperty(string propertyName, WebPropertyValue value)
+    {
+        Model.SetProperty(propertyName, WebLayoutPropertyValue.FromRuntime(value));
+        OnPropertyChanged(propertyName);
+    }
 
     /// <summary>Shows the control at another breakpoint; its placement properties change with it.</summary>
     public void SetBreakpoint(WebBreakpoint breakpoint)

@@ -10,6 +10,10 @@ internal sealed partial class DesktopInspectorCatalogue
 {
     private sealed partial class rv
     {
+        public DesignerControlViewModel c;
+
+        public DesktopInspectorCatalogue jhq;
+
         internal void SetShowsPreview(bool v)
         {
             bool old = c.ShowsPreview;

@@ -18,6 +18,9 @@ internal sealed partial class DesktopInspectorCatalogue
     /// </summary>
     private void BuildControlInspector(DesignerControlViewModel control)
     {
+        // Every row's edit goes to the inspected control.
+        void Setter(Action<DesignerControlViewModel> change) => change(control);
+
         // The section role is set before any row is added, so every row and header built below is
         // tagged as belonging to a control rather than to some other inspected object.
         _sectionRole = "control";
