@@ -255,6 +255,12 @@ public sealed partial class MobilePageDesignerView : UserControl
         });
     }
 
+    /// <summary>The toolbar chrome's shared brush, as the resource observable its parts bind to.</summary>
+    private struct Chrome
+    {
+        public IObservable<object?> foreground;
+    }
+
     private static TextBlock IconText(string text, string name, ref Chrome chrome)
     {
         var block = new TextBlock
