@@ -1,0 +1,22 @@
+using System.Collections.Generic;
+using Telsaren.Compiler;
+
+namespace Telsaren.Studio.Services;
+
+/// <summary>
+/// One entry of a completion list. A method item can ask for its call parentheses and parameter
+/// placeholders to be inserted with it.
+/// </summary>
+public sealed class CompletionItem
+{
+    public string Label { get; init; } = "";
+    public string InsertText { get; init; } = "";
+    public CompletionItemKind Kind { get; init; }
+    public string? Detail { get; init; }
+    public string? Description { get; init; }
+    public DeprecationInfo? Deprecation { get; init; }
+    public bool IsReadonlyProperty { get; init; }
+    public bool InsertCallParentheses { get; init; }
+    public IReadOnlyList<string> ParameterPlaceholders { get; init; } = [];
+    public bool ShowParameterHintsAfterInsertion { get; init; }
+}
