@@ -4,22 +4,6 @@ namespace Telsaren.Studio.Services;
 
 public partial class CompletionProvider
 {
-    internal readonly partial record struct ScannedLocal;
-
-    private enum ImportedMemberLookup
-    {
-        NotFound,
-        Resolved,
-        Ambiguous
-    }
-
-    private enum ImportedNameLookup
-    {
-        NotFound,
-        Resolved,
-        Ambiguous
-    }
-
     private IEnumerable<CompletionItem> GetAllTypeNameCompletions(CompletionContext context, bool includeModules)
     {
         var scope = GetBodyScope(context, context.CursorOffset);

@@ -173,7 +173,3 @@ public partial class CompletionProvider
     }
 }
 
-internal sealed record TypeNameScope(
-    IReadOnlyList<string> Imports,
-    IReadOnlyList<string> ClassContexts,
-    IReadOnlyList<string> ModuleContexts);
