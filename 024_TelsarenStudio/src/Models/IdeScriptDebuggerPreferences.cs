@@ -19,3 +19,15 @@ public sealed class IdeScriptWatchPreferences
     public string Expression { get; set; } = "";
     public string Id { get; set; } = "";
 }
+
+/// <summary>
+/// A stored watchpoint of an IDE Script, holding what the debugger's WatchpointSpec carries.
+/// </summary>
+public sealed class IdeScriptWatchpointPreferences
+{
+    public string Id { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string Expression { get; set; } = "";
+    public string ExpectedExpression { get; set; } = "";
+    public bool IsEnabled { get; set; } = true;
+}
