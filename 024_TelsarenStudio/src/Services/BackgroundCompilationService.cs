@@ -81,7 +81,7 @@ public class BackgroundCompilationService : IDisposable
         IBuiltInApiCatalog builtInApiCatalog = null,
         IReadOnlyList<CompilationError> preflightErrors = null,
         TimeSpan? debounceDelay = null,
-        CompilationTargetKind targetKind = CompilationTargetKind.Application,
+        CompilationTargetKind targetKind = CompilationTargetKind.None,
         CompilationTargetOS? targetOS = null)
     {
         lock (_lock)
@@ -131,7 +131,7 @@ public class BackgroundCompilationService : IDisposable
             _pendingEventHandlerSources = null;
             _pendingBuiltInApiCatalog = null;
             _pendingPreflightErrors = null;
-            _pendingTargetKind = CompilationTargetKind.Application;
+            _pendingTargetKind = CompilationTargetKind.None;
             _pendingTargetOS = null;
             // Generation 0 never counts as latest, since IsLatestGeneration requires a positive
             // value.
@@ -186,7 +186,7 @@ public class BackgroundCompilationService : IDisposable
             _pendingEventHandlerSources = null;
             _pendingBuiltInApiCatalog = null;
             _pendingPreflightErrors = null;
-            _pendingTargetKind = CompilationTargetKind.Application;
+            _pendingTargetKind = CompilationTargetKind.None;
             _pendingTargetOS = null;
             _pendingGeneration = 0;
         }
@@ -210,7 +210,7 @@ public class BackgroundCompilationService : IDisposable
         IReadOnlyList<EventHandlerSourceInfo> eventHandlerSources,
         IBuiltInApiCatalog builtInApiCatalog,
         IReadOnlyList<CompilationError> preflightErrors, CancellationToken ct,
-        CompilationTargetKind targetKind = CompilationTargetKind.Application,
+        CompilationTargetKind targetKind = CompilationTargetKind.None,
         CompilationTargetOS? targetOS = null)
     {
         try

@@ -35,16 +35,6 @@ internal static partial class DocumentationHeadingSyntax
     private static partial Regex HeadingWithExplicitAnchorRegex();
 }
 
-internal enum DocumentationLinkKind
-{
-    DocumentationPage,
-    Anchor,
-    ExternalUrl,
-    EmailAddress,
-    Asset,
-    Unsupported
-}
-
 internal sealed record DocumentationLink(
     DocumentationLinkKind Kind,
     string OriginalHref,

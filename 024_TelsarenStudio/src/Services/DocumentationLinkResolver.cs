@@ -29,7 +29,7 @@ namespace Telsaren.Studio.Services
 
             var raw = href.Trim();
             if (TryCreateExternalUri(raw, out var externalUri))
-                return new DocumentationLink(DocumentationLinkKind.External, href, Uri: externalUri);
+                return new DocumentationLink(DocumentationLinkKind.External, href, ExternalUri: externalUri);
 
             var (pathPart, anchor) = SplitAnchor(raw);
             if (string.IsNullOrWhiteSpace(pathPart))
@@ -57,7 +57,7 @@ namespace Telsaren.Studio.Services
 
             return new DocumentationLink(
                 knownPages.Contains(targetPath, StringComparer.OrdinalIgnoreCase)
-                    ? DocumentationLinkKind.Page
+                    ? DocumentationLinkKind.Internal
                     : DocumentationLinkKind.Missing,
                 href,
                 targetPath,
@@ -71,7 +71,7 @@ namespace Telsaren.Studio.Services
 
             var raw = href.Trim();
             if (TryCreateExternalUri(raw, out var externalUri))
-                return new DocumentationLink(DocumentationLinkKind.External, href, Uri: externalUri);
+                return new DocumentationLink(DocumentationLinkKind.External, href, ExternalUri: externalUri);
 
             // Any fragment is ignored for assets; a path that does not exist relative to the page
             // is retried from the docs root.
@@ -93,10 +93,10 @@ namespace Telsaren.Studio.Services
                 || !ImageExtensions.Contains(Path.GetExtension(fullPath))
                 || !File.Exists(fullPath))
             {
-                return new DocumentationLink(DocumentationLinkKind.Missing, href, AbsolutePath: fullPath);
+                return new DocumentationLink(DocumentationLinkKind.Missing, href, AssetPath: fullPath);
             }
 
-            return new DocumentationLink(DocumentationLinkKind.Asset, href, AbsolutePath: fullPath);
+            return new DocumentationLink(DocumentationLinkKind.Asset, href, AssetPath: fullPath);
         }
 
         public static string NormaliseDocsPath(string path)

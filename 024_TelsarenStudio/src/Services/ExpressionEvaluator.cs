@@ -33,7 +33,7 @@ public static class ExpressionEvaluator
     /// Evaluate an expression string in the context of a paused debug frame.
     /// The VM must be paused when this is called.
     /// </summary>
-    public static EvalResult Evaluate(VM vm, int frameIndex, string expression)
+    public static EvalResult Evaluate(VM.VM vm, int frameIndex, string expression)
     {
         // Lex the expression
         var lexer = new Lexer(expression, "<source>");
@@ -121,7 +121,7 @@ public static class ExpressionEvaluator
     /// Names with a saved original get it back; all others were created by injection and are
     /// removed.
     /// </summary>
-    private static void RestoreGlobals(VM vm, List<string> injectedNames, Dictionary<string, Value> savedGlobals)
+    private static void RestoreGlobals(VM.VM vm, List<string> injectedNames, Dictionary<string, Value> savedGlobals)
     {
         foreach (var name in injectedNames)
         {

@@ -312,8 +312,8 @@ public class MoveItemAction : IUndoAction
 		string newParentModule = "",
 		string oldParentModuleId = "",
 		string newParentModuleId = "",
-		SourceBuildScope oldBuildScope = SourceBuildScope.Portable,
-		SourceBuildScope newBuildScope = SourceBuildScope.Portable)
+		SourceBuildScope oldBuildScope = SourceBuildScope.Application,
+		SourceBuildScope newBuildScope = SourceBuildScope.Application)
 	{
 		_vm = vm;
 		_sourceFile = sourceFile;
@@ -463,7 +463,7 @@ public class MoveItemToFolderAction : IUndoAction
 	private readonly SourceBuildScope _newBuildScope;
 
 	public MoveItemToFolderAction(MainWindowViewModel vm, SourceFile sourceFile, string oldFolder, string newFolder,
-		string oldParentModule = "", SourceBuildScope oldBuildScope = SourceBuildScope.Portable, SourceBuildScope newBuildScope = SourceBuildScope.Portable,
+		string oldParentModule = "", SourceBuildScope oldBuildScope = SourceBuildScope.Application, SourceBuildScope newBuildScope = SourceBuildScope.Application,
 		string? oldParentModuleId = null)
 	{
 		_vm = vm;
@@ -503,8 +503,8 @@ public class MoveItemToModuleAction : IUndoAction
 	public MoveItemToModuleAction(MainWindowViewModel vm, SourceFile sourceFile,
 		string oldParentModule, string newParentModule,
 		string oldFolder, string newFolder,
-		SourceBuildScope oldBuildScope = SourceBuildScope.Portable,
-		SourceBuildScope newBuildScope = SourceBuildScope.Portable,
+		SourceBuildScope oldBuildScope = SourceBuildScope.Application,
+		SourceBuildScope newBuildScope = SourceBuildScope.Application,
 		string oldParentModuleId = "",
 		string newParentModuleId = "")
 	{

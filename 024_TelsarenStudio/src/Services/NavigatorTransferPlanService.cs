@@ -10,7 +10,7 @@ internal sealed record NavigatorTransferDestination(
     TelsarenProject? Project,
     string Folder,
     SourceFile? ParentModule = null,
-    SourceBuildScope BuildScope = SourceBuildScope.Normal)
+    SourceBuildScope BuildScope = SourceBuildScope.Application)
 {
     /// <summary>
     /// Without a project the destination is the solution's shared code, so a null Project places
