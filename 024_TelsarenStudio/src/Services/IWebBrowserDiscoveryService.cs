@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using SocketWebServer = Telsaren.StdLib.Web.WebServer;
 
 namespace Telsaren.Studio.Services;
 
