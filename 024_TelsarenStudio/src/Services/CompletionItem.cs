@@ -19,4 +19,10 @@ public sealed class CompletionItem
     public bool InsertCallParentheses { get; init; }
     public IReadOnlyList<string> ParameterPlaceholders { get; init; } = [];
     public bool ShowParameterHintsAfterInsertion { get; init; }
+    /// <summary>Lower groups sort first in the completion window.</summary>
+    public int DisplayGroup { get; init; }
+    public bool IsDeprecated => Deprecation is not null;
+    public string DeprecationText => string.IsNullOrWhiteSpace(Deprecation?.Message)
+        ? "Deprecated"
+        : "Deprecated: " + Deprecation.Message;
 }

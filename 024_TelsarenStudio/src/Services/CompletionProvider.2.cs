@@ -553,7 +553,7 @@ public partial class CompletionProvider
 
     private static string? GetConditionalCompilationQualifier(CompletionContext context)
     {
-        if (context.Trigger != CompletionTrigger.None)
+        if (context.Trigger != CompletionTrigger.StatementLevel)
             return null;
 
         var line = context.LineTextUpToCursor;
@@ -587,59 +587,8 @@ public partial class CompletionProvider
 
     private CompletionResult GetTypePositionCompletions(CompletionContext context)
     {
-        var items = GetTypeNameCompletions(context, includeModules: false).ToList();
+        var items = GetTypeCompletionItems(context, includeModules: false).ToList();
         return new CompletionResult { Items = items, Trigger = CompletionTrigger.TypePosition };
-    }
-
-    /// <summary>
-    /// The type-name candidate set: as-written type names (declared + built-in) filtered by the typed
-    /// prefix. Used by the type-position trigger (<c>As |</c>). <paramref name="includeModules"/>
-    /// additionally carries module names (as <see cref="CompletionItemKind.Module"/>).
-    /// </summary>
-    private IEnumerable<CompletionItem> GetTypeNameCompletions(CompletionContext context, bool includeModules)
-    {
-        var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-
-        if (_typeCheckResult != null)
-        {
-            foreach (var name in _typeCheckResult.ClassRegistry.Keys)
-            {
-                // The object type is never offered as a type name.
-                if (string.Equals(name, TypeRegistry.ObjectTypeName, StringComparison.OrdinalIgnoreCase))
-                    continue;
-                // Declared types are yielded before built-ins, so a declared name hides a built-in
-                // of the same name.
-                if (MatchesPrefix(name, context.Prefix) && seen.Add(name))
-                    yield return new CompletionItem { Label = name, InsertText = name, Kind = CompletionItemKind.Class, Detail = "Type" };
-            }
-        }
-
-        foreach (var name in _builtInApiCatalog.GetTypesMatching(context.Prefix))
-        {
-            if (!seen.Add(name))
-                continue;
-            // fullName may be null; the deprecation then falls back to the short name.
-            var fullName = _builtInApiCatalog.GetType(name)?.FullName;
-            var status = _builtInApiCatalog.GetApiStatus(fullName);
-            if ((status & (ApiStatus.Obsolete | ApiStatus.Deprecated)) != 0)
-            {
-                var (deprecation, detail) = BuildDeprecation(fullName ?? name, status, _builtInApiCatalog);
-                yield return new CompletionItem { Label = name, InsertText = name, Kind = CompletionItemKind.Class, Detail = detail, Deprecation = deprecation };
-            }
-            else
-            {
-                yield return new CompletionItem { Label = name, InsertText = name, Kind = CompletionItemKind.Class, Detail = "Built-in type" };
-            }
-        }
-
-        if (includeModules)
-        {
-            foreach (var name in _builtInApiCatalog.GetModuleNames())
-            {
-                if (MatchesPrefix(name, context.Prefix) && seen.Add(name))
-                    yield return new CompletionItem { Label = name, InsertText = name, Kind = CompletionItemKind.Module, Detail = "built-in Module" };
-            }
-        }
     }
 
     private CompletionResult GetParameterHints(CompletionContext context)
@@ -664,7 +613,7 @@ public partial class CompletionProvider
                     Label = resolvedTypeName,
                     InsertText = "",
                     Kind = CompletionItemKind.Type,
-                    Detail = FormatConstructorDetail(resolvedTypeName, signature, includeNewPrefix: true),
+                    Detail = FormatConstructorDetail(resolvedTypeName, signature, includeNewKeyword: true),
                     Description = signature.Description,
                     Deprecation = signature.Deprecation
                         ?? GetTypeDeprecation(resolvedTypeName)

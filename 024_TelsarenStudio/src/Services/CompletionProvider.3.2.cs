@@ -189,7 +189,7 @@ namespace Telsaren.Studio.Services
             {
                 case ImportedMemberLookup.Resolved:
                     declaringTypeName = resolution!.DeclaringTypeName;
-                    overloads = resolution.Overloads;
+                    overloads = resolution.Signatures;
                     return true;
                 case ImportedMemberLookup.Ambiguous:
                     ambiguous = true;
@@ -580,7 +580,7 @@ namespace Telsaren.Studio.Services
                             case ImportedMemberLookup.Resolved:
                                 // All overloads must share one return type. Mixed return types
                                 // give Unknown.
-                                return CombineReturnTypes(importedMethod!.Overloads);
+                                return CombineReturnTypes(importedMethod!.Signatures);
                             case ImportedMemberLookup.Ambiguous:
                                 return TypeSymbol.Unknown;
                         }

@@ -107,7 +107,7 @@ public partial class CompletionProvider
             if (!resolvedFromTypeChain && !resolvedFromGlobals
                 && CanResolveImportedModuleMethodAsBareCall(methodName, context, out var importedMethodResolution))
             {
-                signatures.AddRange(AttachMemberDescriptions(importedMethodResolution.DeclaringTypeName, importedMethodResolution.Overloads));
+                signatures.AddRange(AttachMemberDescriptions(importedMethodResolution.DeclaringTypeName, importedMethodResolution.Signatures));
             }
         }
 
@@ -401,7 +401,7 @@ public partial class CompletionProvider
         {
             if (tokens[i].Type == TokenType.Newline)
                 return null;
-            if (tokens[i].Type != TokenType.KwThen || tokens[i - 1].Type == TokenType.CloseParen)
+            if (tokens[i].Type != TokenType.Then || tokens[i - 1].Type == TokenType.RightParen)
                 continue;
             // Then at the end of its line opens a block, e.g. "If x Then". "If x Then y = 1" gives
             // false.

@@ -14,7 +14,7 @@ public partial class CompletionProvider
     private TypeCheckResult? _typeCheckResult;
     private IBuiltInApiCatalog _builtInApiCatalog;
     private CompletionScopeIndex? _scopeIndex;
-    private (string, BodyImportIndex)? _bodyImportCache;
+    private (string Body, BodyImportIndex Index)? _bodyImportCache;
 
     private static readonly HashSet<string> LeadingDotLanguageKeywords = new(StringComparer.OrdinalIgnoreCase)
     {
@@ -301,7 +301,7 @@ public partial class CompletionProvider
     private CompletionResult GetCompletionsForMember(CompletionContext context,
         KeywordCasing keywordCasing)
     {
-        if ((context.Trigger == CompletionTrigger.Invocation || context.Trigger == CompletionTrigger.StatementLevel)
+        if (context.Trigger == CompletionTrigger.StatementLevel
             && IsConditionalCompilationCondition(context.LineTextUpToCursor))
             return GetConditionalCompilationCompletions(context, keywordCasing);
 
@@ -415,8 +415,8 @@ public partial class CompletionProvider
             // Any token outside this set ends the type path, so the qualifier is read as an
             // expression rather than a type.
             if (token.Type is not (TokenType.Identifier or TokenType.Dot or TokenType.Less or TokenType.Greater
-                                    or TokenType.Comma or TokenType.Colon or TokenType.DoubleColon
-                                    or TokenType.Bang or TokenType.Star))
+                                    or TokenType.Comma or TokenType.Colon
+                                    or TokenType.Star))
                 return false;
         }
 
@@ -450,7 +450,7 @@ public partial class CompletionProvider
             type = hasValueRoot
                 ? (type is null || type == TypeSymbol.Unknown
                     ? TypeSymbol.Unknown
-                    : ResolveMemberType(type, parts[i], isStatic: typeIsStatic))
+                    : ResolveMemberType(type, parts[i], preferShared: typeIsStatic))
                 : ResolveTypeName(current, context.ContainingTypeName, scope);
         }
 
@@ -531,7 +531,7 @@ public partial class CompletionProvider
             {
                 Label = label,
                 InsertText = label,
-                Kind = metadata.IsType ? CompletionItemKind.Class : CompletionItemKind.Namespace,
+                Kind = metadata.IsType ? CompletionItemKind.Type : CompletionItemKind.Namespace,
                 Detail = metadata.IsType ? null : "Namespace",
                 Deprecation = metadata.Deprecation,
             });

@@ -523,7 +523,7 @@ public partial class CompletionProvider
         }
 
         // Type names (with caret navigation: caret lands after `(` for constructible types)
-        items.AddRange(GetTypeNameCompletions(context, addCaretNavigation: true));
+        items.AddRange(GetTypeCompletionItems(context, includeModules: false));
 
         // Method parameters (current method)
         foreach ((var paramName, var typeName, bool isClass) in context.MethodParameters)
@@ -544,7 +544,7 @@ public partial class CompletionProvider
 
         // Local variables from statement-aware scan
         foreach ((var name, var typeName, string? _, bool isClass, bool isConstant) in
-            ScanLocalVariables(context.MethodBodyText, context.CursorOffset, isClassMethod: false))
+            ScanLocalVariables(context.MethodBodyText, context.CursorOffset))
         {
             if (MatchesPrefix(name, prefix))
             {

@@ -647,7 +647,7 @@ public class HoverInfoProvider
                 includeDescriptions
                     ? CombineDescriptions(descriptors[0].Description, fallbackDescription?.Invoke(descriptors[0]))
                     : null,
-                SeparateFollowingDescription: separateFirst,
+                SeparateFromPrevious: separateFirst,
                 Deprecation: descriptors[0].Deprecation)
         };
 
@@ -661,15 +661,15 @@ public class HoverInfoProvider
                     includeDescriptions
                         ? CombineDescriptions(descriptors[i].Description, fallbackDescription?.Invoke(descriptors[i]))
                         : null,
-                    SeparateFollowingDescription: true,
+                    SeparateFromPrevious: true,
                     Deprecation: descriptors[i].Deprecation));
             }
         }
 
         return new HoverInfoContent(
             blocks,
-            OverloadCount: descriptors.Count,
-            OverloadsExpanded: expandOverloads && descriptors.Count > 1);
+            overloadCount: descriptors.Count,
+            overloadsExpanded: expandOverloads && descriptors.Count > 1);
     }
 
     private static HoverInfoContent FormatConstructorInfo(
@@ -682,9 +682,9 @@ public class HoverInfoProvider
         var blocks = new List<HoverInfoBlock>
         {
             new(
-                CompletionProvider.FormatConstructorDetail(typeName, descriptors[0], includeDescription: false),
+                CompletionProvider.FormatConstructorDetail(typeName, descriptors[0]),
                 includeDescriptions ? descriptors[0].Description : null,
-                SeparateFollowingDescription: separateFirst,
+                SeparateFromPrevious: separateFirst,
                 Deprecation: descriptors[0].Deprecation)
         };
 
@@ -693,17 +693,17 @@ public class HoverInfoProvider
             for (var i = 1; i < descriptors.Count; i++)
             {
                 blocks.Add(new HoverInfoBlock(
-                    CompletionProvider.FormatConstructorDetail(typeName, descriptors[i], includeDescription: false),
+                    CompletionProvider.FormatConstructorDetail(typeName, descriptors[i]),
                     includeDescriptions ? descriptors[i].Description : null,
-                    SeparateFollowingDescription: true,
+                    SeparateFromPrevious: true,
                     Deprecation: descriptors[i].Deprecation));
             }
         }
 
         return new HoverInfoContent(
             blocks,
-            OverloadCount: descriptors.Count,
-            OverloadsExpanded: expandOverloads && descriptors.Count > 1);
+            overloadCount: descriptors.Count,
+            overloadsExpanded: expandOverloads && descriptors.Count > 1);
     }
 
     /// <summary>
