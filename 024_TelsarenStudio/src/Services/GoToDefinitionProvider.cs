@@ -1105,17 +1105,13 @@ public class GoToDefinitionProvider
     {
         foreach (var file in EnumerateAllSourceFiles(solution, activeProject))
         {
-            // Storage files are never searched for functions.
-            if (file.Kind == SourceKind.Storage)
-                continue;
-
             var parsed = new SourceMemberParser().Parse(file.Code);
             if (parsed == null)
                 continue;
 
             foreach (var member in parsed.Members)
             {
-                if ((member.Kind == MemberKind.Function || member.Kind == MemberKind.Procedure)
+                if ((member.Kind == MemberKind.Function || member.Kind == MemberKind.Sub)
                     && string.Equals(member.Name, functionName, StringComparison.OrdinalIgnoreCase))
                 {
                     return new SourceDefinition(file, GetSourceKey(solution, file, activeProject));
