@@ -271,7 +271,7 @@ namespace Telsaren.Studio.Models
 					SourceId = Guid.Parse(first.Id)
 				};
 			}
-			var projectedNavigation = BuildMobileProjection(navigation);
+			var projectedNavigation = BuildMobileNavigationProjection(project, documents, navigation, factories);
 			var pages = documents.Select(entry =>
 			{
 				var layout = entry.Value;
@@ -298,7 +298,7 @@ namespace Telsaren.Studio.Models
 				? 10
 				: pages.Any(page => page.Layout.FooterRowId.HasValue)
 					? 9
-					: pages.Any(page => page.DefaultTitleStyle != MobileTitleStyle.Automatic)
+					: pages.Any(page => page.DefaultTitleStyle != MobilePageTitleStyle.Automatic)
 						? 8
 						: pages.Any(page => page.ToolbarPlacement != MobileToolbarPlacement.Automatic)
 							? 7

@@ -10,11 +10,14 @@ public partial class TelsarenSolution
     /// <summary>
     /// Builds the projection for the project's mobile navigation tree. Each page node gets a
     /// factory function named after its Id, and each icon that is not a symbol is resolved to an
-    /// image asset path.
+    /// image asset path. The factories are appended to <paramref name="factories"/>; the tree is
+    /// <paramref name="root"/>, else the project's navigation document.
     /// </summary>
     public MobileNavigationProjection BuildMobileNavigationProjection(
         TelsarenProject project,
-        IReadOnlyDictionary<SourceFile, MobileLayoutDocument> documents)
+        IReadOnlyDictionary<SourceFile, MobileLayoutDocument> documents,
+        MobileNavigationNode? root = null,
+        StringBuilder? factories = null)
     {
         // Keys are compared by reference, so two source objects that are equal in value still get
         // their own entries.
@@ -23,7 +26,7 @@ public partial class TelsarenSolution
         {
             sourceKeys.Add(source, TelsarenIdentifiers.Fold(source.RefName ?? source.Name));
         }
-        StringBuilder factories = new();
+        factories ??= new();
         MobileNavigationProjection Project(MobileNavigationNode node)
         {
             string? factoryName = null;
@@ -61,7 +64,7 @@ public partial class TelsarenSolution
                 node.InitialTabId,
                 node.Children.Select(Project).ToArray());
         }
-        // Throws when the project has no MobileNavigation document.
-        return Project(project.Metadata.MobileNavigation!.Root);
+        // Throws when no root is given and the project has no MobileNavigation document.
+        return Project(root ?? project.Metadata.MobileNavigation!.Root);
     }
 }

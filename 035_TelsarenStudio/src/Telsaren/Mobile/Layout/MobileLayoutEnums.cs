@@ -146,3 +146,22 @@ public enum MobileInitialPropertyKind
     CoreEnum,
     WidgetEnum
 }
+
+/// <summary>
+/// The node kinds of an app's navigation tree: a content page (View), a navigation frame holding
+/// one page (Frame) and a tabs root of frames (Tabs). The other names callers use stand for the same kinds.
+/// </summary>
+public enum MobileNavigationNodeKind
+{
+    View,
+    Frame,
+    Tabs,
+    Page = View,
+    SinglePage = View,
+    Stack = Frame,
+    PageStack = Frame,
+    TabGroup = Tabs,
+    TabView = Tabs,
+    TabBar = Tabs,
+    Pivot = Tabs
+}
