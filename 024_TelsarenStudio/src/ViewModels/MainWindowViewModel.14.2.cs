@@ -562,18 +562,6 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         _debugSession?.Continue();
     }
     
-    [RelayCommand]
-    private void ResumePauseDebugging()
-    {
-        if (!IsRunning) return;
-        if (IsPaused)
-        {
-            ContinueExecution();
-        }
-        else {
-            Pause();
-        }
-    }
 
     [RelayCommand]
     private void Pause()
@@ -582,26 +570,6 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         _debugSession?.Pause();
     }
 
-    [RelayCommand]
-    private void StepOver()
-    {
-        if (!IsPaused || !CanStep) return;
-        _debugSession?.StepOver();
-    }
-
-    [RelayCommand]
-    private void StepInto()
-    {
-        if (!IsPaused || !CanStep) return;
-        _debugSession?.StepInto();
-    }
-
-    [RelayCommand]
-    private void StepOut()
-    {
-        if (!IsPaused || !CanStep) return;
-        _debugSession?.StepOut();
-    }
 
     public async Task EvaluateComputedPropertyAsync(LocalVariableEntry entry)
     {
@@ -753,8 +721,6 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
     internal static int GetInitialBottomPanelIndex(int savedIndex)
         => savedIndex is >= 0 and <= 6 or 8 ? savedIndex : 0;
 
-    // Tracks collapsed state for the current run so the panel reverts after Stop.
-    private bool _restoreCollapsedBottomPanelAfterRun;
 
     /// <summary>
     /// Expands the bottom panel and switches to the Debugger tab for a debug run.
@@ -812,8 +778,6 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
     [RelayCommand]
     private void ShowBreakpointsPanel() => ShowBottomPanel(3);
 
-    [RelayCommand]
-    private void ShowSearchPanel() => ShowBottomPanel(4);
 
     [RelayCommand]
     private void ShowSymbolInfoPanel() => ShowBottomPanel(5);
@@ -832,12 +796,6 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         IsBottomPanelCollapsed = false;
     }
 
-    [RelayCommand]
-    private void ClearProfileSessions()
-    {
-        ProfileSessions.Clear();
-        SelectedProfileSession = null;
-    }
 
     internal void NavigateToProfileMethod(ProfileMethodResult? method)
     {

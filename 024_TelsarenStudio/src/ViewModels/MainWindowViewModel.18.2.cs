@@ -951,10 +951,4 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
             ?? MobileHostReadiness.Current(context);
     }
 
-    internal IReadOnlyList<MobileExportDiagnostic> MobilePublishingProjectDiagnostics()
-    {
-        if (CurrentSolution is { } solution && ApplicationProject is { Type: ProjectType.Mobile } project)
-            return MobileExportSettingsValidator.Validate(solution, project, true);
-        return [new MobileExportDiagnostic("mob.export.project.invalid", "Select a Mobile application project before publishing.")];
-    }
 }

@@ -321,30 +321,6 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         RefreshFilteredPragmas();
     }
 
-    [RelayCommand]
-    private void ClearPragmaFilters()
-    {
-        if (!HasActivePragmaFilters)
-            return;
-
-        // Suppresses the per-filter callbacks, so the list is refiltered once at the end instead
-        // of once per filter.
-        _updatingPragmaTypeFilters = true;
-        try
-        {
-            foreach (var filter in PragmaTypeFilters)
-            {
-                _pragmaFilterStates[filter.PragmaType] = true;
-                filter.IsEnabled = true;
-            }
-        }
-        finally
-        {
-            _updatingPragmaTypeFilters = false;
-        }
-
-        RefreshFilteredPragmas();
-    }
 
     internal void RefreshFilteredPragmas()
     {
@@ -583,13 +559,6 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
     public bool HasWatches => Watches.Count > 0;
     public string WatchesToggleText => $"Watches ({Watches.Count})";
     public bool CanAddWatch => !string.IsNullOrWhiteSpace(WatchExpressionText);
-    /// <summary>
-    /// A watchpoint needs both an expression and an expected value. Whitespace alone counts as
-    /// missing.
-    /// </summary>
-    public bool CanAddWatchpoint =>
-        !string.IsNullOrWhiteSpace(WatchpointExpressionText) &&
-        !string.IsNullOrWhiteSpace(WatchpointExpectedValueText);
 
     /// <summary>
     /// Builds the license service from StudioLicensing and passes it on.

@@ -35,11 +35,6 @@ public partial class MainWindowViewModel
         new MobileTargetOption(MobileExecutionTarget.IosDevice, "iOS Device")
     };
 
-    [RelayCommand]
-    private void ClearOutput()
-    {
-        Output.Clear();
-    }
     [RelayCommand(CanExecute = nameof(CanUndo))]
     private void Undo()
     {
@@ -611,86 +606,6 @@ public partial class MainWindowViewModel
             Ui("StatusProjectReferenceNotFoundPrefix", "Project reference not found:"));
     }
 
-    [RelayCommand(CanExecute = nameof(CanSelectMobileTarget))]
-    private void SelectMobileExecutionTarget(MobileExecutionTarget target)
-    {
-        SelectedMobileExecutionTarget = target;
-    }
-
-    [RelayCommand(CanExecute = nameof(CanResetMobilePreviewData))]
-    private async Task ResetMobilePreviewDataAsync()
-    {
-        // With no preview manager the mobile commands complete at once and do nothing.
-        await (_mobilePreviewManager?.ResetMobilePreviewDataAsync() ?? Task.CompletedTask);
-    }
-
-    [RelayCommand(CanExecute = nameof(HasMobileApplication))]
-    private async Task OpenMobileSetupAsync()
-    {
-        OpenPropertyInspector();
-        await (_mobilePreviewManager?.RefreshMobilePreviewSetupAsync() ?? Task.CompletedTask);
-    }
-
-    [RelayCommand(CanExecute = nameof(CanSelectMobileTarget))]
-    private async Task SelectMobileHostXcodeAsync(string? path)
-    {
-        // The manager's result is discarded; true stands in when there is no manager.
-        _ = await (_mobilePreviewManager?.SelectMobileHostXcodeAsync(path) ?? Task.FromResult(true));
-    }
-
-    [RelayCommand(CanExecute = nameof(CanSelectMobileTarget))]
-    private async Task ClearMobileHostXcodeChoiceAsync()
-    {
-        await (_mobilePreviewManager?.ClearMobileHostXcodeChoiceAsync() ?? Task.CompletedTask);
-    }
-
-    [RelayCommand(CanExecute = nameof(CanSelectMobileTarget))]
-    private async Task SelectMobileHostDotnetAsync(string? path)
-    {
-        _ = await (_mobilePreviewManager?.SelectMobileHostDotnetAsync(path) ?? Task.FromResult(true));
-    }
-
-    [RelayCommand(CanExecute = nameof(CanSelectMobileTarget))]
-    private async Task ClearMobileHostDotnetChoiceAsync()
-    {
-        await (_mobilePreviewManager?.ClearMobileHostDotnetChoiceAsync() ?? Task.CompletedTask);
-    }
-
-    [RelayCommand(CanExecute = nameof(CanRunMobileSetupAction))]
-    private async Task InstallMobileSimulatorRuntimeAsync()
-    {
-        await (_mobilePreviewManager?.InstallMobileSimulatorRuntimeAsync() ?? Task.CompletedTask);
-    }
-
-    [RelayCommand(CanExecute = nameof(CanRunMobileSetupAction))]
-    private async Task CreateMobileSimulatorAsync(string? deviceTypeIdentifier)
-    {
-        await (_mobilePreviewManager?.CreateMobileSimulatorAsync(deviceTypeIdentifier) ?? Task.CompletedTask);
-    }
-
-    [RelayCommand(CanExecute = nameof(MobileSetupActionRunning))]
-    private void CancelMobileSetupAction()
-    {
-        _mobilePreviewManager?.CancelCurrentMobileSetupAction();
-    }
-
-    [RelayCommand(CanExecute = nameof(CanSelectMobileTarget))]
-    private void SelectMobileSimulator(string? identifier)
-    {
-        _mobilePreviewManager?.SelectMobileSimulator(identifier);
-    }
-
-    [RelayCommand(CanExecute = nameof(CanManageMobileToolchains))]
-    private async Task ManageMobileIosSupportAsync(string? action)
-    {
-        await (_mobilePreviewManager?.ManageMobileIosSupportAsync(action) ?? Task.CompletedTask);
-    }
-
-    [RelayCommand(CanExecute = nameof(CanSelectMobileTarget))]
-    private void SelectMobileDevice(string? identifier)
-    {
-        _mobilePreviewManager?.SelectMobileDevice(identifier);
-    }
 
     [RelayCommand(CanExecute = nameof(CanAddCurrentScriptToSolution))]
     private async Task AddCurrentScriptToSolution()
@@ -720,13 +635,4 @@ public partial class MainWindowViewModel
         OpenArtifact(artifact);
     }
 
-    private sealed partial class ApplicationThemeGesture : IDisposable
-    {
-        private Action? _finish;
-
-        public ApplicationThemeGesture(Action finish)
-        {
-            _finish = finish;
-        }
-    }
 }

@@ -159,13 +159,6 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         SourceFile Source, NoteInfo Note, int AbsoluteOffset, int Length,
         string ReplacementText);
 
-    internal sealed class DesignerTypeReferenceChange
-    {
-        internal Dictionary<SourceFile, ProjectControlTypeIndex> Owners { get; } = new();
-        internal Dictionary<SourceFile, string> OriginalLayouts { get; } = new();
-        internal List<SourceLayoutSnapshot> Before { get; } = new();
-        internal List<SourceLayoutSnapshot> After { get; } = new();
-    }
 
     /// <summary>One editor declaration. Only source tokens covered by
     /// <see cref="ValueTokens" /> may be matched by a replacement.</summary>

@@ -321,9 +321,6 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 	private Func<RenameWorkspaceCandidate?, Func<string, CancellationToken, Task<RenameWorkspaceResult>>, Task<RenameWorkspaceCandidate?>>? _requestSemanticRenameDialog;
 	public Func<string, Func<string, string>, Task>? RequestAddCurrentScriptToSolution;
 
-	[RelayCommand]
-	private async Task NewApplicationTheme() => await CreateNextApplicationThemeAsync();
-
 
 	[RelayCommand]
 	private async Task ImportApplicationTheme()
@@ -409,17 +406,6 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 		IsChatPanelOpen = !IsChatPanelOpen;
 	}
 
-	[RelayCommand]
-	private void OpenChatPanelInSeparateWindow()
-	{
-		_chatPanel?.OpenSeparateWindow();
-	}
-
-	[RelayCommand]
-	private void DockChatPanelInStudio()
-	{
-		_chatPanel?.DockInStudio();
-	}
 
 	[RelayCommand]
 	private void ToggleChatPanelLocation()
@@ -455,17 +441,11 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 
 	[RelayCommand] private void OpenFeedback() => _platformServices.OpenUrl(FeedbackForumUrl);
 
-	[RelayCommand]
-	private void OpenDocumentation()
-	{
-		RequestOpenDocumentationWindow?.Invoke();
-	}
 
 	[RelayCommand] private void OpenOnlineDocumentation() => _platformServices.OpenUrl(DocumentationUrl);
 
 	[RelayCommand] private async Task CheckForUpdates() => await CheckForUpdatesAsync(userInitiated: true);
 
-	[RelayCommand] private async Task ShowAvailableUpdate() => await OpenUpdateDialogAsync();
 
 	[RelayCommand]
 	private void ClearPragmaFilters()
@@ -496,16 +476,6 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 		BuildPragmaRows();
 	}
 
-	[RelayCommand]
-	private void SortPragmas(string? sortColumn)
-	{
-		if (!Enum.TryParse<PragmaSortColumn>(sortColumn, true, out var nextSort))
-			return;
-
-		// Choosing the same column a second time clears the sort.
-		_pragmaSortColumn = _pragmaSortColumn == nextSort ? null : nextSort;
-		BuildPragmaRows();
-	}
 
 	[RelayCommand]
 	private void RefreshRunTargets()
@@ -568,241 +538,6 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 		}
 	}
 
-	[RelayCommand]
-	private async Task SetUpGitRepository()
-	{
-		var solution = CurrentSolution;
-		// Setup is offered only when no branches are known, which means no repository is present
-		// yet.
-		if (_availableGitBranches.Count > 0)
-			return;
-		if (solution is null
-			|| string.IsNullOrWhiteSpace(solution.SolutionPath)
-			|| IsReloadingSolution
-			|| IsCommittingGitChanges
-			|| IsSwitchingGitBranch)
-			return;
-		// If the solution already tracks Git, has pending changes or has a repository, its Git
-		// settings are not changed here; a reload is required first.
-		if (GitRepositoryRootIsUnsafe
-			|| solution.TrackGitChanges
-			|| _gitChangeTracker.Changes.Entries.Count > 0
-			|| HasGitRepository)
-		{
-			UpdateGitRecoveryMessage("Reload the Telsaren Studio solution before changing Git settings.");
-			return;
-		}
-		if (RequestGitRepositorySetupDialog is null)
-		{
-			GitBranchRecoveryMessage = "Git setup dialog is unavailable.";
-			return;
-		}
-		GitRepositorySetupDialogSelection? selection =
-			await RequestGitRepositorySetupDialog(
-				new GitRepositorySetupDialogRequest(
-					solution.Name,
-					$"The folder for {solution.Name}"
-				)
-			);
-		if (selection is null)
-			return;
-		if (RequestSaveSolutionForGitSetup is null)
-		{
-			GitBranchRecoveryMessage = "Git setup save request is unavailable.";
-			return;
-		}
-		// Saving is requested only if the same solution is still open after the dialog. A failed
-		// save, a switched solution or a save still in progress stops the setup before anything is
-		// written to disk.
-		if (ReferenceEquals(CurrentSolution, solution))
-		{
-			bool saved = await RequestSaveSolutionForGitSetup();
-			if (!saved || !ReferenceEquals(CurrentSolution, solution)
-				|| SaveSolutionCommand.IsRunning)
-			{
-				UpdateGitRecoveryMessage();
-				return;
-			}
-		}
-		// The repository folder is placed under the solution's own name inside the .telsaren-studio
-		// folder.
-		GitRepositorySetupResult result = GitRepositorySetupService.Setup(
-			solution.SolutionPath,
-			new GitRepositorySetupSelection(
-				$".telsaren-studio/{solution.Name}",
-				selection.ScriptsFolderPath
-			)
-		);
-		if (!result.IsSuccess)
-		{
-			GitBranchRecoveryMessage = result.Message;
-			return;
-		}
-		// After setup every open-at-commit and debug-session reference is cleared so that the
-		// solution opens at its branch. Each project opens at its branch only when its default
-		// menu mode is Branch.
-		solution.GitRepositoryRoot = ".";
-		solution.AddInFolderPath = NormalizeRelativeFolderPath(
-			result.AddInFolderPath
-		);
-		solution.TrackGitChanges = true;
-		solution.OpenSolutionAtGitCommit = false;
-		solution.OpenSolutionAtGitBranch = true;
-		solution.GitCommitReference = null;
-		solution.GitBranchReference = null;
-		solution.OpenDebugSessionAtGitCommit = false;
-		solution.OpenDebugSessionAtGitBranch = false;
-		solution.DebugSessionGitCommitReference = null;
-		solution.DebugSessionGitBranchReference = null;
-		foreach (TelsarenProject project in solution.Projects)
-		{
-			project.OpenSolutionAtGitCommit = false;
-			project.OpenSolutionAtGitBranch =
-				project.GitBranchCommitMenuDefaultMode == GitBranchCommitMenuMode.Branch;
-			project.GitCommitReference = null;
-			project.GitBranchReference = null;
-			project.OpenDebugSessionAtGitCommit = false;
-			project.OpenDebugSessionAtGitBranch = false;
-			project.DebugSessionGitCommitReference = null;
-			project.DebugSessionGitBranchReference = null;
-		}
-		SetActiveProject(ActiveProject ?? solution.Projects.FirstOrDefault());
-		SaveSolutionCommand.NotifyCanExecuteChanged();
-		// The refresh picks up the new repository, which updates the tracker's repository state.
-		await RefreshGitStatus();
-	}
-
-	[RelayCommand]
-	private async Task CreateGitBranch()
-	{
-		var solution = CurrentSolution;
-		if (solution is null
-			|| string.IsNullOrWhiteSpace(solution.SolutionPath)
-			|| IsCreatingGitBranch
-			|| IsRefreshingGitStatus
-			|| IsSwitchingGitBranch
-			|| IsCommittingGitChanges
-			|| IsGitBranchRecoveryRequired
-			|| IsReloadingSolution)
-			return;
-		if (!GitRepositoryService.CapturePlatformRepositoryFact(
-			solution.SolutionPath,
-			out GitPlatformRepositoryFact platformFact
-		))
-		{
-			GitBranchRecoveryMessage =
-				"Telsaren Studio could not capture the Git repository.";
-			return;
-		}
-		if (!AreGitSelectionsValid(solution))
-		{
-			UpdateGitRecoveryMessage();
-			return;
-		}
-		if (RequestCreateGitBranchDialog is null)
-		{
-			GitBranchRecoveryMessage =
-				"Create Branch dialog is unavailable.";
-			return;
-		}
-		GitCreateBranchDialogSelection? selection =
-			await RequestCreateGitBranchDialog(
-				new GitCreateBranchDialogRequest(
-					solution.Name,
-					ActiveProject?.Name ?? "",
-					$"The folder for {solution.Name}",
-					referenceStartPoint: solution.SelectedGitCommitReference
-				)
-			);
-		if (selection is null
-			|| string.IsNullOrWhiteSpace(selection.BranchName)
-		)
-			return;
-		if (!GitRepositoryService.IsValidLocalBranchName(selection.BranchName))
-		{
-			GitBranchRecoveryMessage = "Enter a valid branch name.";
-			// The dialog is shown again with the rejected name filled in, but it is not awaited,
-			// so its result is discarded and this call returns straight away.
-			RequestCreateGitBranchDialog(
-				new GitCreateBranchDialogRequest(
-					solution.Name,
-					ActiveProject?.Name ?? "",
-					$"The folder for {solution.Name}",
-					selection.BranchName
-				)
-			);
-			return;
-		}
-		// Starting a new branch operation cancels any switch or create that is still running.
-		_gitBranchSwitchCts?.Cancel();
-		_gitBranchSwitchCts?.Dispose();
-		var cts = new CancellationTokenSource();
-		// The save fingerprint stands in for a generation number here, so any save made during the
-		// operation makes the result stale.
-		var generation = CurrentSolutionSaveFingerprint;
-		_gitBranchSwitchCts = cts;
-		IsCreatingGitBranch = true;
-		GitBranchRecoveryMessage = null;
-		try
-		{
-			await _gitBranchSwitchCoordinator.CreateAndSwitchBranchAsync(
-				solution.SolutionPath,
-				platformFact.SolutionRelativePath,
-				generation,
-				selection.BranchName,
-				null,
-				selection.StartingReference,
-				cts.Token
-			);
-			// The solution, the switch token and the save fingerprint are all checked again after
-			// the await, because the user may have reloaded, saved or started another branch
-			// operation while the branch was being created; branch settings are written only when
-			// none of these changed.
-			if (ReferenceEquals(CurrentSolution, solution)
-				&& ReferenceEquals(_gitBranchSwitchCts, cts)
-				&& CurrentSolutionSaveFingerprint == generation)
-			{
-				solution.ActiveGitBranch = selection.BranchName;
-				solution.OpenSolutionAtGitBranch = true;
-				solution.GitBranchReference = selection.BranchName;
-				solution.OpenSolutionAtGitCommit = false;
-				solution.GitCommitReference = null;
-				solution.OpenDebugSessionAtGitBranch = false;
-				solution.OpenDebugSessionAtGitCommit = false;
-				solution.DebugSessionGitBranchReference = null;
-				solution.DebugSessionGitCommitReference = null;
-				HasReviewedStaleGitBranchState = false;
-				HasReviewedStaleGitBranchSelections = false;
-				SaveSolutionCommand.NotifyCanExecuteChanged();
-			}
-			await RefreshGitStatus();
-		}
-		catch (DirtyWorktreeException)
-		{
-			GitBranchRecoveryMessage =
-				"Commit or discard your changes before creating a branch.";
-		}
-		catch (OperationCanceledException)
-		{
-		}
-		catch (Exception exception)
-		{
-			GitBranchRecoveryMessage =
-				string.IsNullOrWhiteSpace(exception.Message)
-					? "Could not create the Git branch."
-					: exception.Message;
-		}
-		finally
-		{
-			// Clear the field only if no newer operation has replaced it, then dispose this call's
-			// source.
-			if (ReferenceEquals(_gitBranchSwitchCts, cts))
-				_gitBranchSwitchCts = null;
-			IsCreatingGitBranch = false;
-			cts.Dispose();
-			UpdateGitRecoveryMessage();
-		}
-	}
 
 	[RelayCommand]
 	private async Task SwitchGitBranch()
@@ -968,92 +703,6 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 		}
 	}
 
-	[RelayCommand]
-	private async Task CommitGitChanges()
-	{
-		var solution = CurrentSolution;
-		if (solution is null || string.IsNullOrWhiteSpace(solution.SolutionPath))
-			return;
-		if (!GitRepositoryService.CapturePlatformRepositoryFact(
-			solution.SolutionPath,
-			out GitPlatformRepositoryFact platformFact
-		))
-		{
-			GitBranchRecoveryMessage =
-				"Telsaren Studio could not capture the Git repository.";
-			return;
-		}
-
-		// A detached HEAD is reported to the dialog only when the detached entry is also the
-		// active one.
-		bool isDetachedHead = _availableGitBranches
-			.Any(branch => branch.IsDetachedHead && branch.IsActive);
-		var files = _gitChangeTracker.Changes.Entries
-			.Select(entry => new GitCommitDialogFile(
-				entry.RepositoryRelativePath,
-				entry.DisplayStatus,
-				entry.ConflictKind
-			))
-			.ToArray();
-		// Nothing is shown when there are no changed files or no dialog.
-		if (RequestCommitChangesDialog is null
-			|| files.Length == 0)
-			return;
-
-		GitCommitDialogSelection? selection = await RequestCommitChangesDialog(
-			new GitCommitDialogRequest(files, isDetachedHead)
-		);
-		if (selection is null || selection.SelectedPaths.Count == 0)
-			return;
-		// The solution may have been replaced while the dialog was open; in that case the commit
-		// is dropped.
-		if (CurrentSolution != solution)
-			return;
-
-		// Starting a new commit cancels the one still in progress.
-		_gitCommitCts?.Cancel();
-		_gitCommitCts?.Dispose();
-		var cts = new CancellationTokenSource();
-		_gitCommitCts = cts;
-		IsCommittingGitChanges = true;
-		try
-		{
-			await _gitChangeTracker.CommitAsync(
-				solution.SolutionPath,
-				new GitCommitRequest(
-					selection.Summary,
-					selection.Description,
-					selection.SelectedPaths,
-					solution.Name,
-					true
-				),
-				cts.Token
-			);
-			// A successful commit switches the open-at preference back to the branch, but only if
-			// the same solution is still open.
-			if (CurrentSolution == solution)
-			{
-				OpenSolutionAtGitCommit = false;
-				OpenSolutionAtGitBranch = true;
-			}
-		}
-		catch (OperationCanceledException)
-		{
-		}
-		catch (PlatformRepositoryChangedException exception)
-		{
-			GitBranchRecoveryMessage = exception.Message;
-		}
-		finally
-		{
-			// Clear the field only if no newer commit has replaced it, then dispose this call's
-			// source.
-			if (ReferenceEquals(_gitCommitCts, cts))
-				_gitCommitCts = null;
-			IsCommittingGitChanges = false;
-			cts.Dispose();
-		}
-	}
 
 	[RelayCommand]
 	private void DismissExternalChangeNotification()

@@ -449,13 +449,6 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         await WaitForGitRepositoryStateAsync();
     }
 
-    [RelayCommand(CanExecute = nameof(CanRefreshGitStatus))]
-    private async Task RefreshGitStatus()
-    {
-        await RefreshGitRepositoryStateAsync();
-        // Read after the await so the message reflects the finished scan.
-        StatusText = GitRepositoryState.Message;
-    }
 
         /// <summary>
         /// Returns null when setup may proceed, otherwise the first blocking reason in this order.

@@ -679,31 +679,6 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         });
     }
 
-    [RelayCommand]
-    private void DismissExternalChangeNotification()
-    {
-        IsExternalChangeNotificationVisible = false;
-    }
-
-    [RelayCommand]
-    private async Task ReloadExternallyChangedSolution()
-    {
-        if (HasUnsavedSolutionChanges)
-        {
-            StatusText = "Save As or explicitly discard Studio edits " +
-                         "before reloading.";
-            return;
-        }
-        await ReloadSolutionFromDiskAsync(
-            discardInMemoryChanges: false);
-    }
-
-    [RelayCommand]
-    private async Task DiscardAndReloadExternallyChangedSolution()
-    {
-        await ReloadSolutionFromDiskAsync(
-            discardInMemoryChanges: true);
-    }
 
     internal async Task<bool> ReloadSolutionFromDiskAsync(
         bool discardInMemoryChanges,

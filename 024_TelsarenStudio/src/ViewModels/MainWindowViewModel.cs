@@ -36,18 +36,6 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
     public IReadOnlyDictionary<string, string> CanonicalMemberNames => _canonicalMemberNames;
     public ChatPanelViewModel ChatPanel { get; }
 
-    [RelayCommand]
-    private void ToggleChatPanel()
-    {
-        // With the assistant disabled the panel is forced closed rather than toggled.
-        if (!IsAiAssistantEnabled)
-        {
-            IsChatPanelOpen = false;
-            return;
-        }
-
-        IsChatPanelOpen = !IsChatPanelOpen;
-    }
 
     [RelayCommand]
     private void OpenChatPanelInSeparateWindow()
@@ -65,33 +53,12 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         IsChatPanelOpen = true;
     }
 
-    [RelayCommand]
-    private void ToggleChatPanelLocation()
-    {
-        // The panel is docked only when it is open and detached. In every other state it opens
-        // detached, which also opens a closed panel.
-        if (IsChatPanelOpen && IsChatPanelDetached)
-            DockChatPanelInStudio();
-        else
-            OpenChatPanelInSeparateWindow();
-    }
-
-    [RelayCommand]
-    private void ToggleLeftSidebar()
-    {
-        IsLeftSidebarVisible = !IsLeftSidebarVisible;
-    }
 
     private void RevealLeftSidebar()
     {
         IsLeftSidebarVisible = true;
     }
 
-    [RelayCommand]
-    private void ToggleBottomPanel()
-    {
-        IsBottomPanelCollapsed = !IsBottomPanelCollapsed;
-    }
 
     private void OnExternalAgentGatewayStateChanged(object? sender, EventArgs e)
     {
@@ -108,35 +75,14 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         else Dispatcher.UIThread.Post(Notify);
     }
 
-    [RelayCommand]
-    private async Task ShowCommandPaletteAsync()
-    {
-        if (RequestCommandPalette is not null)
-            await RequestCommandPalette();
-    }
 
     public string LeftSidebarMenuHeader =>
         IsLeftSidebarVisible ? "Hide Left Sidebar" : "Show Left Sidebar";
 
-    public string ChatPanelMenuHeader =>
-        IsChatPanelOpen ? "Hide AI Assistant" : "Show AI Assistant";
-
-    public string ChatPanelLocationMenuHeader =>
-        !IsChatPanelOpen || !IsChatPanelDetached
-            ? "Open AI Assistant in Separate Window"
-            : "Dock AI Assistant in Studio";
 
     public string BottomPanelMenuHeader =>
         IsBottomPanelCollapsed ? "Show Bottom Panel" : "Hide Bottom Panel";
 
-    [RelayCommand]
-    private void OpenFeedback()
-    {
-        OpenExternalUrl(
-            FeedbackForumUrl,
-            "Opening feedback forum...",
-            "Could not open feedback forum");
-    }
 
     [RelayCommand]
     private void OpenDocumentation()
@@ -156,14 +102,6 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         }
     }
 
-    [RelayCommand]
-    private void OpenOnlineDocumentation()
-    {
-        OpenExternalUrl(
-            DocumentationUrl,
-            "Opening online documentation...",
-            "Could not open online documentation");
-    }
 
     private void OpenExternalUrl(
         string url,
@@ -190,11 +128,6 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         }
     }
 
-    [RelayCommand]
-    private async Task CheckForUpdates()
-    {
-        await CheckForUpdatesManuallyAsync();
-    }
 
     internal async Task<string> CheckForUpdatesManuallyAsync(
         Func<AvailableUpdate, Studio.Services.Licensing.LicenseState,
@@ -341,15 +274,6 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         await CreateApplicationThemeAsync(project);
     }
 
-    [RelayCommand(CanExecute = nameof(CanManageApplicationThemes))]
-    private async Task ImportApplicationThemeAsync()
-    {
-        if (!CanManageApplicationThemes ||
-            ApplicationThemeCommandProject is not { } project) return;
-
-        if (RequestImportApplicationTheme is { } picker)
-            await picker(project);
-    }
 
     /// <summary>
     /// CanExecute is not re-evaluated automatically; call this whenever the solution, selection or
