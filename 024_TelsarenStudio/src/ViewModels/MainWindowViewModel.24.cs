@@ -14,10 +14,6 @@ using Telsaren.Testing;
 using Telsaren.VM;
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using AIProviderCredentialResolver = Telsaren.Studio.Services.LLM.AIProviderCredentialResolver;
-using AIProviderEndpointService = Telsaren.Studio.Services.LLM.AIProviderEndpointService;
-using AIProviderLocalModelCatalogService = Telsaren.Studio.Services.LLM.AIProviderLocalModelCatalogService;
-using AIProviderModelRefreshService = Telsaren.Studio.Services.LLM.AIProviderModelRefreshService;
 
 namespace Telsaren.Studio.ViewModels;
 

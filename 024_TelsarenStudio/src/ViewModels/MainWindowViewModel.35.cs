@@ -24,10 +24,6 @@ using Telsaren.Studio.ViewModels;
 using Telsaren.Studio.Views;
 using Avalonia.Threading;
 using AvaloniaEdit;
-using TelsarenDebugger = Telsaren.Studio.Services.Debugger;
-using TelsarenProfiler = Telsaren.Studio.Services.Profiler;
-using CompilerAssignment = Telsaren.Compiler.Ast.AssignmentStatement;
-using CompilerMemberReference = Telsaren.Compiler.Ast.MemberReference;
 namespace Telsaren.Studio.ViewModels;
 
 public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsyncDisposable

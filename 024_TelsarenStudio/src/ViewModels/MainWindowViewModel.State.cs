@@ -1,4 +1,8 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Input;
+using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Telsaren.Studio.ViewModels;
 
@@ -58,4 +62,30 @@ public partial class MainWindowViewModel
 
     public bool CanAddCurrentScriptToSolution =>
         SelectedArtifact is not null && CurrentSolution is not null && !IsSolutionReadOnly;
+
+    [ObservableProperty] private bool _isCreatingGitBranch;
+
+    public void Dispose()
+    {
+        if (_disposed)
+            return;
+        _disposed = true;
+        _recoveryTimer?.Dispose();
+        _editorCompilationPreparationTimer.Stop();
+        _editorGitRefreshTimer.Stop();
+        foreach (var cts in new[]
+                 {
+                     _cts, _testRunCancellation, _ideScriptRunCancellation, _testDiscoveryCancellation,
+                     _editorCompilationPreparationCancellation, _solutionDiskStateCts, _gitRepositoryStateCts,
+                     _gitChangeStateCts, _gitCommitCts, _gitBranchSwitchCts, _buildCts, _mobileReadinessCancellation,
+                     _mobileSetupActionCancellation, _semanticRenameLifetime
+                 })
+            cts?.Cancel();
+    }
+
+    public ValueTask DisposeAsync()
+    {
+        Dispose();
+        return ValueTask.CompletedTask;
+    }
 }
