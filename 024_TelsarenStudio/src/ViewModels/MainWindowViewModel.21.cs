@@ -161,7 +161,7 @@ public partial class MainWindowViewModel
         SearchWordNavEntries = Array.Empty<SearchWordNavEntry>();
         SearchWordNavSelectedIndex = null;
 
-        var parser = new SourceFileParser();
+        var parser = new SourceMemberParser();
         // Ordinal comparisons match exact characters with no culture rules; ignoring case still
         // compares ordinally.
         var comparison = matchCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;

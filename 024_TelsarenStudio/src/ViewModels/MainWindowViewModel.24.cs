@@ -42,7 +42,6 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                     Target = project!.Type.ToCompilationTargetKind(),
                     TargetOS = runTargetOS
                 },
-                debugTestContext: null,
                 eventHandlerSources: compilation.EventHandlerSources,
                 webLayoutDiagnostics: compilation.WebLayoutDiagnostics);
             // Other backends only need diagnostics and the analysed Programme, so bytecode

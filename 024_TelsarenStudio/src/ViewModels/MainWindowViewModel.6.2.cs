@@ -581,7 +581,7 @@ namespace Telsaren.Studio.ViewModels
             ClearRecoveryCheckpoint();
             InvalidateBackgroundCompilation();
             ClearAnalysisDiagnostics();
-            LoadSolutionCore(solution, preserveDiagnostics: false, preserveTestResults: false);
+            LoadSolutionCore(solution);
             ApplyProjectWorkspaceState(workspaceState);
             _ = SolutionDiskSnapshot.TryGetLoadedSolutionSnapshot(solution, out var baseline);
             BeginEstablishSolutionDiskBaseline(solution.FilePath, baseline);

@@ -26,7 +26,6 @@ using Telsaren.Studio.Automation;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.Views;
-using XtermControl;
 
 namespace Telsaren.Studio.ViewModels;
 

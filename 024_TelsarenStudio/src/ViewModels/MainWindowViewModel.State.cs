@@ -1,8 +1,13 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
+using Telsaren.Studio.Models;
+using Telsaren.Studio.IO;
+using Telsaren.Studio.Services;
 
 namespace Telsaren.Studio.ViewModels;
 
@@ -87,5 +92,51 @@ public partial class MainWindowViewModel
     {
         Dispose();
         return ValueTask.CompletedTask;
+    }
+
+    /// <summary>
+    /// The per-search values that the search helpers share: one parser, the comparison chosen by
+    /// match case, and the ids of the sources with a hit.
+    /// </summary>
+    private struct SearchState
+    {
+        public SourceMemberParser parser;
+        public StringComparison comparison;
+        public HashSet<string> matchedSourceIds;
+    }
+
+    /// <summary>
+    /// Makes <paramref name="solution"/> the window's solution: the old solution's sources are
+    /// unsubscribed, the first project becomes the active and application project, and the
+    /// navigator and title are rebuilt. A startup open also restores the saved workspace, and
+    /// trackRecent adds the solution to the recent list.
+    /// </summary>
+    private void LoadSolutionCore(TelsarenSolution solution, bool startupOpen = false, bool trackRecent = false)
+    {
+        if (CurrentSolution is { } previous)
+            UnsubscribeFromSourceFileDirtyChanges(previous);
+        CurrentSolution = solution;
+        ActiveProject = solution.Projects.FirstOrDefault();
+        ApplicationProject = ActiveProject;
+        SubscribeToSourceFileDirtyChanges(solution);
+        RebuildNavigator(preserveExpansion: false);
+        UpdateWindowTitle();
+        if (trackRecent && !string.IsNullOrEmpty(solution.FilePath))
+            PreferencesService.AddRecentProject(_preferences, solution.Name, solution.FilePath);
+        if (startupOpen)
+            RestoreProjectWorkspaceStateFromPreferences();
+    }
+
+    /// <summary>
+    /// Loads a solution that was read for opening into this window (the window host and
+    /// OpenSolution call it), then sets the disk baseline that external changes are compared with.
+    /// </summary>
+    internal async Task LoadSolutionForOpeningAsync(TelsarenSolution solution, CancellationToken cancellationToken)
+    {
+        LoadSolutionCore(solution, startupOpen: true, trackRecent: false);
+        SolutionDiskSnapshot.TryGetLoadedSolutionSnapshot(solution, out var snapshot);
+        BeginEstablishSolutionDiskBaseline(solution.FilePath, snapshot);
+        await WaitForSolutionDiskBaselineAsync();
+        cancellationToken.ThrowIfCancellationRequested();
     }
 }
