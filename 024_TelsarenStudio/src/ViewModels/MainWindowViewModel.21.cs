@@ -126,7 +126,7 @@ public partial class MainWindowViewModel
         if (string.IsNullOrEmpty(SearchText))
         {
             SearchResults.Clear();
-            StatusMessage = Ui("StatusEnterSearchText", "Enter text to search");
+            StatusText = Ui("StatusEnterSearchText", "Enter text to search");
             SearchWordNavEntries = Array.Empty<SearchWordNavEntry>();
             SearchWordNavSelectedIndex = null;
             return;
@@ -153,7 +153,7 @@ public partial class MainWindowViewModel
             return;
         }
 
-        StatusMessage = Ui("StatusSearching", "Searching...");
+        StatusText = Ui("StatusSearching", "Searching...");
         var results = SearchResults;
         results.Clear();
         _searchReplaceRanges.Clear();
@@ -196,7 +196,7 @@ public partial class MainWindowViewModel
             _foundFileIds.Add(sourceId);
 
         IsSearching = false;
-        StatusMessage = Ui("StatusSearchReplaceCount", "{0} match(es). Use Replace All to write changes to disk.", results.Count);
+        StatusText = Ui("StatusSearchReplaceCount", "{0} match(es). Use Replace All to write changes to disk.", results.Count);
 
         bool IncludesCode() =>
             SearchContent is SolutionSearchContent.Code or SolutionSearchContent.CodeAndNotes;
@@ -492,11 +492,11 @@ public partial class MainWindowViewModel
         try
         {
             var copied = await CopyTextToClipboardAsync(clipboardContent);
-            StatusMessage = copied ? Ui("StatusCopiedSelectedError", "Copied selected error.") : notFoundMessage;
+            StatusText = copied ? Ui("StatusCopiedSelectedError", "Copied selected error.") : notFoundMessage;
         }
         catch (Exception ex)
         {
-            StatusMessage = Ui("StatusCouldNotCopyErrorBody", "Could not copy selected error: {0}", ex.Message);
+            StatusText = Ui("StatusCouldNotCopyErrorBody", "Could not copy selected error: {0}", ex.Message);
         }
     }
 
@@ -505,7 +505,7 @@ public partial class MainWindowViewModel
     {
         if (Errors.Count == 0)
         {
-            StatusMessage = Ui("StatusNoErrorsToCopy", "No errors to copy.");
+            StatusText = Ui("StatusNoErrorsToCopy", "No errors to copy.");
             return;
         }
 
@@ -517,11 +517,11 @@ public partial class MainWindowViewModel
         try
         {
             var copied = await CopyTextToClipboardAsync(clipboardContent);
-            StatusMessage = copied ? Ui("StatusCopiedAllErrors", "Copied {0} error(s).", Errors.Count) : notFoundMessage;
+            StatusText = copied ? Ui("StatusCopiedAllErrors", "Copied {0} error(s).", Errors.Count) : notFoundMessage;
         }
         catch (Exception ex)
         {
-            StatusMessage = Ui("StatusCouldNotCopyAllErrors", "Could not copy all errors: {0}", ex.Message);
+            StatusText = Ui("StatusCouldNotCopyAllErrors", "Could not copy all errors: {0}", ex.Message);
         }
     }
 
@@ -532,7 +532,7 @@ public partial class MainWindowViewModel
         // having been re-evaluated.
         if (!CanGenerateMissingInterfaceMembers || SelectedTab is not { } codeTab)
         {
-            StatusMessage = Ui("StatusMissingInterfaceActionUnavailable", "Hover over an interface member error (CS0535) first.");
+            StatusText = Ui("StatusMissingInterfaceActionUnavailable", "Hover over an interface member error (CS0535) first.");
             return;
         }
 
@@ -543,7 +543,7 @@ public partial class MainWindowViewModel
         var generated = await Task.Run(() => CSharpSyntaxCodeFixProvider.GenerateMissingInterfaceMembers(currentCode, _getCompilerAssemblies, sourceFile.UsesDesktopRuntime));
         if (generated is null)
         {
-            StatusMessage = Ui("StatusCouldNotGenerateInterfaceMembers", "Could not generate missing interface members.");
+            StatusText = Ui("StatusCouldNotGenerateInterfaceMembers", "Could not generate missing interface members.");
             return;
         }
 
@@ -580,10 +580,10 @@ public partial class MainWindowViewModel
 
             // The prefix stays only when no signatures were added; otherwise it is replaced by the
             // full list.
-            StatusMessage = Ui("StatusGeneratedInterfaceMembersPrefix", "Generated missing interface members:");
+            StatusText = Ui("StatusGeneratedInterfaceMembersPrefix", "Generated missing interface members:");
             var names = generated.AddedMembers.Select(member => member.CSharpSignature).ToList();
             if (names.Count > 0)
-                StatusMessage = Ui("StatusGeneratedInterfaceMembersThroughOpeningBrace", "Generated missing interface members through an opening brace: {0}", string.Join(", ", names));
+                StatusText = Ui("StatusGeneratedInterfaceMembersThroughOpeningBrace", "Generated missing interface members through an opening brace: {0}", string.Join(", ", names));
         }
         finally
         {

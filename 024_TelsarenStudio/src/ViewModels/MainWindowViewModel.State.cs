@@ -19,6 +19,9 @@ public partial class MainWindowViewModel
 {
     public bool IsRunBusy => IsRunning || IsPreparingRun;
 
+    /// <summary>True while the open solution is read-only for compatibility (no edits are allowed).</summary>
+    public bool IsSolutionReadOnly => CurrentSolution?.IsReadOnlyForCompatibility == true;
+
     public bool IsIdeScriptRunning => _runningIdeScript is not null;
 
     public bool CanStopDebugging => IsRunBusy || IsTesting || _activeIdeScriptDebugTab is not null;
