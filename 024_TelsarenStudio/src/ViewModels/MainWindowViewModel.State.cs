@@ -98,17 +98,6 @@ public partial class MainWindowViewModel
     }
 
     /// <summary>
-    /// The per-search values that the search helpers share: one parser, the comparison chosen by
-    /// match case, and the ids of the sources with a hit.
-    /// </summary>
-    private struct SearchState
-    {
-        public SourceMemberParser parser;
-        public StringComparison comparison;
-        public HashSet<string> matchedSourceIds;
-    }
-
-    /// <summary>
     /// Makes <paramref name="solution"/> the window's solution: the old solution's sources are
     /// unsubscribed, the first project becomes the active and application project, and the
     /// navigator and title are rebuilt. A startup open also restores the saved workspace, and
