@@ -361,16 +361,16 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
             : null;
 
     public bool IsMobilePreviewSelected =>
-        SelectedMobileTargetState?.SelectedTarget == MobileExecutionTarget.Preview;
+        SelectedMobileTargetState?.SelectedTarget == MobileExecutionTarget.MobilePreview;
 
     public bool IsMobileSimulatorSelected =>
-        SelectedMobileTargetState?.SelectedTarget == MobileExecutionTarget.Simulator;
+        SelectedMobileTargetState?.SelectedTarget == MobileExecutionTarget.IosSimulator;
 
     public bool IsMobileDeviceSelected =>
-        SelectedMobileTargetState?.SelectedTarget == MobileExecutionTarget.Device;
+        SelectedMobileTargetState?.SelectedTarget == MobileExecutionTarget.IosDevice;
 
     public string MobilePreviewReadinessText =>
-        SelectedMobileTargetState?.SelectedTarget != MobileExecutionTarget.Preview
+        SelectedMobileTargetState?.SelectedTarget != MobileExecutionTarget.MobilePreview
             ? MobileHostReadinessText
             : SelectedMobileReadiness?.Message ??
                 "Recheck Mobile Preview before running this project.";
@@ -389,12 +389,12 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
     internal MobileReadinessReport? MobilePreviewSetupReport =>
         CurrentMobileReadinessKey() is { } key
             ? _mobileReadinessReports.GetValueOrDefault(
-                key with { Target = MobileExecutionTarget.Preview })
+                key with { Target = MobileExecutionTarget.MobilePreview })
             : null;
 
     private bool IsSelectedMobileReady =>
         IsSelectedSimulatorReady || IsSelectedDeviceReady || SelectedMobileTargetState?.SelectedTarget is
-            MobileExecutionTarget.Preview && SelectedMobileReadiness is
+            MobileExecutionTarget.MobilePreview && SelectedMobileReadiness is
             { IsReady: true, StudioSessionId: var session } report &&
             session == MobilePreviewReadiness.SessionId &&
             DateTimeOffset.UtcNow - report.LastCheckUtc <=
@@ -460,7 +460,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         var project = ApplicationProject;
         var cancellation = new CancellationTokenSource();
         _mobileReadinessCancellation = cancellation;
-        if (key.Target != MobileExecutionTarget.Preview)
+        if (key.Target != MobileExecutionTarget.MobilePreview)
         {
             return EvaluateMobileHostReadinessAsync(
                 key, forceRecheck, generation, solution, project, cancellation);
@@ -602,7 +602,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                 !ReferenceEquals(solution, CurrentSolution) ||
                 !ReferenceEquals(project, ApplicationProject) ||
                 GetMobileTargetState(project).SelectedTarget !=
-                    Telsaren.Studio.Models.MobileDesigner.MobileExecutionTarget.Preview ||
+                    Telsaren.Studio.Models.MobileDesigner.MobileExecutionTarget.MobilePreview ||
                 IsRunBusy || IsBuilding || IsTesting)
             {
                 return;

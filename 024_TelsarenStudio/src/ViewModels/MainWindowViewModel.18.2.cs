@@ -628,7 +628,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                     solutionId,
                     projectId,
                     "Publish",
-                    MobileExecutionTarget.Device,
+                    MobileExecutionTarget.IosDevice,
                     "Release") with
             {
                 ExportMethod = MobileExportMethod.AppStore,
@@ -852,7 +852,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
             // The runtime comes from the last simulator report. An empty string means readiness
             // has not detected it yet.
             var runtime = SimulatorRuntimeIdentifierOf(
-                _mobileHostReports.GetValueOrDefault(MobileExecutionTarget.Simulator));
+                _mobileHostReports.GetValueOrDefault(MobileExecutionTarget.IosSimulator));
             if (string.IsNullOrWhiteSpace(runtime))
             {
                 return MobileSetupActionResult.FailureResult(
@@ -877,7 +877,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
     /// </summary>
     private bool CanRunMobileSetupAction =>
         !_disposed && !MobileSetupActionRunning
-        && _mobileHostContexts.ContainsKey(MobileExecutionTarget.Simulator);
+        && _mobileHostContexts.ContainsKey(MobileExecutionTarget.IosSimulator);
 
     /// <summary>Full-host runtime identifier.</summary>
     internal static string SimulatorRuntimeIdentifierOf(
@@ -891,7 +891,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         // The guard is repeated because the command can be invoked directly, bypassing CanExecute.
         if (!CanRunMobileSetupAction
             || !_mobileHostContexts.TryGetValue(
-                MobileExecutionTarget.Simulator,
+                MobileExecutionTarget.IosSimulator,
                 out var context))
         {
             return;

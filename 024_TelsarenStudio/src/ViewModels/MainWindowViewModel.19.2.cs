@@ -292,9 +292,9 @@ public partial class MainWindowViewModel : ObservableObject
 
     public string SelectedMobileTargetDisplayName => SelectedMobileTargetState?.SelectedTarget switch
     {
-        MobileExecutionTarget.Preview => "Mobile Preview",
-        MobileExecutionTarget.Simulator => "iOS Simulator",
-        MobileExecutionTarget.Device => "iOS Device",
+        MobileExecutionTarget.MobilePreview => "Mobile Preview",
+        MobileExecutionTarget.IosSimulator => "iOS Simulator",
+        MobileExecutionTarget.IosDevice => "iOS Device",
         null => string.Empty,
         _ => "Unavailable Mobile target"
     };

@@ -250,7 +250,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 	private Task<SemanticRenameResult> StartSemanticRename(SourceFile source, int sourceOffset, string proposedName, string designerName, bool automatic = false)
 	{
 		var result = RenameSymbolCoreAsync(source, sourceOffset, proposedName, designerName, automatic);
-		SemanticRenameTask = ObserveAsync(result);
+		SemanticRenameTask = AwaitResultAsync(result);
 		return result;
 	}
 	private async Task<SemanticRenameResult> RenameSymbolCoreAsync(SourceFile source, int sourceOffset, string proposedName, string designerName, bool automatic)

@@ -30,7 +30,7 @@ public partial class MainWindowViewModel
 
     private static readonly MobileTargetOption[] PreviewTargetChoices =
     {
-        new MobileTargetOption(MobileExecutionTarget.Preview, "Mobile Preview"),
+        new MobileTargetOption(MobileExecutionTarget.MobilePreview, "Mobile Preview"),
         new MobileTargetOption(MobileExecutionTarget.IosSimulator, "iOS Simulator"),
         new MobileTargetOption(MobileExecutionTarget.IosDevice, "iOS Device")
     };

@@ -131,4 +131,27 @@ public partial class MainWindowViewModel
         await WaitForSolutionDiskBaselineAsync();
         cancellationToken.ThrowIfCancellationRequested();
     }
+
+    /// <summary>The outcome of a symbol rename: whether it was applied, and the message shown for it.</summary>
+    internal sealed record SemanticRenameResult(bool Success, string? Message);
+
+    private SemanticRenameResult RenameResult(bool success, string? message)
+    {
+        if (!string.IsNullOrEmpty(message))
+            StatusText = message;
+        return new SemanticRenameResult(success, message);
+    }
+
+    /// <summary>
+    /// Resets the run state that RunWithTargetAsync published (busy flags, run target and its
+    /// cancellation source) when a run ends early or is torn down.
+    /// </summary>
+    private void Cleanup()
+    {
+        IsPreparingRun = false;
+        IsRunning = false;
+        _currentRunTarget = RunTargetItem.Local;
+        _cts?.Dispose();
+        _cts = null;
+    }
 }
