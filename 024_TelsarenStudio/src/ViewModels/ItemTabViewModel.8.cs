@@ -117,30 +117,6 @@ public partial class ItemTabViewModel : ObservableObject
         }
     }
 
-    private DesignerPasteTarget? GetDesignerPasteTarget(Data data)
-    {
-        string rootName = GetRootWindowName(data);
-        // A non-visual selection is cleared first, so it is never used to resolve where a paste
-        // goes.
-        if (DesignerSelectedControl is { IsNonVisual: true })
-            DesignerSelectedControl = null;
-        var requested = ResolveDesignerPasteTarget();
-        // With no resolved target, the paste goes to the first designer page of the root window.
-        if (requested == null)
-            return new DesignerPasteTarget { PageName = GetFirstDesignerPageName(rootName) };
-        if (DesignerControls.Any(control => control.Name.Equals(
-            requested.ParentControlName, StringComparison.OrdinalIgnoreCase)))
-        {
-            return requested;
-        }
-
-        // The requested parent no longer exists. The root page is kept if it was requested;
-        // otherwise the paste falls back to the first page.
-        return requested.PageName == rootName
-            ? new DesignerPasteTarget { PageName = rootName }
-            : new DesignerPasteTarget { PageName = GetFirstDesignerPageName(rootName) };
-    }
-
     private static bool ShouldApplyDesignerPasteTarget(
         DesignerClipboardEntry entry,
         Dictionary<string, string> nameMap)

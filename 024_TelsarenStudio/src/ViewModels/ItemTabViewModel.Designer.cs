@@ -37,12 +37,6 @@ using Telsaren.Studio.Editor;
 using SkiaSharp;
 using System.Xml.Serialization;
 
-using OboSkiaColor = global::Telsaren.StdLib.Desktop.SkiaColor;
-using OboSkiaCanvas = global::Telsaren.StdLib.Desktop.SkiaCanvas;
-using OboSkiaColorPath = global::Telsaren.StdLib.Desktop.SkiaColorPath;
-using OboSkiaPaint = global::Telsaren.StdLib.Desktop.SkiaPaint;
-using OboSkiaPath = global::Telsaren.StdLib.Desktop.SkiaPath;
-using OboSkiaStrokePaint = global::Telsaren.StdLib.Desktop.SkiaStrokePaint;
 
 namespace Telsaren.Studio.ViewModels;
 

@@ -101,4 +101,97 @@ public partial class ItemTabViewModel
 
     [ObservableProperty]
     public partial bool IsMethodBodyVisible { get; set; }
+
+    // Values derived from the member kind and the fields above; each is raised by the
+    // NotifyPropertyChangedFor lists of the properties it reads.
+
+    public bool HasMethodParametersValidationError => !string.IsNullOrEmpty(MethodParametersValidationMessage);
+
+    public bool IsMemberDeprecationMessageEnabled => MemberIsDeprecated;
+
+    /// <summary>Members with a signature of their own: not events, constructors, destructors or computed properties.</summary>
+    private bool IsPlainMethod =>
+        IsMethodSelected && !IsEventDefinition && !IsConstructorOrDestructor
+        && !IsComputedPropertySelected && !IsComputedAccessorSelected;
+
+    private bool CanMethodBeAsync =>
+        !IsEventDefinition && !IsInterfaceMember && !IsConstructorOrDestructor
+        && !IsComputedPropertySelected && !IsComputedAccessorSelected;
+
+    public bool IsScopeVisible => !IsEventDefinition && !IsInterfaceMember && !IsComputedAccessorSelected;
+
+    /// <summary>An extension method shows its Async box in the advanced section instead.</summary>
+    public bool IsAsyncVisible => CanMethodBeAsync && !IsExtensionMethodSelected;
+
+    public bool IsExtensionMethodAsyncVisible => CanMethodBeAsync && IsExtensionMethodSelected;
+
+    public bool IsEventHandlerAsyncToggleVisible => IsEventHandler;
+
+    public bool IsParametersVisible => !IsDestructor && !IsComputedPropertySelected && !IsComputedAccessorSelected;
+
+    public bool IsMethodTypeParametersVisible => IsPlainMethod;
+
+    public string TypeFieldLabel => IsComputedPropertySelected ? "Type:" : "Returns:";
+
+    public string TypeFieldWatermark => IsComputedPropertySelected ? "Type" : IsEventDefinition ? "None" : "Return type";
+
+    public bool IsExtensionMethodToggleVisible => IsPlainMethod && !IsInterfaceMember;
+
+    /// <summary>An extension method can't be an override.</summary>
+    public bool IsMethodOverrideToggleVisible => IsPlainMethod && !IsInterfaceMember && !IsExtensionMethodSelected;
+
+    public bool IsMethodAbstractToggleVisible => IsPlainMethod && !IsInterfaceMember && !IsEventHandler && !IsExtensionMethodSelected;
+
+    /// <summary>
+    /// Abstract can be ticked only inside an abstract type; a method that is already abstract can
+    /// always be unticked.
+    /// </summary>
+    public bool IsMethodAbstractEnabled => IsMethodAbstractToggleVisible && (EnclosingTypeIsAbstract || IsMethodAbstract);
+
+    public string? IsMethodAbstractDisabledReason =>
+        EnclosingTypeIsAbstract ? null : "Only a method of an abstract class can be abstract.";
+
+    public bool IsMethodAdvancedSectionVisible =>
+        IsMethodSelected && !IsEventDefinition && !IsEventHandler && !IsInterfaceMember && !IsComputedAccessorSelected;
+
+    /// <summary>Event handlers and computed accessors show a header of their own instead.</summary>
+    public bool IsMethodMetadataPanelVisible => !IsEventHandler && !IsComputedAccessorSelected;
+
+    public bool IsMethodMetadataSplitterVisible => IsMethodMetadataPanelVisible && IsMethodPanelExpanded;
+
+    public bool IsExpandedMethodNameVisible => IsMethodPanelExpanded && !IsConstructorOrDestructor;
+
+    public bool IsCollapsedMethodSignatureVisible => !IsMethodPanelExpanded;
+
+    /// <summary>The declaration line the metadata fields describe, as it reads in source.</summary>
+    public string MethodSignature
+    {
+        get
+        {
+            var text = new System.Text.StringBuilder();
+            if (IsMethodAsync) text.Append("Async ");
+            if (IsMethodOverride) text.Append("Override ");
+            if (IsMethodAbstract) text.Append("Abstract ");
+            bool hasReturn = !string.IsNullOrWhiteSpace(MethodReturnType) && !IsConstructorOrDestructor;
+            text.Append(IsDestructor ? "Destructor" : IsConstructorOrDestructor ? "Constructor"
+                : IsComputedPropertySelected ? "Property " + MethodName
+                : (hasReturn ? "Function " : "Sub ") + MethodName);
+            if (!string.IsNullOrWhiteSpace(MethodTypeParametersText))
+                text.Append("(Of ").Append(MethodTypeParametersText).Append(')');
+            if (!IsDestructor && !IsComputedPropertySelected)
+            {
+                var parameters = MethodParametersText ?? "";
+                if (IsExtensionMethodSelected && !string.IsNullOrWhiteSpace(MethodExtendsType))
+                    parameters = $"Extends {MethodExtendsName} As {MethodExtendsType}" + (string.IsNullOrWhiteSpace(parameters) ? "" : ", " + parameters);
+                text.Append('(').Append(parameters).Append(')');
+            }
+            if (hasReturn) text.Append(" As ").Append(MethodReturnType);
+            return text.ToString();
+        }
+    }
+
+    public string EventHandlerTitle => IsEventHandler ? MethodSignature : "";
+
+    public string EventHandlerSubtitle =>
+        IsEventHandler ? "Event handler: its name and parameters come from the event it handles." : "";
 }

@@ -11,10 +11,10 @@ namespace Telsaren.Studio.ViewModels;
 public static class MemberNodeKindConverters
 {
     /// <summary>
-    /// Maps <see cref="MemberNodeKind"/> → bold for Source roots, regular
-    /// for everything else: only the root row is bolded on the class outline tab.
+    /// Maps <see cref="MemberNodeKind"/> → bold for category headers, regular
+    /// for everything else: only the root rows are bolded on the class outline tab.
     /// </summary>
     public static readonly IValueConverter ToBold =
         new FuncValueConverter<MemberNodeKind, FontWeight>(kind =>
-            kind == MemberNodeKind.Source ? FontWeight.Bold : FontWeight.Normal);
+            kind == MemberNodeKind.CategoryHeader ? FontWeight.Bold : FontWeight.Normal);
 }
