@@ -483,15 +483,15 @@ public sealed class IdeScriptTabViewModel : ObservableObject, IDisposable
 		"sub" => MemberKind.Sub,
 		"function" => MemberKind.Function,
 		"property" => MemberKind.Property,
-		"const" => MemberKind.Const,
+		"const" => MemberKind.Constant,
 		_ => null
 	};
 
 	private static string ExtractPrefix(string lineText, CompletionTrigger trigger)
 	{
-		// For member and event triggers the prefix is the trailing run of letters, digits and
-		// underscores; for "obj.Fo" this gives "Fo".
-		if (trigger is CompletionTrigger.DotMember or CompletionTrigger.EventPrefix)
+		// For a member trigger the prefix is the trailing run of letters, digits and underscores;
+		// for "obj.Fo" this gives "Fo".
+		if (trigger == CompletionTrigger.Dot)
 		{
 			var i = lineText.Length;
 			while (i > 0 && (char.IsLetterOrDigit(lineText[i - 1]) || lineText[i - 1] == '_'))
@@ -499,7 +499,7 @@ public sealed class IdeScriptTabViewModel : ObservableObject, IDisposable
 			return lineText[i..];
 		}
 
-		if (trigger == CompletionTrigger.TypePrefix)
+		if (trigger == CompletionTrigger.TypePosition)
 		{
 			var dotIndex = lineText.LastIndexOf('.');
 			// A line ending in a dot yields an empty prefix rather than everything after the last

@@ -79,7 +79,7 @@ public sealed partial class LocalisationEditorViewModel : ObservableObject, IDis
     /// Default comes first, so the constructor selects it through index 0.
     /// </summary>
     public IReadOnlyList<PlatformOption> PlatformOptions { get; } =
-        new[] { new PlatformOption(LocalisationPlatform.Default) }
+        new[] { new PlatformOption(LocalisationPlatform.Any) }
             .Concat(LocalisationPlatforms.Overrides.Select(platform => new PlatformOption(platform)))
             .ToArray();
     public sealed record PlatformOption(LocalisationPlatform Platform)
@@ -206,7 +206,7 @@ public sealed partial class LocalisationEditorViewModel : ObservableObject, IDis
     }
 
     public LocalisationPlatform Platform =>
-        SelectedPlatform?.Platform ?? LocalisationPlatform.Default;
+        SelectedPlatform?.Platform ?? LocalisationPlatform.Any;
 
     public string TransferScope =>
         $"JSON scope: {SelectedLocalisationLocale?.Identifier ?? "select a locale"} / " +
@@ -430,7 +430,7 @@ public sealed partial class LocalisationEditorViewModel : ObservableObject, IDis
         // Counts cells whose shared value is null or whitespace. For example, two keys in three
         // columns with one empty cell gives "1 missing shared translation."
         int missing = LocalisationRows.Sum(row => row.Values.Count(cell =>
-            string.IsNullOrWhiteSpace(cell.GetAuthoredValue(LocalisationPlatform.Default))));
+            string.IsNullOrWhiteSpace(cell.GetAuthoredValue(LocalisationPlatform.Any))));
         HasLocalisationErrors = errors.Count > 0;
         LocalisationValidationMessage = HasLocalisationErrors ? string.Join(" ", errors) :
             missing > 0 ? $"{missing} missing shared translation{(missing == 1 ? "" : "s")}." :
@@ -572,7 +572,7 @@ public sealed partial class LocalisationEditorViewModel : ObservableObject, IDis
             {
                 string key = row.Key.Trim();
                 LocalisationValueCellViewModel cell = row.Values[columnIndex];
-                string? shared = cell.GetAuthoredValue(LocalisationPlatform.Default);
+                string? shared = cell.GetAuthoredValue(LocalisationPlatform.Any);
                 if (shared != null) table.Entries[key] = shared;
                 foreach (LocalisationPlatform platform in LocalisationPlatforms.Overrides)
                 {
@@ -675,14 +675,14 @@ public sealed partial class LocalisationEditorViewModel : ObservableObject, IDis
         string? value)
     {
         if (string.IsNullOrWhiteSpace(value)) return null;
-        return platform != LocalisationPlatform.Default
+        return platform != LocalisationPlatform.Any
             && provider?.TryResolve(key, locale, out LocalisationMatch match, false) == true
             && value.Equals(match.Value, StringComparison.Ordinal) ? null : value;
     }
 
     internal void BeginOverride(LocalisationValueCellViewModel cell)
     {
-        if (!CanEdit || Platform == LocalisationPlatform.Default || !cell.CanCreateOverride) return;
+        if (!CanEdit || Platform == LocalisationPlatform.Any || !cell.CanCreateOverride) return;
         cell.IsEditingOverride = true;
     }
 
@@ -692,7 +692,7 @@ public sealed partial class LocalisationEditorViewModel : ObservableObject, IDis
     /// </summary>
     internal void RestoreInheritance(LocalisationValueCellViewModel cell)
     {
-        if (!CanEdit || Platform == LocalisationPlatform.Default || !cell.CanWrite) return;
+        if (!CanEdit || Platform == LocalisationPlatform.Any || !cell.CanWrite) return;
         cell.IsEditingOverride = false;
         foreach (LocalisationKeyRowViewModel row in LocalisationRows)
         {
@@ -779,7 +779,7 @@ public sealed partial class LocalisationEditorViewModel : ObservableObject, IDis
         string description = "";
         // On an override platform, a cell without its own value shows the value it inherits and
         // where that value comes from.
-        if (Platform != LocalisationPlatform.Default && authored == null)
+        if (Platform != LocalisationPlatform.Any && authored == null)
         {
             description = "No inherited translation";
             if (IsValidLocale(locale) &&

@@ -66,7 +66,7 @@ public partial class LocalisationValueCellViewModel : ObservableObject
     {
         // IsPlatform is assigned first because IsOverridden and Source read it, and Value comes
         // last.
-        IsPlatform = platform != LocalisationPlatform.Default;
+        IsPlatform = platform != LocalisationPlatform.Any;
         // An authored value on the default platform never counts as an override.
         IsOverridden = IsPlatform && authored;
         CanEdit = canEdit;

@@ -44,7 +44,7 @@ public sealed partial class ProfileSessionViewModel : ObservableObject
     /// <summary>
     /// Only a failed run counts as a warning; a user stop still yields complete collected results.
     /// </summary>
-    public bool HasCompletionWarning => Report.Completion == ProfileCompletionKind.Failed;
+    public bool HasCompletionWarning => Report.Completion == ProfileCompletionKind.Exception;
     public bool WasTruncated => Report.WasTruncated;
     /// <summary>
     /// The start time is shown in local time to the second, e.g. "Demo — 14:03:27".
@@ -53,12 +53,12 @@ public sealed partial class ProfileSessionViewModel : ObservableObject
     public string CompletionText => Report.Completion switch
     {
         ProfileCompletionKind.Completed => "Completed",
-        ProfileCompletionKind.StoppedByUser => "Stopped by user — results collected",
-        ProfileCompletionKind.Failed => "Runtime error — partial results",
+        ProfileCompletionKind.Cancelled => "Stopped by user — results collected",
+        ProfileCompletionKind.Exception => "Runtime error — partial results",
         _ => Report.Completion.ToString()
     };
 
-    public string CompletionWarningText => Report.Completion == ProfileCompletionKind.Failed
+    public string CompletionWarningText => Report.Completion == ProfileCompletionKind.Exception
         ? "The app ended with a runtime error. Timings are valid results collected before the error."
         : "";
     public string WallDurationText => $"{Report.WallDuration.TotalMilliseconds:N1} ms wall";

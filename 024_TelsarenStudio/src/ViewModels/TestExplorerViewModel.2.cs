@@ -54,20 +54,20 @@ namespace Telsaren.Studio.ViewModels {
         public bool HasSelectedTestDetails => !string.IsNullOrWhiteSpace(SelectedTestDetailsText);
 
         /// <summary>
-        /// Errored tests and unexpected successes count as failures here and in every other failure
-        /// check in this class.
+        /// Errored and timed-out tests count as failures here and in every other failure check in
+        /// this class.
         /// </summary>
         public bool HasFailedTests => _methodsById.Values.Any(node =>
-            node.Status is TestResultStatus.Failed or TestResultStatus.Errored
-                or TestResultStatus.UnexpectedSuccess);
+            node.Status is TestResultStatus.Failed or TestResultStatus.Error
+                or TestResultStatus.TimedOut);
 
         /// <summary>
         /// The ordering is case-insensitive with an ordinal tiebreak, so the list of rerun ids is
         /// deterministic.
         /// </summary>
         public IReadOnlyList<string> FailedTestIds => _methodsById.Values
-            .Where(node => node.Status is TestResultStatus.Failed or TestResultStatus.Errored
-                or TestResultStatus.UnexpectedSuccess)
+            .Where(node => node.Status is TestResultStatus.Failed or TestResultStatus.Error
+                or TestResultStatus.TimedOut)
             .OrderBy(node => node.QualifiedName, System.StringComparer.OrdinalIgnoreCase)
             .ThenBy(node => node.QualifiedName, System.StringComparer.Ordinal)
             .Select(node => node.StableId)
@@ -254,7 +254,7 @@ namespace Telsaren.Studio.ViewModels {
             IsRunning = false;
             var passed = summary.Results.Count(result => result.Status == TestResultStatus.Passed);
             var failed = summary.Results.Count(result => result.Status is
-                TestResultStatus.Failed or TestResultStatus.Errored or TestResultStatus.UnexpectedSuccess);
+                TestResultStatus.Failed or TestResultStatus.Error or TestResultStatus.TimedOut);
             var skipped = summary.Results.Count(result => result.Status == TestResultStatus.Skipped);
             var notRun = summary.Results.Count(result => result.Status is
                 TestResultStatus.Cancelled or TestResultStatus.NotRun);
@@ -378,12 +378,12 @@ namespace Telsaren.Studio.ViewModels {
 
             var running = classTests.Any(node => node.IsRunningTest);
             var stale = classTests.Any(node => node.IsStale);
-            // A class glyph is Failed if any test failed, errored or unexpectedly succeeded. It is
+            // A class glyph is Failed if any test failed, errored or timed out. It is
             // Passed or Skipped only when every test has that status; any other mix shows as
             // NotRun. For example, two passed tests and one skipped test give NotRun.
             var status = classTests.Any(node => node.Status is
-                TestResultStatus.Failed or TestResultStatus.Errored or
-                TestResultStatus.UnexpectedSuccess)
+                TestResultStatus.Failed or TestResultStatus.Error or
+                TestResultStatus.TimedOut)
                 ? TestResultStatus.Failed
                 : classTests.All(node => node.Status == TestResultStatus.Passed)
                     ? TestResultStatus.Passed
@@ -492,7 +492,7 @@ namespace Telsaren.Studio.ViewModels {
                 TestExplorerStatusFilter.All => true,
                 TestExplorerStatusFilter.Passed => method.Status == TestResultStatus.Passed,
                 TestExplorerStatusFilter.Failed => method.Status is TestResultStatus.Failed
-                    or TestResultStatus.Errored or TestResultStatus.UnexpectedSuccess,
+                    or TestResultStatus.Error or TestResultStatus.TimedOut,
                 TestExplorerStatusFilter.Skipped => method.Status == TestResultStatus.Skipped,
                 TestExplorerStatusFilter.NotRun => method.Status is TestResultStatus.Cancelled
                     or TestResultStatus.NotRun,

@@ -29,7 +29,7 @@ public partial class TestExplorerNodeViewModel : ObservableObject
     /// Each of these three fields feeds the glyph, text and colour flags, so all four are notified
     /// together.
     /// </summary>
-    [ObservableProperty] [NotifyPropertyChangedFor(nameof(StatusGlyph))] [NotifyPropertyChangedFor(nameof(StatusText))] [NotifyPropertyChangedFor(nameof(IsPassedGlyph))] [NotifyPropertyChangedFor(nameof(IsFailedGlyph))] private TestResultStatus _status = TestResultStatus.Missing;
+    [ObservableProperty] [NotifyPropertyChangedFor(nameof(StatusGlyph))] [NotifyPropertyChangedFor(nameof(StatusText))] [NotifyPropertyChangedFor(nameof(IsPassedGlyph))] [NotifyPropertyChangedFor(nameof(IsFailedGlyph))] private TestResultStatus _status = TestResultStatus.NotRun;
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(DurationText))] private TimeSpan _duration;
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(StatusGlyph))] [NotifyPropertyChangedFor(nameof(StatusText))] [NotifyPropertyChangedFor(nameof(IsPassedGlyph))] [NotifyPropertyChangedFor(nameof(IsFailedGlyph))] private bool _isStale;
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(StatusGlyph))] [NotifyPropertyChangedFor(nameof(StatusText))] [NotifyPropertyChangedFor(nameof(IsPassedGlyph))] [NotifyPropertyChangedFor(nameof(IsFailedGlyph))] private bool _isRunningTest;
@@ -48,15 +48,15 @@ public partial class TestExplorerNodeViewModel : ObservableObject
         : "";
 
     /// <summary>
-    /// Running takes precedence over stale, and stale over the recorded status. Solution and
-    /// project nodes never show a glyph.
+    /// Running takes precedence over stale, and stale over the recorded status. Project nodes
+    /// never show a glyph.
     /// </summary>
-    public string StatusGlyph => Kind is TestExplorerNodeKind.Solution or TestExplorerNodeKind.Project
+    public string StatusGlyph => Kind == TestExplorerNodeKind.Project
         ? ""
         : IsRunningTest ? "▶" : IsStale ? "◔" : Status switch
     {
         TestResultStatus.Passed => "✓",
-        TestResultStatus.Failed or TestResultStatus.Faulted or TestResultStatus.Error => "✗",
+        TestResultStatus.Failed or TestResultStatus.TimedOut or TestResultStatus.Error => "✗",
         TestResultStatus.Skipped => "○",
         TestResultStatus.Cancelled => "■",
         _ => "◌"
@@ -70,7 +70,7 @@ public partial class TestExplorerNodeViewModel : ObservableObject
     /// <summary>
     /// These flags match the glyph, so a stale or running test is never styled as passed or failed.
     /// </summary>
-    public bool IsFailedGlyph => !IsRunningTest && !IsStale && Status is TestResultStatus.Failed or TestResultStatus.Faulted or TestResultStatus.Error;
+    public bool IsFailedGlyph => !IsRunningTest && !IsStale && Status is TestResultStatus.Failed or TestResultStatus.TimedOut or TestResultStatus.Error;
 
     public void ApplyResult(TestResult result)
     {

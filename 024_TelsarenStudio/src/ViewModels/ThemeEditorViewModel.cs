@@ -267,7 +267,7 @@ public sealed partial class ThemeEditorViewModel : ObservableObject
         if (!Parts.Contains(Part)) Part = Parts.FirstOrDefault() ?? "Surface";
         // Setting State fires its own change handler, which also refreshes when the value changes.
         // The explicit refresh covers the case where State was already Normal.
-        State = ThemeControlState.Normal; RefreshValues(); PreviewChanged?.Invoke();
+        State = ThemeControlState.Default; RefreshValues(); PreviewChanged?.Invoke();
     }
     partial void OnPartChanged(string value) { RefreshValues(); PreviewChanged?.Invoke(); }
     partial void OnVisualVariantChanged(string value) { RefreshValues(); PreviewChanged?.Invoke(); }

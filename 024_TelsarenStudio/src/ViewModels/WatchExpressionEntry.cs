@@ -70,7 +70,7 @@ public class WatchExpressionEntry : ObservableObject
     /// Manual evaluation is offered only after the debugger reported the expression may execute
     /// code, and not while a request is pending.
     /// </summary>
-    public bool CanEvaluateOnce => Status == WatchExpressionStatus.MayExecuteCode && !IsEvaluating;
+    public bool CanEvaluateOnce => Status == WatchExpressionStatus.Unsafe && !IsEvaluating;
 
     public void BeginEvaluation()
     {
@@ -94,7 +94,7 @@ public class WatchExpressionEntry : ObservableObject
         Children.Clear();
         // Available with a null Variable falls through and shows "<error>", as does any unlisted
         // status.
-        if (evaluation.Status == WatchExpressionStatus.Available && evaluation.Variable != null)
+        if (evaluation.Status == WatchExpressionStatus.Success && evaluation.Variable != null)
         {
             Type = evaluation.Variable.Type;
             Value = evaluation.Variable.Value;
@@ -107,8 +107,8 @@ public class WatchExpressionEntry : ObservableObject
         Type = "";
         Value = evaluation.Status switch
         {
-            WatchExpressionStatus.NotInScope => "<not in scope>",
-            WatchExpressionStatus.MayExecuteCode => "<may execute code>",
+            WatchExpressionStatus.Unavailable => "<not in scope>",
+            WatchExpressionStatus.Unsafe => "<may execute code>",
             _ => "<error>"
         };
     }
@@ -121,7 +121,7 @@ public class WatchExpressionEntry : ObservableObject
         ApplyEvaluation(new WatchExpressionEvaluation
         {
             Id = Id,
-            Status = WatchExpressionStatus.Available,
+            Status = WatchExpressionStatus.Success,
             Variable = variable
         });
 
@@ -129,13 +129,13 @@ public class WatchExpressionEntry : ObservableObject
         ApplyEvaluation(new WatchExpressionEvaluation
         {
             Id = Id,
-            Status = WatchExpressionStatus.EvaluationError,
+            Status = WatchExpressionStatus.Error,
             Error = error
         });
 
     /// <summary>
     /// Status goes to null, so CanEvaluateOnce is false until the next evaluation reports
-    /// MayExecuteCode.
+    /// Unsafe.
     /// </summary>
     public void MarkInactive(bool isRunning)
     {
