@@ -8,7 +8,8 @@ namespace Telsaren.Studio.ViewModels;
 /// </summary>
 public partial class BuiltInTextStringRowViewModel : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
 {
-    private readonly ProjectSettingsViewModel _owner;
+    private readonly ProjectSettingsViewModel? _owner;
+    private readonly LocalisationEditorViewModel? _localisationOwner;
     public string Key { get; }
     public string Label { get; }
     public string BuiltInDefault { get; }
@@ -25,10 +26,27 @@ public partial class BuiltInTextStringRowViewModel : CommunityToolkit.Mvvm.Compo
     }
 
     /// <summary>
+    /// A row of the Localisation editor, which shows and edits the value through its cell.
+    /// </summary>
+    internal BuiltInTextStringRowViewModel(LocalisationEditorViewModel owner, string key, string label, string builtInDefault)
+    {
+        _localisationOwner = owner;
+        Key = key;
+        Label = label;
+        BuiltInDefault = builtInDefault;
+    }
+
+    public LocalisationValueCellViewModel Cell { get; } = new();
+
+    /// <summary>
     /// Every edit, including an empty string, is written straight through to the owning settings
     /// model under this row's key; the row keeps no separate saved copy.
     /// </summary>
-    partial void OnTranslationChanged(string value) => _owner.WriteBuiltInTextTranslation(Key, value);
+    partial void OnTranslationChanged(string value)
+    {
+        _owner?.WriteBuiltInTextTranslation(Key, value);
+        _localisationOwner?.WriteBuiltInTextTranslation(Key, value);
+    }
 }
 
 /// <summary>

@@ -1229,7 +1229,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         var workerCandidates = _currentSolution is null
             ? null
             : _currentSolution.Projects
-                .Where(candidate => candidate.Type == ProjectType.Console &&
+                .Where(candidate => candidate.Type == ProjectType.Worker &&
                     !ReferenceEquals(candidate, _currentProject))
                 .Select(candidate => (candidate.Id, candidate.Name));
         return new ProjectSettingsViewModel(
@@ -1631,24 +1631,14 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
                 IsProjectResourceFileNode = false;
                 ClearImageAssetReferences();
                 ClearProjectResourceReferences();
-                if (node.SourceFile?.Kind is SourceKind.Class or SourceKind.Abstract
-                    or SourceKind.Module or SourceKind.Enum or SourceKind.Source or SourceKind.Script
-                    or SourceKind.Modifier or SourceKind.Extension
-                    or SourceKind.Protocol or SourceKind.Exception
-                    or SourceKind.Form or SourceKind.Dialog)
+                if (node.SourceFile?.Kind is SourceKind.Class or SourceKind.Module or SourceKind.Enum
+                    or SourceKind.Interface or SourceKind.Window)
                 {
                     var kindValue = node.SourceFile.Kind;
                     bool isClassFile = kindValue is
                         SourceKind.Class or
-                        SourceKind.Abstract or
-                        SourceKind.Source or
-                        SourceKind.Script or
-                        SourceKind.Modifier or
-                        SourceKind.Extension or
-                        SourceKind.Protocol or
-                        SourceKind.Exception or
-                        SourceKind.Form or
-                        SourceKind.Dialog;
+                        SourceKind.Interface or
+                        SourceKind.Window;
                     _currentSourceFile = node.SourceFile;
                     _currentNode = node;
                     // A null parse leaves the editor fields from the previous node and falls
@@ -1692,13 +1682,13 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
                         DetailText = node.Project is null ? "In shared code" : $"In project: {node.Project.Name}";
                         TypeKindLabel = kindValue.ToString();
                         ShowSuperclass = isClassFile;
-                        ShowScope = kindValue is not (SourceKind.Form or SourceKind.Dialog);
+                        ShowScope = kindValue is not SourceKind.Window;
                         // The "App" class cannot be renamed or rescoped and has no namespace or
                         // type-parameter rows.
                         var isApplicationTypeName = isClassFile &&
                             _currentSourceFile.Name.Equals("App", StringComparison.OrdinalIgnoreCase);
                         ShowSourceTypeParameters = !isApplicationTypeName &&
-                            (kindValue == SourceKind.Source ||
+                            (kindValue == SourceKind.Class ||
                              kindValue == SourceKind.Module);
                         ShowNamespace = !isApplicationTypeName && SupportsNamespaceMetadata(kindValue) &&
                             !HasParentModule(_currentSourceFile);
@@ -1843,7 +1833,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         var browser = metadata.OpenBrowserOnRun
             ? "opens the configured Studio browser"
             : "browser launch off";
-        var network = metadata.DeploymentNetworkAccess == WebDeploymentNetworkAccess.Loopback
+        var network = metadata.DeploymentNetworkAccess == WebDeploymentNetworkAccess.LoopbackOnly
             ? "this computer only"
             : "all interfaces";
         WebLaunchSummary = $"{devPort}; {browser}. Built app: port {metadata.DeploymentPort}, {network}.";
@@ -1869,7 +1859,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
         ShowBuildScope = false;
         CanEditBuildScope = false;
         BuildScopeUnavailableReason = "";
-        SelectedBuildScope = SourceBuildScope.Any;
+        SelectedBuildScope = SourceBuildScope.Application;
         ShowSourceTypeParameters = false;
         SourceTypeParametersText = "";
         ShowAvailableInDesigner = false;
@@ -1882,7 +1872,7 @@ public partial class InspectorViewModel : ObservableObject, IDisposable
     }
 
     private static bool SupportsNamespaceMetadata(SourceKind kind) =>
-        kind is SourceKind.Class or SourceKind.Abstract or SourceKind.Module or SourceKind.Enum;
+        kind is SourceKind.Class or SourceKind.Module or SourceKind.Enum;
 
     private static bool TrySplitSourceNameTypeParameters(
         string value,

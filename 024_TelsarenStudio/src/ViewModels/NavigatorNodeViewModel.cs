@@ -153,7 +153,7 @@ public partial class NavigatorNodeViewModel : ObservableObject {
         NavigatorNodeKind.SharedCodeFolder => NavigatorIconKind.Shared,
         NavigatorNodeKind.ProjectFolder when Project?.Type == ProjectType.CommandLine => NavigatorIconKind.CommandLineProject,
         NavigatorNodeKind.ProjectFolder when Project?.Type == ProjectType.Worker => NavigatorIconKind.WorkerProject,
-        NavigatorNodeKind.ProjectFolder when Project?.Type == ProjectType.WebApp => NavigatorIconKind.WebProject,
+        NavigatorNodeKind.ProjectFolder when Project?.Type == ProjectType.Web => NavigatorIconKind.WebProject,
         NavigatorNodeKind.ProjectFolder => NavigatorIconKind.Project,
         NavigatorNodeKind.TestsRoot => NavigatorIconKind.List,
         NavigatorNodeKind.Folder => NavigatorIconKind.Folder,
@@ -165,15 +165,14 @@ public partial class NavigatorNodeViewModel : ObservableObject {
         NavigatorNodeKind.ThemeLeaf => NavigatorIconKind.Image,
         NavigatorNodeKind.PluginsRoot or NavigatorNodeKind.PluginLeaf => NavigatorIconKind.PuzzlePiece,
         NavigatorNodeKind.ResourceFolder => NavigatorIconKind.Folder,
-        NavigatorNodeKind.ResourceFileLeaf => IsAudioResource(ProjectResourceFile?.RelativePath ?? Name) ? NavigatorIconKind.Sound : NavigatorIconKind.File,
+        NavigatorNodeKind.ResourceFileLeaf => IsAudioResource(ProjectResourceFile?.RelativePath ?? Name) ? NavigatorIconKind.Audio : NavigatorIconKind.File,
         NavigatorNodeKind.SourceFileLeaf when SourceFile?.Kind == SourceKind.Class => NavigatorIconKind.Cube,
         NavigatorNodeKind.SourceFileLeaf when SourceFile?.Kind == SourceKind.Module => NavigatorIconKind.Globe,
         NavigatorNodeKind.SourceFileLeaf when SourceFile?.Kind == SourceKind.Enum => NavigatorIconKind.WireframeCube,
-        NavigatorNodeKind.SourceFileLeaf when SourceFile?.Kind == SourceKind.WindowView => NavigatorIconKind.List,
-        NavigatorNodeKind.SourceFileLeaf when SourceFile?.Kind == SourceKind.WindowDesign => NavigatorIconKind.Window,
-        NavigatorNodeKind.SourceFileLeaf when SourceFile?.Kind is SourceKind.ContainerView or SourceKind.WebContainerView => NavigatorIconKind.Container,
+        NavigatorNodeKind.SourceFileLeaf when SourceFile?.Kind == SourceKind.Window => NavigatorIconKind.Window,
+        NavigatorNodeKind.SourceFileLeaf when SourceFile?.Kind is SourceKind.Container or SourceKind.WebContainer => NavigatorIconKind.Container,
         NavigatorNodeKind.SourceFileLeaf when SourceFile?.Kind == SourceKind.MenuBar => NavigatorIconKind.MenuBar,
-        NavigatorNodeKind.SourceFileLeaf when SourceFile?.Kind is SourceKind.ToolBar or SourceKind.NavigationBar => NavigatorIconKind.Toolbar,
+        NavigatorNodeKind.SourceFileLeaf when SourceFile?.Kind is SourceKind.Toolbar or SourceKind.NavigationBar => NavigatorIconKind.Toolbar,
         NavigatorNodeKind.SourceFileLeaf when SourceFile?.Kind == SourceKind.WebPage => NavigatorIconKind.WebPage,
         NavigatorNodeKind.SourceFileLeaf when SourceFile?.Kind == SourceKind.MobilePage => NavigatorIconKind.MobilePage,
         _ => NavigatorIconKind.None,
@@ -224,14 +223,14 @@ public partial class NavigatorNodeViewModel : ObservableObject {
         SourceKind.Class => "class",
         SourceKind.Module => "module",
         SourceKind.Enum => "enum",
-        SourceKind.WindowDesign => "window",
-        SourceKind.ContainerView => "container",
+        SourceKind.Window => "window",
+        SourceKind.Container => "container",
         SourceKind.MenuBar => "menu bar",
-        SourceKind.ToolBar => "toolbar",
+        SourceKind.Toolbar => "toolbar",
         SourceKind.NavigationBar => "navigation bar",
         SourceKind.WebPage => "web page",
         SourceKind.MobilePage => "mobile page",
-        SourceKind.WebContainerView => "web container control",
+        SourceKind.WebContainer => "web container control",
         _ => "source",
     };
 
@@ -279,12 +278,12 @@ public partial class NavigatorNodeViewModel : ObservableObject {
         is SourceKind.Class
         or SourceKind.Module
         or SourceKind.Enum
-        or SourceKind.WindowDesign
-        or SourceKind.ContainerView
+        or SourceKind.Window
+        or SourceKind.Container
         or SourceKind.WebPage
         or SourceKind.MobilePage
         or SourceKind.NavigationBar
-        or SourceKind.WebContainerView;
+        or SourceKind.WebContainer;
 
     /// <summary>
     /// Case is ignored, and any word other than private or protected, including an empty one,

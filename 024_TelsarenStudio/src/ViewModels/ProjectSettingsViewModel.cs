@@ -85,7 +85,7 @@ public partial class ProjectSettingsViewModel : ObservableObject
     [ObservableProperty] private decimal _webDevelopmentPort = 8080m;
     [ObservableProperty] private bool _webOpenBrowserOnRun;
     [ObservableProperty] private decimal _webDeploymentPort = 8080m;
-    [ObservableProperty] private WebDeploymentNetworkAccess _webDeploymentNetworkAccess = WebDeploymentNetworkAccess.Localhost;
+    [ObservableProperty] private WebDeploymentNetworkAccess _webDeploymentNetworkAccess = WebDeploymentNetworkAccess.LoopbackOnly;
     [ObservableProperty] private string _webPublicUrl = "";
     [ObservableProperty] private bool _webOpenBrowserOnDeployment;
     [ObservableProperty] private string _webHostingValidationMessage = "";
@@ -742,7 +742,7 @@ public partial class ProjectSettingsViewModel : ObservableObject
         WebDeploymentNetworkAccess = WebHostingMetadata.IsValidDeploymentNetworkAccess(
             hosting.DeploymentNetworkAccess)
             ? hosting.DeploymentNetworkAccess
-            : WebDeploymentNetworkAccess.Localhost;
+            : WebDeploymentNetworkAccess.LoopbackOnly;
         WebPublicUrl = hosting.PublicUrl;
         WebOpenBrowserOnDeployment = hosting.OpenBrowserOnDeployment;
         ValidateWebHosting();
