@@ -224,6 +224,58 @@ public partial class ProjectSettingsViewModel : ObservableObject
     public IReadOnlyList<ApplicationThemeOption> DefaultThemeOptions { get; }
     public IReadOnlyList<ApplicationThemeOption> PlatformThemeOptions { get; }
 
+    /// <summary>
+    /// Loads the project's settings; the project type decides which sections apply. Worker
+    /// candidates are the solution's other Worker projects, null when there is no solution.
+    /// </summary>
+    public ProjectSettingsViewModel(
+        string projectName,
+        ProjectSettingsSnapshot snapshot,
+        ProjectType projectType,
+        IEnumerable<(string Id, string Name)>? workerCandidates,
+        bool hasDefaultWebPage,
+        IEnumerable<AppThemeDefinition> themes)
+    {
+        _projectName = projectName;
+        IsWebProject = projectType == ProjectType.Web;
+        IsMobileProject = projectType == ProjectType.Mobile;
+        SupportsCSharpBackend = projectType == ProjectType.CommandLine;
+        SupportsApplicationThemes = projectType == ProjectType.Desktop;
+        IsServiceOnlyWebProject = IsWebProject && !hasDefaultWebPage;
+        CanReferenceWorkers = workerCandidates is not null && projectType != ProjectType.Worker;
+        _appIcons = new ApplicationIconSet(null);
+        _controlLibrary = new VisualDesignerLibraryMetadata();
+        _desktopAppearance = new DesktopThemeAssignments();
+        _runtimeBackend = "vm";
+        WebRequestHandlerOptions = [];
+        SupportedLocales = [];
+        FileAssociations = [];
+        UrlSchemes = [];
+        LocalisationLocales = [];
+        LocalisationRows = [];
+        BuiltInTextGroups = [];
+        BuiltInTextPreview = new BuiltInTextPreviewViewModel();
+        MobileIPhoneOrientations = [];
+        MobileIPadOrientations = [];
+        MobileRequiredReasons = [];
+        MobileCollectedData = [];
+        AvailableLocaleIdentifiers = CreateAvailableLocaleIdentifiers();
+        DefaultThemeOptions = BuiltInAppThemes.All.Concat(themes)
+            .Select(theme => new ApplicationThemeOption(theme.Id, theme.Name))
+            .ToArray();
+        // An empty platform id falls back to the default theme (DesktopThemeAssignments.ResolveThemeId).
+        PlatformThemeOptions = [new ApplicationThemeOption("", "Default theme"), .. DefaultThemeOptions];
+        var selectedWorkers = new HashSet<string>(snapshot.WorkerProjectIds ?? [], StringComparer.OrdinalIgnoreCase);
+        WorkerProjects = new ObservableCollection<WorkerProjectOptionViewModel>(
+            (CanReferenceWorkers ? workerCandidates! : [])
+                .Select(worker => new WorkerProjectOptionViewModel(worker.Id, worker.Name, selectedWorkers.Contains(worker.Id))));
+        BuildBuiltInTextGroups();
+        LoadSnapshot(snapshot);
+        LocalisationLocales.CollectionChanged += OnLocalisationCollectionChanged;
+        LocalisationRows.CollectionChanged += OnLocalisationCollectionChanged;
+        RefreshBuiltInTextEditor();
+    }
+
     [ObservableProperty] private string _applicationThemeError = "";
 
     public sealed record ApplicationThemeOption(string Id, string Name)
