@@ -8,10 +8,6 @@ using AutomationModels = Telsaren.Studio.Automation.Models;
 using AutomationOperations = Telsaren.Studio.Automation.Operations;
 using Telsaren.Studio.ViewModels;
 using Action = System.Action;
-using ChatHistoryEntryModel = Telsaren.Studio.Models.ChatHistoryEntry;
-using ChatIterationLimit = Telsaren.Studio.Services.AI.ChatIterationLimit;
-using ChatThinkingLevel = Telsaren.Studio.Services.AI.ChatThinkingLevel;
-using StudioFileSize = Telsaren.Studio.Services.FileSize;
 
 namespace Telsaren.Studio.Services;
 

@@ -161,10 +161,4 @@ public partial class ChatPanelView : UserControl
 
         return expander;
     }
-
-    /// <summary>
-    /// Follows the resource, so a theme change recolours the control without rebuilding it.
-    /// </summary>
-    private static void BindResource(Control target, AvaloniaProperty property, string resourceKey) =>
-        target.Bind(property, target.GetResourceObservable(resourceKey));
 }

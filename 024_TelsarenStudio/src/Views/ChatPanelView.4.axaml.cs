@@ -153,11 +153,4 @@ public partial class ChatPanelView : UserControl
 
     private static AvaloniaProperty TemplatedControlForeground =>
         Avalonia.Controls.Primitives.TemplatedControl.ForegroundProperty;
-
-    /// <summary>
-    /// Binds to the resource observable, not a one-time lookup, so theme changes restyle the
-    /// already built controls.
-    /// </summary>
-    private static void BindResource(Control target, AvaloniaProperty property, string key) =>
-        target.Bind(property, target.GetResourceObservable(key));
 }

@@ -38,12 +38,6 @@ public static class ChatProviderFinishReasonExtensions
         };
 }
 
-/// <summary>
-/// Base of the streamed event union; consumers switch on the concrete text, thinking or tool-call
-/// record.
-/// </summary>
-public abstract record ChatProviderEvent;
-
 public sealed record ChatTextEvent(string Text) : ChatProviderEvent;
 
 public sealed record ChatThinkingEvent(string Text) : ChatProviderEvent;

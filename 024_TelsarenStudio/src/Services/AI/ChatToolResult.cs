@@ -1,0 +1,46 @@
+using System.Text;
+
+namespace Telsaren.Studio.Services.AI;
+
+/// <summary>
+/// The outcome of one tool call. Message carries the tool's answer on success and the reason on
+/// failure; Recovery tells the model what to do next.
+/// </summary>
+public sealed record ChatToolResult(
+    ChatToolResultStatus Status,
+    string Code,
+    string Message,
+    string? Recovery = null,
+    bool MayHaveMutatedProjectState = false,
+    bool RequiresReconciliation = false,
+    bool RetrySafe = false)
+{
+    public bool IsSuccess => Status == ChatToolResultStatus.Success;
+
+    public static ChatToolResult Succeeded(string message) =>
+        new(ChatToolResultStatus.Success, "ok", message);
+
+    /// <summary>
+    /// A success goes to the model as the bare answer; any other outcome names its status and code
+    /// first, so the model can tell a failure from an answer.
+    /// </summary>
+    public string ToModelContent()
+    {
+        if (IsSuccess)
+            return Message;
+
+        var text = new StringBuilder();
+        text.Append("status=").Append(Status).Append("; code=").Append(Code)
+            .Append("; mayHaveMutatedProjectState=").Append(MayHaveMutatedProjectState ? "true" : "false")
+            .Append("; retrySafe=").Append(RetrySafe ? "true" : "false");
+        if (RequiresReconciliation)
+            text.Append("; requiresReconciliation=true");
+        text.Append('\n').Append(Message);
+        if (!string.IsNullOrWhiteSpace(Recovery))
+            text.Append("\nRecovery: ").Append(Recovery);
+        return text.ToString();
+    }
+
+    public string ToDisplayContent() =>
+        IsSuccess || string.IsNullOrWhiteSpace(Recovery) ? Message : Message + "\n" + Recovery;
+}
