@@ -15,7 +15,6 @@ using Avalonia.Styling;
 using Avalonia.VisualTree;
 using ColorTextBlock.Avalonia;
 using Markdown.Avalonia;
-using Markdown.Avalonia.AttachedProperties;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.ViewModels;
@@ -275,7 +274,7 @@ public partial class ChatPanelView : UserControl
     /// the panel is open and already marked focused, when the flag is left set. Changes with a null
     /// or non-visual new focus target are ignored.
     /// </summary>
-    private void OnFocusManagerGotFocus(object? sender, GotFocusEventArgs e)
+    private void OnFocusManagerGotFocus(object? sender, FocusChangedEventArgs e)
     {
         if (DataContext is not ChatPanelViewModel chatPanel)
         {
@@ -396,7 +395,7 @@ public partial class ChatPanelView : UserControl
     /// Taking focus closes the quick actions opened by hover, so a keyboard user does not leave a
     /// hover popup open.
     /// </summary>
-    public static void HandleQuickActionsButtonGotFocus(object? sender, GotFocusEventArgs e)
+    public static void HandleQuickActionsButtonGotFocus(object? sender, FocusChangedEventArgs e)
     {
         if (sender is not Control { DataContext: ChatPanelViewModel chatPanel })
         {
