@@ -49,9 +49,9 @@ public partial class ChatPanelView : UserControl
 			return;
 		}
 
-		// Only a ChatViewModel whose ConversationDiagnostics is non-null and non-empty gets
+		// Only a ChatPanelViewModel whose ConversationDiagnostics is non-null and non-empty gets
 		// written.
-		if (DataContext is not ChatViewModel { ConversationDiagnostics: { Length: > 0, } diagnostics, })
+		if (DataContext is not ChatPanelViewModel { ConversationDiagnostics: { Length: > 0, } diagnostics, })
 		{
 			return;
 		}

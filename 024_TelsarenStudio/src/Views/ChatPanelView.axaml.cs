@@ -24,6 +24,12 @@ namespace Telsaren.Studio.Views;
 /// </summary>
 public partial class ChatPanelView : UserControl
 {
+    public ChatPanelView()
+    {
+        InitializeComponent();
+        BuildLayout();
+    }
+
     private void BuildLayout()
     {
         // Names are gathered here and attached to the control only at the end of the method.
