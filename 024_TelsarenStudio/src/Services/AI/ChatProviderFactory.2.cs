@@ -75,22 +75,15 @@ public static class ChatProviderFactory
 
             AiProvider.Anthropic => new SharedLlmChatProvider(
                 Telsaren.LLM.LlmClient.Anthropic(settings.ModelName!, settings.ApiKey!,
-                    HostedEndpoint(settings.BaseUrl, "https://api.anthropic.com"), httpClient)),
+                    httpClient: httpClient)),
 
             AiProvider.Gemini => new SharedLlmChatProvider(
                 Telsaren.LLM.LlmClient.Gemini(settings.ModelName!, settings.ApiKey!,
-                    HostedEndpoint(settings.BaseUrl, "https://generativelanguage.googleapis.com/v1beta"), httpClient)),
+                    httpClient: httpClient)),
 
             _ => null
         };
     }
-
-    /// <summary>
-    /// A hosted provider goes to the connection's base URL when one is set, else to its public
-    /// endpoint.
-    /// </summary>
-    private static string HostedEndpoint(string? baseUrl, string publicEndpoint) =>
-        string.IsNullOrWhiteSpace(baseUrl) ? publicEndpoint : baseUrl;
 
     /// <summary>
     /// Creates a model list provider from settings.

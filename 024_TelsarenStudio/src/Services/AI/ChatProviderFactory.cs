@@ -14,8 +14,8 @@ public static class ChatProviderFactory
             return false;
         }
 
-        // Anthropic and Gemini need only a key because Create supplies their fixed endpoints.
-        // OpenAi needs both an absolute http(s) URL and a key.
+        // Anthropic and Gemini need only a key because Create falls back to their public endpoints
+        // when the connection names none. OpenAi needs both an absolute http(s) URL and a key.
         return settings.Provider switch
         {
             AiProvider.Ollama or AiProvider.LmStudio => IsHttpEndpoint(settings.BaseUrl),
@@ -38,6 +38,13 @@ public static class ChatProviderFactory
     }
 
     public static IChatProvider? Create(AiSettings? settings) => Create(settings, null);
+
+    /// <summary>
+    /// A hosted provider goes to the connection's base URL when one is set, else to its public
+    /// endpoint.
+    /// </summary>
+    private static string HostedEndpoint(string? baseUrl, string publicEndpoint) =>
+        string.IsNullOrWhiteSpace(baseUrl) ? publicEndpoint : baseUrl;
 
     internal static IChatProvider? Create(AiSettings? settings, HttpClient? httpClient)
     {
@@ -68,11 +75,11 @@ public static class ChatProviderFactory
                     settings.ModelName, settings.BaseUrl, settings.ApiKey, transport),
                     settings.BaseUrl, settings.ApiKey),
             AiProvider.Anthropic => Hosted(transport => Telsaren.LLM.LlmClient.Anthropic(
-                settings.ModelName, settings.ApiKey!, "https://api.anthropic.com",
+                settings.ModelName, settings.ApiKey!, HostedEndpoint(settings.BaseUrl, "https://api.anthropic.com"),
                 transport)),
             AiProvider.Gemini => Hosted(transport => Telsaren.LLM.LlmClient.Gemini(
                 settings.ModelName, settings.ApiKey!,
-                "https://generativelanguage.googleapis.com/v1beta", transport)),
+                HostedEndpoint(settings.BaseUrl, "https://generativelanguage.googleapis.com/v1beta"), transport)),
             _ => null
         };
 

@@ -11,11 +11,14 @@ internal sealed class SharedLlmChatProvider : IChatProvider, IChatContextWindowS
 {
     private readonly LlmClient _client;
     private readonly HttpClient? _modelMetadataClient;
+    private readonly HttpClient? _ownedTransport;
     private bool _contextWindowResolutionAttempted;
 
-    public SharedLlmChatProvider(LlmClient client, string? modelMetadataBaseUrl = null, string? modelMetadataApiKey = null)
+    public SharedLlmChatProvider(LlmClient client, string? modelMetadataBaseUrl = null, string? modelMetadataApiKey = null,
+        HttpClient? ownedTransport = null)
     {
         _client = client ?? throw new ArgumentNullException(nameof(client));
+        _ownedTransport = ownedTransport;
         if (!string.IsNullOrWhiteSpace(modelMetadataBaseUrl))
         {
             _modelMetadataClient = new HttpClient { BaseAddress = new Uri(modelMetadataBaseUrl.TrimEnd('/') + "/", UriKind.Absolute) };
@@ -160,6 +163,7 @@ internal sealed class SharedLlmChatProvider : IChatProvider, IChatContextWindowS
         // afterwards.
         _client.Dispose();
         _modelMetadataClient?.Dispose();
+        _ownedTransport?.Dispose();
     }
 
     private static int? ReadPositiveInt(JsonElement element, string propertyName)
