@@ -118,7 +118,14 @@ public sealed partial class ChatMessageEntry : ObservableObject
     [ObservableProperty]
     private int? _peakInputTokens;
 
+    public ChatMessageEntry()
+    {
+        PresentationItems.CollectionChanged += (_, _) => OnPropertyChanged(nameof(HasPresentationItems));
+    }
+
     public ObservableCollection<AssistantPresentationEntry> PresentationItems { get; } = [];
+
+    public bool HasPresentationItems => PresentationItems.Count > 0;
 
     public bool HasMetrics => OutputTokens is not null || InputTokens is not null || TokensPerSecond is not null || CostUsd is not null;
 

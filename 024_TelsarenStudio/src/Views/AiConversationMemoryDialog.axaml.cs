@@ -31,15 +31,15 @@ namespace Telsaren.Studio.Views
             var summaryBox = this.FindControl<TextBox>("SummaryBox")!;
             var primaryButton = this.FindControl<Button>("PrimaryButton")!;
             summaryBox.Text = summary;
-            Title = mode == AiConversationMemoryDialogMode.Apply
+            Title = mode == AiConversationMemoryDialogMode.ReviewForSend
                 ? "Review Compact Summary"
                 : "Edit Compact Summary";
-            primaryButton.Content = mode == AiConversationMemoryDialogMode.Apply
+            primaryButton.Content = mode == AiConversationMemoryDialogMode.ReviewForSend
                 ? "Apply and send"
                 : "Save";
             AutomationProperties.SetName(
                 primaryButton,
-                mode == AiConversationMemoryDialogMode.Apply
+                mode == AiConversationMemoryDialogMode.ReviewForSend
                     ? "Apply conversation summary and send"
                     : "Save conversation summary");
             // The initial text is counted here because setting Text before subscribing raises no

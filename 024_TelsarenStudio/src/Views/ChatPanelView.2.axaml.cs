@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Documents;
 using Avalonia.Data;
 using Avalonia.Input;
@@ -38,7 +39,7 @@ public partial class ChatPanelView : UserControl
         return new Expander
             {
                 Classes = { "AssistantActivityExpander" },
-                [!Expander.IsExpandedProperty] = new Binding("IsExpanded", BindingMode.TwoWay),
+                [!Expander.IsExpandedProperty] = new Binding("IsExpanded") { Mode = BindingMode.TwoWay },
                 [!IsVisibleProperty] = new Binding("#ChatPanelRoot.DataContext.ShowToolCalls"),
 
                 Padding = new Thickness(0),

@@ -5,6 +5,9 @@ using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
+using Avalonia.Interactivity;
+using Avalonia.Styling;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
@@ -53,12 +56,14 @@ public partial class ChatPanelView : UserControl
         items.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("PresentationItems"));
         items.DataTemplates.Add(new FuncDataTemplate<AssistantTextEntry>((_, _) => CreateMarkdownViewer()));
         items.DataTemplates.Add(new FuncDataTemplate<ThinkingActivityEntry>((_, _) => BuildThinkingActivity()));
-        items.DataTemplates.Add(new FuncDataTemplate<ToolCallEntry>((_, scope) => BuildToolCallEntry(scope)));
+        items.DataTemplates.Add(new FuncDataTemplate<ToolCallEntry>((_, _) => BuildToolCallElement()));
         stack.Children.Add(items);
 
-        // This viewer sits after the item list and takes no explicit binding, so it draws from the
-        // bubble's DataContext.
-        stack.Children.Add(CreateMarkdownViewer());
+        // This viewer sits after the item list and draws from the bubble's DataContext: it shows a
+        // message that has no presentation items, such as the user's own.
+        var messageViewer = CreateMarkdownViewer();
+        messageViewer.Bind(Visual.IsVisibleProperty, new ReflectionBinding("!HasPresentationItems"));
+        stack.Children.Add(messageViewer);
 
         var footer = new DockPanel { Margin = new Thickness(0, 4, 0, 0) };
         // The footer stays hidden until IsComplete is true, so the copy button and usage figures
@@ -117,8 +122,35 @@ public partial class ChatPanelView : UserControl
                 Plugins = { new MarkdownSyntaxPlugin { ShowCodeCopyButton = true } }
             }
         };
+        viewer.Bind(MarkdownScrollViewer.MarkdownProperty, new ReflectionBinding("Content"));
         viewer.Styles.Add(CreateMarkdownStyles());
         return viewer;
+    }
+
+    /// <summary>
+    /// The styles a chat Markdown viewer starts with; the theme's own Markdown styles apply on top.
+    /// </summary>
+    private static Styles CreateMarkdownStyles() => new();
+
+    /// <summary>
+    /// One message of the conversation, in its own name scope so every bubble can hold the same
+    /// element names.
+    /// </summary>
+    private Control BuildMessageItem()
+    {
+        var nameScope = new NameScope();
+        var bubble = BuildAssistantMessage(nameScope);
+        NameScope.SetNameScope(bubble, nameScope);
+        return bubble;
+    }
+
+    private async void OnCopyMessageClick(object? sender, RoutedEventArgs e)
+    {
+        if (sender is Control { DataContext: ChatMessageEntry message } &&
+            TopLevel.GetTopLevel(this)?.Clipboard is { } clipboard)
+        {
+            await clipboard.SetTextAsync(message.Content);
+        }
     }
 
     private Control BuildThinkingActivity()

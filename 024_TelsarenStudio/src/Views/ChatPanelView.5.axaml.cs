@@ -39,10 +39,8 @@ public partial class ChatPanelView : UserControl
 			return;
 		}
 
-		IReadOnlyList<IStorageFile>? files = await topLevel.StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions { Title = "Export Conversation Diagnostics", SuggestedFileName = "telsaren-conversation-diagnostics.txt", FileTypeChoices = [new FilePickerFileType("Text files") { Patterns = ["*.txt"] }] });
-		// A cancelled picker yields null or an empty list. Either way file is null, and no stream
-		// is opened.
-		IStorageFile? file = files?.FirstOrDefault();
+		IStorageFile? file = await topLevel.StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions { Title = "Export Conversation Diagnostics", SuggestedFileName = "telsaren-conversation-diagnostics.txt", FileTypeChoices = [new FilePickerFileType("Text files") { Patterns = ["*.txt"] }] });
+		// A cancelled picker yields null, and no stream is opened.
 		await using Stream? writer = file is not null ? await file.OpenWriteAsync() : null;
 		if (writer is null)
 		{

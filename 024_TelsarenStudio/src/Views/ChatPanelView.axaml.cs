@@ -98,7 +98,7 @@ public partial class ChatPanelView : UserControl
         conversationPicker.Bind(InputElement.IsEnabledProperty, RootBinding("CanSwitchConversation"));
         AutomationProperties.SetName(conversationPicker, "AI conversation");
         // Typed as object, so this template matches every item in the list.
-        conversationPicker.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildConversationItem());
+        conversationPicker.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildTitleItem());
         conversationHeader.Children.Add(conversationPicker);
 
         var newConversationButton = Named(new CommandBarButton { Label = "New", Icon = CreateIcon("Add") }, "NewConversationChatCommand");
@@ -148,7 +148,7 @@ public partial class ChatPanelView : UserControl
         ToolTip.SetTip(connectionPicker, "Choose the connection for the next send");
         // The template is typed, so it matches only AiConnectionOption items; any other item falls
         // back to default display.
-        connectionPicker.ItemTemplate = new FuncDataTemplate<AiConnectionOption>((_, _) => BuildAiConnectionItem());
+        connectionPicker.ItemTemplate = new FuncDataTemplate<AiConnectionOption>((_, _) => BuildDescriptionItem());
         connectionGrid.Children.Add(connectionPicker);
 
         var permissionText = Named(new TextBlock

@@ -20,11 +20,22 @@ public sealed record ChatToolResult(
     public static ChatToolResult Succeeded(string message) =>
         new(ChatToolResultStatus.Success, "ok", message);
 
+    private string? _modelContent;
+
     /// <summary>
-    /// A success goes to the model as the bare answer; any other outcome names its status and code
-    /// first, so the model can tell a failure from an answer.
+    /// What the model receives for this result. A success goes to the model as the bare answer;
+    /// any other outcome names its status and code first, so the model can tell a failure from an
+    /// answer. A copy made with a with-expression can replace it.
     /// </summary>
-    public string ToModelContent()
+    public string ModelContent
+    {
+        get => _modelContent ??= BuildModelContent();
+        init => _modelContent = value;
+    }
+
+    public string ToModelContent() => ModelContent;
+
+    private string BuildModelContent()
     {
         if (IsSuccess)
             return Message;

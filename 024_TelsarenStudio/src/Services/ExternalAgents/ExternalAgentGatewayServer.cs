@@ -985,7 +985,7 @@ internal sealed class ExternalAgentGatewayServer : IAsyncDisposable
     {
         // Both removal and token rotation invalidate existing sessions, so live connections for
         // that client are dropped and must authenticate again.
-        if (e.Kind is ExternalAgentPairingChangeKind.Removed or ExternalAgentPairingChangeKind.TokenRotated)
+        if (e.Kind is ExternalAgentPairingChangeKind.Revoked or ExternalAgentPairingChangeKind.Rotated)
         {
             _ = DisconnectClientAsync(e.ClientId);
         }

@@ -171,7 +171,7 @@ internal sealed class ChatOrchestrator
         // limit is reported as bounded by the target.
         var source = options.MaximumContextTokens.Value <= options.MaximumWorkingContextTokens
             ? options.ContextLimitSource
-            : ChatContextLimitSource.BoundedByWorkingContextTarget;
+            : ChatContextLimitSource.WorkingContextTarget;
         return (limit, source);
     }
 

@@ -473,8 +473,8 @@ internal sealed class ConversationContextManager
             currentRunMessageCount,
             compactedCurrentRunMessageCount,
             repairMessageCount,
-            SourceTurnCount: memory?.SourceTurnCount ?? 0,
-            MemoryIncluded: memory is not null,
+            SummarizedPriorTurnCount: memory?.SourceTurnCount ?? 0,
+            ConversationMemoryIncluded: memory is not null,
             Fits: fits);
         return new ConversationContextSelection(messages, report);
     }
@@ -556,7 +556,7 @@ internal sealed class ConversationContextManager
                 providerOptions,
                 countSource,
                 ct);
-            return new ConversationTokenCount(inputTokens, countSource, FallbackType: null);
+            return new ConversationTokenCount(inputTokens, countSource, ProviderFallbackType: null);
         }
         catch (ProviderTokenCounterUnavailableException fallback)
         {

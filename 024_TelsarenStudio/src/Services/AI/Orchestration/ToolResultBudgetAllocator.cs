@@ -46,7 +46,7 @@ internal static class ToolResultBudgetAllocator
     var limit = context.MaximumContextTokens ?? options.MaximumWorkingContextTokens;
     ChatContextLimitSource limitSource = context.MaximumContextTokens.HasValue
       ? context.LimitSource
-      : ChatContextLimitSource.UnknownModel;
+      : ChatContextLimitSource.Unknown;
     // Once cancelled, every later count uses the local estimator so no provider call is started
     // after cancellation.
     var localOnly = ct.IsCancellationRequested;
@@ -73,7 +73,8 @@ internal static class ToolResultBudgetAllocator
           provider,
           options.ToProviderRequestOptions(),
           limitSource,
-          cancellationToken: ct);
+          preferredSource: null,
+          ct: ct);
       }
       catch (OperationCanceledException) when (ct.IsCancellationRequested)
       {

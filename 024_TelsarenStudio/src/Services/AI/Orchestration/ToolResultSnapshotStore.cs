@@ -87,6 +87,56 @@ internal sealed class ToolResultSnapshotStore
 
     internal bool Contains(Snapshot snapshot) => _snapshots.ContainsKey(snapshot.Id);
 
+    /// <summary>
+    /// Answers a ReadToolResult call: the page of the named snapshot that starts at
+    /// startCharacter and asks for at most maxCharacters (64,000 when absent). The result's text
+    /// is the page itself; the caller renders it with its marker.
+    /// </summary>
+    internal (ChatToolResult Result, Page? Page) Read(string argumentsJson)
+    {
+        string? resultId;
+        int start;
+        int maxCharacters = 64_000;
+        try
+        {
+            using var document = JsonDocument.Parse(string.IsNullOrWhiteSpace(argumentsJson) ? "{}" : argumentsJson);
+            var root = document.RootElement;
+            if (root.ValueKind != JsonValueKind.Object ||
+                !root.TryGetProperty("resultId", out var id) || id.ValueKind != JsonValueKind.String ||
+                !root.TryGetProperty("startCharacter", out var startValue) || !startValue.TryGetInt32(out start))
+            {
+                return (Failure("invalid_read_arguments", "Provide resultId and startCharacter from a tool-result snapshot marker."), null);
+            }
+
+            resultId = id.GetString();
+            if (root.TryGetProperty("maxCharacters", out var maxValue) && maxValue.ValueKind != JsonValueKind.Null &&
+                (!maxValue.TryGetInt32(out maxCharacters) || maxCharacters < 1 || maxCharacters > 64_000))
+            {
+                return (Failure("invalid_read_arguments", "maxCharacters must be between 1 and 64000."), null);
+            }
+        }
+        catch (JsonException)
+        {
+            return (Failure("invalid_read_arguments", "The ReadToolResult arguments are not a JSON object."), null);
+        }
+
+        if (resultId is null || !_snapshots.TryGetValue(resultId, out var snapshot))
+        {
+            return (Failure("result_snapshot_unavailable",
+                "That tool-result snapshot is no longer held (it expired or was evicted). Read the original tool again with a narrower request."), null);
+        }
+
+        if (start < 0 || (snapshot.Text.Length > 0 && start >= snapshot.Text.Length))
+        {
+            return (Failure("invalid_read_range",
+                $"startCharacter must be between 0 and {Math.Max(0, snapshot.Text.Length - 1):N0} for this snapshot."), null);
+        }
+
+        int length = SafeLength(snapshot.Text, start, Math.Min(maxCharacters, snapshot.Text.Length - start));
+        var page = new Page(snapshot, start, length);
+        return (ChatToolResult.Succeeded(snapshot.Text.Substring(start, length)), page);
+    }
+
     private static ChatToolResult Failure(string code, string text) => new(
         ChatToolResultStatus.InvalidArguments,
         code,

@@ -33,7 +33,7 @@ internal sealed class SharedLlmChatProvider : IChatProvider, IChatContextWindowS
             IsAvailable(capabilities.Continuation),
             IsAvailable(capabilities.ParallelToolCalling),
             IsAvailable(capabilities.Usage),
-            ContextWindowResolutionSupported: _modelMetadataClient is not null);
+            CanReportNativeContextSize: _modelMetadataClient is not null);
     }
 
     public ChatProviderCapabilities Capabilities { get; }
@@ -127,8 +127,8 @@ internal sealed class SharedLlmChatProvider : IChatProvider, IChatContextWindowS
                     {
                         MaximumOutputTokens = options.MaximumOutputTokens,
                         ReasoningMode = effortReasoning || options.ThinkingMode == ChatThinkingMode.Enabled
-                            ? LlmReasoningMode.RequestProviderDefault
-                            : LlmReasoningMode.Suppress,
+                            ? LlmReasoningMode.Default
+                            : LlmReasoningMode.Disabled,
                         ReasoningEffort = effortReasoning ? LlmReasoningEffort.Low : LlmReasoningEffort.Default,
                         ExposeReasoningSummary = !options.IsInternalSummary && options.ThinkingMode == ChatThinkingMode.Enabled,
                     },
@@ -239,7 +239,7 @@ internal sealed class SharedLlmChatProvider : IChatProvider, IChatContextWindowS
 
         // An explicit continuation takes precedence; raw reasoning details are replayed only for
         // OpenAI-compatible clients, and only when they parse to a JSON array.
-        if (_client.Provider == LlmProviderKind.OpenAICompatible &&
+        if (_client.Provider == LlmProviderKind.OpenAiCompatible &&
             !string.IsNullOrWhiteSpace(message.ReasoningDetailsJson))
         {
             if (JsonNode.Parse(message.ReasoningDetailsJson) is JsonArray details)
@@ -428,7 +428,7 @@ internal sealed class SharedLlmChatProvider : IChatProvider, IChatContextWindowS
         LlmCompletedStreamEvent completed => new ChatProviderTerminalEvent(
             MapFinishReason(completed.Response.FinishReason),
             completed.Response.ProviderFinishReason,
-            ContinuationEnvelope: ConvertContinuation(completed.Response.Message.Continuation)),
+            Continuation: ConvertContinuation(completed.Response.Message.Continuation)),
         _ => null,
     };
 
@@ -439,20 +439,20 @@ internal sealed class SharedLlmChatProvider : IChatProvider, IChatContextWindowS
 
     /// <summary>
     /// Token counts are narrowed to int and clamped; for example, 3,000,000,000 becomes
-    /// int.MaxValue (2,147,483,647). LatestInputTokens reuses InputTokens, because one call gives a
+    /// int.MaxValue (2,147,483,647). PeakInputTokens reuses InputTokens, because one call gives a
     /// single depth.
     /// </summary>
     private static ChatUsage ConvertUsage(LlmUsage usage) => new(
         OutputTokens: ToInt32(usage.OutputTokens),
         InputTokens: ToInt32(usage.InputTokens),
-        ReasoningTokens: null,
-        ContextWindowPercentUsed: null,
-        CacheReadInputTokens: ToInt32(usage.CachedInputTokens),
+        ContextSize: null,
+        TokensPerSecond: null,
+        CachedInputTokens: ToInt32(usage.CachedInputTokens),
         CacheWriteInputTokens: ToInt32(usage.CacheWriteInputTokens),
         ReasoningOutputTokens: ToInt32(usage.ReasoningTokens),
-        OutputCostUsd: null,
-        Depth: 1,
-        LatestInputTokens: ToInt32(usage.InputTokens));
+        CostUsd: null,
+        ProviderCallCount: 1,
+        PeakInputTokens: ToInt32(usage.InputTokens));
 
     private static int? ToInt32(long? value)
     {
