@@ -25,32 +25,6 @@ namespace Telsaren.Studio.Views;
 /// </remarks>
 public partial class DebuggerPanelView : UserControl
 {
-    public DebuggerPanelView()
-    {
-        InitializeComponent();
-    }
-
-    /// <summary>
-    /// The call stack list binds SelectedIndex one way from the view model, so a tap is what pushes
-    /// the user's choice back. The index is re-checked against CallStack because the list and the
-    /// collection can differ in length while items are being replaced; an empty list gives -1 and
-    /// is ignored.
-    /// </summary>
-    private void OnCallStackTapped(object? sender, TappedEventArgs e)
-    {
-        if (sender is not ListBox listBox)
-            return;
-
-        if (DataContext is not ConsolePanelViewModel vm)
-            return;
-
-        var index = listBox.SelectedIndex;
-        if (index < 0 || index >= vm.CallStack.Count)
-            return;
-
-        vm.SelectedCallStackFrame = vm.CallStack[index];
-    }
-
     /// <summary>
     /// Named elements are registered in a scope that is attached to this control and completed only
     /// after the whole tree is built. Calling Complete earlier would end registration before the

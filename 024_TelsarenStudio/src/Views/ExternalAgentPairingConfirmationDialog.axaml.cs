@@ -31,13 +31,13 @@ public partial class ExternalAgentPairingConfirmationDialog : Window
     /// </summary>
     internal ExternalAgentPairingConfirmationDialog(
         string clientDisplayName,
-        External.ExternalAgentPairingConfirmationAction action) : this()
+        ExternalAgentPairingConfirmationAction action) : this()
     {
         var heading = this.FindControl<TextBlock>("HeadingText")!;
         var actionText = this.FindControl<TextBlock>("ActionText")!;
         var consequence = this.FindControl<TextBlock>("DetailText")!;
         var confirmButton = this.FindControl<Button>("ConfirmButton")!;
-        if (action == External.ExternalAgentPairingConfirmationAction.RotateCredential)
+        if (action == ExternalAgentPairingConfirmationAction.RotateToken)
         {
             Title = "Create New External-Agent Configuration";
             heading.Text = "Replace this client's secret?";

@@ -72,7 +72,7 @@ public partial class IdeScriptEditorView : UserControl, IEditorLineNavigator
             _owner._tab?.ResolveDefinition(context, wordAtCursor, fullLineText, wordStartColumn);
         public void NavigateToDefinition(DefinitionTarget target, string symbolName) =>
             _owner._tab?.NavigateToDefinition(target, symbolName);
-        public TelsarenCodeEditorFeatures Features => new(userCodeViews: false, supportsGoToDefinition: true);
+        public TelsarenCodeEditorFeatures Features => new(UserCodeViews: false, SupportsGoToDefinition: true);
     }
 
     public IdeScriptEditorView()

@@ -50,3 +50,12 @@ public partial class InterfacePickerDialog : Window
         CancelButton.Click += (_, _) => { Confirmed = false; Close(); };
     }
 }
+
+/// <summary>
+/// One row of the interface list; the row's check box writes IsChecked back.
+/// </summary>
+internal sealed class InterfaceItem(string name, bool isChecked)
+{
+    public string Name { get; } = name;
+    public bool IsChecked { get; set; } = isChecked;
+}

@@ -20,7 +20,6 @@ using Telsaren.Studio;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.ViewModels;
-using Avalonia.Controls.ColorPicker;
 using Avalonia.Controls.Shapes;
 using Telsaren.Studio.Services.Automation;
 using SkiaSharp;
@@ -37,7 +36,6 @@ using IoPath = System.IO.Path;
 using Telsaren.Studio.Views;
 using Markdown.Avalonia;
 using Markdown.Avalonia.Plugins;
-using KeyboardModifiers = Telsaren.Studio.Hotkeys.KeyboardModifiers;
 
 namespace Telsaren.Studio.Views
 {

@@ -5,6 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
@@ -15,7 +16,7 @@ using Telsaren.Studio.Services;
 
 namespace Telsaren.Studio.Views;
 
-public partial class MethodEditorView : UserControl, Services.IEditorLineNavigator
+public partial class MethodEditorView : UserControl, IEditorLineNavigator
 {
     /// <summary>
     /// Assigned only in InitializeComponent; these fields are null until it runs.

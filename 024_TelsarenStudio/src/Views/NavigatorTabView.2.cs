@@ -26,7 +26,7 @@ public partial class NavigatorTabView : UserControl
     /// Where an external drop lands. Node, project and folder path are each optional, and as a
     /// record struct it compares by all four fields.
     /// </summary>
-    internal readonly record struct ExternalDropDestination(
+    internal readonly partial record struct ExternalDropDestination(
         NavigatorNodeViewModel? Node,
         TelsarenProject? Project,
         string? FolderPath,

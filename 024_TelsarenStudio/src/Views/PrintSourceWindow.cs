@@ -408,3 +408,14 @@ public partial class PrintSourceWindow : Window
 
     internal sealed record ScopeOption(SourcePrintScope Scope, string Label, bool Enabled);
 }
+
+/// <summary>
+/// The sources each print scope covers, with the solution name for the suggested file name.
+/// Each source is paired with the name of the project it belongs to.
+/// </summary>
+public sealed record PrintSourceSelection(
+    string SolutionName,
+    SourcePrintScope DefaultScope,
+    (SourceFile Source, string Project)? CurrentItem,
+    IReadOnlyList<(SourceFile Source, string Project)>? SelectedItems,
+    IReadOnlyList<(SourceFile Source, string Project)>? WholeSolution);

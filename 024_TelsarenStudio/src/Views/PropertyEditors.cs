@@ -42,11 +42,6 @@ internal sealed record NumericRowArguments(
 
 internal sealed record MultiTimePickerSelectedTimeRowArguments(IReadOnlyList<DesignerControlViewModel> controls);
 
-/// <summary>
-/// This row takes one control, unlike the multi-selection rows that take a list.
-/// </summary>
-internal sealed record ShapeBorderColourRowArguments(DesignerControlViewModel control);
-
 internal sealed record RadioButtonGroupNameRowArguments(IReadOnlyList<DesignerControlViewModel> controls);
 
 internal sealed record RowListEditorArguments(DesignerControlViewModel control);

@@ -1,6 +1,5 @@
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ColorPicker;
 using Avalonia.Controls.Shapes;
 using Avalonia.Data;
 using Avalonia.Interactivity;

@@ -16,21 +16,11 @@ using AvaloniaEdit.Rendering;
 using Markdown.Avalonia;
 using Telsaren.Studio.ViewModels;
 using Telsaren.Studio.Controls;
-using SettingsView = Telsaren.Studio.Views.SettingsView;
 
 namespace Telsaren.Studio.Views;
 
 public partial class SettingsWindow : Window
 {
-    /// <summary>
-    /// Builds the window from its companion markup; the loader call must run before any named
-    /// control or binding from that markup is used.
-    /// </summary>
-    public SettingsWindow()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     /// <summary>
     /// Groups colour settings by what they style: code tokens, the editor itself, or rendered
     /// documentation.

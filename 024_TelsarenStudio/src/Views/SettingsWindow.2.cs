@@ -194,44 +194,6 @@ public partial class SettingsWindow : Window
             activityList.Children.Add(new TextBlock { Text = $"{attempt.TimestampUtc.LocalDateTime:t} — {attempt.ClientDisplayName}: {attempt.ToolName}{(attempt.SafeTargetDisplayName is null ? "" : $" — {attempt.SafeTargetDisplayName}")} {outcome} ({attempt.Duration.TotalMilliseconds:0} ms)", TextWrapping = TextWrapping.Wrap, FontSize = 12 });
         }
     }
-    internal async Task PairExternalAgentAsync()
-    {
-        var name = this.FindControl<TextBox>("ExternalAgentClientNameBox")?.Text;
-        var permissions = SelectedPermissions("WorkspacePermissionChecks");
-        // An empty selection, or one without ReadWorkspace, is replaced by the Read set plus
-        // ReadWorkspace, so any other boxes ticked in that case are dropped. A pairing request is
-        // never created without workspace read access.
-        if (permissions.IsEmpty || !permissions.Contains(ExternalAgentPermissions.ReadWorkspace, StringComparer.Ordinal))
-            permissions = ExternalAgentPermissions.Read.Add(ExternalAgentPermissions.ReadWorkspace);
-
-        try {
-            var pending = await _externalAgentPairingStore.CreatePendingAsync(name!, permissions);
-            this.FindControl<TextBlock>("ExternalAgentPairingStatusText")!.Text = $"Pairing request received from {pending.DisplayName}.";
-
-            var dialog = new ExternalAgentPairingReviewDialog(pending);
-            await dialog.ShowDialog(this);
-            // Closing the dialog without approving counts as a rejection, and the pending request
-            // is removed from the store.
-            if (!dialog.Approved) {
-                await _externalAgentPairingStore.RejectPendingAsync(pending.RequestId);
-                await RefreshExternalAgentClientsAsync();
-                this.FindControl<TextBlock>("ExternalAgentPairingStatusText")!.Text = $"Rejected the pairing request from {pending.DisplayName}.";
-                return;
-            }
-
-            var pairing = await _externalAgentPairingStore.ApprovePendingAsync(
-                pending.RequestId
-            );
-            // The one-time configuration is shown before the list refresh, so a refresh failure
-            // cannot hide it.
-            ShowOneTimeConfiguration(pairing);
-            await RefreshExternalAgentClientsAsync();
-            this.FindControl<TextBlock>("ExternalAgentPairingStatusText")!.Text = $"Approved {pairing.Client.DisplayName}. The native setup may take a moment to open and the new configuration is one-time only.";
-        }
-        catch {
-            this.FindControl<TextBlock>("ExternalAgentPairingStatusText")!.Text = "Telsaren Studio could not complete the external-agent pairing action.";
-        }
-    }
     internal async Task RefreshExternalAgentClientsAsync()
     {
         var list = this.FindControl<StackPanel>("ExternalAgentClientsList");
