@@ -11,7 +11,7 @@ namespace Telsaren.Studio.Views;
 public partial class DebuggerPanelView : UserControl
 {
     private bool _debuggerCommandsAligned;
-    private ToolbarSpaceCommandElement? _debuggerFlexibleSpace;
+    private ToolbarPreviewSpaceCommandElement? _debuggerFlexibleSpace;
 
     public DebuggerPanelView()
     {
@@ -32,7 +32,7 @@ public partial class DebuggerPanelView : UserControl
             // every resize and layout step skips it.
             if (spaceIndex >= 0)
             {
-                _debuggerFlexibleSpace = new ToolbarSpaceCommandElement(0);
+                _debuggerFlexibleSpace = new ToolbarPreviewSpaceCommandElement(0);
                 toolbar.PrimaryCommands.Insert(spaceIndex, _debuggerFlexibleSpace);
             }
 

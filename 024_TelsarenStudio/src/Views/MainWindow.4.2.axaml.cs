@@ -156,7 +156,7 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
         await window.ShowDialog(this);
     }
 
-    private async Task ShowMobileSetupAsync(MainWindowViewModel vm, MobileReadinessReport report)
+    private async Task ShowMobileSetupAsync(MainWindowViewModel vm, Services.MobileHost.MobileReadinessReport report)
     {
         var window = new MobileSetupWindow(vm, report);
         await window.ShowDialog(this);

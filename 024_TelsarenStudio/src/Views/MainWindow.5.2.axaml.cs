@@ -32,8 +32,6 @@ using Telsaren.Studio.Services;
 using Telsaren.Studio.Services.Printing;
 using Telsaren.Studio.ViewModels;
 using DataFormats = Avalonia.Input.DataFormats;
-using SymbolKind = Telsaren.Studio.Models.SymbolKind;
-using SearchResult = AvaloniaEdit.Search.SearchResult;
 
 namespace Telsaren.Studio.Views
 {

@@ -24,7 +24,6 @@ using Avalonia.Controls.Shapes;
 using Telsaren.Studio.Services.Automation;
 using SkiaSharp;
 using TextMateSharp.Grammars;
-using SmartReader;
 using AvalonControl = Avalonia.Controls.Control;
 using AvalonPath = Avalonia.Controls.Shapes.Path;
 using AvalonRectangle = Avalonia.Controls.Shapes.Rectangle;

@@ -67,4 +67,25 @@ public partial class MethodEditorView : UserControl, IEditorLineNavigator
             _boundViewModel?.ConsumePendingFocusTarget(ItemTabFocusTarget.NameField);
         }
     }
+
+    public bool CanGoToLine => _editor?.Document is { LineCount: > 0 };
+
+    public int CurrentEditorLine => _editor?.TextArea.Caret.Line ?? 1;
+
+    public int EditorLineCount => _editor?.Document.LineCount ?? 1;
+
+    /// <summary>
+    /// Out-of-range requests are clamped to the first or last line.
+    /// </summary>
+    public void GoToLine(int lineNumber)
+    {
+        if (_editor?.Document is null)
+            return;
+
+        var line = Math.Clamp(lineNumber, 1, _editor.Document.LineCount);
+        _editor.TextArea.Caret.Offset = _editor.Document.GetLineByNumber(line).Offset;
+        _editor.ScrollTo(line, 0);
+        _editor.TextArea.Caret.BringCaretToView();
+        _editor.Focus();
+    }
 }

@@ -192,7 +192,7 @@ public partial class MethodEditorView : UserControl, IEditorLineNavigator
         var extendsTypeRow = LabeledRow();
         BindTo(extendsTypeRow, Visual.IsVisibleProperty, "IsExtensionMethodSelected");
         extendsTypeRow.Children.Add(Label("Extends Type:"));
-        var extendsTypeField = Named(new TypeAutoCompleteBox { Watermark = "String" }, "ExtendsTypeField");
+        var extendsTypeField = Named(new TypeAutoCompleteBox { PlaceholderText = "String" }, "ExtendsTypeField");
         Grid.SetColumn(extendsTypeField, 1);
         BindTo(extendsTypeField, TypeAutoCompleteBox.TextProperty, "MethodExtendsType");
         extendsTypeRow.Children.Add(extendsTypeField);
@@ -315,7 +315,7 @@ public partial class MethodEditorView : UserControl, IEditorLineNavigator
             VerticalAlignment = VerticalAlignment.Center,
         }, "ReturnTypeField");
         BindTo(returnTypeField, TypeAutoCompleteBox.TextProperty, "MethodReturnType");
-        BindTo(returnTypeField, TypeAutoCompleteBox.WatermarkProperty, "TypeFieldWatermark");
+        BindTo(returnTypeField, TypeAutoCompleteBox.PlaceholderTextProperty, "TypeFieldWatermark");
         BindTo(returnTypeField, Visual.IsVisibleProperty, "!IsConstructorOrDestructor");
         modifiersPanel.Children.Add(returnTypeField);
 

@@ -155,7 +155,7 @@ public partial class MethodEditorView : UserControl, IEditorLineNavigator
         BindTo(row, IsVisibleProperty, "IsExtensionMethodSelected");
         row.Children.Add(CreateLabel("Extends Type:"));
 
-        ExtendsTypeField = Register(nameScope, new TypeAutoCompleteBox { Watermark = "String" }, "ExtendsTypeField");
+        ExtendsTypeField = Register(nameScope, new TypeAutoCompleteBox { PlaceholderText = "String" }, "ExtendsTypeField");
         Grid.SetColumn(ExtendsTypeField, 1);
         BindTo(ExtendsTypeField, TypeAutoCompleteBox.TextProperty, "MethodExtendsType");
         row.Children.Add(ExtendsTypeField);
@@ -287,7 +287,7 @@ public partial class MethodEditorView : UserControl, IEditorLineNavigator
             VerticalAlignment = VerticalAlignment.Center,
         }, "ReturnTypeField");
         BindTo(ReturnTypeField, TypeAutoCompleteBox.TextProperty, "MethodReturnType");
-        BindTo(ReturnTypeField, TypeAutoCompleteBox.WatermarkProperty, "TypeFieldWatermark");
+        BindTo(ReturnTypeField, TypeAutoCompleteBox.PlaceholderTextProperty, "TypeFieldWatermark");
         // Hidden together with its label for constructors and destructors.
         BindTo(ReturnTypeField, IsVisibleProperty, "!IsConstructorOrDestructor");
         optionsPanel.Children.Add(ReturnTypeField);

@@ -86,7 +86,7 @@ public partial class SettingsWindow : Window
     {
     }
 
-    public SettingsWindow(Preferences prefs, IReadOnlyList<AppTheme> themes, string activeThemeId, ILicenseService licenseService, ILicenseManagementService? licenseManagementService = null, Func<Telsaren.Studio.Models.AiSettings, IModelListProvider>? modelListerFactory = null, StudioUpdateSession? updateSession = null, Func<Window, Task<string>>? checkForUpdatesAsync = null, ExternalAgentPairingStore? externalAgentPairingStore = null, IWebBrowserDiscoveryService? webBrowserDiscoveryService = null)
+    internal SettingsWindow(Preferences prefs, IReadOnlyList<AppTheme> themes, string activeThemeId, ILicenseService licenseService, ILicenseManagementService? licenseManagementService = null, Func<Telsaren.Studio.Models.AiSettings, IModelListProvider>? modelListerFactory = null, StudioUpdateSession? updateSession = null, Func<Window, Task<string>>? checkForUpdatesAsync = null, ExternalAgentPairingStore? externalAgentPairingStore = null, IWebBrowserDiscoveryService? webBrowserDiscoveryService = null)
     {
         _licenseService = licenseService;
         // True when this window builds its own management service. OnLicenseManagementStateChanged
@@ -452,12 +452,12 @@ public partial class SettingsWindow : Window
             return;
 
         IServiceProvider? serviceProvider = null;
-        if (Application.Current?.ApplicationLifetime is IControlledApplicationLifetime appLifetime)
+        if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime appLifetime)
         {
             // The handler is removed and then added again, so repeated clicks register it only
             // once.
-            appLifetime.ExitRequested -= HandleApplicationExitRequested;
-            appLifetime.ExitRequested += HandleApplicationExitRequested;
+            appLifetime.ShutdownRequested -= HandleApplicationExitRequested;
+            appLifetime.ShutdownRequested += HandleApplicationExitRequested;
             serviceProvider = EditorServiceProviderRegistry.Current;
             // Under a controlled lifetime, the check needs the editor service provider. Without
             // one, the method returns before any state changes, so the button stays enabled.
@@ -515,7 +515,7 @@ public partial class SettingsWindow : Window
         }
     }
 
-    private void HandleApplicationExitRequested(object? sender, ControlledApplicationLifetimeExitRequestedEventArgs e)
+    private void HandleApplicationExitRequested(object? sender, ShutdownRequestedEventArgs e)
     {
         // Application exit is blocked while a check is in progress. Once the flag clears, exit is
         // allowed again.
