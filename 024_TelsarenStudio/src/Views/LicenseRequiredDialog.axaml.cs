@@ -59,7 +59,7 @@ public partial class LicenseRequiredDialog : Window
         // Activate. It refreshes/claims with whatever is already in LicenseState rather than needing
         // the key re-typed.
         bool hasKeyToRepair = !string.IsNullOrWhiteSpace(state.LicenseKey)
-            && state.Condition is LicenseCondition.NotActivated or LicenseCondition.ActivationLimitReached;
+            && state.Condition is LicenseCondition.NoActivation or LicenseCondition.ActivationLimitReached;
         if (hasKeyToRepair)
         {
             RepairButton.IsVisible = true;

@@ -17,7 +17,6 @@ using Telsaren.StdLib.Desktop;
 using AvaloniaEdit;
 using AvaloniaEdit.Editing;
 using AvaloniaEdit.Rendering;
-using XTerm.NET.Avalonia;
 using System.Runtime;
 using System.Threading.Tasks;
 using System.Linq;

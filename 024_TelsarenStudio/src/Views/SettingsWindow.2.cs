@@ -70,7 +70,7 @@ public partial class SettingsWindow : Window
         this.FindControl<Button>("LicenseBuyButton")!.IsEnabled = enabled && canActivate && !string.IsNullOrWhiteSpace(LicenseConfiguration.Default.CheckoutUrl);
         // The pattern applies only to Condition. A saved code means a non-blank key and a
         // condition of Active or Grace. A null state gives false.
-        var hasSavedCode = !string.IsNullOrWhiteSpace(_lastLicenseState?.LicenseKey) && _lastLicenseState?.Condition is LicenseCondition.Active or LicenseCondition.Grace;
+        var hasSavedCode = !string.IsNullOrWhiteSpace(_lastLicenseState?.LicenseKey) && _lastLicenseState?.Condition is LicenseCondition.Active or LicenseCondition.Offline;
         this.FindControl<Button>("LicenseRepairButton")!.IsEnabled = enabled && hasSavedCode && !(_lastLicenseState != null && _lastLicenseState.IsDevelopmentBuild);
         this.FindControl<Button>("LicenseForgetButton")!.IsEnabled = enabled && hasSavedCode && !(_lastLicenseState != null && _lastLicenseState.IsDevelopmentBuild);
         UpdateLicenseManagementButton();

@@ -152,7 +152,7 @@ namespace Telsaren.Studio.Views
             /// switch. The box then shows the new engine's key. Reversing these steps would file
             /// the old text under the new engine.
             /// </summary>
-            internal void OnWebSearchEngineSelectionChanged(object? sender, SelectionChangedEventArgs e) { if (owner._suppressSave) { return; } if (!owner.PrepareAiEdit(refreshControls: false)) { return; } owner._preferences.AiSettings.WebSearch ??= new WebSearchSettings(); if (!Enum.IsDefined(typeof(WebSearchEngine), webSearchEngineCombo.SelectedIndex)) { return; } var settings = owner._preferences.AiSettings.WebSearch; settings.SetApiKey(settings.Engine, webSearchApiKeyBox.Text); settings.SelectEngine((WebSearchEngine)webSearchEngineCombo.SelectedIndex); webSearchApiKeyBox.Text = settings.ApiKey; owner.ClearStatusIndicator("WebSearchApiKeyStatus"); owner.UpdateWebSearchFieldVisibility(settings); owner.SaveAiPreferences(); }
+            internal void OnWebSearchEngineSelectionChanged(object? sender, SelectionChangedEventArgs e) { if (owner._suppressSave) { return; } if (!owner.PrepareAiEdit(refreshControls: false)) { return; } owner._preferences.AiSettings.WebSearch ??= new WebSearchSettings(); if (!Enum.IsDefined(typeof(WebSearchEngine), webSearchEngineCombo.SelectedIndex)) { return; } var settings = owner._preferences.AiSettings.WebSearch; settings.SetApiKey(settings.Engine, webSearchApiKeyBox.Text); settings.Engine = (WebSearchEngine)webSearchEngineCombo.SelectedIndex; webSearchApiKeyBox.Text = settings.ApiKey; owner.ClearStatusIndicator("WebSearchApiKeyStatus"); owner.UpdateWebSearchFieldVisibility(settings); owner.SaveAiPreferences(); }
         }
     }
 }

@@ -406,7 +406,7 @@ public partial class SettingsWindow : Window
 
                 // The success text is shown only for a fresh online check that came back Valid;
                 // offline or failed results leave the summary written by UpdateLicensePanel.
-                if (result.Success && !result.State.IsOffline && result.State.Condition == LicenseCondition.Valid)
+                if (result.Success && !result.State.IsOffline && result.State.Condition == LicenseCondition.Active)
                 {
                     var checkedTime = result.State.LastValidatedAt.HasValue
                         ? $" at {result.State.LastValidatedAt.Value.ToLocalTime():HH:mm:ss}"
@@ -575,15 +575,15 @@ public partial class SettingsWindow : Window
                 ? state.RequiresRenewal ? "Licensed for this Studio version" : "Active on this computer"
                 : state.Condition switch
                 {
-                    LicenseCondition.NoLicense => "No licence saved",
-                    LicenseCondition.UnsavedActivation => "Saved licence, remote activation missing",
+                    LicenseCondition.NoActivation => "No licence saved",
+                    LicenseCondition.RemoteActivationMissing => "Saved licence, remote activation missing",
                     LicenseCondition.ActivationLimitReached => "Activation limit reached",
-                    LicenseCondition.TemporarilyOffline => "Temporarily offline",
-                    LicenseCondition.InstanceNotFound => "License key not recognised",
-                    LicenseCondition.LicenseDisabled => "License disabled",
-                    LicenseCondition.LicenseExpired => "License expired",
-                    LicenseCondition.NotForThisProduct => "License not valid for Telsaren Studio",
-                    LicenseCondition.NoLicensingConfigured => "Licensing not configured",
+                    LicenseCondition.Offline => "Temporarily offline",
+                    LicenseCondition.InvalidKey => "License key not recognised",
+                    LicenseCondition.Disabled => "License disabled",
+                    LicenseCondition.Expired => "License expired",
+                    LicenseCondition.NotEligible => "License not valid for Telsaren Studio",
+                    LicenseCondition.NotConfigured => "Licensing not configured",
                     _ => "License required",
                 };
         message.Text = state.Summary;
@@ -626,7 +626,7 @@ public partial class SettingsWindow : Window
         // The repair panel is offered only when a key is stored but activation is missing or the
         // limit is full; those are the two conditions the repair message covers.
         var hadSavedKey = !string.IsNullOrWhiteSpace(state.LicenseKey)
-                          && state.Condition is LicenseCondition.UnsavedActivation or LicenseCondition.ActivationLimitReached;
+                          && state.Condition is LicenseCondition.RemoteActivationMissing or LicenseCondition.ActivationLimitReached;
         var showActivationControls = !state.IsActivated && !state.IsDevelopmentBuild;
         activationPanel.IsVisible = showActivationControls;
         buyButton.IsVisible = showActivationControls;

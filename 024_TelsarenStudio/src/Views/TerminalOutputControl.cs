@@ -18,6 +18,7 @@ using XTerm;
 using XTerm.Buffer;
 using XTerm.Selection;
 using XTerm.Options;
+using SelectionMode = XTerm.Selection.SelectionMode;
 using Telsaren.Studio.Editor;
 using Telsaren.Studio.Services;
 
