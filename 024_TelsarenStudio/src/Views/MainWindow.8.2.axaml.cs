@@ -20,12 +20,10 @@ using Telsaren.Studio;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.ViewModels;
-using Avalonia.Controls.ColorPicker;
 using Avalonia.Controls.Shapes;
 using Telsaren.Studio.Services.Automation;
 using SkiaSharp;
 using TextMateSharp.Grammars;
-using SmartReader;
 using AvalonControl = Avalonia.Controls.Control;
 using AvalonPath = Avalonia.Controls.Shapes.Path;
 using AvalonRectangle = Avalonia.Controls.Shapes.Rectangle;
@@ -37,7 +35,6 @@ using IoPath = System.IO.Path;
 using Telsaren.Studio.Views;
 using Markdown.Avalonia;
 using Markdown.Avalonia.Plugins;
-using KeyboardModifiers = Telsaren.Studio.Hotkeys.KeyboardModifiers;
 
 namespace Telsaren.Studio.Views
 {
