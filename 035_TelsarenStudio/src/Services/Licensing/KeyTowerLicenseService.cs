@@ -349,7 +349,7 @@ sealed partial class KeyTowerLicenseService(HttpClient http, Uri origin, string 
             && (coverage.UseUntil is null || now < coverage.UseUntil);
         return state with
         {
-            Condition = covers ? offline ? LicenseCondition.OfflineValid : LicenseCondition.Valid
+            Condition = covers ? offline ? LicenseCondition.Offline : LicenseCondition.Active
                 : LicenseCondition.NotEligible,
             CanUseLicensedFeatures = covers, IsOffline = offline,
             RequiresRenewal = coverage.UpdateCutoff is { } expiredCutoff
@@ -403,6 +403,45 @@ sealed partial class KeyTowerLicenseService(HttpClient http, Uri origin, string 
         if (instance is not null) body["activation_id"] = instance;
         if (sourceInstance is not null) body["source_instance_id"] = sourceInstance;
         return PostJsonAsync($"v1/licences/{operation}", body, ct, key: key);
+    }
+
+    /// <summary>
+    /// Posts body as JSON to path under origin; a licence key travels in the Authorization header,
+    /// never in the body. Success needs the expected status; the reply's "error" code is kept either
+    /// way. An unreachable service, a timeout or a 5xx answer is Unavailable ("unavailable").
+    /// </summary>
+    async Task<KeyTowerReply> PostJsonAsync(string path, object body, CancellationToken ct,
+        HttpStatusCode expected = HttpStatusCode.OK, string? key = null)
+    {
+        try
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(origin, path))
+            {
+                Content = JsonContent.Create(body)
+            };
+            if (key is not null)
+                request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", key);
+            using var response = await http.SendAsync(request, ct);
+            if ((int)response.StatusCode >= 500)
+                return new KeyTowerReply(false, default, "unavailable", Unavailable: true);
+            JsonElement reply = default;
+            try
+            {
+                using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct));
+                reply = document.RootElement.Clone();
+            }
+            catch (JsonException) { }
+            var success = response.StatusCode == expected;
+            return new KeyTowerReply(success, reply, success ? null : KeyTowerCredential.Text(reply, "error") ?? "unexpected_reply");
+        }
+        catch (HttpRequestException)
+        {
+            return new KeyTowerReply(false, default, "unavailable", Unavailable: true);
+        }
+        catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+        {
+            return new KeyTowerReply(false, default, "unavailable", Unavailable: true);
+        }
     }
 
     async Task<T> UseStoreAsync<T>(Func<Task<T>> action, Func<LicenseState, T> onError, CancellationToken ct)

@@ -22,7 +22,7 @@ internal sealed class LemonSqueezyLicenseClient : ILemonSqueezyLicenseClient
     /// </summary>
     public LemonSqueezyLicenseClient() : this(new HttpClient
     {
-        BaseAddress = BaseUri,
+        BaseAddress = LicenseConfiguration.Default.LicensingOrigin ?? BaseUri,
         Timeout = TimeSpan.FromSeconds(10)
     })
     {

@@ -17,6 +17,8 @@ public sealed class LicenseConfiguration
     public string CheckoutUrl { get; init; } = "";
     public string LicenseManagementUrl { get; init; } = "";
     public DateOnly StudioReleaseDate { get; init; }
+    /// <summary>Where the licence clients send their requests instead of the service's own host, when set.</summary>
+    public Uri? LicensingOrigin { get; init; }
 
     /// <summary>
     /// ParseInt returns 0 for a missing or unparsable id, so either id missing leaves this false.
@@ -37,7 +39,8 @@ public sealed class LicenseConfiguration
             VariantIds = ParseVariantIds(metadata.GetValueOrDefault("LemonSqueezyVariantIds")),
             CheckoutUrl = "https://vendor.example/pricing",
             LicenseManagementUrl = metadata.GetValueOrDefault("LicenseManagementUrl") ?? "",
-            StudioReleaseDate = ParseReleaseDate(metadata.GetValueOrDefault("TelsarenStudioReleaseDate"))
+            StudioReleaseDate = ParseReleaseDate(metadata.GetValueOrDefault("TelsarenStudioReleaseDate")),
+            LicensingOrigin = Uri.TryCreate(metadata.GetValueOrDefault("LicensingOrigin"), UriKind.Absolute, out var origin) ? origin : null
         };
     }
 

@@ -427,9 +427,9 @@ public sealed class LicenseService : ILicenseService
             return activate;
         }
 
-        // AlreadyActivated is treated like a full limit, matching ToCondition; the stale saved
+        // An AlreadyActivated answer arrives here as a full limit (ToCondition); the stale saved
         // record is reloaded and kept rather than cleared.
-        if (activate.State.Condition is LicenseCondition.ActivationLimitReached or LicenseCondition.AlreadyActivated)
+        if (activate.State.Condition is LicenseCondition.ActivationLimitReached)
         {
             var savedAfterFailure = await _store.LoadAsync(ct) ?? refreshedStored;
             var state = BuildState(

@@ -330,23 +330,25 @@ internal sealed class LicenseStore : ILicenseStore, ILicenseDiagnosticsSource
         var (licenseStateExists, licenseStateBytes, licenseStateModifiedAt) = TryGetFileInfo(_licensePath);
         var (secretExists, secretBytes, secretModifiedAt) = TryGetFileInfo(_secretPath);
 
-        return new LicenseStorageState(
-            Status: status,
-            Detail: detail,
-            DirectoryPath: _directory,
-            LicenseStatePath: _licensePath,
-            SecretPath: _secretPath,
-            DirectoryExists: Directory.Exists(_directory),
-            LicenseStateExists: licenseStateExists,
-            SecretExists: secretExists,
-            LicenseStateBytes: licenseStateBytes,
-            SecretBytes: secretBytes,
-            LicenseStateModifiedAt: licenseStateModifiedAt,
-            SecretModifiedAt: secretModifiedAt,
-            HasProtectedLicenseKey: stored is null ? null : !string.IsNullOrWhiteSpace(stored.ProtectedLicenseKey),
-            HasInstanceId: stored is null ? null : !string.IsNullOrWhiteSpace(stored.InstanceId),
-            HasSignature: stored is null ? null : !string.IsNullOrWhiteSpace(stored.Signature),
-            SignatureVersion: stored?.SchemaVersion);
+        return new LicenseStorageState
+        {
+            Status = status,
+            Detail = detail,
+            DirectoryPath = _directory,
+            LicenseStatePath = _licensePath,
+            SecretPath = _secretPath,
+            DirectoryExists = Directory.Exists(_directory),
+            LicenseStateExists = licenseStateExists,
+            SecretExists = secretExists,
+            LicenseStateBytes = licenseStateBytes,
+            SecretBytes = secretBytes,
+            LicenseStateModifiedAt = licenseStateModifiedAt,
+            SecretModifiedAt = secretModifiedAt,
+            HasProtectedLicenseKey = stored is null ? null : !string.IsNullOrWhiteSpace(stored.ProtectedLicenseKey),
+            HasInstanceId = stored is null ? null : !string.IsNullOrWhiteSpace(stored.InstanceId),
+            HasSignature = stored is null ? null : !string.IsNullOrWhiteSpace(stored.Signature),
+            SignatureVersion = stored?.SchemaVersion,
+        };
     }
 
     /// <summary>

@@ -55,6 +55,29 @@ public sealed record LicenseState
 
     public int? ActivationLimit { get; init; }
 
+    /// <summary>The activation's licence allows any number of devices (its limit is null).</summary>
+    public bool IsActivationLimitUnlimited { get; init; }
+
+    /// <summary>Whom the licence service's verified answer names as the licensee.</summary>
+    public string? KeyTowerLicensee { get; init; }
+
+    /// <summary>
+    /// A licensee text fit to show: control and format characters dropped and the ends trimmed;
+    /// null when nothing is left.
+    /// </summary>
+    public static string? CleanLicensee(string? text)
+    {
+        if (text is null)
+            return null;
+        var cleaned = new string(text.Where(ch => !char.IsControl(ch)
+            && char.GetUnicodeCategory(ch) != System.Globalization.UnicodeCategory.Format).ToArray()).Trim();
+        return cleaned.Length == 0 ? null : cleaned;
+    }
+
+    /// <summary>The customer's name when it has one, otherwise the email address.</summary>
+    public static string? PreferredLicensee(string? customerName, string? customerEmail) =>
+        CleanLicensee(customerName) ?? CleanLicensee(customerEmail);
+
     /// <summary>
     /// Usage is only treated as confirmed when both counts are known; a usage without a limit
     /// yields no summary line.

@@ -27,7 +27,7 @@ internal static class StudioLicensing
         var keyTowerDirectory = Path.Combine(StudioPaths.AppDataDirectory, "KeyTowerLicensing");
         var keyTower = new KeyTowerLicenseService(
             KeyTowerClient,
-            new Uri(KeyTowerOrigin),
+            LicenseConfiguration.Default.LicensingOrigin ?? new Uri(KeyTowerOrigin),
             KeyTowerSigningPublicKey,
             keyTowerDirectory,
             LicenseConfiguration.Default.StudioReleaseDate);
