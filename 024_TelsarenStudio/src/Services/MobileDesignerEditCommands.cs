@@ -1,4 +1,5 @@
 using Avalonia.Input;
+using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Models.MobileDesigner;
 using Telsaren.Studio.ViewModels;
 

@@ -12,6 +12,7 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.VisualTree;
 using Telsaren.Compiler;
+using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Models;
 
 namespace Telsaren.Studio.Services;

@@ -11,6 +11,7 @@ using Avalonia.Media;
 using Avalonia.Controls.Documents;
 using Avalonia.VisualTree;
 using Telsaren.Compiler;
+using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Models;
 using Telsaren.VM;
 

@@ -1,3 +1,4 @@
+using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Models;
 using Avalonia;
 using Avalonia.Controls;

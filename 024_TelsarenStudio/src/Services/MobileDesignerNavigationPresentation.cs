@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media.Imaging;
+using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Models;
 using System;
 using System.Collections.Generic;

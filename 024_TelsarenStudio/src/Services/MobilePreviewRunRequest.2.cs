@@ -1,3 +1,4 @@
+using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Models.MobileDesigner;
 
 namespace Telsaren.Studio.Services;

@@ -1,3 +1,4 @@
+using Telsaren.Mobile.Layout;
 using Telsaren.Runtime.Abstractions;
 using Telsaren.Studio.Models.MobileDesigner;
 using Avalonia.Threading;

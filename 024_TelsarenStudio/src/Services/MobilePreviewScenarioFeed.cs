@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Threading.Tasks;
+using Telsaren.Mobile.Layout;
 
 namespace Telsaren.Studio.Services;
 

@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Services.Licensing;
 using Telsaren.Studio.Services.MobileHost;
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Services;
 
 namespace Telsaren.Studio.ViewModels;

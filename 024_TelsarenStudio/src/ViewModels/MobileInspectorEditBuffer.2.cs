@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Models;
 
 namespace Telsaren.Studio.ViewModels;

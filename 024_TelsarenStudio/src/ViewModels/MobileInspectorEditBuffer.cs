@@ -1,4 +1,5 @@
 using System.Globalization;
+using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
 

@@ -1,4 +1,5 @@
 using System;
+using Telsaren.Mobile.Layout;
 
 namespace Telsaren.Studio.ViewModels;
 

@@ -4,6 +4,7 @@ using System.Linq;
 using Avalonia;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Models.MobileDesigner;
 
 namespace Telsaren.Studio.ViewModels;

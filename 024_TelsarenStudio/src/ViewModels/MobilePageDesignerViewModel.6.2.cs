@@ -1,4 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Models.MobileDesigner;
 using System.Collections.Generic;
 using System.Linq;

@@ -4,6 +4,7 @@ using Avalonia;
 using Avalonia.Data;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
+using Telsaren.Mobile.Layout;
 using Telsaren.Runtime.Abstractions;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Models.MobileDesigner;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Telsaren.Studio.Services;
+using Telsaren.Mobile.Layout;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Telsaren.Studio.ViewModels;

@@ -14,6 +14,7 @@ using AvaloniaPointerEventArgs = Avalonia.Input.PointerEventArgs;
 using DrawingImage = Avalonia.Media.IImage;
 using DrawingPoint = Avalonia.Point;
 using KeyEventArgs = Avalonia.Input.KeyEventArgs;
+using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Models.MobileDesigner;
 using Telsaren.Studio.Services;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Models.MobileDesigner;
 
 namespace Telsaren.Studio.ViewModels;

@@ -1,4 +1,5 @@
 using Telsaren.Studio.Services;
+using Telsaren.Mobile.Layout;
 
 namespace Telsaren.Studio.ViewModels;
 

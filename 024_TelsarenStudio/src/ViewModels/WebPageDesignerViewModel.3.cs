@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using Telsaren.Studio.Models;
+using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Models.WebLayout;
 using Telsaren.Studio.Services;
 using Telsaren.StdLib.Web.Controls;

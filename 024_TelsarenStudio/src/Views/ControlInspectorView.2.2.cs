@@ -10,6 +10,7 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
 using Markdown.Avalonia;
 using Telsaren.CompiledRuntime;
+using Telsaren.Mobile.Layout;
 using Telsaren.Studio.ViewModels;
 using System;
 using System.Collections.Generic;

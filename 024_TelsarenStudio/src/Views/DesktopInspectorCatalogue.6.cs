@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Telsaren.Mobile.Layout;
 using Telsaren.Studio;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.ViewModels;

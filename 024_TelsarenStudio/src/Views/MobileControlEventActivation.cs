@@ -1,3 +1,4 @@
+using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.ViewModels;
 using Avalonia.Controls;

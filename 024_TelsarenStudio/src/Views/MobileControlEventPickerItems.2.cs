@@ -1,5 +1,6 @@
 using System.Linq;
 using Telsaren.Compiler;
+using Telsaren.Mobile.Layout;
 using Telsaren.StdLib;
 using Telsaren.Studio.ViewModels;
 

@@ -1,4 +1,5 @@
 using Telsaren.Compiler;
+using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Services;
 using Telsaren.StdLib;
 

@@ -8,6 +8,7 @@ using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Threading;
+using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.ViewModels;
 

@@ -8,6 +8,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.VisualTree;
+using Telsaren.Mobile.Layout;
 using Telsaren.Studio.ViewModels;
 
 namespace Telsaren.Studio.Views;

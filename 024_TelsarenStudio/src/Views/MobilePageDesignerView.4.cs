@@ -7,6 +7,7 @@ using Avalonia.Media.Immutable;
 using Avalonia.Shapes;
 using Avalonia.Styling;
 using Telsaren.Compiler;
+using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Controls;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Models.MobileDesigner;

@@ -16,6 +16,7 @@ using AvaloniaEdit.Document;
 using AvaloniaEdit.Highlighting;
 using AvaloniaEdit.Highlighting.Xshd;
 using Markdown.Avalonia;
+using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Controls;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Models.MobileDesigner;

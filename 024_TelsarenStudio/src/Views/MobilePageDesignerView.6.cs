@@ -5,6 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Telsaren.Mobile.Layout;
 using AvalonBorder = Avalonia.Controls.Border;
 using AvalonColors = Avalonia.Media.Colors;
 using AvalonControl = Avalonia.Controls.Control;

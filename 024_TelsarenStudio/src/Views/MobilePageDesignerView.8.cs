@@ -12,6 +12,7 @@ using Telsaren.Studio.Controls;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Models.MobileDesigner;
 using Telsaren.Studio.ViewModels;
+using Telsaren.Mobile.Layout;
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls.Shapes;

@@ -8,6 +8,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
+using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Controls;
 using Telsaren.Studio.Models.MobileDesigner;
 using Telsaren.Studio.Services;

@@ -3,6 +3,7 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Controls;
 
 namespace Telsaren.Studio.Views;
