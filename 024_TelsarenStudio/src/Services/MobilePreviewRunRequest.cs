@@ -14,5 +14,5 @@ namespace Telsaren.Studio.Services;
 /// supplied.
 /// </summary>
 internal sealed record MobilePreviewRunRequest(Guid SolutionId, Guid ProjectId, MobileCompilationManifest Manifest,
-   MobileExecutionTarget Target = MobileExecutionTarget.PhysicalHostedPreview, BundledHost? VerifiedHost = null,
+   MobileExecutionTarget Target = MobileExecutionTarget.MobilePreview, BundledHost? VerifiedHost = null,
    MobilePreviewScenarioFeed? Scenarios = null);

@@ -22,7 +22,7 @@ internal static class MobileSimulatorDebugSession {
     ArgumentNullException.ThrowIfNull(request.Authorisation);
     ArgumentNullException.ThrowIfNull(function);
     // Only a physical iPhone needs the LAN path; simulators talk to the server over loopback.
-    var lan = request.Deployment.Context.Target == MobileExecutionTarget.IPhoneDevice;
+    var lan = request.Deployment.Context.Target == MobileExecutionTarget.IosDevice;
     var host = null as string;
     if (lan)
       host = TryResolveLanAddress() ?? throw new InvalidOperationException(

@@ -25,7 +25,7 @@ internal sealed class MobileSimulatorPresentation {
 
   internal async Task OpenAsync(MobileSimulatorRunRequest request, CancellationToken ct) {
     // Only the simulator target is presented; device runs return without doing anything.
-    if (request.Deployment.Context.Target != MobileExecutionTarget.IPhone) return;
+    if (request.Deployment.Context.Target != MobileExecutionTarget.IosSimulator) return;
     ct.ThrowIfCancellationRequested();
     // The id must parse as a GUID, so arbitrary text never reaches the URL built below.
     if (!Guid.TryParse(request.SimulatorId, out var id))

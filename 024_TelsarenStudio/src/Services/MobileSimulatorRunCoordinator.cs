@@ -74,7 +74,7 @@ sealed class MobileSimulatorRunCoordinator
         var context = request.Deployment.Context; var report = request.Report.Context;
         // Simulators are addressed by a GUID; a device identifier is accepted when it is 9 to 64
         // characters of hex digits and dashes.
-        bool validTarget = context.Target != MobileExecutionTarget.PhysicalIosDevice
+        bool validTarget = context.Target != MobileExecutionTarget.IosDevice
             ? Guid.TryParse(request.SimulatorId, out _)
             : request.SimulatorId.Length is
                 > 8 and <= 64 && request.SimulatorId.All(character =>
@@ -82,7 +82,7 @@ sealed class MobileSimulatorRunCoordinator
         // The readiness report must match this run's solution, project, target, configuration,
         // operation and compatibility revision, and be authoritative for this session and
         // fingerprint.
-        if (context.Target is not (MobileExecutionTarget.LocalIosSimulator or MobileExecutionTarget.PhysicalIosDevice) ||
+        if (context.Target is not (MobileExecutionTarget.IosSimulator or MobileExecutionTarget.IosDevice) ||
             !validTarget ||
             report.SolutionId != context.SolutionId || report.ProjectId != context.ProjectId ||
             report.Target != context.Target || report.Configuration != context.Configuration ||
@@ -196,18 +196,18 @@ sealed class MobileSimulatorRunCoordinator
                 {
                     return Error("mob.debug.start.failed",
                         "The app did not connect to Studio's debugger before the startup deadline. " +
-                        (context.Target == MobileExecutionTarget.PhysicalIosDevice
+                        (context.Target == MobileExecutionTarget.IosDevice
                             ? "Allow Local Network access on the device and keep it on the Mac's network, then run again to start a fresh session."
                             : "Run again to start a fresh session."));
                 }
             }
             // The simulator window is brought forward only for the simulator target, after any
             // debugger connection.
-            if (context.Target == MobileExecutionTarget.LocalIosSimulator)
+            if (context.Target == MobileExecutionTarget.IosSimulator)
                 await _presentSimulator(request, owned.Token).ConfigureAwait(false);
             owned.Token.ThrowIfCancellationRequested();
             onStarted?.Invoke();
-            progress?.Report(context.Target == MobileExecutionTarget.PhysicalIosDevice
+            progress?.Report(context.Target == MobileExecutionTarget.IosDevice
                 ? "Running on the selected iOS device..."
                 : "Running in the selected iOS simulator...");
             if (debugger == null)
@@ -264,7 +264,7 @@ sealed class MobileSimulatorRunCoordinator
 
     private async Task<int> WaitForExit(MobileSimulatorRunRequest request, int pid, CancellationToken ct)
     {
-        if (request.Deployment.Context.Target == MobileExecutionTarget.PhysicalIosDevice)
+        if (request.Deployment.Context.Target == MobileExecutionTarget.IosDevice)
         {
             // A device process cannot be watched from the Mac here, so the wait only ends through
             // cancellation; device runs without a debugger end by Stop or cancellation.
@@ -282,7 +282,7 @@ sealed class MobileSimulatorRunCoordinator
     }
     private async Task Terminate(MobileSimulatorRunRequest request, int pid, CancellationToken ct)
     {
-        if (request.Deployment.Context.Target == MobileExecutionTarget.PhysicalIosDevice)
+        if (request.Deployment.Context.Target == MobileExecutionTarget.IosDevice)
         {
             await TerminateOnDeviceAsync(request, pid, ct).ConfigureAwait(false);
             return;

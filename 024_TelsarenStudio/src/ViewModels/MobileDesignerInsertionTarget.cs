@@ -8,7 +8,7 @@ namespace Telsaren.Studio.ViewModels;
 /// row, column or expander that takes it, before (or after) the named sibling. No sibling
 /// appends it.
 /// </summary>
-internal sealed record MobileDesignerInsertionTarget(
+public sealed record MobileDesignerInsertionTarget(
     MobileLayoutGroupSlot Group,
     Guid? BeforeControlId,
     Guid? RowId = null,

@@ -24,7 +24,7 @@ public sealed class MobileDesignerSessionState
     /// <summary>An inspector edit not yet committed blocks selection and structure changes.</summary>
     public bool HasPendingInspectorEdit { get; set; }
 
-    internal MobileDesignerInsertionTarget? InsertionTarget { get; set; }
+    public MobileDesignerInsertionTarget? InsertionTarget { get; set; }
 }
 
 /// <summary>A layout notice as the designer lists it; one that names a control selects it when clicked.</summary>
@@ -35,3 +35,6 @@ public sealed class MobileNavigationDesignerSessionState
 {
     public Guid? SelectedNodeId { get; set; }
 }
+
+/// <summary>A source of the designer's control catalogue; the designer only keeps the list.</summary>
+internal sealed class CatalogueSource;

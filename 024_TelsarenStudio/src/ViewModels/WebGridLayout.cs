@@ -32,18 +32,18 @@ public static class WebGridMetrics
 
     /// <summary>The page column is a shared centered 100%/1200px coordinate system. The real surface and
     /// drag targets both call this, so the visible column, drop targets and outline cannot diverge.</summary>
-    public static double ContentWidth(WebBreakpoint breakpoint, double previewWidth, WebPageWidth pageWidth = WebPageWidth.Adaptive) =>
+    public static double ContentWidth(WebBreakpoint breakpoint, double previewWidth, WebPageWidth pageWidth = WebPageWidth.Contained) =>
         Math.Max(0, FrameWidth(previewWidth, pageWidth) - PagePadding * 2);
 
     /// <summary>
     /// Centres the frame, then insets by the padding: preview 1600 adaptive gives (1600 - 1200) / 2
     /// + 16 = 216; preview 800 gives 16.
     /// </summary>
-    public static double ContentLeft(double previewWidth, WebPageWidth pageWidth = WebPageWidth.Adaptive) =>
+    public static double ContentLeft(double previewWidth, WebPageWidth pageWidth = WebPageWidth.Contained) =>
         Math.Max(0, (previewWidth - FrameWidth(previewWidth, pageWidth)) / 2) + PagePadding;
 
     private static double FrameWidth(double previewWidth, WebPageWidth pageWidth) =>
-        pageWidth == WebPageWidth.Full ? previewWidth : Math.Min(previewWidth, MaxContentWidth);
+        pageWidth == WebPageWidth.FullWidth ? previewWidth : Math.Min(previewWidth, MaxContentWidth);
 
     /// <summary>
     /// Gaps sit only between columns: 12 columns over 1168 gives (1168 - 176) / 12 ≈ 82.67. A count
@@ -107,7 +107,7 @@ public static class WebGridMetrics
         double viewportWidth,
         WebControlModel? bar,
         WebNavigationFrame? frame,
-        WebPageWidth pageWidth = WebPageWidth.Adaptive)
+        WebPageWidth pageWidth = WebPageWidth.Contained)
     {
         double width = Math.Max(0, FrameWidth(viewportWidth, pageWidth) - PagePadding * 2);
         double left = ContentLeft(viewportWidth, pageWidth);

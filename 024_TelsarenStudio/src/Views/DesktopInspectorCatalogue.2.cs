@@ -595,7 +595,7 @@ namespace Telsaren.Studio.Views
                     ControlInspectorView.GetSharedColourPickerSelectedView(controls),
                     ControlInspectorView.GetSharedColourPickerPalette(controls),
                     showToolButton: true,
-                    toolTipMode: ColourPaletteToolTipMode.SubmittedColour,
+                    toolTipMode: ColourPaletteToolTipMode.ExactRgbaHex,
                     caption: "SelectedColour");
                 AddMultiBoolRow(Field("control.ShowAlpha"), controls,
                     c => c.ShowAlpha,

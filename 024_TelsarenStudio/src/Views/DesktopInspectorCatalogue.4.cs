@@ -365,7 +365,7 @@ internal sealed partial class DesktopInspectorCatalogue
         int pickerSelectedView = 0,
         int pickerPalette = 0,
         bool pickerShowsComponents = false,
-        ColourPaletteToolTipMode pickerToolTipMode = ColourPaletteToolTipMode.Minimal,
+        ColourPaletteToolTipMode pickerToolTipMode = ColourPaletteToolTipMode.ExactRgbaHex,
         double labelColumnWidth = 140)
     {
         Record(
@@ -642,7 +642,7 @@ internal sealed partial class DesktopInspectorCatalogue
         int pickerSelectedView = 0,
         int pickerPalette = 0,
         bool pickerShowsComponents = false,
-        ColourPaletteToolTipMode pickerToolTipMode = ColourPaletteToolTipMode.Minimal,
+        ColourPaletteToolTipMode pickerToolTipMode = ColourPaletteToolTipMode.ExactRgbaHex,
         double labelColumnWidth = 140,
         string? propertyName = null)
     {

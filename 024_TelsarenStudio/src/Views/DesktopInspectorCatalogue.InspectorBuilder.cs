@@ -466,7 +466,7 @@ internal sealed partial class DesktopInspectorCatalogue
                 ColourPickerViewMethods.FromName(control.ColourPickerSelectedView),
                 ColourPickerPaletteMethods.FromName(control.ColourPickerPalette),
                 includeAlpha: true,
-                toolTipMode: ColourPaletteToolTipMode.BracketParser);
+                toolTipMode: ColourPaletteToolTipMode.ExactRgbaHex);
             AddBoolRow(Field("control.ShowAlpha"), control.ShowAlpha, value => Setter(child => child.ShowAlpha = value));
             // The view and palette combos take their choices from the view model's name lists
             // rather than the field catalogue. Values are normalised both ways, like the other

@@ -691,7 +691,7 @@ public sealed class MobileControlInspectorView : UserControl
         0,
         0,
         false,
-        StdLib.Desktop.ColourPaletteToolTipMode.Everything);
+        StdLib.Desktop.ColourPaletteToolTipMode.NativeDisplayName);
       var flyout = new Flyout { Content = colourView, Placement = PlacementMode.Bottom };
       colourView.ColorChanged += (_, colorArgs) =>
       {

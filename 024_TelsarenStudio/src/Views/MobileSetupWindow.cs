@@ -386,7 +386,7 @@ public sealed class MobileSetupWindow : Window
             return;
         }
 
-        var focusTarget = _shownTarget == MobileExecutionTarget.IOSDevice ? "iOS Device" : "iOS Simulator";
+        var focusTarget = _shownTarget == MobileExecutionTarget.IosDevice ? "iOS Device" : "iOS Simulator";
         var checklist = new StackPanel { Spacing = 12 };
         _body.Children.Add(checklist);
         if (_exportReport?.Context.ExportMethod != MobileExportMethod.AppStoreConnect)
@@ -743,7 +743,7 @@ public sealed class MobileSetupWindow : Window
         // While a setup action runs, the simulator row shows Cancel and the progress text outside
         // the collapsed Details, so they stay visible.
         if (item.Area == MobileSetupArea.Simulator &&
-            _shownTarget == MobileExecutionTarget.IOSSimulator &&
+            _shownTarget == MobileExecutionTarget.IosSimulator &&
             _vm.MobileSetupActionRunning)
         {
             var actions = new StackPanel
@@ -838,7 +838,7 @@ public sealed class MobileSetupWindow : Window
     {
         // Simulator actions apply only to the simulator row while the iOS Simulator target is
         // shown.
-        if (item.Area != MobileSetupArea.Simulator || _shownTarget != MobileExecutionTarget.IOSSimulator) return;
+        if (item.Area != MobileSetupArea.Simulator || _shownTarget != MobileExecutionTarget.IosSimulator) return;
         // While an action runs, only Cancel is offered, so two setup actions cannot start at once.
         if (_vm.MobileSetupActionRunning)
         {
@@ -1472,8 +1472,8 @@ public sealed class MobileSetupWindow : Window
         _shownTarget = _targetSelector.SelectedIndex switch
         {
             0 => MobileExecutionTarget.MobilePreview,
-            1 => MobileExecutionTarget.IOSSimulator,
-            _ => MobileExecutionTarget.IOSDevice
+            1 => MobileExecutionTarget.IosSimulator,
+            _ => MobileExecutionTarget.IosDevice
         };
         // The check runs in the background. The immediate rebuild shows the Checking state, and
         // the check's finally block rebuilds again with the result.

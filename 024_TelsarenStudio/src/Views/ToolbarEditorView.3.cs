@@ -340,7 +340,7 @@ public partial class ToolbarEditorView : UserControl, IMenuToolbarClipboardEdito
     /// undo step and triggers no rebuild.
     /// </summary>
     private void ApplyMutation(Action mutation, string? selectionAfter,
-        IReadOnlyList<MenuToolbarHandlerCodeChange>? handlerChanges = null)
+        IReadOnlyList<ToolbarHandlerCodeChange>? handlerChanges = null)
     {
         if (_subscribedVm is null)
             return;
@@ -375,7 +375,7 @@ public partial class ToolbarEditorView : UserControl, IMenuToolbarClipboardEdito
         // through Redo before it is pushed, so layout and code undo together as one step.
         if (handlerChanges is { Count: > 0 })
         {
-            var action = new DeleteMenuToolbarNodeAction(
+            var action = new DeleteToolbarItemAction(
                 _mainVm,
                 _subscribedVm.SourceFile,
                 before,

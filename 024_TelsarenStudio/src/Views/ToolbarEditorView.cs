@@ -96,15 +96,15 @@ namespace Telsaren.Studio.Views
             var removedId = _selectedItemId;
             var codeChanges = deleteHandlers
                 ? PrepareDeletedItemHandlers(removedId)
-                : new List<MenuToolbarHandlerCodeChange>();
+                : new List<ToolbarHandlerCodeChange>();
             ApplyMutation(() => _document.RemoveItem(removedId), next, codeChanges);
         }
 
-        private List<MenuToolbarHandlerCodeChange> PrepareDeletedItemHandlers(string itemId)
+        private List<ToolbarHandlerCodeChange> PrepareDeletedItemHandlers(string itemId)
         {
             var project = _subscribedVm?.Project;
             if (project is null)
-                return new List<MenuToolbarHandlerCodeChange>();
+                return new List<ToolbarHandlerCodeChange>();
 
             var removed = new ToolbarDocument();
             removed.Items.Add(_document.FindItem(itemId)!);
@@ -132,7 +132,7 @@ namespace Telsaren.Studio.Views
                 })
                 .ToList();
 
-            var codeChanges = new List<MenuToolbarHandlerCodeChange>();
+            var codeChanges = new List<ToolbarHandlerCodeChange>();
             // Owner names are grouped and matched without regard to case, the same way survivors
             // are compared below, so "MainWindow" and "mainwindow" count as one owner.
             foreach (var ownerGroup in GetWindowBindings(removed).GroupBy(
