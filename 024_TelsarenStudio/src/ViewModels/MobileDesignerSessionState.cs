@@ -38,3 +38,9 @@ public sealed class MobileNavigationDesignerSessionState
 
 /// <summary>A source of the designer's control catalogue; the designer only keeps the list.</summary>
 internal sealed class CatalogueSource;
+
+/// <summary>What the designer carries from one layout pass to the next: the presentation it belongs to.</summary>
+internal sealed record MobileLayoutContinuityState(string PresentationKey)
+{
+    public static MobileLayoutContinuityState Empty { get; } = new("");
+}

@@ -18,6 +18,9 @@ namespace Telsaren.Studio.Views;
 public partial class WindowDesignerView : IDesignerMenuHost
 {
     private const double ToolbarIconSize = 15;
+
+    /// <summary>The window the designer's context menus and clipboard belong to.</summary>
+    public Window? MenuOwner => TopLevel.GetTopLevel(this) as Window;
     private Canvas? _canvas;
     private Border? _windowFrame;
     private ThemeVariantScope? _designerPreviewThemeScope;
