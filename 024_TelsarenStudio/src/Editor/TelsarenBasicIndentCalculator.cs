@@ -53,7 +53,7 @@ public partial class TelsarenBasicIndentCalculator
         {
             var line = document.GetLineByNumber(n);
             var text = document.GetText(line.Offset, line.Length);
-            var stripped = TelsarenBasicLexicalHelper.StripComment(text, ref inBlockComment);
+            var stripped = TelsarenLexicalHelper.StripComment(text, ref inBlockComment);
             var trimmed = stripped.TrimStart();
 
             // A blank or comment-only line takes the current block depth and ends any pending
@@ -287,7 +287,7 @@ public partial class TelsarenBasicIndentCalculator
         }
     }
 
-    private static string StripComment(string line) => TelsarenBasicLexicalHelper.StripComment(line);
+    private static string StripComment(string line) => TelsarenLexicalHelper.StripComment(line);
 
     private enum BlockKind
     {

@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Layout;
 using AvaloniaEdit.Rendering;
+using Telsaren.Studio.Views;
 
 namespace Telsaren.Studio.Editor;
 
@@ -10,17 +11,17 @@ namespace Telsaren.Studio.Editor;
 /// the correct pixel width so that subsequent inline elements (colorized text, etc.) are
 /// pushed right.
 /// </summary>
-public class TelsarenBasicIndentSpacerGenerator : VisualLineElementGenerator
+public class TelsarenIndentSpacerGenerator : VisualLineElementGenerator
 {
     /// <summary>
     /// Each indent level is this many space widths wide.
     /// </summary>
     private const int SpacesPerLevel = 2;
     
-    private readonly TelsarenBasicIndentCalculator _calculator;
+    private readonly TelsarenIndentCalculator _calculator;
     private bool _generatedForThisLine;
 
-    public TelsarenBasicIndentSpacerGenerator(TelsarenBasicIndentCalculator calculator)
+    internal TelsarenIndentSpacerGenerator(TelsarenIndentCalculator calculator)
     {
         _calculator = calculator;
     }
