@@ -88,8 +88,8 @@ public class ErrorSquiggleRenderer : IBackgroundRenderer
     private static IPen GetPenForMarker(ErrorMarker marker)
     {
         return marker.Severity == DiagnosticSeverity.Warning
-            ? EditorTheme.WarningSquigglePen
-            : EditorTheme.ErrorSquigglePen;
+            ? EditorTheme.WarningMarkerStroke
+            : EditorTheme.ErrorMarkerStroke;
     }
 
     private void DrawSquiggly(DrawingContext ctx, Rect rect, IPen pen)

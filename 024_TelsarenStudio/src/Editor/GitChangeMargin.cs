@@ -45,7 +45,7 @@ internal sealed class GitChangeMargin : AbstractMargin
             // line folded into the same visual line is not marked.
             var lineNumber = line.FirstDocumentLine.LineNumber;
             var change = getLineChange(lineNumber);
-            if (change == GitLineChangeKind.None)
+            if (change == GitLineChangeKind.Unchanged)
                 continue;
 
             // Visual tops are in document coordinates; subtracting the scroll offset gives the

@@ -265,14 +265,14 @@ public class MemberDocumentCache
     {
         // An abstract transition keys as a definition and any other transition as a handler, so
         // both can share a name.
-        if (member.Kind == MemberKind.Transition)
+        if (member.Kind == MemberKind.Event)
             return upperName + (member.IsAbstract
                 ? "#DEFINITION"
                 : "#HANDLER");
         if (member is MethodMemberInfo
-            && member.Kind is MemberKind.Field
+            && member.Kind is MemberKind.Sub
                            or MemberKind.ComputedProperty
-                           or MemberKind.TransitionCallback)
+                           or MemberKind.Function)
         {
             var opener = openerLineOverride ?? member.OpenerLine;
             return upperName

@@ -62,7 +62,7 @@ public static class SolutionFactory
         project.Sources.Add(new SourceFile
         {
             Name = "App",
-            Kind = SourceKind.App,
+            Kind = SourceKind.Class,
             Code = appCode,
             IsDirty = false
         });
@@ -95,7 +95,7 @@ public static class SolutionFactory
             project.Sources.Add(new SourceFile
             {
                 Name = "Page1",
-                Kind = SourceKind.CodeBehind,
+                Kind = SourceKind.WebPage,
                 Code = "Class Page1 Inherits WebPage\n\nEnd Class",
                 Layout = WebPageLayoutFactory.CreateEmpty("Page1"),
                 IsDirty = false

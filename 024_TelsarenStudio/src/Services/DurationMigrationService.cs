@@ -79,7 +79,7 @@ public sealed class DurationMigrationService
                 review.Add(ToReviewItem(
                     diagnostic,
                     fallback,
-                    fallback?.Safety ?? DiagnosticFixSafety.Manual,
+                    fallback?.Safety ?? DiagnosticFixSafety.RequiresReview,
                     fallback == null
                         ? "No behaviour-preserving automatic edit is available."
                         : "This edit requires review and is never included in Apply Safe Fixes."));
@@ -90,7 +90,7 @@ public sealed class DurationMigrationService
             // as its note.
             if (!TryValidateFix(safe, editableSources, out string validationError))
             {
-                review.Add(ToReviewItem(diagnostic, safe, DiagnosticFixSafety.Manual, validationError));
+                review.Add(ToReviewItem(diagnostic, safe, DiagnosticFixSafety.RequiresReview, validationError));
                 continue;
             }
 
@@ -115,7 +115,7 @@ public sealed class DurationMigrationService
             if (conflicted.Contains(index))
             {
                 review.Add(ToReviewItem(candidate.Diagnostic, candidate.Fix,
-                    DiagnosticFixSafety.Manual,
+                    DiagnosticFixSafety.RequiresReview,
                     "This safe edit overlaps another migration. Review the enclosing expression and reanalyse."));
             }
             else

@@ -14,10 +14,10 @@ internal static class ModuleSourceMovePolicy
 
     /// <summary>
     /// &amp;&amp; binds tighter than or inside the pattern test, so the name check applies to every
-    /// listed kind; only an App named "App" (any case) is excluded.
+    /// listed kind; only the class named "App" (any case) is excluded.
     /// </summary>
     internal static bool CanNest(SourceKind kind, string name) =>
-        kind is SourceKind.App or SourceKind.Class or SourceKind.Style or SourceKind.Enumeration or SourceKind.Theme && !(kind is SourceKind.App && name.Equals("App", StringComparison.OrdinalIgnoreCase));
+        kind is SourceKind.Class or SourceKind.Enum && !(kind is SourceKind.Class && name.Equals("App", StringComparison.OrdinalIgnoreCase));
 
     /// <summary>
     /// True when moving an enumeration into targetModule would clash by name, case-insensitively,
@@ -28,7 +28,7 @@ internal static class ModuleSourceMovePolicy
         SourceFile targetModule,
         IEnumerable<SourceFile> destinationSources)
     {
-        if (source.Kind != SourceKind.Enumeration)
+        if (source.Kind != SourceKind.Enum)
             return false;
         // A null parse result means no member-level collision is detected.
         if (new SourceMemberParser().Parse(targetModule.Code) is { } parsed &&

@@ -100,7 +100,7 @@ namespace Telsaren.Studio.Services
                     // The entry class may only move inside its own project, at top level and in
                     // App scope; it is never copied.
                     if (isCopy || sourceProject is null || sourceProject != target.Project ||
-                        parent is not null || scope != SourceBuildScope.App)
+                        parent is not null || scope != SourceBuildScope.Application)
                         throw new InvalidOperationException(
                             $"'{source.Name}' is the application entry class and cannot be transferred to this destination.");
                 }
@@ -166,14 +166,14 @@ namespace Telsaren.Studio.Services
                 // Maps each copied class or container's old qualified name to its new one, so
                 // copied views can retarget element names that refer to those types.
                 var copiedNames = snapshot.Sources
-                    .Where(source => source.Kind is SourceKind.Class or SourceKind.ContainerControl)
+                    .Where(source => source.Kind is SourceKind.Class or SourceKind.Container)
                     .ToDictionary(
                         source => source.QualifiedName,
                         source => NavigatorTransferSnapshot.QualifiedName(
                             candidatesByOriginalId[source.Id], parentMap),
                         StringComparer.OrdinalIgnoreCase);
                 foreach (var view in snapshot.Sources.Where(source =>
-                    source.Kind is SourceKind.Window or SourceKind.ContainerControl))
+                    source.Kind is SourceKind.Window or SourceKind.Container))
                 {
                     var file = files[view.Id];
                     if (string.IsNullOrWhiteSpace(file.Layout)) continue;
@@ -245,7 +245,7 @@ namespace Telsaren.Studio.Services
         {
             // Only Web sources carry navigationBar and targetWebPage references; any other layout
             // is returned as it is.
-            if (source.Kind is not (SourceKind.WebPage or SourceKind.WebContainer or SourceKind.WebDialog) ||
+            if (source.Kind is not (SourceKind.WebPage or SourceKind.WebContainer) ||
                 source.Layout is null)
                 return source.Layout;
             try
@@ -287,7 +287,7 @@ namespace Telsaren.Studio.Services
         {
             // Desktop-only kinds need a Desktop project; for shared code, every project must be
             // Desktop, and there must be at least one project.
-            if (source.Kind is SourceKind.Window or SourceKind.ContainerControl or SourceKind.MenuBar or SourceKind.Toolbar &&
+            if (source.Kind is SourceKind.Window or SourceKind.Container or SourceKind.MenuBar or SourceKind.Toolbar &&
                 ((target.Project is not null
                     ? target.Project.Type != ProjectType.Desktop
                     : target.Solution.Projects.Count == 0 || target.Solution.Projects.Any(project =>
@@ -297,9 +297,9 @@ namespace Telsaren.Studio.Services
                 throw new InvalidOperationException(
                     $"'{source.Name}' requires a Desktop application destination.");
             }
-            if (source.Kind is SourceKind.WebPage or SourceKind.WebContainer or SourceKind.WebDialog &&
+            if (source.Kind is SourceKind.WebPage or SourceKind.WebContainer &&
                 (target.Project?.Type != ProjectType.Web || parent is not null ||
-                 scope != SourceBuildScope.App))
+                 scope != SourceBuildScope.Application))
             {
                 throw new InvalidOperationException(
                     $"'{source.Name}' requires a Web application destination outside a module.");

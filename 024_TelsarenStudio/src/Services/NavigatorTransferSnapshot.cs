@@ -51,7 +51,7 @@ internal sealed record NavigatorTransferSnapshot(
                 source.Id.Any(char.IsControl) || !byId.TryAdd(source.Id, source) ||
                 source.Name is null || !SourceFileNameRules.IsValidSourceItemName(source.Name) ||
                 !Enum.IsDefined(source.Kind) || !Enum.IsDefined(source.BuildScope) ||
-                (source.BuildScope == SourceBuildScope.TestOnly && !SourceFile.SupportsTestScope(source.Kind)) ||
+                (source.BuildScope == SourceBuildScope.Test && !SourceFile.SupportsTestScope(source.Kind)) ||
                 source.Code is null || source.ParentId is null || source.Namespace is null || source.QualifiedName is null ||
                 !ValidNamespace(source.Namespace) || !ValidNamespace(source.QualifiedName) || source.Notes.IsDefault || source.InspectorBehaviour.IsDefault ||
                 source.Notes.Length > MaximumSources || source.InspectorBehaviour.Length > MaximumSources ||
@@ -61,7 +61,6 @@ internal sealed record NavigatorTransferSnapshot(
                 !ValidSize(source.DesignerDefaultWidth) || !ValidSize(source.DesignerDefaultHeight))
                 throw new InvalidOperationException("A copied source has invalid identity, kind, scope or authored metadata.");
             ValidatePath(source.Folder);
-            if (source.Kind is not (SourceKind.Resource or SourceKind.Document))
             {
                 // The declared type name and keyword must match the snapshot's Name and Kind, so a
                 // paste cannot create a file whose code disagrees with its metadata. When the
