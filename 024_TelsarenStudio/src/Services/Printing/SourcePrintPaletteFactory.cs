@@ -34,7 +34,7 @@ internal static class SourcePrintPaletteFactory
         SourcePrintColourMode mode, bool isEditorDark)
     {
         // This mode prints black on white; there is no per-token colour.
-        if (mode == SourcePrintColourMode.Extension)
+        if (mode == SourcePrintColourMode.Monochrome)
         {
             return new SourcePrintPalette(
                 PaperColour, BaseTextColour, GutterTextColour,
