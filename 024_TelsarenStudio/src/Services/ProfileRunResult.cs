@@ -9,5 +9,5 @@ namespace Telsaren.Studio.Services;
 /// </summary>
 public sealed record ProfileRunResult(
     IReadOnlyList<CompilationError> Errors,
-    bool UserCancelled = false,
+    bool WasCancelled = false,
     ProfileReport? Report = null);

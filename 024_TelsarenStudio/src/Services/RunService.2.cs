@@ -239,7 +239,7 @@ internal sealed partial class RunService
                 // Cancellation and termination race through TrySetResult, and whichever completes
                 // first decides the result.
                 using var registration = ct.Register(() => resultTcs.TrySetResult(new ProfileRunResult([],
-                    Cancelled: true, null)));
+                    WasCancelled: true, null)));
                 return await resultTcs.Task.ConfigureAwait(false);
 
                 void OnOutputReceived(string text, bool error)

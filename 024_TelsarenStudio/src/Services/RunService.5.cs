@@ -43,7 +43,7 @@ internal sealed partial class RunService
     private async Task<RunResult> RunAsync(
         ProjectType projectType,
         TelsarenFunction? function,
-        XojoProject project,
+        TelsarenProject project,
         CompiledOperationArtifact? artifact,
         BuildSettings buildSettings,
         string? remoteHost,

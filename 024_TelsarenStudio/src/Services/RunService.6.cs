@@ -194,7 +194,7 @@ internal sealed partial class RunService
                                 "", 0, 0)
                         }
                         : new List<CompilationError>(),
-                    Cancelled: true,
+                    WasCancelled: true,
                     report));
             });
         }

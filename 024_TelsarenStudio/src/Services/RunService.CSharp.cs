@@ -77,7 +77,7 @@ internal sealed partial class RunService
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
-                return new ProfileRunResult([], UserCancelled: true);
+                return new ProfileRunResult([], WasCancelled: true);
             }
             catch (CompiledOperationException ex)
             {
@@ -103,7 +103,7 @@ internal sealed partial class RunService
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
-                return new ProfileRunResult([], UserCancelled: true);
+                return new ProfileRunResult([], WasCancelled: true);
             }
             catch (Exception ex)
             {
@@ -123,7 +123,7 @@ internal sealed partial class RunService
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
-                return new ProfileRunResult([], UserCancelled: true);
+                return new ProfileRunResult([], WasCancelled: true);
             }
             // A cancelled compile can come back as errors rather than an exception. Passing the
             // token state lets the caller tell that apart from a real failure.
@@ -136,7 +136,7 @@ internal sealed partial class RunService
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
-                return new ProfileRunResult([], UserCancelled: true);
+                return new ProfileRunResult([], WasCancelled: true);
             }
         }
         progress?.Report($"Connecting to {remoteHost}:{remotePort}...");
@@ -152,7 +152,7 @@ internal sealed partial class RunService
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
-            return new ProfileRunResult([], UserCancelled: true);
+            return new ProfileRunResult([], WasCancelled: true);
         }
         catch (Exception ex)
         {
@@ -272,7 +272,7 @@ internal sealed partial class RunService
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
-            return new ProfileRunResult([], UserCancelled: true);
+            return new ProfileRunResult([], WasCancelled: true);
         }
         catch (Exception ex)
         {
