@@ -70,7 +70,7 @@ internal static class CompiledOperationCompiler
         {
             // The C# backend only tests checked Command Line projects; other backends fall through
             // to the generic snapshot below.
-            if (compilation.Manifest?.ProjectType != Telsaren.Compiler.CompilationTargetKind.CommandLine
+            if (compilation.Manifest?.ProjectType != Telsaren.Testing.TestProjectKind.Console
                 || compilation.Programme is null)
                 throw new InvalidOperationException(
                     "C# tests currently require a checked Command Line project.");
@@ -81,10 +81,10 @@ internal static class CompiledOperationCompiler
             // Debug runs compile with breakpoint instrumentation; the build runs off the calling
             // thread.
             CompiledImage image = await Task.Run(() => Build(compilation.Programme,
-                debug ? CompiledInstrumentation.Breakpoints
+                debug ? CompiledInstrumentation.Debug
                     : CompiledInstrumentation.None, cancellation), cancellation);
             return await TestSnapshotBundle.CreateAsync(
-                compilation, image.Serialize(), Telsaren.Studio.Models.CSharpCompiler.EngineId,
+                compilation, image.Serialize(), CompiledImage.RuntimeAbi,
                 captured, cancellation);
         }
         return await TestSnapshotBundle.CreateAsync(compilation, cancellation);

@@ -123,7 +123,7 @@ public sealed partial class TestHostBroker
             // Fail-fast only looks at the results of the latest batch, so tests already consumed
             // by that batch keep their real status.
             if (request.FailFast && outcome.Results.Any(result =>
-                    result.Status is TestResultStatus.Failed or TestResultStatus.Error or TestResultStatus.Timeout))
+                    result.Status is TestResultStatus.Failed or TestResultStatus.Error or TestResultStatus.TimedOut))
             {
                 while (nextTestIndex < selected.Count)
                 {
