@@ -5,6 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
@@ -15,7 +16,7 @@ using Telsaren.Studio.Services;
 
 namespace Telsaren.Studio.Views;
 
-public partial class MethodEditorView : UserControl, Services.IEditorLineNavigator
+public partial class MethodEditorView : UserControl, IEditorLineNavigator
 {
     /// <summary>
     /// Assigned only in InitializeComponent; these fields are null until it runs.
@@ -154,7 +155,7 @@ public partial class MethodEditorView : UserControl, Services.IEditorLineNavigat
         BindTo(row, IsVisibleProperty, "IsExtensionMethodSelected");
         row.Children.Add(CreateLabel("Extends Type:"));
 
-        ExtendsTypeField = Register(nameScope, new TypeAutoCompleteBox { Watermark = "String" }, "ExtendsTypeField");
+        ExtendsTypeField = Register(nameScope, new TypeAutoCompleteBox { PlaceholderText = "String" }, "ExtendsTypeField");
         Grid.SetColumn(ExtendsTypeField, 1);
         BindTo(ExtendsTypeField, TypeAutoCompleteBox.TextProperty, "MethodExtendsType");
         row.Children.Add(ExtendsTypeField);
@@ -286,7 +287,7 @@ public partial class MethodEditorView : UserControl, Services.IEditorLineNavigat
             VerticalAlignment = VerticalAlignment.Center,
         }, "ReturnTypeField");
         BindTo(ReturnTypeField, TypeAutoCompleteBox.TextProperty, "MethodReturnType");
-        BindTo(ReturnTypeField, TypeAutoCompleteBox.WatermarkProperty, "TypeFieldWatermark");
+        BindTo(ReturnTypeField, TypeAutoCompleteBox.PlaceholderTextProperty, "TypeFieldWatermark");
         // Hidden together with its label for constructors and destructors.
         BindTo(ReturnTypeField, IsVisibleProperty, "!IsConstructorOrDestructor");
         optionsPanel.Children.Add(ReturnTypeField);
