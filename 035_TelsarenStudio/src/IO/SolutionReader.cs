@@ -61,6 +61,7 @@ public static class SolutionReader
         compatibility.Inspect(filePath);
         var solution = LoadCore(filePath);
         compatibility.InspectOwnedState(solution, filePath);
+        solution.Compatibility = compatibility.Result;
         // Only the files seen in the first snapshot are compared. The baseline is passed in so the
         // second capture can be checked against it.
         var afterLoad = SolutionDiskSnapshot.Capture(

@@ -7,4 +7,7 @@ public enum CompilationTarget
 {
     Application = 0,
     Test = 1,
+    // Names other callers use for the application compilation.
+    Run = Application,
+    Debug = Application,
 }
