@@ -17,4 +17,7 @@ public enum SourceKind
     MobilePage = 9,
     NavigationBar = 10,
     WebContainer = 11,
+    // Names other callers use for the same kinds.
+    Designer = Container,
+    WebControl = WebContainer,
 }
