@@ -114,6 +114,13 @@ namespace Telsaren.Studio.ViewModels
             MarkWatchesDirty();
         }
 
+        [RelayCommand]
+        private void RemoveWatch(WatchExpressionEntry? entry)
+        {
+            if (entry == null) return;
+            Watches.Remove(entry);
+            MarkWatchesDirty();
+        }
 
         [RelayCommand]
         private void ClearWatches()
@@ -613,6 +620,19 @@ namespace Telsaren.Studio.ViewModels
             Dispatcher.UIThread.Post(apply);
         }
 
+        [RelayCommand]
+        private async Task RunAllTestsActiveProjectAsync()
+        {
+            if (ActiveProject == null) return;
+            await RunTestsAsync([ActiveProject]);
+        }
+
+        [RelayCommand]
+        private async Task RunAllTestsSolutionAsync()
+        {
+            if (CurrentSolution == null) return;
+            await RunTestsAsync(CurrentSolution.Projects.ToArray());
+        }
 
         internal async Task RunTestsForNavigatorNodeAsync(NavigatorNodeViewModel node, bool debug)
         {
@@ -644,6 +664,18 @@ namespace Telsaren.Studio.ViewModels
             await RunTestsAsync([project], filter, debug: debug);
         }
 
+        [RelayCommand]
+        private async Task RunSelectedTestAsync()
+        {
+            var descriptor = TestExplorer.SelectedNode?.Descriptor;
+            if (descriptor == null || CurrentSolution == null) return;
+            var project = CurrentSolution.Projects.FirstOrDefault(candidate => candidate.Id == descriptor.ProjectId);
+            if (project == null) return;
+            await RunTestsAsync([project], new Dictionary<string, IReadOnlyList<string>>
+            {
+                [project.Id] = [descriptor.StableId]
+            });
+        }
 
         [RelayCommand]
         private async Task RerunFailedTestsAsync()
@@ -670,5 +702,21 @@ namespace Telsaren.Studio.ViewModels
             await RunTestsAsync(projects, byProject);
         }
 
+        [RelayCommand]
+        private async Task RunTestAtCaretAsync()
+        {
+            var descriptor = await ResolveTestAtCaretAsync();
+            if (descriptor == null || CurrentSolution == null)
+            {
+                StatusText = "No discovered test is at the caret.";
+                FocusTestExplorer();
+                return;
+            }
+            var project = CurrentSolution.Projects.First(candidate => candidate.Id == descriptor.ProjectId);
+            await RunTestsAsync([project], new Dictionary<string, IReadOnlyList<string>>
+            {
+                [project.Id] = [descriptor.StableId]
+            });
+        }
     }
 }

@@ -37,7 +37,34 @@ namespace Telsaren.Studio.ViewModels;
 
 public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsyncDisposable
 {
+    [RelayCommand]
+    private async Task DebugTestAtCaretAsync()
+    {
+        var descriptor = await ResolveTestAtCaretAsync();
+        if (descriptor == null || CurrentSolution == null)
+        {
+            StatusText = "No discovered test is at the caret.";
+            FocusTestExplorer();
+            return;
+        }
+        // The search descends only project, class and test levels. If no node matches,
+        // SelectedNode becomes null and the debug call below does nothing.
+        TestExplorer.SelectedNode = TestExplorer.RootNodes
+            .SelectMany(project => project.Children)
+            .SelectMany(testClass => testClass.Children)
+            .FirstOrDefault(node => node.StableId == descriptor.StableId);
+        await DebugSelectedTestAsync();
+    }
 
+    [RelayCommand]
+    private async Task DebugSelectedTestAsync()
+    {
+        var descriptor = TestExplorer.SelectedNode?.Descriptor;
+        if (descriptor == null || CurrentSolution == null) return;
+        var project = CurrentSolution.Projects.FirstOrDefault(candidate => candidate.Id == descriptor.ProjectId);
+        if (project == null) return;
+        await RunTestsAsync([project], new Dictionary<string, IReadOnlyList<string>> { [project.Id] = [descriptor.StableId] }, debug: true);
+    }
 
     [RelayCommand]
     private void StopTests()
@@ -48,6 +75,13 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         StatusText = "Stopping tests…";
     }
 
+    [RelayCommand]
+    private void OpenSelectedTestDeclaration()
+    {
+        var descriptor = TestExplorer.SelectedNode?.Descriptor;
+        if (descriptor != null)
+            NavigateToFile(descriptor.SourceKey, descriptor.Line);
+    }
 
     [RelayCommand]
     private async Task CopySelectedTestFailureAsync()

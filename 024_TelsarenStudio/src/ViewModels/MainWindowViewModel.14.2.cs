@@ -196,8 +196,8 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 
     private async Task ExecutePackagingWorkflowAsync(
         bool isPublish,
-        WindowsPublishFormat windowsPublishFormat = WindowsPublishFormat.DefaultInstaller,
-        LinuxPublishFormat linuxPublishFormat = LinuxPublishFormat.DefaultArtifact,
+        WindowsPublishFormat windowsPublishFormat = WindowsPublishFormat.Msix,
+        LinuxPublishFormat linuxPublishFormat = LinuxPublishFormat.AppImage,
         WebPublishSettings? webPublishing = null)
     {
         var operationLabel = isPublish ? "Publish" : "Build";
@@ -562,6 +562,18 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         _debugSession?.Continue();
     }
     
+    [RelayCommand]
+    private void ResumePauseDebugging()
+    {
+        if (!IsRunning) return;
+        if (IsPaused)
+        {
+            ContinueExecution();
+        }
+        else {
+            Pause();
+        }
+    }
 
     [RelayCommand]
     private void Pause()
@@ -570,6 +582,26 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         _debugSession?.Pause();
     }
 
+    [RelayCommand]
+    private void StepOver()
+    {
+        if (!IsPaused || !CanStep) return;
+        _debugSession?.StepOver();
+    }
+
+    [RelayCommand]
+    private void StepInto()
+    {
+        if (!IsPaused || !CanStep) return;
+        _debugSession?.StepInto();
+    }
+
+    [RelayCommand]
+    private void StepOut()
+    {
+        if (!IsPaused || !CanStep) return;
+        _debugSession?.StepOut();
+    }
 
     public async Task EvaluateComputedPropertyAsync(LocalVariableEntry entry)
     {
@@ -778,6 +810,8 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
     [RelayCommand]
     private void ShowBreakpointsPanel() => ShowBottomPanel(3);
 
+    [RelayCommand]
+    private void ShowSearchPanel() => ShowBottomPanel(4);
 
     [RelayCommand]
     private void ShowSymbolInfoPanel() => ShowBottomPanel(5);
@@ -796,6 +830,12 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         IsBottomPanelCollapsed = false;
     }
 
+    [RelayCommand]
+    private void ClearProfileSessions()
+    {
+        ProfileSessions.Clear();
+        SelectedProfileSession = null;
+    }
 
     internal void NavigateToProfileMethod(ProfileMethodResult? method)
     {

@@ -559,6 +559,13 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
     public bool HasWatches => Watches.Count > 0;
     public string WatchesToggleText => $"Watches ({Watches.Count})";
     public bool CanAddWatch => !string.IsNullOrWhiteSpace(WatchExpressionText);
+    /// <summary>
+    /// A watchpoint needs both an expression and an expected value. Whitespace alone counts as
+    /// missing.
+    /// </summary>
+    public bool CanAddWatchpoint =>
+        !string.IsNullOrWhiteSpace(WatchpointExpressionText) &&
+        !string.IsNullOrWhiteSpace(WatchpointExpectedValueText);
 
     /// <summary>
     /// Builds the license service from StudioLicensing and passes it on.

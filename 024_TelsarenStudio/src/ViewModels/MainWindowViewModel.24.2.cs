@@ -19,6 +19,11 @@ namespace Telsaren.Studio.ViewModels;
 
 public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsyncDisposable
 {
+	[RelayCommand(CanExecute = nameof(CanAddWebRequestHandler))] private void AddWebRequestHandler() => AddNativeDecl("webrequesthandler", ".DeclareWebRequestHandler()");
+	[RelayCommand(CanExecute = nameof(CanAddDesktopSource))] private void AddContainer() => AddNativeDecl("container", ".DeclareContainer(\"Name\")");
+	[RelayCommand(CanExecute = nameof(CanAddDesktopSource))] private void AddMenuBar() => AddNativeDecl("menubar", ".DeclareMenu(\"Name\")");
+	[RelayCommand(CanExecute = nameof(CanAddDesktopSource))] private void AddToolbar() => AddNativeDecl("toolbar", ".DeclareToolbar(\"Name\")");
+	[RelayCommand(CanExecute = nameof(CanAddWatch))] private void AddWatch() => AddNativeDecl("watch", ".DeclareWatch(nil, Label: \"Watch\")");
 
 	[RelayCommand]
 	private void RemoveWatch(WatchExpressionEntry? watch)
@@ -42,6 +47,11 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 		}
 	}
 
+	[RelayCommand] private void ClearWatches() { ExpressionWatches.Clear(); _lastWatchValues.Clear(); }
+
+	[RelayCommand] private void ShowDebuggerVariables() { ShowBottomPanel = true; SelectedBottomPanel = "Variables"; }
+	[RelayCommand] private void ShowDebuggerWatches() { ShowBottomPanel = true; SelectedBottomPanel = "Watches"; }
+	[RelayCommand] private void ShowDebuggerWatchpoints() { ShowBottomPanel = true; SelectedBottomPanel = "Watchpoints"; }
 
 	/// <summary>
 	/// Watchpoints apply only to User or Output variables while debugging. Names starting with
@@ -52,6 +62,46 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 		&& SelectedVariable.Classification is VariableClassification.User or VariableClassification.Output
 		&& !SelectedVariable.Name.StartsWith("self", StringComparison.Ordinal);
 
+	[RelayCommand(CanExecute = nameof(CanAddWatchpoint))]
+	private void AddWatchpoint()
+	{
+		if (SelectedVariable is null) return;
+		Debugger.SetWatchpoint(SelectedVariable.Name);
+		ShowBottomPanel = true;
+		SelectedBottomPanel = "Watchpoints";
+	}
+
+	[RelayCommand]
+	private void RemoveWatchpoint(WatchpointEntry? wp)
+	{
+		if (wp is null) return;
+		Debugger.RemoveWatchpoint(wp.VarName);
+	}
+
+	[RelayCommand]
+	private void ToggleBreakpointMenu()
+	{
+		ShowBottomPanel = true;
+		SelectedBottomPanel = "Breakpoints";
+	}
+
+	[RelayCommand]
+	private void ClearAllBreakpoints()
+	{
+		_externalBreakpoints.Clear();
+		// Only the current document's external breakpoint lines are dropped. Entries for other
+		// files in _externalBreakpointLinesByFile stay.
+		if (DocPath is not null) _externalBreakpointLinesByFile.Remove(NormalizeDocPath(DocPath));
+		// Pushes the emptied set to the debugger so it stops honouring the removed lines.
+		SyncBreakpointsToDebugger();
+	}
+
+	[RelayCommand]
+	private void ShowAllBreakpoints()
+	{
+		ShowBottomPanel = true;
+		SelectedBottomPanel = "Breakpoints";
+	}
 
 	#region Test explorer commands
 
@@ -137,6 +187,32 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 		await StartTestRunAsync(TestScope.SingleTest, new[] { debugItem }, inDebugger: true);
 	}
 
+	/// <summary>
+	/// Re-runs every test that the previous run reported as failed.
+	/// </summary>
+	[RelayCommand]
+	private async Task RerunFailedTestsAsync()
+	{
+		// Relies on the node states left by the previous run. After a fresh discovery with no run,
+		// nothing is Failed and the command only prints a hint.
+		var failed = TestProjects
+			.SelectMany(p => p.Tests)
+			.Where(t => t.State == TestNodeState.Failed)
+			.ToList();
+		if (failed.Count == 0)
+		{
+			AppendOutput("No failed tests to re-run. Run the suite first.");
+			return;
+		}
+		var items = failed.Select(t => new TestPlanItem
+		{
+			FilePath = t.ProjectPath,
+			FullyQualifiedName = t.DeclTypeName,
+			DisplayName = t.Name,
+		}).ToList();
+		var results = await StartTestRunAsync(TestScope.SingleTest, items);
+		if (results.Count > 0) _ = WriteTestReportIfConfiguredAsync(results);
+	}
 
 	[RelayCommand]
 	private async Task RunSelectedTestAsync()
@@ -238,6 +314,8 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 		await StartTestRunAsync(TestScope.SingleTest, new[] { item }, inDebugger: true);
 	}
 
+	[RelayCommand]
+	private void StopTests() => StopTestRun();
 
 	[RelayCommand]
 	private void OpenSelectedTestDeclaration()
@@ -263,6 +341,9 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 		}
 	}
 
+	[RelayCommand] private async Task CopySelectedTestFailureAsync() => await CopySelectedTestFieldAsync(t => t.ErrorText);
+	[RelayCommand] private async Task CopySelectedTestNameAsync() => await CopySelectedTestFieldAsync(t => t.Name);
+	[RelayCommand] private async Task CopySelectedTestCliFilterAsync() => await CopySelectedTestFieldAsync(t => t.FullyQualifiedName);
 
 	private async Task CopySelectedTestFieldAsync(Func<TestCaseNode, string> picker)
 	{
@@ -288,13 +369,32 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 	/// progress.
 	/// </summary>
 	private bool CanRun => !IsRunning && !IsBuilding && ActiveProject != null;
+	[RelayCommand(CanExecute=nameof(CanRun))] private async Task RunAsync() => await RunAsync(null);
+	[RelayCommand] private async Task RunRemotelyAsync(RunTargetItem? target) => await RunRemotelyAsync(target, null);
+	[RelayCommand] private async Task ProfileAppAsync() => await ProfileAppAsync(null);
+	[RelayCommand] private async Task ProfileRemotelyAsync(RunTargetItem? target) => await ProfileRemotelyAsync(target, null);
+	[RelayCommand] private void Stop() => StopProcess();
 	/// <summary>
 	/// Opening the web app needs a running local web target and a non-blank URL.
 	/// </summary>
 	private bool CanOpenWebApp => IsRunning && RunTargetMode == RunTargetModes.LocalWeb && !string.IsNullOrWhiteSpace(WebAppUrlText);
+	[RelayCommand(CanExecute = nameof(CanOpenWebApp))] private void OpenWebApp() => OpenWebApp(null);
+	private bool CanCancelBuild => IsBuilding && _buildCts is not null;
+	[RelayCommand(CanExecute=nameof(CanCancelBuild))] private void CancelBuild() => CancelBuildCore();
 	private bool CanBuild => !IsRunning && !IsBuilding && ActiveProject is not null;
+	[RelayCommand(CanExecute=nameof(CanBuild))] private async Task BuildAsync() => await BuildCommandAsync();
 	private bool CanPublish => !IsRunning && !IsBuilding && ActiveProject is not null;
+	[RelayCommand(CanExecute=nameof(CanPublish))] private async Task PublishAsync() => await PublishCoreAsync();
 
+	// Debug/run control commands
+	[RelayCommand]
+	private void ContinueExecution()
+	{
+		// Let the control channel clear the active tab's snapshot AFTER the
+		// VM acknowledges resume, so the editor marker survives the UI call
+		// and the next stop repaints.
+		Debugger.Continue();
+	}
 
 	[RelayCommand]
 	private void ResumePauseDebugging()
@@ -345,6 +445,8 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 			Debugger.Pause();
 	}
 
+	[RelayCommand]
+	private void Pause() => Debugger.Pause();
 
 	[RelayCommand]
 	private void StepOver()
@@ -385,12 +487,46 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 		Debugger.StepOut();
 	}
 
+	[RelayCommand]
+	private async Task RunToCursorAsync()
+	{
+		// Same layout settling as StepOver, so the scroll driven by the step token sees a stable
+		// viewport.
+		if (Dispatcher.UIThread.CheckAccess())
+			Dispatcher.UIThread.RunJobs(DispatcherPriority.Loaded);
+		await Debugger.RunToCursorAsync();
+	}
 
+	[RelayCommand]
+	private void SelectBottomPanel(string? panel)
+	{
+		// A null or empty key leaves the panel state unchanged instead of selecting a blank tab.
+		if (string.IsNullOrEmpty(panel)) return;
+		ShowBottomPanel = true;
+		SelectedBottomPanel = panel;
+	}
+
+	[RelayCommand] private void ShowOutputPanel() { ShowBottomPanel = true; SelectedBottomPanel = "Output"; }
+	[RelayCommand] private void ShowErrorsPanel() { ShowBottomPanel = true; SelectedBottomPanel = "Errors"; }
+	[RelayCommand] private void ShowDebuggerPanel() { ShowBottomPanel = true; SelectedBottomPanel = "Debugger"; }
+	[RelayCommand] private void ShowBreakpointsPanel() { ShowBottomPanel = true; SelectedBottomPanel = "Breakpoints"; }
 	/// <summary>
 	/// This panel is keyed by its view-model type name rather than a literal, so a rename changes
 	/// the key.
 	/// </summary>
 	[RelayCommand] private void ShowSearchPanel() { ShowBottomPanel = true; SelectedBottomPanel = nameof(SearchPanelViewModel); }
+	[RelayCommand] private void ShowSymbolInfoPanel() { ShowBottomPanel = true; SelectedBottomPanel = "SymbolInfo"; }
+	[RelayCommand] private void ShowPragmasPanel() { ShowBottomPanel = true; SelectedBottomPanel = "Pragmas"; }
+	[RelayCommand] private void ShowProfilerPanel() { ShowBottomPanel = true; SelectedBottomPanel = "Profiler"; }
+	[RelayCommand] private void FocusTestExplorer()
+	{
+		ShowBottomPanel = true;
+		SelectedBottomPanel = "TestExplorer";
+		TestActiveTab = TestActiveTabChoice.Explorer;
+		// Each focus triggers a new discovery, which RunTestAtCaretAsync waits on through
+		// TestDiscoveryInProgress.
+		RequestTestsRefresh();
+	}
 	#region Profiler panel commands
 
 	/// <summary>

@@ -254,7 +254,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         {
             if (!isPublish)
             {
-                await ExecutePackagingWorkflowAsync(false, Services.WindowsPublishFormat.Folder, Services.LinuxPublishFormat.Folder, null);
+                await ExecutePackagingWorkflowAsync(false, Services.WindowsPublishFormat.UnpackagedFolder, Services.LinuxPublishFormat.PortableArchive, null);
                 return;
             }
 
@@ -267,7 +267,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
             // options.
             var dialogResult = RequestPublishDialog is { } requestPublishDialog
                 ? await requestPublishDialog(project, solution.FilePath)
-                : new PublishDialogResult(true, Services.WindowsPublishFormat.Folder, Services.LinuxPublishFormat.Folder, null);
+                : new PublishDialogResult(true, Services.WindowsPublishFormat.UnpackagedFolder, Services.LinuxPublishFormat.PortableArchive, null);
             // If the solution or application project was replaced while the dialog was open, the
             // publish is treated as cancelled rather than applied to the new one.
             if (!dialogResult.Confirmed

@@ -28,6 +28,14 @@ public partial class MainWindowViewModel
 
     public bool HasActiveDebugSession => IsRunning && _debugSession is not null;
 
+    public bool CanRun => !IsRunBusy && !IsBuilding && ApplicationProject is not null;
+
+    public bool CanOpenWebApp => IsRunning && !string.IsNullOrWhiteSpace(_activeWebAppLaunchUrl);
+
+    public bool CanBuild => !IsRunBusy && !IsBuilding && ApplicationProject is not null;
+
+    public bool CanPublish => !IsRunBusy && !IsBuilding && ApplicationProject is not null;
+
     public bool IsRunToolbarStopState => IsRunBusy;
 
     public bool CanUseRunToolbar => IsRunToolbarStopState ? CanStopDebugging : CanRun;
