@@ -27,6 +27,7 @@ using Telsaren.Studio.Services.Licensing;
 using Telsaren.Studio.Services.MobileHost;
 using Telsaren.Studio.Services.MobilePublishing;
 using Telsaren.WorkerProtocol;
+using MobileReadinessReport = Telsaren.Studio.Services.MobileHost.MobileReadinessReport;
 
 namespace Telsaren.Studio.ViewModels;
 

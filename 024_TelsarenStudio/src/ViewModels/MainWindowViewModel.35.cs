@@ -17,6 +17,7 @@ using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.Services.Licensing;
 using Telsaren.Studio.Services.MobileHost;
+using MobileReadinessReport = Telsaren.Studio.Services.MobileHost.MobileReadinessReport;
 using Telsaren.Studio.Services.MobilePublishing;
 using Telsaren.Studio.Services.IdeScripts;
 using Telsaren.Studio.Services.SourceControl;

@@ -458,7 +458,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         TelsarenProject? fromProject,
         TelsarenProject? toProject,
         string targetFolder,
-        SourceBuildScope targetBuildScope = SourceBuildScope.App)
+        SourceBuildScope targetBuildScope = SourceBuildScope.Application)
     {
         if (BlockReadOnlyMutation("move an item"))
         {
@@ -553,7 +553,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         sourceFile.Folder = targetFolder;
         // Shared code is always App scope, so the requested scope is ignored when the target is
         // shared.
-        sourceFile.BuildScope = toProject == null ? SourceBuildScope.App : targetBuildScope;
+        sourceFile.BuildScope = toProject == null ? SourceBuildScope.Application : targetBuildScope;
         MoveSourceFile(sourceFile, fromProject, toProject);
 
         // oldName and newName stay null when no rename was needed.

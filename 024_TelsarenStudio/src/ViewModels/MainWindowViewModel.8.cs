@@ -257,10 +257,10 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
             switch (node.NodeKind)
             {
                 case NavigatorNodeKind.SharedCodeFolder:
-                    return new InsertTarget(CurrentSolution.SharedCode, null, "", "", "", "", SourceBuildScope.Source);
+                    return new InsertTarget(CurrentSolution.SharedCode, null, "", "", "", "", SourceBuildScope.Application);
                 case NavigatorNodeKind.Folder:
                     if (node.Project == null)
-                        return new InsertTarget(CurrentSolution.SharedCode, null, node.FolderPath, "", "", "", SourceBuildScope.Source);
+                        return new InsertTarget(CurrentSolution.SharedCode, null, node.FolderPath, "", "", "", SourceBuildScope.Application);
                     return new InsertTarget(node.Project.Sources, node.Project, node.FolderPath, "", "", "", node.BuildScope);
                 case NavigatorNodeKind.SourceFileLeaf:
                     // With a module leaf selected in shared code, the new item nests in that
@@ -270,13 +270,13 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                     {
                         var selectedSourceFile = node.SourceFile;
                         return new InsertTarget(CurrentSolution.SharedCode, null, selectedSourceFile.Folder,
-                            selectedSourceFile.Name, selectedSourceFile.Id, "", SourceBuildScope.Source);
+                            selectedSourceFile.Name, selectedSourceFile.Id, "", SourceBuildScope.Application);
                     }
                     // Any other leaf makes the new item a sibling in the same folder, taking the
                     // leaf's namespace.
                     if (node.Project == null)
                         return new InsertTarget(CurrentSolution.SharedCode, null, node.SourceFile?.Folder ?? "",
-                            "", "", GetInheritedNamespace(node.SourceFile), SourceBuildScope.Source);
+                            "", "", GetInheritedNamespace(node.SourceFile), SourceBuildScope.Application);
                     if (node.SourceFile?.Kind == SourceKind.Module)
                     {
                         var selectedSourceFile = node.SourceFile;
@@ -285,13 +285,13 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                     }
 
                     return new InsertTarget(node.Project.Sources, node.Project, node.SourceFile?.Folder ?? "",
-                        "", "", GetInheritedNamespace(node.SourceFile), node.SourceFile?.BuildScope ?? SourceBuildScope.Source);
+                        "", "", GetInheritedNamespace(node.SourceFile), node.SourceFile?.BuildScope ?? SourceBuildScope.Application);
                 case NavigatorNodeKind.ProjectFolder:
                     // A project folder node without a project falls back to the active project
                     // root.
                     return node.Project == null
                         ? ActiveProject == null ? null : new InsertTarget(ActiveProject.Sources, ActiveProject, "")
-                        : new InsertTarget(node.Project.Sources, node.Project, "", "", "", "", SourceBuildScope.Source);
+                        : new InsertTarget(node.Project.Sources, node.Project, "", "", "", "", SourceBuildScope.Application);
                 case NavigatorNodeKind.TestsRoot:
                     return node.Project == null
                         ? ActiveProject == null ? null : new InsertTarget(ActiveProject.Sources, ActiveProject, "")
@@ -321,18 +321,18 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
             switch (node.NodeKind)
             {
                 case NavigatorNodeKind.SharedCodeFolder:
-                    return new InsertTarget(CurrentSolution.SharedCode, null, "", "", "", "", SourceBuildScope.Source);
+                    return new InsertTarget(CurrentSolution.SharedCode, null, "", "", "", "", SourceBuildScope.Application);
                 case NavigatorNodeKind.ProjectFolder:
                     return node.Project == null
                         ? null
-                        : new InsertTarget(node.Project.Sources, node.Project, "", "", "", "", SourceBuildScope.Source);
+                        : new InsertTarget(node.Project.Sources, node.Project, "", "", "", "", SourceBuildScope.Application);
                 case NavigatorNodeKind.TestsRoot:
                     return node.Project == null
                         ? null
                         : new InsertTarget(node.Project.Sources, node.Project, "", "", "", "", SourceBuildScope.Test);
                 case NavigatorNodeKind.Folder:
                     if (node.Project == null)
-                        return new InsertTarget(CurrentSolution.SharedCode, null, node.FolderPath, "", "", "", SourceBuildScope.Source);
+                        return new InsertTarget(CurrentSolution.SharedCode, null, node.FolderPath, "", "", "", SourceBuildScope.Application);
                     return node.Project == null
                         ? null
                         : new InsertTarget(node.Project.Sources, node.Project, node.FolderPath, "", "", "", node.BuildScope);
@@ -370,11 +370,11 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                         return new InsertTarget(node.Project.Sources, node.Project, "");
                     break;
                 case NavigatorNodeKind.Folder:
-                    if (node.Project?.Type == ProjectType.Web && node.BuildScope == SourceBuildScope.Source)
+                    if (node.Project?.Type == ProjectType.Web && node.BuildScope == SourceBuildScope.Application)
                         return new InsertTarget(node.Project.Sources, node.Project, node.FolderPath);
                     break;
                 case NavigatorNodeKind.SourceFileLeaf:
-                    if (node.Project?.Type == ProjectType.Web && node.SourceFile is { Kind: not SourceKind.Module, BuildScope: SourceBuildScope.Source } selectedSource &&
+                    if (node.Project?.Type == ProjectType.Web && node.SourceFile is { Kind: not SourceKind.Module, BuildScope: SourceBuildScope.Application } selectedSource &&
                         string.IsNullOrWhiteSpace(selectedSource.ParentModule) &&
                         string.IsNullOrWhiteSpace(selectedSource.ParentModuleId))
                     {

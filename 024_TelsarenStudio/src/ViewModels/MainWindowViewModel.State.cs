@@ -162,4 +162,17 @@ public partial class MainWindowViewModel
         _cts?.Dispose();
         _cts = null;
     }
+
+    /// <summary>The type index given to each owner source and the layout each had when it was given.</summary>
+    private struct LineageChange
+    {
+        public Dictionary<SourceFile, ProjectControlTypeIndex> Owners;
+        public Dictionary<SourceFile, string> OriginalLayouts;
+    }
+
+    /// <summary>The solution and application project ids captured before a tool workbench was awaited.</summary>
+    private struct AwaitedToolWorkbench
+    {
+        public (Guid SolutionId, Guid ProjectId) previous;
+    }
 }
