@@ -265,15 +265,15 @@ public partial class ChooseSolutionViewModel : ObservableObject
 
     public static string GetStorageFormatDisplayName(string path)
     {
-        // Any path not detected as Objosln is shown as the ZIP format.
-        return SolutionPathHelper.DetectStorageFormat(path) == SolutionStorageFormat.Objosln
+        // Any path not detected as a package (.objosln) is shown as the ZIP format.
+        return SolutionPathHelper.DetectStorageFormat(path) == SolutionStorageFormat.Package
             ? "VCS solution (.objosln)"
             : "ZIP archive (.telsaren)";
     }
 
     public static string GetStorageFormatBadgeText(string path)
     {
-        return SolutionPathHelper.DetectStorageFormat(path) == SolutionStorageFormat.Objosln
+        return SolutionPathHelper.DetectStorageFormat(path) == SolutionStorageFormat.Package
             ? "VCS"
             : "FILE";
     }

@@ -166,7 +166,7 @@ public sealed class IdeScriptTabViewModel : ObservableObject, IDisposable
 	{
 		// The provider is asked first; the line-by-line scan below is only a fallback for this
 		// document.
-		var target = GoToDefinitionProvider.Resolve(CompletionProvider, context, wordAtCursor, fullLineText, wordStartColumn, new TelsarenSolution(), projectFilePath: null);
+		var target = GoToDefinitionProvider.Resolve(CompletionProvider, context, wordAtCursor, fullLineText, wordStartColumn, new TelsarenSolution(), activeProject: null);
 		if (target != null)
 			return target;
 

@@ -15,7 +15,7 @@ public partial class ItemTabViewModel : ObservableObject
     /// <summary>Available web pages that can become the default page.</summary>
     public List<string> AvailableWebPages =>
         _project?.Sources
-            .Where(source => source.Kind == SourceKind.Page)
+            .Where(source => source.Kind == SourceKind.WebPage)
             .Select(source => source.Name)
             .ToList() ?? new List<string>();
 
@@ -58,9 +58,9 @@ public partial class ItemTabViewModel : ObservableObject
     public Models.SourceFile? FindAppSourceFile()
     {
         if (_project == null) return null;
-        // The App file is the TextProgram source named App, compared case-insensitively.
+        // The App file is the class source named App, compared case-insensitively.
         return _project.Sources.FirstOrDefault(s =>
-            s.Kind == Models.SourceKind.TextProgram &&
+            s.Kind == Models.SourceKind.Class &&
             s.Name.Equals("App", StringComparison.OrdinalIgnoreCase));
     }
 
@@ -222,7 +222,7 @@ public partial class ItemTabViewModel : ObservableObject
                 return;
             }
 
-            if (value.NodeKind == DesignerHierarchyNodeKind.Window)
+            if (value.NodeKind == DesignerHierarchyNodeKind.Root)
                 ClearSelection();
         }
     }

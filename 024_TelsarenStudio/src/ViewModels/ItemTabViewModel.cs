@@ -252,11 +252,11 @@ public partial class ItemTabViewModel
                 DisplayName = control.Name,
                 SecondaryText = GetDesignerHierarchyControlSubtitle(control),
                 NodeKind = DesignerHierarchyNodeKind.Control,
-                Control = control
+                Control = control,
+                // Keys use the source path, so expansion survives a rebuild as long as the path is
+                // unchanged.
+                ExpansionKey = $"control:{FileName}/{control.DesignerSourcePath}"
             };
-            // Keys use the source path, so expansion survives a rebuild as long as the path is
-            // unchanged.
-            node.ExpansionKey = $"control:{FileName}/{control.DesignerSourcePath}";
 
             var childHosts = childrenByParent.TryGetValue(control.Name, out var children)
                 ? children
