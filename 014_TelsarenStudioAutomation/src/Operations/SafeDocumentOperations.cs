@@ -5,17 +5,17 @@ using System.Text.Json.Serialization;
 using Telsaren.Studio.Automation.Models;
 
 /// <summary>
-/// Reads only the given range of the document rather than its whole text.
+/// Reads only the given range of the document, or its whole text when no range is given.
 /// </summary>
 public sealed record DocumentGetTextParameters(
     string DocumentId,
-    AutomationTextRange Range)
+    AutomationTextRange? Range = null)
 {
     [JsonPropertyName("documentId")]
     public string DocumentId { get; init; } = DocumentId;
 
     [JsonPropertyName("range")]
-    public AutomationTextRange Range { get; init; } = Range;
+    public AutomationTextRange? Range { get; init; } = Range;
 }
 
 /// <summary>

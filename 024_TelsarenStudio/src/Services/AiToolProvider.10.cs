@@ -14,11 +14,11 @@ namespace Telsaren.Studio.Services
         /// Reads one source file by name and returns its text with a snapshot whose revision
         /// matches the read, or a tool error result with a null read.
         /// </summary>
-        private async System.Threading.Tasks.Task<(AutomationDocumentRead, ChatToolResult)> ReadDocumentRootTextAsync(
+        private async System.Threading.Tasks.Task<(AutomationDocumentRead, ChatToolResult)> ReadDocument(
             string fileName,
-            SourceEditGuard? guard,
             bool missingFileHint,
-            CancellationToken ct)
+            CancellationToken ct,
+            SourceEditGuard? guard = null)
         {
             // A supplied guard must carry a GUID document id and a non-negative version before any
             // solution work is done.

@@ -391,8 +391,8 @@ public partial class AiToolProvider
         CheckSemanticTarget("LookupGlobalFunction");
         var provider = _vm.ActiveTab is IdeScriptTabViewModel tab ? tab.CompletionProvider : _vm.CompletionProvider;
         var info = HoverInfoProvider.ResolveGlobalFunctionInfo(
-            functionName, provider.LatestTypeCheckResult, showSignature: true, showDescription: true,
-            provider.BuiltInApiCatalog);
+            functionName, provider.LatestTypeCheckResult, includeDescriptions: true,
+            builtInApiCatalog: provider.BuiltInApiCatalog);
         return string.IsNullOrWhiteSpace(info) ? "Global function '" + functionName + "' not found." : info;
     }, ct);
     }

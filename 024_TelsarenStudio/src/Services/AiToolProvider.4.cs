@@ -349,7 +349,7 @@ public partial class AiToolProvider
         // whitespace, and multi-token input such as "A.B".
         var newTokens = new Lexer(newName, "<source>", null, true).Tokenize();
         if (newTokens.Count != 2 || newTokens[0].Type != TokenType.Identifier
-            || newTokens[0].Lexeme != newName || newTokens[1].Type != TokenType.EndOfFile)
+            || newTokens[0].Lexeme != newName || newTokens[1].Type != TokenType.Eof)
         {
             return ToolInvalidArguments("The new name must be one valid identifier.",
                 "invalid_member_name");
@@ -469,7 +469,7 @@ public partial class AiToolProvider
         // A parent with no ProjectId lives in the shared scope. The destination takes the parent's
         // project, folder and id, so the moved file is nested under that module.
         var destination = new AutomationSourceContainer(
-            parent.ProjectId == null ? AutomationSourceScope.Shared : AutomationSourceScope.Project,
+            parent.ProjectId == null ? AutomationSourceScope.Solution : AutomationSourceScope.Project,
             parent.ProjectId, parent.Folder, parent.Id);
         // The file being moved is excluded from the collisions, so moving it into a scope that
         // already holds it is not reported as a clash with itself.

@@ -70,67 +70,6 @@ public partial class AiToolProvider
             string.Join("; ", matches.Select(d => $"documentId={d.Id} ({DescribeDocumentPlacement(solution, d)})")),
             "ambiguous_source");
 
-    private async Task<(AutomationDocumentRead? Document, ChatToolResult? Error)> ReadDocument(
-        string fileName,
-        bool missingFileHint,
-        CancellationToken ct,
-        SourceEditGuard? guard = null)
-    {
-        string normalized = NormalizeSourceFileName(fileName);
-        if (!IsValidSourceFileName(normalized))
-            return (null, ToolInvalidArguments(
-                $"Invalid source file name '{normalized}'. Use a single file name segment ending in .objobasic and without path characters.",
-                "invalid_file_name"));
-
-        var solutionResponse = await _automation.GetSolutionTreeAsync(ct);
-        if (!solutionResponse.IsSuccess) return (null, FromAutomationFailure(solutionResponse));
-        var solution = solutionResponse.Result.Solution;
-        var matches = FindDocuments(solution, normalized);
-        // When more than one file matches, every candidate documentId is listed so the model can
-        // retry with an exact id. Picking one would risk editing the wrong file.
-        if (matches.Length > 1) return (null, AmbiguousSource(solution, fileName, matches));
-        var document = matches is [{ } one] ? one : null;
-        if (document is null)
-        {
-            string suffix = missingFileHint
-                ? " Use AddFile to create it first if that is intended, after AddProject if the code should live outside the active project."
-                : "";
-            return (null, ToolNotFound($"No source file named '{fileName}' in the current solution.{suffix}", "document_not_found"));
-        }
-        // A guard carrying a fingerprint is mandatory even though the parameter is optional. The
-        // throw only happens after the lookup, so an invalid name, a missing file or an ambiguous
-        // match still come back as tool results instead of an exception.
-        string contentFingerprint = guard?.ExpectedContentFingerprint
-            ?? throw new InvalidOperationException("A content fingerprint is required before editing source text.");
-
-        var textResponse = await _automation.GetDocumentTextAsync(new DocumentGetTextParameters(document.Id, null), ct);
-        if (!textResponse.IsSuccess) return (null, FromAutomationFailure(textResponse));
-        if (textResponse.Result.Document is not { } refreshed)
-            return (null, ToolNotFound(
-                $"No editable source file named '{fileName}' remained in the current solution.",
-                "document_not_found"));
-        // The name is checked again because the document could have been renamed between the tree
-        // read and the text read. The fingerprint comparison refuses the edit if the text differs
-        // in any way from what the model last read.
-        if (!string.Equals(refreshed.Name, document.Name, StringComparison.OrdinalIgnoreCase)
-            || !SourceContentFingerprint.Matches(
-                contentFingerprint,
-                textResponse.Result.Text))
-            return (null, new ChatToolResult(
-                ChatToolResultStatus.Failed,
-                "source_content_changed",
-                "The editor changed after the model read this source. Read the current source again before changing it.",
-                "Re-read the source file and reapply the change to the current text.",
-                false,
-                true));
-
-        // This is rebuilt from the refreshed read, so the DocumentVersion handed to
-        // ReplaceDocumentText is the one just verified, not the version from the earlier tree.
-        var snapshot = new AutomationDocumentSnapshot(refreshed.DocumentId, refreshed.Name!, refreshed.Kind!, refreshed.ProjectId,
-            refreshed.Folder, refreshed.ParentModuleId, refreshed.DocumentVersion, refreshed.TextLength);
-        return (new AutomationDocumentRead(snapshot, refreshed.TextLength, refreshed.Text!), null);
-    }
-
     private Task<AutomationOperationResult<DocumentReplaceTextResult>> ReplaceDocumentText(
         AutomationDocumentSnapshot document,
         string text,

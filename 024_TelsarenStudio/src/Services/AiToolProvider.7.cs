@@ -268,7 +268,7 @@ public partial class AiToolProvider
         }
         if (location.Equals("shared", StringComparison.OrdinalIgnoreCase) ||
             location.Equals("sharedCode", StringComparison.OrdinalIgnoreCase))
-            return new CreateSourceTarget(new AutomationSourceContainer(AutomationSourceScope.SharedCode, null, "", null), "shared code");
+            return new CreateSourceTarget(new AutomationSourceContainer(AutomationSourceScope.Solution, null, "", null), "shared code");
 
         // Surrounding spaces are ignored only when matching by project name.
         var byName = solution.Projects.FirstOrDefault(project => project.Name.Equals(location.Trim(), StringComparison.OrdinalIgnoreCase));
@@ -397,18 +397,15 @@ public partial class AiToolProvider
     }
     private static Token? FindDeclarationNameToken(string source, MemberInfo member)
     {
-        // Kinds without a declaration keyword map to UNKNOWN, so only a matching token type can
-        // still select a declaration.
-        var kind = member.Kind switch
+        // Kinds without a declaration keyword map to null, which no token type equals, so no
+        // declaration is selected for them.
+        TokenType? kind = member.Kind switch
         {
-            MemberKind.Event => TokenType.KW_EVENT,
-            MemberKind.Function => TokenType.KW_FUNCTION,
-            MemberKind.Property => TokenType.KW_PROPERTY,
-            MemberKind.Sub => TokenType.KW_SUB,
-            MemberKind.Type => TokenType.KW_TYPE,
-            MemberKind.Operator => TokenType.TK_OPERATOR,
-            MemberKind.Indexer => TokenType.KW_DEFAULT,
-            _ => TokenType.UNKNOWN,
+            MemberKind.Event => TokenType.Event,
+            MemberKind.Function => TokenType.Function,
+            MemberKind.Property => TokenType.Property,
+            MemberKind.Sub => TokenType.Sub,
+            _ => null,
         };
         var tokens = new Lexer(source, "<source>", null, true, null).Tokenize();
         var memberEndLine = member.GetHeaderEndLine();
@@ -417,17 +414,17 @@ public partial class AiToolProvider
         {
             // For properties, a Sub keyword inside the header range also counts as a declaration
             // keyword.
-            var isDeclaration = tokens[i].Type == kind || member.Kind == MemberKind.Property && tokens[i].Type == TokenType.KW_SUB;
+            var isDeclaration = tokens[i].Type == kind || member.Kind == MemberKind.Property && tokens[i].Type == TokenType.Sub;
             var inMember = tokens[i].Location.Line >= member.OpenerLine && tokens[i].Location.Line <= memberEndLine;
             // A keyword right after End or AddHandler closes a block or references a handler, so
             // it is not a declaration.
-            var followsEndOrHandler = i > 0 && tokens[i - 1].Type is TokenType.KW_END or TokenType.KW_ADDHANDLER;
+            var followsEndOrHandler = i > 0 && tokens[i - 1].Type is TokenType.End or TokenType.AddHandler;
             if (!inMember || !isDeclaration || followsEndOrHandler)
                 continue;
             var name = tokens[i + 1];
             // The token after the keyword must be an identifier equal to the member name, ignoring
             // case. Otherwise the search continues and may return null.
-            if (name.Type == TokenType.IDENTIFIER && name.Lexeme.Equals(member.Name, StringComparison.OrdinalIgnoreCase)) return name;
+            if (name.Type == TokenType.Identifier && name.Lexeme.Equals(member.Name, StringComparison.OrdinalIgnoreCase)) return name;
         }
         return null;
     }

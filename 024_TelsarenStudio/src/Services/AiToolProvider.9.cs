@@ -95,7 +95,7 @@ public partial class AiToolProvider
             // its nesting.
             var copiedContainer = new AutomationModels.AutomationSourceContainer(
                 referencedPlacement.ProjectId is null
-                    ? AutomationModels.AutomationSourceScope.Shared
+                    ? AutomationModels.AutomationSourceScope.Solution
                     : AutomationModels.AutomationSourceScope.Project,
                 referencedPlacement.ProjectId,
                 referencedPlacement.Folder,

@@ -373,12 +373,12 @@ public partial class AiToolProvider
                 new ChatToolParameter { Name = "location", Description = "Explicit target when placementReference is omitted: activeProject, shared, or a project name. Required unless placementReference is supplied.", Required = false },
                 new ChatToolParameter { Name = "parentModule", Description = "Optional exact module documentId or unambiguous module/qualified name in location. Creates the source as a nested type. Enumerations cannot be separate nested source files.", Required = false }
             },
-            async (args, ct) => await CreateSourceFile(
+            async (args, ct) => await ExecuteCreateSourceFileAsync(
                 GetString(args, "fileName"),
                 GetString(args, "sourceCode"),
                 GetString(args, "kind"),
-                GetString(args, "placementReference"),
                 GetString(args, "location"),
+                GetString(args, "placementReference"),
                 GetString(args, "parentModule"),
                 GetLongInteger(args, "expectedSolutionRevision", -1L),
                 ct),
