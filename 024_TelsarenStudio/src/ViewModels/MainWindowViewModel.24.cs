@@ -14,10 +14,6 @@ using Telsaren.Testing;
 using Telsaren.VM;
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using AIProviderCredentialResolver = Telsaren.Studio.Services.LLM.AIProviderCredentialResolver;
-using AIProviderEndpointService = Telsaren.Studio.Services.LLM.AIProviderEndpointService;
-using AIProviderLocalModelCatalogService = Telsaren.Studio.Services.LLM.AIProviderLocalModelCatalogService;
-using AIProviderModelRefreshService = Telsaren.Studio.Services.LLM.AIProviderModelRefreshService;
 
 namespace Telsaren.Studio.ViewModels;
 
@@ -46,7 +42,6 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                     Target = project!.Type.ToCompilationTargetKind(),
                     TargetOS = runTargetOS
                 },
-                debugTestContext: null,
                 eventHandlerSources: compilation.EventHandlerSources,
                 webLayoutDiagnostics: compilation.WebLayoutDiagnostics);
             // Other backends only need diagnostics and the analysed Programme, so bytecode
