@@ -80,12 +80,18 @@ public sealed partial class ChatPanelViewModel : ObservableObject
         IsChatBusy = true;
         try
         {
+            int workingContext = settings.ResolveWorkingContextTokens(settings.ContextSize);
             var options = new ChatRunOptions
             {
                 AllowWriteTools = settings.AllowCodeEditing,
+                AllowNetworkTools = settings.WebSearch?.Enabled == true,
                 MaximumOutputTokens = settings.MaximumOutputTokens,
                 MaximumProviderCalls = settings.MaximumProviderCalls,
                 MaximumContextTokens = settings.ContextSize,
+                ContextLimitSource = settings.ContextSize is null ? ChatContextLimitSource.Unknown : ChatContextLimitSource.Configured,
+                MaximumWorkingContextTokens = workingContext,
+                MaximumCumulativeInputTokens = settings.ResolveMaximumCumulativeInputTokens(workingContext),
+                ProviderInactivityTimeout = settings.ProviderInactivityTimeoutMinutes is { } minutes ? TimeSpan.FromMinutes(minutes) : null,
                 ThinkingMode = settings.EnableThinking ? ChatThinkingMode.Enabled : ChatThinkingMode.Disabled,
             };
             var request = new ChatRunRequest(prompt, BuildSystemPrompt(settings), provider, options);
