@@ -3,6 +3,8 @@ using Telsaren.Studio.Models;
 
 namespace Telsaren.Studio.Services.Automation;
 
+using DocumentationSearchResult = Telsaren.Studio.Automation.Operations.DocumentationSearchResult;
+
 /// <summary>
 /// IdeScript is the zero value, so an unset origin reads as IdeScript.
 /// </summary>
