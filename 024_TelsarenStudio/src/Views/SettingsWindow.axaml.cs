@@ -160,7 +160,7 @@ public partial class SettingsWindow : Window
         {
             // If discovery throws, the list is left empty rather than failing window construction.
             // Browser resolution below still runs.
-            WebBrowserCombo.ItemsSource = _webBrowserDiscoveryService.GetInstalledBrowsers();
+            WebBrowserCombo.ItemsSource = _webBrowserDiscoveryService.DiscoverInstalledBrowsers();
         }
         catch
         {
