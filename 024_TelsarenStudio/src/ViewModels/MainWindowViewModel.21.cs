@@ -30,16 +30,11 @@ public partial class MainWindowViewModel
 
     private static readonly MobileTargetOption[] PreviewTargetChoices =
     {
-        new MobileTargetOption(MobileExecutionTarget.Preview, "Mobile Preview"),
+        new MobileTargetOption(MobileExecutionTarget.MobilePreview, "Mobile Preview"),
         new MobileTargetOption(MobileExecutionTarget.IosSimulator, "iOS Simulator"),
         new MobileTargetOption(MobileExecutionTarget.IosDevice, "iOS Device")
     };
 
-    [RelayCommand]
-    private void ClearOutput()
-    {
-        Output.Clear();
-    }
     [RelayCommand(CanExecute = nameof(CanUndo))]
     private void Undo()
     {
@@ -131,7 +126,7 @@ public partial class MainWindowViewModel
         if (string.IsNullOrEmpty(SearchText))
         {
             SearchResults.Clear();
-            StatusMessage = Ui("StatusEnterSearchText", "Enter text to search");
+            StatusText = Ui("StatusEnterSearchText", "Enter text to search");
             SearchWordNavEntries = Array.Empty<SearchWordNavEntry>();
             SearchWordNavSelectedIndex = null;
             return;
@@ -158,7 +153,7 @@ public partial class MainWindowViewModel
             return;
         }
 
-        StatusMessage = Ui("StatusSearching", "Searching...");
+        StatusText = Ui("StatusSearching", "Searching...");
         var results = SearchResults;
         results.Clear();
         _searchReplaceRanges.Clear();
@@ -166,7 +161,7 @@ public partial class MainWindowViewModel
         SearchWordNavEntries = Array.Empty<SearchWordNavEntry>();
         SearchWordNavSelectedIndex = null;
 
-        var parser = new SourceFileParser();
+        var parser = new SourceMemberParser();
         // Ordinal comparisons match exact characters with no culture rules; ignoring case still
         // compares ordinally.
         var comparison = matchCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
@@ -201,7 +196,7 @@ public partial class MainWindowViewModel
             _foundFileIds.Add(sourceId);
 
         IsSearching = false;
-        StatusMessage = Ui("StatusSearchReplaceCount", "{0} match(es). Use Replace All to write changes to disk.", results.Count);
+        StatusText = Ui("StatusSearchReplaceCount", "{0} match(es). Use Replace All to write changes to disk.", results.Count);
 
         bool IncludesCode() =>
             SearchContent is SolutionSearchContent.Code or SolutionSearchContent.CodeAndNotes;
@@ -497,11 +492,11 @@ public partial class MainWindowViewModel
         try
         {
             var copied = await CopyTextToClipboardAsync(clipboardContent);
-            StatusMessage = copied ? Ui("StatusCopiedSelectedError", "Copied selected error.") : notFoundMessage;
+            StatusText = copied ? Ui("StatusCopiedSelectedError", "Copied selected error.") : notFoundMessage;
         }
         catch (Exception ex)
         {
-            StatusMessage = Ui("StatusCouldNotCopyErrorBody", "Could not copy selected error: {0}", ex.Message);
+            StatusText = Ui("StatusCouldNotCopyErrorBody", "Could not copy selected error: {0}", ex.Message);
         }
     }
 
@@ -510,7 +505,7 @@ public partial class MainWindowViewModel
     {
         if (Errors.Count == 0)
         {
-            StatusMessage = Ui("StatusNoErrorsToCopy", "No errors to copy.");
+            StatusText = Ui("StatusNoErrorsToCopy", "No errors to copy.");
             return;
         }
 
@@ -522,11 +517,11 @@ public partial class MainWindowViewModel
         try
         {
             var copied = await CopyTextToClipboardAsync(clipboardContent);
-            StatusMessage = copied ? Ui("StatusCopiedAllErrors", "Copied {0} error(s).", Errors.Count) : notFoundMessage;
+            StatusText = copied ? Ui("StatusCopiedAllErrors", "Copied {0} error(s).", Errors.Count) : notFoundMessage;
         }
         catch (Exception ex)
         {
-            StatusMessage = Ui("StatusCouldNotCopyAllErrors", "Could not copy all errors: {0}", ex.Message);
+            StatusText = Ui("StatusCouldNotCopyAllErrors", "Could not copy all errors: {0}", ex.Message);
         }
     }
 
@@ -537,7 +532,7 @@ public partial class MainWindowViewModel
         // having been re-evaluated.
         if (!CanGenerateMissingInterfaceMembers || SelectedTab is not { } codeTab)
         {
-            StatusMessage = Ui("StatusMissingInterfaceActionUnavailable", "Hover over an interface member error (CS0535) first.");
+            StatusText = Ui("StatusMissingInterfaceActionUnavailable", "Hover over an interface member error (CS0535) first.");
             return;
         }
 
@@ -548,7 +543,7 @@ public partial class MainWindowViewModel
         var generated = await Task.Run(() => CSharpSyntaxCodeFixProvider.GenerateMissingInterfaceMembers(currentCode, _getCompilerAssemblies, sourceFile.UsesDesktopRuntime));
         if (generated is null)
         {
-            StatusMessage = Ui("StatusCouldNotGenerateInterfaceMembers", "Could not generate missing interface members.");
+            StatusText = Ui("StatusCouldNotGenerateInterfaceMembers", "Could not generate missing interface members.");
             return;
         }
 
@@ -585,10 +580,10 @@ public partial class MainWindowViewModel
 
             // The prefix stays only when no signatures were added; otherwise it is replaced by the
             // full list.
-            StatusMessage = Ui("StatusGeneratedInterfaceMembersPrefix", "Generated missing interface members:");
+            StatusText = Ui("StatusGeneratedInterfaceMembersPrefix", "Generated missing interface members:");
             var names = generated.AddedMembers.Select(member => member.CSharpSignature).ToList();
             if (names.Count > 0)
-                StatusMessage = Ui("StatusGeneratedInterfaceMembersThroughOpeningBrace", "Generated missing interface members through an opening brace: {0}", string.Join(", ", names));
+                StatusText = Ui("StatusGeneratedInterfaceMembersThroughOpeningBrace", "Generated missing interface members through an opening brace: {0}", string.Join(", ", names));
         }
         finally
         {
@@ -611,86 +606,6 @@ public partial class MainWindowViewModel
             Ui("StatusProjectReferenceNotFoundPrefix", "Project reference not found:"));
     }
 
-    [RelayCommand(CanExecute = nameof(CanSelectMobileTarget))]
-    private void SelectMobileExecutionTarget(MobileExecutionTarget target)
-    {
-        SelectedMobileExecutionTarget = target;
-    }
-
-    [RelayCommand(CanExecute = nameof(CanResetMobilePreviewData))]
-    private async Task ResetMobilePreviewDataAsync()
-    {
-        // With no preview manager the mobile commands complete at once and do nothing.
-        await (_mobilePreviewManager?.ResetMobilePreviewDataAsync() ?? Task.CompletedTask);
-    }
-
-    [RelayCommand(CanExecute = nameof(HasMobileApplication))]
-    private async Task OpenMobileSetupAsync()
-    {
-        OpenPropertyInspector();
-        await (_mobilePreviewManager?.RefreshMobilePreviewSetupAsync() ?? Task.CompletedTask);
-    }
-
-    [RelayCommand(CanExecute = nameof(CanSelectMobileTarget))]
-    private async Task SelectMobileHostXcodeAsync(string? path)
-    {
-        // The manager's result is discarded; true stands in when there is no manager.
-        _ = await (_mobilePreviewManager?.SelectMobileHostXcodeAsync(path) ?? Task.FromResult(true));
-    }
-
-    [RelayCommand(CanExecute = nameof(CanSelectMobileTarget))]
-    private async Task ClearMobileHostXcodeChoiceAsync()
-    {
-        await (_mobilePreviewManager?.ClearMobileHostXcodeChoiceAsync() ?? Task.CompletedTask);
-    }
-
-    [RelayCommand(CanExecute = nameof(CanSelectMobileTarget))]
-    private async Task SelectMobileHostDotnetAsync(string? path)
-    {
-        _ = await (_mobilePreviewManager?.SelectMobileHostDotnetAsync(path) ?? Task.FromResult(true));
-    }
-
-    [RelayCommand(CanExecute = nameof(CanSelectMobileTarget))]
-    private async Task ClearMobileHostDotnetChoiceAsync()
-    {
-        await (_mobilePreviewManager?.ClearMobileHostDotnetChoiceAsync() ?? Task.CompletedTask);
-    }
-
-    [RelayCommand(CanExecute = nameof(CanRunMobileSetupAction))]
-    private async Task InstallMobileSimulatorRuntimeAsync()
-    {
-        await (_mobilePreviewManager?.InstallMobileSimulatorRuntimeAsync() ?? Task.CompletedTask);
-    }
-
-    [RelayCommand(CanExecute = nameof(CanRunMobileSetupAction))]
-    private async Task CreateMobileSimulatorAsync(string? deviceTypeIdentifier)
-    {
-        await (_mobilePreviewManager?.CreateMobileSimulatorAsync(deviceTypeIdentifier) ?? Task.CompletedTask);
-    }
-
-    [RelayCommand(CanExecute = nameof(MobileSetupActionRunning))]
-    private void CancelMobileSetupAction()
-    {
-        _mobilePreviewManager?.CancelCurrentMobileSetupAction();
-    }
-
-    [RelayCommand(CanExecute = nameof(CanSelectMobileTarget))]
-    private void SelectMobileSimulator(string? identifier)
-    {
-        _mobilePreviewManager?.SelectMobileSimulator(identifier);
-    }
-
-    [RelayCommand(CanExecute = nameof(CanManageMobileToolchains))]
-    private async Task ManageMobileIosSupportAsync(string? action)
-    {
-        await (_mobilePreviewManager?.ManageMobileIosSupportAsync(action) ?? Task.CompletedTask);
-    }
-
-    [RelayCommand(CanExecute = nameof(CanSelectMobileTarget))]
-    private void SelectMobileDevice(string? identifier)
-    {
-        _mobilePreviewManager?.SelectMobileDevice(identifier);
-    }
 
     [RelayCommand(CanExecute = nameof(CanAddCurrentScriptToSolution))]
     private async Task AddCurrentScriptToSolution()
@@ -720,13 +635,4 @@ public partial class MainWindowViewModel
         OpenArtifact(artifact);
     }
 
-    private sealed partial class ApplicationThemeGesture : IDisposable
-    {
-        private Action? _finish;
-
-        public ApplicationThemeGesture(Action finish)
-        {
-            _finish = finish;
-        }
-    }
 }
