@@ -6,6 +6,7 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
+using Telsaren.Studio.Services;
 
 namespace Telsaren.Studio.Views;
 
@@ -27,7 +28,7 @@ public partial class StartupWindow : Window
             _icon = null;
         }
         StudioIcon.Source = _icon;
-        VersionText.Text = $"Version {AppVersion.Display}";
+        VersionText.Text = $"Version {StudioBuildInfo.VersionLabel}";
         CancelButton.Click += OnCancel;
         Opened += OnOpened;
         KeyDown += OnKeyDown;
