@@ -14,16 +14,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using Animation = Telsaren.Studio.Models.Animation;
 using Application = Avalonia.Application;
-using Bold = Telsaren.Studio.Models.Bold;
-using Color = Telsaren.Studio.Models.Color;
-using Default = Telsaren.Studio.Models.Default;
-using Image = Telsaren.Studio.Models.Image;
-using Italic = Telsaren.Studio.Models.Italic;
-using Placeholder = Telsaren.Studio.Models.Placeholder;
-using Text = Telsaren.Studio.Models.Text;
-using Underline = Telsaren.Studio.Models.Underline;
 using Vector = Avalonia.Vector;
 using Window = Avalonia.Controls.Window;
 using WindowIcon = Avalonia.Controls.WindowIcon;
@@ -679,31 +670,6 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         });
     }
 
-    [RelayCommand]
-    private void DismissExternalChangeNotification()
-    {
-        IsExternalChangeNotificationVisible = false;
-    }
-
-    [RelayCommand]
-    private async Task ReloadExternallyChangedSolution()
-    {
-        if (HasUnsavedSolutionChanges)
-        {
-            StatusText = "Save As or explicitly discard Studio edits " +
-                         "before reloading.";
-            return;
-        }
-        await ReloadSolutionFromDiskAsync(
-            discardInMemoryChanges: false);
-    }
-
-    [RelayCommand]
-    private async Task DiscardAndReloadExternallyChangedSolution()
-    {
-        await ReloadSolutionFromDiskAsync(
-            discardInMemoryChanges: true);
-    }
 
     internal async Task<bool> ReloadSolutionFromDiskAsync(
         bool discardInMemoryChanges,
