@@ -173,7 +173,7 @@ internal static class TelsarenCli
         {
             return SolutionReader.Load(Path.GetFullPath(path));
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or FormatException or System.Text.Json.JsonException or InvalidOperationException)
+        catch (Exception ex)
         {
             Console.Error.WriteLine($"The solution at {path} could not be read: {ex.Message}");
             return null;
