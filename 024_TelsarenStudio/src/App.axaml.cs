@@ -55,8 +55,6 @@ public partial class App : Application
     {
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
-            if (OperatingSystem.IsMacOS())
-                MacOSNativeMenuTransitions.Install();
             ApplyTheme();
             UpdateChecks = new StudioUpdateSession(new UpdateCheckService());
             desktop.ShutdownMode = ShutdownMode.OnLastWindowClose;
@@ -65,7 +63,7 @@ public partial class App : Application
             // The first argument that is not an option names the solution to open.
             var solutionPath = desktop.Args?.FirstOrDefault(arg => !arg.StartsWith('-'));
             var startup = new StartupWindow();
-            var splash = new StartupSplashPresentation(desktop, startup, showStartupSplash: solutionPath is null,
+            var splash = new StartupSplashPresentation(desktop, startup, PreferencesService.Load().ShowStartupSplash,
                 (delay, token) => Task.Delay(delay, token), CancellationToken.None);
             if (solutionPath is null)
             {
@@ -85,9 +83,9 @@ public partial class App : Application
 
     private static async Task OpenAtStartupAsync(string path, StartupWindow startup, StartupSplashPresentation splash)
     {
-        // A window is shown before the load finishes, so the application never runs windowless.
-        splash.EnsureDialogOwner();
-        var opened = await OpenSolutionWindowAsync(path, startup);
+        // The startup window shows the load's progress once it takes longer than the splash delay,
+        // and becomes visible at once when an error has to be shown over it.
+        var opened = await OpenSolutionWindowAsync(path, startup, splash.EnsureDialogOwner);
         splash.Dispose();
         if (!opened)
             ShowChooser(ChooserCategory.RecentSolutions);
@@ -96,9 +94,10 @@ public partial class App : Application
 
     /// <summary>
     /// Reads the solution at path while the owner shows the loading state, then opens it in a new
-    /// main window. A failure is reported over the owner and gives false.
+    /// main window. A failure is reported over the owner (made ready first by beforeDialog) and
+    /// gives false.
     /// </summary>
-    private static async Task<bool> OpenSolutionWindowAsync(string path, Window owner)
+    private static async Task<bool> OpenSolutionWindowAsync(string path, Window owner, Action? beforeDialog = null)
     {
         using var cancellation = new CancellationTokenSource();
         TelsarenSolution solution;
@@ -114,6 +113,7 @@ public partial class App : Application
             }
             catch (Exception ex)
             {
+                beforeDialog?.Invoke();
                 await ShowOpenErrorAsync($"The solution could not be opened: {ex.Message}", owner);
                 return false;
             }
