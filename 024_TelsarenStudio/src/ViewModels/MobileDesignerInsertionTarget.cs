@@ -11,7 +11,7 @@ namespace Telsaren.Studio.ViewModels;
 public sealed record MobileDesignerInsertionTarget(
     MobileLayoutGroupSlot Group,
     Guid? BeforeControlId,
+    Guid? AfterControlId = null,
     Guid? RowId = null,
     Guid? ColumnId = null,
-    Guid? ExpanderId = null,
-    Guid? AfterControlId = null);
+    Guid? ExpanderId = null);

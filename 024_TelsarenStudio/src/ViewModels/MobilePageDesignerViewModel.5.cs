@@ -247,7 +247,7 @@ public sealed partial class MobilePageDesignerViewModel : ObservableObject
         // Inside a row, a new group-level target carrying that row's id is built, so the new row
         // is placed relative to that row in the group rather than nested inside it.
         var groupTarget = target.RowId is Guid rowId
-            ? new MobileDesignerInsertionTarget(target.Group, null, rowId, null, null, null)
+            ? new MobileDesignerInsertionTarget(target.Group, null, RowId: rowId)
             : target;
         InsertAtChildPosition(groupTarget.Group == MobileLayoutGroupSlot.Primary ? proposed.PrimaryControlIds : proposed.SecondaryControlIds, groupTarget, id);
         if (!CommitDocument(proposed, null)) return false;
