@@ -39,8 +39,6 @@ public sealed partial class MobilePageDesignerView : UserControl
     private readonly Border _editorScaleHost;
     private readonly ScrollViewer _editorScroller;
     private readonly ComboBox _zoomBox;
-    private readonly StackPanel _componentShelf;
-    private readonly ScrollViewer _componentScroller;
     private bool _paletteDragActive;
     private System.Nullable<Point> _keyboardGrabOffset;
     private MobilePageDesignerViewModel? _viewModel;
@@ -67,16 +65,6 @@ public sealed partial class MobilePageDesignerView : UserControl
     private string? _resizeBadge;
     private Point _resizeBadgeAnchor;
     private MobileDesignerInsertionTarget? _paletteTarget;
-
-    /// <summary>
-    /// Only a payload equal to "Timer", ignoring case, counts as a timer. A payload without the
-    /// format yields null and does not match.
-    /// </summary>
-    private static bool IsTimerDrag(DragEventArgs args) =>
-        string.Equals(
-            args.DataTransfer.TryGetValue(ControlTypeDragFormat),
-            "Timer",
-            StringComparison.OrdinalIgnoreCase);
 
     // Timers are hidden runtime components, so reuse the non-visual authoring surface rather than
     // creating an imprecise visual drop slot. Dropping on the palette or preview inserts a normal
@@ -417,68 +405,5 @@ public sealed partial class MobilePageDesignerView : UserControl
             button.IsChecked = _viewModel.IsSelected(id);
         }
         Render();
-    }
-
-    /// <summary>
-    /// The shelf is rebuilt from scratch, and every non-visual component gets the Timer icon.
-    /// </summary>
-    private void RebuildComponentShelf()
-    {
-        _componentShelf.Children.Clear();
-        var document = _viewModel?.Document;
-        if (document is not null)
-        {
-            foreach (var control in document.NonVisualComponents)
-            {
-                // The id is copied per iteration so each button's handlers act on their own
-                // component.
-                var id = control.Id;
-                var button = new ToggleButton { Tag = id, IsChecked = _viewModel!.IsSelected(id) };
-                var icon = new Image
-                {
-                    Width = 16, Height = 16,
-                    Source = ControlLibraryIconProvider.TryGetIcon("Timer", ActualThemeVariant)
-                };
-                button.Content = new StackPanel
-                {
-                    Orientation = Orientation.Horizontal, Spacing = 6,
-                    Children =
-                    {
-                        icon,
-                        new TextBlock { Text = control.Name, VerticalAlignment = VerticalAlignment.Center }
-                    }
-                };
-                AutomationProperties.SetName(button, control.Name);
-                button.Click += (_, _) =>
-                {
-                    // A ToggleButton flips its own checked state on click. Re-reading the view
-                    // model keeps the shelf equal to the real selection.
-                    if (_viewModel is not { } viewModel) return;
-                    viewModel.SelectControl(id);
-                    button.IsChecked = viewModel.IsSelected(id);
-                };
-                button.DoubleTapped += async (_, args) =>
-                {
-                    if (_viewModel is { } viewModel)
-                        await MobileControlEventActivation.DoubleClickAsync(this, viewModel, id);
-                    args.Handled = true;
-                };
-                button.ContextRequested += (_, args) =>
-                {
-                    if (_viewModel is not { } viewModel) return;
-                    // An already selected component keeps the existing multi-selection, so the
-                    // menu acts on all of it. If no menu is produced, nothing opens and the event
-                    // is left unhandled.
-                    if (!viewModel.IsSelected(id)) viewModel.SelectControl(id);
-                    if (MobileControlEventActivation.CreateContextMenu(this, viewModel, id) is not { } menu) return;
-                    button.ContextMenu = menu;
-                    menu.Open(button);
-                    args.Handled = true;
-                };
-                _componentShelf.Children.Add(button);
-            }
-        }
-        // The scroller is hidden when the document has no non-visual components.
-        _componentScroller.IsVisible = _componentShelf.Children.Count > 0;
     }
 }

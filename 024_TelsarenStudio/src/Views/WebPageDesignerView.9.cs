@@ -316,4 +316,17 @@ public partial class WebPageDesignerView : UserControl
         // _surfaceRebuildQueued, or no later change will ever redraw.
         Dispatcher.UIThread.Post(RebuildSurface, DispatcherPriority.Render);
     }
+
+    private Dictionary<Guid, WebControlPlacement>? _fittedGesturePlacements;
+
+    public void RebuildSurface()
+    {
+        // The flag is cleared before rendering, so a change raised while rendering queues a
+        // further rebuild rather than being dropped.
+        _surfaceRebuildQueued = false;
+        // Cached fitted placements belong to the previous layout and are discarded so the render
+        // recomputes them.
+        _fittedGesturePlacements = null;
+        RenderSurface(null);
+    }
 }

@@ -83,7 +83,6 @@ public partial class WebPageDesignerView : UserControl
 
     private Border? _nestedSurfaceDropHighlight;
     private bool _surfaceRebuildQueued;
-    private Dictionary<Guid, WebControlPlacement>? _fittedGesturePlacements;
     private bool _keyEventsWired;
     private bool _syncingThemeButtons;
 
@@ -273,16 +272,5 @@ public partial class WebPageDesignerView : UserControl
         // notifications into one rebuild per dispatcher pass; the flag stays set until
         // RebuildSurface runs.
         Dispatcher.UIThread.Post(RebuildSurface, DispatcherPriority.Render);
-    }
-
-    public void RebuildSurface()
-    {
-        // The flag is cleared before rendering, so a change raised while rendering queues a
-        // further rebuild rather than being dropped.
-        _surfaceRebuildQueued = false;
-        // Cached fitted placements belong to the previous layout and are discarded so the render
-        // recomputes them.
-        _fittedGesturePlacements = null;
-        RenderSurface(null);
     }
 }

@@ -23,16 +23,6 @@ namespace Telsaren.Studio.Views;
 
 public partial class WindowDesignerView : UserControl, IDesignerMenuHost
 {
-    private static Canvas CreateSearchFieldMagnifierIcon(IBrush stroke)
-    {
-        var icon = new Canvas { Width = 14, Height = 14, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(4, 0, 2, 0), IsHitTestVisible = false };
-        icon.Children.Add(new Avalonia.Controls.Shapes.Ellipse { Width = 7.4, Height = 7.4, Stroke = stroke, StrokeThickness = 1.5, Fill = Brushes.Transparent });
-        // The 7.4 circle placed at (2, 1.8) ends near (9.4, 9.2). The handle starts just inside
-        // that corner and runs to (12, 11.9) within the 14-pixel box.
-        Canvas.SetLeft(icon.Children[0], 2); Canvas.SetTop(icon.Children[0], 1.8);
-        icon.Children.Add(new Avalonia.Controls.Shapes.Line { StartPoint = new Avalonia.Point(8, 7.9), EndPoint = new Avalonia.Point(12, 11.9), Stroke = stroke, StrokeThickness = 1.5, StrokeLineCap = PenLineCap.Round });
-        return icon;
-    }
 
     private static Canvas CreateSearchFieldClearIcon(IBrush stroke)
     {
