@@ -1,11 +1,14 @@
 using System;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Telsaren.Studio.ViewModels;
 
 namespace Telsaren.Studio.Views;
 
 public partial class InspectorView : UserControl
 {
+    private InspectorViewModel? _viewModel => DataContext as InspectorViewModel;
+
     // Keeps the class name editor in step with the committed class name and
     // puts the caret at its end.
     private void SyncClassNameBox(TextBox box, string name)
