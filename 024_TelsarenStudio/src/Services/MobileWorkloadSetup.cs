@@ -17,7 +17,7 @@ internal sealed record MobileWorkloadSetup(string DotnetExecutable, string Dotne
     {
         // Only a failed macOS report whose diagnostics name a missing or unsupported pack or
         // workload set can be repaired this way; anything else yields null.
-        if (report.State != MobileReadinessState.Failed ||
+        if (report.State != MobileReadinessState.Blocked ||
             report.DetectedValues.GetValueOrDefault("os") != "osx" ||
             !report.DiagnosticCodes.Any(code => code is "mob.dotnet.pack.missing" or "mob.dotnet.pack.unsupported" or "mob.dotnet.workloadset.unsupported"))
         {

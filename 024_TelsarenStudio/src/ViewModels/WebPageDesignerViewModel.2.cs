@@ -116,7 +116,7 @@ public sealed partial class WebPageDesignerViewModel : ObservableObject
    // ---- Appearance tokens (source of truth: <Project>.WebAppearance) ----
    // The preview toggle stays a transient Studio affordance and never writes Code/layout.
 
-   public WebThemeMode ThemeMode => _project?.Metadata.WebAppearance.ThemeMode ?? WebThemeMode.Auto;
+   public WebThemeMode ThemeMode => _project?.Metadata.WebAppearance.ThemeMode ?? WebThemeMode.System;
    public string AccentColour => _project?.Metadata.WebAppearance.AccentColour ?? "#2563EB";
 
    public bool HasThemePreviewOverride => _hasThemePreviewOverride;
@@ -158,16 +158,16 @@ public sealed partial class WebPageDesignerViewModel : ObservableObject
       set
       {
          // Undefined enum values are treated as Auto, which clears the override.
-         var normalizedValue = Enum.IsDefined(value) ? value : WebThemeMode.Auto;
+         var normalizedValue = Enum.IsDefined(value) ? value : WebThemeMode.System;
          // Returns early only when both the mode and the has-override flag already match, so the
          // two fields cannot drift apart.
-         if (_themePreviewOverride == normalizedValue && _hasThemePreviewOverride == (normalizedValue != WebThemeMode.Auto))
+         if (_themePreviewOverride == normalizedValue && _hasThemePreviewOverride == (normalizedValue != WebThemeMode.System))
          {
             return;
          }
 
          _themePreviewOverride = normalizedValue;
-         _hasThemePreviewOverride = normalizedValue != WebThemeMode.Auto;
+         _hasThemePreviewOverride = normalizedValue != WebThemeMode.System;
          OnPropertyChanged(nameof(ThemePreviewOverride));
          OnPropertyChanged(nameof(HasThemePreviewOverride));
          OnPropertyChanged(nameof(EffectiveThemeMode));
@@ -183,16 +183,16 @@ public sealed partial class WebPageDesignerViewModel : ObservableObject
    public WebThemeMode EffectiveThemeMode
       => _hasThemePreviewOverride
          ? _themePreviewOverride
-         : (ThemeMode != WebThemeMode.Auto ? ThemeMode : _studioThemeMode);
+         : (ThemeMode != WebThemeMode.System ? ThemeMode : _studioThemeMode);
    public string ThemePreviewLabel
       => _hasThemePreviewOverride
          ? $"Preview: {_themePreviewOverride}"
-         : (ThemeMode != WebThemeMode.Auto
+         : (ThemeMode != WebThemeMode.System
             ? $"Theme: {ThemeMode}"
             : $"Studio theme: {_studioThemeMode}");
    public WebThemeTokens ThemeTokens => WebThemeTokens.ForMode(EffectiveThemeMode, AccentColour);
 
-   public void ClearThemePreviewOverride() => ThemePreviewOverride = WebThemeMode.Auto;
+   public void ClearThemePreviewOverride() => ThemePreviewOverride = WebThemeMode.System;
 
    /// <summary>Refresh chrome after Studio accent/theme changes without clearing a transient preview.</summary>
    public void RefreshAppearance()

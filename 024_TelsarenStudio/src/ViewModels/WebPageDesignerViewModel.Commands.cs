@@ -219,14 +219,14 @@ public sealed partial class WebPageDesignerViewModel
             return false;
         WebLayoutSurface? surface = _document.FindContainingSurface(control.Id);
         // Walks outward through each enclosing surface. Every owner must be visible and enabled,
-        // and a Selectable or Active owner must have this surface's slot selected. For example, a
+        // and a tabbed or paged owner must have this surface's slot selected. For example, a
         // button on the second page of a Tab whose first page is shown is not eligible.
         while (surface?.Owner is { } owner)
         {
             if (!owner.GetBoolean("Visible") || !owner.GetBoolean("Enabled"))
                 return false;
             WebControlSlotKind kind = WebControlContracts.Descriptor(owner.Type).SlotKind;
-            if (kind is WebControlSlotKind.Selectable or WebControlSlotKind.Active
+            if (kind is WebControlSlotKind.IndexedTabs or WebControlSlotKind.IndexedPages
                 && SelectedSlot(owner)?.Id != surface.SlotId)
                 return false;
             surface = _document.FindContainingSurface(owner.Id);

@@ -118,7 +118,7 @@ public sealed partial class WebPageDesignerViewModel : ObservableObject
     /// <summary>
     /// True when the backing source is a container component definition.
     /// </summary>
-    public bool IsContainerDefinition => _page.Kind == SourceKind.WebContainerComponent;
+    public bool IsContainerDefinition => _page.Kind == SourceKind.WebContainer;
 
     /// <summary>
     /// True for any designer that is not a container definition.
@@ -142,7 +142,7 @@ public sealed partial class WebPageDesignerViewModel : ObservableObject
         // Class names are matched case-insensitively against the source key map, and only
         // container definitions qualify; with duplicate matches the first source wins.
         var definition = sources.FirstOrDefault(source =>
-            source.Kind == SourceKind.WebContainerComponent
+            source.Kind == SourceKind.WebContainer
             && string.Equals(assetNames[source], className, StringComparison.OrdinalIgnoreCase));
         var xml = definition?.Layout;
         return xml != null
@@ -167,7 +167,7 @@ public sealed partial class WebPageDesignerViewModel : ObservableObject
             ?? [];
         var assetNames = TelsarenSolution.BuildSourceKeyMap(sources);
         var definition = sources.FirstOrDefault(source =>
-            source.Kind == SourceKind.WebContainerComponent
+            source.Kind == SourceKind.WebContainer
             && string.Equals(
                 assetNames[source],
                 item.Model.InstanceClass,
@@ -371,7 +371,7 @@ public sealed partial class WebPageDesignerViewModel : ObservableObject
             _page.Name,
             breakpoint,
             _project.Sources
-                .Where(source => source.Kind is SourceKind.WebPage or SourceKind.WebContainerComponent)
+                .Where(source => source.Kind is SourceKind.WebPage or SourceKind.WebContainer)
                 .Select(source => source.Name)
                 .ToList());
     }

@@ -63,14 +63,14 @@ public partial class MobileExportDialog : Window
     /// back to Simulator and Release.
     /// </summary>
     internal MobileExportSelection CurrentSelection => new(
-        MethodBox.SelectedIndex == 1 ? MobileExportMethod.Device : MobileExportMethod.Simulator,
+        MethodBox.SelectedIndex == 1 ? MobileExportMethod.DevelopmentDeviceApp : MobileExportMethod.SimulatorApp,
         ConfigurationBox.SelectedIndex == 1 ? "Debug" : "Release",
         DebuggerCheckBox.IsChecked == true);
 
     private void Refresh()
     {
         var selection = CurrentSelection;
-        SigningText.Text = selection.Method == MobileExportMethod.Simulator
+        SigningText.Text = selection.Method == MobileExportMethod.SimulatorApp
             ? "Simulator apps do not require an Apple development certificate or provisioning profile."
             : "Studio selects a matching Apple Development certificate and provisioning profile installed on this Mac. Mobile Setup explains any missing signing requirements.";
         OutcomeText.Text = "App bundle and debug symbols";

@@ -26,7 +26,7 @@ public partial class MobileExportResultsDialog : Window
     internal MobileExportResultsDialog(TelsarenProject project, MobileExportSelection selection,
         MobileNativeExportResult result) : this()
     {
-        bool appStore = selection.Method == MobileExportMethod.XcodeArchive;
+        bool appStore = selection.Method == MobileExportMethod.AppStoreIpa;
         this.FindControl<TextBlock>("HeadingText")!.Text = $"{project.Name} is exported";
         var configuration = this.FindControl<TextBlock>("ConfigurationText")!;
         configuration.Text = $"{selection.Configuration} · {(appStore ? "App Store distribution" : "Development")} · Studio debugger {(selection.DebugCapability ? "included" : "excluded")}";
@@ -34,7 +34,7 @@ public partial class MobileExportResultsDialog : Window
         nextStep.Text = selection.Method switch
         {
             MobileExportMethod.SimulatorApp => "Install the app bundle in an available iOS Simulator, then open the app from its Home Screen. Keep the debug symbols with this build.",
-            MobileExportMethod.DeviceApp => "Connect and unlock an iPhone or iPad covered by your development provisioning profile. Install this app bundle, then open it on the device. Keep the debug symbols with this build.",
+            MobileExportMethod.DevelopmentDeviceApp => "Connect and unlock an iPhone or iPad covered by your development provisioning profile. Install this app bundle, then open it on the device. Keep the debug symbols with this build.",
             _ => "Open the Xcode archive in Xcode to validate the app, review its privacy report and follow Apple’s distribution steps. A matching App Store Connect app record is required for validation. This export has not uploaded or submitted the app to Apple, and signing does not establish App Store acceptance."
         };
 
@@ -78,7 +78,7 @@ public partial class MobileExportResultsDialog : Window
         return method switch
         {
             MobileExportMethod.SimulatorApp => $"xcrun simctl install SIMULATOR_ID {quoted}",
-            MobileExportMethod.DeviceApp => $"xcrun devicectl device install app --device DEVICE_ID {quoted}",
+            MobileExportMethod.DevelopmentDeviceApp => $"xcrun devicectl device install app --device DEVICE_ID {quoted}",
             _ => throw new ArgumentOutOfRangeException(nameof(method))
         };
     }

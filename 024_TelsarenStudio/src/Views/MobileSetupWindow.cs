@@ -198,7 +198,7 @@ public sealed class MobileSetupWindow : Window
                 // action, so the checklist shows why.
                 _exportReport = _exportReport with
                 {
-                    State = MobileReadinessState.Failed,
+                    State = MobileReadinessState.Blocked,
                     RecoveryActions = ["Could not recheck this export: " + error.Message],
                     AuthorisesWithoutRecheck = false
                 };
@@ -289,10 +289,10 @@ public sealed class MobileSetupWindow : Window
             : MobileSetupChecklist.FromReport(_exportReport);
         // The publishing project diagnostics are read only for App Store Connect exports. A
         // non-empty list blocks the rest of the page until the project settings are fixed.
-        var seedPublishingProject = _exportReport?.Context.ExportMethod == MobileExportMethod.AppStoreConnect
+        var seedPublishingProject = _exportReport?.Context.ExportMethod == MobileExportMethod.AppStoreIpa
             ? _vm.MobilePublishingProjectDiagnostics()
             : Array.Empty<MobileExportDiagnostic>();
-        if (_exportReport?.Context.ExportMethod == MobileExportMethod.AppStoreConnect)
+        if (_exportReport?.Context.ExportMethod == MobileExportMethod.AppStoreIpa)
         {
             _body.Children.Add(new SelectableTextBlock
             {
@@ -335,7 +335,7 @@ public sealed class MobileSetupWindow : Window
             }
         }
         var publishingRow = AddManagedIosSupport(report);
-        if (_exportReport?.Context.ExportMethod == MobileExportMethod.AppStoreConnect &&
+        if (_exportReport?.Context.ExportMethod == MobileExportMethod.AppStoreIpa &&
             OperatingSystem.IsMacOS())
         {
             var publishingContext = _exportReport.Context;
@@ -389,7 +389,7 @@ public sealed class MobileSetupWindow : Window
         var focusTarget = _shownTarget == MobileExecutionTarget.IosDevice ? "iOS Device" : "iOS Simulator";
         var checklist = new StackPanel { Spacing = 12 };
         _body.Children.Add(checklist);
-        if (_exportReport?.Context.ExportMethod != MobileExportMethod.AppStoreConnect)
+        if (_exportReport?.Context.ExportMethod != MobileExportMethod.AppStoreIpa)
         {
             checklist.Children.Add(new SelectableTextBlock
             {
@@ -425,14 +425,14 @@ public sealed class MobileSetupWindow : Window
         // When an Xcode problem also invalidates the SDK, the Xcode chooser is not repeated under
         // Advanced. The checklist row already embeds it through AddXcodeChoice.
         var xcodeInvalidatesSdk =
-            report?.State is MobileReadinessState.NeedsAction or MobileReadinessState.Failed &&
+            report?.State is MobileReadinessState.Blocked or MobileReadinessState.Blocked &&
             (report.DiagnosticCodes.Any(code => code.StartsWith("mob.xcode.", StringComparison.Ordinal)) ||
                 report.AffectedPhase is "xcode-selection" or "xcode-version" or "ios-sdk");
         // In the same way, the .NET chooser is left out of Advanced when the workload row, or a
         // withdrawn manifest, already shows it inline.
         var iosWorkloadNeedsRecovery =
-            items?.Any(item => item.Area == MobileSetupArea.IosWorkload && NeedsRecovery(item)) == true ||
-            items?.Any(item => item.Area == MobileSetupArea.ManagedToolchain &&
+            items?.Any(item => item.Area == MobileSetupArea.Dotnet && NeedsRecovery(item)) == true ||
+            items?.Any(item => item.Area == MobileSetupArea.Dotnet &&
                                 item.DiagnosticCodes.Contains("mob.manifest.withdrawn")) == true;
         var shouldAddXcodePanel = !xcodeInvalidatesSdk;
         var shouldAddDotnetPanel = !iosWorkloadNeedsRecovery;
@@ -497,9 +497,9 @@ public sealed class MobileSetupWindow : Window
         var title = ready ? "Ready" : state switch
         {
             Services.MobileReadinessState.Checking => "Checking…",
-            Services.MobileReadinessState.NeedsAction => "Action needed",
+            Services.MobileReadinessState.Blocked => "Action needed",
             Services.MobileReadinessState.Cancelled => "Check cancelled",
-            Services.MobileReadinessState.Failed => "Could not check",
+            Services.MobileReadinessState.Blocked => "Could not check",
             _ => "Not checked yet"
         };
         var panel = new StackPanel { Spacing = 10 };
@@ -525,9 +525,9 @@ public sealed class MobileSetupWindow : Window
     }
 
     private static bool NeedsRecovery(MobileSetupChecklistItem item) =>
-        item.State is MobileSetupItemState.NeedsAction or MobileSetupItemState.Busy or
-            MobileSetupItemState.Blocked or MobileSetupItemState.Failed or
-            MobileSetupItemState.Cancelled;
+        item.State is MobileSetupItemState.ActionRequired or MobileSetupItemState.InProgress or
+            MobileSetupItemState.Blocked or MobileSetupItemState.Blocked or
+            MobileSetupItemState.NeedsRecheck;
 
     private Border CreateChecklistRow(MobileSetupChecklistItem item, MobileReadinessReport? report)
     {
@@ -560,15 +560,15 @@ public sealed class MobileSetupWindow : Window
         if (NeedsRecovery(item) && item.Area == MobileSetupArea.Xcode)
             AddXcodeChoice(report, content);
         if (NeedsRecovery(item) &&
-            (item.Area == MobileSetupArea.IosWorkload ||
-             item.Area == MobileSetupArea.ManagedToolchain &&
+            (item.Area == MobileSetupArea.Dotnet ||
+             item.Area == MobileSetupArea.Dotnet &&
                 item.DiagnosticCodes.Contains("mob.manifest.withdrawn")))
             AddDotnetChoice(report, content);
         // For Xcode, iOS workload and credential rows, details go into a separate panel that is
         // wrapped in a collapsible Details expander below. Other areas write directly into the
         // row.
-        var details = item.Area is MobileSetupArea.Xcode or MobileSetupArea.IosWorkload
-            or MobileSetupArea.CredentialsAndPublishing
+        var details = item.Area is MobileSetupArea.Xcode or MobileSetupArea.Dotnet
+            or MobileSetupArea.Signing
             ? new StackPanel { Spacing = 8 }
             : content;
         if (item.Area == MobileSetupArea.Xcode && item.DiagnosticCodes.Any(static code =>
@@ -584,8 +584,8 @@ public sealed class MobileSetupWindow : Window
         }
         // App Store signing replaces the plain detail and next-action text with the numbered
         // Markdown instructions and the Apple links.
-        var appleSigningAction = item.Area == MobileSetupArea.CredentialsAndPublishing &&
-            report?.Context.ExportMethod == MobileExportMethod.AppStoreConnect &&
+        var appleSigningAction = item.Area == MobileSetupArea.Signing &&
+            report?.Context.ExportMethod == MobileExportMethod.AppStoreIpa &&
             item.NextAction is not null;
         if (item.State != MobileSetupItemState.Ready && !appleSigningAction)
         {
@@ -644,8 +644,8 @@ public sealed class MobileSetupWindow : Window
                 AddSigningLink("Open Apple Profiles", "https://developer.apple.com/account/resources/profiles/list");
                 AddSigningLink("Profile Setup Instructions", "https://developer.apple.com/help/account/provisioning-profiles/create-an-app-store-provisioning-profile/");
             }
-            if (item.Area == MobileSetupArea.IosWorkload &&
-                item.State is MobileSetupItemState.NeedsAction or MobileSetupItemState.Failed &&
+            if (item.Area == MobileSetupArea.Dotnet &&
+                item.State is MobileSetupItemState.ActionRequired or MobileSetupItemState.Blocked &&
                 Services.MobileWorkloadSetup.FromReport(report) is { } workload)
             {
                 actions.Children.Add(new SelectableTextBlock
@@ -773,8 +773,8 @@ public sealed class MobileSetupWindow : Window
         };
         // Rows that need attention get the accent colour at 8% opacity. If the theme has no
         // SystemAccentColor, the background stays transparent.
-        border.Background = item.State is MobileSetupItemState.NeedsAction or MobileSetupItemState.Blocked
-            or MobileSetupItemState.Cancelled or MobileSetupItemState.Failed
+        border.Background = item.State is MobileSetupItemState.ActionRequired or MobileSetupItemState.Blocked
+            or MobileSetupItemState.NeedsRecheck or MobileSetupItemState.Blocked
             ? this.TryFindResource("SystemAccentColor", ActualThemeVariant, out var value)
                 ? new SolidColorBrush((Color)value!, 0.08)
                 : Brushes.Transparent
@@ -925,11 +925,11 @@ public sealed class MobileSetupWindow : Window
                   || item.DiagnosticCodes.Contains("mob.xcode.version.unsupported")
                   || item.DiagnosticCodes.Contains("mob.xcode.version.unknown"):
                 return ("Get Xcode", XcodeDownloadFor(report));
-            case MobileSetupArea.IosWorkload
+            case MobileSetupArea.Dotnet
                 when item.DiagnosticCodes.Any(static code =>
                         code is "mob.dotnet.absent" or "mob.dotnet.sdk.unsupported"):
                 return ("Get .NET", DotnetDownloadFor(item, report));
-            case MobileSetupArea.IosWorkload
+            case MobileSetupArea.Dotnet
                 when item.DiagnosticCodes.Any(static code =>
                         code is "mob.dotnet.pack.missing" or "mob.dotnet.pack.unsupported"
                              or "mob.dotnet.workloadset.unsupported"):

@@ -320,9 +320,9 @@ public partial class WebPageDesignerView
         // Tab and page-panel controls show only their selected slot, with the stored index clamped
         // to the slot range; the checked cast throws OverflowException for values beyond int.
         // Other kinds use their first slot, and a control with no slots yields null.
-        WebControlSlotModel? selectedSlot = item.Descriptor.SlotKind is WebControlSlotKind.Tab or WebControlSlotKind.Panel
+        WebControlSlotModel? selectedSlot = item.Descriptor.SlotKind is WebControlSlotKind.IndexedTabs or WebControlSlotKind.IndexedPages
             ? rect.Control.Slots.ElementAtOrDefault(Math.Clamp(checked((int)item.GetInteger(
-                item.Descriptor.SlotKind == WebControlSlotKind.Panel ? "SelectedPanelIndex" : "SelectedTabIndex")),
+                item.Descriptor.SlotKind == WebControlSlotKind.IndexedPages ? "SelectedPanelIndex" : "SelectedTabIndex")),
                 0, Math.Max(0, rect.Control.Slots.Count - 1)))
             : rect.Control.Slots.FirstOrDefault();
         if (selectedSlot is null)
@@ -330,8 +330,8 @@ public partial class WebPageDesignerView
             return;
         }
 
-        bool tabPanel = item.Descriptor.SlotKind == WebControlSlotKind.Tab;
-        bool pagePanel = item.Descriptor.SlotKind == WebControlSlotKind.Panel;
+        bool tabPanel = item.Descriptor.SlotKind == WebControlSlotKind.IndexedTabs;
+        bool pagePanel = item.Descriptor.SlotKind == WebControlSlotKind.IndexedPages;
         bool groupCaption = !tabPanel && !pagePanel && item.Type != "ContainerControl"
             && item.GetBoolean("ShowCaption") && !string.IsNullOrEmpty(item.GetString("Caption"));
         // With a tab inset of 13, a 300-wide rect gives a 274-wide slot; width and height are
