@@ -21,7 +21,7 @@ internal static class MobileDesignerHandlerCopy
             return "";
         var lines = code.Split('\n');
         var copied = parsed.Members.OfType<MethodMemberInfo>()
-            .Where(member => member.Kind is MemberKind.Method or MemberKind.Function && names.Contains(member.Name))
+            .Where(member => member.Kind is MemberKind.Sub or MemberKind.Function && names.Contains(member.Name))
             .Select(member =>
             {
                 // The description is kept only when it ends on the line right above the opener; a

@@ -297,7 +297,7 @@ internal sealed partial class DesktopInspectorCatalogue
             });
         AddGaugeColourRow("FillColour", controls, c => c.GaugeFillColour, (c, v) => c.GaugeFillColour = v, ThemeColourRole.Accent);
         AddGaugeColourRow("TrackColour", controls, c => c.GaugeTrackColour, (c, v) => c.GaugeTrackColour = v, ThemeColourRole.Track);
-        AddGaugeColourRow("TextColour", controls, c => c.GaugeTextColour, (c, v) => c.GaugeTextColour = v, ThemeColourRole.Text);
+        AddGaugeColourRow("TextColour", controls, c => c.GaugeTextColour, (c, v) => c.GaugeTextColour = v, ThemeColourRole.LabelText);
     }
 
     internal void AddMeterBarRows(IReadOnlyList<DesignerControlViewModel> controls)
@@ -335,7 +335,7 @@ internal sealed partial class DesktopInspectorCatalogue
         AddMeterCollectionEditor(controls, tickSource: true);
         AddGaugeColourRow("FillColour", controls, c => c.GaugeFillColour, (c, v) => c.GaugeFillColour = v, ThemeColourRole.Accent);
         AddGaugeColourRow("TrackColour", controls, c => c.GaugeTrackColour, (c, v) => c.GaugeTrackColour = v, ThemeColourRole.Track);
-        AddGaugeColourRow("TextColour", controls, c => c.GaugeTextColour, (c, v) => c.GaugeTextColour = v, ThemeColourRole.Text);
+        AddGaugeColourRow("TextColour", controls, c => c.GaugeTextColour, (c, v) => c.GaugeTextColour = v, ThemeColourRole.LabelText);
     }
 
     internal void AddRangeRows(DesignerControlViewModel control)

@@ -385,7 +385,7 @@ sealed class MobileAppReviewWindow : Window
         // upload is not submitted twice.
         var consumed = reviews.Select(o => o.BuildId).ToHashSet(StringComparer.Ordinal);
         return uploads
-            .Where(o => o.ForAppReview && o.Phase == MobilePublicationPhase.Uploaded && o.BuildId is not null && !consumed.Contains(o.BuildId))
+            .Where(o => o.ForAppReview && o.Phase == MobilePublicationPhase.FileUploaded && o.BuildId is not null && !consumed.Contains(o.BuildId))
             .OrderBy(o => o.MarketingVersion, StringComparer.Ordinal).ThenBy(o => o.BuildNumber).ThenBy(o => o.Id)
             .FirstOrDefault();
     }
@@ -806,7 +806,7 @@ sealed class MobileAppReviewWindow : Window
                     // An upload that already reached Apple is kept there and recorded as an
                     // abandoned review, so selection skips it. Otherwise the pending publication
                     // is stopped.
-                    if (uploadCapture.Phase == MobilePublicationPhase.Uploaded && uploadCapture.BuildId is not null)
+                    if (uploadCapture.Phase == MobilePublicationPhase.FileUploaded && uploadCapture.BuildId is not null)
                     {
                         using var lease = _store.Acquire(_connection);
                         var abandoned = lease.Create(uploadCapture.MarketingVersion, new MobileStoreBuild(uploadCapture.BuildId, uploadCapture.MarketingVersion, uploadCapture.BuildNumber.ToString(System.Globalization.CultureInfo.InvariantCulture), true), _draft) with { Abandoned = true, Message = "Captured upload kept with Apple; no review was submitted. Choose a different build or listing explicitly." };

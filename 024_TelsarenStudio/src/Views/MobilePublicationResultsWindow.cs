@@ -32,7 +32,7 @@ internal sealed class MobilePublicationResultsWindow : Window
         {
             MobilePublicationPhase.Failed => ("Failed to publish to TestFlight", UiStatusIconKind.Error, "StatusErrorText"),
             MobilePublicationPhase.ReadyForTesting => ("Ready for testing", UiStatusIconKind.Success, "StatusSuccessText"),
-            MobilePublicationPhase.Stopped => ("TestFlight publication stopped", UiStatusIconKind.Neutral, "SecondaryText"),
+            MobilePublicationPhase.Cancelled => ("TestFlight publication stopped", UiStatusIconKind.Neutral, "SecondaryText"),
             _ when result.Stopped => ("TestFlight publication stopped", UiStatusIconKind.Neutral, "SecondaryText"),
             _ when result.ActionRequired => ("Action needed for TestFlight", UiStatusIconKind.Warning, "StatusWarningText"),
             _ => ("Apple is processing your build", UiStatusIconKind.Pending, "SecondaryText"),
@@ -92,7 +92,7 @@ internal sealed class MobilePublicationResultsWindow : Window
             {
                 MobilePublicationPhase.Failed => "Fix the reported problems, then use Publish to start a new publication. The failed publication and its captured files are retained.",
                 MobilePublicationPhase.ReadyForTesting => "Open TestFlight on your iPhone or iPad to install this build.",
-                MobilePublicationPhase.Stopped => "Use Publish to start a new publication when you are ready. Captured files are retained.",
+                MobilePublicationPhase.Cancelled => "Use Publish to start a new publication when you are ready. Captured files are retained.",
                 _ => "Use Publish to resume this publication. Its captured source, build number and testing group are retained.",
             },
             TextWrapping = Avalonia.Media.TextWrapping.Wrap,

@@ -97,10 +97,10 @@ public partial class ToolbarEditorView : UserControl, IMenuToolbarClipboardEdito
         if (item.Kind == ToolbarNodeKind.ToggleButton)
             AddBoolRow("Pressed", item.Pressed, value => item.Pressed = value);
         if (item.Kind is ToolbarNodeKind.SearchField or ToolbarNodeKind.ComboBox or
-            ToolbarNodeKind.Menu)
+            ToolbarNodeKind.MenuButton)
             AddDoubleRow("Width", item.Width, value => item.Width = value);
 
-        if (item.Kind == ToolbarNodeKind.SegmentedControl)
+        if (item.Kind == ToolbarNodeKind.SegmentedButton)
         {
             AddComboRow("SelectionMode", item.SelectionMode, new[] { "Single", "Multiple" }, value => item.SelectionMode = value);
             AddBoolRow("AllowEmptySelection", item.AllowEmptySelection, value => item.AllowEmptySelection = value);

@@ -69,7 +69,7 @@ public partial class ToolbarEditorView : UserControl, IMenuToolbarClipboardEdito
                 // node being updated.
                 UpdateItem(item.Id, node => node.Width = item.Kind == ToolbarNodeKind.UserDefinedView
                     ? Math.Max(0, value)
-                    : Math.Clamp(value, item.Kind == ToolbarNodeKind.SearchBox ? 96 : 0, 600));
+                    : Math.Clamp(value, item.Kind == ToolbarNodeKind.SearchField ? 96 : 0, 600));
             }
         });
 
@@ -110,7 +110,7 @@ public partial class ToolbarEditorView : UserControl, IMenuToolbarClipboardEdito
             };
             AddInspectorRow("Items", editor);
         }
-        else if (item.Kind == ToolbarNodeKind.SearchBox)
+        else if (item.Kind == ToolbarNodeKind.SearchField)
         {
             AddTextField("Placeholder", item.PlaceholderText, value => UpdateItem(item.Id, node => node.PlaceholderText = value));
             AddBoolField("Read Only", item.ReadOnly, value => UpdateItem(item.Id, node => node.ReadOnly = value));

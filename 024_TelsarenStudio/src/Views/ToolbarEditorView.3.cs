@@ -172,7 +172,7 @@ public partial class ToolbarEditorView : UserControl, IMenuToolbarClipboardEdito
         }
 
         var member = tab.ParsedSource?.Members.FirstOrDefault(candidate =>
-            candidate.Kind == MemberKind.Method &&
+            candidate.Kind == MemberKind.Sub &&
             candidate.Name.Equals(methodName, StringComparison.OrdinalIgnoreCase));
         if (member is null)
         {
@@ -190,7 +190,7 @@ public partial class ToolbarEditorView : UserControl, IMenuToolbarClipboardEdito
 
     private void NavigateToHandler(string ownerName, string methodName)
     {
-        _mainVm?.NavigateToMember(ownerName, methodName, MemberKind.Method);
+        _mainVm?.NavigateToMember(ownerName, methodName, MemberKind.Sub);
     }
     private static string? GetMenuHandlerEventName(MenuNode node)
     {

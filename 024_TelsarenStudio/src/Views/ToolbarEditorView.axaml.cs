@@ -154,8 +154,8 @@ namespace Telsaren.Studio.Views
                     RebuildAll();
                 });
                 WireActionCommand("AddButtonItemCommand", () => AddItem(ToolbarNodeKind.Button));
-                WireActionCommand("AddToggleItemCommand", () => AddItem(ToolbarNodeKind.Toggle));
-                WireActionCommand("AddMenuItemCommand", () => AddItem(ToolbarNodeKind.Menu));
+                WireActionCommand("AddToggleItemCommand", () => AddItem(ToolbarNodeKind.ToggleButton));
+                WireActionCommand("AddMenuItemCommand", () => AddItem(ToolbarNodeKind.MenuButton));
                 WireActionCommand("AddSplitButtonItemCommand", () => AddItem(ToolbarNodeKind.SplitButton));
                 WireActionCommand("AddSegmentedButtonItemCommand", () => AddItem(ToolbarNodeKind.SegmentedButton));
                 WireActionCommand("AddLabelItemCommand", () => AddItem(ToolbarNodeKind.Label));

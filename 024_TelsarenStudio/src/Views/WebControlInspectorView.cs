@@ -143,7 +143,7 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
                     value => _vm?.SetControlProperty(control, descriptor.Name, value),
                     descriptor.InspectorPlaceholder);
                 break;
-            case WebControlPropertyEditorKind.Number:
+            case WebControlPropertyEditorKind.Double:
                 // Increment of a numeric text field falls back to 1 when zero or negative, and
                 // separator thickness is clamped to at least 1, e.g. 0.5 becomes 1; other number
                 // properties get no fallback.
@@ -262,7 +262,7 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
                     value => _vm?.SetControlPropertyForAll(descriptor.Name, value),
                     intValues.Length == 1 ? descriptor.InspectorPlaceholder : "Mixed");
                 break;
-            case WebControlPropertyEditorKind.Number:
+            case WebControlPropertyEditorKind.Double:
                 var numberValues = controls.Select(control => control.GetDouble(descriptor.Name)).Distinct().ToArray();
                 // The fallback applies only when every selected control is of the matching type; a
                 // mixed-type selection gets none.
