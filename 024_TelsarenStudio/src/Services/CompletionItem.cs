@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Telsaren.Compiler;
 
@@ -21,6 +22,13 @@ public sealed class CompletionItem
     public bool ShowParameterHintsAfterInsertion { get; init; }
     /// <summary>Lower groups sort first in the completion window.</summary>
     public int DisplayGroup { get; init; }
+
+    /// <summary>The completion window's order: lower groups first, then labels ignoring case.</summary>
+    public static IComparer<CompletionItem> DisplayComparer { get; } = Comparer<CompletionItem>.Create((left, right) =>
+    {
+        var byGroup = left.DisplayGroup.CompareTo(right.DisplayGroup);
+        return byGroup != 0 ? byGroup : StringComparer.OrdinalIgnoreCase.Compare(left.Label, right.Label);
+    });
     public bool IsDeprecated => Deprecation is not null;
     public string DeprecationText => string.IsNullOrWhiteSpace(Deprecation?.Message)
         ? "Deprecated"
