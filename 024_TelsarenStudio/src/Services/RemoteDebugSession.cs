@@ -50,6 +50,11 @@ public sealed class RemoteDebugSession : IDebugSession, IDebugOutputSession
     public event Action<int, string?>? Terminated;
     public event Action<string>? ProfileCompleted;
 
+    /// <summary>Raised when the user asks the run to stop; whoever runs the app decides how.</summary>
+    public event Action? StopRequested;
+
+    public void RequestStop() => StopRequested?.Invoke();
+
     /// <summary>Waits for (or makes) the connection, then starts reading the app's events.</summary>
     public async Task WaitForConnectionAsync(CancellationToken ct)
     {
