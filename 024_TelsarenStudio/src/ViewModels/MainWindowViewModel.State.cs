@@ -28,6 +28,14 @@ public partial class MainWindowViewModel
 
     public bool HasActiveDebugSession => IsRunning && _debugSession is not null;
 
+    public bool CanRun => !IsRunBusy && !IsBuilding && ApplicationProject is not null;
+
+    public bool CanOpenWebApp => IsRunning && !string.IsNullOrWhiteSpace(_activeWebAppLaunchUrl);
+
+    public bool CanBuild => !IsRunBusy && !IsBuilding && ApplicationProject is not null;
+
+    public bool CanPublish => !IsRunBusy && !IsBuilding && ApplicationProject is not null;
+
     public bool IsRunToolbarStopState => IsRunBusy;
 
     public bool CanUseRunToolbar => IsRunToolbarStopState ? CanStopDebugging : CanRun;
@@ -153,5 +161,18 @@ public partial class MainWindowViewModel
         _currentRunTarget = RunTargetItem.Local;
         _cts?.Dispose();
         _cts = null;
+    }
+
+    /// <summary>The type index given to each owner source and the layout each had when it was given.</summary>
+    private struct LineageChange
+    {
+        public Dictionary<SourceFile, ProjectControlTypeIndex> Owners;
+        public Dictionary<SourceFile, string> OriginalLayouts;
+    }
+
+    /// <summary>The solution and application project ids captured before a tool workbench was awaited.</summary>
+    private struct AwaitedToolWorkbench
+    {
+        public (Guid SolutionId, Guid ProjectId) previous;
     }
 }
