@@ -43,6 +43,7 @@ public sealed class Preferences
     public string PrintColourMode { get; set; } = "Auto";
     public string PrintLongLineMode { get; set; } = "Wrap";
     public double PrintFontSize { get; set; } = 9;
+    public string? PrintSetupSettings { get; set; }
     public string ConsoleFontFamily { get; set; } = "Cascadia Mono, Consolas, Menlo, monospace";
     public double ConsoleFontSize { get; set; } = 13;
     public bool ShowOperatingSystemMessages { get; set; }

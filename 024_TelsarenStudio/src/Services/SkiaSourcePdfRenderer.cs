@@ -90,7 +90,7 @@ internal static class SkiaSourcePdfRenderer
             var baseline = (float)metrics.BaselineFor(bodyTop, lineIndex);
             lineIndex++;
 
-            if (part.Style == PrintedLineStyle.Section)
+            if (part.Style == PrintedLineStyle.ItemHeader)
             {
                 using var sectionPaint = new SKPaint {Color = palette.BaseText, IsAntialias = true};
                 canvas.DrawText(part.Text, (float)bodyLeft, baseline, metrics.Bold, sectionPaint);

@@ -182,7 +182,7 @@ internal static class GitPorcelainV2Parser
             Path: fields[8],
             OriginalPath: null,
             SubmoduleState: fields[2],
-            Score: null);
+            RenameOrCopyScore: null);
     }
 
     private static GitStatusEntry ParseRenamedOrCopied(string record, string originalPath)
@@ -203,7 +203,7 @@ internal static class GitPorcelainV2Parser
             Path: fields[9],
             OriginalPath: originalPath,
             SubmoduleState: fields[2],
-            Score: fields[8]);
+            RenameOrCopyScore: fields[8]);
     }
 
     private static GitStatusEntry ParseUnmerged(string record)
@@ -224,7 +224,7 @@ internal static class GitPorcelainV2Parser
             Path: fields[10],
             OriginalPath: null,
             SubmoduleState: fields[2],
-            Score: null);
+            RenameOrCopyScore: null);
     }
 
     private static GitStatusEntry ParseOther(string record, GitStatusEntryKind kind)
@@ -245,7 +245,7 @@ internal static class GitPorcelainV2Parser
             Path: record[2..],
             OriginalPath: null,
             SubmoduleState: null,
-            Score: null);
+            RenameOrCopyScore: null);
     }
 
     private static (char X, char Y) ParseXy(string value, string record)
