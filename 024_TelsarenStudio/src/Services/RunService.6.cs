@@ -150,7 +150,7 @@ internal sealed partial class RunService
                 // token was cancelled.
                 resultTcs.TrySetResult(new ProfileRunResult(
                     errors,
-                    report?.Completion == ProfileCompletionKind.StoppedByCurrentApp || ct.IsCancellationRequested,
+                    report?.Completion == ProfileCompletionKind.Cancelled || ct.IsCancellationRequested,
                     report));
             },
             ct: ct,

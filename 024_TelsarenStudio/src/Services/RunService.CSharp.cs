@@ -262,7 +262,7 @@ internal sealed partial class RunService
                 // The token is registered only after the session connects. From then on,
                 // cancellation asks the remote side to terminate instead of abandoning the await,
                 // so the result still comes from one of the session events.
-                using var cancellationRegistration = ct.Register(() => session.RequestTerminate());
+                using var cancellationRegistration = ct.Register(() => session.Stop());
                 return await resultTcs.Task.ConfigureAwait(false);
             }
             finally

@@ -157,7 +157,7 @@ internal sealed partial class RunService
 
             // The run counts as stopped if the profiler says so or the caller cancelled, even when
             // a report exists.
-            return new ProfileRunResult(errors, report.Completion == ProfileCompletionKind.Stopped || ct.IsCancellationRequested, report);
+            return new ProfileRunResult(errors, report.Completion == ProfileCompletionKind.Cancelled || ct.IsCancellationRequested, report);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
