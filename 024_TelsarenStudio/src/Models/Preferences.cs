@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Telsaren.Studio.Models.MobileDesigner;
 
@@ -9,6 +10,10 @@ namespace Telsaren.Studio.Models;
 /// </summary>
 public sealed class Preferences
 {
+    /// <summary>The stored keyword casing; an unknown or missing value reads as Canonical.</summary>
+    public KeywordCasing GetKeywordCasing() =>
+        Enum.TryParse<KeywordCasing>(KeywordCasingMode, ignoreCase: true, out var casing) ? casing : KeywordCasing.Canonical;
+
     public List<RecentProject> RecentProjects { get; set; } = new();
     public Dictionary<string, MobileLocalTargetState> MobileTargets { get; set; } = new();
     public string? MobileHostXcodeDeveloperPath { get; set; }

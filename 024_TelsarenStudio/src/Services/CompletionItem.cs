@@ -30,6 +30,15 @@ public sealed class CompletionItem
         return byGroup != 0 ? byGroup : StringComparer.OrdinalIgnoreCase.Compare(left.Label, right.Label);
     });
     public bool IsDeprecated => Deprecation is not null;
+
+    /// <summary>The signature shown as a parameter hint, with its description below when asked for.</summary>
+    public string GetParameterHintText(bool includeDescription)
+    {
+        var signature = string.IsNullOrWhiteSpace(Detail) ? Label : Detail;
+        return includeDescription && !string.IsNullOrWhiteSpace(Description)
+            ? signature + "\n" + Description
+            : signature;
+    }
     public string DeprecationText => string.IsNullOrWhiteSpace(Deprecation?.Message)
         ? "Deprecated"
         : "Deprecated: " + Deprecation.Message;

@@ -43,12 +43,16 @@ public sealed class RemoteDebugSession : IDebugSession, IDebugOutputSession
     /// <summary>The last runtime exception the app reported, as "file:line: message".</summary>
     public string? LastRuntimeError { get; private set; }
 
+    /// <summary>The last runtime exception the app reported.</summary>
+    public RuntimeExceptionSnapshot? LastException { get; private set; }
+
     public event Action<DebugPauseSnapshot>? Paused;
     public event Action? Resumed;
     public event Action<int, List<LocalVariableEntry>>? LocalsReceived;
     public event Action<string, bool>? OutputReceived;
     public event Action<int, string?>? Terminated;
     public event Action<string>? ProfileCompleted;
+    public event Action<RuntimeExceptionSnapshot>? RuntimeErrorReported;
 
     /// <summary>Raised when the user asks the run to stop; whoever runs the app decides how.</summary>
     public event Action? StopRequested;
@@ -222,7 +226,9 @@ public sealed class RemoteDebugSession : IDebugSession, IDebugOutputSession
                 OutputReceived?.Invoke(output.Text, output.IsError);
                 break;
             case ExceptionEvent exception:
+                LastException = new RuntimeExceptionSnapshot(exception.Message, exception.File, exception.Line, exception.Column);
                 LastRuntimeError = $"{exception.File}:{exception.Line}: {exception.Message}";
+                RuntimeErrorReported?.Invoke(LastException);
                 break;
             case TerminatedEvent terminated:
                 IsTerminated = true;
