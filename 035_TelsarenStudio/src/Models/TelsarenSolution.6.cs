@@ -22,9 +22,10 @@ public partial class TelsarenSolution
         // Keys are compared by reference, so two source objects that are equal in value still get
         // their own entries.
         Dictionary<SourceFile, string> sourceKeys = new(ReferenceEqualityComparer.Instance);
+        var compilationKeys = BuildSourceKeyMap(project.Sources.ToList());
         foreach ((SourceFile source, MobileLayoutDocument _) in documents)
         {
-            sourceKeys.Add(source, TelsarenIdentifiers.Fold(source.RefName ?? source.Name));
+            sourceKeys.Add(source, compilationKeys.TryGetValue(source, out var key) ? key : source.Name);
         }
         factories ??= new();
         MobileNavigationProjection Project(MobileNavigationNode node)

@@ -51,9 +51,15 @@ public partial class TelsarenSolution
             argb |= 0xFF000000;
         }
 
-        var a = argb >> 24 & 0xFF;
-        var r = argb >> 16 & 0xFF;
-        var g = argb >> 8 & 0xFF;
+        return FormatColourLiteral(unchecked((int)argb));
+    }
+
+    /// <summary>An ARGB colour as a Colour literal: Colour.RGB when opaque, else Colour.RGBA.</summary>
+    private static string FormatColourLiteral(int argb)
+    {
+        var a = (argb >>> 24) & 0xFF;
+        var r = (argb >>> 16) & 0xFF;
+        var g = (argb >>> 8) & 0xFF;
         var b = argb & 0xFF;
         return a == 0xFF ? $"Colour.RGB({r}, {g}, {b})" : $"Colour.RGBA({r}, {g}, {b}, {a})";
     }
@@ -237,4 +243,45 @@ public partial class TelsarenSolution
     private static bool IsBackgroundColourControl(DesignerControlViewModel c) =>
         IsLabelControl(c) || IsContainerControl(c) || IsGroupBoxControl(c) || IsTextInputControl(c) || IsListBoxControl(c)
         || IsTreeViewControl(c) || IsTabPanelControl(c) || IsType(c, "Canvas");
+}
+
+public partial class TelsarenSolution
+{
+    // The generated-variable names of the module being generated; each generating thread has its own.
+    [ThreadStatic] private static HashSet<string>? _generatedVariableNames;
+    [ThreadStatic] private static int _generatedVariableCounter;
+
+    /// <summary>A Markdown viewer property is written when it differs from its default or was set explicitly.</summary>
+    private static bool IsNonDefaultMarkdownProperty(DesignerControlViewModel c, string propertyName, bool differsFromDefault) =>
+        IsMarkdownViewerControl(c) && (differsFromDefault || c.HasExplicitDesignerProperty(propertyName));
+
+    /// <summary>A separator's line thickness; a non-positive or non-finite value is the default 1.</summary>
+    private static double CoerceSeparatorThickness(double thickness) =>
+        double.IsFinite(thickness) && thickness > 0 ? thickness : 1d;
+
+    /// <summary>A splitter's bar thickness; a non-positive or non-finite value is the default 6.</summary>
+    private static double CoerceSplitterThickness(double thickness) =>
+        double.IsFinite(thickness) && thickness > 0 ? thickness : 6d;
+
+    /// <summary>The CharacterCase member for a stored value; anything unknown is Normal.</summary>
+    private static string NormaliseCharacterCase(string? value) =>
+        new[] { "Normal", "UpperCase", "LowerCase" }.FirstOrDefault(name => string.Equals(name, value, StringComparison.OrdinalIgnoreCase))
+        ?? "Normal";
+
+    /// <summary>An event declaration others may handle: public, or with no access modifier.</summary>
+    private static bool IsPublicEventDefinition(MethodMemberInfo member) =>
+        member.AccessModifier.Length == 0 || member.AccessModifier.Equals("Public", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>A project control type and its project bases, nearest first; a cycle ends the chain.</summary>
+    private static List<string> ResolveProjectInheritanceChain(string controlType, IReadOnlyDictionary<string, string> inheritanceMap)
+    {
+        var chain = new List<string>();
+        var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        for (var current = controlType; !string.IsNullOrWhiteSpace(current) && seen.Add(current);
+             current = inheritanceMap.TryGetValue(current, out var baseType) ? baseType : null)
+        {
+            chain.Add(current);
+        }
+        return chain;
+    }
 }
