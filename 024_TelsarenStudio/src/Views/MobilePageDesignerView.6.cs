@@ -5,6 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Telsaren.Mobile.Layout;
 using AvalonBorder = Avalonia.Controls.Border;
 using AvalonColors = Avalonia.Media.Colors;
 using AvalonControl = Avalonia.Controls.Control;
@@ -253,6 +254,12 @@ public sealed partial class MobilePageDesignerView : UserControl
             _paletteTarget = null;
             Render();
         });
+    }
+
+    /// <summary>The toolbar chrome's shared brush, as the resource observable its parts bind to.</summary>
+    private struct Chrome
+    {
+        public IObservable<object?> foreground;
     }
 
     private static TextBlock IconText(string text, string name, ref Chrome chrome)
