@@ -8,6 +8,12 @@ public sealed class ProjectResourceFile
 {
     public string RelativePath { get; set; } = "";
 
+    /// <summary>The file name: the last segment of <see cref="RelativePath"/>.</summary>
+    public string Name => FolderHelper.GetLeafName(RelativePath);
+
+    /// <summary>The folder part of <see cref="RelativePath"/>; empty at the top.</summary>
+    public string Folder => FolderHelper.GetParent(RelativePath);
+
     public byte[] Data { get; set; } = [];
 
     public bool IsExecutable { get; set; }
