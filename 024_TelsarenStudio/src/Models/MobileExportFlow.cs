@@ -24,7 +24,7 @@ internal sealed record MobileExportSelection(
     /// Publishing archives an IPA in Release with debug capability turned off.
     /// </summary>
     internal static MobileExportSelection Publish => new(
-        MobileExportMethod.ArchiveIpa,
+        MobileExportMethod.AppStoreIpa,
         "Release",
         DebugCapability: false);
 
@@ -35,14 +35,14 @@ internal sealed record MobileExportSelection(
         var baseOutput = PublishOutputPathResolver.GetBaseOutputDirectory(
             solutionFile,
             projectName,
-            Method == MobileExportMethod.ArchiveIpa);
+            Method == MobileExportMethod.AppStoreIpa);
         // Each method gets its own subfolder, so simulator, device and App Store outputs do not
         // overwrite each other.
         var leaf = Method switch
         {
             MobileExportMethod.Xcode => "iOS Simulator",
             MobileExportMethod.XcodeDevice => "iOS Device",
-            MobileExportMethod.ArchiveIpa => "App Store",
+            MobileExportMethod.AppStoreIpa => "App Store",
             _ => throw new ArgumentOutOfRangeException(nameof(Method))
         };
         return Path.Combine(baseOutput, leaf);

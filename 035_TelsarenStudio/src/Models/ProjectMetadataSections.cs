@@ -224,6 +224,9 @@ public sealed class LinuxSigningMetadata
 
     public bool IsEmpty() => ContentEquals(new LinuxSigningMetadata());
 
+    /// <summary>True when a GPG key is named to sign with.</summary>
+    public bool HasConfiguredSigningIdentity() => !string.IsNullOrWhiteSpace(SigningIdentity);
+
     public LinuxSigningMetadata DeepClone() => (LinuxSigningMetadata)MemberwiseClone();
 
     public bool ContentEquals(LinuxSigningMetadata? other) => other is not null

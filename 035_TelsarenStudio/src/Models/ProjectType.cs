@@ -11,3 +11,17 @@ public enum ProjectType
     Worker = 3,
     Mobile = 4,
 }
+
+public static class ProjectTypeExtensions
+{
+    /// <summary>The compiler's target kind for a project type.</summary>
+    public static Telsaren.Compiler.CompilationTargetKind ToCompilationTargetKind(this ProjectType type) => type switch
+    {
+        ProjectType.CommandLine => Telsaren.Compiler.CompilationTargetKind.CommandLine,
+        ProjectType.Desktop => Telsaren.Compiler.CompilationTargetKind.Desktop,
+        ProjectType.Web => Telsaren.Compiler.CompilationTargetKind.Web,
+        ProjectType.Worker => Telsaren.Compiler.CompilationTargetKind.Worker,
+        ProjectType.Mobile => Telsaren.Compiler.CompilationTargetKind.Mobile,
+        _ => Telsaren.Compiler.CompilationTargetKind.None
+    };
+}

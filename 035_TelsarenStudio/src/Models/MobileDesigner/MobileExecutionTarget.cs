@@ -8,4 +8,6 @@ public enum MobileExecutionTarget
     MobilePreview = 0,
     IosSimulator = 1,
     IosDevice = 2,
+    // The name other callers use for the Mobile Preview target.
+    Preview = MobilePreview,
 }

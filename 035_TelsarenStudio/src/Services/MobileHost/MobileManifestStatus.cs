@@ -8,4 +8,6 @@ internal enum MobileManifestStatus
     Qualified = 0,
     Recommended = 1,
     Withdrawn = 2,
+    // The name other callers use for a qualified combination.
+    Supported = Qualified,
 }
