@@ -62,7 +62,11 @@ public partial class MainWindowViewModel
 
     public bool CanStopTests => IsTesting;
 
-    public bool CanSave => CurrentSolution is not null && !IsSavingSolution && !HasExternalSolutionChanges;
+    public bool CanSave => CurrentSolution is not null && !IsSavingSolution && !HasExternalSolutionChanges && HasAnyDirtyFiles();
+
+    public bool HasUnsavedChanges => HasAnyDirtyFiles();
+
+    public bool ExternalChangeHasUnsavedSolutionChanges => HasExternalSolutionChanges && HasAnyDirtyFilesIgnoringReadOnly();
 
     // A reload is possible only when an open solution has a path.
     public bool CanReloadExternallyChangedSolution =>
@@ -175,4 +179,23 @@ public partial class MainWindowViewModel
     {
         public (Guid SolutionId, Guid ProjectId) previous;
     }
+
+    /// <summary>
+    /// Drops the pending edits without saving them (quitting without saving): every source is
+    /// marked clean and the breakpoint and structure changes are forgotten.
+    /// </summary>
+    internal void DiscardUnsavedChanges()
+    {
+        if (CurrentSolution is { } solution)
+        {
+            foreach (var file in solution.SharedCode.Concat(solution.Projects.SelectMany(project => project.Sources)))
+                file.IsDirty = false;
+        }
+        _breakpointsDirty = false;
+        _structureDirty = false;
+        UpdateDirtyState();
+    }
+
+    /// <summary>Stops the timers and background work before the application quits.</summary>
+    internal void PrepareForShutdown() => Dispose();
 }
