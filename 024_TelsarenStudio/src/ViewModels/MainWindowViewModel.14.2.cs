@@ -274,7 +274,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
             var rawSources = compilation.RawSourceByFile;
             var nestedSegments = compilation.NestedSegments;
             RemoveBuildDistributionWarningDiagnostic(keepBackgroundAnalysisDiagnostics: true);
-            ShowDiagnosticsPanel();
+            ShowErrorsPanel();
             var baseOutputDir = PublishOutputPathResolver.GetBaseOutputDirectory(solution.FilePath, project.Name, isPublish);
             var effectiveBuildSettings = CreateEffectiveBuildSettings(project);
             var appIcons = project.AppIcons;
@@ -317,7 +317,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                 BuildStatusText = "ListBox client compilation failed";
                 StatusText = $"{operationLabel} failed while compiling ListBox client event code ({canvasClient.Errors.Count} " +
                              $"error{(canvasClient.Errors.Count == 1 ? "" : "s")})";
-                ShowDiagnosticsPanel();
+                ShowErrorsPanel();
                 return;
             }
             // result doubles as the success flag for the loop: every failing path sets it to null
@@ -349,7 +349,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                     BuildStatusText = "Worker compilation failed";
                     StatusText = $"{operationLabel} failed while compiling Workers ({workerResult.Errors.Count} " +
                                  $"error{(workerResult.Errors.Count == 1 ? "" : "s")})";
-                    ShowDiagnosticsPanel();
+                    ShowErrorsPanel();
                     return;
                 }
                 // Worker warnings from every target are gathered and shown together only after all
@@ -461,7 +461,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                         : $"{operationLabel} failed";
                     StatusText = $"{operationLabel} failed{targetDescription}{failedStageDescription} " +
                                  $"({result.Errors.Count} error{(result.Errors.Count == 1 ? "" : "s")})";
-                    ShowDiagnosticsPanel();
+                    ShowErrorsPanel();
                     result = null;
                     break;
                 }

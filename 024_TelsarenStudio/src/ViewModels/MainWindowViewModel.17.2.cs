@@ -132,7 +132,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 
             var generation = InvalidateBackgroundCompilation();
             RemoveBuildDistributionWarningDiagnostic(true);
-            ShowDiagnosticsPanel();
+            ShowErrorsPanel();
             var request = new MobileExportWorkflowRequest(
                 solution,
                 project,
@@ -245,7 +245,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                         label, exception.Message, string.Empty, 0, 0)
                         { Code = failure.Native.FailureCode }).ToArray(),
                     run: null);
-                ShowDiagnosticsPanel();
+                ShowErrorsPanel();
                 if (RequestMobileOperationFailureDialog is { } exportFailureDialog)
                 {
                     _ = await exportFailureDialog(

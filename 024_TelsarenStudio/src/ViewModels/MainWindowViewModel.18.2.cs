@@ -163,7 +163,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                 // A failed export's diagnostics own the panel too.
                 if (!exportResult.Succeeded)
                 {
-                    ShowDiagnosticsPanel();
+                    ShowErrorsPanel();
                 }
             }
             StatusText = BuildStatusText = outcome.Message;
@@ -214,7 +214,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         {
             return;
         }
-        ShowDiagnosticsPanel();
+        ShowErrorsPanel();
         // The dialog is awaited, so disposal and selection are checked again afterwards. Setup
         // opens only if the user chose it and the same app is still selected.
         var shouldOpenSetup = RequestMobileOperationFailureDialog is not null
@@ -360,7 +360,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                 }
                 if (!exportResult.Succeeded)
                 {
-                    ShowDiagnosticsPanel();
+                    ShowErrorsPanel();
                 }
             }
             // The results dialog receives the publication part of the review result, not the

@@ -39,13 +39,13 @@ public partial class MainWindowViewModel
     private void Undo()
     {
         // Code tabs share a single editor undo manager; designer tabs keep their own history.
-        if (SelectedTab is { CanEdit: true } codeTab)
+        if (ActiveTab is { CanEdit: true } codeTab)
         {
             _editorUndoManager.Undo();
             return;
         }
 
-        if (SelectedTab is MobileDesignerTabViewModel mobileTab)
+        if (ActiveTab is MobileDesignerTabViewModel mobileTab)
         {
             mobileTab.Undo();
             // Outline shortcut state is refreshed only on the designer path.
@@ -56,13 +56,13 @@ public partial class MainWindowViewModel
     [RelayCommand(CanExecute = nameof(CanRedo))]
     private void Redo()
     {
-        if (SelectedTab is { CanEdit: true } codeTab)
+        if (ActiveTab is { CanEdit: true } codeTab)
         {
             _editorUndoManager.Redo();
             return;
         }
 
-        if (SelectedTab is MobileDesignerTabViewModel mobileTab)
+        if (ActiveTab is MobileDesignerTabViewModel mobileTab)
         {
             mobileTab.Redo();
             RefreshMobileOutlineShortcutState();
@@ -175,7 +175,7 @@ public partial class MainWindowViewModel
         // whole solution.
         if (scope == SolutionSearchScope.CurrentMember)
         {
-            if (SelectedTab is ItemTabViewModel memberTab)
+            if (ActiveTab is ItemTabViewModel memberTab)
                 SearchCurrentMember(memberTab);
         }
         else if (scope == SolutionSearchScope.CurrentProject && project is not null)
@@ -530,7 +530,7 @@ public partial class MainWindowViewModel
     {
         // Checked again inside the method because the command can run without its CanExecute
         // having been re-evaluated.
-        if (!CanGenerateMissingInterfaceMembers || SelectedTab is not { } codeTab)
+        if (!CanGenerateMissingInterfaceMembers || ActiveTab is not { } codeTab)
         {
             StatusText = Ui("StatusMissingInterfaceActionUnavailable", "Hover over an interface member error (CS0535) first.");
             return;

@@ -136,7 +136,7 @@ namespace Telsaren.Studio.ViewModels
 
                 // Unsaved edits are written before files are listed, so the commit contains what
                 // the editor shows. If any save fails, setup stops.
-                if (HasUnsavedSolutionChanges && !await SaveCurrentSolutionForGitOperationAsync(cancellationToken)
+                if (HasUnsavedChanges && !await SaveCurrentSolutionForGitOperationAsync(cancellationToken)
                     .ConfigureAwait(true))
                 {
                     StatusText = "Git setup was blocked because Studio could not save every solution change.";
@@ -363,7 +363,7 @@ namespace Telsaren.Studio.ViewModels
 
                 // Unlike branch switching, which refuses unsaved edits, creation saves them first
                 // and blocks only if the save fails.
-                if (HasUnsavedSolutionChanges && !await SaveCurrentSolutionForGitOperationAsync(cancellationToken)
+                if (HasUnsavedChanges && !await SaveCurrentSolutionForGitOperationAsync(cancellationToken)
                     .ConfigureAwait(true))
                 {
                     StatusText = "Branch creation was blocked because Studio could not save every solution change.";
@@ -499,7 +499,7 @@ namespace Telsaren.Studio.ViewModels
             if (IsRunBusy || IsBuilding || IsIdeScriptRunning || _isProfiling ||
                 _interactiveDebuggerCoordinator.ActiveKind.HasValue)
                 return "Stop the active run, build, publish, profile, debug, or script operation before switching branches.";
-            if (HasUnsavedSolutionChanges)
+            if (HasUnsavedChanges)
                 return "Save or discard the unsaved Studio edits before switching branches.";
             if (HasExternalSolutionChanges)
                 return "Resolve the solution changes detected on disk before switching branches.";

@@ -131,7 +131,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 
             // Unsaved edits are written first with external changes allowed, since the disk check
             // just above already confirmed the files match the baseline.
-            if (HasUnsavedSolutionChanges &&
+            if (HasUnsavedChanges &&
                 !await SaveCurrentSolutionForGitOperationAsync(
                     cancellationToken))
             {
@@ -681,7 +681,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
             IsSwitchingGitBranch || IsRunBusy || IsBuilding)
             return false;
         // Unsaved edits are only overwritten when the caller explicitly asks to discard them.
-        if (HasUnsavedSolutionChanges && !discardInMemoryChanges)
+        if (HasUnsavedChanges && !discardInMemoryChanges)
             return false;
 
         IsReloadingSolution = true;

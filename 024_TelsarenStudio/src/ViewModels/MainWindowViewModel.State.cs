@@ -70,7 +70,7 @@ public partial class MainWindowViewModel
 
     // A reload is possible only when an open solution has a path.
     public bool CanReloadExternallyChangedSolution =>
-        HasExternalSolutionChanges && CurrentSolution?.SolutionPath is not null && !IsSavingSolution && !IsReloadingSolution;
+        HasExternalSolutionChanges && !string.IsNullOrEmpty(CurrentSolution?.FilePath) && !IsSavingSolution && !IsReloadingSolution;
 
     public string DebugResumePauseMenuHeader => IsPaused ? "Resume" : "Pause";
 
@@ -80,8 +80,10 @@ public partial class MainWindowViewModel
 
     public bool CanReplaceSelected => SelectedSearchResults.Count > 0;
 
+    // The current script is a personal IDE script open in the active tab.
     public bool CanAddCurrentScriptToSolution =>
-        SelectedArtifact is not null && CurrentSolution is not null && !IsSolutionReadOnly;
+        _ideScriptsEnabled && ActiveTab is IdeScriptTabViewModel { IsSolutionOwned: false }
+        && CurrentSolution is not null && !IsSolutionReadOnly;
 
     [ObservableProperty] private bool _isCreatingGitBranch;
 
@@ -198,4 +200,30 @@ public partial class MainWindowViewModel
 
     /// <summary>Stops the timers and background work before the application quits.</summary>
     internal void PrepareForShutdown() => Dispose();
+
+    [ObservableProperty] private bool _isSearching;
+
+    /// <summary>Why the open solution is read-only, shown when an edit is refused.</summary>
+    private string SolutionCompatibilityMessage =>
+        "This solution is read-only: " + (CurrentSolution?.Compatibility.Summary ?? "");
+
+    /// <summary>Shows the Search panel, in replace mode for the replace gestures.</summary>
+    internal void OpenSearchPanel(bool replace)
+    {
+        IsSearchReplaceMode = replace;
+        ShowSearchPanel();
+    }
+
+    private TelsarenProject? FindProjectContainingSource(SourceFile source) =>
+        CurrentSolution?.Projects.FirstOrDefault(project => project.Sources.Contains(source));
+
+    /// <summary>Refreshes the enabled state of the commands that the solution's disk state guards.</summary>
+    private void NotifyCommandStateChanged()
+    {
+        OnPropertyChanged(nameof(CanSave));
+        OnPropertyChanged(nameof(CanReloadExternallyChangedSolution));
+        SaveSolutionCommand.NotifyCanExecuteChanged();
+        ReloadExternallyChangedSolutionCommand.NotifyCanExecuteChanged();
+        DiscardAndReloadExternallyChangedSolutionCommand.NotifyCanExecuteChanged();
+    }
 }
