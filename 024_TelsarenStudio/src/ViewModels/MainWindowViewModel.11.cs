@@ -640,7 +640,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         {
             // Worker IDs are matched case-insensitively, and IDs that match no Task project in the
             // solution are skipped.
-            if (!CurrentSolution.Projects.Any(project => project.Type == ProjectType.Task
+            if (!CurrentSolution.Projects.Any(project => project.Type == ProjectType.Worker
                 && project.Id.Equals(workerProjectId, StringComparison.OrdinalIgnoreCase)))
             {
                 continue;

@@ -382,7 +382,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                 {
                     var hostKind = project.Type switch
                     {
-                        ProjectType.GUI => "Telsaren.Host.Desktop",
+                        ProjectType.Desktop => "Telsaren.Host.Desktop",
                         ProjectType.Web => "Telsaren.Host.Web",
                         _ => "Telsaren.Host.CLI",
                     };

@@ -266,10 +266,10 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         if (
             node.NodeKind
             is not (
-                NavigatorNodeKind.Project
-                or NavigatorNodeKind.SharedCode
+                NavigatorNodeKind.ProjectFolder
+                or NavigatorNodeKind.SharedCodeFolder
                 or NavigatorNodeKind.Folder
-                or NavigatorNodeKind.SourceFile
+                or NavigatorNodeKind.SourceFileLeaf
                 or NavigatorNodeKind.SourceFileLeaf
             )
         )
@@ -435,10 +435,10 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
     ) =>
         source.Project == target.Project
         && source.BuildScope == target.BuildScope
-        && target.NodeKind is NavigatorNodeKind.Project
-            or NavigatorNodeKind.SharedCode
+        && target.NodeKind is NavigatorNodeKind.ProjectFolder
+            or NavigatorNodeKind.SharedCodeFolder
             or NavigatorNodeKind.Folder
-            or NavigatorNodeKind.SourceFile
+            or NavigatorNodeKind.SourceFileLeaf
         && !NavigatorTransferSnapshot.IsWithin(target.FolderPath, source.FolderPath)
         && !FolderHelper
             .GetParent(source.FolderPath)

@@ -138,14 +138,14 @@ public partial class MainWindowViewModel
         var matchCase = SearchMatchCase;
         var scope = SearchScope;
         IsSearching = true;
-        if (scope == SolutionSearchScope.CurrentFile && TryGetCurrentArtifactSearchRoot(out var root, out _) && !string.IsNullOrEmpty(root))
+        if (scope == SolutionSearchScope.CurrentEditor && TryGetCurrentArtifactSearchRoot(out var root, out _) && !string.IsNullOrEmpty(root))
         {
             // Trailing slashes are removed so "a/b/" and "a/b" name the same root.
             ExecuteArtifactRootSearch(root.TrimEnd('/'));
             return;
         }
 
-        if (scope == SolutionSearchScope.CurrentFile)
+        if (scope == SolutionSearchScope.CurrentEditor)
         {
             // The previewed artifact takes precedence over the open one.
             var artifact = _currentPreviewArtifact ?? CurrentOpenArtifact;
@@ -173,7 +173,7 @@ public partial class MainWindowViewModel
         // CurrentMember searches only when the selected tab is an ItemTabViewModel, otherwise it
         // ends with zero matches. CurrentProject with no application project falls through to the
         // whole solution.
-        if (scope == SolutionSearchScope.CurrentMember)
+        if (scope == SolutionSearchScope.CurrentClassOrModule)
         {
             if (ActiveTab is ItemTabViewModel memberTab)
                 SearchCurrentMember(memberTab);

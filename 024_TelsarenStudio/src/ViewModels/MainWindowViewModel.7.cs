@@ -245,18 +245,18 @@ public partial class MainWindowViewModel
         {
             SourceKind.Module => "TestHelpers",
             SourceKind.Interface => "TestContract",
-            SourceKind.Enumeration => "TestValues",
+            SourceKind.Enum => "TestValues",
             _ => "TestHelper"
         }, project.Sources);
         var definitionKind = kind switch
         {
             SourceKind.Module => "Module",
             SourceKind.Interface => "Interface",
-            SourceKind.Enumeration => "Enum",
+            SourceKind.Enum => "Enum",
             _ => "Class"
         };
         // The enumeration template gets one placeholder member; the other kinds get an empty body.
-        var body = kind == SourceKind.Enumeration
+        var body = kind == SourceKind.Enum
             ? "\n    Value1"
             : "\n";
         // A helper keeps the selected folder only when that node is Test-scoped. Otherwise it goes
@@ -341,7 +341,7 @@ public partial class MainWindowViewModel
         var sf = new SourceFile
         {
             Name = name,
-            Kind = SourceKind.Enumeration,
+            Kind = SourceKind.Enum,
             BuildScope = target.Value.BuildScope,
             Code = $"Enum {name}\n    Value1\nEnd Enum",
             Folder = target.Value.FolderPath,

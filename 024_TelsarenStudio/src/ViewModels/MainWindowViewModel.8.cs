@@ -29,7 +29,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
     /// Plain code text would lose these on paste.
     /// </summary>
     private static bool ShouldUseNavigatorClipboardEnvelope(SourceFile sourceFile) =>
-        sourceFile.Kind is SourceKind.Window or SourceKind.ContainerControl or SourceKind.MenuBar or SourceKind.Toolbar or SourceKind.WebPage or SourceKind.MobilePage or SourceKind.WebNavigation or SourceKind.WebContainer ||
+        sourceFile.Kind is SourceKind.Window or SourceKind.Container or SourceKind.MenuBar or SourceKind.Toolbar or SourceKind.WebPage or SourceKind.MobilePage or SourceKind.WebNavigation or SourceKind.WebContainer ||
         sourceFile.BuildScope == SourceBuildScope.Test ||
         sourceFile.Namespace.Length > 0 ||
         sourceFile.Notes.Count > 0 ||
@@ -165,7 +165,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
             if (parsed.InheritsClause?.Equals("Window", StringComparison.OrdinalIgnoreCase) == true)
                 return SourceKind.Window;
             if (parsed.InheritsClause?.Equals("ContainerControl", StringComparison.OrdinalIgnoreCase) == true)
-                return SourceKind.ContainerControl;
+                return SourceKind.Container;
             return SourceKind.Class;
         }
 
@@ -185,7 +185,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
     {
         SourceKind.Window =>
             $"<Window width=\"800\" height=\"600\" title=\"{name}\" />",
-        SourceKind.ContainerControl =>
+        SourceKind.Container =>
             "<Container width=\"300\" height=\"200\" />",
         SourceKind.MenuBar =>
             $"<MenuBar name=\"{name}\" />",
@@ -223,7 +223,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         // Pasting a non-code kind while a module leaf is selected places it beside the module, in
         // the module's folder and scope, instead of nesting it in the module as GetInsertTarget
         // would. ContainerControl is left out, so it still nests.
-        if (pastedKind is not (SourceKind.Class or SourceKind.Module or SourceKind.Interface or SourceKind.Enum or SourceKind.ContainerControl) &&
+        if (pastedKind is not (SourceKind.Class or SourceKind.Module or SourceKind.Interface or SourceKind.Enum or SourceKind.Container) &&
             selectedNode is { NodeKind: NavigatorNodeKind.SourceFileLeaf, SourceFile.Kind: SourceKind.Module } &&
             selectedNode.SourceFile is { } selectedSource)
         {
@@ -238,7 +238,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         }
         // Desktop kinds need a target that accepts desktop sources; otherwise the paste has no
         // target.
-        if (pastedKind is SourceKind.Window or SourceKind.ContainerControl or SourceKind.MenuBar or SourceKind.Toolbar && !CanInsertDesktopSourceAt(target.Value))
+        if (pastedKind is SourceKind.Window or SourceKind.Container or SourceKind.MenuBar or SourceKind.Toolbar && !CanInsertDesktopSourceAt(target.Value))
             return null;
 
         return target;
@@ -413,9 +413,9 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         // project and every project is WinUI. An empty solution yields false.
         if (target.Project == null)
             return CurrentSolution is { Projects.Count: > 0 } &&
-                CurrentSolution.Projects.All(static project => project.Type == ProjectType.WinUI);
+                CurrentSolution.Projects.All(static project => project.Type == ProjectType.Desktop);
 
-        return target.Project.Type == ProjectType.WinUI;
+        return target.Project.Type == ProjectType.Desktop;
     }
 
     private InsertTarget? GetDesktopSourceInsertTarget(NavigatorNodeViewModel? node)

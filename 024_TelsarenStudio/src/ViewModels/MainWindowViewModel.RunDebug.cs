@@ -203,7 +203,7 @@ public partial class MainWindowViewModel
                 // target OS for compilation and which plugin binaries are deployed.
                 if (runTarget.IsRemote && runTarget.Remote is { } probeTarget)
                 {
-                    if (project.Type == ProjectType.WebApp)
+                    if (project.Type == ProjectType.Web)
                         remoteWebCapabilities = await RunService.ProbeRemoteWebCapabilitiesAsync(
                             probeTarget.Host,
                             probeTarget.Port,
@@ -470,7 +470,7 @@ public partial class MainWindowViewModel
             // project types and execution plugins. Only plain VM command-line runs stay in
             // process.
             var isOutOfProcess = isRemoteRun || backend.Backend == OperationBackend.CSharp
-                || project.Type is ProjectType.Desktop or ProjectType.WebApp or ProjectType.Mobile
+                || project.Type is ProjectType.Desktop or ProjectType.Web or ProjectType.Mobile
                 || HasExecutionPlugins(solution, project);
             var effectiveBuildSettings = CreateEffectiveBuildSettings(project);
             // Breakpoints, watchpoints and run-to-cursor are captured once, so the in-process
@@ -528,7 +528,7 @@ public partial class MainWindowViewModel
                 if (debugSession is IDebugOutputSession outputSession)
                     WireDebugOutputSession(outputSession);
             }
-            if (project.Type == ProjectType.WebApp && remoteSession != null)
+            if (project.Type == ProjectType.Web && remoteSession != null)
             {
                 runtimeErrorHandler = HandleRemoteRuntimeError;
                 remoteSession.RuntimeErrorReported += runtimeErrorHandler;
@@ -579,7 +579,7 @@ public partial class MainWindowViewModel
             RunResult result;
             try
             {
-                WebInstallationBuild? webInstallation = project.Type == ProjectType.WebApp
+                WebInstallationBuild? webInstallation = project.Type == ProjectType.Web
                     ? WebInstallationDeploymentBuilder.TryBuild(project)
                     : null;
 
@@ -596,7 +596,7 @@ public partial class MainWindowViewModel
                 deployResources.AddRange(workerDeployment.Resources);
                 var deployProgress = new Progress<string>(msg => UpdatePreparationStatus(msg));
 
-                if (project.Type == ProjectType.WebApp)
+                if (project.Type == ProjectType.Web)
                 {
                     canvasClient = await Task.Run(
                         () => _canvasCompiler.Compile(project), ct);
@@ -635,7 +635,7 @@ public partial class MainWindowViewModel
                 else if (isRemoteRun && runTarget.Remote is { } rt)
                 {
                     UpdatePreparationStatus($"Deploying to {rt.Name}...");
-                    result = project.Type == ProjectType.WebApp
+                    result = project.Type == ProjectType.Web
                         ? await _runService.RunRemoteWebAsync(
                             new WebRunPayload(
                                 preCheck.Function,
@@ -701,15 +701,15 @@ public partial class MainWindowViewModel
                             project.Metadata,
                             deployResources,
                             deployProgress,
-                            project.Type == ProjectType.WebApp
+                            project.Type == ProjectType.Web
                                 ? compilation.WebLayoutManifest
                                 : null,
-                            project.Type == ProjectType.WebApp ? project : null,
+                            project.Type == ProjectType.Web ? project : null,
                             canvasClient,
-                            project.Type == ProjectType.WebApp
+                            project.Type == ProjectType.Web
                                 ? ProjectAssetDeployment.CollectWebImageAssets(solution, project)
                                 : null,
-                            project.Type == ProjectType.WebApp
+                            project.Type == ProjectType.Web
                                 ? LaunchWebUrlIfNeeded
                                 : null,
                             text => Dispatcher.UIThread.Post(() =>

@@ -262,7 +262,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 
     public bool CanManageApplicationThemes =>
         !_disposed && !IsSolutionReadOnly &&
-        ApplicationThemeCommandProject is { Type: ProjectType.App } project &&
+        ApplicationThemeCommandProject is { Type: ProjectType.Desktop } project &&
         CurrentSolution?.Projects.Contains(project) == true;
 
     [RelayCommand(CanExecute = nameof(CanManageApplicationThemes))]
@@ -291,7 +291,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         Func<Task<Telsaren.AppThemes.AppThemeDefinition?>> pick)
     {
         if (_disposed || IsSolutionReadOnly ||
-            project.Type != ProjectType.App ||
+            project.Type != ProjectType.Desktop ||
             CurrentSolution is not { } solution ||
             !solution.Projects.Contains(project)) return false;
         // The picker awaits user input, so disposal and a solution switch are checked again before
@@ -353,7 +353,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         // finally always resets it.
         if (_disposed || _isCreatingApplicationTheme ||
             BlockReadOnlyMutation("add a UI theme") ||
-            project.Type != ProjectType.App ||
+            project.Type != ProjectType.Desktop ||
             CurrentSolution is not { } solution ||
             !solution.Projects.Contains(project) ||
             RequestNewApplicationThemeDialog is not { } dialog) return false;
@@ -370,7 +370,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
             if (selection is null || _disposed ||
                 !ReferenceEquals(CurrentSolution, solution) ||
                 !solution.Projects.Contains(project) ||
-                project.Type != ProjectType.App ||
+                project.Type != ProjectType.Desktop ||
                 BlockReadOnlyMutation("add a UI theme")) return false;
 
             var message = ApplicationThemeCreationOptions.ValidateName(
@@ -407,7 +407,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         Telsaren.AppThemes.AppThemeDefinition definition)
     {
         if (_disposed || BlockReadOnlyMutation("add a UI theme") ||
-            project.Type != ProjectType.App ||
+            project.Type != ProjectType.Desktop ||
             CurrentSolution?.Projects.Contains(project) != true) return false;
 
         var name = UniqueThemeName(project, definition.Name);
@@ -558,7 +558,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
     {
         // The Themes folder is omitted when there are no themes. Sorting affects only display, not
         // the project's order.
-        if (project.Type != ProjectType.App || project.Themes.Count == 0) return;
+        if (project.Type != ProjectType.Desktop || project.Themes.Count == 0) return;
         var folder = new NavigatorNodeViewModel
         {
             Name = "Themes",
