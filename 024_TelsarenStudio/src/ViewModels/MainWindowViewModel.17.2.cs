@@ -56,6 +56,9 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         var openSetup = false;
         Telsaren.Studio.Services.MobileHost.MobileReadinessReport? setupReport = null;
         DispatcherTimer? elapsedTimer = null;
+        // The export's later steps run only while the same solution and application project are open.
+        bool ProjectStillOwnsBackgroundWork() =>
+            !_disposed && ReferenceEquals(CurrentSolution, solution) && ReferenceEquals(ApplicationProject, project);
         try
         {
             BuildTitleText = $"{label} {project.Name}";

@@ -226,4 +226,24 @@ public partial class MainWindowViewModel
         ReloadExternallyChangedSolutionCommand.NotifyCanExecuteChanged();
         DiscardAndReloadExternallyChangedSolutionCommand.NotifyCanExecuteChanged();
     }
+
+    /// <summary>
+    /// The live list of empty folders of <paramref name="project"/>, or of the shared code when
+    /// project is null; callers change it in place.
+    /// </summary>
+    internal List<string> GetEmptyFolderList(TelsarenProject? project) =>
+        project?.EmptyFolders ?? CurrentSolution?.EmptySharedFolders ?? new List<string>();
+
+    /// <summary>The navigator node of <paramref name="sourceFile"/> below <paramref name="node"/> (depth first), or null.</summary>
+    private static NavigatorNodeViewModel? FindNodeBySourceFile(NavigatorNodeViewModel node, SourceFile sourceFile)
+    {
+        if (ReferenceEquals(node.SourceFile, sourceFile))
+            return node;
+        foreach (var child in node.Children)
+        {
+            if (FindNodeBySourceFile(child, sourceFile) is { } found)
+                return found;
+        }
+        return null;
+    }
 }
