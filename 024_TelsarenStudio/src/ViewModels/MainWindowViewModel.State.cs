@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
+using Telsaren.Compiler;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.IO;
@@ -245,5 +246,130 @@ public partial class MainWindowViewModel
                 return found;
         }
         return null;
+    }
+
+    /// <summary>
+    /// The compilation key of <paramref name="sourceFile"/>: the name it has among its project's
+    /// sources and the shared code (nested modules chain their parents' names). Diagnostics,
+    /// error lines and breakpoints are keyed by it.
+    /// </summary>
+    internal string GetSourceNavigationKey(SourceFile sourceFile)
+    {
+        if (CurrentSolution is not { } solution)
+            return sourceFile.Name;
+        var project = FindProjectContainingSource(sourceFile) ?? ApplicationProject;
+        var files = solution.SharedCode.Concat(project?.Sources ?? Enumerable.Empty<SourceFile>()).ToList();
+        return TelsarenSolution.BuildSourceKeyMap(files).TryGetValue(sourceFile, out var key) ? key : sourceFile.Name;
+    }
+
+    /// <summary>
+    /// The source whose compilation key is <paramref name="fileName"/> (a project-qualified key
+    /// looks only in that project); the application project is searched first.
+    /// </summary>
+    private SourceFile? FindSourceFile(string fileName)
+    {
+        if (CurrentSolution is not { } solution || string.IsNullOrWhiteSpace(fileName))
+            return null;
+        IEnumerable<TelsarenProject> projects = solution.Projects;
+        if (CompilationSourceMapper.TryParseQualifiedProjectSource(fileName, out var projectId, out var sourceKey))
+        {
+            projects = projects.Where(project => string.Equals(project.Id, projectId, StringComparison.OrdinalIgnoreCase));
+            fileName = sourceKey;
+        }
+        else if (ApplicationProject is { } application)
+        {
+            projects = projects.OrderBy(project => ReferenceEquals(project, application) ? 0 : 1);
+        }
+        var scopes = projects.Select(project => solution.SharedCode.Concat(project.Sources).ToList()).ToList();
+        if (scopes.Count == 0)
+            scopes.Add(solution.SharedCode.ToList());
+        foreach (var files in scopes)
+        {
+            foreach (var (file, key) in TelsarenSolution.BuildSourceKeyMap(files))
+            {
+                if (string.Equals(key, fileName, StringComparison.OrdinalIgnoreCase))
+                    return file;
+            }
+        }
+        return null;
+    }
+
+    /// <summary>
+    /// Maps each diagnostic from the compiled (generated or nested) source back to the line the
+    /// user edited, so the Errors panel and the editor markers point at it.
+    /// </summary>
+    private List<CompilationError> AdjustErrorDisplayLines(
+        IReadOnlyList<CompilationError> errors,
+        IReadOnlyDictionary<string, string> rawSources,
+        IReadOnlyDictionary<string, List<NestedSourceSegment>>? nestedSegments)
+    {
+        var adjusted = new List<CompilationError>(errors.Count);
+        foreach (var error in errors)
+        {
+            if (!error.HasLocation)
+            {
+                adjusted.Add(error);
+                continue;
+            }
+            var (file, line) = CompilationSourceMapper.RemapToOriginalSource(error.File, error.Line, nestedSegments);
+            adjusted.Add(error with
+            {
+                File = file,
+                Line = line,
+                DisplayLine = line,
+                Span = CompilationSourceMapper.RemapSpanToOriginalSource(error.Span, nestedSegments, rawSources)
+            });
+        }
+        return adjusted;
+    }
+
+    /// <summary>
+    /// Shows <paramref name="diagnostics"/> in the Errors panel and as editor line markers, in
+    /// place of the previous ones, and updates the counts.
+    /// </summary>
+    private void ReplaceAnalysisDiagnostics(
+        IEnumerable<CompilationError> diagnostics,
+        IReadOnlyDictionary<string, string>? rawSources = null)
+    {
+        AnalysisErrors.Clear();
+        _errorLines.Clear();
+        _warningLines.Clear();
+        _likelyFollowOnDiagnostics.Clear();
+        foreach (var diagnostic in diagnostics)
+        {
+            AnalysisErrors.Add(diagnostic);
+            if (!diagnostic.HasLocation || diagnostic.Severity == DiagnosticSeverity.Info)
+                continue;
+            var lines = diagnostic.Severity == DiagnosticSeverity.Warning ? _warningLines : _errorLines;
+            if (!lines.TryGetValue(diagnostic.File, out var fileLines))
+                lines[diagnostic.File] = fileLines = new HashSet<int>();
+            fileLines.Add(diagnostic.DisplayLine);
+        }
+        ErrorCount = AnalysisErrors.Count(diagnostic => diagnostic.Severity is not (DiagnosticSeverity.Warning or DiagnosticSeverity.Info));
+        WarningCount = AnalysisErrors.Count(diagnostic => diagnostic.Severity == DiagnosticSeverity.Warning);
+        InfoCount = AnalysisErrors.Count(diagnostic => diagnostic.Severity == DiagnosticSeverity.Info);
+        HasAnalysisErrors = AnalysisErrors.Count > 0;
+        RefreshFilteredAnalysisErrors();
+        ErrorLinesVersion++;
+    }
+
+    private void ClearAnalysisDiagnostics() => ReplaceAnalysisDiagnostics(Array.Empty<CompilationError>());
+
+    /// <summary>The diagnostics that the severity filters let through, in the order they came.</summary>
+    private void RefreshFilteredAnalysisErrors()
+    {
+        FilteredAnalysisErrors.Clear();
+        foreach (var diagnostic in AnalysisErrors)
+        {
+            var shown = diagnostic.Severity switch
+            {
+                DiagnosticSeverity.Warning => ShowWarningDiagnostics,
+                DiagnosticSeverity.Info => ShowInfoDiagnostics,
+                _ => ShowErrorDiagnostics
+            };
+            if (shown)
+                FilteredAnalysisErrors.Add(diagnostic);
+        }
+        HasVisibleAnalysisDiagnostics = FilteredAnalysisErrors.Count > 0;
     }
 }
