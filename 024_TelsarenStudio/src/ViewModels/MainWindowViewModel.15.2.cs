@@ -262,6 +262,14 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         !_isGeneratingInterfaceMembers && !IsSolutionReadOnly &&
         CurrentSolution != null && GetTargetClassFile() != null;
 
+    [RelayCommand(CanExecute = nameof(CanGenerateMissingInterfaceMembers))]
+    private Task GenerateMissingInterfaceMembers()
+    {
+        var sourceFile = GetTargetClassFile();
+        return sourceFile == null
+            ? Task.CompletedTask
+            : GenerateInterfaceMembersAsync(sourceFile);
+    }
 
     internal async Task GenerateInterfaceMembersAsync(
         SourceFile source,
@@ -416,6 +424,14 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
             node?.SourceFile?.Folder ?? node?.FolderPath ?? "");
     }
 
+    /// Add a new empty Page to the selected Mobile project's source tree.
+    [RelayCommand(CanExecute = nameof(CanAddMobilePage))]
+    private void AddMobilePage()
+    {
+        SourceFile? item = AddMobilePageCore(GetMobilePageInsertTarget());
+        if (item != null)
+            SelectAndEditNewNode(item);
+    }
 
     private SourceFile? AddMobilePageCore(
         InsertTarget? target, string? coalescingKey = null,
