@@ -87,7 +87,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
     private async Task CopySelectedTestFailureAsync()
     {
         if (TestExplorer.SelectedNode != null)
-            await SetClipboardTextAsync(TestExplorer.DetailsText);
+            await CopyTextToClipboardAsync(TestExplorer.DetailsText);
     }
 
     [RelayCommand]
@@ -95,7 +95,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
     {
         var descriptor = TestExplorer.SelectedNode?.Descriptor;
         if (descriptor != null)
-            await SetClipboardTextAsync(descriptor.FullyQualifiedName);
+            await CopyTextToClipboardAsync(descriptor.FullyQualifiedName);
     }
 
     [RelayCommand]
@@ -103,7 +103,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
     {
         var descriptor = TestExplorer.SelectedNode?.Descriptor;
         if (descriptor != null)
-            await SetClipboardTextAsync($"telsaren test --filter \"{descriptor.FullyQualifiedName}\"");
+            await CopyTextToClipboardAsync($"telsaren test --filter \"{descriptor.FullyQualifiedName}\"");
     }
 
     private async Task<TestDescriptor?> ResolveTestAtCaretAsync()

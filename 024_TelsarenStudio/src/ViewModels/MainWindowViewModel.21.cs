@@ -483,10 +483,10 @@ public partial class MainWindowViewModel
     [RelayCommand]
     private async Task CopySelectedErrorAsync()
     {
-        if (SelectedError == null)
+        if (SelectedAnalysisError == null)
             return;
 
-        var clipboardContent = FormatErrorForClipboard(SelectedError);
+        var clipboardContent = FormatErrorForClipboard(SelectedAnalysisError);
         var notFoundMessage = Ui("StatusCouldNotCopyError", "Could not copy selected error.");
 
         try
@@ -503,7 +503,7 @@ public partial class MainWindowViewModel
     [RelayCommand]
     private async Task CopyAllErrorsAsync()
     {
-        if (Errors.Count == 0)
+        if (AnalysisErrors.Count == 0)
         {
             StatusText = Ui("StatusNoErrorsToCopy", "No errors to copy.");
             return;
@@ -511,13 +511,13 @@ public partial class MainWindowViewModel
 
         var clipboardContent = string.Join(
             Environment.NewLine + Environment.NewLine,
-            Errors.Select(FormatErrorForClipboard));
+            AnalysisErrors.Select(FormatErrorForClipboard));
         var notFoundMessage = Ui("StatusCouldNotCopyAllErrors", "Could not copy all errors.");
 
         try
         {
             var copied = await CopyTextToClipboardAsync(clipboardContent);
-            StatusText = copied ? Ui("StatusCopiedAllErrors", "Copied {0} error(s).", Errors.Count) : notFoundMessage;
+            StatusText = copied ? Ui("StatusCopiedAllErrors", "Copied {0} error(s).", AnalysisErrors.Count) : notFoundMessage;
         }
         catch (Exception ex)
         {

@@ -1,10 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Telsaren.Compiler;
+using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Input.Platform;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.IO;
@@ -371,5 +375,32 @@ public partial class MainWindowViewModel
                 FilteredAnalysisErrors.Add(diagnostic);
         }
         HasVisibleAnalysisDiagnostics = FilteredAnalysisErrors.Count > 0;
+    }
+
+    /// <summary>
+    /// The text of a Studio message: the fallback, formatted with <paramref name="args"/> (the
+    /// Studio keeps its messages in code; the key names the message).
+    /// </summary>
+    private static string Ui(string key, string fallback, params object?[] args) =>
+        args.Length == 0 ? fallback : string.Format(CultureInfo.CurrentCulture, fallback, args);
+
+    /// <summary>A diagnostic as copied to the clipboard: severity, code and message, then where it is.</summary>
+    private static string FormatErrorForClipboard(CompilationError error)
+    {
+        var heading = string.IsNullOrEmpty(error.Code)
+            ? $"{error.SeverityLabel}: {error.Message}"
+            : $"{error.SeverityLabel} {error.Code}: {error.Message}";
+        return error.HasLocation
+            ? $"{heading}{Environment.NewLine}{error.File}, line {error.DisplayLine}, column {error.DisplayColumn}"
+            : heading;
+    }
+
+    /// <summary>Puts <paramref name="text"/> on the system clipboard; false when there is no window to reach it.</summary>
+    private static async Task<bool> CopyTextToClipboardAsync(string text)
+    {
+        if (Application.Current?.ApplicationLifetime is not IClassicDesktopStyleApplicationLifetime { MainWindow.Clipboard: { } clipboard })
+            return false;
+        await clipboard.SetTextAsync(text);
+        return true;
     }
 }
