@@ -378,7 +378,21 @@ public sealed partial class SourceMemberParser
         int closerIndex = -1;
         if (!signaturesOnly && !method.IsAbstract)
         {
-            closerIndex = FindEnd(lines, index + 1, end, keyword);
+            // An event declaration has no body, so the search for End Event stops at the next
+            // declaration indented no deeper than this one, rather than reaching a later
+            // handler's End line.
+            int searchEnd = end;
+            if (keyword == "Event")
+            {
+                int indent = Leading(line).Length;
+                for (int next = index + 1; next < end && searchEnd == end; next++)
+                {
+                    if (Leading(lines[next]).Length <= indent
+                        && (MemberDeclarationRegex().IsMatch(lines[next]) || ReadonlyFirstPropertyRegex().IsMatch(lines[next])))
+                        searchEnd = next;
+                }
+            }
+            closerIndex = FindEnd(lines, index + 1, searchEnd, keyword);
             // An event without a body is a declaration; other members need their End line.
             if (closerIndex < 0 && keyword != "Event") return null;
         }
