@@ -87,11 +87,13 @@ public partial class ItemTabViewModel
         try
         {
             LoadMemberIntoEditors(member);
+            LoadEnumValues(member as EnumMemberInfo);
         }
         finally
         {
             _suppressEditorSync = oldSuppression;
         }
+        SetActiveDocument(member, _currentComputedAccessor);
     }
 
     private void LoadMemberIntoEditors(MemberInfo? member)
