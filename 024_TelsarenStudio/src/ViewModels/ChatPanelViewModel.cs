@@ -27,6 +27,8 @@ public sealed partial class ChatPanelViewModel : ObservableObject
     public ChatPanelViewModel(MainWindowViewModel main)
     {
         _main = main;
+        RefreshAiConnections();
+        RefreshConversations();
     }
 
     public ObservableCollection<ChatMessageEntry> Messages { get; } = [];
@@ -36,9 +38,66 @@ public sealed partial class ChatPanelViewModel : ObservableObject
     private string _inputText = "";
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanUseChat), nameof(CanSwitchConversation))]
-    [NotifyCanExecuteChangedFor(nameof(SendMessageCommand), nameof(CancelResponseCommand), nameof(NewConversationCommand))]
+    [NotifyPropertyChangedFor(nameof(CanUseChat), nameof(CanSwitchConversation), nameof(CanSwitchConnection), nameof(RunningConnectionText))]
+    [NotifyCanExecuteChangedFor(nameof(SendMessageCommand), nameof(CancelResponseCommand), nameof(NewConversationCommand), nameof(DeleteConversationCommand))]
     private bool _isChatBusy;
+
+    [ObservableProperty]
+    private string _cumulativeTokensText = "";
+
+    /// <summary>
+    /// The saved connections the panel's picker offers; picking one makes it the active connection.
+    /// </summary>
+    public ObservableCollection<AiConnectionOption> AiConnections { get; } = [];
+
+    public AiConnectionOption? SelectedAiConnection
+    {
+        get => AiConnections.FirstOrDefault(option => option.Id == Settings?.ActiveConnectionId);
+        set
+        {
+            if (value is null || IsChatBusy)
+                return;
+            var preferences = PreferencesService.Load();
+            preferences.AiSettings.ActivateConnection(value.Id);
+            PreferencesService.Save(preferences);
+            OnPropertyChanged();
+            OnPropertyChanged(nameof(HasSelectedConnection));
+            OnPropertyChanged(nameof(CanUseChat));
+            OnPropertyChanged(nameof(ChatInputWatermark));
+            OnPropertyChanged(nameof(ConnectionPermissionText));
+        }
+    }
+
+    public bool CanSwitchConnection => !IsChatBusy;
+
+    public string ConnectionPermissionText => Settings?.AllowCodeEditing == true
+        ? "This connection may change your code."
+        : "Read-only: this connection cannot change your code.";
+
+    public string RunningConnectionText =>
+        IsChatBusy && Settings?.ActiveConnection is { } connection ? $"Running on {connection.Name}" : "";
+
+    public string ChatInputWatermark => ChatProviderFactory.IsConfigured(Settings)
+        ? "Ask the assistant about your solution"
+        : "Choose an AI connection in Settings > AI Assistant to start";
+
+    /// <summary>
+    /// The saved conversations, newest first; picking one loads it.
+    /// </summary>
+    public ObservableCollection<AiConversationSummary> Conversations { get; } = [];
+
+    public AiConversationSummary? SelectedConversation
+    {
+        get => Conversations.FirstOrDefault(c => c.Id == _conversationId);
+        set
+        {
+            if (value is null || value.Id == _conversationId || IsChatBusy)
+                return;
+            PersistCurrentConversation();
+            LoadConversation(value.Id);
+            OnPropertyChanged();
+        }
+    }
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasConversationDiagnostics))]
@@ -134,6 +193,69 @@ public sealed partial class ChatPanelViewModel : ObservableObject
         _orchestrator?.ClearHistory();
         ConversationDiagnostics = null;
         _conversationId = Guid.NewGuid().ToString("D");
+        OnPropertyChanged(nameof(SelectedConversation));
+    }
+
+    [RelayCommand(CanExecute = nameof(CanStartConversation))]
+    private void DeleteConversation()
+    {
+        File.Delete(Path.Combine(ConversationsDirectory, _conversationId + ".json"));
+        Messages.Clear();
+        _orchestrator?.ClearHistory();
+        ConversationDiagnostics = null;
+        _conversationId = Guid.NewGuid().ToString("D");
+        RefreshConversations();
+    }
+
+    private void RefreshAiConnections()
+    {
+        AiConnections.Clear();
+        foreach (var connection in Settings?.Connections ?? [])
+            AiConnections.Add(new AiConnectionOption(connection.Id, connection.Name, connection.Description));
+        OnPropertyChanged(nameof(SelectedAiConnection));
+    }
+
+    private void RefreshConversations()
+    {
+        Conversations.Clear();
+        if (!Directory.Exists(ConversationsDirectory))
+            return;
+        foreach (var document in Directory.EnumerateFiles(ConversationsDirectory, "*.json")
+                     .Select(ReadConversation)
+                     .OfType<AiConversationDocument>()
+                     .OrderByDescending(d => d.UpdatedUtc))
+        {
+            Conversations.Add(new AiConversationSummary(document.Id, document.Title, document.FocusProjectName ?? "",
+                document.UpdatedUtc, document.LastOpenedUtc, document.IsArchived));
+        }
+        OnPropertyChanged(nameof(SelectedConversation));
+    }
+
+    private void LoadConversation(string id)
+    {
+        if (ReadConversation(Path.Combine(ConversationsDirectory, id + ".json")) is not { } document)
+            return;
+        _conversationId = document.Id;
+        Messages.Clear();
+        foreach (var message in document.Transcript)
+            Messages.Add(message.ToViewModel());
+        foreach (var message in Messages)
+            message.IsComplete = true;
+        _orchestrator ??= CreateOrchestrator();
+        _orchestrator.LoadHistory(document.CanonicalHistory);
+        ConversationDiagnostics = null;
+    }
+
+    private static AiConversationDocument? ReadConversation(string path)
+    {
+        try
+        {
+            return JsonSerializer.Deserialize<AiConversationDocument>(File.ReadAllText(path));
+        }
+        catch (Exception exception) when (exception is IOException or JsonException)
+        {
+            return null;
+        }
     }
 
     /// <summary>
@@ -161,6 +283,7 @@ public sealed partial class ChatPanelViewModel : ObservableObject
         };
         Directory.CreateDirectory(ConversationsDirectory);
         File.WriteAllText(Path.Combine(ConversationsDirectory, _conversationId + ".json"), JsonSerializer.Serialize(document));
+        RefreshConversations();
     }
 
     private static string ConversationsDirectory => Path.Combine(
@@ -236,6 +359,7 @@ public sealed partial class ChatPanelViewModel : ObservableObject
                 reply.CostUsd = usage.Usage.CostUsd;
                 reply.ProviderCallCount = usage.Usage.ProviderCallCount;
                 reply.PeakInputTokens = usage.Usage.PeakInputTokens;
+                CumulativeTokensText = $"{usage.Usage.InputTokens ?? 0:N0} in · {usage.Usage.OutputTokens ?? 0:N0} out";
                 break;
         }
     }
