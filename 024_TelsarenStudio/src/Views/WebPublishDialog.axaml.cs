@@ -18,8 +18,8 @@ public partial class WebPublishDialog : Window
         new()
         {
             Destination = ServerRadio.IsChecked == true
-                ? WebPublishDestination.DigitalOceanLinux
-                : WebPublishDestination.LocalHost,
+                ? WebPublishDestination.Server
+                : WebPublishDestination.ThisComputer,
             ServerRid = (TargetBox.SelectedItem as ServerTarget)?.Rid ?? "linux-x64",
             PublicOrigin = OriginBox.Text?.Trim() ?? "",
             IncludeDeploymentKit = KitCheckBox.IsChecked == true,
@@ -59,10 +59,10 @@ public partial class WebPublishDialog : Window
 
         OriginBox.Text = saved.PublicOrigin;
         KitCheckBox.IsChecked = saved.IncludeDeploymentKit;
-        // Any destination other than DigitalOceanLinux opens as the local test, so exactly one
+        // Any destination other than Server opens as the local test, so exactly one
         // radio starts checked.
-        LocalRadio.IsChecked = saved.Destination != WebPublishDestination.DigitalOceanLinux;
-        ServerRadio.IsChecked = saved.Destination == WebPublishDestination.DigitalOceanLinux;
+        LocalRadio.IsChecked = saved.Destination != WebPublishDestination.Server;
+        ServerRadio.IsChecked = saved.Destination == WebPublishDestination.Server;
 
         // Handlers are attached only after the controls are filled, so loading saved values
         // triggers no Refresh; the single call at the end does it once.
@@ -93,7 +93,7 @@ public partial class WebPublishDialog : Window
     private void Refresh()
     {
         var settings = Settings;
-        var server = settings.Destination == WebPublishDestination.DigitalOceanLinux;
+        var server = settings.Destination == WebPublishDestination.Server;
         ServerSettings.IsVisible = server;
         // The address box stays visible but read-only when no kit is produced.
         OriginBox.IsEnabled = settings.CreatesDeploymentKit;
