@@ -352,7 +352,11 @@ public partial class DocumentationWindow : Window
             if (string.IsNullOrEmpty(text))
                 continue;
 
-            var index = textBlock.CalcuatePointerFrom(position.X, position.Y).Index;
+            // The text pointer keeps its character index to itself, so the index is the length of
+            // the text selected from the start up to the pointer; the selection is replaced below.
+            textBlock.Select(textBlock.GetBegin(), textBlock.CalcuatePointerFrom(position.X, position.Y));
+            var index = textBlock.GetSelectedText().Length;
+            textBlock.ClearSelection();
             index = Math.Clamp(index, 0, text.Length);
             // A hit just past the last character, or on a separator after a word, moves back one
             // so double-clicking at a word's right edge still selects that word.

@@ -78,24 +78,24 @@ public partial class PublishDialog : Window
     /// </summary>
     public WindowsPublishFormat SelectedWindowsPublishFormat =>
         this.FindControl<RadioButton>("WindowsFolderRadioButton")?.IsChecked == true
-            ? WindowsPublishFormat.WindowsFolder
+            ? WindowsPublishFormat.UnpackagedFolder
             : this.FindControl<RadioButton>("WindowsZipRadioButton")?.IsChecked == true
-                ? WindowsPublishFormat.Zip
+                ? WindowsPublishFormat.PortableZip
                 : _isCommandLineWindowsPublish
-                    ? WindowsPublishFormat.WindowsFolder
+                    ? WindowsPublishFormat.UnpackagedFolder
                     : WindowsPublishFormat.Msix;
 
     public LinuxPublishFormat SelectedLinuxPublishFormat =>
         this.FindControl<RadioButton>("LinuxPortableRadioButton")?.IsChecked == true
-            ? LinuxPublishFormat.Portable
+            ? LinuxPublishFormat.PortableArchive
             : LinuxPublishFormat.AppImage;
 
     private void ApplyWindowsPublishFormat(TelsarenProject project)
     {
         var targets = PublishTargetSelection.FromProject(project);
-        // Only Application and Command projects reach the Windows format choice; Linux formats are
-        // offered only for Application projects.
-        if (project.Type != ProjectType.Application && project.Type != ProjectType.Command)
+        // Only Desktop and CommandLine projects reach the Windows format choice; Linux formats are
+        // offered only for Desktop projects.
+        if (project.Type != ProjectType.Desktop && project.Type != ProjectType.CommandLine)
             return; // No Windows target configured for this project type.
 
         // Runtime identifiers are matched by ordinal prefix, so "win-x64" and "win-arm64" both
@@ -105,7 +105,7 @@ public partial class PublishDialog : Window
 
         // Command-line projects always publish as an unpackaged folder, so the
         // MSIX option is hidden for them.
-        var isCommandLine = project.Type == ProjectType.Command;
+        var isCommandLine = project.Type == ProjectType.CommandLine;
         _isCommandLineWindowsPublish = isCommandLine;
 
         this.FindControl<Border>("WindowsPublishFormatSection")!.IsVisible = true;
@@ -151,7 +151,7 @@ public partial class PublishDialog : Window
 
     private void ApplyLinuxPublishFormat(TelsarenProject project)
     {
-        if (project.Type != ProjectType.Application)
+        if (project.Type != ProjectType.Desktop)
             return;
 
         if (!PublishTargetSelection.FromProject(project).ConfiguredRids
@@ -359,12 +359,12 @@ public partial class PublishDialog : Window
 
     private static string BuildTitlePrefix(PublishReadinessCheck check)
     {
-        // Statuses outside these three, such as Ok, show the bare title.
+        // Statuses outside these three, such as Ready, show the bare title.
         return check.Status switch
         {
-            PublishReadinessStatus.Optional => $"{check.Title} (Optional)",
-            PublishReadinessStatus.NotChecked => $"{check.Title} (Check)",
-            PublishReadinessStatus.Blocking => $"{check.Title} (Required)",
+            PublishReadinessStatus.Info => $"{check.Title} (Optional)",
+            PublishReadinessStatus.Warning => $"{check.Title} (Check)",
+            PublishReadinessStatus.Error => $"{check.Title} (Required)",
             _ => check.Title
         };
     }
@@ -373,10 +373,10 @@ public partial class PublishDialog : Window
     {
         return status switch
         {
-            PublishReadinessStatus.Ok => UiStatusIconKind.Success,
-            PublishReadinessStatus.Optional => UiStatusIconKind.Warning,
-            PublishReadinessStatus.NotChecked => UiStatusIconKind.Warning,
-            PublishReadinessStatus.Blocking => UiStatusIconKind.Error,
+            PublishReadinessStatus.Ready => UiStatusIconKind.Success,
+            PublishReadinessStatus.Info => UiStatusIconKind.Warning,
+            PublishReadinessStatus.Warning => UiStatusIconKind.Warning,
+            PublishReadinessStatus.Error => UiStatusIconKind.Error,
             _ => UiStatusIconKind.Neutral
         };
     }
@@ -385,10 +385,10 @@ public partial class PublishDialog : Window
     {
         return status switch
         {
-            PublishReadinessStatus.Ok => GetBrush("StatusSuccessText", Brushes.ForestGreen),
-            PublishReadinessStatus.Optional => GetBrush("StatusWarningText", Brushes.DarkGoldenrod),
-            PublishReadinessStatus.NotChecked => GetBrush("StatusWarningText", Brushes.DarkGoldenrod),
-            PublishReadinessStatus.Blocking => GetBrush("StatusErrorText", Brushes.Firebrick),
+            PublishReadinessStatus.Ready => GetBrush("StatusSuccessText", Brushes.ForestGreen),
+            PublishReadinessStatus.Info => GetBrush("StatusWarningText", Brushes.DarkGoldenrod),
+            PublishReadinessStatus.Warning => GetBrush("StatusWarningText", Brushes.DarkGoldenrod),
+            PublishReadinessStatus.Error => GetBrush("StatusErrorText", Brushes.Firebrick),
             _ => GetBrush("StatusNeutralText", Brushes.Gray)
         };
     }
