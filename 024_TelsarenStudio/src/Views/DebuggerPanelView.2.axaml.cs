@@ -13,6 +13,7 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using Telsaren.Studio.Controls;
 using Telsaren.Studio.ViewModels;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Telsaren.Studio.Views;
 

@@ -10,6 +10,7 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Telsaren.VM.Debugging;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Telsaren.Studio.Views;
 

@@ -79,7 +79,7 @@ public partial class LicenseActivationsWindow : Window
 
         try
         {
-            var result = await _managementService.RequestChallengeAsync(_licenseKey);
+            var result = await _managementService.RequestChallengeAsync(_licenseKey, CancellationToken.None);
             if (!result.Success)
             {
                 ShowError(result.Error ?? "The verification code could not be sent.");
@@ -124,7 +124,7 @@ public partial class LicenseActivationsWindow : Window
 
         try
         {
-            var result = await _managementService.VerifyCodeAsync(_challengeId, code);
+            var result = await _managementService.VerifyCodeAsync(_challengeId, code, CancellationToken.None);
             if (!result.Success)
             {
                 ShowError(result.Error ?? "That verification code could not be verified.");
@@ -169,7 +169,7 @@ public partial class LicenseActivationsWindow : Window
 
         try
         {
-            var result = await _managementService.GetActivationsAsync(_accessToken);
+            var result = await _managementService.GetActivationsAsync(_accessToken, CancellationToken.None);
             if (!result.Success)
             {
                 ShowError(result.Error ?? "The activations could not be loaded.");
@@ -206,7 +206,7 @@ public partial class LicenseActivationsWindow : Window
 
         try
         {
-            var result = await _managementService.DeactivateAsync(_accessToken, selected.InstanceId);
+            var result = await _managementService.DeactivateAsync(_accessToken, selected.InstanceId, CancellationToken.None);
             if (!result.Success)
             {
                 ShowError(result.Error ?? "The activation could not be removed.");
@@ -219,7 +219,7 @@ public partial class LicenseActivationsWindow : Window
             // Only deactivating this computer's own instance touches the local activation record.
             if (selected.IsCurrent)
             {
-                var localResult = await _localLicenseService.ForgetLocalActivationAsync();
+                var localResult = await _localLicenseService.ForgetLocalActivationAsync(CancellationToken.None);
                 if (!localResult.Success)
                 {
                     ShowError("The remote activation was removed, but Studio could not clear its local record. Use Forget Local Activation in Licence settings.");

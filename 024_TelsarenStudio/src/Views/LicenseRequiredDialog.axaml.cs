@@ -113,7 +113,7 @@ public partial class LicenseRequiredDialog : Window
         {
             // A null key box is sent as an empty string; the service's result decides what an
             // empty key means.
-            var result = await _licenseService.ActivateAsync(LicenseKeyBox.Text ?? "");
+            var result = await _licenseService.ActivateAsync(LicenseKeyBox.Text ?? "", CancellationToken.None);
             // The summary is shown first so a failure without an error message still leaves the
             // latest state visible; a non-empty error replaces it.
             StatusText.Text = result.State.Summary;
@@ -149,7 +149,7 @@ public partial class LicenseRequiredDialog : Window
         {
             // Repair takes no key from the box; it works from the key already saved in the license
             // state.
-            var result = await _licenseService.RepairActivationAsync();
+            var result = await _licenseService.RepairActivationAsync(CancellationToken.None);
             StatusText.Text = result.State.Summary;
             if (result.Success)
             {

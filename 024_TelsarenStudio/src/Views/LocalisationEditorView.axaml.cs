@@ -188,7 +188,7 @@ public partial class LocalisationEditorView : UserControl
             var file = await storage.SaveFilePickerAsync(new FilePickerSaveOptions
             {
                 Title = $"Export {identifier} / {LocalisationPlatforms.Name(platform)} translations",
-                SuggestedFileName = platform == LocalisationPlatform.Core ? $"{identifier}.json" : $"{identifier}.{platform}.json",
+                SuggestedFileName = platform == LocalisationPlatform.Any ? $"{identifier}.json" : $"{identifier}.{platform}.json",
                 FileTypeChoices = [new FilePickerFileType("JSON files") { Patterns = ["*.json"] }]
             });
             if (file is null)

@@ -87,7 +87,7 @@ namespace Telsaren.Studio.Views
             // Does nothing when DataContext is not the main view model.
             if (DataContext is MainWindowViewModel viewModel)
             {
-                PrintSourceWindow.Show(viewModel, SourcePrintScope.ActiveFile, null);
+                PrintSourceWindow.Show(viewModel, SourcePrintScope.CurrentItem, null);
             }
         }
 

@@ -70,7 +70,7 @@ namespace Telsaren.Studio.Views {
             internal void OnPrintSourceClick(object? sender, RoutedEventArgs e)
             {
                 if (mev.DataContext is MainWindowViewModel viewModel)
-                    PrintSourceWindow.Show(viewModel, SourcePrintScope.ActiveFile, null);
+                    PrintSourceWindow.Show(viewModel, SourcePrintScope.CurrentItem, null);
             }
 
             internal void OnAppThemeChanged(object? sender, EventArgs e)

@@ -149,7 +149,7 @@ public partial class PrintSourceWindow : Window
     private List<ScopeOption> BuildScopeOptions() =>
     [
         new(SourcePrintScope.CurrentItem, "Current item", _selection.CurrentItem != null),
-        new(SourcePrintScope.Selection, "Selected items", _selection.SelectedItems is { Count: > 0 }),
+        new(SourcePrintScope.SelectedItems, "Selected items", _selection.SelectedItems is { Count: > 0 }),
         new(SourcePrintScope.WholeSolution, "Whole solution", _selection.WholeSolution is { Count: > 0 }),
     ];
 
@@ -224,7 +224,7 @@ public partial class PrintSourceWindow : Window
     private IReadOnlyList<(SourceFile Source, string Project)> SourcesForScope(SourcePrintScope scope) =>
         scope switch
         {
-            SourcePrintScope.Selection => _selection.SelectedItems ?? [],
+            SourcePrintScope.SelectedItems => _selection.SelectedItems ?? [],
             SourcePrintScope.WholeSolution => _selection.WholeSolution ?? [],
             _ => _selection.CurrentItem is { } item ? [item] : [],
         };
@@ -263,7 +263,7 @@ public partial class PrintSourceWindow : Window
             var pages = SourcePrintService.EstimatePageCount(document, BuildOptions(), _setup);
             var noun = scope switch
             {
-                SourcePrintScope.Selection => "selection",
+                SourcePrintScope.SelectedItems => "selection",
                 SourcePrintScope.WholeSolution => "solution",
                 _ => "item",
             };
