@@ -13,6 +13,7 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Styling;
+using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.ViewModels;
 
@@ -690,7 +691,7 @@ public sealed class MobileControlInspectorView : UserControl
         0,
         0,
         false,
-        StdLib.Desktop.ColourPaletteToolTipMode.Everything);
+        StdLib.Desktop.ColourPaletteToolTipMode.NativeDisplayName);
       var flyout = new Flyout { Content = colourView, Placement = PlacementMode.Bottom };
       colourView.ColorChanged += (_, colorArgs) =>
       {
