@@ -356,7 +356,7 @@ public partial class ApplicationIconEditorDialog : Window
     }
 
     private IBrush GetBrush(string key, IBrush fallback)
-        => TryFindResource(key, ActualThemeVariant, out var value) && value is IBrush brush
+        => this.TryFindResource(key, ActualThemeVariant, out var value) && value is IBrush brush
             ? brush
             : fallback;
 }

@@ -24,7 +24,7 @@ public partial class CreateBranchDialog : Window
         _viewModel = new CreateBranchDialogViewModel(request);
         DataContext = _viewModel;
 
-        FindControl<Button>("CreateButton").Click += (_, _) =>
+        this.FindControl<Button>("CreateButton").Click += (_, _) =>
         {
             // Guards against the default-button Enter path firing while CanCreate is false.
             if (!_viewModel.CanCreate)
@@ -34,7 +34,7 @@ public partial class CreateBranchDialog : Window
             Close();
         };
 
-        FindControl<Button>("CancelButton").Click += (_, _) => Close();
-        Opened += (_, _) => FindControl<TextBox>("BranchNameTextBox")?.Focus();
+        this.FindControl<Button>("CancelButton").Click += (_, _) => Close();
+        Opened += (_, _) => this.FindControl<TextBox>("BranchNameTextBox")?.Focus();
     }
 }

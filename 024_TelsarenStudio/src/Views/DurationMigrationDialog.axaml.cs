@@ -23,12 +23,12 @@ public partial class DurationMigrationDialog : Window
 		DataContext = preview ?? throw new ArgumentNullException(nameof(preview));
 		// Names must match x:Name in the XAML; a rename makes FindControl return null and this
 		// throws.
-		FindControl<Button>("ApplyButton")!.Click += (_, _) =>
+		this.FindControl<Button>("ApplyButton")!.Click += (_, _) =>
 		{
 			Confirmed = true;
 			Close();
 		};
-		FindControl<Button>("CancelButton")!.Click += (_, _) =>
+		this.FindControl<Button>("CancelButton")!.Click += (_, _) =>
 		{
 			Confirmed = false;
 			Close();

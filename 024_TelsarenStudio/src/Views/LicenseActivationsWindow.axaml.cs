@@ -280,7 +280,7 @@ public partial class LicenseActivationsWindow : Window
     /// is missing or is not a brush.
     /// </summary>
     private Avalonia.Media.IBrush GetBrush(string key, Avalonia.Media.IBrush fallback)
-        => TryFindResource(key, ActualThemeVariant, out var resource) && resource is Avalonia.Media.IBrush brush
+        => this.TryFindResource(key, ActualThemeVariant, out var resource) && resource is Avalonia.Media.IBrush brush
             ? brush
             : fallback;
 

@@ -69,24 +69,24 @@ public partial class ProjectSettingsWindow : Window
     {
         // The localisation section (index 1) sits outside the scrollable panel, so the scroller is
         // hidden only for it.
-        FindControl<Control>("ScrollableSettingsPanel")!.IsVisible = selectedIndex != 1;
+        this.FindControl<Control>("ScrollableSettingsPanel")!.IsVisible = selectedIndex != 1;
         // A negative index, meaning no selection, falls back to the general panel.
-        FindControl<Control>("GeneralPanel")!.IsVisible = selectedIndex <= 0 && selectedIndex != 1;
-        FindControl<Control>("LocalisationPanel")!.IsVisible = selectedIndex == 1;
-        FindControl<Control>("DesktopIntegrationPanel")!.IsVisible = selectedIndex == 2;
-        FindControl<Control>("SigningPanel")!.IsVisible = selectedIndex == 3;
-        FindControl<Control>("InstallerPanel")!.IsVisible = selectedIndex == 4;
-        FindControl<Control>("WorkersPanel")!.IsVisible = selectedIndex == 5;
-        FindControl<Control>("WebPanel")!.IsVisible = selectedIndex == 6;
-        FindControl<Control>("MobilePanel")!.IsVisible = selectedIndex == 7;
-        FindControl<Control>("MobilePrivacyPanel")!.IsVisible = selectedIndex == 8;
+        this.FindControl<Control>("GeneralPanel")!.IsVisible = selectedIndex <= 0 && selectedIndex != 1;
+        this.FindControl<Control>("LocalisationPanel")!.IsVisible = selectedIndex == 1;
+        this.FindControl<Control>("DesktopIntegrationPanel")!.IsVisible = selectedIndex == 2;
+        this.FindControl<Control>("SigningPanel")!.IsVisible = selectedIndex == 3;
+        this.FindControl<Control>("InstallerPanel")!.IsVisible = selectedIndex == 4;
+        this.FindControl<Control>("WorkersPanel")!.IsVisible = selectedIndex == 5;
+        this.FindControl<Control>("WebPanel")!.IsVisible = selectedIndex == 6;
+        this.FindControl<Control>("MobilePanel")!.IsVisible = selectedIndex == 7;
+        this.FindControl<Control>("MobilePrivacyPanel")!.IsVisible = selectedIndex == 8;
         // Each section switch starts scrolled to the top.
-        FindControl<ScrollViewer>("ScrollableSettingsPanel")!.Offset = default;
+        this.FindControl<ScrollViewer>("ScrollableSettingsPanel")!.Offset = default;
     }
 
     private void ShowSettingsSection(ProjectSettingsSection section)
     {
-        var sectionList = FindControl<ListBox>("SectionList")!;
+        var sectionList = this.FindControl<ListBox>("SectionList")!;
         // Assigning only when different avoids raising a redundant selection change.
         if (sectionList.SelectedIndex != (int)section)
             sectionList.SelectedIndex = (int)section;
@@ -148,16 +148,16 @@ public partial class ProjectSettingsWindow : Window
         if (_viewModel == null)
             return;
 
-        FindControl<RadioButton>("WebThemeSystemButton")!.IsChecked = _viewModel.WebThemeMode == WebThemeMode.System;
-        FindControl<RadioButton>("WebThemeLightButton")!.IsChecked = _viewModel.WebThemeMode == WebThemeMode.Light;
-        FindControl<RadioButton>("WebThemeDarkButton")!.IsChecked = _viewModel.WebThemeMode == WebThemeMode.Dark;
+        this.FindControl<RadioButton>("WebThemeSystemButton")!.IsChecked = _viewModel.WebThemeMode == WebThemeMode.System;
+        this.FindControl<RadioButton>("WebThemeLightButton")!.IsChecked = _viewModel.WebThemeMode == WebThemeMode.Light;
+        this.FindControl<RadioButton>("WebThemeDarkButton")!.IsChecked = _viewModel.WebThemeMode == WebThemeMode.Dark;
 
         var normalisedAccent = WebAppearanceValidator.NormaliseAccentColour(_viewModel.WebAccentColour.Trim());
         // An invalid accent leaves the preview showing the last valid colour rather than clearing
         // it.
         if (normalisedAccent != null)
         {
-            var preview = FindControl<Border>("WebAccentPreview");
+            var preview = this.FindControl<Border>("WebAccentPreview");
             if (preview != null && Color.TryParse(normalisedAccent, out var accentColour))
                 preview.Background = new SolidColorBrush(accentColour);
         }
@@ -184,7 +184,7 @@ public partial class ProjectSettingsWindow : Window
 
     private void SyncColourSwatch(string swatchName, string overrideColour, string inheritedColour)
     {
-        var preview = FindControl<Border>(swatchName);
+        var preview = this.FindControl<Border>(swatchName);
         if (preview == null)
             return;
 
@@ -225,10 +225,10 @@ public partial class ProjectSettingsWindow : Window
         if (_viewModel == null)
             return;
 
-        FindControl<RadioButton>("WebDevelopmentAutomaticPortButton")!.IsChecked = _viewModel.WebUseAutomaticDevelopmentPort;
-        FindControl<RadioButton>("WebDevelopmentFixedPortButton")!.IsChecked = !_viewModel.WebUseAutomaticDevelopmentPort;
-        FindControl<RadioButton>("WebDeploymentAllInterfacesButton")!.IsChecked = _viewModel.WebDeploymentNetworkAccess == WebDeploymentNetworkAccess.AllNetworkInterfaces;
-        FindControl<RadioButton>("WebDeploymentLoopbackButton")!.IsChecked = _viewModel.WebDeploymentNetworkAccess == WebDeploymentNetworkAccess.LoopbackOnly;
+        this.FindControl<RadioButton>("WebDevelopmentAutomaticPortButton")!.IsChecked = _viewModel.WebUseAutomaticDevelopmentPort;
+        this.FindControl<RadioButton>("WebDevelopmentFixedPortButton")!.IsChecked = !_viewModel.WebUseAutomaticDevelopmentPort;
+        this.FindControl<RadioButton>("WebDeploymentAllInterfacesButton")!.IsChecked = _viewModel.WebDeploymentNetworkAccess == WebDeploymentNetworkAccess.AllNetworkInterfaces;
+        this.FindControl<RadioButton>("WebDeploymentLoopbackButton")!.IsChecked = _viewModel.WebDeploymentNetworkAccess == WebDeploymentNetworkAccess.LoopbackOnly;
     }
 
     private bool ApplyCurrentState()
@@ -254,12 +254,12 @@ public partial class ProjectSettingsWindow : Window
         {
             // Index 7 is the mobile panel and 8 the mobile privacy panel; errors on the main
             // mobile settings take priority when both sections are invalid.
-            FindControl<ListBox>("SectionList")!.SelectedIndex = _viewModel.HasMobileExportErrors
+            this.FindControl<ListBox>("SectionList")!.SelectedIndex = _viewModel.HasMobileExportErrors
                 ? 7
                 : 8;
             // The offset is reset here as well because setting SelectedIndex does not reset the
             // scroll position when the index is already selected.
-            FindControl<ScrollViewer>("ScrollableSettingsPanel")!.Offset = default;
+            this.FindControl<ScrollViewer>("ScrollableSettingsPanel")!.Offset = default;
             return false;
         }
 

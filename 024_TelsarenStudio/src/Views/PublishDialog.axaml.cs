@@ -77,25 +77,25 @@ public partial class PublishDialog : Window
     /// section was never shown and no button holds a meaningful state.
     /// </summary>
     public WindowsPublishFormat SelectedWindowsPublishFormat =>
-        FindControl<RadioButton>("WindowsFolderRadioButton")?.IsChecked == true
-            ? WindowsPublishFormat.WindowsFolder
-            : FindControl<RadioButton>("WindowsZipRadioButton")?.IsChecked == true
-                ? WindowsPublishFormat.Zip
+        this.FindControl<RadioButton>("WindowsFolderRadioButton")?.IsChecked == true
+            ? WindowsPublishFormat.UnpackagedFolder
+            : this.FindControl<RadioButton>("WindowsZipRadioButton")?.IsChecked == true
+                ? WindowsPublishFormat.PortableZip
                 : _isCommandLineWindowsPublish
-                    ? WindowsPublishFormat.WindowsFolder
+                    ? WindowsPublishFormat.UnpackagedFolder
                     : WindowsPublishFormat.Msix;
 
     public LinuxPublishFormat SelectedLinuxPublishFormat =>
-        FindControl<RadioButton>("LinuxPortableRadioButton")?.IsChecked == true
-            ? LinuxPublishFormat.Portable
+        this.FindControl<RadioButton>("LinuxPortableRadioButton")?.IsChecked == true
+            ? LinuxPublishFormat.PortableArchive
             : LinuxPublishFormat.AppImage;
 
     private void ApplyWindowsPublishFormat(TelsarenProject project)
     {
         var targets = PublishTargetSelection.FromProject(project);
-        // Only Application and Command projects reach the Windows format choice; Linux formats are
-        // offered only for Application projects.
-        if (project.Type != ProjectType.Application && project.Type != ProjectType.Command)
+        // Only Desktop and CommandLine projects reach the Windows format choice; Linux formats are
+        // offered only for Desktop projects.
+        if (project.Type != ProjectType.Desktop && project.Type != ProjectType.CommandLine)
             return; // No Windows target configured for this project type.
 
         // Runtime identifiers are matched by ordinal prefix, so "win-x64" and "win-arm64" both
@@ -105,15 +105,15 @@ public partial class PublishDialog : Window
 
         // Command-line projects always publish as an unpackaged folder, so the
         // MSIX option is hidden for them.
-        var isCommandLine = project.Type == ProjectType.Command;
+        var isCommandLine = project.Type == ProjectType.CommandLine;
         _isCommandLineWindowsPublish = isCommandLine;
 
-        FindControl<Border>("WindowsPublishFormatSection")!.IsVisible = true;
+        this.FindControl<Border>("WindowsPublishFormatSection")!.IsVisible = true;
 
-        var msixOption = FindControl<StackPanel>("WindowsMsixOption")!;
-        var msixButton = FindControl<RadioButton>("WindowsMsixRadioButton")!;
-        var folderButton = FindControl<RadioButton>("WindowsFolderRadioButton")!;
-        var zipButton = FindControl<RadioButton>("WindowsZipRadioButton")!;
+        var msixOption = this.FindControl<StackPanel>("WindowsMsixOption")!;
+        var msixButton = this.FindControl<RadioButton>("WindowsMsixRadioButton")!;
+        var folderButton = this.FindControl<RadioButton>("WindowsFolderRadioButton")!;
+        var zipButton = this.FindControl<RadioButton>("WindowsZipRadioButton")!;
         if (isCommandLine)
         {
             msixOption.IsVisible = false;
@@ -122,9 +122,9 @@ public partial class PublishDialog : Window
             // Checking the folder button unchecks the others through the shared group name, which
             // leaves folder as the only selection.
             folderButton.IsChecked = true;
-            FindControl<TextBlock>("WindowsFolderDescriptionText")!.Text =
+            this.FindControl<TextBlock>("WindowsFolderDescriptionText")!.Text =
                 "Places the complete runnable command-line application directly in the target output folder.";
-            FindControl<TextBlock>("WindowsZipDescriptionText")!.Text =
+            this.FindControl<TextBlock>("WindowsZipDescriptionText")!.Text =
                 "Creates a ZIP containing the complete runnable command-line application and its dependencies.";
         }
         else if (_isWindowsHost())
@@ -139,7 +139,7 @@ public partial class PublishDialog : Window
             msixOption.IsVisible = true;
             msixButton.IsEnabled = true;
             // Checking ZIP overrides the MSIX default set in the markup.
-            FindControl<RadioButton>("WindowsZipRadioButton")!.IsChecked = true;
+            this.FindControl<RadioButton>("WindowsZipRadioButton")!.IsChecked = true;
         }
 
         // Handlers are attached after the defaults are set, so picking the initial radio button
@@ -151,26 +151,26 @@ public partial class PublishDialog : Window
 
     private void ApplyLinuxPublishFormat(TelsarenProject project)
     {
-        if (project.Type != ProjectType.Application)
+        if (project.Type != ProjectType.Desktop)
             return;
 
         if (!PublishTargetSelection.FromProject(project).ConfiguredRids
                 .Any(rid => rid.StartsWith("linux-", StringComparison.Ordinal)))
             return;
 
-        FindControl<Border>("LinuxPublishFormatSection")!.IsVisible = true;
+        this.FindControl<Border>("LinuxPublishFormatSection")!.IsVisible = true;
 
         // AppImage is the default on a Linux host; elsewhere default to the
         // portable archive.
         if (_isLinuxHost())
-            FindControl<RadioButton>("LinuxAppImageRadioButton")!.IsChecked = true;
+            this.FindControl<RadioButton>("LinuxAppImageRadioButton")!.IsChecked = true;
         else
-            FindControl<RadioButton>("LinuxPortableRadioButton")!.IsChecked = true;
+            this.FindControl<RadioButton>("LinuxPortableRadioButton")!.IsChecked = true;
 
         // Same ordering as the Windows section: the default is checked before the handlers are
         // attached.
-        FindControl<RadioButton>("LinuxAppImageRadioButton")!.IsCheckedChanged += OnLinuxPublishFormatChanged;
-        FindControl<RadioButton>("LinuxPortableRadioButton")!.IsCheckedChanged += OnLinuxPublishFormatChanged;
+        this.FindControl<RadioButton>("LinuxAppImageRadioButton")!.IsCheckedChanged += OnLinuxPublishFormatChanged;
+        this.FindControl<RadioButton>("LinuxPortableRadioButton")!.IsCheckedChanged += OnLinuxPublishFormatChanged;
     }
 
     private void ApplyMacReadiness(MacPublishReadinessReport? macReadiness)
@@ -178,10 +178,10 @@ public partial class PublishDialog : Window
         if (macReadiness == null || !macReadiness.AppliesToSelection)
             return;
 
-        FindControl<Border>("MacReadinessSection")!.IsVisible = true;
-        FindControl<TextBlock>("MacReadinessSummaryText")!.Text = macReadiness.Summary;
+        this.FindControl<Border>("MacReadinessSection")!.IsVisible = true;
+        this.FindControl<TextBlock>("MacReadinessSummaryText")!.Text = macReadiness.Summary;
 
-        var panel = FindControl<StackPanel>("MacReadinessChecksPanel")!;
+        var panel = this.FindControl<StackPanel>("MacReadinessChecksPanel")!;
         // Clearing first keeps the check rows from piling up if this method runs again.
         panel.Children.Clear();
         foreach (var check in macReadiness.Checks)
@@ -202,9 +202,9 @@ public partial class PublishDialog : Window
             return;
 
         _windowsReadinessApplies = true;
-        FindControl<TextBlock>("WindowsReadinessSummaryText")!.Text = windowsReadiness.Summary;
+        this.FindControl<TextBlock>("WindowsReadinessSummaryText")!.Text = windowsReadiness.Summary;
 
-        var panel = FindControl<StackPanel>("WindowsReadinessChecksPanel")!;
+        var panel = this.FindControl<StackPanel>("WindowsReadinessChecksPanel")!;
         panel.Children.Clear();
         foreach (var check in windowsReadiness.Checks)
             panel.Children.Add(CreateReadinessCheckTextBlock(check));
@@ -229,9 +229,9 @@ public partial class PublishDialog : Window
             return;
 
         _linuxReadinessApplies = true;
-        FindControl<TextBlock>("LinuxReadinessSummaryText")!.Text = linuxReadiness.Summary;
+        this.FindControl<TextBlock>("LinuxReadinessSummaryText")!.Text = linuxReadiness.Summary;
 
-        var panel = FindControl<StackPanel>("LinuxReadinessChecksPanel")!;
+        var panel = this.FindControl<StackPanel>("LinuxReadinessChecksPanel")!;
         panel.Children.Clear();
         foreach (var check in linuxReadiness.Checks)
             panel.Children.Add(CreateReadinessCheckTextBlock(check));
@@ -266,7 +266,7 @@ public partial class PublishDialog : Window
     {
         // Windows readiness is shown only while MSIX is selected, since its checks apply to the
         // packaged flow alone.
-        FindControl<Border>("WindowsReadinessSection")!.IsVisible =
+        this.FindControl<Border>("WindowsReadinessSection")!.IsVisible =
             _windowsReadinessApplies && SelectedWindowsPublishFormat == WindowsPublishFormat.Msix;
 
         UpdatePublishButtonState();
@@ -274,7 +274,7 @@ public partial class PublishDialog : Window
 
     private void UpdateLinuxPublishFormatState()
     {
-        FindControl<Border>("LinuxReadinessSection")!.IsVisible =
+        this.FindControl<Border>("LinuxReadinessSection")!.IsVisible =
             _linuxReadinessApplies && SelectedLinuxPublishFormat == LinuxPublishFormat.AppImage;
 
         UpdatePublishButtonState();
@@ -284,7 +284,7 @@ public partial class PublishDialog : Window
     {
         var windowsMsixBlocked = SelectedWindowsPublishFormat == WindowsPublishFormat.Msix && _windowsPublishBlockedByReadiness;
         var blocked = _nonWindowsPublishBlockedByReadiness || windowsMsixBlocked;
-        var blockedText = FindControl<TextBlock>("PublishBlockedText")!;
+        var blockedText = this.FindControl<TextBlock>("PublishBlockedText")!;
         blockedText.IsVisible = blocked;
         // The macOS message takes precedence over the MSIX one; when nothing blocks, the text is
         // cleared as well as hidden.
@@ -294,7 +294,7 @@ public partial class PublishDialog : Window
         // The button is enabled only when no block applies: a macOS block always wins, while the
         // Windows block counts only while MSIX is the selected format, so switching to folder or
         // ZIP re-enables publishing.
-        FindControl<Button>("PublishButton")!.IsEnabled = !_nonWindowsPublishBlockedByReadiness && !windowsMsixBlocked;
+        this.FindControl<Button>("PublishButton")!.IsEnabled = !_nonWindowsPublishBlockedByReadiness && !windowsMsixBlocked;
     }
 
     private Control CreateReadinessCheckTextBlock(PublishReadinessCheck check)
@@ -359,12 +359,12 @@ public partial class PublishDialog : Window
 
     private static string BuildTitlePrefix(PublishReadinessCheck check)
     {
-        // Statuses outside these three, such as Ok, show the bare title.
+        // Statuses outside these three, such as Ready, show the bare title.
         return check.Status switch
         {
-            PublishReadinessStatus.Optional => $"{check.Title} (Optional)",
-            PublishReadinessStatus.NotChecked => $"{check.Title} (Check)",
-            PublishReadinessStatus.Blocking => $"{check.Title} (Required)",
+            PublishReadinessStatus.Warning => $"{check.Title} (Optional)",
+            PublishReadinessStatus.Info => $"{check.Title} (Check)",
+            PublishReadinessStatus.Error => $"{check.Title} (Required)",
             _ => check.Title
         };
     }
@@ -373,10 +373,10 @@ public partial class PublishDialog : Window
     {
         return status switch
         {
-            PublishReadinessStatus.Ok => UiStatusIconKind.Success,
-            PublishReadinessStatus.Optional => UiStatusIconKind.Warning,
-            PublishReadinessStatus.NotChecked => UiStatusIconKind.Warning,
-            PublishReadinessStatus.Blocking => UiStatusIconKind.Error,
+            PublishReadinessStatus.Ready => UiStatusIconKind.Success,
+            PublishReadinessStatus.Warning => UiStatusIconKind.Warning,
+            PublishReadinessStatus.Info => UiStatusIconKind.Warning,
+            PublishReadinessStatus.Error => UiStatusIconKind.Error,
             _ => UiStatusIconKind.Neutral
         };
     }
@@ -385,10 +385,10 @@ public partial class PublishDialog : Window
     {
         return status switch
         {
-            PublishReadinessStatus.Ok => GetBrush("StatusSuccessText", Brushes.ForestGreen),
-            PublishReadinessStatus.Optional => GetBrush("StatusWarningText", Brushes.DarkGoldenrod),
-            PublishReadinessStatus.NotChecked => GetBrush("StatusWarningText", Brushes.DarkGoldenrod),
-            PublishReadinessStatus.Blocking => GetBrush("StatusErrorText", Brushes.Firebrick),
+            PublishReadinessStatus.Ready => GetBrush("StatusSuccessText", Brushes.ForestGreen),
+            PublishReadinessStatus.Warning => GetBrush("StatusWarningText", Brushes.DarkGoldenrod),
+            PublishReadinessStatus.Info => GetBrush("StatusWarningText", Brushes.DarkGoldenrod),
+            PublishReadinessStatus.Error => GetBrush("StatusErrorText", Brushes.Firebrick),
             _ => GetBrush("StatusNeutralText", Brushes.Gray)
         };
     }

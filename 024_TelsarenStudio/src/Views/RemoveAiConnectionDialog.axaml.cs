@@ -16,7 +16,7 @@ public partial class RemoveAiConnectionDialog : Window
     /// </summary>
     public RemoveAiConnectionDialog(string name, bool isActive) : this()
     {
-        FindControl<TextBlock>("ConfirmationText")!.Text = "Remove the saved connection ‘" + name + "’ and its local credentials?" + (isActive ? " This is the active connection. The assistant will remain unconfigured until you choose another connection." : "");
+        this.FindControl<TextBlock>("ConfirmationText")!.Text = "Remove the saved connection ‘" + name + "’ and its local credentials?" + (isActive ? " This is the active connection. The assistant will remain unconfigured until you choose another connection." : "");
     }
     void OnCancel(object? sender, RoutedEventArgs e) => Close();
     void OnRemove(object? sender, RoutedEventArgs e) { Confirmed = true; Close(); }

@@ -17,7 +17,7 @@ public partial class RemoveImageAssetsDialog : Window
     {
         // Singular noun only for exactly one; zero uses the plural, giving "0 image assets".
         var noun = confirmation.ImageAssetCount == 1 ? "image asset" : "image assets";
-        FindControl<TextBlock>("MessageText")!.Text =
+        this.FindControl<TextBlock>("MessageText")!.Text =
             $"Remove {confirmation.ImageAssetCount} {noun} from {confirmation.ScopeDescription}? This can be undone.";
 
         // The layout-usage line stays hidden when no removed asset is referenced, so zero
@@ -25,18 +25,18 @@ public partial class RemoveImageAssetsDialog : Window
         if (confirmation.DesignerLayoutReferenceCount > 0)
         {
             var reference = confirmation.DesignerLayoutReferenceCount == 1 ? "asset is" : "assets are";
-            var text = FindControl<TextBlock>("DesignerUsageText")!;
+            var text = this.FindControl<TextBlock>("DesignerUsageText")!;
             text.Text = $"{confirmation.DesignerLayoutReferenceCount} removed image {reference} used by window layouts.";
             text.IsVisible = true;
         }
 
-        FindControl<Button>("RemoveButton")!.Click += (_, _) =>
+        this.FindControl<Button>("RemoveButton")!.Click += (_, _) =>
         {
             Confirmed = true;
             Close();
         };
         // Cancel is both default and cancel button, so Enter and Escape both decline.
-        FindControl<Button>("CancelButton")!.Click += (_, _) =>
+        this.FindControl<Button>("CancelButton")!.Click += (_, _) =>
         {
             Confirmed = false;
             Close();

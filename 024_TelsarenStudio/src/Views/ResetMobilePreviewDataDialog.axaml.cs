@@ -18,12 +18,12 @@ public partial class ResetMobilePreviewDataDialog : Window
 
     internal ResetMobilePreviewDataDialog(ViewModels.MobilePreviewResetConfirmation request) : this()
     {
-        FindControl<TextBlock>("MessageText").Text =
+        this.FindControl<TextBlock>("MessageText").Text =
             $"Reset Mobile Preview data for '{request.ProjectName}'? This removes its documents, application data, " +
             "temporary files and restoration checkpoints. This cannot be undone.";
-        FindControl<Button>("CancelButton").Click += (_, _) => Close();
+        this.FindControl<Button>("CancelButton").Click += (_, _) => Close();
         // Confirmed must be set before Close so the caller reads true once the dialog returns.
-        FindControl<Button>("ResetButton").Click += (_, _) =>
+        this.FindControl<Button>("ResetButton").Click += (_, _) =>
         {
             Confirmed = true;
             Close();

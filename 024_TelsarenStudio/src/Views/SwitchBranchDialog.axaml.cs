@@ -27,7 +27,7 @@ public partial class SwitchBranchDialog : Window
         _viewModel = new SwitchBranchDialogViewModel(request);
         DataContext = _viewModel;
 
-        FindControl<Button>("SwitchButton").Click += (_, _) =>
+        this.FindControl<Button>("SwitchButton").Click += (_, _) =>
         {
             // Guards the Enter key too, since IsDefault can fire Click. Selection stays null
             // unless the chosen branch can be switched.
@@ -38,6 +38,6 @@ public partial class SwitchBranchDialog : Window
         };
 
         // Closing without setting Selection reports a cancel.
-        FindControl<Button>("CancelButton").Click += (_, _) => Close();
+        this.FindControl<Button>("CancelButton").Click += (_, _) => Close();
     }
 }

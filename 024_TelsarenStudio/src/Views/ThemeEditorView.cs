@@ -30,8 +30,8 @@ public partial class ThemeEditorView : UserControl
 		_refreshing = true;
 		try
 		{
-			FindControl<TextBox>("ThemeName")!.IsReadOnly = !_model.CanEdit;
-			var projectPicker = FindControl<ComboBox>("ProjectThemePicker")!;
+			this.FindControl<TextBox>("ThemeName")!.IsReadOnly = !_model.CanEdit;
+			var projectPicker = this.FindControl<ComboBox>("ProjectThemePicker")!;
 			var themes = _model.ProjectThemes;
 			var existing = projectPicker.ItemsSource as IReadOnlyList<ThemeEditorViewModel.ThemeOption>;
 
@@ -44,28 +44,28 @@ public partial class ThemeEditorView : UserControl
 
 			projectPicker.SelectedItem = projectPicker.Items.OfType<ThemeEditorViewModel.ThemeOption>()
 				.FirstOrDefault(t => t.Name == _model.EditingName);
-			FindControl<StackPanel>("ProjectThemePickerPanel")!.IsVisible = themes.Count > 1;
-			FindControl<TextBlock>("ThemeNameLabel")!.Text = themes.Count > 1 ? "Name" : "Custom theme";
-			FindControl<ComboBox>("BasePicker")!.IsEnabled = _model.CanEdit;
-			FindControl<StackPanel>("Values")!.IsEnabled = _model.CanEdit;
+			this.FindControl<StackPanel>("ProjectThemePickerPanel")!.IsVisible = themes.Count > 1;
+			this.FindControl<TextBlock>("ThemeNameLabel")!.Text = themes.Count > 1 ? "Name" : "Custom theme";
+			this.FindControl<ComboBox>("BasePicker")!.IsEnabled = _model.CanEdit;
+			this.FindControl<StackPanel>("Values")!.IsEnabled = _model.CanEdit;
 			foreach (var id in new[] { "DuplicateButton", "ImportButton", "ResetButton" })
 			{
-				FindControl<Button>(id)!.IsEnabled = _model.CanEdit;
+				this.FindControl<Button>(id)!.IsEnabled = _model.CanEdit;
 			}
-			FindControl<TextBox>("ThemeName")!.Text = _model.EditingName;
+			this.FindControl<TextBox>("ThemeName")!.Text = _model.EditingName;
 			// Single throws if the model's Base matches no option or more than one option.
-			FindControl<ComboBox>("BasePicker")!.SelectedItem = ApplicationThemeBaseOption.Choices.Single(c => c.Name == _model.Base);
-			FindControl<ComboBox>("VariantPicker")!.SelectedIndex = _model.Dark ? 1 : 0;
-			FindControl<ComboBox>("PreviewModePicker")!.SelectedItem = _model.PreviewMode;
-			FindControl<TextBox>("CategorySearch")!.Text = _model.CategorySearch;
-			FindControl<ListBox>("Categories")!.ItemsSource = _model.Categories;
-			FindControl<ListBox>("Categories")!.SelectedItem = _model.Category;
-			FindControl<StackPanel>("RecipeSelectors")!.IsVisible = _model.IsRecipe;
-			FindControl<ComboBox>("PartPicker")!.ItemsSource = _model.Parts;
-			FindControl<ComboBox>("PartPicker")!.SelectedItem = _model.Part;
-			FindControl<ComboBox>("VisualVariantPicker")!.ItemsSource = _model.Variants;
-			FindControl<ComboBox>("VisualVariantPicker")!.SelectedItem = _model.VisualVariant;
-			var states = FindControl<WrapPanel>("StateFlags")!;
+			this.FindControl<ComboBox>("BasePicker")!.SelectedItem = ApplicationThemeBaseOption.Choices.Single(c => c.Name == _model.Base);
+			this.FindControl<ComboBox>("VariantPicker")!.SelectedIndex = _model.Dark ? 1 : 0;
+			this.FindControl<ComboBox>("PreviewModePicker")!.SelectedItem = _model.PreviewMode;
+			this.FindControl<TextBox>("CategorySearch")!.Text = _model.CategorySearch;
+			this.FindControl<ListBox>("Categories")!.ItemsSource = _model.Categories;
+			this.FindControl<ListBox>("Categories")!.SelectedItem = _model.Category;
+			this.FindControl<StackPanel>("RecipeSelectors")!.IsVisible = _model.IsRecipe;
+			this.FindControl<ComboBox>("PartPicker")!.ItemsSource = _model.Parts;
+			this.FindControl<ComboBox>("PartPicker")!.SelectedItem = _model.Part;
+			this.FindControl<ComboBox>("VisualVariantPicker")!.ItemsSource = _model.Variants;
+			this.FindControl<ComboBox>("VisualVariantPicker")!.SelectedItem = _model.VisualVariant;
+			var states = this.FindControl<WrapPanel>("StateFlags")!;
 			states.Children.Clear();
 			var supported = ThemeCatalog.Families.FirstOrDefault(f => f.Id == _model.FamilyId)?.States
 				?? ThemeControlState.Normal;
@@ -97,13 +97,13 @@ public partial class ThemeEditorView : UserControl
 				};
 				states.Children.Add(check);
 			}
-			FindControl<Button>("DefaultButton")!.IsEnabled = _model.CanEdit && !_model.IsDefault;
-			FindControl<TextBlock>("Message")!.Text = string.IsNullOrEmpty(_model.Message)
+			this.FindControl<Button>("DefaultButton")!.IsEnabled = _model.CanEdit && !_model.IsDefault;
+			this.FindControl<TextBlock>("Message")!.Text = string.IsNullOrEmpty(_model.Message)
 				? "Changes preview immediately. Project Settings selects the default theme, platform overrides and appearance. Control bounds stay fixed."
 				: _model.Message;
 			if (_previewWarnings.Length > 0)
 			{
-				var message = FindControl<TextBlock>("Message")!;
+				var message = this.FindControl<TextBlock>("Message")!;
 				message.Text += " " + _previewWarnings;
 			}
 			RefreshPreviewSelection();
@@ -123,7 +123,7 @@ public partial class ThemeEditorView : UserControl
 		{
 			return;
 		}
-		var panel = FindControl<StackPanel>("Values")!;
+		var panel = this.FindControl<StackPanel>("Values")!;
 		_rebuildingRows = true;
 		try
 		{
@@ -146,7 +146,7 @@ public partial class ThemeEditorView : UserControl
 					? ThemeCatalog.FoundationFor(row.Descriptor.Id, _model.Part)
 					: row.Descriptor.Id;
 				if (DesktopThemeManager.TryGetSemanticValue(
-						FindControl<Border>("PreviewSurface")!, role, out var effective))
+						this.FindControl<Border>("PreviewSurface")!, role, out var effective))
 				{
 					row.SetEffectiveValue(effective switch
 					{
@@ -245,7 +245,7 @@ public partial class ThemeEditorView : UserControl
 				};
 				if (row.Descriptor.Kind == ThemeValueKind.Colour)
 				{
-					var preview = FindControl<Border>("PreviewSurface")!;
+					var preview = this.FindControl<Border>("PreviewSurface")!;
 					var effectiveAccent = DesktopThemeManager.SemanticColour(
 						preview, "SystemAccent", Avalonia.Media.Color.Parse("#FF0078D7"));
 					var colour = Avalonia.Media.Color.TryParse(row.Value, out var specified)
