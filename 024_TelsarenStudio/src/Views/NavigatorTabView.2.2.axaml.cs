@@ -284,14 +284,14 @@ public partial class NavigatorTabView : UserControl
         else if (node.NodeKind == NavigatorNodeKind.Folder)
         {
             // Folders that only build for tests get no new-folder command but do get Run Tests.
-            if (node.BuildScope != SourceBuildScope.TestsOnly)
+            if (node.BuildScope != SourceBuildScope.Test)
             {
                 AddNewFolderMenuItem(cm, mainVm, node);
                 cm.Items.Add(new Avalonia.Controls.Separator());
             }
             AddInsertMenuItems(cm, mainVm, node);
 
-            if (node.BuildScope == SourceBuildScope.TestsOnly)
+            if (node.BuildScope == SourceBuildScope.Test)
             {
                 var runTestsItem = new MenuItem { Header = "Run Tests" };
                 runTestsItem.Click += async (_, __) => await mainVm.RunTestsForNavigatorNodeAsync(node);

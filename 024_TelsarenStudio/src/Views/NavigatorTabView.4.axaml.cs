@@ -120,7 +120,7 @@ public partial class NavigatorTabView : UserControl
 
         // If dropping onto a module leaf, nest the dragged source inside that module.
         if (targetNode.NodeKind == NavigatorNodeKind.SourceFileLeaf &&
-            targetNode.SourceFile?.Kind == SourceKind.TelsarenModule)
+            targetNode.SourceFile?.Kind == SourceKind.Module)
         {
             // A module leaf stays the target itself, not its parent, and its folder is inherited
             // so nested sources share the module's folder.
@@ -357,7 +357,7 @@ public partial class NavigatorTabView : UserControl
             return false;
 
         // Dropping onto a module leaf → nest inside that module
-        if (targetNode.NodeKind == NavigatorNodeKind.SourceFileLeaf && targetNode.SourceFile?.Kind == SourceKind.TelsarenModule)
+        if (targetNode.NodeKind == NavigatorNodeKind.SourceFileLeaf && targetNode.SourceFile?.Kind == SourceKind.Module)
         {
             if (!ModuleSourceMovePolicy.CanNest(sourceFile))
                 return false;
@@ -376,7 +376,7 @@ public partial class NavigatorTabView : UserControl
             // Don't nest into self
             if (draggedNode.SourceFile == targetNode.SourceFile) return false;
             // Don't nest a module into a module inside itself
-            if (sourceFile.Kind == SourceKind.TelsarenModule && ContainsNode(draggedNode, targetNode)) return false;
+            if (sourceFile.Kind == SourceKind.Module && ContainsNode(draggedNode, targetNode)) return false;
             // Don't re-nest into the same parent (already nested there)
             if (draggedNode.Project == targetNode.Project &&
                 IsNestedInModule(sourceFile, targetNode.SourceFile))

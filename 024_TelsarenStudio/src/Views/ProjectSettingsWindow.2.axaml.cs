@@ -217,7 +217,7 @@ public partial class ProjectSettingsWindow : Window
         // Any button other than loopback selects all network interfaces.
         _viewModel.WebDeploymentNetworkAccess = radio.Name == "WebDeploymentLoopbackButton"
             ? WebDeploymentNetworkAccess.LoopbackOnly
-            : WebDeploymentNetworkAccess.AllNetworkInterfaces;
+            : WebDeploymentNetworkAccess.AllInterfaces;
     }
 
     private void SyncWebHostingView()
@@ -227,7 +227,7 @@ public partial class ProjectSettingsWindow : Window
 
         this.FindControl<RadioButton>("WebDevelopmentAutomaticPortButton")!.IsChecked = _viewModel.WebUseAutomaticDevelopmentPort;
         this.FindControl<RadioButton>("WebDevelopmentFixedPortButton")!.IsChecked = !_viewModel.WebUseAutomaticDevelopmentPort;
-        this.FindControl<RadioButton>("WebDeploymentAllInterfacesButton")!.IsChecked = _viewModel.WebDeploymentNetworkAccess == WebDeploymentNetworkAccess.AllNetworkInterfaces;
+        this.FindControl<RadioButton>("WebDeploymentAllInterfacesButton")!.IsChecked = _viewModel.WebDeploymentNetworkAccess == WebDeploymentNetworkAccess.AllInterfaces;
         this.FindControl<RadioButton>("WebDeploymentLoopbackButton")!.IsChecked = _viewModel.WebDeploymentNetworkAccess == WebDeploymentNetworkAccess.LoopbackOnly;
     }
 

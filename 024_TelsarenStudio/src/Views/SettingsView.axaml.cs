@@ -65,7 +65,7 @@ internal sealed class PluginArchiveLocationView : StackPanel
         IsVisible = true;
         ShowInspection(
             item.ArchivePath,
-            package.IsValid ? null : LibraryPackageUnavailability.IntegrityFailed);
+            package.IsValid ? null : LibraryPackageUnavailability.DifferentBytes);
     }
 
     private static Func<Task<PluginLibraryArchiveInspection?>> InspectArchive(
@@ -105,7 +105,7 @@ internal sealed class PluginArchiveLocationView : StackPanel
         {
             LibraryPackageUnavailability.Missing => "The exact package is missing from your Plugin Library.",
             LibraryPackageUnavailability.Conflicted => "This version is installed with different package bytes.",
-            LibraryPackageUnavailability.IntegrityFailed => path == null
+            LibraryPackageUnavailability.DifferentBytes => path == null
                 ? "The installed archive is missing or inaccessible."
                 : "The installed archive is damaged or unreadable.",
             _ => null,

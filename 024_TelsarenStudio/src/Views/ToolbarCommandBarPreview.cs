@@ -49,14 +49,14 @@ internal sealed class ToolbarCommandBarPreview : Border
             Width = NormaliseWidth(availableWidth),
             DefaultLabelPosition = document.LabelPosition switch
             {
-                ToolbarDocumentLabelPosition.Collapsed => CommandBarDefaultLabelPosition.Collapsed,
-                ToolbarDocumentLabelPosition.Right => CommandBarDefaultLabelPosition.Right,
+                ToolbarDocumentLabelPosition.Hidden => CommandBarDefaultLabelPosition.Collapsed,
+                ToolbarDocumentLabelPosition.Beside => CommandBarDefaultLabelPosition.Right,
                 _ => CommandBarDefaultLabelPosition.Bottom
             },
             OverflowButtonVisibility = document.OverflowButtonVisibility switch
             {
-                ToolbarDocumentOverflowButtonVisibility.Visible => CommandBarOverflowButtonVisibility.Visible,
-                ToolbarDocumentOverflowButtonVisibility.Collapsed => CommandBarOverflowButtonVisibility.Collapsed,
+                ToolbarDocumentOverflowButtonVisibility.Always => CommandBarOverflowButtonVisibility.Visible,
+                ToolbarDocumentOverflowButtonVisibility.Never => CommandBarOverflowButtonVisibility.Collapsed,
                 _ => CommandBarOverflowButtonVisibility.Auto
             },
         };
@@ -73,8 +73,8 @@ internal sealed class ToolbarCommandBarPreview : Border
                 ?? ToolbarActionMetrics.GetPrimaryLayoutWidth(
                     item.Text,
                     HasConfiguredIcon(item),
-                    item.Kind == ToolbarNodeKind.Menu,
-                    item.Kind == ToolbarNodeKind.SplitMenu,
+                    item.Kind == ToolbarNodeKind.MenuButton,
+                    item.Kind == ToolbarNodeKind.SplitButton,
                     CommandBar.DefaultLabelPosition,
                     _density));
         foreach (var item in partition.PrimaryItems)
@@ -132,7 +132,7 @@ internal sealed class ToolbarCommandBarPreview : Border
                 button.Click += (_, _) => _itemInvoked?.Invoke(item);
                 return button;
             }
-            case ToolbarNodeKind.Toggle:
+            case ToolbarNodeKind.ToggleButton:
             {
                 var toggle = new CommandBarToggleButton { Label = item.Text, IsEnabled = item.Enabled, IsChecked = item.Pressed, Icon = CreateIcon(item, imageResolver) };
                 ApplyPrimaryActionLayout(toggle, item, isPrimary);
@@ -140,7 +140,7 @@ internal sealed class ToolbarCommandBarPreview : Border
                 toggle.Click += (_, _) => _itemInvoked?.Invoke(item);
                 return toggle;
             }
-            case ToolbarNodeKind.Menu:
+            case ToolbarNodeKind.MenuButton:
             {
                 // A menu shows a "▾" marker after its text, or just the marker when the text is
                 // empty. It is enabled only when the item is enabled and actually has a menu, so
@@ -154,7 +154,7 @@ internal sealed class ToolbarCommandBarPreview : Border
                 button.Click += (_, _) => _itemInvoked?.Invoke(item);
                 return button;
             }
-            case ToolbarNodeKind.SplitMenu:
+            case ToolbarNodeKind.SplitButton:
             {
                 var element = new ToolbarPreviewSplitCommandElement(
                     item,
@@ -226,7 +226,7 @@ internal sealed class ToolbarCommandBarPreview : Border
                 return contentElement;
             case ToolbarNodeKind.Separator:
                 return new CommandBarSeparator();
-            case ToolbarNodeKind.Space:
+            case ToolbarNodeKind.FixedSpace:
                 return new ToolbarPreviewSpaceCommandElement(item.Width);
             case ToolbarNodeKind.FlexibleSpace:
                 return new ToolbarPreviewSpaceCommandElement(flexibleWidth);
@@ -310,7 +310,7 @@ internal sealed class ToolbarCommandBarPreview : Border
                 action,
                 item.Text,
                 HasConfiguredIcon(item),
-                item.Kind == ToolbarNodeKind.Menu,
+                item.Kind == ToolbarNodeKind.MenuButton,
                 CommandBar.DefaultLabelPosition,
                 _density);
     }

@@ -95,7 +95,7 @@ public partial class WindowViewToggleBar : UserControl
 
         var platforms = new[]
         {
-            (DesignerPlatform.MacOs, "macOS"),
+            (DesignerPlatform.MacOS, "macOS"),
             (DesignerPlatform.Windows, "Windows"),
             (DesignerPlatform.Linux, "Linux")
         };
