@@ -59,7 +59,7 @@ public partial class WebPublishDialog : Window
 
         OriginBox.Text = saved.PublicOrigin;
         KitCheckBox.IsChecked = saved.IncludeDeploymentKit;
-        // Any destination other than DigitalOceanLinux opens as the local test, so exactly one
+        // Any destination other than Server opens as the local test, so exactly one
         // radio starts checked.
         LocalRadio.IsChecked = saved.Destination != WebPublishDestination.Server;
         ServerRadio.IsChecked = saved.Destination == WebPublishDestination.Server;
