@@ -157,13 +157,13 @@ internal sealed class WebRunCoordinator
             // A requested termination counts as a user stop even when the exit code is nonzero.
             if (ct.IsCancellationRequested || process.TerminationRequested)
             {
-                result = new RunResult(new List<CompilationError>(), IsStopped: true);
+                result = new RunResult(new List<CompilationError>(), WasCancelled: true);
                 return result;
             }
 
             if (process.ExitCode == 0)
             {
-                result = new RunResult(new List<CompilationError>(), IsStopped: false);
+                result = new RunResult(new List<CompilationError>(), WasCancelled: false);
                 return result;
             }
 
@@ -172,7 +172,7 @@ internal sealed class WebRunCoordinator
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
-            result = new RunResult(new List<CompilationError>(), IsStopped: true);
+            result = new RunResult(new List<CompilationError>(), WasCancelled: true);
             return result;
         }
         catch (Exception ex)
@@ -280,10 +280,10 @@ internal sealed class WebRunCoordinator
                     // timeout or a stop.
                     if (!process.HasExited)
                         return ct.IsCancellationRequested
-                            ? (null, new RunResult(new List<CompilationError>(), IsStopped: true))
+                            ? (null, new RunResult(new List<CompilationError>(), WasCancelled: true))
                             : (null, ReadinessTimeout());
                     if (process.TerminationRequested)
-                        return (null, new RunResult(new List<CompilationError>(), IsStopped: true));
+                        return (null, new RunResult(new List<CompilationError>(), WasCancelled: true));
                     // Gives stderr up to 500 ms to drain so the failure message includes the
                     // host's last error output.
                     await WaitForStderrSettledAsync(stderrForwarder, ct).ConfigureAwait(false);
@@ -295,11 +295,11 @@ internal sealed class WebRunCoordinator
                 if (line == null)
                 {
                     if (ct.IsCancellationRequested)
-                        return (null, new RunResult(new List<CompilationError>(), IsStopped: true));
+                        return (null, new RunResult(new List<CompilationError>(), WasCancelled: true));
                     if (process.HasExited)
                     {
                         if (process.TerminationRequested)
-                            return (null, new RunResult(new List<CompilationError>(), IsStopped: true));
+                            return (null, new RunResult(new List<CompilationError>(), WasCancelled: true));
                         await WaitForStderrSettledAsync(stderrForwarder, ct).ConfigureAwait(false);
                         return (null, EarlyExitFailure(process, stderrCapture));
                     }
@@ -350,7 +350,7 @@ internal sealed class WebRunCoordinator
             await connectionScope.CancelAsync().ConfigureAwait(false);
             await ObserveQuietlyAsync(connectionTask).ConfigureAwait(false);
             if (process.TerminationRequested)
-                return new RunResult(new List<CompilationError>(), IsStopped: true);
+                return new RunResult(new List<CompilationError>(), WasCancelled: true);
             await WaitForStderrSettledAsync(stderrForwarder, ct).ConfigureAwait(false);
             string message = $"The Web host exited before the debugger connection was established (code {process.ExitCode.GetValueOrDefault()}).";
             string captured = stderrCapture.Text;

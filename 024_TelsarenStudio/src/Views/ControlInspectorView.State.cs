@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Linq;
 using Telsaren.Studio.ViewModels;
 
 namespace Telsaren.Studio.Views;
@@ -13,4 +15,16 @@ public partial class ControlInspectorView
 
     /// <summary>Raised on every rebuild, so an edit begun for an earlier inspection is not applied.</summary>
     private int _inspectionVersion;
+
+    /// <summary>The collapsible sections of the current inspection, in panel order.</summary>
+    private readonly List<InspectorVisualContract.Section> _sections = [];
+
+    bool IInspectorSectionExpansion.HasCollapsedSections =>
+        _sections.Any(section => !section.Expander.IsExpanded);
+
+    void IInspectorSectionExpansion.ExpandAllSections()
+    {
+        foreach (var section in _sections.Where(section => !section.Expander.IsExpanded))
+            section.Expander.IsExpanded = true;
+    }
 }

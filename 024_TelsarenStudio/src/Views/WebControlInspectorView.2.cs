@@ -393,7 +393,7 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
             mixed ? "" : CurrentStateHex(currentValue),
             multiline: false,
             placeholder: mixed ? "Mixed" : (allowAlpha ? "#RRGGBBAA" : "#RRGGBB"));
-        Func<string>? refreshDefaultState = null;
+        Action? refreshDefaultState = null;
         textBox.KeyDown += (_, e) =>
         {
             if (e.Key == Key.Enter)
