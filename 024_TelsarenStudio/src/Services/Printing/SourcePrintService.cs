@@ -12,11 +12,27 @@ namespace Telsaren.Studio.Services.Printing;
 /// </summary>
 internal static class SourcePrintService
 {
-    public static PrinterSetupState LoadPrinterSetup(Preferences preferences) =>
-        preferences.PrintPrinterSetup?.Clone() ?? PlatformPrintingBridge.Instance.CreateDefaultSetup();
+    /// <summary>The setup is stored as JSON in PrintSetupSettings; a missing, unreadable or invalid one gives the printer's default.</summary>
+    public static PrinterSetupState LoadPrinterSetup(Preferences preferences)
+    {
+        PrinterSetupState? setup = null;
+        if (!string.IsNullOrWhiteSpace(preferences.PrintSetupSettings))
+        {
+            try
+            {
+                setup = System.Text.Json.JsonSerializer.Deserialize<PrinterSetupState>(preferences.PrintSetupSettings);
+                setup?.Validate();
+            }
+            catch (Exception exception) when (exception is System.Text.Json.JsonException or InvalidOperationException)
+            {
+                setup = null;
+            }
+        }
+        return setup ?? PlatformPrintingBridge.Instance.CreateDefaultSetup();
+    }
 
     public static void SavePrinterSetup(Preferences preferences, PrinterSetupState setup) =>
-        preferences.PrintPrinterSetup = setup.Clone();
+        preferences.PrintSetupSettings = System.Text.Json.JsonSerializer.Serialize(setup);
 
     public static SourcePrintDocument BuildDocument(PrintSourceSelection selection, SourcePrintScope scope, PrintOptions options)
     {
@@ -26,23 +42,7 @@ internal static class SourcePrintService
             SourcePrintScope.SelectedItems => selection.SelectedItems ?? [],
             _ => selection.WholeSolution ?? [],
         };
-        var document = SourcePrintModelBuilder.Build(selection.SolutionName, sources);
-        if (options.ColourMode == SourcePrintColourMode.Monochrome)
-            return document;
-
-        // The colouriser reads the whole item, so tokens spanning lines colour as they do in the
-        // editor; its spans come back one list per line.
-        return document with
-        {
-            Items = [.. document.Items.Select(item =>
-            {
-                var spans = SourcePrintColouriser.Colourise(string.Join("\n", item.Lines.Select(line => line.Text)));
-                return item with
-                {
-                    Lines = [.. item.Lines.Select((line, index) => index < spans.Count ? line with { Spans = spans[index] } : line)]
-                };
-            })]
-        };
+        return SourcePrintModelBuilder.Build(selection.SolutionName, sources);
     }
 
     public static int EstimatePageCount(SourcePrintDocument document, PrintOptions options, PrinterSetupState setup)
