@@ -62,7 +62,7 @@ internal sealed class TransferNavigatorSubtreeAction(
         {
             setApplying?.Invoke(true);
             for (var i = 0; i < _plan.Collections.Count; i++)
-                _plan.Collections[i].Collection.Stage(undo ? _plan.Collections[i].Before : _plan.Collections[i].After);
+                ((SourceFileCollection)_plan.Collections[i].Collection).Stage(undo ? _plan.Collections[i].Before : _plan.Collections[i].After);
             foreach (var change in _plan.Placements)
                 change.Source.StagePlacement(undo ? change.Before : change.After);
             foreach (var change in _plan.Folders)
@@ -82,7 +82,7 @@ internal sealed class TransferNavigatorSubtreeAction(
             // may already be the staged value.
             var failedPlacements = _plan.Placements.Select(placement => placement.Source.CapturePlacement()).ToArray();
             for (var i = 0; i < _plan.Collections.Count; i++)
-                _plan.Collections[i].Collection.Stage(previousCollections[i]);
+                ((SourceFileCollection)_plan.Collections[i].Collection).Stage(previousCollections[i]);
             for (var i = 0; i < _plan.Placements.Count; i++)
                 _plan.Placements[i].Source.StagePlacement(previousPlacements[i]);
             for (var i = 0; i < _plan.Folders.Count; i++)
@@ -107,7 +107,7 @@ internal sealed class TransferNavigatorSubtreeAction(
     {
         var failures = new List<Exception>();
         foreach (var change in _plan.Collections)
-            try { change.Collection.Publish(); } catch (Exception ex) { failures.Add(ex); }
+            try { ((SourceFileCollection)change.Collection).Publish(); } catch (Exception ex) { failures.Add(ex); }
         for (var i = 0; i < _plan.Placements.Count; i++)
             try { _plan.Placements[i].Source.PublishPlacement(previous[i]); }
             catch (Exception ex) { failures.Add(ex); }

@@ -74,7 +74,7 @@ public class UndoManager
             // A search replacement can only be undone while the document text still matches what
             // it left behind; any other action is always undoable.
             return action is not ISearchReplacementAction replacement ||
-                   replacement.MatchesCurrentState(isUndo: true);
+                   replacement.MatchesCurrentState(undo: true);
         }
     }
 
@@ -87,7 +87,7 @@ public class UndoManager
             }
 
             return action is not ISearchReplacementAction replacement ||
-                   replacement.MatchesCurrentState(isUndo: false);
+                   replacement.MatchesCurrentState(undo: false);
         }
     }
 
@@ -329,12 +329,12 @@ public class UndoManager
     internal bool CanUndoSearchReplacement =>
         _undoStack.TryPeek(out var action) &&
         action is ISearchReplacementAction replacement &&
-        replacement.MatchesCurrentState(isUndo: true);
+        replacement.MatchesCurrentState(undo: true);
 
     internal bool CanRedoSearchReplacement =>
         _redoStack.TryPeek(out var action) &&
         action is ISearchReplacementAction replacement &&
-        replacement.MatchesCurrentState(isUndo: false);
+        replacement.MatchesCurrentState(undo: false);
 
     /// <summary>
     /// The match check runs first, so a stale replacement is never handed to UndoGlobal.
