@@ -16,7 +16,7 @@ internal sealed record MobileExportSelection(
     /// The default build targets the simulator in Release and keeps debug capability on.
     /// </summary>
     internal static MobileExportSelection BuildDefault => new(
-        MobileExportMethod.Xcode,
+        MobileExportMethod.SimulatorApp,
         "Release",
         DebugCapability: true);
 
@@ -40,8 +40,8 @@ internal sealed record MobileExportSelection(
         // overwrite each other.
         var leaf = Method switch
         {
-            MobileExportMethod.Xcode => "iOS Simulator",
-            MobileExportMethod.XcodeDevice => "iOS Device",
+            MobileExportMethod.SimulatorApp => "iOS Simulator",
+            MobileExportMethod.DevelopmentDeviceApp => "iOS Device",
             MobileExportMethod.AppStoreIpa => "App Store",
             _ => throw new ArgumentOutOfRangeException(nameof(Method))
         };

@@ -255,9 +255,9 @@ internal sealed class SolutionDiskSnapshot
 
     internal static SolutionDiskSnapshot Capture(
         string solutionPath,
-        SolutionDiskSnapshot? previous,
-        IReadOnlyCollection<string>? forceHashRelativePaths,
-        CancellationToken cancellationToken)
+        SolutionDiskSnapshot? previous = null,
+        IReadOnlyCollection<string>? forceHashRelativePaths = null,
+        CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrWhiteSpace(solutionPath))
         {

@@ -22,7 +22,7 @@ public static class SolutionReader
         Load(filePath, new SolutionCompatibilityInspector());
 
     internal static TelsarenSolution LoadForSourceUpdate(string filePath) =>
-        Load(filePath, new SolutionCompatibilityInspector(reportNonCanonical: true));
+        Load(filePath, new SolutionCompatibilityInspector(sourceUpdateInProgress: true));
 
     public static SolutionCompatibility Assess(string filePath, out TelsarenSolution? solution)
     {
@@ -991,7 +991,7 @@ public static class SolutionReader
                 throw new InvalidOperationException(
                     $"Invalid .telsaren file: MobilePlatform {family} orientations must list each orientation exactly once.");
             // Every family that is not Phone is stored as iPad orientations.
-            if (family == MobileDeviceFamily.Phone)
+            if (family == MobileDeviceFamily.IPhone)
                 ios.IPhoneOrientations = orientations;
             else
                 ios.IPadOrientations = orientations;

@@ -202,7 +202,7 @@ namespace Telsaren.Studio.Models
 			{
 				segments.Add(new NestedSourceSegment(
 					sourceKey,
-					GetLineNumber(injected, insertionIndex) + nested.GeneratedLine - 1,
+					CountLines(injected[..insertionIndex]) + nested.GeneratedLine - 1,
 					1,
 					0)
 				{
@@ -263,7 +263,7 @@ namespace Telsaren.Studio.Models
 			{
 				// Without navigation metadata, the startup page alone becomes the root. Single
 				// throws unless exactly one source matches.
-				var first = project.Sources.Single(source => source.Name.Equals(project.StartupSourceName, StringComparison.OrdinalIgnoreCase));
+				var first = project.Sources.Single(source => source.Name.Equals(project.BuildSettings.DefaultMobilePage, StringComparison.OrdinalIgnoreCase));
 				navigation = new MobileNavigationNode
 				{
 					Id = Guid.Parse(first.Id),
@@ -278,7 +278,7 @@ namespace Telsaren.Studio.Models
 				return new MobilePageCompilationEntry(
 					entry.Key.Id,
 					entry.Key.Name,
-					entry.Key.ClassName,
+					sourceKeys[entry.Key],
 					sourceKeys[entry.Key],
 					layout,
 					rootsModuleName);
