@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Telsaren.Studio.Models.MobileDesigner;
 
@@ -9,6 +10,10 @@ namespace Telsaren.Studio.Models;
 /// </summary>
 public sealed class Preferences
 {
+    /// <summary>The stored keyword casing; an unknown or missing value reads as Canonical.</summary>
+    public KeywordCasing GetKeywordCasing() =>
+        Enum.TryParse<KeywordCasing>(KeywordCasingMode, ignoreCase: true, out var casing) ? casing : KeywordCasing.Canonical;
+
     public List<RecentProject> RecentProjects { get; set; } = new();
     public Dictionary<string, MobileLocalTargetState> MobileTargets { get; set; } = new();
     public string? MobileHostXcodeDeveloperPath { get; set; }
@@ -43,6 +48,7 @@ public sealed class Preferences
     public string PrintColourMode { get; set; } = "Auto";
     public string PrintLongLineMode { get; set; } = "Wrap";
     public double PrintFontSize { get; set; } = 9;
+    public string? PrintSetupSettings { get; set; }
     public string ConsoleFontFamily { get; set; } = "Cascadia Mono, Consolas, Menlo, monospace";
     public double ConsoleFontSize { get; set; } = 13;
     public bool ShowOperatingSystemMessages { get; set; }

@@ -56,6 +56,9 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         var openSetup = false;
         Telsaren.Studio.Services.MobileHost.MobileReadinessReport? setupReport = null;
         DispatcherTimer? elapsedTimer = null;
+        // The export's later steps run only while the same solution and application project are open.
+        bool ProjectStillOwnsBackgroundWork() =>
+            !_disposed && ReferenceEquals(CurrentSolution, solution) && ReferenceEquals(ApplicationProject, project);
         try
         {
             BuildTitleText = $"{label} {project.Name}";
@@ -132,7 +135,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 
             var generation = InvalidateBackgroundCompilation();
             RemoveBuildDistributionWarningDiagnostic(true);
-            ShowDiagnosticsPanel();
+            ShowErrorsPanel();
             var request = new MobileExportWorkflowRequest(
                 solution,
                 project,
@@ -245,7 +248,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                         label, exception.Message, string.Empty, 0, 0)
                         { Code = failure.Native.FailureCode }).ToArray(),
                     run: null);
-                ShowDiagnosticsPanel();
+                ShowErrorsPanel();
                 if (RequestMobileOperationFailureDialog is { } exportFailureDialog)
                 {
                     _ = await exportFailureDialog(

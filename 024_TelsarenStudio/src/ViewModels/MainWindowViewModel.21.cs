@@ -39,13 +39,13 @@ public partial class MainWindowViewModel
     private void Undo()
     {
         // Code tabs share a single editor undo manager; designer tabs keep their own history.
-        if (SelectedTab is { CanEdit: true } codeTab)
+        if (ActiveTab is { CanEdit: true } codeTab)
         {
             _editorUndoManager.Undo();
             return;
         }
 
-        if (SelectedTab is MobileDesignerTabViewModel mobileTab)
+        if (ActiveTab is MobileDesignerTabViewModel mobileTab)
         {
             mobileTab.Undo();
             // Outline shortcut state is refreshed only on the designer path.
@@ -56,13 +56,13 @@ public partial class MainWindowViewModel
     [RelayCommand(CanExecute = nameof(CanRedo))]
     private void Redo()
     {
-        if (SelectedTab is { CanEdit: true } codeTab)
+        if (ActiveTab is { CanEdit: true } codeTab)
         {
             _editorUndoManager.Redo();
             return;
         }
 
-        if (SelectedTab is MobileDesignerTabViewModel mobileTab)
+        if (ActiveTab is MobileDesignerTabViewModel mobileTab)
         {
             mobileTab.Redo();
             RefreshMobileOutlineShortcutState();
@@ -138,14 +138,14 @@ public partial class MainWindowViewModel
         var matchCase = SearchMatchCase;
         var scope = SearchScope;
         IsSearching = true;
-        if (scope == SolutionSearchScope.CurrentFile && TryGetCurrentArtifactSearchRoot(out var root, out _) && !string.IsNullOrEmpty(root))
+        if (scope == SolutionSearchScope.CurrentEditor && TryGetCurrentArtifactSearchRoot(out var root, out _) && !string.IsNullOrEmpty(root))
         {
             // Trailing slashes are removed so "a/b/" and "a/b" name the same root.
             ExecuteArtifactRootSearch(root.TrimEnd('/'));
             return;
         }
 
-        if (scope == SolutionSearchScope.CurrentFile)
+        if (scope == SolutionSearchScope.CurrentEditor)
         {
             // The previewed artifact takes precedence over the open one.
             var artifact = _currentPreviewArtifact ?? CurrentOpenArtifact;
@@ -173,9 +173,9 @@ public partial class MainWindowViewModel
         // CurrentMember searches only when the selected tab is an ItemTabViewModel, otherwise it
         // ends with zero matches. CurrentProject with no application project falls through to the
         // whole solution.
-        if (scope == SolutionSearchScope.CurrentMember)
+        if (scope == SolutionSearchScope.CurrentClassOrModule)
         {
-            if (SelectedTab is ItemTabViewModel memberTab)
+            if (ActiveTab is ItemTabViewModel memberTab)
                 SearchCurrentMember(memberTab);
         }
         else if (scope == SolutionSearchScope.CurrentProject && project is not null)
@@ -483,10 +483,10 @@ public partial class MainWindowViewModel
     [RelayCommand]
     private async Task CopySelectedErrorAsync()
     {
-        if (SelectedError == null)
+        if (SelectedAnalysisError == null)
             return;
 
-        var clipboardContent = FormatErrorForClipboard(SelectedError);
+        var clipboardContent = FormatErrorForClipboard(SelectedAnalysisError);
         var notFoundMessage = Ui("StatusCouldNotCopyError", "Could not copy selected error.");
 
         try
@@ -503,7 +503,7 @@ public partial class MainWindowViewModel
     [RelayCommand]
     private async Task CopyAllErrorsAsync()
     {
-        if (Errors.Count == 0)
+        if (AnalysisErrors.Count == 0)
         {
             StatusText = Ui("StatusNoErrorsToCopy", "No errors to copy.");
             return;
@@ -511,99 +511,18 @@ public partial class MainWindowViewModel
 
         var clipboardContent = string.Join(
             Environment.NewLine + Environment.NewLine,
-            Errors.Select(FormatErrorForClipboard));
+            AnalysisErrors.Select(FormatErrorForClipboard));
         var notFoundMessage = Ui("StatusCouldNotCopyAllErrors", "Could not copy all errors.");
 
         try
         {
             var copied = await CopyTextToClipboardAsync(clipboardContent);
-            StatusText = copied ? Ui("StatusCopiedAllErrors", "Copied {0} error(s).", Errors.Count) : notFoundMessage;
+            StatusText = copied ? Ui("StatusCopiedAllErrors", "Copied {0} error(s).", AnalysisErrors.Count) : notFoundMessage;
         }
         catch (Exception ex)
         {
             StatusText = Ui("StatusCouldNotCopyAllErrors", "Could not copy all errors: {0}", ex.Message);
         }
-    }
-
-    [RelayCommand(CanExecute = nameof(CanGenerateMissingInterfaceMembers))]
-    private async Task GenerateMissingInterfaceMembers()
-    {
-        // Checked again inside the method because the command can run without its CanExecute
-        // having been re-evaluated.
-        if (!CanGenerateMissingInterfaceMembers || SelectedTab is not { } codeTab)
-        {
-            StatusText = Ui("StatusMissingInterfaceActionUnavailable", "Hover over an interface member error (CS0535) first.");
-            return;
-        }
-
-        var sourceFile = codeTab.SourceFile;
-        var currentCode = codeTab.EditorText;
-        // Generation runs on the thread pool so the UI thread stays responsive. A null result
-        // means no fix was produced and nothing is changed.
-        var generated = await Task.Run(() => CSharpSyntaxCodeFixProvider.GenerateMissingInterfaceMembers(currentCode, _getCompilerAssemblies, sourceFile.UsesDesktopRuntime));
-        if (generated is null)
-        {
-            StatusText = Ui("StatusCouldNotGenerateInterfaceMembers", "Could not generate missing interface members.");
-            return;
-        }
-
-        // Error navigation stays suppressed while the document is replaced and rechecked; the
-        // finally block lowers the flag even if a step throws.
-        _suppressErrorNavigation = true;
-        try
-        {
-            // Not awaited; the source file, layout and save below use the generated code directly.
-            _ = ReplaceCodeMirrorDocumentAsync(generated.FixedCode);
-
-            sourceFile.Code = generated.FixedCode;
-            codeTab.UpdateLineAttachmentsFromSource();
-            AddLayoutComponentTab(sourceFile);
-            _needsMembersRefresh = true;
-            // Any pending outline request is cleared before a new one is made for the first added
-            // member.
-            _outlineOpenMemberRequestedSourceId = null;
-            _outlineOpenMemberRequestedLine = null;
-            _outlineOpenMemberRequestedFirstLineCode = null;
-
-            var file = ApplicationProject!.GetRelativePath(sourceFile.Name);
-            SaveFile(file, generated.FixedCode);
-
-            LiveCheckStatus = Ui("StatusUpdating", "Updating...");
-            _liveCheckService.QueueCheck(generated.FixedCode);
-            UpdateUsageHighlights();
-
-            if (generated.AddedMembers.Count > 0)
-            {
-                codeTab.RequestOutlineOpenForMember(generated.AddedMembers[0].Name, LogErrorAttachClass.instance);
-                RequestRefreshMembers();
-            }
-
-            // The prefix stays only when no signatures were added; otherwise it is replaced by the
-            // full list.
-            StatusText = Ui("StatusGeneratedInterfaceMembersPrefix", "Generated missing interface members:");
-            var names = generated.AddedMembers.Select(member => member.CSharpSignature).ToList();
-            if (names.Count > 0)
-                StatusText = Ui("StatusGeneratedInterfaceMembersThroughOpeningBrace", "Generated missing interface members through an opening brace: {0}", string.Join(", ", names));
-        }
-        finally
-        {
-            _suppressErrorNavigation = false;
-        }
-    }
-
-    [RelayCommand(CanExecute = nameof(CanAddMobilePage))]
-    private void AddMobilePage()
-    {
-        if (!CanAddMobilePage)
-            return;
-
-        // A fresh page name is allocated and then opened by name. The prefix is shown if no window
-        // reference with that name is found.
-        var name = AllocateMobilePageName("Page");
-        NavigateToProjectReferenceByName(
-            name,
-            ProjectReferenceType.Window,
-            Ui("StatusProjectReferenceNotFoundPrefix", "Project reference not found:"));
     }
 
 
