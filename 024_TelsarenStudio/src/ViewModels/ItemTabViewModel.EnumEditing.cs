@@ -56,6 +56,17 @@ public partial class ItemTabViewModel
 
     public void NotifyBreakpointsChanged() => BreakpointsChanged?.Invoke();
 
+    /// <summary>
+    /// Every valid edit is written as it is made; false while a draft that does not parse is
+    /// pending.
+    /// </summary>
+    internal bool FlushEdits() => !HasUncommittedSourceDraft;
+
+    /// <summary>The project's Container source of that name, for the designer's container preview.</summary>
+    public SourceFile? FindContainerSourceFile(string containerName) =>
+        _project?.Sources.FirstOrDefault(source => source.Kind == SourceKind.Container
+            && source.Name.Equals(containerName, StringComparison.OrdinalIgnoreCase));
+
     /// <summary>Maps an offset in the code editor's member body to an offset in the whole source.</summary>
     public int GetSourceOffset(int editorOffset)
     {

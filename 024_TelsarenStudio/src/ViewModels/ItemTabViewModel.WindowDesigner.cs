@@ -52,7 +52,7 @@ public partial class ItemTabViewModel
     private bool IsDesignerLayoutEditInProgress => _designerLayoutEditDepth > 0;
 
     /// <summary>Groups several control changes so the layout is written once, when the scope ends.</summary>
-    private IDisposable BeginDesignerLayoutEdit()
+    internal IDisposable BeginDesignerLayoutEdit()
     {
         _designerLayoutEditDepth++;
         return new DesignerLayoutEditScope(this);
