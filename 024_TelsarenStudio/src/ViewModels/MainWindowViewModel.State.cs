@@ -1,9 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
+using Telsaren.Compiler;
+using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Input.Platform;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.IO;
@@ -62,11 +67,15 @@ public partial class MainWindowViewModel
 
     public bool CanStopTests => IsTesting;
 
-    public bool CanSave => CurrentSolution is not null && !IsSavingSolution && !HasExternalSolutionChanges;
+    public bool CanSave => CurrentSolution is not null && !IsSavingSolution && !HasExternalSolutionChanges && HasAnyDirtyFiles();
+
+    public bool HasUnsavedChanges => HasAnyDirtyFiles();
+
+    public bool ExternalChangeHasUnsavedSolutionChanges => HasExternalSolutionChanges && HasAnyDirtyFilesIgnoringReadOnly();
 
     // A reload is possible only when an open solution has a path.
     public bool CanReloadExternallyChangedSolution =>
-        HasExternalSolutionChanges && CurrentSolution?.SolutionPath is not null && !IsSavingSolution && !IsReloadingSolution;
+        HasExternalSolutionChanges && !string.IsNullOrEmpty(CurrentSolution?.FilePath) && !IsSavingSolution && !IsReloadingSolution;
 
     public string DebugResumePauseMenuHeader => IsPaused ? "Resume" : "Pause";
 
@@ -76,8 +85,10 @@ public partial class MainWindowViewModel
 
     public bool CanReplaceSelected => SelectedSearchResults.Count > 0;
 
+    // The current script is a personal IDE script open in the active tab.
     public bool CanAddCurrentScriptToSolution =>
-        SelectedArtifact is not null && CurrentSolution is not null && !IsSolutionReadOnly;
+        _ideScriptsEnabled && ActiveTab is IdeScriptTabViewModel { IsSolutionOwned: false }
+        && CurrentSolution is not null && !IsSolutionReadOnly;
 
     [ObservableProperty] private bool _isCreatingGitBranch;
 
@@ -174,5 +185,222 @@ public partial class MainWindowViewModel
     private struct AwaitedToolWorkbench
     {
         public (Guid SolutionId, Guid ProjectId) previous;
+    }
+
+    /// <summary>
+    /// Drops the pending edits without saving them (quitting without saving): every source is
+    /// marked clean and the breakpoint and structure changes are forgotten.
+    /// </summary>
+    internal void DiscardUnsavedChanges()
+    {
+        if (CurrentSolution is { } solution)
+        {
+            foreach (var file in solution.SharedCode.Concat(solution.Projects.SelectMany(project => project.Sources)))
+                file.IsDirty = false;
+        }
+        _breakpointsDirty = false;
+        _structureDirty = false;
+        UpdateDirtyState();
+    }
+
+    /// <summary>Stops the timers and background work before the application quits.</summary>
+    internal void PrepareForShutdown() => Dispose();
+
+    [ObservableProperty] private bool _isSearching;
+
+    /// <summary>Why the open solution is read-only, shown when an edit is refused.</summary>
+    private string SolutionCompatibilityMessage =>
+        "This solution is read-only: " + (CurrentSolution?.Compatibility.Summary ?? "");
+
+    /// <summary>Shows the Search panel, in replace mode for the replace gestures.</summary>
+    internal void OpenSearchPanel(bool replace)
+    {
+        IsSearchReplaceMode = replace;
+        ShowSearchPanel();
+    }
+
+    private TelsarenProject? FindProjectContainingSource(SourceFile source) =>
+        CurrentSolution?.Projects.FirstOrDefault(project => project.Sources.Contains(source));
+
+    /// <summary>Refreshes the enabled state of the commands that the solution's disk state guards.</summary>
+    private void NotifyCommandStateChanged()
+    {
+        OnPropertyChanged(nameof(CanSave));
+        OnPropertyChanged(nameof(CanReloadExternallyChangedSolution));
+        SaveSolutionCommand.NotifyCanExecuteChanged();
+        ReloadExternallyChangedSolutionCommand.NotifyCanExecuteChanged();
+        DiscardAndReloadExternallyChangedSolutionCommand.NotifyCanExecuteChanged();
+    }
+
+    /// <summary>
+    /// The live list of empty folders of <paramref name="project"/>, or of the shared code when
+    /// project is null; callers change it in place.
+    /// </summary>
+    internal List<string> GetEmptyFolderList(TelsarenProject? project) =>
+        project?.EmptyFolders ?? CurrentSolution?.EmptySharedFolders ?? new List<string>();
+
+    /// <summary>The navigator node of <paramref name="sourceFile"/> below <paramref name="node"/> (depth first), or null.</summary>
+    private static NavigatorNodeViewModel? FindNodeBySourceFile(NavigatorNodeViewModel node, SourceFile sourceFile)
+    {
+        if (ReferenceEquals(node.SourceFile, sourceFile))
+            return node;
+        foreach (var child in node.Children)
+        {
+            if (FindNodeBySourceFile(child, sourceFile) is { } found)
+                return found;
+        }
+        return null;
+    }
+
+    /// <summary>
+    /// The compilation key of <paramref name="sourceFile"/>: the name it has among its project's
+    /// sources and the shared code (nested modules chain their parents' names). Diagnostics,
+    /// error lines and breakpoints are keyed by it.
+    /// </summary>
+    internal string GetSourceNavigationKey(SourceFile sourceFile)
+    {
+        if (CurrentSolution is not { } solution)
+            return sourceFile.Name;
+        var project = FindProjectContainingSource(sourceFile) ?? ApplicationProject;
+        var files = solution.SharedCode.Concat(project?.Sources ?? Enumerable.Empty<SourceFile>()).ToList();
+        return TelsarenSolution.BuildSourceKeyMap(files).TryGetValue(sourceFile, out var key) ? key : sourceFile.Name;
+    }
+
+    /// <summary>
+    /// The source whose compilation key is <paramref name="fileName"/> (a project-qualified key
+    /// looks only in that project); the application project is searched first.
+    /// </summary>
+    private SourceFile? FindSourceFile(string fileName)
+    {
+        if (CurrentSolution is not { } solution || string.IsNullOrWhiteSpace(fileName))
+            return null;
+        IEnumerable<TelsarenProject> projects = solution.Projects;
+        if (CompilationSourceMapper.TryParseQualifiedProjectSource(fileName, out var projectId, out var sourceKey))
+        {
+            projects = projects.Where(project => string.Equals(project.Id, projectId, StringComparison.OrdinalIgnoreCase));
+            fileName = sourceKey;
+        }
+        else if (ApplicationProject is { } application)
+        {
+            projects = projects.OrderBy(project => ReferenceEquals(project, application) ? 0 : 1);
+        }
+        var scopes = projects.Select(project => solution.SharedCode.Concat(project.Sources).ToList()).ToList();
+        if (scopes.Count == 0)
+            scopes.Add(solution.SharedCode.ToList());
+        foreach (var files in scopes)
+        {
+            foreach (var (file, key) in TelsarenSolution.BuildSourceKeyMap(files))
+            {
+                if (string.Equals(key, fileName, StringComparison.OrdinalIgnoreCase))
+                    return file;
+            }
+        }
+        return null;
+    }
+
+    /// <summary>
+    /// Maps each diagnostic from the compiled (generated or nested) source back to the line the
+    /// user edited, so the Errors panel and the editor markers point at it.
+    /// </summary>
+    private List<CompilationError> AdjustErrorDisplayLines(
+        IReadOnlyList<CompilationError> errors,
+        IReadOnlyDictionary<string, string> rawSources,
+        IReadOnlyDictionary<string, List<NestedSourceSegment>>? nestedSegments)
+    {
+        var adjusted = new List<CompilationError>(errors.Count);
+        foreach (var error in errors)
+        {
+            if (!error.HasLocation)
+            {
+                adjusted.Add(error);
+                continue;
+            }
+            var (file, line) = CompilationSourceMapper.RemapToOriginalSource(error.File, error.Line, nestedSegments);
+            adjusted.Add(error with
+            {
+                File = file,
+                Line = line,
+                DisplayLine = line,
+                Span = CompilationSourceMapper.RemapSpanToOriginalSource(error.Span, nestedSegments, rawSources)
+            });
+        }
+        return adjusted;
+    }
+
+    /// <summary>
+    /// Shows <paramref name="diagnostics"/> in the Errors panel and as editor line markers, in
+    /// place of the previous ones, and updates the counts.
+    /// </summary>
+    private void ReplaceAnalysisDiagnostics(
+        IEnumerable<CompilationError> diagnostics,
+        IReadOnlyDictionary<string, string>? rawSources = null)
+    {
+        AnalysisErrors.Clear();
+        _errorLines.Clear();
+        _warningLines.Clear();
+        _likelyFollowOnDiagnostics.Clear();
+        foreach (var diagnostic in diagnostics)
+        {
+            AnalysisErrors.Add(diagnostic);
+            if (!diagnostic.HasLocation || diagnostic.Severity == DiagnosticSeverity.Info)
+                continue;
+            var lines = diagnostic.Severity == DiagnosticSeverity.Warning ? _warningLines : _errorLines;
+            if (!lines.TryGetValue(diagnostic.File, out var fileLines))
+                lines[diagnostic.File] = fileLines = new HashSet<int>();
+            fileLines.Add(diagnostic.DisplayLine);
+        }
+        ErrorCount = AnalysisErrors.Count(diagnostic => diagnostic.Severity is not (DiagnosticSeverity.Warning or DiagnosticSeverity.Info));
+        WarningCount = AnalysisErrors.Count(diagnostic => diagnostic.Severity == DiagnosticSeverity.Warning);
+        InfoCount = AnalysisErrors.Count(diagnostic => diagnostic.Severity == DiagnosticSeverity.Info);
+        HasAnalysisErrors = AnalysisErrors.Count > 0;
+        RefreshFilteredAnalysisErrors();
+        ErrorLinesVersion++;
+    }
+
+    private void ClearAnalysisDiagnostics() => ReplaceAnalysisDiagnostics(Array.Empty<CompilationError>());
+
+    /// <summary>The diagnostics that the severity filters let through, in the order they came.</summary>
+    private void RefreshFilteredAnalysisErrors()
+    {
+        FilteredAnalysisErrors.Clear();
+        foreach (var diagnostic in AnalysisErrors)
+        {
+            var shown = diagnostic.Severity switch
+            {
+                DiagnosticSeverity.Warning => ShowWarningDiagnostics,
+                DiagnosticSeverity.Info => ShowInfoDiagnostics,
+                _ => ShowErrorDiagnostics
+            };
+            if (shown)
+                FilteredAnalysisErrors.Add(diagnostic);
+        }
+        HasVisibleAnalysisDiagnostics = FilteredAnalysisErrors.Count > 0;
+    }
+
+    /// <summary>
+    /// The text of a Studio message: the fallback, formatted with <paramref name="args"/> (the
+    /// Studio keeps its messages in code; the key names the message).
+    /// </summary>
+    private static string Ui(string key, string fallback, params object?[] args) =>
+        args.Length == 0 ? fallback : string.Format(CultureInfo.CurrentCulture, fallback, args);
+
+    /// <summary>A diagnostic as copied to the clipboard: severity, code and message, then where it is.</summary>
+    private static string FormatErrorForClipboard(CompilationError error)
+    {
+        var heading = string.IsNullOrEmpty(error.Code)
+            ? $"{error.SeverityLabel}: {error.Message}"
+            : $"{error.SeverityLabel} {error.Code}: {error.Message}";
+        return error.HasLocation
+            ? $"{heading}{Environment.NewLine}{error.File}, line {error.DisplayLine}, column {error.DisplayColumn}"
+            : heading;
+    }
+
+    /// <summary>Puts <paramref name="text"/> on the system clipboard; false when there is no window to reach it.</summary>
+    private static async Task<bool> CopyTextToClipboardAsync(string text)
+    {
+        if (Application.Current?.ApplicationLifetime is not IClassicDesktopStyleApplicationLifetime { MainWindow.Clipboard: { } clipboard })
+            return false;
+        await clipboard.SetTextAsync(text);
+        return true;
     }
 }
