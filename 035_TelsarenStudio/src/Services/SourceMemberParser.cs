@@ -370,6 +370,7 @@ public sealed partial class SourceMemberParser
             },
             AccessModifier = access,
             IsAbstract = HasModifier(modifiers, "Abstract"),
+            IsOverride = HasModifier(modifiers, "Override"),
             IsAsync = HasModifier(modifiers, "Async"),
         };
         if (!ReadSignature(rest, keyword is "Constructor" or "Destructor", method)) return null;
@@ -529,6 +530,8 @@ public sealed partial class SourceMemberParser
                 case "optional": parameter.IsOptional = true; break;
                 case "paramarray": parameter.IsParamArray = true; break;
                 case "extends": parameter.IsExtends = true; break;
+                case "assigns": parameter.IsAssigns = true; break;
+                case "byref": parameter.IsByRef = true; break;
             }
             remaining = remaining[word.Length..];
         }
@@ -539,8 +542,14 @@ public sealed partial class SourceMemberParser
             return parameter;
         }
         parameter.Name = parts.Groups["name"].Value;
-        // An array parameter, "a() As Integer", keeps its "()" on the type name.
-        parameter.TypeName = parts.Groups["type"].Value.Trim() + (parts.Groups["array"].Success ? "()" : "");
+        parameter.TypeName = parts.Groups["type"].Value.Trim();
+        parameter.IsArray = parts.Groups["array"].Success;
+        if (parameter.TypeName.EndsWith("()", StringComparison.Ordinal))
+        {
+            parameter.IsArray = true;
+            parameter.TypeName = parameter.TypeName[..^2].TrimEnd();
+        }
+        parameter.DefaultValue = parts.Groups["value"].Success ? parts.Groups["value"].Value.Trim() : null;
         return parameter;
     }
 
