@@ -148,7 +148,7 @@ public partial class ItemTabViewModel : ObservableObject
     // Children come in tab order, then X, then Y. ToList takes a snapshot before recursing.
     foreach (var child in DesignerControls
                .Where(candidate => candidate.ParentControlName == control.Name)
-               .OrderBy(child => child.TabOrder)
+               .OrderBy(child => child.TabIndex)
                .ThenBy(child => child.X)
                .ThenBy(child => child.Y)
                .ToList())

@@ -76,7 +76,7 @@ public partial class ItemTabViewModel
     private void NotifyDesignerOverrideStateChanged() => OnPropertyChanged(nameof(SelectedDesignerControl));
 
     /// <summary>Writes the designer controls and window settings to the source file's layout.</summary>
-    private void SerializeLayout()
+    internal void SerializeLayout()
     {
         if (!_designerLayoutLoaded || _suppressDesignerLayoutSerialization || IsDesignerLayoutEditInProgress || !IsDesignerLayoutFile) return;
         _sourceFile.Layout = LayoutSerializer.Serialize(
