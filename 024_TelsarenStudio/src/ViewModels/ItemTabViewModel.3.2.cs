@@ -150,7 +150,7 @@ namespace Telsaren.Studio.ViewModels
                     }
                     else
                     {
-                        item.control.ClearProperty(property);
+                        item.control.ClearExplicitDesignerProperty(property);
                     }
                     item.control.NotifyTypographyPropertiesChanged();
                     RefreshMembers();
@@ -187,7 +187,7 @@ namespace Telsaren.Studio.ViewModels
                     // Writing the old values back does not by itself restore which properties were
                     // explicitly set. The set state is therefore put back per property after the
                     // values.
-                    foreach (var property in properties) { if (item.set.Contains(property)) item.control.SetProperty(property); else item.control.ClearProperty(property); }
+                    foreach (var property in properties) { if (item.set.Contains(property)) item.control.MarkExplicitDesignerProperty(property); else item.control.ClearExplicitDesignerProperty(property); }
                     item.control.NotifyTypographyPropertiesChanged(); RefreshMembers();
                 }
             }, () => ResetAll(true));
@@ -225,11 +225,11 @@ namespace Telsaren.Studio.ViewModels
                     {
                         if (item.setValues.Contains(property))
                         {
-                            item.control.SetProperty(property);
+                            item.control.MarkExplicitDesignerProperty(property);
                         }
                         else
                         {
-                            item.control.ClearProperty(property);
+                            item.control.ClearExplicitDesignerProperty(property);
                         }
                     }
                     item.control.NotifyTypographyPropertiesChanged();

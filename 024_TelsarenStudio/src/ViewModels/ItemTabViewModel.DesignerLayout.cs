@@ -213,6 +213,28 @@ public partial class ItemTabViewModel
         return new DesignerPasteTarget(host.ParentControlName, host.ParentTabIndex);
     }
 
+    /// <summary>One control's chart fonts back to the theme defaults, with no explicit values left.</summary>
+    internal void ResetDesignerChartTypography(DesignerControlViewModel control)
+    {
+        control.ChartTitleFontName = "";
+        control.ChartTitleFontSize = 15;
+        control.ChartLegendFontName = "";
+        control.ChartLegendFontSize = 11;
+        foreach (var property in new[] { "ChartTitleFontName", "ChartTitleFontSize", "ChartLegendFontName", "ChartLegendFontSize" })
+            control.ClearExplicitDesignerProperty(property);
+    }
+
+    /// <summary>One control's text typography back to the theme defaults, with no explicit values left.</summary>
+    internal void ResetDesignerTypography(DesignerControlViewModel control)
+    {
+        control.FontSize = 13;
+        control.FontName = "";
+        control.Bold = false;
+        control.Italic = false;
+        foreach (var property in new[] { "FontSize", "TabFontSize", "FontName", "Bold", "Italic" })
+            control.ClearExplicitDesignerProperty(property);
+    }
+
     private DesignerControlViewModel? FindDesignerControl(string name) =>
         string.IsNullOrEmpty(name)
             ? null
