@@ -291,6 +291,40 @@ public partial class ItemTabViewModel
     private IEnumerable<MemberInfo> OtherMembers(MemberInfo member) =>
         _parsedSource?.Members.Where(other => !ReferenceEquals(other, member)) ?? [];
 
+    /// <summary>
+    /// A whole declaration pasted into the constant's name field, "[Scope] Const Name As Type =
+    /// Value", fills all of the constant's fields and is written once.
+    /// </summary>
+    private bool TryApplyPastedConstantDeclaration(string? value)
+    {
+        if (_currentMember is not ConstantMemberInfo constant) return false;
+        var declaration = Regex.Match(value ?? "",
+            @"^\s*(?:(?<scope>Public|Private|Protected)\s+)?Const\s+(?<name>[A-Za-z_]\w*)\s+As\s+(?<type>[^=]+?)\s*=\s*(?<value>.+?)\s*$",
+            RegexOptions.IgnoreCase);
+        if (!declaration.Success) return false;
+        string name = declaration.Groups["name"].Value;
+        if (!IsValidOrdinaryMemberName(name) || HasDuplicateConstantName(name, constant) || HasMethodNameConflict(name, constant))
+        {
+            RestoreMemberNameField(constant.Name, field => ConstantName = field);
+            return true;
+        }
+        bool oldSuppression = _suppressEditorSync;
+        _suppressEditorSync = true;
+        try
+        {
+            ConstantName = name;
+            ConstantTypeName = declaration.Groups["type"].Value;
+            ConstantValue = declaration.Groups["value"].Value;
+            if (declaration.Groups["scope"].Success) ConstantScope = ReadScope(declaration.Groups["scope"].Value);
+        }
+        finally
+        {
+            _suppressEditorSync = oldSuppression;
+        }
+        FlushConstantEdits();
+        return true;
+    }
+
     /// <summary>"Name(Of T, U)" gives "Name" and "T, U".</summary>
     private static bool TrySplitMethodNameTypeParameters(string value, out string baseName, out string typeParametersText)
     {
