@@ -195,7 +195,7 @@ public partial class DesignerControlViewModel
     [ObservableProperty] private double _tabFontSize;
     [ObservableProperty] private string _tabOverflowMode = "";
     [ObservableProperty] private string _text = "";
-    [ObservableProperty] private string _textAlignment = "";
+    [ObservableProperty] private int _textAlignment;
     [ObservableProperty] private int _textColour;
     [ObservableProperty] private double _thickness;
     [ObservableProperty] private double _tickFrequency;
@@ -208,7 +208,7 @@ public partial class DesignerControlViewModel
     [ObservableProperty] private bool _useGroupingSeparators;
     [ObservableProperty] private bool _useSeconds;
     [ObservableProperty] private double _value;
-    [ObservableProperty] private string _verticalTextAlignment = "";
+    [ObservableProperty] private int _verticalTextAlignment;
     [ObservableProperty] private bool _videoAutoPlay;
     [ObservableProperty] private string _videoControlStyle = "";
     [ObservableProperty] private bool _videoLoop;
@@ -238,9 +238,10 @@ public partial class DesignerControlViewModel
     public List<string> TabSelectorChoices { get; } = [];
     public Dictionary<string, string> CustomPropertyValues { get; } = new(StringComparer.OrdinalIgnoreCase);
 
-    public const string TextAlignLeft = "Left";
-    public const string TextAlignCentre = "Centre";
-    public const string TextAlignRight = "Right";
+    /// <summary>Horizontal text alignment values, as the layout file stores them.</summary>
+    public const int TextAlignLeft = 0;
+    public const int TextAlignCentre = 1;
+    public const int TextAlignRight = 2;
 
     /// <summary>Grid spacing, in pixels, of the graphic layout shown on every designer canvas.</summary>
     public static double GraphicLayoutGridSpacing { get; set; } = 8;
@@ -394,8 +395,9 @@ public partial class DesignerControlViewModel
     public static bool SupportsVerticalTextAlignmentForType(string? type) =>
         IsAnyOf(type, "Button", "ToggleButton", "Label", "Link");
 
-    public static string DefaultVerticalTextAlignmentForType(string? type) =>
-        IsAnyOf(type, "Button", "ToggleButton") ? "Centre" : "Top";
+    /// <summary>Vertical text alignment: 0 top, 1 centre, 2 bottom; buttons centre their text.</summary>
+    public static int DefaultVerticalTextAlignmentForType(string? type) =>
+        IsAnyOf(type, "Button", "ToggleButton") ? 1 : 0;
 
     public static bool SupportsTextColourOverrideForType(string? type) => SupportsTextProperty(type) || SupportsMarkdownTextProperty(type);
 
