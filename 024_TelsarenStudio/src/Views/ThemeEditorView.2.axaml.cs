@@ -150,7 +150,7 @@ public partial class ThemeEditorView : UserControl
 		// project default, which is listed first.
 		var references = Enum.GetValues<AppThemePlatform>()
 			.Where(x => project.Metadata.DesktopAppearance.ResolveThemeId(x) == id)
-			.Select(x => x == AppThemePlatform.Macos ? "macOS" : x.ToString()).ToList();
+			.Select(x => x == AppThemePlatform.MacOS ? "macOS" : x.ToString()).ToList();
 		if (project.Metadata.DesktopAppearance.DefaultThemeId == id)
 			references.Insert(0, "project default");
 		// A theme nothing refers to is deleted straight away with no confirmation.

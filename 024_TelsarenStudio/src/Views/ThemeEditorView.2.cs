@@ -229,7 +229,7 @@ public partial class ThemeEditorView : UserControl
     private void InspectTarget(PreviewTarget target, string? part)
     {
         if (_model is null) return;
-        var state = ThemeControlState.Normal;
+        var state = ThemeControlState.Default;
         if (!target.Control.IsEffectivelyEnabled) state |= ThemeControlState.Disabled;
         if (target.Control is ToggleButton { IsChecked: true })
             state |= ThemeControlState.Checked;

@@ -43,10 +43,10 @@ public partial class ThemeEditorView : UserControl
 
     private void AddStateToggles(Panel host, ThemeControlState supported)
     {
-        // Normal is never offered as a toggle. Any other state is offered only if its bits overlap
+        // Default is never offered as a toggle. Any other state is offered only if its bits overlap
         // the supported mask.
-        Func<ThemeControlState, bool> supports = x => x != ThemeControlState.Normal &&
-            (supported & x) != ThemeControlState.Normal;
+        Func<ThemeControlState, bool> supports = x => x != ThemeControlState.Default &&
+            (supported & x) != ThemeControlState.Default;
         foreach (var state in Enum.GetValues<ThemeControlState>())
         {
             if (!supports(state)) continue;

@@ -68,10 +68,10 @@ public partial class ThemeEditorView : UserControl
 			var states = this.FindControl<WrapPanel>("StateFlags")!;
 			states.Children.Clear();
 			var supported = ThemeCatalog.Families.FirstOrDefault(f => f.Id == _model.FamilyId)?.States
-				?? ThemeControlState.Normal;
-			// Normal, None and Any are not flags a user can toggle. Only the states the current
-			// family supports get a checkbox; an unknown family yields Normal, so no boxes appear.
-			foreach (var state in Enum.GetValues<ThemeControlState>().Where(s => s is not ThemeControlState.Normal and not ThemeControlState.None and not ThemeControlState.Any && (supported & s) == s))
+				?? ThemeControlState.Default;
+			// Default is not a flag a user can toggle. Only the states the current family supports
+			// get a checkbox; an unknown family yields Default, so no boxes appear.
+			foreach (var state in Enum.GetValues<ThemeControlState>().Where(s => s is not ThemeControlState.Default && (supported & s) == s))
 			{
 				var check = new CheckBox
 				{
@@ -83,7 +83,7 @@ public partial class ThemeEditorView : UserControl
 				// writes the full combined state rather than a single bit.
 				check.IsCheckedChanged += (_, _) =>
 				{
-					var value = ThemeControlState.Normal;
+					var value = ThemeControlState.Default;
 					foreach (var child in states.Children.OfType<CheckBox>())
 					{
 						if (child.IsEnabled && child.IsChecked == true)
