@@ -43,7 +43,7 @@ public partial class ThemeEditorView : UserControl
 
     private void AddStateToggles(Panel host, ThemeControlState supported)
     {
-        // Normal is never offered as a toggle. Any other state is offered only if its bits overlap
+        // Default is never offered as a toggle. Any other state is offered only if its bits overlap
         // the supported mask.
         Func<ThemeControlState, bool> supports = x => x != ThemeControlState.Default &&
             (supported & x) != ThemeControlState.Default;
