@@ -362,8 +362,8 @@ public partial class PublishDialog : Window
         // Statuses outside these three, such as Ready, show the bare title.
         return check.Status switch
         {
-            PublishReadinessStatus.Warning => $"{check.Title} (Optional)",
-            PublishReadinessStatus.Info => $"{check.Title} (Check)",
+            PublishReadinessStatus.Info => $"{check.Title} (Optional)",
+            PublishReadinessStatus.Warning => $"{check.Title} (Check)",
             PublishReadinessStatus.Error => $"{check.Title} (Required)",
             _ => check.Title
         };
@@ -374,8 +374,8 @@ public partial class PublishDialog : Window
         return status switch
         {
             PublishReadinessStatus.Ready => UiStatusIconKind.Success,
-            PublishReadinessStatus.Warning => UiStatusIconKind.Warning,
             PublishReadinessStatus.Info => UiStatusIconKind.Warning,
+            PublishReadinessStatus.Warning => UiStatusIconKind.Warning,
             PublishReadinessStatus.Error => UiStatusIconKind.Error,
             _ => UiStatusIconKind.Neutral
         };
@@ -386,8 +386,8 @@ public partial class PublishDialog : Window
         return status switch
         {
             PublishReadinessStatus.Ready => GetBrush("StatusSuccessText", Brushes.ForestGreen),
-            PublishReadinessStatus.Warning => GetBrush("StatusWarningText", Brushes.DarkGoldenrod),
             PublishReadinessStatus.Info => GetBrush("StatusWarningText", Brushes.DarkGoldenrod),
+            PublishReadinessStatus.Warning => GetBrush("StatusWarningText", Brushes.DarkGoldenrod),
             PublishReadinessStatus.Error => GetBrush("StatusErrorText", Brushes.Firebrick),
             _ => GetBrush("StatusNeutralText", Brushes.Gray)
         };
