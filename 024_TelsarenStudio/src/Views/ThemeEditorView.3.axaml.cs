@@ -17,6 +17,90 @@ namespace Telsaren.Studio.Views;
 
 public partial class ThemeEditorView : UserControl
 {
+    /// <summary>
+    /// Adds one titled group of samples to the preview gallery; every sample and its children become
+    /// inspect targets under that heading.
+    /// </summary>
+    private void Section(string title, params Control[] controls) {
+        var gallery = this.FindControl<StackPanel>("Gallery")!;
+        var heading = new TextBlock { Text=title, FontWeight=Avalonia.Media.FontWeight.SemiBold };
+        gallery.Children.Add(heading);
+        for (int i = 0; i < controls.Length; i++)
+        {
+            var control = controls[i];
+            // Fixed-width samples are left-aligned rather than centred in the full-width
+            // gallery.
+            if (double.IsFinite(control.Width))
+                control.HorizontalAlignment = HorizontalAlignment.Left;
+            RegisterPreviewControl(control, title + "/" + i, true, heading);
+            gallery.Children.Add(control);
+        }
+    }
+
+    private void RegisterPreviewControl(Control child, string key, bool selectable, Control heading) {
+        string type = child switch
+        {
+            TextBox => "TextField",
+            NumericUpDown => "NumericTextField",
+            CalendarDatePicker => "DateTimePicker",
+            DataGrid => "ListBox",
+            TabControl => "TabPanel",
+            TagFieldControl => "TagField",
+            SegmentedButtonView => "SegmentedButton",
+            CalendarSchedulerControl => "Calendar",
+            ChartControl => "Chart",
+            SeparatorControl => "Separator",
+            MeterBarControl => "MeterBar",
+            RadialGaugeControl => "RadialGauge",
+            _ => ((object)child).GetType().Name,
+        };
+        child.Classes.Add("telsaren-preview");
+        string family = DesktopThemeControlAdapter.Family(type);
+        bool specialPart = type is "TagField" or "Calendar";
+        // Panels are not inspect targets themselves, since their children are. TagField and
+        // Calendar are the exception: they register as one target, and line 100 makes their
+        // inner children unselectable.
+        if (selectable && (child is not Panel || specialPart))
+            RegisterPreviewTarget(key, type, family, child, heading);
+        var liveState = new ControlState { AvaloniaControl = child };
+        DesktopThemeControlAdapter.Attach(child, type, () =>
+            ControlMethods.ApplyInheritedTypography(liveState, family));
+        // The editor's selected state and variant are forced only onto controls of the family
+        // being edited. Other families keep their natural look.
+        if (DesktopThemeControlAdapter.Family(type) == _model.Category) {
+            child.SetValue(DesktopThemeProperties.VisualVariantProperty, _model.VisualVariant);
+            child.SetValue(DesktopThemeProperties.IsWindowActiveProperty, (_model.State & ThemeControlState.Inactive) == 0);
+            // This can only turn a control off. A sample that starts disabled stays disabled
+            // even when the Disabled flag is clear.
+            child.IsEnabled = child.IsEnabled && (_model.State & ThemeControlState.Disabled) == 0;
+            if (child is ToggleButton toggle) toggle.IsChecked = (_model.State & ThemeControlState.Checked) != 0;
+            if (child is ListBox list) list.SelectedIndex = (_model.State & ThemeControlState.Selected) != 0 ? 0 : -1;
+            if (child is DataGrid grid) grid.SelectedIndex = (_model.State & ThemeControlState.Selected) != 0 ? 0 : -1;
+            // When Selected is set, this assumes the tree has at least one item.
+            if (child is TreeView tree) tree.SelectedItem = (_model.State & ThemeControlState.Selected) != 0 ? tree.Items[0] : null;
+            if (child is TabControl tabControl) tabControl.SelectedIndex = (_model.State & ThemeControlState.Selected) != 0 ? 0 : -1;
+            // Pseudo-classes are set by hand so hover, press and focus visuals show without
+            // real pointer or keyboard input.
+            if (child is MenuItem) child.Classes.Set(":selected", (_model.State & ThemeControlState.Selected) != 0);
+            child.Classes.Set(":pointerover", (_model.State & ThemeControlState.Hover) != 0);
+            child.Classes.Set(":pressed", (_model.State & ThemeControlState.Pressed) != 0);
+            // Focus visuals are shown only on enabled controls, because a disabled control
+            // cannot hold focus.
+            bool focused = child.IsEnabled && (_model.State & ThemeControlState.Focused) != 0;
+            child.Classes.Set(":focus-within", focused);
+            child.Classes.Set(":focus-visible", focused);
+        }
+        if (child is Panel panel)
+            for (int index = 0; index < panel.Children.Count; index++)
+                RegisterPreviewControl(panel.Children[index], key + "/" + index, selectable && !specialPart, heading);
+        if (child is Menu menu)
+            foreach (var (item, n) in menu.Items.OfType<MenuItem>().Select((item, n) => (item, n)))
+                RegisterPreviewControl(item, key + "/" + n, true, heading);
+        if (child is MenuItem submenuRoot)
+            foreach (var (item, n) in submenuRoot.Items.OfType<MenuItem>().Select((item, n) => (item, n)))
+                RegisterPreviewControl(item, key + "/" + n, true, heading);
+    }
+
     private void RenderScheduledColourPreview()
     {
         // The pending delay is cleared before rendering, so a render that reschedules starts from
