@@ -12,7 +12,7 @@ namespace Telsaren.Studio.Views
     /// </summary>
     internal sealed class PluginDecisionWindow : Window
     {
-        public PluginDecisionWindow(string title, string message, string primary, string? secondary, string? details = null, bool showDetailsInitially = false)
+        public PluginDecisionWindow(string title, string message, string primary, string? secondary = null, string? details = null, bool showDetailsInitially = false, bool destructive = false)
         {
             Title = title;
             Width = 560;
@@ -63,6 +63,8 @@ namespace Telsaren.Studio.Views
             // Cancel closes with null, the same result as closing from the title bar, so callers
             // treat both as no choice.
             cancel.Click += (_, _) => Close(null);
+            // For a destructive primary action Enter picks Cancel, so the action needs a click.
+            cancel.IsDefault = destructive;
             buttons.Children.Add(cancel);
 
             var content = new StackPanel { Spacing = 16 };
