@@ -67,6 +67,9 @@ public partial class MainWindow
     internal static bool IsDuplicateGesture(Key key, KeyModifiers modifiers, bool isMac) =>
         key == Key.D && modifiers == Command(isMac);
 
+    /// <summary>The duplicate gesture as a menu shows it.</summary>
+    internal static KeyGesture CreateDuplicateKeyGesture(bool isMac) => new(Key.D, Command(isMac));
+
     /// <summary>
     /// Toggle comment: Ctrl+/ or Cmd+/. The typed symbol is checked as well as the key, because
     /// '/' sits on different keys on different layouts.
