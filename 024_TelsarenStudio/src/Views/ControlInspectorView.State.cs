@@ -27,4 +27,34 @@ public partial class ControlInspectorView
         foreach (var section in _sections.Where(section => !section.Expander.IsExpanded))
             section.Expander.IsExpanded = true;
     }
+
+    /// <summary>Horizontal alignment as the inspector shows it: 0 Left, 1 Centre, 2 Right.</summary>
+    internal static string FormatTextAlignment(int alignment) => alignment switch
+    {
+        DesignerControlViewModel.TextAlignCentre => "Centre",
+        DesignerControlViewModel.TextAlignRight => "Right",
+        _ => "Left",
+    };
+
+    internal static int ParseTextAlignment(string? text) => text?.Trim().ToLowerInvariant() switch
+    {
+        "centre" or "center" => DesignerControlViewModel.TextAlignCentre,
+        "right" => DesignerControlViewModel.TextAlignRight,
+        _ => DesignerControlViewModel.TextAlignLeft,
+    };
+
+    /// <summary>Vertical alignment as the inspector shows it: 0 Top, 1 Middle, 2 Bottom.</summary>
+    internal static string FormatVerticalTextAlignment(int alignment) => alignment switch
+    {
+        1 => "Middle",
+        2 => "Bottom",
+        _ => "Top",
+    };
+
+    internal static int ParseVerticalTextAlignment(string? text) => text?.Trim().ToLowerInvariant() switch
+    {
+        "middle" or "centre" or "center" => 1,
+        "bottom" => 2,
+        _ => 0,
+    };
 }

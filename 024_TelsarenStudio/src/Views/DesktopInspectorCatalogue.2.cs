@@ -142,7 +142,7 @@ namespace Telsaren.Studio.Views
                 {
                     AddMultiLabelMultilineRow("Multiline", controls);
                     AddMultiBoolRow(Field("control.Ellipsis"), controls, c => c.Ellipsis, (c, v) => c.Ellipsis = v);
-                    AddMultiComboRow(Field("control.TextAlignment"), controls, c => c.TextAlignment, Field("control.TextAlignment").Choices.ToArray(), (c, v) => c.TextAlignment = v);
+                    AddMultiComboRow(Field("control.TextAlignment"), controls, c => ControlInspectorView.FormatTextAlignment(c.TextAlignment), Field("control.TextAlignment").Choices.ToArray(), (c, v) => c.TextAlignment = ControlInspectorView.ParseTextAlignment(v));
                     AddMultiVerticalTextAlignmentRow(controls);
                     AddMultiLabelTextColourRow("TextColour", controls);
                 }
@@ -198,9 +198,9 @@ namespace Telsaren.Studio.Views
                         (c, v) => c.MaximumCharactersAllowed = v,
                         minimum: 0, maximum: int.MaxValue, minimumHint: "0 = unlimited");
                     AddMultiComboRow(Field("control.TextAlignment"), controls,
-                        c => c.TextAlignment,
+                        c => ControlInspectorView.FormatTextAlignment(c.TextAlignment),
                         Field("control.TextAlignment").Choices.ToArray(),
-                        (c, v) => c.TextAlignment = v);
+                        (c, v) => c.TextAlignment = ControlInspectorView.ParseTextAlignment(v));
                     // The vertical alignment row depends on a per-type capability check instead of
                     // the fixed type list used around it.
                     if (DesignerControlViewModel.SupportsVerticalTextAlignmentForType(controlType))
@@ -365,9 +365,9 @@ namespace Telsaren.Studio.Views
                     c => c.PlaceholderText, (c, v) => c.PlaceholderText = v);
                 AddMultiBoolRow(Field("control.ReadOnly"), controls, c => c.ReadOnly, (c, v) => c.ReadOnly = v);
                 AddMultiComboRow(Field("control.TextAlignment"), controls,
-                    c => c.TextAlignment,
+                    c => ControlInspectorView.FormatTextAlignment(c.TextAlignment),
                     Field("control.TextAlignment").Choices.ToArray(),
-                    (c, v) => c.TextAlignment = v);
+                    (c, v) => c.TextAlignment = ControlInspectorView.ParseTextAlignment(v));
                 AddMultiLabelTextColourRow("TextColour", controls);
             }
             if (controlType == "RadialGauge")

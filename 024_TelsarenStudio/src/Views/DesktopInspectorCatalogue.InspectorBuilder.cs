@@ -150,7 +150,7 @@ internal sealed partial class DesktopInspectorCatalogue
             {
                 AddBoolRow(Field("control.Multiline"), control.Multiline, value => Setter(child => child.Multiline = value));
                 AddBoolRow(Field("control.Ellipsis"), control.Ellipsis, value => Setter(child => child.Ellipsis = value));
-                AddComboRow(Field("control.TextAlignment"), ControlInspectorView.FormatTextAlignment(control.TextAlignment), Field("control.TextAlignment").Choices.ToArray(), selected => Setter(child => child.TextAlignment = selected));
+                AddComboRow(Field("control.TextAlignment"), ControlInspectorView.FormatTextAlignment(control.TextAlignment), Field("control.TextAlignment").Choices.ToArray(), selected => Setter(child => child.TextAlignment = ControlInspectorView.ParseTextAlignment(selected)));
                 AddVerticalTextAlignmentRow(control);
                 AddLabelTextColourRow(control);
             }
@@ -205,7 +205,7 @@ internal sealed partial class DesktopInspectorCatalogue
                 // A value of 0 means no limit. The upper bound is int.MaxValue, so any
                 // non-negative count is accepted.
                 AddBoundedIntegerRow(Field("control.MaximumCharactersAllowed"), control.MaximumCharactersAllowed, "0 = unlimited", 0, int.MaxValue, value => Setter(child => child.MaximumCharactersAllowed = value));
-                AddComboRow(Field("control.TextAlignment"), ControlInspectorView.FormatTextAlignment(control.TextAlignment), Field("control.TextAlignment").Choices.ToArray(), selected => Setter(child => child.TextAlignment = selected));
+                AddComboRow(Field("control.TextAlignment"), ControlInspectorView.FormatTextAlignment(control.TextAlignment), Field("control.TextAlignment").Choices.ToArray(), selected => Setter(child => child.TextAlignment = ControlInspectorView.ParseTextAlignment(selected)));
                 if (DesignerControlViewModel.SupportsVerticalTextAlignmentForType(baseType))
                     AddVerticalTextAlignmentRow(control);
                 AddLabelTextColourRow(control);
@@ -321,7 +321,7 @@ internal sealed partial class DesktopInspectorCatalogue
             AddBoolRow(Field("control.HasUpDownButtons"), control.HasUpDownButtons, value => Setter(child => child.HasUpDownButtons = value));
             AddStringRow(Field("control.PlaceholderText"), control.PlaceholderText, value => Setter(child => child.PlaceholderText = value));
             AddBoolRow(Field("control.ReadOnly"), control.ReadOnly, value => Setter(child => child.ReadOnly = value));
-            AddComboRow(Field("control.TextAlignment"), ControlInspectorView.FormatTextAlignment(control.TextAlignment), Field("control.TextAlignment").Choices.ToArray(), selected => Setter(child => child.TextAlignment = selected));
+            AddComboRow(Field("control.TextAlignment"), ControlInspectorView.FormatTextAlignment(control.TextAlignment), Field("control.TextAlignment").Choices.ToArray(), selected => Setter(child => child.TextAlignment = ControlInspectorView.ParseTextAlignment(selected)));
             AddLabelTextColourRow(control);
         }
 
