@@ -81,11 +81,11 @@ public static class MultiFileCompiler
         ArgumentNullException.ThrowIfNull(sources);
         options ??= CompilationOptions.DebugBuild;
         var catalog = builtInApiCatalog ?? Telsaren.StdLib.StdLibMetadata.ApplicationCatalog;
-        // Errors found before this pass (layout checks, preflight) lead the list and block emission.
-        var errors = new List<CompilationError>();
-        errors.AddRange(preflightDiagnostics ?? []);
-        errors.AddRange(webLayoutDiagnostics ?? []);
-        var warnings = new List<CompilationError>();
+        // Diagnostics found before this pass (layout checks, preflight) lead their lists; their
+        // errors block emission like the compiler's own.
+        var earlier = (preflightDiagnostics ?? []).Concat(webLayoutDiagnostics ?? []).ToList();
+        var errors = earlier.Where(d => d.Severity == DiagnosticSeverity.Error).ToList();
+        var warnings = earlier.Where(d => d.Severity != DiagnosticSeverity.Error).ToList();
         var pragmas = new List<PragmaStatement>();
         var statements = new List<Statement>();
 
