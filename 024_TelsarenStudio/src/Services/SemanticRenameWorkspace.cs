@@ -28,7 +28,7 @@ internal static partial class SemanticRenameWorkspace
         // changes and skip validation.
         if (plan.OriginalName == plan.ProposedName)
             return new RenameWorkspaceResult(new RenameWorkspaceCandidate(
-                plan, [], []));
+                plan, [], []), "");
         // Edits are applied to a captured copy of the solution so the live snapshot stays intact
         // for the before-state, the diff and the preview; any rejection simply discards the copy.
         TelsarenSolution candidate = EditorCompilationSnapshot.Capture(
@@ -72,7 +72,7 @@ internal static partial class SemanticRenameWorkspace
                 {
                     IEnumerable<SourceFile> declaringSources = snapshot.Solution.SharedCode.Concat(project.Sources)
                         .Where(s => s.Layout is not null && s.Kind is
-                            SourceKind.WindowsForm or SourceKind.UserControl);
+                            SourceKind.Window or SourceKind.Container);
                     var layoutsById = declaringSources.ToDictionary(s => s, s =>
                         LayoutSerializer.Deserialize(s.Layout).Controls);
                     // Resolve once per distinct control type.
@@ -128,7 +128,7 @@ internal static partial class SemanticRenameWorkspace
             string documentId = plan.Declaration.File["telsaren-source:".Length..];
             if (!sources.TryGetValue(documentId, out SourceFile? web) || web.Layout is null)
                 return RenameWorkspaceResult.Reject("The generated declaration has no owning authored designer control.");
-            if (web.Kind is SourceKind.WebPage or SourceKind.WebControl)
+            if (web.Kind is SourceKind.WebPage or SourceKind.WebContainer)
             {
                 string renamed;
                 WebLayoutEdit? edit = WebLayoutSerializer.Deserialize(web.Layout)
@@ -147,7 +147,7 @@ internal static partial class SemanticRenameWorkspace
                 web.Layout = edit.After.LayoutXml;
             }
             // Window forms and user controls rename the instance in the shared layout tree.
-            else if (web.Kind is SourceKind.WindowsForm or SourceKind.UserControl &&
+            else if (web.Kind is SourceKind.Window or SourceKind.Container &&
                 LayoutSerializer.TryRenameControlInstance(web.Layout,
                     plan.OriginalName, plan.ProposedName, out string? renamedLayout))
                 web.Layout = renamedLayout;
@@ -161,7 +161,7 @@ internal static partial class SemanticRenameWorkspace
             // dictionary belongs to exactly one candidate project.
             TelsarenProject project = candidate.Projects.Single(p => p.Sources.Contains(source));
             if (SourceFileNameRules.ContainsName(project.Sources, plan.ProposedName,
-                exceptSource: source))
+                except: source))
                 return RenameWorkspaceResult.Reject("That name conflicts with another source item.");
             source.Name = plan.ProposedName;
             var root = System.Xml.Linq.XElement.Parse(source.Layout!, System.Xml.Linq.LoadOptions.PreserveWhitespace);
@@ -172,7 +172,7 @@ internal static partial class SemanticRenameWorkspace
             // Windows select a menu bar or toolbar by name in a root attribute; only windows in
             // the same project are updated.
             foreach (SourceFile collection in project.Sources.Where(s =>
-                s.Kind == SourceKind.WindowsForm && s.Layout is not null))
+                s.Kind == SourceKind.Window && s.Layout is not null))
             {
                 var document = System.Xml.Linq.XElement.Parse(collection.Layout!, System.Xml.Linq.LoadOptions.PreserveWhitespace);
                 var ownerAttribute = document.Attribute(ownerAttr);
@@ -216,7 +216,7 @@ internal static partial class SemanticRenameWorkspace
             source.Name = plan.ProposedName;
             // Menu and toolbar handlers record the owning window by name, so renaming a window
             // must move those bindings with it.
-            if (source.Kind == SourceKind.WindowsForm) RenameHandlerOwners(scope, original.Name, source.Name);
+            if (source.Kind == SourceKind.Window) RenameHandlerOwners(scope, original.Name, source.Name);
             // Children link to a parent by id, or by name when no id is stored; both forms are
             // redirected to the new name.
             foreach (SourceFile child in scope.Where(s => s.ParentModuleId == source.Id ||
@@ -253,7 +253,7 @@ internal static partial class SemanticRenameWorkspace
                 // layout that merely spells the same type name elsewhere is left unchanged.
                 if (!plan.GeneratedReferences.Any(origin => origin.EndsWith(
                     "telsaren-source:" + layoutSource.Id, StringComparison.Ordinal))) continue;
-                bool updated = layoutSource.Kind is SourceKind.WebPage or SourceKind.WebControl
+                bool updated = layoutSource.Kind is SourceKind.WebPage or SourceKind.WebContainer
                     ? WebLayoutSerializer.TryRenameInstanceClass(layoutSource.Layout!,
                         qualified, canonicalName, out string? layout)
                     : layoutSource.Kind == SourceKind.MobilePage
@@ -266,7 +266,7 @@ internal static partial class SemanticRenameWorkspace
                 // repeat the same attempt, so it is skipped.
                 if (!updated && !qualified.Equals(original.Name, StringComparison.Ordinal))
                 {
-                    updated = layoutSource.Kind is SourceKind.WebPage or SourceKind.WebControl
+                    updated = layoutSource.Kind is SourceKind.WebPage or SourceKind.WebContainer
                         ? WebLayoutSerializer.TryRenameInstanceClass(layoutSource.Layout!,
                             original.Name, source.Name, out layout)
                         : layoutSource.Kind == SourceKind.MobilePage
@@ -374,7 +374,7 @@ internal static partial class SemanticRenameWorkspace
                 preview.Add(owner.Name + ": regenerate designer declarations and event wiring");
         }
         preview.Add("Checked in every affected project's Debug, Release and Test profile.");
-        return new RenameWorkspaceResult(new RenameWorkspaceCandidate(plan, sourceChanges, settingsChanges) { Preview = [.. preview] });
+        return new RenameWorkspaceResult(new RenameWorkspaceCandidate(plan, sourceChanges, settingsChanges) { Preview = [.. preview] }, "");
     }
     /// <summary>
     /// Rebinds handlers whose owner is the renamed window; owner names are matched
