@@ -69,9 +69,9 @@ public partial class ThemeEditorView : UserControl
 			states.Children.Clear();
 			var supported = ThemeCatalog.Families.FirstOrDefault(f => f.Id == _model.FamilyId)?.States
 				?? ThemeControlState.Default;
-			// Normal, None and Any are not flags a user can toggle. Only the states the current
-			// family supports get a checkbox; an unknown family yields Normal, so no boxes appear.
-			foreach (var state in Enum.GetValues<ThemeControlState>().Where(s => s is not ThemeControlState.Default and not ThemeControlState.None and not ThemeControlState.Any && (supported & s) == s))
+			// Default is not a flag a user can toggle. Only the states the current family supports
+			// get a checkbox; an unknown family yields Default, so no boxes appear.
+			foreach (var state in Enum.GetValues<ThemeControlState>().Where(s => s is not ThemeControlState.Default && (supported & s) == s))
 			{
 				var check = new CheckBox
 				{
