@@ -186,7 +186,7 @@ public sealed class MobileNavigationDocument
                 var targets = project.Sources
                     .Where(source => Guid.TryParse(source.Id, out var candidate) && candidate == sourceId)
                     .ToArray();
-                if (targets.Length != 1 || targets[0].Kind != SourceKind.MobilePage || targets[0].BuildScope != BuildScope.Application)
+                if (targets.Length != 1 || targets[0].Kind != SourceKind.MobilePage || targets[0].BuildScope != SourceBuildScope.Application)
                     diagnostics.Add(new(
                         InvalidReference, node.Id,
                         $"Navigation source '{sourceId}' must resolve to one application MobilePage in this project."));

@@ -13,10 +13,10 @@ public static class JUnitTestResultWriter
 {
     public static async Task WriteAtomicAsync(string path,string projectName,TestRunSummary summary,CancellationToken cancellationToken=default)
     {
-        // Failed counts as a failure; Crashed, Cancelled and TimedOut count as errors; Skipped and
-        // CheckedDisabled count as skipped. The switch below must use the same grouping so the
+        // Failed counts as a failure; Error, Cancelled and TimedOut count as errors; Skipped and
+        // NotRun count as skipped. The switch below must use the same grouping so the
         // totals match the child elements.
-        var tests=summary.Results.Count; var failures=summary.Results.Count(result=>result.Status==TestResultStatus.Failed); var errors=summary.Results.Count(result=>result.Status is TestResultStatus.Crashed or TestResultStatus.Cancelled or TestResultStatus.TimedOut); var skipped=summary.Results.Count(result=>result.Status is TestResultStatus.Skipped or TestResultStatus.CheckedDisabled);
+        var tests=summary.Results.Count; var failures=summary.Results.Count(result=>result.Status==TestResultStatus.Failed); var errors=summary.Results.Count(result=>result.Status is TestResultStatus.Error or TestResultStatus.Cancelled or TestResultStatus.TimedOut); var skipped=summary.Results.Count(result=>result.Status is TestResultStatus.Skipped or TestResultStatus.NotRun);
         var suite=new XElement("testsuite",new XAttribute("name",XmlSafe(projectName)),new XAttribute("tests",tests),new XAttribute("failures",failures),new XAttribute("errors",errors),new XAttribute("skipped",skipped),new XAttribute("time",Seconds(summary.Duration)));
         foreach(var result in summary.Results)
         {
@@ -27,13 +27,13 @@ public static class JUnitTestResultWriter
             var element=new XElement("testcase",new XAttribute("classname",XmlSafe(separator>0?result.DisplayName[..separator]:projectName)),new XAttribute("name",XmlSafe(separator>0?result.DisplayName[(separator+1)..]:result.DisplayName)),new XAttribute("time",Seconds(result.Duration)));
             switch(result.Status)
             {
-                case TestResultStatus.Skipped or TestResultStatus.CheckedDisabled: element.Add(new XElement("skipped",new XAttribute("message",XmlSafe(result.SkipReason??result.Exception?.Message??"Skipped"))));break;
+                case TestResultStatus.Skipped or TestResultStatus.NotRun: element.Add(new XElement("skipped",new XAttribute("message",XmlSafe(result.SkipReason??result.Exception?.Message??"Skipped"))));break;
                 case TestResultStatus.Failed: element.Add(new XElement("failure",new XAttribute("type",XmlSafe(result.Failure?.Kind??"AssertionFailure")),new XAttribute("message",XmlSafe(result.Failure?.UserMessage??result.Failure?.Difference??"Assertion failed")),new XCData(XmlSafe(RenderDetails(result)))));break;
-                case TestResultStatus.Crashed or TestResultStatus.Cancelled or TestResultStatus.TimedOut: element.Add(new XElement("error",new XAttribute("type",XmlSafe(result.Exception?.Type??result.Status.ToString())),new XAttribute("message",XmlSafe(result.Exception?.Message??result.Status.ToString())),new XCData(XmlSafe(RenderDetails(result)))));break;
+                case TestResultStatus.Error or TestResultStatus.Cancelled or TestResultStatus.TimedOut: element.Add(new XElement("error",new XAttribute("type",XmlSafe(result.Exception?.Type??result.Status.ToString())),new XAttribute("message",XmlSafe(result.Exception?.Message??result.Status.ToString())),new XCData(XmlSafe(RenderDetails(result)))));break;
             }
             // Any chunk that is not Stderr goes to system-out. A null Output list counts as empty,
             // and empty streams add no element.
-            var stdout=string.Concat((result.Output??Array.Empty<TestOutputChunk>()).Where(chunk=>chunk.Kind!=TestOutputKind.Stderr).Select(chunk=>chunk.Text)); var stderr=string.Concat((result.Output??Array.Empty<TestOutputChunk>()).Where(chunk=>chunk.Kind==TestOutputKind.Stderr).Select(chunk=>chunk.Text));
+            var stdout=string.Concat((result.Output??Array.Empty<TestOutputChunk>()).Where(chunk=>chunk.Kind!=TestOutputKind.StandardError).Select(chunk=>chunk.Text)); var stderr=string.Concat((result.Output??Array.Empty<TestOutputChunk>()).Where(chunk=>chunk.Kind==TestOutputKind.StandardError).Select(chunk=>chunk.Text));
             if(stdout.Length>0)element.Add(new XElement("system-out",new XCData(XmlSafe(stdout)))); if(stderr.Length>0)element.Add(new XElement("system-err",new XCData(XmlSafe(stderr))));
             suite.Add(element);
         }

@@ -36,6 +36,10 @@ public sealed class WebControlModel
     public bool IsLocked { get; set; }
     public bool IsMouseDragLocked { get; set; }
     public List<WebControlSlotModel> Slots { get; } = [];
+
+    /// <summary>This control and every control in its slots, in pre-order.</summary>
+    public IEnumerable<WebControlModel> SelfAndDescendants() =>
+        Slots.SelectMany(slot => slot.Controls).SelectMany(child => child.SelfAndDescendants()).Prepend(this);
     public List<WebNavigationBarItemModel> NavigationItems { get; } = [];
 
     public IReadOnlyList<(string Name, WebLayoutPropertyValue Value)> Properties =>
