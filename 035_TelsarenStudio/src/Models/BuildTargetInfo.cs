@@ -60,19 +60,19 @@ public static class BuildTargetInfo
             return true;
         }
 
-        targetOS = CompilationTargetOS.Unknown;
+        targetOS = CompilationTargetOS.Unspecified;
         return false;
     }
 
     /// <summary>
-    /// A null rid means the local machine; an unrecognised rid yields Unknown rather than the local
+    /// A null rid means the local machine; an unrecognised rid yields Unspecified rather than the local
     /// OS.
     /// </summary>
     public static CompilationTargetOS GetDestinationTargetOS(string? rid)
-        => rid is null ? GetLocalTargetOS() : TryGetTargetOS(rid, out var targetOS) ? targetOS : CompilationTargetOS.Unknown;
+        => rid is null ? GetLocalTargetOS() : TryGetTargetOS(rid, out var targetOS) ? targetOS : CompilationTargetOS.Unspecified;
 
     public static CompilationTargetOS GetRemoteTargetOS(Telsaren.DebugProtocol.DeploymentCapabilities? capabilities)
-        => TryGetTargetOS(capabilities?.Rid, out var targetOS) ? targetOS : CompilationTargetOS.Unknown;
+        => TryGetTargetOS(capabilities?.Rid, out var targetOS) ? targetOS : CompilationTargetOS.Unspecified;
 
     public static string GetExecutableExtension(string rid)
     {

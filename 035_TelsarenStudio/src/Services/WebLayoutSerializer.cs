@@ -244,7 +244,7 @@ public static partial class WebLayoutSerializer
         if(document.IsContainer)return "2";
         // A sidebar width other than the default 240 counts as a navigation setting, just like a
         // non-None placement.
-        if(document.NavigationPlacement!=WebNavigationPlacement.None||document.NavigationSidebarWidth!=240)return "7";
+        if(document.NavigationPlacement!=WebNavigationPlacement.Top||document.NavigationSidebarWidth!=240)return "7";
         if(document.ControlsPreOrder().Any(c=>c.InstanceClass is not null))return "6";
         if(document.ControlsPreOrder().SelectMany(c=>c.NavigationItemsPreOrder()).Any(i=>i.IsAction||i.TargetWebPageSourceId.Length>0))return "5";
         if(document.NavigationBarSourceId.Length>0)return "4";
@@ -264,7 +264,7 @@ public static partial class WebLayoutSerializer
         // than ArgumentException.
         ValidateNavigationAssignment(document);if(document.NavigationBarSourceId.Length>0)builder.Append(" navigationBar=\"").Append(document.NavigationBarSourceId).Append('"');
         if(document.CurrentNavigationItemId is{} current)builder.Append(" currentNavigationItem=\"").Append(current.ToString("D")).Append('"');
-        if(document.NavigationPlacement!=WebNavigationPlacement.None)builder.Append(" navigationPlacement=\"").Append(document.NavigationPlacement).Append('"');
+        if(document.NavigationPlacement!=WebNavigationPlacement.Top)builder.Append(" navigationPlacement=\"").Append(document.NavigationPlacement).Append('"');
         if(document.NavigationSidebarWidth!=240)builder.Append(" navigationSidebarWidth=\"").Append(document.NavigationSidebarWidth.ToString(CultureInfo.InvariantCulture)).Append('"');
         if(document.PageWidth!=WebPageWidth.Fill)builder.Append(" pageWidth=\"").Append(document.PageWidth).Append('"');
         if(document.ExtraWideEnabled)builder.Append(" extraWideEnabled=\"true\"");
@@ -647,7 +647,7 @@ public static partial class WebLayoutSerializer
         if(!Enum.IsDefined(document.NavigationPlacement)||!WebNavigationFrameGeometry.IsValidWidth(document.NavigationSidebarWidth))throw new WebLayoutFormatException("Invalid navigation placement or sidebar width (160..480 pixels).");
         // The sidebar width default of 240 is treated as unset, so any other width needs an
         // assigned NavigationBar.
-        if(document.NavigationBarSourceId.Length==0&&(document.NavigationPlacement!=WebNavigationPlacement.None||document.NavigationSidebarWidth!=240))throw new WebLayoutFormatException("Navigation placement settings require an assigned NavigationBar.");
+        if(document.NavigationBarSourceId.Length==0&&(document.NavigationPlacement!=WebNavigationPlacement.Top||document.NavigationSidebarWidth!=240))throw new WebLayoutFormatException("Navigation placement settings require an assigned NavigationBar.");
         if(document.NavigationBarSourceId.Length>0&&(!Guid.TryParse(document.NavigationBarSourceId,out Guid source)||source==Guid.Empty))throw new WebLayoutFormatException("NavigationBar assignment requires a nonempty source GUID.");
         if(document.CurrentNavigationItemId is not null&&document.NavigationBarSourceId.Length==0)throw new WebLayoutFormatException("Current navigation item requires an assigned NavigationBar.");
     }

@@ -158,7 +158,7 @@ public static class WebNavigationDefinition
                 definition.SelectedNavigationItemId = id;
             item.Id = id;
         }
-        if (authored.NavigationPlacement == WebNavigationPlacement.None)
+        if (authored.NavigationPlacement == WebNavigationPlacement.Top)
         {
             // The header is a real grid row, never a floating wrapper.
             // If another authored control already occupies the final row at any
@@ -181,13 +181,13 @@ public static class WebNavigationDefinition
             definition.SetPlacement(new WebControlPlacement(
                 breakpoint, 0, 0, WebBreakpointInfo.ColumnCount(breakpoint), 1,
                 WebHeightMode.Wrap));
-        var frame = authored.NavigationPlacement == WebNavigationPlacement.None
+        var frame = authored.NavigationPlacement == WebNavigationPlacement.Top
             ? null
             : new WebNavigationFrame(definition.Id,
                 authored.NavigationPlacement.ToString(), authored.NavigationSidebarWidth);
         // The clone is reset to no placement and no bar reference, so the shell does not wrap the
         // preview a second time and nothing tries to resolve the bar again.
-        result.NavigationPlacement = WebNavigationPlacement.None;
+        result.NavigationPlacement = WebNavigationPlacement.Top;
         result.NavigationSidebarWidth = 240;
         result.NavigationBarSourceId = "";
         result.CurrentNavigationItemId = null;

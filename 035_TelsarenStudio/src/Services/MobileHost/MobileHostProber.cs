@@ -80,7 +80,7 @@ internal sealed class MobileHostProber
     {
         var systemSelection = await this.ProbeSystemXcodeSelectionAsync(ct).ConfigureAwait(false);
         var effective = _resolver.Resolve(new MobileToolResolutionInput(
-            systemSelection.Status == MobileProbeStatus.Ok ? systemSelection.Value : null,
+            systemSelection.Status == MobileProbeStatus.Succeeded ? systemSelection.Value : null,
             StudioXcodeDeveloperPath ?? ManagedXcodeDeveloperPath?.Invoke(),
             StudioDotnetRoot,
             ManagedDotnetRoot?.Invoke())).Xcode?.EffectiveDeveloperPath;
@@ -140,7 +140,7 @@ internal sealed class MobileHostProber
 
         var systemSelection = await this.ProbeSystemXcodeSelectionAsync(bounded).ConfigureAwait(false);
         var tools = _resolver.Resolve(new MobileToolResolutionInput(
-            systemSelection.Status == MobileProbeStatus.Ok ? systemSelection.Value : null,
+            systemSelection.Status == MobileProbeStatus.Succeeded ? systemSelection.Value : null,
             StudioXcodeDeveloperPath ?? ManagedXcodeDeveloperPath?.Invoke(),
             StudioDotnetRoot,
             ManagedDotnetRoot?.Invoke()));

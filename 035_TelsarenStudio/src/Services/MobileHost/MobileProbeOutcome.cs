@@ -14,6 +14,9 @@ internal sealed record MobileProbeOutcome<T>(
     /// <summary>Only a successful probe carries evidence; nothing else is guessed from.</summary>
     public bool IsEvidence => Status == MobileProbeStatus.Succeeded;
 
+    /// <summary>Why a probe gave no evidence: its message, else its diagnostic code, else its status.</summary>
+    public string Reason => Message ?? DiagnosticCode ?? Status.ToString();
+
     internal static MobileProbeOutcome<T> Ok(T value) => new(MobileProbeStatus.Succeeded, value, 0, null, null);
 
     internal static MobileProbeOutcome<T> Failed(int? exitCode, string? diagnosticCode, string? message) =>
