@@ -531,7 +531,7 @@ public static class WebCanvasClientCompiler
         => $"{member.OpenerText}\n{member.Body}\n{member.CloserText}";
 
     private static bool IsConventionalClientHandler(MemberInfo member, IReadOnlySet<string> clientHandlerNames)
-        => member.Kind is MemberKind.Method or MemberKind.Function or MemberKind.Event &&
+        => member.Kind is MemberKind.Sub or MemberKind.Function or MemberKind.Event &&
            clientHandlerNames.Contains(member.Name);
 
     /// <summary>

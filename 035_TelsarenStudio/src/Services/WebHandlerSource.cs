@@ -15,7 +15,7 @@ public static class WebHandlerSource
         var parsed = ParseMembers(pageCode);
         if (parsed is null) return false;
         return parsed.Members.OfType<MethodMemberInfo>()
-            .Any(member => member.Kind is MemberKind.ConstructorMethod or MemberKind.DesignerHandlerMethod
+            .Any(member => member.Kind is MemberKind.Constructor or MemberKind.Sub or MemberKind.Function
                 && member.Name.Equals(methodName, StringComparison.OrdinalIgnoreCase));
     }
 
@@ -26,7 +26,7 @@ public static class WebHandlerSource
         var parsed = ParseMembers(pageCode);
         if (parsed is null) return names;
         foreach (var member in parsed.Members.OfType<MethodMemberInfo>())
-            if (member.Kind is MemberKind.ConstructorMethod or MemberKind.DesignerHandlerMethod)
+            if (member.Kind is MemberKind.Constructor or MemberKind.Sub or MemberKind.Function)
                 names.Add(member.Name);
         return names;
     }
@@ -68,7 +68,7 @@ public static class WebHandlerSource
         var renames = new List<(int NameStart, int OldLength, string NewSpelling)>();
         foreach (var member in parsed.Members.OfType<MethodMemberInfo>())
         {
-            if (member.Kind is not (MemberKind.ConstructorMethod or MemberKind.DesignerHandlerMethod)) continue;
+            if (member.Kind is not (MemberKind.Constructor or MemberKind.Sub or MemberKind.Function)) continue;
             string? newMethodName = null;
             foreach (var evt in events)
                 if (member.Name.Equals(oldName + "_" + evt, StringComparison.OrdinalIgnoreCase)) { newMethodName = newName + "_" + evt; break; }
@@ -99,7 +99,7 @@ public static class WebHandlerSource
         var ranges = new List<(int Start, int End)>();
         foreach (var member in parsed.Members.OfType<MethodMemberInfo>())
         {
-            if (member.Kind is not (MemberKind.ConstructorMethod or MemberKind.DesignerHandlerMethod)) continue;
+            if (member.Kind is not (MemberKind.Constructor or MemberKind.Sub or MemberKind.Function)) continue;
             if (!targetNames.Contains(member.Name)) continue;
             var blockStart = AttachedDescriptionStartLine(member);
             ranges.Add((blockStart, member.CloserLine));
@@ -117,7 +117,7 @@ public static class WebHandlerSource
         var methodsByName = new Dictionary<string, MethodMemberInfo>(StringComparer.OrdinalIgnoreCase);
         foreach (var member in parsed.Members.OfType<MethodMemberInfo>())
         {
-            if (member.Kind is not (MemberKind.ConstructorMethod or MemberKind.DesignerHandlerMethod)) continue;
+            if (member.Kind is not (MemberKind.Constructor or MemberKind.Sub or MemberKind.Function)) continue;
             // When two declarations share a name ignoring case, only the first is kept.
             if (!methodsByName.ContainsKey(member.Name)) methodsByName.Add(member.Name, member);
         }
@@ -164,7 +164,7 @@ public static class WebHandlerSource
         var existingNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var member in parsed.Members.OfType<MethodMemberInfo>())
         {
-            if (member.Kind is MemberKind.ConstructorMethod or MemberKind.DesignerHandlerMethod)
+            if (member.Kind is MemberKind.Constructor or MemberKind.Sub or MemberKind.Function)
                 existingNames.Add(member.Name);
         }
         var blocksToInsert = new List<string>();
