@@ -1231,8 +1231,8 @@ sealed class PublishService
         var image = request.WebCanvasClientImage
             ?? throw new InvalidOperationException("The Web Build is missing its verified Canvas client image.");
         var verified = WebCanvasClientImage.Verify(image);
-        if (!string.Equals(verified.ContentHash, deployment.CanvasClient.Sha256, StringComparison.OrdinalIgnoreCase) ||
-            verified.ByteLength != deployment.CanvasClient.ByteLength)
+        if (!string.Equals(verified.Sha256, deployment.CanvasClient.Sha256, StringComparison.OrdinalIgnoreCase) ||
+            verified.Length != deployment.CanvasClient.ByteLength)
         {
             throw new InvalidOperationException("The Canvas client image does not match the deployment manifest.");
         }

@@ -40,11 +40,11 @@ public static class WebCanvasClientCompiler
         var compile = MultiFileCompiler.Compile(prepared.Sources.ToList(),
             cancellationToken,
             prepared.RawSources, eventHandlerSources: prepared.EventHandlerSources,
-            catalog: WebCanvasClientCatalog.Catalog,
+            builtInApiCatalog: WebCanvasClientCatalog.Catalog,
             options: (includeDebugInfo ? CompilationOptions.DebugBuild : CompilationOptions.ReleaseBuild) with
             {
-                Target = CompilationTargetKind.WebCanvasClient,
-                TargetOS = CompilationTargetOS.None
+                Target = CompilationTargetKind.Web,
+                TargetOS = CompilationTargetOS.Unspecified
             });
         if (compile.Function is null || compile.Errors.Count > 0)
             return new Result(null, compile.Errors, compile.Pragmas ?? [], prepared.Pages, prepared.Sources.Count, includeDebugInfo);
@@ -573,7 +573,7 @@ public static class WebCanvasClientCompiler
         public bool Success => Errors.Count == 0;
         public string? ContentHash => Image is null
             ? null
-            : WebCanvasClientImage.Verify(Image, IncludesDebugInfo).ContentHash;
+            : WebCanvasClientImage.Verify(Image, IncludesDebugInfo).Sha256;
     }
 
     internal sealed record PreparedCompilation(

@@ -35,7 +35,7 @@ public static class WebDeploymentInputFactory
             var verified = Telsaren.WebCanvas.Client.WebCanvasClientImage.Verify(
                 clientImage, canvasClient.IncludesDebugInfo);
             canvasDeployment = new WebCanvasClientDeployment(
-                "Client/canvas/app." + verified.ContentHash + ".owci", verified.ContentHash, verified.ByteLength, 8, 4,
+                "Client/canvas/app." + verified.Sha256 + ".owci", verified.Sha256, verified.Length, 8, 4,
                 verified.Pages.Select(page => new WebCanvasClientPageDeployment(
                     page.SourceId, page.EntryPoint,
                     page.Canvases.Select(canvas => new WebCanvasClientControlDeployment(

@@ -274,8 +274,8 @@ public static class WebHandlerSource
             if (tokens[index].Location.Line < openerLine) continue;
             if (tokens[index].Location.Line > openerLine) return false;
             while (index < tokens.Count - 1
-                && tokens[index].Type is TokenType.Private or TokenType.Public or TokenType.Protected or TokenType.Friend
-                    or TokenType.Shared or TokenType.Overrides or TokenType.Async)
+                && tokens[index].Type is TokenType.Private or TokenType.Public or TokenType.Protected
+                    or TokenType.Shared or TokenType.Override or TokenType.Async)
                 index++;
             if (index >= tokens.Count - 1 || tokens[index].Type is not (TokenType.Sub or TokenType.Function)) return false;
             var nameToken = tokens[index + 1];
