@@ -564,7 +564,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                         sources: sources,
                         host: rt.Host,
                         port: rt.Port,
-                        onChunk: text => AppendOutput(text, RunOutputKind.Output),
+                        onChunk: text => AppendOutput(text, RunOutputKind.Standard),
                         onError: msg => AppendOutput(msg, RunOutputKind.Error),
                         buildSettings: buildSettings,
                         projectMetadata: project.Metadata,
@@ -584,7 +584,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                     result = await _runService.ProfileAsync(
                         authorisation: authorisation,
                         sources: sources,
-                        onChunk: text => AppendOutput(text, RunOutputKind.Output),
+                        onChunk: text => AppendOutput(text, RunOutputKind.Standard),
                         onError: msg => AppendOutput(msg, RunOutputKind.Error),
                         onInput: onInput,
                         buildSettings: buildSettings,

@@ -485,7 +485,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 	private async Task RefreshGitStatus()
 	{
 		var solution = CurrentSolution;
-		if (solution is null || string.IsNullOrWhiteSpace(solution.SolutionPath))
+		if (solution is null || string.IsNullOrWhiteSpace(solution.FilePath))
 			return;
 
 		// Cancelling the previous refresh first means at most one recalculation runs against the
@@ -505,7 +505,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 		try
 		{
 			await _gitChangeTracker.RecalculateAsync(
-				solution.SolutionPath,
+				solution.FilePath,
 				solution.SaveFingerprint,
 				solution.TrackGitChanges,
 				cts.Token
@@ -541,7 +541,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 	{
 		var solution = CurrentSolution;
 		if (solution is null
-			|| string.IsNullOrWhiteSpace(solution.SolutionPath)
+			|| string.IsNullOrWhiteSpace(solution.FilePath)
 			|| IsCreatingGitBranch
 			|| IsRefreshingGitStatus
 			|| IsSwitchingGitBranch
@@ -550,7 +550,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 			|| IsReloadingSolution)
 			return;
 		if (!GitRepositoryService.CapturePlatformRepositoryFact(
-			solution.SolutionPath,
+			solution.FilePath,
 			out GitPlatformRepositoryFact platformFact
 		))
 		{
@@ -565,7 +565,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 			return;
 		}
 		IReadOnlyList<GitBranchOption> branches =
-			(await _gitRepositoryService.BranchesAsync(solution.SolutionPath))
+			(await _gitRepositoryService.BranchesAsync(solution.FilePath))
 			.DistinctBy(branch => branch.Name)
 			.OrderByDescending(branch => branch.IsActive)
 			.ThenBy(branch => branch.Name,
@@ -629,7 +629,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 		try
 		{
 			await _gitBranchSwitchCoordinator.SwitchToBranchForActiveMenuAsync(
-				solution.SolutionPath,
+				solution.FilePath,
 				platformFact.SolutionRelativePath,
 				generation,
 				selection.StartingReference,
@@ -715,15 +715,15 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 
 		// Both values are non-null here, because a reload is possible only when an open solution
 		// has a path.
-		var path = CurrentSolution!.SolutionPath!;
+		var path = CurrentSolution!.FilePath!;
 
 		try
 		{
-			await OpenSolutionPath(path, reloadCurrentSolution: true);
+			await ReloadSolutionFromDiskAsync(discardInMemoryChanges: false);
 		}
 		catch (IOException error)
 		{
-			// OpenSolutionPath can throw partway through, leaving its busy flags set, so they are
+			// ReloadSolutionFromDiskAsync can throw partway through, leaving its busy flags set, so they are
 			// reset here to allow another attempt.
 			IsReloadingSolution = false;
 			IsSavingSolution = false;
@@ -745,18 +745,14 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 		if (!CanReloadExternallyChangedSolution)
 			return;
 
-		var path = CurrentSolution!.SolutionPath!;
+		var path = CurrentSolution!.FilePath!;
 		try
 		{
-			await OpenSolutionPath(
-				path,
-				reloadCurrentSolution: true,
-				reloadUnsavedOpenFilesFromDisk: true
-			);
+			await ReloadSolutionFromDiskAsync(discardInMemoryChanges: true);
 		}
 		catch (IOException error)
 		{
-			// OpenSolutionPath can throw partway through, leaving its busy flags set, so they are
+			// ReloadSolutionFromDiskAsync can throw partway through, leaving its busy flags set, so they are
 			// reset here to allow another attempt.
 			IsReloadingSolution = false;
 			IsSavingSolution = false;

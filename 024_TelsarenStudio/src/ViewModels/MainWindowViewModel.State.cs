@@ -403,4 +403,49 @@ public partial class MainWindowViewModel
         await clipboard.SetTextAsync(text);
         return true;
     }
+
+    /// <summary>Writes run or profile output to the terminal, on the channel of its kind.</summary>
+    private void AppendOutput(string text, RunOutputKind kind)
+    {
+        switch (kind)
+        {
+            case RunOutputKind.Error:
+                WriteTerminalError?.Invoke(text);
+                break;
+            case RunOutputKind.OperatingSystemMessage:
+                WriteTerminalOperatingSystemMessage?.Invoke(text);
+                break;
+            default:
+                WriteTerminalOutput?.Invoke(text);
+                break;
+        }
+    }
+
+    private void AppendRunOutput(string text, bool isError) =>
+        AppendOutput(text, isError ? RunOutputKind.Error : RunOutputKind.Standard);
+
+    /// <summary>A diagnostic as one terminal line: "file(line,column): severity code: message".</summary>
+    private static string FormatDiagnosticForTerminal(CompilationError error)
+    {
+        var code = string.IsNullOrEmpty(error.Code) ? "" : " " + error.Code;
+        return error.HasLocation
+            ? $"{error.File}({error.DisplayLine},{error.DisplayColumn}): {error.SeverityLabel}{code}: {error.Message}"
+            : $"{error.SeverityLabel}{code}: {error.Message}";
+    }
+
+    private void NotifyUndoRedoAvailabilityChanged()
+    {
+        OnPropertyChanged(nameof(CanUndo));
+        OnPropertyChanged(nameof(CanRedo));
+        UndoCommand.NotifyCanExecuteChanged();
+        RedoCommand.NotifyCanExecuteChanged();
+    }
+
+    private void NotifyBuildPublishStatesChanged()
+    {
+        OnPropertyChanged(nameof(CanBuild));
+        OnPropertyChanged(nameof(CanPublish));
+        BuildCommand.NotifyCanExecuteChanged();
+        PublishCommand.NotifyCanExecuteChanged();
+    }
 }
