@@ -448,4 +448,23 @@ public partial class MainWindowViewModel
         BuildCommand.NotifyCanExecuteChanged();
         PublishCommand.NotifyCanExecuteChanged();
     }
+
+    /// <summary>Writes <paramref name="text"/> to the terminal as standard output.</summary>
+    internal void OnWriteTerminalOutput(string text) => WriteTerminalOutput?.Invoke(text);
+
+    /// <summary>
+    /// Opens <paramref name="sourceFile"/> in its editor tab, or brings its open tab forward, and
+    /// makes it the active tab.
+    /// </summary>
+    internal void OpenFile(SourceFile sourceFile)
+    {
+        var tab = OpenTabs.OfType<ItemTabViewModel>().FirstOrDefault(candidate => ReferenceEquals(candidate.SourceFile, sourceFile));
+        if (tab is null)
+        {
+            tab = new ItemTabViewModel(sourceFile, _undoManager);
+            tab.SetProject(FindProjectContainingSource(sourceFile));
+            OpenTabs.Add(tab);
+        }
+        ActiveTab = tab;
+    }
 }
