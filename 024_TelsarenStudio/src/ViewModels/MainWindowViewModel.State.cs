@@ -41,6 +41,25 @@ public partial class MainWindowViewModel
 
     public bool CanPublish => !IsRunBusy && !IsBuilding && ApplicationProject is not null;
 
+    public bool HasApplicationProject => ApplicationProject is not null;
+
+    public bool HasActiveProject => ActiveProject is not null;
+
+    // Profiling is only available for command-line and desktop apps.
+    public bool ApplicationSupportsProfiling => ApplicationProject?.Type is ProjectType.CommandLine or ProjectType.Desktop;
+
+    public bool CanProfile => CanRun && ApplicationSupportsProfiling;
+
+    public bool HasRemoteRunTargets => RemoteRunTargets.Count > 0;
+
+    public bool CanRunRemotely => CanRun && HasRemoteRunTargets;
+
+    public bool CanProfileRemotely => CanProfile && HasRemoteRunTargets;
+
+    public bool CanSaveAs => CurrentSolution is not null && !IsSavingSolution;
+
+    public bool IsIdeScriptsEnabled => _ideScriptsEnabled;
+
     public bool IsRunToolbarStopState => IsRunBusy;
 
     public bool CanUseRunToolbar => IsRunToolbarStopState ? CanStopDebugging : CanRun;
