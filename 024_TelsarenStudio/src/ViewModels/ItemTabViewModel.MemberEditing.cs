@@ -243,7 +243,7 @@ public partial class ItemTabViewModel
     }
 
     /// <summary>The name edit has been written to the source; the member is found again by its new name.</summary>
-    private void CommitMemberNameEdit(string? value)
+    internal void CommitMemberNameEdit(string? value)
     {
         _isInitialMemberNameEdit = false;
         _sourceFile.IsDirty = true;

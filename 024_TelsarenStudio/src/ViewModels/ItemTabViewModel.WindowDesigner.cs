@@ -73,7 +73,7 @@ public partial class ItemTabViewModel
     public void PushUndoAction(IUndoAction action) => _undoManager.Push(action);
 
     /// <summary>The inspector's explicit-value marks changed; views of the selection refresh.</summary>
-    private void NotifyDesignerOverrideStateChanged() => OnPropertyChanged(nameof(SelectedDesignerControl));
+    internal void NotifyDesignerOverrideStateChanged() => OnPropertyChanged(nameof(SelectedDesignerControl));
 
     /// <summary>Writes the designer controls and window settings to the source file's layout.</summary>
     internal void SerializeLayout()

@@ -1,0 +1,121 @@
+using AvaloniaEdit.Document;
+using Telsaren.Studio.Models;
+using Telsaren.Studio.Services;
+
+namespace Telsaren.Studio.ViewModels;
+
+/// <summary>
+/// What the undo entries of member, note and modifier edits call to put the tab back, and the
+/// project-wide lists the designer inspector offers.
+/// </summary>
+public partial class ItemTabViewModel
+{
+    /// <summary>A group of inspector changes written to the layout once, when the scope ends.</summary>
+    internal IDisposable BeginInspectorPropertyEdit() => BeginDesignerLayoutEdit();
+
+    public bool IsMobileAppFile => _project?.Type == ProjectType.Mobile
+        && _sourceFile.Kind == SourceKind.Class
+        && _sourceFile.Name.Equals("App", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>The project's menu bars, with "" (none) first.</summary>
+    public List<string> GetAvailableMenuBars() => GetProjectSourceNames(SourceKind.MenuBar);
+
+    /// <summary>The project's toolbars, with "" (none) first.</summary>
+    public List<string> GetAvailableToolbars() => GetProjectSourceNames(SourceKind.Toolbar);
+
+    private List<string> GetProjectSourceNames(SourceKind kind) =>
+        [.. new[] { "" }.Concat(_project?.Sources
+            .Where(source => source.Kind == kind)
+            .Select(source => source.Name)
+            .OrderBy(name => name, StringComparer.OrdinalIgnoreCase) ?? Enumerable.Empty<string>())];
+
+    /// <summary>The project's modules changed; diagnostics are asked to refresh once.</summary>
+    public void RefreshProjectLibrary() => ProjectLibraryVersion++;
+
+    /// <summary>A source the compilation reads changed outside this tab's editors.</summary>
+    public void NotifyCompilationSourceChanged() => ProjectLibraryVersion++;
+
+    internal void RemoveMemberForUndo(MemberInfo member)
+    {
+        if (_parsedSource is null || !_parsedSource.Members.Remove(member)) return;
+        if (ReferenceEquals(_currentMember, member)) _currentMember = null;
+        FlushToSourceCode();
+        if (_currentMember is null) SelectFirstMember();
+    }
+
+    internal void RestoreMemberForUndo(MemberInfo member, TextDocument? cachedDocument)
+    {
+        if (_parsedSource is null) return;
+        if (!_parsedSource.Members.Contains(member))
+        {
+            int index = _parsedSource.Members.FindIndex(existing => existing.OpenerLine > member.OpenerLine);
+            if (index < 0) _parsedSource.Members.Add(member);
+            else _parsedSource.Members.Insert(index, member);
+        }
+        if (cachedDocument is not null) _documentCache.RestoreEntry(member, cachedDocument);
+        _currentMember = member;
+        FlushToSourceCode();
+        SelectMember(_currentMember);
+    }
+
+    internal void RemoveNoteForUndo(NoteInfo note)
+    {
+        if (!_sourceFile.Notes.Remove(note)) return;
+        if (ReferenceEquals(_currentNote, note)) _currentNote = null;
+        _sourceFile.IsDirty = true;
+    }
+
+    internal void RestoreNoteForUndo(NoteInfo note)
+    {
+        if (!_sourceFile.Notes.Contains(note)) _sourceFile.Notes.Add(note);
+        _sourceFile.IsDirty = true;
+    }
+
+    /// <summary>The note's name was set by an undo step; the name field follows when it shows that note.</summary>
+    internal void ApplyNoteRename(NoteInfo note)
+    {
+        _sourceFile.IsDirty = true;
+        RefreshNoteFromSourceFile(note);
+    }
+
+    internal void RefreshNoteFromSourceFile(NoteInfo note)
+    {
+        if (!ReferenceEquals(_currentNote, note)) return;
+        RestoreMemberNameField(note.Name, name => NoteName = name);
+        RestoreMemberNameField(note.Content, content => NoteContent = content);
+    }
+
+    internal void ApplyEventHandlerAsyncForUndo(MethodMemberInfo method, bool isAsync, string openerText)
+    {
+        method.IsAsync = isAsync;
+        method.OpenerText = openerText;
+        FlushToSourceCode();
+        if (ReferenceEquals(_currentMember, method))
+            SelectMember(method);
+    }
+
+    /// <summary>Puts a method back as the snapshot recorded it, with the editor document it had.</summary>
+    internal void ApplyMethodAbstractnessForUndo(MethodMemberState state, TextDocument document)
+    {
+        var method = _parsedSource?.Members.OfType<MethodMemberInfo>().FirstOrDefault(candidate =>
+            candidate.OpenerLine == state.OpenerLine && candidate.Name.Equals(state.Name, StringComparison.OrdinalIgnoreCase));
+        if (method is null) return;
+        method.IsAbstract = state.IsAbstract;
+        method.Body = state.Body;
+        method.IsAsync = state.IsAsync;
+        method.AccessModifier = state.AccessModifier;
+        method.OpenerText = state.OpenerText;
+        method.CloserText = state.CloserText;
+        method.Kind = state.Kind;
+        method.ReturnType = state.ReturnType;
+        method.Parameters = state.Parameters;
+        method.TypeParameters = state.TypeParameters;
+        method.Description = string.IsNullOrEmpty(state.Description) ? null : state.Description;
+        method.IsDeprecated = state.IsDeprecated;
+        method.DeprecationMessage = string.IsNullOrEmpty(state.DeprecationMessage) ? null : state.DeprecationMessage;
+        _documentCache.RestoreEntry(method, document);
+        _currentMember = method;
+        FlushToSourceCode();
+        SelectMember(_currentMember);
+    }
+}
