@@ -10,7 +10,6 @@ public class MethodMemberInfo : MemberInfo
     public bool IsArrayReturn { get; set; }
     public string TypeParameters { get; set; } = "";
     public bool IsAsync { get; set; }
-    public bool IsOverride { get; set; }
 }
 
 /// <summary>One parameter of a parsed method as written in its opener.</summary>
@@ -21,8 +20,4 @@ public sealed class ParameterInfo
     public bool IsOptional { get; set; }
     public bool IsParamArray { get; set; }
     public bool IsExtends { get; set; }
-    public bool IsArray { get; set; }
-    public bool IsByRef { get; set; }
-    public bool IsAssigns { get; set; }
-    public string? DefaultValue { get; set; }
 }
