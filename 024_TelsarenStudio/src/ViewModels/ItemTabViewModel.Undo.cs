@@ -118,4 +118,30 @@ public partial class ItemTabViewModel
         FlushToSourceCode();
         SelectMember(_currentMember);
     }
+
+    /// <summary>
+    /// The code change that deleting menu or toolbar items makes here: the handler methods named
+    /// are taken out. Nothing is written until <see cref="ApplyToolbarHandlerCodeChange"/>.
+    /// </summary>
+    internal ToolbarHandlerCodeChange PrepareMenuToolbarHandlerCodeChange(IEnumerable<string> removedMethods)
+    {
+        var names = removedMethods.ToHashSet(StringComparer.OrdinalIgnoreCase);
+        string before = _sourceFile.Code;
+        var parsed = _parser.Parse(before);
+        if (parsed is null || names.Count == 0) return new ToolbarHandlerCodeChange(this, before, before, []);
+        var removed = parsed.Members.OfType<MethodMemberInfo>().Where(method => names.Contains(method.Name)).ToList<MemberInfo>();
+        var entries = removed.Select(member => new DeletedMemberEntry(
+            member,
+            _documentCache.TryGetDocument(member) ?? new TextDocument(member.Body),
+            null!,
+            null!)).ToList();
+        parsed.Members.RemoveAll(removed.Contains);
+        return new ToolbarHandlerCodeChange(this, before, _parser.Reassemble(parsed), entries);
+    }
+
+    internal void ApplyToolbarHandlerCodeChange(ToolbarHandlerCodeChange change, bool restore)
+    {
+        ApplyUpdatedSourceCode(restore ? change.Before : change.After, null);
+        SelectMember(_currentMember);
+    }
 }
