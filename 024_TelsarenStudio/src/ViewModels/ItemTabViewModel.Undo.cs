@@ -144,4 +144,39 @@ public partial class ItemTabViewModel
         ApplyUpdatedSourceCode(restore ? change.Before : change.After, null);
         SelectMember(_currentMember);
     }
+
+    /// <summary>Supplies the project's control types (name and base type) to the inspector; set by the window.</summary>
+    public Func<IReadOnlyList<(string Name, string Base)>>? GetProjectControls { get; set; }
+
+    /// <summary>Supplies the resource names the inspector offers; null falls back to the project's files.</summary>
+    public Func<IReadOnlyList<string>>? GetProjectResourceNames { get; set; }
+
+    /// <summary>The image assets the tab resolves names against; null falls back to the project's.</summary>
+    public Func<IReadOnlyList<ImageAsset>>? ResolveEffectiveImageAssets { get; set; }
+
+    public IReadOnlyList<ImageAsset> EffectiveImageAssets =>
+        ResolveEffectiveImageAssets?.Invoke() ?? _project?.ImageAssets.ToArray() ?? [];
+
+    /// <summary>Deletes a member as one undoable step.</summary>
+    public void DeleteMember(MemberInfo member)
+    {
+        if (_parsedSource is null || !_parsedSource.Members.Contains(member)) return;
+        var document = _documentCache.TryGetDocument(member) ?? new TextDocument(member.Body);
+        RemoveMemberForUndo(member);
+        _undoManager.Push(new DeleteMemberAction(this, member, document));
+    }
+
+    /// <summary>Shows the member holding this source range and asks the editor to highlight it.</summary>
+    public void RevealSourceRange(int start, int length)
+    {
+        string code = _sourceFile.Code;
+        int clamped = Math.Clamp(start, 0, code.Length);
+        int line = 1 + code.AsSpan(0, clamped).Count('\n');
+        if (SelectMemberAtSourceLine(line) is not { } landed) return;
+        int lineStart = code.LastIndexOf('\n', Math.Max(0, clamped - 1)) + 1;
+        if (clamped == 0) lineStart = 0;
+        PendingScrollLine = landed;
+        // Like navigation to a diagnostic: the highlight is a column and length on the line.
+        PendingHighlight = landed == line ? (clamped - lineStart, Math.Max(0, length)) : null;
+    }
 }
