@@ -235,6 +235,18 @@ public partial class ItemTabViewModel
             control.ClearExplicitDesignerProperty(property);
     }
 
+    /// <summary>A button's dialog role: "IsDefault" (Return presses it) or "IsCancel" (Escape does).</summary>
+    private static bool GetButtonDialogRole(DesignerControlViewModel control, string property) =>
+        property == "IsCancel" ? control.IsCancel : control.IsDefault;
+
+    private static void SetButtonDialogRole(DesignerControlViewModel control, string property, bool value)
+    {
+        if (property == "IsCancel")
+            control.IsCancel = value;
+        else
+            control.IsDefault = value;
+    }
+
     private DesignerControlViewModel? FindDesignerControl(string name) =>
         string.IsNullOrEmpty(name)
             ? null
