@@ -99,4 +99,30 @@ public partial class ItemTabViewModel
     /// <summary>"Name(Integer, String)": an overload told apart by its parameter types.</summary>
     private static string FormatMethodOverloadDisplayName(MethodMemberInfo method) =>
         $"{method.Name}({string.Join(", ", method.Parameters.Select(parameter => parameter.TypeName))})";
+
+    /// <summary>
+    /// Edits are written to the source as they are made, so this only writes the parsed members
+    /// once more; a parameter draft that does not parse stays out.
+    /// </summary>
+    internal void SynchroniseForSemanticRename()
+    {
+        if (!HasUncommittedSourceDraft) FlushToSourceCode();
+    }
+
+    /// <summary>
+    /// Records which member the editors show; the returned step reloads the source and shows that
+    /// member again after a search replacement is undone or redone.
+    /// </summary>
+    internal Action CaptureSearchReplacementEditorState()
+    {
+        int index = _currentMember is null || _parsedSource is null ? -1 : _parsedSource.Members.IndexOf(_currentMember);
+        var accessor = _currentComputedAccessor;
+        return () =>
+        {
+            RefreshMembers();
+            var members = _parsedSource?.Members;
+            SelectMember(members is not null && index >= 0 && index < members.Count ? members[index] : null, accessor);
+            NotifyTabHeaderChanged();
+        };
+    }
 }
