@@ -39,7 +39,7 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
 
     private void OnPrintSourceFile(object? sender, EventArgs e)
     {
-        PrintSourceWindow.Show(vm, SourcePrintScope.CurrentFile, null);
+        PrintSourceWindow.Show(vm, SourcePrintScope.CurrentItem, null);
     }
     private async void OnPublish(object? sender, EventArgs e)
     {

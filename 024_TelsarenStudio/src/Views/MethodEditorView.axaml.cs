@@ -39,7 +39,7 @@ public partial class MethodEditorView : UserControl, IEditorLineNavigator
         // Determine Prefix
         string prefix = "";
 
-        if (trigger is CompletionTrigger.IdentifierTyping or CompletionTrigger.Manual)
+        if (trigger is CompletionTrigger.StatementLevel or CompletionTrigger.TypePosition)
         {
             // Walks left over letters, digits and underscores. "this.ca" gives start 5 and prefix
             // "ca"; an empty line or one ending in a dot gives "".

@@ -213,7 +213,7 @@ public partial class NavigatorTabView : UserControl
             cm.Items.Add(addProjectItem);
 
             var printSourceItem = new MenuItem { Header = "Print / Export PDF…" };
-            printSourceItem.Click += (_, __) => PrintSourceWindow.Show(mainVm, SourcePrintScope.Solution);
+            printSourceItem.Click += (_, __) => PrintSourceWindow.Show(mainVm, SourcePrintScope.WholeSolution);
             cm.Items.Add(printSourceItem);
 
             var solutionPath = mainVm.CurrentSolution?.FilePath;

@@ -358,7 +358,7 @@ public partial class NavigatorTabView : UserControl
                     var duplicateProject = new MenuItem
                     {
                         Header = "Duplicate Project",
-                        IsEnabled = project.ProjectType is ProjectType.Mobile or ProjectType.Application
+                        IsEnabled = project.ProjectType is ProjectType.Mobile or ProjectType.Desktop
                     };
                     duplicateProject.Click += (_, _) => vm.DuplicateMobileProject(project);
                     contextMenu.Items.Add(duplicateProject);
