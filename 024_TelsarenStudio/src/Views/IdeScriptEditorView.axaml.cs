@@ -230,7 +230,7 @@ public partial class IdeScriptEditorView : UserControl, IEditorLineNavigator
         RefreshScriptReadOnlyState();
         // resetContent makes the shared editor load the new tab's document rather than keep the
         // previous text.
-        _codeEditor?.RefreshAdapterState(resetContent: true);
+        _codeEditor?.RefreshAdapterState(includeDocument: true);
         BindMainViewModel(FindMainViewModel());
         SetupBreakpointMargin();
         // Taken after the content reset so that the first caret move does not format a line number
