@@ -1,19 +1,22 @@
+using System.Security.Cryptography;
 using System.Text.Json;
 using Telsaren.DebugProtocol;
 using Telsaren.StdLib;
+using Telsaren.StdLib.Web.Deployment;
 using Telsaren.Studio.Models;
 
 namespace Telsaren.Studio.Services;
 
 /// <summary>
-/// The files a project's app runs with, wherever it runs: its resource files under
-/// Resources/Files (SpecialFolder.Resources), where a project file replaces the shared file of the
-/// same path; its string tables under Resources/Strings and the platform override folders, with
+/// The files a project's app runs with, wherever it runs: its image variants under Assets/Images,
+/// where the hosts look for them; its resource files under Resources/Files (SpecialFolder.Resources);
+/// a project's image or file replaces the shared one of the same name; its string tables under Resources/Strings and the platform override folders, with
 /// the localisation manifest (default and supported locales); and a web installation's icons.
 /// </summary>
 internal static class ProjectAssetDeployment
 {
     internal const string ResourceFilesDirectory = "Resources/Files";
+    internal const string ImagesDirectory = "Assets/Images";
 
     public static List<DeployResource> CollectResources(
         TelsarenSolution solution,
@@ -32,6 +35,9 @@ internal static class ProjectAssetDeployment
                 IsExecutable = file.IsExecutable
             })
             .ToList();
+        resources.InsertRange(0, ImageAssets(solution, project)
+            .SelectMany(asset => asset.Variants)
+            .Select(variant => new DeployResource { RelativePath = $"{ImagesDirectory}/{variant.RelativePath}", Data = variant.Data }));
 
         var tables = project.LocalisedStrings.Where(table => !string.IsNullOrWhiteSpace(table.Locale)).ToList();
         if (tables.Count > 0)
@@ -59,6 +65,52 @@ internal static class ProjectAssetDeployment
         if (webInstallation is not null)
             resources.AddRange(webInstallation.IconResources);
         return resources;
+    }
+
+    /// <summary>
+    /// The web host's description of the image assets CollectResources deploys: each logical name
+    /// with its variants' deployed paths, scales, types and SHA-256 digests (variants of a type the
+    /// browser is not given are left out).
+    /// </summary>
+    public static IReadOnlyList<WebImageAssetDeployment> CollectWebImageAssets(TelsarenSolution solution, TelsarenProject project) =>
+        ImageAssets(solution, project)
+            .Select(asset => new WebImageAssetDeployment(
+                asset.LogicalPath,
+                asset.Variants
+                    .Where(variant => WebImageResourceContract.MimeTypeForPath(variant.RelativePath) is not null)
+                    .OrderBy(variant => variant.Scale)
+                    .Select(variant => new WebImageVariantDeployment(
+                        $"{ImagesDirectory}/{variant.RelativePath}",
+                        variant.Scale,
+                        WebImageResourceContract.MimeTypeForPath(variant.RelativePath)!,
+                        variant.Data.Length,
+                        Convert.ToHexStringLower(SHA256.HashData(variant.Data))))
+                    .ToArray()))
+            .Where(asset => asset.Variants.Count > 0)
+            .ToArray();
+
+    /// <summary>
+    /// The audio files among the deployed resource files, named by their path below Resources/Files.
+    /// </summary>
+    public static IReadOnlyList<WebAudioAssetDeployment> CollectWebAudioAssets(IReadOnlyList<DeployResource>? resources) =>
+        (resources ?? [])
+            .Where(resource => resource.RelativePath.StartsWith(ResourceFilesDirectory + "/", StringComparison.Ordinal)
+                && WebAudioResourceContract.MimeTypeForPath(resource.RelativePath) is not null)
+            .Select(resource => new WebAudioAssetDeployment(
+                resource.RelativePath[(ResourceFilesDirectory.Length + 1)..],
+                resource.RelativePath,
+                WebAudioResourceContract.MimeTypeForPath(resource.RelativePath)!,
+                resource.Data.Length,
+                Convert.ToHexStringLower(SHA256.HashData(resource.Data))))
+            .ToArray();
+
+    /// <summary>The shared image assets and the project's, a project asset replacing a shared one of the same name.</summary>
+    private static IEnumerable<ImageAsset> ImageAssets(TelsarenSolution solution, TelsarenProject project)
+    {
+        var assets = new Dictionary<string, ImageAsset>(StringComparer.OrdinalIgnoreCase);
+        foreach (var asset in solution.SharedImageAssets.Concat(project.ImageAssets))
+            assets[asset.LogicalPath] = asset;
+        return assets.Values.OrderBy(asset => asset.LogicalPath, StringComparer.OrdinalIgnoreCase);
     }
 
     /// <summary>
