@@ -41,6 +41,25 @@ public partial class MainWindowViewModel
 
     public bool CanPublish => !IsRunBusy && !IsBuilding && ApplicationProject is not null;
 
+    public bool HasApplicationProject => ApplicationProject is not null;
+
+    public bool HasActiveProject => ActiveProject is not null;
+
+    // Profiling is only available for command-line and desktop apps.
+    public bool ApplicationSupportsProfiling => ApplicationProject?.Type is ProjectType.CommandLine or ProjectType.Desktop;
+
+    public bool CanProfile => CanRun && ApplicationSupportsProfiling;
+
+    public bool HasRemoteRunTargets => RemoteRunTargets.Count > 0;
+
+    public bool CanRunRemotely => CanRun && HasRemoteRunTargets;
+
+    public bool CanProfileRemotely => CanProfile && HasRemoteRunTargets;
+
+    public bool CanSaveAs => CurrentSolution is not null && !IsSavingSolution;
+
+    public bool IsIdeScriptsEnabled => _ideScriptsEnabled;
+
     public bool IsRunToolbarStopState => IsRunBusy;
 
     public bool CanUseRunToolbar => IsRunToolbarStopState ? CanStopDebugging : CanRun;
@@ -402,5 +421,69 @@ public partial class MainWindowViewModel
             return false;
         await clipboard.SetTextAsync(text);
         return true;
+    }
+
+    /// <summary>Writes run or profile output to the terminal, on the channel of its kind.</summary>
+    private void AppendOutput(string text, RunOutputKind kind)
+    {
+        switch (kind)
+        {
+            case RunOutputKind.Error:
+                WriteTerminalError?.Invoke(text);
+                break;
+            case RunOutputKind.OperatingSystemMessage:
+                WriteTerminalOperatingSystemMessage?.Invoke(text);
+                break;
+            default:
+                WriteTerminalOutput?.Invoke(text);
+                break;
+        }
+    }
+
+    private void AppendRunOutput(string text, bool isError) =>
+        AppendOutput(text, isError ? RunOutputKind.Error : RunOutputKind.Standard);
+
+    /// <summary>A diagnostic as one terminal line: "file(line,column): severity code: message".</summary>
+    private static string FormatDiagnosticForTerminal(CompilationError error)
+    {
+        var code = string.IsNullOrEmpty(error.Code) ? "" : " " + error.Code;
+        return error.HasLocation
+            ? $"{error.File}({error.DisplayLine},{error.DisplayColumn}): {error.SeverityLabel}{code}: {error.Message}"
+            : $"{error.SeverityLabel}{code}: {error.Message}";
+    }
+
+    private void NotifyUndoRedoAvailabilityChanged()
+    {
+        OnPropertyChanged(nameof(CanUndo));
+        OnPropertyChanged(nameof(CanRedo));
+        UndoCommand.NotifyCanExecuteChanged();
+        RedoCommand.NotifyCanExecuteChanged();
+    }
+
+    private void NotifyBuildPublishStatesChanged()
+    {
+        OnPropertyChanged(nameof(CanBuild));
+        OnPropertyChanged(nameof(CanPublish));
+        BuildCommand.NotifyCanExecuteChanged();
+        PublishCommand.NotifyCanExecuteChanged();
+    }
+
+    /// <summary>Writes <paramref name="text"/> to the terminal as standard output.</summary>
+    internal void OnWriteTerminalOutput(string text) => WriteTerminalOutput?.Invoke(text);
+
+    /// <summary>
+    /// Opens <paramref name="sourceFile"/> in its editor tab, or brings its open tab forward, and
+    /// makes it the active tab.
+    /// </summary>
+    internal void OpenFile(SourceFile sourceFile)
+    {
+        var tab = OpenTabs.OfType<ItemTabViewModel>().FirstOrDefault(candidate => ReferenceEquals(candidate.SourceFile, sourceFile));
+        if (tab is null)
+        {
+            tab = new ItemTabViewModel(sourceFile, _undoManager);
+            tab.SetProject(FindProjectContainingSource(sourceFile));
+            OpenTabs.Add(tab);
+        }
+        ActiveTab = tab;
     }
 }
