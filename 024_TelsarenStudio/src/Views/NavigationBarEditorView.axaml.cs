@@ -161,6 +161,43 @@ public partial class NavigationBarEditorView : UserControl, IMenuToolbarClipboar
         RebuildAll();
     }
 
+    /// <summary>
+    /// Brings the tree, preview, properties and commands in step with the bar: the tree is rebuilt
+    /// when the layout document changed, and otherwise only follows the selection.
+    /// </summary>
+    private void RebuildAll()
+    {
+        if (_model is null) return;
+        var tree = this.FindControl<TreeView>("NavigationItemsTree")!;
+        _refreshing = true;
+        try
+        {
+            if (!ReferenceEquals(_itemTreeDocument, _model.Document))
+            {
+                _itemNodes.Clear();
+                tree.ItemsSource = Bar?.NavigationItems.Select(Node).ToArray() ?? [];
+                _itemTreeDocument = _model.Document;
+            }
+            tree.SelectedItem = SelectedItemId is { } id && _itemNodes.TryGetValue(id, out var node) ? node : null;
+        }
+        finally
+        {
+            _refreshing = false;
+        }
+        var selected = _model.SelectedNavigationItem;
+        var siblings = selected is null ? null : ParentOf(selected)?.Children ?? Bar?.NavigationItems;
+        var index = selected is null || siblings is null ? -1 : siblings.IndexOf(selected);
+        SetEnabled("AddChildCommand", selected is { IsSeparator: false });
+        SetEnabled("DuplicateItemCommand", selected is not null);
+        SetEnabled("DeleteItemCommand", selected is not null);
+        SetEnabled("MoveEarlierCommand", index > 0);
+        SetEnabled("MoveLaterCommand", index >= 0 && index < siblings!.Count - 1);
+        SetEnabled("IndentItemCommand", selected is not null && index > 0 && ParentOf(selected) is null && selected.Children.Count == 0);
+        SetEnabled("OutdentItemCommand", selected is not null && ParentOf(selected) is not null);
+        if (!_preserveProperties) RebuildProperties();
+        RebuildPreview();
+    }
+
     private void OnSourceChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs args)
     {
         // Only these source properties affect the tree, preview or inspector. Other property
