@@ -806,9 +806,9 @@ public partial class NavigationBarEditorView : UserControl, IMenuToolbarClipboar
             var target = new ComboBox
             {
                 Name = "TargetWebPage",
-                ItemsSource = choices.Select(choice => choice.Target).ToArray(),
+                ItemsSource = choices.Select(choice => choice.Name).ToArray(),
                 SelectedIndex = Array.FindIndex(choices, choice =>
-                    choice.Source.Equals(item.TargetWebPageSourceId, StringComparison.OrdinalIgnoreCase)),
+                    choice.Id.Equals(item.TargetWebPageSourceId, StringComparison.OrdinalIgnoreCase)),
                 IsEnabled = item.URL.Length == 0,
                 HorizontalAlignment = HorizontalAlignment.Stretch
             };
@@ -817,7 +817,7 @@ public partial class NavigationBarEditorView : UserControl, IMenuToolbarClipboar
                 // A cleared selection, index -1, is not written back as a destination.
                 if (target.SelectedIndex < 0) return;
                 _model!.SetNavigationPageDestination(Bar!.Id, item.Id,
-                    choices[target.SelectedIndex].Source, out var message);
+                    choices[target.SelectedIndex].Id, out var message);
                 ShowError(message);
             };
             panel.Children.Add(InspectorVisualContract.CreatePropertyRow("WebPage", target));

@@ -337,8 +337,8 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
             var targetPage = new ComboBox
             {
                 Name = "TargetWebPage",
-                ItemsSource = pages.Select(choice => choice.Label).ToArray(),
-                SelectedIndex = Array.FindIndex(pages, choice => string.Equals(choice.SourceId, selected.TargetWebPageSourceId, StringComparison.Ordinal)),
+                ItemsSource = pages.Select(choice => choice.Name).ToArray(),
+                SelectedIndex = Array.FindIndex(pages, choice => string.Equals(choice.Id, selected.TargetWebPageSourceId, StringComparison.Ordinal)),
                 IsEnabled = selected.URL.Length == 0,
                 HorizontalAlignment = HorizontalAlignment.Stretch
             };
@@ -348,9 +348,9 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
                 // has a URL, any change is reverted and issues are shown, even for index -1.
                 // Without a URL, a rejected change is reverted only when something is still
                 // selected.
-                if (selected.URL.Length > 0 || !_vm!.SetNavigationItemTargetPage(selected.Id, pages[Math.Clamp(targetPage.SelectedIndex, 0, pages.Length - 1)].SourceId) && targetPage.SelectedIndex >= 0)
+                if (selected.URL.Length > 0 || !_vm!.SetNavigationItemTargetPage(selected.Id, pages[Math.Clamp(targetPage.SelectedIndex, 0, pages.Length - 1)].Id) && targetPage.SelectedIndex >= 0)
                 {
-                    targetPage.SelectedIndex = Array.FindIndex(pages, choice => string.Equals(choice.SourceId, selected.TargetWebPageSourceId, StringComparison.Ordinal));
+                    targetPage.SelectedIndex = Array.FindIndex(pages, choice => string.Equals(choice.Id, selected.TargetWebPageSourceId, StringComparison.Ordinal));
                     ShowIssues();
                 }
             };
