@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection.Metadata;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
@@ -1230,7 +1231,7 @@ sealed class PublishService
         }
         var image = request.WebCanvasClientImage
             ?? throw new InvalidOperationException("The Web Build is missing its verified Canvas client image.");
-        var verified = WebCanvasClientImage.Verify(image);
+        var verified = WebCanvasClientImage.Verify(image, allowDebugInfo: false);
         if (!string.Equals(verified.Sha256, deployment.CanvasClient.Sha256, StringComparison.OrdinalIgnoreCase) ||
             verified.Length != deployment.CanvasClient.ByteLength)
         {
