@@ -389,7 +389,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 		}
 	}
 
-	public bool IsChatPanelAvailable => _chatPanel is not null;
+	public bool IsChatPanelAvailable => ChatPanel is not null;
 
 	public string ChatPanelMenuHeader => IsChatPanelOpen ? "Close Chat Panel" : "Open Chat Panel";
 	public string ChatPanelLocationMenuHeader => IsChatPanelDetached ? "Dock Chat Panel in Telsaren Studio" : "Open Chat Panel in Separate Window";
@@ -397,7 +397,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 	[RelayCommand]
 	private void ToggleChatPanel()
 	{
-		if (_chatPanel is null)
+		if (ChatPanel is null)
 			return;
 
 		IsChatPanelOpen = !IsChatPanelOpen;
@@ -407,7 +407,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 	[RelayCommand]
 	private void ToggleChatPanelLocation()
 	{
-		if (_chatPanel is null)
+		if (ChatPanel is null)
 			return;
 
 		if (IsChatPanelDetached)

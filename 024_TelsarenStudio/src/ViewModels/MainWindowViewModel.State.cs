@@ -60,6 +60,9 @@ public partial class MainWindowViewModel
 
     public bool IsIdeScriptsEnabled => _ideScriptsEnabled;
 
+    // The application project (and a Mobile target) can change only while nothing that captured it runs.
+    public bool CanSelectApplicationProject => CurrentSolution is not null && !IsRunBusy && !IsBuilding && !IsTesting;
+
     public bool IsRunToolbarStopState => IsRunBusy;
 
     public bool CanUseRunToolbar => IsRunToolbarStopState ? CanStopDebugging : CanRun;
@@ -485,5 +488,23 @@ public partial class MainWindowViewModel
             OpenTabs.Add(tab);
         }
         ActiveTab = tab;
+    }
+
+    /// <summary>
+    /// Closes an editor tab that is not an IDE script tab; an image or localisation tab is
+    /// disposed, and a closed active tab hands over to its left neighbour (or the navigator).
+    /// </summary>
+    private void CloseNonScriptTab(object tab)
+    {
+        var index = OpenTabs.IndexOf(tab);
+        if (index < 0)
+            return;
+        OpenTabs.RemoveAt(index);
+        if (tab is ImagePreviewTabViewModel imageTab)
+            imageTab.Dispose();
+        if (tab is LocalisationEditorViewModel localisationTab)
+            localisationTab.Dispose();
+        if (ReferenceEquals(ActiveTab, tab))
+            ActiveTab = OpenTabs.Count > 0 ? OpenTabs[Math.Max(index - 1, 0)] : NavigatorTab;
     }
 }
