@@ -370,7 +370,6 @@ public sealed partial class SourceMemberParser
             },
             AccessModifier = access,
             IsAbstract = HasModifier(modifiers, "Abstract"),
-            IsOverride = HasModifier(modifiers, "Override"),
             IsAsync = HasModifier(modifiers, "Async"),
         };
         if (!ReadSignature(rest, keyword is "Constructor" or "Destructor", method)) return null;
@@ -530,8 +529,6 @@ public sealed partial class SourceMemberParser
                 case "optional": parameter.IsOptional = true; break;
                 case "paramarray": parameter.IsParamArray = true; break;
                 case "extends": parameter.IsExtends = true; break;
-                case "assigns": parameter.IsAssigns = true; break;
-                case "byref": parameter.IsByRef = true; break;
             }
             remaining = remaining[word.Length..];
         }
@@ -542,14 +539,8 @@ public sealed partial class SourceMemberParser
             return parameter;
         }
         parameter.Name = parts.Groups["name"].Value;
-        parameter.TypeName = parts.Groups["type"].Value.Trim();
-        parameter.IsArray = parts.Groups["array"].Success;
-        if (parameter.TypeName.EndsWith("()", StringComparison.Ordinal))
-        {
-            parameter.IsArray = true;
-            parameter.TypeName = parameter.TypeName[..^2].TrimEnd();
-        }
-        parameter.DefaultValue = parts.Groups["value"].Success ? parts.Groups["value"].Value.Trim() : null;
+        // An array parameter, "a() As Integer", keeps its "()" on the type name.
+        parameter.TypeName = parts.Groups["type"].Value.Trim() + (parts.Groups["array"].Success ? "()" : "");
         return parameter;
     }
 
