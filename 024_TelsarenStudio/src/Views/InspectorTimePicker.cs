@@ -1,8 +1,7 @@
-using Telsaren.StdLib.Desktop;
 
 namespace Telsaren.Studio.Views;
 
-internal sealed class InspectorTimePicker : TelsarenTimePicker
+internal sealed class InspectorTimePicker : Avalonia.Controls.TimePicker
 {
     private Avalonia.Controls.Border? _firstPickerHost;
     private Avalonia.Controls.TextBlock? _hourText;
