@@ -1,4 +1,3 @@
-
 namespace Telsaren.Studio.Views;
 
 internal sealed class InspectorTimePicker : Avalonia.Controls.TimePicker
