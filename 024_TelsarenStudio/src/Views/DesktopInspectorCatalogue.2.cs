@@ -110,8 +110,8 @@ namespace Telsaren.Studio.Views
                 AddMultiColourRow("BorderColour", controls, caption: "BorderColour");
                 // GroupBox border thickness and corner radius are capped at 512. The markdown
                 // viewer allows up to int.MaxValue for the same properties.
-                AddMultiBoundedIntegerRow(Field("control.BorderThickness"), controls, c => c.BorderThickness, (c, v) => c.BorderThickness = v, minimum: 0, maximum: 512);
-                AddMultiBoundedIntegerRow(Field("control.CornerRadius"), controls, c => c.CornerRadius, (c, v) => c.CornerRadius = v, minimum: 0, maximum: 512);
+                AddMultiBoundedIntegerRow(Field("control.BorderThickness"), controls, c => c.BorderThickness, (c, v) => c.BorderThickness = v, min: 0, max: 512);
+                AddMultiBoundedIntegerRow(Field("control.CornerRadius"), controls, c => c.CornerRadius, (c, v) => c.CornerRadius = v, min: 0, max: 512);
                 AddMultiBoolRow(Field("control.ClipContents"), controls, c => c.ClipContents, (c, v) => c.ClipContents = v);
             }
 
@@ -196,7 +196,7 @@ namespace Telsaren.Studio.Views
                     AddMultiBoundedIntegerRow(Field("control.MaximumCharactersAllowed"), controls,
                         c => c.MaximumCharactersAllowed,
                         (c, v) => c.MaximumCharactersAllowed = v,
-                        minimum: 0, maximum: int.MaxValue, minimumHint: "0 = unlimited");
+                        min: 0, max: int.MaxValue, singleValueWatermark: "0 = unlimited");
                     AddMultiComboRow(Field("control.TextAlignment"), controls,
                         c => ControlInspectorView.FormatTextAlignment(c.TextAlignment),
                         Field("control.TextAlignment").Choices.ToArray(),
@@ -245,9 +245,9 @@ namespace Telsaren.Studio.Views
                     AddMultiBoolRow(Field("control.ParseOnComma"), controls, c => c.ParseOnComma, (c, v) => c.ParseOnComma = v);
                     AddMultiBoolRow(Field("control.AllowDuplicates"), controls, c => c.AllowDuplicates, (c, v) => c.AllowDuplicates = v);
                     AddMultiBoundedIntegerRow(Field("control.MaximumTags"), controls, c => c.MaximumTags, (c, v) => c.MaximumTags = v,
-                        minimum: 0, maximum: int.MaxValue, minimumHint: "0 = unlimited");
+                        min: 0, max: int.MaxValue, singleValueWatermark: "0 = unlimited");
                     AddMultiBoundedIntegerRow(Field("control.SuggestionMinimumLength"), controls, c => c.SuggestionMinimumLength, (c, v) => c.SuggestionMinimumLength = v,
-                        minimum: 0, maximum: int.MaxValue, minimumHint: "Characters before suggestions");
+                        min: 0, max: int.MaxValue, singleValueWatermark: "Characters before suggestions");
                     AddDesignerColourRow("TagBackgroundColour", controls, "TagBackgroundColour");
                     AddDesignerColourRow("TagTextColour", controls, "TagTextColour");
                 }
@@ -277,9 +277,9 @@ namespace Telsaren.Studio.Views
                 AddMultiBoolRow(Field("control.HasBorder"), controls, c => c.HasBorder, (c, v) => c.HasBorder = v);
                 // Padding, border thickness and corner radius for markdown accept any non-negative
                 // int.
-                AddMultiBoundedIntegerRow(Field("control.Padding"), controls, c => c.Padding, (c, v) => c.Padding = v, minimum: 0, maximum: int.MaxValue);
-                AddMultiBoundedIntegerRow(Field("control.BorderThickness"), controls, c => c.BorderThickness, (c, v) => c.BorderThickness = v, minimum: 0, maximum: int.MaxValue);
-                AddMultiBoundedIntegerRow(Field("control.CornerRadius"), controls, c => c.CornerRadius, (c, v) => c.CornerRadius = v, minimum: 0, maximum: int.MaxValue);
+                AddMultiBoundedIntegerRow(Field("control.Padding"), controls, c => c.Padding, (c, v) => c.Padding = v, min: 0, max: int.MaxValue);
+                AddMultiBoundedIntegerRow(Field("control.BorderThickness"), controls, c => c.BorderThickness, (c, v) => c.BorderThickness = v, min: 0, max: int.MaxValue);
+                AddMultiBoundedIntegerRow(Field("control.CornerRadius"), controls, c => c.CornerRadius, (c, v) => c.CornerRadius = v, min: 0, max: int.MaxValue);
                 AddSectionHeader("Typography");
                 // BaseFontSize and CodeFontSize share one coercion rule, and the four heading
                 // scales share another.
@@ -356,7 +356,7 @@ namespace Telsaren.Studio.Views
                     validator: ControlInspectorView.CoerceNumericTextFieldIncrement);
                 // DecimalPlaces is bounded to 0 through 15.
                 AddMultiBoundedIntegerRow(Field("control.DecimalPlaces"), controls, c => c.DecimalPlaces, (c, v) => c.DecimalPlaces = v,
-                    minimum: 0, maximum: 15);
+                    min: 0, max: 15);
                 AddMultiBoolRow(Field("control.UseGroupingSeparators"), controls,
                     c => c.UseGroupingSeparators, (c, v) => c.UseGroupingSeparators = v);
                 AddMultiBoolRow(Field("control.HasUpDownButtons"), controls,
@@ -511,7 +511,7 @@ namespace Telsaren.Studio.Views
                 AddMultiBoundedIntegerRow(Field("control.MinuteIncrement"), controls,
                     c => c.MinuteIncrement,
                     (c, v) => c.MinuteIncrement = v,
-                    minimum: 1, maximum: 59);
+                    min: 1, max: 59);
             }
 
             if (controlType == "DateTimePicker")
@@ -556,7 +556,7 @@ namespace Telsaren.Studio.Views
                 AddMultiBoundedIntegerRow(Field("control.CalendarFirstDayOfWeek"), controls,
                     c => c.CalendarFirstDayOfWeek,
                     (c, v) => c.CalendarFirstDayOfWeek = v,
-                    minimum: 0, maximum: 6);
+                    min: 0, max: 6);
                 AddMultiBoolRow(Field("control.CalendarShowWeekends"), controls,
                     c => c.CalendarShowWeekends,
                     (c, v) => c.CalendarShowWeekends = v);
@@ -566,16 +566,16 @@ namespace Telsaren.Studio.Views
                 AddMultiBoundedIntegerRow(Field("control.CalendarWorkDayStartHour"), controls,
                     c => c.CalendarWorkDayStartHour,
                     (c, v) => c.CalendarWorkDayStartHour = v,
-                    minimum: 0, maximum: 23);
+                    min: 0, max: 23);
                 AddMultiBoundedIntegerRow(Field("control.CalendarWorkDayEndHour"), controls,
                     c => c.CalendarWorkDayEndHour,
                     (c, v) => c.CalendarWorkDayEndHour = v,
-                    minimum: 1, maximum: 24);
+                    min: 1, max: 24);
                 // Time slots run from 1 minute up to 1440, which is one whole day.
                 AddMultiBoundedIntegerRow(Field("control.CalendarTimeSlotMinutes"), controls,
                     c => c.CalendarTimeSlotMinutes,
                     (c, v) => c.CalendarTimeSlotMinutes = v,
-                    minimum: 1, maximum: 1440);
+                    min: 1, max: 1440);
                 AddMultiBoolRow(Field("control.CalendarIsTodayHighlighted"), controls,
                     c => c.CalendarIsTodayHighlighted,
                     (c, v) => c.CalendarIsTodayHighlighted = v);

@@ -123,8 +123,8 @@ internal sealed partial class DesktopInspectorCatalogue
                 controls,
                 c => c.MaximumCharactersAllowed,
                 (c, v) => c.MaximumCharactersAllowed = v,
-                minimum: 0,
-                maximum: int.MaxValue,
+                min: 0,
+                max: int.MaxValue,
                 help: "0 = unlimited");
         }
 
