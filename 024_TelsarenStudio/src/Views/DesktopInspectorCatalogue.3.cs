@@ -125,7 +125,7 @@ internal sealed partial class DesktopInspectorCatalogue
                 (c, v) => c.MaximumCharactersAllowed = v,
                 min: 0,
                 max: int.MaxValue,
-                help: "0 = unlimited");
+                singleValueWatermark: "0 = unlimited");
         }
 
         if (supportsHorizontalAlignment)
