@@ -105,9 +105,9 @@ namespace Telsaren.Studio.Views
                 AddSectionHeader("Caption");
                 AddMultiStringRow(Field("control.Caption"), controls, c => c.Caption, (c, v) => c.Caption = v);
                 AddMultiBoolRow(Field("control.ShowCaption"), controls, c => c.ShowCaption, (c, v) => c.ShowCaption = v);
-                AddMultiColourRow("CaptionColour", controls, caption: "CaptionColour");
+                AddMultiColourRow("CaptionColour", controls, propertyName: "CaptionColour");
                 AddSectionHeader("Border");
-                AddMultiColourRow("BorderColour", controls, caption: "BorderColour");
+                AddMultiColourRow("BorderColour", controls, propertyName: "BorderColour");
                 // GroupBox border thickness and corner radius are capped at 512. The markdown
                 // viewer allows up to int.MaxValue for the same properties.
                 AddMultiBoundedIntegerRow(Field("control.BorderThickness"), controls, c => c.BorderThickness, (c, v) => c.BorderThickness = v, min: 0, max: 512);
@@ -120,7 +120,7 @@ namespace Telsaren.Studio.Views
             if (controlType == "ContainerControl")
             {
                 AddSectionHeader("ContainerControl");
-                AddMultiColourRow("BackgroundColour", controls, caption: "BackgroundColour");
+                AddMultiColourRow("BackgroundColour", controls, propertyName: "BackgroundColour");
                 AddMultiBoolRow(Field("control.ClipContents"), controls, c => c.ClipContents, (c, v) => c.ClipContents = v);
             }
 
@@ -387,8 +387,8 @@ namespace Telsaren.Studio.Views
                 if (controlType == "ProgressBar")
                 {
                     AddMultiBoolRow(Field("control.Indeterminate"), controls, c => c.Indeterminate, (c, v) => c.Indeterminate = v);
-                    AddMultiColourRow("BackgroundColour", controls, caption: "BackgroundColour");
-                    AddMultiColourRow("FillColour", controls, caption: "FillColour");
+                    AddMultiColourRow("BackgroundColour", controls, propertyName: "BackgroundColour");
+                    AddMultiColourRow("FillColour", controls, propertyName: "FillColour");
                 }
                 if (controlType == "Slider")
                 {
@@ -453,7 +453,7 @@ namespace Telsaren.Studio.Views
             if (controlType == "GameCanvas")
             {
                 AddSectionHeader("GameCanvas");
-                AddMultiColourRow("BackColour", controls, caption: "BackColour");
+                AddMultiColourRow("BackColour", controls, propertyName: "BackColour");
                 // FrameRate and the similar numeric rows below are read-only. Their setters are
                 // passed but are not reached from the inspector.
                 AddMultiNumericRow(Field("control.FrameRate"), controls, c => c.FrameRate, (c, v) => c.FrameRate = v,
@@ -485,7 +485,7 @@ namespace Telsaren.Studio.Views
                     c => c.HasVerticalScrollbar, (c, v) => c.HasVerticalScrollbar = v);
                 AddMultiBoolRow(Field("control.HideUnneededScrollbars"), controls,
                     c => c.HideUnneededScrollbars, (c, v) => c.HideUnneededScrollbars = v);
-                AddMultiColourRow("BackgroundColour", controls, caption: "BackgroundColour");
+                AddMultiColourRow("BackgroundColour", controls, propertyName: "BackgroundColour");
             }
             if (controlType == "Timer")
             {
@@ -613,7 +613,7 @@ namespace Telsaren.Studio.Views
             if (controlType == "Chart")
             {
                 AddSectionHeader("Chart");
-                AddMultiColourRow("BackgroundColour", controls, caption: "BackgroundColour");
+                AddMultiColourRow("BackgroundColour", controls, propertyName: "BackgroundColour");
                 // The Chart backdrop follows the same shared-value rule as Canvas. When the assets
                 // differ it shows empty, and choosing an entry sets every chart.
                 var chartBackdrops = controls.Select(c => c.BackdropImageAsset).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
@@ -670,7 +670,7 @@ namespace Telsaren.Studio.Views
                 AddMultiComboRow(Field("control.ShapeType"), controls, c => c.ShapeType, DesignerControlViewModel.ShapeTypeNames, (c, v) => c.ShapeType = v);
                 // The caption ShapeFillColour differs from the property key FillColour. The key
                 // names the property and the caption labels the row.
-                AddMultiColourRow("FillColour", controls, caption: "ShapeFillColour");
+                AddMultiColourRow("FillColour", controls, propertyName: "ShapeFillColour");
                 AddMultiShapeBorderColourRow(controls);
                 AddMultiDoubleRow(Field("control.ShapeBorderThickness"), controls, c => c.ShapeBorderThickness, (c, v) => c.ShapeBorderThickness = v,
                     validator: ControlInspectorView.CoerceShapeBorderThickness);
@@ -681,7 +681,7 @@ namespace Telsaren.Studio.Views
             {
                 AddSectionHeader("Spinner");
                 AddMultiBoolRow(Field("control.SpinnerActive"), controls, c => c.SpinnerActive, (c, v) => c.SpinnerActive = v);
-                AddMultiColourRow("Colour", controls, caption: "SpinnerColour");
+                AddMultiColourRow("Colour", controls, propertyName: "SpinnerColour");
             }
             if (controlType == "ImageViewer")
             {
@@ -767,7 +767,7 @@ namespace Telsaren.Studio.Views
                 // The setter narrows the value to int, but the row is read-only.
                 AddMultiNumericRow(Field("control.BorderThickness"), controls,
                     c => c.BorderThickness, (c, v) => c.BorderThickness = (int)v, allowFloat: false, readOnly: true);
-                AddMultiColourRow("BorderColour", controls, caption: "BorderColour");
+                AddMultiColourRow("BorderColour", controls, propertyName: "BorderColour");
             }
             if (controlType == "PagePanel")
             {
