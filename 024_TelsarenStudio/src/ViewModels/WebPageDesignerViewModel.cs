@@ -200,6 +200,8 @@ public sealed partial class WebPageDesignerViewModel : ObservableObject
     public string ActiveSurfaceDisplayName => IsContainerDefinition && ActiveSurface.Owner is null
         ? "Container"
         : ActiveSurface.DisplayName;
+    /// <summary>True inside a container's slot, where LeaveSurface goes back out.</summary>
+    public bool CanLeaveSurface => _document.SurfacePath(_activeSurfaceSlotId).Count > 1;
     public bool NavigateToSurface(Guid? slotId)
     {
         if (_document.FindSurface(slotId) is null)
