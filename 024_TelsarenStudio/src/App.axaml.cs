@@ -11,6 +11,7 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Styling;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Telsaren.Studio.IO;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
@@ -318,17 +319,21 @@ public partial class App : Application
         };
     }
 
-    // The translation cell template (TranslationCell) marks the editor being typed in, so its row
-    // can be told apart while the other cells show their text.
+    // The TranslationCell template's editor works as the localisation editor's own cells do: while
+    // it has focus, a text edit of its cell is open on the editor that shows it (when editing is
+    // allowed), and leaving it ends the edit.
     private void OnTranslationEditorFocused(object? sender, RoutedEventArgs e)
     {
-        if (sender is TextBox editor)
-            editor.Classes.Set("editing", true);
+        if (sender is Control control && FindLocalisationEditor(control) is { CanEdit: true } editor)
+            editor.BeginTextEdit(control.DataContext as LocalisationValueCellViewModel);
     }
 
     private void OnTranslationEditorUnfocused(object? sender, RoutedEventArgs e)
     {
-        if (sender is TextBox editor)
-            editor.Classes.Set("editing", false);
+        if (sender is Control control)
+            FindLocalisationEditor(control)?.EndTextEdit();
     }
+
+    private static LocalisationEditorViewModel? FindLocalisationEditor(Control control) =>
+        control.FindAncestorOfType<LocalisationEditorView>()?.DataContext as LocalisationEditorViewModel;
 }
