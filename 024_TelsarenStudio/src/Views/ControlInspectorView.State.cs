@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Linq;
 using Telsaren.Studio.ViewModels;
 
 namespace Telsaren.Studio.Views;
@@ -13,4 +15,46 @@ public partial class ControlInspectorView
 
     /// <summary>Raised on every rebuild, so an edit begun for an earlier inspection is not applied.</summary>
     private int _inspectionVersion;
+
+    /// <summary>The collapsible sections of the current inspection, in panel order.</summary>
+    private readonly List<InspectorVisualContract.Section> _sections = [];
+
+    bool IInspectorSectionExpansion.HasCollapsedSections =>
+        _sections.Any(section => !section.Expander.IsExpanded);
+
+    void IInspectorSectionExpansion.ExpandAllSections()
+    {
+        foreach (var section in _sections.Where(section => !section.Expander.IsExpanded))
+            section.Expander.IsExpanded = true;
+    }
+
+    /// <summary>Horizontal alignment as the inspector shows it: 0 Left, 1 Centre, 2 Right.</summary>
+    internal static string FormatTextAlignment(int alignment) => alignment switch
+    {
+        DesignerControlViewModel.TextAlignCentre => "Centre",
+        DesignerControlViewModel.TextAlignRight => "Right",
+        _ => "Left",
+    };
+
+    internal static int ParseTextAlignment(string? text) => text?.Trim().ToLowerInvariant() switch
+    {
+        "centre" or "center" => DesignerControlViewModel.TextAlignCentre,
+        "right" => DesignerControlViewModel.TextAlignRight,
+        _ => DesignerControlViewModel.TextAlignLeft,
+    };
+
+    /// <summary>Vertical alignment as the inspector shows it: 0 Top, 1 Middle, 2 Bottom.</summary>
+    internal static string FormatVerticalTextAlignment(int alignment) => alignment switch
+    {
+        1 => "Middle",
+        2 => "Bottom",
+        _ => "Top",
+    };
+
+    internal static int ParseVerticalTextAlignment(string? text) => text?.Trim().ToLowerInvariant() switch
+    {
+        "middle" or "centre" or "center" => 1,
+        "bottom" => 2,
+        _ => 0,
+    };
 }
