@@ -1,7 +1,9 @@
 using System;
 using System.Linq;
 using Avalonia;
+using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -16,6 +18,7 @@ using AvalonRectangle = Avalonia.Controls.Shapes.Rectangle;
 using AvalonWindow = Avalonia.Controls.Window;
 using TelsarenDragEventArgs = Avalonia.Input.DragEventArgs;
 using Telsaren.Studio.Controls;
+using Telsaren.Studio.Services;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Models.MobileDesigner;
 using Telsaren.Studio.ViewModels;
