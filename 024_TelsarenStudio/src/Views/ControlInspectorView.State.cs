@@ -16,6 +16,9 @@ public partial class ControlInspectorView
     /// <summary>Raised on every rebuild, so an edit begun for an earlier inspection is not applied.</summary>
     private int _inspectionVersion;
 
+    /// <summary>The stock Fluent theme, whose colours a control without an app theme shows in the preview.</summary>
+    private readonly Avalonia.Themes.Fluent.FluentTheme _desktopPreviewFluentTheme = new();
+
     /// <summary>The collapsible sections of the current inspection, in panel order.</summary>
     private readonly List<InspectorVisualContract.Section> _sections = [];
 
