@@ -29,15 +29,15 @@ namespace Telsaren.Studio.Views
             // The caller's list is kept as-is; GetSelectedEvents relies on it for ordering and
             // membership.
             _events = events;
-            FindControl<TextBlock>("TitleText").Text = $"Add Event Handler to {className}";
+            this.FindControl<TextBlock>("TitleText").Text = $"Add Event Handler to {className}";
 
-            var listBox = FindControl<ListBox>("EventList");
+            var listBox = this.FindControl<ListBox>("EventList");
             listBox.ItemsSource = events;
 
-            var sigText = FindControl<TextBlock>("SignatureText");
-            var sourceText = FindControl<TextBlock>("SourceText");
-            var descText = FindControl<TextBlock>("DescriptionText");
-            var okButton = FindControl<Button>("OkButton");
+            var sigText = this.FindControl<TextBlock>("SignatureText");
+            var sourceText = this.FindControl<TextBlock>("SourceText");
+            var descText = this.FindControl<TextBlock>("DescriptionText");
+            var okButton = this.FindControl<Button>("OkButton");
 
             // Give the selected list item focus once the dialog finishes opening.
             Opened += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(
@@ -74,7 +74,7 @@ namespace Telsaren.Studio.Views
             };
 
             okButton.Click += (_, _) => ConfirmSelection();
-            FindControl<Button>("CancelButton").Click += (_, _) => { Confirmed = false; Close(); };
+            this.FindControl<Button>("CancelButton").Click += (_, _) => { Confirmed = false; Close(); };
 
             // Confirm with Enter in the list
             listBox.AddHandler(InputElement.KeyDownEvent, (_, e) =>

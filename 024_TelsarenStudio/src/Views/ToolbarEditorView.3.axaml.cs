@@ -247,9 +247,21 @@ public partial class ToolbarEditorView : UserControl, IMenuToolbarClipboardEdito
         };
         AddInspectorRow(panel, label, combo);
     }
-    private void AddTextField(string label, string value, Action<string> setter, int minimumLines = 1, Func<string, string>? getValidationMessage = null) => AddTextField(Inspector, label, value, setter, 0, false, minimumLines, getValidationMessage);
-    private void AddBoolField(string label, bool value, Action<bool> setter) => AddBoolField(Inspector, label, value, setter);
-    private void AddEnumField(string label, string value, Action<string> setter, string[] values) => AddEnumField(Inspector, label, value, setter, values);
+    private void AddTextField(string label, string value, Action<string> setter, int minimumLines = 1, Func<string, string>? getValidationMessage = null) => AddTextField(_inspector!, label, value, setter, 0, false, minimumLines, getValidationMessage);
+    private void AddBoolField(string label, bool value, Action<bool> setter) => AddBoolField(_inspector!, label, value, setter);
+    private void AddEnumField(string label, string value, Action<string> setter, string[] values) => AddEnumField(_inspector!, label, value, setter, values);
+    /// <summary>A labelled inspector row: the label on the left, the editor filling the rest.</summary>
+    private static void AddInspectorRow(Panel panel, string label, Control editor)
+    {
+        var row = new Grid { ColumnDefinitions = new ColumnDefinitions("110,*") };
+        row.Children.Add(new TextBlock { Text = label, VerticalAlignment = VerticalAlignment.Center, TextWrapping = Avalonia.Media.TextWrapping.Wrap });
+        Grid.SetColumn(editor, 1);
+        row.Children.Add(editor);
+        panel.Children.Add(row);
+    }
+
+    private void AddInspectorRow(string label, Control editor) => AddInspectorRow(_inspector!, label, editor);
+
     private SystemSymbolCombobox AddSystemSymbolField(string label, string value)
     {
         var box = new SystemSymbolCombobox
