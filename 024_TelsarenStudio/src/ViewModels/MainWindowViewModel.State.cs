@@ -507,4 +507,11 @@ public partial class MainWindowViewModel
         if (ReferenceEquals(ActiveTab, tab))
             ActiveTab = OpenTabs.Count > 0 ? OpenTabs[Math.Max(index - 1, 0)] : NavigatorTab;
     }
+
+    /// <summary>True while the window still shows <paramref name="solution"/> with <paramref name="project"/> as its application project.</summary>
+    private bool BelongsCurrent(TelsarenSolution solution, TelsarenProject project) =>
+        !_disposed && ReferenceEquals(CurrentSolution, solution) && ReferenceEquals(ApplicationProject, project);
+
+    /// <summary>A solution-owned script cannot be edited while the solution is read-only; a personal script can.</summary>
+    internal bool IsSolutionReadOnlyForScript(IdeScriptTabViewModel tab) => tab.IsSolutionOwned && IsSolutionReadOnly;
 }
