@@ -514,4 +514,10 @@ public partial class MainWindowViewModel
 
     /// <summary>A solution-owned script cannot be edited while the solution is read-only; a personal script can.</summary>
     internal bool IsSolutionReadOnlyForScript(IdeScriptTabViewModel tab) => tab.IsSolutionOwned && IsSolutionReadOnly;
+
+    /// <summary>The Class open in the active editor tab, or else the Class selected in the navigator; null when neither is a Class.</summary>
+    private SourceFile? GetTargetClassFile() =>
+        (ActiveTab as ItemTabViewModel)?.SourceFile is { Kind: SourceKind.Class } open ? open
+        : SelectedNavigatorNode?.SourceFile is { Kind: SourceKind.Class } selected ? selected
+        : null;
 }
