@@ -520,4 +520,20 @@ public partial class MainWindowViewModel
         (ActiveTab as ItemTabViewModel)?.SourceFile is { Kind: SourceKind.Class } open ? open
         : SelectedNavigatorNode?.SourceFile is { Kind: SourceKind.Class } selected ? selected
         : null;
+
+    /// <summary>
+    /// The project whose language context the editor uses: the project that owns
+    /// <paramref name="source"/> (or the active tab's source), else the active project, else the
+    /// application project.
+    /// </summary>
+    private TelsarenProject? ResolveEditorLanguageProject(SourceFile? source = null)
+    {
+        source ??= (ActiveTab as ItemTabViewModel)?.SourceFile;
+        return (source is null ? null : FindProjectContainingSource(source)) ?? ActiveProject ?? ApplicationProject;
+    }
+
+    private void UpdatePreparationStatus(string message) => RunStatusText = message;
+
+    /// <summary>Switches <paramref name="tab"/> from its designer to its code so a line can be shown and edited.</summary>
+    private static void ShowCodeViewForCodeEditing(ItemTabViewModel tab) => tab.IsDesignerViewActive = false;
 }
