@@ -536,4 +536,34 @@ public partial class MainWindowViewModel
 
     /// <summary>Switches <paramref name="tab"/> from its designer to its code so a line can be shown and edited.</summary>
     private static void ShowCodeViewForCodeEditing(ItemTabViewModel tab) => tab.IsDesignerViewActive = false;
+
+    /// <summary>
+    /// The declared casing of every user type the type checker registered, keyed without regard
+    /// to case; the formatter writes type names in it.
+    /// </summary>
+    private void RebuildCanonicalTypeNames(TypeCheckResult? result)
+    {
+        if (result is null)
+            return;
+        var names = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var name in result.ClassRegistry.Keys)
+            names.TryAdd(name, name);
+        _canonicalTypeNames = names;
+    }
+
+    /// <summary>The declared casing of the user types' properties, methods and events, keyed without regard to case.</summary>
+    private void RebuildCanonicalMemberNames(TypeCheckResult? result)
+    {
+        if (result is null)
+            return;
+        var names = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var members in result.ClassProperties.Values.Select(map => map.Keys)
+                     .Concat(result.ClassMethods.Values.Select(map => map.Keys))
+                     .Concat(result.ClassEvents.Values.Select(map => map.Keys)))
+        {
+            foreach (var name in members)
+                names.TryAdd(name, name);
+        }
+        _canonicalMemberNames = names;
+    }
 }
