@@ -566,4 +566,7 @@ public partial class MainWindowViewModel
         }
         _canonicalMemberNames = names;
     }
+
+    /// <summary>The sources a search goes through for <paramref name="project"/>: the project's own sources.</summary>
+    private static IEnumerable<SourceFile> GetSourceFiles(TelsarenProject project) => project.Sources;
 }
