@@ -41,7 +41,36 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         SelectedMemberIsAbstract = tab.CurrentMemberInfo?.IsAbstract
     };
     private RuntimeBackendSelection ResolveRuntimeBackend(TelsarenProject project) => _runService.ResolveBackend(project);
+    private static readonly TimeSpan EditorCompilerDebounce = TimeSpan.FromMilliseconds(150);
 
+    private static readonly string[] ImageAssetReferenceAttributeNames = new[]
+    {
+        "imageAsset",
+        "backdropImageAsset",
+        "assetName",
+        "backdropAssetName",
+        "iconAsset"
+    };
+
+    private static readonly HashSet<string> SupportedImageExtensions = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ".png",
+        ".jpg",
+        ".jpeg",
+        ".bmp",
+        ".gif",
+        ".tif",
+        ".tiff",
+        ".webp",
+        ".svg"
+    };
+
+    private static readonly MobileTargetOption[] PreviewTargetChoices =
+    {
+        new(MobileExecutionTarget.MobilePreview, "Mobile Preview"),
+        new(MobileExecutionTarget.IosSimulator, "iOS Simulator"),
+        new(MobileExecutionTarget.IosDevice, "iOS Device")
+    };
 
     /// <summary>
     /// The state argument is unused; the answer depends only on SearchContent.
