@@ -51,6 +51,7 @@ public partial class ItemTabViewModel
         _sourceFile = sourceFile ?? throw new ArgumentNullException(nameof(sourceFile));
         _undoManager = undoManager ?? throw new ArgumentNullException(nameof(undoManager));
         _parsedSource = _parser.Parse(sourceFile.Code);
+        LoadDesignerLayout();
     }
 
     public SourceFile SourceFile => _sourceFile;

@@ -20,6 +20,9 @@ public partial class ItemTabViewModel
     /// </summary>
     private bool _designerLayoutLoaded;
 
+    /// <summary>The root's background colour as read, written back unchanged.</summary>
+    private int? _designerRootBackgroundColour;
+
     [ObservableProperty] public partial double DesignerWindowWidth { get; set; } = 640;
     [ObservableProperty] public partial double DesignerWindowHeight { get; set; } = 480;
     [ObservableProperty] public partial string DesignerWindowTitle { get; set; } = "";
@@ -97,6 +100,7 @@ public partial class ItemTabViewModel
             DesignerWindowLeft,
             DesignerWindowTop,
             IsContainerFile ? "Container" : "Window",
+            _designerRootBackgroundColour,
             rootClipContents: DesignerContainerClipContents,
             minimumWidth: DesignerWindowMinimumWidth,
             minimumHeight: DesignerWindowMinimumHeight,
@@ -106,6 +110,53 @@ public partial class ItemTabViewModel
             rootHasBackgroundColour: DesignerWindowHasBackgroundColour,
             opacity: DesignerWindowOpacity,
             transparentBackground: DesignerWindowTransparentBackground);
+    }
+
+    /// <summary>Reads the window or container settings and its controls from the source file's layout.</summary>
+    internal void LoadDesignerLayout()
+    {
+        if (!IsDesignerLayoutFile) return;
+        var layout = LayoutSerializer.Deserialize(_sourceFile.Layout);
+        bool oldSuppression = _suppressDesignerLayoutSerialization;
+        _suppressDesignerLayoutSerialization = true;
+        try
+        {
+            DesignerWindowWidth = layout.Width;
+            DesignerWindowHeight = layout.Height;
+            DesignerWindowTitle = layout.Title;
+            DesignerWindowLeft = layout.Left;
+            DesignerWindowTop = layout.Top;
+            DesignerWindowResizeable = layout.Resizeable;
+            DesignerWindowHasResizeButton = layout.HasResizeButton;
+            DesignerWindowMinimisable = layout.Minimisable;
+            DesignerWindowMaximisable = layout.Maximisable;
+            DesignerWindowFullScreen = layout.FullScreen;
+            DesignerWindowHasCloseButton = layout.HasCloseButton;
+            DesignerWindowStayInFront = layout.StayInFront;
+            DesignerWindowTitleBarVisible = layout.TitleBarVisible;
+            DesignerWindowTransparentBackground = layout.TransparentBackground;
+            DesignerWindowOpacity = layout.Opacity;
+            DesignerWindowMinimumWidth = layout.MinimumWidth;
+            DesignerWindowMinimumHeight = layout.MinimumHeight;
+            DesignerWindowMaximumWidth = layout.MaximumWidth;
+            DesignerWindowMaximumHeight = layout.MaximumHeight;
+            DesignerWindowHasBackgroundColour = layout.HasBackgroundColour;
+            DesignerContainerClipContents = layout.ClipContents;
+            DesignerPlatform = layout.Platform;
+            DesignerMenuBar = layout.MenuBar;
+            DesignerToolbar = layout.Toolbar;
+            _designerRootBackgroundColour = layout.BackgroundColour;
+            SelectedDesignerControls.Clear();
+            DesignerControls.Clear();
+            foreach (var control in layout.Controls)
+                DesignerControls.Add(control);
+        }
+        finally
+        {
+            _suppressDesignerLayoutSerialization = oldSuppression;
+        }
+        _designerLayoutLoaded = true;
+        RebuildDesignerHierarchy();
     }
 
     /// <summary>A window setting edited in the inspector is written to the layout at once.</summary>
