@@ -247,6 +247,46 @@ public partial class ItemTabViewModel
             control.IsDefault = value;
     }
 
+    /// <summary>
+    /// Records a move the designer surface has already made (a drag or a nudge); undo puts each
+    /// control back where it was.
+    /// </summary>
+    internal void PushMoveUndoAction(IReadOnlyList<(DesignerControlViewModel Control, double X, double Y)> oldPositions)
+    {
+        var newPositions = oldPositions.Select(entry => (entry.Control, entry.Control.X, entry.Control.Y)).ToArray();
+        if (oldPositions.SequenceEqual(newPositions)) return;
+        PushPropertyUndoAction(
+            () => { foreach (var (control, x, y) in oldPositions) { control.X = x; control.Y = y; } },
+            () => { foreach (var (control, x, y) in newPositions) { control.X = x; control.Y = y; } });
+    }
+
+    /// <summary>Deletes the selected controls, with the controls they host, as one undoable step.</summary>
+    [CommunityToolkit.Mvvm.Input.RelayCommand]
+    private void DeleteSelectedDesignerControl()
+    {
+        var roots = SelectedDesignerControls.Where(control => !control.IsLocked).ToList();
+        if (roots.Count == 0) return;
+        var removed = roots.SelectMany(GetDesignerControlSubtree).ToHashSet();
+        var oldOrder = DesignerControls.ToList();
+        var newOrder = oldOrder.Where(control => !removed.Contains(control)).ToList();
+        SelectedDesignerControls.Clear();
+        ApplyDesignerControlList(newOrder);
+        PushPropertyUndoAction(() => ApplyDesignerControlList(oldOrder), () => ApplyDesignerControlList(newOrder));
+    }
+
+    /// <summary>Makes the designer's controls exactly this list, in this order.</summary>
+    private void ApplyDesignerControlList(IReadOnlyList<DesignerControlViewModel> controls)
+    {
+        foreach (var control in DesignerControls.Except(controls).ToList())
+        {
+            DesignerControls.Remove(control);
+            SelectedDesignerControls.Remove(control);
+        }
+        foreach (var control in controls.Where(control => !DesignerControls.Contains(control)))
+            DesignerControls.Add(control);
+        ApplyDesignerControlOrder(controls);
+    }
+
     private DesignerControlViewModel? FindDesignerControl(string name) =>
         string.IsNullOrEmpty(name)
             ? null

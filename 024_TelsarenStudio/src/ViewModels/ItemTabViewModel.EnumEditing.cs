@@ -77,6 +77,16 @@ public partial class ItemTabViewModel
         return TryGetLineStartOffset(_sourceFile.Code, bodyStartLine, out var bodyStart) ? bodyStart + editorOffset : editorOffset;
     }
 
+    /// <summary>Maps a line of the code editor's member body to its line in the whole source.</summary>
+    public int GetSourceLine(int editorLine)
+    {
+        if (_currentMember is null) return editorLine;
+        int bodyStartLine = _currentMember is ComputedPropertyMemberInfo computed && _currentComputedAccessor is { } accessor
+            ? accessor == ComputedPropertyAccessorKind.Getter ? computed.GetterBodyStartLine : computed.SetterBodyStartLine
+            : _currentMember.GetBodyStartLine();
+        return bodyStartLine + editorLine - 1;
+    }
+
     public string GetEnumNameValidationMessage(string text)
     {
         var name = NormaliseTelsarenIdentifierInput(text);
