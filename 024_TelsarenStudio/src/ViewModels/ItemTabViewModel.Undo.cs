@@ -179,4 +179,16 @@ public partial class ItemTabViewModel
         // Like navigation to a diagnostic: the highlight is a column and length on the line.
         PendingHighlight = landed == line ? (clamped - lineStart, Math.Max(0, length)) : null;
     }
+
+    /// <summary>
+    /// Deletes the members selected in the member sidebar (the shown member when none is) after
+    /// they were copied to the clipboard; each deletion is its own undo step.
+    /// </summary>
+    public void CutSelectedMemberSidebarSelection()
+    {
+        var members = _selectedMemberNodes.Select(node => node.MemberInfo).OfType<MemberInfo>().Distinct().ToList();
+        if (members.Count == 0 && _currentMember is { } current) members.Add(current);
+        foreach (var member in members)
+            DeleteMember(member);
+    }
 }
