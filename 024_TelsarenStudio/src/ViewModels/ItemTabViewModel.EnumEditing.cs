@@ -77,6 +77,24 @@ public partial class ItemTabViewModel
         return TryGetLineStartOffset(_sourceFile.Code, bodyStartLine, out var bodyStart) ? bodyStart + editorOffset : editorOffset;
     }
 
+    /// <summary>
+    /// The parameters code completion offers inside the shown member: the method's own, or the
+    /// "value" of a property setter.
+    /// </summary>
+    public IReadOnlyList<(string Name, string TypeName, bool IsArray)> BuildActiveMethodParametersForCompletion()
+    {
+        if (_currentMember is ComputedPropertyMemberInfo computed)
+            return _currentComputedAccessor == ComputedPropertyAccessorKind.Setter
+                ? [("value", computed.TypeName, computed.IsArray)]
+                : [];
+        if (_currentMember is not MethodMemberInfo method) return [];
+        return method.Parameters
+            .Select(parameter => parameter.TypeName.EndsWith("()", StringComparison.Ordinal)
+                ? (parameter.Name, parameter.TypeName[..^2], true)
+                : (parameter.Name, parameter.TypeName, false))
+            .ToList();
+    }
+
     /// <summary>Maps a line of the code editor's member body to its line in the whole source.</summary>
     public int GetSourceLine(int editorLine)
     {
