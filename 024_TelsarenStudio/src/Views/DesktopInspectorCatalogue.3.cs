@@ -123,9 +123,9 @@ internal sealed partial class DesktopInspectorCatalogue
                 controls,
                 c => c.MaximumCharactersAllowed,
                 (c, v) => c.MaximumCharactersAllowed = v,
-                minimum: 0,
-                maximum: int.MaxValue,
-                help: "0 = unlimited");
+                min: 0,
+                max: int.MaxValue,
+                singleValueWatermark: "0 = unlimited");
         }
 
         if (supportsHorizontalAlignment)
