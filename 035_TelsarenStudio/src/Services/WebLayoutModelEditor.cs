@@ -1771,7 +1771,7 @@ public static class WebLayoutModelEditor
             WebControlValueKind.Colour => WebPropertyValue.Colour(value?.ToString() ?? ""),
             WebControlValueKind.Date => WebPropertyValue.Date(value?.ToString() ?? ""),
             WebControlValueKind.Time => WebPropertyValue.Time(value?.ToString() ?? ""),
-            WebControlValueKind.Enumeration => WebPropertyValue.Enum(value?.ToString() ?? "", descriptor.AllowedEnumValues),
+            WebControlValueKind.Enum => WebPropertyValue.Enum(value?.ToString() ?? "", descriptor.AllowedEnumValues),
             WebControlValueKind.ControlReference => CoerceControlReference(value),
             // Collections are copied so that undo/redo snapshots keep their own arrays.
             WebControlValueKind.StringList when value is IEnumerable<string> rows => WebPropertyValue.StringList(rows.ToArray(), descriptor.AllowsLargeCollection),

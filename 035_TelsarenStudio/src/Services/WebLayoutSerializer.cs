@@ -179,7 +179,7 @@ public static partial class WebLayoutSerializer
             WebControlValueKind.Integer=>long.TryParse(text,NumberStyles.Integer,CultureInfo.InvariantCulture,out long integer)?WebPropertyValue.Integer(integer):throw new FormatException(),
             WebControlValueKind.Double=>double.TryParse(text,NumberStyles.Float,CultureInfo.InvariantCulture,out double number)?WebPropertyValue.Double(number):throw new FormatException(),
             WebControlValueKind.Colour=>WebPropertyValue.Colour(text),WebControlValueKind.Date=>WebPropertyValue.Date(text),WebControlValueKind.Time=>WebPropertyValue.Time(text),
-            WebControlValueKind.Enumeration=>WebPropertyValue.Enum(text,descriptor.AllowedEnumValues),
+            WebControlValueKind.Enum=>WebPropertyValue.Enum(text,descriptor.AllowedEnumValues),
             WebControlValueKind.ControlReference=>text.Length==0?WebPropertyValue.NoControlReference():Guid.TryParse(text,out Guid controlId)?WebPropertyValue.ControlReference(controlId):throw new FormatException(),
             WebControlValueKind.StringList=>WebPropertyValue.StringList(JsonSerializer.Deserialize<string[]>(text)??[],descriptor.AllowsLargeCollection),
             WebControlValueKind.IntegerList=>WebPropertyValue.IntegerList(JsonSerializer.Deserialize<long[]>(text)??[]),_=>throw new FormatException()};return WebLayoutPropertyValue.FromRuntime(value);}
@@ -236,7 +236,7 @@ public static partial class WebLayoutSerializer
         // A non-Fill page width needs version 9. This check comes before the containers return, so
         // only pages reach it; ValidateForSerialization already rejects a container whose width is
         // not Fill.
-        if(document.PageWidth!=WebPageWidth.Fill)return "9";
+        if(document.PageWidth!=WebPageWidth.FullWidth)return "9";
         if(document.ControlsPreOrder().Any(c=>c.Placements.Any(p=>p.HeightMode!=WebHeightMode.Fixed)))return document.IsContainer?"3":"8";
         // Containers cannot carry navigation, instance-class-only features or actions beyond what
         // is checked above, so every container without ExtraWide or height modes falls back to
@@ -266,7 +266,7 @@ public static partial class WebLayoutSerializer
         if(document.CurrentNavigationItemId is{} current)builder.Append(" currentNavigationItem=\"").Append(current.ToString("D")).Append('"');
         if(document.NavigationPlacement!=WebNavigationPlacement.Top)builder.Append(" navigationPlacement=\"").Append(document.NavigationPlacement).Append('"');
         if(document.NavigationSidebarWidth!=240)builder.Append(" navigationSidebarWidth=\"").Append(document.NavigationSidebarWidth.ToString(CultureInfo.InvariantCulture)).Append('"');
-        if(document.PageWidth!=WebPageWidth.Fill)builder.Append(" pageWidth=\"").Append(document.PageWidth).Append('"');
+        if(document.PageWidth!=WebPageWidth.FullWidth)builder.Append(" pageWidth=\"").Append(document.PageWidth).Append('"');
         if(document.ExtraWideEnabled)builder.Append(" extraWideEnabled=\"true\"");
         if(document.ExtraWideCustomised)builder.Append(" extraWideCustomised=\"true\"");
         if(document.ExtraWideThreshold!=1440)builder.Append(" extraWideThreshold=\"").Append(document.ExtraWideThreshold.ToString(CultureInfo.InvariantCulture)).Append('"');
@@ -370,7 +370,7 @@ public static partial class WebLayoutSerializer
         WebPropertyValue runtime=value.ToRuntime(descriptor);
         return runtime.Kind switch
         {
-            WebControlValueKind.String or WebControlValueKind.Colour or WebControlValueKind.Date or WebControlValueKind.Time or WebControlValueKind.Enumeration=>runtime.StringValue,
+            WebControlValueKind.String or WebControlValueKind.Colour or WebControlValueKind.Date or WebControlValueKind.Time or WebControlValueKind.Enum=>runtime.StringValue,
             WebControlValueKind.Boolean=>runtime.BooleanValue?"true":"false",WebControlValueKind.Integer=>runtime.IntegerValue.ToString(CultureInfo.InvariantCulture),
             WebControlValueKind.Double=>runtime.DoubleValue.ToString("R",CultureInfo.InvariantCulture),WebControlValueKind.ControlReference=>runtime.ControlReferenceValue==Guid.Empty?"":runtime.ControlReferenceValue.ToString("D"),WebControlValueKind.StringList=>JsonSerializer.Serialize(runtime.StringListValue),
             WebControlValueKind.IntegerList=>JsonSerializer.Serialize(runtime.IntegerListValue),_=>throw new InvalidOperationException($"Unknown Web value kind '{runtime.Kind}'.")
@@ -407,7 +407,7 @@ public static partial class WebLayoutSerializer
     private static void ValidateForSerialization(WebPageLayoutDocument document)
     {
         if(!Enum.IsDefined(document.PageWidth))throw new ArgumentException("Invalid pageWidth.");
-        if(document.IsContainer&&(document.PageWidth!=WebPageWidth.Fill||document.Components.Count!=0||document.Title.Length!=0||document.NavigationBarSourceId.Length!=0||document.CurrentNavigationItemId is not null))throw new ArgumentException("Web containers hold visual controls only and have no page title or navigation assignment.");
+        if(document.IsContainer&&(document.PageWidth!=WebPageWidth.FullWidth||document.Components.Count!=0||document.Title.Length!=0||document.NavigationBarSourceId.Length!=0||document.CurrentNavigationItemId is not null))throw new ArgumentException("Web containers hold visual controls only and have no page title or navigation assignment.");
         // The reference-equality set detects one model instance placed in two surfaces, which ID
         // checks alone would miss if the IDs were never compared.
         var controlIds=new HashSet<Guid>();var controlNames=new HashSet<string>(StringComparer.OrdinalIgnoreCase);var slotIds=new HashSet<Guid>();var instances=new HashSet<WebControlModel>(ReferenceEqualityComparer.Instance);int count=0;
