@@ -30,31 +30,31 @@ internal static class PublishRequestSnapshot
             WebRequestHandler = sourceSettings.WebRequestHandler
         };
 
-        // The with-expression copies references only, so Sources and Metadata are copied here to
-        // detach them from later edits.
+        // The with-expression copies references only, so Sources, Metadata and the byte arrays are
+        // copied here to detach them from later edits.
         var snapshot = request with
         {
             Sources = request.Sources.ToList(),
-            Metadata = request.Metadata.DeepClone()
+            Metadata = request.Metadata.DeepClone(),
+            BuildSettings = snapshotSettings,
+            // Takes the effective icons at capture time so later icon changes cannot alter this
+            // publish.
+            AppIcons = request.EffectiveAppIcons,
+            AppIconData = request.AppIconData?.ToArray(),
+            MacDmgBackgroundData = request.MacDmgBackgroundData?.ToArray(),
+            // Each resource's byte array is copied as well as the list, since the editor could
+            // rewrite resource data in place.
+            DeployResources = request.DeployResources?
+                .Select(resource => new DeployResource
+                {
+                    RelativePath = resource.RelativePath,
+                    Data = resource.Data.ToArray(),
+                    IsExecutable = resource.IsExecutable
+                })
+                .ToArray(),
+            EventHandlerSources = request.EventHandlerSources?.ToArray(),
+            PreflightErrors = request.PreflightErrors?.ToArray()
         };
-        snapshot.BuildSettings = snapshotSettings;
-        // Takes the effective icons at capture time so later icon changes cannot alter this
-        // publish.
-        snapshot.AppIcons = request.EffectiveAppIcons;
-        snapshot.AppIconData = request.AppIconData?.ToArray();
-        snapshot.MacDmgBackgroundData = request.MacDmgBackgroundData?.ToArray();
-        // Each resource's byte array is copied as well as the list, since the editor could rewrite
-        // resource data in place.
-        snapshot.DeployResources = request.DeployResources?
-            .Select(resource => new DeployResource
-            {
-                RelativePath = resource.RelativePath,
-                Data = resource.Data.ToArray(),
-                IsExecutable = resource.IsExecutable
-            })
-            .ToArray();
-        snapshot.EventHandlerSources = request.EventHandlerSources?.ToArray();
-        snapshot.PreflightErrors = request.PreflightErrors?.ToArray();
         return snapshot;
     }
 }
