@@ -297,7 +297,7 @@ internal static class WindowsPortablePublishBuilder
             Directory.Move(staging, final);
         }
         finally { PublishOutputAssembler.DeleteDirectory(staging); }
-        return new("unpackaged-folder", final, context.Request.Rid, name, isSelfContained: false);
+        return new("unpackaged-folder", final, context.Request.Rid, name);
     }
 
     internal static PublishArtifact CreatePortableZip(PublishTargetContext context, IProgress<string>? progress = null)
@@ -329,7 +329,7 @@ internal static class WindowsPortablePublishBuilder
             try { File.Delete(temp); } catch { }
             PublishOutputAssembler.DeleteDirectory(tempRoot);
         }
-        return new("portable-zip", final, context.Request.Rid, fileName, isSelfContained: false);
+        return new("portable-zip", final, context.Request.Rid, fileName);
     }
 
     private static string ResolveDirectoryName(PublishTargetContext context)

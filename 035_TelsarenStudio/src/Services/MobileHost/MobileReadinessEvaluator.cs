@@ -182,7 +182,7 @@ internal sealed class MobileReadinessEvaluator
                 context.CompatibilityMetadata.Revision,
                 context.CompatibilityMetadata.IsBundledBaseline,
                 context.CompatibilityMetadata.LastRefreshUtc,
-                Array.Empty<string>(), context, context.StudioSessionId, readyFresh: false);
+                Array.Empty<string>(), context, context.StudioSessionId, AuthorisesWithoutRecheck: false);
         }
 
         MobileProbeSnapshot snapshot;
@@ -261,7 +261,7 @@ internal sealed class MobileReadinessEvaluator
             context.CompatibilityMetadata.Revision,
             context.CompatibilityMetadata.IsBundledBaseline,
             context.CompatibilityMetadata.LastRefreshUtc,
-            remedies, context, context.StudioSessionId, readyFresh: false);
+            remedies, context, context.StudioSessionId, AuthorisesWithoutRecheck: false);
     }
 
     /// <summary>Preview report (no probe, no fingerprint).</summary>
@@ -280,7 +280,7 @@ internal sealed class MobileReadinessEvaluator
                 evaluation.RequiredValues, evaluation.DetectedValues,
                 context.ExportMethod),
             context, context.StudioSessionId,
-            readyFresh: evaluation.State == MobileReadinessState.Ready);
+            AuthorisesWithoutRecheck: evaluation.State == MobileReadinessState.Ready);
     }
 
     private static MobileReadinessReport BuildReport(
@@ -311,7 +311,7 @@ internal sealed class MobileReadinessEvaluator
                 stable, context.CompatibilityMetadata, evaluation.RequiredValues,
                 evaluation.DetectedValues, context.ExportMethod),
             context, context.StudioSessionId,
-            readyFresh: evaluation.State == MobileReadinessState.Ready);
+            AuthorisesWithoutRecheck: evaluation.State == MobileReadinessState.Ready);
     }
 
     private ContextState GetState(ContextKey key, MobileOperationContext context)

@@ -35,7 +35,7 @@ internal sealed record MobilePublicationCapture(
             !Path.IsPathFullyQualified(outputDirectory))
         {
             throw new MobilePublishingException(
-                "Select the saved Mobile app/team before capturing a publication.", canRetry: false);
+                "Select the saved Mobile app/team before capturing a publication.", false);
         }
         // Validation runs before any file is written, so a rejected project leaves no upload
         // directory behind.
@@ -43,7 +43,7 @@ internal sealed record MobilePublicationCapture(
         if (problems.Count > 0)
         {
             throw new MobilePublishingException(
-                string.Join(" ", problems.Select(problem => problem.Message)), canRetry: false);
+                string.Join(" ", problems.Select(problem => problem.Message)), false);
         }
         var id = Guid.NewGuid();
         // A fresh Guid per capture gives each upload its own directory, so a later capture never
@@ -93,7 +93,7 @@ internal sealed record MobilePublicationCapture(
         {
             throw new MobilePublishingException(
                 "The captured source no longer identifies this publication. " +
-                "Keep its receipt and start a new build explicitly.", canRetry: false);
+                "Keep its receipt and start a new build explicitly.", false);
         }
         // The build number comes from the operation, not the snapshot, so a rebuild from the same
         // capture can carry a different number.
@@ -113,7 +113,7 @@ internal sealed record MobilePublicationCapture(
         {
             throw new MobilePublishingException(
                 "The captured source changed or is missing. Keep the existing publication receipt; " +
-                "do not substitute newer source into it.", canRetry: false);
+                "do not substitute newer source into it.", false);
         }
     }
 
