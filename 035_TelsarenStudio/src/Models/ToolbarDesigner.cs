@@ -250,7 +250,7 @@ public static class ToolbarLayoutPartitioner
     /// <summary>
     /// Automatic is treated like Bottom here, matching the fallback in EstimateActionWidth.
     /// </summary>
-    public static bool UsesVerticalLabels(ToolbarDocumentLabelPosition labelPosition) => labelPosition is ToolbarDocumentLabelPosition.Automatic or ToolbarDocumentLabelPosition.Bottom;
+    public static bool UsesVerticalLabels(ToolbarDocumentLabelPosition labelPosition) => labelPosition is ToolbarDocumentLabelPosition.Automatic or ToolbarDocumentLabelPosition.Below;
 
     /// <summary>
     /// The order of the cases matters. Separators and spaces keep their fixed sizes even when
@@ -283,7 +283,7 @@ public static class ToolbarLayoutPartitioner
             };
         return labelPosition switch
         {
-            ToolbarDocumentLabelPosition.Bottom => BottomLabelActionWidth,
+            ToolbarDocumentLabelPosition.Below => BottomLabelActionWidth,
             ToolbarDocumentLabelPosition.Beside => BesideLabelActionWidth,
             ToolbarDocumentLabelPosition.Hidden => HiddenLabelActionWidth,
             _ => BottomLabelActionWidth,

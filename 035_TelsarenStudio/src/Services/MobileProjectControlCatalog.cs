@@ -55,7 +55,7 @@ public static class MobileProjectControlCatalog
             if (!processedSources.TryGetValue(source, out var sourceCode) ||
                 source.Kind is not SourceKind.Class and not SourceKind.Module and not SourceKind.Interface and not SourceKind.Structure and not SourceKind.MobilePage)
                 continue;
-            var lexer = new Lexer(sourceCode, fileName: source.Name, options: options);
+            var lexer = new Lexer(sourceCode, file: source.Name, compilationOptions: options);
             var parser = new Parser(lexer.Tokenize());
             var statements = parser.Parse();
             // A file with any lexer or parser error is dropped entirely instead of being partly

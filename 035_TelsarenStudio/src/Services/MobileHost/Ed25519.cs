@@ -10,6 +10,9 @@ internal static class Ed25519
     private const int KeySize = 32;
     private const int SignatureSize = 64;
 
+    /// <summary>The length of a signature in bytes.</summary>
+    internal const int SignatureLength = SignatureSize;
+
     private static readonly BigInteger P = ParseHex("7fffffffffffffffffffffffffffffffffffffffffffffffffffffffffffffed");
     private static readonly BigInteger L = ParseHex("1000000000000000000000000000000014def9dea2f79cd65812631a5cf5d3ed");
     /// <summary>

@@ -128,7 +128,7 @@ internal sealed class MobileCompatibilityCatalogue
         ct.ThrowIfCancellationRequested();
         // Size checks come before any parsing or signature work, so oversized input is rejected
         // cheaply.
-        if (signature.Length != Ed25519.SignatureBytes ||
+        if (signature.Length != Ed25519.SignatureLength ||
             document.Length > MobileCompatibilityManifest.MaximumDocumentBytes)
         {
             return MobileManifestRefreshResult.Failure(
@@ -331,7 +331,7 @@ internal sealed class MobileCompatibilityCatalogue
         byte[] signature,
         byte[] key)
     {
-        if (signature.Length != Ed25519.SignatureBytes
+        if (signature.Length != Ed25519.SignatureLength
             || !MobileCompatibilityManifest.TryParse(document, out var manifest, out _))
         {
             return null;

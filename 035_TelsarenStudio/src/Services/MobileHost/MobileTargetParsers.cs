@@ -70,7 +70,7 @@ internal static partial class MobileTargetParsers
             // Every optional field is normalised to "" (or "not supported" for developer mode), so
             // consumers never see null in these strings.
             return MobileProbeOutcome<MobileDeviceDetailEvidence>.Ok(new MobileDeviceDetailEvidence(
-                IdentifierUdid: identifier,
+                Udid: identifier,
                 Name: name,
                 MarketingName: StringOrNull(hardware, "marketingName") ?? "",
                 ProductType: StringOrNull(hardware, "productType") ?? "",
@@ -383,7 +383,7 @@ internal static partial class MobileTargetParsers
             Name: name,
             TeamIdentifiers: StringList(values, "TeamIdentifier"),
             TeamName: FirstString(values, "TeamName"),
-            ApplicationIdentifierPrefix: StringList(values, "ApplicationIdentifierPrefix"),
+            ApplicationIdentifierPrefixes: StringList(values, "ApplicationIdentifierPrefix"),
             ApplicationIdentifier: EntitlementApplicationIdentifier(values),
             ProvisionedDevices: StringList(values, "ProvisionedDevices"),
             CertificateTeamIdentifiers: teams,
