@@ -15,6 +15,16 @@ namespace Telsaren.Studio.Views;
 
 public partial class NavigatorTabView : UserControl
 {
+    /// <summary>
+    /// Where an external drop lands. Node, project and folder path are each optional, and as a
+    /// record struct it compares by all four fields.
+    /// </summary>
+    internal readonly partial record struct ExternalDropDestination(
+        NavigatorNodeViewModel? Node,
+        TelsarenProject? Project,
+        string? FolderPath,
+        ExternalDropKind Kind);
+
     private async void OnDrop(object? sender, DragEventArgs e)
     {
         ClearDropHighlight();
