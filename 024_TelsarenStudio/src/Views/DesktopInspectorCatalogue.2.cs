@@ -61,21 +61,21 @@ namespace Telsaren.Studio.Views
                 // X and Y are rounded to 2 decimal places for display only. A stored 10.456 shows
                 // as 10.46, and whatever is typed is written back unrounded.
                 AddMultiNumericRow(Field("control.X", xLabel), controls, c => Math.Round(c.X, 2),
-                    (c, v) => c.X = v, "X", allowFloat: true, readOnly: allChildControls);
+                    (c, v) => c.X = v, "X", allowNegative: true, isEnabled: !allChildControls);
                 AddMultiNumericRow(Field("control.Y", yLabel), controls, c => Math.Round(c.Y, 2),
-                    (c, v) => c.Y = v, "Y", allowFloat: true, readOnly: allChildControls);
+                    (c, v) => c.Y = v, "Y", allowNegative: true, isEnabled: !allChildControls);
                 // For rich text labels the row shows the measured single-line text size rather
                 // than the stored Width. Editing the row still assigns to Width.
                 AddMultiNumericRow(Field("control.Width"), controls,
                     c => c.IsRichTextLabel() ? Math.Round(MeasureSingleLineTextWidth(c), 2) : Math.Round(c.Width, 2),
-                    (c, v) => c.Width = v, "Width", allowFloat: false,
-                    readOnly: allChildControls);
+                    (c, v) => c.Width = v, "Width", allowNegative: false,
+                    isEnabled: !allChildControls);
                 // Height follows the same rule as Width. Rich text labels show a measured
                 // single-line height.
                 AddMultiNumericRow(Field("control.Height"), controls,
                     c => c.IsRichTextLabel() ? Math.Round(MeasureSingleLineTextHeight(c), 2) : Math.Round(c.Height, 2),
-                    (c, v) => c.Height = v, "Height", allowFloat: false,
-                    readOnly: allChildControls);
+                    (c, v) => c.Height = v, "Height", allowNegative: false,
+                    isEnabled: !allChildControls);
                 // The locking widget sits inside the visual-only block, so a selection with any
                 // non-visual control gets no locking row.
                 AddMultiLockingWidget(controls);
@@ -105,13 +105,13 @@ namespace Telsaren.Studio.Views
                 AddSectionHeader("Caption");
                 AddMultiStringRow(Field("control.Caption"), controls, c => c.Caption, (c, v) => c.Caption = v);
                 AddMultiBoolRow(Field("control.ShowCaption"), controls, c => c.ShowCaption, (c, v) => c.ShowCaption = v);
-                AddMultiColourRow("CaptionColour", controls, caption: "CaptionColour");
+                AddMultiColourRow("CaptionColour", controls, propertyName: "CaptionColour");
                 AddSectionHeader("Border");
-                AddMultiColourRow("BorderColour", controls, caption: "BorderColour");
+                AddMultiColourRow("BorderColour", controls, propertyName: "BorderColour");
                 // GroupBox border thickness and corner radius are capped at 512. The markdown
                 // viewer allows up to int.MaxValue for the same properties.
-                AddMultiBoundedIntegerRow(Field("control.BorderThickness"), controls, c => c.BorderThickness, (c, v) => c.BorderThickness = v, minimum: 0, maximum: 512);
-                AddMultiBoundedIntegerRow(Field("control.CornerRadius"), controls, c => c.CornerRadius, (c, v) => c.CornerRadius = v, minimum: 0, maximum: 512);
+                AddMultiBoundedIntegerRow(Field("control.BorderThickness"), controls, c => c.BorderThickness, (c, v) => c.BorderThickness = v, min: 0, max: 512);
+                AddMultiBoundedIntegerRow(Field("control.CornerRadius"), controls, c => c.CornerRadius, (c, v) => c.CornerRadius = v, min: 0, max: 512);
                 AddMultiBoolRow(Field("control.ClipContents"), controls, c => c.ClipContents, (c, v) => c.ClipContents = v);
             }
 
@@ -120,7 +120,7 @@ namespace Telsaren.Studio.Views
             if (controlType == "ContainerControl")
             {
                 AddSectionHeader("ContainerControl");
-                AddMultiColourRow("BackgroundColour", controls, caption: "BackgroundColour");
+                AddMultiColourRow("BackgroundColour", controls, propertyName: "BackgroundColour");
                 AddMultiBoolRow(Field("control.ClipContents"), controls, c => c.ClipContents, (c, v) => c.ClipContents = v);
             }
 
@@ -196,7 +196,7 @@ namespace Telsaren.Studio.Views
                     AddMultiBoundedIntegerRow(Field("control.MaximumCharactersAllowed"), controls,
                         c => c.MaximumCharactersAllowed,
                         (c, v) => c.MaximumCharactersAllowed = v,
-                        minimum: 0, maximum: int.MaxValue, minimumHint: "0 = unlimited");
+                        min: 0, max: int.MaxValue, singleValueWatermark: "0 = unlimited");
                     AddMultiComboRow(Field("control.TextAlignment"), controls,
                         c => ControlInspectorView.FormatTextAlignment(c.TextAlignment),
                         Field("control.TextAlignment").Choices.ToArray(),
@@ -245,9 +245,9 @@ namespace Telsaren.Studio.Views
                     AddMultiBoolRow(Field("control.ParseOnComma"), controls, c => c.ParseOnComma, (c, v) => c.ParseOnComma = v);
                     AddMultiBoolRow(Field("control.AllowDuplicates"), controls, c => c.AllowDuplicates, (c, v) => c.AllowDuplicates = v);
                     AddMultiBoundedIntegerRow(Field("control.MaximumTags"), controls, c => c.MaximumTags, (c, v) => c.MaximumTags = v,
-                        minimum: 0, maximum: int.MaxValue, minimumHint: "0 = unlimited");
+                        min: 0, max: int.MaxValue, singleValueWatermark: "0 = unlimited");
                     AddMultiBoundedIntegerRow(Field("control.SuggestionMinimumLength"), controls, c => c.SuggestionMinimumLength, (c, v) => c.SuggestionMinimumLength = v,
-                        minimum: 0, maximum: int.MaxValue, minimumHint: "Characters before suggestions");
+                        min: 0, max: int.MaxValue, singleValueWatermark: "Characters before suggestions");
                     AddDesignerColourRow("TagBackgroundColour", controls, "TagBackgroundColour");
                     AddDesignerColourRow("TagTextColour", controls, "TagTextColour");
                 }
@@ -277,9 +277,9 @@ namespace Telsaren.Studio.Views
                 AddMultiBoolRow(Field("control.HasBorder"), controls, c => c.HasBorder, (c, v) => c.HasBorder = v);
                 // Padding, border thickness and corner radius for markdown accept any non-negative
                 // int.
-                AddMultiBoundedIntegerRow(Field("control.Padding"), controls, c => c.Padding, (c, v) => c.Padding = v, minimum: 0, maximum: int.MaxValue);
-                AddMultiBoundedIntegerRow(Field("control.BorderThickness"), controls, c => c.BorderThickness, (c, v) => c.BorderThickness = v, minimum: 0, maximum: int.MaxValue);
-                AddMultiBoundedIntegerRow(Field("control.CornerRadius"), controls, c => c.CornerRadius, (c, v) => c.CornerRadius = v, minimum: 0, maximum: int.MaxValue);
+                AddMultiBoundedIntegerRow(Field("control.Padding"), controls, c => c.Padding, (c, v) => c.Padding = v, min: 0, max: int.MaxValue);
+                AddMultiBoundedIntegerRow(Field("control.BorderThickness"), controls, c => c.BorderThickness, (c, v) => c.BorderThickness = v, min: 0, max: int.MaxValue);
+                AddMultiBoundedIntegerRow(Field("control.CornerRadius"), controls, c => c.CornerRadius, (c, v) => c.CornerRadius = v, min: 0, max: int.MaxValue);
                 AddSectionHeader("Typography");
                 // BaseFontSize and CodeFontSize share one coercion rule, and the four heading
                 // scales share another.
@@ -356,7 +356,7 @@ namespace Telsaren.Studio.Views
                     validator: ControlInspectorView.CoerceNumericTextFieldIncrement);
                 // DecimalPlaces is bounded to 0 through 15.
                 AddMultiBoundedIntegerRow(Field("control.DecimalPlaces"), controls, c => c.DecimalPlaces, (c, v) => c.DecimalPlaces = v,
-                    minimum: 0, maximum: 15);
+                    min: 0, max: 15);
                 AddMultiBoolRow(Field("control.UseGroupingSeparators"), controls,
                     c => c.UseGroupingSeparators, (c, v) => c.UseGroupingSeparators = v);
                 AddMultiBoolRow(Field("control.HasUpDownButtons"), controls,
@@ -387,8 +387,8 @@ namespace Telsaren.Studio.Views
                 if (controlType == "ProgressBar")
                 {
                     AddMultiBoolRow(Field("control.Indeterminate"), controls, c => c.Indeterminate, (c, v) => c.Indeterminate = v);
-                    AddMultiColourRow("BackgroundColour", controls, caption: "BackgroundColour");
-                    AddMultiColourRow("FillColour", controls, caption: "FillColour");
+                    AddMultiColourRow("BackgroundColour", controls, propertyName: "BackgroundColour");
+                    AddMultiColourRow("FillColour", controls, propertyName: "FillColour");
                 }
                 if (controlType == "Slider")
                 {
@@ -453,11 +453,11 @@ namespace Telsaren.Studio.Views
             if (controlType == "GameCanvas")
             {
                 AddSectionHeader("GameCanvas");
-                AddMultiColourRow("BackColour", controls, caption: "BackColour");
+                AddMultiColourRow("BackColour", controls, propertyName: "BackColour");
                 // FrameRate and the similar numeric rows below are read-only. Their setters are
                 // passed but are not reached from the inspector.
                 AddMultiNumericRow(Field("control.FrameRate"), controls, c => c.FrameRate, (c, v) => c.FrameRate = v,
-                    allowFloat: false, readOnly: true);
+                    allowNegative: false, isEnabled: false);
             }
             if (controlType == "AudioPlayer")
             {
@@ -476,22 +476,22 @@ namespace Telsaren.Studio.Views
             {
                 AddSectionHeader("ScrollBox");
                 AddMultiNumericRow(Field("control.ContentWidth"), controls, c => c.ContentWidth, (c, v) => c.ContentWidth = v,
-                    allowFloat: false, readOnly: true);
+                    allowNegative: false, isEnabled: false);
                 AddMultiNumericRow(Field("control.ContentHeight"), controls, c => c.ContentHeight, (c, v) => c.ContentHeight = v,
-                    allowFloat: false, readOnly: true);
+                    allowNegative: false, isEnabled: false);
                 AddMultiBoolRow(Field("control.HasHorizontalScrollbar"), controls,
                     c => c.HasHorizontalScrollbar, (c, v) => c.HasHorizontalScrollbar = v);
                 AddMultiBoolRow(Field("control.HasVerticalScrollbar"), controls,
                     c => c.HasVerticalScrollbar, (c, v) => c.HasVerticalScrollbar = v);
                 AddMultiBoolRow(Field("control.HideUnneededScrollbars"), controls,
                     c => c.HideUnneededScrollbars, (c, v) => c.HideUnneededScrollbars = v);
-                AddMultiColourRow("BackgroundColour", controls, caption: "BackgroundColour");
+                AddMultiColourRow("BackgroundColour", controls, propertyName: "BackgroundColour");
             }
             if (controlType == "Timer")
             {
                 AddSectionHeader("Timer");
                 AddMultiNumericRow(Field("control.TimerInterval"), controls, c => c.TimerInterval, (c, v) => c.TimerInterval = v,
-                    allowFloat: false, readOnly: true);
+                    allowNegative: false, isEnabled: false);
                 AddMultiBoolRow(Field("control.StartsAutomatically"), controls,
                     c => c.StartsAutomatically, (c, v) => c.StartsAutomatically = v);
             }
@@ -511,7 +511,7 @@ namespace Telsaren.Studio.Views
                 AddMultiBoundedIntegerRow(Field("control.MinuteIncrement"), controls,
                     c => c.MinuteIncrement,
                     (c, v) => c.MinuteIncrement = v,
-                    minimum: 1, maximum: 59);
+                    min: 1, max: 59);
             }
 
             if (controlType == "DateTimePicker")
@@ -556,7 +556,7 @@ namespace Telsaren.Studio.Views
                 AddMultiBoundedIntegerRow(Field("control.CalendarFirstDayOfWeek"), controls,
                     c => c.CalendarFirstDayOfWeek,
                     (c, v) => c.CalendarFirstDayOfWeek = v,
-                    minimum: 0, maximum: 6);
+                    min: 0, max: 6);
                 AddMultiBoolRow(Field("control.CalendarShowWeekends"), controls,
                     c => c.CalendarShowWeekends,
                     (c, v) => c.CalendarShowWeekends = v);
@@ -566,16 +566,16 @@ namespace Telsaren.Studio.Views
                 AddMultiBoundedIntegerRow(Field("control.CalendarWorkDayStartHour"), controls,
                     c => c.CalendarWorkDayStartHour,
                     (c, v) => c.CalendarWorkDayStartHour = v,
-                    minimum: 0, maximum: 23);
+                    min: 0, max: 23);
                 AddMultiBoundedIntegerRow(Field("control.CalendarWorkDayEndHour"), controls,
                     c => c.CalendarWorkDayEndHour,
                     (c, v) => c.CalendarWorkDayEndHour = v,
-                    minimum: 1, maximum: 24);
+                    min: 1, max: 24);
                 // Time slots run from 1 minute up to 1440, which is one whole day.
                 AddMultiBoundedIntegerRow(Field("control.CalendarTimeSlotMinutes"), controls,
                     c => c.CalendarTimeSlotMinutes,
                     (c, v) => c.CalendarTimeSlotMinutes = v,
-                    minimum: 1, maximum: 1440);
+                    min: 1, max: 1440);
                 AddMultiBoolRow(Field("control.CalendarIsTodayHighlighted"), controls,
                     c => c.CalendarIsTodayHighlighted,
                     (c, v) => c.CalendarIsTodayHighlighted = v);
@@ -613,7 +613,7 @@ namespace Telsaren.Studio.Views
             if (controlType == "Chart")
             {
                 AddSectionHeader("Chart");
-                AddMultiColourRow("BackgroundColour", controls, caption: "BackgroundColour");
+                AddMultiColourRow("BackgroundColour", controls, propertyName: "BackgroundColour");
                 // The Chart backdrop follows the same shared-value rule as Canvas. When the assets
                 // differ it shows empty, and choosing an entry sets every chart.
                 var chartBackdrops = controls.Select(c => c.BackdropImageAsset).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
@@ -670,7 +670,7 @@ namespace Telsaren.Studio.Views
                 AddMultiComboRow(Field("control.ShapeType"), controls, c => c.ShapeType, DesignerControlViewModel.ShapeTypeNames, (c, v) => c.ShapeType = v);
                 // The caption ShapeFillColour differs from the property key FillColour. The key
                 // names the property and the caption labels the row.
-                AddMultiColourRow("FillColour", controls, caption: "ShapeFillColour");
+                AddMultiColourRow("FillColour", controls, propertyName: "ShapeFillColour");
                 AddMultiShapeBorderColourRow(controls);
                 AddMultiDoubleRow(Field("control.ShapeBorderThickness"), controls, c => c.ShapeBorderThickness, (c, v) => c.ShapeBorderThickness = v,
                     validator: ControlInspectorView.CoerceShapeBorderThickness);
@@ -681,7 +681,7 @@ namespace Telsaren.Studio.Views
             {
                 AddSectionHeader("Spinner");
                 AddMultiBoolRow(Field("control.SpinnerActive"), controls, c => c.SpinnerActive, (c, v) => c.SpinnerActive = v);
-                AddMultiColourRow("Colour", controls, caption: "SpinnerColour");
+                AddMultiColourRow("Colour", controls, propertyName: "SpinnerColour");
             }
             if (controlType == "ImageViewer")
             {
@@ -709,8 +709,8 @@ namespace Telsaren.Studio.Views
             {
                 AddSectionHeader("ListBox");
                 AddMultiStringRow(Field("control.ColumnWidths"), controls, c => c.ColumnWidths, (c, v) => c.ColumnWidths = v);
-                AddMultiNumericRow(Field("control.RowHeight"), controls, c => c.RowHeight, (c, v) => c.RowHeight = v, allowFloat: false, readOnly: true);
-                AddMultiNumericRow(Field("control.HeaderHeight"), controls, c => c.HeaderHeight, (c, v) => c.HeaderHeight = v, allowFloat: false, readOnly: true);
+                AddMultiNumericRow(Field("control.RowHeight"), controls, c => c.RowHeight, (c, v) => c.RowHeight = v, allowNegative: false, isEnabled: false);
+                AddMultiNumericRow(Field("control.HeaderHeight"), controls, c => c.HeaderHeight, (c, v) => c.HeaderHeight = v, allowNegative: false, isEnabled: false);
                 AddMultiBoolRow(Field("control.HasBorder"), controls, c => c.HasBorder, (c, v) => c.HasBorder = v);
                 AddMultiBoolRow(Field("control.HasHeaders"), controls, c => c.HasHeaders, (c, v) => c.HasHeaders = v);
                 AddMultiBoolRow(Field("control.GridLinesVisible"), controls, c => c.GridLinesVisible, (c, v) => c.GridLinesVisible = v);
@@ -738,7 +738,7 @@ namespace Telsaren.Studio.Views
             {
                 AddSectionHeader("TreeView");
                 AddMultiNumericRow(Field("control.RowHeight"), controls, c => c.RowHeight, (c, v) => c.RowHeight = v,
-                    allowFloat: false, readOnly: true);
+                    allowNegative: false, isEnabled: false);
                 AddMultiComboRow(Field("control.SelectionMode"), controls, c => c.SelectionMode,
                     Field("control.SelectionMode").Choices.ToArray(),
                     (c, v) => c.SelectionMode = v);
@@ -754,7 +754,7 @@ namespace Telsaren.Studio.Views
                     (c, v) => c.TabOverflowMode = v);
                 AddMultiBoolRow(Field("control.ShowCloseButtons"), controls, c => c.ShowCloseButtons, (c, v) => c.ShowCloseButtons = v);
                 AddMultiNumericRow(Field("control.SelectedTabIndex"), controls, c => c.SelectedTabIndex, (c, v) => c.SelectedTabIndex = v,
-                    allowFloat: false, readOnly: true);
+                    allowNegative: false, isEnabled: false);
                 // An empty tab font size falls back to appearance. It is coerced with an extra
                 // argument of 72.0.
                 AddMultiDoubleRow(Field("control.TabFontSize"), controls,
@@ -766,22 +766,22 @@ namespace Telsaren.Studio.Views
                 AddMultiBoolRow(Field("control.HasBorder"), controls, c => c.HasBorder, (c, v) => c.HasBorder = v);
                 // The setter narrows the value to int, but the row is read-only.
                 AddMultiNumericRow(Field("control.BorderThickness"), controls,
-                    c => c.BorderThickness, (c, v) => c.BorderThickness = (int)v, allowFloat: false, readOnly: true);
-                AddMultiColourRow("BorderColour", controls, caption: "BorderColour");
+                    c => c.BorderThickness, (c, v) => c.BorderThickness = (int)v, allowNegative: false, isEnabled: false);
+                AddMultiColourRow("BorderColour", controls, propertyName: "BorderColour");
             }
             if (controlType == "PagePanel")
             {
                 AddSectionHeader("PagePanel");
                 AddMultiNumericRow(Field("control.SelectedPanelIndex"), controls, c => c.SelectedPanelIndex, (c, v) => c.SelectedPanelIndex = v,
-                    allowFloat: false, readOnly: true);
+                    allowNegative: false, isEnabled: false);
             }
             if (controlType == "RadioButtonGroup")
             {
                 AddSectionHeader("RadioButtonGroup");
                 AddMultiNumericRow(Field("control.RowHeight"), controls, c => c.RowHeight, (c, v) => c.RowHeight = v,
-                    allowFloat: false, readOnly: true);
+                    allowNegative: false, isEnabled: false);
                 AddMultiNumericRow(Field("control.RowSpacing"), controls, c => c.RowSpacing, (c, v) => c.RowSpacing = v,
-                    allowFloat: false, readOnly: true);
+                    allowNegative: false, isEnabled: false);
                 AddMultiComboRow(Field("control.Orientation"), controls, c => c.Orientation,
                     Field("control.Orientation").Choices.ToArray(),
                     (c, v) => c.Orientation = v);
@@ -794,8 +794,8 @@ namespace Telsaren.Studio.Views
                 // SelectedRowIndex allows floats but is read-only, so it only displays a value.
                 AddMultiNumericRow(Field("control.SelectedRowIndex"), controls, c => c.SelectedRowIndex,
                     (c, v) => c.SelectedRowIndex = v,
-                    caption: "SelectedRowIndex",
-                    allowFloat: true, readOnly: true);
+                    livePropertyName: "SelectedRowIndex",
+                    allowNegative: true, isEnabled: false);
             }
             } // end single-type aggregate
 

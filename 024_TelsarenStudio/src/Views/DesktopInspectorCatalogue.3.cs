@@ -83,9 +83,9 @@ internal sealed partial class DesktopInspectorCatalogue
                 controls,
                 c => c.IconSize,
                 (c, v) => c.IconSize = v,
-                placeholder: "16.0",
-                helpText: "Logical units used for both Picture and SystemSymbol content. Pictures keep their aspect ratio. Default: 16.",
-                validate: DesignerControlViewModel.ValidateButtonIconSize);
+                watermark: "16.0",
+                tooltip: "Logical units used for both Picture and SystemSymbol content. Pictures keep their aspect ratio. Default: 16.",
+                validator: DesignerControlViewModel.ValidateButtonIconSize);
         }
 
         if (supportsCheckedState)
@@ -123,9 +123,9 @@ internal sealed partial class DesktopInspectorCatalogue
                 controls,
                 c => c.MaximumCharactersAllowed,
                 (c, v) => c.MaximumCharactersAllowed = v,
-                minimum: 0,
-                maximum: int.MaxValue,
-                help: "0 = unlimited");
+                min: 0,
+                max: int.MaxValue,
+                singleValueWatermark: "0 = unlimited");
         }
 
         if (supportsHorizontalAlignment)
@@ -260,13 +260,13 @@ internal sealed partial class DesktopInspectorCatalogue
         // The radial gauge allows 4096 characters for its text fields; the meter bar allows 1024.
         AddMultiDoubleRow(Field("control.GaugeStartAngle"), controls, c => c.GaugeStartAngle,
             (c, v) => c.GaugeStartAngle = v,
-            normalise: value => ((value % 360.0) + 360.0) % 360.0);
+            valueCoercer: value => ((value % 360.0) + 360.0) % 360.0);
         AddMultiDoubleRow(Field("control.GaugeSweepAngle"), controls, c => c.GaugeSweepAngle,
             (c, v) => c.GaugeSweepAngle = v,
-            normalise: value => Math.Clamp(value, 0.0, 360.0));
+            valueCoercer: value => Math.Clamp(value, 0.0, 360.0));
         AddMultiDoubleRow(Field("control.GaugeThickness"), controls, c => c.GaugeThickness,
             (c, v) => c.GaugeThickness = v,
-            normalise: value => Math.Max(0.1, value));
+            valueCoercer: value => Math.Max(0.1, value));
         AddMultiBoolRow(Field("control.GaugeShowValue"), controls, c => c.GaugeShowValue,
             (c, v) => c.GaugeShowValue = v);
         AddMultiStringRow(Field("control.GaugeValueText"), controls, c => c.GaugeValueText,
@@ -281,7 +281,7 @@ internal sealed partial class DesktopInspectorCatalogue
         AddMultiStringRow(Field("control.GaugeThresholds"), controls, c => c.GaugeThresholds,
             (c, v) => c.GaugeThresholds = RangeColourRules.Parse(v).Text,
             true, 8192,
-            validate: text =>
+            validator: text =>
             {
                 // Returns null when the text parses and the RuntimeError message when it does not;
                 // any other exception type is not caught here and propagates.
@@ -320,7 +320,7 @@ internal sealed partial class DesktopInspectorCatalogue
             (c, v) => c.MeterSegmented = v);
         AddMultiDoubleRow(Field("control.GaugeThickness"), controls, c => c.GaugeThickness,
             (c, v) => c.GaugeThickness = v,
-            normalise: value => Math.Max(0.1, value));
+            valueCoercer: value => Math.Max(0.1, value));
         AddMultiBoolRow(Field("control.GaugeShowValue"), controls, c => c.GaugeShowValue,
             (c, v) => c.GaugeShowValue = v);
         AddMultiStringRow(Field("control.GaugeValueText"), controls, c => c.GaugeValueText,
@@ -329,10 +329,10 @@ internal sealed partial class DesktopInspectorCatalogue
         AddMultiStringRow(Field("control.GaugeCaption"), controls, c => c.GaugeCaption,
             (c, v) => c.GaugeCaption = v,
             false, 1024);
-        // Two collection editors are added, the first with tickSource false and the second with
-        // tickSource true.
-        AddMeterCollectionEditor(controls, tickSource: false);
-        AddMeterCollectionEditor(controls, tickSource: true);
+        // Two collection editors are added, the first for the thresholds and the second for the
+        // ticks.
+        AddMeterCollectionEditor(controls, thresholds: true);
+        AddMeterCollectionEditor(controls, thresholds: false);
         AddGaugeColourRow("FillColour", controls, c => c.GaugeFillColour, (c, v) => c.GaugeFillColour = v, ThemeColourRole.Accent);
         AddGaugeColourRow("TrackColour", controls, c => c.GaugeTrackColour, (c, v) => c.GaugeTrackColour = v, ThemeColourRole.Track);
         AddGaugeColourRow("TextColour", controls, c => c.GaugeTextColour, (c, v) => c.GaugeTextColour = v, ThemeColourRole.LabelText);

@@ -158,7 +158,7 @@ internal sealed partial class DesktopInspectorCatalogue
             new DesktopInspectorEditorBinding<BoolRowArguments>(
                 nameof(AddBoolRow),
                 new BoolRowArguments(field.Label, value, setter)),
-            modelMember: field.ModelMember);
+            member: field.ModelMember);
     }
 
     private void AddBoundedIntegerRow(
@@ -176,7 +176,7 @@ internal sealed partial class DesktopInspectorCatalogue
             new DesktopInspectorEditorBinding<BoundedIntegerRowArguments>(
                 nameof(AddBoundedIntegerRow),
                 new BoundedIntegerRowArguments(field.Label, value, min, max, setter, livePropertyName)),
-            modelMember: field.ModelMember);
+            member: field.ModelMember);
     }
 
     /// <summary>
@@ -200,7 +200,7 @@ internal sealed partial class DesktopInspectorCatalogue
             new DesktopInspectorEditorBinding<BoundedIntegerRowArgumentsHint>(
                 nameof(AddBoundedIntegerRow) + ".Hint",
                 new BoundedIntegerRowArgumentsHint(field.Label, value, watermark, min, max, setter, livePropertyName)),
-            modelMember: field.ModelMember);
+            member: field.ModelMember);
     }
 
     /// <summary>
@@ -248,7 +248,7 @@ internal sealed partial class DesktopInspectorCatalogue
                     {
                         _subscribedVm?.ChangeDesignerButtonCornerRadius(controls, radius);
                     })),
-            modelMember: field.ModelMember,
+            member: field.ModelMember,
             toolTip: "Enter a whole number in logical pixels. Zero draws square corners.");
     }
 
@@ -299,8 +299,8 @@ internal sealed partial class DesktopInspectorCatalogue
             new DesktopInspectorEditorBinding<ComboRowArguments>(
                 nameof(AddComboRow),
                 new ComboRowArguments(field.Label, value, options, setter)),
-            modelMember: field.ModelMember,
-            options: options);
+            member: field.ModelMember,
+            choices: options);
     }
 
     private void AddCommandRow(string id, string label, string toolTip, System.Action action)
@@ -350,7 +350,7 @@ internal sealed partial class DesktopInspectorCatalogue
             new DesktopInspectorEditorBinding<DateRowArguments>(
                 nameof(AddDateRow),
                 new DateRowArguments(field.Label, isoDate, setter)),
-            modelMember: field.ModelMember);
+            member: field.ModelMember);
     }
 
     /// <summary>
@@ -383,7 +383,7 @@ internal sealed partial class DesktopInspectorCatalogue
                     pickerShowsComponents,
                     pickerToolTipMode,
                     labelColumnWidth)),
-            modelMember: propertyName);
+            member: propertyName);
     }
 
     private void AddDesignerSuperRow(DesignerControlViewModel control)
@@ -420,7 +420,7 @@ internal sealed partial class DesktopInspectorCatalogue
                     tooltip,
                     valueCoercer,
                     validator)),
-            modelMember: field.ModelMember,
+            member: field.ModelMember,
             toolTip: tooltip);
     }
 
@@ -433,7 +433,7 @@ internal sealed partial class DesktopInspectorCatalogue
             new DesktopInspectorEditorBinding<FontNameRowArguments>(
                 nameof(AddFontNameRow),
                 new FontNameRowArguments(field.Label, value, setter, mixed)),
-            modelMember: field.ModelMember);
+            member: field.ModelMember);
     }
 
     private void AddHintRow(string text)
@@ -470,7 +470,7 @@ internal sealed partial class DesktopInspectorCatalogue
                     propertyName,
                     getter,
                     setter)),
-            modelMember: propertyName);
+            member: propertyName);
     }
 
     private void AddLabelTextColourRow(DesignerControlViewModel control)
@@ -508,7 +508,7 @@ internal sealed partial class DesktopInspectorCatalogue
             new DesktopInspectorEditorBinding<LocaleRowArguments>(
                 nameof(AddLocaleRow),
                 new LocaleRowArguments(field.Label, value, setter, mixed)),
-            modelMember: field.ModelMember);
+            member: field.ModelMember);
     }
 
     private void AddLockingWidget(DesignerControlViewModel control)
@@ -602,7 +602,7 @@ internal sealed partial class DesktopInspectorCatalogue
             new DesktopInspectorEditorBinding<MultiBoolRowArguments>(
                 nameof(AddMultiBoolRow),
                 new MultiBoolRowArguments(field.Label, controls, getter, setter, commitWithUndo)),
-            modelMember: field.ModelMember);
+            member: field.ModelMember);
     }
 
     private void AddMultiBoundedIntegerRow(
@@ -628,7 +628,7 @@ internal sealed partial class DesktopInspectorCatalogue
                     min,
                     max,
                     singleValueWatermark)),
-            modelMember: field.ModelMember);
+            member: field.ModelMember);
     }
 
     /// <summary>
@@ -663,7 +663,7 @@ internal sealed partial class DesktopInspectorCatalogue
                     pickerToolTipMode,
                     labelColumnWidth,
                     modelMember)),
-            modelMember: modelMember);
+            member: modelMember);
     }
 
     /// <summary>
@@ -684,8 +684,8 @@ internal sealed partial class DesktopInspectorCatalogue
             new DesktopInspectorEditorBinding<MultiComboRowArguments>(
                 nameof(AddMultiComboRow),
                 new MultiComboRowArguments(field.Label, controls, getter, options, setter)),
-            modelMember: field.ModelMember,
-            options: options);
+            member: field.ModelMember,
+            choices: options);
     }
 
     private void AddMultiDateRow(
@@ -701,6 +701,6 @@ internal sealed partial class DesktopInspectorCatalogue
             new DesktopInspectorEditorBinding<MultiDateRowArguments>(
                 nameof(AddMultiDateRow),
                 new MultiDateRowArguments(field.Label, controls, getter, setter)),
-            modelMember: field.ModelMember);
+            member: field.ModelMember);
     }
 }

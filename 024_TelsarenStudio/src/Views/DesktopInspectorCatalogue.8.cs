@@ -94,7 +94,7 @@ internal sealed partial class DesktopInspectorCatalogue
 
         internal void SetTimerInterval(double v)
         {
-            int old = c.TimerInterval;
+            var old = c.TimerInterval;
             // The double is truncated to an int and held at 1 or more, so 0.7 becomes 1 and 250.9
             // becomes 250.
             int interval = Math.Max(1, (int)v);
@@ -507,9 +507,9 @@ internal sealed partial class DesktopInspectorCatalogue
             // The state captures the old count and selection before anything is changed, because
             // the undo step restores them from this snapshot. The new count is held to 1..99, so 0
             // becomes 1 and 150 becomes 99.
-            var state = new ss
+            var state = new PanelCountUndo
             {
-                jrq = this,
+                scope = this,
                 newCount = Math.Clamp(v, 1, 99),
                 oldCount = c.InitialPanelCount,
                 oldSelected = c.SelectedPanelIndex
@@ -518,8 +518,8 @@ internal sealed partial class DesktopInspectorCatalogue
             // moved onto a lower panel. With no subscribed view model the map is empty and no
             // child is touched.
             state.childOldIndexes = jhq._subscribedVm?.DesignerControls
-                .Where(jhr ??= IsChildOfControl)
-                .ToDictionary(qu.hlx ??= qu.hjj.ije, qu.hly ??= qu.hjj.ijf)
+                .Where(IsChildOfControl)
+                .ToDictionary(child => child, child => child.ParentTabIndex)
                 ?? new Dictionary<DesignerControlViewModel, int>();
             // The count is written before the selection and children are clamped, since both
             // checks compare against the new count.
@@ -546,13 +546,13 @@ internal sealed partial class DesktopInspectorCatalogue
             {
                 // The redo values are read after clamping, so redo brings back the clamped
                 // selection and child indexes, not the raw input.
-                var redo = new st
+                var redo = new PanelCountRedo
                 {
-                    jrs = state,
+                    undo = state,
                     redoSelected = c.SelectedPanelIndex,
-                    childRedoIndexes = state.childOldIndexes.Keys.ToDictionary(qu.hlz ??= qu.hjj.ijg, qu.hma ??= qu.hjj.ijh)
+                    childRedoIndexes = state.childOldIndexes.Keys.ToDictionary(child => child, child => child.ParentTabIndex)
                 };
-                jhq._subscribedVm?.PushPropertyUndoAction(redo.jrs.jrr, redo.jrt);
+                jhq._subscribedVm?.PushPropertyUndoAction(redo.undo.Undo, redo.Redo);
                 // The inspector is rebuilt only after a real change, because the number of panels
                 // shown has changed.
                 jhq._view.RebuildInspector();

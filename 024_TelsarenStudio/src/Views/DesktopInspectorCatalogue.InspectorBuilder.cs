@@ -32,7 +32,7 @@ internal sealed partial class DesktopInspectorCatalogue
             : $"{control.ControlType} ({control.BaseControlType})");
 
         AddSectionHeader("Identity");
-        AddStringRow(Field("control.Name"), control.Name, value => Setter(child => child.Name = value), multiline: false, accessibleName: "Name");
+        AddStringRow(Field("control.Name"), control.Name, value => Setter(child => child.Name = value), multiline: false, livePropertyName: "Name");
         // The designer super row is offered only for visual controls that are not components.
         if (!control.IsNonVisual && !control.IsComponent)
             AddDesignerSuperRow(control);
@@ -86,8 +86,8 @@ internal sealed partial class DesktopInspectorCatalogue
             var xLabel = control.IsHostedChild ? "Left in Parent" : "Left";
             var yLabel = control.IsHostedChild ? "Top in Parent" : "Top";
             AddSectionHeader("Positioning");
-            AddNumericRow(Field("control.X", xLabel), control.X, value => Setter(child => child.X = value), "X", canStep: true, enabled: !control.IsLocked);
-            AddNumericRow(Field("control.Y", yLabel), control.Y, value => Setter(child => child.Y = value), "Y", canStep: true, enabled: !control.IsLocked);
+            AddNumericRow(Field("control.X", xLabel), control.X, value => Setter(child => child.X = value), "X", allowNegative: true, isEnabled: !control.IsLocked);
+            AddNumericRow(Field("control.Y", yLabel), control.Y, value => Setter(child => child.Y = value), "Y", allowNegative: true, isEnabled: !control.IsLocked);
             // With no view model subscribed, an empty collection is passed, so the window-relative
             // rows are driven purely by what TryGetWindowPosition can resolve without other
             // controls. The two rows appear only when it reports success.
@@ -96,8 +96,8 @@ internal sealed partial class DesktopInspectorCatalogue
                 AddReadOnlyRow("host.window-left", "Window Left", ControlInspectorView.FormatCoordinate(windowLeft));
                 AddReadOnlyRow("host.window-top", "Window Top", ControlInspectorView.FormatCoordinate(windowTop));
             }
-            AddNumericRow(Field("control.Width"), control.Width, value => Setter(child => child.Width = value), "Width", enabled: !control.IsLocked);
-            AddNumericRow(Field("control.Height"), control.Height, value => Setter(child => child.Height = value), "Height", enabled: !control.IsLocked);
+            AddNumericRow(Field("control.Width"), control.Width, value => Setter(child => child.Width = value), "Width", isEnabled: !control.IsLocked);
+            AddNumericRow(Field("control.Height"), control.Height, value => Setter(child => child.Height = value), "Height", isEnabled: !control.IsLocked);
             AddLockingWidget(control);
         }
 
@@ -178,12 +178,11 @@ internal sealed partial class DesktopInspectorCatalogue
                 AddComboRow(Field("control.SymbolPosition"), control.SymbolPosition, Field("control.SymbolPosition").Choices.ToArray(), value => Setter(child => child.SymbolPosition = value));
                 AddDoubleRow(Field("control.IconSize"), control.IconSize, value => Setter(child => child.IconSize = value), "16.0", "Logical units used for both Picture and SystemSymbol content. Pictures keep their aspect ratio. Default: 16.", null, DesignerControlViewModel.ValidateButtonIconSize);
                 AddButtonBackgroundColourRow(control);
-                // These two toggles write with markOwned: true. The colour rows above them are
-                // separate helpers, and the toggle decides whether the chosen colour is used at
+                // The colour rows above these two toggles are separate helpers, and the toggle decides whether the chosen colour is used at
                 // all.
-                AddBoolRow(Field("control.HasBackgroundColour"), control.HasBackgroundColour, value => Setter(child => { child.HasBackgroundColour = value; }, markOwned: true));
+                AddBoolRow(Field("control.HasBackgroundColour"), control.HasBackgroundColour, value => Setter(child => { child.HasBackgroundColour = value; });
                 AddButtonTextColourRow(control);
-                AddBoolRow(Field("control.HasTextColour"), control.HasTextColour, value => Setter(child => { child.HasTextColour = value; }, markOwned: true));
+                AddBoolRow(Field("control.HasTextColour"), control.HasTextColour, value => Setter(child => { child.HasTextColour = value; });
             }
 
             if (baseType is "TextField" or "TextArea" or "SearchField" or "TagField")
@@ -633,7 +632,7 @@ internal sealed partial class DesktopInspectorCatalogue
             AddRowListEditor(control);
             // If the entered text cannot be used, the fallback restores the control's current
             // SelectedRowIndex.
-            AddNumericRow(Field("control.SelectedRowIndex"), control.SelectedRowIndex, value => Setter(child => child.SelectedRowIndex = value), "SelectedRowIndex", canStep: true, enabled: true, fallback: () => control.SelectedRowIndex);
+            AddNumericRow(Field("control.SelectedRowIndex"), control.SelectedRowIndex, value => Setter(child => child.SelectedRowIndex = value), "SelectedRowIndex", allowNegative: true, isEnabled: true, valueReader: () => control.SelectedRowIndex);
         }
 
         if (baseType == "SegmentedButton")
@@ -659,7 +658,7 @@ internal sealed partial class DesktopInspectorCatalogue
         {
             AddSectionHeader("Rows");
             AddRowListEditor(control);
-            AddNumericRow(Field("control.SelectedRowIndex"), control.SelectedRowIndex, value => Setter(child => child.SelectedRowIndex = value), "SelectedRowIndex", canStep: true, enabled: true, fallback: () => control.SelectedRowIndex);
+            AddNumericRow(Field("control.SelectedRowIndex"), control.SelectedRowIndex, value => Setter(child => child.SelectedRowIndex = value), "SelectedRowIndex", allowNegative: true, isEnabled: true, valueReader: () => control.SelectedRowIndex);
         }
 
         if (control.SupportsSelectionColours)
