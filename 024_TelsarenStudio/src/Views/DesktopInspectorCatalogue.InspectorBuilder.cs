@@ -180,9 +180,9 @@ internal sealed partial class DesktopInspectorCatalogue
                 AddButtonBackgroundColourRow(control);
                 // The colour rows above these two toggles are separate helpers, and the toggle decides whether the chosen colour is used at
                 // all.
-                AddBoolRow(Field("control.HasBackgroundColour"), control.HasBackgroundColour, value => Setter(child => { child.HasBackgroundColour = value; });
+                AddBoolRow(Field("control.HasBackgroundColour"), control.HasBackgroundColour, value => Setter(child => { child.HasBackgroundColour = value; }));
                 AddButtonTextColourRow(control);
-                AddBoolRow(Field("control.HasTextColour"), control.HasTextColour, value => Setter(child => { child.HasTextColour = value; });
+                AddBoolRow(Field("control.HasTextColour"), control.HasTextColour, value => Setter(child => { child.HasTextColour = value; }));
             }
 
             if (baseType is "TextField" or "TextArea" or "SearchField" or "TagField")
