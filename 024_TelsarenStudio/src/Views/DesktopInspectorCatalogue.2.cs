@@ -61,21 +61,21 @@ namespace Telsaren.Studio.Views
                 // X and Y are rounded to 2 decimal places for display only. A stored 10.456 shows
                 // as 10.46, and whatever is typed is written back unrounded.
                 AddMultiNumericRow(Field("control.X", xLabel), controls, c => Math.Round(c.X, 2),
-                    (c, v) => c.X = v, "X", allowFloat: true, readOnly: allChildControls);
+                    (c, v) => c.X = v, "X", allowNegative: true, isEnabled: !allChildControls);
                 AddMultiNumericRow(Field("control.Y", yLabel), controls, c => Math.Round(c.Y, 2),
-                    (c, v) => c.Y = v, "Y", allowFloat: true, readOnly: allChildControls);
+                    (c, v) => c.Y = v, "Y", allowNegative: true, isEnabled: !allChildControls);
                 // For rich text labels the row shows the measured single-line text size rather
                 // than the stored Width. Editing the row still assigns to Width.
                 AddMultiNumericRow(Field("control.Width"), controls,
                     c => c.IsRichTextLabel() ? Math.Round(MeasureSingleLineTextWidth(c), 2) : Math.Round(c.Width, 2),
-                    (c, v) => c.Width = v, "Width", allowFloat: false,
-                    readOnly: allChildControls);
+                    (c, v) => c.Width = v, "Width", allowNegative: false,
+                    isEnabled: !allChildControls);
                 // Height follows the same rule as Width. Rich text labels show a measured
                 // single-line height.
                 AddMultiNumericRow(Field("control.Height"), controls,
                     c => c.IsRichTextLabel() ? Math.Round(MeasureSingleLineTextHeight(c), 2) : Math.Round(c.Height, 2),
-                    (c, v) => c.Height = v, "Height", allowFloat: false,
-                    readOnly: allChildControls);
+                    (c, v) => c.Height = v, "Height", allowNegative: false,
+                    isEnabled: !allChildControls);
                 // The locking widget sits inside the visual-only block, so a selection with any
                 // non-visual control gets no locking row.
                 AddMultiLockingWidget(controls);
@@ -457,7 +457,7 @@ namespace Telsaren.Studio.Views
                 // FrameRate and the similar numeric rows below are read-only. Their setters are
                 // passed but are not reached from the inspector.
                 AddMultiNumericRow(Field("control.FrameRate"), controls, c => c.FrameRate, (c, v) => c.FrameRate = v,
-                    allowFloat: false, readOnly: true);
+                    allowNegative: false, isEnabled: false);
             }
             if (controlType == "AudioPlayer")
             {
@@ -476,9 +476,9 @@ namespace Telsaren.Studio.Views
             {
                 AddSectionHeader("ScrollBox");
                 AddMultiNumericRow(Field("control.ContentWidth"), controls, c => c.ContentWidth, (c, v) => c.ContentWidth = v,
-                    allowFloat: false, readOnly: true);
+                    allowNegative: false, isEnabled: false);
                 AddMultiNumericRow(Field("control.ContentHeight"), controls, c => c.ContentHeight, (c, v) => c.ContentHeight = v,
-                    allowFloat: false, readOnly: true);
+                    allowNegative: false, isEnabled: false);
                 AddMultiBoolRow(Field("control.HasHorizontalScrollbar"), controls,
                     c => c.HasHorizontalScrollbar, (c, v) => c.HasHorizontalScrollbar = v);
                 AddMultiBoolRow(Field("control.HasVerticalScrollbar"), controls,
@@ -491,7 +491,7 @@ namespace Telsaren.Studio.Views
             {
                 AddSectionHeader("Timer");
                 AddMultiNumericRow(Field("control.TimerInterval"), controls, c => c.TimerInterval, (c, v) => c.TimerInterval = v,
-                    allowFloat: false, readOnly: true);
+                    allowNegative: false, isEnabled: false);
                 AddMultiBoolRow(Field("control.StartsAutomatically"), controls,
                     c => c.StartsAutomatically, (c, v) => c.StartsAutomatically = v);
             }
@@ -709,8 +709,8 @@ namespace Telsaren.Studio.Views
             {
                 AddSectionHeader("ListBox");
                 AddMultiStringRow(Field("control.ColumnWidths"), controls, c => c.ColumnWidths, (c, v) => c.ColumnWidths = v);
-                AddMultiNumericRow(Field("control.RowHeight"), controls, c => c.RowHeight, (c, v) => c.RowHeight = v, allowFloat: false, readOnly: true);
-                AddMultiNumericRow(Field("control.HeaderHeight"), controls, c => c.HeaderHeight, (c, v) => c.HeaderHeight = v, allowFloat: false, readOnly: true);
+                AddMultiNumericRow(Field("control.RowHeight"), controls, c => c.RowHeight, (c, v) => c.RowHeight = v, allowNegative: false, isEnabled: false);
+                AddMultiNumericRow(Field("control.HeaderHeight"), controls, c => c.HeaderHeight, (c, v) => c.HeaderHeight = v, allowNegative: false, isEnabled: false);
                 AddMultiBoolRow(Field("control.HasBorder"), controls, c => c.HasBorder, (c, v) => c.HasBorder = v);
                 AddMultiBoolRow(Field("control.HasHeaders"), controls, c => c.HasHeaders, (c, v) => c.HasHeaders = v);
                 AddMultiBoolRow(Field("control.GridLinesVisible"), controls, c => c.GridLinesVisible, (c, v) => c.GridLinesVisible = v);
@@ -738,7 +738,7 @@ namespace Telsaren.Studio.Views
             {
                 AddSectionHeader("TreeView");
                 AddMultiNumericRow(Field("control.RowHeight"), controls, c => c.RowHeight, (c, v) => c.RowHeight = v,
-                    allowFloat: false, readOnly: true);
+                    allowNegative: false, isEnabled: false);
                 AddMultiComboRow(Field("control.SelectionMode"), controls, c => c.SelectionMode,
                     Field("control.SelectionMode").Choices.ToArray(),
                     (c, v) => c.SelectionMode = v);
@@ -754,7 +754,7 @@ namespace Telsaren.Studio.Views
                     (c, v) => c.TabOverflowMode = v);
                 AddMultiBoolRow(Field("control.ShowCloseButtons"), controls, c => c.ShowCloseButtons, (c, v) => c.ShowCloseButtons = v);
                 AddMultiNumericRow(Field("control.SelectedTabIndex"), controls, c => c.SelectedTabIndex, (c, v) => c.SelectedTabIndex = v,
-                    allowFloat: false, readOnly: true);
+                    allowNegative: false, isEnabled: false);
                 // An empty tab font size falls back to appearance. It is coerced with an extra
                 // argument of 72.0.
                 AddMultiDoubleRow(Field("control.TabFontSize"), controls,
@@ -766,22 +766,22 @@ namespace Telsaren.Studio.Views
                 AddMultiBoolRow(Field("control.HasBorder"), controls, c => c.HasBorder, (c, v) => c.HasBorder = v);
                 // The setter narrows the value to int, but the row is read-only.
                 AddMultiNumericRow(Field("control.BorderThickness"), controls,
-                    c => c.BorderThickness, (c, v) => c.BorderThickness = (int)v, allowFloat: false, readOnly: true);
+                    c => c.BorderThickness, (c, v) => c.BorderThickness = (int)v, allowNegative: false, isEnabled: false);
                 AddMultiColourRow("BorderColour", controls, propertyName: "BorderColour");
             }
             if (controlType == "PagePanel")
             {
                 AddSectionHeader("PagePanel");
                 AddMultiNumericRow(Field("control.SelectedPanelIndex"), controls, c => c.SelectedPanelIndex, (c, v) => c.SelectedPanelIndex = v,
-                    allowFloat: false, readOnly: true);
+                    allowNegative: false, isEnabled: false);
             }
             if (controlType == "RadioButtonGroup")
             {
                 AddSectionHeader("RadioButtonGroup");
                 AddMultiNumericRow(Field("control.RowHeight"), controls, c => c.RowHeight, (c, v) => c.RowHeight = v,
-                    allowFloat: false, readOnly: true);
+                    allowNegative: false, isEnabled: false);
                 AddMultiNumericRow(Field("control.RowSpacing"), controls, c => c.RowSpacing, (c, v) => c.RowSpacing = v,
-                    allowFloat: false, readOnly: true);
+                    allowNegative: false, isEnabled: false);
                 AddMultiComboRow(Field("control.Orientation"), controls, c => c.Orientation,
                     Field("control.Orientation").Choices.ToArray(),
                     (c, v) => c.Orientation = v);
@@ -794,8 +794,8 @@ namespace Telsaren.Studio.Views
                 // SelectedRowIndex allows floats but is read-only, so it only displays a value.
                 AddMultiNumericRow(Field("control.SelectedRowIndex"), controls, c => c.SelectedRowIndex,
                     (c, v) => c.SelectedRowIndex = v,
-                    caption: "SelectedRowIndex",
-                    allowFloat: true, readOnly: true);
+                    livePropertyName: "SelectedRowIndex",
+                    allowNegative: true, isEnabled: false);
             }
             } // end single-type aggregate
 
