@@ -250,6 +250,25 @@ public partial class ToolbarEditorView : UserControl, IMenuToolbarClipboardEdito
     private void AddTextField(string label, string value, Action<string> setter, int minimumLines = 1, Func<string, string>? getValidationMessage = null) => AddTextField(_inspector!, label, value, setter, 0, false, minimumLines, getValidationMessage);
     private void AddBoolField(string label, bool value, Action<bool> setter) => AddBoolField(_inspector!, label, value, setter);
     private void AddEnumField(string label, string value, Action<string> setter, string[] values) => AddEnumField(_inspector!, label, value, setter, values);
+    /// <summary>A whole-number field; text that is no whole number is refused.</summary>
+    private void AddNumberField(string label, int value, Action<int> setter) =>
+        AddTextField(label, value.ToString(System.Globalization.CultureInfo.InvariantCulture),
+            text => setter(int.Parse(text, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture)), 1,
+            text => int.TryParse(text, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out _)
+                ? "" : "Enter a whole number.");
+
+    /// <summary>A number field; text that is no finite number is refused.</summary>
+    private void AddNumberField(string label, double value, Action<double> setter) =>
+        AddTextField(label, value.ToString(System.Globalization.CultureInfo.InvariantCulture),
+            text => setter(double.Parse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture)), 1,
+            text => double.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var number)
+                && double.IsFinite(number) ? "" : "Enter a number.");
+
+    /// <summary>A choice of the project's image assets, with "(None)" for no image.</summary>
+    private void AddImageField(string label, string value, Action<string> setter) =>
+        AddEnumField(label, string.IsNullOrEmpty(value) ? "(None)" : value, setter,
+            ["(None)", .. _subscribedVm?.Project?.ImageAssets.Select(asset => asset.LogicalPath) ?? []]);
+
     /// <summary>A labelled inspector row: the label on the left, the editor filling the rest.</summary>
     private static void AddInspectorRow(Panel panel, string label, Control editor)
     {
