@@ -63,6 +63,18 @@ public partial class MainWindowViewModel
     // The application project (and a Mobile target) can change only while nothing that captured it runs.
     public bool CanSelectApplicationProject => CurrentSolution is not null && !IsRunBusy && !IsBuilding && !IsTesting;
 
+    public bool IsBuildAvailableForApplication => HasApplicationProject;
+
+    public bool CanDeleteProject => !IsSolutionReadOnly && SelectedNavigatorNode?.Project is not null && !IsRunBusy && !IsBuilding;
+
+    public bool CanRunPersonalIdeScript => _ideScriptsEnabled && !IsIdeScriptRunning && !IsRunBusy;
+
+    // Where the edit commands (undo, cut, copy, paste) go; the window sets these as focus moves.
+    [ObservableProperty] private bool _isNavigatorFocused;
+    [ObservableProperty] private bool _isEditorFocused;
+
+    public event Action<double>? HierarchyPaneWidthChanged;
+
     public bool IsRunToolbarStopState => IsRunBusy;
 
     public bool CanUseRunToolbar => IsRunToolbarStopState ? CanStopDebugging : CanRun;
@@ -569,4 +581,7 @@ public partial class MainWindowViewModel
 
     /// <summary>The sources a search goes through for <paramref name="project"/>: the project's own sources.</summary>
     private static IEnumerable<SourceFile> GetSourceFiles(TelsarenProject project) => project.Sources;
+
+    /// <summary>Rebuilds the navigator tree (undo actions call it after restoring files).</summary>
+    internal void RebuildNavigatorPublic() => RebuildNavigator();
 }
