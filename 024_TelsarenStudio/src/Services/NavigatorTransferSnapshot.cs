@@ -35,6 +35,36 @@ internal sealed record NavigatorTransferSnapshot(
         return document;
     }
 
+    /// <summary>
+    /// Reads what Serialize writes. Text that is no navigator clipboard document gives false with
+    /// no error context; a navigator document that does not read or validate gives false with the
+    /// reason in errorContext.
+    /// </summary>
+    internal static bool TryRead(string? text, out NavigatorTransferSnapshot? snapshot, out string? errorContext)
+    {
+        snapshot = null;
+        errorContext = null;
+        if (string.IsNullOrWhiteSpace(text) || text.Length > MaximumCharacters ||
+            !text.TrimStart().StartsWith("<TelsarenStudioNavigatorClipboard", StringComparison.Ordinal))
+            return false;
+        try
+        {
+            var root = System.Xml.Linq.XElement.Parse(text);
+            if ((string?)root.Attribute("version") != "2" || root.Element("Selection") is not { } selection)
+                throw new InvalidOperationException("The copied source hierarchy has an unsupported format.");
+            var read = JsonSerializer.Deserialize<NavigatorTransferSnapshot>(selection.Value, JsonOptions)
+                ?? throw new InvalidOperationException("The copied source hierarchy is empty.");
+            read.Validate();
+            snapshot = read;
+            return true;
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or JsonException or System.Xml.XmlException or NotSupportedException)
+        {
+            errorContext = ex.Message;
+            return false;
+        }
+    }
+
     internal void Validate()
     {
         if (string.IsNullOrWhiteSpace(Name) || Sources.IsDefault || Roots.IsDefault || Folders.IsDefault ||

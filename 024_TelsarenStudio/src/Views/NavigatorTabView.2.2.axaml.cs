@@ -157,9 +157,7 @@ public partial class NavigatorTabView : UserControl
         }
 
         // ── Solution-scoped IDE source (library / plugin index / compiled / .cip leaf) ─
-        if (node.NodeKind is
-            NavigatorNodeKind.SolutionIdeNodeLeaf or
-            NavigatorNodeKind.SolutionIdeSourceLeaf)
+        if (node.NodeKind == NavigatorNodeKind.IdeScriptLeaf)
         {
             // IDE source leaves get their own menu and skip every branch below.
             AddSolutionIdeScriptContextMenu(cm, mainVm, node);
@@ -273,7 +271,7 @@ public partial class NavigatorTabView : UserControl
         }
 
         // ── Theme / Themes root ──────────────────────────────────────────────
-        else if ((node.NodeKind == NavigatorNodeKind.Theme ||
+        else if ((node.NodeKind == NavigatorNodeKind.ThemeLeaf ||
                   node.NodeKind == NavigatorNodeKind.ThemesRoot) &&
                  node.Project != null)
         {
@@ -294,7 +292,7 @@ public partial class NavigatorTabView : UserControl
             if (node.BuildScope == SourceBuildScope.Test)
             {
                 var runTestsItem = new MenuItem { Header = "Run Tests" };
-                runTestsItem.Click += async (_, __) => await mainVm.RunTestsForNavigatorNodeAsync(node);
+                runTestsItem.Click += async (_, __) => await mainVm.RunTestsForNavigatorNodeAsync(node, debug: false);
                 cm.Items.Add(runTestsItem);
             }
 

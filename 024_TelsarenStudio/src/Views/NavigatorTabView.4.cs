@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Telsaren.Studio.Controls;
@@ -44,8 +45,8 @@ public partial class NavigatorTabView
 		AddInsertMenuItems(menu, vm, node);
 		menu.Items.Add(new Separator());
 
-		// Theme entries exist only for console projects.
-		if (project.Type == ProjectType.Console)
+		// Theme entries exist only for command-line (console) projects.
+		if (project.Type == ProjectType.CommandLine)
 		{
 			AddThemeMenuItems(menu, vm, project);
 			menu.Items.Add(new Separator());
@@ -157,7 +158,7 @@ public partial class NavigatorTabView
 		{
 			Header = "Run Tests"
 		};
-		runTestsMenuItem.Click += async (_, _) => await vm.RunTestsForNavigatorNodeAsync(node);
+		runTestsMenuItem.Click += async (_, _) => await vm.RunTestsForNavigatorNodeAsync(node, debug: false);
 		menu.Items.Add(runTestsMenuItem);
 	}
 
@@ -300,7 +301,7 @@ public partial class NavigatorTabView
 		};
 		printSourceMenuItem.Click += (_, _) =>
 		{
-			PrintSourceWindow.Show(mainVm, SourcePrintScope.SingleFile, new[] { node.SourceFile });
+			PrintSourceWindow.Show(mainVm, SourcePrintScope.SelectedItems, new[] { node.SourceFile });
 		};
 		menu.Items.Add(printSourceMenuItem);
 		menu.Items.Add(new Separator());
@@ -311,7 +312,7 @@ public partial class NavigatorTabView
 		var sourceFile = node.SourceFile;
 		// Only web files can be the default page; the comparison ignores case, and a node without
 		// a project counts as not default.
-		var isDefaultWebPage = sourceFile.Kind == SourceKind.Web
+		var isDefaultWebPage = sourceFile.Kind == SourceKind.WebPage
 			? node.Project?.BuildSettings.DefaultWebPage.Equals(node.SourceFile.Name,
 				System.StringComparison.OrdinalIgnoreCase) == true
 			: false;
@@ -336,9 +337,7 @@ public partial class NavigatorTabView
 		// the member list below, which also includes dictionaries, modules and enums.
 		var supportsFormatting = sourceFile.Kind is
 			SourceKind.Class or
-			SourceKind.App or
-			SourceKind.Web or
-			SourceKind.Test or
+			SourceKind.WebPage or
 			SourceKind.Interface or
 			SourceKind.Window;
 		if (supportsFormatting)
@@ -360,7 +359,7 @@ public partial class NavigatorTabView
 		{
 			menu.Items.Add(new Separator());
 
-			if (sourceFile.Kind == SourceKind.Web)
+			if (sourceFile.Kind == SourceKind.WebPage)
 			{
 				var setAsDefaultWebPageMenuItem = new MenuItem
 				{
@@ -393,7 +392,7 @@ public partial class NavigatorTabView
 				{
 					Header = "Run Tests"
 				};
-				runTestsMenuItem.Click += async (_, _) => await mainVm.RunTestsForNavigatorNodeAsync(node);
+				runTestsMenuItem.Click += async (_, _) => await mainVm.RunTestsForNavigatorNodeAsync(node, debug: false);
 				menu.Items.Add(runTestsMenuItem);
 
 				var debugTestsMenuItem = new MenuItem
@@ -433,8 +432,8 @@ public partial class NavigatorTabView
 			}
 		}
 
-		// Dictionary files also get the same insert entries as projects.
-		if (sourceFile.Kind == SourceKind.Dictionary)
+		// Modules, which hold nested sources, also get the same insert entries as projects.
+		if (sourceFile.Kind == SourceKind.Module)
 		{
 			menu.Items.Add(new Separator());
 			AddInsertMenuItems(menu, mainVm, node);
@@ -469,12 +468,9 @@ public partial class NavigatorTabView
 
 		var supportsMembers = sourceFile.Kind is
 			SourceKind.Class or
-			SourceKind.Dictionary or
 			SourceKind.Module or
-			SourceKind.App or
-			SourceKind.Web or
+			SourceKind.WebPage or
 			SourceKind.Enum or
-			SourceKind.Test or
 			SourceKind.Interface or
 			SourceKind.Window;
 		if (supportsMembers)

@@ -37,7 +37,7 @@ public partial class PrintSourceWindow : Window
     public static void Show(
         MainWindowViewModel viewModel,
         SourcePrintScope defaultScope,
-        IReadOnlyList<SourceFile>? selectedSources)
+        IReadOnlyList<SourceFile>? selectedSources = null)
     {
         ArgumentNullException.ThrowIfNull(viewModel);
         var lifetime = Avalonia.Application.Current?.ApplicationLifetime
