@@ -17,16 +17,6 @@ public partial class WindowDesignerView
 
     private const double DesignerPreviewIconSize = 16;
 
-    /// <summary>Width (and height) of the designer toolbar's icon buttons.</summary>
-    private const double ToolbarIconButtonWidth = 24;
-
-    /// <summary>Marks the snap guide lines on the canvas, so they are told apart from controls.</summary>
-    private const string SnapLineTag = "DesignerSnapLine";
-
-    /// <summary>Snap guide lines, reused from drag to drag; their labels are made afresh.</summary>
-    private readonly List<Avalonia.Controls.Shapes.Line> _snapLinePool = [];
-    private readonly List<Control> _snapAdorners = [];
-
     /// <summary>The tab whose window is being designed.</summary>
     private ItemTabViewModel? _subscribedVm;
 
@@ -43,13 +33,6 @@ public partial class WindowDesignerView
     /// <summary>The other controls' edges and centres a drag snaps to, across and down.</summary>
     private readonly List<SnapTarget> _snapTargetsX = [];
     private readonly List<SnapTarget> _snapTargetsY = [];
-
-    /// <summary>A brush of the Studio's own theme (not the previewed app's), or the fallback.</summary>
-    private static IBrush GetStudioBrush(string key, IBrush fallback) =>
-        Avalonia.Application.Current is { } app
-        && app.TryFindResource(key, app.ActualThemeVariant, out var resource) && resource is IBrush brush
-            ? brush
-            : fallback;
 
     /// <summary>A designer brush from the theme resources, or the fallback when the theme has none.</summary>
     private IBrush GetBrush(string key, IBrush fallback) =>
