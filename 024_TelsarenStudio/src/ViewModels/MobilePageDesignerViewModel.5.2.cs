@@ -161,23 +161,25 @@ public sealed partial class MobilePageDesignerViewModel : ObservableObject
         // An expander drops the resolved position and is appended to the anchoring row.
         if (leafType == MobileLayoutControlType.Expander && target.RowId is { } expanderRowId)
         {
-            // The anchor id is passed as RowId, so the expander is appended to that row.
+            // The anchor id is passed in the third position, which the later branches read as
+            // RowId, so the expander is appended to that row.
             target = new MobileDesignerInsertionTarget(
-                target.Group, null, RowId: expanderRowId);
+                target.Group, null, expanderRowId, null, null, null);
         }
         else if (leafType == MobileLayoutControlType.Expander
             && target.ColumnId is { } expanderColumnId)
         {
             // Within a column, the column's owning row is the anchor.
             target = new MobileDesignerInsertionTarget(
-                target.Group, null, RowId: OwnerIdOfColumn(expanderColumnId));
+                target.Group, null, OwnerIdOfColumn(expanderColumnId),
+                null, null, null);
         }
         else if (leafType == MobileLayoutControlType.Expander && target.ExpanderId is { } nestedExpanderId)
         {
-            // An expander anchored on another expander is passed the nested expander's id as
-            // RowId, so the later branch indexes Rows with that id.
+            // An expander anchored on another expander is passed the nested expander's id in the
+            // RowId position, so the later branch indexes Rows with that id.
             target = new MobileDesignerInsertionTarget(
-                target.Group, null, RowId: nestedExpanderId);
+                target.Group, null, nestedExpanderId, null, null, null);
         }
         // Branch order matters: a row anchor wins over a column or expander anchor, and the group
         // roots are the fallback only when no container is resolved.
@@ -280,7 +282,7 @@ public sealed partial class MobilePageDesignerViewModel : ObservableObject
         {
             // Anchored on a row: the new row is appended to the group root.
             var nestedTarget = new MobileDesignerInsertionTarget(
-                target.Group, null, RowId: anchoredRowId);
+                target.Group, null, anchoredRowId, null, null, null);
             InsertAtChildPosition(
                 nestedTarget.Group == MobileLayoutGroupSlot.Primary
                     ? proposed.PrimaryControlIds : proposed.SecondaryControlIds,
@@ -346,7 +348,7 @@ public sealed partial class MobilePageDesignerViewModel : ObservableObject
             else if (target.ColumnId is { } columnId) anchoredRowId = OwnerIdOfColumn(columnId);
             var paneTarget = anchoredRowId is { } anchorId
                 ? new MobileDesignerInsertionTarget(
-                    target.Group, null, RowId: anchorId)
+                    target.Group, null, anchorId, null, null, null)
                 : target;
             InsertAtChildPosition(
                 paneTarget.Group == MobileLayoutGroupSlot.Primary

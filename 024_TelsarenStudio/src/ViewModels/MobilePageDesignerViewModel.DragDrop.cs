@@ -330,7 +330,7 @@ public sealed partial class MobilePageDesignerViewModel
         {
             return AddControl(controlType);
         }
-        var kind = PaletteDraggedKindOf(controlType);
+        var kind = DraggedKindOf(controlType);
         var target = ResolveDropTarget(x, y, kind: kind);
         if (target is null) return false;
         if (target.ColumnId is { } columnId)

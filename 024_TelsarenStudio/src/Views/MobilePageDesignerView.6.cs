@@ -228,7 +228,7 @@ public sealed partial class MobilePageDesignerView : UserControl
                 int separator = payload.IndexOf('|');
                 string typeName = separator >= 0 ? payload[..separator] : payload;
                 var target = _viewModel.ResolveDropTarget(point.X, point.Y, null,
-                    _viewModel.PaletteDraggedKindOf(typeName));
+                    MobilePageDesignerViewModel.DraggedKindOf(typeName));
                 // Re-render only when the target changes, not on every drag-over event.
                 if (!Equals(target, _paletteTarget))
                 {

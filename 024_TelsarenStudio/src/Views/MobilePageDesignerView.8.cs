@@ -120,7 +120,7 @@ public sealed partial class MobilePageDesignerView : UserControl
                 var draggedType = eventArgs.DataTransfer.TryGetValue(ControlTypeDragFormat) ?? "Button";
                 var pipe = draggedType.IndexOf('|');
                 if (pipe >= 0) draggedType = draggedType[..pipe];
-                var target = _viewModel.ResolveDropTarget(position.X, position.Y, null, _viewModel.PaletteDraggedKindOf(draggedType));
+                var target = _viewModel.ResolveDropTarget(position.X, position.Y, null, MobilePageDesignerViewModel.DraggedKindOf(draggedType));
                 // Render only when the resolved target changes, not on every drag-over event,
                 // because a render rebuilds the whole surface.
                 if (!Equals(target, _paletteTarget)) { _paletteTarget = target; Render(); }
