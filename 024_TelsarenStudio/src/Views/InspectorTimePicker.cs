@@ -1,3 +1,5 @@
+using Avalonia.Controls;
+
 namespace Telsaren.Studio.Views;
 
 internal sealed class InspectorTimePicker : Avalonia.Controls.TimePicker
