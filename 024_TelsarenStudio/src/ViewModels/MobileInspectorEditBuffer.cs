@@ -391,7 +391,7 @@ internal sealed class MobileInspectorEditBuffer : IDisposable
                     }
                 },
                 Enum.GetNames<MobileControlScope>(),
-                AllowsMixed: controls.Select(control => control.Scope).Distinct().Count() > 1));
+                IsMixed: controls.Select(control => control.Scope).Distinct().Count() > 1));
         }
 
         // Non-visual controls get no Lock field. Row-only and column-only selections have already
@@ -454,7 +454,7 @@ internal sealed class MobileInspectorEditBuffer : IDisposable
                             }
                         }
                     },
-                    AllowsMixed: choices.Length > 1, Kind: MobileInitialPropertyKind.Time));
+                    IsMixed: choices.Length > 1, Kind: MobileInitialPropertyKind.Time));
             }
             var textAreaIds = controls
                 .Where(control => control.Type == MobileLayoutControlType.TextArea)
@@ -506,7 +506,7 @@ internal sealed class MobileInspectorEditBuffer : IDisposable
                             }
                         }
                     },
-                    choices, IsMultiline: multiline, AllowsMixed: values.Length > 1, Kind: property.Kind,
+                    choices, Multiline: multiline, IsMixed: values.Length > 1, Kind: property.Kind,
                     Preview: property is { Name: "Text" } && textAreaIds.Length > 0
                         ? text => _designer.Measurements.PreviewTextAreaText(textAreaIds, text)
                         : null));
@@ -663,7 +663,7 @@ internal sealed class MobileInspectorEditBuffer : IDisposable
                     {
                         draft.Controls[id].IsDesignerLocked = locked;
                     }
-                }, ["False", "True"], AllowsMixed: lockedValue.Length == 0));
+                }, ["False", "True"], IsMixed: lockedValue.Length == 0));
         }
 
         void AddControlNumber(string key, string label, Func<MobileControlSizing, double> get, Func<MobileControlSizing, double, MobileControlSizing> set)

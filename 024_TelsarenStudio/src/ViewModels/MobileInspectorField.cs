@@ -18,4 +18,5 @@ internal sealed record MobileInspectorField(
     bool IsEnabled = true,
     bool Multiline = false,
     bool IsMixed = false,
-    MobileInitialPropertyKind Kind = MobileInitialPropertyKind.Unknown);
+    MobileInitialPropertyKind Kind = MobileInitialPropertyKind.Unknown,
+    Action<string?>? Preview = null);

@@ -349,7 +349,7 @@ public sealed partial class MobilePageDesignerViewModel
         }
         // The insertion target is set only for the duration of AddControl and cleared afterwards,
         // so later additions do not reuse it.
-        SetInsertionTarget(target.Group, target.BeforeControlId);
+        SetInsertionTarget(target.Group, target.BeforeControlId, null);
         var added = AddControl(controlType);
         ClearInsertionTarget();
         return added;
@@ -359,7 +359,7 @@ public sealed partial class MobilePageDesignerViewModel
     private bool InsertAtRowTarget(Guid rowId, Guid? beforeChildId,
         string controlType)
     {
-        SetInsertionTarget(rowId, beforeChildId);
+        SetInsertionTarget(rowId, beforeChildId, null);
         var added = AddControl(controlType);
         ClearInsertionTarget();
         return added;
@@ -369,7 +369,7 @@ public sealed partial class MobilePageDesignerViewModel
     private bool InsertAtColumnTarget(Guid columnId, Guid? beforeChildId,
         string controlType)
     {
-        SetInsertionTarget(columnId, beforeChildId);
+        SetInsertionTarget(columnId, beforeChildId, null, columnTarget: true);
         var added = AddControl(controlType);
         ClearInsertionTarget();
         return added;
@@ -379,7 +379,7 @@ public sealed partial class MobilePageDesignerViewModel
     private bool InsertAtExpanderTarget(Guid expanderId,
         Guid? beforeChildId, string controlType)
     {
-        SetExpanderInsertionTarget(expanderId, beforeChildId);
+        SetExpanderInsertionTarget(expanderId, beforeChildId, null);
         var added = AddControl(controlType);
         ClearInsertionTarget();
         return added;
