@@ -622,7 +622,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 
         if (rebuildNavigator && sourceFile is not null)
         {
-            RebuildNavigator(restoreExpansion: true);
+            RebuildNavigator(preserveExpansion: true);
 
             // Rebuilding creates new nodes, so the selection is moved onto the new node for the
             // same source file.

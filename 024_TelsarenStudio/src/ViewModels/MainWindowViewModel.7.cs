@@ -198,7 +198,7 @@ public partial class MainWindowViewModel
             // alone. Creation goes through AddTestScopedSource, which records an AddItemAction
             // instead.
             _undoManager.Push(new ReplaceSourceCodeAction(target, oldCode, target.Code));
-            RebuildNavigator(restoreExpansion: true);
+            RebuildNavigator(preserveExpansion: true);
             SelectAndEditNewNode(target, activateCodeEditor: false);
             UpdateDirtyState();
             NotifySourceChanged();
@@ -286,7 +286,7 @@ public partial class MainWindowViewModel
         project.Sources.Add(sourceFile);
         SubscribeToSourceFile(sourceFile);
         _structureDirty = true;
-        RebuildNavigator(restoreExpansion: true);
+        RebuildNavigator(preserveExpansion: true);
         UpdateDirtyState();
         SelectAndEditNewNode(sourceFile, activateCodeEditor: true);
         _undoManager.Push(new AddItemAction(this, sourceFile, project));
@@ -322,7 +322,7 @@ public partial class MainWindowViewModel
         source.BuildScope = scope;
         source.IsDirty = true;
         _structureDirty = true;
-        RebuildNavigator(restoreExpansion: true);
+        RebuildNavigator(preserveExpansion: true);
         SelectAndEditNewNode(source, activateCodeEditor: false);
         UpdateDirtyState();
         NotifySourceChanged();
@@ -351,7 +351,7 @@ public partial class MainWindowViewModel
         target.Value.Collection.Add(sf);
         SubscribeToSourceFile(sf);
         _structureDirty = true;
-        RebuildNavigator(restoreExpansion: true);
+        RebuildNavigator(preserveExpansion: true);
         UpdateDirtyState();
         SelectAndEditNewNode(sf, activateCodeEditor: true);
         _undoManager.Push(new AddItemAction(this, sf, target.Value.Project));
@@ -380,7 +380,7 @@ public partial class MainWindowViewModel
         target.Value.Collection.Add(sf);
         SubscribeToSourceFile(sf);
         _structureDirty = true;
-        RebuildNavigator(restoreExpansion: true);
+        RebuildNavigator(preserveExpansion: true);
         UpdateDirtyState();
         SelectAndEditNewNode(sf, activateCodeEditor: true);
         _undoManager.Push(new AddItemAction(this, sf, target.Value.Project));
@@ -409,7 +409,7 @@ public partial class MainWindowViewModel
         target.Value.Collection.Add(sf);
         SubscribeToSourceFile(sf);
         _structureDirty = true;
-        RebuildNavigator(restoreExpansion: true);
+        RebuildNavigator(preserveExpansion: true);
         UpdateDirtyState();
         SelectAndEditNewNode(sf, activateCodeEditor: true);
         _undoManager.Push(new AddItemAction(this, sf, target.Value.Project));
@@ -435,7 +435,7 @@ public partial class MainWindowViewModel
         target.Value.Collection.Add(sf);
         SubscribeToSourceFile(sf);
         _structureDirty = true;
-        RebuildNavigator(restoreExpansion: true);
+        RebuildNavigator(preserveExpansion: true);
         UpdateDirtyState();
         SelectAndEditNewNode(sf, activateCodeEditor: true);
         // Windows and web items refresh the open app startup choices. The other kinds skip this
@@ -467,7 +467,7 @@ public partial class MainWindowViewModel
         target.Value.Collection.Add(sf);
         SubscribeToSourceFile(sf);
         _structureDirty = true;
-        RebuildNavigator(restoreExpansion: true);
+        RebuildNavigator(preserveExpansion: true);
         UpdateDirtyState();
         SelectAndEditNewNode(sf, activateCodeEditor: true);
         RefreshOpenAppStartupChoicesForSource(sf, target.Value.Project);
@@ -497,7 +497,7 @@ public partial class MainWindowViewModel
         target.Value.Collection.Add(sf);
         SubscribeToSourceFile(sf);
         _structureDirty = true;
-        RebuildNavigator(restoreExpansion: true);
+        RebuildNavigator(preserveExpansion: true);
         UpdateDirtyState();
         SelectAndEditNewNode(sf, activateCodeEditor: true);
         RefreshOpenAppStartupChoicesForSource(sf, target.Value.Project);
@@ -527,7 +527,7 @@ public partial class MainWindowViewModel
         target.Value.Collection.Add(sf);
         SubscribeToSourceFile(sf);
         _structureDirty = true;
-        RebuildNavigator(restoreExpansion: true);
+        RebuildNavigator(preserveExpansion: true);
         UpdateDirtyState();
         SelectAndEditNewNode(sf, activateCodeEditor: true);
         RefreshOpenAppStartupChoicesForSource(sf, target.Value.Project);
@@ -559,7 +559,7 @@ public partial class MainWindowViewModel
         target.Value.Collection.Add(sf);
         SubscribeToSourceFile(sf);
         _structureDirty = true;
-        RebuildNavigator(restoreExpansion: true);
+        RebuildNavigator(preserveExpansion: true);
         UpdateDirtyState();
         SelectAndEditNewNode(sf, activateCodeEditor: true);
         _undoManager.Push(new AddItemAction(this, sf, target.Value.Project));
@@ -608,7 +608,7 @@ public partial class MainWindowViewModel
 
         _structureDirty = true;
         UpdateDirtyState();
-        RebuildNavigator(restoreExpansion: true);
+        RebuildNavigator(preserveExpansion: true);
         RefreshOpenAppDefaultWebPageTabs(project);
         // While undo or redo is replaying, no new entry is pushed, so replaying does not grow the
         // history.
@@ -627,7 +627,7 @@ public partial class MainWindowViewModel
         project.BuildSettings.DefaultWebPage = defaultWebPage;
         _structureDirty = true;
         UpdateDirtyState();
-        RebuildNavigator(restoreExpansion: true);
+        RebuildNavigator(preserveExpansion: true);
         RefreshOpenAppDefaultWebPageTabs(project);
     }
 
@@ -653,7 +653,7 @@ public partial class MainWindowViewModel
         target.Value.Collection.Add(sf);
         SubscribeToSourceFile(sf);
         _structureDirty = true;
-        RebuildNavigator(restoreExpansion: true);
+        RebuildNavigator(preserveExpansion: true);
         UpdateDirtyState();
         SelectAndEditNewNode(sf, activateCodeEditor: true);
         _undoManager.Push(new AddItemAction(this, sf, target.Value.Project));
@@ -679,7 +679,7 @@ public partial class MainWindowViewModel
         target.Value.Collection.Add(sf);
         SubscribeToSourceFile(sf);
         _structureDirty = true;
-        RebuildNavigator(restoreExpansion: true);
+        RebuildNavigator(preserveExpansion: true);
         UpdateDirtyState();
         SelectAndEditNewNode(sf, activateCodeEditor: true);
         _undoManager.Push(new AddItemAction(this, sf, target.Value.Project));
@@ -705,7 +705,7 @@ public partial class MainWindowViewModel
         target.Value.Collection.Add(sf);
         SubscribeToSourceFile(sf);
         _structureDirty = true;
-        RebuildNavigator(restoreExpansion: true);
+        RebuildNavigator(preserveExpansion: true);
         UpdateDirtyState();
         SelectAndEditNewNode(sf, activateCodeEditor: true);
         _undoManager.Push(new AddItemAction(this, sf, target.Value.Project));
