@@ -10,6 +10,7 @@ using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Input.Platform;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.IO;
 using Telsaren.Studio.Services;
@@ -490,6 +491,7 @@ public partial class MainWindowViewModel
     /// Opens <paramref name="sourceFile"/> in its editor tab, or brings its open tab forward, and
     /// makes it the active tab.
     /// </summary>
+    [RelayCommand]
     internal void OpenFile(SourceFile sourceFile)
     {
         var tab = OpenTabs.OfType<ItemTabViewModel>().FirstOrDefault(candidate => ReferenceEquals(candidate.SourceFile, sourceFile));
@@ -538,7 +540,7 @@ public partial class MainWindowViewModel
     /// <paramref name="source"/> (or the active tab's source), else the active project, else the
     /// application project.
     /// </summary>
-    private TelsarenProject? ResolveEditorLanguageProject(SourceFile? source = null)
+    internal TelsarenProject? ResolveEditorLanguageProject(SourceFile? source = null)
     {
         source ??= (ActiveTab as ItemTabViewModel)?.SourceFile;
         return (source is null ? null : FindProjectContainingSource(source)) ?? ActiveProject ?? ApplicationProject;
@@ -584,4 +586,17 @@ public partial class MainWindowViewModel
 
     /// <summary>Rebuilds the navigator tree (undo actions call it after restoring files).</summary>
     internal void RebuildNavigatorPublic() => RebuildNavigator();
+
+    /// <summary>The project whose language settings the editor uses now.</summary>
+    public TelsarenProject? EditorLanguageProject => ResolveEditorLanguageProject();
+
+    /// <summary>Makes <paramref name="project"/> the active project (the navigator's "Set as Active Project").</summary>
+    [RelayCommand]
+    private void SetActiveProject(TelsarenProject? project)
+    {
+        if (project is null || CurrentSolution?.Projects.Contains(project) != true)
+            return;
+        ActiveProject = project;
+        UpdateActiveProjectIndicator();
+    }
 }
