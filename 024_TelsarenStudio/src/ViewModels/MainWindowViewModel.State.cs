@@ -599,4 +599,15 @@ public partial class MainWindowViewModel
         ActiveProject = project;
         UpdateActiveProjectIndicator();
     }
+
+    /// <summary>
+    /// Empties the debugger's code view (its code, method label and first line); a message may
+    /// stand in the method label's place.
+    /// </summary>
+    private void ClearDebugCodeView(string methodLabel = "")
+    {
+        DebugCodeText = string.Empty;
+        DebugMethodLabel = methodLabel;
+        DebugCodeFirstSourceLine = 1;
+    }
 }
