@@ -610,4 +610,11 @@ public partial class MainWindowViewModel
         DebugMethodLabel = methodLabel;
         DebugCodeFirstSourceLine = 1;
     }
+
+    /// <summary>Refreshes the headers of the open editor tabs after a source's name or module changed.</summary>
+    private void RefreshOpenTabIdentities()
+    {
+        foreach (var tab in OpenTabs.OfType<ItemTabViewModel>())
+            tab.NotifyTabHeaderChanged();
+    }
 }
