@@ -15,7 +15,7 @@ public readonly record struct WebControlPlacement(
     /// <summary>Vertical span measured in fixed-height grid rows.</summary>
     int RowSpan = WebControlPlacement.DefaultRowSpan,
     /// <summary>Whether the control is fixed-height or scrollable at this breakpoint.</summary>
-    WebHeightMode HeightMode = WebHeightMode.FixedHeight)
+    WebHeightMode HeightMode = WebHeightMode.Fixed)
 {
     /// <summary>Single-row span used by existing and newly added placements.</summary>
     public const int DefaultRowSpan = 1;
