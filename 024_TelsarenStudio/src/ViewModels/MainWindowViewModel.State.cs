@@ -63,6 +63,18 @@ public partial class MainWindowViewModel
     // The application project (and a Mobile target) can change only while nothing that captured it runs.
     public bool CanSelectApplicationProject => CurrentSolution is not null && !IsRunBusy && !IsBuilding && !IsTesting;
 
+    public bool IsBuildAvailableForApplication => HasApplicationProject;
+
+    public bool CanDeleteProject => !IsSolutionReadOnly && SelectedNavigatorNode?.Project is not null && !IsRunBusy && !IsBuilding;
+
+    public bool CanRunPersonalIdeScript => _ideScriptsEnabled && !IsIdeScriptRunning && !IsRunBusy;
+
+    // Where the edit commands (undo, cut, copy, paste) go; the window sets these as focus moves.
+    [ObservableProperty] private bool _isNavigatorFocused;
+    [ObservableProperty] private bool _isEditorFocused;
+
+    public event Action<double>? HierarchyPaneWidthChanged;
+
     public bool IsRunToolbarStopState => IsRunBusy;
 
     public bool CanUseRunToolbar => IsRunToolbarStopState ? CanStopDebugging : CanRun;
@@ -507,4 +519,69 @@ public partial class MainWindowViewModel
         if (ReferenceEquals(ActiveTab, tab))
             ActiveTab = OpenTabs.Count > 0 ? OpenTabs[Math.Max(index - 1, 0)] : NavigatorTab;
     }
+
+    /// <summary>True while the window still shows <paramref name="solution"/> with <paramref name="project"/> as its application project.</summary>
+    private bool BelongsCurrent(TelsarenSolution solution, TelsarenProject project) =>
+        !_disposed && ReferenceEquals(CurrentSolution, solution) && ReferenceEquals(ApplicationProject, project);
+
+    /// <summary>A solution-owned script cannot be edited while the solution is read-only; a personal script can.</summary>
+    internal bool IsSolutionReadOnlyForScript(IdeScriptTabViewModel tab) => tab.IsSolutionOwned && IsSolutionReadOnly;
+
+    /// <summary>The Class open in the active editor tab, or else the Class selected in the navigator; null when neither is a Class.</summary>
+    private SourceFile? GetTargetClassFile() =>
+        (ActiveTab as ItemTabViewModel)?.SourceFile is { Kind: SourceKind.Class } open ? open
+        : SelectedNavigatorNode?.SourceFile is { Kind: SourceKind.Class } selected ? selected
+        : null;
+
+    /// <summary>
+    /// The project whose language context the editor uses: the project that owns
+    /// <paramref name="source"/> (or the active tab's source), else the active project, else the
+    /// application project.
+    /// </summary>
+    private TelsarenProject? ResolveEditorLanguageProject(SourceFile? source = null)
+    {
+        source ??= (ActiveTab as ItemTabViewModel)?.SourceFile;
+        return (source is null ? null : FindProjectContainingSource(source)) ?? ActiveProject ?? ApplicationProject;
+    }
+
+    private void UpdatePreparationStatus(string message) => RunStatusText = message;
+
+    /// <summary>Switches <paramref name="tab"/> from its designer to its code so a line can be shown and edited.</summary>
+    private static void ShowCodeViewForCodeEditing(ItemTabViewModel tab) => tab.IsDesignerViewActive = false;
+
+    /// <summary>
+    /// The declared casing of every user type the type checker registered, keyed without regard
+    /// to case; the formatter writes type names in it.
+    /// </summary>
+    private void RebuildCanonicalTypeNames(TypeCheckResult? result)
+    {
+        if (result is null)
+            return;
+        var names = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var name in result.ClassRegistry.Keys)
+            names.TryAdd(name, name);
+        _canonicalTypeNames = names;
+    }
+
+    /// <summary>The declared casing of the user types' properties, methods and events, keyed without regard to case.</summary>
+    private void RebuildCanonicalMemberNames(TypeCheckResult? result)
+    {
+        if (result is null)
+            return;
+        var names = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var members in result.ClassProperties.Values.Select(map => map.Keys)
+                     .Concat(result.ClassMethods.Values.Select(map => map.Keys))
+                     .Concat(result.ClassEvents.Values.Select(map => map.Keys)))
+        {
+            foreach (var name in members)
+                names.TryAdd(name, name);
+        }
+        _canonicalMemberNames = names;
+    }
+
+    /// <summary>The sources a search goes through for <paramref name="project"/>: the project's own sources.</summary>
+    private static IEnumerable<SourceFile> GetSourceFiles(TelsarenProject project) => project.Sources;
+
+    /// <summary>Rebuilds the navigator tree (undo actions call it after restoring files).</summary>
+    internal void RebuildNavigatorPublic() => RebuildNavigator();
 }
