@@ -256,7 +256,7 @@ public static class MobileDesignerScenarioPresets
                 2,
                 MobileLayoutDirection.LeftToRight,
                 new[] { new MobileLayoutRect(0, 0, 1024, 32) },
-                KeyboardBounds: new MobileLayoutRect(346, 777.5, 334, 333.5))
+                FloatingKeyboard: new MobileLayoutRect(346, 777.5, 334, 333.5))
         },
         new[]
         {
@@ -331,9 +331,9 @@ public static class MobileDesignerScenarioPresets
         "iPhone Duo",
         "2026-10-25 measured outer window; simulated navigation",
         new[] { Duo("Portrait", 457, 678, 0, 84, true), Duo("LandscapeLeft", 678, 457, 0, 84, true) },
-        isVisualQualified: false,
-        simulatorDeviceTypeIdentifier: "com.apple.CoreSimulator.SimDeviceType.iPhone-Duo",
-        maximumOSVersion: "65535.255.255");
+        IsQualified: false,
+        SimulatorDeviceTypeId: "com.apple.CoreSimulator.SimDeviceType.iPhone-Duo",
+        MaximumOSVersion: "65535.255.255");
 
     /// <summary>
     /// This has no entry of its own in LoadSimulatorCatalogue. It joins DeviceCatalogue only next
@@ -344,9 +344,9 @@ public static class MobileDesignerScenarioPresets
         "iPhone Duo (inner display)",
         "2026-10-25 measured inner window; simulated navigation",
         new[] { Duo("Portrait", 669, 951, 82, 0, false), Duo("LandscapeLeft", 951, 669, 0, 84, true) },
-        isVisualQualified: false,
-        simulatorDeviceTypeIdentifier: "com.apple.CoreSimulator.SimDeviceType.iPhone-Duo",
-        maximumOSVersion: "65535.255.255");
+        IsQualified: false,
+        SimulatorDeviceTypeId: "com.apple.CoreSimulator.SimDeviceType.iPhone-Duo",
+        MaximumOSVersion: "65535.255.255");
 
     /// <summary>
     /// Device looks up measured presets here while DeviceCatalogue is being built. Static
