@@ -36,15 +36,15 @@ public partial class TelsarenSolution
             {
                 sb.AppendLine("    tb.Visible = False");
             }
-            if (toolbar.Density != ToolbarDensity.Default)
+            if (toolbar.Density != ToolbarDocumentDensity.Standard)
             {
                 sb.AppendLine($"    tb.Density = ToolbarDensity.{toolbar.Density}");
             }
-            if (toolbar.LabelPosition != ToolbarLabelPosition.BelowIcon)
+            if (toolbar.LabelPosition != ToolbarDocumentLabelPosition.Automatic)
             {
                 sb.AppendLine($"    tb.LabelPosition = ToolbarLabelPosition.{toolbar.LabelPosition}");
             }
-            if (toolbar.OverflowButtonVisibility != ToolbarOverflowButtonVisibility.WhenNeeded)
+            if (toolbar.OverflowButtonVisibility != ToolbarDocumentOverflowButtonVisibility.Automatic)
             {
                 sb.AppendLine($"    tb.OverflowButtonVisibility = ToolbarOverflowButtonVisibility.{toolbar.OverflowButtonVisibility}");
             }
@@ -154,7 +154,7 @@ public partial class TelsarenSolution
             {
                 sb.AppendLine($"{indent}{varName}.Symbol = SystemSymbol.{item.Symbol}");
             }
-            if (item.Overflow != ToolbarItemOverflow.Automatic)
+            if (item.Overflow != ToolbarDocumentItemOverflow.Automatic)
             {
                 sb.AppendLine($"{indent}{varName}.Overflow = ToolbarItemOverflow.{item.Overflow}");
             }

@@ -285,3 +285,17 @@ public partial class TelsarenSolution
         return chain;
     }
 }
+
+public partial class TelsarenSolution
+{
+    /// <summary>The built-in base of project components a designer holds without a view.</summary>
+    private const string DesignerComponentBaseTypeName = "DesignerComponent";
+
+    /// <summary>The names of the methods a user source declares, which generated code may wire as handlers.</summary>
+    private static IReadOnlySet<string> GetHandlerDeclarations(string userSource) =>
+        WebHandlerSource.DeclaredMethodNames(userSource);
+
+    /// <summary>True when the source declares a method of that name.</summary>
+    private static bool HasSubDeclaration(string code, string methodName) =>
+        WebHandlerSource.DeclaredMethodNames(code).Contains(methodName);
+}
