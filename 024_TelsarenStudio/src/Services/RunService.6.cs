@@ -49,7 +49,9 @@ internal sealed partial class RunService
         Action<string> onOutput,
         Action<string> onErrorOutput,
         CancellationToken ct,
-        Action<string>? onOperatingSystemMessage = null)
+        Action<string>? onOperatingSystemMessage = null,
+        RemoteDebugSession? session = null,
+        Action? onConnected = null)
     {
         // The override sends the run through the remote debug transport, which requires a
         // debugger.
@@ -169,7 +171,7 @@ internal sealed partial class RunService
                 var macArgs = CreateDesktopHostArguments(
                     bytecodePath,
                     useLegacyBundledFallback ? extraResources : null,
-                    debugger?.Session.ConnectionInfo,
+                    (session ?? debugger?.Session)?.ConnectionInfo,
                     buildSettings?.CommandLineArgs,
                     true,
                     ProfilePipe,
@@ -203,7 +205,7 @@ internal sealed partial class RunService
                 var arguments = CreateDesktopHostArguments(
                     bytecodePath,
                     extraResources,
-                    debugger?.Session.ConnectionInfo,
+                    (session ?? debugger?.Session)?.ConnectionInfo,
                     buildSettings?.CommandLineArgs,
                     false,
                     ProfilePipe,
@@ -236,7 +238,7 @@ internal sealed partial class RunService
                 var arguments = CreateDesktopHostArguments(
                     bytecodePath,
                     extraResources,
-                    debugger?.Session.ConnectionInfo,
+                    (session ?? debugger?.Session)?.ConnectionInfo,
                     buildSettings?.CommandLineArgs,
                     false,
                     ProfilePipe,
@@ -283,7 +285,7 @@ internal sealed partial class RunService
 
             var tcs = new TaskCompletionSource<RunResult>(TaskCreationOptions.RunContinuationsAsynchronously);
 
-            var debugSession = debugger?.Session;
+            var debugSession = session ?? debugger?.Session;
 
             // Kept in a variable so the same delegate can be removed in finally.
             Action? stopForwarder = null;
@@ -362,6 +364,12 @@ internal sealed partial class RunService
             _activeProcess = process;
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
+            if (session is not null)
+                _ = Task.Run(async () =>
+                {
+                    await session.WaitForConnectionAsync(ct).ConfigureAwait(false);
+                    onConnected?.Invoke();
+                }, ct);
 
             // Cancelling kills the whole process tree, because the host may start child processes.
             // Kill errors are ignored if the process has already exited.

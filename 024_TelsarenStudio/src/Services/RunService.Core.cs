@@ -2,6 +2,7 @@ using System.Diagnostics;
 using Telsaren.DebugProtocol;
 using Telsaren.Studio.Models;
 using Telsaren.VM;
+using Telsaren.VM.Serialisation;
 
 namespace Telsaren.Studio.Services;
 
@@ -195,10 +196,10 @@ internal sealed partial class RunService
         string? debugConnectionInfo,
         string? commandLineArgs,
         bool activateOnLaunch,
-        string? profilePipe,
-        string? profilerAssemblyPath,
-        string? runtimeConfigPath,
-        bool mobileNetworking)
+        string? profilePipe = null,
+        string? profilerAssemblyPath = null,
+        string? runtimeConfigPath = null,
+        bool enableMobileNetworking = false)
     {
         var args = new List<string> { "--bytecode", Quote(bytecodePath) };
         if (iconPath is not null)
