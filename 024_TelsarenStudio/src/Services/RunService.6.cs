@@ -193,7 +193,7 @@ internal sealed partial class RunService
                         buildSettings,
                         metadata,
                         progress: progress,
-                        includeVideoSupport: includeVideoSupport).ExecutablePath;
+                        includeVideo: includeVideoSupport).ExecutablePath;
                 }
                 else
                 {
@@ -559,7 +559,7 @@ internal sealed partial class RunService
                         buildSettings,
                         metadata,
                         progress: progress,
-                        includeVideoSupport: includeVideoSupport).ExecutablePath
+                        includeVideo: includeVideoSupport).ExecutablePath
                     : bundledHost!.ExecutablePath;
                 var profilerAssemblyPath = ResolveProfilerAssemblyPath(executablePath, null);
                 var arguments = CreateDesktopHostArguments(
