@@ -186,10 +186,10 @@ public partial class ThemeEditorView : UserControl
             panel.Children.Add(new TextBlock { Text=row.Descriptor.Id,
                 FontWeight=overridden ? FontWeight.SemiBold : FontWeight.Normal });
             Control editor;
-            if (row.Descriptor.AllowedValue is not null)
+            if (row.Descriptor.Choices is not null)
             {
                 var choice = new ComboBox {
-                    ItemsSource=row.Descriptor.AllowedValue,SelectedItem=row.Value };
+                    ItemsSource=row.Descriptor.Choices,SelectedItem=row.Value };
                 choice.SelectionChanged += (_, _) => {
                     if (choice.SelectedItem is string selected) {
                         row.Value = selected; row.Commit();
@@ -197,7 +197,7 @@ public partial class ThemeEditorView : UserControl
                 };
                 editor = choice;
             }
-            else if (row.Descriptor.Type == "FontFamily")
+            else if (row.Descriptor.Kind == ThemeValueKind.FontFamily)
             {
                 var font = new AutoCompleteBox { Text=row.Value,
                     ItemsSource=FontManager.Current.SystemFonts.Select(f =>
@@ -216,7 +216,7 @@ public partial class ThemeEditorView : UserControl
                 // The text shown at build time is kept so that the initial text assignment, or a
                 // return to it with no draft, does not start a new draft.
                 string displayedValue = row.Value;
-                bool systemAccent = Colours.IsBuiltIn(row.Value, "SystemAccent");
+                bool systemAccent = string.Equals(row.Value, "SystemAccent", StringComparison.OrdinalIgnoreCase);
                 input.PropertyChanged += (_, e) => {
                     if (e.Property != TextBox.TextProperty || _refreshing ||
                         _rebuildingRows || (!row.HasDraft && input.Text == displayedValue))
@@ -224,7 +224,7 @@ public partial class ThemeEditorView : UserControl
                     row.Edit(input.Text ?? "");
                 };
                 editor = input;
-                if (ThemeEditorViewModel.IsColour(row.Descriptor))
+                if (row.Descriptor.Kind == ThemeValueKind.Colour)
                 {
                     // A value that does not parse as a colour shows as transparent, and the picker
                     // starts from transparent too.
@@ -278,7 +278,7 @@ public partial class ThemeEditorView : UserControl
                     editor = new StackPanel { Orientation=Orientation.Horizontal,
                         Spacing=8, Children={swatch,mode,input} };
                 }
-                else if (row.Descriptor.Type is not ("Date" or "DateTime" or "Duration" or "Url" or "Named"))
+                else if (row.Descriptor.Kind is not (ThemeValueKind.Number or ThemeValueKind.FontWeight))
                     input.AcceptsReturn=true;
             }
             editor.LostFocus += (_, _) => Flush();
@@ -291,8 +291,8 @@ public partial class ThemeEditorView : UserControl
             // Diagnostics are hidden while a draft is pending, since they describe the last
             // committed value.
             panel.Children.Add(new TextBlock {
-                IsVisible=!row.HasDraft && !string.IsNullOrWhiteSpace(row.Diagnostic),
-                Text=row.Diagnostic??"",Foreground=Brushes.IndianRed,
+                IsVisible=!row.HasDraft && !string.IsNullOrWhiteSpace(row.Error),
+                Text=row.Error??"",Foreground=Brushes.IndianRed,
                 TextWrapping=TextWrapping.Wrap});
             panel.Children.Add(reset);
             rows.Children.Add(panel);

@@ -54,7 +54,7 @@ public partial class ThemeEditorView : UserControl
 			}
 			this.FindControl<TextBox>("ThemeName")!.Text = _model.EditingName;
 			// Single throws if the model's Base matches no option or more than one option.
-			this.FindControl<ComboBox>("BasePicker")!.SelectedItem = ApplicationThemeBaseOption.Choices.Single(c => c.Name == _model.Base);
+			this.FindControl<ComboBox>("BasePicker")!.SelectedItem = ApplicationThemeBaseOption.Choices.Single(c => c.Id == _model.BaseDesignSystem);
 			this.FindControl<ComboBox>("VariantPicker")!.SelectedIndex = _model.Dark ? 1 : 0;
 			this.FindControl<ComboBox>("PreviewModePicker")!.SelectedItem = _model.PreviewMode;
 			this.FindControl<TextBox>("CategorySearch")!.Text = _model.CategorySearch;
@@ -67,7 +67,7 @@ public partial class ThemeEditorView : UserControl
 			this.FindControl<ComboBox>("VisualVariantPicker")!.SelectedItem = _model.VisualVariant;
 			var states = this.FindControl<WrapPanel>("StateFlags")!;
 			states.Children.Clear();
-			var supported = ThemeCatalog.Families.FirstOrDefault(f => f.Id == _model.FamilyId)?.States
+			var supported = ThemeCatalog.Families.FirstOrDefault(f => f.Id == _model.Category)?.States
 				?? ThemeControlState.Default;
 			// Default is not a flag a user can toggle. Only the states the current family supports
 			// get a checkbox; an unknown family yields Default, so no boxes appear.
@@ -134,10 +134,10 @@ public partial class ThemeEditorView : UserControl
 		}
 		foreach (var row in _model.Values)
 		{
-			// A recipe alias for this value counts like an authored value: the effective value is
+			// A recipe that sets this value counts like an authored value: the effective value is
 			// not sampled, so the row keeps its own value.
 			var recipeHasAlias = _model.IsRecipe && _model.Definition
-				.Variant(_model.Dark).Recipes.Any(r => r.VariantAliases.ContainsKey(row.Descriptor.Id));
+				.Variant(_model.Dark).Recipes.Any(r => r.Values.ContainsKey(row.Descriptor.Id));
 			// Only inherited rows show the value currently resolved on the preview surface.
 			// Authored or drafted values are never overwritten here.
 			if (!row.IsAuthored && !row.HasDraft && !recipeHasAlias)
@@ -163,7 +163,7 @@ public partial class ThemeEditorView : UserControl
 			var container = new StackPanel { Spacing = 4 };
 			container.Children.Add(new TextBlock { Text = row.Label, FontWeight = FontWeight.SemiBold });
 			container.Children.Add(new TextBlock { Text = row.Origin, FontSize = 11 });
-			if (row.Descriptor.Kind is ThemeValueKind.Geometry or ThemeValueKind.Choice)
+			if (row.Descriptor.Kind is ThemeValueKind.Number or ThemeValueKind.Choice)
 			{
 				container.Children.Add(new TextBlock { Text = row.Hint, TextWrapping = TextWrapping.Wrap, FontSize = 11 });
 			}
@@ -180,7 +180,7 @@ public partial class ThemeEditorView : UserControl
 				box.SelectionChanged += (_, _) => { if (!_rebuildingRows) row.Value = box.SelectedItem as string ?? row.Value; };
 				grid.Children.Add(box);
 			}
-			else if (row.Descriptor.Kind == ThemeValueKind.Typography)
+			else if (row.Descriptor.Kind == ThemeValueKind.FontFamily)
 			{
 				// Typography edits only family names. Weight and size are
 				// token-level semantics and remain disclosed declarations.
@@ -291,31 +291,33 @@ public partial class ThemeEditorView : UserControl
 					Grid.SetColumn(input, 1);
 					paired.Children.Add(swatch);
 					paired.Children.Add(input);
-					swatch.Click += async (_, _) =>
+					swatch.Click += (_, _) =>
 					{
-						// The text as it was before the dialog opened is kept on the row,
-						// including any uncommitted typing, so it can be restored.
-						row.draftBeforeColour = input.Text ?? row.Value;
-						var current = Avalonia.Media.Color.TryParse(row.Value, out var c) ? c : effectiveAccent;
-						_model?.BeginColourSelection();
-						// This flag stops RefreshRows from rebuilding while the dialog is open. It
-						// is never cleared in the code shown here.
-						_isChoosingColour = true;
-						var dialog = new ColourPickerDialog { Colour = current };
-						var chosen = await dialog.ShowAsync(TopLevel.GetTopLevel(this) as Avalonia.Controls.Window);
-						// The native dialog can temporarily discard the owning
-						// main-window visual tree. Wait for Avalonia to finish
-						// that transition before touching any row.
-						await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(
-							() => { }, Avalonia.Threading.DispatcherPriority.Background);
-						// EndColourSelection runs before row.Value is assigned, so the model
-						// leaves colour-selection mode before it receives the chosen colour. A
-						// cancelled dialog passes false and leaves the value unchanged.
-						_model?.EndColourSelection(chosen is not null);
-						if (chosen is { } value)
+						// All picker changes until the flyout closes belong to one colour gesture,
+						// and the rows are not rebuilt under the open picker.
+						var picker = new ColorView
 						{
-							row.Value = ColourLiteral(value);
-						}
+							Color = Avalonia.Media.Color.TryParse(row.Value, out var c) ? c : effectiveAccent,
+							IsAlphaEnabled = true,
+							Width = 300
+						};
+						var flyout = new Flyout { Content = picker };
+						var gesture = _model?.BeginColourGesture();
+						_isChoosingColour = true;
+						picker.ColorChanged += (_, _) =>
+						{
+							row.Value = ColourLiteral(picker.Color);
+							input.Text = row.Value;
+						};
+						flyout.Closed += (_, _) =>
+						{
+							gesture?.Dispose();
+							_isChoosingColour = false;
+							_colourPreviewDelay?.Dispose();
+							_colourPreviewDelay = null;
+							RefreshPreview();
+						};
+						flyout.ShowAt(swatch);
 					};
 					grid.Children.Add(paired);
 				}
