@@ -101,7 +101,7 @@ public partial class NavigatorTabView : UserControl
                         mainVm,
                         destination.Value.Project,
                         pkg,
-                        isSharedRoot: destination.Value.Project == null &&
+                        addToShared: destination.Value.Project == null &&
                                       (destination.Value.Node.NodeKind == NavigatorNodeKind.SharedCodeFolder ||
                                        destination.Value.Node.NodeKind == NavigatorNodeKind.PluginsRoot));
             return;

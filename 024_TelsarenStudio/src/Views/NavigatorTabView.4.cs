@@ -235,31 +235,8 @@ public partial class NavigatorTabView
 				var options = mainVm.GetPluginVersionSwitchOptions(pluginId, node.Project);
 				if (options.Count == 0) return;
 
-				var picker = PluginVersionPickerHost.CreateHost(
-					new ObservableCollection<InstalledPluginVersionOption>(options),
-					mainVm.ActivePluginInstallationDir);
-
-				// Pre-select the earliest option whose version is at least the current version.
-				if (!string.IsNullOrWhiteSpace(picker.PickerViewModel.CurrentVersion))
-				{
-					var current = picker.PickerViewModel.CurrentVersion!;
-					// FirstOrDefault relies on the options' own order, so "earliest" holds only if
-					// GetPluginVersionSwitchOptions returns them ascending; with no option at or
-					// above the current version the picker keeps its default selection.
-					var candidate = options.FirstOrDefault(o => VersionComparisonHelper.Compare(o.Version, current) >= 0);
-					if (candidate is not null)
-						picker.PickerViewModel.SelectedVersionOption = candidate;
-				}
-
-				var window = new PluginVersionPickerWindow(picker);
-				await window.ShowDialog(owner);
-
-				// Closing or cancelling the dialog leaves the plugin version unchanged; only a
-				// confirmed, non-null selection reaches the command.
-				if (!window.Confirmed) return;
-				var selected = window.SelectedVersionOption;
-				if (selected is not null)
-					mainVm.SwitchPluginVersionCommand.Execute((pluginId, node.Project, selected));
+				// The switch dialog lists the options and runs the chosen switch.
+				await PluginVersionSwitchWindow.OfferAsync(owner, mainVm, options);
 			};
 			menu.Items.Add(switchVersionItem);
 		}
@@ -349,8 +326,7 @@ public partial class NavigatorTabView
 			};
 			formatSourceMenuItem.Click += async (_, _) =>
 			{
-				// The generated members are saved straight away.
-				await mainVm.GenerateInterfaceMembersAsync(node.SourceFile, save: true);
+				await mainVm.GenerateInterfaceMembersAsync(node.SourceFile);
 			};
 			menu.Items.Add(formatSourceMenuItem);
 		}
@@ -539,7 +515,7 @@ public partial class NavigatorTabView
 		{
 			// Nothing is copied when either the text or the clipboard is null, leaving the
 			// clipboard as it was.
-			var text = mainVm.GetNavigatorClipboardText(node);
+			var text = GetNavigatorClipboardText(mainVm, node);
 			var clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
 			if (clipboard != null && text != null)
 				await clipboard.SetTextAsync(text);

@@ -1,7 +1,9 @@
 using System;
+using System.Threading.Tasks;
 using System.Windows.Input;
 using Avalonia.Controls;
 using Telsaren.Studio.Models;
+using Telsaren.Studio.Services;
 using Telsaren.Studio.ViewModels;
 
 namespace Telsaren.Studio.Views;
@@ -88,5 +90,38 @@ public partial class NavigatorTabView
         var delete = new MenuItem { Header = "Delete", IsEnabled = !vm.IsSolutionReadOnly };
         delete.Click += async (_, _) => await ThemeEditorView.ConfirmDeleteAsync(this, vm, project, themeId);
         menu.Items.Add(delete);
+    }
+
+    /// <summary>
+    /// The copied item as clipboard text (the navigator transfer document), or null with the reason
+    /// in the status bar when the node cannot be copied.
+    /// </summary>
+    private static string? GetNavigatorClipboardText(MainWindowViewModel vm, NavigatorNodeViewModel node)
+    {
+        try
+        {
+            return vm.CaptureNavigatorTransfer(node).Serialize();
+        }
+        catch (InvalidOperationException ex)
+        {
+            vm.StatusText = ex.Message;
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Pastes copied navigator items at the target node; text that is no navigator transfer leaves
+    /// the solution unchanged and says why in the status bar.
+    /// </summary>
+    private static async Task PasteNavigatorClipboardAtAsync(
+        MainWindowViewModel vm, NavigatorNodeViewModel target, Func<Task<string?>> readText)
+    {
+        if (vm.IsSolutionReadOnly)
+            return;
+        var text = await readText();
+        if (NavigatorTransferSnapshot.TryRead(text, out var snapshot, out var errorContext) && snapshot is not null)
+            vm.CopyNavigatorSnapshot(snapshot, target);
+        else
+            vm.StatusText = errorContext ?? "The clipboard holds no navigator items to paste.";
     }
 }
