@@ -455,64 +455,6 @@ public partial class NavigatorTabView : UserControl
         item.ContextMenu = menu;
     }
 
-    private void ApplyIdeScriptContextMenu(
-        ListBoxItem item,
-        MainWindowViewModel vm,
-        SolutionIdeScript script)
-    {
-        var menu = new ContextMenu();
-
-        var openScriptItem = new MenuItem { Header = "Open" };
-        openScriptItem.Click += (_, _) => vm.OpenSolutionIdeScript(script);
-        menu.Items.Add(openScriptItem);
-        var runScriptItem = new MenuItem { Header = "Run" };
-        runScriptItem.Click += async (_, _) =>
-        {
-            // Run, Debug and Export all open (or reuse) the script's tab first and act through it.
-            // If no tab comes back, the click does nothing.
-            if (vm.OpenSolutionIdeScript(script) is { } tab)
-                await tab.RunCommand.ExecuteAsync(null);
-        };
-        menu.Items.Add(runScriptItem);
-        var debugScriptItem = new MenuItem { Header = "Debug" };
-        debugScriptItem.Click += async (_, _) =>
-        {
-            if (vm.OpenSolutionIdeScript(script) is { } tab)
-                await tab.DebugCommand.ExecuteAsync(null);
-        };
-        menu.Items.Add(debugScriptItem);
-        menu.Items.Add(new Separator());
-        var exportScriptItem = new MenuItem { Header = "Export…" };
-        exportScriptItem.Click += async (_, _) =>
-        {
-            // Export needs both the MainWindow host and the open tab; if either is missing,
-            // nothing is exported.
-            if (TopLevel.GetTopLevel(this) is MainWindow window && vm.OpenSolutionIdeScript(script) is { } tab)
-                await window.ExportSolutionIdeScriptAsync(vm, tab);
-        };
-        menu.Items.Add(exportScriptItem);
-        var renameScriptItem = new MenuItem { Header = "Rename…" };
-        renameScriptItem.Click += async (_, _) =>
-        {
-            if (TopLevel.GetTopLevel(this) is MainWindow window)
-                await window.RenameSolutionIdeScriptAsync(vm, script);
-        };
-        menu.Items.Add(renameScriptItem);
-        var deleteScriptItem = new MenuItem { Header = "Delete" };
-        deleteScriptItem.Click += (_, _) => vm.DeleteSolutionIdeScript(script);
-        menu.Items.Add(deleteScriptItem);
-        menu.Items.Add(new Separator());
-        var importScriptItem = new MenuItem { Header = "Import…" };
-        importScriptItem.Click += async (_, _) =>
-        {
-            if (TopLevel.GetTopLevel(this) is MainWindow window)
-                await window.ImportSolutionIdeScriptAsync(vm);
-        };
-        menu.Items.Add(importScriptItem);
-
-        item.ContextMenu = menu;
-    }
-
     private void ApplyFolderContextMenu(
         ListBoxItem item,
         MainWindowViewModel mainVm,
