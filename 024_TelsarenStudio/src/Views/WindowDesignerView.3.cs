@@ -111,7 +111,7 @@ namespace Telsaren.Studio.Views
                     break;
                 case ChromeButtonIconKind.Zoom:
                     // Spans 3.7 to 10.3 on both axes, which centres the box at (7, 7).
-                    AddIconRectangle(canvas, 3.7, 3.7, 6.6, 6.6, fill: false, strokeThickness: 0.8, cornerRadius: 1.5);
+                    AddIconRectangle(canvas, 3.7, 3.7, 6.6, 6.6, fill: false, strokeThickness: 0.8, radius: 1.5);
                     break;
                 case ChromeButtonIconKind.Close:
                     // Both diagonals span 4.2 to 9.8 and cross at (7, 7).

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Avalonia;
-using Avalonia.Controls.Shapes;
 using Avalonia.Styling;
 using Avalonia.Controls;
 using Avalonia.Media;
@@ -57,7 +56,6 @@ public partial class WindowDesignerView
             ? brush
             : fallback;
 
-    private const double ToolbarIconButtonWidth = 26;
     private const double ToolbarIconButtonHeight = 26;
     private const double ShelfIconSize = 24;
 
@@ -66,13 +64,6 @@ public partial class WindowDesignerView
 
     /// <summary>Keeps a child host's drop highlight clear of its bottom edge.</summary>
     private const double ChildHostDropHighlightBottomInset = 1;
-
-    /// <summary>Marks the alignment guide lines that drags draw on the canvas.</summary>
-    private const string SnapLineTag = "DesignerSnapLine";
-
-    // Alignment guides: the pooled lines and the distance labels drawn beside them.
-    private readonly List<Line> _snapLinePool = [];
-    private readonly List<Control> _snapAdorners = [];
 
     // View-model changes queued while a batch of edits runs and replayed once by the flush.
     private readonly Dictionary<DesignerControlViewModel, HashSet<string>> _pendingControlUpdates = [];
@@ -106,12 +97,6 @@ public partial class WindowDesignerView
 
     /// <summary>The scroll box whose content is being edited, or null.</summary>
     private string? _activeScrollBoxName;
-
-    /// <summary>A Studio brush from the resources of the Studio's light or dark theme.</summary>
-    private IBrush GetStudioBrush(string key, IBrush fallback) =>
-        this.TryFindResource(key, ResolveStudioThemeVariant(), out var resource) && resource is IBrush brush
-            ? brush
-            : fallback;
 
     /// <summary>The Studio's own light or dark variant, whatever the previewed window uses.</summary>
     private ThemeVariant ResolveStudioThemeVariant()

@@ -1,0 +1,207 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Media;
+using Telsaren.Studio.ViewModels;
+
+namespace Telsaren.Studio.Views;
+
+/// <summary>
+/// The window designer's control placement, selection chrome and drag/resize state: the members
+/// the other pieces call that no piece held. Every control's visual sits on the designer canvas
+/// at its absolute position (its own X/Y plus its hosts'), children above their hosts.
+/// </summary>
+public partial class WindowDesignerView
+{
+    /// <summary>The selection outlines drawn on the canvas for the selected controls.</summary>
+    private readonly List<Control> _selectionAdorners = [];
+
+    /// <summary>The control's host in the layout, or null for a control of the window itself.</summary>
+    private static DesignerControlViewModel? FindParentControl(DesignerControlViewModel control, ItemTabViewModel vm) =>
+        string.IsNullOrEmpty(control.ParentControlName)
+            ? null
+            : vm.DesignerControls.FirstOrDefault(candidate => !ReferenceEquals(candidate, control)
+                && candidate.Name.Equals(control.ParentControlName, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>The controls from the control's host up to the window, nearest first.</summary>
+    private static IEnumerable<DesignerControlViewModel> GetAncestors(DesignerControlViewModel control, ItemTabViewModel vm)
+    {
+        var seen = new HashSet<DesignerControlViewModel> { control };
+        for (var parent = FindParentControl(control, vm); parent is not null && seen.Add(parent); parent = FindParentControl(parent, vm))
+            yield return parent;
+    }
+
+    private static int GetControlDepth(DesignerControlViewModel control, ItemTabViewModel vm) =>
+        GetAncestors(control, vm).Count();
+
+    private static bool HasScrollBoxAncestor(DesignerControlViewModel control, ItemTabViewModel vm) =>
+        GetAncestors(control, vm).Any(ancestor => ancestor.BaseControlType == "ScrollBox");
+
+    /// <summary>
+    /// False when the control or one of its hosts sits on a tab or page that its host does not
+    /// show.
+    /// </summary>
+    private static bool IsControlVisibleInDesigner(DesignerControlViewModel control, ItemTabViewModel vm)
+    {
+        var child = control;
+        foreach (var parent in GetAncestors(control, vm))
+        {
+            var shownIndex = parent.BaseControlType switch
+            {
+                "TabPanel" => parent.SelectedTabIndex,
+                "PagePanel" => parent.SelectedPanelIndex,
+                _ => child.ParentTabIndex,
+            };
+            if (child.ParentTabIndex != shownIndex) return false;
+            child = parent;
+        }
+        return true;
+    }
+
+    /// <summary>The control's top-left corner on the designer canvas.</summary>
+    private (double X, double Y) GetControlAbsolutePosition(DesignerControlViewModel control)
+    {
+        double x = control.X, y = control.Y;
+        if (DataContext is ItemTabViewModel vm)
+        {
+            foreach (var parent in GetAncestors(control, vm))
+            {
+                x += parent.X;
+                y += parent.Y;
+            }
+        }
+        return (x, y);
+    }
+
+    /// <summary>A locked control, or one locked against mouse drags, is not moved by the pointer.</summary>
+    private static bool IsPointerLayoutLocked(DesignerControlViewModel control) =>
+        control.IsLocked || control.IsMouseDragLocked;
+
+    private bool ShouldShowSelectionChrome(DesignerControlViewModel control) =>
+        !_isTabOrderModeActive
+        && DataContext is ItemTabViewModel vm
+        && vm.SelectedDesignerControls.Contains(control);
+
+    /// <summary>The topmost visible control under the canvas point, or null.</summary>
+    private DesignerControlViewModel? HitTestControl(Point position)
+    {
+        if (DataContext is not ItemTabViewModel vm) return null;
+        return vm.DesignerControls
+            .Where(control => !control.IsNonVisual && IsControlVisibleInDesigner(control, vm))
+            .OrderByDescending(control => GetControlDepth(control, vm))
+            .ThenByDescending(control => vm.DesignerControls.IndexOf(control))
+            .FirstOrDefault(control => GetControlAbsoluteBounds(control).Contains(position));
+    }
+
+    /// <summary>Builds every control's visual afresh and places it on the canvas.</summary>
+    private void RebuildControlVisuals(ItemTabViewModel vm)
+    {
+        if (_canvas is null) return;
+        foreach (var visual in _controlVisuals.Values)
+            _canvas.Children.Remove(visual);
+        _controlVisuals.Clear();
+        _containerControlVisuals.Clear();
+        _groupBoxVisuals.Clear();
+        _tabPanelVisuals.Clear();
+        _scrollBoxVisuals.Clear();
+        _scrollBoxScrollViewers.Clear();
+
+        foreach (var control in vm.DesignerControls
+                     .Where(control => !control.IsNonVisual && IsControlVisibleInDesigner(control, vm))
+                     .OrderBy(control => GetControlDepth(control, vm)))
+        {
+            var visual = CreateControlVisual(control);
+            var (x, y) = GetControlAbsolutePosition(control);
+            Canvas.SetLeft(visual, x);
+            Canvas.SetTop(visual, y);
+            _canvas.Children.Add(visual);
+            _controlVisuals[control] = visual;
+        }
+
+        UpdateSelectionVisuals(vm);
+        UpdateDesignSurfaceExtent(vm);
+    }
+
+    /// <summary>Outlines the selected controls on the canvas.</summary>
+    private void UpdateSelectionVisuals(ItemTabViewModel vm)
+    {
+        if (_canvas is null) return;
+        foreach (var adorner in _selectionAdorners)
+            _canvas.Children.Remove(adorner);
+        _selectionAdorners.Clear();
+
+        var brush = GetStudioBrush("DesignerSelectionBorder", Brushes.DodgerBlue);
+        foreach (var control in vm.SelectedDesignerControls.Where(control =>
+                     !control.IsNonVisual && IsControlVisibleInDesigner(control, vm) && ShouldShowSelectionChrome(control)))
+        {
+            var bounds = GetControlAbsoluteBounds(control, useDraggedVisualPosition: true);
+            var outline = new Border
+            {
+                Width = bounds.Width + 2,
+                Height = bounds.Height + 2,
+                BorderBrush = brush,
+                BorderThickness = new Thickness(control.IsLocked ? 1 : 2),
+                IsHitTestVisible = false,
+            };
+            Canvas.SetLeft(outline, bounds.X - 1);
+            Canvas.SetTop(outline, bounds.Y - 1);
+            _canvas.Children.Add(outline);
+            _selectionAdorners.Add(outline);
+        }
+        UpdateOutOfBoundsControlOverlays(vm);
+    }
+
+    /// <summary>Redraws the selection once the current batch of changes has been handled.</summary>
+    private void QueueSelectionVisualUpdate()
+    {
+        if (_flushingDesignerUpdates)
+        {
+            _pendingDesignerSelectionRefresh = true;
+            return;
+        }
+        Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+        {
+            if (DataContext is ItemTabViewModel vm) UpdateSelectionVisuals(vm);
+        });
+    }
+
+    private void BeginControlResize(DesignerControlViewModel control, ResizeCorner corner, Point start)
+    {
+        _isResizing = true;
+        _resizeControl = control;
+        _resizeCorner = corner;
+    }
+
+    private void StartWindowResize(ItemTabViewModel vm, ResizeCorner corner, Point start)
+    {
+        _isResizingWindow = true;
+        _resizeCorner = corner;
+    }
+
+    /// <summary>Ends any control drag or resize and removes its guides.</summary>
+    private void ResetControlDragState()
+    {
+        _isDragging = false;
+        _dragControl = null;
+        _dragStartPositions = null;
+        _dragStartHostOffsets = null;
+        _isResizing = false;
+        _resizeControl = null;
+        _isRubberBanding = false;
+        ClearSnapLines();
+    }
+
+    /// <summary>Where a hosted control's drag started relative to its host, else the origin.</summary>
+    private Point GetDragStartHostOffset(DesignerControlViewModel control) =>
+        _dragStartHostOffsets is not null && _dragStartHostOffsets.TryGetValue(control, out var offset)
+            ? offset
+            : default;
+
+    private static void OpenDesignerContextMenu(ContextMenu menu, Control placementTarget) =>
+        menu.Open(placementTarget);
+
+    private ContextMenu CreateDesignerControlContextMenu(ItemTabViewModel vm, DesignerControlViewModel control) =>
+        DesignerContextMenuFactory.CreateControlMenu(this, vm, control);
+}
