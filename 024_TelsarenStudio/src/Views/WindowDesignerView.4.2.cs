@@ -43,7 +43,7 @@ public partial class WindowDesignerView : UserControl, IDesignerMenuHost
             .Where(c => !HasScrollBoxAncestor(c, vm))
             .Select(c =>
             {
-                var rawBounds = GetControlAbsoluteBounds(c, includeControlOrigin: true);
+                var rawBounds = GetControlAbsoluteBounds(c, true);
                 var bounds = OffsetRect(rawBounds, canvasOrigin);
                 var visibleControlBounds = IntersectPositive(bounds, visibleDesignSurfaceBounds);
                 var outsideRects = GetRectanglesOutsideVisibleBounds(bounds, visibleDesignSurfaceBounds);

@@ -204,4 +204,97 @@ public partial class WindowDesignerView
 
     private ContextMenu CreateDesignerControlContextMenu(ItemTabViewModel vm, DesignerControlViewModel control) =>
         DesignerContextMenuFactory.CreateControlMenu(this, vm, control);
+
+    /// <summary>A child host that can take a dropped control, with the tab or page it shows.</summary>
+    private sealed record ChildHostMatch(DesignerControlViewModel Control, int PanelIndex);
+
+    /// <summary>
+    /// The innermost visible child host (other than the control and its own children) whose
+    /// bounds hold the whole rectangle; the control is dropped onto its shown tab or page.
+    /// </summary>
+    private bool TryFindFullyContainingChildHost(
+        ItemTabViewModel vm, Rect rect, DesignerControlViewModel control, out ChildHostMatch? match)
+    {
+        var host = vm.DesignerControls
+            .Where(candidate => !ReferenceEquals(candidate, control)
+                && DesignerControlViewModel.IsChildHostType(candidate.BaseControlType)
+                && IsControlVisibleInDesigner(candidate, vm)
+                && !GetAncestors(candidate, vm).Contains(control)
+                && GetControlAbsoluteBounds(candidate).Contains(rect))
+            .OrderByDescending(candidate => GetControlDepth(candidate, vm))
+            .FirstOrDefault();
+        match = host is null ? null : new ChildHostMatch(host, host.BaseControlType switch
+        {
+            "TabPanel" => host.SelectedTabIndex,
+            "PagePanel" => host.SelectedPanelIndex,
+            _ => 0,
+        });
+        return match is not null;
+    }
+
+    /// <summary>Child coordinates are relative to the top-left of the host's content.</summary>
+    private static Point GetChildHostCoordinateOrigin(DesignerControlViewModel host, Rect contentBounds) =>
+        contentBounds.TopLeft;
+
+    /// <summary>How far the window frame sits below the top of the design surface.</summary>
+    private double GetWindowFrameTopOffset() => _windowFrame?.Margin.Top ?? 0;
+
+    /// <summary>The height of the title bar and toolbar above the window's content.</summary>
+    private double GetRootChromeHeight(ItemTabViewModel vm) =>
+        vm.IsContainerFile ? 0 : (_titleBar?.Bounds.Height ?? 0) + (_platformToolbar?.Bounds.Height ?? 0);
+
+    /// <summary>Sizes the window frame's content to the designed window.</summary>
+    private void UpdateWindowSize(ItemTabViewModel vm)
+    {
+        if (_canvas is null) return;
+        _canvas.Width = vm.DesignerWindowWidth;
+        _canvas.Height = vm.DesignerWindowHeight;
+        UpdateDesignSurfaceExtent(vm);
+    }
+
+    /// <summary>Applies the preview theme again and redraws the window with it.</summary>
+    private void RefreshAfterThemeChanged(bool rebuildContent = true)
+    {
+        ApplyDesignerPreviewTheme();
+        if (rebuildContent && DataContext is ItemTabViewModel vm)
+            RebuildControlVisuals(vm);
+        BuildDesignerToolbar();
+    }
+
+    private bool IsScrollBoxEditActive(DesignerControlViewModel control) =>
+        !string.IsNullOrEmpty(_activeScrollBoxName)
+        && control.Name.Equals(_activeScrollBoxName, StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>True for a control inside a scroll box whose content is not being edited.</summary>
+    private bool IsInsideInactiveScrollBox(DesignerControlViewModel control, ItemTabViewModel vm) =>
+        GetAncestors(control, vm).Any(ancestor => ancestor.BaseControlType == "ScrollBox" && !IsScrollBoxEditActive(ancestor));
+
+    /// <summary>Lets the scroll box's children be selected and moved in place.</summary>
+    private void EnterScrollBoxEditMode(ItemTabViewModel vm, DesignerControlViewModel scrollBox)
+    {
+        _activeScrollBoxName = scrollBox.Name;
+        RebuildControlVisuals(vm);
+    }
+
+    private void ExitScrollBoxEditMode(ItemTabViewModel vm)
+    {
+        _activeScrollBoxName = null;
+        RebuildControlVisuals(vm);
+    }
+
+    private Vector GetScrollBoxDesignOffset(DesignerControlViewModel control) =>
+        _scrollBoxDesignOffsets.TryGetValue(control.Name, out var offset) ? offset : default;
+
+    /// <summary>Stores the offset (kept inside the content) and scrolls the box's preview to it.</summary>
+    private void SetScrollBoxDesignOffset(DesignerControlViewModel control, Vector offset)
+    {
+        var clamped = ClampScrollBoxDesignOffset(control, offset);
+        _scrollBoxDesignOffsets[control.Name] = clamped;
+        if (_scrollBoxScrollViewers.TryGetValue(control.Name, out var scrollViewer))
+            scrollViewer.Offset = clamped;
+    }
+
+    private static Vector ClampScrollBoxDesignOffset(DesignerControlViewModel control, Vector offset) => new(
+        Math.Clamp(offset.X, 0, Math.Max(0, control.ContentWidth - control.Width)),
+        Math.Clamp(offset.Y, 0, Math.Max(0, control.ContentHeight - control.Height)));
 }
