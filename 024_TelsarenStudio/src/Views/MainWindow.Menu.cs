@@ -10,13 +10,13 @@ namespace Telsaren.Studio.Views;
 
 public partial class MainWindow
 {
-    private sealed partial class NativeMenuTopViewBridge
+    private sealed partial class NativeMenuScope
     {
         /// <summary>
         /// Being async void, an exception thrown after the await is raised on the UI
         /// synchronization context rather than returned to the caller.
         /// </summary>
-        public async void OnMenuOpen(Object? sender, EventArgs e) => await mtv.OnOpenSolution(vm);
+        public async void OnMenuOpen(Object? sender, EventArgs e) => await window.OnOpenSolution(vm);
 
         /// <summary>
         /// Maps each view-model property change to the menu items that depend on it. Each case
@@ -95,7 +95,7 @@ public partial class MainWindow
                     stepInto.IsEnabled = vm.CanStep;
                     stepOut.IsEnabled = vm.CanStep;
                     profileRemotely.IsEnabled = vm.CanProfileRemotely;
-                    mtv.RebuildNativeRunRemotelyMenu(vm);
+                    window.RebuildNativeRunRemotelyMenu(vm);
                     return;
                 // Mobile target state is refreshed as a whole so the three checked items never
                 // disagree with each other.
@@ -173,10 +173,10 @@ public partial class MainWindow
                     insertInterface.IsEnabled = vm.CanInsertItem;
                     insertModule.IsEnabled = vm.CanInsertItem;
                     insertFolder.IsEnabled = vm.CanInsertItem;
-                    UpdateDesktopNav();
+                    UpdateInsertMenuState();
                     return;
                 case nameof(vm.CanAddDesktopSource):
-                    UpdateDesktopNav();
+                    UpdateInsertMenuState();
                     return;
                 // Whichever of the three properties changed, the item follows
                 // CanAddEnumerationForCurrentContext alone.
@@ -268,58 +268,58 @@ public partial class MainWindow
         /// </summary>
         public async void OnShortcutCopy(Object? sender, EventArgs e)
         {
-            if (mtv.TryHandleFocusedMobileEdit(vm, MobileDesignerEdit.Copy))
+            if (window.TryHandleFocusedMobileEdit(vm, MobileDesignerEdit.Copy))
                 return;
-            if (await mtv.TryCopyChatSelectionAsync())
+            if (await window.TryCopyChatSelectionAsync())
                 return;
-            if (await mtv.TryCopyFocusedSelectableTextAsync())
+            if (await window.TryCopyFocusedSelectableTextAsync())
                 return;
             // A focused member sidebar always ends the search, even when no clipboard is
             // available, so copy never falls through to another panel.
-            if (mtv.FindFocusedSidebar() is { DataContext: ItemTabViewModel container })
+            if (window.FindFocusedSidebar() is { DataContext: ItemTabViewModel container })
             {
-                if (TopLevel.GetTopLevel(mtv)?.Clipboard is { } memberClipboard)
+                if (TopLevel.GetTopLevel(window)?.Clipboard is { } memberClipboard)
                     await MemberClipboardTransfer.WriteSelectionAsync(memberClipboard, container);
                 return;
             }
-            if (mtv.FindFocusedDesignerHierarchyView() is { } hierarchyView)
+            if (window.FindFocusedDesignerHierarchyView() is { } hierarchyView)
             {
                 await hierarchyView.CopySelectionAsync();
                 return;
             }
-            if (await mtv.TryCopyDesignerSelectionAsync(vm))
+            if (await window.TryCopyDesignerSelectionAsync(vm))
                 return;
-            if (await mtv.TryCopyNavigatorSelectionAsync(vm))
+            if (await window.TryCopyNavigatorSelectionAsync(vm))
                 return;
             // Needs both a selection and focus inside the terminal. A selection left in an
             // unfocused terminal does not take over copy.
-            if (mtv._terminal is { HasSelection: true } && mtv.IsFocusWithin(mtv._terminal))
+            if (window._terminal is { HasSelection: true } && window.IsFocusWithin(window._terminal))
             {
-                await mtv._terminal.CopySelectionToClipboardAsync();
+                await window._terminal.CopySelectionToClipboardAsync();
                 return;
             }
 
             // Checked before the toolbar and code editors, so a focused text box inside one of
             // them copies its own text.
-            if (mtv.GetFocusedTextBox() is { } tb)
+            if (window.GetFocusedTextBox() is { } tb)
             {
                 tb.Copy();
                 return;
             }
 
-            if (mtv.FindFocusedMenuToolbarClipboardEditor() is { } mtbClip)
+            if (window.FindFocusedMenuToolbarClipboardEditor() is { } mtbClip)
             {
                 await mtbClip.CopySelectionAsync();
                 return;
             }
 
-            if (mtv.FindFocusedCodeEditor() is { } codeEditor)
+            if (window.FindFocusedCodeEditor() is { } codeEditor)
             {
                 await codeEditor.CopySelectionAsync();
                 return;
             }
 
-            if (mtv.FindFocusedDebugCodeView() is { } debugView)
+            if (window.FindFocusedDebugCodeView() is { } debugView)
             {
                 await debugView.CopySelectionAsync();
             }
@@ -330,37 +330,37 @@ public partial class MainWindow
         /// </summary>
         public async void OnShortcutCut(Object? sender, EventArgs e)
         {
-            if (mtv.TryHandleFocusedMobileEdit(vm, MobileDesignerEdit.Cut))
+            if (window.TryHandleFocusedMobileEdit(vm, MobileDesignerEdit.Cut))
                 return;
-            if (mtv.FindFocusedSidebar() is { DataContext: ItemTabViewModel container })
+            if (window.FindFocusedSidebar() is { DataContext: ItemTabViewModel container })
             {
                 // Members are removed only after the clipboard write reports success, so a failed
                 // write leaves the selection in place.
-                if (TopLevel.GetTopLevel(mtv)?.Clipboard is { } memberClipboard
+                if (TopLevel.GetTopLevel(window)?.Clipboard is { } memberClipboard
                     && await MemberClipboardTransfer.WriteSelectionAsync(memberClipboard, container))
                     container.CutSelectedMemberSidebarSelection();
                 return;
             }
-            if (mtv.FindFocusedDesignerHierarchyView() is { } hierarchyView)
+            if (window.FindFocusedDesignerHierarchyView() is { } hierarchyView)
             {
                 await hierarchyView.CutSelectionAsync();
                 return;
             }
 
             // Checked before the toolbar and code editors, for the same reason as in copy.
-            if (mtv.GetFocusedTextBox() is { } tb)
+            if (window.GetFocusedTextBox() is { } tb)
             {
                 tb.Cut();
                 return;
             }
 
-            if (mtv.FindFocusedMenuToolbarClipboardEditor() is { } mtbClip)
+            if (window.FindFocusedMenuToolbarClipboardEditor() is { } mtbClip)
             {
                 await mtbClip.CutSelectionAsync();
                 return;
             }
 
-            if (mtv.FindFocusedCodeEditor() is { } codeEditor)
+            if (window.FindFocusedCodeEditor() is { } codeEditor)
             {
                 await codeEditor.CutSelectionAsync();
             }
@@ -369,8 +369,8 @@ public partial class MainWindow
         /// <summary>
         /// All paste routing, including the choice of target, happens inside HandlePasteAsync.
         /// </summary>
-        public async void OnShortcutPaste(Object? sender, EventArgs e) => await mtv.HandlePasteAsync(vm);
+        public async void OnShortcutPaste(Object? sender, EventArgs e) => await window.HandlePasteAsync(vm);
 
-        public async void OnMenuOpenFolder(Object? sender, EventArgs e) => await mtv.OnOpenSolutionFolder(vm);
+        public async void OnMenuOpenFolder(Object? sender, EventArgs e) => await window.OnOpenSolutionFolder(vm);
     }
 }
