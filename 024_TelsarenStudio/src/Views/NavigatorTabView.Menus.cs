@@ -1,7 +1,9 @@
 using System;
+using System.Threading.Tasks;
 using System.Windows.Input;
 using Avalonia.Controls;
 using Telsaren.Studio.Models;
+using Telsaren.Studio.Services;
 using Telsaren.Studio.ViewModels;
 
 namespace Telsaren.Studio.Views;
@@ -88,5 +90,95 @@ public partial class NavigatorTabView
         var delete = new MenuItem { Header = "Delete", IsEnabled = !vm.IsSolutionReadOnly };
         delete.Click += async (_, _) => await ThemeEditorView.ConfirmDeleteAsync(this, vm, project, themeId);
         menu.Items.Add(delete);
+    }
+
+    /// <summary>
+    /// The copied item as clipboard text (the navigator transfer document), or null with the reason
+    /// in the status bar when the node cannot be copied.
+    /// </summary>
+    private static string? GetNavigatorClipboardText(MainWindowViewModel vm, NavigatorNodeViewModel node)
+    {
+        try
+        {
+            return vm.CaptureNavigatorTransfer(node).Serialize();
+        }
+        catch (InvalidOperationException ex)
+        {
+            vm.StatusText = ex.Message;
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Pastes copied navigator items at the target node; text that is no navigator transfer leaves
+    /// the solution unchanged and says why in the status bar.
+    /// </summary>
+    private static async Task PasteNavigatorClipboardAtAsync(
+        MainWindowViewModel vm, NavigatorNodeViewModel target, Func<Task<string?>> readText)
+    {
+        if (vm.IsSolutionReadOnly)
+            return;
+        var text = await readText();
+        if (NavigatorTransferSnapshot.TryRead(text, out var snapshot, out var errorContext) && snapshot is not null)
+            vm.CopyNavigatorSnapshot(snapshot, target);
+        else
+            vm.StatusText = errorContext ?? "The clipboard holds no navigator items to paste.";
+    }
+
+    /// <summary>
+    /// A solution IDE script: open, run, debug, export, rename, delete, and import another.
+    /// </summary>
+    private void AddSolutionIdeScriptContextMenu(ContextMenu menu, MainWindowViewModel vm, NavigatorNodeViewModel node)
+    {
+        if (node.IdeScript is not { } script)
+            return;
+
+        var openScriptItem = new MenuItem { Header = "Open" };
+        openScriptItem.Click += (_, _) => vm.OpenSolutionIdeScript(script);
+        menu.Items.Add(openScriptItem);
+        var runScriptItem = new MenuItem { Header = "Run" };
+        runScriptItem.Click += async (_, _) =>
+        {
+            // Run, Debug and Export all open (or reuse) the script's tab first and act through it.
+            // If no tab comes back, the click does nothing.
+            if (vm.OpenSolutionIdeScript(script) is { } tab)
+                await tab.RunCommand.ExecuteAsync(null);
+        };
+        menu.Items.Add(runScriptItem);
+        var debugScriptItem = new MenuItem { Header = "Debug" };
+        debugScriptItem.Click += async (_, _) =>
+        {
+            if (vm.OpenSolutionIdeScript(script) is { } tab)
+                await tab.DebugCommand.ExecuteAsync(null);
+        };
+        menu.Items.Add(debugScriptItem);
+        menu.Items.Add(new Separator());
+        var exportScriptItem = new MenuItem { Header = "Export…" };
+        exportScriptItem.Click += async (_, _) =>
+        {
+            // Export needs both the MainWindow host and the open tab; if either is missing,
+            // nothing is exported.
+            if (TopLevel.GetTopLevel(this) is MainWindow window && vm.OpenSolutionIdeScript(script) is { } tab)
+                await window.ExportSolutionIdeScriptAsync(vm, tab);
+        };
+        menu.Items.Add(exportScriptItem);
+        var renameScriptItem = new MenuItem { Header = "Rename…" };
+        renameScriptItem.Click += async (_, _) =>
+        {
+            if (TopLevel.GetTopLevel(this) is MainWindow window)
+                await window.RenameSolutionIdeScriptAsync(vm, script);
+        };
+        menu.Items.Add(renameScriptItem);
+        var deleteScriptItem = new MenuItem { Header = "Delete" };
+        deleteScriptItem.Click += (_, _) => vm.DeleteSolutionIdeScript(script);
+        menu.Items.Add(deleteScriptItem);
+        menu.Items.Add(new Separator());
+        var importScriptItem = new MenuItem { Header = "Import…" };
+        importScriptItem.Click += async (_, _) =>
+        {
+            if (TopLevel.GetTopLevel(this) is MainWindow window)
+                await window.ImportSolutionIdeScriptAsync(vm);
+        };
+        menu.Items.Add(importScriptItem);
     }
 }
