@@ -12,7 +12,7 @@ namespace Telsaren.Studio.Views;
 
 /// <summary>
 /// The control library of the Web and mobile page designers' sidebar: the controls the page
-/// designer in the DataContext can add. Double-clicking one (or Enter) adds it at the designer's
+/// designer in the DataContext (or of the tab in it) can add. Double-clicking one (or Enter) adds it at the designer's
 /// insertion point; dragging one onto the page drops it where it lands.
 /// </summary>
 internal sealed class ControlLibraryView : UserControl
@@ -54,8 +54,13 @@ internal sealed class ControlLibraryView : UserControl
     protected override void OnDataContextChanged(EventArgs e)
     {
         base.OnDataContextChanged(e);
-        _list.ItemsSource = ControlTypes(DataContext);
+        _list.ItemsSource = ControlTypes(Designer);
     }
+
+    /// <summary>The page designer: the DataContext itself, or the designer of the tab it is.</summary>
+    private object? Designer => DataContext is ItemTabViewModel tab
+        ? (object?)tab.WebDesigner ?? tab.MobileDesigner
+        : DataContext;
 
     private static IReadOnlyList<string> ControlTypes(object? designer) => designer switch
     {
@@ -64,7 +69,7 @@ internal sealed class ControlLibraryView : UserControl
         _ => [],
     };
 
-    private bool AddSelected() => _list.SelectedItem is string type && DataContext switch
+    private bool AddSelected() => _list.SelectedItem is string type && Designer switch
     {
         WebPageDesignerViewModel web => web.AddControl(type),
         MobilePageDesignerViewModel mobile => mobile.AddControl(type),
