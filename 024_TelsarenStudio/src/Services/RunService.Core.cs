@@ -170,7 +170,7 @@ internal sealed partial class RunService
         return false;
     }
 
-    /// <summary>The profiler assembly beside the host executable (or the given override), or null when it is not there.</summary>
+    /// <summary>The profiler assembly beside the host executable, else beside the Studio (or the given override); null when none is there.</summary>
     private static string? ResolveProfilerAssemblyPath(string executablePath, string? overridePath)
     {
         if (overridePath is not null)
@@ -178,8 +178,14 @@ internal sealed partial class RunService
         var directory = Directory.Exists(executablePath) ? executablePath : Path.GetDirectoryName(executablePath);
         if (directory is null)
             return null;
-        var candidate = Path.Combine(directory, "Telsaren.Profiler.dll");
-        return File.Exists(candidate) ? candidate : null;
+        // A host built from source has none of its own: the Studio carries the profiler too.
+        foreach (var candidate in new[] { Path.Combine(directory, "Telsaren.Profiler.dll"), Path.Combine(AppContext.BaseDirectory, "Telsaren.Profiler.dll") })
+        {
+            if (File.Exists(candidate))
+                return candidate;
+        }
+
+        return null;
     }
 
     /// <summary>Desktop runs of a mobile project's code use the network the same as a desktop app; no host switch.</summary>

@@ -115,7 +115,7 @@ internal sealed partial class RunService
             var runtimeConfigPath = Path.Combine(tempDeployDir, "app.runtime.json");
 
             var hostArguments = CreateDesktopHostArguments(bytecodePath, null, debugSession?.ConnectionInfo,
-                buildSettings?.CommandLineArgs, false, null, null,
+                buildSettings?.CommandLineArgs, false, ProfilePipe, ResolveProfilerAssemblyPath(AppContext.BaseDirectory, null),
                 File.Exists(runtimeConfigPath) ? runtimeConfigPath : null, false);
             if (CreateCliHostStartInfo(hostArguments, buildSettings, metadata, tempDeployDir, onInput is not null)
                 is not { } startInfo)
