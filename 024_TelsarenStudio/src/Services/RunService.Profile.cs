@@ -75,7 +75,7 @@ internal sealed partial class RunService
             Action<string> output = onAppEvent is null ? onChunk : text => { onChunk(text); onAppEvent(text); };
             run = profileAppType == ProjectType.CommandLine
                 ? await RunCommandLineAsync(compiled.Function, buildSettings, projectMetadata, resources, onProgress,
-                    null, null, output, onError, onInput is null ? null : () => onInput() ?? "", cancellationToken)
+                    null, null, output, onError, onInput, cancellationToken)
                     .ConfigureAwait(false)
                 : await RunDesktopAsync(compiled.Function, buildSettings, projectMetadata, resources, profileIconData,
                     onProgress, null, output, onError, cancellationToken).ConfigureAwait(false);

@@ -96,7 +96,7 @@ internal sealed partial class RunService
         Action? onConnected,
         Action<string> onOutput,
         Action<string> onErrorOutput,
-        Func<string>? onInput,
+        Func<string?>? onInput,
         CancellationToken ct)
     {
         var tempDeployDir = Path.Combine(Path.GetTempPath(), $"telsaren-run-{Guid.NewGuid():N}");
@@ -234,7 +234,7 @@ internal sealed partial class RunService
         Action? onConnected,
         Action<string> onOutput,
         Action<string> onErrorOutput,
-        Func<string>? onInput,
+        Func<string?>? onInput,
         CancellationToken ct)
     {
         using var process = new Process { StartInfo = startInfo };
@@ -256,7 +256,7 @@ internal sealed partial class RunService
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
             if (onInput is not null)
-                _ = Task.Run(() => ForwardInputAsync(process, onInput), CancellationToken.None);
+                _ = Task.Run(() => ForwardInput(process, onInput), CancellationToken.None);
             if (debugSession is not null)
                 _ = Task.Run(async () =>
                 {
@@ -289,8 +289,8 @@ internal sealed partial class RunService
         }
     }
 
-    // Each line the Studio's console input gives is written to the app's standard input.
-    private static void ForwardInputAsync(Process process, Func<string> onInput)
+    // Each line the Studio's console input gives is written to the app's standard input; null closes it.
+    private static void ForwardInput(Process process, Func<string?> onInput)
     {
         try
         {
@@ -299,6 +299,12 @@ internal sealed partial class RunService
                 var line = onInput();
                 if (process.HasExited)
                     return;
+                if (line is null)
+                {
+                    // No more input (the run was stopped or the input closed).
+                    process.StandardInput.Close();
+                    return;
+                }
                 process.StandardInput.WriteLine(line);
                 process.StandardInput.Flush();
             }
