@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
@@ -54,9 +55,8 @@ namespace Telsaren.Studio.Views
             SetSelected(PinHierarchyLeftButton, presentation == DesignerHierarchyPresentation.PinnedLeft);
             SetSelected(PinHierarchyRightButton, presentation == DesignerHierarchyPresentation.PinnedRight);
             SetSelected(FocusHierarchyButton, presentation == DesignerHierarchyPresentation.Focused);
-            // The focus button is shown only in Focused or Maximized mode. The pin buttons are
-            // always visible.
-            FocusHierarchyButton.IsVisible = presentation is DesignerHierarchyPresentation.Focused or DesignerHierarchyPresentation.Maximized;
+            // The focus button is shown only in Focused mode. The pin buttons are always visible.
+            FocusHierarchyButton.IsVisible = presentation is DesignerHierarchyPresentation.Focused;
             CloseHierarchyButton.IsVisible = presentation != DesignerHierarchyPresentation.Hidden;
         }
 
@@ -437,7 +437,7 @@ namespace Telsaren.Studio.Views
             var sources = GetDesignerHierarchyMoveSources(vm, source);
             // These rules must match the ones OnHierarchyTreeDrop uses, or a drop could be
             // highlighted as allowed and then refused.
-            if (!vm.CanMoveDesignerHierarchyControls(sources, target, position, allowRebind: true))
+            if (!vm.CanMoveDesignerHierarchyControls(sources, target, position, isPointerDrag: true))
             {
                 ClearDesignerHierarchyDropHighlight();
                 return;
@@ -465,7 +465,7 @@ namespace Telsaren.Studio.Views
                 var sources = GetDesignerHierarchyMoveSources(vm, source);
                 // The move can still fail at drop time, and the reported effect reflects that
                 // result.
-                e.DragEffects = vm.MoveDesignerHierarchyControls(sources, target, position, allowRebind: true)
+                e.DragEffects = vm.MoveDesignerHierarchyControls(sources, target, position, isPointerDrag: true)
                     ? DragDropEffects.Move
                     : DragDropEffects.None;
             }

@@ -65,9 +65,7 @@ public partial class DesignerWorkspaceView : UserControl
         if (_primaryView == null || _hierarchyView == null)
             return;
 
-        var hierarchyVisible =
-            _viewMode != WindowSourceViewMode.Structure &&
-            _placement != DesignerHierarchyPanePlacement.Hidden;
+        var hierarchyVisible = _viewMode != WindowSourceViewMode.Structure;
         // Below 644 px (220 + 420 + 4) a pinned pane cannot keep both minimums, so the pane fills
         // the view instead. Zero or infinite width means not yet measured and never forces focus.
         var narrowFocusedWorkspace = hierarchyVisible &&

@@ -426,12 +426,13 @@ namespace Telsaren.Studio.Views
         {
             if (_canvas == null || DataContext is not ItemTabViewModel viewModel) return;
 
-            // Any platform other than Mobile or Web resolves themes as Desktop.
-            var platform = viewModel.DesignerPlatform switch
+            // The window's designer platform picks the theme's platform; a window without one
+            // follows the machine the Studio runs on.
+            var platform = (viewModel.DesignerPlatform ?? DesignerPlatformHelper.Current) switch
             {
-                DesignerPlatform.Mobile => AppThemePlatform.Mobile,
-                DesignerPlatform.Web => AppThemePlatform.Web,
-                _ => AppThemePlatform.Desktop
+                DesignerPlatform.MacOS => AppThemePlatform.MacOS,
+                DesignerPlatform.Linux => AppThemePlatform.Linux,
+                _ => AppThemePlatform.Windows
             };
 
             var themeId = viewModel.Project?.Metadata.DesktopAppearance.ResolveThemeId(platform);
