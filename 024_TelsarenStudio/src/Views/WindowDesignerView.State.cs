@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Avalonia;
+using Avalonia.Controls.Shapes;
 using Avalonia.Styling;
 using Avalonia.Controls;
 using Avalonia.Media;
@@ -15,16 +16,6 @@ public partial class WindowDesignerView
     private const double GeometryEpsilon = 0.001;
 
     private const double DesignerPreviewIconSize = 16;
-
-    /// <summary>Width (and height) of the designer toolbar's icon buttons.</summary>
-    private const double ToolbarIconButtonWidth = 24;
-
-    /// <summary>Marks the snap guide lines on the canvas, so they are told apart from controls.</summary>
-    private const string SnapLineTag = "DesignerSnapLine";
-
-    /// <summary>Snap guide lines, reused from drag to drag; their labels are made afresh.</summary>
-    private readonly List<Avalonia.Controls.Shapes.Line> _snapLinePool = [];
-    private readonly List<Control> _snapAdorners = [];
 
     /// <summary>The tab whose window is being designed.</summary>
     private ItemTabViewModel? _subscribedVm;
@@ -43,19 +34,13 @@ public partial class WindowDesignerView
     private readonly List<SnapTarget> _snapTargetsX = [];
     private readonly List<SnapTarget> _snapTargetsY = [];
 
-    /// <summary>A brush of the Studio's own theme (not the previewed app's), or the fallback.</summary>
-    private static IBrush GetStudioBrush(string key, IBrush fallback) =>
-        Avalonia.Application.Current is { } app
-        && app.TryFindResource(key, app.ActualThemeVariant, out var resource) && resource is IBrush brush
-            ? brush
-            : fallback;
-
     /// <summary>A designer brush from the theme resources, or the fallback when the theme has none.</summary>
     private IBrush GetBrush(string key, IBrush fallback) =>
         this.TryFindResource(key, ActualThemeVariant, out var resource) && resource is IBrush brush
             ? brush
             : fallback;
 
+    private const double ToolbarIconButtonWidth = 26;
     private const double ToolbarIconButtonHeight = 26;
     private const double ShelfIconSize = 24;
 
@@ -64,6 +49,13 @@ public partial class WindowDesignerView
 
     /// <summary>Keeps a child host's drop highlight clear of its bottom edge.</summary>
     private const double ChildHostDropHighlightBottomInset = 1;
+
+    /// <summary>Marks the alignment guide lines that drags draw on the canvas.</summary>
+    private const string SnapLineTag = "DesignerSnapLine";
+
+    // Alignment guides: the pooled lines and the distance labels drawn beside them.
+    private readonly List<Line> _snapLinePool = [];
+    private readonly List<Control> _snapAdorners = [];
 
     // View-model changes queued while a batch of edits runs and replayed once by the flush.
     private readonly Dictionary<DesignerControlViewModel, HashSet<string>> _pendingControlUpdates = [];
@@ -97,6 +89,12 @@ public partial class WindowDesignerView
 
     /// <summary>The scroll box whose content is being edited, or null.</summary>
     private string? _activeScrollBoxName;
+
+    /// <summary>A Studio brush from the resources of the Studio's light or dark theme.</summary>
+    private IBrush GetStudioBrush(string key, IBrush fallback) =>
+        this.TryFindResource(key, ResolveStudioThemeVariant(), out var resource) && resource is IBrush brush
+            ? brush
+            : fallback;
 
     /// <summary>The Studio's own light or dark variant, whatever the previewed window uses.</summary>
     private ThemeVariant ResolveStudioThemeVariant()
