@@ -64,44 +64,44 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
     }
 
     /// <summary>
-    /// The cast throws if DataContext is not a SolutionExplorerViewModel. Because this is async
+    /// The cast throws if DataContext is not a MainWindowViewModel. Because this is async
     /// void, exceptions are raised on the UI synchronization context.
     /// </summary>
     private async void OnOpenSolution()
     {
-        await OnOpenSolution((SolutionExplorerViewModel)DataContext!);
+        await OnOpenSolution((MainWindowViewModel)DataContext!);
     }
 
     private async void OnOpenSolutionFolder()
     {
-        await OnOpenSolutionFolder((SolutionExplorerViewModel)DataContext!);
+        await OnOpenSolutionFolder((MainWindowViewModel)DataContext!);
     }
 
     private async void OnSave()
     {
-        await OnSave((SolutionExplorerViewModel)DataContext!);
+        await OnSave((MainWindowViewModel)DataContext!);
     }
 
     private async void OnSaveAs()
     {
-        await OnSaveAs((SolutionExplorerViewModel)DataContext!);
+        await OnSaveAs((MainWindowViewModel)DataContext!);
     }
 
     private async void OnManagePlugins()
     {
-        var vm = (SolutionExplorerViewModel)DataContext!;
+        var vm = (MainWindowViewModel)DataContext!;
         await ShowPluginLibraryAsync(vm);
     }
 
     private async void OnPickPluginPackage()
     {
-        var vm = (SolutionExplorerViewModel)DataContext!;
+        var vm = (MainWindowViewModel)DataContext!;
         await PickPluginPackageAsync(vm, vm.ActiveProject, false);
     }
 
     private async void OnCut()
     {
-        var vm = (SolutionExplorerViewModel)DataContext!;
+        var vm = (MainWindowViewModel)DataContext!;
         // Targets are tried in a fixed order and only the first match is cut. A focused mobile
         // designer edit takes priority over every panel below.
         if (TryHandleFocusedMobileEdit(vm, MobileDesignerEdit.Cut))

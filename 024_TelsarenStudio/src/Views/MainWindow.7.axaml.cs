@@ -433,12 +433,12 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
 
         internal void OnUndoClick(object? sender, EventArgs e)
         {
-            window.ExecuteUndoRedo(vm, redo: false);
+            window.ExecuteUndoRedo(vm, isRedo: false);
         }
 
         internal void OnRedoClick(object? sender, EventArgs e)
         {
-            window.ExecuteUndoRedo(vm, redo: true);
+            window.ExecuteUndoRedo(vm, isRedo: true);
         }
 
         internal void OnPasteWithoutFormattingClick(object? sender, EventArgs e)

@@ -50,7 +50,7 @@ public partial class MainWindow
 
     private double _leftSidebarWidth = 260;
     private double _hierarchyPaneWidth = 220;
-    private DesignerHierarchyPanePlacement _hierarchyPanePlacement = DesignerHierarchyPanePlacement.Right;
+    private Models.DesignerHierarchyPanePlacement _hierarchyPanePlacement = Models.DesignerHierarchyPanePlacement.Right;
     private bool _suppressNextLinuxSettingsCommaTextInput;
     private (TextBox TextBox, int SelectionStart, int SelectionEnd)? _textBoxSelectionBeforeMenu;
     private MainWindowViewModel? _wiredViewModel;
@@ -202,9 +202,9 @@ public partial class MainWindow
     /// <summary>
     /// Undo or redo through the view model's commands; returns whether one ran.
     /// </summary>
-    private bool ExecuteUndoRedo(MainWindowViewModel vm, bool redo)
+    private bool ExecuteUndoRedo(MainWindowViewModel vm, bool isRedo)
     {
-        var command = redo ? vm.RedoCommand : vm.UndoCommand;
+        var command = isRedo ? vm.RedoCommand : vm.UndoCommand;
         if (!command.CanExecute(null))
             return false;
         command.Execute(null);
