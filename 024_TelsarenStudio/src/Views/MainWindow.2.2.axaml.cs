@@ -409,7 +409,7 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
             if (!ReferenceEquals(vm.ActiveTab, itemTab)
                 || !itemTab.IsMethodSelected
                 || !itemTab.IsMethodBodyVisible
-                || itemTab.PendingFocusTarget != MethodEditorFocusTarget.Editor
+                || itemTab.PendingFocusTarget != ItemTabFocusTarget.CodeEditor
                 || (itemTab.IsDesignerLayoutFile && !itemTab.IsCodeViewActive))
             {
                 return;

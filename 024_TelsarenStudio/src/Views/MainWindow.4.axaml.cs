@@ -432,8 +432,8 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
         if (duplicateMenuItem != null) duplicateMenuItem.Click += (_, _) => DuplicateInActiveContext(vm);
         if (selectAllMenuItem != null) selectAllMenuItem.Click += (_, _) => SelectAllInActiveContext(vm);
         if (toggleCommentMenuItem != null) toggleCommentMenuItem.Click += (_, _) => ToggleCommentOnFocusedEditor();
-        if (uppercaseMenuItem != null) uppercaseMenuItem.Click += (_, _) => TryConvertCaseInFocusedEditor(upper: true);
-        if (lowercaseMenuItem != null) lowercaseMenuItem.Click += (_, _) => TryConvertCaseInFocusedEditor(upper: false);
+        if (uppercaseMenuItem != null) uppercaseMenuItem.Click += (_, _) => TryConvertCaseInFocusedEditor(toUpper: true);
+        if (lowercaseMenuItem != null) lowercaseMenuItem.Click += (_, _) => TryConvertCaseInFocusedEditor(toUpper: false);
         if (deleteLineMenuItem != null) deleteLineMenuItem.Click += (_, _) => DeleteLineInFocusedEditor();
 
         // Find in the editor and Find in Files open the same search panel in the same mode. Both

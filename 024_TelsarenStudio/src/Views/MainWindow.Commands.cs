@@ -6,6 +6,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Platform.Storage;
+using Avalonia.VisualTree;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.ViewModels;
 
@@ -187,5 +188,137 @@ public partial class MainWindow
             await RequestCloseAsync(tab);
         else if (ViewModel.ActiveTab is { } other and not NavigatorTabViewModel)
             RequestCloseTab(other);
+    }
+
+    /// <summary>
+    /// Enables the in-window Edit menu's items for what the focused part of the window can do.
+    /// </summary>
+    private void UpdateEditMenuState(MainWindowViewModel vm)
+    {
+        var editor = FindFocusedCodeEditor();
+        var textBox = GetFocusedTextBox();
+        var canEditText = editor is not null || textBox is not null;
+        SetMenuItemEnabled("UndoMenuItem", vm.CanUndo);
+        SetMenuItemEnabled("RedoMenuItem", vm.CanRedo);
+        SetMenuItemEnabled("ToggleCommentMenuItem", editor is not null);
+        SetMenuItemEnabled("DeleteLineMenuItem", editor is not null);
+        SetMenuItemEnabled("PasteWithoutFormattingMenuItem", canEditText);
+        SetMenuItemEnabled("GoToDefinitionMenuItem", editor is not null);
+        UpdateCaseConversionMenuState();
+    }
+
+    private void UpdateUndoRedoMenuState(MainWindowViewModel vm)
+    {
+        SetMenuItemEnabled("UndoMenuItem", vm.CanUndo);
+        SetMenuItemEnabled("RedoMenuItem", vm.CanRedo);
+    }
+
+    private void UpdateLocalUndoMenuState()
+    {
+        if (DataContext is MainWindowViewModel vm)
+            UpdateUndoRedoMenuState(vm);
+    }
+
+    private void UpdateCaseConversionMenuState()
+    {
+        var canConvert = FindFocusedCodeEditor() is not null;
+        SetMenuItemEnabled("UppercaseMenuItem", canConvert);
+        SetMenuItemEnabled("LowercaseMenuItem", canConvert);
+    }
+
+    private void SetMenuItemEnabled(string name, bool enabled)
+    {
+        if (this.FindControl<MenuItem>(name) is { } item)
+            item.IsEnabled = enabled;
+    }
+
+    /// <summary>
+    /// Shows the toggle-comment gesture beside the menu item; it follows the platform's command key.
+    /// </summary>
+    private static void RefreshToggleCommentShortcutDisplay(MenuItem? toggleCommentMenuItem)
+    {
+        if (toggleCommentMenuItem is not null)
+            toggleCommentMenuItem.InputGesture = new KeyGesture(Key.OemQuestion, Command(OperatingSystem.IsMacOS()));
+    }
+
+    /// <summary>
+    /// Runs a copy, cut, paste, delete or duplicate on the active mobile page designer when the
+    /// designer holds the focus and the edit is possible there.
+    /// </summary>
+    private bool TryHandleFocusedMobileEdit(MainWindowViewModel vm, MobileDesignerEdit edit)
+    {
+        if (vm.ActiveTab is not ItemTabViewModel { MobileDesigner: { } designer } itemTab
+            || !_mobileDesignerViews.TryGetValue(itemTab, out var views)
+            || !IsFocusWithin(views.Designer)
+            || !MobileDesignerEditCommands.CanExecute(designer, edit))
+            return false;
+        return MobileDesignerEditCommands.Execute(designer, edit);
+    }
+
+    private void DuplicateInActiveContext(MainWindowViewModel vm)
+    {
+        if (TryHandleFocusedMobileEdit(vm, MobileDesignerEdit.Duplicate))
+            return;
+        if (FindFocusedCodeEditor() is { } editor)
+        {
+            var area = editor.TextEditor.TextArea;
+            var line = area.Document.GetLineByNumber(area.Caret.Line);
+            var text = area.Selection.IsEmpty
+                ? area.Document.GetText(line.Offset, line.TotalLength) is var whole && line.DelimiterLength == 0 ? Environment.NewLine + whole : whole
+                : area.Selection.GetText();
+            area.Document.Insert(area.Selection.IsEmpty ? line.EndOffset + line.DelimiterLength : area.Selection.SurroundingSegment.EndOffset, text);
+        }
+    }
+
+    private async Task<bool> OnSaveIdeScriptAs(MainWindowViewModel vm, IdeScriptTabViewModel script)
+    {
+        var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+        {
+            Title = "Save Script As",
+            SuggestedFileName = script.SourceName
+        });
+        if (file?.TryGetLocalPath() is not { } path)
+            return false;
+        await script.SaveAsAsync(path);
+        return true;
+    }
+
+    private async Task<bool> ConfirmCloseIdeScriptTabAsync(MainWindowViewModel vm, IdeScriptTabViewModel tab)
+    {
+        if (!tab.IsDirty)
+            return true;
+        var dialog = new ConfirmationWindow(new Models.ProjectRemovalConfirmation
+        {
+            Title = "Close Script",
+            Message = $"{tab.SourceName} has unsaved changes. Close it without saving?",
+            ConfirmLabel = "Close"
+        });
+        await dialog.ShowDialog(this);
+        return dialog.Confirmed;
+    }
+
+    private void ShowOpenSolutionInFinder()
+    {
+        if (ViewModel.CurrentSolution?.FilePath is { } path && System.IO.Path.GetDirectoryName(path) is { } folder)
+            _ = Launcher.LaunchDirectoryInfoAsync(new System.IO.DirectoryInfo(folder));
+    }
+
+    private void OnThemeChanged()
+    {
+        foreach (var editor in this.GetVisualDescendants().OfType<TelsarenCodeEditor>())
+            editor.ApplySyntaxHighlighting();
+    }
+
+    /// <summary>
+    /// Renames the symbol at the caret of the given (or the focused) code editor across the solution.
+    /// </summary>
+    private async Task InvokeSemanticRenameAsync(MainWindowViewModel vm, Visual? focus)
+    {
+        if (!vm.CanRenameSymbol || vm.ActiveTab is not ItemTabViewModel itemTab)
+            return;
+        var editor = focus as TelsarenCodeEditor ?? focus?.FindAncestorOfType<TelsarenCodeEditor>() ?? FindFocusedCodeEditor();
+        if (editor is null)
+            return;
+        await vm.RenameSymbolAsync(itemTab.SourceFile, itemTab.GetSourceOffset(editor.TextEditor.CaretOffset));
     }
 }

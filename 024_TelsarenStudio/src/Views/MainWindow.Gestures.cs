@@ -76,4 +76,15 @@ public partial class MainWindow
     /// </summary>
     internal static bool IsToggleCommentGesture(Key key, string? keySymbol, KeyModifiers modifiers) =>
         (keySymbol == "/" || key is Key.OemQuestion or Key.Divide) && modifiers == Command(OperatingSystem.IsMacOS());
+
+    /// <summary>The IDE script gestures as the Scripts menu shows them: Ctrl+Alt (Cmd+Option) with a letter.</summary>
+    internal static KeyGesture CreateNewIdeScriptKeyGesture(bool isMac) => new(Key.N, Command(isMac) | KeyModifiers.Alt);
+
+    internal static KeyGesture CreateOpenIdeScriptKeyGesture(bool isMac) => new(Key.O, Command(isMac) | KeyModifiers.Alt);
+
+    internal static KeyGesture CreateRunIdeScriptKeyGesture(bool isMac) => new(Key.R, Command(isMac) | KeyModifiers.Alt);
+
+    internal static KeyGesture CreateDebugIdeScriptKeyGesture(bool isMac) => new(Key.D, Command(isMac) | KeyModifiers.Alt);
+
+    internal static KeyGesture CreateStopIdeScriptKeyGesture(bool isMac) => new(Key.OemPeriod, Command(isMac) | KeyModifiers.Alt);
 }
