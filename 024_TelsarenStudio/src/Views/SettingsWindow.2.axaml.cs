@@ -249,7 +249,7 @@ public partial class SettingsWindow : Window
         {
             (this.FindControl<CheckBox>("UnusedVariableWarningCheck")!,    WarningCategory.UnusedVariable),
             (this.FindControl<CheckBox>("UnreachableCodeWarningCheck")!,   WarningCategory.UnreachableCode),
-            (this.FindControl<CheckBox>("AsyncCallNotAwaitedWarningCheck")!, WarningCategory.UnawaitedAsyncCall),
+            (this.FindControl<CheckBox>("AsyncCallNotAwaitedWarningCheck")!, WarningCategory.AsyncCallNotAwaited),
             (this.FindControl<CheckBox>("AsyncWithoutAwaitWarningCheck")!, WarningCategory.AsyncWithoutAwait),
             (this.FindControl<CheckBox>("UnusedParameterWarningCheck")!,   WarningCategory.UnusedParameter),
             (this.FindControl<CheckBox>("SelfAssignmentWarningCheck")!,    WarningCategory.SelfAssignment),
@@ -266,10 +266,10 @@ public partial class SettingsWindow : Window
             (this.FindControl<CheckBox>("ExceptionSubclassNameWarningCheck")!, WarningCategory.ExceptionSubclassName),
             (this.FindControl<CheckBox>("RedundantInterfaceImplementationWarningCheck")!, WarningCategory.RedundantInterfaceImplementation),
             (this.FindControl<CheckBox>("UnusedConstantWarningCheck")!,        WarningCategory.UnusedConstant),
-            (this.FindControl<CheckBox>("DeprecatedApiWarningCheck")!, WarningCategory.DeprecatedApiCall),
+            (this.FindControl<CheckBox>("DeprecatedApiWarningCheck")!, WarningCategory.DeprecatedApi),
             (this.FindControl<CheckBox>("MethodComplexityWarningCheck")!, WarningCategory.MethodComplexity),
-            (this.FindControl<CheckBox>("MissingMethodEventDescriptionWarningCheck")!, WarningCategory.MissingMethodEventDescription),
-            (this.FindControl<CheckBox>("MissingPropertyConstantDescriptionWarningCheck")!, WarningCategory.MissingPropertyConstantDescription),
+            (this.FindControl<CheckBox>("MissingMethodEventDescriptionWarningCheck")!, WarningCategory.MissingDescriptionMethodsAndEvents),
+            (this.FindControl<CheckBox>("MissingPropertyConstantDescriptionWarningCheck")!, WarningCategory.MissingDescriptionPropertiesAndConstants),
         };
 
         foreach (var (checkBox, category) in _warningCategoryCheckBoxes)

@@ -21,6 +21,7 @@ public partial class SettingsWindow : Window
     private bool _savingAiPreferences;
     private int _aiDiscoveryGeneration;
     private Preferences _preferences;
+    private Preferences Preferences => _preferences;
     /// <summary>
     /// The field is always updated, but the combo selection changes only when the same instance is
     /// found in ItemsSource. An equal but distinct object leaves the current selection untouched.
@@ -128,12 +129,8 @@ public partial class SettingsWindow : Window
         };
         // The handler is kept in a field so the same delegate instance is available to unsubscribe
         // later.
-        _preferences.Changed += _preferencesChangedHandler;
+        PreferencesService.Changed += _preferencesChangedHandler;
 
-        // The items are copied into a new list first, so the populate call receives a snapshot
-        // rather than the live Items collection.
-        PopulateSystemFontFamily([.. FontFamilyCombo.Items.OfType<object>()]);
-        PopulateSystemFontFamily([.. ConsoleFontFamilyCombo.Items.OfType<object>()]);
         // Combos and colour rows are built before SyncFromPreferences, so the sync has items to
         // select and rows to fill.
         BuildThemeCombo(themes, activeThemeId);
@@ -141,6 +138,7 @@ public partial class SettingsWindow : Window
         PopulateWebBrowserCombo();
         BuildColourRows();
         SyncFromPreferences(prefs);
+        WireAnalyserEventHandlers();
 
         // A blank stored category falls back to General. Any other value is normalised, so older
         // or differently cased names still resolve.
@@ -152,6 +150,7 @@ public partial class SettingsWindow : Window
         // if the restored query hides the restored category.
         ApplyCategoryFilter(selectedCategory);
         ApplySearchFilter();
+        SearchBox.TextChanged += (_, _) => ApplySearchFilter();
     }
 
     private void PopulateWebBrowserCombo()
@@ -209,35 +208,6 @@ public partial class SettingsWindow : Window
     }
 
     // ── Category routing ────────────────────────────────────────────────────
-    private void AnalyserWarningCheck_Changed(object? sender, RoutedEventArgs e)
-    {
-        Preferences.AnalyserWarningSettings = new AnalyserWarningSettings(
-            ComputedPropertySelfAssignmentWarningCheck.IsChecked == true,
-            ShadowedVariableWarningCheck.IsChecked == true,
-            EmptyBlockWarningCheck.IsChecked == true,
-            UnnecessaryCastWarningCheck.IsChecked == true,
-            RedundantInterfaceImplementationWarningCheck.IsChecked == true,
-            UnreachableCodeWarningCheck.IsChecked == true,
-            SelfAssignmentWarningCheck.IsChecked == true,
-            ExceptionSubclassNameWarningCheck.IsChecked == true,
-            MethodCanBeSubWarningCheck.IsChecked == true,
-            EmptyComputedPropertyAccessorWarningCheck.IsChecked == true,
-            IntegerDivisionTruncationWarningCheck.IsChecked == true,
-            AsyncCallNotAwaitedWarningCheck.IsChecked == true,
-            AsyncWithoutAwaitWarningCheck.IsChecked == true,
-            ConditionAlwaysTrueWarningCheck.IsChecked == true,
-            DeprecatedApiWarningCheck.IsChecked == true,
-            UnusedParameterWarningCheck.IsChecked == true,
-            UnusedVariableWarningCheck.IsChecked == true,
-            UnusedFieldWarningCheck.IsChecked == true,
-            UnusedConstantWarningCheck.IsChecked == true,
-            UnusedPrivateMethodWarningCheck.IsChecked == true,
-            ConditionAlwaysTrueWarningCheck.IsChecked == true,
-            MethodComplexityWarningCheck.IsChecked == true,
-            MissingMethodEventDescriptionWarningCheck.IsChecked == true,
-            MissingPropertyConstantDescriptionWarningCheck.IsChecked == true);
-    }
-
     private void Category_Changed(object? sender, SelectionChangedEventArgs e)
     {
         if (CategoryList.SelectedItem is not ListBoxItem { Tag: string category })
@@ -391,11 +361,12 @@ public partial class SettingsWindow : Window
 
     private void DefaultSolutionFileFormatCombo_Changed(object? sender, SelectionChangedEventArgs e)
     {
-        // Index 1 means Data. Every other index, including -1 for no selection, saves Binary.
+        // Index 1 means the data format. Every other index, including -1 for no selection, saves
+        // the Telsaren format.
         if (DefaultSolutionFileFormatCombo.SelectedIndex == 1)
-            Preferences.DefaultSolutionFileFormat = DefaultSolutionFileFormat.Data;
+            Preferences.DefaultSolutionFileFormat = "objosln";
         else
-            Preferences.DefaultSolutionFileFormat = DefaultSolutionFileFormat.Binary;
+            Preferences.DefaultSolutionFileFormat = "telsaren";
     }
 
     private async void ChooseNewSolutionDirectory_Clicked(object? sender, RoutedEventArgs e)
@@ -476,7 +447,7 @@ public partial class SettingsWindow : Window
         CheckForUpdatesNowButton.IsEnabled = false;
 
         // Preferences are saved before the check so the update check reads the current settings.
-        await _preferences.SaveAsync();
+        PreferencesService.Save(_preferences);
 
         try
         {
@@ -537,27 +508,27 @@ public partial class SettingsWindow : Window
         // unchanged.
         if (FontFamilyCombo.SelectedItem is ComboBoxItem { Tag: string family } && !string.IsNullOrWhiteSpace(family))
         {
-            Preferences.SourceCodeFontFamily = family;
+            Preferences.EditorFontFamily = family;
             return;
         }
 
         var selectedText = GetDropDownText(FontFamilyCombo.SelectedItem);
         var first = ClassicEditorFormatting.FirstAvailableFontFamily(selectedText);
         if (!string.IsNullOrWhiteSpace(first))
-            Preferences.SourceCodeFontFamily = first;
+            Preferences.EditorFontFamily = first;
     }
 
     private void ResetSourceFonts_Clicked(object? sender, RoutedEventArgs e)
     {
-        Preferences.SourceCodeFontFamily = Preferences.ClassicFontFamilyDefault;
-        Preferences.SourceCodeFontSize = Preferences.ClassicFontSizeDefault;
+        Preferences.EditorFontFamily = new Preferences().EditorFontFamily;
+        Preferences.EditorFontSize = new Preferences().EditorFontSize;
     }
 
     private void FontSizeUpDown_Changed(object? sender, Avalonia.Controls.NumericUpDownValueChangedEventArgs e)
     {
         // A cleared box falls back to the default size. Any value is clamped before it is stored.
-        Preferences.SourceCodeFontSize = ClassicEditorFormatting.ClampFontSize(
-            Convert.ToDouble(e.NewValue ?? Preferences.ClassicFontSizeDefault));
+        Preferences.EditorFontSize = ClassicEditorFormatting.ClampFontSize(
+            Convert.ToDouble(e.NewValue ?? (decimal)new Preferences().EditorFontSize));
     }
 
     private void ConsoleFontFamilyCombo_Changed(object? sender, SelectionChangedEventArgs e)
@@ -576,22 +547,22 @@ public partial class SettingsWindow : Window
 
     private void ResetConsoleFonts_Clicked(object? sender, RoutedEventArgs e)
     {
-        Preferences.ConsoleFontFamily = Preferences.ClassicFontFamilyDefault;
-        Preferences.ConsoleFontSize = Preferences.ClassicFontSizeDefault;
+        Preferences.ConsoleFontFamily = new Preferences().ConsoleFontFamily;
+        Preferences.ConsoleFontSize = new Preferences().ConsoleFontSize;
     }
 
     private void ConsoleFontSizeUpDown_Changed(object? sender, Avalonia.Controls.NumericUpDownValueChangedEventArgs e)
     {
         Preferences.ConsoleFontSize = ClassicEditorFormatting.ClampFontSize(
-            Convert.ToDouble(e.NewValue ?? Preferences.ClassicFontSizeDefault));
+            Convert.ToDouble(e.NewValue ?? (decimal)new Preferences().ConsoleFontSize));
     }
 
     private void KeywordCasingCombo_Changed(object? sender, SelectionChangedEventArgs e)
     {
         if (KeywordCasingCombo.SelectedItem is ComboBoxItem { Tag: string tag }
-            && Telsaren.Studio.Models.KeywordCasingExtensions.TryParse(tag, out var casing))
+            && Enum.TryParse<KeywordCasing>(tag, out var casing))
         {
-            Preferences.KeywordCasing = casing;
+            Preferences.KeywordCasingMode = casing.ToString();
         }
     }
 
@@ -708,12 +679,12 @@ public partial class SettingsWindow : Window
 
     private void RevealBuildCheck_Changed(object? sender, RoutedEventArgs e)
     {
-        Preferences.RevealBuildInFinder = RevealBuildCheck.IsChecked == true;
+        Preferences.RevealBuildInExplorer = RevealBuildCheck.IsChecked == true;
     }
 
     private void RestoreProjectWorkspaceCheck_Changed(object? sender, RoutedEventArgs e)
     {
-        Preferences.RestoreProjectWorkspaceOnReopen = RestoreProjectWorkspaceCheck.IsChecked == true;
+        Preferences.RestoreProjectWorkspaceOnOpen = RestoreProjectWorkspaceCheck.IsChecked == true;
     }
 
     private void ShowGitIndicatorsInSolutionNavigatorCheck_Changed(object? sender, RoutedEventArgs e)
@@ -894,8 +865,8 @@ public partial class SettingsWindow : Window
             return;
         }
 
-        // The save is not awaited. The window closes while it completes.
-        _ = _preferences.SaveAsync();
+        // The preferences are saved before the window closes.
+        PreferencesService.Save(_preferences);
         Close();
     }
 
