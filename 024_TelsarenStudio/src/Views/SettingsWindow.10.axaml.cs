@@ -60,6 +60,7 @@ public partial class SettingsWindow : Window
                 }
 
                 var selectedPath = files[0].TryGetLocalPath();
+                string? rejection = null;
                 // A file with no local path, a rejected application or a null browser all fall
                 // back to the saved choice; the service's rejection text is shown when it gives
                 // one.
@@ -67,7 +68,7 @@ public partial class SettingsWindow : Window
                     !_webBrowserDiscoveryService.TryCreateCustomBrowser(
                         selectedPath,
                         out var customBrowser,
-                        out var rejection) ||
+                        out rejection) ||
                     customBrowser is null)
                 {
                     RestoreSelectedWebBrowser();
@@ -105,9 +106,9 @@ public partial class SettingsWindow : Window
         // loading never writes back or triggers a capability check.
         if (_suppressSave || !PrepareAiEdit(true)) return;
 
-        var enabled = ((CheckBox)aiEnableThinkingCheck).IsChecked == true;
+        var enabled = ((CheckBox)AiEnableThinkingCheck).IsChecked == true;
         EditedAiConnection.EnableThinking = enabled;
-        ((Control)aiExpandThinkingCheck).IsEnabled = enabled;
+        ((Control)AiExpandThinkingCheck).IsEnabled = enabled;
         SaveAiPreferences();
         await CheckThinkingCapability();
     }
@@ -116,7 +117,7 @@ public partial class SettingsWindow : Window
     {
         if (_suppressSave) return;
 
-        _preferences.AllowExternalAgents = ((CheckBox)allowExternalAgents).IsChecked == true;
+        _preferences.AllowExternalAgents = ((CheckBox)AllowExternalAgentsCheck).IsChecked == true;
         PreferencesService.Save(_preferences);
 
         // Turning access off also drops every live agent connection, not just future pairings.
@@ -215,7 +216,7 @@ public partial class SettingsWindow : Window
                 // if this machine's own activation was removed or the license is no longer
                 // activated.
                 await RefreshLicensePanelAsync(
-                    showMessage: !window.CurrentActivationRemoved && _lastLicenseState.IsActivated);
+                    !window.CurrentActivationRemoved && _lastLicenseState.IsActivated);
             }
         }
         finally

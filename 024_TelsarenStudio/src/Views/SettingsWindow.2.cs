@@ -25,7 +25,7 @@ public partial class SettingsWindow : Window
         var message = this.FindControl<TextBlock>("LicenseMessageText")!;
         message.Text = "Repairing activation...";
         try {
-            var result = await _licenseService.RepairActivationAsync();
+            var result = await _licenseService.RepairActivationAsync(CancellationToken.None);
             UpdateLicensePanel(result.State);
         }
         catch (Exception ex) {
@@ -44,7 +44,7 @@ public partial class SettingsWindow : Window
         var message = this.FindControl<TextBlock>("LicenseMessageText")!;
         message.Text = "Forgetting local activation...";
         try {
-            var result = await _licenseService.ForgetLocalActivationAsync();
+            var result = await _licenseService.ForgetLocalActivationAsync(CancellationToken.None);
             UpdateLicensePanel(result.State);
         }
         catch (Exception ex) {

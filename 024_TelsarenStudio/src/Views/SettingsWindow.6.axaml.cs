@@ -41,7 +41,7 @@ public partial class SettingsWindow : Window
 
         // Stores the key currently typed for the selected engine before reading it back, so the
         // check uses what is on screen.
-        settings.SaveCurrentApiKey();
+        settings.SetApiKey(settings.Engine, WebSearchApiKeyBox.Text);
 
         if (settings.Engine.RequiresApiKey()
             && string.IsNullOrWhiteSpace(settings.GetApiKey(settings.Engine)))
@@ -135,7 +135,7 @@ public partial class SettingsWindow : Window
             {
                 SetStatusIndicator("AiBaseUrlStatus", UiStatusIconKind.Error, "Base URL is required", "StatusErrorText");
             }
-            else if (settings.Provider is AiProvider.Anthropic or AiProvider.OpenAI or AiProvider.Google
+            else if (settings.Provider is AiProvider.Anthropic or AiProvider.OpenAi or AiProvider.Gemini
                      && string.IsNullOrWhiteSpace(settings.ApiKey))
             {
                 SetStatusIndicator("AiApiKeyStatus", UiStatusIconKind.Error, "API key is required", "StatusErrorText");
@@ -401,7 +401,7 @@ public partial class SettingsWindow : Window
         {
             if (validate)
             {
-                var result = await _licenseService.ValidateAsync(forceOnline: true, CancellationToken.None);
+                var result = await _licenseService.ValidateAsync(force: true, CancellationToken.None);
                 UpdateLicensePanel(result.State);
 
                 // The success text is shown only for a fresh online check that came back Valid;

@@ -82,43 +82,26 @@ public partial class SettingsWindow : Window
     public SettingsWindow()
         : this(
             new Preferences(), AppearanceThemes.All, AppearanceThemes.DefaultTheme,
-            new LicenseService(
-                new LicenseFileService(LicenseFilePaths.ForUser())))
+            StudioLicensing.CreateLicenseService())
     {
     }
 
     internal SettingsWindow(Preferences prefs, IReadOnlyList<AppTheme> themes, string activeThemeId, ILicenseService licenseService, ILicenseManagementService? licenseManagementService = null, Func<Telsaren.Studio.Models.AiSettings, IModelListProvider>? modelListerFactory = null, StudioUpdateSession? updateSession = null, Func<Window, Task<string>>? checkForUpdatesAsync = null, ExternalAgentPairingStore? externalAgentPairingStore = null, IWebBrowserDiscoveryService? webBrowserDiscoveryService = null)
     {
         _licenseService = licenseService;
-        // True when this window builds its own management service. OnLicenseManagementStateChanged
-        // records state only in that case.
+        // True when this window builds its own management service.
         _ownsLicenseManagementService = licenseManagementService is null;
-        // Non-null only when the caller passed one object as both the licence service and the
-        // management service, and it also provides reference workspace paths. When no management
-        // service is passed, this is null.
-        var ownerReferenceWorkspaceProvider = licenseManagementService is null
-            || ReferenceEquals(licenseService, licenseManagementService)
-            ? licenseManagementService as ILicenseReferenceWorkspacePathProvider
-            : null;
-        // An injected service is used as given. Otherwise the owner-bound factory is preferred,
-        // and the fallback builds a self-contained service over the per-user licence file.
-        _licenseManagementService = licenseManagementService
-            ?? (LicenseManagementService.CanCreateForOwner
-                ? LicenseManagementService.CreateForOwner(licenseService.CurrentState, ownerReferenceWorkspaceProvider)
-                : new LicenseManagementService(
-                    new HttpLicenseActivationClient(),
-                    new LicenseDiagnosticsService(
-                        new LicenseFileService(LicenseFilePaths.ForUser())),
-                    new LicenseFileService(LicenseFilePaths.ForUser())));
-        _updateSession = updateSession ?? StudioUpdateSession.Create(prefs);
+        // An injected service is used as given. Otherwise the Studio's own management service is
+        // built.
+        _licenseManagementService = licenseManagementService ?? StudioLicensing.CreateManagementService();
+        _updateSession = updateSession ?? App.UpdateChecks ?? new StudioUpdateSession(new UpdateCheckService());
         _checkForUpdatesAsync = checkForUpdatesAsync;
         _externalAgentPairingStore = externalAgentPairingStore ?? new ExternalAgentPairingStore();
         _webBrowserDiscoveryService = webBrowserDiscoveryService ?? new WebBrowserDiscoveryService();
         _preferences = prefs ?? throw new ArgumentNullException(nameof(prefs));
-        _modelListerFactory = modelListerFactory ?? (settings => new OllamaModelLister(settings));
+        _modelListerFactory = modelListerFactory ?? (settings => ChatProviderFactory.CreateModelLister(settings)!);
         _externalAgentConfigurationGenerator = new ExternalAgentClientConfigurationGenerator();
         InitializeComponent();
-        _licenseManagementService.StateChanged += OnLicenseManagementStateChanged;
         // The handler ignores Changed events raised for any other Preferences instance. The sync
         // is posted to the UI thread because the event may be raised elsewhere, and the control
         // updates inside SyncFromPreferences must run on the dispatcher.
@@ -151,6 +134,15 @@ public partial class SettingsWindow : Window
         ApplyCategoryFilter(selectedCategory);
         ApplySearchFilter();
         SearchBox.TextChanged += (_, _) => ApplySearchFilter();
+        CheckForUpdatesNowButton.Click += async (_, _) => await CheckForUpdatesNowAsync();
+        LicenseActivateButton.Click += async (_, _) => await ActivateLicenseAsync();
+        LicenseValidateButton.Click += async (_, _) => await RefreshLicensePanelAsync(true);
+        LicenseDeactivateButton.Click += async (_, _) => await DeactivateLicenseAsync();
+        LicenseManageActivationsButton.Click += async (sender, e) => await OnManageLicenseActivationsClicked(sender, e);
+        LicenseRepairButton.Click += async (_, _) => await RepairLicenseAsync();
+        LicenseForgetButton.Click += async (_, _) => await ForgetLocalLicenseAsync();
+        LicenseExportDiagnosticsButton.Click += async (_, _) => await ExportLicenseDiagnosticsAsync();
+        LicenseBuyButton.Click += (_, _) => OpenCheckoutUrl();
     }
 
     private void PopulateWebBrowserCombo()
@@ -258,11 +250,11 @@ public partial class SettingsWindow : Window
 
         // These panels rebuild their content each time they are shown, not once at construction.
         if (category == SettingsSearch.RemoteTargetsCategory)
-            RebuildRemoteTargetsList();
+            PopulateRemoteTargets();
         else if (category == SettingsSearch.ExternalAgentsCategory)
-            RefreshExternalAgentSettings();
+            RefreshExternalAgentOperationalState();
         else if (category == SettingsSearch.LicenseCategory)
-            RefreshLicenseSettings();
+            _ = RefreshLicensePanelAsync(false);
     }
 
     private void SetCategoryItemVisible(ListBoxItem item, bool visible)
@@ -413,87 +405,6 @@ public partial class SettingsWindow : Window
         var defaultPath = TelsarenUserData.DefaultExamplesPath;
         ExamplesCopyDirectoryBox.Text = defaultPath;
         Preferences.ExamplesCopyDirectory = defaultPath;
-    }
-
-    private async void CheckForUpdatesNow_Clicked(object? sender, RoutedEventArgs e)
-    {
-        // This guard stops a second check from starting while one is already running, for example
-        // after a double click.
-        if (_isCheckingForUpdates)
-            return;
-
-        IServiceProvider? serviceProvider = null;
-        if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime appLifetime)
-        {
-            // The handler is removed and then added again, so repeated clicks register it only
-            // once.
-            appLifetime.ShutdownRequested -= HandleApplicationExitRequested;
-            appLifetime.ShutdownRequested += HandleApplicationExitRequested;
-            serviceProvider = EditorServiceProviderRegistry.Current;
-            // Under a controlled lifetime, the check needs the editor service provider. Without
-            // one, the method returns before any state changes, so the button stays enabled.
-            if (serviceProvider is null)
-            {
-                UpdateCheckStatusText.Text = "Update check is not available right now.";
-                return;
-            }
-        }
-
-        // The busy flag is set before the first await. The exit handler and the re-entry guard
-        // both read it.
-        _isCheckingForUpdates = true;
-        UpdateCheckStatusText.IsVisible = true;
-        UpdateCheckStatusText.Text = "Checking for updates…";
-        CheckForUpdatesNowButton.IsEnabled = false;
-
-        // Preferences are saved before the check so the update check reads the current settings.
-        PreferencesService.Save(_preferences);
-
-        try
-        {
-            // An injected delegate takes precedence. Otherwise the built-in check runs on a
-            // thread-pool thread.
-            var resultMessage = _checkForUpdatesAsync is not null
-                ? await _checkForUpdatesAsync(this)
-                : await Task.Run(() => CheckForUpdatesWindow.RunCheckAsync(serviceProvider!));
-            // The outcome dialog and the completion text appear only when a service provider was
-            // obtained.
-            if (serviceProvider is not null)
-            {
-                await Dispatcher.UIThread.InvokeAsync(async () =>
-                {
-                    await CheckForUpdatesWindow.ShowOutcomeAsync(resultMessage, this, serviceProvider);
-                    UpdateCheckStatusText.Text = "Update check complete.";
-                });
-            }
-        }
-        catch (TaskCanceledException)
-        {
-            // The early return still runs the finally block, so the busy flag and the button are
-            // always reset.
-            UpdateCheckStatusText.Text = "Update check canceled.";
-            return;
-        }
-        catch (Exception ex)
-        {
-            UpdateCheckStatusText.Text = "Could not finish the update check.";
-            DebugLogWindow.LogWarning($"Failed to run an update check: {ex.Message}");
-        }
-        finally
-        {
-            _isCheckingForUpdates = false;
-            CheckForUpdatesNowButton.IsEnabled = true;
-        }
-    }
-
-    private void HandleApplicationExitRequested(object? sender, ShutdownRequestedEventArgs e)
-    {
-        // Application exit is blocked while a check is in progress. Once the flag clears, exit is
-        // allowed again.
-        if (_isCheckingForUpdates)
-        {
-            e.Cancel = true;
-        }
     }
 
     private void ShowOperatingSystemMessagesCheck_Changed(object? sender, RoutedEventArgs e)
@@ -705,156 +616,6 @@ public partial class SettingsWindow : Window
     private void CheckForUpdatesAutomaticallyCheck_Changed(object? sender, RoutedEventArgs e)
     {
         Preferences.CheckForUpdatesAutomatically = CheckForUpdatesAutomaticallyCheck.IsChecked == true;
-    }
-
-    private void LicenseBuyButton_Click(object? sender, RoutedEventArgs e)
-    {
-        ExternalUrlOpener.Open(LicenseEndpoints.StoreUri);
-    }
-
-    private async void LicenseActivateButton_Click(object? sender, RoutedEventArgs e)
-    {
-        var result = await _licenseManagementService.ActivateAsync(LicenseKeyBox.Text);
-        if (result.Succeeded)
-        {
-            LicenseKeyBox.Text = "";
-            PresentLicenseResult(result);
-            return;
-        }
-
-        // On failure, the next step depends on any pending deactivation. A blocked deactivation
-        // directs the user to the account menu, and other failures are shown as they are.
-        switch (result.State.Activation.PendingDeactivation)
-        {
-            case ActivationDeactivationState.Blocked:
-                await PresentLicenseErrorAsync(result.Message, "Account menu");
-                break;
-
-            case ActivationDeactivationState.Pending:
-            {
-                var choice = await new LicenseConfirmDialog(
-                        "Finish deactivating this computer first?",
-                        "Telsaren already closed this computer's activation, but could not confirm that deactivation with the licensing server. Confirm the pending deactivation before activating again.",
-                        "",
-                        "Activate Instead",
-                        "Keep Open Activation")
-                    .ShowWithChoice(this, LicenseConfirmDialog.Window);
-                // The secondary choice first confirms the pending deactivation. Activation is
-                // retried with the same key only if that confirmation succeeds.
-                if (choice == LicenseConfirmDialog.Secondary)
-                {
-                    var confirmed = await _licenseManagementService.DeactivateAsync();
-                    if (!confirmed.Succeeded)
-                    {
-                        PresentLicenseResult(confirmed);
-                        break;
-                    }
-
-                    // The key box is read again here, so any text still in it is used for the
-                    // retry.
-                    var activated = await _licenseManagementService.ActivateAsync(LicenseKeyBox.Text);
-                    if (activated.Succeeded)
-                        LicenseKeyBox.Text = "";
-
-                    PresentLicenseResult(activated);
-                }
-                break;
-            }
-
-            default:
-                PresentLicenseResult(result);
-                break;
-        }
-    }
-
-    private async void LicenseValidateButton_Click(object? sender, RoutedEventArgs e)
-    {
-        var result = await _licenseManagementService.ValidateAsync();
-        if (!result.Succeeded)
-        {
-            await PresentLicenseErrorAsync(result.Message);
-            return;
-        }
-
-        PresentLicenseResult(result);
-    }
-
-    private async void LicenseDeactivateButton_Click(object? sender, RoutedEventArgs e)
-    {
-        var confirmed = await new LicenseConfirmDialog(
-                "Close this computer's activation?",
-                "Telsaren first verifies the activation with the licensing server before closing it. You can activate again after this computer is closed.",
-                "",
-                "Close This Computer's Activation",
-                "Keep Activation Open")
-            .ShowWithChoice(this, LicenseConfirmDialog.Window);
-        // Only the primary choice continues. Dismissing the dialog or choosing to keep the
-        // activation does nothing.
-        if (confirmed != LicenseConfirmDialog.Primary)
-            return;
-
-        var result = await _licenseManagementService.DeactivateAsync();
-        PresentLicenseResult(result);
-    }
-
-    private async void LicenseForgetButton_Click(object? sender, RoutedEventArgs e)
-    {
-        var confirmed = await new LicenseConfirmDialog(
-                "Remove this license from this computer?",
-                "Telsaren stopped validating this computer. Your license key may still be saved on the account; use Manage Online to close an activation if you no longer use this computer.",
-                "",
-                "Remove From This Computer",
-                "Keep License")
-            .ShowWithChoice(this, LicenseConfirmDialog.Window);
-        if (confirmed != LicenseConfirmDialog.Primary)
-            return;
-
-        var result = await _licenseManagementService.RemoveLocalLicenseAsync();
-        PresentLicenseResult(result);
-    }
-
-    private void LicenseManageActivationsButton_Click(object? sender, RoutedEventArgs e)
-    {
-        ExternalUrlOpener.Open(LicenseEndpoints.LicenseManagementUri);
-        // Refresh is called right after the browser is asked to open the page, without waiting for
-        // the user to finish there.
-        _licenseManagementService.Refresh();
-    }
-
-    private async void LicenseRepairButton_Click(object? sender, RoutedEventArgs e)
-    {
-        var result = await _licenseManagementService.RepairStorageAsync();
-        if (result.Succeeded)
-        {
-            LicenseKeyBox.Text = "";
-            PresentLicenseResult(result);
-            return;
-        }
-
-        // A failed repair shows the error dialog and then also updates the panel with the result.
-        await PresentLicenseErrorAsync(result.Message);
-        PresentLicenseResult(result);
-    }
-
-    private async void LicenseExportDiagnosticsButton_Click(object? sender, RoutedEventArgs e)
-    {
-        var result = await _licenseManagementService.ExportDiagnosticsAsync(this);
-        // The destination path is kept whenever the file was written, including when the file
-        // could not be revealed.
-        if (result.Status is LicenseDiagnosticsExportStatus.Saved or LicenseDiagnosticsExportStatus.RevealUnavailable)
-            LicensePanel.Tag = result.DestinationPath;
-
-        PresentLicenseResult(result);
-    }
-
-    private void OnLicenseManagementStateChanged(object? sender, LicenseState state)
-    {
-        // State is recorded only for a service this window owns. It is written directly on the UI
-        // thread and posted there from any other thread.
-        if (_ownsLicenseManagementService && Dispatcher.UIThread.CheckAccess())
-            _lastLicenseState = state;
-        else if (_ownsLicenseManagementService)
-            Dispatcher.UIThread.Post(() => _lastLicenseState = state);
     }
 
     private void SaveButton_Click(object? sender, RoutedEventArgs e)
