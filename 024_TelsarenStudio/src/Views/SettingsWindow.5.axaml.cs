@@ -130,7 +130,7 @@ public partial class SettingsWindow : Window
         // picker decides what ends up selected.
         if (string.Equals(choice.Identifier, ChooseOtherWebBrowserIdentifier, StringComparison.Ordinal))
         {
-            await ChooseOtherWebBrowserAsync();
+            await OnBrowseWebBrowserClicked(this, new RoutedEventArgs());
             return;
         }
 

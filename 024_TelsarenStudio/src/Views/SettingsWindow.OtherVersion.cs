@@ -1,3 +1,4 @@
+using System.Collections;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -8,7 +9,9 @@ using Telsaren.Studio.Services.Licensing;
 
 namespace Telsaren.Studio.Views;
 
-// Moved aside from SettingsWindow.axaml.cs: the update-check and licence buttons' handlers of another version.
+// Moved aside from SettingsWindow.axaml.cs: PopulateWebBrowserCombo (with the two helpers only it calls) repeats
+// PopulateWebBrowserChoices of SettingsWindow.5 against another version of InstalledWebBrowser (InstallationPath) and a
+// PlatformConditionRuntime that exists nowhere. The update-check and licence buttons' handlers of another version.
 // CheckForUpdatesNow_Clicked needs EditorServiceProviderRegistry, CheckForUpdatesWindow and DebugLogWindow, which
 // exist nowhere (the built window runs CheckForUpdatesNowAsync of SettingsWindow.6). The licence handlers are written
 // against a licence management service (ActivateAsync, ValidateAsync, Refresh, RepairStorageAsync,
@@ -17,6 +20,83 @@ namespace Telsaren.Studio.Views;
 // RepairLicenseAsync, ForgetLocalLicenseAsync and ExportLicenseDiagnosticsAsync (SettingsWindow.2.cs, .6).
 public partial class SettingsWindow
 {
+    /// <summary>
+    /// The field is always updated, but the combo selection changes only when the same instance is
+    /// found in ItemsSource. An equal but distinct object leaves the current selection untouched.
+    /// </summary>
+    private void SetSelectedWebBrowser(InstalledWebBrowser? browser)
+    {
+        _selectedWebBrowser = browser;
+
+        if (WebBrowserCombo.ItemsSource is not IEnumerable source)
+            return;
+
+        foreach (var item in source)
+        {
+            // Reference equality is used on purpose. Two browser entries with equal data but
+            // different instances do not match.
+            if (!AreReferenceEqual(_selectedWebBrowser, GetWebBrowserComboValue(item)))
+                continue;
+
+            WebBrowserCombo.SelectedItem = item;
+            return;
+        }
+    }
+
+    private void PopulateWebBrowserCombo()
+    {
+        try
+        {
+            // If discovery throws, the list is left empty rather than failing window construction.
+            // Browser resolution below still runs.
+            WebBrowserCombo.ItemsSource = _webBrowserDiscoveryService.DiscoverInstalledBrowsers();
+        }
+        catch
+        {
+            WebBrowserCombo.ItemsSource = Array.Empty<InstalledWebBrowser>();
+        }
+
+        SetSelectedWebBrowser(WebBrowserStartup.ResolvePreferredBrowser(_preferences, _webBrowserDiscoveryService));
+        // With no resolved browser, the status text falls back to the default-browser message.
+        WebBrowserStatusText.Text = _selectedWebBrowser?.InstallationPath ?? "Telsaren will use the default browser.";
+
+        try
+        {
+            // A null operating system name is treated as empty, so it counts as supporting
+            // detection. Trimming and lower-casing make the comparisons below case-insensitive.
+            var currentOperatingSystem = (PlatformConditionRuntime.CurrentOperatingSystem ?? string.Empty)
+                .Trim()
+                .ToLowerInvariant();
+            var supportsBrowserDetection = currentOperatingSystem != "web" && currentOperatingSystem != "ios";
+            WebBrowserCombo.IsEnabled = supportsBrowserDetection;
+            WebBrowserCombo.ToolTip = supportsBrowserDetection
+                ? "Open the discovered web browsers detected on this computer."
+                : "Choosing a browser executable is not supported on web or mobile platforms.";
+        }
+        catch
+        {
+            // If the platform lookup throws, the combo is disabled, as it is on platforms without
+            // detection.
+            WebBrowserCombo.IsEnabled = false;
+            WebBrowserCombo.ToolTip = "Choosing a browser executable is not supported on web or mobile platforms.";
+        }
+    }
+
+    /// <summary>
+    /// A plain InstalledWebBrowser is its own value. A ListBoxItem contributes its Tag only while
+    /// it is selected and the Tag is non-null. Anything else yields null, and null never matches a
+    /// non-null selection.
+    /// </summary>
+    private static object? GetWebBrowserComboValue(object? item)
+    {
+        return item switch
+        {
+            InstalledWebBrowser => item,
+            ListBoxItem { IsSelected: true, Tag: { } tag } => tag,
+            _ => null
+        };
+    }
+
     private async void CheckForUpdatesNow_Clicked(object? sender, RoutedEventArgs e)
     {
         // This guard stops a second check from starting while one is already running, for example

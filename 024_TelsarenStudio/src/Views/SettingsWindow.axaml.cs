@@ -22,29 +22,6 @@ public partial class SettingsWindow : Window
     private int _aiDiscoveryGeneration;
     private Preferences _preferences;
     private Preferences Preferences => _preferences;
-    /// <summary>
-    /// The field is always updated, but the combo selection changes only when the same instance is
-    /// found in ItemsSource. An equal but distinct object leaves the current selection untouched.
-    /// </summary>
-    private void SetSelectedWebBrowser(InstalledWebBrowser? browser)
-    {
-        _selectedWebBrowser = browser;
-
-        if (WebBrowserCombo.ItemsSource is not IEnumerable source)
-            return;
-
-        foreach (var item in source)
-        {
-            // Reference equality is used on purpose. Two browser entries with equal data but
-            // different instances do not match.
-            if (!AreReferenceEqual(_selectedWebBrowser, GetWebBrowserComboValue(item)))
-                continue;
-
-            WebBrowserCombo.SelectedItem = item;
-            return;
-        }
-    }
-
     private static bool AreReferenceEqual(
         object? first,
         object? second)
@@ -118,7 +95,6 @@ public partial class SettingsWindow : Window
         // select and rows to fill.
         BuildThemeCombo(themes, activeThemeId);
         BuildThemeVariantCombo();
-        PopulateWebBrowserCombo();
         BuildColourRows();
         SyncFromPreferences(prefs);
         WireAnalyserEventHandlers();
@@ -134,6 +110,7 @@ public partial class SettingsWindow : Window
         ApplyCategoryFilter(selectedCategory);
         ApplySearchFilter();
         SearchBox.TextChanged += (_, _) => ApplySearchFilter();
+        WebBrowserCombo.SelectionChanged += async (_, _) => await WebBrowserSelectionChangedAsync();
         CheckForUpdatesNowButton.Click += async (_, _) => await CheckForUpdatesNowAsync();
         LicenseActivateButton.Click += async (_, _) => await ActivateLicenseAsync();
         LicenseValidateButton.Click += async (_, _) => await RefreshLicensePanelAsync(true);
@@ -143,60 +120,6 @@ public partial class SettingsWindow : Window
         LicenseForgetButton.Click += async (_, _) => await ForgetLocalLicenseAsync();
         LicenseExportDiagnosticsButton.Click += async (_, _) => await ExportLicenseDiagnosticsAsync();
         LicenseBuyButton.Click += (_, _) => OpenCheckoutUrl();
-    }
-
-    private void PopulateWebBrowserCombo()
-    {
-        try
-        {
-            // If discovery throws, the list is left empty rather than failing window construction.
-            // Browser resolution below still runs.
-            WebBrowserCombo.ItemsSource = _webBrowserDiscoveryService.DiscoverInstalledBrowsers();
-        }
-        catch
-        {
-            WebBrowserCombo.ItemsSource = Array.Empty<InstalledWebBrowser>();
-        }
-
-        SetSelectedWebBrowser(WebBrowserStartup.ResolvePreferredBrowser(_preferences, _webBrowserDiscoveryService));
-        // With no resolved browser, the status text falls back to the default-browser message.
-        WebBrowserStatusText.Text = _selectedWebBrowser?.InstallationPath ?? "Telsaren will use the default browser.";
-
-        try
-        {
-            // A null operating system name is treated as empty, so it counts as supporting
-            // detection. Trimming and lower-casing make the comparisons below case-insensitive.
-            var currentOperatingSystem = (PlatformConditionRuntime.CurrentOperatingSystem ?? string.Empty)
-                .Trim()
-                .ToLowerInvariant();
-            var supportsBrowserDetection = currentOperatingSystem != "web" && currentOperatingSystem != "ios";
-            WebBrowserCombo.IsEnabled = supportsBrowserDetection;
-            WebBrowserCombo.ToolTip = supportsBrowserDetection
-                ? "Open the discovered web browsers detected on this computer."
-                : "Choosing a browser executable is not supported on web or mobile platforms.";
-        }
-        catch
-        {
-            // If the platform lookup throws, the combo is disabled, as it is on platforms without
-            // detection.
-            WebBrowserCombo.IsEnabled = false;
-            WebBrowserCombo.ToolTip = "Choosing a browser executable is not supported on web or mobile platforms.";
-        }
-    }
-
-    /// <summary>
-    /// A plain InstalledWebBrowser is its own value. A ListBoxItem contributes its Tag only while
-    /// it is selected and the Tag is non-null. Anything else yields null, and null never matches a
-    /// non-null selection.
-    /// </summary>
-    private static object? GetWebBrowserComboValue(object? item)
-    {
-        return item switch
-        {
-            InstalledWebBrowser => item,
-            ListBoxItem { IsSelected: true, Tag: { } tag } => tag,
-            _ => null
-        };
     }
 
     // ── Category routing ────────────────────────────────────────────────────
@@ -379,7 +302,8 @@ public partial class SettingsWindow : Window
 
     private void ResetNewSolutionDirectory_Clicked(object? sender, RoutedEventArgs e)
     {
-        var defaultPath = TelsarenUserData.DefaultSolutionsPath;
+        // The stored empty value means the default Projects location (SolutionDirectoryService).
+        var defaultPath = string.Empty;
         NewSolutionDirectoryBox.Text = defaultPath;
         Preferences.NewSolutionDirectory = defaultPath;
     }
@@ -402,7 +326,7 @@ public partial class SettingsWindow : Window
 
     private void ResetExamplesCopyDirectory_Clicked(object? sender, RoutedEventArgs e)
     {
-        var defaultPath = TelsarenUserData.DefaultExamplesPath;
+        var defaultPath = ExampleCatalogService.GetDefaultUserExamplesDirectory();
         ExamplesCopyDirectoryBox.Text = defaultPath;
         Preferences.ExamplesCopyDirectory = defaultPath;
     }
