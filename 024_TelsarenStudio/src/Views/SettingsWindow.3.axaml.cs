@@ -255,7 +255,7 @@ public partial class SettingsWindow : Window
     {
         // Text that cannot be parsed opens the picker at gray rather than failing.
         var currentColor = ParseColour(row.HexBox.Text) ?? Colors.Gray;
-        var colorView = ColourViewFactory.Create(currentColor);
+        var colorView = new ColorView { Color = currentColor };
 
         var flyout = new Flyout
         {
@@ -488,7 +488,7 @@ public partial class SettingsWindow : Window
                 // strings would be null. This relies on every row key coming from the same
                 // catalogue that built the rows.
                 var editorEntry = Array.Find(EditorThemeCatalogue.EditorColourEntries, e => e.Key == row.Key);
-                themeDef = isDark ? editorEntry.DarkDefault : editorEntry.LightDefault;
+                themeDef = isDark ? editorEntry.Dark : editorEntry.Light;
                 var editorTarget = isDark ? _preferences.DarkEditorColours : _preferences.LightEditorColours;
                 editorTarget?.Remove(row.Key);
                 if (isDark && _preferences.DarkEditorColours?.Count == 0) _preferences.DarkEditorColours = null;
@@ -502,7 +502,7 @@ public partial class SettingsWindow : Window
             // Every category other than Token and Editor is handled here as Markdown.
             default: // Markdown
                 var mdEntry = Array.Find(EditorThemeCatalogue.MarkdownColourEntries, e => e.Key == row.Key);
-                themeDef = isDark ? mdEntry.DarkDefault : mdEntry.LightDefault;
+                themeDef = isDark ? mdEntry.Dark : mdEntry.Light;
                 var mdTarget = isDark ? _preferences.DarkMarkdownColours : _preferences.LightMarkdownColours;
                 mdTarget?.Remove(row.Key);
                 if (isDark && _preferences.DarkMarkdownColours?.Count == 0) _preferences.DarkMarkdownColours = null;
