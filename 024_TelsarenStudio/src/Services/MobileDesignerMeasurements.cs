@@ -38,7 +38,7 @@ internal sealed class MobileDesignerMeasurements
     public ThemeVariantScope Host { get; }
     public IReadOnlyDictionary<Guid, IMobileControlAdapter> Adapters => _adapters;
     public bool IsHidden(Guid id) => _hiddenControls.Contains(id);
-    public List<(Guid Id, string Message)> Notices { get; } = [];
+    public List<(Guid ControlId, string Message)> Notices { get; } = [];
 
     public MobileDesignerMeasurements()
     {

@@ -8,7 +8,7 @@ namespace Telsaren.Studio.ViewModels;
 
 public sealed partial class MobilePageDesignerViewModel : ObservableObject {
   /// <summary>Result classification for a selected hierarchy group.</summary>
-  internal enum MobileDraggedKind { Leaf, Row, Column, Expander, Mixed }
+  internal enum MobileDraggedKind { Leaf, Row, Column, Expander, Section, Mixed }
 }
 
 /// <summary>Selectable hierarchy node. Panel children occupy the single ordered Children collection.</summary>

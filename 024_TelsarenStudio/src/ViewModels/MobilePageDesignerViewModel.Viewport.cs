@@ -16,6 +16,15 @@ public sealed partial class MobilePageDesignerViewModel
 
     public event Action? ViewportChanged;
 
+    // The keyboard modes the preview options offer: the view's two labels, and the
+    // "No keyboard" that KeyboardPreviewLabel falls back to.
+    public static IReadOnlyList<(string Label, MobileKeyboardClassification Classification)> KeyboardChoices { get; } =
+    [
+        ("No keyboard", MobileKeyboardClassification.NotPresented),
+        ("Docked keyboard", MobileKeyboardClassification.Docked),
+        ("Floating keyboard", MobileKeyboardClassification.Floating),
+    ];
+
     // Drops the sizing preview's copy; the live document was never touched.
     internal void EndSizingPreview() => _previewDocument = null;
 
@@ -33,4 +42,8 @@ public sealed partial class MobilePageDesignerViewModel
             || !_previewDocument.Controls.TryGetValue(id, out var control)) return;
         control.Sizing = control.Sizing with { ImageMaximumHeight = Math.Clamp(Math.Round(height), 44, 1024) };
     }
+
+    // A layout diagnostic as the notice list shows it: its own message (no other wording is in
+    // the first commit).
+    private static string FriendlyNotice(MobileLayoutValidationError notice) => notice.Message;
 }

@@ -513,14 +513,14 @@ public sealed partial class MobilePageDesignerViewModel : ObservableObject
         // "!= true" also turns a missing document into false.
         if (_document?.Rows.ContainsKey(rowId) != true) return false;
         return MoveSelectionTo(new MobileDesignerInsertionTarget(
-            GroupOfRowId(rowId), beforeChildId, afterChildId, DropRowId: rowId));
+            GroupOfRowId(rowId), beforeChildId, afterChildId, RowId: rowId));
     }
 
     public bool MoveSelectionWithinColumn(Guid columnId, Guid? beforeChildId, Guid? afterChildId)
     {
         if (_document?.Columns.ContainsKey(columnId) != true) return false;
         return MoveSelectionTo(new MobileDesignerInsertionTarget(
-            MembershipOf(columnId), beforeChildId, afterChildId, DropColumnId: columnId));
+            MembershipOf(columnId), beforeChildId, afterChildId, ColumnId: columnId));
     }
 
     public bool MoveSelectionWithinExpander(Guid expanderId, Guid? beforeChildId, Guid? afterChildId)
@@ -529,6 +529,6 @@ public sealed partial class MobilePageDesignerViewModel : ObservableObject
         // unassigned value.
         if (_document?.Controls.TryGetValue(expanderId, out var expander) != true || !expander.IsExpander) return false;
         return MoveSelectionTo(new MobileDesignerInsertionTarget(
-            MembershipOf(expanderId), beforeChildId, afterChildId, DropExpanderId: expanderId));
+            MembershipOf(expanderId), beforeChildId, afterChildId, ExpanderId: expanderId));
     }
 }

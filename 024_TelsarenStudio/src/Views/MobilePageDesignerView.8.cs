@@ -592,7 +592,7 @@ public sealed partial class MobilePageDesignerView : UserControl
             scale = MobilePageDesignerViewModel.ComputeDisplayScale(
                 Math.Max(0, scroller.Bounds.Width - 48),
                 Math.Max(0, scroller.Bounds.Height - 48),
-                deviceWidth, deviceHeight);
+                deviceWidth, deviceHeight, null);
         }
         // The screen is rounded up to whole pixels so the scaled surface is never clipped by a
         // fraction of a pixel. Example: 390 at 0.75 is 292.5, which becomes 293.
@@ -1629,12 +1629,12 @@ public sealed partial class MobilePageDesignerView : UserControl
             || (hasExpanders && _movingIds.Count > 1)
             ? MobilePageDesignerViewModel.MobileDraggedKind.Mixed
             : hasRows
-                ? MobilePageDesignerViewModel.MobileDraggedKind.Rows
+                ? MobilePageDesignerViewModel.MobileDraggedKind.Row
                 : hasColumns
-                    ? MobilePageDesignerViewModel.MobileDraggedKind.Columns
+                    ? MobilePageDesignerViewModel.MobileDraggedKind.Column
                     : hasExpanders
-                        ? MobilePageDesignerViewModel.MobileDraggedKind.Expanders
-                        : MobilePageDesignerViewModel.MobileDraggedKind.Controls;
+                        ? MobilePageDesignerViewModel.MobileDraggedKind.Expander
+                        : MobilePageDesignerViewModel.MobileDraggedKind.Leaf;
         _reorderTarget = _viewModel.ResolveDropTarget(position.X, position.Y,
             _movingIds, draggedKind);
         // The caret is drawn only for a target the view model accepts.
