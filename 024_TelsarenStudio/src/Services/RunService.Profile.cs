@@ -66,19 +66,25 @@ internal sealed partial class RunService
             try { report = ProfileJson.Deserialize(json); }
             catch (Exception ex) { reportError = ex; }
         };
+        // Under the profiler the host sends the app's output over the pipe, not to its console.
+        profileSession.OutputReceived += (text, isError) =>
+        {
+            (isError ? onError : onChunk)(text);
+            if (!isError)
+                onAppEvent?.Invoke(text);
+        };
         _ = profileSession.WaitForConnectionAsync(cancellationToken);
 
         ProfilePipe = profileSession.ConnectionInfo;
         RunResult run;
         try
         {
-            Action<string> output = onAppEvent is null ? onChunk : text => { onChunk(text); onAppEvent(text); };
             run = profileAppType == ProjectType.CommandLine
                 ? await RunCommandLineAsync(compiled.Function, buildSettings, projectMetadata, resources, onProgress,
-                    null, null, output, onError, onInput, cancellationToken)
+                    null, null, onChunk, onError, onInput, cancellationToken)
                     .ConfigureAwait(false)
                 : await RunDesktopAsync(compiled.Function, buildSettings, projectMetadata, resources, profileIconData,
-                    onProgress, null, output, onError, cancellationToken).ConfigureAwait(false);
+                    onProgress, null, onChunk, onError, cancellationToken).ConfigureAwait(false);
         }
         finally
         {
