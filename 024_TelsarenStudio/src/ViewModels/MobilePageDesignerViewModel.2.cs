@@ -45,8 +45,7 @@ public sealed partial class MobilePageDesignerViewModel : ObservableObject
         if (target.RowId is { } rejectedRowId && BlocksLockedContainerReorder(
             rejectedRowId,
             target.BeforeControlId,
-            target.AfterControlId,
-            requireRelative: true))
+            target.AfterControlId))
         {
             return false;
         }
@@ -54,8 +53,7 @@ public sealed partial class MobilePageDesignerViewModel : ObservableObject
         if (target.ColumnId is { } rejectedColumnId && BlocksLockedContainerReorder(
             rejectedColumnId,
             target.BeforeControlId,
-            target.AfterControlId,
-            requireRelative: true))
+            target.AfterControlId))
         {
             return false;
         }
@@ -63,8 +61,7 @@ public sealed partial class MobilePageDesignerViewModel : ObservableObject
         if (target.ExpanderId is { } rejectedExpanderId && BlocksLockedContainerReorder(
             rejectedExpanderId,
             target.BeforeControlId,
-            target.AfterControlId,
-            requireRelative: true))
+            target.AfterControlId))
         {
             return false;
         }
@@ -77,8 +74,7 @@ public sealed partial class MobilePageDesignerViewModel : ObservableObject
             && BlocksLockedRelativeOrder(
                 target.Group,
                 target.BeforeControlId,
-                target.AfterControlId,
-                requireRelative: true))
+                target.AfterControlId))
         {
             return false;
         }

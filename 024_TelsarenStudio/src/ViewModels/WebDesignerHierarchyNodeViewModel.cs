@@ -28,7 +28,9 @@ public sealed partial class WebDesignerHierarchyNodeViewModel : ObservableObject
         NavigationItemId = navigationItemId;
     }
 
-    public string DisplayName { get; }
+    // The page row follows a page rename (WebPageDesignerViewModel.OnPagePropertyChanged).
+    [ObservableProperty]
+    public partial string DisplayName { get; set; }
     public WebDesignerHierarchyNodeKind NodeKind { get; }
     public WebDesignerItemViewModel? Control { get; }
     public Guid? SlotId { get; }

@@ -142,7 +142,7 @@ public sealed partial class WebPageDesignerViewModel : ObservableObject
         // The "None" entry's empty ID means no destination.
         var choices = new List<(string Id, string Name)> { ("", "None") };
         choices.AddRange(sources.Where(source => source.Kind == SourceKind.WebPage)
-            .Select(source => (source.Id, names[source])).OrderBy(choice => choice.Name, StringComparer.OrdinalIgnoreCase));
+            .Select(source => (source.Id, Name: names[source])).OrderBy(choice => choice.Name, StringComparer.OrdinalIgnoreCase));
         // Keeps a dangling destination visible as a choice, so the selection still matches the
         // stored ID until the user replaces it.
         if (item.TargetWebPageSourceId.Length != 0 && !choices.Any(choice =>

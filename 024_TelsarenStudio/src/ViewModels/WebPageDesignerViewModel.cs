@@ -93,7 +93,7 @@ public sealed partial class WebPageDesignerViewModel : ObservableObject
         OnPropertyChanged(nameof(PageName));
         // Only the page-root node carries the page name; other root kinds keep their own display
         // name.
-        if (Hierarchy.Count > 0 && Hierarchy[0].NodeKind == WebDesignerHierarchyNodeKind.PageRoot)
+        if (Hierarchy.Count > 0 && Hierarchy[0].NodeKind == WebDesignerHierarchyNodeKind.Page)
         {
             Hierarchy[0].DisplayName = PageName;
         }
@@ -183,7 +183,7 @@ public sealed partial class WebPageDesignerViewModel : ObservableObject
     /// <summary>
     /// True when this designer edits a Nav definition.
     /// </summary>
-    public bool IsNavigationDefinition => _page.Kind == SourceKind.WebNavComponent;
+    public bool IsNavigationDefinition => _page.Kind == SourceKind.NavigationBar;
     public TelsarenProject? Project => _project;
 
     /// <summary>

@@ -103,44 +103,44 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
                 // Multiline labels reuse the multiline editor for their Text property.
                 if (ShouldUseMultilineTextEditorForText(control))
                     goto case WebControlPropertyEditorKind.MultilineText;
-                AddTextRow(label, control.GetString(descriptor.Name), value => _vm?.SetControlProperty(control, descriptor.Name, value));
+                AddTextRow(label, control.GetString(descriptor.Name), value => _vm?.SetControlPropertyOn(control, descriptor.Name, value));
                 break;
             case WebControlPropertyEditorKind.FontName:
-                AddFontNameRow(label, control.GetString(descriptor.Name), descriptor, value => _vm?.SetControlProperty(control, descriptor.Name, value));
+                AddFontNameRow(label, control.GetString(descriptor.Name), descriptor, value => _vm?.SetControlPropertyOn(control, descriptor.Name, value));
                 break;
             case WebControlPropertyEditorKind.Colour:
                 // The shown colour is the effective value rather than the stored one; opaque-only
                 // is passed inverted, so "opaque: true" here means transparency is allowed.
-                AddColourRow(label, EffectiveColourValue(control, descriptor), value => _vm?.SetControlProperty(control, descriptor.Name, value),
+                AddColourRow(label, EffectiveColourValue(control, descriptor), value => _vm?.SetControlPropertyOn(control, descriptor.Name, value),
                     mixed: false, opaque: !descriptor.RequiresOpaqueColour,
                     beginTransaction: () => _vm!.BeginColourEdit(control, descriptor.Name),
                     defaultState: () => _vm!.ColourDefaultState(control, descriptor.Name),
                     reset: () => _vm!.ResetControlColour(control, descriptor.Name));
                 break;
             case WebControlPropertyEditorKind.Date:
-                AddDateRow(label, control.GetString(descriptor.Name), value => _vm?.SetControlProperty(control, descriptor.Name, value));
+                AddDateRow(label, control.GetString(descriptor.Name), value => _vm?.SetControlPropertyOn(control, descriptor.Name, value));
                 break;
             case WebControlPropertyEditorKind.Time:
                 // A minute increment that does not fit in an int throws here instead of wrapping.
                 AddTimeRow(label, control.GetString(descriptor.Name), control.GetBoolean("UseSeconds"), checked((int)control.GetInteger("MinuteIncrement")),
-                    value => _vm?.SetControlProperty(control, descriptor.Name, value));
+                    value => _vm?.SetControlPropertyOn(control, descriptor.Name, value));
                 break;
             case WebControlPropertyEditorKind.MultilineText:
                 // The fresh GUID makes the key unique to this row instance, so edits coalesce
                 // while this editor lives but never merge with edits from a rebuilt inspector.
                 var coalescingKey = $"web-multiline:{control.Id:N}:{descriptor.Name}:{Guid.NewGuid():N}";
-                AddMultilineTextRow(label, control.GetString(descriptor.Name), value => _vm?.SetControlProperty(control, descriptor.Name, value,
+                AddMultilineTextRow(label, control.GetString(descriptor.Name), value => _vm?.SetControlPropertyOn(control, descriptor.Name, value,
                     coalescingKey: coalescingKey),
                     defaultInherited: null,
                     reset: () => _vm?.ResetControlProperty(control, descriptor.Name),
                     withSubtext: true);
                 break;
             case WebControlPropertyEditorKind.Boolean:
-                AddBoolRow(label, value => _vm?.SetControlProperty(control, descriptor.Name, value), control.GetBoolean(descriptor.Name));
+                AddBoolRow(label, value => _vm?.SetControlPropertyOn(control, descriptor.Name, value), control.GetBoolean(descriptor.Name));
                 break;
             case WebControlPropertyEditorKind.Integer:
                 AddIntegerRow(label, control.GetInteger(descriptor.Name), descriptor.MinimumIntegerValue, descriptor.MaximumIntegerValue,
-                    value => _vm?.SetControlProperty(control, descriptor.Name, value),
+                    value => _vm?.SetControlPropertyOn(control, descriptor.Name, value),
                     descriptor.InspectorPlaceholder);
                 break;
             case WebControlPropertyEditorKind.Double:
@@ -155,12 +155,12 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
                         ? value => Math.Max(1d, value)
                         : null;
                 AddDoubleRow(label, control.GetDouble(descriptor.Name), descriptor.MinimumDoubleValue, descriptor.MaximumDoubleValue,
-                    value => _vm?.SetControlProperty(control, descriptor.Name, value),
+                    value => _vm?.SetControlPropertyOn(control, descriptor.Name, value),
                     descriptor.MinimumDoubleExclusive, null,
                     defaultValue: numberDefaultValue);
                 break;
             case WebControlPropertyEditorKind.Enum:
-                AddChoiceRow(label, descriptor.AllowedEnumValues, control.GetString(descriptor.Name), value => _vm?.SetControlProperty(control, descriptor.Name, value));
+                AddChoiceRow(label, descriptor.AllowedEnumValues, control.GetString(descriptor.Name), value => _vm?.SetControlPropertyOn(control, descriptor.Name, value));
                 break;
             case WebControlPropertyEditorKind.ControlReference:
                 AddControlReferenceRow(label, control, descriptor);
@@ -175,7 +175,7 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
                     AddStringCollectionEditor(control, descriptor);
                 break;
             case WebControlPropertyEditorKind.ImageAsset:
-                AddImageAssetRow(label, control.GetString(descriptor.Name), value => _vm?.SetControlProperty(control, descriptor.Name, value));
+                AddImageAssetRow(label, control.GetString(descriptor.Name), value => _vm?.SetControlPropertyOn(control, descriptor.Name, value));
                 break;
             // Kinds without an editor show the property's value kind as read-only text.
             default:

@@ -34,7 +34,6 @@ public partial class WebPageDesignerView : UserControl
         switch (item.Descriptor.PreviewKind)
         {
             case WebControlPreviewKind.Button:
-            case WebControlPreviewKind.DefaultButton:
             {
                 // Only "Secondary" and "Destructive" are named. Any other style value, including
                 // an empty one, falls back to the accent colours.
@@ -65,7 +64,7 @@ public partial class WebPageDesignerView : UserControl
                     Child = CreateWebButtonContent(item, foreground, rect.Width)
                 };
             }
-            case WebControlPreviewKind.TextBox:
+            case WebControlPreviewKind.TextField:
             {
                 string text = item.GetString("Text");
                 // A non-null mask means the field shows mask-fitted text. In that case the
@@ -96,7 +95,7 @@ public partial class WebPageDesignerView : UserControl
                 ApplyPreviewTypography(textBlock, item);
                 return new Border { Background = ParseColour(tokens.FieldBackground), BorderBrush = ParseColour(tokens.Border), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(6), Child = textBlock };
             }
-            case WebControlPreviewKind.TextView:
+            case WebControlPreviewKind.TextArea:
             {
                 string text = item.GetString("Text");
                 // Unlike TextBox, the text view has no mask or password handling. An empty text
@@ -115,7 +114,7 @@ public partial class WebPageDesignerView : UserControl
                 ApplyPreviewTypography(textBlock, item);
                 return new Border { Background = ParseColour(tokens.FieldBackground), BorderBrush = ParseColour(tokens.Border), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(6), Child = textBlock };
             }
-            case WebControlPreviewKind.NumericInput:
+            case WebControlPreviewKind.NumericTextField:
                 // This builds a .NET numeric format such as "N2" (grouped) or "F2" (ungrouped)
                 // from DecimalPlaces, using the current culture. The checked cast throws
                 // OverflowException if DecimalPlaces does not fit in an int. A negative value
@@ -128,7 +127,7 @@ public partial class WebPageDesignerView : UserControl
                 // not read-only. This matches the state in which a user could actually clear it.
                 return CreateSearchFieldPreview(item, searchText, item.GetString("PlaceholderText"), item.GetString("TextAlignment"), EffectivePreviewColour(item, "TextColour", tokens), searchText.Length > 0 && item.GetBoolean("HasClearButton") && item.Enabled && !item.GetBoolean("ReadOnly"), tokens);
             }
-            case WebControlPreviewKind.TokenField:
+            case WebControlPreviewKind.TagField:
             {
                 IReadOnlyList<string> tags = item.GetStringList("Tags");
                 // With no tags set, two sample chips are shown so the chip styling can still be
@@ -263,7 +262,7 @@ public partial class WebPageDesignerView : UserControl
                 }
                 return group;
             }
-            case WebControlPreviewKind.DropDownList:
+            case WebControlPreviewKind.PopupMenu:
                 // The checked cast throws if SelectedRowIndex does not fit in an int.
                 return new Border { Child = new ComboBox { ItemsSource = item.GetStringList("Rows"), SelectedIndex = checked((int)item.GetInteger("SelectedRowIndex")), IsHitTestVisible = false, Foreground = ParseColour(tokens.Foreground), Background = ParseColour(tokens.FieldBackground), BorderBrush = ParseColour(tokens.Border), HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Stretch } };
             case WebControlPreviewKind.ComboBox:
@@ -376,7 +375,7 @@ public partial class WebPageDesignerView : UserControl
                 });
                 return slider;
             }
-            case WebControlPreviewKind.DatePicker:
+            case WebControlPreviewKind.DateTimePicker:
                 return CreateInputPreview(item, FormatDatePreviewValue(item.GetString("SelectedDate")), "Date", tokens, "Left", null);
             case WebControlPreviewKind.TimePicker:
                 return CreateInputPreview(item, item.GetString("SelectedTime"), "Time", tokens, "Left", null);
@@ -603,7 +602,7 @@ public partial class WebPageDesignerView : UserControl
                 tabPanel.Children.Add(outline);
                 return tabPanel;
             }
-            case WebControlPreviewKind.Accessibility:
+            case WebControlPreviewKind.Canvas:
             {
                 // If the view model is null, the count comparison is false and the preview shows
                 // "Needs accessible name".
@@ -645,7 +644,7 @@ public partial class WebPageDesignerView : UserControl
                     Child = preview
                 };
             }
-            case WebControlPreviewKind.PdfViewer:
+            case WebControlPreviewKind.PDFViewer:
             {
                 string resourceName = item.GetString("ResourceName");
                 var viewer = new StackPanel { IsHitTestVisible = false, Margin = new Thickness(WebButtonHorizontalPadding, 10), Spacing = 8 };
@@ -677,7 +676,7 @@ public partial class WebPageDesignerView : UserControl
                     Child = viewer
                 };
             }
-            case WebControlPreviewKind.MarkdownView:
+            case WebControlPreviewKind.MarkdownViewer:
             {
                 string markdown = item.GetString("MarkdownText");
                 string heading = null;
@@ -748,7 +747,7 @@ public partial class WebPageDesignerView : UserControl
                     Child = content
                 };
             }
-            case WebControlPreviewKind.None:
+            case WebControlPreviewKind.Label:
             {
                 // Unlike PreviewTextAlignment, this maps only "Centre" and "Right". Every other
                 // value aligns left.
@@ -859,7 +858,7 @@ public partial class WebPageDesignerView : UserControl
                     Child = bar
                 };
             }
-            case WebControlPreviewKind.HyperlinkButton:
+            case WebControlPreviewKind.Link:
             {
                 // The link colour and underline are shown only when the control is enabled and has
                 // a URL.
