@@ -467,7 +467,7 @@ public sealed partial class WebPageDesignerViewModel : ObservableObject
             return [];
          }
          var sources = ResolveEffectiveSourceFiles?.Invoke() ?? _project?.Sources.ToArray() ?? [];
-         return WebProjectControlCatalog.Collect(sources.Where(source => source.BuildScope == SourceBuildScope.Project));
+         return WebProjectControlCatalog.Collect(sources.Where(source => source.BuildScope == SourceBuildScope.Application));
       }
    }
 
@@ -488,9 +488,9 @@ public sealed partial class WebPageDesignerViewModel : ObservableObject
          }
          foreach (var layout in document.AuthoredBreakpoints)
          {
-            // The Extra Wide policy exposes Large until a Customise fork exists.
+            // The Extra Wide policy exposes Wide until a Customise fork exists.
             var representative = layout == WebBreakpoint.ExtraWide && document.ExtraWideEnabled && !document.ExtraWideCustomised
-               ? new[] { WebBreakpoint.ExtraWide, WebBreakpoint.Large }
+               ? new[] { WebBreakpoint.ExtraWide, WebBreakpoint.Wide }
                : new[] { layout };
             var height = representative.SelectMany(bucket => definition.Controls.Select(child => child.GetPlacement(bucket)))
                .Select(placement => (long)placement.Row + placement.RowSpan + 1L).DefaultIfEmpty(6L).Max();

@@ -719,7 +719,7 @@ internal sealed class InspectorBehaviourDialog : Window
 
     private Control CreateDefaultValueEditor(PropertyItem property)
     {
-        if (property.Candidate.EditorKind == InspectorPropertyEditorKind.Enum
+        if (property.Candidate.EditorKind == InspectorPropertyEditorKind.Enumeration
             && property.Candidate.Options.Count > 0)
         {
             // The stored value is normalised and written back before binding. This gives

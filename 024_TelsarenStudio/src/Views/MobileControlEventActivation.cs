@@ -222,7 +222,7 @@ internal static class MobileControlEventActivation
             // Headers are shared with the toolbar. Single throws if an edit is missing from
             // ToolbarItems or listed twice.
             var header = MobileDesignerEditCommands.ToolbarItems
-                .Single(item => item.Edit == edit).Header;
+                .Single(item => item.Edit == edit).Description;
             contextMenu.Items.Add(CreateEditMenuItem(designer, edit, header));
         }
 

@@ -762,7 +762,7 @@ public sealed class MobileControlInspectorView : UserControl
       : ThemeVariant.Light;
     var resources = new Avalonia.Themes.Fluent.FluentTheme();
     var colour = StdLib.Desktop.ThemeColoursMethods.GetThemeColour(
-      resources, variant, StdLib.Desktop.ThemeColourRole.OnBackground);
+      resources, variant, StdLib.Desktop.ThemeColourRole.LabelText);
     // The alpha channel is forced to opaque (255).
     return PackedColour.WithAlpha(PackedColour.FromAvaloniaColor(colour), 255);
   }

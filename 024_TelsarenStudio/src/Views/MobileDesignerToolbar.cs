@@ -64,10 +64,10 @@ public sealed class MobileDesignerToolbar : UserControl
         }
         if (edit == MobileDesignerEdit.FillWidth)
             return DesignerToolbarIcons.CreateFillIcon(DesignerLayoutAxis.Horizontal, foregroundSource);
-        if (edit is MobileDesignerEdit.PrimaryFill or MobileDesignerEdit.SecondaryFill or
+        if (edit is MobileDesignerEdit.PrimaryEnd or MobileDesignerEdit.SecondaryEnd or
             MobileDesignerEdit.PrimaryStart or MobileDesignerEdit.SecondaryStart)
         {
-            var primary = edit is MobileDesignerEdit.PrimaryFill or MobileDesignerEdit.PrimaryStart;
+            var primary = edit is MobileDesignerEdit.PrimaryEnd or MobileDesignerEdit.PrimaryStart;
             var start = edit is MobileDesignerEdit.PrimaryStart or MobileDesignerEdit.SecondaryStart;
             var grid = new Grid { ColumnDefinitions = new("7,14") };
             grid.Children.Add(new TextBlock { Text = primary ? "P" : "S", FontSize = 9, FontWeight = FontWeight.Bold, VerticalAlignment = VerticalAlignment.Center });

@@ -419,11 +419,11 @@ internal sealed class MobileAppleConnectionWindow : Window
             open.Click += Open;
             panel.Children.Add(open);
         }
-        Step(MobilePublishingSetupStep.AccountApiAccess, "1. Account, team and API access",
+        Step(MobilePublishingSetupStep.Account, "1. Account, team and API access",
             "Enrol in the Apple Developer Program and select the intended team. The Account Holder must resolve membership or agreement actions in Apple Developer/App Store Connect. In Users and Access > Integrations > App Store Connect API, the Account Holder can Request Access if needed. Then an Account Holder or Admin opens Team Keys > Generate API Key (or +), names it and selects a role permitted to manage Certificates, Identifiers & Profiles. Download its .p8 file and retain the issuer/key IDs. Keys can only be downloaded once; use an existing key only if you still have its original file. Team keys apply across the account's apps. Studio will not accept Apple's terms or generate/revoke a key on your behalf.",
             "Open Account and API Instructions",
             "https://developer.apple.com/help/app-store-connect/get-started/app-store-connect-api/");
-        Step(MobilePublishingSetupStep.AppId, "2. Register the exact App ID",
+        Step(MobilePublishingSetupStep.AppIdentifier, "2. Register the exact App ID",
             "In Apple Developer > Certificates, Identifiers & Profiles > Identifiers, register an explicit App ID matching " + _project.BundleIdentifier + ". Use this same team throughout. A wildcard App ID or a different bundle identifier cannot publish this app.",
             "Open Apple Identifiers",
             "https://developer.apple.com/account/resources/identifiers/list");
@@ -431,7 +431,7 @@ internal sealed class MobileAppleConnectionWindow : Window
             "In App Store Connect > Apps, use + > New App. Select iOS, your app's name/language, its exact bundle identifier and your own SKU. An Account Holder, Admin or App Manager may need to complete this website step. Return here and press Connect; do not create another record for an existing app.",
             "Open App Store Connect Apps",
             "https://appstoreconnect.apple.com/apps");
-        Step(MobilePublishingSetupStep.LocalCertificate, "4. Prepare the distribution private key on this Mac",
+        Step(MobilePublishingSetupStep.PrivateKey, "4. Prepare the distribution private key on this Mac",
             "In Xcode > Settings > Apple Accounts, select the team and open Manage Certificates. Reuse its Apple Distribution identity when its private key is on this Mac. Otherwise import the existing identity with its private key from the Mac that created it, or explicitly create a distribution identity in Xcode. Downloading a certificate alone cannot recover its private key. Keep other apps' certificates and profiles; do not revoke them to fix setup.",
             "Open Certificate Instructions",
             "https://developer.apple.com/help/account/certificates/certificates-overview/");

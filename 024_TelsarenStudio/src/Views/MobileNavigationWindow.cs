@@ -226,7 +226,7 @@ public sealed class MobileNavigationWindow : Window
             Padding = new Avalonia.Thickness(10),
             CornerRadius = new Avalonia.CornerRadius(8),
             BorderThickness = new Avalonia.Thickness(selected ? 2 : 1),
-            BorderBrush = selected && TryFindResource("SystemAccentColor", ActualThemeVariant, out var color)
+            BorderBrush = selected && this.TryFindResource("SystemAccentColor", ActualThemeVariant, out var color)
                 ? new SolidColorBrush((Color)color!)
                 : Brushes.Transparent
         };
@@ -253,8 +253,8 @@ public sealed class MobileNavigationWindow : Window
     private void AddPageChooser(StackPanel panel, MobileNavigationNode content, string label)
     {
         panel.Children.Add(new TextBlock { Text = label });
-        var pages = _project.Sources.Where(source => source.Kind == SourceKind.XamlPage
-            && source.BuildScope == SourceBuildScope.MobileApp).ToArray();
+        var pages = _project.Sources.Where(source => source.Kind == SourceKind.MobilePage
+            && source.BuildScope == SourceBuildScope.Application).ToArray();
         var items = pages.Select(source => source.Name).ToList();
         items.Add(NewPageItem);
         var chooser = new ComboBox

@@ -197,7 +197,7 @@ public partial class ToolbarEditorView : UserControl, IMenuToolbarClipboardEdito
         return node.Kind switch
         {
             MenuNodeKind.Menu => "MenuOpening",
-            MenuNodeKind.Item => "Pressed",
+            MenuNodeKind.MenuItem => "Pressed",
             _ => null
         };
     }
