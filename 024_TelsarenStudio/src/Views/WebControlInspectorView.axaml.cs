@@ -290,7 +290,7 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
                 // An unchanged name, or a rename the view model refuses, puts the current name
                 // back in the box so it never shows a name that was not applied.
                 if (committed.Equals(timer.Name, StringComparison.Ordinal)
-                    || _vm?.RequestControlRename(timer.Name, committed, isComponent: true) != true)
+                    || _vm?.RequestControlRename(timer.Name, committed, component: true) != true)
                 {
                     nameBox!.Text = timer.Name;
                     return;
@@ -401,7 +401,7 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
                     ? commitText
                     : TelsarenIdentifierNameRules.Normalise(commitText, "Control");
                 if (committed.Equals(control.Name, StringComparison.Ordinal)
-                    || _vm?.RequestControlRename(control.Name, committed, isComponent: false) != true)
+                    || _vm?.RequestControlRename(control.Name, committed, component: false) != true)
                 {
                     nameBox!.Text = control.Name;
                     return;

@@ -176,9 +176,11 @@ namespace Telsaren.Studio.Views
         {
             var placement = item.Model.GetPlacement(_vm!.CurrentBreakpoint);
             // Shifts past the top or left edge stop at 0. Row 2 with a delta of -5 lands on row 0.
-            placement.Row = Math.Max(0, item.Row + rowDelta);
-            placement.Column = Math.Max(0, item.Column + columnDelta);
-            return placement;
+            return placement with
+            {
+                Row = Math.Max(0, item.Row + rowDelta),
+                Column = Math.Max(0, item.Column + columnDelta),
+            };
         }
 
         private List<WebControlPlacement> DragPlacements(int rowDelta, int columnDelta)
@@ -301,7 +303,7 @@ namespace Telsaren.Studio.Views
             // committed layout rather than the preview.
             var savedLayouts = _surfaceLayouts.ToArray();
             var savedRepresented = _representedSurfaceBounds.ToArray();
-            RenderSurface(WebGridMetrics.WithPlacements(_surfaceLayouts[SurfaceKey()], changes));
+            RenderSurface(WebGridMetrics.WithPlacements(_surfaceLayouts[SurfaceKey(null)], changes));
             var previewItem = _dragItem!;
             DrawDragMeasurement(LayoutForControl(previewItem), previewItem, changes[previewItem.Id]);
             _surfaceLayouts.Clear();
@@ -406,7 +408,7 @@ namespace Telsaren.Studio.Views
             }
             var span = $"Span {placement.ColumnSpan} × {placement.RowSpan}";
             // Resize reports Row or Column only when that origin changed.
-            var text = _resizing && placement.Row == _resizeStartPlacement!.Row && placement.Column == _resizeStartPlacement!.Column
+            var text = _resizing && placement.Row == _resizeStartPlacement!.Value.Row && placement.Column == _resizeStartPlacement!.Value.Column
                 ? span : $"Row {placement.Row}, Column {placement.Column} · {span}";
             var label = new TextBlock
             {

@@ -349,7 +349,7 @@ public partial class WebPageDesignerView : UserControl
         var placements = ResizedPlacements(
             layout,
             current,
-            _resizeStartPlacement,
+            _resizeStartPlacement!.Value,
             _resizeEdge,
             _resizeStartPlacements,
             rowCapacity: RowCapacityForControl(_dragItem));
@@ -418,7 +418,7 @@ public partial class WebPageDesignerView : UserControl
             var placements = ResizedPlacements(
                 LayoutForControl(primaryItem),
                 current,
-                _resizeStartPlacement,
+                _resizeStartPlacement!.Value,
                 _resizeEdge,
                 _resizeStartPlacements,
                 rowCapacity: RowCapacityForControl(primaryItem));

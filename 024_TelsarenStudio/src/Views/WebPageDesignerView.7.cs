@@ -450,7 +450,7 @@ public partial class WebPageDesignerView : UserControl
                 Key.Down => (jump, 0),
                 _ => (0, 0),
             };
-            if (_vm.MoveSelectedByDelta(dc, dr, commitMerge: false))
+            if (_vm.MoveSelectedByDelta(dc, dr))
                 e.Handled = true;
             return;
         }
