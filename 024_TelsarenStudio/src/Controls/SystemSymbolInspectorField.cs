@@ -51,6 +51,13 @@ public class SystemSymbolInspectorField : UserControl
         set { _symbol = value ?? "None"; _picker.Select(_symbol); }
     }
 
+    // Whether the symbol list is open; callers close it after handling a choice.
+    public bool IsPickerOpen
+    {
+        get => _picker.IsDropDownOpen;
+        set => _picker.IsDropDownOpen = value;
+    }
+
     private void Arrange()
     {
         _layout.RowDefinitions.Clear();
