@@ -20,7 +20,7 @@ internal static class MobileDesignerDeviceSearch
             .Where(token => token.Length > 0)
             .ToArray();
         return MobileDesignerScenarioPresets.DeviceCatalogue
-            .Where(preset => family == MobileDesignerDeviceFamily.Any
+            .Where(preset => family == MobileDesignerDeviceFamily.All
                              || preset.DisplayName.StartsWith(
                                  family == MobileDesignerDeviceFamily.Iphone ? "iPhone" : "iPad",
                                  StringComparison.OrdinalIgnoreCase))

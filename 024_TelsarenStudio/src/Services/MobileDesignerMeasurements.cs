@@ -10,6 +10,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Controls.Documents;
 using Avalonia.VisualTree;
+using Avalonia.Styling;
 using Telsaren.Compiler;
 using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Models;

@@ -207,7 +207,7 @@ public static class WebGridMetrics
             // Fill controls take only their span height; others also add their own measured
             // overshoot.
             double height = heights.Height(placement.Row, placement.RowSpan, placement.HeightMode) +
-                (placement.HeightMode == WebHeightMode.Fill ? 0 : fittedExtras.GetValueOrDefault(control.Id));
+                (placement.HeightMode == WebHeightMode.FillRemaining ? 0 : fittedExtras.GetValueOrDefault(control.Id));
             rects.Add(new WebGridControlRect(control, placement,
                 contentLeft + XForColumn(placement.Column, colWidth), contentTop + heights.Top(placement.Row),
                 WidthForSpan(placement.ColumnSpan, colWidth), height));

@@ -359,7 +359,7 @@ public sealed class MobileSetupWindow : Window
                 // resolved bundle identifier. Otherwise credentials could be attached to the wrong
                 // app.
                 if (_vm.ApplicationProject is not
-                        { Type: Models.ProjectType.MobileApp } app ||
+                        { Type: Models.ProjectType.Mobile } app ||
                     !Guid.TryParse(_vm.CurrentSolution?.Id, out var sourceSolution) ||
                     sourceSolution != publishingContext.SolutionId ||
                     !Guid.TryParse(app.Id, out var sourceProject) ||

@@ -34,7 +34,7 @@ namespace Telsaren.Studio.Views
                 ToolbarNodeKind.FlexibleSpace => "flexibleSpace",
                 _ => "toolbarItem"
             };
-            var name = NormaliseUniqueToolbarItemName(baseName);
+            var name = NormaliseUniqueToolbarItemName(baseName, "");
 
             var item = new ToolbarNode
             {
@@ -126,8 +126,8 @@ namespace Telsaren.Studio.Views
                             : ToolbarSerializer.Deserialize(source.Layout, source.Name)),
                     SourceKind.MenuBar => MenuBarSerializer.Deserialize(source.Layout, source.Name)
                         .GetNodeHandlers()
-                        .Where(pair => pair.Binding.OwnerKind == MenuHandlerOwnerKind.Window)
-                        .Select(pair => (pair.Binding.OwnerName, pair.Binding.MethodName)),
+                        .Where(pair => pair.Handler.OwnerKind == MenuHandlerOwnerKind.Window)
+                        .Select(pair => (pair.Handler.OwnerName, pair.Handler.MethodName)),
                     _ => Enumerable.Empty<(string OwnerName, string MethodName)>()
                 })
                 .ToList();
@@ -177,10 +177,10 @@ namespace Telsaren.Studio.Views
         /// </summary>
         private static IEnumerable<(string OwnerName, string MethodName)> GetWindowBindings(ToolbarDocument document)
             => document.Handlers.Select(handler => (handler.OwnerName, handler.MethodName))
-                .Concat(document.GetItemHandlers().Select(pair => (pair.Binding.OwnerName, pair.Binding.MethodName)))
+                .Concat(document.GetItemHandlers().Select(pair => (pair.Handler.OwnerName, pair.Handler.MethodName)))
                 .Concat(document.GetMenuHandlers()
-                    .Where(pair => pair.Binding.OwnerKind == MenuHandlerOwnerKind.Window)
-                    .Select(pair => (pair.Binding.OwnerName, pair.Binding.MethodName)));
+                    .Where(pair => pair.Handler.OwnerKind == MenuHandlerOwnerKind.Window)
+                    .Select(pair => (pair.Handler.OwnerName, pair.Handler.MethodName)));
 
         /// <summary>
         /// Copies only the selected toolbar item.
@@ -266,7 +266,7 @@ namespace Telsaren.Studio.Views
                 .Select(candidate => candidate.Name), StringComparer.OrdinalIgnoreCase);
 
             foreach (var candidate in _document.Items)
-                CollectMenuNodeNames(candidate.Menu, existing);
+                CollectMenuNodeNames(candidate.Menu, existing, null);
 
             var fallback = item.Kind switch
             {

@@ -380,7 +380,7 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
         combo.SelectionChanged += (_, _) =>
         {
             if (combo.SelectedItem is string value)
-                _vm.SetSelectedHeightMode(value == "Fill remaining" ? WebHeightMode.Fill : WebHeightMode.Fixed);
+                _vm.SetSelectedHeightMode(value == "Fill remaining" ? WebHeightMode.FillRemaining : WebHeightMode.Fixed);
         };
         RowsTarget.Children.Add(InspectorVisualContract.CreatePropertyRow("Height", combo, false, InspectorLabelColumnWidth));
         AddSubtext("Row Span is the minimum height. Fill remaining uses spare height in the page or parent slot at this breakpoint.");

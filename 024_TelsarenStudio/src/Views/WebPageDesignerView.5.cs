@@ -280,7 +280,7 @@ namespace Telsaren.Studio.Views
         {
             var breakpoint = _vm!.CurrentBreakpoint;
             if (!items.Any(item => item.Model.SelfAndDescendants().Any(
-                    control => control.GetPlacement(breakpoint).HeightMode == WebHeightMode.Fill)))
+                    control => control.GetPlacement(breakpoint).HeightMode == WebHeightMode.FillRemaining)))
             {
                 return false;
             }
