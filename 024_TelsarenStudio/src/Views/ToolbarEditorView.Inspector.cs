@@ -24,7 +24,7 @@ public partial class ToolbarEditorView : UserControl, IMenuToolbarClipboardEdito
 		// than removing by index.
 		foreach (ToolbarHandlerBinding handler in _document.Handlers
 			.Where(handler => handler.EventName.Equals(eventName, StringComparison.OrdinalIgnoreCase)))
-			_inspector.Children.Add(CreateToolbarHandlerRow(_document.Name, eventName, handler, () => RemoveToolbarHandler(handler)));
+			_inspector.Children.Add(CreateToolbarHandlerRow(_document.Name, eventName, handler, CreateRemoveWindowHandlerAction(handler)));
 
 		List<SourceFile> availableOwners = FindAvailableHandlerOwners(ownerName =>
 			_document.Handlers.Any(handler =>
@@ -87,12 +87,12 @@ public partial class ToolbarEditorView : UserControl, IMenuToolbarClipboardEdito
 			row.Children.Add(label);
 
 			Button open = new() { Content = "Open", FontSize = 9, Padding = new Thickness(4, 1) };
-			open.Click += (_, _) => NavigateToHandler(handler);
+			open.Click += CreateNavigateEmbeddedHandlerClick(handler);
 			Grid.SetColumn(open, 1);
 			row.Children.Add(open);
 
 			Button remove = new() { Content = "Remove", FontSize = 9, Padding = new Thickness(4, 1) };
-			remove.Click += (_, _) => RemoveMenuHandler(toolbarItem.Id, node.Id, handler);
+			remove.Click += CreateRemoveEmbeddedHandlerClick(toolbarItem, node, handler);
 			Grid.SetColumn(remove, 2);
 			row.Children.Add(remove);
 			panel.Children.Add(row);
@@ -148,7 +148,7 @@ public partial class ToolbarEditorView : UserControl, IMenuToolbarClipboardEdito
 			row.Children.Add(open);
 
 			Button remove = new() { Content = "Remove", FontSize = 10, Padding = new Thickness(5, 2) };
-			remove.Click += (_, _) => RemoveItemHandler(item.Id, handler);
+			remove.Click += CreateRemoveWindowEventHandlerClick(item, handler);
 			Grid.SetColumn(remove, 2);
 			row.Children.Add(remove);
 			_inspector.Children.Add(row);
