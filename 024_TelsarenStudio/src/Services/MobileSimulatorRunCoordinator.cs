@@ -306,7 +306,7 @@ sealed class MobileSimulatorRunCoordinator
             Path.Combine(deployment.Context.Tools.Xcode.EffectiveDeveloperPath, "usr", "bin", "simctl"),
             ["terminate", request.SimulatorId, deployment.BundleIdentifier], cache.Root);
         var result = await new MobileDeploymentProcessRunner()
-            .RunAsync(info, new QuietProgress(), ct, recordRun: false).ConfigureAwait(false);
+            .RunAsync(info, new QuietProgress(), ct).ConfigureAwait(false);
         if (result.ExitCode != 0)
             throw new InvalidOperationException(
                 $"Simulator termination failed (exit {result.ExitCode}). {result.StandardError}");
@@ -325,7 +325,7 @@ sealed class MobileSimulatorRunCoordinator
             ["device", "process", "terminate", "--device", request.SimulatorId, "--pid", pid.ToString(), "--kill"],
             cache.Root);
         var result = await new MobileDeploymentProcessRunner()
-            .RunAsync(info, new QuietProgress(), ct, recordRun: false).ConfigureAwait(false);
+            .RunAsync(info, new QuietProgress(), ct).ConfigureAwait(false);
         // A "No such process" answer means the app had already ended, so it is not a failure.
         if (result.ExitCode != 0 && !result.StandardError.Contains("No such process", StringComparison.Ordinal))
             throw new InvalidOperationException(

@@ -45,7 +45,7 @@ public sealed partial class WebPageDesignerViewModel : ObservableObject
             // layout, so the next name is resolved against the page with earlier controls already
             // removed; deleting a parent first can make a child's delete return null, which is
             // skipped.
-            var snapshot = WebLayoutModelEditor.Apply(childEdit, includeLayout: false);
+            var snapshot = WebLayoutModelEditor.Apply(childEdit, undo: false);
             merged ??= childEdit;
             code = snapshot.PageCode;
             xml = snapshot.LayoutXml;

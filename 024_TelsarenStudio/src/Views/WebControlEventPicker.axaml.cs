@@ -48,7 +48,7 @@ namespace Telsaren.Studio.Views
 
         private static EventDefinitionItem CreateItem(string declaringType, string eventName)
         {
-            var descriptor = StdLibMetadata.WebCatalog.GetMember(declaringType, eventName, includeAliases: false);
+            var descriptor = StdLibMetadata.WebCatalog.GetMember(declaringType, eventName);
             if (descriptor?.Kind != MemberDescriptorKind.Event)
                 throw new InvalidOperationException($"Web control event metadata is missing for {declaringType}.{eventName}.");
             var parameters = string.Join(", ", descriptor.Parameters.Select(FormatParameter));
