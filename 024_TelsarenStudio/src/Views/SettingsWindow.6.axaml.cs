@@ -85,9 +85,9 @@ public partial class SettingsWindow : Window
 
     private async void SaveModelName()
     {
-        // Saving the current row first makes EditedAiConnection reflect the latest edits before
-        // the model name is compared.
-        if (!PrepareAiEdit(saveCurrentRowFirst: true)) return;
+        // Taking the connection fields first makes EditedAiConnection reflect the latest edits
+        // before the model name is compared.
+        if (!PrepareAiEdit(refreshControls: true)) return;
 
         var combo = this.FindControl<ComboBox>("AiModelCombo")!;
         var model = combo.SelectedItem as string ?? combo.Text ?? "";

@@ -81,6 +81,12 @@ public partial class SettingsWindow
         AiEnableThinkingCheck.IsChecked = edited.EnableThinking;
         AiExpandThinkingCheck.IsChecked = ai.ExpandThinkingByDefault;
         AiExpandThinkingCheck.IsEnabled = edited.EnableThinking;
+        AiShowToolCallsCheck.IsChecked = ai.ShowToolCalls;
+        AiExpandToolCallsCheck.IsChecked = ai.ExpandToolCallsByDefault;
+        AiExpandToolCallsCheck.IsEnabled = ai.ShowToolCalls;
+        AiMaximumOutputTokensUpDown.Value = edited.MaximumOutputTokens;
+        AiMaximumProviderCallsUpDown.Value = edited.MaximumProviderCalls;
+        AiCustomInstructionsBox.Text = ai.CustomInstructions;
         var webSearch = ai.WebSearch ??= new WebSearchSettings();
         WebSearchEnabledCheck.IsChecked = webSearch.Enabled;
         WebSearchEngineCombo.SelectedIndex = (int)webSearch.Engine;
@@ -94,12 +100,29 @@ public partial class SettingsWindow
         InitialiseStaticStatusIcons();
     }
 
-    /// <summary>False while a save of the AI preferences is under way, so a change it causes is not saved again.</summary>
-    private bool PrepareAiEdit(bool saveCurrentRowFirst = true)
+    /// <summary>
+    /// False while a save of the AI preferences is under way, so a change it causes is not saved
+    /// again. With refreshControls the connection fields' current text is taken first.
+    /// </summary>
+    private bool PrepareAiEdit(bool refreshControls = true)
     {
         if (_savingAiPreferences)
             return false;
-        return !saveCurrentRowFirst || PersistAiConnectionEdit();
+        return !refreshControls || PersistAiConnectionEdit();
+    }
+
+    private void RefreshAiControls()
+    {
+        var previousSuppress = _suppressSave;
+        _suppressSave = true;
+        try
+        {
+            PopulateAiControls();
+        }
+        finally
+        {
+            _suppressSave = previousSuppress;
+        }
     }
 
     /// <summary>Stores the AI fields' current text in the edited connection; false keeps the window open.</summary>

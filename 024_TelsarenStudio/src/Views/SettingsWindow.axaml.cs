@@ -98,6 +98,7 @@ public partial class SettingsWindow : Window
         BuildColourRows();
         SyncFromPreferences(prefs);
         WireAnalyserEventHandlers();
+        new SettingsEventHandlers(this);
 
         // A blank stored category falls back to General. Any other value is normalised, so older
         // or differently cased names still resolve.
