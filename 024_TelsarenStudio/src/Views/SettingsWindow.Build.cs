@@ -25,6 +25,7 @@ public partial class SettingsWindow
                 return;
             _preferences.Theme = id;
             PreferencesService.Save(_preferences);
+            App.ApplyThemeVariant(id);
         };
     }
 
