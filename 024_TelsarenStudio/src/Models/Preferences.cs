@@ -95,4 +95,6 @@ public sealed class Preferences
     public List<string> EnabledWarnings { get; set; } = new();
     public List<RemoteTarget> RemoteTargets { get; set; } = new();
     public string? SelectedRunTarget { get; set; }
+    public string? SelectedSettingsCategory { get; set; }
+    public string? SettingsSearchText { get; set; }
 }
