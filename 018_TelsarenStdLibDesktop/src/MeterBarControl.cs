@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace Telsaren.StdLib.Desktop;
+
+/// <summary>
+/// Stand-in for the desktop MeterBar view, which the project does not hold; the Studio's theme
+/// preview only tells it apart by type.
+/// </summary>
+internal sealed class MeterBarControl : Control
+{
+}
