@@ -1,0 +1,324 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Input.Platform;
+using Avalonia.Platform.Storage;
+using Avalonia.VisualTree;
+using Telsaren.Studio.Services;
+using Telsaren.Studio.ViewModels;
+
+namespace Telsaren.Studio.Views;
+
+/// <summary>
+/// Which part of the window the edit commands act on; the command palette gives focus back to it.
+/// </summary>
+internal enum EditCommandFocusTarget
+{
+    None,
+    Editor,
+    Navigator
+}
+
+/// <summary>
+/// The window's file, edit and focus commands that the menus, shortcuts and handler scopes call.
+/// </summary>
+public partial class MainWindow
+{
+    // The pieces' click handlers read the view model under both names.
+    private MainWindowViewModel ViewModel => (MainWindowViewModel)DataContext!;
+
+    private MainWindowViewModel vm => ViewModel;
+
+    private async Task OnOpenSolution(MainWindowViewModel vm)
+    {
+        var files = await PickerDialogs.OpenFilePickerAsync(new FilePickerOpenOptions
+        {
+            Title = "Open Solution",
+            AllowMultiple = false,
+            FileTypeFilter = new[] { new FilePickerFileType("Telsaren Solution") { Patterns = new[] { "*.tlsln", "*.tsln" } }, FilePickerFileTypes.All }
+        });
+        if (files.FirstOrDefault()?.TryGetLocalPath() is { } path)
+            await vm.OpenSolutionCommand.ExecuteAsync(path);
+    }
+
+    private async Task OnOpenSolutionFolder(MainWindowViewModel vm)
+    {
+        var folders = await StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions { Title = "Open Solution Folder" });
+        if (folders.FirstOrDefault()?.TryGetLocalPath() is { } path)
+            await vm.OpenSolutionCommand.ExecuteAsync(path);
+    }
+
+    private Task OnSave(MainWindowViewModel vm) => vm.SaveSolutionCommand.ExecuteAsync(null);
+
+    private Task OnSaveAs(MainWindowViewModel vm) => OnSaveSolutionAs(vm, false);
+
+    private async Task OnOpenIdeScript(MainWindowViewModel vm)
+    {
+        var files = await PickerDialogs.OpenFilePickerAsync(new FilePickerOpenOptions
+        {
+            Title = "Open Script",
+            AllowMultiple = false,
+            FileTypeFilter = new[] { FilePickerFileTypes.All }
+        });
+        if (files.FirstOrDefault()?.TryGetLocalPath() is { } path)
+            await vm.OpenIdeScriptFileAsync(path);
+    }
+
+    private async Task ShowGoToLineDialogAsync(MethodEditorView? editorView)
+    {
+        var editor = editorView is null ? FindFocusedCodeEditor() : FindDescendant<TelsarenCodeEditor>(editorView);
+        if (editor is null)
+            return;
+        var lineCount = editor.TextEditor.Document.LineCount;
+        var field = new NumericUpDown { Minimum = 1, Maximum = lineCount, Value = editor.TextEditor.TextArea.Caret.Line, FormatString = "0" };
+        var ok = new Button { Content = "Go", IsDefault = true };
+        var dialog = new Window
+        {
+            Title = "Go to Line",
+            SizeToContent = SizeToContent.WidthAndHeight,
+            CanResize = false,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            Content = new StackPanel
+            {
+                Margin = new Thickness(12),
+                Spacing = 8,
+                Children = { new TextBlock { Text = $"Line (1-{lineCount}):" }, field, ok }
+            }
+        };
+        ok.Click += (_, _) => dialog.Close(true);
+        if (await dialog.ShowDialog<bool>(this) && field.Value is { } value)
+        {
+            var line = (int)value;
+            editor.TextEditor.TextArea.Caret.Line = line;
+            editor.TextEditor.ScrollToLine(line);
+            editor.TextEditor.Focus();
+        }
+    }
+
+    private bool CanGoToLineInFocusedEditor() => FindFocusedCodeEditor() is not null;
+
+    private bool TryConvertCaseInFocusedEditor(bool toUpper)
+    {
+        if (FindFocusedCodeEditor() is not { } editor)
+            return false;
+        if (toUpper)
+            editor.ConvertToUppercase();
+        else
+            editor.ConvertToLowercase();
+        return true;
+    }
+
+    private void ToggleCommentOnFocusedEditor() => FindFocusedCodeEditor()?.ToggleLineComment();
+
+    private void DeleteLineInFocusedEditor() => FindFocusedCodeEditor()?.DeleteLine();
+
+    private void HandlePasteWithoutFormatting()
+    {
+        if (FindFocusedCodeEditor() is { } editor)
+            editor.PasteWithoutFormatting(() => _ = editor.PasteAsync());
+        else
+            GetFocusedTextBox()?.Paste();
+    }
+
+    private void SelectAllInActiveContext(MainWindowViewModel vm)
+    {
+        if (GetFocusedTextBox() is { } textBox)
+            textBox.SelectAll();
+        else
+            FindFocusedCodeEditor()?.TextEditor.SelectAll();
+    }
+
+    private void InvokeGoToDefinition(MainWindowViewModel vm)
+    {
+        if (FindFocusedCodeEditor() is { } editor)
+            editor.TryNavigateToDefinition(editor.TextEditor.CaretOffset);
+    }
+
+    private EditCommandFocusTarget GetEditCommandFocusTarget() =>
+        FindFocusedCodeEditor() is not null ? EditCommandFocusTarget.Editor
+        : _navigatorTabView is not null && IsFocusWithin(_navigatorTabView) ? EditCommandFocusTarget.Navigator
+        : EditCommandFocusTarget.None;
+
+    private void FocusEditCommandTarget(EditCommandFocusTarget target)
+    {
+        if (target == EditCommandFocusTarget.Editor)
+            FindDescendant<TelsarenCodeEditor>(this)?.TextEditor.Focus();
+        else if (target == EditCommandFocusTarget.Navigator)
+            _navigatorTabView?.Focus();
+    }
+
+    private async Task<bool> TryCopyFocusedSelectableTextAsync()
+    {
+        if (FocusManager?.GetFocusedElement() is not SelectableTextBlock { SelectedText: { Length: > 0 } selected }
+            || Clipboard is null)
+            return false;
+        await Clipboard.SetTextAsync(selected);
+        return true;
+    }
+
+    private Task<bool> TryCopyDesignerSelectionAsync(MainWindowViewModel vm) =>
+        FindFocusedDesignerHierarchyView() is { } hierarchy ? hierarchy.CopySelectionAsync() : Task.FromResult(false);
+
+    private async Task HandlePasteAsync(MainWindowViewModel vm)
+    {
+        if (GetFocusedTextBox() is { } textBox)
+            textBox.Paste();
+        else if (FindFocusedMenuToolbarClipboardEditor() is { } menuToolbarEditor)
+            await menuToolbarEditor.PasteSelectionAsync();
+        else if (FindFocusedCodeEditor() is { } editor)
+            await editor.PasteAsync();
+    }
+
+    private void RequestCloseTab(object tab) => ViewModel.OpenTabs.Remove(tab);
+
+    private Task<bool> RequestCloseAsync(ItemTabViewModel? tab)
+    {
+        if (tab is null)
+            return Task.FromResult(false);
+        RequestCloseTab(tab);
+        return Task.FromResult(true);
+    }
+
+    private async Task CloseActiveEditorTabAsync()
+    {
+        if (ViewModel.ActiveTab is ItemTabViewModel tab)
+            await RequestCloseAsync(tab);
+        else if (ViewModel.ActiveTab is { } other and not NavigatorTabViewModel)
+            RequestCloseTab(other);
+    }
+
+    /// <summary>
+    /// Enables the in-window Edit menu's items for what the focused part of the window can do.
+    /// </summary>
+    private void UpdateEditMenuState(MainWindowViewModel vm)
+    {
+        var editor = FindFocusedCodeEditor();
+        var textBox = GetFocusedTextBox();
+        var canEditText = editor is not null || textBox is not null;
+        SetMenuItemEnabled("UndoMenuItem", vm.CanUndo);
+        SetMenuItemEnabled("RedoMenuItem", vm.CanRedo);
+        SetMenuItemEnabled("ToggleCommentMenuItem", editor is not null);
+        SetMenuItemEnabled("DeleteLineMenuItem", editor is not null);
+        SetMenuItemEnabled("PasteWithoutFormattingMenuItem", canEditText);
+        SetMenuItemEnabled("GoToDefinitionMenuItem", editor is not null);
+        UpdateCaseConversionMenuState();
+    }
+
+    private void UpdateUndoRedoMenuState(MainWindowViewModel vm)
+    {
+        SetMenuItemEnabled("UndoMenuItem", vm.CanUndo);
+        SetMenuItemEnabled("RedoMenuItem", vm.CanRedo);
+    }
+
+    private void UpdateLocalUndoMenuState()
+    {
+        if (DataContext is MainWindowViewModel vm)
+            UpdateUndoRedoMenuState(vm);
+    }
+
+    private void UpdateCaseConversionMenuState()
+    {
+        var canConvert = FindFocusedCodeEditor() is not null;
+        SetMenuItemEnabled("UppercaseMenuItem", canConvert);
+        SetMenuItemEnabled("LowercaseMenuItem", canConvert);
+    }
+
+    private void SetMenuItemEnabled(string name, bool enabled)
+    {
+        if (this.FindControl<MenuItem>(name) is { } item)
+            item.IsEnabled = enabled;
+    }
+
+    /// <summary>
+    /// Shows the toggle-comment gesture beside the menu item; it follows the platform's command key.
+    /// </summary>
+    private static void RefreshToggleCommentShortcutDisplay(MenuItem? toggleCommentMenuItem)
+    {
+        if (toggleCommentMenuItem is not null)
+            toggleCommentMenuItem.InputGesture = new KeyGesture(Key.OemQuestion, Command(OperatingSystem.IsMacOS()));
+    }
+
+    /// <summary>
+    /// Runs a copy, cut, paste, delete or duplicate on the active mobile page designer when the
+    /// designer holds the focus and the edit is possible there.
+    /// </summary>
+    private bool TryHandleFocusedMobileEdit(MainWindowViewModel vm, MobileDesignerEdit edit)
+    {
+        if (vm.ActiveTab is not ItemTabViewModel { MobileDesigner: { } designer } itemTab
+            || !_mobileDesignerViews.TryGetValue(itemTab, out var views)
+            || !IsFocusWithin(views.Designer)
+            || !MobileDesignerEditCommands.CanExecute(designer, edit))
+            return false;
+        return MobileDesignerEditCommands.Execute(designer, edit);
+    }
+
+    private void DuplicateInActiveContext(MainWindowViewModel vm)
+    {
+        if (TryHandleFocusedMobileEdit(vm, MobileDesignerEdit.Duplicate))
+            return;
+        if (FindFocusedCodeEditor() is { } editor)
+        {
+            var area = editor.TextEditor.TextArea;
+            var line = area.Document.GetLineByNumber(area.Caret.Line);
+            var text = area.Selection.IsEmpty
+                ? area.Document.GetText(line.Offset, line.TotalLength) is var whole && line.DelimiterLength == 0 ? Environment.NewLine + whole : whole
+                : area.Selection.GetText();
+            area.Document.Insert(area.Selection.IsEmpty ? line.EndOffset + line.DelimiterLength : area.Selection.SurroundingSegment.EndOffset, text);
+        }
+    }
+
+    private async Task<bool> OnSaveIdeScriptAs(MainWindowViewModel vm, IdeScriptTabViewModel script)
+    {
+        var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+        {
+            Title = "Save Script As",
+            SuggestedFileName = script.SourceName
+        });
+        if (file?.TryGetLocalPath() is not { } path)
+            return false;
+        await script.SaveAsAsync(path);
+        return true;
+    }
+
+    private async Task<bool> ConfirmCloseIdeScriptTabAsync(MainWindowViewModel vm, IdeScriptTabViewModel tab)
+    {
+        if (!tab.IsDirty)
+            return true;
+        var dialog = new ConfirmationWindow(new Models.ProjectRemovalConfirmation
+        {
+            Title = "Close Script",
+            Message = $"{tab.SourceName} has unsaved changes. Close it without saving?",
+            ConfirmLabel = "Close"
+        });
+        await dialog.ShowDialog(this);
+        return dialog.Confirmed;
+    }
+
+    private void ShowOpenSolutionInFinder()
+    {
+        if (ViewModel.CurrentSolution?.FilePath is { } path && System.IO.Path.GetDirectoryName(path) is { } folder)
+            _ = Launcher.LaunchDirectoryInfoAsync(new System.IO.DirectoryInfo(folder));
+    }
+
+    private void OnThemeChanged()
+    {
+        foreach (var editor in this.GetVisualDescendants().OfType<TelsarenCodeEditor>())
+            editor.ApplySyntaxHighlighting();
+    }
+
+    /// <summary>
+    /// Renames the symbol at the caret of the given (or the focused) code editor across the solution.
+    /// </summary>
+    private async Task InvokeSemanticRenameAsync(MainWindowViewModel vm, Visual? focus)
+    {
+        if (!vm.CanRenameSymbol || vm.ActiveTab is not ItemTabViewModel itemTab)
+            return;
+        var editor = focus as TelsarenCodeEditor ?? focus?.FindAncestorOfType<TelsarenCodeEditor>() ?? FindFocusedCodeEditor();
+        if (editor is null)
+            return;
+        await vm.RenameSymbolAsync(itemTab.SourceFile, itemTab.GetSourceOffset(editor.TextEditor.CaretOffset));
+    }
+}
