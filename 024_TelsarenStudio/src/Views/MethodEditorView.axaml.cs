@@ -876,9 +876,10 @@ public partial class MethodEditorView : UserControl, IEditorLineNavigator
             }
 
             // Otherwise an open completion list is closed so it does not stay over the menu.
-            if (_codeEditor?.IsCompletionWindowOpen == true)
+            if (_completionWindow is { } completionWindow)
             {
-                _codeEditor.HideCodeCompletion();
+                _completionWindow = null;
+                completionWindow.Close();
             }
         };
         _editor.ContextMenu.Closed += (_, _) => ClearContextMenuSymbolTarget();
