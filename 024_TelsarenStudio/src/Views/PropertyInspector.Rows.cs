@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Avalonia.Controls;
+using Telsaren.StdLib.Desktop;
+using Telsaren.Studio.Services;
 using Telsaren.Studio.ViewModels;
 
 namespace Telsaren.Studio.Views;
@@ -245,5 +247,129 @@ public partial class ControlInspectorView
     {
         var values = controls.Select(getter).Distinct().ToArray();
         return values.Length == 1 ? values[0] : double.NaN;
+    }
+
+    // Colours: a "#AARRGGBB" text box per colour property of the inspected controls.
+
+    internal void AddDesignerColourRow(string label, IReadOnlyList<DesignerControlViewModel> controls, string propertyName,
+        int pickerSelectedView = 0, int pickerPalette = 0, bool pickerShowsComponents = false,
+        ColourPaletteToolTipMode pickerToolTipMode = ColourPaletteToolTipMode.ExactRgbaHex, double labelColumnWidth = 140) =>
+        AddPropertyColourRow(label, controls, propertyName);
+
+    internal void AddMultiColourRow(string label, IReadOnlyList<DesignerControlViewModel> controls,
+        int pickerSelectedView = 0, int pickerPalette = 0, bool pickerShowsComponents = false,
+        ColourPaletteToolTipMode pickerToolTipMode = ColourPaletteToolTipMode.ExactRgbaHex, double labelColumnWidth = 140,
+        string? propertyName = null) =>
+        AddPropertyColourRow(label, controls, propertyName ?? label);
+
+    internal void AddShapeBorderColourRow(DesignerControlViewModel control) =>
+        AddPropertyColourRow("BorderColour", [control], nameof(DesignerControlViewModel.ShapeBorderColour));
+
+    internal void AddMultiShapeBorderColourRow(IReadOnlyList<DesignerControlViewModel> controls) =>
+        AddPropertyColourRow("BorderColour", controls, nameof(DesignerControlViewModel.ShapeBorderColour));
+
+    internal void AddMultiLabelTextColourRow(string label, IReadOnlyList<DesignerControlViewModel> controls) =>
+        AddPropertyColourRow(label, controls, nameof(DesignerControlViewModel.TextColour));
+
+    // The tab keeps the root's colour value to itself (it is written back as read), so these rows
+    // show whether the window or container has its own background.
+    internal void AddContainerBackgroundColourRow(ItemTabViewModel vm) =>
+        AddReadOnlyRow("BackgroundColour", vm.DesignerWindowHasBackgroundColour ? "Custom" : "Default");
+
+    internal void AddWindowBackgroundColourRow(ItemTabViewModel vm) =>
+        AddReadOnlyRow("BackgroundColour", vm.DesignerWindowHasBackgroundColour ? "Custom" : "Default");
+
+    internal void AddGaugeColourRow(string label, IReadOnlyList<DesignerControlViewModel> controls,
+        Func<DesignerControlViewModel, int?> get, Action<DesignerControlViewModel, int?> set, ThemeColourRole role)
+    {
+        var values = controls.Select(get).Distinct().ToArray();
+        AddColourTextRow(label, values.Length == 1 ? values[0] : null, colour => Mutate(() =>
+        {
+            foreach (var control in controls) set(control, colour);
+        }));
+    }
+
+    private void AddPropertyColourRow(string label, IReadOnlyList<DesignerControlViewModel> controls, string propertyName)
+    {
+        var property = typeof(DesignerControlViewModel).GetProperty(propertyName);
+        if (property is null || (property.PropertyType != typeof(int) && property.PropertyType != typeof(int?)))
+            return;
+        var values = controls.Select(control => (int?)property.GetValue(control)).Distinct().ToArray();
+        AddColourTextRow(label, values.Length == 1 ? values[0] : null, colour => Mutate(() =>
+        {
+            foreach (var control in controls) property.SetValue(control, colour);
+        }));
+    }
+
+    private void AddColourTextRow(string label, int? colour, Action<int> setter)
+    {
+        var box = InspectorVisualContract.CreateTextBox(
+            colour is { } value ? $"#{unchecked((uint)value):X8}" : "", false, "#AARRGGBB");
+        InspectorVisualContract.AttachTextCommitHandlers(box, () =>
+        {
+            if (!_suppressSync && Avalonia.Media.Color.TryParse(box.Text?.Trim(), out var parsed))
+                setter(unchecked((int)parsed.ToUInt32()));
+        });
+        AddEditorRow(label, box);
+    }
+
+    // Rows over one string, bool or list property of the inspected controls.
+
+    internal void AddButtonDialogRoleRow(IReadOnlyList<DesignerControlViewModel> controls, string property)
+    {
+        var info = typeof(DesignerControlViewModel).GetProperty(property);
+        if (info?.PropertyType != typeof(bool)) return;
+        AddMultiBoolRow(property, controls, control => (bool)info.GetValue(control)!, (control, value) => info.SetValue(control, value));
+    }
+
+    internal void AddButtonSymbolRow(DesignerControlViewModel c) =>
+        AddStringRow(nameof(DesignerControlViewModel.Symbol), c.Symbol, value => Mutate(() => c.Symbol = value));
+
+    internal void AddRadioButtonGroupNameRow(IReadOnlyList<DesignerControlViewModel> controls) =>
+        AddMultiStringRow("GroupName", controls, control => control.GroupName, (control, value) => control.GroupName = value);
+
+    internal void AddMultiLabelMultilineRow(string label, IReadOnlyList<DesignerControlViewModel> controls) =>
+        AddMultiBoolRow(label, controls, control => control.Multiline, (control, value) => control.Multiline = value);
+
+    internal void AddMultiSplitterOrientationRow(IReadOnlyList<DesignerControlViewModel> controls) =>
+        AddMultiComboRow("Orientation", controls, control => control.Orientation, ["Vertical", "Horizontal"],
+            (control, value) => control.Orientation = value);
+
+    internal void AddMultiLocaleRow(IReadOnlyList<DesignerControlViewModel> controls) =>
+        AddMultiStringRow("Locale", controls, control => control.DateTimePickerLocaleIdentifier,
+            (control, value) => control.DateTimePickerLocaleIdentifier = value);
+
+    internal void AddLockingWidget(DesignerControlViewModel control) => AddMultiLockingWidget([control]);
+
+    internal void AddMultiLockingWidget(IReadOnlyList<DesignerControlViewModel> controls)
+    {
+        AddMultiBoolRow("Locked", controls, control => control.IsLocked, (control, value) => control.IsLocked = value);
+        AddMultiBoolRow("MouseDragLocked", controls, control => control.IsMouseDragLocked, (control, value) => control.IsMouseDragLocked = value);
+    }
+
+    internal void AddDesignerSuperRow(DesignerControlViewModel control) =>
+        AddReadOnlyRow("Super", control.BaseControlType);
+
+    internal void AddCustomInspectorBehaviourRow(DesignerControlViewModel control, ResolvedInspectorProperty property) =>
+        AddReadOnlyRow(property.Label, property.DefaultValue);
+
+    internal void AddTabListEditor(DesignerControlViewModel control) =>
+        AddStringRow("Tabs", control.InitialTabs, value => Mutate(() => control.InitialTabs = value), multiline: true);
+
+    internal void AddRowListEditor(DesignerControlViewModel control) =>
+        AddStringRow("Rows", control.InitialRows, value => Mutate(() => control.InitialRows = value), multiline: true);
+
+    internal void AddListBoxColumnHeaderEditor(DesignerControlViewModel control) =>
+        AddStringRow("Columns", control.InitialColumns, value => Mutate(() => control.InitialColumns = value));
+
+    internal void AddSegmentedButtonItemsEditor(DesignerControlViewModel c) =>
+        AddStringRow("Segments", c.Segments, value => Mutate(() => c.Segments = value), multiline: true);
+
+    internal void AddMeterCollectionEditor(IReadOnlyList<DesignerControlViewModel> controls, bool thresholds)
+    {
+        if (thresholds)
+            AddMultiStringRow("Thresholds", controls, control => control.MeterThresholds, (control, value) => control.MeterThresholds = value, true);
+        else
+            AddMultiStringRow("Segments", controls, control => control.MeterSegments, (control, value) => control.MeterSegments = value, true);
     }
 }
