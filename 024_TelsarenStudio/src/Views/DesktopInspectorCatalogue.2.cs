@@ -285,26 +285,26 @@ namespace Telsaren.Studio.Views
                 // scales share another.
                 AddMultiDoubleRow(Field("control.BaseFontSize"), controls, c => c.BaseFontSize,
                     (c, v) => c.BaseFontSize = v,
-                    validator: ControlInspectorView.CoerceMarkdownFontSize);
+                    valueCoercer: ControlInspectorView.CoerceMarkdownFontSize);
                 AddMultiDoubleRow(Field("control.LineSpacing"), controls, c => c.LineSpacing,
                     (c, v) => c.LineSpacing = v,
-                    validator: ControlInspectorView.CoerceMarkdownLineSpacing);
+                    valueCoercer: ControlInspectorView.CoerceMarkdownLineSpacing);
                 AddMultiStringRow(Field("control.CodeFontName"), controls, c => c.CodeFontName, (c, v) => c.CodeFontName = v);
                 AddMultiDoubleRow(Field("control.CodeFontSize"), controls, c => c.CodeFontSize,
                     (c, v) => c.CodeFontSize = v,
-                    validator: ControlInspectorView.CoerceMarkdownFontSize);
+                    valueCoercer: ControlInspectorView.CoerceMarkdownFontSize);
                 AddMultiDoubleRow(Field("control.Heading1Scale"), controls, c => c.Heading1Scale,
                     (c, v) => c.Heading1Scale = v,
-                    validator: ControlInspectorView.CoerceMarkdownHeadingScale);
+                    valueCoercer: ControlInspectorView.CoerceMarkdownHeadingScale);
                 AddMultiDoubleRow(Field("control.Heading2Scale"), controls, c => c.Heading2Scale,
                     (c, v) => c.Heading2Scale = v,
-                    validator: ControlInspectorView.CoerceMarkdownHeadingScale);
+                    valueCoercer: ControlInspectorView.CoerceMarkdownHeadingScale);
                 AddMultiDoubleRow(Field("control.Heading3Scale"), controls, c => c.Heading3Scale,
                     (c, v) => c.Heading3Scale = v,
-                    validator: ControlInspectorView.CoerceMarkdownHeadingScale);
+                    valueCoercer: ControlInspectorView.CoerceMarkdownHeadingScale);
                 AddMultiDoubleRow(Field("control.Heading4Scale"), controls, c => c.Heading4Scale,
                     (c, v) => c.Heading4Scale = v,
-                    validator: ControlInspectorView.CoerceMarkdownHeadingScale);
+                    valueCoercer: ControlInspectorView.CoerceMarkdownHeadingScale);
                 AddSectionHeader("Colours");
                 AddMultiMarkdownColourRows(controls);
             }
@@ -321,7 +321,7 @@ namespace Telsaren.Studio.Views
                 // The theme-default action calls the view's reset for the selected controls. It
                 // does not pass a value through the row.
                 AddMultiDoubleRow(Field("control.PdfZoom"), controls, c => c.PdfZoom, (c, v) => c.PdfZoom = v,
-                    validator: ControlInspectorView.CoercePdfZoom,
+                    valueCoercer: ControlInspectorView.CoercePdfZoom,
                     useThemeDefault: _ => _view.ResetSelectedPdfZoomToDefault());
                 AddMultiComboRow(Field("control.PdfZoomMode"), controls, c => c.PdfZoomMode,
                     Field("control.PdfZoomMode").Choices.ToArray(),
@@ -353,7 +353,7 @@ namespace Telsaren.Studio.Views
                 // NumericTextField shares its range rows with ProgressBar and Slider.
                 AddMultiRangeRows(controls);
                 AddMultiDoubleRow(Field("control.Increment"), controls, c => c.Increment, (c, v) => c.Increment = v,
-                    validator: ControlInspectorView.CoerceNumericTextFieldIncrement);
+                    valueCoercer: ControlInspectorView.CoerceNumericTextFieldIncrement);
                 // DecimalPlaces is bounded to 0 through 15.
                 AddMultiBoundedIntegerRow(Field("control.DecimalPlaces"), controls, c => c.DecimalPlaces, (c, v) => c.DecimalPlaces = v,
                     min: 0, max: 15);
@@ -393,7 +393,7 @@ namespace Telsaren.Studio.Views
                 if (controlType == "Slider")
                 {
                     AddMultiDoubleRow(Field("control.TickFrequency"), controls, c => c.TickFrequency, (c, v) => c.TickFrequency = v,
-                        validator: ControlInspectorView.CoercePositiveDouble);
+                        valueCoercer: ControlInspectorView.CoercePositiveDouble);
                     AddMultiComboRow(Field("control.TickPlacement"), controls, c => c.TickPlacement,
                         Field("control.TickPlacement").Choices.ToArray(),
                         (c, v) => c.TickPlacement = v);
@@ -410,21 +410,21 @@ namespace Telsaren.Studio.Views
                     Field("control.Orientation").Choices.ToArray(),
                     (c, v) => c.Orientation = v);
                 AddMultiDoubleRow(Field("control.Thickness"), controls, c => c.Thickness, (c, v) => c.Thickness = v,
-                    validator: ControlInspectorView.CoerceSeparatorThickness);
+                    valueCoercer: ControlInspectorView.CoerceSeparatorThickness);
             }
             if (controlType == "Splitter")
             {
                 AddSectionHeader("Splitter");
                 AddMultiSplitterOrientationRow(controls);
                 AddMultiDoubleRow(Field("control.Thickness"), controls, c => c.Thickness, (c, v) => c.Thickness = v,
-                    validator: ControlInspectorView.CoerceSplitterThickness);
+                    valueCoercer: ControlInspectorView.CoerceSplitterThickness);
                 AddMultiDoubleRow(Field("control.MinimumBeforeArea"), controls, c => c.MinimumBeforeArea, (c, v) => c.MinimumBeforeArea = v,
-                    validator: ControlInspectorView.CoerceSplitterMinimumArea);
+                    valueCoercer: ControlInspectorView.CoerceSplitterMinimumArea);
                 AddMultiDoubleRow(Field("control.MinimumAfterArea"), controls, c => c.MinimumAfterArea, (c, v) => c.MinimumAfterArea = v,
-                    validator: ControlInspectorView.CoerceSplitterMinimumArea);
+                    valueCoercer: ControlInspectorView.CoerceSplitterMinimumArea);
                 AddMultiBoolRow(Field("control.ShowsPreview"), controls, c => c.ShowsPreview, (c, v) => c.ShowsPreview = v);
                 AddMultiDoubleRow(Field("control.DragIncrement"), controls, c => c.DragIncrement, (c, v) => c.DragIncrement = v,
-                    validator: ControlInspectorView.CoerceSplitterIncrement);
+                    valueCoercer: ControlInspectorView.CoerceSplitterIncrement);
             }
             // The backdrop row is built by hand instead of as a multi-combo row, so the shared
             // value is computed here.
@@ -465,11 +465,11 @@ namespace Telsaren.Studio.Views
                 // Volume is coerced into 0.0 to 1.0 and pan into -1.0 to 1.0, which matches the
                 // captions.
                 AddMultiDoubleRow(Field("control.AudioVolume"), controls, c => c.AudioVolume, (c, v) => c.AudioVolume = v,
-                    caption: "0.0-1.0",
-                    validator: ControlInspectorView.CoerceDouble01);
+                    watermark: "0.0-1.0",
+                    valueCoercer: ControlInspectorView.CoerceDouble01);
                 AddMultiDoubleRow(Field("control.AudioPan"), controls, c => c.AudioPan, (c, v) => c.AudioPan = v,
-                    caption: "-1.0-1.0",
-                    validator: ControlInspectorView.CoercePanMinus1To1);
+                    watermark: "-1.0-1.0",
+                    valueCoercer: ControlInspectorView.CoercePanMinus1To1);
                 AddMultiBoolRow(Field("control.AudioLoop"), controls, c => c.AudioLoop, (c, v) => c.AudioLoop = v);
             }
             if (controlType == "ScrollBox")
@@ -657,8 +657,8 @@ namespace Telsaren.Studio.Views
                 // Clockwise rotation (0-90 degrees) for category tick labels on the
                 // X-axis of Bar/Line/Scatter charts. See ControlInspectorView.CoerceChartLabelAngle.
                 AddMultiDoubleRow(Field("control.ChartLabelAngle"), controls, c => c.ChartLabelAngle, (c, v) => c.ChartLabelAngle = v,
-                    help: "Clockwise rotation in degrees (0-90) for category labels on the X-axis of Bar, Line, and Scatter charts.",
-                    validator: ControlInspectorView.CoerceChartLabelAngle);
+                    tooltip: "Clockwise rotation in degrees (0-90) for category labels on the X-axis of Bar, Line, and Scatter charts.",
+                    valueCoercer: ControlInspectorView.CoerceChartLabelAngle);
                 AddMultiBoolRow(Field("control.ShowLegend"), controls, c => c.ShowLegend, (c, v) => c.ShowLegend = v);
                 AddMultiBoolRow(Field("control.ShowGrid"), controls, c => c.ShowGrid, (c, v) => c.ShowGrid = v);
                 AddMultiBoolRow(Field("control.ShowValues"), controls, c => c.ShowValues, (c, v) => c.ShowValues = v);
@@ -673,9 +673,9 @@ namespace Telsaren.Studio.Views
                 AddMultiColourRow("FillColour", controls, propertyName: "ShapeFillColour");
                 AddMultiShapeBorderColourRow(controls);
                 AddMultiDoubleRow(Field("control.ShapeBorderThickness"), controls, c => c.ShapeBorderThickness, (c, v) => c.ShapeBorderThickness = v,
-                    validator: ControlInspectorView.CoerceShapeBorderThickness);
+                    valueCoercer: ControlInspectorView.CoerceShapeBorderThickness);
                 AddMultiDoubleRow(Field("control.ShapeCornerRadius"), controls, c => c.ShapeCornerRadius, (c, v) => c.ShapeCornerRadius = v,
-                    validator: ControlInspectorView.CoerceShapeCornerRadius);
+                    valueCoercer: ControlInspectorView.CoerceShapeCornerRadius);
             }
             if (controlType == "Spinner")
             {
@@ -753,7 +753,7 @@ namespace Telsaren.Studio.Views
                     Field("control.TabOverflowMode").Choices.ToArray(),
                     (c, v) => c.TabOverflowMode = v);
                 AddMultiBoolRow(Field("control.ShowCloseButtons"), controls, c => c.ShowCloseButtons, (c, v) => c.ShowCloseButtons = v);
-                AddMultiNumericRow(Field("control.SelectedTabIndex"), controls, c => c.SelectedTabIndex, (c, v) => c.SelectedTabIndex = v,
+                AddMultiNumericRow(Field("control.SelectedTabIndex"), controls, c => c.SelectedTabIndex, (c, v) => c.SelectedTabIndex = (int)v,
                     allowNegative: false, isEnabled: false);
                 // An empty tab font size falls back to appearance. It is coerced with an extra
                 // argument of 72.0.
@@ -772,7 +772,7 @@ namespace Telsaren.Studio.Views
             if (controlType == "PagePanel")
             {
                 AddSectionHeader("PagePanel");
-                AddMultiNumericRow(Field("control.SelectedPanelIndex"), controls, c => c.SelectedPanelIndex, (c, v) => c.SelectedPanelIndex = v,
+                AddMultiNumericRow(Field("control.SelectedPanelIndex"), controls, c => c.SelectedPanelIndex, (c, v) => c.SelectedPanelIndex = (int)v,
                     allowNegative: false, isEnabled: false);
             }
             if (controlType == "RadioButtonGroup")
@@ -793,7 +793,7 @@ namespace Telsaren.Studio.Views
                 AddSectionHeader(controlType == "ComboBox" ? "Items" : "Rows");
                 // SelectedRowIndex allows floats but is read-only, so it only displays a value.
                 AddMultiNumericRow(Field("control.SelectedRowIndex"), controls, c => c.SelectedRowIndex,
-                    (c, v) => c.SelectedRowIndex = v,
+                    (c, v) => c.SelectedRowIndex = (int)v,
                     livePropertyName: "SelectedRowIndex",
                     allowNegative: true, isEnabled: false);
             }
@@ -851,9 +851,9 @@ namespace Telsaren.Studio.Views
             }
             // Opacity is coerced into 0.0 to 1.0.
             AddMultiDoubleRow(Field("control.Opacity"), controls, c => c.Opacity, (c, v) => c.Opacity = v,
-                caption: "0.0 to 1.0",
-                help: "Opacity from 0.0 (transparent) to 1.0 (opaque).",
-                validator: ControlInspectorView.CoerceDouble01);
+                watermark: "0.0 to 1.0",
+                tooltip: "Opacity from 0.0 (transparent) to 1.0 (opaque).",
+                valueCoercer: ControlInspectorView.CoerceDouble01);
             AddMultiStringRow(Field("control.ToolTip"), controls, c => c.ToolTip, (c, v) => c.ToolTip = v);
             AddMultiComboRow(Field("control.MouseCursor"), controls, c => c.MouseCursor, ControlInspectorView.MouseCursorOptions, (c, v) => c.MouseCursor = v);
             AddMultiBoolRow(Field("control.Enabled"), controls, c => c.Enabled, (c, v) => c.Enabled = v);

@@ -74,7 +74,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c => c.VideoVolume,
             (c, v) => c.VideoVolume = v,
             commitWithUndo: null,
-            singleValueWatermark: null,
+            watermark: null,
             valueCoercer: DesignerControlViewModel.NormaliseVideoVolume,
             validator: null);
         // These four stretch names form the complete option list. A control holding any other
@@ -235,16 +235,16 @@ internal sealed partial class DesktopInspectorCatalogue
             new DesktopInspectorEditorBinding<IntegerOverrideRowArguments>(
                 "AddIntegerOverrideRow",
                 new IntegerOverrideRowArguments(
-                    Label: field.Label,
-                    PropertyName: field.ModelMember,
-                    Minimum: 0,
-                    Maximum: int.MaxValue,
-                    ToolTip: "Enter a whole number in logical pixels. Zero draws square corners.",
-                    ReadValues: () => System.Linq.Enumerable
+                    label: field.Label,
+                    modelMember: field.ModelMember,
+                    min: 0,
+                    max: int.MaxValue,
+                    help: "Enter a whole number in logical pixels. Zero draws square corners.",
+                    readDistinctValues: () => System.Linq.Enumerable
                         .Select(controls, control => control.ButtonCornerRadius)
                         .Distinct()
                         .ToArray(),
-                    Commit: radius =>
+                    setter: radius =>
                     {
                         _subscribedVm?.ChangeDesignerButtonCornerRadius(controls, radius);
                     })),
@@ -421,7 +421,7 @@ internal sealed partial class DesktopInspectorCatalogue
                     valueCoercer,
                     validator)),
             member: field.ModelMember,
-            toolTip: tooltip);
+            help: tooltip);
     }
 
     private void AddFontNameRow(InspectorField field, string value, System.Action<string> setter, bool mixed = false)

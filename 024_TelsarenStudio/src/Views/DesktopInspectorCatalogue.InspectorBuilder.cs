@@ -260,9 +260,9 @@ internal sealed partial class DesktopInspectorCatalogue
 
             AddSectionHeader("Border");
             AddMarkdownBoolRow(control, Field("control.HasBorder"), child => child.HasBorder, (child, value) => child.HasBorder = value);
-            AddMarkdownIntegerRow(control, Field("control.Padding"), child => child.Padding, (child, value) => child.Padding = value, minimum: 0);
-            AddMarkdownIntegerRow(control, Field("control.BorderThickness"), child => child.BorderThickness, (child, value) => child.BorderThickness = value, minimum: 0);
-            AddMarkdownIntegerRow(control, Field("control.CornerRadius"), child => child.CornerRadius, (child, value) => child.CornerRadius = value, minimum: 0);
+            AddMarkdownIntegerRow(control, Field("control.Padding"), child => child.Padding, (child, value) => child.Padding = value, minimum: 0, maximum: int.MaxValue);
+            AddMarkdownIntegerRow(control, Field("control.BorderThickness"), child => child.BorderThickness, (child, value) => child.BorderThickness = value, minimum: 0, maximum: int.MaxValue);
+            AddMarkdownIntegerRow(control, Field("control.CornerRadius"), child => child.CornerRadius, (child, value) => child.CornerRadius = value, minimum: 0, maximum: int.MaxValue);
 
             AddSectionHeader("Typography");
             // Markdown sizes and scales go through PositiveDoubleOrNaN before being stored.
@@ -481,7 +481,7 @@ internal sealed partial class DesktopInspectorCatalogue
             AddBoolRow(Field("control.AllowTabReordering"), control.AllowTabReordering, value => Setter(child => child.AllowTabReordering = value));
             AddComboRow(Field("control.TabOverflowMode"), control.TabOverflowMode, Field("control.TabOverflowMode").Choices.ToArray(), value => Setter(child => child.TabOverflowMode = value));
             AddBoolRow(Field("control.ShowCloseButtons"), control.ShowCloseButtons, value => Setter(child => child.ShowCloseButtons = value));
-            AddNumericRow(Field("control.SelectedTabIndex"), control.SelectedTabIndex, value => Setter(child => child.SelectedTabIndex = value));
+            AddNumericRow(Field("control.SelectedTabIndex"), control.SelectedTabIndex, value => Setter(child => child.SelectedTabIndex = (int)value));
             // The tab font size shows the theme-resolved value cast to double, like the other
             // typography rows.
             AddDoubleRow(Field("control.TabFontSize"), (double)_view.EffectiveThemeTypography(control, nameof(DesignerControlViewModel.TabFontSize), control.TabFontSize), value => Setter(child => child.TabFontSize = value));
@@ -492,7 +492,7 @@ internal sealed partial class DesktopInspectorCatalogue
             // are rebuilt.
             if (control.HasBorder)
             {
-                AddNumericRow(Field("control.BorderThickness"), control.BorderThickness, value => Setter(child => child.BorderThickness = value));
+                AddNumericRow(Field("control.BorderThickness"), control.BorderThickness, value => Setter(child => child.BorderThickness = (int)value));
                 AddDesignerColourRow("BorderColour", new InspectorTarget<DesignerControlViewModel>(control), nameof(DesignerControlViewModel.BorderColour));
             }
         }
@@ -540,7 +540,7 @@ internal sealed partial class DesktopInspectorCatalogue
                     "chart-fonts.reset-theme",
                     "Reset Chart Fonts to Theme",
                     "Clear chart font exceptions and inherit the active project theme.",
-                    () => Setter(child => child.ResetChartFontsToTheme(), markOwned: false));
+                    () => Setter(child => child.ResetChartFontsToTheme()));
             }
             // The chart font rows show theme-resolved values. Editing one writes the plain
             // property, which then takes over from the theme for that field.
@@ -579,7 +579,7 @@ internal sealed partial class DesktopInspectorCatalogue
         if (baseType == "ListBox")
         {
             AddSectionHeader("ListBox");
-            AddNumericRow(Field("control.ColumnCount"), control.ColumnCount, value => Setter(child => child.ColumnCount = value));
+            AddNumericRow(Field("control.ColumnCount"), control.ColumnCount, value => Setter(child => child.ColumnCount = (int)value));
             // Frozen columns are capped at the column count, and a negative column count is
             // treated as 0. For example, 4 columns with 6 frozen shows 4 with a range of 0–4. The
             // stored value is only rewritten when the user edits the row.
@@ -632,7 +632,7 @@ internal sealed partial class DesktopInspectorCatalogue
             AddRowListEditor(control);
             // If the entered text cannot be used, the fallback restores the control's current
             // SelectedRowIndex.
-            AddNumericRow(Field("control.SelectedRowIndex"), control.SelectedRowIndex, value => Setter(child => child.SelectedRowIndex = value), "SelectedRowIndex", allowNegative: true, isEnabled: true, valueReader: () => control.SelectedRowIndex);
+            AddNumericRow(Field("control.SelectedRowIndex"), control.SelectedRowIndex, value => Setter(child => child.SelectedRowIndex = (int)value), "SelectedRowIndex", allowNegative: true, isEnabled: true, valueReader: () => control.SelectedRowIndex);
         }
 
         if (baseType == "SegmentedButton")
@@ -658,7 +658,7 @@ internal sealed partial class DesktopInspectorCatalogue
         {
             AddSectionHeader("Rows");
             AddRowListEditor(control);
-            AddNumericRow(Field("control.SelectedRowIndex"), control.SelectedRowIndex, value => Setter(child => child.SelectedRowIndex = value), "SelectedRowIndex", allowNegative: true, isEnabled: true, valueReader: () => control.SelectedRowIndex);
+            AddNumericRow(Field("control.SelectedRowIndex"), control.SelectedRowIndex, value => Setter(child => child.SelectedRowIndex = (int)value), "SelectedRowIndex", allowNegative: true, isEnabled: true, valueReader: () => control.SelectedRowIndex);
         }
 
         if (control.SupportsSelectionColours)
@@ -693,7 +693,7 @@ internal sealed partial class DesktopInspectorCatalogue
                     "typography.reset-theme",
                     "Reset Typography to Theme",
                     "Clear font exceptions and inherit the active project theme.",
-                    () => Setter(child => child.ResetTypographyToTheme(), markOwned: false));
+                    () => Setter(child => child.ResetTypographyToTheme()));
             }
             // TabPanel already edits TabFontSize in its Tabs section, so the generic FontSize row
             // is skipped for it. The font name and style rows are still shown.

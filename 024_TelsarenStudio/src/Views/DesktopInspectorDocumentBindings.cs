@@ -40,4 +40,11 @@ internal static class DesktopInspectorDocumentBindings
             _ => null,
         };
     }
+
+    /// <summary>
+    /// A row keeps its own place in its section when it edits a document setting or is a fixed
+    /// editor with no shared field; rows of shared fields are ordered among themselves.
+    /// </summary>
+    internal static bool IsOwn(string id, string? type) =>
+        id.StartsWith("document.", StringComparison.Ordinal) || !DesktopInspectorFields.TryGet(id, out _);
 }

@@ -94,7 +94,7 @@ public partial class ControlInspectorView
     internal static double CoercePositiveDouble(double value) => PositiveDouble(value);
     internal static double CoerceDouble01(double value) => double.IsNaN(value) ? 0 : Math.Clamp(value, 0, 1);
     internal static double CoercePanMinus1To1(double value) => double.IsNaN(value) ? 0 : Math.Clamp(value, -1, 1);
-    internal static double CoerceChartLabelAngle(double value) => double.IsNaN(value) ? 0 : Math.Clamp(value, -90, 90);
+    internal static double CoerceChartLabelAngle(double value) => double.IsNaN(value) ? 0 : Math.Clamp(value, 0, 90);
     internal static double CoerceMarkdownFontSize(double value) => double.IsNaN(value) ? 14 : Math.Clamp(value, 1, 400);
     internal static double CoerceMarkdownLineSpacing(double value) => double.IsNaN(value) ? 1 : Math.Clamp(value, 0.5, 5);
     internal static double CoerceMarkdownHeadingScale(double value) => double.IsNaN(value) ? 1 : Math.Clamp(value, 0.5, 5);
