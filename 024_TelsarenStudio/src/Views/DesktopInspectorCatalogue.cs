@@ -91,7 +91,7 @@ internal sealed partial class DesktopInspectorCatalogue
         if (entries.Length < 2 || entries[0].Descriptor.IsCustom) return entries;
         var shared = entries.Where(entry => !DesktopInspectorDocumentBindings.IsOwn(
             entry.Descriptor.BindingId, type))
-            .OrderBy(entry => entry.Descriptor.Ordinal)
+            .OrderBy(entry => entry.Descriptor.Order)
             .ToArray();
         var index = 0;
         // Every slot that is not owned takes the next entry from shared. The number of such slots

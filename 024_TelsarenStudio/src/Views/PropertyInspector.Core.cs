@@ -117,4 +117,65 @@ public partial class ControlInspectorView
 
     private void AddEditorRow(string label, Control editor, bool fillHeight = false) =>
         RowsTarget.Children.Add(InspectorVisualContract.CreatePropertyRow(label, editor, fillHeight));
+
+    private sealed partial class NumericInputContext
+    {
+        public TextBox textBox = null!;
+        public ControlInspectorView gmp = null!;
+        public bool allowNegative;
+        public Action<double> setter = null!;
+        public Func<double>? valueReader;
+    }
+
+    private const string NumericExpressionValidationMessage = "Enter a number or an arithmetic expression such as 10+5.";
+
+    private static void SetNumericValidationError(TextBox box, string message) =>
+        Avalonia.Controls.DataValidationErrors.SetErrors(box, [message]);
+
+    private static void ClearNumericValidationError(TextBox box) =>
+        Avalonia.Controls.DataValidationErrors.ClearErrors(box);
+
+    /// <summary>The cursor names DesignerControlViewModel.NormaliseMouseCursor accepts.</summary>
+    internal static string[] MouseCursorOptions { get; } =
+        ["Arrow", "IBeam", "Hand", "Crosshair", "SizeNS", "SizeWE", "SizeAll", "Wait", "No", "None"];
+
+    /// <summary>Text that already holds a line break is edited in a multi-line box.</summary>
+    internal static bool ShouldUseMultilineTextEditorForText(DesignerControlViewModel control) =>
+        control.Text.Contains('\n');
+
+    internal static bool ShouldUseMultilineTextEditorForText(IReadOnlyList<DesignerControlViewModel> controls) =>
+        controls.Any(ShouldUseMultilineTextEditorForText);
+
+    /// <summary>"Tab 1", "Tab 2" … for a tab panel's tabs, "Panel 1" … for a page panel's panels.</summary>
+    internal static string[] GetPanelMoveOptions(DesignerControlViewModel parent)
+    {
+        var pagePanel = parent.BaseControlType == "PagePanel";
+        var count = pagePanel
+            ? parent.InitialPanelCount
+            : parent.InitialTabs.Split('\n', StringSplitOptions.RemoveEmptyEntries).Length;
+        return Enumerable.Range(1, Math.Max(0, count)).Select(index => $"{(pagePanel ? "Panel" : "Tab")} {index}").ToArray();
+    }
+
+    /// <summary>A hosted control's position in the window: its X/Y plus every host's.</summary>
+    internal static bool TryGetWindowPosition(DesignerControlViewModel control,
+        IReadOnlyCollection<DesignerControlViewModel> controls, out double left, out double top)
+    {
+        left = control.X;
+        top = control.Y;
+        var seen = new HashSet<DesignerControlViewModel> { control };
+        for (var current = control; !string.IsNullOrEmpty(current.ParentControlName);)
+        {
+            var parent = controls.FirstOrDefault(candidate =>
+                candidate.Name.Equals(current.ParentControlName, StringComparison.OrdinalIgnoreCase));
+            if (parent is null || !seen.Add(parent)) return false;
+            left += parent.X;
+            top += parent.Y;
+            current = parent;
+        }
+        return true;
+    }
+
+    /// <summary>Keeps a list's selected row inside its rows (-1 when it has none).</summary>
+    private static void ClampSelectedRowIndex(DesignerControlViewModel control, int rowCount) =>
+        control.SelectedRowIndex = rowCount == 0 ? -1 : Math.Clamp(control.SelectedRowIndex, -1, rowCount - 1);
 }

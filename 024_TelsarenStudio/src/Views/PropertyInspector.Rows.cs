@@ -73,13 +73,17 @@ public partial class ControlInspectorView
     internal void AddNumericRow(string label, double value, Action<double> setter, string? livePropertyName = null,
         bool allowNegative = true, bool isEnabled = true, Func<double>? valueReader = null)
     {
-        var box = InspectorVisualContract.CreateTextBox(FormatInspectorDouble(valueReader?.Invoke() ?? value));
+        var box = InspectorVisualContract.CreateTextBox(FormatInspectorNumber(valueReader?.Invoke() ?? value));
         box.IsEnabled = isEnabled;
-        InspectorVisualContract.AttachTextCommitHandlers(box, () =>
+        var input = new NumericInputContext
         {
-            if (_suppressSync || !TryParseInspectorDouble(box.Text, out var parsed) || (!allowNegative && parsed < 0)) return;
-            setter(parsed);
-        });
+            textBox = box,
+            gmp = this,
+            allowNegative = allowNegative,
+            setter = setter,
+            valueReader = valueReader,
+        };
+        InspectorVisualContract.AttachTextCommitHandlers(box, input.Commit);
         AddEditorRow(label, box);
     }
 

@@ -206,7 +206,7 @@ public partial class WindowDesignerView
         DesignerContextMenuFactory.CreateControlMenu(this, vm, control);
 
     /// <summary>A child host that can take a dropped control, with the tab or page it shows.</summary>
-    private sealed record ChildHostMatch(DesignerControlViewModel Control, int PanelIndex);
+    private sealed record ChildHostMatch(DesignerControlViewModel Control, int PanelIndex, Rect ContentBounds);
 
     /// <summary>
     /// The innermost visible child host (other than the control and its own children) whose
@@ -228,7 +228,7 @@ public partial class WindowDesignerView
             "TabPanel" => host.SelectedTabIndex,
             "PagePanel" => host.SelectedPanelIndex,
             _ => 0,
-        });
+        }, GetControlAbsoluteBounds(host));
         return match is not null;
     }
 
