@@ -297,4 +297,102 @@ public partial class WindowDesignerView
     private static Vector ClampScrollBoxDesignOffset(DesignerControlViewModel control, Vector offset) => new(
         Math.Clamp(offset.X, 0, Math.Max(0, control.ContentWidth - control.Width)),
         Math.Clamp(offset.Y, 0, Math.Max(0, control.ContentHeight - control.Height)));
+
+    public WindowDesignerView()
+    {
+        _toolbarEnableRules = new();
+        InitializeComponent();
+        _designSurface = DesignSurface;
+        _windowFrame = WindowFrame;
+        _titleBar = TitleBar;
+        _platformToolbar = PlatformToolbar;
+        _designerPreviewThemeScope = DesignerPreviewThemeScope;
+        _canvas = DesignerCanvas;
+        _canvas.DoubleTapped += OnCanvasDoubleTapped;
+        KeyDown += OnCanvasKeyDown;
+        BuildDesignerToolbar();
+        DataContextChanged += (_, _) => SubscribeDesigner(DataContext as ItemTabViewModel);
+        AttachedToVisualTree += (_, _) =>
+        {
+            _isDetachedFromVisualTree = false;
+            _firstLayoutHandler = OnFirstLayoutUpdated;
+            LayoutUpdated += _firstLayoutHandler;
+        };
+        DetachedFromVisualTree += (_, _) => _isDetachedFromVisualTree = true;
+    }
+
+    /// <summary>Follows the tab whose window is designed: its settings, controls and selection.</summary>
+    private void SubscribeDesigner(ItemTabViewModel? vm)
+    {
+        if (ReferenceEquals(vm, _subscribedVm)) return;
+        if (_subscribedVm is { } old)
+        {
+            old.PropertyChanged -= OnVmPropertyChanged;
+            old.DesignerControls.CollectionChanged -= OnDesignerControlsChanged;
+            old.SelectedDesignerControls.CollectionChanged -= OnDesignerSelectionChanged;
+            foreach (var control in old.DesignerControls) control.PropertyChanged -= OnControlVisualPropertyChanged;
+        }
+        _subscribedVm = vm;
+        ClearPendingDesignerUpdates();
+        if (vm is null) return;
+        vm.PropertyChanged += OnVmPropertyChanged;
+        vm.DesignerControls.CollectionChanged += OnDesignerControlsChanged;
+        vm.SelectedDesignerControls.CollectionChanged += OnDesignerSelectionChanged;
+        foreach (var control in vm.DesignerControls) control.PropertyChanged += OnControlVisualPropertyChanged;
+        ApplyApplicationTheme();
+        UpdateWindowSize(vm);
+        RebuildControlVisuals(vm);
+        UpdateDesignerToolbarState(vm);
+    }
+
+    private void OnDesignerControlsChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
+    {
+        foreach (var control in e.OldItems?.OfType<DesignerControlViewModel>() ?? [])
+            control.PropertyChanged -= OnControlVisualPropertyChanged;
+        foreach (var control in e.NewItems?.OfType<DesignerControlViewModel>() ?? [])
+            control.PropertyChanged += OnControlVisualPropertyChanged;
+        if (_subscribedVm is { } vm) RebuildControlVisuals(vm);
+    }
+
+    private void OnDesignerSelectionChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
+    {
+        if (_subscribedVm is not { } vm) return;
+        UpdateSelectionVisuals(vm);
+        UpdateDesignerToolbarState(vm);
+    }
+
+    /// <summary>A window setting changed: the frame is resized, anything else redraws the window.</summary>
+    private void OnVmPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (sender is not ItemTabViewModel vm || _isDetachedFromVisualTree) return;
+        switch (e.PropertyName)
+        {
+            case nameof(ItemTabViewModel.DesignerWindowWidth) or nameof(ItemTabViewModel.DesignerWindowHeight):
+                UpdateWindowSize(vm);
+                UpdateSelectionVisuals(vm);
+                break;
+            case nameof(ItemTabViewModel.DesignerPlatform):
+                RefreshAfterThemeChanged();
+                break;
+            case { } name when name.StartsWith("Designer", StringComparison.Ordinal):
+                RebuildControlVisuals(vm);
+                break;
+        }
+    }
+
+    /// <summary>A moved control's visual is only placed anew; any other change redraws the controls.</summary>
+    private void OnControlVisualPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (sender is not DesignerControlViewModel control || _subscribedVm is not { } vm || _isDetachedFromVisualTree) return;
+        if (e.PropertyName is nameof(DesignerControlViewModel.X) or nameof(DesignerControlViewModel.Y)
+            && _controlVisuals.TryGetValue(control, out var visual))
+        {
+            var (x, y) = GetControlAbsolutePosition(control);
+            Canvas.SetLeft(visual, x);
+            Canvas.SetTop(visual, y);
+            UpdateSelectionVisuals(vm);
+            return;
+        }
+        RebuildControlVisuals(vm);
+    }
 }
