@@ -395,4 +395,36 @@ public partial class WindowDesignerView
         }
         RebuildControlVisuals(vm);
     }
+
+    /// <summary>A press on a control's part outside the window frame selects that control.</summary>
+    private void OnOutOfBoundsControlPointerPressed(object? sender, Avalonia.Input.PointerPressedEventArgs e)
+    {
+        if (sender is not Control { Tag: DesignerControlViewModel control } || _subscribedVm is not { } vm || _isTabOrderModeActive)
+            return;
+        vm.SelectedDesignerControl = control;
+        e.Handled = true;
+    }
+
+    /// <summary>Outlines the window frame while the window itself is resized.</summary>
+    private void UpdateWindowSelectionOverlay()
+    {
+        if (_designSurface is null || _windowFrame is null) return;
+        if (_windowSelectionOverlay is null)
+        {
+            _windowSelectionOverlay = new Border
+            {
+                BorderBrush = GetStudioBrush("DesignerSelectionBorder", Brushes.DodgerBlue),
+                BorderThickness = new Thickness(2),
+                IsHitTestVisible = false,
+            };
+            _designSurface.Children.Add(_windowSelectionOverlay);
+        }
+        var origin = _windowFrame.TranslatePoint(new Point(0, 0), _designSurface) ?? new Point(0, GetWindowFrameTopOffset());
+        _windowSelectionOverlay.Margin = new Thickness(origin.X - 1, origin.Y - 1, 0, 0);
+        _windowSelectionOverlay.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left;
+        _windowSelectionOverlay.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top;
+        _windowSelectionOverlay.Width = _windowFrame.Bounds.Width + 2;
+        _windowSelectionOverlay.Height = _windowFrame.Bounds.Height + 2;
+        _windowSelectionOverlay.IsVisible = _isResizingWindow;
+    }
 }
