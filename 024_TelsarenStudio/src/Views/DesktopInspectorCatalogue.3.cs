@@ -296,7 +296,7 @@ internal sealed partial class DesktopInspectorCatalogue
                 }
             });
         AddGaugeColourRow("FillColour", controls, c => c.GaugeFillColour, (c, v) => c.GaugeFillColour = v, ThemeColourRole.Accent);
-        AddGaugeColourRow("TrackColour", controls, c => c.GaugeTrackColour, (c, v) => c.GaugeTrackColour = v, ThemeColourRole.Track);
+        AddGaugeColourRow("TrackColour", controls, c => c.GaugeTrackColour, (c, v) => c.GaugeTrackColour = v, ThemeColourRole.ControlBackground);
         AddGaugeColourRow("TextColour", controls, c => c.GaugeTextColour, (c, v) => c.GaugeTextColour = v, ThemeColourRole.LabelText);
     }
 
@@ -334,7 +334,7 @@ internal sealed partial class DesktopInspectorCatalogue
         AddMeterCollectionEditor(controls, thresholds: true);
         AddMeterCollectionEditor(controls, thresholds: false);
         AddGaugeColourRow("FillColour", controls, c => c.GaugeFillColour, (c, v) => c.GaugeFillColour = v, ThemeColourRole.Accent);
-        AddGaugeColourRow("TrackColour", controls, c => c.GaugeTrackColour, (c, v) => c.GaugeTrackColour = v, ThemeColourRole.Track);
+        AddGaugeColourRow("TrackColour", controls, c => c.GaugeTrackColour, (c, v) => c.GaugeTrackColour = v, ThemeColourRole.ControlBackground);
         AddGaugeColourRow("TextColour", controls, c => c.GaugeTextColour, (c, v) => c.GaugeTextColour = v, ThemeColourRole.LabelText);
     }
 

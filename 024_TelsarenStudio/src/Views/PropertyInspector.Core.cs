@@ -178,4 +178,32 @@ public partial class ControlInspectorView
     /// <summary>Keeps a list's selected row inside its rows (-1 when it has none).</summary>
     private static void ClampSelectedRowIndex(DesignerControlViewModel control, int rowCount) =>
         control.SelectedRowIndex = rowCount == 0 ? -1 : Math.Clamp(control.SelectedRowIndex, -1, rowCount - 1);
+
+    /// <summary>True when the inspected tab's project gives its desktop windows an application theme.</summary>
+    internal bool HasApplicationTheme
+    {
+        get
+        {
+            if (_subscribedVm?.Project is not { } project) return false;
+            var platform = (_subscribedVm.DesignerPlatform ?? Telsaren.Studio.Models.DesignerPlatformHelper.Current) switch
+            {
+                Telsaren.Studio.Models.DesignerPlatform.MacOS => Telsaren.AppThemes.AppThemePlatform.MacOS,
+                Telsaren.Studio.Models.DesignerPlatform.Linux => Telsaren.AppThemes.AppThemePlatform.Linux,
+                _ => Telsaren.AppThemes.AppThemePlatform.Windows,
+            };
+            return Telsaren.AppThemes.ThemeCompiler.ResolveDefinition(
+                project.Themes, project.Metadata.DesktopAppearance.ResolveThemeId(platform)) is not null;
+        }
+    }
+
+    /// <summary>Sets the zoom of every control as one undo step.</summary>
+    internal void SetPdfZoomWithUndo(IReadOnlyList<DesignerControlViewModel> controls, double zoom)
+    {
+        var next = CoercePdfZoom(zoom);
+        var old = controls.Select(control => (control, control.PdfZoom)).ToArray();
+        foreach (var control in controls) control.PdfZoom = next;
+        _subscribedVm?.PushPropertyUndoAction(
+            () => { foreach (var (control, value) in old) control.PdfZoom = value; },
+            () => { foreach (var control in controls) control.PdfZoom = next; });
+    }
 }
