@@ -66,7 +66,7 @@ internal sealed partial class DesktopInspectorCatalogue
                 controls,
                 c => c.Text,
                     (c, v) => c.Text = v,
-                useMultilineEditor: ControlInspectorView.ShouldUseMultilineTextEditorForText(controls));
+                multiline: ControlInspectorView.ShouldUseMultilineTextEditorForText(controls));
         }
 
         if (supportsButtonContent)

@@ -206,4 +206,8 @@ public partial class ControlInspectorView
             () => { foreach (var (control, value) in old) control.PdfZoom = value; },
             () => { foreach (var control in controls) control.PdfZoom = next; });
     }
+
+    /// <summary>The multi-selection shows typography rows when every control has text to style.</summary>
+    internal static bool ShouldShowTypographySection(IReadOnlyList<DesignerControlViewModel> controls) =>
+        controls.Count > 0 && controls.All(control => control.SupportsTypographyProperties);
 }
