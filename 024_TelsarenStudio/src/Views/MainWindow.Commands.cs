@@ -321,4 +321,111 @@ public partial class MainWindow
             return;
         await vm.RenameSymbolAsync(itemTab.SourceFile, itemTab.GetSourceOffset(editor.TextEditor.CaretOffset));
     }
+
+    /// <summary>
+    /// A mobile designer shortcut (copy, paste, delete, order ...) on the focused mobile page designer.
+    /// </summary>
+    private bool TryHandleMobileDesignerKey(MainWindowViewModel vm, Key key, KeyModifiers modifiers, bool isMac) =>
+        MobileDesignerEditCommands.FromGesture(key, modifiers, isMac) is { } edit
+        && TryHandleFocusedMobileEdit(vm, edit);
+
+    /// <summary>
+    /// The inspectors shown in the window whose sections can be expanded at once (desktop, web,
+    /// mobile control inspectors).
+    /// </summary>
+    private IInspectorSectionExpansion[] GetVisibleInspectorSectionExpansions() =>
+        this.GetVisualDescendants().OfType<IInspectorSectionExpansion>().ToArray();
+
+    private void ExpandAllInspectorSections(MainWindowViewModel vm)
+    {
+        foreach (var inspector in GetVisibleInspectorSectionExpansions())
+            inspector.ExpandAllSections();
+    }
+
+    private void UpdateExpandAllSectionsMenuState(MainWindowViewModel vm) =>
+        SetMenuItemEnabled("ExpandAllSectionsMenuItem", GetVisibleInspectorSectionExpansions().Any(inspector => inspector.HasCollapsedSections));
+
+    private BuildProgressWindow? _buildProgressWindow;
+    private ChatPanelView? _chatPanelView;
+    private Window? _chatPanelWindow;
+
+    /// <summary>
+    /// Shows the build progress window while the view model reports a build in progress.
+    /// </summary>
+    private void UpdateBuildProgressWindow(MainWindowViewModel vm)
+    {
+        if (vm.IsBuildProgressVisible)
+        {
+            if (_buildProgressWindow is null)
+            {
+                _buildProgressWindow = new BuildProgressWindow(vm);
+                _buildProgressWindow.Show(this);
+            }
+        }
+        else if (_buildProgressWindow is { } window)
+        {
+            _buildProgressWindow = null;
+            window.Close();
+        }
+    }
+
+    /// <summary>
+    /// Docks the AI assistant at the window's right edge, or shows it in its own window when detached.
+    /// </summary>
+    private void UpdateChatPanelPresentation(MainWindowViewModel vm)
+    {
+        var host = this.FindControl<ContentControl>("ChatPanelHost");
+        var open = vm.IsChatPanelOpen && vm.ChatPanel is not null;
+        if (host is null)
+            return;
+        _chatPanelView ??= new ChatPanelView();
+        _chatPanelView.DataContext = vm.ChatPanel;
+        if (open && vm.IsChatPanelDetached)
+        {
+            host.Content = null;
+            host.IsVisible = false;
+            if (_chatPanelWindow is null)
+            {
+                _chatPanelWindow = new Window { Title = "AI Assistant", Width = 420, Height = 640, Content = _chatPanelView };
+                _chatPanelWindow.Closed += (_, _) => _chatPanelWindow = null;
+                _chatPanelWindow.Show(this);
+            }
+            return;
+        }
+        if (_chatPanelWindow is { } detached)
+        {
+            _chatPanelWindow = null;
+            detached.Content = null;
+            detached.Close();
+        }
+        host.Content = open ? _chatPanelView : null;
+        host.IsVisible = open;
+    }
+
+    private Task<bool> TryCopyChatSelectionAsync() =>
+        _chatPanelView is { } chat && IsFocusWithin(chat) ? TryCopyFocusedSelectableTextAsync() : Task.FromResult(false);
+
+    private async Task ShowPluginLibraryAsync(MainWindowViewModel vm)
+    {
+        var library = new PluginLibraryWindow(vm, vm.ActiveProject);
+        await library.ShowDialog(this);
+    }
+
+    /// <summary>
+    /// Picks a plugin package file and opens it for the project, as the plugin library's import does.
+    /// </summary>
+    private async Task PickPluginPackageAsync(MainWindowViewModel vm, Models.TelsarenProject? project, bool createPackage)
+    {
+        using (App.BeginMacOSFilePickerEditMenuScope())
+        {
+            var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+            {
+                Title = "Open Telsaren Plugin Package",
+                AllowMultiple = false,
+                FileTypeFilter = [new FilePickerFileType("Telsaren plugin package") { Patterns = ["*.objopackage"] }]
+            });
+            if (files.FirstOrDefault()?.TryGetLocalPath() is { } path)
+                await PluginLibraryWindow.OpenPackagePathAsync(this, vm, project, path);
+        }
+    }
 }
