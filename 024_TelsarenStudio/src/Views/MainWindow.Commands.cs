@@ -428,4 +428,28 @@ public partial class MainWindow
                 await PluginLibraryWindow.OpenPackagePathAsync(this, vm, project, path);
         }
     }
+
+    /// <summary>
+    /// Refreshes the edit menu when a designer's selection changes, once per tab; OnOpenTabsChanged
+    /// detaches the handlers when the tab closes.
+    /// </summary>
+    private void EnsureDesignerEditMenuStateSubscriptions(ItemTabViewModel itemTab, MainWindowViewModel vm)
+    {
+        if (itemTab.WebDesigner is { } webDesigner && !_webDesignerSelectionHandlers.ContainsKey(itemTab))
+        {
+            Action webHandler = () => UpdateEditMenuState(vm);
+            _webDesignerSelectionHandlers[itemTab] = webHandler;
+            webDesigner.SelectionChanged += webHandler;
+        }
+        if (itemTab.IsDesignerLayoutFile && !_desktopDesignerSelectionHandlers.ContainsKey(itemTab))
+        {
+            System.ComponentModel.PropertyChangedEventHandler desktopHandler = (_, args) =>
+            {
+                if (args.PropertyName?.StartsWith("Selected", StringComparison.Ordinal) == true)
+                    UpdateEditMenuState(vm);
+            };
+            _desktopDesignerSelectionHandlers[itemTab] = desktopHandler;
+            itemTab.PropertyChanged += desktopHandler;
+        }
+    }
 }
