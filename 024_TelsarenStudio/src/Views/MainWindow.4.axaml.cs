@@ -102,7 +102,7 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
         vm.TerminalErrorWriteRequested += text => _terminal.WriteError(text);
         vm.TerminalOperatingSystemMessageWriteRequested += text => _terminal.WriteOperatingSystemMessage(text);
         vm.TerminalOutputClearRequested += () => _terminal.Clear();
-        vm.TerminalInputRequested += ct => _terminal.ReadLineAsync(ct);
+        vm.RequestInputLine = ct => _terminal.ReadLineAsync(ct);
         // Every dialog below is owned by this MainWindow, not by the window parameter. That holds
         // even when window is a different window.
         vm.EventHandlerPickerRequested = async (className, events) =>
@@ -112,7 +112,7 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
             // Cancelling returns null rather than an empty selection.
             return dialog.Confirmed ? dialog.SelectedEvents : null;
         };
-        vm.MultipleFieldsDialogRequested = async tryInsert =>
+        vm.RequestMultipleFieldsDialog = async tryInsert =>
         {
             var dialog = new MultipleFieldsDialog(tryInsert);
             await dialog.ShowDialog(this);
@@ -137,9 +137,9 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
             new NewApplicationThemeDialog(request).ShowDialog<ApplicationThemeCreationOptions>(this);
         vm.ThemeEditorRequested = project => ThemeEditorView.ImportAsync(this, vm, project);
         vm.ThemeImportErrorRequested = message => App.ShowOpenErrorAsync(message, this);
-        vm.PluginVersionSwitchDialogRequested = options =>
+        vm.RequestPluginVersionSwitch = options =>
             new PluginVersionSwitchWindow(options).ShowDialog<PluginVersionSwitchOption>(this);
-        vm.PluginVersionSwitchConfirmationRequested = async confirmation =>
+        vm.RequestPluginVersionSwitchConfirmation = async confirmation =>
         {
             var choice = await new PluginDecisionWindow(
                     confirmation.Title,
@@ -194,19 +194,19 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
             await confirmationWindow.ShowDialog(this);
             return confirmationWindow.Confirmed;
         };
-        vm.ImageAssetRemovalConfirmationRequested = async confirmation =>
+        vm.RequestConfirmRemoveImageAssetsDialog = async confirmation =>
         {
             var dialog = new RemoveImageAssetsDialog(confirmation);
             await dialog.ShowDialog(this);
             return dialog.Confirmed;
         };
-        vm.MobilePreviewResetConfirmationRequested = async request =>
+        vm.RequestResetMobilePreviewDataConfirmation = async request =>
         {
             var dialog = new ResetMobilePreviewDataDialog(request);
             await dialog.ShowDialog(this);
             return dialog.Confirmed;
         };
-        vm.MobileEnvironmentSetupRequested = async () =>
+        vm.RequestOpenMobileSetup = async () =>
         {
             var window = new MobileSetupWindow(vm);
             await window.ShowDialog(this);
@@ -266,7 +266,7 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
                 dialog.SelectedWindowsPublishFormat,
                 dialog.SelectedLinuxPublishFormat);
         };
-        vm.PublishResultsDialogRequested = async (project, results) =>
+        vm.RequestPublishResultsDialog = async (project, results) =>
         {
             var dialog = new PublishResultsDialog(project, results);
             await dialog.ShowDialog(this);
@@ -308,7 +308,7 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
             // The returned value reports whether the user asked to open mobile setup.
             return dialog.OpenSetup;
         };
-        vm.DurationMigrationDialogRequested = async preview =>
+        vm.RequestDurationMigrationDialog = async preview =>
         {
             var dialog = new DurationMigrationDialog(preview);
             await dialog.ShowDialog(this);
@@ -320,13 +320,13 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
             await dialog.ShowDialog(this);
             return dialog.Result;
         };
-        vm.DiagnosticFixDialogRequested = async diagnostic =>
+        vm.RequestDurationFixDialog = async diagnostic =>
         {
             var dialog = new DurationFixPickerDialog(diagnostic);
             await dialog.ShowDialog(this);
             return dialog.SelectedFix;
         };
-        vm.LicenseRequiredDialogRequested = async state =>
+        vm.RequestLicenseRequiredDialog = async state =>
         {
             var window = new LicenseRequiredDialog(vm.LicenseService, state);
             await window.ShowDialog(this);
@@ -360,13 +360,13 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
             await dialog.ShowDialog(this);
             return dialog.Selection;
         };
-        vm.AddIdeScriptDialogRequested = async (name, apply) =>
+        vm.RequestAddCurrentScriptToSolution = async (name, apply) =>
         {
             var dialog = new IdeScriptNameDialog(name, apply, "Add Script to Solution", "Add");
             await dialog.ShowDialog(this);
         };
         // Closing an IDE script tab asks for confirmation through ConfirmCloseIdeScriptTabAsync.
-        vm.IdeScriptTabCloseConfirmationRequested = tab => ConfirmCloseIdeScriptTabAsync(vm, tab);
+        vm.RequestCloseIdeScriptTab = tab => ConfirmCloseIdeScriptTabAsync(vm, tab);
 
         // This handler runs on every activation, and one more is added per wiring pass. Disk state
         // is refreshed before Git state. Exceptions are caught because nothing awaits this async
@@ -386,7 +386,7 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
 
         // Solutions opened from here get a new window created with this one passed in.
         vm.OpenSolutionInNewWindowRequested = path => App.CreateWindowFromFile(path, this);
-        vm.CloseWindowRequested = () => Close();
+        vm.CloseWindowRequested += () => Close();
 
         // The title is set only when wiring this window itself.
         if  ( window==this )

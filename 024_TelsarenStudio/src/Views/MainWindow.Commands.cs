@@ -312,7 +312,7 @@ public partial class MainWindow
     /// <summary>
     /// Renames the symbol at the caret of the given (or the focused) code editor across the solution.
     /// </summary>
-    private async Task InvokeSemanticRenameAsync(MainWindowViewModel vm, Visual? focus)
+    private async Task InvokeSemanticRenameAsync(MainWindowViewModel vm, Visual? focus = null)
     {
         if (!vm.CanRenameSymbol || vm.ActiveTab is not ItemTabViewModel itemTab)
             return;

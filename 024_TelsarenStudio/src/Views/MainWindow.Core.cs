@@ -99,6 +99,10 @@ public partial class MainWindow
         BuildNativeMenu(vm);
         SetupTabStripScrolling();
 
+        vm.RequestConfirmDeleteProjectDialog = shell.ConfirmProjectDeletionAsync;
+        vm.RequestImportImageAssetsDialog = shell.PickImageAssetPathsAsync;
+        vm.RequestImportProjectResourcesDialog = shell.PickResourceFilePathsAsync;
+        vm.RequestCommandPalette = shell.ShowDesignerCommandPaletteAsync;
         vm.PropertyChanged += shell.OnViewModelPropertyChanged;
         vm.OpenTabs.CollectionChanged += shell.OnOpenTabsChanged;
         KeyDown += keys.OnWindowKeyDown;
