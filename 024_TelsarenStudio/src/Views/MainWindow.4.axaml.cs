@@ -423,11 +423,11 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
         // Two delegates are passed, one using EditCommands and one calling Cut, Copy or Paste.
         // ExecuteClipboardActionAsync decides which one runs.
         if (cutMenuItem != null) cutMenuItem.Click += async (_, _) => await ExecuteClipboardActionAsync(
-            (t, ct) => t.EditCommands.CutAsync(ct), g => g.Cut(), vm);
+            (t, ct) => t.CutSelectionAsync(), g => g.Cut(), vm);
         if (copyMenuItem != null) copyMenuItem.Click += async (_, _) => await ExecuteClipboardActionAsync(
-            (t, ct) => t.EditCommands.CopyAsync(ct), g => g.Copy(), vm);
+            (t, ct) => t.CopySelectionAsync(), g => g.Copy(), vm);
         if (pasteMenuItem != null) pasteMenuItem.Click += async (_, _) => await ExecuteClipboardActionAsync(
-            (t, ct) => t.EditCommands.PasteAsync(ct), g => g.Paste(), vm);
+            (t, ct) => t.PasteAsync(), g => g.Paste(), vm);
         if (pasteNoFormatMenu != null) pasteNoFormatMenu.Click += (_, _) => HandlePasteWithoutFormatting();
         if (duplicateMenuItem != null) duplicateMenuItem.Click += (_, _) => DuplicateInActiveContext(vm);
         if (selectAllMenuItem != null) selectAllMenuItem.Click += (_, _) => SelectAllInActiveContext(vm);

@@ -452,4 +452,27 @@ public partial class MainWindow
             itemTab.PropertyChanged += desktopHandler;
         }
     }
+
+    /// <summary>
+    /// Cut, copy or paste from the Edit menu: a focused text box takes the plain action, a focused
+    /// code editor its own clipboard handling.
+    /// </summary>
+    private async Task ExecuteClipboardActionAsync(
+        Func<TelsarenCodeEditor, System.Threading.CancellationToken, Task<bool>> editorAction,
+        Action<TextBox> textBoxAction,
+        MainWindowViewModel vm)
+    {
+        if (_textBoxSelectionBeforeMenu is { } saved && GetFocusedTextBox() is null)
+        {
+            // The menu took the focus from a text box: its selection is restored first.
+            _textBoxSelectionBeforeMenu = null;
+            saved.TextBox.Focus();
+            saved.TextBox.SelectionStart = saved.SelectionStart;
+            saved.TextBox.SelectionEnd = saved.SelectionEnd;
+        }
+        if (GetFocusedTextBox() is { } textBox)
+            textBoxAction(textBox);
+        else if (FindFocusedCodeEditor() is { } editor)
+            await editorAction(editor, System.Threading.CancellationToken.None);
+    }
 }
