@@ -38,7 +38,7 @@ public partial class MainWindow
         {
             Title = "Open Solution",
             AllowMultiple = false,
-            FileTypeFilter = new[] { new FilePickerFileType("Telsaren Solution") { Patterns = new[] { "*.tlsln", "*.tsln" } }, FilePickerFileTypes.All }
+            FileTypeFilter = new[] { new FilePickerFileType("Telsaren Solution") { Patterns = new[] { "*" + SolutionPathHelper.PackageManifestExtension, SolutionPathHelper.LegacyPackageManifestName } }, FilePickerFileTypes.All }
         });
         if (files.FirstOrDefault()?.TryGetLocalPath() is { } path)
             await vm.OpenSolutionCommand.ExecuteAsync(path);

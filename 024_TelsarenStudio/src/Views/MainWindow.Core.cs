@@ -129,6 +129,8 @@ public partial class MainWindow
             settings.Click += shell.OnSettingsClick;
         if (this.FindControl<MenuItem>("PrintSourceMenuItem") is { } print)
             print.Click += shell.OnPrintSourceClick;
+        if (this.FindControl<MenuItem>("OpenSolutionMenuItem") is { } openSolution)
+            openSolution.Click += async (_, _) => await OnOpenSolution(vm);
         if (this.FindControl<MenuItem>("SaveSolutionAsMenuItem") is { } saveAs)
             saveAs.Click += shell.OnSaveSolutionAsClick;
 
