@@ -106,6 +106,8 @@ public partial class MainWindow
         vm.PropertyChanged += shell.OnViewModelPropertyChanged;
         vm.OpenTabs.CollectionChanged += shell.OnOpenTabsChanged;
         KeyDown += keys.OnWindowKeyDown;
+        AddHandler(KeyDownEvent, OnPreviewKeyDown, RoutingStrategies.Tunnel);
+        AddHandler(TextInputEvent, OnPreviewTextInput, RoutingStrategies.Tunnel);
         shell.searchResultsList.Tapped += shell.OnSearchResultsTapped;
         shell.searchResultsList.SelectionChanged += shell.OnSearchResultsSelectionChanged;
         shell.searchPanelField.KeyDown += shell.OnSearchFieldKeyDown;
