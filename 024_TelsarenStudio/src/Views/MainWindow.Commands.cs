@@ -475,4 +475,18 @@ public partial class MainWindow
         else if (FindFocusedCodeEditor() is { } editor)
             await editorAction(editor, System.Threading.CancellationToken.None);
     }
+
+    /// <summary>
+    /// Copies the selected navigator node as the navigator's own Copy item does, when the navigator
+    /// holds the focus.
+    /// </summary>
+    private async Task<bool> TryCopyNavigatorSelectionAsync(MainWindowViewModel vm)
+    {
+        if (_navigatorTabView is null || !IsFocusWithin(_navigatorTabView)
+            || vm.SelectedNavigatorNode is not { } node || Clipboard is null
+            || vm.GetNavigatorClipboardText(node) is not { } text)
+            return false;
+        await Clipboard.SetTextAsync(text);
+        return true;
+    }
 }
