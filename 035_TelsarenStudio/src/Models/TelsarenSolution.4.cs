@@ -401,7 +401,7 @@ public partial class TelsarenSolution
             c => "\"" + EscapeString(c.HidePasswordLabel) + "\""),
         new ControlPropertyDescriptor(
             "TextAlignment",
-            c => IsTextAlignmentControl(c) && c.TextAlignment != TextAlignment.Left,
+            c => IsTextAlignmentControl(c) && c.TextAlignment != DesignerControlViewModel.TextAlignLeft,
             c => FormatTextAlignmentLiteral(c.TextAlignment)),
         new ControlPropertyDescriptor(
             "VerticalTextAlignment",

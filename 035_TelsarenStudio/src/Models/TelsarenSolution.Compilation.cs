@@ -68,6 +68,9 @@ public partial class TelsarenSolution
                 SourceKind.Toolbar => GenerateToolbarModule(source, project) is { Length: > 0 } toolbar
                     ? toolbar
                     : source.Code,
+                SourceKind.MenuBar => GenerateMenuBarModule(source, project) is { Length: > 0 } menuBar
+                    ? menuBar
+                    : source.Code,
                 _ => source.Code
             };
             if (ShouldWrapInNamespace(source, code))
