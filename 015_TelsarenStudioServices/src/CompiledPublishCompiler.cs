@@ -34,8 +34,8 @@ internal static class CompiledPublishCompiler
         // the same inputs.
         PublishRequest frozen = PublishRequestSnapshot.Capture(request);
         var analysis = MultiFileCompiler.Analyze(frozen.Sources, cancellation,
-            options: CompilationOptions.ReleaseBuild with { Target = frozen.Target, TargetOS = BuildTargetInfo.GetDestinationTargetOS(frozen.Rid) }, builtInApis: frozen.BuiltInApiCatalog,
-            eventHandlerSources: frozen.EventHandlerSources, additionalErrors: frozen.PreflightErrors);
+            options: CompilationOptions.ReleaseBuild with { Target = frozen.Target, TargetOS = BuildTargetInfo.GetDestinationTargetOS(frozen.Rid) }, builtInApiCatalog: frozen.BuiltInApiCatalog,
+            eventHandlerSources: frozen.EventHandlerSources, preflightDiagnostics: frozen.PreflightErrors);
         if (analysis.Programme is null || analysis.Errors.Count != 0) throw new CompiledOperationException(analysis.Errors.ToList());
         CompiledImage image = CompiledOperationCompiler.Build(analysis.Programme, CompiledInstrumentation.None, cancellation);
         // Validation runs before embedding so an unpackageable image never reaches the artifact.

@@ -9,7 +9,7 @@ internal sealed record MobileOperationFailure(string Code, string Message, Mobil
     /// Setup is offered for any unsatisfied readiness report, and also for an environment change
     /// even when no report is attached.
     /// </summary>
-    internal bool CanOpenSetup => Readiness is { State: not MobileReadinessState.Satisfied } ||
+    internal bool CanOpenSetup => Readiness is { State: not MobileReadinessState.Ready } ||
                                   Code == "mob.env.changed";
 
     internal static MobileOperationFailure FromExport(MobileExportWorkflowResult result) =>

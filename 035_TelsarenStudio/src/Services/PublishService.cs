@@ -546,7 +546,7 @@ sealed class PublishService
                 TargetOS = BuildTargetInfo.GetDestinationTargetOS(request.Rid)
             },
             eventHandlerSources: request.EventHandlerSources,
-            compilationWarnings: request.PreflightErrors);
+            preflightDiagnostics: request.PreflightErrors);
         // A missing function is treated like a compile error, so every later step can rely on
         // compileResult.Function being non-null.
         if (compileResult.Errors.Count > 0 || compileResult.Function is null)

@@ -115,7 +115,7 @@ internal sealed class RenameAnalysisContext
                 StringComparer.OrdinalIgnoreCase),
             Catalog,
             Options,
-            handlers: Handlers,
+            eventHandlerSources: Handlers,
             webLayoutDiagnostics: PreflightErrors);
     }
 
