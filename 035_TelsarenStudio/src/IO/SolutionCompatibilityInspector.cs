@@ -1205,7 +1205,7 @@ internal sealed class SolutionCompatibilityInspector
                     ? $"No source record references this code. The similarly named '{expected}' may refer to a different file."
                     : unowned ? "No source metadata record references this code."
                     : "Source code must be beside its metadata in the owning Sources or Tests directory.") + " This source is absent from the loaded solution. Saving is blocked to protect it.",
-                    unowned && !wrongCase ? SolutionCompatibilityCategory.UnsupportedContract : SolutionCompatibilityCategory.OrphanSource);
+                    unowned && !wrongCase ? SolutionCompatibilityCategory.UnsupportedContract : SolutionCompatibilityCategory.UnreferencedSource);
             }
             else if (file.EndsWith(".layout.xml", StringComparison.OrdinalIgnoreCase))
                 ReadOnly(file, "layout", "No source record references this layout. Saving is blocked to protect it.",

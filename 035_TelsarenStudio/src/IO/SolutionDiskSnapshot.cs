@@ -280,7 +280,7 @@ internal sealed class SolutionDiskSnapshot
             ? null
             : new HashSet<string>(forceHashRelativePaths.Select(NormalizeRelativePath), RelativePathComparer);
 
-        if (storageFormat == Models.SolutionStorageFormat.SingleFile)
+        if (storageFormat == Models.SolutionStorageFormat.Archive)
         {
             // Only the solution file itself participates in disk tracking; other items
             // in the containing directory are not solution-owned.

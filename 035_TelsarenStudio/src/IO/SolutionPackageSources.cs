@@ -54,7 +54,7 @@ public static class SolutionPackageSources {
                 // Any unsupported data or interrupted update anywhere in the solution blocks every
                 // recovery candidate, not just the affected one.
                 if (solution.Compatibility.Reasons.Any(item =>
-                    item.Category is SolutionCompatibilityCategory.UnsupportedData
+                    item.Category is SolutionCompatibilityCategory.UnsupportedContract
                     or SolutionCompatibilityCategory.InterruptedSourceUpdate))
                     throw new InvalidOperationException(
                         "Resolve the unsupported data or interrupted source update " +

@@ -788,7 +788,7 @@ public static class SolutionWriter
                     ? new XElement("DeploymentPort", metadata.WebHosting.DeploymentPort)
                     : null,
                 metadata.WebHosting.DeploymentNetworkAccess
-                    != Telsaren.Studio.Models.WebDeploymentNetworkAccess.LocalhostOnly
+                    != Telsaren.Studio.Models.WebDeploymentNetworkAccess.LoopbackOnly
                     ? new XElement("DeploymentNetworkAccess", metadata.WebHosting.DeploymentNetworkAccess.ToString())
                     : null,
                 WriteValueElement("PublicUrl", metadata.WebHosting.PublicUrl),

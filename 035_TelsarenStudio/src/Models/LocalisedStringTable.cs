@@ -28,7 +28,7 @@ public class LocalisedStringTable
 
     public IReadOnlyDictionary<string, string> GetEntries(LocalisationPlatform platform)
     {
-        if (platform == LocalisationPlatform.Default)
+        if (platform == LocalisationPlatform.Any)
         {
             return Entries;
         }

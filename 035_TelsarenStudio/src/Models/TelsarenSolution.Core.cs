@@ -105,6 +105,21 @@ public partial class TelsarenSolution
         MarkChanged();
     }
 
+    /// <summary>
+    /// Takes the plug-in state the library re-read from disk: a refresh, not an edit, so the
+    /// revision stays.
+    /// </summary>
+    public void RefreshPluginLibraryState(SolutionPluginState refreshed) => PluginState = refreshed;
+
+    /// <summary>The type-check result of each project's last editor compilation, by project id.</summary>
+    private readonly Dictionary<string, Telsaren.Compiler.TypeCheckResult> _nativeDerivedSymbols = new(StringComparer.Ordinal);
+
+    public void UpdateNativeDerivedSymbolCache(TelsarenProject project, Telsaren.Compiler.TypeCheckResult? typeCheckResult)
+    {
+        if (typeCheckResult is null) _nativeDerivedSymbols.Remove(project.Id);
+        else _nativeDerivedSymbols[project.Id] = typeCheckResult;
+    }
+
     private void OnItemChanged(object? sender, PropertyChangedEventArgs e)
     {
         // Dirty flags follow saves and loads; they are no edit of the solution itself.

@@ -10,7 +10,7 @@ public sealed record WebPublishSettings
     public string PublicOrigin { get; init; } = "";
     public bool IncludeDeploymentKit { get; init; } = true;
 
-    [JsonIgnore] public string TargetRid => Destination == WebPublishDestination.ThisMac
+    [JsonIgnore] public string TargetRid => Destination == WebPublishDestination.ThisComputer
         ? BuildTargetInfo.GetCurrentPlatformRid()
         : ServerRid;
     [JsonIgnore] public bool CreatesDeploymentKit => Destination == WebPublishDestination.Server && IncludeDeploymentKit;

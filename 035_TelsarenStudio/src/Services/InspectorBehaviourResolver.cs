@@ -353,9 +353,9 @@ public static class InspectorBehaviourResolver
                 RegisterEnumMembers(context, fileName + "." + nested.Name, values);
             }
 
-            // Only Object and Container sources contribute properties and inheritance. Enums found
+            // Only Class and Container sources contribute properties and inheritance. Enums found
             // in other kinds were already registered above.
-            if (source.Kind != SourceKind.Object && source.Kind != SourceKind.Container)
+            if (source.Kind != SourceKind.Class && source.Kind != SourceKind.Container)
                 continue;
 
             context.SourceMap[fileName] = source;

@@ -42,7 +42,7 @@ public static class MobileProjectControlCatalog
         var owners = moduleOwners ?? TelsarenSolution.BuildSourceModuleAncestors(files);
         options ??= CompilationOptions.DebugBuild with
         {
-            Target = CompilationTargetKind.WebApp,
+            Target = CompilationTargetKind.Web,
             TargetOS = BuildTargetInfo.GetLocalTargetOS()
         };
         var processedSources = PreprocessSources(files, keys, owners, options);
@@ -53,7 +53,7 @@ public static class MobileProjectControlCatalog
             // Files with no preprocessed text, including all files from a combined text that
             // failed, and kinds other than these five are skipped.
             if (!processedSources.TryGetValue(source, out var sourceCode) ||
-                source.Kind is not SourceKind.Class and not SourceKind.Module and not SourceKind.Interface and not SourceKind.Structure and not SourceKind.MobilePage)
+                source.Kind is not SourceKind.Class and not SourceKind.Module and not SourceKind.Interface and not SourceKind.MobilePage)
                 continue;
             var lexer = new Lexer(sourceCode, file: source.Name, compilationOptions: options);
             var parser = new Parser(lexer.Tokenize());

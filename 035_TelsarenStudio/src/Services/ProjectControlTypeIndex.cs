@@ -36,10 +36,10 @@ internal sealed class ProjectControlTypeIndex
         // instead of a duplicate key.
         SourceKeys = sourceKeys ?? TelsarenSolution.BuildSourceKeyMap(sources.Distinct().ToArray());
 
-        // Only code-and-layout and container sources can back a control element; other kinds never
+        // Only class and container sources can back a control element; other kinds never
         // enter the index.
         foreach (var byType in SourceKeys
-                     .Where(pair => pair.Key.Kind is SourceKind.CodeAndLayout or SourceKind.Container)
+                     .Where(pair => pair.Key.Kind is SourceKind.Class or SourceKind.Container)
                      .GroupBy(pair => pair.Value, StringComparer.OrdinalIgnoreCase))
         {
             // Ambiguous type names are not indexed.

@@ -19,7 +19,7 @@ internal static class LinuxAppImagePackagingService
 	{
 		// Embedding a signature runs under a separate stage, so a signing failure is reported as
 		// CreateSigned rather than CreateAppImage.
-		PublishStageRunner.Run(embedSignature ? PublishStage.CreateSigned : PublishStage.CreateAppImage, () =>
+		PublishStageRunner.Run(embedSignature ? PublishStage.Sign : PublishStage.Package, () =>
 		{
 			// A missing identity becomes an empty string, which is still passed after --sign-key
 			// when embedding.

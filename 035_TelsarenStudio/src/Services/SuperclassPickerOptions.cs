@@ -22,7 +22,7 @@ internal static class SuperclassPickerOptions
     {
         var target = sourceFile.BuildScope == SourceBuildScope.Test
             ? CompilationTarget.Test
-            : CompilationTarget.Normal;
+            : CompilationTarget.Application;
         var sources = solution.GetCompilationSourcesWithMap(project, target);
         // Non-mobile test builds get their own catalog; every other case uses the catalog that
         // came with the compilation sources.

@@ -103,7 +103,7 @@ public static class TestResultRenderer
         TestResultStatus.Failed => "FAIL",
         TestResultStatus.Skipped => "SKIP",
         TestResultStatus.TimedOut => "TIME",
-        TestResultStatus.Canceled => "CANCEL",
+        TestResultStatus.Cancelled => "CANCEL",
         TestResultStatus.NotRun => "NOTRUN",
         _ => "ERROR"
     };

@@ -21,5 +21,5 @@ public sealed record TestRunSummary(
     /// Any infrastructure failure fails the run; with no failure, an empty result list succeeds
     /// because All is true for an empty list.
     /// </summary>
-    public bool Succeeded => InfrastructureFailure is null && Results.All(static result => result.Status is TestResultStatus.Passed or TestResultStatus.Skipped or TestResultStatus.ExpectedFailure);
+    public bool Succeeded => InfrastructureFailure is null && Results.All(static result => result.Status is TestResultStatus.Passed or TestResultStatus.Skipped);
 }

@@ -183,7 +183,7 @@ internal sealed record MobileReadinessEvaluation(
 
             // Export checks signing for the chosen export method instead of a connected device.
             if (context.ExportMethod is { } exportMethod &&
-                exportMethod != MobileExportMethod.SimulatorBuild &&
+                exportMethod != MobileExportMethod.SimulatorApp &&
                 !failed)
             {
                 // With no device probe results, None() is used. Its signing outcome is expected to

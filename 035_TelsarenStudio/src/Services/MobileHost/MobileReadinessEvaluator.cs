@@ -196,7 +196,7 @@ internal sealed class MobileReadinessEvaluator
             // device targets, and everything else gets empty results.
             devices = snapshot.Tools.AppleDiscoveryUnsupportedCode is null
                 ? context.ExportMethod is { } exportMethod
-                    && exportMethod != MobileExportMethod.Development
+                    && exportMethod != MobileExportMethod.DevelopmentDeviceApp
                     ? new MobileDeviceProbeResults(
                         MobileDeviceProbeResults.None().Details,
                         MobileDeviceProbeResults.None().Locks,

@@ -111,7 +111,7 @@ public static class SourcePaginator
                     }
 
                     currentPage.Lines.Add(new PrintedLinePart(slice.Text,
-                        PrintedLineStyle.Source,
+                        PrintedLineStyle.Body,
                         slice.Offset == 0 ? sourceLine.LineNumber : null,
                         slice.Offset > 0,
                         SliceSpans(sourceLine.Spans, slice.Offset, slice.Text.Length)));
