@@ -3,7 +3,7 @@ using Telsaren.StdLib.Web.Controls;
 namespace Telsaren.Studio.Models.WebLayout;
 
 /// <summary>Authored grid location for one control placement at one breakpoint.</summary>
-public readonly record struct WebControlPlacement(
+public record struct WebControlPlacement(
     /// <summary>Breakpoint whose grid interprets the placement.</summary>
     WebBreakpoint Breakpoint,
     /// <summary>Zero-based grid row.</summary>
