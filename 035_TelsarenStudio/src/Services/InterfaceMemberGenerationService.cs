@@ -121,7 +121,7 @@ internal static class InterfaceMemberGenerationService
                 // "b" put line 1 at offset 3.
                 int offset = lines.Take(insertAt).Sum(line => line.Length + 1);
                 // Members are indented one level (four spaces) deeper than the class header line.
-                string indent = new(parsed.TypeDeclarationLine.TakeWhile(char.IsWhiteSpace).ToArray()) + "    ";
+                string indent = new string(parsed.TypeDeclarationLine.TakeWhile(char.IsWhiteSpace).ToArray()) + "    ";
                 string block = newline + string.Join(newline + newline, additions.Select(entry =>
                     Render(entry.Member, entry.IsOverride, indent, newline))) + newline;
                 result = result.Insert(offset, block);
@@ -423,7 +423,7 @@ internal static class InterfaceMemberGenerationService
         List<Token> tokens = lexer.Tokenize();
         Token declaration = tokens.First(t => t.Type == TokenType.Class);
         Token[] headerTokens = tokens.Where(t => t.Location.Line == declaration.Location.Line &&
-            t.Type is not TokenType.EndOfFile and not TokenType.Newline).ToArray();
+            t.Type is not TokenType.Eof and not TokenType.Newline).ToArray();
         Token implements = headerTokens.FirstOrDefault(t => t.Type == TokenType.Implements);
         // An existing Implements clause is replaced from the keyword to the end of the header
         // line. If there is none, the new clause is appended to the header.

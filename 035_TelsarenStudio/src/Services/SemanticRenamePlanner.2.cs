@@ -25,7 +25,7 @@ internal static class SemanticRenamePlanner
             // Conditional directives are project-policy dependent. A project
             // whose sources use them must therefore be planned across its
             // Debug, Release and Test contexts.
-            if (family.Any(c => c.Sources.Any(s => s.Source.Split('\n').Any(l => l.TrimStart().StartsWith("#If", StringComparison.OrdinalIgnoreCase))))
+            if (family.Any(c => c.Sources.Any(s => s.Text.Split('\n').Any(l => l.TrimStart().StartsWith("#If", StringComparison.OrdinalIgnoreCase))))
                 && !(family.Any(c => !c.Options.IsDebugBuild && !c.Options.IsTestBuild)
                     && family.Any(c => c.Options.IsDebugBuild && !c.Options.IsTestBuild)
                     && family.Any(c => c.Options.IsTestBuild)))
@@ -140,7 +140,7 @@ internal static class SemanticRenamePlanner
                 // The lexer is run on the authored text, and the mapped span must be exactly one
                 // token whose spelling equals the identifier the edit expects to replace. This
                 // catches spans that map into the middle of a token or onto different text.
-                if (!tokens.TryGetValue((mapped.StartOffset, mapped.Length), out Token? spelled) || spelled.Lexeme != edit.ExpectedText)
+                if (!tokens.TryGetValue((mapped.StartOffset, mapped.Length), out Token spelled) || spelled.Lexeme != edit.ExpectedText)
                     return SemanticRenamePlanResult.Reject("A required reference does not round-trip to its exact authored identifier.");
                 // An edit that sits on a declaration name records that declaration at its mapped
                 // authored position.

@@ -171,7 +171,8 @@ internal sealed class RenameAnalysisContext
         if (relevant is null || relevant.Length == 0) return text;
         // Expected text is not checked here. The edits only have to apply cleanly against the
         // current text.
-        var result = SourceTextEditApplier.Apply(file, text, relevant, expectedVersion: null, validateExpectedText: false);
+        var result = SourceTextEditApplier.Apply(file, text,
+            relevant.Select(e => new DiagnosticSourceEdit(e.File, e.StartOffset, e.Length, e.ReplacementText)).ToArray());
         // Any failure to apply an edit stops the analysis instead of running on partly edited
         // text.
         if (!result.Success) throw new InvalidOperationException(result.Error);

@@ -68,7 +68,7 @@ public static class WebNavigationDefinition
         // Item names are checked against inherited NavigationBar members, so an item cannot clash
         // with a member of the same name.
         foreach (var item in document.Controls[0].NavigationItemsPreOrder())
-            if (StdLibMetadata.WebCatalog.GetMember(PagePropertyName, item.Name, includeEvents: false) is not null)
+            if (StdLibMetadata.WebCatalog.GetMember(PagePropertyName, item.Name) is { Kind: not Telsaren.Compiler.MemberDescriptorKind.Event })
                 throw new WebLayoutFormatException(
                     $"Navigation item '{item.Name}' conflicts with an inherited NavigationBar member.");
         // Bars are always returned locked, whatever the saved XML says.

@@ -302,8 +302,8 @@ public static class WorkerDeploymentBuilder
                 worker.BuildSettings.MinorVersion,
                 worker.BuildSettings.PatchVersion,
                 includeDebugInfo,
-                packageId: "",
-                sourceCultures: worker.Metadata.SupportedLocales);
+                bundleIdentifier: "",
+                supportedLocales: worker.Metadata.SupportedLocales);
         }
         return stream.ToArray();
     }
@@ -327,13 +327,10 @@ public static class WorkerDeploymentBuilder
         Span = QualifySpan(error.Span, worker),
         RelatedSpans = [.. error.RelatedSpans.Select(related =>
             new DiagnosticRelatedSpan(QualifySpan(related.Span, worker), related.Note))],
-        Fixes = [.. error.Fixes.Select(fix => fix with
-        {
-            Edits = [.. fix.Edits.Select(edit => edit with
-            {
-                File = QualifySourceFile(edit.File, worker)
-            })]
-        })],
+        Fixes = [.. error.Fixes.Select(fix => new DiagnosticFix(fix.Id, fix.Title, fix.Safety,
+            [.. fix.Edits.Select(edit => new DiagnosticSourceEdit(
+                QualifySourceFile(edit.File, worker), edit.StartOffset, edit.Length, edit.ReplacementText,
+                edit.ExpectedText, edit.DocumentVersion))]))],
         Target = $"Worker: {worker.Name}"
     };
 
