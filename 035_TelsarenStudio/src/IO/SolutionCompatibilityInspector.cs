@@ -649,8 +649,8 @@ internal sealed class SolutionCompatibilityInspector
                       "bold" or "italic" => control.SupportsTypographyProperties,
                       "underline" => control.SupportsUnderline,
                       "ellipsis" => control.SupportsEllipsis,
-                      "textAlignment" => control.SupportsTextAlignment,
-                      "verticalTextAlignment" => control.SupportsVerticalTextAlignment,
+                      "textAlignment" => DesignerControlViewModel.SupportsTextAlignmentForType(control.BaseControlType),
+                      "verticalTextAlignment" => DesignerControlViewModel.SupportsVerticalTextAlignmentForType(control.BaseControlType),
                       "textColour" => control.SupportsTextColour || baseType is
                           nameof(ControlType.MarkdownViewer) or nameof(ControlType.Button) or nameof(ControlType.ToggleButton),
                       "mouseCursor" => control.CanBeAddedToWindow && !control.IsNonVisual,

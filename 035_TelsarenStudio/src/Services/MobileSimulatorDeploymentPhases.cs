@@ -837,7 +837,7 @@ internal sealed partial class MobileSimulatorDeploymentPhases(
                     : "Select an exact simulator and recheck its developer tools before running.");
         // The result is discarded. The call is here only so a request without a qualified
         // combination fails in the Compile phase.
-        var _ = Combination(request);
+        _ = Combination(request);
         // Only "development" and "distribution" are accepted. Distribution additionally needs
         // Release, no debug capability and no debug launch.
         if (request.Purpose is not ("development" or "distribution")
