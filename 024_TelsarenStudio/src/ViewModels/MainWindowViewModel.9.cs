@@ -678,8 +678,16 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 		return map;
 	}
 
-	private void SelectAndEditNewNode(SourceFile sourceFile, bool initialNameEdit = false)
+	private void SelectAndEditNewNode(SourceFile sourceFile, bool initialNameEdit = false, bool activateCodeEditor = false)
 	{
+		if (activateCodeEditor)
+		{
+			// The new item opens in its code editor instead of the inspector's name field.
+			OpenFile(sourceFile);
+			if (ActiveTab is ItemTabViewModel tab)
+				ShowCodeViewForCodeEditing(tab);
+			return;
+		}
 		ActiveTab = NavigatorTab;
 		foreach (var groupNode in NavigatorNodes)
 		{
@@ -696,12 +704,57 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 		}
 	}
 
-	private void RebuildNavigator(bool preserveExpansion = true)
+	private void RebuildNavigator(bool preserveExpansion = true, bool preserveSelection = false, bool preservePluginDetails = false)
 	{
 		var expansionState = preserveExpansion
 			? CaptureNavigatorExpansionState()
 			: new Dictionary<string, bool>();
+		var selected = preserveSelection ? SelectedNavigatorNode : null;
+		var pluginDetails = preservePluginDetails
+			? NavigatorNodes.SelectMany(FlattenNavigator)
+				.Where(node => node.NodeKind == NavigatorNodeKind.PluginLeaf && node.PluginPackageId is not null && node.PluginDetails is not null)
+				.GroupBy(node => (node.Project, node.PluginPackageId))
+				.ToDictionary(group => group.Key, group => group.First().PluginDetails)
+			: null;
 		NavigatorNodes.Clear();
+		try
+		{
+			RebuildNavigatorNodes(expansionState);
+		}
+		finally
+		{
+			if (pluginDetails is not null)
+			{
+				foreach (var node in NavigatorNodes.SelectMany(FlattenNavigator))
+				{
+					if (node.NodeKind == NavigatorNodeKind.PluginLeaf &&
+					    pluginDetails.TryGetValue((node.Project, node.PluginPackageId), out var details))
+						node.PluginDetails = details;
+				}
+			}
+			if (selected is not null)
+			{
+				// The rebuilt tree has new nodes: the one showing the same item takes the selection.
+				SelectedNavigatorNode = NavigatorNodes.SelectMany(FlattenNavigator).FirstOrDefault(node =>
+					node.NodeKind == selected.NodeKind &&
+					ReferenceEquals(node.Project, selected.Project) &&
+					(selected.SourceFile is not null
+						? ReferenceEquals(node.SourceFile, selected.SourceFile)
+						: selected.ImageAsset is not null
+							? ReferenceEquals(node.ImageAsset, selected.ImageAsset)
+							: selected.ProjectResourceFile is not null
+								? ReferenceEquals(node.ProjectResourceFile, selected.ProjectResourceFile)
+								: string.Equals(node.FolderPath, selected.FolderPath, StringComparison.OrdinalIgnoreCase) &&
+								  string.Equals(node.Name, selected.Name, StringComparison.Ordinal)));
+			}
+		}
+	}
+
+	private static IEnumerable<NavigatorNodeViewModel> FlattenNavigator(NavigatorNodeViewModel node) =>
+		node.Children.SelectMany(FlattenNavigator).Prepend(node);
+
+	private void RebuildNavigatorNodes(Dictionary<string, bool> expansionState)
+	{
 		if (CurrentSolution is null)
 		{
 			RefreshOpenTabIdentities();
@@ -727,9 +780,9 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 			CurrentSolution.SharedCode,
 			emptyFolderPaths: CurrentSolution.EmptySharedFolders,
 			controlIcons: sharedControlIcons);
-		BuildAssetTree(sharedNode, CurrentSolution.SharedImageAssets);
-		BuildProjectResourceTree(sharedNode, CurrentSolution.SharedResourceFiles);
-		BuildPluginTree(sharedNode);
+		BuildAssetTree(sharedNode, CurrentSolution.SharedImageAssets, null);
+		BuildProjectResourceTree(sharedNode, CurrentSolution.SharedResourceFiles, null);
+		BuildPluginTree(sharedNode, null);
 		solutionNode.Children.Add(sharedNode);
 		BuildSolutionIdeScriptTree(solutionNode);
 

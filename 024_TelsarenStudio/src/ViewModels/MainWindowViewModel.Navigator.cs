@@ -1,0 +1,429 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using CommunityToolkit.Mvvm.Input;
+using Telsaren.Studio.Models;
+using Telsaren.Studio.Services;
+
+namespace Telsaren.Studio.ViewModels;
+
+/// <summary>
+/// The navigator's item commands (rename, delete, duplicate), the inspector's rename callbacks and
+/// the apply/undo members the undo actions call back into.
+/// </summary>
+public partial class MainWindowViewModel
+{
+    private static readonly SourceMemberParser ItemRenameParser = new();
+
+    private ObservableCollection<SourceFile>? SourcesOf(TelsarenProject? project) =>
+        project?.Sources ?? CurrentSolution?.SharedCode;
+
+    // ---- Navigator commands -------------------------------------------------------------
+
+    /// <summary>Selects <paramref name="node"/> and puts the inspector's name field of its kind in edit.</summary>
+    public void RenameNavigatorItem(NavigatorNodeViewModel node)
+    {
+        if (node.NodeKind == NavigatorNodeKind.Folder)
+        {
+            RenameNavigatorFolder(node);
+            return;
+        }
+        if (BlockReadOnlyMutation("rename an item"))
+            return;
+        ActiveTab = NavigatorTab;
+        SelectedNavigatorNode = node;
+        SelectNodeRequested?.Invoke(node);
+        switch (node.NodeKind)
+        {
+            case NavigatorNodeKind.SolutionRoot: Inspector.RequestFocusSolutionName(); break;
+            case NavigatorNodeKind.ProjectFolder: Inspector.RequestFocusProjectName(); break;
+            case NavigatorNodeKind.ImageAssetLeaf: Inspector.RequestFocusImageAssetName(); break;
+            case NavigatorNodeKind.ResourceFileLeaf: Inspector.RequestFocusProjectResourceName(); break;
+            default: Inspector.RequestFocusName(); break;
+        }
+    }
+
+    [RelayCommand]
+    private void RenameSolution(NavigatorNodeViewModel? node) => RenameNavigatorItem(node ?? NavigatorNodes.First());
+
+    [RelayCommand]
+    private void RenameProject(NavigatorNodeViewModel node) => RenameNavigatorItem(node);
+
+    [RelayCommand]
+    private void RenameImageAsset(NavigatorNodeViewModel node) => RenameNavigatorItem(node);
+
+    [RelayCommand]
+    private void RenameProjectResource(NavigatorNodeViewModel node) => RenameNavigatorItem(node);
+
+    /// <summary>
+    /// Removes the source file of <paramref name="node"/> (a folder node deletes the folder); the
+    /// rejection checks run before the undo push, so a rejected delete changes nothing.
+    /// </summary>
+    public void DeleteNavigatorItem(NavigatorNodeViewModel node)
+    {
+        if (node.NodeKind == NavigatorNodeKind.Folder)
+        {
+            DeleteNavigatorFolder(node);
+            return;
+        }
+        if (BlockReadOnlyMutation("delete an item"))
+            return;
+        if (CurrentSolution is null || node.SourceFile is not { } sourceFile)
+            return;
+        var project = node.Project ?? FindProjectContainingSource(sourceFile);
+        if (project is not null && RejectReferencedMobilePageRemoval(sourceFile, project))
+            return;
+        if (RejectFolderDeleteContainingDefaultWebPage(sourceFile.Folder, project, [sourceFile]))
+            return;
+        SelectedNavigatorNode = null;
+        UndoRemoveSourceFile(sourceFile, project);
+        _undoManager.Push(new RemoveItemAction(this, sourceFile, project));
+        NotifyUndoRedoAvailabilityChanged();
+    }
+
+    /// <summary>
+    /// Adds a copy of the source file of <paramref name="node"/> beside it under the next free
+    /// name, with its type declaration renamed, and selects it for a name edit.
+    /// </summary>
+    public void DuplicateNavigatorItem(NavigatorNodeViewModel node)
+    {
+        if (BlockReadOnlyMutation("duplicate an item"))
+            return;
+        if (CurrentSolution is null || node.SourceFile is not { } original)
+            return;
+        var project = node.Project ?? FindProjectContainingSource(original);
+        var sources = SourcesOf(project);
+        if (sources is null)
+            return;
+        var name = GenerateUniqueName(original.Name + "Copy", sources);
+        var copy = new SourceFile
+        {
+            Name = original.Name,
+            Namespace = original.Namespace,
+            Kind = original.Kind,
+            BuildScope = original.BuildScope,
+            Folder = original.Folder,
+            ParentModule = original.ParentModule,
+            ParentModuleId = original.ParentModuleId,
+            Code = original.Code,
+            Layout = original.Layout,
+            Notes = original.Notes.ToList(),
+            InspectorBehaviour = original.InspectorBehaviour.ToList(),
+            AvailableInDesigner = original.AvailableInDesigner,
+            DesignerDefaultWidth = original.DesignerDefaultWidth,
+            DesignerDefaultHeight = original.DesignerDefaultHeight,
+        };
+        RenameSourceDeclaration(copy, name);
+        copy.IsDirty = true;
+        sources.Add(copy);
+        SubscribeToSourceFile(copy);
+        _structureDirty = true;
+        RebuildNavigator(preserveExpansion: true);
+        UpdateDirtyState();
+        SelectAndEditNewNode(copy);
+        _undoManager.Push(new AddItemAction(this, copy, project!));
+        NotifySourceChanged();
+        RefreshOpenAppStartupChoicesForSource(copy, project);
+    }
+
+    // ---- Inspector rename callbacks (live edit, then commit as one undo step) ------------
+
+    /// <summary>A live name edit of a source: false rejects the name (read-only, invalid or taken).</summary>
+    private bool OnInspectorSourceNameEdited(SourceFile sourceFile, string oldName, string newName)
+    {
+        if (BlockReadOnlyMutation("rename an item"))
+            return false;
+        if (!SourceFileNameRules.IsValidSourceItemName(newName) ||
+            SourceFileNameRules.ConflictsWithBuiltInType(sourceFile, newName))
+            return false;
+        var project = FindProjectContainingSource(sourceFile);
+        var siblings = project is null
+            ? CurrentSolution?.SharedCode ?? Enumerable.Empty<SourceFile>()
+            : CurrentSolution!.SharedCode.Concat(project.Sources);
+        return !SourceFileNameRules.ContainsName(siblings, newName, sourceFile);
+    }
+
+    private void OnInspectorRenameCommitted(SourceFile sourceFile, string oldName, string newName)
+    {
+        if (!_undoManager.IsUndoRedoInProgress)
+            _undoManager.Push(new RenameItemAction(this, sourceFile, oldName, newName));
+        _structureDirty = true;
+        UpdateDirtyState();
+        NotifyUndoRedoAvailabilityChanged();
+    }
+
+    private bool OnInspectorSolutionNameEdited(string oldName, string newName) =>
+        !BlockReadOnlyMutation("rename the solution");
+
+    private void OnInspectorSolutionNameChanged()
+    {
+        _structureDirty = true;
+        UpdateDirtyState();
+        UpdateWindowTitle();
+    }
+
+    private void OnInspectorSolutionRenameCommitted(string oldName, string newName) => OnInspectorSolutionNameChanged();
+
+    /// <summary>A project name must be a valid name that no other project of the solution has.</summary>
+    private bool OnInspectorProjectNameEdited(TelsarenProject project, string oldName, string newName)
+    {
+        if (BlockReadOnlyMutation("rename a project") || CurrentSolution is null)
+            return false;
+        return SourceFileNameRules.IsValidSourceItemName(newName) &&
+               !CurrentSolution.Projects.Any(other => !ReferenceEquals(other, project) &&
+                   other.Name.Equals(newName, StringComparison.OrdinalIgnoreCase));
+    }
+
+    private bool OnInspectorFolderNameEdited(string oldPath, string newPath, TelsarenProject? project) =>
+        ApplyFolderRename(oldPath, newPath, project);
+
+    private void OnInspectorFolderRenameCommitted(string oldPath, string newPath, TelsarenProject? project)
+    {
+        _undoManager.Push(new RenameFolderAction(this, oldPath, newPath, project!));
+        NotifyUndoRedoAvailabilityChanged();
+    }
+
+    private bool OnInspectorImageAssetNameEdited(TelsarenProject project, string oldPath, string newPath) =>
+        !BlockReadOnlyMutation("rename an image asset") && ApplyImageAssetRename(project, oldPath, newPath);
+
+    private void OnInspectorImageAssetRenameCommitted(TelsarenProject project, string oldPath, string newPath)
+    {
+        _undoManager.Push(new RenameImageAssetAction(this, project, oldPath, newPath));
+        NotifyUndoRedoAvailabilityChanged();
+    }
+
+    private bool OnInspectorProjectResourceNameEdited(TelsarenProject project, string oldPath, string newPath) =>
+        !BlockReadOnlyMutation("rename a resource") && ApplyProjectResourceRename(project, oldPath, newPath);
+
+    private void OnInspectorProjectResourceRenameCommitted(TelsarenProject project, string oldPath, string newPath)
+    {
+        _undoManager.Push(new RenameProjectResourceAction(this, project, oldPath, newPath));
+        NotifyUndoRedoAvailabilityChanged();
+    }
+
+    // ---- Members the undo actions call ---------------------------------------------------
+
+    /// <summary>Gives <paramref name="sourceFile"/> <paramref name="name"/>, its type declaration included, and updates its node and tabs.</summary>
+    internal void ApplyItemRename(SourceFile sourceFile, string name)
+    {
+        RenameSourceDeclaration(sourceFile, name);
+        sourceFile.IsDirty = true;
+        foreach (var root in NavigatorNodes)
+        {
+            var node = FindNodeBySourceFile(root, sourceFile);
+            if (node is null)
+                continue;
+            node.Name = name;
+            RepositionRenamedNavigatorNode(root, node);
+            break;
+        }
+        foreach (var tab in OpenTabs.OfType<ItemTabViewModel>())
+            tab.NotifyTabHeaderChanged();
+        _structureDirty = true;
+        UpdateDirtyState();
+        NotifySourceChanged();
+        RefreshOpenAppStartupChoicesForSource(sourceFile, FindProjectContainingSource(sourceFile));
+        UpdateWindowTitle();
+    }
+
+    /// <summary>Sets the name of <paramref name="sourceFile"/> and the type name in its declaration line.</summary>
+    private static void RenameSourceDeclaration(SourceFile sourceFile, string name)
+    {
+        var parsed = ItemRenameParser.Parse(sourceFile.Code);
+        if (parsed is not null && !string.IsNullOrEmpty(parsed.TypeName))
+        {
+            parsed.TypeDeclarationLine = Regex.Replace(
+                parsed.TypeDeclarationLine,
+                $@"\b{Regex.Escape(parsed.TypeName)}\b",
+                name.Replace("$", "$$"),
+                RegexOptions.None,
+                TimeSpan.FromSeconds(1));
+            parsed.TypeName = name;
+            sourceFile.Code = ItemRenameParser.Reassemble(parsed);
+        }
+        sourceFile.Name = name;
+    }
+
+    /// <summary>Puts each snapshot's layout back on its source file.</summary>
+    internal void ApplySourceLayouts(IEnumerable<SourceLayoutSnapshot> layouts)
+    {
+        var changed = false;
+        foreach (var snapshot in layouts)
+        {
+            if (string.Equals(snapshot.SourceFile.Layout, snapshot.Layout, StringComparison.Ordinal))
+                continue;
+            snapshot.SourceFile.Layout = snapshot.Layout;
+            snapshot.SourceFile.IsDirty = true;
+            changed = true;
+        }
+        if (changed)
+            UpdateDirtyState();
+    }
+
+    /// <summary>Moves the image asset at <paramref name="oldPath"/> to <paramref name="newPath"/>; false when there is none or the new path is taken.</summary>
+    internal bool ApplyImageAssetRename(TelsarenProject? project, string oldPath, string newPath)
+    {
+        var assets = project?.ImageAssets ?? CurrentSolution?.SharedImageAssets;
+        var asset = assets?.FirstOrDefault(candidate => candidate.LogicalPath.Equals(oldPath, StringComparison.OrdinalIgnoreCase));
+        if (assets is null || asset is null)
+            return false;
+        if (!oldPath.Equals(newPath, StringComparison.OrdinalIgnoreCase) &&
+            assets.Any(candidate => candidate.LogicalPath.Equals(newPath, StringComparison.OrdinalIgnoreCase)))
+            return false;
+        asset.LogicalPath = newPath;
+        _structureDirty = true;
+        RebuildNavigator(preserveSelection: true);
+        UpdateDirtyState();
+        return true;
+    }
+
+    /// <summary>Moves the resource file at <paramref name="oldPath"/> to <paramref name="newPath"/>; false when there is none or the new path is taken.</summary>
+    internal bool ApplyProjectResourceRename(TelsarenProject? project, string oldPath, string newPath)
+    {
+        var resources = project?.ResourceFiles ?? CurrentSolution?.SharedResourceFiles;
+        var resource = resources?.FirstOrDefault(candidate => candidate.RelativePath.Equals(oldPath, StringComparison.OrdinalIgnoreCase));
+        if (resources is null || resource is null)
+            return false;
+        if (!oldPath.Equals(newPath, StringComparison.OrdinalIgnoreCase) &&
+            resources.Any(candidate => candidate.RelativePath.Equals(newPath, StringComparison.OrdinalIgnoreCase)))
+            return false;
+        resource.RelativePath = newPath;
+        _structureDirty = true;
+        RebuildNavigator(preserveSelection: true);
+        UpdateDirtyState();
+        return true;
+    }
+
+    /// <summary>Puts <paramref name="sourceFile"/> (back) into its project, or the shared code when <paramref name="project"/> is null.</summary>
+    internal void UndoAddSourceFile(SourceFile sourceFile, TelsarenProject? project)
+    {
+        var sources = SourcesOf(project);
+        if (sources is null)
+            return;
+        if (!sources.Contains(sourceFile))
+            sources.Add(sourceFile);
+        SubscribeToSourceFile(sourceFile);
+        _structureDirty = true;
+        RebuildNavigator(preserveExpansion: true);
+        UpdateDirtyState();
+        SelectAndEditNewNode(sourceFile);
+        NotifySourceChanged();
+        RefreshOpenAppStartupChoicesForSource(sourceFile, project);
+    }
+
+    /// <summary>Takes <paramref name="sourceFile"/> out of its project (or the shared code), closing its tab first.</summary>
+    internal void UndoRemoveSourceFile(SourceFile sourceFile, TelsarenProject? project)
+    {
+        var sources = SourcesOf(project);
+        if (sources is null)
+            return;
+        var tab = OpenTabs.OfType<ItemTabViewModel>().FirstOrDefault(candidate => ReferenceEquals(candidate.SourceFile, sourceFile));
+        if (tab is not null)
+            CloseNonScriptTab(tab);
+        sourceFile.PropertyChanged -= OnSourceFileDirtyChanged;
+        sources.Remove(sourceFile);
+        if (SelectedNavigatorNode?.SourceFile == sourceFile)
+            SelectedNavigatorNode = null;
+        _structureDirty = true;
+        RebuildNavigator(preserveSelection: true);
+        UpdateDirtyState();
+        NotifySourceChanged();
+        RefreshOpenAppStartupChoicesForSource(sourceFile, project);
+    }
+
+    /// <summary>Puts files a folder delete removed back, each in the folder it had then.</summary>
+    internal void UndoRestoreFiles(List<(SourceFile Source, string OldFolder)> files, TelsarenProject? project)
+    {
+        var sources = SourcesOf(project);
+        if (sources is null)
+            return;
+        foreach (var (source, oldFolder) in files)
+        {
+            source.Folder = oldFolder;
+            if (!sources.Contains(source))
+                sources.Add(source);
+            SubscribeToSourceFile(source);
+        }
+        _structureDirty = true;
+        UpdateDirtyState();
+        NotifySourceChanged();
+    }
+
+    /// <summary>Lists <paramref name="folderPath"/> as an empty folder unless a file already sits in or under it.</summary>
+    internal void EnsureFolderExists(string folderPath, TelsarenProject? project)
+    {
+        if (string.IsNullOrEmpty(folderPath))
+            return;
+        var sources = SourcesOf(project);
+        if (sources is not null && sources.Any(source =>
+                string.Equals(source.Folder, folderPath, StringComparison.OrdinalIgnoreCase) ||
+                FolderHelper.IsDescendantOf(source.Folder, folderPath)))
+            return;
+        var emptyFolders = GetEmptyFolderList(project);
+        if (!emptyFolders.Contains(folderPath, StringComparer.OrdinalIgnoreCase))
+            emptyFolders.Add(folderPath);
+        _structureDirty = true;
+    }
+
+    /// <summary>Moves <paramref name="sourceFile"/> from one project's sources to another's (null = the shared code).</summary>
+    internal void MoveSourceFile(SourceFile sourceFile, TelsarenProject? fromProject, TelsarenProject? toProject)
+    {
+        if (BlockReadOnlyMutation("move an item"))
+            return;
+        SourcesOf(fromProject)?.Remove(sourceFile);
+        var target = SourcesOf(toProject);
+        if (target is not null && !target.Contains(sourceFile))
+            target.Add(sourceFile);
+        sourceFile.IsDirty = true;
+        foreach (var tab in OpenTabs.OfType<ItemTabViewModel>().Where(tab => ReferenceEquals(tab.SourceFile, sourceFile)))
+            tab.SetProject(toProject);
+        _structureDirty = true;
+        RebuildNavigator(preserveSelection: true);
+        UpdateDirtyState();
+        NotifySourceChanged();
+        RefreshOpenAppStartupChoicesForSource(sourceFile, fromProject);
+        RefreshOpenAppStartupChoicesForSource(sourceFile, toProject);
+    }
+
+    /// <summary>Refreshes the default web page choices of the open tabs of <paramref name="project"/>.</summary>
+    private void RefreshOpenAppDefaultWebPageTabs(TelsarenProject? project)
+    {
+        foreach (var tab in OpenTabs.OfType<ItemTabViewModel>().Where(tab => project is null || ReferenceEquals(tab.Project, project)))
+            tab.RefreshDefaultWebPageChoices();
+    }
+
+    /// <summary>A source was added, removed or renamed: the page choices of its project's open tabs follow.</summary>
+    private void RefreshOpenAppStartupChoicesForSource(SourceFile? sourceFile, TelsarenProject? project)
+    {
+        if (sourceFile is null || project is null)
+            return;
+        RefreshOpenAppDefaultWebPageTabs(project);
+    }
+
+    /// <summary>
+    /// The default web page of a project cannot be deleted: true (with a status message) when
+    /// <paramref name="removed"/> holds it.
+    /// </summary>
+    private bool RejectFolderDeleteContainingDefaultWebPage(string folderPath, TelsarenProject? project, IEnumerable<SourceFile> removed)
+    {
+        var defaultPage = project?.BuildSettings.DefaultWebPage;
+        if (string.IsNullOrEmpty(defaultPage) ||
+            !removed.Any(source => source.Name.Equals(defaultPage, StringComparison.OrdinalIgnoreCase)))
+            return false;
+        StatusText = string.IsNullOrEmpty(folderPath)
+            ? $"'{defaultPage}' is the default web page and cannot be deleted."
+            : $"The folder '{folderPath}' holds the default web page '{defaultPage}' and cannot be deleted.";
+        return true;
+    }
+
+    /// <summary>Undoable removal of a source file: the counterpart of <see cref="AddItemAction"/>.</summary>
+    private sealed class RemoveItemAction(MainWindowViewModel vm, SourceFile sourceFile, TelsarenProject? project) : IUndoAction
+    {
+        public void Undo() => vm.UndoAddSourceFile(sourceFile, project);
+
+        public void Redo() => vm.UndoRemoveSourceFile(sourceFile, project);
+    }
+}
