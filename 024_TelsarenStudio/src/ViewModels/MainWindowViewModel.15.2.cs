@@ -86,9 +86,15 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
     /// <summary>Navigate to a member by file + name, for designer context menus.</summary>
     internal void NavigateToMember(string fileName, string? memberName, MemberKind? memberKind, int? sourceLine = null)
     {
-        NavigateToFile(fileName, sourceLine);
+        // The place being left goes into the history before the jump, the member reached after it.
+        RecordNavigation(CreateNavigationEntry());
+        var wasNavigating = _navigationHistory.IsNavigating;
+        _navigationHistory.IsNavigating = true;
+        try { NavigateToFile(fileName, sourceLine); }
+        finally { _navigationHistory.IsNavigating = wasNavigating; }
         var tab = FindOpenItemTab(fileName);
         if (tab == null) return;
+        RecordNavigation(new NavigationLocation(GetSourceNavigationKey(tab.SourceFile), memberKind, memberName));
         ShowCodeViewForCodeEditing(tab);
         // The line may already have been selected inside NavigateToFile. Selecting it again
         // decides whether to fall back to the member name, or to the first member when no name is

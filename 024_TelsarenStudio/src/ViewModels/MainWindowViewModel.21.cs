@@ -69,38 +69,34 @@ public partial class MainWindowViewModel
         }
     }
 
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanNavigateBack))]
     private void NavigateBack()
     {
-        if (_backStack.Count == 0)
-            return;
-
-        // The target is popped before the current position is pushed onto the forward stack, so
-        // Forward can return here. An empty back stack does nothing.
-        var entry = _backStack.Pop();
-        _forwardStack.Push(CreateNavigationEntry());
+        // The place being left is recorded first, so Forward can return here. An empty back
+        // history does nothing.
+        RecordNavigation(CreateNavigationEntry());
+        var entry = _navigationHistory.GoBack();
         RefreshNavigationState();
+        if (entry is null)
+            return;
 
         // The flag is raised only for the duration of the jump to the history entry.
-        _isNavigatingHistory = true;
-        NavigateToHistoryEntry(entry);
-        _isNavigatingHistory = false;
+        _navigationHistory.IsNavigating = true;
+        try { NavigateToHistoryEntry(entry); }
+        finally { _navigationHistory.IsNavigating = false; }
     }
 
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanNavigateForward))]
     private void NavigateForward()
     {
-        if (_forwardStack.Count == 0)
+        var entry = _navigationHistory.GoForward();
+        RefreshNavigationState();
+        if (entry is null)
             return;
 
-        var entry = _forwardStack.Pop();
-        // Mirrors NavigateBack: the current position goes onto the back stack before jumping.
-        _backStack.Push(CreateNavigationEntry());
-        RefreshNavigationState();
-
-        _isNavigatingHistory = true;
-        NavigateToHistoryEntry(entry);
-        _isNavigatingHistory = false;
+        _navigationHistory.IsNavigating = true;
+        try { NavigateToHistoryEntry(entry); }
+        finally { _navigationHistory.IsNavigating = false; }
     }
 
     [RelayCommand]

@@ -149,7 +149,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 		RefreshDeferredSourceMetadata();
 		ScheduleBackgroundCompilation(compilerDebounce: null);
 		RefreshNavigatorControlIcons();
-		BeginRefreshGitChangeState(refreshNavigator: true);
+		BeginRefreshGitChangeState(debounce: false);
 	}
 
 	internal void NotifyEditorTextChanged(SourceFile sourceFile)
@@ -214,7 +214,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 		if (_disposed || CurrentSolution is null)
 			return;
 
-		BeginRefreshGitChangeState(refreshNavigator: false);
+		BeginRefreshGitChangeState(debounce: false);
 	}
 
 	internal void NotifyAutomationSourceChanged()
@@ -226,7 +226,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 			flushOpenEdits: false,
 			compilerDebounce: null);
 		RefreshNavigatorControlIcons();
-		BeginRefreshGitChangeState(refreshNavigator: true);
+		BeginRefreshGitChangeState(debounce: false);
 	}
 
 	internal int CompilationPreparationCount { get; private set; }
@@ -867,7 +867,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 			}
 		}
 		ApplyGitChangeSnapshotToNavigator();
-		BeginRefreshGitChangeState(refreshNavigator: true);
+		BeginRefreshGitChangeState(debounce: false);
 		RefreshOpenTabIdentities();
 	}
 

@@ -419,6 +419,78 @@ public partial class MainWindowViewModel
         return true;
     }
 
+    /// <summary>Drops the shown diagnostics of the files keyed by <paramref name="fileKeys"/> (their text changed since).</summary>
+    private void InvalidateDiagnosticsForSources(HashSet<string> fileKeys)
+    {
+        if (fileKeys.Count == 0 || !AnalysisErrors.Any(error => fileKeys.Contains(error.File)))
+            return;
+        ReplaceAnalysisDiagnostics(AnalysisErrors.Where(error => !fileKeys.Contains(error.File)).ToList());
+    }
+
+    /// <summary>Drops the diagnostics of every file whose text in <paramref name="rawSources"/> is not the text they were found in.</summary>
+    private void InvalidateDiagnosticsForChangedSources(IReadOnlyDictionary<string, string> rawSources)
+    {
+        var changed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var (file, diagnosedSource) in _diagnosticRawSourceByFile)
+        {
+            if (!rawSources.TryGetValue(file, out var source) || !string.Equals(source, diagnosedSource, StringComparison.Ordinal))
+                changed.Add(file);
+        }
+        InvalidateDiagnosticsForSources(changed);
+    }
+
+    // ---- Navigation history (back/forward through NavigationHistoryService) -----------------
+
+    private bool CanNavigateBack => _navigationHistory.CanGoBack;
+
+    private bool CanNavigateForward => _navigationHistory.CanGoForward;
+
+    /// <summary>Where the editor is now: the active tab's source and its selected member; null away from a source tab.</summary>
+    private NavigationLocation? CreateNavigationEntry()
+    {
+        if (ActiveTab is not ItemTabViewModel tab)
+            return null;
+        var member = tab.SelectedMemberNode?.MemberInfo;
+        return new NavigationLocation(GetSourceNavigationKey(tab.SourceFile), member?.Kind, member?.Name);
+    }
+
+    /// <summary>Adds <paramref name="location"/> to the history, unless a history step or undo/redo is replaying.</summary>
+    private void RecordNavigation(NavigationLocation? location)
+    {
+        if (location is null || _navigationHistory.IsNavigating || _undoManager.IsUndoRedoInProgress)
+            return;
+        _navigationHistory.Record(location);
+        NotifyNavigationChanged();
+    }
+
+    /// <summary>Opens the source of <paramref name="entry"/> and selects its member (or the first member).</summary>
+    private void NavigateToHistoryEntry(NavigationLocation entry)
+    {
+        var tab = FindOpenItemTab(entry.NavigationKey);
+        if (tab is null)
+        {
+            if (FindSourceFile(entry.NavigationKey) is not { } source)
+                return;
+            OpenFile(source);
+            tab = ActiveTab as ItemTabViewModel;
+            if (tab is null)
+                return;
+        }
+        ActiveTab = tab;
+        ShowCodeViewForCodeEditing(tab);
+        if (entry.MemberName is not null)
+            tab.SelectMemberByName(entry.MemberName, entry.MemberKind);
+        tab.RequestEditorFocus();
+    }
+
+    private void RefreshNavigationState()
+    {
+        NavigateBackCommand.NotifyCanExecuteChanged();
+        NavigateForwardCommand.NotifyCanExecuteChanged();
+    }
+
+    private void NotifyNavigationChanged() => RefreshNavigationState();
+
     /// <summary>Undoable removal of a source file: the counterpart of <see cref="AddItemAction"/>.</summary>
     private sealed class RemoveItemAction(MainWindowViewModel vm, SourceFile sourceFile, TelsarenProject? project) : IUndoAction
     {
