@@ -36,38 +36,74 @@ public partial class MainWindowViewModel
     };
 
     [RelayCommand(CanExecute = nameof(CanUndo))]
-    private void Undo()
-    {
-        // Code tabs share a single editor undo manager; designer tabs keep their own history.
-        if (ActiveTab is { CanEdit: true } codeTab)
-        {
-            _editorUndoManager.Undo();
-            return;
-        }
-
-        if (ActiveTab is MobileDesignerTabViewModel mobileTab)
-        {
-            mobileTab.Undo();
-            // Outline shortcut state is refreshed only on the designer path.
-            RefreshMobileOutlineShortcutState();
-        }
-    }
+    private void Undo() => ApplyUndoRedo(redo: false);
 
     [RelayCommand(CanExecute = nameof(CanRedo))]
-    private void Redo()
-    {
-        if (ActiveTab is { CanEdit: true } codeTab)
-        {
-            _editorUndoManager.Redo();
-            return;
-        }
+    private void Redo() => ApplyUndoRedo(redo: true);
 
-        if (ActiveTab is MobileDesignerTabViewModel mobileTab)
+    /// <summary>
+    /// One Undo or Redo step, by the rules of <see cref="CanUndo"/>/<see cref="CanRedo"/>: a script
+    /// or code tab's own document history first unless the last action was solution-wide, a
+    /// pending inspector rename is committed before undo, and otherwise the global history.
+    /// </summary>
+    private void ApplyUndoRedo(bool redo)
+    {
+        if (redo ? !CanRedo : !CanUndo)
+            return;
+        switch (ActiveTab)
         {
-            mobileTab.Redo();
-            RefreshMobileOutlineShortcutState();
+            case IdeScriptTabViewModel script:
+            {
+                var stack = script.Document.UndoStack;
+                var documentCan = redo ? stack.CanRedo : stack.CanUndo;
+                if (documentCan && !(_undoManager.LastActionWasGlobal && CanUseGlobalScriptUndo(script, redo)))
+                {
+                    if (redo) stack.Redo(); else stack.Undo();
+                }
+                else if (redo) _undoManager.RedoGlobal();
+                else _undoManager.UndoGlobal();
+                break;
+            }
+            case LocalisationEditorViewModel localisation:
+                // An invalid draft is dropped first; only then does the global history move.
+                if (!redo && localisation.DiscardInvalidDraft())
+                    break;
+                if (redo) _undoManager.RedoGlobal(); else _undoManager.UndoGlobal();
+                break;
+            case ItemTabViewModel { IsNoteSelected: true }:
+                if (redo) _undoManager.TryRedoSearchReplacement(); else _undoManager.TryUndoSearchReplacement();
+                break;
+            default:
+                if (!redo && Inspector.HasPendingRename)
+                    Inspector.CommitPendingRename();
+                var documentCanApply = redo ? ActiveItemTabCanRedoDocument() : ActiveItemTabCanUndoDocument();
+                if (documentCanApply && !_undoManager.LastActionWasGlobal &&
+                    ActiveTab is ItemTabViewModel { ActiveDocument: { } document })
+                {
+                    if (redo) document.UndoStack.Redo(); else document.UndoStack.Undo();
+                }
+                else if (redo) _undoManager.RedoGlobal();
+                else _undoManager.UndoGlobal();
+                break;
         }
+        NotifyUndoRedoAvailabilityChanged();
     }
+
+    /// <summary>The active code tab's document has an undo step of its own.</summary>
+    private bool ActiveItemTabCanUndoDocument() =>
+        ActiveTab is ItemTabViewModel { IsNoteSelected: false, ActiveDocument.UndoStack.CanUndo: true };
+
+    /// <summary>The active code tab's document has a redo step of its own.</summary>
+    private bool ActiveItemTabCanRedoDocument() =>
+        ActiveTab is ItemTabViewModel { IsNoteSelected: false, ActiveDocument.UndoStack.CanRedo: true };
+
+    /// <summary>
+    /// Whether the global history may step while <paramref name="tab"/> is active: its next
+    /// action is not a script change owned by another tab.
+    /// </summary>
+    private bool CanUseGlobalScriptUndo(IdeScriptTabViewModel tab, bool redo) =>
+        (redo ? _undoManager.NextRedoAction : _undoManager.NextUndoAction) is not ChangeSolutionIdeScriptAction { OwnershipTab: { } owner } ||
+        ReferenceEquals(owner, tab);
 
     [RelayCommand(CanExecute = nameof(CanNavigateBack))]
     private void NavigateBack()
