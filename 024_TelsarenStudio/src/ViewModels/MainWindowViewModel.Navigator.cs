@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -127,6 +128,125 @@ public partial class MainWindowViewModel
         _undoManager.Push(new AddItemAction(this, copy, project!));
         NotifySourceChanged();
         RefreshOpenAppStartupChoicesForSource(copy, project);
+    }
+
+    /// <summary>
+    /// Adds a new empty folder under the selected folder (or at the root of the selected project or
+    /// the shared code) with the next free name, and puts its name in edit.
+    /// </summary>
+    [RelayCommand]
+    private void AddFolder()
+    {
+        if (BlockReadOnlyMutation("add a folder") || CurrentSolution is null)
+            return;
+        var node = SelectedNavigatorNode;
+        var project = node is null ? ActiveProject : node.NodeKind == NavigatorNodeKind.SharedCodeFolder ? null : node.Project;
+        var parent = node?.NodeKind == NavigatorNodeKind.Folder ? node.FolderPath : node?.SourceFile?.Folder ?? "";
+        var emptyFolders = GetEmptyFolderList(project);
+        var taken = new HashSet<string>(
+            (SourcesOf(project) ?? []).SelectMany(source => FolderHelper.GetAncestors(source.Folder).Append(source.Folder)).Concat(emptyFolders),
+            StringComparer.OrdinalIgnoreCase);
+        string Child(string name) => string.IsNullOrEmpty(parent) ? name : parent + "/" + name;
+        var folderName = "NewFolder";
+        for (var i = 2; taken.Contains(Child(folderName)); i++)
+            folderName = "NewFolder" + i;
+        var path = FolderHelper.NormalizePath(Child(folderName));
+        UndoAddFolder(path, project);
+        _undoManager.Push(new CreateFolderAction(this, path, project!));
+        NotifyUndoRedoAvailabilityChanged();
+        if (FindFolderNode(path, project) is { } folderNode)
+            RenameNavigatorFolder(folderNode);
+    }
+
+    /// <summary>The navigator node of the folder <paramref name="folderPath"/> in <paramref name="project"/> (null = the shared code).</summary>
+    private NavigatorNodeViewModel? FindFolderNode(string folderPath, TelsarenProject? project) =>
+        NavigatorNodes.SelectMany(FlattenNavigator).FirstOrDefault(node =>
+            node.NodeKind == NavigatorNodeKind.Folder &&
+            ReferenceEquals(node.Project, project) &&
+            string.Equals(node.FolderPath, folderPath, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>An image asset, or a resource file with an image extension, can be shown in a preview tab.</summary>
+    public static bool CanPreviewImage(NavigatorNodeViewModel? node) =>
+        node is { NodeKind: NavigatorNodeKind.ImageAssetLeaf, ImageAsset: not null } ||
+        node is { NodeKind: NavigatorNodeKind.ResourceFileLeaf, ProjectResourceFile: { } resource } &&
+        SupportedImageExtensions.Contains(Path.GetExtension(resource.RelativePath));
+
+    /// <summary>Opens (or brings forward) the preview tab of the image of <paramref name="node"/>.</summary>
+    [RelayCommand]
+    private void PreviewImage(NavigatorNodeViewModel? node)
+    {
+        if (CurrentSolution is not { } solution || node is null || !CanPreviewImage(node))
+            return;
+        var tab = OpenTabs.OfType<ImagePreviewTabViewModel>().FirstOrDefault(candidate => candidate.Matches(solution, node));
+        if (tab is null)
+        {
+            tab = new ImagePreviewTabViewModel(solution, node);
+            OpenTabs.Add(tab);
+        }
+        ActiveTab = tab;
+    }
+
+    /// <summary>
+    /// Removes <paramref name="project"/> (or the selected node's project) from the solution after
+    /// the confirmation dialog; the application project stays. Undo puts it back where it was.
+    /// </summary>
+    [RelayCommand]
+    private async Task DeleteProject(TelsarenProject? project)
+    {
+        project ??= SelectedNavigatorNode?.Project;
+        if (project is null || CurrentSolution is not { } solution || BlockReadOnlyMutation("delete a project"))
+            return;
+        if (ReferenceEquals(project, ApplicationProject))
+        {
+            StatusText = $"'{project.Name}' is the application project and cannot be deleted.";
+            return;
+        }
+        if (RequestConfirmDeleteProjectDialog is { } confirm && !await confirm(project))
+            return;
+        if (!ReferenceEquals(CurrentSolution, solution) || !solution.Projects.Contains(project))
+            return;
+        var index = solution.Projects.IndexOf(project);
+        UndoRemoveProject(project);
+        _undoManager.Push(new RemoveProjectAction(this, project, index));
+        NotifyUndoRedoAvailabilityChanged();
+        StatusText = $"Project '{project.Name}' deleted.";
+    }
+
+    /// <summary>Puts <paramref name="project"/> (back) into the solution, at <paramref name="index"/> when it is a valid position.</summary>
+    internal void UndoAddProject(TelsarenProject project, int? index = -1)
+    {
+        if (CurrentSolution is not { } solution || solution.Projects.Contains(project))
+            return;
+        if (index is >= 0 && index <= solution.Projects.Count)
+            solution.Projects.Insert(index.Value, project);
+        else
+            solution.Projects.Add(project);
+        foreach (var source in project.Sources)
+            SubscribeToSourceFile(source);
+        _structureDirty = true;
+        RebuildNavigator(preserveExpansion: true);
+        UpdateDirtyState();
+        NotifySourceChanged();
+    }
+
+    /// <summary>Takes <paramref name="project"/> out of the solution, closing the tabs of its sources first.</summary>
+    internal void UndoRemoveProject(TelsarenProject project)
+    {
+        if (CurrentSolution is not { } solution)
+            return;
+        foreach (var tab in OpenTabs.OfType<ItemTabViewModel>().Where(tab => project.Sources.Contains(tab.SourceFile)).ToList())
+            CloseNonScriptTab(tab);
+        foreach (var source in project.Sources)
+            source.PropertyChanged -= OnSourceFileDirtyChanged;
+        solution.Projects.Remove(project);
+        if (ReferenceEquals(ActiveProject, project))
+            ActiveProject = ApplicationProject ?? solution.Projects.FirstOrDefault();
+        if (ReferenceEquals(SelectedNavigatorNode?.Project, project))
+            SelectedNavigatorNode = null;
+        _structureDirty = true;
+        RebuildNavigator(preserveExpansion: true);
+        UpdateDirtyState();
+        NotifySourceChanged();
     }
 
     // ---- Inspector rename callbacks (live edit, then commit as one undo step) ------------
@@ -490,6 +610,22 @@ public partial class MainWindowViewModel
     }
 
     private void NotifyNavigationChanged() => RefreshNavigationState();
+
+    /// <summary>Undoable addition of a project (a new or duplicated one).</summary>
+    private sealed class AddProjectAction(MainWindowViewModel vm, TelsarenProject project, int? index = null) : IUndoAction
+    {
+        public void Undo() => vm.UndoRemoveProject(project);
+
+        public void Redo() => vm.UndoAddProject(project, index ?? -1);
+    }
+
+    /// <summary>Undoable removal of a project: undo puts it back at its old position.</summary>
+    private sealed class RemoveProjectAction(MainWindowViewModel vm, TelsarenProject project, int index) : IUndoAction
+    {
+        public void Undo() => vm.UndoAddProject(project, index);
+
+        public void Redo() => vm.UndoRemoveProject(project);
+    }
 
     /// <summary>Undoable removal of a source file: the counterpart of <see cref="AddItemAction"/>.</summary>
     private sealed class RemoveItemAction(MainWindowViewModel vm, SourceFile sourceFile, TelsarenProject? project) : IUndoAction
