@@ -249,6 +249,58 @@ public partial class MainWindowViewModel
         NotifySourceChanged();
     }
 
+    /// <summary>The project of the selected navigator node, which image asset and theme commands act on.</summary>
+    private TelsarenProject? SelectedImageAssetProject => SelectedNavigatorNode?.Project;
+
+    /// <summary>Opens the tab of the solution's IDE script <paramref name="script"/>, or brings its open tab forward.</summary>
+    internal IdeScriptTabViewModel? OpenSolutionIdeScript(SolutionIdeScript script)
+    {
+        if (CurrentSolution is not { } solution || !solution.IdeScripts.Contains(script))
+            return null;
+        var tab = OpenTabs.OfType<IdeScriptTabViewModel>().FirstOrDefault(candidate => ReferenceEquals(candidate.ScriptDocument.SolutionScript, script));
+        if (tab is null)
+        {
+            tab = new IdeScriptTabViewModel(new IdeScriptDocument(solution, script));
+            OpenTabs.Add(tab);
+        }
+        ActiveTab = tab;
+        return tab;
+    }
+
+    /// <summary>Removes the IDE script <paramref name="script"/> from the solution (its tab closes); undo puts it back.</summary>
+    internal void DeleteSolutionIdeScript(SolutionIdeScript script)
+    {
+        if (BlockReadOnlyMutation("delete an IDE script") || CurrentSolution is not { } solution)
+            return;
+        var index = solution.IdeScripts.IndexOf(script);
+        if (index < 0)
+            return;
+        void Remove()
+        {
+            foreach (var tab in OpenTabs.OfType<IdeScriptTabViewModel>().Where(tab => ReferenceEquals(tab.ScriptDocument.SolutionScript, script)).ToList())
+            {
+                OpenTabs.Remove(tab);
+                if (ReferenceEquals(ActiveTab, tab))
+                    ActiveTab = NavigatorTab;
+            }
+            solution.IdeScripts.Remove(script);
+            _structureDirty = true;
+            RebuildNavigator(preserveExpansion: true);
+            UpdateDirtyState();
+        }
+        void Restore()
+        {
+            if (!solution.IdeScripts.Contains(script))
+                solution.IdeScripts.Insert(Math.Min(index, solution.IdeScripts.Count), script);
+            _structureDirty = true;
+            RebuildNavigator(preserveExpansion: true);
+            UpdateDirtyState();
+        }
+        Remove();
+        _undoManager.Push(new ChangeSolutionIdeScriptAction(Restore, Remove));
+        NotifyUndoRedoAvailabilityChanged();
+    }
+
     // ---- Inspector rename callbacks (live edit, then commit as one undo step) ------------
 
     /// <summary>A live name edit of a source: false rejects the name (read-only, invalid or taken).</summary>
