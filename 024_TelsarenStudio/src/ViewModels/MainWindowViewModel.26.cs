@@ -70,9 +70,9 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         ObservableCollection<SourceFile> Collection,
         TelsarenProject? Project,
         string? FolderPath,
-        string? ParentModule,
-        string? ParentModuleId,
-        string? Namespace,
+        string? ParentModule = null,
+        string? ParentModuleId = null,
+        string? Namespace = null,
         SourceBuildScope BuildScope = default);
 
     public record PragmaEntry(

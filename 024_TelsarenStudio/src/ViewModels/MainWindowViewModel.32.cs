@@ -15,8 +15,8 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 {
     private async Task RunTestsAsync(
         IReadOnlyList<TelsarenProject> projects,
-        IReadOnlyDictionary<string, IReadOnlyList<string>>? selections,
-        bool debug)
+        IReadOnlyDictionary<string, IReadOnlyList<string>>? selections = null,
+        bool debug = false)
     {
         if (!FlushApplicationThemeEdits())
         {

@@ -55,7 +55,7 @@ namespace Telsaren.Studio.ViewModels
 
             // The state is refreshed before reading the author identity and signing preference, so
             // the dialog is built from current repository state.
-            var openingDiskState = await RefreshSolutionDiskStateAsync(showExistingNotification: true);
+            var openingDiskState = await RefreshSolutionDiskStateAsync(showNotification: true);
             await RefreshGitRepositoryStateAsync().ConfigureAwait(true);
             {
                 var unavailableReason = openingDiskState is null || !openingDiskState.IsUnchanged
@@ -118,7 +118,7 @@ namespace Telsaren.Studio.ViewModels
             try
             {
                 var confirmationDiskState = await RefreshSolutionDiskStateAsync(
-                    showExistingNotification: true,
+                    showNotification: true,
                     cancellationToken).ConfigureAwait(true);
                 await RefreshGitRepositoryStateAsync().ConfigureAwait(true);
                 {
@@ -220,7 +220,7 @@ namespace Telsaren.Studio.ViewModels
                 // From this point the service may already have changed the repository. These
                 // refreshes therefore use CancellationToken.None, so the disk and Git state always
                 // catch up even if this run was cancelled.
-                await RefreshSolutionDiskStateAsync(showExistingNotification: true, CancellationToken.None).ConfigureAwait(true);
+                await RefreshSolutionDiskStateAsync(showNotification: true, CancellationToken.None).ConfigureAwait(true);
                 // Cached change data describes the repository as it was before setup. It is
                 // cleared before the state refresh so the new HEAD is read fresh.
                 _gitChangeTracker.InvalidateCaches();
@@ -242,7 +242,7 @@ namespace Telsaren.Studio.ViewModels
             {
                 StatusText = "Could not set up the Git repository";
                 WriteTerminalError?.Invoke("Git repository setup failed: " + ex.Message + "\n");
-                await RefreshSolutionDiskStateAsync(showExistingNotification: true, CancellationToken.None).ConfigureAwait(true);
+                await RefreshSolutionDiskStateAsync(showNotification: true, CancellationToken.None).ConfigureAwait(true);
                 await RefreshGitRepositoryStateAsync().ConfigureAwait(true);
                 return;
             }
@@ -311,7 +311,7 @@ namespace Telsaren.Studio.ViewModels
 
             // Opening check: the disk state is compared first, then the usual rules are applied
             // against the refreshed Git state.
-            var openingDiskState = await RefreshSolutionDiskStateAsync(showExistingNotification: true);
+            var openingDiskState = await RefreshSolutionDiskStateAsync(showNotification: true);
             await RefreshGitRepositoryStateAsync().ConfigureAwait(true);
             {
                 var unavailableReason = openingDiskState is null || !openingDiskState.IsUnchanged
@@ -353,7 +353,7 @@ namespace Telsaren.Studio.ViewModels
             try
             {
                 var confirmationDiskState = await RefreshSolutionDiskStateAsync(
-                    showExistingNotification: true,
+                    showNotification: true,
                     cancellationToken).ConfigureAwait(true);
                 if (confirmationDiskState is null || !confirmationDiskState.IsUnchanged)
                 {
@@ -414,7 +414,7 @@ namespace Telsaren.Studio.ViewModels
                     output?.Invoke(result.DiagnosticDetail.TrimEnd() + Environment.NewLine);
                 }
 
-                await RefreshSolutionDiskStateAsync(showExistingNotification: true, CancellationToken.None)
+                await RefreshSolutionDiskStateAsync(showNotification: true, CancellationToken.None)
                     .ConfigureAwait(true);
                 await RefreshGitRepositoryStateAsync().ConfigureAwait(true);
                 await WaitForGitChangeStateAsync().ConfigureAwait(true);
@@ -436,7 +436,7 @@ namespace Telsaren.Studio.ViewModels
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {
                 StatusText = "Git branch creation cancelled";
-                await RefreshSolutionDiskStateAsync(showExistingNotification: true, CancellationToken.None)
+                await RefreshSolutionDiskStateAsync(showNotification: true, CancellationToken.None)
                     .ConfigureAwait(true);
                 await RefreshGitRepositoryStateAsync().ConfigureAwait(true);
                 return;
@@ -445,7 +445,7 @@ namespace Telsaren.Studio.ViewModels
             {
                 StatusText = "Could not create the Git branch";
                 WriteTerminalError?.Invoke("Git branch creation failed: " + ex.Message + "\n");
-                await RefreshSolutionDiskStateAsync(showExistingNotification: true, CancellationToken.None)
+                await RefreshSolutionDiskStateAsync(showNotification: true, CancellationToken.None)
                     .ConfigureAwait(true);
                 await RefreshGitRepositoryStateAsync().ConfigureAwait(true);
                 return;
