@@ -419,15 +419,13 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 	[RelayCommand]
 	private void ToggleLeftSidebar()
 	{
-		if (_shell is not null)
-			_shell.IsLeftPanelOpen = !_shell.IsLeftPanelOpen;
+		IsLeftSidebarVisible = !IsLeftSidebarVisible;
 	}
 
 	[RelayCommand]
 	private void ToggleBottomPanel()
 	{
-		if (_shell is not null)
-			_shell.IsBottomPanelOpen = !_shell.IsBottomPanelOpen;
+		IsBottomPanelCollapsed = !IsBottomPanelCollapsed;
 	}
 
 	[RelayCommand]
