@@ -611,6 +611,72 @@ public partial class MainWindowViewModel
         InvalidateDiagnosticsForSources(changed);
     }
 
+    // ---- Editor tabs -------------------------------------------------------------------------
+
+    /// <summary>Raised whenever another tab becomes the active one.</summary>
+    public event Action? ActiveTabChanged;
+
+    partial void OnActiveTabChanged(object? value) => ActiveTabChanged?.Invoke();
+
+    /// <summary>
+    /// Closes <paramref name="tab"/>: an IDE script tab after its close confirmation, any other
+    /// tab as one undoable step (undo reopens it where it was). The navigator tab stays.
+    /// </summary>
+    [RelayCommand]
+    private async Task CloseTab(object? tab)
+    {
+        if (tab is null or NavigatorTabViewModel)
+            return;
+        var index = OpenTabs.IndexOf(tab);
+        if (index < 0)
+            return;
+        if (tab is IdeScriptTabViewModel script)
+        {
+            if (RequestCloseIdeScriptTab is { } confirm && !await confirm(script))
+                return;
+            index = OpenTabs.IndexOf(script);
+            if (index < 0)
+                return;
+            OpenTabs.RemoveAt(index);
+            if (ReferenceEquals(ActiveTab, script))
+                ActiveTab = OpenTabs.Count > 0 ? OpenTabs[Math.Max(index - 1, 0)] : NavigatorTab;
+            return;
+        }
+        var previous = ActiveTab ?? NavigatorTab;
+        CloseNonScriptTab(tab);
+        if (tab is ItemTabViewModel)
+            _undoManager.Push(new CloseTabAction(this, tab, index, previous));
+        NotifyUndoRedoAvailabilityChanged();
+    }
+
+    /// <summary>Some other tab than <paramref name="tab"/> (and the navigator) is open.</summary>
+    public bool CanCloseAllOtherTabs(object? tab) =>
+        OpenTabs.Any(candidate => !ReferenceEquals(candidate, tab) && candidate is not NavigatorTabViewModel);
+
+    [RelayCommand]
+    private async Task CloseAllOtherTabs(object? tab)
+    {
+        foreach (var other in OpenTabs.Where(candidate => !ReferenceEquals(candidate, tab) && candidate is not NavigatorTabViewModel).ToList())
+            await CloseTab(other);
+        if (tab is not null && OpenTabs.Contains(tab))
+            ActiveTab = tab;
+    }
+
+    /// <summary>
+    /// Moves <paramref name="tab"/> so that it stands before the tab now at
+    /// <paramref name="insertionIndex"/> (the strip's drop position); the first slot stays put.
+    /// </summary>
+    public void MoveOpenTab(object tab, int insertionIndex)
+    {
+        var from = OpenTabs.IndexOf(tab);
+        if (from <= 0)
+            return;
+        var to = insertionIndex > from ? insertionIndex - 1 : insertionIndex;
+        to = Math.Clamp(to, 1, OpenTabs.Count - 1);
+        if (to != from)
+            OpenTabs.Move(from, to);
+    }
+
     // ---- Navigation history (back/forward through NavigationHistoryService) -----------------
 
     private bool CanNavigateBack => _navigationHistory.CanGoBack;
