@@ -60,4 +60,21 @@ public partial class ControlInspectorView
         "bottom" => 2,
         _ => 0,
     };
+
+    // The placeholder a numeric box shows when the selected controls hold different values
+    // (ControlInspectorView.6.cs: "the box is empty with a \"Mixed\" placeholder").
+    private const string TimePickerMixedText = "Mixed";
+
+    // The range rows' text boxes by property name, so a range edit can refresh its sibling rows
+    // without a rebuild (ControlInspectorView.6.cs sets and reads it).
+    private readonly Dictionary<string, Avalonia.Controls.TextBox> _liveTextBoxes = new(StringComparer.Ordinal);
+
+    // The multi-selection form of SetLiveRangeText: one shared value is shown, differing values
+    // leave the box empty with the Mixed placeholder (as the range row's own commit does).
+    private void SetLiveRangeText(string propertyName, IReadOnlyList<double> values)
+    {
+        if (!_liveTextBoxes.TryGetValue(propertyName, out var box)) return;
+        box.Text = values.Count == 1 ? FormatInspectorDouble(values[0]) : "";
+        box.PlaceholderText = values.Count > 1 ? TimePickerMixedText : null;
+    }
 }
