@@ -499,7 +499,6 @@ public sealed class MobileSetupWindow : Window
             Services.MobileReadinessState.Checking => "Checking…",
             Services.MobileReadinessState.Blocked => "Action needed",
             Services.MobileReadinessState.Cancelled => "Check cancelled",
-            Services.MobileReadinessState.Blocked => "Could not check",
             _ => "Not checked yet"
         };
         var panel = new StackPanel { Spacing = 10 };
