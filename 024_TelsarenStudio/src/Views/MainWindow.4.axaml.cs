@@ -98,10 +98,10 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
         // These terminal events use +=, so each pass that gets past the guard adds another
         // subscriber and text is written once per subscriber. The callbacks assigned with =
         // further down are replaced instead, so the last wiring wins.
-        vm.TerminalOutputWriteRequested += text => _terminal.WriteOutput(text);
-        vm.TerminalErrorWriteRequested += text => _terminal.WriteError(text);
-        vm.TerminalOperatingSystemMessageWriteRequested += text => _terminal.WriteOperatingSystemMessage(text);
-        vm.TerminalOutputClearRequested += () => _terminal.Clear();
+        vm.WriteTerminalOutput += text => _terminal.WriteOutput(text);
+        vm.WriteTerminalError += text => _terminal.WriteError(text);
+        vm.WriteTerminalOperatingSystemMessage += text => _terminal.WriteOperatingSystemMessage(text);
+        vm.ClearTerminal += () => _terminal.Clear();
         vm.RequestInputLine = ct => _terminal.ReadLineAsync(ct);
         // Every dialog below is owned by this MainWindow, not by the window parameter. That holds
         // even when window is a different window.
@@ -117,7 +117,7 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
             var dialog = new MultipleFieldsDialog(tryInsert);
             await dialog.ShowDialog(this);
         };
-        vm.AddProjectDialogRequested = async request =>
+        vm.RequestAddProjectDialog = async request =>
         {
             var dialog = new AddProjectDialog(request);
             await dialog.ShowDialog(this);
@@ -127,15 +127,15 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
                 dialog.SelectedType,
                 dialog.SelectedApplicationProjectId);
         };
-        vm.InspectorBehaviourDialogRequested = async (typeName, designerDefaults, candidates, current) =>
+        vm.RequestInspectorBehaviourDialog = async (typeName, designerDefaults, candidates, current) =>
         {
             var dialog = new InspectorBehaviourDialog(typeName, candidates, current, designerDefaults);
             await dialog.ShowDialog(this);
             return dialog.Result;
         };
-        vm.NewApplicationThemeDialogRequested = request =>
+        vm.RequestNewApplicationThemeDialog = request =>
             new NewApplicationThemeDialog(request).ShowDialog<ApplicationThemeCreationOptions>(this);
-        vm.ThemeEditorRequested = project => ThemeEditorView.ImportAsync(this, vm, project);
+        vm.RequestImportApplicationTheme = project => ThemeEditorView.ImportAsync(this, vm, project);
         vm.ThemeImportErrorRequested = message => App.ShowOpenErrorAsync(message, this);
         vm.RequestPluginVersionSwitch = options =>
             new PluginVersionSwitchWindow(options).ShowDialog<PluginVersionSwitchOption>(this);
@@ -152,7 +152,7 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
             // declined.
             return choice == PluginImportChoice.Primary;
         };
-        vm.PluginLibraryMessageRequested = async (message, details, options) =>
+        vm.RequestPluginNotice = async (message, details, options) =>
         {
             var choice = await new PluginDecisionWindow(
                     "Plugin Library",
@@ -165,7 +165,7 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
             if (choice == PluginImportChoice.Secondary)
                 await PluginVersionSwitchWindow.OfferAsync(this, vm, options);
         };
-        vm.ProjectRemovalConfirmationRequested = async project =>
+        vm.RequestConfirmDeleteProjectDialog = async project =>
         {
             // Removal only detaches the project when the workbench is workspace-only and has no
             // workspace file path. Otherwise the wording and action are about moving the project
@@ -211,12 +211,12 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
             var window = new MobileSetupWindow(vm);
             await window.ShowDialog(this);
         };
-        vm.MobileEnvironmentSetupWithReportRequested = async report =>
+        vm.RequestOpenMobileExportSetup = async report =>
         {
             var window = new MobileSetupWindow(vm, report);
             await window.ShowDialog(this);
         };
-        vm.PublishDialogRequested = async (project, solutionFilePath) =>
+        vm.RequestPublishDialog = async (project, solutionFilePath) =>
         {
             // Web files publish directly (folder of files) through their own
             // single-page dialog — bypass the native-host readiness gate.
@@ -271,7 +271,7 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
             var dialog = new PublishResultsDialog(project, results);
             await dialog.ShowDialog(this);
         };
-        vm.MobileExportDialogRequested = async (project, solutionFile, isPublish) =>
+        vm.RequestMobileExportDialog = async (project, solutionFile, isPublish) =>
         {
             // Publishing opens the mobile publish window; otherwise the export dialog opens. Both
             // return their Selection.
@@ -286,22 +286,22 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
             await dialog.ShowDialog(this);
             return dialog.Selection;
         };
-        vm.MobilePublicationResultDialogRequested = async result =>
+        vm.RequestMobilePublicationResultsDialog = async result =>
         {
             var dialog = new MobilePublicationResultsWindow(result);
             await dialog.ShowDialog(this);
         };
-        vm.MobileReviewResultDialogRequested = async result =>
+        vm.RequestMobileReviewResultsDialog = async result =>
         {
             var dialog = new MobileReviewResultsWindow(result);
             await dialog.ShowDialog(this);
         };
-        vm.MobileExportResultsDialogRequested = async (project, selection, result) =>
+        vm.RequestMobileExportResultsDialog = async (project, selection, result) =>
         {
             var dialog = new MobileExportResultsDialog(project, selection, result);
             await dialog.ShowDialog(this);
         };
-        vm.MobileOperationFailureDialogRequested = async (project, operation, result) =>
+        vm.RequestMobileOperationFailureDialog = async (project, operation, result) =>
         {
             var dialog = new MobileOperationFailureDialog(project, operation, result);
             await dialog.ShowDialog(this);
@@ -314,7 +314,7 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
             await dialog.ShowDialog(this);
             return dialog.Confirmed;
         };
-        vm.SemanticRenameDialogRequested = async (initial, build) =>
+        vm.RequestSemanticRenameDialog = async (initial, build) =>
         {
             var dialog = new SemanticRenameDialog(initial, build);
             await dialog.ShowDialog(this);
@@ -331,21 +331,21 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
             var window = new LicenseRequiredDialog(vm.LicenseService, state);
             await window.ShowDialog(this);
         };
-        vm.UpdateAvailableDialogRequested = (update, license) =>
+        vm.RequestUpdateAvailableDialog = (update, license) =>
             UpdateAvailableDialog.ShowAsync(this, update, license);
-        vm.GitCommitDialogRequested = async request =>
+        vm.RequestCommitChangesDialog = async request =>
         {
             var dialog = new CommitChangesDialog(request);
             await dialog.ShowDialog(this);
             return dialog.Selection;
         };
-        vm.GitBranchDialogRequested = async request =>
+        vm.RequestSwitchGitBranchDialog = async request =>
         {
             var dialog = new SwitchBranchDialog(request);
             await dialog.ShowDialog(this);
             return dialog.Selection;
         };
-        vm.GitRepositorySetupDialogRequested = async request =>
+        vm.RequestGitRepositorySetupDialog = async request =>
         {
             var dialog = new GitRepositorySetupDialog(request);
             await dialog.ShowDialog(this);
@@ -354,7 +354,7 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
         // Save As goes through OnSaveSolutionAs with this view model.
         vm.SaveSolutionAsDialogRequested = () =>
             OnSaveSolutionAs(vm);
-        vm.CreateBranchDialogRequested = async request =>
+        vm.RequestCreateGitBranchDialog = async request =>
         {
             var dialog = new CreateBranchDialog(request);
             await dialog.ShowDialog(this);
@@ -385,7 +385,7 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
         };
 
         // Solutions opened from here get a new window created with this one passed in.
-        vm.OpenSolutionInNewWindowRequested = path => App.CreateWindowFromFile(path, this);
+        vm.OpenWindowRequested += path => App.CreateWindowFromFile(path, this);
         vm.CloseWindowRequested += () => Close();
 
         // The title is set only when wiring this window itself.

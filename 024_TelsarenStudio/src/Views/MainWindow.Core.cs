@@ -99,7 +99,6 @@ public partial class MainWindow
         BuildNativeMenu(vm);
         SetupTabStripScrolling();
 
-        vm.RequestConfirmDeleteProjectDialog = shell.ConfirmProjectDeletionAsync;
         vm.RequestImportImageAssetsDialog = shell.PickImageAssetPathsAsync;
         vm.RequestImportProjectResourcesDialog = shell.PickResourceFilePathsAsync;
         vm.RequestCommandPalette = shell.ShowDesignerCommandPaletteAsync;
