@@ -94,7 +94,7 @@ public partial class ControlInspectorView
     internal static double CoercePositiveDouble(double value) => PositiveDouble(value);
     internal static double CoerceDouble01(double value) => double.IsNaN(value) ? 0 : Math.Clamp(value, 0, 1);
     internal static double CoercePanMinus1To1(double value) => double.IsNaN(value) ? 0 : Math.Clamp(value, -1, 1);
-    internal static double CoerceChartLabelAngle(double value) => double.IsNaN(value) ? 0 : Math.Clamp(value, -90, 90);
+    internal static double CoerceChartLabelAngle(double value) => double.IsNaN(value) ? 0 : Math.Clamp(value, 0, 90);
     internal static double CoerceMarkdownFontSize(double value) => double.IsNaN(value) ? 14 : Math.Clamp(value, 1, 400);
     internal static double CoerceMarkdownLineSpacing(double value) => double.IsNaN(value) ? 1 : Math.Clamp(value, 0.5, 5);
     internal static double CoerceMarkdownHeadingScale(double value) => double.IsNaN(value) ? 1 : Math.Clamp(value, 0.5, 5);
@@ -117,4 +117,97 @@ public partial class ControlInspectorView
 
     private void AddEditorRow(string label, Control editor, bool fillHeight = false) =>
         RowsTarget.Children.Add(InspectorVisualContract.CreatePropertyRow(label, editor, fillHeight));
+
+    private sealed partial class NumericInputContext
+    {
+        public TextBox textBox = null!;
+        public ControlInspectorView gmp = null!;
+        public bool allowNegative;
+        public Action<double> setter = null!;
+        public Func<double>? valueReader;
+    }
+
+    private const string NumericExpressionValidationMessage = "Enter a number or an arithmetic expression such as 10+5.";
+
+    private static void SetNumericValidationError(TextBox box, string message) =>
+        Avalonia.Controls.DataValidationErrors.SetErrors(box, [message]);
+
+    private static void ClearNumericValidationError(TextBox box) =>
+        Avalonia.Controls.DataValidationErrors.ClearErrors(box);
+
+    /// <summary>The cursor names DesignerControlViewModel.NormaliseMouseCursor accepts.</summary>
+    internal static string[] MouseCursorOptions { get; } =
+        ["Arrow", "IBeam", "Hand", "Crosshair", "SizeNS", "SizeWE", "SizeAll", "Wait", "No", "None"];
+
+    /// <summary>Text that already holds a line break is edited in a multi-line box.</summary>
+    internal static bool ShouldUseMultilineTextEditorForText(DesignerControlViewModel control) =>
+        control.Text.Contains('\n');
+
+    internal static bool ShouldUseMultilineTextEditorForText(IReadOnlyList<DesignerControlViewModel> controls) =>
+        controls.Any(ShouldUseMultilineTextEditorForText);
+
+    /// <summary>"Tab 1", "Tab 2" … for a tab panel's tabs, "Panel 1" … for a page panel's panels.</summary>
+    internal static string[] GetPanelMoveOptions(DesignerControlViewModel parent)
+    {
+        var pagePanel = parent.BaseControlType == "PagePanel";
+        var count = pagePanel
+            ? parent.InitialPanelCount
+            : parent.InitialTabs.Split('\n', StringSplitOptions.RemoveEmptyEntries).Length;
+        return Enumerable.Range(1, Math.Max(0, count)).Select(index => $"{(pagePanel ? "Panel" : "Tab")} {index}").ToArray();
+    }
+
+    /// <summary>A hosted control's position in the window: its X/Y plus every host's.</summary>
+    internal static bool TryGetWindowPosition(DesignerControlViewModel control,
+        IReadOnlyCollection<DesignerControlViewModel> controls, out double left, out double top)
+    {
+        left = control.X;
+        top = control.Y;
+        var seen = new HashSet<DesignerControlViewModel> { control };
+        for (var current = control; !string.IsNullOrEmpty(current.ParentControlName);)
+        {
+            var parent = controls.FirstOrDefault(candidate =>
+                candidate.Name.Equals(current.ParentControlName, StringComparison.OrdinalIgnoreCase));
+            if (parent is null || !seen.Add(parent)) return false;
+            left += parent.X;
+            top += parent.Y;
+            current = parent;
+        }
+        return true;
+    }
+
+    /// <summary>Keeps a list's selected row inside its rows (-1 when it has none).</summary>
+    private static void ClampSelectedRowIndex(DesignerControlViewModel control, int rowCount) =>
+        control.SelectedRowIndex = rowCount == 0 ? -1 : Math.Clamp(control.SelectedRowIndex, -1, rowCount - 1);
+
+    /// <summary>True when the inspected tab's project gives its desktop windows an application theme.</summary>
+    internal bool HasApplicationTheme
+    {
+        get
+        {
+            if (_subscribedVm?.Project is not { } project) return false;
+            var platform = (_subscribedVm.DesignerPlatform ?? Telsaren.Studio.Models.DesignerPlatformHelper.Current) switch
+            {
+                Telsaren.Studio.Models.DesignerPlatform.MacOS => Telsaren.AppThemes.AppThemePlatform.MacOS,
+                Telsaren.Studio.Models.DesignerPlatform.Linux => Telsaren.AppThemes.AppThemePlatform.Linux,
+                _ => Telsaren.AppThemes.AppThemePlatform.Windows,
+            };
+            return Telsaren.AppThemes.ThemeCompiler.ResolveDefinition(
+                project.Themes, project.Metadata.DesktopAppearance.ResolveThemeId(platform)) is not null;
+        }
+    }
+
+    /// <summary>Sets the zoom of every control as one undo step.</summary>
+    internal void SetPdfZoomWithUndo(IReadOnlyList<DesignerControlViewModel> controls, double zoom)
+    {
+        var next = CoercePdfZoom(zoom);
+        var old = controls.Select(control => (control, control.PdfZoom)).ToArray();
+        foreach (var control in controls) control.PdfZoom = next;
+        _subscribedVm?.PushPropertyUndoAction(
+            () => { foreach (var (control, value) in old) control.PdfZoom = value; },
+            () => { foreach (var control in controls) control.PdfZoom = next; });
+    }
+
+    /// <summary>The multi-selection shows typography rows when every control has text to style.</summary>
+    internal static bool ShouldShowTypographySection(IReadOnlyList<DesignerControlViewModel> controls) =>
+        controls.Count > 0 && controls.All(control => control.SupportsTypographyProperties);
 }

@@ -206,7 +206,7 @@ public partial class WindowDesignerView
         DesignerContextMenuFactory.CreateControlMenu(this, vm, control);
 
     /// <summary>A child host that can take a dropped control, with the tab or page it shows.</summary>
-    private sealed record ChildHostMatch(DesignerControlViewModel Control, int PanelIndex);
+    private sealed record ChildHostMatch(DesignerControlViewModel Control, int PanelIndex, Rect ContentBounds);
 
     /// <summary>
     /// The innermost visible child host (other than the control and its own children) whose
@@ -228,7 +228,7 @@ public partial class WindowDesignerView
             "TabPanel" => host.SelectedTabIndex,
             "PagePanel" => host.SelectedPanelIndex,
             _ => 0,
-        });
+        }, GetControlAbsoluteBounds(host));
         return match is not null;
     }
 
@@ -297,4 +297,134 @@ public partial class WindowDesignerView
     private static Vector ClampScrollBoxDesignOffset(DesignerControlViewModel control, Vector offset) => new(
         Math.Clamp(offset.X, 0, Math.Max(0, control.ContentWidth - control.Width)),
         Math.Clamp(offset.Y, 0, Math.Max(0, control.ContentHeight - control.Height)));
+
+    public WindowDesignerView()
+    {
+        _toolbarEnableRules = new();
+        InitializeComponent();
+        _designSurface = DesignSurface;
+        _windowFrame = WindowFrame;
+        _titleBar = TitleBar;
+        _platformToolbar = PlatformToolbar;
+        _designerPreviewThemeScope = DesignerPreviewThemeScope;
+        _canvas = DesignerCanvas;
+        _canvas.DoubleTapped += OnCanvasDoubleTapped;
+        KeyDown += OnCanvasKeyDown;
+        BuildDesignerToolbar();
+        DataContextChanged += (_, _) => SubscribeDesigner(DataContext as ItemTabViewModel);
+        AttachedToVisualTree += (_, _) =>
+        {
+            _isDetachedFromVisualTree = false;
+            _firstLayoutHandler = OnFirstLayoutUpdated;
+            LayoutUpdated += _firstLayoutHandler;
+        };
+        DetachedFromVisualTree += (_, _) => _isDetachedFromVisualTree = true;
+    }
+
+    /// <summary>Follows the tab whose window is designed: its settings, controls and selection.</summary>
+    private void SubscribeDesigner(ItemTabViewModel? vm)
+    {
+        if (ReferenceEquals(vm, _subscribedVm)) return;
+        if (_subscribedVm is { } old)
+        {
+            old.PropertyChanged -= OnVmPropertyChanged;
+            old.DesignerControls.CollectionChanged -= OnDesignerControlsChanged;
+            old.SelectedDesignerControls.CollectionChanged -= OnDesignerSelectionChanged;
+            foreach (var control in old.DesignerControls) control.PropertyChanged -= OnControlVisualPropertyChanged;
+        }
+        _subscribedVm = vm;
+        ClearPendingDesignerUpdates();
+        if (vm is null) return;
+        vm.PropertyChanged += OnVmPropertyChanged;
+        vm.DesignerControls.CollectionChanged += OnDesignerControlsChanged;
+        vm.SelectedDesignerControls.CollectionChanged += OnDesignerSelectionChanged;
+        foreach (var control in vm.DesignerControls) control.PropertyChanged += OnControlVisualPropertyChanged;
+        ApplyApplicationTheme();
+        UpdateWindowSize(vm);
+        RebuildControlVisuals(vm);
+        UpdateDesignerToolbarState(vm);
+    }
+
+    private void OnDesignerControlsChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
+    {
+        foreach (var control in e.OldItems?.OfType<DesignerControlViewModel>() ?? [])
+            control.PropertyChanged -= OnControlVisualPropertyChanged;
+        foreach (var control in e.NewItems?.OfType<DesignerControlViewModel>() ?? [])
+            control.PropertyChanged += OnControlVisualPropertyChanged;
+        if (_subscribedVm is { } vm) RebuildControlVisuals(vm);
+    }
+
+    private void OnDesignerSelectionChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
+    {
+        if (_subscribedVm is not { } vm) return;
+        UpdateSelectionVisuals(vm);
+        UpdateDesignerToolbarState(vm);
+    }
+
+    /// <summary>A window setting changed: the frame is resized, anything else redraws the window.</summary>
+    private void OnVmPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (sender is not ItemTabViewModel vm || _isDetachedFromVisualTree) return;
+        switch (e.PropertyName)
+        {
+            case nameof(ItemTabViewModel.DesignerWindowWidth) or nameof(ItemTabViewModel.DesignerWindowHeight):
+                UpdateWindowSize(vm);
+                UpdateSelectionVisuals(vm);
+                break;
+            case nameof(ItemTabViewModel.DesignerPlatform):
+                RefreshAfterThemeChanged();
+                break;
+            case { } name when name.StartsWith("Designer", StringComparison.Ordinal):
+                RebuildControlVisuals(vm);
+                break;
+        }
+    }
+
+    /// <summary>A moved control's visual is only placed anew; any other change redraws the controls.</summary>
+    private void OnControlVisualPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (sender is not DesignerControlViewModel control || _subscribedVm is not { } vm || _isDetachedFromVisualTree) return;
+        if (e.PropertyName is nameof(DesignerControlViewModel.X) or nameof(DesignerControlViewModel.Y)
+            && _controlVisuals.TryGetValue(control, out var visual))
+        {
+            var (x, y) = GetControlAbsolutePosition(control);
+            Canvas.SetLeft(visual, x);
+            Canvas.SetTop(visual, y);
+            UpdateSelectionVisuals(vm);
+            return;
+        }
+        RebuildControlVisuals(vm);
+    }
+
+    /// <summary>A press on a control's part outside the window frame selects that control.</summary>
+    private void OnOutOfBoundsControlPointerPressed(object? sender, Avalonia.Input.PointerPressedEventArgs e)
+    {
+        if (sender is not Control { Tag: DesignerControlViewModel control } || _subscribedVm is not { } vm || _isTabOrderModeActive)
+            return;
+        vm.SelectedDesignerControl = control;
+        e.Handled = true;
+    }
+
+    /// <summary>Outlines the window frame while the window itself is resized.</summary>
+    private void UpdateWindowSelectionOverlay()
+    {
+        if (_designSurface is null || _windowFrame is null) return;
+        if (_windowSelectionOverlay is null)
+        {
+            _windowSelectionOverlay = new Border
+            {
+                BorderBrush = GetStudioBrush("DesignerSelectionBorder", Brushes.DodgerBlue),
+                BorderThickness = new Thickness(2),
+                IsHitTestVisible = false,
+            };
+            _designSurface.Children.Add(_windowSelectionOverlay);
+        }
+        var origin = _windowFrame.TranslatePoint(new Point(0, 0), _designSurface) ?? new Point(0, GetWindowFrameTopOffset());
+        _windowSelectionOverlay.Margin = new Thickness(origin.X - 1, origin.Y - 1, 0, 0);
+        _windowSelectionOverlay.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left;
+        _windowSelectionOverlay.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top;
+        _windowSelectionOverlay.Width = _windowFrame.Bounds.Width + 2;
+        _windowSelectionOverlay.Height = _windowFrame.Bounds.Height + 2;
+        _windowSelectionOverlay.IsVisible = _isResizingWindow;
+    }
 }
