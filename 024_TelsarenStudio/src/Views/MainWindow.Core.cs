@@ -97,6 +97,11 @@ public partial class MainWindow
         _runRemotelyMenuItem = this.FindControl<MenuItem>("RunRemotelyMenuItem");
         RebuildRunRemotelyMenus(vm);
         BuildNativeMenu(vm);
+        // Every kind of tab (code, designer, script, localisation, navigator) shows its TabHeader.
+        if (this.FindControl<ListBox>("TabStrip") is { } tabStrip)
+            tabStrip.ItemTemplate = ItemTemplates.DocumentTab;
+        if (this.FindControl<ListBox>("TabOverflowList") is { } overflowList)
+            overflowList.ItemTemplate = ItemTemplates.SecondaryDocumentTab;
         SetupTabStripScrolling();
 
         vm.RequestImportImageAssetsDialog = shell.PickImageAssetPathsAsync;
