@@ -18,6 +18,9 @@ public partial class ControlInspectorView
     private readonly StackPanel _panel = new() { Spacing = 2, Margin = new Avalonia.Thickness(8) };
     private InspectorVisualContract.Section? _currentSection;
 
+    /// <summary>The height of a row that only shows text, so text rows line up with editor rows.</summary>
+    private const double ReadOnlyRowMinHeight = 24;
+
     /// <summary>Where the next row goes: the open section, or the panel before the first section.</summary>
     private StackPanel RowsTarget => _currentSection?.Content ?? _panel;
 
