@@ -309,6 +309,7 @@ public partial class WindowDesignerView
         _designerPreviewThemeScope = DesignerPreviewThemeScope;
         _canvas = DesignerCanvas;
         _canvas.DoubleTapped += OnCanvasDoubleTapped;
+        _canvas.PointerPressed += OnCanvasPointerPressed;
         KeyDown += OnCanvasKeyDown;
         BuildDesignerToolbar();
         DataContextChanged += (_, _) => SubscribeDesigner(DataContext as ItemTabViewModel);
@@ -426,5 +427,25 @@ public partial class WindowDesignerView
         _windowSelectionOverlay.Width = _windowFrame.Bounds.Width + 2;
         _windowSelectionOverlay.Height = _windowFrame.Bounds.Height + 2;
         _windowSelectionOverlay.IsVisible = _isResizingWindow;
+    }
+
+    /// <summary>
+    /// A press selects the control under the pointer (the window when there is none); the right
+    /// button then opens that control's menu or the design surface's.
+    /// </summary>
+    private void OnCanvasPointerPressed(object? sender, Avalonia.Input.PointerPressedEventArgs e)
+    {
+        if (_canvas is null || _subscribedVm is not { } vm || _isTabOrderModeActive) return;
+        var position = e.GetPosition(_canvas);
+        var hit = HitTestControl(position);
+        if (hit is null || !vm.SelectedDesignerControls.Contains(hit))
+            vm.SelectedDesignerControl = hit;
+        Focus();
+        if (e.GetCurrentPoint(_canvas).Properties.IsRightButtonPressed)
+        {
+            if (hit is not null) ShowControlContextMenu(vm, hit, position);
+            else ShowDesignSurfaceContextMenu(_canvas);
+        }
+        e.Handled = true;
     }
 }
