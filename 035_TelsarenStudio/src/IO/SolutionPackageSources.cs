@@ -266,7 +266,7 @@ public static class SolutionPackageSources {
         Placement placement, Declaration declaration, string targetNamespace, string code,
         string metadata) => new(
         code, metadata, declaration.Name, declaration.Kind, placement.Project?.Name,
-        placement.Scope, targetNamespace, null, Guid.NewGuid());
+        placement.Scope, targetNamespace, null, Guid.NewGuid(), null);
 
     private static SourceFile Model(PackageSourceProposal proposal) => new() {
         Id = proposal.NewId.ToString("D"), Name = proposal.Name, Kind = proposal.Kind,

@@ -112,8 +112,7 @@ public static class InspectorBehaviourResolver
         IEnumerable<SourceFile> sharedCode)
     {
         var context = BuildContext(project, sharedCode);
-        return context.Types.ResolveBase(context.Types.ResolveLayoutType(typeName) ?? typeName,
-            includeDesignerDefinedAncestors: false) != null;
+        return context.Types.ResolveBase(context.Types.ResolveLayoutType(typeName) ?? typeName) != null;
     }
 
     public static string GetHelperMethodName(string typeName)
