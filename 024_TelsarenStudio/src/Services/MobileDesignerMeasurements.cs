@@ -10,6 +10,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Controls.Documents;
 using Avalonia.VisualTree;
+using Avalonia.Styling;
 using Telsaren.Compiler;
 using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Models;
@@ -38,7 +39,7 @@ internal sealed class MobileDesignerMeasurements
     public ThemeVariantScope Host { get; }
     public IReadOnlyDictionary<Guid, IMobileControlAdapter> Adapters => _adapters;
     public bool IsHidden(Guid id) => _hiddenControls.Contains(id);
-    public List<(Guid Id, string Message)> Notices { get; } = [];
+    public List<(Guid ControlId, string Message)> Notices { get; } = [];
 
     public MobileDesignerMeasurements()
     {
