@@ -74,7 +74,7 @@ internal static partial class MobileTargetParsers
                 Name: name,
                 MarketingName: StringOrNull(hardware, "marketingName") ?? "",
                 ProductType: StringOrNull(hardware, "productType") ?? "",
-                DeviceType: StringOrNull(hardware, "deviceType") ?? "",
+                DeviceFamily: StringOrNull(hardware, "deviceType") ?? "",
                 Platform: StringOrNull(hardware, "platform") ?? "",
                 Reality: StringOrNull(hardware, "reality") ?? "",
                 OsVersion: OsVersionOf(software),
@@ -82,7 +82,7 @@ internal static partial class MobileTargetParsers
                 ConnectionState: StringOrNull(connection, "state") ?? "",
                 PairingState: StringOrNull(connection, "pairingState") ?? "",
                 DeveloperMode: DeveloperModeOf(state),
-                Transport: StringOrNull(connection, "transportType") ?? "",
+                TransportType: StringOrNull(connection, "transportType") ?? "",
                 BootState: StringOrNull(state, "bootState") ?? ""));
         }
         return MobileProbeOutcome<MobileDeviceDetailEvidence>.Malformed(
@@ -384,13 +384,13 @@ internal static partial class MobileTargetParsers
             TeamIdentifiers: StringList(values, "TeamIdentifier"),
             TeamName: FirstString(values, "TeamName"),
             ApplicationIdentifierPrefixes: StringList(values, "ApplicationIdentifierPrefix"),
-            ApplicationIdentifier: EntitlementApplicationIdentifier(values),
+            EntitlementApplicationIdentifier: EntitlementApplicationIdentifier(values),
             ProvisionedDevices: StringList(values, "ProvisionedDevices"),
-            CertificateTeamIdentifiers: teams,
-            DeveloperCertificateFingerprints: fingerprints,
-            ExpiresAt: expires,
+            DeveloperCertificateTeams: teams,
+            DeveloperCertificateSha1s: fingerprints,
+            ExpiresUtc: expires,
             IsXcodeManaged: values.TryGetValue("IsXcodeManaged", out var xcode) && xcode is true,
-            Platform: StringList(values, "Platform"),
+            Platforms: StringList(values, "Platform"),
             GetTaskAllow: values.TryGetValue("Entitlements", out var entitlements)
                 && entitlements is Dictionary<string, object?> entitlementDict
                 && entitlementDict.TryGetValue("get-task-allow", out var debug) && debug is bool flag

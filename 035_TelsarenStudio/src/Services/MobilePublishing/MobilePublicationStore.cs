@@ -75,7 +75,7 @@ internal sealed class MobilePublicationStore {
         }
         var consumed = inventory.Builds.Where(build => build.MarketingVersion == marketingVersion).Select(build => (build.Number, true))
             .Concat(inventory.Uploads.Where(upload => upload.MarketingVersion == marketingVersion).Select(upload => (upload.Number, !upload.IsEmptyRegistration)))
-            .Concat(operations.Where(operation => operation.MarketingVersion == marketingVersion).Select(operation => (operation.BuildNumber.ToString(CultureInfo.InvariantCulture), true)));
+            .Concat(operations.Where(operation => operation.MarketingVersion == marketingVersion).Select(operation => (Number: operation.BuildNumber.ToString(CultureInfo.InvariantCulture), true)));
         var next = authoredNumber;
         foreach (var item in consumed) {
             // Apple build strings may have up to three dot-separated parts. Only the leading
