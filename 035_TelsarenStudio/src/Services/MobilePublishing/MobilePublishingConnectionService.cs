@@ -69,8 +69,7 @@ internal sealed class MobilePublishingConnectionService(
                 local.Value.Profiles.Where(profile => profile.TeamIdentifiers.SequenceEqual([teamIdentifier])).ToArray()),
             MobileExportMethod.AppStoreIpa,
             project.BundleIdentifier,
-            DateTimeOffset.UtcNow,
-            appIdentifierPrefix: null);
+            DateTimeOffset.UtcNow);
         var selection = result.Selection;
         return selection is null
             ? new MobilePublishingSigningReadiness(false,

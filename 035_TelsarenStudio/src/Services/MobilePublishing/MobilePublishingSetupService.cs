@@ -167,7 +167,7 @@ internal sealed class MobilePublishingSetupService(
         // response mid-call still leaves a record that blocks another creation until a later check
         // reconciles it.
         var operation = new MobileProfileOperation(1, MobilePublishingSetupStore.Scope(connection), name, selected.Id, selected.Sha1,
-            report.BundleResourceId, connection.IssuerId, connection.KeyId, connection.CredentialReference, "Sending");
+            report.BundleResourceId, connection.IssuerId, connection.KeyId, connection.CredentialReference, "Sending", null);
         store.SaveOperation(connection, operation);
         MobileAppleProfile created;
         try
