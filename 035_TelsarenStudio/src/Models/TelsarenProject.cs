@@ -98,6 +98,13 @@ public class TelsarenProject : INotifyPropertyChanged
     public ObservableCollection<ProjectResourceFile> ResourceFiles { get; } = new();
     /// <summary>Gets the collection of localised string table resources.</summary>
     public ObservableCollection<LocalisedStringTable> LocalisedStrings { get; } = new();
+
+    /// <summary>Puts these tables in place of the project's localised string tables.</summary>
+    public void ReplaceLocalisedStrings(IEnumerable<LocalisedStringTable> tables)
+    {
+        LocalisedStrings.Clear();
+        foreach (var table in tables) LocalisedStrings.Add(table);
+    }
     /// <summary>Gets the themes of the project.</summary>
     public ObservableCollection<AppThemeDefinition> Themes { get; } = new();
     /// <summary>Gets the paths of empty folders in the project.</summary>
