@@ -60,6 +60,15 @@ public sealed class WebHostingMetadata
     public string PublicUrl { get; set; } = "";
     public bool OpenBrowserOnDeployment { get; set; }
 
+    /// <summary>Where a deployed app listens: every interface, or the loopback one alone.</summary>
+    public string GetDeploymentListenUrl() =>
+        (DeploymentNetworkAccess == WebDeploymentNetworkAccess.LoopbackOnly ? "http://127.0.0.1:" : "http://0.0.0.0:")
+        + DeploymentPort.ToString(System.Globalization.CultureInfo.InvariantCulture);
+
+    /// <summary>Where a run from the Studio listens: this machine only; port 0 lets the system choose.</summary>
+    public string GetDevelopmentListenUrl() =>
+        "http://127.0.0.1:" + DevelopmentPort.ToString(System.Globalization.CultureInfo.InvariantCulture);
+
     public static bool IsValidPort(int port) => port is >= 1 and <= 65535;
 
     public static bool IsValidDevelopmentPort(int port) => port == 0 || IsValidPort(port);

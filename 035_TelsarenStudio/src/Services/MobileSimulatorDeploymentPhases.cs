@@ -854,7 +854,7 @@ internal sealed partial class MobileSimulatorDeploymentPhases(
     internal static MobileCompatibilityCombination Combination(MobileDeploymentRequest request) =>
         request.Context.CompatibilityMetadata.Manifest.Combinations.FirstOrDefault(combination =>
             (request.CompatibilityIdentity is null || combination.Identity == request.CompatibilityIdentity)
-            && combination.Status is MobileManifestStatus.Supported or MobileManifestStatus.Preview
+            && combination.Status is MobileManifestStatus.Supported or MobileManifestStatus.Recommended
             && combination.Arch == request.Context.Tools.Architecture && combination.Rids.Contains(request.RuntimeIdentifier, StringComparer.Ordinal)
             && request.TargetFramework == FrameworkOf(combination))
         ?? throw Failure(MobileDeploymentPhase.Compile, "mob.setup.incomplete",

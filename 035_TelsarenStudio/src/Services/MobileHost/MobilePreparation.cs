@@ -43,7 +43,7 @@ internal sealed record MobileToolchainRecipe(
             c.XcodeBuild == XcodeBuild &&
             c.Arch == "arm64" &&
             c.IosSdk == $"iphoneos{IosSdk}" &&
-            c.Status is MobileManifestStatus.Qualified or MobileManifestStatus.Throughput &&
+            c.Status is MobileManifestStatus.Qualified or MobileManifestStatus.Recommended &&
             MobileCompatibilityImplementation.UpgradeRequirement(c, capture) is null);
 }
 
