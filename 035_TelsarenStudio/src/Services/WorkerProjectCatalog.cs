@@ -67,7 +67,7 @@ public static class WorkerProjectCatalog
         }
     }
 
-    private static bool CanReferenceWorkers(TelsarenProject project) => project.Type is ProjectType.Application or ProjectType.Library;
+    private static bool CanReferenceWorkers(TelsarenProject project) => project.Type != ProjectType.Worker;
 
     /// <summary>
     /// Splits the name at any character that is not a letter, digit or non-spacing mark and joins
