@@ -677,6 +677,24 @@ public partial class MainWindowViewModel
             OpenTabs.Move(from, to);
     }
 
+    /// <summary>The search results selected in the results list (Replace Selected acts on them).</summary>
+    internal void SetSelectedSearchResults(IEnumerable<SearchResultEntry> entries)
+    {
+        SelectedSearchResults.Clear();
+        foreach (var entry in entries)
+            SelectedSearchResults.Add(entry);
+    }
+
+    /// <summary>Selects the call stack frame of <paramref name="entry"/> and shows its line in the editor.</summary>
+    internal void NavigateToCallStackEntry(CallStackEntry entry)
+    {
+        var index = CallStack.IndexOf(entry);
+        if (index >= 0)
+            SelectedCallStackIndex = index;
+        if (!string.IsNullOrEmpty(entry.File) && entry.Line > 0)
+            NavigateToFile(entry.File, entry.Line);
+    }
+
     // ---- Navigation history (back/forward through NavigationHistoryService) -----------------
 
     private bool CanNavigateBack => _navigationHistory.CanGoBack;
