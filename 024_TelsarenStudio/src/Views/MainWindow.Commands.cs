@@ -38,7 +38,7 @@ public partial class MainWindow
         {
             Title = "Open Solution",
             AllowMultiple = false,
-            FileTypeFilter = new[] { new FilePickerFileType("Telsaren Solution") { Patterns = new[] { "*.tlsln", "*.tsln" } }, FilePickerFileTypes.All }
+            FileTypeFilter = new[] { new FilePickerFileType("Telsaren Solution") { Patterns = new[] { "*" + SolutionPathHelper.PackageManifestExtension, SolutionPathHelper.LegacyPackageManifestName } }, FilePickerFileTypes.All }
         });
         if (files.FirstOrDefault()?.TryGetLocalPath() is { } path)
             await vm.OpenSolutionCommand.ExecuteAsync(path);
@@ -312,7 +312,7 @@ public partial class MainWindow
     /// <summary>
     /// Renames the symbol at the caret of the given (or the focused) code editor across the solution.
     /// </summary>
-    private async Task InvokeSemanticRenameAsync(MainWindowViewModel vm, Visual? focus)
+    private async Task InvokeSemanticRenameAsync(MainWindowViewModel vm, Visual? focus = null)
     {
         if (!vm.CanRenameSymbol || vm.ActiveTab is not ItemTabViewModel itemTab)
             return;
@@ -320,5 +320,173 @@ public partial class MainWindow
         if (editor is null)
             return;
         await vm.RenameSymbolAsync(itemTab.SourceFile, itemTab.GetSourceOffset(editor.TextEditor.CaretOffset));
+    }
+
+    /// <summary>
+    /// A mobile designer shortcut (copy, paste, delete, order ...) on the focused mobile page designer.
+    /// </summary>
+    private bool TryHandleMobileDesignerKey(MainWindowViewModel vm, Key key, KeyModifiers modifiers, bool isMac) =>
+        MobileDesignerEditCommands.FromGesture(key, modifiers, isMac) is { } edit
+        && TryHandleFocusedMobileEdit(vm, edit);
+
+    /// <summary>
+    /// The inspectors shown in the window whose sections can be expanded at once (desktop, web,
+    /// mobile control inspectors).
+    /// </summary>
+    private IInspectorSectionExpansion[] GetVisibleInspectorSectionExpansions() =>
+        this.GetVisualDescendants().OfType<IInspectorSectionExpansion>().ToArray();
+
+    private void ExpandAllInspectorSections(MainWindowViewModel vm)
+    {
+        foreach (var inspector in GetVisibleInspectorSectionExpansions())
+            inspector.ExpandAllSections();
+    }
+
+    private void UpdateExpandAllSectionsMenuState(MainWindowViewModel vm) =>
+        SetMenuItemEnabled("ExpandAllSectionsMenuItem", GetVisibleInspectorSectionExpansions().Any(inspector => inspector.HasCollapsedSections));
+
+    private BuildProgressWindow? _buildProgressWindow;
+    private ChatPanelView? _chatPanelView;
+    private Window? _chatPanelWindow;
+
+    /// <summary>
+    /// Shows the build progress window while the view model reports a build in progress.
+    /// </summary>
+    private void UpdateBuildProgressWindow(MainWindowViewModel vm)
+    {
+        if (vm.IsBuildProgressVisible)
+        {
+            if (_buildProgressWindow is null)
+            {
+                _buildProgressWindow = new BuildProgressWindow(vm);
+                _buildProgressWindow.Show(this);
+            }
+        }
+        else if (_buildProgressWindow is { } window)
+        {
+            _buildProgressWindow = null;
+            window.Close();
+        }
+    }
+
+    /// <summary>
+    /// Docks the AI assistant at the window's right edge, or shows it in its own window when detached.
+    /// </summary>
+    private void UpdateChatPanelPresentation(MainWindowViewModel vm)
+    {
+        var host = this.FindControl<ContentControl>("ChatPanelHost");
+        var open = vm.IsChatPanelOpen && vm.ChatPanel is not null;
+        if (host is null)
+            return;
+        _chatPanelView ??= new ChatPanelView();
+        _chatPanelView.DataContext = vm.ChatPanel;
+        if (open && vm.IsChatPanelDetached)
+        {
+            host.Content = null;
+            host.IsVisible = false;
+            if (_chatPanelWindow is null)
+            {
+                _chatPanelWindow = new Window { Title = "AI Assistant", Width = 420, Height = 640, Content = _chatPanelView };
+                _chatPanelWindow.Closed += (_, _) => _chatPanelWindow = null;
+                _chatPanelWindow.Show(this);
+            }
+            return;
+        }
+        if (_chatPanelWindow is { } detached)
+        {
+            _chatPanelWindow = null;
+            detached.Content = null;
+            detached.Close();
+        }
+        host.Content = open ? _chatPanelView : null;
+        host.IsVisible = open;
+    }
+
+    private Task<bool> TryCopyChatSelectionAsync() =>
+        _chatPanelView is { } chat && IsFocusWithin(chat) ? TryCopyFocusedSelectableTextAsync() : Task.FromResult(false);
+
+    private async Task ShowPluginLibraryAsync(MainWindowViewModel vm)
+    {
+        var library = new PluginLibraryWindow(vm, vm.ActiveProject);
+        await library.ShowDialog(this);
+    }
+
+    /// <summary>
+    /// Picks a plugin package file and opens it for the project, as the plugin library's import does.
+    /// </summary>
+    private async Task PickPluginPackageAsync(MainWindowViewModel vm, Models.TelsarenProject? project, bool createPackage)
+    {
+        using (App.BeginMacOSFilePickerEditMenuScope())
+        {
+            var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+            {
+                Title = "Open Telsaren Plugin Package",
+                AllowMultiple = false,
+                FileTypeFilter = [new FilePickerFileType("Telsaren plugin package") { Patterns = ["*.objopackage"] }]
+            });
+            if (files.FirstOrDefault()?.TryGetLocalPath() is { } path)
+                await PluginLibraryWindow.OpenPackagePathAsync(this, vm, project, path);
+        }
+    }
+
+    /// <summary>
+    /// Refreshes the edit menu when a designer's selection changes, once per tab; OnOpenTabsChanged
+    /// detaches the handlers when the tab closes.
+    /// </summary>
+    private void EnsureDesignerEditMenuStateSubscriptions(ItemTabViewModel itemTab, MainWindowViewModel vm)
+    {
+        if (itemTab.WebDesigner is { } webDesigner && !_webDesignerSelectionHandlers.ContainsKey(itemTab))
+        {
+            Action webHandler = () => UpdateEditMenuState(vm);
+            _webDesignerSelectionHandlers[itemTab] = webHandler;
+            webDesigner.SelectionChanged += webHandler;
+        }
+        if (itemTab.IsDesignerLayoutFile && !_desktopDesignerSelectionHandlers.ContainsKey(itemTab))
+        {
+            System.ComponentModel.PropertyChangedEventHandler desktopHandler = (_, args) =>
+            {
+                if (args.PropertyName?.StartsWith("Selected", StringComparison.Ordinal) == true)
+                    UpdateEditMenuState(vm);
+            };
+            _desktopDesignerSelectionHandlers[itemTab] = desktopHandler;
+            itemTab.PropertyChanged += desktopHandler;
+        }
+    }
+
+    /// <summary>
+    /// Cut, copy or paste from the Edit menu: a focused text box takes the plain action, a focused
+    /// code editor its own clipboard handling.
+    /// </summary>
+    private async Task ExecuteClipboardActionAsync(
+        Func<TelsarenCodeEditor, System.Threading.CancellationToken, Task<bool>> editorAction,
+        Action<TextBox> textBoxAction,
+        MainWindowViewModel vm)
+    {
+        if (_textBoxSelectionBeforeMenu is { } saved && GetFocusedTextBox() is null)
+        {
+            // The menu took the focus from a text box: its selection is restored first.
+            _textBoxSelectionBeforeMenu = null;
+            saved.TextBox.Focus();
+            saved.TextBox.SelectionStart = saved.SelectionStart;
+            saved.TextBox.SelectionEnd = saved.SelectionEnd;
+        }
+        if (GetFocusedTextBox() is { } textBox)
+            textBoxAction(textBox);
+        else if (FindFocusedCodeEditor() is { } editor)
+            await editorAction(editor, System.Threading.CancellationToken.None);
+    }
+
+    /// <summary>
+    /// Copies the selected navigator node as the navigator's own Copy item does, when the navigator
+    /// holds the focus.
+    /// </summary>
+    private async Task<bool> TryCopyNavigatorSelectionAsync(MainWindowViewModel vm)
+    {
+        if (_navigatorTabView is null || !IsFocusWithin(_navigatorTabView)
+            || vm.SelectedNavigatorNode is not { } node || Clipboard is null
+            || vm.GetNavigatorClipboardText(node) is not { } text)
+            return false;
+        await Clipboard.SetTextAsync(text);
+        return true;
     }
 }

@@ -99,9 +99,15 @@ public partial class MainWindow
         BuildNativeMenu(vm);
         SetupTabStripScrolling();
 
+        vm.RequestConfirmDeleteProjectDialog = shell.ConfirmProjectDeletionAsync;
+        vm.RequestImportImageAssetsDialog = shell.PickImageAssetPathsAsync;
+        vm.RequestImportProjectResourcesDialog = shell.PickResourceFilePathsAsync;
+        vm.RequestCommandPalette = shell.ShowDesignerCommandPaletteAsync;
         vm.PropertyChanged += shell.OnViewModelPropertyChanged;
         vm.OpenTabs.CollectionChanged += shell.OnOpenTabsChanged;
         KeyDown += keys.OnWindowKeyDown;
+        AddHandler(KeyDownEvent, OnPreviewKeyDown, RoutingStrategies.Tunnel);
+        AddHandler(TextInputEvent, OnPreviewTextInput, RoutingStrategies.Tunnel);
         shell.searchResultsList.Tapped += shell.OnSearchResultsTapped;
         shell.searchResultsList.SelectionChanged += shell.OnSearchResultsSelectionChanged;
         shell.searchPanelField.KeyDown += shell.OnSearchFieldKeyDown;
@@ -125,6 +131,8 @@ public partial class MainWindow
             settings.Click += shell.OnSettingsClick;
         if (this.FindControl<MenuItem>("PrintSourceMenuItem") is { } print)
             print.Click += shell.OnPrintSourceClick;
+        if (this.FindControl<MenuItem>("OpenSolutionMenuItem") is { } openSolution)
+            openSolution.Click += async (_, _) => await OnOpenSolution(vm);
         if (this.FindControl<MenuItem>("SaveSolutionAsMenuItem") is { } saveAs)
             saveAs.Click += shell.OnSaveSolutionAsClick;
 
