@@ -419,6 +419,62 @@ public partial class MainWindowViewModel
         sourceFile.Name = name;
     }
 
+    private void OnBuildSettingsChanged()
+    {
+        _structureDirty = true;
+        UpdateDirtyState();
+        NotifyBuildPublishStatesChanged();
+    }
+
+    private void OnBuildSettingsEditCommitted(TelsarenProject project, BuildSettingsSnapshot oldSettings, BuildSettingsSnapshot newSettings)
+    {
+        if (!_undoManager.IsUndoRedoInProgress)
+            _undoManager.Push(new ChangeBuildSettingsAction(this, project, oldSettings, newSettings));
+        NotifyUndoRedoAvailabilityChanged();
+    }
+
+    /// <summary>Puts the version, arguments and targets of <paramref name="snapshot"/> on <paramref name="project"/>.</summary>
+    internal void ApplyBuildSettings(TelsarenProject project, BuildSettingsSnapshot snapshot)
+    {
+        var settings = project.BuildSettings;
+        settings.MajorVersion = snapshot.Major;
+        settings.MinorVersion = snapshot.Minor;
+        settings.PatchVersion = snapshot.Patch;
+        settings.CommandLineArgs = snapshot.Args;
+        settings.TargetRids = [.. snapshot.TargetRids];
+        settings.IncludeODBCSupport = snapshot.IncludeODBCSupport;
+        settings.IncludeVideoSupport = snapshot.IncludeVideoSupport;
+        OnBuildSettingsChanged();
+    }
+
+    /// <summary>Replaces the image assets of <paramref name="project"/> (null = the shared ones) with copies of <paramref name="assets"/>.</summary>
+    internal void ApplyProjectImageAssets(TelsarenProject? project, List<ImageAsset> assets)
+    {
+        var target = project?.ImageAssets ?? CurrentSolution?.SharedImageAssets;
+        if (target is null)
+            return;
+        target.Clear();
+        foreach (var asset in CloneImageAssets(assets))
+            target.Add(asset);
+        _structureDirty = true;
+        RebuildNavigator(preserveSelection: true);
+        UpdateDirtyState();
+    }
+
+    /// <summary>Replaces the resource files of <paramref name="project"/> (null = the shared ones) with copies of <paramref name="resources"/>.</summary>
+    internal void ApplyProjectResources(TelsarenProject? project, List<ProjectResourceFile> resources)
+    {
+        var target = project?.ResourceFiles ?? CurrentSolution?.SharedResourceFiles;
+        if (target is null)
+            return;
+        target.Clear();
+        foreach (var resource in CloneProjectResources(resources))
+            target.Add(resource);
+        _structureDirty = true;
+        RebuildNavigator(preserveSelection: true);
+        UpdateDirtyState();
+    }
+
     /// <summary>Puts each snapshot's layout back on its source file.</summary>
     internal void ApplySourceLayouts(IEnumerable<SourceLayoutSnapshot> layouts)
     {
