@@ -179,7 +179,7 @@ public partial class MobileCollectedDataViewModel : ObservableObject
     {
         MobilePrivacyCollectionPurpose.AppFunctionality => "App functionality",
         MobilePrivacyCollectionPurpose.DeveloperAdvertising => "Developer advertising",
-        MobilePrivacyCollectionPurpose.ProductPersonalisation => "Product personalisation",
+        MobilePrivacyCollectionPurpose.ProductPersonalization => "Product personalisation",
         MobilePrivacyCollectionPurpose.ThirdPartyAdvertising => "Third-party advertising",
         _ => purpose.ToString()
     };
