@@ -447,6 +447,32 @@ public partial class MainWindowViewModel
         OnBuildSettingsChanged();
     }
 
+    private void OnProjectSettingsCommitted(TelsarenProject project, ProjectSettingsSnapshot oldSettings, ProjectSettingsSnapshot newSettings)
+    {
+        if (!_undoManager.IsUndoRedoInProgress)
+            _undoManager.Push(new ChangeProjectSettingsAction(this, project, oldSettings, newSettings));
+        _structureDirty = true;
+        UpdateDirtyState();
+        NotifyUndoRedoAvailabilityChanged();
+    }
+
+    /// <summary>Writes <paramref name="snapshot"/> back onto <paramref name="project"/>, as the inspector's commit wrote it.</summary>
+    internal void ApplyProjectSettings(TelsarenProject project, ProjectSettingsSnapshot snapshot)
+    {
+        var copy = snapshot.DeepClone();
+        project.Metadata = copy.Metadata;
+        project.AppIcons = copy.AppIcons ?? new ApplicationIconSet(copy.AppIconData, null);
+        project.MacDmgBackgroundData = copy.MacDmgBackgroundData;
+        project.LocalisedStrings.Clear();
+        foreach (var table in copy.LocalisedStrings ?? [])
+            project.LocalisedStrings.Add(table);
+        project.BuildSettings.WorkerProjectIds = (copy.WorkerProjectIds ?? [])
+            .Distinct(StringComparer.OrdinalIgnoreCase)
+            .ToList();
+        RebuildNavigator(preserveSelection: true);
+        OnBuildSettingsChanged();
+    }
+
     /// <summary>Replaces the image assets of <paramref name="project"/> (null = the shared ones) with copies of <paramref name="assets"/>.</summary>
     internal void ApplyProjectImageAssets(TelsarenProject? project, List<ImageAsset> assets)
     {
