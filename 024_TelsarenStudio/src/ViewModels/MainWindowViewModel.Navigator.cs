@@ -301,6 +301,31 @@ public partial class MainWindowViewModel
         NotifyUndoRedoAvailabilityChanged();
     }
 
+    /// <summary>
+    /// Nests the (non-module) item <paramref name="sourceFile"/> in <paramref name="parentModule"/>
+    /// of the same project, as an item added under that module is placed (its folder, scope, name and
+    /// id), and hands the undo step to <paramref name="recordUndo"/>.
+    /// </summary>
+    internal void PerformMoveItemToModule(SourceFile sourceFile, SourceFile parentModule, Action<IUndoAction> recordUndo)
+    {
+        if (BlockReadOnlyMutation("move an item") || CurrentSolution is null || parentModule.Kind != SourceKind.Module ||
+            ReferenceEquals(sourceFile, parentModule))
+            return;
+        if (!ReferenceEquals(FindProjectContainingSource(sourceFile), FindProjectContainingSource(parentModule)))
+        {
+            StatusText = "An item can only be moved into a module of its own project.";
+            return;
+        }
+        var action = new MoveItemToModuleAction(this, sourceFile,
+            sourceFile.ParentModule, parentModule.Name,
+            sourceFile.Folder, parentModule.Folder,
+            sourceFile.BuildScope, parentModule.BuildScope,
+            sourceFile.ParentModuleId, parentModule.Id);
+        ApplyMoveToFolder(sourceFile, parentModule.Folder, parentModule.Name, parentModule.BuildScope, parentModule.Id);
+        recordUndo(action);
+        NotifyUndoRedoAvailabilityChanged();
+    }
+
     // ---- Inspector rename callbacks (live edit, then commit as one undo step) ------------
 
     /// <summary>A live name edit of a source: false rejects the name (read-only, invalid or taken).</summary>
