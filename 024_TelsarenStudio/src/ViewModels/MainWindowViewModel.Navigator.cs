@@ -526,6 +526,28 @@ public partial class MainWindowViewModel
         UpdateDirtyState();
     }
 
+    /// <summary>Puts the whole <paramref name="code"/> of an AI edit (or its undo) into <paramref name="sourceFile"/> and its open tab.</summary>
+    internal void ApplyAiSourceEdit(SourceFile sourceFile, string code)
+    {
+        if (string.Equals(sourceFile.Code, code, StringComparison.Ordinal))
+            return;
+        sourceFile.Code = code;
+        sourceFile.IsDirty = true;
+        foreach (var tab in OpenTabs.OfType<ItemTabViewModel>().Where(tab => ReferenceEquals(tab.SourceFile, sourceFile)))
+            tab.ReloadFromSourceFile();
+        UpdateDirtyState();
+        NotifyEditorTextChanged(sourceFile);
+        NotifySourceChanged();
+    }
+
+    /// <summary>Sets the default application icon of <paramref name="project"/> (undo/redo of an icon change).</summary>
+    internal void ApplyAppIcon(TelsarenProject project, byte[]? iconData)
+    {
+        project.AppIconData = iconData;
+        _structureDirty = true;
+        UpdateDirtyState();
+    }
+
     /// <summary>Puts each snapshot's layout back on its source file.</summary>
     internal void ApplySourceLayouts(IEnumerable<SourceLayoutSnapshot> layouts)
     {
