@@ -3,10 +3,12 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Input;
 using Telsaren.Studio.Models;
+using Telsaren.Studio.IO;
 using Telsaren.Studio.Services;
 
 namespace Telsaren.Studio.ViewModels;
@@ -21,6 +23,66 @@ public partial class MainWindowViewModel
 
     private ObservableCollection<SourceFile>? SourcesOf(TelsarenProject? project) =>
         project?.Sources ?? CurrentSolution?.SharedCode;
+
+    /// <summary>
+    /// Writes the solution to its file. Unless <paramref name="allowExternalChanges"/>, a solution
+    /// that changed on disk since it was read is not overwritten. On success every source is clean
+    /// and the disk baseline is taken anew; false when nothing was written.
+    /// </summary>
+    private async Task<bool> SaveCurrentSolutionCoreAsync(bool allowExternalChanges, CancellationToken cancellationToken)
+    {
+        if (CurrentSolution is not { } solution)
+            return false;
+        if (IsSolutionReadOnly)
+        {
+            StatusText = "This solution is read-only and cannot be saved.";
+            return false;
+        }
+        var path = solution.FilePath;
+        if (string.IsNullOrWhiteSpace(path))
+        {
+            StatusText = "The solution has no file yet: use Save As.";
+            return false;
+        }
+        // A pending inspector rename is committed first, so it is saved as one undo step.
+        if (Inspector.HasPendingRename)
+            Inspector.CommitPendingRename();
+        if (!FlushApplicationThemeEdits() ||
+            OpenTabs.OfType<ItemTabViewModel>().Any(tab => !tab.FlushEdits()))
+        {
+            StatusText = "Finish or correct the pending edit before saving.";
+            return false;
+        }
+        if (!allowExternalChanges)
+        {
+            var diskState = await RefreshSolutionDiskStateAsync(showNotification: true, cancellationToken);
+            if (diskState is not { IsUnchanged: true })
+            {
+                StatusText = "Save blocked because the solution changed on disk. Reload it or save a separate copy.";
+                return false;
+            }
+        }
+        try
+        {
+            await Task.Run(() => SolutionWriter.Save(solution, path), cancellationToken);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
+        {
+            WriteTerminalError?.Invoke($"Failed to save solution: {ex.Message}\n");
+            StatusText = "Could not save solution";
+            return false;
+        }
+        if (!ReferenceEquals(CurrentSolution, solution))
+            return true;
+        foreach (var file in solution.SharedCode.Concat(solution.Projects.SelectMany(project => project.Sources)))
+            file.IsDirty = false;
+        _breakpointsDirty = false;
+        _structureDirty = false;
+        UpdateDirtyState();
+        BeginEstablishSolutionDiskBaseline(path);
+        StatusText = "Solution saved";
+        return true;
+    }
 
     // ---- Navigator commands -------------------------------------------------------------
 
