@@ -886,6 +886,19 @@ public partial class MainWindowViewModel
             NavigateToFile(entry.File, entry.Line);
     }
 
+    /// <summary>
+    /// The run service reports the Web app's address (null when it stops): Open Web App follows it,
+    /// and a fresh address opens the browser when the application project asks for that on run.
+    /// </summary>
+    private void LaunchWebUrlIfNeeded(string? url) =>
+        Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+        {
+            var isNewAddress = !string.IsNullOrEmpty(url) && !string.Equals(_activeWebAppLaunchUrl, url, StringComparison.Ordinal);
+            SetActiveWebAppLaunchUrl(url);
+            if (isNewAddress && (ApplicationProject?.Metadata.WebHosting ?? new WebHostingMetadata()).OpenBrowserOnRun)
+                OpenWebApp();
+        });
+
     // ---- Navigation history (back/forward through NavigationHistoryService) -----------------
 
     private bool CanNavigateBack => _navigationHistory.CanGoBack;

@@ -651,7 +651,7 @@ public partial class MainWindowViewModel
                             rt.Port,
                             line => Dispatcher.UIThread.Post(() => WriteTerminalOutput?.Invoke(line + "\n")),
                             text => Dispatcher.UIThread.Post(() =>
-                                SendExternalOutput?.Invoke(text, Telsaren.Studio.Services.ProcessOutputChannel.Standard)),
+                                WriteTerminalOutput?.Invoke(text)),
                             ct,
                             session => WireRemoteDebugSession(session),
                             StartDebugging,
@@ -664,7 +664,7 @@ public partial class MainWindowViewModel
                             rt.Port,
                             line => Dispatcher.UIThread.Post(() => WriteTerminalOutput?.Invoke(line + "\n")),
                             text => Dispatcher.UIThread.Post(() =>
-                                SendExternalOutput?.Invoke(text, Telsaren.Studio.Services.ProcessOutputChannel.Standard)),
+                                WriteTerminalOutput?.Invoke(text)),
                             effectiveBuildSettings,
                             project.Metadata,
                             deployResources,
@@ -692,7 +692,7 @@ public partial class MainWindowViewModel
                             _debugger,
                             line => Dispatcher.UIThread.Post(() => WriteTerminalOutput?.Invoke(line + "\n")),
                             text => Dispatcher.UIThread.Post(() =>
-                                SendExternalOutput?.Invoke(text, Telsaren.Studio.Services.ProcessOutputChannel.Standard)),
+                                WriteTerminalOutput?.Invoke(text)),
                             onInput, effectiveBuildSettings, ct,
                             project.Type,
                             remoteSession,
@@ -713,7 +713,7 @@ public partial class MainWindowViewModel
                                 ? LaunchWebUrlIfNeeded
                                 : null,
                             text => Dispatcher.UIThread.Post(() =>
-                                SendExternalOutput?.Invoke(text, Telsaren.Studio.Services.ProcessOutputChannel.Standard)),
+                                WriteTerminalOutput?.Invoke(text)),
                             mobileRequest,
                             simulatorRequest,
                             webInstallation?.Deployment)
@@ -721,7 +721,7 @@ public partial class MainWindowViewModel
                             compiledArtifact,
                             line => Dispatcher.UIThread.Post(() => WriteTerminalOutput?.Invoke(line + "\n")),
                             text => Dispatcher.UIThread.Post(() =>
-                                SendExternalOutput?.Invoke(text, Telsaren.Studio.Services.ProcessOutputChannel.Standard)),
+                                WriteTerminalOutput?.Invoke(text)),
                             ct,
                             remoteSession,
                             onConnected,
