@@ -547,7 +547,7 @@ public partial class MainWindowViewModel
                 // An empty file with line -1 clears any run-to-cursor stop left over from an
                 // earlier run.
                 if (pendingRunToCursor is { } rtc)
-                    _debugger.SetRunToCursor(rtc.file, rtc.line);
+                    _debugger.SetRunToCursor(rtc.FileName, rtc.Line);
                 else
                     _debugger.SetRunToCursor("", -1);
             }
