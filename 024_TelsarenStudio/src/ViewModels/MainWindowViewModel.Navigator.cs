@@ -560,6 +560,39 @@ public partial class MainWindowViewModel
         OnBuildSettingsChanged();
     }
 
+    /// <summary>A copy of the settings of <paramref name="project"/> that the project settings dialog edits, as the inspector takes it.</summary>
+    internal static ProjectSettingsSnapshot CreateProjectSettingsSnapshot(TelsarenProject project) => new(
+        project.Metadata.DeepClone(),
+        project.AppIconData is { } appIconData ? (byte[])appIconData.Clone() : null,
+        project.MacDmgBackgroundData is { } dmgBackgroundData ? (byte[])dmgBackgroundData.Clone() : null,
+        project.LocalisedStrings.Select(table => table.DeepClone()).ToList(),
+        project.BuildSettings.WorkerProjectIds.ToList(),
+        null,
+        null,
+        project.AppIcons);
+
+    /// <summary>The project settings dialog's view model for <paramref name="project"/>; the worker choices are the solution's other Worker projects.</summary>
+    internal ProjectSettingsViewModel CreateProjectSettingsViewModel(TelsarenProject project) => new(
+        project.Name,
+        CreateProjectSettingsSnapshot(project),
+        project.Type,
+        CurrentSolution?.Projects
+            .Where(other => !ReferenceEquals(other, project) && other.Type == ProjectType.Worker)
+            .Select(other => (other.Id, other.Name)),
+        !string.IsNullOrEmpty(project.BuildSettings.DefaultWebPage),
+        project.Themes);
+
+    /// <summary>Applies the dialog's <paramref name="newSettings"/> to <paramref name="project"/> as one undoable settings change.</summary>
+    internal void CommitProjectSettings(TelsarenProject project, ProjectSettingsSnapshot oldSettings, ProjectSettingsSnapshot newSettings)
+    {
+        if (oldSettings.ContentEquals(newSettings) || BlockReadOnlyMutation("change project settings"))
+            return;
+        // Validated before any project field is written, as the inspector's commit does.
+        Telsaren.AppThemes.ThemeCompiler.ValidateStorage(project.Themes, newSettings.Metadata.DesktopAppearance);
+        ApplyProjectSettings(project, newSettings);
+        OnProjectSettingsCommitted(project, oldSettings.DeepClone(), newSettings.DeepClone());
+    }
+
     /// <summary>Replaces the image assets of <paramref name="project"/> (null = the shared ones) with copies of <paramref name="assets"/>.</summary>
     internal void ApplyProjectImageAssets(TelsarenProject? project, List<ImageAsset> assets)
     {
