@@ -3,10 +3,12 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Input;
 using Telsaren.Studio.Models;
+using Telsaren.Studio.IO;
 using Telsaren.Studio.Services;
 
 namespace Telsaren.Studio.ViewModels;
@@ -21,6 +23,66 @@ public partial class MainWindowViewModel
 
     private ObservableCollection<SourceFile>? SourcesOf(TelsarenProject? project) =>
         project?.Sources ?? CurrentSolution?.SharedCode;
+
+    /// <summary>
+    /// Writes the solution to its file. Unless <paramref name="allowExternalChanges"/>, a solution
+    /// that changed on disk since it was read is not overwritten. On success every source is clean
+    /// and the disk baseline is taken anew; false when nothing was written.
+    /// </summary>
+    private async Task<bool> SaveCurrentSolutionCoreAsync(bool allowExternalChanges, CancellationToken cancellationToken)
+    {
+        if (CurrentSolution is not { } solution)
+            return false;
+        if (IsSolutionReadOnly)
+        {
+            StatusText = "This solution is read-only and cannot be saved.";
+            return false;
+        }
+        var path = solution.FilePath;
+        if (string.IsNullOrWhiteSpace(path))
+        {
+            StatusText = "The solution has no file yet: use Save As.";
+            return false;
+        }
+        // A pending inspector rename is committed first, so it is saved as one undo step.
+        if (Inspector.HasPendingRename)
+            Inspector.CommitPendingRename();
+        if (!FlushApplicationThemeEdits() ||
+            OpenTabs.OfType<ItemTabViewModel>().Any(tab => !tab.FlushEdits()))
+        {
+            StatusText = "Finish or correct the pending edit before saving.";
+            return false;
+        }
+        if (!allowExternalChanges)
+        {
+            var diskState = await RefreshSolutionDiskStateAsync(showNotification: true, cancellationToken);
+            if (diskState is not { IsUnchanged: true })
+            {
+                StatusText = "Save blocked because the solution changed on disk. Reload it or save a separate copy.";
+                return false;
+            }
+        }
+        try
+        {
+            await Task.Run(() => SolutionWriter.Save(solution, path), cancellationToken);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
+        {
+            WriteTerminalError?.Invoke($"Failed to save solution: {ex.Message}\n");
+            StatusText = "Could not save solution";
+            return false;
+        }
+        if (!ReferenceEquals(CurrentSolution, solution))
+            return true;
+        foreach (var file in solution.SharedCode.Concat(solution.Projects.SelectMany(project => project.Sources)))
+            file.IsDirty = false;
+        _breakpointsDirty = false;
+        _structureDirty = false;
+        UpdateDirtyState();
+        BeginEstablishSolutionDiskBaseline(path);
+        StatusText = "Solution saved";
+        return true;
+    }
 
     // ---- Navigator commands -------------------------------------------------------------
 
@@ -301,6 +363,31 @@ public partial class MainWindowViewModel
         NotifyUndoRedoAvailabilityChanged();
     }
 
+    /// <summary>
+    /// Nests the (non-module) item <paramref name="sourceFile"/> in <paramref name="parentModule"/>
+    /// of the same project, as an item added under that module is placed (its folder, scope, name and
+    /// id), and hands the undo step to <paramref name="recordUndo"/>.
+    /// </summary>
+    internal void PerformMoveItemToModule(SourceFile sourceFile, SourceFile parentModule, Action<IUndoAction> recordUndo)
+    {
+        if (BlockReadOnlyMutation("move an item") || CurrentSolution is null || parentModule.Kind != SourceKind.Module ||
+            ReferenceEquals(sourceFile, parentModule))
+            return;
+        if (!ReferenceEquals(FindProjectContainingSource(sourceFile), FindProjectContainingSource(parentModule)))
+        {
+            StatusText = "An item can only be moved into a module of its own project.";
+            return;
+        }
+        var action = new MoveItemToModuleAction(this, sourceFile,
+            sourceFile.ParentModule, parentModule.Name,
+            sourceFile.Folder, parentModule.Folder,
+            sourceFile.BuildScope, parentModule.BuildScope,
+            sourceFile.ParentModuleId, parentModule.Id);
+        ApplyMoveToFolder(sourceFile, parentModule.Folder, parentModule.Name, parentModule.BuildScope, parentModule.Id);
+        recordUndo(action);
+        NotifyUndoRedoAvailabilityChanged();
+    }
+
     // ---- Inspector rename callbacks (live edit, then commit as one undo step) ------------
 
     /// <summary>A live name edit of a source: false rejects the name (read-only, invalid or taken).</summary>
@@ -447,6 +534,65 @@ public partial class MainWindowViewModel
         OnBuildSettingsChanged();
     }
 
+    private void OnProjectSettingsCommitted(TelsarenProject project, ProjectSettingsSnapshot oldSettings, ProjectSettingsSnapshot newSettings)
+    {
+        if (!_undoManager.IsUndoRedoInProgress)
+            _undoManager.Push(new ChangeProjectSettingsAction(this, project, oldSettings, newSettings));
+        _structureDirty = true;
+        UpdateDirtyState();
+        NotifyUndoRedoAvailabilityChanged();
+    }
+
+    /// <summary>Writes <paramref name="snapshot"/> back onto <paramref name="project"/>, as the inspector's commit wrote it.</summary>
+    internal void ApplyProjectSettings(TelsarenProject project, ProjectSettingsSnapshot snapshot)
+    {
+        var copy = snapshot.DeepClone();
+        project.Metadata = copy.Metadata;
+        project.AppIcons = copy.AppIcons ?? new ApplicationIconSet(copy.AppIconData, null);
+        project.MacDmgBackgroundData = copy.MacDmgBackgroundData;
+        project.LocalisedStrings.Clear();
+        foreach (var table in copy.LocalisedStrings ?? [])
+            project.LocalisedStrings.Add(table);
+        project.BuildSettings.WorkerProjectIds = (copy.WorkerProjectIds ?? [])
+            .Distinct(StringComparer.OrdinalIgnoreCase)
+            .ToList();
+        RebuildNavigator(preserveSelection: true);
+        OnBuildSettingsChanged();
+    }
+
+    /// <summary>A copy of the settings of <paramref name="project"/> that the project settings dialog edits, as the inspector takes it.</summary>
+    internal static ProjectSettingsSnapshot CreateProjectSettingsSnapshot(TelsarenProject project) => new(
+        project.Metadata.DeepClone(),
+        project.AppIconData is { } appIconData ? (byte[])appIconData.Clone() : null,
+        project.MacDmgBackgroundData is { } dmgBackgroundData ? (byte[])dmgBackgroundData.Clone() : null,
+        project.LocalisedStrings.Select(table => table.DeepClone()).ToList(),
+        project.BuildSettings.WorkerProjectIds.ToList(),
+        null,
+        null,
+        project.AppIcons);
+
+    /// <summary>The project settings dialog's view model for <paramref name="project"/>; the worker choices are the solution's other Worker projects.</summary>
+    internal ProjectSettingsViewModel CreateProjectSettingsViewModel(TelsarenProject project) => new(
+        project.Name,
+        CreateProjectSettingsSnapshot(project),
+        project.Type,
+        CurrentSolution?.Projects
+            .Where(other => !ReferenceEquals(other, project) && other.Type == ProjectType.Worker)
+            .Select(other => (other.Id, other.Name)),
+        !string.IsNullOrEmpty(project.BuildSettings.DefaultWebPage),
+        project.Themes);
+
+    /// <summary>Applies the dialog's <paramref name="newSettings"/> to <paramref name="project"/> as one undoable settings change.</summary>
+    internal void CommitProjectSettings(TelsarenProject project, ProjectSettingsSnapshot oldSettings, ProjectSettingsSnapshot newSettings)
+    {
+        if (oldSettings.ContentEquals(newSettings) || BlockReadOnlyMutation("change project settings"))
+            return;
+        // Validated before any project field is written, as the inspector's commit does.
+        Telsaren.AppThemes.ThemeCompiler.ValidateStorage(project.Themes, newSettings.Metadata.DesktopAppearance);
+        ApplyProjectSettings(project, newSettings);
+        OnProjectSettingsCommitted(project, oldSettings.DeepClone(), newSettings.DeepClone());
+    }
+
     /// <summary>Replaces the image assets of <paramref name="project"/> (null = the shared ones) with copies of <paramref name="assets"/>.</summary>
     internal void ApplyProjectImageAssets(TelsarenProject? project, List<ImageAsset> assets)
     {
@@ -472,6 +618,28 @@ public partial class MainWindowViewModel
             target.Add(resource);
         _structureDirty = true;
         RebuildNavigator(preserveSelection: true);
+        UpdateDirtyState();
+    }
+
+    /// <summary>Puts the whole <paramref name="code"/> of an AI edit (or its undo) into <paramref name="sourceFile"/> and its open tab.</summary>
+    internal void ApplyAiSourceEdit(SourceFile sourceFile, string code)
+    {
+        if (string.Equals(sourceFile.Code, code, StringComparison.Ordinal))
+            return;
+        sourceFile.Code = code;
+        sourceFile.IsDirty = true;
+        foreach (var tab in OpenTabs.OfType<ItemTabViewModel>().Where(tab => ReferenceEquals(tab.SourceFile, sourceFile)))
+            tab.ReloadFromSourceFile();
+        UpdateDirtyState();
+        NotifyEditorTextChanged(sourceFile);
+        NotifySourceChanged();
+    }
+
+    /// <summary>Sets the default application icon of <paramref name="project"/> (undo/redo of an icon change).</summary>
+    internal void ApplyAppIcon(TelsarenProject project, byte[]? iconData)
+    {
+        project.AppIconData = iconData;
+        _structureDirty = true;
         UpdateDirtyState();
     }
 
@@ -750,6 +918,19 @@ public partial class MainWindowViewModel
         if (!string.IsNullOrEmpty(entry.File) && entry.Line > 0)
             NavigateToFile(entry.File, entry.Line);
     }
+
+    /// <summary>
+    /// The run service reports the Web app's address (null when it stops): Open Web App follows it,
+    /// and a fresh address opens the browser when the application project asks for that on run.
+    /// </summary>
+    private void LaunchWebUrlIfNeeded(string? url) =>
+        Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+        {
+            var isNewAddress = !string.IsNullOrEmpty(url) && !string.Equals(_activeWebAppLaunchUrl, url, StringComparison.Ordinal);
+            SetActiveWebAppLaunchUrl(url);
+            if (isNewAddress && (ApplicationProject?.Metadata.WebHosting ?? new WebHostingMetadata()).OpenBrowserOnRun)
+                OpenWebApp();
+        });
 
     // ---- Navigation history (back/forward through NavigationHistoryService) -----------------
 
