@@ -19,11 +19,6 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         if (CurrentSolution == null)
             return;
 
-        IEnumerable<TelsarenProject> scopeProjects = project != null ? new[] { project } : CurrentSolution.Projects;
-        // The plugin tree is omitted entirely if any project in scope is isolated. For the shared
-        // node that means any isolated project in the solution hides it.
-        if (scopeProjects.Any(candidate => candidate.IsIsolated))
-            return;
         var pluginsRoot = new NavigatorNodeViewModel
         {
             Name = "Plugins",
@@ -65,8 +60,8 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
     /// </summary>
     private static string MissingPluginSuffix(LibraryPackageUnavailability reason) => reason switch
     {
-        LibraryPackageUnavailability.DifferentContent => "(installed with different bytes)",
-        LibraryPackageUnavailability.Damaged => "(Library copy is damaged)",
+        LibraryPackageUnavailability.DifferentBytes => "(installed with different bytes)",
+        LibraryPackageUnavailability.Unreadable => "(Library copy is damaged)",
         _ => "(missing from Library)",
     };
 
@@ -242,11 +237,11 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
     /// <summary>User-facing explanation per unavailability reason.</summary>
     private static string? MissingPluginExplanation(LibraryPackageUnavailability reason) => reason switch
     {
-        LibraryPackageUnavailability.DifferentContent =>
+        LibraryPackageUnavailability.DifferentBytes =>
             "This version is installed in your Plugin Library with different package bytes: " +
             "this solution requires a different build of it. Install the exact package " +
             "(matching the archive SHA-256 below) before building affected projects.",
-        LibraryPackageUnavailability.Damaged =>
+        LibraryPackageUnavailability.Unreadable =>
             "Your Plugin Library copy of this package is damaged or unreadable. Repair or reinstall the " +
             "exact package (matching the archive SHA-256 below) before building affected projects.",
         _ => "Missing from your Plugin Library. Install this exact package " +
@@ -281,10 +276,10 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 
     private static string MissingPluginNoticeLine(LockPackage package, LibraryPackageUnavailability reason) => reason switch
     {
-        LibraryPackageUnavailability.DifferentContent =>
+        LibraryPackageUnavailability.DifferentBytes =>
             $"{package.PackageId} {package.Version}: this version is installed with different " +
             $"package bytes. This solution requires archive SHA-256 {package.ArchiveSha256}",
-        LibraryPackageUnavailability.Damaged =>
+        LibraryPackageUnavailability.Unreadable =>
             $"{package.PackageId} {package.Version}: the installed archive is damaged or " +
             $"unreadable. This solution requires archive SHA-256 {package.ArchiveSha256}",
         _ => $"{package.PackageId} {package.Version}: SHA-256 {package.ArchiveSha256}",

@@ -778,8 +778,9 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 		BuildFolderTree(
 			sharedNode,
 			CurrentSolution.SharedCode,
-			emptyFolderPaths: CurrentSolution.EmptySharedFolders,
-			controlIcons: sharedControlIcons);
+			null,
+			CurrentSolution.EmptySharedFolders,
+			sharedControlIcons);
 		BuildAssetTree(sharedNode, CurrentSolution.SharedImageAssets, null);
 		BuildProjectResourceTree(sharedNode, CurrentSolution.SharedResourceFiles, null);
 		BuildPluginTree(sharedNode, null);
@@ -850,7 +851,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 		var definitionCatalogue = string.Join("\n", CurrentSolution.Projects
 			.SelectMany(project => project.Sources
 				.Where(source =>
-					source.Kind is SourceKind.Module or SourceKind.Screen)
+					source.Kind is SourceKind.Module or SourceKind.WebPage)
 				.Select(source =>
 					project.Id + ":" + source.Id + ":" + source.Name +
 					":" + source.Namespace + ":" + source.ParentModuleId))

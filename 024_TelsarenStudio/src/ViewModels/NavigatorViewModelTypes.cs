@@ -59,5 +59,6 @@ public enum NavigatorNodeKind
     ThemeLeaf,
     PluginsRoot,
     PluginLeaf,
-    SourceFileLeaf
+    SourceFileLeaf,
+    Localisation
 }
