@@ -431,15 +431,16 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 	[RelayCommand]
 	private async Task ShowCommandPalette()
 	{
-		await CommandPaletteViewModel.ShowAsync();
+		if (RequestCommandPalette is not null)
+			await RequestCommandPalette();
 	}
 
-	[RelayCommand] private void OpenFeedback() => _platformServices.OpenUrl(FeedbackForumUrl);
+	[RelayCommand] private void OpenFeedback() => OpenExternalUrl(FeedbackForumUrl, "Opening feedback forum...", "Could not open feedback forum");
 
 
-	[RelayCommand] private void OpenOnlineDocumentation() => _platformServices.OpenUrl(DocumentationUrl);
+	[RelayCommand] private void OpenOnlineDocumentation() => OpenExternalUrl(DocumentationUrl, "Opening documentation...", "Could not open documentation");
 
-	[RelayCommand] private async Task CheckForUpdates() => await CheckForUpdatesAsync(userInitiated: true);
+	[RelayCommand] private async Task CheckForUpdates() => StatusText = await CheckForUpdatesManuallyAsync();
 
 
 	[RelayCommand]
@@ -843,7 +844,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 			ClearCompilationAndCheckCaches();
 	}
 
-	partial void OnIsTestingChanged(bool value) { NotifyCommandStateChanged(); OnPropertyChanged(nameof(TestsPanelSummaryText)); }
+	partial void OnIsTestingChanged(bool value) { NotifyCommandStateChanged(); }
 
 	partial void OnIsSavingSolutionChanged(bool value) { NotifyCommandStateChanged(); }
 

@@ -1,4 +1,5 @@
 using Telsaren.Studio.Models;
+using Telsaren.Studio.Services;
 
 namespace Telsaren.Studio.ViewModels;
 
@@ -26,5 +27,23 @@ public partial class MainWindowViewModel
                 return found;
         }
         return null;
+    }
+
+    /// <summary>Member descriptions of the compiled sources for the completion tooltips, keyed "Type.Member".</summary>
+    private static Dictionary<string, string> BuildDescriptionMap(IEnumerable<(string FileName, string Source)> sources)
+    {
+        var descriptions = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var parser = new SourceMemberParser();
+        foreach (var (_, source) in sources)
+        {
+            if (parser.Parse(source) is not { } parsed || string.IsNullOrEmpty(parsed.TypeName))
+                continue;
+            foreach (var member in parsed.Members)
+            {
+                if (!string.IsNullOrWhiteSpace(member.Description))
+                    descriptions[parsed.TypeName + "." + member.Name] = member.Description;
+            }
+        }
+        return descriptions;
     }
 }
