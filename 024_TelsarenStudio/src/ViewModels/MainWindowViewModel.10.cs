@@ -135,9 +135,9 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 		var result = new Dictionary<SourceFile, string>();
 		foreach (var file in files)
 		{
-			// Only Control and FormControl sources get an icon, and only if the index assigned
+			// Only class and container sources get an icon, and only if the index assigned
 			// them a source key.
-			if ((file.Kind != SourceKind.Control && file.Kind != SourceKind.FormControl) ||
+			if (file.Kind is not (SourceKind.Class or SourceKind.Container) ||
 				!controlIndex.SourceKeys.TryGetValue(file, out var sourceKey))
 				continue;
 

@@ -26,7 +26,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         }
 
         if (sender is SourceFile containerSource
-            && containerSource.Kind == SourceKind.Layout
+            && containerSource.Kind == SourceKind.WebContainer
             && e.PropertyName is "Layout" or "Code" or "Name")
         {
             // The tab of the changed layout itself is excluded, so only the other web designers
@@ -39,7 +39,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         }
 
         if (sender is SourceFile navigationSource
-            && ((navigationSource.Kind == SourceKind.Navigator
+            && ((navigationSource.Kind == SourceKind.NavigationBar
                 && e.PropertyName is "Layout" or "Name")
                 || (navigationSource.Kind == SourceKind.Class
                     && e.PropertyName is "Name" or "Namespace" or "ParentModule" or "ParentModuleId")))
@@ -81,14 +81,14 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 
         // Notify preview about Layout changes for designer files.
         if (e.PropertyName == "Layout" && sender is SourceFile layoutFile
-            && layoutFile.Kind is SourceKind.Html or SourceKind.Window or SourceKind.MobilePage)
+            && layoutFile.Kind is SourceKind.WebPage or SourceKind.Window or SourceKind.MobilePage)
         {
             DesignerPreviewSourceChanged?.Invoke(layoutFile);
         }
 
         // Refresh project library items in other open designers of the same kind.
         if (e.PropertyName == "Layout" && sender is SourceFile savedFile
-            && savedFile.Kind is SourceKind.Html or SourceKind.Layout)
+            && savedFile.Kind is SourceKind.WebPage or SourceKind.WebContainer)
         {
             foreach (var tab in OpenTabs.OfType<ItemTabViewModel>()
                 .Where(tab => tab.SourceFile.Kind == savedFile.Kind && !ReferenceEquals(tab.SourceFile, savedFile)))
@@ -322,7 +322,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 
         // A body line runs from the body start up to but excluding the closer line, so the closing
         // line itself cannot hold a breakpoint.
-        return member.Kind is MemberKind.Constructor or MemberKind.Destructor or MemberKind.Method or MemberKind.Getter or MemberKind.Setter
+        return member.Kind is MemberKind.Constructor or MemberKind.Destructor or MemberKind.Sub or MemberKind.Function
             && line >= member.GetBodyStartLine()
             && line < member.CloserLine;
     }

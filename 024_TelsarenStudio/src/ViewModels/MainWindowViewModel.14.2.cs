@@ -303,7 +303,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
             // shared by every target's Web deployment input.
             var canvasClient = project.Type == ProjectType.Web
                 ? await Task.Run(
-                    () => WebCanvasClientCompiler.Compile(solution, project, cancellationToken: ct),
+                    () => WebCanvasClientCompiler.Compile(solution, project, false, ct),
                     ct)
                 : null;
             // A failed client compile stops the whole operation before any target is attempted.
@@ -336,8 +336,9 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                     () => WorkerDeploymentBuilder.Build(
                         solution,
                         project,
-                        cancellationToken: ct,
-                        rid: rid),
+                        false,
+                        ct,
+                        targetRid: rid),
                     ct);
                 if (!workerResult.Success)
                 {
@@ -418,14 +419,14 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                     compilation.EventHandlerSources,
                     compilation.BuiltInApiCatalog,
                     compilation.WebLayoutDiagnostics,
-                    CompileTargetKind: project.Type.ToCompilationTargetKind(),
-                    WebDeployment: webInput,
-                    CanvasClientImage: canvasClient?.Image,
+                    Target: project.Type.ToCompilationTargetKind(),
+                    WebDeploymentInput: webInput,
+                    WebCanvasClientImage: canvasClient?.Image,
                     WebPublishing: webPublishing,
                     AppIcons: appIcons);
-                // For the compiled-runtime backend the request is rewritten off the UI thread
+                // For the C# backend the request is rewritten off the UI thread
                 // before it is handed to the runner.
-                if (packageBackend.Backend == OperationBackend.CompiledRuntime)
+                if (packageBackend.Backend == OperationBackend.CSharp)
                 {
                     publishRequest = await Task.Run(
                         () => CompiledPublishCompiler.Prepare(publishRequest, ct),
@@ -519,7 +520,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         string operationLabel,
         CancellationToken ct = default)
     {
-        var validation = await _licenseService.ValidateAsync(cancellationToken: ct);
+        var validation = await _licenseService.ValidateAsync(force: false, ct);
         var state = validation.State;
         // When licensed features are unavailable the user gets one chance through the dialog,
         // after which the licence is validated again; there is no further retry.
@@ -527,7 +528,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
             && RequestLicenseRequiredDialog is not null)
         {
             await RequestLicenseRequiredDialog(state).WaitAsync(ct);
-            validation = await _licenseService.ValidateAsync(cancellationToken: ct);
+            validation = await _licenseService.ValidateAsync(force: false, ct);
             state = validation.State;
         }
 

@@ -132,9 +132,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                     continue;
                 change.OriginalLayouts[source] = source.Layout;
                 // A null owner means shared code, which is resolved through the shared-code index.
-                change.Owners[source] = owner == null
-                    ? ProjectControlTypeIndex.ForSharedCode(CurrentSolution)
-                    : ProjectControlTypeIndex.ForProject(CurrentSolution, owner);
+                change.Owners[source] = ProjectControlTypeIndex.ForProject(owner, CurrentSolution.SharedCode);
             }
         }
         Capture(CurrentSolution.SharedCode, null);
@@ -404,7 +402,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         // project.
         TelsarenProject? project = node?.Project ?? (node == null ? ActiveProject : null);
         if (CurrentSolution == null || project?.Type != ProjectType.Mobile ||
-            (node != null && node.BuildScope == SourceBuildScope.Generated))
+            (node != null && node.BuildScope == SourceBuildScope.Test))
         {
             return null;
         }
@@ -414,11 +412,11 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
             return null;
         }
         SourceFile? selected = node?.SourceFile;
-        // Pages cannot be inserted beside another page, a generated file, or a file that belongs
+        // Pages cannot be inserted beside another page, a test file, or a file that belongs
         // to a parent module. This keeps a new page from being quietly placed in a sibling's
         // folder.
         if (selected is not null && (selected.Kind == SourceKind.MobilePage ||
-            selected.BuildScope == SourceBuildScope.Generated ||
+            selected.BuildScope == SourceBuildScope.Test ||
             selected.ParentModule.Length != 0 ||
             selected.ParentModuleId.Length != 0))
         {
@@ -539,12 +537,9 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         if ((source.Kind == SourceKind.MobilePage &&
                 to?.Type != ProjectType.Mobile) ||
             (to?.Type == ProjectType.Mobile &&
-                source.Kind is not (SourceKind.MobilePage or SourceKind.WindowsForm or
-                    SourceKind.MobileNavigationGraph or SourceKind.GeneralClass or
-                    SourceKind.UserControl or SourceKind.Structure or SourceKind.Enum or
-                    SourceKind.Module or SourceKind.Interface or SourceKind.ClassLibrary or
-                    SourceKind.Database or SourceKind.DatabaseConnection or
-                    SourceKind.QueryView or SourceKind.DataModel or SourceKind.Curriculum)))
+                source.Kind is not (SourceKind.MobilePage or SourceKind.Class or
+                    SourceKind.Container or SourceKind.Enum or
+                    SourceKind.Module or SourceKind.Interface)))
         {
             StatusText = $"Cannot move {source.Kind} to this project or shared code.";
             return true;

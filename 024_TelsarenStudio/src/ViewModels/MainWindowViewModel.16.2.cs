@@ -45,9 +45,9 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 
     internal bool SetMobileStartPage(TelsarenProject project, SourceFile? page)
     {
-        // Only pages built for both scopes with a non-empty GUID id that belong to this project
+        // Only application pages with a non-empty GUID id that belong to this project
         // can become the start page.
-        if (page is not { Kind: SourceKind.Page, BuildScope: SourceBuildScope.Both }
+        if (page is not { Kind: SourceKind.MobilePage, BuildScope: SourceBuildScope.Application }
             || !project.Sources.Contains(page)
             || !Guid.TryParse(page.Id, out var pageId) || pageId == Guid.Empty)
             return false;
@@ -107,7 +107,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         {
             content = document.Root;
         }
-        else if (project.Sources.FirstOrDefault(source => source.Kind == SourceKind.Page
+        else if (project.Sources.FirstOrDefault(source => source.Kind == SourceKind.MobilePage
             && (project.BuildSettings.DefaultMobilePage.Length == 0 || source.Name.Equals(
                 project.BuildSettings.DefaultMobilePage, StringComparison.OrdinalIgnoreCase))) is { } page)
         {
@@ -299,7 +299,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
             if (owner is null
                 && project.ImageAssets.Any(asset => asset.LogicalPath.Equals(path, StringComparison.OrdinalIgnoreCase)))
                 continue;
-            foreach (var source in project.Sources.Where(source => source.Kind == SourceKind.Page)
+            foreach (var source in project.Sources.Where(source => source.Kind == SourceKind.MobilePage)
                 .Where(source => !string.IsNullOrWhiteSpace(source.Layout)))
             {
                 // Layouts that are not valid XML are ignored here and count as not referencing the
@@ -428,7 +428,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         string? layout = null;
         foreach (var project in projects)
             foreach (var source in project.Sources.Where(source =>
-                source.Kind == SourceKind.Page && source.Layout is not null))
+                source.Kind == SourceKind.MobilePage && source.Layout is not null))
                 if (MobileLayoutSerializer.TryRenameInstanceClass(source.Layout, oldType, newType, ref layout))
                 {
                     // An open designer for the changed page is reloaded so it shows the renamed

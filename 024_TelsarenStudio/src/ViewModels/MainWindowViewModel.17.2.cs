@@ -89,12 +89,12 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                 return;
             }
             if (isPublish
-                ? selection.Method != MobileExportMethod.AppStoreConnect ||
+                ? selection.Method != MobileExportMethod.AppStoreIpa ||
                   selection.Configuration != "Release" ||
                   selection.DebugCapability
                 : selection.TestFlight is not null ||
                   selection.AppReview is not null ||
-                  selection.Method is not (MobileExportMethod.Development or MobileExportMethod.AdHoc))
+                  selection.Method is not (MobileExportMethod.SimulatorApp or MobileExportMethod.DevelopmentDeviceApp))
             {
                 StatusText = $"{label} failed: mob.export.purpose.invalid";
                 return;
@@ -119,8 +119,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                 if (selection.TestFlight is not null)
                 {
                     throw new MobilePublishingException(
-                        "Select one explicit publication destination.",
-                        retryable: false);
+                        "Select one explicit publication destination.");
                 }
                 await PublishMobileAppReviewAsync(
                     solution, project, selection, appReviewChoice, authorisation, ct);

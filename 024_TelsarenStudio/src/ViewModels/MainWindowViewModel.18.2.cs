@@ -53,8 +53,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                 != MobileExportSettings.Resolve(project).BundleIdentifier)
         {
             throw new MobilePublishingException(
-                "The selected Apple destination does not belong to this Mobile application. Reopen Publish.",
-                userActionable: false);
+                "The selected Apple destination does not belong to this Mobile application. Reopen Publish.");
         }
         ct.ThrowIfCancellationRequested();
         // A capture is taken only for a fresh publication. Resuming a pending operation reuses
@@ -263,8 +262,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                 != MobileExportSettings.Resolve(project).BundleIdentifier)
         {
             throw new MobilePublishingException(
-                "The selected Apple destination does not belong to this Mobile application. Reopen Publish.",
-                userActionable: false);
+                "The selected Apple destination does not belong to this Mobile application. Reopen Publish.");
         }
         ct.ThrowIfCancellationRequested();
         // Unlike TestFlight, a capture is always created. When a pending operation exists, the
@@ -405,7 +403,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
     /// </summary>
     internal MobileReadinessReport? SelectedMobileHostReport =>
         SelectedMobileTargetState?.SelectedTarget is
-            MobileExecutionTarget target and not MobileExecutionTarget.NotChecked
+            MobileExecutionTarget target
             ? _mobileHostReports.GetValueOrDefault(target)
             : null;
 
@@ -551,8 +549,8 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
             return Task.CompletedTask;
         }
         _preferences.MobileHostXcodeDeveloperPath = applicationPath;
-        // Saving is not awaited. The forced recheck starts at once with the in-memory preference.
-        _ = PreferencesService.Save(_preferences);
+        // The preference is saved, then the forced recheck starts with it.
+        PreferencesService.Save(_preferences);
         return RefreshMobilePreviewReadinessAsync(forceRecheck: true);
     }
 
@@ -564,7 +562,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
             return Task.CompletedTask;
         }
         _preferences.MobileHostXcodeDeveloperPath = null;
-        _ = PreferencesService.Save(_preferences);
+        PreferencesService.Save(_preferences);
         return RefreshMobilePreviewReadinessAsync(forceRecheck: true);
     }
 
@@ -580,7 +578,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         // The trailing separator is trimmed, for example "/usr/local/share/dotnet/" is stored as
         // "/usr/local/share/dotnet", so equal roots compare equal.
         _preferences.MobileHostDotnetRoot = Path.TrimEndingDirectorySeparator(root);
-        _ = PreferencesService.Save(_preferences);
+        PreferencesService.Save(_preferences);
         return RefreshMobilePreviewReadinessAsync(forceRecheck: true);
     }
 
@@ -592,7 +590,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
             return Task.CompletedTask;
         }
         _preferences.MobileHostDotnetRoot = null;
-        _ = PreferencesService.Save(_preferences);
+        PreferencesService.Save(_preferences);
         return RefreshMobilePreviewReadinessAsync(forceRecheck: true);
     }
 
@@ -632,7 +630,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                     MobileExecutionTarget.IosDevice,
                     "Release") with
             {
-                ExportMethod = MobileExportMethod.AppStore,
+                ExportMethod = MobileExportMethod.AppStoreIpa,
                 ExportBundleIdentifier = MobileExportSettings.Resolve(
                     ApplicationProject).BundleIdentifier
             });
@@ -691,7 +689,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         };
         // For App Store export, project diagnostics block evaluation. The report stays NotChecked
         // until they are resolved.
-        if (previous.ExportMethod == MobileExportMethod.AppStore
+        if (previous.ExportMethod == MobileExportMethod.AppStoreIpa
             && MobilePublishingProjectDiagnostics().Count > 0)
         {
             return MobileReadinessReport.NotChecked(context);

@@ -72,17 +72,17 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 
     public bool CanCommitGitChanges
     {
-        // Unlike the setup, create and switch checks below, this one passes allowNotIdle: true.
-        get => GetGitCommitUnavailableReason(allowNotIdle: true) is null;
+        // As the commit itself checks, a commit needs at least one change.
+        get => GetGitCommitUnavailableReason(requireChanges: true) is null;
     }
 
-    public bool CanSetUpGitRepository => GetGitRepositorySetupUnavailableReason(allowNotIdle: false) is null;
+    public bool CanSetUpGitRepository => GetGitRepositorySetupUnavailableReason(ignoreOperationInProgress: false) is null;
 
-    public bool CanCreateGitBranch => GetGitBranchCreateUnavailableReason(allowNotIdle: false) is null;
+    public bool CanCreateGitBranch => GetGitBranchCreateUnavailableReason(ignoreOperationInProgress: false) is null;
 
     public bool CanSwitchGitBranch
     {
-        get => GetGitBranchSwitchUnavailableReason(GitRepositoryState, allowNotIdle: false) is null;
+        get => GetGitBranchSwitchUnavailableReason(GitRepositoryState, ignoreSwitchInProgress: false) is null;
     }
 
     public string GitBranchDisplayText
@@ -90,12 +90,12 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         get
         {
             // Switching takes precedence over refreshing. "Checking Git..." appears only while
-            // availability is still Unknown, so refreshing a known repository keeps showing its
+            // availability is not yet known (NoSolution), so refreshing a known repository keeps showing its
             // branch.
             if (IsSwitchingGitBranch)
                 return "Switching Git branch...";
 
-            if (IsRefreshingGitStatus && GitRepositoryState.Availability == GitRepositoryAvailability.Unknown)
+            if (IsRefreshingGitStatus && GitRepositoryState.Availability == GitRepositoryAvailability.NoSolution)
                 return "Checking Git...";
 
             if (!GitRepositoryState.IsRepository)
@@ -158,7 +158,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 
             // Uses the state captured above, so every line of the tooltip comes from the same
             // state.
-            if (GetGitBranchSwitchUnavailableReason(state, allowNotIdle: false) is { } switchReason)
+            if (GetGitBranchSwitchUnavailableReason(state, ignoreSwitchInProgress: false) is { } switchReason)
                 lines.Add("Branch switching: " + switchReason);
 
             if (IsGitBranchRecoveryRequired && !string.IsNullOrWhiteSpace(GitBranchRecoveryMessage))

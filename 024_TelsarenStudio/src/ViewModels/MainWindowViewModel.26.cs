@@ -14,9 +14,9 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
     private void AssignProjectControlTypeIndex(IEnumerable<SourceFile> owners, TelsarenProject project, ref LineageChange change)
     {
         var controlTypeIndex = CreateProjectControlTypeIndex(project);
-        // Only User and Skin sources receive the index; sources of any other kind are left out of
+        // Only window and container sources receive the index; sources of any other kind are left out of
         // the change.
-        var sources = owners.Where(source => source.Kind is SourceKind.User or SourceKind.Skin);
+        var sources = owners.Where(source => source.Kind is SourceKind.Window or SourceKind.Container);
         foreach (var source in sources)
         {
             change.Owners[source] = controlTypeIndex;

@@ -268,7 +268,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
     public bool CanEditInspectorBehaviour(NavigatorNodeViewModel? node)
     {
         if (CurrentSolution is null || node?.SourceFile is not { } sourceFile ||
-            sourceFile.Kind is not (SourceKind.Class or SourceKind.Api))
+            sourceFile.Kind is not (SourceKind.Class or SourceKind.Container))
         {
             return false;
         }
@@ -387,9 +387,9 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         var builtInSize = ItemTabViewModel.GetBuiltInDesignerDefaultSize(baseControlType);
         var width = builtInSize.Width;
         var height = builtInSize.Height;
-        // For Api sources a valid stored layout size overrides the built-in default size of the
+        // For container sources a valid stored layout size overrides the built-in default size of the
         // base control type.
-        if (sourceFile.Kind == SourceKind.Api && TryGetContainerDesignerSize(sourceFile, out var containerWidth, out var containerHeight))
+        if (sourceFile.Kind == SourceKind.Container && TryGetContainerDesignerSize(sourceFile, out var containerWidth, out var containerHeight))
         {
             width = containerWidth;
             height = containerHeight;

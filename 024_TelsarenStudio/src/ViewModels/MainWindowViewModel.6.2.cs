@@ -27,7 +27,7 @@ namespace Telsaren.Studio.ViewModels
             if (RequestGitRepositorySetupDialog is null || CurrentSolution is null)
                 return;
             {
-                var unavailableReason = GetGitRepositorySetupUnavailableReason(ignoreCommitInProgress: false);
+                var unavailableReason = GetGitRepositorySetupUnavailableReason(ignoreOperationInProgress: false);
                 if (unavailableReason is not null)
                 {
                     StatusText = unavailableReason;
@@ -60,7 +60,7 @@ namespace Telsaren.Studio.ViewModels
             {
                 var unavailableReason = openingDiskState is null || !openingDiskState.IsUnchanged
                     ? "The solution changed on disk. Reload it or save a separate copy before setting up Git."
-                    : GetGitRepositorySetupUnavailableReason(ignoreCommitInProgress: false);
+                    : GetGitRepositorySetupUnavailableReason(ignoreOperationInProgress: false);
                 if (unavailableReason is not null)
                 {
                     StatusText = unavailableReason;
@@ -126,7 +126,7 @@ namespace Telsaren.Studio.ViewModels
                     // IsCommittingGitChanges. Without it, setup would always block itself.
                     var unavailableReason = confirmationDiskState is null || !confirmationDiskState.IsUnchanged
                         ? "The solution changed on disk after the Git setup dialog opened."
-                        : GetGitRepositorySetupUnavailableReason(ignoreCommitInProgress: true);
+                        : GetGitRepositorySetupUnavailableReason(ignoreOperationInProgress: true);
                     if (unavailableReason is not null)
                     {
                         StatusText = unavailableReason;
@@ -148,7 +148,7 @@ namespace Telsaren.Studio.ViewModels
                 await RefreshGitRepositoryStateAsync().ConfigureAwait(true);
                 var confirmedState = GitRepositoryState;
                 {
-                    var unavailableReason = GetGitRepositorySetupUnavailableReason(ignoreCommitInProgress: true);
+                    var unavailableReason = GetGitRepositorySetupUnavailableReason(ignoreOperationInProgress: true);
                     if (unavailableReason is not null)
                     {
                         StatusText = unavailableReason;

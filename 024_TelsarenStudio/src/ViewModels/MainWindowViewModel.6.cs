@@ -181,7 +181,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
     }
 
     private static bool IsDesignerLayoutSource(SourceFile source) =>
-        source.Kind is SourceKind.Layout or SourceKind.Model or SourceKind.Web or SourceKind.WebElement or SourceKind.WebApp;
+        source.Kind is SourceKind.Window or SourceKind.Container or SourceKind.WebPage or SourceKind.MobilePage or SourceKind.NavigationBar or SourceKind.WebContainer;
 
     /// <summary>
     /// Deep copy in a fixed order: assets by path, then variants by scale and path. ToArray gives

@@ -45,7 +45,7 @@ public partial class MainWindowViewModel
                 false,
                 "solution_unavailable",
                 "No solution is loaded. No project changes were made.",
-                RetryRequired: true);
+                RetrySafe: true);
 
         if (IsSolutionReadOnly)
             return new AiTestClassApplicationResult(
@@ -59,7 +59,7 @@ public partial class MainWindowViewModel
                 false,
                 "test_class_arguments_required",
                 "sourceName and the complete sourceCode are required. No project changes were made.",
-                RetryRequired: true);
+                RetrySafe: true);
         }
 
         // Captured once so the check after validation can tell whether CurrentSolution was swapped
@@ -73,7 +73,7 @@ public partial class MainWindowViewModel
                 false,
                 "project_unavailable",
                 "The conversation's project is no longer available. No project changes were made.",
-                RetryRequired: true);
+                RetrySafe: true);
 
         // Flush before checking the revision.
         FlushAllEdits();
@@ -89,7 +89,7 @@ public partial class MainWindowViewModel
                 "The solution changed after it was read. Read the current source and tests, " +
                 "review the developer's changes, then retry with the new solutionRevision. " +
                 "No project changes were made.",
-                RetryRequired: true);
+                RetrySafe: true);
         }
 
         // Matching trims the requested name and ignores case. If several sources match, the first
@@ -103,7 +103,7 @@ public partial class MainWindowViewModel
                 $"No source named '{sourceName.Trim()}' exists in project '{project.Name}'. " +
                 "Use GetProjectStructure, then call ApplyTestClass with a production Class, " +
                 "Module, or existing Test-scoped Class. No project changes were made.",
-                RetryRequired: true);
+                RetrySafe: true);
 
         // Accepted sources are an Application-scoped Class or Module, or a Test-scoped Class.
         // Anything else is refused before any context is built.
@@ -116,7 +116,7 @@ public partial class MainWindowViewModel
                 "unsupported_test_source",
                 $"'{source.Name}' is not an application Class or Module, or an existing Test-scoped " +
                 "Class. No project changes were made.",
-                RetryRequired: true);
+                RetrySafe: true);
         }
 
         var context = _testClassApplicationContextBuilder.Build(solution, project, source);
@@ -147,7 +147,7 @@ public partial class MainWindowViewModel
                 false,
                 "test_class_validation_failed",
                 validation.DiagnosticText,
-                RetryRequired: true);
+                RetrySafe: true);
         }
 
         // A long validation must not overwrite work or race another apply.
@@ -166,7 +166,7 @@ public partial class MainWindowViewModel
                 "test_class_context_changed",
                 "The solution changed after TestBuild validation. Read the current source and call " +
                 "ApplyTestClass again. No project changes were made.",
-                RetryRequired: true);
+                RetrySafe: true);
         }
 
         string operation;
@@ -221,7 +221,7 @@ public partial class MainWindowViewModel
             "is now selected in the Navigator.\n" +
             $"documentId={target.Id}; documentVersion={target.DocumentVersion}; " +
             $"solutionRevision={solution.SolutionRevision}",
-            RetryRequired: true);
+            RetrySafe: true);
     }
 
     [RelayCommand]

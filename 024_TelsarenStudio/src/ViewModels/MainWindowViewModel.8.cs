@@ -29,7 +29,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
     /// Plain code text would lose these on paste.
     /// </summary>
     private static bool ShouldUseNavigatorClipboardEnvelope(SourceFile sourceFile) =>
-        sourceFile.Kind is SourceKind.Window or SourceKind.Container or SourceKind.MenuBar or SourceKind.Toolbar or SourceKind.WebPage or SourceKind.MobilePage or SourceKind.WebNavigation or SourceKind.WebContainer ||
+        sourceFile.Kind is SourceKind.Window or SourceKind.Container or SourceKind.MenuBar or SourceKind.Toolbar or SourceKind.WebPage or SourceKind.MobilePage or SourceKind.NavigationBar or SourceKind.WebContainer ||
         sourceFile.BuildScope == SourceBuildScope.Test ||
         sourceFile.Namespace.Length > 0 ||
         sourceFile.Notes.Count > 0 ||
@@ -195,7 +195,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
             WebPageLayoutFactory.CreateEmpty(name),
         SourceKind.WebContainer =>
             WebContainerDefinition.CreateLayout(),
-        SourceKind.WebNavigation =>
+        SourceKind.NavigationBar =>
             WebNavigationDefinition.CreateLayout(name),
         _ => null
     };
@@ -210,10 +210,10 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         // Mobile and web kinds follow their own placement rules and skip the checks below.
         if (pastedKind == SourceKind.MobilePage)
             return GetMobilePageInsertTarget(selectedNode);
-        if (pastedKind == SourceKind.WebPage || pastedKind == SourceKind.WebContainer || pastedKind == SourceKind.WebNavigation)
+        if (pastedKind == SourceKind.WebPage || pastedKind == SourceKind.WebContainer || pastedKind == SourceKind.NavigationBar)
             return GetWebPageInsertTarget(selectedNode);
-        // In a WebWorker project with nothing selected, only code-only kinds can be pasted.
-        if (selectedNode == null && ActiveProject?.Type == ProjectType.WebWorker && pastedKind is not (SourceKind.Class or SourceKind.Module or SourceKind.Interface or SourceKind.Enum))
+        // In a Worker project with nothing selected, only code-only kinds can be pasted.
+        if (selectedNode == null && ActiveProject?.Type == ProjectType.Worker && pastedKind is not (SourceKind.Class or SourceKind.Module or SourceKind.Interface or SourceKind.Enum))
             return null;
 
         var target = GetInsertTarget(selectedNode);

@@ -40,7 +40,7 @@ internal sealed record MobileSetupActionRequest(
 /// The outcome of one setup action. <c>ExitCode</c> is only meaningful when the tool started;
 /// a timeout also stops the whole process tree.
 /// </summary>
-internal sealed record MobileSetupActionResult(
+internal sealed partial record MobileSetupActionResult(
     bool Succeeded,
     int ExitCode,
     string LastOutput,
