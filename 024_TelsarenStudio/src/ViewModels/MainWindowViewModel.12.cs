@@ -650,7 +650,7 @@ namespace Telsaren.Studio.ViewModels
                 FlushAllEdits();
                 // Compiling first refreshes discovery, so the descriptors reflect the current
                 // edits.
-                var snapshot = await CompileTestsRevisionSafeAsync(CurrentSolution, project);
+                var snapshot = await CompileTestsRevisionSafeAsync(CurrentSolution, project, CancellationToken.None);
                 if (snapshot.Manifest is not null)
                     TestExplorer.UpdateDiscovery(snapshot.Manifest);
                 selector = [.. TestExplorer.GetDescriptors(project.Id, source.Id)

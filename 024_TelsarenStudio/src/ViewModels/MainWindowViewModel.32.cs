@@ -23,7 +23,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
             return;
         }
 
-        // This check runs before the CanStartTestRun guard, so a lone mobile project gets this
+        // This check runs before the CanRunSolutionTests guard, so a lone mobile project gets this
         // message even when a run cannot start. Mixed selections reach the per-project warnings
         // below instead.
         if (projects.Count == 1 && projects[0].Type == ProjectType.Mobile)
@@ -32,7 +32,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
             return;
         }
 
-        if (!CanStartTestRun || CurrentSolution is null || projects.Count == 0)
+        if (!CanRunSolutionTests || CurrentSolution is null || projects.Count == 0)
         {
             return;
         }

@@ -162,7 +162,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                 if (!string.IsNullOrWhiteSpace(tabState.SelectedMemberName) &&
                     Enum.TryParse<MemberKind>(tabState.SelectedMemberKind, out var memberKind))
                 {
-                    tab.SelectMemberByName(memberKind, tabState.SelectedMemberName, tabState.SelectedMemberIsAbstract);
+                    tab.SelectMemberByName(memberKind, tabState.SelectedMemberName, tabState.SelectedMemberIsAbstract == true);
                 }
             }
 

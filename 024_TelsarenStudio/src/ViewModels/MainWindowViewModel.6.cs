@@ -481,7 +481,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
             return;
         }
 
-        if (IsAppClass(sourceFile))
+        if (IsAppSourceFile(sourceFile))
         {
             // An app class may move only within its own project. It never moves out of shared code
             // or across projects.
