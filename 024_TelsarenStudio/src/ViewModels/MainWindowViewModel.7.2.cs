@@ -258,7 +258,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
             return "Resolve repository conflicts with an external Git " +
                    "client before committing in Studio.";
         if (GitRepositoryState.OperationState !=
-            GitRepositoryOperationState.None)
+            GitOperationState.None)
             return "Finish the active Git operation with an external Git " +
                    "client before committing in Studio.";
         if (GitRepositoryState.HasStagedChanges)
@@ -589,7 +589,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
             {
                 new SolutionDiskChange(
                     SolutionDiskChangeKind.Unreadable,
-                    SolutionDiskSnapshot.ManifestPath,
+                    Path.GetFileName(CurrentSolution?.FilePath ?? ""),
                     ex.Message)
             });
         }
@@ -634,7 +634,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 
         var structuralChanges = comparison.Changes
             .Where(change =>
-                change.Kind != SolutionDiskChangeKind.ContentOnly)
+                change.Kind != SolutionDiskChangeKind.Changed)
             .ToList();
         // Content-only changes are left out of the count; one structural change shows its path,
         // several show the number of files.

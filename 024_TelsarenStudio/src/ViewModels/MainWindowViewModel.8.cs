@@ -488,7 +488,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                 spec.Expression,
                 spec.ExpectedExpression,
                 spec.IsEnabled);
-            AddWatchpointEntry(entry, subscribe: false);
+            AddWatchpointEntry(entry, markDirty: false);
         }
 
         // State change is raised once, after all entries are added.
