@@ -190,8 +190,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                         : result.Diagnostics.Append(new CompilationError(
                             label, result.Native.FailureMessage ?? "Mobile export failed.",
                             string.Empty, 0, 0)
-                            { Code = result.Native.FailureCode }),
-                    run: null);
+                            { Code = result.Native.FailureCode }));
             }
             else
             {
@@ -245,8 +244,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                 ReplaceAnalysisDiagnostics(
                     AnalysisErrors.Append(new CompilationError(
                         label, exception.Message, string.Empty, 0, 0)
-                        { Code = failure.Native.FailureCode }).ToArray(),
-                    run: null);
+                        { Code = failure.Native.FailureCode }).ToArray());
                 ShowErrorsPanel();
                 if (RequestMobileOperationFailureDialog is { } exportFailureDialog)
                 {
