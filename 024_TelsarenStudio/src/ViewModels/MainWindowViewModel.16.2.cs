@@ -429,7 +429,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         foreach (var project in projects)
             foreach (var source in project.Sources.Where(source =>
                 source.Kind == SourceKind.MobilePage && source.Layout is not null))
-                if (MobileLayoutSerializer.TryRenameInstanceClass(source.Layout, oldType, newType, ref layout))
+                if (MobileLayoutSerializer.TryRenameInstanceClass(source.Layout, oldType, newType, out layout))
                 {
                     // An open designer for the changed page is reloaded so it shows the renamed
                     // type.

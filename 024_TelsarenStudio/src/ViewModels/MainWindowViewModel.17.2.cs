@@ -28,6 +28,7 @@ using Telsaren.Studio.Services.MobileHost;
 using Telsaren.Studio.Services.MobilePublishing;
 using Telsaren.Testing;
 using MobileReadinessReport = Telsaren.Studio.Services.MobileReadinessReport;
+using MobileReadinessState = Telsaren.Studio.Services.MobileReadinessState;
 
 namespace Telsaren.Studio.ViewModels;
 
@@ -474,7 +475,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         TelsarenProject? project, CancellationTokenSource cancellation)
     {
         _mobileReadinessReports[key] = new MobileReadinessReport(
-            key, MobileReadinessState.Verifying, null,
+            key, MobileReadinessState.Checking, null,
             "Checking Mobile Preview...", DateTimeOffset.UtcNow,
             MobilePreviewReadiness.SessionId,
             string.Empty, null, "bundled-preview-v1", null,

@@ -28,6 +28,7 @@ using Telsaren.Studio.Services.MobileHost;
 using Telsaren.Studio.Services.MobilePublishing;
 using Telsaren.WorkerProtocol;
 using MobileReadinessReport = Telsaren.Studio.Services.MobileHost.MobileReadinessReport;
+using MobileReadinessState = Telsaren.Studio.Services.MobileHost.MobileReadinessState;
 
 namespace Telsaren.Studio.ViewModels;
 
@@ -440,7 +441,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                     : IsMobileDeviceSelected
                         ? DeviceRunReadinessText
                         : $"{target} tools are ready.",
-                MobileReadinessState.NotReady =>
+                MobileReadinessState.Blocked =>
                     $"{target} is not ready. {FirstRecoveryAction(report)} Choose Solution → Mobile Target → Mobile Setup… for the steps.",
                 _ => $"Studio could not verify {target}. Press Recheck, or open Mobile Setup for details."
             };
@@ -654,7 +655,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         return MobileExportSettingsValidator.Validate(
             solution,
             project,
-            forAppStore: true);
+            forDistribution: true);
     }
 
     internal async Task<MobileReadinessReport?> CheckMobileExportSetupAsync(
