@@ -84,9 +84,9 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
         {
             // SelectedIndex can be -1 when the selection is cleared. The clamp maps that to index
             // 0, so clearing the picker assigns "None" (empty id) and never indexes out of range.
-            if (!_vm.SetNavigationBarSource(choices[Math.Clamp(picker.SelectedIndex, 0, choices.Length - 1)].Id))
+            if (!_vm.SetNavigationAssignment(choices[Math.Clamp(picker.SelectedIndex, 0, choices.Length - 1)].Id, null, out var message) && message is not null)
             {
-                error.Text = _vm.Compile().Messages.FirstOrDefault()?.Message ?? "Navigation Bar could not be assigned.";
+                error.Text = message;
             }
         };
         RowsTarget.Children.Add(InspectorVisualContract.CreatePropertyRow("Navigation Bar", picker, false, InspectorLabelColumnWidth));
@@ -120,14 +120,14 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
                     // A rejected change puts the combo back on the model's current item and
                     // surfaces the issues. A cleared picker (-1) becomes "None" through the clamp
                     // and is not reverted, which avoids re-firing on its own reset.
-                    if (!_vm.SetCurrentNavigationItem(current[Math.Clamp(selection.SelectedIndex, 0, current.Length - 1)].Id) && selection.SelectedIndex >= 0)
+                    if (!_vm.SetNavigationAssignment(_vm.Document.NavigationBarSourceId, current[Math.Clamp(selection.SelectedIndex, 0, current.Length - 1)].Id, out var message) && selection.SelectedIndex >= 0)
                     {
                         selection.SelectedIndex = Array.FindIndex(current, item => item.Id == _vm.Document.CurrentNavigationItemId);
-                        ShowIssues();
+                        error.Text = message ?? "";
                     }
                 };
                 RowsTarget.Children.Add(InspectorVisualContract.CreatePropertyRow("Current Item", selection, false, InspectorLabelColumnWidth));
-                var placements = Enum.GetValues<NavigationBar.WebNavigationPlacement>();
+                var placements = Enum.GetValues<Telsaren.StdLib.Web.NavigationBar.WebNavigationPlacement>();
                 var placement = new ComboBox
                 {
                     Name = "PageNavigationPlacement",
@@ -137,22 +137,22 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
                 };
                 placement.SelectionChanged += (_, _) =>
                 {
-                    if (!_vm.SetNavigationPlacement(placements[Math.Clamp(placement.SelectedIndex, 0, placements.Length - 1)]) && placement.SelectedIndex >= 0)
+                    if (!_vm.SetNavigationLayout(placements[Math.Clamp(placement.SelectedIndex, 0, placements.Length - 1)], _vm.Document.NavigationSidebarWidth, out var message) && placement.SelectedIndex >= 0)
                     {
                         placement.SelectedIndex = Array.IndexOf(placements, _vm.Document.NavigationPlacement);
-                        ShowIssues();
+                        error.Text = message ?? "";
                     }
                 };
                 RowsTarget.Children.Add(InspectorVisualContract.CreatePropertyRow("Placement", placement, false, InspectorLabelColumnWidth));
                 // A floating bar has no sidebar, so the width row is shown only for other
                 // placements. The value is limited to 160–480 px.
-                if (_vm.Document.NavigationPlacement != NavigationBar.WebNavigationPlacement.Floating)
+                if (_vm.Document.NavigationPlacement != Telsaren.StdLib.Web.NavigationBar.WebNavigationPlacement.Floating)
                 {
                     AddIntegerRow("Sidebar Width (px)",
                         _vm.Document.NavigationSidebarWidth,
                         160,
                         480,
-                        value => _vm.SetNavigationSidebarWidth((int)value),
+                        value => _vm.SetNavigationLayout(_vm.Document.NavigationPlacement, (int)value, out _),
                         null);
                 }
                 AddSubtext("Edit the shared Navigation Bar project item to change its design. This page keeps its own current item and runtime state.");
@@ -183,10 +183,19 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
             IsVisible = false
         };
         RowsTarget.Children.Add(error);
+        // Every item edit is one undoable page edit; a refused one shows its reason above the tree.
+        bool Navigation(Func<string, string, WebLayoutEdit> operation)
+        {
+            if (_vm!.CommitNavigationEdit(operation, out var message)) return true;
+            ShowNavigationError(error, message);
+            return false;
+        }
+        bool Update(Guid id, Action<WebNavigationBarItemModel> change) =>
+            Navigation((code, xml) => WebLayoutModelEditor.UpdateNavigationItem(code, xml, bar.Id, id, change));
         var all = bar.NavigationItemsPreOrder().ToArray();
         // A stale selected id (item removed) yields null. The editor then shows no per-item rows
         // and disables the item-specific actions.
-        var selected = all.FirstOrDefault(item => item.Id == _vm!.SelectedNavigationItemId);
+        var selected = all.FirstOrDefault(item => item.Id == _vm!.InspectedNavigationItemId);
         var tree = new TreeView { Name = "NavigationItemsTree", MaxHeight = 240 };
         var treeNodes = new Dictionary<Guid, TreeViewItem>();
         // Each node is registered in `treeNodes` by item id, so the current selection can be
@@ -203,7 +212,7 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
             // ignored.
             if (tree.SelectedItem is TreeViewItem { Tag: WebNavigationBarItemModel navigationItem })
             {
-                _vm!.SelectNavigationItem(navigationItem.Id);
+                _vm!.InspectNavigationItem(bar.Id, navigationItem.Id);
             }
         };
         RowsTarget.Children.Add(tree);
@@ -216,24 +225,24 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
             actions.Children.Add(button);
         }
 
-        NavigationAction("Add Action", () => _vm!.AddNavigationAction());
+        NavigationAction("Add Action", () => Navigation((code, xml) => WebLayoutModelEditor.AddNavigationItem(code, xml, bar.Id, null, false, true)));
         NavigationAction("Add Item", () =>
         {
             // A failed add shows issues only if the view model recorded any, so silent refusals
             // leave the panel as is.
-            if (!_vm!.AddNavigationItem() && _vm.Issues.Count > 0) ShowIssues();
+            Navigation((code, xml) => WebLayoutModelEditor.AddNavigationItem(code, xml, bar.Id, null, false));
         });
         NavigationAction("Add Child Item", () =>
         {
-            if (!_vm!.AddNavigationChildItem() && _vm.Issues.Count > 0) ShowIssues();
+            Navigation((code, xml) => WebLayoutModelEditor.AddNavigationItem(code, xml, bar.Id, selected!.Id, false));
         }, selected is not null && !selected.IsSeparator && !selected.IsAction && selected.TargetWebPageSourceId.Length == 0 && bar.NavigationItems.Contains(selected));
         NavigationAction("Add Separator", () =>
         {
-            if (!_vm!.AddNavigationSeparator() && _vm.Issues.Count > 0) ShowIssues();
+            Navigation((code, xml) => WebLayoutModelEditor.AddNavigationItem(code, xml, bar.Id, null, true));
         });
         NavigationAction("Delete", () =>
         {
-            if (!_vm!.DeleteSelectedNavigationItem() && _vm.Issues.Count > 0) ShowIssues();
+            Navigation((code, xml) => WebLayoutModelEditor.DeleteNavigationItem(code, xml, bar.Id, selected!.Id));
         }, selected is not null);
         if (selected is not null)
         {
@@ -242,16 +251,17 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
             var parent = all.FirstOrDefault(item => item.Children.Contains(selected));
             var siblings = parent?.Children ?? bar.NavigationItems;
             var index = siblings.IndexOf(selected);
-            NavigationAction("Move Up", () => { if (!_vm!.MoveSelectedNavigationItem(-1) && _vm.Issues.Count > 0) ShowIssues(); }, index > 0);
-            NavigationAction("Move Down", () => { if (!_vm!.MoveSelectedNavigationItem(1) && _vm.Issues.Count > 0) ShowIssues(); }, index < siblings.Count - 1);
+            NavigationAction("Move Up", () => Navigation((code, xml) => WebLayoutModelEditor.MoveNavigationItem(code, xml, bar.Id, selected.Id, parent?.Id, index - 1)), index > 0);
+            NavigationAction("Move Down", () => Navigation((code, xml) => WebLayoutModelEditor.MoveNavigationItem(code, xml, bar.Id, selected.Id, parent?.Id, index + 1)), index < siblings.Count - 1);
             var previous = index > 0 ? siblings[index - 1] : null;
             NavigationAction("Indent", () =>
             {
-                if (!_vm!.IndentNavigationItem() && _vm.Issues.Count > 0) ShowIssues();
+                Navigation((code, xml) => WebLayoutModelEditor.MoveNavigationItem(code, xml, bar.Id, selected.Id, previous!.Id, previous.Children.Count));
             }, parent is null && previous is not null && !previous.IsSeparator && !previous.IsAction && previous.TargetWebPageSourceId is { Length: 0 } && selected.Children.Count == 0);
             NavigationAction("Outdent", () =>
             {
-                if (!_vm!.OutdentNavigationItem() && _vm.Issues.Count > 0) ShowIssues();
+                var grandparent = all.FirstOrDefault(item => item.Children.Contains(parent!));
+                Navigation((code, xml) => WebLayoutModelEditor.MoveNavigationItem(code, xml, bar.Id, selected.Id, grandparent?.Id, (grandparent?.Children ?? bar.NavigationItems).IndexOf(parent!) + 1));
             }, parent is not null);
         }
 
@@ -260,39 +270,38 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
         // Separators, actions and pure groups cannot be the selected item. "Nothing" maps to a
         // null id.
         var choices = new (Guid? Id, string Label)[] { (null, "Nothing") }
-            .Concat(all.Where(item => !item.IsSeparator && !item.IsAction && (item.URL.Length > 0 || item.Children.Count == 0)).Select(item => (Id: (Guid?)item.Id, Label: NavigationLabel(item))))
+            .Concat(all.Where(item => !item.IsSeparator && !item.IsAction && (item.URL.Length > 0 || item.Children.Count == 0)).Select(item => (Id: (Guid?)item.Id, Label: $"{item.Text} ({item.Name})")))
             .ToArray();
         var picker = new ComboBox
         {
             ItemsSource = choices.Select(choice => choice.Label).ToArray(),
             HorizontalAlignment = HorizontalAlignment.Stretch,
-            SelectedIndex = Array.FindIndex(choices, choice => choice.Id == _vm!.Document.SelectedNavigationItemId)
+            SelectedIndex = Array.FindIndex(choices, choice => choice.Id == bar.SelectedNavigationItemId)
         };
         picker.SelectionChanged += (_, _) =>
         {
             // The same clamp-and-revert rule applies: index -1 clears to "Nothing" and is not
             // reverted.
-            if (!_vm!.SetSelectedNavigationItem(choices[Math.Clamp(picker.SelectedIndex, 0, choices.Length - 1)].Id) && picker.SelectedIndex >= 0)
+            if (!Navigation((code, xml) => WebLayoutModelEditor.SelectNavigationItem(code, xml, bar.Id, choices[Math.Clamp(picker.SelectedIndex, 0, choices.Length - 1)].Id)) && picker.SelectedIndex >= 0)
             {
-                picker.SelectedIndex = Array.FindIndex(choices, choice => choice.Id == _vm.Document.SelectedNavigationItemId);
-                ShowIssues();
+                picker.SelectedIndex = Array.FindIndex(choices, choice => choice.Id == bar.SelectedNavigationItemId);
             }
         };
         RowsTarget.Children.Add(InspectorVisualContract.CreatePropertyRow("SelectedItem", picker, false, InspectorLabelColumnWidth));
         AddSubtext("Choose a WebPage to open inside this app, or a URL to navigate in the browser. Groups open their children. Action items run a shared Pressed handler.");
         if (selected is null) return;
         AddSectionHeader("Selected Item");
-        AddTextRow("Name", selected.Name, value => { if (!_vm.RenameNavigationItem(selected.Id, value)) ShowIssues(); });
-        AddBoolRow("Visible", value => { if (!_vm.SetNavigationItemVisible(selected.Id, value)) ShowIssues(); }, selected.Visible);
-        AddBoolRow("Enabled", value => { if (!_vm.SetNavigationItemEnabled(selected.Id, value)) ShowIssues(); }, selected.Enabled);
-        AddTextRow("Tag", selected.Tag ?? "", value => { if (!_vm.SetNavigationItemTag(selected.Id, value)) ShowIssues(); });
+        AddTextRow("Name", selected.Name, value => Update(selected.Id, item => item.Name = value));
+        AddBoolRow("Visible", value => Update(selected.Id, item => item.Visible = value), selected.Visible);
+        AddBoolRow("Enabled", value => Update(selected.Id, item => item.Enabled = value), selected.Enabled);
+        AddTextRow("Tag", selected.Tag ?? "", value => Update(selected.Id, item => item.Tag = value));
         // Separators have only name, visibility, enabled and tag. Everything below is skipped for
         // them.
         if (selected.IsSeparator) return;
-        AddTextRow("Text", selected.Text, value => { if (!_vm.SetNavigationItemText(selected.Id, value)) ShowIssues(); });
+        AddTextRow("Text", selected.Text, value => Update(selected.Id, item => item.Text = value));
         // Action items run a handler instead of navigating, so they get no URL or new-tab option.
-        if (!selected.IsAction) AddTextRow("URL", selected.URL, value => { if (!_vm.SetNavigationItemURL(selected.Id, value)) ShowIssues(); });
-        AddTextRow("AccessibleName", selected.AccessibleName, value => { if (!_vm.SetNavigationItemAccessibleName(selected.Id, value)) ShowIssues(); });
+        if (!selected.IsAction) AddTextRow("URL", selected.URL, value => Update(selected.Id, item => item.URL = value));
+        AddTextRow("AccessibleName", selected.AccessibleName, value => Update(selected.Id, item => item.AccessibleName = value));
         var symbol = new SystemSymbolInspectorField { Label = "Symbol", LabelPlacement = SystemSymbolLabelPlacement.Left, Symbol = selected.Symbol };
         symbol.SelectionConfirmed += (_, e) =>
         {
@@ -305,12 +314,11 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
                 symbol.IsPickerOpen = false;
                 return;
             }
-            if (!_vm!.SetNavigationItemSymbol(selected.Id, e.Symbol))
+            if (!Update(selected.Id, item => item.Symbol = e.Symbol))
             {
                 // On rejection the field shows the model's symbol again and the picker stays open,
                 // so the user can choose another.
                 symbol.Symbol = selected.Symbol;
-                ShowIssues();
             }
             else
             {
@@ -318,12 +326,12 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
             }
         };
         RowsTarget.Children.Add(symbol);
-        if (!selected.IsAction) AddBoolRow("Open In New Tab", value => { if (!_vm.SetNavigationItemOpenInNewTab(selected.Id, value)) ShowIssues(); }, selected.OpenInNewTab);
+        if (!selected.IsAction) AddBoolRow("Open In New Tab", value => Update(selected.Id, item => item.OpenInNewTab = value), selected.OpenInNewTab);
         // Actions end here with their Pressed handler picker. They never get a target page.
         if (selected.IsAction)
         {
             var pressedButton = new Button { Content = "Pressed..." };
-            pressedButton.Click += (_, _) => ShowNavigationActionPicker(selected.Id);
+            pressedButton.Click += (_, _) => { if (!_vm!.OpenNavigationActionHandler(bar.Id, selected.Id, out var message)) ShowNavigationError(error, message); };
             RowsTarget.Children.Add(pressedButton);
             return;
         }
@@ -348,10 +356,11 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
                 // has a URL, any change is reverted and issues are shown, even for index -1.
                 // Without a URL, a rejected change is reverted only when something is still
                 // selected.
-                if (selected.URL.Length > 0 || !_vm!.SetNavigationItemTargetPage(selected.Id, pages[Math.Clamp(targetPage.SelectedIndex, 0, pages.Length - 1)].Id) && targetPage.SelectedIndex >= 0)
+                string? message = null;
+                if (selected.URL.Length > 0 || !_vm!.SetNavigationPageDestination(bar.Id, selected.Id, pages[Math.Clamp(targetPage.SelectedIndex, 0, pages.Length - 1)].Id, out message) && targetPage.SelectedIndex >= 0)
                 {
                     targetPage.SelectedIndex = Array.FindIndex(pages, choice => string.Equals(choice.Id, selected.TargetWebPageSourceId, StringComparison.Ordinal));
-                    ShowIssues();
+                    ShowNavigationError(error, message);
                 }
             };
             RowsTarget.Children.Add(InspectorVisualContract.CreatePropertyRow("WebPage", targetPage, false, InspectorLabelColumnWidth));

@@ -109,13 +109,13 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
                 AddFontNameRow(label, control.GetString(descriptor.Name), descriptor, value => _vm?.SetControlPropertyOn(control, descriptor.Name, value));
                 break;
             case WebControlPropertyEditorKind.Colour:
-                // The shown colour is the effective value rather than the stored one; opaque-only
-                // is passed inverted, so "opaque: true" here means transparency is allowed.
+                // The shown colour is the effective value rather than the stored one; alpha is
+                // allowed unless the property requires an opaque colour.
                 AddColourRow(label, EffectiveColourValue(control, descriptor), value => _vm?.SetControlPropertyOn(control, descriptor.Name, value),
-                    mixed: false, opaque: !descriptor.RequiresOpaqueColour,
-                    beginTransaction: () => _vm!.BeginColourEdit(control, descriptor.Name),
-                    defaultState: () => _vm!.ColourDefaultState(control, descriptor.Name),
-                    reset: () => _vm!.ResetControlColour(control, descriptor.Name));
+                    mixed: false, allowAlpha: !descriptor.RequiresOpaqueColour,
+                    createPickerEdit: () => _vm!.BeginColourEdit(control, descriptor.Name),
+                    getDefaultState: () => _vm!.ColourDefaultState(control, descriptor.Name),
+                    useDefault: () => _vm!.ResetControlColour(control, descriptor.Name));
                 break;
             case WebControlPropertyEditorKind.Date:
                 AddDateRow(label, control.GetString(descriptor.Name), value => _vm?.SetControlPropertyOn(control, descriptor.Name, value));
@@ -157,7 +157,7 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
                 AddDoubleRow(label, control.GetDouble(descriptor.Name), descriptor.MinimumDoubleValue, descriptor.MaximumDoubleValue,
                     value => _vm?.SetControlPropertyOn(control, descriptor.Name, value),
                     descriptor.MinimumDoubleExclusive, null,
-                    defaultValue: numberDefaultValue);
+                    valueCoercer: numberDefaultValue);
                 break;
             case WebControlPropertyEditorKind.Enum:
                 AddChoiceRow(label, descriptor.AllowedEnumValues, control.GetString(descriptor.Name), value => _vm?.SetControlPropertyOn(control, descriptor.Name, value));
@@ -225,9 +225,9 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
                 // inherit it, even if the effective colours match.
                 AddColourRow(label, colourValues.Length == 1 ? colourValues[0] : "",
                     value => _vm?.SetControlPropertyForAll(descriptor.Name, value), mixed: colourValues.Length != 1 || controls.Select(c => c.Model.HasExplicitProperty(descriptor.Name)).Distinct().Count() != 1,
-                    opaque: !descriptor.RequiresOpaqueColour, beginTransaction: () => CreateColourEditTransaction(controls, descriptor.Name),
-                    defaultState: () => InspectorVisualContract.ColourDefaultState(controls.Select(c => c.Model.HasExplicitProperty(descriptor.Name))),
-                    reset: () => _vm?.ResetControlColour(controls, descriptor.Name));
+                    allowAlpha: !descriptor.RequiresOpaqueColour, createPickerEdit: () => CreateColourEditTransaction(controls, descriptor.Name),
+                    getDefaultState: () => InspectorVisualContract.ColourDefaultState(controls.Select(c => c.Model.HasExplicitProperty(descriptor.Name))),
+                    useDefault: () => _vm?.ResetControlColour(controls, descriptor.Name));
                 break;
             case WebControlPropertyEditorKind.Date:
                 var dateValues = controls.Select(control => control.GetString(descriptor.Name)).Distinct(StringComparer.Ordinal).ToArray();
@@ -276,7 +276,7 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
                 AddDoubleRow(label, numberValues.Length == 1 ? numberValues[0] : null, descriptor.MinimumDoubleValue, descriptor.MaximumDoubleValue,
                     value => _vm?.SetControlPropertyForAll(descriptor.Name, value),
                     descriptor.MinimumDoubleExclusive, numberValues.Length == 1 ? null : "Mixed",
-                    defaultValue: numberDefaultValue);
+                    valueCoercer: numberDefaultValue);
                 break;
             case WebControlPropertyEditorKind.Enum:
                 var enumValues = controls.Select(control => control.GetString(descriptor.Name)).Distinct(StringComparer.Ordinal).ToArray();

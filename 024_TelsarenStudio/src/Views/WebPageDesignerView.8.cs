@@ -126,8 +126,8 @@ public partial class WebPageDesignerView : UserControl
 
         internal Telsaren.Studio.Models.WebLayout.WebControlPlacement GetCurrentPlacement(Telsaren.Studio.ViewModels.WebDesignerItemViewModel item)
         {
-            Telsaren.Studio.Models.WebLayout.WebPageBreakpointCategory currentBreakpoint = owner._vm.CurrentBreakpoint;
-            return item.Model.GetPlacement(in currentBreakpoint);
+            WebBreakpoint currentBreakpoint = owner._vm.CurrentBreakpoint;
+            return item.Model.GetPlacement(currentBreakpoint);
         }
     }
     [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]

@@ -417,6 +417,45 @@ public static class WebLayoutModelEditor
         return new WebLayoutEdit(before, Capture(before.PageCode, Serialize(document)));
     }
 
+    /// <summary>Sets one layout property of the named control as one undoable edit; null when refused or unchanged.</summary>
+    public static WebLayoutEdit? SetControlProperty(
+        string pageCode,
+        string layoutXml,
+        string controlName,
+        string propertyName,
+        object? value,
+        out string? error)
+    {
+        error = null;
+        var before = Capture(pageCode, layoutXml);
+        var document = Parse(before.LayoutXml);
+        var control = document.FindControlByName(controlName);
+        if (control is null)
+        {
+            error = "No control named '" + controlName + "' exists on this page.";
+            return null;
+        }
+        var descriptor = WebControlDescriptors.Property(control.Type, propertyName);
+        if (descriptor is not { IsLayoutProperty: true })
+        {
+            error = "The control '" + controlName + "' has no editable property '" + propertyName + "'.";
+            return null;
+        }
+        try
+        {
+            control.SetProperty(propertyName, CoercePropertyValue(value, descriptor));
+        }
+        catch (Exception exception) when (exception is ArgumentException or FormatException or InvalidCastException or OverflowException)
+        {
+            error = exception.Message;
+            return null;
+        }
+        var after = Serialize(document);
+        return string.Equals(after, before.LayoutXml, StringComparison.Ordinal)
+            ? null
+            : new WebLayoutEdit(before, Capture(before.PageCode, after));
+    }
+
     /// <summary>
     /// Removes the explicit value of an editable colour property from every target control.
     /// The removals share one undo snapshot.

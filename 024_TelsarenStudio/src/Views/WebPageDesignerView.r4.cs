@@ -1,0 +1,19 @@
+using Avalonia.Controls;
+using Avalonia.Media;
+using Telsaren.StdLib.Web;
+using Telsaren.Studio.ViewModels;
+
+namespace Telsaren.Studio.Views;
+
+public partial class WebPageDesignerView
+{
+    // The navigation preview's captured state: the text colour and the previewed bar with its theme.
+    private sealed partial class bsm
+    {
+        public IBrush foreground;
+        public (WebDesignerItemViewModel item, WebThemeTokens tokens) ttt;
+    }
+
+    private static TextBlock CreateNavigationPreviewText(WebDesignerItemViewModel item, WebThemeTokens tokens, IBrush foreground, string text, bool selected) =>
+        new bsm { foreground = foreground, ttt = (item, tokens) }.CreateNavigationText(text, selected);
+}
