@@ -487,7 +487,7 @@ public sealed partial class WebPageDesignerViewModel : ObservableObject
                 continue;
             // Edits are chained like DeleteSelection, so every control is set against the result
             // of the previous ones and the whole batch undoes as one step.
-            var snapshot = WebLayoutModelEditor.Apply(edit, includeLayout: false);
+            var snapshot = WebLayoutModelEditor.Apply(edit, undo: false);
             merged ??= edit;
             code = snapshot.PageCode;
             xml = snapshot.LayoutXml;

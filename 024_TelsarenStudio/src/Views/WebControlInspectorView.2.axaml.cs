@@ -144,9 +144,9 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
                     }
                 };
                 RowsTarget.Children.Add(InspectorVisualContract.CreatePropertyRow("Placement", placement, false, InspectorLabelColumnWidth));
-                // A floating bar has no sidebar, so the width row is shown only for other
+                // A bar on top has no sidebar, so the width row is shown only for the side
                 // placements. The value is limited to 160–480 px.
-                if (_vm.Document.NavigationPlacement != Telsaren.StdLib.Web.NavigationBar.WebNavigationPlacement.Floating)
+                if (_vm.Document.NavigationPlacement != Telsaren.StdLib.Web.NavigationBar.WebNavigationPlacement.Top)
                 {
                     AddIntegerRow("Sidebar Width (px)",
                         _vm.Document.NavigationSidebarWidth,

@@ -19,7 +19,7 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
         // The section name can depend on the selection, so it is resolved once per descriptor here
         // instead of inside the sort and grouping keys.
         var entries = descriptors
-            .Select(property => (Property: property, Section: WebControlRegistry.GetInspectorSectionName(type, property, selection)))
+            .Select(property => (Property: property, Section: InspectorOrganisation.WebSection(type, property)))
             .ToArray();
         var sectionNames = entries
             .ToDictionary(static property => property.Property, static property => property.Section);
@@ -28,8 +28,8 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
         // order, then inspector order, then ordinal name as a stable tie-break.
         return entries
             .Select(static property => property.Property)
-            .OrderBy(static property => property.InspectorSectionOrder)
-            .ThenBy(static property => property.InspectorOrder)
+            .OrderBy(property => InspectorOrganisation.SectionOrder(sectionNames[property]))
+            .ThenBy(property => InspectorOrganisation.WebPropertyOrder(type, property, sectionNames[property]))
             .ThenBy(static property => property.Name, StringComparer.Ordinal)
             .GroupBy(property => sectionNames[property], StringComparer.Ordinal);
     }
@@ -113,9 +113,9 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
                 // allowed unless the property requires an opaque colour.
                 AddColourRow(label, EffectiveColourValue(control, descriptor), value => _vm?.SetControlPropertyOn(control, descriptor.Name, value),
                     mixed: false, allowAlpha: !descriptor.RequiresOpaqueColour,
-                    createPickerEdit: () => _vm!.BeginColourEdit(control, descriptor.Name),
-                    getDefaultState: () => _vm!.ColourDefaultState(control, descriptor.Name),
-                    useDefault: () => _vm!.ResetControlColour(control, descriptor.Name));
+                    createPickerEdit: () => _vm!.BeginColourEdit([control], descriptor.Name),
+                    getDefaultState: () => InspectorVisualContract.ColourDefaultState([control.Model.HasExplicitProperty(descriptor.Name)]),
+                    useDefault: () => _vm!.ResetControlColour([control], descriptor.Name));
                 break;
             case WebControlPropertyEditorKind.Date:
                 AddDateRow(label, control.GetString(descriptor.Name), value => _vm?.SetControlPropertyOn(control, descriptor.Name, value));
@@ -129,11 +129,9 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
                 // The fresh GUID makes the key unique to this row instance, so edits coalesce
                 // while this editor lives but never merge with edits from a rebuilt inspector.
                 var coalescingKey = $"web-multiline:{control.Id:N}:{descriptor.Name}:{Guid.NewGuid():N}";
-                AddMultilineTextRow(label, control.GetString(descriptor.Name), value => _vm?.SetControlPropertyOn(control, descriptor.Name, value,
-                    coalescingKey: coalescingKey),
-                    defaultInherited: null,
-                    reset: () => _vm?.ResetControlProperty(control, descriptor.Name),
-                    withSubtext: true);
+                AddMultilineTextRow(label, control.GetString(descriptor.Name), value => _vm?.SetControlPropertyOnCoalesced(control, descriptor.Name, value,
+                    coalescingKey),
+                    commitAsTextChanges: true);
                 break;
             case WebControlPropertyEditorKind.Boolean:
                 AddBoolRow(label, value => _vm?.SetControlPropertyOn(control, descriptor.Name, value), control.GetBoolean(descriptor.Name));
