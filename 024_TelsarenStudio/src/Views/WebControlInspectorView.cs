@@ -19,7 +19,7 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
         // The section name can depend on the selection, so it is resolved once per descriptor here
         // instead of inside the sort and grouping keys.
         var entries = descriptors
-            .Select(property => (Property: property, Section: WebControlRegistry.GetInspectorSectionName(type, property, selection)))
+            .Select(property => (Property: property, Section: InspectorOrganisation.WebSection(type, property)))
             .ToArray();
         var sectionNames = entries
             .ToDictionary(static property => property.Property, static property => property.Section);
@@ -28,8 +28,8 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
         // order, then inspector order, then ordinal name as a stable tie-break.
         return entries
             .Select(static property => property.Property)
-            .OrderBy(static property => property.InspectorSectionOrder)
-            .ThenBy(static property => property.InspectorOrder)
+            .OrderBy(property => InspectorOrganisation.SectionOrder(sectionNames[property]))
+            .ThenBy(property => InspectorOrganisation.WebPropertyOrder(type, property, sectionNames[property]))
             .ThenBy(static property => property.Name, StringComparer.Ordinal)
             .GroupBy(property => sectionNames[property], StringComparer.Ordinal);
     }
@@ -109,13 +109,13 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
                 AddFontNameRow(label, control.GetString(descriptor.Name), descriptor, value => _vm?.SetControlPropertyOn(control, descriptor.Name, value));
                 break;
             case WebControlPropertyEditorKind.Colour:
-                // The shown colour is the effective value rather than the stored one; opaque-only
-                // is passed inverted, so "opaque: true" here means transparency is allowed.
+                // The shown colour is the effective value rather than the stored one; alpha is
+                // allowed unless the property requires an opaque colour.
                 AddColourRow(label, EffectiveColourValue(control, descriptor), value => _vm?.SetControlPropertyOn(control, descriptor.Name, value),
-                    mixed: false, opaque: !descriptor.RequiresOpaqueColour,
-                    beginTransaction: () => _vm!.BeginColourEdit(control, descriptor.Name),
-                    defaultState: () => _vm!.ColourDefaultState(control, descriptor.Name),
-                    reset: () => _vm!.ResetControlColour(control, descriptor.Name));
+                    mixed: false, allowAlpha: !descriptor.RequiresOpaqueColour,
+                    createPickerEdit: () => _vm!.BeginColourEdit([control], descriptor.Name),
+                    getDefaultState: () => InspectorVisualContract.ColourDefaultState([control.Model.HasExplicitProperty(descriptor.Name)]),
+                    useDefault: () => _vm!.ResetControlColour([control], descriptor.Name));
                 break;
             case WebControlPropertyEditorKind.Date:
                 AddDateRow(label, control.GetString(descriptor.Name), value => _vm?.SetControlPropertyOn(control, descriptor.Name, value));
@@ -129,11 +129,9 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
                 // The fresh GUID makes the key unique to this row instance, so edits coalesce
                 // while this editor lives but never merge with edits from a rebuilt inspector.
                 var coalescingKey = $"web-multiline:{control.Id:N}:{descriptor.Name}:{Guid.NewGuid():N}";
-                AddMultilineTextRow(label, control.GetString(descriptor.Name), value => _vm?.SetControlPropertyOn(control, descriptor.Name, value,
-                    coalescingKey: coalescingKey),
-                    defaultInherited: null,
-                    reset: () => _vm?.ResetControlProperty(control, descriptor.Name),
-                    withSubtext: true);
+                AddMultilineTextRow(label, control.GetString(descriptor.Name), value => _vm?.SetControlPropertyOnCoalesced(control, descriptor.Name, value,
+                    coalescingKey),
+                    commitAsTextChanges: true);
                 break;
             case WebControlPropertyEditorKind.Boolean:
                 AddBoolRow(label, value => _vm?.SetControlPropertyOn(control, descriptor.Name, value), control.GetBoolean(descriptor.Name));
@@ -157,7 +155,7 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
                 AddDoubleRow(label, control.GetDouble(descriptor.Name), descriptor.MinimumDoubleValue, descriptor.MaximumDoubleValue,
                     value => _vm?.SetControlPropertyOn(control, descriptor.Name, value),
                     descriptor.MinimumDoubleExclusive, null,
-                    defaultValue: numberDefaultValue);
+                    valueCoercer: numberDefaultValue);
                 break;
             case WebControlPropertyEditorKind.Enum:
                 AddChoiceRow(label, descriptor.AllowedEnumValues, control.GetString(descriptor.Name), value => _vm?.SetControlPropertyOn(control, descriptor.Name, value));
@@ -225,9 +223,9 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
                 // inherit it, even if the effective colours match.
                 AddColourRow(label, colourValues.Length == 1 ? colourValues[0] : "",
                     value => _vm?.SetControlPropertyForAll(descriptor.Name, value), mixed: colourValues.Length != 1 || controls.Select(c => c.Model.HasExplicitProperty(descriptor.Name)).Distinct().Count() != 1,
-                    opaque: !descriptor.RequiresOpaqueColour, beginTransaction: () => CreateColourEditTransaction(controls, descriptor.Name),
-                    defaultState: () => InspectorVisualContract.ColourDefaultState(controls.Select(c => c.Model.HasExplicitProperty(descriptor.Name))),
-                    reset: () => _vm?.ResetControlColour(controls, descriptor.Name));
+                    allowAlpha: !descriptor.RequiresOpaqueColour, createPickerEdit: () => CreateColourEditTransaction(controls, descriptor.Name),
+                    getDefaultState: () => InspectorVisualContract.ColourDefaultState(controls.Select(c => c.Model.HasExplicitProperty(descriptor.Name))),
+                    useDefault: () => _vm?.ResetControlColour(controls, descriptor.Name));
                 break;
             case WebControlPropertyEditorKind.Date:
                 var dateValues = controls.Select(control => control.GetString(descriptor.Name)).Distinct(StringComparer.Ordinal).ToArray();
@@ -276,7 +274,7 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
                 AddDoubleRow(label, numberValues.Length == 1 ? numberValues[0] : null, descriptor.MinimumDoubleValue, descriptor.MaximumDoubleValue,
                     value => _vm?.SetControlPropertyForAll(descriptor.Name, value),
                     descriptor.MinimumDoubleExclusive, numberValues.Length == 1 ? null : "Mixed",
-                    defaultValue: numberDefaultValue);
+                    valueCoercer: numberDefaultValue);
                 break;
             case WebControlPropertyEditorKind.Enum:
                 var enumValues = controls.Select(control => control.GetString(descriptor.Name)).Distinct(StringComparer.Ordinal).ToArray();
