@@ -46,7 +46,7 @@ public partial class ProjectSettingsWindow : Window
             ((ListBoxItem)sectionList.Items[i]!).IsVisible = _viewModel.IsMobileProject ? i >= 7 : i < 7;
         // These two sections exist only for phone projects, so for a desktop project a request for
         // either falls back to General.
-        var landsOnOtherPlatform = initialSection is ProjectSettingsSection.MobileShell or ProjectSettingsSection.PhonePreview;
+        var landsOnOtherPlatform = initialSection is ProjectSettingsSection.Mobile or ProjectSettingsSection.MobilePrivacy;
         // Index selection relies on the section enum values matching list positions. A mobile
         // project only honours General, Localisation or the phone pages, otherwise it opens the
         // first item; hidden desktop pages are never selected.
@@ -62,7 +62,7 @@ public partial class ProjectSettingsWindow : Window
         // Subscribed after the initial syncs so the first property changes are not handled twice.
         _viewModel.PropertyChanged += OnViewModelPropertyChanged;
 
-        this.FindControl<Button>("ChooseMacDmgBackgroundButton")!.Click += OnChooseMacDmgBackgroundClick;
+        this.FindControl<Button>("ChooseMacDmgBackgroundButton")!.Click += (_, _) => ChooseMacDmgBackground();
         this.FindControl<Button>("ClearMacDmgBackgroundButton")!.Click += (_, _) =>
         {
             // An empty path with a null second argument clears the background.

@@ -103,9 +103,9 @@ internal sealed class PluginArchiveLocationView : StackPanel
     {
         var status = unavailability switch
         {
-            LibraryPackageUnavailability.Missing => "The exact package is missing from your Plugin Library.",
-            LibraryPackageUnavailability.Conflicted => "This version is installed with different package bytes.",
-            LibraryPackageUnavailability.DifferentBytes => path == null
+            LibraryPackageUnavailability.NotInstalled => "The exact package is missing from your Plugin Library.",
+            LibraryPackageUnavailability.DifferentBytes => "This version is installed with different package bytes.",
+            LibraryPackageUnavailability.Unreadable => path == null
                 ? "The installed archive is missing or inaccessible."
                 : "The installed archive is damaged or unreadable.",
             _ => null,

@@ -213,7 +213,7 @@ public partial class WindowViewToggleBar : UserControl
     /// Exactly one button is marked selected when the platform matches one of the three built;
     /// before building, the dictionary is empty and this does nothing.
     /// </summary>
-    private void UpdatePlatformSelector(DesignerPlatform selectedPlatform)
+    private void UpdatePlatformSelector(DesignerPlatform? selectedPlatform)
     {
         foreach (var (platform, button) in _platformButtons)
         {
