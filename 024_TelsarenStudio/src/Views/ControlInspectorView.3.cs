@@ -10,6 +10,21 @@ public partial class ControlInspectorView : UserControl, IInspectorSectionExpans
 {
     internal readonly partial struct SplitterDesignerShapeState : IEquatable<SplitterDesignerShapeState>
     {
+        private readonly string fpw;
+        private readonly double fpx;
+        private readonly double fpy;
+
+        public SplitterDesignerShapeState(string Orientation, double Width, double Height)
+        {
+            fpw = Orientation;
+            fpx = Width;
+            fpy = Height;
+        }
+
+        public string Orientation => fpw;
+        public double Width => fpx;
+        public double Height => fpy;
+
         private bool PrintMembers(StringBuilder builder)
         {
             builder.Append("Orientation = ").Append(Orientation)

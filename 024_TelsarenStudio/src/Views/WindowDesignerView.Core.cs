@@ -261,6 +261,15 @@ public partial class WindowDesignerView
         BuildDesignerToolbar();
     }
 
+    // The box's own viewer scrolls on the wheel and marks the event handled; what reaches here is
+    // the rest (at the content's edge), which stays in the scroll box being edited instead of
+    // moving the designer behind it.
+    private void OnScrollBoxPointerWheelChanged(DesignerControlViewModel control, Avalonia.Input.PointerWheelEventArgs e)
+    {
+        if (IsScrollBoxEditActive(control))
+            e.Handled = true;
+    }
+
     private bool IsScrollBoxEditActive(DesignerControlViewModel control) =>
         !string.IsNullOrEmpty(_activeScrollBoxName)
         && control.Name.Equals(_activeScrollBoxName, StringComparison.OrdinalIgnoreCase);
