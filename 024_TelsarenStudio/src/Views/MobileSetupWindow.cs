@@ -945,7 +945,7 @@ public sealed class MobileSetupWindow : Window
         // releases, so the general page is used.
         var releases = report?.Context.CompatibilityMetadata.Manifest.Combinations
             .Where(combination =>
-                combination.Status is MobileManifestStatus.Supported or MobileManifestStatus.Preview &&
+                combination.Status is MobileManifestStatus.Supported or MobileManifestStatus.Recommended &&
                 combination.Arch == report.DetectedValues.GetValueOrDefault("arch"))
             .Select(static combination => combination.Xcode)
             .Where(static version => Version.TryParse(version, out _))
@@ -1296,14 +1296,14 @@ public sealed class MobileSetupWindow : Window
             actions.Children.Add(button);
         }
         // The first action is Repair only when an installation exists and is unhealthy. Setup,
-        // update, check and the "use managed" case all run Doctor.
+        // update, check and the "use managed" case all run Install.
         AddAction(usingManaged
                 ? "Use Managed iOS Support"
                 : status.Root is null
                     ? status.UpdateAvailable ? "Update iOS Support" : "Set Up iOS Support"
                     : status.Healthy ? "Check iOS Support" : "Repair iOS Support",
             status.Root is null || status.Healthy
-                ? MobileToolchainAction.Doctor
+                ? MobileToolchainAction.Install
                 : MobileToolchainAction.Repair);
         // A healthy installation also offers a separate Repair, because the first button then only
         // checks.

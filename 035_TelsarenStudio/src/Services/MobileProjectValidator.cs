@@ -44,7 +44,7 @@ public static class MobileProjectValidator
                 continue;
             }
             var supported = source.Kind is SourceKind.Class or SourceKind.WebPage
-                or SourceKind.WebComponent or SourceKind.Mixin or SourceKind.MobilePage;
+                or SourceKind.WebContainer or SourceKind.MobilePage;
             // A MobilePage kind is otherwise supported, but only when it lives in this project
             // rather than in shared code.
             if (!supported || source.Kind == SourceKind.MobilePage && solution.SharedCode.Contains(source))

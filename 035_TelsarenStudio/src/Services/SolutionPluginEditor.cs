@@ -372,7 +372,7 @@ public static class SolutionPluginEditor
         TelsarenSolution solution, TelsarenProject project, CompilationTarget target,
         SolutionPluginState state)
     {
-        var sources = solution.GetCompilationSourcesWithMap(project, target, state, null);
+        var sources = solution.GetCompilationSourcesWithMap(project, target);
         return MultiFileCompiler.Compile(
             sources.Sources, CancellationToken.None, sources.RawSourceByFile,
             sources.NestedSegments, Telsaren.VM.CompilationInstrumentation.None,

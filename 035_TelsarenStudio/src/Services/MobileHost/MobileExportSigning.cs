@@ -28,15 +28,15 @@ internal static class MobileExportSigning
         string? identitySha1 = null,
         string? profileUuid = null)
     {
-        // Every failure returns a null selection with exactly one diagnostic. None returns both
+        // Every failure returns a null selection with exactly one diagnostic. SimulatorApp returns both
         // null, meaning no signing is needed.
         static MobileExportSigningResult Block(string code, string message) =>
             new(null, new MobileExportDiagnostic(code, message));
-        if (method == MobileExportMethod.None)
+        if (method == MobileExportMethod.SimulatorApp)
         {
             return new(null, null);
         }
-        // Every method other than AppStoreIpa and None is handled with development certificates
+        // Every method other than AppStoreIpa and SimulatorApp is handled with development certificates
         // and profiles.
         bool distribution = method == MobileExportMethod.AppStoreIpa;
         var identities = inventory.Identities.Where(identity =>

@@ -116,10 +116,10 @@ internal static class MobileSetupChecklist
             MobileSetupArea.Dotnet
         };
         // An export method takes precedence over the execution target: exports never show
-        // Simulator or Device rows. Only a non-AdHoc export adds Signing.
+        // Simulator or Device rows. Only a non-simulator export adds Signing.
         if (context.ExportMethod is { } exportMethod)
         {
-            if (exportMethod != MobileExportMethod.AdHoc)
+            if (exportMethod != MobileExportMethod.SimulatorApp)
             {
                 areas.Add(MobileSetupArea.Signing);
             }

@@ -157,4 +157,7 @@ internal sealed record MobilePublishingProfileChoice(
     MobileAppleProfile Profile, MobileProvisioningProfileEvidence Evidence)
 {
     public override string ToString() => Profile.ToString();
+
+    /// <summary>An active App Store Connect profile that has not expired.</summary>
+    public bool IsUsable => Profile.State == "ACTIVE" && Profile.ExpiresUtc > DateTimeOffset.UtcNow && !Evidence.IsExpired(DateTimeOffset.UtcNow);
 }

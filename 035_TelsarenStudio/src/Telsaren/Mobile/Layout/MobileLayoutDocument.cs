@@ -349,7 +349,27 @@ public sealed record MobileExpanderSizing
 
 public sealed record MobileSectionText(string Header, string Footer);
 
-public sealed record MobileToolbarAction(string Name, string Title, string Symbol);
+public sealed record MobileToolbarAction(string Name, string Title, string Symbol)
+{
+    /// <summary>Null when every action has an identifier name (unique, ignoring case), a title and a symbol; otherwise the first fault.</summary>
+    public static string? Validate(IReadOnlyList<MobileToolbarAction> actions)
+    {
+        var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var action in actions)
+        {
+            if (action.Name.Length == 0 || !(char.IsLetter(action.Name[0]) || action.Name[0] == '_') ||
+                !action.Name.All(c => char.IsLetterOrDigit(c) || c == '_'))
+                return $"\"{action.Name}\" is not a valid action name.";
+            if (!names.Add(action.Name))
+                return $"The action name \"{action.Name}\" is used twice.";
+            if (string.IsNullOrWhiteSpace(action.Title))
+                return $"The action \"{action.Name}\" needs a title.";
+            if (string.IsNullOrWhiteSpace(action.Symbol))
+                return $"The action \"{action.Name}\" needs a symbol.";
+        }
+        return null;
+    }
+}
 
 /// <summary>A control's width rules. <see cref="ForType"/> gives each type's defaults.</summary>
 public sealed record MobileControlSizing
