@@ -9,7 +9,7 @@ namespace Telsaren.Studio.Services;
 
 internal sealed record MobileSimulatorRunRequest(
     MobileDeploymentRequest Deployment,
-    MobileReadinessReport Report,
+    MobileHost.MobileReadinessReport Report,
     string Fingerprint,
     string SimulatorId,
     MobileCompilationManifest Manifest,

@@ -13,11 +13,11 @@ namespace Telsaren.Studio.Services;
 /// </summary>
 internal sealed record MobileWorkloadSetup(string DotnetExecutable, string DotnetSdk, string WorkloadSet)
 {
-    internal static MobileWorkloadSetup? FromReport(MobileReadinessReport report)
+    internal static MobileWorkloadSetup? FromReport(MobileHost.MobileReadinessReport report)
     {
         // Only a failed macOS report whose diagnostics name a missing or unsupported pack or
         // workload set can be repaired this way; anything else yields null.
-        if (report.State != MobileReadinessState.Blocked ||
+        if (report.State != MobileHost.MobileReadinessState.Blocked ||
             report.DetectedValues.GetValueOrDefault("os") != "osx" ||
             !report.DiagnosticCodes.Any(code => code is "mob.dotnet.pack.missing" or "mob.dotnet.pack.unsupported" or "mob.dotnet.workloadset.unsupported"))
         {

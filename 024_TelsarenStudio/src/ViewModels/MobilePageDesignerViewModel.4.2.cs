@@ -350,7 +350,7 @@ public sealed partial class MobilePageDesignerViewModel : ObservableObject
 		{
 			// With no container chosen, the paste goes into the top-level list of the target
 			// group.
-			List<Guid> rootControlIds = destination.Group == MobileLayoutControlGroup.Primary ? proposed.PrimaryControlIds : proposed.SecondaryControlIds;
+			List<Guid> rootControlIds = destination.Group == MobileLayoutGroupSlot.Primary ? proposed.PrimaryControlIds : proposed.SecondaryControlIds;
 			var containerQueue = new Queue<Guid>(containerIds);
 			var leafQueue = new Queue<Guid>(leafIds);
 			var insertedIds = clipboardItems.Select(item => item.IsLeaf && !item.IsExpander ? leafQueue.Dequeue() : containerQueue.Dequeue()).ToList();

@@ -412,7 +412,7 @@ sealed class MobileAppReviewWindow : Window
         // The saved export settings' bundle identifier overrides the connection's, so Current()
         // compares against the same value it later resolves.
         _connection = _connection with { Project = _connection.Project with { BundleIdentifier = savedSettings?.BundleIdentifier ?? _connection.Project.BundleIdentifier } };
-        _version = savedSettings?.MarketingVersion ?? _connection.Project.ExpectedMarketingVersion;
+        _version = savedSettings.MarketingVersion;
         _isMacOS = OperatingSystem.IsMacOS();
         // The window edits a deep copy. The project changes only through SaveDraft's undoable
         // commit.

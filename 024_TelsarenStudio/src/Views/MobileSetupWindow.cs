@@ -68,6 +68,53 @@ public sealed class MobileSetupWindow : Window
     {
     }
 
+    // Written for this version: the window's layout (target picker and Recheck on top, the
+    // rebuilt checklist in the scroller, feedback and Close at the bottom). An export report opens
+    // the publish entry (index 3), shown as an iOS Device target.
+    internal MobileSetupWindow(MainWindowViewModel vm, MobileReadinessReport? exportReport)
+    {
+        _vm = vm;
+        _exportReport = exportReport;
+        _shownTarget = exportReport is null ? MobileExecutionTarget.MobilePreview : MobileExecutionTarget.IosDevice;
+        Title = "Mobile Setup";
+        Width = 720; Height = 640; MinWidth = 480; MinHeight = 400;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        _targetSelector = new ComboBox
+        {
+            Name = "MobileSetupTarget", MinWidth = 200,
+            ItemsSource = new[] { "Mobile Preview", "iOS Simulator", "iOS Device", "Publish" },
+            SelectedIndex = exportReport is null ? 0 : 3
+        };
+        _recheck = new Button { Name = "MobileSetupRecheck", Content = "Recheck" };
+        _introduction = new SelectableTextBlock { TextWrapping = TextWrapping.Wrap };
+        _checkFeedback = new SelectableTextBlock { TextWrapping = TextWrapping.Wrap, IsVisible = false };
+        _externalOpenError = new SelectableTextBlock { TextWrapping = TextWrapping.Wrap, IsVisible = false, Foreground = Brushes.IndianRed };
+        _body = new StackPanel { Spacing = 10 };
+        _scroll = new ScrollViewer { Content = _body, Padding = new Thickness(16, 8) };
+        var close = new Button { Content = "Close", HorizontalAlignment = HorizontalAlignment.Right };
+        var top = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { _targetSelector, _recheck } };
+        var header = new StackPanel { Spacing = 8, Margin = new Thickness(16, 12), Children = { top, _introduction } };
+        var footer = new StackPanel { Spacing = 6, Margin = new Thickness(16, 8), Children = { _checkFeedback, _externalOpenError, close } };
+        DockPanel.SetDock(header, Avalonia.Controls.Dock.Top);
+        DockPanel.SetDock(footer, Avalonia.Controls.Dock.Bottom);
+        Content = new DockPanel { Children = { header, footer, _scroll } };
+        _targetSelector.SelectionChanged += OnTargetSelectionChanged;
+        _recheck.Click += OnRecheckClick;
+        close.Click += OnCloseClick;
+        _externalOpenError.PropertyChanged += OnExternalOpenErrorPropertyChanged;
+        Activated += OnWindowActivated;
+        Closed += OnWindowClosed;
+        KeyDown += async (_, args) =>
+        {
+            if (!args.KeyModifiers.HasFlag(Avalonia.Input.KeyModifiers.Control) && !args.KeyModifiers.HasFlag(Avalonia.Input.KeyModifiers.Meta)) return;
+            if (args.Key == Avalonia.Input.Key.C) { await CopyFocusedTextAsync(); args.Handled = true; }
+            else if (args.Key == Avalonia.Input.Key.A) { SelectAllFocusedText(); args.Handled = true; }
+        };
+        _vm.PropertyChanged += OnViewModelPropertyChanged;
+        Rebuild();
+        _ = RecheckShownTargetAsync();
+    }
+
     internal MobileReadinessReport? ShownReport => _exportReport ?? _vm.MobileSetupReportFor(_shownTarget);
 
     private async Task CopyFocusedTextAsync()

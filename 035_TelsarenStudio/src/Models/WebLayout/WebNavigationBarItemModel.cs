@@ -33,7 +33,7 @@ public sealed class WebNavigationBarItemModel
     public WebNavigationBarItemSnapshot Snapshot() => new(
         Id, IsSeparator ? "Separator" : "Item", Name, Text, URL, Symbol,
         OpenInNewTab, Enabled, Visible, AccessibleName,
-        [.. Children.Select(child => child.Snapshot())], Placement);
+        [.. Children.Select(child => child.Snapshot())]);
 
     /// <summary>
     /// Drops hidden entries, separators with nothing visible before them, the second of two
