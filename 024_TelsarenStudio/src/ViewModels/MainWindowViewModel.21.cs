@@ -575,15 +575,7 @@ public partial class MainWindowViewModel
         if (!CanAddSolutionIdeScript)
             return;
 
-        var artifact = new OsaArtifact(
-            "script",
-            ".osa",
-            BootstrapFiles.SolutionScript,
-            "Solution Script",
-            OsaArtifact.scriptLanguageC);
-        // Default content is set before opening so the editor shows it on first display.
-        artifact.Data = GetDefaultArtifactContent(artifact);
-        OpenArtifact(artifact);
+        AddNewSolutionIdeScript();
     }
 
 }

@@ -446,30 +446,28 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 	[RelayCommand]
 	private void ClearPragmaFilters()
 	{
-		// The flag stops each filter setter from rebuilding the rows; they are rebuilt once after
-		// all the filters are reset.
+		// Nothing to reset when every filter is already enabled, so the list is not rebuilt for no
+		// change.
+		if (!HasActivePragmaFilters)
+			return;
+
+		// Each filter's IsEnabled setter would otherwise call back and refresh the list once per
+		// filter; the single refresh after the loop covers all of them.
 		_updatingPragmaTypeFilters = true;
 		try
 		{
-			PragmaTypeFiltersAll = true;
-			PragmaTypeFiltersSys = true;
-			PragmaTypeFiltersDUrl = true;
-			PragmaTypeFiltersDData = true;
-			PragmaTypeFiltersNUrl = true;
-			PragmaTypeFiltersNData = true;
-			PragmaTypeFiltersNImage = true;
-			PragmaTypeFiltersHttpsPins = true;
-			PragmaTypeFiltersAssoc = true;
-			PragmaTypeFiltersPermission = true;
-			PragmaTypeFiltersPlugins = true;
-			PragmaTypeFiltersSearchText = "";
+			foreach (var filter in PragmaTypeFilters)
+			{
+				_pragmaFilterStates[filter.PragmaType] = true;
+				filter.IsEnabled = true;
+			}
 		}
 		finally
 		{
 			_updatingPragmaTypeFilters = false;
 		}
 
-		BuildPragmaRows();
+		RefreshFilteredPragmas();
 	}
 
 

@@ -29,21 +29,39 @@ public partial class MainWindowViewModel
         return null;
     }
 
-    /// <summary>Member descriptions of the compiled sources for the completion tooltips, keyed "Type.Member".</summary>
-    private static Dictionary<string, string> BuildDescriptionMap(IEnumerable<(string FileName, string Source)> sources)
+    /// <summary>Adds an empty IDE script under the next free "New Script" name to the solution and opens it; undo removes it.</summary>
+    private void AddNewSolutionIdeScript()
     {
-        var descriptions = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        var parser = new SourceMemberParser();
-        foreach (var (_, source) in sources)
+        if (CurrentSolution is not { } solution)
+            return;
+        var name = "New Script";
+        for (var n = 2; solution.IdeScripts.Any(other => string.Equals(other.Name, name, StringComparison.OrdinalIgnoreCase)); n++)
+            name = "New Script " + n;
+        var script = new SolutionIdeScript { Name = name };
+        void Add()
         {
-            if (parser.Parse(source) is not { } parsed || string.IsNullOrEmpty(parsed.TypeName))
-                continue;
-            foreach (var member in parsed.Members)
-            {
-                if (!string.IsNullOrWhiteSpace(member.Description))
-                    descriptions[parsed.TypeName + "." + member.Name] = member.Description;
-            }
+            if (!solution.IdeScripts.Contains(script))
+                solution.IdeScripts.Add(script);
+            _structureDirty = true;
+            RebuildNavigator(preserveExpansion: true);
+            UpdateDirtyState();
         }
-        return descriptions;
+        void Remove()
+        {
+            foreach (var tab in OpenTabs.OfType<IdeScriptTabViewModel>().Where(tab => ReferenceEquals(tab.ScriptDocument.SolutionScript, script)).ToList())
+            {
+                OpenTabs.Remove(tab);
+                if (ReferenceEquals(ActiveTab, tab))
+                    ActiveTab = NavigatorTab;
+            }
+            solution.IdeScripts.Remove(script);
+            _structureDirty = true;
+            RebuildNavigator(preserveExpansion: true);
+            UpdateDirtyState();
+        }
+        Add();
+        _undoManager.Push(new ChangeSolutionIdeScriptAction(Remove, Add));
+        NotifyUndoRedoAvailabilityChanged();
+        OpenSolutionIdeScript(script);
     }
 }
