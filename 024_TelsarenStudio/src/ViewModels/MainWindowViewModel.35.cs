@@ -885,7 +885,6 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 		CommitGitChangesCommand.NotifyCanExecuteChanged();
 		CreateGitBranchCommand.NotifyCanExecuteChanged();
 		SetUpGitRepositoryCommand.NotifyCanExecuteChanged();
-		OnPropertyChanged(nameof(GitBranchCommandChoiceLabel));
 	}
 
 	partial void OnIsBuildProgressVisibleChanged(bool value)
