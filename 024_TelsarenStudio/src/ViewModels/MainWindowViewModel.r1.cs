@@ -64,4 +64,13 @@ public partial class MainWindowViewModel
         NotifyUndoRedoAvailabilityChanged();
         OpenSolutionIdeScript(script);
     }
+
+    /// <summary>The member whose description comment covers <paramref name="lineNumber"/>, or null.</summary>
+    private static MemberInfo? FindDescriptionMember(ParsedSourceFile parsed, int lineNumber) =>
+        parsed.Members.FirstOrDefault(member => member.DescriptionStartLine > 0 &&
+            lineNumber >= member.DescriptionStartLine && lineNumber <= member.DescriptionEndLine);
+
+    /// <summary>Whether <paramref name="member"/> is one of the fixed event handlers the search hides.</summary>
+    private static bool IsFixedEventHandler(MemberInfo member, IReadOnlySet<string> hiddenHandlerNames) =>
+        hiddenHandlerNames.Contains(member.Name);
 }
