@@ -73,4 +73,11 @@ public partial class MainWindowViewModel
     /// <summary>Whether <paramref name="member"/> is one of the fixed event handlers the search hides.</summary>
     private static bool IsFixedEventHandler(MemberInfo member, IReadOnlySet<string> hiddenHandlerNames) =>
         hiddenHandlerNames.Contains(member.Name);
+
+    /// <summary>A description comment line as a search result shows it: without its "##" marker.</summary>
+    private static string GetSearchResultDescriptionLine(string lineText)
+    {
+        var text = lineText.TrimStart();
+        return (text.StartsWith("##", StringComparison.Ordinal) ? text[2..] : text).Trim();
+    }
 }
