@@ -487,13 +487,84 @@ public partial class MainWindowViewModel
             var wiredDebugSession = default(IDebugSession);
             var wiredOutputSession = default(IDebugOutputSession);
             var wiredMultiTargetSession = default(IMultiTargetDebugSession);
-            Action<bool, bool, bool>? pausedHandler = null;
+            Action<DebugPauseSnapshot>? pausedHandler = null;
             Action? resumedHandler = null;
-            Action<List<DebugVariable>>? localsReceivedHandler = null;
-            Action<string, string>? outputReceivedHandler = null;
-            Action<IReadOnlyList<DebugTargetInfo>>? debugTargetsChangedHandler = null;
+            Action<int, List<LocalVariableEntry>>? localsReceivedHandler = null;
+            Action<string, bool>? outputReceivedHandler = null;
+            Action? debugTargetsChangedHandler = null;
             Action<RuntimeExceptionSnapshot>? runtimeErrorHandler = null;
             var outputBatcher = CreateRunOutputBatcher(runSessionId);
+
+            // The handlers are kept so the same delegate instances are unsubscribed when the run
+            // ends; events of a run that is no longer the active one are ignored.
+            void WireDebugSession(IDebugSession session)
+            {
+                pausedHandler = snapshot => Dispatcher.UIThread.Post(() =>
+                {
+                    if (!IsActiveRunSession(runSessionId)) return;
+                    IsPaused = true;
+                    IsRunning = true;
+                    CanStep = snapshot.Event.CanStep;
+                    IsDebugSnapshotStale = false;
+                    UpdateDebuggerState(snapshot);
+                    RefreshDebugCodeView();
+                    ApplyDebugPauseUi();
+                    UpdateWatchView();
+                });
+                resumedHandler = () => Dispatcher.UIThread.Post(() =>
+                {
+                    if (!IsActiveRunSession(runSessionId)) return;
+                    IsPaused = false;
+                    CanStep = false;
+                    CurrentPausedLine = null;
+                    CurrentPausedFile = null;
+                });
+                localsReceivedHandler = (frameIndex, locals) => Dispatcher.UIThread.Post(() =>
+                {
+                    if (!IsActiveRunSession(runSessionId) || frameIndex != GetSelectedDebugFrameIndex()) return;
+                    Locals.Clear();
+                    foreach (var local in locals)
+                        Locals.Add(local);
+                });
+                session.Paused += pausedHandler;
+                session.Resumed += resumedHandler;
+                session.LocalsReceived += localsReceivedHandler;
+                wiredDebugSession = session;
+                if (session is IMultiTargetDebugSession multiTarget)
+                {
+                    debugTargetsChangedHandler = () => Dispatcher.UIThread.Post(() => RefreshDebugTargets(multiTarget));
+                    multiTarget.DebugTargetsChanged += debugTargetsChangedHandler;
+                    wiredMultiTargetSession = multiTarget;
+                    // Targets that already exist show before the first change event.
+                    RefreshDebugTargets(multiTarget);
+                }
+            }
+
+            void WireDebugOutputSession(IDebugOutputSession session)
+            {
+                outputReceivedHandler = (text, isError) =>
+                    outputBatcher.Enqueue(text, isError ? RunOutputKind.Error : RunOutputKind.Standard);
+                session.OutputReceived += outputReceivedHandler;
+                wiredOutputSession = session;
+            }
+
+            // A remote session connects once the app starts: it is wired, then given the
+            // breakpoints, watchpoints and run-to-cursor stop it waits for before it runs.
+            void WireRemoteDebugSession(RemoteDebugSession session)
+            {
+                remoteSession = session;
+                _debugSession = session;
+                WireDebugSession(session);
+                WireDebugOutputSession(session);
+                session.SyncBreakpoints(breakpointSnapshot, breakOnException);
+                session.SyncWatchpoints(watchpointSnapshot);
+                if (pendingRunToCursor is { } cursor)
+                    session.SetRunToCursor(cursor.FileName, cursor.Line);
+                Dispatcher.UIThread.Post(StartDebugging);
+            }
+
+            void HandleRemoteRuntimeError(RuntimeExceptionSnapshot snapshot) =>
+                Dispatcher.UIThread.Post(() => WriteTerminalOutput?.Invoke($"{snapshot.File}({snapshot.Line}): {snapshot.Message}\n"));
             // Local out-of-process run: a RemoteDebugSession connects to the isolated worker.
             if (!isRemoteRun && isOutOfProcess && !isSimulatorRun)
             {
@@ -518,7 +589,7 @@ public partial class MainWindowViewModel
             {
                 // Only a local VM run in process reaches this branch. Remote runs leave
                 // _debugSession null, and their session is wired by callback once it connects.
-                _debugSession = new InProcessDebugSession(_debugger);
+                _debugSession = _debugger.Session;
             }
 
             var debugSession = _debugSession;
@@ -559,7 +630,7 @@ public partial class MainWindowViewModel
             {
                 var inputDelegate = RequestInputLine;
                 var inputToken = ct;
-                onInput = inputDelegate;
+                onInput = () => inputDelegate(inputToken).GetAwaiter().GetResult() ?? string.Empty;
             }
 
             void StartDebugging()
