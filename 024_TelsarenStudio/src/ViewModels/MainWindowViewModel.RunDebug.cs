@@ -69,7 +69,7 @@ public partial class MainWindowViewModel
         // Run uses the same gate/session authority as interactive preview. The
         // exact selected target and licence are revalidated immediately before
         // the native process/debugger is started.
-        string? nativeRunKey = isSimulatorRun ? CurrentMobileReadinessKey() : null;
+        MobileReadinessKey? nativeRunKey = isSimulatorRun ? CurrentMobileReadinessKey() : null;
         // The device UDID is used when a device is selected, otherwise the simulator id.
         string? nativeTargetId = IsMobileDeviceSelected
             ? SelectedMobileDeviceUdid
@@ -86,11 +86,11 @@ public partial class MainWindowViewModel
         try
         {
             var backend = _runService.ResolveBackend(project);
-            if (await BlockWhenProjectPluginsMissingAsync(solution, project, "Run")) return;
+            if (await BlockWhenProjectPluginsMissingAsync(solution, [project], "Run")) return;
 
             var kind = runTarget.IsRemote
-                ? InteractiveDebuggerKind.Remote
-                : InteractiveDebuggerKind.Local;
+                ? InteractiveDebuggerKind.RemoteApplication
+                : InteractiveDebuggerKind.LocalApplication;
             // Only one interactive debugger may be active at a time. When the lease is refused,
             // nothing has been published yet, so a plain return is enough.
             if (!_interactiveDebuggerCoordinator.TryAcquire(
@@ -239,8 +239,8 @@ public partial class MainWindowViewModel
                 // the UI thread. This pass shares the build's content cache, so
                 // a project unchanged since the last build resolves from it.
                 workerDeployment = await Task.Run(
-                    () => WorkerDeploymentBuilder.Instance.Build(
-                        solution, project, remotePluginCapabilities: remotePluginCapabilities),
+                    () => WorkerDeploymentBuilder.Build(
+                        solution, project, true, ct, targetRid: remotePluginCapabilities?.Rid),
                     ct);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
@@ -670,7 +670,7 @@ public partial class MainWindowViewModel
                 if (project.Type == ProjectType.Web)
                 {
                     canvasClient = await Task.Run(
-                        () => _canvasCompiler.Compile(project), ct);
+                        () => WebCanvasClientCompiler.Compile(solution, project, true, ct), ct);
                 }
                 if (backend.Backend == OperationBackend.CSharp)
                 {
@@ -812,7 +812,7 @@ public partial class MainWindowViewModel
             {
                 result = new RunResult(new List<CompilationError>
                 {
-                    new CompilationError("Run Error", ex.Message, "")
+                    new CompilationError("Run Error", ex.Message, "", 0, 0)
                 }, false);
             }
 
@@ -854,7 +854,7 @@ public partial class MainWindowViewModel
             // resurrect a value after the program has already stopped.
             Interlocked.Increment(ref _watchEvaluationGeneration);
             foreach (var ws in Watches)
-                ws.MarkInactive();
+                ws.MarkInactive(false);
             CurrentPausedLine = null;
             CurrentPausedFile = null;
 

@@ -1,4 +1,5 @@
 using Avalonia.Threading;
+using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
 
 namespace Telsaren.Studio.ViewModels;
@@ -68,4 +69,12 @@ public partial class MainWindowViewModel
         foreach (var target in session.DebugTargets)
             DebugTargets.Add(target);
     }
+
+    /// <summary>
+    /// True while the run still belongs to what it was started for: the same open solution, the
+    /// project still in it, and the same runtime backend.
+    /// </summary>
+    private bool IsExplicitDebuggerIdentity(RuntimeBackendSelection backend, TelsarenSolution solution, TelsarenProject project) =>
+        CurrentSolution == solution && solution.Projects.Contains(project)
+        && _runService.ResolveBackend(project).Backend == backend.Backend;
 }
