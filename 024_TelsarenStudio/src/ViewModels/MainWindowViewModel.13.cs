@@ -139,8 +139,8 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         return glyph.Status switch
         {
             Telsaren.Testing.TestResultStatus.Passed => Editor.TestGlyphState.Passed,
-            Telsaren.Testing.TestResultStatus.Failed or Telsaren.Testing.TestResultStatus.Errored or Telsaren.Testing.TestResultStatus.Skipped => Editor.TestGlyphState.Failed,
-            Telsaren.Testing.TestResultStatus.Pending => Editor.TestGlyphState.Skipped,
+            Telsaren.Testing.TestResultStatus.Failed or Telsaren.Testing.TestResultStatus.Error or Telsaren.Testing.TestResultStatus.Skipped => Editor.TestGlyphState.Failed,
+            Telsaren.Testing.TestResultStatus.NotRun => Editor.TestGlyphState.Skipped,
             _ => Editor.TestGlyphState.Neutral,
         };
     }
@@ -522,14 +522,14 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
             // try. A local run leaves remotePluginCapabilities null.
             if (runTarget.IsRemote && runTarget.Remote is { } remote)
             {
-                if (profileBackend.Backend == OperationBackend.Compiled)
+                if (profileBackend.Backend == OperationBackend.CSharp)
                     remotePluginCapabilities = await RunService.ProbeRemoteCompiledCapabilitiesAsync(remote.Host, remote.Port, profileToken);
                 else if (HasExecutionPlugins(solution, project))
                     remotePluginCapabilities = await RunService.ProbeRemotePluginCapabilitiesAsync(remote.Host, remote.Port, profileToken);
                 else
                     remotePluginCapabilities = await RunService.TryProbeRemoteTargetCapabilitiesAsync(remote.Host, remote.Port, profileToken);
             }
-            int? remoteTargetOS = runTarget.IsRemote
+            Telsaren.Compiler.CompilationTargetOS remoteTargetOS = runTarget.IsRemote
                 ? Telsaren.Studio.Models.BuildTargetInfo.GetRemoteTargetOS(remotePluginCapabilities)
                 : Telsaren.Studio.Models.BuildTargetInfo.GetLocalTargetOS();
 
@@ -538,8 +538,8 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
             // passed for local runs.
             profileResources.AddRange(PluginDeploymentBuilder.BuildResources(solution, project, remotePluginCapabilities?.Rid));
             var workerBuild = await Task.Run(() =>
-                WorkerDeploymentBuilder.Build(solution, project, remoteTargetOS, remotePluginCapabilities,
-                    profileToken), profileToken);
+                WorkerDeploymentBuilder.Build(solution, project, true, profileToken, CompilationInstrumentation.Profile,
+                    targetRid: remotePluginCapabilities?.Rid, targetOS: remoteTargetOS), profileToken);
             workerWarnings = workerBuild.Warnings;
             // A failed worker build yields a result with its errors and no report, and the
             // profiler is not started. Worker warnings are kept in both cases.
@@ -554,7 +554,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                 profileResources.AddRange(workerBuild.Resources);
                 var progress = new Progress<string>(message =>
                 {
-                    Dispatcher.UIThread.Post(() => AppendInstallProgressOutput(message, RunOutputKind.System));
+                    Dispatcher.UIThread.Post(() => AppendInstallProgressOutput(message, RunOutputKind.OperatingSystemMessage));
                 });
 
                 if (runTarget.IsRemote && runTarget.Remote is { } rt)
@@ -672,8 +672,8 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                     // run with no report, then plain completion.
                     StatusText = result.Report?.Completion switch
                     {
-                        ProfileCompletionKind.Stopped => "Profile stopped — results available",
-                        ProfileCompletionKind.RuntimeError => "Profile ended with a runtime error — partial results available",
+                        ProfileCompletionKind.Cancelled => "Profile stopped — results available",
+                        ProfileCompletionKind.Exception => "Profile ended with a runtime error — partial results available",
                         _ when result.WasCancelled && result.Report == null => "Profile stopped — no final profile recovered",
                         _ => "Profile finished",
                     };

@@ -91,7 +91,7 @@ public partial class MainWindowViewModel : ObservableObject
             ? report.Context.CompatibilityMetadata.Manifest.Combinations.FirstOrDefault(combination =>
                 combination.Arch == snapshot.Tools.Architecture
                 && combination.Identity == report.RequiredValues.GetValueOrDefault("compatibility.identity")
-                && combination.Status is MobileManifestStatus.Supported or MobileManifestStatus.ExperimentalSmoke)
+                && combination.Status is MobileManifestStatus.Supported or MobileManifestStatus.Recommended)
             : null;
     public IReadOnlyList<MobileSimulatorOption> MobileSimulatorChoices
     {
@@ -105,7 +105,7 @@ public partial class MainWindowViewModel : ObservableObject
                 // regardless of identity.
                 var supportedRuntimes = report.Context.CompatibilityMetadata.Manifest.Combinations
                     .Where(combination => combination.Arch == snapshot.Tools.Architecture
-                        && combination.Status is MobileManifestStatus.Supported or MobileManifestStatus.ExperimentalSmoke)
+                        && combination.Status is MobileManifestStatus.Supported or MobileManifestStatus.Recommended)
                     .SelectMany(combination => combination.SimulatorRuntimes)
                     .ToHashSet(StringComparer.Ordinal);
                 // Null when runtimes were not probed; then no instance passes the filter below,

@@ -35,7 +35,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         // accepts but the enum does not define.
         if (
             !CanManageMobileToolchains
-            || !Enum.TryParse<MobileHost.MobileToolchainAction>(
+            || !Enum.TryParse<Services.MobileHost.MobileToolchainAction>(
                 actionName,
                 out var action
             )
@@ -97,7 +97,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
             PreferencesService.Save(_preferences);
             // A forced refresh is used because cached readiness reports still describe the
             // toolchain as it was before the install or repair.
-            await RefreshMobilePreviewReadinessAsync(force: true);
+            await RefreshMobilePreviewReadinessAsync(forceRecheck: true);
             MobileSetupActionProgress =
                 "iOS build tools are ready. Complete any remaining checklist steps before Run.";
         }
@@ -457,8 +457,8 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
             var applied = ApplyNavigatorTransfer(plan);
             return new(
                 applied
-                    ? NavigatorClipboardPasteOutcome.Applied
-                    : NavigatorClipboardPasteOutcome.NoChange,
+                    ? NavigatorClipboardPasteOutcome.Pasted
+                    : NavigatorClipboardPasteOutcome.Rejected,
                 applied ? null : StatusText
             );
         }
@@ -562,7 +562,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                         to,
                         destinationFolder,
                         null,
-                        SourceBuildScope.Compile
+                        SourceBuildScope.Application
                     ),
                     sources,
                     folder
