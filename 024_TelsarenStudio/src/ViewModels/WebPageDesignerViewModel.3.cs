@@ -58,6 +58,11 @@ public sealed partial class WebPageDesignerViewModel : ObservableObject
         return Commit(edit);
     }
 
+    /// <summary>Moves the dragged controls into a GroupBox slot at their dropped placements, as one undo step.</summary>
+    public bool DropControlsInGroupBox(Guid targetSlotId, IReadOnlyList<(Guid Id, WebControlPlacement Placement)> placements) =>
+        Commit(WebLayoutModelEditor.DropControlsInGroupBox(_page.Code, CurrentLayoutXml, targetSlotId, CurrentBreakpoint,
+            placements.Select(drop => (drop.Id, drop.Placement)).ToArray()), placements.Select(drop => drop.Id).ToArray());
+
     public bool MoveSelectionToSurface(Guid? targetSlotId)
     {
         if (SelectedControls.Count == 0 || SelectedControls.Any(control => control.IsLocked) || _document.FindSurface(targetSlotId) is null)

@@ -238,8 +238,7 @@ namespace Telsaren.Studio.Views
                 target.ContentLeft,
                 target.ContentTop,
                 target.ContentWidth,
-                target.AvailableHeight,
-                fitToContent: true);
+                target.AvailableHeight);
 
             // The clones were appended after the target's own controls, so skipping that many
             // rects leaves only the dragged ones.
