@@ -394,7 +394,7 @@ public partial class WebPageDesignerView : UserControl
             }
             case WebControlPreviewKind.RadialGauge:
             {
-                var gauge = new Telsaren.StdLib.Desktop.RadialGaugeControl { PreviewColours = (Telsaren.Studio.Services.RadialGaugeLayout.ParseCss(tokens.Accent), Telsaren.Studio.Services.RadialGaugeLayout.ParseCss(tokens.Border), Telsaren.Studio.Services.RadialGaugeLayout.ParseCss(tokens.Foreground)), TypographyFontSize = item.GetDouble("FontSize"), TypographyFontWeight = item.GetBoolean("Bold") ? FontWeight.Bold : FontWeight.Normal, TypographyFontStyle = item.GetBoolean("Italic") ? FontStyle.Italic : FontStyle.Normal };
+                var gauge = new Telsaren.StdLib.Desktop.RadialGaugeControl { PreviewColours = (Color.FromUInt32(Telsaren.Studio.Services.RadialGaugeLayout.ParseCss(tokens.Accent)), Color.FromUInt32(Telsaren.Studio.Services.RadialGaugeLayout.ParseCss(tokens.Border)), Color.FromUInt32(Telsaren.Studio.Services.RadialGaugeLayout.ParseCss(tokens.Foreground))), TypographyFontSize = item.GetDouble("FontSize"), TypographyFontWeight = item.GetBoolean("Bold") ? FontWeight.Bold : FontWeight.Normal, TypographyFontStyle = item.GetBoolean("Italic") ? FontStyle.Italic : FontStyle.Normal };
                 if (!string.IsNullOrEmpty(item.GetString("FontName")))
                 {
                     gauge.TypographyFontFamily = new FontFamily(item.GetString("FontName"));
@@ -404,7 +404,7 @@ public partial class WebPageDesignerView : UserControl
             }
             case WebControlPreviewKind.MeterBar:
             {
-                var meter = new Telsaren.StdLib.Desktop.MeterBarControl { PreviewColours = (Telsaren.Studio.Services.RadialGaugeLayout.ParseCss(tokens.Accent), Telsaren.Studio.Services.RadialGaugeLayout.ParseCss(tokens.Border), Telsaren.Studio.Services.RadialGaugeLayout.ParseCss(tokens.Foreground)), TypographyFontSize = item.GetDouble("FontSize"), TypographyFontWeight = item.GetBoolean("Bold") ? FontWeight.Bold : FontWeight.Normal, TypographyFontStyle = item.GetBoolean("Italic") ? FontStyle.Italic : FontStyle.Normal };
+                var meter = new Telsaren.StdLib.Desktop.MeterBarControl { PreviewColours = (Color.FromUInt32(Telsaren.Studio.Services.RadialGaugeLayout.ParseCss(tokens.Accent)), Color.FromUInt32(Telsaren.Studio.Services.RadialGaugeLayout.ParseCss(tokens.Border)), Color.FromUInt32(Telsaren.Studio.Services.RadialGaugeLayout.ParseCss(tokens.Foreground))), TypographyFontSize = item.GetDouble("FontSize"), TypographyFontWeight = item.GetBoolean("Bold") ? FontWeight.Bold : FontWeight.Normal, TypographyFontStyle = item.GetBoolean("Italic") ? FontStyle.Italic : FontStyle.Normal };
                 if (!string.IsNullOrEmpty(item.GetString("FontName")))
                 {
                     meter.TypographyFontFamily = new FontFamily(item.GetString("FontName"));
