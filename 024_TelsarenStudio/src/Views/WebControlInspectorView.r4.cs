@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using Avalonia.Controls;
 using Telsaren.Studio.Models.WebLayout;
+using Telsaren.Studio.ViewModels;
+using Telsaren.StdLib.Web.Controls;
 
 namespace Telsaren.Studio.Views;
 
@@ -30,5 +32,38 @@ public partial class WebControlInspectorView
         };
         nodes[item.Id] = node;
         return node;
+    }
+
+    // The row editors of a string collection (choice rows, or tags when choiceRows is false):
+    // each change rewrites the whole list as one undoable edit.
+    private void CommitStringCollectionEditor(WebDesignerItemViewModel control, WebControlPropertyDescriptor descriptor, int rowIndex, string text, bool choiceRows = true)
+    {
+        var rows = control.GetStringList(descriptor.Name).ToList();
+        if (rowIndex < 0 || rowIndex >= rows.Count || rows[rowIndex] == text) return;
+        rows[rowIndex] = text;
+        CommitStringCollection(control, descriptor, rows, choiceRows, control.GetInteger("SelectedRowIndex"));
+    }
+
+    private void DeleteStringCollectionEditorRow(WebDesignerItemViewModel control, WebControlPropertyDescriptor descriptor, int rowIndex, bool choiceRows = true)
+    {
+        var rows = control.GetStringList(descriptor.Name).ToList();
+        if (rowIndex < 0 || rowIndex >= rows.Count) return;
+        rows.RemoveAt(rowIndex);
+        // The selection follows its row: a later row moves up one, the deleted row leaves none.
+        var selected = control.GetInteger("SelectedRowIndex");
+        CommitStringCollection(control, descriptor, rows, choiceRows, selected == rowIndex ? -1 : selected > rowIndex ? selected - 1 : selected);
+    }
+
+    private void AddStringCollectionEditorRow(WebDesignerItemViewModel control, WebControlPropertyDescriptor descriptor, bool choiceRows = true)
+    {
+        var rows = control.GetStringList(descriptor.Name).ToList();
+        rows.Add("");
+        CommitStringCollection(control, descriptor, rows, choiceRows, control.GetInteger("SelectedRowIndex"));
+    }
+
+    private void CommitStringCollection(WebDesignerItemViewModel control, WebControlPropertyDescriptor descriptor, List<string> rows, bool choiceRows, long selectedRowIndex)
+    {
+        if (choiceRows) _vm?.SetChoiceRowsOn(control, rows, selectedRowIndex);
+        else _vm?.SetControlPropertyOn(control, descriptor.Name, rows);
     }
 }
