@@ -66,4 +66,8 @@ public partial class WebControlInspectorView
         if (choiceRows) _vm?.SetChoiceRowsOn(control, rows, selectedRowIndex);
         else _vm?.SetControlPropertyOn(control, descriptor.Name, rows);
     }
+
+    // A row of the selected control's own schema writes through the view model's selection.
+    private bool SetControlPropertyValue(string propertyName, object value) =>
+        _vm?.SetControlProperty(propertyName, value) ?? false;
 }
