@@ -73,7 +73,7 @@ public partial class DebuggerPanelView : UserControl
             new ReflectionBinding("SelectedDebugTarget") { Mode = BindingMode.TwoWay });
         AutomationProperties.SetName(targetSelector, "Debug target");
         ToolTip.SetTip(targetSelector, "Choose the application or Worker process to inspect and step");
-        targetSelector.ItemTemplate = new DataTemplate { Content = DeferredContent(BuildDebugTargetItem) };
+        targetSelector.ItemTemplate = new DataTemplate { Content = DeferredContent(BuildPausableItem) };
         toolbar.Children.Add(targetSelector);
 
         var commandBar = Named(scope, new CommandBar
@@ -171,7 +171,7 @@ public partial class DebuggerPanelView : UserControl
         var callStackList = new ListBox
         {
             FontSize = 11,
-            ItemTemplate = new DataTemplate { Content = DeferredContent(BuildCallStackFrameItem) },
+            ItemTemplate = new DataTemplate { Content = DeferredContent(BuildSourceLocation) },
         };
         callStackList.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("CallStack"));
         callStackList.Bind(SelectingItemsControl.SelectedIndexProperty, new ReflectionBinding("SelectedCallStackIndex"));
@@ -208,7 +208,7 @@ public partial class DebuggerPanelView : UserControl
             ItemTemplate = new TreeDataTemplate
             {
                 ItemsSource = new ReflectionBinding("Children"),
-                Content = DeferredContent(BuildLocalVariableItem),
+                Content = DeferredContent(BuildVariableRow),
             },
         };
         localsTree.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("Locals"));
@@ -275,13 +275,13 @@ public partial class DebuggerPanelView : UserControl
         {
             DataType = typeof(WatchExpressionEntry),
             ItemsSource = new ReflectionBinding("Children"),
-            Content = DeferredContent(BuildWatchExpressionItem),
+            Content = DeferredContent(BuildWatchRow),
         });
         watchesTree.DataTemplates.Add(new TreeDataTemplate
         {
             DataType = typeof(LocalVariableEntry),
             ItemsSource = new ReflectionBinding("Children"),
-            Content = DeferredContent(BuildWatchLocalVariableItem),
+            Content = DeferredContent(BuildVariableRow),
         });
 
         // The empty notice and the tree share one cell and use opposite visibility bindings, so
@@ -319,7 +319,7 @@ public partial class DebuggerPanelView : UserControl
         var watchpointsList = new ListBox
         {
             FontSize = 11,
-            ItemTemplate = new DataTemplate { Content = DeferredContent(BuildWatchpointItem) },
+            ItemTemplate = new DataTemplate { Content = DeferredContent(BuildWatchpointRow) },
         };
         watchpointsList.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("Watchpoints"));
         watchpointsList.Bind(Visual.IsVisibleProperty, new ReflectionBinding("HasWatchpoints"));

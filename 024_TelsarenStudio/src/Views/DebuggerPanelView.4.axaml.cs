@@ -19,8 +19,8 @@ public partial class DebuggerPanelView : UserControl
     /// <summary>True for value types that may have children to expand (lists, dicts, etc.)</summary>
     public static bool ShouldShowChildren(object? obj)
     {
-        // Anything other than a DebugVariableViewModel, including null, never shows children.
-        if (obj is not DebugVariableViewModel vm) return false;
+        // Anything other than a LocalVariableEntry, including null, never shows children.
+        if (obj is not ViewModels.LocalVariableEntry vm) return false;
         if (vm.HasChildren) return true;
         // Groups always count as expandable, even with no children flagged.
         if (vm.IsGroup) return true;

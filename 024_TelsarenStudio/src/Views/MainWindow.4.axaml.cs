@@ -441,13 +441,13 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
         if (findMenuItem != null)
             findMenuItem.Click += (_, _) =>
             {
-                vm.OpenSearchPanel(replaceMode: false);
+                vm.OpenSearchPanel(replace: false);
                 FocusSearchPanelField();
             };
         if (findReplaceMenuItem != null)
             findReplaceMenuItem.Click += (_, _) =>
             {
-                vm.OpenSearchPanel(replaceMode: true);
+                vm.OpenSearchPanel(replace: true);
                 FocusSearchPanelField();
             };
 
@@ -457,13 +457,13 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
         if (findPanelMenuItem   != null)
             findPanelMenuItem.Click += (_, _) =>
             {
-                vm.OpenSearchPanel(replaceMode: false);
+                vm.OpenSearchPanel(replace: false);
                 FocusSearchPanelField();
             };
         if (replacePanelMenuItem != null)
             replacePanelMenuItem.Click += (_, _) =>
             {
-                vm.OpenSearchPanel(replaceMode: true);
+                vm.OpenSearchPanel(replace: true);
                 FocusSearchPanelField();
             };
 

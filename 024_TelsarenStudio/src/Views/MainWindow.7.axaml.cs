@@ -80,7 +80,7 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
             // opens.
             if (MainWindow.IsReplaceInSolutionGesture(args.Key, args.KeyModifiers, isMacOS))
             {
-                vm.OpenSearchPanel(replaceMode: true);
+                vm.OpenSearchPanel(replace: true);
                 window.FocusSearchPanelField();
                 args.Handled = true;
                 return;
@@ -88,7 +88,7 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
 
             if (MainWindow.IsFindInSolutionGesture(args.Key, args.KeyModifiers, isMacOS))
             {
-                vm.OpenSearchPanel(replaceMode: false);
+                vm.OpenSearchPanel(replace: false);
                 window.FocusSearchPanelField();
                 args.Handled = true;
                 return;
@@ -96,7 +96,7 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
 
             if (MainWindow.IsReplaceGesture(args.Key, args.KeyModifiers, isMacOS))
             {
-                vm.OpenSearchPanel(replaceMode: true);
+                vm.OpenSearchPanel(replace: true);
                 window.FocusSearchPanelField();
                 args.Handled = true;
                 return;
@@ -104,7 +104,7 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
 
             if (MainWindow.IsFindGesture(args.Key, args.KeyModifiers, isMacOS))
             {
-                vm.OpenSearchPanel(replaceMode: false);
+                vm.OpenSearchPanel(replace: false);
                 window.FocusSearchPanelField();
                 args.Handled = true;
                 return;
@@ -478,19 +478,19 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
 
         internal void OnFindClick(object? sender, EventArgs e)
         {
-            vm.OpenSearchPanel(replaceMode: false);
+            vm.OpenSearchPanel(replace: false);
             window.FocusSearchPanelField();
         }
 
         internal void OnReplaceClick(object? sender, EventArgs e)
         {
-            vm.OpenSearchPanel(replaceMode: true);
+            vm.OpenSearchPanel(replace: true);
             window.FocusSearchPanelField();
         }
 
         internal void OnFindInSolutionClick(object? sender, EventArgs e)
         {
-            vm.OpenSearchPanel(replaceMode: false);
+            vm.OpenSearchPanel(replace: false);
             window.FocusSearchPanelField();
         }
 
