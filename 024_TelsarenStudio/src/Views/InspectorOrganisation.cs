@@ -52,7 +52,7 @@ internal static class InspectorOrganisation
             type,
             property.Name,
             property.InspectorSection,
-            property.EditorKind == StdLib.Web.Controls.WebControlPropertyEditorKind.Html);
+            property.EditorKind == StdLib.Web.Controls.WebControlPropertyEditorKind.Colour);
 
     /// <summary>
     /// The explicit InspectorSection is authoritative for placement even when

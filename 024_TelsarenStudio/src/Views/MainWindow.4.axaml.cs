@@ -220,7 +220,7 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
         {
             // Web files publish directly (folder of files) through their own
             // single-page dialog — bypass the native-host readiness gate.
-            if (project.Type == ProjectType.WebFiles)
+            if (project.Type == ProjectType.Web)
             {
                 var webPrefs = PreferencesService.Load().WebPublishing;
                 // With no WebPublishing map, or no entry for this project Id, the dialog opens
@@ -241,8 +241,8 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
                 // travel in the fourth argument.
                 return new PublishDialogResult(
                     webDialog.Confirmed,
-                    WindowsPublishFormat.LooseFiles,
-                    LinuxPublishFormat.Directory,
+                    WindowsPublishFormat.UnpackagedFolder,
+                    LinuxPublishFormat.PortableArchive,
                     webDialog.Settings);
             }
 
@@ -264,7 +264,8 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
             return new PublishDialogResult(
                 dialog.Confirmed,
                 dialog.SelectedWindowsPublishFormat,
-                dialog.SelectedLinuxPublishFormat);
+                dialog.SelectedLinuxPublishFormat,
+                null);
         };
         vm.RequestPublishResultsDialog = async (project, results) =>
         {

@@ -210,7 +210,7 @@ public sealed class PluginLibraryWindow : Window
         _items.ItemsSource = visible;
         // The batch groups the clear and the re-selects into one update, so the selection handlers
         // see only the final selection.
-        using (_items.Selection.BatchUpdate())
+        using (((Avalonia.Controls.Selection.SelectionModel<object?>)_items.Selection).BatchUpdate())
         {
             _items.Selection.Clear();
             for (var index = 0; index < visible.Length; index++)

@@ -38,7 +38,7 @@ internal sealed class RadioButtonGroupNameEditor
     internal RadioButtonGroupNameEditor(Func<IReadOnlyList<string>> values, Func<IEnumerable<string>> names, Action<string> commit, string owner)
     {
         _values = values; _names = names; _commit = commit; _owner = owner;
-        Editor = InspectorVisualContract.CreateComboBox([], null);
+        Editor = InspectorVisualContract.CreateComboBox(Array.Empty<string>(), null);
         Editor.IsEditable = true;
         Editor.Name = "RadioButtonGroupName";
         AutomationProperties.SetName(Editor, "GroupName");
