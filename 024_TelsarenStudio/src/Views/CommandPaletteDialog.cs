@@ -100,7 +100,7 @@ public partial class CommandPaletteDialog : Window
         Entry("Solution: Analyse", "compile diagnostics", o => vm.AnalyseSolutionCommand.Execute(o), () => vm.HasActiveProject),
         Entry("Solution: Build", "compile app", o => vm.BuildCommand.Execute(o), () => vm.CanBuild),
         Entry("Solution: Publish", "release app", o => vm.PublishCommand.Execute(o), () => vm.CanPublish),
-        Entry("File: Print Source…", "print export pdf listing code", _ => PrintSourceWindow.Show(vm), () => vm.ActiveTab is ItemTabViewModel),
+        Entry("File: Print Source…", "print export pdf listing code", _ => PrintSourceWindow.Show(vm, Services.Printing.SourcePrintScope.CurrentItem), () => vm.ActiveTab is ItemTabViewModel),
         Entry("View: AI Assistant", "chat", o => vm.ToggleChatPanelCommand.Execute(o), () => vm.IsAiAssistantEnabled),
         Entry("View: Open AI Assistant in Separate Window", "chat detach window monitor", o => vm.OpenChatPanelInSeparateWindowCommand.Execute(o), () => vm.IsAiAssistantEnabled && (!vm.IsChatPanelOpen || !vm.IsChatPanelDetached)),
         Entry("View: Dock AI Assistant in Studio", "chat attach panel", o => vm.DockChatPanelInStudioCommand.Execute(o), () => vm.IsAiAssistantEnabled && vm.IsChatPanelOpen && vm.IsChatPanelDetached),
