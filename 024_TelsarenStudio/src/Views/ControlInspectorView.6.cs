@@ -433,7 +433,7 @@ public partial class ControlInspectorView : UserControl, IInspectorSectionExpans
     {
         var grid = new Grid
         {
-            ColumnDefinitions = CreateInspectorPropertyColumnDefinitions(chromeIde72: false),
+            ColumnDefinitions = InspectorVisualContract.CreatePropertyColumnDefinitions(false, InspectorLabelColumnWidth),
             Margin = new Thickness(0, 2)
         };
 
@@ -457,7 +457,7 @@ public partial class ControlInspectorView : UserControl, IInspectorSectionExpans
         // Keep a live handle so range edits can refresh this box without rebuilding the inspector.
         _liveTextBoxes[propertyName] = box;
 
-        AttachInspectorTextCommitHandlers(box, () =>
+        InspectorVisualContract.AttachTextCommitHandlers(box, () =>
         {
             // _suppressSync is true only while SyncRangeTextBoxes rewrites the live boxes. A
             // commit raised by that rewrite is skipped here, so it neither re-applies the value
@@ -518,7 +518,7 @@ public partial class ControlInspectorView : UserControl, IInspectorSectionExpans
 
         var grid = new Grid
         {
-            ColumnDefinitions = CreateInspectorPropertyColumnDefinitions(chromeIde72: false),
+            ColumnDefinitions = InspectorVisualContract.CreatePropertyColumnDefinitions(false, InspectorLabelColumnWidth),
             Margin = new Thickness(0, 2)
         };
 
@@ -544,7 +544,7 @@ public partial class ControlInspectorView : UserControl, IInspectorSectionExpans
         // this handle.
         _liveTextBoxes[propertyName] = box;
 
-        AttachInspectorTextCommitHandlers(box, () =>
+        InspectorVisualContract.AttachTextCommitHandlers(box, () =>
         {
             if (!_suppressSync
                 && InspectorNumericExpressionEvaluator.TryEvaluate(box.Text, out double v))

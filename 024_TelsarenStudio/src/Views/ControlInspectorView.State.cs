@@ -77,4 +77,25 @@ public partial class ControlInspectorView
         box.Text = values.Count == 1 ? FormatInspectorDouble(values[0]) : "";
         box.PlaceholderText = values.Count > 1 ? TimePickerMixedText : null;
     }
+
+    /// <summary>The label column of the colour and range rows: the contract's default, as the inspector's other rows.</summary>
+    private const double InspectorLabelColumnWidth = 110;
+
+    /// <summary>Colour rows of the current inspection re-read their effective colour through these.</summary>
+    private readonly List<System.Action> _refreshColourRows = [];
+
+    private void RefreshColourRows()
+    {
+        foreach (var refresh in _refreshColourRows.ToArray())
+            refresh();
+    }
+
+    /// <summary>Puts back whether a property counted as explicitly set on the control.</summary>
+    private static void RestoreDesignerPropertyTracking(DesignerControlViewModel control, string propertyName, bool tracked)
+    {
+        if (tracked)
+            control.MarkExplicitDesignerProperty(propertyName);
+        else
+            control.ClearExplicitDesignerProperty(propertyName);
+    }
 }

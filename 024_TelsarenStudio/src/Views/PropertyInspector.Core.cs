@@ -50,6 +50,7 @@ public partial class ControlInspectorView
         _inspectionVersion++;
         _panel.Children.Clear();
         _sections.Clear();
+        _refreshColourRows.Clear();
         _currentSection = null;
         if (_subscribedVm is not { } vm) return;
 
