@@ -28,6 +28,7 @@ using Telsaren.Studio.Services.MobileHost;
 using Telsaren.Studio.Services.MobilePublishing;
 using Telsaren.WorkerProtocol;
 using MobileReadinessReport = Telsaren.Studio.Services.MobileHost.MobileReadinessReport;
+using MobileReadinessState = Telsaren.Studio.Services.MobileHost.MobileReadinessState;
 
 namespace Telsaren.Studio.ViewModels;
 
@@ -53,8 +54,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                 != MobileExportSettings.Resolve(project).BundleIdentifier)
         {
             throw new MobilePublishingException(
-                "The selected Apple destination does not belong to this Mobile application. Reopen Publish.",
-                userActionable: false);
+                "The selected Apple destination does not belong to this Mobile application. Reopen Publish.");
         }
         ct.ThrowIfCancellationRequested();
         // A capture is taken only for a fresh publication. Resuming a pending operation reuses
@@ -263,8 +263,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                 != MobileExportSettings.Resolve(project).BundleIdentifier)
         {
             throw new MobilePublishingException(
-                "The selected Apple destination does not belong to this Mobile application. Reopen Publish.",
-                userActionable: false);
+                "The selected Apple destination does not belong to this Mobile application. Reopen Publish.");
         }
         ct.ThrowIfCancellationRequested();
         // Unlike TestFlight, a capture is always created. When a pending operation exists, the
@@ -405,7 +404,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
     /// </summary>
     internal MobileReadinessReport? SelectedMobileHostReport =>
         SelectedMobileTargetState?.SelectedTarget is
-            MobileExecutionTarget target and not MobileExecutionTarget.NotChecked
+            MobileExecutionTarget target
             ? _mobileHostReports.GetValueOrDefault(target)
             : null;
 
@@ -442,7 +441,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                     : IsMobileDeviceSelected
                         ? DeviceRunReadinessText
                         : $"{target} tools are ready.",
-                MobileReadinessState.NotReady =>
+                MobileReadinessState.Blocked =>
                     $"{target} is not ready. {FirstRecoveryAction(report)} Choose Solution → Mobile Target → Mobile Setup… for the steps.",
                 _ => $"Studio could not verify {target}. Press Recheck, or open Mobile Setup for details."
             };
@@ -551,8 +550,8 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
             return Task.CompletedTask;
         }
         _preferences.MobileHostXcodeDeveloperPath = applicationPath;
-        // Saving is not awaited. The forced recheck starts at once with the in-memory preference.
-        _ = PreferencesService.Save(_preferences);
+        // The preference is saved, then the forced recheck starts with it.
+        PreferencesService.Save(_preferences);
         return RefreshMobilePreviewReadinessAsync(forceRecheck: true);
     }
 
@@ -564,7 +563,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
             return Task.CompletedTask;
         }
         _preferences.MobileHostXcodeDeveloperPath = null;
-        _ = PreferencesService.Save(_preferences);
+        PreferencesService.Save(_preferences);
         return RefreshMobilePreviewReadinessAsync(forceRecheck: true);
     }
 
@@ -580,7 +579,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         // The trailing separator is trimmed, for example "/usr/local/share/dotnet/" is stored as
         // "/usr/local/share/dotnet", so equal roots compare equal.
         _preferences.MobileHostDotnetRoot = Path.TrimEndingDirectorySeparator(root);
-        _ = PreferencesService.Save(_preferences);
+        PreferencesService.Save(_preferences);
         return RefreshMobilePreviewReadinessAsync(forceRecheck: true);
     }
 
@@ -592,7 +591,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
             return Task.CompletedTask;
         }
         _preferences.MobileHostDotnetRoot = null;
-        _ = PreferencesService.Save(_preferences);
+        PreferencesService.Save(_preferences);
         return RefreshMobilePreviewReadinessAsync(forceRecheck: true);
     }
 
@@ -632,7 +631,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                     MobileExecutionTarget.IosDevice,
                     "Release") with
             {
-                ExportMethod = MobileExportMethod.AppStore,
+                ExportMethod = MobileExportMethod.AppStoreIpa,
                 ExportBundleIdentifier = MobileExportSettings.Resolve(
                     ApplicationProject).BundleIdentifier
             });
@@ -656,7 +655,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         return MobileExportSettingsValidator.Validate(
             solution,
             project,
-            forAppStore: true);
+            forDistribution: true);
     }
 
     internal async Task<MobileReadinessReport?> CheckMobileExportSetupAsync(
@@ -691,7 +690,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         };
         // For App Store export, project diagnostics block evaluation. The report stays NotChecked
         // until they are resolved.
-        if (previous.ExportMethod == MobileExportMethod.AppStore
+        if (previous.ExportMethod == MobileExportMethod.AppStoreIpa
             && MobilePublishingProjectDiagnostics().Count > 0)
         {
             return MobileReadinessReport.NotChecked(context);
