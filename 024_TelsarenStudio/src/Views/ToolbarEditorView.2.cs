@@ -37,6 +37,19 @@ public partial class ToolbarEditorView : UserControl, IMenuToolbarClipboardEdito
             : null;
     }
 
+    /// <summary>Opens the segments dialog for a segmented button; a cancelled dialog leaves the segments as they are.</summary>
+    private async System.Threading.Tasks.Task EditSegmentsAsync(ToolbarNode item)
+    {
+        if (TopLevel.GetTopLevel(this) is not Window window)
+            return;
+        var selected = await new SegmentedButtonItemsDialog(
+            item.Segments,
+            item.SelectionMode == "Multiple",
+            _subscribedVm?.EffectiveImageAssets.Select(asset => asset.LogicalPath)).ShowDialog<string?>(window);
+        if (selected != null)
+            UpdateItem(item.Id, node => node.Segments = selected);
+    }
+
     private void RebuildInspector()
     {
         if (_inspector == null) return;
@@ -63,7 +76,7 @@ public partial class ToolbarEditorView : UserControl, IMenuToolbarClipboardEdito
         // A blank name falls back to "Item" before it is sanitised, so an item never ends up with
         // an empty name.
         AddStringRow("Name", item.Name, value => item.Name = value, value =>
-            SanitizeName(string.IsNullOrWhiteSpace(value) ? "Item" : value));
+            NormaliseUniqueToolbarItemName(string.IsNullOrWhiteSpace(value) ? "Item" : value, item.Id));
         AddBoolRow("Visible", item.Visible, value => item.Visible = value);
         AddStringRow("Tag", item.Tag, value => item.Tag = value);
         if (item.HasContent)
