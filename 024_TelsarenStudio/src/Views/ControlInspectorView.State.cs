@@ -98,4 +98,12 @@ public partial class ControlInspectorView
         else
             control.ClearExplicitDesignerProperty(propertyName);
     }
+
+    /// <summary>Fills a font-name combo box and selects the current name; a mixed selection shows none.</summary>
+    internal static void ConfigureFontNameComboBox(Avalonia.Controls.ComboBox combo, string value, IReadOnlyList<string> items, bool isMixed)
+    {
+        combo.ItemsSource = items;
+        combo.SelectedItem = isMixed ? null : items.FirstOrDefault(item => string.Equals(item, value, System.StringComparison.OrdinalIgnoreCase));
+        combo.PlaceholderText = isMixed ? "Mixed" : null;
+    }
 }
