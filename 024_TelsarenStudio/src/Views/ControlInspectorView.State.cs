@@ -106,4 +106,18 @@ public partial class ControlInspectorView
         combo.SelectedItem = isMixed ? null : items.FirstOrDefault(item => string.Equals(item, value, System.StringComparison.OrdinalIgnoreCase));
         combo.PlaceholderText = isMixed ? "Mixed" : null;
     }
+
+    /// <summary>Opens the project's settings at the VideoPlayer built-in texts, as the navigator opens its localisation settings.</summary>
+    internal async void OpenProjectBuiltInTextSettings(Telsaren.Studio.Models.TelsarenProject? project)
+    {
+        if (project is null || Avalonia.Controls.TopLevel.GetTopLevel(this) is not Avalonia.Controls.Window owner
+            || owner.DataContext is not MainWindowViewModel mainVm)
+            return;
+        var window = new ProjectSettingsWindow(
+            mainVm.CreateProjectSettingsViewModel(project),
+            (oldSnapshot, newSnapshot) => mainVm.CommitProjectSettings(project, oldSnapshot, newSnapshot),
+            initialSection: ProjectSettingsSection.Localisation,
+            initialBuiltInTextGroup: LocalisationEditorViewModel.VideoPlayerBuiltInTextGroupHeading);
+        await window.ShowDialog(owner);
+    }
 }
