@@ -23,7 +23,7 @@ internal sealed class MobileDeploymentPipeline(IMobileDeploymentPhases phases)
 {
     internal async Task<MobileDeploymentResult> DeployAsync(
         MobileDeploymentRequest request,
-        MobileReadinessReport report,
+        MobileHost.MobileReadinessReport report,
         string fingerprint,
         IProgress<string>? progress,
         CancellationToken ct)
@@ -32,7 +32,7 @@ internal sealed class MobileDeploymentPipeline(IMobileDeploymentPhases phases)
         var uncertain = false;
         try
         {
-            if (report.State != MobileReadinessState.Ready
+            if (report.State != MobileHost.MobileReadinessState.Ready
                 || !string.Equals(await phases.CurrentFingerprintAsync(ct).ConfigureAwait(false), fingerprint, StringComparison.Ordinal))
                 return Failure("mob.setup.changed",
                     "The Mac's mobile setup changed since it was checked. Check mobile setup again, then run.", false);

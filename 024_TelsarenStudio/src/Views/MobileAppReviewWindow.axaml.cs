@@ -393,7 +393,7 @@ sealed class MobileAppReviewWindow : Window
     internal MobileAppReviewWindow(MainWindowViewModel vm, TelsarenProject project, MobilePublishingConnection connection)
     {
         _vm = vm; _project = project; _solution = vm.CurrentSolution!;
-        _service = new MobileReviewService(vm); _store = new MobileReviewStore(StudioPaths.AppDataDirectory);
+        _service = MobilePublicationServices.CreateReview(); _store = new MobileReviewStore(StudioPaths.AppDataDirectory);
         // Checks upload state first, then inspects App Review under the captured upload's version
         // when there is one. CapturedUpload is dropped when a review is already pending, because
         // that review owns the state.

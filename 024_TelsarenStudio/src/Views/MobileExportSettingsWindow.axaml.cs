@@ -624,4 +624,28 @@ internal sealed class MobileAppleConnectionWindow : Window
             });
         });
     }
+
+    /// <summary>
+    /// Opens the window for the solution's application project with the services
+    /// MobilePublicationServices builds for publishing. Without a project, nothing opens.
+    /// </summary>
+    internal static async Task OpenAsync(MainWindowViewModel vm, Window? owner = null)
+    {
+        if (vm.CurrentSolution is not { } solution || vm.ApplicationProject is not { } application) return;
+        var settings = Services.MobileHost.MobileExportSettings.Resolve(application);
+        var project = new MobilePublishingProject(Guid.Parse(solution.Id), Guid.Parse(application.Id), settings.BundleIdentifier);
+        var dataDirectory = Services.StudioPaths.AppDataDirectory;
+        var api = new MobileAppleApi(MobileAppleApi.CreateClient());
+        var secrets = new MobilePublishingKeychain(dataDirectory);
+        var connections = new MobilePublishingConnectionStore(dataDirectory);
+        var service = new MobilePublishingConnectionService(api, secrets, connections,
+            ct => vm.MobileHostReadiness.ProbeExportSigningAsync(ct));
+        var setup = new MobilePublishingSetupService(api, api, secrets, connections,
+            new MobilePublishingSetupStore(dataDirectory), MobilePublishingProfileInstaller.Create(),
+            ct => vm.MobileHostReadiness.ProbeExportSigningAsync(ct));
+        var window = new MobileAppleConnectionWindow(vm, project, service, connections.Load(project), setup);
+        owner ??= (Avalonia.Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.MainWindow;
+        if (owner is null) window.Show();
+        else await window.ShowDialog(owner);
+    }
 }

@@ -80,8 +80,7 @@ internal sealed class MobilePublishWindow : Window
         Inspect = _service.InspectAsync;
         OpenReview = async connection =>
         {
-            var review = new MobileAppReviewWindow(vm, project, connection,
-                _isMacOS);
+            var review = new MobileAppReviewWindow(vm, project, connection);
             await review.ShowDialog(this);
             return review.Selection;
         };

@@ -421,7 +421,7 @@ public sealed class MobileSetupWindow : Window
                 if (OpenAppleConnection is { } openAppleConnection)
                     await openAppleConnection();
                 else
-                    await new MobileAppleConnectionWindow(_vm).ShowDialog(this);
+                    await MobileAppleConnectionWindow.OpenAsync(_vm, this);
             };
             publishingRow.Children.Add(connect);
         }
