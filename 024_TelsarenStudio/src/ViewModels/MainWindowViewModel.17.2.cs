@@ -28,6 +28,7 @@ using Telsaren.Studio.Services.MobileHost;
 using Telsaren.Studio.Services.MobilePublishing;
 using Telsaren.Testing;
 using MobileReadinessReport = Telsaren.Studio.Services.MobileReadinessReport;
+using MobileReadinessState = Telsaren.Studio.Services.MobileReadinessState;
 
 namespace Telsaren.Studio.ViewModels;
 
@@ -89,12 +90,12 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                 return;
             }
             if (isPublish
-                ? selection.Method != MobileExportMethod.AppStoreConnect ||
+                ? selection.Method != MobileExportMethod.AppStoreIpa ||
                   selection.Configuration != "Release" ||
                   selection.DebugCapability
                 : selection.TestFlight is not null ||
                   selection.AppReview is not null ||
-                  selection.Method is not (MobileExportMethod.Development or MobileExportMethod.AdHoc))
+                  selection.Method is not (MobileExportMethod.SimulatorApp or MobileExportMethod.DevelopmentDeviceApp))
             {
                 StatusText = $"{label} failed: mob.export.purpose.invalid";
                 return;
@@ -119,8 +120,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                 if (selection.TestFlight is not null)
                 {
                     throw new MobilePublishingException(
-                        "Select one explicit publication destination.",
-                        retryable: false);
+                        "Select one explicit publication destination.");
                 }
                 await PublishMobileAppReviewAsync(
                     solution, project, selection, appReviewChoice, authorisation, ct);
@@ -191,8 +191,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                         : result.Diagnostics.Append(new CompilationError(
                             label, result.Native.FailureMessage ?? "Mobile export failed.",
                             string.Empty, 0, 0)
-                            { Code = result.Native.FailureCode }),
-                    run: null);
+                            { Code = result.Native.FailureCode }));
             }
             else
             {
@@ -246,8 +245,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                 ReplaceAnalysisDiagnostics(
                     AnalysisErrors.Append(new CompilationError(
                         label, exception.Message, string.Empty, 0, 0)
-                        { Code = failure.Native.FailureCode }).ToArray(),
-                    run: null);
+                        { Code = failure.Native.FailureCode }).ToArray());
                 ShowErrorsPanel();
                 if (RequestMobileOperationFailureDialog is { } exportFailureDialog)
                 {
@@ -477,7 +475,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         TelsarenProject? project, CancellationTokenSource cancellation)
     {
         _mobileReadinessReports[key] = new MobileReadinessReport(
-            key, MobileReadinessState.Verifying, null,
+            key, MobileReadinessState.Checking, null,
             "Checking Mobile Preview...", DateTimeOffset.UtcNow,
             MobilePreviewReadiness.SessionId,
             string.Empty, null, "bundled-preview-v1", null,
