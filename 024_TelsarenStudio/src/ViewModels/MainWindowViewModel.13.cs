@@ -380,7 +380,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         }
         SelectedBottomPanelIndex = 8;
         IsBottomPanelCollapsed = false;
-        EndDebugRunBottomPanelSession(true, false);
+        EndDebugRunBottomPanelSession(true);
     }
 
     // ===== Run / Build =====
