@@ -86,12 +86,12 @@ public partial class SolutionCompatibilityDialog : Window
 				{
 					dialog.UpdateReasons(updated.Compatibility);
 					// Recovery is offered only for a supported package whose remaining reasons
-					// include an EditableApi or EditableFile category.
+					// include a MissingSourceMetadata or UnreferencedSource category.
 					dialog.RecoverSourcesButton.IsVisible = supportedPackage &&
 						updated.Compatibility.Reasons.Any(reason =>
 							reason.Category is
-								SolutionCompatibilityCategory.EditableApi or
-								SolutionCompatibilityCategory.EditableFile);
+								SolutionCompatibilityCategory.MissingSourceMetadata or
+								SolutionCompatibilityCategory.UnreferencedSource);
 				}
 			});
 		};
@@ -139,8 +139,8 @@ public partial class SolutionCompatibilityDialog : Window
 					dialog.RecoverSourcesButton.IsVisible = supportedPackage &&
 						updated.Compatibility.Reasons.Any(
 						reason => reason.Category is
-							SolutionCompatibilityCategory.EditableApi or
-							SolutionCompatibilityCategory.EditableFile);
+							SolutionCompatibilityCategory.MissingSourceMetadata or
+							SolutionCompatibilityCategory.UnreferencedSource);
 					// The dialog can close during the awaits above, so only write status while it
 					// is still shown.
 					if (dialog.IsVisible)
@@ -159,9 +159,9 @@ public partial class SolutionCompatibilityDialog : Window
 	private void UpdateReasons(SolutionCompatibility compatibility)
 	{
 		bool canOpen = compatibility.Reasons.Any(reason =>
-			reason.Category == SolutionCompatibilityCategory.ReadOnly);
+			reason.Category == SolutionCompatibilityCategory.UnsupportedContract);
 		bool blocksWrites = compatibility.Reasons.Any(reason =>
-			reason.Category != SolutionCompatibilityCategory.ReadOnly);
+			reason.Category != SolutionCompatibilityCategory.UnsupportedContract);
 		HeadingText.Text = blocksWrites
 			? "This solution has files that need attention"
 			: "This solution needs read-only access";
