@@ -77,4 +77,47 @@ public partial class ControlInspectorView
         box.Text = values.Count == 1 ? FormatInspectorDouble(values[0]) : "";
         box.PlaceholderText = values.Count > 1 ? TimePickerMixedText : null;
     }
+
+    /// <summary>The label column of the colour and range rows: the contract's default, as the inspector's other rows.</summary>
+    private const double InspectorLabelColumnWidth = 110;
+
+    /// <summary>Colour rows of the current inspection re-read their effective colour through these.</summary>
+    private readonly List<System.Action> _refreshColourRows = [];
+
+    private void RefreshColourRows()
+    {
+        foreach (var refresh in _refreshColourRows.ToArray())
+            refresh();
+    }
+
+    /// <summary>Puts back whether a property counted as explicitly set on the control.</summary>
+    private static void RestoreDesignerPropertyTracking(DesignerControlViewModel control, string propertyName, bool tracked)
+    {
+        if (tracked)
+            control.MarkExplicitDesignerProperty(propertyName);
+        else
+            control.ClearExplicitDesignerProperty(propertyName);
+    }
+
+    /// <summary>Fills a font-name combo box and selects the current name; a mixed selection shows none.</summary>
+    internal static void ConfigureFontNameComboBox(Avalonia.Controls.ComboBox combo, string value, IReadOnlyList<string> items, bool isMixed)
+    {
+        combo.ItemsSource = items;
+        combo.SelectedItem = isMixed ? null : items.FirstOrDefault(item => string.Equals(item, value, System.StringComparison.OrdinalIgnoreCase));
+        combo.PlaceholderText = isMixed ? "Mixed" : null;
+    }
+
+    /// <summary>Opens the project's settings at the VideoPlayer built-in texts, as the navigator opens its localisation settings.</summary>
+    internal async void OpenProjectBuiltInTextSettings(Telsaren.Studio.Models.TelsarenProject? project)
+    {
+        if (project is null || Avalonia.Controls.TopLevel.GetTopLevel(this) is not Avalonia.Controls.Window owner
+            || owner.DataContext is not MainWindowViewModel mainVm)
+            return;
+        var window = new ProjectSettingsWindow(
+            mainVm.CreateProjectSettingsViewModel(project),
+            (oldSnapshot, newSnapshot) => mainVm.CommitProjectSettings(project, oldSnapshot, newSnapshot),
+            initialSection: ProjectSettingsSection.Localisation,
+            initialBuiltInTextGroup: LocalisationEditorViewModel.VideoPlayerBuiltInTextGroupHeading);
+        await window.ShowDialog(owner);
+    }
 }
