@@ -40,11 +40,10 @@ internal sealed partial class DesktopInspectorCatalogue
             value => Setter(child => child.Scope = value));
         if (control.IsHostedChild && _subscribedVm is not null)
         {
-            // The parent is the first control whose ChildControlNames lists this control's name,
-            // compared case-insensitively. If two containers list the same name, the earlier one
-            // in DesignerControls wins. If none lists it, neither parent row is added.
+            // The parent is the first control named by this control's ParentControlName, compared
+            // case-insensitively. If none has that name, neither parent row is added.
             var parent = _subscribedVm.DesignerControls.FirstOrDefault(candidate =>
-                candidate.ChildControlNames.Contains(control.Name, StringComparer.OrdinalIgnoreCase));
+                string.Equals(candidate.Name, control.ParentControlName, StringComparison.OrdinalIgnoreCase));
             if (parent is not null && DesignerControlViewModel.IsPanelContainerType(parent.BaseControlType))
             {
                 var panelOptions = ControlInspectorView.GetPanelMoveOptions(parent);
