@@ -431,44 +431,43 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 	[RelayCommand]
 	private async Task ShowCommandPalette()
 	{
-		await CommandPaletteViewModel.ShowAsync();
+		if (RequestCommandPalette is not null)
+			await RequestCommandPalette();
 	}
 
-	[RelayCommand] private void OpenFeedback() => _platformServices.OpenUrl(FeedbackForumUrl);
+	[RelayCommand] private void OpenFeedback() => OpenExternalUrl(FeedbackForumUrl, "Opening feedback forum...", "Could not open feedback forum");
 
 
-	[RelayCommand] private void OpenOnlineDocumentation() => _platformServices.OpenUrl(DocumentationUrl);
+	[RelayCommand] private void OpenOnlineDocumentation() => OpenExternalUrl(DocumentationUrl, "Opening documentation...", "Could not open documentation");
 
-	[RelayCommand] private async Task CheckForUpdates() => await CheckForUpdatesAsync(userInitiated: true);
+	[RelayCommand] private async Task CheckForUpdates() => StatusText = await CheckForUpdatesManuallyAsync();
 
 
 	[RelayCommand]
 	private void ClearPragmaFilters()
 	{
-		// The flag stops each filter setter from rebuilding the rows; they are rebuilt once after
-		// all the filters are reset.
+		// Nothing to reset when every filter is already enabled, so the list is not rebuilt for no
+		// change.
+		if (!HasActivePragmaFilters)
+			return;
+
+		// Each filter's IsEnabled setter would otherwise call back and refresh the list once per
+		// filter; the single refresh after the loop covers all of them.
 		_updatingPragmaTypeFilters = true;
 		try
 		{
-			PragmaTypeFiltersAll = true;
-			PragmaTypeFiltersSys = true;
-			PragmaTypeFiltersDUrl = true;
-			PragmaTypeFiltersDData = true;
-			PragmaTypeFiltersNUrl = true;
-			PragmaTypeFiltersNData = true;
-			PragmaTypeFiltersNImage = true;
-			PragmaTypeFiltersHttpsPins = true;
-			PragmaTypeFiltersAssoc = true;
-			PragmaTypeFiltersPermission = true;
-			PragmaTypeFiltersPlugins = true;
-			PragmaTypeFiltersSearchText = "";
+			foreach (var filter in PragmaTypeFilters)
+			{
+				_pragmaFilterStates[filter.PragmaType] = true;
+				filter.IsEnabled = true;
+			}
 		}
 		finally
 		{
 			_updatingPragmaTypeFilters = false;
 		}
 
-		BuildPragmaRows();
+		RefreshFilteredPragmas();
 	}
 
 
@@ -843,7 +842,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 			ClearCompilationAndCheckCaches();
 	}
 
-	partial void OnIsTestingChanged(bool value) { NotifyCommandStateChanged(); OnPropertyChanged(nameof(TestsPanelSummaryText)); }
+	partial void OnIsTestingChanged(bool value) { NotifyCommandStateChanged(); }
 
 	partial void OnIsSavingSolutionChanged(bool value) { NotifyCommandStateChanged(); }
 
@@ -886,7 +885,6 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 		CommitGitChangesCommand.NotifyCanExecuteChanged();
 		CreateGitBranchCommand.NotifyCanExecuteChanged();
 		SetUpGitRepositoryCommand.NotifyCanExecuteChanged();
-		OnPropertyChanged(nameof(GitBranchCommandChoiceLabel));
 	}
 
 	partial void OnIsBuildProgressVisibleChanged(bool value)
