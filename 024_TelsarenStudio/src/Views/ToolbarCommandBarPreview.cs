@@ -291,7 +291,7 @@ internal sealed class ToolbarCommandBarPreview : Border
                 return new ToolbarPreviewPictureIcon(image, isEnabled ?? item.Enabled);
         }
 
-        return SystemSymbolCatalog.CreateIcon(item.Symbol, 20);
+        return new Telsaren.Studio.Controls.SystemSymbolIconElement { Symbol = item.Symbol, Width = 20, Height = 20 };
     }
 
     private static void ApplyTooltip(Control control, ToolbarNode item)
