@@ -78,7 +78,7 @@ public sealed partial class MobilePageDesignerViewModel : ObservableObject
         // Components are read from the original document, so copies made earlier in this pass are
         // never visited.
         foreach (var component in _document.NonVisualComponents.Where(c => selected.Contains(c.Id)))
-            CopyLeaf(proposed, component.Id, handlerCopies, created);
+            created.Add(CopyLeaf(proposed, component, handlerCopies, c => this.HandlerCode(c.Name)));
         // Handler code is appended before the commit. On rejection the reason is reported and the
         // proposed document is dropped.
         if (!MobileDesignerHandlerCopy.TryAppend(_page.Code, handlerCopies, out var proposedPageCode, out var rejectionReason))
