@@ -1,4 +1,5 @@
 using Telsaren.Studio.Models;
+using Telsaren.Studio.Services;
 
 namespace Telsaren.Studio.ViewModels;
 
@@ -27,4 +28,49 @@ public partial class MainWindowViewModel
         }
         return null;
     }
+
+    /// <summary>Adds an empty IDE script under the next free "New Script" name to the solution and opens it; undo removes it.</summary>
+    private void AddNewSolutionIdeScript()
+    {
+        if (CurrentSolution is not { } solution)
+            return;
+        var name = "New Script";
+        for (var n = 2; solution.IdeScripts.Any(other => string.Equals(other.Name, name, StringComparison.OrdinalIgnoreCase)); n++)
+            name = "New Script " + n;
+        var script = new SolutionIdeScript { Name = name };
+        void Add()
+        {
+            if (!solution.IdeScripts.Contains(script))
+                solution.IdeScripts.Add(script);
+            _structureDirty = true;
+            RebuildNavigator(preserveExpansion: true);
+            UpdateDirtyState();
+        }
+        void Remove()
+        {
+            foreach (var tab in OpenTabs.OfType<IdeScriptTabViewModel>().Where(tab => ReferenceEquals(tab.ScriptDocument.SolutionScript, script)).ToList())
+            {
+                OpenTabs.Remove(tab);
+                if (ReferenceEquals(ActiveTab, tab))
+                    ActiveTab = NavigatorTab;
+            }
+            solution.IdeScripts.Remove(script);
+            _structureDirty = true;
+            RebuildNavigator(preserveExpansion: true);
+            UpdateDirtyState();
+        }
+        Add();
+        _undoManager.Push(new ChangeSolutionIdeScriptAction(Remove, Add));
+        NotifyUndoRedoAvailabilityChanged();
+        OpenSolutionIdeScript(script);
+    }
+
+    /// <summary>The member whose description comment covers <paramref name="lineNumber"/>, or null.</summary>
+    private static MemberInfo? FindDescriptionMember(ParsedSourceFile parsed, int lineNumber) =>
+        parsed.Members.FirstOrDefault(member => member.DescriptionStartLine > 0 &&
+            lineNumber >= member.DescriptionStartLine && lineNumber <= member.DescriptionEndLine);
+
+    /// <summary>Whether <paramref name="member"/> is one of the fixed event handlers the search hides.</summary>
+    private static bool IsFixedEventHandler(MemberInfo member, IReadOnlySet<string> hiddenHandlerNames) =>
+        hiddenHandlerNames.Contains(member.Name);
 }
