@@ -63,22 +63,22 @@ public sealed partial class MobilePageDesignerViewModel : ObservableObject
         {
             var arrangement = slot == MobileLayoutGroupSlot.Primary
                 ? proposed.PrimaryControlIds : proposed.SecondaryControlIds;
-            CopyGroupContents(proposed, arrangement, source => CopyLeaf(proposed, source, handlerCopies, c => this.HandlerCode(c.Name)));
+            CopyGroupContents(proposed, arrangement, source => CopyLeaf(proposed, source, handlerCopies, c => MobileDesignerHandlerCopy.Extract(_page.Code, c)));
         }
         if (proposed.FooterRowId is Guid footer && selected.Contains(footer))
             proposed.PrimaryControlIds.Add(CopyRow(proposed, footer, handlerCopies, created));
         // The rows are listed before copying, so rows added by the copy are not themselves
         // visited.
         foreach (var row in RowsInDocumentOrder(proposed).Where(r => selected.Contains(r.Id)).ToList())
-            CopyGroupContents(proposed, row.ChildIds, source => CopyLeaf(proposed, source, handlerCopies, c => this.HandlerCode(c.Name)));
+            CopyGroupContents(proposed, row.ChildIds, source => CopyLeaf(proposed, source, handlerCopies, c => MobileDesignerHandlerCopy.Extract(_page.Code, c)));
         foreach (var column in ColumnsInDocumentOrder(proposed).Where(c => selected.Contains(c.Id)).ToList())
-            CopyGroupContents(proposed, column.ChildIds, source => CopyLeaf(proposed, source, handlerCopies, c => this.HandlerCode(c.Name)));
+            CopyGroupContents(proposed, column.ChildIds, source => CopyLeaf(proposed, source, handlerCopies, c => MobileDesignerHandlerCopy.Extract(_page.Code, c)));
         foreach (var expander in ExpandersInDocumentOrder(proposed).Where(e => selected.Contains(e.Id)).ToList())
-            CopyGroupContents(proposed, expander.ExpanderChildIds, source => CopyLeaf(proposed, source, handlerCopies, c => this.HandlerCode(c.Name)));
+            CopyGroupContents(proposed, expander.ExpanderChildIds, source => CopyLeaf(proposed, source, handlerCopies, c => MobileDesignerHandlerCopy.Extract(_page.Code, c)));
         // Components are read from the original document, so copies made earlier in this pass are
         // never visited.
         foreach (var component in _document.NonVisualComponents.Where(c => selected.Contains(c.Id)))
-            created.Add(CopyLeaf(proposed, component, handlerCopies, c => this.HandlerCode(c.Name)));
+            created.Add(CopyLeaf(proposed, component, handlerCopies, c => MobileDesignerHandlerCopy.Extract(_page.Code, c)));
         // Handler code is appended before the commit. On rejection the reason is reported and the
         // proposed document is dropped.
         if (!MobileDesignerHandlerCopy.TryAppend(_page.Code, handlerCopies, out var proposedPageCode, out var rejectionReason))
