@@ -337,30 +337,36 @@ public partial class MainWindowViewModel
         var index = solution.IdeScripts.IndexOf(script);
         if (index < 0)
             return;
-        void Remove()
-        {
-            foreach (var tab in OpenTabs.OfType<IdeScriptTabViewModel>().Where(tab => ReferenceEquals(tab.ScriptDocument.SolutionScript, script)).ToList())
-            {
-                OpenTabs.Remove(tab);
-                if (ReferenceEquals(ActiveTab, tab))
-                    ActiveTab = NavigatorTab;
-            }
-            solution.IdeScripts.Remove(script);
-            _structureDirty = true;
-            RebuildNavigator(preserveExpansion: true);
-            UpdateDirtyState();
-        }
-        void Restore()
-        {
-            if (!solution.IdeScripts.Contains(script))
-                solution.IdeScripts.Insert(Math.Min(index, solution.IdeScripts.Count), script);
-            _structureDirty = true;
-            RebuildNavigator(preserveExpansion: true);
-            UpdateDirtyState();
-        }
+        void Remove() => RemoveSolutionIdeScript(solution, script);
+        void Restore() => InsertSolutionIdeScript(solution, script, index);
         Remove();
         _undoManager.Push(new ChangeSolutionIdeScriptAction(Restore, Remove));
         NotifyUndoRedoAvailabilityChanged();
+    }
+
+    /// <summary>Closes the tabs of <paramref name="script"/> and takes it out of the solution.</summary>
+    private void RemoveSolutionIdeScript(TelsarenSolution solution, SolutionIdeScript script)
+    {
+        foreach (var tab in OpenTabs.OfType<IdeScriptTabViewModel>().Where(tab => ReferenceEquals(tab.ScriptDocument.SolutionScript, script)).ToList())
+        {
+            OpenTabs.Remove(tab);
+            if (ReferenceEquals(ActiveTab, tab))
+                ActiveTab = NavigatorTab;
+        }
+        solution.IdeScripts.Remove(script);
+        _structureDirty = true;
+        RebuildNavigator(preserveExpansion: true);
+        UpdateDirtyState();
+    }
+
+    /// <summary>Puts <paramref name="script"/> back into the solution at <paramref name="index"/> (or last).</summary>
+    private void InsertSolutionIdeScript(TelsarenSolution solution, SolutionIdeScript script, int index)
+    {
+        if (!solution.IdeScripts.Contains(script))
+            solution.IdeScripts.Insert(Math.Min(index, solution.IdeScripts.Count), script);
+        _structureDirty = true;
+        RebuildNavigator(preserveExpansion: true);
+        UpdateDirtyState();
     }
 
     /// <summary>

@@ -38,27 +38,8 @@ public partial class MainWindowViewModel
         for (var n = 2; solution.IdeScripts.Any(other => string.Equals(other.Name, name, StringComparison.OrdinalIgnoreCase)); n++)
             name = "New Script " + n;
         var script = new SolutionIdeScript { Name = name };
-        void Add()
-        {
-            if (!solution.IdeScripts.Contains(script))
-                solution.IdeScripts.Add(script);
-            _structureDirty = true;
-            RebuildNavigator(preserveExpansion: true);
-            UpdateDirtyState();
-        }
-        void Remove()
-        {
-            foreach (var tab in OpenTabs.OfType<IdeScriptTabViewModel>().Where(tab => ReferenceEquals(tab.ScriptDocument.SolutionScript, script)).ToList())
-            {
-                OpenTabs.Remove(tab);
-                if (ReferenceEquals(ActiveTab, tab))
-                    ActiveTab = NavigatorTab;
-            }
-            solution.IdeScripts.Remove(script);
-            _structureDirty = true;
-            RebuildNavigator(preserveExpansion: true);
-            UpdateDirtyState();
-        }
+        void Add() => InsertSolutionIdeScript(solution, script, solution.IdeScripts.Count);
+        void Remove() => RemoveSolutionIdeScript(solution, script);
         Add();
         _undoManager.Push(new ChangeSolutionIdeScriptAction(Remove, Add));
         NotifyUndoRedoAvailabilityChanged();

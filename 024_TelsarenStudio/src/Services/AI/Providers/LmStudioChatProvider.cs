@@ -1,30 +1,7 @@
-using Telsaren.LLM;
-
 namespace Telsaren.Studio.Services.AI.Providers;
 
 /// <summary>
-/// Chat with a local LM Studio server through its OpenAI-compatible endpoint. The context size is the
-/// one the connection sets, or unknown.
+/// Chat with a local LM Studio server through its OpenAI-compatible endpoint.
 /// </summary>
-internal sealed class LmStudioChatProvider : IChatProvider, IChatContextWindowSource, IDisposable
-{
-    private readonly SharedLlmChatProvider _inner;
-
-    public LmStudioChatProvider(string baseUrl, string modelName, int? contextSize)
-    {
-        _inner = new SharedLlmChatProvider(LlmClient.OpenAiCompatible(modelName, baseUrl));
-        ContextWindowTokens = contextSize;
-    }
-
-    public ChatProviderCapabilities Capabilities => _inner.Capabilities;
-
-    public int? ContextWindowTokens { get; }
-
-    public IAsyncEnumerable<ChatProviderEvent> StreamAsync(
-        IReadOnlyList<ConversationMessage> messages,
-        IReadOnlyList<ChatToolDefinition> tools,
-        ChatProviderRequestOptions options,
-        CancellationToken ct) => _inner.StreamAsync(messages, tools, options, ct);
-
-    public void Dispose() => _inner.Dispose();
-}
+internal sealed class LmStudioChatProvider(string baseUrl, string modelName, int? contextSize)
+    : LocalOpenAiCompatibleChatProvider(baseUrl, modelName, contextSize);
