@@ -8,7 +8,7 @@ namespace Telsaren.Studio.Models;
 /// The Studio's own settings, read and written as one JSON file by <see cref="Telsaren.Studio.Services.PreferencesService"/>
 /// (camel-case names through PreferencesJsonContext). A new instance holds the defaults.
 /// </summary>
-public sealed class Preferences
+public sealed partial class Preferences
 {
     /// <summary>The stored keyword casing; an unknown or missing value reads as Canonical.</summary>
     public KeywordCasing GetKeywordCasing() =>

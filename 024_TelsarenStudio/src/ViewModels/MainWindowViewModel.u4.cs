@@ -1,0 +1,227 @@
+using Telsaren.DebugProtocol;
+using Telsaren.Studio.IO;
+using Telsaren.Studio.Models;
+using Telsaren.Studio.Services;
+using Telsaren.Studio.Services.IdeScripts;
+using Telsaren.Studio.Views;
+
+namespace Telsaren.Studio.ViewModels;
+
+public partial class MainWindowViewModel
+{
+    /// <summary>Shows the event handler picker for a class's events; null when it was dismissed.</summary>
+    internal Func<string, List<EventDefinitionItem>, Task<IReadOnlyList<EventDefinitionItem>?>>? EventHandlerPickerRequested { get; set; }
+
+    /// <summary>Shows why an application theme could not be imported.</summary>
+    internal Func<string, Task>? ThemeImportErrorRequested { get; set; }
+
+    /// <summary>Asks the window for a path and saves the solution there (the window's Save As).</summary>
+    internal Func<Task>? SaveSolutionAsDialogRequested { get; set; }
+
+    // ---- Personal IDE Scripts ------------------------------------------------------------
+
+    /// <summary>The scripts of the personal IDE Scripts folder, or the error that kept it from being read.</summary>
+    internal IdeScriptDiscoveryResult DiscoverPersonalIdeScripts() => _ideScriptPersonalFolderService.Discover();
+
+    internal IReadOnlyDictionary<int, string> GetPersonalIdeScriptShortcutAssignments() =>
+        IdeScriptShortcutService.NormalizeAssignments(_preferences.IdeScriptShortcuts);
+
+    internal void SavePersonalIdeScriptShortcutAssignments(IReadOnlyDictionary<int, string> assignments)
+    {
+        _preferences.IdeScriptShortcuts = IdeScriptShortcutService.NormalizeAssignments(assignments);
+        PreferencesService.Save(_preferences);
+    }
+
+    internal int? GetPersonalIdeScriptShortcutSlot(string scriptPath) =>
+        IdeScriptShortcutService.FindSlot(_preferences.IdeScriptShortcuts, scriptPath);
+
+    /// <summary>Opens the IDE Script file at <paramref name="filePath"/> in a tab, or brings its open tab forward.</summary>
+    internal async Task OpenIdeScriptFileAsync(string filePath, CancellationToken cancellationToken = default)
+    {
+        var open = OpenTabs.OfType<IdeScriptTabViewModel>().FirstOrDefault(tab =>
+            !tab.IsSolutionOwned && tab.FilePath is { } path && FilePathIdentity.AreEqual(path, filePath));
+        if (open is not null)
+        {
+            ActiveTab = open;
+            return;
+        }
+        IdeScriptDocument document;
+        try
+        {
+            document = await IdeScriptDocument.LoadAsync(filePath, cancellationToken);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException)
+        {
+            StatusText = "Could not open the IDE Script: " + ex.Message;
+            return;
+        }
+        OpenIdeScriptDocument(document, LoadIdeScriptDebuggerState(document.FilePath));
+    }
+
+    /// <summary>Adds a tab for <paramref name="document"/> with <paramref name="debuggerState"/> and makes it active.</summary>
+    internal IdeScriptTabViewModel OpenIdeScriptDocument(IdeScriptDocument document, IdeScriptDebuggerState? debuggerState = null)
+    {
+        var tab = new IdeScriptTabViewModel(document, debuggerState: debuggerState);
+        OpenTabs.Add(tab);
+        ActiveTab = tab;
+        return tab;
+    }
+
+    /// <summary>Renames the solution's IDE script; false (with the reason in the status text) when the name is not usable.</summary>
+    internal bool RenameSolutionIdeScript(SolutionIdeScript script, string name)
+    {
+        if (BlockReadOnlyMutation("rename an IDE script") || CurrentSolution is not { } solution || !solution.IdeScripts.Contains(script))
+            return false;
+        var newName = (name ?? "").Trim();
+        if (newName.Length == 0 || newName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
+        {
+            StatusText = "An IDE script name must be a valid file name.";
+            return false;
+        }
+        if (solution.IdeScripts.Any(other => !ReferenceEquals(other, script) && string.Equals(other.Name, newName, StringComparison.OrdinalIgnoreCase)))
+        {
+            StatusText = $"The solution already has an IDE script named '{newName}'.";
+            return false;
+        }
+        var oldName = script.Name;
+        if (oldName == newName)
+            return true;
+        void Apply(string value)
+        {
+            script.Name = value;
+            _structureDirty = true;
+            RebuildNavigator(preserveExpansion: true);
+            UpdateDirtyState();
+        }
+        Apply(newName);
+        _undoManager.Push(new ChangeSolutionIdeScriptAction(() => Apply(oldName), () => Apply(newName)));
+        NotifyUndoRedoAvailabilityChanged();
+        StatusText = "Renamed IDE script to " + newName + ".";
+        return true;
+    }
+
+    /// <summary>Adds an IDE script named after <paramref name="name"/> (numbered when taken) with <paramref name="code"/> to the solution, undoably, and opens it.</summary>
+    internal void ImportSolutionIdeScript(string name, string code)
+    {
+        if (BlockReadOnlyMutation("import an IDE script") || CurrentSolution is not { } solution)
+            return;
+        var baseName = string.IsNullOrWhiteSpace(name) ? "Imported Script" : name.Trim();
+        var unique = baseName;
+        for (var n = 2; solution.IdeScripts.Any(other => string.Equals(other.Name, unique, StringComparison.OrdinalIgnoreCase)); n++)
+            unique = baseName + " " + n;
+        var script = new SolutionIdeScript { Name = unique, Code = code };
+        void Add() => InsertSolutionIdeScript(solution, script, solution.IdeScripts.Count);
+        void Remove() => RemoveSolutionIdeScript(solution, script);
+        Add();
+        _undoManager.Push(new ChangeSolutionIdeScriptAction(Remove, Add));
+        NotifyUndoRedoAvailabilityChanged();
+        OpenSolutionIdeScript(script);
+        StatusText = "Imported " + unique + ".";
+    }
+
+    /// <summary>
+    /// The paused line as a line of the active item tab's code editor (which shows one member
+    /// body), or null when the run is not paused in that tab's source.
+    /// </summary>
+    internal int? GetActiveEditorPausedLine()
+    {
+        if (ActiveTab is not ItemTabViewModel tab || CurrentPausedLine is not int line || string.IsNullOrEmpty(CurrentPausedFile) ||
+            !ReferenceEquals(FindSourceFile(CurrentPausedFile), tab.SourceFile))
+            return null;
+        var editorLine = line - tab.GetSourceLine(1) + 1;
+        return editorLine >= 1 ? editorLine : null;
+    }
+
+    // ---- IDE Script debugger state -------------------------------------------------------
+
+    /// <summary>The key a script's debugger state is stored under: its file, or the solution script's id.</summary>
+    private static string? GetIdeScriptDebuggerStateKey(IdeScriptTabViewModel tab) =>
+        tab.ScriptDocument.SolutionScript is { } script ? "solution:" + script.Id
+        : tab.FilePath is { } path && FilePathIdentity.TryNormalize(path, out var normalized) ? normalized
+        : null;
+
+    /// <summary>Stores the tab's breakpoints, watches and watchpoints in the preferences; an untitled script keeps them in its tab only.</summary>
+    internal void PersistIdeScriptDebuggerState(IdeScriptTabViewModel tab)
+    {
+        if (_suppressIdeScriptDebuggerStatePersistence || GetIdeScriptDebuggerStateKey(tab) is not { } key)
+            return;
+        var state = tab.DebuggerState;
+        var stored = new IdeScriptDebuggerPreferences
+        {
+            Breakpoints = state.Breakpoints.ToDictionary(item => item.Key, item => item.Value ?? ""),
+            BreakOnException = state.BreakOnException,
+            Watches = state.Watches.Select(watch => new IdeScriptWatchPreferences { Id = watch.Id, Expression = watch.Expression }).ToList(),
+            Watchpoints = state.Watchpoints.Select(point => new IdeScriptWatchpointPreferences
+            {
+                Id = point.Id, Name = point.Name, Expression = point.Expression,
+                ExpectedExpression = point.ExpectedExpression, IsEnabled = point.IsEnabled
+            }).ToList()
+        };
+        _preferences.IdeScriptDebuggerStates ??= new Dictionary<string, IdeScriptDebuggerPreferences>();
+        _preferences.IdeScriptDebuggerStates[key] = stored;
+        PreferencesService.Save(_preferences);
+    }
+
+    /// <summary>The stored debugger state of the script file at <paramref name="filePath"/>, or null when none is stored.</summary>
+    private IdeScriptDebuggerState? LoadIdeScriptDebuggerState(string? filePath)
+    {
+        if (filePath is null || !FilePathIdentity.TryNormalize(filePath, out var key) ||
+            _preferences.IdeScriptDebuggerStates?.TryGetValue(key, out var stored) != true || stored is null)
+            return null;
+        var state = new IdeScriptDebuggerState { BreakOnException = stored.BreakOnException };
+        foreach (var (line, condition) in stored.Breakpoints)
+            state.Breakpoints[line] = string.IsNullOrEmpty(condition) ? null : condition;
+        state.Watches.AddRange(stored.Watches.Select(watch => new WatchExpressionSpec { Id = watch.Id, Expression = watch.Expression }));
+        state.Watchpoints.AddRange(stored.Watchpoints.Select(point => new WatchpointSpec
+        {
+            Id = point.Id, Name = point.Name, Expression = point.Expression,
+            ExpectedExpression = point.ExpectedExpression, IsEnabled = point.IsEnabled
+        }));
+        return state;
+    }
+
+    /// <summary>Cancels the IDE Script that is running; its run ends through its own completion.</summary>
+    internal void StopIdeScript()
+    {
+        if (_ideScriptRunCancellation is not { IsCancellationRequested: false } cancellation)
+            return;
+        cancellation.Cancel();
+        StatusText = "Stopping " + (_runningIdeScriptDisplayName ?? "the IDE Script") + "…";
+    }
+
+    // ---- Save As -------------------------------------------------------------------------
+
+    /// <summary>
+    /// Saves the solution to <paramref name="path"/>. A copy leaves the open solution on its own
+    /// file; otherwise the solution moves to the new file and is saved there.
+    /// </summary>
+    internal async Task<bool> SaveSolutionAsAsync(string path, bool saveACopy, CancellationToken cancellationToken = default)
+    {
+        if (CurrentSolution is not { } solution)
+            return false;
+        if (saveACopy)
+        {
+            try
+            {
+                await Task.Run(() => SolutionWriter.Save(solution, path), cancellationToken);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
+            {
+                WriteTerminalError?.Invoke($"Failed to save a copy of the solution: {ex.Message}\n");
+                StatusText = "Could not save a copy of the solution";
+                return false;
+            }
+            StatusText = "Saved a copy of the solution";
+            return true;
+        }
+        var previousPath = solution.FilePath;
+        solution.FilePath = path;
+        if (await SaveCurrentSolutionCoreAsync(allowExternalChanges: true, cancellationToken))
+        {
+            UpdateWindowTitle();
+            return true;
+        }
+        solution.FilePath = previousPath;
+        return false;
+    }
+}
