@@ -515,13 +515,9 @@ namespace Telsaren.Studio.ViewModels
                 // A type-check result is applied only when its generation is still current, so a
                 // result from an older compile that finishes late cannot overwrite newer
                 // completion data.
-                if (ActiveTab is not ItemTabViewModel { SourceFile.BuildScope: SourceBuildScope.DesignerLayout })
-                {
-                    CompletionProvider.UpdateTypeCheckResult(result, _latestNestedSegments);
-                    RebuildCanonicalTypeNames(result);
-                    RebuildCanonicalMemberNames(result);
-                }
-                // Designer-only compile targets don't feed the global descriptions.
+                CompletionProvider.UpdateTypeCheckResult(result, _latestNestedSegments);
+                RebuildCanonicalTypeNames(result);
+                RebuildCanonicalMemberNames(result);
                 var sources = _latestSources;
                 // The generation is checked again after reading _latestSources, because a newer
                 // compile may have started while the type names were being rebuilt; descriptions
@@ -532,13 +528,9 @@ namespace Telsaren.Studio.ViewModels
                 }
                 if (sources != null)
                 {
-                    // While a designer-layout tab is active, its compile scope covers only that
-                    // layout, so its results are kept out of the global completion types, names
-                    // and descriptions.
-                    if (ActiveTab is not ItemTabViewModel { SourceFile.BuildScope: SourceBuildScope.DesignerLayout })
-                    {
-                        CompletionProvider.UpdateDescriptions(BuildDescriptionMap(sources));
-                    }
+                    // The background compile always covers the whole solution, so its results
+                    // feed the completion types, names and descriptions whatever tab is active.
+                    CompletionProvider.UpdateDescriptions(BuildDescriptionMap(sources));
                 }
             };
 

@@ -189,6 +189,41 @@ public partial class MainWindowViewModel
         StatusText = "Stopping " + (_runningIdeScriptDisplayName ?? "the IDE Script") + "…";
     }
 
+    // ---- Test results ----------------------------------------------------------------------
+
+    /// <summary>
+    /// <paramref name="result"/> with its failure, exception and stack locations moved from the
+    /// compiled (nested) files of <paramref name="compilation"/> to the authored sources, as the
+    /// diagnostics are.
+    /// </summary>
+    private static Telsaren.Testing.TestResult MapTestResultToSource(Telsaren.Testing.TestResult result, TestCompilationSnapshot compilation, TelsarenSolution solution)
+    {
+        var nested = compilation.CompilationSources.NestedSegments;
+        Telsaren.Compiler.SourceLocation Map(Telsaren.Compiler.SourceLocation location)
+        {
+            if (location.Line <= 0)
+                return location;
+            var (file, line) = CompilationSourceMapper.RemapToOriginalSource(location.File, location.Line, nested);
+            return new Telsaren.Compiler.SourceLocation(file, line, location.Column);
+        }
+        Telsaren.Testing.TestExceptionInfo? MapException(Telsaren.Testing.TestExceptionInfo? exception) =>
+            exception is null ? null : exception with
+            {
+                Location = Map(exception.Location),
+                StackFrames = exception.StackFrames.Select(frame =>
+                {
+                    var (file, line) = frame.Line > 0 ? CompilationSourceMapper.RemapToOriginalSource(frame.File, frame.Line, nested) : (frame.File, frame.Line);
+                    return frame with { File = file, Line = line };
+                }).ToList()
+            };
+        return result with
+        {
+            Failure = result.Failure is { } failure ? failure with { Location = Map(failure.Location) } : null,
+            Exception = MapException(result.Exception),
+            SecondaryException = MapException(result.SecondaryException)
+        };
+    }
+
     // ---- Save As -------------------------------------------------------------------------
 
     /// <summary>
@@ -199,7 +234,8 @@ public partial class MainWindowViewModel
     {
         if (CurrentSolution is not { } solution)
             return false;
-        if (saveACopy)
+        // A solution that has no file yet has nothing to keep: its first file is where it is saved.
+        if (saveACopy && !string.IsNullOrWhiteSpace(solution.FilePath))
         {
             try
             {

@@ -414,7 +414,7 @@ public partial class MainWindow
     /// <summary>
     /// Picks a plugin package file and opens it for the project, as the plugin library's import does.
     /// </summary>
-    private async Task PickPluginPackageAsync(MainWindowViewModel vm, Models.TelsarenProject? project, bool createPackage)
+    internal async Task PickPluginPackageAsync(MainWindowViewModel vm, Models.TelsarenProject? project, bool createPackage)
     {
         using (App.BeginMacOSFilePickerEditMenuScope())
         {
