@@ -336,59 +336,6 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 		}
 	}
 
-	/// <summary>
-	/// This method does not run again while a creation is in progress. The gesture chosen last is
-	/// reused when the caller supplies none.
-	/// </summary>
-	private async Task CreateNextApplicationThemeAsync(
-		string initialName = "",
-		string? initialGesture = null
-	)
-	{
-		var project = SelectedImageAssetProject ?? _activeProject;
-
-		if (
-			project is null
-			|| _isCreatingApplicationTheme
-			|| RequestNewApplicationThemeDialog is null
-		)
-			return;
-
-		_isCreatingApplicationTheme = true;
-		try
-		{
-			var request = new ApplicationThemeCreationRequest(
-				project,
-				initialName,
-				string.IsNullOrWhiteSpace(initialGesture)
-					? _applicationThemeGesture
-					: initialGesture
-			);
-			var options = await RequestNewApplicationThemeDialog(request);
-			_applicationThemeGesture = options.TransitionGesture;
-			var result = _applicationThemeService.Create(project, options);
-
-			// Selection-restore mode is switched on while the mobile appearance changes, so the
-			// selection handlers do not treat the change as a user edit.
-			if (project == MobiliseProject)
-			{
-				_isRestoringProjectSelections = true;
-				try
-				{
-					ApplyMobileCurrentAppearance(result.Theme, null);
-				}
-				finally
-				{
-					_isRestoringProjectSelections = false;
-				}
-			}
-		}
-		finally
-		{
-			_isCreatingApplicationTheme = false;
-		}
-	}
-
 	public bool IsChatPanelAvailable => ChatPanel is not null;
 
 	public string ChatPanelMenuHeader => IsChatPanelOpen ? "Close Chat Panel" : "Open Chat Panel";
@@ -485,215 +432,133 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 		if (solution is null || string.IsNullOrWhiteSpace(solution.FilePath))
 			return;
 
-		// Cancelling the previous refresh first means at most one recalculation runs against the
-		// tracker, and each call gets a fresh generation number.
-		_gitChangeStateCts?.Cancel();
-		_gitChangeStateCts?.Dispose();
-
-		var cts = new CancellationTokenSource();
-		// The generation is taken before the await so the finally block can tell whether another
-		// refresh started in the meantime.
-		var generation = Interlocked.Increment(ref _gitChangeStateGeneration);
-
-		Interlocked.Exchange(ref _gitChangeStateCts, cts);
-
-		IsRefreshingGitStatus = true;
-
-		try
-		{
-			await _gitChangeTracker.RecalculateAsync(
-				solution.FilePath,
-				solution.SaveFingerprint,
-				solution.TrackGitChanges,
-				cts.Token
-			);
-		}
-		catch (GitStatusException exception)
-		{
-			_runService.AddOutput($"[Git] {exception.Message}");
-		}
-		finally
-		{
-			// Only the most recent refresh may clear the busy flag and publish tracker state; an
-			// older call that finishes late would otherwise overwrite the state of the refresh
-			// that superseded it.
-			if (generation == _gitChangeStateGeneration)
-			{
-				IsRefreshingGitStatus = false;
-				GitChangeGeneration = _gitChangeTracker.Generation;
-				HasGitRepository = _gitChangeTracker.HasRepository;
-				UpdateGitRecoveryMessage();
-			}
-			// Clear the shared field only if it still holds this call's source, so a newer
-			// refresh's token is never dropped; the local source is disposed either way.
-			if (ReferenceEquals(_gitChangeStateCts, cts))
-				Interlocked.CompareExchange(ref _gitChangeStateCts, null, cts);
-			cts.Dispose();
-		}
+		// The repository is scanned again first; the change state is then recalculated against
+		// the new repository state.
+		await RefreshGitRepositoryStateAsync();
+		if (ReferenceEquals(CurrentSolution, solution))
+			BeginRefreshGitChangeState(debounce: false);
 	}
 
 
 	[RelayCommand]
 	private async Task SwitchGitBranch()
 	{
-		var solution = CurrentSolution;
-		if (solution is null
-			|| string.IsNullOrWhiteSpace(solution.FilePath)
-			|| IsCreatingGitBranch
-			|| IsRefreshingGitStatus
-			|| IsSwitchingGitBranch
-			|| IsCommittingGitChanges
-			|| IsGitBranchRecoveryRequired
-			|| IsReloadingSolution)
+		if (RequestSwitchGitBranchDialog is null || CurrentSolution?.FilePath is not { Length: > 0 } solutionPath)
 			return;
-		if (!GitRepositoryService.CapturePlatformRepositoryFact(
-			solution.FilePath,
-			out GitPlatformRepositoryFact platformFact
-		))
+
+		// Opening check, as for branch creation: the disk state first, then the switch rules
+		// against the refreshed Git state.
+		var openingDiskState = await RefreshSolutionDiskStateAsync(showNotification: true);
+		await RefreshGitRepositoryStateAsync().ConfigureAwait(true);
+		var openingState = GitRepositoryState;
 		{
-			GitBranchRecoveryMessage =
-				"Telsaren Studio could not capture the Git repository.";
-			return;
+			var unavailableReason = openingDiskState is null || !openingDiskState.IsUnchanged
+				? "The solution changed on disk. Resolve it before switching branches."
+				: GetGitBranchSwitchUnavailableReason(openingState, ignoreSwitchInProgress: false);
+			if (unavailableReason is not null)
+			{
+				StatusText = unavailableReason;
+				return;
+			}
 		}
 
-		if (!AreGitSelectionsValid(solution))
-		{
-			UpdateGitRecoveryMessage();
-			return;
-		}
-		IReadOnlyList<GitBranchOption> branches =
-			(await _gitRepositoryService.BranchesAsync(solution.FilePath))
-			.DistinctBy(branch => branch.Name)
-			.OrderByDescending(branch => branch.IsActive)
-			.ThenBy(branch => branch.Name,
-				StringComparer.Ordinal)
+		var currentBranch = GetCurrentLocalBranch(openingState);
+		var choices = (openingState.LocalBranches ?? Array.Empty<GitLocalBranch>())
+			.OrderBy(branch => branch.ShortName, StringComparer.Ordinal)
+			.Select(branch =>
+			{
+				var isCurrent = string.Equals(
+					branch.FullReferenceName,
+					currentBranch.FullReferenceName,
+					StringComparison.Ordinal);
+				return new GitBranchDialogChoice(branch, isCurrent, !isCurrent);
+			})
 			.ToArray();
-		// Listing branches awaits, so the solution may have been replaced or saved meanwhile; a
-		// mismatch with the captured repository fingerprint abandons the switch silently.
-		if (CurrentSolution != solution
-			|| CurrentSolutionSaveFingerprint != platformFact.SolutionFingerprint)
-			return;
-
-		if (RequestSwitchGitBranchDialog is null)
-		{
-			GitBranchRecoveryMessage = "Switch Branch dialog is unavailable.";
-			return;
-		}
-
-		GitBranchDialogSelection? selection = await RequestSwitchGitBranchDialog(
+		var selection = await RequestSwitchGitBranchDialog(
 			new GitBranchDialogRequest(
-				branches,
-				ActiveProject?.Name,
-				ActiveProject?.GitBranchCommitMenuDefaultMode ==
-					GitBranchCommitMenuMode.Commit,
-				ActiveProject?.GitCommitReference
-			)
-		);
-		if (selection is null)
+				openingState.RepositoryRoot,
+				openingState.SolutionPrefix,
+				ShouldConfirmNestedRepository(openingState),
+				choices)).ConfigureAwait(true);
+		var target = selection is null
+			? null
+			: choices.FirstOrDefault(choice => choice.CanSwitch &&
+				string.Equals(choice.Branch.FullReferenceName, selection.FullReferenceName, StringComparison.Ordinal))?.Branch;
+		if (target is null)
 			return;
-		// Unless the user asked to keep the reference as the default, the menu mode is left unset.
-		GitBranchCommitMenuMode selectedMode =
-			selection.UseReferenceAsDefault
-				? selection.AllowedMode
-				: GitBranchCommitMenuMode.Unset;
-		// A pending starting point is recorded only when the chosen reference names a listed
-		// branch and is also a valid local branch name.
-		if (GitRepositoryService.FindBranch(
-				branches,
-				selection.StartingReference
-			) is not null
-			&& GitRepositoryService.IsValidLocalBranchName(
-				selection.StartingReference
-			))
-		{
-			PreparePendingGitStartingPoint(
-				ImportedProject,
-				solution,
-				selectedMode,
-				selection.StartingReference
-			);
-		}
+
+		// A nested-repository confirmation is saved only after the user accepts the dialog.
+		if (ShouldConfirmNestedRepository(openingState))
+			RecordNestedRepositoryConfirmation(openingState.RepositoryRoot);
+
 		// Starting a new branch operation cancels any switch or create that is still running.
 		_gitBranchSwitchCts?.Cancel();
 		_gitBranchSwitchCts?.Dispose();
-
-		var cts = new CancellationTokenSource();
-		var generation = CurrentSolutionSaveFingerprint;
-
-		_gitBranchSwitchCts = cts;
+		_gitBranchSwitchCts = new CancellationTokenSource();
+		var cancellationToken = _gitBranchSwitchCts.Token;
 		IsSwitchingGitBranch = true;
-		GitBranchRecoveryMessage = null;
+		StatusText = "Switching to branch " + target.ShortName + "...";
 		try
 		{
-			await _gitBranchSwitchCoordinator.SwitchToBranchForActiveMenuAsync(
-				solution.FilePath,
-				platformFact.SolutionRelativePath,
-				generation,
-				selection.StartingReference,
-				ActiveProject,
-				cts.Token,
-				selectedMode
-			);
-			// Same staleness check as branch creation: branch or commit settings are written only
-			// if this switch is still current and the solution has not been saved or replaced
-			// since it started.
-			if (ReferenceEquals(CurrentSolution, solution)
-				&& ReferenceEquals(_gitBranchSwitchCts, cts)
-				&& CurrentSolutionSaveFingerprint == generation)
+			// The repository must still be where the dialog saw it, and every rule must still hold.
+			await RefreshGitRepositoryStateAsync().ConfigureAwait(true);
+			if (RepositoryMovedFromOpeningState(openingState))
 			{
-				solution.ActiveGitBranch = selection.StartingReference;
-				if (selectedMode == GitBranchCommitMenuMode.Commit)
-				{
-					solution.OpenSolutionAtGitCommit = true;
-					solution.GitCommitReference = selection.StartingReference;
-					solution.OpenSolutionAtGitBranch = false;
-					solution.GitBranchReference = null;
-					solution.OpenDebugSessionAtGitCommit = false;
-					solution.OpenDebugSessionAtGitBranch = false;
-					solution.DebugSessionGitBranchReference = null;
-					solution.DebugSessionGitCommitReference = null;
-				}
-				else
-				{
-					solution.OpenSolutionAtGitBranch = true;
-					solution.GitBranchReference = selection.StartingReference;
-					solution.OpenSolutionAtGitCommit = false;
-					solution.GitCommitReference = null;
-					solution.OpenDebugSessionAtGitBranch = false;
-					solution.OpenDebugSessionAtGitCommit = false;
-					solution.DebugSessionGitBranchReference = null;
-					solution.DebugSessionGitCommitReference = null;
-				}
-				HasReviewedStaleGitBranchState = false;
-				HasReviewedStaleGitBranchSelections = false;
-				SaveSolutionCommand.NotifyCanExecuteChanged();
+				StatusText = "The current Git branch or HEAD changed after the branch dialog opened.";
+				return;
 			}
-			await RefreshGitStatus();
+			if (GetGitBranchSwitchUnavailableReason(GitRepositoryState, ignoreSwitchInProgress: true) is { } reason)
+			{
+				StatusText = reason;
+				return;
+			}
+
+			var workspaceState = CaptureProjectWorkspaceState();
+			_gitRepositoryWatcher.Stop();
+			var result = await _gitBranchSwitchCoordinator.SwitchAsync(
+				new GitBranchSwitchTransactionRequest(solutionPath, target.ShortName),
+				cancellationToken).ConfigureAwait(true);
+			switch (result.Outcome)
+			{
+				case GitBranchSwitchTransactionOutcome.Succeeded:
+					// The checked-out branch holds its own version of the solution, which replaces
+					// the loaded one with the same workspace layout.
+					var solution = await Task.Run(() => Telsaren.Studio.IO.SolutionReader.Load(solutionPath), cancellationToken)
+						.ConfigureAwait(true);
+					BeginRefreshGitRepositoryState(solutionPath);
+					await AdoptSwitchedBranchSolutionAsync(solution, workspaceState, cancellationToken)
+						.ConfigureAwait(true);
+					StatusText = "Switched to branch " + target.ShortName;
+					break;
+				case GitBranchSwitchTransactionOutcome.RecoveryRequired:
+					await RefreshGitRepositoryStateAsync().ConfigureAwait(true);
+					RequireGitBranchRecovery(GitRepositoryState, result.Message);
+					break;
+				default:
+					await RefreshGitRepositoryStateAsync().ConfigureAwait(true);
+					StatusText = result.Message;
+					break;
+			}
 		}
-		catch (DirtyWorktreeException)
+		catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
 		{
-			GitBranchRecoveryMessage =
-				"Commit or discard your changes before switching branches.";
-		}
-		catch (OperationCanceledException)
-		{
+			StatusText = "Git branch switch cancelled";
+			await RefreshGitRepositoryStateAsync().ConfigureAwait(true);
 		}
 		catch (Exception exception)
 		{
-			GitBranchRecoveryMessage =
-				string.IsNullOrWhiteSpace(exception.Message)
-					? "Could not switch Git branch."
-					: exception.Message;
+			StatusText = "Could not switch Git branch";
+			WriteTerminalError?.Invoke("Git branch switch failed: " + exception.Message + "\n");
+			await RefreshSolutionDiskStateAsync(showNotification: true, CancellationToken.None)
+				.ConfigureAwait(true);
+			await RefreshGitRepositoryStateAsync().ConfigureAwait(true);
 		}
 		finally
 		{
-			// Clear the field only if no newer operation has replaced it, then dispose this call's
-			// source.
-			if (ReferenceEquals(_gitBranchSwitchCts, cts))
-				_gitBranchSwitchCts = null;
+			// Whatever the outcome, the branch-operation flag is cleared and the token released.
+			_gitBranchSwitchCts?.Dispose();
+			_gitBranchSwitchCts = null;
 			IsSwitchingGitBranch = false;
-			cts.Dispose();
-			UpdateGitRecoveryMessage();
 		}
 	}
 
@@ -765,58 +630,6 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 		}
 	}
 
-	/// <summary>
-	/// This runs off the UI thread, because of ConfigureAwait(false), and only switches to the UI
-	/// thread to change bound state. Cancellation or disposal during shutdown ends it quietly.
-	/// </summary>
-	private async Task ListenForExternalSolutionChanges(
-		TelsarenSolution solution,
-		string solutionPath,
-		string solutionFingerprint,
-		CancellationToken token
-	)
-	{
-		try
-		{
-			DiskChangeDecision decision = await _solutionDiskStateTracker
-				.EvaluateAsync(solutionPath, solutionFingerprint, token)
-				.ConfigureAwait(false);
-
-			// A decision is dropped when it is Ignore, or when the solution has been saved since
-			// the fingerprint was taken, because a save by Studio itself must not be reported as
-			// an outside change.
-			if (
-				decision == DiskChangeDecision.Ignore
-				|| !Telsaren.Studio.Common.Fingerprints.AreEqual(solutionFingerprint, solution.SaveFingerprint)
-			)
-				return;
-
-			var solutionFileName = Path.GetFileName(solutionPath);
-			await Dispatcher.UIThread.InvokeAsync(() =>
-			{
-				// A deleted solution file hides the reload prompt, since there is nothing to
-				// reload from, and keeps the in-memory solution open.
-				if (decision == DiskChangeDecision.MissingOnDisk)
-				{
-					IsExternalChangeNotificationVisible = false;
-					NotifyCommandStateChanged();
-					_runService.AddOutput(
-						$"{solutionFileName} was deleted or moved outside Telsaren Studio, but the current solution remains open. Choose a new solution location from Save As when you are ready."
-					);
-					return;
-				}
-
-				IsExternalChangeNotificationVisible = true;
-				NotifyCommandStateChanged();
-				_runService.AddOutput(
-					$"{solutionFileName} changed outside Telsaren Studio. Reload changed solution is available; the current solution remains open."
-				);
-			});
-		}
-		catch (OperationCanceledException) { }
-		catch (ObjectDisposedException) { }
-	}
-
 	partial void OnIsExternalChangeNotificationVisibleChanged(bool value)
 	{
 		NotifyCommandStateChanged();
@@ -825,10 +638,10 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 	partial void OnIsRunningChanged(bool value)
 	{
 		NotifyCommandStateChanged();
-		// Starting a run or build discards the compilation and check caches, so the run works from
-		// fresh results.
+		// Starting a run or build invalidates the background compilation, so its late results do not
+		// mix with the run's fresh ones.
 		if (value)
-			ClearCompilationAndCheckCaches();
+			InvalidateBackgroundCompilation();
 	}
 
 	partial void OnIsPreparingRunChanged(bool value) => NotifyCommandStateChanged();
@@ -836,10 +649,10 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 	partial void OnIsBuildingChanged(bool value)
 	{
 		BuildCommand.NotifyCanExecuteChanged();
-		// Starting a run or build discards the compilation and check caches, so the run works from
-		// fresh results.
+		// Starting a run or build invalidates the background compilation, so its late results do not
+		// mix with the run's fresh ones.
 		if (value)
-			ClearCompilationAndCheckCaches();
+			InvalidateBackgroundCompilation();
 	}
 
 	partial void OnIsTestingChanged(bool value) { NotifyCommandStateChanged(); }
@@ -891,46 +704,5 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 	{
 		if (value)
 			OnPropertyChanged(nameof(BuildProgressText));
-	}
-
-	private void PreparePendingGitOpenMenuValidation(
-		TelsarenProject? project,
-		GitBranchCommitMenuMode mode,
-		string committishExpression
-	)
-	{
-		GitPendingOpenMenuValidation validation = new()
-		{
-			Mode = GitRepositoryService.OpenMenuLaunchModeFromDeclaration(mode),
-			CommittishExpression = committishExpression,
-			IsImportedProject = project is not null,
-		};
-		// A null project means the solution itself owns the validation; CurrentSolution must then
-		// be open.
-		if (project is null)
-			CurrentSolution!.PendingGitOpenMenuValidation = validation;
-		else
-			project.PendingGitOpenMenuValidation = validation;
-	}
-
-	/// <summary>
-	/// An existing pending validation is reused, the project's first and then the solution's, and
-	/// updated in place. It is always stored on the solution, even when it came from the project.
-	/// </summary>
-	private void PreparePendingGitStartingPoint(
-		TelsarenProject? project,
-		TelsarenSolution solution,
-		GitBranchCommitMenuMode mode,
-		string committishExpression
-	)
-	{
-		GitPendingOpenMenuValidation validation =
-			project?.PendingGitOpenMenuValidation
-				?? solution.PendingGitOpenMenuValidation
-				?? new GitPendingOpenMenuValidation();
-		validation.Mode = GitRepositoryService.OpenMenuLaunchModeFromDeclaration(mode);
-		validation.CommittishExpression = committishExpression;
-		validation.IsImportedProject = project is not null;
-		solution.PendingGitOpenMenuValidation = validation;
 	}
 }

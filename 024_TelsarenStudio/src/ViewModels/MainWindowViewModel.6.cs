@@ -130,7 +130,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                 if (!IsDesignerLayoutSource(source))
                     continue;
 
-                foreach (var path in LayoutDocumentModel.ReferencedImageAssetPaths(source.Layout))
+                foreach (var path in ReferencedImageAssetPaths(source.Layout))
                 {
                     // Layout paths may be written in another form, so each is normalized before
                     // lookup and before being added.
