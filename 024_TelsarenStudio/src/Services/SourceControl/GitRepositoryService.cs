@@ -7,7 +7,7 @@ namespace Telsaren.Studio.Services.SourceControl;
 /// Runs the Studio's Git operations through <see cref="IGitCommandRunner"/> on the runtime the
 /// locator finds. Reads never write to the repository; setup, commit and branch creation do.
 /// </summary>
-internal sealed class GitRepositoryService : IGitRepositoryService
+internal sealed partial class GitRepositoryService : IGitRepositoryService
 {
     private readonly IGitCommandRunner _runner;
     private readonly IGitRuntimeLocator _locator;

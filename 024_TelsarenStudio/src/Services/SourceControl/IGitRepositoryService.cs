@@ -20,6 +20,8 @@ internal interface IGitRepositoryService
 
     Task<GitBranchCreateResult> CreateBranchAsync(GitBranchCreateRequest request, CancellationToken cancellationToken = default);
 
+    Task<GitBranchSwitchResult> SwitchBranchAsync(GitBranchSwitchRequest request, CancellationToken cancellationToken = default);
+
     /// <summary>The object id Git would give each projected file's bytes, keyed by repository path.</summary>
     Task<GitContentHashResult> HashTextContentsAsync(GitRepositoryState state, IReadOnlyDictionary<string, byte[]> contents, CancellationToken cancellationToken = default);
 
