@@ -5,6 +5,7 @@ using Telsaren.Studio.Models;
 using Telsaren.Studio.Models.MobileDesigner;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.Services.MobileHost;
+using MobileReadinessState = Telsaren.Studio.Services.MobileHost.MobileReadinessState;
 using Telsaren.VM;
 
 namespace Telsaren.Studio.ViewModels;
@@ -66,8 +67,8 @@ public partial class MainWindowViewModel : ObservableObject
         MobileReadinessState.Checking => "Checking simulators…",
         _ when MobileSimulatorChoices.Any(choice => choice.Available) => "Choose a simulator",
         _ when SelectedMobileDiscoverySnapshot?.Volatile.SimulatorInstances.IsEvidence == true => "No available simulators",
-        MobileReadinessState.WaitingForUserState => "Mobile Setup required",
-        MobileReadinessState.ProbeFailed => "Could not check simulators",
+        MobileReadinessState.Blocked => "Mobile Setup required",
+        MobileReadinessState.Unknown => "Could not check simulators",
         _ => "Recheck simulators"
     };
     public bool CanSelectMobileSimulator => CanSelectMobileTarget && MobileSimulatorChoices.Count > 0;
@@ -76,8 +77,8 @@ public partial class MainWindowViewModel : ObservableObject
         MobileReadinessState.Checking => "Checking devices…",
         _ when MobileDeviceChoices.Any(choice => choice.Available) => "Choose a device",
         _ when SelectedMobileDiscoverySnapshot?.Volatile.Devices.IsEvidence == true => "No available devices",
-        MobileReadinessState.WaitingForUserState => "Mobile Setup required",
-        MobileReadinessState.ProbeFailed => "Could not check devices",
+        MobileReadinessState.Blocked => "Mobile Setup required",
+        MobileReadinessState.Unknown => "Could not check devices",
         _ => "Recheck devices"
     };
     public bool CanSelectMobileDevice => CanSelectMobileTarget && MobileDeviceChoices.Count > 0;
@@ -210,7 +211,7 @@ public partial class MainWindowViewModel : ObservableObject
         && SelectedSimulatorCombination is not null
         && MobileDeviceChoices.Any(choice => choice.Id == SelectedMobileDeviceUdid && choice.Available)
         && SelectedMobileHostReport is { } report
-        && MobileNativeAssets.Invoke(report.Context.Configuration, trace: true) is not null;
+        && MobileNativeAssets.Invoke(report.Context.Configuration, true) is not null;
 
     private bool IsSelectedSimulatorReady =>
         IsMobileSimulatorSelected && SelectedMobileHostAuthorisesNativeOperation
@@ -218,7 +219,7 @@ public partial class MainWindowViewModel : ObservableObject
         && SelectedSimulatorCombination is not null
         && MobileSimulatorChoices.Any(choice => choice.Id == SelectedMobileSimulatorId && choice.Available)
         && SelectedMobileHostReport is { } report
-        && MobileNativeAssets.Invoke(report.Context.Configuration, trace: true) is not null;
+        && MobileNativeAssets.Invoke(report.Context.Configuration, true) is not null;
 
     private MobileSimulatorRunRequest? CaptureNativeRun(
         MobileCompilationManifest manifest, TelsarenProject project,
@@ -232,7 +233,7 @@ public partial class MainWindowViewModel : ObservableObject
                 || SelectedMobileHostReport is not { } report
                 || SelectedSimulatorSnapshot is not { } selectedSnapshot
                 || SelectedSimulatorCombination is not { } combination
-                || MobileNativeAssets.Invoke(report.Context.Configuration, trace: true) is not { } nativeAssetOutputPath)
+                || MobileNativeAssets.Invoke(report.Context.Configuration, true) is not { } nativeAssetOutputPath)
                 return null;
             // The report's context takes the tools from the selected snapshot, so the request
             // matches the fingerprint it carries.
@@ -259,7 +260,7 @@ public partial class MainWindowViewModel : ObservableObject
             || SelectedMobileHostReport is not { } report
             || SelectedSimulatorSnapshot is not { } selectedSnapshot
             || SelectedSimulatorCombination is not { } combination
-            || MobileNativeAssets.Invoke(report.Context.Configuration, trace: true) is not { } nativeAssetOutputPath)
+            || MobileNativeAssets.Invoke(report.Context.Configuration, true) is not { } nativeAssetOutputPath)
             return null;
         var context = report.Context with { Tools = selectedSnapshot.Tools };
         // Example: an arm64 host yields "iossimulator-arm64"; any other architecture yields

@@ -40,9 +40,9 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 	{
 		if (library == null) library = new PluginLibraryService();
 		TelsarenSolution solution = option.Solution; var before = solution.PluginState;
-		option.ThrowIfCancelled();
+		ThrowIfChanged();
 		ResolvedPackageGraph graph = await library.GetExactGraphAsync(option.Installed.PackageId, option.Installed.Version);
-		option.ThrowIfCancelled();
+		ThrowIfChanged();
 		if (graph.Root.ArchiveSha256 != option.Installed.ArchiveSha256)
 			throw new InvalidOperationException("The installed plugin changed. Choose its version again.");
 		// Supporting archives are every package in the graph except the root itself.
@@ -54,23 +54,33 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 			// A compile conflict needs its own consent first. With no handler, or if the user
 			// declines, nothing is changed.
 			if (RequestPluginVersionSwitchConfirmation == null || !await RequestPluginVersionSwitchConfirmation(new PluginVersionSwitchConfirmation("Plugin Change Conflicts", $"Project '{ex.ProjectName}' has compile errors with {option.Installed.PackageId} {option.Installed.Version}. You can undo the change or fix the project code afterwards.", "Update Anyway", string.Join("\n", ex.Errors)))) return;
-			option.ThrowIfCancelled();
+			ThrowIfChanged();
 			// Previews again with conflicts waived. The same flag goes to the final AddOrUpdate so
 			// the accepted compile errors don't throw there.
 			waiveConflicts = true; candidate = SolutionPluginEditor.PreviewAddOrUpdate(solution, graph.Root.Archive.ArchiveBytes, option.Reference, supporting, true);
 		}
-		string references = string.Join(", ", option.MissingPackage.References.Select(reference => $"{reference.ProjectId}:{reference.TargetId}"));
+		string references = string.Join(", ", option.MissingPackage.References.Select(reference => $"{reference.ProjectId}:{reference.Scope}"));
 		// The details text describes the graph change of the candidate preview. Declining here
 		// leaves the solution untouched.
 		if (RequestPluginVersionSwitchConfirmation == null || !await RequestPluginVersionSwitchConfirmation(new PluginVersionSwitchConfirmation("Switch Plugin Version", $"Switch {option.MissingPackage.PackageId} from {option.MissingPackage.Version} to {option.Installed.Version} for {option.TargetName}?\n\n" + $"This solution uses one version of this plugin. References in {references} will use the selected version. " + "The change is undoable. Save the solution to keep it.", "Switch Version", SolutionPluginEditor.DescribeGraphChange(solution, candidate)))) return;
-		option.ThrowIfCancelled();
+		ThrowIfChanged();
 		// The library can change while the confirmation dialog is open, so the graph is resolved
 		// and its hash checked again. The apply below uses these re-resolved archives, not the
 		// ones shown in the preview.
 		ResolvedPackageGraph currentGraph = await library.GetExactGraphAsync(option.Installed.PackageId, option.Installed.Version);
-		option.ThrowIfCancelled(); if (currentGraph.Root.ArchiveSha256 != option.Installed.ArchiveSha256) throw new InvalidOperationException("The installed plugin changed. Choose its version again.");
+		ThrowIfChanged(); if (currentGraph.Root.ArchiveSha256 != option.Installed.ArchiveSha256) throw new InvalidOperationException("The installed plugin changed. Choose its version again.");
 		ApplyPluginEdit(SolutionPluginEditor.AddOrUpdate(solution, currentGraph.Root.Archive.ArchiveBytes, option.Reference, currentGraph.Packages.Where(package => package.PackageId != currentGraph.Root.PackageId).Select(package => package.Archive.ArchiveBytes).ToArray(), waiveConflicts));
 		StatusText = $"Switched {option.MissingPackage.PackageId} to {option.Installed.Version}.";
+		// Checked again after each wait, because the solution, its plugin state or the missing
+		// reference may have changed meanwhile. Any difference aborts with a request to choose again.
+		void ThrowIfChanged()
+		{
+			if (!ReferenceEquals(CurrentSolution, solution) || !ReferenceEquals(solution.PluginState, before) || IsSolutionReadOnly
+				|| option.Installed.PackageId != option.MissingPackage.PackageId || option.Installed.Version == option.MissingPackage.Version
+				|| !before.MissingLibraryPackages.Contains(option.MissingPackage)
+				|| !option.MissingPackage.References.Any(reference => reference.Scope == option.Reference.Scope && reference.ProjectId == option.Reference.ProjectId))
+				throw new InvalidOperationException("The unavailable plugin reference changed. Choose its version again.");
+		}
 	}
 	private void PluginReferenceChanged()
 	{
@@ -88,18 +98,18 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 		if (parsed == null) return declarations;
 		// NEWLINE and EOF are dropped so that line grouping and the i + 1 adjacency test see only
 		// content tokens.
-		var tokens = new Lexer(code, "<source>", null, true).Tokenize().Where(token => token.Type != TokenType.NEWLINE && token.Type != TokenType.EOF).ToArray();
+		var tokens = new Lexer(code, "<source>", null, true).Tokenize().Where(token => token.Type != TokenType.Newline && token.Type != TokenType.Eof).ToArray();
 		var tokensByLine = tokens.ToLookup(token => token.Location.Line);
-		Token first = tokens.FirstOrDefault(token => token.Type == TokenType.PACKAGE || token.Type == TokenType.IMPLEMENTATION);
+		Token first = tokens.FirstOrDefault(token => token.Type == TokenType.Class || token.Type == TokenType.Module || token.Type == TokenType.Interface);
 		// Token is compared by Length because FirstOrDefault yields a zero-length default when no
-		// package or implementation keyword exists.
+		// class, module or interface keyword exists.
 		if (first.Length > 0)
 		{
 			AddHeaderLines(first.Location.Line, first.Location.Line, null);
-			// Scans backward for an `@` directly before the keyword on the same line. That
-			// annotation line is then cleared to null.
+			// Scans backward for a `.` directly before the keyword on the same line. That member
+			// access line is then cleared to null.
 			for (int i = tokens.Length - 2; i >= 0; i--)
-				if (tokens[i].Type == TokenType.AT && tokens[i + 1].Type == first.Type && tokens[i].Location.Line == tokens[i + 1].Location.Line) { declarations[tokens[i].Location.Line] = null; break; }
+				if (tokens[i].Type == TokenType.Dot && tokens[i + 1].Type == first.Type && tokens[i].Location.Line == tokens[i + 1].Location.Line) { declarations[tokens[i].Location.Line] = null; break; }
 		}
 		foreach (MemberInfo member in parsed.Members)
 		{
@@ -121,26 +131,27 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 			int safeEnd = Math.Min(end, start + 9);
 			for (int line = start; line <= safeEnd; line++)
 			{
-				var lineTokens = tokensByLine[line];
-				// A line made only of value tokens gets no declaration entry data, only null.
-				if (lineTokens.Any() && lineTokens.All(IsSearchDeclarationValue))
+				var lineTokens = tokensByLine[line].ToList();
+				// A line made only of value tokens (or of none) gets no declaration entry data, only null.
+				if (lineTokens.All(IsSearchDeclarationValue))
 				{
 					declarations[line] = null;
 					continue;
 				}
-				var kinds = GetSearchDeclarationValueTokens(lineTokens.ToList()).Select(t => t.Type);
-				declarations[line] = new SearchDeclaration(kinds);
+				var values = GetSearchDeclarationValueTokens(lineTokens).ToArray();
+				int lineStart = lineTokens[0].StartOffset, lineEnd = lineTokens[^1].EndOffset;
+				declarations[line] = new SearchDeclaration(line, member, code[lineStart..lineEnd], values, lineStart, lineEnd);
 			}
 		}
 		void AddAccessorLines(int opener, int bodyStart, int closer)
 		{
 			// A negative opener means the accessor is absent.
 			if (opener < 0 || closer < opener) return;
-			var keyword = tokens.FirstOrDefault(token => token.Location.Line == opener && (token.Type == TokenType.GET || token.Type == TokenType.SET));
+			var keyword = tokens.FirstOrDefault(token => token.Location.Line == opener && (token.Type == TokenType.Get || token.Type == TokenType.Set));
 			// If the opener line has no get or set keyword, the line is cleared instead of
 			// labelled.
-			string context = keyword.Type == TokenType.GET ? "getter" : keyword.Type == TokenType.SET ? "setter" : null;
-			declarations[opener] = context == null ? null : new SearchDeclaration(Enumerable.Empty<TokenType>(), context);
+			string context = keyword.Type == TokenType.Get ? "getter" : keyword.Type == TokenType.Set ? "setter" : null;
+			declarations[opener] = context == null ? null : new SearchDeclaration(opener, null, context, Array.Empty<Token>(), keyword.StartOffset, keyword.EndOffset);
 			// Body lines after the accessor's body start, through its closer, are cleared.
 			for (int line = bodyStart + 1; line <= closer; line++)
 				declarations[line] = null;
@@ -155,16 +166,16 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 		int? initializerDepth = null;
 		foreach (Token token in tokens)
 		{
-			bool closesGroup = token.Type == TokenType.RPAREN || token.Type == TokenType.RBRACKET || token.Type == TokenType.RBRACE;
+			bool closesGroup = token.Type == TokenType.RightParen || token.Type == TokenType.RightBracket || token.Type == TokenType.RightBrace;
 			// This runs before the yield, so the comma or bracket that ends the initializer is not
 			// itself yielded unless it is a value token.
-			if (initializerDepth == depth && (token.Type == TokenType.COMMA || closesGroup)) initializerDepth = null;
+			if (initializerDepth == depth && (token.Type == TokenType.Comma || closesGroup)) initializerDepth = null;
 			if (initializerDepth != null || IsSearchDeclarationValue(token)) yield return token;
 			// Only the first `=` at a given level opens an initializer. The `=` itself is tested
 			// before this and is not yielded. For example, in `f(a = 1)` the `=` sets depth 1, `1`
 			// is yielded, and `)` at depth 1 ends it.
-			if (token.Type == TokenType.ASSIGN && initializerDepth == null) initializerDepth = depth;
-			if (token.Type == TokenType.LPAREN || token.Type == TokenType.LBRACKET || token.Type == TokenType.LBRACE) depth++;
+			if (token.Type == TokenType.Equal && initializerDepth == null) initializerDepth = depth;
+			if (token.Type == TokenType.LeftParen || token.Type == TokenType.LeftBracket || token.Type == TokenType.LeftBrace) depth++;
 			else if (closesGroup) depth--;
 		}
 	}
@@ -175,27 +186,22 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 		switch (token.Type)
 		{
 			// Literals; interpolated strings.
-			case TokenType.INTEGER:
-			case TokenType.FLOAT:
-			case TokenType.STRING:
-			case TokenType.STRING_START:
-			case TokenType.STRING_MID:
-			case TokenType.STRING_END:
-			case TokenType.STRING_INTERP:
-			case TokenType.TRUE:
-			case TokenType.FALSE:
-			case TokenType.NIL:
-			case TokenType.BOOLEAN:
-			case TokenType.COLORCAST_LITERAL:
-			case TokenType.COLORCAST_FORMAT:
-			case TokenType.COLORCAST_COMPACT:
-			// Type-list punctuation.
-			case TokenType.ARROW:
-			case TokenType.COLON:
-			case TokenType.DOT:
-			case TokenType.QUESTION:
-			case TokenType.CAST:
-			case TokenType.ELLIPSIS:
+			case TokenType.IntegerLiteral:
+			case TokenType.DoubleLiteral:
+			case TokenType.DecimalLiteral:
+			case TokenType.StringLiteral:
+			case TokenType.InterpolatedStringStart:
+			case TokenType.InterpolatedStringMiddle:
+			case TokenType.InterpolatedStringEnd:
+			case TokenType.InterpolatedStringFull:
+			case TokenType.True:
+			case TokenType.False:
+			case TokenType.Nothing:
+			// Type-list tokens.
+			case TokenType.As:
+			case TokenType.Of:
+			case TokenType.Colon:
+			case TokenType.Dot:
 				return true;
 			default:
 				return false;
@@ -288,7 +294,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 			}
 			TelsarenSolution solution = CurrentSolution;
 			// A source that no project lists is checked against the first project.
-			TelsarenProject project = solution.Projects.FirstOrDefault(current => current.Files.Contains(source)) ?? solution.Projects.FirstOrDefault();
+			TelsarenProject project = solution.Projects.FirstOrDefault(current => current.Sources.Contains(source)) ?? solution.Projects.FirstOrDefault();
 			if (project == null) return RenameResult(false, "The source has no project in which its rename can be checked.");
 			// Revision, settings fingerprint and disk generation are captured before previewing.
 			// Any difference at apply time aborts the rename.
@@ -301,13 +307,13 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 			tabsChanged = (_, __) => cancellation.Cancel();
 			OpenTabs.CollectionChanged += tabsChanged;
 			// compilation snapshots are private and immutable; they never alter the editor text.
-			EditorCompilationSnapshot snapshot = EditorCompilationSnapshot.Capture(solution, project, includeReflectionOnly: true);
+			EditorCompilationSnapshot snapshot = EditorCompilationSnapshot.Capture(solution, project, includeAllProjectSources: true);
 			// Reference equality means only the exact candidate instances produced by this
 			// operation's previews are accepted, not equal copies.
 			var ownedCandidates = new HashSet<RenameWorkspaceCandidate>(ReferenceEqualityComparer.Instance);
 			StatusText = "Preparing symbol rename...";
 			Task<RenameWorkspaceResult> PreviewAsync(string name, CancellationToken token) =>
-				Task.Run(async () => await new SemanticRenameWorkspace().RenameAsync(snapshot, sourceOffset, name, revision, settings, token));
+				Task.Run(() => SemanticRenameWorkspace.Build(snapshot, source.Id, sourceOffset, name, token, designerName), token);
 			RenameWorkspaceResult result = await PreviewAsync(proposedName, cancellation.Token);
 			cancellation.Token.ThrowIfCancellationRequested();
 			if (!result.Success) return RenameResult(false, result.Error);
@@ -331,8 +337,8 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 			// Duplicate source ids make ToDictionary throw, which the general catch reports as a
 			// failed rename.
 			Dictionary<string, SourceFile> liveSources = SemanticRenameWorkspace.Sources(solution).ToDictionary(s => s.Id);
-			RenameSourceMutation[] sourceMutations = reviewed.Sources.Select(candidate => new RenameSourceMutation(candidate, liveSources)).ToArray();
-			RenameSettingMutation[] settingMutations = reviewed.Settings.Select(candidate => new RenameSettingMutation(candidate, liveSources)).ToArray();
+			RenameSourceMutation[] sourceMutations = reviewed.Sources.Select(candidate => new RenameSourceMutation(liveSources[candidate.Id], candidate.Before, candidate.After, candidate.Edits)).ToArray();
+			RenameSettingMutation[] settingMutations = reviewed.Settings.Select(candidate => new RenameSettingMutation(solution.Projects.Single(p => p.Id == candidate.ProjectId).BuildSettings, candidate.BeforeWindow, candidate.AfterWindow, candidate.BeforePage, candidate.AfterPage, candidate.BeforeHandler, candidate.AfterHandler)).ToArray();
 			SourceFile[] affectedSources = sourceMutations.Select(mutation => mutation.Source).ToArray();
 			var transaction = new SemanticRenameTransaction(_undoManager, () => RefreshAfterSemanticRename(affectedSources));
 			DiagnosticFixApplicationResult applied = transaction.Apply(sourceMutations, settingMutations, OpenTabs.OfType<ItemTabViewModel>().ToArray(), VerifyBeforeApplying);

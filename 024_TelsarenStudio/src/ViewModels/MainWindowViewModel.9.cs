@@ -21,127 +21,6 @@ namespace Telsaren.Studio.ViewModels;
 
 public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsyncDisposable
 {
-	internal async Task<List<CompilationError>> CompileAndGetErrorsAsync(CancellationToken ct = default)
-	{
-		var errors = new List<CompilationError>();
-		var project = ActiveProject;
-		if (project == null) return errors;
-
-		// Open tabs are saved first so the compilation sources read below include unsaved edits.
-		SaveAllOpenTabs();
-
-		var sources = CurrentSolution?.GetCompilationSources(project);
-		if (sources == null) return errors;
-		var (compSources, rawSources, nestedSegments) = sources.Value;
-
-		bool useCSharp =
-			CurrentSolution?.PluginState?.IsPluginEnabled("TelsarenCSharpCompiler") == true;
-
-		// Retries at most five times, and only while some error is classified as an empty
-		// receiver. Any other error breaks out at once. Each pass clears the list, so the caller
-		// sees only the last attempt's errors. If all five passes fail, the fifth pass's errors
-		// are returned.
-		for (int i = 0; i < 5; i++)
-		{
-			ct.ThrowIfCancellationRequested();
-			errors.Clear();
-
-			CompilationError[] staticErrors;
-
-			var result = await Task.Run(() =>
-			{
-				ct.ThrowIfCancellationRequested();
-				string? generatedArbSource = null;
-				if (ActiveTab is ItemTabViewModel generatedArbTab
-				    && generatedArbTab.SourceFile.IsGeneratedArbFile
-				    && !string.IsNullOrWhiteSpace(generatedArbTab.EditorText))
-				{
-					generatedArbSource = generatedArbTab.EditorText;
-					// The active generated ARB tab's editor text replaces its stored source, and
-					// it also seeds the localisation bundle source below.
-					rawSources[generatedArbTab.SourceFile.Id] = generatedArbTab.EditorText;
-				}
-
-				byte[] localisationBundle;
-				if (generatedArbSource is not null)
-				{
-					rawSources[LocalisationCompilation.BundleSourceId] =
-						LocalisationCompilation.CreateBundleSource(generatedArbSource);
-				}
-				// The web client bundle is configured only when a bundle could be prepared.
-				if (LocalisationCompilation.TryPrepareBundle(rawSources, out localisationBundle))
-					LocalisationCompilation.ConfigureWebClientBundle(rawSources, localisationBundle);
-
-				AddSyntheticApiArbTranslation();
-
-				var preparation = useCSharp
-					? Progress.CSharpCompilerClient.PrepareLayoutEvents(compSources, rawSources, nestedSegments)
-					: CompilerClient.PrepareLayoutEvents(compSources, rawSources, nestedSegments);
-
-				if (preparation.PreparationErrors.Count > 0)
-				{
-					foreach (var prep in preparation.PreparationErrors)
-						errors.Add(prep);
-					// When preparation fails, the unmodified sources are compiled and the
-					// preparation errors stand in for the seeded static errors. Seeded errors from
-					// this pass are never reported.
-					return (useCSharp
-						? Progress.CSharpCompilerClient.CompileWithSeededStaticErrors(compSources, rawSources, nestedSegments)
-						: CompilerClient.CompileWithSeededStaticErrors(compSources, rawSources, nestedSegments),
-						rawSources, preparation.PreparationErrors.ToArray(),
-						new WebLayoutValidator().Validate(compSources, rawSources));
-				}
-
-				var layoutErrors = new WebLayoutValidator().Validate(compSources, rawSources);
-				
-				var modifiedSources = preparation.ModifiedSources;
-				foreach (var err in preparation.SeededErrors)
-				{
-					errors.Add(err);
-				}
-
-				var compilerResult = useCSharp
-					? Progress.CSharpCompilerClient.CompileWithSeededStaticErrors(modifiedSources, rawSources, nestedSegments)
-					: CompilerClient.CompileWithSeededStaticErrors(modifiedSources, rawSources, nestedSegments);
-				return (compilerResult, rawSources, preparation.SeededErrors, layoutErrors);
-			}, ct);
-
-			// The compiler's returned sources replace the input, so a retry compiles against what
-			// the previous pass produced.
-			compSources = result.Item1.Sources;
-			// Layout validator results are split by severity. Error-severity items join the static
-			// errors, and all lower severities travel with the compiler errors.
-			staticErrors = result.Item3
-				.Concat(result.Item4.Where(error => error.Severity == CompilationErrorSeverity.Error))
-				.ToArray();
-			var compilerErrors = result.Item1.Errors
-				.Concat(result.Item4.Where(error => error.Severity != CompilationErrorSeverity.Error))
-				.ToArray();
-			if (project != null)
-				CurrentSolution?.UpdateNativeDerivedSymbolCache(project, result.Item1.TypeCheckResult);
-			RemoveInsertEventDiagnosticKeys(staticErrors, compilerErrors);
-
-			errors.AddRange(staticErrors);
-			foreach (var ce in compilerErrors)
-				errors.Add(ce);
-
-			if (staticErrors.Length == 0 && compilerErrors.Length == 0)
-				return errors;
-
-			var hasEmptyReceiverError = staticErrors
-				.Concat(compilerErrors)
-				.Any(CompilationProvisioningErrorClassifier.HasEmptyReceiver);
-			if (!hasEmptyReceiverError)
-				break;
-
-			// The short pause gives provisioning time before the next attempt. Cancellation during
-			// the wait throws rather than returning partial errors.
-			await Task.Delay(100, ct);
-		}
-
-		return errors;
-	}
-
 	public void NotifySourceChanged()
 	{
 		_editorCompilationPreparationTimer.Stop();
@@ -253,16 +132,16 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 		try
 		{
 			var preparation = await Task.Run(
-				async () =>
+				() =>
 				{
-					// The snapshot is reused when it was already built against this project;
-					// otherwise the project is built first.
-					var compilation = snapshot.BuildedAgainst == project
-						? snapshot
-						: snapshot.WithBuiltProject(await snapshot.BuildProjectAsync());
+					// The snapshot's copy is prepared, so edits to the live model meanwhile do not
+					// reach it; web projects also prepare their canvas client.
+					var compilation = prepare(snapshot.Solution, snapshot.Project);
 					return (
 						Compilation: compilation,
-						Prepared: prepare(compilation));
+						Prepared: snapshot.Project.Type == ProjectType.Web
+							? WebCanvasClientCompiler.Prepare(snapshot.Solution, snapshot.Project, compilation)
+							: null);
 				},
 				token).WaitAsync(token);
 			// The result is dropped if the solution object was replaced, its revision moved on, or
@@ -418,7 +297,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 		TimeSpan? compilerDebounce,
 		CompilationSources application)
 	{
-		var canvas = project.Type == ProjectType.NativeWebClient
+		var canvas = project.Type == ProjectType.Web
 			? WebCanvasClientCompiler.Prepare(solution, project, application)
 			: null;
 		SchedulePreparedCanvasCompilation(generation, project, compilerDebounce, canvas);
@@ -473,7 +352,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 			canvasSources.BuiltInApiCatalog,
 			prepared.Errors,
 			compilerDebounce,
-			CompilationTargetKind.NativeCanvasClient);
+			CompilationTargetKind.Web);
 	}
 
 	private void ScheduleTestDiscovery(
@@ -482,8 +361,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 		_testDiscoveryCancellation?.Cancel();
 		_testDiscoveryCancellation?.Dispose();
 		_testDiscoveryCancellation = null;
-		// WebClient projects never get test discovery, even if they hold test-scoped sources.
-		var hasTestScope = project.Type != ProjectType.WebClient &&
+		var hasTestScope =
 			project.Sources.Any(source =>
 				source.BuildScope == SourceBuildScope.Test);
 		if (!hasTestScope)
