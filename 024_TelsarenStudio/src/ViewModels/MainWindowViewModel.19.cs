@@ -126,7 +126,6 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 		return declarations;
 		void AddHeaderLines(int start, int end, MemberInfo member)
 		{
-			int bodyStart = end + 1; if (bodyStart >= code.Length || code[bodyStart] != '{') return;
 			// At most ten header lines are marked, whatever the header's length.
 			int safeEnd = Math.Min(end, start + 9);
 			for (int line = start; line <= safeEnd; line++)
