@@ -1,0 +1,78 @@
+using Telsaren.Studio.Models;
+
+namespace Telsaren.Studio.ViewModels;
+
+public partial class MainWindowViewModel
+{
+    // The current IDE script is the one open in the active tab; one script runs at a time, and
+    // never beside a run of the application.
+    public bool CanRunCurrentIdeScript =>
+        _ideScriptsEnabled && ActiveTab is IdeScriptTabViewModel && !IsIdeScriptRunning && !IsRunBusy;
+
+    public bool CanDebugCurrentIdeScript => CanRunCurrentIdeScript && _activeIdeScriptDebugTab is null;
+
+    public bool CanStopIdeScript => IsIdeScriptRunning;
+
+    // Members are inserted into the source open in the active item tab; a read-only solution
+    // takes none.
+    private SourceKind? MemberInsertSourceKind =>
+        !IsSolutionReadOnly && ActiveTab is ItemTabViewModel tab ? tab.SourceFile.Kind : null;
+
+    // Every kind but modules, interfaces and enumerations is a class (windows, pages and bars
+    // carry their code as one).
+    private bool IsClassMemberInsert =>
+        MemberInsertSourceKind is { } kind && kind is not (SourceKind.Module or SourceKind.Interface or SourceKind.Enum);
+
+    private bool IsTypeMemberInsert => IsClassMemberInsert || MemberInsertSourceKind == SourceKind.Module;
+
+    // Interfaces declare methods, properties and events only.
+    private bool IsSignatureMemberInsert => IsTypeMemberInsert || MemberInsertSourceKind == SourceKind.Interface;
+
+    public bool CanAddConstant => IsTypeMemberInsert;
+
+    public bool CanAddMultipleFields => IsTypeMemberInsert;
+
+    public bool CanAddConstructor => IsClassMemberInsert;
+
+    public bool CanAddDestructor => IsClassMemberInsert;
+
+    public bool CanAddEvent => IsClassMemberInsert || MemberInsertSourceKind == SourceKind.Interface;
+
+    // Event handlers belong to the controls of a designed window, container or page.
+    public bool CanAddEventHandler => MemberInsertSourceKind is SourceKind.Window or SourceKind.Container
+        or SourceKind.WebPage or SourceKind.WebContainer or SourceKind.MobilePage;
+
+    public bool CanAddMethod => IsSignatureMemberInsert;
+
+    // Extension methods are declared in modules.
+    public bool CanAddExtensionMethod => MemberInsertSourceKind == SourceKind.Module;
+
+    public bool CanAddProperty => IsSignatureMemberInsert;
+
+    public bool CanAddComputedProperty => IsSignatureMemberInsert;
+
+    // Every item tab keeps notes.
+    public bool CanAddNote => MemberInsertSourceKind is not null;
+
+    public bool CanAddProject => CurrentSolution is not null && !IsSolutionReadOnly && !IsRunBusy && !IsBuilding;
+
+    // An enumeration source goes to the navigator's insert target; a member enumeration into the
+    // class or module of the active tab.
+    public bool CanAddEnumerationSource => !IsSolutionReadOnly && GetEnumerationSourceInsertTarget() != null;
+
+    public bool CanAddEnumeration => IsTypeMemberInsert;
+
+    public bool CanAddEnumerationForCurrentContext =>
+        ActiveTab is ItemTabViewModel ? CanAddEnumeration : CanAddEnumerationSource;
+
+    /// <summary>
+    /// Records the caret and selection of the focused editor for automation and the AI tools
+    /// (a null selection start means no selection).
+    /// </summary>
+    internal void UpdateCurrentEditorAutomationContext(int caretOffset, int? selectionStart, int selectionLength)
+    {
+        CurrentEditorCaretOffset = caretOffset;
+        CurrentEditorSelectionStart = selectionStart;
+        CurrentEditorSelectionLength = selectionStart is null ? 0 : selectionLength;
+    }
+}
