@@ -240,17 +240,13 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                 IsDebugSnapshotStale = false;
                 UpdateDebuggerState(snapshot);
                 RefreshDebugCodeView();
-                ApplyDebugPauseUi();
-                UpdateWatchView();
-                SelectedBottomPanelIndex = 8;
-                TestExplorerPanel.TestsPanel.IsDebugging = true;
-                TestExplorerPanel.TestsPanel.IsRunning = true;
-                var suspended = snapshot.Tasks.FirstOrDefault(task => task.Suspended)?.Id;
-                TestExplorer.MarkServerTaskRunning(suspended);
                 // The navigation is guarded by the captured id. The rest of the pause state is
                 // applied regardless of which session raised it.
-                if (runSessionId == _testDebugRunSessionId
-                    && FileNameMatchesCurrent(snapshot.FileName)) NavigateToDebugStopLocation();
+                if (runSessionId == _testDebugRunSessionId)
+                    ApplyDebugPauseUi();
+                UpdateWatchView();
+                SelectedBottomPanelIndex = 8;
+                TestExplorer.IsRunning = true;
                 FocusTestExplorer();
             });
         };
@@ -260,16 +256,18 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
             {
                 IsPaused = false;
                 CanStep = false;
-                TestExplorerPanel.TestsPanel.IsDebugging = true;
-                TestExplorerPanel.TestsPanel.IsRunning = true;
-                TestExplorer.MarkServerTaskRunning(null);
+                TestExplorer.IsRunning = true;
             });
         };
-        _testLocalsHandler = (taskId, variables) =>
+        _testLocalsHandler = (frameIndex, variables) =>
         {
             Dispatcher.UIThread.Post(() =>
             {
-                TestExplorer.UpdateServerTaskLocals(taskId, variables);
+                // Only the selected frame's locals of the current session are shown.
+                if (runSessionId != _testDebugRunSessionId || frameIndex != GetSelectedDebugFrameIndex()) return;
+                Locals.Clear();
+                foreach (var local in variables)
+                    Locals.Add(local);
             });
         };
         session.Paused += _testPausedHandler;
@@ -291,41 +289,13 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         // while waiting for the connection are not part of the attach.
         var breakpointSnapshot = CreateBreakpointSnapshot();
         var watchpoints = CreateWatchpointSpecs();
-        // The attach handshake order is fixed: clear, every source with its fingerprint,
-        // breakpoints, watchpoints, and finally DbAttachComplete. Only then does the command
-        // reader start. The server accepts a single connection and is disposed in the finally
-        // block, whether the handshake succeeds or throws.
+        // The server accepts a single connection; once the runner is connected (and the session
+        // reads its events) it gets the breakpoints and watchpoints, as a run does.
         async Task ConnectTestDebuggerAsync()
         {
-            try
-            {
-                var (connection, _) = await server.WaitForConnectionAsync(cancellationToken);
-                await connection.SendAsync(new DbAttachClear(), cancellationToken);
-                foreach (var source in compilation.Sources)
-                {
-                    await connection.SendAsync(new DbAttachSource
-                    {
-                        File = source.File, Source = source.Source,
-                        StructuralFingerprint = StableFingerprint(source.Source),
-                    }, cancellationToken);
-                }
-                // The breakpoint message is skipped entirely when no line has a breakpoint and
-                // there are no conditions.
-                if (breakpointSnapshot.Lines.Any(line => line.Count > 0)
-                    || breakpointSnapshot.Conditions.Count > 0)
-                {
-                    await connection.SendAsync(new DbAttachBreakpoints
-                    {
-                        Lines = breakpointSnapshot.Lines.Select(line => line.ToList()).ToList(),
-                        Conditions = breakpointSnapshot.Conditions.Select(pair => new List<string> { pair.Key.ToString(), pair.Value }).ToList(),
-                    }, cancellationToken);
-                }
-                foreach (var watchpoint in watchpoints)
-                    await connection.SendAsync(watchpoint, cancellationToken);
-                await connection.SendAsync(new DbAttachComplete(), cancellationToken);
-                session.StartCommandReader(connection, cancellationToken);
-            }
-            finally { await server.DisposeAsync(); }
+            await session.WaitForConnectionAsync(cancellationToken);
+            session.SyncBreakpoints(breakpointSnapshot, BreakOnException);
+            session.SyncWatchpoints(watchpoints);
         }
         // Not awaited here. The bootstrap is returned at once so the test runner can be started
         // and connect to the pipe, and the connection task completes in the background.
@@ -554,7 +524,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                 profileResources.AddRange(workerBuild.Resources);
                 var progress = new Progress<string>(message =>
                 {
-                    Dispatcher.UIThread.Post(() => AppendInstallProgressOutput(message, RunOutputKind.OperatingSystemMessage));
+                    Dispatcher.UIThread.Post(() => AppendOutput(message, RunOutputKind.OperatingSystemMessage));
                 });
 
                 if (runTarget.IsRemote && runTarget.Remote is { } rt)
@@ -598,12 +568,6 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                         eventHandlerSources: compilation.EventHandlerSources,
                         builtInApiCatalog: compilation.BuiltInApiCatalog,
                         webLayoutDiagnostics: compilation.WebLayoutDiagnostics,
-                        onAppEvent: message =>
-                        {
-                            var parser = new AppEventStdoutParser();
-                            if (parser.FeedText(message) is { Length: > 0 } visible)
-                                Dispatcher.UIThread.Post(() => WriteTerminalOutput?.Invoke(visible));
-                        },
                         backendOverride: profileBackend.Backend);
                 }
             }

@@ -280,7 +280,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         )
             throw new InvalidOperationException("The destination folder is no longer available.");
 
-        var parent = node.SourceFile?.Kind == SourceKind.SourceFile ? node.SourceFile : null;
+        var parent = node.SourceFile?.Kind == SourceKind.Module ? node.SourceFile : null;
         var sources = node.Project?.Sources ?? CurrentSolution.SharedCode;
         if (node.SourceFile is not null && !sources.Contains(node.SourceFile))
             throw new InvalidOperationException(
@@ -576,8 +576,8 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
     }
 
     /// <summary>
-    /// The three callbacks handle copy completion, the move or failed-source transfer, and building
-    /// the revert hook. The local variables they capture are filled in lazily when the action runs.
+    /// The transfer's state (NavigatorTransfer) gives the action its three callbacks: applying a
+    /// direction, the applying flag, and the restore hook taken before anything changes.
     /// </summary>
     private bool ApplyNavigatorTransfer(
         NavigatorTransferPlan plan,
@@ -595,80 +595,27 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         if (!plan.HasChanges)
             return RejectNavigatorTransfer("The selected items already occupy this destination.");
 
-        var designerReferences = CaptureDesignerTypeReferences();
-        var repairedDesignerReferences = false;
-        var previousSelection = SelectedNavigatorNode;
-        var detachedTabs = new Dictionary<ItemTabViewModel, int>();
-        // Tab names are checkpointed before anything changes, so both the failure path and the
-        // revert path can put them back.
+        // Tab names are checkpointed before anything changes, so the failure path can put them
+        // back.
         var restoreTabNames = _undoManager.CaptureRenameCheckpoint();
-        var action = new TransferNavigatorSubtreeAction(
-            plan,
-            copy =>
-            {
-                if (copy)
-                {
-                    MirrorExternalResourceAssetsToSolution();
-                    MirrorStagedAssetCodeToSolution();
-                    StageSelectedExternalResourceAssetsForBuild();
-                    // A copy can clear designer type references that a later step needs, so these
-                    // are repaired immediately after the copy.
-                    repairedDesignerReferences |=
-                        RestoreRemovedDesignerTypeReferences(designerReferences);
-                }
-                RebuildNavigator(true);
-                if (copy)
-                {
-                    BuildSolutionTypeIndex();
-                    StartBackgroundCompilation();
-                }
-                if (recordUndo is not null)
-                    SelectedNavigatorNode = FindDestinationNodeAfterTransfer(plan);
-            },
-            failedSourceTransfer =>
-            {
-                ReconcileProjectTabsWithSources(rewriteDeletionTemporaries: false);
-                // The tabs are detached here so the revert callback below knows whether it must
-                // put them back.
-                detachedTabs = DetachSubtreeTabs(
-                    plan,
-                    failedSourceTransfer ? t => t.ProjectSource : null
-                );
-                StageTabWorkingStateForBuild();
-                RebuildNavigator(true);
-                if (recordUndo is not null)
-                    SelectedNavigatorNode = FindDestinationNodeAfterTransfer(plan);
-            },
-            () =>
-            {
-                // When tabs were detached, the revert keeps them rather than restoring the
-                // selected tab's working state.
-                if (detachedTabs.Count > 0)
-                    return PreserveDetachedTabsBeforeTransferRevert;
-
-                var tabState = CaptureSelectedSourceTabWorkingState();
-                var previousOverrideEpoch = _analyzerOverrideEpoch;
-                return () =>
-                {
-                    RestoreSelectedSourceTabWorkingState(tabState, previousOverrideEpoch);
-                    // A copy made up only of references restores the external assets; any other
-                    // copy removes the assets it created.
-                    if (plan.Sources.All(source => source.Kind == SourceKind.Reference))
-                        RestoreExternalResourceAssetsAfterCopyUndo();
-                    else
-                        RemoveExternalResourceAssetsCreatedByCopyOperation();
-                };
-            }
-        );
-        var result = action.ApplyInitial(() =>
+        var transfer = new NavigatorTransfer
         {
-            restoreTabNames();
-            RestoreDetachedTabsForRevert(detachedTabs);
-            RebuildNavigator(true);
-            if (recordUndo is not null)
-                SelectedNavigatorNode = previousSelection;
-        });
-        // A non-null result is the failure message; the names are restored again because the
+            viewModel = this,
+            recordUndo = recordUndo,
+            plan = plan,
+            designerReferences = CaptureDesignerTypeReferences(),
+            detachedTabs = new Dictionary<ItemTabViewModel, int>(),
+            previousSelection = SelectedNavigatorNode
+        };
+        transfer.action = new TransferNavigatorSubtreeAction(
+            plan,
+            transfer.Apply,
+            transfer.SetApplying,
+            transfer.CaptureRestore
+        );
+        // The undo step is recorded only once the whole transfer has been applied.
+        var result = transfer.action.ApplyInitial(transfer.RecordUndo);
+        // A non-null result is the failure message; the tab names are restored because the
         // partial apply may have renamed tabs.
         if (result is not null)
         {
@@ -719,7 +666,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                 }
             );
         var refreshed = await Task.Run(() =>
-            library.Refresh(snapshot, before.EcosystemNamespaces)
+            before.RefreshLibrary(snapshot, library.ResolveExactForSolution)
         );
         var inventory = await library.GetInventoryAsync();
         // Anything that changed while awaiting, whether disposal, a different solution, new plugin

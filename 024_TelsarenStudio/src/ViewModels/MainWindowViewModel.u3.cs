@@ -75,4 +75,48 @@ public partial class MainWindowViewModel
         CurrentEditorSelectionStart = selectionStart;
         CurrentEditorSelectionLength = selectionStart is null ? 0 : selectionLength;
     }
+
+    /// <summary>
+    /// The live collection (the shared code or a project's sources) that holds
+    /// <paramref name="source"/>, or null when the source left the solution.
+    /// </summary>
+    private ICollection<SourceFile>? FindSourceCollectionContaining(SourceFile source)
+    {
+        if (CurrentSolution is not { } solution)
+            return null;
+        if (solution.SharedCode.Contains(source))
+            return solution.SharedCode;
+        return solution.Projects.FirstOrDefault(project => project.Sources.Contains(source))?.Sources;
+    }
+
+    /// <summary>Selects the navigator node of <paramref name="source"/>, when it has one.</summary>
+    private void SelectSourceFileInNavigator(SourceFile source)
+    {
+        foreach (var groupNode in NavigatorNodes)
+        {
+            if (FindNodeBySourceFile(groupNode, source) is { } node)
+            {
+                SelectedNavigatorNode = node;
+                return;
+            }
+        }
+    }
+
+    // The pages and windows an App can start with; a transfer of one refreshes the choices of the
+    // open App tabs.
+    private static bool IsStartupChoiceSource(SourceFile source) =>
+        source.Kind is SourceKind.Window or SourceKind.WebPage or SourceKind.MobilePage;
+
+    /// <summary>
+    /// After the plugin references changed, the editors' compilation (completion, highlighting
+    /// and diagnostics of the language project) is prepared again at once.
+    /// </summary>
+    private void RefreshEditorLanguageContext()
+    {
+        _editorCompilationPreparationTimer.Stop();
+        if (_disposed || CurrentSolution is null)
+            return;
+        // Not awaited: the preparation reports its own failures.
+        _ = PrepareEditorCompilationAsync();
+    }
 }
