@@ -589,7 +589,7 @@ public partial class ControlInspectorView : UserControl, IInspectorSectionExpans
         // joined with "\n".
         var rows = ParseControlRows(control.InitialRows);
         var rowsPanel = new StackPanel { Spacing = 2 };
-        rowsPanel.SetValue(InspectorPendingField.PanelKeyProperty, "control-rows-rows");
+        InspectorFocusScope.SetKey(rowsPanel, "control-rows-rows");
         void Rebuild()
         {
             rowsPanel.Children.Clear();
@@ -676,11 +676,11 @@ public partial class ControlInspectorView : UserControl, IInspectorSectionExpans
         };
         panel.Children.Add(addBtn);
         InspectorVisualContract.AppendPanelToSection(
-            _editorPanel,
+            RowsTarget,
             "control-rows",
             "Rows",
             panel,
             horizontalAlignment: HorizontalAlignment.Left,
-            headerContent: CreateInspectorTextChildHeader("Rows"));
+            headerContent: InspectorVisualContract.CreateHeader("Rows"));
     }
 }
