@@ -14,7 +14,7 @@ namespace Telsaren.StdLib.Desktop;
 /// the localised text-editing menu, the default control styles, and button colours that survive
 /// pointer-over and press.
 /// </summary>
-internal static class DesktopRuntimeTheme
+internal static partial class DesktopRuntimeTheme
 {
     private static readonly string[] ButtonBackgroundKeys =
         ["ButtonBackground", "ButtonBackgroundPointerOver", "ButtonBackgroundPressed"];

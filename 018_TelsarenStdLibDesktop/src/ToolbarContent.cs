@@ -96,7 +96,7 @@ internal static class ToolbarContentMetrics
 		var widths = rows.Select((row, index) =>
 		{
 			var text = ToolbarActionMetrics.MeasureLabelWidth(row.Text, 13, fontFamily);
-			var image = row.Symbol != SegmentedButtonSymbol.None || row.Icon != null || imageItems?[index] == true;
+			var image = row.Symbol != 0 || row.Icon != null || imageItems?[index] == true;
 			// Each segment adds 28 of padding to its rounded-up text width, plus 22 when it shows
 			// a symbol, an icon or a flagged image item.
 			return Math.Ceiling(text) + 28 + (image ? 22 : 0);

@@ -40,12 +40,12 @@ public sealed class AddToolbarItemAction : IUndoAction
     {
         _vm.UndoRemoveSourceFile(_toolbar, _project);
         // Undo and Redo both change the toolbar file first and apply the layout snapshot second.
-        _vm.ApplyWindowLayoutSnapshot(_window, _oldWindowLayout);
+        _vm.ApplySourceLayouts([new SourceLayoutSnapshot(_window, _oldWindowLayout)]);
     }
 
     public void Redo()
     {
         _vm.UndoAddSourceFile(_toolbar, _project);
-        _vm.ApplyWindowLayoutSnapshot(_window, _newWindowLayout);
+        _vm.ApplySourceLayouts([new SourceLayoutSnapshot(_window, _newWindowLayout)]);
     }
 }

@@ -22,7 +22,10 @@ internal sealed class DeleteMembersAction : IUndoAction
     /// Both directions reuse one snapshot, so it has to describe the members exactly as they stood
     /// before deletion.
     /// </summary>
-    public void Undo() => _tab.RestoreDeletedMembersForUndo(_snapshot);
+    public void Undo() => _tab.ApplyToolbarHandlerCodeChange(Change, restore: true);
 
-    public void Redo() => _tab.RemoveDeletedMembersForUndo(_snapshot);
+    public void Redo() => _tab.ApplyToolbarHandlerCodeChange(Change, restore: false);
+
+    // The tab puts its source back to the code before or after the deletion.
+    private ToolbarHandlerCodeChange Change => new(_tab, _snapshot.BeforeCode, _snapshot.AfterCode, _snapshot.Entries);
 }

@@ -29,9 +29,19 @@ internal sealed class DuplicateMembersAndNotesAction : IUndoAction
     /// Undo removes the duplicates; redo restores those same instances rather than making new
     /// copies.
     /// </summary>
-    public void Undo() =>
-        _tab.RemoveDuplicatedMembersAndNotesForUndo(_members, _notes);
+    public void Undo()
+    {
+        foreach (var member in _members)
+            _tab.RemoveMemberForUndo(member);
+        foreach (var note in _notes)
+            _tab.RemoveNoteForUndo(note);
+    }
 
-    public void Redo() =>
-        _tab.RestoreDuplicatedMembersAndNotesForUndo(_members, _notes);
+    public void Redo()
+    {
+        foreach (var member in _members)
+            _tab.RestoreMemberForUndo(member, null);
+        foreach (var note in _notes)
+            _tab.RestoreNoteForUndo(note);
+    }
 }

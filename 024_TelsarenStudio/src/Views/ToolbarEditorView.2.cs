@@ -109,8 +109,7 @@ public partial class ToolbarEditorView : UserControl, IMenuToolbarClipboardEdito
 
         if (item.Kind == ToolbarNodeKind.ToggleButton)
             AddBoolRow("Pressed", item.Pressed, value => item.Pressed = value);
-        if (item.Kind is ToolbarNodeKind.SearchField or ToolbarNodeKind.ComboBox or
-            ToolbarNodeKind.MenuButton)
+        if (item.Kind is ToolbarNodeKind.SearchField or ToolbarNodeKind.MenuButton)
             AddDoubleRow("Width", item.Width, value => item.Width = value);
 
         if (item.Kind == ToolbarNodeKind.SegmentedButton)
@@ -123,7 +122,7 @@ public partial class ToolbarEditorView : UserControl, IMenuToolbarClipboardEdito
             _inspector.Children.Add(edit);
         }
 
-        if (item.Kind == ToolbarNodeKind.ComboBox)
+        if (item.Kind == ToolbarNodeKind.SearchField)
         {
             AddStringRow("PlaceholderText", item.PlaceholderText, value => item.PlaceholderText = value);
             AddBoolRow("ReadOnly", item.ReadOnly, value => item.ReadOnly = value);

@@ -52,7 +52,7 @@ namespace Telsaren.Studio.Views
             // At least one column is always built, even when ColumnCount is 0 or negative.
             int columnCount = Math.Max(1, control.ColumnCount);
             var headers = ControlInspectorView.GetListBoxDesignerPreviewHeaders(control.InitialColumns, columnCount);
-            var alignments = ParseListBoxColumnTextAlignments(control.ColumnTextAlignments, columnCount);
+            var alignments = ControlInspectorView.GetListBoxColumnTextAlignmentsForEditor(control.ColumnTextAlignments, columnCount);
             // The 1 px border takes one pixel on each side, so columns are sized against the inner
             // width.
             double borderInset = control.HasBorder ? 2 : 0;
@@ -424,7 +424,7 @@ namespace Telsaren.Studio.Views
             };
             var presenter = new TabPanelHeaderStrip(tabControl)
             {
-                OverflowMode = control.TabOverflowMode == "Scroll" ? TabHeaderOverflow.ScrollArrows : TabHeaderOverflow.CompactDropDown,
+                OverflowMode = control.TabOverflowMode == "Scroll" ? 1 : 0,
             };
             // Clicks on the header strip are the undoable path. Tabs not found in Items, or
             // already selected, are ignored. The undo and redo closures capture the old and new
