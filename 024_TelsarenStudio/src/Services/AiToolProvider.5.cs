@@ -93,7 +93,7 @@ public partial class AiToolProvider
             output.AppendLine(FormatMemberSignatures(read, parsed));
 
             var selectedMembers = parsed.Members
-                .Where(member => member.Kind == MemberKind.PrimaryConstructor || requestedMembers.Contains(member.Name))
+                .Where(member => member.Kind == MemberKind.Constructor || requestedMembers.Contains(member.Name))
                 .ToArray();
             if (selectedMembers.Length > 0)
             {

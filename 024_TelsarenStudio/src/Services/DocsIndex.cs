@@ -23,7 +23,7 @@ internal sealed class DocsIndex
 
     private DocsIndex(DocumentationLibrary? library)
     {
-        foreach (var page in library?.Pages.OrderBy(p => p.RelativePath, StringComparer.Ordinal) ?? [])
+        foreach (var page in (library?.Pages ?? []).OrderBy(p => p.RelativePath, StringComparer.Ordinal))
             AddPage(page);
     }
 

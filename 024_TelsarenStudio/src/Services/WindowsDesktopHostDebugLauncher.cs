@@ -61,8 +61,9 @@ internal static class WindowsDesktopHostDebugLauncher
         // The IncludeVideo value is passed lowercased ("true"/"false"), while the stamp records
         // bool.ToString(), so the two forms differ on purpose and must each stay consistent with
         // itself.
-        var arguments = $"{StudioProjectAnalyzer.BuildHostCommandArguments(hostProjectPath, buildSettings, metadata)} " +
-            $"-p:IncludeVideo={includeVideo.ToString().ToLowerInvariant()}";
+        var arguments = $"build \"{hostProjectPath}\" -c Debug";
+        ProjectIdentityMetadata.AppendMsBuildPropertyArguments(ref arguments, buildSettings, metadata);
+        arguments += $" -p:IncludeVideo={includeVideo.ToString().ToLowerInvariant()}";
 
         ProcessInvocationResult result;
         try

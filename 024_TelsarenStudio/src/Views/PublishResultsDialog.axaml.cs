@@ -113,9 +113,9 @@ public partial class PublishResultsDialog : Window
             result.Artifacts.FirstOrDefault(artifact => artifact.Kind == "executable") is { } executable)
         {
             // The in-dialog test is offered only when the executable targets the platform this
-            // tool runs on and the publish is not a packaged package; every other web target gets
+            // tool runs on and the publish creates no deployment kit; every other web target gets
             // server setup instructions, since the executable could not run here.
-            if (result.WebPublishing is not { Destination: WebPublishDestination.PackagedPackage } &&
+            if (result.WebPublishing is not { CreatesDeploymentKit: true } &&
                 executable.Rid == BuildTargetInfo.GetCurrentPlatformRid())
                 targetPanel.Children.Add(CreateWebTestInstructions(executable));
             else

@@ -19,6 +19,71 @@ internal static partial class SourceDeclarationNames
         return plan.Warnings;
     }
 
+    /// <summary>
+    /// Plans the renames without applying them: each source in names takes its given name and,
+    /// when recover is set, every other source takes the name its text declares. A name already
+    /// used by another source of the same scope is refused with a warning. Children, layouts,
+    /// the projects' build settings and breakpoint keys follow each rename.
+    /// </summary>
+    internal static DeclarationNamePlan Prepare(TelsarenSolution solution, Dictionary<SourceFile, string> names, bool recover)
+    {
+        var scopes = solution.Projects.Select(p => (Project: (TelsarenProject?)p, Visible: (IReadOnlyList<SourceFile>)solution.SharedCode.Concat(p.Sources).ToList()))
+            .Prepend((Project: null, Visible: solution.SharedCode.ToList())).ToList();
+        var all = scopes.SelectMany(s => s.Visible).Distinct().ToList();
+        var before = all.ToDictionary(s => s, s => s.CaptureAuthoredState());
+        var after = new Dictionary<SourceFile, SourceAuthoredState>(before);
+        var warnings = new List<string>();
+        var renamed = new Dictionary<SourceFile, string>();
+        foreach (var source in all)
+        {
+            var wanted = names.TryGetValue(source, out var given) ? given : recover ? ReadRootName(source.Kind, source.Code) : null;
+            if (wanted is null || wanted == source.Name) continue;
+            // The new name must be free in every scope that sees the source, among the names the
+            // other sources keep or take.
+            var taken = scopes.Where(s => s.Visible.Contains(source)).SelectMany(s => s.Visible).Where(other => other != source &&
+                other.Namespace == source.Namespace && other.ParentModuleId == source.ParentModuleId && other.ParentModule.Equals(source.ParentModule, StringComparison.OrdinalIgnoreCase) &&
+                (renamed.TryGetValue(other, out var next) ? next : (names.TryGetValue(other, out var nextGiven) ? nextGiven : (recover ? ReadRootName(other.Kind, other.Code) : null) ?? other.Name))
+                    .Equals(wanted, StringComparison.OrdinalIgnoreCase)).ToArray();
+            if (taken.Length > 0)
+            {
+                warnings.Add($"'{source.Name}' declares '{wanted}', a name another item already uses; it keeps its name.");
+                continue;
+            }
+            renamed[source] = wanted;
+            after[source] = after[source] with { Name = wanted };
+        }
+
+        var settings = new List<DeclarationSettingsChange>();
+        var keys = new Dictionary<string, string>(StringComparer.Ordinal);
+        foreach (var (project, visible) in scopes)
+        {
+            var map = renamed.Where(pair => visible.Contains(pair.Key)).ToDictionary(pair => before[pair.Key].Name, pair => pair.Value, StringComparer.OrdinalIgnoreCase);
+            if (map.Count == 0) continue;
+            foreach (var (source, name) in renamed.Where(pair => visible.Contains(pair.Key)))
+            {
+                // Children linked by name alone follow the renamed module.
+                foreach (var child in visible.Where(c => c.ParentModuleId.Length == 0 && c.ParentModule.Equals(before[source].Name, StringComparison.OrdinalIgnoreCase)))
+                    after[child] = after[child] with { ParentModule = name };
+            }
+            foreach (var source in visible.Where(s => !string.IsNullOrEmpty(after[s].Layout)))
+                after[source] = after[source] with { Layout = RenameLayout(source, after[source].Layout, map) };
+            foreach (var source in visible.Where(s => renamed.ContainsKey(s) || after[s].ParentModule != before[s].ParentModule))
+            {
+                var oldKey = QualifiedName(source, before, visible);
+                var newKey = QualifiedName(source, after, visible);
+                if (oldKey != newKey) keys[oldKey] = newKey;
+            }
+            if (project is null) continue;
+            var current = DeclarationSettings.Capture(project.BuildSettings);
+            string? Follow(string? value) => value is not null && map.TryGetValue(value, out var next) ? next : value;
+            var changed = new DeclarationSettings(Follow(current.Window), Follow(current.Page), Follow(current.Handler));
+            if (changed != current) settings.Add(new DeclarationSettingsChange(project.BuildSettings, current, changed));
+        }
+
+        var sources = all.Where(s => after[s] != before[s]).Select(s => new DeclarationSourceChange(s, before[s], after[s])).ToList();
+        return new DeclarationNamePlan(sources, settings, warnings, keys);
+    }
+
     internal static void RemapBreakpoints(
         Dictionary<string, Dictionary<int, string>> breakpoints,
         IReadOnlyDictionary<string, string> names)

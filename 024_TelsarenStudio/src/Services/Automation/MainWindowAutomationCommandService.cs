@@ -25,7 +25,7 @@ internal sealed class MainWindowAutomationCommandService(MainWindowViewModel vie
         await viewModel.SaveSolutionCommand.ExecuteAsync(null);
         // True only when the save left no unsaved changes, so a save that ran but failed reports
         // false.
-        return !viewModel.HasUnsavedSolutionChanges;
+        return !viewModel.HasUnsavedChanges;
     }
 
     public bool RunActiveProject()
@@ -52,6 +52,6 @@ internal sealed class MainWindowAutomationCommandService(MainWindowViewModel vie
         // A solution never saved to a path cannot be saved without a prompt, so it reports false.
         return solution?.FilePath is { Length: > 0 }
             && !viewModel.IsSolutionReadOnly
-            && viewModel.HasUnsavedSolutionChanges;
+            && viewModel.HasUnsavedChanges;
     }
 }

@@ -62,7 +62,12 @@ internal sealed class MobileHostReadinessCoordinator : IDisposable
     {
         _prober = new MobileHostProber(_environment, new RealMobileProbeProcessRunner());
         _evaluator = new MobileReadinessEvaluator(_prober);
+        // A healthy managed install is the .NET root used when no local root is chosen.
+        _prober.ManagedDotnetRoot = () => ManagedToolchains.Status() is { Healthy: true } status ? status.Root : null;
     }
+
+    /// <summary>The iOS build tools Studio installs and repairs itself.</summary>
+    internal MobileManagedToolchains ManagedToolchains { get; } = new();
 
     /// <summary>Raised with the context whose report changed.</summary>
     internal event Action<MobileOperationContext>? ReportChanged;
