@@ -154,13 +154,11 @@ public partial class MainWindowViewModel
     [RelayCommand]
     private void ExecuteSearch()
     {
-        // Empty text clears results and word navigation and stops without raising IsSearching.
+        // Empty text clears results and stops without raising IsSearching.
         if (string.IsNullOrEmpty(SearchText))
         {
             SearchResults.Clear();
             StatusText = Ui("StatusEnterSearchText", "Enter text to search");
-            SearchWordNavEntries = Array.Empty<SearchWordNavEntry>();
-            SearchWordNavSelectedIndex = null;
             return;
         }
 
@@ -170,28 +168,10 @@ public partial class MainWindowViewModel
         var matchCase = SearchMatchCase;
         var scope = SearchScope;
         IsSearching = true;
-        if (scope == SolutionSearchScope.CurrentEditor && TryGetCurrentArtifactSearchRoot(out var root, out _) && !string.IsNullOrEmpty(root))
-        {
-            // Trailing slashes are removed so "a/b/" and "a/b" name the same root.
-            ExecuteArtifactRootSearch(root.TrimEnd('/'));
-            return;
-        }
-
-        if (scope == SolutionSearchScope.CurrentEditor)
-        {
-            // The previewed artifact takes precedence over the open one.
-            var artifact = _currentPreviewArtifact ?? CurrentOpenArtifact;
-            ExecuteArtifactContentSearch(artifact, text, matchCase);
-            return;
-        }
-
         StatusText = Ui("StatusSearching", "Searching...");
         var results = SearchResults;
         results.Clear();
-        _searchReplaceRanges.Clear();
         _foundFileIds.Clear();
-        SearchWordNavEntries = Array.Empty<SearchWordNavEntry>();
-        SearchWordNavSelectedIndex = null;
 
         var parser = new SourceMemberParser();
         // Ordinal comparisons match exact characters with no culture rules; ignoring case still
@@ -202,10 +182,10 @@ public partial class MainWindowViewModel
         var matchedSourceIds = new HashSet<string>(StringComparer.Ordinal);
 
         var project = ApplicationProject;
-        // CurrentMember searches only when the selected tab is an ItemTabViewModel, otherwise it
-        // ends with zero matches. CurrentProject with no application project falls through to the
-        // whole solution.
-        if (scope == SolutionSearchScope.CurrentClassOrModule)
+        // The current editor and the current member search only when the selected tab is an
+        // ItemTabViewModel, otherwise they end with zero matches. CurrentProject with no
+        // application project falls through to the whole solution.
+        if (scope is SolutionSearchScope.CurrentEditor or SolutionSearchScope.CurrentClassOrModule)
         {
             if (ActiveTab is ItemTabViewModel memberTab)
                 SearchCurrentMember(memberTab);
@@ -505,11 +485,7 @@ public partial class MainWindowViewModel
         if (entry == null)
             return;
 
-        // Results are restored only after the result was opened.
-        if (!OpenSearchResult(entry))
-            return;
-
-        _ = RestoreSearchResultsAfterFileLoadedAsync();
+        OpenSearchResult(entry);
     }
 
     [RelayCommand]
@@ -561,12 +537,12 @@ public partial class MainWindowViewModel
     [RelayCommand(CanExecute = nameof(CanAddCurrentScriptToSolution))]
     private async Task AddCurrentScriptToSolution()
     {
-        // Rechecked for the same reason as other guarded commands; the selected artifact must also
-        // be present.
-        if (!CanAddCurrentScriptToSolution || SelectedArtifact is not { } artifact)
+        // Rechecked for the same reason as other guarded commands; the active tab must also be
+        // the personal script.
+        if (!CanAddCurrentScriptToSolution || ActiveTab is not IdeScriptTabViewModel script)
             return;
 
-        await AddScriptArtifactToSolutionAsync(artifact);
+        await AddPersonalIdeScriptToSolutionAsync(script);
     }
 
     [RelayCommand(CanExecute = nameof(CanAddSolutionIdeScript))]

@@ -134,11 +134,9 @@ public partial class MainWindowViewModel
 
     // ---- IDE Script debugger state -------------------------------------------------------
 
-    /// <summary>The key a script's debugger state is stored under: its file, or the solution script's id.</summary>
+    /// <summary>The key a script's debugger state is stored under (its debugger identity); null for an untitled script.</summary>
     private static string? GetIdeScriptDebuggerStateKey(IdeScriptTabViewModel tab) =>
-        tab.ScriptDocument.SolutionScript is { } script ? "solution:" + script.Id
-        : tab.FilePath is { } path && FilePathIdentity.TryNormalize(path, out var normalized) ? normalized
-        : null;
+        tab.IsSolutionOwned || tab.FilePath is not null ? tab.ScriptDocument.DebuggerIdentity : null;
 
     /// <summary>Stores the tab's breakpoints, watches and watchpoints in the preferences; an untitled script keeps them in its tab only.</summary>
     internal void PersistIdeScriptDebuggerState(IdeScriptTabViewModel tab)
@@ -165,8 +163,7 @@ public partial class MainWindowViewModel
     /// <summary>The stored debugger state of the script file at <paramref name="filePath"/>, or null when none is stored.</summary>
     private IdeScriptDebuggerState? LoadIdeScriptDebuggerState(string? filePath)
     {
-        if (filePath is null || !FilePathIdentity.TryNormalize(filePath, out var key) ||
-            _preferences.IdeScriptDebuggerStates?.TryGetValue(key, out var stored) != true || stored is null)
+        if (filePath is null || _preferences.IdeScriptDebuggerStates?.TryGetValue(filePath, out var stored) != true || stored is null)
             return null;
         var state = new IdeScriptDebuggerState { BreakOnException = stored.BreakOnException };
         foreach (var (line, condition) in stored.Breakpoints)
@@ -222,6 +219,177 @@ public partial class MainWindowViewModel
             Exception = MapException(result.Exception),
             SecondaryException = MapException(result.SecondaryException)
         };
+    }
+
+    /// <summary>
+    /// Asks for a name and moves the personal script of <paramref name="tab"/> into the solution's
+    /// IDE scripts; undo hands it back to its personal file.
+    /// </summary>
+    private async Task AddPersonalIdeScriptToSolutionAsync(IdeScriptTabViewModel tab)
+    {
+        if (RequestAddCurrentScriptToSolution is not { } request || CurrentSolution is not { } solution)
+            return;
+        string Apply(string name)
+        {
+            if (!ReferenceEquals(solution, CurrentSolution) || tab.IsSolutionOwned)
+                return "The solution or the script changed. Close this window and try again.";
+            var newName = (name ?? "").Trim();
+            if (newName.Length == 0 || newName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
+                return "An IDE script name must be a valid file name.";
+            if (solution.IdeScripts.Any(other => string.Equals(other.Name, newName, StringComparison.OrdinalIgnoreCase)))
+                return $"The solution already has an IDE script named '{newName}'.";
+            var script = new SolutionIdeScript { Name = newName };
+            var personalState = tab.ScriptDocument.CapturePersonalState();
+            PersistIdeScriptDebuggerState(tab);
+            void Attach()
+            {
+                tab.ScriptDocument.AttachToSolution(solution, script);
+                InsertSolutionIdeScript(solution, script, solution.IdeScripts.Count);
+            }
+            void Return()
+            {
+                tab.ScriptDocument.RestorePersonalState(personalState);
+                solution.IdeScripts.Remove(script);
+                _structureDirty = true;
+                RebuildNavigator(preserveExpansion: true);
+                UpdateDirtyState();
+            }
+            Attach();
+            _undoManager.Push(new ChangeSolutionIdeScriptAction(Return, Attach, () => tab));
+            NotifyUndoRedoAvailabilityChanged();
+            StatusText = "Added " + newName + " to the solution.";
+            return null!;
+        }
+        await request(tab.DisplayName, Apply);
+    }
+
+    // ---- Search --------------------------------------------------------------------------
+
+    /// <summary>Ids of the sources the last search found hits in.</summary>
+    private readonly HashSet<string> _foundFileIds = new(StringComparer.Ordinal);
+
+    /// <summary>
+    /// The event handlers whose declarations the search hides. The Studio shows every handler of a
+    /// source in its member list, so none is hidden.
+    /// </summary>
+    private static IReadOnlySet<string> GetHiddenHandlerMemberNames(SourceFile file, TelsarenProject project) =>
+        new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>The line of <paramref name="member"/>'s code editor that shows source line <paramref name="sourceLine"/>; null on its header and closer.</summary>
+    private static int? GetMemberEditorLine(MemberInfo member, int sourceLine)
+    {
+        if (member is ComputedPropertyMemberInfo computed)
+        {
+            if (computed.GetterBodyStartLine > 0 && sourceLine >= computed.GetterBodyStartLine && sourceLine < computed.GetterCloserLine)
+                return sourceLine - computed.GetterBodyStartLine + 1;
+            if (computed.SetterBodyStartLine > 0 && sourceLine >= computed.SetterBodyStartLine && sourceLine < computed.SetterCloserLine)
+                return sourceLine - computed.SetterBodyStartLine + 1;
+            return null;
+        }
+        var bodyStart = member.GetBodyStartLine();
+        return sourceLine >= bodyStart && sourceLine < member.CloserLine ? sourceLine - bodyStart + 1 : null;
+    }
+
+    /// <summary>Whether the member's editor has the collapsible metadata panel (methods other than event handlers).</summary>
+    private static bool UsesCollapsibleMetadataPanel(MemberInfo member) =>
+        member is MethodMemberInfo method && !(method.Kind == MemberKind.Event && method.CloserText.Length > 0);
+
+    /// <summary>Opens the source of <paramref name="entry"/> at its line; false when the source is gone.</summary>
+    private bool OpenSearchResult(SearchResultEntry entry)
+    {
+        if (FindSourceFile(entry.SourceKey) is null)
+        {
+            StatusText = Ui("StatusSearchResultSourceMissing", "The source of this result no longer exists.");
+            return false;
+        }
+        NavigateToFile(entry.SourceKey, entry.NavigationSourceLine ?? entry.SourceLine,
+            entry.HighlightMatch ? entry.MatchColumn : null, entry.HighlightMatch ? entry.MatchLength : null);
+        return true;
+    }
+
+    private Task ReplaceAllAsync() => ReplaceSearchResultsAsync(SearchResults.ToList());
+
+    private Task ReplaceSelectedAsync() => ReplaceSearchResultsAsync(SelectedSearchResults.ToList());
+
+    /// <summary>
+    /// Replaces the hits of <paramref name="entries"/> with ReplaceText as one undoable step and
+    /// writes the solution. Nothing is replaced when a source or note changed since the search.
+    /// </summary>
+    private async Task ReplaceSearchResultsAsync(IReadOnlyList<SearchResultEntry> entries)
+    {
+        if (BlockReadOnlyMutation("replace search results") || CurrentSolution is not { } solution)
+            return;
+        if (OpenTabs.OfType<ItemTabViewModel>().Any(tab => !tab.FlushEdits()))
+        {
+            StatusText = "Finish or correct the pending edit before replacing.";
+            return;
+        }
+        var sourcesById = solution.SharedCode.Concat(solution.Projects.SelectMany(project => project.Sources))
+            .GroupBy(source => source.Id, StringComparer.Ordinal).ToDictionary(group => group.Key, group => group.First(), StringComparer.Ordinal);
+        var sourceChanges = new List<DeclarationSourceChange>();
+        var noteChanges = new List<SearchNoteReplacement>();
+        var count = 0;
+        foreach (var group in entries.Where(entry => entry.AbsoluteOffset >= 0 && entry.MatchLength > 0 && entry.SourceId.Length > 0)
+                     .GroupBy(entry => (entry.SourceId, entry.Note)))
+        {
+            if (!sourcesById.TryGetValue(group.Key.SourceId, out var source))
+                continue;
+            var note = group.Key.Note;
+            var before = note?.Content ?? source.Code;
+            var version = note?.DocumentVersion ?? source.DocumentVersion;
+            if (group.Any(entry => entry.SnapshotVersion != version))
+            {
+                StatusText = "The sources changed since the search. Search again before replacing.";
+                return;
+            }
+            var text = new System.Text.StringBuilder();
+            var position = 0;
+            // Overlapping hits ("aa" in "aaa") replace the first only.
+            foreach (var entry in group.OrderBy(entry => entry.AbsoluteOffset))
+            {
+                if (entry.AbsoluteOffset < position || entry.AbsoluteOffset + entry.MatchLength > before.Length ||
+                    !string.Equals(before.Substring(entry.AbsoluteOffset, entry.MatchLength), entry.SearchTerm,
+                        entry.MatchCaseUsed ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase))
+                    continue;
+                text.Append(before, position, entry.AbsoluteOffset - position).Append(ReplaceText);
+                position = entry.AbsoluteOffset + entry.MatchLength;
+                count++;
+            }
+            var after = text.Append(before, position, before.Length - position).ToString();
+            if (after == before)
+                continue;
+            if (note is not null)
+                noteChanges.Add(new SearchNoteReplacement(source, note, before, after));
+            else
+            {
+                var state = source.CaptureAuthoredState();
+                sourceChanges.Add(new DeclarationSourceChange(source, state, state with { Code = after, IsDirty = true }));
+            }
+        }
+        if (count == 0)
+        {
+            StatusText = "Nothing to replace.";
+            return;
+        }
+        var changed = sourceChanges.Select(change => change.Source).Concat(noteChanges.Select(change => change.Source)).ToHashSet();
+        var tabs = OpenTabs.OfType<ItemTabViewModel>().Where(tab => changed.Contains(tab.SourceFile)).ToList();
+        // A hit never spans lines, so the replacement leaves every breakpoint on its line.
+        var action = new SearchReplacementAction(sourceChanges, [], noteChanges, tabs, _ => { }, () =>
+        {
+            RebuildNavigator(preserveExpansion: true);
+            UpdateDirtyState();
+        });
+        if (!action.ApplyInitial(out var error))
+        {
+            StatusText = error;
+            return;
+        }
+        _undoManager.Push(action);
+        NotifyUndoRedoAvailabilityChanged();
+        SearchResults.Clear();
+        _foundFileIds.Clear();
+        if (await SaveCurrentSolutionCoreAsync(allowExternalChanges: false, CancellationToken.None))
+            StatusText = $"Replaced {count} match(es) and saved the solution.";
     }
 
     // ---- Save As -------------------------------------------------------------------------
