@@ -119,12 +119,11 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                         authorisation!,
                         async (request, exportAuthorisation, exportCt, exportProgress) =>
                         {
-                            var result = await PerformMobileExportWorkflowAsync(
-                                solution,
-                                project,
+                            var result = await RunMobileExportWorkflowAsync(
                                 request,
                                 exportAuthorisation,
-                                exportCt);
+                                exportCt,
+                                exportProgress);
                             // The export runs inside the publication service. Its result is kept
                             // so its diagnostics can be applied once the whole publication
                             // returns.
@@ -300,8 +299,8 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         });
         try
         {
-            // The optional review runner bypasses the publication services. Without it, a new
-            // intent or a resume of the stored pending operation is submitted.
+            // The optional review runner bypasses the publication services. Without it, the
+            // captured choice is submitted, resuming its pending upload or review when it names one.
             var result = MobileReviewRunner is { } launchReview
                 ? await launchReview(
                     choice,
@@ -310,27 +309,18 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                     () => BelongsCurrent(solution, project),
                     progress,
                     ct)
-                : await MobilePublicationServices.Create(this)
-                    .SubmitForAppReviewAsync(
-                        choice.PendingOperationId is null
-                            ? new MobileReviewIntent(
-                                choice.Connection,
-                                choice.GroupId,
-                                choice.ProposedBuildNumber,
-                                capture)
-                            : new MobilePublicationResumeRequest(
-                                MobilePublicationPendingOperation.Load(
-                                    choice.PendingOperationId.Value)),
-                        choice.Acknowledgement!,
+                : await SubmitCapturedReviewAsync(
+                        choice,
+                        choice,
+                        capture,
                         authorisation!,
                         async (request, exportAuthorisation, exportCt, exportProgress) =>
                         {
-                            var workflow = await PerformMobileExportWorkflowAsync(
-                                solution,
-                                project,
+                            var workflow = await RunMobileExportWorkflowAsync(
                                 request,
                                 exportAuthorisation,
-                                exportCt);
+                                exportCt,
+                                exportProgress);
                             exportResult = workflow;
                             return workflow;
                         },
@@ -362,14 +352,11 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                     ShowErrorsPanel();
                 }
             }
-            // The results dialog receives the publication part of the review result, not the
-            // review result itself.
             StatusText = BuildStatusText = result.Message;
             EndBuildProgress();
-            if (RequestMobilePublicationResultsDialog is not null)
+            if (RequestMobileReviewResultsDialog is not null)
             {
-                await RequestMobilePublicationResultsDialog(
-                    result.Publication);
+                await RequestMobileReviewResultsDialog(result);
             }
         }
         finally
@@ -951,4 +938,79 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
             ?? MobileHostReadiness.Current(context);
     }
 
+    private async Task<MobileReviewResult> SubmitCapturedReviewAsync(
+        MobileReviewChoice choice,
+        MobileReviewChoice capturedChoice,
+        MobilePublicationCapture capture,
+        LicensedFeatureAuthorisation authorisation,
+        Func<MobileExportWorkflowRequest, LicensedFeatureAuthorisation, CancellationToken, IProgress<string>, Task<MobileExportWorkflowResult>> exportRunner,
+        Func<bool> isCurrent,
+        IProgress<string> progress,
+        CancellationToken ct)
+    {
+        var buildId = capturedChoice.BuildId;
+        var version = capturedChoice.Version;
+        if (capturedChoice.UploadNewBuild)
+        {
+            MobilePublicationOperation? processed = null;
+            if (capturedChoice.PendingUploadId is { } id)
+            {
+                processed = new MobilePublicationStore(StudioPaths.AppDataDirectory)
+                    .Operations(choice.Connection)
+                    .SingleOrDefault(o => o.Id == id && o.ForAppReview && o.Phase == MobilePublicationPhase.Processed);
+            }
+
+            var upload = processed is not null
+                ? new MobilePublicationResult(processed, false, false, processed.Message ?? "The captured build is processed.")
+                : await MobilePublicationServices.Create(this).PublishAsync(
+                    choice.Connection,
+                    null,
+                    capture,
+                    authorisation,
+                    exportRunner,
+                    isCurrent,
+                    progress,
+                    ct,
+                    capturedChoice.PendingUploadId,
+                    capturedChoice.ProposedBuildNumber,
+                    true);
+            // An unfinished upload ends the review attempt with a null result and a message
+            // pointing back to the same captured upload.
+            if (upload.Operation.Phase != MobilePublicationPhase.Processed)
+            {
+                return new MobileReviewResult(
+                    null,
+                    upload.Message + " Reopen Publish > App Store Review to resume this exact captured upload.",
+                    upload.ActionRequired);
+            }
+            buildId = upload.Operation.BuildId;
+            version = upload.Operation.MarketingVersion;
+        }
+
+        // Reached with no build when neither the choice nor a processed upload supplied one.
+        if (buildId == null)
+            throw new MobilePublishingException("Select an exact processed build before submitting for review.", false);
+
+        return await MobilePublicationServices.CreateReview().PublishAsync(
+            choice.Connection,
+            version,
+            buildId,
+            capturedChoice.Listing,
+            capturedChoice.Submit,
+            isCurrent,
+            progress,
+            ct,
+            capturedChoice.PendingReviewId);
+    }
+
+    /// <summary>
+    /// MobileExportRunner, when set, replaces the default export workflow.
+    /// </summary>
+    private Task<MobileExportWorkflowResult> RunMobileExportWorkflowAsync(
+        MobileExportWorkflowRequest request,
+        LicensedFeatureAuthorisation permission,
+        CancellationToken cancellation,
+        IProgress<string> output)
+        => MobileExportRunner?.Invoke(request, permission, cancellation, output)
+           ?? new MobileExportWorkflow(MobileHostReadiness, null, null).ExportAsync(request, permission, cancellation, output);
 }
