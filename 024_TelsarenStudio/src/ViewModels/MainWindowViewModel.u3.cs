@@ -119,4 +119,27 @@ public partial class MainWindowViewModel
         // Not awaited: the preparation reports its own failures.
         _ = PrepareEditorCompilationAsync();
     }
+
+    private static readonly string[] CurrentItemFlagNames =
+    [
+        nameof(CanRunCurrentIdeScript), nameof(CanDebugCurrentIdeScript), nameof(CanStopIdeScript),
+        nameof(CanAddConstant), nameof(CanAddMultipleFields), nameof(CanAddConstructor), nameof(CanAddDestructor),
+        nameof(CanAddEvent), nameof(CanAddEventHandler), nameof(CanAddMethod), nameof(CanAddExtensionMethod),
+        nameof(CanAddProperty), nameof(CanAddComputedProperty), nameof(CanAddNote), nameof(CanAddProject),
+        nameof(CanAddEnumerationSource), nameof(CanAddEnumeration), nameof(CanAddEnumerationForCurrentContext),
+    ];
+
+    /// <summary>
+    /// Raises the script Run/Debug/Stop and Insert-menu flags when a property they are computed
+    /// from changed.
+    /// </summary>
+    private void NotifyCurrentItemFlagsChanged(System.ComponentModel.PropertyChangedEventArgs args)
+    {
+        if (args.PropertyName is not (nameof(ActiveTab) or nameof(CurrentSolution) or nameof(IsSolutionReadOnly)
+            or nameof(SelectedNavigatorNode) or nameof(IsRunning) or nameof(IsPreparingRun) or nameof(IsRunBusy)
+            or nameof(IsBuilding) or nameof(IsIdeScriptRunning)))
+            return;
+        foreach (var name in CurrentItemFlagNames)
+            OnPropertyChanged(name);
+    }
 }
