@@ -107,19 +107,6 @@ public partial class MainWindowViewModel
     private static bool IsStartupChoiceSource(SourceFile source) =>
         source.Kind is SourceKind.Window or SourceKind.WebPage or SourceKind.MobilePage;
 
-    /// <summary>
-    /// After the plugin references changed, the editors' compilation (completion, highlighting
-    /// and diagnostics of the language project) is prepared again at once.
-    /// </summary>
-    private void RefreshEditorLanguageContext()
-    {
-        _editorCompilationPreparationTimer.Stop();
-        if (_disposed || CurrentSolution is null)
-            return;
-        // Not awaited: the preparation reports its own failures.
-        _ = PrepareEditorCompilationAsync();
-    }
-
     private static readonly string[] CurrentItemFlagNames =
     [
         nameof(CanRunCurrentIdeScript), nameof(CanDebugCurrentIdeScript), nameof(CanStopIdeScript),
