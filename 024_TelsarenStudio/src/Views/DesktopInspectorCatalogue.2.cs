@@ -64,16 +64,13 @@ namespace Telsaren.Studio.Views
                     (c, v) => c.X = v, "X", allowNegative: true, isEnabled: !allChildControls);
                 AddMultiNumericRow(Field("control.Y", yLabel), controls, c => Math.Round(c.Y, 2),
                     (c, v) => c.Y = v, "Y", allowNegative: true, isEnabled: !allChildControls);
-                // For rich text labels the row shows the measured single-line text size rather
-                // than the stored Width. Editing the row still assigns to Width.
                 AddMultiNumericRow(Field("control.Width"), controls,
-                    c => c.IsRichTextLabel() ? Math.Round(MeasureSingleLineTextWidth(c), 2) : Math.Round(c.Width, 2),
+                    c => Math.Round(c.Width, 2),
                     (c, v) => c.Width = v, "Width", allowNegative: false,
                     isEnabled: !allChildControls);
-                // Height follows the same rule as Width. Rich text labels show a measured
-                // single-line height.
+                // Height follows the same rule as Width.
                 AddMultiNumericRow(Field("control.Height"), controls,
-                    c => c.IsRichTextLabel() ? Math.Round(MeasureSingleLineTextHeight(c), 2) : Math.Round(c.Height, 2),
+                    c => Math.Round(c.Height, 2),
                     (c, v) => c.Height = v, "Height", allowNegative: false,
                     isEnabled: !allChildControls);
                 // The locking widget sits inside the visual-only block, so a selection with any
@@ -318,11 +315,8 @@ namespace Telsaren.Studio.Views
                 AddMultiStringRow(Field("control.PdfResourceName"), controls, c => c.PdfResourceName, (c, v) => c.PdfResourceName = v);
                 AddMultiBoolRow(Field("control.PdfShowToolbar"), controls, c => c.PdfShowToolbar, (c, v) => c.PdfShowToolbar = v);
                 AddMultiBoolRow(Field("control.PdfShowDownloadButton"), controls, c => c.PdfShowDownloadButton, (c, v) => c.PdfShowDownloadButton = v);
-                // The theme-default action calls the view's reset for the selected controls. It
-                // does not pass a value through the row.
                 AddMultiDoubleRow(Field("control.PdfZoom"), controls, c => c.PdfZoom, (c, v) => c.PdfZoom = v,
-                    valueCoercer: ControlInspectorView.CoercePdfZoom,
-                    useThemeDefault: _ => _view.ResetSelectedPdfZoomToDefault());
+                    valueCoercer: ControlInspectorView.CoercePdfZoom);
                 AddMultiComboRow(Field("control.PdfZoomMode"), controls, c => c.PdfZoomMode,
                     Field("control.PdfZoomMode").Choices.ToArray(),
                     (c, v) => c.PdfZoomMode = v);
@@ -594,9 +588,8 @@ namespace Telsaren.Studio.Views
                     controls,
                     ControlInspectorView.GetSharedColourPickerSelectedView(controls),
                     ControlInspectorView.GetSharedColourPickerPalette(controls),
-                    showToolButton: true,
-                    toolTipMode: ColourPaletteToolTipMode.ExactRgbaHex,
-                    caption: "SelectedColour");
+                    pickerToolTipMode: ColourPaletteToolTipMode.ExactRgbaHex,
+                    propertyName: "SelectedColour");
                 AddMultiBoolRow(Field("control.ShowAlpha"), controls,
                     c => c.ShowAlpha,
                     (c, v) => c.ShowAlpha = v);
@@ -637,22 +630,18 @@ namespace Telsaren.Studio.Views
                     Field("control.ChartTitleFontName"),
                     controls,
                     c => ControlInspectorView.NullableFontName(c.ChartTitleFontName),
-                    (c, v) => c.ChartTitleFontName = v,
-                    useThemeDefault: _ => _view.BindChartFontResetThemeCallback(Field("control.ChartTitleFontName")));
+                    (c, v) => c.ChartTitleFontName = v);
                 // The second argument, 50.0 here and 24.0 for the legend, is passed to the
                 // coercion routine together with the value. Its exact role is set by that routine.
                 AddMultiDoubleRow(Field("control.ChartTitleFontSize"), controls, c => ControlInspectorView.NullableFontSize(c.ChartTitleFontSize), (c, v) => c.ChartTitleFontSize = v,
-                    validator: d => ControlInspectorView.CoerceFontSizeExceptionOrCommon(d, 50.0),
-                    useThemeDefault: _ => _view.BindChartFontResetThemeCallback(Field("control.ChartTitleFontSize")));
+                    validator: d => ControlInspectorView.CoerceFontSizeExceptionOrCommon(d, 50.0));
                 AddMultiFontNameRow(
                     Field("control.ChartLegendFontName"),
                     controls,
                     c => ControlInspectorView.NullableFontName(c.ChartLegendFontName),
-                    (c, v) => c.ChartLegendFontName = v,
-                    useThemeDefault: _ => _view.BindChartFontResetThemeCallback(Field("control.ChartLegendFontName")));
+                    (c, v) => c.ChartLegendFontName = v);
                 AddMultiDoubleRow(Field("control.ChartLegendFontSize"), controls, c => ControlInspectorView.NullableFontSize(c.ChartLegendFontSize), (c, v) => c.ChartLegendFontSize = v,
-                    validator: d => ControlInspectorView.CoerceFontSizeExceptionOrCommon(d, 24.0),
-                    useThemeDefault: _ => _view.BindChartFontResetThemeCallback(Field("control.ChartLegendFontSize")));
+                    validator: d => ControlInspectorView.CoerceFontSizeExceptionOrCommon(d, 24.0));
                 AddMultiComboRow(Field("control.ChartType"), controls, c => c.ChartType, Field("control.ChartType").Choices.ToArray(), (c, v) => c.ChartType = v);
                 // Clockwise rotation (0-90 degrees) for category tick labels on the
                 // X-axis of Bar/Line/Scatter charts. See ControlInspectorView.CoerceChartLabelAngle.
@@ -760,8 +749,7 @@ namespace Telsaren.Studio.Views
                 AddMultiDoubleRow(Field("control.TabFontSize"), controls,
                     c => ControlInspectorView.NullableFontSize(c.TabFontSize),
                     (c, v) => c.TabFontSize = v,
-                    validator: d => ControlInspectorView.CoerceNullableFontSizeWithCommon(d, 72.0),
-                    useThemeDefault: _ => _view.ResetSelectedTabFontSizesToAppearance());
+                    validator: d => ControlInspectorView.CoerceNullableFontSizeWithCommon(d, 72.0));
                 AddSectionHeader("Border");
                 AddMultiBoolRow(Field("control.HasBorder"), controls, c => c.HasBorder, (c, v) => c.HasBorder = v);
                 // The setter narrows the value to int, but the row is read-only.
@@ -820,24 +808,18 @@ namespace Telsaren.Studio.Views
                 {
                     AddCommandRow("typography.reset-theme", "Reset Typography to Theme", "Clear selected controls' font exceptions.", _view.ResetSelectedTypographyFontsToTheme);
                 }
-                // Font size, name, bold and italic each bind a per-field reset to the theme, and
-                // the command row above resets all of them at once.
+                // The command row above resets font size, name, bold and italic to the theme at once.
                 AddMultiDoubleRow(Field("control.FontSize"), controls, c => ControlInspectorView.NullableFontSizeForEditor(c.FontSize), (c, v) => c.FontSize = v,
-                    validator: d => ControlInspectorView.CoerceFontSizeExceptionOrCommon(d),
-                    useThemeDefault: _ => _view.BindResetThemeCallback(Field("control.FontSize")));
+                    validator: d => ControlInspectorView.CoerceFontSizeExceptionOrCommon(d));
                 AddMultiFontNameRow(
                     Field("control.FontName"),
                     controls,
                     c => ControlInspectorView.NullableFontName(c.FontName),
-                    (c, v) => c.FontName = v,
-                    useThemeDefault: _ => _view.BindResetThemeCallback(Field("control.FontName")));
-                AddMultiBoolRow(Field("control.Bold"), controls, c => c.Bold, (c, v) => c.Bold = v,
-                    useThemeDefault: _ => _view.BindResetThemeCallback(Field("control.Bold")));
-                AddMultiBoolRow(Field("control.Italic"), controls, c => c.Italic, (c, v) => c.Italic = v,
-                    useThemeDefault: _ => _view.BindResetThemeCallback(Field("control.Italic")));
-                // Underline is shown only when every selected control is a rich text label of
-                // either kind.
-                if (controls.All(c => c is RichTextLabelViewModel or RichEditTextLabelViewModel))
+                    (c, v) => c.FontName = v);
+                AddMultiBoolRow(Field("control.Bold"), controls, c => c.Bold, (c, v) => c.Bold = v);
+                AddMultiBoolRow(Field("control.Italic"), controls, c => c.Italic, (c, v) => c.Italic = v);
+                // Underline is shown only when every selected control supports it.
+                if (controls.All(c => c.SupportsUnderline))
                 {
                     AddMultiBoolRow(Field("control.Underline"), controls, c => c.Underline, (c, v) => c.Underline = v);
                 }

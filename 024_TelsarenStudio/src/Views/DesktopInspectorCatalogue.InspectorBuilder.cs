@@ -459,12 +459,11 @@ internal sealed partial class DesktopInspectorCatalogue
         {
             AddSectionHeader("ColourPicker");
             // The colour editor for the selected colour opens with the control's own chosen view
-            // and palette, and includes alpha.
+            // and palette.
             AddDesignerColourRow("SelectedColour", new InspectorTarget<DesignerControlViewModel>(control), nameof(DesignerControlViewModel.SelectedColour),
                 ColourPickerViewMethods.FromName(control.ColourPickerSelectedView),
                 ColourPickerPaletteMethods.FromName(control.ColourPickerPalette),
-                includeAlpha: true,
-                toolTipMode: ColourPaletteToolTipMode.ExactRgbaHex);
+                pickerToolTipMode: ColourPaletteToolTipMode.ExactRgbaHex);
             AddBoolRow(Field("control.ShowAlpha"), control.ShowAlpha, value => Setter(child => child.ShowAlpha = value));
             // The view and palette combos take their choices from the view model's name lists
             // rather than the field catalogue. Values are normalised both ways, like the other
