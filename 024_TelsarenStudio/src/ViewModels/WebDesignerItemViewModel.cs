@@ -60,6 +60,8 @@ public sealed partial class WebDesignerItemViewModel : ObservableObject
     public WebLayoutPropertyValue GetProperty(string propertyName) => Model.GetProperty(propertyName);
 
     public void SetInteger(string propertyName, long value) => ApplyProperty(propertyName, WebPropertyValue.Integer(value));
+    public void SetString(string propertyName, string value) =>
+        ApplyProperty(propertyName, WebPropertyValue.String(value, WebControlDescriptors.Property(Model.Type, propertyName)?.MaximumStringLength ?? 65536));
     public void SetStringList(string propertyName, IEnumerable<string> values) =>
         ApplyProperty(propertyName, WebPropertyValue.StringList(values));
 

@@ -342,13 +342,11 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
         var selected = _vm.SelectedControls.ToArray();
         // Only properties that every selected control offers with the same name, editor kind,
         // value kind and enum values are shown, so one editor value applies to all. Segments and
-        // editors that build lists, series or list-box columns are excluded because they hold
+        // list-box column editors are excluded because they hold
         // per-control structures.
         var properties = selected[0].EditableProperties
             .Where(d => d.Name is not ("Segments" or "Thresholds") || selected[0].Type != "MeterBar")
             .Where(d => d.Name != "Segments")
-            .Where(d => d.EditorKind != WebControlPropertyEditorKind.ListCorrespondenceBuilder)
-            .Where(d => d.EditorKind != WebControlPropertyEditorKind.ChartSeriesEditor)
             .Where(d => !IsListBoxColumnSchemaProperty(d))
             .Where(d => selected.All(control => control.EditableProperties.Any(candidate =>
                 candidate.Name.Equals(d.Name, StringComparison.OrdinalIgnoreCase)

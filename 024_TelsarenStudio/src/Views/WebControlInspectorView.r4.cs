@@ -70,4 +70,52 @@ public partial class WebControlInspectorView
     // A row of the selected control's own schema writes through the view model's selection.
     private bool SetControlPropertyValue(string propertyName, object value) =>
         _vm?.SetControlProperty(propertyName, value) ?? false;
+
+    /// <summary>Replaces one column's header of the selected ListBox.</summary>
+    private void UpdateListBoxColumnHeader(int column, string text)
+    {
+        if (_vm?.SelectedControl is not { } control) return;
+        int count = checked((int)control.GetInteger("ColumnCount"));
+        SetListBoxColumns(control, count,
+            nextHeaders: ControlInspectorView.SetListBoxColumnHeader(control.GetString("InitialColumns"), count, column, text));
+    }
+
+    /// <summary>
+    /// Removes one column: the count drops by one and the column's width, header and alignment go
+    /// together, so later columns keep their settings.
+    /// </summary>
+    private void RemoveListBoxColumn(int column)
+    {
+        if (_vm?.SelectedControl is not { } control) return;
+        int count = checked((int)control.GetInteger("ColumnCount"));
+        if (column < 0 || column >= count) return;
+        var widths = control.GetString("ColumnWidths").Split(',', StringSplitOptions.TrimEntries).ToList();
+        if (column < widths.Count) widths.RemoveAt(column);
+        SetListBoxColumns(control, count - 1,
+            nextWidths: string.Join(",", widths),
+            nextHeaders: ControlInspectorView.RemoveListBoxColumnHeader(control.GetString("InitialColumns"), count, column),
+            nextAlignments: ControlInspectorView.RemoveListBoxColumnTextAlignmentSpec(control.GetString("ColumnTextAlignments"), count, column));
+    }
+
+    /// <summary>Adds a last column with an empty header and Left alignment; widths stay as they are.</summary>
+    private void AddListBoxColumn()
+    {
+        if (_vm?.SelectedControl is not { } control) return;
+        int count = checked((int)control.GetInteger("ColumnCount")) + 1;
+        SetListBoxColumns(control, count,
+            nextHeaders: ControlInspectorView.SetListBoxColumnHeader(control.GetString("InitialColumns"), count, count - 1, ""),
+            nextAlignments: ControlInspectorView.SetListBoxColumnTextAlignment(control.GetString("ColumnTextAlignments"), count, count - 1, 0));
+    }
+
+    /// <summary>Any value left null keeps the control's current one; frozen columns stay within the count.</summary>
+    private void SetListBoxColumns(WebDesignerItemViewModel control, long count,
+        string? nextWidths = null, string? nextHeaders = null, string? nextAlignments = null)
+    {
+        count = Math.Clamp(count, 0, Array.MaxLength);
+        _vm?.SetListBoxColumnsOn(control, count,
+            Math.Clamp(control.GetInteger("FrozenColumnCount"), 0, count),
+            nextWidths ?? control.GetString("ColumnWidths"),
+            nextHeaders ?? control.GetString("InitialColumns"),
+            nextAlignments ?? control.GetString("ColumnTextAlignments"));
+    }
 }

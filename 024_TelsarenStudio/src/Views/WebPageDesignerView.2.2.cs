@@ -208,7 +208,7 @@ public partial class WebPageDesignerView : UserControl
                     ParseColour(tokens.AccentStrong),
                     ParseColour(tokens.AccentStrongForeground),
                     symbol => symbol != 0
-                        ? new SystemSymbolIcon { Symbol = Telsaren.StdLib.Desktop.SystemSymbolCatalog.Symbols[symbol].Name, Width = 16, Height = 16, PreserveArtworkSourceFrame = true, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }
+                        ? new SystemSymbolIcon { Symbol = Telsaren.Compiler.SystemSymbolRegistry.TryGetDefinition(symbol, out var definition) ? definition.Name : null, Width = 16, Height = 16, PreserveArtworkSourceFrame = true, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }
                         : null);
                 segmentedButton.TypographyFontSize = item.GetDouble("FontSize");
                 segmentedButton.TypographyFontWeight = item.GetBoolean("Bold") ? FontWeight.Bold : FontWeight.Normal;
@@ -438,7 +438,7 @@ public partial class WebPageDesignerView : UserControl
                     }
                 };
             }
-            case WebControlPreviewKind.Divider:
+            case WebControlPreviewKind.Separator:
                 // A vertical divider uses Thickness as its width and stretches its height. A
                 // horizontal divider does the reverse.
                 return new Border { Background = ParseColour(tokens.Border), Width = item.GetString("Orientation") == "Vertical" ? item.GetDouble("Thickness") : double.NaN, Height = item.GetString("Orientation") == "Vertical" ? double.NaN : item.GetDouble("Thickness"), HorizontalAlignment = item.GetString("Orientation") == "Vertical" ? HorizontalAlignment.Center : HorizontalAlignment.Stretch, VerticalAlignment = item.GetString("Orientation") == "Vertical" ? VerticalAlignment.Stretch : VerticalAlignment.Center };
@@ -528,8 +528,6 @@ public partial class WebPageDesignerView : UserControl
                 }
                 return group;
             }
-            case WebControlPreviewKind.Separator:
-                return new Grid { Background = Brushes.Transparent, Children = { new Border { BorderBrush = ParseColour(Mix(tokens.Border, tokens.PageBackground, 0.38)), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(6), Background = Brushes.Transparent, IsHitTestVisible = false } } };
             case WebControlPreviewKind.TabPanel:
             {
                 // The index is clamped to the existing slots. With no slots it becomes 0, which

@@ -304,13 +304,13 @@ public partial class WebPageDesignerView : UserControl
         }
 
         var item = _vm.SelectedControls.FirstOrDefault(item => item.Id == tag.ControlId);
-        // Locked controls cannot be resized. When the height mode is MinToMax, or more than one
+        // Locked controls cannot be resized. When the height mode is FillRemaining, or more than one
         // resizable control is selected, only the Left and Right handles work.
         if (_isTabOrderModeActive
             || item is null
             || item.IsLocked
             || item.IsMouseDragLocked
-            || ((item.HeightMode == WebHeightMode.MinToMax
+            || ((item.HeightMode == WebHeightMode.FillRemaining
                     || _vm.SelectedControls.Count(item => !item.IsLocked && !item.IsMouseDragLocked) > 1)
                 && tag.Edge is not (ResizeEdge.Left or ResizeEdge.Right)))
         {

@@ -143,7 +143,7 @@ public partial class WebPageDesignerView
         // Only top-level controls at the current breakpoint are checked. The guide marks the
         // preview height, where the viewport ends.
         if (_vm.Document.Controls.Any(control =>
-                control.GetPlacement(_vm.CurrentBreakpoint).HeightMode == WebHeightMode.ViewportAuto))
+                control.GetPlacement(_vm.CurrentBreakpoint).HeightMode == WebHeightMode.FillRemaining))
         {
             Rectangle viewportBottom = new()
             {

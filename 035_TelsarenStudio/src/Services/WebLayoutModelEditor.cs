@@ -96,7 +96,7 @@ public static class WebLayoutModelEditor
                 0,
                 WebControlDescriptors.Placement(canonicalType, breakpoint.ToString()).ColumnSpan,
                 WebControlDescriptors.Placement(canonicalType, breakpoint.ToString()).RowSpan,
-                WebHeightMode.Automatic));
+                WebHeightMode.Fixed));
         }
         surface.Controls.Add(control);
         return new WebLayoutEdit(before, Capture(pageCode, Serialize(document)));
@@ -1553,11 +1553,11 @@ public static class WebLayoutModelEditor
             requested.Column = drag.Placement.Column;
             var fitted = requested.FitToBreakpoint(breakpoint);
             // Fit content is valid only inside a page-level GroupBox; elsewhere it falls back
-            // to automatic height.
+            // to fixed height.
             if (path.Count != 2 && fitted.HeightMode == WebHeightMode.FitContent)
             {
                 requested = fitted;
-                requested.HeightMode = WebHeightMode.Automatic;
+                requested.HeightMode = WebHeightMode.Fixed;
                 fitted = requested;
             }
             fitted = WebLayoutCollisionResolver.MoveToNextFreeRow(fitted, existing, rowCapacity);
@@ -1709,12 +1709,12 @@ public static class WebLayoutModelEditor
         // comparison against unnormalised input text can therefore show a difference even when
         // nothing was edited.
         WebLayoutCollisionResolver.NormalizeOverlaps(document);
-        // Labels outside the fit-content scope fall back to automatic height.
+        // Labels outside the fit-content scope fall back to fixed height.
         foreach (var label in document.LabelsOutsideFitContentScope().ToArray())
             foreach (var placement in label.Placements.Where(p => p.HeightMode == WebHeightMode.FitContent).ToArray())
             {
                 var relaxed = placement;
-                relaxed.HeightMode = WebHeightMode.Automatic;
+                relaxed.HeightMode = WebHeightMode.Fixed;
                 label.SetPlacement(relaxed);
             }
         return WebLayoutSerializer.Serialize(document);

@@ -88,11 +88,11 @@ public static class WebNavigationDefinition
         bar.InitialiseDefaults();
         bar.SetProperty("Text", WebLayoutPropertyValue.FromRuntime(
             WebPropertyValue.String(name, 65536)));
-        // The new bar spans row 0 at full width with wrapping height at every breakpoint.
+        // The new bar spans row 0 at full width with fixed height at every breakpoint.
         foreach (var breakpoint in WebBreakpointInfo.All)
             bar.SetPlacement(new WebControlPlacement(
                 breakpoint, 0, 0, WebBreakpointInfo.ColumnCount(breakpoint), 1,
-                WebHeightMode.Wrap));
+                WebHeightMode.Fixed));
         document.Controls.Add(bar);
         return WebLayoutSerializer.Serialize(document);
     }
@@ -180,7 +180,7 @@ public static class WebNavigationDefinition
         foreach (var breakpoint in result.AuthoredBreakpoints)
             definition.SetPlacement(new WebControlPlacement(
                 breakpoint, 0, 0, WebBreakpointInfo.ColumnCount(breakpoint), 1,
-                WebHeightMode.Wrap));
+                WebHeightMode.Fixed));
         var frame = authored.NavigationPlacement == WebNavigationPlacement.Top
             ? null
             : new WebNavigationFrame(definition.Id,

@@ -158,7 +158,7 @@ public sealed class WebControlModel
             ? placement
             : breakpoint == WebBreakpoint.ExtraWide
                 ? GetPlacement(WebBreakpoint.Wide) with { Breakpoint = WebBreakpoint.ExtraWide }
-                : new WebControlPlacement(breakpoint, 0, 0, WebBreakpointInfo.ColumnCount(breakpoint), 1, WebHeightMode.NaturalOrConfigured);
+                : new WebControlPlacement(breakpoint, 0, 0, WebBreakpointInfo.ColumnCount(breakpoint), 1, WebHeightMode.Fixed);
 
     public bool HasExtraWidePlacement => _placements.ContainsKey(WebBreakpoint.ExtraWide);
 
