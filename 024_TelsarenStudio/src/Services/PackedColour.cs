@@ -115,6 +115,21 @@ internal static class PackedColour
         return false;
     }
 
+    /// <summary>
+    /// Parse a hex colour literal of the inspector's width: <c>#RRGGBB</c>, or also
+    /// <c>#RRGGBBAA</c> when <paramref name="allowAlpha"/> is set; the <c>#</c> is optional.
+    /// </summary>
+    public static bool TryParseHex(string? text, out int argb, bool allowAlpha)
+    {
+        argb = OpaqueWhite;
+        var hex = text?.Trim() ?? "";
+        if (hex.StartsWith('#'))
+        {
+            hex = hex[1..];
+        }
+        return (hex.Length == 6 || (allowAlpha && hex.Length == 8)) && TryParseHex(hex, out argb);
+    }
+
     private static bool TryParseHex(string hex, out int argb)
     {
         argb = OpaqueWhite;

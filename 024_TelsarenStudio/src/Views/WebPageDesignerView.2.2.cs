@@ -208,7 +208,7 @@ public partial class WebPageDesignerView : UserControl
                     ParseColour(tokens.AccentStrong),
                     ParseColour(tokens.AccentStrongForeground),
                     symbol => symbol != 0
-                        ? new SystemSymbolIcon { Symbol = Telsaren.Compiler.SystemSymbolRegistry.TryGetDefinition(symbol, out var definition) ? definition.Name : null, Width = 16, Height = 16, PreserveArtworkSourceFrame = true, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }
+                        ? new ContentControl { Content = new SystemSymbolIcon { Symbol = Telsaren.Compiler.SystemSymbolRegistry.TryGetDefinition(symbol, out var definition) ? definition.Name : null, Width = 16, Height = 16, PreserveArtworkSourceFrame = true, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } }
                         : null);
                 segmentedButton.TypographyFontSize = item.GetDouble("FontSize");
                 segmentedButton.TypographyFontWeight = item.GetBoolean("Bold") ? FontWeight.Bold : FontWeight.Normal;
