@@ -392,6 +392,23 @@ public partial class MainWindowViewModel
             StatusText = $"Replaced {count} match(es) and saved the solution.";
     }
 
+    /// <summary>
+    /// The navigator node as clipboard text (the navigator transfer document), or null with the
+    /// reason in the status bar when it cannot be copied.
+    /// </summary>
+    internal string? GetNavigatorClipboardText(NavigatorNodeViewModel node)
+    {
+        try
+        {
+            return CaptureNavigatorTransfer(node).Serialize();
+        }
+        catch (InvalidOperationException ex)
+        {
+            StatusText = ex.Message;
+            return null;
+        }
+    }
+
     // ---- Save As -------------------------------------------------------------------------
 
     /// <summary>

@@ -414,7 +414,7 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
 
         internal void OnPrintActiveProjectClick(object? sender, EventArgs e)
         {
-            PrintSourceWindow.Show(vm, SourcePrintScope.ActiveProject, null);
+            PrintSourceWindow.Show(vm, SourcePrintScope.SelectedItems, vm.ActiveProject?.Sources.ToList());
         }
 
         /// <summary>

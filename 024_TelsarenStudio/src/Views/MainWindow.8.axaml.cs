@@ -74,21 +74,6 @@ public partial class MainWindow : Window, Services.IApplicationShutdownParticipa
         // Nothing is wired unless the DataContext is already set and all four controls are found.
         if (DataContext is MainWindowViewModel vm && contentArea is not null && sidebarContent is not null && sidebarSplitter is not null && workspaceToolbar is not null)
         {
-            // The returned width is stored so showing the sidebar again reuses it.
-            vm.LeftSidebarAttachRequested = visible =>
-                _leftSidebarWidth = ApplyLeftSidebarVisibility(
-                    contentArea,
-                    sidebarContent,
-                    sidebarSplitter,
-                    visible,
-                    _leftSidebarWidth);
-
-            vm.WorkspaceToolbarAttachRequested = toolbar =>
-            {
-                workspaceToolbar.Content = toolbar;
-                workspaceToolbar.IsVisible = toolbar != null;
-            };
-
             // Posted to the UI thread so both updates run after the current tab change finishes,
             // even when it is raised from another thread.
             vm.ActiveTabChanged += () =>
@@ -99,13 +84,6 @@ public partial class MainWindow : Window, Services.IApplicationShutdownParticipa
                 });
 
             vm.HierarchyPaneWidthChanged += width => _hierarchyPaneWidth = width;
-
-            // Only designers in tabs already open at construction are hooked here.
-            foreach (var tab in vm.OpenTabs)
-            {
-                if (tab is ItemTabViewModel it && it.ActiveItemEditor is Controls.DesignerEditorView designer)
-                    designer.HierarchyPaneActionRequested += (_, args) => HandleDesignerHierarchyPaneAction(vm, it, args.Action);
-            }
         }
     }
 }
