@@ -424,8 +424,7 @@ public partial class MainWindowViewModel
                     // Cleanup runs before the dialog is awaited, so the UI is not left in a
                     // preparing state while the dialog is open.
                     Cleanup();
-                    if (dialogReport?.State is MobileReadinessState.WriterBlocked
-                        or MobileReadinessState.OperationActive)
+                    if (dialogReport?.State is MobileReadinessState.Blocked)
                     {
                         await PresentMobileRunReadinessFailureAsync(
                             solution,
@@ -685,9 +684,10 @@ public partial class MainWindowViewModel
                         project.Metadata,
                         deployResources);
                     var image = await Task.Run(
-                        () => new CSharpCompiler().CompileDeploymentSet(
-                            solution,
-                            project),
+                        () => CompiledOperationCompiler.Build(
+                            preCheck.Programme,
+                            Telsaren.CompiledRuntime.CompiledInstrumentation.None,
+                            ct),
                         ct);
                     // Binding to the remote RID ties the C# artifact to the probed host. A
                     // non-null artifact routes a local run to the compiled RunAsync overload.
