@@ -47,16 +47,13 @@ public partial class SystemSymbolPickerDialog : Window
         IReadOnlyList<string> recentNames)
     {
         InitializeComponent();
-        // Unknown values are excluded so they never appear in any category or search.
-        _definitions = SystemSymbolCatalog.Symbols
-            .Where(definition => definition.Value != SystemSymbolValue.Unknown)
-            .ToArray();
+        // The registry holds known symbols only, so no unknown value appears in any category or search.
+        _definitions = SystemSymbolRegistry.All.ToArray();
         // Keeps only names the registry resolves to a known value, removes case-insensitive
         // repeats keeping the first, and preserves the stored order. A null list is treated as
         // empty.
         _recentNames = (recentNames ?? Array.Empty<string>())
-            .Where(name => SystemSymbolRegistry.TryGetDefinition(name, out var definition)
-                           && definition?.Value != SystemSymbolValue.Unknown)
+            .Where(name => SystemSymbolRegistry.TryGetDefinition(name, out _))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToArray();
         // A null or blank current symbol is treated as "None".
@@ -259,7 +256,7 @@ public partial class SystemSymbolPickerDialog : Window
         public string Name { get; }
         public string DisplayName { get; }
         public string Description { get; }
-        public PathIcon Icon { get; }
+        public Avalonia.Controls.Shapes.Path? Icon { get; }
     }
 
 }
