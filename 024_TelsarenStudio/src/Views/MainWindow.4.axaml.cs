@@ -79,20 +79,11 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
 
         // ── Shared actions — used by BOTH layouts ──
 
-        async Task OnNewSolution()
+        Task OnNewSolution()
         {
-            // New solutions always ask for a path and start with no project type.
-            var dialog = new AddProjectDialog(vm.CreateBlankWorkspaceProjectRequest(
-                alwaysRequirePath: true,
-                ProjectType.None));
-            await dialog.ShowDialog(this);
-            if (!dialog.Confirmed) return;
-
-            var result = await vm.CreateNewWorkspaceProjectAndShowSuccessfullyAsync(
-                dialog.ProjectName, ProjectType.None);
-            // A failure with a blank SecondaryError shows nothing here.
-            if (!result.Success && !string.IsNullOrWhiteSpace(result.SecondaryError))
-                await App.ShowOpenErrorAsync(result.SecondaryError, this);
+            // A new solution starts from the solution chooser, in a new window.
+            vm.NewSolutionCommand.Execute(null);
+            return Task.CompletedTask;
         }
 
         // These terminal events use +=, so each pass that gets past the guard adds another
@@ -453,7 +444,7 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
             };
 
         if (showInExplorerMenu  != null) showInExplorerMenu.Click  += (_, _) => ShowOpenSolutionInFinder();
-        if (projectOptionsMenuItem != null) projectOptionsMenuItem.Click += (_, _) => vm.RequestProjectOptions();
+        if (projectOptionsMenuItem != null) projectOptionsMenuItem.Click += async (_, _) => await ShowProjectOptionsAsync(vm);
 
         if (findPanelMenuItem   != null)
             findPanelMenuItem.Click += (_, _) =>

@@ -93,4 +93,18 @@ public partial class MainWindow
                 item.InputGesture = gesture;
         }, DispatcherPriority.Background);
     }
+
+    /// <summary>Opens the project settings of the active project.</summary>
+    private async Task ShowProjectOptionsAsync(MainWindowViewModel vm)
+    {
+        if (vm.ActiveProject is not { } project)
+            return;
+        var window = new ProjectSettingsWindow(
+            vm.CreateProjectSettingsViewModel(project),
+            (before, after) => vm.CommitProjectSettings(project, before, after));
+        await window.ShowDialog(this);
+    }
+
+    /// <summary>The focused selectable text of a rendered document (Markdown help, chat responses), or null.</summary>
+    private SelectableTextBlock? FindFocusedMarkdownDocumentControl() => FindFocused<SelectableTextBlock>();
 }
