@@ -40,4 +40,20 @@ public partial class ControlInspectorView
                 reset(control);
         });
     }
+
+    // Font exceptions in the multi-selection rows: an unset font (blank name, size 0) shows empty, so the
+    // theme's font applies; a typed size must lie between 1 and the row's largest size.
+    internal static string NullableFontName(string? name) => string.IsNullOrWhiteSpace(name) ? "" : name;
+
+    internal static double NullableFontSize(double size) => size > 0 ? size : double.NaN;
+
+    internal static double NullableFontSizeForEditor(double size) => NullableFontSize(size);
+
+    internal static string? CoerceFontSizeExceptionOrCommon(double size, double maximum = 400) =>
+        size >= 1 && size <= maximum
+            ? null
+            : $"Enter a font size from 1 to {maximum.ToString(System.Globalization.CultureInfo.InvariantCulture)}.";
+
+    internal static string? CoerceNullableFontSizeWithCommon(double size, double maximum) =>
+        CoerceFontSizeExceptionOrCommon(size, maximum);
 }

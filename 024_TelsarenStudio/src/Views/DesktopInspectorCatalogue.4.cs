@@ -249,7 +249,7 @@ internal sealed partial class DesktopInspectorCatalogue
                         _subscribedVm?.ChangeDesignerButtonCornerRadius(controls, radius);
                     })),
             member: field.ModelMember,
-            toolTip: "Enter a whole number in logical pixels. Zero draws square corners.");
+            help: "Enter a whole number in logical pixels. Zero draws square corners.");
     }
 
     /// <summary>

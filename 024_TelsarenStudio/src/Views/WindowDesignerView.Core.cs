@@ -352,6 +352,8 @@ public partial class WindowDesignerView
         ApplyApplicationTheme();
         UpdateWindowSize(vm);
         RebuildControlVisuals(vm);
+        RebuildMenuBarPreview(vm);
+        RebuildToolbarPreview(vm);
         UpdateDesignerToolbarState(vm);
     }
 
@@ -383,6 +385,13 @@ public partial class WindowDesignerView
                 break;
             case nameof(ItemTabViewModel.DesignerPlatform):
                 RefreshAfterThemeChanged();
+                RebuildMenuBarPreview(vm);
+                break;
+            case nameof(ItemTabViewModel.DesignerMenuBar):
+                RebuildMenuBarPreview(vm);
+                break;
+            case nameof(ItemTabViewModel.DesignerToolbar):
+                RebuildToolbarPreview(vm);
                 break;
             case { } name when name.StartsWith("Designer", StringComparison.Ordinal):
                 RebuildControlVisuals(vm);
