@@ -107,16 +107,26 @@ public partial class MainWindowViewModel
     private static bool IsStartupChoiceSource(SourceFile source) =>
         source.Kind is SourceKind.Window or SourceKind.WebPage or SourceKind.MobilePage;
 
+    private static readonly string[] CurrentItemFlagNames =
+    [
+        nameof(CanRunCurrentIdeScript), nameof(CanDebugCurrentIdeScript), nameof(CanStopIdeScript),
+        nameof(CanAddConstant), nameof(CanAddMultipleFields), nameof(CanAddConstructor), nameof(CanAddDestructor),
+        nameof(CanAddEvent), nameof(CanAddEventHandler), nameof(CanAddMethod), nameof(CanAddExtensionMethod),
+        nameof(CanAddProperty), nameof(CanAddComputedProperty), nameof(CanAddNote), nameof(CanAddProject),
+        nameof(CanAddEnumerationSource), nameof(CanAddEnumeration), nameof(CanAddEnumerationForCurrentContext),
+    ];
+
     /// <summary>
-    /// After the plugin references changed, the editors' compilation (completion, highlighting
-    /// and diagnostics of the language project) is prepared again at once.
+    /// Raises the script Run/Debug/Stop and Insert-menu flags when a property they are computed
+    /// from changed.
     /// </summary>
-    private void RefreshEditorLanguageContext()
+    private void NotifyCurrentItemFlagsChanged(System.ComponentModel.PropertyChangedEventArgs args)
     {
-        _editorCompilationPreparationTimer.Stop();
-        if (_disposed || CurrentSolution is null)
+        if (args.PropertyName is not (nameof(ActiveTab) or nameof(CurrentSolution) or nameof(IsSolutionReadOnly)
+            or nameof(SelectedNavigatorNode) or nameof(IsRunning) or nameof(IsPreparingRun) or nameof(IsRunBusy)
+            or nameof(IsBuilding) or nameof(IsIdeScriptRunning)))
             return;
-        // Not awaited: the preparation reports its own failures.
-        _ = PrepareEditorCompilationAsync();
+        foreach (var name in CurrentItemFlagNames)
+            OnPropertyChanged(name);
     }
 }
