@@ -10,7 +10,7 @@ namespace Telsaren.Studio.Views;
 /// <summary>
 /// The window's menu bar and toolbar as the designer previews them: the window's layout names a menu
 /// bar and a toolbar of the project (DesignerMenuBar, DesignerToolbar); a name that matches none
-/// hides its preview.
+/// hides its preview. Also the tab-order mode's reset.
 /// </summary>
 public partial class WindowDesignerView
 {
@@ -52,5 +52,27 @@ public partial class WindowDesignerView
                 ToolbarSerializer.Deserialize(source.Layout, source.Name),
                 viewModel.DesignerWindowWidth);
         ToolbarPreview.IsVisible = ToolbarPreview.Child is { IsVisible: true };
+    }
+
+    /// <summary>
+    /// Tab-order mode's reset: the controls of the current scope (the selected control's container,
+    /// or the window when nothing is selected) drop their assigned TabIndex, as one undoable step, and
+    /// follow the automatic order again.
+    /// </summary>
+    private void ResetCurrentTabOrderScope(ItemTabViewModel viewModel)
+    {
+        var scope = viewModel.SelectedDesignerControl?.ParentControlName ?? "";
+        var assigned = viewModel.DesignerControls
+            .Where(control => control.TabIndex != 0
+                && string.Equals(control.ParentControlName ?? "", scope, StringComparison.OrdinalIgnoreCase))
+            .Select(control => (Control: control, TabIndex: control.TabIndex))
+            .ToList();
+        if (assigned.Count == 0) return;
+        foreach (var (control, _) in assigned)
+            control.TabIndex = 0;
+        viewModel.PushPropertyUndoAction(
+            () => { foreach (var (control, tabIndex) in assigned) control.TabIndex = tabIndex; },
+            () => { foreach (var (control, _) in assigned) control.TabIndex = 0; });
+        UpdateSelectionVisuals(viewModel);
     }
 }
