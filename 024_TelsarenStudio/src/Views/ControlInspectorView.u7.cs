@@ -62,9 +62,10 @@ public partial class ControlInspectorView
     /// <summary>Type-ahead runs while the typed text differs from the selected entry.</summary>
     internal static bool TryGetVisibleFontPrefix(string? selectedItem, string? text, FontNameOptions options, out string prefix)
     {
-        prefix = text?.Trim() ?? "";
-        return prefix.Length > 0 && !string.Equals(prefix, selectedItem, StringComparison.Ordinal) &&
-            options.Items.Any(item => item.StartsWith(prefix, StringComparison.OrdinalIgnoreCase));
+        var typed = text?.Trim() ?? "";
+        prefix = typed;
+        return typed.Length > 0 && !string.Equals(typed, selectedItem, StringComparison.Ordinal) &&
+            options.Items.Any(item => item.StartsWith(typed, StringComparison.OrdinalIgnoreCase));
     }
 
     /// <summary>
