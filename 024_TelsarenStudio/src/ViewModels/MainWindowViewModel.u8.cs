@@ -6,8 +6,8 @@ using Telsaren.Studio.Services;
 namespace Telsaren.Studio.ViewModels;
 
 /// <summary>
-/// The navigator's image-asset and resource-file commands: each adds, replaces or removes files
-/// of a project (null: the shared ones) as one undoable change.
+/// The navigator's image-asset and resource-file commands, each adding, replacing or removing
+/// files of a project (null: the shared ones) as one undoable change, and its Add Unit Test.
 /// </summary>
 public partial class MainWindowViewModel : ObservableObject
 {
@@ -140,6 +140,25 @@ public partial class MainWindowViewModel : ObservableObject
         var updated = CloneImageAssets(current);
         updated.RemoveAll(a => paths.Contains(a.LogicalPath));
         CommitImageAssets(node.Project, current, updated);
+    }
+
+    /// <summary>
+    /// Adds a test class (Test build scope, derived from TestCase, one empty Test method) to the
+    /// selected project, placed as AddTestHelper places a helper.
+    /// </summary>
+    [RelayCommand]
+    private void AddUnitTest()
+    {
+        if (BlockReadOnlyMutation("add a unit test")) return;
+        var project = SelectedNavigatorNode?.Project ?? ActiveProject;
+        if (project is null) return;
+        var name = GenerateUniqueName("UnitTest", project.Sources);
+        var folder = SelectedNavigatorNode?.BuildScope == SourceBuildScope.Test ? SelectedNavigatorNode.FolderPath : string.Empty;
+        AddTestScopedSource(project, new SourceFile
+        {
+            Name = name, Kind = SourceKind.Class, BuildScope = SourceBuildScope.Test, Folder = folder,
+            Code = $"Class {name} Inherits TestCase\n\n    Public Sub TestExample()\n\n    End Sub\n\nEnd Class", IsDirty = true,
+        });
     }
 
     private IList<ProjectResourceFile>? ResourcesOf(TelsarenProject? project) => project?.ResourceFiles ?? CurrentSolution?.SharedResourceFiles;

@@ -62,7 +62,7 @@ public partial class NavigatorTabView
 		addPluginMenuItem.Click += async (_, _) =>
 		{
 			if (TopLevel.GetTopLevel(this) is MainWindow mainWindow)
-				await mainWindow.PickPluginPackageAsync(vm, project);
+				await mainWindow.PickPluginPackageAsync(vm, project, createPackage: false);
 		};
 		menu.Items.Add(addPluginMenuItem);
 
