@@ -107,4 +107,11 @@ public partial class MainWindow
 
     /// <summary>The focused selectable text of a rendered document (Markdown help, chat responses), or null.</summary>
     private SelectableTextBlock? FindFocusedMarkdownDocumentControl() => FindFocused<SelectableTextBlock>();
+
+    /// <summary>Redraws the open window designers whose controls preview the container <paramref name="source"/>.</summary>
+    internal void RefreshOpenDesignerContainerPreviews(SourceFile source)
+    {
+        foreach (var views in _windowDesignerViews.Values)
+            views.Designer.RefreshContainerPreviews(source);
+    }
 }
