@@ -22,8 +22,19 @@ namespace Telsaren.Studio.Views;
 /// </summary>
 public partial class ControlInspectorView : UserControl, IInspectorSectionExpansion
 {
-    private async void ConfigureMeterBar()
+    private async void ConfigureMeterBar(IReadOnlyList<DesignerControlViewModel> controls, bool thresholds)
     {
+        // The edited list: the thresholds or the segments, stored trimmed.
+        string GetTrimmedItems(DesignerControlViewModel control) =>
+            (thresholds ? control.MeterThresholds : control.MeterSegments).Trim();
+        void ApplyTrimmedItems(DesignerControlViewModel control, string items)
+        {
+            if (thresholds)
+                control.MeterThresholds = items.Trim();
+            else
+                control.MeterSegments = items.Trim();
+        }
+
         var dialog = TopLevel.GetTopLevel(this) as Window;
         if (dialog is null)
             return;
@@ -51,6 +62,7 @@ public partial class ControlInspectorView : UserControl, IInspectorSectionExpans
                 () => { foreach (var item in before) ApplyTrimmedItems(item.Item1, item.Item2); },
                 () => { foreach (var control in controls) ApplyTrimmedItems(control, value); });
         }
+        RebuildInspector();
     }
 
     private TextBox NumericBox(double value, Action<double> setter,
