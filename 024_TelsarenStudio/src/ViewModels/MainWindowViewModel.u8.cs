@@ -1,5 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Telsaren.Runtime.Abstractions;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
 
@@ -7,7 +8,8 @@ namespace Telsaren.Studio.ViewModels;
 
 /// <summary>
 /// The navigator's image-asset and resource-file commands, each adding, replacing or removing
-/// files of a project (null: the shared ones) as one undoable change, and its Add Unit Test.
+/// files of a project (null: the shared ones) as one undoable change, its Add Unit Test and its
+/// plugin removal.
 /// </summary>
 public partial class MainWindowViewModel : ObservableObject
 {
@@ -159,6 +161,40 @@ public partial class MainWindowViewModel : ObservableObject
             Name = name, Kind = SourceKind.Class, BuildScope = SourceBuildScope.Test, Folder = folder,
             Code = $"Class {name} Inherits TestCase\n\n    Public Sub TestExample()\n\n    End Sub\n\nEnd Class", IsDirty = true,
         });
+    }
+
+    /// <summary>
+    /// Removes a plugin from a project (null: the shared code) after the user confirms; a removal
+    /// that would break a project's code is asked about again and then forced.
+    /// </summary>
+    [RelayCommand]
+    private async Task RemovePluginPackageAsync((string PackageId, TelsarenProject? Project) target)
+    {
+        var (id, project) = target;
+        var confirm = RequestPluginVersionSwitchConfirmation;
+        if (BlockReadOnlyMutation("remove a plugin") || confirm is null || !PackageId.TryParse(id, out var packageId, out _)) return;
+        if (!await confirm(new PluginVersionSwitchConfirmation("Remove Plugin",
+                $"Remove {id} from {project?.Name ?? "Shared Code"}? This change is undoable and will be saved with the solution.", "Remove", null)))
+            return;
+        try
+        {
+            try
+            {
+                RemovePluginReference(project, packageId);
+            }
+            catch (PluginCompileConflictException conflict)
+            {
+                if (!await confirm(new PluginVersionSwitchConfirmation("Plugin Still in Use",
+                        $"Project '{conflict.ProjectName}' still uses {id}. Removing it now will introduce compile errors in that project. " +
+                        "You can undo this removal or fix the project code afterwards.\n\nRemove it anyway?", "Remove Anyway", string.Join("\n", conflict.Errors))))
+                    return;
+                RemovePluginReference(project, packageId, true);
+            }
+        }
+        catch (InvalidOperationException exception)
+        {
+            StatusText = exception.Message;
+        }
     }
 
     private IList<ProjectResourceFile>? ResourcesOf(TelsarenProject? project) => project?.ResourceFiles ?? CurrentSolution?.SharedResourceFiles;
