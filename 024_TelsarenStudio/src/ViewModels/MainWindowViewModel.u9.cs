@@ -262,7 +262,7 @@ public partial class MainWindowViewModel
                     string.IsNullOrWhiteSpace(spec.Name) ? spec.Expression : spec.Name,
                     spec.Expression,
                     spec.ExpectedExpression,
-                    spec.IsEnabled), raiseChanged: false);
+                    spec.IsEnabled), markDirty: false);
             NotifyWatchpointStateChanged();
             BreakOnException = breakOnException;
         }
