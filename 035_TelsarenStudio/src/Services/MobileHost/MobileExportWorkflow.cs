@@ -47,7 +47,7 @@ namespace Telsaren.Studio.Services.MobileHost
             => new(MobileNativeExportResult.Failed(code, message), readiness, Array.Empty<CompilationError>());
     }
 
-    internal sealed class MobileExportWorkflow
+    internal sealed partial class MobileExportWorkflow
     {
         private readonly MobileHostReadinessCoordinator host;
         /// <summary>

@@ -8,7 +8,7 @@ namespace Telsaren.Studio.Services.MobilePublishing;
 /// Connect state, stops pending receipts under the publication lock, and
 /// verifies the captured export inputs.
 /// </summary>
-internal sealed class MobilePublicationService
+internal sealed partial class MobilePublicationService
 {
     private IMobileApplePublicationApi _reads;
     private IMobileAppleBuildUploadApi _uploads;
