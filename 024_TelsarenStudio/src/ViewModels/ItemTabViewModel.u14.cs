@@ -1,0 +1,229 @@
+using Telsaren.Compiler;
+using Telsaren.Mobile.Layout;
+using Telsaren.Studio.Models;
+using Telsaren.Studio.Views;
+using Telsaren.StdLib;
+
+namespace Telsaren.Studio.ViewModels;
+
+/// <summary>
+/// The designers' add-event-handler flow on the tab (written by u14 from the desktop, mobile and page
+/// callers): the events a control offers, the handler Subs added for picked events, and what a
+/// double-click on a mobile control does. Handlers are named control name, "_", event name, as the
+/// web page designer and the build's handler binding name them.
+/// </summary>
+public partial class ItemTabViewModel
+{
+    /// <summary>Supplies the events a project control type declares (by type name); set by the window.</summary>
+    public Func<string, List<EventDefinitionItem>>? GetProjectControlEvents { get; set; }
+
+    /// <summary>
+    /// The events of <paramref name="controlType"/> that <paramref name="controlName"/> has no handler
+    /// for yet: the mobile catalogue's on a mobile page, else the built-in control's and those its
+    /// project type declares.
+    /// </summary>
+    internal List<EventDefinitionItem> GetAvailableControlEvents(string controlName, string controlType)
+    {
+        var declared = DeclaredMethodNames();
+        return GetControlEvents(controlType)
+            .Where(item => !declared.Contains(controlName + "_" + item.Name))
+            .ToList();
+    }
+
+    /// <summary>
+    /// Adds one handler Sub (a Function for an event with a result) per event to this item's code,
+    /// as one undoable change; events with a handler already are skipped.
+    /// </summary>
+    internal void AddControlEventHandlers(string controlName, IEnumerable<string> eventNames)
+    {
+        if (string.IsNullOrWhiteSpace(controlName) || ControlTypeOf(controlName) is not { } controlType)
+            return;
+        var before = _sourceFile.Code;
+        var parsed = _parser.Parse(before);
+        if (parsed is null)
+            return;
+        var events = GetControlEvents(controlType);
+        var indent = parsed.Members.FirstOrDefault() is { } first
+            ? first.OpenerText[..(first.OpenerText.Length - first.OpenerText.TrimStart().Length)]
+            : "    ";
+        var added = false;
+        foreach (var eventName in eventNames)
+        {
+            var item = events.FirstOrDefault(e => e.Name.Equals(eventName, StringComparison.OrdinalIgnoreCase));
+            if (item is null)
+                continue;
+            var methodName = controlName + "_" + item.Name;
+            if (parsed.Members.OfType<MethodMemberInfo>().Any(method =>
+                    method.Name.Equals(methodName, StringComparison.OrdinalIgnoreCase)))
+                continue;
+            var isFunction = !string.IsNullOrWhiteSpace(item.ReturnType);
+            var keyword = isFunction ? "Function" : "Sub";
+            parsed.Members.Add(new MethodMemberInfo
+            {
+                Kind = isFunction ? MemberKind.Function : MemberKind.Sub,
+                Name = methodName,
+                ReturnType = item.ReturnType ?? "",
+                OpenerText = $"{indent}{keyword} {methodName}({item.Parameters})" + (isFunction ? " As " + item.ReturnType : ""),
+                CloserText = $"{indent}End {keyword}"
+            });
+            added = true;
+        }
+        if (!added)
+            return;
+        var after = _parser.Reassemble(parsed);
+        ApplyUpdatedSourceCode(after, null);
+        _undoManager.Push(new DesignerChangeUndoAction(
+            () => ApplyUpdatedSourceCode(before, null),
+            () => ApplyUpdatedSourceCode(after, null)));
+    }
+
+    /// <summary>
+    /// A double-click on a mobile control shows its code when it has a handler already, and otherwise
+    /// asks for the event picker.
+    /// </summary>
+    internal DesignerDoubleClickResult HandleMobileControlDoubleClick(Guid controlId)
+    {
+        if (MobileDesigner?.Document is not { } document || !document.Controls.TryGetValue(controlId, out var control))
+            return new DesignerDoubleClickResult(DesignerDoubleClickAction.None);
+        var declared = DeclaredMethodNames();
+        var events = GetControlEvents(control.Type.ToString());
+        if (events.Any(item => declared.Contains(control.Name + "_" + item.Name)))
+        {
+            IsCodeViewActive = true;
+            return new DesignerDoubleClickResult(DesignerDoubleClickAction.None);
+        }
+        var available = events.Where(item => !declared.Contains(control.Name + "_" + item.Name)).ToList();
+        return new DesignerDoubleClickResult(DesignerDoubleClickAction.ShowEventPicker, available);
+    }
+
+    /// <summary>
+    /// A double-click on a window's control shows its code when it has a handler already, and
+    /// otherwise asks for the event picker with the events it offers.
+    /// </summary>
+    internal DesignerDoubleClickResult HandleDesignerControlDoubleClick(DesignerControlViewModel control)
+    {
+        var declared = DeclaredMethodNames();
+        var events = GetControlEvents(control.ControlType);
+        if (events.Any(item => declared.Contains(control.Name + "_" + item.Name)))
+        {
+            IsCodeViewActive = true;
+            return new DesignerDoubleClickResult(DesignerDoubleClickAction.None);
+        }
+        return new DesignerDoubleClickResult(DesignerDoubleClickAction.ShowEventPicker, events);
+    }
+
+    /// <summary>The class this item declares and the name of the class it inherits, as its code reads.</summary>
+    internal (string ClassName, string? BaseType) GetDeclaredClass()
+    {
+        var parsed = _parser.Parse(_sourceFile.Code);
+        return (parsed?.TypeName is { Length: > 0 } name ? name : _sourceFile.Name, parsed?.InheritsClause?.Trim());
+    }
+
+    /// <summary>
+    /// Adds a handler (Event ... End Event) for each of the class's own events picked, as one undoable
+    /// change; an event that has a handler already is skipped.
+    /// </summary>
+    internal void AddClassEventHandlers(IEnumerable<EventDefinitionItem> events)
+    {
+        var before = _sourceFile.Code;
+        var parsed = _parser.Parse(before);
+        if (parsed is null)
+            return;
+        var indent = parsed.Members.FirstOrDefault() is { } first
+            ? first.OpenerText[..(first.OpenerText.Length - first.OpenerText.TrimStart().Length)]
+            : "    ";
+        var added = false;
+        foreach (var item in events)
+        {
+            if (parsed.Members.OfType<MethodMemberInfo>().Any(method => method.Kind == MemberKind.Event &&
+                    method.CloserText.Length > 0 && method.Name.Equals(item.Name, StringComparison.OrdinalIgnoreCase)))
+                continue;
+            parsed.Members.Add(new MethodMemberInfo
+            {
+                Kind = MemberKind.Event,
+                Name = item.Name,
+                ReturnType = item.ReturnType ?? "",
+                OpenerText = $"{indent}Event {item.Name}({item.Parameters})" + (string.IsNullOrWhiteSpace(item.ReturnType) ? "" : " As " + item.ReturnType),
+                CloserText = $"{indent}End Event"
+            });
+            added = true;
+        }
+        if (!added)
+            return;
+        var after = _parser.Reassemble(parsed);
+        ApplyUpdatedSourceCode(after, null);
+        _undoManager.Push(new DesignerChangeUndoAction(
+            () => ApplyUpdatedSourceCode(before, null),
+            () => ApplyUpdatedSourceCode(after, null)));
+        IsCodeViewActive = true;
+    }
+
+    /// <summary>The events of a class's built-in base type, from the catalogue of the item's kind.</summary>
+    internal List<EventDefinitionItem> GetBuiltInClassEvents(string baseType)
+    {
+        var catalog = _sourceFile.Kind switch
+        {
+            SourceKind.MobilePage => StdLibMetadata.MobileCatalog,
+            SourceKind.WebPage or SourceKind.WebContainer => StdLibMetadata.WebCatalog,
+            _ => StdLibMetadata.ApplicationCatalog
+        };
+        return TypeSymbol.FromBuiltInName(baseType) is { } symbol
+            ? catalog.GetAllMembers(symbol)
+                .Where(member => member.Kind == MemberDescriptorKind.Event)
+                .Select(member => CreateEventItem(member, baseType))
+                .ToList()
+            : [];
+    }
+
+    private HashSet<string> DeclaredMethodNames() =>
+        (_parser.Parse(_sourceFile.Code)?.Members.OfType<MethodMemberInfo>() ?? [])
+        .Select(method => method.Name)
+        .ToHashSet(StringComparer.OrdinalIgnoreCase);
+
+    // The type of the named control: a mobile page's layout control, else a window's designer control.
+    private string? ControlTypeOf(string controlName)
+    {
+        if (MobileDesigner?.Document is { } document)
+            return document.Controls.Values.FirstOrDefault(control =>
+                control.Name.Equals(controlName, StringComparison.OrdinalIgnoreCase))?.Type.ToString();
+        return FindDesignerControl(controlName)?.ControlType;
+    }
+
+    private List<EventDefinitionItem> GetControlEvents(string controlType)
+    {
+        if (MobileDesigner is not null)
+            return MobileControlEventPickerItems.Create(controlType);
+        var result = new List<EventDefinitionItem>();
+        var builtIn = DesignerControlViewModel.CanonicaliseBuiltInControlType(controlType) ?? controlType;
+        if (TypeSymbol.FromBuiltInName(builtIn) is { } symbol)
+        {
+            result.AddRange(StdLibMetadata.ApplicationCatalog.GetAllMembers(symbol)
+                .Where(member => member.Kind == MemberDescriptorKind.Event)
+                .Select(member => CreateEventItem(member, builtIn)));
+        }
+        if (GetProjectControlEvents?.Invoke(controlType) is { } projectEvents)
+            result.AddRange(projectEvents);
+        return result
+            .DistinctBy(item => item.Name, StringComparer.OrdinalIgnoreCase)
+            .OrderBy(item => item.Name, StringComparer.OrdinalIgnoreCase)
+            .ToList();
+    }
+
+    private static EventDefinitionItem CreateEventItem(MemberDescriptor member, string declaringType)
+    {
+        var parameters = string.Join(", ", member.Parameters.Select(parameter =>
+            $"{parameter.Name}{(parameter.IsArray ? "()" : "")} As {parameter.DeclaredTypeName ?? parameter.Type.ToString()}"));
+        var returnType = member.Type == TypeSymbol.Void
+            ? null
+            : (member.DeclaredReturnTypeName ?? member.Type.ToString()) + (member.IsArrayReturn ? "()" : "");
+        return new EventDefinitionItem
+        {
+            Name = member.Name,
+            Signature = $"{member.Name}({parameters}){(returnType is null ? "" : " As " + returnType)}",
+            Source = declaringType,
+            Description = member.Description,
+            Parameters = parameters,
+            ReturnType = returnType,
+        };
+    }
+}
