@@ -106,7 +106,7 @@ public partial class ControlInspectorView : UserControl, IInspectorSectionExpans
                 PackedColour.FromAvaloniaColor(
                     _desktopPreviewFluentTheme.GetThemeColour(
                         variant,
-                        ThemeColourRole.ButtonBackgroundRest)),
+                        ThemeColourRole.ControlBackground)),
                 255)
             : PackedColour.FromAvaloniaColor(
                 DesktopRuntimeTheme.GetDefaultButtonBackgroundColour(variant));
@@ -217,7 +217,7 @@ public partial class ControlInspectorView : UserControl, IInspectorSectionExpans
                         ActualThemeVariant == ThemeVariant.Dark
                             ? ThemeVariant.Dark
                             : ThemeVariant.Light,
-                        ThemeColourRole.ButtonForeground)),
+                        ThemeColourRole.LabelText)),
                 255);
     }
 
@@ -357,11 +357,8 @@ public partial class ControlInspectorView : UserControl, IInspectorSectionExpans
             nameof(DesignerControlViewModel.TextColour),
             [control],
             nameof(DesignerControlViewModel.TextColour),
-            resetValue: 0,
-            resetAlpha: 0,
-            resetIsSet: false,
-            hide: default,
-            customLabelColumnWidth: InspectorLabelColumnWidth);
+            pickerToolTipMode: default,
+            labelColumnWidth: InspectorLabelColumnWidth);
     }
 
     private int ResolveTagColourPickerSeed(int value, bool isExplicit, string propertyName)
