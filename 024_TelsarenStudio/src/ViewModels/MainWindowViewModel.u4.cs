@@ -178,6 +178,7 @@ public partial class MainWindowViewModel
     }
 
     /// <summary>Cancels the IDE Script that is running; its run ends through its own completion.</summary>
+    [CommunityToolkit.Mvvm.Input.RelayCommand]
     internal void StopIdeScript()
     {
         if (_ideScriptRunCancellation is not { IsCancellationRequested: false } cancellation)
