@@ -156,6 +156,8 @@ public partial class MainWindowViewModel
         await using var invocation = _ideScriptExecutionService.StartDebugging(script.SourceName, script.Document.Text, script.DisplayName, cancellationToken);
         _ideScriptRunTask = invocation.Completion;
         var session = invocation.Session;
+        // Stopping also releases a script paused at a breakpoint.
+        using var stopRegistration = cancellationToken.Register(session.Stop);
 
         _applicationWatchesBeforeIdeScriptDebug = CreateWatchExpressionSpecs();
         _applicationWatchpointsBeforeIdeScriptDebug = CreateWatchpointSpecs();
