@@ -1,6 +1,6 @@
 namespace Telsaren.Studio.ViewModels;
 
-/// <summary>The built-in controls' natural designer size (written by u10 from its callers).</summary>
+/// <summary>The built-in controls' natural designer size and the mobile navigation refresh (written by u10 from their callers).</summary>
 public partial class ItemTabViewModel
 {
     /// <summary>
@@ -17,4 +17,10 @@ public partial class ItemTabViewModel
             "PdfViewer" => (400, 480),
             _ => (80, 30),
         };
+
+    /// <summary>The project's mobile navigation changed: an open page designer redraws its navigation bars.</summary>
+    internal void RefreshMobileNavigationPresentation() => _mobileDesigner?.RefreshNavigationPresentation();
+
+    /// <summary>The project's navigation settings, which the App compilation reads, changed outside this tab.</summary>
+    internal void RefreshMobileAppSettings() => NotifyCompilationSourceChanged();
 }
