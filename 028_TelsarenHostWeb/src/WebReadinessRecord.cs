@@ -12,7 +12,7 @@ public sealed record WebReadinessRecord(
     private static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web);
 
     /// <summary>
-    /// Unknown modes are reported as "deployment"; the protocol version is fixed at 53.
+    /// Unknown modes are reported as "deployment"; the protocol version is fixed at 43.
     /// </summary>
     public static WebReadinessRecord Create(string nonce, string url, WebHostMode mode) =>
         new(nonce, url, mode switch
@@ -20,7 +20,7 @@ public sealed record WebReadinessRecord(
             WebHostMode.Ide => "ide",
             WebHostMode.RemoteDebug => "remote-debug",
             _ => "deployment"
-        }, 53);
+        }, 43);
 
     /// <summary>
     /// Writes exactly one JSON line and flushes so a reader waiting for it sees it at once.

@@ -8,11 +8,15 @@ public sealed class WebGridHeightLayout
 {
     private readonly (int Start, int End)[] _bands;
     private readonly double _extraPerRow;
+    private readonly IReadOnlyDictionary<int, double> _fittedTracks;
 
     public WebGridHeightLayout(
         IEnumerable<(int Row, int Span, WebHeightMode Mode)> placements,
-        double availableHeight)
+        double availableHeight,
+        IReadOnlyDictionary<int, double>? fittedTracks = null)
     {
+        // FitContent rows grow by their measured overshoot, keyed by the row that grows.
+        _fittedTracks = fittedTracks ?? new Dictionary<int, double>();
         var all = placements.ToArray();
         // RowCount is the first row past every placement; checked makes an overflowing Row + Span
         // throw.
@@ -38,7 +42,7 @@ public sealed class WebGridHeightLayout
         // Each band contributes one share per row it covers, so a band of rows 2 to 4 counts as 2
         // shares.
         var interiorBoundaries = _bands.Sum(b => b.End - b.Start);
-        var baseHeight = RowCount == 0 ? 0d : WebSlotGeometry.HeightForSpan(RowCount);
+        var baseHeight = RowCount == 0 ? 0d : WebSlotGeometry.HeightForSpan(RowCount) + FittedAbove(RowCount);
         // Extra height is never negative; when the content already fills the container, fill rows
         // keep their normal height.
         _extraPerRow = interiorBoundaries == 0
@@ -57,16 +61,21 @@ public sealed class WebGridHeightLayout
     public double Top(int row)
     {
         return row * (double)WebSlotGeometry.RowPitch +
-            _extraPerRow * _bands.Sum(b => Math.Clamp(row - b.Start, 0, b.End - b.Start));
+            _extraPerRow * _bands.Sum(b => Math.Clamp(row - b.Start, 0, b.End - b.Start)) +
+            FittedAbove(row);
     }
+
+    private double FittedAbove(int row) => _fittedTracks.Where(t => t.Key < row).Sum(t => t.Value);
 
     public double RowHeight(int row) =>
         WebSlotGeometry.RowHeight +
-        (_bands.Any(b => row >= b.Start && row < b.End) ? _extraPerRow : 0d);
+        (_bands.Any(b => row >= b.Start && row < b.End) ? _extraPerRow : 0d) +
+        _fittedTracks.GetValueOrDefault(row);
 
     public double Height(int row, int span, WebHeightMode mode)
     {
-        if (mode == WebHeightMode.Fixed)
+        // A fit-content control's own overshoot is added by the caller that measured it.
+        if (mode is WebHeightMode.Fixed or WebHeightMode.FitContent)
             return WebSlotGeometry.HeightForSpan(span);
 
         // Subtracting RowGap keeps the gap below the last spanned row out of the control's height.

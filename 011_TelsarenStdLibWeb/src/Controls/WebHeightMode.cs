@@ -10,5 +10,6 @@ namespace Telsaren.StdLib.Web.Controls;
 public enum WebHeightMode
 {
     Fixed,
-    FillRemaining
+    FillRemaining,
+    FitContent
 }

@@ -229,7 +229,7 @@ public static class WebGridMetrics
         foreach (WebControlModel control in controls)
         {
             WebControlPlacement placement = control.GetPlacement(breakpoint);
-            if (placement.HeightMode != WebHeightMode.FitToContent
+            if (placement.HeightMode != WebHeightMode.FitContent
                 || !control.GetBoolean("Visible")
                 || control.GetString("Text").Length == 0) continue;
             // Measure the same label shape the renderer creates.
@@ -249,7 +249,7 @@ public static class WebGridMetrics
         long borderThickness = group.GetInteger("BorderThickness");
         // For a GroupBox, Slots[0] must exist; ComputeLayout calls this only after finding a slot.
         bool hasText = group.Type == "GroupBox" && group.Slots[0].Controls
-            .Any(control => control.GetPlacement(breakpoint).HeightMode == WebHeightMode.FitToContent);
+            .Any(control => control.GetPlacement(breakpoint).HeightMode == WebHeightMode.FitContent);
         // Border 2 with fit-to-content children gives 14; without such children the border is
         // ignored and the inset is 13.
         return hasText ? 12 + borderThickness : 13;

@@ -427,11 +427,9 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
             // error or clearing the colour.
             if (!hasCurrentValue && string.IsNullOrWhiteSpace(text))
                 return;
-            // Rejects text that is not a hex colour of the allowed width, and also a binding
-            // expression that canonicalises to a ".shadow" resource. Either way the box reverts to
-            // the last committed hex or the placeholder and nothing is written.
-            if (!Telsaren.Studio.Services.PackedColour.TryParseHex(text, out var packedColour, allowAlpha)
-                || (allowAlpha && Path.GetExtension(AppThemeStore.CanonicalizeBindingExpression(text)) == ".shadow"))
+            // Rejects text that is not a hex colour of the allowed width: the box reverts to the
+            // last committed hex or the placeholder and nothing is written.
+            if (!Telsaren.Studio.Services.PackedColour.TryParseHex(text, out var packedColour, allowAlpha))
             {
                 textBox.Text = committed ? CurrentStateHex(currentValue) : ColourPlaceholder(mixed);
                 return;
@@ -445,99 +443,45 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
         {
             if (!e.GetCurrentPoint(swatch).Properties.IsLeftButtonPressed)
                 return;
-            // A ".shadow" binding in the box blocks the picker. Only text that has been committed
-            // is checked, so a mixed or unparsed row still opens it.
-            var token = committed ? textBox.Text?.Trim() : null;
-            if (!string.IsNullOrWhiteSpace(token)
-                    && Path.GetExtension(AppThemeStore.CanonicalizeBindingExpression(token)) == ".shadow")
-                return;
             committed = true;
             var pickerEdit = createPickerEdit?.Invoke();
-            var transaction = pickerEdit?.TransactionId;
-            // With no transaction id from createPickerEdit (or no createPickerEdit at all), the
+            // With no colour edit from createPickerEdit (or no createPickerEdit at all), the
             // picker is not opened. Note that committed was already set true above.
-            if (transaction is null)
+            if (pickerEdit is null)
                 return;
-            var handedOff = false;
-            // Declared before assignment because the browser callbacks created inside the
-            // constructor call need to reach the coordinator itself to finish it.
-            WebResourcePickerCoordinator coordinator = null!;
-            coordinator = new WebResourcePickerCoordinator(
-                pickerEdit!.CancelledToken,
-                initialColour: currentValue,
-                resolveColour: () =>
-                {
-                    // The picker starts from whatever parses in the box at open time, falling back
-                    // to the current value. The context is told to preserve a shadow for that
-                    // colour.
-                    var packed = Telsaren.Studio.Services.PackedColour.TryParse(textBox.Text, out var value)
-                        ? value
-                        : currentValue;
-                    pickerEdit.Context.PreserveShadow(packed);
-                    return packed;
-                },
-                createBrowser: kind =>
-                {
-                    if (kind != WebPickerResourceKind.Colour)
-                        throw new NotSupportedException("The colour editor can open only the colour browser.");
-                    var browser = new WebResourcePickerViewModel(pickerEdit.Context);
-                    browser.SelectionConfirmed += (_, _) =>
-                    {
-                        SetPickerValue(browser.SelectedColour);
-                        // Confirming commits twice on purpose: SetPickerValue may skip its commit
-                        // (mixed row or unchanged colour), so the text is written again before the
-                        // coordinator finishes.
-                        commit(textBox.Text ?? CurrentStateHex(currentValue));
-                        coordinator.Finish(committed: true);
-                    };
-                    browser.SelectionCancelled += (_, _) => coordinator.Finish(committed: false);
-                    return browser;
-                },
-                setActiveView: pickerEdit.SetActiveView,
-                setPreview: pickerEdit.SetPreview,
-                cancelPreview: pickerEdit.CancelPreview,
-                selectTransaction: () => ProjectDocumentService.GetOrCreateProjectScope(
-                        Telsaren.Studio.Core.ProjectPath.GetDirectory(_vm!.Document.Path))?.Context.SelectTransaction(transaction)
-                    ?? ProjectDocumentService.Context.SelectTransaction(transaction),
-                restoreTransaction: () => ProjectDocumentService.GetOrCreateProjectScope(
-                        Telsaren.Studio.Core.ProjectPath.GetDirectory(_vm!.Document.Path))?.Context.RestoreTransaction(transaction)
-                    ?? ProjectDocumentService.Context.RestoreTransaction(transaction),
-                finish: committed =>
-                {
-                    if (committed)
-                    {
-                        hasCurrentValue = true;
-                        textBox.Text = CurrentStateHex(currentValue);
-                        swatch.Background = new SolidColorBrush(
-                            Telsaren.Studio.Services.PackedColour.ToAvaloniaColor(currentValue));
-                        commit(textBox.Text);
-                        refreshDefaultState?.Invoke();
-                    }
-                    // Records whether finishing was a commit. If presentation ends without a
-                    // committed handoff, the check after PresentIfCurrent rolls the edit back.
-                    handedOff = committed;
-                    textBox.Focus();
-                });
-            coordinator.PresentIfCurrent(kind =>
+            e.Handled = true;
+            var changed = false;
+            // The picker starts from whatever parses in the box at open time, falling back to the
+            // current value.
+            var start = Telsaren.Studio.Services.PackedColour.TryParse(textBox.Text, out var value)
+                ? value
+                : currentValue;
+            var colourView = ColourViewFactory.Create(
+                Telsaren.Studio.Services.PackedColour.ToAvaloniaColor(start),
+                allowAlpha,
+                0,
+                0,
+                false,
+                Telsaren.StdLib.Desktop.ColourPaletteToolTipMode.NativeDisplayName);
+            var flyout = new Flyout { Content = colourView, Placement = PlacementMode.Bottom };
+            colourView.ColorChanged += (_, colorArgs) =>
             {
-                if (kind != WebPickerResourceKind.Colour)
-                    return;
-                e.Handled = true;
-                // A failure while activating the picker view rolls the coordinator back, so the
-                // transaction opened for this edit does not stay pending.
-                try
-                {
-                    pickerEdit.SetActiveView(coordinator.ActiveView);
-                }
-                catch
-                {
-                    coordinator.RollbackAfterFailedPresentation();
-                }
-            });
-            // Covers every path where the picker never completed with a commit, including a
-            // non-colour kind, and closes the edit as cancelled.
-            if (!handedOff)
-                coordinator.Finish(committed: false);
+                // Picker changes only preview on the controls; the edit is recorded once, as one
+                // undo step, when the flyout closes.
+                currentValue = Telsaren.Studio.Services.PackedColour.FromAvaloniaColor(colorArgs.NewColor);
+                hasCurrentValue = true;
+                swatch.Background = new SolidColorBrush(colorArgs.NewColor);
+                textBox.Text = CurrentStateHex(currentValue);
+                changed |= pickerEdit.Preview(textBox.Text);
+            };
+            flyout.Closed += (_, _) =>
+            {
+                if (changed)
+                    pickerEdit.Commit();
+                refreshDefaultState?.Invoke();
+                textBox.Focus();
+            };
+            flyout.ShowAt(swatch);
         };
 
         row.Children.Add(swatch);
