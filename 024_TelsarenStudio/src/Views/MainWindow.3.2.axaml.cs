@@ -11,7 +11,6 @@ namespace Telsaren.Studio.Views
     {
         #region UI controls
 
-        private void OnWindowPositionChanged(object sender, global::Avalonia.Controls.PixelPointEventArgs e) => RememberNormalWindowPlacement();
         private void OnFocusChanging(object? sender, global::Avalonia.Input.FocusChangingEventArgs args)
         {
             // Capture only when focus leaves a TextBox for the menu chrome, so the selection range

@@ -158,11 +158,9 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
         };
         vm.RequestConfirmDeleteProjectDialog = async project =>
         {
-            // Removal only detaches the project when the workbench is workspace-only and has no
-            // workspace file path. Otherwise the wording and action are about moving the project
-            // to Trash.
-            bool isWorkspaceOnly = vm.IsWorkspaceOnlyWorkbench &&
-                string.IsNullOrWhiteSpace(vm.CurrentWorkspaceFilePath);
+            // A solution's projects are always moved to Trash: this Studio has no workspace-only
+            // workbench, whose removal would only detach the project.
+            bool isWorkspaceOnly = false;
             var confirmation = new ProjectRemovalConfirmation
             {
                 Title = isWorkspaceOnly
