@@ -120,3 +120,27 @@ public partial class ControlInspectorView
             });
     }
 }
+
+public partial class ControlInspectorView
+{
+    /// <summary>
+    /// The TagField chip colours in force for the inspector: the runtime theme's chip surface and
+    /// chip text brushes (DesktopThemeResources), transparent where the theme sets none.
+    /// </summary>
+    private readonly record struct TagFieldPalette(Color ChipSurface, Color ChipText)
+    {
+        internal static TagFieldPalette Resolve(Control host) => new(
+            Read(host, "TelsarenDesktopTagFieldChipSurfaceBrush"),
+            Read(host, "TelsarenDesktopTagFieldChipTextBrush"));
+
+        private static Color Read(Control host, string key) =>
+            host.TryFindResource(key, host.ActualThemeVariant, out var value)
+                ? value switch
+                {
+                    ISolidColorBrush brush => brush.Color,
+                    Color colour => colour,
+                    _ => Colors.Transparent,
+                }
+                : Colors.Transparent;
+    }
+}
