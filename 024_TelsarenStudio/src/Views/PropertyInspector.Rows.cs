@@ -375,8 +375,5 @@ public partial class ControlInspectorView
             AddMultiStringRow("Thresholds", controls, control => control.MeterThresholds, (control, value) => control.MeterThresholds = value, true);
         else
             AddMultiStringRow("Segments", controls, control => control.MeterSegments, (control, value) => control.MeterSegments = value, true);
-        var edit = new Button { Content = "Edit…", FontSize = 12, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left };
-        edit.Click += (_, _) => ConfigureMeterBar(controls, thresholds);
-        AddEditorRow("", edit);
     }
 }
