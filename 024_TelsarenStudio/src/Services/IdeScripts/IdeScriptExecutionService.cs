@@ -106,6 +106,7 @@ internal sealed class IdeScriptExecutionService(IStudioAutomationService automat
                 StudioScriptingApiVersion.Current,
                 debugBootstrap);
             using var process = StartHost();
+            using var hostLifetime = new HostLifetime(process);
             await process.StandardInput.WriteLineAsync(JsonSerializer.Serialize(bootstrap, AutomationJson.Options));
             await process.StandardInput.FlushAsync();
             var stderr = process.StandardError.ReadToEndAsync();
@@ -194,9 +195,11 @@ internal sealed class IdeScriptExecutionService(IStudioAutomationService automat
                 }
             }
         }
-        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+        catch (OperationCanceledException)
         {
-            return Failure(invocationId, "cancelled", "The IDE Script was stopped.");
+            return cancellationToken.IsCancellationRequested
+                ? Failure(invocationId, "cancelled", "The IDE Script was stopped.")
+                : Failure(invocationId, "host_failed", "The Extension Host did not connect in time.");
         }
         catch (Exception ex) when (ex is IOException or InvalidDataException or JsonException or ExtensionHostProtocolException
                                        or System.ComponentModel.Win32Exception or SocketException or InvalidOperationException)
@@ -239,6 +242,22 @@ internal sealed class IdeScriptExecutionService(IStudioAutomationService automat
         info.UseShellExecute = false;
         info.CreateNoWindow = true;
         return Process.Start(info) ?? throw new InvalidOperationException("The Extension Host could not be started.");
+    }
+
+    /// <summary>Ends the host process when a run is left before the host has ended by itself.</summary>
+    private sealed class HostLifetime(Process process) : IDisposable
+    {
+        public void Dispose()
+        {
+            try
+            {
+                if (!process.HasExited)
+                    process.Kill(entireProcessTree: true);
+            }
+            catch (InvalidOperationException)
+            {
+            }
+        }
     }
 
     /// <summary>The endpoint the host connects back to: a named pipe on Windows, a unix socket elsewhere.</summary>
