@@ -867,15 +867,7 @@ public partial class MethodEditorView : UserControl, IEditorLineNavigator
         // We handle the right click manually and disable default caret behavior.
         _editor.ContextMenu.Opening += (sender, _) =>
         {
-            // When this view is the current content commit provider, opening the menu prepares the
-            // autocommit and the completion window is left alone.
-            if (ReferenceEquals(_codeEditor?.CurrentContentCommitProvider, this))
-            {
-                PrepareContextMenuAutocommit();
-                return;
-            }
-
-            // Otherwise an open completion list is closed so it does not stay over the menu.
+            // An open completion list is closed so it does not stay over the menu.
             if (_completionWindow is { } completionWindow)
             {
                 _completionWindow = null;
