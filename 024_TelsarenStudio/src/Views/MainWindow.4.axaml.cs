@@ -79,20 +79,11 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
 
         // ── Shared actions — used by BOTH layouts ──
 
-        async Task OnNewSolution()
+        Task OnNewSolution()
         {
-            // New solutions always ask for a path and start with no project type.
-            var dialog = new AddProjectDialog(vm.CreateBlankWorkspaceProjectRequest(
-                alwaysRequirePath: true,
-                ProjectType.None));
-            await dialog.ShowDialog(this);
-            if (!dialog.Confirmed) return;
-
-            var result = await vm.CreateNewWorkspaceProjectAndShowSuccessfullyAsync(
-                dialog.ProjectName, ProjectType.None);
-            // A failure with a blank SecondaryError shows nothing here.
-            if (!result.Success && !string.IsNullOrWhiteSpace(result.SecondaryError))
-                await App.ShowOpenErrorAsync(result.SecondaryError, this);
+            // A new solution starts from the solution chooser, in a new window.
+            vm.NewSolutionCommand.Execute(null);
+            return Task.CompletedTask;
         }
 
         // These terminal events use +=, so each pass that gets past the guard adds another
@@ -167,11 +158,9 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
         };
         vm.RequestConfirmDeleteProjectDialog = async project =>
         {
-            // Removal only detaches the project when the workbench is workspace-only and has no
-            // workspace file path. Otherwise the wording and action are about moving the project
-            // to Trash.
-            bool isWorkspaceOnly = vm.IsWorkspaceOnlyWorkbench &&
-                string.IsNullOrWhiteSpace(vm.CurrentWorkspaceFilePath);
+            // A solution's projects are always moved to Trash: this Studio has no workspace-only
+            // workbench, whose removal would only detach the project.
+            bool isWorkspaceOnly = false;
             var confirmation = new ProjectRemovalConfirmation
             {
                 Title = isWorkspaceOnly
@@ -453,7 +442,7 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
             };
 
         if (showInExplorerMenu  != null) showInExplorerMenu.Click  += (_, _) => ShowOpenSolutionInFinder();
-        if (projectOptionsMenuItem != null) projectOptionsMenuItem.Click += (_, _) => vm.RequestProjectOptions();
+        if (projectOptionsMenuItem != null) projectOptionsMenuItem.Click += async (_, _) => await ShowProjectOptionsAsync(vm);
 
         if (findPanelMenuItem   != null)
             findPanelMenuItem.Click += (_, _) =>
