@@ -63,18 +63,18 @@ public sealed partial class MobilePageDesignerViewModel : ObservableObject
         {
             var arrangement = slot == MobileLayoutGroupSlot.Primary
                 ? proposed.PrimaryControlIds : proposed.SecondaryControlIds;
-            CopyGroupContents(proposed, arrangement, source => CopyLeaf(proposed, source, handlerCopies, c => MobileDesignerHandlerCopy.Extract(_page.Code, c)));
+            created.AddRange(CopyGroupContents(proposed, arrangement, source => CopyLeaf(proposed, source, handlerCopies, c => MobileDesignerHandlerCopy.Extract(_page.Code, c))));
         }
         if (proposed.FooterRowId is Guid footer && selected.Contains(footer))
             proposed.PrimaryControlIds.Add(CopyRow(proposed, footer, handlerCopies, created));
         // The rows are listed before copying, so rows added by the copy are not themselves
         // visited.
         foreach (var row in RowsInDocumentOrder(proposed).Where(r => selected.Contains(r.Id)).ToList())
-            CopyGroupContents(proposed, row.ChildIds, source => CopyLeaf(proposed, source, handlerCopies, c => MobileDesignerHandlerCopy.Extract(_page.Code, c)));
+            created.AddRange(CopyGroupContents(proposed, row.ChildIds, source => CopyLeaf(proposed, source, handlerCopies, c => MobileDesignerHandlerCopy.Extract(_page.Code, c))));
         foreach (var column in ColumnsInDocumentOrder(proposed).Where(c => selected.Contains(c.Id)).ToList())
-            CopyGroupContents(proposed, column.ChildIds, source => CopyLeaf(proposed, source, handlerCopies, c => MobileDesignerHandlerCopy.Extract(_page.Code, c)));
+            created.AddRange(CopyGroupContents(proposed, column.ChildIds, source => CopyLeaf(proposed, source, handlerCopies, c => MobileDesignerHandlerCopy.Extract(_page.Code, c))));
         foreach (var expander in ExpandersInDocumentOrder(proposed).Where(e => selected.Contains(e.Id)).ToList())
-            CopyGroupContents(proposed, expander.ExpanderChildIds, source => CopyLeaf(proposed, source, handlerCopies, c => MobileDesignerHandlerCopy.Extract(_page.Code, c)));
+            created.AddRange(CopyGroupContents(proposed, expander.ExpanderChildIds, source => CopyLeaf(proposed, source, handlerCopies, c => MobileDesignerHandlerCopy.Extract(_page.Code, c))));
         // Components are read from the original document, so copies made earlier in this pass are
         // never visited.
         foreach (var component in _document.NonVisualComponents.Where(c => selected.Contains(c.Id)))
@@ -90,6 +90,64 @@ public sealed partial class MobilePageDesignerViewModel : ObservableObject
         if (created.Count == 0 || !CommitDocument(proposed, proposedPageCode)) return false;
         SelectControls(created);
         return true;
+    }
+
+    /// <summary>Copies each selected item of one list (a group, or a row's, column's or
+    /// expander's children) with fresh ids, placing each copy right after its source; returns the
+    /// copies' ids.</summary>
+    private List<Guid> CopyGroupContents(MobileLayoutDocument proposed, List<Guid> ids, Func<MobileLayoutControl, Guid> copyLeaf)
+    {
+        var copies = new List<Guid>();
+        foreach (var id in ids.Where(Session.SelectedControlIds.Contains).ToList())
+        {
+            if (CopyItem(proposed, id, copyLeaf) is not Guid copy) continue;
+            ids.Insert(ids.IndexOf(id) + 1, copy);
+            copies.Add(copy);
+        }
+        return copies;
+    }
+
+    /// <summary>Copies a row (the footer row) with its contents under fresh ids.</summary>
+    private Guid CopyRow(MobileLayoutDocument proposed, Guid rowId,
+        List<(string SourceFieldName, string NewFieldName, string ControlType, string HandlerCode)> handlerCopies, List<Guid> created)
+    {
+        var copy = CopyItem(proposed, rowId, source => CopyLeaf(proposed, source, handlerCopies,
+            c => MobileDesignerHandlerCopy.Extract(_page.Code, c)))!.Value;
+        created.Add(copy);
+        return copy;
+    }
+
+    // A row, column or expander is copied whole, its children included; a leaf through copyLeaf.
+    private Guid? CopyItem(MobileLayoutDocument proposed, Guid id, Func<MobileLayoutControl, Guid> copyLeaf)
+    {
+        if (proposed.Rows.TryGetValue(id, out var row))
+        {
+            var rowCopy = new MobileLayoutRow { Id = Guid.NewGuid(), Name = GenerateUniqueName(proposed, "Row"), Sizing = row.Sizing, IsDesignerLocked = row.IsDesignerLocked };
+            proposed.Rows.Add(rowCopy.Id, rowCopy);
+            foreach (var child in row.ChildIds.ToList())
+                if (CopyItem(proposed, child, copyLeaf) is Guid childCopy) rowCopy.ChildIds.Add(childCopy);
+            return rowCopy.Id;
+        }
+        if (proposed.Columns.TryGetValue(id, out var column))
+        {
+            var columnCopy = new MobileLayoutColumn
+            {
+                Id = Guid.NewGuid(),
+                Name = GenerateUniqueName(proposed, column.IsSection ? nameof(MobileLayoutControlType.Section) : "Column"),
+                Sizing = column.Sizing,
+                IsDesignerLocked = column.IsDesignerLocked,
+                Section = column.Section,
+            };
+            proposed.Columns.Add(columnCopy.Id, columnCopy);
+            foreach (var child in column.ChildIds.ToList())
+                if (CopyItem(proposed, child, copyLeaf) is Guid childCopy) columnCopy.ChildIds.Add(childCopy);
+            return columnCopy.Id;
+        }
+        if (!proposed.Controls.TryGetValue(id, out var control)) return null;
+        var copy = copyLeaf(control);
+        foreach (var child in control.ExpanderChildIds.ToList())
+            if (CopyItem(proposed, child, copyLeaf) is Guid childCopy) proposed.Controls[copy].ExpanderChildIds.Add(childCopy);
+        return copy;
     }
 
     /// <summary>Where pasted controls go: the current insertion point.</summary>

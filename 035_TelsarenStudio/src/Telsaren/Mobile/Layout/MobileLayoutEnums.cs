@@ -104,11 +104,11 @@ public enum MobileKeyboardClassification
 public enum MobileLayoutArrangement
 {
     Compact,
-    TwoColumn,
     SideBySide,
-    Split,
     Form,
-    Column
+    Column,
+    TwoColumn = SideBySide,
+    Split = SideBySide
 }
 
 public enum MobileNavigationBarPlacement

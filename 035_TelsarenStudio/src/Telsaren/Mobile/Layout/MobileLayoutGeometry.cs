@@ -41,6 +41,9 @@ public sealed record MobileLayoutEnvironment(
 /// <summary>The content area of an arrangement: the viewport less the safe insets, and less the page padding.</summary>
 public sealed record MobileContentGeometry(MobileLayoutRect Safe, MobileLayoutRect Padded)
 {
+    /// <summary>The keyboard's occlusions inside the safe area.</summary>
+    public IReadOnlyList<MobileLayoutRect> LocalKeyboard { get; init; } = [];
+
     /// <summary>The part of <paramref name="rect"/> inside <paramref name="bounds"/>; empty when they do not meet.</summary>
     public static MobileLayoutRect Clip(MobileLayoutRect rect, MobileLayoutRect bounds)
     {

@@ -299,3 +299,29 @@ public sealed class MobilePageForm(Control content)
         return new MobileLayoutRect(origin.X, origin.Y, content.Bounds.Width, content.Bounds.Height);
     }
 }
+
+/// <summary>The navigation as a vertical bar beside the page (a side tab bar): one entry per stack,
+/// the selected one emphasised, its top page's title beneath when it has a navigation bar.</summary>
+public sealed class MobilePreviewVerticalBar : Border
+{
+    public void Present(MobileNavigationSnapshot snapshot, bool isDualScreen, bool isLandscape)
+    {
+        var entries = new StackPanel { Spacing = isLandscape ? 4 : 8, Margin = new Thickness(4, isDualScreen ? 24 : 8) };
+        for (var index = 0; index < snapshot.Stacks.Count; index++)
+        {
+            var stack = snapshot.Stacks[index];
+            var selected = index == snapshot.SelectedIndex;
+            entries.Children.Add(new TextBlock
+            {
+                Text = stack.Header,
+                TextWrapping = TextWrapping.Wrap,
+                HorizontalAlignment = HorizontalAlignment.Center,
+                FontWeight = selected ? FontWeight.SemiBold : FontWeight.Normal,
+                Opacity = selected ? 1 : 0.6,
+            });
+            if (selected && snapshot.ShowsNavigationBar && stack.Pages.LastOrDefault() is { Title.Length: > 0 } page)
+                entries.Children.Add(new TextBlock { Text = page.Title, TextWrapping = TextWrapping.Wrap, FontSize = 11 });
+        }
+        Child = entries;
+    }
+}
