@@ -422,7 +422,7 @@ sealed class MobileAppReviewWindow : Window
         _initialDraft = _draft.DeepClone();
         Title = "Apple App Store Review"; Width = 820; Height = 680; MinWidth = 680; MinHeight = 520;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        DataContext = new StudioTheme(vm);
+        DataContext = vm;
 
         _context = Text(""); _status = Text("Loading Apple's current state…", "MobileReviewStatus");
         _build = new ComboBox { Name = "MobileReviewBuild", HorizontalAlignment = HorizontalAlignment.Stretch, PlaceholderText = _isMacOS ? "Selected build" : "Available on a configured Mac" };
