@@ -1,6 +1,7 @@
 using Telsaren.Compiler;
 using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Models;
+using Telsaren.Studio.Services;
 using Telsaren.Studio.Views;
 using Telsaren.StdLib;
 
@@ -174,6 +175,70 @@ public partial class ItemTabViewModel
                 .ToList()
             : [];
     }
+
+    /// <summary>
+    /// The completion context, line and identifier at <paramref name="line"/>/<paramref name="column"/>
+    /// (1-based) of the document open in the editor, built as the method editor builds it for its
+    /// own caret; false when no document is open.
+    /// </summary>
+    internal bool TryGetAiCursorContext(int line, int column, CompletionTrigger trigger, out AiCursorContext context, string sourceKey)
+    {
+        context = default;
+        if (ActiveDocument is not { } document || document.LineCount == 0)
+            return false;
+        var documentLine = document.GetLineByNumber(Math.Clamp(line, 1, document.LineCount));
+        var offset = documentLine.Offset + Math.Clamp(column - 1, 0, documentLine.Length);
+        var fullLine = document.GetText(documentLine.Offset, documentLine.Length);
+        var upToCursor = fullLine[..(offset - documentLine.Offset)];
+
+        var prefix = "";
+        if (trigger is CompletionTrigger.StatementLevel or CompletionTrigger.TypePosition)
+        {
+            var start = upToCursor.Length;
+            while (start > 0 && (char.IsLetterOrDigit(upToCursor[start - 1]) || upToCursor[start - 1] == '_'))
+                start--;
+            prefix = upToCursor[start..];
+        }
+        else if (trigger is CompletionTrigger.Dot && upToCursor.LastIndexOf('.') is var dot and >= 0)
+        {
+            prefix = upToCursor[(dot + 1)..];
+        }
+
+        // The word under the caret: step back onto the identifier the caret ends, then take it whole.
+        var wordStart = offset - documentLine.Offset;
+        if (wordStart == fullLine.Length || wordStart > 0 && !IsIdentifierCharacter(fullLine[wordStart]) && IsIdentifierCharacter(fullLine[wordStart - 1]))
+            wordStart = Math.Max(0, wordStart - 1);
+        while (wordStart > 0 && IsIdentifierCharacter(fullLine[wordStart - 1]))
+            wordStart--;
+        var wordEnd = wordStart;
+        while (wordEnd < fullLine.Length && IsIdentifierCharacter(fullLine[wordEnd]))
+            wordEnd++;
+
+        var parts = ParsedSource?.InheritsClause?.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        context = new AiCursorContext(
+            new CompletionContext
+            {
+                MethodBodyText = document.Text,
+                CursorOffset = offset,
+                ContainingTypeName = sourceKey,
+                CurrentMethodName = CurrentMemberInfo?.Name,
+                IsCurrentMethodShared = CurrentMemberInfo?.IsShared ?? false,
+                SuperclassName = parts is { Length: >= 2 } ? parts[^1] : null,
+                MethodParameters = BuildActiveMethodParametersForCompletion(),
+                Trigger = trigger,
+                LineTextUpToCursor = upToCursor,
+                Prefix = prefix,
+                SourceFileName = sourceKey,
+                SourceLine = GetSourceLine(documentLine.LineNumber),
+                SourceColumn = offset - documentLine.Offset + 1
+            },
+            fullLine,
+            fullLine[wordStart..wordEnd],
+            wordStart);
+        return true;
+    }
+
+    private static bool IsIdentifierCharacter(char character) => char.IsLetterOrDigit(character) || character == '_';
 
     private HashSet<string> DeclaredMethodNames() =>
         (_parser.Parse(_sourceFile.Code)?.Members.OfType<MethodMemberInfo>() ?? [])

@@ -325,3 +325,13 @@ public sealed class MobilePreviewVerticalBar : Border
         Child = entries;
     }
 }
+
+/// <summary>
+/// The native mobile renderer's version facts. The run build cache mixes the validator version into
+/// its identity so a cache built for another renderer validator is never reused; the stand-in
+/// renderer has one validator, version 1.
+/// </summary>
+public static class SPNativeMobileRenderer
+{
+    public const int ValidatorVersion = 1;
+}
