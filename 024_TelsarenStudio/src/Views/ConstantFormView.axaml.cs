@@ -18,7 +18,6 @@ public partial class ConstantFormView : UserControl
     public ConstantFormView()
     {
         this.InitializeComponent();
-        MemberMetadataNamingSession.Attach(this);
 
         var nameField = this.FindControl<TextBox>("ConstantNameField");
         if (nameField != null)

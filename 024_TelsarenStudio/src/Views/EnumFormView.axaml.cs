@@ -44,7 +44,6 @@ public partial class EnumFormView : UserControl
     public EnumFormView()
     {
         InitializeComponent();
-        MemberMetadataNamingSession.Attach(this);
         _enumNameField = this.FindControl<TextBox>("EnumNameField");
         if (_enumNameField != null)
         {
