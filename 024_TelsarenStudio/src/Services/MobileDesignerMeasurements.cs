@@ -198,7 +198,7 @@ internal sealed class MobileDesignerMeasurements
     /// height at the top of the safe insets. Returns the adjusted environment.
     /// </summary>
     public MobileLayoutEnvironment PrepareNavigation(
-        MobileLayoutDocument document, MobileNavigationNode root,
+        MobileLayoutDocument document, MobileNavigationNode? root,
         MobileLayoutEnvironment environment, MobileNavigationBarPlacement placement)
     {
         if (placement == MobileNavigationBarPlacement.Docked)

@@ -25,6 +25,9 @@ public sealed partial class MobilePageDesignerViewModel
         var scenario = Session.EditingScenario;
         var environment = scenario.ToEnvironment();
         Measurements.Prepare(document, environment, scenario.IsDarkMode, EffectiveImageAssets, _page.Code);
+        // The navigation chrome (a docked bar, or the header title's bar) takes its room from the top.
+        environment = Measurements.PrepareNavigation(document, _project?.Metadata.MobileNavigation?.Root,
+            environment, scenario.NavigationBarPlacement);
         var intrinsic = Measurements.Intrinsic();
 
         var insets = environment.SafeInsets;
