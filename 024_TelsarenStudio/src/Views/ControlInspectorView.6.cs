@@ -243,7 +243,7 @@ public partial class ControlInspectorView : UserControl, IInspectorSectionExpans
                 propertyName,
                 out int _) ?? false);
 
-        // An unset chart background reads as the theme's chart colour.
+        // An unset chart background reads as the theme's surface, the window background it sits on.
         if (!hasInheritedValue
             && value == 0
             && propertyName == nameof(DesignerControlViewModel.BackgroundColour)
@@ -252,7 +252,7 @@ public partial class ControlInspectorView : UserControl, IInspectorSectionExpans
             return PackedColour.WithAlpha(
                 PackedColour.FromAvaloniaColor(_desktopPreviewFluentTheme.GetThemeColour(
                     ActualThemeVariant == ThemeVariant.Dark ? ThemeVariant.Dark : ThemeVariant.Light,
-                    ThemeColourRole.Chart)),
+                    ThemeColourRole.WindowBackground)),
                 255);
         }
 
