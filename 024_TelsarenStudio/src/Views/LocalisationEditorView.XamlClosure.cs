@@ -156,7 +156,7 @@ public partial class LocalisationEditorView
 
             var values = new ItemsControl();
             values.Bind(ItemsControl.ItemsSourceProperty, new Binding("Values"));
-            values.ItemsPanel = new FuncTemplate<Panel>(() => (Panel)Build_10(serviceProvider));
+            values.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)Build_10(serviceProvider));
             values.ItemTemplate = new FuncDataTemplate<LocalisationValueCellViewModel>((_, _) => (Control)Build_11(serviceProvider));
             row.Children.Add(values);
 

@@ -17,7 +17,8 @@ public partial class LocalisationEditorView : UserControl
 {
     public LocalisationEditorView()
     {
-        InitializeComponent();
+        // The layout is built in code (LocalisationEditorView.cs); its builders take no services.
+        PopulateLayout(null!, this);
         // Tunnel routing lets this view see Enter before the focused text box handles it.
         AddHandler(InputElement.KeyDownEvent, OnTranslationKeyDown, RoutingStrategies.Tunnel);
     }

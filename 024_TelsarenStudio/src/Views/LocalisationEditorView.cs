@@ -46,7 +46,7 @@ public partial class LocalisationEditorView : UserControl
         var platformPicker = new ComboBox { Name = "PlatformPicker" };
         toolbar.Children.Add(platformPicker);
         nameScope.Register("PlatformPicker", platformPicker);
-        platformPicker.Bind(ItemsControl.ItemsSourceProperty, new Binding("Platforms"));
+        platformPicker.Bind(ItemsControl.ItemsSourceProperty, new Binding("PlatformOptions"));
         platformPicker.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedPlatform"));
         platformPicker.MinWidth = 130;
         AutomationProperties.SetName(platformPicker, "Translation platform");
@@ -62,8 +62,8 @@ public partial class LocalisationEditorView : UserControl
         var transferLocalePicker = new ComboBox { Name = "TransferLocalePicker" };
         toolbar.Children.Add(transferLocalePicker);
         nameScope.Register("TransferLocalePicker", transferLocalePicker);
-        transferLocalePicker.Bind(ItemsControl.ItemsSourceProperty, new Binding("Locales"));
-        transferLocalePicker.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedTransferLocale"));
+        transferLocalePicker.Bind(ItemsControl.ItemsSourceProperty, new Binding("LocalisationLocales"));
+        transferLocalePicker.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedLocalisationLocale"));
         transferLocalePicker.MinWidth = 125;
         AutomationProperties.SetName(transferLocalePicker, "JSON locale");
         transferLocalePicker.ItemTemplate = CreateTemplate<LocalisationLocaleViewModel>(XamlClosure_23.Build_6, serviceProvider);
@@ -71,14 +71,14 @@ public partial class LocalisationEditorView : UserControl
         var importButton = new Button { Name = "ImportLocalisationJsonButton", Content = "Import JSON…" };
         toolbar.Children.Add(importButton);
         nameScope.Register("ImportLocalisationJsonButton", importButton);
-        importButton.Bind(ToolTip.TipProperty, new Binding("JsonTransferHint"));
+        importButton.Bind(ToolTip.TipProperty, new Binding("TransferScope"));
         importButton.Bind(InputElement.IsEnabledProperty, new Binding("CanEdit"));
         importButton.Click += view.OnImport;
 
         var exportButton = new Button { Name = "ExportLocalisationJsonButton", Content = "Export JSON…" };
         toolbar.Children.Add(exportButton);
         nameScope.Register("ExportLocalisationJsonButton", exportButton);
-        exportButton.Bind(ToolTip.TipProperty, new Binding("JsonTransferHint"));
+        exportButton.Bind(ToolTip.TipProperty, new Binding("TransferScope"));
         // Export has no CanEdit binding, so it stays clickable when editing is off, unlike Import.
         exportButton.Click += view.OnExport;
 
@@ -93,7 +93,7 @@ public partial class LocalisationEditorView : UserControl
 
         var transferHintText = new TextBlock { FontSize = 12, VerticalAlignment = VerticalAlignment.Center };
         statusGrid.Children.Add(transferHintText);
-        transferHintText.Bind(TextBlock.TextProperty, new Binding("JsonTransferHint"));
+        transferHintText.Bind(TextBlock.TextProperty, new Binding("TransferScope"));
         // A resource observable rather than a one-time lookup, so the colour follows later changes
         // to SecondaryText.
         transferHintText.Bind(TextBlock.ForegroundProperty, transferHintText.GetResourceObservable("SecondaryText"));
@@ -108,15 +108,15 @@ public partial class LocalisationEditorView : UserControl
         // width.
         Grid.SetColumn(statusText, 1);
         statusGrid.Children.Add(statusText);
-        statusText.Bind(TextBlock.TextProperty, new Binding("StatusMessage"));
+        statusText.Bind(TextBlock.TextProperty, new Binding("LocalisationValidationMessage"));
         statusText.Bind(TextBlock.ForegroundProperty, statusText.GetResourceObservable("SecondaryText"));
 
         // Tabs
         var tabs = new TabControl();
         Grid.SetRow(tabs, 2);
         rootGrid.Children.Add(tabs);
-        // An explicit TwoWay binding writes the user's tab choice back to SelectedTabIndex.
-        tabs.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("SelectedTabIndex") { Mode = BindingMode.TwoWay });
+        // An explicit TwoWay binding writes the user's tab choice back to SelectedPage.
+        tabs.Bind(SelectingItemsControl.SelectedIndexProperty, new Binding("SelectedPage") { Mode = BindingMode.TwoWay });
 
         // Translations tab
         var translationsTab = new TabItem { Header = "Translations" };
@@ -149,16 +149,16 @@ public partial class LocalisationEditorView : UserControl
 
         var localeHeaders = new ItemsControl();
         headerRow.Children.Add(localeHeaders);
-        // The same Locales collection feeds the JSON locale picker, these headers, the built-in
+        // The same LocalisationLocales collection feeds the JSON locale picker, these headers, the built-in
         // text picker and the locale list, so a change to it shows in all four.
-        localeHeaders.Bind(ItemsControl.ItemsSourceProperty, new Binding("Locales"));
+        localeHeaders.Bind(ItemsControl.ItemsSourceProperty, new Binding("LocalisationLocales"));
         // The FuncTemplate creates a new panel for each ItemsControl that uses it.
         localeHeaders.ItemsPanel = new FuncTemplate<Panel>(() => (Panel)XamlClosure_23.Build_7(serviceProvider));
         localeHeaders.ItemTemplate = CreateTemplate<LocalisationLocaleViewModel>(XamlClosure_23.Build_8, serviceProvider);
 
         var keyRows = new ItemsControl();
         translationTable.Children.Add(keyRows);
-        keyRows.Bind(ItemsControl.ItemsSourceProperty, new Binding("KeyRows"));
+        keyRows.Bind(ItemsControl.ItemsSourceProperty, new Binding("LocalisationRows"));
         keyRows.ItemTemplate = CreateTemplate<LocalisationKeyRowViewModel>(XamlClosure_23.Build_9, serviceProvider);
 
         // Built-in text tab
@@ -181,7 +181,7 @@ public partial class LocalisationEditorView : UserControl
         var builtInTextLocalePicker = new ComboBox { Name = "BuiltInTextLocalePicker" };
         builtInTextPanel.Children.Add(builtInTextLocalePicker);
         nameScope.Register("BuiltInTextLocalePicker", builtInTextLocalePicker);
-        builtInTextLocalePicker.Bind(ItemsControl.ItemsSourceProperty, new Binding("Locales"));
+        builtInTextLocalePicker.Bind(ItemsControl.ItemsSourceProperty, new Binding("LocalisationLocales"));
         builtInTextLocalePicker.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedBuiltInTextLocale"));
         builtInTextLocalePicker.MinWidth = 160;
         AutomationProperties.SetName(builtInTextLocalePicker, "Built-in text locale");
@@ -206,15 +206,15 @@ public partial class LocalisationEditorView : UserControl
         var playButton = new Button { Name = "BuiltInTextPreviewPlayButton" };
         previewGrid.Children.Add(playButton);
         nameScope.Register("BuiltInTextPreviewPlayButton", playButton);
-        // Nested path, resolved through the Preview property of the data context.
-        playButton.Bind(ContentControl.ContentProperty, new Binding("Preview.PlayLabel"));
+        // Nested path, resolved through the BuiltInTextPreview property of the data context.
+        playButton.Bind(ContentControl.ContentProperty, new Binding("BuiltInTextPreview.PlayButtonCaption"));
         playButton.Click += view.OnPreviewPlay;
 
         var stopButton = new Button { Name = "BuiltInTextPreviewStopButton" };
         previewGrid.Children.Add(stopButton);
         nameScope.Register("BuiltInTextPreviewStopButton", stopButton);
         Grid.SetColumn(stopButton, 1);
-        stopButton.Bind(ContentControl.ContentProperty, new Binding("Preview.StopLabel"));
+        stopButton.Bind(ContentControl.ContentProperty, new Binding("BuiltInTextPreview.StopText"));
         stopButton.Click += view.OnPreviewStop;
 
         var positionSlider = new Slider { Name = "BuiltInTextPreviewPosition" };
@@ -225,14 +225,14 @@ public partial class LocalisationEditorView : UserControl
         positionSlider.Minimum = 0;
         positionSlider.Maximum = 1;
         // The accessible name comes from the view model, so the screen-reader label follows
-        // Preview.PositionLabel.
-        positionSlider.Bind(AutomationProperties.NameProperty, new Binding("Preview.PositionLabel"));
+        // BuiltInTextPreview.PlaybackPositionName.
+        positionSlider.Bind(AutomationProperties.NameProperty, new Binding("BuiltInTextPreview.PlaybackPositionName"));
 
         var muteButton = new Button { Name = "BuiltInTextPreviewMuteButton" };
         previewGrid.Children.Add(muteButton);
         nameScope.Register("BuiltInTextPreviewMuteButton", muteButton);
         Grid.SetColumn(muteButton, 3);
-        muteButton.Bind(ContentControl.ContentProperty, new Binding("Preview.MuteLabel"));
+        muteButton.Bind(ContentControl.ContentProperty, new Binding("BuiltInTextPreview.MuteButtonCaption"));
         muteButton.Click += view.OnPreviewMute;
 
         var volumeSlider = new Slider { Name = "BuiltInTextPreviewVolume" };
@@ -244,7 +244,7 @@ public partial class LocalisationEditorView : UserControl
         // Volume starts at 1, the top of the range.
         volumeSlider.Value = 1;
         volumeSlider.Width = 60;
-        volumeSlider.Bind(AutomationProperties.NameProperty, new Binding("Preview.VolumeLabel"));
+        volumeSlider.Bind(AutomationProperties.NameProperty, new Binding("BuiltInTextPreview.PlaybackVolumeName"));
 
         // Locales tab
         var localesTab = new TabItem { Header = "Locales" };
@@ -260,7 +260,7 @@ public partial class LocalisationEditorView : UserControl
 
         var translationLocales = new ItemsControl();
         localesPanel.Children.Add(translationLocales);
-        translationLocales.Bind(ItemsControl.ItemsSourceProperty, new Binding("Locales"));
+        translationLocales.Bind(ItemsControl.ItemsSourceProperty, new Binding("LocalisationLocales"));
         translationLocales.ItemTemplate = CreateTemplate<LocalisationLocaleViewModel>(XamlClosure_23.Build_14, serviceProvider);
 
         var addLocaleButton = new Button { Name = "AddLocalisationLocaleButton", Content = "Add Translation Locale" };
