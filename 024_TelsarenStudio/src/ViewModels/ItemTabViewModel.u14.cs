@@ -240,6 +240,38 @@ public partial class ItemTabViewModel
 
     private static bool IsIdentifierCharacter(char character) => char.IsLetterOrDigit(character) || character == '_';
 
+    /// <summary>
+    /// Adds a new Sub (<see cref="MemberKind.Sub"/>) or event definition (<see cref="MemberKind.Event"/>)
+    /// under the first free name (Method1, Event1, …) as one undoable code change.
+    /// </summary>
+    internal void AddNewMember(MemberKind kind)
+    {
+        var before = _sourceFile.Code;
+        var parsed = _parser.Parse(before);
+        if (parsed is null || kind is not (MemberKind.Sub or MemberKind.Event))
+            return;
+        var stem = kind == MemberKind.Sub ? "Method" : "Event";
+        var taken = parsed.Members.Select(member => member.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var number = 1;
+        while (taken.Contains(stem + number))
+            number++;
+        var indent = parsed.Members.FirstOrDefault() is { } first
+            ? first.OpenerText[..(first.OpenerText.Length - first.OpenerText.TrimStart().Length)]
+            : "    ";
+        parsed.Members.Add(new MethodMemberInfo
+        {
+            Kind = kind,
+            Name = stem + number,
+            OpenerText = $"{indent}{(kind == MemberKind.Sub ? "Sub" : "Event")} {stem}{number}()",
+            CloserText = kind == MemberKind.Sub ? $"{indent}End Sub" : ""
+        });
+        var after = _parser.Reassemble(parsed);
+        ApplyUpdatedSourceCode(after, null);
+        _undoManager.Push(new DesignerChangeUndoAction(
+            () => ApplyUpdatedSourceCode(before, null),
+            () => ApplyUpdatedSourceCode(after, null)));
+    }
+
     private HashSet<string> DeclaredMethodNames() =>
         (_parser.Parse(_sourceFile.Code)?.Members.OfType<MethodMemberInfo>() ?? [])
         .Select(method => method.Name)
