@@ -5,11 +5,6 @@ using Telsaren.Studio.Services;
 
 namespace Telsaren.Studio.Views;
 
-internal enum MenuToolbarClipboardKind
-{
-    ToolbarItem
-}
-
 /// <summary>What a copy from the toolbar editor put on the clipboard, and which source file it came from.</summary>
 internal sealed record MenuToolbarClipboardContent(
     MenuToolbarClipboardKind Kind,
