@@ -35,18 +35,21 @@ public sealed class CompiledPublishTests : IDisposable
         string rid = project.BuildSettings.TargetRids.Single();
         var compilation = solution.GetCompilationSourcesWithMap(project);
 
-        var prepared = CompiledPublishCompiler.Prepare(Request(solution, project, compilation, rid), TestContext.Current.CancellationToken);
-
-        // The payload assembly sits where PublishService puts it: beside the CLI host's files,
-        // under the host's runtime configuration.
-        string app = Directory.CreateDirectory(Path.Combine(_directory, "app")).FullName;
+        var request = Request(solution, project, compilation, rid);
+        // The installed CLI host the request names: here, the host built beside these tests.
+        string host = Directory.CreateDirectory(request.HostProjectPath).FullName;
         foreach (string file in Directory.GetFiles(AppContext.BaseDirectory))
-            File.CreateSymbolicLink(Path.Combine(app, Path.GetFileName(file)), file);
-        File.WriteAllBytes(Path.Combine(app, CompiledPublishArtifact.AssemblyFileName), prepared.CompiledApplication!.GetAssembly());
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "Telsaren.Host.CLI.runtimeconfig.json"),
-            Path.Combine(app, CompiledPublishArtifact.AssemblyName + ".runtimeconfig.json"));
+            File.CreateSymbolicLink(Path.Combine(host, Path.GetFileName(file)), file);
+
+        var prepared = CompiledPublishCompiler.Prepare(request, TestContext.Current.CancellationToken);
+
+        // The payload assembly is staged as PublishService stages it: beside the host's files,
+        // under the host's runtime configuration.
+        File.WriteAllBytes(Path.Combine(host, CompiledPublishArtifact.AssemblyFileName), prepared.CompiledApplication!.GetAssembly());
+        File.Copy(Path.Combine(host, "Telsaren.Host.CLI.runtimeconfig.json"),
+            Path.Combine(host, CompiledPublishArtifact.AssemblyName + ".runtimeconfig.json"));
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-        start.ArgumentList.Add(Path.Combine(app, CompiledPublishArtifact.AssemblyFileName));
+        start.ArgumentList.Add(Path.Combine(host, CompiledPublishArtifact.AssemblyFileName));
         using var process = Process.Start(start)!;
         var output = process.StandardOutput.ReadToEndAsync(TestContext.Current.CancellationToken);
         var error = process.StandardError.ReadToEndAsync(TestContext.Current.CancellationToken);
