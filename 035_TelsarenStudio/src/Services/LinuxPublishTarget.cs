@@ -25,10 +25,14 @@ internal sealed class LinuxPublishTarget(LinuxPublishProcess.Runner? run, Func<b
             return [LinuxPortablePublishBuilder.CreatePortableTarGz(context, progress)];
 
         var handoff = LinuxAppImageLayoutBuilder.StageReleaseArtifacts(context, progress);
-        // A host that is no desktop host has no AppDir; its executable is the output.
+        // A host that is no desktop host has no AppDir; its staged files are copied into the
+        // output, and its executable there is the output.
         var appDir = handoff.FirstOrDefault(artifact => artifact.Kind == "appdir-layout");
         if (appDir is null)
-            return handoff.Count > 0 ? handoff : [new PublishArtifact("executable", context.ExecutablePath, context.Request.Rid, Path.GetFileName(context.ExecutablePath))];
+        {
+            PublishOutputAssembler.CopyDirectoryContents(context.StagingDirectory, context.PublishDirectory);
+            return handoff.Count > 0 ? handoff : [new PublishArtifact("executable", Path.Combine(context.PublishDirectory, Path.GetFileName(context.ExecutablePath)), context.Request.Rid, Path.GetFileName(context.ExecutablePath))];
+        }
 
         var tool = _isLinuxHost() ? LinuxPublishProcess.FindTool(_run, "appimagetool", context.PublishDirectory, ct) : null;
         if (tool is null)
