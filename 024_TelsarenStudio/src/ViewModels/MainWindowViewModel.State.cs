@@ -155,7 +155,8 @@ public partial class MainWindowViewModel
     /// Makes <paramref name="solution"/> the window's solution: the old solution's sources are
     /// unsubscribed, the first project becomes the active and application project, and the
     /// navigator and title are rebuilt. A startup open also restores the saved workspace, and
-    /// trackRecent adds the solution to the recent list.
+    /// trackRecent adds the solution to the recent list. The solution is then checked in the
+    /// background, so its diagnostics show.
     /// </summary>
     private void LoadSolutionCore(TelsarenSolution solution, bool startupOpen = false, bool trackRecent = false)
     {
@@ -171,6 +172,7 @@ public partial class MainWindowViewModel
             PreferencesService.AddRecentProject(_preferences, solution.Name, solution.FilePath);
         if (startupOpen)
             RestoreProjectWorkspaceStateFromPreferences();
+        ScheduleBackgroundCompilation();
     }
 
     /// <summary>
@@ -499,6 +501,7 @@ public partial class MainWindowViewModel
         {
             tab = new ItemTabViewModel(sourceFile, _undoManager);
             tab.SetProject(FindProjectContainingSource(sourceFile));
+            tab.SelectFirstMember();
             OpenTabs.Add(tab);
         }
         ActiveTab = tab;

@@ -1,0 +1,57 @@
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Telsaren.Studio.IO;
+using Telsaren.Studio.Models;
+using Telsaren.Studio.Services;
+using Telsaren.Studio.ViewModels;
+using Telsaren.Studio.Views;
+
+namespace Telsaren.Studio.Tests;
+
+public sealed class StartTests
+{
+    // The Studio's start: a solution saved on disk opens in a main window as App opens it, its
+    // source opens in the editor, and the type error in it is among the editor's diagnostics.
+    [AvaloniaFact]
+    public async Task ASavedSolutionOpensAndItsSourceShowsTheTypeError()
+    {
+        var folder = Directory.CreateTempSubdirectory("telsaren-start-").FullName;
+        StudioPaths.AppDataOverride = Path.Combine(folder, "data");
+        try
+        {
+            var path = Path.Combine(folder, "Broken.telsaren");
+            var saved = SolutionFactory.CreateNew("Hello");
+            saved.Projects[0].Sources.Add(new SourceFile
+            {
+                Name = "Broken",
+                Kind = SourceKind.Module,
+                Code = "Module Broken\nSub Go()\nDim x As Integer = \"text\"\nEnd Sub\nEnd Module",
+            });
+            SolutionWriter.Save(saved, path);
+
+            var vm = new MainWindowViewModel();
+            var window = new MainWindow { DataContext = vm };
+            window.Show();
+            await vm.LoadSolutionForOpeningAsync(SolutionReader.Load(path), CancellationToken.None);
+            vm.OpenFile(vm.CurrentSolution!.Projects[0].Sources.Single(source => source.Name == "Broken"));
+
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            while (vm.AnalysisErrors.Count == 0 && DateTime.UtcNow < deadline)
+            {
+                Dispatcher.UIThread.RunJobs();
+                await Task.Delay(50);
+            }
+
+            var tab = Assert.IsType<ItemTabViewModel>(vm.ActiveTab);
+            Assert.Contains("Dim x As Integer", tab.EditorText);
+            var error = Assert.Single(vm.AnalysisErrors, diagnostic => diagnostic.Severity == DiagnosticSeverity.Error);
+            Assert.Equal(3, error.Line);
+            window.Close();
+        }
+        finally
+        {
+            StudioPaths.AppDataOverride = null;
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+}
