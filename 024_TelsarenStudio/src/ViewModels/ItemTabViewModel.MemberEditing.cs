@@ -71,7 +71,14 @@ public partial class ItemTabViewModel
     {
         _selectedMemberNodes.Clear();
         foreach (var node in nodes) _selectedMemberNodes.Add(node);
+        OnPropertyChanged(nameof(IsMultipleMembersSelected));
+        OnPropertyChanged(nameof(MultipleMemberSelectionMessage));
     }
+
+    /// <summary>Two or more members are selected in the member sidebar (the content shows no editor then).</summary>
+    public bool IsMultipleMembersSelected => _selectedMemberNodes.Count > 1;
+
+    public string MultipleMemberSelectionMessage => $"{_selectedMemberNodes.Count} members selected";
 
     /// <summary>
     /// Shows the member in the editor fields. The fields are written with editor sync suppressed, so
@@ -116,6 +123,7 @@ public partial class ItemTabViewModel
         IsConstantSelected = member is ConstantMemberInfo;
         IsEnumSelected = member is EnumMemberInfo;
         IsNoteSelected = false;
+        IsMethodBodyVisible = method is not null && !IsEventDefinition && !method.IsAbstract && !IsInterfaceMember || IsComputedAccessorSelected;
 
         if (method is not null)
         {
