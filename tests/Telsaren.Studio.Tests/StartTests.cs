@@ -11,7 +11,8 @@ namespace Telsaren.Studio.Tests;
 public sealed class StartTests
 {
     // The Studio's start: a solution saved on disk opens in a main window as App opens it, its
-    // source opens in the editor, and the type error in it is among the editor's diagnostics.
+    // source opens in the editor, and the type error in it is among the diagnostics the editor
+    // and the Errors panel show.
     [AvaloniaFact]
     public async Task ASavedSolutionOpensAndItsSourceShowsTheTypeError()
     {
@@ -25,7 +26,7 @@ public sealed class StartTests
             {
                 Name = "Broken",
                 Kind = SourceKind.Module,
-                Code = "Module Broken\nSub Go()\nDim x As Integer = \"text\"\nEnd Sub\nEnd Module",
+                Code = "Module Broken\nSub Go()\nVar x As Integer = \"text\"\nEnd Sub\nEnd Module",
             });
             SolutionWriter.Save(saved, path);
 
@@ -43,9 +44,10 @@ public sealed class StartTests
             }
 
             var tab = Assert.IsType<ItemTabViewModel>(vm.ActiveTab);
-            Assert.Contains("Dim x As Integer", tab.EditorText);
+            Assert.Contains("Var x As Integer", tab.EditorText);
             var error = Assert.Single(vm.AnalysisErrors, diagnostic => diagnostic.Severity == DiagnosticSeverity.Error);
             Assert.Equal(3, error.Line);
+            Assert.Contains("'String'", error.Message);
             window.Close();
         }
         finally
