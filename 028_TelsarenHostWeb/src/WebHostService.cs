@@ -5,8 +5,10 @@ using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Telsaren.DebugProtocol;
 using Telsaren.Runtime.Loader;
 using Telsaren.StdLib.Web.Deployment;
+using Telsaren.VM.Debugging;
 
 namespace Telsaren.Host.Web;
 
@@ -49,6 +51,10 @@ public sealed class WebHostService(WebHostOptions options)
             return 1;
         }
 
+        // The Studio's debugger (--debug-tcp) is connected before the app is served.
+        using var debugger = options.DebugTcp is { } debugTcp
+            ? new RemoteDebugger(TcpClientTransport.FromConnectionInfo(debugTcp), 5000, true, null)
+            : null;
         await using var scheduler = new WebVmScheduler();
         var blockingOperations = new WebBlockingOperationScheduler();
         var serviceOnly = string.IsNullOrWhiteSpace(deployment.DefaultPage) && deployment.HasRequestHandler;
@@ -59,7 +65,7 @@ public sealed class WebHostService(WebHostOptions options)
                     identifier, requestEnd, queryString, image, deployment, scheduler, options.ResourceRoot, blockingOperations),
                 options.IsIdeRun ? WebSessionRegistryOptions.IdeDefault : WebSessionRegistryOptions.DeploymentDefault);
         await using var requestService = WebRequestService.TryCreate(
-            image, deployment, scheduler, blockingOperations, pluginGraph: plugins,
+            image, deployment, scheduler, blockingOperations, debugController: debugger, pluginGraph: plugins,
             outputSink: text => Console.Out.Write(text), errorSink: text => Console.Error.WriteLine(text));
 
         var builder = WebApplication.CreateSlimBuilder();

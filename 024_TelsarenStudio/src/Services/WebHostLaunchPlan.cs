@@ -10,7 +10,7 @@ internal sealed record WebHostLaunchPlan(ProcessStartInfo StartInfo);
 /// <summary>
 /// Builds the Web host's command line for a Studio run (IDE mode): the compiled app, its
 /// deployment and resources, the launch credential and readiness nonce the Studio checks, the
-/// debugger pipe and the address to listen on. The development host runs from the Web host's
+/// debugger connection and the address to listen on. The development host runs from the Web host's
 /// project; otherwise the host assembly shipped beside the Studio runs.
 /// </summary>
 internal static class WebHostLaunchPlanFactory
@@ -23,7 +23,7 @@ internal static class WebHostLaunchPlanFactory
         string resourceRoot,
         string launchCredential,
         string readinessNonce,
-        string debugPipeName,
+        string? debugConnection,
         bool useDevelopmentHost,
         string listenUrl)
     {
@@ -52,11 +52,16 @@ internal static class WebHostLaunchPlanFactory
             "--resources", resourceRoot,
             "--launch-credential", launchCredential,
             "--readiness-nonce", readinessNonce,
-            "--debug-pipe", debugPipeName,
             "--urls", listenUrl,
             "--no-open-browser"
         })
             startInfo.ArgumentList.Add(argument);
+        // The Studio's debugger listens on TCP (RemoteDebugSession); a run without one passes none.
+        if (!string.IsNullOrEmpty(debugConnection))
+        {
+            startInfo.ArgumentList.Add("--debug-tcp");
+            startInfo.ArgumentList.Add(debugConnection);
+        }
         return new WebHostLaunchPlan(startInfo);
     }
 }

@@ -32,7 +32,7 @@ internal sealed record WebHostLaunchInput(
     string ResourceRoot,
     string LaunchCredential,
     string ReadinessNonce,
-    string DebugPipeName,
+    string? DebugPipeName,
     string ListenUrl);
 
 /// <summary>

@@ -43,7 +43,11 @@ public partial class TelsarenSolution
             if (source.Kind is SourceKind.WebPage or SourceKind.NavigationBar or SourceKind.WebContainer)
             {
                 if (WebLayoutSerializer.TryDeserialize(source.Layout, out var document, out var error, source.Name))
+                {
                     webLayouts[source] = document;
+                    // Each Web page's layout is deployed with the app (WebDeploymentInputFactory).
+                    if (source.Kind == SourceKind.WebPage) webManifest.Add(WebPageLayoutManifestEntry.FromValidated(document, source));
+                }
                 else
                     webDiagnostics.Add(new CompilationError("Layout Error", error ?? "The web layout cannot be read.", keys[source], 1, 1));
             }

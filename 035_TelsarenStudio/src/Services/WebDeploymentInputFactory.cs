@@ -43,7 +43,7 @@ public static class WebDeploymentInputFactory
                 canvasClient.IncludesDebugInfo);
         }
         var input = new WebDeploymentInput(
-            15,
+            WebDeploymentInput.CurrentVersion,
             project.BuildSettings.DefaultWebPage ?? "",
             new WebDeploymentAppearance(appearance.ThemeMode.ToString(), appearance.AccentColour), pages,
             [.. resources],

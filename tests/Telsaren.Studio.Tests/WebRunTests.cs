@@ -1,0 +1,61 @@
+using System.Diagnostics;
+using System.Net;
+using Telsaren.Studio.Models;
+using Telsaren.Studio.Services;
+
+namespace Telsaren.Studio.Tests;
+
+public sealed class WebRunTests
+{
+    private sealed class RecordingBrowserLauncher : IWebBrowserLauncher
+    {
+        public readonly TaskCompletionSource<string> Url = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public string LastBrowserDisplayName => "test";
+        public string? LastLaunchNotice => null;
+
+        public bool TryLaunch(string url, out string? error)
+        {
+            error = null;
+            Url.TrySetResult(url);
+            return true;
+        }
+    }
+
+    [Fact]
+    public async Task AWebProjectRunsInTheWebHostAndItsLaunchUrlServesThePage()
+    {
+        var ct = TestContext.Current.CancellationToken;
+        var solution = SolutionFactory.CreateNew("WebRun", ProjectType.Web);
+        var project = solution.Projects[0];
+
+        // As the Studio's Run prepares a Web project (MainWindowViewModel.RunDebug).
+        var compiled = solution.CompileProject(project, CompilationTarget.Run, targetOS: BuildTargetInfo.GetLocalTargetOS());
+        Assert.True(compiled.Errors.Count == 0, string.Join("\n", compiled.Errors.Select(e => e.Message)));
+        var compilation = solution.GetCompilationSourcesWithMap(project);
+        var installation = WebInstallationDeploymentBuilder.TryBuild(project);
+        var payload = new WebRunPayload(compiled.Function!, project, project.BuildSettings, project.Metadata,
+            compilation.WebLayoutManifest, ProjectAssetDeployment.CollectResources(solution, project, installation),
+            WebCanvasClientCompiler.Compile(solution, project, true, ct),
+            ProjectAssetDeployment.CollectWebImageAssets(solution, project), installation?.Deployment);
+
+        var browser = new RecordingBrowserLauncher();
+        int hostId = 0;
+        using var stop = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        var run = new WebRunCoordinator(browserLauncher: browser, onProcessStarted: process => hostId = process.Id)
+            .RunAsync(payload, new RemoteDebugSession(), null, null, stop.Token);
+
+        var launched = await Task.WhenAny(browser.Url.Task, run).WaitAsync(TimeSpan.FromSeconds(90), ct);
+        Assert.True(launched == browser.Url.Task, launched == run ? string.Join("\n", run.Result.Errors.Select(e => e.Message)) : "");
+        using (var client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }))
+        {
+            var response = await client.GetAsync(browser.Url.Task.Result, ct);
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Contains("<html", await response.Content.ReadAsStringAsync(ct), StringComparison.OrdinalIgnoreCase);
+        }
+
+        await stop.CancelAsync();
+        var result = await run.WaitAsync(TimeSpan.FromSeconds(30), ct);
+        Assert.True(result.WasCancelled);
+        Assert.DoesNotContain(Process.GetProcesses(), process => process.Id == hostId);
+    }
+}
