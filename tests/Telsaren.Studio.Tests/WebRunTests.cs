@@ -25,18 +25,7 @@ public sealed class WebRunTests
     public async Task AWebProjectRunsInTheWebHostAndItsLaunchUrlServesThePage()
     {
         var ct = TestContext.Current.CancellationToken;
-        var solution = SolutionFactory.CreateNew("WebRun", ProjectType.Web);
-        var project = solution.Projects[0];
-
-        // As the Studio's Run prepares a Web project (MainWindowViewModel.RunDebug).
-        var compiled = solution.CompileProject(project, CompilationTarget.Run, targetOS: BuildTargetInfo.GetLocalTargetOS());
-        Assert.True(compiled.Errors.Count == 0, string.Join("\n", compiled.Errors.Select(e => e.Message)));
-        var compilation = solution.GetCompilationSourcesWithMap(project);
-        var installation = WebInstallationDeploymentBuilder.TryBuild(project);
-        var payload = new WebRunPayload(compiled.Function!, project, project.BuildSettings, project.Metadata,
-            compilation.WebLayoutManifest, ProjectAssetDeployment.CollectResources(solution, project, installation),
-            WebCanvasClientCompiler.Compile(solution, project, true, ct),
-            ProjectAssetDeployment.CollectWebImageAssets(solution, project), installation?.Deployment);
+        var payload = CreatePayload(ct);
 
         var browser = new RecordingBrowserLauncher();
         int hostId = 0;
@@ -56,6 +45,48 @@ public sealed class WebRunTests
         await stop.CancelAsync();
         var result = await run.WaitAsync(TimeSpan.FromSeconds(30), ct);
         Assert.True(result.WasCancelled);
-        Assert.DoesNotContain(Process.GetProcesses(), process => process.Id == hostId);
+        Assert.True(await HostEndedAsync(hostId, ct));
+    }
+
+    private sealed class SilentHostPlanFactory : IWebHostPlanFactory
+    {
+        public WebHostLaunchPlan Create(WebHostLaunchInput input) => new(new ProcessStartInfo("sleep", "60"));
+    }
+
+    [Fact]
+    public async Task AHostThatNeverReportsReadinessIsReportedAndStopped()
+    {
+        var ct = TestContext.Current.CancellationToken;
+        int hostId = 0;
+        var result = await new WebRunCoordinator(planFactory: new SilentHostPlanFactory(), readinessTimeout: TimeSpan.FromSeconds(1),
+                onProcessStarted: process => hostId = process.Id)
+            .RunAsync(CreatePayload(ct), null, null, null, ct).WaitAsync(TimeSpan.FromSeconds(30), ct);
+
+        Assert.False(result.WasCancelled);
+        Assert.Contains("Timed out", Assert.Single(result.Errors).Message);
+        Assert.True(await HostEndedAsync(hostId, ct));
+    }
+
+    /// <summary>A killed host can take a moment to leave the process table.</summary>
+    private static async Task<bool> HostEndedAsync(int hostId, CancellationToken ct)
+    {
+        for (var attempt = 0; attempt < 100 && Process.GetProcesses().Any(process => process.Id == hostId); attempt++)
+            await Task.Delay(100, ct);
+        return !Process.GetProcesses().Any(process => process.Id == hostId);
+    }
+
+    /// <summary>A new Web project prepared as the Studio's Run prepares it (MainWindowViewModel.RunDebug).</summary>
+    private static WebRunPayload CreatePayload(CancellationToken ct)
+    {
+        var solution = SolutionFactory.CreateNew("WebRun", ProjectType.Web);
+        var project = solution.Projects[0];
+        var compiled = solution.CompileProject(project, CompilationTarget.Run, targetOS: BuildTargetInfo.GetLocalTargetOS());
+        Assert.True(compiled.Errors.Count == 0, string.Join("\n", compiled.Errors.Select(e => e.Message)));
+        var compilation = solution.GetCompilationSourcesWithMap(project);
+        var installation = WebInstallationDeploymentBuilder.TryBuild(project);
+        return new WebRunPayload(compiled.Function!, project, project.BuildSettings, project.Metadata,
+            compilation.WebLayoutManifest, ProjectAssetDeployment.CollectResources(solution, project, installation),
+            WebCanvasClientCompiler.Compile(solution, project, true, ct),
+            ProjectAssetDeployment.CollectWebImageAssets(solution, project), installation?.Deployment);
     }
 }
