@@ -80,6 +80,10 @@ public sealed class WebRunTests
     {
         var solution = SolutionFactory.CreateNew("WebRun", ProjectType.Web);
         var project = solution.Projects[0];
+        // The starter page is empty: a label is placed on it as the designer places one.
+        var page = project.Sources.First(source => source.Kind == SourceKind.WebPage);
+        var edit = WebLayoutModelEditor.AddControl(page.Code, page.Layout!, "Label");
+        (page.Code, page.Layout) = (edit.After.PageCode, edit.After.LayoutXml);
         var compiled = solution.CompileProject(project, CompilationTarget.Run, targetOS: BuildTargetInfo.GetLocalTargetOS());
         Assert.True(compiled.Errors.Count == 0, string.Join("\n", compiled.Errors.Select(e => e.Message)));
         var compilation = solution.GetCompilationSourcesWithMap(project);
