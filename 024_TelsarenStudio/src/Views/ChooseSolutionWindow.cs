@@ -31,6 +31,8 @@ public class ChooseSolutionWindow : Window
     public ChooseSolutionWindow(ChooseSolutionViewModel viewModel, IReadOnlyList<RecentProject> recentProjects)
     {
         DataContext = viewModel;
+        // The loading feedback of an open looks its overlay host up by name in this window.
+        NameScope.SetNameScope(this, new NameScope());
         Title = "Choose a Solution";
         Width = 720;
         Height = 460;
