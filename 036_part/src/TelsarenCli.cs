@@ -88,17 +88,30 @@ internal static class TelsarenCli
             return 1;
         }
 
-        var result = await new RunService().RunCompiledAsync(
+        var result = await new RunService().RunAsync(
             compiled.Function,
+            null!,
+            Console.Out.Write,
+            Console.Error.Write,
+            null,
             project.BuildSettings,
+            ct,
+            project.Type,
+            null,
+            null,
+            project.AppIconData,
             project.Metadata,
             ProjectAssetDeployment.CollectResources(solution, project, null),
-            project.AppIconData,
-            progress: null,
-            debugger: null,
-            onOutput: Console.Out.Write,
-            onErrorOutput: Console.Error.Write,
-            ct);
+            null,
+            null,
+            null,
+            null,
+            null,
+            null,
+            null,
+            null,
+            null,
+            null);
         WriteErrors(result.Errors);
         return result.Errors.Count == 0 ? 0 : 1;
     }
