@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.Services.Licensing;
@@ -35,6 +36,8 @@ public sealed class SettingsTests
             Assert.False(PreferencesService.Load().AutoFormat);
 
             window.FindControl<TextBox>("SearchBox")!.Text = "git";
+            // The text box raises TextChanged through the dispatcher, after the text is set.
+            Dispatcher.UIThread.RunJobs();
             Assert.True(window.FindControl<ListBoxItem>("CategoryGit")!.IsVisible);
             Assert.False(window.FindControl<ListBoxItem>("CategoryLicense")!.IsVisible);
         }
