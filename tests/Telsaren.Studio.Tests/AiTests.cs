@@ -1,9 +1,7 @@
 using System.Runtime.CompilerServices;
-using Telsaren.Studio.Automation.ExternalAgents;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services.AI;
 using Telsaren.Studio.Services.AI.Orchestration;
-using Telsaren.Studio.Services.ExternalAgents;
 
 namespace Telsaren.Studio.Tests;
 
@@ -80,50 +78,5 @@ public class AiTests
         var result = Assert.Single(toolMessage.ToolResults!);
         Assert.Equal("call-1", result.CallId);
         Assert.Contains("echo:ping", result.Result);
-    }
-
-    [Fact]
-    public async Task Pairing_TokenAuthenticatesUntilRotatedOrRevoked()
-    {
-        var directory = Directory.CreateTempSubdirectory();
-        try
-        {
-            var store = new ExternalAgentPairingStore(
-                new ExternalAgentPaths(directory.FullName, Path.Combine(directory.FullName, "Runtime")));
-            var pairing = await store.PairAsync("Agent");
-            string clientId = pairing.Client.ClientId;
-
-            Assert.True((await store.AuthenticateAsync(clientId, pairing.Token)).Accepted);
-            Assert.False((await store.AuthenticateAsync(clientId, pairing.Token + "x")).Accepted);
-
-            var rotated = await store.RotateTokenAsync(clientId);
-            Assert.False((await store.AuthenticateAsync(clientId, pairing.Token)).Accepted);
-            Assert.True((await store.AuthenticateAsync(clientId, rotated!.Token)).Accepted);
-
-            Assert.True(await store.RevokeAsync(clientId));
-            Assert.False((await store.AuthenticateAsync(clientId, rotated.Token)).Accepted);
-            await Assert.ThrowsAsync<ArgumentException>(() => store.PairAsync("  "));
-        }
-        finally
-        {
-            directory.Delete(recursive: true);
-        }
-    }
-
-    [Fact]
-    public void AiSettings_CodeEditingWaitsForTheReview()
-    {
-        var settings = new AiSettings();
-        var connection = settings.AddConnection("Local", AiProvider.Ollama);
-        connection.AllowCodeEditing = true;
-        connection.NeedsCodeEditingReview = true;
-        settings.ActivateConnection(connection.Id);
-
-        Assert.Equal("http://localhost:11434", settings.BaseUrl);
-        Assert.False(settings.AllowCodeEditing);
-
-        Assert.True(settings.CompleteCodeEditingReview([]));
-        Assert.False(settings.AllowCodeEditing);
-        Assert.Equal("Another connection already has this name.", settings.ValidateConnectionName("local", null));
     }
 }

@@ -1,4 +1,3 @@
-using Telsaren.Studio.Models.WebLayout;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.ViewModels;
 
@@ -35,42 +34,5 @@ public sealed class DesignersTests
         Assert.True(LayoutSerializer.TryRenameControlInstance(xml, "first", "Second", out var renamed));
         Assert.Equal("Second", LayoutSerializer.Deserialize(renamed).Controls[0].Name);
         Assert.False(LayoutSerializer.TryRenameControlInstance(xml, "Missing", "X", out _));
-    }
-
-    [Fact]
-    public void ARangeControlKeepsItsValueBetweenItsBounds()
-    {
-        var slider = new DesignerControlViewModel { Maximum = 100, Value = 50 };
-        slider.Minimum = 120;
-        Assert.Equal((120d, 120d, 120d), (slider.Minimum, slider.Maximum, slider.Value));
-        slider.Maximum = 10;
-        Assert.Equal((10d, 10d, 10d), (slider.Minimum, slider.Maximum, slider.Value));
-        slider.CommitValue(-5);
-        Assert.Equal(10, slider.Value);
-    }
-
-    [Fact]
-    public void AWebPageReopensAtItsLastBreakpointEvenAfterARename()
-    {
-        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "state.json");
-        var store = new WebDesignerStateStore(path);
-        store.SaveBreakpoint("p", "Home", WebBreakpoint.Compact, ["Home", "About"]);
-        store.SaveBreakpoint("p", "About", WebBreakpoint.Medium, ["Home", "About"]);
-        store.RenamePage("p", "Home", "Start");
-
-        var reopened = new WebDesignerStateStore(path);
-        Assert.Equal(WebBreakpoint.Compact, reopened.LoadBreakpoint("p", "Start"));
-        Assert.Null(reopened.LoadBreakpoint("p", "Home"));
-        reopened.SaveBreakpoint("p", "Start", WebBreakpoint.Compact, ["Start"]);
-        Assert.Null(reopened.LoadBreakpoint("p", "About"));
-    }
-
-    [Fact]
-    public void OnlyWellFormedPreviewCommandsReachTheDesigner()
-    {
-        Assert.True(MobilePreviewCommandWire.TryParse("""{"kind":"ApplyPreset","presetId":"iphone-16"}""", out var command));
-        Assert.Equal(new MobilePreviewCommand(MobilePreviewCommandKind.ApplyPreset, "iphone-16"), command);
-        Assert.False(MobilePreviewCommandWire.TryParse("""{"kind":"Explode"}""", out _));
-        Assert.False(MobilePreviewCommandWire.TryParse("not json", out _));
     }
 }

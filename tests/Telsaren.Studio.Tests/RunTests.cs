@@ -7,12 +7,14 @@ namespace Telsaren.Studio.Tests;
 public sealed class RunTests
 {
     [Fact]
-    public async Task ACommandLineProjectRunsInTheCommandLineHostWithItsOutputReturned()
+    public async Task ACommandLineProjectOfSeveralFilesRunsInTheCommandLineHostWithItsOutputReturned()
     {
         var ct = TestContext.Current.CancellationToken;
         var vm = new Telsaren.VM.VM();
         var compiled = MultiFileCompiler.Compile(
-            [("main.tel", "Print(6 * 7)\n")], ct, builtInApiCatalog: vm.SourceCompilationCatalog);
+            [("geometry.tel", "Module Geometry\n  Function Square(n As Integer) As Integer\n    Return n * n\n  End Function\nEnd Module\n"),
+             ("main.tel", "Print(Geometry.Square(6) + 6)\n")],
+            ct, builtInApiCatalog: vm.SourceCompilationCatalog);
         Assert.Empty(compiled.Errors);
 
         var output = new StringBuilder();

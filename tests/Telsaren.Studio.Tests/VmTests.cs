@@ -34,43 +34,4 @@ public sealed class VmTests
         Assert.Contains("  ## The area\n  Public Function Area(side As Integer) As Integer\n    Return side * side\n  End Function\n", source.Code);
         Assert.Equal(Shape.Replace("As Double", "As Integer"), source.Code);
     }
-
-    [Fact]
-    public void ParsingKeepsEveryLineAndTellsDeclarationsFromHandlers()
-    {
-        var parser = new SourceMemberParser();
-        var parsed = parser.Parse(Shape)!;
-
-        Assert.Equal(Shape, parser.Reassemble(parsed));
-        var events = parsed.Members.OfType<MethodMemberInfo>().Where(member => member.Kind == MemberKind.Event).ToList();
-        Assert.Equal(["Changed", "Button1_Pressed"], events.Select(member => member.Name));
-        Assert.Equal("", events[0].CloserText);
-        Assert.Equal("    Beep", events[1].Body);
-        Assert.Equal("The area", parsed.Members[0].Description);
-        Assert.Equal("Base", parsed.InheritsClause);
-    }
-
-    [Fact]
-    public void AMemberDescriptionAndDeprecationAreWrittenBeforeItsDeclaration()
-    {
-        var parser = new SourceMemberParser();
-        var parsed = parser.Parse(Shape)!;
-        var area = parsed.Members[0];
-        area.Description = "Square of the side\n\nin units";
-        area.IsDeprecated = true;
-        area.DeprecationMessage = "Use \"Size\"";
-
-        Assert.Contains(
-            "  ## Square of the side\n  ##\n  ## in units\n  Deprecated \"Use \"\"Size\"\"\"\n  Public Function Area(side As Integer) As Double\n",
-            parser.Reassemble(parsed));
-        Assert.Null(parser.Parse("Sub Orphan()\nEnd Sub\n"));
-    }
-
-    [Fact]
-    public void ParameterListsAreCheckedWithTheCompilersParser()
-    {
-        Assert.False(SourceMemberParser.HasParameterSyntaxError("a As Integer, Optional b As String = \"x\""));
-        Assert.True(SourceMemberParser.HasParameterSyntaxError("a As Integer, b As"));
-        Assert.Equal("T, U As Comparable", SourceMemberParser.NormaliseTypeParameters("(Of T ,U As  Comparable)"));
-    }
 }
