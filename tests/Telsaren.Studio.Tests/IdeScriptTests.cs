@@ -1,4 +1,5 @@
 using Avalonia.Headless.XUnit;
+using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.Services.IdeScripts;
 using Telsaren.Studio.ViewModels;
@@ -9,23 +10,24 @@ namespace Telsaren.Studio.Tests;
 // Studio through the main window's automation service.
 public sealed class IdeScriptTests
 {
-    private static (MainWindowViewModel Window, IdeScriptExecutionService Scripts) CreateStudio()
+    private static IdeScriptMenuEntry WriteScript(string name, string source)
     {
-        var window = new MainWindowViewModel();
-        return (window, new IdeScriptExecutionService(window.AutomationService, null));
+        var path = Path.Combine(Directory.CreateTempSubdirectory("telsaren-ide-script-").FullName, name + IdeScriptDocument.FileExtension);
+        File.WriteAllText(path, source);
+        return new IdeScriptMenuEntry(name, path);
     }
 
     [AvaloniaFact]
-    public async Task AScriptAsksTheStudioForItsVersionAndWritesToItsOutput()
+    public async Task APersonalScriptAsksTheStudioForItsVersionAndWritesToItsOutput()
     {
-        var (window, scripts) = CreateStudio();
+        var window = new MainWindowViewModel();
         var output = new List<string>();
         window.WriteTerminalOutput += output.Add;
 
-        var result = await scripts.ExecuteAsync(
-            "Announce.tel", "Studio.AppendOutput(\"Running in Studio \" + Studio.ProductVersion)\n", "Announce", CancellationToken.None);
+        await window.RunPersonalIdeScriptAsync(WriteScript("Announce", "Studio.AppendOutput(\"Running in Studio \" + Studio.ProductVersion)\n"));
 
-        Assert.Equal("success", result.HostResult.Status);
         Assert.Equal(["Running in Studio " + StudioBuildInfo.Version], output);
+        Assert.Equal("Announce" + IdeScriptDocument.FileExtension + " finished.", window.StatusText);
+        Assert.False(window.IsIdeScriptRunning);
     }
 }
