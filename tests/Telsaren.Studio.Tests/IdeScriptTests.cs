@@ -30,4 +30,21 @@ public sealed class IdeScriptTests
         Assert.Equal("Announce" + IdeScriptDocument.FileExtension + " finished.", window.StatusText);
         Assert.False(window.IsIdeScriptRunning);
     }
+
+    // A script that does not compile never runs: its diagnostics reach the output as errors.
+    [AvaloniaFact]
+    public async Task AScriptThatDoesNotCompileReportsWhereItFails()
+    {
+        var window = new MainWindowViewModel();
+        var output = new List<string>();
+        var errors = new List<string>();
+        window.WriteTerminalOutput += output.Add;
+        window.WriteTerminalError += errors.Add;
+
+        await window.RunPersonalIdeScriptAsync(WriteScript("Broken", "Studio.AppendOutput(\"never\")\nDim x As Integer = \"text\" +\n"));
+
+        Assert.Empty(output);
+        Assert.Contains(errors, line => line.Contains("Broken" + IdeScriptDocument.FileExtension + "(2,", StringComparison.Ordinal));
+        Assert.StartsWith("Broken" + IdeScriptDocument.FileExtension + " failed: ", window.StatusText);
+    }
 }
