@@ -47,4 +47,28 @@ public sealed class IdeScriptTests
         Assert.Contains(errors, line => line.Contains("Broken" + IdeScriptDocument.FileExtension + "(2,", StringComparison.Ordinal));
         Assert.StartsWith("Broken" + IdeScriptDocument.FileExtension + " failed: ", window.StatusText);
     }
+
+    // A debugged script stops at its tab's breakpoint before the line runs, and goes on when continued.
+    [AvaloniaFact]
+    public async Task ADebuggedScriptPausesAtItsBreakpoint()
+    {
+        var window = new MainWindowViewModel();
+        var output = new List<string>();
+        window.WriteTerminalOutput += output.Add;
+        window.WriteTerminalError += output.Add;
+        using var script = new IdeScriptTabViewModel(new IdeScriptDocument("Var greeting As String = \"hi\"\nStudio.AppendOutput(greeting)\n"));
+        script.DebuggerState.Breakpoints[2] = "";
+
+        var run = window.DebugIdeScriptAsync(script);
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (!window.IsPaused && !run.IsCompleted && DateTime.UtcNow < deadline)
+            await Task.Delay(20);
+
+        Assert.True(window.IsPaused, window.StatusText);
+        Assert.Equal(2, window.CurrentPausedLine);
+        Assert.Empty(output);
+        window.ContinueExecutionCommand.Execute(null);
+        await run;
+        Assert.Equal(["hi"], output);
+    }
 }
