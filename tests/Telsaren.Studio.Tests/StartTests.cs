@@ -28,6 +28,13 @@ public sealed class StartTests
                 Kind = SourceKind.Module,
                 Code = "Module Broken\nSub Go()\nVar x As Integer = \"text\"\nEnd Sub\nEnd Module",
             });
+            saved.Projects[0].Sources.Add(new SourceFile
+            {
+                Name = "Checks",
+                Kind = SourceKind.Class,
+                BuildScope = SourceBuildScope.Test,
+                Code = "Class Checks Inherits TestCase\nPublic Sub TestSum()\nVar y As Integer = \"no\"\nEnd Sub\nEnd Class",
+            });
             SolutionWriter.Save(saved, path);
 
             var vm = new MainWindowViewModel();
@@ -37,7 +44,8 @@ public sealed class StartTests
             vm.OpenFile(vm.CurrentSolution!.Projects[0].Sources.Single(source => source.Name == "Broken"));
 
             var deadline = DateTime.UtcNow.AddSeconds(30);
-            while (vm.AnalysisErrors.Count == 0 && DateTime.UtcNow < deadline)
+            // The test compilation (Checks) reports after the application's; each error is listed once.
+            while (vm.AnalysisErrors.Select(diagnostic => diagnostic.File).Distinct().Count() < 2 && DateTime.UtcNow < deadline)
             {
                 Dispatcher.UIThread.RunJobs();
                 await Task.Delay(50);
@@ -45,9 +53,25 @@ public sealed class StartTests
 
             var tab = Assert.IsType<ItemTabViewModel>(vm.ActiveTab);
             Assert.Contains("Var x As Integer", tab.EditorText);
-            var error = Assert.Single(vm.AnalysisErrors, diagnostic => diagnostic.Severity == DiagnosticSeverity.Error);
-            Assert.Equal(3, error.Line);
-            Assert.Contains("'String'", error.Message);
+            var errors = vm.AnalysisErrors.Where(diagnostic => diagnostic.Severity == DiagnosticSeverity.Error).ToList();
+            Assert.Equal(2, errors.Select(error => error.File).Distinct().Count());
+            Assert.All(errors, error => Assert.Equal(3, error.Line));
+            Assert.All(errors, error => Assert.Contains("'String'", error.Message));
+            Assert.Equal(2, errors.Count);
+
+            // Typing in the editor marks the tab as changed and checks the source again.
+            var headerChanged = false;
+            tab.PropertyChanged += (_, e) => headerChanged |= e.PropertyName == nameof(ItemTabViewModel.TabHeader);
+            tab.ActiveDocument!.Replace(0, tab.ActiveDocument.TextLength, "Var x As Integer = True");
+            deadline = DateTime.UtcNow.AddSeconds(30);
+            while (!vm.AnalysisErrors.Any(diagnostic => diagnostic.Message.Contains("'Boolean'")) && DateTime.UtcNow < deadline)
+            {
+                Dispatcher.UIThread.RunJobs();
+                await Task.Delay(50);
+            }
+            Assert.True(headerChanged);
+            Assert.EndsWith(" *", tab.TabHeader);
+            Assert.Single(vm.AnalysisErrors, diagnostic => diagnostic.Message.Contains("'Boolean'"));
             window.Close();
         }
         finally

@@ -70,6 +70,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         if (e.PropertyName == "IsDirty")
         {
             UpdateDirtyState();
+            RefreshOpenTabIdentities();
         }
 
         // A changed Build Scope moves the source between Shared Code and

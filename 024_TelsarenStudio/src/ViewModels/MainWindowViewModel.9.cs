@@ -495,10 +495,12 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 		foreach (var source in _latestCanvasDiagnosticSources)
 			combinedRawSources[source.Key] = source.Value;
 
+		// The test compilation checks the application's sources again; their diagnostics are the
+		// application compilation's, so only those of the other (test-scoped) sources are added.
 		ReplaceAnalysisDiagnostics(
 			_latestApplicationDiagnostics
 				.Concat(_latestCanvasDiagnostics)
-				.Concat(_latestTestDiagnostics),
+				.Concat(_latestTestDiagnostics.Where(diagnostic => _latestRawSources?.ContainsKey(diagnostic.File) != true)),
 			combinedRawSources);
 	}
 

@@ -501,6 +501,8 @@ public partial class MainWindowViewModel
         {
             tab = new ItemTabViewModel(sourceFile, _undoManager);
             tab.SetProject(FindProjectContainingSource(sourceFile));
+            tab.MemberBodyCodeChanged += _ => NotifyEditorTextChanged(sourceFile);
+            tab.UncommittedSourceTextChanged += NotifyEditorTextChanged;
             tab.SelectFirstMember();
             OpenTabs.Add(tab);
         }
@@ -614,7 +616,7 @@ public partial class MainWindowViewModel
         DebugCodeFirstSourceLine = 1;
     }
 
-    /// <summary>Refreshes the headers of the open editor tabs after a source's name or module changed.</summary>
+    /// <summary>Refreshes the headers of the open editor tabs after a source's name, module or changed mark changed.</summary>
     private void RefreshOpenTabIdentities()
     {
         foreach (var tab in OpenTabs.OfType<ItemTabViewModel>())
