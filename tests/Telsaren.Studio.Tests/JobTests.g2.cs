@@ -12,10 +12,7 @@ namespace Telsaren.Studio.Tests;
 // desktop project, opens its editor, and Save writes it into the solution file.
 public sealed class ApplicationThemeCreationTests
 {
-    // Fails today: MainWindowViewModel.35.cs declares _applicationThemeGesture = "" where the code
-    // reads null as "no gesture", so every theme change goes to PushCoalesced with an empty key and
-    // throws. Passes once that field is `string?` with no initialiser; then drop the Skip.
-    [AvaloniaFact(Skip = "theme creation throws: _applicationThemeGesture starts as \"\" (MainWindowViewModel.35.cs)")]
+    [AvaloniaFact]
     public async Task ANewThemeIsAddedOpenedAndSavedWithTheSolution()
     {
         var path = Path.Combine(Directory.CreateTempSubdirectory("telsaren-theme-").FullName, "Themed.tsln");

@@ -31,7 +31,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 {
 	internal Func<TelsarenProject, Task>? RequestImportApplicationTheme;
 
-	private string _applicationThemeGesture = "";
+	private string? _applicationThemeGesture;
 
 	internal Func<
 		ApplicationThemeCreationRequest,
