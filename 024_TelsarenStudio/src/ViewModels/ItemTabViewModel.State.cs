@@ -97,12 +97,12 @@ public partial class ItemTabViewModel
     /// <summary>
     /// Binds the tab to its project; a web or mobile page gets its designer once a project is known.
     /// </summary>
-    public void SetProject(TelsarenProject? project)
+    public void SetProject(TelsarenProject? project, WebDesignerStateStore? webDesignerStateStore = null)
     {
         if (ReferenceEquals(_project, project)) return;
         _project = project;
         if (project is not null && IsWebDesignerFile && _webDesigner is null)
-            _webDesigner = new WebPageDesignerViewModel(_sourceFile, project, _undoManager);
+            _webDesigner = new WebPageDesignerViewModel(_sourceFile, project, _undoManager, designerStateStore: webDesignerStateStore);
         if (IsMobilePageFile && _mobileDesigner is null)
             _mobileDesigner = new MobilePageDesignerViewModel(_sourceFile, project, _undoManager);
         OnPropertyChanged(nameof(Project));

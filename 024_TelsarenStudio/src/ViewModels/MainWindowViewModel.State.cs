@@ -500,7 +500,7 @@ public partial class MainWindowViewModel
         if (tab is null)
         {
             tab = new ItemTabViewModel(sourceFile, _undoManager);
-            tab.SetProject(FindProjectContainingSource(sourceFile));
+            tab.SetProject(FindProjectContainingSource(sourceFile), _webDesignerStateStore);
             tab.MemberBodyCodeChanged += _ => NotifyEditorTextChanged(sourceFile);
             tab.UncommittedSourceTextChanged += NotifyEditorTextChanged;
             tab.SelectFirstMember();
