@@ -196,12 +196,7 @@ public partial class MainWindowViewModel
         session.Resumed += OnResumed;
         session.LocalsReceived += OnLocals;
         _debugSession = session;
-        IsRunning = true;
-        IsPaused = false;
-        CanStep = false;
-        CallStack.Clear();
-        Locals.Clear();
-        IsDebugSnapshotStale = false;
+        BeginDebugSession();
         CurrentPausedLine = null;
         CurrentPausedFile = null;
         BeginDebugRunBottomPanelSession(2);
