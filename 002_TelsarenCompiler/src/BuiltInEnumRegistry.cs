@@ -33,7 +33,29 @@ public static class BuiltInEnumRegistry
         Enumerated(TypeSymbol.LLMToolChoice, "Auto", "None", "Required"),
         Enumerated(TypeSymbol.LLMErrorKind, "Provider", "Authentication", "RateLimit", "Timeout", "Cancelled", "Transport", "Protocol",
             "InvalidRequest", "UnsupportedCapability", "Persistence"),
-        Enumerated(TypeSymbol.LLMStreamEventKind, "Text", "Reasoning", "ToolCall", "Usage", "Completed")
+        Enumerated(TypeSymbol.LLMStreamEventKind, "Text", "Reasoning", "ToolCall", "Usage", "Completed"),
+        // The control enums the designers' inspectors and the Mobile catalogue read, with the members
+        // (and numbers) the runtimes give them: 018's image enums, 011 WebStdLib's control enums,
+        // Avalonia's tick placements, the window designer's tab overflow modes, and the mobile
+        // layout's title styles; the vertical TextAlignment names share the horizontal ordinals.
+        Enumerated(TypeSymbol.ImageStretch, "None", "Fill", "Uniform", "UniformToFill"),
+        Enumerated(TypeSymbol.ImageStretchDirection, "Both", "UpOnly", "DownOnly"),
+        Enumerated(TypeSymbol.ImageAlignment, "Centre", "TopLeft", "Top", "TopRight", "Left", "Right", "BottomLeft", "Bottom", "BottomRight"),
+        Enumerated(TypeSymbol.Orientation, "Horizontal", "Vertical"),
+        Enumerated(TypeSymbol.SelectionMode, "Single", "Multiple"),
+        Enumerated(TypeSymbol.ChartType, "Bar", "HorizontalBar", "Line", "Pie", "Doughnut", "Scatter", "StackedBar", "StackedHorizontalBar"),
+        Enumerated(TypeSymbol.PDFZoomMode, "Custom", "FitWidth", "FitPage"),
+        Enumerated(TypeSymbol.SymbolPosition, "Leading", "Trailing", "Above", "Below"),
+        Enumerated(TypeSymbol.TabOverflowMode, "Wrap", "Scroll"),
+        Enumerated(TypeSymbol.TickPlacement, "None", "TopLeft", "BottomRight", "Outside"),
+        new(TypeSymbol.TextAlignment, [new("Left", 0), new("Centre", 1), new("Right", 2), new("Top", 0), new("Middle", 1), new("Bottom", 2)]),
+        Enumerated(TypeSymbol.TextStyle, "Body", "Title", "Headline", "Subheadline", "Caption", "Footnote"),
+        Enumerated(TypeSymbol.KeyboardType, "Default", "Email", "Number", "Decimal", "Phone", "URL"),
+        Enumerated(TypeSymbol.ReturnKeyType, "Default", "Done", "Go", "Next", "Search", "Send"),
+        Enumerated(TypeSymbol.MobileNavigationKind, "Push", "Pop", "PopToRoot", "Replace", "SelectTab"),
+        Enumerated(TypeSymbol.MobilePageTitleStyle, "Automatic", "Compact", "Large"),
+        Enumerated(TypeSymbol.ColourPickerView, "Spectrum", "Palette", "Components"),
+        Enumerated(TypeSymbol.ColourPickerPalette, "Standard", "Material", "Flat")
     ];
 
     /// <summary>Members numbered from zero in the order given, as the runtimes' codes are.</summary>

@@ -274,6 +274,55 @@ public partial class ItemTabViewModel
         PushPropertyUndoAction(() => ApplyDesignerControlList(oldOrder), () => ApplyDesignerControlList(newOrder));
     }
 
+    /// <summary>
+    /// Places a new control of a library type at (x, y) in the target host (the window when null),
+    /// named after its type (Button1, Button2...) and sized as the type is created, as one undoable
+    /// step, and selects it; false for a type the designer does not build.
+    /// </summary>
+    internal bool AddDesignerLibraryControl(string type, double x, double y, DesignerPasteTarget? target = null)
+    {
+        if (!IsDesignerLayoutFile || DesignerControlViewModel.CanonicaliseBuiltInControlType(type) is not { } baseType)
+            return false;
+        var destination = target ?? new DesignerPasteTarget("", 0);
+        var name = UniqueDesignerControlName(baseType + "1",
+            DesignerControls.Select(control => control.Name).ToHashSet(StringComparer.OrdinalIgnoreCase));
+        var (width, height) = GetBuiltInDesignerDefaultSize(baseType);
+        var added = new DesignerControlViewModel
+        {
+            ControlType = baseType,
+            BaseControlType = baseType,
+            Name = name,
+            ParentControlName = destination.ParentControlName,
+            ParentTabIndex = destination.ParentTabIndex,
+            X = Math.Max(0, x),
+            Y = Math.Max(0, y),
+            Width = width,
+            Height = height,
+        };
+        if (baseType is "Button" or "Label" or "CheckBox" or "RadioButton" or "ToggleButton" or "Link")
+            added.Text = name;
+
+        var oldOrder = DesignerControls.ToList();
+        var newOrder = oldOrder.Append(added).ToList();
+        ApplyDesignerControlList(newOrder);
+        SetSelection([added]);
+        PushPropertyUndoAction(() => ApplyDesignerControlList(oldOrder), () => ApplyDesignerControlList(newOrder));
+        return true;
+    }
+
+    /// <summary>
+    /// The library's double-click: the control goes into the selection's host (beside a selected
+    /// control), each new one a little lower and to the right of the last so none hides another.
+    /// </summary>
+    internal bool AddDesignerLibraryControl(string type)
+    {
+        var target = ResolveDesignerPasteTarget(SelectedDesignerControl) ?? new DesignerPasteTarget("", 0);
+        int placed = DesignerControls.Count(control =>
+            control.ParentControlName.Equals(target.ParentControlName, StringComparison.OrdinalIgnoreCase)
+            && control.ParentTabIndex == target.ParentTabIndex);
+        return AddDesignerLibraryControl(type, 20 + 10 * placed, 20 + 10 * placed, target);
+    }
+
     /// <summary>Makes the designer's controls exactly this list, in this order.</summary>
     private void ApplyDesignerControlList(IReadOnlyList<DesignerControlViewModel> controls)
     {

@@ -11,14 +11,14 @@ using Telsaren.Studio.ViewModels;
 namespace Telsaren.Studio.Views;
 
 /// <summary>
-/// The control library of the Web and mobile page designers' sidebar: the controls the page
-/// designer in the DataContext (or of the tab in it) can add. Double-clicking one (or Enter) adds it at the designer's
-/// insertion point; dragging one onto the page drops it where it lands.
+/// The control library of the designers' sidebars: the controls the page designer in the
+/// DataContext (or of the tab in it), or the tab's window or container, can add. Double-clicking one (or Enter) adds it at the designer's
+/// insertion point; dragging one onto the page or window drops it where it lands.
 /// </summary>
 internal sealed class ControlLibraryView : UserControl
 {
     private const double DragThreshold = 4;
-    private static readonly DataFormat<string> ControlTypeDragFormat =
+    internal static readonly DataFormat<string> ControlTypeDragFormat =
         DataFormat.CreateInProcessFormat<string>("dev.telsaren.designer.controltype");
 
     private readonly ListBox _list = new();
@@ -57,15 +57,19 @@ internal sealed class ControlLibraryView : UserControl
         _list.ItemsSource = ControlTypes(Designer);
     }
 
-    /// <summary>The page designer: the DataContext itself, or the designer of the tab it is.</summary>
+    /// <summary>
+    /// The designer: the DataContext itself, or the page designer of the tab it is, or the tab
+    /// itself when it designs a window or container.
+    /// </summary>
     private object? Designer => DataContext is ItemTabViewModel tab
-        ? (object?)tab.WebDesigner ?? tab.MobileDesigner
+        ? (object?)tab.WebDesigner ?? tab.MobileDesigner ?? (tab.IsDesignerLayoutFile ? (object)tab : null)
         : DataContext;
 
     private static IReadOnlyList<string> ControlTypes(object? designer) => designer switch
     {
         WebPageDesignerViewModel => WebControlDescriptors.PaletteControls.Select(descriptor => descriptor.TypeName).ToArray(),
         MobilePageDesignerViewModel => Enum.GetNames<MobileLayoutControlType>(),
+        ItemTabViewModel => DesignerControlViewModel.BuiltInControlTypes.ToArray(),
         _ => [],
     };
 
@@ -73,6 +77,7 @@ internal sealed class ControlLibraryView : UserControl
     {
         WebPageDesignerViewModel web => web.AddControl(type),
         MobilePageDesignerViewModel mobile => mobile.AddControl(type),
+        ItemTabViewModel window => window.AddDesignerLibraryControl(type),
         _ => false,
     };
 }

@@ -105,7 +105,7 @@ internal static class InspectorVisualContract
             PlaceholderText = placeholder,
             AcceptsReturn = multiline,
             TextWrapping = multiline ? TextWrapping.Wrap : TextWrapping.NoWrap,
-            MinHeight = multiline ? 60 : double.NaN,
+            MinHeight = multiline ? 60 : 0,
             HorizontalAlignment = width is null ? HorizontalAlignment.Stretch : HorizontalAlignment.Left,
         };
         if (width is { } fixedWidth)

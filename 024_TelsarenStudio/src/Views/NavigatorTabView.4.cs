@@ -45,8 +45,8 @@ public partial class NavigatorTabView
 		AddInsertMenuItems(menu, vm, node);
 		menu.Items.Add(new Separator());
 
-		// Theme entries exist only for command-line (console) projects.
-		if (project.Type == ProjectType.CommandLine)
+		// Theme entries exist only for desktop projects, the ones application themes apply to.
+		if (project.Type == ProjectType.Desktop)
 		{
 			AddThemeMenuItems(menu, vm, project);
 			menu.Items.Add(new Separator());

@@ -73,10 +73,10 @@ public partial class ToolbarEditorView : UserControl, IMenuToolbarClipboardEdito
             return;
         }
         AddHeading(FormatKind(item.Kind));
-        // A blank name falls back to "Item" before it is sanitised, so an item never ends up with
-        // an empty name.
+        // A name that is no valid identifier, or that another toolbar or menu item has, is marked
+        // while typing and reverted on commit, so an item never ends up with an empty or shared name.
         AddStringRow("Name", item.Name, value => item.Name = value, value =>
-            NormaliseUniqueToolbarItemName(string.IsNullOrWhiteSpace(value) ? "Item" : value, item.Id));
+            GetToolbarItemNameValidationMessage(value, item.Id));
         AddBoolRow("Visible", item.Visible, value => item.Visible = value);
         AddStringRow("Tag", item.Tag, value => item.Tag = value);
         if (item.HasContent)

@@ -446,8 +446,26 @@ public partial class ToolbarEditorView : UserControl, IMenuToolbarClipboardEdito
             FontSize = 11,
             Foreground = GetBrush("MenuEditorSecondaryText", Brushes.Gray)
         });
-        row.Children.Add(CreateInlineTextBox(value, setter, getValidationMessage));
+        row.Children.Add(CreateInlineTextBox(value, text => ApplyInspectorEdit(() => setter(text), preserveInspector: true), getValidationMessage));
         _inspector?.Children.Add(row);
+    }
+
+    /// <summary>
+    /// An inspector row's edit is one undoable edit of the toolbar document, written to the layout.
+    /// A text row keeps the inspector while it applies, so the focus can move on to the next row;
+    /// a check box or choice is shown again from the edited item.
+    /// </summary>
+    private void ApplyInspectorEdit(Action edit, bool preserveInspector = false)
+    {
+        _preserveInspectorDuringMutation = preserveInspector;
+        try
+        {
+            ApplyMutation(edit, _selectedItemId);
+        }
+        finally
+        {
+            _preserveInspectorDuringMutation = false;
+        }
     }
 
     /// <summary>
@@ -513,7 +531,7 @@ public partial class ToolbarEditorView : UserControl, IMenuToolbarClipboardEdito
             IsChecked = value,
             Foreground = GetBrush("MenuEditorText", Brushes.Black)
         };
-        check.IsCheckedChanged += (_, _) => setter(check.IsChecked == true);
+        check.IsCheckedChanged += (_, _) => ApplyInspectorEdit(() => setter(check.IsChecked == true));
         _inspector?.Children.Add(check);
     }
 
@@ -537,7 +555,7 @@ public partial class ToolbarEditorView : UserControl, IMenuToolbarClipboardEdito
         combo.SelectionChanged += (_, _) =>
         {
             if (combo.SelectedItem is string selected && selected != value)
-                setter(selected);
+                ApplyInspectorEdit(() => setter(selected));
         };
         row.Children.Add(combo);
         _inspector?.Children.Add(row);

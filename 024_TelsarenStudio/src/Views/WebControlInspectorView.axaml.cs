@@ -56,7 +56,7 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
     public WebControlInspectorView()
     {
         InitializeComponent();
-        _panel = this.FindControl<StackPanel>("PropertyPanel");
+        _panel = PropertyPanel;
         // A theme switch rebuilds the rows because inspector visuals are created in code with the
         // colours current when they were built.
         ActualThemeVariantChanged += (_, _) => Rebuild();
@@ -65,8 +65,6 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
     protected override void OnLoaded(Avalonia.Interactivity.RoutedEventArgs e)
     {
         base.OnLoaded(e);
-        // The panel is looked up again on load, since Rebuild returns early while it is null.
-        _panel = this.FindControl<StackPanel>("PropertyPanel");
         Subscribe();
         Rebuild();
     }

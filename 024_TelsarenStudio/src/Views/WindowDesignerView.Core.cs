@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Media;
 using Telsaren.Studio.ViewModels;
 
@@ -213,7 +214,7 @@ public partial class WindowDesignerView
     /// bounds hold the whole rectangle; the control is dropped onto its shown tab or page.
     /// </summary>
     private bool TryFindFullyContainingChildHost(
-        ItemTabViewModel vm, Rect rect, DesignerControlViewModel control, out ChildHostMatch? match)
+        ItemTabViewModel vm, Rect rect, DesignerControlViewModel? control, out ChildHostMatch? match)
     {
         var host = vm.DesignerControls
             .Where(candidate => !ReferenceEquals(candidate, control)
@@ -230,6 +231,35 @@ public partial class WindowDesignerView
             _ => 0,
         }, GetControlAbsoluteBounds(host));
         return match is not null;
+    }
+
+    /// <summary>
+    /// Lets a control dragged from the library be dropped on the window: it is placed where it
+    /// lands, inside the child host that holds it whole (on the tab or page the host shows).
+    /// </summary>
+    private void AcceptLibraryDrops()
+    {
+        if (_designSurface is not { } surface) return;
+        surface.AddHandler(DragDrop.DragOverEvent, (_, e) =>
+            e.DragEffects = e.DataTransfer.Contains(ControlLibraryView.ControlTypeDragFormat) && _subscribedVm is not null
+                ? DragDropEffects.Copy
+                : DragDropEffects.None);
+        surface.AddHandler(DragDrop.DropEvent, (_, e) =>
+        {
+            if (_canvas is null || _subscribedVm is not { } vm
+                || e.DataTransfer.TryGetValue(ControlLibraryView.ControlTypeDragFormat) is not { } type)
+                return;
+            var point = e.GetPosition(_canvas);
+            var (width, height) = ItemTabViewModel.GetBuiltInDesignerDefaultSize(type);
+            var placement = TryFindFullyContainingChildHost(vm, new Rect(point, new Size(width, height)), null, out var host)
+                ? new LibraryControlDropPlacement(point.X - host!.ContentBounds.X, point.Y - host.ContentBounds.Y,
+                    new ChildHostDropTarget(host.Control, host.ContentBounds, host.PanelIndex))
+                : new LibraryControlDropPlacement(point.X, point.Y, null);
+            vm.AddDesignerLibraryControl(type, placement.X, placement.Y,
+                placement.Target is { } target ? new ItemTabViewModel.DesignerPasteTarget(target.Control.Name, target.PanelIndex) : null);
+            Focus();
+            e.Handled = true;
+        });
     }
 
     /// <summary>Child coordinates are relative to the top-left of the host's content.</summary>
@@ -319,6 +349,7 @@ public partial class WindowDesignerView
         _canvas = DesignerCanvas;
         _canvas.DoubleTapped += OnCanvasDoubleTapped;
         _canvas.PointerPressed += OnCanvasPointerPressed;
+        AcceptLibraryDrops();
         KeyDown += OnCanvasKeyDown;
         BuildDesignerToolbar();
         DataContextChanged += (_, _) => SubscribeDesigner(DataContext as ItemTabViewModel);

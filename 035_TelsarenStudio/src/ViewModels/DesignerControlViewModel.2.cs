@@ -30,10 +30,10 @@ public partial class DesignerControlViewModel : ObservableObject
     private bool _readOnly;
 
     [ObservableProperty]
-    private bool _tagsHaveCloseButton;
+    private bool _tagsHaveCloseButton = true;
 
     [ObservableProperty]
-    private bool _parseOnComma;
+    private bool _parseOnComma = true;
 
     [ObservableProperty]
     private bool _allowDuplicates;
@@ -42,7 +42,7 @@ public partial class DesignerControlViewModel : ObservableObject
     private int _maximumTags;
 
     [ObservableProperty]
-    private int _suggestionMinimumLength;
+    private int _suggestionMinimumLength = 2;
 
     [ObservableProperty]
     private int _selectionBackground;
@@ -75,7 +75,7 @@ public partial class DesignerControlViewModel : ObservableObject
     private string _groupName;
 
     [ObservableProperty]
-    private double _opacity;
+    private double _opacity = 1;
 
     [ObservableProperty]
     private string _toolTip;
@@ -87,7 +87,7 @@ public partial class DesignerControlViewModel : ObservableObject
     private string _mouseCursor;
 
     [ObservableProperty]
-    private double _fontSize;
+    private double _fontSize = 13;
 
     [ObservableProperty]
     private bool _bold;
@@ -99,10 +99,10 @@ public partial class DesignerControlViewModel : ObservableObject
     private string _fontName;
 
     [ObservableProperty]
-    private bool _lockLeft;
+    private bool _lockLeft = true;
 
     [ObservableProperty]
-    private bool _lockTop;
+    private bool _lockTop = true;
 
     [ObservableProperty]
     private bool _lockRight;
@@ -120,7 +120,7 @@ public partial class DesignerControlViewModel : ObservableObject
     private string _scope;
 
     [ObservableProperty]
-    private string _textAlign;
+    private string _textAlign = "Centre";
 
     [ObservableProperty]
     private string _symbol;

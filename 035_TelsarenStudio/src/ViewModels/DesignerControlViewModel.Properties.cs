@@ -192,7 +192,7 @@ public partial class DesignerControlViewModel
     [ObservableProperty] private string _stretch = "";
     [ObservableProperty] private string _stretchDirection = "";
     [ObservableProperty] private double _strokeThickness;
-    [ObservableProperty] private double _tabFontSize;
+    [ObservableProperty] private double _tabFontSize = 13;
     [ObservableProperty] private string _tabOverflowMode = "";
     [ObservableProperty] private string _text = "";
     [ObservableProperty] private int _textAlignment;
@@ -355,7 +355,7 @@ public partial class DesignerControlViewModel
     public string DesignerSourcePath => IsHostedChild ? ParentControlName + "/" + Name : Name;
 
     /// <summary>Theme defaults for the type's text: no family and no weight default (NaN).</summary>
-    public double DefaultFontSize => 14;
+    public double DefaultFontSize => 13;
     public float DefaultFontWeight => float.NaN;
     public string DefaultFontName => "";
 
