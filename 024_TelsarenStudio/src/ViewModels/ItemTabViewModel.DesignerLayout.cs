@@ -323,6 +323,42 @@ public partial class ItemTabViewModel
         return AddDesignerLibraryControl(type, 20 + 10 * placed, 20 + 10 * placed, target);
     }
 
+    /// <summary>
+    /// An inspector edit of one control as one undoable step: undo and redo put back the control's
+    /// stored properties, and which of them the user set, as they were before or after the edit.
+    /// </summary>
+    internal void ApplyDesignerControlEdit(DesignerControlViewModel control, Action<DesignerControlViewModel> edit)
+    {
+        var before = CaptureDesignerControlProperties(control);
+        using (BeginDesignerLayoutEdit())
+            edit(control);
+        var after = CaptureDesignerControlProperties(control);
+        if (before.SequenceEqual(after)) return;
+        PushPropertyUndoAction(() => RestoreDesignerControlProperties(control, before), () => RestoreDesignerControlProperties(control, after));
+    }
+
+    private static readonly System.Reflection.PropertyInfo[] DesignerStoredProperties =
+        [.. LayoutSerializer.ControlAttributeProperties.Values.Append(nameof(DesignerControlViewModel.Name))
+            .Select(name => typeof(DesignerControlViewModel).GetProperty(name)!)];
+
+    private static (string Property, object? Value, bool Explicit)[] CaptureDesignerControlProperties(DesignerControlViewModel control) =>
+        [.. DesignerStoredProperties.Select(property =>
+            (property.Name, property.GetValue(control), control.HasExplicitDesignerProperty(property.Name)))];
+
+    private static void RestoreDesignerControlProperties(DesignerControlViewModel control, (string Property, object? Value, bool Explicit)[] state)
+    {
+        control.RunWithoutDesignerPropertyTracking(() =>
+        {
+            foreach (var (property, value, _) in state)
+                typeof(DesignerControlViewModel).GetProperty(property)!.SetValue(control, value);
+        });
+        foreach (var (property, _, isExplicit) in state)
+        {
+            if (isExplicit) control.MarkExplicitDesignerProperty(property);
+            else control.ClearExplicitDesignerProperty(property);
+        }
+    }
+
     /// <summary>Makes the designer's controls exactly this list, in this order.</summary>
     private void ApplyDesignerControlList(IReadOnlyList<DesignerControlViewModel> controls)
     {

@@ -18,8 +18,8 @@ internal sealed partial class DesktopInspectorCatalogue
     /// </summary>
     private void BuildControlInspector(DesignerControlViewModel control)
     {
-        // Every row's edit goes to the inspected control.
-        void Setter(Action<DesignerControlViewModel> change) => change(control);
+        // Every row's edit goes to the inspected control, as one undoable step.
+        void Setter(Action<DesignerControlViewModel> change) => _subscribedVm.ApplyDesignerControlEdit(control, change);
 
         // The section role is set before any row is added, so every row and header built below is
         // tagged as belonging to a control rather than to some other inspected object.

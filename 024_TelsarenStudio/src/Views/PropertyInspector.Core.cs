@@ -44,9 +44,32 @@ public partial class ControlInspectorView
     private void OnSelectionChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e) =>
         RebuildInspector();
 
+    /// <summary>The selected controls whose changes the shown rows follow.</summary>
+    private readonly List<DesignerControlViewModel> _watchedControls = [];
+    private bool _inspectorRefreshQueued;
+
+    /// <summary>
+    /// A selected control changed (moved or sized on the canvas, edited in a row, undone): the rows
+    /// are built again, once, after the change is done, so they show its values.
+    /// </summary>
+    private void OnWatchedControlPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (_inspectorRefreshQueued) return;
+        _inspectorRefreshQueued = true;
+        Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+        {
+            _inspectorRefreshQueued = false;
+            RebuildInspector();
+        });
+    }
+
     /// <summary>Builds the rows of the current selection (or of the window when none is selected).</summary>
     internal void RebuildInspector()
     {
+        foreach (var control in _watchedControls) control.PropertyChanged -= OnWatchedControlPropertyChanged;
+        _watchedControls.Clear();
+        if (_subscribedVm is not null) _watchedControls.AddRange(_subscribedVm.SelectedDesignerControls);
+        foreach (var control in _watchedControls) control.PropertyChanged += OnWatchedControlPropertyChanged;
         _inspectionVersion++;
         _panel.Children.Clear();
         _sections.Clear();

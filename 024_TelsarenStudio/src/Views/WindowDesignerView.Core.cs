@@ -5,6 +5,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
+using Telsaren.Studio.Services;
 using Telsaren.Studio.ViewModels;
 
 namespace Telsaren.Studio.Views;
@@ -150,8 +151,37 @@ public partial class WindowDesignerView
             Canvas.SetTop(outline, bounds.Y - 1);
             _canvas.Children.Add(outline);
             _selectionAdorners.Add(outline);
+            if (vm.SelectedDesignerControls.Count == 1 && !IsPointerLayoutLocked(control))
+                AddSelectionResizeHandles(control, bounds, brush);
         }
         UpdateOutOfBoundsControlOverlays(vm);
+    }
+
+    /// <summary>Handles at the selected control's corners and edge midpoints; pressing one starts a resize.</summary>
+    private void AddSelectionResizeHandles(DesignerControlViewModel control, Rect bounds, IBrush brush)
+    {
+        const double size = 8;
+        foreach (var (corner, point) in new[]
+                 {
+                     (ResizeCorner.TopLeft, bounds.TopLeft), (ResizeCorner.TopRight, bounds.TopRight),
+                     (ResizeCorner.BottomLeft, bounds.BottomLeft), (ResizeCorner.BottomRight, bounds.BottomRight),
+                     (ResizeCorner.Top, new Point(bounds.Center.X, bounds.Top)), (ResizeCorner.Bottom, new Point(bounds.Center.X, bounds.Bottom)),
+                     (ResizeCorner.Left, new Point(bounds.Left, bounds.Center.Y)), (ResizeCorner.Right, new Point(bounds.Right, bounds.Center.Y)),
+                 })
+        {
+            var handle = new Border { Width = size, Height = size, Background = GetStudioBrush("DesignerSelectionHandle", brush) };
+            handle.PointerPressed += (_, e) =>
+            {
+                if (_canvas is null || !e.GetCurrentPoint(handle).Properties.IsLeftButtonPressed) return;
+                BeginControlResize(control, corner, e.GetPosition(_canvas));
+                e.Pointer.Capture(_canvas);
+                e.Handled = true;
+            };
+            Canvas.SetLeft(handle, point.X - size / 2);
+            Canvas.SetTop(handle, point.Y - size / 2);
+            _canvas!.Children.Add(handle);
+            _selectionAdorners.Add(handle);
+        }
     }
 
     /// <summary>Redraws the selection once the current batch of changes has been handled.</summary>
@@ -173,6 +203,9 @@ public partial class WindowDesignerView
         _isResizing = true;
         _resizeControl = control;
         _resizeCorner = corner;
+        _dragPointerStart = start;
+        _resizeStartBounds = GetControlAbsoluteBounds(control);
+        BuildSnapTargets(control);
     }
 
     private void StartWindowResize(ItemTabViewModel vm, ResizeCorner corner, Point start)
@@ -349,6 +382,8 @@ public partial class WindowDesignerView
         _canvas = DesignerCanvas;
         _canvas.DoubleTapped += OnCanvasDoubleTapped;
         _canvas.PointerPressed += OnCanvasPointerPressed;
+        _canvas.PointerMoved += OnCanvasPointerMoved;
+        _canvas.PointerReleased += OnCanvasPointerReleased;
         AcceptLibraryDrops();
         KeyDown += OnCanvasKeyDown;
         BuildDesignerToolbar();
@@ -495,6 +530,107 @@ public partial class WindowDesignerView
             if (hit is not null) ShowControlContextMenu(vm, hit, position);
             else ShowDesignSurfaceContextMenu(_canvas);
         }
+        else if (hit is not null && !IsPointerLayoutLocked(hit))
+        {
+            // A left press on a control readies a drag of the selection; it starts once the
+            // pointer moves.
+            _dragControl = hit;
+            _dragPointerStart = position;
+            _dragStartPositions = vm.SelectedDesignerControls
+                .Where(control => !control.IsNonVisual && !IsPointerLayoutLocked(control))
+                .ToDictionary(control => control, DesignerControlPlacementState.FromControl);
+            _dragStartHostOffsets = _dragStartPositions.Keys.Where(control => control.IsHostedChild)
+                .ToDictionary(control => control, control =>
+                {
+                    var (x, y) = GetControlAbsolutePosition(control);
+                    return new Point(x - control.X, y - control.Y);
+                });
+            BuildSnapTargets(hit);
+            e.Pointer.Capture(_canvas);
+        }
         e.Handled = true;
+    }
+
+    /// <summary>Where the pointer was pressed to start a drag or a resize, in canvas coordinates.</summary>
+    private Point _dragPointerStart;
+
+    /// <summary>The resized control's bounds on the canvas when its handle was pressed.</summary>
+    private Rect _resizeStartBounds;
+
+    /// <summary>
+    /// A drag moves the selected controls' visuals with the pointer (the one under it snapping to
+    /// the other controls' edges and the grid); a resize sizes the control from the pressed handle.
+    /// The model is written when the button is released.
+    /// </summary>
+    private void OnCanvasPointerMoved(object? sender, PointerEventArgs e)
+    {
+        if (_canvas is null || _subscribedVm is not { } vm) return;
+        var position = e.GetPosition(_canvas);
+        var delta = position - _dragPointerStart;
+        if (_isResizing && _resizeControl is { } resized && _controlVisuals.TryGetValue(resized, out var resizedVisual))
+        {
+            var start = _resizeStartBounds;
+            double x = start.X, y = start.Y, width = start.Width, height = start.Height;
+            if (_resizeCorner is ResizeCorner.TopLeft or ResizeCorner.BottomLeft or ResizeCorner.Left) { x += delta.X; width -= delta.X; }
+            if (_resizeCorner is ResizeCorner.TopRight or ResizeCorner.BottomRight or ResizeCorner.Right) width += delta.X;
+            if (_resizeCorner is ResizeCorner.TopLeft or ResizeCorner.TopRight or ResizeCorner.Top) { y += delta.Y; height -= delta.Y; }
+            if (_resizeCorner is ResizeCorner.BottomLeft or ResizeCorner.BottomRight or ResizeCorner.Bottom) height += delta.Y;
+            ApplyResizeSnap(resized, start.Right, start.Bottom, ref x, ref y, ref width, ref height, delta.X, delta.Y);
+            Canvas.SetLeft(resizedVisual, x);
+            Canvas.SetTop(resizedVisual, y);
+            resizedVisual.Width = width;
+            resizedVisual.Height = height;
+            return;
+        }
+        if (_dragControl is not { } dragged || _dragStartPositions is null) return;
+        if (!_isDragging && Math.Abs(delta.X) < 3 && Math.Abs(delta.Y) < 3) return;
+        _isDragging = true;
+        var (draggedX, draggedY) = GetControlAbsolutePosition(dragged);
+        ApplyMoveSnap(draggedX + delta.X, draggedY + delta.Y, dragged.Width, dragged.Height, out var snappedX, out var snappedY);
+        var offset = new Vector(snappedX - draggedX, snappedY - draggedY);
+        foreach (var control in _dragStartPositions.Keys)
+        {
+            if (!_controlVisuals.TryGetValue(control, out var visual)) continue;
+            var (x, y) = GetControlAbsolutePosition(control);
+            Canvas.SetLeft(visual, x + offset.X);
+            Canvas.SetTop(visual, y + offset.Y);
+        }
+        UpdateSelectionVisuals(vm);
+    }
+
+    /// <summary>Ends a drag or a resize: the new places (and hosts) or size become one undoable edit.</summary>
+    private void OnCanvasPointerReleased(object? sender, PointerReleasedEventArgs e)
+    {
+        if (_canvas is null || _subscribedVm is not { } vm) return;
+        if (_isResizing && _resizeControl is { } resized && _controlVisuals.TryGetValue(resized, out var visual))
+        {
+            var before = DesignerControlLayoutState.FromControl(resized);
+            var (x, y) = GetControlAbsolutePosition(resized);
+            using (vm.BeginDesignerLayoutEdit())
+            {
+                resized.X += Canvas.GetLeft(visual) - x;
+                resized.Y += Canvas.GetTop(visual) - y;
+                resized.Width = visual.Width;
+                resized.Height = visual.Height;
+            }
+            var after = DesignerControlLayoutState.FromControl(resized);
+            vm.PushPropertyUndoAction(() => before.ApplyTo(resized), () => after.ApplyTo(resized));
+        }
+        else if (_isDragging && _dragStartPositions is { } startPositions)
+        {
+            HandleDragReparenting(vm);
+            var placed = startPositions.Keys.ToDictionary(control => control, DesignerControlPlacementState.FromControl);
+            vm.PushPropertyUndoAction(
+                () => { foreach (var (control, state) in startPositions) state.ApplyTo(control); },
+                () => { foreach (var (control, state) in placed) state.ApplyTo(control); });
+        }
+        var changed = _isDragging || _isResizing;
+        ResetControlDragState();
+        e.Pointer.Capture(null);
+        if (changed)
+        {
+            RebuildControlVisuals(vm);
+            UpdateSelectionVisuals(vm);
+        }
     }
 }
