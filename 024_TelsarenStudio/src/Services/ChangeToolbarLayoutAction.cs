@@ -3,8 +3,8 @@ using Telsaren.Studio.Models;
 namespace Telsaren.Studio.Services;
 
 /// <summary>
-/// Undoes and redoes an edit in the toolbar editor by putting back the toolbar file's layout as it
-/// stood before or after the edit; the editor follows the file's layout change.
+/// Undoes and redoes an edit in the toolbar or menu bar editor by putting back the file's layout
+/// as it stood before or after the edit; the editor follows the file's layout change.
 /// </summary>
 internal sealed class ChangeToolbarLayoutAction : IUndoAction
 {

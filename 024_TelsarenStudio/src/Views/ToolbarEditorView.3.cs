@@ -500,7 +500,7 @@ public partial class ToolbarEditorView : UserControl, IMenuToolbarClipboardEdito
             if (message.Length == 0)
                 DataValidationErrors.ClearErrors(text);
             else
-                DataValidationErrors.SetError(text, new Exception(message));
+                DataValidationErrors.SetErrors(text, [message]);
         }
 
         if (getValidationMessage is not null)
