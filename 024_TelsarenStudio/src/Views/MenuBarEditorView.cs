@@ -72,6 +72,16 @@ public class MenuBarEditorView : UserControl
 
     protected override void OnKeyDown(KeyEventArgs e)
     {
+        // Save commits the field being edited first (it commits on losing focus), as the toolbar
+        // editor's does.
+        if (MainWindow.IsSaveGesture(e.Key, e.KeyModifiers, OperatingSystem.IsMacOS())
+            && TopLevel.GetTopLevel(this)?.DataContext is MainWindowViewModel main)
+        {
+            e.Handled = true;
+            if (e.Source is TextBox) Focus();
+            _ = main.SaveSolutionCommand.ExecuteAsync(null);
+            return;
+        }
         // Delete removes the selected entry unless a text field has the key.
         if (e.Key is Key.Delete && e.KeyModifiers == KeyModifiers.None && e.Source is not TextBox && _selectedNodeId is not null)
         {

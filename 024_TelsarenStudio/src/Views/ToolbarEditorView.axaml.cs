@@ -63,6 +63,16 @@ namespace Telsaren.Studio.Views
 
         protected override void OnKeyDown(KeyEventArgs e)
         {
+            // Save (Ctrl+S, Cmd+S on macOS) saves the solution here too; the field being edited
+            // commits first (it commits on losing focus), so the saved layout holds its text.
+            if (MainWindow.IsSaveGesture(e.Key, e.KeyModifiers, OperatingSystem.IsMacOS()) && _mainVm is not null)
+            {
+                e.Handled = true;
+                if (e.Source is TextBox) Focus();
+                _ = _mainVm.SaveSolutionCommand.ExecuteAsync(null);
+                return;
+            }
+
             // Delete and Backspace remove the selected item only when no modifier is held and
             // focus is not in a TextBox. Text fields keep their normal editing keys.
             if ((e.Key == Key.Delete || e.Key == Key.Back) &&
