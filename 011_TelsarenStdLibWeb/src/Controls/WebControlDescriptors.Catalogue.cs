@@ -129,13 +129,29 @@ public static partial class WebControlDescriptors
             kind,
             EditorKind(kind, member.Type.Name),
             _ => DefaultValue(member.Name, kind, enumMembers),
-            isLayoutProperty: !member.IsReadonly && kind != WebControlValueKind.Object,
+            // The name is the control's own layout attribute, not one of its properties.
+            isLayoutProperty: !member.IsReadonly && kind != WebControlValueKind.Object && member.Name != "Name",
             // Object-valued properties (Tag, Parent…) stay on the server; the browser gets typed values only.
             isRenderProperty: kind != WebControlValueKind.Object,
             allowedEnumValues: enumMembers,
             enumTypeName: enumMembers is null ? null : member.Type.Name,
-            isReadonly: member.IsReadonly);
+            isReadonly: member.IsReadonly,
+            inspectorSection: InspectorSection(member.Name, kind),
+            inspectorLabel: member.Name);
     }
+
+    /// <summary>The Studio inspector's section of a property, by what it sets (the sections the inspector orders).</summary>
+    private static string InspectorSection(string name, WebControlValueKind kind) => name switch
+    {
+        "Name" => "Identity",
+        "Left" or "Top" or "Width" or "Height" or "LockLeft" or "LockTop" or "LockRight" or "LockBottom" => "Positioning",
+        "FontSize" or "FontName" or "Bold" or "Italic" or "Underline" => "Typography",
+        "Opacity" or "ToolTip" or "MouseCursor" or "Enabled" or "Visible" => "Appearance",
+        "TabStop" or "TabIndex" or "AllowFocus" or "AllowFocusRing" => "Focus",
+        _ when name.StartsWith("Accessib", StringComparison.Ordinal) => "Accessibility",
+        _ when kind == WebControlValueKind.Colour => "Colours",
+        _ => "Content",
+    };
 
     private static IReadOnlyList<string> EnumValues(string typeName)
         => typeName == "SystemSymbol" ? SystemSymbolNames
@@ -168,14 +184,14 @@ public static partial class WebControlDescriptors
     };
 
     /// <summary>
-    /// A new control is enabled, visible, opaque and a tab stop; numbers start at zero, text empty,
-    /// colours unset and enumerations at their first member.
+    /// A new control is enabled, visible, opaque and a tab stop, its text at the browser's 16px;
+    /// other numbers start at zero, text empty, colours unset and enumerations at their first member.
     /// </summary>
     private static WebPropertyValue DefaultValue(string name, WebControlValueKind kind, IReadOnlyList<string>? enumMembers) => kind switch
     {
         WebControlValueKind.Boolean => WebPropertyValue.Boolean(name is "Enabled" or "Visible" or "TabStop"),
         WebControlValueKind.Integer => WebPropertyValue.Integer(0),
-        WebControlValueKind.Double => WebPropertyValue.Double(name == "Opacity" ? 1 : 0),
+        WebControlValueKind.Double => WebPropertyValue.Double(name switch { "Opacity" => 1, "FontSize" => 16, _ => 0 }),
         // Fully transparent stands for "no colour set" (the theme's own colour).
         WebControlValueKind.Colour => WebPropertyValue.Colour("#00000000"),
         WebControlValueKind.Date => WebPropertyValue.Date(""),

@@ -37,8 +37,12 @@ public sealed partial class WebDesignerItemViewModel : ObservableObject
     public WebControlDescriptor Descriptor =>
         WebControlDescriptors.Find(Model.Type) ?? WebControlDescriptors.Find(WebControlContracts.Label)!;
 
-    /// <summary>The properties the inspector offers for the control's type, base types first.</summary>
-    public IReadOnlyList<WebControlPropertyDescriptor> EditableProperties => WebControlDescriptors.Properties(Model.Type);
+    /// <summary>
+    /// The properties the inspector offers for the control's type, base types first: those a layout
+    /// stores (the name is no property of them: the inspector's name box renames the control).
+    /// </summary>
+    public IReadOnlyList<WebControlPropertyDescriptor> EditableProperties =>
+        [.. WebControlDescriptors.Properties(Model.Type).Where(property => property.IsLayoutProperty)];
 
     public WebBreakpoint Breakpoint => _breakpoint;
     public WebControlPlacement Placement => Model.GetPlacement(_breakpoint);
