@@ -15,5 +15,5 @@ public sealed class MobileLocalTargetState
     public string? DistributionTeamId { get; set; }
     public string? DistributionSigningIdentityName { get; set; }
     public string? DistributionProvisioningProfileName { get; set; }
-    public bool IsMobilePreviewSelected { get; set; }
+    public bool IsMobilePreviewSelected => SelectedTarget == MobileExecutionTarget.MobilePreview;
 }
