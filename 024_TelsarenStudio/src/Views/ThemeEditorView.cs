@@ -177,7 +177,7 @@ public partial class ThemeEditorView : UserControl
 				var box = new ComboBox { ItemsSource = row.Choices, SelectedItem = row.Value, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch };
 				// SelectedItem is set during construction, so without the guard a rebuild would
 				// write back a value the row already holds. A null selection keeps the old value.
-				box.SelectionChanged += (_, _) => { if (!_rebuildingRows) row.Value = box.SelectedItem as string ?? row.Value; };
+				box.SelectionChanged += (_, _) => { if (!_rebuildingRows) row.Edit(box.SelectedItem as string ?? row.Value); };
 				grid.Children.Add(box);
 			}
 			else if (row.Descriptor.Kind == ThemeValueKind.FontFamily)
@@ -197,15 +197,15 @@ public partial class ThemeEditorView : UserControl
 				{
 					if (!_rebuildingRows && e.Property == AutoCompleteBox.TextProperty)
 					{
-						row.Value = font.Text ?? row.Value;
+						row.Edit(font.Text ?? row.Value);
 					}
 				};
-				font.LostFocus += (_, _) => row.Value = font.Text ?? row.Value;
+				font.LostFocus += (_, _) => row.Edit(font.Text ?? row.Value);
 				font.KeyDown += (_, e) =>
 				{
 					if (e.Key == Avalonia.Input.Key.Enter)
 					{
-						row.Value = font.Text ?? row.Value;
+						row.Edit(font.Text ?? row.Value);
 					}
 				};
 				grid.Children.Add(font);
@@ -226,21 +226,21 @@ public partial class ThemeEditorView : UserControl
 					// turn an inherited value into an authored one.
 					if (!_rebuildingRows && e.Property == TextBox.TextProperty && input.Text != displayedValue)
 					{
-						row.Value = input.Text ?? row.Value;
+						row.Edit(input.Text ?? row.Value);
 					}
 				};
 				input.LostFocus += (_, _) =>
 				{
 					if (input.Text != displayedValue)
 					{
-						row.Value = input.Text ?? row.Value;
+						row.Edit(input.Text ?? row.Value);
 					}
 				};
 				input.KeyDown += (_, e) =>
 				{
 					if (e.Key == Key.Enter && (input.Text ?? row.Value) != displayedValue)
 					{
-						row.Value = input.Text ?? row.Value;
+						row.Edit(input.Text ?? row.Value);
 					}
 				};
 				if (row.Descriptor.Kind == ThemeValueKind.Colour)
@@ -265,8 +265,8 @@ public partial class ThemeEditorView : UserControl
 					{
 						if (!_rebuildingRows)
 						{
-							row.Value = mode.SelectedIndex == 1 ? "SystemAccent"
-								: Avalonia.Media.Color.TryParse(input.Text, out var fixedColour) ? ColourLiteral(fixedColour) : ColourLiteral(effectiveAccent);
+							row.Edit(mode.SelectedIndex == 1 ? "SystemAccent"
+								: Avalonia.Media.Color.TryParse(input.Text, out var fixedColour) ? ColourLiteral(fixedColour) : ColourLiteral(effectiveAccent));
 						}
 					};
 					container.Children.Add(mode);
@@ -306,7 +306,7 @@ public partial class ThemeEditorView : UserControl
 						_isChoosingColour = true;
 						picker.ColorChanged += (_, _) =>
 						{
-							row.Value = ColourLiteral(picker.Color);
+							row.Edit(ColourLiteral(picker.Color));
 							input.Text = row.Value;
 						};
 						flyout.Closed += (_, _) =>
