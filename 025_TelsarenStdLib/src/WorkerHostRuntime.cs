@@ -252,14 +252,14 @@ public static class WorkerHostRuntime
             Task<Value> executionTask = Task.Run(() => vm.InvokeEventForHost(app, "WorkerApplication", "Run", new[] { context }, jobCancellation.Token));
             while (true)
             {
-                // A fresh read is started on every iteration. The previous read has always
-                // completed by then, because the loop only continues after awaiting it, so no
-                // frame is lost to an abandoned read.
-                Task<WorkerFrame> receiveTask = incoming.ReadAsync(lifetimeToken).AsTask();
+                // The loop waits for a frame without taking it, so a wait still pending when the
+                // job ends takes no frame from the idle loop that reads the next one.
+                Task<bool> receiveTask = incoming.WaitToReadAsync(lifetimeToken).AsTask();
                 Task completed = await Task.WhenAny(executionTask, receiveTask).ConfigureAwait(false);
                 if (completed != executionTask)
                 {
-                    WorkerFrame control = await receiveTask.ConfigureAwait(false);
+                    if (!await receiveTask.ConfigureAwait(false) || !incoming.TryRead(out WorkerFrame? control))
+                        throw new ChannelClosedException();
                     switch (control.Kind)
                     {
                         case WorkerMessageKind.Cancel when control.CorrelationId == runFrame.CorrelationId:
