@@ -103,13 +103,7 @@ public partial class TelsarenSolution
             nested,
             map,
             [],
-            StdLibMetadata.GetCatalog(project.Type switch
-            {
-                ProjectType.Web => StdLibProfile.Web,
-                ProjectType.Worker => StdLibProfile.Worker,
-                ProjectType.Mobile => StdLibProfile.Mobile,
-                _ => StdLibProfile.Application
-            }),
+            WorkerProjectCatalog.Create(this, project),
             webManifest,
             webDiagnostics);
         return project.Type == ProjectType.Mobile && target == CompilationTarget.Application
