@@ -88,6 +88,16 @@ internal static class TelsarenCli
             return 1;
         }
 
+        // The Worker projects the application references are staged beside it, as the Studio's Run does.
+        var workers = WorkerDeploymentBuilder.Build(solution, project, true, ct);
+        if (!workers.Success)
+        {
+            WriteErrors(workers.Errors);
+            return 1;
+        }
+        var resources = ProjectAssetDeployment.CollectResources(solution, project, null);
+        resources.AddRange(workers.Resources);
+
         var result = await new RunService().RunAsync(
             compiled.Function,
             null!,
@@ -101,7 +111,7 @@ internal static class TelsarenCli
             null,
             project.AppIconData,
             project.Metadata,
-            ProjectAssetDeployment.CollectResources(solution, project, null),
+            resources,
             null,
             null,
             null,

@@ -10,8 +10,8 @@ namespace Telsaren.Studio.Services;
 
 /// <summary>
 /// The Studio's Run and Debug of a local project: a Web project runs in the web host, a Mobile
-/// project in the simulator, a command-line project in the command-line host and any other in
-/// the desktop host. The app's output comes back through the callbacks; Stop and cancellation
+/// project in the simulator, a command-line project in the command-line host, a Worker project
+/// only through the application that references it, and any other in the desktop host. The app's output comes back through the callbacks; Stop and cancellation
 /// end it.
 /// </summary>
 internal sealed partial class RunService
@@ -62,6 +62,12 @@ internal sealed partial class RunService
                 return await simulator.RunAsync(function, simulatorRequest, remoteSession, buildSettings, metadata,
                     onConnected, onOperatingSystemMessage ?? onErrorOutput, progress, ct).ConfigureAwait(false);
             }
+
+            // A Worker runs only inside the application that references it, through a WorkerPool.
+            if (projectType == ProjectType.Worker)
+                return new RunResult([new CompilationError("Run Error",
+                    "A Worker project runs in the command-line or desktop project that references it: run that project, which starts it through a WorkerPool.",
+                    "", 0, 0)], false);
 
             if (projectType == ProjectType.CommandLine)
                 return await RunCommandLineAsync(function, buildSettings, metadata, deployResources, progress,
