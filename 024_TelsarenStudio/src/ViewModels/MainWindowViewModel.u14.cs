@@ -46,7 +46,7 @@ public partial class MainWindowViewModel
         if (CurrentSolution is not { } solution || IsSolutionReadOnly || RequestAddProjectDialog is null)
             return;
         var applications = solution.Projects
-            .Where(project => project.Type is ProjectType.Desktop or ProjectType.Web or ProjectType.Mobile)
+            .Where(project => project.Type is ProjectType.CommandLine or ProjectType.Desktop)
             .Select(project => new AddProjectApplicationOption(project.Id, project.Name))
             .ToList();
         var result = await RequestAddProjectDialog(new AddProjectDialogRequest(
