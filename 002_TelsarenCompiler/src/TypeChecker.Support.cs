@@ -259,7 +259,7 @@ public partial class TypeChecker
     private MemberDescriptor? LookupBuiltInMember(TypeSymbol type, string memberName, bool isTypeAccess, MemberDescriptorKind? kind, out string? owner)
     {
         owner = null;
-        for (string? typeName = NearestBuiltInType(type)?.Name; typeName != null && _builtInApiCatalog.HasType(typeName); typeName = _builtInApiCatalog.GetTypeBaseName(typeName))
+        for (string? typeName = NearestBuiltInType(type)?.Name; typeName != null && _builtInApiCatalog.HasType(typeName); typeName = BuiltInBaseName(typeName))
         {
             var members = _builtInApiCatalog.GetMemberOverloads(typeName, memberName).Where(m => !isTypeAccess || m.IsShared).ToList();
             if (members.Count == 0)
@@ -271,13 +271,21 @@ public partial class TypeChecker
     }
 
     /// <summary>
+    /// The catalog base of a catalog type; where the catalog names none (the exception types), the
+    /// nearest catalog type up the built-in type's own parent chain.
+    /// </summary>
+    private string? BuiltInBaseName(string typeName)
+        => _builtInApiCatalog.GetTypeBaseName(typeName)
+           ?? (TypeSymbol.FromBuiltInName(typeName)?.Parent is { } parent ? NearestBuiltInType(parent)?.Name : null);
+
+    /// <summary>
     /// The catalog members of that name on the nearest catalog type of the receiver (a source
     /// class inherits from its built-in ancestor) or its catalog bases; shared ones for a type access.
     /// </summary>
     private List<MemberDescriptor> CollectBuiltInMembersForReceiver(TypeSymbol type, string memberName, bool isTypeAccess)
     {
         var found = new List<MemberDescriptor>();
-        for (string? typeName = NearestBuiltInType(type)?.Name; typeName != null; typeName = _builtInApiCatalog.GetTypeBaseName(typeName))
+        for (string? typeName = NearestBuiltInType(type)?.Name; typeName != null; typeName = BuiltInBaseName(typeName))
         {
             if (!_builtInApiCatalog.HasType(typeName))
                 break;

@@ -45,6 +45,8 @@ public sealed record LlmContentPart
     public string? Data { get; init; }
     /// <summary>A provider-native part passed through as it is.</summary>
     public JsonNode? ProviderData { get; init; }
+    /// <summary>The provider's own type name of such a part.</summary>
+    public string? ProviderType { get; init; }
 
     public static LlmContentPart FromText(string text) => new() { Kind = LlmContentKind.Text, Text = text };
 

@@ -58,6 +58,13 @@ internal static class DatabaseColumnMethods
             byte[] bytes => Encoding.Latin1.GetString(bytes),
             var raw => System.Convert.ToString(raw, CultureInfo.InvariantCulture) ?? ""
         }));
+        // The same value as a MemoryBlock of its own bytes; a value that is no blob gives its text's UTF-8.
+        vm.RegisterNativeProperty("DatabaseColumn", "BytesValue", (execution, args) => MemoryBlockMethods.CreateInstance(execution, Column(args).RawValue switch
+        {
+            null => [],
+            byte[] bytes => bytes,
+            var raw => Encoding.UTF8.GetBytes(System.Convert.ToString(raw, CultureInfo.InvariantCulture) ?? "")
+        }, true, false));
     }
 
     private static DatabaseColumnInstance Column(ReadOnlySpan<Value> args)

@@ -1,3 +1,5 @@
+using System.ComponentModel;
+using System.Diagnostics;
 using System.Text;
 using Telsaren.Compiler;
 using Telsaren.VM;
@@ -88,12 +90,71 @@ internal static class FileSystemItemMethods
             using var stream = new FileStream(path, FileMode.Append, FileAccess.Write);
             stream.Write(MemoryBlockMethods.GetBytes(args[1]));
         });
+        // The TextEncoding overloads (UTF8, ASCII, UTF16, Latin1).
+        vm.RegisterNativeMethod(ClassName, "ReadAllText", 1, (_, args) =>
+        {
+            var path = GetPath(args[0]);
+            var encoding = TextEncodingSupport.Resolve(args[1].AsIntegral);
+            return Value.Str(Io(path, () => File.ReadAllText(path, encoding)));
+        });
+        Method(vm, "WriteAllText", 2, (path, args) => File.WriteAllText(path, args[1].AsString, TextEncodingSupport.Resolve(args[2].AsIntegral)));
+        Method(vm, "AppendText", 2, (path, args) => File.AppendAllText(path, args[1].AsString, TextEncodingSupport.Resolve(args[2].AsIntegral)));
+        Method(vm, "AppendLine", 2, (path, args) =>
+            File.AppendAllText(path, args[1].AsString + Environment.NewLine, TextEncodingSupport.Resolve(args[2].AsIntegral)));
+        // Shows the item selected in its folder where the file manager can select it (Finder,
+        // Explorer); elsewhere the folder holding it is opened.
+        Method(vm, "Reveal", 0, (path, _) =>
+        {
+            var start = OperatingSystem.IsMacOS() ? new ProcessStartInfo("open") { ArgumentList = { "-R", path } }
+                : OperatingSystem.IsWindows() ? new ProcessStartInfo("explorer.exe") { ArgumentList = { "/select," + path } }
+                : new ProcessStartInfo("xdg-open") { ArgumentList = { Directory.Exists(path) ? path : Path.GetDirectoryName(path) ?? path } };
+            try
+            {
+                Process.Start(start)?.Dispose();
+            }
+            catch (Win32Exception exception)
+            {
+                throw new IOException(exception.Message, exception);
+            }
+        });
 
         vm.RegisterNativeSharedProperty(ClassName, "Separator", (_, _) => Value.Str(Path.DirectorySeparatorChar.ToString()));
         vm.RegisterNativeSharedMethod(ClassName, "Exists", 1, (_, args) =>
             Value.Bool(File.Exists(args[0].AsString) || Directory.Exists(args[0].AsString)));
         vm.RegisterNativeSharedMethod(ClassName, "TempFile", 0, (execution, _) =>
             CreateInstance(execution, Io(Path.GetTempPath(), Path.GetTempFileName)));
+        // The shared async forms take a path; the ReadAllTextAsync Task gives the text.
+        vm.RegisterNativeSharedMethod(ClassName, "ReadAllTextAsync", 1, (execution, args) => ReadAllTextAsync(execution, args[0], default));
+        vm.RegisterNativeSharedMethod(ClassName, "ReadAllTextAsync", 2, (execution, args) =>
+            ReadAllTextAsync(execution, args[0], execution.GetCancellationToken(args[1])));
+        vm.RegisterNativeSharedMethod(ClassName, "WriteAllTextAsync", 2, (execution, args) =>
+        {
+            var (path, text) = (args[0].AsString, args[1].AsString);
+            return FileAsync(execution, args[0], async token => { await File.WriteAllTextAsync(path, text, Utf8, token); return (string?)null; }, default);
+        });
+        vm.RegisterNativeSharedMethod(ClassName, "WriteAllTextAsync", 3, (execution, args) =>
+        {
+            var (path, text) = (args[0].AsString, args[1].AsString);
+            return FileAsync(execution, args[0], async token => { await File.WriteAllTextAsync(path, text, Utf8, token); return (string?)null; },
+                execution.GetCancellationToken(args[2]));
+        });
+    }
+
+    private static Value ReadAllTextAsync(ITelsarenExecution execution, Value path, CancellationToken cancellation)
+    {
+        var pathText = path.AsString;
+        return FileAsync(execution, path, async token => await File.ReadAllTextAsync(pathText, Encoding.UTF8, token), cancellation);
+    }
+
+    /// <summary>A file operation on a path as a Task: its text, or Nothing; failures are IO errors.</summary>
+    private static Value FileAsync(ITelsarenExecution execution, Value path, Func<CancellationToken, Task<string?>> run, CancellationToken cancellation)
+    {
+        var pathText = path.AsString;
+        return SocketOperation.Start(execution, path, Timeout.InfiniteTimeSpan, async token =>
+        {
+            using var linked = CancellationTokenSource.CreateLinkedTokenSource(token, cancellation);
+            return await run(linked.Token).ConfigureAwait(false);
+        }, (_, text) => text is null ? Value.NothingValue : Value.Str(text), exception => IoError(pathText, exception));
     }
 
     /// <summary>UTF-8 without a byte-order mark, so files read back exactly as written.</summary>

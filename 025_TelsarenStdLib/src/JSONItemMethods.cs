@@ -7,8 +7,9 @@ namespace Telsaren.StdLib;
 
 /// <summary>
 /// Runtime support for JSONItem: an instance holds one parsed JSON node (Nothing for a JSON null).
-/// StdLibMetadata declares no JSONItem members, so none are registered; the type carries parsed
-/// JSON between the web request runtime (WebRequest.Json) and its serialiser.
+/// StdLibMetadata declares no JSONItem members of its own; the type carries parsed JSON between
+/// the web request runtime (WebRequest.Json) and its serialiser, and from the LLM types (tool-call
+/// arguments, schemas, provider data). Its ToString, which every object has, is the JSON text.
 /// </summary>
 internal static class JSONItemMethods
 {
@@ -27,13 +28,17 @@ internal static class JSONItemMethods
     public static void Register(VM.VM vm) => Register(new VmNativeRegistry(vm));
 
     internal static void Register(IExecutionNativeRegistry registry)
-    {
-    }
+        => registry.RegisterNativeMethod(Type, "ToString", 0, (_, args) =>
+            Value.Str(args[0].IsObject && Nodes.TryGetValue(args[0].AsObject, out var holder)
+                ? holder.Node?.ToJsonString(CompactOptions) ?? "null"
+                : "null"));
 
     /// <summary>A JSONItem holding node (the node itself, not a copy).</summary>
-    public static Value CreateInstance(VM.VM vm, JsonNode? node)
+    public static Value CreateInstance(VM.VM vm, JsonNode? node) => CreateInstance(vm.NativeExecution, node);
+
+    public static Value CreateInstance(ITelsarenExecution execution, JsonNode? node)
     {
-        var instance = vm.NativeExecution.CreateNativeInstance(Type);
+        var instance = execution.CreateNativeInstance(Type);
         Nodes.AddOrUpdate(instance.AsObject, new Holder(node));
         return instance;
     }

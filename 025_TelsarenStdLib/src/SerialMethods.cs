@@ -164,7 +164,73 @@ internal static class SerialMethods
             WriteAsync(execution, args[0], OpenState(args), Encoding.UTF8.GetBytes(args[1].AsString), default));
         vm.RegisterNativeMethod("SerialConnection", "WriteAsync", 2, (execution, args) =>
             WriteAsync(execution, args[0], OpenState(args), Encoding.UTF8.GetBytes(args[1].AsString), execution.GetCancellationToken(args[2])));
+        vm.RegisterNativeMethod("SerialConnection", "WriteBytesAsync", 1, (execution, args) =>
+            WriteAsync(execution, args[0], OpenState(args), MemoryBlockMethods.CopyBytes(args[1]), default));
+        vm.RegisterNativeMethod("SerialConnection", "WriteBytesAsync", 2, (execution, args) =>
+            WriteAsync(execution, args[0], OpenState(args), MemoryBlockMethods.CopyBytes(args[1]), execution.GetCancellationToken(args[2])));
+        vm.RegisterNativeMethod("SerialConnection", "OpenAsync", 0, (execution, args) => OpenAsync(execution, args[0], State(args), default));
+        vm.RegisterNativeMethod("SerialConnection", "OpenAsync", 1, (execution, args) =>
+            OpenAsync(execution, args[0], State(args), execution.GetCancellationToken(args[1])));
+        vm.RegisterNativeMethod("SerialConnection", "DrainAsync", 0, (execution, args) => DrainAsync(execution, args[0], OpenState(args), default));
+        vm.RegisterNativeMethod("SerialConnection", "DrainAsync", 1, (execution, args) =>
+            DrainAsync(execution, args[0], OpenState(args), execution.GetCancellationToken(args[1])));
+        // The "up to" reads finish once a byte is buffered, the Exact reads once byteCount bytes are.
+        foreach (var (name, exact, bytes) in new[]
+        {
+            ("ReadAsync", false, false), ("ReadExactAsync", true, false), ("ReadBytesAsync", false, true), ("ReadExactBytesAsync", true, true)
+        })
+        {
+            vm.RegisterNativeMethod("SerialConnection", name, 1, (execution, args) =>
+                ReadCount(execution, args[0], OpenState(args), Count(args[1]), exact, bytes, default));
+            vm.RegisterNativeMethod("SerialConnection", name, 2, (execution, args) =>
+                ReadCount(execution, args[0], OpenState(args), Count(args[1]), exact, bytes, execution.GetCancellationToken(args[2])));
+        }
     }
+
+    /// <summary>Opens as Open does; the Task completes once the port is open.</summary>
+    private static Value OpenAsync(ITelsarenExecution execution, Value owner, SerialConnectionState state, CancellationToken cancellation)
+        => SocketOperation.Start(execution, owner, System.Threading.Timeout.InfiniteTimeSpan, _ =>
+        {
+            cancellation.ThrowIfCancellationRequested();
+            Open(owner.AsObject, state);
+            return Task.CompletedTask;
+        }, MapError);
+
+    private static Value DrainAsync(ITelsarenExecution execution, Value owner, SerialConnectionState state, CancellationToken cancellation)
+    {
+        var backend = state.Backend!;
+        return SocketOperation.Start(execution, owner, Timeout(owner.AsObject, "WriteTimeout"), async token =>
+        {
+            using var linked = CancellationTokenSource.CreateLinkedTokenSource(token, cancellation);
+            await backend.DrainAsync(linked.Token).ConfigureAwait(false);
+        }, MapError);
+    }
+
+    private static Value ReadCount(
+        ITelsarenExecution execution,
+        Value owner,
+        SerialConnectionState state,
+        int count,
+        bool exact,
+        bool bytes,
+        CancellationToken cancellation)
+        => SocketOperation.Start(execution, owner, Timeout(owner.AsObject, "ReadTimeout"), async token =>
+        {
+            using var linked = CancellationTokenSource.CreateLinkedTokenSource(token, cancellation);
+            while (true)
+            {
+                Task arrived;
+                lock (state.Gate)
+                {
+                    if (state.Input.Count >= (exact ? count : Math.Min(1, count)))
+                        return Take(state, count);
+                    if (state.Backend is null) throw Error("The serial connection is not open.", SerialErrorCode.NotOpen);
+                    arrived = state.Arrived.Task;
+                }
+
+                await arrived.WaitAsync(linked.Token).ConfigureAwait(false);
+            }
+        }, (e, read) => bytes ? MemoryBlockMethods.CreateInstance(e, read, false, false) : Value.Str(Encoding.UTF8.GetString(read)), MapError);
 
     private static void Open(TelsarenInstance instance, SerialConnectionState state)
     {

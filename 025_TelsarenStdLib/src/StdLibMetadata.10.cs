@@ -84,10 +84,10 @@ public static partial class StdLibMetadata
             doc: "Explicitly converts a finite Double to Decimal.");
         r.RegisterMethod("Decimal", "FromCurrency", [Param("value", TypeSymbol.Currency)], TypeSymbol.Decimal, isStatic: true, deprecationInfo: null,
             doc: "Converts a Currency exactly to Decimal.");
-        r.RegisterProperty("Decimal", "Zero", TypeSymbol.Decimal, hasGetter: true, hasSetter: true, doc: "The Decimal value zero.");
-        r.RegisterProperty("Decimal", "One", TypeSymbol.Decimal, hasGetter: true, hasSetter: true, doc: "The Decimal value one.");
-        r.RegisterProperty("Decimal", "MinValue", TypeSymbol.Decimal, hasGetter: true, hasSetter: true, doc: "The smallest representable Decimal value.");
-        r.RegisterProperty("Decimal", "MaxValue", TypeSymbol.Decimal, hasGetter: true, hasSetter: true, doc: "The largest representable Decimal value.");
-        r.RegisterProperty("Decimal", "MaxScale", TypeSymbol.Integer, hasGetter: true, hasSetter: true, doc: "The maximum stored scale, 28 fractional digits.");
+        r.RegisterProperty("Decimal", "Zero", TypeSymbol.Decimal, isReadOnly: true, isStatic: true, doc: "The Decimal value zero.");
+        r.RegisterProperty("Decimal", "One", TypeSymbol.Decimal, isReadOnly: true, isStatic: true, doc: "The Decimal value one.");
+        r.RegisterProperty("Decimal", "MinValue", TypeSymbol.Decimal, isReadOnly: true, isStatic: true, doc: "The smallest representable Decimal value.");
+        r.RegisterProperty("Decimal", "MaxValue", TypeSymbol.Decimal, isReadOnly: true, isStatic: true, doc: "The largest representable Decimal value.");
+        r.RegisterProperty("Decimal", "MaxScale", TypeSymbol.Integer, isReadOnly: true, isStatic: true, doc: "The maximum stored scale, 28 fractional digits.");
     }
 }

@@ -354,8 +354,15 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IArcLifetime
         }
         foreach (var name in new[] { "JSONItem", "XMLNode", "HTMLDocument", "HTMLElement", "RegEx", "RegExMatch", "RegExGroup" })
             RegisterClass(new TelsarenClass(name), active: true);
-        foreach (var name in new[] { "RegExOptions", "Crypto", "HashAlgorithm", "QRCode", "Barcode" })
+        foreach (var name in new[] { "RegExOptions", "Crypto", "QRCode", "Barcode" })
             RegisterClass(new TelsarenClass(name) { IsAbstract = true, IsModule = true }, active: true);
+        {
+            // The Crypto.Hash algorithm constants, numbered as CryptoMethods reads them.
+            var hashAlgorithm = new TelsarenClass("HashAlgorithm") { IsAbstract = true, IsEnum = true };
+            foreach (var (name, value) in new[] { ("MD5", 0), ("SHA1", 1), ("SHA256", 2), ("SHA512", 3) })
+                hashAlgorithm.AddDeclaredField(name, Value.Int(value));
+            RegisterClass(hashAlgorithm, active: true);
+        }
         var fileItem = new TelsarenClass("FileSystemItem");
         fileItem.AddDeclaredField("$path", Value.Str(""));
         RegisterClass(fileItem, active: true);

@@ -470,7 +470,14 @@ public partial class VM : IDebugInspection, IDebugExecution
         DefinePermanentModule("EndOfLine");
         DefinePermanentModule("Encoding");
         DefinePermanentModule("Crypto");
-        DefinePermanentModule("HashAlgorithm");
+        // HashAlgorithm — the Crypto.Hash algorithm constants, numbered as CryptoMethods reads them.
+        var hashAlgorithmClass = new TelsarenClass("HashAlgorithm", null) { IsAbstract = true, IsEnum = true };
+        hashAlgorithmClass.AddDeclaredField("MD5", Value.Int(0));
+        hashAlgorithmClass.AddDeclaredField("SHA1", Value.Int(1));
+        hashAlgorithmClass.AddDeclaredField("SHA256", Value.Int(2));
+        hashAlgorithmClass.AddDeclaredField("SHA512", Value.Int(3));
+        _arc.MarkPermanent(hashAlgorithmClass);
+        _globals["HashAlgorithm"] = Value.Class(hashAlgorithmClass);
 
         // QR namespace
         DefinePermanentModule("QRCode");
