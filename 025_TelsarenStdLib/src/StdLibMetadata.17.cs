@@ -162,5 +162,7 @@ public static partial class StdLibMetadata {
         // suppresses the error.
         r.RegisterEvent("Application", "UnhandledException", new() { Param("error", TypeSymbol.RuntimeException) }, TypeSymbol.Boolean,
             "Called when an unhandled exception occurs. Return True to suppress the error.");
+        r.RegisterEvent("Application", "UnobservedTaskException", new() { Param("error", TypeSymbol.RuntimeException) },
+            description: "Called when a task failed and nothing awaited it.");
     }
 }

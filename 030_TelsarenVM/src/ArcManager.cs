@@ -257,6 +257,8 @@ internal sealed class ArcManager
                 fibre.Result = default;
                 break;
             case TelsarenTask task:
+                if (task.State == TaskState.Faulted && !task.IsObserved)
+                    _host.ReportUnobservedTaskFault(task);
                 _host.ReleaseValue(task.Result);
                 task.Result = default;
                 _host.ReleaseValue(task.OwnedFailureException);

@@ -13,6 +13,8 @@ internal interface IArcLifetimeHost
     /// Releases one value's reference held by the lifetime host.
     /// </summary>
     void ReleaseValue(Value value);
+    /// <summary>A faulted task that nothing observed is being released.</summary>
+    void ReportUnobservedTaskFault(TelsarenTask task) { }
 }
 
 internal interface IArcOwnedEdges

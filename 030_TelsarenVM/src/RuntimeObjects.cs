@@ -265,6 +265,11 @@ public class TelsarenTask : TelsarenObject
     /// <summary>The exception value the task failed with; the task holds a reference to it.</summary>
     internal Value OwnedFailureException;
     public Value ExceptionValue => OwnedFailureException;
+    /// <summary>
+    /// True once something awaits the task or takes its outcome; a fault that nothing has observed
+    /// when the task is released reaches Application.UnobservedTaskException.
+    /// </summary>
+    public bool IsObserved { get; set; }
     protected List<Action<TelsarenTask>>? Continuations;
 
     public void Complete(Value result)
@@ -290,6 +295,7 @@ public class TelsarenTask : TelsarenObject
     /// <summary>Runs the continuation when the task settles, or at once when it already has.</summary>
     public void OnCompleted(Action<TelsarenTask> continuation)
     {
+        IsObserved = true;
         if (IsCompleted)
         {
             continuation(this);

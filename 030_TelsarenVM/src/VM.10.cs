@@ -933,6 +933,30 @@ public partial class VM : IDebugInspection, IDebugExecution
     }
 
     /// <summary>
+    /// A faulted task that nothing awaited is being released: at the next quiet point its
+    /// exception reaches the App's UnobservedTaskException handlers.
+    /// </summary>
+    internal void ReportUnobservedTaskFault(TelsarenTask task)
+    {
+        var exception = task.OwnedFailureException;
+        var error = task.Error;
+        RetainValue(exception);
+        EnqueueCallback(vm =>
+        {
+            try
+            {
+                if (vm._applicationInstance is not { } app) return;
+                var exVal = exception.IsObject ? exception : Value.Obj(vm.CreateExceptionInstanceFromError(error ?? new RuntimeError("The task failed.")));
+                vm.FireApplicationEventHandlers(app, "UnobservedTaskException", [exVal], captureIntegerResult: false, routeUnhandledExceptions: true);
+            }
+            finally
+            {
+                vm.ReleaseValue(exception);
+            }
+        });
+    }
+
+    /// <summary>
     /// Fires the registered unhandled-exception event. If any handler returns True,
     /// the exception is suppressed and execution continues as though it was handled.
     /// </summary>

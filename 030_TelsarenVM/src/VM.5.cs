@@ -54,6 +54,8 @@ public partial class VM : IDebugInspection, IDebugExecution
         // and the completion callback drops that retain.
         RetainValue(Value.Task(task));
         task.OnCompleted(completed => ReleaseValue(Value.Task(completed)));
+        // That release is the task's own, not an observer.
+        task.IsObserved = false;
         return task;
     }
 

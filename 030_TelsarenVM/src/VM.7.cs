@@ -171,6 +171,7 @@ public partial class VM : IDebugInspection, IDebugExecution
 
     internal void ForwardTaskFault(TelsarenTask target, TelsarenTask source)
     {
+        source.IsObserved = true;
         // Retain before release so the value survives when source and target already hold the same
         // exception.
         RetainValue(source.OwnedFailureException);
@@ -181,6 +182,7 @@ public partial class VM : IDebugInspection, IDebugExecution
 
     internal RuntimeError TaskErrorForThrow(TelsarenTask task)
     {
+        task.IsObserved = true;
         // The task keeps its own reference; the thrown slot takes an additional one, so the same
         // exception can be rethrown from several awaiters.
         RetainValue(task.OwnedFailureException);

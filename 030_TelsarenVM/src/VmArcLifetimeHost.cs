@@ -25,4 +25,6 @@ internal sealed class VmArcLifetimeHost(VM vm) : IArcLifetimeHost
     public void RunNativeFinalizers(TelsarenInstance instance) => vm.RunNativeFinalizers(instance);
 
     public void ReleaseValue(Value value) => vm.ReleaseValue(value);
+
+    public void ReportUnobservedTaskFault(TelsarenTask task) => vm.ReportUnobservedTaskFault(task);
 }
