@@ -20,6 +20,7 @@ public partial class ProjectSettingsWindow : Window
     public ProjectSettingsWindow()
     {
         InitializeComponent();
+        ApplyItemTemplates();
     }
 
     /// <summary>
