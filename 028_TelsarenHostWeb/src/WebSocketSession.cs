@@ -58,6 +58,7 @@ public sealed class WebSocketSession
         var token = linked.Token;
         _runtime.PatchesDrained += OnPatchesDrained;
         _runtime.PageActivated += OnPageActivated;
+        _runtime.CanvasFrameReady += OnCanvasFrameReady;
         try
         {
             var document = await _runtime.WaitForInitialRenderAsync(token).ConfigureAwait(false);
@@ -77,6 +78,7 @@ public sealed class WebSocketSession
         {
             _runtime.PatchesDrained -= OnPatchesDrained;
             _runtime.PageActivated -= OnPageActivated;
+            _runtime.CanvasFrameReady -= OnCanvasFrameReady;
             _socket.Dispose();
             _release();
             _completion.TrySetResult();
@@ -131,8 +133,13 @@ public sealed class WebSocketSession
             message.SetLength(0);
             if (result.MessageType != WebSocketMessageType.Text) continue;
             _touch();
-            if (WebProtocolSerializer.TryParseClientMessage(text, out var parsed, out _) && parsed is WebEventRequest request)
+            if (!WebProtocolSerializer.TryParseClientMessage(text, out var parsed, out _)) continue;
+            if (parsed is WebEventRequest request)
                 await DispatchEventAsync(request.Event, token).ConfigureAwait(false);
+            else if (parsed is WebCanvasReadyRequest ready)
+                await _runtime.DispatchCanvasReadyAsync(ready, token).ConfigureAwait(false);
+            else if (parsed is WebCanvasMetricsRequest metrics)
+                await _runtime.DispatchCanvasMetricsAsync(metrics, token).ConfigureAwait(false);
         }
     }
 
@@ -175,6 +182,10 @@ public sealed class WebSocketSession
             return batch with { Operations = fresh };
         }
     }
+
+    /// <summary>A Canvas the application painted goes to the browser as one whole frame.</summary>
+    private void OnCanvasFrameReady(WebCanvasFrameMessage frame)
+        => _ = SendQuietlyAsync(WebProtocolSerializer.SerializeCanvasFrame(frame));
 
     private void OnPageActivated(WebRenderDocument document) => _ = SendQuietlyAsync(SerializePage(document));
 
