@@ -23,15 +23,24 @@ public sealed class CanvasRuntimeTests
 
         Class Page1 Inherits WebPage
           Property TextField1 As TextField
+          Property Button1 As Button
           Property Canvas1 As Canvas
           Property Size As Integer
 
           Constructor()
             TextField1 = New TextField()
+            Button1 = New Button()
+            Button1.Text = "Draw"
             Canvas1 = New Canvas()
             Size = 40
+            AddHandler Button1.Pressed, AddressOf Button1_Pressed
             AddHandler Canvas1.Paint, AddressOf Canvas1_Paint
           End Constructor
+
+          Sub Button1_Pressed()
+            Size = Integer.Parse(TextField1.Text)
+            Canvas1.Refresh()
+          End Sub
 
           Sub Canvas1_Paint(g As Graphics)
             g.DrawingColour = Colour.Red
@@ -58,7 +67,8 @@ public sealed class CanvasRuntimeTests
             "title": "Shapes",
             "controls": [
               { "id": "22222222-2222-4222-8222-222222222222", "type": "TextField", "name": "TextField1", "placements": {{Placements(0)}} },
-              { "id": "{{CanvasId}}", "type": "Canvas", "name": "Canvas1", "placements": {{Placements(1)}} }
+              { "id": "33333333-3333-4333-8333-333333333333", "type": "Button", "name": "Button1", "placements": {{Placements(1)}} },
+              { "id": "{{CanvasId}}", "type": "Canvas", "name": "Canvas1", "placements": {{Placements(2)}} }
             ]
           } ],
           "resources": []
