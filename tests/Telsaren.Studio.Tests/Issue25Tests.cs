@@ -92,7 +92,8 @@ public sealed class ProjectSettingsWindowTests
         Environment.SetEnvironmentVariable("LC_ALL", "fr_FR.UTF-8");
         try
         {
-            Assert.Equal("Bonjour", (await RunAsync(solution, saved)).Trim());
+            // The host may be built first (`dotnet run`), so the app's line is the last one.
+            Assert.Equal("Bonjour", (await RunAsync(solution, saved)).Trim().Split('\n')[^1].Trim());
         }
         finally
         {
