@@ -2952,13 +2952,14 @@ namespace Telsaren.VM
                                         }
                                     }
                                 }
-                                if (receiverCandidate.Type == TelsarenType.Object &&
+                                if (!receiverCandidate.IsNothing &&
                                     _nativeMethods.TryGetValue("Object." + invokeMethodBaseName + "/" + argCount, out var objectFallback))
                                 {
                                     // The Object fallback is cached with its flag set, so later
-                                    // calls on objects of any class reuse it.
+                                    // calls on objects of any class reuse it; for another value it
+                                    // is cached under that value's type.
                                     UpdateNativeInvokeInlineCache(chunk, invokeInstructionIp,
-                                        receiverCandidate.Type, objectFallback, true, null);
+                                        receiverCandidate.Type, objectFallback, receiverCandidate.IsObject, null);
                                     ReadOnlySpan<Value> nativeArgs = new(_stack, _sp - argCount - 1, argCount + 1);
                                     var nativeResult = CallNativeFunction(objectFallback, nativeArgs, chunk, invokeIp);
                                     ReleaseStackRange(_sp - argCount - 1);
