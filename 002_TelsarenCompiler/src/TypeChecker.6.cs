@@ -83,6 +83,12 @@ public TypeSymbol VisitCall(CallExpression expr)
 
     CallResolution? resolution = ResolveOverloadsForCall(expr);
     Expression resolvedCallee = UnwrapGrouping(expr.Callee);
+    // A member holding an array or dictionary is indexed, not called, as a bare one is above.
+    if (!resolution.HasValue && resolvedCallee is GetExpression calleeGet && (calleeType.IsArray || calleeType.IsDictionary))
+    {
+        Error($"Cannot call '{calleeGet.Name.Lexeme}' — did you mean '{calleeGet.Name.Lexeme}[...]'?", expr);
+        return calleeType.ArrayElementType ?? calleeType.DictionaryValueType ?? TypeSymbol.Unknown;
+    }
     // A type name called with exactly one argument is a cast and is handled in
     // ResolveCallReturnType, so only zero or two-plus arguments become a construction here.
     if (!resolution.HasValue &&
