@@ -154,6 +154,8 @@ public sealed class RemoteDebugSession : IDebugSession, IDebugOutputSession
         if (_disposed)
             return;
         _disposed = true;
+        // A disposed session is over: the next run asks for a fresh one.
+        IsTerminated = true;
         _transport.Dispose();
         foreach (var pending in _pending.Values)
             pending.TrySetCanceled();

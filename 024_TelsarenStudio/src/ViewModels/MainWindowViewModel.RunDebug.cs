@@ -644,7 +644,17 @@ public partial class MainWindowViewModel
                 ? () => WireRemoteDebugSession(remoteSession)
                 : isSimulatorRun
                     ? StartDebugging
-                    : null;
+                    : debugSession != null
+                        // The local host connects to the run's session when it starts and waits
+                        // for its breakpoints, watchpoints and run-to-cursor stop.
+                        ? () =>
+                        {
+                            debugSession.SyncBreakpoints(breakpointSnapshot, breakOnException);
+                            debugSession.SyncWatchpoints(watchpointSnapshot);
+                            if (pendingRunToCursor is { } cursor)
+                                debugSession.SetRunToCursor(cursor.FileName, cursor.Line);
+                        }
+                        : null;
 
             RunResult result;
             try
@@ -720,7 +730,7 @@ public partial class MainWindowViewModel
                                 webInstallation?.Deployment),
                             rt.Host,
                             rt.Port,
-                            line => Dispatcher.UIThread.Post(() => WriteTerminalOutput?.Invoke(line + "\n")),
+                            text => Dispatcher.UIThread.Post(() => WriteTerminalOutput?.Invoke(text)),
                             text => Dispatcher.UIThread.Post(() =>
                                 WriteTerminalOutput?.Invoke(text)),
                             ct,
@@ -733,7 +743,7 @@ public partial class MainWindowViewModel
                             preCheck.Function,
                             rt.Host,
                             rt.Port,
-                            line => Dispatcher.UIThread.Post(() => WriteTerminalOutput?.Invoke(line + "\n")),
+                            text => Dispatcher.UIThread.Post(() => WriteTerminalOutput?.Invoke(text)),
                             text => Dispatcher.UIThread.Post(() =>
                                 WriteTerminalOutput?.Invoke(text)),
                             effectiveBuildSettings,
@@ -761,7 +771,7 @@ public partial class MainWindowViewModel
                         ? await _runService.RunAsync(
                             preCheck.Function!,
                             _debugger,
-                            line => Dispatcher.UIThread.Post(() => WriteTerminalOutput?.Invoke(line + "\n")),
+                            text => Dispatcher.UIThread.Post(() => WriteTerminalOutput?.Invoke(text)),
                             text => Dispatcher.UIThread.Post(() =>
                                 WriteTerminalOutput?.Invoke(text)),
                             onInput, effectiveBuildSettings, ct,
@@ -790,7 +800,7 @@ public partial class MainWindowViewModel
                             webInstallation?.Deployment)
                         : await _runService.RunAsync(
                             compiledArtifact,
-                            line => Dispatcher.UIThread.Post(() => WriteTerminalOutput?.Invoke(line + "\n")),
+                            text => Dispatcher.UIThread.Post(() => WriteTerminalOutput?.Invoke(text)),
                             text => Dispatcher.UIThread.Post(() =>
                                 WriteTerminalOutput?.Invoke(text)),
                             ct,

@@ -200,15 +200,24 @@ public partial class MainWindowViewModel
 
     /// <summary>
     /// Resets the run state that RunWithTargetAsync published (busy flags, run target and its
-    /// cancellation source) when a run ends early or is torn down.
+    /// cancellation source) when a run ends early or is torn down; what still waits on the run (its
+    /// console read) is cancelled.
     /// </summary>
     private void Cleanup()
     {
         IsPreparingRun = false;
         IsRunning = false;
         _currentRunTarget = RunTargetItem.Local;
+        _cts?.Cancel();
         _cts?.Dispose();
         _cts = null;
+    }
+
+    /// <summary>While a run is busy, its status line follows the status (paused, finished, stopped).</summary>
+    partial void OnStatusTextChanged(string value)
+    {
+        if (IsRunBusy)
+            RunStatusText = value;
     }
 
     /// <summary>The type index given to each owner source and the layout each had when it was given.</summary>

@@ -24,7 +24,7 @@ public partial class MainWindowViewModel
         Locals.Clear();
     }
 
-    /// <summary>Takes the pause's location and call stack and asks the session for the top frame's locals.</summary>
+    /// <summary>Takes the pause's location and call stack and asks the session for the top frame's locals (by the frame's own index).</summary>
     private void UpdateDebuggerState(DebugPauseSnapshot snapshot)
     {
         CurrentPausedFile = snapshot.Event.File;
@@ -34,7 +34,7 @@ public partial class MainWindowViewModel
             CallStack.Add(new CallStackEntry(frame.Name, frame.File, frame.Line, frame.FrameIndex));
         SelectedCallStackIndex = CallStack.Count > 0 ? 0 : -1;
         Locals.Clear();
-        _debugSession?.RequestLocals(0);
+        _debugSession?.RequestLocals(GetSelectedDebugFrameIndex());
     }
 
     /// <summary>Shows the paused source in the debugger's code view.</summary>

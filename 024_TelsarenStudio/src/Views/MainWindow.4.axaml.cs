@@ -93,7 +93,8 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
         vm.WriteTerminalError += text => _terminal.WriteError(text);
         vm.WriteTerminalOperatingSystemMessage += text => _terminal.WriteOperatingSystemMessage(text);
         vm.ClearTerminal += () => _terminal.Clear();
-        vm.RequestInputLine = ct => _terminal.ReadLineAsync(ct);
+        // The app's input is asked for off the UI thread (the run's input forwarder waits on it).
+        vm.RequestInputLine = ct => Dispatcher.UIThread.InvokeAsync(() => _terminal.ReadLineAsync(ct));
         // Every dialog below is owned by this MainWindow, not by the window parameter. That holds
         // even when window is a different window.
         vm.EventHandlerPickerRequested = async (className, events) =>

@@ -92,6 +92,7 @@ public partial class MainWindow
         var keys = new ViewModelScope { window = this, vm = vm };
 
         this.FindControl<ContentControl>("TerminalHost")!.Content = _terminal;
+        _terminal.Initialize();
         WireMenuHandlers(this, this);
         SetupInWindowScriptsMenu(vm);
         _runRemotelyMenuItem = this.FindControl<MenuItem>("RunRemotelyMenuItem");
