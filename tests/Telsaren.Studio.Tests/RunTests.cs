@@ -19,23 +19,12 @@ public sealed class RunTests
 
         var output = new StringBuilder();
         var errors = new StringBuilder();
-        // The host runs under the run's debug session: it waits for the session's breakpoints and
-        // sends the app's output over it.
-        var debugger = new StudioDebugger();
-        var session = debugger.Session;
-        session.OutputReceived += (text, _) => { lock (output) output.Append(text); };
         var result = await new RunService().RunAsync(
-            compiled.Function!, debugger,
+            compiled.Function!, new StudioDebugger(),
             text => { lock (output) output.Append(text); },
             text => { lock (errors) errors.Append(text); },
             onInput: null, new BuildSettings { AppName = "RunTest" }, ct, ProjectType.CommandLine,
-            remoteSession: null,
-            onConnected: () =>
-            {
-                session.SyncBreakpoints(new Dictionary<(string, int), BreakpointInfo>(), false);
-                session.SyncWatchpoints([]);
-            },
-            appIconData: null, new ProjectMetadata(), [], progress: null,
+            remoteSession: null, onConnected: null, appIconData: null, new ProjectMetadata(), [], progress: null,
             webLayoutManifest: null, webProject: null, canvasClient: null, webImageAssets: null,
             onWebAppLaunchUrlChanged: null, onOperatingSystemMessage: null, mobileRequest: null,
             simulatorRequest: null, webDeployment: null);

@@ -65,7 +65,7 @@ internal sealed partial class RunService
 
             if (projectType == ProjectType.CommandLine)
                 return await RunCommandLineAsync(function, buildSettings, metadata, deployResources, progress,
-                    remoteSession ?? debugger.Session, onConnected, onOutput, onErrorOutput, onInput, ct).ConfigureAwait(false);
+                    remoteSession, onConnected, onOutput, onErrorOutput, onInput, ct).ConfigureAwait(false);
 
             return await RunDesktopAsync(function, buildSettings, metadata, deployResources, appIconData, progress,
                 remoteSession is null ? debugger : null, onOutput, onErrorOutput, ct, onOperatingSystemMessage,

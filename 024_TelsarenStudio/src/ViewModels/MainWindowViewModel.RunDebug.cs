@@ -776,7 +776,8 @@ public partial class MainWindowViewModel
                                 WriteTerminalOutput?.Invoke(text)),
                             onInput, effectiveBuildSettings, ct,
                             project.Type,
-                            remoteSession,
+                            // The command-line host runs the app under the run's own session.
+                            remoteSession ?? debugSession as RemoteDebugSession,
                             onConnected,
                             project.AppIconData,
                             project.Metadata,
