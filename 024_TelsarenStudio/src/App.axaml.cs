@@ -40,6 +40,11 @@ public partial class App : Application
 
     internal static bool IsQuitting { get; private set; }
 
+    private static ApplicationShutdownCoordinator? s_shutdown;
+
+    /// <summary>Quits the application, asking first about unsaved changes (File > Exit).</summary>
+    internal static void RequestShutdown() => Desktop?.TryShutdown();
+
     internal static bool IsChooserOpen => s_chooser is not null;
 
     internal static bool IsDarkMode => Current?.ActualThemeVariant == ThemeVariant.Dark;
@@ -59,7 +64,18 @@ public partial class App : Application
             ApplyTheme();
             UpdateChecks = new StudioUpdateSession(new UpdateCheckService());
             desktop.ShutdownMode = ShutdownMode.OnLastWindowClose;
-            desktop.ShutdownRequested += (_, _) => IsQuitting = true;
+            s_shutdown = new ApplicationShutdownCoordinator(
+                () => desktop.Windows.OfType<IApplicationShutdownParticipant>().ToList(),
+                () => desktop.TryShutdown(),
+                () => IsQuitting = false);
+            desktop.ShutdownRequested += (_, args) =>
+            {
+                IsQuitting = true;
+                // Unsaved changes or a debug session are confirmed first; the coordinator shuts
+                // down again once they are answered.
+                if (s_shutdown.ShouldDeferShutdown())
+                    args.Cancel = true;
+            };
 
             // The first argument that is not an option names the solution to open.
             var solutionPath = desktop.Args?.FirstOrDefault(arg => !arg.StartsWith('-'));
@@ -165,8 +181,9 @@ public partial class App : Application
         chooser.Closed += (_, _) => s_chooser = null;
         vm.SolutionCreated += solution =>
         {
-            chooser.Close();
+            // The main window shows before the chooser closes, so the application keeps a window.
             _ = ShowMainWindowAsync(solution, CancellationToken.None);
+            chooser.Close();
         };
         vm.SolutionFileChosen += path =>
         {

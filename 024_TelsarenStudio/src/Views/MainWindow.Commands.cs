@@ -172,14 +172,29 @@ public partial class MainWindow
             await editor.PasteAsync();
     }
 
-    private void RequestCloseTab(object tab) => ViewModel.OpenTabs.Remove(tab);
-
-    private Task<bool> RequestCloseAsync(ItemTabViewModel? tab)
+    /// <summary>
+    /// Closes the tab through the view model's CloseTab; a modified tab asks first (Save saves the
+    /// solution, Don't Save closes with the change kept in memory, Cancel keeps the tab).
+    /// </summary>
+    private async Task<bool> RequestCloseAsync(ItemTabViewModel? tab)
     {
         if (tab is null)
-            return Task.FromResult(false);
-        RequestCloseTab(tab);
-        return Task.FromResult(true);
+            return false;
+        if (tab.SourceFile.IsDirty)
+        {
+            var dialog = new UnsavedChangesDialog();
+            await dialog.ShowDialog(this);
+            if (dialog.Result == UnsavedChangesResult.Cancel)
+                return false;
+            if (dialog.Result == UnsavedChangesResult.Save)
+            {
+                await ViewModel.SaveSolutionCommand.ExecuteAsync(null);
+                if (tab.SourceFile.IsDirty)
+                    return false;
+            }
+        }
+        await ViewModel.CloseTabCommand.ExecuteAsync(tab);
+        return !ViewModel.OpenTabs.Contains(tab);
     }
 
     private async Task CloseActiveEditorTabAsync()
@@ -187,7 +202,7 @@ public partial class MainWindow
         if (ViewModel.ActiveTab is ItemTabViewModel tab)
             await RequestCloseAsync(tab);
         else if (ViewModel.ActiveTab is { } other and not NavigatorTabViewModel)
-            RequestCloseTab(other);
+            await ViewModel.CloseTabCommand.ExecuteAsync(other);
     }
 
     /// <summary>

@@ -110,6 +110,7 @@ public partial class MainWindow
         vm.PropertyChanged += shell.OnViewModelPropertyChanged;
         vm.OpenTabs.CollectionChanged += shell.OnOpenTabsChanged;
         KeyDown += keys.OnWindowKeyDown;
+        KeyDown += (sender, args) => OnEditingShortcutKeyDown(sender, args, vm);
         AddHandler(KeyDownEvent, OnPreviewKeyDown, RoutingStrategies.Tunnel);
         AddHandler(TextInputEvent, OnPreviewTextInput, RoutingStrategies.Tunnel);
         shell.searchResultsList.Tapped += shell.OnSearchResultsTapped;
@@ -238,7 +239,7 @@ public partial class MainWindow
         settings.Show(this);
     }
 
-    private void RequestApplicationExit() => Close();
+    private void RequestApplicationExit() => App.RequestShutdown();
 
     private void SuppressNextLinuxSettingsCommaTextInput() => _suppressNextLinuxSettingsCommaTextInput = true;
 

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Telsaren.Studio.Services;
@@ -66,6 +67,22 @@ public partial class MainWindow
             dialog.Activate();
         else
             Activate();
+    }
+
+    /// <summary>
+    /// Closing the last main window quits the application, so it goes through the same confirmation
+    /// as File > Exit.
+    /// </summary>
+    protected override void OnClosing(WindowClosingEventArgs e)
+    {
+        if (e.CloseReason == WindowCloseReason.WindowClosing && !App.IsQuitting && HasUnsavedChanges
+            && App.Current?.ApplicationLifetime is Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime desktop
+            && !desktop.Windows.Any(window => window is MainWindow && !ReferenceEquals(window, this)))
+        {
+            e.Cancel = true;
+            App.RequestShutdown();
+        }
+        base.OnClosing(e);
     }
 
     private async Task ShowShutdownConfirmationAsync(Window dialog)
