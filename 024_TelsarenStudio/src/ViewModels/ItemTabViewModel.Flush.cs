@@ -44,6 +44,7 @@ public partial class ItemTabViewModel
             _currentMember = reparsed.Members[currentIndex];
         if (caretLine is { } line)
             PendingScrollLine = line;
+        OnPropertyChanged(nameof(ParsedSource));
     }
 
     /// <summary>

@@ -41,6 +41,12 @@ public partial class MainWindowViewModel
         var path = solution.FilePath;
         if (string.IsNullOrWhiteSpace(path))
         {
+            // A new solution has no file yet: saving it asks where to put it, as Save As does.
+            if (SaveSolutionAsDialogRequested is { } saveAs)
+            {
+                await saveAs();
+                return !string.IsNullOrWhiteSpace(solution.FilePath) && !HasUnsavedChanges;
+            }
             StatusText = "The solution has no file yet: use Save As.";
             return false;
         }
@@ -64,7 +70,9 @@ public partial class MainWindowViewModel
         }
         try
         {
-            await Task.Run(() => SolutionWriter.Save(solution, path), cancellationToken);
+            // On the UI thread: the writer normalises the sources and clears their dirty flags,
+            // whose change handlers update the window.
+            SolutionWriter.Save(solution, path);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
         {

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
@@ -83,6 +84,21 @@ public partial class MainWindow
             App.RequestShutdown();
         }
         base.OnClosing(e);
+    }
+
+    /// <summary>
+    /// The solution's open tabs, active member and navigator expansion are remembered when the
+    /// window closes, for "Restore open tabs when a project opens".
+    /// </summary>
+    protected override void OnClosed(EventArgs e)
+    {
+        if (ShutdownViewModel is { } vm)
+        {
+            var preferences = PreferencesService.Load();
+            vm.SaveProjectWorkspaceState(preferences);
+            PreferencesService.Save(preferences);
+        }
+        base.OnClosed(e);
     }
 
     private async Task ShowShutdownConfirmationAsync(Window dialog)
