@@ -518,12 +518,15 @@ public partial class MainWindowViewModel
         var index = OpenTabs.IndexOf(tab);
         if (index < 0)
             return;
+        // Read before the removal: the tab strip clears its selection (ActiveTab) when the
+        // selected tab leaves it.
+        var wasActive = ReferenceEquals(ActiveTab, tab);
         OpenTabs.RemoveAt(index);
         if (tab is ImagePreviewTabViewModel imageTab)
             imageTab.Dispose();
         if (tab is LocalisationEditorViewModel localisationTab)
             localisationTab.Dispose();
-        if (ReferenceEquals(ActiveTab, tab))
+        if (wasActive || ActiveTab is null)
             ActiveTab = OpenTabs.Count > 0 ? OpenTabs[Math.Max(index - 1, 0)] : NavigatorTab;
     }
 
