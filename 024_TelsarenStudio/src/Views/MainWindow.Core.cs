@@ -53,6 +53,7 @@ public partial class MainWindow
     private Models.DesignerHierarchyPanePlacement _hierarchyPanePlacement = Models.DesignerHierarchyPanePlacement.Right;
     private bool _suppressNextLinuxSettingsCommaTextInput;
     private (TextBox TextBox, int SelectionStart, int SelectionEnd)? _textBoxSelectionBeforeMenu;
+    private TelsarenCodeEditor? _codeEditorBeforeMenu;
     private MainWindowViewModel? _wiredViewModel;
 
     private sealed partial class ShellHandlers
@@ -113,6 +114,7 @@ public partial class MainWindow
         KeyDown += (sender, args) => OnEditingShortcutKeyDown(sender, args, vm);
         AddHandler(KeyDownEvent, OnPreviewKeyDown, RoutingStrategies.Tunnel);
         AddHandler(TextInputEvent, OnPreviewTextInput, RoutingStrategies.Tunnel);
+        AddHandler(LosingFocusEvent, OnFocusChanging, RoutingStrategies.Bubble);
         shell.searchResultsList.Tapped += shell.OnSearchResultsTapped;
         shell.searchResultsList.SelectionChanged += shell.OnSearchResultsSelectionChanged;
         shell.searchPanelField.KeyDown += shell.OnSearchFieldKeyDown;
@@ -186,7 +188,13 @@ public partial class MainWindow
             ? focused as T ?? focused.FindAncestorOfType<T>()
             : null;
 
-    private TelsarenCodeEditor? FindFocusedCodeEditor() => FindFocused<TelsarenCodeEditor>();
+    /// <summary>
+    /// The focused code editor; while the focus is in the menus, the editor they took it from.
+    /// </summary>
+    private TelsarenCodeEditor? FindFocusedCodeEditor() =>
+        FindFocused<TelsarenCodeEditor>()
+        ?? (FocusManager?.GetFocusedElement() is Visual focused && IsWithinMenuChrome(focused)
+            && _codeEditorBeforeMenu is { } editor && editor.IsAttachedToVisualTree() ? editor : null);
 
     private MemberSidebarView? FindFocusedSidebar() => FindFocused<MemberSidebarView>();
 
