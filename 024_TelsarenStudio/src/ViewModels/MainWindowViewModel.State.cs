@@ -253,7 +253,9 @@ public partial class MainWindowViewModel
     internal void OpenSearchPanel(bool replace)
     {
         IsSearchReplaceMode = replace;
-        ShowSearchPanel();
+        // Find and Replace always show the panel; only its own tab toggles it closed.
+        SelectedBottomPanelIndex = 4;
+        IsBottomPanelCollapsed = false;
     }
 
     private TelsarenProject? FindProjectContainingSource(SourceFile source) =>

@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Input;
 using Avalonia.Threading;
-using Avalonia.VisualTree;
 using Telsaren.Studio.Services;
 
 namespace Telsaren.Studio.Views
@@ -20,11 +19,6 @@ namespace Telsaren.Studio.Views
             if (args.OldFocusedElement is TextBox textBox && args.NewFocusedElement is Avalonia.Visual newFocus && IsWithinMenuChrome(newFocus))
             {
                 _textBoxSelectionBeforeMenu = (textBox, textBox.SelectionStart, textBox.SelectionEnd);
-            }
-            // The Edit menu's editor commands act on the code editor the menu took the focus from.
-            if (args.OldFocusedElement is Avalonia.Visual oldFocus && args.NewFocusedElement is Avalonia.Visual menuFocus && IsWithinMenuChrome(menuFocus))
-            {
-                _codeEditorBeforeMenu = oldFocus as TelsarenCodeEditor ?? oldFocus.FindAncestorOfType<TelsarenCodeEditor>();
             }
         }
         /// <summary>

@@ -115,6 +115,12 @@ public partial class MainWindow
         AddHandler(KeyDownEvent, OnPreviewKeyDown, RoutingStrategies.Tunnel);
         AddHandler(TextInputEvent, OnPreviewTextInput, RoutingStrategies.Tunnel);
         AddHandler(LosingFocusEvent, OnFocusChanging, RoutingStrategies.Bubble);
+        // The Edit menu's editor commands act on the code editor that last had the focus.
+        AddHandler(GotFocusEvent, (_, args) =>
+        {
+            if (args.Source is Visual focused && (focused as TelsarenCodeEditor ?? focused.FindAncestorOfType<TelsarenCodeEditor>()) is { } editor)
+                _codeEditorBeforeMenu = editor;
+        }, RoutingStrategies.Bubble, handledEventsToo: true);
         shell.searchResultsList.Tapped += shell.OnSearchResultsTapped;
         shell.searchResultsList.SelectionChanged += shell.OnSearchResultsSelectionChanged;
         shell.searchPanelField.KeyDown += shell.OnSearchFieldKeyDown;
@@ -193,7 +199,7 @@ public partial class MainWindow
     /// </summary>
     private TelsarenCodeEditor? FindFocusedCodeEditor() =>
         FindFocused<TelsarenCodeEditor>()
-        ?? (FocusManager?.GetFocusedElement() is Visual focused && IsWithinMenuChrome(focused)
+        ?? ((FocusManager?.GetFocusedElement() is not Visual focused || IsWithinMenuChrome(focused))
             && _codeEditorBeforeMenu is { } editor && editor.IsAttachedToVisualTree() ? editor : null);
 
     private MemberSidebarView? FindFocusedSidebar() => FindFocused<MemberSidebarView>();
