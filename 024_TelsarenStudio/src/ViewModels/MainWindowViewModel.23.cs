@@ -66,6 +66,9 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                 // Undo restores the snapshots taken in the constructor.
                 _afterEditors = _tabs
                     .Select(t => t.CaptureSearchReplacementEditorState()).ToArray();
+                // The open editors show the replaced text, as they do after a redo.
+                foreach (var restore in _afterEditors)
+                    restore();
                 error = "";
                 return true;
             }
