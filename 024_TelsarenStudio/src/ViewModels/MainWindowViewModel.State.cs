@@ -249,6 +249,10 @@ public partial class MainWindowViewModel
     private string SolutionCompatibilityMessage =>
         "This solution is read-only: " + (CurrentSolution?.Compatibility.Summary ?? "");
 
+    /// <summary>The inspector shows the navigator's selected node (Rename then edits its name there).</summary>
+    partial void OnSelectedNavigatorNodeChanged(NavigatorNodeViewModel? value) =>
+        Inspector.UpdateForNode(value, CurrentSolution);
+
     /// <summary>Shows the Search panel, in replace mode for the replace gestures.</summary>
     internal void OpenSearchPanel(bool replace)
     {

@@ -9,6 +9,47 @@ public partial class InspectorView : UserControl
 {
     private InspectorViewModel? _viewModel => DataContext as InspectorViewModel;
 
+    private InspectorViewModel? _subscribedViewModel;
+
+    public InspectorView()
+    {
+        InitializeComponent();
+        var className = this.FindControl<TextBox>("ClassNameBox")!;
+        AttachClassNameHandlers(className);
+        // Rename (the navigator's, a new item's) puts the node kind's name field in edit.
+        Action focusClassName = () => FocusAndSelectAll(className);
+        Action focusSolutionName = () => FocusAndSelectAll(this.FindControl<TextBox>("SolutionNameBox")!);
+        Action focusProjectName = () => FocusAndSelectAll(this.FindControl<TextBox>("ProjectNameBox")!);
+        Action focusAssetName = () => FocusAndSelectAll(this.FindControl<TextBox>("AssetNameBox")!);
+        Action focusResourceName = () => FocusAndSelectAll(this.FindControl<TextBox>("ResourceNameBox")!);
+        Action focusFolderName = () => FocusAndSelectAll(this.FindControl<TextBox>("FolderNameBox")!);
+        Action<string> syncClassName = name => SyncClassNameBox(className, name);
+        DataContextChanged += (_, _) =>
+        {
+            if (_subscribedViewModel is { } previous)
+            {
+                previous.FocusNameRequested -= focusClassName;
+                previous.FocusSolutionNameRequested -= focusSolutionName;
+                previous.FocusProjectNameRequested -= focusProjectName;
+                previous.FocusImageAssetNameRequested -= focusAssetName;
+                previous.FocusProjectResourceNameRequested -= focusResourceName;
+                previous.FocusFolderNameRequested -= focusFolderName;
+                previous.SourceNameNormalised -= syncClassName;
+            }
+            _subscribedViewModel = _viewModel;
+            if (_subscribedViewModel is { } current)
+            {
+                current.FocusNameRequested += focusClassName;
+                current.FocusSolutionNameRequested += focusSolutionName;
+                current.FocusProjectNameRequested += focusProjectName;
+                current.FocusImageAssetNameRequested += focusAssetName;
+                current.FocusProjectResourceNameRequested += focusResourceName;
+                current.FocusFolderNameRequested += focusFolderName;
+                current.SourceNameNormalised += syncClassName;
+            }
+        };
+    }
+
     // Keeps the class name editor in step with the committed class name and
     // puts the caret at its end.
     private void SyncClassNameBox(TextBox box, string name)
