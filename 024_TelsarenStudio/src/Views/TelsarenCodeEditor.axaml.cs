@@ -74,6 +74,7 @@ public partial class TelsarenCodeEditor : UserControl
         TextEditor.TextArea.AddHandler(KeyDownEvent, OnSharedEditorKeyDown, RoutingStrategies.Bubble);
         TextEditor.TextArea.AddHandler(KeyDownEvent, TrackMissingCommentKeySymbol, RoutingStrategies.Tunnel);
         TextEditor.TextArea.AddHandler(TextInputEvent, OnPossibleCommentShortcutTextInput, RoutingStrategies.Bubble);
+        TextEditor.TextArea.TextEntered += OnTextEnteredForCompletion;
         TextEditor.TextArea.AddHandler(KeyUpEvent, (_, _) => _pendingCommentTextKey = null, RoutingStrategies.Tunnel);
         TextEditor.TextArea.LostFocus += (_, _) => _pendingCommentTextKey = null;
         TextEditor.TextArea.AddHandler(VisualLineLinkText.OpenUriEvent, (_, args) =>
@@ -1361,7 +1362,19 @@ public partial class TelsarenCodeEditor : UserControl
         }
 
         args.Handled = true;
-        var context = CreateCompletionContext(CompletionTrigger.StatementLevel);
+        // After "value." (with or without a typed prefix) the list is the members of the value.
+        var offset = TextEditor.CaretOffset;
+        var start = offset;
+        while (start > 0 && (char.IsLetterOrDigit(TextEditor.Document.GetCharAt(start - 1)) || TextEditor.Document.GetCharAt(start - 1) == '_'))
+            start--;
+        RequestCompletion(start > 0 && TextEditor.Document.GetCharAt(start - 1) == '.'
+            ? CompletionTrigger.Dot
+            : CompletionTrigger.StatementLevel);
+    }
+
+    private void RequestCompletion(CompletionTrigger trigger)
+    {
+        var context = CreateCompletionContext(trigger);
         if (context is null)
         {
             return;
@@ -1374,6 +1387,17 @@ public partial class TelsarenCodeEditor : UserControl
                 this,
                 new TelsarenCodeEditorCompletionRequestedEventArgs(context, completions));
         }
+    }
+
+    /// <summary>A typed '.' outside strings and comments lists the members of the value before it.</summary>
+    private void OnTextEnteredForCompletion(object? sender, TextInputEventArgs args)
+    {
+        if (args.Text != "." || TextEditor.IsReadOnly)
+            return;
+        var lexical = TelsarenLexicalHelper.GetContextAtOffset(TextEditor.Document.Text, TextEditor.CaretOffset);
+        if (lexical.IsInsideString || lexical.IsInsideComment)
+            return;
+        RequestCompletion(CompletionTrigger.Dot);
     }
 
     /// <summary>
