@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Telsaren.Studio.Services;
@@ -66,6 +68,37 @@ public partial class MainWindow
             dialog.Activate();
         else
             Activate();
+    }
+
+    /// <summary>
+    /// Closing the last main window quits the application, so it goes through the same confirmation
+    /// as File > Exit.
+    /// </summary>
+    protected override void OnClosing(WindowClosingEventArgs e)
+    {
+        if (e.CloseReason == WindowCloseReason.WindowClosing && !App.IsQuitting && HasUnsavedChanges
+            && App.Current?.ApplicationLifetime is Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime desktop
+            && !desktop.Windows.Any(window => window is MainWindow && !ReferenceEquals(window, this)))
+        {
+            e.Cancel = true;
+            App.RequestShutdown();
+        }
+        base.OnClosing(e);
+    }
+
+    /// <summary>
+    /// The solution's open tabs, active member and navigator expansion are remembered when the
+    /// window closes, for "Restore open tabs when a project opens".
+    /// </summary>
+    protected override void OnClosed(EventArgs e)
+    {
+        if (ShutdownViewModel is { } vm)
+        {
+            var preferences = PreferencesService.Load();
+            vm.SaveProjectWorkspaceState(preferences);
+            PreferencesService.Save(preferences);
+        }
+        base.OnClosed(e);
     }
 
     private async Task ShowShutdownConfirmationAsync(Window dialog)
