@@ -136,6 +136,8 @@ public static partial class WebControlDescriptors
             allowedEnumValues: enumMembers,
             enumTypeName: enumMembers is null ? null : member.Type.Name,
             isReadonly: member.IsReadonly,
+            // An unset text colour is the theme's text colour.
+            usesThemeForegroundWhenUnset: member.Name == "TextColour",
             inspectorSection: InspectorSection(member.Name, kind),
             inspectorLabel: member.Name);
     }

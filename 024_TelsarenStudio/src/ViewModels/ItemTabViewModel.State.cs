@@ -102,7 +102,23 @@ public partial class ItemTabViewModel
         if (ReferenceEquals(_project, project)) return;
         _project = project;
         if (project is not null && IsWebDesignerFile && _webDesigner is null)
+        {
             _webDesigner = new WebPageDesignerViewModel(_sourceFile, project, _undoManager, designerStateStore: webDesignerStateStore);
+            // The page designer writes the page's code itself (handlers, renames, undo): the code
+            // view's members follow it, and its requests for the code or the designer switch this
+            // tab's view, onto the control's handler when it names one.
+            _webDesigner.LayoutChanged += RefreshMembers;
+            _webDesigner.CodeViewRequested += () => IsCodeViewActive = true;
+            _webDesigner.PageCodeViewRequested += () => IsCodeViewActive = true;
+            _webDesigner.DesignerViewRequested += () => IsDesignerViewActive = true;
+            _webDesigner.ControlEventHandlerAdded += (control, eventName) => SelectMemberByName(control + "_" + eventName, null);
+            _webDesigner.ControlCodeViewRequested += control =>
+            {
+                IsCodeViewActive = true;
+                SelectMember(_parsedSource?.Members.FirstOrDefault(member => member is MethodMemberInfo
+                    && member.Name.StartsWith(control + "_", StringComparison.OrdinalIgnoreCase)) ?? _currentMember);
+            };
+        }
         if (IsMobilePageFile && _mobileDesigner is null)
             _mobileDesigner = new MobilePageDesignerViewModel(_sourceFile, project, _undoManager);
         OnPropertyChanged(nameof(Project));

@@ -934,17 +934,11 @@ public partial class MainWindowViewModel
     }
 
     /// <summary>
-    /// The run service reports the Web app's address (null when it stops): Open Web App follows it,
-    /// and a fresh address opens the browser when the application project asks for that on run.
+    /// The run service reports the Web app's address (null when it stops): Open Web App follows it.
+    /// The run opens the browser itself when the project asks for that on run.
     /// </summary>
     private void LaunchWebUrlIfNeeded(string? url) =>
-        Avalonia.Threading.Dispatcher.UIThread.Post(() =>
-        {
-            var isNewAddress = !string.IsNullOrEmpty(url) && !string.Equals(_activeWebAppLaunchUrl, url, StringComparison.Ordinal);
-            SetActiveWebAppLaunchUrl(url);
-            if (isNewAddress && (ApplicationProject?.Metadata.WebHosting ?? new WebHostingMetadata()).OpenBrowserOnRun)
-                OpenWebApp();
-        });
+        Avalonia.Threading.Dispatcher.UIThread.Post(() => SetActiveWebAppLaunchUrl(url));
 
     // ---- Navigation history (back/forward through NavigationHistoryService) -----------------
 

@@ -64,8 +64,9 @@ public sealed partial class MobilePageDesignerViewModel
         LayoutChanged?.Invoke();
     }
 
-    // The outline the hierarchy view shows: the page, its groups in slot order, and in each
-    // group its rows, columns and controls in document order (expanders with their children).
+    // The outline the hierarchy view shows: the page, then its groups in slot order beside it,
+    // and in each group its rows, columns and controls in document order (expanders with their
+    // children).
     private void RebuildHierarchy()
     {
         var document = _document;
@@ -102,7 +103,7 @@ public sealed partial class MobilePageDesignerViewModel
             .Select(slot => new MobileDesignerHierarchyNode(MobileDesignerHierarchyNodeKind.Group, null, slot.ToString(),
                 null, slot, null) { Children = Children(document.ControlIdsForSlot(slot), slot) })
             .ToArray();
-        _hierarchyNodes = [new MobileDesignerHierarchyNode(MobileDesignerHierarchyNodeKind.Page, null, PageName, null, null, null)
-            { Children = groups }];
+        _hierarchyNodes = [new MobileDesignerHierarchyNode(MobileDesignerHierarchyNodeKind.Page, null, PageName, null, null, null),
+            .. groups];
     }
 }
