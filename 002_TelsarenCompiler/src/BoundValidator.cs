@@ -953,9 +953,11 @@ public static class BoundValidator
                         ValidateExpression(call.Receiver, depth + 1, method, symbols, identities, loops, transferOrigins, genericScope, compoundTypes, finallyOrigins);
                     foreach (BoundExpression argument in call.Arguments) ValidateExpression(argument, depth + 1, method, symbols, identities, loops, transferOrigins, genericScope, compoundTypes, finallyOrigins, true);
                     // The listed call kinds always take a receiver and all other kinds never do.
-                    // SourceCallable uses its global callable read as the receiver.
+                    // SourceCallable uses its global callable read as the receiver, a native shared
+                    // call its declaring class.
                     if (string.IsNullOrEmpty(call.Target) || !Enum.IsDefined(call.Kind) ||
-                        (call.Kind is BoundCallKind.SourceCallable or BoundCallKind.SourceClass or BoundCallKind.Runtime or BoundCallKind.BuiltinConstructor or BoundCallKind.Generated or BoundCallKind.GeneratedSuper or BoundCallKind.GeneratedShared or BoundCallKind.GeneratedInstance) != (call.Receiver is not null))
+                        (call.Kind is BoundCallKind.SourceCallable or BoundCallKind.SourceClass or BoundCallKind.Runtime or BoundCallKind.BuiltinConstructor or BoundCallKind.Generated or BoundCallKind.GeneratedSuper or BoundCallKind.GeneratedShared or BoundCallKind.GeneratedInstance
+                            or BoundCallKind.NativeInstance or BoundCallKind.NativeShared or BoundCallKind.RuntimeMember or BoundCallKind.RuntimeSuperMember or BoundCallKind.SourceSuper or BoundCallKind.SourceMember) != (call.Receiver is not null))
                         Add(call.Source, "Call dispatch/receiver is incomplete.");
                     if (call.Kind is BoundCallKind.SourceClass or BoundCallKind.GeneratedSuper &&
                         (string.IsNullOrEmpty(call.DeclaringType) || !(IsKnownType(call.DeclaringType) ||
