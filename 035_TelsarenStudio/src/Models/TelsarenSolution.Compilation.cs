@@ -103,18 +103,31 @@ public partial class TelsarenSolution
             nested,
             map,
             [],
-            StdLibMetadata.GetCatalog(project.Type switch
+            WithPluginApis(project, StdLibMetadata.GetCatalog(project.Type switch
             {
                 ProjectType.Web => StdLibProfile.Web,
                 ProjectType.Worker => StdLibProfile.Worker,
                 ProjectType.Mobile => StdLibProfile.Mobile,
                 _ => StdLibProfile.Application
-            }),
+            })),
             webManifest,
             webDiagnostics);
         return project.Type == ProjectType.Mobile && target == CompilationTarget.Application
             ? compilation with { MobileManifest = BuildMobileManifest(project, mobileLayouts, compilation) }
             : compilation;
+    }
+
+    /// <summary>
+    /// The catalog with the APIs of the plug-ins the project references composed into it (as the
+    /// test compilation composes them); the catalog itself when it references none.
+    /// </summary>
+    private IBuiltInApiCatalog WithPluginApis(TelsarenProject project, IBuiltInApiCatalog host)
+    {
+        var apis = PluginState.GetProjectArchives(this, project).Select(archive => archive.Api).ToArray();
+        if (apis.Length == 0)
+            return host;
+        var binding = PluginApiCatalog.Compose(host, SolutionPluginState.HostFor(project.Type), apis);
+        return binding.Success ? binding.Catalog : throw new InvalidOperationException(string.Join("; ", binding.Diagnostics));
     }
 
     /// <summary>The sources of a project as they are compiled, without the map.</summary>
