@@ -83,7 +83,8 @@ internal sealed partial class RunService
 
     /// <summary>
     /// Runs a command-line project in the command-line host (a source checkout's project through
-    /// dotnet run, else the bundled cli-host) with the bytecode staged in a fresh folder. The
+    /// dotnet run, else the bundled cli-host) with the bytecode and its debug information (a runtime
+    /// error names its source line) staged in a fresh folder. The
     /// host's output streams to the callbacks, the console input lines come from onInput.
     /// </summary>
     private async Task<RunResult> RunCommandLineAsync(
@@ -107,7 +108,7 @@ internal sealed partial class RunService
             progress?.Report("Serializing bytecode...");
             await using (var fileStream = File.Create(bytecodePath))
             await using (var writer = new BinaryWriter(fileStream))
-                WriteBytecode(writer, function, buildSettings, metadata, debugInfo: debugSession is not null);
+                WriteBytecode(writer, function, buildSettings, metadata, debugInfo: true);
 
             progress?.Report("Staging resources...");
             ct.ThrowIfCancellationRequested();
