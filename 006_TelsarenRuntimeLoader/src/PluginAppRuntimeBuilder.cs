@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using System.Text;
 using Telsaren.Runtime.Abstractions;
 using Telsaren.Runtime.Packaging;
 
@@ -279,6 +280,14 @@ public static class PluginAppRuntimeBuilder
                     assets,
                     diagnostics);
             }
+
+            // The package's API is staged beside its assets, so the host can hold its registration
+            // to the API the app was compiled against (PluginHostLoader).
+            var apiJson = Encoding.UTF8.GetBytes(archive.Api.ToCanonicalJson());
+            var apiPath = PluginStagedPaths.Asset(archive.PackageId.Value, archive.Version.Value, PackageArchiveLayout.ApiEntry);
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(input.OutputDirectory, apiPath))!);
+            File.WriteAllBytes(Path.Combine(input.OutputDirectory, apiPath), apiJson);
+            assets.Add(new StagedAsset { PackageId = archive.PackageId.Value, StagedPath = apiPath, Sha256 = Hashing.Sha256Hex(apiJson), Role = "data" });
 
             // This check stops at the first package that has staging errors, so errors from
             // packages later in the order are not reported.

@@ -567,7 +567,37 @@ public static class PluginHostLoader
             }
         }
 
+        RequireDeclaredMethods(package, root, plan, diagnostics);
         return plan;
+    }
+
+    /// <summary>
+    /// Holds the registration to the package's API where it is staged beside the package
+    /// (PluginAppRuntimeBuilder): each method the API declares must be registered under its
+    /// signature, or the app's call to it would fail only when it runs.
+    /// </summary>
+    private static void RequireDeclaredMethods(
+        AppRuntimePackage package, string root, PluginPackagePlan plan, List<PluginDiagnostic> diagnostics)
+    {
+        var path = ResolveStagedPath(root, PluginStagedPaths.Asset(
+            package.PackageId.Value, package.Version.Value, Telsaren.Runtime.Packaging.PackageArchiveLayout.ApiEntry));
+        if (path is null || !File.Exists(path))
+            return;
+        foreach (var type in ApiMetadata.FromJson(File.ReadAllText(path)).Types)
+        {
+            foreach (var member in type.Members.Where(member => member.Kind == "method"))
+            {
+                var parameters = string.Join(",", member.Parameters.Select(parameter => parameter.TypeName));
+                if (!plan.Members.Any(planned => planned.Kind is PluginMemberKind.Method or PluginMemberKind.SharedMethod
+                        or PluginMemberKind.AsyncMethod or PluginMemberKind.AsyncSharedMethod
+                    && planned.TypeName == type.Name && planned.MemberName == member.Name && planned.ParameterTypeSignature == parameters))
+                {
+                    diagnostics.Add(new PluginDiagnostic("OBP9006", PluginDiagnosticSeverity.Error,
+                        $"Package '{package.PackageId.Value}' {package.Version.Value} declares method '{type.Name}.{member.Signature}' " +
+                        $"in its API but registers no method with the signature '{member.Signature}'."));
+                }
+            }
+        }
     }
 
     /// <summary>
