@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Telsaren.Compiler;
+using Telsaren.DebugProtocol;
 using Telsaren.Studio.IO;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
@@ -88,6 +89,32 @@ internal static class TelsarenCli
             return 1;
         }
 
+        // As the Studio's Run: on the project's runtime backend, with its assets and the plug-ins it
+        // references staged beside it, a Web project in the web host.
+        var backend = new RunService().ResolveBackend(project);
+        Console.Error.WriteLine(backend.LogMessage);
+        var isWeb = project.Type == ProjectType.Web;
+        var webInstallation = isWeb ? WebInstallationDeploymentBuilder.TryBuild(project) : null;
+        var deployResources = ProjectAssetDeployment.CollectResources(solution, project, webInstallation);
+        WebCanvasClientCompiler.Result? canvasClient;
+        try
+        {
+            deployResources.AddRange(PluginDeploymentBuilder.BuildResources(solution, project));
+            canvasClient = isWeb ? WebCanvasClientCompiler.Compile(solution, project, true, ct) : null;
+        }
+        catch (InvalidOperationException ex)
+        {
+            WriteErrors([new CompilationError("Run Error", ex.Message, "", 0, 0)]);
+            return 1;
+        }
+        if (canvasClient is { Success: false })
+        {
+            WriteErrors(canvasClient.Errors);
+            return 1;
+        }
+        if (backend.Backend == OperationBackend.CSharp)
+            return await RunCompiledAsync(project, compiled.Programme, deployResources, ct);
+
         var result = await new RunService().RunAsync(
             compiled.Function,
             null!,
@@ -101,17 +128,45 @@ internal static class TelsarenCli
             null,
             project.AppIconData,
             project.Metadata,
-            ProjectAssetDeployment.CollectResources(solution, project, null),
+            deployResources,
+            null,
+            isWeb ? sources.WebLayoutManifest : null,
+            isWeb ? project : null,
+            canvasClient,
+            isWeb ? ProjectAssetDeployment.CollectWebImageAssets(solution, project) : null,
+            url => { if (url is not null) Console.WriteLine($"The web app is running at {url}"); },
             null,
             null,
             null,
-            null,
-            null,
-            null,
-            null,
-            null,
-            null,
-            null);
+            webInstallation?.Deployment);
+        WriteErrors(result.Errors);
+        return result.Errors.Count == 0 ? 0 : 1;
+    }
+
+    /// <summary>
+    /// Runs a command-line project on the C# backend as the Studio's Run does: its checked
+    /// programme compiled to an image, run in the command-line host with its resources beside it.
+    /// </summary>
+    private static async Task<int> RunCompiledAsync(
+        TelsarenProject project, CheckedProgramme? programme, List<DeployResource> resources, CancellationToken ct)
+    {
+        RunResult result;
+        try
+        {
+            if (project.Type != ProjectType.CommandLine || programme is null)
+                throw new InvalidOperationException("C# execution currently supports Command Line projects only.");
+            var image = CompiledOperationCompiler.Build(programme, Telsaren.CompiledRuntime.CompiledInstrumentation.None, ct);
+            var artifact = new CompiledOperationInputs(project.BuildSettings, project.Metadata, resources).Bind(image, null);
+            result = await new RunService().RunAsync(artifact, Console.Out.Write, Console.Error.Write, ct, null, null, null);
+        }
+        catch (CompiledOperationException ex)
+        {
+            result = new RunResult(ex.Errors, false);
+        }
+        catch (InvalidOperationException ex)
+        {
+            result = new RunResult([new CompilationError("Run Error", ex.Message, "", 0, 0)], false);
+        }
         WriteErrors(result.Errors);
         return result.Errors.Count == 0 ? 0 : 1;
     }
