@@ -89,6 +89,14 @@ internal static class TelsarenCli
             return 1;
         }
 
+        // The Worker projects the application references are staged beside it, as the Studio's Run does.
+        var workers = WorkerDeploymentBuilder.Build(solution, project, true, ct);
+        if (!workers.Success)
+        {
+            WriteErrors(workers.Errors);
+            return 1;
+        }
+
         // As the Studio's Run: on the project's runtime backend, with its assets and the plug-ins it
         // references staged beside it, a Web project in the web host.
         var backend = new RunService().ResolveBackend(project);
@@ -96,6 +104,7 @@ internal static class TelsarenCli
         var isWeb = project.Type == ProjectType.Web;
         var webInstallation = isWeb ? WebInstallationDeploymentBuilder.TryBuild(project) : null;
         var deployResources = ProjectAssetDeployment.CollectResources(solution, project, webInstallation);
+        deployResources.AddRange(workers.Resources);
         WebCanvasClientCompiler.Result? canvasClient;
         try
         {

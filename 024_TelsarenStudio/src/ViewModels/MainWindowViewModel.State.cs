@@ -200,15 +200,24 @@ public partial class MainWindowViewModel
 
     /// <summary>
     /// Resets the run state that RunWithTargetAsync published (busy flags, run target and its
-    /// cancellation source) when a run ends early or is torn down.
+    /// cancellation source) when a run ends early or is torn down; what still waits on the run (its
+    /// console read) is cancelled.
     /// </summary>
     private void Cleanup()
     {
         IsPreparingRun = false;
         IsRunning = false;
         _currentRunTarget = RunTargetItem.Local;
+        _cts?.Cancel();
         _cts?.Dispose();
         _cts = null;
+    }
+
+    /// <summary>While a run is busy, its status line follows the status (paused, finished, stopped).</summary>
+    partial void OnStatusTextChanged(string value)
+    {
+        if (IsRunBusy)
+            RunStatusText = value;
     }
 
     /// <summary>The type index given to each owner source and the layout each had when it was given.</summary>
@@ -249,11 +258,17 @@ public partial class MainWindowViewModel
     private string SolutionCompatibilityMessage =>
         "This solution is read-only: " + (CurrentSolution?.Compatibility.Summary ?? "");
 
+    /// <summary>The inspector shows the navigator's selected node (Rename then edits its name there).</summary>
+    partial void OnSelectedNavigatorNodeChanged(NavigatorNodeViewModel? value) =>
+        Inspector.UpdateForNode(value, CurrentSolution);
+
     /// <summary>Shows the Search panel, in replace mode for the replace gestures.</summary>
     internal void OpenSearchPanel(bool replace)
     {
         IsSearchReplaceMode = replace;
-        ShowSearchPanel();
+        // Find and Replace always show the panel; only its own tab toggles it closed.
+        SelectedBottomPanelIndex = 4;
+        IsBottomPanelCollapsed = false;
     }
 
     private TelsarenProject? FindProjectContainingSource(SourceFile source) =>
@@ -518,12 +533,15 @@ public partial class MainWindowViewModel
         var index = OpenTabs.IndexOf(tab);
         if (index < 0)
             return;
+        // Read before the removal: the tab strip clears its selection (ActiveTab) when the
+        // selected tab leaves it.
+        var wasActive = ReferenceEquals(ActiveTab, tab);
         OpenTabs.RemoveAt(index);
         if (tab is ImagePreviewTabViewModel imageTab)
             imageTab.Dispose();
         if (tab is LocalisationEditorViewModel localisationTab)
             localisationTab.Dispose();
-        if (ReferenceEquals(ActiveTab, tab))
+        if (wasActive || ActiveTab is null)
             ActiveTab = OpenTabs.Count > 0 ? OpenTabs[Math.Max(index - 1, 0)] : NavigatorTab;
     }
 

@@ -53,6 +53,7 @@ public partial class MainWindow
     private Models.DesignerHierarchyPanePlacement _hierarchyPanePlacement = Models.DesignerHierarchyPanePlacement.Right;
     private bool _suppressNextLinuxSettingsCommaTextInput;
     private (TextBox TextBox, int SelectionStart, int SelectionEnd)? _textBoxSelectionBeforeMenu;
+    private TelsarenCodeEditor? _codeEditorBeforeMenu;
     private MainWindowViewModel? _wiredViewModel;
 
     private sealed partial class ShellHandlers
@@ -92,6 +93,7 @@ public partial class MainWindow
         var keys = new ViewModelScope { window = this, vm = vm };
 
         this.FindControl<ContentControl>("TerminalHost")!.Content = _terminal;
+        _terminal.Initialize();
         WireMenuHandlers(this, this);
         SetupInWindowScriptsMenu(vm);
         _runRemotelyMenuItem = this.FindControl<MenuItem>("RunRemotelyMenuItem");
@@ -110,8 +112,16 @@ public partial class MainWindow
         vm.PropertyChanged += shell.OnViewModelPropertyChanged;
         vm.OpenTabs.CollectionChanged += shell.OnOpenTabsChanged;
         KeyDown += keys.OnWindowKeyDown;
+        KeyDown += (sender, args) => OnEditingShortcutKeyDown(sender, args, vm);
         AddHandler(KeyDownEvent, OnPreviewKeyDown, RoutingStrategies.Tunnel);
         AddHandler(TextInputEvent, OnPreviewTextInput, RoutingStrategies.Tunnel);
+        AddHandler(LosingFocusEvent, OnFocusChanging, RoutingStrategies.Bubble);
+        // The Edit menu's editor commands act on the code editor that last had the focus.
+        AddHandler(GotFocusEvent, (_, args) =>
+        {
+            if (args.Source is Visual focused && (focused as TelsarenCodeEditor ?? focused.FindAncestorOfType<TelsarenCodeEditor>()) is { } editor)
+                _codeEditorBeforeMenu = editor;
+        }, RoutingStrategies.Bubble, handledEventsToo: true);
         shell.searchResultsList.Tapped += shell.OnSearchResultsTapped;
         shell.searchResultsList.SelectionChanged += shell.OnSearchResultsSelectionChanged;
         shell.searchPanelField.KeyDown += shell.OnSearchFieldKeyDown;
@@ -185,7 +195,13 @@ public partial class MainWindow
             ? focused as T ?? focused.FindAncestorOfType<T>()
             : null;
 
-    private TelsarenCodeEditor? FindFocusedCodeEditor() => FindFocused<TelsarenCodeEditor>();
+    /// <summary>
+    /// The focused code editor; while the focus is in the menus, the editor they took it from.
+    /// </summary>
+    private TelsarenCodeEditor? FindFocusedCodeEditor() =>
+        FindFocused<TelsarenCodeEditor>()
+        ?? ((FocusManager?.GetFocusedElement() is not Visual focused || IsWithinMenuChrome(focused))
+            && _codeEditorBeforeMenu is { } editor && editor.IsAttachedToVisualTree() ? editor : null);
 
     private MemberSidebarView? FindFocusedSidebar() => FindFocused<MemberSidebarView>();
 
@@ -238,7 +254,7 @@ public partial class MainWindow
         settings.Show(this);
     }
 
-    private void RequestApplicationExit() => Close();
+    private void RequestApplicationExit() => App.RequestShutdown();
 
     private void SuppressNextLinuxSettingsCommaTextInput() => _suppressNextLinuxSettingsCommaTextInput = true;
 

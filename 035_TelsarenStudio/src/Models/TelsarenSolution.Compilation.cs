@@ -103,13 +103,7 @@ public partial class TelsarenSolution
             nested,
             map,
             [],
-            WithPluginApis(project, StdLibMetadata.GetCatalog(project.Type switch
-            {
-                ProjectType.Web => StdLibProfile.Web,
-                ProjectType.Worker => StdLibProfile.Worker,
-                ProjectType.Mobile => StdLibProfile.Mobile,
-                _ => StdLibProfile.Application
-            })),
+            WithPluginApis(project, WorkerProjectCatalog.Create(this, project)),
             webManifest,
             webDiagnostics);
         return project.Type == ProjectType.Mobile && target == CompilationTarget.Application
