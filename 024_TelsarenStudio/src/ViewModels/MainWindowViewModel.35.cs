@@ -665,7 +665,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 
 	partial void OnIsRefreshingGitStatusChanged(bool value)
 	{
-		CommitGitChangesCommand.NotifyCanExecuteChanged();
+		NotifyGitCommitAvailabilityChanged();
 	}
 
 	partial void OnIsCommittingGitChangesChanged(bool value)

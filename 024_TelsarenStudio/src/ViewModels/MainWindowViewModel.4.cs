@@ -409,6 +409,9 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 
             GitRepositoryState = state;
             _gitRepositoryWatcher.Watch(state);
+            // The change snapshot was set aside for this scan; it is calculated again against the
+            // new repository state.
+            BeginRefreshGitChangeState(debounce: false);
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {

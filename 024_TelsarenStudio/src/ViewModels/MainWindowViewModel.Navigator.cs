@@ -64,7 +64,9 @@ public partial class MainWindowViewModel
         }
         try
         {
-            await Task.Run(() => SolutionWriter.Save(solution, path), cancellationToken);
+            // On the window's thread: the save normalises the sources and clears their changed
+            // marks, which the window's views follow.
+            SolutionWriter.Save(solution, path);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
         {

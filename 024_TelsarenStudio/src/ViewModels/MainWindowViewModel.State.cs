@@ -177,13 +177,15 @@ public partial class MainWindowViewModel
 
     /// <summary>
     /// Loads a solution that was read for opening into this window (the window host and
-    /// OpenSolution call it), then sets the disk baseline that external changes are compared with.
+    /// OpenSolution call it), then sets the disk baseline that external changes are compared with
+    /// and reads its Git state.
     /// </summary>
     internal async Task LoadSolutionForOpeningAsync(TelsarenSolution solution, CancellationToken cancellationToken)
     {
         LoadSolutionCore(solution, startupOpen: true, trackRecent: false);
         SolutionDiskSnapshot.TryGetLoadedSolutionSnapshot(solution, out var snapshot);
         BeginEstablishSolutionDiskBaseline(solution.FilePath, snapshot);
+        BeginRefreshGitRepositoryState(solution.FilePath);
         await WaitForSolutionDiskBaselineAsync();
         cancellationToken.ThrowIfCancellationRequested();
     }

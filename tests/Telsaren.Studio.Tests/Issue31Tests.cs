@@ -1,0 +1,97 @@
+using System.Diagnostics;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Telsaren.Studio.Editor;
+using Telsaren.Studio.IO;
+using Telsaren.Studio.Models;
+using Telsaren.Studio.Services;
+using Telsaren.Studio.Services.SourceControl;
+using Telsaren.Studio.ViewModels;
+using Telsaren.Studio.Views;
+
+namespace Telsaren.Studio.Tests;
+
+public sealed class Issue31Tests
+{
+    private static string Git(string directory, params string[] arguments)
+    {
+        var start = new ProcessStartInfo("git") { WorkingDirectory = directory, RedirectStandardOutput = true };
+        foreach (var argument in arguments)
+            start.ArgumentList.Add(argument);
+        using var process = Process.Start(start)!;
+        var output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return output;
+    }
+
+    private static async Task WaitUntil(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (!condition() && DateTime.UtcNow < deadline)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(50);
+        }
+    }
+
+    // Source Control as the window's menu runs it: Set Up Repository on a solution not yet saved
+    // as a package saves it (the Save As the window asks for) and commits it; an edited line is
+    // marked; Commit… with a message commits it, an empty message is refused; a new branch is
+    // created and checked out.
+    [AvaloniaFact]
+    public async Task ANewSolutionIsPutUnderGitAndItsEditIsMarkedAndCommittedOnANewBranch()
+    {
+        var folder = Directory.CreateTempSubdirectory("telsaren-git-").FullName;
+        StudioPaths.AppDataOverride = Path.Combine(folder, "data");
+        try
+        {
+            var path = Path.Combine(folder, "Hello.telsaren");
+            SolutionWriter.Save(SolutionFactory.CreateNew("Hello"), path);
+            var vm = new MainWindowViewModel();
+            var window = new MainWindow { DataContext = vm };
+            window.Show();
+            await vm.LoadSolutionForOpeningAsync(SolutionReader.Load(path), CancellationToken.None);
+            await vm.WaitForGitRepositoryStateAsync();
+            var package = Path.Combine(folder, "Hello", "Hello.objosln");
+            vm.RequestSaveSolutionForGitSetup = () => vm.SaveSolutionAsAsync(package, false);
+            vm.RequestGitRepositorySetupDialog = request => Task.FromResult<GitRepositorySetupDialogSelection?>(
+                new(request.InitialBranchName, "Tester", "tester@example.invalid", "First"));
+
+            await vm.SetUpGitRepositoryCommand.ExecuteAsync(null);
+
+            var repository = Path.GetDirectoryName(package)!;
+            Assert.Equal("First", Git(repository, "log", "--format=%s").Trim());
+            var source = vm.CurrentSolution!.Projects[0].Sources[0];
+            vm.OpenFile(source);
+            var tab = Assert.IsType<ItemTabViewModel>(vm.ActiveTab);
+            tab.ActiveDocument!.Insert(tab.ActiveDocument.TextLength, "\nPrint(\"Second\")");
+            await WaitUntil(() => vm.GetGitLineChange(source, tab.GetSourceLine(2)) != GitLineChangeKind.Unchanged);
+            Assert.Equal(GitLineChangeKind.Added, vm.GetGitLineChange(source, tab.GetSourceLine(2)));
+            Assert.Equal(GitLineChangeKind.Unchanged, vm.GetGitLineChange(source, tab.GetSourceLine(1)));
+            Assert.Single(window.GetVisualDescendants().OfType<TelsarenCodeEditor>().Single().TextEditor.TextArea.LeftMargins.OfType<GitChangeMargin>());
+            Assert.True(vm.CommitGitChangesCommand.CanExecute(null));
+
+            GitCommitDialogSelection? answer = null;
+            vm.RequestCommitChangesDialog = request => Task.FromResult<GitCommitDialogSelection?>(answer! with { SelectedKeys = [.. request.LogicalItems.Select(item => item.Key)] });
+            answer = new GitCommitDialogSelection([], "");
+            await vm.CommitGitChangesCommand.ExecuteAsync(null);
+            Assert.Equal("Select at least one changed item and enter a commit message.", vm.StatusText);
+            answer = new GitCommitDialogSelection([], "Second line");
+            await vm.CommitGitChangesCommand.ExecuteAsync(null);
+            Assert.Equal("Selected Studio changes committed", vm.StatusText);
+            Assert.Equal(["Second line", "First"], Git(repository, "log", "--format=%s").Trim().Split('\n'));
+
+            vm.RequestCreateGitBranchDialog = _ => Task.FromResult<GitCreateBranchDialogSelection?>(new("feature"));
+            Assert.True(vm.CreateGitBranchCommand.CanExecute(null));
+            await vm.CreateGitBranchCommand.ExecuteAsync(null);
+            Assert.Equal("feature", Git(repository, "branch", "--show-current").Trim());
+            window.Close();
+        }
+        finally
+        {
+            StudioPaths.AppDataOverride = null;
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+}
