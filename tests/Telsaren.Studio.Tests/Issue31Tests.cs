@@ -1,7 +1,11 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Telsaren.DebugProtocol;
 using Telsaren.Studio.Editor;
 using Telsaren.Studio.IO;
 using Telsaren.Studio.Models;
@@ -90,6 +94,53 @@ public sealed class Issue31Tests
         }
         finally
         {
+            StudioPaths.AppDataOverride = null;
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    // Run Remotely as the Run menu starts it, on a remote debugger (here a listener that answers
+    // the deployment and sends the app's output and end as the Remote Debugger does): each line the
+    // app prints reaches the output once, and the status bar's message ends on Finished.
+    [AvaloniaFact]
+    public async Task RunRemotelyShowsEachLineOfTheAppsOutputOnce()
+    {
+        var folder = Directory.CreateTempSubdirectory("telsaren-remote-").FullName;
+        StudioPaths.AppDataOverride = Path.Combine(folder, "data");
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        try
+        {
+            var debugger = Task.Run(async () =>
+            {
+                using var connection = await listener.AcceptTcpClientAsync();
+                var stream = connection.GetStream();
+                var envelope = await DeploymentProtocol.ReadEnvelopeAsync(stream, CancellationToken.None);
+                await DeploymentProtocol.WriteResponseAsync(stream, new DeploymentResponse { Success = true }, CancellationToken.None);
+                // The app starts once the Studio has sent its breakpoints and watchpoints.
+                while (DebugProtocolSerializer.ReadMessage(stream) is not SetWatchpointsCommand) { }
+                DebugProtocolSerializer.WriteMessage(stream, new OutputEvent { Text = "Hello, world!\n" });
+                DebugProtocolSerializer.WriteMessage(stream, new TerminatedEvent { ExitCode = 0 });
+                return envelope.AppName;
+            });
+            var path = Path.Combine(folder, "Hello.telsaren");
+            SolutionWriter.Save(SolutionFactory.CreateNew("Hello"), path);
+            var vm = new MainWindowViewModel();
+            await vm.LoadSolutionForOpeningAsync(SolutionReader.Load(path), CancellationToken.None);
+            var output = new StringBuilder();
+            vm.WriteTerminalOutput += text => output.Append(text);
+            var target = new RemoteTarget { Name = "Debugger", Host = "127.0.0.1", Port = ((IPEndPoint)listener.LocalEndpoint).Port };
+
+            await vm.RunRemotelyCommand.ExecuteAsync(new RunTargetItem(target.Name, target));
+
+            Assert.Equal("Hello", await debugger);
+            await WaitUntil(() => output.ToString().Contains("Hello, world!"));
+            Assert.Single(output.ToString().Split('\n'), line => line == "Hello, world!");
+            Assert.Equal("Finished", vm.StatusText);
+        }
+        finally
+        {
+            listener.Stop();
             StudioPaths.AppDataOverride = null;
             Directory.Delete(folder, recursive: true);
         }

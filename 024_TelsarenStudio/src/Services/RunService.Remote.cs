@@ -215,7 +215,10 @@ internal sealed partial class RunService
             onSessionCreated?.Invoke(session);
             ProfileReport? report = null;
             var done = new TaskCompletionSource<RunResult>(TaskCreationOptions.RunContinuationsAsynchronously);
-            session.OutputReceived += (text, isError) => (isError ? onErrorOutput : onOutput)(text);
+            // A caller that takes the session (Run Remotely) shows its output itself; otherwise
+            // (Profile Remotely) the output goes to the callbacks.
+            if (onSessionCreated is null)
+                session.OutputReceived += (text, isError) => (isError ? onErrorOutput : onOutput)(text);
             session.ProfileCompleted += json =>
             {
                 try { report = ProfileJson.Deserialize(json); }
