@@ -8,7 +8,9 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
+using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
+using Telsaren.Studio.Services.Licensing;
 using Telsaren.Studio.ViewModels;
 
 namespace Telsaren.Studio.Views;
@@ -234,7 +236,10 @@ public partial class MainWindow
 
     private void ShowSettingsWindow()
     {
-        var settings = new SettingsWindow();
+        // The window edits the saved preferences (its parameterless form starts from defaults).
+        var preferences = PreferencesService.Load();
+        var settings = new SettingsWindow(preferences, AppearanceThemes.All, preferences.Theme,
+            StudioLicensing.CreateLicenseService());
         settings.Show(this);
     }
 

@@ -322,6 +322,10 @@ public partial class SettingsWindow : Window
     private void PopulateRemoteTargets()
     {
         var listPanel = this.FindControl<StackPanel>("RemoteTargetsList")!;
+        // The window's own saves sync the controls again; rows that already show these targets
+        // stay, so the field being typed in keeps its focus.
+        if (_preferences.RemoteTargets is { } shown && listPanel.Children.Select(row => row.Tag).SequenceEqual(shown))
+            return;
         listPanel.Children.Clear();
 
         if (_preferences.RemoteTargets is null)
@@ -347,7 +351,8 @@ public partial class SettingsWindow : Window
                     : Avalonia.Media.Brushes.Gray,
             BorderThickness = new Avalonia.Thickness(1),
             CornerRadius = new Avalonia.CornerRadius(4),
-            Padding = new Avalonia.Thickness(12, 8)
+            Padding = new Avalonia.Thickness(12, 8),
+            Tag = target
         };
 
         var grid = new Grid

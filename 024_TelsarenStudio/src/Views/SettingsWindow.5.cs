@@ -99,22 +99,5 @@ public partial class SettingsWindow : Window
         };
         _resetAllSyntaxBtn.Click += (_, _) => ResetAllColours();
 
-        // Remote target buttons
-        if (_addRemoteTargetButton != null)
-        {
-            _addRemoteTargetButton.Click += (_, _) =>
-            {
-                // Creates the list on first add, so a preferences file without targets still
-                // accepts new ones.
-                _preferences.RemoteTargets ??= new List<RemoteTarget>();
-                var target = new RemoteTarget { Name = "New Target", Host = "192.168.1.100", Port = 9740 };
-                _preferences.RemoteTargets.Add(target);
-                AddRemoteTargetRow(target);
-
-                // Saves right away, so the new target is kept even if the window is closed without
-                // any further edit.
-                PreferencesService.Save(_preferences);
-            };
-        }
     }
 }

@@ -72,8 +72,18 @@ public partial class SettingsWindow
     private void PopulateAiControls()
     {
         var ai = _preferences.AiSettings;
-        _editedAiConnectionId = ai.ActiveConnectionId;
+        // The connection chosen in the list stays the edited one; otherwise the active one is.
+        if (!ai.Connections.Any(IsEditedAiConnection))
+            _editedAiConnectionId = ai.ActiveConnectionId;
         var edited = EditedAiConnection;
+        AiConnectionCombo.ItemsSource = ai.Connections.ToList();
+        AiConnectionCombo.SelectedItem = edited as AiConnection;
+        AiConnectionNameBox.Text = (edited as AiConnection)?.Name ?? "";
+        AiConnectionNameError.Text = "";
+        AiConnectionNameBox.IsEnabled = AiUseConnectionButton.IsEnabled = AiRemoveConnectionButton.IsEnabled = edited is AiConnection;
+        AiActiveConnectionText.Text = ai.ActiveConnection is { } active
+            ? $"Active connection: {active.Name}"
+            : "No active connection. Choose a connection and select Use connection.";
         AiEnabledCheck.IsChecked = ai.Enabled;
         AiProviderCombo.SelectedIndex = (int)edited.Provider;
         AiBaseUrlBox.Text = edited.BaseUrl;

@@ -99,6 +99,7 @@ public partial class SettingsWindow : Window
         SyncFromPreferences(prefs);
         WireAnalyserEventHandlers();
         new SettingsEventHandlers(this);
+        WireConnectionEvents();
 
         // A blank stored category falls back to General. Any other value is normalised, so older
         // or differently cased names still resolve.
