@@ -2,14 +2,18 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using LlmProviderStandIn;
 using Telsaren.DebugProtocol;
 using Telsaren.Studio.Editor;
 using Telsaren.Studio.IO;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
+using Telsaren.Studio.Services.Licensing;
 using Telsaren.Studio.Services.SourceControl;
 using Telsaren.Studio.ViewModels;
 using Telsaren.Studio.Views;
@@ -56,15 +60,17 @@ public sealed class Issue31Tests
             var window = new MainWindow { DataContext = vm };
             window.Show();
             await vm.LoadSolutionForOpeningAsync(SolutionReader.Load(path), CancellationToken.None);
-            await vm.WaitForGitRepositoryStateAsync();
             var package = Path.Combine(folder, "Hello", "Hello.objosln");
             vm.RequestSaveSolutionForGitSetup = () => vm.SaveSolutionAsAsync(package, false);
             vm.RequestGitRepositorySetupDialog = request => Task.FromResult<GitRepositorySetupDialogSelection?>(
                 new(request.InitialBranchName, "Tester", "tester@example.invalid", "First"));
 
+            // The menu item is enabled once the Git state of the opened solution is read.
+            await WaitUntil(() => vm.SetUpGitRepositoryCommand.CanExecute(null));
             await vm.SetUpGitRepositoryCommand.ExecuteAsync(null);
 
             var repository = Path.GetDirectoryName(package)!;
+            Assert.True(Directory.Exists(repository), vm.StatusText);
             Assert.Equal("First", Git(repository, "log", "--format=%s").Trim());
             var source = vm.CurrentSolution!.Projects[0].Sources[0];
             vm.OpenFile(source);
@@ -144,5 +150,70 @@ public sealed class Issue31Tests
             StudioPaths.AppDataOverride = null;
             Directory.Delete(folder, recursive: true);
         }
+    }
+
+    // An AI connection and a remote target as a new user adds them in Settings (opened on the saved
+    // preferences): Add Connection, its base URL pointed at the provider stand-in, Use Connection;
+    // Add Target. The chat panel then answers two messages and keeps the conversation in the
+    // Studio's data folder.
+    [AvaloniaFact]
+    public async Task SettingsAddsAConnectionTheChatAnswersOnAndARemoteTarget()
+    {
+        var folder = Directory.CreateTempSubdirectory("telsaren-ai-").FullName;
+        StudioPaths.AppDataOverride = folder;
+        using var provider = ProviderStandIn.Start();
+        try
+        {
+            var preferences = PreferencesService.Load();
+            var window = new SettingsWindow(preferences, AppearanceThemes.All, preferences.Theme,
+                StudioLicensing.CreateLicenseService());
+            window.Show();
+            void Click(string name) => window.FindControl<Button>(name)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Click("AiAddConnectionButton");
+            var baseUrl = window.FindControl<TextBox>("AiBaseUrlBox")!;
+            baseUrl.Focus();
+            baseUrl.Text = provider.BaseUrl;
+            window.FindControl<TextBox>("AiConnectionNameBox")!.Focus();
+            Click("AiUseConnectionButton");
+            Click("AddRemoteTargetButton");
+            window.Close();
+
+            var saved = PreferencesService.Load();
+            Assert.Equal(provider.BaseUrl, saved.AiSettings.ActiveConnection?.BaseUrl);
+            Assert.Single(saved.RemoteTargets);
+            var chat = new ChatPanelViewModel(new MainWindowViewModel());
+            foreach (var question in new[] { "What does App print?", "And the other sources?" })
+            {
+                chat.InputText = question;
+                await chat.SendMessageCommand.ExecuteAsync(null);
+            }
+            var replies = chat.Messages.Where(message => message.Role == ChatRole.Assistant).ToList();
+            Assert.Equal(2, replies.Count);
+            Assert.All(replies, reply => Assert.False(string.IsNullOrWhiteSpace(reply.Content)));
+            Assert.Single(Directory.GetFiles(Path.Combine(folder, "Conversations")));
+        }
+        finally
+        {
+            StudioPaths.AppDataOverride = null;
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    // Help > Documentation opens the bundled documentation in its window, and the status bar shows
+    // the message the command leaves.
+    [AvaloniaFact]
+    public void HelpDocumentationOpensItsWindowAndTheStatusBarShowsItsMessage()
+    {
+        var vm = new MainWindowViewModel();
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+
+        vm.OpenDocumentationCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
+
+        var documentation = Assert.Single(window.OwnedWindows.OfType<DocumentationWindow>());
+        Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), text => text.Text == "Opening documentation...");
+        documentation.Close();
+        window.Close();
     }
 }

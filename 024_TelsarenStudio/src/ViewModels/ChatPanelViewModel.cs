@@ -287,8 +287,7 @@ public sealed partial class ChatPanelViewModel : ObservableObject
     }
 
     private static string ConversationsDirectory => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-        "TelsarenStudio",
+        StudioPaths.AppDataDirectory,
         "Conversations");
 
     private ChatOrchestrator CreateOrchestrator()
@@ -303,11 +302,12 @@ public sealed partial class ChatPanelViewModel : ObservableObject
             ? "You are the Telsaren Studio assistant. Help the developer with their Telsaren solution, using the tools to read and change it."
             : "You are the Telsaren Studio assistant. Help the developer with their Telsaren solution, using the tools to read and change it.\n\n" + settings.CustomInstructions;
 
-    private ValueTask OnRunEventAsync(ChatRunEvent runEvent)
-    {
-        Dispatcher.UIThread.Post(() => Apply(runEvent));
-        return ValueTask.CompletedTask;
-    }
+    /// <summary>
+    /// The run waits for each event to reach the reply, so the reply is whole when the run ends and
+    /// is saved, and a later message's reply never takes an earlier one's events.
+    /// </summary>
+    private ValueTask OnRunEventAsync(ChatRunEvent runEvent) =>
+        new(Dispatcher.UIThread.InvokeAsync(() => Apply(runEvent)).GetTask());
 
     private void Apply(ChatRunEvent runEvent)
     {

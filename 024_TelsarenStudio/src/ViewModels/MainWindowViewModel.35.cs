@@ -666,6 +666,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 	partial void OnIsRefreshingGitStatusChanged(bool value)
 	{
 		NotifyGitCommitAvailabilityChanged();
+		OnPropertyChanged(nameof(GitBranchDisplayText));
 	}
 
 	partial void OnIsCommittingGitChangesChanged(bool value)
@@ -678,6 +679,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 
 	partial void OnIsSwitchingGitBranchChanged(bool value)
 	{
+		OnPropertyChanged(nameof(GitBranchDisplayText));
 		SwitchGitBranchCommand.NotifyCanExecuteChanged();
 		CommitGitChangesCommand.NotifyCanExecuteChanged();
 		CreateGitBranchCommand.NotifyCanExecuteChanged();

@@ -344,6 +344,14 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
         // Save As goes through OnSaveSolutionAs with this view model.
         vm.SaveSolutionAsDialogRequested = () =>
             OnSaveSolutionAs(vm);
+        // Git setup asks for the package (.objosln) the repository is made around.
+        vm.RequestSaveSolutionForGitSetup = () => OnSaveSolutionAs(vm);
+        // Help > Documentation opens the bundled documentation (Docs beside the Studio).
+        vm.RequestOpenDocumentationWindow = () =>
+        {
+            if (DocumentationLibrary.TryLoadDefault() is { } library)
+                new DocumentationWindow(library).Show(this);
+        };
         vm.RequestCreateGitBranchDialog = async request =>
         {
             var dialog = new CreateBranchDialog(request);
