@@ -10,8 +10,8 @@ namespace Telsaren.Studio.Services;
 
 /// <summary>
 /// The Studio's Run and Debug of a local project: a Web project runs in the web host, a Mobile
-/// project in the simulator, a command-line project in the command-line host and any other in
-/// the desktop host. The app's output comes back through the callbacks; Stop and cancellation
+/// project in the simulator, a command-line project in the command-line host, a Worker project
+/// only through the application that references it, and any other in the desktop host. The app's output comes back through the callbacks; Stop and cancellation
 /// end it.
 /// </summary>
 internal sealed partial class RunService
@@ -63,6 +63,12 @@ internal sealed partial class RunService
                     onConnected, onOperatingSystemMessage ?? onErrorOutput, progress, ct).ConfigureAwait(false);
             }
 
+            // A Worker runs only inside the application that references it, through a WorkerPool.
+            if (projectType == ProjectType.Worker)
+                return new RunResult([new CompilationError("Run Error",
+                    "A Worker project runs in the command-line or desktop project that references it: run that project, which starts it through a WorkerPool.",
+                    "", 0, 0)], false);
+
             if (projectType == ProjectType.CommandLine)
                 return await RunCommandLineAsync(function, buildSettings, metadata, deployResources, progress,
                     remoteSession, onConnected, onOutput, onErrorOutput, onInput, ct).ConfigureAwait(false);
@@ -83,7 +89,8 @@ internal sealed partial class RunService
 
     /// <summary>
     /// Runs a command-line project in the command-line host (a source checkout's project through
-    /// dotnet run, else the bundled cli-host) with the bytecode staged in a fresh folder. The
+    /// dotnet run, else the bundled cli-host) with the bytecode and its debug information (a runtime
+    /// error names its source line) staged in a fresh folder. The
     /// host's output streams to the callbacks, the console input lines come from onInput.
     /// </summary>
     private async Task<RunResult> RunCommandLineAsync(
@@ -107,7 +114,7 @@ internal sealed partial class RunService
             progress?.Report("Serializing bytecode...");
             await using (var fileStream = File.Create(bytecodePath))
             await using (var writer = new BinaryWriter(fileStream))
-                WriteBytecode(writer, function, buildSettings, metadata, debugInfo: debugSession is not null);
+                WriteBytecode(writer, function, buildSettings, metadata, debugInfo: true);
 
             progress?.Report("Staging resources...");
             ct.ThrowIfCancellationRequested();
