@@ -65,9 +65,14 @@ public sealed class Issue31Tests
             vm.RequestGitRepositorySetupDialog = request => Task.FromResult<GitRepositorySetupDialogSelection?>(
                 new(request.InitialBranchName, "Tester", "tester@example.invalid", "First"));
 
-            // The menu item is enabled once the Git state of the opened solution is read.
-            await WaitUntil(() => vm.SetUpGitRepositoryCommand.CanExecute(null));
-            await vm.SetUpGitRepositoryCommand.ExecuteAsync(null);
+            // A menu item is clicked once it is enabled (the Git state of the opened solution read).
+            async Task Choose(CommunityToolkit.Mvvm.Input.IAsyncRelayCommand command)
+            {
+                await WaitUntil(() => command.CanExecute(null));
+                Assert.True(command.CanExecute(null));
+                await command.ExecuteAsync(null);
+            }
+            await Choose(vm.SetUpGitRepositoryCommand);
 
             var repository = Path.GetDirectoryName(package)!;
             Assert.True(Directory.Exists(repository), vm.StatusText);
@@ -80,21 +85,19 @@ public sealed class Issue31Tests
             Assert.Equal(GitLineChangeKind.Added, vm.GetGitLineChange(source, tab.GetSourceLine(2)));
             Assert.Equal(GitLineChangeKind.Unchanged, vm.GetGitLineChange(source, tab.GetSourceLine(1)));
             Assert.Single(window.GetVisualDescendants().OfType<TelsarenCodeEditor>().Single().TextEditor.TextArea.LeftMargins.OfType<GitChangeMargin>());
-            Assert.True(vm.CommitGitChangesCommand.CanExecute(null));
 
             GitCommitDialogSelection? answer = null;
             vm.RequestCommitChangesDialog = request => Task.FromResult<GitCommitDialogSelection?>(answer! with { SelectedKeys = [.. request.LogicalItems.Select(item => item.Key)] });
             answer = new GitCommitDialogSelection([], "");
-            await vm.CommitGitChangesCommand.ExecuteAsync(null);
+            await Choose(vm.CommitGitChangesCommand);
             Assert.Equal("Select at least one changed item and enter a commit message.", vm.StatusText);
             answer = new GitCommitDialogSelection([], "Second line");
-            await vm.CommitGitChangesCommand.ExecuteAsync(null);
+            await Choose(vm.CommitGitChangesCommand);
             Assert.Equal("Selected Studio changes committed", vm.StatusText);
             Assert.Equal(["Second line", "First"], Git(repository, "log", "--format=%s").Trim().Split('\n'));
 
             vm.RequestCreateGitBranchDialog = _ => Task.FromResult<GitCreateBranchDialogSelection?>(new("feature"));
-            Assert.True(vm.CreateGitBranchCommand.CanExecute(null));
-            await vm.CreateGitBranchCommand.ExecuteAsync(null);
+            await Choose(vm.CreateGitBranchCommand);
             Assert.Equal("feature", Git(repository, "branch", "--show-current").Trim());
             window.Close();
         }
