@@ -28,8 +28,10 @@ public partial class VM : IDebugInspection, IDebugExecution
             var function = frame.Closure.Function;
             var displayName = GetFunctionDisplayName(function);
             // IP points at the next instruction, so the instruction being executed is IP - 1; a
-            // frame that has not started yet (IP 0) maps to instruction 0.
-            var instrIndex = frame.IP > 0 ? frame.IP - 1 : 0;
+            // frame that has not started yet (IP 0) maps to instruction 0. A frame the debugger is
+            // paused in shows the IP it recorded.
+            var instrIndex = i == _debugLocalsFrameIndex && _debugLocalsIp >= 0 ? _debugLocalsIp
+                : frame.IP > 0 ? frame.IP - 1 : 0;
             // A source map shorter than the chunk yields SourceLocation.None rather than an index
             // error.
             var sourceLoc = instrIndex < function.Chunk.SourceMap.Count

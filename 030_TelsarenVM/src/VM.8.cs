@@ -121,10 +121,16 @@ namespace Telsaren.VM
                             var loc = chunk.SourceMap[frame.IP];
                             // The pause depth rises for the length of the callback and is lowered
                             // in finally, so it stays balanced even if the debugger throws.
+                            // The paused frame's call stack line and locals are those of the
+                            // instruction about to run, as for a Breakpoint opcode.
+                            var prevFrameIdx = _debugLocalsFrameIndex;
+                            var prevIp = _debugLocalsIp;
+                            _debugLocalsFrameIndex = _fp - 1;
+                            _debugLocalsIp = frame.IP;
                             _debuggerPauseDepth++;
                             DebugAction action;
                             try { action = Debugger!.OnInstruction(this, frame.IP, loc); }
-                            finally { _debuggerPauseDepth--; }
+                            finally { _debuggerPauseDepth--; _debugLocalsFrameIndex = prevFrameIdx; _debugLocalsIp = prevIp; }
                             // Stop sets both the flag and attention bit 2 before returning. Any
                             // outer Run that is still active then sees the stop on its next
                             // instruction too.
