@@ -209,7 +209,8 @@ internal sealed partial class RunService
         };
         if (FindSourceProject(Path.Combine("007_part", "Telsaren.Host.CLI.csproj")) is { } cliProject)
         {
-            var arguments = $"run --project \"{cliProject}\"";
+            // Only build errors reach the app's console, not the build's warnings and progress.
+            var arguments = $"run --project \"{cliProject}\" -clp:ErrorsOnly";
             if (buildSettings is not null && metadata is not null)
                 ProjectIdentityMetadata.AppendMsBuildPropertyArguments(ref arguments, buildSettings, metadata);
             startInfo.FileName = "dotnet";
