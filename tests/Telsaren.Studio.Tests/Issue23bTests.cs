@@ -14,7 +14,12 @@ using Telsaren.Studio.Views;
 
 namespace Telsaren.Studio.Tests;
 
+[CollectionDefinition(nameof(Issue23bTests), DisableParallelization = true)]
+public sealed class Issue23bCollection;
+
 /// <summary>The bottom panel of a main window on a command-line solution: the console's width, the watch's "+" and a run's console.</summary>
+/// <remarks>Its run rebuilds the command-line host, so it runs after the other classes, alone.</remarks>
+[Collection(nameof(Issue23bTests))]
 public sealed class Issue23bTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("telsaren-issue23b-").FullName;
