@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Reflection;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
@@ -42,6 +43,15 @@ public sealed class Issue29Tests : IDisposable
         var result = await (Task<PublishResult>)publishCompiled.Invoke(new PublishService(), [prepared, ct, null])!;
 
         Assert.True(File.Exists(Path.Combine(prepared.HostProjectPath, CompiledPublishArtifact.HostTemplateName)));
-        Assert.DoesNotContain(result.Errors, error => error.Message.Contains("missing its compiled packaging assets"));
+        Assert.True(result.Success, string.Join("\n", result.Errors.Select(error => error.Message)));
+        // The published app is one executable that runs on its own.
+        var start = new ProcessStartInfo(result.PrimaryArtifactPath!) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+        using var process = Process.Start(start)!;
+        var output = process.StandardOutput.ReadToEndAsync(ct);
+        var error = process.StandardError.ReadToEndAsync(ct);
+        Assert.True(process.WaitForExit(60_000));
+        Assert.Equal("", error.Result);
+        Assert.Equal(0, process.ExitCode);
+        Assert.Equal("Hello, world!", output.Result.Trim());
     }
 }
