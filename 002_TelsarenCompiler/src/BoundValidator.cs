@@ -408,7 +408,7 @@ public static class BoundValidator
         // constructors use the plain name "Constructor" and are matched by type name, with Number
         // accepting any numeric argument and Double accepting Integer.
         bool NativeConstructorMatches(RuntimeMetadataCatalog.Member candidate, BoundNew create) =>
-            candidate.Kind == MemberDescriptorKind.Constructor && candidate.Name == "Constructor" &&
+            candidate.Kind is MemberDescriptorKind.Constructor or MemberDescriptorKind.Method && candidate.Name == "Constructor" &&
             create.ConstructorName == (IsPluginType(create.ClassName)
                 ? PluginCallIdentity.MethodDispatchName("Constructor", string.Join(',', candidate.Parameters.Select(parameter => parameter.DeclaredTypeName ?? parameter.TypeName)))
                 : "Constructor") &&

@@ -333,6 +333,8 @@ public partial class TypeChecker
             DeclaringTypeName = declaringTypeName ?? className,
             CallableName = "Constructor",
             RuntimeName = exactName,
+            // A class compiled from source declares its own constructors; any other comes from the catalogue.
+            IsBuiltIn = !_classMethodSignatures.ContainsKey(declaringTypeName ?? className),
             TargetKind = ResolvedCallTargetKind.Constructor
         };
     }

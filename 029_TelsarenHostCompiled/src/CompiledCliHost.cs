@@ -109,6 +109,8 @@ public static partial class CompiledCliHost
                 return 1;
             }
             imageBytes = File.ReadAllBytes(path);
+            // A run stages the app's resources (and its Workers) beside the image.
+            resourceRoot ??= Path.GetDirectoryName(Path.GetFullPath(path));
             arguments.RemoveAt(index + 1);
             arguments.RemoveAt(index);
         }
@@ -161,6 +163,8 @@ public static partial class CompiledCliHost
             }
             if (profileFactory?.Invoke() is { } profile) execution.ProfileSink = profile;
             Telsaren.StdLib.SharedNativeGroups.Register(execution);
+            execution.WorkerRuntimeConfiguration = Telsaren.StdLib.WorkerHostRuntime.CreateRuntimeConfiguration(
+                resourceRoot ?? AppContext.BaseDirectory, message => Console.Error.WriteLine(message));
             if (pluginManifestPath is not null)
             {
                 var graph = PluginHostLoader.TryPrepare(pluginManifestPath, out var loadResult);
