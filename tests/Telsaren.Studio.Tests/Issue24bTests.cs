@@ -165,8 +165,9 @@ public sealed class WebPageRunTests
 }
 
 // Mobile page designer: two controls placed on the page are listed in its hierarchy under their
-// group, and Reset Mobile Preview Data, offered for the Mobile project's preview target, clears the
-// project's preview data once confirmed.
+// group, the inspector edits a selected one's flags with checkboxes and its text in a field, and
+// Reset Mobile Preview Data, offered for the Mobile project's preview target, clears the project's
+// preview data once confirmed.
 public sealed class MobilePageDesignerTests
 {
     [AvaloniaFact]
@@ -178,10 +179,17 @@ public sealed class MobilePageDesignerTests
         tab.SetProject(project);
         Assert.True(tab.MobileDesigner!.AddControl("Label") && tab.MobileDesigner.AddControl("Button"));
         var hierarchy = new MobileDesignerHierarchyView { DataContext = tab.MobileDesigner };
-        new Window { Content = hierarchy }.Show();
+        var sidebar = new MobileDesignerSidebarView { DataContext = tab };
+        new Window { Content = new StackPanel { Children = { hierarchy, sidebar } } }.Show();
         var rows = Rows(hierarchy.GetLogicalDescendants().OfType<TreeView>().Single().ItemsSource!.OfType<TreeViewItem>()).ToList();
         Assert.Contains("1. Label1 (Label)", rows);
         Assert.Contains("2. Button1 (Button)", rows);
+
+        tab.MobileDesigner.SelectControl(tab.MobileDesigner.Document!.Controls.Values.Single(control => control.Name == "Label1").Id);
+        sidebar.FindControl<RadioButton>("InspectorTab")!.IsChecked = true;
+        Dispatcher.UIThread.RunJobs();
+        Assert.NotEmpty(sidebar.GetLogicalDescendants().OfType<CheckBox>());
+        Assert.DoesNotContain(sidebar.GetLogicalDescendants().OfType<ComboBox>(), combo => combo.ItemCount == 0);
 
         var previewRoot = Directory.CreateTempSubdirectory("telsaren-i24b-preview-").FullName;
         var window = new MainWindowViewModel { MobilePreviewData = new MobilePreviewProjectData(previewRoot) };
@@ -271,8 +279,7 @@ public sealed class ToolbarDesignerSaveTests
         Assert.True(text.Focus());
         text.Text = "Open";
         text.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.S, KeyModifiers = KeyModifiers.Control });
-        await Task.Delay(100, TestContext.Current.CancellationToken);
-        for (var attempt = 0; attempt < 50 && window.HasUnsavedChanges; attempt++)
+        for (var attempt = 0; attempt < 100 && window.SaveSolutionCommand.IsRunning; attempt++)
             await Task.Delay(100, TestContext.Current.CancellationToken);
 
         var saved = SolutionReader.Load(path).Projects[0].Sources.Single(source => source.Kind == SourceKind.Toolbar);

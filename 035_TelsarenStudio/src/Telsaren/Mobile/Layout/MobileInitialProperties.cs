@@ -16,7 +16,9 @@ public sealed class MobileInitialPropertyDescriptor
         Kind = kind;
         DefaultValue = defaultValue;
         Label = label.Length == 0 ? name : label;
-        Choices = choices ?? [];
+        // A flag's choices are False and True (the inspector shows them as a checkbox); a kind
+        // with no list of values has none (the inspector shows a text field).
+        Choices = choices ?? (kind == MobileInitialPropertyKind.Boolean ? ["False", "True"] : null);
         EnumType = enumType;
     }
 
@@ -28,8 +30,8 @@ public sealed class MobileInitialPropertyDescriptor
     /// <summary>The inspector section the property is listed under.</summary>
     public string Section { get; }
 
-    /// <summary>The allowed values of an enum property, in ordinal order.</summary>
-    public string[] Choices { get; }
+    /// <summary>The allowed values of an enum property, in ordinal order; False and True for a flag; null for other kinds.</summary>
+    public string[]? Choices { get; }
 
     /// <summary>The Telsaren enum an enum property's value is written with.</summary>
     public string? EnumType { get; }
@@ -65,7 +67,7 @@ public sealed class MobileInitialPropertyDescriptor
                     throw new FormatException($"{Name} must be a date written yyyy-MM-dd, not '{value}'.");
                 return date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             case MobileInitialPropertyKind.CoreEnum or MobileInitialPropertyKind.WidgetEnum:
-                return Choices.FirstOrDefault(choice => choice.Equals(value, StringComparison.OrdinalIgnoreCase))
+                return Choices!.FirstOrDefault(choice => choice.Equals(value, StringComparison.OrdinalIgnoreCase))
                     ?? throw new FormatException($"{Name} must be one of {string.Join(", ", Choices)}, not '{value}'.");
             case MobileInitialPropertyKind.StringList or MobileInitialPropertyKind.Tree:
                 return value.Replace("\r\n", "\n").Replace('\r', '\n');
