@@ -10,6 +10,7 @@
   const root = document.getElementById("telsaren-root");
   const status = document.createElement("div");
   status.className = "tl-status";
+  root.append(status);
   let socket = null;
   let activationId = 0;
   let clientSequence = 0;
@@ -329,6 +330,10 @@
           credentials = { sessionIdentifier: message.sessionIdentifier, reconnectTicket: message.reconnectTicket };
           break;
         case "shutdown": show(message.text || "This session has ended.", "ended"); credentials = null; break;
+        case "sessionRejected":
+          show(message.reason === "debug_single_session" ? "This app is being debugged in another browser tab; close it, wait half a minute, then reload this page."
+            : message.safeMessage || "The app refused this session (" + message.reason + ").", "ended");
+          break;
       }
     });
     socket.addEventListener("close", () => {
