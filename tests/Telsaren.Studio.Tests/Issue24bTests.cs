@@ -2,7 +2,9 @@ using System.Net;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -284,5 +286,79 @@ public sealed class ToolbarDesignerSaveTests
 
         var saved = SolutionReader.Load(path).Projects[0].Sources.Single(source => source.Kind == SourceKind.Toolbar);
         Assert.Equal("Open", Assert.Single(ToolbarSerializer.Deserialize(saved.Layout, saved.Name).Items).Text);
+    }
+}
+
+// Window designer: a placed control is moved by dragging it and resized by its corner handle, each
+// an undoable edit of the window's layout; Ctrl+C then Ctrl+V in the designer pastes a renamed
+// copy; a double-click's event picker offers Pressed, and the handler it adds is written to the
+// window's code, after which a double-click shows the code.
+public sealed class WindowDesignerEditTests
+{
+    private static (SourceFile Window, UndoManager Undo, ItemTabViewModel Tab, WindowDesignerView View, Window Host) Open()
+    {
+        var window = SolutionFactory.CreateNew("Edited", ProjectType.Desktop).Projects[0].Sources.First(source => source.Kind == SourceKind.Window);
+        var undo = new UndoManager();
+        var tab = new ItemTabViewModel(window, undo);
+        tab.LoadDesignerLayout();
+        Assert.True(tab.AddDesignerLibraryControl("Button", 40, 40));
+        var view = new WindowDesignerView { DataContext = tab };
+        var host = new Window { Width = 1400, Height = 1000, Content = view };
+        host.Show();
+        Dispatcher.UIThread.RunJobs();
+        return (window, undo, tab, view, host);
+    }
+
+    [AvaloniaFact]
+    public void AControlIsMovedAndResizedWithTheMouse()
+    {
+        var (window, undo, tab, view, host) = Open();
+        var canvas = view.GetVisualDescendants().OfType<Canvas>().First(canvas => canvas.Name == "DesignerCanvas");
+        Point At(double x, double y) => canvas.TranslatePoint(new Point(x, y), host)!.Value;
+        var button = tab.DesignerControls.Single();
+
+        host.MouseDown(At(button.X + 10, button.Y + 10), MouseButton.Left);
+        host.MouseMove(At(button.X + 110, button.Y + 90));
+        host.MouseUp(At(button.X + 110, button.Y + 90), MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        var moved = Assert.Single(LayoutSerializer.Deserialize(window.Layout).Controls);
+        Assert.True(moved.X > 100 && moved.Y > 80, $"{moved.X},{moved.Y}");
+
+        var (right, bottom) = (button.X + button.Width, button.Y + button.Height);
+        host.MouseDown(At(right, bottom), MouseButton.Left);
+        host.MouseMove(At(right + 60, bottom + 40));
+        host.MouseUp(At(right + 60, bottom + 40), MouseButton.Left);
+        var resized = Assert.Single(LayoutSerializer.Deserialize(window.Layout).Controls);
+        Assert.True(resized.Width > moved.Width + 40 && resized.Height > moved.Height + 20, $"{resized.Width}x{resized.Height}");
+
+        undo.UndoGlobal();
+        Assert.Equal((moved.Width, moved.Height), (button.Width, button.Height));
+    }
+
+    [AvaloniaFact]
+    public async Task CopyAndPasteKeysAddARenamedCopy()
+    {
+        var (window, _, _, view, _) = Open();
+        foreach (var key in new[] { Key.C, Key.V })
+        {
+            view.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key, KeyModifiers = KeyModifiers.Control });
+            await Task.Delay(100, TestContext.Current.CancellationToken);
+            Dispatcher.UIThread.RunJobs();
+        }
+        Assert.Equal(["Button1", "Button2"], LayoutSerializer.Deserialize(window.Layout).Controls.Select(control => control.Name));
+    }
+
+    [AvaloniaFact]
+    public void TheEventPickersHandlerIsWrittenToTheWindowsCode()
+    {
+        var (window, _, tab, _, _) = Open();
+        var button = tab.DesignerControls.Single();
+        var picker = tab.HandleDesignerControlDoubleClick(button);
+        Assert.Equal(DesignerDoubleClickAction.ShowEventPicker, picker.Action);
+        tab.AddControlEventHandlers(button.Name, [picker.AvailableEvents!.Single(item => item.Name == "Pressed").Name]);
+
+        Assert.Contains("Sub Button1_Pressed()", window.Code);
+        Assert.Equal(DesignerDoubleClickAction.None, tab.HandleDesignerControlDoubleClick(button).Action);
+        Assert.True(tab.IsCodeViewActive);
     }
 }
