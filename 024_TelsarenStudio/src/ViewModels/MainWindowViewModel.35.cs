@@ -440,7 +440,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 	}
 
 
-	[RelayCommand]
+	[RelayCommand(CanExecute = nameof(CanSwitchGitBranch))]
 	private async Task SwitchGitBranch()
 	{
 		if (RequestSwitchGitBranchDialog is null || CurrentSolution?.FilePath is not { Length: > 0 } solutionPath)

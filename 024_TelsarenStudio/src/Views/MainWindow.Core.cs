@@ -113,6 +113,7 @@ public partial class MainWindow
         vm.RequestCommandPalette = shell.ShowDesignerCommandPaletteAsync;
         vm.PropertyChanged += shell.OnViewModelPropertyChanged;
         vm.OpenTabs.CollectionChanged += shell.OnOpenTabsChanged;
+        ActualThemeVariantChanged += shell.OnAppThemeChanged;
         KeyDown += keys.OnWindowKeyDown;
         KeyDown += (sender, args) => OnEditingShortcutKeyDown(sender, args, vm);
         AddHandler(KeyDownEvent, OnPreviewKeyDown, RoutingStrategies.Tunnel);

@@ -38,7 +38,7 @@ public partial class SettingsWindow : Window
         row.Children.Add(portBox);
         row.Children.Add(removeButton);
 
-        var listPanel = this.FindControl<StackPanel>("RemoteHostList")!;
+        var listPanel = this.FindControl<StackPanel>("RemoteTargetsList")!;
         var container = new Border
         {
             BorderBrush = this.FindResource("BorderBrush") as Avalonia.Media.IBrush,
