@@ -52,6 +52,8 @@ public sealed class Issue31bTests
             var package = Path.Combine(folder, "Hello", "Hello.objosln");
             await vm.SaveSolutionAsAsync(package, false);
             var switchItem = window.FindControl<MenuItem>("SwitchSourceControlMenuItem")!;
+            // The Source Control menu stands open, as the user sees it.
+            ((MenuItem)switchItem.Parent!).IsSubMenuOpen = true;
 
             await vm.RefreshGitStatusCommand.ExecuteAsync(null);
             Dispatcher.UIThread.RunJobs();
@@ -66,6 +68,7 @@ public sealed class Issue31bTests
             await vm.RefreshGitStatusCommand.ExecuteAsync(null);
             await WaitUntil(() => vm.SwitchGitBranchCommand.CanExecute(null));
             Assert.True(switchItem.IsEffectivelyEnabled, vm.GitStatusToolTip);
+            ((MenuItem)switchItem.Parent!).IsSubMenuOpen = false;
 
             vm.RequestSwitchGitBranchDialog = request => Task.FromResult<GitBranchDialogSelection?>(
                 new(request.Branches.Single(choice => choice.CanSwitch).Branch.FullReferenceName));
