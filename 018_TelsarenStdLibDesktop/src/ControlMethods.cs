@@ -2,6 +2,8 @@ using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Telsaren.Compiler;
@@ -42,6 +44,179 @@ internal static class ControlMethods
         RegisterGeometry(vm, "Height", c => c.Height, (c, v) => c.Height = v);
         RegisterFlag(vm, "Enabled", c => c.IsEnabled, (c, v) => c.IsEnabled = v);
         RegisterFlag(vm, "Visible", c => c.IsVisible, (c, v) => c.IsVisible = v);
+        vm.RegisterNativeProperty("Control", "Tag", (_, args) => RequireState(args[0]).Tag);
+        vm.RegisterNativePropertySetter("Control", "Tag", (v, args) =>
+        {
+            var state = RequireState(args[0]);
+            v.RetainValueForNativeStorage(args[1]);
+            v.ReleaseValueFromNativeStorage(state.Tag);
+            state.Tag = args[1];
+            return args[1];
+        });
+        vm.RegisterNativeProperty("Control", "TabIndex", (_, args) =>
+        {
+            var control = RequireState(args[0]).AvaloniaControl;
+            return Value.Int(Dispatcher.UIThread.Invoke(() => KeyboardNavigation.GetTabIndex(control)));
+        });
+        vm.RegisterNativePropertySetter("Control", "TabIndex", (_, args) =>
+        {
+            var control = RequireState(args[0]).AvaloniaControl;
+            var index = (int)RequireIntPropertyValue(args[1], "Control", "TabIndex");
+            Dispatcher.UIThread.Invoke(() => KeyboardNavigation.SetTabIndex(control, index));
+            return args[1];
+        });
+        vm.RegisterNativeProperty("Control", "TabStop", (_, args) =>
+        {
+            var state = RequireState(args[0]);
+            return Value.Bool(Dispatcher.UIThread.Invoke(state.GetTabStop));
+        });
+        vm.RegisterNativePropertySetter("Control", "TabStop", (_, args) =>
+        {
+            var state = RequireState(args[0]);
+            var value = RequireBoolPropertyValue(args[1], "Control", "TabStop");
+            Dispatcher.UIThread.Invoke(() => state.OnTabStopChanged(value));
+            return args[1];
+        });
+        RegisterGeometry(vm, "Opacity", c => c.Opacity, (c, v) => c.Opacity = Math.Clamp(v, 0, 1));
+        vm.RegisterNativeProperty("Control", "ToolTip", (_, args) =>
+        {
+            var control = RequireState(args[0]).AvaloniaControl;
+            return Value.Str(Dispatcher.UIThread.Invoke(() => ToolTip.GetTip(control) as string ?? ""));
+        });
+        vm.RegisterNativePropertySetter("Control", "ToolTip", (_, args) =>
+        {
+            var control = RequireState(args[0]).AvaloniaControl;
+            var text = RequireStringPropertyValue(args[1], "Control", "ToolTip");
+            Dispatcher.UIThread.Invoke(() => ToolTip.SetTip(control, text.Length == 0 ? null : text));
+            return args[1];
+        });
+        RegisterTypography(vm, "FontName", t => Value.Str(t.FontFamily == FontFamily.Default ? "" : t.FontFamily.Name),
+            (t, v) => t.FontFamily = RequireStringPropertyValue(v, "Control", "FontName") is { Length: > 0 } name ? new FontFamily(name) : FontFamily.Default);
+        RegisterTypography(vm, "FontSize", t => Value.Dbl(t.FontSize),
+            (t, v) => t.FontSize = RequireFloatPropertyValue(v, "Control", "FontSize") is > 0 and var size ? size : t.FontSize);
+        RegisterTypography(vm, "Bold", t => Value.Bool(t.FontWeight >= FontWeight.Bold),
+            (t, v) => t.FontWeight = RequireBoolPropertyValue(v, "Control", "Bold") ? FontWeight.Bold : FontWeight.Normal);
+        RegisterTypography(vm, "Italic", t => Value.Bool(t.FontStyle == FontStyle.Italic),
+            (t, v) => t.FontStyle = RequireBoolPropertyValue(v, "Control", "Italic") ? FontStyle.Italic : FontStyle.Normal);
+        foreach (var edge in new[] { "LockLeft", "LockTop", "LockRight", "LockBottom" })
+        {
+            vm.RegisterNativeProperty("Control", edge, (_, args) => Value.Bool(RequireState(args[0]).Locks.Contains(edge)));
+            vm.RegisterNativePropertySetter("Control", edge, (_, args) =>
+            {
+                var state = RequireState(args[0]);
+                if (RequireBoolPropertyValue(args[1], "Control", edge)) state.Locks.Add(edge); else state.Locks.Remove(edge);
+                return args[1];
+            });
+        }
+        vm.RegisterNativeProperty("Control", "MouseCursor", (_, args) => DesktopEnumMethods.ValueOf("MouseCursor", RequireState(args[0]).MouseCursor));
+        vm.RegisterNativePropertySetter("Control", "MouseCursor", (_, args) =>
+        {
+            var state = RequireState(args[0]);
+            var name = DesktopEnumMethods.RequireName("MouseCursor", args[1], "Control", "MouseCursor");
+            state.MouseCursor = name;
+            var control = state.InnerControl ?? state.AvaloniaControl;
+            Dispatcher.UIThread.Invoke(() => control.Cursor = name switch
+            {
+                "Default" => null,
+                "None" => new Cursor(StandardCursorType.None),
+                "Hand" => new Cursor(StandardCursorType.Hand),
+                "IBeam" => new Cursor(StandardCursorType.Ibeam),
+                "Crosshair" => new Cursor(StandardCursorType.Cross),
+                "SizeNS" => new Cursor(StandardCursorType.SizeNorthSouth),
+                "SizeWE" => new Cursor(StandardCursorType.SizeWestEast),
+                "SizeAll" => new Cursor(StandardCursorType.SizeAll),
+                "Wait" => new Cursor(StandardCursorType.Wait),
+                "No" => new Cursor(StandardCursorType.No),
+                _ => new Cursor(StandardCursorType.Arrow),
+            });
+            return args[1];
+        });
+        vm.RegisterNativeMethod("Control", "SetFocus", 0, (_, args) =>
+        {
+            var state = RequireState(args[0]);
+            Dispatcher.UIThread.Invoke(() => (state.TabNavigationTarget ?? state.InnerControl ?? state.AvaloniaControl).Focus());
+            return Value.NothingValue;
+        });
+        vm.RegisterNativeMethod("Control", "Refresh", 0, (_, args) =>
+        {
+            var control = RequireState(args[0]).AvaloniaControl;
+            Dispatcher.UIThread.Post(control.InvalidateVisual);
+            return Value.NothingValue;
+        });
+    }
+
+    /// <summary>
+    /// A property of one control class read and written on its native control (the inner one when
+    /// the visible one wraps it), on the UI thread. Without a setter the property is read-only.
+    /// </summary>
+    internal static void RegisterProperty<TControl>(VM.VM vm, string typeName, string name,
+        Func<TControl, Value> get, Action<TControl, Value>? set = null) where TControl : Control
+    {
+        vm.RegisterNativeProperty(typeName, name, (_, args) =>
+        {
+            var control = Native<TControl>(args[0]);
+            return Dispatcher.UIThread.Invoke(() => get(control));
+        });
+        if (set == null) return;
+        vm.RegisterNativePropertySetter(typeName, name, (_, args) =>
+        {
+            var control = Native<TControl>(args[0]);
+            var value = args[1];
+            Dispatcher.UIThread.Invoke(() => set(control, value));
+            return value;
+        });
+    }
+
+    /// <summary>The native control of a receiver: its inner control when it has one.</summary>
+    internal static TControl Native<TControl>(Value receiver) where TControl : Control
+    {
+        var state = RequireState(receiver);
+        return (state.InnerControl ?? state.AvaloniaControl) as TControl
+            ?? throw new RuntimeError("The control has not been initialised.", SourceLocation.None);
+    }
+
+    /// <summary>A Colour value as an Avalonia colour, or a type error naming the property.</summary>
+    internal static Color RequireColourPropertyValue(Value value, string typeName, string propertyName) =>
+        value.IsColour ? Color.FromUInt32((uint)value.AsColour) : throw TypeError(typeName, propertyName, "Colour");
+
+    internal static Value ColourValue(IBrush? brush, Color fallback) =>
+        Value.Colour((brush is ISolidColorBrush solid ? solid.Color : fallback).ToUInt32());
+
+    /// <summary>
+    /// Waits for a callback the UI thread asked the VM to run synchronously; on the UI thread the
+    /// dispatcher keeps running meanwhile, so the callback can read and write the controls.
+    /// </summary>
+    internal static void WaitForSynchronousVmCallback(WaitHandle handle)
+    {
+        if (!Dispatcher.UIThread.CheckAccess())
+        {
+            handle.WaitOne();
+            return;
+        }
+        var frame = new DispatcherFrame();
+        ThreadPool.RegisterWaitForSingleObject(handle, (_, _) => Dispatcher.UIThread.Post(() => frame.Continue = false), null, Timeout.Infinite, true);
+        Dispatcher.UIThread.PushFrame(frame);
+    }
+
+    /// <summary>Records a new control's state and forwards its pointer and focus input to the Control events.</summary>
+    internal static void AttachWithEvents(VM.VM vm, TelsarenInstance instance, ControlState state)
+    {
+        Attach(instance, state);
+        WireBaseEvents(vm, instance, state, true);
+    }
+
+    /// <summary>
+    /// Fires Opening on the window's controls, each once, before its window first shows; on the
+    /// VM thread.
+    /// </summary>
+    internal static void FireOpening(VM.VM vm, IEnumerable<TelsarenInstance> controls)
+    {
+        foreach (var instance in controls.ToList())
+        {
+            if (GetState(instance) is not { } state || state.Opened) continue;
+            state.Opened = true;
+            FireEvent(vm, instance, "Opening");
+        }
     }
 
     /// <summary>Records the state of a newly constructed control.</summary>
@@ -109,6 +284,28 @@ internal static class ControlMethods
             var control = state.InnerControl ?? state.AvaloniaControl;
             control.PointerEntered += (_, _) => QueueEvent(vm, instance, "MouseEnter");
             control.PointerExited += (_, _) => QueueEvent(vm, instance, "MouseExit");
+            control.AddHandler(InputElement.PointerPressedEvent, (_, e) =>
+            {
+                var point = e.GetCurrentPoint(control);
+                QueueEvent(vm, instance, "MouseDown", Value.Dbl(point.Position.X), Value.Dbl(point.Position.Y), MouseButtonValue(point.Properties.PointerUpdateKind));
+            }, RoutingStrategies.Tunnel | RoutingStrategies.Bubble, handledEventsToo: true);
+            control.AddHandler(InputElement.PointerReleasedEvent, (_, e) =>
+            {
+                var point = e.GetCurrentPoint(control);
+                QueueEvent(vm, instance, "MouseUp", Value.Dbl(point.Position.X), Value.Dbl(point.Position.Y), MouseButtonValue(point.Properties.PointerUpdateKind));
+            }, RoutingStrategies.Tunnel | RoutingStrategies.Bubble, handledEventsToo: true);
+            control.PointerMoved += (_, e) =>
+            {
+                var point = e.GetCurrentPoint(control);
+                var name = point.Properties.IsLeftButtonPressed || point.Properties.IsRightButtonPressed ? "MouseDrag" : "MouseMove";
+                if (HasEventHandlers(instance, name))
+                    QueueEvent(vm, instance, name, Value.Dbl(point.Position.X), Value.Dbl(point.Position.Y));
+            };
+            control.PointerWheelChanged += (_, e) =>
+            {
+                var position = e.GetPosition(control);
+                QueueEvent(vm, instance, "MouseWheel", Value.Dbl(position.X), Value.Dbl(position.Y), Value.Dbl(e.Delta.X), Value.Dbl(e.Delta.Y));
+            };
             if (!focusEvents) return;
             control.GotFocus += (_, _) => QueueEvent(vm, instance, "FocusReceived");
             control.LostFocus += (_, _) => QueueEvent(vm, instance, "FocusLost");
@@ -189,6 +386,46 @@ internal static class ControlMethods
             Dispatcher.UIThread.Invoke(() => set(control, value));
             return args[1];
         });
+    }
+
+    private static Value MouseButtonValue(PointerUpdateKind kind) => DesktopEnumMethods.ValueOf("MouseButton", kind switch
+    {
+        PointerUpdateKind.RightButtonPressed or PointerUpdateKind.RightButtonReleased => "Right",
+        PointerUpdateKind.MiddleButtonPressed or PointerUpdateKind.MiddleButtonReleased => "Middle",
+        _ => "Left",
+    });
+
+    /// <summary>A typography property, read and written on the control that shows the text.</summary>
+    private static void RegisterTypography(VM.VM vm, string name, Func<TemplatedControlOrText, Value> get, Action<TemplatedControlOrText, Value> set)
+    {
+        vm.RegisterNativeProperty("Control", name, (_, args) =>
+        {
+            var state = RequireState(args[0]);
+            return Dispatcher.UIThread.Invoke(() => get(new TemplatedControlOrText(TypographyTarget(state))));
+        });
+        vm.RegisterNativePropertySetter("Control", name, (_, args) =>
+        {
+            var state = RequireState(args[0]);
+            var value = args[1];
+            Dispatcher.UIThread.Invoke(() => set(new TemplatedControlOrText(TypographyTarget(state)), value));
+            return value;
+        });
+    }
+
+    private static Control TypographyTarget(ControlState state)
+    {
+        var control = state.InnerControl ?? state.AvaloniaControl;
+        return control is Border { Child: Control child } ? child : control;
+    }
+
+    /// <summary>The font properties of a templated control or a text block, whichever the control is.</summary>
+    internal readonly struct TemplatedControlOrText(Control control)
+    {
+        private StyledProperty<T> Pick<T>(StyledProperty<T> templated, StyledProperty<T> text) => control is TextBlock ? text : templated;
+        public FontFamily FontFamily { get => control.GetValue(Pick(TemplatedControl.FontFamilyProperty, TextBlock.FontFamilyProperty)); set => control.SetValue(Pick(TemplatedControl.FontFamilyProperty, TextBlock.FontFamilyProperty), value); }
+        public double FontSize { get => control.GetValue(Pick(TemplatedControl.FontSizeProperty, TextBlock.FontSizeProperty)); set => control.SetValue(Pick(TemplatedControl.FontSizeProperty, TextBlock.FontSizeProperty), value); }
+        public FontWeight FontWeight { get => control.GetValue(Pick(TemplatedControl.FontWeightProperty, TextBlock.FontWeightProperty)); set => control.SetValue(Pick(TemplatedControl.FontWeightProperty, TextBlock.FontWeightProperty), value); }
+        public FontStyle FontStyle { get => control.GetValue(Pick(TemplatedControl.FontStyleProperty, TextBlock.FontStyleProperty)); set => control.SetValue(Pick(TemplatedControl.FontStyleProperty, TextBlock.FontStyleProperty), value); }
     }
 
     private static void RegisterFlag(VM.VM vm, string name, Func<Control, bool> get, Action<Control, bool> set)

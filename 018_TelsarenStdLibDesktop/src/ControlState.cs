@@ -38,6 +38,18 @@ internal class ControlState
     /// <summary>The control Tab moves focus to, when it is not the control itself.</summary>
     public Control? TabNavigationTarget { get; set; }
 
+    /// <summary>The Telsaren value kept in the control's Tag.</summary>
+    public Value Tag { get; set; } = Value.NothingValue;
+
+    /// <summary>The window edges the control keeps its distance to (LockLeft, LockTop, …).</summary>
+    public HashSet<string> Locks { get; } = ["LockLeft", "LockTop"];
+
+    /// <summary>The MouseCursor member the control shows.</summary>
+    public string MouseCursor { get; set; } = "Default";
+
+    /// <summary>True once the control's Opening event has been raised.</summary>
+    public bool Opened { get; set; }
+
     public bool HasFontSizeOverride { get; init; }
     public bool HasFontWeightOverride { get; init; }
     public bool HasFontStyleOverride { get; init; }

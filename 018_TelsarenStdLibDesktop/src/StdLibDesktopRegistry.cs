@@ -27,9 +27,17 @@ public static class StdLibDesktopRegistry
 
     public static void Register(VM.VM vm)
     {
+        DesktopEnumMethods.Register(vm);
         ControlMethods.Register(vm);
+        MenuItemMethods.Register(vm);
+        MenuMethods.Register(vm);
+        MenuBarMethods.Register(vm);
         WindowMethods.Register(vm);
         ButtonMethods.Register(vm);
+        LabelMethods.Register(vm);
+        TextFieldMethods.Register(vm);
+        CheckBoxMethods.Register(vm);
+        ListBoxMethods.Register(vm);
         RadioButtonMethods.Register(vm);
         SegmentedButtonMethods.Register(vm);
         PictureMethods.Register(vm);

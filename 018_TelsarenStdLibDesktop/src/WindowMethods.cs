@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using Avalonia.Controls;
+using Avalonia.Media;
 using Avalonia.Threading;
 using Telsaren.Compiler;
 using Telsaren.VM;
@@ -34,6 +35,14 @@ internal static class WindowMethods
             var state = GetState(args[0]);
             if (state.IsOpen) return Value.NothingValue;
             state.IsOpen = true;
+            if (!state.Opened)
+            {
+                // Opening runs on the VM thread before the window first shows: the window's, then
+                // its controls', so their handlers can fill them.
+                state.Opened = true;
+                ControlMethods.FireEvent(v, state.Instance, "Window", "Opening");
+                ControlMethods.FireOpening(v, state.Controls);
+            }
             // The VM keeps running while a window is open; the count falls again when it closes.
             v.RetainOpenWindow(state.Instance);
             v.IncrementWindowCount();
@@ -51,7 +60,7 @@ internal static class WindowMethods
             Dispatcher.UIThread.Invoke(() => state.AvaloniaWindow!.Close());
             return Value.NothingValue;
         });
-        vm.RegisterNativeMethod("Window", "AddControl", 1, (_, args) =>
+        vm.RegisterNativeMethod("Window", "AddControl", 1, (v, args) =>
         {
             var state = GetState(args[0]);
             var control = ControlMethods.RequireState(args[1]);
@@ -61,6 +70,8 @@ internal static class WindowMethods
                 state.Surface.Children.Add(control.AvaloniaControl);
             });
             control.ParentInstance = state.Instance;
+            if (!state.Controls.Contains(args[1].AsObject)) state.Controls.Add(args[1].AsObject);
+            if (state.Opened) ControlMethods.FireOpening(v, [args[1].AsObject]);
             return Value.NothingValue;
         });
 
@@ -96,7 +107,112 @@ internal static class WindowMethods
             Dispatcher.UIThread.Invoke(() => window.CanResize = value);
             return args[1];
         });
+        RegisterFlag(vm, "HasResizeButton", w => w.CanMaximize, (w, v) => w.CanMaximize = v);
+        RegisterFlag(vm, "Maximisable", w => w.CanMaximize, (w, v) => w.CanMaximize = v);
+        RegisterFlag(vm, "Minimisable", w => w.CanMinimize, (w, v) => w.CanMinimize = v);
+        RegisterFlag(vm, "StayInFront", w => w.Topmost, (w, v) => w.Topmost = v);
+        RegisterFlag(vm, "TitleBarVisible", w => w.WindowDecorations == WindowDecorations.Full,
+            (w, v) => w.WindowDecorations = v ? WindowDecorations.Full : WindowDecorations.BorderOnly);
+        RegisterFlag(vm, "HasCloseButton", w => w.WindowDecorations != WindowDecorations.None,
+            (w, v) => w.WindowDecorations = v ? WindowDecorations.Full : WindowDecorations.None);
+        // FullScreen says whether the window may go full screen; a desktop window can always be
+        // made full screen by the window manager, so the flag is kept and the window left as it is.
+        vm.RegisterNativeProperty("Window", "FullScreen", (_, args) => Value.Bool(GetState(args[0]).FullScreenAllowed));
+        vm.RegisterNativePropertySetter("Window", "FullScreen", (_, args) =>
+        {
+            GetState(args[0]).FullScreenAllowed = ControlMethods.RequireBoolPropertyValue(args[1], "Window", "FullScreen");
+            return args[1];
+        });
+        RegisterFlag(vm, "TransparentBackground", w => w.TransparencyLevelHint.Count > 0 && w.TransparencyLevelHint[0] == WindowTransparencyLevel.Transparent,
+            (w, v) =>
+            {
+                w.TransparencyLevelHint = v ? [WindowTransparencyLevel.Transparent] : [];
+                w.Background = v ? Brushes.Transparent : null;
+            });
+        RegisterSize(vm, "Opacity", w => w.Opacity, (w, v) => w.Opacity = Math.Clamp(v, 0, 1));
+        vm.RegisterNativeProperty("Window", "BackgroundColour", (_, args) => Value.Colour(GetState(args[0]).BackgroundColour));
+        vm.RegisterNativePropertySetter("Window", "BackgroundColour", (_, args) =>
+        {
+            var state = GetState(args[0]);
+            state.BackgroundColour = args[1].IsColour ? args[1].AsColour
+                : throw new RuntimeError("Window.BackgroundColour requires Colour.", SourceLocation.None);
+            state.HasBackgroundColour = true;
+            Dispatcher.UIThread.Invoke(state.ApplyBackground);
+            return args[1];
+        });
+        vm.RegisterNativeProperty("Window", "HasBackgroundColour", (_, args) => Value.Bool(GetState(args[0]).HasBackgroundColour));
+        vm.RegisterNativePropertySetter("Window", "HasBackgroundColour", (_, args) =>
+        {
+            var state = GetState(args[0]);
+            state.HasBackgroundColour = ControlMethods.RequireBoolPropertyValue(args[1], "Window", "HasBackgroundColour");
+            Dispatcher.UIThread.Invoke(state.ApplyBackground);
+            return args[1];
+        });
+        vm.RegisterNativeProperty("Window", "MenuBar", (_, args) => GetState(args[0]).MenuBar is { } menuBar ? Value.Obj(menuBar) : Value.NothingValue);
+        vm.RegisterNativePropertySetter("Window", "MenuBar", (v, args) =>
+        {
+            var state = GetState(args[0]);
+            var menuBar = args[1].IsNothing ? null
+                : args[1].IsObject && MenuBarMethods.GetState(args[1].AsObject) != null ? args[1].AsObject
+                : throw new RuntimeError("Window.MenuBar requires a MenuBar.", SourceLocation.None);
+            if (menuBar != null) v.RetainValueForNativeStorage(args[1]);
+            if (state.MenuBar != null) v.ReleaseValueFromNativeStorage(Value.Obj(state.MenuBar));
+            state.MenuBar = menuBar;
+            RefreshMenuBar(state);
+            return args[1];
+        });
+        vm.RegisterNativeProperty("Window", "Toolbar", (_, args) => GetState(args[0]).Toolbar);
+        vm.RegisterNativePropertySetter("Window", "Toolbar", (v, args) =>
+        {
+            var state = GetState(args[0]);
+            v.RetainValueForNativeStorage(args[1]);
+            v.ReleaseValueFromNativeStorage(state.Toolbar);
+            state.Toolbar = args[1];
+            return args[1];
+        });
+        MenuMethods.Changed += _ =>
+        {
+            foreach (var state in OpenWindows(vm)) RefreshMenuBar(state);
+        };
     }
+
+    /// <summary>
+    /// Shows the window's menu bar, or the application's when it has none, as the menu at the top
+    /// of the window.
+    /// </summary>
+    internal static void RefreshMenuBar(WindowState state)
+    {
+        var menuBar = state.MenuBar ?? DesktopApplicationMenuBar(state.Vm);
+        var graph = menuBar != null ? DesktopMenuGraphBuilder.Build(menuBar) : null;
+        Dispatcher.UIThread.Post(() =>
+        {
+            state.MenuHost.Items.Clear();
+            if (graph != null)
+                foreach (var node in graph.Roots)
+                    state.MenuHost.Items.Add(MenuMethods.CreateMenuItem(state.Vm, node));
+            state.MenuHost.IsVisible = state.MenuHost.Items.Count > 0;
+            MenuMethods.BindShortcuts(state.Vm, state.AvaloniaWindow!, graph?.Roots ?? []);
+        });
+    }
+
+    /// <summary>The MenuBar the running DesktopApplication sets as its own, if any.</summary>
+    internal static TelsarenInstance? DesktopApplicationMenuBar(VM.VM vm) => MenuBarMethods.ApplicationMenuBar(vm);
+
+    /// <summary>Fills a native menu (a tray icon's) from a Telsaren Menu's items.</summary>
+    internal static void RebuildNativeMenuFromMenu(VM.VM vm, NativeMenu nativeMenu, TelsarenInstance? menu)
+    {
+        nativeMenu.Items.Clear();
+        if (menu == null) return;
+        foreach (var child in DesktopMenuGraphBuilder.BuildNodeSnapshot(menu).Children)
+            nativeMenu.Items.Add(MenuMethods.CreateNativeMenuItem(vm, child));
+    }
+
+    /// <summary>Raises the menu's MenuOpening each time the native menu is about to open.</summary>
+    internal static void WireNativeMenuRefresh(VM.VM vm, NativeMenu nativeMenu, Func<TelsarenInstance?> menu) =>
+        nativeMenu.Opening += (_, _) =>
+        {
+            if (menu() is { } instance) ControlMethods.QueueEvent(vm, instance, "MenuOpening");
+        };
 
     internal static WindowState? GetState(TelsarenInstance instance) =>
         States.TryGetValue(instance, out var state) ? state : null;
@@ -113,10 +229,24 @@ internal static class WindowMethods
     private static WindowState Create(VM.VM vm, TelsarenInstance instance)
     {
         var surface = new Canvas();
-        var window = new Window { Width = 640, Height = 480, Content = surface };
+        var menu = new Menu { IsVisible = false };
+        DockPanel.SetDock(menu, Dock.Top);
+        var window = new Window { Width = 640, Height = 480, Content = new DockPanel { Children = { menu, surface } } };
         if (StdLibDesktopRegistry.AppIcon is { } icon) window.Icon = icon;
-        var state = new WindowState(vm, instance, window, surface);
-        window.Opened += (_, _) => vm.EnqueueCallback(v => ControlMethods.FireEvent(v, instance, "Window", "Opened"));
+        var state = new WindowState(vm, instance, window, surface) { MenuHost = menu };
+        window.Opened += (_, _) =>
+        {
+            state.RecordLockBaseline();
+            vm.EnqueueCallback(v => ControlMethods.FireEvent(v, instance, "Window", "Opened"));
+            RefreshMenuBar(state);
+        };
+        window.Activated += (_, _) => vm.EnqueueCallback(v => ControlMethods.FireEvent(v, instance, "Window", "Activated"));
+        window.Deactivated += (_, _) => vm.EnqueueCallback(v => ControlMethods.FireEvent(v, instance, "Window", "Deactivated"));
+        surface.SizeChanged += (_, _) =>
+        {
+            state.ApplyLocks();
+            if (state.IsOpen) vm.EnqueueCallback(v => ControlMethods.FireEvent(v, instance, "Window", "Resize"));
+        };
         window.Closed += (_, _) => vm.EnqueueCallback(v =>
         {
             state.IsOpen = false;
@@ -131,6 +261,22 @@ internal static class WindowMethods
             }
         });
         return state;
+    }
+
+    private static void RegisterFlag(VM.VM vm, string name, Func<Window, bool> get, Action<Window, bool> set)
+    {
+        vm.RegisterNativeProperty("Window", name, (_, args) =>
+        {
+            var window = GetState(args[0]).AvaloniaWindow!;
+            return Value.Bool(Dispatcher.UIThread.Invoke(() => get(window)));
+        });
+        vm.RegisterNativePropertySetter("Window", name, (_, args) =>
+        {
+            var window = GetState(args[0]).AvaloniaWindow!;
+            var value = ControlMethods.RequireBoolPropertyValue(args[1], "Window", name);
+            Dispatcher.UIThread.Invoke(() => set(window, value));
+            return args[1];
+        });
     }
 
     private static void RegisterSize(VM.VM vm, string name, Func<Window, double> get, Action<Window, double> set)
