@@ -97,12 +97,21 @@ public partial class TelsarenSolution
                 shared);
         }
 
+        // A desktop app opens its default window (BuildSettings.DefaultWindow) when it starts.
+        if (project.Type == ProjectType.Desktop && target == CompilationTarget.Application &&
+            project.Sources.FirstOrDefault(source => source.Kind == SourceKind.Window &&
+                source.Name.Equals(project.BuildSettings.DefaultWindow, StringComparison.OrdinalIgnoreCase)) is { } defaultWindow)
+        {
+            var variable = GenerateUniqueGeneratedMemberName(string.Join("\n", sources.Select(source => source.Source)), "__TelsarenDefaultWindow");
+            sources.Add(("<generated: default window>", $"Var {variable} As New {defaultWindow.Name}\n{variable}.Show()\n"));
+        }
+
         var compilation = new CompilationSources(
             sources,
             raw,
             nested,
             map,
-            [],
+            CollectDesktopEventHandlerSources(project, files.Select(entry => entry.Source), controls),
             StdLibMetadata.GetCatalog(project.Type switch
             {
                 ProjectType.Web => StdLibProfile.Web,
@@ -115,6 +124,43 @@ public partial class TelsarenSolution
         return project.Type == ProjectType.Mobile && target == CompilationTarget.Application
             ? compilation with { MobileManifest = BuildMobileManifest(project, mobileLayouts, compilation) }
             : compilation;
+    }
+
+    /// <summary>
+    /// The handlers a window's layout and its menu bar join with AddHandler (Control_Event methods
+    /// the window declares): inside each, Me is the control or menu item whose event it handles,
+    /// as the VM runs it.
+    /// </summary>
+    private static List<EventHandlerSourceInfo> CollectDesktopEventHandlerSources(
+        TelsarenProject project, IEnumerable<SourceFile> files, ProjectControlIndex controls)
+    {
+        var handlers = new List<EventHandlerSourceInfo>();
+        foreach (var source in files.Where(file => file.Kind == SourceKind.Window && !string.IsNullOrWhiteSpace(file.Layout)))
+        {
+            LayoutSerializer.LayoutData layout;
+            try
+            {
+                layout = LayoutSerializer.Deserialize(source.Layout);
+                controls.Types.ResolveLayoutControls(layout);
+            }
+            catch
+            {
+                continue;
+            }
+            var declared = GetHandlerDeclarations(source.Code);
+            foreach (var control in layout.Controls)
+                foreach (var eventName in GetControlEvents(control, controls))
+                    if (declared.Contains($"{control.Name}_{eventName}"))
+                        handlers.Add(new(source.Name, $"{control.Name}_{eventName}", control.Name, eventName, control.ControlType));
+        }
+        foreach (var menuBar in files.Where(file => file.Kind == SourceKind.MenuBar && !string.IsNullOrWhiteSpace(file.Layout)))
+        {
+            var document = MenuBarSerializer.Deserialize(menuBar.Layout, menuBar.Name);
+            foreach (var window in GetWindowsUsingMenuBar(project, menuBar.Name))
+                foreach (var (node, binding) in GetMenuBarOwnerHandlers(document, project, window.Name))
+                    handlers.Add(new(window.Name, binding.MethodName, node.Name, binding.EventName, node.IsMenu ? "Menu" : "MenuItem"));
+        }
+        return handlers;
     }
 
     /// <summary>The sources of a project as they are compiled, without the map.</summary>
