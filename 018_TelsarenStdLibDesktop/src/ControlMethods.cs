@@ -198,6 +198,17 @@ internal static class ControlMethods
         Dispatcher.UIThread.PushFrame(frame);
     }
 
+    /// <summary>A control is constructed by the programme, on the VM's thread.</summary>
+    internal static void ValidateConstructionSite(VM.VM vm, TelsarenInstance instance) => vm.NativeExecution.AssertOwner();
+
+    /// <summary>A control's settings are written by the programme, on the VM's thread, once the control exists.</summary>
+    internal static void ValidateCallerConstructionSite(VM.VM vm, TelsarenInstance instance, string typeName)
+    {
+        vm.NativeExecution.AssertOwner();
+        if (GetState(instance) == null && typeName != "VideoPlayer")
+            throw new RuntimeError($"The {typeName} has not been initialised.", SourceLocation.None);
+    }
+
     /// <summary>Records a new control's state and forwards its pointer and focus input to the Control events.</summary>
     internal static void AttachWithEvents(VM.VM vm, TelsarenInstance instance, ControlState state)
     {

@@ -77,6 +77,7 @@ internal sealed class MacSpeechBackend : ISpeechBackend, IDisposable {
         // When the block cannot be created, no synthesiser is made, so the engine reports itself
         // unavailable.
         if (_block == nint.Zero) return;
+        _selfHandle.Target = this;
         nint allocated = MacObjectiveC.SendIntPtr(MacObjectiveC.GetClass("AVSpeechSynthesizer"), "alloc");
         _synthesizer = MacObjectiveC.SendIntPtr(allocated, "init");
     }

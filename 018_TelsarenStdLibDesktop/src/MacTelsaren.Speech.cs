@@ -80,6 +80,22 @@ internal static class MacObjectiveCBlock
     }
 
     internal static nint ResolveSymbol(string symbol) => dlsym(new nint(-2), symbol);
+
+    /// <summary>
+    /// A global block calling invoke, whose context is a new handle the owner points at itself
+    /// (selfHandle.Target); zero where blocks cannot be made.
+    /// </summary>
+    internal static nint Create(nint invoke, out GCHandle selfHandle)
+    {
+        selfHandle = GCHandle.Alloc(null);
+        var block = CreatePointer(invoke, GCHandle.ToIntPtr(selfHandle));
+        if (block == 0) selfHandle.Free();
+        return block;
+    }
+
+    /// <summary>Whether the Objective-C object answers the selector.</summary>
+    internal static bool RespondsToSelector(nint instance, string selector) =>
+        instance != 0 && MacObjectiveC.SendBool(instance, "respondsToSelector:", MacObjectiveC.GetSelector(selector));
 }
 
 internal sealed record MacSpeechVoice(

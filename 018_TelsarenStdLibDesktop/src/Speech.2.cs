@@ -29,7 +29,7 @@ internal sealed class SpeechWorkItem
     internal readonly CancellationTokenSource Cancellation = new();
 }
 
-internal static class SpeechSynthesiserMethods
+internal static partial class SpeechSynthesiserMethods
 {
     /// <summary>
     /// These names are declared as events on the class at registration, so scripts can subscribe
@@ -77,7 +77,7 @@ internal static class SpeechSynthesiserMethods
             // Errors is set before the state is built, so the state can see the field from the
             // start.
             args[0].AsObject.SetField("Errors", v.CreateArray());
-            var state = new SpeechSynthesiserState(v, args[0].AsObject);
+            var state = new SpeechSynthesiserState(v, args[0].AsObject, Factories.GetOrCreateValue(v).Create());
             // Add throws if this object already has a state, so a second Constructor call on it
             // fails.
             States.Add(args[0].AsObject, state);
@@ -168,5 +168,5 @@ internal static class SpeechSynthesiserMethods
     }
 
     internal static RuntimeError Invalid(string message) =>
-        new("SpeechSynthesiser " + message, SourceLocation.None, ErrorCategory.Configuration);
+        new("SpeechSynthesiser " + message, SourceLocation.None, ErrorCategory.InvalidArgument);
 }

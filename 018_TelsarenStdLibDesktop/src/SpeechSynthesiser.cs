@@ -144,10 +144,10 @@ internal sealed class SpeechSynthesiserState
                 return;
 
             CancellationToken cancellation = item.Cancellation.Token;
-            if (!item.TaskMode && item.Kind == SpeechWorkKind.Speak)
+            if (!item.TaskMode && item.Kind == SpeechWorkKind.SpeakAloud)
                 PostEvent(generation, "SpeakStarted");
             var request = new SpeechRequest(item.Text, item.Voice, item.SpeakingRate, item.Volume);
-            using var pump = item.Kind == SpeechWorkKind.Speak
+            using var pump = item.Kind == SpeechWorkKind.SpeakAloud
                 ? new SpeechPlaybackPump(_vm, cancellation)
                 : null;
             try
@@ -209,7 +209,7 @@ internal sealed class SpeechSynthesiserState
 
     private void SettleCompleted(SpeechWorkItem item, long generation)
     {
-        string eventName = item.Kind == SpeechWorkKind.Speak
+        string eventName = item.Kind == SpeechWorkKind.SpeakAloud
             ? "SpeakCompleted"
             : "SaveCompleted";
         if (item.TaskMode)
@@ -234,7 +234,7 @@ internal sealed class SpeechSynthesiserState
 
     private void SettleFailed(SpeechWorkItem item, long generation, string message)
     {
-        string eventName = item.Kind == SpeechWorkKind.Speak
+        string eventName = item.Kind == SpeechWorkKind.SpeakAloud
             ? "SpeakError"
             : "SaveError";
         if (item.TaskMode)

@@ -1,13 +1,12 @@
 using Avalonia;
 using Avalonia.Input;
 using Avalonia.Threading;
-using Telsaren.Runtime.Avalonia;
 using Telsaren.VM;
 
 namespace Telsaren.StdLib.Desktop;
 
 /// <summary>Registers the native <c>Spinner</c> Telsaren type.</summary>
-internal static class SpinnerMethods {
+internal static partial class SpinnerMethods {
     internal const double DefaultWidth = 24, DefaultHeight = 24;
     public static void Register(Telsaren.VM.VM vm) {
         var cls = new TelsarenClass("Spinner", null);
@@ -38,8 +37,8 @@ internal static class SpinnerMethods {
         });
         // The getter reports the resolved colour, so with no explicit colour it returns the
         // current theme accent as an eight-digit hex ARGB string.
-        vm.RegisterNativeProperty("Spinner", "Colour", args => GetSpinnerControl(args[0].AsInstance!)?.ResolveColour() is { } colour
-            ? StringObj("0x" + colour.ToString("X8")) : NilValue);
+        vm.RegisterNativeProperty("Spinner", "Colour", args => GetSpinnerControl(args[0].AsInstance!) is { } spinner
+            ? StringObj("0x" + Dispatcher.UIThread.Invoke(spinner.ResolveColour).ToString("X8")) : NilValue);
         vm.RegisterNativePropertySetter("Spinner", "Colour", args => {
             // Colour validation happens before the instance lookup, so a bad value is rejected
             // even when no native control is attached.

@@ -38,6 +38,10 @@ public static class StdLibDesktopRegistry
         TextFieldMethods.Register(vm);
         CheckBoxMethods.Register(vm);
         ListBoxMethods.Register(vm);
+        SpinnerMethods.Register(vm);
+        TrayIconMethods.Register(vm);
+        VideoPlayerMethods.Register(vm);
+        SpeechSynthesiserMethods.Register(vm);
         RadioButtonMethods.Register(vm);
         SegmentedButtonMethods.Register(vm);
         PictureMethods.Register(vm);

@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using Avalonia.Svg.Skia;
 using Telsaren.VM;
 using SkiaSharp;
 using System.Runtime.CompilerServices;
@@ -50,9 +49,10 @@ internal static class TrayIconMethods
         vm.RegisterBuiltInClass(trayIconClass);
         vm.RegisterNativeMethod("TrayIcon", "Constructor", 2, static (v, inst, args) =>
         {
-            // The constructor takes the identifier first and the backend key second; a missing
-            // string becomes empty rather than null.
-            var state = new TrayIconState(CreateBackend(v, args[1].AsString ?? ""), v, inst, args[0].AsString ?? "");
+            // The constructor takes the identifier, which also keys the backend, and the icon.
+            var state = new TrayIconState(CreateBackend(v, args[0].AsString ?? ""), v, inst, args[0].AsString ?? "");
+            var icon = RequirePicture(args[1], "Icon");
+            ReplaceRetainedReference(v, state.Icon, icon, updated => state.Icon = updated);
             // The backend may raise this off the script thread, so the handler only queues work
             // onto the VM.
             state.Backend.AvailabilityChanged += availability => OnAvailabilityChanged(state, availability);
@@ -60,7 +60,7 @@ internal static class TrayIconMethods
             // Finalizing the instance hides the icon and releases every retained picture and menu,
             // even if the script never called Hide.
             v.OnObjectFinalizing(inst, (finalizerVm, _) => DisposeState(finalizerVm, state));
-            return Value.Nothing;
+            return Value.NothingValue;
         });
         vm.RegisterNativeProperty("TrayIcon", "Identifier", static (v, inst) => Value.Str(GetRequiredState(inst).Identifier));
         RegisterPictureProperty(vm, "Icon", state => state.Icon,
@@ -71,7 +71,7 @@ internal static class TrayIconMethods
             (v, state, value) => { var icon = OptionalPicture(value, "DarkModeIcon"); ReplaceRetainedReference(v, state.DarkModeIcon, icon, updated => state.DarkModeIcon = updated); UpdateIcon(state); }, allowNothing: true);
         RegisterPictureProperty(vm, "TemplateIcon", state => state.TemplateIcon,
             (v, state, value) => { var icon = OptionalPicture(value, "TemplateIcon"); ReplaceRetainedReference(v, state.TemplateIcon, icon, updated => state.TemplateIcon = updated); UpdateIcon(state); }, allowNothing: true);
-        vm.RegisterNativeProperty("TrayIcon", "Menu", static (_, inst) => GetRequiredState(inst).Menu is { } menu ? Value.Obj(menu) : Value.Nothing);
+        vm.RegisterNativeProperty("TrayIcon", "Menu", static (_, inst) => GetRequiredState(inst).Menu is { } menu ? Value.Obj(menu) : Value.NothingValue);
         vm.RegisterNativePropertySetter("TrayIcon", "Menu", static (v, inst, value) =>
         {
             var state = GetRequiredState(inst);
@@ -80,7 +80,7 @@ internal static class TrayIconMethods
             // A hidden icon pushes its menu on the next Show, so only a visible icon needs an
             // update now.
             if (state.IsVisible) UpdateMenu(state);
-            return Value.Nothing;
+            return Value.NothingValue;
         });
         vm.RegisterNativeProperty("TrayIcon", "ToolTip", static (_, inst) => Value.Str(GetRequiredState(inst).ToolTip));
         vm.RegisterNativePropertySetter("TrayIcon", "ToolTip", static (_, inst, value) =>
@@ -88,12 +88,12 @@ internal static class TrayIconMethods
             var state = GetRequiredState(inst);
             state.ToolTip = value.AsString ?? "";
             if (state.IsVisible && !state.IsDisposed) state.Backend.SetToolTip(state.ToolTip);
-            return Value.Nothing;
+            return Value.NothingValue;
         });
         vm.RegisterNativeProperty("TrayIcon", "IsVisible", static (_, inst) => Value.Bool(GetRequiredState(inst).IsVisible));
         vm.RegisterNativeProperty("TrayIcon", "Availability", static (_, inst) => Value.Int(GetRequiredState(inst).Availability));
-        vm.RegisterNativeMethod("TrayIcon", "Show", 0, static (v, inst, _) => { Show(v, GetRequiredState(inst)); return Value.Nothing; });
-        vm.RegisterNativeMethod("TrayIcon", "Hide", 0, static (v, inst, _) => { Hide(v, GetRequiredState(inst)); return Value.Nothing; });
+        vm.RegisterNativeMethod("TrayIcon", "Show", 0, static (v, inst, _) => { Show(v, GetRequiredState(inst)); return Value.NothingValue; });
+        vm.RegisterNativeMethod("TrayIcon", "Hide", 0, static (v, inst, _) => { Hide(v, GetRequiredState(inst)); return Value.NothingValue; });
     }
 
     /// <summary>
@@ -270,7 +270,7 @@ internal static class TrayIconMethods
                 // Icon is created with allowNothing false, so reading it before any assignment
                 // throws instead of returning Nothing.
                 if (allowNothing) {
-                    return Value.Nothing;
+                    return Value.NothingValue;
                 }
                 throw new RuntimeError($"TrayIcon {propertyName} has not been initialised.", Compiler.SourceLocation.None);
             }
@@ -279,13 +279,12 @@ internal static class TrayIconMethods
         vm.RegisterNativePropertySetter("TrayIcon", propertyName, (v, instance, value) =>
         {
             setter(v, GetRequiredState(instance), value);
-            return Value.Nothing;
+            return Value.NothingValue;
         });
     }
 
     /// <summary>
-    /// The identifier given here is the backend key passed to the constructor, not the TrayIcon
-    /// identifier.
+    /// The identifier given here is the TrayIcon's identifier, which keys its backend.
     /// </summary>
     private static ITrayIconBackend CreateBackend(VM.VM vm, string identifier) =>
         BackendFactories.GetOrCreateValue(vm).Factory?.Invoke(identifier) ?? new AvaloniaTrayIconBackend(identifier);

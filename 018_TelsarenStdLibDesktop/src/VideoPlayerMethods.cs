@@ -300,7 +300,7 @@ internal static partial class VideoPlayerMethods
             if (report.Generation != Generation || Released) return;
             if (report.Kind == VideoReportKind.Failed)
             {
-                Fail(_loaded ? VideoPlaybackError.Decode : VideoPlaybackError.LoadFailed, "The media could not be opened or decoded.");
+                Fail(_loaded ? VideoPlaybackError.PlaybackFailed : VideoPlaybackError.LoadFailed, "The media could not be opened or decoded.");
                 return;
             }
             if (report.Kind == VideoReportKind.Loaded && !_loaded)
@@ -524,10 +524,11 @@ internal static partial class VideoPlayerMethods
             ControlMethods.ValidateConstructionSite(vm, instanceValue.AsInstance);
             var state = States.GetValue(instanceValue.AsInstance, instance => new VideoPlayerState(vm, instance));
             state.Callbacks = vm.NativeCallbacks;
-            state.CreateView();
+            Dispatcher.UIThread.Invoke(state.CreateView);
+            ControlMethods.AttachWithEvents(vm, instanceValue.AsInstance, state.ControlState!);
             // The native callbacks are disposed when the script instance is destroyed, so nothing
             // more is posted for it.
-            instanceValue.AsInstance.OnDestroyed += (_, _) => ((IDisposable)state.Callbacks!).Dispose();
+            vm.RegisterNativeFinalizer(instanceValue.AsInstance, (_, _) => ((IDisposable)state.Callbacks!).Dispose());
             return VM.Value.Nil;
         });
         Property(vm, "ResourceName", state => VM.Value.Str(state.ResourceName),
@@ -627,5 +628,5 @@ internal static partial class VideoPlayerMethods
     }
 
     private static RuntimeError Invalid(string message)
-        => new("VideoPlayer." + message, SourceLocation.None, ErrorCategory.InvalidState);
+        => new("VideoPlayer." + message, SourceLocation.None, ErrorCategory.InvalidArgument);
 }
