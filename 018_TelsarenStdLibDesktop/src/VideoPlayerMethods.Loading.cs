@@ -8,7 +8,7 @@ internal static partial class VideoPlayerMethods
     {
         /// <summary>
         /// Starts loading a source: a new generation, Loading, and the backend (made on first use,
-        /// its view placed in the player) opening it within 30 seconds. A local file or resource
+        /// its view made and placed in the player on the UI thread) opening it within 30 seconds. A local file or resource
         /// that does not exist fails at once with missingError; a backend that cannot be made
         /// fails with BackendUnavailable.
         /// </summary>
@@ -31,7 +31,7 @@ internal static partial class VideoPlayerMethods
             }
             if (_backend == null)
             {
-                try { _backend = ControlState == null ? throw new InvalidOperationException("The player has no view.") : BackendFactory(); }
+                try { _backend = ControlState == null ? throw new InvalidOperationException("The player has no view.") : Dispatcher.UIThread.Invoke(BackendFactory); }
                 catch (Exception error)
                 {
                     Fail(VideoPlaybackError.BackendUnavailable, error.Message);
