@@ -11,7 +11,7 @@ namespace Telsaren.StdLib.Desktop;
 /// The desktop Picture class as the other desktop classes and plugins reach it: the state behind
 /// a Picture instance, its pixels, and new Picture values made from a bitmap.
 /// </summary>
-internal static class PictureMethods
+internal static partial class PictureMethods
 {
     private static readonly ConditionalWeakTable<TelsarenInstance, PictureState> States = new();
 
@@ -21,6 +21,7 @@ internal static class PictureMethods
         var picture = new TelsarenClass("Picture");
         if (vm.TryGetGlobal("Object", out var objectClass)) picture.InheritFrom(objectClass.AsClass);
         vm.RegisterBuiltInClass(picture);
+        RegisterNatives(vm);
     }
 
     internal static PictureState? GetState(TelsarenInstance instance) =>

@@ -116,19 +116,19 @@ public static partial class StdLibMetadata
             isStatic: true,
             summary: "Returns a named system symbol as a vector-backed Picture with the colour baked in, at the requested positive point size of up to 4096 points. Raises InvalidArgumentException for SystemSymbol.None or a non-positive or excessive point size.");
 
-        r.RegisterProperty("Picture", "Width", TypeSymbol.Double, isStatic: true, isReadOnly: false,
+        r.RegisterProperty("Picture", "Width", TypeSymbol.Double, isStatic: false, isReadOnly: true,
             summary: "Read-only. The width of the picture in logical points.");
-        r.RegisterProperty("Picture", "Height", TypeSymbol.Double, isStatic: true, isReadOnly: false,
+        r.RegisterProperty("Picture", "Height", TypeSymbol.Double, isStatic: false, isReadOnly: true,
             summary: "Read-only. The height of the picture in logical points.");
-        r.RegisterProperty("Picture", "ScaleFactor", TypeSymbol.Double, isStatic: true, isReadOnly: false,
+        r.RegisterProperty("Picture", "ScaleFactor", TypeSymbol.Double, isStatic: false, isReadOnly: true,
             summary: "Read-only. The internal backing scale factor (1.0, 2.0, etc.).");
-        r.RegisterProperty("Picture", "HasAlpha", TypeSymbol.Boolean, isStatic: true, isReadOnly: false,
+        r.RegisterProperty("Picture", "HasAlpha", TypeSymbol.Boolean, isStatic: false, isReadOnly: true,
             summary: "Read-only. Whether the picture has an alpha channel.");
         // Rasterising is one-way according to this text. Once Pixel, SetPixel or Graphics is used,
         // IsVector stays False.
-        r.RegisterProperty("Picture", "IsVector", TypeSymbol.Boolean, isStatic: true, isReadOnly: false,
+        r.RegisterProperty("Picture", "IsVector", TypeSymbol.Boolean, isStatic: false, isReadOnly: true,
             summary: "Read-only. True while an SVG picture remains vector-backed. Pixel editing or accessing Graphics rasterises it and changes this to False.");
-        r.RegisterProperty("Picture", "Graphics", TypeSymbol.Graphics, isStatic: true, isReadOnly: false,
+        r.RegisterProperty("Picture", "Graphics", TypeSymbol.Graphics, isStatic: false, isReadOnly: true,
             summary: "Read-only. Returns a Graphics object for drawing into this picture.");
 
         r.RegisterMethod("Picture", "ToPNG",
