@@ -1,13 +1,13 @@
 namespace Telsaren.StdLib.Desktop;
 
 /// <summary>
-/// Whether the app may show notifications; Telsaren reads each member by name as an Integer.
+/// Whether the app may show notifications; Telsaren reads each member by name (the catalogue's names) as an Integer.
 /// </summary>
 internal enum DesktopNotificationPermission
 {
     Unknown,
     Prompt,
-    Allowed,
+    Granted,
     Denied,
     Unsupported
 }

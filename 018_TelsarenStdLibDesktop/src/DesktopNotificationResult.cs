@@ -1,11 +1,11 @@
 namespace Telsaren.StdLib.Desktop;
 
 /// <summary>
-/// The outcome of showing one notification; Telsaren reads each member by name as an Integer.
+/// The outcome of showing one notification; Telsaren reads each member by name (the catalogue's names) as an Integer.
 /// </summary>
 internal enum DesktopNotificationResult
 {
-    Shown,
+    Accepted,
     Failed,
     InvalidNotification,
     PermissionRequired,

@@ -266,7 +266,7 @@ internal sealed class DesktopNotificationRuntime
             // property.
             if (result == DesktopNotificationResult.PermissionDenied)
                 lock (_gate) _permission = DesktopNotificationPermission.Denied;
-            if (result != DesktopNotificationResult.Shown) return new(result);
+            if (result != DesktopNotificationResult.Accepted) return new(result);
 
             // A Retired event that arrived during the backend call keeps the identifier out of
             // _active. A click that arrived then is still raised, but only an active identifier is

@@ -131,7 +131,7 @@ internal sealed class LinuxNotificationBackend : IDesktopNotificationBackend, IA
             // deadline.
             return await GetRouteAsync(cancellation).ConfigureAwait(false) is null
                 ? DesktopNotificationPermission.Unsupported
-                : DesktopNotificationPermission.Allowed;
+                : DesktopNotificationPermission.Granted;
         }
         catch (DBusErrorReplyException error) when (IsDenied(error))
         {
@@ -195,7 +195,7 @@ internal sealed class LinuxNotificationBackend : IDesktopNotificationBackend, IA
                 // so later signals for it raise neither Clicked nor Retired.
                 route.Forget(replaces);
             }
-            return DesktopNotificationResult.Shown;
+            return DesktopNotificationResult.Accepted;
         }
         catch (DBusErrorReplyException error) when (IsDenied(error))
         {

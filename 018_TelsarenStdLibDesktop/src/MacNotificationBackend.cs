@@ -53,7 +53,7 @@ internal sealed partial class MacNotificationBackend : IDesktopNotificationBacke
     {
         var result = await OnMain(() => Submit(identifier, content), cancellation, finishSubmission: true)
             .ConfigureAwait(false);
-        if (result == DesktopNotificationResult.Shown && replaces != null)
+        if (result == DesktopNotificationResult.Accepted && replaces != null)
         {
             // The new notice is already accepted, so a failed dismissal is only traced and does
             // not change the result.
@@ -153,7 +153,7 @@ internal sealed partial class MacNotificationBackend : IDesktopNotificationBacke
         {
             0 => _authorizationRejected ? DesktopNotificationPermission.Denied : DesktopNotificationPermission.Prompt,
             1 => DesktopNotificationPermission.Denied,
-            2 or 3 or 4 => DesktopNotificationPermission.Allowed,
+            2 or 3 or 4 => DesktopNotificationPermission.Granted,
             _ => DesktopNotificationPermission.Unknown
         };
     }
@@ -193,7 +193,7 @@ internal sealed partial class MacNotificationBackend : IDesktopNotificationBacke
     }
 
     static DesktopNotificationResult MapSubmission(nint error) =>
-        error == MacObjectiveC.Nil ? DesktopNotificationResult.Shown
+        error == MacObjectiveC.Nil ? DesktopNotificationResult.Accepted
             : (IsNotificationsNotAllowed(error) ? DesktopNotificationResult.PermissionDenied
                 : DesktopNotificationResult.Failed);
 

@@ -1,3 +1,5 @@
+using Avalonia.Automation;
+using Avalonia.Controls;
 using Avalonia.Threading;
 
 namespace Telsaren.StdLib.Desktop;
@@ -6,6 +8,17 @@ internal static partial class VideoPlayerMethods
 {
     internal sealed partial class VideoPlayerState
     {
+        /// <summary>Whether the transport buttons show their captions or icons.</summary>
+        internal VideoPlayerControlStyle ControlStyle = VideoPlayerControlStyle.Text;
+
+        /// <summary>A transport button's face: its caption, or with icons its glyph, the caption becoming its tooltip.</summary>
+        private static string Face(Button button, string caption, string glyph, bool icons)
+        {
+            ToolTip.SetTip(button, icons ? caption : null);
+            AutomationProperties.SetName(button, caption);
+            return icons ? glyph : caption;
+        }
+
         /// <summary>
         /// Starts loading a source: a new generation, Loading, and the backend (made on first use,
         /// its view made and placed in the player on the UI thread) opening it within 30 seconds. A local file or resource

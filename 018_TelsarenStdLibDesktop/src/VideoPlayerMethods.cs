@@ -456,7 +456,7 @@ internal static partial class VideoPlayerMethods
             var seek = CanSeek; var show = ShowControls; var volume = Volume; var muted = Muted;
             var canPlay = CanRequestPlayback;
             Strings = ResolveStrings();
-            var strings = Strings;
+            var strings = Strings; var icons = ControlStyle == VideoPlayerControlStyle.Icons;
             Dispatcher.UIThread.Post(() =>
             {
                 if (Released || _toolbar is null) return;
@@ -466,10 +466,10 @@ internal static partial class VideoPlayerMethods
                 try
                 {
                     _toolbar.IsVisible = show;
-                    _playButton!.Content = state == VideoPlaybackState.Playing ? strings.PauseText : strings.PlayText;
+                    _playButton!.Content = Face(_playButton, state == VideoPlaybackState.Playing ? strings.PauseText : strings.PlayText, state == VideoPlaybackState.Playing ? "\u23F8" : "\u25B6", icons);
                     _playButton.IsEnabled = canPlay;
-                    _stopButton!.Content = strings.StopText;
-                    _muteButton!.Content = muted ? strings.UnmuteText : strings.MuteText;
+                    _stopButton!.Content = Face(_stopButton, strings.StopText, "\u25A0", icons);
+                    _muteButton!.Content = Face(_muteButton, muted ? strings.UnmuteText : strings.MuteText, muted ? "\U0001F507" : "\U0001F50A", icons);
                     _position!.IsEnabled = seek;
                     // An unknown duration is -1, so the slider keeps a range of at least 1 rather
                     // than an empty or negative one.
@@ -519,6 +519,7 @@ internal static partial class VideoPlayerMethods
         vm.RegisterBuiltInClass(klass);
         RegisterEnum<VideoPlaybackState>(vm, "VideoPlayerState");
         RegisterEnum<VideoPlaybackError>(vm, "VideoPlayerError");
+        RegisterEnum<VideoPlayerControlStyle>(vm, "VideoPlayerControlStyle");
         vm.RegisterNativeMethod("VideoPlayer", "Constructor", 0, (instanceValue, _) =>
         {
             ControlMethods.ValidateConstructionSite(vm, instanceValue.AsInstance);
@@ -534,6 +535,11 @@ internal static partial class VideoPlayerMethods
         Property(vm, "ResourceName", state => VM.Value.Str(state.ResourceName),
             (state, value) => state.LoadResource(value.AsString));
         Property(vm, "Source", state => VM.Value.Str(state.Source));
+        Property(vm, "ControlStyle", state => VM.Value.Int((long)state.ControlStyle), (state, value) =>
+        {
+            state.ControlStyle = value.AsInt == (long)VideoPlayerControlStyle.Icons ? VideoPlayerControlStyle.Icons : VideoPlayerControlStyle.Text;
+            state.RefreshView();
+        });
         Property(vm, "PlayButtonCaption", state => VM.Value.Str(state.PlayButtonCaption),
             (state, value) => { state.PlayButtonCaption = value.AsString; state.RefreshView(); });
         Property(vm, "PauseButtonCaption", state => VM.Value.Str(state.PauseButtonCaption),
