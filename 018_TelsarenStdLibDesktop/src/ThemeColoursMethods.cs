@@ -16,7 +16,9 @@ internal static class ThemeColoursMethods
 
     /// <summary>The role's colour in the element's own light or dark variant.</summary>
     internal static Color GetThemeColour(this StyledElement element, ThemeColourRole role) =>
-        element.TryFindResource(ResourceKey(role), element.ActualThemeVariant, out var value) ? ToColour(value) : Colors.Transparent;
+        element.TryFindResource(ResourceKey(role), element.ActualThemeVariant, out var value) ||
+        Application.Current?.TryFindResource(ResourceKey(role), element.ActualThemeVariant, out value) == true
+            ? ToColour(value) : Colors.Transparent;
 
     private static string ResourceKey(ThemeColourRole role) => role switch
     {

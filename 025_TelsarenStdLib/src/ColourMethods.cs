@@ -113,9 +113,9 @@ internal static class ColourMethods
             {
                 // Accepts #RRGGBB (treated as opaque) or #RRGGBBAA, with alpha last in text but
                 // stored first when packed.
-                if (!TryParseHexColour(args[1].AsString, out var packed))
+                if (!TryParseHexColour(args[0].AsString, out var packed))
                     throw new RuntimeError(
-                        $"Invalid hex colour '{args[1].AsString}'; expected #RRGGBB or #RRGGBBAA",
+                        $"Invalid hex colour '{args[0].AsString}'; expected #RRGGBB or #RRGGBBAA",
                         SourceLocation.None, ErrorCategory.InvalidArgument);
                 return Value.Colour(packed);
             });
@@ -123,19 +123,19 @@ internal static class ColourMethods
         vm.RegisterNativeSharedMethod("Colour", "RGB", 3,
             (vm, args) =>
             {
-                byte r = (byte)Math.Clamp(args[1].AsInt, 0, 255);
-                byte g = (byte)Math.Clamp(args[2].AsInt, 0, 255);
-                byte b = (byte)Math.Clamp(args[3].AsInt, 0, 255);
+                byte r = (byte)Math.Clamp(args[0].AsInt, 0, 255);
+                byte g = (byte)Math.Clamp(args[1].AsInt, 0, 255);
+                byte b = (byte)Math.Clamp(args[2].AsInt, 0, 255);
                 return Value.Colour(PackArgb(255, r, g, b));
             });
 
         vm.RegisterNativeSharedMethod("Colour", "RGBA", 4,
             (vm, args) =>
             {
-                byte r = (byte)Math.Clamp(args[1].AsInt, 0, 255);
-                byte g = (byte)Math.Clamp(args[2].AsInt, 0, 255);
-                byte b = (byte)Math.Clamp(args[3].AsInt, 0, 255);
-                byte a = (byte)Math.Clamp(args[4].AsInt, 0, 255);
+                byte r = (byte)Math.Clamp(args[0].AsInt, 0, 255);
+                byte g = (byte)Math.Clamp(args[1].AsInt, 0, 255);
+                byte b = (byte)Math.Clamp(args[2].AsInt, 0, 255);
+                byte a = (byte)Math.Clamp(args[3].AsInt, 0, 255);
                 return Value.Colour(PackArgb(a, r, g, b));
             });
 
@@ -147,7 +147,7 @@ internal static class ColourMethods
             {
                 // Elements must be packed colour integers; one random entry is validated, not the
                 // whole list.
-                vm.RequireList(args[1], "Colour.Random", "palette", 0, out var palette);
+                vm.RequireList(args[0], "Colour.Random", "palette", 0, out var palette);
                 if (palette.Count == 0)
                     throw new RuntimeError("Random colour palette cannot be empty.",
                         SourceLocation.None, ErrorCategory.InvalidArgument);
@@ -160,9 +160,9 @@ internal static class ColourMethods
         vm.RegisterNativeSharedMethod("Colour", "HSV", 3,
             (vm, args) =>
             {
-                args[1].TryToDouble(out var hDeg);
-                args[2].TryToDouble(out var sPct);
-                args[3].TryToDouble(out var vPct);
+                args[0].TryToDouble(out var hDeg);
+                args[1].TryToDouble(out var sPct);
+                args[2].TryToDouble(out var vPct);
                 // Saturation and value arrive as percentages and are converted to the 0..1
                 // fractions the helper expects.
                 HsvToRgb(hDeg, sPct / 100.0, vPct / 100.0, out var r, out var g, out var b);
@@ -172,9 +172,9 @@ internal static class ColourMethods
         vm.RegisterNativeSharedMethod("Colour", "HSL", 3,
             (vm, args) =>
             {
-                args[1].TryToDouble(out var hDeg);
-                args[2].TryToDouble(out var sPct);
-                args[3].TryToDouble(out var lPct);
+                args[0].TryToDouble(out var hDeg);
+                args[1].TryToDouble(out var sPct);
+                args[2].TryToDouble(out var lPct);
                 HslToRgb(hDeg, sPct / 100.0, lPct / 100.0, out var r, out var g, out var b);
                 return Value.Colour(PackArgb(255, r, g, b));
             });
@@ -185,13 +185,13 @@ internal static class ColourMethods
                 // t is not clamped. Channels interpolate linearly: 0 to 255 at t=0.5 gives 127.5,
                 // which rounds to even as 128. Alpha of both inputs is ignored and the result is
                 // opaque.
-                args[3].TryToDouble(out var t);
-                byte r1 = (byte)((args[1].AsColour >> 16) & 255);
-                byte g1 = (byte)((args[1].AsColour >> 8) & 255);
-                byte b1 = (byte)(args[1].AsColour & 255);
-                byte r2 = (byte)((args[2].AsColour >> 16) & 255);
-                byte g2 = (byte)((args[2].AsColour >> 8) & 255);
-                byte b2 = (byte)(args[2].AsColour & 255);
+                args[2].TryToDouble(out var t);
+                byte r1 = (byte)((args[0].AsColour >> 16) & 255);
+                byte g1 = (byte)((args[0].AsColour >> 8) & 255);
+                byte b1 = (byte)(args[0].AsColour & 255);
+                byte r2 = (byte)((args[1].AsColour >> 16) & 255);
+                byte g2 = (byte)((args[1].AsColour >> 8) & 255);
+                byte b2 = (byte)(args[1].AsColour & 255);
                 byte r = (byte)Math.Round(r1 + (r2 - r1) * t);
                 byte g = (byte)Math.Round(g1 + (g2 - g1) * t);
                 byte b = (byte)Math.Round(b1 + (b2 - b1) * t);
