@@ -312,6 +312,7 @@ internal static class ControlMethods
                 if (HasEventHandlers(instance, name))
                     QueueEvent(vm, instance, name, Value.Dbl(point.Position.X), Value.Dbl(point.Position.Y));
             };
+            DragDataMethods.Wire(vm, instance, control);
             control.PointerWheelChanged += (_, e) =>
             {
                 var position = e.GetPosition(control);

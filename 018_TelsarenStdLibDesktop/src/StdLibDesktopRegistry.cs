@@ -42,6 +42,9 @@ public static class StdLibDesktopRegistry
         TrayIconMethods.Register(vm);
         VideoPlayerMethods.Register(vm);
         SpeechSynthesiserMethods.Register(vm);
+        ShapeControlMethods.Register(vm);
+        FileDialogMethods.Register(vm);
+        DragDataMethods.Register(vm);
         RadioButtonMethods.Register(vm);
         SegmentedButtonMethods.Register(vm);
         PictureMethods.Register(vm);

@@ -12,6 +12,7 @@ public static partial class StdLibMetadata
     /// </summary>
     static void RegisterShapeControlMembers(BuiltInTypeRegistry r)
     {
+        r.SetTypeBaseName("ShapeControl", "Control");
         // The constructor takes an empty parameter list, so a ShapeControl can only be created
         // without arguments and then configured through its properties.
         r.RegisterMethod("ShapeControl", "Constructor", new List<ParameterDescriptor>(),
