@@ -112,13 +112,7 @@ public partial class TelsarenSolution
             nested,
             map,
             CollectDesktopEventHandlerSources(project, files.Select(entry => entry.Source), controls),
-            StdLibMetadata.GetCatalog(project.Type switch
-            {
-                ProjectType.Web => StdLibProfile.Web,
-                ProjectType.Worker => StdLibProfile.Worker,
-                ProjectType.Mobile => StdLibProfile.Mobile,
-                _ => StdLibProfile.Application
-            }),
+            WorkerProjectCatalog.Create(this, project),
             webManifest,
             webDiagnostics);
         return project.Type == ProjectType.Mobile && target == CompilationTarget.Application
