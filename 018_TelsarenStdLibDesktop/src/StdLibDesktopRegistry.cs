@@ -32,6 +32,7 @@ public static class StdLibDesktopRegistry
         MenuItemMethods.Register(vm);
         MenuMethods.Register(vm);
         MenuBarMethods.Register(vm);
+        ToolbarMethods.Register(vm);
         WindowMethods.Register(vm);
         ButtonMethods.Register(vm);
         LabelMethods.Register(vm);

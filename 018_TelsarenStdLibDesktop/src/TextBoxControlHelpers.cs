@@ -4,7 +4,7 @@ using Avalonia.Layout;
 
 namespace Telsaren.StdLib.Desktop;
 
-internal static class TextBoxControlHelpers
+internal static partial class TextBoxControlHelpers
 {
     // Telsaren's vertical alignment constants: Top = 0, Middle = 1, Bottom = 2.
     internal static VerticalAlignment FromTelsarenVerticalTextAlignment(int alignment) => alignment switch

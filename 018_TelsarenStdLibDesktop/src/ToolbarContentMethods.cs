@@ -33,7 +33,7 @@ namespace Telsaren.StdLib.Desktop
             // item keeps an immutable snapshot for Avalonia updates and exact
             // attachment-specific native events.
             SegmentedButtonNatives.Register(vm,
-                onInit: (instance, modelState) =>
+                initialise: (instance, modelState) =>
                 {
                     ToolbarItemMethods.Initialise(
                         vm,
@@ -44,8 +44,8 @@ namespace Telsaren.StdLib.Desktop
                     // created there.
                     BindSegmentEvents(vm, ToolbarItemMethods.GetState(instance)!);
                 },
-                onChanged: SegmentsChanged,
-                busyCheck: (Value value) => PictureMethods.GetState(value.AsObject) is not null,
+                changed: SegmentsChanged,
+                isPicture: (Value value) => PictureMethods.GetState(value.AsObject) is not null,
                 className: "ToolbarSegmentedButton");
 
             foreach (var (name, kind) in new[]
@@ -74,7 +74,7 @@ namespace Telsaren.StdLib.Desktop
                     args[0],
                     ControlMethods.RequireStringPropertyValue(args[1], name, "Text")));
                 vm.RegisterNativeProperty(name, "Width",
-                    static (_, args) =>
+                    (_, args) =>
                     {
                         var state = ToolbarItemMethods.GetState(args[0].AsObject)!;
                         return Value.Int(state.Kind is ToolbarItemKind.Label or ToolbarItemKind.SearchField ? state.Width : 0);
@@ -87,25 +87,25 @@ namespace Telsaren.StdLib.Desktop
                         // through the typed validator that reports the property name.
                         state.Width = state.Kind == ToolbarItemKind.Label
                             ? Math.Max(0, (int)args[1].AsInt)
-                            : Math.Max(0, ControlMethods.RequireIntPropertyValue(args[1], name, "Width"));
+                            : (int)Math.Max(0, ControlMethods.RequireIntPropertyValue(args[1], name, "Width"));
                         return args[1];
                     });
             }
             foreach (var name in new[] { "ToolbarSegmentedButton", "ToolbarLabel", "ToolbarSearchField" })
             {
                 vm.RegisterNativeProperty(name, "Overflow",
-                    static (_, args) =>
+                    (_, args) =>
                     {
                         var state = ToolbarItemMethods.GetState(args[0].AsObject)!;
                         return Value.Int(state.Overflow);
                     });
                 vm.RegisterNativePropertySetter(name, "Overflow",
-                    static (_, args) =>
+                    (_, args) =>
                     {
                         var state = ToolbarItemMethods.GetState(args[0].AsObject)!;
                         // Unknown overflow values become Automatic, so any int other than 1 or 2
                         // is stored as 0.
-                        state.Overflow = ToolbarItemOverflowMethods.Normalise(
+                        state.Overflow = ToolbarItemOverflowMethods.Normalise((int)
                             ControlMethods.RequireIntPropertyValue(
                                 args[1],
                                 args[0].AsObject.Class.Name,
@@ -113,13 +113,13 @@ namespace Telsaren.StdLib.Desktop
                         return args[1];
                     });
                 vm.RegisterNativeProperty(name, "OverflowPriority",
-                    static (_, args) =>
+                    (_, args) =>
                     {
                         var state = ToolbarItemMethods.GetState(args[0].AsObject)!;
-                        return Value.Float(state.OverflowPriority);
+                        return Value.Dbl(state.OverflowPriority);
                     });
                 vm.RegisterNativePropertySetter(name, "OverflowPriority",
-                    static (_, args) =>
+                    (_, args) =>
                     {
                         var state = ToolbarItemMethods.GetState(args[0].AsObject)!;
                         var value = ControlMethods.RequireFloatPropertyValue(
@@ -214,10 +214,6 @@ namespace Telsaren.StdLib.Desktop
                     PlaceholderText = "Search",
                     VerticalContentAlignment = VerticalAlignment.Center
                 };
-                StandardMenuActions.TrackTextBox(box);
-                TextBoxControlHelpers.ApplyTextSelectionFocusBehaviour(
-                    box,
-                    TextBoxControlHelpers.GetNativeTextFieldSelectionFocusBehaviour());
                 box.InnerLeftContent = SearchFieldMethods.CreateMagnifierIcon(box);
                 box.PropertyChanged += OnPropertyChanged;
                 // handledEventsToo is true so Enter and Escape reach this handler even after the
@@ -331,9 +327,9 @@ namespace Telsaren.StdLib.Desktop
                 }
                 // Text is re-read from the view at delivery time, so handlers see the latest text
                 // rather than the value at the moment of the edit.
+                // The field shows its own text, so the toolbar is not rebuilt for it (a rebuild
+                // would take the field's focus while the user types).
                 _item.Text = Text;
-                if (name == "TextChanged")
-                    _item.NotifyChanged();
                 ControlMethods.FireEvent(_vm, _item.Instance, name);
             });
         }

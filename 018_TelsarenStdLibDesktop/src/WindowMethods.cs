@@ -40,7 +40,16 @@ internal static class WindowMethods
                 // Opening runs on the VM thread before the window first shows: the window's, then
                 // its controls', so their handlers can fill them.
                 state.Opened = true;
-                ControlMethods.FireEvent(v, state.Instance, "Window", "Opening");
+                state.OpeningRunning = true;
+                try
+                {
+                    ControlMethods.FireEvent(v, state.Instance, "Window", "Opening");
+                }
+                finally
+                {
+                    state.OpeningRunning = false;
+                }
+                FireToolbarOpening(v, state);
                 ControlMethods.FireOpening(v, state.Controls);
             }
             // The VM keeps running while a window is open; the count falls again when it closes.
@@ -165,14 +174,28 @@ internal static class WindowMethods
         vm.RegisterNativePropertySetter("Window", "Toolbar", (v, args) =>
         {
             var state = GetState(args[0]);
+            if (!args[1].IsNothing && !(args[1].IsObject && ToolbarMethods.GetState(args[1].AsObject) != null))
+                throw new RuntimeError("Window.Toolbar requires a Toolbar.", SourceLocation.None);
             v.RetainValueForNativeStorage(args[1]);
             v.ReleaseValueFromNativeStorage(state.Toolbar);
             state.Toolbar = args[1];
+            state.ToolbarOpened = false;
+            if (state.Opened && !state.OpeningRunning) FireToolbarOpening(v, state);
+            RefreshToolbar(state);
             return args[1];
         });
-        MenuMethods.Changed += _ =>
+        MenuMethods.Changed += changed =>
         {
-            foreach (var state in OpenWindows(vm)) RefreshMenuBar(state);
+            foreach (var state in OpenWindows(vm))
+            {
+                RefreshMenuBar(state);
+                if (state.Toolbar.IsObject && ToolbarMethods.Concerns(state.Toolbar.AsObject, changed)) RefreshToolbar(state);
+            }
+        };
+        ToolbarMethods.Changed += changed =>
+        {
+            foreach (var state in OpenWindows(vm))
+                if (state.Toolbar.IsObject && ToolbarMethods.Concerns(state.Toolbar.AsObject, changed)) RefreshToolbar(state);
         };
     }
 
@@ -193,6 +216,21 @@ internal static class WindowMethods
             state.MenuHost.IsVisible = state.MenuHost.Items.Count > 0;
             MenuMethods.BindShortcuts(state.Vm, state.AvaloniaWindow!, graph?.Roots ?? []);
         });
+    }
+
+    /// <summary>Raises the toolbar's Opening once for the window, before it first shows.</summary>
+    internal static void FireToolbarOpening(VM.VM vm, WindowState state)
+    {
+        if (state.ToolbarOpened || !state.Toolbar.IsObject) return;
+        state.ToolbarOpened = true;
+        ControlMethods.FireEvent(vm, state.Toolbar.AsObject, "Opening");
+    }
+
+    /// <summary>Shows the window's toolbar (or hides the bar when it has none), rebuilt from its items.</summary>
+    internal static void RefreshToolbar(WindowState state)
+    {
+        var toolbar = state.Toolbar.IsObject ? state.Toolbar.AsObject : null;
+        Dispatcher.UIThread.Post(() => ToolbarMethods.Fill(state.Vm, state.ToolbarHost, toolbar));
     }
 
     /// <summary>The MenuBar the running DesktopApplication sets as its own, if any.</summary>
@@ -231,9 +269,15 @@ internal static class WindowMethods
         var surface = new Canvas();
         var menu = new Menu { IsVisible = false };
         DockPanel.SetDock(menu, Dock.Top);
-        var window = new Window { Width = 640, Height = 480, Content = new DockPanel { Children = { menu, surface } } };
+        var toolbar = new CommandBar { IsVisible = false };
+        DockPanel.SetDock(toolbar, Dock.Top);
+        toolbar.Opening += (_, _) =>
+        {
+            if (GetState(instance)?.Toolbar is { IsObject: true } shown) ControlMethods.QueueEvent(vm, shown.AsObject, "OverflowOpening");
+        };
+        var window = new Window { Width = 640, Height = 480, Content = new DockPanel { Children = { menu, toolbar, surface } } };
         if (StdLibDesktopRegistry.AppIcon is { } icon) window.Icon = icon;
-        var state = new WindowState(vm, instance, window, surface) { MenuHost = menu };
+        var state = new WindowState(vm, instance, window, surface) { MenuHost = menu, ToolbarHost = toolbar };
         window.Opened += (_, _) =>
         {
             state.RecordLockBaseline();

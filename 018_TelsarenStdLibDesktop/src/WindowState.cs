@@ -38,6 +38,15 @@ internal sealed class WindowState
     /// <summary>The menu at the top of the window that shows its MenuBar.</summary>
     internal Menu MenuHost { get; init; } = null!;
 
+    /// <summary>The command bar under the menu that shows the window's Toolbar.</summary>
+    internal CommandBar ToolbarHost { get; init; } = null!;
+
+    /// <summary>Whether the toolbar's Opening has been raised for this window.</summary>
+    internal bool ToolbarOpened { get; set; }
+
+    /// <summary>Whether the window's Opening handlers are running (a toolbar set there opens after them).</summary>
+    internal bool OpeningRunning { get; set; }
+
     internal TelsarenInstance? MenuBar { get; set; }
 
     internal Value Toolbar { get; set; } = Value.NothingValue;

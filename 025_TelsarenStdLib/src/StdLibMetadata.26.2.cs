@@ -15,6 +15,7 @@ public static partial class StdLibMetadata
         r.RegisterMethod("ToolbarSplitButton", "Constructor", [Param("text", TypeSymbol.String)], TypeSymbol.ToolbarSplitButton, doc: "Creates a toolbar split button with the specified text.");
         // Assigning Nothing clears the menu, so a split button can exist without a menu.
         r.RegisterProperty("ToolbarSplitButton", "Menu", TypeSymbol.Menu, settable: true, doc: "The Menu opened by the split button's arrow. Set to Nothing to clear.");
+        r.RegisterProperty("ToolbarSplitButton", "Width", TypeSymbol.Double, settable: true, doc: "The button's minimum width in logical pixels; 0 sizes it to its content.");
         r.RegisterEvent("ToolbarSplitButton", "Pressed", [], null, doc: "Fired when the primary portion of the split button is pressed.");
     }
 
@@ -44,11 +45,11 @@ public static partial class StdLibMetadata
         var contentItems = new[] { TypeSymbol.ToolbarSegmentedButton, TypeSymbol.ToolbarLabel, TypeSymbol.ToolbarSearchField };
         foreach (var item in contentItems)
         {
-            // Overflow and OverflowPriority are registered without settable: true, unlike the
-            // settable properties elsewhere in this file.
-            r.RegisterProperty(item.Name, "Overflow", TypeSymbol.ToolbarItemOverflow,
+            // The Studio's generated toolbar code sets Overflow and OverflowPriority on content
+            // items as on action items, so they are settable like the rest of this file.
+            r.RegisterProperty(item.Name, "Overflow", TypeSymbol.ToolbarItemOverflow, settable: true,
                 doc: "Automatic, Always, or Never overflow. The entire item moves together.");
-            r.RegisterProperty(item.Name, "OverflowPriority", TypeSymbol.Integer,
+            r.RegisterProperty(item.Name, "OverflowPriority", TypeSymbol.Integer, settable: true,
                 doc: "Higher priorities remain inline longer.");
             // The segmented button gets its constructors and members from
             // SegmentedButtonApi.RegisterMetadata above, so only Overflow and OverflowPriority are
@@ -61,26 +62,26 @@ public static partial class StdLibMetadata
                 // The documented rule depends on the item. For a label, 0 sizes it to its content,
                 // capped at 240. For a search field, the range is 96 to 600 and the default is
                 // 200.
-                r.RegisterProperty(item.Name, "Width", TypeSymbol.Double,
+                r.RegisterProperty(item.Name, "Width", TypeSymbol.Double, settable: true,
                     doc: ReferenceEquals(item, TypeSymbol.ToolbarLabel)
                         ? "Width in logical pixels; 0 sizes to content, capped at 240 with ellipsis."
                         : "Width in logical pixels, from 96 to 600. Defaults to 200.");
             }
         }
 
-        r.RegisterProperty("ToolbarSearchField", "PlaceholderText", TypeSymbol.String,
+        r.RegisterProperty("ToolbarSearchField", "PlaceholderText", TypeSymbol.String, settable: true,
             doc: "Prompt displayed when the query is empty. Defaults to Search.");
-        r.RegisterProperty("ToolbarSearchField", "ReadOnly", TypeSymbol.Boolean,
+        r.RegisterProperty("ToolbarSearchField", "ReadOnly", TypeSymbol.Boolean, settable: true,
             doc: "Prevents user editing and clearing. Programmatic edits remain available.");
-        r.RegisterProperty("ToolbarSearchField", "HasClearButton", TypeSymbol.Boolean,
+        r.RegisterProperty("ToolbarSearchField", "HasClearButton", TypeSymbol.Boolean, settable: true,
             doc: "Whether to show the clear affordance for nonempty editable text. Defaults to True.");
         // All three properties are Integer. The conditional below picks the help text, so
         // MaximumCharactersAllowed gets the "0 means unlimited" text and the two selection
         // properties share the clamping text.
         foreach (var name in new[] { "MaximumCharactersAllowed", "SelectionStart", "SelectionLength" })
-            r.RegisterProperty("ToolbarSearchField", name, TypeSymbol.Integer,
+            r.RegisterProperty("ToolbarSearchField", name, TypeSymbol.Integer, settable: true,
                 doc: name == "MaximumCharactersAllowed" ? "Maximum query length; 0 means unlimited." : "Zero-based text selection, clamped to the current query.");
-        r.RegisterProperty("ToolbarSearchField", "SelectedText", TypeSymbol.String,
+        r.RegisterProperty("ToolbarSearchField", "SelectedText", TypeSymbol.String, settable: true,
             doc: "Gets or replaces selected text, respecting MaximumCharactersAllowed.");
         r.RegisterMethod("ToolbarSearchField", "Clear", [], TypeSymbol.Void,
             doc: "Clears the query, firing TextChanged for an effective change, without Cleared.");

@@ -244,5 +244,8 @@ public static partial class StdLibMetadata
             description: "Creates a toolbar menu button with the specified text.");
         r.RegisterProperty("ToolbarMenuButton", "Menu", TypeSymbol.Menu, true, false,
             "The Menu opened by the toolbar menu button. Set to Nothing to clear.");
+        // The Studio's generated toolbar code always writes a menu or split button's width.
+        r.RegisterProperty("ToolbarMenuButton", "Width", TypeSymbol.Double, true, false,
+            "The button's minimum width in logical pixels; 0 sizes it to its content.");
     }
 }
