@@ -431,6 +431,7 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
         // even if a member check throws.
         try
         {
+            RegisterJoinedHandlerMeTypes(stmt, runtimeClassType);
             foreach (var member in stmt.Members)
             {
                 CheckStatement(member);

@@ -303,6 +303,10 @@ public partial class TypeChecker
         {
             _environment.CurrentMeType = sourceType;
         }
+        else if (JoinedHandlerMeType(methodName) is { } joinedSourceType)
+        {
+            _environment.CurrentMeType = joinedSourceType;
+        }
     }
 
     // ---- Class checks once all members are known ----

@@ -734,7 +734,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         // Inside a class without a superclass, a member accessed through Me must be a declared
         // field or a computed property. When there is a superclass, the check is skipped because
         // members may be inherited.
-        if (expr.Object is MeExpression && _currentClass != null && !_currentClass.HasSuperclass)
+        if (expr.Object is MeExpression && _currentClass != null && !_currentClass.HasSuperclass && !MeIsEventSource(expr.Object))
         {
             var isProperty = _currentClass.DeclaredFields.Contains(expr.Name.Lexeme);
             var isComputedProperty = _currentClass.ComputedProperties.Contains(expr.Name.Lexeme);

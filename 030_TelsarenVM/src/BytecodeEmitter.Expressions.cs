@@ -141,7 +141,8 @@ public partial class BytecodeEmitter
         // inherited, so it is left to the runtime to resolve.
         if (expr.Object is MeExpression &&
             _currentClass != null &&
-            !_currentClass.HasSuperclass)
+            !_currentClass.HasSuperclass &&
+            !MeIsEventSource(expr.Object))
         {
             bool hasField = _currentClass.DeclaredFields.Contains(expr.Name.Lexeme);
             bool hasProperty = _currentClass.ComputedProperties.Contains(expr.Name.Lexeme) ||
@@ -163,6 +164,15 @@ public partial class BytecodeEmitter
         EmitUInt16(MakeConstant(expr.Name.Lexeme, expr.Location), expr.Location);
         return VoidReturn.Instance;
     }
+
+    /// <summary>
+    /// Whether the checker typed this Me as another class than the one being compiled: inside a
+    /// handler joined with AddHandler, Me is the event's source.
+    /// </summary>
+    private bool MeIsEventSource(Expression me) =>
+        _typeCheckResult?.ExpressionTypes.TryGetValue(me, out var meType) == true
+        && _currentClass != null
+        && !string.Equals(meType.Name, _currentClass.Name, StringComparison.OrdinalIgnoreCase);
 
     public VoidReturn VisitMe(MeExpression expr)
     {
