@@ -245,7 +245,7 @@ public static partial class StdLibMetadata
         r.RegisterProperty("ToolbarMenuButton", "Menu", TypeSymbol.Menu, true, false,
             "The Menu opened by the toolbar menu button. Set to Nothing to clear.");
         // The Studio's generated toolbar code always writes a menu or split button's width.
-        r.RegisterProperty("ToolbarMenuButton", "Width", TypeSymbol.Double, true, false,
-            "The button's minimum width in logical pixels; 0 sizes it to its content.");
+        r.RegisterProperty("ToolbarMenuButton", "Width", TypeSymbol.Double, settable: true,
+            doc: "The button's minimum width in logical pixels; 0 sizes it to its content.");
     }
 }

@@ -107,6 +107,83 @@ public sealed class Issue26Tests
         Assert.Contains(compiled.Errors, error => error.Message.Contains("Title") && error.Message.Contains("Button"));
         window1.Code = "Class Window1 Inherits Window\nSub Button1_Pressed()\nSelf.Title = Me.Text\nEnd Sub\nEnd Class";
         Assert.Empty(solution.CompileProject(project).Errors);
+
+        // The same for a handler the window's code joins itself.
+        window1.Code = "Class Window1 Inherits Window\nEvent Opening()\nVar extra As New Button()\nAddHandler extra.Pressed, AddressOf ExtraPressed\nEnd Event\nSub ExtraPressed()\nMe.Title = Me.Text\nEnd Sub\nEnd Class";
+        Assert.Contains(solution.CompileProject(project).Errors, error => error.Message.Contains("Title") && error.Message.Contains("Button"));
+        window1.Code = window1.Code.Replace("Me.Title = Me.Text", "Self.Title = Me.Text");
+        Assert.Empty(solution.CompileProject(project).Errors);
+    }
+
+    [AvaloniaFact]
+    public void ADesignedToolbarShowsUnderTheMenuAndRunsItsItemsHandlers()
+    {
+        var solution = SolutionFactory.CreateNew("Desk", ProjectType.Desktop);
+        var project = solution.Projects[0];
+        project.Sources.Add(new SourceFile
+        {
+            Name = "MainToolbar",
+            Kind = SourceKind.Toolbar,
+            Code = "",
+            Layout = """
+                <Toolbar name="MainToolbar">
+                  <ToolbarButton name="goItem" text="Go" tooltip="Says hello"><Handlers><Handler event="Pressed" ownerName="Window1" method="goItem_Pressed" /></Handlers></ToolbarButton>
+                  <ToolbarToggleButton name="boldItem" text="Bold" />
+                  <ToolbarSeparator />
+                  <ToolbarSearchField name="findItem" placeholderText="Find"><Handlers><Handler event="Pressed" ownerName="Window1" method="findItem_Pressed" /></Handlers></ToolbarSearchField>
+                  <ToolbarMenuButton name="moreItem" text="More">
+                    <Menu name="moreMenu" text="More"><MenuItem name="alphaItem" text="Alpha"><Handlers><Handler event="Pressed" ownerKind="Window" ownerName="Window1" method="alphaItem_Pressed" /></Handlers></MenuItem></Menu>
+                  </ToolbarMenuButton>
+                </Toolbar>
+                """,
+        });
+        var window1 = project.Sources.First(source => source.Name == "Window1");
+        window1.Layout = $"""
+            <Window width="600" height="400" title="Window1" menuBar="MainMenuBar" toolbar="MainToolbar">
+              <Label name="Label1" x="20" y="20" width="400" height="24" text="Label" {Saved}/>
+            </Window>
+            """;
+        window1.Code = """
+            Class Window1 Inherits Window
+            Sub goItem_Pressed()
+              Label1.Text = Me.Text + ": " + Me.Tooltip + " in " + Self.Title
+            End Sub
+            Sub findItem_Pressed()
+              Label1.Text = "Find " + Me.Text
+            End Sub
+            Sub alphaItem_Pressed()
+              Label1.Text = "Menu " + Me.Text
+            End Sub
+            End Class
+            """;
+
+        var (vm, thread) = Run(solution);
+
+        var window = PumpUntil(() => WindowMethods.OpenWindows(vm).FirstOrDefault() is { AvaloniaWindow.IsVisible: true } open ? open : null);
+        var bar = PumpUntil(() => window.ToolbarHost is { IsVisible: true } shown ? shown : null);
+        Assert.Equal(5, bar.PrimaryCommands.Count);
+        var go = Assert.IsType<CommandBarButton>(bar.PrimaryCommands[0]);
+        Assert.Equal("Go", go.Label);
+        Assert.IsType<CommandBarToggleButton>(bar.PrimaryCommands[1]);
+        var label = Assert.IsType<TextBlock>(Assert.IsType<Border>(window.Surface.Children[0]).Child);
+
+        go.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        PumpUntil(() => label.Text == "Go: Says hello in Window1" ? label : null);
+
+        var search = Assert.IsType<TextBox>(bar.PrimaryCommands.OfType<ToolbarContentCommandElement>().Single(element => element.ContentView is TextBox).ContentView);
+        Assert.Equal("Find", search.PlaceholderText);
+        search.Text = "kittens";
+        search.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter, Source = search });
+        PumpUntil(() => label.Text == "Find kittens" ? label : null);
+
+        var more = Assert.IsType<CommandBarButton>(bar.PrimaryCommands[4]);
+        var alpha = Assert.IsType<MenuFlyout>(more.Flyout).Items.OfType<MenuItem>().Single();
+        alpha.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        PumpUntil(() => label.Text == "Menu Alpha" ? label : null);
+
+        window.AvaloniaWindow.Close();
+        PumpUntil(() => thread.Join(0) ? window : null);
+        Assert.Null(vm.LastError);
     }
 
     /// <summary>Compiles the solution's project as the Studio's Run does and runs it on a VM with the desktop classes.</summary>

@@ -22,44 +22,11 @@ public partial class TelsarenSolution
         try
         {
             var toolbar = Telsaren.Studio.Services.ToolbarSerializer.Deserialize(file.Layout, file.Name);
-            // Names restart for every module. Reserving "tb" keeps an item or menu named "tb" from
-            // shadowing the toolbar variable; such an item becomes "tb1" instead.
-            ResetGeneratedVariableNames("tb");
-
             var sb = new StringBuilder();
             sb.AppendLine($"Module {file.Name}");
             sb.AppendLine();
             sb.AppendLine("  Shared Function Create() As Toolbar");
-            sb.AppendLine("    Var tb As New Toolbar");
-
-            if (!toolbar.Visible)
-            {
-                sb.AppendLine("    tb.Visible = False");
-            }
-            if (toolbar.Density != ToolbarDocumentDensity.Standard)
-            {
-                sb.AppendLine($"    tb.Density = ToolbarDensity.{toolbar.Density}");
-            }
-            if (toolbar.LabelPosition != ToolbarDocumentLabelPosition.Automatic)
-            {
-                sb.AppendLine($"    tb.LabelPosition = ToolbarLabelPosition.{toolbar.LabelPosition}");
-            }
-            if (toolbar.OverflowButtonVisibility != ToolbarDocumentOverflowButtonVisibility.Automatic)
-            {
-                sb.AppendLine($"    tb.OverflowButtonVisibility = ToolbarOverflowButtonVisibility.{toolbar.OverflowButtonVisibility}");
-            }
-
-            if (toolbar.Items.Count > 0)
-            {
-                sb.AppendLine();
-            }
-
-            foreach (var item in toolbar.Items)
-            {
-                EmitToolbarItem(sb, item, "tb", "    ");
-            }
-
-            sb.AppendLine();
+            EmitToolbarBody(sb, toolbar, null);
             sb.AppendLine("    Return tb");
             sb.AppendLine("  End Function");
 
@@ -85,7 +52,50 @@ public partial class TelsarenSolution
         }
     }
 
-    private static void EmitToolbarItem(StringBuilder sb, ToolbarNode item, string toolbarVar, string indent)
+    /// <summary>
+    /// The statements that build the toolbar into <c>tb</c>: its settings and each item, the item
+    /// given to <paramref name="joins"/> (with its variable and its menu's) before it is added, so
+    /// an owner's factory can join the owner's handlers to the typed variables.
+    /// </summary>
+    private static void EmitToolbarBody(StringBuilder sb, ToolbarDocument toolbar, Action<ToolbarNode, string, string?>? joins)
+    {
+        // Names restart for every function. Reserving "tb" (and "owner", an owner factory's
+        // parameter) keeps an item or menu of that name from shadowing them; such an item becomes
+        // "tb1" instead.
+        ResetGeneratedVariableNames("tb", "owner");
+        sb.AppendLine("    Var tb As New Toolbar");
+
+        if (!toolbar.Visible)
+        {
+            sb.AppendLine("    tb.Visible = False");
+        }
+        if (toolbar.Density != ToolbarDocumentDensity.Standard)
+        {
+            sb.AppendLine($"    tb.Density = ToolbarDensity.{toolbar.Density}");
+        }
+        if (toolbar.LabelPosition != ToolbarDocumentLabelPosition.Automatic)
+        {
+            sb.AppendLine($"    tb.LabelPosition = ToolbarLabelPosition.{toolbar.LabelPosition}");
+        }
+        if (toolbar.OverflowButtonVisibility != ToolbarDocumentOverflowButtonVisibility.Automatic)
+        {
+            sb.AppendLine($"    tb.OverflowButtonVisibility = ToolbarOverflowButtonVisibility.{toolbar.OverflowButtonVisibility}");
+        }
+
+        if (toolbar.Items.Count > 0)
+        {
+            sb.AppendLine();
+        }
+
+        foreach (var item in toolbar.Items)
+        {
+            EmitToolbarItem(sb, item, "tb", "    ", joins);
+        }
+
+        sb.AppendLine();
+    }
+
+    private static void EmitToolbarItem(StringBuilder sb, ToolbarNode item, string toolbarVar, string indent, Action<ToolbarNode, string, string?>? joins = null)
     {
         string typeName = item.Kind switch
         {
@@ -202,14 +212,16 @@ public partial class TelsarenSolution
             sb.AppendLine($"{indent}{varName}.MaximumCharactersAllowed = {item.MaximumCharactersAllowed}");
         }
 
+        string? menuVar = null;
         if (item.HasMenu && item.Menu != null)
         {
             // The menu variable is derived from the item variable, for example "saveMenu", or
             // "saveMenu1" if that name is taken.
-            var menuVar = AllocateGeneratedVariableName(varName + "Menu", "toolbarMenu");
+            menuVar = AllocateGeneratedVariableName(varName + "Menu", "toolbarMenu");
             EmitToolbarMenu(sb, item.Menu, menuVar, indent);
             sb.AppendLine($"{indent}{varName}.Menu = {menuVar}");
         }
+        joins?.Invoke(item, varName, menuVar);
 
         // The item is added only after all its properties and its menu are set.
         sb.AppendLine($"{indent}{toolbarVar}.AddItem({varName})");

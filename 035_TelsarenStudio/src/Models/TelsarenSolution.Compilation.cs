@@ -154,8 +154,42 @@ public partial class TelsarenSolution
                 foreach (var (node, binding) in GetMenuBarOwnerHandlers(document, project, window.Name))
                     handlers.Add(new(window.Name, binding.MethodName, node.Name, binding.EventName, node.IsMenu ? "Menu" : "MenuItem"));
         }
+        foreach (var toolbar in files.Where(file => file.Kind == SourceKind.Toolbar && !string.IsNullOrWhiteSpace(file.Layout)))
+        {
+            var document = ToolbarSerializer.Deserialize(toolbar.Layout, toolbar.Name);
+            foreach (var window in GetWindowsUsingToolbar(project, toolbar.Name))
+            {
+                if (FindOwnerSource(project, window.Name) is not { } owner) continue;
+                bool Bound(string ownerName, string method) =>
+                    ownerName.Equals(window.Name, StringComparison.OrdinalIgnoreCase) &&
+                    !string.IsNullOrWhiteSpace(method) && HasSubDeclaration(owner.Code, method);
+                foreach (var handler in document.Handlers.Where(h => Bound(h.OwnerName, h.MethodName)))
+                    handlers.Add(new(window.Name, handler.MethodName, toolbar.Name, handler.EventName, "Toolbar"));
+                foreach (var (item, handler) in document.GetItemHandlers())
+                    if (!string.IsNullOrWhiteSpace(item.Name) && Bound(handler.OwnerName, handler.MethodName))
+                        handlers.Add(new(window.Name, handler.MethodName, item.Name, handler.EventName, ToolbarItemTypeName(item.Kind)));
+                foreach (var (item, node, handler, _) in document.GetMenuHandlers())
+                    if (!string.IsNullOrWhiteSpace(item.Name) && !string.IsNullOrWhiteSpace(node.Name) &&
+                        handler.OwnerKind == MenuHandlerOwnerKind.Window && Bound(handler.OwnerName, handler.MethodName))
+                        handlers.Add(new(window.Name, handler.MethodName, node.Name, handler.EventName, node.IsMenu ? "Menu" : "MenuItem"));
+            }
+        }
         return handlers;
     }
+
+    private static string ToolbarItemTypeName(ToolbarNodeKind kind) => kind switch
+    {
+        ToolbarNodeKind.SegmentedButton => "ToolbarSegmentedButton",
+        ToolbarNodeKind.Label => "ToolbarLabel",
+        ToolbarNodeKind.SearchField => "ToolbarSearchField",
+        ToolbarNodeKind.MenuButton => "ToolbarMenuButton",
+        ToolbarNodeKind.SplitButton => "ToolbarSplitButton",
+        ToolbarNodeKind.ToggleButton => "ToolbarToggleButton",
+        ToolbarNodeKind.Separator => "ToolbarSeparator",
+        ToolbarNodeKind.FixedSpace => "ToolbarFixedSpace",
+        ToolbarNodeKind.FlexibleSpace => "ToolbarFlexibleSpace",
+        _ => "ToolbarButton",
+    };
 
     /// <summary>The sources of a project as they are compiled, without the map.</summary>
     public List<(string FileName, string Source)> GetCompilationSources(TelsarenProject project) =>

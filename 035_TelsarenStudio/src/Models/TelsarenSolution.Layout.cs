@@ -300,8 +300,10 @@ public partial class TelsarenSolution
     }
 
     /// <summary>
-    /// CreateFor{Window}(owner): builds the toolbar and adds the window's handlers to the toolbar,
-    /// its items and the items of their menus, each looked up by name.
+    /// CreateFor{Window}(owner): builds the toolbar as Create() does and joins the window's
+    /// handlers to the toolbar, to its named items and to the named items of their menus, each
+    /// through its own typed variable (FindItem would give a ToolbarItem, which declares none of
+    /// its kinds' events).
     /// </summary>
     private static void EmitToolbarOwnerFactory(StringBuilder sb, ToolbarDocument document, TelsarenProject project, string ownerName)
     {
@@ -314,36 +316,35 @@ public partial class TelsarenSolution
 
         sb.AppendLine();
         sb.AppendLine($"  Shared Function CreateFor{ownerName}(owner As {ownerName}) As Toolbar");
-        sb.AppendLine("    Var tb As Toolbar = Create()");
+        var itemHandlers = document.GetItemHandlers().ToList();
+        var menuHandlers = document.GetMenuHandlers().ToList();
+        EmitToolbarBody(sb, document, (item, varName, menuVar) =>
+        {
+            if (string.IsNullOrWhiteSpace(item.Name))
+                return;
+            foreach (var (_, handler) in itemHandlers.Where(h => ReferenceEquals(h.Item, item) && Bound(h.Handler.OwnerName, h.Handler.MethodName)))
+                sb.AppendLine($"    AddHandler {varName}.{handler.EventName}, AddressOf owner.{handler.MethodName}");
+            if (menuVar is null)
+                return;
+            foreach (var (_, node, handler, _) in menuHandlers.Where(h => ReferenceEquals(h.Item, item)))
+            {
+                if (string.IsNullOrWhiteSpace(node.Name) || handler.OwnerKind != MenuHandlerOwnerKind.Window ||
+                    !Bound(handler.OwnerName, handler.MethodName))
+                    continue;
+                if (ReferenceEquals(node, item.Menu))
+                {
+                    sb.AppendLine($"    AddHandler {menuVar}.{handler.EventName}, AddressOf owner.{handler.MethodName}");
+                    continue;
+                }
+                var target = AllocateGeneratedVariableName(null, "handlerTarget");
+                sb.AppendLine($"    Var {target} As MenuItem = {menuVar}.FindItem(\"{EscapeString(node.Name)}\")");
+                sb.AppendLine($"    If {target} <> Nothing Then");
+                sb.AppendLine($"      AddHandler {target}.{handler.EventName}, AddressOf owner.{handler.MethodName}");
+                sb.AppendLine("    End If");
+            }
+        });
         foreach (var handler in document.Handlers.Where(h => Bound(h.OwnerName, h.MethodName)))
             sb.AppendLine($"    AddHandler tb.{handler.EventName}, AddressOf owner.{handler.MethodName}");
-
-        var counter = 0;
-        foreach (var (item, handler) in document.GetItemHandlers())
-        {
-            if (string.IsNullOrWhiteSpace(item.Name) || !Bound(handler.OwnerName, handler.MethodName))
-                continue;
-            var tempName = $"handlerTarget{counter++}";
-            sb.AppendLine($"    Var {tempName} As ToolbarItem = tb.FindItem(\"{EscapeString(item.Name)}\")");
-            sb.AppendLine($"    If {tempName} <> Nothing Then");
-            sb.AppendLine($"      AddHandler {tempName}.{handler.EventName}, AddressOf owner.{handler.MethodName}");
-            sb.AppendLine("    End If");
-        }
-        foreach (var (item, node, handler, _) in document.GetMenuHandlers())
-        {
-            if (string.IsNullOrWhiteSpace(item.Name) || string.IsNullOrWhiteSpace(node.Name) ||
-                handler.OwnerKind != MenuHandlerOwnerKind.Window || !Bound(handler.OwnerName, handler.MethodName))
-                continue;
-            var itemName = $"handlerTarget{counter++}";
-            var tempName = $"handlerTarget{counter++}";
-            sb.AppendLine($"    Var {itemName} As ToolbarMenuButton = tb.FindItem(\"{EscapeString(item.Name)}\")");
-            sb.AppendLine($"    If {itemName} <> Nothing And {itemName}.Menu <> Nothing Then");
-            sb.AppendLine($"      Var {tempName} As MenuItem = {itemName}.Menu.FindItem(\"{EscapeString(node.Name)}\")");
-            sb.AppendLine($"      If {tempName} <> Nothing Then");
-            sb.AppendLine($"        AddHandler {tempName}.{handler.EventName}, AddressOf owner.{handler.MethodName}");
-            sb.AppendLine("      End If");
-            sb.AppendLine("    End If");
-        }
         sb.AppendLine("    Return tb");
         sb.AppendLine("  End Function");
     }
