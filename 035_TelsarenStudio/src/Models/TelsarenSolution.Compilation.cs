@@ -112,7 +112,7 @@ public partial class TelsarenSolution
             nested,
             map,
             CollectDesktopEventHandlerSources(project, files.Select(entry => entry.Source), controls),
-            WorkerProjectCatalog.Create(this, project),
+            WithPluginApis(project, WorkerProjectCatalog.Create(this, project)),
             webManifest,
             webDiagnostics);
         return project.Type == ProjectType.Mobile && target == CompilationTarget.Application
@@ -121,7 +121,7 @@ public partial class TelsarenSolution
     }
 
     /// <summary>
-    /// The handlers a window's layout and its menu bar join with AddHandler (Control_Event methods
+    /// The handlers a window's layout, its menu bar and its toolbar join with AddHandler (Control_Event methods
     /// the window declares): inside each, Me is the control or menu item whose event it handles,
     /// as the VM runs it.
     /// </summary>
@@ -190,6 +190,19 @@ public partial class TelsarenSolution
         ToolbarNodeKind.FlexibleSpace => "ToolbarFlexibleSpace",
         _ => "ToolbarButton",
     };
+
+    /// <summary>
+    /// The catalog with the APIs of the plug-ins the project references composed into it (as the
+    /// test compilation composes them); the catalog itself when it references none.
+    /// </summary>
+    private IBuiltInApiCatalog WithPluginApis(TelsarenProject project, IBuiltInApiCatalog host)
+    {
+        var apis = PluginState.GetProjectArchives(this, project).Select(archive => archive.Api).ToArray();
+        if (apis.Length == 0)
+            return host;
+        var binding = PluginApiCatalog.Compose(host, SolutionPluginState.HostFor(project.Type), apis);
+        return binding.Success ? binding.Catalog : throw new InvalidOperationException(string.Join("; ", binding.Diagnostics));
+    }
 
     /// <summary>The sources of a project as they are compiled, without the map.</summary>
     public List<(string FileName, string Source)> GetCompilationSources(TelsarenProject project) =>
