@@ -100,6 +100,27 @@ public sealed class Issue26Tests
         lock (output) return output.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
     }
 
+    [Fact]
+    public void TheDesktopEnumClassesHoldTheValuesTheCompilerGivesTheirMembers()
+    {
+        var vm = new VM.VM();
+        StdLibRegistry.Register(vm);
+        StdLibDesktopRegistry.Register(vm);
+
+        foreach (var definition in BuiltInEnumRegistry.All)
+        {
+            if (!vm.TryGetGlobal(definition.Type.Name, out var found) || !found.IsClass) continue;
+            var enumClass = found.AsClass;
+            foreach (var member in definition.Members)
+            {
+                var value = enumClass.NativeMethods?.TryGetValue("$get_" + member.Name, out var getter) == true ? getter.Function(vm, [])
+                    : enumClass.SharedFields.TryGetValue(member.Name, out var shared) ? shared
+                    : enumClass.DeclaredFields[member.Name];
+                Assert.True(value.IsInt && value.AsInt == member.Value, $"{definition.Type.Name}.{member.Name} is {value} at run time, {member.Value} compiled");
+            }
+        }
+    }
+
     private static TelsarenFunction Compile(string source)
     {
         var catalogVm = new VM.VM();
