@@ -16,9 +16,6 @@ namespace Telsaren.Studio.Tests;
 /// <summary>Desktop solutions as the Studio makes and compiles them, run on the desktop classes.</summary>
 public sealed class Issue26Tests
 {
-    // The designer's control attributes a Studio-saved layout writes for these controls.
-    private const string Saved = """opacity="1" mouseCursor="Default" lockLeft="true" lockTop="true" maximum="100" allowFocusRing="true" frameRate="60" use24HourClock="true" minuteIncrement="1" selectedColour="-1" showAlpha="true" hasHeaders="true" selectionMode="Single" hoverHighlight="true" hasClearButton="true" autoComplete="true" stretch="Uniform" stretchDirection="Both" imageAlignment="Centre" showPasswordLabel="Show password" hidePasswordLabel="Hide password" characterCase="Normal" symbolPosition="Leading" textAlign="Centre" allowColumnReorder="true" allowColumnResize="true" editOnDoubleClick="true" """;
-
     [AvaloniaFact]
     public void ANewDesktopSolutionRunsAndOpensItsWindowWithTheStarterMenuBar()
     {
@@ -43,11 +40,11 @@ public sealed class Issue26Tests
         var window1 = project.Sources.First(source => source.Name == "Window1");
         window1.Layout = $"""
             <Window width="600" height="400" title="Window1" menuBar="MainMenuBar">
-              <Label name="Label1" x="20" y="20" width="300" height="24" text="Label" {Saved}/>
-              <TextField name="TextField1" x="20" y="60" width="200" height="30" {Saved}/>
-              <Button name="Button1" x="240" y="60" width="100" height="30" text="Copy" {Saved}/>
-              <ListBox name="ListBox1" x="20" y="110" width="200" height="120" hasBorder="true" borderThickness="1" borderColour="-16777216" {Saved}/>
-              <CheckBox name="CheckBox1" x="20" y="250" width="200" height="24" text="Check me" {Saved}/>
+              <Label name="Label1" x="20" y="20" width="300" height="24" text="Label" />
+              <TextField name="TextField1" x="20" y="60" width="200" height="30" />
+              <Button name="Button1" x="240" y="60" width="100" height="30" text="Copy" />
+              <ListBox name="ListBox1" x="20" y="110" width="200" height="120" hasBorder="true" borderThickness="1" borderColour="-16777216" />
+              <CheckBox name="CheckBox1" x="20" y="250" width="200" height="24" text="Check me" />
             </Window>
             """;
         window1.Code = """
@@ -99,7 +96,7 @@ public sealed class Issue26Tests
         var solution = SolutionFactory.CreateNew("Desk", ProjectType.Desktop);
         var project = solution.Projects[0];
         var window1 = project.Sources.First(source => source.Name == "Window1");
-        window1.Layout = $"""<Window width="600" height="400" title="Window1"><Button name="Button1" x="20" y="20" width="100" height="30" text="Go" {Saved}/></Window>""";
+        window1.Layout = $"""<Window width="600" height="400" title="Window1"><Button name="Button1" x="20" y="20" width="100" height="30" text="Go" /></Window>""";
         window1.Code = "Class Window1 Inherits Window\nSub Button1_Pressed()\nMe.Title = Me.Text\nEnd Sub\nEnd Class";
 
         var compiled = solution.CompileProject(project);
@@ -140,7 +137,7 @@ public sealed class Issue26Tests
         var window1 = project.Sources.First(source => source.Name == "Window1");
         window1.Layout = $"""
             <Window width="600" height="400" title="Window1" menuBar="MainMenuBar" toolbar="MainToolbar">
-              <Label name="Label1" x="20" y="20" width="400" height="24" text="Label" {Saved}/>
+              <Label name="Label1" x="20" y="20" width="400" height="24" text="Label" />
             </Window>
             """;
         window1.Code = """

@@ -10,9 +10,9 @@ public partial class DesignerControlViewModel : ObservableObject
     /// equality comparer, so assigning the same value again notifies no bound view.
     /// </summary>
     [ObservableProperty]
-    public partial string SymbolPosition { get; set; }
+    public partial string SymbolPosition { get; set; } = "Leading";
     [ObservableProperty]
-    public partial double IconSize { get; set; }
+    public partial double IconSize { get; set; } = 16;
     [ObservableProperty]
     public partial string IconAsset { get; set; }
 }

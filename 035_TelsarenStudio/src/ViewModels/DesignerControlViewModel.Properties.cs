@@ -15,15 +15,15 @@ public partial class DesignerControlViewModel
     [ObservableProperty] private DesignerItemKind _itemKind;
     [ObservableProperty] private bool _showsPreview;
     [ObservableProperty] private string _segments = "";
-    [ObservableProperty] private bool _allowColumnReorder;
-    [ObservableProperty] private bool _allowColumnResize;
+    [ObservableProperty] private bool _allowColumnReorder = true;
+    [ObservableProperty] private bool _allowColumnResize = true;
     [ObservableProperty] private bool _allowDragReorder;
     [ObservableProperty] private bool _allowEmptySelection;
     [ObservableProperty] private bool _allowFocus;
-    [ObservableProperty] private bool _allowFocusRing;
+    [ObservableProperty] private bool _allowFocusRing = true;
     [ObservableProperty] private bool _allowRawHTML;
     [ObservableProperty] private bool _allowTabReordering;
-    [ObservableProperty] private bool _autoComplete;
+    [ObservableProperty] private bool _autoComplete = true;
     [ObservableProperty] private int _backColour;
     [ObservableProperty] private string _backdropImageAsset = "";
     [ObservableProperty] private string _backdropStretch = "";
@@ -73,11 +73,11 @@ public partial class DesignerControlViewModel
     [ObservableProperty] private string _displayDateEnd = "";
     [ObservableProperty] private string _displayDateStart = "";
     [ObservableProperty] private double _dragIncrement;
-    [ObservableProperty] private bool _editOnDoubleClick;
+    [ObservableProperty] private bool _editOnDoubleClick = true;
     [ObservableProperty] private bool _ellipsis;
     [ObservableProperty] private bool _equalSegmentWidths;
     [ObservableProperty] private int _fillColour;
-    [ObservableProperty] private double _frameRate;
+    [ObservableProperty] private double _frameRate = 60;
     [ObservableProperty] private int _frozenColumnCount;
     [ObservableProperty] private string _gaugeCaption = "";
     [ObservableProperty] private int? _gaugeFillColour;
@@ -97,12 +97,12 @@ public partial class DesignerControlViewModel
     [ObservableProperty] private int _gridRowSpan;
     [ObservableProperty] private bool _hasBackgroundColour;
     [ObservableProperty] private bool _hasBorder;
-    [ObservableProperty] private bool _hasClearButton;
+    [ObservableProperty] private bool _hasClearButton = true;
     [ObservableProperty] private bool _hasExplicitCaptionColour;
     [ObservableProperty] private bool _hasExplicitShapeBorderColour;
     [ObservableProperty] private bool _hasExplicitSpinnerColour;
     [ObservableProperty] private bool _hasExplicitTextColour;
-    [ObservableProperty] private bool _hasHeaders;
+    [ObservableProperty] private bool _hasHeaders = true;
     [ObservableProperty] private bool _hasHorizontalScrollbar;
     [ObservableProperty] private bool _hasPasswordRevealButton;
     [ObservableProperty] private bool _hasTextColour;
@@ -115,8 +115,8 @@ public partial class DesignerControlViewModel
     [ObservableProperty] private bool _hideUnneededScrollbars;
     [ObservableProperty] private bool _highlightCurrentCell;
     [ObservableProperty] private int _hour;
-    [ObservableProperty] private bool _hoverHighlight;
-    [ObservableProperty] private string _imageAlignment = "";
+    [ObservableProperty] private bool _hoverHighlight = true;
+    [ObservableProperty] private string _imageAlignment = "Centre";
     [ObservableProperty] private string _imageAsset = "";
     [ObservableProperty] private double _increment;
     [ObservableProperty] private bool _indeterminate;
@@ -129,7 +129,7 @@ public partial class DesignerControlViewModel
     [ObservableProperty] private bool _isDefault;
     [ObservableProperty] private bool _isSelected;
     [ObservableProperty] private string _markdownText = "";
-    [ObservableProperty] private double _maximum;
+    [ObservableProperty] private double _maximum = 100;
     [ObservableProperty] private int _maximumCharactersAllowed;
     [ObservableProperty] private int _maximumImageDownloadSize;
     [ObservableProperty] private string _meterLabelPosition = "";
@@ -140,7 +140,7 @@ public partial class DesignerControlViewModel
     [ObservableProperty] private double _minimumAfterArea;
     [ObservableProperty] private double _minimumBeforeArea;
     [ObservableProperty] private int _minute;
-    [ObservableProperty] private int _minuteIncrement;
+    [ObservableProperty] private int _minuteIncrement = 1;
     [ObservableProperty] private bool _multiline;
     [ObservableProperty] private string _name = "";
     [ObservableProperty] private string _orientation = "";
@@ -161,20 +161,20 @@ public partial class DesignerControlViewModel
     [ObservableProperty] private double _rowHeight;
     [ObservableProperty] private double _rowSpacing;
     [ObservableProperty] private int _second;
-    [ObservableProperty] private int _selectedColour;
+    [ObservableProperty] private int _selectedColour = unchecked((int)0xFFFFFFFF);
     [ObservableProperty] private string _selectedDate = "";
     [ObservableProperty] private int _selectedPanelIndex;
     [ObservableProperty] private int _selectedPanelTabIndex;
     [ObservableProperty] private int _selectedRowIndex;
     [ObservableProperty] private int _selectedTabIndex;
     [ObservableProperty] private bool _selectionEnabled;
-    [ObservableProperty] private string _selectionMode = "";
+    [ObservableProperty] private string _selectionMode = "Single";
     [ObservableProperty] private int _shapeBorderColour;
     [ObservableProperty] private double _shapeBorderThickness;
     [ObservableProperty] private double _shapeCornerRadius;
     [ObservableProperty] private int _shapeFillColour;
     [ObservableProperty] private string _shapeType = "";
-    [ObservableProperty] private bool _showAlpha;
+    [ObservableProperty] private bool _showAlpha = true;
     [ObservableProperty] private bool _showCloseButtons;
     [ObservableProperty] private bool _showGrid;
     [ObservableProperty] private bool _showLegend;
@@ -189,8 +189,8 @@ public partial class DesignerControlViewModel
     [ObservableProperty] private bool _spinnerActive;
     [ObservableProperty] private int _spinnerColour;
     [ObservableProperty] private bool _startsAutomatically;
-    [ObservableProperty] private string _stretch = "";
-    [ObservableProperty] private string _stretchDirection = "";
+    [ObservableProperty] private string _stretch = "Uniform";
+    [ObservableProperty] private string _stretchDirection = "Both";
     [ObservableProperty] private double _strokeThickness;
     [ObservableProperty] private double _tabFontSize = 13;
     [ObservableProperty] private string _tabOverflowMode = "";
@@ -204,7 +204,7 @@ public partial class DesignerControlViewModel
     [ObservableProperty] private double _timerInterval;
     [ObservableProperty] private bool _underline;
     [ObservableProperty] private string _url = "";
-    [ObservableProperty] private bool _use24HourClock;
+    [ObservableProperty] private bool _use24HourClock = true;
     [ObservableProperty] private bool _useGroupingSeparators;
     [ObservableProperty] private bool _useSeconds;
     [ObservableProperty] private double _value;
@@ -214,9 +214,9 @@ public partial class DesignerControlViewModel
     [ObservableProperty] private bool _videoLoop;
     [ObservableProperty] private bool _videoMuted;
     [ObservableProperty] private string _videoResourceName = "";
-    [ObservableProperty] private bool _videoShowControls;
-    [ObservableProperty] private string _videoStretch = "";
-    [ObservableProperty] private double _videoVolume;
+    [ObservableProperty] private bool _videoShowControls = true;
+    [ObservableProperty] private string _videoStretch = "Uniform";
+    [ObservableProperty] private double _videoVolume = 1;
     [ObservableProperty] private string _watermark = "";
     [ObservableProperty] private double _width;
     [ObservableProperty] private bool _wrapText;
@@ -269,7 +269,7 @@ public partial class DesignerControlViewModel
     private static readonly string[] TickPlacementNames = ["None", "TopLeft", "BottomRight", "Outside"];
     private static readonly string[] PdfZoomModeNames = ["FitWidth", "FitPage", "Percent"];
     private static readonly string[] VideoStretchNames = ["Uniform", "Fill", "UniformToFill", "None"];
-    private static readonly string[] VideoControlStyleNames = ["Overlay", "Below", "None"];
+    private static readonly string[] VideoControlStyleNames = ["Text", "Icons"];
 
     /// <summary>The built-in type's own spelling, or null when the name is no built-in type.</summary>
     public static string? CanonicaliseBuiltInControlType(string? name) =>
@@ -305,7 +305,7 @@ public partial class DesignerControlViewModel
     public static string NormaliseTickPlacement(string? value) => Normalise(value, TickPlacementNames, "None");
     public static string NormalisePdfZoomMode(string? value) => Normalise(value, PdfZoomModeNames, "FitWidth");
     public static string NormaliseVideoStretch(string? value) => Normalise(value, VideoStretchNames, "Uniform");
-    public static string NormaliseVideoControlStyle(string? value) => Normalise(value, VideoControlStyleNames, "Overlay");
+    public static string NormaliseVideoControlStyle(string? value) => Normalise(value, VideoControlStyleNames, "Text");
     public static double NormaliseVideoVolume(double value) => double.IsNaN(value) ? 1 : Math.Clamp(value, 0, 1);
     public static double NormaliseButtonIconSize(double value) => double.IsNaN(value) || value <= 0 ? 16 : value;
 
