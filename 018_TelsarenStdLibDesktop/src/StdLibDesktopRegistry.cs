@@ -27,9 +27,25 @@ public static class StdLibDesktopRegistry
 
     public static void Register(VM.VM vm)
     {
+        DesktopEnumMethods.Register(vm);
         ControlMethods.Register(vm);
+        MenuItemMethods.Register(vm);
+        MenuMethods.Register(vm);
+        MenuBarMethods.Register(vm);
+        ToolbarMethods.Register(vm);
         WindowMethods.Register(vm);
         ButtonMethods.Register(vm);
+        LabelMethods.Register(vm);
+        TextFieldMethods.Register(vm);
+        CheckBoxMethods.Register(vm);
+        ListBoxMethods.Register(vm);
+        SpinnerMethods.Register(vm);
+        TrayIconMethods.Register(vm);
+        VideoPlayerMethods.Register(vm);
+        SpeechSynthesiserMethods.Register(vm);
+        ShapeControlMethods.Register(vm);
+        FileDialogMethods.Register(vm);
+        DragDataMethods.Register(vm);
         RadioButtonMethods.Register(vm);
         SegmentedButtonMethods.Register(vm);
         PictureMethods.Register(vm);

@@ -97,12 +97,21 @@ public partial class TelsarenSolution
                 shared);
         }
 
+        // A desktop app opens its default window (BuildSettings.DefaultWindow) when it starts.
+        if (project.Type == ProjectType.Desktop && target == CompilationTarget.Application &&
+            project.Sources.FirstOrDefault(source => source.Kind == SourceKind.Window &&
+                source.Name.Equals(project.BuildSettings.DefaultWindow, StringComparison.OrdinalIgnoreCase)) is { } defaultWindow)
+        {
+            var variable = GenerateUniqueGeneratedMemberName(string.Join("\n", sources.Select(source => source.Source)), "__TelsarenDefaultWindow");
+            sources.Add(("<generated: default window>", $"Var {variable} As New {defaultWindow.Name}\n{variable}.Show()\n"));
+        }
+
         var compilation = new CompilationSources(
             sources,
             raw,
             nested,
             map,
-            [],
+            CollectDesktopEventHandlerSources(project, files.Select(entry => entry.Source), controls),
             WithPluginApis(project, WorkerProjectCatalog.Create(this, project)),
             webManifest,
             webDiagnostics);
@@ -110,6 +119,77 @@ public partial class TelsarenSolution
             ? compilation with { MobileManifest = BuildMobileManifest(project, mobileLayouts, compilation) }
             : compilation;
     }
+
+    /// <summary>
+    /// The handlers a window's layout, its menu bar and its toolbar join with AddHandler (Control_Event methods
+    /// the window declares): inside each, Me is the control or menu item whose event it handles,
+    /// as the VM runs it.
+    /// </summary>
+    private static List<EventHandlerSourceInfo> CollectDesktopEventHandlerSources(
+        TelsarenProject project, IEnumerable<SourceFile> files, ProjectControlIndex controls)
+    {
+        var handlers = new List<EventHandlerSourceInfo>();
+        foreach (var source in files.Where(file => file.Kind == SourceKind.Window && !string.IsNullOrWhiteSpace(file.Layout)))
+        {
+            LayoutSerializer.LayoutData layout;
+            try
+            {
+                layout = LayoutSerializer.Deserialize(source.Layout);
+                controls.Types.ResolveLayoutControls(layout);
+            }
+            catch
+            {
+                continue;
+            }
+            var declared = GetHandlerDeclarations(source.Code);
+            foreach (var control in layout.Controls)
+                foreach (var eventName in GetControlEvents(control, controls))
+                    if (declared.Contains($"{control.Name}_{eventName}"))
+                        handlers.Add(new(source.Name, $"{control.Name}_{eventName}", control.Name, eventName, control.ControlType));
+        }
+        foreach (var menuBar in files.Where(file => file.Kind == SourceKind.MenuBar && !string.IsNullOrWhiteSpace(file.Layout)))
+        {
+            var document = MenuBarSerializer.Deserialize(menuBar.Layout, menuBar.Name);
+            foreach (var window in GetWindowsUsingMenuBar(project, menuBar.Name))
+                foreach (var (node, binding) in GetMenuBarOwnerHandlers(document, project, window.Name))
+                    handlers.Add(new(window.Name, binding.MethodName, node.Name, binding.EventName, node.IsMenu ? "Menu" : "MenuItem"));
+        }
+        foreach (var toolbar in files.Where(file => file.Kind == SourceKind.Toolbar && !string.IsNullOrWhiteSpace(file.Layout)))
+        {
+            var document = ToolbarSerializer.Deserialize(toolbar.Layout, toolbar.Name);
+            foreach (var window in GetWindowsUsingToolbar(project, toolbar.Name))
+            {
+                if (FindOwnerSource(project, window.Name) is not { } owner) continue;
+                bool Bound(string ownerName, string method) =>
+                    ownerName.Equals(window.Name, StringComparison.OrdinalIgnoreCase) &&
+                    !string.IsNullOrWhiteSpace(method) && HasSubDeclaration(owner.Code, method);
+                foreach (var handler in document.Handlers.Where(h => Bound(h.OwnerName, h.MethodName)))
+                    handlers.Add(new(window.Name, handler.MethodName, toolbar.Name, handler.EventName, "Toolbar"));
+                foreach (var (item, handler) in document.GetItemHandlers())
+                    if (!string.IsNullOrWhiteSpace(item.Name) && Bound(handler.OwnerName, handler.MethodName))
+                        handlers.Add(new(window.Name, handler.MethodName, item.Name, handler.EventName, ToolbarItemTypeName(item.Kind)));
+                foreach (var (item, node, handler, _) in document.GetMenuHandlers())
+                    if (!string.IsNullOrWhiteSpace(item.Name) && !string.IsNullOrWhiteSpace(node.Name) &&
+                        handler.OwnerKind == MenuHandlerOwnerKind.Window && Bound(handler.OwnerName, handler.MethodName))
+                        handlers.Add(new(window.Name, handler.MethodName, node.Name, handler.EventName, node.IsMenu ? "Menu" : "MenuItem"));
+            }
+        }
+        return handlers;
+    }
+
+    private static string ToolbarItemTypeName(ToolbarNodeKind kind) => kind switch
+    {
+        ToolbarNodeKind.SegmentedButton => "ToolbarSegmentedButton",
+        ToolbarNodeKind.Label => "ToolbarLabel",
+        ToolbarNodeKind.SearchField => "ToolbarSearchField",
+        ToolbarNodeKind.MenuButton => "ToolbarMenuButton",
+        ToolbarNodeKind.SplitButton => "ToolbarSplitButton",
+        ToolbarNodeKind.ToggleButton => "ToolbarToggleButton",
+        ToolbarNodeKind.Separator => "ToolbarSeparator",
+        ToolbarNodeKind.FixedSpace => "ToolbarFixedSpace",
+        ToolbarNodeKind.FlexibleSpace => "ToolbarFlexibleSpace",
+        _ => "ToolbarButton",
+    };
 
     /// <summary>
     /// The catalog with the APIs of the plug-ins the project references composed into it (as the
