@@ -145,7 +145,6 @@ public partial class App : Application
     {
         var vm = new MainWindowViewModel();
         var window = new MainWindow { DataContext = vm };
-        vm.OpenWindowRequested += path => CreateWindowFromFile(path, window);
         vm.NewWindowRequested += ShowChooser;
         vm.RequestOpenSolutionErrorDialog = message => ShowOpenErrorAsync(message, window);
         if (Desktop is { } desktop && desktop.MainWindow is null or StartupWindow)

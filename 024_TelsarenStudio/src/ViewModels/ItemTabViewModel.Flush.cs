@@ -113,6 +113,9 @@ public partial class ItemTabViewModel
         if (method.Kind != MemberKind.Destructor) opener.Append('(').Append(parameters).Append(')');
         if (hasReturn) opener.Append(" As ").Append(MethodReturnType.Trim());
         method.OpenerText = opener.ToString();
+        // A Sub that gains a return type becomes a Function (and back), and its End line follows.
+        if (method.Kind is MemberKind.Sub or MemberKind.Function && method.CloserText.Length > 0)
+            method.CloserText = Indentation(method.CloserText) + (hasReturn ? "End Function" : "End Sub");
         method.IsAbstract = IsMethodAbstract;
         method.IsAsync = IsMethodAsync;
         FlushToSourceCode();

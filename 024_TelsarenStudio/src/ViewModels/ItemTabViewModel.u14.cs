@@ -255,9 +255,11 @@ public partial class ItemTabViewModel
         var number = 1;
         while (taken.Contains(stem + number))
             number++;
+        // Code in the editor carries no block indentation (the writer adds it on disk), so a first
+        // member starts at the margin.
         var indent = parsed.Members.FirstOrDefault() is { } first
             ? first.OpenerText[..(first.OpenerText.Length - first.OpenerText.TrimStart().Length)]
-            : "    ";
+            : "";
         parsed.Members.Add(new MethodMemberInfo
         {
             Kind = kind,
@@ -267,6 +269,9 @@ public partial class ItemTabViewModel
         });
         var after = _parser.Reassemble(parsed);
         ApplyUpdatedSourceCode(after, null);
+        // The new member opens in the editor, and its first name edit names it (no rename).
+        SelectMemberByName(stem + number, kind);
+        _isInitialMemberNameEdit = true;
         _undoManager.Push(new DesignerChangeUndoAction(
             () => ApplyUpdatedSourceCode(before, null),
             () => ApplyUpdatedSourceCode(after, null)));

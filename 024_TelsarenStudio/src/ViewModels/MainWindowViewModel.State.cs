@@ -518,6 +518,7 @@ public partial class MainWindowViewModel
             tab.SetProject(FindProjectContainingSource(sourceFile), _webDesignerStateStore);
             tab.MemberBodyCodeChanged += _ => NotifyEditorTextChanged(sourceFile);
             tab.UncommittedSourceTextChanged += NotifyEditorTextChanged;
+            ConfigureAutomaticRefactoring(tab);
             tab.SelectFirstMember();
             OpenTabs.Add(tab);
         }
