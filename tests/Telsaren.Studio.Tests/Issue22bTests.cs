@@ -240,6 +240,21 @@ public sealed class Issue22bTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task FindInSolutionListsAFunctionsDeclarationLineBesideItsCall()
+    {
+        var (window, vm) = await OpenAsync();
+
+        Click(window, "FindInFilesMenuItem");
+        window.FindControl<TextBox>("SearchPanelField")!.Text = "Hello(";
+        window.FindControl<TextBox>("SearchPanelField")!.Focus();
+        window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+
+        await WaitForAsync(() => vm.SearchResults.Count == 2, "the declaration and the call");
+        Assert.Contains(vm.SearchResults, hit => (hit.File, hit.ContextLine) == ("Greeting", "Function Hello(name As String) As String"));
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task ADotTypedAfterAModuleListsItsFunctions()
     {
         var (window, vm) = await OpenAsync();

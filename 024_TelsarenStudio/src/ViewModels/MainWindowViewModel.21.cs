@@ -244,9 +244,11 @@ public partial class MainWindowViewModel
                         break;
 
                     // A line listed in declarations is searched only inside its declaration span.
-                    // A null entry hides every match on that line.
+                    // A null entry hides every match on that line. A declared name is found, but
+                    // only the declaration's value tokens are replaced.
                     if (declarations.TryGetValue(lineNumber, out var declaration) &&
-                        (declaration is null || !declaration.Includes(lineOffset + index, SearchText.Length)))
+                        (declaration is null || lineOffset + index < declaration.StartOffset ||
+                         lineOffset + index + SearchText.Length > declaration.EndOffset))
                     {
                         // Moving one past the match rather than past its end allows overlapping
                         // hits: "aa" in "aaa" reports columns 1 and 2.
@@ -326,7 +328,7 @@ public partial class MainWindowViewModel
                         resultMember is not null && UsesCollapsibleMetadataPanel(resultMember),
                         sourceId,
                         documentVersion,
-                        lineOffset + index,
+                        declaration is null || declaration.Includes(lineOffset + index, SearchText.Length) ? lineOffset + index : -1,
                         SearchText,
                         SearchMatchCase,
                         SearchContent,
