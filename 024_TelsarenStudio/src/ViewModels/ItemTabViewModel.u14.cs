@@ -46,7 +46,7 @@ public partial class ItemTabViewModel
         var events = GetControlEvents(controlType);
         var indent = parsed.Members.FirstOrDefault() is { } first
             ? first.OpenerText[..(first.OpenerText.Length - first.OpenerText.TrimStart().Length)]
-            : "";
+            : "    ";
         var added = false;
         foreach (var eventName in eventNames)
         {
@@ -132,7 +132,7 @@ public partial class ItemTabViewModel
             return;
         var indent = parsed.Members.FirstOrDefault() is { } first
             ? first.OpenerText[..(first.OpenerText.Length - first.OpenerText.TrimStart().Length)]
-            : "";
+            : "    ";
         var added = false;
         foreach (var item in events)
         {
