@@ -298,6 +298,9 @@ public sealed class Issue22bTests : IDisposable
     public async Task AMemberAndASourceAreRenamedWithTheirCallersAndAnEmptyNameIsRefused()
     {
         var (window, vm) = await OpenAsync();
+        // A test class calls the function too; the rename checks it against the testing API.
+        vm.CurrentSolution!.Projects[0].Sources.Add(new SourceFile { Name = "Checks", Kind = SourceKind.Class, BuildScope = SourceBuildScope.Test,
+            Code = "Class Checks Inherits TestCase\nPublic Sub TestHello()\nAssert.Equal(\"Hello, Ann\", Greeting.Hello(\"Ann\"))\nEnd Sub\nEnd Class" });
         vm.OpenFile(Source(vm, "Greeting"));
         var tab = (ItemTabViewModel)vm.ActiveTab!;
         await FocusedEditorAsync(window);
@@ -310,6 +313,7 @@ public sealed class Issue22bTests : IDisposable
         await ConfirmRenameAsync(window);
         await WaitForAsync(() => Source(vm, "App").Code.Contains("Greeting.Welcome(\"Ann\")", StringComparison.Ordinal), "App's call to follow the rename");
         Assert.Contains("Function Welcome(", Source(vm, "Greeting").Code);
+        Assert.Contains("Greeting.Welcome(\"Ann\")", Source(vm, "Checks").Code);
 
         // The source, through the inspector's name field.
         var node = vm.NavigatorNodes.SelectMany(Flatten).First(candidate => ReferenceEquals(candidate.SourceFile, Source(vm, "Greeting")));

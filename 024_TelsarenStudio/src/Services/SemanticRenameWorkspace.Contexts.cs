@@ -27,7 +27,11 @@ internal static partial class SemanticRenameWorkspace
                     Target = project.Type.ToCompilationTargetKind(),
                     TargetOS = BuildTargetInfo.GetLocalTargetOS()
                 };
-                contexts.Add(new RenameAnalysisContext(solution.GetCompilationSourcesWithMap(project, target), options, project.Id));
+                // The Test profile compiles against the testing API, as the test compilation does.
+                var sources = solution.GetCompilationSourcesWithMap(project, target);
+                if (target == CompilationTarget.Test)
+                    sources = sources with { BuiltInApiCatalog = TestCompilationService.CreateCatalog(solution, project) };
+                contexts.Add(new RenameAnalysisContext(sources, options, project.Id));
             }
         }
         return contexts;
