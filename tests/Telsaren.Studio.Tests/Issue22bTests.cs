@@ -98,16 +98,37 @@ public sealed class Issue22bTests : IDisposable
         return editor.TextEditor;
     }
 
-    private static void Click(Window window, string menuItemOrButton)
+    private static void Click(Window window, string menuItemOrButton) =>
+        Click(window, window.GetVisualDescendants().OfType<Control>().FirstOrDefault(control => control.Name == menuItemOrButton)
+            ?? window.FindControl<Control>(menuItemOrButton)!);
+
+    private static void Click(Window window, Control control)
     {
-        var control = window.GetVisualDescendants().OfType<Control>().FirstOrDefault(control => control.Name == menuItemOrButton)
-            ?? window.FindControl<Control>(menuItemOrButton)!;
         control.RaiseEvent(new RoutedEventArgs(control is MenuItem ? MenuItem.ClickEvent : Button.ClickEvent));
         Dispatcher.UIThread.RunJobs();
     }
 
     private static Task<T> DialogAsync<T>(MainWindow window) where T : Window =>
         WaitForAsync(() => window.OwnedWindows.OfType<T>().FirstOrDefault(), "the " + typeof(T).Name);
+
+    [AvaloniaFact]
+    public async Task NewSolutionFromTheChooserShowsItsMainWindowBeforeTheChooserCloses()
+    {
+        var opened = new List<Window>();
+        using var tracking = Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (sender, _) => opened.Add((Window)sender!));
+        App.ShowChooser(ChooserCategory.CommandLine);
+        var chooser = opened.OfType<ChooseSolutionWindow>().Single();
+        // The application ends when its last window closes, so the main window must show first.
+        MainWindow? shownWhenChooserClosed = null;
+        chooser.Closed += (_, _) => shownWhenChooserClosed = opened.OfType<MainWindow>().FirstOrDefault(window => window.IsVisible);
+
+        ((ChooseSolutionViewModel)chooser.DataContext!).ApplicationName = "Fresh";
+        Click(chooser, chooser.GetVisualDescendants().OfType<Button>().Single(button => button.IsDefault));
+
+        Assert.NotNull(shownWhenChooserClosed);
+        await WaitForAsync(() => ((MainWindowViewModel)shownWhenChooserClosed.DataContext!).CurrentSolution?.Name == "Fresh", "the new solution");
+        shownWhenChooserClosed.Close();
+    }
 
     [AvaloniaFact]
     public async Task OpenRecentOpensTheSolutionInOneNewWindowWithItsFunctions()
