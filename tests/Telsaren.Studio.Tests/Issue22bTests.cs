@@ -352,6 +352,9 @@ public sealed class Issue22bTests : IDisposable
     private static async Task ConfirmRenameAsync(MainWindow window)
     {
         var dialog = await DialogAsync<SemanticRenameDialog>(window);
+        // The name field's first TextChanged (which cancels a preview) is raised once the dialog
+        // shows, as before a user can click.
+        Dispatcher.UIThread.RunJobs();
         Click(dialog, "PreviewButton");
         var apply = dialog.FindControl<Button>("ApplyButton")!;
         await WaitForAsync(() => apply.IsEnabled, "the rename preview");
