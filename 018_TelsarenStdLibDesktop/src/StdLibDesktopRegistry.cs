@@ -56,6 +56,10 @@ public static class StdLibDesktopRegistry
         ListBoxCopyDataMethods.Register(vm);
         AudioOutputMethods.Register(vm);
         DesktopNotificationRuntime.Register(vm);
+        // Canvas, the Graphics its Paint handler draws with, and TreeView.
+        GraphicsMethods.Register(vm);
+        CanvasControl.Register(vm);
+        TreeViewMethods.Register(vm);
         // Quit closes the app's windows and waits for them; an ending lifecycle closes any left open.
         vm.TryBeginDesktopApplicationShutdown = () => TryBeginHostShutdown(vm);
         vm.DesktopApplicationLifecycleEnding = () => CloseWindows(vm);

@@ -31,6 +31,7 @@ public static partial class StdLibMetadata
         RegisterDesktopVideoPlayerMembers(r);
         RegisterDesktopSpeechSynthesiserMembers(r);
         RegisterDesktopNotificationMembers(r);
+        RegisterDesktopCanvasAndTreeViewMembers(r);
     }
 
     /// <summary>What every desktop control shares: its place, size, text style and the pointer, focus and drag events.</summary>

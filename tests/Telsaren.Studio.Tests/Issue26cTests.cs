@@ -1,0 +1,106 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Telsaren.Compiler;
+using Telsaren.StdLib;
+using Telsaren.StdLib.Desktop;
+using Telsaren.Studio.Models;
+using Telsaren.VM;
+
+namespace Telsaren.Studio.Tests;
+
+/// <summary>Canvas and TreeView placed in a designed desktop window, compiled as the Studio's Run does and run on the desktop classes.</summary>
+public sealed class Issue26cTests
+{
+    [AvaloniaFact]
+    public void ADesignedCanvasRunsItsPaintHandlerAtItsSizeAndDrawsWhatItRecords()
+    {
+        var (vm, thread, window) = Run("""<Canvas name="Canvas1" x="20" y="50" width="200" height="100" />""", """
+            Sub Canvas1_Paint(g As Graphics)
+              g.DrawingColour = Colour.RGBA(255, 0, 0, 255)
+              g.FillRectangle(0, 0, g.Width, g.Height)
+              g.DrawingColour = Colour.RGBA(0, 0, 255, 255)
+              g.DrawText("Hi", 10, 10)
+              Label1.Text = $"{g.Width}x{g.Height}"
+            End Sub
+            """);
+
+        var label = Assert.IsType<TextBlock>(Assert.IsType<Border>(window.Surface.Children[0]).Child);
+        var canvas = Assert.IsType<CanvasControl>(window.Surface.Children[1]);
+        PumpUntil(() => label.Text == "200x100" && canvas.Frame.Count > 0 ? label : null);
+        var fill = Assert.Single(canvas.Frame, command => command.Type == DrawCommandType.FillRectangle);
+        Assert.Equal((0d, 0d, 200d, 100d), (fill.X, fill.Y, fill.W, fill.H));
+        Assert.Contains(canvas.Frame, command => command.Type == DrawCommandType.SetColor && command.ColorArgb == 0xFFFF0000);
+        Assert.Contains(canvas.Frame, command => command.Type == DrawCommandType.DrawText && (string?)command.Reference == "Hi");
+
+        window.AvaloniaWindow!.Close();
+        PumpUntil(() => thread.Join(0) ? window : null);
+        Assert.Null(vm.LastError);
+    }
+
+    [AvaloniaFact]
+    public void ADesignedTreeViewShowsTheNodesItsCodeAddsAndReportsTheSelection()
+    {
+        var (vm, thread, window) = Run("""<TreeView name="TreeView1" x="20" y="50" width="200" height="200" />""", """
+            Sub TreeView1_Opening()
+              Var fruit As TreeViewNode = TreeView1.AddNode("Fruit")
+              fruit.AddNode("Apple")
+              fruit.IsExpanded = True
+              TreeView1.AddNode(New TreeViewNode("Vegetables"))
+            End Sub
+            Sub TreeView1_SelectionChanged()
+              Label1.Text = $"{TreeView1.SelectedNode.Text} under {TreeView1.SelectedNode.Parent.Text}"
+            End Sub
+            """);
+
+        var label = Assert.IsType<TextBlock>(Assert.IsType<Border>(window.Surface.Children[0]).Child);
+        var tree = Assert.IsType<TreeView>(window.Surface.Children[1]);
+        var roots = PumpUntil(() => tree.ItemsSource?.Cast<TreeViewNodeState>().ToList() is { Count: 2 } shown ? shown : null);
+        Assert.Equal(["Fruit", "Vegetables"], roots.Select(node => node.Text));
+        var apple = Assert.Single(roots[0].Children);
+        Assert.True(roots[0].IsExpanded);
+
+        tree.SelectedItem = apple;
+        PumpUntil(() => label.Text == "Apple under Fruit" ? label : null);
+
+        window.AvaloniaWindow!.Close();
+        PumpUntil(() => thread.Join(0) ? window : null);
+        Assert.Null(vm.LastError);
+    }
+
+    /// <summary>A new Desktop solution whose Window1 holds a Label and the given control, run until the window shows.</summary>
+    private static (VM.VM Vm, Thread Thread, Telsaren.StdLib.Desktop.WindowState Window) Run(string control, string handlers)
+    {
+        var solution = SolutionFactory.CreateNew("Desk", ProjectType.Desktop);
+        var project = solution.Projects[0];
+        var window1 = project.Sources.First(source => source.Name == "Window1");
+        window1.Layout = $"""
+            <Window width="600" height="400" title="Window1">
+              <Label name="Label1" x="20" y="20" width="300" height="24" text="Label" />
+              {control}
+            </Window>
+            """;
+        window1.Code = "Class Window1 Inherits Window\n" + handlers + "\nEnd Class";
+        var compiled = solution.CompileProject(project, CompilationTarget.Run);
+        Assert.True(compiled.Errors.Count == 0, string.Join("\n", compiled.Errors.Select(error => $"{error.File}({error.Line}): {error.Message}")));
+        var vm = new VM.VM();
+        StdLibRegistry.Register(vm);
+        StdLibDesktopRegistry.Register(vm);
+        var thread = new Thread(() => vm.Execute(new TelsarenClosure(compiled.Function!))) { IsBackground = true };
+        thread.Start();
+        var window = PumpUntil(() => WindowMethods.OpenWindows(vm).FirstOrDefault() is { AvaloniaWindow.IsVisible: true } open ? open : null);
+        return (vm, thread, window);
+    }
+
+    private static T PumpUntil<T>(Func<T?> probe) where T : class
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (DateTime.UtcNow < deadline)
+        {
+            Dispatcher.UIThread.RunJobs();
+            if (probe() is { } found) return found;
+            Thread.Sleep(10);
+        }
+        throw new TimeoutException("The desktop app did not get there in time.");
+    }
+}
