@@ -15,7 +15,7 @@ public sealed class Issue26cTests
     [AvaloniaFact]
     public void ADesignedCanvasRunsItsPaintHandlerAtItsSizeAndDrawsWhatItRecords()
     {
-        var (vm, thread, window) = Run("""<Canvas name="Canvas1" x="20" y="50" width="200" height="100" />""", """
+        var (vm, thread, window) = Run("""<Canvas name="Canvas1" x="20" y="50" width="200" height="100" allowFocus="true" allowFocusRing="false" />""", """
             Sub Canvas1_Paint(g As Graphics)
               g.DrawingColour = Colour.RGBA(255, 0, 0, 255)
               g.FillRectangle(0, 0, g.Width, g.Height)
@@ -27,6 +27,7 @@ public sealed class Issue26cTests
 
         var label = Assert.IsType<TextBlock>(Assert.IsType<Border>(window.Surface.Children[0]).Child);
         var canvas = Assert.IsType<CanvasControl>(window.Surface.Children[1]);
+        Assert.True(canvas.Focusable);
         PumpUntil(() => label.Text == "200x100" && canvas.Frame.Count > 0 ? label : null);
         var fill = Assert.Single(canvas.Frame, command => command.Type == DrawCommandType.FillRectangle);
         Assert.Equal((0d, 0d, 200d, 100d), (fill.X, fill.Y, fill.W, fill.H));
@@ -41,7 +42,7 @@ public sealed class Issue26cTests
     [AvaloniaFact]
     public void ADesignedTreeViewShowsTheNodesItsCodeAddsAndReportsTheSelection()
     {
-        var (vm, thread, window) = Run("""<TreeView name="TreeView1" x="20" y="50" width="200" height="200" />""", """
+        var (vm, thread, window) = Run("""<TreeView name="TreeView1" x="20" y="50" width="200" height="200" rowHeight="28" selectionMode="Multiple" allowDragReorder="true" />""", """
             Sub TreeView1_Opening()
               Var fruit As TreeViewNode = TreeView1.AddNode("Fruit")
               fruit.AddNode("Apple")
@@ -55,6 +56,7 @@ public sealed class Issue26cTests
 
         var label = Assert.IsType<TextBlock>(Assert.IsType<Border>(window.Surface.Children[0]).Child);
         var tree = Assert.IsType<TreeView>(window.Surface.Children[1]);
+        Assert.Equal(SelectionMode.Multiple, tree.SelectionMode);
         var roots = PumpUntil(() => tree.ItemsSource?.Cast<TreeViewNodeState>().ToList() is { Count: 2 } shown ? shown : null);
         Assert.Equal(["Fruit", "Vegetables"], roots.Select(node => node.Text));
         var apple = Assert.Single(roots[0].Children);
