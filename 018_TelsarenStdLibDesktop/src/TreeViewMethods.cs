@@ -1,5 +1,9 @@
 using System.Runtime.CompilerServices;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Threading;
@@ -26,7 +30,7 @@ internal static class TreeViewMethods
         var tree = new TelsarenClass("TreeView");
         vm.TryGetGlobal("Control", out var control);
         tree.InheritFrom(control.AsClass);
-        foreach (var eventName in new[] { "SelectionChanged", "NodeExpanded", "NodeCollapsed" })
+        foreach (var eventName in new[] { "SelectionChanged", "NodeExpanded", "NodeCollapsed", "NodeDragReordered" })
             tree.DeclareEvent(eventName);
         vm.RegisterBuiltInClass(tree);
         RegisterNode(vm);
@@ -55,6 +59,7 @@ internal static class TreeViewMethods
                 view.AddHandler(TreeViewItem.ExpandedEvent, (_, e) => QueueNodeEvent(v, instance, "NodeExpanded", e.Source));
                 view.AddHandler(TreeViewItem.CollapsedEvent, (_, e) => QueueNodeEvent(v, instance, "NodeCollapsed", e.Source));
                 state.TreeView = view;
+                WireDragReorder(state);
                 return new ControlState { AvaloniaControl = view };
             });
             Trees.AddOrUpdate(instance, state);
@@ -179,17 +184,72 @@ internal static class TreeViewMethods
         return node;
     }
 
-    /// <summary>Moves a node under a parent, or among a tree's roots when the parent is null.</summary>
-    private static void Attach(TreeViewNodeState node, TreeViewNodeState? parent, TreeViewState? tree) =>
+    /// <summary>Moves a node under a parent, or among a tree's roots when the parent is null, last or at the index.</summary>
+    private static void Attach(TreeViewNodeState node, TreeViewNodeState? parent, TreeViewState? tree, int index = -1) =>
         Dispatcher.UIThread.Invoke(() =>
         {
             if (node.Parent is { } oldParent) oldParent.Children.Remove(node);
             else node.Tree?.RootNodes.Remove(node);
             node.Parent = parent;
-            if (parent != null) parent.Children.Add(node);
-            else tree?.RootNodes.Add(node);
+            var siblings = parent?.Children ?? tree?.RootNodes;
+            if (siblings != null) siblings.Insert(index < 0 || index > siblings.Count ? siblings.Count : index, node);
             SetTree(node, tree);
         });
+
+    /// <summary>
+    /// While AllowDragReorder is set, a node dragged onto another row moves before it, after it or
+    /// (over its middle) into it as its last child; NodeDragReordered reports where it went.
+    /// </summary>
+    private static void WireDragReorder(TreeViewState state)
+    {
+        var view = state.TreeView;
+        view.AddHandler(InputElement.PointerPressedEvent, (_, e) =>
+        {
+            state.DragSource = state.AllowDragReorder && e.GetCurrentPoint(view).Properties.IsLeftButtonPressed ? ItemAt(view, e.GetPosition(view))?.DataContext as TreeViewNodeState : null;
+            state.DragStartPoint = e.GetPosition(view);
+            state.IsDragging = false;
+        }, RoutingStrategies.Tunnel, handledEventsToo: true);
+        view.AddHandler(InputElement.PointerMovedEvent, (_, e) =>
+        {
+            var moved = e.GetPosition(view) - state.DragStartPoint;
+            if (state.DragSource != null && Math.Abs(moved.X) + Math.Abs(moved.Y) > 4) state.IsDragging = true;
+        }, RoutingStrategies.Tunnel, handledEventsToo: true);
+        view.AddHandler(InputElement.PointerReleasedEvent, (_, e) =>
+        {
+            var source = state.DragSource;
+            var dragging = state.IsDragging;
+            state.DragSource = null;
+            state.IsDragging = false;
+            if (source == null || !dragging || ItemAt(view, e.GetPosition(view)) is not { DataContext: TreeViewNodeState target } item) return;
+            for (var ancestor = target; ancestor != null; ancestor = ancestor.Parent)
+                if (ancestor == source) return;
+            var row = item.GetTemplateChildren().OfType<Control>().FirstOrDefault(part => part.Name == "PART_Header")?.Bounds.Height ?? item.Bounds.Height;
+            var y = e.GetPosition(item).Y;
+            // The moved node stays selected if it was.
+            var wasSelected = view.SelectedItem == source;
+            state.CurrentDropTarget = target;
+            state.CurrentDropPosition = y < row / 4 ? DropPosition.Before : y > row * 3 / 4 ? DropPosition.After : DropPosition.Onto;
+            if (state.CurrentDropPosition == DropPosition.Onto)
+            {
+                Attach(source, target, state);
+                target.IsExpanded = true;
+            }
+            else
+            {
+                var siblings = target.Parent?.Children ?? state.RootNodes;
+                var index = siblings.IndexOf(target) + (state.CurrentDropPosition == DropPosition.After ? 1 : 0);
+                if (source.Parent == target.Parent && siblings.IndexOf(source) < index) index--;
+                Attach(source, target.Parent, state, index);
+            }
+            if (wasSelected) view.SelectedItem = source;
+            var parent = source.Parent is { } newParent ? Value.Obj(newParent.Instance) : Value.NothingValue;
+            var newIndex = (source.Parent?.Children ?? state.RootNodes).IndexOf(source);
+            ControlMethods.QueueEvent(state.Vm, state.Instance, "NodeDragReordered", Value.Obj(source.Instance), parent, Value.Int(newIndex));
+        }, RoutingStrategies.Tunnel, handledEventsToo: true);
+    }
+
+    private static TreeViewItem? ItemAt(AvaloniaTreeView view, Point point) =>
+        (view.InputHitTest(point) as Visual)?.FindAncestorOfType<TreeViewItem>(includeSelf: true);
 
     private static void SetTree(TreeViewNodeState node, TreeViewState? tree)
     {

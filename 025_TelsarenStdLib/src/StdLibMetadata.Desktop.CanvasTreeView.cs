@@ -69,6 +69,9 @@ public static partial class StdLibMetadata
         r.RegisterEvent("TreeView", "NodeExpanded", [Param("node", TypeSymbol.TreeViewNode)], description: "Raised after a node's children show.");
         r.RegisterEvent("TreeView", "NodeCollapsed", [Param("node", TypeSymbol.TreeViewNode)], description: "Raised after a node's children hide.");
 
+        r.RegisterEvent("TreeView", "NodeDragReordered", [Param("node", TypeSymbol.TreeViewNode), Param("newParent", TypeSymbol.TreeViewNode), Param("newIndex", TypeSymbol.Integer)],
+            description: "Raised after the user drags a node to another place; newParent is Nothing when it became a root.");
+
         r.SetTypeBaseName("TreeViewNode", TypeSymbol.Object.Name);
         r.RegisterMethod("TreeViewNode", "Constructor", [Param("text", TypeSymbol.String)], TypeSymbol.TreeViewNode, false, "Creates a detached node with the text.");
         r.RegisterProperty("TreeViewNode", "Text", TypeSymbol.String, false, false, "The node's text.");

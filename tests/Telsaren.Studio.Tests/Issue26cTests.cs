@@ -1,4 +1,8 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.VisualTree;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Telsaren.Compiler;
@@ -42,6 +46,14 @@ public sealed class Issue26cTests
     [AvaloniaFact]
     public void ADesignedTreeViewShowsTheNodesItsCodeAddsAndReportsTheSelection()
     {
+        // The test application has no theme; the tree needs one to lay out its rows.
+        var theme = new Avalonia.Themes.Fluent.FluentTheme();
+        Application.Current!.Styles.Add(theme);
+        try { DragTree(); } finally { Application.Current.Styles.Remove(theme); }
+    }
+
+    private static void DragTree()
+    {
         var (vm, thread, window) = Run("""<TreeView name="TreeView1" x="20" y="50" width="200" height="200" rowHeight="28" selectionMode="Multiple" allowDragReorder="true" />""", """
             Sub TreeView1_Opening()
               Var fruit As TreeViewNode = TreeView1.AddNode("Fruit")
@@ -50,7 +62,10 @@ public sealed class Issue26cTests
               TreeView1.AddNode(New TreeViewNode("Vegetables"))
             End Sub
             Sub TreeView1_SelectionChanged()
-              Label1.Text = $"{TreeView1.SelectedNode.Text} under {TreeView1.SelectedNode.Parent.Text}"
+              If TreeView1.SelectedNode.Parent <> Nothing Then Label1.Text = $"{TreeView1.SelectedNode.Text} under {TreeView1.SelectedNode.Parent.Text}"
+            End Sub
+            Sub TreeView1_NodeDragReordered(node As TreeViewNode, newParent As TreeViewNode, newIndex As Integer)
+              Label1.Text = $"{node.Text} dragged to {newIndex} under {newParent.Text}"
             End Sub
             """);
 
@@ -64,6 +79,21 @@ public sealed class Issue26cTests
 
         tree.SelectedItem = apple;
         PumpUntil(() => label.Text == "Apple under Fruit" ? label : null);
+
+        // The designer set AllowDragReorder: Vegetables dragged onto the middle of Fruit's row goes in as its last child.
+        var rows = PumpUntil(() =>
+        {
+            window.AvaloniaWindow!.UpdateLayout();
+            var shown = tree.GetVisualDescendants().OfType<TreeViewItem>().ToDictionary(item => ((TreeViewNodeState)item.DataContext!).Text);
+            return shown.ContainsKey("Vegetables") ? shown : null;
+        });
+        var from = rows["Vegetables"].TranslatePoint(new Point(40, 8), window.AvaloniaWindow!)!.Value;
+        var to = rows["Fruit"].TranslatePoint(new Point(40, rows["Fruit"].MinHeight / 2), window.AvaloniaWindow!)!.Value;
+        window.AvaloniaWindow!.MouseDown(from, MouseButton.Left);
+        window.AvaloniaWindow.MouseMove(to);
+        window.AvaloniaWindow.MouseUp(to, MouseButton.Left);
+        PumpUntil(() => label.Text == "Vegetables dragged to 1 under Fruit" ? label : null);
+        Assert.Equal(["Apple", "Vegetables"], roots[0].Children.Select(node => node.Text));
 
         window.AvaloniaWindow!.Close();
         PumpUntil(() => thread.Join(0) ? window : null);
