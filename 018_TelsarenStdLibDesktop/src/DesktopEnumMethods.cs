@@ -34,6 +34,9 @@ internal static class DesktopEnumMethods
         Enum(vm, "TrayIconAvailability", "Checking", "Available", "Unavailable", "Unsupported");
         Enum(vm, "ToolbarLabelPosition", "Automatic", "Below", "Beside", "Hidden");
         Enum(vm, "ToolbarOverflowButtonVisibility", "Automatic", "Always", "Never");
+        Enum(vm, "TabOverflowMode", "Wrap", "Scroll");
+        Enum(vm, "ColourPickerView", "Spectrum", "Palette", "Components");
+        Enum(vm, "ColourPickerPalette", "Standard", "Material", "Flat");
     }
 
     /// <summary>The member name of an enum value (the first, where names share it), or "" when none has it.</summary>

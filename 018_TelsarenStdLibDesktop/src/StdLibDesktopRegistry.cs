@@ -48,6 +48,7 @@ public static class StdLibDesktopRegistry
         DragDataMethods.Register(vm);
         RadioButtonMethods.Register(vm);
         SegmentedButtonMethods.Register(vm);
+        ViewControlMethods.Register(vm);
         PictureMethods.Register(vm);
         ImageStretchMethods.Register(vm);
         ImageAlignmentMethods.Register(vm);

@@ -23,6 +23,7 @@ public static partial class StdLibMetadata
         RegisterButtonMembers(r, "Button", toggle: false);
         RegisterDesktopTextControlMembers(r);
         RegisterDesktopListBoxMembers(r);
+        RegisterDesktopViewControlMembers(r);
         r.SetTypeBaseName("Spinner", "Control");
         r.RegisterMethod("Spinner", "Constructor", [], TypeSymbol.Spinner, false, "Creates a busy indicator; Active starts it.");
         r.RegisterProperty("Spinner", "Active", TypeSymbol.Boolean, true, false, "Whether the busy indicator is shown and animated.");
@@ -224,8 +225,10 @@ public static partial class StdLibMetadata
 
     private static void RegisterListBoxSortDirectionMembers(BuiltInTypeRegistry r) { }
     private static void RegisterTickPlacementMembers(BuiltInTypeRegistry r) { }
-    private static void RegisterColourPickerPaletteMembers(BuiltInTypeRegistry r) { }
-    private static void RegisterColourPickerViewMembers(BuiltInTypeRegistry r) { }
+    private static void RegisterColourPickerPaletteMembers(BuiltInTypeRegistry r) =>
+        RegisterEnumValues(r, "ColourPickerPalette", TypeSymbol.ColourPickerPalette, "Standard", "Material", "Flat");
+    private static void RegisterColourPickerViewMembers(BuiltInTypeRegistry r) =>
+        RegisterEnumValues(r, "ColourPickerView", TypeSymbol.ColourPickerView, "Spectrum", "Palette", "Components");
     private static void RegisterMenuMembers(BuiltInTypeRegistry r)
     {
         r.SetTypeBaseName("Menu", "MenuItem");

@@ -829,7 +829,7 @@ public partial class TelsarenSolution
         new ControlPropertyDescriptor(
             "TabOverflowMode",
             c => IsTabPanelControl(c) && c.TabOverflowMode != "Scroll",
-            c => "TabOverflowMode." + c.TabOverflowMode),
+            c => "TabOverflowMode." + (c.TabOverflowMode == "Scroll" ? "Scroll" : "Wrap")),
         new ControlPropertyDescriptor(
             "ShowCloseButtons",
             c => IsTabPanelControl(c) && c.ShowCloseButtons,

@@ -176,6 +176,16 @@ public partial class TelsarenSolution
 
         EmitInspectorBehaviourInit(sb, control, projectControls.InspectorBehaviours);
 
+        // The segments and tab captions the designer draws are made by the window's code.
+        if (!isProjectControl && IsType(control, "SegmentedButton"))
+            SegmentedButtonLayout.Emit(sb, control.Name, control.Segments, control.SelectionMode, control.AllowEmptySelection, control.EqualSegmentWidths);
+        if (!isProjectControl && IsType(control, "TabPanel") && !string.IsNullOrEmpty(control.InitialTabs))
+        {
+            var captions = control.InitialTabs.Split('\n');
+            for (var i = 0; i < captions.Length; i++)
+                sb.AppendLine($"{control.Name}.SetTabCaption({i}, \"{EscapeString(captions[i].TrimEnd('\r'))}\")");
+        }
+
         if (!control.IsNonVisual)
         {
             if (parent is null)
