@@ -227,6 +227,7 @@ internal static class ControlMethods
             if (GetState(instance) is not { } state || state.Opened) continue;
             state.Opened = true;
             FireEvent(vm, instance, "Opening");
+            if (ViewControlMethods.HostedChildren.TryGetValue(instance, out var hosted)) FireOpening(vm, hosted);
         }
     }
 

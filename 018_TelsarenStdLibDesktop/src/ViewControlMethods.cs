@@ -51,9 +51,14 @@ internal static class ViewControlMethods
         });
     }
 
-    /// <summary>Moves a child control onto a container's surface.</summary>
-    private static void Place(Value parent, Value child, Func<Panel> surface)
+    /// <summary>The controls placed in each container, which open with it.</summary>
+    internal static readonly System.Runtime.CompilerServices.ConditionalWeakTable<TelsarenInstance, List<TelsarenInstance>> HostedChildren = new();
+
+    /// <summary>Moves a child control onto a container's surface; it opens with the container, or now when that is open.</summary>
+    private static void Place(VM.VM vm, Value parent, Value child, Func<Panel> surface)
     {
+        var hosted = HostedChildren.GetOrCreateValue(parent.AsObject);
+        if (!hosted.Contains(child.AsObject)) hosted.Add(child.AsObject);
         var state = ControlMethods.RequireState(child);
         Dispatcher.UIThread.Invoke(() =>
         {
@@ -61,6 +66,7 @@ internal static class ViewControlMethods
             surface().Children.Add(state.AvaloniaControl);
         });
         state.ParentInstance = parent.AsObject;
+        if (ControlMethods.GetState(parent.AsObject) is { Opened: true }) ControlMethods.FireOpening(vm, [child.AsObject]);
     }
 
     private static void RegisterImageViewer(VM.VM vm)
@@ -124,11 +130,11 @@ internal static class ViewControlMethods
             if (tabs.SelectedIndex < 0) tabs.SelectedIndex = 0;
             return (Canvas)((TabItem)tabs.Items[(int)index]!).Content!;
         }
-        vm.RegisterNativeMethod(type, "AddControl", 2, (_, args) =>
+        vm.RegisterNativeMethod(type, "AddControl", 2, (v, args) =>
         {
             var tabs = ControlMethods.Native<TabControl>(args[0]);
             var index = Math.Max(0, args[2].AsInt);
-            Place(args[0], args[1], () => Tab(tabs, index));
+            Place(v, args[0], args[1], () => Tab(tabs, index));
             return Value.NothingValue;
         });
         vm.RegisterNativeMethod(type, "SetTabCaption", 2, (_, args) =>
@@ -190,11 +196,11 @@ internal static class ViewControlMethods
                 pages.Children.Add(new Canvas { Background = Brushes.Transparent, IsVisible = pages.Children.Count == 0 });
             return (Canvas)pages.Children[(int)index];
         }
-        vm.RegisterNativeMethod(type, "AddControl", 2, (_, args) =>
+        vm.RegisterNativeMethod(type, "AddControl", 2, (v, args) =>
         {
             var pages = ControlMethods.Native<Grid>(args[0]);
             var index = Math.Max(0, args[2].AsInt);
-            Place(args[0], args[1], () => Page(pages, index));
+            Place(v, args[0], args[1], () => Page(pages, index));
             return Value.NothingValue;
         });
         ControlMethods.RegisterProperty<Grid>(vm, type, "PanelCount", g => Value.Int(g.Children.Count));
@@ -238,10 +244,10 @@ internal static class ViewControlMethods
             var viewer = (ScrollViewer)ControlMethods.RequireState(receiver).AvaloniaControl;
             return Dispatcher.UIThread.Invoke(() => (Canvas)viewer.Content!);
         }
-        vm.RegisterNativeMethod(type, "AddControl", 1, (_, args) =>
+        vm.RegisterNativeMethod(type, "AddControl", 1, (v, args) =>
         {
             var contents = Contents(args[0]);
-            Place(args[0], args[1], () => contents);
+            Place(v, args[0], args[1], () => contents);
             // Until ContentWidth and ContentHeight are set the contents reach as far as the controls placed in them.
             var child = ControlMethods.RequireState(args[1]).AvaloniaControl;
             Dispatcher.UIThread.Invoke(() =>
@@ -287,11 +293,11 @@ internal static class ViewControlMethods
             Arrange(grid, vertical: true, thickness: 6);
             return new ControlState { AvaloniaControl = grid };
         });
-        vm.RegisterNativeMethod(type, "SetChild", 2, (_, args) =>
+        vm.RegisterNativeMethod(type, "SetChild", 2, (v, args) =>
         {
             var grid = ControlMethods.Native<Grid>(args[0]);
             var child = ControlMethods.RequireState(args[1]).AvaloniaControl;
-            Place(args[0], args[1], () =>
+            Place(v, args[0], args[1], () =>
             {
                 var pane = (Panel)(((Panel)grid.Children[0]).Children.Count == 0 ? grid.Children[0] : grid.Children[2]);
                 pane.Children.Clear();
@@ -389,10 +395,15 @@ internal static class ViewControlMethods
         ControlMethods.RegisterProperty<TimePicker>(vm, time, "Text", p => Value.Str(p.SelectedTime is { } t ? t.ToString(p.UseSeconds ? @"hh\:mm\:ss" : @"hh\:mm") : ""),
             (p, v) => { if (TimeSpan.TryParse(ControlMethods.RequireStringPropertyValue(v, time, "Text"), out var t)) p.SelectedTime = t; });
 
-        Construct(vm, "Calendar", () => new ControlState { AvaloniaControl = new Calendar { Width = 240, Height = 240 } },
+        // The month is scaled to the size the window gives the calendar.
+        Construct(vm, "Calendar", () =>
+        {
+            var month = new Calendar();
+            return new ControlState { AvaloniaControl = new Viewbox { Width = 240, Height = 240, Child = month }, InnerControl = month };
+        },
             (instance, state) =>
             {
-                var calendar = (Calendar)state.AvaloniaControl;
+                var calendar = (Calendar)state.InnerControl!;
                 calendar.SelectedDatesChanged += (_, _) =>
                 {
                     ControlMethods.QueueEvent(vm, instance, "SelectionChanged");

@@ -45,6 +45,9 @@ public sealed class Issue26dTests
             """;
         window1.Code = """
             Class Window1 Inherits Window
+            Sub PageCheck_Opening()
+              PageCheck.Text = "Opened"
+            End Sub
             Sub Button1_Pressed()
               TimePicker1.Hour = 9
               Label1.Text = TabPanel1.TabCaption(1) + " " + $"{SegmentedButton1.SegmentCount} {TimePicker1.Hour} {PagePanel1.PanelCount}"
@@ -68,10 +71,11 @@ public sealed class Issue26dTests
         Assert.Equal(["One", "Two"], tabs.Items.OfType<TabItem>().Select(tab => tab.Header));
         Assert.IsType<Border>(Assert.IsType<Canvas>(((TabItem)tabs.Items[1]!).Content).Children.Single());
         var button = Assert.IsType<Button>(Assert.IsType<Canvas>(Assert.IsType<ScrollViewer>(controls[3]).Content).Children.Single());
-        Assert.IsType<CheckBox>(Assert.IsType<Canvas>(Assert.IsType<Grid>(controls[4]).Children[1]).Children.Single());
+        var pageCheck = Assert.IsType<CheckBox>(Assert.IsType<Canvas>(Assert.IsType<Grid>(controls[4]).Children[1]).Children.Single());
+        PumpUntil(() => pageCheck.Content as string == "Opened" ? pageCheck : null);
         Assert.IsType<CalendarDatePicker>(controls[5]);
         Assert.IsType<TimePicker>(controls[6]);
-        Assert.IsType<Calendar>(controls[7]);
+        Assert.IsType<Calendar>(Assert.IsType<Viewbox>(controls[7]).Child);
         Assert.IsType<ColorPicker>(controls[8]);
         Assert.IsType<SegmentedButtonView>(controls[9]);
         var splitter = Assert.IsType<Grid>(controls[10]);
