@@ -49,6 +49,7 @@ public sealed class Issue26dTests
               PageCheck.Text = "Opened"
             End Sub
             Sub Button1_Pressed()
+              ImageViewer1.Image = New Picture(16, 16)
               TimePicker1.Hour = 9
               Label1.Text = TabPanel1.TabCaption(1) + " " + $"{SegmentedButton1.SegmentCount} {TimePicker1.Hour} {PagePanel1.PanelCount}"
             End Sub
@@ -66,7 +67,7 @@ public sealed class Issue26dTests
         var window = PumpUntil(() => vm.LastError is { } error ? throw new Xunit.Sdk.XunitException(error.ToString())
             : WindowMethods.OpenWindows(vm).FirstOrDefault() is { AvaloniaWindow.IsVisible: true } open ? open : null);
         var controls = window.Surface.Children;
-        Assert.IsType<Image>(Assert.IsType<Border>(controls[1]).Child);
+        var image = Assert.IsType<Image>(Assert.IsType<Border>(controls[1]).Child);
         var tabs = Assert.IsType<TabControl>(controls[2]);
         Assert.Equal(["One", "Two"], tabs.Items.OfType<TabItem>().Select(tab => tab.Header));
         Assert.IsType<Border>(Assert.IsType<Canvas>(((TabItem)tabs.Items[1]!).Content).Children.Single());
@@ -86,6 +87,7 @@ public sealed class Issue26dTests
         var label = Assert.IsType<TextBlock>(Assert.IsType<Border>(controls[0]).Child);
         button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         PumpUntil(() => label.Text == "Two 2 9 2" ? label : null);
+        Assert.Equal(16, image.Source!.Size.Width);
 
         window.AvaloniaWindow!.Close();
         PumpUntil(() => thread.Join(0) ? window : null);

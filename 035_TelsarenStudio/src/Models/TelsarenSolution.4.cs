@@ -471,6 +471,11 @@ public partial class TelsarenSolution
             c => IsButtonControl(c) && !string.IsNullOrEmpty(c.IconAsset),
             c => "Picture.FromAsset(\"" + EscapeString(c.IconAsset) + "\")"),
         new ControlPropertyDescriptor(
+            "Image",
+            "ImageAsset",
+            c => IsType(c, "ImageViewer") && !string.IsNullOrEmpty(c.ImageAsset),
+            c => "Picture.FromAsset(\"" + EscapeString(c.ImageAsset) + "\")"),
+        new ControlPropertyDescriptor(
             "IconSize",
             c => IsButtonControl(c) && (Math.Abs(c.IconSize - 16d) > 0.01 || c.HasExplicitDesignerProperty("IconSize")),
             c => FormatDouble(DesignerControlViewModel.NormaliseButtonIconSize(c.IconSize))),
