@@ -103,6 +103,24 @@ internal static class ViewControlMethods
             {
                 ImageStretchMethods.DirectionUpOnly => StretchDirection.UpOnly, ImageStretchMethods.DirectionDownOnly => StretchDirection.DownOnly, _ => StretchDirection.Both,
             });
+        // The picture sits where its ImageAlignment says when it does not fill the viewer.
+        ControlMethods.RegisterProperty<Image>(vm, type, "ImageAlignment",
+            i => Value.Int((i.HorizontalAlignment, i.VerticalAlignment) switch
+            {
+                (HorizontalAlignment.Left, VerticalAlignment.Top) => ImageAlignmentMethods.TopLeft, (HorizontalAlignment.Center, VerticalAlignment.Top) => ImageAlignmentMethods.Top,
+                (HorizontalAlignment.Right, VerticalAlignment.Top) => ImageAlignmentMethods.TopRight, (HorizontalAlignment.Left, VerticalAlignment.Center) => ImageAlignmentMethods.Left,
+                (HorizontalAlignment.Right, VerticalAlignment.Center) => ImageAlignmentMethods.Right, (HorizontalAlignment.Left, VerticalAlignment.Bottom) => ImageAlignmentMethods.BottomLeft,
+                (HorizontalAlignment.Center, VerticalAlignment.Bottom) => ImageAlignmentMethods.Bottom, (HorizontalAlignment.Right, VerticalAlignment.Bottom) => ImageAlignmentMethods.BottomRight,
+                _ => ImageAlignmentMethods.Centre,
+            }),
+            (i, v) =>
+            {
+                var alignment = (int)v.AsInt;
+                i.HorizontalAlignment = alignment is ImageAlignmentMethods.TopLeft or ImageAlignmentMethods.Left or ImageAlignmentMethods.BottomLeft ? HorizontalAlignment.Left
+                    : alignment is ImageAlignmentMethods.TopRight or ImageAlignmentMethods.Right or ImageAlignmentMethods.BottomRight ? HorizontalAlignment.Right : HorizontalAlignment.Center;
+                i.VerticalAlignment = alignment is ImageAlignmentMethods.TopLeft or ImageAlignmentMethods.Top or ImageAlignmentMethods.TopRight ? VerticalAlignment.Top
+                    : alignment is ImageAlignmentMethods.BottomLeft or ImageAlignmentMethods.Bottom or ImageAlignmentMethods.BottomRight ? VerticalAlignment.Bottom : VerticalAlignment.Center;
+            });
         vm.RegisterNativeProperty(type, "HasBorder", (_, args) =>
         {
             var border = (Border)ControlMethods.RequireState(args[0]).AvaloniaControl;
@@ -426,6 +444,20 @@ internal static class ViewControlMethods
             Dispatcher.UIThread.Invoke(() => { calendar.DisplayDate = DateTime.Today; calendar.SelectedDate = DateTime.Today; });
             return Value.NothingValue;
         });
+
+        foreach (var (name, step) in new[] { ("NextPeriod", 1), ("PreviousPeriod", -1) })
+            vm.RegisterNativeMethod("Calendar", name, 0, (_, args) =>
+            {
+                var calendar = ControlMethods.Native<Calendar>(args[0]);
+                var mode = vm.TryGetNativePropertyValue(args[0].AsObject, "ViewMode", out var viewMode) ? DesktopEnumMethods.NameOf("CalendarViewMode", viewMode) : "Month";
+                Dispatcher.UIThread.Invoke(() => calendar.DisplayDate = mode switch
+                {
+                    "Day" => calendar.DisplayDate.AddDays(step),
+                    "Week" => calendar.DisplayDate.AddDays(7 * step),
+                    _ => calendar.DisplayDate.AddMonths(step),
+                });
+                return Value.NothingValue;
+            });
 
         const string colour = "ColourPicker";
         Construct(vm, colour, () => new ControlState { AvaloniaControl = new ColorPicker { Width = 120, Height = 32, Color = Colors.White } },
