@@ -22,6 +22,7 @@ internal static class DesktopEnumMethods
         Enum(vm, "LineDash", "Solid", "Dashed", "Dotted", "DashDot");
         Enum(vm, "TextAlignment", [("Left", 0), ("Centre", 1), ("Right", 2), ("Top", 0), ("Middle", 1), ("Bottom", 2)]);
         Enum(vm, "Orientation", "Horizontal", "Vertical");
+        Enum(vm, "TickPlacement", "None", "TopLeft", "BottomRight", "Outside");
         Enum(vm, "SymbolPosition", "Leading", "Trailing", "Above", "Below");
         Enum(vm, "CalendarViewMode", "Day", "Week", "Month");
         Enum(vm, "ListBoxCellType", "Normal", "CheckBox", "Editable");

@@ -47,6 +47,7 @@ public static class StdLibDesktopRegistry
         FileDialogMethods.Register(vm);
         DragDataMethods.Register(vm);
         RadioButtonMethods.Register(vm);
+        CommonControlMethods.Register(vm);
         SegmentedButtonMethods.Register(vm);
         PictureMethods.Register(vm);
         ImageStretchMethods.Register(vm);

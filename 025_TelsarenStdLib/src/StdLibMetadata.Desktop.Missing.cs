@@ -23,6 +23,7 @@ public static partial class StdLibMetadata
         RegisterButtonMembers(r, "Button", toggle: false);
         RegisterDesktopTextControlMembers(r);
         RegisterDesktopListBoxMembers(r);
+        RegisterDesktopCommonControlMembers(r);
         r.SetTypeBaseName("Spinner", "Control");
         r.RegisterMethod("Spinner", "Constructor", [], TypeSymbol.Spinner, false, "Creates a busy indicator; Active starts it.");
         r.RegisterProperty("Spinner", "Active", TypeSymbol.Boolean, true, false, "Whether the busy indicator is shown and animated.");
@@ -223,7 +224,8 @@ public static partial class StdLibMetadata
         RegisterEnumValues(r, "MessageDialogIcon", TypeSymbol.MessageDialogIcon, "None", "Note", "Caution", "Stop", "Question");
 
     private static void RegisterListBoxSortDirectionMembers(BuiltInTypeRegistry r) { }
-    private static void RegisterTickPlacementMembers(BuiltInTypeRegistry r) { }
+    private static void RegisterTickPlacementMembers(BuiltInTypeRegistry r) =>
+        RegisterEnumValues(r, "TickPlacement", TypeSymbol.TickPlacement, "None", "TopLeft", "BottomRight", "Outside");
     private static void RegisterColourPickerPaletteMembers(BuiltInTypeRegistry r) { }
     private static void RegisterColourPickerViewMembers(BuiltInTypeRegistry r) { }
     private static void RegisterMenuMembers(BuiltInTypeRegistry r)

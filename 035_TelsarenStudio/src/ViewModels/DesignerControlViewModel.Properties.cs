@@ -82,11 +82,11 @@ public partial class DesignerControlViewModel
     [ObservableProperty] private string _gaugeCaption = "";
     [ObservableProperty] private int? _gaugeFillColour;
     [ObservableProperty] private bool _gaugeRoundedEnds;
-    [ObservableProperty] private bool _gaugeShowValue;
+    [ObservableProperty] private bool _gaugeShowValue = true;
     [ObservableProperty] private double _gaugeStartAngle;
     [ObservableProperty] private double _gaugeSweepAngle;
     [ObservableProperty] private int? _gaugeTextColour;
-    [ObservableProperty] private double _gaugeThickness;
+    [ObservableProperty] private double _gaugeThickness = 12;
     [ObservableProperty] private string _gaugeThresholds = "";
     [ObservableProperty] private int? _gaugeTrackColour;
     [ObservableProperty] private string _gaugeValueText = "";
@@ -106,7 +106,7 @@ public partial class DesignerControlViewModel
     [ObservableProperty] private bool _hasHorizontalScrollbar;
     [ObservableProperty] private bool _hasPasswordRevealButton;
     [ObservableProperty] private bool _hasTextColour;
-    [ObservableProperty] private bool _hasUpDownButtons;
+    [ObservableProperty] private bool _hasUpDownButtons = true;
     [ObservableProperty] private bool _hasVerticalScrollbar;
     [ObservableProperty] private bool _hasVerticalTextAlignmentOverride;
     [ObservableProperty] private double _headerHeight;
@@ -118,7 +118,7 @@ public partial class DesignerControlViewModel
     [ObservableProperty] private bool _hoverHighlight = true;
     [ObservableProperty] private string _imageAlignment = "Centre";
     [ObservableProperty] private string _imageAsset = "";
-    [ObservableProperty] private double _increment;
+    [ObservableProperty] private double _increment = 1;
     [ObservableProperty] private bool _indeterminate;
     [ObservableProperty] private string _initialColumns = "";
     [ObservableProperty] private int _initialPanelCount;
@@ -219,7 +219,7 @@ public partial class DesignerControlViewModel
     [ObservableProperty] private double _videoVolume = 1;
     [ObservableProperty] private string _watermark = "";
     [ObservableProperty] private double _width;
-    [ObservableProperty] private bool _wrapText;
+    [ObservableProperty] private bool _wrapText = true;
     [ObservableProperty] private double _x;
     [ObservableProperty] private double _y;
 
