@@ -118,7 +118,13 @@ internal static class CommonControlMethods
         Declare(vm, "TextArea", (v, instance) =>
         {
             var box = new TextBox { Width = 200, Height = 100, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, Text = "" };
-            box.TextChanged += (_, _) => ControlMethods.QueueEvent(v, instance, "TextChanged");
+            var last = "";
+            box.TextChanged += (_, _) =>
+            {
+                if ((box.Text ?? "") == last) return;
+                last = box.Text ?? "";
+                ControlMethods.QueueEvent(v, instance, "TextChanged");
+            };
             return Plain(box);
         }, "TextChanged");
         Text<TextBox>(vm, "TextArea", c => c.Text ?? "", (c, text) => c.Text = text);

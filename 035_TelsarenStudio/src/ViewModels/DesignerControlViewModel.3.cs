@@ -50,6 +50,23 @@ public partial class DesignerControlViewModel : ObservableObject
             });
         }
 
+        // A GroupBox and a ProgressBar start from the values the window code generator leaves unwritten.
+        if (newValue.Equals("GroupBox", StringComparison.OrdinalIgnoreCase))
+        {
+            RunWithoutDesignerPropertyTracking(() =>
+            {
+                if (Caption.Length == 0) Caption = "GroupBox";
+                ShowCaption = true;
+                ClipContents = true;
+                BorderColour = -6250336;
+                BorderThickness = 1;
+                CornerRadius = 4;
+            });
+        }
+
+        if (newValue.Equals("ProgressBar", StringComparison.OrdinalIgnoreCase))
+            RunWithoutDesignerPropertyTracking(() => FillColour = unchecked((int)0xFF0078D4));
+
         if (newValue.Equals("MarkdownViewer", StringComparison.OrdinalIgnoreCase))
         {
             RunWithoutDesignerPropertyTracking(() =>
