@@ -53,28 +53,45 @@ internal static class ButtonMethods
             ControlMethods.AttachWithEvents(v, instance, state);
             return Value.NothingValue;
         });
-        Property(vm, "Text", look => Value.Str(look.Text), (b, look, value) => look.Text = ControlMethods.RequireStringPropertyValue(value, "Button", "Text"));
-        Property(vm, "Icon", look => look.Icon is { } icon ? Value.Obj(icon) : Value.NothingValue, (b, look, value) =>
+        RegisterLookProperties(vm, "Button");
+        Property(vm, "Button", "CornerRadius", look => Value.Int(look.CornerRadius), (b, look, value) =>
+        {
+            look.CornerRadius = Math.Max(0, ControlMethods.RequireIntPropertyValue(value, "Button", "CornerRadius"));
+            look.HasCornerRadius = true;
+        });
+        Property(vm, "Button", "HasCornerRadius", look => Value.Bool(look.HasCornerRadius),
+            (b, look, value) => look.HasCornerRadius = ControlMethods.RequireBoolPropertyValue(value, "Button", "HasCornerRadius"));
+        ControlMethods.RegisterProperty<AvaloniaButton>(vm, "Button", "IsDefault", b => Value.Bool(b.IsDefault),
+            (b, value) => b.IsDefault = ControlMethods.RequireBoolPropertyValue(value, "Button", "IsDefault"));
+        ControlMethods.RegisterProperty<AvaloniaButton>(vm, "Button", "IsCancel", b => Value.Bool(b.IsCancel),
+            (b, value) => b.IsCancel = ControlMethods.RequireBoolPropertyValue(value, "Button", "IsCancel"));
+    }
+
+    /// <summary>The text, icon and colour properties a Button shares with a ToggleButton, kept in its look.</summary>
+    internal static void RegisterLookProperties(VM.VM vm, string typeName)
+    {
+        Property(vm, typeName, "Text", look => Value.Str(look.Text), (b, look, value) => look.Text = ControlMethods.RequireStringPropertyValue(value, "Button", "Text"));
+        Property(vm, typeName, "Icon", look => look.Icon is { } icon ? Value.Obj(icon) : Value.NothingValue, (b, look, value) =>
         {
             look.Icon = value.IsNothing ? null
                 : value.IsObject && PictureMethods.GetState(value.AsObject) != null ? value.AsObject
                 : throw new RuntimeError("Button.Icon requires a Picture.", Compiler.SourceLocation.None);
             if (look.Icon != null) look.Symbol = 0;
         });
-        Property(vm, "Symbol", look => Value.Int(look.Symbol), (b, look, value) =>
+        Property(vm, typeName, "Symbol", look => Value.Int(look.Symbol), (b, look, value) =>
         {
             look.Symbol = value.IsInt ? value.AsInt : throw new RuntimeError("Button.Symbol requires a SystemSymbol value.", Compiler.SourceLocation.None);
             if (look.Symbol != 0) look.Icon = null;
         });
-        Property(vm, "IconSize", look => Value.Dbl(look.IconSize), (b, look, value) =>
+        Property(vm, typeName, "IconSize", look => Value.Dbl(look.IconSize), (b, look, value) =>
         {
             var size = ControlMethods.RequireFloatPropertyValue(value, "Button", "IconSize");
             look.IconSize = double.IsFinite(size) && size > 0 ? size
                 : throw new RuntimeError("Button.IconSize must be finite and greater than zero.", Compiler.SourceLocation.None);
         });
-        Property(vm, "SymbolPosition", look => DesktopEnumMethods.ValueOf("SymbolPosition", look.SymbolPosition),
+        Property(vm, typeName, "SymbolPosition", look => DesktopEnumMethods.ValueOf("SymbolPosition", look.SymbolPosition),
             (b, look, value) => look.SymbolPosition = DesktopEnumMethods.RequireName("SymbolPosition", value, "Button", "SymbolPosition"));
-        Property(vm, "TextAlign", look => Value.Str(""), null, b => Value.Str(b.HorizontalContentAlignment switch
+        Property(vm, typeName, "TextAlign", look => Value.Str(""), null, b => Value.Str(b.HorizontalContentAlignment switch
         {
             HorizontalAlignment.Left => "Left",
             HorizontalAlignment.Right => "Right",
@@ -85,44 +102,36 @@ internal static class ButtonMethods
             "Right" => HorizontalAlignment.Right,
             _ => HorizontalAlignment.Center,
         });
-        Property(vm, "BackgroundColour", look => Value.Colour(look.Background.ToUInt32()), (b, look, value) =>
+        Property(vm, typeName, "BackgroundColour", look => Value.Colour(look.Background.ToUInt32()), (b, look, value) =>
         {
             look.Background = ControlMethods.RequireColourPropertyValue(value, "Button", "BackgroundColour");
             look.HasBackground = true;
         });
-        Property(vm, "HasBackgroundColour", look => Value.Bool(look.HasBackground),
+        Property(vm, typeName, "HasBackgroundColour", look => Value.Bool(look.HasBackground),
             (b, look, value) => look.HasBackground = ControlMethods.RequireBoolPropertyValue(value, "Button", "HasBackgroundColour"));
-        Property(vm, "TextColour", look => Value.Colour(look.TextColour.ToUInt32()), (b, look, value) =>
+        Property(vm, typeName, "TextColour", look => Value.Colour(look.TextColour.ToUInt32()), (b, look, value) =>
         {
             look.TextColour = ControlMethods.RequireColourPropertyValue(value, "Button", "TextColour");
             look.HasTextColour = true;
         });
-        Property(vm, "HasTextColour", look => Value.Bool(look.HasTextColour),
+        Property(vm, typeName, "HasTextColour", look => Value.Bool(look.HasTextColour),
             (b, look, value) => look.HasTextColour = ControlMethods.RequireBoolPropertyValue(value, "Button", "HasTextColour"));
-        Property(vm, "CornerRadius", look => Value.Int(look.CornerRadius), (b, look, value) =>
-        {
-            look.CornerRadius = Math.Max(0, ControlMethods.RequireIntPropertyValue(value, "Button", "CornerRadius"));
-            look.HasCornerRadius = true;
-        });
-        Property(vm, "HasCornerRadius", look => Value.Bool(look.HasCornerRadius),
-            (b, look, value) => look.HasCornerRadius = ControlMethods.RequireBoolPropertyValue(value, "Button", "HasCornerRadius"));
-        ControlMethods.RegisterProperty<AvaloniaButton>(vm, "Button", "IsDefault", b => Value.Bool(b.IsDefault),
-            (b, value) => b.IsDefault = ControlMethods.RequireBoolPropertyValue(value, "Button", "IsDefault"));
-        ControlMethods.RegisterProperty<AvaloniaButton>(vm, "Button", "IsCancel", b => Value.Bool(b.IsCancel),
-            (b, value) => b.IsCancel = ControlMethods.RequireBoolPropertyValue(value, "Button", "IsCancel"));
     }
+
+    /// <summary>A button's look, its text taken from the caption the button was made with.</summary>
+    private static Look LookOf(AvaloniaButton button) => Looks.GetValue(button, b => new Look { Text = b.Content as string ?? "" });
 
     /// <summary>
     /// A Button property kept in the button's look; a write rebuilds the content and colours. A
     /// property with its own native accessors passes them instead.
     /// </summary>
-    private static void Property(VM.VM vm, string name, Func<Look, Value> get, Action<AvaloniaButton, Look, Value>? set,
+    private static void Property(VM.VM vm, string typeName, string name, Func<Look, Value> get, Action<AvaloniaButton, Look, Value>? set,
         Func<AvaloniaButton, Value>? nativeGet = null, Action<AvaloniaButton, Value>? nativeSet = null) =>
-        ControlMethods.RegisterProperty<AvaloniaButton>(vm, "Button", name,
-            nativeGet ?? (b => get(Looks.GetOrCreateValue(b))),
+        ControlMethods.RegisterProperty<AvaloniaButton>(vm, typeName, name,
+            nativeGet ?? (b => get(LookOf(b))),
             nativeSet ?? ((b, value) =>
             {
-                var look = Looks.GetOrCreateValue(b);
+                var look = LookOf(b);
                 set!(b, look, value);
                 Apply(b, look);
             }));

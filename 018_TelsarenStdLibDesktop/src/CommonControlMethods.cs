@@ -209,7 +209,7 @@ internal static class CommonControlMethods
             toggle.IsCheckedChanged += (_, _) => ControlMethods.QueueEvent(v, instance, "PressedChanged");
             return Plain(toggle);
         }, "PressedChanged");
-        Text<AvaloniaToggleButton>(vm, "ToggleButton", c => c.Content?.ToString() ?? "", (c, text) => c.Content = text);
+        ButtonMethods.RegisterLookProperties(vm, "ToggleButton");
         Flag<AvaloniaToggleButton>(vm, "ToggleButton", "Pressed", c => c.IsChecked == true, (c, on) => c.IsChecked = on);
     }
 
