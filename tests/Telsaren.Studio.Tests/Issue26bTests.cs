@@ -7,6 +7,8 @@ using Telsaren.Compiler;
 using Telsaren.StdLib;
 using Telsaren.StdLib.Desktop;
 using Telsaren.Studio.Models;
+using Telsaren.Studio.Services;
+using Telsaren.Studio.ViewModels;
 using Telsaren.VM;
 
 namespace Telsaren.Studio.Tests;
@@ -20,25 +22,18 @@ public sealed class Issue26bTests
         var solution = SolutionFactory.CreateNew("Desk", ProjectType.Desktop);
         var project = solution.Projects[0];
         var window1 = project.Sources.First(source => source.Name == "Window1");
-        window1.Layout = """
-            <Window width="640" height="480" title="Window1">
-              <Label name="Label1" x="20" y="20" width="400" height="24" text="Label" />
-              <TextArea name="TextArea1" x="20" y="50" width="200" height="80" placeholderText="Notes" />
-              <ProgressBar name="ProgressBar1" x="240" y="50" width="200" height="20" value="40" />
-              <Slider name="Slider1" x="240" y="80" width="200" height="30" tickFrequency="10" snapToTicks="True" />
-              <ComboBox name="ComboBox1" x="20" y="140" width="200" height="30" placeholderText="Pick" />
-              <ToggleButton name="ToggleButton1" x="240" y="140" width="120" height="30" text="Bold" />
-              <RadioButton name="RadioButton1" x="20" y="180" width="150" height="24" text="One" groupName="g" />
-              <RadioButtonGroup name="RadioButtonGroup1" x="240" y="180" width="150" height="60" />
-              <NumericTextField name="NumericTextField1" x="20" y="250" width="150" height="30" increment="2" />
-              <GroupBox name="GroupBox1" x="240" y="250" width="200" height="100" caption="Box">
-                <CheckBox name="CheckBox1" x="10" y="10" width="100" height="24" text="Inside" />
-              </GroupBox>
-              <MeterBar name="MeterBar1" x="20" y="290" width="200" height="30" value="30" />
-              <Separator name="Separator1" x="20" y="370" width="400" height="4" />
-              <Link name="Link1" x="20" y="390" width="200" height="24" url="https://example.invalid" text="Site" />
-            </Window>
-            """;
+        // Placed from the designer's control library, as a user drops them, and saved into the window's layout.
+        var tab = new ItemTabViewModel(window1, new UndoManager());
+        tab.LoadDesignerLayout();
+        foreach (var (type, x, y) in new[]
+        {
+            ("Label", 20, 20), ("TextArea", 20, 50), ("ProgressBar", 240, 50), ("Slider", 240, 80), ("ComboBox", 20, 140), ("ToggleButton", 240, 140),
+            ("RadioButton", 20, 180), ("RadioButtonGroup", 240, 180), ("NumericTextField", 20, 250), ("GroupBox", 240, 250), ("MeterBar", 20, 290),
+            ("Separator", 20, 370), ("Link", 20, 390),
+        })
+            Assert.True(tab.AddDesignerLibraryControl(type, x, y), type);
+        Assert.True(tab.AddDesignerLibraryControl("CheckBox", 10, 10, new ItemTabViewModel.DesignerPasteTarget("GroupBox1", 0)));
+        tab.ApplyDesignerControlEdit(tab.DesignerControls.Single(control => control.Name == "Label1"), control => control.Width = 400);
         window1.Code = """
             Class Window1 Inherits Window
             Sub Slider1_ValueChanged()
@@ -88,7 +83,8 @@ public sealed class Issue26bTests
         Expect("Combo Green");
         controls.OfType<Slider>().Single().Value = 70;
         Expect("Slider 70");
-        Assert.Equal(70, controls.OfType<ProgressBar>().Single().Value);
+        var progress = controls.OfType<ProgressBar>().Single();
+        PumpUntil(() => progress.Value == 70 ? progress : null);
         controls.OfType<ToggleButton>().Single(toggle => toggle is not RadioButton).IsChecked = true;
         Expect("Toggle True");
         var sizes = controls.OfType<StackPanel>().Single().Children.OfType<RadioButton>().ToList();
@@ -100,7 +96,7 @@ public sealed class Issue26bTests
         Expect("Number 6");
         controls.OfType<TextBox>().Single().Text = "hello";
         Expect("Notes hello");
-        Assert.Contains(controls.OfType<Panel>().SelectMany(panel => panel.GetVisualDescendants()).OfType<CheckBox>(), box => box.Content as string == "Inside");
+        Assert.Contains(controls.OfType<Panel>().SelectMany(panel => panel.GetVisualDescendants()).OfType<CheckBox>(), box => box.Content as string == "CheckBox1");
 
         window.AvaloniaWindow!.Close();
         PumpUntil(() => thread.Join(0) ? window : null);
