@@ -295,24 +295,29 @@ internal static class CommonControlMethods
     {
         Declare(vm, "GroupBox", (_, _) =>
         {
-            var caption = new TextBlock { Text = "GroupBox", Margin = new Thickness(8, 0, 0, 0) };
-            var surface = new Canvas { ClipToBounds = true };
-            var frame = new Border
+            var caption = new Border
+            {
+                Margin = new Thickness(10, 0, 0, 0), Padding = new Thickness(4, 0), HorizontalAlignment = HorizontalAlignment.Left,
+                VerticalAlignment = VerticalAlignment.Top, Child = new TextBlock { Text = "GroupBox" },
+            };
+            var frame = new GroupBoxOutline(caption)
             {
                 BorderBrush = new SolidColorBrush(Color.FromUInt32(0xFFA0A0A0)), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(4),
-                Margin = new Thickness(0, 8, 0, 0), Padding = new Thickness(4, 12, 4, 4), Child = surface,
+                Margin = new Thickness(0, 8, 0, 0),
             };
-            var root = new Panel { Width = 200, Height = 100, Children = { frame, caption } };
-            caption.Background = Brushes.Transparent;
+            var surface = new Canvas { ClipToBounds = true, Margin = new Thickness(4, 20, 4, 4) };
+            var root = new Panel { Width = 200, Height = 100, Children = { frame, caption, surface } };
             return new ControlState { AvaloniaControl = root, InnerControl = root };
         });
-        static TextBlock Caption(Panel p) => (TextBlock)p.Children[1];
+        static Border CaptionBox(Panel p) => (Border)p.Children[1];
+        static TextBlock Caption(Panel p) => (TextBlock)CaptionBox(p).Child!;
         static Border Frame(Panel p) => (Border)p.Children[0];
+        static Canvas Surface(Panel p) => (Canvas)p.Children[2];
         StoredText(vm, "GroupBox");
         ControlMethods.RegisterProperty<Panel>(vm, "GroupBox", "Caption", p => Value.Str(Caption(p).Text ?? ""),
             (p, v) => Caption(p).Text = ControlMethods.RequireStringPropertyValue(v, "GroupBox", "Caption"));
-        Flag<Panel>(vm, "GroupBox", "ShowCaption", p => Caption(p).IsVisible, (p, on) => Caption(p).IsVisible = on);
-        Flag<Panel>(vm, "GroupBox", "ClipContents", p => Frame(p).Child!.ClipToBounds, (p, on) => Frame(p).Child!.ClipToBounds = on);
+        Flag<Panel>(vm, "GroupBox", "ShowCaption", p => CaptionBox(p).IsVisible, (p, on) => CaptionBox(p).IsVisible = on);
+        Flag<Panel>(vm, "GroupBox", "ClipContents", p => Surface(p).ClipToBounds, (p, on) => Surface(p).ClipToBounds = on);
         Colour<Panel>(vm, "GroupBox", "BorderColour", p => Frame(p).BorderBrush, (p, colour) => Frame(p).BorderBrush = new SolidColorBrush(colour));
         Whole<Panel>(vm, "GroupBox", "BorderThickness", p => (long)Frame(p).BorderThickness.Left, (p, n) => Frame(p).BorderThickness = new Thickness(Math.Max(0, n)));
         Whole<Panel>(vm, "GroupBox", "CornerRadius", p => (long)Frame(p).CornerRadius.TopLeft, (p, n) => Frame(p).CornerRadius = new CornerRadius(Math.Max(0, n)));
@@ -324,7 +329,7 @@ internal static class CommonControlMethods
             Dispatcher.UIThread.Invoke(() =>
             {
                 if (child.AvaloniaControl.Parent is Panel previous) previous.Children.Remove(child.AvaloniaControl);
-                ((Canvas)Frame((Panel)group.AvaloniaControl).Child!).Children.Add(child.AvaloniaControl);
+                Surface((Panel)group.AvaloniaControl).Children.Add(child.AvaloniaControl);
             });
             child.ParentInstance = args[0].AsObject;
             return Value.NothingValue;
