@@ -23,6 +23,7 @@ public static partial class StdLibMetadata
         RegisterButtonMembers(r, "Button", toggle: false);
         RegisterDesktopTextControlMembers(r);
         RegisterDesktopListBoxMembers(r);
+        RegisterDesktopCommonControlMembers(r);
         RegisterDesktopViewControlMembers(r);
         r.SetTypeBaseName("Spinner", "Control");
         r.RegisterMethod("Spinner", "Constructor", [], TypeSymbol.Spinner, false, "Creates a busy indicator; Active starts it.");
@@ -224,7 +225,8 @@ public static partial class StdLibMetadata
         RegisterEnumValues(r, "MessageDialogIcon", TypeSymbol.MessageDialogIcon, "None", "Note", "Caution", "Stop", "Question");
 
     private static void RegisterListBoxSortDirectionMembers(BuiltInTypeRegistry r) { }
-    private static void RegisterTickPlacementMembers(BuiltInTypeRegistry r) { }
+    private static void RegisterTickPlacementMembers(BuiltInTypeRegistry r) =>
+        RegisterEnumValues(r, "TickPlacement", TypeSymbol.TickPlacement, "None", "TopLeft", "BottomRight", "Outside");
     private static void RegisterColourPickerPaletteMembers(BuiltInTypeRegistry r) =>
         RegisterEnumValues(r, "ColourPickerPalette", TypeSymbol.ColourPickerPalette, "Standard", "Material", "Flat");
     private static void RegisterColourPickerViewMembers(BuiltInTypeRegistry r) =>
