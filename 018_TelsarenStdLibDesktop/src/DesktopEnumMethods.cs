@@ -22,6 +22,7 @@ internal static class DesktopEnumMethods
         Enum(vm, "LineDash", "Solid", "Dashed", "Dotted", "DashDot");
         Enum(vm, "TextAlignment", [("Left", 0), ("Centre", 1), ("Right", 2), ("Top", 0), ("Middle", 1), ("Bottom", 2)]);
         Enum(vm, "Orientation", "Horizontal", "Vertical");
+        Enum(vm, "TickPlacement", "None", "TopLeft", "BottomRight", "Outside");
         Enum(vm, "SymbolPosition", "Leading", "Trailing", "Above", "Below");
         Enum(vm, "CalendarViewMode", "Day", "Week", "Month");
         Enum(vm, "ListBoxCellType", "Normal", "CheckBox", "Editable");
@@ -34,6 +35,9 @@ internal static class DesktopEnumMethods
         Enum(vm, "TrayIconAvailability", "Checking", "Available", "Unavailable", "Unsupported");
         Enum(vm, "ToolbarLabelPosition", "Automatic", "Below", "Beside", "Hidden");
         Enum(vm, "ToolbarOverflowButtonVisibility", "Automatic", "Always", "Never");
+        Enum(vm, "TabOverflowMode", "Wrap", "Scroll");
+        Enum(vm, "ColourPickerView", "Spectrum", "Palette", "Components");
+        Enum(vm, "ColourPickerPalette", "Standard", "Material", "Flat");
     }
 
     /// <summary>The member name of an enum value (the first, where names share it), or "" when none has it.</summary>

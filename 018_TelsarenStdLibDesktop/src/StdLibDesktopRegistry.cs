@@ -47,7 +47,9 @@ public static class StdLibDesktopRegistry
         FileDialogMethods.Register(vm);
         DragDataMethods.Register(vm);
         RadioButtonMethods.Register(vm);
+        CommonControlMethods.Register(vm);
         SegmentedButtonMethods.Register(vm);
+        ViewControlMethods.Register(vm);
         PictureMethods.Register(vm);
         ImageStretchMethods.Register(vm);
         ImageAlignmentMethods.Register(vm);

@@ -23,6 +23,8 @@ public static partial class StdLibMetadata
         RegisterButtonMembers(r, "Button", toggle: false);
         RegisterDesktopTextControlMembers(r);
         RegisterDesktopListBoxMembers(r);
+        RegisterDesktopCommonControlMembers(r);
+        RegisterDesktopViewControlMembers(r);
         r.SetTypeBaseName("Spinner", "Control");
         r.RegisterMethod("Spinner", "Constructor", [], TypeSymbol.Spinner, false, "Creates a busy indicator; Active starts it.");
         r.RegisterProperty("Spinner", "Active", TypeSymbol.Boolean, true, false, "Whether the busy indicator is shown and animated.");
@@ -224,9 +226,12 @@ public static partial class StdLibMetadata
         RegisterEnumValues(r, "MessageDialogIcon", TypeSymbol.MessageDialogIcon, "None", "Note", "Caution", "Stop", "Question");
 
     private static void RegisterListBoxSortDirectionMembers(BuiltInTypeRegistry r) { }
-    private static void RegisterTickPlacementMembers(BuiltInTypeRegistry r) { }
-    private static void RegisterColourPickerPaletteMembers(BuiltInTypeRegistry r) { }
-    private static void RegisterColourPickerViewMembers(BuiltInTypeRegistry r) { }
+    private static void RegisterTickPlacementMembers(BuiltInTypeRegistry r) =>
+        RegisterEnumValues(r, "TickPlacement", TypeSymbol.TickPlacement, "None", "TopLeft", "BottomRight", "Outside");
+    private static void RegisterColourPickerPaletteMembers(BuiltInTypeRegistry r) =>
+        RegisterEnumValues(r, "ColourPickerPalette", TypeSymbol.ColourPickerPalette, "Standard", "Material", "Flat");
+    private static void RegisterColourPickerViewMembers(BuiltInTypeRegistry r) =>
+        RegisterEnumValues(r, "ColourPickerView", TypeSymbol.ColourPickerView, "Spectrum", "Palette", "Components");
     private static void RegisterMenuMembers(BuiltInTypeRegistry r)
     {
         r.SetTypeBaseName("Menu", "MenuItem");
