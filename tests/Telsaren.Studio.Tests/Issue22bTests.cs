@@ -340,7 +340,8 @@ public sealed class Issue22bTests : IDisposable
         var node = vm.NavigatorNodes.SelectMany(Flatten).First(candidate => ReferenceEquals(candidate.SourceFile, Source(vm, "Greeting")));
         vm.RenameNavigatorItem(node);
         vm.Inspector.ClassName = "";
-        Dispatcher.UIThread.RunJobs();
+        // The refusal ends that rename before the next name is typed (a rename in progress refuses another).
+        Assert.False(await vm.SemanticRenameTask);
         Assert.Equal("Greeting", node.SourceFile!.Name);
         vm.Inspector.ClassName = "Greeter2";
         await ConfirmRenameAsync(window);
