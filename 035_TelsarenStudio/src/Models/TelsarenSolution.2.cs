@@ -97,19 +97,7 @@ public partial class TelsarenSolution
 
     private static void EmitToolbarItem(StringBuilder sb, ToolbarNode item, string toolbarVar, string indent, Action<ToolbarNode, string, string?>? joins = null)
     {
-        string typeName = item.Kind switch
-        {
-            ToolbarNodeKind.SegmentedButton => "ToolbarSegmentedButton",
-            ToolbarNodeKind.Label => "ToolbarLabel",
-            ToolbarNodeKind.SearchField => "ToolbarSearchField",
-            ToolbarNodeKind.MenuButton => "ToolbarMenuButton",
-            ToolbarNodeKind.SplitButton => "ToolbarSplitButton",
-            ToolbarNodeKind.ToggleButton => "ToolbarToggleButton",
-            ToolbarNodeKind.Separator => "ToolbarSeparator",
-            ToolbarNodeKind.FixedSpace => "ToolbarFixedSpace",
-            ToolbarNodeKind.FlexibleSpace => "ToolbarFlexibleSpace",
-            _ => "ToolbarButton"
-        };
+        string typeName = ToolbarItemTypeName(item.Kind);
         var varName = AllocateGeneratedVariableName(item.Name, "toolbarItem");
         // Only actionable items and menu or split buttons take a caption constructor, and only
         // when they have text. Other kinds are built with the parameterless form.
