@@ -18,8 +18,19 @@ internal static class CurrencyMethods
     internal static void Register(IExecutionNativeRegistry registry)
     {
         const string type = "Currency";
-        registry.RegisterNativeMethod(type, "Constructor", 0, static (_, _) => Value.Currency(0));
-        registry.RegisterNativeMethod(type, "Constructor", 1, static (_, args) => FromAmount(Amount(args[1])));
+        // A value type is made by its class's shared Constructor natives, given the arguments alone.
+        registry.RegisterNativeSharedMethod(type, "Constructor", 0, static (_, _) => Value.Currency(0));
+        registry.RegisterNativeSharedMethod(type, "Constructor", 1, static (_, args) => FromAmount(Amount(args[0])));
+        // Currency plus or minus Currency, scaled by a number, divided by a number (a Currency) or by
+        // Currency (their ratio, a Double).
+        NumericHelpers.RegisterOperators(registry, type, static (left, right) => Amount(left).CompareTo(Amount(right)),
+            static value => FromAmount(-ToAmount(value)),
+            ("Add", static (left, right) => FromAmount(Arithmetic(() => Amount(left) + Amount(right)))),
+            ("Subtract", static (left, right) => FromAmount(Arithmetic(() => Amount(left) - Amount(right)))),
+            ("Multiply", static (left, right) => FromAmount(Arithmetic(() => Amount(left) * Amount(right)))),
+            ("Divide", static (left, right) => left.IsCurrency && right.IsCurrency
+                ? Value.Dbl((double)Quotient(ToAmount(left), ToAmount(right)))
+                : FromAmount(Quotient(Amount(left), Amount(right)))));
         registry.RegisterNativeProperty(type, "ScaledValue", static (_, args) => Value.Int(args[0].AsCurrency));
         registry.RegisterNativeSharedProperty(type, "Zero", static (_, _) => Value.Currency(0));
         registry.RegisterNativeSharedProperty(type, "MinValue", static (_, _) => Value.Currency(long.MinValue));
@@ -44,12 +55,7 @@ internal static class CurrencyMethods
             decimal amount = ToAmount(args[0]), factor = Amount(args[1]);
             return FromAmount(Arithmetic(() => amount * factor));
         });
-        registry.RegisterNativeMethod(type, "Divide", 1, static (_, args) =>
-        {
-            decimal amount = ToAmount(args[0]), divisor = Amount(args[1]);
-            if (divisor == 0) throw new RuntimeError("Currency division by zero.", SourceLocation.None, ErrorCategory.DivisionByZero);
-            return FromAmount(Arithmetic(() => amount / divisor));
-        });
+        registry.RegisterNativeMethod(type, "Divide", 1, static (_, args) => FromAmount(Quotient(ToAmount(args[0]), Amount(args[1]))));
         registry.RegisterNativeMethod(type, "CompareTo", 1, static (_, args) => args[1].IsCurrency
             ? Value.Int(args[0].AsCurrency.CompareTo(args[1].AsCurrency))
             : Value.Int(ToAmount(args[0]).CompareTo(Amount(args[1]))));
@@ -102,6 +108,10 @@ internal static class CurrencyMethods
             throw new RuntimeError("Currency result is out of range.", SourceLocation.None, ErrorCategory.InvalidArgument);
         }
     }
+
+    private static decimal Quotient(decimal amount, decimal divisor) => divisor == 0
+        ? throw new RuntimeError("Currency division by zero.", SourceLocation.None, ErrorCategory.DivisionByZero)
+        : Arithmetic(() => amount / divisor);
 
     private static int Places(Value value) => value.AsInt is >= 0 and <= 4
         ? (int)value.AsInt

@@ -15,8 +15,17 @@ internal static class DecimalMethods
     internal static void Register(IExecutionNativeRegistry registry)
     {
         const string type = "Decimal";
-        registry.RegisterNativeMethod(type, "Constructor", 0, static (_, _) => Value.Decimal(0m));
-        registry.RegisterNativeMethod(type, "Constructor", 1, static (_, args) => Value.Decimal(From(args[1])));
+        // A value type is made by its class's shared Constructor natives, given the arguments alone.
+        registry.RegisterNativeSharedMethod(type, "Constructor", 0, static (_, _) => Value.Decimal(0m));
+        registry.RegisterNativeSharedMethod(type, "Constructor", 1, static (_, args) => Value.Decimal(From(args[0])));
+        // A Decimal with an Integer, a Double or another Decimal.
+        NumericHelpers.RegisterOperators(registry, type, static (left, right) => From(left).CompareTo(From(right)),
+            static value => Value.Decimal(-Number(value)),
+            ("Add", static (left, right) => Arithmetic(() => From(left) + From(right))),
+            ("Subtract", static (left, right) => Arithmetic(() => From(left) - From(right))),
+            ("Multiply", static (left, right) => Arithmetic(() => From(left) * From(right))),
+            ("Divide", static (left, right) => Arithmetic(() => From(left) / From(right))),
+            ("Modulo", static (left, right) => Arithmetic(() => From(left) % From(right))));
         registry.RegisterNativeSharedProperty(type, "Zero", static (_, _) => Value.Decimal(0m));
         registry.RegisterNativeSharedProperty(type, "One", static (_, _) => Value.Decimal(1m));
         registry.RegisterNativeSharedProperty(type, "MinValue", static (_, _) => Value.Decimal(decimal.MinValue));
@@ -96,6 +105,22 @@ internal static class DecimalMethods
             }
         }
         throw new RuntimeError($"Cannot convert {value.TypeName} to Decimal.", SourceLocation.None, ErrorCategory.TypeMismatch);
+    }
+
+    private static Value Arithmetic(Func<decimal> operation)
+    {
+        try
+        {
+            return Value.Decimal(operation());
+        }
+        catch (DivideByZeroException)
+        {
+            throw new RuntimeError("Division by zero.", SourceLocation.None, ErrorCategory.DivisionByZero);
+        }
+        catch (OverflowException)
+        {
+            throw new RuntimeError("Decimal result is out of range.", SourceLocation.None, ErrorCategory.InvalidArgument);
+        }
     }
 
     private static int Places(Value value) => value.AsInt is >= 0 and <= 28

@@ -51,6 +51,16 @@ internal static class DurationMethods
         registry.RegisterNativeMethod(type, "CompareTo", 1, static (_, args) => args[1].IsDuration
             ? Value.Int(args[0].AsDuration.CompareTo(args[1].AsDuration))
             : throw new RuntimeError($"Cannot compare Duration with {args[1].TypeName}.", SourceLocation.None, ErrorCategory.TypeMismatch));
+        // Duration plus or minus Duration, scaled by a number (on either side), divided by a number
+        // (a Duration) or by Duration (their ratio, a Double), with DurationMath's rounding and range.
+        NumericHelpers.RegisterOperators(registry, type, static (left, right) => Ticks(left).CompareTo(Ticks(right)),
+            static value => Make(() => DurationMath.Negate(value.AsDuration)),
+            ("Add", static (left, right) => Make(() => DurationMath.Add(Ticks(left), Ticks(right)))),
+            ("Subtract", static (left, right) => Make(() => DurationMath.Subtract(Ticks(left), Ticks(right)))),
+            ("Multiply", static (left, right) => left.IsDuration ? Scale(left.AsDuration, right, false) : Scale(Ticks(right), left, false)),
+            ("Divide", static (left, right) => right.IsDuration
+                ? Checked(() => Value.Dbl(DurationMath.Ratio(Ticks(left), right.AsDuration)))
+                : Scale(Ticks(left), right, true)));
 
         registry.RegisterNativeSharedMethod(type, "Parse", 1, static (_, args) => Value.Duration(Parse(args[0].AsString, CultureInfo.InvariantCulture)
             ?? throw new RuntimeError($"Cannot parse '{args[0].AsString}' as Duration.", SourceLocation.None, ErrorCategory.InvalidArgument)));
@@ -63,17 +73,29 @@ internal static class DurationMethods
             TryParse(execution, Parse(args[0].AsString, IntegerMethods.Culture(args[1])), args[2]));
     }
 
-    private static Value Make(Func<long> ticks)
+    private static Value Make(Func<long> ticks) => Checked(() => Value.Duration(ticks()));
+
+    private static Value Checked(Func<Value> operation)
     {
         try
         {
-            return Value.Duration(ticks());
+            return operation();
         }
-        catch (Exception error) when (error is OverflowException or ArgumentException)
+        catch (Exception error) when (error is ArithmeticException or ArgumentException or InvalidOperationException)
         {
-            throw new RuntimeError(error.Message, SourceLocation.None, ErrorCategory.InvalidArgument);
+            throw new RuntimeError(error.Message, SourceLocation.None,
+                error is DivideByZeroException ? ErrorCategory.DivisionByZero : ErrorCategory.InvalidArgument);
         }
     }
+
+    private static long Ticks(Value value) => value.IsDuration
+        ? value.AsDuration
+        : throw new RuntimeError($"Expected Duration, got {value.TypeName}.", SourceLocation.None, ErrorCategory.TypeMismatch);
+
+    /// <summary>The ticks times or divided by a number: exact for an integral factor.</summary>
+    private static Value Scale(long ticks, Value factor, bool divide) => Make(() => factor.IsIntegral
+        ? divide ? DurationMath.Divide(ticks, factor.AsIntegral) : DurationMath.Multiply(ticks, factor.AsIntegral)
+        : divide ? DurationMath.Divide(ticks, factor.AsNumber) : DurationMath.Multiply(ticks, factor.AsNumber));
 
     private static long Finite(Value value, string member) => DurationMath.IsInfinite(value.AsDuration)
         ? throw new RuntimeError($"Duration.{member} is not defined for Duration.Infinite.", SourceLocation.None, ErrorCategory.InvalidArgument)

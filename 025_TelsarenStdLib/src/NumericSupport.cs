@@ -34,9 +34,34 @@ internal static class FormattingSupport
             : throw new RuntimeError($"The {parameterName} argument must be a Locale.", SourceLocation.None, ErrorCategory.TypeMismatch);
 }
 
-/// <summary>Rounding of Doubles to a number of fractional digits under a RoundingMode.</summary>
+/// <summary>
+/// Rounding of Doubles to a number of fractional digits under a RoundingMode, and the operators of
+/// the Currency, Decimal and Duration value types.
+/// </summary>
 internal static class NumericHelpers
 {
+    private static readonly (string Name, Func<int, bool> Holds)[] Comparisons =
+    [
+        ("Equal", static order => order == 0), ("NotEqual", static order => order != 0),
+        ("LessThan", static order => order < 0), ("GreaterThan", static order => order > 0),
+        ("LessThanOrEqual", static order => order <= 0), ("GreaterThanOrEqual", static order => order >= 0),
+    ];
+
+    /// <summary>
+    /// Registers a value type's operators as the runtime looks them up on its class: shared natives
+    /// named Operator_Add/2 … taking both operands, the six comparisons over compare, and unary
+    /// minus as Operator_Negate/1.
+    /// </summary>
+    public static void RegisterOperators(IExecutionNativeRegistry registry, string type, Func<Value, Value, int> compare,
+        Func<Value, Value> negate, params (string Name, Func<Value, Value, Value> Apply)[] arithmetic)
+    {
+        foreach (var (name, apply) in arithmetic)
+            registry.RegisterNativeSharedMethod(type, "Operator_" + name, 2, (_, args) => apply(args[0], args[1]));
+        foreach (var (name, holds) in Comparisons)
+            registry.RegisterNativeSharedMethod(type, "Operator_" + name, 2, (_, args) => Value.Bool(holds(compare(args[0], args[1]))));
+        registry.RegisterNativeSharedMethod(type, "Operator_Negate", 1, (_, args) => negate(args[0]));
+    }
+
     public static double RoundMode(double value, int digits, RoundingMode mode, string member)
     {
         if (digits is < 0 or > 15)
