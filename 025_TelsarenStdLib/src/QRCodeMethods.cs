@@ -64,8 +64,18 @@ internal static class QRCodeMethods
 
     internal static Value Block(ITelsarenExecution execution, byte[] png) => MemoryBlockMethods.CreateInstance(execution, png, false, false);
 
+    /// <summary>
+    /// The host's Picture.FromBytes of the PNG, called as the shared native it is; a command-line
+    /// host has no Picture class, so there the call raises, as New Picture does.
+    /// </summary>
     internal static Value ToPicture(ITelsarenExecution execution, byte[] png)
-        => execution.InvokeMemberOwned(Value.Class(execution.FindRuntimeClass("Picture")), "FromBytes", [Block(execution, png)]);
+    {
+        var picture = execution.FindRuntimeClass("Picture")
+            ?? throw new RuntimeError("This application has no Picture class; ToMemoryBlock gives the image as PNG bytes.", SourceLocation.None);
+        var fromBytes = execution.GetRuntimeNativeSharedMethods(picture)
+            .First(method => method.RuntimeName.Equals("FromBytes/1", StringComparison.OrdinalIgnoreCase));
+        return execution.InvokeMetadataMethodOwned(fromBytes, Value.NothingValue, [Block(execution, png)]);
+    }
 
     /// <summary>
     /// An 8-bit greyscale PNG of the matrix: each module becomes a moduleWidth x moduleHeight
