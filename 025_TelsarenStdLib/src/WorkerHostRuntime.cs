@@ -240,7 +240,7 @@ public static class WorkerHostRuntime
         // Progress reports are written synchronously under writeGate with the job's correlation
         // ID. The lifetime token, not the job token, is used so progress still flows while a job
         // is winding down after cancellation.
-        var progress = new Progress<byte[]>(payload => WriteAsync(connection, writeGate, new WorkerFrame(WorkerMessageKind.Progress, runFrame.CorrelationId, payload), lifetimeToken).AsTask().GetAwaiter().GetResult());
+        var progress = new SynchronousProgress(payload => WriteAsync(connection, writeGate, new WorkerFrame(WorkerMessageKind.Progress, runFrame.CorrelationId, payload), lifetimeToken).AsTask().GetAwaiter().GetResult());
         try
         {
             Value context = WorkerMethods.CreateJobContext(vm, new WorkerMethods.JobContext(runFrame.CorrelationId.ToString("N"), runFrame.Payload, runFrame.Attempt, progress, jobCancellation));
@@ -384,6 +384,12 @@ public static class WorkerHostRuntime
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { writer.TryComplete(); }
         catch (Exception exception) { writer.TryComplete(exception); }
         finally { debugTransport?.Complete(); }
+    }
+
+    /// <summary>Reports on the reporting thread (Progress&lt;T&gt; would post to the thread pool).</summary>
+    private sealed class SynchronousProgress(Action<byte[]> report) : IProgress<byte[]>
+    {
+        public void Report(byte[] value) => report(value);
     }
 
     private static async ValueTask WriteAsync(Stream connection, SemaphoreSlim gate, WorkerFrame frame, CancellationToken cancellationToken)
