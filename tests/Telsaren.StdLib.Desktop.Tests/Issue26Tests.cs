@@ -78,7 +78,7 @@ public sealed class Issue26Tests
     }
 
     /// <summary>Runs a script on a VM with the desktop classes, the UI thread pumped meanwhile; its printed lines.</summary>
-    private static string[] RunApp(string script)
+    internal static string[] RunApp(string script)
     {
         var vm = new VM.VM();
         StdLibRegistry.Register(vm);

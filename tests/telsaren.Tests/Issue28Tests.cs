@@ -54,7 +54,7 @@ public sealed class Issue28Tests
         return path;
     }
 
-    private static async Task<(int Exit, string Output, string Error)> RunTelsarenAsync(string solution)
+    internal static async Task<(int Exit, string Output, string Error)> RunTelsarenAsync(string solution)
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var argument in new[] { Path.Combine(AppContext.BaseDirectory, "telsaren.dll"), "run", solution })
