@@ -455,12 +455,12 @@ internal static class PdfViewerMethods
         {
             var instance = args[0].AsInstance;
             var state = new PdfViewerState(v, instance);
-            state.Callbacks = v.HostCapabilities.ExecutionCallbacks;
+            state.Callbacks = v.NativeCallbacks;
             // States holds the state weakly, so it lives as long as the script instance.
             States.Add(instance, state);
-            ControlMethods.BuildNativeView(v, instance, "PDFViewer", () => CreateView(state));
-            if (ControlMethods.TryGetCapture(v, out var capture))
-                capture.Add((_, _) => { ((IDisposable)state.Callbacks).Dispose(); });
+            Dispatcher.UIThread.Invoke(() => CreateView(state));
+            ControlMethods.AttachWithEvents(v, instance, state.ControlState!);
+            v.RegisterNativeFinalizer(instance, (_, _) => { state.ReleaseNative(); state.Callbacks.Dispose(); });
             return Value.Nil;
         });
         Property(vm, "ResourceName", static s => Value.Str(s.ResourceName), static (s, v) => s.LoadResource(v.AsString, false));
@@ -516,10 +516,10 @@ internal static class PdfViewerMethods
     {
         var view = new NativeWebView
         {
-            AdapterPreference = OperatingSystem.IsLinux() ? [WebViewAdapterType.LibreWebView] : null,
             HorizontalAlignment = HorizontalAlignment.Stretch,
             VerticalAlignment = VerticalAlignment.Stretch
         };
+        HTMLViewerMethods.PreferHeadlessWithoutDisplay(view);
         var host = new Border { Width = 400, Height = 480, Child = view, ClipToBounds = true };
         state.View = view;
         state.ControlState = new ControlState { AvaloniaControl = host, InnerControl = view };
@@ -527,6 +527,8 @@ internal static class PdfViewerMethods
         {
             if (args is AppleWKWebViewEnvironmentRequestedEventArgs apple)
                 apple.ScriptHandlerMessageName = "postAvWebViewMessage";
+            if (args is LinuxWpeWebViewEnvironmentRequestedEventArgs wpe)
+                wpe.PreferWebKitGtkInstead = true;
             if (args is GtkWebViewEnvironmentRequestedEventArgs linux)
                 linux.ExperimentalOffscreen = true;
         };
@@ -566,6 +568,14 @@ internal static class PdfViewerMethods
         if (States.TryGetValue(instance, out var state)) state.ReleaseNative();
     }
 
+    /// <summary>The viewer page's text for the key in the user's locale, or the fallback where the application has none.</summary>
+    internal static string Localise(ILocalisationProvider? localisation, string key, string fallback)
+    {
+        var name = "PDFViewer." + key;
+        var text = localisation?.Localise(name, System.Globalization.CultureInfo.CurrentUICulture.Name);
+        return string.IsNullOrEmpty(text) || text == name ? fallback : text;
+    }
+
     private static RuntimeError Invalid(string message) =>
-        new("PDFViewer." + message, Telsaren.Compiler.SourceLocation.None, ErrorCategory.Validation);
+        new("PDFViewer." + message, Telsaren.Compiler.SourceLocation.None, ErrorCategory.InvalidArgument);
 }

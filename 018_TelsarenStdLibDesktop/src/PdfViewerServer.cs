@@ -118,7 +118,7 @@ internal sealed class PdfViewerServer : IDisposable {
     /// through the first host channel it finds. Non-string payloads are JSON-encoded; null and
     /// undefined are sent as "".
     /// </summary>
-    private const string HostBridgeScript = """
+    internal const string HostBridgeScript = """
 (function () {
     if (window.telsaren && window.telsaren.postMessage) {
         return true;

@@ -62,6 +62,11 @@ public static class StdLibDesktopRegistry
         GraphicsMethods.Register(vm);
         CanvasControl.Register(vm);
         TreeViewMethods.Register(vm);
+        // The web views (HTMLViewer, PDFViewer), the AudioPlayer and the GameCanvas.
+        HTMLViewerMethods.Register(vm);
+        PdfViewerMethods.Register(vm);
+        AudioPlayerMethods.Register(vm);
+        GameCanvasControl.Register(vm);
         // Quit closes the app's windows and waits for them; an ending lifecycle closes any left open.
         vm.TryBeginDesktopApplicationShutdown = () => TryBeginHostShutdown(vm);
         vm.DesktopApplicationLifecycleEnding = () => CloseWindows(vm);

@@ -20,37 +20,37 @@ public static partial class StdLibMetadata
         r.SetTypeBaseName("PDFViewer", "Control");
         r.RegisterMethod("PDFViewer", "Constructor", [], TypeSymbol.PDFViewer,
             description: "Creates an empty desktop PDF viewer.");
-        r.RegisterProperty("PDFViewer", "ResourceName", TypeSymbol.String, isSettable: false,
+        r.RegisterProperty("PDFViewer", "ResourceName", TypeSymbol.String, isReadOnly: false,
             description: "The project-relative PDF resource. Assign an empty string to clear the document.");
-        r.RegisterProperty("PDFViewer", "ShowToolbar", TypeSymbol.Boolean, isSettable: false,
+        r.RegisterProperty("PDFViewer", "ShowToolbar", TypeSymbol.Boolean, isReadOnly: false,
             description: "Shows page navigation, zoom and Save Copy controls. Defaults to True.");
-        r.RegisterProperty("PDFViewer", "ShowDownloadButton", TypeSymbol.Boolean, isSettable: false,
+        r.RegisterProperty("PDFViewer", "ShowDownloadButton", TypeSymbol.Boolean, isReadOnly: false,
             description: "Shows the toolbar Save Copy action. Defaults to True.");
         // The zoom is a plain factor, so 1.0 is actual size. The help text gives a range of 0.1 to
         // 8.0.
-        r.RegisterProperty("PDFViewer", "Zoom", TypeSymbol.Double, isSettable: false,
+        r.RegisterProperty("PDFViewer", "Zoom", TypeSymbol.Double, isReadOnly: false,
             description: "Magnification between 0.1 and 8.0. Assigning selects Custom zoom.");
-        r.RegisterProperty("PDFViewer", "ZoomMode", TypeSymbol.PDFZoomMode, isSettable: false,
+        r.RegisterProperty("PDFViewer", "ZoomMode", TypeSymbol.PDFZoomMode, isReadOnly: false,
             description: "Custom, FitWidth (the default), or FitPage.");
         // The page index is zero-based: the first page is 0, and the value is -1 while no document
         // is loaded.
-        r.RegisterProperty("PDFViewer", "PageIndex", TypeSymbol.Integer, isSettable: false,
+        r.RegisterProperty("PDFViewer", "PageIndex", TypeSymbol.Integer, isReadOnly: false,
             description: "The zero-based page index, or -1 without a loaded document.");
-        r.RegisterProperty("PDFViewer", "PageCount", TypeSymbol.Integer, isSettable: true,
+        r.RegisterProperty("PDFViewer", "PageCount", TypeSymbol.Integer, isReadOnly: true,
             description: "The loaded document's page count, or zero.");
-        r.RegisterProperty("PDFViewer", "DocumentName", TypeSymbol.String, isSettable: true,
+        r.RegisterProperty("PDFViewer", "DocumentName", TypeSymbol.String, isReadOnly: true,
             description: "The display name of the current load attempt.");
-        r.RegisterProperty("PDFViewer", "IsLoaded", TypeSymbol.Boolean, isSettable: true,
+        r.RegisterProperty("PDFViewer", "IsLoaded", TypeSymbol.Boolean, isReadOnly: true,
             description: "True after document metadata and its first page are prepared.");
-        r.RegisterProperty("PDFViewer", "IsLoading", TypeSymbol.Boolean, isSettable: true,
+        r.RegisterProperty("PDFViewer", "IsLoading", TypeSymbol.Boolean, isReadOnly: true,
             description: "True while a document is loading.");
         // EffectiveZoom reports the magnification actually applied, which can differ from Zoom
         // when a fit mode is in use.
-        r.RegisterProperty("PDFViewer", "EffectiveZoom", TypeSymbol.Double, isSettable: true,
+        r.RegisterProperty("PDFViewer", "EffectiveZoom", TypeSymbol.Double, isReadOnly: true,
             description: "The applied magnification, or zero without a loaded document.");
-        r.RegisterProperty("PDFViewer", "ErrorCode", TypeSymbol.PDFViewerError, isSettable: true,
+        r.RegisterProperty("PDFViewer", "ErrorCode", TypeSymbol.PDFViewerError, isReadOnly: true,
             description: "The current load failure category, or None.");
-        r.RegisterProperty("PDFViewer", "ErrorMessage", TypeSymbol.String, isSettable: true,
+        r.RegisterProperty("PDFViewer", "ErrorMessage", TypeSymbol.String, isReadOnly: true,
             description: "The current load failure explanation, or an empty string.");
         // Clear keeps the view settings such as the zoom mode and toolbar options, and drops only
         // the document and any load in progress.

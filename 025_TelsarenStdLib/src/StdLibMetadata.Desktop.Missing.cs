@@ -34,6 +34,7 @@ public static partial class StdLibMetadata
         RegisterDesktopSpeechSynthesiserMembers(r);
         RegisterDesktopNotificationMembers(r);
         RegisterDesktopCanvasAndTreeViewMembers(r);
+        RegisterDesktopPlayerMembers(r);
     }
 
     /// <summary>What every desktop control shares: its place, size, text style and the pointer, focus and drag events.</summary>

@@ -243,7 +243,7 @@ public partial class TelsarenSolution
         new ControlPropertyDescriptor(
             "ZoomMode",
             c => IsPdfViewerControl(c),
-            c => "PDFZoomMode." + DesignerControlViewModel.NormalisePdfZoomMode(c.PdfZoomMode)),
+            c => "PDFZoomMode." + (DesignerControlViewModel.NormalisePdfZoomMode(c.PdfZoomMode) is "Percent" ? "Custom" : DesignerControlViewModel.NormalisePdfZoomMode(c.PdfZoomMode))),
         new ControlPropertyDescriptor(
             "ResourceName",
             c => IsPdfViewerControl(c) && c.PdfResourceName.Length > 0,
