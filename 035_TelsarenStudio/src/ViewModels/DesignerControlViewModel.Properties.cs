@@ -24,7 +24,7 @@ public partial class DesignerControlViewModel
     [ObservableProperty] private bool _allowRawHTML;
     [ObservableProperty] private bool _allowTabReordering;
     [ObservableProperty] private bool _autoComplete = true;
-    [ObservableProperty] private int _backColour;
+    [ObservableProperty] private int _backColour = unchecked((int)0xFF101010);
     [ObservableProperty] private string _backdropImageAsset = "";
     [ObservableProperty] private string _backdropStretch = "";
     [ObservableProperty] private int _backgroundColour;
@@ -151,9 +151,9 @@ public partial class DesignerControlViewModel
     [ObservableProperty] private int _parentTabIndex;
     [ObservableProperty] private bool _password;
     [ObservableProperty] private string _pdfResourceName = "";
-    [ObservableProperty] private bool _pdfShowDownloadButton;
-    [ObservableProperty] private bool _pdfShowToolbar;
-    [ObservableProperty] private double _pdfZoom;
+    [ObservableProperty] private bool _pdfShowDownloadButton = true;
+    [ObservableProperty] private bool _pdfShowToolbar = true;
+    [ObservableProperty] private double _pdfZoom = 1;
     [ObservableProperty] private string _pdfZoomMode = "";
     [ObservableProperty] private bool _preserveScrollPosition;
     [ObservableProperty] private bool _preserveSelectionOnEmptyClick;
