@@ -67,9 +67,9 @@ internal static class IntegerMethods
         registry.RegisterNativeMethod(type, "IsOdd", 0, static (_, args) => Value.Bool((Number(args[0]) & 1) != 0));
 
         registry.RegisterNativeSharedMethod(type, "Parse", 1, static (_, args) => Value.Int(Parse(args[0].AsString.Trim(), CultureInfo.InvariantCulture)
-            ?? throw new RuntimeError($"Cannot parse '{args[0].AsString}' as Integer.", SourceLocation.None, ErrorCategory.InvalidArgument)));
+            ?? throw new RuntimeError($"Cannot parse '{args[0].AsString}' as an Integer.", SourceLocation.None, ErrorCategory.InvalidArgument)));
         registry.RegisterNativeSharedMethod(type, "Parse", 2, static (_, args) => Value.Int(Parse(args[0].AsString, Culture(args[1]))
-            ?? throw new RuntimeError($"Cannot parse '{args[0].AsString}' as Integer.", SourceLocation.None, ErrorCategory.InvalidArgument)));
+            ?? throw new RuntimeError($"Cannot parse '{args[0].AsString}' as an Integer.", SourceLocation.None, ErrorCategory.InvalidArgument)));
         // TryParse writes the parsed value (zero on failure) through its ByRef argument.
         registry.RegisterNativeSharedMethod(type, "TryParse", 2, static (execution, args) =>
             TryParse(execution, Parse(args[0].AsString.Trim(), CultureInfo.InvariantCulture), args[1]));

@@ -67,7 +67,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
             {
                 var eligible = !_inactiveMethods.Contains(method.Identity) &&
                     string.Equals(method.DeclaringType, item.Name, StringComparison.OrdinalIgnoreCase) &&
-                    (shared ? method.Kind == CompiledMethodKind.Shared : method.Kind == CompiledMethodKind.Instance);
+                    (shared ? method.Kind == CompiledMethodKind.Shared : method.Kind is CompiledMethodKind.Instance or CompiledMethodKind.Constructor);
                 if (eligible) slots[method.RuntimeName] = method;
             }
         var methods = slots.Values.ToArray();
