@@ -465,6 +465,7 @@ public partial class BytecodeEmitter
 
     public VoidReturn VisitPropertyDeclaration(PropertyDeclaration stmt)
     {
+        RecordReferencedType(stmt.TypeName);
         if (stmt.IsComputed)
         {
             bool isShared = stmt.IsShared || (_currentModule != null && _currentClass?.Name == _currentModule.QualifiedName);

@@ -85,7 +85,7 @@ internal static class TelsarenCli
         var compiled = MultiFileCompiler.EmitBytecode(analysis, ct, CompilationInstrumentation.None);
         if (compiled.Function is null || compiled.Errors.Count > 0)
         {
-            WriteErrors(compiled.Errors);
+            WriteErrors(compiled.Errors, sources.NestedSegments);
             return 1;
         }
 
@@ -118,11 +118,11 @@ internal static class TelsarenCli
         }
         if (canvasClient is { Success: false })
         {
-            WriteErrors(canvasClient.Errors);
+            WriteErrors(canvasClient.Errors, sources.NestedSegments);
             return 1;
         }
         if (backend.Backend == OperationBackend.CSharp)
-            return await RunCompiledAsync(project, compiled.Programme, deployResources, ct);
+            return await RunCompiledAsync(project, compiled.Programme, deployResources, sources.NestedSegments, ct);
 
         var result = await new RunService().RunAsync(
             compiled.Function,
@@ -148,7 +148,7 @@ internal static class TelsarenCli
             null,
             null,
             webInstallation?.Deployment);
-        WriteErrors(result.Errors);
+        WriteErrors(result.Errors, sources.NestedSegments);
         return result.Errors.Count == 0 ? 0 : 1;
     }
 
@@ -157,7 +157,8 @@ internal static class TelsarenCli
     /// programme compiled to an image, run in the command-line host with its resources beside it.
     /// </summary>
     private static async Task<int> RunCompiledAsync(
-        TelsarenProject project, CheckedProgramme? programme, List<DeployResource> resources, CancellationToken ct)
+        TelsarenProject project, CheckedProgramme? programme, List<DeployResource> resources,
+        Dictionary<string, List<NestedSourceSegment>> nestedSegments, CancellationToken ct)
     {
         RunResult result;
         try
@@ -176,7 +177,7 @@ internal static class TelsarenCli
         {
             result = new RunResult([new CompilationError("Run Error", ex.Message, "", 0, 0)], false);
         }
-        WriteErrors(result.Errors);
+        WriteErrors(result.Errors, nestedSegments);
         return result.Errors.Count == 0 ? 0 : 1;
     }
 
@@ -257,11 +258,19 @@ internal static class TelsarenCli
         }
     }
 
-    private static void WriteErrors(IEnumerable<CompilationError> errors)
+    /// <summary>
+    /// Prints each error; with the compiled sources' nested segments, at the file and line the
+    /// Studio's code editor shows (a window's code, not its generated layout).
+    /// </summary>
+    private static void WriteErrors(IEnumerable<CompilationError> errors,
+        IReadOnlyDictionary<string, List<NestedSourceSegment>>? nestedSegments = null)
     {
         foreach (var error in errors)
-            Console.Error.WriteLine(string.IsNullOrEmpty(error.File)
+        {
+            var (file, line) = CompilationSourceMapper.RemapToOriginalSource(error.File, error.Line, nestedSegments);
+            Console.Error.WriteLine(string.IsNullOrEmpty(file)
                 ? $"{error.Phase}: {error.Message}"
-                : $"{error.File}({error.Line},{error.Column}): {error.Phase}: {error.Message}");
+                : $"{file}({line},{error.Column}): {error.Phase}: {error.Message}");
+        }
     }
 }

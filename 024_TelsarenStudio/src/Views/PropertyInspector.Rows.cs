@@ -233,10 +233,11 @@ public partial class ControlInspectorView
         RowsTarget.Children.Add(InspectorVisualContract.CreateActionRow(button));
     }
 
-    /// <summary>Runs an edit of the inspected controls, then shows their new values.</summary>
+    /// <summary>Runs an edit of the inspected controls, writes it to the layout, then shows their new values.</summary>
     internal void Mutate(Action change)
     {
         change();
+        _subscribedVm?.SerializeLayout();
         RebuildInspector();
     }
 
