@@ -8,8 +8,9 @@ using Telsaren.VM;
 namespace Telsaren.StdLib.Desktop;
 
 /// <summary>
-/// The Graphics a Canvas Paint handler draws with: each call is recorded as a DrawCommand, and the
-/// Canvas replays the recorded frame on its drawing context.
+/// The Graphics a Canvas Paint handler or a Picture draws with: each call is recorded as a
+/// DrawCommand, and the Canvas replays the recorded frame on its drawing context, the Picture on its
+/// pixels.
 /// </summary>
 internal static class GraphicsMethods
 {
@@ -103,23 +104,38 @@ internal static class GraphicsMethods
     /// <summary>A Graphics object that records one Paint of the given size.</summary>
     internal static (Value Graphics, Recording Recording) Begin(VM.VM vm, double width, double height)
     {
+        var recording = new Recording(width, height);
+        return (Begin(vm, recording), recording);
+    }
+
+    /// <summary>A Graphics object that records into the given recording (a Picture's drawing).</summary>
+    internal static Value Begin(VM.VM vm, Recording recording)
+    {
         if (!vm.TryGetGlobal("Graphics", out var graphicsClass) || !graphicsClass.IsClass)
             throw new RuntimeError("Graphics class is not available.", SourceLocation.None);
         var instance = new TelsarenInstance(graphicsClass.AsClass);
         vm.TrackInstance(instance);
-        var recording = new Recording(width, height);
         Recordings.AddOrUpdate(instance, recording);
-        return (Value.Obj(instance), recording);
+        return Value.Obj(instance);
     }
 
-    /// <summary>Draws a recorded frame; on the UI thread, inside the control's Render.</summary>
-    internal static void Replay(DrawingContext context, IReadOnlyList<DrawCommand> commands, Size size)
+    /// <summary>
+    /// Draws a recorded frame; on the UI thread, inside the control's Render. Commands before
+    /// <paramref name="from"/> were drawn already: only their state, transforms and clips apply.
+    /// </summary>
+    internal static void Replay(DrawingContext context, IReadOnlyList<DrawCommand> commands, Size size, int from = 0)
     {
         var state = DefaultState();
         var saved = new Stack<(GraphicsRenderState State, int Pushed)>();
         var pushed = new Stack<IDisposable>();
-        foreach (var command in commands)
+        for (var index = 0; index < commands.Count; index++)
         {
+            var command = commands[index];
+            if (index < from && command.Type is not (DrawCommandType.SetColor or DrawCommandType.SetPenSize or DrawCommandType.SetOpacity
+                    or DrawCommandType.SetFontName or DrawCommandType.SetFontSize or DrawCommandType.SetBold or DrawCommandType.SetItalic
+                    or DrawCommandType.Translate or DrawCommandType.Rotate or DrawCommandType.Scale or DrawCommandType.Clip
+                    or DrawCommandType.SaveState or DrawCommandType.RestoreState))
+                continue;
             var colour = Color.FromArgb((byte)(state.Color.A * state.Opacity), state.Color.R, state.Color.G, state.Color.B);
             var brush = new SolidColorBrush(colour);
             var pen = new Pen(brush, state.PenSize);

@@ -6,8 +6,9 @@ using Telsaren.StdLib;
 namespace Telsaren.StdLib.Desktop;
 
 /// <summary>
-/// Stand-in for the desktop RadialGauge view, which the project does not hold: it draws the
-/// snapshot's track ring, the filled arc and the value text. The Studio's previews are its users.
+/// The desktop RadialGauge view: it draws the snapshot's track ring, the filled arc, a needle at
+/// the value, and the value and caption text, fitted as the snapshot's Fit lays them out. The
+/// Studio's previews show it too.
 /// </summary>
 internal sealed class RadialGaugeControl : Control
 {
@@ -30,24 +31,37 @@ internal sealed class RadialGaugeControl : Control
         InvalidateVisual();
     }
 
+    /// <summary>Whether the arc's ends are rounded.</summary>
+    internal bool RoundedEnds { get; set; } = true;
+
     public override void Render(DrawingContext context)
     {
         var colours = PreviewColours ?? (Colors.DodgerBlue, Colors.LightGray, Colors.Black);
-        double thickness = Math.Max(1, _snapshot.Thickness);
-        double radius = Math.Min(Bounds.Width, Bounds.Height) / 2 - thickness / 2;
-        if (radius <= 0)
+        var fit = _snapshot.Fit(Bounds.Width, Bounds.Height);
+        if (fit.Radius <= 0)
             return;
-        var centre = new Point(Bounds.Width / 2, Bounds.Height / 2);
-        context.DrawGeometry(null, new Pen(new SolidColorBrush(colours.Track), thickness), Arc(centre, radius, _snapshot.SweepAngle));
+        var centre = new Point(fit.CentreX, fit.CentreY);
+        var cap = RoundedEnds ? PenLineCap.Round : PenLineCap.Flat;
+        context.DrawGeometry(null, new Pen(new SolidColorBrush(colours.Track), fit.Thickness, lineCap: cap), Arc(centre, fit.Radius, _snapshot.SweepAngle));
         double filled = _snapshot.SweepAngle * _snapshot.Fraction;
         if (filled > 0)
-            context.DrawGeometry(null, new Pen(new SolidColorBrush(colours.Fill), thickness), Arc(centre, radius, filled));
-        if (TypographyFontSize > 0)
+            context.DrawGeometry(null, new Pen(new SolidColorBrush(colours.Fill), fit.Thickness, lineCap: cap), Arc(centre, fit.Radius, filled));
+        // The needle points from inside the ring to the value on the arc.
+        var text = new SolidColorBrush(colours.Text);
+        double needle = (_snapshot.StartAngle + filled - 90) * Math.PI / 180;
+        Point On(double radius) => new(centre.X + radius * Math.Cos(needle), centre.Y + radius * Math.Sin(needle));
+        context.DrawLine(new Pen(text, 2, lineCap: PenLineCap.Round), On(fit.Radius * 0.55), On(fit.Radius));
+        if (TypographyFontSize <= 0)
+            return;
+        double y = centre.Y;
+        foreach (var (line, size) in new[] { (_snapshot.ShowValue ? _snapshot.DisplayValue : "", TypographyFontSize), (_snapshot.Caption, TypographyFontSize * 0.75) })
         {
-            var text = new FormattedText(_snapshot.DisplayValue, System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
-                new Typeface(TypographyFontFamily ?? FontFamily.Default, TypographyFontStyle, TypographyFontWeight), TypographyFontSize,
-                new SolidColorBrush(colours.Text));
-            context.DrawText(text, new Point(centre.X - text.Width / 2, centre.Y - text.Height / 2));
+            if (line.Length == 0) continue;
+            var formatted = new FormattedText(line, System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
+                new Typeface(TypographyFontFamily ?? FontFamily.Default, TypographyFontStyle, TypographyFontWeight), size, text)
+            { MaxTextWidth = Math.Max(1, fit.TextSide), MaxLineCount = 1, Trimming = TextTrimming.CharacterEllipsis };
+            context.DrawText(formatted, new Point(centre.X - formatted.Width / 2, y - (y == centre.Y ? formatted.Height / 2 : 0)));
+            y += formatted.Height / 2 + 2;
         }
     }
 

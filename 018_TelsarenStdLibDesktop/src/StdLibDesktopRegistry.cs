@@ -62,6 +62,9 @@ public static class StdLibDesktopRegistry
         GraphicsMethods.Register(vm);
         CanvasControl.Register(vm);
         TreeViewMethods.Register(vm);
+        // Chart, RadialGauge, TagField, PopupMenu and MarkdownViewer.
+        DataViewMethods.Register(vm);
+        MarkdownViewerMethods.Register(vm);
         // Quit closes the app's windows and waits for them; an ending lifecycle closes any left open.
         vm.TryBeginDesktopApplicationShutdown = () => TryBeginHostShutdown(vm);
         vm.DesktopApplicationLifecycleEnding = () => CloseWindows(vm);

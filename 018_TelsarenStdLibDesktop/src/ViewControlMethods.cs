@@ -13,7 +13,7 @@ namespace Telsaren.StdLib.Desktop;
 /// generated window code sets and calls on them. The containers hold their hosted controls on
 /// canvases, at the children's Left and Top, as a window does.
 /// </summary>
-internal static class ViewControlMethods
+internal static partial class ViewControlMethods
 {
     internal static void Register(VM.VM vm)
     {
@@ -35,6 +35,7 @@ internal static class ViewControlMethods
         RegisterScrollBox(vm);
         RegisterSplitter(vm);
         RegisterPickers(vm);
+        RegisterCalendarItems(vm);
         RegisterSegmentedButtonText(vm);
     }
 
@@ -86,7 +87,11 @@ internal static class ViewControlMethods
             var picture = args[1].IsObject ? PictureMethods.GetState(args[1].AsObject) : null;
             if (picture != null) PictureMethods.FlushGraphics(picture);
             if (picture != null) pictures.AddOrUpdate(image, args[1].AsObject); else pictures.Remove(image);
-            Dispatcher.UIThread.Invoke(() => image.Source = picture?.GetImage());
+            Dispatcher.UIThread.Invoke(() =>
+            {
+                image.Source = picture?.GetImage();
+                image.InvalidateVisual();
+            });
             return args[1];
         });
         ControlMethods.RegisterProperty<Image>(vm, type, "Stretch", i => Value.Int(i.Stretch switch
@@ -413,15 +418,17 @@ internal static class ViewControlMethods
         ControlMethods.RegisterProperty<TimePicker>(vm, time, "Text", p => Value.Str(p.SelectedTime is { } t ? t.ToString(p.UseSeconds ? @"hh\:mm\:ss" : @"hh\:mm") : ""),
             (p, v) => { if (TimeSpan.TryParse(ControlMethods.RequireStringPropertyValue(v, time, "Text"), out var t)) p.SelectedTime = t; });
 
-        // The month is scaled to the size the window gives the calendar.
+        // The month, with its appointments drawn over it, is scaled to the size the window gives the calendar.
         Construct(vm, "Calendar", () =>
         {
             var month = new Calendar();
-            return new ControlState { AvaloniaControl = new Viewbox { Width = 240, Height = 240, Child = month }, InnerControl = month };
+            var shown = new Panel { Children = { month, new CalendarItemsOverlay(month) } };
+            return new ControlState { AvaloniaControl = new Viewbox { Width = 240, Height = 240, Child = shown }, InnerControl = month };
         },
             (instance, state) =>
             {
                 var calendar = (Calendar)state.InnerControl!;
+                WireItemPressed(vm, instance, calendar);
                 calendar.SelectedDatesChanged += (_, _) =>
                 {
                     ControlMethods.QueueEvent(vm, instance, "SelectionChanged");

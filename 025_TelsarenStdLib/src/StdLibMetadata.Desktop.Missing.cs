@@ -5,7 +5,7 @@ using Telsaren.Compiler;
 /// The compile-time API of the desktop types StdLibMetadata registers by group: the desktop application's events and
 /// the Control, Window and Button members that Telsaren.StdLib.Desktop registers at run time, and the desktop enums
 /// with the member names their runtimes use. Groups whose runtime class is missing from the first commit (menus,
-/// dialogs, drag and drop, keyboard, printing, chart, colour picker) declare nothing here, as nothing shows their members.
+/// dialogs, drag and drop, keyboard, printing, colour picker) declare nothing here, as nothing shows their members.
 /// </summary>
 public static partial class StdLibMetadata
 {
@@ -25,6 +25,7 @@ public static partial class StdLibMetadata
         RegisterDesktopListBoxMembers(r);
         RegisterDesktopCommonControlMembers(r);
         RegisterDesktopViewControlMembers(r);
+        RegisterDesktopDataViewMembers(r);
         r.SetTypeBaseName("Spinner", "Control");
         r.RegisterMethod("Spinner", "Constructor", [], TypeSymbol.Spinner, false, "Creates a busy indicator; Active starts it.");
         r.RegisterProperty("Spinner", "Active", TypeSymbol.Boolean, true, false, "Whether the busy indicator is shown and animated.");
@@ -286,5 +287,4 @@ public static partial class StdLibMetadata
     private static void RegisterDragItemMembers(BuiltInTypeRegistry r) { }
     private static void RegisterKeyboardMembers(BuiltInTypeRegistry r) { }
     private static void RegisterPrintingMembers(BuiltInTypeRegistry r) { }
-    private static void RegisterChartMembers(BuiltInTypeRegistry r) { }
 }

@@ -76,7 +76,7 @@ public sealed class Issue26dTests
         PumpUntil(() => pageCheck.Content as string == "Opened" ? pageCheck : null);
         Assert.IsType<CalendarDatePicker>(controls[5]);
         Assert.IsType<TimePicker>(controls[6]);
-        Assert.IsType<Calendar>(Assert.IsType<Viewbox>(controls[7]).Child);
+        Assert.IsType<Calendar>(Assert.IsType<Panel>(Assert.IsType<Viewbox>(controls[7]).Child).Children[0]);
         Assert.IsType<ColorPicker>(controls[8]);
         Assert.IsType<SegmentedButtonView>(controls[9]);
         var splitter = Assert.IsType<Grid>(controls[10]);
