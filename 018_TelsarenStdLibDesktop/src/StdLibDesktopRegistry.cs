@@ -67,6 +67,9 @@ public static class StdLibDesktopRegistry
         PdfViewerMethods.Register(vm);
         AudioPlayerMethods.Register(vm);
         GameCanvasControl.Register(vm);
+        // Chart, RadialGauge, TagField, PopupMenu and MarkdownViewer.
+        DataViewMethods.Register(vm);
+        MarkdownViewerMethods.Register(vm);
         // Quit closes the app's windows and waits for them; an ending lifecycle closes any left open.
         vm.TryBeginDesktopApplicationShutdown = () => TryBeginHostShutdown(vm);
         vm.DesktopApplicationLifecycleEnding = () => CloseWindows(vm);
