@@ -15,10 +15,12 @@ public partial class TypeChecker
         public void Dispose() => checker._builtInApiCatalog = previous;
     }
 
-    private static bool IsNumeric(TypeSymbol type) => IntegralTypes.IsNumber(type.Name) || type.Name is "Decimal";
+    private static bool IsNumeric(TypeSymbol type) => IntegralTypes.IsNumber(type.Name);
 
+    /// <summary>A Decimal with a Decimal or an integral value, as the bound tree's BoundValueSemantics has it.</summary>
     private static bool IsDecimalPair(TypeSymbol left, TypeSymbol right)
-        => ReferenceEquals(left, TypeSymbol.Decimal) && IsNumeric(right) || ReferenceEquals(right, TypeSymbol.Decimal) && IsNumeric(left);
+        => (ReferenceEquals(left, TypeSymbol.Decimal) || ReferenceEquals(right, TypeSymbol.Decimal))
+            && (ReferenceEquals(left, TypeSymbol.Decimal) || IntegralTypes.IsIntegral(left.Name)) && (ReferenceEquals(right, TypeSymbol.Decimal) || IntegralTypes.IsIntegral(right.Name));
 
     /// <summary>The type two numeric operands widen to: Decimal, then Double, then the wider integral.</summary>
     private static TypeSymbol WidenNumeric(TypeSymbol left, TypeSymbol right)

@@ -12,7 +12,7 @@ public sealed class Issue35Tests
             Var unitPrice As New Currency(12.5)
             Var net As Currency = unitPrice * 3 - New Currency(2.25)
             Var taxRate As Decimal = New Decimal(20) / 100
-            Var tax As Currency = net * taxRate
+            Var tax As Currency = (New Decimal(net) * taxRate).ToCurrency()
             Var total As Currency = net + tax
             Var third As Decimal = New Decimal(1) / 3
             Print(net.ToString("0.00") + "|" + tax.ToString("0.00") + "|" + total.ToString("0.00") + "|" + (total / 4).ToString("0.00") + "|")
