@@ -323,7 +323,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 
         // A body line runs from the body start up to but excluding the closer line, so the closing
         // line itself cannot hold a breakpoint.
-        return member.Kind is MemberKind.Constructor or MemberKind.Destructor or MemberKind.Sub or MemberKind.Function
+        return member.Kind is MemberKind.Constructor or MemberKind.Destructor or MemberKind.Sub or MemberKind.Function or MemberKind.Event
             && line >= member.GetBodyStartLine()
             && line < member.CloserLine;
     }
