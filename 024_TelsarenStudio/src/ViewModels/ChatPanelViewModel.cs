@@ -207,12 +207,17 @@ public sealed partial class ChatPanelViewModel : ObservableObject
         RefreshConversations();
     }
 
-    private void RefreshAiConnections()
+    /// <summary>Shows the saved connections again (Settings saved them): the picker and whether the chat can be used.</summary>
+    internal void RefreshAiConnections()
     {
         AiConnections.Clear();
         foreach (var connection in Settings?.Connections ?? [])
             AiConnections.Add(new AiConnectionOption(connection.Id, connection.Name, connection.Description));
         OnPropertyChanged(nameof(SelectedAiConnection));
+        OnPropertyChanged(nameof(HasSelectedConnection));
+        OnPropertyChanged(nameof(CanUseChat));
+        OnPropertyChanged(nameof(ChatInputWatermark));
+        OnPropertyChanged(nameof(ConnectionPermissionText));
     }
 
     private void RefreshConversations()
