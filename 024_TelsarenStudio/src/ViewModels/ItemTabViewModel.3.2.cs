@@ -78,11 +78,11 @@ namespace Telsaren.Studio.ViewModels
 
                     var currentLine = SourceFile.Code.Substring(currentStart, currentLength);
                     var sourceLine = beforeDocument.Substring(start, length);
-                    // The file column is shifted by the difference in indentation between the
-                    // document line and the file line. For example, file column 10, file indent 8
-                    // and document indent 4 give offset 6 within the line, which is added to the
+                    // The file column (1-based) is shifted by the difference in indentation between
+                    // the document line and the file line. For example, file column 10, file indent 8
+                    // and document indent 4 give offset 5 within the line, which is added to the
                     // line's start.
-                    var localColumn = start + columnIndex + GetLeadingWhitespace(sourceLine).Length - GetLeadingWhitespace(currentLine).Length;
+                    var localColumn = start + columnIndex - 1 + GetLeadingWhitespace(sourceLine).Length - GetLeadingWhitespace(currentLine).Length;
                     // The mapped span must lie inside the document and hold exactly the text the
                     // edit expects. Otherwise the whole rename is rejected rather than partly
                     // applied.
