@@ -166,6 +166,14 @@ public partial class ItemTabViewModel
         _undoManager.Push(new DeleteMemberAction(this, member, document));
     }
 
+    /// <summary>Deletes a menu handler's method here and sets the menu bar's layout without its binding, as one undoable step.</summary>
+    internal void DeleteMenuHandler(MemberInfo member, SourceFile menuBar, string oldLayout, string newLayout)
+    {
+        var action = new DeleteMenuHandlerAction(this, member, _documentCache.TryGetDocument(member) ?? new TextDocument(member.Body), menuBar, oldLayout, newLayout);
+        action.Redo();
+        _undoManager.Push(action);
+    }
+
     /// <summary>Shows the member holding this source range and asks the editor to highlight it.</summary>
     public void RevealSourceRange(int start, int length)
     {

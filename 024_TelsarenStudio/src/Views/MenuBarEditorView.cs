@@ -1,6 +1,8 @@
 using System;
 using System.ComponentModel;
+using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -241,6 +243,83 @@ public class MenuBarEditorView : UserControl
         }
         AddCheckRow("Enabled", node.Enabled, value => Update(id, selected => selected.Enabled = value));
         AddCheckRow("Visible", node.Visible, value => Update(id, selected => selected.Visible = value));
+        AddHandlerRows(node, node.IsMenu ? "MenuOpening" : "Pressed");
+    }
+
+    /// <summary>
+    /// The entry's handlers in the windows that show this menu bar, each with Open and Remove, and
+    /// Add Window Handler for a window that has none yet (as the toolbar editor's inspector offers).
+    /// </summary>
+    private void AddHandlerRows(MenuNode node, string eventName)
+    {
+        var owners = _subscribedVm?.FindWindowsUsingMenuBar(_subscribedVm.SourceFile.Name) ?? [];
+        _inspector.Children.Add(new TextBlock { Text = $"{eventName} Handler", FontSize = 11, Opacity = 0.75 });
+        foreach (var handler in node.Handlers.Where(handler => handler.OwnerKind == MenuHandlerOwnerKind.Window
+                     && handler.EventName.Equals(eventName, StringComparison.OrdinalIgnoreCase)))
+        {
+            var open = new Button { Content = "Open", Padding = new Thickness(5, 2) };
+            open.Click += (_, _) => Main?.NavigateToMember(handler.OwnerName, handler.MethodName, MemberKind.Sub);
+            var remove = new Button { Content = "Remove", Padding = new Thickness(5, 2) };
+            remove.Click += (_, _) => RemoveHandler(node.Id, handler);
+            _inspector.Children.Add(new WrapPanel { ItemSpacing = 4, LineSpacing = 2, Children =
+                { new TextBlock { Text = $"{handler.OwnerName} → {handler.MethodName}()", VerticalAlignment = VerticalAlignment.Center }, open, remove } });
+        }
+        var free = owners.Where(owner => !node.Handlers.Any(handler => handler.OwnerKind == MenuHandlerOwnerKind.Window
+            && handler.EventName.Equals(eventName, StringComparison.OrdinalIgnoreCase)
+            && handler.OwnerName.Equals(owner.Name, StringComparison.OrdinalIgnoreCase))).ToList();
+        var add = new Button { Content = free.Count == 1 ? "Add Window Handler" : "Add Window Handler…", IsEnabled = free.Count > 0, Padding = new Thickness(8, 4) };
+        add.Click += async (_, _) => await AddHandlerAsync(node.Id, eventName, free);
+        _inspector.Children.Add(add);
+    }
+
+    private MainWindowViewModel? Main => TopLevel.GetTopLevel(this)?.DataContext as MainWindowViewModel;
+
+    /// <summary>
+    /// Binds the entry to a Sub named after it in the chosen window (asked for when several show the
+    /// menu bar), writes that Sub into the window's code and opens it.
+    /// </summary>
+    private async Task AddHandlerAsync(string id, string eventName, List<SourceFile> owners)
+    {
+        var owner = owners.FirstOrDefault();
+        if (owners.Count > 1 && TopLevel.GetTopLevel(this) is Window window)
+        {
+            var dialog = new MenuHandlerOwnerPickerDialog("Choose which window should own this menu handler.",
+                [.. owners.Select(source => new MenuHandlerOwnerChoice { OwnerName = source.Name, Label = source.Name, Description = $"Adds a {eventName} handler to {source.Name}." })]);
+            await dialog.ShowDialog(window);
+            owner = dialog.Confirmed ? owners.FirstOrDefault(source => source.Name == dialog.SelectedOwner?.OwnerName) : null;
+        }
+        if (owner is null || _document.FindNode(id) is not { } node || Main is not { } main) return;
+        var method = node.Name + "_" + eventName;
+        Update(id, selected => selected.Handlers.Add(new MenuHandlerBinding
+            { EventName = eventName, OwnerKind = MenuHandlerOwnerKind.Window, OwnerName = owner.Name, MethodName = method }));
+        main.OpenFile(owner);
+        (main.ActiveTab as ItemTabViewModel)?.AddToolbarEventHandler(node.Name, eventName);
+        main.NavigateToMember(owner.Name, method, MemberKind.Sub);
+    }
+
+    /// <summary>Takes the binding out of the menu bar and its Sub out of the window, as one undoable step.</summary>
+    private void RemoveHandler(string id, MenuHandlerBinding handler)
+    {
+        if (_subscribedVm?.Project is not { } project) return;
+        var before = _subscribedVm.SourceFile.Layout ?? "";
+        var owner = project.Sources.FirstOrDefault(source => source.Kind == SourceKind.Window
+            && source.Name.Equals(handler.OwnerName, StringComparison.OrdinalIgnoreCase));
+        var tab = owner is null ? null : Main?.OpenTabs.OfType<ItemTabViewModel>().FirstOrDefault(candidate => ReferenceEquals(candidate.SourceFile, owner));
+        if (owner is not null && tab is null)
+        {
+            tab = new ItemTabViewModel(owner, _subscribedVm.UndoManager);
+            tab.SetProject(project);
+        }
+        var member = tab?.ParsedSource?.Members.FirstOrDefault(candidate => candidate.Kind == MemberKind.Sub
+            && candidate.Name.Equals(handler.MethodName, StringComparison.OrdinalIgnoreCase));
+        if (tab is null || member is null)
+        {
+            Update(id, selected => selected.Handlers.RemoveAll(binding => binding.OwnerName == handler.OwnerName && binding.MethodName == handler.MethodName));
+            return;
+        }
+        _document.FindNode(id)?.Handlers.RemoveAll(binding => binding.OwnerName == handler.OwnerName && binding.MethodName == handler.MethodName);
+        tab.DeleteMenuHandler(member, _subscribedVm.SourceFile, before, MenuBarSerializer.Serialize(_document));
+        _subscribedVm.NotifyCompilationSourceChanged();
     }
 
     private void Update(string id, Action<MenuNode> update) =>
