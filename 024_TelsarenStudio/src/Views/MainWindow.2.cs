@@ -246,7 +246,7 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
         {
             args.Handled = ExecuteUndoRedo(vm, false);
         }
-        else if (args.Key == Key.Z && hasCommand && hasShift)
+        else if (hasCommand && ((args.Key == Key.Z && hasShift) || (args.Key == Key.Y && !hasShift)))
         {
             args.Handled = ExecuteUndoRedo(vm, true);
         }
