@@ -99,9 +99,9 @@ public partial class TelsarenSolution
     {
         string typeName = ToolbarItemTypeName(item.Kind);
         var varName = AllocateGeneratedVariableName(item.Name, "toolbarItem");
-        // Only actionable items and menu or split buttons take a caption constructor, and only
-        // when they have text. Other kinds are built with the parameterless form.
-        bool usesCaptionConstructor = item.IsAction || item.Kind is ToolbarNodeKind.MenuButton or ToolbarNodeKind.SplitButton;
+        // Only actionable items, menu or split buttons and labels take a caption constructor, and
+        // only when they have text. Other kinds are built with the parameterless form.
+        bool usesCaptionConstructor = item.IsAction || item.Kind is ToolbarNodeKind.MenuButton or ToolbarNodeKind.SplitButton or ToolbarNodeKind.Label;
 
         // Constructor with caption for actionable items.
         if (usesCaptionConstructor && !string.IsNullOrEmpty(item.Text))
