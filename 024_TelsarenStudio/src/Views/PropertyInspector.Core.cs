@@ -28,6 +28,9 @@ public partial class ControlInspectorView
     {
         Content = new ScrollViewer { Content = _panel };
         DataContextChanged += (_, _) => Subscribe(DataContext as ItemTabViewModel);
+        // Shown again (its tab or panel brought back), the rows are built anew, so the project's
+        // lists, such as its toolbars, hold the sources added meanwhile.
+        AttachedToVisualTree += (_, _) => RebuildInspector();
     }
 
     private void Subscribe(ItemTabViewModel? vm)
