@@ -64,8 +64,9 @@ namespace Telsaren.Studio.Views
                 };
                 close.Classes.Add("tabClose");
                 // Inside a tab the DataContext is the item, so the command is looked up on the
-                // element named RootWindow.
-                close.Bind(Button.CommandProperty, BindTo("#RootWindow.DataContext.CloseTabCommand"));
+                // window that shows the strip (a name is not found from inside the item template).
+                close.Bind(Button.CommandProperty, new ReflectionBinding("DataContext.CloseTabCommand")
+                    { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) } });
                 // A binding with no path yields the DataContext itself, so the parameter is the
                 // tab's own item rather than one of its properties.
                 close.Bind(Button.CommandParameterProperty, new ReflectionBinding());

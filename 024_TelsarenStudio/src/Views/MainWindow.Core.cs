@@ -103,7 +103,17 @@ public partial class MainWindow
         BuildNativeMenu(vm);
         // Every kind of tab (code, designer, script, localisation, navigator) shows its TabHeader.
         if (this.FindControl<ListBox>("TabStrip") is { } tabStrip)
+        {
             tabStrip.ItemTemplate = ItemTemplates.DocumentTab;
+            // A modified tab's × asks first, as Close Tab does: its handled Click keeps the command from running.
+            tabStrip.AddHandler(Button.ClickEvent, async (_, args) =>
+            {
+                if (args.Source is not Button { DataContext: ItemTabViewModel { SourceFile.IsDirty: true } tab } close || !close.Classes.Contains("tabClose"))
+                    return;
+                args.Handled = true;
+                await RequestCloseAsync(tab);
+            });
+        }
         if (this.FindControl<ListBox>("TabOverflowList") is { } overflowList)
             overflowList.ItemTemplate = ItemTemplates.SecondaryDocumentTab;
         SetupTabStripScrolling();
