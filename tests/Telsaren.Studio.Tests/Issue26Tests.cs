@@ -184,7 +184,7 @@ public sealed class Issue26Tests
     }
 
     /// <summary>Compiles the solution's project as the Studio's Run does and runs it on a VM with the desktop classes.</summary>
-    private static (VM.VM Vm, Thread Thread) Run(TelsarenSolution solution)
+    internal static (VM.VM Vm, Thread Thread) Run(TelsarenSolution solution)
     {
         var compiled = solution.CompileProject(solution.Projects[0], CompilationTarget.Run);
         Assert.True(compiled.Errors.Count == 0, string.Join("\n", compiled.Errors.Select(error => $"{error.File}({error.Line}): {error.Message}")));
@@ -196,7 +196,7 @@ public sealed class Issue26Tests
         return (vm, thread);
     }
 
-    private static T PumpUntil<T>(Func<T?> probe) where T : class
+    internal static T PumpUntil<T>(Func<T?> probe) where T : class
     {
         var deadline = DateTime.UtcNow.AddSeconds(30);
         while (DateTime.UtcNow < deadline)
