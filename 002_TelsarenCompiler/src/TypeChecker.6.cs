@@ -364,7 +364,8 @@ private TypeSymbol ResolveCallReturnType(CallExpression expr)
     // Non-static method call OR built-in member function: callee is a GetExpression like "obj.method"
     if (expr.Callee is GetExpression getExpr)
     {
-        TypeSymbol objType = CheckExpression(getExpr.Object);
+        // VisitGet has checked the receiver already; checking it again would repeat its errors.
+        TypeSymbol objType = _expressionTypes.TryGetValue(getExpr.Object, out var receiverType) ? receiverType : CheckExpression(getExpr.Object);
         if (objType != TypeSymbol.Unknown)
         {
             bool bareTypeReceiver = IsBareTypeNameAccess(getExpr.Object);
