@@ -507,6 +507,16 @@ public partial class ChatPanelView : UserControl
         sendButton.Bind(Visual.IsVisibleProperty, new ReflectionBinding("!DataContext.IsChatBusy") { Source = this });
         sendButton.Bind(InputElement.IsEnabledProperty, RootBinding("CanUseChat"));
         composerContent.Children.Add(sendButton);
+        // Enter sends, as the button's tip says, before the box takes it as a new line; Shift+Enter
+        // still adds one.
+        chatInput.AddHandler(KeyDownEvent, (_, e) =>
+        {
+            if (e.Key != Key.Enter || e.KeyModifiers != KeyModifiers.None)
+                return;
+            e.Handled = true;
+            if (sendButton.Command?.CanExecute(null) == true)
+                sendButton.Command.Execute(null);
+        }, RoutingStrategies.Tunnel);
 
         var stopButton = Named(new CommandBarButton { Label = "Stop", Icon = CreateIcon("Stop") }, "StopResponseChatCommand");
         Grid.SetColumn(stopButton, 1);
