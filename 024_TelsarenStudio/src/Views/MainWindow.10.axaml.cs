@@ -64,9 +64,10 @@ namespace Telsaren.Studio.Views
                 };
                 close.Classes.Add("tabClose");
                 // Inside a tab the DataContext is the item, so the command is looked up on the
-                // window that shows the strip (a name is not found from inside the item template).
+                // window that shows the strip (a name is not found from inside the item template),
+                // up the logical tree, which leads out of the overflow list's flyout too.
                 close.Bind(Button.CommandProperty, new ReflectionBinding("DataContext.CloseTabCommand")
-                    { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) } });
+                    { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window), Tree = TreeType.Logical } });
                 // A binding with no path yields the DataContext itself, so the parameter is the
                 // tab's own item rather than one of its properties.
                 close.Bind(Button.CommandParameterProperty, new ReflectionBinding());

@@ -89,8 +89,13 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
         // Close the overflow dropdown once a selection is made.
         if (overflowList is not null && overflowButton is not null)
         {
-            // Choosing a tab in the overflow list closes the dropdown.
-            overflowList.SelectionChanged += (_, _) => overflowButton.Flyout?.Hide();
+            // Choosing a tab in the overflow list closes the dropdown; a selected tab closed from the
+            // list only leaves it (hiding in the middle of that update would throw).
+            overflowList.SelectionChanged += (_, args) =>
+            {
+                if (args.AddedItems.Count > 0)
+                    overflowButton.Flyout?.Hide();
+            };
         }
     }
 

@@ -101,21 +101,26 @@ public partial class MainWindow
         _runRemotelyMenuItem = this.FindControl<MenuItem>("RunRemotelyMenuItem");
         RebuildRunRemotelyMenus(vm);
         BuildNativeMenu(vm);
+        // A modified tab's × (in the strip or its overflow list) asks first, as Close Tab does: its
+        // handled Click keeps the command from running.
+        EventHandler<RoutedEventArgs> askBeforeClosing = async (_, args) =>
+        {
+            if (args.Source is not Button { DataContext: ItemTabViewModel { SourceFile.IsDirty: true } tab } close || !close.Classes.Contains("tabClose"))
+                return;
+            args.Handled = true;
+            await RequestCloseAsync(tab);
+        };
         // Every kind of tab (code, designer, script, localisation, navigator) shows its TabHeader.
         if (this.FindControl<ListBox>("TabStrip") is { } tabStrip)
         {
             tabStrip.ItemTemplate = ItemTemplates.DocumentTab;
-            // A modified tab's × asks first, as Close Tab does: its handled Click keeps the command from running.
-            tabStrip.AddHandler(Button.ClickEvent, async (_, args) =>
-            {
-                if (args.Source is not Button { DataContext: ItemTabViewModel { SourceFile.IsDirty: true } tab } close || !close.Classes.Contains("tabClose"))
-                    return;
-                args.Handled = true;
-                await RequestCloseAsync(tab);
-            });
+            tabStrip.AddHandler(Button.ClickEvent, askBeforeClosing);
         }
         if (this.FindControl<ListBox>("TabOverflowList") is { } overflowList)
+        {
             overflowList.ItemTemplate = ItemTemplates.SecondaryDocumentTab;
+            overflowList.AddHandler(Button.ClickEvent, askBeforeClosing);
+        }
         SetupTabStripScrolling();
 
         vm.RequestImportImageAssetsDialog = shell.PickImageAssetPathsAsync;
