@@ -5,11 +5,13 @@ public enum ToolbarLayoutItemKind
 {
     Action,
     Group,
-    Extended,
+    /// <summary>A label, search field or segmented button: laid out and overflowed as a group.</summary>
+    Extended = Group,
     Separator,
     Spacer,
     FlexibleSpace,
-    FixedSpace
+    /// <summary>A fixed space stays on the bar, as a spacer does.</summary>
+    FixedSpace = Spacer
 }
 
 /// <summary>Whether an item may move into the overflow menu.</summary>
