@@ -1,4 +1,6 @@
 using Avalonia;
+using Avalonia.Automation.Peers;
+using Avalonia.Automation.Provider;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -247,6 +249,67 @@ public sealed class Issue38Tests : IDisposable
         Assert.Equal(2, vm.ChatPanel.Messages.Count(message => message.Role == ChatRole.Assistant && message.Content.Length > 0));
         panel.Close();
     }
+
+    // Enter in the message box sends, as the Send button's tip says; Shift+Enter adds a line.
+    [AvaloniaFact]
+    public async Task EnterInTheChatMessageBoxSendsTheMessage()
+    {
+        using var provider = ProviderStandIn.Start();
+        UseStudioThemes();
+        var preferences = PreferencesService.Load();
+        var connection = preferences.AiSettings.AddConnection("Stand-in", AiProvider.Ollama);
+        connection.BaseUrl = provider.BaseUrl;
+        preferences.AiSettings.ActivateConnection(connection.Id);
+        PreferencesService.Save(preferences);
+        var vm = new MainWindowViewModel();
+        var view = new ChatPanelView { DataContext = vm.ChatPanel };
+        var panel = new Window { Content = view };
+        panel.Show();
+        Dispatcher.UIThread.RunJobs();
+        view.FindControl<TextBox>("ChatInput")!.Focus();
+
+        panel.KeyTextInput("Hello");
+        panel.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.Shift);
+        panel.KeyTextInput("there");
+        panel.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        await WaitForAsync(() => vm.ChatPanel.Messages.Any(message => message.Role == ChatRole.Assistant && message.Content.Length > 0), "the reply", 30);
+        Assert.Equal("Hello" + Environment.NewLine + "there", vm.ChatPanel.Messages.First(message => message.Role == ChatRole.User).Content);
+        Assert.Equal("", vm.ChatPanel.InputText);
+        panel.Close();
+    }
+
+    // The × of a tab listed in the tab strip's overflow (») list closes it, and asks first when it is modified.
+    [AvaloniaFact]
+    public async Task ATabsCloseButtonInTheOverflowListClosesItAndAsksFirstWhenItIsModified()
+    {
+        var (window, vm) = await OpenAsync();
+        vm.OpenFile(Source(vm, "Greeting"));
+        var greeting = vm.ActiveTab!;
+        vm.OpenFile(Source(vm, "App"));
+        var app = vm.ActiveTab!;
+        (await ShownEditorAsync(window)).Document.Insert(0, "Print(1)\n");
+        Dispatcher.UIThread.RunJobs();
+        window.Width = 300;
+        var overflow = window.FindControl<Button>("TabOverflowButton")!;
+        MouseClick(window, await WaitForAsync(() => overflow.IsVisible ? overflow : null, "the » button", 10));
+        var list = window.FindControl<ListBox>("TabOverflowList")!;
+        async Task PressCloseAsync(object tab)
+        {
+            var close = await WaitForAsync(() => list.GetVisualDescendants().OfType<Button>()
+                .SingleOrDefault(button => button.Classes.Contains("tabClose") && ReferenceEquals(button.DataContext, tab)), "the listed tab's ×", 10);
+            ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(close)).Invoke();
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        await PressCloseAsync(greeting);
+        Assert.DoesNotContain(greeting, vm.OpenTabs);
+        await PressCloseAsync(app);
+        var prompt = await WaitForAsync(() => window.OwnedWindows.OfType<UnsavedChangesDialog>().FirstOrDefault(), "the unsaved changes prompt", 10);
+        Assert.Contains(app, vm.OpenTabs);
+        Click(prompt, "DontSaveButton");
+        await WaitForAsync(() => !vm.OpenTabs.Contains(app), "the tab to close", 10);
+        window.Close();
+    }
 }
 
 /// <summary>Issue 38 on a new desktop solution: menu item handlers, the toolbar's label, the Window inspector's toolbars.</summary>
@@ -336,5 +399,21 @@ public sealed class Issue38DesktopTests : IDisposable
         Assert.Contains(bar.PrimaryCommands.OfType<ToolbarContentCommandElement>(), element => element.ContentView is TextBlock { Text: "Ready" });
         shown.AvaloniaWindow!.Close();
         Issue26Tests.PumpUntil(() => thread.Join(0) ? shown : null);
+    }
+
+    // The window designer's preview of the window's toolbar shows the toolbar's label with its text.
+    [AvaloniaFact]
+    public async Task TheWindowDesignersToolbarPreviewShowsTheToolbarsLabel()
+    {
+        var (window, vm) = await OpenAsync();
+        vm.AddToolbarCommand.Execute(null);
+        Source(vm, "MainToolbar").Layout = "<Toolbar name=\"MainToolbar\"><ToolbarButton name=\"goItem\" text=\"Go\" /><ToolbarLabel name=\"statusItem\" text=\"Ready\" /></Toolbar>";
+        vm.OpenFile(Source(vm, "Window1"));
+        ((ItemTabViewModel)vm.ActiveTab!).DesignerToolbar = "MainToolbar";
+        Dispatcher.UIThread.RunJobs();
+
+        var preview = window.GetVisualDescendants().OfType<WindowDesignerView>().Single().GetVisualDescendants().OfType<ToolbarCommandBarPreview>().Single();
+        Assert.Contains(preview.CommandBar.PrimaryCommands.OfType<ToolbarContentCommandElement>(), element => element.ContentView is TextBlock { Text: "Ready" });
+        window.Close();
     }
 }
