@@ -17,6 +17,7 @@ using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.ViewModels;
 using Telsaren.VM;
+using static Telsaren.Studio.Tests.Issue26Tests;
 
 namespace Telsaren.Studio.Tests;
 
@@ -224,17 +225,5 @@ public sealed class Issue36Tests
             PumpUntil(() => thread.Join(0) ? window : null);
             Assert.Null(vm.LastError);
         });
-    }
-
-    private static T PumpUntil<T>(Func<T?> probe) where T : class
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (DateTime.UtcNow < deadline)
-        {
-            Dispatcher.UIThread.RunJobs();
-            if (probe() is { } found) return found;
-            Thread.Sleep(10);
-        }
-        throw new TimeoutException("The desktop app did not get there in time.");
     }
 }

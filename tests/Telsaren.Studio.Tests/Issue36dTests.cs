@@ -8,6 +8,7 @@ using Telsaren.StdLib;
 using Telsaren.StdLib.Desktop;
 using Telsaren.Studio.Models;
 using Telsaren.VM;
+using static Telsaren.Studio.Tests.Issue26Tests;
 
 namespace Telsaren.Studio.Tests;
 
@@ -170,17 +171,5 @@ public sealed class Issue36dTests
         var window = PumpUntil(() => vm.LastError is { } error ? throw new Xunit.Sdk.XunitException(error.ToString())
             : WindowMethods.OpenWindows(vm).FirstOrDefault() is { AvaloniaWindow.IsVisible: true } open ? open : null);
         return (vm, thread, window);
-    }
-
-    private static T PumpUntil<T>(Func<T?> probe) where T : class
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (DateTime.UtcNow < deadline)
-        {
-            Dispatcher.UIThread.RunJobs();
-            if (probe() is { } found) return found;
-            Thread.Sleep(10);
-        }
-        throw new TimeoutException("The desktop app did not get there in time.");
     }
 }
