@@ -300,12 +300,12 @@ internal static class ControlMethods
             {
                 var point = e.GetCurrentPoint(control);
                 QueueEvent(vm, instance, "MouseDown", Value.Dbl(point.Position.X), Value.Dbl(point.Position.Y), MouseButtonValue(point.Properties.PointerUpdateKind));
-            }, RoutingStrategies.Tunnel | RoutingStrategies.Bubble, handledEventsToo: true);
+            }, RoutingStrategies.Tunnel, handledEventsToo: true);
             control.AddHandler(InputElement.PointerReleasedEvent, (_, e) =>
             {
                 var point = e.GetCurrentPoint(control);
                 QueueEvent(vm, instance, "MouseUp", Value.Dbl(point.Position.X), Value.Dbl(point.Position.Y), MouseButtonValue(point.Properties.PointerUpdateKind));
-            }, RoutingStrategies.Tunnel | RoutingStrategies.Bubble, handledEventsToo: true);
+            }, RoutingStrategies.Tunnel, handledEventsToo: true);
             control.PointerMoved += (_, e) =>
             {
                 var point = e.GetCurrentPoint(control);

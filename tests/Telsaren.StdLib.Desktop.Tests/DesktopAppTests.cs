@@ -88,7 +88,7 @@ public sealed class DesktopAppTests
         Assert.Equal(1, buffer.UnderrunCount);
     }
 
-    private static T PumpUntil<T>(Func<T?> probe) where T : class
+    internal static T PumpUntil<T>(Func<T?> probe) where T : class
     {
         var deadline = DateTime.UtcNow.AddSeconds(30);
         while (DateTime.UtcNow < deadline)
@@ -100,7 +100,7 @@ public sealed class DesktopAppTests
         throw new TimeoutException("The desktop app did not get there in time.");
     }
 
-    private static TelsarenFunction Compile(string source)
+    internal static TelsarenFunction Compile(string source)
     {
         var catalogVm = new VM.VM();
         StdLibRegistry.Register(catalogVm);
