@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 
@@ -24,11 +25,12 @@ internal sealed class TagFieldControl : Border
         _tags.Children.Add(Editor);
         _scroller = new ScrollViewer { Content = _tags, HorizontalScrollBarVisibility = ScrollBarVisibility.Hidden, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled };
         Child = _scroller;
-        Editor.KeyDown += (_, e) =>
+        // On the way in: the editor itself handles Backspace before a KeyDown handler would see it.
+        Editor.AddHandler(KeyDownEvent, (_, e) =>
         {
             if (e.Key == Key.Enter) { Commit(Editor.Text ?? ""); e.Handled = true; }
             else if (e.Key == Key.Back && string.IsNullOrEmpty(Editor.Text) && _texts.Count > 0 && !Editor.IsReadOnly) RemoveRequested?.Invoke(_texts.Count - 1, false);
-        };
+        }, RoutingStrategies.Tunnel);
         // A press anywhere in the field puts the caret in the editor.
         PointerPressed += (_, _) => Editor.Focus();
         Editor.TextChanged += (_, _) =>

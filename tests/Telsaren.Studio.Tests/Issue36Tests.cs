@@ -190,7 +190,7 @@ public sealed class Issue36Tests
     /// designer's control library (the first edited as asked), compiled as the Studio's Run does and
     /// run until its window shows; finish closes it and checks the programme ended without an error.
     /// </summary>
-    private static (Telsaren.StdLib.Desktop.WindowState Window, TextBlock Label, Action Finish) Run(string[] types, string handlers,
+    internal static (Telsaren.StdLib.Desktop.WindowState Window, TextBlock Label, Action Finish) Run(string[] types, string handlers,
         Action<DesignerControlViewModel>? edit = null)
     {
         var solution = SolutionFactory.CreateNew("Desk", ProjectType.Desktop);
