@@ -33,7 +33,8 @@ public partial class ItemTabViewModel
 
     /// <summary>
     /// Adds one handler Sub (a Function for an event with a result) per event to this item's code,
-    /// as one undoable change; events with a handler already are skipped.
+    /// as one undoable change; events with a handler already are skipped. The last handler added
+    /// opens in the editor, as a new member does.
     /// </summary>
     internal void AddControlEventHandlers(string controlName, IEnumerable<string> eventNames)
     {
@@ -47,7 +48,7 @@ public partial class ItemTabViewModel
         var indent = parsed.Members.FirstOrDefault() is { } first
             ? first.OpenerText[..(first.OpenerText.Length - first.OpenerText.TrimStart().Length)]
             : "    ";
-        var added = false;
+        string? added = null;
         foreach (var eventName in eventNames)
         {
             var item = events.FirstOrDefault(e => e.Name.Equals(eventName, StringComparison.OrdinalIgnoreCase));
@@ -67,12 +68,13 @@ public partial class ItemTabViewModel
                 OpenerText = $"{indent}{keyword} {methodName}({item.Parameters})" + (isFunction ? " As " + item.ReturnType : ""),
                 CloserText = $"{indent}End {keyword}"
             });
-            added = true;
+            added = methodName;
         }
-        if (!added)
+        if (added is null)
             return;
         var after = _parser.Reassemble(parsed);
         ApplyUpdatedSourceCode(after, null);
+        SelectMemberByName(added, null);
         _undoManager.Push(new DesignerChangeUndoAction(
             () => ApplyUpdatedSourceCode(before, null),
             () => ApplyUpdatedSourceCode(after, null)));
