@@ -295,7 +295,7 @@ public sealed class ToolbarDesignerSaveTests
 // window's code, after which a double-click shows the code.
 public sealed class WindowDesignerEditTests
 {
-    private static (SourceFile Window, UndoManager Undo, ItemTabViewModel Tab, WindowDesignerView View, Window Host) Open()
+    internal static (SourceFile Window, UndoManager Undo, ItemTabViewModel Tab, WindowDesignerView View, Window Host) Open()
     {
         var window = SolutionFactory.CreateNew("Edited", ProjectType.Desktop).Projects[0].Sources.First(source => source.Kind == SourceKind.Window);
         var undo = new UndoManager();
