@@ -81,8 +81,9 @@ internal sealed partial class RunService
             await using (var fileStream = File.Create(bytecodePath))
             await using (var bw = new BinaryWriter(fileStream))
             {
-                // No debug info is written on this path.
-                WriteBytecode(bw, function, buildSettings, metadata, @debugInfo: null);
+                // With its debug information, as the command-line host's: a breakpoint pauses on
+                // its line and a runtime error names it.
+                WriteBytecode(bw, function, buildSettings, metadata, debugInfo: true);
             }
 
             var appIcons = ApplicationIconDeployment.Capture(deployResources, appIconData);

@@ -547,14 +547,18 @@ public partial class MainWindowViewModel
                 wiredOutputSession = session;
             }
 
-            // A remote session connects once the app starts: it is wired, then given the
-            // breakpoints, watchpoints and run-to-cursor stop it waits for before it runs.
+            // A remote session connects once the app starts: it is wired (a local run's session
+            // was wired when it was made), then given the breakpoints, watchpoints and
+            // run-to-cursor stop it waits for before it runs.
             void WireRemoteDebugSession(RemoteDebugSession session)
             {
                 remoteSession = session;
                 _debugSession = session;
-                WireDebugSession(session);
-                WireDebugOutputSession(session);
+                if (wiredDebugSession != session)
+                {
+                    WireDebugSession(session);
+                    WireDebugOutputSession(session);
+                }
                 session.SyncBreakpoints(breakpointSnapshot, breakOnException);
                 session.SyncWatchpoints(watchpointSnapshot);
                 if (pendingRunToCursor is { } cursor)
