@@ -67,7 +67,7 @@ public sealed class Issue23Tests : IDisposable
     }
 
     // A run builds the command-line host from the checkout the first time, so the waits are long.
-    private static async Task WaitForAsync(Func<bool> done, string what, int seconds = 240)
+    internal static async Task WaitForAsync(Func<bool> done, string what, int seconds = 240)
     {
         var deadline = DateTime.UtcNow.AddSeconds(seconds);
         while (!done())
