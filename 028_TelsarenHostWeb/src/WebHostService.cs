@@ -61,8 +61,10 @@ public sealed class WebHostService(WebHostOptions options)
         await using var sessions = serviceOnly
             ? null
             : new WebSessionRegistry(
+                // A session's VM runs under the Studio's debugger, which pauses it and forwards its output.
                 (identifier, requestEnd, queryString) => new WebHostedSession(
-                    identifier, requestEnd, queryString, image, deployment, scheduler, options.ResourceRoot, blockingOperations),
+                    identifier, requestEnd, queryString, image, deployment, scheduler, options.ResourceRoot, blockingOperations)
+                    { Vm = { Debugger = debugger } },
                 options.IsIdeRun ? WebSessionRegistryOptions.IdeDefault : WebSessionRegistryOptions.DeploymentDefault);
         await using var requestService = WebRequestService.TryCreate(
             image, deployment, scheduler, blockingOperations, debugController: debugger, pluginGraph: plugins,

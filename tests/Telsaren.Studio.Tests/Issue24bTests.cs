@@ -60,7 +60,7 @@ public sealed class WebPageDesignerCodeTests
 // the button runs its handler, whose change comes back as a patch of the label.
 public sealed class WebPageRunTests
 {
-    private sealed class RecordingBrowserLauncher : IWebBrowserLauncher
+    internal sealed class RecordingBrowserLauncher : IWebBrowserLauncher
     {
         public readonly TaskCompletionSource<string> Url = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public string LastBrowserDisplayName => "test";
@@ -148,10 +148,10 @@ public sealed class WebPageRunTests
         }
     }
 
-    private static Task SendAsync(ClientWebSocket socket, object message, CancellationToken token)
+    internal static Task SendAsync(ClientWebSocket socket, object message, CancellationToken token)
         => socket.SendAsync(JsonSerializer.SerializeToUtf8Bytes(message), WebSocketMessageType.Text, true, token);
 
-    private static async Task<JsonDocument> ReceiveAsync(ClientWebSocket socket, CancellationToken token)
+    internal static async Task<JsonDocument> ReceiveAsync(ClientWebSocket socket, CancellationToken token)
     {
         var buffer = new byte[64 * 1024];
         using var message = new MemoryStream();

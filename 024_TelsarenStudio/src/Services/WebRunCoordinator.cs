@@ -216,7 +216,7 @@ internal sealed class WebRunCoordinator
         // flushed to disk.
         using (var stream = File.Create(Path.Combine(stagingDirectory, "app.objoc")))
         using (var writer = new BinaryWriter(stream))
-            RunService.WriteBytecode(writer, payload.Function, payload.BuildSettings, payload.ProjectMetadata);
+            RunService.WriteBytecode(writer, payload.Function, payload.BuildSettings, payload.ProjectMetadata, debugInfo: true);
 
         ct.ThrowIfCancellationRequested();
         ProjectAssetDeployment.SyncResources(stagingDirectory, payload.DeployResources);
