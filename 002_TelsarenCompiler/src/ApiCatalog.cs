@@ -196,7 +196,7 @@ public sealed class BuiltInApiCatalog : IBuiltInApiCatalog {
                 continue;
             foreach (var (memberName, overloads) in dict) {
                 // Plugin constants are valid solely on the configured plugin receiver.
-                if (profileType.Name != type.Name && (_pluginSurface?.IsPluginType(type.Name) ?? false) &&
+                if (profileType.Name != type.Name && (_pluginSurface?.IsPluginType(profileType.Name) ?? false) &&
                     overloads.Any(member => member.ConstantValue is not null)) {
                     continue;
                 }
