@@ -9,7 +9,7 @@ public sealed record BoundAwait(BoundExpression Operand, BoundValueType ValueTyp
 /// A discard keeps the wrapped value's type and ownership unchanged, so dropping it neither
 /// converts nor takes ownership.
 /// </summary>
-public sealed record BoundDiscard(BoundExpression Value, BoundSourcePoint Point) : BoundExpression(Value.ValueType, Point, Value.Ownership);
+public sealed record BoundDiscard(BoundExpression Value, BoundSourcePoint Point) : BoundExpression(Value.Type, Point, Value.Ownership);
 
 public sealed record BoundUnary(TokenType Operator, BoundExpression Operand, BoundValueType ValueType, BoundSourcePoint Point) : BoundExpression(ValueType, Point, BoundOwnership.Value);
 
