@@ -37,7 +37,7 @@ public static class BoundValueSemantics
         BoundLiteral literal => IsLiteral(literal),
         BoundArrayLiteral array => array.Type.IsArray && !array.Elements.IsDefault && array.Elements.All(IsFieldDefault),
         BoundUnary { Operator: TokenType.Minus, Operand: BoundLiteral number } unary => IsLiteral(number) && number.Value is long or double or decimal && unary.Type == number.Type && (unary.Type.IsNumeric || unary.Type == BoundValueType.Currency || unary.Type == BoundValueType.Decimal),
-        BoundConversion { Operand: BoundLiteral or BoundUnary } conversion => IsFieldDefault(conversion.Operand) && conversion.Operand.Type.IsIntegral && (IntegralTypes.CanWiden(conversion.Operand.Type.Name, conversion.Type.Name) || IntegralTypes.IsFixedWidth(conversion.Type.Name)),
+        BoundConversion { Operand: BoundLiteral or BoundUnary } conversion => IsFieldDefault(conversion.Operand) && conversion.Operand.Type.IsIntegral && (IntegralTypes.CanWiden(conversion.Operand.Type.Name, conversion.Type.Name) || (IntegralTypes.IsFixedWidth(conversion.Type.Name) && ConstantFits(conversion.Operand, conversion.Type.Name))),
         BoundNativeProperty property when property.Receiver is null && !string.IsNullOrEmpty(property.Name) && property.Type.Name == property.DeclaringType => property.DeclaringType switch {
             "Colour" => property.Name.ToUpperInvariant() switch { "BLACK" or "WHITE" or "RED" or "GREEN" or "BLUE" or "YELLOW" or "CYAN" or "MAGENTA" or "ORANGE" or "PURPLE" or "BROWN" or "PINK" or "GREY" or "LIGHTGREY" or "DARKGREY" or "TRANSPARENT" => true, _ => false },
             "Currency" => property.Name.ToUpperInvariant() is "ZERO" or "MINVALUE" or "MAXVALUE",
@@ -94,6 +94,12 @@ public static class BoundValueSemantics
         TokenType.Slash => "Operator_Divide", TokenType.Mod => "Operator_Modulo", TokenType.Equal => "Operator_Equal",
         TokenType.NotEqual => "Operator_NotEqual", TokenType.Less => "Operator_LessThan", TokenType.Greater => "Operator_GreaterThan",
         TokenType.LessEqual => "Operator_LessThanOrEqual", TokenType.GreaterEqual => "Operator_GreaterThanOrEqual", _ => null
+    };
+
+    private static bool ConstantFits(BoundExpression operand, string typeName) => operand switch {
+        BoundLiteral { Value: long l } => IntegralTypes.Fits(l, typeName),
+        BoundUnary { Operator: TokenType.Minus, Operand: BoundLiteral { Value: long n } } => IntegralTypes.Fits(unchecked(-n), typeName),
+        _ => false
     };
 
     private static bool IsDecimalPair(BoundValueType left, BoundValueType right) =>
