@@ -710,7 +710,9 @@ internal sealed class ConditionalConstantCatalogue {
             PopTaggedBlock(scopes, "SelectBranch");
             PopTaggedBlock(scopes, "Select");
         } else if (tokens[0].Type == TokenType.Case) {
-            PopTaggedBlock(scopes, "SelectBranch");
+            if (scopes.LastOrDefault()?.Tag != "Select") {
+                PopTaggedBlock(scopes, "SelectBranch");
+            }
             scopes.Add(new ScopeFrame(ScopeKind.Block, nextScopeId++, "SelectBranch"));
         } else if (StartsWith(tokens, TokenType.End, TokenType.Try)) {
             PopTaggedBlock(scopes, "TryBranch");
