@@ -119,7 +119,7 @@ public sealed class ForEachStrategyPlan
                     // Only top-level declarations that have a known hint are kept as globals.
                     // Inside a module they are qualified as "Module.Name", and lookup ignores
                     // case.
-                    if (_depth > 0) _locals[declaration] = hint; else if (hint != ContainerEmissionHint.Unknown) _globals[_module is null ? declaration.Name.Lexeme : $"{_module}.{declaration.Name.Lexeme}"] = hint;
+                    if (_depth > 0) _locals[declaration] = hint; else if (hint != ContainerEmissionHint.Unknown && (_class is null || _class == _module)) _globals[_module is null ? declaration.Name.Lexeme : $"{_module}.{declaration.Name.Lexeme}"] = hint;
                     if (declaration.Initializer is not null) Expression(declaration.Initializer);
                     break;
                 }
