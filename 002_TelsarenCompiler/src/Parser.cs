@@ -1656,7 +1656,7 @@ public class Parser
     {
         // Readonly may arrive as a flag from the caller or as a leading token here. Both forms end
         // up in the same property shape.
-        if (!isReadonly && Match(TokenType.Readonly))
+        if (Match(TokenType.Readonly))
             isReadonly = true;
 
         var propertyToken = Consume(TokenType.Property, "Expected 'Property'.");
