@@ -190,16 +190,19 @@ namespace Telsaren.Compiler
 
         /// <summary>
         /// Members are registered under both the qualified and the bare module name, so calls
-        /// through either spelling resolve. When the two names match, ignoring case, only one
-        /// registration is made.
+        /// through either spelling resolve, unless the bare name belongs to another type. When the
+        /// two names match, ignoring case, only one registration is made.
         /// </summary>
         private void RegisterModuleMembers(ModuleDeclaration moduleDecl, string? parentQualifiedName = null)
         {
             var invariant = moduleDecl.Name.Lexeme;
             var qualifiedName = parentQualifiedName != null ? parentQualifiedName + "." + invariant : invariant;
             PushModuleContext(qualifiedName);
+            var aliasBareName = !string.Equals(qualifiedName, invariant, StringComparison.OrdinalIgnoreCase)
+                && (!_classRegistry.TryGetValue(invariant, out var bareOwner)
+                    || (_classRegistry.TryGetValue(qualifiedName, out var moduleOwner) && ReferenceEquals(bareOwner, moduleOwner)));
             RegisterMethodsForType(qualifiedName, moduleDecl.Members);
-            if (!string.Equals(qualifiedName, invariant, StringComparison.OrdinalIgnoreCase))
+            if (aliasBareName)
                 RegisterMethodsForType(invariant, moduleDecl.Members);
             // Existing tables are reused rather than replaced, so members registered earlier for
             // this module, such as through another declaration or the bare-name alias, are kept.
@@ -258,31 +261,31 @@ namespace Telsaren.Compiler
             if (props.Count > 0)
             {
                 _classProperties[qualifiedName] = props;
-                if (!string.Equals(qualifiedName, invariant, StringComparison.OrdinalIgnoreCase))
+                if (aliasBareName)
                     _classProperties[invariant] = props;
             }
             if (propDescriptors.Count > 0)
             {
                 _classPropertyDescriptors[qualifiedName] = propDescriptors;
-                if (!string.Equals(qualifiedName, invariant, StringComparison.OrdinalIgnoreCase))
+                if (aliasBareName)
                     _classPropertyDescriptors[invariant] = propDescriptors;
             }
             if (sharedNames.Count > 0)
             {
                 _sharedPropertyNames[qualifiedName] = sharedNames;
-                if (!string.Equals(qualifiedName, invariant, StringComparison.OrdinalIgnoreCase))
+                if (aliasBareName)
                     _sharedPropertyNames[invariant] = sharedNames;
             }
             if (constNames.Count > 0)
             {
                 _constantNames[qualifiedName] = constNames;
-                if (!string.Equals(qualifiedName, invariant, StringComparison.OrdinalIgnoreCase))
+                if (aliasBareName)
                     _constantNames[invariant] = constNames;
             }
             if (constVals.Count > 0)
             {
                 _constantValues[qualifiedName] = constVals;
-                if (!string.Equals(qualifiedName, invariant, StringComparison.OrdinalIgnoreCase))
+                if (aliasBareName)
                     _constantValues[invariant] = constVals;
             }
             // Nested types are handled after this module's own data is stored, so their member

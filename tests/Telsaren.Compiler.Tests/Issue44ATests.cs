@@ -1,0 +1,37 @@
+namespace Telsaren.Compiler.Tests;
+
+// Issue 44: a type that shares its short name with a nested one keeps its own members and
+// interfaces, and a generic overload that breaks its constraint gives way to an applicable one.
+public sealed class Issue44ATests
+{
+    private static IEnumerable<string> Errors(string source)
+    {
+        var statements = new Parser(new Lexer(source, "main.tel").Tokenize()).Parse();
+        return new TypeChecker(null).Check(statements).Errors.Select(e => e.Message);
+    }
+
+    [Fact]
+    public void ATopLevelClassKeepsItsMembersBesideANestedModuleOfItsName()
+    {
+        const string source = """
+            Class Tools
+              Property Size As Integer = 3
+              Function Twice() As Integer
+                Return Size * 2
+              End Function
+            End Class
+            Module Outer
+              Module Tools
+                Property Level As String = "a"
+              End Module
+            End Module
+            Sub Main()
+              Var t As Tools = New Tools()
+              Var n As Integer = t.Size + t.Twice()
+              Var s As String = Outer.Tools.Level
+            End Sub
+            """;
+
+        Assert.Empty(Errors(source));
+    }
+}
