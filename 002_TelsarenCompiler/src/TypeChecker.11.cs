@@ -320,9 +320,13 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
                 foreach (GenericTypeParameter typeParameter in unresolved)
                     substitutions[typeParameter.Name.Lexeme] = TypeSymbol.Unknown;
             }
-            // Constraint errors are emitted even though this only drops the overload from the
-            // candidates.
-            if (!ValidateGenericMethodTypeArguments(overload, substitutions, expr.Location)) continue;
+            // Constraints are checked without diagnostics, since this only drops the overload from
+            // the candidates.
+            if (overload.TypeParameters.Any(typeParameter => typeParameter.Constraints != null
+                    && substitutions.TryGetValue(typeParameter.Name.Lexeme, out TypeSymbol? typeArgument)
+                    && typeArgument != TypeSymbol.Unknown
+                    && typeParameter.Constraints.Any(
+                        constraintToken => !SatisfiesConstraint(typeArgument, constraintToken.Lexeme)))) continue;
             canonical ??= new Dictionary<string, TypeSymbol>(substitutions, System.StringComparer.OrdinalIgnoreCase);
             specialized.Add(SubstituteGenericMethodDescriptor(overload, substitutions));
         }

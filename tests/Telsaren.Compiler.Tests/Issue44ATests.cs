@@ -34,4 +34,26 @@ public sealed class Issue44ATests
 
         Assert.Empty(Errors(source));
     }
+
+    [Fact]
+    public void AGenericOverloadThatBreaksItsConstraintGivesWayToAnApplicableOne()
+    {
+        const string source = """
+            Class Animal
+            End Class
+            Module Util
+              Function Show(Of T As Animal)(item As T) As String
+                Return "animal"
+              End Function
+              Function Show(item As Integer) As String
+                Return "number"
+              End Function
+            End Module
+            Sub Main()
+              Var text As String = Util.Show(5)
+            End Sub
+            """;
+
+        Assert.Empty(Errors(source));
+    }
 }
