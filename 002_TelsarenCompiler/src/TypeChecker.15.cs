@@ -485,9 +485,9 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
 			flow |= CheckScopedStatementList(stmt.ElseBranch);
 		}
 
-		// Every If falls through: a missing or non-exiting branch still lets control reach the
-		// next statement, so only the union of branch flows is added to FallThrough.
-		_statementFlow = flow | StatementFlow.FallThrough;
+		// Without an Else, control can skip every branch and reach the next statement, so
+		// FallThrough is added; with an Else, the union of branch flows stands alone.
+		_statementFlow = stmt.ElseBranch == null ? flow | StatementFlow.FallThrough : flow;
 		return TypeSymbol.Void;
 	}
 
@@ -516,7 +516,7 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
 		// A pre-tested loop whose body always exits the function may never run, so it still falls
 		// through; only a post-tested Do Loop or Do Until Loop, whose body runs at least once,
 		// propagates a pure FunctionExit. With no condition the kind decides alone.
-		_statementFlow = postTestedLoop || bodyFlow != StatementFlow.FunctionExit
+		_statementFlow = !postTestedLoop || bodyFlow != StatementFlow.FunctionExit
 			? StatementFlow.FallThrough | (bodyFlow & StatementFlow.FunctionExit)
 			: StatementFlow.FunctionExit;
 		return TypeSymbol.Void;
