@@ -222,8 +222,8 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
                 properties[prop.Name.Lexeme] = propType;
                 descriptors[prop.Name.Lexeme] = BuildPropertyDescriptor(
                     prop.Name.Lexeme, propType, prop.Access, isStatic: true, isReadonly: prop.IsReadonly,
-                    isComputed: prop.IsComputed, hasGetter: IsAccessorBodyEmpty(prop.GetBody),
-                    hasSetter: IsAccessorBodyEmpty(prop.SetBody), deprecation: prop.Deprecation,
+                    isComputed: prop.IsComputed, hasGetter: !IsAccessorBodyEmpty(prop.GetBody),
+                    hasSetter: !IsAccessorBodyEmpty(prop.SetBody), deprecation: prop.Deprecation,
                     accessorTypeName: prop.TypeName.Lexeme);
                 RecordPropertyDeclaration(prop, qualifiedName, descriptors[prop.Name.Lexeme]);
                 sharedNames.Add(prop.Name.Lexeme);
