@@ -570,6 +570,7 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
                     var overloads = GetAccessibleOverloads(lookupForReceiver);
                     if (overloads.Count > 0)
                     {
+                        Error($"Cannot assign to method '{expr.Name.Lexeme}'.", expr.Name);
                         // The value is still evaluated, with no expected type, and the result is
                         // discarded, so valueType stays Unknown.
                         EvaluateSetValue(null);
