@@ -256,7 +256,8 @@ public partial class TypeChecker
                     // The short-name alias is added only when no type already owns that short
                     // name, so the first class to claim it wins.
                     if (!string.Equals(qualifiedName, shortName, StringComparison.OrdinalIgnoreCase) &&
-                        !_classInterfaces.ContainsKey(shortName))
+                        !_classInterfaces.ContainsKey(shortName) &&
+                        !_declaredTypeNames.Contains(shortName))
                     {
                         _classInterfaces[shortName] = interfaceNames;
                         _classInterfaceTypes[shortName] = resolvedInterfaceTypes;
