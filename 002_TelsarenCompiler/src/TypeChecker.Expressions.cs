@@ -307,6 +307,10 @@ public partial class TypeChecker
         {
             result = null;
         }
+        else if (moduleMemberPropertyBinding is not null)
+        {
+            result = ResolvePropertyType(moduleMemberPropertyBinding.Value.Descriptor);
+        }
         string? assignmentDiagnostic = null;
         bool hasMemberDiagnostic = false;
         bool isCurrentClassProperty = false;
