@@ -123,7 +123,7 @@ public class TypeSymbol
     public static readonly TypeSymbol CheckBox = new("CheckBox", Control);
     public static readonly TypeSymbol Canvas = new("Canvas", Control);
     public static readonly TypeSymbol GameCanvas = new("GameCanvas", Control);
-    public static readonly TypeSymbol Sprite = new("Sprite");
+    public static readonly TypeSymbol Sprite = new("Sprite", Object);
     public static readonly TypeSymbol CollisionMask = new("CollisionMask", Object);
     public static readonly TypeSymbol TileLayer = new("TileLayer", Object);
     public static readonly TypeSymbol TileProjection = new("TileProjection", Object);
