@@ -50,7 +50,7 @@ public static class PackagePacker
         // come from the template unchanged.
         var manifest = manifestTemplate with
         {
-            Payload = payload.Select(p => new PackagePayloadEntry
+            Payload = payload.OrderBy(p => p.Path, StringComparer.Ordinal).Select(p => new PackagePayloadEntry
             {
                 Path = p.Path,
                 Sha256 = p.Sha256,
