@@ -214,6 +214,7 @@ internal sealed class PluginAsyncOperations
     public void CloseHostScope(long scope)
     {
         var abandoned = new List<PendingOperation>();
+        var resumed = new List<PendingOperation>();
         lock (_gate)
         {
             foreach (ReceiverState state in _receivers.Values)
@@ -237,8 +238,54 @@ internal sealed class PluginAsyncOperations
                 {
                     operation.Admitted = false;
                     _admitted--;
+                    if (operation.ReceiverWrapper is not null)
+                    {
+                        if (operation.Serial &&
+                            _receivers.TryGetValue(operation.ReceiverWrapper, out ReceiverState? state))
+                        {
+                            state.SerialPending--;
+                            if (ReferenceEquals(state.InFlight, operation))
+                            {
+                                state.InFlight = null;
+                            }
+                        }
+                        _state.Execution.ReleaseValue(operation.ReceiverValue);
+                    }
                 }
             }
+            foreach (KeyValuePair<object, ReceiverState> entry in _receivers.ToArray())
+            {
+                ReceiverState state = entry.Value;
+                List<PendingOperation> kept = state.Waiting.Where(w => !w.Abandoned).ToList();
+                state.Waiting.Clear();
+                foreach (PendingOperation waiting in kept)
+                {
+                    state.Waiting.Enqueue(waiting);
+                }
+                if (state.InFlight is null && state.Waiting.Count > 0)
+                {
+                    state.InFlight = state.Waiting.Dequeue();
+                    resumed.Add(state.InFlight);
+                }
+                if (state.SerialPending <= 0 && state.InFlight is null)
+                {
+                    _receivers.Remove(entry.Key);
+                }
+            }
+        }
+        foreach (PendingOperation next in resumed)
+        {
+            _state.Post(_ =>
+            {
+                lock (_gate)
+                {
+                    if (_stopped || next.Abandoned)
+                    {
+                        return;
+                    }
+                }
+                StartOperation(next);
+            });
         }
 
         foreach (PendingOperation operation in abandoned)
