@@ -184,6 +184,21 @@ internal sealed class PluginEventDelivery
                     execution.DiscardError(error);
                 }
             }
+            catch (Exception error) when (error is IExecutionControlSignal)
+            {
+                // The signal ends this drain early, so the flag is released here and any entries
+                // still queued get a fresh drain.
+                lock (_gate)
+                {
+                    _drainScheduled = false;
+                    if (!_stopped && _pending.Count > 0)
+                    {
+                        _drainScheduled = true;
+                        _state.Post(DrainOnExecutionOwner);
+                    }
+                }
+                throw;
+            }
             catch (Exception error) when (error is not IExecutionControlSignal)
             {
                 firstError ??= new RuntimeError(
