@@ -209,13 +209,14 @@ internal sealed class PluginInvocation : IPluginInvocation
     }
 
     public long[] GetIntegerArray(int index) =>
-        ReadArray(index, v => v.AsIntegral);
+        ReadArray(index, v => ReadElement(index, "Integer", v.IsIntegral, v, a => a.AsIntegral));
 
     public double[] GetDoubleArray(int index) =>
-        ReadArray(index, v => v.IsIntegral ? v.AsIntegral : v.AsDouble);
+        ReadArray(index, v => ReadElement(index, "Double", v.IsIntegral || v.IsDouble, v,
+            a => a.IsIntegral ? a.AsIntegral : a.AsDouble));
 
     public bool[] GetBooleanArray(int index) =>
-        ReadArray(index, v => v.AsBool);
+        ReadArray(index, v => ReadElement(index, "Boolean", v.IsBool, v, a => a.AsBool));
 
     public string?[] GetStringArray(int index)
     {
@@ -260,10 +261,11 @@ internal sealed class PluginInvocation : IPluginInvocation
     }
 
     public DateTime[] GetDateTimeArray(int index) =>
-        ReadArray(index, v => v.AsDateTime);
+        ReadArray(index, v => ReadElement(index, "DateTime", v.IsDateTime, v, a => a.AsDateTime));
 
     public TelsarenColour[] GetColourArray(int index) =>
-        ReadArray(index, v => TelsarenColour.FromArgb(v.AsColour));
+        ReadArray(index, v => ReadElement(index, "Colour", v.IsColour, v,
+            a => TelsarenColour.FromArgb(a.AsColour)));
 
     public T?[] GetInstanceArray<T>(int index) where T : class
     {
