@@ -100,6 +100,25 @@ public sealed class LlmClientTests
     }
 
     [Fact]
+    public async Task AnthropicToolCallCutOffAtTheTokenLimitFinishesAsLength()
+    {
+        using var handler = new ReplyHandler(HttpStatusCode.OK, string.Concat(
+            "data: {\"type\":\"message_start\",\"message\":{\"id\":\"m1\"}}\n\n",
+            "data: {\"type\":\"content_block_start\",\"index\":0,\"content_block\":{\"type\":\"tool_use\",\"id\":\"t1\",\"name\":\"read_file\",\"input\":{}}}\n\n",
+            "data: {\"type\":\"content_block_delta\",\"index\":0,\"delta\":{\"type\":\"input_json_delta\",\"partial_json\":\"{\\\"path\\\": \\\"src\"}}\n\n",
+            "data: {\"type\":\"content_block_stop\",\"index\":0}\n\n",
+            "data: {\"type\":\"message_delta\",\"delta\":{\"stop_reason\":\"max_tokens\"}}\n\n",
+            "data: {\"type\":\"message_stop\"}\n\n"));
+        using var client = LlmClient.Anthropic("claude-test", "key", "http://127.0.0.1:1", new HttpClient(handler));
+
+        var response = await client.GenerateWithToolsAsync([User("src/main.tel")], [ReadFileTool], new LlmRequestOptions(),
+            _ => ValueTask.CompletedTask, TestContext.Current.CancellationToken);
+
+        Assert.Equal(LlmFinishReason.Length, response.FinishReason);
+        Assert.Empty(response.Message.ToolCalls);
+    }
+
+    [Fact]
     public async Task AnthropicThinkingBudgetBelowMinimumIsRefusedBeforeSending()
     {
         using var handler = new ReplyHandler(HttpStatusCode.OK, "");

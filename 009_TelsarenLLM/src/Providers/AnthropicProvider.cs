@@ -342,8 +342,15 @@ public sealed class AnthropicProvider : HttpProviderAdapter, ILlmProviderAdapter
             }
             else if (Type == "tool_use" && Arguments.Length > 0)
             {
-                // Throws if the streamed arguments are not valid JSON.
-                json["input"] = JsonNode.Parse(Arguments.ToString());
+                // Streamed arguments that are not valid JSON (cut off mid-stream) keep the input
+                // from the start payload.
+                try
+                {
+                    json["input"] = JsonNode.Parse(Arguments.ToString());
+                }
+                catch (JsonException)
+                {
+                }
             }
             return json;
         }
