@@ -417,6 +417,19 @@ public sealed class OpenAiProvider : HttpProviderAdapter, ILlmProviderAdapter
             },
             ["content"] = content
         });
+        if (message.Role == LlmRole.Assistant)
+        {
+            foreach (var call in message.ToolCalls)
+            {
+                input.Add(new JsonObject
+                {
+                    ["type"] = "function_call",
+                    ["call_id"] = call.Id,
+                    ["name"] = call.Name,
+                    ["arguments"] = call.ArgumentsJson
+                });
+            }
+        }
     }
 
     private static JsonNode BuildInputContentPart(LlmContentPart part)
