@@ -173,8 +173,12 @@ public sealed class WebMessageDialogRuntime : IDisposable
     var klass = new TelsarenClass("MessageDialog");
     klass.DeclareEvent("Dismissed");
     vm.RegisterBuiltInClass(klass);
-    vm.RegisterNativeMethod("MessageDialog", "Constructor", 0,
-        (_, _) => this._vm.AllocateSubtyped(new TelsarenInstance(klass)));
+    vm.RegisterNativeMethod("MessageDialog", "Constructor", 0, (_, _) =>
+    {
+      var instance = new TelsarenInstance(klass);
+      this._configurations.Add(instance, new WebMessageDialogConfiguration());
+      return this._vm.AllocateSubtyped(instance);
+    });
 
     this.RegisterTextProperty(vm, "Title", 256,
         state => state.Title, (state, value) => state.Title = value);
