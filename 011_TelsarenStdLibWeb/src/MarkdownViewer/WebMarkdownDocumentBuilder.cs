@@ -571,6 +571,12 @@ internal static class WebMarkdownDocumentBuilder
                 WriteChildInlines(writer, childContainer, state, allowRawHtml, group);
                 trimLeadingWhitespace = false;
                 break;
+            case AutolinkInline autolink:
+                writer.WriteLinkStart(autolink.IsEmail ? $"mailto:{autolink.Url}" : autolink.Url);
+                writer.WriteInlineText(autolink.Url, group);
+                writer.WriteLinkEnd();
+                trimLeadingWhitespace = false;
+                break;
             default:
                 var content = inline.ToString();
                 if (!string.IsNullOrEmpty(content)) writer.WriteInlineText(content, group);
