@@ -185,7 +185,7 @@ internal sealed class WebMarkdownViewerData(
         // or flag changes, so if _project throws, all state stays as it was.
         _styleRevision = checked(styleRevision);
         _revision = revision;
-        _renderPending = renderIntent;
+        _renderPending |= renderIntent;
         _selectionStart = null;
         _selectionEnd = null;
         _desiredStart = null;
