@@ -219,7 +219,7 @@ internal static partial class WebMarkdownViewerMethods
     private static void RegisterMethods(VM.VM vm, WebRuntimeSession session)
     {
         vm.RegisterNativeMethod("MarkdownViewer", "Clear", 0, (args, _) =>
-        { var data = GetData(vm, session, args[0].AsObject); data.MarkdownText = string.Empty; data.AllowRawHtml = false; data.ClearSelectionState(); WebControlState.ForInstance(vm, args[0].AsObject).RemoveProperty("MarkdownText"); session.RecordDirtyStateFromAction(() => session.EnqueueMarkdownDocumentForActiveControl(args[0].AsObject)); return Value.None; });
+        { var data = GetData(vm, session, args[0].AsObject); data.MarkdownText = string.Empty; data.AllowRawHtml = false; data.ClearSelectionState(); WebControlState.ForInstance(vm, args[0].AsObject).RemoveProperty("MarkdownText"); args[0].AsObject.Fields["MarkdownText"] = Value.Str(string.Empty); args[0].AsObject.Fields["AllowRawHTML"] = Value.Bool(false); session.RecordDirtyStateFromAction(() => session.EnqueueMarkdownDocumentForActiveControl(args[0].AsObject)); return Value.None; });
         vm.RegisterNativeMethod("MarkdownViewer", "RefreshMarkdown", 0, (args, _) => { session.RecordDirtyStateFromAction(() => session.EnqueueMarkdownDocumentForActiveControl(args[0].AsObject)); return Value.None; });
         vm.RegisterNativeMethod("MarkdownViewer", "ToPlainText", 0, (args, _) => Value.Str(CurrentPlainText(vm, session, args[0].AsObject)));
         vm.RegisterNativeMethod("MarkdownViewer", "ToHTML", 0, (args, _) => Value.Str(CurrentHtml(vm, session, args[0].AsObject)));
