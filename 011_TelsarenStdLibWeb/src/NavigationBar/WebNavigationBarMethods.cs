@@ -248,7 +248,7 @@ internal static class WebNavigationBarMethods
                 throw Invalid("Only an enabled leaf item or leaf web page item can be selected.");
             // The whole bar is validated with the proposed selection before SelectedId changes.
             WebNavigationBarSnapshot snapshot = new(1, bar.Revision + 1, selected, items);
-            WebNavigationBarValidation.Validate(snapshot, true);
+            Validate(snapshot, true);
             bar.SelectedId = selected;
             Changed(session, bar);
             return args[1];
