@@ -34,7 +34,8 @@ internal static class WebTagFieldMethods
                 var result = TryAddTag(vm, session, state, data, text);
                 // -2 (duplicate, limit or vetoed) skips one text; -1 ends the loop. ParseTagTexts
                 // already drops empty and over-long texts.
-                if (result < 0 && result != -2) break;
+                if (result == -2) continue;
+                if (result < 0) break;
                 vm.InvokeEventForHost(call[0], "TagField", "TagAdded",
                     [Value.Int(result), Value.Str(data.TextAt(result)), data.DataAt(result)]);
             }
