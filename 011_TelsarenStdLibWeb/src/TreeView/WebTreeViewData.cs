@@ -103,6 +103,12 @@ internal sealed class WebTreeViewData
         if (ReferenceEquals(node.Tree, this))
         {
             var oldParent = node.Parent;
+            var available = (parent?.Children ?? _roots).Count -
+                (ReferenceEquals(oldParent, parent) ? 1 : 0);
+            // A node moved within its own list may name the list's full count, which appends.
+            if (index == available + 1 && ReferenceEquals(oldParent, parent)) index = available;
+            if (index < 0 || index > available)
+                throw Invalid($"The insertion index {index} is outside the collection.");
             (oldParent?.Children ?? _roots).Remove(node);
         }
         else
