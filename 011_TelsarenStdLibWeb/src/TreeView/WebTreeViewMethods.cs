@@ -21,17 +21,26 @@ internal static class WebTreeViewMethods
         vm.RegisterNativeMethod("TreeViewNode", "Constructor", 1, static (v, args) =>
         {
             var owner = args[0].AsObject;
+            WebTreeViewData.ValidateText(args[1].AsString);
             // Registering the state here is what lets Node accept this instance; without it every
             // member call on the node fails with the type error.
-            NodeStates.AddOrUpdate(owner, new WebTreeViewNodeState { Owner = owner });
+            NodeStates.AddOrUpdate(owner, new WebTreeViewNodeState { Owner = owner, Text = args[1].AsString });
             return Value.NothingValue;
         });
         vm.RegisterNativeMethod("TreeViewNode", "Constructor", 2, (v, args) =>
         {
-            var receiver = args[0];
+            var owner = args[0].AsObject;
             var text = args[1];
+            var icon = args[2];
             return Guard(() =>
-                AddTextChild(v, session, Node(receiver), text.AsString, Value.NothingValue, Node(receiver).Children.Count));
+            {
+                WebTreeViewData.ValidateText(text.AsString);
+                var state = new WebTreeViewNodeState { Owner = owner, Text = text.AsString };
+                NodeStates.AddOrUpdate(owner, state);
+                DetachedSetIcon(v, session, state, icon);
+                v.RegisterNativeFinalizer(owner, (finalizerVm, _) => ReleaseNode(finalizerVm, state));
+                return Value.NothingValue;
+            });
         });
 
         Property("Text",
@@ -244,6 +253,7 @@ internal static class WebTreeViewMethods
         // The child is first unhooked from wherever it is, through its tree when it has one so
         // that tree's own bookkeeping and events stay right, so that a node is never listed under
         // two parents.
+        if (ReferenceEquals(child.Parent, parent) && index == parent.Children.Count) index--;
         if (child.Tree is { } originalData) originalData.Remove(child);
         else child.Parent?.Children.Remove(child);
         child.Parent = parent;
