@@ -185,25 +185,25 @@ public static partial class WebRequestRuntime
             static (v, args) => CreateResponse(v, 200, "text/plain; charset=utf-8",
                 EncodeText(ToTelsarenString(args[0], "Response text"))));
         vm.RegisterNativeSharedMethod("WebResponse", "Text", 2,
-            static (v, args) => CreateResponse(v, checked((int)RequireNonNegativeInteger(args[1], "status code")),
+            static (v, args) => CreateResponse(v, ValidateStatus(RequireNonNegativeInteger(args[1], "status code"), "Text"),
                 "text/plain; charset=utf-8", EncodeText(ToTelsarenString(args[0], "Response text"))));
         vm.RegisterNativeSharedMethod("WebResponse", "Json", 1,
             static (v, args) => CreateResponse(v, 200, "application/json; charset=utf-8",
                 EncodeText(SerialiseJson(args[0]))));
         vm.RegisterNativeSharedMethod("WebResponse", "Json", 2,
-            static (v, args) => CreateResponse(v, checked((int)RequireNonNegativeInteger(args[1], "status code")),
+            static (v, args) => CreateResponse(v, ValidateStatus(RequireNonNegativeInteger(args[1], "status code"), "Json"),
                 "application/json; charset=utf-8", EncodeText(SerialiseJson(args[0]))));
         vm.RegisterNativeSharedMethod("WebResponse", "Bytes", 2,
             static (v, args) => CreateResponse(v, 200, ValidateContentType(ToTelsarenString(args[1], "Content type")),
                 MemoryBlockInterop.Bytes(args[0], "WebResponse.Bytes content")));
         vm.RegisterNativeSharedMethod("WebResponse", "Bytes", 3,
-            static (v, args) => CreateResponse(v, checked((int)RequireNonNegativeInteger(args[2], "status code")),
+            static (v, args) => CreateResponse(v, ValidateStatus(RequireNonNegativeInteger(args[2], "status code"), "Bytes"),
                 ValidateContentType(ToTelsarenString(args[1], "Content type")),
                 MemoryBlockInterop.Bytes(args[0], "WebResponse.Bytes content")));
         vm.RegisterNativeSharedMethod("WebResponse", "Empty", 0,
             static (v, _) => CreateResponse(v, 204, null, []));
         vm.RegisterNativeSharedMethod("WebResponse", "Empty", 1,
-            static (v, args) => CreateResponse(v, checked((int)RequireNonNegativeInteger(args[0], "status code")),
+            static (v, args) => CreateResponse(v, ValidateStatus(RequireNonNegativeInteger(args[0], "status code"), "Empty"),
                 null, []));
         vm.RegisterNativeSharedMethod("WebResponse", "Redirect", 1,
             static (v, args) => CreateRedirectResponse(v, 302, ToTelsarenString(args[0], "Redirect location")));
