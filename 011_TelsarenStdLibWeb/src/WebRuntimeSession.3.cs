@@ -184,27 +184,34 @@ public sealed partial class WebRuntimeSession : IDisposable
         }
         connection.Generation = request.ClientGeneration;
 
-        var needsFirstPaint = ApplyCanvasMetricsAndPaint(
-            current!,
-            state,
-            request.Width,
-            request.Height,
-            request.ScaleFactor,
-            request.MetricsRevision,
-            newGeneration: true);
-        // Nothing was repainted, so the handles and frame from the last paint are re-sent under
-        // the new generation.
-        if (!needsFirstPaint)
+        try
         {
-            // No repaint can re-use transport handles created for a discarded
-            // older generation.  Register every live handle for the new
-            // generation before returning the ready response.
-            PublishCanvasResources(current!, state, force: true);
-            // Re-send the already rendered command list instead of leaving
-            // the new generation without a frame.
-            PublishLatestCanvasFrame(current!, state);
+            var needsFirstPaint = ApplyCanvasMetricsAndPaint(
+                current!,
+                state,
+                request.Width,
+                request.Height,
+                request.ScaleFactor,
+                request.MetricsRevision,
+                newGeneration: true);
+            // Nothing was repainted, so the handles and frame from the last paint are re-sent under
+            // the new generation.
+            if (!needsFirstPaint)
+            {
+                // No repaint can re-use transport handles created for a discarded
+                // older generation.  Register every live handle for the new
+                // generation before returning the ready response.
+                PublishCanvasResources(current!, state, force: true);
+                // Re-send the already rendered command list instead of leaving
+                // the new generation without a frame.
+                PublishLatestCanvasFrame(current!, state);
+            }
+            return CompleteAppliedDispatch(current!);
         }
-        return CompleteAppliedDispatch(current!);
+        catch (RuntimeError error)
+        {
+            return WebDispatchResult.RuntimeErrorResult(SafeRuntimeError(error));
+        }
     }
 
     private Task<WebDispatchResult> DispatchHostedCanvasReadyAsync(
