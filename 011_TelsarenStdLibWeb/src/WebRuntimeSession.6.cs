@@ -297,7 +297,7 @@ public sealed partial class WebRuntimeSession : IDisposable
 
     public bool IsPdfCapability(string candidate)
     {
-        if (string.IsNullOrEmpty(candidate) || candidate.Length != MaximumTrackedSelections) return false;
+        if (string.IsNullOrEmpty(candidate) || candidate.Length != PdfCapability.Length || !candidate.All(Uri.IsHexDigit)) return false;
         var expected = Convert.FromHexString(PdfCapability);
         var supplied = Convert.FromHexString(candidate);
         // The comparison takes the same time whichever byte differs.
