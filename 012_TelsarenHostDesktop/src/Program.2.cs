@@ -298,7 +298,8 @@ internal class Program
             // runtime.ico value, possibly null, in place.
             if (Path.GetExtension(iconPath).Equals(".ico", StringComparison.OrdinalIgnoreCase))
             {
-                TelsarenDesktopApp.AppWindowIconData = File.ReadAllBytes(iconPath);
+                try { TelsarenDesktopApp.AppWindowIconData = File.ReadAllBytes(iconPath); }
+                catch (Exception ex) { Console.Error.WriteLine($"Warning: failed to load window icon: {ex.Message}"); }
             }
         }
         else if (TelsarenDesktopApp.AppWindowIconData is null)
