@@ -312,19 +312,22 @@ public sealed partial class CSharpEmitter
     private void DoLoop(BoundDoLoop loop)
     {
         (string Continue, string Exit) labels = Labels();
+        string top = "top" + _label++;
+        bool post = loop.Kind is DoLoopKind.PostWhile or DoLoopKind.PostUntil;
         // While kinds exit when the condition is false. Until kinds exit when it is true.
         void Test() { string value = Condition(loop.Condition); Point(loop.Source); Line($"if ({(loop.Kind is DoLoopKind.PreWhile or DoLoopKind.PostWhile ? "!" : "")}{value}) goto {labels.Exit};"); }
         _loops.Add(loop.LoopId, labels);
         _loopOwners.Add(loop.LoopId, _helper);
         Line("{");
-        Line(labels.Continue + ": ;");
+        Line(top + ": ;");
+        if (!post) Line(labels.Continue + ": ;");
         Line("e.SafePoint();");
         Sequence(loop.Source);
         // Pre kinds test before the body, Post kinds after it.
         if (loop.Kind is DoLoopKind.PreWhile or DoLoopKind.PreUntil) Test();
         Block(loop.Body);
-        if (loop.Kind is DoLoopKind.PostWhile or DoLoopKind.PostUntil) Test();
-        Line("goto " + labels.Continue + ";");
+        if (post) { Line(labels.Continue + ": ;"); Test(); }
+        Line("goto " + top + ";");
         Line(labels.Exit + ": ;");
         Line("}");
         _loops.Remove(loop.LoopId);

@@ -46,6 +46,24 @@ public sealed class CSharpBackendTests : IDisposable
         Assert.Equal(("main.tls", 3), (error.Location.File, error.Location.Line));
     }
 
+    [Fact]
+    public void AContinueInAPostTestedDoLoopTestsTheCondition()
+    {
+        var globals = Run("""
+            Var i As Integer = 0
+            Var odd As Integer = 0
+            Do
+              i += 1
+              If i Mod 2 = 0 Then
+                Continue Do
+              End If
+              odd += 1
+            Loop Until i >= 4
+            """, "i", "odd");
+
+        Assert.Equal(["4", "2"], globals);
+    }
+
     /// <summary>
     /// Checks, builds and runs a programme through the C# backend, then reads the named globals.
     /// </summary>
