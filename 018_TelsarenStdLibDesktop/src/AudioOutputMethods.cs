@@ -56,7 +56,7 @@ internal static class AudioOutputMethods
                 // Running the constructor again on a live instance closes its previous device
                 // first, so it is not left playing unowned.
                 if (States.TryGetValue(instance, out var previous)) Close(previous);
-                int rate = (int)a[1].AsInt, channels = (int)a[2].AsInt, format = a.Length >= 4 ? (int)a[3].AsInt : Float32;
+                int rate = a.Length > 1 ? (int)a[1].AsInt : 48000, channels = a.Length > 2 ? (int)a[2].AsInt : 2, format = a.Length >= 4 ? (int)a[3].AsInt : Float32;
                 int period = a.Length == 5 ? (int)a[4].AsInt : 512;
                 // BigMul keeps the product in long, so large inputs cannot wrap. One device period
                 // must fit in 1 MiB. For example, 512 frames × 2 channels × 4 bytes is 4,096
