@@ -98,45 +98,45 @@ internal sealed class DesktopNotificationRuntime
             {
                 _content.AddOrUpdate(args[0].AsObject, new DesktopNotificationContent(
                     args[1].AsString,
-                    args[2].AsString,
-                    args[3].AsString));
+                    "",
+                    ""));
             }
 
             return Value.NothingValue;
         });
 
         vm.RegisterNativeProperty("DesktopNotification", "Title",
-            (_, args) => Value.Str(args[1].IsObject ? _content.GetValue(args[1].AsObject, EmptyContent).Title : ""));
+            (_, args) => Value.Str(args[0].IsObject ? _content.GetValue(args[0].AsObject, EmptyContent).Title : ""));
         vm.RegisterNativeProperty("DesktopNotification", "Message",
-            (_, args) => Value.Str(args[1].IsObject ? _content.GetValue(args[1].AsObject, EmptyContent).Message : ""));
+            (_, args) => Value.Str(args[0].IsObject ? _content.GetValue(args[0].AsObject, EmptyContent).Message : ""));
         vm.RegisterNativeProperty("DesktopNotification", "Tag",
-            (_, args) => Value.Str(args[1].IsObject ? _content.GetValue(args[1].AsObject, EmptyContent).Tag : ""));
+            (_, args) => Value.Str(args[0].IsObject ? _content.GetValue(args[0].AsObject, EmptyContent).Tag : ""));
         vm.RegisterNativePropertySetter("DesktopNotification", "Message", (_, args) =>
         {
-            if (args[1].IsObject)
+            if (args[0].IsObject)
             {
-                DesktopNotificationContent current = _content.GetValue(args[1].AsObject, EmptyContent);
-                _content.AddOrUpdate(args[1].AsObject, current with { Message = args[2].AsString });
+                DesktopNotificationContent current = _content.GetValue(args[0].AsObject, EmptyContent);
+                _content.AddOrUpdate(args[0].AsObject, current with { Message = args[1].AsString });
             }
 
             return Value.NothingValue;
         });
         vm.RegisterNativePropertySetter("DesktopNotification", "Tag", (_, args) =>
         {
-            if (args[1].IsObject)
+            if (args[0].IsObject)
             {
-                DesktopNotificationContent current = _content.GetValue(args[1].AsObject, EmptyContent);
-                _content.AddOrUpdate(args[1].AsObject, current with { Tag = args[2].AsString });
+                DesktopNotificationContent current = _content.GetValue(args[0].AsObject, EmptyContent);
+                _content.AddOrUpdate(args[0].AsObject, current with { Tag = args[1].AsString });
             }
 
             return Value.NothingValue;
         });
 
         vm.RegisterNativeProperty("DesktopNotificationReceipt", "Identifier",
-            (_, args) => Value.Str(args[1].IsObject ? _receipts.GetValue(args[1].AsObject, FailedReceipt).Identifier : ""));
+            (_, args) => Value.Str(args[0].IsObject ? _receipts.GetValue(args[0].AsObject, FailedReceipt).Identifier : ""));
         vm.RegisterNativeProperty("DesktopNotificationReceipt", "Result",
-            (_, args) => Value.Int((int)(args[1].IsObject
-                ? _receipts.GetValue(args[1].AsObject, FailedReceipt).Result
+            (_, args) => Value.Int((int)(args[0].IsObject
+                ? _receipts.GetValue(args[0].AsObject, FailedReceipt).Result
                 : DesktopNotificationResult.Failed)));
         vm.ExecutionEnded += () => StopAsync();
     }
