@@ -197,8 +197,7 @@ public sealed class SegmentedButtonView : Border, IControlTypographyHost, IAppli
         TabTarget = target;
         TabTargetChanged?.Invoke(target ?? (Control)this);
         foreach (var button in _panel.Children.OfType<ToggleButton>())
-            if (button != target)
-                KeyboardNavigation.SetIsTabStop(button, false);
+            KeyboardNavigation.SetIsTabStop(button, button == target);
     }
     private void OnGroupKeyDown(object? sender, KeyEventArgs e) {
         // Keys other than arrows, Home and End pass through untouched, including Tab.
