@@ -85,7 +85,7 @@ internal sealed class SpeechSynthesiserState
             while (_commands.Reader.TryRead(out SpeechCommand? command))
                 Discard(command.Item);
             SpeechWorkItem? current = _current;
-            current?.Cancellation.Cancel();
+            if (current != null) TryCancel(current);
         }
     }
 
@@ -101,7 +101,7 @@ internal sealed class SpeechSynthesiserState
             while (_commands.Reader.TryRead(out SpeechCommand? command))
                 Discard(command.Item);
             SpeechWorkItem? current = _current;
-            current?.Cancellation.Cancel();
+            if (current != null) TryCancel(current);
         }
         // The sentinel is written outside the lock. The worker drains anything after it and
         // disposes the backend on its own thread.
@@ -141,13 +141,13 @@ internal sealed class SpeechSynthesiserState
             Volatile.Write(ref _current, item);
             long generation = item.Generation;
             if (!IsCurrent(generation) || item.Cancellation.IsCancellationRequested)
-                return;
+                goto settle;
 
             CancellationToken cancellation = item.Cancellation.Token;
             if (!item.TaskMode && item.Kind == SpeechWorkKind.SpeakAloud)
                 PostEvent(generation, "SpeakStarted");
             var request = new SpeechRequest(item.Text, item.Voice, item.SpeakingRate, item.Volume);
-            using var pump = item.Kind == SpeechWorkKind.SpeakAloud
+            var pump = item.Kind == SpeechWorkKind.SpeakAloud
                 ? new SpeechPlaybackPump(_vm, cancellation)
                 : null;
             try
@@ -176,7 +176,7 @@ internal sealed class SpeechSynthesiserState
             }
             finally
             {
-                pump?.Abort();
+                pump?.Dispose();
             }
         }
         finally
@@ -191,6 +191,7 @@ internal sealed class SpeechSynthesiserState
 
         // The order matters: a failure wins over success, and anything else, including a stale
         // finish, settles as cancelled.
+        settle:
         if (failure != null)
         {
             SettleFailed(item, item.Generation, failure);
