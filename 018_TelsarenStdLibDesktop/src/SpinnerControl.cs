@@ -31,6 +31,8 @@ internal class SpinnerControl : Control {
     private StreamGeometry? _arcGeometry;
     private double _arcRadius;
     private double _arcThickness;
+    private double _arcCentreX;
+    private double _arcCentreY;
     private bool _automationNameApplied;
     private bool _reconciling;
 
@@ -209,7 +211,11 @@ internal class SpinnerControl : Control {
             };
         }
         if (_arcGeometry is null || Math.Abs(_arcRadius - geometry.Radius) > 0.01
-            || Math.Abs(_arcThickness - geometry.Thickness) > 0.01) {
+            || Math.Abs(_arcThickness - geometry.Thickness) > 0.01
+            || Math.Abs(_arcCentreX - geometry.CentreX) > 0.01
+            || Math.Abs(_arcCentreY - geometry.CentreY) > 0.01) {
+            _arcCentreX = geometry.CentreX;
+            _arcCentreY = geometry.CentreY;
             _arcRadius = geometry.Radius;
             _arcThickness = geometry.Thickness;
             _arcGeometry = BuildArcGeometry(geometry);
