@@ -4,6 +4,7 @@ using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.VisualTree;
 using System;
+using System.Linq;
 
 namespace Telsaren.StdLib.Desktop;
 
@@ -28,6 +29,10 @@ internal sealed class TabPanelContentLayout : IDisposable
         tabs.PropertyChanged += OnPropertyChanged;
         tabs.AttachedToVisualTree += OnAttached;
         tabs.DetachedFromVisualTree += OnDetached;
+        // A template applied before construction raises no TemplateApplied, so existing parts are
+        // looked up here.
+        _primary = FindHost(tabs, "PART_SelectedContentHost");
+        _secondary = FindHost(tabs, "PART_SelectedContentHost2");
         // Attached already at construction means no AttachedToVisualTree will fire, so layout
         // tracking is subscribed here.
         if (tabs.IsAttachedToVisualTree())
@@ -93,6 +98,12 @@ internal sealed class TabPanelContentLayout : IDisposable
         if (size == ContentSize) return;
         ContentSize = size;
         _sizeChanged(size);
+    }
+
+    private static ContentPresenter? FindHost(TabControl tabs, string name)
+    {
+        return tabs.GetVisualDescendants().OfType<ContentPresenter>()
+            .FirstOrDefault(p => p.Name == name && p.TemplatedParent == tabs);
     }
 
     private static bool IsArrangedPresenter(ContentPresenter? presenter)
