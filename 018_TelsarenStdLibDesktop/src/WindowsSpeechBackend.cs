@@ -175,12 +175,11 @@ internal sealed class WindowsSpeechBackend : ISpeechBackend, IDisposable
         CancellationToken cancellation)
     {
         var done = new ManualResetEventSlim(false);
-        Prompt? prompt = null;
+        Prompt? prompt = new Prompt(text);
         EventHandler<SpeakCompletedEventArgs> completed = (_, args) =>
         {
-            // Only the prompt started here signals completion; the null check covers a completion
-            // raised before SpeakAsync returns its prompt, which would otherwise be missed until
-            // another one ends.
+            // Only the prompt started here signals completion; the prompt is created before
+            // SpeakAsync is called, so a completion raised before SpeakAsync returns is still seen.
             if (!ReferenceEquals(prompt, null) &&
                 ReferenceEquals(args.Prompt, prompt))
                 done.Set();
@@ -189,7 +188,7 @@ internal sealed class WindowsSpeechBackend : ISpeechBackend, IDisposable
         synthesizer.SpeakCompleted += completed;
         try
         {
-            prompt = synthesizer.SpeakAsync(text);
+            synthesizer.SpeakAsync(prompt);
             // Polls every 50 ms because the completion event cannot observe the cancellation
             // token; cancellation is seen within about that delay.
             while (!done.Wait(50))
