@@ -503,11 +503,13 @@ public sealed class ProfileCollector : ICompositeProfileSession
         Pause(method, now);
         var self = Math.Max(0, method.ActiveTicks - method.ChildTicks);
         var total = GetOrAddMethod(method.Descriptor);
-        total.Total += method.ActiveTicks;
+        if (!state.Methods.Exists(active => active.Descriptor.Id == method.Descriptor.Id))
+            total.Total += method.ActiveTicks;
         total.Self += self;
         if (method.Node is not null)
         {
-            method.Node.Total += method.ActiveTicks;
+            if (!state.Methods.Exists(active => ReferenceEquals(active.Node, method.Node)))
+                method.Node.Total += method.ActiveTicks;
             method.Node.Self += self;
         }
         if (state.Methods.Count > 0)

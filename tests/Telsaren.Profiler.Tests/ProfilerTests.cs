@@ -90,6 +90,26 @@ public sealed class ProfileCollectorTests
     }
 
     [Fact]
+    public void RecursiveCallCountsItsTimeOnce()
+    {
+        var clock = new ManualClock();
+        IExecutionProfileSink sink = new ProfileCollector(clock);
+
+        sink.MethodEntered(Method("Walk"), null, 0);
+        clock.Timestamp += 100;
+        sink.MethodEntered(Method("Walk"), null, 1);
+        clock.Timestamp += 300;
+        sink.MethodExited(Method("Walk"), null);
+        sink.MethodExited(Method("Walk"), null);
+        var report = ((ProfileCollector)sink).Complete(ProfileCompletionKind.Completed);
+
+        var walk = Assert.Single(report.Methods);
+        Assert.Equal(TimeSpan.FromTicks(400), walk.TotalTime);
+        Assert.Equal(100, walk.Percentage, 6);
+        Assert.Equal(TimeSpan.FromTicks(400), Assert.Single(report.CallTreeRoots).TotalTime);
+    }
+
+    [Fact]
     public void CallTreeStopsGrowingAtItsCapWhileTotalsKeepCounting()
     {
         var collector = new ProfileCollector(new ManualClock(), maximumCallTreeNodes: 1);
