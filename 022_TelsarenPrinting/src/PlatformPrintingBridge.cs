@@ -125,8 +125,9 @@ public sealed class PlatformPrintingBridge : IPrintingBridge
 			info.Arguments = "\"" + submission.Setup.PrinterName + "\"";
 
 		using var process = Process.Start(info);
+		// No process is returned when an already running handler takes the request.
 		if (process is null)
-			throw new IOException("Windows could not start the registered PDF print handler.");
+			return;
 		// A handler still running after 30 seconds is left running and treated as success.
 		process.WaitForExit(30_000);
 		if (process.HasExited && process.ExitCode != 0)
@@ -144,9 +145,14 @@ public sealed class PlatformPrintingBridge : IPrintingBridge
 		};
 		using var process = Process.Start(info);
 		if (process is null) return Array.Empty<string>();
-		// Stdout is read to the end before waiting so a full pipe cannot stall the child.
-		var output = process.StandardOutput.ReadToEnd();
-		process.WaitForExit(5_000);
+		// Stdout is read in the background while waiting so a full pipe cannot stall the child.
+		var outputTask = process.StandardOutput.ReadToEndAsync();
+		if (!process.WaitForExit(5_000))
+		{
+			try { process.Kill(); } catch { }
+			return Array.Empty<string>();
+		}
+		var output = outputTask.GetAwaiter().GetResult();
 		// Timeout or non-zero exit yields an empty result.
 		if (!process.HasExited || process.ExitCode != 0) return Array.Empty<string>();
 		return output.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
@@ -166,13 +172,14 @@ public sealed class PlatformPrintingBridge : IPrintingBridge
 		using var process = Process.Start(info)
 			?? throw new IOException($"Could not start '{fileName}'.");
 		// The stderr text becomes the exception message when the exit code is non-zero.
-		var error = process.StandardError.ReadToEnd();
+		var errorTask = process.StandardError.ReadToEndAsync();
 		process.WaitForExit(60_000);
 		if (!process.HasExited)
 		{
 			try { process.Kill(); } catch { }
 			throw new IOException($"'{fileName}' did not finish.");
 		}
+		var error = errorTask.GetAwaiter().GetResult();
 		if (process.ExitCode != 0)
 			throw new IOException(string.IsNullOrWhiteSpace(error) ? $"'{fileName}' exited with code {process.ExitCode}." : error.Trim());
 	}
