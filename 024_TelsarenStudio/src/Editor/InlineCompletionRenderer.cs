@@ -59,7 +59,7 @@ public class InlineCompletionRenderer : IBackgroundRenderer
             new TextViewPosition(lineNumber, column),
             VisualYPosition.Baseline);
 
-        var xPosition = characterRect.X;
+        var xPosition = characterRect.X - textView.HorizontalOffset;
         var yPosition = characterRect.Y - textView.VerticalOffset;
 
         // A 20-pixel slack lets text on partly visible lines at the top or bottom edge still draw.
