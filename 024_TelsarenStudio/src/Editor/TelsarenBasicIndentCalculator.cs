@@ -48,6 +48,9 @@ public partial class TelsarenBasicIndentCalculator
         // Carried across lines by reference so that a comment spanning several lines keeps later
         // lines stripped until it ends.
         bool inBlockComment = false;
+        // Set by a Property line; only a Get on the next code line makes it a block, since a
+        // field-style Property has no End Property.
+        bool propertyPending = false;
 
         for (int n = 1; n <= lineCount; n++)
         {
@@ -68,6 +71,8 @@ public partial class TelsarenBasicIndentCalculator
             // Closers are tested first and the stack is popped before the level is stored, so an
             // End line lands at the depth of its opener. For example, a Sub at 0 with an If at 1
             // puts End If at 1.
+            bool afterProperty = propertyPending;
+            propertyPending = false;
             var closer = GetCloserKind(trimmed);
             if (closer is not null)
             {
@@ -91,8 +96,12 @@ public partial class TelsarenBasicIndentCalculator
             {
                 // The opener sits at the enclosing depth, and only the lines after it go one
                 // deeper.
+                if (opener == BlockKind.Get && afterProperty)
+                    stack.Add(BlockKind.Property);
                 _levels[n] = stack.Count;
-                stack.Add(opener.Value);
+                propertyPending = opener == BlockKind.Property;
+                if (!propertyPending)
+                    stack.Add(opener.Value);
                 continuation = EndsWithLineContinuation(stripped);
                 continue;
             }
@@ -188,6 +197,7 @@ public partial class TelsarenBasicIndentCalculator
         if (DestructorOpenerRegex().IsMatch(trimmed)) return BlockKind.Destructor;
         if (SubOpenerRegex().IsMatch(trimmed)) return BlockKind.Sub;
         if (FunctionOpenerRegex().IsMatch(trimmed)) return BlockKind.Function;
+        if (PropertyOpenerRegex().IsMatch(trimmed)) return BlockKind.Property;
         if (GetOpenerRegex().IsMatch(trimmed)) return BlockKind.Get;
         if (SetOpenerRegex().IsMatch(trimmed)) return BlockKind.Set;
         // A block If ends in Then. A line with code after Then is a single-line If and opens
@@ -336,6 +346,9 @@ public partial class TelsarenBasicIndentCalculator
 
     [GeneratedRegex(@"^(?:(?:Public|Private|Protected|Shared|Override|Async)\s+)*Function\b", RegexOptions.IgnoreCase)]
     private static partial Regex FunctionOpenerRegex();
+
+    [GeneratedRegex(@"^(?:(?:Public|Private|Protected|Shared|Override|Readonly)\s+)*Property\b", RegexOptions.IgnoreCase)]
+    private static partial Regex PropertyOpenerRegex();
 
     [GeneratedRegex(@"^(?:(?:Public|Private|Protected|Shared|Override|Abstract|Async)\s+)*Abstract\s+(?:Sub|Function)\b", RegexOptions.IgnoreCase)]
     private static partial Regex AbstractMethodRegex();
