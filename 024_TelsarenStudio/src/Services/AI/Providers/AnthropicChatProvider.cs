@@ -394,10 +394,10 @@ public class AnthropicChatProvider : IChatProvider
         string model,
         ChatProviderRequestOptions options)
     {
-        // Any mode other than Unspecified, Disabled included, still builds a thinking
-        // configuration; the mode itself only decides whether reasoning text is passed on as
-        // events.
-        if (options.ThinkingMode == ChatThinkingMode.Unspecified)
+        // Unspecified and Disabled build no thinking configuration; any other mode builds one,
+        // and the mode itself only decides whether reasoning text is passed on as events.
+        if (options.ThinkingMode == ChatThinkingMode.Unspecified
+            || options.ThinkingMode == ChatThinkingMode.Disabled)
         {
             return null;
         }
