@@ -148,6 +148,11 @@ internal sealed class SharedLlmChatProvider : IChatProvider, IChatContextWindowS
                 // CancellationToken.None because ct is the token that was cancelled.
                 await events.Writer.WriteAsync(new ChatProviderTerminalEvent(ChatProviderFinishReason.Cancelled, "cancelled"), CancellationToken.None).ConfigureAwait(false);
             }
+            catch (Exception ex)
+            {
+                // Any other failure completes the writer with the exception, so the reader sees it.
+                events.Writer.TryComplete(ex);
+            }
             finally
             {
                 // Completing the writer in finally is what ends the ReadAllAsync loop above;
@@ -338,12 +343,22 @@ internal sealed class SharedLlmChatProvider : IChatProvider, IChatContextWindowS
 
         foreach (var call in calls)
         {
+            JsonNode? input;
+            try
+            {
+                input = JsonNode.Parse(call.ArgumentsJson) ?? new JsonObject();
+            }
+            catch (JsonException)
+            {
+                input = new JsonObject();
+            }
+
             content.Add(new JsonObject
             {
                 ["type"] = "tool_use",
                 ["id"] = call.Id,
                 ["name"] = call.Name,
-                ["input"] = JsonNode.Parse(call.ArgumentsJson) ?? new JsonObject(),
+                ["input"] = input,
             });
         }
 
