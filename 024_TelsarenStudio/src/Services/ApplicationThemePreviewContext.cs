@@ -43,6 +43,7 @@ internal sealed class ApplicationThemePreviewContext : IDisposable
         {
             _definition = definition;
             _theme = definition is null ? null : ThemeCompiler.Compile(definition);
+            _installation?.Dispose();
             _installation = DesktopThemeManager.Install(_scope, _theme);
         }
 
