@@ -578,9 +578,9 @@ public partial class CompletionProvider
         var items = new List<CompletionItem>();
         var line = context.LineTextUpToCursor;
 
-        // The hint goes to the innermost open call: the last '(' on the line, taken before the
-        // cursor.
-        var parenIdx = line.LastIndexOf('(');
+        // The hint goes to the innermost open call: the last unclosed '(' on the line, taken
+        // before the cursor.
+        var parenIdx = FindInnermostUnclosedOpenParen(line);
         if (parenIdx < 0)
             return new CompletionResult { Items = items, Trigger = CompletionTrigger.ParameterHint };
 
