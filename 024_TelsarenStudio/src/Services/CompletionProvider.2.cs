@@ -558,7 +558,7 @@ public partial class CompletionProvider
 
         var line = context.LineTextUpToCursor;
         var dot = line.LastIndexOf('.');
-        if (dot < 0)
+        if (dot < 0 || line[(dot + 1)..].Any(c => !char.IsLetterOrDigit(c) && c != '_'))
             return null;
 
         var start = dot - 1;
