@@ -655,7 +655,10 @@ namespace Telsaren.Studio.Services
             }
             else
             {
-                var dotBeforeParen = beforeParen.LastIndexOf('.');
+                var methodIdent = ExtractIdentifier(beforeParen);
+                var dotBeforeParen = beforeParen.Length - methodIdent.Length - 1;
+                while (dotBeforeParen >= 0 && beforeParen[dotBeforeParen] == ' ') dotBeforeParen--;
+                if (dotBeforeParen >= 0 && beforeParen[dotBeforeParen] != '.') dotBeforeParen = -1;
                 string? receiverExpr = null;
                 string methodName;
 
