@@ -122,7 +122,7 @@ public partial class CompletionProvider
         var searchFrom = line.Length - expression.Length;
         while (searchFrom >= 0)
         {
-            var start = line.LastIndexOf(expression, searchFrom, StringComparison.OrdinalIgnoreCase);
+            var start = line.LastIndexOf(expression, searchFrom + expression.Length - 1, StringComparison.OrdinalIgnoreCase);
             if (start < 0)
             {
                 break;
