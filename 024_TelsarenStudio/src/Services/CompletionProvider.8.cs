@@ -163,7 +163,9 @@ public partial class CompletionProvider
                         methodName, methodName,
                         isSub ? CompletionItemKind.Function : CompletionItemKind.Method,
                         FormatMethodDetail(methodName, signatures, returnType),
-                        GetDescription(current.Name, methodName, ChooseDisplaySignature(signatures) ?? signatures[0]),
+                        signatures.Count > 0
+                            ? GetDescription(current.Name, methodName, ChooseDisplaySignature(signatures) ?? signatures[0])
+                            : GetDescription(current.Name, methodName),
                         signatures));
                 }
             }
@@ -601,7 +603,9 @@ public partial class CompletionProvider
                             methodName, methodName,
                             retType == TypeSymbol.Void ? CompletionItemKind.Function : CompletionItemKind.Method,
                             FormatMethodDetail(methodName, sigs, retType),
-                            GetDescription(cur.Name, methodName, ChooseDisplaySignature(sigs) ?? sigs[0]),
+                            sigs.Count > 0
+                                ? GetDescription(cur.Name, methodName, ChooseDisplaySignature(sigs) ?? sigs[0])
+                                : GetDescription(cur.Name, methodName),
                             sigs));
                     }
                 }
