@@ -156,7 +156,7 @@ public partial class CompletionProvider
         var searchStart = line.Length - expression.Length;
         while (searchStart >= 0)
         {
-            var matchIdx = line.LastIndexOf(expression, searchStart, StringComparison.OrdinalIgnoreCase);
+            var matchIdx = line.LastIndexOf(expression, searchStart + expression.Length - 1, StringComparison.OrdinalIgnoreCase);
             if (matchIdx < 0)
             {
                 break;
