@@ -164,7 +164,9 @@ public partial class CompletionProvider
                         funcName,
                         isSub ? CompletionItemKind.Sub : CompletionItemKind.Method,
                         FormatMethodDetail(funcName, signatures, specializedReturnType),
-                        GetDescription(currentType.Name, funcName, ChooseDisplaySignature(signatures) ?? signatures[0]),
+                        signatures.Count > 0
+                            ? GetDescription(currentType.Name, funcName, ChooseDisplaySignature(signatures) ?? signatures[0])
+                            : GetDescription(currentType.Name, funcName),
                         signatures));
                 }
             }
@@ -619,7 +621,9 @@ public partial class CompletionProvider
                             name,
                             isVoid ? CompletionItemKind.Sub : CompletionItemKind.Method,
                             FormatMethodDetail(name, cfOverloads, returnType),
-                            GetDescription(cfCurrent.Name, name, ChooseDisplaySignature(cfOverloads) ?? cfOverloads[0]),
+                            cfOverloads.Count > 0
+                                ? GetDescription(cfCurrent.Name, name, ChooseDisplaySignature(cfOverloads) ?? cfOverloads[0])
+                                : GetDescription(cfCurrent.Name, name),
                             cfOverloads));
                     }
                 cfCurrent = cfCurrent.Parent;
