@@ -27,7 +27,8 @@ internal sealed class MobileDesignerNavigationPresentation
     {
         // A plain page has no frame, so the environment passes through unchanged and any earlier
         // frame is torn down.
-        if (root is null || root.Kind == MobileNavigationNodeKind.Page)
+        if (root is null || root.Kind == MobileNavigationNodeKind.Page
+            || (root.Kind == MobileNavigationNodeKind.Tabs && root.Children.Count == 0))
         {
             Release();
             return environment;
