@@ -40,7 +40,7 @@ internal sealed class MobileDesignerNavigationPresentation
       }
       if (!hasDeclaredRoot || root is null)
          root = new MobileNavigationNode { Id = document.PageId, SourceId = document.PageId, Kind = MobileNavigationNodeKind.Page };
-      var entries = root.Kind == MobileNavigationNodeKind.Tabs ? root.Children : [root];
+      var entries = root.Kind == MobileNavigationNodeKind.Tabs && root.Children.Count > 0 ? root.Children : [root];
       var selected = entries.FindIndex(n => RootSource(n) == document.PageId);
       // FindIndex returns -1 when nothing matches, so the initial tab is used, or tab 0 if that is
       // missing too.
