@@ -10,7 +10,7 @@ namespace Telsaren.Studio.Services;
 public static class PreferencesService
 {
     /// <summary>
-    /// C# lock is re-entrant, so SetAiRepositoryInstructionsEnabled can call Load while already
+    /// C# lock is re-entrant, so SetAiRepositoryInstructionsEnabled can call LoadForUpdate while already
     /// holding it.
     /// </summary>
     private static readonly object FileAccessLock = new();
@@ -19,8 +19,11 @@ public static class PreferencesService
 
     public static event Action<Preferences>? Changed;
 
-    public static Preferences Load()
+    public static Preferences Load() => LoadForUpdate(out _);
+
+    private static Preferences LoadForUpdate(out bool readFailed)
     {
+        readFailed = false;
         lock (FileAccessLock)
         {
             if (!File.Exists(StudioPaths.PreferencesPath))
@@ -40,6 +43,7 @@ public static class PreferencesService
             catch
             {
                 // Corrupt file - start fresh
+                readFailed = true;
                 return new Preferences();
             }
         }
@@ -69,7 +73,9 @@ public static class PreferencesService
         {
             // Loading inside the same lock keeps other writers in this process from slipping in
             // between the read and the write.
-            preferences = Load();
+            preferences = LoadForUpdate(out var readFailed);
+            if (readFailed)
+                return;
             var disabled = preferences.DisabledAiRepositoryInstructionRoots ??= [];
             // Removing before the conditional add keeps at most one entry per root; enabling only
             // removes.
@@ -89,7 +95,9 @@ public static class PreferencesService
 
     public static bool ActivateAiConnection(string id)
     {
-        var preferences = Load();
+        var preferences = LoadForUpdate(out var readFailed);
+        if (readFailed)
+            return false;
         preferences.AiSettings ??= new AiSettings();
         preferences.AiSettings.NormaliseConnections();
         // A null id skips this check and reaches ActivateConnection; an unknown non-null id
@@ -104,9 +112,10 @@ public static class PreferencesService
 
     public static Preferences AddRecentProject(string name, string filePath)
     {
-        var preferences = Load();
+        var preferences = LoadForUpdate(out var readFailed);
         AddRecentProjectInPlace(preferences, name, filePath);
-        Save(preferences);
+        if (!readFailed)
+            Save(preferences);
         return preferences;
     }
 
@@ -122,7 +131,7 @@ public static class PreferencesService
 
     public static Preferences AddRecentSystemSymbol(string name)
     {
-        var preferences = Load();
+        var preferences = LoadForUpdate(out var readFailed);
         // Unknown names, null definitions and zero values are neither recorded nor saved. The
         // registry's spelling of the name is stored, not the caller's.
         if (!Telsaren.Compiler.SystemSymbolRegistry.TryGetDefinition(name, out var definition) ||
@@ -142,7 +151,8 @@ public static class PreferencesService
                 MaxRecentSystemSymbols,
                 preferences.RecentSystemSymbols.Count - MaxRecentSystemSymbols);
 
-        Save(preferences);
+        if (!readFailed)
+            Save(preferences);
         return preferences;
     }
 
