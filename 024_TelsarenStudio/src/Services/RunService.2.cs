@@ -198,16 +198,20 @@ internal sealed partial class RunService
             }
             catch (Exception ex) when (ex is EndOfStreamException or IOException)
             {
+                client.Dispose();
                 return new ProfileRunResult(
                     [new CompilationError("Remote Profile Error",
                         "The Remote Debugger must be updated to support profiling.", "", 0, 0)],
                     false, null);
             }
             if (!response.Success)
+            {
+                client.Dispose();
                 return new ProfileRunResult(
                     [new CompilationError("Remote Profile Error",
                         response.Error ?? "The remote profile deployment failed.", "", 0, 0)],
                     false, null);
+            }
             // The transport now holds the stream and the client. Disposing the session in the
             // inner finally runs on every exit from that block.
             var debugTransport = new PreConnectedTransport(stream, $"remote:{remoteHost}:{remotePort}", client);
@@ -260,6 +264,7 @@ internal sealed partial class RunService
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
+            client.Dispose();
             return new ProfileRunResult([], true, null);
         }
         catch (Exception ex)
