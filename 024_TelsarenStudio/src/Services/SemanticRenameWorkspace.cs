@@ -94,18 +94,22 @@ internal static partial class SemanticRenameWorkspace
                         if (matching.Count == 0) continue;
                         var document = System.Xml.Linq.XElement.Parse(sources[layoutSource.Id].Layout!,
                             System.Xml.Linq.LoadOptions.PreserveWhitespace);
+                        var originalDocument = System.Xml.Linq.XElement.Parse(layoutSource.Layout!,
+                            System.Xml.Linq.LoadOptions.PreserveWhitespace);
+                        // Inspector property names are component-property identities.
+                        // Reject a collision with an existing stored name instead of
+                        // producing an ambiguous writeback.
+                        if (!plan.ProposedName.Equals(plan.OriginalName, StringComparison.OrdinalIgnoreCase)
+                            && originalDocument.Descendants("CustomProperties").Where(e =>
+                                matching.Contains((string?)e.Parent?.Attribute("name") ?? ""))
+                            .Any(customProperties => customProperties.Elements("Property").Any(p =>
+                                ((string?)p.Attribute("name"))?.Equals(plan.ProposedName,
+                                    StringComparison.OrdinalIgnoreCase) == true)))
+                            return RenameWorkspaceResult.Reject("An instance already stores another custom property with the proposed name.");
                         bool changed = false;
                         foreach (var customProperties in document.Descendants("CustomProperties").Where(e =>
                             matching.Contains((string?)e.Parent?.Attribute("name") ?? "")))
                         {
-                            // Inspector property names are component-property identities.
-                            // Reject a collision with an existing stored name instead of
-                            // producing an ambiguous writeback.
-                            if (!plan.ProposedName.Equals(plan.OriginalName, StringComparison.OrdinalIgnoreCase)
-                                && customProperties.Elements("Property").Any(p =>
-                                    ((string?)p.Attribute("name"))?.Equals(plan.ProposedName,
-                                        StringComparison.OrdinalIgnoreCase) == true))
-                                return RenameWorkspaceResult.Reject("An instance already stores another custom property with the proposed name.");
                             foreach (var property in customProperties.Elements("Property"))
                             {
                                 var nameAttribute = property.Attribute("name");
@@ -283,12 +287,19 @@ internal static partial class SemanticRenameWorkspace
         // original; a change in count means the pairing would compare unrelated builds.
         if (contexts.Count != regenerated.Count)
             return RenameWorkspaceResult.Reject("The compilation contexts changed during rename preparation.");
+        HashSet<string> editedFiles = sources.Values.Where(s =>
+            s.Code != originals[s.Id].Code || s.Layout != originals[s.Id].Layout ||
+            s.Name != originals[s.Id].Name || s.ParentModule != originals[s.Id].ParentModule)
+            .Select(s => "telsaren-source:" + s.Id)
+            .Concat(plan.Edits.Select(e => e.File))
+            .Append("telsaren-source:" + sourceId)
+            .ToHashSet(StringComparer.Ordinal);
         for (int i = 0; i < contexts.Count; i++)
         {
             cancellation.ThrowIfCancellationRequested();
-            // A context only needs validation when this edited source is in its
+            // A context only needs validation when an edited source is in its
             // closure.
-            if (!contexts[i].AuthoredSources.ContainsKey("telsaren-source:" + sourceId)) continue;
+            if (!editedFiles.Any(file => contexts[i].AuthoredSources.ContainsKey(file))) continue;
             var before = contexts[i].Analyze(null, null, cancellation);
             var after = regenerated[i].Analyze(null, null, cancellation);
             // A missing programme on either side counts as failure, but only errors after the edit
