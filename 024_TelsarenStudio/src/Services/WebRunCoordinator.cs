@@ -349,7 +349,7 @@ internal sealed class WebRunCoordinator
             // fault unobserved.
             await connectionScope.CancelAsync().ConfigureAwait(false);
             await ObserveQuietlyAsync(connectionTask).ConfigureAwait(false);
-            if (process.TerminationRequested)
+            if (process.TerminationRequested || ct.IsCancellationRequested)
                 return new RunResult(new List<CompilationError>(), WasCancelled: true);
             await WaitForStderrSettledAsync(stderrForwarder, ct).ConfigureAwait(false);
             string message = $"The Web host exited before the debugger connection was established (code {process.ExitCode.GetValueOrDefault()}).";
