@@ -395,6 +395,7 @@ public sealed class IdeScriptTabViewModel : ObservableObject, IDisposable
 			RefreshDiagnostics();
 			OnPropertyChanged(nameof(IsSolutionOwned));
 			OnPropertyChanged(nameof(SourceName));
+			ScheduleCompilation();
 		}
 		if (args.PropertyName == nameof(IdeScriptDocument.IsDirty))
 		{
