@@ -579,10 +579,10 @@ namespace Telsaren.Studio.ViewModels
         return true;
       }
 
-      // This is reached only for non-null targets with positions other than before or after. A
+      // This is reached for positions other than before or after, and a null target is refused. A
       // root drop goes to the top level, a panel drop goes into that panel, and a control drop
       // goes into whatever panel the paste rules pick for that control.
-      switch (target.NodeKind)
+      switch (target?.NodeKind)
       {
         case DesignerHierarchyNodeKind.Root:
           destination = new DesignerHierarchyMoveDestination("", 0, null, false);
