@@ -571,10 +571,10 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
             Header = original.Header, PrimaryGroupSize = original.PrimaryGroupSize,
             SecondaryGroupSize = original.SecondaryGroupSize
         };
-        // Ids not found in the map pass through unchanged rather than throwing.
-        Guid Map(Guid id) => ids.TryGetValue(id, out Guid mapped) ? mapped : id;
-        Guid MapRow(Guid id) => rowIds.TryGetValue(id, out Guid mapped) ? mapped : id;
-        Guid MapColumn(Guid id) => columnIds.TryGetValue(id, out Guid mapped) ? mapped : id;
+        // A group or container may hold control, row or column ids; ids found in no map pass
+        // through unchanged rather than throwing.
+        Guid Map(Guid id) => ids.TryGetValue(id, out Guid mapped) || rowIds.TryGetValue(id, out mapped)
+            || columnIds.TryGetValue(id, out mapped) ? mapped : id;
         foreach (var control in original.Controls.Values)
             remapped.Controls.Add(ids[control.Id], new MobileLayoutControl
             {
@@ -614,10 +614,9 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
             mapped.ChildIds.AddRange(column.ChildIds.Select(Map));
             remapped.Columns.Add(mapped.Id, mapped);
         }
-        // Primary ids are mapped through row ids and secondary ids through column ids, matching
-        // how the lists are filled here.
-        remapped.PrimaryControlIds.AddRange(original.PrimaryControlIds.Select(MapRow));
-        remapped.SecondaryControlIds.AddRange(original.SecondaryControlIds.Select(MapColumn));
+        remapped.PrimaryControlIds.AddRange(original.PrimaryControlIds.Select(Map));
+        remapped.SecondaryControlIds.AddRange(original.SecondaryControlIds.Select(Map));
+        remapped.FooterRowId = original.FooterRowId is { } footer ? Map(footer) : null;
         source.Layout = MobileLayoutSerializer.Serialize(remapped);
     }
 
