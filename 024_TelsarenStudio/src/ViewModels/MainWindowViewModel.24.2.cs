@@ -424,8 +424,9 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 			}
 			else
 			{
-				if (Debugger.Attached && !_debugRunDialogActive)
+				if (Debugger.Attached)
 				{
+					_debugRunDialogActive = false;
 					Debugger.RunToBreakpoint(Debugger.Config.TemporaryBreakpoints);
 					Debugger.Config.TemporaryBreakpoints.Clear();
 				}
