@@ -152,7 +152,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 
         void AddCandidate(SourceFile file)
         {
-            if (!ShouldShowAvailableInDesigner(file) || !seen.Add(file.Name))
+            if (!file.AvailableInDesigner || !ShouldShowAvailableInDesigner(file) || !seen.Add(file.Name))
                 return;
 
             result.Add(file.Name);
