@@ -133,7 +133,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
             if (source.Kind != SourceKind.Class || source.Name.Equals("App", StringComparison.OrdinalIgnoreCase))
                 return;
 
-            if (!ShouldShowAvailableInDesigner(source))
+            if (!source.AvailableInDesigner || !ShouldShowAvailableInDesigner(source))
                 return;
 
             if (!seen.Add(source.Name))
