@@ -278,6 +278,7 @@ internal sealed class MobileInspectorEditBuffer : IDisposable
                             draft.Controls[id].Scope = parsed;
                     }, Enum.GetNames<MobileControlScope>(), Multiple: controls.Select(control => control.Scope).Distinct().Count() > 1));
             }
+            if (selectedRows.Length == 0 && selectedColumns.Length == 0)
             fields.Add(new MobileInspectorField("Locked", "Locked", "Control", Common(controls.Select(control => control.IsDesignerLocked)),
                 (draft, value) =>
                 {
