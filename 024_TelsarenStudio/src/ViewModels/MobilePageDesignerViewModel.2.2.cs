@@ -46,7 +46,7 @@ public sealed partial class MobilePageDesignerViewModel : ObservableObject{
                 if (movedRows.Count > 0 || movedColumns.Count > 0) return "Only controls can be placed inside a Row that is itself inside a Column or Expander.";
             }
             if (movedRows.Count > 0) return "A Row cannot be placed inside another row.";
-            if (movedColumns.Count > 0) return "A Column cannot be placed inside a Row that is itself inside a Column.";
+            if (movedColumns.Count > 0 && document.ColumnOf(targetRowId) is not null) return "A Column cannot be placed inside a Row that is itself inside a Column.";
             if (movedExpanders.Count > 0) return "An Expander sits directly in a group, not inside a Row.";
             return null;
         }
