@@ -285,6 +285,11 @@ public sealed partial class MobilePageDesignerViewModel : ObservableObject
 			Reject("An Expander cannot be placed inside another Expander. Nothing was pasted.");
 			return false;
 		}
+		if ((destinationColumn is { IsSection: false } || expanderDestination is not null) && clipboardItems.Any(item => item.IsRow && item.Children.Any(child => !child.IsLeaf)))
+		{
+			Reject("Only controls can be placed inside a Row that is itself inside a Column or Expander. Nothing was pasted.");
+			return false;
+		}
 		// A control type outside the enum would have no handler mapping, so the whole paste is
 		// refused.
 		if (clipboardItems.Any(item => item.IsLeaf && !Enum.IsDefined(item.Control!.Type)))
