@@ -426,9 +426,9 @@ public sealed partial class MobilePageDesignerViewModel : ObservableObject
         // 280. It is placed 24 in from the lower right corner. Example: w=390, h=844 → 214.5 ×
         // 253.2 at x=151.5.
         double fw = Math.Min(w * 0.55, 360), fh = Math.Min(h * 0.3, 280);
-        // The upper bound is never below zero, but if the leading inset is larger than w − fw,
-        // Math.Clamp throws because min would exceed max.
-        double x = Math.Clamp(w - fw - 24, scenario.SafeInsetLeading, Math.Max(0, w - fw));
+        // The upper bound is never below zero or the leading inset, so Clamp's range stays valid
+        // even when the leading inset is larger than w − fw.
+        double x = Math.Clamp(w - fw - 24, scenario.SafeInsetLeading, Math.Max(scenario.SafeInsetLeading, Math.Max(0, w - fw)));
         double y = Math.Max(scenario.SafeInsetTop, h - scenario.SafeInsetBottom - fh - 24);
         return new MobileLayoutRect(x, y, fw, fh);
     }
