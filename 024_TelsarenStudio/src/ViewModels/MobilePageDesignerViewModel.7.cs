@@ -355,7 +355,7 @@ public sealed partial class MobilePageDesignerViewModel : ObservableObject
         var floatingWidth = Math.Min(viewportWidth * 0.55, 360d);
         var floatingHeight = Math.Min(viewportHeight * 0.3, 280d);
         var x = Math.Clamp(viewportWidth - floatingWidth - 24, scenario.SafeInsetLeading,
-            Math.Max(0, viewportWidth - floatingWidth));
+            Math.Max(scenario.SafeInsetLeading, Math.Max(0, viewportWidth - floatingWidth)));
         var y = Math.Max(scenario.SafeInsetTop, viewportHeight - scenario.SafeInsetBottom - floatingHeight - 24);
         return new MobileLayoutRect(x, y, floatingWidth, floatingHeight);
     }

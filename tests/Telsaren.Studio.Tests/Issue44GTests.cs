@@ -1,0 +1,22 @@
+using Avalonia.Headless.XUnit;
+using Telsaren.Mobile.Layout;
+using Telsaren.Studio.Models;
+using Telsaren.Studio.Services;
+using Telsaren.Studio.ViewModels;
+
+namespace Telsaren.Studio.Tests;
+
+public sealed class Issue44GTests
+{
+    // The floating keyboard on a narrow custom viewport with a wide leading inset starts at the inset.
+    [AvaloniaFact]
+    public void AFloatingKeyboardFitsAWideLeadingInset()
+    {
+        var project = SolutionFactory.CreateNew("Mobile", ProjectType.Mobile).Projects[0];
+        var tab = new ItemTabViewModel(project.Sources.First(source => source.Kind == SourceKind.MobilePage), new UndoManager());
+        tab.SetProject(project);
+        tab.MobileDesigner!.SetCustomDimensions(390, 844);
+        tab.MobileDesigner.SetSafeInsets(0, 300, 0, 0);
+        Assert.Equal(300, tab.MobileDesigner.DeriveKeyboardRectangle(MobileKeyboardClassification.Floating).X);
+    }
+}
