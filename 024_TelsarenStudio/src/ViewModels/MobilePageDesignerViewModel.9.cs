@@ -298,7 +298,10 @@ public sealed partial class MobilePageDesignerViewModel : CommunityToolkit.Mvvm.
         }
         catch (MobileLayoutFormatException exception)
         {
+            _document = null!;
             _loadDiagnostic = exception.Message;
+            OnPropertyChanged(nameof(Document));
+            OnPropertyChanged(nameof(ShowEmptySurfaceGuidance));
             OnPropertyChanged(nameof(LoadDiagnostic));
             OnPropertyChanged(nameof(HasValidDocument));
         }
