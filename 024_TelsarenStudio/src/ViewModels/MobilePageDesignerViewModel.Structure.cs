@@ -255,7 +255,10 @@ public sealed partial class MobilePageDesignerViewModel
     public bool CanMoveSelectionLater()
     {
         if (SelectionContainerBlock() is (var ids, var start, _, _) block)
-            return start >= 0 && start < ids.Count - 1 && CanMoveTo(ContainerTarget(block, null, ids[start + 1]));
+        {
+            var after = start + ids.Skip(start).TakeWhile(id => Session.SelectedControlIds.Contains(id)).Count();
+            return start >= 0 && after < ids.Count && CanMoveTo(ContainerTarget(block, null, ids[after]));
+        }
         var (group, first, last) = SelectionBlock();
         var order = _document?.ControlIdsForSlot(group);
         var index = last is { } lastId && order != null ? IndexOfControl(order, lastId) : -1;
@@ -277,7 +280,10 @@ public sealed partial class MobilePageDesignerViewModel
     public bool MoveSelectionLater()
     {
         if (SelectionContainerBlock() is (var ids, var start, _, _) block)
-            return start >= 0 && start < ids.Count - 1 && MoveSelectionTo(ContainerTarget(block, null, ids[start + 1]));
+        {
+            var after = start + ids.Skip(start).TakeWhile(id => Session.SelectedControlIds.Contains(id)).Count();
+            return start >= 0 && after < ids.Count && MoveSelectionTo(ContainerTarget(block, null, ids[after]));
+        }
         var (group, first, last) = SelectionBlock();
         if (last is not { } lastId) return false;
         var order = _document.ControlIdsForSlot(group);
