@@ -191,7 +191,7 @@ public static class WebGridMetrics
             // Each child row track grows by its largest overshoot; the group grows by the sum of
             // those tracks.
             double sum = FittedTracks(slot.Controls, breakpoint, childExtras).Values.Sum();
-            if (sum > 0) fittedExtras.Add(group.Id, sum);
+            if (sum > 0) fittedExtras[group.Id] = fittedExtras.GetValueOrDefault(group.Id) + sum;
         }
         WebGridHeightLayout heights = new(
             controls.Select(c => { WebControlPlacement p = c.GetPlacement(breakpoint); return (p.Row, p.RowSpan, p.HeightMode); }),
