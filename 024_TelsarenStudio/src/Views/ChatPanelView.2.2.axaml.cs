@@ -37,6 +37,9 @@ public partial class ChatPanelView : UserControl
         // subscriptions are not doubled.
         AttachedToVisualTree += (_, _) =>
         {
+            var focusManager = TopLevel.GetTopLevel(this)?.FocusManager;
+            focusManager?.GotFocus -= OnFocusManagerGotFocus;
+            focusManager?.GotFocus += OnFocusManagerGotFocus;
             if (DataContext != _attachedViewModel)
             {
                 AttachViewModel(DataContext);
@@ -491,7 +494,7 @@ public partial class ChatPanelView : UserControl
 
         foreach (var surface in surfaces)
         {
-            if (new Rect(surface.Bounds.Size).Contains(surface.TranslatePoint(point, this)!.Value))
+            if (this.TranslatePoint(point, surface) is { } local && new Rect(surface.Bounds.Size).Contains(local))
             {
                 return true;
             }
@@ -550,7 +553,7 @@ public partial class ChatPanelView : UserControl
             Avalonia.Threading.Dispatcher.UIThread.Post(() =>
             {
                 if (!ReferenceEquals(_attachedViewModel, DataContext) ||
-                    _attachedViewModel.IsOpen != true)
+                    _attachedViewModel?.IsOpen != true)
                 {
                     return;
                 }
