@@ -638,6 +638,7 @@ public partial class ControlInspectorView : UserControl, IInspectorSectionExpans
                 {
                     using (_subscribedVm?.BeginInspectorPropertyEdit())
                     {
+                        rows[index] = tb.Text ?? "";
                         control.InitialRows = rows.Count > 0 ? string.Join("\n", rows) : "";
                         ClampSelectedRowIndex(control, rows.Count);
                         RebuildInspector();
