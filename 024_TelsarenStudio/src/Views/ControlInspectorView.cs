@@ -444,7 +444,7 @@ public partial class ControlInspectorView : UserControl, IInspectorSectionExpans
                 // An invalid expression leaves the model untouched.
                 SetNumericValidationError(editor, NumericExpressionValidationMessage);
             }
-        }, updateBindingOnTextChanged: true);
+        }, updateBindingOnTextChanged: false);
         row.Children.Add(editor);
         RowsTarget.Children.Add(row);
     }
@@ -507,7 +507,7 @@ public partial class ControlInspectorView : UserControl, IInspectorSectionExpans
             {
                 SetNumericValidationError(editor, NumericExpressionValidationMessage);
             }
-        }, updateBindingOnTextChanged: true);
+        }, updateBindingOnTextChanged: false);
         row.Children.Add(editor);
         RowsTarget.Children.Add(row);
     }
