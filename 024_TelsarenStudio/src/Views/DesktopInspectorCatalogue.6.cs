@@ -28,7 +28,7 @@ internal sealed partial class DesktopInspectorCatalogue
     {
         // The value is read once so every branch compares against the same string.
         var type = control.ControlType;
-        if (type is "Label" or "TextBox" && type == "Label")
+        if (type is "Label" or "TextBox")
         {
             // The rich text is shown as a read-only preview cut to at most 120 characters, and the
             // setter ignores edits. An empty value shows "(empty)" instead of a blank field.
