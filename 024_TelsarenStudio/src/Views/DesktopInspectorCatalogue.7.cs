@@ -412,8 +412,8 @@ internal sealed partial class DesktopInspectorCatalogue
             // A choice at position zero or one that is not found is treated as a typed title and
             // looked up among the tab titles. A later choice maps to tab index ordinal - 1.
             int ordinal = owner.PanelTabSelectorChoices.IndexOf(requested);
-            string text = ordinal > 0 && ordinal < owner.PanelTabTitles.Count
-                ? owner.PanelTabTitles[ordinal]
+            string text = ordinal > 0 && ordinal - 1 < owner.PanelTabTitles.Count
+                ? owner.PanelTabTitles[ordinal - 1]
                 : requested;
             owner.PanelTabSelectorText = text;
             int selected = ordinal <= 0
