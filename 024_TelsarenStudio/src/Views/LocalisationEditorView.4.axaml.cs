@@ -23,8 +23,8 @@ public partial class LocalisationEditorView : UserControl
     {
         // Tunnel handlers on the view run before any descendant's own handlers, so every focus
         // change inside the editor passes through here first.
-        AddHandler(GotFocusEvent, OnTextEditorFocused, RoutingStrategies.Tunnel);
-        AddHandler(LostFocusEvent, OnTextEditorUnfocused, RoutingStrategies.Tunnel);
+        AddHandler(GotFocusEvent, (_, args) => OnTextEditorFocused(args.Source, args), RoutingStrategies.Tunnel);
+        AddHandler(LostFocusEvent, (_, args) => OnTextEditorUnfocused(args.Source, args), RoutingStrategies.Tunnel);
     }
 
     /// <summary>
