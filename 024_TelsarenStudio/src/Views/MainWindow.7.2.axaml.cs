@@ -415,9 +415,9 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
         FocusSearchPanelField();
     }
 
-    private async void OnNativeOpenDeclarationFromEditMenu(object? sender, EventArgs e)
+    private void OnNativeOpenDeclarationFromEditMenu(object? sender, EventArgs e)
     {
-        await RequestCloseAsync(vm.ActiveItemTab);
+        InvokeGoToDefinition(vm);
     }
     private void OnNativeGoToDefinitionFromEditMenu(object? sender, EventArgs e)
     {
