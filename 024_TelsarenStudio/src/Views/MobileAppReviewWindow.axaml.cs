@@ -496,7 +496,7 @@ sealed class MobileAppReviewWindow : Window
             // The current build choice is kept so it can be re-selected after the build list is
             // rebuilt.
             var selected = new[] { _build.SelectedItem is MobileReviewBuildOption option ? option.Build?.Id : null }[0];
-            if (!_isMacOS) { _status.Text = "App Store preparation and submission require a configured Mac. Local listing edits remain available."; return; }
+            if (!_isMacOS) { _status.Text = "App Store preparation and submission require a configured Mac. Local listing edits remain available."; Context(); Render(); return; }
             var report = await Inspect(_connection, _version, _cancellation.Token);
             if (!Current()) return; _report = report;
             // A pending or captured review replaces the draft with its captured listing, so what
