@@ -317,6 +317,9 @@ internal sealed class MobileAppleConnectionWindow : Window
                 // This replaces the connection set in the commit callback with the one the service
                 // returned.
                 _saved = committed;
+                _initialising = true;
+                _team.Text = committed.TeamIdentifier;
+                _initialising = false;
                 // After saving, the key is held only in the Keychain; clearing it here also makes
                 // SavedInputsMatch true, which enables signing setup.
                 _privateKey = null;
