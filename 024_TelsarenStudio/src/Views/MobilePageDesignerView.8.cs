@@ -1346,7 +1346,7 @@ public sealed partial class MobilePageDesignerView : UserControl
                 HorizontalAlignment = HorizontalAlignment.Left,
                 IsEnabled = notice.ControlId is not null,
             };
-            button.Click += (_, _) => _viewModel.SelectControlFromNotice(index);
+            button.Click += (_, _) => _viewModel?.SelectControlFromNotice(index);
             _noticeList.Children.Add(button);
         }
     }
