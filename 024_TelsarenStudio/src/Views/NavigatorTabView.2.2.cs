@@ -364,7 +364,7 @@ public partial class NavigatorTabView : UserControl
                     contextMenu.Items.Add(duplicateProject);
 
                     var rename = new MenuItem { Header = "Rename" };
-                    rename.Click += (_, _) => vm.RenameProjectCommand.Execute(node);
+                    rename.Click += (_, _) => vm.RenameProjectCommand.Execute(project);
                     contextMenu.Items.Add(rename);
 
                     var delete = new MenuItem { Header = "Delete" };
