@@ -501,8 +501,8 @@ public partial class NavigatorTabView : UserControl
             sourceRunTestsItem.Click += async (_, _) => await mainVm.RunTestsForNavigatorNodeAsync(node);
             sourceMenu.Items.Add(sourceRunTestsItem);
             var sourceBackgroundTestsItem = new MenuItem { Header = "Run Tests in Background" };
-            // Differs from "Run Tests" only by passing showNativeWindowsInForeground as true.
-            sourceBackgroundTestsItem.Click += async (_, _) => await mainVm.RunTestsForNavigatorNodeAsync(node, showNativeWindowsInForeground: true);
+            // Differs from "Run Tests" only by passing showNativeWindowsInForeground as false.
+            sourceBackgroundTestsItem.Click += async (_, _) => await mainVm.RunTestsForNavigatorNodeAsync(node, showNativeWindowsInForeground: false);
             sourceMenu.Items.Add(sourceBackgroundTestsItem);
             // Each conversion item appears only when the view model reports that conversion as
             // allowed for this file.
