@@ -275,6 +275,7 @@ public partial class NavigatorTabView : UserControl
                 break;
             }
             case NavigatorNodeKind.Folder:
+            {
                 // Folders in the project-tests scope get no New Folder entry. They get Run Tests
                 // instead.
                 if (node.BuildScope != SourceBuildScope.ProjectTests)
@@ -307,6 +308,7 @@ public partial class NavigatorTabView : UserControl
                 deleteItem.Click += (_, _) => mainVm.DeleteNavigatorFolder(node);
                 menu.Items.Add(deleteItem);
                 break;
+            }
             case NavigatorNodeKind.AssetRoot:
             case NavigatorNodeKind.AssetFolder:
             {
