@@ -60,6 +60,7 @@ public partial class SolutionCompatibilityDialog : Window
 		CancellationToken token)
 	{
 		var dialog = new SolutionCompatibilityDialog(compatibility);
+		dialog.ShowFilesButton.IsVisible = dialog.RecheckButton.IsVisible = true;
 		var closingDuringApply = new EventHandler<WindowClosingEventArgs>(
 			(_, e) => e.Cancel = dialog._applying);
 		owner.Closing += closingDuringApply;
