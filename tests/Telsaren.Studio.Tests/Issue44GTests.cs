@@ -1,8 +1,12 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
 using Telsaren.Mobile.Layout;
 using Telsaren.Studio.Models;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.ViewModels;
+using Telsaren.Studio.Views;
 
 namespace Telsaren.Studio.Tests;
 
@@ -18,5 +22,20 @@ public sealed class Issue44GTests
         tab.MobileDesigner!.SetCustomDimensions(390, 844);
         tab.MobileDesigner.SetSafeInsets(0, 300, 0, 0);
         Assert.Equal(300, tab.MobileDesigner.DeriveKeyboardRectangle(MobileKeyboardClassification.Floating).X);
+    }
+
+    // Replace All of "aa" in "aaa" replaces the first occurrence once, not both overlapping ones.
+    [AvaloniaFact]
+    public void ReplaceAllReplacesEachCharacterOnce()
+    {
+        var editor = new TelsarenCodeEditor();
+        new Window { Content = editor }.Show();
+        editor.TextEditor.Document.Text = "aaa";
+        editor.ShowFindBar(true);
+        editor.FindControl<TextBox>("FindField")!.Text = "aa";
+        editor.FindControl<TextBox>("ReplaceField")!.Text = "b";
+        Dispatcher.UIThread.RunJobs();
+        editor.FindControl<Button>("ReplaceAllBtn")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Equal("ba", editor.TextEditor.Document.Text);
     }
 }

@@ -491,6 +491,7 @@ public partial class TelsarenCodeEditor : UserControl
 
         findBar.IsVisible = true;
         if (replaceRow != null) replaceRow.IsVisible = withReplace;
+        ScheduleFindRefresh();
 
         // Pre-fill with selected text (single line only)
         if (TextEditor.TextArea.Selection.Length > 0)
@@ -1608,13 +1609,23 @@ public partial class TelsarenCodeEditor : UserControl
         var replaceField = this.FindControl<TextBox>("ReplaceField");
         var replaceText = replaceField?.Text ?? "";
 
+        // Overlapping matches are skipped left to right so each character is replaced at most once
+        var replaceMatches = new List<SearchMatch>();
+        var nextFreeOffset = 0;
+        foreach (var candidate in _findMatches)
+        {
+            if (candidate.Offset < nextFreeOffset) continue;
+            replaceMatches.Add(candidate);
+            nextFreeOffset = candidate.Offset + candidate.Length;
+        }
+
         // Replace from end to start to preserve downstream offsets
         TextEditor.Document.BeginUpdate();
         try
         {
-            for (int i = _findMatches.Count - 1; i >= 0; i--)
+            for (int i = replaceMatches.Count - 1; i >= 0; i--)
             {
-                var match = _findMatches[i];
+                var match = replaceMatches[i];
                 TextEditor.Document.Replace(match.Offset, match.Length, replaceText);
             }
         }
