@@ -134,6 +134,7 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
                 if (rowIndex >= updated.Count) return;
                 updated.RemoveAt(rowIndex);
                 long selection = selectionIn(current, updated);
+                if (!isComboBox && selection > rowIndex) selection--;
                 // Keeps the selection inside the shortened list, for example 2 becomes 1 when two
                 // rows remain. An empty list gives max(-1, -1), so the selection is -1.
                 selection = Math.Clamp(selection, -1L, Math.Max(-1, updated.Count - 1));
@@ -224,8 +225,8 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
             int selected = list.SelectedIndex;
             List<string> updated = current.GetStringList(descriptor.Name).ToList();
             if (selected < 0 || selected >= updated.Count) return;
-            updated.RemoveAt(selected);
             long selection = selectionIn(current, updated);
+            updated.RemoveAt(selected);
             // Deleting the selected row clears the selection. Deleting a row above it shifts it
             // down by one: with rows A, B, C and C selected, deleting A gives 1.
             if (selection == selected) selection = -1L;
@@ -553,7 +554,7 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
         var choices = (_vm!.TargetWebPageChoices() ?? []).Where(choice => !string.IsNullOrWhiteSpace(choice.SourceFileId)).ToArray();
         picker.ItemsSource = choices.Select(choice => choice.DisplayName).ToList();
         var current = selected?.TargetWebPageSourceId;
-        picker.SelectedIndex = choices.Select((choice, index) => (choice, index)).FirstOrDefault(tuple => tuple.choice.SourceFileId == current).index;
+        picker.SelectedIndex = Array.FindIndex(choices, choice => choice.SourceFileId == current);
         picker.SelectionChanged += (_, _) =>
         {
             if (selected == null || picker.SelectedIndex < 0) return;
@@ -581,8 +582,9 @@ public partial class WebControlInspectorView : UserControl, IInspectorSectionExp
         // with no children of its own.
         actions.Children.Add(packaged("Outdent", () => { var parent = bar.NavigationItems.FirstOrDefault(candidate => candidate.Children.Any(child => child.Id == selected!.Id)); commit((code, xml) => WebLayoutModelEditor.MoveNavigationItem(code, xml, bar.Id, selected!.Id, null, bar.NavigationItems.FindIndex(candidate => candidate.Id == parent!.Id) + 1)); }, selected?.Children.Count > 0 != true && bar.NavigationItems.Any(candidate => candidate.Children.Any(child => child.Id == selected!.Id))));
         // Indent nests under the previous top-level item, at the end of its children. It needs a
-        // top-level page item that is not first, with no children and no target page.
-        actions.Children.Add(packaged("Indent", () => { int index = bar.NavigationItems.FindIndex(candidate => candidate.Id == selected!.Id); var parent = bar.NavigationItems[index - 1]; commit((code, xml) => WebLayoutModelEditor.MoveNavigationItem(code, xml, bar.Id, selected!.Id, parent.Id, parent.Children.Count)); }, selected is { IsAction: false, IsSeparator: false } && bar.NavigationItems.FindIndex(item => item.Id == selected.Id) > 0 && selected.Children.Count == 0 && selected.TargetWebPageSourceId.Length == 0));
+        // top-level page item that is not first, with no children and no target page, whose
+        // previous item is neither a separator nor an action.
+        actions.Children.Add(packaged("Indent", () => { int index = bar.NavigationItems.FindIndex(candidate => candidate.Id == selected!.Id); var parent = bar.NavigationItems[index - 1]; commit((code, xml) => WebLayoutModelEditor.MoveNavigationItem(code, xml, bar.Id, selected!.Id, parent.Id, parent.Children.Count)); }, selected is { IsAction: false, IsSeparator: false } && bar.NavigationItems.FindIndex(item => item.Id == selected.Id) is int position && position > 0 && bar.NavigationItems[position - 1] is { IsSeparator: false, IsAction: false } && selected.Children.Count == 0 && selected.TargetWebPageSourceId.Length == 0));
         // Actions and plain items are removed through different editor calls.
         actions.Children.Add(packaged("Delete", () => commit(selected!.IsAction ? (code, xml) => WebLayoutModelEditor.RemoveNavigationAction(code, xml, bar.Id, selected.Id, true) : (code, xml) => WebLayoutModelEditor.RemoveNavigationItem(code, xml, bar.Id, selected.Id)), selected != null));
         // Appending is disabled while the selected item has children.
