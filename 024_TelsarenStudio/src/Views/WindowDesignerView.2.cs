@@ -154,7 +154,7 @@ public partial class WindowDesignerView : UserControl, IDesignerMenuHost
                     // Percent entries count toward the fixed width only when there is width to
                     // share. Otherwise they fall to the default branch, are counted as star
                     // columns and resolve to 0.
-                    fixedWidth += availableWidth * Math.Max(0, pixels[i]) / MinWindowSize;
+                    fixedWidth += availableWidth * Math.Max(0, pixels[i]) / 100d;
                     break;
                 default:
                     starColumns++;
@@ -177,7 +177,7 @@ public partial class WindowDesignerView : UserControl, IDesignerMenuHost
             {
                 DesignerListBoxWidthUnit.Pixel => Math.Max(0, pixels[i]),
                 DesignerListBoxWidthUnit.Percent when availableWidth > 0
-                    => availableWidth * Math.Max(0, pixels[i]) / MinWindowSize,
+                    => availableWidth * Math.Max(0, pixels[i]) / 100d,
                 DesignerListBoxWidthUnit.Star when availableWidth > 0 => starWidth,
                 _ => 0d
             };
