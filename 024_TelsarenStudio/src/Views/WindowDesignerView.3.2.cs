@@ -165,7 +165,7 @@ namespace Telsaren.Studio.Views
                         // With no available width, a percent column is counted with the stars. Its
                         // width still resolves to 0 below.
                         if (availableWidth > 0)
-                            fixedWidth += availableWidth * Math.Max(0, specifiedValues[c]) / MinWindowSize;
+                            fixedWidth += availableWidth * Math.Max(0, specifiedValues[c]) / 100.0;
                         else starColumns++;
                         break;
                     case DesignerListBoxWidthUnit.Star:
@@ -186,7 +186,7 @@ namespace Telsaren.Studio.Views
                 {
                     DesignerListBoxWidthUnit.Pixel => Math.Max(0, specifiedValues[c]),
                     DesignerListBoxWidthUnit.Percent => availableWidth > 0
-                        ? availableWidth * Math.Max(0, specifiedValues[c]) / MinWindowSize
+                        ? availableWidth * Math.Max(0, specifiedValues[c]) / 100.0
                         : 0,
                     DesignerListBoxWidthUnit.Star => availableWidth > 0 ? starWidth : 0,
                     _ => 0,
