@@ -274,8 +274,9 @@ public partial class WindowDesignerView
                     {
                         // The visuals are moved directly so the nudge shows without rebuilding all
                         // visuals.
-                        Canvas.SetLeft(visual, ctrl.X);
-                        Canvas.SetTop(visual, ctrl.Y);
+                        var (absX, absY) = GetControlAbsolutePosition(ctrl);
+                        Canvas.SetLeft(visual, absX);
+                        Canvas.SetTop(visual, absY);
                     }
                 }
                 UpdateSelectionVisuals(vm);
