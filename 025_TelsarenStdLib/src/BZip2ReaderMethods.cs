@@ -152,7 +152,7 @@ internal static class BZip2ReaderMethods
             // first member. Rewind before construction so every member owns its header.
             file.Position = headerPosition;
             _member = BZip2Stream.Create(file, CompressionMode.Decompress,
-                leaveOpen: false, decompressConcatenated: true);
+                leaveOpen: true, decompressConcatenated: true);
         }
 
         public byte[] Read(int count)
