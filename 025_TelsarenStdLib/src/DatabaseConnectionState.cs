@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.ExceptionServices;
 using Telsaren.VM;
 
 namespace Telsaren.StdLib;
@@ -136,6 +137,7 @@ internal sealed class DatabaseConnectionState
     private void CompleteOperation(Action finish)
     {
         PendingOperation[] rejected = Array.Empty<PendingOperation>();
+        ExceptionDispatchInfo? finishFailure = null;
         lock (_operationGate)
         {
             if (_disposeRequested)
@@ -158,9 +160,19 @@ internal sealed class DatabaseConnectionState
             {
                 // Finish runs before the next operation is scheduled, so completions are observed
                 // in queue order.
-                finish();
+                try
+                {
+                    finish();
+                }
+                catch (Exception ex)
+                {
+                    finishFailure = ExceptionDispatchInfo.Capture(ex);
+                }
                 if (_operations.Peek().Scheduler.TrySchedule(ProcessNextOperation))
+                {
+                    finishFailure?.Throw();
                     return;
+                }
 
                 // If the next scheduler refuses, every waiting operation is rejected rather than
                 // left queued with nothing to process it.
@@ -172,6 +184,7 @@ internal sealed class DatabaseConnectionState
 
         foreach (var pendingOperation in rejected)
             pendingOperation.Reject();
+        finishFailure?.Throw();
     }
 
     private sealed record PendingOperation(
