@@ -145,7 +145,15 @@ public sealed class LocalisationResourceProvider : ILocalisationProvider
 
     private static IEnumerable<string> GetLocaleAndParent(string? localeIdentifier)
     {
-        string locale = CanonicaliseLocale(localeIdentifier);
+        string locale;
+        try
+        {
+            locale = CanonicaliseLocale(localeIdentifier);
+        }
+        catch (InvalidDataException)
+        {
+            locale = "";
+        }
         if (locale.Length > 0)
             yield return locale;
 
