@@ -50,6 +50,7 @@ internal sealed class MySQLDatabaseConnection : IDatabaseConnection
                 builder.ConnectionTimeout = (uint)options.TimeoutSeconds;
                 builder.DefaultCommandTimeout = (uint)options.TimeoutSeconds;
             }
+            Close();
             _connection = new MySqlConnection(builder.ConnectionString);
             _connection.Open();
         }, SafeConnectionDescription());
