@@ -319,9 +319,9 @@ internal sealed class ODBCDatabaseConnection : IDatabaseConnection
             if (!ODBCTableName.FromSchemaRow(row).Matches(requested))
                 continue;
 
-            // Rows without a readable PRIMARY_KEY column are kept, so on such drivers every
+            // Rows without a readable PRIMARY_KEY column are skipped, so on such drivers no
             // indexed column counts as a key.
-            if (TryGetBool(row, "PRIMARY_KEY", out bool isPrimaryKey) && !isPrimaryKey)
+            if (!TryGetBool(row, "PRIMARY_KEY", out bool isPrimaryKey) || !isPrimaryKey)
                 continue;
 
             var columnName = GetString(row, "COLUMN_NAME");
