@@ -174,7 +174,7 @@ internal sealed class PostgreSQLDatabaseConnection : IDatabaseConnection
         // unqualified query would; relkind 'r' and 'p' limit the match to ordinary and partitioned
         // tables.
         var sql = name.Schema == null
-            ? "SELECT 1\r\nFROM pg_catalog.pg_class c\r\nWHERE c.oid = pg_catalog.to_regclass(@tableName)\r\n  AND c.relkind IN ('r', 'p')\r\nLIMIT 1"
+            ? "SELECT 1\r\nFROM pg_catalog.pg_class c\r\nWHERE c.oid = pg_catalog.to_regclass(pg_catalog.quote_ident(@tableName))\r\n  AND c.relkind IN ('r', 'p')\r\nLIMIT 1"
             : "SELECT 1\r\nFROM pg_catalog.pg_class c\r\nJOIN pg_catalog.pg_namespace n ON n.oid = c.relnamespace\r\nWHERE n.nspname = @schemaName\r\n  AND c.relname = @tableName\r\n  AND c.relkind IN ('r', 'p')\r\nLIMIT 1";
         return PostgreSQLDatabaseErrors.Wrap(() =>
         {
@@ -200,7 +200,7 @@ internal sealed class PostgreSQLDatabaseConnection : IDatabaseConnection
     public IDatabaseResultSet TableColumns(string tableName)
     {
         var name = PostgreSQLTableName.Parse(tableName);
-        var sqlCondition = name.Schema == null ? "c.oid = pg_catalog.to_regclass(@tableName)" : "n.nspname = @schemaName AND c.relname = @tableName";
+        var sqlCondition = name.Schema == null ? "c.oid = pg_catalog.to_regclass(pg_catalog.quote_ident(@tableName))" : "n.nspname = @schemaName AND c.relname = @tableName";
         // Columns are shaped like a SQLite table_info row: cid counts from zero because attnum
         // counts from one, and notnull and pk are 0 or 1.
         var sql = "SELECT a.attnum - 1 AS cid,\r\n       a.attname AS name,\r\n       pg_catalog.format_type(a.atttypid, a.atttypmod) AS type,\r\n       CASE WHEN a.attnotnull THEN 1 ELSE 0 END AS notnull,\r\n       pg_catalog.pg_get_expr(ad.adbin, ad.adrelid) AS dflt_value,\r\n       CASE WHEN pk.attnum IS NULL THEN 0 ELSE 1 END AS pk\r\nFROM pg_catalog.pg_attribute a\r\nJOIN pg_catalog.pg_class c ON c.oid = a.attrelid\r\nJOIN pg_catalog.pg_namespace n ON n.oid = c.relnamespace\r\nLEFT JOIN pg_catalog.pg_attrdef ad ON ad.adrelid = a.attrelid AND ad.adnum = a.attnum\r\nLEFT JOIN (\r\n    SELECT conrelid, unnest(conkey) AS attnum\r\n    FROM pg_catalog.pg_constraint\r\n    WHERE contype = 'p'\r\n) pk ON pk.conrelid = a.attrelid AND pk.attnum = a.attnum\r\nWHERE " + sqlCondition + "\r\n  AND c.relkind IN ('r', 'p')\r\n  AND a.attnum > 0\r\n  AND NOT a.attisdropped\r\nORDER BY a.attnum";

@@ -166,4 +166,24 @@ public sealed class DatabaseJobTests
             File.Delete(file);
         }
     }
+
+    /// <summary>An unqualified name is matched as written, so a quoted mixed-case table is found.</summary>
+    [Fact]
+    public void PostgreSQLMixedCaseTableLookedUp()
+    {
+        using var connection = new PostgreSQLDatabaseProvider().CreateConnection(
+            "Host=localhost;Username=telsaren;Password=telsaren;Database=telsaren");
+        connection.Open(new DatabaseConnectionOptions(5000, 10, false));
+        connection.Execute("DROP TABLE IF EXISTS \"MixedCase\"");
+        connection.Execute("CREATE TABLE \"MixedCase\" (id INTEGER)");
+        try
+        {
+            Assert.True(connection.TableExists("MixedCase"));
+            Assert.Equal(1, DatabaseResultSetSnapshot.FromProvider(connection.TableColumns("MixedCase")).RowCount);
+        }
+        finally
+        {
+            connection.Execute("DROP TABLE \"MixedCase\"");
+        }
+    }
 }
