@@ -285,8 +285,9 @@ internal static partial class PostgreSQLNotificationListenerMethods
                     if (session.Ops.Count > 0) continue;
                     // One signal is shared until it fires; RunContinuationsAsynchronously keeps
                     // the enqueuing thread from running this loop inline while it holds the gate.
-                    session.OperationSignal ??=
-                        new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+                    if (session.OperationSignal is null || session.OperationSignal.Task.IsCompleted)
+                        session.OperationSignal =
+                            new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
                     operationTask = session.OperationSignal.Task;
                 }
 
