@@ -145,9 +145,15 @@ internal sealed class SQLServerDatabaseConnection : IDatabaseConnection
     {
         SQLServerDatabaseErrors.Wrap(() =>
         {
-            _transaction!.Commit();
-            _transaction.Dispose();
-            _transaction = null;
+            try
+            {
+                _transaction!.Commit();
+            }
+            finally
+            {
+                _transaction?.Dispose();
+                _transaction = null;
+            }
         });
     }
 
@@ -155,9 +161,15 @@ internal sealed class SQLServerDatabaseConnection : IDatabaseConnection
     {
         SQLServerDatabaseErrors.Wrap(() =>
         {
-            _transaction!.Rollback();
-            _transaction.Dispose();
-            _transaction = null;
+            try
+            {
+                _transaction!.Rollback();
+            }
+            finally
+            {
+                _transaction?.Dispose();
+                _transaction = null;
+            }
         });
     }
 
