@@ -356,7 +356,7 @@ internal static class SevenZipMethods
                 AddFile(
                     GetWriterState((TelsarenInstance)args[0].AsObject),
                     GetFileSystemItemPath(args[1], "sourceFile"),
-                    args[1].AsObject.GetField(EntryPathField).AsString);
+                    Path.GetFileName(GetFileSystemItemPath(args[1], "sourceFile")));
 
                 return Value.NothingValue;
             });

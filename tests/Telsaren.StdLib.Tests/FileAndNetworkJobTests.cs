@@ -41,6 +41,20 @@ public sealed class FileAndNetworkJobTests : IDisposable
     }
 
     [Fact]
+    public void SevenZipFileAddedUnderItsName()
+    {
+        File.WriteAllText(Path.Combine(_folder, "a.txt"), "seven");
+        Assert.Equal("a.txt", StdLibProgramme.Output($"""
+            Var writer As New SevenZipWriter(New FileSystemItem({Quoted("out.7z")}))
+            writer.AddFile(New FileSystemItem({Quoted("a.txt")}))
+            writer.Close()
+            For Each entry As SevenZipEntry In SevenZip.Entries(New FileSystemItem({Quoted("out.7z")}))
+              Print(entry.Path)
+            Next
+            """));
+    }
+
+    [Fact]
     public void ExtractionRefusesEntriesOutsideTheDestination()
     {
         var archivePath = Path.Combine(_folder, "evil.zip");
