@@ -75,11 +75,11 @@ public static partial class StdLibMetadata
         r.RegisterMethod("DateTime", "TruncateToSeconds", [], TypeSymbol.DateTime, doc: "Returns this value with any fractional-second ticks discarded.");
 
         // Static properties
-        r.RegisterProperty("DateTime", "Now", TypeSymbol.DateTime, readable: true, writable: true, doc: "The current date and time.");
-        r.RegisterProperty("DateTime", "UtcNow", TypeSymbol.DateTime, readable: true, writable: true, doc: "The current UTC date and time.");
-        r.RegisterProperty("DateTime", "MinValue", TypeSymbol.DateTime, readable: true, writable: true, doc: "The minimum DateTime value.");
-        r.RegisterProperty("DateTime", "MaxValue", TypeSymbol.DateTime, readable: true, writable: true, doc: "The maximum DateTime value.");
-        r.RegisterProperty("DateTime", "Empty", TypeSymbol.DateTime, readable: true, writable: true, doc: "The empty DateTime value. This is an alias for DateTime.MinValue and is the preferred spelling for a date that has not been set.");
+        r.RegisterProperty("DateTime", "Now", TypeSymbol.DateTime, readable: true, writable: false, doc: "The current date and time.");
+        r.RegisterProperty("DateTime", "UtcNow", TypeSymbol.DateTime, readable: true, writable: false, doc: "The current UTC date and time.");
+        r.RegisterProperty("DateTime", "MinValue", TypeSymbol.DateTime, readable: true, writable: false, doc: "The minimum DateTime value.");
+        r.RegisterProperty("DateTime", "MaxValue", TypeSymbol.DateTime, readable: true, writable: false, doc: "The maximum DateTime value.");
+        r.RegisterProperty("DateTime", "Empty", TypeSymbol.DateTime, readable: true, writable: false, doc: "The empty DateTime value. This is an alias for DateTime.MinValue and is the preferred spelling for a date that has not been set.");
 
         // Static methods
         r.RegisterMethod("DateTime", "Parse", [Param("value", TypeSymbol.String)], TypeSymbol.DateTime, isStatic: true, doc: "Parses a string into a DateTime.");
