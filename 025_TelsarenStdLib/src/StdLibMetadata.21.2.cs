@@ -28,9 +28,9 @@ public static partial class StdLibMetadata
         r.RegisterProperty("Graphics", "FontSize", TypeSymbol.Double, canWrite: true, notes: "The font size in pixels. Must be greater than zero. Default 12.0.");
         r.RegisterProperty("Graphics", "Bold", TypeSymbol.Boolean, canWrite: true, notes: "Whether text is drawn bold.");
         r.RegisterProperty("Graphics", "Italic", TypeSymbol.Boolean, canWrite: true, notes: "Whether text is drawn italic.");
-        r.RegisterProperty("Graphics", "Width", TypeSymbol.Double, canWrite: true, notes: "Read-only. The width of the canvas in logical points.");
-        r.RegisterProperty("Graphics", "Height", TypeSymbol.Double, canWrite: true, notes: "Read-only. The height of the canvas in logical points.");
-        r.RegisterProperty("Graphics", "FontAscent", TypeSymbol.Double, canWrite: true, notes: "Read-only. The ascent of the current font in pixels.");
+        r.RegisterProperty("Graphics", "Width", TypeSymbol.Double, canWrite: false, notes: "Read-only. The width of the canvas in logical points.");
+        r.RegisterProperty("Graphics", "Height", TypeSymbol.Double, canWrite: false, notes: "Read-only. The height of the canvas in logical points.");
+        r.RegisterProperty("Graphics", "FontAscent", TypeSymbol.Double, canWrite: false, notes: "Read-only. The ascent of the current font in pixels.");
 
         r.RegisterMethod("Graphics", "DrawLine", new() { Param("x1", TypeSymbol.Double), Param("y1", TypeSymbol.Double), Param("x2", TypeSymbol.Double), Param("y2", TypeSymbol.Double) }, TypeSymbol.Void, notes: "Draws a line between two points.");
         r.RegisterMethod("Graphics", "DrawRectangle", new() { Param("x", TypeSymbol.Double), Param("y", TypeSymbol.Double), Param("width", TypeSymbol.Double), Param("height", TypeSymbol.Double) }, TypeSymbol.Void, notes: "Draws the outline of a rectangle inside the supplied bounds.");
