@@ -114,6 +114,6 @@ public static partial class StdLibMetadata
         r.RegisterProperty("CommandLineParser", "HelpText", TypeSymbol.String,
             hasGetter: true, hasSetter: false, description: "The auto-generated help text.");
         r.RegisterProperty("CommandLineParser", "AppVersion", TypeSymbol.String,
-            hasGetter: false, hasSetter: false, description: "The application version string, shown with --version.");
+            hasGetter: true, hasSetter: true, description: "The application version string, shown with --version.");
     }
 }
