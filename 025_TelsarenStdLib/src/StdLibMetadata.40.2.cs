@@ -51,7 +51,7 @@ public static partial class StdLibMetadata
         // The description here must stay in step with the listener's Timeout description below,
         // since scripts see both as the same kind of setting.
         r.RegisterProperty("PostgreSQLDatabase", "Timeout", TypeSymbol.Duration,
-            hasGetter: false, hasSetter: false,
+            hasGetter: true, hasSetter: true,
             description: "The connection and command timeout (default 15 seconds, rounded up to provider seconds). Set before calling Connect.");
 
         r.RegisterMethod("PostgreSQLDatabase", "SelectSQL",
@@ -174,7 +174,7 @@ public static partial class StdLibMetadata
         description: "Creates a PostgreSQL notification listener. Call Start to begin listening.");
 
         r.RegisterProperty("PostgreSQLNotificationListener", "Timeout", TypeSymbol.Duration,
-            hasGetter: false, hasSetter: false,
+            hasGetter: true, hasSetter: true,
             description: "Connection and command timeout in whole seconds. Positive partial seconds round up. Set before calling Start.");
 
         r.RegisterProperty("PostgreSQLNotificationListener", "IsListening", TypeSymbol.Boolean,
