@@ -70,11 +70,11 @@ public static partial class StdLibMetadata
         // TLS and timeout settings can be set between the two steps.
         r.RegisterMethod("TCPClient", "Constructor", [], TypeSymbol.TCPClient, summary: "Creates an unconnected TCP client.");
 
-        r.RegisterProperty("TCPClient", "UseTLS", TypeSymbol.Boolean, isGet: false, isSet: false, summary: "Whether to use TLS encryption. Default is False.");
-        r.RegisterProperty("TCPClient", "ValidateCertificate", TypeSymbol.Boolean, isGet: false, isSet: false, summary: "Whether to validate server certificates. Default is True.");
+        r.RegisterProperty("TCPClient", "UseTLS", TypeSymbol.Boolean, isGet: true, isSet: true, summary: "Whether to use TLS encryption. Default is False.");
+        r.RegisterProperty("TCPClient", "ValidateCertificate", TypeSymbol.Boolean, isGet: true, isSet: true, summary: "Whether to validate server certificates. Default is True.");
         // Timeout is a Duration, not a number of seconds. The summary names Duration.Infinite as
         // the value that turns the limit off.
-        r.RegisterProperty("TCPClient", "Timeout", TypeSymbol.Duration, isGet: false, isSet: false, summary: "Timeout for operations. Default is 30 seconds; Duration.Infinite disables it.");
+        r.RegisterProperty("TCPClient", "Timeout", TypeSymbol.Duration, isGet: true, isSet: true, summary: "Timeout for operations. Default is 30 seconds; Duration.Infinite disables it.");
         r.RegisterProperty("TCPClient", "IsConnected", TypeSymbol.Boolean, isGet: true, isSet: false, summary: "True if the client is connected to a remote host.");
         r.RegisterProperty("TCPClient", "RemoteAddress", TypeSymbol.String, isGet: true, isSet: false, summary: "The remote host address.");
         r.RegisterProperty("TCPClient", "RemotePort", TypeSymbol.Integer, isGet: true, isSet: false, summary: "The remote host port.");
