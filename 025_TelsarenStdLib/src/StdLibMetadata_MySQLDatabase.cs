@@ -41,7 +41,7 @@ public static partial class StdLibMetadata
             "Closes the database connection and releases resources. Safe to call more than once.");
 
         r.RegisterProperty("MySQLDatabase", "IsConnected", TypeSymbol.Boolean, isReadable: true, isWritable: false, "True if the database connection is currently open.");
-        r.RegisterProperty("MySQLDatabase", "Timeout", TypeSymbol.Duration, isReadable: false, isWritable: false,
+        r.RegisterProperty("MySQLDatabase", "Timeout", TypeSymbol.Duration, isReadable: true, isWritable: true,
             "The connection and command timeout (default 15 seconds, rounded up to provider seconds). Set before calling Connect.");
 
         r.RegisterMethod("MySQLDatabase", "SelectSQL", new List<ParameterDescriptor>
