@@ -646,7 +646,7 @@ internal static class StringMethods
             if (s.Length == 0) return Value.Int(0);
             var count = 0;
             var start = 0;
-            while (true)
+            while (start < s.Length)
             {
                 var idx = s.IndexOf(delim, start, StringComparison.Ordinal);
                 if (idx < 0) break;
