@@ -121,7 +121,7 @@ internal static partial class UDPSocketMethods
             var group = GetStrArgument(args, 1, "group");
             if (!IPAddress.TryParse(group, out var address)) throw new InvalidOperationException($"Invalid IP address: {group}");
             EnsureClient(state);
-            state.Client!.JoinMulticastGroup(address, IPAddress.IPv6Any);
+            state.Client!.JoinMulticastGroup(address);
             return Value.NothingValue;
         });
         vm.RegisterNativeMethod("UDPSocket", "LeaveMulticastGroup", 1, (_, args) =>
