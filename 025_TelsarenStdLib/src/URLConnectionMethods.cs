@@ -738,7 +738,7 @@ static partial class URLConnectionMethods
                     {
                         // A completion from a request that has since been replaced or disconnected
                         // is ignored, so a stale response never raises events.
-                        if (!ReferenceEquals(state.CurrentCts, cts)) return;
+                        if (!ReferenceEquals(state.CurrentCts, cts)) { operation.Cancel(); return; }
                         state.ClearCurrentRequest(cts);
                         try
                         {
@@ -767,7 +767,7 @@ static partial class URLConnectionMethods
                     var message = MapException(ex, url).Message;
                     state.Scope.PostCallback(owner =>
                     {
-                        if (!ReferenceEquals(state.CurrentCts, cts)) return;
+                        if (!ReferenceEquals(state.CurrentCts, cts)) { operation.Cancel(); return; }
                         state.ClearCurrentRequest(cts);
                         try
                         {
