@@ -179,9 +179,11 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         // throws, the catch gives those references back.
         var fieldValues = type.DeclaredFields.Values.Concat(type.SharedFields.Values).ToArray();
         RetainAll(fieldValues);
+        bool added = false;
         try
         {
             _classes.Add(type.Name, type);
+            added = true;
             foreach (var (name, value) in type.DeclaredFields)
             {
                 // Defaults are keyed by the upper-invariant field name, which matches the
@@ -205,6 +207,16 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         }
         catch
         {
+            if (added)
+            {
+                _classes.Remove(type.Name);
+                foreach (var name in type.DeclaredFields.Keys)
+                {
+                    _classDefaults.Remove((type, name.ToUpperInvariant()));
+                }
+                if (!active) { _inactiveClasses.Remove(type.Name); }
+                _activeClassTypes.Remove(type);
+            }
             foreach (var value in fieldValues) { ReleaseValue(value); }
             throw;
         }
