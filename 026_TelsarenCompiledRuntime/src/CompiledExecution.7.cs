@@ -135,6 +135,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         // A cached site stays valid until the native registry version changes; misses are cached
         // too, with a null entry.
         if (sites.TryGetValue(key, out var cached) && cached.Version == _nativeVersion) return cached;
+        cached = null!;
         var kind = shared ? NativeMemberKind.SharedProperty : NativeMemberKind.InstanceProperty;
         // The nearest class in the hierarchy that declares the native property wins.
         foreach (var item in HierarchyOf(type)) if (_natives.TryGetValue(NativeKey(item.Name, name, 0, kind), out var entry)) { cached = new(item.Name, entry, _nativeVersion); break; }
@@ -146,6 +147,7 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         var sites = _nativePropertySetterSites ??= new();
         var key = (type, name);
         if (sites.TryGetValue(key, out var cached) && cached.Version == _nativeVersion) return cached;
+        cached = null!;
         foreach (var item in HierarchyOf(type)) if (_natives.TryGetValue(NativeKey(item.Name, name, 1, NativeMemberKind.InstancePropertySetter), out var entry)) { cached = new(item.Name, entry, _nativeVersion); break; }
         cached ??= new(type.Name, null, _nativeVersion);
         sites[key] = cached; return cached;
