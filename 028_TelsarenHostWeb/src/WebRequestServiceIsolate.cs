@@ -128,7 +128,7 @@ internal sealed class WebRequestServiceIsolate : IWebVmSchedulerIsolate, IAsyncD
     {
         ArgumentNullException.ThrowIfNull(job);
         if (Volatile.Read(ref _faulted) != 0 || Volatile.Read(ref _disposing) != 0 ||
-            Volatile.Read(ref _disposed) != 0)
+            Volatile.Read(ref _disposed) != 0 || _ended.Task.IsCompleted)
         {
             return false;
         }
@@ -259,6 +259,10 @@ internal sealed class WebRequestServiceIsolate : IWebVmSchedulerIsolate, IAsyncD
                 {
                     CompleteJob(job, ClassifyCancellation(job));
                 }
+                while (_mailbox.TryDequeue(out WebRequestJob? job))
+                {
+                    CompleteJob(job, ClassifyCancellation(job));
+                }
             }
             return false;
         }
@@ -382,12 +386,11 @@ internal sealed class WebRequestServiceIsolate : IWebVmSchedulerIsolate, IAsyncD
         // The flag is cleared before the re-check. If cleared after, a SignalReady landing between
         // the check and the clear would be lost and the work would sit idle.
         Volatile.Write(ref _scheduled, 0);
-        if (Volatile.Read(ref _disposing) != 0 || Volatile.Read(ref _disposed) != 0 ||
-            Volatile.Read(ref _faulted) != 0)
+        if (Volatile.Read(ref _disposed) != 0 || Volatile.Read(ref _faulted) != 0)
         {
             return;
         }
-        if (!_mailbox.IsEmpty || _vm.HasHostedWebWork)
+        if (Volatile.Read(ref _disposing) != 0 || !_mailbox.IsEmpty || _vm.HasHostedWebWork)
         {
             SignalReady();
         }
