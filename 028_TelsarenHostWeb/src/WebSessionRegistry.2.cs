@@ -341,7 +341,12 @@ public sealed class WebSessionRegistry : IAsyncDisposable
                         .Select(entry => entry.Identifier).ToArray();
                 // Sessions are expired one after another. A slow shutdown delays the next sweep
                 // tick.
-                foreach (var identifier in expired) await ExpireAsync(identifier, notifyConnection: true).ConfigureAwait(false);
+                // A failure while expiring one session does not end the sweep.
+                foreach (var identifier in expired)
+                {
+                    try { await ExpireAsync(identifier, notifyConnection: true).ConfigureAwait(false); }
+                    catch (Exception) { }
+                }
             }
         }
         catch (OperationCanceledException) when (_stopping.IsCancellationRequested) { }
