@@ -154,6 +154,11 @@ internal sealed class WebRequestServiceIsolate : IWebVmSchedulerIsolate, IAsyncD
         // paths that walk _inFlight also see it.
         _inFlight.TryAdd(job, 0);
         _mailbox.Enqueue(job);
+        // A fault or final turn that drained the collections before the add cannot see this job,
+        // so it is completed here unless a drain already removed it.
+        if ((Volatile.Read(ref _faulted) != 0 || Volatile.Read(ref _disposing) != 0) &&
+            _inFlight.TryRemove(job, out _))
+            job.CompleteFromVm(IsFaulted ? WebRequestOutcome.HandlerError : ClassifyCancellation(job));
         SignalReady();
         return true;
     }
@@ -430,8 +435,13 @@ internal sealed class WebRequestServiceIsolate : IWebVmSchedulerIsolate, IAsyncD
         // The flag is cleared before re-checking for work. A SignalReady that races the end of the
         // turn then either sees the flag clear or is covered by this check.
         Volatile.Write(ref _scheduled, 0);
-        if (Volatile.Read(ref _disposing) != 0 || Volatile.Read(ref _disposed) != 0 ||
-            Volatile.Read(ref _faulted) != 0) return;
+        if (Volatile.Read(ref _disposing) != 0)
+        {
+            // A disposal that arrived during this turn still needs its final turn.
+            SignalReady();
+            return;
+        }
+        if (Volatile.Read(ref _disposed) != 0 || Volatile.Read(ref _faulted) != 0) return;
         if (!_mailbox.IsEmpty || _vm.HasHostedWebWork) SignalReady();
     }
 
