@@ -377,17 +377,23 @@ internal sealed class CycleDetector
 
     private void MarkAlive(TelsarenObject obj, HashSet<TelsarenObject> potentialGarbage, HashSet<TelsarenObject> alive)
     {
-        if (!alive.Add(obj))
-            return;
-        // Removing the object from the garbage set also stops the recursion from visiting it
-        // again.
-        potentialGarbage.Remove(obj); // ← remove from garbage list
-
-        VisitChildren(obj, child =>
+        var pending = new Stack<TelsarenObject>();
+        pending.Push(obj);
+        while (pending.Count > 0)
         {
-            if (potentialGarbage.Contains(child))
-                MarkAlive(child, potentialGarbage, alive);
-        });
+            var current = pending.Pop();
+            if (!alive.Add(current))
+                continue;
+            // Removing the object from the garbage set also stops the walk from visiting it
+            // again.
+            potentialGarbage.Remove(current); // ← remove from garbage list
+
+            VisitChildren(current, child =>
+            {
+                if (potentialGarbage.Contains(child))
+                    pending.Push(child);
+            });
+        }
     }
 
     /// <summary>

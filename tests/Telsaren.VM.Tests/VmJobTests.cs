@@ -64,6 +64,26 @@ public sealed class VmJobTests
     }
 
     [Fact]
+    public void LongChainHeldAtItsHeadSurvivesCycleCollection()
+    {
+        var (result, output, _) = Run(Compile("""
+            Class Node
+              Property NextNode As Node
+            End Class
+            Var head As Node = Nothing
+            For i As Integer = 1 To 300000
+              Var n As Node = New Node()
+              n.NextNode = head
+              head = n
+            Next
+            Print("built")
+            """));
+
+        Assert.Equal(InterpretResult.Ok, result);
+        Assert.Equal("built", output.Trim());
+    }
+
+    [Fact]
     public void BytecodeWithAnotherMagicOrAFutureFormatIsRefused()
     {
         using var stream = new MemoryStream();
