@@ -58,7 +58,7 @@ internal static class ExpressionEvaluator
         foreach (var local in locals)
         {
             // Save existing global (if any) to restore later
-            if (vm.TryGetGlobal(local.Name, out var existing))
+            if (!injectedNames.Contains(local.Name, StringComparer.OrdinalIgnoreCase) && vm.TryGetGlobal(local.Name, out var existing))
                 savedGlobals[local.Name] = existing;
 
             vm.DefineGlobal(local.Name, local.Value);
