@@ -247,6 +247,7 @@ public partial class VM : IDebugInspection, IDebugExecution
         else
         {
             _currentFibre = null;
+            _openUpvalues = null;
             _fp = 0;
             _sp = 0;
             _handlerCount = 0;
