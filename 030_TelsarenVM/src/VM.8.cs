@@ -4525,9 +4525,10 @@ namespace Telsaren.VM
                     // (for example from arg.AsString). Surface it as a typed type-mismatch
                     // runtime error instead of crashing the process.
                     var typed = CreateInternalTypeMismatchError(ice);
-                    PreserveRuntimeErrorOrigin(typed);
-                    NotifyDebuggerOfException(typed);
-                    throw typed;
+                    // Re-enter the try block so the error meets the same script handler search
+                    // and fibre routing as any other runtime error.
+                    pendingError = typed;
+                    continue;
                 }
                 catch (RuntimeError e)
                 {

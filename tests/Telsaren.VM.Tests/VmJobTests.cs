@@ -84,6 +84,22 @@ public sealed class VmJobTests
     }
 
     [Fact]
+    public void TypeMismatchInsideACallIsCaughtByTheScriptsTry()
+    {
+        var (result, output, _) = Run(Compile("""
+            Var o As Object = "x"
+            Try
+              Print(Chr(o))
+            Catch ex As TypeMismatchException
+              Print("caught")
+            End Try
+            """));
+
+        Assert.Equal(InterpretResult.Ok, result);
+        Assert.Equal("caught", output.Trim());
+    }
+
+    [Fact]
     public void BytecodeWithAnotherMagicOrAFutureFormatIsRefused()
     {
         using var stream = new MemoryStream();
