@@ -503,6 +503,7 @@ public readonly struct Value : IEquatable<Value>
         TelsarenType.Ref => "Ref",
         TelsarenType.Iterator => "Iterator",
         TelsarenType.KeyValuePair => "KeyValuePair",
+        TelsarenType.Task => "Task",
         _ => "Unknown",
     };
 
