@@ -251,7 +251,7 @@ public static class TestingRuntimeRegistry
     /// </summary>
     private static bool Contains(TestingRuntimeServices vm, Value collection, Value item) =>
         collection.IsString && item.IsString
-            ? collection.AsString.Contains(item.AsString, StringComparison.OrdinalIgnoreCase)
+            ? collection.AsString.Contains(item.AsString, StringComparison.Ordinal)
             : collection.IsArray ? collection.AsArray.Any(value => TestingValueComparer.Compare(vm, item, value).Equal)
             : collection.IsDictionary ? collection.AsDictionary.Keys.Any(key => TestingValueComparer.Compare(vm, item, key).Equal)
             : HashSetMethods.TryGetValues(collection, out var values) && values.Any(value => TestingValueComparer.Compare(vm, item, value).Equal);
