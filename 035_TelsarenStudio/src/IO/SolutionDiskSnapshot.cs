@@ -122,10 +122,10 @@ internal sealed class SolutionDiskSnapshot
         // or changed, then added.
         foreach (var baseline in Files.OrderBy(pair => pair.Key, RelativePathComparer))
         {
-            // An unreadable path is not a real deletion: the file may still exist. Its
-            // Unreadable change is already reported, so never add a contradictory Deleted
-            // change for it.
-            if (current.UnreadablePaths.ContainsKey(baseline.Key))
+            // An unreadable path, or a file below an unreadable folder, is not a real deletion:
+            // the file may still exist. Its Unreadable change is already reported, so never add
+            // a contradictory Deleted change for it.
+            if (IsCoveredByUnreadablePath(current.UnreadablePaths, baseline.Key))
             {
                 continue;
             }
@@ -156,6 +156,21 @@ internal sealed class SolutionDiskSnapshot
         }
 
         return new SolutionDiskComparison(changes);
+    }
+
+    private static bool IsCoveredByUnreadablePath(
+        IReadOnlyDictionary<string, string> unreadablePaths,
+        string relativePath)
+    {
+        if (unreadablePaths.ContainsKey(relativePath))
+        {
+            return true;
+        }
+
+        var comparison = OperatingSystem.IsWindows()
+            ? StringComparison.OrdinalIgnoreCase
+            : StringComparison.Ordinal;
+        return unreadablePaths.Keys.Any(key => relativePath.StartsWith(key + "/", comparison));
     }
 
     internal static bool IsManagedPackageRelativePath(string relativePath)
