@@ -137,7 +137,7 @@ namespace Telsaren.Studio.Models
 							TelsarenSolution.EmitAuthoredTreeNodes(
 								generated,
 								control.Name,
-								generatedMethod,
+								generatedMethod + "_" + control.Name,
 								MobileTreeText.Parse(value));
 						}
 						else
