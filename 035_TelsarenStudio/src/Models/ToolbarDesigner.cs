@@ -272,14 +272,14 @@ public static class ToolbarLayoutPartitioner
 
     private static double EstimateActionWidth(ToolbarDocumentLabelPosition labelPosition, ToolbarDocumentDensity density)
     {
-        // Compact density shrinks every label position by 9. Automatic and Bottom give 45 instead
+        // Compact density shrinks every label position by 9. Automatic and Bottom give 61 instead
         // of 70.
         if (density == ToolbarDocumentDensity.Compact)
             return labelPosition switch
             {
                 ToolbarDocumentLabelPosition.Beside => 93,
                 ToolbarDocumentLabelPosition.Hidden => 33,
-                _ => 45,
+                _ => 61,
             };
         return labelPosition switch
         {
