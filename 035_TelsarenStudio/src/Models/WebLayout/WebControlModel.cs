@@ -240,6 +240,7 @@ public sealed class WebControlModel
             || HasExtraWidePlacement != other.HasExtraWidePlacement
             || Slots.Count != other.Slots.Count
             || SelectedNavigationItemId != other.SelectedNavigationItemId
+            || NavigationDefinitionClass != other.NavigationDefinitionClass
             || NavigationItems.Count != other.NavigationItems.Count
             || !NavigationItems.Zip(other.NavigationItems).All(pair => pair.First.ContentEquals(pair.Second))
             || IsLocked != other.IsLocked
