@@ -106,6 +106,7 @@ public sealed class WebNavigationBarItemModel
         Id == other.Id && IsSeparator == other.IsSeparator &&
         IsAction == other.IsAction && Name == other.Name && Text == other.Text &&
         URL == other.URL && TargetWebPageSourceId == other.TargetWebPageSourceId &&
+        TargetWebPageClass == other.TargetWebPageClass &&
         Symbol == other.Symbol && Placement == other.Placement &&
         OpenInNewTab == other.OpenInNewTab && Enabled == other.Enabled &&
         Visible == other.Visible && AccessibleName == other.AccessibleName &&
