@@ -169,7 +169,7 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
                     // The short-name alias is added only when the qualified name differs and no
                     // other class has claimed the short name yet, so the first registered class
                     // keeps it.
-                    if (!string.Equals(typeName, className, StringComparison.OrdinalIgnoreCase) && !_classInterfaces.ContainsKey(className))
+                    if (!string.Equals(typeName, className, StringComparison.OrdinalIgnoreCase) && !_classInterfaces.ContainsKey(className) && !_declaredTypeNames.Contains(className))
                     {
                         _classInterfaces[className] = ifaces;
                         _classInterfaceTypes[className] = ifaceSymbols;

@@ -56,4 +56,28 @@ public sealed class Issue44ATests
 
         Assert.Empty(Errors(source));
     }
+
+    [Fact]
+    public void ATopLevelClassTakesNoInterfacesFromAModuleClassOfItsName()
+    {
+        const string source = """
+            Interface IShape
+              Function Area() As Integer
+            End Interface
+            Class Widget
+            End Class
+            Module Parts
+              Class Widget Implements IShape
+                Function Area() As Integer
+                  Return 4
+                End Function
+              End Class
+            End Module
+            Sub Main()
+              Var s As IShape = New Widget()
+            End Sub
+            """;
+
+        Assert.Equal(["Cannot assign 'Widget' to variable of type 'IShape'."], Errors(source));
+    }
 }
