@@ -528,8 +528,7 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
                     var accessibleOverloads = GetAccessibleOverloads(new MethodLookupResult(methodResult.Value.DeclaringTypeName, filteredOverloads));
                     if (accessibleOverloads.Count > 0)
                     {
-                        // Assigning to a method name reports no error here, and only the value is
-                        // type-checked.
+                        Error($"Cannot assign to method '{expr.Name.Lexeme}'.", expr.Name);
                         CheckSetValue(null);
                         return valueType;
                     }
