@@ -446,6 +446,10 @@ public partial class TypeChecker
         {
             variableType = null;
         }
+        else if (propertyLookup is not null)
+        {
+            variableType = ResolvePropertyType(propertyLookup.Value.Descriptor);
+        }
         string? inaccessibleMemberMessage = null;
 
         bool isModuleMemberAssignment = false;
