@@ -498,7 +498,9 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
     public VoidReturn VisitDoLoop(DoLoopStatement stmt)
     {
         int loopStart = CurrentChunk.Count;
-        var loop = new LoopContext(loopStart, _scopeDepth, LoopKind.Do);
+        // A post-tested loop's continue jumps forward to its condition.
+        var loop = new LoopContext(loopStart, _scopeDepth, LoopKind.Do)
+        { ContinueUsesForwardJump = stmt.Kind is DoLoopKind.LoopWhile or DoLoopKind.LoopUntil };
         _loops.Push(loop);
 
         switch (stmt.Kind)
@@ -526,6 +528,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             case DoLoopKind.LoopWhile:
                 {
                     EmitStatementList(stmt.Body, stmt.Location);
+                    PatchContinueJumps(loop);
                     EmitExpression(stmt.Condition);
                     int exitJump = EmitJump(OpCode.And, stmt.Location);
                     EmitLoop(loopStart, stmt.Location);
@@ -536,6 +539,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             case DoLoopKind.LoopUntil:
                 {
                     EmitStatementList(stmt.Body, stmt.Location);
+                    PatchContinueJumps(loop);
                     EmitExpression(stmt.Condition);
                     int exitJump = EmitJump(OpCode.Or, stmt.Location);
                     EmitLoop(loopStart, stmt.Location);

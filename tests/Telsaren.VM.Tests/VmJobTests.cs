@@ -64,6 +64,40 @@ public sealed class VmJobTests
     }
 
     [Fact]
+    public void AContinueInAPostTestedDoLoopTestsTheCondition()
+    {
+        var (result, output, _) = Run(Compile("""
+            Var i As Integer = 0
+            Do
+              i = i + 1
+              If i Mod 2 = 0 Then
+                Continue Do
+              End If
+              Print(i)
+            Loop Until i >= 4
+            """));
+
+        Assert.Equal(InterpretResult.Ok, result);
+        Assert.Equal("1\n3", output.Trim().ReplaceLineEndings("\n"));
+    }
+
+    [Fact]
+    public void TypeMismatchInsideACallIsCaughtByTheScriptsTry()
+    {
+        var (result, output, _) = Run(Compile("""
+            Var o As Object = "x"
+            Try
+              Print(Chr(o))
+            Catch ex As TypeMismatchException
+              Print("caught")
+            End Try
+            """));
+
+        Assert.Equal(InterpretResult.Ok, result);
+        Assert.Equal("caught", output.Trim());
+    }
+
+    [Fact]
     public void LongChainHeldAtItsHeadSurvivesCycleCollection()
     {
         var (result, output, _) = Run(Compile("""
@@ -81,22 +115,6 @@ public sealed class VmJobTests
 
         Assert.Equal(InterpretResult.Ok, result);
         Assert.Equal("built", output.Trim());
-    }
-
-    [Fact]
-    public void TypeMismatchInsideACallIsCaughtByTheScriptsTry()
-    {
-        var (result, output, _) = Run(Compile("""
-            Var o As Object = "x"
-            Try
-              Print(Chr(o))
-            Catch ex As TypeMismatchException
-              Print("caught")
-            End Try
-            """));
-
-        Assert.Equal(InterpretResult.Ok, result);
-        Assert.Equal("caught", output.Trim());
     }
 
     [Fact]
