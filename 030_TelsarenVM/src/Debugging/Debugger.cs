@@ -76,7 +76,7 @@ public sealed class DebuggerCompiledExpression
         var injected = new List<string>();
         foreach (var local in locals)
         {
-            if (vm.TryGetGlobal(local.Name, out var previous))
+            if (!injected.Contains(local.Name, StringComparer.OrdinalIgnoreCase) && vm.TryGetGlobal(local.Name, out var previous))
                 savedGlobals[local.Name] = previous;
 
             vm.DefineGlobal(local.Name, local.Value);
