@@ -317,7 +317,10 @@ class Program
             // Dev mode: explicit --icon given as an .ico file
             if (Path.GetExtension(iconParamPath).Equals(".ico", StringComparison.OrdinalIgnoreCase)
                 && File.Exists(iconParamPath))
-                TelsarenDesktopApp.AppWindowIconData = File.ReadAllBytes(iconParamPath);
+            {
+                try { TelsarenDesktopApp.AppWindowIconData = File.ReadAllBytes(iconParamPath); }
+                catch (Exception ex) { Console.Error.WriteLine($"Warning: failed to load window icon: {ex.Message}"); }
+            }
         }
         else if (TelsarenDesktopApp.AppWindowIconData == null)
         {
