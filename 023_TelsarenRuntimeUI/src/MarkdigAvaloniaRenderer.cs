@@ -605,6 +605,13 @@ internal static class MarkdigAvaloniaRenderer
                 trimLeadingWhitespace = false;
                 break;
 
+            case AutolinkInline autolink:
+                var autolinkTarget = new LinkInline(autolink.IsEmail ? $"mailto:{autolink.Url}" : autolink.Url, "");
+                autolinkTarget.AppendChild(new LiteralInline(autolink.Url));
+                target.Add(RenderLink(state, autolinkTarget, context));
+                trimLeadingWhitespace = false;
+                break;
+
             case EmphasisInline emphasis:
                 target.Add(RenderEmphasis(state, emphasis, context));
                 trimLeadingWhitespace = false;

@@ -35,6 +35,16 @@ public sealed class MarkdownRendererTests
     }
 
     [AvaloniaFact]
+    public void AnAngleBracketAutolinkRendersAsALink()
+    {
+        var panel = new StackPanel();
+        MarkdigAvaloniaRenderer.Render(new MarkdownRenderState(panel), MarkdownDocumentService.Parse("Write to <ada@example.com>", false));
+
+        var link = panel.GetLogicalDescendants().OfType<CTextBlock>().SelectMany(block => block.Content).OfType<CHyperlink>().Single();
+        Assert.Equal("mailto:ada@example.com", link.CommandParameter);
+    }
+
+    [AvaloniaFact]
     public void RenderingAgainReplacesTheDocumentAndCancelsItsImageLoads()
     {
         var panel = new StackPanel();
