@@ -439,8 +439,12 @@ public sealed class WebSessionRegistry : IAsyncDisposable
 
                 // Expiries are awaited one by one. A session that takes the full graceful timeout
                 // delays later expiries and the next tick.
+                // A failure while expiring one session does not end the sweep.
                 foreach (var id in expired)
-                    await ExpireAsync(id, idleExpiry: true).ConfigureAwait(false);
+                {
+                    try { await ExpireAsync(id, idleExpiry: true).ConfigureAwait(false); }
+                    catch (Exception) { }
+                }
             }
         }
         catch (OperationCanceledException) when (_stopping.IsCancellationRequested)
