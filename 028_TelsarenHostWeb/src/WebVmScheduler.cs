@@ -140,7 +140,7 @@ internal sealed class WebRequestServiceIsolate : IWebVmSchedulerIsolate, IAsyncD
         // Returning false lets the service try another isolate. Returning true while stopping
         // means the job was already completed with Deadline.
         if (Volatile.Read(ref _faulted) != 0 || Volatile.Read(ref _disposing) != 0 ||
-            Volatile.Read(ref _disposed) != 0)
+            Volatile.Read(ref _disposed) != 0 || _ended.Task.IsCompleted)
             return false;
         if (_service._stopping.IsCancellationRequested)
         {
@@ -257,6 +257,8 @@ internal sealed class WebRequestServiceIsolate : IWebVmSchedulerIsolate, IAsyncD
                 _ended.TrySetResult(execution);
                 foreach (var job in _inFlight.Keys)
                     CompleteJob(job, ClassifyCancellation(job));
+                while (_mailbox.TryDequeue(out var job))
+                    job.CompleteFromVm(ClassifyCancellation(job));
             }
             // True tells the scheduler that the isolate faulted during this turn.
             return IsFaulted;
