@@ -149,11 +149,17 @@ internal sealed class PostgreSQLDatabaseConnection : IDatabaseConnection
     {
         PostgreSQLDatabaseErrors.Wrap(() =>
         {
-            // The transaction is cleared only after Commit succeeds, so a failed commit still
-            // shows as active.
-            _transaction!.Commit();
-            _transaction.Dispose();
-            _transaction = null;
+            // The transaction is cleared even when Commit fails, since a failed commit leaves it
+            // completed and unusable.
+            try
+            {
+                _transaction!.Commit();
+            }
+            finally
+            {
+                _transaction?.Dispose();
+                _transaction = null;
+            }
         });
     }
 
@@ -161,9 +167,15 @@ internal sealed class PostgreSQLDatabaseConnection : IDatabaseConnection
     {
         PostgreSQLDatabaseErrors.Wrap(() =>
         {
-            _transaction!.Rollback();
-            _transaction.Dispose();
-            _transaction = null;
+            try
+            {
+                _transaction!.Rollback();
+            }
+            finally
+            {
+                _transaction?.Dispose();
+                _transaction = null;
+            }
         });
     }
 

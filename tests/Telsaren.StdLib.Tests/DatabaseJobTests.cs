@@ -186,4 +186,21 @@ public sealed class DatabaseJobTests
             connection.Execute("DROP TABLE \"MixedCase\"");
         }
     }
+
+    /// <summary>A commit the server refuses ends the transaction, so the connection is usable again.</summary>
+    [Fact]
+    public void PostgreSQLRefusedCommitEndsTheTransaction()
+    {
+        using var connection = new PostgreSQLDatabaseProvider().CreateConnection(
+            "Host=localhost;Username=telsaren;Password=telsaren;Database=telsaren");
+        connection.Open(new DatabaseConnectionOptions(5000, 10, false));
+        connection.Execute("DROP TABLE IF EXISTS deferred_check");
+        connection.Execute("CREATE TABLE deferred_check (n SERIAL, id INTEGER UNIQUE DEFERRABLE INITIALLY DEFERRED)");
+        connection.BeginTransaction();
+        connection.Execute("INSERT INTO deferred_check (id) VALUES (1)");
+        connection.Execute("INSERT INTO deferred_check (id) VALUES (1)");
+        Assert.Throws<DatabaseProviderException>(connection.CommitTransaction);
+        Assert.False(connection.HasActiveTransaction);
+        connection.Execute("DROP TABLE deferred_check");
+    }
 }
