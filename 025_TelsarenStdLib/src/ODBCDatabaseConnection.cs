@@ -130,7 +130,7 @@ internal sealed class ODBCDatabaseConnection : IDatabaseConnection
         => ODBCDatabaseErrors.Wrap(() => { _transaction!.Commit(); _transaction.Dispose(); _transaction = null; }, null);
 
     public void RollbackTransaction()
-        => ODBCDatabaseErrors.Wrap(() => { _transaction!.Rollback(); _transaction.Dispose(); _transaction = null; }, null);
+        => ODBCDatabaseErrors.Wrap(() => { try { _transaction!.Rollback(); } finally { _transaction?.Dispose(); _transaction = null; } }, null);
 
     public bool TableExists(string tableName)
     {
