@@ -37,9 +37,9 @@ public static partial class StdLibMetadata
 
         // Marked read-only, so it reports state but cannot be assigned.
         r.RegisterProperty("MySQLDatabase", "IsConnected", TypeSymbol.Boolean, isReadOnly: true, description: "True if the database connection is currently open.");
-        // Timeout is writable because it has no isReadOnly flag. The 15-second default and the
-        // rounding are stated only in the help text and are not enforced by this entry.
-        r.RegisterProperty("MySQLDatabase", "Timeout", TypeSymbol.Duration, description: "The connection and command timeout (default 15 seconds, rounded up to provider seconds). Set before calling Connect.");
+        // Timeout is writable. The 15-second default and the rounding are stated only in the help
+        // text and are not enforced by this entry.
+        r.RegisterProperty("MySQLDatabase", "Timeout", TypeSymbol.Duration, isReadOnly: false, description: "The connection and command timeout (default 15 seconds, rounded up to provider seconds). Set before calling Connect.");
 
         // MySQLDatabase.SelectSQL(sql)
         r.RegisterMethod("MySQLDatabase", "SelectSQL", [

@@ -46,6 +46,17 @@ public sealed class DatabaseJobTests
         => Assert.Equal("7 seven", StdLibProgramme.Output(RoundTrip(
             "MySQLDatabase(\"127.0.0.1\", 3306, \"telsaren\", \"telsaren\", \"telsaren\")", "job_mariadb")));
 
+    /// <summary>Timeout is set before Connect, as its help text says.</summary>
+    [Fact]
+    public void MariaDBTimeoutSetBeforeConnect()
+        => Assert.Equal("1", StdLibProgramme.Output("""
+            Var db As New MySQLDatabase("127.0.0.1", 3306, "telsaren", "telsaren", "telsaren")
+            db.Timeout = Duration.FromSeconds(5)
+            db.Connect()
+            Print(db.SelectSQL("SELECT 1 AS one").Column("one").IntegerValue)
+            db.Close()
+            """));
+
     [Fact]
     public void ODBCRoundTrip()
     {
