@@ -53,7 +53,7 @@ namespace Telsaren.StdLib
             // Timeout is the only writable property here; every other property passes isReadOnly:
             // true. Its help text says it rounds up to whole provider seconds, so 1.2 seconds
             // becomes 2.
-            r.RegisterProperty("SQLServerDatabase", "Timeout", TypeSymbol.Duration,
+            r.RegisterProperty("SQLServerDatabase", "Timeout", TypeSymbol.Duration, isReadOnly: false,
                 description: "The connection and command timeout (default 15 seconds, rounded up to provider seconds). Set before calling Connect.");
             // SelectSQL has three forms: plain SQL, SQL with a ParamArray of values, and SQL with
             // one Object array. Both bound forms bind by position, so the first value goes to the
@@ -174,7 +174,7 @@ namespace Telsaren.StdLib
                 description: "True if the database connection is currently open.");
             // Unlike the SQL Server help text, this one names only the command timeout, not the
             // connection timeout.
-            r.RegisterProperty("ODBCDatabase", "Timeout", TypeSymbol.Duration,
+            r.RegisterProperty("ODBCDatabase", "Timeout", TypeSymbol.Duration, isReadOnly: false,
                 description: "The command timeout (default 15 seconds, rounded up to provider seconds). Set before calling Connect.");
             r.RegisterMethod("ODBCDatabase", "SelectSQL", new List<ParameterDescriptor> { Param("sql", TypeSymbol.String) },
                 TypeSymbol.RecordSet,
