@@ -130,10 +130,10 @@ public static partial class StdLibMetadata
         r.RegisterProperty("CommandLineParser", "HelpText",
             TypeSymbol.String, isReadOnly: true, description: "The auto-generated help text.");
 
-        // Unlike the other properties, this one is registered without isReadOnly: true, so scripts
+        // Unlike the other properties, this one is registered with isReadOnly: false, so scripts
         // may assign it.
         r.RegisterProperty("CommandLineParser", "AppVersion",
-            TypeSymbol.String, description: "The application version string, shown with --version.");
+            TypeSymbol.String, isReadOnly: false, description: "The application version string, shown with --version.");
     }
     
 }
