@@ -38,4 +38,20 @@ public sealed class Issue44GTests
         editor.FindControl<Button>("ReplaceAllBtn")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Assert.Equal("ba", editor.TextEditor.Document.Text);
     }
+
+    // A mobile page whose stored layout another designer made unreadable keeps that text: the
+    // designer's next edit is refused instead of writing the stale layout back.
+    [AvaloniaFact]
+    public void AnUnreadableReloadedLayoutIsNotOverwritten()
+    {
+        var project = SolutionFactory.CreateNew("Mobile", ProjectType.Mobile).Projects[0];
+        var page = project.Sources.First(source => source.Kind == SourceKind.MobilePage);
+        var tab = new ItemTabViewModel(page, new UndoManager());
+        tab.SetProject(project);
+        Assert.True(tab.MobileDesigner!.AddControl("Label"));
+        page.Layout = "not a layout";
+        tab.MobileDesigner.Load();
+        Assert.False(tab.MobileDesigner.AddControl("Button"));
+        Assert.Equal("not a layout", page.Layout);
+    }
 }

@@ -186,9 +186,10 @@ public sealed partial class MobilePageDesignerViewModel : ObservableObject
         }
         catch (MobileLayoutFormatException ex)
         {
-            // The previous document, if any, is kept. Only the first failed load leaves
-            // HasValidDocument false.
+            _document = null;
             _loadDiagnostic = ex.Message;
+            OnPropertyChanged(nameof(Document));
+            OnPropertyChanged(nameof(ShowEmptySurfaceGuidance));
             OnPropertyChanged(nameof(LoadDiagnostic));
             OnPropertyChanged(nameof(HasValidDocument));
         }
