@@ -440,8 +440,9 @@ public sealed partial class MobilePageDesignerViewModel
         {
             // The first condition rejects an index of -1, and the second rejects a selection that
             // is already last.
-            return container.Index >= 0 && container.Index < container.Ids.Count - 1
-                && CanMoveTo(ContainerTarget(container, afterControlId: container.Ids[container.Index + 1]));
+            var after = container.Index + container.Ids.Skip(container.Index).TakeWhile(Session.SelectedControlIds.Contains).Count();
+            return container.Index >= 0 && after < container.Ids.Count
+                && CanMoveTo(ContainerTarget(container, afterControlId: container.Ids[after]));
         }
 
         var (group, _, lastId) = SelectionBlock();
@@ -479,8 +480,9 @@ public sealed partial class MobilePageDesignerViewModel
     {
         if (SelectionContainerBlock() is { } container)
         {
-            return container.Index >= 0 && container.Index < container.Ids.Count - 1
-                && MoveSelectionTo(ContainerTarget(container, afterControlId: container.Ids[container.Index + 1]));
+            var after = container.Index + container.Ids.Skip(container.Index).TakeWhile(Session.SelectedControlIds.Contains).Count();
+            return container.Index >= 0 && after < container.Ids.Count
+                && MoveSelectionTo(ContainerTarget(container, afterControlId: container.Ids[after]));
         }
 
         var (group, _, lastId) = SelectionBlock();
