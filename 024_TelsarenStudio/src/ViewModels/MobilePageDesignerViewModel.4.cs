@@ -222,6 +222,8 @@ public sealed partial class MobilePageDesignerViewModel : ObservableObject
         { Reject("An Expander's content is already a stack, so it cannot contain a Column. Nothing was pasted."); return false; }
         if (expander is not null && items.Any(item => item.IsExpander))
         { Reject("An Expander cannot be placed inside another Expander. Nothing was pasted."); return false; }
+        if ((fit is { IsSection: false } || expander is not null) && items.Any(item => item.IsRow && item.Children.Any(child => !child.IsLeaf)))
+        { Reject("Only controls can be placed inside a Row that is itself inside a Column or Expander. Nothing was pasted."); return false; }
         // Any leaf whose Type is not a defined enum value rejects the whole paste.
         if (items.Any(item => item.IsLeaf && !Enum.IsDefined(item.Control!.Type)))
         { Reject("The clipboard contains an unsupported Mobile control. Nothing was pasted."); return false; }
