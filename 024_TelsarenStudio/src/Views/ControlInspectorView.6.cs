@@ -487,7 +487,7 @@ public partial class ControlInspectorView : UserControl, IInspectorSectionExpans
             {
                 SetNumericValidationError(box, NumericExpressionValidationMessage);
             }
-        }, true);
+        });
 
         grid.Children.Add(box);
         RowsTarget.Children.Add(grid);
@@ -581,7 +581,7 @@ public partial class ControlInspectorView : UserControl, IInspectorSectionExpans
             {
                 SetNumericValidationError(box, NumericExpressionValidationMessage);
             }
-        }, true);
+        });
 
         grid.Children.Add(box);
         RowsTarget.Children.Add(grid);
