@@ -614,10 +614,11 @@ public partial class WebPageDesignerView : UserControl
     {
         if (_renameBox is null)
             return;
-        _renameBox.KeyDown -= OnRenameBoxKeyDown;
-        Surface.Children.Remove(_renameBox);
+        var box = _renameBox;
         _renameBox = null;
         _renameItem = null;
+        box.KeyDown -= OnRenameBoxKeyDown;
+        Surface.Children.Remove(box);
     }
 
     /// <summary>
