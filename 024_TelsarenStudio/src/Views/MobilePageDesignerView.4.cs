@@ -314,7 +314,7 @@ public sealed partial class MobilePageDesignerView:UserControl
 				HorizontalAlignment=HorizontalAlignment.Left,
 				IsEnabled=notice.ControlId.HasValue
 			};
-			item.Click+=(_,_)=>_viewModel!.SelectControlFromNotice(index);
+			item.Click+=(_,_)=>_viewModel?.SelectControlFromNotice(index);
 			_noticeList.Children.Add(item);
 		}
 	}
