@@ -80,7 +80,7 @@ public static class ExpressionEvaluator
         {
             // A local whose name already exists as a global keeps the old value so it can be put
             // back; names compare ignoring case.
-            if (vm.TryGetGlobal(local.Name, out var existing))
+            if (!injectedNames.Contains(local.Name, StringComparer.OrdinalIgnoreCase) && vm.TryGetGlobal(local.Name, out var existing))
                 savedGlobals[local.Name] = existing; // Save shadowed value
             vm.DefineGlobal(local.Name, local.Value);
             // Every injected name is recorded, shadowing or not, so restore either reinstates or
