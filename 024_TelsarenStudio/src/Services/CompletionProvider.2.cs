@@ -595,7 +595,7 @@ public partial class CompletionProvider
     {
         var items = new List<CompletionItem>();
         var text = context.LineTextUpToCursor;
-        var parenIndex = text.LastIndexOf('(');
+        var parenIndex = FindInnermostUnclosedOpenParen(text);
         if (parenIndex < 0)
             return new CompletionResult { Items = items, Trigger = CompletionTrigger.ParameterHint };
 
