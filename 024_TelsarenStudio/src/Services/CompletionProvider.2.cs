@@ -622,9 +622,11 @@ public partial class CompletionProvider
             return new CompletionResult { Items = items, Trigger = CompletionTrigger.ParameterHint };
         }
 
-        // Splits at the last dot: the text before it is the receiver and the text after it is the
-        // method name. Without a dot, the identifier before the parenthesis is used.
-        var lastDot = beforeParen.LastIndexOf('.');
+        // Splits at a dot just before the method name: the text before it is the receiver. Without
+        // such a dot, the identifier before the parenthesis is used.
+        var lastDot = beforeParen.Length - ExtractIdentifier(beforeParen).Length - 1;
+        while (lastDot >= 0 && beforeParen[lastDot] == ' ') lastDot--;
+        if (lastDot >= 0 && beforeParen[lastDot] != '.') lastDot = -1;
         string? receiverExpr = null;
         string methodName;
 
