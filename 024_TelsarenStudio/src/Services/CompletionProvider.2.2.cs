@@ -606,7 +606,9 @@ public partial class CompletionProvider
             return new CompletionResult { Items = items, Trigger = CompletionTrigger.ParameterHint };
         }
 
-        var lastDot = beforeParen.LastIndexOf('.');
+        var lastDot = beforeParen.Length - ExtractIdentifier(beforeParen).Length - 1;
+        while (lastDot >= 0 && beforeParen[lastDot] == ' ') lastDot--;
+        if (lastDot >= 0 && beforeParen[lastDot] != '.') lastDot = -1;
         string? receiverExpression = null;
         string methodName;
 
