@@ -937,9 +937,11 @@ public partial class CompletionProvider
         }
         else
         {
-            // The receiver is split off at the last dot: "obj.Paint" gives receiver "obj" and
-            // method "Paint". Without a dot, the trailing identifier is the method.
-            var dotIndex = beforeParen.LastIndexOf('.');
+            // The receiver is split off at a dot just before the method name: "obj.Paint" gives
+            // receiver "obj" and method "Paint". Without one, the trailing identifier is the method.
+            var dotIndex = beforeParen.Length - ExtractIdentifier(beforeParen).Length - 1;
+            while (dotIndex >= 0 && beforeParen[dotIndex] == ' ') dotIndex--;
+            if (dotIndex >= 0 && beforeParen[dotIndex] != '.') dotIndex = -1;
             string? receiverExpr = null;
             string methodName;
             if (dotIndex >= 0)
