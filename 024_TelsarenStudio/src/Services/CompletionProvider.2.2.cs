@@ -457,7 +457,7 @@ public partial class CompletionProvider
             return null;
 
         var lastDot = context.LineTextUpToCursor.LastIndexOf('.');
-        if (lastDot < 0)
+        if (lastDot < 0 || context.LineTextUpToCursor[(lastDot + 1)..].Any(c => !char.IsLetterOrDigit(c) && c != '_'))
             return null;
 
         var start = lastDot - 1;
