@@ -61,7 +61,9 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
                 PluginPackageId = package.PackageId.Value,
                 PluginVersion = package.Version.Value,
                 IsPluginMissing = missing != null,
-                PluginDetails = missing == null ? null : TryDescribePluginPackage(package.PackageId.Value)
+                PluginDetails = missing == null ? null : DescribePluginPackage(package,
+                    CurrentSolution.PluginState.TryGetArchive(package.ArchivePath),
+                    MissingPluginExplanation(CurrentSolution.PluginState.UnavailabilityFor(package.ArchivePath)))
             });
         }
 
