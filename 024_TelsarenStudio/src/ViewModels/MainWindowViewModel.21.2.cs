@@ -209,10 +209,10 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         PluginReferenceChanged();
     }
 
-    public string? TryDescribePluginPackage(string packageId)
+    public string? TryDescribePluginPackage(string packageId, string version)
     {
         var state = CurrentSolution?.PluginState;
-        var package = state?.Lock.Packages.FirstOrDefault(item => item.PackageId.Value == packageId);
+        var package = state?.Lock.Packages.FirstOrDefault(item => item.PackageId.Value == packageId && item.Version.Value == version);
         if (package == null) return null;
         // The archive may be null when the library copy is absent or unreadable. The description
         // then falls back to the expected hash and the installed alternatives.

@@ -185,7 +185,7 @@ internal sealed class PluginDetailsWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         var details = new TextBlock
         {
-            Text = studio.TryDescribePluginPackage(package.PackageId.Value),
+            Text = studio.TryDescribePluginPackage(package.PackageId.Value, package.Version.Value),
             TextWrapping = TextWrapping.Wrap,
         };
         var location = new PluginArchiveLocationView();
