@@ -28,6 +28,9 @@ public static partial class TelsarenIndentationEngine
         List<BlockKind> stack = new();
         bool pendingLineContinuation = false;
         bool inMultiLineComment = false;
+        // Set by a Property line; only a Get on the next code line makes it a block, since a
+        // field-style Property has no End Property.
+        bool propertyPending = false;
 
         for (int line = 1; line <= lineCount; line++)
         {
@@ -59,6 +62,8 @@ public static partial class TelsarenIndentationEngine
                 continue;
             }
 
+            bool afterProperty = propertyPending;
+            propertyPending = false;
             // Closers run before continuations and openers. PopTo drops the matched block and
             // everything nested above it, so a closer lines up with its opener even when inner
             // blocks were never closed. If no matching block is open, the stack is left unchanged.
@@ -93,8 +98,12 @@ public static partial class TelsarenIndentationEngine
             {
                 // An opener is indented at the depth outside it, and only the lines after it are
                 // one level deeper.
+                if (openKind == BlockKind.Get && afterProperty)
+                    stack.Add(BlockKind.Property);
                 desired[line] = stack.Count;
-                stack.Add(openKind);
+                propertyPending = openKind == BlockKind.Property;
+                if (!propertyPending)
+                    stack.Add(openKind);
                 pendingLineContinuation = EndsWithLineContinuation(stripped);
                 continue;
             }
@@ -230,6 +239,7 @@ public static partial class TelsarenIndentationEngine
         if (DestructorOpenerRegex().IsMatch(trimmed)) return BlockKind.Destructor;
         if (SubOpenerRegex().IsMatch(trimmed)) return BlockKind.Sub;
         if (FunctionOpenerRegex().IsMatch(trimmed)) return BlockKind.Function;
+        if (PropertyOpenerRegex().IsMatch(trimmed)) return BlockKind.Property;
         if (GetOpenerRegex().IsMatch(trimmed)) return BlockKind.Get;
         if (SetOpenerRegex().IsMatch(trimmed)) return BlockKind.Set;
         if (ConditionalIfRegex().IsMatch(trimmed)) return BlockKind.ConditionalCompilation;
@@ -358,6 +368,9 @@ public static partial class TelsarenIndentationEngine
 
     [GeneratedRegex(@"^(?:(?:Public|Private|Protected|Shared|Override|Async)\s+)*Function\b", RegexOptions.IgnoreCase)]
     private static partial Regex FunctionOpenerRegex();
+
+    [GeneratedRegex(@"^(?:(?:Public|Private|Protected|Shared|Override|Readonly)\s+)*Property\b", RegexOptions.IgnoreCase)]
+    private static partial Regex PropertyOpenerRegex();
 
     [GeneratedRegex(@"^(?:(?:Public|Private|Protected|Shared|Override|Abstract|Async)\s+)*Abstract\s+(?:Sub|Function)\b", RegexOptions.IgnoreCase)]
     private static partial Regex AbstractMethodRegex();
