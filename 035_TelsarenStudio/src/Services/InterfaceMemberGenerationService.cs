@@ -413,7 +413,9 @@ internal static class InterfaceMemberGenerationService
         // A member returning Void is rendered as a Sub. Any other member is a Function with an As
         // clause.
         string keyword = member.Type == TypeSymbol.Void ? "Sub" : "Function";
-        return $"{indent}{(isOverride ? "Override " : "")}{keyword} {member.Name}({parameters})" +
+        string typeParameters = member.TypeParameters.Count > 0
+            ? $"(Of {string.Join(", ", member.TypeParameters.Select(parameter => parameter.Name.Lexeme))})" : "";
+        return $"{indent}{(isOverride ? "Override " : "")}{keyword} {member.Name}{typeParameters}({parameters})" +
             $"{(keyword == "Function" ? $" As {member.Type}" : "")}{newline}{indent}    {body}{newline}{indent}End {keyword}";
     }
 
