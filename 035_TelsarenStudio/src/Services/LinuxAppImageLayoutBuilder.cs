@@ -229,8 +229,8 @@ internal static class LinuxAppImageLayoutBuilder
     private static string BuildAppRunScript(string executableFileName)
     {
         return
-            "#!/bin/sh\r\n" +
-            "HERE=\"$(CDPATH= cd -- \"$(dirname -- \"$0\")\" && pwd)\"\r\n" +
+            "#!/bin/sh\n" +
+            "HERE=\"$(CDPATH= cd -- \"$(dirname -- \"$0\")\" && pwd)\"\n" +
             $"exec \"${{HERE}}/usr/bin/{executableFileName}\" \"$@\"";
     }
 
