@@ -63,6 +63,15 @@ internal sealed class MobileDeploymentProcessRunner : IMobileDeploymentProcessRu
             return MobileProbeProcessResult.Timeout();
         }
 
+        try
+        {
+            await Task.WhenAll(output, errors).WaitAsync(deadline.Token).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            ct.ThrowIfCancellationRequested();
+            return MobileProbeProcessResult.Timeout();
+        }
         stdout = await output.ConfigureAwait(false);
         stderr = await errors.ConfigureAwait(false);
         int exitCode = process.ExitCode;
@@ -79,8 +88,8 @@ internal sealed class MobileDeploymentProcessRunner : IMobileDeploymentProcessRu
             var captured = new StringBuilder();
             while (true)
             {
-                // Reads are not cancellable; the loop ends only when the stream closes, which
-                // killing or exit guarantees.
+                // Reads are not cancellable; the loop ends only when the stream closes: on a kill, or
+                // on exit unless a helper the child left behind still holds the pipe.
                 string? line = await stream.ReadLineAsync(CancellationToken.None).ConfigureAwait(false);
                 if (line is null)
                 {
