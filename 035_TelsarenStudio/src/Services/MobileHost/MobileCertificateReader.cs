@@ -25,8 +25,9 @@ internal static class MobileCertificateReader
     {
         try
         {
-            // Every read below indexes the array directly, and running past its end throws
-            // IndexOutOfRangeException, which the catch turns into null.
+            // Every read below indexes the array directly or through AsSpan and GetString; running
+            // past its end throws IndexOutOfRangeException or ArgumentOutOfRangeException, which the
+            // catches turn into null.
             var position = 0;
             // Certificate: the syntax opens with SEQUENCE { tbsCertificate, ... }.
             if (!EnterSequence(certificate, ref position, out _)) return null;
@@ -87,6 +88,10 @@ internal static class MobileCertificateReader
         {
             return null;
         }
+        catch (ArgumentOutOfRangeException)
+        {
+            return null;
+        }
     }
 
     private static bool EnterSequence(byte[] source, ref int position, out int end)
@@ -125,12 +130,12 @@ internal static class MobileCertificateReader
             return true;
         }
         var octets = first & 0x7F;
-        // Indefinite form (0x80) and lengths over four octets are refused. A four-octet length can
-        // overflow int into a negative value.
+        // Indefinite form (0x80), lengths over four octets and a four-octet length that overflows
+        // int into a negative value are refused.
         if (octets > 4 || octets == 0) return false; // definite form only, four octets at most
         length = 0;
         for (var octet = 0; octet < octets; octet++)
             length = (length << 8) | source[position++];
-        return true;
+        return length >= 0;
     }
 }
