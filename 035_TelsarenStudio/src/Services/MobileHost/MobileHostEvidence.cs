@@ -13,7 +13,7 @@ internal sealed record MobilePhysicalDeviceEvidence(
     /// values starting with that word both count.
     /// </summary>
     internal bool IsAvailable =>
-        State!.StartsWith("available", StringComparison.OrdinalIgnoreCase);
+        State?.StartsWith("available", StringComparison.OrdinalIgnoreCase) == true;
 }
 
 /// <summary>Device inventory returned by devicectl.</summary>
