@@ -395,12 +395,20 @@ internal sealed class MobileHostProber
         var fullFingerprint = FullFingerprint(tools, inventory);
         var captured = new CachedInventory(inventory, verification, fullFingerprint, this._timeProvider.GetUtcNow());
 
+        var slowProbesSettled =
+            (showsdks.IsEvidence || showsdks.Status == MobileProbeStatus.NotRun)
+            && (runtimes.IsEvidence || runtimes.Status == MobileProbeStatus.NotRun)
+            && (devicesTypes.IsEvidence || devicesTypes.Status == MobileProbeStatus.NotRun);
         lock (_gate)
         {
-            // The entry is overwritten even when probes failed. A failed capture therefore also
-            // sits in the cache for up to seven days, until its verification fingerprint stops
-            // matching.
-            _cache[tools.LocalFingerprintSeed] = captured;
+            // A capture whose showsdks or simctl probes did not produce evidence is not stored,
+            // because the verification fingerprint cannot see them; the next probe retries them.
+            // Other captures overwrite the entry and sit in the cache for up to seven days,
+            // until their verification fingerprint stops matching.
+            if (slowProbesSettled)
+            {
+                _cache[tools.LocalFingerprintSeed] = captured;
+            }
         }
 
         return new StableResult(
