@@ -49,6 +49,8 @@ internal sealed class MobileNativeRunBuildCache : IDisposable
         // FileShare.None makes the lease exclusive, so a second holder fails to open it;
         // DeleteOnClose removes it on dispose.
         var lease = new FileStream(Path.Combine(parent, id + ".lease"), FileMode.OpenOrCreate, FileAccess.Write, FileShare.None, 1, FileOptions.DeleteOnClose);
+        try
+        {
         var complete = Path.Combine(root, ".complete");
         // The marker must hold exactly this id; a missing or mismatched marker means a partial or
         // foreign cache, which is rebuilt from scratch.
@@ -74,6 +76,12 @@ internal sealed class MobileNativeRunBuildCache : IDisposable
             File.WriteAllText(complete, id);
         }
         return new(root, id, lease);
+        }
+        catch
+        {
+            lease.Dispose();
+            throw;
+        }
     }
 
     /// <summary>
