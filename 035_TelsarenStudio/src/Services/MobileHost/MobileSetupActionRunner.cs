@@ -221,9 +221,12 @@ internal sealed class RealMobileSetupActionRunner : IMobileSetupActionRunner
 
         internal void Add(string line)
         {
-            // Two reader tasks call Add, and the queue itself has no locking.
-            _lines.Enqueue(line);
-            while (_lines.Count > Limit) _lines.Dequeue();
+            // Two reader tasks call Add, so the queue is changed only under its own lock.
+            lock (_lines)
+            {
+                _lines.Enqueue(line);
+                while (_lines.Count > Limit) _lines.Dequeue();
+            }
         }
 
         internal string Text => _lines.Count == 0 ? "" : string.Join(" · ", _lines);
