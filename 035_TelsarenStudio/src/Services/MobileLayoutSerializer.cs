@@ -86,7 +86,7 @@ public static class MobileLayoutSerializer
             root.Add(new XElement(ToolbarElement,
                 document.ToolbarPlacement == MobileToolbarPlacement.AboveContent
                     ? null
-                    : new XAttribute("placement", document.ToolbarPlacement),
+                    : new XAttribute("placement", "Bottom"),
                 document.ToolbarActions.Select(action => new XElement(ActionElement,
                     new XAttribute("name", action.Name),
                     new XAttribute("title", action.Title),
