@@ -42,12 +42,13 @@ internal sealed record MobilePublicationOperation(
     public bool MutationRefused { get; init; }
 
     /// <summary>
-    /// Final phases are Published, Failed, ActionRequired and RecoveryRequired; every other phase
+    /// Final phases are Published, Failed, ActionRequired, RecoveryRequired and Cancelled; every other phase
     /// means the job can still advance.
     /// </summary>
     internal bool IsTerminal => Phase is
         MobilePublicationPhase.Published or
         MobilePublicationPhase.Failed or
         MobilePublicationPhase.ActionRequired or
-        MobilePublicationPhase.RecoveryRequired;
+        MobilePublicationPhase.RecoveryRequired or
+        MobilePublicationPhase.Cancelled;
 }
