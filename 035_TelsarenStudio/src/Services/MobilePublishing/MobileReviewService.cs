@@ -347,11 +347,11 @@ internal sealed class MobileReviewService
             else if (owned.Length > 0) return Stop("This App Store version is already in an Apple review draft or submission. Open that submission and recheck its state; Studio has not submitted other items.");
             else
             {
-                // The marker is saved before the create, as with version creation. The catch moves
-                // it back to ListingReady only on a definite refusal.
+                // The marker is saved before the create, as with version creation. The catches move
+                // it back to ListingReady on a definite refusal or a cancel before the request.
                 SaveOperation(operation with { Phase = MobileReviewPhase.CreatingSubmission, UnknownOutcome = true });
-                var created = await MutateAsync(() => _api.CreateReviewSubmissionAsync(credentials, connection, ct));
-                SaveOperation(operation with { SubmissionId = created, Phase = MobileReviewPhase.AddingVersion, UnknownOutcome = false });
+                try { SaveOperation(operation with { SubmissionId = await MutateAsync(() => _api.CreateReviewSubmissionAsync(credentials, connection, ct)), Phase = MobileReviewPhase.AddingVersion, UnknownOutcome = false }); }
+                catch (OperationCanceledException) when (!mutationAttempted) { SaveOperation(operation with { Phase = MobileReviewPhase.ListingReady, UnknownOutcome = false }); throw; }
                 submissions = await _api.ReviewSubmissionsAsync(credentials, connection, ct);
             }
         }
@@ -403,12 +403,11 @@ internal sealed class MobileReviewService
         inventory = await _api.StoreInventoryAsync(credentials, connection, operation.Version, ct);
         var confirmedVersion = inventory.Version;
         if (confirmedVersion is null || confirmedVersion.Id != operation.VersionId || confirmedVersion.BuildId != operation.BuildId || !MatchesPolicy(confirmedVersion, captured) || !Eligible(inventory, operation)) return Stop("The version/build/release policy changed before submission. No submission was sent.");
-        // The Submitting marker is saved before the final Check. A cancel at this point still
-        // leaves the marker, and the catch restores AddingVersion only when a submit was
-        // definitely refused.
-        SaveOperation(operation with { Phase = MobileReviewPhase.Submitting, UnknownOutcome = true }); Check();
-        progress.Report("Submitting the exact processed build for App Review…");
-        await MutateAsync(async () => { await _api.SubmitReviewAsync(credentials, operation!.SubmissionId!, ct); return true; });
+        // The Submitting marker is saved before the final Check. The catches restore AddingVersion
+        // when a submit was definitely refused or cancelled before the request.
+        SaveOperation(operation with { Phase = MobileReviewPhase.Submitting, UnknownOutcome = true });
+        try { Check(); progress.Report("Submitting the exact processed build for App Review…"); await MutateAsync(async () => { await _api.SubmitReviewAsync(credentials, operation!.SubmissionId!, ct); return true; }); }
+        catch (OperationCanceledException) when (!mutationAttempted) { SaveOperation(operation with { Phase = MobileReviewPhase.AddingVersion, UnknownOutcome = false }); throw; }
         submissions = await _api.ReviewSubmissionsAsync(credentials, connection, ct);
         submission = submissions.SingleOrDefault(s => s.Id == operation.SubmissionId);
         // The submit may be accepted while the state lags. A resume then sees the submitted state
