@@ -717,9 +717,14 @@ internal sealed partial class MobileSimulatorDeploymentPhases(
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; }
             finally { try { File.Delete(local); } catch (IOException) { } }
         }
-        var containerResult = await Simctl(request, MobileDeploymentPhase.Launch,
-            ["get_app_container", _simulatorId, request.BundleIdentifier, "app"],
-            NoProgress.Instance, ct, captureFullStandardOutput: true).ConfigureAwait(false);
+        MobileProbeProcessResult containerResult;
+        try
+        {
+            containerResult = await Simctl(request, MobileDeploymentPhase.Launch,
+                ["get_app_container", _simulatorId, request.BundleIdentifier, "app"],
+                NoProgress.Instance, ct, captureFullStandardOutput: true).ConfigureAwait(false);
+        }
+        catch (MobileDeploymentPhaseException) { return null; }
         var container = containerResult.StandardOutput.Trim();
         // Any container answer that is not a single existing absolute path counts as no installed
         // marker.
