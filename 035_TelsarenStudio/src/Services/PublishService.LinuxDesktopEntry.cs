@@ -101,10 +101,12 @@ internal static class LinuxDesktopEntryBuilder
 				.Select(scheme => $"x-scheme-handler/{scheme.Trim()}"))
 			.Distinct(StringComparer.Ordinal)
 			.ToList();
-		// %F is added only when some association is non-empty, so the launcher then receives the
-		// opened file paths.
+		// %U is added when some URL scheme is non-empty, so the launcher receives the opened URLs
+		// (files come as file: URLs); otherwise %F is added only when some association is
+		// non-empty, so the launcher then receives the opened file paths.
 		var exec = executableCommand
-			+ (context.Request.Metadata.FileAssociations.Any(association => !association.IsEmpty()) ? " %F" : "");
+			+ (context.Request.Metadata.UrlSchemes.Any(scheme => !scheme.IsEmpty()) ? " %U"
+				: context.Request.Metadata.FileAssociations.Any(association => !association.IsEmpty()) ? " %F" : "");
 
 		var builder = new List<string>
 		{
