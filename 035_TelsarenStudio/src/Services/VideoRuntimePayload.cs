@@ -51,7 +51,7 @@ internal static class VideoFeaturePayload
         var target = Path.Combine(applicationDirectory, DirectoryName);
         // When the bundle is already in place, the method returns here rather than reach the
         // delete below, which would remove the source itself.
-        if (Path.GetFullPath(source) == Path.GetFullPath(target)) return;
+        if (string.Equals(Path.TrimEndingDirectorySeparator(Path.GetFullPath(source)), Path.TrimEndingDirectorySeparator(Path.GetFullPath(target)), OperatingSystem.IsWindows() || OperatingSystem.IsMacOS() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal)) return;
         // Removes the old copy so that no stale files remain and break SetEquals on the next
         // validation.
         if (Directory.Exists(target)) Directory.Delete(target, recursive: true);
