@@ -215,8 +215,8 @@ public static class WebHandlerSource
 
     private static string InsertBlocksBeforeEndClass(string pageCode, IReadOnlyList<string> blocks)
     {
-        // The whole page keeps CRLF endings if any CRLF appears in it; inserted blocks are joined
-        // with LF first and then take the page's ending on the final join.
+        // The whole page keeps CRLF endings if any CRLF appears in it; inserted blocks lose a
+        // trailing '\r' and take the page's ending inside and between them and on the final join.
         var newline = pageCode.Contains("\r\n", StringComparison.Ordinal) ? "\r\n" : "\n";
         var lines = pageCode.ReplaceLineEndings("\n").Split('\n').ToList();
         var endClassLine = lines.Count;
@@ -230,7 +230,7 @@ public static class WebHandlerSource
                 break;
             }
         }
-        lines.Insert(endClassLine, string.Join("\n", blocks));
+        lines.Insert(endClassLine, string.Join(newline, blocks.Select(block => block.TrimEnd('\r').ReplaceLineEndings(newline))));
         return string.Join(newline, lines);
     }
 
