@@ -71,6 +71,4 @@ public partial class DesignerControlViewModel : ObservableObject
     // --- Behaviour ---
     [ObservableProperty] private bool _enabled = true;
     [ObservableProperty] private bool _visible = true;
-    [ObservableProperty] private int _tabIndex;
-    [ObservableProperty] private bool _tabStop = true;
 }
