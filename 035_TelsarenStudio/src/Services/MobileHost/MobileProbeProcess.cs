@@ -75,6 +75,16 @@ internal sealed class RealMobileProbeProcessRunner(MobileProbeDeadlines? deadlin
             ct.ThrowIfCancellationRequested();
             return MobileProbeProcessResult.Timeout();
         }
+        // A helper the tool left behind can hold the pipes open after it exits.
+        try
+        {
+            await Task.WhenAll(output, errors).WaitAsync(deadline.Token).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            ct.ThrowIfCancellationRequested();
+            return MobileProbeProcessResult.Timeout();
+        }
         return new MobileProbeProcessResult(process.ExitCode, await output.ConfigureAwait(false),
             await errors.ConfigureAwait(false), false, false, null);
     }
