@@ -89,8 +89,17 @@ internal static class LinuxDesktopHostDebugLauncher
 				"Desktop host preparation took too long. Please try again.");
 		}
 
-		await standardOutput.ConfigureAwait(false);
-		await standardError.ConfigureAwait(false);
+		// A build node the build left behind can hold the pipes open after it exits.
+		try
+		{
+			await Task.WhenAll(standardOutput, standardError).WaitAsync(deadline.Token).ConfigureAwait(false);
+		}
+		catch (OperationCanceledException)
+		{
+			ct.ThrowIfCancellationRequested();
+			throw new InvalidOperationException(
+				"Desktop host preparation took too long. Please try again.");
+		}
 		ct.ThrowIfCancellationRequested();
 		if (process.ExitCode != 0)
 			throw new InvalidOperationException(
