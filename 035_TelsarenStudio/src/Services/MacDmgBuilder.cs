@@ -579,6 +579,12 @@ internal static class MacDmgBuilder
                 $"Process `{fileName}` timed out after {timeout.TotalSeconds:0} seconds.");
         }
 
+        // A helper the tool left behind can hold the pipes open after it exits.
+        if (!Task.WhenAll(stdoutTask, stderrTask).Wait(timeout))
+        {
+            return new ProcessInvocationResult(-1, string.Empty, $"Process `{fileName}` timed out after {timeout.TotalSeconds:0} seconds.");
+        }
+
         var stdout = stdoutTask.GetAwaiter().GetResult();
         var stderr = stderrTask.GetAwaiter().GetResult();
         return new ProcessInvocationResult(
