@@ -169,10 +169,9 @@ internal sealed class RenameAnalysisContext
         var relevant = edits?.Where(e => e.File.Equals(file, StringComparison.OrdinalIgnoreCase)).ToArray();
         // With no edits for this file, the text comes back unchanged.
         if (relevant is null || relevant.Length == 0) return text;
-        // Expected text is not checked here. The edits only have to apply cleanly against the
-        // current text.
-        var result = SourceTextEditApplier.Apply(file, text,
-            relevant.Select(e => new DiagnosticSourceEdit(e.File, e.StartOffset, e.Length, e.ReplacementText)).ToArray());
+        // The edits keep the text they expect to replace, the stale-edit guard the applier
+        // requires.
+        var result = SourceTextEditApplier.Apply(file, text, relevant);
         // Any failure to apply an edit stops the analysis instead of running on partly edited
         // text.
         if (!result.Success) throw new InvalidOperationException(result.Error);
