@@ -33,4 +33,16 @@ public sealed class Issue46DTests
         string[] lines = ["Class A", "Property Name As String", "Get", "Return \"x\"", "End Get", "Set", "End Set", "End Property", "End Class"];
         Assert.Equal([0, 0, 1, 2, 3, 2, 2, 2, 1, 0], TelsarenIndentationEngine.Calculate(lines).Levels);
     }
+
+    // A local variable is renamed with its uses; the new name is checked by reanalysing the edited code.
+    [Fact]
+    public void ALocalVariableIsRenamedWithItsUses()
+    {
+        var solution = SolutionFactory.CreateNew("Locals");
+        var source = solution.Projects[0].Sources[0];
+        source.Code = "Class App Inherits CommandLineApplication\nEvent Run(args() As String) As Integer\nVar a As String = \"x\"\nPrint(a)\nEnd Event\nEnd Class";
+        var result = SemanticRenameWorkspace.Build(EditorCompilationSnapshot.Capture(solution, solution.Projects[0], true), source.Id, source.Code.IndexOf("a As"), "c");
+        Assert.True(result.Success, result.Error);
+        Assert.Contains("Var c As String = \"x\"\nPrint(c)", result.Candidate!.Sources.Single().After.Code);
+    }
 }
