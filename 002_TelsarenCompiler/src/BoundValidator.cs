@@ -979,10 +979,10 @@ public static class BoundValidator
                     // parameters or generic arguments. The call must supply at least the fixed
                     // parameters.
                     if (call.SourceArgumentsAreExact &&
-                        (call.SourceSignatureId is null || !methods.TryGetValue(call.SourceSignatureId, out BoundMethod? sourceTarget2) ||
-                            sourceTarget2.Parameters.IsDefaultOrEmpty || !sourceTarget2.HasParamArray ||
-                            !call.GenericTypeArguments.IsEmpty || sourceTarget2.Parameters.Any(parameter => parameter.IsByRef) ||
-                            call.Arguments.Length < sourceTarget2.Parameters.Length - 1))
+                        (call.SourceSignatureId is null || !methods.TryGetValue(call.SourceSignatureId, out BoundMethod? paramArrayTarget) ||
+                            paramArrayTarget.Parameters.IsDefaultOrEmpty || !paramArrayTarget.HasParamArray ||
+                            !call.GenericTypeArguments.IsEmpty || paramArrayTarget.Parameters.Any(parameter => parameter.IsByRef) ||
+                            call.Arguments.Length < paramArrayTarget.Parameters.Length - 1))
                         Add(call.Source, "Exact source arguments require checked ParamArray packing.");
                     if (call.Kind == BoundCallKind.Runtime &&
                         (call.Receiver?.Type != BoundValueType.Object || call.DeclaringType is not null || call.ConstraintSignature is not null))

@@ -386,23 +386,23 @@ public partial class TypeChecker : IExpressionVisitor<TypeSymbol>, IStatementVis
 
         foreach ((Expression keyExpression, Expression valueExpression) in literal.Entries)
         {
-            TypeSymbol keyType1 = CheckValueExpression(keyExpression);
-            TypeSymbol valueType1 = CheckValueExpression(valueExpression);
+            TypeSymbol entryKeyType = CheckValueExpression(keyExpression);
+            TypeSymbol entryValueType = CheckValueExpression(valueExpression);
 
             if (record)
             {
-                ClearInferredIntegralWidening(keyExpression, keyType1);
-                ClearInferredIntegralWidening(valueExpression, valueType1);
+                ClearInferredIntegralWidening(keyExpression, entryKeyType);
+                ClearInferredIntegralWidening(valueExpression, entryValueType);
             }
 
             // The key is checked before the value. The first entry that fails stops the loop
             // without recording the dictionary's contextual type.
             if (!(record
-                    ? IsAssignableAndRecordImplicitCast(keyExpression, keyType1, keyType)
-                    : IsAssignable(keyExpression, keyType1, keyType))
+                    ? IsAssignableAndRecordImplicitCast(keyExpression, entryKeyType, keyType)
+                    : IsAssignable(keyExpression, entryKeyType, keyType))
                 || !(record
-                    ? IsAssignableAndRecordImplicitCast(valueExpression, valueType1, valueType)
-                    : IsAssignable(valueExpression, valueType1, valueType)))
+                    ? IsAssignableAndRecordImplicitCast(valueExpression, entryValueType, valueType)
+                    : IsAssignable(valueExpression, entryValueType, valueType)))
             {
                 return false;
             }
