@@ -19,7 +19,7 @@ using System.Threading.Channels;
 
 namespace Telsaren.StdLib.Web;
 
-// Repeats of WebRuntimeSession members (the built ones are in WebRuntimeSession.3.cs and
+// Repeats of WebRuntimeSession members (the built ones are in WebRuntimeSession.Canvas.cs and
 // WebRuntimeSession.cs); kept out of the build.
 public sealed partial class WebRuntimeSession
 {

@@ -5,8 +5,8 @@ namespace Telsaren.StdLib.Web.Controls;
 public static partial class WebControlDescriptors
 {
     /// <summary>Members of the enumerations that control properties take (the ones WebStdLib registers).</summary>
-    // Built on first use: the catalogue (WebControlDescriptors.4.cs) is made by an initializer that
-    // runs before this file's.
+    // Built on first use: the catalogue (WebControlDescriptors.Lookup.cs) is made by an initializer that may
+    // run before this file's.
     private static Dictionary<string, string[]>? enumMembers;
     private static Dictionary<string, string[]> EnumMembers => enumMembers ??= new(StringComparer.Ordinal)
     {
