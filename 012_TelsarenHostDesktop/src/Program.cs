@@ -270,8 +270,8 @@ class Program
         else
         {
             // Bundled: load app.png as embedded resource
-            var assembly2 = Assembly.GetExecutingAssembly();
-            using var iconStream = assembly2.GetManifestResourceStream("app.png");
+            var iconAssembly = Assembly.GetExecutingAssembly();
+            using var iconStream = iconAssembly.GetManifestResourceStream("app.png");
             if (iconStream != null)
             {
                 try
