@@ -45,16 +45,16 @@ internal static class MacOSReplicaControls {
             (ThemeVariant.Light, false),
             (ThemeVariant.Dark, true),
         }) {
-            var resources2 = new ResourceDictionary {
+            var variantResources = new ResourceDictionary {
                 ["SystemRegionColor"] = isDark ? Color.Parse("#FF1E1E1E") : Colors.White,
                 ["InputBackgroundColor"] = isDark ? Color.Parse("#FF151515") : Colors.White,
             };
             // Only the dark variant overrides ControlBackgroundHighColor; the light variant keeps
             // the inherited value.
             if (isDark) {
-                resources2["ControlBackgroundHighColor"] = Color.Parse("#FF303030");
+                variantResources["ControlBackgroundHighColor"] = Color.Parse("#FF303030");
             }
-            resources2["Telsaren.MacOS.ProgressTrack"] = new SolidColorBrush(Color.Parse(isDark ? "#FF2F2F2F" : "#FFF0F0F0"));
+            variantResources["Telsaren.MacOS.ProgressTrack"] = new SolidColorBrush(Color.Parse(isDark ? "#FF2F2F2F" : "#FFF0F0F0"));
             var sliderTrackColor = new SolidColorBrush(Color.Parse(isDark ? "#FF333333" : "#FFE6E6E6"));
             var sliderDisabledColor = new SolidColorBrush(Color.Parse(isDark ? "#FF444444" : "#FFD8D8D8"));
             // The accent may resolve as a Color or as a brush; a Color is wrapped in a brush, any
@@ -68,17 +68,17 @@ internal static class MacOSReplicaControls {
             // others give "SliderTrackFillPointerOver" and so on, so every interaction state gets
             // the same track, thumb and container.
             foreach (var state in new[] { "", "PointerOver", "Pressed", "Disabled" }) {
-                resources2["SliderTrackFill" + state] = sliderTrackColor;
+                variantResources["SliderTrackFill" + state] = sliderTrackColor;
                 // Only the disabled state swaps the value fill to the grey brush; every other
                 // state shows the accent.
-                resources2["SliderTrackValueFill" + state] = state == "Disabled"
+                variantResources["SliderTrackValueFill" + state] = state == "Disabled"
                     ? sliderDisabledColor
                     : sliderValueColor;
-                resources2["SliderThumbBackground" + state] = Brushes.White;
-                resources2["SliderContainerBackground" + state] = Brushes.Transparent;
+                variantResources["SliderThumbBackground" + state] = Brushes.White;
+                variantResources["SliderContainerBackground" + state] = Brushes.Transparent;
             }
 
-            replicas.ThemeDictionaries[variant] = resources2;
+            replicas.ThemeDictionaries[variant] = variantResources;
         }
 
         resources.MergedDictionaries.Add(replicas);
