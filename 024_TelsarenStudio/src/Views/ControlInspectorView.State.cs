@@ -62,11 +62,11 @@ public partial class ControlInspectorView
     };
 
     // The placeholder a numeric box shows when the selected controls hold different values
-    // (ControlInspectorView.6.cs: "the box is empty with a \"Mixed\" placeholder").
+    // (ControlInspectorView.PropertyRows.cs: "the box is empty with a \"Mixed\" placeholder").
     private const string TimePickerMixedText = "Mixed";
 
     // The range rows' text boxes by property name, so a range edit can refresh its sibling rows
-    // without a rebuild (ControlInspectorView.6.cs sets and reads it).
+    // without a rebuild (ControlInspectorView.PropertyRows.cs sets and reads it).
     private readonly Dictionary<string, Avalonia.Controls.TextBox> _liveTextBoxes = new(StringComparer.Ordinal);
 
     // The multi-selection form of SetLiveRangeText: one shared value is shown, differing values

@@ -25,8 +25,8 @@ public partial class LocalisationEditorView : UserControl
         var resources = (ResourceDictionary)view.Resources;
         // Deferred resources are built on first lookup. When the lookup passes no provider, the
         // one given to PopulateLayout is used.
-        resources.AddDeferred("TranslationCell", provider => XamlClosure_23.Build_1(provider ?? serviceProvider));
-        resources.AddDeferred("BuiltInTextRow", provider => XamlClosure_23.Build_3(provider ?? serviceProvider));
+        resources.AddDeferred("TranslationCell", provider => TemplateBuilders.TranslationCellTemplate(provider ?? serviceProvider));
+        resources.AddDeferred("BuiltInTextRow", provider => TemplateBuilders.BuiltInTextRowTemplate(provider ?? serviceProvider));
 
         // Rows: toolbar, status line, then the tabs fill the remaining height.
         var rootGrid = new Grid
@@ -50,7 +50,7 @@ public partial class LocalisationEditorView : UserControl
         platformPicker.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedPlatform"));
         platformPicker.MinWidth = 130;
         AutomationProperties.SetName(platformPicker, "Translation platform");
-        platformPicker.ItemTemplate = CreateTemplate<LocalisationEditorViewModel.PlatformOption>(XamlClosure_23.Build_5, serviceProvider);
+        platformPicker.ItemTemplate = CreateTemplate<LocalisationEditorViewModel.PlatformOption>(TemplateBuilders.BuildPlatformItem, serviceProvider);
 
         var addKeyButton = new Button { Name = "AddLocalisationKeyButton", Content = "Add Key" };
         toolbar.Children.Add(addKeyButton);
@@ -66,7 +66,7 @@ public partial class LocalisationEditorView : UserControl
         transferLocalePicker.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedLocalisationLocale"));
         transferLocalePicker.MinWidth = 125;
         AutomationProperties.SetName(transferLocalePicker, "JSON locale");
-        transferLocalePicker.ItemTemplate = CreateTemplate<LocalisationLocaleViewModel>(XamlClosure_23.Build_6, serviceProvider);
+        transferLocalePicker.ItemTemplate = CreateTemplate<LocalisationLocaleViewModel>(TemplateBuilders.BuildJsonLocaleItem, serviceProvider);
 
         var importButton = new Button { Name = "ImportLocalisationJsonButton", Content = "Import JSON…" };
         toolbar.Children.Add(importButton);
@@ -153,13 +153,13 @@ public partial class LocalisationEditorView : UserControl
         // text picker and the locale list, so a change to it shows in all four.
         localeHeaders.Bind(ItemsControl.ItemsSourceProperty, new Binding("LocalisationLocales"));
         // The FuncTemplate creates a new panel for each ItemsControl that uses it.
-        localeHeaders.ItemsPanel = new FuncTemplate<Panel>(() => (Panel)XamlClosure_23.Build_7(serviceProvider));
-        localeHeaders.ItemTemplate = CreateTemplate<LocalisationLocaleViewModel>(XamlClosure_23.Build_8, serviceProvider);
+        localeHeaders.ItemsPanel = new FuncTemplate<Panel>(() => (Panel)TemplateBuilders.BuildLocaleHeadersPanel(serviceProvider));
+        localeHeaders.ItemTemplate = CreateTemplate<LocalisationLocaleViewModel>(TemplateBuilders.BuildLocaleHeader, serviceProvider);
 
         var keyRows = new ItemsControl();
         translationTable.Children.Add(keyRows);
         keyRows.Bind(ItemsControl.ItemsSourceProperty, new Binding("LocalisationRows"));
-        keyRows.ItemTemplate = CreateTemplate<LocalisationKeyRowViewModel>(XamlClosure_23.Build_9, serviceProvider);
+        keyRows.ItemTemplate = CreateTemplate<LocalisationKeyRowViewModel>(TemplateBuilders.BuildKeyRow, serviceProvider);
 
         // Built-in text tab
         var builtInTextTab = new TabItem { Header = "Built-in text" };
@@ -185,12 +185,12 @@ public partial class LocalisationEditorView : UserControl
         builtInTextLocalePicker.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedBuiltInTextLocale"));
         builtInTextLocalePicker.MinWidth = 160;
         AutomationProperties.SetName(builtInTextLocalePicker, "Built-in text locale");
-        builtInTextLocalePicker.ItemTemplate = CreateTemplate<LocalisationLocaleViewModel>(XamlClosure_23.Build_12, serviceProvider);
+        builtInTextLocalePicker.ItemTemplate = CreateTemplate<LocalisationLocaleViewModel>(TemplateBuilders.BuildBuiltInTextLocaleItem, serviceProvider);
 
         var builtInTextGroups = new ItemsControl();
         builtInTextPanel.Children.Add(builtInTextGroups);
         builtInTextGroups.Bind(ItemsControl.ItemsSourceProperty, new Binding("BuiltInTextGroups"));
-        builtInTextGroups.ItemTemplate = CreateTemplate<BuiltInTextGroupViewModel>(XamlClosure_23.Build_13, serviceProvider);
+        builtInTextGroups.ItemTemplate = CreateTemplate<BuiltInTextGroupViewModel>(TemplateBuilders.BuildBuiltInTextGroup, serviceProvider);
 
         builtInTextPanel.Children.Add(new TextBlock { Text = "Transport preview", FontWeight = FontWeight.SemiBold });
 
@@ -261,7 +261,7 @@ public partial class LocalisationEditorView : UserControl
         var translationLocales = new ItemsControl();
         localesPanel.Children.Add(translationLocales);
         translationLocales.Bind(ItemsControl.ItemsSourceProperty, new Binding("LocalisationLocales"));
-        translationLocales.ItemTemplate = CreateTemplate<LocalisationLocaleViewModel>(XamlClosure_23.Build_14, serviceProvider);
+        translationLocales.ItemTemplate = CreateTemplate<LocalisationLocaleViewModel>(TemplateBuilders.BuildTranslationLocaleItem, serviceProvider);
 
         var addLocaleButton = new Button { Name = "AddLocalisationLocaleButton", Content = "Add Translation Locale" };
         localesPanel.Children.Add(addLocaleButton);
@@ -302,7 +302,7 @@ public partial class LocalisationEditorView : UserControl
         var supportedLocales = new ItemsControl();
         localesPanel.Children.Add(supportedLocales);
         supportedLocales.Bind(ItemsControl.ItemsSourceProperty, new Binding("SupportedLocales"));
-        supportedLocales.ItemTemplate = CreateTemplate<EditableStringItemViewModel>(XamlClosure_23.Build_15, serviceProvider);
+        supportedLocales.ItemTemplate = CreateTemplate<EditableStringItemViewModel>(TemplateBuilders.BuildSupportedLocaleItem, serviceProvider);
 
         // This button gets no Name and is not registered, so it cannot be found through the name
         // scope like the other buttons.

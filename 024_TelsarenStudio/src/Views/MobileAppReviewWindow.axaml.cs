@@ -513,8 +513,8 @@ sealed class MobileAppReviewWindow : Window
             var builds = new[] { new MobileReviewBuildOption(null) }.Concat(report.Inventory.Builds.Where(b => b.Eligible).Select(b => new MobileReviewBuildOption(b))).ToArray();
             // A pending review's build may no longer be listed as eligible, so it is added back to
             // keep it selectable and visible.
-            if (report.Pending is { } captured2 && !builds.Any(o => o.Build?.Id == captured2.BuildId))
-                builds = builds.Concat([new(new MobileStoreBuild(captured2.BuildId, captured2.Version, captured2.BuildNumber, true))]).ToArray();
+            if (report.Pending is { } pendingReview && !builds.Any(o => o.Build?.Id == pendingReview.BuildId))
+                builds = builds.Concat([new(new MobileStoreBuild(pendingReview.BuildId, pendingReview.Version, pendingReview.BuildNumber, true))]).ToArray();
             _build.ItemsSource = builds;
             _build.SelectedItem = builds.FirstOrDefault(o => o.Build?.Id == (report.Pending?.BuildId ?? selected)) ?? builds[0];
             _loading = false;

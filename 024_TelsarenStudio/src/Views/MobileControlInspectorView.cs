@@ -715,11 +715,11 @@ public sealed class MobileControlInspectorView : UserControl
         void AttachDiscard(TextBox editor, Func<int> index) => editor.AddHandler(
             InputElement.KeyDownEvent, (_, args) =>
             {
-                var index0 = index();
+                var rowIndex = index();
                 if (args.Key != Avalonia.Input.Key.Escape || !CurrentDocumentGeneration()
-                    || index0 < 0 || index0 >= rows.Count) return;
+                    || rowIndex < 0 || rowIndex >= rows.Count) return;
                 // Escape restores the last committed text of the row and drops its buffered edit.
-                editor.Text = rows[index0];
+                editor.Text = rows[rowIndex];
                 _buffer?.DiscardRowsEdit();
                 UpdateError();
                 args.Handled = true;

@@ -1,14 +1,22 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Media;
 using Avalonia.VisualTree;
+using Telsaren.Mobile.Layout;
 using Telsaren.Studio.ViewModels;
 
 namespace Telsaren.Studio.Views;
 
+/// <summary>
+/// Tree view of the page layout: pages at the root, then groups, rows, columns and controls. The
+/// tree's selection is driven from the view model's selection and never the other way round.
+/// </summary>
 public sealed class MobileDesignerHierarchyView : UserControl
 {
     private readonly TreeView _tree;
@@ -18,38 +26,44 @@ public sealed class MobileDesignerHierarchyView : UserControl
     public MobileDesignerHierarchyView()
     {
         _tree = new TreeView();
+
         _caption = new TextBlock
         {
             Text = "Compact order: Primary, then Secondary",
             FontSize = 11,
-            TextWrapping = Avalonia.Media.TextWrapping.Wrap,
-            Margin = new Avalonia.Thickness(4, 2, 4, 8),
-            Foreground = Avalonia.Media.Brushes.DimGray
+            Foreground = Brushes.DimGray,
+            Margin = new Thickness(4, 2, 4, 8),
+            TextWrapping = TextWrapping.Wrap
         };
-        // Required so the Focus() call in the press handler can give this panel keyboard focus.
+
         Focusable = true;
-        var root = new DockPanel { Margin = new Avalonia.Thickness(8) };
-        var toolbar = new MobileDesignerToolbar { Margin = new Avalonia.Thickness(0, 0, 0, 8) };
+
+        var root = new DockPanel { Margin = new Thickness(8) };
+        var toolbar = new MobileDesignerToolbar { Margin = new Thickness(0, 0, 0, 8) };
         DockPanel.SetDock(toolbar, Dock.Top);
         root.Children.Add(toolbar);
         DockPanel.SetDock(_caption, Dock.Top);
         root.Children.Add(_caption);
         root.Children.Add(new ScrollViewer { Content = _tree });
+
         Content = root;
+        // Rebinding on every DataContext change moves the event subscriptions to the new view
+        // model, so a replaced view model no longer triggers rebuilds of this tree.
         DataContextChanged += (_, _) => Bind();
     }
 
     private void Bind()
     {
-        if (_viewModel is not null)
+        if (_viewModel != null)
         {
-            // Detach from the previous view model so it no longer rebuilds this tree.
+            // Unsubscribe before swapping, otherwise the old view model would keep calling Rebuild
+            // and RefreshSelection on this view.
             _viewModel.LayoutChanged -= Rebuild;
             _viewModel.SelectionChanged -= RefreshSelection;
         }
 
         _viewModel = DataContext as MobilePageDesignerViewModel;
-        if (_viewModel is null)
+        if (_viewModel == null)
         {
             _tree.ItemsSource = null;
             return;
@@ -62,126 +76,164 @@ public sealed class MobileDesignerHierarchyView : UserControl
 
     private void Rebuild()
     {
-        if (_viewModel is null)
+        if (_viewModel == null)
             return;
 
-        var roots = new List<TreeViewItem>();
-        // Without a valid document the tree gets an empty list rather than null.
+        var items = new List<TreeViewItem>();
+        // An invalid document shows an empty tree instead of keeping the last valid one.
         if (!_viewModel.HasValidDocument)
         {
-            _tree.ItemsSource = roots;
+            _tree.ItemsSource = items;
             return;
         }
 
-        roots.AddRange(_viewModel.HierarchyNodes.Select(CreateSubtree));
-        _tree.ItemsSource = roots;
-        // The rebuilt items start unselected, so the view model's selection has to be applied
-        // again.
+        foreach (var rootNode in _viewModel.HierarchyNodes)
+        {
+            var rootItem = CreateItem(rootNode);
+            // Only group-kind roots get their four fixed levels (group, row, column, control)
+            // built out. Any deeper nodes are not shown, and other root kinds appear with no
+            // children.
+            if (rootNode.Kind == MobileDesignerHierarchyNodeKind.Group)
+            {
+                foreach (var group in rootNode.Children)
+                {
+                    var groupItem = CreateItem(group);
+                    groupItem.IsExpanded = true;
+                    foreach (var row in group.Children)
+                    {
+                        var rowItem = CreateItem(row);
+                        rowItem.IsExpanded = true;
+                        foreach (var column in row.Children)
+                        {
+                            var columnItem = CreateItem(column);
+                            columnItem.IsExpanded = true;
+                            foreach (var control in column.Children)
+                                columnItem.Items.Add(CreateItem(control));
+                            rowItem.Items.Add(columnItem);
+                        }
+                        groupItem.Items.Add(rowItem);
+                    }
+                    rootItem.Items.Add(groupItem);
+                }
+            }
+
+            rootItem.IsExpanded = true;
+            items.Add(rootItem);
+        }
+
+        _tree.ItemsSource = items;
+        // Items are new objects after every rebuild, so selection has to be applied again.
         RefreshSelection();
-    }
-
-    private TreeViewItem CreateSubtree(MobileDesignerHierarchyNode node)
-    {
-        var item = CreateItem(node);
-        item.IsExpanded = node.Children.Count > 0;
-        foreach (var child in node.Children)
-            item.Items.Add(CreateSubtree(child));
-
-        return item;
     }
 
     private TreeViewItem CreateItem(MobileDesignerHierarchyNode node)
     {
-        var typeName = node.InstanceClass is null
-            ? node.ControlType?.ToString()
-            : $"{node.InstanceClass} : {node.ControlType}";
-        var text = node.Kind switch
+        var kindText = node.InstanceClass != null
+            ? $"{node.InstanceClass} : {node.ControlType}"
+            : node.ControlType?.ToString();
+        var header = node.Kind switch
         {
             MobileDesignerHierarchyNodeKind.Page => $"{node.DisplayName} (page)",
             MobileDesignerHierarchyNodeKind.Group => $"{node.DisplayName} group",
-            MobileDesignerHierarchyNodeKind.Row => $"{node.DisplayName} (row)" + (node.IsLocked ? " [locked]" : ""),
-            MobileDesignerHierarchyNodeKind.Column => $"{node.DisplayName} (column)" + (node.IsLocked ? " [locked]" : ""),
-            MobileDesignerHierarchyNodeKind.Section => $"{node.DisplayName} (section)" + (node.IsLocked ? " [locked]" : ""),
-            _ => node.ControlType is null
-                ? node.DisplayName
-                : $"{node.CompactOrder + 1}. {node.DisplayName} ({typeName}){(node.IsLocked ? " [locked]" : "")}{(node.IsHidden ? " [hidden]" : "")}"
+            MobileDesignerHierarchyNodeKind.Row => $"{node.DisplayName} (row){(node.IsLocked ? " [locked]" : "")}",
+            MobileDesignerHierarchyNodeKind.Column => $"{node.DisplayName} (column){(node.IsLocked ? " [locked]" : "")}",
+            _ => node.ControlType is not null
+                ? $"{node.CompactOrder + 1}. {node.DisplayName} ({kindText}){(node.IsLocked ? " [locked]" : "")}{(node.IsHidden ? " [hidden]" : "")}"
+                : node.DisplayName
         };
-        var item = new TreeViewItem
-        {
-            Header = text,
-            Tag = node
-        };
-        // Tunnel handler: a press on a nested item also tunnels through every ancestor item, so
-        // the check below lets only the innermost item under the pointer act.
-        item.AddHandler(InputElement.PointerPressedEvent, (_, args) =>
-        {
-            if (_viewModel is null)
-                return;
-            var sourceControl = args.Source as Avalonia.Controls.Control;
-            if ((sourceControl as TreeViewItem
-                 ?? sourceControl?.FindAncestorOfType<TreeViewItem>()) != item)
-                return;
-            var point = args.GetCurrentPoint(item);
-            // On macOS, Control plus left click counts as a context-menu request, like a right
-            // click.
-            var showContextMenu = point.Properties.IsRightButtonPressed ||
-                                  (OperatingSystem.IsMacOS() && point.Properties.IsLeftButtonPressed &&
-                                   args.KeyModifiers.HasFlag(Avalonia.Input.KeyModifiers.Control));
-            if (!point.Properties.IsLeftButtonPressed && !showContextMenu)
-                return;
-            Focus();
-            // While an inspector edit is pending, the press is swallowed so the selection cannot
-            // change under it.
-            if (_viewModel.HasPendingInspectorEdit)
+
+        var item = new TreeViewItem { Header = header, Tag = node };
+
+        // Handled in the tunnel phase so this runs before the TreeView's own click selection,
+        // which would otherwise select items on its own and fight RefreshSelection.
+        item.AddHandler(InputElement.PointerPressedEvent,
+            (_, args) =>
             {
+                if (_viewModel == null)
+                    return;
+
+                var source = ((RoutedEventArgs)args).Source as Control;
+                var pressedItem = source as TreeViewItem ?? source?.FindAncestorOfType<TreeViewItem>();
+                // Tunnelling events also pass through every ancestor item. Only the item actually
+                // under the pointer may react, or a click on a control would also select its
+                // column, row and group.
+                if (pressedItem != item)
+                    return;
+
+                var point = args.GetCurrentPoint(item);
+                var isContextMenuTriggered = point.Properties.IsRightButtonPressed ||
+                    (OperatingSystem.IsMacOS() && point.Properties.IsLeftButtonPressed && args.KeyModifiers.HasFlag(KeyModifiers.Control));
+                if (!point.Properties.IsLeftButtonPressed && !isContextMenuTriggered)
+                    return;
+
+                // Takes focus from the inspector, which lets a pending edit be committed there.
+                Focus();
+
+                // While an inspector edit is pending, the click is swallowed so the selection
+                // cannot change under it.
+                if (_viewModel.HasPendingInspectorEdit)
+                {
+                    args.Handled = true;
+                    return;
+                }
+
+                if (node.Kind == MobileDesignerHierarchyNodeKind.Page)
+                {
+                    _viewModel.ClearSelection();
+                    if (isContextMenuTriggered)
+                    {
+                        var menu = MobileControlEventActivation.CreatePageContextMenu(this, _viewModel);
+                        if (menu != null)
+                        {
+                            item.ContextMenu = menu;
+                            menu.Open(item);
+                        }
+                    }
+                    args.Handled = true;
+                    return;
+                }
+
+                if (node.Kind == MobileDesignerHierarchyNodeKind.Group && node.Group.HasValue)
+                {
+                    _viewModel.SelectGroup(node.Group.Value);
+                    args.Handled = true;
+                    return;
+                }
+
+                if (node.ControlId.HasValue)
+                {
+                    var controlId = node.ControlId.Value;
+                    // Modifiers only add to the selection on a plain click; a context-menu click
+                    // never toggles.
+                    var isMultiSelectClick = !isContextMenuTriggered && (args.KeyModifiers.HasFlag(KeyModifiers.Control)
+                        || args.KeyModifiers.HasFlag(KeyModifiers.Meta)
+                        || args.KeyModifiers.HasFlag(KeyModifiers.Shift));
+                    if (isMultiSelectClick)
+                        _viewModel.ToggleControlInSelection(controlId);
+                    else if (!_viewModel.IsSelected(controlId))
+                        _viewModel.SelectControl(controlId);
+
+                    if (isContextMenuTriggered)
+                    {
+                        var menu = MobileControlEventActivation.CreateContextMenu(this, _viewModel, controlId);
+                        if (menu != null)
+                        {
+                            item.ContextMenu = menu;
+                            menu.Open(item);
+                        }
+                    }
+                }
+
                 args.Handled = true;
-                return;
-            }
-            if (node.Kind == MobileDesignerHierarchyNodeKind.Page)
-            {
-                _viewModel.ClearSelection();
-                if (showContextMenu)
-                {
-                    var menu = MobileControlEventActivation.CreatePageContextMenu(this, _viewModel);
-                    if (menu is not null)
-                    {
-                        item.ContextMenu = menu;
-                        menu.Open(item);
-                    }
-                }
-            }
-            else if (node.Kind == MobileDesignerHierarchyNodeKind.Group && node.Group is { } groupSlot)
-                _viewModel.SelectGroup(groupSlot);
-            else if (node.ControlId is { } id)
-            {
-                // The macOS Control-click has already become a context menu, so it must not also
-                // toggle the selection.
-                if (!showContextMenu && (args.KeyModifiers.HasFlag(Avalonia.Input.KeyModifiers.Control) ||
-                                         args.KeyModifiers.HasFlag(Avalonia.Input.KeyModifiers.Meta) ||
-                                         args.KeyModifiers.HasFlag(Avalonia.Input.KeyModifiers.Shift)))
-                    _viewModel.ToggleControlInSelection(id);
-                else if (!_viewModel.IsSelected(id))
-                    _viewModel.SelectControl(id);
-                if (showContextMenu)
-                {
-                    var menu = MobileControlEventActivation.CreateContextMenu(this, _viewModel, id);
-                    if (menu is not null)
-                    {
-                        item.ContextMenu = menu;
-                        menu.Open(item);
-                    }
-                }
-            }
-            // Every left or context press that gets here is marked handled, so the tree's own
-            // click selection does not run; item selection comes only from the view model through
-            // RefreshSelection.
-            args.Handled = true;
-        }, Avalonia.Interactivity.RoutingStrategies.Tunnel);
-        if (node.Kind == MobileDesignerHierarchyNodeKind.Control && node.ControlId is { } controlId)
+            },
+            RoutingStrategies.Tunnel);
+
+        if (node.Kind == MobileDesignerHierarchyNodeKind.Control && node.ControlId.HasValue)
         {
+            var controlId = node.ControlId.Value;
             item.DoubleTapped += async (_, args) =>
             {
-                if (_viewModel is not null)
+                if (_viewModel != null)
                     await MobileControlEventActivation.DoubleClickAsync(this, _viewModel, controlId);
                 args.Handled = true;
             };
@@ -193,32 +245,33 @@ public sealed class MobileDesignerHierarchyView : UserControl
     private void RefreshSelection()
     {
         var selected = _viewModel?.SelectedControlIds;
+
         void RefreshItemSelection(TreeViewItem parent)
         {
-            foreach (var item in parent.Items.OfType<TreeViewItem>())
+            foreach (var child in parent.Items.OfType<TreeViewItem>())
             {
-                // Nested items only set IsSelected on control nodes; other nested items keep their
-                // state.
-                if (item.Tag is MobileDesignerHierarchyNode childNode && childNode.ControlId is { } id)
-                    item.IsSelected = selected?.Contains(id) == true;
-
-                RefreshItemSelection(item);
+                if (child.Tag is MobileDesignerHierarchyNode nested &&
+                    nested.ControlId is { } nestedId)
+                    child.IsSelected = selected!.Contains(nestedId);
+                RefreshItemSelection(child);
             }
         }
 
-        if (selected is not null)
+        if (selected == null)
+            return;
+
+        foreach (var item in _tree.Items.OfType<TreeViewItem>())
         {
-            foreach (var item in _tree.Items.OfType<TreeViewItem>())
-            {
-                var node = item.Tag as MobileDesignerHierarchyNode;
-                // Page and group selection is only checked on top-level items. The page shows as
-                // selected only when no controls and no inspector group are selected.
-                item.IsSelected = (node?.Kind == MobileDesignerHierarchyNodeKind.Page &&
-                                   selected.Count == 0 && _viewModel?.SelectedInspectorGroup is null) ||
-                                            (node?.Kind == MobileDesignerHierarchyNodeKind.Group &&
-                                   node.Group == _viewModel?.SelectedInspectorGroup);
-                RefreshItemSelection(item);
-            }
+            var node = item.Tag as MobileDesignerHierarchyNode;
+            // A page root shows as selected only when nothing is selected at all. A group root
+            // shows as selected when it is the inspector's group.
+            item.IsSelected = node?.Kind == MobileDesignerHierarchyNodeKind.Page
+                && selected.Count == 0
+                && _viewModel?.SelectedInspectorGroup == null
+                || node?.Kind == MobileDesignerHierarchyNodeKind.Group
+                && node.Group == _viewModel?.SelectedInspectorGroup;
+
+            RefreshItemSelection(item);
         }
     }
 }

@@ -8,7 +8,7 @@ using Telsaren.Studio.Controls;
 namespace Telsaren.Studio.Views;
 
 // The view's constructor: the first commit's pieces hold every part of the view but the one that
-// creates the controls they fill (its readonly fields) and hooks the handlers of MobilePageDesignerView.8.cs.
+// creates the controls they fill (its readonly fields) and hooks the handlers of MobilePageDesignerView.Rendering.cs.
 public sealed partial class MobilePageDesignerView
 {
     public MobilePageDesignerView()

@@ -10,7 +10,7 @@ using Telsaren.Studio.ViewModels;
 namespace Telsaren.Studio.Views;
 
 /// <summary>
-/// The navigator tab's core: the solution tree (rows built by XamlClosure_31), its context menu,
+/// The navigator tab's core: the solution tree (rows built by TemplateBuilders), its context menu,
 /// and the press, drag and drop state that the other pieces share.
 /// </summary>
 public partial class NavigatorTabView : UserControl
@@ -41,7 +41,7 @@ public partial class NavigatorTabView : UserControl
         _tree = new TreeView
         {
             ItemTemplate = new FuncTreeDataTemplate<NavigatorNodeViewModel>(
-                (_, _) => (Control)XamlClosure_31.Build_1(null!),
+                (_, _) => (Control)TemplateBuilders.BuildTreeRow(null!),
                 node => node.Children),
         };
         DragDrop.SetAllowDrop(_tree, true);

@@ -30,17 +30,17 @@ public partial class ControlInspectorView : UserControl, IInspectorSectionExpans
                 return;
             }
 
-            if (!gmp._suppressSync && InspectorNumericExpressionEvaluator.TryEvaluate(textBox.Text, out double num))
+            if (!gmp._suppressSync && InspectorNumericExpressionEvaluator.TryEvaluate(textBox.Text, out double evaluated))
             {
                 // When negatives are not allowed the value is clamped to zero rather than
                 // rejected. For example "-5" is stored as 0, and "10-3" evaluates to 7 and is
                 // kept.
-                double num2 = ((!allowNegative) ? Math.Max(0.0, num) : num);
-                setter(num2);
+                double clamped = ((!allowNegative) ? Math.Max(0.0, evaluated) : evaluated);
+                setter(clamped);
                 // The box shows what the model holds after the write, not what was typed. If the
                 // setter adjusts the value, the displayed text follows that adjusted value. It
                 // falls back to the evaluated number when no reader is set.
-                textBox.Text = FormatInspectorNumber(valueReader?.Invoke() ?? num2);
+                textBox.Text = FormatInspectorNumber(valueReader?.Invoke() ?? clamped);
                 ClearNumericValidationError(textBox);
             }
             else if (!gmp._suppressSync)

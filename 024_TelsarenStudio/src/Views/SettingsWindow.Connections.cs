@@ -4,7 +4,7 @@ using Telsaren.Studio.Services;
 
 namespace Telsaren.Studio.Views;
 
-// The AI connection and remote target handlers of SettingsWindow.3.cs's and SettingsWindow.5.cs's
+// The AI connection and remote target handlers of SettingsWindow.Constructor.OtherVersion.cs's and SettingsWindow.WireEvents.OtherVersion.cs's
 // wiring (kept out of the build), on the controls of the window's markup.
 public partial class SettingsWindow
 {

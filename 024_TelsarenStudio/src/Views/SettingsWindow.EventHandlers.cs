@@ -2,7 +2,7 @@ using Avalonia.Controls;
 
 namespace Telsaren.Studio.Views;
 
-// The fields and constructor of SettingsWindow.4.cs's SettingsEventHandlers: each control its handlers read,
+// The fields and constructor of SettingsWindow.PreferenceHandlers.cs's SettingsEventHandlers: each control its handlers read,
 // taken from the window's markup, and each handler subscribed to its control's event.
 public partial class SettingsWindow
 {

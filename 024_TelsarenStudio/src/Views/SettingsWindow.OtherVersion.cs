@@ -10,14 +10,14 @@ using Telsaren.Studio.Services.Licensing;
 namespace Telsaren.Studio.Views;
 
 // Moved aside from SettingsWindow.axaml.cs: PopulateWebBrowserCombo (with the two helpers only it calls) repeats
-// PopulateWebBrowserChoices of SettingsWindow.5 against another version of InstalledWebBrowser (InstallationPath) and a
+// PopulateWebBrowserChoices of SettingsWindow.WireEvents.OtherVersion against another version of InstalledWebBrowser (InstallationPath) and a
 // PlatformConditionRuntime that exists nowhere. The update-check and licence buttons' handlers of another version.
 // CheckForUpdatesNow_Clicked needs EditorServiceProviderRegistry, CheckForUpdatesWindow and DebugLogWindow, which
-// exist nowhere (the built window runs CheckForUpdatesNowAsync of SettingsWindow.6). The licence handlers are written
+// exist nowhere (the built window runs CheckForUpdatesNowAsync of SettingsWindow.ChecksAndLicense). The licence handlers are written
 // against a licence management service (ActivateAsync, ValidateAsync, Refresh, RepairStorageAsync,
 // ExportDiagnosticsAsync, StateChanged) and a LicenseConfirmDialog that exist nowhere. The built
 // window runs the same jobs through ActivateLicenseAsync, RefreshLicensePanelAsync, DeactivateLicenseAsync,
-// RepairLicenseAsync, ForgetLocalLicenseAsync and ExportLicenseDiagnosticsAsync (SettingsWindow.2.cs, .6).
+// RepairLicenseAsync, ForgetLocalLicenseAsync and ExportLicenseDiagnosticsAsync (SettingsWindow.LicenseAndAgents.cs and SettingsWindow.ChecksAndLicense.cs).
 public partial class SettingsWindow
 {
     /// <summary>

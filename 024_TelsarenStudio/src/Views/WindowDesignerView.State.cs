@@ -72,7 +72,7 @@ public partial class WindowDesignerView
     private Border? _titleBar;
     private bool _isResizingWindow;
 
-    // Drag state beyond WindowDesignerView.4's: the dragged control, the hosted children's
+    // Drag state beyond WindowDesignerView.ToolbarAndBounds's: the dragged control, the hosted children's
     // drag-start offsets, and the drop being committed.
     private DesignerControlViewModel? _dragControl;
     private Dictionary<DesignerControlViewModel, Point>? _dragStartHostOffsets;

@@ -14,7 +14,7 @@ namespace Telsaren.Studio.Views;
 
 public partial class WebPageDesignerView : UserControl
 {
-    private sealed partial class bsm
+    private sealed partial class NavigationPreview
     {
         internal Avalonia.Controls.TextBlock CreateNavigationText(string text, bool selected = false, bool brand = false)
         {
@@ -26,7 +26,7 @@ public partial class WebPageDesignerView : UserControl
                 TextDecorations = (selected ? Avalonia.Media.TextDecorations.Underline : null),
                 Margin = new Avalonia.Thickness((brand ? 4 : 7), 0.0)
             };
-            Telsaren.Studio.Views.WebPageDesignerView.ApplyPreviewTypography(block, ttt.item);
+            Telsaren.Studio.Views.WebPageDesignerView.ApplyPreviewTypography(block, bar.item);
             // This is set after the typography call, so selected and brand entries end up bold
             // even if that call sets a weight.
             if (selected || brand)
@@ -46,7 +46,7 @@ public partial class WebPageDesignerView : UserControl
                 {
                     Width = 1.0,
                     Height = 22.0,
-                    Background = Telsaren.Studio.Views.WebPageDesignerView.ParseColour(ttt.tokens.Border),
+                    Background = Telsaren.Studio.Views.WebPageDesignerView.ParseColour(bar.tokens.Border),
                     VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
                     Margin = new Avalonia.Thickness(4.0, 0.0)
                 };
@@ -84,7 +84,7 @@ public partial class WebPageDesignerView : UserControl
             // dropdown. Entries with a URL get a separate caret cell below, so the link and the
             // caret stay apart.
             string label = entry.Text + ((hasDesignerDropdown && entry.URL.Length == 0) ? " ⌄" : "");
-            Avalonia.Controls.TextBlock text = CreateNavigationText(label, ttt.item.Model.SelectedNavigationItemId.HasValue && ttt.item.Model.SelectedNavigationItemId.GetValueOrDefault() == entry.Id, false);
+            Avalonia.Controls.TextBlock text = CreateNavigationText(label, bar.item.Model.SelectedNavigationItemId.HasValue && bar.item.Model.SelectedNavigationItemId.GetValueOrDefault() == entry.Id, false);
             // The row already adds a 7-unit side margin. Keeping the default margin from
             // CreateNavigationText would double it.
             text.Margin = default(Avalonia.Thickness);

@@ -8,12 +8,12 @@ namespace Telsaren.Studio.Views;
 public partial class WebPageDesignerView
 {
     // The navigation preview's captured state: the text colour and the previewed bar with its theme.
-    private sealed partial class bsm
+    private sealed partial class NavigationPreview
     {
         public IBrush foreground;
-        public (WebDesignerItemViewModel item, WebThemeTokens tokens) ttt;
+        public (WebDesignerItemViewModel item, WebThemeTokens tokens) bar;
     }
 
     private static TextBlock CreateNavigationPreviewText(WebDesignerItemViewModel item, WebThemeTokens tokens, IBrush foreground, string text, bool selected) =>
-        new bsm { foreground = foreground, ttt = (item, tokens) }.CreateNavigationText(text, selected);
+        new NavigationPreview { foreground = foreground, bar = (item, tokens) }.CreateNavigationText(text, selected);
 }

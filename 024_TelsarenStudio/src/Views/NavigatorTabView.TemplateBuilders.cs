@@ -13,9 +13,9 @@ namespace Telsaren.Studio.Views
 {
     public partial class NavigatorTabView : UserControl
     {
-        private partial class XamlClosure_31
+        private partial class TemplateBuilders
         {
-            public static object Build_1(IServiceProvider param)
+            public static object BuildTreeRow(IServiceProvider param)
             {
                 // Reflection bindings resolve paths by name at runtime, so renaming a view-model
                 // property leaves a binding error rather than a build error.

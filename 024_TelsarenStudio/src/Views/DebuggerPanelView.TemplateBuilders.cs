@@ -9,9 +9,9 @@ namespace Telsaren.Studio.Views;
 
 public partial class DebuggerPanelView : UserControl
 {
-    private partial class XamlClosure_9
+    private partial class TemplateBuilders
     {
-        public static object Build_5(IServiceProvider serviceProvider)
+        public static object BuildVariableRow(IServiceProvider serviceProvider)
         {
             // MinHeight keeps group rows and variable rows the same height.
             var panel = new Panel { MinHeight = 20.0 };

@@ -8,11 +8,11 @@ namespace Telsaren.Studio.Views;
 
 internal sealed partial class DesktopInspectorCatalogue
 {
-    private sealed partial class rv
+    private sealed partial class ControlSetters
     {
         public DesignerControlViewModel c;
 
-        public DesktopInspectorCatalogue jhq;
+        public DesktopInspectorCatalogue catalogue;
 
         internal void SetShowsPreview(bool v)
         {
@@ -20,7 +20,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.ShowsPreview = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.ShowsPreview = old, () => c.ShowsPreview = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.ShowsPreview = old, () => c.ShowsPreview = v);
             }
         }
 
@@ -33,7 +33,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.DragIncrement = next;
             if (Math.Abs(old - next) > 0.001)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.DragIncrement = old, () => c.DragIncrement = next);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.DragIncrement = old, () => c.DragIncrement = next);
             }
         }
 
@@ -47,7 +47,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.BackdropImageAsset = newValue;
             if (old != newValue)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.BackdropImageAsset = old, () => c.BackdropImageAsset = newValue);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.BackdropImageAsset = old, () => c.BackdropImageAsset = newValue);
             }
         }
 
@@ -57,7 +57,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.BackdropStretch = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.BackdropStretch = old, () => c.BackdropStretch = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.BackdropStretch = old, () => c.BackdropStretch = v);
             }
         }
 
@@ -67,7 +67,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.AllowFocus = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.AllowFocus = old, () => c.AllowFocus = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.AllowFocus = old, () => c.AllowFocus = v);
             }
         }
 
@@ -77,7 +77,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.AllowFocusRing = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.AllowFocusRing = old, () => c.AllowFocusRing = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.AllowFocusRing = old, () => c.AllowFocusRing = v);
             }
         }
 
@@ -88,7 +88,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.FrameRate = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.FrameRate = old, () => c.FrameRate = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.FrameRate = old, () => c.FrameRate = v);
             }
         }
 
@@ -101,7 +101,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.TimerInterval = interval;
             if (old != interval)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.TimerInterval = old, () => c.TimerInterval = interval);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.TimerInterval = old, () => c.TimerInterval = interval);
             }
         }
 
@@ -111,7 +111,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.StartsAutomatically = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.StartsAutomatically = old, () => c.StartsAutomatically = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.StartsAutomatically = old, () => c.StartsAutomatically = v);
             }
         }
 
@@ -124,7 +124,7 @@ internal sealed partial class DesktopInspectorCatalogue
             // step.
             if (Math.Abs(old - next) > 0.0001)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.AudioVolume = old, () => c.AudioVolume = next);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.AudioVolume = old, () => c.AudioVolume = next);
             }
         }
 
@@ -136,7 +136,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.AudioPan = next;
             if (Math.Abs(old - next) > 0.0001)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.AudioPan = old, () => c.AudioPan = next);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.AudioPan = old, () => c.AudioPan = next);
             }
         }
 
@@ -146,7 +146,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.AudioLoop = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.AudioLoop = old, () => c.AudioLoop = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.AudioLoop = old, () => c.AudioLoop = v);
             }
         }
 
@@ -156,7 +156,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.UseSeconds = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.UseSeconds = old, () => c.UseSeconds = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.UseSeconds = old, () => c.UseSeconds = v);
             }
         }
 
@@ -166,7 +166,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.Use24HourClock = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.Use24HourClock = old, () => c.Use24HourClock = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.Use24HourClock = old, () => c.Use24HourClock = v);
             }
         }
 
@@ -177,7 +177,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.MinuteIncrement = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.MinuteIncrement = old, () => c.MinuteIncrement = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.MinuteIncrement = old, () => c.MinuteIncrement = v);
             }
         }
 
@@ -187,7 +187,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.DateTimePickerLocaleIdentifier = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.DateTimePickerLocaleIdentifier = old, () => c.DateTimePickerLocaleIdentifier = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.DateTimePickerLocaleIdentifier = old, () => c.DateTimePickerLocaleIdentifier = v);
             }
         }
 
@@ -197,7 +197,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.SelectedDate = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.SelectedDate = old, () => c.SelectedDate = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.SelectedDate = old, () => c.SelectedDate = v);
             }
         }
 
@@ -207,7 +207,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.DisplayDateStart = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.DisplayDateStart = old, () => c.DisplayDateStart = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.DisplayDateStart = old, () => c.DisplayDateStart = v);
             }
         }
 
@@ -217,7 +217,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.DisplayDateEnd = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.DisplayDateEnd = old, () => c.DisplayDateEnd = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.DisplayDateEnd = old, () => c.DisplayDateEnd = v);
             }
         }
 
@@ -227,7 +227,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.Watermark = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.Watermark = old, () => c.Watermark = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.Watermark = old, () => c.Watermark = v);
             }
         }
 
@@ -239,7 +239,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.DateTimePickerLocaleIdentifier = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.DateTimePickerLocaleIdentifier = old, () => c.DateTimePickerLocaleIdentifier = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.DateTimePickerLocaleIdentifier = old, () => c.DateTimePickerLocaleIdentifier = v);
             }
         }
 
@@ -250,7 +250,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.SelectedDate = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.SelectedDate = old, () => c.SelectedDate = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.SelectedDate = old, () => c.SelectedDate = v);
             }
         }
 
@@ -263,7 +263,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.CalendarViewMode = next;
             if (old != next)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.CalendarViewMode = old, () => c.CalendarViewMode = next);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.CalendarViewMode = old, () => c.CalendarViewMode = next);
             }
         }
 
@@ -273,7 +273,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.CalendarDisplayDate = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.CalendarDisplayDate = old, () => c.CalendarDisplayDate = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.CalendarDisplayDate = old, () => c.CalendarDisplayDate = v);
             }
         }
 
@@ -283,7 +283,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.CalendarDisplayDateStart = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.CalendarDisplayDateStart = old, () => c.CalendarDisplayDateStart = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.CalendarDisplayDateStart = old, () => c.CalendarDisplayDateStart = v);
             }
         }
 
@@ -293,7 +293,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.CalendarDisplayDateEnd = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.CalendarDisplayDateEnd = old, () => c.CalendarDisplayDateEnd = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.CalendarDisplayDateEnd = old, () => c.CalendarDisplayDateEnd = v);
             }
         }
 
@@ -303,7 +303,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.CalendarFirstDayOfWeek = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.CalendarFirstDayOfWeek = old, () => c.CalendarFirstDayOfWeek = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.CalendarFirstDayOfWeek = old, () => c.CalendarFirstDayOfWeek = v);
             }
         }
 
@@ -313,7 +313,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.CalendarShowWeekends = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.CalendarShowWeekends = old, () => c.CalendarShowWeekends = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.CalendarShowWeekends = old, () => c.CalendarShowWeekends = v);
             }
         }
 
@@ -323,7 +323,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.CalendarWorkDayStartHour = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.CalendarWorkDayStartHour = old, () => c.CalendarWorkDayStartHour = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.CalendarWorkDayStartHour = old, () => c.CalendarWorkDayStartHour = v);
             }
         }
 
@@ -333,7 +333,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.CalendarWorkDayEndHour = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.CalendarWorkDayEndHour = old, () => c.CalendarWorkDayEndHour = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.CalendarWorkDayEndHour = old, () => c.CalendarWorkDayEndHour = v);
             }
         }
 
@@ -343,7 +343,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.CalendarTimeSlotMinutes = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.CalendarTimeSlotMinutes = old, () => c.CalendarTimeSlotMinutes = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.CalendarTimeSlotMinutes = old, () => c.CalendarTimeSlotMinutes = v);
             }
         }
 
@@ -353,7 +353,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.CalendarIsTodayHighlighted = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.CalendarIsTodayHighlighted = old, () => c.CalendarIsTodayHighlighted = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.CalendarIsTodayHighlighted = old, () => c.CalendarIsTodayHighlighted = v);
             }
         }
 
@@ -363,7 +363,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.CalendarShowTimeIndicator = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.CalendarShowTimeIndicator = old, () => c.CalendarShowTimeIndicator = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.CalendarShowTimeIndicator = old, () => c.CalendarShowTimeIndicator = v);
             }
         }
 
@@ -373,7 +373,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.ShowAlpha = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.ShowAlpha = old, () => c.ShowAlpha = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.ShowAlpha = old, () => c.ShowAlpha = v);
             }
         }
 
@@ -385,7 +385,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.ColourPickerSelectedView = next;
             if (old != next)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.ColourPickerSelectedView = old, () => c.ColourPickerSelectedView = next);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.ColourPickerSelectedView = old, () => c.ColourPickerSelectedView = next);
             }
         }
 
@@ -397,7 +397,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.ColourPickerPalette = next;
             if (old != next)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.ColourPickerPalette = old, () => c.ColourPickerPalette = next);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.ColourPickerPalette = old, () => c.ColourPickerPalette = next);
             }
         }
 
@@ -407,7 +407,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.AllowTabReordering = value;
             if (old != value)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.AllowTabReordering = old, () => c.AllowTabReordering = value);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.AllowTabReordering = old, () => c.AllowTabReordering = value);
             }
         }
 
@@ -417,7 +417,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.TabOverflowMode = value;
             if (old != value)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.TabOverflowMode = old, () => c.TabOverflowMode = value);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.TabOverflowMode = old, () => c.TabOverflowMode = value);
             }
         }
 
@@ -427,7 +427,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.ShowCloseButtons = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.ShowCloseButtons = old, () => c.ShowCloseButtons = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.ShowCloseButtons = old, () => c.ShowCloseButtons = v);
             }
         }
 
@@ -453,7 +453,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.SelectedTabIndex = clamped;
             if (old != clamped)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.SelectedTabIndex = old, () => c.SelectedTabIndex = clamped);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.SelectedTabIndex = old, () => c.SelectedTabIndex = clamped);
             }
         }
 
@@ -461,7 +461,7 @@ internal sealed partial class DesktopInspectorCatalogue
         {
             // Typography changes go through the view model's shared helper under the key
             // "TabFontSize" and are not recorded by this class.
-            jhq._subscribedVm?.ChangeDesignerTypography<double>([c], "TabFontSize", x => x.TabFontSize, (x, value) => x.TabFontSize = value, v);
+            catalogue._subscribedVm?.ChangeDesignerTypography<double>([c], "TabFontSize", x => x.TabFontSize, (x, value) => x.TabFontSize = value, v);
         }
 
         internal void SetHasBorder(bool v)
@@ -472,20 +472,20 @@ internal sealed partial class DesktopInspectorCatalogue
             {
                 // Undo and redo both rebuild the inspector, because turning the border on or off
                 // changes which properties are shown.
-                jhq._subscribedVm?.PushPropertyUndoAction(
+                catalogue._subscribedVm?.PushPropertyUndoAction(
                     () =>
                     {
                         c.HasBorder = old;
-                        jhq._view.RebuildInspector();
+                        catalogue._view.RebuildInspector();
                     },
                     () =>
                     {
                         c.HasBorder = v;
-                        jhq._view.RebuildInspector();
+                        catalogue._view.RebuildInspector();
                     });
                 // The direct edit needs a rebuild of its own as well, since the undo lambdas only
                 // run on undo or redo.
-                jhq._view.RebuildInspector();
+                catalogue._view.RebuildInspector();
             }
         }
 
@@ -498,7 +498,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.BorderThickness = val;
             if (old != val)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.BorderThickness = old, () => c.BorderThickness = val);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.BorderThickness = old, () => c.BorderThickness = val);
             }
         }
 
@@ -517,7 +517,7 @@ internal sealed partial class DesktopInspectorCatalogue
             // The old ParentTabIndex of every child of this control is recorded before it can be
             // moved onto a lower panel. With no subscribed view model the map is empty and no
             // child is touched.
-            state.childOldIndexes = jhq._subscribedVm?.DesignerControls
+            state.childOldIndexes = catalogue._subscribedVm?.DesignerControls
                 .Where(IsChildOfControl)
                 .ToDictionary(child => child, child => child.ParentTabIndex)
                 ?? new Dictionary<DesignerControlViewModel, int>();
@@ -552,10 +552,10 @@ internal sealed partial class DesktopInspectorCatalogue
                     redoSelected = c.SelectedPanelIndex,
                     childRedoIndexes = state.childOldIndexes.Keys.ToDictionary(child => child, child => child.ParentTabIndex)
                 };
-                jhq._subscribedVm?.PushPropertyUndoAction(redo.undo.Undo, redo.Redo);
+                catalogue._subscribedVm?.PushPropertyUndoAction(redo.undo.Undo, redo.Redo);
                 // The inspector is rebuilt only after a real change, because the number of panels
                 // shown has changed.
-                jhq._view.RebuildInspector();
+                catalogue._view.RebuildInspector();
             }
         }
 
@@ -573,7 +573,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.ImageAsset = newValue;
             if (old != newValue)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.ImageAsset = old, () => c.ImageAsset = newValue);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.ImageAsset = old, () => c.ImageAsset = newValue);
             }
         }
 
@@ -583,7 +583,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.Stretch = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.Stretch = old, () => c.Stretch = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.Stretch = old, () => c.Stretch = v);
             }
         }
 
@@ -593,7 +593,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.StretchDirection = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.StretchDirection = old, () => c.StretchDirection = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.StretchDirection = old, () => c.StretchDirection = v);
             }
         }
 
@@ -603,7 +603,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.ImageAlignment = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.ImageAlignment = old, () => c.ImageAlignment = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.ImageAlignment = old, () => c.ImageAlignment = v);
             }
         }
 
@@ -614,7 +614,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.HasBorder = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.HasBorder = old, () => c.HasBorder = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.HasBorder = old, () => c.HasBorder = v);
             }
         }
 
@@ -627,7 +627,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.BackdropImageAsset = newValue;
             if (old != newValue)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.BackdropImageAsset = old, () => c.BackdropImageAsset = newValue);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.BackdropImageAsset = old, () => c.BackdropImageAsset = newValue);
             }
         }
 
@@ -637,7 +637,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.BackdropStretch = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.BackdropStretch = old, () => c.BackdropStretch = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.BackdropStretch = old, () => c.BackdropStretch = v);
             }
         }
 
@@ -647,7 +647,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.ChartTitle = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.ChartTitle = old, () => c.ChartTitle = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.ChartTitle = old, () => c.ChartTitle = v);
             }
         }
 
@@ -657,34 +657,34 @@ internal sealed partial class DesktopInspectorCatalogue
             c.ChartSubtitle = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.ChartSubtitle = old, () => c.ChartSubtitle = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.ChartSubtitle = old, () => c.ChartSubtitle = v);
             }
         }
 
         internal void ResetChartTypography()
         {
             // The reset acts on a one-item list holding only this control.
-            jhq._subscribedVm?.ResetDesignerChartTypography([c]);
+            catalogue._subscribedVm?.ResetDesignerChartTypography([c]);
         }
 
         internal void SetChartTitleFontName(string v)
         {
-            jhq._subscribedVm?.ChangeDesignerTypography<string>([c], "ChartTitleFontName", x => x.ChartTitleFontName, (x, value) => x.ChartTitleFontName = value, v);
+            catalogue._subscribedVm?.ChangeDesignerTypography<string>([c], "ChartTitleFontName", x => x.ChartTitleFontName, (x, value) => x.ChartTitleFontName = value, v);
         }
 
         internal void SetChartTitleFontSize(double v)
         {
-            jhq._subscribedVm?.ChangeDesignerTypography<double>([c], "ChartTitleFontSize", x => x.ChartTitleFontSize, (x, value) => x.ChartTitleFontSize = value, v);
+            catalogue._subscribedVm?.ChangeDesignerTypography<double>([c], "ChartTitleFontSize", x => x.ChartTitleFontSize, (x, value) => x.ChartTitleFontSize = value, v);
         }
 
         internal void SetChartLegendFontName(string v)
         {
-            jhq._subscribedVm?.ChangeDesignerTypography<string>([c], "ChartLegendFontName", x => x.ChartLegendFontName, (x, value) => x.ChartLegendFontName = value, v);
+            catalogue._subscribedVm?.ChangeDesignerTypography<string>([c], "ChartLegendFontName", x => x.ChartLegendFontName, (x, value) => x.ChartLegendFontName = value, v);
         }
 
         internal void SetChartLegendFontSize(double v)
         {
-            jhq._subscribedVm?.ChangeDesignerTypography<double>([c], "ChartLegendFontSize", x => x.ChartLegendFontSize, (x, value) => x.ChartLegendFontSize = value, v);
+            catalogue._subscribedVm?.ChangeDesignerTypography<double>([c], "ChartLegendFontSize", x => x.ChartLegendFontSize, (x, value) => x.ChartLegendFontSize = value, v);
         }
 
         internal void SetChartType(string v)
@@ -693,7 +693,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.ChartType = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.ChartType = old, () => c.ChartType = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.ChartType = old, () => c.ChartType = v);
             }
         }
 
@@ -705,7 +705,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.ChartLabelAngle = coerced;
             if (Math.Abs(old - coerced) > 0.01)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.ChartLabelAngle = old, () => c.ChartLabelAngle = coerced);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.ChartLabelAngle = old, () => c.ChartLabelAngle = coerced);
             }
         }
 
@@ -715,7 +715,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.ShowLegend = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.ShowLegend = old, () => c.ShowLegend = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.ShowLegend = old, () => c.ShowLegend = v);
             }
         }
 
@@ -725,7 +725,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.ShowGrid = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.ShowGrid = old, () => c.ShowGrid = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.ShowGrid = old, () => c.ShowGrid = v);
             }
         }
 
@@ -735,7 +735,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.ShowValues = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.ShowValues = old, () => c.ShowValues = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.ShowValues = old, () => c.ShowValues = v);
             }
         }
 
@@ -745,7 +745,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.ShowTooltips = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.ShowTooltips = old, () => c.ShowTooltips = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.ShowTooltips = old, () => c.ShowTooltips = v);
             }
         }
 
@@ -758,7 +758,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.ShapeType = next;
             if (old != next)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.ShapeType = old, () => c.ShapeType = next);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.ShapeType = old, () => c.ShapeType = next);
             }
         }
 
@@ -771,7 +771,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.ShapeBorderThickness = coerced;
             if (Math.Abs(old - coerced) > 0.01)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.ShapeBorderThickness = old, () => c.ShapeBorderThickness = coerced);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.ShapeBorderThickness = old, () => c.ShapeBorderThickness = coerced);
             }
         }
     }

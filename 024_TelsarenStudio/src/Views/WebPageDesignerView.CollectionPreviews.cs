@@ -17,7 +17,7 @@ using Telsaren.Studio.ViewModels;
 
 namespace Telsaren.Studio.Views;
 
-/// <summary>Preview-row and tab-header helpers of the control previews in WebPageDesignerView.2.2.cs.</summary>
+/// <summary>Preview-row and tab-header helpers of the control previews in WebPageDesignerView.ControlContent.cs.</summary>
 public partial class WebPageDesignerView
 {
     /// <summary>

@@ -9,7 +9,7 @@ namespace Telsaren.Studio.Views;
 
 internal sealed partial class DesktopInspectorCatalogue
 {
-    private sealed partial class za {
+    private sealed partial class SelectionSetters {
         internal void SetChartLegendFontSize(double v) {
             // Like the other typography setters, this routes through the view model so the change
             // covers all selected controls and stays undoable.

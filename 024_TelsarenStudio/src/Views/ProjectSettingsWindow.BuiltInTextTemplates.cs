@@ -10,9 +10,9 @@ namespace Telsaren.Studio.Views;
 
 public partial class ProjectSettingsWindow
 {
-    private partial class XamlClosure_33
+    private partial class TemplateBuilders
     {
-        public static object Build_12(IServiceProvider serviceProvider)
+        public static object BuildLocaleItem(IServiceProvider serviceProvider)
         {
             var textBlock = new TextBlock();
             // Long names are cut with an ellipsis instead of wrapping, so each row keeps a single
@@ -22,10 +22,10 @@ public partial class ProjectSettingsWindow
             return textBlock;
         }
 
-        public static object Build_13(IServiceProvider serviceProvider)
+        public static object BuildBuiltInTextGroup(IServiceProvider serviceProvider)
         {
             // The button table and the slider table share this header layout, so the 110 and 170
-            // pixel widths must match the columns that Build_14 and Build_15 lay out per row, or
+            // pixel widths must match the columns that BuildButtonRow and BuildSliderRow lay out per row, or
             // headers and cells drift apart.
             Grid CreateColumnHeaders(string firstHeader)
             {
@@ -83,10 +83,10 @@ public partial class ProjectSettingsWindow
 
             var buttonRows = new ItemsControl();
             buttonRows.Bind(ItemsControl.ItemsSourceProperty, new Binding("ButtonRows"));
-            // Each row of ButtonRows is a BuiltInTextStringRowViewModel; Build_14 creates a fresh
+            // Each row of ButtonRows is a BuiltInTextStringRowViewModel; BuildButtonRow creates a fresh
             // control per item, sharing only serviceProvider.
             buttonRows.ItemTemplate = new FuncDataTemplate<BuiltInTextStringRowViewModel>(
-                (_, _) => (Control)Build_14(serviceProvider));
+                (_, _) => (Control)BuildButtonRow(serviceProvider));
             panel.Children.Add(buttonRows);
 
             // The slider names start collapsed, so only the button table is visible by default.
@@ -116,10 +116,10 @@ public partial class ProjectSettingsWindow
 
             var accessibilityRows = new ItemsControl();
             accessibilityRows.Bind(ItemsControl.ItemsSourceProperty, new Binding("AccessibilityRows"));
-            // Slider rows use Build_15 rather than Build_14, although both tables bind the same
+            // Slider rows use BuildSliderRow rather than BuildButtonRow, although both tables bind the same
             // row view model type.
             accessibilityRows.ItemTemplate = new FuncDataTemplate<BuiltInTextStringRowViewModel>(
-                (_, _) => (Control)Build_15(serviceProvider));
+                (_, _) => (Control)BuildSliderRow(serviceProvider));
             accessibilityPanel.Children.Add(accessibilityRows);
 
             return border;

@@ -5,7 +5,7 @@ namespace Telsaren.Studio.Views;
 
 internal sealed partial class DesktopInspectorCatalogue
 {
-    private sealed partial class rv
+    private sealed partial class ControlSetters
     {
         internal void SetShapeCornerRadius(double v)
         {
@@ -20,7 +20,7 @@ internal sealed partial class DesktopInspectorCatalogue
             {
                 // When no view model is subscribed, the change still applies but cannot be undone.
                 // The same holds for every setter here.
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.ShapeCornerRadius = old, () => c.ShapeCornerRadius = coerced);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.ShapeCornerRadius = old, () => c.ShapeCornerRadius = coerced);
             }
         }
 
@@ -30,7 +30,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.SpinnerActive = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.SpinnerActive = old, () => c.SpinnerActive = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.SpinnerActive = old, () => c.SpinnerActive = v);
             }
         }
 
@@ -55,18 +55,18 @@ internal sealed partial class DesktopInspectorCatalogue
                 // Undo and redo both restore the pair together, so undoing the example above
                 // brings back 5 columns with 3 frozen, not 5 with 2. Each one rebuilds the
                 // inspector because the frozen value it shows can change.
-                jhq._subscribedVm?.PushPropertyUndoAction(
+                catalogue._subscribedVm?.PushPropertyUndoAction(
                     () =>
                     {
                         c.ColumnCount = old;
                         c.FrozenColumnCount = oldFrozen;
-                        jhq._view.RebuildInspector();
+                        catalogue._view.RebuildInspector();
                     },
                     () =>
                     {
                         c.ColumnCount = count;
                         c.FrozenColumnCount = nextFrozen;
-                        jhq._view.RebuildInspector();
+                        catalogue._view.RebuildInspector();
                     });
             }
 
@@ -76,7 +76,7 @@ internal sealed partial class DesktopInspectorCatalogue
             if (old != count || oldFrozen != nextFrozen)
             {
                 // Frozen-column clamp may change alongside ColumnCount; rebuild the inspector.
-                jhq._view.RebuildInspector();
+                catalogue._view.RebuildInspector();
             }
         }
 
@@ -89,7 +89,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.FrozenColumnCount = clamped;
             if (old != clamped)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.FrozenColumnCount = old, () => c.FrozenColumnCount = clamped);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.FrozenColumnCount = old, () => c.FrozenColumnCount = clamped);
             }
         }
 
@@ -99,7 +99,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.ColumnWidths = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.ColumnWidths = old, () => c.ColumnWidths = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.ColumnWidths = old, () => c.ColumnWidths = v);
             }
         }
 
@@ -112,7 +112,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.RowHeight = value;
             if (old != value)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.RowHeight = old, () => c.RowHeight = value);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.RowHeight = old, () => c.RowHeight = value);
             }
         }
 
@@ -123,7 +123,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.HeaderHeight = value;
             if (old != value)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.HeaderHeight = old, () => c.HeaderHeight = value);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.HeaderHeight = old, () => c.HeaderHeight = value);
             }
         }
 
@@ -133,7 +133,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.HasHeaders = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.HasHeaders = old, () => c.HasHeaders = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.HasHeaders = old, () => c.HasHeaders = v);
             }
         }
 
@@ -143,7 +143,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.GridLinesVisible = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.GridLinesVisible = old, () => c.GridLinesVisible = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.GridLinesVisible = old, () => c.GridLinesVisible = v);
             }
         }
 
@@ -153,7 +153,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.HasHorizontalScrollbar = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.HasHorizontalScrollbar = old, () => c.HasHorizontalScrollbar = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.HasHorizontalScrollbar = old, () => c.HasHorizontalScrollbar = v);
             }
         }
 
@@ -163,7 +163,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.HasVerticalScrollbar = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.HasVerticalScrollbar = old, () => c.HasVerticalScrollbar = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.HasVerticalScrollbar = old, () => c.HasVerticalScrollbar = v);
             }
         }
 
@@ -173,7 +173,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.HideUnneededScrollbars = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.HideUnneededScrollbars = old, () => c.HideUnneededScrollbars = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.HideUnneededScrollbars = old, () => c.HideUnneededScrollbars = v);
             }
         }
 
@@ -183,7 +183,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.SelectionMode = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.SelectionMode = old, () => c.SelectionMode = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.SelectionMode = old, () => c.SelectionMode = v);
             }
         }
 
@@ -193,7 +193,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.PreserveSelectionOnEmptyClick = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.PreserveSelectionOnEmptyClick = old, () => c.PreserveSelectionOnEmptyClick = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.PreserveSelectionOnEmptyClick = old, () => c.PreserveSelectionOnEmptyClick = v);
             }
         }
 
@@ -203,7 +203,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.ColumnSortable = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.ColumnSortable = old, () => c.ColumnSortable = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.ColumnSortable = old, () => c.ColumnSortable = v);
             }
         }
 
@@ -213,7 +213,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.ColumnSortCycleToNone = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.ColumnSortCycleToNone = old, () => c.ColumnSortCycleToNone = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.ColumnSortCycleToNone = old, () => c.ColumnSortCycleToNone = v);
             }
         }
 
@@ -223,7 +223,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.AllowColumnReorder = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.AllowColumnReorder = old, () => c.AllowColumnReorder = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.AllowColumnReorder = old, () => c.AllowColumnReorder = v);
             }
         }
 
@@ -233,7 +233,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.AllowColumnResize = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.AllowColumnResize = old, () => c.AllowColumnResize = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.AllowColumnResize = old, () => c.AllowColumnResize = v);
             }
         }
 
@@ -243,7 +243,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.HoverHighlight = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.HoverHighlight = old, () => c.HoverHighlight = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.HoverHighlight = old, () => c.HoverHighlight = v);
             }
         }
 
@@ -253,7 +253,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.HighlightCurrentCell = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.HighlightCurrentCell = old, () => c.HighlightCurrentCell = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.HighlightCurrentCell = old, () => c.HighlightCurrentCell = v);
             }
         }
 
@@ -263,7 +263,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.AllowDragReorder = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.AllowDragReorder = old, () => c.AllowDragReorder = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.AllowDragReorder = old, () => c.AllowDragReorder = v);
             }
         }
 
@@ -275,7 +275,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.ContentWidth = vv;
             if (Math.Abs(old - vv) > .01)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.ContentWidth = old, () => c.ContentWidth = vv);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.ContentWidth = old, () => c.ContentWidth = vv);
             }
         }
 
@@ -286,7 +286,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.ContentHeight = vv;
             if (Math.Abs(old - vv) > .01)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.ContentHeight = old, () => c.ContentHeight = vv);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.ContentHeight = old, () => c.ContentHeight = vv);
             }
         }
 
@@ -296,7 +296,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.HasHorizontalScrollbar = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.HasHorizontalScrollbar = old, () => c.HasHorizontalScrollbar = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.HasHorizontalScrollbar = old, () => c.HasHorizontalScrollbar = v);
             }
         }
 
@@ -306,7 +306,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.HasVerticalScrollbar = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.HasVerticalScrollbar = old, () => c.HasVerticalScrollbar = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.HasVerticalScrollbar = old, () => c.HasVerticalScrollbar = v);
             }
         }
 
@@ -316,7 +316,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.HideUnneededScrollbars = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.HideUnneededScrollbars = old, () => c.HideUnneededScrollbars = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.HideUnneededScrollbars = old, () => c.HideUnneededScrollbars = v);
             }
         }
 
@@ -327,7 +327,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.RowHeight = value;
             if (old != value)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.RowHeight = old, () => c.RowHeight = value);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.RowHeight = old, () => c.RowHeight = value);
             }
         }
 
@@ -337,7 +337,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.SelectionMode = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.SelectionMode = old, () => c.SelectionMode = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.SelectionMode = old, () => c.SelectionMode = v);
             }
         }
 
@@ -347,7 +347,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.AllowDragReorder = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.AllowDragReorder = old, () => c.AllowDragReorder = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.AllowDragReorder = old, () => c.AllowDragReorder = v);
             }
         }
 
@@ -363,7 +363,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.SelectedRowIndex = clamped;
             if (old != clamped)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.SelectedRowIndex = old, () => c.SelectedRowIndex = clamped);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.SelectedRowIndex = old, () => c.SelectedRowIndex = clamped);
             }
         }
 
@@ -378,7 +378,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.SelectionMode = value;
             if (old != value)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.SelectionMode = old, () => c.SelectionMode = value);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.SelectionMode = old, () => c.SelectionMode = value);
             }
         }
 
@@ -388,7 +388,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.AllowEmptySelection = value;
             if (old != value)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.AllowEmptySelection = old, () => c.AllowEmptySelection = value);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.AllowEmptySelection = old, () => c.AllowEmptySelection = value);
             }
         }
 
@@ -398,7 +398,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.EqualSegmentWidths = value;
             if (old != value)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.EqualSegmentWidths = old, () => c.EqualSegmentWidths = value);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.EqualSegmentWidths = old, () => c.EqualSegmentWidths = value);
             }
         }
 
@@ -412,7 +412,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.RowHeight = value;
             if (old != value)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.RowHeight = old, () => c.RowHeight = value);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.RowHeight = old, () => c.RowHeight = value);
             }
         }
 
@@ -426,7 +426,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.RowSpacing = value;
             if (old != value)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.RowSpacing = old, () => c.RowSpacing = value);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.RowSpacing = old, () => c.RowSpacing = value);
             }
         }
 
@@ -436,7 +436,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.Orientation = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.Orientation = old, () => c.Orientation = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.Orientation = old, () => c.Orientation = v);
             }
         }
 
@@ -450,7 +450,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.SelectedRowIndex = clamped;
             if (old != clamped)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.SelectedRowIndex = old, () => c.SelectedRowIndex = clamped);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.SelectedRowIndex = old, () => c.SelectedRowIndex = clamped);
             }
         }
 
@@ -461,7 +461,7 @@ internal sealed partial class DesktopInspectorCatalogue
 
         internal void ResetTypography()
         {
-            jhq._subscribedVm?.ResetDesignerTypography([c]);
+            catalogue._subscribedVm?.ResetDesignerTypography([c]);
         }
 
         /// <summary>
@@ -470,22 +470,22 @@ internal sealed partial class DesktopInspectorCatalogue
         /// </summary>
         internal void SetFontSize(double v)
         {
-            jhq._subscribedVm?.ChangeDesignerTypography([c], "FontSize", x => x.FontSize, (x, value) => x.FontSize = value, v);
+            catalogue._subscribedVm?.ChangeDesignerTypography([c], "FontSize", x => x.FontSize, (x, value) => x.FontSize = value, v);
         }
 
         internal void SetFontName(string v)
         {
-            jhq._subscribedVm?.ChangeDesignerTypography([c], "FontName", x => x.FontName, (x, value) => x.FontName = value, v);
+            catalogue._subscribedVm?.ChangeDesignerTypography([c], "FontName", x => x.FontName, (x, value) => x.FontName = value, v);
         }
 
         internal void SetBold(bool v)
         {
-            jhq._subscribedVm?.ChangeDesignerTypography([c], "Bold", x => x.Bold, (x, value) => x.Bold = value, v);
+            catalogue._subscribedVm?.ChangeDesignerTypography([c], "Bold", x => x.Bold, (x, value) => x.Bold = value, v);
         }
 
         internal void SetItalic(bool v)
         {
-            jhq._subscribedVm?.ChangeDesignerTypography([c], "Italic", x => x.Italic, (x, value) => x.Italic = value, v);
+            catalogue._subscribedVm?.ChangeDesignerTypography([c], "Italic", x => x.Italic, (x, value) => x.Italic = value, v);
         }
 
         /// <summary>
@@ -497,7 +497,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.Underline = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.Underline = old, () => c.Underline = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.Underline = old, () => c.Underline = v);
             }
         }
 
@@ -509,7 +509,7 @@ internal sealed partial class DesktopInspectorCatalogue
             // records an undo step.
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.Opacity = old, () => c.Opacity = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.Opacity = old, () => c.Opacity = v);
             }
         }
 
@@ -519,7 +519,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.ToolTip = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.ToolTip = old, () => c.ToolTip = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.ToolTip = old, () => c.ToolTip = v);
             }
         }
 
@@ -532,7 +532,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.MouseCursor = next;
             if (old != next)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.MouseCursor = old, () => c.MouseCursor = next);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.MouseCursor = old, () => c.MouseCursor = next);
             }
         }
 
@@ -542,7 +542,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.Enabled = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.Enabled = old, () => c.Enabled = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.Enabled = old, () => c.Enabled = v);
             }
         }
 
@@ -552,7 +552,7 @@ internal sealed partial class DesktopInspectorCatalogue
             c.Visible = v;
             if (old != v)
             {
-                jhq._subscribedVm?.PushPropertyUndoAction(() => c.Visible = old, () => c.Visible = v);
+                catalogue._subscribedVm?.PushPropertyUndoAction(() => c.Visible = old, () => c.Visible = v);
             }
         }
     }
@@ -561,7 +561,7 @@ internal sealed partial class DesktopInspectorCatalogue
     {
         public int panelCount;
 
-        public rv scope;
+        public ControlSetters scope;
 
         internal void SelectPanel(int v)
         {
@@ -573,7 +573,7 @@ internal sealed partial class DesktopInspectorCatalogue
             scope.c.SelectedPanelIndex = clamped;
             if (old != clamped)
             {
-                scope.jhq._subscribedVm?.PushPropertyUndoAction(() => scope.c.SelectedPanelIndex = old, () => scope.c.SelectedPanelIndex = clamped);
+                scope.catalogue._subscribedVm?.PushPropertyUndoAction(() => scope.c.SelectedPanelIndex = old, () => scope.c.SelectedPanelIndex = clamped);
             }
         }
     }
@@ -588,7 +588,7 @@ internal sealed partial class DesktopInspectorCatalogue
 
         public int newCount;
 
-        public rv scope;
+        public ControlSetters scope;
 
         /// <summary>
         /// This restores the panel count, the selection and every moved child's panel index as one
@@ -604,7 +604,7 @@ internal sealed partial class DesktopInspectorCatalogue
                 child.ParentTabIndex = oldIndex;
             }
 
-            scope.jhq._view.RebuildInspector();
+            scope.catalogue._view.RebuildInspector();
         }
     }
 
@@ -629,7 +629,7 @@ internal sealed partial class DesktopInspectorCatalogue
                 child.ParentTabIndex = newIndex;
             }
 
-            undo.scope.jhq._view.RebuildInspector();
+            undo.scope.catalogue._view.RebuildInspector();
         }
     }
 
@@ -637,7 +637,7 @@ internal sealed partial class DesktopInspectorCatalogue
     {
         public string[] panelOptions;
 
-        public rv scope;
+        public ControlSetters scope;
 
         internal void MoveToPanel(string v)
         {
@@ -650,14 +650,14 @@ internal sealed partial class DesktopInspectorCatalogue
             {
                 var old = scope.c.ParentTabIndex;
                 scope.c.ParentTabIndex = newIndex;
-                scope.jhq._subscribedVm?.PushPropertyUndoAction(
+                scope.catalogue._subscribedVm?.PushPropertyUndoAction(
                     () => scope.c.ParentTabIndex = old,
                     () => scope.c.ParentTabIndex = newIndex);
             }
         }
     }
 
-    private sealed partial class za
+    private sealed partial class SelectionSetters
     {
         public DesktopInspectorCatalogue catalogue;
 

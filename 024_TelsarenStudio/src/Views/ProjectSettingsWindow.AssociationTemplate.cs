@@ -14,13 +14,13 @@ namespace Telsaren.Studio.Views
 {
     public partial class ProjectSettingsWindow : Window
     {
-        private partial class XamlClosure_33
+        private partial class TemplateBuilders
         {
             /// <summary>
             /// Builds the visual tree for one document-type association; the data context is the
             /// association itself, so every binding here is relative to it.
             /// </summary>
-            public static object Build_3(global::System.IServiceProvider param)
+            public static object BuildFileAssociation(global::System.IServiceProvider param)
             {
                 // The window comes from the root-object provider and may be absent; then the tree
                 // still builds but the remove button does nothing.

@@ -20,16 +20,16 @@ public partial class LocalisationEditorView
     /// builders are static, so a handler reaches the editor through the view that holds the
     /// control it was raised on.
     /// </summary>
-    private static class XamlClosure_23
+    private static class TemplateBuilders
     {
         // TranslationCell: the template of one translation value.
-        public static object Build_1(IServiceProvider serviceProvider) =>
-            new FuncDataTemplate<LocalisationValueCellViewModel>((_, _) => (Control)Build_2(serviceProvider));
+        public static object TranslationCellTemplate(IServiceProvider serviceProvider) =>
+            new FuncDataTemplate<LocalisationValueCellViewModel>((_, _) => (Control)BuildTranslationCell(serviceProvider));
 
         // The value box, where the value comes from, and the platform override actions. The
         // buttons sit in a wrap panel, so OnCreateOverride finds the cell's stack panel and its
         // text box.
-        private static object Build_2(IServiceProvider serviceProvider)
+        private static object BuildTranslationCell(IServiceProvider serviceProvider)
         {
             var cell = new StackPanel { Spacing = 2 };
 
@@ -64,11 +64,11 @@ public partial class LocalisationEditorView
         }
 
         // BuiltInTextRow: the template of one built-in text row.
-        public static object Build_3(IServiceProvider serviceProvider) =>
-            new FuncDataTemplate<BuiltInTextStringRowViewModel>((_, _) => (Control)Build_4(serviceProvider));
+        public static object BuiltInTextRowTemplate(IServiceProvider serviceProvider) =>
+            new FuncDataTemplate<BuiltInTextStringRowViewModel>((_, _) => (Control)BuildBuiltInTextRow(serviceProvider));
 
         // Label, built-in default and the translation, edited through the row's cell.
-        private static object Build_4(IServiceProvider serviceProvider)
+        private static object BuildBuiltInTextRow(IServiceProvider serviceProvider)
         {
             var grid = new Grid
             {
@@ -101,17 +101,17 @@ public partial class LocalisationEditorView
         }
 
         // A platform in the platform picker.
-        public static object Build_5(IServiceProvider serviceProvider) => BoundText("Label");
+        public static object BuildPlatformItem(IServiceProvider serviceProvider) => BoundText("Label");
 
         // A locale in the JSON locale picker.
-        public static object Build_6(IServiceProvider serviceProvider) => BoundText("DisplayName");
+        public static object BuildJsonLocaleItem(IServiceProvider serviceProvider) => BoundText("DisplayName");
 
         // The panel of the locale headers: one column a locale, as wide as the value cells.
-        public static object Build_7(IServiceProvider serviceProvider) =>
+        public static object BuildLocaleHeadersPanel(IServiceProvider serviceProvider) =>
             new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
 
         // One locale header over its column of value cells.
-        public static object Build_8(IServiceProvider serviceProvider)
+        public static object BuildLocaleHeader(IServiceProvider serviceProvider)
         {
             var header = new TextBlock
             {
@@ -126,7 +126,7 @@ public partial class LocalisationEditorView
         }
 
         // One key row: the key's name editor and Remove, then a cell for each locale.
-        public static object Build_9(IServiceProvider serviceProvider)
+        public static object BuildKeyRow(IServiceProvider serviceProvider)
         {
             var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
 
@@ -156,18 +156,18 @@ public partial class LocalisationEditorView
 
             var values = new ItemsControl();
             values.Bind(ItemsControl.ItemsSourceProperty, new Binding("Values"));
-            values.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)Build_10(serviceProvider));
-            values.ItemTemplate = new FuncDataTemplate<LocalisationValueCellViewModel>((_, _) => (Control)Build_11(serviceProvider));
+            values.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildValueCellsPanel(serviceProvider));
+            values.ItemTemplate = new FuncDataTemplate<LocalisationValueCellViewModel>((_, _) => (Control)BuildValueCell(serviceProvider));
             row.Children.Add(values);
 
             return row;
         }
 
-        private static object Build_10(IServiceProvider serviceProvider) =>
+        private static object BuildValueCellsPanel(IServiceProvider serviceProvider) =>
             new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
 
         // One value cell, drawn by the TranslationCell resource.
-        private static object Build_11(IServiceProvider serviceProvider)
+        private static object BuildValueCell(IServiceProvider serviceProvider)
         {
             var cell = new ContentControl { Width = 216, VerticalAlignment = VerticalAlignment.Top };
             cell.Bind(ContentControl.ContentProperty, new Binding());
@@ -176,10 +176,10 @@ public partial class LocalisationEditorView
         }
 
         // A locale in the built-in text locale picker.
-        public static object Build_12(IServiceProvider serviceProvider) => BoundText("DisplayName");
+        public static object BuildBuiltInTextLocaleItem(IServiceProvider serviceProvider) => BoundText("DisplayName");
 
         // One built-in text group: its heading and scope, then its button and accessibility rows.
-        public static object Build_13(IServiceProvider serviceProvider)
+        public static object BuildBuiltInTextGroup(IServiceProvider serviceProvider)
         {
             var group = new StackPanel { Spacing = 6, Margin = new Thickness(0, 4, 0, 4) };
 
@@ -198,11 +198,11 @@ public partial class LocalisationEditorView
         }
 
         // One translation locale: its identifier and Remove.
-        public static object Build_14(IServiceProvider serviceProvider) =>
+        public static object BuildTranslationLocaleItem(IServiceProvider serviceProvider) =>
             EditableRow("Identifier", "Translation locale", (view, sender, args) => view.OnRemoveTranslationLocale(sender, args));
 
         // One supported locale: its language tag and Remove.
-        public static object Build_15(IServiceProvider serviceProvider) =>
+        public static object BuildSupportedLocaleItem(IServiceProvider serviceProvider) =>
             EditableRow("Value", "Supported locale", (view, sender, args) => view.OnRemoveSupportedLocale(sender, args));
 
         private static LocalisationEditorView? Owner(object? sender) =>

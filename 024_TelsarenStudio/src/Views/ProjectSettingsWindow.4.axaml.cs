@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace Telsaren.Studio.Views;
-
-public partial class ProjectSettingsWindow : Window
-{
-}

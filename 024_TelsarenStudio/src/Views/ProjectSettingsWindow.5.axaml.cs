@@ -1,8 +1,0 @@
-using Avalonia.Controls;
-using Avalonia.Media;
-
-namespace Telsaren.Studio.Views;
-
-public partial class ProjectSettingsWindow : Window
-{
-}
