@@ -5,7 +5,7 @@ namespace Telsaren.Studio.ViewModels;
 
 public partial class MainWindowViewModel
 {
-    // Moved from MainWindowViewModel.30.cs (kept out of the build): the state of one navigator
+    // Moved from MainWindowViewModel.HelperRecords.OtherVersion.cs (kept out of the build): the state of one navigator
     // transfer, whose Apply, SetApplying and CaptureRestore are the callbacks of
     // TransferNavigatorSubtreeAction (ApplyNavigatorTransfer).
     private sealed class NavigatorTransfer

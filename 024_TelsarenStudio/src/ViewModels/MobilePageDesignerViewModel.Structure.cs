@@ -51,8 +51,8 @@ public sealed partial class MobilePageDesignerViewModel
             }
             // A footer row's extracted controls are appended to the end of the primary group.
             if (candidate.FooterRowId == row.Id) { candidate.PrimaryControlIds.AddRange(extracted); continue; }
-            var siblings2 = candidate.PrimaryControlIds.Contains(row.Id) ? candidate.PrimaryControlIds : candidate.SecondaryControlIds;
-            siblings2.InsertRange(siblings2.IndexOf(row.Id) + 1, extracted);
+            var groupIds = candidate.PrimaryControlIds.Contains(row.Id) ? candidate.PrimaryControlIds : candidate.SecondaryControlIds;
+            groupIds.InsertRange(groupIds.IndexOf(row.Id) + 1, extracted);
         }
         return CommitDocument(candidate);
     }

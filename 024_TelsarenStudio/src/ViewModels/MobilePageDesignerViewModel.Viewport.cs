@@ -5,7 +5,7 @@ using Telsaren.Studio.Models;
 
 namespace Telsaren.Studio.ViewModels;
 
-// Members the designer view (MobilePageDesignerView.8.cs) calls that no piece of the first commit
+// Members the designer view (MobilePageDesignerView.Rendering.cs) calls that no piece of the first commit
 // declares: the toolbar's choice lists, the viewport signal and the end of a sizing preview.
 public sealed partial class MobilePageDesignerViewModel
 {

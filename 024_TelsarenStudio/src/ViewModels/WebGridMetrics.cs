@@ -86,12 +86,12 @@ public static class WebGridMetrics
     var sidebarWidth = Telsaren.StdLib.Web.NavigationBar.WebNavigationFrameGeometry.EffectiveSidebarWidth(contentWidth, frame.SidebarWidth);
     // The sidebar and one padding gap are taken off the page width; the sidebar sits left or right
     // of the page as Placement says.
-    var pageWidth2 = Math.Max(0, contentWidth - sidebarWidth - PagePadding);
+    var pageContentWidth = Math.Max(0, contentWidth - sidebarWidth - PagePadding);
     return new(
       left + (frame.Placement == "Left" ? sidebarWidth + PagePadding : 0),
       PagePadding,
-      pageWidth2,
-      left + (frame.Placement == "Right" ? pageWidth2 + PagePadding : 0),
+      pageContentWidth,
+      left + (frame.Placement == "Right" ? pageContentWidth + PagePadding : 0),
       sidebarWidth,
       false);
   }

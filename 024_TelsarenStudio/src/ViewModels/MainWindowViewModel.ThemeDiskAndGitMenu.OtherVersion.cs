@@ -1,8 +1,8 @@
-// Kept out of the build (Telsaren.Studio.csproj, u1 section): members of MainWindowViewModel.35.cs that
+// Kept out of the build (Telsaren.Studio.csproj): members of MainWindowViewModel.ServicesAndDialogHooks.cs that
 // belong to another version and that nothing calls (theme creation through an application theme service,
 // an external-change listener over disk-change decisions, pending Git open-menu validations). The Studio's
 // own forms are CreateApplicationThemeAsync (MainWindowViewModel.cs), the solution disk-state tracker
-// (MainWindowViewModel.7.2.cs) and SwitchGitBranch (MainWindowViewModel.35.cs).
+// (MainWindowViewModel.GitCommitAndSolutionFiles.cs) and SwitchGitBranch (MainWindowViewModel.ServicesAndDialogHooks.cs).
 using System.Collections.Specialized;
 using System.Diagnostics;
 using System.IO.Compression;

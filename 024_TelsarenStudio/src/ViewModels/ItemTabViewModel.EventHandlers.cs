@@ -8,8 +8,8 @@ using Telsaren.StdLib;
 namespace Telsaren.Studio.ViewModels;
 
 /// <summary>
-/// The designers' add-event-handler flow on the tab (written by u14 from the desktop, mobile and page
-/// callers): the events a control offers, the handler Subs added for picked events, and what a
+/// The designers' add-event-handler flow on the tab, as the desktop, mobile and page
+/// designers call it: the events a control offers, the handler Subs added for picked events, and what a
 /// double-click on a mobile control does. Handlers are named control name, "_", event name, as the
 /// web page designer and the build's handler binding name them.
 /// </summary>

@@ -3,7 +3,7 @@ using Telsaren.Studio.Services;
 
 namespace Telsaren.Studio.ViewModels;
 
-/// <summary>Members the desktop inspector catalogue and the toolbar editor call on the tab (written by u6 from their callers).</summary>
+/// <summary>Members the desktop inspector catalogue and the toolbar editor call on the tab.</summary>
 public partial class ItemTabViewModel
 {
     /// <summary>Supplies the inspector properties a project control type declares (by type name); set by the window.</summary>

@@ -1,6 +1,6 @@
 namespace Telsaren.Studio.ViewModels;
 
-/// <summary>The built-in controls' natural designer size and the mobile navigation refresh (written by u10 from their callers).</summary>
+/// <summary>The built-in controls' natural designer size and the mobile navigation refresh.</summary>
 public partial class ItemTabViewModel
 {
     /// <summary>

@@ -91,22 +91,22 @@ public sealed partial class MobilePageDesignerViewModel : ObservableObject
                 // For a plain control, the innermost-looking container is tried in order: row,
                 // then column, then expander. If none holds it, the control is anchored after
                 // itself in its group.
-                var row2 = _document.RowOf(id);
-                if (row2 is not null)
+                var hostingRow = _document.RowOf(id);
+                if (hostingRow is not null)
                 {
-                    return new MobileDesignerInsertionTarget(MembershipOf(id), null, id, RowId: row2.Id);
+                    return new MobileDesignerInsertionTarget(MembershipOf(id), null, id, RowId: hostingRow.Id);
                 }
 
-                var column2 = _document.ColumnOf(id);
-                if (column2 is not null)
+                var hostingColumn = _document.ColumnOf(id);
+                if (hostingColumn is not null)
                 {
-                    return new MobileDesignerInsertionTarget(MembershipOf(id), null, id, ColumnId: column2.Id);
+                    return new MobileDesignerInsertionTarget(MembershipOf(id), null, id, ColumnId: hostingColumn.Id);
                 }
 
-                var expander2 = _document.ExpanderOf(id);
-                if (expander2 is not null)
+                var hostingExpander = _document.ExpanderOf(id);
+                if (hostingExpander is not null)
                 {
-                    return new MobileDesignerInsertionTarget(MembershipOf(id), null, id, ExpanderId: expander2.Id);
+                    return new MobileDesignerInsertionTarget(MembershipOf(id), null, id, ExpanderId: hostingExpander.Id);
                 }
 
                 return new MobileDesignerInsertionTarget(MembershipOf(id), null, id);

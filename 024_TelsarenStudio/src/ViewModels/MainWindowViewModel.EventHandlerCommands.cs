@@ -4,7 +4,7 @@ using Telsaren.Studio.Views;
 
 namespace Telsaren.Studio.ViewModels;
 
-/// <summary>The designers' add-event-handler flow on the main window (written by u14 from its callers).</summary>
+/// <summary>The designers' add-event-handler flow on the main window.</summary>
 public partial class MainWindowViewModel
 {
     /// <summary>Shows the event handler picker for a control's events; null when it was dismissed.</summary>

@@ -2,7 +2,7 @@ using Telsaren.Studio.Services;
 
 namespace Telsaren.Studio.ViewModels;
 
-/// <summary>Members the control inspector's inherited-aware rows call on the tab (written by u16 from their callers).</summary>
+/// <summary>Members the control inspector's inherited-aware rows call on the tab.</summary>
 public partial class ItemTabViewModel
 {
     /// <summary>

@@ -1,6 +1,6 @@
 namespace Telsaren.Studio.ViewModels;
 
-/// <summary>Written by u10 from its caller (ItemTabViewModel.RefreshMobileNavigationPresentation).</summary>
+/// <summary>Called by ItemTabViewModel.RefreshMobileNavigationPresentation.</summary>
 public partial class MobilePageDesignerViewModel
 {
     /// <summary>
