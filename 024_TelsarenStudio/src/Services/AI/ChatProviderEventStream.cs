@@ -1,124 +1,123 @@
-using System.Runtime.CompilerServices;
-using System.Net.Http;
-using System.Net.Sockets;
-
 namespace Telsaren.Studio.Services.AI;
 
+/// <summary>
+/// Wraps a provider's event stream so a consumer always receives exactly one closing terminal
+/// event: the provider's own, or a synthesized cancelled, timed-out, provider-error or
+/// missing-terminal event.
+/// </summary>
 public static class ChatProviderEventStream
 {
+    /// <summary>
+    /// Public overload with no inactivity timeout; the source ignores the linked token, so
+    /// cancellation reaches it only through the enumerator.
+    /// </summary>
     public static IAsyncEnumerable<ChatProviderEvent> EnsureTerminal(
-        IAsyncEnumerable<ChatProviderEvent> source,
-        CancellationToken ct)
+        IAsyncEnumerable<ChatProviderEvent> source, CancellationToken ct)
     {
         ArgumentNullException.ThrowIfNull(source);
-        // No inactivity timeout here. The source still sees cancellation through the token passed
-        // to GetAsyncEnumerator.
-        return EnsureTerminal(_ => source, null, TimeProvider.System, ct);
+        return EnsureTerminal(
+            _ => source,
+            inactivityTimeout: null,
+            timeProvider: TimeProvider.System,
+            ct: ct);
     }
 
     internal static async IAsyncEnumerable<ChatProviderEvent> EnsureTerminal(
         Func<CancellationToken, IAsyncEnumerable<ChatProviderEvent>> sourceFactory,
         TimeSpan? inactivityTimeout,
-        TimeProvider timeProvider,
-        [EnumeratorCancellation] CancellationToken ct)
+        TimeProvider? timeProvider,
+        [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken ct)
     {
         ArgumentNullException.ThrowIfNull(sourceFactory);
         ArgumentNullException.ThrowIfNull(timeProvider);
-
-        // The linked source lets a timeout cancel the provider without cancelling the caller's
-        // token.
-        var providerCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        var sawTerminal = false;
+        // Linked source lets a timeout cancel the provider without cancelling the caller's token,
+        // while caller cancellation still flows through.
+        using var providerCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         var enumerator = sourceFactory(providerCts.Token)
             .GetAsyncEnumerator(providerCts.Token);
         Task<bool>? pendingMove = null;
-        var moveCouldRemainActive = false;
+        var moveCompletedBeforeDisposal = false;
 
         try
         {
-            var sawTerminal = false;
             while (true)
             {
-                ChatProviderEvent? current = null;
-                ChatProviderTerminalEvent? immediateTerminal = null;
-                var hasCurrent = false;
+                ChatProviderEvent? item = null;
+                ChatProviderTerminalEvent? timeoutOrError = null;
+                var hasItem = false;
+
                 try
                 {
+                    // The move is kept as a task so a timeout or cancellation can abandon the wait
+                    // while the provider call is still running.
                     pendingMove = enumerator.MoveNextAsync().AsTask();
-                    if (inactivityTimeout is { } timeout)
+                    if (inactivityTimeout is { } configuredTimeout)
                     {
-                        // The timeout restarts for every event, so it limits silence between
-                        // events rather than total reply time. With a 90-second timeout, a silent
-                        // provider ends as "no activity for 1.5 minutes".
-                        await pendingMove.WaitAsync(timeout, timeProvider, ct);
+                        await pendingMove.WaitAsync(configuredTimeout, timeProvider, ct);
                     }
                     else
                     {
                         await pendingMove.WaitAsync(ct);
                     }
 
-                    hasCurrent = pendingMove.Result;
+                    // Safe to read synchronously here because the awaited WaitAsync only returns
+                    // after the move task completed.
+                    hasItem = pendingMove.Result;
                     pendingMove = null;
-                    if (hasCurrent)
-                        current = enumerator.Current;
+                    if (hasItem) item = enumerator.Current;
                 }
                 catch (TimeoutException)
                 {
                     CancelWithoutThrowing(providerCts);
-                    // Check only after cancelling. A move still running here means the provider
-                    // ignored its token, and the finally block must not await it.
-                    moveCouldRemainActive =
-                        pendingMove is { IsCompleted: false };
-                    immediateTerminal = new ChatProviderTerminalEvent(
+                    // True when the provider move is still running after the wait gave up;
+                    // disposal must then wait for it, since an enumerator cannot be disposed
+                    // mid-move.
+                    moveCompletedBeforeDisposal = pendingMove is not null && !pendingMove.IsCompleted;
+                    timeoutOrError = new ChatProviderTerminalEvent(
                         ChatProviderFinishReason.TimedOut,
                         "inactivity_timeout",
                         $"The provider sent no activity for {FormatDuration(inactivityTimeout!.Value)}.");
                 }
-                catch (OperationCanceledException)
-                    when (ct.IsCancellationRequested)
+                catch (OperationCanceledException) when (ct.IsCancellationRequested)
                 {
                     CancelWithoutThrowing(providerCts);
-                    moveCouldRemainActive =
-                        pendingMove is { IsCompleted: false };
-                    immediateTerminal = new ChatProviderTerminalEvent(
-                        ChatProviderFinishReason.Cancelled,
-                        "cancelled");
+                    moveCompletedBeforeDisposal = pendingMove is not null && !pendingMove.IsCompleted;
+                    timeoutOrError = new ChatProviderTerminalEvent(
+                        ChatProviderFinishReason.Cancelled, "cancelled");
                 }
                 catch (Exception ex)
                 {
-                    immediateTerminal = new ChatProviderTerminalEvent(
-                        ChatProviderFinishReason.ProviderError,
-                        ex is ChatProviderException providerException
-                            ? providerException.ProviderCode
-                            : "stream_exception",
-                        ex switch
-                        {
-                            ChatProviderException chatProviderException =>
-                                chatProviderException.Message,
-                            HttpRequestException {
-                                StatusCode: { } statusCode
-                            } => $"The provider returned HTTP {(int)statusCode} ({statusCode}).",
-                            HttpRequestException { InnerException: SocketException socket } =>
-                                $"Could not connect to the provider ({socket.SocketErrorCode}). " +
-                                "Check the Base URL and that the server is running.",
-                            HttpRequestException request =>
-                                $"The provider HTTP request failed ({request.HttpRequestError}).",
-                            _ => "The provider stream failed before completion.",
-                        });
+                    var code = ex is ChatProviderException typed
+                        ? typed.ProviderCode : "stream_exception";
+                    // Socket failures without an HTTP status usually mean the endpoint is wrong or
+                    // the server is down, so that case gets a hint about the Base URL.
+                    var diagnostic = ex is ChatProviderException typedDiagnostic
+                        ? typedDiagnostic.Message
+                        : ex is HttpRequestException httpRequest
+                            ? httpRequest.StatusCode is { } status
+                                ? $"The provider returned HTTP {(int)status} ({status})."
+                                : ex.InnerException is System.Net.Sockets.SocketException socket
+                                    ? "Could not connect to the provider " +
+                                      $"({socket.SocketErrorCode}). " +
+                                      "Check the Base URL and that the server is running."
+                                    : $"The provider HTTP request failed ({httpRequest.HttpRequestError})."
+                            : "The provider stream failed before completion.";
+                    timeoutOrError = new ChatProviderTerminalEvent(
+                        ChatProviderFinishReason.ProviderError, code, diagnostic);
                 }
 
-                // The terminal is yielded out here because C# forbids yield return inside a catch
-                // block.
-                if (immediateTerminal is not null)
+                if (timeoutOrError is not null)
                 {
-                    yield return immediateTerminal;
+                    yield return timeoutOrError;
+                    // Nothing is read after a synthesized terminal, so a late provider event
+                    // cannot follow it.
                     yield break;
                 }
-
-                if (!hasCurrent)
+                if (!hasItem)
                 {
-                    // A stream that ends after a terminal event ends normally. One that ends
-                    // without any gets a synthetic ProtocolError, so the caller always sees a
-                    // terminal event last.
+                    // A source that completes without a terminal event is a protocol error; one
+                    // that already sent a terminal just ends.
                     if (!sawTerminal)
                     {
                         yield return new ChatProviderTerminalEvent(
@@ -129,41 +128,28 @@ public static class ChatProviderEventStream
                     yield break;
                 }
 
-                if (current is ChatProviderTerminalEvent)
-                    sawTerminal = true;
-                yield return current!;
+                // Events after a terminal are still passed through; only the end-of-stream check
+                // uses this flag.
+                if (item is ChatProviderTerminalEvent) sawTerminal = true;
+                yield return item!;
             }
         }
         finally
         {
-            if (moveCouldRemainActive && pendingMove is not null)
+            if (moveCompletedBeforeDisposal && pendingMove is not null)
             {
-                // A provider that ignored cancellation can leave MoveNextAsync running. Disposal
-                // then moves to a background task that waits for that move, so leaving the stream
-                // never blocks on a hung provider. Disposing an async enumerator while a move is
-                // still in flight is not allowed.
-                _ = DisposeAfterPendingMoveAsync(
-                    pendingMove,
-                    enumerator,
-                    providerCts);
+                // Fire-and-forget so the consumer is not blocked by a provider that is slow to
+                // honour cancellation; this task then owns disposal of the enumerator and token
+                // source.
+                _ = DisposeAfterPendingMoveAsync(pendingMove, enumerator, providerCts);
             }
             else
             {
-                if (pendingMove is not null)
-                {
-                    // Awaiting the leftover move observes any exception it holds before the
-                    // enumerator is disposed.
-                    await ObserveAsync(pendingMove);
-                }
-
-                try
-                {
-                    await enumerator.DisposeAsync();
-                }
-                finally
-                {
-                    providerCts.Dispose();
-                }
+                // The finished move is awaited first so its fault is observed rather than left
+                // unobserved.
+                if (pendingMove is not null) await ObserveAsync(pendingMove);
+                try { await enumerator.DisposeAsync(); }
+                finally { providerCts.Dispose(); }
             }
         }
     }
@@ -174,13 +160,14 @@ public static class ChatProviderEventStream
         CancellationTokenSource providerCts)
     {
         await ObserveAsync(pendingMove);
-        // Nothing awaits this task, so dispose errors are swallowed instead of going unobserved.
         try
         {
             await enumerator.DisposeAsync();
         }
         catch
         {
+            // Cleanup is intentionally non-blocking. The active turn is ending
+            // and may already have released its provider/session resources.
         }
         finally
         {
@@ -190,29 +177,38 @@ public static class ChatProviderEventStream
 
     private static async Task ObserveAsync(Task<bool> pendingMove)
     {
-        try { await pendingMove; } catch { }
+        try
+        {
+            await pendingMove;
+        }
+        catch
+        {
+            // Provider cancellation can report after cleanup already started.
+        }
     }
 
+    /// <summary>
+    /// Cancel can throw from registered callbacks or on a disposed source; the terminal event must
+    /// still be produced.
+    /// </summary>
     private static void CancelWithoutThrowing(CancellationTokenSource cts)
     {
-        try { cts.Cancel(); } catch { }
+        try { cts.Cancel(); }
+        catch { /* another concurrent cancellation may have disposed the source */ }
     }
 
+    /// <summary>
+    /// Minutes from one minute up, otherwise seconds, up to two decimals: 90 s gives "1.5 minutes",
+    /// 1 s gives "1 second".
+    /// </summary>
     private static string FormatDuration(TimeSpan duration)
     {
         if (duration.TotalMinutes >= 1)
         {
             var minutes = duration.TotalMinutes;
-            // 1.5 minutes gives "1.5 minutes", 1 gives "1 minute", 30 seconds gives "30 seconds".
-            return $"{minutes:0.##} {(Math.Abs(minutes - 1) < .001 ? "minute" : "minutes")}";
+            return $"{minutes:0.##} {(Math.Abs(minutes - 1) < 0.001 ? "minute" : "minutes")}";
         }
         var seconds = duration.TotalSeconds;
-        return $"{seconds:0.##} {(Math.Abs(seconds - 1) < .001 ? "second" : "seconds")}";
+        return $"{seconds:0.##} {(Math.Abs(seconds - 1) < 0.001 ? "second" : "seconds")}";
     }
-}
-
-internal sealed class ChatProviderException(string providerCode, string diagnostic)
-    : Exception(diagnostic)
-{
-    public string ProviderCode { get; } = providerCode;
 }

@@ -66,13 +66,13 @@ public class GeminiChatProvider : IChatProvider
             // missing a field does not reset it.
             if (response?.UsageMetadata is not null)
             {
-                if (response.UsageMetadata.PromptTokenCount is { } value1) promptTokens = value1;
-                if (response.UsageMetadata.CandidatesTokenCount is { } value2)
-                    completionTokens = value2;
-                if (response.UsageMetadata.CachedContentTokenCount is { } value3)
-                    cachedTokens = value3;
-                if (response.UsageMetadata.ThoughtsTokenCount is { } value4)
-                    reasoningTokens = value4;
+                if (response.UsageMetadata.PromptTokenCount is { } promptCount) promptTokens = promptCount;
+                if (response.UsageMetadata.CandidatesTokenCount is { } candidateCount)
+                    completionTokens = candidateCount;
+                if (response.UsageMetadata.CachedContentTokenCount is { } cachedCount)
+                    cachedTokens = cachedCount;
+                if (response.UsageMetadata.ThoughtsTokenCount is { } thoughtsCount)
+                    reasoningTokens = thoughtsCount;
             }
             if (response?.Candidates is not { Count: > 0 } candidates)
             {
