@@ -80,15 +80,15 @@ internal sealed class NoteMarkdownEngine : Markdown.Avalonia.Markdown, Markdown.
                     // the columns it covers, clamped to the table's last column.
                     int startColumn = Math.Min(
                         Grid.GetColumn(item), widths.Length - 1);
-                    var span2 = widths.AsSpan(
+                    var coveredWidths = widths.AsSpan(
                         startColumn,
                         Math.Min(span, widths.Length - startColumn));
                     double current = 0;
-                    foreach (double width in span2) current += width;
+                    foreach (double width in coveredWidths) current += width;
                     double share = Math.Max(0, item.DesiredSize.Width - current)
-                        / span2.Length;
-                    for (int column = 0; column < span2.Length; column++)
-                        span2[column] += share;
+                        / coveredWidths.Length;
+                    for (int column = 0; column < coveredWidths.Length; column++)
+                        coveredWidths[column] += share;
                 }
 
             FitColumns(widths, availableSize.Width);
