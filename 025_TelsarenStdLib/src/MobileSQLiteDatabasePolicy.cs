@@ -1,42 +1,54 @@
+using Telsaren.VM;
+using Telsaren.VM.Hosting;
+
 namespace Telsaren.StdLib;
 
+// SQLite mapped onto the Mobile bundle: relative paths resolve under Documents,
+// and no database file may live inside the read-only Resources bundle (a
+// read-only resource must never create a sibling file). Paths named in
+// database.sql must be fully qualified and outside Resources, or memory.
 internal sealed class MobileSQLiteDatabasePolicy
 {
-    private readonly VM.Hosting.MobileStoragePaths _paths;
+    private readonly MobileStoragePaths _paths;
 
-    public MobileSQLiteDatabasePolicy(VM.Hosting.MobileStoragePaths paths)
+    public MobileSQLiteDatabasePolicy(MobileStoragePaths paths)
     {
         _paths = paths;
     }
 
     public string Resolve(string path)
     {
-        // ":memory:" is returned unchanged because it names an in-memory database, not a file.
         if (path == ":memory:")
             return path;
-        var documents = Path.GetFullPath(_paths.Documents);
-        // Relative paths resolve under Documents; absolute paths stay as given.
-        var fullPath = Path.GetFullPath(path, documents);
-        if (!AllowsFile(fullPath))
-            throw DatabaseRuntimeErrors.Make($"The Mobile bundle is read-only: '{fullPath}'", fullPath);
-        return fullPath;
+        // Relative paths resolve against Documents, so a bare name like "app.db" becomes a file
+        // under Documents.
+        var full = Path.GetFullPath(path, Path.GetFullPath(_paths.Documents));
+        if (!AllowsFile(full))
+            throw DatabaseRuntimeErrors.Make(
+                $"The Mobile bundle is read-only: '{full}'", full);
+        return full;
     }
 
-    public bool AllowsSqlPath(string path)
+    public bool AllowsSqlPath(string? path)
     {
         if (path is null)
             return false;
-        // Empty and ":memory:" need no file; any other relative path is rejected.
+        // An empty path or ":memory:" names no file on disk, so it is accepted without a location
+        // check.
         if (path is "" or ":memory:")
             return true;
+        // Relative paths are refused here instead of being resolved under Documents.
         return Path.IsPathFullyQualified(path) && AllowsFile(Path.GetFullPath(path));
     }
 
     private bool AllowsFile(string path)
     {
-        // Trimmed so "Resources" and "Resources/..." both match, case-insensitively.
+        // The Resources root itself and anything below it are refused, compared
+        // case-insensitively; trimming the trailing separator keeps "Resources/" and "Resources"
+        // equal.
         var resources = Path.TrimEndingDirectorySeparator(Path.GetFullPath(_paths.Resources));
         return !string.Equals(path, resources, StringComparison.OrdinalIgnoreCase) &&
-               !path.StartsWith(resources + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+               !path.StartsWith(resources + Path.DirectorySeparatorChar,
+                   StringComparison.OrdinalIgnoreCase);
     }
 }
