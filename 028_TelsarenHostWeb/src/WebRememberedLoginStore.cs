@@ -46,7 +46,7 @@ internal sealed class WebRememberedLoginStore(string path, TimeProvider? clock =
         }
         // The lock is held until the method returns, so the read, the action and the file
         // replacement happen as one step for cooperating processes.
-        using var lock1 = AcquireLock();
+        using var storeLock = AcquireLock();
         var records = File.Exists(Path)
             ? new FileInfo(Path).Length > 8 * 1024 * 1024 ? throw new IOException("The remembered-login store exceeded its limit.") : JsonSerializer.Deserialize<Dictionary<string, Record>>(File.ReadAllBytes(Path)) ?? throw new IOException("The remembered-login store is invalid.")
             : new Dictionary<string, Record>();
