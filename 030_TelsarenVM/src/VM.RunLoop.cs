@@ -2182,10 +2182,10 @@ namespace Telsaren.VM
                                         {
                                             ThrowRuntimeError(chunk, frame.IP - 3, "Cannot get reference to overloaded shared method '" + name + "'.");
                                         }
-                                        var cur3 = cls;
-                                        while (cur3 != null)
+                                        var curClass = cls;
+                                        while (curClass != null)
                                         {
-                                            if (cur3.NativeMethods != null && cur3.NativeMethods.TryGetValue("$get_" + name, out var nativeGetter))
+                                            if (curClass.NativeMethods != null && curClass.NativeMethods.TryGetValue("$get_" + name, out var nativeGetter))
                                             {
                                                 RejectNativePropertyGetterDuringReadOnlyDebuggerEvaluation();
                                                 var getterResult = CallNativeFunction(nativeGetter, ReadOnlySpan<Value>.Empty, chunk, frame.IP - 3);
@@ -2196,7 +2196,7 @@ namespace Telsaren.VM
                                                 // the class branch.
                                                 goto nextInstruction;
                                             }
-                                            cur3 = cur3.Superclass;
+                                            curClass = curClass.Superclass;
                                         }
                                         var nativePrefix = name + "/";
                                         var curNative = cls;
@@ -2466,10 +2466,10 @@ namespace Telsaren.VM
                                     }
                                     else
                                     {
-                                        var cls3 = obj.Class.Name;
+                                        var className = obj.Class.Name;
                                         // Native setters are tried on the exact class first, then
                                         // up the superclass chain.
-                                        if (_nativePropertySetters.TryGetValue($"{cls3}.{name}", out var nativeSetter))
+                                        if (_nativePropertySetters.TryGetValue($"{className}.{name}", out var nativeSetter))
                                         {
                                             ReadOnlySpan<Value> setterArgs = new(_stack, _sp - 2, 2);
                                             var setterValue = CallNativeFunction(nativeSetter, setterArgs, chunk, frame.IP - 3);
@@ -2479,21 +2479,21 @@ namespace Telsaren.VM
                                         }
                                         else
                                         {
-                                            var cur3 = obj.Class.Superclass;
-                                            while (cur3 != null)
+                                            var curClass = obj.Class.Superclass;
+                                            while (curClass != null)
                                             {
-                                                if (_nativePropertySetters.TryGetValue($"{cur3.Name}.{name}", out var nativeSetter2))
+                                                if (_nativePropertySetters.TryGetValue($"{curClass.Name}.{name}", out var inheritedSetter))
                                                 {
                                                     ReadOnlySpan<Value> setterArgs = new(_stack, _sp - 2, 2);
-                                                    var setterValue = CallNativeFunction(nativeSetter2, setterArgs, chunk, frame.IP - 3);
+                                                    var setterValue = CallNativeFunction(inheritedSetter, setterArgs, chunk, frame.IP - 3);
                                                     Pop();
                                                     Pop();
                                                     Push(setterValue);
                                                     break;
                                                 }
-                                                cur3 = cur3.Superclass;
+                                                curClass = curClass.Superclass;
                                             }
-                                            if (cur3 == null)
+                                            if (curClass == null)
                                             {
                                                 // Only declared fields may be assigned, so a typo
                                                 // never creates a new field on an instance.

@@ -407,7 +407,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
 
         // Register the try region so early exits from the try body run the finally block.
         Action<SourceLocation>? emitFinallyFn = stmt.FinallyBody != null
-            ? loc => { foreach (var stmt2 in stmt.FinallyBody) EmitStatement(stmt2); }
+            ? loc => { foreach (var s in stmt.FinallyBody) EmitStatement(s); }
             : null;
         _tryRegions.Push(new TryRegion(
             emitFinallyForEarlyExit: emitFinallyFn,
@@ -510,8 +510,8 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             DeclareLocal("$exception", stmt.Location);
             if (stmt.FinallyBody != null)
             {
-                foreach (var stmt2 in stmt.FinallyBody)
-                    EmitStatement(stmt2);
+                foreach (var s in stmt.FinallyBody)
+                    EmitStatement(s);
             }
             EmitGetLocal(ResolveLocal("$exception"), SourceLocation.None);
             EndScope(SourceLocation.None);

@@ -118,12 +118,12 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         // then the callee syntax, and "Call" as the last resort.
         if (_typeCheckResult?.ResolvedCallDisplayNames.TryGetValue(call, out var display) == true)
             return display;
-        if (_typeCheckResult?.ResolvedCalls.TryGetValue(call, out var call2) == true)
+        if (_typeCheckResult?.ResolvedCalls.TryGetValue(call, out var resolvedCall) == true)
         {
-            var name = !string.IsNullOrWhiteSpace(call2.CallableName) ? call2.CallableName :
-                !string.IsNullOrWhiteSpace(call2.RuntimeCallableName) ? call2.RuntimeCallableName :
-                call2.ExactMethodName.Split('/')[0];
-            return string.IsNullOrWhiteSpace(call2.DeclaringTypeName) ? name : call2.DeclaringTypeName + "." + name;
+            var name = !string.IsNullOrWhiteSpace(resolvedCall.CallableName) ? resolvedCall.CallableName :
+                !string.IsNullOrWhiteSpace(resolvedCall.RuntimeCallableName) ? resolvedCall.RuntimeCallableName :
+                resolvedCall.ExactMethodName.Split('/')[0];
+            return string.IsNullOrWhiteSpace(resolvedCall.DeclaringTypeName) ? name : resolvedCall.DeclaringTypeName + "." + name;
         }
         return call.Callee switch
         {
