@@ -147,11 +147,11 @@ internal sealed class SolutionDiskSnapshot
         // A path present only in the current snapshot is reported as added. A path unreadable in
         // the baseline but readable now also appears here, since the baseline has no fingerprint
         // for it.
-        foreach (var current2 in current.Files.OrderBy(pair => pair.Key, RelativePathComparer))
+        foreach (var currentEntry in current.Files.OrderBy(pair => pair.Key, RelativePathComparer))
         {
-            if (!Files.ContainsKey(current2.Key))
+            if (!Files.ContainsKey(currentEntry.Key))
             {
-                changes.Add(new SolutionDiskChange(SolutionDiskChangeKind.AddedOwnedFile, current2.Key));
+                changes.Add(new SolutionDiskChange(SolutionDiskChangeKind.AddedOwnedFile, currentEntry.Key));
             }
         }
 

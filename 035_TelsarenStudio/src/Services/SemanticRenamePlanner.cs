@@ -144,11 +144,11 @@ internal sealed class RenameAnalysisContext
         // The generated-root check must stay ahead of the mapped check. This string is the label
         // that Map gives to spans in generated roots, and the root key is read back from inside
         // it.
-        string owner2;
+        string rootOwner;
         if (file.StartsWith("<generated: designer module for ", StringComparison.Ordinal) &&
             file.EndsWith('>') &&
-            _generatedRoots.TryGetValue(file["<generated: designer module for ".Length..^1], out owner2))
-            return "generated-desktop:" + owner2;
+            _generatedRoots.TryGetValue(file["<generated: designer module for ".Length..^1], out rootOwner))
+            return "generated-desktop:" + rootOwner;
         if (file == "<generated: App menu bar>") return "generated-settings:" + ProjectId + ":menu-bar";
         if (file == "<generated: App default window>") return "generated-settings:" + ProjectId + ":default-window";
         if (TelsarenSolution.TryGetGeneratedDesignerLayoutOwner(file, out var desktopOwner) &&

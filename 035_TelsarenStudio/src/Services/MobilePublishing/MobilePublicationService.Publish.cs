@@ -5,9 +5,9 @@ using Telsaren.Studio.Services.MobileHost;
 namespace Telsaren.Studio.Services.MobilePublishing;
 
 /// <summary>
-/// The build publication pipeline (written by u10 from its callers in MainWindowViewModel.18.2):
-/// one receipt per captured build, export from the captured source, then the App Store Connect
-/// upload, processing and TestFlight group steps through the Apple API it was given.
+/// The build publication pipeline: one receipt per captured build, export from the captured
+/// source, then the App Store Connect upload, processing and TestFlight group steps through the
+/// Apple API it was given.
 /// </summary>
 internal sealed partial class MobilePublicationService
 {

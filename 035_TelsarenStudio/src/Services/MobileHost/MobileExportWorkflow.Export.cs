@@ -6,10 +6,10 @@ using Telsaren.Studio.Services.Licensing;
 namespace Telsaren.Studio.Services.MobileHost
 {
     /// <summary>
-    /// The export entry point (written by u10 from its callers in MainWindowViewModel.17.2/.18.2):
-    /// licence, project, host readiness and compilation checks run here. The native Xcode archive
-    /// and IPA step has no implementation in this Studio (MobileNativeExporter holds only its
-    /// helpers), so an export that passes every check ends with that step's failure code.
+    /// The export entry point: licence, project, host readiness and compilation checks run here.
+    /// The native Xcode archive and IPA step has no implementation in this Studio
+    /// (MobileNativeExporter holds only its helpers), so an export that passes every check ends
+    /// with that step's failure code.
     /// </summary>
     internal sealed partial class MobileExportWorkflow
     {

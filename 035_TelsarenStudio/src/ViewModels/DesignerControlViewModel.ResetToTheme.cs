@@ -1,8 +1,8 @@
 namespace Telsaren.Studio.ViewModels;
 
 /// <summary>
-/// The inspector's "reset to theme" commands (written by u6 from their callers): the fonts go back to
-/// their type defaults without being marked as set, so the control inherits the application theme again.
+/// The inspector's "reset to theme" commands: the fonts go back to their type defaults without being
+/// marked as set, so the control inherits the application theme again.
 /// </summary>
 public partial class DesignerControlViewModel
 {
