@@ -1,0 +1,36 @@
+using System.Diagnostics;
+using Telsaren.Studio.Services;
+using Telsaren.Studio.Services.MobileHost;
+
+namespace Telsaren.Studio.Tests;
+
+public sealed class MobileDeploymentRunTests
+{
+    private const string ExitLeavingAHelper = "sleep 20 & echo done";
+
+    // A deployment tool that exits but leaves a helper holding its output ends when the caller
+    // cancels, instead of waiting for the helper.
+    [Fact]
+    public async Task ADeploymentRunThatLeftAHelperEndsOnCancel()
+    {
+        var info = new ProcessStartInfo("sh", ["-c", ExitLeavingAHelper]) { RedirectStandardOutput = true, RedirectStandardError = true };
+        using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(2));
+        var run = new MobileDeploymentProcessRunner().RunAsync(info, new Progress<string>(), cancel.Token);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run.WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    // A probe tool that exits but leaves a helper holding its output times out at its deadline.
+    [Fact]
+    public async Task AProbeThatLeftAHelperTimesOut()
+    {
+        var runner = new RealMobileProbeProcessRunner(new MobileProbeDeadlines { FastEnvironment = TimeSpan.FromSeconds(1) });
+        var request = new MobileProbeProcessRequest("sh", ["-c", ExitLeavingAHelper], new Dictionary<string, string>(), MobileProbeCategory.FastEnvironment);
+        Assert.True((await runner.RunAsync(request, CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(10))).TimedOut);
+    }
+
+    // A profile's certificate cut off inside its subject's attribute type has no team, instead of throwing.
+    [Fact]
+    public void ACertificateCutOffInItsSubjectHasNoTeam() =>
+        Assert.Null(MobileCertificateReader.ReadTeam(
+            [0x30, 0x10, 0x30, 0x0E, 0x02, 0x01, 0x01, 0x30, 0x00, 0x30, 0x00, 0x30, 0x00, 0x30, 0x06, 0x31, 0x04, 0x30, 0x02, 0x06, 0x03, 0x55]));
+}
