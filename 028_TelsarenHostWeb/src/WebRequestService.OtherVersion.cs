@@ -54,8 +54,8 @@ public sealed class WebRequestService : IAsyncDisposable
     internal readonly string _handlerClassName;
     internal readonly WebRequestServicePolicy _policy;
     internal readonly WebVmScheduler _scheduler;
-    internal readonly WebBlockingOperationScheduler _blockingOperations;
-    internal readonly RemoteDebugger _debugController;
+    internal readonly WebBlockingOperationScheduler? _blockingOperations;
+    internal readonly RemoteDebugger? _debugController;
     internal readonly PluginHostGraph? _pluginGraph;
     internal readonly Action<string>? _outputSink;
     internal readonly Action<string>? _errorSink;
@@ -72,8 +72,8 @@ public sealed class WebRequestService : IAsyncDisposable
         string handlerClassName,
         WebRequestServicePolicy policy,
         WebVmScheduler scheduler,
-        WebBlockingOperationScheduler blockingOperations,
-        RemoteDebugger debugController,
+        WebBlockingOperationScheduler? blockingOperations,
+        RemoteDebugger? debugController,
         PluginHostGraph? pluginGraph,
         Action<string>? outputSink,
         Action<string>? errorSink,
@@ -129,8 +129,8 @@ public sealed class WebRequestService : IAsyncDisposable
             deployment.RequestHandler.HandlerClass,
             WebRequestServicePolicy.FromDeployment(deployment.RequestHandler),
             scheduler,
-            blockingOperations!,
-            debugController!,
+            blockingOperations,
+            debugController,
             pluginGraph,
             outputSink,
             errorSink,

@@ -66,7 +66,7 @@ public sealed class WebRequestService : IAsyncDisposable
     internal readonly string _handlerClassName;
     internal readonly WebRequestServicePolicy _policy;
     internal readonly WebVmScheduler _scheduler;
-    internal readonly WebBlockingOperationScheduler _blockingOperations;
+    internal readonly WebBlockingOperationScheduler? _blockingOperations;
     internal readonly RemoteDebugger? _debugController;
     internal readonly PluginHostGraph? _pluginGraph;
     internal readonly CancellationTokenSource _stopping = new();
@@ -84,7 +84,7 @@ public sealed class WebRequestService : IAsyncDisposable
         string handlerClassName,
         WebRequestServicePolicy policy,
         WebVmScheduler scheduler,
-        WebBlockingOperationScheduler blockingOperations,
+        WebBlockingOperationScheduler? blockingOperations,
         RemoteDebugger? debugController,
         PluginHostGraph? pluginGraph,
         Action<string>? outputSink,
@@ -149,7 +149,7 @@ public sealed class WebRequestService : IAsyncDisposable
             requestHandler.HandlerClass,
             WebRequestServicePolicy.FromDeployment(deployment.RequestHandler),
             scheduler,
-            blockingOperations!,
+            blockingOperations,
             debugController,
             pluginGraph,
             outputSink,
