@@ -162,12 +162,11 @@ internal sealed class WebTagFieldData(Action<Value> retain, Action<Value> releas
 
     public void Dispose()
     {
-        // Set before RemoveAll, which checks _disposed itself.
         if (_disposed) return;
-        _disposed = true;
-        // Releases every tag's data.
+        // Releases every tag's data. RemoveAll checks _disposed itself, so the flag is set after.
         RemoveAll();
         _suggestions.Clear();
+        _disposed = true;
     }
 
     /// <summary>
