@@ -195,7 +195,7 @@ public static class WebApplicationSocketRuntime
             {
                 if (!Connections.TryGetValue(args[0].ExpectInstance("Get"), out var socket))
                     Missing(args[0].AsObject);
-                return vm.CreateBuiltInInstanceForHost(nameof(System.Threading.CancellationToken));
+                return NativeCancellationToken.Create(vm, socket.Disconnected);
             }));
         vm.RegisterNativeMethod(TypeName, "ReceiveAsync", 0,
             new NativeFn((_, args) =>
