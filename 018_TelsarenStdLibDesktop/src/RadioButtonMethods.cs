@@ -39,6 +39,8 @@ internal static class RadioButtonMethods {
                         AvaloniaControl = control,
                     };
                     manager.Members.Add(new WeakReference<RadioState>(result));
+                    // Moving the button to another parent recomputes its Owner, so its group follows it.
+                    result.ParentChanged += result.UpdateOwner;
                     control.IsCheckedChanged += (_, _) => manager.NativeChanged(result);
                     // The Tunnel routing strategy lets the arrow keys be handled here before the
                     // button's default key processing runs.

@@ -77,6 +77,25 @@ public sealed class DesktopClassTests
         Assert.Contains("requires a speech engine", output[1]);
     }
 
+    [AvaloniaFact]
+    public void CheckingARadioButtonUnchecksTheOtherInItsGroup()
+    {
+        var output = RunApp("""
+            Var window As New Window()
+            Var first As New RadioButton()
+            Var second As New RadioButton()
+            first.GroupName = "Size"
+            second.GroupName = "Size"
+            window.AddControl(first)
+            window.AddControl(second)
+            first.Checked = True
+            second.Checked = True
+            Print($"{first.Checked} {second.Checked}")
+            """);
+
+        Assert.Equal(["False True"], output);
+    }
+
     /// <summary>Runs a script on a VM with the desktop classes, the UI thread pumped meanwhile; its printed lines.</summary>
     internal static string[] RunApp(string script)
     {
