@@ -124,14 +124,19 @@ public sealed class PlatformPrintingBridge : IPrintingBridge
 		if (verb == "printto")
 			info.Arguments = "\"" + submission.Setup.PrinterName + "\"";
 
-		using var process = Process.Start(info);
-		// No process is returned when an already running handler takes the request.
-		if (process is null)
-			return;
-		// A handler still running after 30 seconds is left running and treated as success.
-		process.WaitForExit(30_000);
-		if (process.HasExited && process.ExitCode != 0)
-			throw new IOException($"Windows PDF print handler exited with code {process.ExitCode}.");
+		// The shell verbs take no copy count, so the document is handed over once per copy; as
+		// with lp, at least one copy prints.
+		for (var copy = 0; copy < Math.Max(1, submission.Setup.Copies); copy++)
+		{
+			using var process = Process.Start(info);
+			// No process is returned when an already running handler takes the request.
+			if (process is null)
+				continue;
+			// A handler still running after 30 seconds is left running and treated as success.
+			process.WaitForExit(30_000);
+			if (process.HasExited && process.ExitCode != 0)
+				throw new IOException($"Windows PDF print handler exited with code {process.ExitCode}.");
+		}
 	}
 
 	private static string[] RunProcess(string fileName, string arguments)
