@@ -50,14 +50,13 @@ internal sealed class MacSpeechBackend : ISpeechBackend, IDisposable {
 
     private static readonly nint DefaultRunLoopMode;
     static MacSpeechBackend() {
-        // The run loop mode is resolved before the framework load, so it depends on symbols
-        // already available at that point.
-        DefaultRunLoopMode = LoadDefaultRunLoopMode();
         if (!OperatingSystem.IsMacOS()) return;
         // Framework symbols resolve only after the hosted runtime loads its framework.
         try {
             NativeLibrary.Load("/System/Library/Frameworks/AVFoundation.framework/AVFoundation");
         } catch { }
+        // The run loop mode is resolved after the framework load, which brings in Foundation.
+        DefaultRunLoopMode = LoadDefaultRunLoopMode();
     }
 
     /// <summary>Creates the synthesiser and its callback block on macOS; voices are loaded lazily.</summary>
