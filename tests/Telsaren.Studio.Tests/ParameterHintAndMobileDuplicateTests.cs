@@ -65,6 +65,15 @@ public sealed class ParameterHintAndMobileDuplicateTests : IDisposable
         window.Close();
     }
 
+    // An If whose condition is in parentheses, with code after Then on its line, opens no block:
+    // the Else of the If around it ends the locals of that If's Then branch.
+    [Fact]
+    public void ASingleLineIfWithAParenthesisedConditionOpensNoLocalScope()
+    {
+        var code = "If ok Then\nVar a As Integer = 1\nIf (a > 0) Then a = 0\nElse\n";
+        Assert.DoesNotContain(CompletionProvider.ScanLocalVariables(code, code.Length), local => local.Name == "a");
+    }
+
     // A duplicated Mobile project's page keeps its Row and control in its group, under their new ids.
     [AvaloniaFact]
     public async Task ADuplicatedMobilePageKeepsItsRowAndControl()

@@ -401,7 +401,7 @@ public partial class CompletionProvider
         {
             if (tokens[i].Type == TokenType.Newline)
                 return null;
-            if (tokens[i].Type != TokenType.Then || tokens[i - 1].Type == TokenType.RightParen)
+            if (tokens[i].Type != TokenType.Then)
                 continue;
             // Then at the end of its line opens a block, e.g. "If x Then". "If x Then y = 1" gives
             // false.
