@@ -115,7 +115,7 @@ public partial class ItemTabViewModel : ObservableObject
 		var before = controls
 			.Select(control => (
 				control,
-				fontSize: control.FontSize,
+				fontSize: control.FontSize, tabFontSize: control.TabFontSize,
 				fontName: control.FontName, bold: control.Bold, italic: control.Italic,
 				hadAuthored: properties.Where(property => DesignerTypographyValue.ExplicitValue(control, property) != null).ToHashSet(StringComparer.Ordinal)))
 			.ToArray();
