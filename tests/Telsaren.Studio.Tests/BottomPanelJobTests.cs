@@ -195,6 +195,24 @@ public sealed class BottomPanelJobTests : IDisposable
         window.Close();
     }
 
+    // In a test source's editor, a test not yet run shows the neutral glyph, a skipped test the
+    // skipped one and a timed-out test the failed one.
+    [AvaloniaFact]
+    public void TheEditorsGlyphOfATestFollowsItsStatus()
+    {
+        var vm = new MainWindowViewModel();
+        var source = new SourceFile { Name = "Checks", Kind = SourceKind.Class, BuildScope = SourceBuildScope.Test };
+        vm.TestExplorer.UpdateDiscovery(new TestManifest(TestingVersions.ManifestSchema, TestingVersions.Api, "s", "Greeter", "p", "Greeter",
+            TestProjectKind.Console, 0, "", "", [new TestDescriptor("t", "TestLater", "Checks.TestLater", "s", "p", source.Id, "Checks", "Checks",
+                TestSourceScope.Test, 2, 1, 1, 1, "Checks", "TestLater", "TestLater/", "TestLater/", false, null, null)]));
+
+        Assert.Equal(Editor.TestGlyphState.Neutral, vm.GetTestGlyphState(source, 2));
+        vm.TestExplorer.ApplyResult(new Telsaren.Testing.TestResult("t", "TestLater", TestResultStatus.Skipped, TimeSpan.Zero));
+        Assert.Equal(Editor.TestGlyphState.Skipped, vm.GetTestGlyphState(source, 2));
+        vm.TestExplorer.ApplyResult(new Telsaren.Testing.TestResult("t", "TestLater", TestResultStatus.TimedOut, TimeSpan.Zero));
+        Assert.Equal(Editor.TestGlyphState.Failed, vm.GetTestGlyphState(source, 2));
+    }
+
     // Profile stops at the licence check; behind it, the profile run (as RunService.ProfileAsync
     // makes it: instrumented bytecode, the command-line host reporting over the profile pipe) fills
     // the Profiler tab.

@@ -139,8 +139,8 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         return glyph.Status switch
         {
             Telsaren.Testing.TestResultStatus.Passed => Editor.TestGlyphState.Passed,
-            Telsaren.Testing.TestResultStatus.Failed or Telsaren.Testing.TestResultStatus.Error or Telsaren.Testing.TestResultStatus.Skipped => Editor.TestGlyphState.Failed,
-            Telsaren.Testing.TestResultStatus.NotRun => Editor.TestGlyphState.Skipped,
+            Telsaren.Testing.TestResultStatus.Failed or Telsaren.Testing.TestResultStatus.Error or Telsaren.Testing.TestResultStatus.TimedOut => Editor.TestGlyphState.Failed,
+            Telsaren.Testing.TestResultStatus.Skipped => Editor.TestGlyphState.Skipped,
             _ => Editor.TestGlyphState.Neutral,
         };
     }
