@@ -164,6 +164,19 @@ public sealed class MainWindowTabAndChatTests : IDisposable
         window.Close();
     }
 
+    // The dialog may confirm the first preview as it is, without asking for another.
+    [AvaloniaFact]
+    public async Task ARenameConfirmedOnItsFirstPreviewIsApplied()
+    {
+        var (window, vm) = await OpenAsync();
+        vm.RequestSemanticRenameDialog = (initial, _) => Task.FromResult(initial);
+        var greeting = Source(vm, "Greeting");
+
+        Assert.True(await vm.RenameSymbolAsync(greeting, greeting.Code.IndexOf("Hello", StringComparison.Ordinal), "Welcome"));
+        Assert.Contains("Greeting.Welcome(\"Ann\")", Source(vm, "App").Code);
+        window.Close();
+    }
+
     private static IEnumerable<NavigatorNodeViewModel> Flatten(NavigatorNodeViewModel node) =>
         new[] { node }.Concat(node.Children.SelectMany(Flatten));
 

@@ -316,6 +316,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
 			RenameWorkspaceResult result = await PreviewAsync(proposedName, cancellation.Token);
 			cancellation.Token.ThrowIfCancellationRequested();
 			if (!result.Success) return RenameResult(false, result.Error);
+			ownedCandidates.Add(result.Candidate);
 			if (RequestSemanticRenameDialog == null) return RenameResult(false, "The rename preview is unavailable.");
 			RenameWorkspaceCandidate reviewed = await RequestSemanticRenameDialog(result.Candidate, async (proposed, dialogCancellation) =>
 			{
