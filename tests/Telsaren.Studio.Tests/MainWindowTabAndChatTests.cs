@@ -177,6 +177,21 @@ public sealed class MainWindowTabAndChatTests : IDisposable
         window.Close();
     }
 
+    // An assistant's test class that passes validation is added once: its result says that
+    // applying it again is not safe.
+    [AvaloniaFact]
+    public async Task AnAppliedAssistantTestClassIsNotRetrySafe()
+    {
+        var (window, vm) = await OpenAsync();
+        var result = await vm.ApplyTestClassFromAssistantAsync(null, "Greeting",
+            "Class GreetingTests Inherits TestCase\nPublic Sub TestHello()\nAssert.Equal(\"Hello, Ann\", Greeting.Hello(\"Ann\"))\nEnd Sub\nEnd Class",
+            vm.CurrentSolution!.SolutionRevision, CancellationToken.None);
+
+        Assert.True(result.Succeeded, result.Message);
+        Assert.False(result.RetrySafe);
+        window.Close();
+    }
+
     private static IEnumerable<NavigatorNodeViewModel> Flatten(NavigatorNodeViewModel node) =>
         new[] { node }.Concat(node.Children.SelectMany(Flatten));
 

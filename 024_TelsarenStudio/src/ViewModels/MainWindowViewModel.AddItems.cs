@@ -221,7 +221,7 @@ public partial class MainWindowViewModel
             "is now selected in the Navigator.\n" +
             $"documentId={target.Id}; documentVersion={target.DocumentVersion}; " +
             $"solutionRevision={solution.SolutionRevision}",
-            RetrySafe: true);
+            RetrySafe: false);
     }
 
     [RelayCommand]
