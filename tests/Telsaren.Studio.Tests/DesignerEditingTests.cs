@@ -206,6 +206,28 @@ public sealed class MobilePageDesignerTests
         Assert.False(Directory.Exists(documents));
     }
 
+    // An Expander added from the palette goes into the group after the selected item's top-level
+    // item: after (not into) the row of a selected control, and after a selected expander.
+    [AvaloniaFact]
+    public void AnExpanderIsAddedAtGroupLevelAfterTheSelectedItem()
+    {
+        var project = SolutionFactory.CreateNew("Mobile", ProjectType.Mobile).Projects[0];
+        var tab = new ItemTabViewModel(project.Sources.First(source => source.Kind == SourceKind.MobilePage), new UndoManager());
+        tab.SetProject(project);
+        var designer = tab.MobileDesigner!;
+        Guid Named(string name) => designer.Document!.Controls.Values.Single(control => control.Name == name).Id;
+
+        Assert.True(designer.AddControl("Row") && designer.AddControl("Label") && designer.AddControl("Expander"));
+        var row = designer.Document!.Rows.Values.Single();
+        Assert.Equal([Named("Label1")], row.ChildIds);
+        var primary = designer.Document.PrimaryControlIds;
+        Assert.Equal(primary.IndexOf(row.Id) + 1, primary.IndexOf(Named("Expander1")));
+
+        Assert.True(designer.AddControl("Expander"));
+        primary = designer.Document.PrimaryControlIds;
+        Assert.Equal(primary.IndexOf(Named("Expander1")) + 1, primary.IndexOf(Named("Expander2")));
+    }
+
     private static IEnumerable<string?> Rows(IEnumerable<TreeViewItem> items) =>
         items.SelectMany(item => new[] { item.Header as string }.Concat(Rows(item.Items.OfType<TreeViewItem>())));
 }

@@ -84,7 +84,7 @@ public sealed partial class MobilePageDesignerViewModel : ObservableObject
         var headId = target.RowId ?? target.ColumnId ?? target.ExpanderId;
         if (headId is not { } id) return target;
         var row = GroupItemOf(id);
-        return new MobileDesignerInsertionTarget(target.Group, null, RowId: row);
+        return new MobileDesignerInsertionTarget(target.Group, null, row);
     }
 
     private MobileLayoutGroupSlot GroupOfRowId(Guid rowId) =>

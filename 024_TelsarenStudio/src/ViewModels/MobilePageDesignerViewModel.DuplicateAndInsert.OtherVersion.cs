@@ -155,14 +155,14 @@ public sealed partial class MobilePageDesignerViewModel : ObservableObject
         // below only add its id to a child list.
         proposed.Controls.Add(id, control);
 
-        // An expander never takes a before or after position: the branches below rebuild the
-        // target with only its group and an anchor id, so it is appended.
+        // An expander never goes into a row, column or expander: the branches below rebuild the
+        // target with only its group and an after-anchor id, so it joins the group.
         var target = ResolveInsertionPoint();
-        // An expander drops the resolved position and is appended to the anchoring row.
+        // An expander drops the resolved position and is placed after the anchoring row.
         if (leafType == MobileLayoutControlType.Expander && target.RowId is { } expanderRowId)
         {
-            // The anchor id is passed in the third position, which the later branches read as
-            // RowId, so the expander is appended to that row.
+            // The anchor id is passed in the third position, AfterControlId, so the group branch
+            // places the expander after that row (appending it when the row is not a group member).
             target = new MobileDesignerInsertionTarget(
                 target.Group, null, expanderRowId, null, null, null);
         }
@@ -176,8 +176,8 @@ public sealed partial class MobilePageDesignerViewModel : ObservableObject
         }
         else if (leafType == MobileLayoutControlType.Expander && target.ExpanderId is { } nestedExpanderId)
         {
-            // An expander anchored on another expander is passed the nested expander's id in the
-            // RowId position, so the later branch indexes Rows with that id.
+            // An expander anchored on another expander is placed after that expander, its id
+            // passed as AfterControlId.
             target = new MobileDesignerInsertionTarget(
                 target.Group, null, nestedExpanderId, null, null, null);
         }
