@@ -202,6 +202,24 @@ public sealed class SavedSolutionEditingTests : IDisposable
         window.Close();
     }
 
+    // Ctrl+G is marked handled as its Go to Line dialog opens, not once the dialog closes, so no
+    // later key handler takes the key meanwhile.
+    [AvaloniaFact]
+    public async Task CtrlGIsHandledAsItsGoToLineDialogOpens()
+    {
+        var (window, vm) = await OpenAsync();
+        vm.OpenFile(Source(vm, "Greeting"));
+        var editor = await FocusedEditorAsync(window);
+
+        var key = new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.G, KeyModifiers = KeyModifiers.Control };
+        editor.TextArea.RaiseEvent(key);
+        var dialog = Assert.Single(window.OwnedWindows);
+        Assert.Equal("Go to Line", dialog.Title);
+        Assert.True(key.Handled);
+        dialog.Close();
+        window.Close();
+    }
+
     [AvaloniaFact]
     public async Task EachEditMenuCommandChangesTheEditorsTextAsItsNameSays()
     {

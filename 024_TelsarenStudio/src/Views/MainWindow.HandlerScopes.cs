@@ -70,8 +70,8 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
             // solution.
             if (args.Key == Key.O && commandPressed && !shiftPressed)
             {
-                await window.OnOpenSolution(vm);
                 args.Handled = true;
+                await window.OnOpenSolution(vm);
                 return;
             }
 
@@ -125,8 +125,8 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
                 {
                     return;
                 }
-                await window.ShowGoToLineDialogAsync(null);
                 args.Handled = true;
+                await window.ShowGoToLineDialogAsync(null);
                 return;
             }
 
@@ -159,8 +159,8 @@ public partial class MainWindow : Window, IApplicationShutdownParticipant
             {
                 return;
             }
-            await window.InvokeSemanticRenameAsync(vm, null);
             args.Handled = true;
+            await window.InvokeSemanticRenameAsync(vm, null);
         }
     }
 
