@@ -253,7 +253,7 @@ namespace Telsaren.Studio.Views {
                 return dialog.Confirmed;
             }
 
-            internal async void OnCreateSolutionClick(object? sender, RoutedEventArgs e)
+            internal async void OnImportSolutionIdeScriptClick(object? sender, RoutedEventArgs e)
             {
                 await mev.ImportSolutionIdeScriptAsync(vm);
             }
