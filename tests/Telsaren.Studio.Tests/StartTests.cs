@@ -1,4 +1,6 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Telsaren.Studio.IO;
 using Telsaren.Studio.Models;
@@ -79,5 +81,27 @@ public sealed class StartTests
             StudioPaths.AppDataOverride = null;
             Directory.Delete(folder, recursive: true);
         }
+    }
+
+    // A solution this build cannot edit asks how to open it; the caller gets the answer once the
+    // dialog closes: here Recheck found it writable, so Open Editable with the reread solution.
+    [AvaloniaFact]
+    public async Task TheCompatibilityDialogGivesItsChoiceAndTheRereadSolutionOnceClosed()
+    {
+        var owner = new Window();
+        owner.Show();
+        var reread = SolutionFactory.CreateNew("Hello");
+        var compatibility = new SolutionCompatibility(SolutionAccess.ReadOnly, [new SolutionCompatibilityReason("Hello", "format", "newer")]);
+        var shown = SolutionCompatibilityDialog.Show(compatibility, false, false, "Hello.telsaren",
+            () => Task.FromResult(reread), reread, owner, CancellationToken.None);
+
+        var dialog = Assert.IsType<SolutionCompatibilityDialog>(Assert.Single(owner.OwnedWindows));
+        dialog.RecheckButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await BottomPanelJobTests.WaitForAsync(() => shown.IsCompleted, "the dialog to close", 30);
+
+        Assert.Same(dialog, await shown);
+        Assert.Equal(SolutionCompatibilityDialogResult.OpenEditable, dialog.Result);
+        Assert.Same(reread, dialog.UpdatedSolution);
+        owner.Close();
     }
 }

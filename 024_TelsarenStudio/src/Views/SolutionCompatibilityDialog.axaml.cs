@@ -49,7 +49,7 @@ public partial class SolutionCompatibilityDialog : Window
 		};
 	}
 
-	internal static void Show(
+	internal static async Task<SolutionCompatibilityDialog> Show(
 		SolutionCompatibility compatibility,
 		bool package,
 		bool supportedPackage,
@@ -153,8 +153,11 @@ public partial class SolutionCompatibilityDialog : Window
 		// Detach the owner handler once this dialog closes, so it does not keep vetoing the
 		// owner's close.
 		dialog.Closed += (_, _) => owner.Closing -= closingDuringApply;
-		dialog.ShowDialog(owner);
+		var shown = dialog.ShowDialog(owner);
 		owner.Topmost = false;
+		// Completes once the dialog closes, so the caller reads Result and UpdatedSolution.
+		await shown;
+		return dialog;
 	}
 
 	private void UpdateReasons(SolutionCompatibility compatibility)
