@@ -37,13 +37,13 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         {
             if (!index.IsInt) return false;
             var array = receiver.AsArray;
-            // The int value is narrowed to int, so a value outside the int range wraps before the
-            // bounds check.
-            var offset = (int)index.AsInt;
+            // A negative value, or one beyond the int range, becomes -1, so it fails the bounds
+            // check rather than wrap.
+            var offset = index.AsInt is >= 0 and <= int.MaxValue ? (int)index.AsInt : -1;
             if (!array.TryGetValue(offset, out value))
             {
                 SetCheckedSourcePoint(source);
-                throw Error($"Array index {offset} out of bounds (0..{array.Count - 1}).", ErrorCategory.IndexOutOfRange);
+                throw Error($"Array index {index.AsInt} out of bounds (0..{array.Count - 1}).", ErrorCategory.IndexOutOfRange);
             }
             // A found element that is not a number or bool gives false, which sends the caller to
             // the general path. An out-of-range index throws instead.
