@@ -807,10 +807,11 @@ public partial class VM : IDebugInspection, IDebugExecution
             if (!arguments[0].IsInt)
                 ThrowRuntimeError(chunk, errorOffset, "Array index must be an Integer.", ErrorCategory.TypeMismatch);
             var arr = receiver.AsArray!;
-            int index = (int)arguments[0].AsInt;
-            // Out-of-range indices throw, including on a setter; arrays are never grown here.
+            int index = arguments[0].AsInt is >= 0 and <= int.MaxValue ? (int)arguments[0].AsInt : -1;
+            // Out-of-range indices throw, including on a setter and beyond the int range; arrays
+            // are never grown here.
             if (!arr.TryGetValue(index, out Value old))
-                ThrowRuntimeError(chunk, errorOffset, $"Array index {index} out of bounds (0..{arr.Count - 1}).", ErrorCategory.IndexOutOfRange);
+                ThrowRuntimeError(chunk, errorOffset, $"Array index {arguments[0].AsInt} out of bounds (0..{arr.Count - 1}).", ErrorCategory.IndexOutOfRange);
             if (setter)
             {
                 RetainValue(value);

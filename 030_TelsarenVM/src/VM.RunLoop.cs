@@ -1581,12 +1581,12 @@ namespace Telsaren.VM
                                     if (!index.IsInt)
                                         ThrowRuntimeError(chunk, frame.IP - 1, "Array index must be an Integer.", ErrorCategory.TypeMismatch);
                                     var arr = collection.AsArray;
-                                    // The Int index is narrowed to int before the bounds check, so
-                                    // values beyond int range wrap before TryGetValue sees them.
-                                    int i = (int)index.AsInt;
+                                    // A negative Int index, or one beyond the int range, becomes
+                                    // -1, so it fails the bounds check rather than wrap.
+                                    int i = index.AsInt is >= 0 and <= int.MaxValue ? (int)index.AsInt : -1;
                                     if (!arr.TryGetValue(i, out Value item))
                                     {
-                                        ThrowRuntimeError(chunk, frame.IP - 1, $"Array index {i} out of bounds (0..{arr.Count - 1}).", ErrorCategory.IndexOutOfRange);
+                                        ThrowRuntimeError(chunk, frame.IP - 1, $"Array index {index.AsInt} out of bounds (0..{arr.Count - 1}).", ErrorCategory.IndexOutOfRange);
                                     }
                                     // The item is retained before the collection is released.
                                     // Dropping the last reference to the collection could
@@ -1671,10 +1671,10 @@ namespace Telsaren.VM
                                 if (!index.IsInt)
                                     ThrowRuntimeError(chunk, frame.IP - 1, "Array index must be an Integer.", ErrorCategory.TypeMismatch);
                                 var arr = collection.AsArray;
-                                int i = (int)index.AsInt;
+                                int i = index.AsInt is >= 0 and <= int.MaxValue ? (int)index.AsInt : -1;
                                 if (!arr.TryGetValue(i, out Value item))
                                 {
-                                    ThrowRuntimeError(chunk, frame.IP - 1, $"Array index {i} out of bounds (0..{arr.Count - 1}).", ErrorCategory.IndexOutOfRange);
+                                    ThrowRuntimeError(chunk, frame.IP - 1, $"Array index {index.AsInt} out of bounds (0..{arr.Count - 1}).", ErrorCategory.IndexOutOfRange);
                                 }
                                 if (!item.IsValueType) RetainValue(item);
 
@@ -1718,10 +1718,10 @@ namespace Telsaren.VM
                                     if (!index.IsInt)
                                         ThrowRuntimeError(chunk, frame.IP - 1, "Array index must be an Integer.", ErrorCategory.TypeMismatch);
                                     var arr = collection.AsArray;
-                                    int i = (int)index.AsInt;
+                                    int i = index.AsInt is >= 0 and <= int.MaxValue ? (int)index.AsInt : -1;
                                     if (!arr.TryGetValue(i, out Value oldValue))
                                     {
-                                        ThrowRuntimeError(chunk, frame.IP - 1, $"Array index {i} out of bounds (0..{arr.Count - 1}).", ErrorCategory.IndexOutOfRange);
+                                        ThrowRuntimeError(chunk, frame.IP - 1, $"Array index {index.AsInt} out of bounds (0..{arr.Count - 1}).", ErrorCategory.IndexOutOfRange);
                                     }
                                     ReleaseValue(oldValue);
                                     arr[i] = value;
@@ -1855,10 +1855,10 @@ namespace Telsaren.VM
                                 if (!index.IsInt)
                                     ThrowRuntimeError(chunk, frame.IP - 1, "Array index must be an Integer.", ErrorCategory.TypeMismatch);
                                 var arr = collection.AsArray;
-                                int i = (int)index.AsInt;
+                                int i = index.AsInt is >= 0 and <= int.MaxValue ? (int)index.AsInt : -1;
                                 if (!arr.TryGetValue(i, out Value oldValue))
                                 {
-                                    ThrowRuntimeError(chunk, frame.IP - 1, $"Array index {i} out of bounds (0..{arr.Count - 1}).", ErrorCategory.IndexOutOfRange);
+                                    ThrowRuntimeError(chunk, frame.IP - 1, $"Array index {index.AsInt} out of bounds (0..{arr.Count - 1}).", ErrorCategory.IndexOutOfRange);
                                 }
                                 ReleaseValue(oldValue);
                                 arr[i] = value;
@@ -3964,9 +3964,9 @@ namespace Telsaren.VM
                                     if (!index.IsInt)
                                         ThrowRuntimeError(chunk, frame.IP - 5, "Array index must be an Integer.", ErrorCategory.TypeMismatch);
                                     var arr = collection.AsArray;
-                                    int i = (int)index.AsInt;
+                                    int i = index.AsInt is >= 0 and <= int.MaxValue ? (int)index.AsInt : -1;
                                     if (!arr.TryGetValue(i, out Value item))
-                                        ThrowRuntimeError(chunk, frame.IP - 5, $"Array index {i} out of bounds (0..{arr.Count - 1}).", ErrorCategory.IndexOutOfRange);
+                                        ThrowRuntimeError(chunk, frame.IP - 5, $"Array index {index.AsInt} out of bounds (0..{arr.Count - 1}).", ErrorCategory.IndexOutOfRange);
                                     if (item.IsValueType) _stack[_sp++] = item;
                                     else Push(item);
                                 }
@@ -4018,9 +4018,9 @@ namespace Telsaren.VM
                                     if (!index.IsInt)
                                         ThrowRuntimeError(chunk, frame.IP - 7, "Array index must be an Integer.", ErrorCategory.TypeMismatch);
                                     var arr = collection.AsArray;
-                                    int i = (int)index.AsInt;
+                                    int i = index.AsInt is >= 0 and <= int.MaxValue ? (int)index.AsInt : -1;
                                     if (!arr.TryGetValue(i, out Value item))
-                                        ThrowRuntimeError(chunk, frame.IP - 7, $"Array index {i} out of bounds (0..{arr.Count - 1}).", ErrorCategory.IndexOutOfRange);
+                                        ThrowRuntimeError(chunk, frame.IP - 7, $"Array index {index.AsInt} out of bounds (0..{arr.Count - 1}).", ErrorCategory.IndexOutOfRange);
                                     if (item.IsValueType) _stack[_sp++] = item;
                                     else Push(item);
                                 }
@@ -4085,10 +4085,10 @@ namespace Telsaren.VM
                                 else
                                 {
                                     var arrN = arrVal.AsArray;
-                                    int i = (int)indexValue.AsInt;
+                                    int i = indexValue.AsInt is >= 0 and <= int.MaxValue ? (int)indexValue.AsInt : -1;
                                     if (!arrN.TryGetValue(i, out Value oldValue))
                                     {
-                                        ThrowRuntimeError(chunk, instructionIp, $"Array index {i} out of bounds (0..{arrN.Count - 1}).", ErrorCategory.IndexOutOfRange);
+                                        ThrowRuntimeError(chunk, instructionIp, $"Array index {indexValue.AsInt} out of bounds (0..{arrN.Count - 1}).", ErrorCategory.IndexOutOfRange);
                                     }
                                     Value result;
                                     if (oldValue.IsInt && factorA.IsInt && factorB.IsInt)
@@ -4190,16 +4190,16 @@ namespace Telsaren.VM
 
                                 var targetArray = targetValue.AsArray;
                                 var sourceArray = sourceValue.AsArray;
-                                int i = (int)indexValue.AsInt;
+                                int i = indexValue.AsInt is >= 0 and <= int.MaxValue ? (int)indexValue.AsInt : -1;
                                 if (!targetArray.TryGetValue(i, out Value oldItem))
                                 {
-                                    ThrowRuntimeError(chunk, instructionIp, $"Array index {i} out of bounds (0..{targetArray.Count - 1}).", ErrorCategory.IndexOutOfRange);
+                                    ThrowRuntimeError(chunk, instructionIp, $"Array index {indexValue.AsInt} out of bounds (0..{targetArray.Count - 1}).", ErrorCategory.IndexOutOfRange);
                                 }
                                 if (!sourceArray.TryGetValue(i, out Value sourceItem))
                                 {
                                     // The source array's bounds error reports the source's
                                     // location, which is 14 bytes into the instruction.
-                                    ThrowRuntimeError(chunk, instructionIp + 14, $"Array index {i} out of bounds (0..{sourceArray.Count - 1}).", ErrorCategory.IndexOutOfRange);
+                                    ThrowRuntimeError(chunk, instructionIp + 14, $"Array index {indexValue.AsInt} out of bounds (0..{sourceArray.Count - 1}).", ErrorCategory.IndexOutOfRange);
                                 }
                                 Value result;
                                 if (oldItem.IsInt && scale.IsInt && sourceItem.IsInt)

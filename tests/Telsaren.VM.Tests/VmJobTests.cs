@@ -98,6 +98,37 @@ public sealed class VmJobTests
     }
 
     [Fact]
+    public void AnIntegerIndexBeyondThirtyTwoBitsIsOutOfBoundsAndLeavesTheArrayAsItWas()
+    {
+        var (result, output, _) = Run(Compile("""
+            Sub Probe(a() As Integer, i As Integer)
+              Try
+                Print(a[i])
+              Catch ex As IndexOutOfRangeException
+                Print("read out of bounds")
+              End Try
+              Try
+                a[i] = 99
+              Catch ex As IndexOutOfRangeException
+                Print("write out of bounds")
+              End Try
+            End Sub
+            Var a() As Integer = [10, 20, 30]
+            Var big As Integer = 4294967297
+            Probe(a, big)
+            Try
+              a[big] = 99
+            Catch ex As IndexOutOfRangeException
+              Print("write out of bounds")
+            End Try
+            Print(a[1])
+            """));
+
+        Assert.Equal(InterpretResult.Ok, result);
+        Assert.Equal("read out of bounds\nwrite out of bounds\nwrite out of bounds\n20", output.Trim().ReplaceLineEndings("\n"));
+    }
+
+    [Fact]
     public void LongChainHeldAtItsHeadSurvivesCycleCollection()
     {
         var (result, output, _) = Run(Compile("""
