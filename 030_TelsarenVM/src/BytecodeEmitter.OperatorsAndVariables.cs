@@ -134,10 +134,10 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         if (string.IsNullOrEmpty(targetType))
             return;
 
-        // A cast to Integer is emitted as the dynamic type-check opcode rather than ImplicitCast;
-        // both take the target type name as their operand.
+        // A cast to Integer is emitted as the widening opcode too, as the compiled runtime widens
+        // it; the opcode takes the target type name as its operand.
         if (targetType == "Integer")
-            EmitOpCode(OpCode.AssertType, expr.Location);
+            EmitOpCode(OpCode.WidenIntegral, expr.Location);
         else
             EmitOpCode(OpCode.WidenIntegral, expr.Location);
         EmitUInt16(MakeConstant(targetType, expr.Location), expr.Location);

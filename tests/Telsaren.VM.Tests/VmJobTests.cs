@@ -129,6 +129,20 @@ public sealed class VmJobTests
     }
 
     [Fact]
+    public void NumberArithmeticAssignedToAnIntegerIsWidenedNotRefused()
+    {
+        var (result, output, vm) = Run(Compile("""
+            Var half As Number = 2.5
+            Var whole As Integer = half * 2
+            Print(whole)
+            """));
+
+        Assert.Null(vm.LastError);
+        Assert.Equal(InterpretResult.Ok, result);
+        Assert.Equal("5", output.Trim());
+    }
+
+    [Fact]
     public void LongChainHeldAtItsHeadSurvivesCycleCollection()
     {
         var (result, output, _) = Run(Compile("""
