@@ -332,12 +332,10 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
     private int ArrayPosition(TelsarenArray array, Value index)
     {
         if (!index.IsInt) throw Error("Array index must be an Integer.", ErrorCategory.TypeMismatch);
-        // A negative Integer, or one beyond the int range, becomes -1, so it fails the bounds check
-        // rather than wrap.
-        int position = index.AsInt is >= 0 and <= int.MaxValue ? (int)index.AsInt : -1;
+        int position = (int)index.AsInt;
         // The bounds check also rejects negative positions. For a 3-element array the message
         // shows 0..2; for an empty array it shows 0..-1.
-        if (!array.TryGetValue(position, out _)) throw Error($"Array index {index.AsInt} out of bounds (0..{array.Count - 1}).", ErrorCategory.IndexOutOfRange);
+        if (!array.TryGetValue(index.AsInt, out _)) throw Error($"Array index {index.AsInt} out of bounds (0..{array.Count - 1}).", ErrorCategory.IndexOutOfRange);
         return position;
     }
 

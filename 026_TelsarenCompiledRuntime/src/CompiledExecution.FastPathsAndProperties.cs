@@ -37,10 +37,10 @@ public sealed partial class CompiledExecution : ITelsarenExecution, IExecutionPl
         {
             if (!index.IsInt) return false;
             var array = receiver.AsArray;
-            // A negative value, or one beyond the int range, becomes -1, so it fails the bounds
-            // check rather than wrap.
-            var offset = index.AsInt is >= 0 and <= int.MaxValue ? (int)index.AsInt : -1;
-            if (!array.TryGetValue(offset, out value))
+            // The bounds check takes the Integer itself, so a value outside the int range fails it
+            // rather than wrap; it is narrowed to int only once found.
+            var offset = (int)index.AsInt;
+            if (!array.TryGetValue(index.AsInt, out value))
             {
                 SetCheckedSourcePoint(source);
                 throw Error($"Array index {index.AsInt} out of bounds (0..{array.Count - 1}).", ErrorCategory.IndexOutOfRange);

@@ -309,6 +309,13 @@ public class TelsarenArray : TelsarenObject, IEnumerable<Value>
 
     private bool HasSplitView => _splitSource != null;
 
+    /// <summary>An Integer index beyond the int range is out of bounds, not narrowed onto a small position.</summary>
+    internal bool TryGetValue(long index, out Value value)
+    {
+        value = default;
+        return index is >= 0 and <= int.MaxValue && TryGetValue((int)index, out value);
+    }
+
     internal bool TryGetValue(int index, out Value value)
     {
         if (!HasSplitView)

@@ -807,10 +807,10 @@ public partial class VM : IDebugInspection, IDebugExecution
             if (!arguments[0].IsInt)
                 ThrowRuntimeError(chunk, errorOffset, "Array index must be an Integer.", ErrorCategory.TypeMismatch);
             var arr = receiver.AsArray!;
-            int index = arguments[0].AsInt is >= 0 and <= int.MaxValue ? (int)arguments[0].AsInt : -1;
+            int index = (int)arguments[0].AsInt;
             // Out-of-range indices throw, including on a setter and beyond the int range; arrays
             // are never grown here.
-            if (!arr.TryGetValue(index, out Value old))
+            if (!arr.TryGetValue(arguments[0].AsInt, out Value old))
                 ThrowRuntimeError(chunk, errorOffset, $"Array index {arguments[0].AsInt} out of bounds (0..{arr.Count - 1}).", ErrorCategory.IndexOutOfRange);
             if (setter)
             {

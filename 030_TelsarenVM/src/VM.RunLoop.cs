@@ -1581,10 +1581,10 @@ namespace Telsaren.VM
                                     if (!index.IsInt)
                                         ThrowRuntimeError(chunk, frame.IP - 1, "Array index must be an Integer.", ErrorCategory.TypeMismatch);
                                     var arr = collection.AsArray;
-                                    // A negative Int index, or one beyond the int range, becomes
-                                    // -1, so it fails the bounds check rather than wrap.
-                                    int i = index.AsInt is >= 0 and <= int.MaxValue ? (int)index.AsInt : -1;
-                                    if (!arr.TryGetValue(i, out Value item))
+                                    // The bounds check takes the Int index itself, so values beyond
+                                    // int range fail it rather than wrap.
+                                    int i = (int)index.AsInt;
+                                    if (!arr.TryGetValue(index.AsInt, out Value item))
                                     {
                                         ThrowRuntimeError(chunk, frame.IP - 1, $"Array index {index.AsInt} out of bounds (0..{arr.Count - 1}).", ErrorCategory.IndexOutOfRange);
                                     }
@@ -1671,8 +1671,8 @@ namespace Telsaren.VM
                                 if (!index.IsInt)
                                     ThrowRuntimeError(chunk, frame.IP - 1, "Array index must be an Integer.", ErrorCategory.TypeMismatch);
                                 var arr = collection.AsArray;
-                                int i = index.AsInt is >= 0 and <= int.MaxValue ? (int)index.AsInt : -1;
-                                if (!arr.TryGetValue(i, out Value item))
+                                int i = (int)index.AsInt;
+                                if (!arr.TryGetValue(index.AsInt, out Value item))
                                 {
                                     ThrowRuntimeError(chunk, frame.IP - 1, $"Array index {index.AsInt} out of bounds (0..{arr.Count - 1}).", ErrorCategory.IndexOutOfRange);
                                 }
@@ -1718,8 +1718,8 @@ namespace Telsaren.VM
                                     if (!index.IsInt)
                                         ThrowRuntimeError(chunk, frame.IP - 1, "Array index must be an Integer.", ErrorCategory.TypeMismatch);
                                     var arr = collection.AsArray;
-                                    int i = index.AsInt is >= 0 and <= int.MaxValue ? (int)index.AsInt : -1;
-                                    if (!arr.TryGetValue(i, out Value oldValue))
+                                    int i = (int)index.AsInt;
+                                    if (!arr.TryGetValue(index.AsInt, out Value oldValue))
                                     {
                                         ThrowRuntimeError(chunk, frame.IP - 1, $"Array index {index.AsInt} out of bounds (0..{arr.Count - 1}).", ErrorCategory.IndexOutOfRange);
                                     }
@@ -1855,8 +1855,8 @@ namespace Telsaren.VM
                                 if (!index.IsInt)
                                     ThrowRuntimeError(chunk, frame.IP - 1, "Array index must be an Integer.", ErrorCategory.TypeMismatch);
                                 var arr = collection.AsArray;
-                                int i = index.AsInt is >= 0 and <= int.MaxValue ? (int)index.AsInt : -1;
-                                if (!arr.TryGetValue(i, out Value oldValue))
+                                int i = (int)index.AsInt;
+                                if (!arr.TryGetValue(index.AsInt, out Value oldValue))
                                 {
                                     ThrowRuntimeError(chunk, frame.IP - 1, $"Array index {index.AsInt} out of bounds (0..{arr.Count - 1}).", ErrorCategory.IndexOutOfRange);
                                 }
@@ -3964,8 +3964,8 @@ namespace Telsaren.VM
                                     if (!index.IsInt)
                                         ThrowRuntimeError(chunk, frame.IP - 5, "Array index must be an Integer.", ErrorCategory.TypeMismatch);
                                     var arr = collection.AsArray;
-                                    int i = index.AsInt is >= 0 and <= int.MaxValue ? (int)index.AsInt : -1;
-                                    if (!arr.TryGetValue(i, out Value item))
+                                    int i = (int)index.AsInt;
+                                    if (!arr.TryGetValue(index.AsInt, out Value item))
                                         ThrowRuntimeError(chunk, frame.IP - 5, $"Array index {index.AsInt} out of bounds (0..{arr.Count - 1}).", ErrorCategory.IndexOutOfRange);
                                     if (item.IsValueType) _stack[_sp++] = item;
                                     else Push(item);
@@ -4018,8 +4018,8 @@ namespace Telsaren.VM
                                     if (!index.IsInt)
                                         ThrowRuntimeError(chunk, frame.IP - 7, "Array index must be an Integer.", ErrorCategory.TypeMismatch);
                                     var arr = collection.AsArray;
-                                    int i = index.AsInt is >= 0 and <= int.MaxValue ? (int)index.AsInt : -1;
-                                    if (!arr.TryGetValue(i, out Value item))
+                                    int i = (int)index.AsInt;
+                                    if (!arr.TryGetValue(index.AsInt, out Value item))
                                         ThrowRuntimeError(chunk, frame.IP - 7, $"Array index {index.AsInt} out of bounds (0..{arr.Count - 1}).", ErrorCategory.IndexOutOfRange);
                                     if (item.IsValueType) _stack[_sp++] = item;
                                     else Push(item);
@@ -4085,8 +4085,8 @@ namespace Telsaren.VM
                                 else
                                 {
                                     var arrN = arrVal.AsArray;
-                                    int i = indexValue.AsInt is >= 0 and <= int.MaxValue ? (int)indexValue.AsInt : -1;
-                                    if (!arrN.TryGetValue(i, out Value oldValue))
+                                    int i = (int)indexValue.AsInt;
+                                    if (!arrN.TryGetValue(indexValue.AsInt, out Value oldValue))
                                     {
                                         ThrowRuntimeError(chunk, instructionIp, $"Array index {indexValue.AsInt} out of bounds (0..{arrN.Count - 1}).", ErrorCategory.IndexOutOfRange);
                                     }
@@ -4190,12 +4190,12 @@ namespace Telsaren.VM
 
                                 var targetArray = targetValue.AsArray;
                                 var sourceArray = sourceValue.AsArray;
-                                int i = indexValue.AsInt is >= 0 and <= int.MaxValue ? (int)indexValue.AsInt : -1;
-                                if (!targetArray.TryGetValue(i, out Value oldItem))
+                                int i = (int)indexValue.AsInt;
+                                if (!targetArray.TryGetValue(indexValue.AsInt, out Value oldItem))
                                 {
                                     ThrowRuntimeError(chunk, instructionIp, $"Array index {indexValue.AsInt} out of bounds (0..{targetArray.Count - 1}).", ErrorCategory.IndexOutOfRange);
                                 }
-                                if (!sourceArray.TryGetValue(i, out Value sourceItem))
+                                if (!sourceArray.TryGetValue(indexValue.AsInt, out Value sourceItem))
                                 {
                                     // The source array's bounds error reports the source's
                                     // location, which is 14 bytes into the instruction.
