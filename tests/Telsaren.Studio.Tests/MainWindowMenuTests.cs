@@ -219,4 +219,20 @@ public sealed class MainWindowMenuTests
         documentation.Close();
         window.Close();
     }
+
+    // Add Project opens on the type its request names: a Worker default shows the application
+    // picker, and OK returns a Worker that joins the default application.
+    [AvaloniaFact]
+    public void AddProjectOpensOnTheRequestedWorkerTypeWithItsApplicationPicker()
+    {
+        var dialog = new AddProjectDialog(new AddProjectDialogRequest(
+            ["App"], ProjectType.Worker, [new AddProjectApplicationOption("app-1", "App")], "app-1"));
+        dialog.Show();
+
+        Assert.Equal("Worker", ((ComboBoxItem)dialog.FindControl<ComboBox>("ProjectTypeCombo")!.SelectedItem!).Content);
+        Assert.True(dialog.FindControl<StackPanel>("WorkerApplicationPanel")!.IsVisible);
+        dialog.FindControl<TextBox>("ProjectNameBox")!.Text = "Cruncher";
+        dialog.FindControl<Button>("OkButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Equal((true, ProjectType.Worker, "app-1"), (dialog.Confirmed, dialog.SelectedType, dialog.SelectedApplicationProjectId));
+    }
 }

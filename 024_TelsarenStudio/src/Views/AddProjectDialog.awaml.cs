@@ -69,6 +69,9 @@ public partial class AddProjectDialog
         ProjectTypeCombo.SelectionChanged += (_, _) => UpdateSelection();
         // The stored id must follow the application choice, not only type changes.
         WorkerApplicationCombo.SelectionChanged += (_, _) => UpdateSelection();
+        // The combo lists the types in ProjectType's order; selecting the default runs
+        // UpdateSelection.
+        ProjectTypeCombo.SelectedIndex = (int)request.DefaultType;
 
         CancelButton.Click += (_, _) =>
         {
