@@ -655,6 +655,10 @@ internal sealed partial class DesktopInspectorCatalogue
                 case "Sorted":
                     rows.Add(new(new ObjectPropertyDescriptor(TelsarenPlatform.String("Sorted"), "CheckBox", c.Sorted, (bool v) => { var old = c.Sorted; c.Sorted = v; if (old != v) _subscribedVm?.PushPropertyUndoAction(() => c.Sorted = old, () => c.Sorted = v); })));
                     break;
+                case "Options":
+                    // A combo box's options are its rows, one per line.
+                    rows.Add(new(new ObjectPropertyDescriptor(TelsarenPlatform.String("Options"), "TextBox", c.InitialRows, v => { var old = c.InitialRows; c.InitialRows = v; if (old != v) _subscribedVm?.PushPropertyUndoAction(() => c.InitialRows = old, () => c.InitialRows = v); })));
+                    break;
                 case "Clear button":
                     rows.Add(new(new ObjectPropertyDescriptor(TelsarenPlatform.String("Clear button"), "CheckBox", c.HasClearButton, (bool v) => { var old = c.HasClearButton; c.HasClearButton = v; if (old != v) _subscribedVm?.PushPropertyUndoAction(() => c.HasClearButton = old, () => c.HasClearButton = v); })));
                     break;
