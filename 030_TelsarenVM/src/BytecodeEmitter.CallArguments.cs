@@ -268,7 +268,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 EmitNamedVariable(variable.Name.Lexeme, argument.Location);
             }
 
-            EmitOpCode(OpCode.Dup, argument.Location);
+            EmitOpCode(OpCode.MakeRef, argument.Location);
             // temps.Count is read before insertion, so indexes run 0, 1, 2 with no gaps even when
             // errors skip arguments.
             temps[index] = new ByRefStackTemp(temps.Count, variable.Name.Lexeme, moduleMember);
@@ -387,7 +387,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 EmitNamedVariable(variable.Name.Lexeme, argument.Location);
             }
 
-            EmitOpCode(OpCode.Dup, argument.Location);
+            EmitOpCode(OpCode.MakeRef, argument.Location);
             var hiddenName = $"$byref_{index}_{variable.Name.Lexeme}";
             DeclareLocal(hiddenName, argument.Location, isConst: false);
             temps[index] = new ByRefLocalTemp(ResolveLocal(hiddenName), variable.Name.Lexeme, moduleMember);

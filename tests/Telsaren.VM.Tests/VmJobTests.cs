@@ -129,6 +129,42 @@ public sealed class VmJobTests
     }
 
     [Fact]
+    public void AByRefArgumentComesBackChangedFromASubAndFromAnEventHandler()
+    {
+        var (result, output, vm) = Run(Compile("""
+            Sub Inc(ByRef x As Integer)
+              x = x + 1
+            End Sub
+            Class Counter
+              Event Bump(ByRef x As Integer)
+              Sub Fire()
+                Var n As Integer = 1
+                RaiseEvent Bump(n)
+                Var after As Integer = 40
+                Print(n, after)
+              End Sub
+            End Class
+            Sub OnBump(ByRef x As Integer)
+              x = x + 10
+            End Sub
+            Sub Probe()
+              Var a As Integer = 5
+              Inc(a)
+              Var b As Integer = 9
+              Print(a, b)
+            End Sub
+            Probe()
+            Var c As New Counter
+            AddHandler c.Bump, AddressOf OnBump
+            c.Fire()
+            """));
+
+        Assert.Null(vm.LastError);
+        Assert.Equal(InterpretResult.Ok, result);
+        Assert.Equal("6 9\n11 40", output.Trim().ReplaceLineEndings("\n"));
+    }
+
+    [Fact]
     public void NumberArithmeticAssignedToAnIntegerIsWidenedNotRefused()
     {
         var (result, output, vm) = Run(Compile("""
