@@ -128,7 +128,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
     {
         // The snapshot slot is one below the top prepared value, shifted by one per resolved
         // conversion between the read placeholder and this read. Example: an indexer with two keys
-        // gives count 3 and, with one conversion, slot 3. Each GetLocal re-pushes that same slot,
+        // gives count 3 and, with one conversion, slot 3. Each DupAt re-pushes that same slot,
         // so the copies keep their order.
         int snapshotSlot = count - 1 + CompoundReadDepth(expression);
         // Preserve the prepared base values across reads because a getter or
@@ -136,7 +136,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         // unchanged.
         for (int i = 0; i < count; i++)
         {
-            EmitOpCode(OpCode.GetLocal, expression.Location);
+            EmitOpCode(OpCode.DupAt, expression.Location);
             EmitUInt16((ushort)snapshotSlot, expression.Location);
         }
         read();
@@ -224,11 +224,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         {
             EmitPreparedCompoundRead(
                 target.Indices.Count + 1,
-                expression, () =>
-                {
-                    EmitOpCode(OpCode.IndexGet, expression.Location);
-                    EmitByte((byte)target.Indices.Count, expression.Location);
-                });
+                expression, () => EmitIndexGetFromPreparedTarget(target));
         });
         // Only the setter's key parameters and its value parameter are checked; any by-reference
         // one sends the write through the checked by-reference path.
@@ -285,7 +281,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                     EmitExpression(getter.Arguments[i]);
 
         EmitCompoundOperation(expression, () =>
-            EmitPreparedCompoundRead(argumentCount, expression, () =>
+            EmitPreparedCompoundRead(argumentCount + 1, expression, () =>
             {
                 // The getter is invoked by name on the receiver already prepared on the stack with
                 // those arguments.

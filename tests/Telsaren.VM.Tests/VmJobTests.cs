@@ -165,6 +165,37 @@ public sealed class VmJobTests
     }
 
     [Fact]
+    public void ACompoundAssignmentToAnArrayElementOrAnAssignsCallUpdatesThatElement()
+    {
+        var (result, output, vm) = Run(Compile("""
+            Class Store
+              Property items() As Integer = [10, 20, 30]
+              Function Item(i As Integer) As Integer
+                Return items[i]
+              End Function
+              Sub Item(i As Integer, Assigns value As Integer)
+                items[i] = value
+              End Sub
+            End Class
+            Sub Bump()
+              Var a() As Integer = [1, 2, 3]
+              Var j As Integer = 1
+              a[j] += 5
+              Print(a[0], a[1], a[2], j)
+            End Sub
+            Bump()
+            Var s As New Store
+            Var k As Integer = 2
+            s.Item(k) += 5
+            Print(s.items[2], k)
+            """));
+
+        Assert.Null(vm.LastError);
+        Assert.Equal(InterpretResult.Ok, result);
+        Assert.Equal("1 7 3 1\n35 2", output.Trim().ReplaceLineEndings("\n"));
+    }
+
+    [Fact]
     public void NumberArithmeticAssignedToAnIntegerIsWidenedNotRefused()
     {
         var (result, output, vm) = Run(Compile("""
