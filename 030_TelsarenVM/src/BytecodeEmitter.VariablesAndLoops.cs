@@ -77,6 +77,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             {
                 EmitOpCode(OpCode.DupAt, location);
                 EmitUInt16((ushort)(result + 1), location); // root
+                EmitOpCode(OpCode.Deref, location);
                 EmitOpCode(OpCode.SetProperty, location);
                 EmitUInt16(MakeConstant(propertyName!, location), location);
                 // Discards the value the store leaves behind, keeping the depths computed above
@@ -87,6 +88,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             {
                 EmitOpCode(OpCode.DupAt, location);
                 EmitUInt16((ushort)result, location);
+                EmitOpCode(OpCode.Deref, location);
                 EmitSetNamedVariable(root.Variable.Name.Lexeme, location);
                 EmitOpCode(OpCode.Pop, location);
             }

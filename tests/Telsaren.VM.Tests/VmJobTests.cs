@@ -196,6 +196,35 @@ public sealed class VmJobTests
     }
 
     [Fact]
+    public void AnIndexerSetterWithAByRefKeyWritesTheChangedKeyBackAsAValue()
+    {
+        var (result, output, vm) = Run(Compile(ByRefKeyStore + """
+            Var s As New Store
+            Var k As Integer = 1
+            s[k] = 25
+            Print(s.items[1], k)
+            """));
+
+        Assert.Null(vm.LastError);
+        Assert.Equal(InterpretResult.Ok, result);
+        Assert.Equal("25 2", output.Trim());
+    }
+
+    private const string ByRefKeyStore = """
+        Class Store
+          Property items() As Integer = [10, 20, 30]
+          Function Operator_Subscript(i As Integer) As Integer
+            Return items[i]
+          End Function
+          Sub Operator_Subscript(ByRef i As Integer, Assigns value As Integer)
+            items[i] = value
+            i = i + 1
+          End Sub
+        End Class
+
+        """;
+
+    [Fact]
     public void NumberArithmeticAssignedToAnIntegerIsWidenedNotRefused()
     {
         var (result, output, vm) = Run(Compile("""
