@@ -608,11 +608,11 @@ public partial class BytecodeEmitter
         SourceLocation location,
         Action invoke)
     {
-        EmitOpCode(OpCode.Array, location);
+        EmitOpCode(OpCode.DupAt, location);
         EmitUInt16((ushort)arguments.Count, location);
         for (int i = 0; i < arguments.Count; ++i)
         {
-            EmitOpCode(OpCode.Array, location);
+            EmitOpCode(OpCode.DupAt, location);
             EmitUInt16((ushort)arguments.Count, location);
             if (i < references.Count && references[i])
                 EmitOpCode(OpCode.MakeRef, arguments[i].Location);

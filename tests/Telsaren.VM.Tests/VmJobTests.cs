@@ -210,6 +210,22 @@ public sealed class VmJobTests
         Assert.Equal("25 2", output.Trim());
     }
 
+    [Fact]
+    public void ACompoundAssignmentThroughAByRefIndexerSetterStoresTheSumAndWritesTheKeyBack()
+    {
+        var (result, output, vm) = Run(Compile(ByRefKeyStore + """
+            Var s As New Store
+            Var k As Integer = 0
+            s[k] += 5
+            Var after As Integer = 7
+            Print(s.items[0], k, after)
+            """));
+
+        Assert.Null(vm.LastError);
+        Assert.Equal(InterpretResult.Ok, result);
+        Assert.Equal("15 1 7", output.Trim());
+    }
+
     private const string ByRefKeyStore = """
         Class Store
           Property items() As Integer = [10, 20, 30]
