@@ -635,12 +635,13 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
     }
 
     /// <summary>
-    /// The object is emitted before the target kind is checked, so returning false from the default
-    /// case leaves it on the stack. Callers must not fall back to a path that emits it again.
+    /// The target kind is checked before the object is emitted, so returning false leaves nothing
+    /// on the stack and the caller emits the object itself.
     /// </summary>
     private bool TryEmitSpecializedGet(GetExpression expr)
     {
-        if (_typeCheckResult?.ResolvedGets.TryGetValue(expr, out var resolved) != true || resolved is null)
+        if (_typeCheckResult?.ResolvedGets.TryGetValue(expr, out var resolved) != true || resolved is null ||
+            resolved.TargetKind is not (ResolvedMemberAccessTargetKind.FieldSlot or ResolvedMemberAccessTargetKind.Count))
         {
             return false;
         }
