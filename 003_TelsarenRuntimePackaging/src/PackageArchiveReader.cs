@@ -295,24 +295,31 @@ public static class PackageArchiveReader
 
     internal static byte[] ReadEntryBytes(System.IO.Compression.ZipArchiveEntry entry, long maxBytes, string oversizeCode, string description)
     {
-        using System.IO.Stream stream = entry.Open();
-        using var buffer = new System.IO.MemoryStream();
-        // The limit is tested before each write, so the buffer never holds more than maxBytes. At
-        // most one extra chunk is decompressed.
-        byte[] chunk = new byte[8192];
-        long total = 0;
-        int read;
-        while ((read = stream.Read(chunk, 0, chunk.Length)) > 0)
+        try
         {
-            total += read;
-            // Example: with maxBytes 100, a 100-byte entry passes and a 101-byte entry fails.
-            if (total > maxBytes)
+            using System.IO.Stream stream = entry.Open();
+            using var buffer = new System.IO.MemoryStream();
+            // The limit is tested before each write, so the buffer never holds more than maxBytes. At
+            // most one extra chunk is decompressed.
+            byte[] chunk = new byte[8192];
+            long total = 0;
+            int read;
+            while ((read = stream.Read(chunk, 0, chunk.Length)) > 0)
             {
-                throw ContractFailure(oversizeCode, $"{description} entry '{entry.FullName}' exceeds its {maxBytes}-byte limit.");
+                total += read;
+                // Example: with maxBytes 100, a 100-byte entry passes and a 101-byte entry fails.
+                if (total > maxBytes)
+                {
+                    throw ContractFailure(oversizeCode, $"{description} entry '{entry.FullName}' exceeds its {maxBytes}-byte limit.");
+                }
+                buffer.Write(chunk, 0, read);
             }
-            buffer.Write(chunk, 0, read);
+            return buffer.ToArray();
         }
-        return buffer.ToArray();
+        catch (System.IO.InvalidDataException ex)
+        {
+            throw ContractFailure("OBP6001", $"{description} entry '{entry.FullName}' is not readable: " + ex.Message);
+        }
     }
 
     private static void EnsureCanonical(byte[] storedBytes, string canonicalJson, string description)

@@ -59,6 +59,22 @@ public sealed class PackagingTests : IDisposable
         Assert.Equal("OBP6008", Assert.Single(diagnostics).Code);
     }
 
+    [Fact]
+    public void PayloadWhoseCompressedDataIsCorruptIsRefusedWithOBP6001()
+    {
+        var bytes = PackagePacker.Pack(Input()).Bytes;
+        var name = Encoding.UTF8.GetBytes("data/notes.txt");
+        int header = 0;
+        while (!(bytes[header] == 0x50 && bytes[header + 1] == 0x4B && bytes[header + 2] == 3 && bytes[header + 3] == 4
+                 && bytes.AsSpan(header + 30, name.Length).SequenceEqual(name)))
+            header++;
+        bytes[header + 30 + name.Length + BitConverter.ToUInt16(bytes, header + 28)] = 0xFF;
+
+        Assert.False(PackageArchiveReader.TryRead(bytes, out var archive, out var diagnostics));
+        Assert.Null(archive);
+        Assert.Equal("OBP6001", Assert.Single(diagnostics).Code);
+    }
+
     [Theory]
     [InlineData(new byte[0])]
     [InlineData(new byte[] { 1, 2, 3, 4 })]
