@@ -131,13 +131,13 @@ internal static class WebTagFieldMethods
             RequireData(vm, session, call[0].AsObject);
             var state = session.GetOrCreateState(call[0].AsObject);
             // A non-string argument is looked up as tag data, and the result is then bounded by
-            // the suggestion count.
+            // the tag count.
             if (call[1].IsString) // (String text) — case-insensitive.
                 return Value.Int(RequireData(vm, session, call[0].AsObject)
                     .IndexOf(call[1].AsString, caseSensitive: false));
-            var suggestions = RequireData(vm, session, call[0].AsObject).SuggestionTexts();
+            var tags = RequireData(vm, session, call[0].AsObject).Texts;
             var index = RequireData(vm, session, call[0].AsObject).IndexOfTagData(call[1]);
-            return Value.Int(index is >= 0 && index < suggestions.Count ? index : -1);
+            return Value.Int(index is >= 0 && index < tags.Count ? index : -1);
         });
         vm.RegisterNativeMethod("TagField", "IndexOf", 2, (_, call) =>
         {
