@@ -263,10 +263,10 @@ public static class WorkerHostRuntime
                     switch (control.Kind)
                     {
                         case WorkerMessageKind.Cancel when control.CorrelationId == runFrame.CorrelationId:
-                            // The Cancelled reply is sent and the method returns without waiting
-                            // for executionTask. The VM may still be unwinding when the idle loop
-                            // reads the next frame.
+                            // The Cancelled reply is sent only once executionTask has ended, so the
+                            // VM is free when the idle loop reads the next frame.
                             jobCancellation.Cancel();
+                            await Task.WhenAny(executionTask).ConfigureAwait(false);
                             await WriteAsync(connection, writeGate, new WorkerFrame(WorkerMessageKind.Cancelled, runFrame.CorrelationId, Array.Empty<byte>()), lifetimeToken).ConfigureAwait(false);
                             return false;
                         case WorkerMessageKind.Heartbeat when control.CorrelationId == Guid.Empty:
