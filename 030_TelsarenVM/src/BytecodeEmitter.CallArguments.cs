@@ -58,7 +58,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         }
         else
         {
-            EmitOpCode(canLowerArguments ? OpCode.Invoke : OpCode.Invoke, expr.Location);
+            EmitOpCode(canLowerArguments ? OpCode.InvokeExact : OpCode.Invoke, expr.Location);
             EmitUInt16(MakeConstant(methodName, expr.Location), expr.Location);
             EmitArgCount(argumentCount, expr.Location);
         }

@@ -145,7 +145,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                 }
                 else
                 {
-                    EmitOpCode(useLoweredCallInfo ? OpCode.Invoke : OpCode.Invoke, expr.Location);
+                    EmitOpCode(useLoweredCallInfo ? OpCode.InvokeExact : OpCode.Invoke, expr.Location);
                     EmitUInt16(MakeConstant(vmMethodName, expr.Location), expr.Location);
                     EmitArgCount(argCountForVM, expr.Location);
                 }
@@ -216,7 +216,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
                     }
                     else
                     {
-                        EmitOpCode(useLoweredCallInfo ? OpCode.SuperInvoke : OpCode.SuperInvoke, expr.Location);
+                        EmitOpCode(useLoweredCallInfo ? OpCode.SuperInvokeExact : OpCode.SuperInvoke, expr.Location);
                         EmitUInt16(MakeConstant(runtimeMethodName, expr.Location), expr.Location);
                         EmitArgCount(argCountForVM, expr.Location);
                     }

@@ -241,6 +241,52 @@ public sealed class VmJobTests
         """;
 
     [Fact]
+    public void AParamArrayMethodOfAModuleOrAClassGetsEachArgumentAsOneElement()
+    {
+        var (result, output, vm) = Run(Compile("""
+            Module Sums
+              Function Total(ParamArray xs() As Integer) As Integer
+                Var t As Integer = 0
+                For Each x As Integer In xs
+                  t += x
+                Next
+                Return t
+              End Function
+              Function Inside() As Integer
+                Return Total(4, 5)
+              End Function
+            End Module
+            Class Tally
+              Function Total(ParamArray xs() As Integer) As Integer
+                Var n As Integer = 0
+                For Each x As Integer In xs
+                  n += 1
+                Next
+                Return n
+              End Function
+              Shared Function Count(ParamArray xs() As Integer) As Integer
+                Var n As Integer = 0
+                For Each x As Integer In xs
+                  n += 1
+                Next
+                Return n
+              End Function
+            End Class
+            Class Tally2 Inherits Tally
+              Function Outer() As Integer
+                Return Super.Total(1, 2)
+              End Function
+            End Class
+            Var t As New Tally2
+            Print(Sums.Total(1, 2, 3), Sums.Inside(), t.Total(1, 2, 3), Tally.Count(1, 2, 3), t.Outer())
+            """));
+
+        Assert.Null(vm.LastError);
+        Assert.Equal(InterpretResult.Ok, result);
+        Assert.Equal("6 9 3 3 2", output.Trim());
+    }
+
+    [Fact]
     public void NumberArithmeticAssignedToAnIntegerIsWidenedNotRefused()
     {
         var (result, output, vm) = Run(Compile("""
