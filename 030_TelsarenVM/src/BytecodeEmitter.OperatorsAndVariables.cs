@@ -135,11 +135,12 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
             return;
 
         // A cast to Integer is emitted as the widening opcode too, as the compiled runtime widens
-        // it; the opcode takes the target type name as its operand.
+        // it; a cast to a fixed width (a literal that fits it) converts, as widening would leave
+        // the value an Integer. Both opcodes take the target type name as their operand.
         if (targetType == "Integer")
             EmitOpCode(OpCode.WidenIntegral, expr.Location);
         else
-            EmitOpCode(OpCode.WidenIntegral, expr.Location);
+            EmitOpCode(IntegralTypes.IsFixedWidth(targetType) ? OpCode.Cast : OpCode.WidenIntegral, expr.Location);
         EmitUInt16(MakeConstant(targetType, expr.Location), expr.Location);
     }
 

@@ -679,7 +679,7 @@ public partial class BytecodeEmitter : IExpressionVisitor<VoidReturn>, IStatemen
         DeclareLocal("$end", stmt.Location, false);
         EmitExpression(stmt.End);
         // The end and the widened counter are converted once here; FOR_INIT and FOR_NEXT then
-        // compare in 32-bit form without rereading the expression.
+        // compare in Integer form without rereading the expression.
         EmitOpCode(OpCode.WidenIntegral, stmt.Location);
         EmitUInt16(MakeConstant("Integer", stmt.Location), stmt.Location);
         var endSlot = ResolveLocal("$end");

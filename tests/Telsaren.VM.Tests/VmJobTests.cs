@@ -301,6 +301,24 @@ public sealed class VmJobTests
     }
 
     [Fact]
+    public void AnUnsignedThirtyTwoBitLoopAboveTheSignedRangeRunsEveryStepAndItsVariableWraps()
+    {
+        var (result, output, vm) = Run(Compile("""
+            Var steps As Integer = 0
+            For i As UInteger32 = 4294967295 DownTo 4294967290
+              steps = steps + 1
+            Next
+            Var u As UInteger32 = 4294967295
+            u = u + 1
+            Print(steps, u)
+            """));
+
+        Assert.Null(vm.LastError);
+        Assert.Equal(InterpretResult.Ok, result);
+        Assert.Equal("6 0", output.Trim());
+    }
+
+    [Fact]
     public void LongChainHeldAtItsHeadSurvivesCycleCollection()
     {
         var (result, output, _) = Run(Compile("""
