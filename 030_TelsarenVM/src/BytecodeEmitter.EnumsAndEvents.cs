@@ -367,10 +367,14 @@ public partial class BytecodeEmitter
         long resolvedValue = 0;
 
         // Every registered enum is scanned. Because nested enums may be stored under both their
-        // qualified and bare names, the same enum can appear twice here.
+        // qualified and bare names, the same enum can appear twice here; its second entry, one
+        // name ending in the other with the same value, is skipped.
         foreach (var (enumName, members) in _enumValues)
         {
             if (!members.TryGetValue(propertyName, out var val)) continue;
+            if (resolvedEnumName != null && val == resolvedValue &&
+                (resolvedEnumName.EndsWith("." + enumName, StringComparison.OrdinalIgnoreCase) ||
+                 enumName.EndsWith("." + resolvedEnumName, StringComparison.OrdinalIgnoreCase))) continue;
             if (resolvedEnumName != null)
             {
                 // An error is reported and Null is emitted so the stack keeps its expected depth

@@ -319,6 +319,28 @@ public sealed class VmJobTests
     }
 
     [Fact]
+    public void DotShorthandForANestedEnumMemberCompiledWithoutTypeCheckingFindsThatOneEnum()
+    {
+        var catalog = new VM().SourceCompilationCatalog;
+        var statements = new Parser(new Lexer("""
+            Class Compass
+              Enum Direction
+                North
+                South
+              End Enum
+            End Class
+            Print(.South)
+            """, "main.tls", builtInApiCatalog: catalog).Tokenize()).Parse();
+        var emitter = new BytecodeEmitter(null, CompilationInstrumentation.None, catalog);
+        var function = emitter.Compile(statements);
+
+        Assert.False(emitter.HasErrors, string.Join("\n", emitter.Errors.Select(e => e.ToString())));
+        var (result, output, _) = Run(function);
+        Assert.Equal(InterpretResult.Ok, result);
+        Assert.Equal("1", output.Trim());
+    }
+
+    [Fact]
     public void LongChainHeldAtItsHeadSurvivesCycleCollection()
     {
         var (result, output, _) = Run(Compile("""
