@@ -271,10 +271,6 @@ internal static class MidLevelOptimizer {
         switch (terminal.EffectiveOpCode) {
             case OpCode.Jump:
             case OpCode.JumpBack:
-            case OpCode.Jz:
-            case OpCode.Jnz:
-            case OpCode.SwitchCaseEqualConstant:
-            case OpCode.SwitchCaseEqualPeek:
                 if (TryGetSuccessorBlock(
                         terminal,
                         blockIndexByStart,
@@ -292,6 +288,10 @@ internal static class MidLevelOptimizer {
             case OpCode.JINB:
             case OpCode.ForInNext:
             case OpCode.ForInNextKeyValue:
+            case OpCode.Jz:
+            case OpCode.Jnz:
+            case OpCode.SwitchCaseEqualConstant:
+            case OpCode.SwitchCaseEqualPeek:
                 if (block.Index + 1 < blocks.Count)
                     yield return blocks[block.Index + 1];
 
