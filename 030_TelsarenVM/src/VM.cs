@@ -687,7 +687,7 @@ public partial class VM : IDebugInspection, IDebugExecution
                                         BeginHostedWebPageTransition(
                                             redirect.AsObject, openingRedirect: true);
                                     }
-                                    finally { ReleaseValue(redirect); }
+                                    finally { ReleaseValue(pageValue); ReleaseValue(redirect); }
                                     return;
                                 }
 
