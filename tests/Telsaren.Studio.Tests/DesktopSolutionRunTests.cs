@@ -112,6 +112,22 @@ public sealed class DesktopSolutionRunTests
         Assert.Empty(solution.CompileProject(project).Errors);
     }
 
+    [Fact]
+    public void AWindowsOwnConstructorCallsTheLayoutInitialiserAndTheLayoutCodeFollowsTheClassLine()
+    {
+        var solution = SolutionFactory.CreateNew("Desk", ProjectType.Desktop);
+        var project = solution.Projects[0];
+        var window1 = project.Sources.First(source => source.Name == "Window1");
+        window1.Layout = $"""<Window width="600" height="400" title="Window1"><Button name="Button1" x="20" y="20" width="100" height="30" text="Go" /></Window>""";
+        window1.Code = "Class Window1 Inherits Window\nConstructor()\nTitle = \"Ready\"\nEnd Constructor\nEnd Class";
+
+        var code = solution.GetCompilationSourcesWithMap(project).Sources.Single(source => source.Source.Contains("Title = \"Ready\"")).Source;
+
+        Assert.StartsWith("Class Window1 Inherits Window\nProperty Button1 As Button", code);
+        Assert.Contains("Constructor()\n__TelsarenStudioInitialiseDesigner_Window1()\nTitle = \"Ready\"\nEnd Constructor\nEnd Class", code);
+        Assert.Empty(solution.CompileProject(project).Errors);
+    }
+
     [AvaloniaFact]
     public void ADesignedToolbarShowsUnderTheMenuAndRunsItsItemsHandlers()
     {

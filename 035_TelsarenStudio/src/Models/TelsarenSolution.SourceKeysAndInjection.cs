@@ -386,10 +386,10 @@ namespace Telsaren.Studio.Models
 
 			// beginLine is 1-based; the insertion point is the start of the line after Begin.
 			int beginLineIndex = GetIndexAfterLine(file.Code, beginLine - 1);
-			// The Begin offset was measured on the original code, so it is shifted by whatever the
-			// constructor injection added; this holds only if every injected call lands after the
-			// Begin line, since growth before it would already be counted.
-			int insertionOffset = beginLineIndex + (injectedCode.Length - file.Code.Length);
+			// The Begin offset was measured on the original code; the constructor injection adds
+			// its calls inside constructors, after the Begin line, so the text before it is
+			// unchanged and the offset holds in the injected code.
+			int insertionOffset = beginLineIndex;
 
 			string insertedText = layoutCode + System.Environment.NewLine;
 			// The segment is recorded against the text before insertion, at the offset where the
