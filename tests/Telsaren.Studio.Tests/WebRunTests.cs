@@ -48,6 +48,23 @@ public sealed class WebRunTests
         Assert.True(await HostEndedAsync(hostId, ct));
     }
 
+    // A page with its own constructor calls the layout initialiser first in it, and keeps the layout code after its class line.
+    [Fact]
+    public void APagesOwnConstructorCallsTheLayoutInitialiserAndTheLayoutCodeFollowsTheClassLine()
+    {
+        var solution = SolutionFactory.CreateNew("WebRun", ProjectType.Web);
+        var project = solution.Projects[0];
+        var page = project.Sources.First(source => source.Kind == SourceKind.WebPage);
+        var edit = WebLayoutModelEditor.AddControl(page.Code, page.Layout!, "Label");
+        (page.Code, page.Layout) = (edit.After.PageCode.Replace("End Class", "Constructor()\nVar ready As Integer = 1\nEnd Constructor\nEnd Class"), edit.After.LayoutXml);
+
+        var code = solution.GetCompilationSourcesWithMap(project).Sources.Single(source => source.Source.Contains("Var ready")).Source;
+
+        Assert.StartsWith("Class Page1 Inherits WebPage\nProperty Label1 As Label", code);
+        Assert.Contains("Constructor()\n__TelsarenStudioInitialiseWebLayout()\nVar ready As Integer = 1\nEnd Constructor\nEnd Class", code);
+        Assert.Empty(solution.CompileProject(project, CompilationTarget.Run, targetOS: BuildTargetInfo.GetLocalTargetOS()).Errors);
+    }
+
     private sealed class SilentHostPlanFactory : IWebHostPlanFactory
     {
         public WebHostLaunchPlan Create(WebHostLaunchInput input) => new(new ProcessStartInfo("sleep", "60"));

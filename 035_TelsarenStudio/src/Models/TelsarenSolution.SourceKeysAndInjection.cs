@@ -483,7 +483,7 @@ namespace Telsaren.Studio.Models
 			}
 
 			int beginLineIndex = GetIndexAfterLine(file.Code, beginLine - 1);
-			int insertionOffset = beginLineIndex + (injectedCode.Length - file.Code.Length);
+			int insertionOffset = beginLineIndex;
 			string insertedText = layoutCode + System.Environment.NewLine;
 			generatedSegments.Add(CreateGeneratedSegment(
 				injectedCode,
