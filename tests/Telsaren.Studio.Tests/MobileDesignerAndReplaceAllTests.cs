@@ -24,6 +24,21 @@ public sealed class MobileDesignerAndReplaceAllTests
         Assert.Equal(300, tab.MobileDesigner.DeriveKeyboardRectangle(MobileKeyboardClassification.Floating).X);
     }
 
+    // A page with its own constructor calls the layout initialiser first in it, and keeps the layout code after its class line.
+    [Fact]
+    public void AMobilePagesOwnConstructorCallsTheLayoutInitialiserAndTheLayoutCodeFollowsTheClassLine()
+    {
+        var solution = SolutionFactory.CreateNew("Mobile", ProjectType.Mobile);
+        var project = solution.Projects[0];
+        var page = project.Sources.First(source => source.Kind == SourceKind.MobilePage);
+        page.Code = "Class Page1 Inherits MobilePage\nConstructor()\nVar ready As Integer = 1\nEnd Constructor\nEnd Class";
+
+        var code = solution.GetCompilationSourcesWithMap(project).Sources.Single(source => source.Source.Contains("Var ready")).Source;
+
+        Assert.StartsWith("Class Page1 Inherits MobilePage\nPrivate Property __TelsarenMobileInitialised_Page1 As Boolean", code);
+        Assert.Contains("Constructor()\n__TelsarenMobileInitialise_Page1()\nVar ready As Integer = 1\nEnd Constructor\nEnd Class", code);
+    }
+
     // Replace All of "aa" in "aaa" replaces the first occurrence once, not both overlapping ones.
     [AvaloniaFact]
     public void ReplaceAllReplacesEachCharacterOnce()

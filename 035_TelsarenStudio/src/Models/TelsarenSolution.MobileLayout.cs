@@ -194,9 +194,9 @@ namespace Telsaren.Studio.Models
 				generatedMethod,
 				generatedToken,
 				out segments);
-			// The index is shifted by the characters that the constructor-call injection added.
-			int insertionIndex = GetIndexAfterLine(source.Code, designerIndex - 1) +
-				(injected.Length - source.Code.Length);
+			// The constructor-call injection adds text only after the class line, so the index
+			// holds in the injected code.
+			int insertionIndex = GetIndexAfterLine(source.Code, designerIndex - 1);
 			string text = generated + Environment.NewLine;
 			foreach (var nested in generatedLineToNestedEnd)
 			{
