@@ -33,4 +33,13 @@ public sealed class MobileDeploymentRunTests
     public void ACertificateCutOffInItsSubjectHasNoTeam() =>
         Assert.Null(MobileCertificateReader.ReadTeam(
             [0x30, 0x10, 0x30, 0x0E, 0x02, 0x01, 0x01, 0x30, 0x00, 0x30, 0x00, 0x30, 0x00, 0x30, 0x06, 0x31, 0x04, 0x30, 0x02, 0x06, 0x03, 0x55]));
+
+    // A provisioning profile whose certificate data is not base64 is reported as malformed, instead of throwing.
+    [Fact]
+    public void AProfileWhoseCertificateDataIsNotBase64IsMalformed() =>
+        Assert.Equal(MobileProbeStatus.Malformed, MobileTargetParsers.ParseProvisioningProfile(
+            "<plist version=\"1.0\"><dict><key>UUID</key><string>A</string><key>Name</key><string>Dev</string>" +
+            "<key>ExpirationDate</key><date>2030-01-01T00:00:00Z</date>" +
+            "<key>DeveloperCertificates</key><array><data>not base64!</data></array></dict></plist>",
+            "dev.mobileprovision").Status);
 }

@@ -338,10 +338,10 @@ internal static partial class MobileTargetParsers
             // A missing root dict reads as null and is caught by the dictionary test below.
             root = ReadPlistValue(XDocument.Load(reader).Root?.Element("dict"));
         }
-        catch (Exception ex) when (ex is XmlException or InvalidOperationException or NotSupportedException)
+        catch (Exception ex) when (ex is XmlException or InvalidOperationException or NotSupportedException or FormatException)
         {
-            // Decode failures from ReadPlistValue, including a base64 FormatException, would
-            // escape this filter, since only these three exception types are caught.
+            // Decode failures from ReadPlistValue, including a base64 FormatException, make the
+            // profile Malformed.
             return MobileProbeOutcome<MobileProvisioningProfileEvidence>.Malformed(
                 $"The provisioning profile {fileName} is not a readable plist.");
         }
