@@ -49,6 +49,9 @@ public partial class TelsarenSolution
                 // Each page's factory is addressed as the generated module name followed by the
                 // source key.
                 var key = sourceKeys[native.Id];
+                factories.AppendLine($"Function {key}() As MobilePage");
+                factories.AppendLine($"Return New {key}()");
+                factories.AppendLine("End Function");
                 return new MobilePageCompilationEntry(native.Id, key, $"{generatedRootsName}.{key}", document);
             })
             .ToArray();
