@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using Telsaren.Studio.Models.MobileDesigner;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.Services.MobileHost;
 
@@ -33,6 +34,20 @@ public sealed class MobileDeploymentRunTests
     public void ACertificateCutOffInItsSubjectHasNoTeam() =>
         Assert.Null(MobileCertificateReader.ReadTeam(
             [0x30, 0x10, 0x30, 0x0E, 0x02, 0x01, 0x01, 0x30, 0x00, 0x30, 0x00, 0x30, 0x00, 0x30, 0x06, 0x31, 0x04, 0x30, 0x02, 0x06, 0x03, 0x55]));
+
+    // A development-device export without its signing certificate shows the Signing row, which carries that failure.
+    [Fact]
+    public void ADeviceExportWithoutItsCertificateShowsTheSigningRowNeedingAction()
+    {
+        var context = new MobileOperationContext(Guid.NewGuid(), Guid.NewGuid(), "Export", MobileExecutionTarget.IosDevice,
+            "Release", null!, null!, Guid.NewGuid(), default) { ExportMethod = MobileExportMethod.DevelopmentDeviceApp };
+        var report = new Services.MobileHost.MobileReadinessReport(Services.MobileHost.MobileReadinessState.Blocked,
+            ["mob.sign.identity.missing"], Services.MobileHost.MobileReadinessReport.NoValues, Services.MobileHost.MobileReadinessReport.NoValues,
+            "signing", null, null, 0, false, null, [], context, context.StudioSessionId, false);
+        var signing = Assert.Single(MobileSetupChecklist.FromReport(report), item => item.Area == MobileSetupArea.Signing);
+        Assert.Equal(MobileSetupItemState.ActionRequired, signing.State);
+        Assert.Equal(["mob.sign.identity.missing"], signing.DiagnosticCodes);
+    }
 
     // A provisioning profile whose certificate data is not base64 is reported as malformed, instead of throwing.
     [Fact]
