@@ -1,7 +1,10 @@
 using System.Diagnostics;
+using System.Reflection;
+using Avalonia.Headless.XUnit;
 using Telsaren.Studio.Models.MobileDesigner;
 using Telsaren.Studio.Services;
 using Telsaren.Studio.Services.MobileHost;
+using Telsaren.Studio.ViewModels;
 
 namespace Telsaren.Studio.Tests;
 
@@ -57,4 +60,17 @@ public sealed class MobileDeploymentRunTests
             "<key>ExpirationDate</key><date>2030-01-01T00:00:00Z</date>" +
             "<key>DeveloperCertificates</key><array><data>not base64!</data></array></dict></plist>",
             "dev.mobileprovision").Status);
+
+    // Creating a simulator with no model chosen leaves the reason in the setup progress text, instead of clearing it.
+    [AvaloniaFact]
+    public async Task CreatingASimulatorWithNoModelChosenShowsWhy()
+    {
+        var window = new MainWindowViewModel();
+        var contexts = (Dictionary<MobileExecutionTarget, MobileOperationContext>)typeof(MainWindowViewModel)
+            .GetField("_mobileHostContexts", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(window)!;
+        contexts[MobileExecutionTarget.IosSimulator] = new MobileOperationContext(Guid.NewGuid(), Guid.NewGuid(), "Run/Debug",
+            MobileExecutionTarget.IosSimulator, "Debug", null!, null!, Guid.NewGuid(), default);
+        await window.CreateMobileSimulatorCommand.ExecuteAsync("");
+        Assert.Contains("Choose a simulator model first.", window.MobileSetupActionProgress);
+    }
 }

@@ -891,9 +891,10 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         InstallMobileSimulatorRuntimeCommand.NotifyCanExecuteChanged();
         CreateMobileSimulatorCommand.NotifyCanExecuteChanged();
         CancelMobileSetupActionCommand.NotifyCanExecuteChanged();
+        MobileSetupActionResult? result = null;
         try
         {
-            await run(context);
+            result = await run(context);
         }
         catch (OperationCanceledException)
         {
@@ -901,11 +902,12 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable, IAsync
         }
         finally
         {
-            // Reset happens whether the action succeeds, fails or is cancelled. Other exceptions
-            // still propagate after this cleanup.
+            // Reset happens whether the action succeeds, fails or is cancelled; a failed result
+            // leaves its FailureText as the progress text. Other exceptions still propagate after
+            // this cleanup.
             _mobileSetupActionCancellation.Dispose();
             _mobileSetupActionCancellation = null;
-            MobileSetupActionProgress = "";
+            MobileSetupActionProgress = result is { Succeeded: false } ? result.FailureText : "";
             OnPropertyChanged(nameof(MobileSetupActionRunning));
             InstallMobileSimulatorRuntimeCommand.NotifyCanExecuteChanged();
             CreateMobileSimulatorCommand.NotifyCanExecuteChanged();
