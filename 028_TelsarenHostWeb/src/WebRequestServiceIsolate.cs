@@ -488,8 +488,13 @@ internal sealed class WebRequestServiceIsolate : IWebVmSchedulerIsolate, IAsyncD
         try
         {
             // Holding the turn lock keeps the reset from overlapping a turn still running after
-            // the timeout.
-            await _turnSerial.WaitAsync().ConfigureAwait(false);
+            // the timeout. At service shutdown it is waited for at most 5 s: a turn still running
+            // then releases it later, so the reset is skipped and the lock left undisposed.
+            if (!await _turnSerial.WaitAsync(_service._stopping.IsCancellationRequested
+                    ? TimeSpan.FromSeconds(5) : Timeout.InfiniteTimeSpan).ConfigureAwait(false))
+            {
+                return;
+            }
             try
             {
                 _vm.HostedWebWorkAvailable = null;

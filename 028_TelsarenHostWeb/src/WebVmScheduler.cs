@@ -506,7 +506,7 @@ internal sealed class WebRequestServiceIsolate : IWebVmSchedulerIsolate, IAsyncD
         SignalReady();
         if (!_ended.Task.IsCompleted)
         {
-            // Waits at most 5 s, then tears down anyway.
+            // Waits at most 5 s, then goes on to the teardown below.
             try { await _ended.Task.WaitAsync(TimeSpan.FromSeconds(5)).ConfigureAwait(false); }
             catch (TimeoutException)
             {
@@ -517,8 +517,12 @@ internal sealed class WebRequestServiceIsolate : IWebVmSchedulerIsolate, IAsyncD
 
         try
         {
-            // Holding the turn semaphore keeps teardown from overlapping a running turn.
-            await _turnSerial.WaitAsync().ConfigureAwait(false);
+            // Holding the turn semaphore keeps teardown from overlapping a running turn. At service
+            // shutdown it is waited for at most 5 s: a turn still running then keeps the VM and
+            // releases the semaphore later, so teardown is skipped and the semaphore left undisposed.
+            if (!await _turnSerial.WaitAsync(_service._stopping.IsCancellationRequested
+                    ? TimeSpan.FromSeconds(5) : Timeout.InfiniteTimeSpan).ConfigureAwait(false))
+                return;
             try
             {
                 _vm.HostedWebWorkAvailable = null;

@@ -5,6 +5,8 @@ using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
 using Telsaren.Compiler;
+using Telsaren.StdLib.Web;
+using Telsaren.StdLib.Web.Deployment;
 using Telsaren.VM;
 using Telsaren.VM.Serialisation;
 
@@ -14,7 +16,8 @@ namespace Telsaren.Host.Web.Tests;
 /// Starts the web host as its own process on 127.0.0.1 with a small compiled app (a label, a text
 /// field and a button whose handler writes a greeting into the label), then checks what a browser
 /// sees: the page and the client script load, the page arrives over the session socket, and a
-/// button press reaches the app and its answer comes back as a patch.
+/// button press reaches the app and its answer comes back as a patch. The request service, run in
+/// this process, is also stopped while a handler's turn is stuck.
 /// </summary>
 public sealed class WebHostEndToEndTests
 {
@@ -68,10 +71,10 @@ public sealed class WebHostEndToEndTests
     private static string Placements(int row)
         => $$"""[ { "breakpoint": "Compact", "row": {{row}}, "column": 0, "columnSpan": 4 }, { "breakpoint": "Medium", "row": {{row}}, "column": 0, "columnSpan": 8 }, { "breakpoint": "Wide", "row": {{row}}, "column": 0, "columnSpan": 12 } ]""";
 
-    private static void CompileApp(string path)
+    private static void CompileApp(string path, string source = AppSource)
     {
         var catalog = Telsaren.StdLib.StdLibMetadata.WebCatalog;
-        var lexer = new Lexer(AppSource, "app.tls", builtInApiCatalog: catalog);
+        var lexer = new Lexer(source, "app.tls", builtInApiCatalog: catalog);
         var tokens = lexer.Tokenize();
         Assert.False(lexer.HasErrors);
         var parser = new Parser(tokens);
@@ -186,6 +189,39 @@ public sealed class WebHostEndToEndTests
         {
             if (!host.HasExited) host.Kill(entireProcessTree: true);
             await host.WaitForExitAsync();
+        }
+    }
+
+    [Fact]
+    public async Task DisposingTheRequestServiceEndsWhileAHandlerIsBlocked()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("telsaren-web-stuck-").FullName, "app.objoc");
+        CompileApp(path, """
+            Class Api Inherits WebRequestHandler
+              Event RequestReceived(request As WebRequest) As WebResponse
+                Print("request")
+                Return Nothing
+              End Event
+            End Class
+            """);
+        await using var scheduler = new WebVmScheduler(maximumTurnDuration: TimeSpan.FromMinutes(1));
+        var release = new ManualResetEventSlim();
+        var blocked = new TaskCompletionSource();
+        // The handler's output write blocks, as on a stalled output pipe, so its turn is stuck.
+        var service = WebRequestService.TryCreate(WebApplicationImage.Load(path),
+            new WebDeploymentInput(16, "", new WebDeploymentAppearance("Light", "#2563EB"), [], [],
+                RequestHandler: new WebRequestHandlerDeployment("Api", IsolateCount: 1)),
+            scheduler, outputSink: _ => { blocked.TrySetResult(); release.Wait(); })!;
+        _ = service.HandleAsync(
+            new WebRequestData("GET", "/", "", [], [], [], [], "", "127.0.0.1", false, default), CancellationToken.None);
+        await blocked.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        try
+        {
+            await service.DisposeAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(30));
+        }
+        finally
+        {
+            release.Set();
         }
     }
 
