@@ -106,7 +106,10 @@ public sealed class WebVmScheduler : IAsyncDisposable
         if (_stopping.IsCancellationRequested) return;
         _stopping.Cancel();
         _ready.Writer.TryComplete();
-        await Task.WhenAll(_workers).ConfigureAwait(false);
+        // A worker stuck in a turn's native call is waited for at most 5 s, as an isolate is. The
+        // token source stays undisposed then, since that worker still schedules when it returns.
+        try { await Task.WhenAll(_workers).WaitAsync(TimeSpan.FromSeconds(5)).ConfigureAwait(false); }
+        catch (TimeoutException) { return; }
         _stopping.Dispose();
     }
 }

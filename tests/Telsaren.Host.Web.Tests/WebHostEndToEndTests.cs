@@ -17,7 +17,7 @@ namespace Telsaren.Host.Web.Tests;
 /// field and a button whose handler writes a greeting into the label), then checks what a browser
 /// sees: the page and the client script load, the page arrives over the session socket, and a
 /// button press reaches the app and its answer comes back as a patch. The request service, run in
-/// this process, is also stopped while a handler's turn is stuck.
+/// this process, and its scheduler are also stopped while a handler's turn is stuck.
 /// </summary>
 public sealed class WebHostEndToEndTests
 {
@@ -193,7 +193,7 @@ public sealed class WebHostEndToEndTests
     }
 
     [Fact]
-    public async Task DisposingTheRequestServiceEndsWhileAHandlerIsBlocked()
+    public async Task DisposingTheRequestServiceAndSchedulerEndsWhileAHandlerIsBlocked()
     {
         var path = Path.Combine(Directory.CreateTempSubdirectory("telsaren-web-stuck-").FullName, "app.objoc");
         CompileApp(path, """
@@ -204,7 +204,7 @@ public sealed class WebHostEndToEndTests
               End Event
             End Class
             """);
-        await using var scheduler = new WebVmScheduler(maximumTurnDuration: TimeSpan.FromMinutes(1));
+        var scheduler = new WebVmScheduler(maximumTurnDuration: TimeSpan.FromMinutes(1));
         var release = new ManualResetEventSlim();
         var blocked = new TaskCompletionSource();
         // The handler's output write blocks, as on a stalled output pipe, so its turn is stuck.
@@ -218,6 +218,7 @@ public sealed class WebHostEndToEndTests
         try
         {
             await service.DisposeAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(30));
+            await scheduler.DisposeAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(30));
         }
         finally
         {
